@@ -1,0 +1,27 @@
+using System.IO;
+using ObroVex.Augmentations;
+
+/// <summary>
+/// Loads the guideline, technique and edit template sheets from one data directory.
+/// </summary>
+public struct AISheetCollection
+{
+    public const string GuidelinesFileName = "AIGuidelines.xml";
+    public const string TechniquesFileName = "AITechniques.xml";
+    public const string EditTemplatesFileName = "AIEditTemplates.xml";
+
+    public SheetHolder<AIGuidelineSheet> Guidelines;
+    public SheetHolder<AITechniqueSheet> Techniques;
+    public SheetHolder<AIQuickEditTemplateSheet> EditTemplates;
+
+    /// <summary>
+    /// Each sheet loads on its own; a file that cannot be loaded leaves only that holder null, so
+    /// callers must check each one.
+    /// </summary>
+    public AISheetCollection(string workbenchPublicDataDirectory)
+    {
+        Guidelines = ConfigSerializer.LoadPackagedXMLFileOrNull<AIGuidelineSheet>(Path.Combine(workbenchPublicDataDirectory, GuidelinesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+        Techniques = ConfigSerializer.LoadPackagedXMLFileOrNull<AITechniqueSheet>(Path.Combine(workbenchPublicDataDirectory, TechniquesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+        EditTemplates = ConfigSerializer.LoadPackagedXMLFileOrNull<AIQuickEditTemplateSheet>(Path.Combine(workbenchPublicDataDirectory, EditTemplatesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+    }
+}

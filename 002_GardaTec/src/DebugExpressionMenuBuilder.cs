@@ -1,0 +1,295 @@
+using System;
+using System.Linq;
+using System.Windows.Controls;
+using DravidorDevTools.Debugging;
+using Dravidor.Core.Tasks;
+using Dravidor.GUI.Portable.Dialogs;
+
+public class DebugExpressionMenuBuilder
+{
+	private readonly DebugExpressionContext _context;
+
+	public enum WatchTarget
+	{
+		Watch,
+		LiveWatch,
+		Graph,
+	}
+
+	public DebugExpressionMenuBuilder(DebugExpressionContext context)
+	{
+		this._context = context;
+	}
+
+	public void BuildContextMenu(ContextMenu m, DebugExpressionNode node, ErrorReporter2 kb, ExpressionCollection.TypeColumnOption columnSettings = null)
+	{
+		// Done before the menu is cleared and refilled, so the same ContextMenu instance can be
+		// reused on every open.
+		_context.t6y2(m);
+
+		// True only when at least one current item yields a non-null km2(); a null es() result
+		// counts as false. This gates the Live Watch entry and is passed to twc1 for the graph
+		// expression.
+		var isCDebugger = _context.ism2.es()?.OfType<ExpressionValueItem>().Select(it => it.km2()).Any(it => it != null) ??
+						  false;
+
+		m.Items.Clear();
+
+		// The toggle flips the stored preference, then marks it unsaved and raises a change
+		// notification so views holding the preference redraw and the value gets persisted.
+		m.Items.Add(kb.quo1.jty1(_context.ep62.Value.ExtendedValueFormatName, ((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat, () =>
+		{
+			((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat = !((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat;
+			_context.wey.MarkUnsaved();
+			_context.wey.NotifyValueChanged();
+		}));
+
+		// Written as "== true" so a null node skips the entry instead of throwing.
+		if (node?.ln41(NodeFlag.ReadAddress) == true)
+		{
+			var miDefinition = kb.quo1.bdw2($"Go to definition of '{((INamedNode<DebugExpressionNode>)node).Name}'...",
+				() => GoToDefinition(_context.ism2, node, kb));
+			m.Items.Add(miDefinition);
+		}
+
+		if (node != null)
+		{
+			AddWatchCommands(m, node, kb, WatchTarget.Watch);
+
+			if (isCDebugger && !node.ln41(NodeFlag.AddressOnly))
+				AddWatchCommands(m, node, kb, WatchTarget.LiveWatch);
+
+			// A null result means the expression cannot be graphed, so no Graph entry is added;
+			// otherwise the string is passed through as the custom graph expression.
+			var evalAddress = TimeScopes.twc1(node.zbd(), isCDebugger);
+			if (evalAddress != null)
+				AddWatchCommands(m, node, kb, WatchTarget.Graph, evalAddress);
+			m.Items.Add(kb.quo1.xa32());
+
+			var addr = node.mbe1();
+			if (addr != null)
+			{
+				m.Items.Add(kb.quo1.bdw2(
+					string.Format("Go to '0x{0:x8}' in Memory Window", addr.w4b),
+					() => _context.ism2.zs5().f31(addr.w4b, 0L, ((INamedNode<DebugExpressionNode>)node).Name)));
+
+				if (_context.ism2.su1() != null)
+				{
+					m.Items.Add(kb.quo1.bdw2(
+						string.Format("Go to code at '0x{0:x8}'", addr.w4b),
+						() => AsyncExtensions.ap11<AddressInfo>(((DebuggerEvaluator)_context.ism2.su1()).l81(new AddressExpression.AbsoluteAddress(addr.w4b), true), OnCodeLocated)));
+
+					// Runs when the lookup finishes; anything that is not a DisassemblyBlock with
+					// a valid location ends in a warning rather than navigation.
+					void OnCodeLocated(AddressInfo info)
+					{
+						DisassemblyBlock block = info as DisassemblyBlock;
+						if (block != null && block.af3().IsValid)
+						{
+							// The note is attached before navigating so it is already at the
+							// target location when the view opens.
+							_context.ism2.mn5(block.af3(), new SummaryNote("'" + ((INamedNode<DebugExpressionNode>)node).Name + "' points here"));
+							_context.ism2.zs5().r53(block.af3(), block, false);
+							return;
+						}
+						kb.eac2.es13(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
+					}
+				}
+			}
+
+			// Address-only nodes skip these entries, since both need an address and size from
+			// iff().
+			if (!node.ln41(NodeFlag.AddressOnly))
+			{
+				m.Items.Add(kb.quo1.bdw2($"View '{((INamedNode<DebugExpressionNode>)node).Name}' in Memory Window",
+					() => node.iff((address, size) =>
+					{
+						_context.ism2.zs5().f31(address, size, ((INamedNode<DebugExpressionNode>)node).Name);
+					})));
+
+				m.Items.Add(kb.quo1.bdw2($"Hardware breakpoint when '{((INamedNode<DebugExpressionNode>)node).Name}' changes", () => node.iff((address, size) =>
+					{
+						// The size is narrowed to int for the breakpoint call.
+						_context.ism2.zs5().a96(address, (int)size);
+					})));
+			}
+
+			// The "View As" formats only apply when the node has an address; a null r7m1() means
+			// the default format.
+			if (node.mbe1() != null)
+			{
+				var addrBasedFormats = new MenuItem() { Header = $"View '{((INamedNode<DebugExpressionNode>)node).Name}' As" };
+				addrBasedFormats.Items.Add(kb.quo1.jty1("Default", node.r7m1() == null, () =>
+				{
+					node.g792(null);
+				}));
+				addrBasedFormats.Items.Add(kb.quo1.jty1("IP Address", node.r7m1() is IpAddressFormat, () =>
+				{
+					node.g792(new IpAddressFormat());
+				}));
+				addrBasedFormats.Items.Add(kb.quo1.jty1("Bitmask", node.r7m1() is BitmaskFormat, () =>
+				{
+					node.g792(new BitmaskFormat());
+				}));
+				m.Items.Add(addrBasedFormats);
+			}
+
+
+			var numericRadix = node.zbd() as FormatProvider;
+			if (numericRadix != null)
+			{
+				var formats = numericRadix.su4();
+				// Only offered when there is a real choice; with zero or one format the submenu is
+				// left out.
+				if (formats != null && formats.Length > 1)
+				{
+					MenuItem miFormats = new MenuItem() { Header = $"Format for {((INamedNode<DebugExpressionNode>)node).Name}:" };
+					foreach (var format in formats)
+					{
+						// The entry is checked when the provider's current value equals this
+						// format's key.
+						var mi = kb.quo1.jty1(format.r51(), numericRadix.q01() == format.ur5(), () =>
+						{
+							node.h951(numericRadix, format);
+							_context.wey.MarkUnsaved();
+							_context.wey.NotifyValueChanged();
+						});
+						miFormats.Items.Add(mi);
+					}
+
+					m.Items.Add(miFormats);
+				}
+			}
+		}
+		if (columnSettings != null)
+		{
+			m.Items.Add(kb.quo1.xa32());
+			m.Items.Add(kb.quo1.jty1("Show type column", columnSettings.d6s1(), () =>
+			{
+				columnSettings.qmn1(!columnSettings.d6s1());
+			}));
+		}
+		m.Items.Add(kb.quo1.xa32());
+		var mi2 = kb.quo1.bdw2("Debug Expression Settings...", () =>
+		{
+			_context.ism2?.zs5().bb6(DebuggerGuiCommand.ExpressionSettings);
+		});
+		m.Items.Add(mi2);
+	}
+
+	public static void GoToDefinition(DebuggerSession session, DebugExpressionNode node, ErrorReporter2 kb)
+	{
+		// A null location means the node carries no source information at all; this is reported
+		// straight away, without starting the async lookup.
+		var loc = node.j2k();
+		if (loc == null)
+		{
+			kb?.eac2.es13(((INamedNode<DebugExpressionNode>)node).Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+			return;
+		}
+		AsyncExtensions.ap11<DebuggerSourceLocation>(loc, resolvedLoc =>
+		{
+			try
+			{
+				// A failure stored on the task status takes priority over the resolved value, so
+				// the value is not trusted when an error was recorded.
+				var ex = ((IRunningTask)loc).StatusMessage?.sh9;
+				if (ex != null)
+					kb.a7(ex);
+				else if (resolvedLoc.IsValid)
+					session.zs5().r53(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
+				else
+					kb?.eac2.es13(((INamedNode<DebugExpressionNode>)node).Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+			}
+			catch (Exception ex)
+			{
+				kb.a7(ex);
+			}
+		});
+	}
+
+	private void AddWatchCommands(ContextMenu contextMenu, DebugExpressionNode node, ErrorReporter2 kb, WatchTarget watchList, string customExpression = null)
+	{
+		if (node == null)
+			return;
+
+		string text;
+		switch (watchList)
+		{
+			case WatchTarget.LiveWatch:
+				text = "Add to Live Watch...";
+				break;
+			case WatchTarget.Graph:
+				text = "Add to Graph...";
+				break;
+			default:
+				text = "Add to Watch...";
+				break;
+		}
+
+		MenuItem miAdd = kb.quo1.bdw2(text, () => AddWatch(node, watchList, customExpression, kb));
+		contextMenu.Items.Add(miAdd);
+	}
+
+	/// <summary>
+	/// man1() gives the full expression path; null means none could be built, and the user is
+	/// warned instead.
+	/// </summary>
+	private void AddWatch(DebugExpressionNode node, WatchTarget watchList, string customExpression, ErrorReporter2 kb)
+	{
+		string fullName = node.man1();
+		if (fullName != null)
+		{
+			try
+			{
+				var request = new WatchExpressionRequest(fullName);
+				if (watchList == WatchTarget.Graph)
+					_context.ism2.zs5().kz5(request, customExpression);
+				else
+					_context.ism2.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
+			}
+			catch (Exception ex)
+			{
+				kb.a7(ex);
+			}
+		}
+		else
+			kb?.eac2.es13("Could not compute the full expression for " + ((INamedNode<DebugExpressionNode>)node).Name, CommonMessageBoxImageType.Warning);
+	}
+
+	/// <summary>
+	/// Fixed annotation text shown with no icon and always enabled.
+	/// </summary>
+	private class SummaryNote : AnnotationContent, IControlStatus
+	{
+		private readonly string _summary;
+
+		public SummaryNote(string summary)
+		{
+			_summary = summary;
+		}
+
+		public Enum Icon => null;
+		public string Summary => _summary;
+		public bool IsEnabled => true;
+	}
+
+	/// <summary>
+	/// Wraps a resolved source location so it can be handed to the navigation call that takes a
+	/// code block; the address may be null.
+	/// </summary>
+	public class SourceLocationResult : DisassemblyBlock, AddressInfo
+	{
+		readonly DebuggerSourceLocation _location;
+		readonly ulong? _address;
+
+		public SourceLocationResult(DebuggerSourceLocation location, ulong? address)
+		{
+			_location = location;
+			_address = address;
+		}
+
+		public DebuggerSourceLocation Location => _location;
+		public ulong? Address => _address;
+	}
+}

@@ -1,0 +1,32 @@
+using System;
+using Dravidor.ObjectSystem;
+
+partial class DocumentSearchModel
+{
+    /// <summary>
+    /// Commands are registered on the node and selection changes hooked; Dispose unhooks the
+    /// selection handler.
+    /// </summary>
+    public DocumentSearchModel(DocumentSearchProvider core, DocumentSearchProvider.IDocumentSearchContext doc)
+        : base(ErrorReporter.t2q2(((DocumentHostBase)doc.Navigation).SystematicNode, "DocumentSearchModel"))
+    {
+        provider = core;
+        context = doc;
+
+        presentableControl = context.GetSearchView(this) ?? throw new Exception("Failed to create the search presenter");
+        ErrorReporter.RegisterCommandTarget(SystematicNode, new DocumentSearchOverlayCommandTarget(this), default(CommandFlags));
+        context.Navigation.wt().g01(this.OnSelectionChanged);
+    }
+
+    private void OnSelectionChanged(object? sender, abj1 e)
+    {
+        // Any selection change makes the next find start a new cycle.
+        session.SetUpToDate(false);
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        context.Navigation.wt().fh6(OnSelectionChanged);
+    }
+}

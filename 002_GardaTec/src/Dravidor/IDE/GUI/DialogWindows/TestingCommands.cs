@@ -1,0 +1,69 @@
+using Dravidor.ObjectSystem;
+using System;
+using System.Text;
+using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.IDE.GUI.ToolWindows;
+using Dravidor.GUI.Portable.Docking;
+using Dravidor.ObjectSystem.Keyboard;
+
+namespace Dravidor.IDE.GUI.DialogWindows
+{
+	[CommandGroup("Tools", DisplayName = "_Tools")]
+	public class TestingCommands : DocumentHostBase, ISystematicCommandTargetWithNewCommands
+	{
+		MainController _Root;
+
+		public TestingCommands(MainController root, SystematicScope parentSystematicNode) : base(parentSystematicNode)
+		{
+			_Root = root;
+			ErrorReporter.RegisterCommandTarget(SystematicNode, this, CommandFlags.None);
+		}
+		[VisibleCommand("Validate Window Layout")]
+		public void ValidateWindowLayout(CommandContext2 context)
+		{
+			var toolInfo = new ToolWindowLocationList();
+			_Root.toolWindows.ExportLocations(toolInfo);
+
+			// The layout is exported before rebuilding so the two debug snapshots can be compared;
+			// the workspace layout is kept separately so it can be put back if they differ.
+			var originalLayout = _Root.DockController.ExportLayout();
+			var savedLayout = _Root.core.Workspace.Layout.Current;
+			var sb = new System.Text.StringBuilder();
+			// Preselection must run before the layout is applied as is, otherwise the rebuilt
+			// layout is not built from the same starting state.
+			_Root.toolWindows.PreselectWindowsForNewLayout();
+			_Root.toolWindows.ApplyToolWindowLayoutAsIs(_Root.core.Workspace.CurrentLayout, null, toolInfo, sb);
+
+			var newLayout = _Root.DockController.ExportLayout();
+
+			if (originalLayout.DebugSnapshot == newLayout.DebugSnapshot)
+				_Root.Owner.MessageBoxService.ShowMessageBox("Window layout is identical after rebuilding", CommonMessageBoxImageType.Information);
+			else
+			{
+				sb.AppendLine("=== Original layout ===");
+				sb.AppendLine(originalLayout.DebugSnapshot);
+				sb.AppendLine("=== New layout ===");
+				sb.AppendLine(newLayout.DebugSnapshot);
+
+				// The mismatch report collected in sb is built here, but only the yes/no answer is
+				// acted on; answering yes restores the saved workspace layout.
+				if (_Root.Owner.MessageBoxService.AskYesNo("Window layout mismatched after rebuilding. Restore original layout?.", CommonMessageBoxImageType.Question))
+					_Root.core.Workspace.Layout.Current = savedLayout;
+			}
+		}
+
+		public void ShowTestDalog(CommandContext2 systematicNode, TestCommands testDialogType)
+		{
+			switch(testDialogType)
+			{
+				case TestCommands.ControlTest:
+					_Root.Owner.ShowDialog<bool>(new ControlTestWindowContent.ModelImpl(_Root));
+					break;
+				default:
+					// Only the control test dialog is handled; any other value throws rather than
+					// silently doing nothing.
+					throw new ArgumentException("Unsupported dialog type: " + testDialogType);
+			}
+		}
+	}
+}

@@ -1,0 +1,384 @@
+using System;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Shapes;
+
+using System.Windows.Media.TextFormatting;
+using System.Windows.Threading;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Building;
+using Dravidor.Core;
+using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using Dravidor.HighlightingEngine;
+using DravidorDevTools.Commands;
+using DravidorDevTools.Parsing;
+using Dravidor.IDE.GUI;
+using Dravidor.IDE.GUI.Dialogs;
+using Dravidor.IDE.Interfaces.GUI;
+using GardaTec;
+using GardaTec.Terminal;
+using Dravidor.ObjectSystem;
+using Dravidor.Parsing;
+using GardaTec.Build;
+using Dravidor.GUI.Portable.Dialogs;
+
+namespace Dravidor.IDE.GUI.ToolWindows.Building
+{
+	/// <summary>
+	/// Interaction logic for OutputToolWindow.xaml
+	/// </summary>
+	public partial class OutputToolWindow : UserControl
+	{
+		public ModelImpl Model{get;}
+		public OutputToolWindow(ToolWindowDescriptor site)
+		{
+			// The model is built before InitializeComponent, so bindings in the XAML that read
+			// Model find it already set.
+			Model=new ModelImpl(site,this);
+			InitializeComponent();
+
+			// Visibility drives the log subscription: the model only listens for source changes
+			// while the panel is shown.
+			PortableSimpleControl.MonitorVisibility(this,(isVisible) => Model.OnVisibilityUpdated(isVisible));
+			KeyboardHelper.AddKeyDownHandler(this,new KeyEventHandler((_,e) =>
+			{
+				// A key counts as handled only when it matches a registered command shortcut;
+				// other keys keep routing to child controls.
+				e.Handled = Model.KeyboardShortcutSink.CheckNativeKeyboardInputMatch(KeyEventConverter.Convert(e).ToCoreKeyboardShortcut());
+			}));
+		}
+
+		private void OpenStructuredView_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.OpenErrorsWindow();
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void BasicStatusPresenter_CancelClicked(object sender, EventArgs e)
+		{
+			try
+			{
+				Model.CancelBuild();
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void SearchForward_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.FindNext(false);
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void TextBox_KeyDown(object sender, KeyEventArgs e)
+		{
+			try
+			{
+				if (e.Key == Key.Return)
+				{
+					Model.FindNext(false);
+				}
+				else if (e.Key == Key.Escape)
+				{
+					// Escape clears the search text, and FindNext does nothing while the search
+					// string is null or empty.
+					Model.SearchString = null;
+				}
+
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void SearchBackward_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.FindNext(true);
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		/// <summary>
+		/// Selecting all on focus lets a new search term replace the old one without clearing it
+		/// first.
+		/// </summary>
+		private void TextBox_GotFocus(object sender, RoutedEventArgs e)
+		{
+			(sender as TextBox)?.SelectAll();
+		}
+
+		private void OpenTerminal_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.OpenTerminal();
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void OpenSettings_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.OpenProjectSettings();
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void AdvancedBuildLogPresenter_UserRequest(object sender, ToolEventArgs e)
+		{
+			try
+			{
+				if (e is ToolEventArgs.ItemEventArgs fileUpdate)
+				{
+					Model.GoToLocation(fileUpdate.Item);
+				}
+				else if (e is ToolEventArgs.ValueEventArgs generalError)
+				{
+					// OpenErrorsWindow can return null if the found window is not an error list
+					// model, and this line would then throw into the catch below.
+					Model.OpenErrorsWindow().SelectSpecificMessage(generalError.Payload);
+				}
+				else if (e is ToolEventArgs.CommandEventArgs commandLineRequest)
+				{
+					// Alternate mode casts the action to CustomActionWithSingleHost, so any other
+					// action type throws InvalidCastException, which the catch reports.
+					if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Alternate)
+						ColorMath.HandleAction(commandLineRequest.CommandAction, ((CustomActionWithSingleHost)commandLineRequest.CommandAction).RemoteHost, this.GetDialogOwnerWindow(false));
+					else if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Terminal)
+						Model.StartCommandInTerminal(commandLineRequest.CommandAction);
+				}
+			}
+			catch (Exception ex)
+			{
+				this.ReportError(ex);
+			}
+		}
+
+		private void PreviousError_Click(object sender, RoutedEventArgs e)
+		{
+			// These navigation handlers pass a lambda to ReportError instead of using the
+			// try/catch blocks the other handlers use.
+			this.ReportError(() => Model.NavigateMessage(NavigationDirection.PreviousError));
+		}
+		private void NextError_Click(object sender, RoutedEventArgs e)
+		{
+			this.ReportError(() => Model.NavigateMessage(NavigationDirection.NextError));
+		}
+		private void PreviousMessage_Click(object sender, RoutedEventArgs e)
+		{
+			this.ReportError(() => Model.NavigateMessage(NavigationDirection.PreviousMessage));
+		}
+		private void NextMessage_Click(object sender, RoutedEventArgs e)
+		{
+			this.ReportError(() => Model.NavigateMessage(NavigationDirection.NextMessage));
+		}
+
+		public partial class ModelImpl : ToolWindowPanel
+		{
+			public bool IsVisible{get;private set;}
+
+			public ModelImpl(ToolWindowDescriptor site, OutputToolWindow control) : base(site, site.ResolveNode("Output"), control, "Output", ToolWindowIcons.Output)
+			{
+				_Control = control;
+				_Site = site;
+				_Preferences = _Site.Ide.Services.Preferences.GetPreferencesSection<BuildMessageLogPreferences>();
+				KeyboardShortcutSink = SystematicNode.SystematicCommands.CreateNativeKeyboardInputSink(this);
+				_SearchTarget=new SearchCommandTarget(this);
+                // The search target is registered on the same node as the keyboard sink, so the
+                // Find command reaches this window.
+                ErrorReporter.RegisterCommandTarget(SystematicNode, _SearchTarget, CommandFlags.None);
+			}
+
+			public BuildLogDocument LogDocument
+			{
+				get
+				{
+					// Null when no build slot is selected, and then the log view has no document.
+					return _Job?.TextDocument;
+				}
+			}
+
+			public bool BuildSetupPending => _Job?.BuildSetupPending ?? false;
+
+			public ObservableBuildStatus BuildStatus
+			{
+				get
+				{
+					return _Job?.Status;
+				}
+			}
+
+			public TokenColorPalette TokenColors => _Site.Ide.SettingsProvider;
+
+			public bool ColorizeLog
+			{
+				get
+				{
+					return _Preferences.Value.ColorizeLog;
+				}
+				set
+				{
+					// The preference is marked unsaved and also applied to the live document, so
+					// the change shows without reselecting the build.
+					_Preferences.MarkUnsaved().ColorizeLog = value;
+					_Job?.TextDocument?.SetColorizationMode(value);
+					NotifyPropertyChanged(nameof(ColorizeLog));
+				}
+			}
+
+			public string SearchString
+			{
+				get => _SearchString;
+				set
+				{
+                    _SearchString = value;
+					NotifyPropertyChanged(nameof(SearchString));
+				}
+			}
+
+			public BuildMessageCollection LogCollection => _Site.Ide.Services.Workspace.ProgressCollection;
+
+            public void OnVisibilityUpdated(bool isVisible)
+			{
+				IsVisible = isVisible;
+				if (isVisible)
+				{
+					LogCollection.SelectedMessageSourceChanged += LogCollection_SelectedMessageSourceChanged;
+					// Calling the handler once on show picks up any selection change missed while
+					// the panel was hidden and unsubscribed.
+					LogCollection_SelectedMessageSourceChanged(null, null);
+				}
+				else
+					LogCollection.SelectedMessageSourceChanged -= LogCollection_SelectedMessageSourceChanged;
+			}
+
+			private void LogCollection_SelectedMessageSourceChanged(object sender, System.EventArgs e)
+			{
+				// The search is cleared because a match position in the old log means nothing in
+				// the new one.
+				SearchString=null;
+				_Job = LogCollection.SelectedSlot?.Job;
+				// A newly selected document may have been built under a different colour setting,
+				// so the current preference is applied again.
+				_Job?.TextDocument?.SetColorizationMode(ColorizeLog);
+				NotifyPropertyChanged(nameof(LogDocument));
+				NotifyPropertyChanged(nameof(BuildSetupPending));
+				NotifyPropertyChanged(nameof(BuildStatus));
+			}
+            public ErrorListToolWindow.ModelImpl OpenErrorsWindow()
+			{
+				return _Site.Ide.ToolWindows.Find(CommonToolWindowType.Errors,VisibilityMode.Visible) as ErrorListToolWindow.ModelImpl;
+			}
+
+			public void CancelBuild()
+			{
+				// Unlike the other members, this does not check _Job for null, so cancelling with
+				// no selected build throws and is reported by the caller.
+				_Job.Cancel(false);
+			}
+
+			public void FindNext(bool backward)
+			{
+				var document=_Job?.TextDocument;
+                var searchString=this.SearchString;
+				if(document==null || string.IsNullOrEmpty(searchString))
+					return;
+				// A false result means no further match in the chosen direction, and the user gets
+				// a warning instead of a silent no-op.
+				if(!document.Content.PerformSearch(searchString,backward,true))
+					_Site.Ide.DialogOwner.MessageBoxes.Show("Could not find any more occurrences of " + searchString, CommonMessageBoxImageType.Warning);
+			}
+
+			public void GoToMessage(BuildMessage3 selectedMessage)
+			{
+				var document=_Job?.TextDocument;
+
+				if(document==null)
+					return;
+				document.GoToMessage(selectedMessage);
+			}
+			public void GoToLocation(SourceLocation reference)
+			{
+				_Site.Ide.GoToLocation(reference.FilePath, reference.Message.Line, reference.Message.CharOffset, new DebuggerSourceLocationAdapter(_Site.Ide,reference), false);
+			}
+
+			public SmartTerminalToolWindow.ModelImpl OpenTerminal()
+			{
+				return _Site.Ide.ToolWindows.Open(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
+			}
+
+			public void OpenProjectSettings()
+			{
+				_Site.Ide.Services.Workspace.OpenSettingsDialog(default(ProjectWorkspace.ActiveProjectInfo));
+			}
+
+			internal void NavigateMessage(NavigationDirection direction)
+			{
+				var document=_Job?.TextDocument;
+				if (document == null)
+					return;
+
+                if (!document.NavigateMessage(direction))
+				{
+					// Only the two Previous directions count as backward, which decides whether
+					// the message says beginning or end.
+					bool backward = direction == NavigationDirection.PreviousError || direction == NavigationDirection.PreviousMessage;
+					_Control.GetDialogOwnerWindow(false).MessageBoxes.Show(new MessageBoxRequest("Reached the " + (backward ? "beginning" : "end") + " of the build log.", MessageBoxButtons.OK, CommonMessageBoxImageType.Warning, null), null);
+				}
+			}
+
+			internal void StartCommandInTerminal(CommandLineAction action)
+			{
+				_Site.Ide.Services.RunPortableProcess(action.ToPortableProcessRequest(null));
+			}
+            private partial class SearchCommandTarget : ISearchCommandTarget, ISystematicCommandTarget
+            {
+                public SearchCommandTarget(ModelImpl model)
+                {
+                    _ModelImpl = model;
+                }
+
+                public void Find(CommandContext2 context, bool isHighlighted)
+                {
+                    // Find only moves focus to the search box; the search runs on Return or the
+                    // arrow buttons.
+                    _ModelImpl._Control.txtSearchText.Focus();
+                }
+
+                public void GoToNextMatch(CommandContext2 context, bool isHighlighted)
+                {
+                }
+            }
+        }
+	}
+}

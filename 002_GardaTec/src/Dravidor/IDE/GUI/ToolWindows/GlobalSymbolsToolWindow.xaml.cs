@@ -1,0 +1,505 @@
+using Dravidor.IDE.GUI.VirtualDocuments.Controls;
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Windows;
+using System.Windows.Annotations;
+using System.Windows.Annotations.Storage;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using Dravidor.Core.Tools;
+using Dravidor.Core.Controls;
+using System.Collections.Generic;
+using SimulationRunner;
+using DravidorDevTools.SymbolIndexes;
+using Dravidor.IDE.VirtualDocuments;
+using System.Windows.Controls.Primitives;
+using Dravidor.IDE.Concurrency;
+using Dravidor.IDE.Cells;
+using DravidorDevTools.Tools;
+using DravidorDevTools.HardwareDebugging.Runners;
+using Dravidor.IDE.References;
+using Microsoft.Win32;
+using Dravidor.BuildSystem.Components;
+using DravidorDevTools.Tools.DeviceLcs;
+using DravidorDevTools.Tools.OpenOcd;
+using DravidorDevTools.Tools.Swd;
+using System.Windows.Threading;
+using Dravidor.IDE.Workbench;
+using Dravidor.BuildSystem.IarArm;
+using System.Xml.Schema;
+using Dravidor.IDE.AutoDarkMode;
+using DravidorDevTools.Tools.SegGer;
+using System.Windows.Media.TextFormatting;
+using Dravidor.IDE.Search.Index;
+using Dravidor.IDE.BuildManagerIntegration;
+using Dravidor.IDE.GUI;
+using DravidorDevTools.Tools.EFM32;
+using Dravidor.BuildSystem;
+using Dravidor.IDE.Naive.Components;
+using Dravidor.IDE.GUI.ToolWindows.Search;
+namespace Dravidor.IDE.GUI.ToolWindows
+{
+	/// <summary>
+	/// Global symbols toolwindow's interaction logic
+	/// </summary>
+	public partial class GlobalSymbolsToolWindow : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+	{
+		public GlobalSymbolsToolWindow(ToolWindowDescriptor iDE)
+		{
+			// The error reporter and model are created before InitializeComponent so event
+			// handlers and bindings have them.
+			_GUIService = new ErrorReporter3(this);
+			Model = new ModelImpl(iDE, this);
+			InitializeComponent();
+		}
+		
+		// Model accessor.
+		public ModelImpl Model
+		{
+			get;
+		}
+		/// <summary>
+		/// Each UI handler reports exceptions instead of letting them escape into the dispatcher.
+		/// </summary>
+		private void Cancel_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				Model.CancelIndexing();
+			}
+			catch (Exception localException)
+			{
+				ErrorReporter2.a7(this, localException);
+			}
+		}
+		private void GridListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		{
+			try
+			{
+				Model.GoToSelection();
+				e.Handled = true;
+			}
+			catch (Exception localException)
+			{
+				ErrorReporter2.a7(this, localException);
+			}
+		}
+		private void RemoveFixedSet_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Model.RemoveFixedSet();
+			}
+			catch (Exception localException)
+			{
+				ErrorReporter2.a7(this, localException);
+			}
+		}
+		
+		public partial class ModelImpl : ToolWindowPanel
+		{
+			
+			// Tree accessor.
+			public ObservableTree<DiscoveredGlobalSymbolNodeBase> Tree
+			{
+				get;
+			}
+			public string FallbackText
+			{
+				get => _FallbackText;
+				private set
+				{
+					_FallbackText = value;
+					d881(nameof(FallbackText));
+				}
+			}
+			
+			void Navigator_ActiveGlobalOperationChanged(object sender, EventArgs e)
+			{
+				UpdateStatus();
+			}
+			public LanguageContext[] KnownLanguages
+			{
+				// Sorted case-insensitively by display name, and a new array is built on every
+				// read.
+				get => _KnownLanguages.Values.OrderBy(a => a.Record.xiu.ToLower()).ToArray();
+			}
+			public LanguageContext ActiveLanguageContext
+			{
+				get => _ActiveLanguageContext;
+				set => SetActiveLanguageContext(value, true);
+			}
+			
+			/// <summary>
+			/// BeginUpdating is false when the context changes because of a search that is already
+			/// running, so that search does not start itself again.
+			/// </summary>
+			void SetActiveLanguageContext(LanguageContext value, bool BeginUpdating)
+			{
+				if (value == _ActiveLanguageContext)
+					return;
+				
+				_ActiveLanguageContext = value;
+				d881(nameof(ActiveLanguageContext));
+				if (BeginUpdating)
+					_IncrementalSet.BeginUpdating(false);
+			}
+
+			void Navigator_IndexLocationChanged(object sender, EventArgs e)
+			{
+				UpdateIncrementalIndexIfNeeded(false);
+			}
+			
+			/// <summary>
+			/// While a fixed set is attached, the tree shows that set, so incremental updates are
+			/// suppressed.
+			/// </summary>
+			void UpdateIncrementalIndexIfNeeded(bool ForceUpdate = false)
+			{
+				if (_AttachedNamedSymbolSet == null)
+					_IncrementalSet.BeginUpdating(ForceUpdate);
+			}
+			
+			void UpdateLastUsedLanguageContext(IndexSettings Language)
+			{
+				if (!_KnownLanguages.TryGetValue(Language.zz(), out var Context))
+				{
+					// The first time a language is seen, its context is created and the list is
+					// announced as changed; after that, the context's driver is refreshed.
+					_KnownLanguages[Language.zz()] = Context = new LanguageContext(new LanguageOption(Language.zz(), Language.lq3()));
+					d881(nameof(KnownLanguages));
+				}
+				Context.DriverIfKnown = Language;
+				SetActiveLanguageContext(Context, false);
+			}
+			void Navigator_SyntheticSymbolSetPublished(SymbolIndexService Operation, SymbolGroup Set)
+			{
+				if (Set != null)
+					AttachedNamedSymbolSet = Set;
+			}
+			public override void Dispose()
+			{
+				// Unsubscribes the same three handlers from the same service, so the service no
+				// longer keeps this panel alive.
+				_IDE.iv1.gle2.ResultsPublished -= Navigator_SyntheticSymbolSetPublished;
+				_IDE.iv1.gle2.CacheLocationChanged -= Navigator_IndexLocationChanged;
+				_IDE.iv1.gle2.Changed -= Navigator_ActiveGlobalOperationChanged;
+				base.Dispose();
+			}
+			
+			public string FilterTip
+			{
+				get => $"Filter{((ISystematicNode)SystematicNode).ws5().n1(CommonToolWindowType.Symbols).nvw1()}";
+			}
+			
+			public override void OnDockAction(DockPosition Action)
+			{
+				base.OnDockAction(Action);
+				// Only a pinned or locked dock forces a refresh, even when no edit has happened.
+				if (Action.IsPinnedOrLocked)
+				{
+					try
+					{
+						UpdateIncrementalIndexIfNeeded(true);
+					}
+					catch (Exception localException)
+					{
+						ErrorReporter.wvg(this, localException);
+					}
+				}
+			}
+			
+			// AttachedNamedSymbolSet accessor.
+			public SymbolGroup AttachedNamedSymbolSet
+			{
+				get => _AttachedNamedSymbolSet;
+				set
+				{
+					// Reassigning the same set does nothing, which avoids rebuilding the tree.
+					if (value == _AttachedNamedSymbolSet)
+						return;
+					_AttachedNamedSymbolSet = value;
+					d881(nameof(AttachedNamedSymbolSet));
+					d881(nameof(RemoveFixedSetText));
+					// Clearing the set (null) leaves the tree as it is; RemoveFixedSet then starts
+					// a fresh incremental search.
+					if (value != null)
+					{
+						FallbackText = null;
+						var Converter = new SymbolTreeBuilder(value.Symbols);
+						using(Tree.dc6(false))
+						{
+							Tree.bqq1.Clear();
+							Tree.bqq1.we6(Converter.Roots);
+							// Resets the filter to none on the freshly built tree.
+							Tree.phe().f1u1(null);
+						}
+					}
+					// TextFilter reads from the fixed set or from the incremental set, so its
+					// value changes whenever the attachment changes.
+					d881(nameof(TextFilter));
+				}
+			}
+			
+			public string RemoveFixedSetText
+			{
+				get
+				{
+					if (_AttachedNamedSymbolSet != null)
+						return $"Remove filter for '{_AttachedNamedSymbolSet?.GroupName}'";
+					return null;
+				}
+			}
+			
+			// TextFilter accessor.
+			public string TextFilter
+			{
+				get
+				{
+					if (_AttachedNamedSymbolSet != null)
+						return _AttachedSetFilter;
+					return _IncrementalSet.TextFilter;
+				}
+				// The filter goes to whichever source is active: the attached set is filtered in
+				// the tree, otherwise the incremental set starts a new search.
+				set
+				{
+					d881(nameof(TextFilter));
+					if (_AttachedNamedSymbolSet != null)
+						Tree.phe().f1u1(_AttachedSetFilter = value);
+					else
+						_IncrementalSet.TextFilter = value;
+					d881(nameof(TextFilter));
+				}
+			}
+			
+			// IndexingStatus accessor.
+			public StatusReport IndexingStatus
+			{
+				get => _IDE.iv1.gle2.CurrentSymbols?.ij1();
+			}
+			public void CancelIndexing()
+			{
+				_IDE.iv1.gle2.CurrentSymbols?.x81(0);
+			}
+			void UpdateStatus()
+			{
+				d881(nameof(IndexingStatus));
+			}
+			/// <summary>
+			/// Does nothing when no language driver is known or the selected node has no valid
+			/// name.
+			/// </summary>
+			public void GoToSelection()
+			{
+				var e = ActiveLanguageContext?.DriverIfKnown;
+				if (e == null)
+					return;
+				var node = Tree.rz2()?.ylp() ?? default(IndexableName);
+				if (!node.h3p2())
+					return;
+				_IDE.iv1.gle2.BeginSearch(e, new FileNode(node));
+			}
+			internal void RemoveFixedSet()
+			{
+				AttachedNamedSymbolSet = null;
+				_IncrementalSet.BeginUpdating(false);
+			}
+			public void OnShownViaCommand()
+			{
+				// Switches only to a language that is already known and differs from the active
+				// one.
+				if (((_IDE.iv1.zfv2.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
+				                                                                                              && ActiveLanguageContext?.Record.zl71 != CurrentLanguage.zz()
+				                                                                                              && _KnownLanguages.TryGetValue(CurrentLanguage.zz(), out var Context))
+					SetActiveLanguageContext(Context, true);
+			}
+
+			/// <summary>
+			/// Implements an incremental lookup set, which updates asynchronously and emits modification events
+			/// </summary>
+			private partial class IncrementalSymbolNodeSet : INodeExpansionObserver
+			{
+				public string TextFilter
+				{
+					get => _TextFilter;
+					set
+					{
+						// An unchanged filter does not restart the search. An empty filter goes
+						// back to browsing the expanded nodes, and any other text runs a lookup
+						// capped at MaxResults.
+						if (value == _TextFilter)
+							return;
+						_TextFilter = value;
+						_Operation?.Cancel();
+						if (string.IsNullOrEmpty(value))
+							BeginUpdating(false);
+						else 
+							BeginUpdatingWithRequest(new LookupRequest(value) { x491 = MaxResults });
+					}
+				}
+				
+				public IncrementalSymbolNodeSet(ModelImpl Model)
+				{
+					_LastEditGeneration = -1;
+					_NodesExpandedByUser = new HashSet<string>();
+					_Model = Model;
+				}
+				
+				void Lookup_Updated(SymbolSearch.SymbolSearchResultEventArgs Args)
+				{
+					var Op = Args.Owner;
+					// Results from a superseded operation are ignored, so an old search cannot
+					// overwrite a newer one.
+					if (Op != _Operation)
+						return;
+					
+					if (Args.IsFinal)
+					{
+						_Operation = null;
+						// After the final batch, the status timer is stopped and the operation is
+						// released.
+						DisposeHelper.Dispose(ref _Timer);
+					}
+					_Model.UpdateStatus();
+					if (Op.IsCancelled)
+						return;
+
+					
+					using(_Model.Tree.dc6(false))
+					{
+						DiscoveredGlobalSymbolNodeBase BestNode = null;
+						// A request for one node's children refills only that node; otherwise the
+						// top level is replaced.
+						var TopLevelNodes = Op.Request.sso1?.xe1() ?? _Model.Tree.bqq1;
+						TopLevelNodes.Clear();
+                        foreach (var Symbol in Args.Symbols.EnsureNotNull())
+						{
+							TopLevelNodes.Add(Symbol);
+							AttachPresenterAndLocateSelectedNodeRecursively(Symbol, Op.Request.fou2(), ref BestNode);
+						}
+
+                        if (BestNode != null)
+		                    _Model.Tree.cr3(BestNode);
+
+		                // The "not found" text is shown only after the final batch, so an empty
+		                // early batch does not flash it.
+		                if (_Model.Tree.bqq1.Count == 0 && Args.IsFinal)
+							_Model.FallbackText = $"Could not find any {_Model.ActiveLanguageContext?.Record.xiu} symbols";
+
+		                // A placeholder at the end marks that the results hit the cap.
+		                if (Op.IsTruncated)
+							_Model.Tree.bqq1.Add(new PlaceholderNode());
+	                }
+				}
+				
+				void AttachPresenterAndLocateSelectedNodeRecursively(DiscoveredGlobalSymbolNodeBase Node, IndexableName TargetLocation, ref DiscoveredGlobalSymbolNodeBase BestNode)
+				{
+					if (Node is ISymbolNodePresenter DynamicNode)
+						DynamicNode.zcj2(this);
+					foreach (var child in Node.xe1())
+						AttachPresenterAndLocateSelectedNodeRecursively(child, TargetLocation, ref BestNode);
+					
+					// Checked after the children, so with several matches the last node visited
+					// wins.
+					if (IndexableName.bpn2(Node.ylp(), TargetLocation))
+						BestNode = Node;
+				}
+
+				void BeginUpdatingWithRequest(LookupRequest Request)
+				{
+					_Model.FallbackText = null;
+                    // Remembers the current selection so the next result set can re-select the
+                    // same symbol.
+                    var BestNode = _Model.Tree.rz2();
+                    if (BestNode != null)
+		                _BestAutoSelection = BestNode.ylp();
+						
+					Request.ufs1(_BestAutoSelection);
+					
+					DisposeHelper.Dispose(ref _Timer);
+					// Refreshes the status every 500 ms while the search runs; any previous timer
+					// is disposed first so only one is active.
+					_Timer = UiTimer.he31(_Model._Control, 500, _Model.UpdateStatus, null);
+					// Records the edit generation so BeginUpdating(true) can skip the search when
+					// nothing was edited.
+					_LastEditGeneration = _Model._IDE.iv1.i3x1.doq1();
+					
+					IndexSettings Driver;
+					if (_Model._ActiveLanguageContext != null)
+					{
+						Driver = _Model._ActiveLanguageContext.DriverIfKnown ?? _Model._IDE.iv1.uhd.a5b(_Model._ActiveLanguageContext.Record.zl71);
+					}
+					else if  (((_Model._IDE.iv1.zfv2.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage)
+					{
+						Driver = CurrentLanguage;
+					}
+					else
+						return;
+
+					_Model.UpdateLastUsedLanguageContext(Driver);
+					
+					_Operation?.Cancel();
+					_Operation = new SymbolSearch(_Model._IDE.yg3.w66(), Request, Lookup_Updated);
+                    _Model._IDE.iv1.gle2.ScheduleIndexing(Driver, _Operation);
+                    _Model.UpdateStatus();
+				}
+				
+				int MaxResults
+				{
+					get => _Model._IDE.iv1.gle2.MaxResultsPerQuery;
+				}
+
+				public void BeginUpdating(bool OnlyIfAnyEditHappened)
+				{
+					// Either forced, or run only when the edit generation has moved on since the
+					// last search.
+					if (!OnlyIfAnyEditHappened || _Model._IDE.iv1.i3x1.doq1() != _LastEditGeneration)
+						BeginUpdatingWithRequest(new LookupRequest(_NodesExpandedByUser) { x491 = MaxResults });
+				}
+				
+				void INodeExpansionObserver.itn1(ISymbolNodePresenter Node, bool Expanded, bool Initial)
+				{
+					try
+					{
+						// Keys of expanded nodes persist across refreshes so the next search can
+						// re-expand them.
+						if (Expanded)
+							_NodesExpandedByUser.Add(((DiscoveredGlobalSymbolNodeBase) Node).bgk);
+						else
+							_NodesExpandedByUser.Remove(((DiscoveredGlobalSymbolNodeBase) Node).bgk);
+						// The first expansion of a node loads its children with a search just for
+						// that node.
+						if (Initial)
+							BeginUpdatingWithRequest(new LookupRequest(Node));
+					}
+					catch (Exception localException)
+					{
+						ErrorReporter.wvg(_Model, localException);
+					}
+				}
+			}
+
+			/// <summary>
+			/// Wraps a symbol language
+			/// </summary>
+			public partial class LanguageContext
+			{
+				public IndexSettings DriverIfKnown { get; set; }
+
+				public override string ToString()
+				{
+					return Record.xiu;
+				}
+				public LanguageContext(LanguageOption Record)
+				{
+					this.Record = Record;
+				}
+			}
+		}
+	}
+}

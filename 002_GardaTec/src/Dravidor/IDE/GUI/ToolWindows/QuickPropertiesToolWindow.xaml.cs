@@ -1,0 +1,117 @@
+using Dravidor.IDE.GUI.VirtualDocuments.Controls;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Annotations;
+using System.Windows.Annotations.Storage;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using Dravidor.Core.Tools;
+using Dravidor.Core.Controls;
+using SimulationRunner;
+using DravidorDevTools.SymbolIndexes;
+using Dravidor.IDE.VirtualDocuments;
+using System.Windows.Controls.Primitives;
+using Dravidor.IDE.Concurrency;
+using Dravidor.IDE.Cells;
+using DravidorDevTools.Tools;
+using DravidorDevTools.HardwareDebugging.Runners;
+using Dravidor.IDE.References;
+using Microsoft.Win32;
+using Dravidor.BuildSystem.Components;
+using DravidorDevTools.Tools.DeviceLcs;
+using DravidorDevTools.Tools.OpenOcd;
+using DravidorDevTools.Tools.Swd;
+using System.Windows.Threading;
+using Dravidor.IDE.Workbench;
+using Dravidor.BuildSystem.IarArm;
+using System.Xml.Schema;
+using Dravidor.IDE.AutoDarkMode;
+using DravidorDevTools.Tools.SegGer;
+using System.Windows.Media.TextFormatting;
+using Dravidor.IDE.Search.Index;
+using Dravidor.IDE.BuildManagerIntegration;
+using Dravidor.IDE.GUI;
+using DravidorDevTools.Tools.EFM32;
+using Dravidor.BuildSystem;
+using Dravidor.IDE.Naive.Components;
+namespace Dravidor.IDE.GUI.ToolWindows
+{
+	/// <summary>
+	/// Quick access configuration properties toolwindow
+	/// </summary>
+	public partial class QuickPropertiesToolWindow : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+	{
+		public QuickPropertiesToolWindow(ToolWindowDescriptor IDE)
+		{
+			Model = new ModelImpl(IDE, this);
+			InitializeComponent();
+		}
+		
+		// Model accessor.
+		public ModelImpl Model
+		{
+			get;
+		}
+		
+		public partial class ModelImpl : ToolWindowPanel
+		{
+			void HandleFileTreePropertyChanged(object sender, PropertyChangedEventArgs e)
+			{
+				if (e.PropertyName == "SelectedNode")
+					ApplySelectedNode();
+			}
+			void ApplySelectedNode()
+			{
+				// The settings come from the parent of the selected editor container; any other
+				// selection yields none.
+				var SelectedNode = (_FileTree.SelectedNode?.uit as IEditorContainer)?.Parent;
+				var HasSettings = false;
+				SettingNode.NodeBase[] Nodes = null;
+				// Tree updates are grouped into one batch; an empty node list also counts as
+				// having no settings.
+				if (SelectedNode is INodeProvider stn)
+					Nodes = stn.GetNodes();
+				if (Nodes != null)
+				{
+					using(SettingTree.dc6(false))
+					{
+						SettingTree.bqq1.Clear();
+						foreach (var n in Nodes)
+							SettingTree.bqq1.Add(n);
+						HasSettings = SettingTree.bqq1.Count > 0;
+					}
+				}
+				else
+					SettingTree.bqq1.Clear();
+				NoPropertiesHint = HasSettings ? null : "No Quick Properties available";
+			}
+			public override void Dispose()
+			{
+				// The monitor is released before the base dispose so no selection change arrives
+				// on a disposed panel.
+				DisposeHelper.Dispose(ref _Monitor);
+				base.Dispose();
+			}
+			
+			// SettingTree accessor.
+			public ObservableTree<SettingNode.NodeBase> SettingTree
+			{
+				get;
+			}
+			
+			// NoPropertiesHint accessor.
+			public string NoPropertiesHint
+			{
+				get => _NoPropertiesHint;
+				private set
+				{
+					_NoPropertiesHint = value;
+					d881(nameof(NoPropertiesHint));
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace GardaTec.Build
+{
+	public enum BuildMessageViewKind
+	{
+		Plain,
+		Smart,
+		ByFile,
+		ByMessage,
+	}
+}

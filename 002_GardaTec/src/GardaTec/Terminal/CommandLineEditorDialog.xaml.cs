@@ -1,0 +1,61 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using Dravidor;
+using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.Controls.Basic;
+using Dravidor.GUI.Portable.Dialogs;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Interfaces;
+using DravidorDevTools.HighlightingServices;
+using DravidorDevTools.Tools;
+
+namespace GardaTec.Terminal
+{
+	public partial class CommandLineEditorDialog : UserControl
+	{
+		private CommandLineEditorDialog(ErrorReporter2 services, ModelImpl model)
+		{
+			Model = model;
+			_Service = services;
+			InitializeComponent();
+		}
+
+		public ModelImpl Model { get; }
+
+		public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<string>
+		{
+			public EditorDocument5 CommandLineDocument { get; }
+
+			public ModelImpl(IFocusAware solution, string arg)
+			{
+				// The command line is split into arguments and shown one per line for editing.
+				var cmdline = Pluralizer.SplitArguments(arg);
+				_InnerDocument = new TextBuffer(string.Join("\n", cmdline.ToArray()));
+				CommandLineDocument = new EditorDocument5(solution, _InnerDocument, false, null, null);
+			}
+
+			/// <summary>
+			/// OK rejoins the edited lines with single spaces. Any other button returns null,
+			/// meaning cancel.
+			/// </summary>
+			public string CompleteOrThrow(DialogCloseArgs arg)
+			{
+				if (arg.Button == CommonBarButton.OK)
+				{
+					// The rejoin adds no quoting, so an argument holding a space comes back as two
+					// arguments.
+					var lines = CommandLineDocument.GetEditedDocument().GetAllLines(false);
+					return string.Join(" ", lines);
+				}
+				return null;
+			}
+
+			public UserControl ConfigureWindowAndCreateControl(ErrorReporter2 services, ModalContentWindow mdlg, BottomButtonBar bbb)
+			{
+				return new CommandLineEditorDialog(services, this);
+			}
+		}
+	}
+}

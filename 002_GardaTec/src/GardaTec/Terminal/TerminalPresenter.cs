@@ -1,0 +1,1423 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dravidor.GUI.Portable;
+using Dravidor.ObjectSystem;
+using System.Windows.Input;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using Dravidor.Core.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using Dravidor.Core.Tools;
+using System.Windows.Shapes;
+using System.Windows.Controls;
+using Dravidor.ObjectSystem.Keyboard;
+using DravidorDevTools.Terminal;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using Dravidor.Core;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+using DravidorDevTools.Tools;
+using SourceCoordinates = DravidorDevTools.Editor.Coordinates.SourceCoordinates;
+using SourceRange = DravidorDevTools.Editor.Coordinates.SourceRange;
+
+namespace GardaTec.Terminal
+{
+    public partial class TerminalPresenter : AdvancedEditorPresenter
+    {
+        readonly TerminalColors _Palette;
+        protected readonly PresenterAdapter _Adapter;
+        public byte[] BackspaceSequence;
+
+        public static readonly DependencyPropertyHandle<ICommandAttachmentProvider> AnalyzerProperty =
+            DependencyPropertyBuilder<ICommandAttachmentProvider>.ufz<TerminalPresenter>(nameof(Analyzer), null, PropertyFlags.None);
+
+        public static readonly DependencyPropertyHandle<bool> EmulateDirectionKeysWithMouseWheelProperty =
+            DependencyPropertyBuilder<bool>.ufz<TerminalPresenter>(nameof(EmulateDirectionKeysWithMouseWheel), true, PropertyFlags.None);
+
+        public static readonly DependencyPropertyHandle<ITerminalHost> BackendProperty =
+            DependencyPropertyBuilder<ITerminalHost>.ufz<TerminalPresenter>(nameof(Backend), null, PropertyFlags.None);
+        
+        public static readonly DependencyPropertyHandle<int> TerminalHistorySizeProperty =
+            DependencyPropertyBuilder<int>.ufz<TerminalPresenter>(nameof(TerminalHistorySize), 0, PropertyFlags.None);
+
+
+        public bool InterceptKeyShortcuts { get; set; } = true;
+        public ICommandAttachmentProvider Analyzer { get => AnalyzerProperty.q1t2(this); set => AnalyzerProperty.pop1(this, value); }
+        public bool EmulateDirectionKeysWithMouseWheel { get => EmulateDirectionKeysWithMouseWheelProperty.q1t2(this); set => EmulateDirectionKeysWithMouseWheelProperty.pop1(this, value); }
+        public byte[] NewLineSequence { get; set; }
+
+        public TerminalPresenter() : base(null, AdvancedEditorPresenterFlags.TerminalOptions)
+        {
+            Background = new SolidColorBrush(TranslateColor(_Palette.Normal[0]));
+            Foreground = new SolidColorBrush(TranslateColor(_Palette.Normal[7]));
+            IsReadOnly = true;
+            AutoHideHScrollBar = AutoHideVScrollBar = true;
+            ShowLineNumberBar = false;
+            TokenColors = new ForegroundColorMapper(_Palette, this);
+            AddCustomElementSource(new BackgroundHighlighter(this));
+            AddCustomElementSource(new HyperlinkSource(this));
+            PreviewPortableKeyboardEvent += TerminalPresenter_PreviewPortableKeyboardEvent;
+            PreviewTerminalMouseEvent += TerminalPresenter_PreviewTerminalMouseEvent;
+            EnableTerminalScrollingLimits = true;
+            KeyboardHelper.fjr1(this, TerminalPresenter_PreviewKeyDown);
+            _Adapter = new PresenterAdapter(this);
+        }
+
+        void TerminalPresenter_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (InterceptKeyShortcuts)
+            {
+                var evt = KeyEventConverter.w1s2(e);
+                if (IsSystemKeyShortcut(evt))
+                    return;
+
+                if (e.Key == Key.Escape)
+                {
+                    // Escape is sent as the single ESC byte (27) through the direct input path,
+                    // not through the normal one.
+                    _Adapter?.SendTerminalInput(new byte[] {27}, InputSource.Direct);
+                    e.Handled = true;
+                }
+                else if (e.Key == Key.Back && BackspaceSequence != null)
+                {
+                    _Adapter?.SendTerminalInput(BackspaceSequence, InputSource.Normal);
+                    e.Handled = true;
+                }
+                else if (e.Key == Key.Return && NewLineSequence != null)
+                {
+                    _Adapter?.SendTerminalInput(NewLineSequence, InputSource.Normal);
+                    e.Handled = true;
+                }
+                else if (_Adapter?.Controller.xk72(evt.fhb1, false, evt.az13) ==
+                         true)
+                    e.Handled = true;
+            }
+        }
+
+        private bool IsSystemKeyShortcut(KeyRoutingInfo.KeyInfo evt)
+        {
+            // On Unix path mode, any Win-modified key is left to the system. Elsewhere only Alt+F4
+            // is, so the terminal does not swallow window-close.
+            if (FeatureFlags2.nbh2 == PathMode.Unix)
+            {
+                if (evt.a392(PortableKeyModifiers.Win))
+                    return true;
+            }
+            else if (evt.a392(PortableKeyModifiers.Alt) && evt.fhb1 == PortableKeyCode.F4)
+                return true; //Ignore Alt+F4
+            return false;
+        }
+
+        protected override void OnTextAreaResized(Size a2)
+        {
+            base.OnTextAreaResized(a2);
+            _Adapter.SendTerminalSize();
+        }
+
+        private void TerminalPresenter_PreviewTerminalMouseEvent(object sender, m652 e)
+        {
+            if (e is m652.rwo w)
+            {
+                if (IsAutoFocusReceiver && EmulateDirectionKeysWithMouseWheel) //the default scroll bar behavior is bizarre.
+                {
+                    // Holding Alt leaves the wheel to do normal scrolling. Without Alt, the wheel
+                    // becomes Up/Down keys, but only when the controller accepts them.
+                    if ((LastKnownKeyModifiers & PortableKeyModifiers.Alt) == 0)
+                    {
+                        if (_Adapter.Controller?.xk72(w.a321() > 0
+                                ? PortableKeyCode.Up
+                                : PortableKeyCode.Down, false, PortableKeyModifiers.None) ==
+                            true)
+                        {
+                            e.cnx2(true);
+                            return;
+                        }
+                    }
+                }
+            }
+
+            _Adapter.Controller?.c51(e);
+        }
+
+        protected override void OnMouseDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseDown(e);
+            if (GeometryHelper.vco1(e) == MouseButtonKind.Middle)
+            {
+                try
+                {
+                    // Middle-click pastes the clipboard as UTF-8 input. Clipboard failures are
+                    // swallowed so that a busy clipboard cannot break the click.
+                    string text = CreateClipboardAccessor().xc1();
+                    if (!string.IsNullOrEmpty(text))
+                        _Adapter.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(text), InputSource.Normal);
+                }
+                catch
+                {
+                }
+            }
+            else if (GeometryHelper.vco1(e) == MouseButtonKind.Right)
+            {
+                _LastKnownRightMouseDownPos = e.GetPosition(this);
+            }
+        }
+
+        private void TerminalPresenter_PreviewPortableKeyboardEvent(object sender, KeyRoutingInfo a2)
+        {
+            if (a2 is KeyRoutingInfo.TextInputEventArgs kp)
+            {
+                _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(kp.h5w1), InputSource.Normal);
+                a2.hfj1(true);
+            }
+            else if (a2 is KeyRoutingInfo.KeyInfo evt)
+            {
+                if (IsSystemKeyShortcut(evt))
+                    return; //Let the system handle Win+... and Alt+F4 shortcuts
+
+                if (ProcessKeyPress(evt.z8a2()))
+                    a2.hfj1(true);
+            }
+        }
+
+        public bool ProcessKeyPress(ICommandArgs szk)
+        {
+            string str = null;
+            if (szk.djo1 == PortableKeyCode.Tab)
+                str = "\t";
+            else if (szk.djo1 == PortableKeyCode.Back)
+                str = "\x7f";
+            else if (szk.djo1 == PortableKeyCode.Return)
+                str = "\r";
+            // The match is an exact equality on modifiers, so Ctrl+Alt+letter is not turned into a
+            // control code.
+            if (szk.f8t2 == PortableKeyModifiers.Ctrl)
+            {
+                // Ctrl+A..Z become control codes 1..26. For example, Ctrl+C gives 0x03. Ctrl+[ , ]
+                // and \ give ESC, GS and FS, Ctrl+Return gives LF, and Ctrl+Shift+2 gives NUL.
+                if (szk.djo1 >= PortableKeyCode.A && szk.djo1 <= PortableKeyCode.Z)
+                    str = new string((char)(1 + (szk.djo1 - PortableKeyCode.A)), 1);
+                else if (szk.djo1 == PortableKeyCode.OemOpenBrackets)
+                    str = "\x1b";
+                else if (szk.djo1 == PortableKeyCode.OemCloseBrackets)
+                    str = "\x1d";
+                else if (szk.djo1 == PortableKeyCode.OemPipe)
+                    str = "\x1c";
+                else if (szk.djo1 == PortableKeyCode.Return)
+                    str = "\n";
+            }
+
+            if (szk.f8t2 == (PortableKeyModifiers.Ctrl | PortableKeyModifiers.Shift) && szk.djo1 == PortableKeyCode.D2)
+                str = "\0";
+
+            if (str != null)
+            {
+                _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(str), InputSource.Normal);
+                return true;
+            }
+            else if (_Adapter?.Controller.xk72(szk.djo1, false, szk.f8t2) == true)
+                return true;
+
+            return false;
+        }
+
+        private int ColumnToPixel(int j)
+        {
+            return (int)(j * GlyphFactory.vgj2());
+        }
+
+        qtg<SpecialTerminalColor> _SpecialBrushes;
+        private qtg<DeviceTerminalColor> _DeviceBrushes;
+
+        private qtg<SpecialTerminalColor> ProvideSpecialBrushes()
+        {
+            return _SpecialBrushes ?? (_SpecialBrushes = _GUIServiceLocator.lxc()
+                                                             ?.f77?.dz81?.cg4<
+                                                                 SpecialTerminalColor>());
+        }
+
+        protected qtg<DeviceTerminalColor> ProvideDeviceTerminalBrushes()
+        {
+            return _DeviceBrushes ?? (_DeviceBrushes = CreateDeviceBrushes());
+        }
+
+        protected virtual qtg<DeviceTerminalColor> CreateDeviceBrushes()
+        {
+            return _GUIServiceLocator.lxc()
+                ?.f77?.dz81?.cg4<
+                    DeviceTerminalColor>();
+        }
+
+        protected void ResetBrushCache()
+        {
+            _SpecialBrushes = null;
+            _DeviceBrushes = null;
+        }
+
+        private static Color TranslateColor(TerminalColor a1)
+        {
+            return Color.FromArgb(a1.Alpha, a1.Red, a1.Green, a1.Blue);
+        }
+
+        void ApplyHideCaret()
+        {
+            HideCaret = _Adapter.HideCursor || !IsAutoFocusReceiver;
+        }
+
+        public ITerminalHost Backend { get => BackendProperty.q1t2(this); set => BackendProperty.pop1(this, value); }
+
+        public TerminalDimensions TerminalSize => _Adapter.Controller.ibr();
+
+
+        private int FirstLineOfLastCommand { get; set; }
+        protected bool AlwaysNeedsLineAttributes { get; set; }
+
+
+        public int TerminalHistorySize { get => TerminalHistorySizeProperty.q1t2(this); set => TerminalHistorySizeProperty.pop1(this, value); }
+
+        protected override void OnPropertyChanged(wsv2 e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.yyp2(BackendProperty))
+                _Adapter.UpdateBackend(e.olr2() as ITerminalHost);
+            else if (e.yyp2(IsAutoFocusReceiverProperty))
+                ApplyHideCaret();
+            else if (e.yyp2(TerminalHistorySizeProperty) && e.olr2() is int maxLines)
+                _Adapter.Controller.l8h(maxLines == 0 ? int.MaxValue : maxLines);
+        }
+
+        public event EventHandler RedirectFocus;
+
+        protected override void OnMouseUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseUp(e);
+            if (GeometryHelper.vco1(e) == MouseButtonKind.Left && (!IsAutoFocusReceiver))
+                RedirectFocus?.Invoke(this, EventArgs.Empty);
+        }
+
+        private Point _LastKnownRightMouseDownPos;
+
+
+        cqc2? _HighlightedRange;
+        SearchState _SearchState;
+
+        public void HighlightLineRange(cqc2 range)
+        {
+            _HighlightedRange = range;
+            _Adapter.GoToLine(range.uqr);
+        }
+
+        public enum TextCopyScope
+        {
+            Selection,
+            CurrentLine,
+            EntireDocument
+        }
+
+        public void CopyToClipboard(TextCopyScope scope)
+        {
+            string text;
+            if (Document is EditorDocument4 dc)
+            {
+                if (scope == TextCopyScope.EntireDocument)
+                    text = TextExtractor.qn7(dc.nd6(), SourceRange.EntireDocument);
+                else if (scope == TextCopyScope.Selection && dc.wt().qs4() is var selection && !selection.IsEmpty && selection.IsValid)
+                    text = TextExtractor.qn7(dc.nd6(), selection);
+                else
+                {
+                    // Any other copy scope, and a Selection copy with no valid selection, copy the
+                    // line under the last right-click position.
+                    var pos = PixelCoordinatesToVisualPosition(_LastKnownRightMouseDownPos);
+                    var line = ((oaj)Document.hn4()).ij5(pos).Line;
+                    text = dc.nd6().zn5(line).cuo;
+                }
+
+                var accessor = new ClipboardService(this);
+                accessor.hq6(text);
+            }
+        }
+
+        public void DoSearch(bool backwards)
+        {
+            string searchString = Backend?.SearchString;
+            var request = new SearchRequest(searchString, 0);
+            // A changed search string or starting line discards the old state and its overlay
+            // before a new one is built. An empty string only disposes it.
+            if (_SearchState != null && !_SearchState.Request.Equals(request))
+                DisposeHelper.Dispose(ref _SearchState);
+
+            if (!string.IsNullOrEmpty(searchString) && Document is EditorDocument4 doc)
+            {
+                if (_SearchState == null)
+                    _SearchState = new SearchState(this, request);
+
+                int line = _SearchState.Step(backwards);
+                if (line >= 0)
+                    doc.wt().u63(new SourceCoordinates(line, 0), jnb.ScrollView);
+            }
+        }
+
+        partial class HyperlinkSource : ICustomElementSource
+        {
+            private TerminalPresenter _Presenter;
+
+            public HyperlinkSource(TerminalPresenter a2)
+            {
+                _Presenter = a2;
+            }
+
+            public ILayoutPass BeginLayoutPass(ILayoutContext ctx)
+            {
+                return new LayoutPass(this, _Presenter, ctx);
+            }
+
+            private partial class LayoutPass : ILayoutPass, IDisposable
+            {
+                private TerminalPresenter.HyperlinkSource
+                    _HyperlinkSource;
+
+                private TerminalPresenter _Presenter;
+                private ILayoutContext _Ctx;
+
+                public LayoutPass(HyperlinkSource hyperlinkSource, TerminalPresenter presenter, ILayoutContext ctx)
+                {
+                    _HyperlinkSource = hyperlinkSource;
+                    _Presenter = presenter;
+                    _Ctx = ctx;
+                }
+
+                public LayoutPassKind Pass => LayoutPassKind.Content;
+
+                public ILayoutElement CreateLineRelatedElement(EditorLineContext pos, ILayoutElement existing)
+                {
+                    if (!(pos.Line is IDebugLine l))
+                        return null;
+
+                    var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.a84());
+                    // Exit-note lines make only the summary a link, spanning from tr62 for v832
+                    // characters. When there is no summary (v832 is 0), the code falls through to
+                    // the per-cell URL scan.
+                    if (attr.vey2 is lw92 tag && tag.v832 > 0)
+                    {
+                        var tmp = new LinkSegment(tag.tr62, tag.tr62 + tag.v832)
+                            { Action = tag.pgk2.OnLinkClicked };
+                        var rt = ProvideLinkPresenter(pos, existing, tmp, tag.lm62?.RawValueForColorMapping);
+                        return rt;
+                    }
+
+                    if (attr.ago == null)
+                        return null;
+
+                    // Only the first URL on a line becomes a link. Its extent is the run of
+                    // consecutive cells that share the same link reference.
+                    int firstUrlChar = -1;
+                    for (int i = 0; i < attr.ago.Length; i++)
+                    {
+                        if (attr.ago[i].auh1.pqb1?.IsValid == true)
+                        {
+                            firstUrlChar = i;
+                            break;
+                        }
+                    }
+
+                    if (firstUrlChar == -1)
+                        return null;
+                    //Find the limit of the URL
+                    int url_limit = firstUrlChar + 1;
+                    while (url_limit < attr.ago.Length && attr.ago[url_limit].auh1.pqb1 ==
+                        attr.ago[firstUrlChar].auh1.pqb1)
+                        url_limit++;
+                    //Create a link presenter and locate it from firstUrlChar till url_limit
+
+                    return ProvideLinkPresenter(pos, existing,
+                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].auh1.pqb1 },null);
+                }
+
+                private ILayoutElement ProvideLinkPresenter(EditorLineContext pos, ILayoutElement existing,
+                    LinkSegment linkSegment,object rawValueForColorMapping)
+                {
+                    var startPos = pos.Line.gx1(linkSegment.Start, TextLocationFlags.ForVisual);
+                    var px1 = (int)pos.StructuredPositionToPixels(startPos.gmh2, startPos.k9r1).c4k2;
+
+                    var endPos = pos.Line.gx1(linkSegment.Limit, TextLocationFlags.ForVisual);
+                    var px2 = (int)pos.StructuredPositionToPixels(endPos.gmh2, endPos.k9r1).c4k2;
+
+                    var baseRect = pos.InlineAreaRelativeToLine;
+                    Rect linkRect = new Rect(px1, baseRect.Top, px2 - px1, baseRect.Height);
+
+                    if (existing is pgr2<tb23> prv && prv.Control is tb23 en)
+                    {
+                        // An existing link element at the same rectangle is kept rather than
+                        // recreated.
+                        if (en.jtz1 == linkRect) //If the link has been already presented at this position
+                            return existing;
+                    }
+
+                    var newLink = _Presenter.TokenColors.GetTokenColor(rawValueForColorMapping);
+                    Brush linkBrush = null;
+                    if (newLink.HasValue)
+                        linkBrush = new SolidColorBrush(newLink.Value);
+                    else 
+                        linkBrush = _Presenter.Foreground;
+
+                    var link = new tb23(linkRect, linkBrush, (e, d) =>
+                    {
+                        linkSegment.Action?.Invoke();
+                        linkSegment.Link?.Invoke();
+                    });
+
+                    return new pgr2<tb23>(pos.InteractiveControlsLayer, link, LayoutKind.ZoomToWindow);
+                }
+
+                public void Dispose()
+                {
+                }
+            }
+        }
+
+        class BackgroundHighlighter : ICustomElementSource
+        {
+            private TerminalPresenter _Presenter;
+
+            private SolidColorBrush[] _NormalBrushes;
+            private SolidColorBrush[] _BrightBrushes;
+
+            public BackgroundHighlighter(TerminalPresenter presenter)
+            {
+                _Presenter = presenter;
+                _NormalBrushes = _Presenter._Palette.Normal
+                    .Select(a2 => new SolidColorBrush(TranslateColor(a2))).ToArray();
+                _BrightBrushes = _Presenter._Palette.Bright
+                    .Select(a2 => new SolidColorBrush(TranslateColor(a2))).ToArray();
+            }
+
+            Brush LocateBackgroundBrush(msc2.zuw2 a2)
+            {
+                byte idx = a2.k6m1 ? a2.i9j2 : a2.cle2;
+                // idx - 1u is unsigned arithmetic, so idx 0 wraps to a huge value, misses TryGet,
+                // and uses the default brush. For example, idx 3 maps to _NormalBrushes[2].
+                return _NormalBrushes.TryGet(idx - 1u) ?? GetDefaultBrush(a2.k6m1);
+            }
+
+            private Brush GetDefaultBrush(bool foreground)
+            {
+                return foreground
+                    ? _Presenter.Foreground as Brush
+                    : _Presenter.Background as Brush;
+            }
+
+            public ILayoutPass BeginLayoutPass(ILayoutContext ctx)
+            {
+                return new LayoutPass(this, _Presenter, ctx);
+            }
+
+            private class LayoutPass : ILayoutPass, IDisposable
+            {
+                private TerminalPresenter.BackgroundHighlighter
+                    _Highlighter;
+
+                private TerminalPresenter _Presenter;
+                private ILayoutContext _Ctx;
+
+                public LayoutPass(BackgroundHighlighter highlighter, TerminalPresenter presenter, ILayoutContext ctx)
+                {
+                    _Highlighter = highlighter;
+                    _Presenter = presenter;
+                    _Ctx = ctx;
+                }
+
+                public LayoutPassKind Pass => LayoutPassKind.Content;
+
+                public ILayoutElement CreateLineRelatedElement(EditorLineContext pos, ILayoutElement existing)
+                {
+                    if (!(pos.Line is IDebugLine l))
+                        return null;
+                    List<LayerHighlights.HighlightLayer.HighlightSegment> blocks = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
+                    // The highlighted-range tint takes precedence over search matches, and search
+                    // matches take precedence over the per-cell backgrounds. Only one of the three
+                    // is ever drawn for a line.
+                    if (_Presenter._HighlightedRange?.tgw2(l.a84()) == true && _Presenter._GUIServiceLocator.lxc() != null)
+                    {
+                        var special = _Presenter.ProvideSpecialBrushes();
+                        blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(0,
+                            (int)pos.EntireAreaRelativeToLine.Width, special?.GetBrush(SpecialTerminalColor.HighlightedMessage)));
+                    }
+                    else if (_Presenter._SearchState is var search && search?.TryGetMatchesForLine(l.a84(), out var matches) == true)
+                    {
+                        foreach (var match in matches.EnsureNotNull())
+                        {
+                            var px1 = _Presenter.ColumnToPixel(match.fhn1);
+                            var px2 = _Presenter.ColumnToPixel(match.fhn1 + match.y331);
+                            var special = _Presenter.ProvideSpecialBrushes();
+                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                                special?.GetBrush(SpecialTerminalColor.SearchMatch)));
+                        }
+                    }
+                    else
+                    {
+                        var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.a84());
+                        if (attr.ago == null)
+                            return null;
+                        msc2.zuw2 prevAttributes = new msc2.zuw2();
+                        var segmentStart = 0;
+                        var length = attr.ago.Length;
+                        for (int i = 0; i < length; i++)
+                        {
+                            var a = attr.ago[i];
+                            // A new segment starts whenever a cell's attributes differ from the
+                            // previous cell. Each run from segmentStart up to i is one background
+                            // block.
+                            if (i != 0 && !a.fkh1(prevAttributes))
+                            {
+                                // a non-empty segment needs to be created by the previous letter is different from the current one.
+                                var px1 = _Presenter.ColumnToPixel(segmentStart);
+                                var px2 = _Presenter.ColumnToPixel(i);
+                                blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                                    _Highlighter.LocateBackgroundBrush(
+                                        prevAttributes)));
+                                segmentStart = i;
+                            }
+
+                            prevAttributes = a;
+                        }
+
+                        // The final run is only closed here, and only when the line has cells. An
+                        // empty attribute array produces no blocks.
+                        if (length > 0)
+                        {
+                            var px1 = _Presenter.ColumnToPixel(segmentStart);
+                            var px2 = _Presenter.ColumnToPixel(length);
+                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                                _Highlighter.LocateBackgroundBrush(
+                                    prevAttributes)));
+                        }
+                    }
+
+                    if (blocks.Count > 0)
+                    {
+                        var rc = pos.InlineAreaRelativeToLine;
+                        // The existing layer is reused only when both the blocks and the rectangle
+                        // are unchanged. This avoids rebuilding visuals on every layout pass.
+                        if (existing is LayerHighlights.HighlightLayer cached &&
+                            cached.j8x1.SequenceEqual(blocks) && cached.t6p(rc))
+                        {
+                            return existing;
+                        }
+
+                        return new LayerHighlights.HighlightLayer(pos.BelowSelectionHighlightLayer, rc, blocks, false, null);
+                    }
+
+                    return null;
+                }
+
+                public void Dispose()
+                {
+                }
+            }
+        }
+
+        class ForegroundColorMapper : ITokenColors
+        {
+            private TerminalColors _Palette;
+            private readonly TerminalPresenter _Presenter;
+
+            public ForegroundColorMapper(TerminalColors palette, TerminalPresenter presenter)
+            {
+                _Palette = palette;
+                _Presenter = presenter;
+            }
+
+            /// <summary>
+            /// A constant generation is returned, so colour-mapping caches keyed on it are never
+            /// invalidated by this mapper.
+            /// </summary>
+            public int Generation => 1;
+
+            public Color? GetTokenColor(object rawValueForColorMapping)
+            {
+                if (rawValueForColorMapping is ColorWithFlag cf)
+                {
+                    // Palette entries are looked up with Index - 1. When the lookup misses, for
+                    // example for the default index 0, the colour falls back to the presenter
+                    // brush: Background for bright and Foreground otherwise.
+                    var col = (cf.Bright ? _Palette.Bright : _Palette.Normal).TryGet2(cf.Index - 1);
+                    if (col.HasValue)
+                        return TranslateColor(col.Value);
+                    else if (((cf.Bright ? _Presenter.Background : _Presenter.Foreground) as SolidColorBrush) is var br
+                        && br != null)
+                        return br.Color;
+                }
+                else if (rawValueForColorMapping is SpecialTerminalColor sc)
+                {
+                    if ((_Presenter.ProvideSpecialBrushes()?.GetBrush(sc) as SolidColorBrush) is var br && br != null)
+                        return br.Color;
+                }
+                else if (rawValueForColorMapping is DeviceTerminalColor dc)
+                {
+                    if ((_Presenter.ProvideDeviceTerminalBrushes()?.GetBrush(dc) as SolidColorBrush) is var br &&
+                        br != null)
+                        return br.Color;
+                }
+
+                return null;
+            }
+        }
+
+
+        class TerminalTokenType : ChunkSource
+        {
+            public readonly int Index;
+            public readonly bool Bright;
+
+            public TerminalTokenType(int index, bool bright)
+            {
+                this.Index = index;
+                this.Bright = bright;
+            }
+
+            public TokenFlags Flags => TokenFlags.None;
+
+            public object RawValueForColorMapping => new ColorWithFlag(Bright, Index);
+
+            public object PresenterCache { get; set; }
+        }
+
+        struct ColorWithFlag
+        {
+            public readonly bool Bright;
+            public readonly int Index;
+
+            public ColorWithFlag(bool bright, int index)
+            {
+                this.Bright = bright;
+                this.Index = index;
+            }
+        }
+
+        class DocumentBackend : DocumentBackendBase, ILexer
+        {
+            private readonly TerminalTokenType[] _NormalTokens;
+            private readonly TerminalTokenType[] _BrightTokens;
+            private readonly ChunkSource _GrayedOutToken;
+            private readonly ChunkSource _EchoToken;
+
+            private readonly elz2 _Colors;
+
+            public void HandleClickWithModifiers(ClickModifiersArgs action)
+            {
+            }
+
+            public DocumentBackend(elz2 colors)
+            {
+                // There are nine entries per set, indices 0–8. An index past that gives a null
+                // token source from TryGet.
+                _NormalTokens = Enumerable.Range(0, 9).Select(e => new TerminalTokenType(e, false)).ToArray();
+                _BrightTokens = Enumerable.Range(0, 9).Select(e => new TerminalTokenType(e, true)).ToArray();
+                _GrayedOutToken = ElementStatusFactory.p5j(DeviceTerminalColor.GrayedOutText);
+                _EchoToken = ElementStatusFactory.p5j(DeviceTerminalColor.Echo);
+                _Colors = colors;
+            }
+
+            public ILexer Tokenizer => this;
+
+            public LexerLineInput CreateTokenizationRequestTemplate()
+            {
+                return null;
+            }
+
+            public SourceRange GetWordExtents(SourceCoordinates srcCoords, WordExtentsOptions reason)
+            {
+                return SourceRange.Invalid;
+            }
+
+            public IndentationResult<IndentationEdit> HandleSmartIndentation(SourceCoordinates cursorPosition,
+                string currentLine, EditingParameters editingParameters)
+            {
+                return default(IndentationResult<IndentationEdit>);
+            }
+
+            public IEnumerable<LexToken> TokenizeLine(LexerLineInput input, ref LexerState ctx)
+            {
+                var attr = _Colors.fi6(input.nls2);
+                // A line that carries a command-exit tag is coloured as one token with the tag's
+                // colour, and no per-character attributes are used.
+                if (attr.vey2 is lw92 url)
+                {
+                    return new SingleItemList<LexToken>(new LexToken(url.lm62, 0, input.ncp1.Length, input.ncp1));
+                }
+                else if (attr.l9r2)
+                {
+                    return new SingleItemList<LexToken>(new LexToken(_GrayedOutToken, 0, input.ncp1.Length, input.ncp1));
+                }
+
+                if (attr.ago == null)
+                    return null;
+                var rt = new List<LexToken>();
+                var segmentStart = 0;
+
+                msc2.zuw2 prevAttributes = new msc2.zuw2();
+                // Attributes are applied only up to the shorter of the attribute array and the
+                // line text, so tokens never extend past the text.
+                int length = Math.Min(attr.ago.Length, input.ncp1.Length);
+                for (int i = 0; i < length; i++)
+                {
+                    var attributes = attr.ago[i];
+                    if (i != 0 && !attributes.fkh1(prevAttributes))
+                    {
+                        var style = MakeToken(prevAttributes, segmentStart, i - segmentStart, input.ncp1);
+                        rt.Add(style);
+                        segmentStart = i;
+                    }
+
+                    prevAttributes = attributes;
+                }
+
+                if (length > 0)
+                {
+                    var style = MakeToken(prevAttributes, segmentStart, length - segmentStart,
+                        input.ncp1);
+                    rt.Add(style);
+                }
+
+                return rt.ToArray();
+            }
+
+            private LexToken MakeToken(msc2.zuw2 attributes, int start, int len, string text)
+            {
+                // In MakeToken the index choice is the reverse of LocateBackgroundBrush's: k6m1
+                // picks cle2 here but i9j2 there. The two methods must stay mirrored.
+                int idx = attributes.k6m1 ? attributes.cle2 : attributes.i9j2;
+                ChunkSource pv;
+                if (attributes.ffq2 is TerminalPresenter.EchoedText)
+                {
+                    pv = _EchoToken;
+                }
+                else if (idx == 0 /*Default sets*/)
+                    pv = attributes.k6m1 ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
+                else
+                    pv = attributes.vwv1 ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
+
+                return new LexToken(pv, start, start + len, text);
+            }
+        }
+
+        protected class PresenterAdapter : e9t1, mk21
+        {
+            private TerminalPresenter _Presenter;
+            private ITerminalHost _Backend;
+            public readonly gyi2 Controller;
+
+            private DocumentWrapper _Document;
+
+            private class DocumentWrapper : mov2, ChangeSource
+            {
+                public readonly elz2 ColorStorage;
+                private readonly TextBuffer _InnerDocument;
+                public readonly EditorDocument5 OuterDocument;
+                private readonly PresenterAdapter _Adapter;
+
+                public DocumentWrapper(PresenterAdapter adapter, elz2 colors)
+                {
+                    ColorStorage = colors;
+                    _InnerDocument = new TextBuffer(null);
+                    OuterDocument = new EditorDocument5(null, _InnerDocument, false, null, null);
+                    OuterDocument.bh1(new DocumentBackend(colors));
+                    OuterDocument.nt13(true);
+                    _Adapter = adapter;
+                    OuterDocument.vfa(new DynamicTagProvider(this, OuterDocument.zo5(), colors));
+                }
+
+                public void Activate()
+                {
+                    _Adapter._Document = this;
+                    _Adapter._Presenter.Document = OuterDocument;
+                }
+
+
+                private class DynamicTagProvider : IDocumentBackend
+                {
+                    private readonly DocumentWrapper _Doc;
+                    private readonly EditSession _Augmentations;
+                    private readonly elz2 _Colors;
+
+                    public DynamicTagProvider(DocumentWrapper doc, EditSession augmentations, elz2 colors)
+                    {
+                        _Doc = doc;
+                        _Augmentations = augmentations;
+                        _Colors = colors;
+                    }
+
+                    public void OnLineTokenized(LineTokenizedEventArgs ctx)
+                    {
+                        if (_Colors.fi6(ctx.ynu2).vey2 is lw92 wr)
+                        {
+                            // Exit code 0 shows the success glyph, and any other code, including
+                            // non-zero codes, shows the error glyph.
+                            var glyph = wr.oh31 == 0 ? CommonVectorGlyph.Success : CommonVectorGlyph.Error;
+                            ctx.g34(0,
+                                _Augmentations, new IRegionTextProvider[]
+                                {
+                                    new xe92(glyph, mo41.None, wr.lm62) { brq = 2 }
+                                });
+                            if (wr.pgk2?.QuickActions is var qa && qa != null)
+                            {
+                                // Quick actions are anchored at int.MaxValue, which puts them
+                                // after the end of the line, while the status glyph sits at column
+                                // 0.
+                                ctx.g34(int.MaxValue,
+                                    _Augmentations,
+                                    new IRegionTextProvider[]
+                                    {
+                                        new bcj2((tcz)qa, wr.lm62)
+                                    });
+                            }
+                        }
+
+                        // The search state is told about the line change only when this wrapper is
+                        // the active document. An inactive buffer must not change the match set of
+                        // the visible search.
+                        if (_Doc._Adapter._Document == _Doc)
+                        {
+                            _Doc._Adapter._Presenter._SearchState?.OnLineChanged(ctx.ynu2, _Doc.GetLine(ctx.ynu2));
+                        }
+                    }
+                }
+
+                public int LineCount => _InnerDocument.y1();
+
+                public string AllText => _InnerDocument.ap72();
+
+                public void AppendLine(string s)
+                {
+                    // The new text is inserted as "\n" + s at the end of the last line. The buffer
+                    // therefore always has at least one line, and this never produces a leading
+                    // blank line.
+                    var lastLine = _InnerDocument.y1() - 1;
+                    var lastChar = _InnerDocument.zn5(lastLine).cuo.Length;
+                    _InnerDocument.zw3(this, new[] { new TextEdit(
+                        SourceRange.MakeSingleLine(lastLine, lastChar, lastChar), "\n" + s, ReplaceMode.Normal) });
+                }
+
+                public string GetLine(int lineNum)
+                {
+                    return _InnerDocument.zn5(lineNum).cuo;
+                }
+
+                public void InsertText(SourceCoordinates position, string text)
+                {
+                    _InnerDocument.zw3(this, new[] { new TextEdit(SourceRange.MakeSingleLine(position.Line, position.CharOffset, position.CharOffset), text, ReplaceMode.Normal) });
+                }
+
+                public void RemoveLines(int startLine, int count)
+                {
+                    if (count <= 0)
+                        return;
+                    var endLine = startLine + count;
+                    if (endLine > _InnerDocument.y1())
+                        endLine = _InnerDocument.y1();
+                    // If the removed range ends before the last line, whole lines are cut from
+                    // column 0 to column 0. If it runs to the end, the cut starts at the end of
+                    // the line before it, so no trailing empty line is left behind. If it starts
+                    // at line 0, the whole text is cleared.
+                    if (endLine < _InnerDocument.y1())
+                        _InnerDocument.zw3(this, new[] { new TextEdit(new SourceRange(
+                            new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0)), "", ReplaceMode.Normal) });
+                    else if (startLine > 0)
+                        _InnerDocument.zw3(this, new[] { new TextEdit(
+                            new SourceRange(new SourceCoordinates(startLine - 1, int.MaxValue),
+                                new SourceCoordinates(_InnerDocument.y1() - 1, int.MaxValue)), "", ReplaceMode.Normal) });
+                    else
+                        _InnerDocument.zw3(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                }
+
+                public void ReplaceLineSubstring(SourceCoordinates start, int length, string text)
+                {
+                    // Out-of-range lines are ignored silently instead of raising, because edits
+                    // can arrive for lines that a reset has already removed.
+                    if (start.Line < 0 || start.Line >= _InnerDocument.y1())
+                        return;//The document might be resetting in the meanwhile.
+                    var pos = start.CharOffset + length;
+                    // A length of zero, a negative length or int.MaxValue means "to end of line".
+                    // In that case pos becomes int.MaxValue rather than a computed offset, which
+                    // could otherwise overflow.
+                    if (length <= 0 || length == int.MaxValue)
+                        pos = int.MaxValue; //Remove the whole line
+                    _InnerDocument.zw3(this,
+                        new[] { new TextEdit(
+                            SourceRange.MakeSingleLine(start.Line, start.CharOffset, pos), text,
+                            ReplaceMode.Normal) });
+                }
+
+                public void ResetContent()
+                {
+                    _InnerDocument.zw3(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                    OuterDocument.hn4().ev3()
+                        .iv5(0); //Otherwise, the virtual scroll bar can be left in a positive position
+                }
+            }
+
+            private class SessionCookie : CommandInfo
+            {
+                public SessionCookie(int docLine, CommandLine2 setup)
+                {
+                    DocLine = docLine;
+                    Setup = setup;
+                }
+
+                public int DocLine { get; }
+                public CommandLine2 Setup { get; }
+            }
+
+            private int SafeDivide(double a2, double a3)
+            {
+                // A zero divisor gives 0 instead of Infinity or NaN before the cast. This happens
+                // before glyph metrics or the area size are known.
+                return a3 == 0 ? 0 : (int)(a2 / a3);
+            }
+
+            public int VisibleLines => SafeDivide(_Presenter.TextAreaSize.Height, _Presenter.GlyphFactory.q341);
+
+            public int VisibleColumns => SafeDivide(_Presenter.TextAreaSize.Width, _Presenter.GlyphFactory.vgj2());
+
+            public int LineOffset { get => (int)_Presenter.ScrollOffset.Y; set => _Presenter.ScrollOffset = new Vector(0, value); }
+
+            public bool HScrollVisible { set => _Presenter.HideHorizontalScrollBar = !value; }
+
+            private bool _HideCursor;
+
+            public bool NeedsLineAttributes => _Presenter.AlwaysNeedsLineAttributes;
+
+            public bool HideCursor
+            {
+                get => _HideCursor;
+                set
+                {
+                    _HideCursor = value;
+                    _Presenter.ApplyHideCaret();
+                }
+            }
+
+            public string AllText => _Document.AllText;
+
+            public void Beep()
+            {
+            }
+
+            public IDisposable BeginTrackingMouse()
+            {
+                // The context menu and cursor are removed while the mouse is tracked and are put
+                // back when the returned object is disposed. The caller must dispose it to get
+                // them back.
+                var strip = _Presenter.ContextMenu;
+                var cursor = _Presenter.TextAreaCursor;
+                _Presenter.ContextMenu = null;
+                _Presenter.TextAreaCursor = null;
+                return new DisposeHelper(() =>
+                {
+                    _Presenter.TextAreaCursor = cursor;
+                    _Presenter.ContextMenu = strip;
+                });
+            }
+
+            public void ClearSelection(bool a2)
+            {
+                if (_Document == null)
+                    return;
+                _Document.OuterDocument.wt()
+                    .yi4(SourceRange.Invalid);
+            }
+
+            public mov2 CreateEmptyDocument(elz2 a2)
+            {
+                return new DocumentWrapper(this, a2);
+            }
+
+            public void MoveCaret(SourceCoordinates a2)
+            {
+                if (_Document == null)
+                    return;
+                _Document.OuterDocument.wt()
+                    .u63(a2, jnb.ScrollViewAndNotifyOfExternal);
+            }
+
+            public void OnLineLengthIncreased(int a2)
+            {
+            }
+
+            public void RequestForcibleCursorUpdating()
+            {
+            }
+
+            public void Update(tqa1 a2)
+            {
+                if ((a2 & tqa1.ContentChanged) != 0)
+                {
+                    _Document.OuterDocument.bu5();
+                }
+            }
+
+            public bool SendTerminalInput(byte[] a2, InputSource source)
+            {
+                return _Backend?.SendTerminalInput(a2, source) == true;
+            }
+
+            private TerminalDimensions _LastReportedTerminalSize;
+
+            internal void SendTerminalSize()
+            {
+                // The size is always passed to the controller. The backend is notified only when
+                // the size changes, so repeated resizes of the same size do not resend it.
+                var size = Controller.ibr();
+                Controller.edc2(size);
+                if (!size.Equals(_LastReportedTerminalSize))
+                {
+                    _LastReportedTerminalSize = size;
+                    if (_Backend != null)
+                        _Backend.TerminalSize = size;
+                }
+            }
+
+            public void UpdateBackend(ITerminalHost backend)
+            {
+                if (_Backend != null)
+                    _Backend.HandleTerminalEvent -= _Backend_TerminalEvent;
+                _Backend = backend;
+                // The new backend gets the last known size straight away, but only if a size was
+                // ever reported (s552 > 0). Otherwise a zero size would be pushed.
+                if (_Backend != null && _LastReportedTerminalSize.s552 > 0)
+                    _Backend.TerminalSize = _LastReportedTerminalSize;
+                if (_Backend != null)
+                    _Backend.HandleTerminalEvent += _Backend_TerminalEvent;
+            }
+
+            private IRunningTask _ParsingTask;
+
+            private void _Backend_TerminalEvent(object sender, TerminalEventArgs evt)
+            {
+                // This call runs on every terminal event before the event kind is checked.
+                _Presenter._GUIServiceLocator.lxc()?.w66()?.qod1();
+                if (evt is TerminalEventArgs.OutputEventArgs wt)
+                {
+                    Controller.flm2(wt.Text);
+                }
+                else if (evt is TerminalEventArgs.ProcessResultEventArgs echo)
+                {
+                    // The current write attributes are saved, tagged with the process result, and
+                    // restored after the echo. Only the echoed text carries the result marker, and
+                    // later output goes back to the plain attributes.
+                    var savedAttributes = Controller.szz2;
+                    var ctx = savedAttributes;
+                    ctx.ffq2 = echo.Result;
+                    Controller.szz2 = ctx;
+                    // A bare line break as the echoed name is not printed as text. Instead the
+                    // cursor goes back by its current column and down one line, which keeps the
+                    // echo from writing a literal CR or LF into the buffer.
+                    if (echo.Name == "\r" || echo.Name == "\n" || echo.Name == "\r\n")
+                        Controller.zoq2(-Controller.t301().nwk1, 1, true);
+                    else
+                        Controller.ta03(echo.Name, true);
+                    Controller.szz2 = savedAttributes;
+                }
+                else if (evt is TerminalEventArgs.ExitEventArgs cmd)
+                {
+                    // Before the exit message is written, the column is brought back to 0 when it
+                    // is not there already, so the note begins on a fresh line position.
+                    if (Controller.qxv() != 0)
+                        Controller.we71(0);
+                    Controller.m9e1();
+                    if (cmd.Command is SessionCookie sck)
+                    {
+                        var an = _Presenter.Analyzer;
+                        if (an != null)
+                        {
+                            var reg = _Presenter._GUIServiceLocator.lxc();
+                            if (reg != null)
+                            {
+                                try
+                                {
+                                    var msg = "Command exited after " + cmd.DurationText + " with ";
+                                    if (cmd.ExitCode != null)
+                                        msg += $"code {cmd.ExitCode}";
+                                    else
+                                        msg += "unknown exit code";
+
+                                    var tag = new lw92(Controller, sck.Setup.Program, cmd, msg,
+                                        sck.DocLine);
+                                    tag.pgk2 = an.CreateCommandAttachment(tag);
+                                    tag.vpe = Controller.v9x1(msg, tag);
+
+                                    // Only one extraction job runs at a time. A new command exit
+                                    // cancels the previous job before a new one is started.
+                                    _ParsingTask?.Cancel();
+                                    var job = tag.pgk2?.CreateMessageExtractionJob();
+                                    if (job != null)
+                                        _ParsingTask = reg.w66().RunBackgroundTaskWithInvokedCompleter<zta1>(job.RunFromBackgroundThread,
+                                            (c, parseResult, exc) =>
+                                            {
+                                                foreach (var h in parseResult?.Hyperlinks ?? new j2r[0])
+                                                {
+                                                    var limit = h.hod + h.iqj1;
+                                                    // The hyperlink end is clamped to the current line
+                                                    // length, because the line may have been shortened
+                                                    // or be gone by the time the background job
+                                                    // completes. A missing line gives 0.
+                                                    limit = Math.Min(limit, _Document.GetLine(h.xvg)?.Length ?? 0);
+                                                    _Document.ColorStorage.zr6(h.xvg, h.hod, limit,
+                                                        h.p7a1);
+                                                }
+
+                                                var smr = parseResult?.Summary;
+                                                if (smr?.Length > 0)
+                                                {
+                                                    var suffix = " and produced " + smr;
+                                                    tag.yu4 = parseResult;
+                                                    tag.v832 = smr.Length;
+                                                    // The link span covers just the summary at the end
+                                                    // of the full message. For example, with msg of 40
+                                                    // chars and summary "3 errors" (8), the suffix " and
+                                                    // produced 3 errors" is 22 chars, so tr62 = 40 + 22
+                                                    // - 8 = 54.
+                                                    tag.tr62 = msg.Length + suffix.Length - tag.v832;
+                                                    Controller.jag2(tag.vpe, tag, msg + suffix);
+                                                }
+                                            }, null);
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (evt is TerminalEventArgs.StartEventArgs cmds)
+                {
+                    var ln = Controller.sj03(cmds.Command.Arguments);
+                    _Presenter.FirstLineOfLastCommand = ln;
+                    cmds.Info = new SessionCookie(ln, cmds.Command);
+                    _Presenter._HighlightedRange = null;
+                }
+                else if (evt is TerminalEventArgs.ResetEventArgs cls)
+                {
+                    _Presenter._HighlightedRange = null;
+                    if (cls.Reset)
+                    {
+                        Controller.tzy();
+                    }
+                    else
+                        Controller.zb4();
+                }
+            }
+
+            public msc2.k661 GetAttributesForDocumentLine(int a2)
+            {
+                var kv = _Document?.ColorStorage?.fi6(a2);
+                return kv ?? new msc2.k661();
+            }
+
+            public void GoToLine(int a2)
+            {
+                _Document.OuterDocument.wt().u63(new SourceCoordinates(a2, 0), jnb.ScrollView);
+            }
+
+            internal MatchedLine[] FindMatchingLines(SearchRequest request)
+            {
+                var rt = new List<MatchedLine>();
+                if (_Document is DocumentWrapper doc)
+                {
+                    for (int i = request.StartingLine; i < doc.LineCount; i++)
+                    {
+                        if (request.MatchesDocumentLine(_Document.GetLine(i)))
+                            rt.Add(new MatchedLine() { LineNumber = i });
+                    }
+                }
+
+                return rt.ToArray();
+            }
+
+            public string GetLineText(int a2)
+            {
+                return _Document.GetLine(a2);
+            }
+
+            public y5c<T1> MakeAdapterForLogicalNumberBasedOverlay<T1>(ITagCollection<T1> r) where T1 : struct, Enum
+            {
+                return _Document.OuterDocument.f4d1(r);
+            }
+
+
+            private void CancelParsingTask(object a2, RoutedEventArgs a3)
+            {
+                _ParsingTask?.Cancel();
+            }
+        }
+
+        partial class SearchState : IDisposable, ITagCollection<SpecialTerminalColor>, vcd<SpecialTerminalColor>
+        {
+            private TerminalPresenter _Presenter;
+
+            public readonly SearchRequest Request;
+            private int[] _MatchedLinesInOrder;
+            private readonly HashSet<int> _MatchedLineSet;
+            private int _CurrentIndex = -1;
+
+            public SearchState(TerminalPresenter presenter,
+                SearchRequest searchRequest)
+            {
+                _Presenter = presenter;
+                _Overlay = new TerminalSearchResultsOverlay.ModelImpl();
+                _Overlay.HandleCommand += _Overlay_HandleCommand;
+                _Presenter.ShowContentAsOverlay(uq31.Default, _Overlay);
+                var reporter = presenter._GUIServiceLocator.lxc();
+                _Presenter.MidScrollBarOverlay = reporter == null
+                    ? null
+                    : OverlayFactory.dut1(reporter.f77, _Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay(this));
+                Request = searchRequest;
+                _MatchedLinesInOrder = _Presenter._Adapter.FindMatchingLines(Request)
+                    .ArraySelect(m => m.LineNumber);
+                _MatchedLineSet = _MatchedLinesInOrder.ToHashSet();
+            }
+
+            private void _Overlay_HandleCommand(object a2, SearchCommandArgs args)
+            {
+                switch (args.vzl1)
+                {
+                    case SearchCommandArgs.CommandKind.j942:
+                        _Presenter.DoSearch(true);
+                        break;
+                    case SearchCommandArgs.CommandKind.agv1:
+                        _Presenter.DoSearch(false);
+                        break;
+                    case SearchCommandArgs.CommandKind.xnv:
+                        _Presenter.Backend.SearchString = null;
+                        _Presenter.DoSearch(false);
+                        break;
+                }
+            }
+
+            public void Dispose()
+            {
+                _Presenter.MidScrollBarOverlay = null;
+                _Overlay.Close();
+            }
+
+            public int Generation { get; private set; }
+
+            public int Step(bool backwards)
+            {
+                // _MatchedLinesInOrder is rebuilt from the set when it is null, and the set stays
+                // authoritative as lines change.
+                if (_MatchedLinesInOrder == null)
+                {
+                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(a2 => a2).ToArray();
+                }
+
+                if (_MatchedLinesInOrder.IsNullOrEmpty())
+                {
+                    _Overlay.NavigationText = "No matches";
+                    return -1;
+                }
+
+                if (_CurrentIndex < 0)
+                    _CurrentIndex = backwards ? _MatchedLinesInOrder.Length - 1 : 0;
+                else
+                {
+                    // Stepping wraps around at both ends. For example, with 5 matches, going
+                    // forward from index 4 lands on 0, and going back from 0 lands on 4.
+                    int idx = _CurrentIndex + (backwards ? -1 : +1);
+                    if (idx >= _MatchedLinesInOrder.Length)
+                        idx = 0;
+                    if (idx < 0)
+                        idx = _MatchedLinesInOrder.Length - 1;
+                    _CurrentIndex = idx;
+                }
+
+                _Overlay.NavigationText = $"{_CurrentIndex + 1}/{_MatchedLinesInOrder.Length} matches";
+                return _MatchedLinesInOrder[_CurrentIndex];
+            }
+
+            public bool TryGetMatchesForLine(int lineNumber, out SearchIndex.SearchMatch[] matches)
+            {
+                if (_MatchedLineSet.Contains(lineNumber))
+                {
+                    matches = Request.FindMatchedRanges(_Presenter._Adapter.GetLineText(lineNumber));
+                    return true;
+                }
+
+                matches = null;
+                return false;
+            }
+
+            public void OnLineChanged(int l, string newText)
+            {
+                var select = Request.MatchesDocumentLine(newText);
+                if (select == _MatchedLineSet.Contains(l))
+                    return;
+                if (select)
+                    _MatchedLineSet.Add(l);
+                else
+                    _MatchedLineSet.Remove(l);
+                // After a line change only the count is shown, because the current position within
+                // the ordered list may no longer apply.
+                _Overlay.NavigationText = $"{_MatchedLineSet.Count} matches";
+            }
+
+            public IEnumerable<o4u<SpecialTerminalColor>> GetHighlightBlocks()
+            {
+                if (_MatchedLinesInOrder == null)
+                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(a2 => a2).ToArray();
+                return _MatchedLinesInOrder.Select(a2 => new o4u<SpecialTerminalColor>(SpecialTerminalColor.SearchMatch, a2, 1));
+            }
+        }
+
+        internal struct SearchRequest
+        {
+            public readonly string SearchString;
+            public readonly int StartingLine;
+            public StringComparison Comparison;
+
+            public SearchRequest(string newString, int startingLine)
+            {
+                // Searches ignore case by default and use ordinal comparison.
+                Comparison = StringComparison.OrdinalIgnoreCase;
+                SearchString = newString;
+                StartingLine = startingLine;
+            }
+
+            public bool MatchesDocumentLine(string line)
+            {
+                if (line == null || string.IsNullOrEmpty(SearchString))
+                    return false;
+                if (line.IndexOf(SearchString, Comparison) >= 0)
+                    return true;
+                return false;
+            }
+
+            public SearchIndex.SearchMatch[] FindMatchedRanges(string line)
+            {
+                if (string.IsNullOrEmpty(line) || string.IsNullOrEmpty(SearchString))
+                    return new SearchIndex.SearchMatch[0];
+                var rt = new List<SearchIndex.SearchMatch>();
+                int idx = 0;
+                // Matches do not overlap. After each hit, the scan jumps past the whole search
+                // string, so "aa" in "aaaa" finds 2 hits.
+                while ((idx = line.IndexOf(SearchString, idx, Comparison)) >= 0)
+                {
+                    rt.Add(new SearchIndex.SearchMatch(idx, SearchString.Length, 0));
+                    idx += SearchString.Length;
+                }
+
+                return rt.ToArray();
+            }
+        }
+
+        public class EchoedText : msc2.zuw2.CommandResult
+        {
+        }
+
+        internal struct MatchedLine
+        {
+            public int LineNumber;
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using ObroVex.Engine;
+using ModelTypePage = ObroVex.Wizards.ModelImport.ModelTypePage;
+using CloudConfigurationPage = ObroVex.Wizards.ModelImport.CloudConfigurationPage;
+using ModelSelectionPage = ObroVex.Wizards.ModelImport.ModelSelectionPage;
+
+/// <summary>
+/// Hosts the three-page model import wizard and reports whether the user finished it. Closing
+/// without finishing returns false.
+/// </summary>
+public class ModelImportWizardHost
+{
+	public static bool ImportLanguageModel(ErrorReporter2 app, AIEditingEngine bundle)
+	{
+		var modelTypePage = new ModelTypePage.ModelImpl(bundle);
+		var cloudConfigPage = new CloudConfigurationPage.ModelImpl(bundle);
+		var modelSelectionPage = new ModelSelectionPage.ModelImpl(bundle);
+
+		var result = new ImportResult();
+		// The setup passes through the pages in order. The type page creates it, and the cloud
+		// page takes it and replaces it with its updated copy.
+		modelTypePage.AtEnter(p => result.Setup = modelTypePage.ComputeSetup());
+		cloudConfigPage.AtLeave(_ => cloudConfigPage.Configure(result.Setup, modelTypePage.CloudDriver));
+		cloudConfigPage.AtEnter(_ => result.Setup = cloudConfigPage.GetUpdatedSetup());
+		modelSelectionPage.AtLeave(p => modelSelectionPage.Configure(result.Setup, modelTypePage.ModelTypeHintIcon));
+
+		var wizard = app.CreateWizard("Import a Language Model", modelTypePage, cloudConfigPage, modelSelectionPage);
+		// Cloud-only settings are refreshed on every page change, so going back and toggling the
+		// cloud choice takes effect.
+		wizard.PageChanged += delegate { cloudConfigPage.UpdateLocalConfigSettingsVisibility(modelTypePage.UseCloud); };
+		wizard.Finished += delegate { result.Accepted = true; };
+		wizard.Show();
+		// Blocks until the wizard closes, so the result is final when it is read.
+		wizard.WaitUntilClosed();
+		return result.Accepted;
+	}
+
+	class ImportResult
+	{
+		public ChatCompletionClientSetup Setup;
+		public bool Accepted { get; internal set; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace ObroVex.Engine
+{
+	public enum ObservableChatMessageState
+	{
+		None,
+		Running,
+		Completed,
+		Failed,
+		IsPrompt,
+		IsToolCall,
+		IsToolList,
+	}
+}

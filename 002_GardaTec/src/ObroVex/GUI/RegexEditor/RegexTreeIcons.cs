@@ -1,0 +1,13 @@
+using Dravidor.Core.Settings;
+
+namespace ObroVex.GUI.RegexEditor
+{
+	[IconEnum("AI\\Regex Tree")]
+	public enum RegexTreeIcons
+	{
+		None,
+		Folder,
+		Regex,
+		FixedSet,
+	}
+}

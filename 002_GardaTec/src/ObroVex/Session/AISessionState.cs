@@ -1,0 +1,12 @@
+namespace ObroVex.Session
+{
+	public enum AISessionState
+	{
+		Inactive,
+		Running,
+		Reviewing,
+		Failed,
+		RawChat,
+		PendingScopeAnalysis,
+	}
+}

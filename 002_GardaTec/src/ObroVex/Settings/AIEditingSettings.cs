@@ -1,0 +1,11 @@
+namespace ObroVex.Settings
+{
+	[DisplayName("AI Editor")]
+	public class AIEditingSettings
+	{
+		/// <summary>
+		/// Number of context discovery passes, one by default.
+		/// </summary>
+		public int ContextDiscoveryIterationCount = 1;
+	}
+}

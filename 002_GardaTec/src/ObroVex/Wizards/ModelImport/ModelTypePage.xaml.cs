@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using Dravidor.GUI;
+
+namespace ObroVex.Wizards.ModelImport
+{
+	public partial class ModelTypePage : System.Windows.Controls.UserControl
+	{
+		/// <summary>
+		/// Page where the user picks whether models run locally, on a network Ollama server, or
+		/// with a cloud provider.
+		/// </summary>
+		ModelTypePage(ModelImpl model)
+		{
+			Model = model;
+			InitializeComponent();
+		}
+		public ModelImpl Model { get; }
+	}
+}

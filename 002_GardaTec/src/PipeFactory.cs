@@ -1,0 +1,48 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Diagnostics;
+
+public static class PipeFactory
+{
+	public static IDisposable CreateListener(string name, Action<Stream> handler)
+	{
+		if (name == null)
+			return null;
+		// The process id is added to the name so each instance has its own pipe, which FindPipes
+		// matches by the "name_" prefix.
+		return new PipeServerLoop(NamedPipeServer.Create(name + "_" + Process.GetCurrentProcess().Id.ToString()), handler);
+	}
+
+	public static IStreamSource[] FindPipes(string baseName)
+	{
+		// Lists the local named pipes as files under \\.\pipe and keeps those whose name starts
+		// with "baseName_", ignoring case.
+		IStreamSource[] pipes = Directory.GetFiles(@"\\.\pipe")
+			.Where(f => f.StartsWith(@"\\.\pipe\" + baseName + "_", StringComparison.OrdinalIgnoreCase))
+			.Select(f => new NamedPipe(f))
+			.ToArray();
+		return pipes;
+	}
+
+	class NamedPipe : IStreamSource
+	{
+		string _FileName;
+
+		public NamedPipe(string fileName)
+		{
+			_FileName = fileName;
+		}
+
+		public Stream OpenRead()
+		{
+			// Waits up to 1000 for the pipe; the unit is set by NativePipe.Open.
+			return new HandleStream((PipeHandle)NativePipe.Open(_FileName, FileAccess.ReadWrite, 1000));
+		}
+
+		public override string ToString()
+		{
+			return Path.GetFileName(_FileName);
+		}
+	}
+}

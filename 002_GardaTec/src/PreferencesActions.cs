@@ -1,0 +1,52 @@
+using System;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+
+public abstract class SourceEventArgs : EventArgs
+{
+    protected SourceEventArgs()
+    {
+
+    }
+
+    public class OutlineChangedEventArgs : SourceEventArgs
+    {
+        public OutlineChangedEventArgs(d492 outline)
+        {
+            Outline = outline;
+        }
+
+        /// <summary>
+        /// Set once by the constructor; handlers read the outline but cannot replace it.
+        /// </summary>
+        public readonly d492 Outline;
+    }
+
+    public class EditResultEventArgs : EventArgs
+    {
+        public EditResultEventArgs(n401 result)
+        {
+            Result = result;
+        }
+
+        public readonly n401 Result;
+    }
+}
+
+public class DocumentChangedEventArgs : EventArgs
+{
+    public DocumentChangedEventArgs(ReviewMarker document, DravidorDevTools.Editor.Coordinates.SourceCoordinates location)
+    {
+        Document = (document);
+        Location = (location);
+    }
+
+    public readonly ReviewMarker Document;
+    public readonly DravidorDevTools.Editor.Coordinates.SourceCoordinates Location;
+    /// <summary>
+    /// Unlike Document and Location, the payload stays writable after construction, so a handler
+    /// may attach or replace it.
+    /// </summary>
+    private rbg payload;
+    public rbg Payload { get { return payload; } set { payload = value; } }
+}

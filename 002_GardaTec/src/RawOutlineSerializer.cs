@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Parsing;
+
+internal static class TokenizationBuilder
+{
+    /// <summary>
+    /// Tokenizes every line now, so the highlighting can be replayed later without the language
+    /// tokenizer. Documents without folding store an empty folding list.
+    /// </summary>
+    public static Folding.vlw1 BuildTokenizedDocument(SourceDocument document)
+    {
+        Folding.e0c2 cache = new Folding.e0c2();
+        var tokenizer = document.LanguageTokenizer;
+        string[] lines = document.GetDocumentLines();
+        return new Folding.vlw1(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.qds1() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
+    }
+
+    public static Folding LoadFromBytes(byte[] data, out Folding.wrs2 symbols)
+    {
+        using (MemoryStream s = new MemoryStream(data))
+            return Folding.ltl2(s, out symbols);
+    }
+
+    internal static SymbolLookup CreateSymbolTable(Folding.wrs2 symbols, cpm source)
+    {
+        Dictionary<int, ChunkSource> table = new Dictionary<int, ChunkSource>();
+        // Only symbols whose source matches the given source are resolved. If source is null, the
+        // table is empty.
+        foreach (var m in symbols.ql61())
+            if (source != null && m.Value.vgc == source.ft6())
+            {
+                try
+                {
+                    var v = source.hc2(m.Value.ntt2);
+                    if (v != null)
+                        table[m.Key] = v;
+                }
+                catch
+                {
+                }
+            }
+        return new SymbolLookup(table);
+    }
+
+    public class SymbolLookup
+    {
+        readonly Dictionary<int, ChunkSource> entries;
+        public SymbolLookup(Dictionary<int, ChunkSource> entries)
+        {
+            this.entries = entries;
+        }
+
+        public ChunkSource Find(int id)
+        {
+            // Id 0 is always treated as having no entry.
+            if (id == 0)
+                return null;
+
+            ChunkSource v;
+            if (entries.TryGetValue(id, out v))
+                return v;
+            return null;
+        }
+    }
+}
+
+internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandle
+{
+    public HighlightingSource(Folding data, TokenizationBuilder.SymbolLookup symbols, IndexSettings settings)
+    {
+        tokenizedData = data;
+        this.symbols = symbols;
+        indexSettings = settings;
+    }
+
+    Folding tokenizedData;
+    TokenizationBuilder.SymbolLookup symbols;
+    readonly IndexSettings indexSettings;
+    public krp CreateBackend(l4c1 context)
+    {
+        return new TokenSession(this, context);
+    }
+
+    public IndexSettings GetDriver()
+    {
+        return null;
+    }
+
+    class LineTokenizer : ILexer
+    {
+        public LineTokenizer(HighlightingSource owner)
+        {
+            this.owner = owner;
+        }
+
+        private readonly HighlightingSource owner;
+        public IEnumerable<LexToken> TokenizeLine(LexerLineInput line, ref LexerState state)
+        {
+            var lineIndex = line.nls2;
+            // Lines outside the cached range, such as lines added after the cache was built, yield
+            // no tokens.
+            if (lineIndex < 0 || lineIndex >= owner.tokenizedData.j532.Length)
+                return Enumerable.Empty<LexToken>();
+            // Each cached token gives a start offset and a length, so the end is start plus
+            // length; a token at 4 with length 3 spans 4 to 7.
+            return owner.tokenizedData.j532[lineIndex].f4j1.Select(t => new LexToken(owner.symbols.Find(t.s4p), t.fjz1, t.fjz1 + t.ozt2, line.ncp1));
+        }
+    }
+
+    class TokenSession : krp, IDisposable, nfi2
+    {
+        private HighlightingSource owner;
+        private l4c1 context;
+        private LineTokenizer tokenizer;
+
+        public TokenSession(HighlightingSource owner, l4c1 context)
+        {
+            this.owner = owner;
+            this.context = context;
+            tokenizer = new LineTokenizer(owner);
+        }
+
+        public ILexer Tokenizer { get { return tokenizer; } }
+        public DocumentSnapshot Navigator { get { return null; } }
+        public p8w Annotator { get { return null; } }
+
+
+        public void Dispose()
+        {
+        }
+
+        public IndentationResult<zsb> GetCompletions(IEditorSelection selection, SourceCoordinates position, string prefix, EditingParameters parameters)
+        {
+            return default(IndentationResult<zsb>);
+        }
+
+        public void OnCharTyped(IEditorSelection selection, char typedChar)
+        {
+        }
+
+        public void ApplyChanges(IEditorSelection selection, ChangeSource source, rxp1 changes)
+        {
+        }
+
+        public void MarkDirty(IEditorSelection selection, l6k2 reason)
+        {
+        }
+
+        public WatchRequestSink FindDefinition(IEditorSelection selection, SourceCoordinates position)
+        {
+            return (owner.indexSettings as IDecoder)?.u76(selection, position, null);
+        }
+    }
+}

@@ -1,0 +1,355 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// Collects per-address instruction and source data during a session and writes it out;
+/// RecordingSnapshot is the read-only form produced by loading that output.
+/// </summary>
+class RecordingIndex : IDebugAddressResolver
+{
+    readonly IDebuggerFileMapping fileMapping;
+    readonly Dictionary<ulong, InstructionEntry> recs = new Dictionary<ulong, InstructionEntry>();
+    readonly Dictionary<string, int> instrTextIndices = new Dictionary<string, int>(), instrTypesIndices = new Dictionary<string, int>(), instrFunctions = new Dictionary<string, int>();
+    Dictionary<DebuggerSourceLocation, ulong> _locationToAddress = new Dictionary<DebuggerSourceLocation, ulong>();
+    public RecordingIndex(IDebuggerFileMapping a1) { fileMapping = a1; }
+    RecordingIndex() { fileMapping = null; }
+    /// <summary>
+    /// Returns the stored position plus one, so 0 always means null; the first name added gets
+    /// position 0 and returns 1, the second returns 2.
+    /// </summary>
+    int GetOrAddIndex(Dictionary<string, int> a1, string a2)
+    {
+        if (a2 == null) return 0;
+        if (a1.TryGetValue(a2, out var ret)) return ret + 1;
+        var r = a1.Count;
+        a1[a2] = r;
+        return r + 1;
+    }
+    /// <summary>
+    /// Unlike GetOrAddIndex, the stored value is already one-based (first text stores 1), so it is
+    /// returned unchanged and 0 still means null.
+    /// </summary>
+    int GetTextIndex(string a1)
+    {
+        if (a1 == null) return 0;
+        if (instrTextIndices.TryGetValue(a1, out var ret))
+            return ret;
+        ret = instrTextIndices.Count + 1; instrTextIndices[a1] = ret;
+        return ret;
+    }
+    public void Save(Stream a1) => RecordingSerializer.WriteSnapshot(a1, recs, instrTypesIndices, instrFunctions, instrTextIndices);
+    public static RecordingSnapshot Load(ref TraceStream a1)
+    {
+        return RecordingSerializer.ReadSnapshot(ref a1);
+    }
+    public void ApplyDebugInfo(IResultPayload a1)
+    {
+        if (a1 is IResultPayload.DataCollection)      //data collection
+        {
+            var dataCollection = (IResultPayload.DataCollection)a1;
+            if (dataCollection.collectedDataPoints?.pointTypes == null) return;
+            foreach (var var in dataCollection.collectedDataPoints.pointTypes)
+            {
+                var addr = var.GetAddress();
+                if (!addr.HasValue) continue;
+                var a = addr.Value;
+                // A missing address leaves rec as default, so data-point and instruction payloads
+                // can arrive in either order and fill in separate fields of the same entry.
+                recs.TryGetValue(a, out var rec);
+                rec.FileNameIndex = GetOrAddIndex(instrTypesIndices, var.FileName);
+                rec.FunctionNameIndex = GetOrAddIndex(instrFunctions, var.FunctionName);
+                recs[a] = rec;
+            }
+        }
+        else if (a1 is IResultPayload.InstructionRecording) //instruction recording
+        {
+            var exec = (IResultPayload.InstructionRecording)a1;
+            if (exec.instructionAddresses == null || exec.instructions == null) return;
+            // Addresses and instructions are paired by position; any extra items in the longer
+            // array are ignored.
+            int count = Math.Min(exec.instructionAddresses.Length, exec.instructions.Length);
+            for (int i = 0; i < count; i++)
+            {
+                var addr = exec.instructionAddresses[i].GetAddress();
+                if (!addr.HasValue) continue;
+                var a = addr.Value;
+                recs.TryGetValue(a, out var rec);
+
+                var instruction = exec.instructions[i];
+                rec.TextIndex = GetTextIndex(instruction.text);
+                rec.Address = instruction.address;
+                // A source file that cannot be mapped is stored as -1, which the snapshot treats
+                // as having no source location.
+                rec.SourceFileIndex = fileMapping.LookupSourceFile(instruction.location.File, instruction.directoryHint)?.LineInformationStartIndex ?? -1;
+                rec.LineNumber = instruction.location.OneBasedLine;
+                rec.InstructionLength = instruction.length;
+
+                // A location seen again at a later address overwrites the earlier one, so the last
+                // address recorded wins.
+                if (instruction.location.IsValid)
+                    _locationToAddress[instruction.location] = a;
+
+                recs[a] = rec;
+            }
+        }
+    }
+    public ulong? ResolveAddress(DebuggerSourceLocation a1) { return _locationToAddress.TryGetValue(a1, out var ret) ? (ulong?)ret : null; }
+    /// <summary>
+    /// Field order in Write and Read must match exactly, because the serialized entry carries no
+    /// field tags.
+    /// </summary>
+    public struct InstructionEntry
+    {
+        public int FileNameIndex;  //index in file names, +1, 0 when non existing
+        public int FunctionNameIndex; //index in function names, +1, 0 when non existing
+        public int TextIndex; //index in instruction texts, 0 when non existing
+        public ulong Address;
+        public int SourceFileIndex;  //index of the source file, -1 when non existing
+        public int LineNumber;
+        public uint InstructionLength;
+
+        public void Write(VariableLengthWriter a1)
+        {
+            a1.WriteVariableSizeLong(FileNameIndex);
+            a1.WriteVariableSizeLong(FunctionNameIndex);
+            a1.WriteVariableSizeLong(TextIndex);
+            a1.WriteVariableSizeLong((long)Address);
+            // SourceFileIndex can be -1, so it is written with the extra flag here and must be
+            // read back with the same flag.
+            a1.WriteVariableSizeLong(SourceFileIndex, true);
+            a1.WriteVariableSizeLong(LineNumber);
+            a1.WriteVariableSizeLong(InstructionLength);
+        }
+        public static InstructionEntry Read(ref TraceStream a1)
+        {
+            InstructionEntry ret;
+            ret.FileNameIndex = (int)a1.ReadVariableSizeLong();
+            ret.FunctionNameIndex = (int)a1.ReadVariableSizeLong();
+            ret.TextIndex = (int)a1.ReadVariableSizeLong();
+            ret.Address = (ulong)a1.ReadVariableSizeLong();
+            ret.SourceFileIndex = (int)a1.ReadVariableSizeLong(true);
+            ret.LineNumber = (int)a1.ReadVariableSizeLong();
+            ret.InstructionLength = (uint)a1.ReadVariableSizeLong();
+            return ret;
+        }
+    }
+    public struct SourceLocationKey : IEquatable<SourceLocationKey>
+    {
+        private int fileIndex;
+        private int lineNumber;
+        public SourceLocationKey(int fileIndex, int lineNumber)
+        {
+            this.fileIndex = fileIndex;
+            this.lineNumber = lineNumber;
+        }
+        public int FileIndex { readonly get => fileIndex; set => fileIndex = value; }
+        public int LineNumber { readonly get => lineNumber; set => lineNumber = value; }
+        public override readonly string ToString()
+        {
+            var builder = new System.Text.StringBuilder();
+            builder.Append(nameof(SourceLocationKey));
+            builder.Append(" { ");
+            if (this.PrintMembers(builder))
+            {
+                builder.Append(' ');
+            }
+
+            builder.Append('}');
+            return builder.ToString();
+        }
+        private readonly bool PrintMembers(System.Text.StringBuilder builder)
+        {
+            builder.Append("FileIndex = ");
+            builder.Append(this.FileIndex.ToString());
+            builder.Append(", LineNumber = ");
+            builder.Append(this.LineNumber.ToString());
+            return true;
+        }
+        public static bool operator !=(SourceLocationKey left, SourceLocationKey right) => !(left == right);
+        public static bool operator ==(SourceLocationKey left, SourceLocationKey right) => left.Equals(right);
+        /// <summary>
+        /// Multiplies the file hash so that swapping file and line gives a different hash, e.g.
+        /// (1,2) and (2,1).
+        /// </summary>
+        public override readonly int GetHashCode() => -1521134295 * EqualityComparer<int>.Default.GetHashCode(fileIndex) + EqualityComparer<int>.Default.GetHashCode(lineNumber);
+        public override readonly bool Equals(object obj) => obj is SourceLocationKey && Equals((SourceLocationKey)obj);
+        public readonly bool Equals(SourceLocationKey other) => EqualityComparer<int>.Default.Equals(fileIndex, other.fileIndex) && EqualityComparer<int>.Default.Equals(lineNumber, other.lineNumber);
+        readonly public void Deconstruct(out int fileIndex, out int lineNumber)
+        {
+            fileIndex = FileIndex;
+            lineNumber = LineNumber;
+        }
+    }
+    public class RecordingSnapshot
+    {
+        readonly ulong[] _addresses;
+        readonly InstructionEntry[] entries;
+        readonly Dictionary<ulong, int> addressToIndex;
+        readonly Dictionary<SourceLocationKey, ulong> _locationToAddress;
+
+        readonly string[] fileNames, functionNames, instrText;
+        /// <summary>
+        /// Set to 8 as soon as any loaded address exceeds 32 bits, otherwise it stays 4.
+        /// </summary>
+        public readonly int AddressSize = 4;
+        public RecordingSnapshot(ulong[] addresses, InstructionEntry[] a2, string[] a3, string[] a4, string[] a5)
+        {
+            _addresses = addresses; entries = a2; fileNames = a3; functionNames = a4; instrText = a5;
+            addressToIndex = new Dictionary<ulong, int>(addresses.Length);
+            _locationToAddress = new Dictionary<SourceLocationKey, ulong>();
+            for (var i = 0; i < addresses.Length; i++)
+            {
+                if (addresses[i] > UInt32.MaxValue)
+                    AddressSize = 8;
+                addressToIndex[addresses[i]] = i;
+
+                var item = a2[i];
+                // For a location shared by several addresses only the lowest address is kept,
+                // because addresses arrive sorted and the first one found wins.
+                if (item.SourceFileIndex >= 0 && item.LineNumber > 0)
+                {
+                    var key = new SourceLocationKey(item.SourceFileIndex, item.LineNumber);
+                    if (!_locationToAddress.ContainsKey(key))
+                        _locationToAddress[key] = addresses[i];
+                }
+            }
+        }
+        /// <summary>
+        /// Takes a one-based index; 0 or out of range gives null, e.g. index 1 returns a1[0].
+        /// </summary>
+        string GetString(string[] a1, int a2) => (a2 > 0 && a2 <= a1.Length) ? a1[a2 - 1] : null;
+        public bool TryGetIndex(ulong a1, out int a2) => addressToIndex.TryGetValue(a1, out a2);
+        public bool TryGetNames(int ind, out string a2, out string a3)
+        {
+            if (ind < 0 || ind >= entries.Length)
+            {
+                a2 = null; a3 = null;
+                return false;
+            }
+            var rec = entries[ind];
+            a2 = GetString(fileNames, rec.FileNameIndex);
+            a3 = GetString(functionNames, rec.FunctionNameIndex);
+            return true;
+        }
+
+        public bool TryGetInstruction(ulong address, out BreakpointInfo instr, out int fileIndex, out int line)
+        {
+            if (!addressToIndex.TryGetValue(address, out var ind))
+            {
+                instr = default(BreakpointInfo);
+                fileIndex = -1;
+                line = 0;
+                return false;
+            }
+            var rec = entries[ind];
+            int ti = rec.TextIndex;
+            fileIndex = rec.SourceFileIndex;
+            line = rec.LineNumber;
+            instr = new BreakpointInfo
+            {
+                text = (ti > 0 && ti < instrText.Length) ? instrText[ti] : null,
+                address = rec.Address,
+                length = rec.InstructionLength
+            };
+            return true;
+        }
+        public bool TryGetAddress(int a1, int a2, out ulong a3) => _locationToAddress.TryGetValue(new SourceLocationKey(a1, a2), out a3);
+        public ulong[] Addresses => _addresses;
+    }
+
+    private static class RecordingSerializer
+    {
+        const int DisassemblyRecorderV4 = 1;
+
+        public static void WriteSnapshot(Stream file, Dictionary<ulong, InstructionEntry> recs, Dictionary<string, int> x1, Dictionary<string, int> x2, Dictionary<string, int> x3)
+        {
+            using (var writer = new VariableLengthWriter(file, false))
+            {
+                writer.Write(DisassemblyRecorderV4);
+                // Written as the flags word; ReadSnapshot returns null unless it contains
+                // ScanOptions.Full.
+                writer.Write(2);
+
+                // Addresses are sorted so that each delta from the previous one is non-negative
+                // and small; for example 0x1000, 0x1004 are stored as 0x1000, 4.
+                var addresses = recs.Keys.OrderBy(x => x).ToList();
+                writer.Write(addresses.Count);
+                // Size is count + 1 because text indices start at 1; slot 0 stays null.
+                var instructionText = new string[x3.Count + 1];
+                foreach (var pair in x3) instructionText[pair.Value] = pair.Key;
+
+                ulong last = 0;
+                foreach (var a in addresses)
+                {
+                    var delta = a - last;
+                    last = a;
+                    writer.WriteVariableSizeLong((long)delta);
+                    recs[a].Write(writer);
+                }
+                WriteStringList(writer, x1);
+                WriteStringList(writer, x2);
+
+                writer.Write(instructionText.Length);
+                foreach (var text in instructionText)
+                    writer.WriteByteLengthPrefixString(text);
+            }
+        }
+
+        public static RecordingSnapshot ReadSnapshot(ref TraceStream a1)
+        {
+            // Any other version is rejected before anything else is read, since the layout that
+            // follows depends on it.
+            int version = a1.ReadInt32();
+            if (version != DisassemblyRecorderV4)
+                throw new InvalidDataException($"Unsupported MemoryAndDisassemblyRecorder format version: {version}");
+            var flags = (ScanOptions)a1.ReadInt32();
+            // Records written without the Full flag contain no entries, so there is nothing to
+            // load and the caller gets null.
+            if (!flags.HasFlag(ScanOptions.Full))
+                return null;
+
+            var count = a1.ReadInt32();
+            ulong[] addresses = new ulong[count]; InstructionEntry[] recs = new InstructionEntry[count];
+
+            ulong last = 0;
+            for (int i = 0; i < count; i++)
+            {
+                ulong delta = (ulong)a1.ReadVariableSizeLong();
+                last += delta;
+                addresses[i] = last;
+                recs[i] = InstructionEntry.Read(ref a1);
+            }
+            var fileNames = ReadStringList(ref a1);
+            var functionNames = ReadStringList(ref a1);
+            int instrTextCount = a1.ReadInt32();
+            var instrText = new string[instrTextCount];
+            for (int i = 0; i < instrTextCount; i++)
+                instrText[i] = a1.ReadByteLengthPrefixString(null);
+
+            return new RecordingSnapshot(addresses, recs, fileNames, functionNames, instrText);
+        }
+        /// <summary>
+        /// Stored positions are zero-based and run from 0 to Count-1, so each name lands in its own
+        /// slot.
+        /// </summary>
+        static void WriteStringList(VariableLengthWriter writer, Dictionary<string, int> dict)
+        {
+            var arr = new string[dict.Count];
+            foreach (var pair in dict) arr[pair.Value] = pair.Key;
+            writer.Write(arr.Length);
+            foreach (var s in arr) writer.WriteByteLengthPrefixString(s);
+        }
+
+        static string[] ReadStringList(ref TraceStream a1)
+        {
+            int n = a1.ReadInt32();
+            var arr = new string[n];
+            for (int i = 0; i < n; i++)
+                arr[i] = a1.ReadByteLengthPrefixString(null);
+            return arr;
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Linq;
+using DravidorDevTools.Debugging;
+using DravidorDevTools.FileFormats.TraceFiles;
+using Dravidor.Core.Tools;
+using Dravidor.IDE.Framework.Debugging;
+
+/// <summary>
+/// A timeline entry for a step or resume action, labelled from the current frame or from tracked
+/// breakpoint info.
+/// </summary>
+public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwareTraceEvent, IPresenterHost
+{
+	public readonly DebugProcess Source;
+	private readonly DebugResumeKind? _ResumeKind;
+	private bool _IsFavorite;
+	private string _UserFriendlyName;
+	private TraceEventIcon _Icon;
+	private readonly EventPresenterState _PresenterState = new EventPresenterState();
+
+	public ResumeTraceEvent(DebugProcess source, DebugResumeKind? resumeKind)
+	{
+		Source = source;
+		_ResumeKind = resumeKind;
+		TraceEventInfo info = CreateInfo();
+		Icon = info.zuj1;
+		UserFriendlyName = info.yfr1;
+	}
+
+	public TraceEventInfo CreateInfo()
+	{
+		TraceEventIcon icon;
+		// A null kind or any kind other than a step uses the generic icon.
+		switch (_ResumeKind)
+		{
+			case DebugResumeKind.StepInto:
+				icon = (TraceEventIcon)1;
+				break;
+			case DebugResumeKind.StepOver:
+				icon = (TraceEventIcon)2;
+				break;
+			case DebugResumeKind.StepOut:
+				icon = (TraceEventIcon)3;
+				break;
+			default:
+				icon = (TraceEventIcon)5;
+				break;
+		}
+
+		int depth = Source?.ux() ?? 0;
+		BasicBreakpointConfiguration.RecordingJob job = Source.ix4()?.wb();
+		bool isRecording = job != null && job.IsEnabled;
+
+		// Tracked breakpoint info takes priority over the frame-based name, but still gets this
+		// event's timestamp, depth and recording icon.
+		TraceEventInfo? trackedInfo = (Source?.t93() as BreakpointTracker)?.i42();
+		if (trackedInfo.HasValue)
+		{
+			TraceEventInfo info = trackedInfo.Value;
+			info.aks2 = TargetTimestamp;
+			info.s6c2 = depth;
+			info.zuj1 = isRecording ? (TraceEventIcon)9 : info.zuj1;
+			return info;
+		}
+
+		// An enabled recording job overrides the step icon.
+		if (isRecording)
+			icon = (TraceEventIcon)9;
+
+		FrameInfo frame = Source?.zt1()?.ot3().FirstOrDefault().lv1() ?? default(FrameInfo);
+		string name = frame.thy1;
+		// Without a method name, the first frame's file and line are used instead, for example
+		// "Program.cs:42".
+		if (DataExtensions.IsNullOrEmpty(name))
+		{
+			DebuggerSourceLocation? location = frame.jys2?.af3();
+			if (location.HasValue && location.Value.IsValid)
+				name = string.Format("{0}:{1}", location.Value.File.FileName, location.Value.OneBasedLine);
+		}
+
+		// An empty name that had no valid location stays empty; only a null name falls back here.
+		if (name == null)
+			name = "Debug Stop";
+
+		return new TraceEventInfo(icon, name, TargetTimestamp, default(khl2)) { s6c2 = depth };
+	}
+
+	public int SerialNumber => -1;
+	public int LocalSerialNumber => -1;
+	public IStoredPhysicalTracepoint Tracepoint => null;
+	public TimeSpan ProcessingTimestamp => TimeSpan.Zero;
+	public int DataSize => 0;
+	public byte[] Data => null;
+
+	public bool IsFavorite
+	{
+		get => _IsFavorite;
+		set => _IsFavorite = value;
+	}
+
+	public bool IsInjected => false;
+
+	public string UserFriendlyName
+	{
+		get => _UserFriendlyName;
+		set => _UserFriendlyName = value;
+	}
+
+	/// <summary>
+	/// Zero when the process reports no timestamp.
+	/// </summary>
+	public ulong TargetTimestamp => Source.s12().GetValueOrDefault();
+
+	public TraceEventIcon Icon
+	{
+		get => _Icon;
+		private set => _Icon = value;
+	}
+
+	public EventPresenterState PresenterState => _PresenterState;
+
+	public int StackDepth => Source.ux();
+}

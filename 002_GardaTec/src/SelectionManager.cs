@@ -1,0 +1,227 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using Dravidor.ObjectSystem;
+
+public class SelectionEventArgs : EventArgs
+{
+	public class EmptySelectionEventArgs : SelectionEventArgs
+	{
+	}
+
+	public class ItemSelectedEventArgs : SelectionEventArgs
+	{
+		public readonly ProjectWorkspace.ProjectContext Item;
+
+		public ItemSelectedEventArgs(ProjectWorkspace.ProjectContext a2)
+		{
+			Item = a2;
+		}
+	}
+
+	public class ItemChangedEventArgs : SelectionEventArgs
+	{
+		public readonly ProjectWorkspace.ProjectContext Item;
+
+		public ItemChangedEventArgs(ProjectWorkspace.ProjectContext a2)
+		{
+			Item = a2;
+		}
+	}
+
+	public class ItemRemovedEventArgs : SelectionEventArgs
+	{
+		public readonly ProjectWorkspace.ProjectContext Item;
+
+		public ItemRemovedEventArgs(ProjectWorkspace.ProjectContext a2)
+		{
+			Item = a2;
+		}
+	}
+
+	public class NameChangedEventArgs : SelectionEventArgs
+	{
+		public readonly string OldName;
+		public readonly string NewName;
+
+		public NameChangedEventArgs(string a2, string a3)
+		{
+			OldName = a2;
+			NewName = a3;
+		}
+	}
+
+	public class ValueChangedEventArgs : SelectionEventArgs
+	{
+		public readonly string Name;
+		public readonly IEntryInfo Value;
+
+		public ValueChangedEventArgs(string a2, IEntryInfo a3)
+		{
+			Name = a2;
+			Value = a3;
+		}
+	}
+
+	public class PathChangedEventArgs : SelectionEventArgs
+	{
+		public readonly string OldPath;
+		public readonly string NewPath;
+
+		public PathChangedEventArgs(string a2, string a3)
+		{
+			OldPath = a2;
+			NewPath = a3;
+		}
+	}
+
+	public class TextChangedEventArgs2 : SelectionEventArgs
+	{
+		public readonly string OldText;
+		public readonly string NewText;
+
+		public TextChangedEventArgs2(string a2, string a3)
+		{
+			OldText = a2;
+			NewText = a3;
+		}
+	}
+
+	public class ClearedEventArgs : SelectionEventArgs
+	{
+	}
+}
+
+/// <summary>
+/// Keeps the global scope plus one scope per selected object subscribed, and raises
+/// SelectionChanged whenever that set is rebuilt.
+/// </summary>
+class SelectionManager : IInteractionRoot
+{
+	internal IEnumerable<CommandScope> ActiveNodes => activeScopes;
+
+	public readonly CommandRegistry Host;
+
+	private readonly CommandScope globalScope;
+	public NodeOptions GlobalNode => globalScope;
+	public NodeOptions CreateNode(string a2) => new CommandScope(this, a2);
+	private List<ISlot> slots = new List<ISlot>();
+	private HashSet<CommandScope> activeScopes = new HashSet<CommandScope>();
+	public event EventHandler SelectionChanged;
+
+	public SelectionManager(CommandRegistry a2)
+	{
+		Host = a2;
+		globalScope = new CommandScope(this, "Global Commands");
+		globalScope.SetSubscription(this, true);
+		// Run once so the global scope is in the active set before any slot exists.
+		RecalculateNodes();
+	}
+
+	public ISelectionSlot<T1> CreateSlot<T1>(string a2 = null) where T1 : IFocusAware
+	{
+		// A new slot starts with the default value, so it adds no scope until a value is set.
+		var slot = new SelectionSlot<T1>(this, a2, default(T1));
+		slots.Add(slot);
+		return slot;
+	}
+
+	public bool ContainsCommand(ICommandArgs a2)
+	{
+		foreach (var o in ActiveNodes)
+		{
+			// Scopes are tried in hash set order and the first one that handles the arguments
+			// wins; handled scopes are skipped.
+			if (!o.IsHandled && o.TryExecute(a2))
+				return true;
+		}
+
+		return false;
+	}
+
+	void OnSlotChanged(ISlot a2)
+	{
+		RecalculateNodes();
+	}
+
+	void RecalculateNodes()
+	{
+		// The new set always holds the global scope, even when no slot has a target.
+		var e = new HashSet<CommandScope>() { globalScope };
+
+		foreach (var r in slots)
+		{
+			var n = (r.Target?.SystematicNode?.GetScope() as CommandScope);
+			// Two slots pointing at the same scope subscribe it only once.
+			if (n != null && !e.Contains(n))
+			{
+				// A scope that stays selected is taken out of the old set so the loop below does
+				// not unsubscribe it.
+				if (!activeScopes.Contains(n))
+					n.SetSubscription(this, true);
+				else
+					activeScopes.Remove(n);
+
+				e.Add(n);
+			}
+		}
+
+		foreach (var y in activeScopes)
+		{
+			//Scopes that no longer have a selected object are unsubscribed, except for the global one.
+			if (y != globalScope)
+				y.SetSubscription(this, false);
+		}
+
+		// Swapped in only after unsubscribing, so the old set still lists the scopes that lost
+		// their selection.
+		activeScopes = e;
+		SelectionChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	public void RaiseSelectionChanged(CommandScope a2) => SelectionChanged?.Invoke(this, EventArgs.Empty);
+
+	public class SelectionSlot<T1> : ISelectionSlot<T1>, ISlot where T1 : IFocusAware
+	{
+		private SelectionManager owner;
+		private readonly string name;
+		private T1 current;
+
+		public T1 Value => current;
+		IFocusAware ISlot.Target => current;
+
+		public event EventHandler<ValueChangedEventArgs<T1>> ValueChanged;
+
+		public SelectionSlot(SelectionManager a2, string a3 = null, T1 a4 = default)
+		{
+			owner = a2;
+			name = a3;
+			current = a4;
+		}
+		public void SetValue(T1 a2, IChangeInfo a3)
+		{
+			// Setting an equal value raises nothing and leaves the active scopes as they are.
+			if (!EqualityComparer<T1>.Default.Equals(current, a2))
+			{
+				current = a2;
+				// Listeners of the slot run before the active scopes are rebuilt.
+				OnValueChanged(a2, a3);
+				owner.OnSlotChanged(this);
+			}
+		}
+
+		protected virtual void OnValueChanged(T1 a2, IChangeInfo a3)
+		{
+			ValueChanged?.Invoke(this, new ValueChangedEventArgs<T1>(a2, a3));
+		}
+
+		public override string ToString() => name ?? $"(unnamed selection slot for {typeof(T1)})";
+	}
+
+	interface ISlot
+	{
+		IFocusAware Target { get; }
+	}
+}

@@ -1,0 +1,445 @@
+using Dravidor;
+
+using Dravidor.Core;
+
+using Dravidor.Core.Tools;
+
+using Dravidor.Dsl;
+
+using Dravidor.ObjectSystem;
+
+using System;
+
+using System.Collections.Generic;
+
+using System.Linq;
+
+public partial class ToolbarMenu
+{
+	public class MenuFolder : IMenuBuilder, IMenuNode, IMenuElement
+	{
+		private bool hasActiveChildren;
+
+		private int sortIndex;
+
+		public event Action StateChanged;
+
+		protected override VirtualFolder DoCreateSubfolder()
+		{
+			return new MenuFolder();
+		}
+
+		public bool HasActiveChildren
+		{
+			get
+			{
+				return hasActiveChildren;
+			}
+			private set
+			{
+				hasActiveChildren = value;
+			}
+		}
+
+		public int SortIndex
+		{
+			get
+			{
+				return sortIndex;
+			}
+			set
+			{
+				sortIndex = value;
+			}
+		}
+
+		public string DisplayName => base.NameOnly;
+
+		public ICommandArgs Icon => default(ICommandArgs);
+
+		public string Hint => null;
+
+		public IEnumerable<IMenuElement> Children => from element in base.DirectChildren.OfType<IMenuElement>()
+			where element.zp()
+			select element;
+
+		public bool IsVisible => true;
+
+		public MenuFolder()
+			: base(virtualized: true)
+		{
+		}
+
+		/// <summary>
+		/// Binds each command to the current table, or to the context table when one is given. A
+		/// separator is active only when the nearest active sibling before it is a command or a
+		/// folder, so a leading separator or two in a row are never active. Returns whether any
+		/// child is active.
+		/// </summary>
+		internal bool RefreshActiveState(BindingContext context = null)
+		{
+			IMenuElement activeItem = null;
+			foreach (IVirtualPathElement directChild in base.DirectChildren)
+			{
+				if (directChild is MenuCommandItem commandItem && commandItem.TryBind(context))
+				{
+					activeItem = commandItem;
+				}
+				if (directChild is MenuFolder folder && folder.RefreshActiveState(context))
+				{
+					activeItem = folder;
+				}
+				if (directChild is MenuSeparator separator)
+				{
+					separator.IsActive = activeItem is MenuCommandItem || activeItem is MenuFolder;
+					if (separator.IsActive)
+					{
+						activeItem = separator;
+					}
+				}
+			}
+			HasActiveChildren = activeItem != null;
+			return HasActiveChildren;
+		}
+
+		public void Execute()
+		{
+		}
+
+		public void Populate(SettingsTree settings, IMenuBuilder builder)
+		{
+			foreach (IVirtualPathElement directChild in base.DirectChildren)
+			{
+				// Underscores are dropped from names, both when saving and when matching in
+				// Synchronize.
+				string text = directChild.NameOnly?.Replace("_", "");
+				if (directChild is MenuCommandItem commandItem)
+				{
+					if (string.IsNullOrEmpty(commandItem.Hint))
+					{
+						builder.ouj(text, SettingsTree.f7u1());
+					}
+					else
+					{
+						builder.ouj(text, SettingsTree.nx32(commandItem.Hint, missingTemplateIsError: false));
+					}
+				}
+				else if (directChild is MenuFolder folder)
+				{
+					folder.Populate(settings, builder.ProvideSubfolder(text));
+				}
+				else if (directChild is MenuSeparator)
+				{
+					// Separators are saved under the name "---"; any name made only of dashes is
+					// read back as a separator.
+					builder.ouj("---", SettingsTree.f7u1());
+				}
+			}
+		}
+
+		private static bool IsSeparatorName(string name)
+		{
+			return name.Trim('-') == "";
+		}
+
+		/// <summary>
+		/// Reorders children to follow the saved folder. Separators are rebuilt from the saved
+		/// layout. Children missing from the layout keep their relative order at the end. Then
+		/// every element gets its position as its SortIndex.
+		/// </summary>
+		public void Synchronize(VirtualFolder savedFolder)
+		{
+			List<IVirtualPathElement> list = dm01();
+			Dictionary<string, IVirtualPathElement> dictionary = (from element in list
+				where !(element is MenuSeparator)
+				select element).ToOverridingDictionary((IVirtualPathElement element) => element.NameOnly.Replace("_", ""));
+			list.Clear();
+			foreach (IVirtualPathElement directChild in savedFolder.DirectChildren)
+			{
+				if (IsSeparatorName(directChild.NameOnly))
+				{
+					list.Add(new MenuSeparator());
+				}
+				if (dictionary.TryGetValue(directChild.NameOnly, out var value))
+				{
+					list.Add(value);
+					dictionary.Remove(directChild.NameOnly);
+					string text = (directChild as SettingsTree.SettingEntry)?.td6();
+					if (text != null && value is MenuCommandItem commandItem)
+					{
+						commandItem.Hint = text;
+					}
+					if (directChild is VirtualFolder folder && value is MenuFolder menuFolder)
+					{
+						menuFolder.Synchronize(folder);
+					}
+				}
+			}
+			list.AddRange(dictionary.Values);
+			for (int num = 0; num < list.Count; num++)
+			{
+				if (list[num] is IMenuElement element)
+				{
+					element.cl3(num);
+				}
+			}
+		}
+	}
+
+	public class MenuCommandItem : VirtualPathElement, ICommandItem, IMenuElement
+	{
+		private readonly ToolbarMenu owner;
+
+		private readonly CommandItem command;
+
+		private readonly bool isContextMenuItem;
+
+		public readonly int SlotIndex;
+
+		private int sortIndex;
+
+		private string hint;
+
+		private ISystematicCommandTargetWithStatus statusTarget;
+
+		private CommandBinding binding;
+
+		public event Action StateChanged;
+
+		public int SortIndex
+		{
+			get
+			{
+				return sortIndex;
+			}
+			set
+			{
+				sortIndex = value;
+			}
+		}
+
+		public MenuCommandItem(ToolbarMenu owner, int slotIndex, CommandItem command, bool isContextMenuItem = false)
+			: base((string)null)
+		{
+			this.owner = owner;
+			this.command = command;
+			this.isContextMenuItem = isContextMenuItem;
+			SlotIndex = slotIndex;
+		}
+
+		public void Execute()
+		{
+			if (binding.target == null)
+			{
+				throw new Exception("Menu command is not bound");
+			}
+			binding.Execute(command);
+		}
+
+		public bool IsEnabled
+		{
+			get
+			{
+				if (binding.target == null)
+				{
+					return false;
+				}
+				if (command.options.d6j1 is EnumFlagTracker.ICondition { IsSatisfied: false })
+				{
+					return false;
+				}
+				if (command.options.yer2 && command.GetStatus(binding.target) is CommandAvailability availability && availability == CommandAvailability.Disabled)
+				{
+					return false;
+				}
+				return true;
+			}
+		}
+
+		public ICommandArgs Icon => command.Status.nq8;
+
+		/// <summary>
+		/// "&amp;slash;" lets a display name contain "/", which would otherwise split the
+		/// registration path.
+		/// </summary>
+		public string DisplayName => base.NameOnly?.Replace("&slash;", "/");
+
+		public IEnumerable<IMenuElement> Children => null;
+
+		public string Hint
+		{
+			get
+			{
+				return hint;
+			}
+			internal set
+			{
+				hint = value;
+			}
+		}
+
+		public bool IsVisible
+		{
+			get
+			{
+				if (!command.options.yer2)
+				{
+					return true;
+				}
+				if (binding.target != null)
+				{
+					switch (command.GetStatus(binding.target))
+					{
+					case bool result:
+						return result;
+					case CommandAvailability availability:
+						return availability == CommandAvailability.Normal;
+					}
+				}
+				return false;
+			}
+		}
+
+		public bool IsChecked => command.IsDefault;
+
+		internal bool TryBind(BindingContext context)
+		{
+			// Context-menu lookups use the focus-specific table; an empty context table leaves
+			// every item unbound.
+			binding = (context?.Bindings ?? owner.bindings).TryGet(SlotIndex);
+			if (binding.target == null)
+			{
+				return false;
+			}
+			if (command.options.d6j1 is EnumFlagTracker.ICondition { IsSatisfied: false })
+			{
+				return false;
+			}
+			// The item re-subscribes only when the status target changes, so it never holds two
+			// subscriptions at once.
+			if (command.options.yer2 && binding.target is ISystematicCommandTargetWithStatus targetWithStatus && targetWithStatus != statusTarget)
+			{
+				if (statusTarget != null)
+				{
+					statusTarget.CommandStatusChanged -= OnCommandStatusChanged;
+				}
+				if ((statusTarget = targetWithStatus) != null)
+				{
+					statusTarget.CommandStatusChanged += OnCommandStatusChanged;
+				}
+				this.StateChanged?.Invoke();
+			}
+			return true;
+		}
+
+		private void OnCommandStatusChanged(ISystematicCommandTargetWithStatus sender, string commandName, object status)
+		{
+			// A null command name means the status of every command may have changed.
+			if (commandName == null || commandName == command.options.rdc1?.Name)
+			{
+				this.StateChanged?.Invoke();
+			}
+		}
+
+		public ICommandResult BuildResult()
+		{
+			if (binding.target == null)
+			{
+				throw new Exception("Menu command is not bound");
+			}
+			try
+			{
+				CommandContext2 commandContext = binding.context.vf4().ze2(new CommandContextInfo(binding.context, binding.subTarget).mro(this));
+				return command.Invoke(binding.target, commandContext) as ICommandResult;
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+	}
+
+	public class MenuSeparator : VirtualPathElement, IMenuElement
+	{
+		private int sortIndex;
+
+		private bool isActive;
+
+		public int SortIndex
+		{
+			get
+			{
+				return sortIndex;
+			}
+			set
+			{
+				sortIndex = value;
+			}
+		}
+
+		public bool IsActive
+		{
+			get
+			{
+				return isActive;
+			}
+			set
+			{
+				isActive = value;
+			}
+		}
+
+		public string DisplayName => null;
+
+		public ICommandArgs Icon => default(ICommandArgs);
+
+		public string Hint => null;
+
+		public IEnumerable<IMenuElement> Children => null;
+
+		public bool IsVisible => true;
+
+		public event Action StateChanged;
+
+		public void Execute()
+		{
+		}
+
+		public MenuSeparator()
+			: base((string)null)
+		{
+		}
+	}
+
+	internal struct BindingPair
+	{
+		public readonly CommandBinding Binding;
+
+		public readonly object Value;
+
+		public BindingPair(CommandBinding binding, object value)
+		{
+			Binding = binding;
+			Value = value;
+		}
+	}
+
+	private class ContextMenuFolder : MenuFolder
+	{
+	}
+
+	internal class BindingContext
+	{
+		public CommandBinding[] Bindings = Array.Empty<CommandBinding>();
+
+		public BindingContext(ToolbarMenu menu, IFocusAware focusTarget)
+		{
+			// With no focus target, or a node that is not a CommandScope, Bindings stays empty.
+			CommandScope scope = ((focusTarget != null) ? focusTarget.SystematicNode?.ws5() : null) as CommandScope;
+			if (scope != null)
+			{
+				Bindings = menu.BuildBindingTable(scope.EnumerateTargets(includeExtendedLib: true));
+			}
+		}
+	}
+}

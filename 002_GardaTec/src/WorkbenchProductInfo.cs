@@ -1,0 +1,1 @@
+using System; public struct AboutInfo { public string ProductMotto { get; set; } public string ProductURL { get; set; } public string ProductName { get; set; } public string InfoLine1 { get; set; } public string InfoLine2 { get; set; } public string InfoLine3 { get; set; } public string InfoLinkText { get; set; } public IClickableItem[] Entries { get; set; } }

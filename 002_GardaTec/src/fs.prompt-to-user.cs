@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Concurrent;
+using Dravidor.Core;
+using Dravidor.Core.AsyncWork;
+using DravidorDevTools.CoreTools;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Tools.CallableTools;
+using DravidorDevTools.IntegrationTools;
+using DravidorDevTools.Tools;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Debugger;
+using DravidorDevTools.Debugger.Toolbox;
+using ObroVex.Augmentations;
+using ObroVex.Debugger;
+using ObroVex.Agent;
+using ObroVex.ExternalTools;
+using ObroVex.Processes;
+using ObroVex.Models;
+using ObroVex.Services;
+using ObroVex.Session;
+using ObroVex.Session.SavedAISession;
+using ObroVex.Session.SavedAISession.PostprocessingResults;
+using ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
+using ObroVex.Session.SavedAISession.ConversationTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.CodeCompletionTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.CodeEditTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.DebuggerTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.DocumentationTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.ExceptionTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.ParentedTraces;
+using ObroVex.Session.SavedAISession.ConversationTraces.Resources;
+using ObroVex.StandardToolBundles;
+using ObroVex.Agent.Serialization;
+using ObroVex.Session.Services;
+
+/// <summary>
+/// The description speaks as the user because the model reads it in the user's voice.
+/// </summary>
+[ToolDescription("If I need to do something outside the debugger to trigger the problem, use this tool to ask me to do it.")]
+public class AskUserActionTool : ReflectedToolCallArgs<IDEControlCallContext>
+{
+	public string UserActionText;
+
+	public AskUserActionTool(ToolCallBase callObject) : base(callObject)
+	{
+		// Completes right away with "ok". The user is prompted later through ToUserPrompt, so the
+		// call does not wait for the user's action.
+		callObject.CompleteWithText("ok");
+	}
+
+	/// <summary>
+	/// Builds the Action-type modal that shows UserActionText to the user.
+	/// </summary>
+	public ModalResponseToUser ToUserPrompt()
+	{
+		return new ModalResponseToUser.Basic{ Text = UserActionText, Type = Dravidor.Core.StatusReportType.Action};
+	}
+}

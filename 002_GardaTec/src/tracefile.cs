@@ -1,0 +1,515 @@
+using Dravidor.Core.Tools;
+using Dravidor.IDE.Interfaces.DocumentSystem;
+using DravidorDevTools.Debugging;
+using DravidorDevTools.Debugging.Tracing;
+using DravidorDevTools.Debugging.Tracing.Annotations;
+using DravidorDevTools.Documents;
+using DravidorDevTools.FileFormats.TraceFiles;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+internal class TraceFileSession : IDisposable
+{
+	private ff12 traceFile;
+
+	private b1u viewingSession;
+
+	private readonly MainWorkspace mainWorkspace;
+
+	private IDisposable documentProviderRegistration;
+
+	private TraceFileSession.TraceFileLocator locator;
+	private readonly TraceFileSession.ProcessSourceSet sourceSet;
+	private readonly TraceReaderFactory annotations;
+	private bool isDisposed;
+
+	public onj1.Tracepoint2 TraceEvents => traceFile;
+
+	/// <summary>
+	/// SourceLocations and AddressMapper share one lazily created locator, so the index stream is
+	/// read only once.
+	/// </summary>
+	public IDebugSessionHandle SourceLocations => locator ?? (locator = new TraceFileSession.TraceFileLocator(traceFile));
+
+	public IDebugAddressResolver AddressMapper => locator ?? (locator = new TraceFileSession.TraceFileLocator(traceFile));
+
+	public RecordedEventAnnotationCollection LastAnnotationSet => traceFile?.fmt1?.AdvancedEventAnnotationSets?.LastOrDefault();
+
+	public ISimplifiedTraceViewingSession ViewingSession => viewingSession;
+
+	public TraceReaderFactory Annotations => annotations;
+
+	public bool IsDisposed
+	{
+		get
+		{
+			return isDisposed;
+		}
+		private set
+		{
+			isDisposed = value;
+		}
+	}
+
+	public TraceFileSession(MainWorkspace host, string path)
+	{
+		mainWorkspace = host;
+		// The schema factory decides how each tracepoint schema inside the file is read.
+		traceFile = new ff12(path, null, (dqn2)new TracepointSchemaFactory());
+		viewingSession = new b1u(traceFile, mainWorkspace.ProductVersion);
+		sourceSet = new TraceFileSession.ProcessSourceSet(traceFile);
+		host.workspace.ww21.ziy2(sourceSet);
+		documentProviderRegistration = mainWorkspace.Projects.uzs.ne41("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
+        // The annotation stream is optional. If it is missing, empty or unreadable, Annotations
+        // stays null.
+        using (Stream stream = traceFile.ort())
+		{
+			try
+			{
+				if (stream != null && stream.Length > 0)
+				{
+					annotations = mn51.lma2(stream);
+				}
+			}
+			catch
+			{
+			}
+		}
+	}
+
+
+	public void Dispose()
+	{
+		// Detaches the source set registered in the constructor before the trace file it reads
+		// from is disposed.
+		mainWorkspace.workspace.ww21.ziy2(null);
+		try
+		{
+			AnnotationCollection collection = mainWorkspace.debugger.ewh.sp9;
+			if (collection != null && collection.kxf2())
+			{
+				try
+				{
+					// Annotation sets that changed during the session are written back into the
+					// trace before pwg2 runs. A failure here is swallowed so the remaining cleanup
+					// still happens.
+					collection.rcd2(ref traceFile.obh2().AdvancedEventAnnotationSets, true);
+				}
+				catch
+				{
+				}
+			}
+			traceFile.pwg2();
+		}
+		catch
+		{
+		}
+		// Registration and viewing session are released before the trace file they refer to.
+		DisposeHelper.Dispose(ref documentProviderRegistration);
+		DisposeHelper.Dispose(ref viewingSession);
+		DisposeHelper.Dispose(ref traceFile);
+		IsDisposed = true;
+	}
+
+	internal ITraceEvent GetEvent(int index)
+	{
+		return onj1.loc2((onj1.Tracepoint2)traceFile, index);
+	}
+
+	internal Stream OpenStream()
+	{
+		return traceFile.pih2();
+	}
+
+	public static DocumentPath GetDocumentPath(onj1.Tracepoint2 trace, int fileNumber)
+	{
+		DocumentPath result = default(DocumentPath);
+		// File numbers start at 1, so zero or a negative number yields the default DocumentPath.
+		if (fileNumber > 0)
+		{
+			wt92 entry = trace.gi(fileNumber - 1);
+			if (entry != null)
+			{
+				// Files whose contents are packaged in the trace get a path under the "tracefile"
+				// scheme so they open through TraceDocumentProvider. Otherwise the recorded path
+				// is used as it stands.
+				if (entry.cil2 != null && !trace.v74())
+				{
+					result = new DocumentPath(entry.axk2.FullPath, "tracefile");
+				}
+				else
+				{
+					result = entry.axk2;
+				}
+			}
+		}
+		return result;
+	}
+
+	private class TraceFileLocator : IDebugSessionHandle, DebuggerEvaluator, IDebugAddressResolver
+	{
+		private readonly onj1.Tracepoint2 traceFile;
+		private readonly RecordingIndex.RecordingSnapshot snapshot;
+
+		private Dictionary<DocumentPath, int> fileIndices;
+
+		public bool SupportsAddressRanges => false;
+
+        public int? EntryCount => snapshot?.AddressSize;
+
+		public TraceFileLocator(ff12 file)
+		{
+			traceFile = file;
+			try
+			{
+				// If the index stream is missing or unreadable, snapshot stays null and every
+				// lookup below returns null or an empty result.
+				using (Stream stream = file.w7c1())
+				{
+					if (stream != null)
+					{
+						byte[] array = new byte[stream.Length];
+						stream.Read(array, 0, array.Length);
+						TraceStream traceStream = new TraceStream(array);
+						snapshot = RecordingIndex.Load(ref traceStream);
+					}
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private int GetFileIndex(DocumentPath path)
+		{
+			if (fileIndices == null)
+			{
+				fileIndices = new Dictionary<DocumentPath, int>();
+				// The entry table has no count here, so the loop scans until gi returns null. The
+				// map is built once, on first use.
+				for (int i = 0; ; i++)
+				{
+					wt92 entry = traceFile.gi(i);
+					if (entry == null)
+					{
+						break;
+					}
+					// Keys use the same "tracefile" scheme as GetDocumentPath, so only paths built
+					// that way are found here. Any other path returns -1.
+					fileIndices[new DocumentPath(entry.axk2.FullPath, "tracefile")] = i;
+				}
+			}
+			if (fileIndices.TryGetValue(path, out var value))
+			{
+				return value;
+			}
+			return -1;
+		}
+
+		private ulong? EvaluateAddress(AddressExpression expression)
+		{
+			AddressExpression.AbsoluteAddress absolute = expression as AddressExpression.AbsoluteAddress;
+			if (absolute != null)
+			{
+				return absolute.doj1;
+			}
+			AddressExpression.psg sourceLine = expression as AddressExpression.psg;
+			if (sourceLine != null && snapshot != null)
+			{
+				int fileIndex = GetFileIndex(sourceLine.drf2);
+				// The snapshot numbers files from 1 while GetFileIndex counts from 0, hence the
+				// +1. GetDocumentPath undoes this with fileNumber - 1.
+				if (fileIndex >= 0 && snapshot.TryGetAddress(fileIndex + 1, sourceLine.i792, out var lineAddress))
+				{
+					return lineAddress;
+				}
+			}
+			AddressExpression.o4g blockExpression = expression as AddressExpression.o4g;
+			if (blockExpression != null && snapshot != null)
+			{
+				if (blockExpression.fgb2 is DisassemblyBlock block)
+				{
+					int blockFileIndex = GetFileIndex(block.af3().File);
+					if (blockFileIndex >= 0 && snapshot.TryGetAddress(blockFileIndex + 1, block.af3().ZeroBasedLine, out var blockAddress))
+					{
+						return blockAddress;
+					}
+				}
+				else
+				{
+					ulong? address = blockExpression.fgb2?.h7();
+					if (address.HasValue)
+					{
+						ulong valueOrDefault = address.GetValueOrDefault();
+						return valueOrDefault;
+					}
+				}
+			}
+			return null;
+		}
+
+		public IDeferredResult<DisassemblyLine> GetNearbyLocations(DisassemblyRange range)
+		{
+			ulong? address = EvaluateAddress(range.az9);
+			if (!address.HasValue || snapshot == null)
+			{
+				return new ljo<DisassemblyLine>(null);
+			}
+			ulong key = address.Value;
+			// An address with no exact entry falls back to the position of the nearest higher
+			// address.
+			if (!snapshot.TryGetIndex(key, out var index))
+			{
+				index = Array.BinarySearch(snapshot.Addresses, key);
+				if (index < 0)
+				{
+					// BinarySearch returns the bitwise complement of the insertion point when the
+					// key is absent, so ~index is the first address above the key. Example:
+					// addresses {10, 20, 30} and key 25 give -3, so index becomes 2.
+					index = ~index;
+				}
+			}
+			int i;
+			int step = 1;
+			switch (range.y561)
+			{
+			case bzt2.Before:
+				i = index - 1;
+				step = -1;
+				break;
+			case bzt2.After:
+				i = index + 1;
+				break;
+			case bzt2.Current:
+			default:
+				i = index;
+				break;
+			}
+			List<SourceRange2> list = new List<SourceRange2>();
+			// Collects at most range.i8t1 entries and stops at either end of the address table, so
+			// near the edges fewer entries than asked may come back.
+			for (; list.Count < range.i8t1 && i >= 0 && i < snapshot.Addresses.Length; i += step)
+			{
+				ulong entryAddress = snapshot.Addresses[i];
+				snapshot.TryGetNames(i, out var first, out var second);
+				list.Add(new SourceRange2(first, second, new wcy((ulong?)entryAddress)));
+			}
+			// Walking backwards gathers the nearest entries first, so reversing puts the lines
+			// back in ascending address order for display.
+			if (step == -1)
+			{
+				list.Reverse();
+			}
+			return new ljo<DisassemblyLine>(new DisassemblyLine(list.ToArray()));
+		}
+
+		public IDeferredResult<BreakpointInfo[]> ResolveLocations(SourceRange2[] ranges, LineNumberOptions options)
+		{
+			if (ranges == null || snapshot == null)
+			{
+				return new ljo<BreakpointInfo[]>(null);
+			}
+			BreakpointInfo[] array = new BreakpointInfo[ranges.Length];
+			for (int i = 0; i < ranges.Length; i++)
+			{
+				ulong? address = ranges[i].lj21();
+				// Ranges with no address or no matching instruction leave null in their slot, so
+				// the result always has the same length as the input.
+				if (address.HasValue && snapshot.TryGetInstruction(address.GetValueOrDefault(), out var info, out var fileNumber, out var line))
+				{
+					info.rqp2 = new DebuggerSourceLocation(TraceFileSession.GetDocumentPath(traceFile, fileNumber), line);
+					array[i] = info;
+				}
+			}
+			return new ljo<BreakpointInfo[]>(array);
+		}
+
+		public IDeferredResult<AddressInfo> FindAddress(AddressExpression expression, bool exact = false)
+		{
+			ulong? address = EvaluateAddress(expression);
+			if (address.HasValue)
+			{
+				return new ljo<AddressInfo>(new wcy((ulong?)address.Value));
+			}
+			return new ljo<AddressInfo>(null);
+		}
+
+		public ulong? ResolveAddress(DebuggerSourceLocation location)
+		{
+			return EvaluateAddress(new AddressExpression.psg(location.File, location.ZeroBasedLine));
+		}
+	}
+
+	private class ProcessSourceSet : k8z1
+	{
+		private readonly lcx2[] sources;
+
+		public lcx2[] Sources => sources;
+
+		public BackgroundTasks Metadata => null;
+
+		public event Action Invalidated;
+
+		public ProcessSourceSet(ff12 file)
+		{
+			sources = file.cl4().Select((source) => source.gx()).WhereNotNullArray();
+		}
+
+		public x1i2 GetDocumentSource(DocumentPath path)
+		{
+			return null;
+		}
+
+		public void SetEnabled(bool enabled)
+		{
+		}
+	}
+
+	private class TraceDocumentProvider : FileSystemBase, IFileSystemService, IDisposable
+	{
+		private ff12 traceFile;
+
+		private readonly Dictionary<string, wt92> files = new Dictionary<string, wt92>();
+
+		public TraceDocumentProvider(ff12 file)
+		{
+			traceFile = file;
+			for (int i = 0; i < traceFile.hi2(); i++)
+			{
+				wt92 entry = traceFile.gi(i);
+				if (entry != null)
+				{
+					files[entry.axk2.FullPath] = entry;
+				}
+			}
+		}
+
+		public void DeleteFile(string path, LayoutMode mode = LayoutMode.Default)
+		{
+			throw new NotSupportedException();
+		}
+
+		public void Dispose()
+		{
+		}
+
+		public bool Exists2(string path)
+		{
+			return files.ContainsKey(path);
+		}
+
+		public string ReadText(string path)
+		{
+			// Returns the path string itself, not file contents.
+			return path;
+		}
+
+		public IFileHandle OpenFile(DocumentPath path)
+		{
+			wt92 value;
+			// Lookup is by FullPath only. If two entries share a full path, the later one replaces
+			// the earlier one in the constructor.
+			if (files.TryGetValue(path.FullPath, out value))
+			{
+				return new TraceDocument(path, value);
+			}
+			return null;
+		}
+
+		public void MoveFile(string source, string destination)
+		{
+			throw new NotSupportedException();
+		}
+
+		public IItemsProvider2 GetFolder(DocumentPath path)
+		{
+			throw new NotSupportedException();
+		}
+
+		private class TraceDocument : IFileHandle, IDisposable, IHashableFile
+		{
+			private readonly DocumentPath path;
+			private readonly wt92 entry;
+			public DocumentPath Path => path;
+
+			public TraceDocument(DocumentPath path, wt92 entry)
+			{
+				this.path = path;
+				this.entry = entry;
+			}
+
+			/// <summary>
+			/// A document exists only when its contents were packaged into the trace.
+			/// </summary>
+			public bool Exists => entry.cil2 != null;
+
+			public bool IsReadOnly => true;
+
+			public DateTime LastWriteTime => DateTime.MinValue;
+
+			public Enum Kind => DocumentStateEnum.Packaged;
+
+			public byte[] ComputeHash()
+			{
+				return entry.zdp?.qe();
+			}
+
+			public Stream Open(FileAccessMode mode)
+			{
+				// Only mode 0 (read) is allowed. The stream is created non-writable over the
+				// packaged bytes.
+				if (mode != 0)
+				{
+					throw new NotSupportedException();
+				}
+				if (entry.cil2 == null)
+				{
+					throw new System.IO.FileNotFoundException();
+				}
+				return new MemoryStream(entry.cil2, false);
+			}
+
+			public void UseNewPath(string newPath)
+			{
+				throw new NotSupportedException();
+			}
+
+			public void Dispose()
+			{
+			}
+		}
+	}
+}
+public class TracepointSchemaFactory : dqn2
+{
+	public ke22 CreateDecoder(ref MemoryChunk chunk, v2h.oic context)
+	{
+		return null;
+	}
+
+	public hok2 ReadSchema(ref MemoryChunk chunk, v2h.oic context)
+	{
+		// An empty chunk and a leading 0 byte both mean no schema. 1 is read from the chunk, 2
+		// gives an empty schema, and any other value throws.
+		if (chunk.pyu1() < 1)
+		{
+			return null;
+		}
+		byte b = chunk.hhm();
+		if (b == 0)
+		{
+			return null;
+		}
+		if (b == 1)
+		{
+			return PathHelper.osg1(ref chunk, context);
+		}
+		if (b != 2)
+		{
+			throw new Exception("Unsupported tracepoint schema format: " + b);
+		}
+		return new zl81();
+	}
+}

@@ -1,0 +1,12 @@
+using Avalonia;
+using Avalonia.Controls;
+
+namespace Dravidor.GUI.Portable.Controls.Basic
+{
+    /// <summary>
+    /// Separate type so styles can select hover buttons.
+    /// </summary>
+    public class HoverButton : Button
+    {
+    }
+}

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Specialized;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Dravidor.Core.Tools;
+
+namespace Dravidor.GUI.Portable.Controls.Basic
+{
+    public class ToolBar : Panel
+    {
+        public static readonly StyledProperty<Thickness> PaddingProperty =
+            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(Padding), affectsMeasure: true, affectsArrange: true);
+
+        public static readonly StyledProperty<Thickness> ItemPaddingProperty =
+            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(ItemPadding), affectsMeasure: true, affectsArrange: true);
+
+        public static readonly StyledProperty<Thickness> ItemMarginProperty =
+            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(ItemMargin), affectsMeasure: true, affectsArrange: true);
+
+        public static readonly AttachedProperty<double> AutoStretchWeightProperty =
+            AvaloniaProperty.RegisterAttached<ToolBar, Visual, double>("AutoStretchWeight", 0);
+
+        double _TotalAutoStretchWeight, _RemainingAutoStretchBudget;
+
+        public Thickness Padding
+        {
+            get => GetValue(PaddingProperty);
+            set => SetValue(PaddingProperty, value);
+        }
+
+        public Thickness ItemPadding
+        {
+            get => GetValue(ItemPaddingProperty);
+            set => SetValue(ItemPaddingProperty, value);
+        }
+
+        public Thickness ItemMargin
+        {
+            get => GetValue(ItemMarginProperty);
+            set => SetValue(ItemMarginProperty, value);
+        }
+
+        protected override void ChildrenChanged(object a2, NotifyCollectionChangedEventArgs a3)
+        {
+            // Only added children get a theme; the null guard covers removals, where NewItems is
+            // null.
+            foreach (var item in a3.NewItems.EnsureNotNull())
+            {
+                // ToggleButton is checked before Button, so toggles get the toggle theme rather
+                // than the plain button one.
+                if (item is ToggleButton)
+                    ((ToggleButton)item)[!ThemeProperty] = new DynamicResourceExtension("ToolbarToggleButton");
+                else if (item is Button)
+                    ((Button)item)[!ThemeProperty] = new DynamicResourceExtension("ToolBarButton");
+            }
+
+            base.ChildrenChanged(a2, a3);
+        }
+
+        public static double GetAutoStretchWeight(Visual a1)
+        {
+            return a1.GetValue(AutoStretchWeightProperty);
+        }
+
+        public static void SetAutoStretchWeight(Visual a1, double a2)
+        {
+            a1.SetValue(AutoStretchWeightProperty, a2);
+        }
+
+        /// <summary>
+        /// Each child is measured with the full available size, and the toolbar always asks for the
+        /// whole available width.
+        /// </summary>
+        protected override Size MeasureOverride(Size a2)
+        {
+            double maxHeight = 0;
+            double totalStretch = 0;
+            var padding = Padding;
+            var itemPadding = ItemPadding;
+            var itemMargin = ItemMargin;
+            double desiredWidth = padding.HorizontalSum();
+            foreach (Control c in Children)
+            {
+                c.Measure(a2);
+                maxHeight = Math.Max(c.DesiredSize.Height, maxHeight);
+                desiredWidth += c.DesiredSize.Width + itemPadding.HorizontalSum() + itemMargin.HorizontalSum();
+                // Every child with a positive weight counts as one, so the stored total is a count
+                // of stretchable children, not the sum of their weights.
+                if (GetAutoStretchWeight(c) > 0)
+                    totalStretch++;
+            }
+
+            _TotalAutoStretchWeight = totalStretch;
+            // Spare width left for stretching; it goes negative when children overflow, and then
+            // no stretching is applied.
+            _RemainingAutoStretchBudget = a2.Width - desiredWidth;
+
+            // Height is the tallest child, rounded, plus the vertical padding, item padding and
+            // item margin.
+            return new Size(a2.Width, Math.Round(maxHeight) + Padding.VerticalSum() + ItemPadding.VerticalSum()
+                                                           + ItemMargin.VerticalSum());
+        }
+
+        protected override Size ArrangeOverride(Size a2)
+        {
+            Thickness padding = Padding, itemPadding = ItemPadding, itemMargin = ItemMargin;
+            double currOffsetH = padding.Left;
+            double availInnerHeight = a2.Height - padding.VerticalSum() - itemMargin.VerticalSum();
+            bool centerLine = false;
+            foreach (Control c in Children)
+        {
+                var desiredSize = c.DesiredSize;
+                double stretch = GetAutoStretchWeight(c);
+                // With a budget of 100 and two stretchable children of weight 1, each child gains
+                // 50.
+                if (stretch > 0 && _TotalAutoStretchWeight > 0 && _RemainingAutoStretchBudget > 0)
+                {
+                    double increase = _RemainingAutoStretchBudget * (stretch / _TotalAutoStretchWeight);
+                    desiredSize = new Size(desiredSize.Width + increase,
+                        desiredSize.Height);
+                }
+
+                Rect rect;
+                // centerLine is always false here, so every child takes the full inner height.
+                if (centerLine)
+                    rect = new Rect(currOffsetH + itemMargin.Left, padding.Top + itemMargin.Top +
+                        (int)((availInnerHeight - Math.Round(desiredSize.Height) - itemPadding.VerticalSum()) / 2),
+                        Math.Round(desiredSize.Width) + itemPadding.HorizontalSum(),
+                        Math.Round(desiredSize.Height) + itemPadding.VerticalSum());
+                else
+                    rect = new Rect(currOffsetH + itemMargin.Left, padding.Top + itemMargin.Top,
+                        Math.Round(desiredSize.Width) + itemPadding.HorizontalSum(), a2.Height - padding.VerticalSum() - itemMargin.VerticalSum());
+                c.Arrange(rect);
+                // Truncating to int keeps items on whole-pixel offsets, so a width of 20.4 plus 4
+                // of padding advances by 24.
+                currOffsetH += (int)(Math.Round(desiredSize.Width) + itemPadding.HorizontalSum() + itemMargin.HorizontalSum());
+            }
+
+            return a2;
+        }
+    }
+}
+
+internal static class ThicknessExtensions
+{
+    public static double VerticalSum(this Avalonia.Thickness a1)
+    {
+        return a1.Top + a1.Bottom;
+    }
+
+    public static double HorizontalSum(this Avalonia.Thickness a1)
+    {
+        return a1.Left + a1.Right;
+    }
+}

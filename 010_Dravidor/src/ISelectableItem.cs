@@ -1,0 +1,7 @@
+/// <summary>
+/// Bindings only see IsSelected changes if implementers raise PropertyChanged for them.
+/// </summary>
+public interface ISelectableItem : IEditableText, IEditableItem, System.ComponentModel.INotifyPropertyChanged
+{
+	bool IsSelected { get; set; }
+}
