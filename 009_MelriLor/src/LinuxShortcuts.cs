@@ -6,7 +6,8 @@ using MelriLor.Shared;
 
 static class LinuxShortcuts
 {
-    const string SymlinkFolder = "/usr/bin";
+    // A field rather than a constant so that tests can point it at a folder of their own.
+    internal static string SymlinkFolder = "/usr/bin";
 
     static void CreateLinuxDesktop(InstallableProductSummary product,string executableFullPath,string folder)
     {
@@ -97,12 +98,38 @@ static class LinuxShortcuts
     {
     }
 
+    // The folders match those used at install time for each mode.
+    static string[] GetShortcutFolders(bool install_for_all_users) => install_for_all_users ? new[]{LinuxShortcutPaths.SystemApplicationsDirectory} : new[]{LinuxShortcutPaths.UserApplicationsDirectory,LinuxShortcutPaths.DesktopDirectory};
+
+    /// <summary>
+    /// Removes what CreateShortcuts made for the mode, as the uninstall script does: the launchers
+    /// in the mode's folders and, for all users, the symlink. Missing files are skipped.
+    /// </summary>
+    public static void RemoveShortcuts(InstallableProductSummary product,bool install_for_all_users)
+    {
+        foreach(var folder in GetShortcutFolders(install_for_all_users))
+        {
+            var desktopPath=folder + "/" + product.ProductName + ".desktop";
+            if(File.Exists(desktopPath))
+            {
+                Console.WriteLine("Removing "+desktopPath+"...");
+                File.Delete(desktopPath);
+            }
+        }
+        string symlinkPath=Path.Combine(SymlinkFolder,product.ExeSymlinkName);
+        // LinkTarget also finds a link whose target is gone, which File.Exists does not.
+        if(install_for_all_users && new FileInfo(symlinkPath).LinkTarget!=null)
+        {
+            Console.WriteLine("Removing "+symlinkPath+"...");
+            File.Delete(symlinkPath);
+        }
+    }
+
     public static void WriteUninstallScript(InstallableProductSummary product,string targetPath,bool install_for_all_users)
     {
         if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
-            // The folders match those used at install time for each mode.
-            string[] folders = install_for_all_users ? new[]{LinuxShortcutPaths.SystemApplicationsDirectory} : new[]{LinuxShortcutPaths.UserApplicationsDirectory,LinuxShortcutPaths.DesktopDirectory};
+            string[] folders = GetShortcutFolders(install_for_all_users);
             var script=new StringWriter();
             script.WriteLine("#!/bin/sh");
             foreach(var folder in folders)

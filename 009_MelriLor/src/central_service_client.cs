@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Linq;
+using IClientNamedPipe = IStreamSource;
 
 /// <summary>
 /// Owns the raw handle. Close and Dispose both release it, so only one of them should be called.

@@ -20,6 +20,7 @@ namespace MelriLor
 
   public partial class SimpleSplashScreen : UserControl
   {
+    [AvaloniaHotReload]
     public SimpleSplashScreen()
     {
       this.InitializeComponent();
@@ -31,12 +32,21 @@ namespace MelriLor
 
     public LaunchController Launcher { get; } = new LaunchController(false);
 
-    public string VersionText
+    /// <summary>
+    /// This is the version shown on the splash screen.
+    /// </summary>
+    public string VersionText => $"version {BuildInfo.BuildVersion}";
+
+    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
     {
-      get
+      base.OnAttachedToVisualTree(e);
+      // The job file is optional, so the icon is only set when a job exists and names a
+      // non-empty file, resolved against the app folder.
+      var settings = InstallJobManager.FindOptionalJob(AppContext.BaseDirectory);
+      if (settings?.ApplicationIconFile is {Length: >0} f && TopLevel.GetTopLevel(this) is Window window)
       {
-        var version = typeof(SimpleSplashScreen).Assembly.GetName().Version;
-        return $"version {version.Major}.{version.Minor}";
+        //On Linux the app icon does not seem to work without an explicit call, at least for XFCE
+        window.Icon = new (System.IO.Path.Combine(AppContext.BaseDirectory, f));
       }
     }
   }

@@ -42,6 +42,11 @@ public class InstallationJob : INotifyPropertyChanged
 	private bool _CreateShortSymlink;
 	public bool CreateShortSymlink { get => _CreateShortSymlink; set { _CreateShortSymlink = value; OnPropertyChanged(nameof(CreateShortSymlink)); } }
 
+	/// <summary>
+	/// The icon file, relative to the application folder, that the splash window shows.
+	/// </summary>
+	public string ApplicationIconFile { get; set; }
+
 	public event PropertyChangedEventHandler PropertyChanged;
 	private void OnPropertyChanged(string name) { PropertyChanged?.Invoke(this, new(name)); }
 	
