@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using DravidorDevTools.FileFormats;
+using Xunit;
+
+public class PluralizerTests
+{
+	[Fact]
+	public void PutsTheNounInTheRightNumber()
+	{
+		Assert.Equal("1 file", Pluralizer.Pluralize(1, "file", Pluralizer.CountFormat.Default));
+		Assert.Equal("3 stack frames", Pluralizer.Pluralize(3, "stack frame", Pluralizer.CountFormat.Default));
+		Assert.Equal("2 entries", Pluralizer.Pluralize(2, "entry", Pluralizer.CountFormat.Default));
+		Assert.Equal("1,500 matches", Pluralizer.Pluralize(1500, "match", Pluralizer.CountFormat.Default));
+		Assert.Equal("1500 matches", Pluralizer.Pluralize(1500, "match", Pluralizer.CountFormat.Compact));
+		Assert.Null(Pluralizer.Pluralize(0, "project", Pluralizer.CountFormat.OmitZero));
+	}
+
+	[Fact]
+	public void SplitsAtTheSeparatorOrFallsBack()
+	{
+		Assert.Equal(new KeyValuePair<string, string>("a.b", "txt"), Pluralizer.SplitAtLast("a.b.txt", '.', "a.b.txt", null));
+		Assert.Equal(new KeyValuePair<string, string>("open", "x y"), Pluralizer.SplitAtFirst("open x y", ' ', "open x y", null));
+		Assert.Equal(new KeyValuePair<string, string>("probe", null), Pluralizer.SplitAtFirst("probe", ' ', "probe", null));
+		Assert.Equal("Move Up", Pluralizer.SubstringAfterLast("Edit/Move Up", '/', "Edit/Move Up"));
+		Assert.Equal("Parse XML File", Pluralizer.SplitCamelCase("ParseXMLFile"));
+		Assert.Equal("1.5 KB", Pluralizer.FormatSize(1536, true));
+	}
+}
+
+public class JsonTests
+{
+	[Fact]
+	public void ParsesLooksUpAndFormatsBack()
+	{
+		var text = "{\"model\":\"m1\",\"usage\":{\"prompt_tokens\":12},\"choices\":[{\"text\":\"a\\n\\\"b\\\"\"}],\"ok\":true,\"t\":0.5,\"none\":null}";
+		var root = (JSONObject.Dictionary)JsonParser.Parse(text);
+		Assert.Equal(12, ((JSONObject.Int)root.TryLookupByPath("usage.prompt_tokens")).Value);
+		Assert.Equal("a\n\"b\"", ((JSONObject.String)root.TryLookupByPath("choices.0.text")).Value);
+		Assert.Null(root.TryLookupByPath("usage.missing.deeper"));
+		Assert.Equal("m1", root.TryGetString("model"));
+		Assert.Equal(text, root.Format(JSONObject.FormatFlags.Compact));
+		Assert.Equal(root.Format(), JsonParser.Parse(root.Format()).Format());
+	}
+
+	[Fact]
+	public void RejectsMalformedText()
+	{
+		Assert.Throws<FormatException>(() => JsonParser.Parse("{\"a\":1,}"));
+		Assert.Throws<FormatException>(() => JsonParser.Parse("[1 2]"));
+		Assert.Throws<FormatException>(() => JsonParser.Parse("\"open"));
+	}
+}
+
+public class ConfigSerializerTests
+{
+	public class Snapshot
+	{
+		public string Name;
+		public List<int> Values = new List<int>();
+	}
+
+	[Fact]
+	public void SavesAndLoadsBack()
+	{
+		var dir = Path.Combine(Path.GetTempPath(), "GardaTecTests-" + Guid.NewGuid().ToString("N"));
+		try
+		{
+			var file = Path.Combine(dir, "sub", "snapshot.xml");
+			ConfigSerializer.Save(new Snapshot { Name = "ws", Values = { 1, 2 } }, file, Array.Empty<Type>());
+			var loaded = ConfigSerializer.Load<Snapshot>(file);
+			Assert.Equal("ws", loaded.Name);
+			Assert.Equal(new[] { 1, 2 }, loaded.Values);
+			Assert.False(File.Exists(file + ".tmp"));
+		}
+		finally
+		{
+			if (Directory.Exists(dir))
+				Directory.Delete(dir, true);
+		}
+	}
+}
+
+public class DisposeHelperTests
+{
+	class Counter : IDisposable
+	{
+		public int Disposed;
+		public void Dispose() => Disposed++;
+	}
+
+	[Fact]
+	public void DisposesOnceAndReplacesFields()
+	{
+		int runs = 0;
+		var handle = new DisposeHelper(() => runs++);
+		handle.Dispose();
+		handle.Dispose();
+		Assert.Equal(1, runs);
+
+		var first = new Counter();
+		var second = new Counter();
+		var field = first;
+		DisposeHelper.Replace(ref field, second);
+		DisposeHelper.Replace(ref field, second);
+		Assert.Equal(1, first.Disposed);
+		Assert.Equal(0, second.Disposed);
+		DisposeHelper.Dispose(ref field);
+		Assert.Null(field);
+		Assert.Equal(1, second.Disposed);
+	}
+}
