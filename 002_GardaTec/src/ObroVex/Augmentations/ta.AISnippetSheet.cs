@@ -4,10 +4,7 @@ using System.Text.RegularExpressions;
 using System.Security.AccessControl;
 using System.Collections.Concurrent;
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
 using Dravidor.Core.Tools;
-using DravidorDevTools.CoreTools;
-using ObroVex.Constants;
 using System.Resources;
 
 namespace ObroVex.Augmentations
