@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Dravidor.GUI.Portable.Controls;
+using Dravidor.GUI.Portable.Converters;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Data.Converters;
+using Avalonia.Data;
+using Avalonia.Controls.Templates;
 
 [EditorBrowsable(EditorBrowsableState.Never)]
 public partial class XamlNamespaceProviders
@@ -18,7 +24,7 @@ public partial class XamlNamespaceProviders
     /// </summary>
     public static unsafe void PopulateCommonResources(IServiceProvider serviceProvider, ResourceDictionary resources)
     {
-        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { CommonNamespaceProvider.Instance }, "avares://BradaVel/Common/Common.axaml");
+        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { CommonNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Common/Common.axaml");
         // The dictionary passed in becomes the root, so every entry below lands in the caller's
         // instance.
         context.RootObject = resources;
@@ -57,7 +63,7 @@ public partial class XamlNamespaceProviders
     /// </summary>
     public static unsafe void PopulateConstantsResources(IServiceProvider serviceProvider, ResourceDictionary resources)
     {
-        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConstantsNamespaceProvider.Instance }, "avares://BradaVel/Common/Constants.axaml");
+        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConstantsNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Common/Constants.axaml");
         context.RootObject = resources;
         context.gld2 = resources;
         var root = resources;
@@ -108,7 +114,7 @@ public partial class XamlNamespaceProviders
     /// </summary>
     public static unsafe void PopulateConvertersResources(IServiceProvider serviceProvider, ResourceDictionary resources)
     {
-        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConvertersNamespaceProvider.Instance }, "avares://BradaVel/Converters/Converters.axaml");
+        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConvertersNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Converters/Converters.axaml");
         context.RootObject = resources;
         context.gld2 = resources;
         var root = resources;
@@ -180,7 +186,7 @@ public partial class XamlNamespaceProviders
     /// </summary>
     public static unsafe void PopulateSettingsGroupBoxTheme(IServiceProvider serviceProvider, ResourceDictionary resources)
     {
-        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { SettingsGroupBoxResourcesUri.Instance }, "avares://BradaVel/Controls/Specialized/SettingsGroupBox.axaml");
+        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { SettingsGroupBoxResourcesUri.Instance }, "avares://DravidorPortableGUI/Controls/Specialized/SettingsGroupBox.axaml");
         context.RootObject = resources;
         context.gld2 = resources;
         var root = resources;
@@ -204,7 +210,7 @@ public partial class XamlNamespaceProviders
     /// </summary>
     public static unsafe void PopulateListEditorTemplates(IServiceProvider serviceProvider, ResourceDictionary resources)
     {
-        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { EmptyXmlNamespaceProvider.Instance }, "avares://BradaVel/Lists/ListEditorTemplates.axaml");
+        XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { EmptyXmlNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Lists/ListEditorTemplates.axaml");
         context.RootObject = resources;
         context.gld2 = resources;
         var root = resources;
@@ -286,15 +292,15 @@ public partial class XamlNamespaceProviders
             // Project prefixes point into this assembly. Moving a control to another namespace
             // means updating its entry here and every markup use of the prefix.
             namespaces.Add("SpecializedPortableControls",
-                new[] { CreateNamespaceInfo("Dravidor.GUI.Portable.Controls.Specialized", "BradaVel") });
+                new[] { CreateNamespaceInfo("Dravidor.GUI.Portable.Controls.Specialized", "DravidorPortableGUI") });
 
-            namespaces.Add("BasicControls", new[] { CreateNamespaceInfo("Dravidor.GUI.Portable.Controls.Basic", "BradaVel") });
+            namespaces.Add("BasicControls", new[] { CreateNamespaceInfo("Dravidor.GUI.Portable.Controls.Basic", "DravidorPortableGUI") });
 
             // "local" covers only the advanced editor auxiliary controls, not the whole project.
             namespaces.Add("local",
                 new[]
                 {
-                    CreateNamespaceInfo("Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls", "BradaVel")
+                    CreateNamespaceInfo("Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls", "DravidorPortableGUI")
                 });
 
             return namespaces;
@@ -342,5 +348,328 @@ public partial class XamlNamespaceProviders
         {
             return new AvaloniaXamlIlXmlNamespaceInfo { ClrNamespace = clrNamespace, ClrAssemblyName = assemblyName };
         }
+
+        /// <summary>
+        /// The common prefixes, with "local" pointing at the advanced editor controls.
+        /// </summary>
+        public IReadOnlyDictionary<string, IReadOnlyList<AvaloniaXamlIlXmlNamespaceInfo>> XmlNamespaces
+        {
+            get
+            {
+                if (cachedXmlNamespaces == null)
+                {
+                    var namespaces = new Dictionary<string, IReadOnlyList<AvaloniaXamlIlXmlNamespaceInfo>>(XmlNamespaceProvider.Instance.XmlNamespaces);
+                    namespaces["local"] = new[] { CreateNamespaceInfo("Dravidor.GUI.Portable.AdvancedEditor", "DravidorPortableGUI") };
+                    cachedXmlNamespaces = namespaces;
+                }
+                return cachedXmlNamespaces;
+            }
+        }
+
+        static AdvancedEditorNamespaceProvider()
+        {
+            AdvancedEditorProvider = new AdvancedEditorNamespaceProvider();
+        }
     }
+
+    private partial class ConverterFactories
+    {
+        /// <summary>
+        /// Each factory returns a new converter on every call, so per-instance settings are never
+        /// shared between consumers. Only the template builders use the service provider.
+        /// </summary>
+        public static object CreateBoolToVisibility(IServiceProvider serviceProvider)
+        {
+            return new BoolToVisibilityConverter { VisibleWhenTrue = false, CollapsedOtherwise = false };
+        }
+
+        public static object CreateMultiVisibility(IServiceProvider serviceProvider)
+        {
+            return new MultiVisibilityConverter();
+        }
+
+        public static object CreateMultiVisibilityFirstOrAllOthersMatch(IServiceProvider serviceProvider)
+        {
+            return new MultiVisibilityConverter { ConversionMode = MultiVisibilityConverter.MultiVisibilityMode.FirstOrAllOthersMatch };
+        }
+
+        public static object CreateMultiVisibilityFirstAndAnyOthersMatch(IServiceProvider serviceProvider)
+        {
+            return new MultiVisibilityConverter { ConversionMode = MultiVisibilityConverter.MultiVisibilityMode.FirstAndAnyOthersMatch };
+        }
+
+        public static object CreateObjectToVisibilityWhenNull(IServiceProvider serviceProvider)
+        {
+            return new ObjectToVisibilityConverter { VisibleWhenNull = true };
+        }
+
+        public static object CreateObjectToVisibilityWhenNotNull(IServiceProvider serviceProvider)
+        {
+            return new ObjectToVisibilityConverter { VisibleWhenNull = false };
+        }
+
+        public static object CreateStringToVisibility(IServiceProvider serviceProvider)
+        {
+            return new StringToVisibilityConverter();
+        }
+
+        public static object CreateStringToVisibilityInverted(IServiceProvider serviceProvider)
+        {
+            return new StringToVisibilityConverter { MatchMode = StringToVisibilityConverterMode.Inverted };
+        }
+
+        public static object CreateStringToVisibilityList(IServiceProvider serviceProvider)
+        {
+            return new StringToVisibilityConverter { MatchMode = StringToVisibilityConverterMode.List };
+        }
+
+        public static object CreateBoolToOpacity(IServiceProvider serviceProvider)
+        {
+            return new BoolToOpacityConverter();
+        }
+
+        public static object CreateBoolToOpacityInverted(IServiceProvider serviceProvider)
+        {
+            return new BoolToOpacityConverter { Invert = true };
+        }
+
+        public static object CreateObjectToOpacity(IServiceProvider serviceProvider)
+        {
+            return new ObjectToOpacityConverter();
+        }
+
+        public static object CreateObjectToBoolTrueWhenNull(IServiceProvider serviceProvider)
+        {
+            return new ObjectToBoolConverter { TrueWhenNull = true };
+        }
+
+        public static object CreateObjectToBoolTreatEmptyAsNull(IServiceProvider serviceProvider)
+        {
+            // This differs from CreateObjectToBoolTrueWhenNull only by TreatEmptyStringAsNull.
+            return new ObjectToBoolConverter { TrueWhenNull = true, TreatEmptyStringAsNull = true };
+        }
+
+        public static object CreateObjectToBoolFalseWhenNull(IServiceProvider serviceProvider)
+        {
+            return new ObjectToBoolConverter { TrueWhenNull = false };
+        }
+
+        public static object CreateStringToBool(IServiceProvider serviceProvider)
+        {
+            return new StringToBoolConverter();
+        }
+
+        public static object CreateStringToBoolList(IServiceProvider serviceProvider)
+        {
+            // StringToBoolConverter takes its match mode from StringToVisibilityConverterMode, so
+            // adding or changing a mode there affects both converters.
+            return new StringToBoolConverter { MatchMode = StringToVisibilityConverterMode.List };
+        }
+
+        public static object CreateStringToBoolInverted(IServiceProvider serviceProvider)
+        {
+            return new StringToBoolConverter { MatchMode = StringToVisibilityConverterMode.Inverted };
+        }
+
+        public static object CreateHexNumber(IServiceProvider serviceProvider)
+        {
+            return new HexNumberConverter();
+        }
+
+        public static object CreateHexNumberDecimalRounding(IServiceProvider serviceProvider)
+        {
+            // This differs from CreateHexNumber only by UseDecimalForRoundValues.
+            return new HexNumberConverter { UseDecimalForRoundValues = true };
+        }
+
+        public static object CreateBoolInverter(IServiceProvider serviceProvider)
+        {
+            return new BoolInverter();
+        }
+
+        public static object CreateBoolToText(IServiceProvider serviceProvider)
+        {
+            return new BoolToTextConverter();
+        }
+
+        public static object CreateConditionalBrushSelector(IServiceProvider serviceProvider)
+        {
+            return new ConditionalBrushSelector();
+        }
+
+        public static object CreateConditionalObjectSelector(IServiceProvider serviceProvider)
+        {
+            return new ConditionalObjectSelector();
+        }
+
+        public static object CreateConditionalObjectSelectorNullCheck(IServiceProvider serviceProvider)
+        {
+            // This differs from CreateConditionalObjectSelector only by CheckForNull.
+            return new ConditionalObjectSelector { CheckForNull = true };
+        }
+
+        public static object CreateCollectionToVisibilityWhenEmpty(IServiceProvider serviceProvider)
+        {
+            return new CollectionToVisibilityConverter { VisibleWhenEmpty = true };
+        }
+
+        public static object CreateCollectionToVisibilityWhenNotEmpty(IServiceProvider serviceProvider)
+        {
+            return new CollectionToVisibilityConverter { VisibleWhenEmpty = false };
+        }
+
+        public static object CreateEnumValueTemplate(IServiceProvider serviceProvider)
+        {
+            // The item and name scope are ignored. Each call builds a new TextBlock, and the item
+            // reaches it only as the DataContext that the hosting control assigns.
+            return new FuncDataTemplate<object>((item, nameScope) => (Control)BuildEnumValueTextBlock(serviceProvider));
+        }
+
+        public static object BuildEnumValueTextBlock(IServiceProvider serviceProvider)
+        {
+            var textBlock = new TextBlock();
+            // The resource is looked up each time the template builds a control, using the service
+            // provider captured when the template was created. If the resource found is not an
+            // IValueConverter, the cast throws InvalidCastException.
+            var converter = (IValueConverter)new StaticResourceExtension("EnumValueConverter").ProvideValue(serviceProvider);
+            // The binding has no Path, so it targets the DataContext itself and the converter
+            // receives the whole item.
+            textBlock.Bind(TextBlock.TextProperty, new Binding { Converter = converter });
+            return textBlock;
+        }
+
+        public static object CreateEnumNameTemplate(IServiceProvider serviceProvider)
+        {
+            return new FuncDataTemplate<object>((item, nameScope) => (Control)BuildEnumNameTextBlock(serviceProvider));
+        }
+
+        public static object BuildEnumNameTextBlock(IServiceProvider serviceProvider)
+        {
+            var textBlock = new TextBlock();
+            // This uses the same "EnumValueConverter" key as BuildEnumValueTextBlock, so both
+            // templates render identical text for the same item.
+            var converter = (IValueConverter)new StaticResourceExtension("EnumValueConverter").ProvideValue(serviceProvider);
+            textBlock.Bind(TextBlock.TextProperty, new Binding { Converter = converter });
+            return textBlock;
+        }
+
+        public static object CreateLengthTransformer(IServiceProvider serviceProvider)
+        {
+            return new LengthTransformer();
+        }
+
+        public static object CreateEnumToBrush(IServiceProvider serviceProvider)
+        {
+            return new EnumToBrushConverter();
+        }
+
+        public static object CreateStringToFontWeight(IServiceProvider serviceProvider)
+        {
+            return new StringToFontWeightConverter();
+        }
+
+        public static object CreateBoolToFontWeight(IServiceProvider serviceProvider)
+        {
+            return new BoolToFontWeightConverter();
+        }
+
+        public static object CreateEnumValueConverter(IServiceProvider serviceProvider)
+        {
+            return new EnumValueConverter();
+        }
+
+        public static object CreateEnumValueFetcher(IServiceProvider serviceProvider)
+        {
+            return new EnumValueFetcher();
+        }
+
+        public static object CreateConverterTemplate(IServiceProvider serviceProvider)
+        {
+            return new FuncDataTemplate<object>((item, nameScope) => (Control)BuildEnumValueTextBlock(serviceProvider));
+        }
+
+        public static object CreateVisibleWhenTrueConverter(IServiceProvider serviceProvider)
+        {
+            return new BoolToVisibilityConverter { VisibleWhenTrue = true };
+        }
+
+        public static object CreateVisibleWhenFalseConverter(IServiceProvider serviceProvider)
+        {
+            return new BoolToVisibilityConverter { VisibleWhenTrue = false };
+        }
+
+        public static object CreateCollapsedVisibilityConverter(IServiceProvider serviceProvider)
+        {
+            return new BoolToVisibilityConverter { VisibleWhenTrue = true, CollapsedOtherwise = false };
+        }
+    }
+
+
+    /// <summary>
+    /// The constants' deferred entries: the boolean lists that choice lists bind to, the frames of
+    /// the progress icon and the delete button of editable lists.
+    /// </summary>
+    private static class ConstantsFactories
+    {
+        public static object CreateBooleanList(IServiceProvider serviceProvider) => new[] { true, false };
+
+        public static object CreateReversedBooleanList(IServiceProvider serviceProvider) => new[] { false, true };
+
+        /// <summary>Eight frames of a spinning arc, one every 100 ms.</summary>
+        public static object CreateProgressAnimation(IServiceProvider serviceProvider)
+        {
+            var animation = new Dravidor.GUI.Portable.Controls.RuleBased.AnimatedImageCollection { Interval = 100 };
+            for (int i = 0; i < 8; i++)
+            {
+                double a0 = i * Math.PI / 4, a1 = a0 + Math.PI * 1.25;
+                var figure = new PathFigure { StartPoint = new Point(8 + 6 * Math.Cos(a0), 8 + 6 * Math.Sin(a0)), IsClosed = false };
+                figure.Segments.Add(new ArcSegment { Point = new Point(8 + 6 * Math.Cos(a1), 8 + 6 * Math.Sin(a1)), Size = new Size(6, 6), IsLargeArc = true, SweepDirection = SweepDirection.Clockwise });
+                var geometry = new PathGeometry();
+                geometry.Figures.Add(figure);
+                var group = new DrawingGroup();
+                group.Children.Add(new GeometryDrawing { Geometry = new RectangleGeometry(new Rect(0, 0, 16, 16)), Brush = Brushes.Transparent });
+                group.Children.Add(new GeometryDrawing { Geometry = geometry, Pen = new Pen(Brushes.SteelBlue, 2) });
+                animation.Images.Add(new DrawingImage(group));
+            }
+            return animation;
+        }
+
+        /// <summary>A small button that deletes the item it stands beside, through the item's DeleteItem command.</summary>
+        public static object CreateComboBoxTemplate(IServiceProvider serviceProvider)
+        {
+            return new FuncDataTemplate<object>((item, nameScope) =>
+            {
+                var button = new Button { Content = "\u2715", Padding = new Thickness(3, 0, 3, 0), Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
+                button.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+                return button;
+            });
+        }
+    }
+
+    /// <summary>The settings group box theme, as Controls/Specialized/SettingsGroupBox.axaml defines it.</summary>
+    private static class SettingsGroupBoxThemeFactories
+    {
+        public static object CreateSettingsGroupBoxTheme(IServiceProvider serviceProvider)
+        {
+            var resources = (ResourceDictionary)Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(new Uri("avares://DravidorPortableGUI/Controls/Specialized/SettingsGroupBox.axaml"));
+            return resources[typeof(SettingsGroupBox)];
+        }
+    }
+
+    /// <summary>The string list editing template, as Lists/ListEditorTemplates.axaml defines it.</summary>
+    private static class ListEditorStringResourcesUri
+    {
+        public static object CreateDataTemplate(IServiceProvider serviceProvider)
+        {
+            return new Dravidor.GUI.Portable.Lists.ListEditorTemplates().Values.OfType<IDataTemplate>().First();
+        }
+    }
+
+    // The namespace maps each hand-built dictionary passes to its build context; the prefixes are
+    // the same for all of them.
+    internal class CommonNamespaceProvider : XmlNamespaceProvider { }
+    internal class ConstantsNamespaceProvider : XmlNamespaceProvider { }
+    internal class ConvertersNamespaceProvider : XmlNamespaceProvider { }
+    internal class SettingsGroupBoxResourcesUri : XmlNamespaceProvider { }
+    internal class EmptyXmlNamespaceProvider : XmlNamespaceProvider { }
 }
