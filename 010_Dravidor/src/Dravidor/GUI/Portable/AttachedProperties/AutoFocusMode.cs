@@ -19,5 +19,11 @@ namespace Dravidor.GUI.Portable.AttachedProperties
         /// Same as FocusOnLoad, but also select all the text
         /// </summary>
         FocusAndSelectAllOnLoad,
+
+        /// <summary>
+        /// Focuses the element each time it becomes visible, for elements that are loaded hidden
+        /// and shown later (a filter box in a popup, say).
+        /// </summary>
+        WhenVisible,
     }
 }

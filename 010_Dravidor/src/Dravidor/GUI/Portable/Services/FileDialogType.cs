@@ -10,5 +10,9 @@ namespace Dravidor.GUI.Portable.Services
         /// </summary>
         Open,
         Save,
+        /// <summary>
+        /// Picks an existing file to open, as Open does.
+        /// </summary>
+        FileOpen = Open,
     }
 }

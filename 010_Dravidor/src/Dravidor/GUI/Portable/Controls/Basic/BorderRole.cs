@@ -14,5 +14,9 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         IndentedContents,
         SideBar,
         ThemedOverlay,
+        /// <summary>
+        /// The bar at the bottom of a popup, below its list, that holds the popup's own buttons.
+        /// </summary>
+        PopupFooter,
     }
 }

@@ -1,0 +1,40 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+
+namespace Dravidor.GUI.Portable.Controls.Basic
+{
+    /// <summary>
+    /// A 16-pixel icon followed by a text; the icon slot is dropped while there is no image.
+    /// </summary>
+    public class IconLabel : UserControl
+    {
+        public static readonly StyledProperty<IImage> ImageProperty = AvaloniaProperty.Register<IconLabel, IImage>(nameof(Image));
+        public static readonly StyledProperty<string> TextProperty = AvaloniaProperty.Register<IconLabel, string>(nameof(Text));
+
+        readonly Image _image = new Image { Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0), IsVisible = false };
+        readonly TextBlock _text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+
+        public IconLabel()
+        {
+            Content = new DockPanel { Children = { _image, _text } };
+            DockPanel.SetDock(_image, Dock.Left);
+        }
+
+        public IImage Image { get => GetValue(ImageProperty); set => SetValue(ImageProperty, value); }
+        public string Text { get => GetValue(TextProperty); set => SetValue(TextProperty, value); }
+
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            if (change.Property == ImageProperty)
+            {
+                _image.Source = Image;
+                _image.IsVisible = Image != null;
+            }
+            else if (change.Property == TextProperty)
+                _text.Text = Text;
+        }
+    }
+}
