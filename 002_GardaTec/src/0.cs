@@ -968,15 +968,6 @@ public interface IBuildMessageRegexHost
 }
 
 /// <summary>
-/// Serialized enum: add members with new numbers and keep None at zero.
-/// </summary>
-[SerializableEnum]
-public enum ExitReason
-{
-	None = 0,
-}
-
-/// <summary>
 /// Values 0 through 10 are contiguous; append new actions at the end to keep existing numbers.
 /// </summary>
 internal enum WindowAction

@@ -87,6 +87,10 @@ public class CommandNode : ISystematicNode
 		segment = a4;
 	}
 
+	ISystematicNode ISystematicNode.GetParent() => parent;
+	CommandSegment ISystematicNode.GetSegment() => segment;
+	CommandRunner ISystematicNode.GetRunner() => host;
+
 	public string GetPath()
 	{
 		var parts = new List<string>();

@@ -117,7 +117,7 @@ public class CommandRegistry : ICommandRegistry
 			else
 			{
 				// Types with no usable attribute are only reported, not thrown, and yield null.
-				shell?.Report<ExitReason>(null, ExitReason.None, string.Format("{0} does not have a {1}-derived attribute and will be ignored", a2, "CommandTargetAttributeBase"), LogFlags.None);
+				shell?.Log<ExitReason>(null, ExitReason.None, string.Format("{0} does not have a {1}-derived attribute and will be ignored", a2, "CommandTargetAttributeBase"), LogFlags.None);
 				return null;
 			}
 		}

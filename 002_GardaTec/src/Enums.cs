@@ -91,7 +91,7 @@ public enum LayoutMode
     Alternate = 1,
 }
 
-[StoredEnum]
+[SerializableEnum]
 public enum ToggleState
 {
     Disabled = 0,
@@ -251,4 +251,13 @@ public enum ToggleOption
 {
     Disabled = 0,
     Enabled = 1,
+}
+
+/// <summary>
+/// Serialized enum: add members with new numbers and keep None at zero.
+/// </summary>
+[SerializableEnum]
+public enum ExitReason
+{
+	None = 0,
 }

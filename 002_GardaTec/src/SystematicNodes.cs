@@ -1,0 +1,114 @@
+using System;
+using Dravidor.ObjectSystem;
+
+/// <summary>
+/// A node of the command tree that the IDE's objects hang in. Each node knows its parent, its
+/// own step of the command path, and the runner that creates the contexts of its commands.
+/// </summary>
+public interface ISystematicNode
+{
+	ISystematicNode GetParent();
+	CommandSegment GetSegment();
+	CommandRunner GetRunner();
+}
+
+/// <summary>
+/// A node that holds an object (a document, tool window or service) and the nodes below it.
+/// </summary>
+public interface SystematicScope : ISystematicNode
+{
+	SystematicScope AddChild(string name, NodeOptions options = null);
+	ICommandGroup AddTarget(string name, NodeOptions options = null);
+	void Attach(IFocusAware obj);
+	void Detach(IFocusAware obj);
+}
+
+/// <summary>
+/// A node that holds command targets keyed by name.
+/// </summary>
+public interface ICommandGroup : ISystematicNode
+{
+	SystematicScope AddChild(string key, NodeOptions options = null);
+}
+
+/// <summary>
+/// A scope node that can host documents.
+/// </summary>
+public interface DocumentHost : SystematicScope
+{
+}
+
+/// <summary>
+/// The options that a node hands down to the nodes below it, such as the command scope that
+/// routes their key bindings.
+/// </summary>
+public interface NodeOptions
+{
+}
+
+/// <summary>
+/// An object that lives in a node of the command tree.
+/// </summary>
+public interface IFocusAware
+{
+	SystematicScope SystematicNode { get; }
+}
+
+/// <summary>
+/// What changed about the focus or visibility of a document or tool window, or of the state it
+/// shows.
+/// </summary>
+public enum FocusState
+{
+	None = 0,
+	Unchanged,
+	Visible,
+	Focused,
+	Unfocused,
+	IsDeactivated,
+	TrackedStorageMayHaveChanged,
+	ToolchainHasBeenChanged,
+}
+
+/// <summary>
+/// The base of the IDE's documents and services: it attaches itself to its node of the command
+/// tree and detaches when disposed.
+/// </summary>
+public abstract class DocumentHostBase : IFocusAware, IDisposable
+{
+	public SystematicScope SystematicNode { get; }
+
+	protected DocumentHostBase(SystematicScope node)
+	{
+		SystematicNode = node;
+		node?.Attach(this);
+	}
+
+	public virtual void Dispose()
+	{
+		SystematicNode?.Detach(this);
+	}
+}
+
+/// <summary>
+/// An item of a menu tree.
+/// </summary>
+public interface IMenuElement
+{
+}
+
+/// <summary>
+/// Where the command system logs what it finds and reports the exceptions of commands.
+/// </summary>
+public interface IHostShell
+{
+	void Log<T>(ISystematicNode source, T payload, string message, LogFlags flags = default) where T : Enum;
+	void ReportException(Exception exception);
+}
+
+public enum LogFlags
+{
+	None = 0,
+	Warning = 1,
+	Error = 2,
+}
