@@ -45,7 +45,7 @@ namespace Dravidor.GUI.Portable.Controls.Text
 			}
 			set
 			{
-				AdvancedFocusManager.SetAdvancedFocusRole(this.txtEdit, value ? AdvancedFocusRole.FocusTargetWithSelectAll : AdvancedFocusRole.Default);
+				AdvancedFocusManager.SetAdvancedFocusRole(this.txtEdit, value ? AdvancedFocusRole.FocusTargetWithSelectAll : AdvancedFocusRole.None);
 			}
 		}
 
