@@ -3,7 +3,6 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Text;
 using BSPEngine;
-using VisualGDBCore;
 using System.Linq;
 
 namespace SeggerEDP

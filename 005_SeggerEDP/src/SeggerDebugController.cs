@@ -1,0 +1,24 @@
+using System;
+using BSPEngine;
+
+namespace SeggerEDP
+{
+	/// <summary>
+	/// The J-Link debug method, as the IDE loads it: it names the settings type, keeps the
+	/// J-Link folder and hands out the instruction tracer of a running J-Link GDB server.
+	/// </summary>
+	public class SeggerDebugController : ICustomSettingsTypeProvider, ISeggerPreferencesStore
+	{
+		public Type[] SettingsObjectTypes => new[] { typeof(SeggerDebugSettings) };
+
+		public string JLinkDirectory { get; set; }
+
+		/// <summary>
+		/// Connects to the J-Link GDB server that listens on gdbPort on this machine.
+		/// </summary>
+		public IInstructionTracer CreateInstructionTracer(int gdbPort, object settings)
+		{
+			return new SeggerSTraceClient(gdbPort, settings as SeggerDebugSettings ?? SeggerDebugSettings.DefaultSettings);
+		}
+	}
+}
