@@ -3,7 +3,6 @@ using System.Linq;
 using Dravidor.Core;
 using Dravidor.Core.Tools;
 using Dravidor.ObjectSystem;
-using Dravidor.ObjectSystem.MenuSystem;
 
 /// <summary>
 /// Merges two menu trees by MenuKey. Items from the first tree keep their order; items only in the

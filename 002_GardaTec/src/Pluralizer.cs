@@ -92,6 +92,18 @@ public static class Pluralizer
 	public static KeyValuePair<string, string> SplitAtLast(string text, char separator, string keyIfNotFound, string valueIfNotFound)
 		=> SplitAt(text, text?.LastIndexOf(separator) ?? -1, keyIfNotFound, valueIfNotFound);
 
+	/// <summary>
+	/// Reads "key = value": splits at the first separator and trims both parts. Without a
+	/// separator, the pair is (keyIfNotFound, valueIfNotFound).
+	/// </summary>
+	public static KeyValuePair<string, string> TryParseKeyValuePair(string text, char separator, string keyIfNotFound, string valueIfNotFound)
+	{
+		var kv = SplitAtFirst(text, separator, null, null);
+		if (kv.Key == null)
+			return new KeyValuePair<string, string>(keyIfNotFound, valueIfNotFound);
+		return new KeyValuePair<string, string>(kv.Key.Trim(), kv.Value.Trim());
+	}
+
 	static KeyValuePair<string, string> SplitAt(string text, int index, string keyIfNotFound, string valueIfNotFound)
 	{
 		if (index < 0)

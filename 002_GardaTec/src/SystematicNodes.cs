@@ -91,10 +91,20 @@ public abstract class DocumentHostBase : IFocusAware, IDisposable
 }
 
 /// <summary>
-/// An item of a menu tree.
+/// An item of a menu tree: its caption and key binding, its state, its sub-items, and the action
+/// it runs. MenuKey identifies the item when menu trees are merged.
 /// </summary>
 public interface IMenuElement
 {
+	int SortingKey { get; set; }
+	bool IsVisible { get; }
+	bool IsEnabled { get; }
+	string MenuKey { get; }
+	ICommandArgs Shortcut { get; }
+	string Caption { get; }
+	System.Collections.Generic.IEnumerable<IMenuElement> Children { get; }
+	void Execute();
+	event Action StateChanged;
 }
 
 /// <summary>
