@@ -1,12 +1,6 @@
-using VisualGDBCommon;
-using VisualGDBCommon.Infrastructure;
 using DravidorDevTools;
 using BSPEngine;
-using DevToolsBackend;
-using OpenOCDCommandLine;
-using SVDSupport;
 using Dravidor;
-using Dravidor.Expressions;
 
 namespace OpenOCDPackage
 {

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using BSPEngine;
+
+namespace OpenOCDPackage
+{
+	/// <summary>
+	/// The OpenOCD debug method, as the IDE loads it: it names the settings type and tells the
+	/// kind of each OpenOCD script.
+	/// </summary>
+	public class OpenOCDDebugController : ICustomSettingsTypeProvider, IOpenOCDDebugController, IOpenOCDScriptClassifier
+	{
+		public Type[] SettingsObjectTypes => new[] { typeof(OpenOCDSettings) };
+
+		public string AdapterSpeedCommand => "adapter speed";
+
+		public ScriptType? ClassifyScript(string scriptPath)
+		{
+			switch (Path.GetFileName(Path.GetDirectoryName(scriptPath))?.ToLowerInvariant())
+			{
+				case "interface":
+					return ScriptType.Interface;
+				case "target":
+					return ScriptType.Target;
+				case "board":
+					return ScriptType.Board;
+				default:
+					return null;
+			}
+		}
+	}
+}
