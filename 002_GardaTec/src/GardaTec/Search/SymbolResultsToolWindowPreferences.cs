@@ -1,4 +1,3 @@
-using Dravidor.Interop.IdeCommunicationServices;
 
 namespace GardaTec.Search
 {
