@@ -389,11 +389,6 @@ public interface INamed
 	string DisplayName { get; }
 }
 
-public enum ContextKind
-{
-	None = 0,
-}
-
 /// <summary>
 /// Window name used as a lookup key; changing the string breaks lookups of the properties window by
 /// this name.

@@ -261,3 +261,8 @@ public enum ExitReason
 {
 	None = 0,
 }
+
+public enum ContextKind
+{
+	None = 0,
+}

@@ -113,6 +113,7 @@ public interface IMenuElement
 public interface IHostShell
 {
 	void Log<T>(ISystematicNode source, T payload, string message, LogFlags flags = default) where T : Enum;
+	void LogError(ISystematicNode source, string message, Exception exception, ErrorCategory category = default);
 	void ReportException(Exception exception);
 }
 

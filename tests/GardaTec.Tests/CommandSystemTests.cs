@@ -8,12 +8,18 @@ using Xunit;
 
 public class CommandSystemTests
 {
-	class Shell : IHostShell
+	/// <summary>The IDE's own shell, recording what it raises.</summary>
+	class Shell
 	{
-		public readonly List<string> Messages = new List<string>();
+		public readonly DiagnosticsLogger Logger = new DiagnosticsLogger();
+		public readonly List<DiagnosticsLogger.LogEntry> Entries = new List<DiagnosticsLogger.LogEntry>();
 		public readonly List<Exception> Errors = new List<Exception>();
-		public void Log<T>(ISystematicNode source, T payload, string message, LogFlags flags = default) where T : Enum => Messages.Add(message);
-		public void ReportException(Exception exception) => Errors.Add(exception);
+
+		public Shell()
+		{
+			Logger.EntryLogged += Entries.Add;
+			Logger.ErrorLogged += Errors.Add;
+		}
 	}
 
 	[CommandGroup("Editor.Review", MenuPath = "_Edit/Review")]
@@ -48,7 +54,7 @@ public class CommandSystemTests
 	public void FindsTheCommandsThatTheAttributesDeclareAndRunsThem()
 	{
 		var shell = new Shell();
-		var host = new CommandHost(shell);
+		var host = new CommandHost(shell.Logger);
 		var target = new ReviewCommands();
 		var root = new ObjectNode(host, null, null, null);
 		var bindings = host.registry.CollectTargets(root, target);
@@ -69,9 +75,9 @@ public class CommandSystemTests
 	public void IgnoresTargetsWithoutAGroupAttribute()
 	{
 		var shell = new Shell();
-		var host = new CommandHost(shell);
+		var host = new CommandHost(shell.Logger);
 		Assert.Empty(host.registry.CollectTargets(new ObjectNode(host, null, null, null), new Unmarked()));
-		Assert.Contains("does not have a CommandTargetAttributeBase-derived attribute", Assert.Single(shell.Messages));
+		Assert.Contains("does not have a CommandTargetAttributeBase-derived attribute", Assert.Single(shell.Entries).Message);
 	}
 
 	[Fact]
@@ -85,10 +91,44 @@ public class CommandSystemTests
 		Assert.Equal("Ctrl+Shift+F8", keys.Primary.ToString());
 		Assert.False(keys.Secondary.zns2());
 
-		var host = new CommandHost(new Shell());
+		var host = new CommandHost(new Shell().Logger);
 		host.registry.CollectTargets(new ObjectNode(host, null, null, null), new ReviewCommands());
 		host.registry.CommandTree = loaded;
 		var command = host.registry.Entries.Single().Commands.Single(c => c.StatusKey == "Editor.Review.GotoNextChange()");
 		Assert.Equal(PortableKeyCode.F8, command.Status.Primary.djo1);
+	}
+
+	enum StatusCategory
+	{
+		Parsing,
+	}
+
+	class Document : DocumentHostBase
+	{
+		public Document(SystematicScope node) : base(node)
+		{
+		}
+	}
+
+	[Fact]
+	public void StatusReportsAndErrorsReachTheShellOfTheirNode()
+	{
+		var shell = new Shell();
+		var host = new CommandHost(shell.Logger);
+		var document = new Document(ErrorReporter.CreateChild(new ObjectNode(host, null, null, null), "Editor"));
+		Assert.Same(document, ((ObjectNode)document.SystematicNode).Target);
+
+		ErrorReporter.ReportStatus(document, StatusCategory.Parsing, "Parsing main.c...", LogFlags.None);
+		ErrorReporter.ReportException(document, new FormatException("bad token"), "failed to parse main.c");
+
+		Assert.Equal(2, shell.Entries.Count);
+		Assert.Equal("Parsing main.c...", shell.Entries[0].Message);
+		Assert.Equal(StatusCategory.Parsing, shell.Entries[0].Payload);
+		Assert.Equal("Editor", ((CommandNode)shell.Entries[0].Source).GetPath());
+		Assert.Equal(LogFlags.Error, shell.Entries[1].Severity);
+		Assert.StartsWith("failed to parse main.c: System.FormatException: bad token", shell.Entries[1].Message);
+
+		document.Dispose();
+		Assert.Null(((ObjectNode)document.SystematicNode).Target);
 	}
 }

@@ -103,12 +103,14 @@ namespace Dravidor.ObjectSystem
 	}
 
 	/// <summary>
-	/// Creates the contexts that commands are invoked with.
+	/// Creates the contexts that commands are invoked with, and holds the shell that their nodes
+	/// report to.
 	/// </summary>
 	public interface CommandRunner
 	{
 		CommandContext2 CreateContext(CommandContextInfo info);
 		ICommandSink CreateSink();
+		IHostShell Shell { get; }
 	}
 
 	/// <summary>
