@@ -19,14 +19,15 @@ namespace OpenOCDPackage
 		public string TargetScript;
 		public OpenOCDTransport Transport;
 		/// <summary>
-		/// The adapter speed in KHz set on the command line; 0 leaves the scripts' own speed.
+		/// Adapter speeds in KHz: the explicit one is set before the target script runs, the
+		/// normal and boosted ones (0 keeps the script's own) after it and after reset-init.
 		/// </summary>
-		public int ExplicitFrequency;
+		public bool ExplicitFrequencyEnabled;
+		public int ExplicitFrequency = 1000;
 		public int NormalScriptFrequency;
 		public int BoostedScriptFrequency;
 		public bool ConnectUnderReset;
 		public bool CommandLineReset;
-		public int SelectedCore;
 		/// <summary>
 		/// Script variables (see EditableOpenOCDScriptModel) set to 1 before the target script runs.
 		/// </summary>

@@ -4,14 +4,12 @@ using BSPEngine;
 namespace SeggerEDP
 {
 	/// <summary>
-	/// The J-Link debug method, as the IDE loads it: it names the settings type, keeps the
-	/// J-Link folder and hands out the instruction tracer of a running J-Link GDB server.
+	/// The J-Link debug method, as the IDE loads it: it names the settings type and hands out
+	/// the instruction tracer of a running J-Link GDB server.
 	/// </summary>
-	public class SeggerDebugController : ICustomSettingsTypeProvider, ISeggerPreferencesStore
+	public class SeggerDebugController : ICustomSettingsTypeProvider
 	{
 		public Type[] SettingsObjectTypes => new[] { typeof(SeggerDebugSettings) };
-
-		public string JLinkDirectory { get; set; }
 
 		/// <summary>
 		/// Connects to the J-Link GDB server that listens on gdbPort on this machine.

@@ -48,6 +48,10 @@ namespace BSPEngine
     {
         LoadedBSP.LoadedMCU MCU { get; }
         ProjectDebugContext DebugContext { get; }
+        /// <summary>
+        /// The other IDE's project files that the settings can be rebuilt from, or null.
+        /// </summary>
+        IInteropContext InteropContext { get; }
         void ReportException(Exception ex);
     }
 
