@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace ObroVex.Settings
 {
 	[DisplayName("AI Editor")]
