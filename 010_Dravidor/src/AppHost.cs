@@ -18,7 +18,6 @@ using Avalonia.Controls.Primitives;
 using Dravidor.ObjectSystem.Keyboard;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Controls.Platform;
-using Dravidor.Avalonia.GUI.Utility;
 using Avalonia.Threading;
 using Avalonia.Data;
 using Dravidor.GUI.Portable.UIAbstractions;
@@ -27,7 +26,6 @@ using Avalonia.Styling;
 using System.Collections.Generic;
 using Avalonia.Controls.Notifications;
 using Avalonia.Controls.Shapes;
-using Avalonia.Designer.HostApi;
 using Avalonia.Media;
 using System.IO;
 using System.Windows.Input;
@@ -35,14 +33,11 @@ using Avalonia.Platform.Storage;
 using Dravidor.GUI.Portable.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media.Imaging;
-using Avalonia.Skia;
 using Avalonia.VisualTree;
 using Avalonia.Platform;
-using Dravidor.VSMake.GUI.Controls;
 using static System.Net.Mime.MediaTypeNames;
 using System.Reflection;
 using Avalonia.Markup.Xaml.Converters;
-using AvaloniaGridSplitter.Controls.WPF;
 using Avalonia.Layout;
 using System.Threading.Tasks;
 using Dravidor.Core.Settings;
@@ -52,8 +47,6 @@ using Avalonia.Media.Fonts;
 using System.Collections.Concurrent;
 using Avalonia.Media.Transformation;
 using System.Data;
-using Avalonia.Controls.Detached;
-using Avalonia.Controls.DataGridHierarchical;
 using Dravidor.Core.Tasks;
 using Dravidor.GUI.Portable.SimpleMessageBox;
 
@@ -531,7 +524,7 @@ public class AppHost : AppBase
 			var cutItem = new Avalonia.Controls.MenuItem { Header = e.GetHeader()};
 			if (e.IsChecked()) { cutItem.IsChecked = true; }
 			if (e.GetIcon() != null)
-				cutItem.Icon = Icons.ResolveImage(e.GetIcon()).ToImage();
+				cutItem.Icon = Icons.ResolveImage(e.GetIcon()).CreateControl();
 			if (e.GetAction() != null)
 				cutItem.Click += (o, args) => e.GetAction().Invoke();
 			cm.Items.Add(cutItem);

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Dravidor.GUI.Portable.Menus;
 
 public class ContextMenuFactory
 {
@@ -48,7 +49,7 @@ public class ContextMenuFactory
 			}
 			catch (Exception ex)
 			{
-				AppHost.NonCriticalMessageBox(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 	}

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.ObjectSystem.Keyboard;
 
 public interface IDialogHost<T>
 {

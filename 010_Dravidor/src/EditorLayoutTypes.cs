@@ -51,6 +51,7 @@ public enum DragState
     Dragging,
     Dropped,
     Aborted,
+    FORCED_SKIP,
 }
 
 public static class LayoutConstants

@@ -182,6 +182,8 @@ public class EnumIconCatalog : IRuleLookup
         }, iconSize));
     }
 
+    public ImageIcon GetIcon(string url) => string.IsNullOrEmpty(url) ? default : new ImageIcon(url);
+
     public ImageIcon ResolveImage(object targetObject)
     {
         if (targetObject == null)
@@ -303,7 +305,7 @@ public class EnumIconCatalog : IRuleLookup
                     key = icons.sourceInfo.ush1 + key.Substring(1);
                 if (resolver == null)
                     return default;
-                return resolver.yr4(key);
+                return resolver.Resolve(key);
             }
 
             public PresentationRule BuildRule(ImageResolver resolver, int forcedIconSize)
@@ -320,7 +322,7 @@ public class EnumIconCatalog : IRuleLookup
                         var ctx = resolver;
                         // Unknown variables resolve to the default value of the lookup. The
                         // resolver is read each time the lambda runs.
-                        downloadable = VariableSubstitutor.vtt2(downloadable, VariableSubstitutor.mfx, (name) => ctx?.rs1?.GetOrDefault(name));
+                        downloadable = VariableSubstitutor.vtt2(downloadable, VariableSubstitutor.mfx, (name) => ctx?.Entries?.GetOrDefault(name));
                     }
                     bool ProcessAnimation()
                     {

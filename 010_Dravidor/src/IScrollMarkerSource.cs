@@ -1,8 +1,8 @@
 public interface IScrollMarkerSource
 {
-	int TrackLength { get; }
+	int Generation { get; }
 	/// <summary>
 	/// The block count is up to each implementation, not fixed to count.
 	/// </summary>
-	OverlayBlock[] CalculateThumbParts (int start, int count, Dravidor.GUI.Portable.AdvancedEditor.ScrollBarTheme theme);
+	OverlayBlock[] GetActualOverlayBlocks (int start, int count, Dravidor.GUI.Portable.AdvancedEditor.ScrollBarTheme theme);
 }

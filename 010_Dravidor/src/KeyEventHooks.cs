@@ -36,6 +36,30 @@ public static class KeyEventHooks
     public static void ci41(Interactive element, EventHandler<KeyEventArgs> handler)
         => AddPreviewKeyDownHandler(element, handler);
 
+    /// <summary>
+    /// Hands the control the theme object of type <typeparamref name="T"/> of its host (the
+    /// settings chunk named by the type's EditorCategory) once the host is known, and again each
+    /// time a theme is applied. Disposing the result stops the updates.
+    /// </summary>
+    public static IDisposable Subscribe<T>(Control control, Action<T> onTheme) where T : class, new()
+    {
+        ThemeManager themes = null;
+        void OnChanged() => onTheme(themes.GetThemeChunk<T>());
+        VisibilityTracker.WhenHostAvailable(control, host =>
+        {
+            if (themes != null)
+                return;
+            themes = host.Themes;
+            themes.ThemeApplied += OnChanged;
+            OnChanged();
+        });
+        return new DisposableHelper(() =>
+        {
+            if (themes != null)
+                themes.ThemeApplied -= OnChanged;
+        });
+    }
+
     /// <summary>A key handler on the window itself, so it sees keys whichever of its elements has focus.</summary>
     public static void AttachHandlerToRootElement(Control element, EventHandler<KeyEventArgs> handler)
         => AddPreviewKeyDownHandler((Interactive)TopLevel.GetTopLevel(element) ?? element, handler);

@@ -30,6 +30,8 @@ public enum ToggleState2
 {
 	Off = 0,
 	On = 1,
+	FORWARD = 2,
+	BACKWARD = 3,
 }
 
 public interface IControlTextAccessor

@@ -28,6 +28,9 @@ public class PropertyRegistrar<T> : Layoutable
 		return ret;
 	}
 
+	public static StyledProperty<T> Register<TControl>(string name, T defaultValue = default, HighlightFlags options = HighlightFlags.None)
+		where TControl : Layoutable => RegisterAffectingProperty<TControl>(name, defaultValue, options);
+
 	public static StyledProperty<T> RegisterSimpleProperty<TObject>(string name, T defaultValue = default)
 		where TObject : AvaloniaObject
 	{

@@ -7,6 +7,14 @@ public class StartableDispatcherTimer : DispatcherTimer, ITimerControl
 	/// </summary>
 	public static Dispatcher UiDispatcher => Dispatcher.UIThread;
 
+	public StartableDispatcherTimer(double intervalMs, System.EventHandler tick, bool isEnabled, DispatcherPriority? priority, Dispatcher dispatcher)
+		: base(priority ?? DispatcherPriority.Background)
+	{
+		Interval = System.TimeSpan.FromMilliseconds(intervalMs);
+		Tick += tick;
+		IsEnabled = isEnabled;
+	}
+
 	void ITimerControl.Start()
 	{
 		base.Start();

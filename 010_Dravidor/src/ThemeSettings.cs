@@ -4,6 +4,7 @@ using Avalonia.Media;
 using Dravidor.Core.Settings;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Theming;
+using CommonThemeKeys = Dravidor.GUI.Portable.CommonThemeKeys;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -20,7 +20,7 @@ public class VisibilityTracker
 		private set => host = value;
 	}
 
-	public event TypedEventHandler2<VisibilityTracker, AppHost> Changed;
+	public event Dravidor.Core.Tools.TypedEventHandler<VisibilityTracker, AppHost> Changed;
 
 	public VisibilityTracker(Control source)
 	{

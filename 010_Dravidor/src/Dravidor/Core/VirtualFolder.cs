@@ -29,6 +29,9 @@ namespace Dravidor.Core
 
         public IEnumerable<object> DirectChildren => _children.Select(c => c.Value);
 
+        /// <summary>The children with the names they stand under.</summary>
+        public IEnumerable<KeyValuePair<string, object>> NamedChildren => _children;
+
         public object FindChild(string name) => _children.FirstOrDefault(c => string.Equals(c.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
 
         protected void DoAddChild(string name, object child)
@@ -48,6 +51,9 @@ namespace Dravidor.Core
                 el.Parent = null;
             return true;
         }
+
+        /// <summary>Takes a child out of the folder.</summary>
+        public bool Detach(string name, object child) => RemoveChild(name, child);
 
         protected virtual VirtualFolder CreateSubfolder(string name) => new VirtualFolder(name);
 

@@ -66,6 +66,21 @@ namespace Dravidor.Core.Tools
             return result;
         }
 
+        public static T[] Slice<T>(this List<T> items, int start, int count) => items?.ToArray().Slice(start, count);
+
+        /// <summary>The element at <paramref name="index"/> of an array of values, or null outside it.</summary>
+        public static T? TryGet2<T>(this T[] items, int index) where T : struct
+            => items != null && index >= 0 && index < items.Length ? items[index] : null;
+
+        /// <summary>The index of the first element that matches, or null when none does.</summary>
+        public static int? IndexOf<T>(this T[] items, Func<T, bool> predicate)
+        {
+            for (int i = 0; i < (items?.Length ?? 0); i++)
+                if (predicate(items[i]))
+                    return i;
+            return null;
+        }
+
         public static IEnumerable<T> AppendSlow<T>(this IEnumerable<T> items, T item) => items.EnsureNotNull().Append(item);
 
         public static IEnumerable<T> PrependSlow<T>(this IEnumerable<T> items, T item) => items.EnsureNotNull().Prepend(item);

@@ -67,6 +67,13 @@ namespace Dravidor.Core.Tools
 
         public override string ToString() => ToDisplayText();
 
+        /// <summary>The text of the report followed by its details, when it has them.</summary>
+        public string Format()
+        {
+            var details = Details;
+            return string.IsNullOrEmpty(details) ? ToDisplayText() : ToDisplayText() + "\n\n" + details;
+        }
+
         public static bool AreEqual(StatusReport a, StatusReport b)
         {
             if (ReferenceEquals(a, b))

@@ -63,4 +63,16 @@ namespace Dravidor.GUI.Portable.Abstractions
         public bool WidthChanged => PreviousSize.Width != NewSize.Width;
         public bool HeightChanged => PreviousSize.Height != NewSize.Height;
     }
+
+    /// <summary>A property change of a portable control.</summary>
+    public class PortablePropertyChangedArgs
+    {
+        readonly AvaloniaPropertyChangedEventArgs _inner;
+
+        public PortablePropertyChangedArgs(AvaloniaPropertyChangedEventArgs inner) => _inner = inner;
+
+        public bool IsPropertyMatch(AvaloniaProperty property) => _inner.Property == property;
+
+        public object NewValue => _inner.NewValue;
+    }
 }

@@ -10,6 +10,7 @@ using System;
 
 using Avalonia.Media.TextFormatting;
 using DravidorDevTools.Editor.Interfaces;
+using Dravidor.GUI.Portable.Abstractions;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {

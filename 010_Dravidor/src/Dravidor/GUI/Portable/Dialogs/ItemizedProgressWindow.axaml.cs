@@ -9,9 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Markup.Xaml.Styling;
 using Dravidor.GUI.Portable.Controls.Status;
 using Dravidor.Core.Tasks;
-using Dravidor.GUI.Portable.Controls.Helpers;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.GUI.Portable.Helpers;
 
 namespace Dravidor.GUI.Portable.Dialogs
 {
@@ -91,7 +89,7 @@ namespace Dravidor.GUI.Portable.Dialogs
 			}
 			catch (Exception ex)
 			{
-				AppHost.ShowMessageBox(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 

@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Controls.Primitives;
-using Dravidor.GUI.Portable.Helpers;
 using Dravidor.GUI.Portable.AttachedProperties;
 
 namespace Dravidor.GUI.Portable.Dialogs

@@ -52,7 +52,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
 			}
 			catch (System.Exception ex)
 			{
-				AppHost.ReportAsyncExceptionFrom(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 

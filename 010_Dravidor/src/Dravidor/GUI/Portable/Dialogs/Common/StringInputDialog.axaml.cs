@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.GUI.Portable.ColorThemes;
 using Dravidor.GUI.Portable.Controls.Basic;
 
 namespace Dravidor.GUI.Portable.Dialogs.Common;

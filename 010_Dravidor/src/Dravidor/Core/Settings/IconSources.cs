@@ -1,0 +1,27 @@
+namespace Dravidor.Core.Settings
+{
+    /// <summary>
+    /// Where the icons of an icon enum come from besides the theme: a tree file with their keys
+    /// (wbi) and the prefix (ush1) that replaces a leading '@' in a key.
+    /// </summary>
+    public struct IconSourceInfo
+    {
+        public string wbi;
+        public string ush1;
+
+        /// <summary>True when there is such a source.</summary>
+        public bool lep2() => !string.IsNullOrEmpty(wbi);
+    }
+
+    /// <summary>The loader named by an IconEnumAttribute: it tells where the icons come from.</summary>
+    public abstract class IconSourceFactory
+    {
+        public abstract IconSourceInfo c22();
+    }
+
+    /// <summary>A set of icons for the values of an enum.</summary>
+    public interface IIconEnumSource
+    {
+        bool HasNoExternalSource();
+    }
+}

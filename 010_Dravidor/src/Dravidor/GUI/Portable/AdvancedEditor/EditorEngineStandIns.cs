@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using Avalonia.Media;
+using DravidorDevTools.Editor.Interfaces;
+
+// Stand-in: the names the editor's adornments and layers are written against. The layout engine
+// behind the advanced editor (line layout, wrapping, structured positions) is not part of this
+// library; these types carry what the library's own code reads from them.
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    /// <summary>One line of the text shown by the editor.</summary>
+    public class TextLine
+    {
+        public TextLine(int index, string text)
+        {
+            Index = index;
+            Text = text ?? "";
+        }
+
+        public int Index { get; }
+        public string Text { get; }
+        public TextLineStatusKind Status { get; set; }
+
+        public TextLineStatusKind GetLineStatus() => Status;
+    }
+
+    /// <summary>A position inside the structure of a line (a nested run of text).</summary>
+    public class StructuredPosition
+    {
+    }
+
+    /// <summary>A selected span: from Start to End as the user made it, not ordered.</summary>
+    public struct TextRange
+    {
+        public TextPosition Start;
+        public TextPosition End;
+    }
+
+    /// <summary>The laid-out text of a document.</summary>
+    public class LayoutDocument
+    {
+        public LayoutDocument(IReadOnlyList<TextLine> lines) => Lines = lines;
+
+        public IReadOnlyList<TextLine> Lines { get; }
+    }
+
+    /// <summary>What an editor view shows: the text, only its metrics, or nothing of it.</summary>
+    public enum EditorViewMode
+    {
+        Normal,
+        NoText,
+        Metrics,
+        Secondary,
+    }
+
+    /// <summary>One view of a document in an editor.</summary>
+    public class EditorView
+    {
+        public EditorView(EditorViewMode mode) => Mode = mode;
+
+        public EditorViewMode Mode { get; }
+    }
+
+    /// <summary>The name of the settings folder that a theme class of the editor is stored under.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class EditorCategoryAttribute : Dravidor.Core.Settings.SettingsCategoryAttribute
+    {
+        public EditorCategoryAttribute(string name) : base(name)
+        {
+        }
+    }
+}

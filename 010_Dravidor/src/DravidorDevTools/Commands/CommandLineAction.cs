@@ -1,0 +1,24 @@
+namespace DravidorDevTools.Commands
+{
+    /// <summary>A custom step of a project: something run before, after or instead of a build.</summary>
+    public abstract class CustomActionBase
+    {
+    }
+
+    /// <summary>A program run with arguments in a working directory.</summary>
+    public class CommandLineAction : CustomActionBase
+    {
+        public string Command { get; set; }
+        public string Arguments { get; set; }
+        public string WorkingDirectory { get; set; }
+    }
+
+    /// <summary>The machine that commands run on when it is not this one.</summary>
+    public class RemoteHostSettings
+    {
+        public string HostName { get; set; }
+
+        /// <summary>True for settings that name a remote machine.</summary>
+        public static bool IsValid(RemoteHostSettings settings) => !string.IsNullOrEmpty(settings?.HostName);
+    }
+}

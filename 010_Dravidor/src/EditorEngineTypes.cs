@@ -1,0 +1,55 @@
+/// <summary>
+/// A layer of the editor surface that line elements are placed on.
+/// </summary>
+public interface ElementLayer
+{
+}
+
+public interface ITimerControl
+{
+    void Start();
+    void Stop();
+}
+
+/// <summary>The priority of an action posted to the UI thread.</summary>
+public enum DispatcherPriorityValue
+{
+    Background,
+    Normal,
+    UserInterface,
+    Synchronous,
+}
+
+public delegate T GuiAction<T>();
+
+/// <summary>
+/// A request for a control to be shown in a popup or a pane; the host tells whether it may be
+/// closed, and the control asks to be closed through RequestClose.
+/// </summary>
+public class ControlQuery
+{
+    public bool SupportsClosing { get; set; }
+
+    public event System.EventHandler RequestClose;
+
+    public void Close() => RequestClose?.Invoke(this, System.EventArgs.Empty);
+}
+
+/// <summary>
+/// The kind of a token of highlighted text. Its Group is what the colour providers are asked
+/// about (ITokenColorProvider.GetTokenColor).
+/// </summary>
+public class TokenType
+{
+    public TokenType(object group) => Group = group;
+
+    public object Group { get; }
+
+    public override string ToString() => Group?.ToString();
+}
+
+public static class TokenTypeMapper
+{
+    /// <summary>A token type for a group of tokens, such as a value of an enum of line kinds.</summary>
+    public static TokenType MakeGroup(object group) => new TokenType(group);
+}
