@@ -113,16 +113,16 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     DebuggerSession ProjectOwner.DebugSession => debugger;
 
     /// <summary>
-    /// Reading gives the default ThemeSettings when the file is absent. Writing always stamps the
+    /// Reading gives the default SavedThemeSettings when the file is absent. Writing always stamps the
     /// current keyboard layout name before saving.
     /// </summary>
-    public ThemeSettings LayoutSelectionFile
+    public SavedThemeSettings LayoutSelectionFile
     {
         get
         {
             if (!File.Exists(themeFile))
-                return default(ThemeSettings);
-            return ThemeSettings.Load(themeFile);
+                return default(SavedThemeSettings);
+            return SavedThemeSettings.Load(themeFile);
         }
         set
         {

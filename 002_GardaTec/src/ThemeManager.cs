@@ -72,8 +72,8 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     }
                 }
 
-        ThemeSettings prefs;
-        // If the stored settings cannot be read, a default ThemeSettings is used. Its null Name
+        SavedThemeSettings prefs;
+        // If the stored settings cannot be read, a default SavedThemeSettings is used. Its null Name
         // then leads to the "Dark" fallback below.
         try { prefs = _parent.core.ColorTheme; } catch { prefs = default; }
 
@@ -266,10 +266,10 @@ public class ThemeManager : NotifyPropertyChangedImpl
             return Path.GetFileNameWithoutExtension(FilePath);
         }
 
-        public ThemeSettings CreateThemeData(FontSet fonts)
+        public SavedThemeSettings CreateThemeData(FontSet fonts)
         {
             int i;
-            return new ThemeSettings()
+            return new SavedThemeSettings()
             {
                 Name = Name,
                 Foreground = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Text", out i)?.GetLiteralValue(),
