@@ -1,3 +1,4 @@
+using Dravidor.IDE.Interfaces.DataStructures;
 using DravidorDevTools.Documents;
 using Xunit;
 
@@ -34,4 +35,29 @@ public class DocumentPathTests
 		Assert.False(default(DocumentPath).IsValid);
 		Assert.Null(default(DocumentPath).Extension);
 	}
+
+	[Fact]
+	public void RelatesPathsToABaseDirectory()
+	{
+		const PathSemanticsFlags flags = PathSemanticsFlags.DefaultForPathArguments;
+		Assert.Equal("src/a.c", NameSanitizer.GetRelativePath(@"C:\proj", @"C:\proj\src.c", NameSanitizer.PathRelation.Relative, flags));
+		Assert.Equal(".", NameSanitizer.GetRelativePath("/proj/", "/proj", NameSanitizer.PathRelation.Relative, flags));
+		Assert.Null(NameSanitizer.GetRelativePath("/proj", "/lib/b.h", NameSanitizer.PathRelation.Relative, flags));
+		Assert.Equal("../lib/b.h", NameSanitizer.GetRelativePath("/proj/x", "/proj/lib/b.h", NameSanitizer.PathRelation.AllowOutOfTree, flags));
+		Assert.Equal("/lib/b.h", NameSanitizer.GetRelativePathIfSubordinate("/proj", "/lib/b.h", NameSanitizer.PathRelation.FullPath, flags));
+		Assert.Equal("./src/a.c", NameSanitizer.GetRelativePathIfSubordinate("/proj", "/proj/src/a.c", NameSanitizer.PathRelation.FullPath, PathSemanticsFlags.PreferSubordinatesWithDot));
+		Assert.True(NameSanitizer.IsInsideDirectory(@"C:\Proj\A.c", @"c:\proj", PathSemanticsFlags.CaseInsensitive));
+		Assert.False(NameSanitizer.IsInsideDirectory("/proj2/a.c", "/proj", PathSemanticsFlags.None));
+	}
+
+	[Fact]
+	public void ResolvesTheProjectsOfAWorkspaceSnapshot()
+	{
+		var reference = new WorkspaceSnapshot.ProjectReference { Type = "cmake", RelativePath = "../fw/app/./CMakeLists.txt" };
+		var resolved = reference.Resolve("/home/user/ws");
+		Assert.Equal("/home/user/fw/app/CMakeLists.txt", resolved.Path.FullPath);
+		Assert.Equal("cmake", resolved.Type);
+		Assert.Equal(@"C:\ws\p.sysproj", NameSanitizer.Norm2AbsPath(@"C:\ws\sub", @"..\p.sysproj"));
+	}
 }
+
