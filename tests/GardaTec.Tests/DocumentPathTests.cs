@@ -40,7 +40,7 @@ public class DocumentPathTests
 	public void RelatesPathsToABaseDirectory()
 	{
 		const PathSemanticsFlags flags = PathSemanticsFlags.DefaultForPathArguments;
-		Assert.Equal("src/a.c", NameSanitizer.GetRelativePath(@"C:\proj", @"C:\proj\src.c", NameSanitizer.PathRelation.Relative, flags));
+		Assert.Equal("src/a.c", NameSanitizer.GetRelativePath(@"C:\proj", @"C:\proj\src\a.c", NameSanitizer.PathRelation.Relative, flags));
 		Assert.Equal(".", NameSanitizer.GetRelativePath("/proj/", "/proj", NameSanitizer.PathRelation.Relative, flags));
 		Assert.Null(NameSanitizer.GetRelativePath("/proj", "/lib/b.h", NameSanitizer.PathRelation.Relative, flags));
 		Assert.Equal("../lib/b.h", NameSanitizer.GetRelativePath("/proj/x", "/proj/lib/b.h", NameSanitizer.PathRelation.AllowOutOfTree, flags));
