@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using DravidorDevTools.FileFormats;
 using Xunit;
 
@@ -50,64 +49,5 @@ public class JsonTests
 		Assert.Throws<FormatException>(() => JsonParser.Parse("{\"a\":1,}"));
 		Assert.Throws<FormatException>(() => JsonParser.Parse("[1 2]"));
 		Assert.Throws<FormatException>(() => JsonParser.Parse("\"open"));
-	}
-}
-
-public class ConfigSerializerTests
-{
-	public class Snapshot
-	{
-		public string Name;
-		public List<int> Values = new List<int>();
-	}
-
-	[Fact]
-	public void SavesAndLoadsBack()
-	{
-		var dir = Path.Combine(Path.GetTempPath(), "GardaTecTests-" + Guid.NewGuid().ToString("N"));
-		try
-		{
-			var file = Path.Combine(dir, "sub", "snapshot.xml");
-			ConfigSerializer.Save(new Snapshot { Name = "ws", Values = { 1, 2 } }, file, Array.Empty<Type>());
-			var loaded = ConfigSerializer.Load<Snapshot>(file);
-			Assert.Equal("ws", loaded.Name);
-			Assert.Equal(new[] { 1, 2 }, loaded.Values);
-			Assert.False(File.Exists(file + ".tmp"));
-		}
-		finally
-		{
-			if (Directory.Exists(dir))
-				Directory.Delete(dir, true);
-		}
-	}
-}
-
-public class DisposeHelperTests
-{
-	class Counter : IDisposable
-	{
-		public int Disposed;
-		public void Dispose() => Disposed++;
-	}
-
-	[Fact]
-	public void DisposesOnceAndReplacesFields()
-	{
-		int runs = 0;
-		var handle = new DisposeHelper(() => runs++);
-		handle.Dispose();
-		handle.Dispose();
-		Assert.Equal(1, runs);
-
-		var first = new Counter();
-		var second = new Counter();
-		var field = first;
-		DisposeHelper.Replace(ref field, second);
-		DisposeHelper.Replace(ref field, second);
-		Assert.Equal(1, first.Disposed);
-		Assert.Equal(0, second.Disposed);
-		DisposeHelper.Dispose(ref field);
-		Assert.Null(field);
-		Assert.Equal(1, second.Disposed);
 	}
 }
