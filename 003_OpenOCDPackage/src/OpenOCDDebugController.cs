@@ -5,8 +5,8 @@ using BSPEngine;
 namespace OpenOCDPackage
 {
 	/// <summary>
-	/// The OpenOCD debug method, as the IDE loads it: it names the settings type and tells the
-	/// kind of each OpenOCD script.
+	/// The OpenOCD debug method, as the IDE loads it: it creates the settings panel, names the
+	/// settings type and tells the kind of each OpenOCD script.
 	/// </summary>
 	public class OpenOCDDebugController : ICustomSettingsTypeProvider, IOpenOCDDebugController, IOpenOCDScriptClassifier
 	{

@@ -1,19 +1,16 @@
 using System;
+using System.ComponentModel;
 
 namespace SeggerEDP;
 
 /// <summary>
-/// The text that the settings panel shows for a value of ConnectionMode.
+/// The text that the settings panel shows for a value of ConnectionMode; as a description, it is
+/// what the shared enum value presenter shows.
 /// </summary>
 [AttributeUsage(AttributeTargets.Field)]
-public class ModeLabelAttribute : Attribute
+public class ModeLabelAttribute : DescriptionAttribute
 {
-    public readonly string Label;
-
-    public ModeLabelAttribute(string label)
+    public ModeLabelAttribute(string label) : base(label)
     {
-        Label = label;
     }
-
-    public override string ToString() => Label;
 }

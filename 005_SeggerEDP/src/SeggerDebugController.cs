@@ -4,8 +4,8 @@ using BSPEngine;
 namespace SeggerEDP
 {
 	/// <summary>
-	/// The J-Link debug method, as the IDE loads it: it names the settings type and hands out
-	/// the instruction tracer of a running J-Link GDB server.
+	/// The J-Link debug method, as the IDE loads it: it creates the settings panel, names the
+	/// settings type and hands out the instruction tracer of a running J-Link GDB server.
 	/// </summary>
 	public class SeggerDebugController : ICustomSettingsTypeProvider
 	{

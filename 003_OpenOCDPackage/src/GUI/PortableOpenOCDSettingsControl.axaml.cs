@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -21,14 +23,18 @@ using Dravidor.GUI.Portable.FilesAndLists;
 using static OpenOCDPackage.OpenOCDUtils;
 using Avalonia.Media;
 using HyperlinkButton = Dravidor.GUI.Portable.Controls.Basic.HyperlinkButton;
+using System.ComponentModel;
+using System.Xml.Serialization;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Dravidor.GUI.Portable.Controls.RuleBased;
 
 
 namespace OpenOCDPackage.GUI
 {
-    public partial class PortableOpenOCDSettingsControl : UserControl, ICustomDebugMethodConfigurator2
+    public partial class PortableOpenOCDSettingsControl : UserControl, ICustomDebugMethodConfigurator2, ICustomDebugMethodConfigurator
     {
         public ProjectDebugContext ProjectDebugContext;
-        public EditableOpenOCDScriptModel Editor;
         public OpenOCDPackage.Deployment Deployment;
         /// <summary>
         /// Reads through Editor, so it throws while Editor is null.
@@ -111,7 +117,9 @@ namespace OpenOCDPackage.GUI
         private void InitializeComponent()
         {
             var nameScope = new NameScope();
+            Resources.MergedDictionaries.Add(new ResourceInclude(LayoutBaseUri) { Source = new Uri("avares://DravidorPortableGUI/Resources/CommonResources.axaml") });
             Resources.Add("SubSettingMargin", new Thickness(10, 0, 5, 0));
+            Resources.Add("OpenOCDEntryIconRules", CreateEntryIconRules());
 
             var root = new Grid
             {
@@ -172,6 +180,8 @@ namespace OpenOCDPackage.GUI
                 Margin = LayoutMargin("BasicMargin"),
                 PopupHeader = BuildFilterBox("Interface.Filter"),
                 PopupFooter = BuildScriptPopupFooter(true, false),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateEntryItemTemplate()),
+                SelectionBoxItemTemplate = new FuncDataTemplate<object>((_, _) => CreateEntryTemplate()),
             };
             interfaceSelector.Bind(AdvancedComboBox.UnfilteredItemsSourceProperty, new Binding("Interface.Items"));
             interfaceSelector.Bind(AdvancedComboBox.TextFilterProperty, new Binding("Interface.Filter"));
@@ -209,6 +219,8 @@ namespace OpenOCDPackage.GUI
                 Margin = LayoutMargin("BasicMargin"),
                 PopupHeader = BuildFilterBox("Device.Filter"),
                 PopupFooter = BuildScriptPopupFooter(false, true),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateEntryItemTemplate()),
+                SelectionBoxItemTemplate = new FuncDataTemplate<object>((_, _) => CreateEntryTemplate()),
             };
             deviceSelector.Bind(AdvancedComboBox.TextFilterProperty, new Binding("Device.Filter"));
             deviceSelector.Bind(AdvancedComboBox.UnfilteredItemsSourceProperty, new Binding("Device.Items"));
@@ -266,7 +278,7 @@ namespace OpenOCDPackage.GUI
             multicoreHint.Bind(IsVisibleProperty, new Binding("ShowCoreSelector"));
             root.Children.Add(Place(multicoreHint, 6, 0, 2));
 
-            var configValues = new ItemsControl();
+            var configValues = new ItemsControl { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateCheckBoxTemplate()) };
             configValues.Bind(ItemsControl.ItemsSourceProperty, new Binding("EditableTargetScript.VisibleConfigValues"));
             root.Children.Add(Place(configValues, 7, 0, 2));
 
@@ -315,7 +327,7 @@ namespace OpenOCDPackage.GUI
             programLabel.Bind(IsVisibleProperty, new Binding("ShowNonKernelSettings"));
             root.Children.Add(Place(programLabel, 16, 0));
 
-            var programMode = new AdvancedListBox { Margin = LayoutMargin("BasicMargin"), Orientation = AdvancedListBoxOrientation.Horizontal };
+            var programMode = new AdvancedListBox { Margin = LayoutMargin("BasicMargin"), Orientation = AdvancedListBoxOrientation.Horizontal, ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateTriStateOptionTemplate()) };
             programMode.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProgramMode"));
             programMode.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProgramMode") { Converter = LayoutConverter("EnumValueFetcher") });
             programMode.Bind(IsVisibleProperty, new Binding("ShowNonKernelSettings"));
@@ -329,6 +341,7 @@ namespace OpenOCDPackage.GUI
             {
                 Margin = LayoutMargin("BasicMargin"),
                 ItemsSource = FindLayoutResource("FalseTrue") as System.Collections.IEnumerable,
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateProgrammingOptionTemplate()),
             };
             externalTool.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProgramUsingExternalTool"));
             externalTool.Bind(IsVisibleProperty, new Binding("ShowExternalFLASHMode"));
@@ -570,31 +583,6 @@ namespace OpenOCDPackage.GUI
             return grid;
         }
 
-        private void BrowseForOpenOCD_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            // The browse button opens the suggestions dropdown of the executable combo box rather
-            // than a file dialog.
-            Editor.IsBinarySelectionDropdownOpen = true;
-        }
-
-        private void SelectScriptManually(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-        }
-
-        private void ResetToDefaultDevice(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            
-        }
-
-        private void ProtocolHelp_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            IJTAGSetupReminderPresenter presenter = this.ProjectDebugContext.Application as IJTAGSetupReminderPresenter;
-            // SelectedCoreIndex must be a valid index into CandidateDeviceNames, or this throws.
-            // When the application does not implement the presenter interface, the click does
-            // nothing.
-            presenter?.ShowJTAGSetupReminder(null, this.Editor.CandidateDeviceNames[Editor.SelectedCoreIndex], this.Editor.SelectedTransport, this.ShowOpenOCDWarning());
-        }
-
         private void ShowJTAGHelp(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // The device's own help URL takes priority. If launching it throws, the exception is
@@ -605,7 +593,7 @@ namespace OpenOCDPackage.GUI
                 catch { };
 
             // The generic pages open only when ShowOpenOCDWarning returns true.
-            if (!ShowOpenOCDWarning())
+            if (!this.ShowOpenOCDWarning())
                 return;
 
             // SWD gets the SWD pin page. Every other transport gets the JTAG connection page.
@@ -615,23 +603,119 @@ namespace OpenOCDPackage.GUI
                 Process.Start(new ProcessStartInfo { FileName = "https://openocd.org/doc/html/Debug-Adapter-Hardware.html#Connecting-target-system", UseShellExecute = true });
         }
 
-        private void OpenMulticoreTutorial_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        EnumRuleCollection CreateEntryIconRules()
         {
-            Process.Start(new ProcessStartInfo { FileName = "https://tutorials.example/arm/esp32c6/multicoredebug/", UseShellExecute = true });
+            var rules = new EnumRuleCollection();
+            rules.Add(new PresentationRule { Value = "Interface", Image = LoadBitmap("Icons/OpenOCDPackage/usb16.png") });
+            rules.Add(new PresentationRule { Value = "Device", Image = LoadBitmap("Icons/OpenOCDPackage/chip16.png") });
+            rules.Add(new PresentationRule { Value = "Script", Image = LoadBitmap("Icons/OpenOCDPackage/script16.png") });
+            rules.Add(new PresentationRule { Value = "Error", Image = LoadBitmap("Icons/OpenOCDPackage/excl16.png") });
+            return rules;
         }
 
-        private void ResetNormalFrequency_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        Control CreateEntryTemplate()
         {
-            // An empty string clears the override. Clearing the cached script makes the next
-            // script build pick up the change instead of reusing the old one.
-            ProjectDebugContext.NormalScriptFrequency = "";
-            ProjectDebugContext.ClearCachedScript();
+            var panel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            var label = new RuleBasedLabel();
+            panel.Children.Add(label);
+            label.Bind(RuleBasedLabel.TextProperty, new Binding());
+            BindingAssignments.BindValue(label, new Binding("Icon"));
+            // Icons come from the resource keyed "OpenOCDEntryIconRules", matched against the
+            // entry's Icon value.
+            BindingAssignments.ApplyRules(label, this.FindResource("OpenOCDEntryIconRules"));
+            // Matches the 16-pixel icon files.
+            label.ImageSize = 16;
+
+            var hint = new TextBlock();
+            panel.Children.Add(hint);
+            hint.Bind(TextBlock.TextProperty, new Binding("ScriptHint"));
+            hint.Opacity = 0.5;
+            hint.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(hint, 2);
+
+            return panel;
         }
 
-        private void ResetBoostedFrequency_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        /// <summary>
+        /// Builds the same layout as CreateEntryTemplate.
+        /// </summary>
+        Control CreateEntryItemTemplate()
         {
-            ProjectDebugContext.BoostedScriptFrequency = "";
-            ProjectDebugContext.ClearCachedScript();
+            var panel = new StackPanel { Orientation = Orientation.Horizontal };
+
+            var label = new RuleBasedLabel();
+            panel.Children.Add(label);
+            label.Bind(RuleBasedLabel.TextProperty, new Binding());
+            BindingAssignments.BindValue(label, new Binding("Icon"));
+            BindingAssignments.ApplyRules(label, this.FindResource("OpenOCDEntryIconRules"));
+            label.ImageSize = 16;
+
+            var hint = new TextBlock();
+            panel.Children.Add(hint);
+            hint.Bind(TextBlock.TextProperty, new Binding("ScriptHint"));
+            hint.Opacity = 0.5;
+            hint.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(hint, 2);
+
+            return panel;
+        }
+
+        Control CreateCheckBoxTemplate()
+        {
+            var checkBox = new CheckBox();
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Value"));
+            checkBox.Margin = new Thickness(10, 2, 10, 2);
+
+            var description = new TextBlock();
+            checkBox.Content = description;
+            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Margin = new Thickness(5, 0, 5, 0);
+
+            return checkBox;
+        }
+
+        Control CreateTriStateOptionTemplate()
+        {
+            var label = new RuleBasedLabel();
+            // The item itself is the value, and the rules map the names Enabled, Disabled and Auto
+            // to the text and icon shown.
+            BindingAssignments.BindValue(label, new Binding());
+
+            var rules = new EnumRuleCollection();
+            rules.Add(new PresentationRule { Value = "Enabled", Text = "Always", Image = LoadBitmap("Icons/OpenOCDPackage/check16.png") });
+            rules.Add(new PresentationRule { Value = "Disabled", Text = "Never", Image = LoadBitmap("Icons/OpenOCDPackage/clear16.png") });
+            // This icon comes from another assembly, which the absolute URI allows despite the
+            // shared base URI.
+            rules.Add(new PresentationRule { Value = "Auto", Text = "If rebuilt since last load", Image = LoadBitmap("avares://DravidorPortableGUI/Icons/16x16/wizard.png") });
+            label.Rules = rules;
+
+            return label;
+        }
+
+        Control CreateProgrammingOptionTemplate()
+        {
+            var grid = new Grid();
+
+            var optionName = new TextBlock();
+            grid.Children.Add(optionName);
+            // The item's data context is only the flag, so the option name is read from the
+            // enclosing settings control's Editor.
+            optionName.Bind(TextBlock.TextProperty, new Binding("Editor.ExternallyProgrammableProjectDebugContext.ExternalProgrammingOptionName")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PortableOpenOCDSettingsControl) }
+            });
+            // The bound item acts as the visibility flag for the external option name.
+            optionName.Bind(Visual.IsVisibleProperty, new Binding());
+
+            var defaultName = new TextBlock();
+            grid.Children.Add(defaultName);
+            defaultName.Text = "OpenOCD (via JTAG)";
+            // "!" negates the same item, so exactly one of the two overlapping texts in the grid
+            // is visible at a time.
+            defaultName.Bind(Visual.IsVisibleProperty, new Binding("!"));
+
+            return grid;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace OpenOCDPackage.GUI
 			_Controller = controller;
 			TypeProvider = controller;
 
-			InitializeComponent(true);
+			InitializeComponent();
 		}
 
 		public object Control => this;
@@ -105,11 +105,6 @@ namespace OpenOCDPackage.GUI
 			_Editor.ResetToDefaultDevice();
 		}
 
-		void ShowJTAGHelp(object sender, RoutedEventArgs e)
-		{
-			_Editor.ShowJTAGHelp();
-		}
-
 		void OpenMulticoreTutorial_Click(object sender, RoutedEventArgs e)
 		{
 			OpenOCDTools.OpenUrl("https://docs.example/tutorials/arm/stm32/multicore");
@@ -141,7 +136,7 @@ namespace OpenOCDPackage.GUI
 		{
 			try
 			{
-				var dlg = new FileDialogSettings(FileDialogType.FileOpen, "Locate OpenOCD executable", "OpenOCD|openocd.*");
+				var dlg = new FileDialogOptions(FileDialogType.FileOpen, "Locate OpenOCD executable", "OpenOCD|openocd.*");
 				var result = this.GetPortableMainWindow().GetPathFromUser(dlg);
 				// A null result means the dialog returned no path, so the current path is kept.
 				if (result != null)
