@@ -57,4 +57,13 @@ public static class AvaloniaExtensions
     public static object FindResource(this IResourceHost host, object key) { host.TryFindResource(key, out var val); return val; }
     public static void BindProperty(this AvaloniaObject target, AvaloniaProperty property, Avalonia.Data.Binding binding) => target.Bind(property, binding);
     public static bool Intersects(this Rect rect, Rect other) => rect.Intersects(other);
+
+    /// <summary>A vertical line at <paramref name="at"/> from <paramref name="start"/> to <paramref name="end"/>, or a horizontal one at that height.</summary>
+    public static void DrawLine(this DrawingContext context, IPen pen, double at, double start, double end, bool vertical)
+    {
+        if (vertical)
+            context.DrawLine(pen, new Point(at, start), new Point(at, end));
+        else
+            context.DrawLine(pen, new Point(start, at), new Point(end, at));
+    }
 }

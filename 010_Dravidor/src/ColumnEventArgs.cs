@@ -11,6 +11,13 @@ public class ColumnEventArgs : EventArgs
 	public readonly string BindingPath;
 	public readonly string HeaderText;
 
+	public ColumnEventArgs(Avalonia.Controls.DataGridColumn column, int columnIndex)
+	{
+		ColumnIndex = columnIndex;
+		HeaderText = column?.Header?.ToString();
+		BindingPath = ((column as Avalonia.Controls.DataGridBoundColumn)?.Binding as Binding)?.Path;
+	}
+
 	public ColumnEventArgs(HyperGridColumn column, int columnIndex)
 	{
 		ColumnIndex = columnIndex;

@@ -1,3 +1,4 @@
+using Dravidor.GUI.Portable.FileManagement;
 public class PathResolverAdapter : IPathAccessor
 {
 	private readonly AppServices _Consumer;

@@ -1,3 +1,4 @@
+using Dravidor.ObjectSystem.Keyboard;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using System;

@@ -31,6 +31,16 @@ namespace Dravidor.Core.Tools
 
         public static IEnumerable<T> EnsureNotNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
 
+        public static System.Collections.IEnumerable EnsureNotNull(this System.Collections.IEnumerable items) => items ?? Array.Empty<object>();
+
+        /// <summary>True when both sequences hold the same number of elements and each pair matches.</summary>
+        public static bool SequenceEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, Func<T, T, bool> matches)
+        {
+            var a = first.EnsureNotNull().ToList();
+            var b = second.EnsureNotNull().ToList();
+            return a.Count == b.Count && a.Zip(b, matches).All(x => x);
+        }
+
         public static TOut[] ArraySelect<TIn, TOut>(this IEnumerable<TIn> items, Func<TIn, TOut> selector)
         {
             if (items == null)

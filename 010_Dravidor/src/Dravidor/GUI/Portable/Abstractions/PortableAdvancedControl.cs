@@ -23,11 +23,11 @@ namespace Dravidor.GUI.Portable.Abstractions
         /// Accessors route through the registered properties rather than fields, so a set value
         /// goes through the property system like a style or binding would.
         /// </summary>
-        public Thickness Padding { get => StyledPropertyExtensions.GetPropertyValue<Thickness>(PaddingProperty, this); set => StyledPropertyExtensions.SetPropertyValue<Thickness>(PaddingProperty, this, value); }
-        public IBrush Background { get => StyledPropertyExtensions.GetPropertyValue<IBrush>(BackgroundProperty, this); set => StyledPropertyExtensions.SetPropertyValue<IBrush>(BackgroundProperty, this, value); }
-        public IBrush Foreground { get => StyledPropertyExtensions.GetPropertyValue<IBrush>(ForegroundProperty, this); set => StyledPropertyExtensions.SetPropertyValue<IBrush>(ForegroundProperty, this, value); }
-        public IBrush BorderBrush { get => StyledPropertyExtensions.GetPropertyValue<IBrush>(BorderBrushProperty, this); set => StyledPropertyExtensions.SetPropertyValue<IBrush>(BorderBrushProperty, this, value); }
-        public Thickness BorderThickness { get => StyledPropertyExtensions.GetPropertyValue<Thickness>(BorderThicknessProperty, this); set => StyledPropertyExtensions.SetPropertyValue<Thickness>(BorderThicknessProperty, this, value); }
+        public Thickness Padding { get => PropertyAccessor.GetPropertyValue<Thickness>(PaddingProperty, this); set => PropertyAccessor.SetPropertyValue<Thickness>(PaddingProperty, this, value); }
+        public IBrush Background { get => PropertyAccessor.GetPropertyValue<IBrush>(BackgroundProperty, this); set => PropertyAccessor.SetPropertyValue<IBrush>(BackgroundProperty, this, value); }
+        public IBrush Foreground { get => PropertyAccessor.GetPropertyValue<IBrush>(ForegroundProperty, this); set => PropertyAccessor.SetPropertyValue<IBrush>(ForegroundProperty, this, value); }
+        public IBrush BorderBrush { get => PropertyAccessor.GetPropertyValue<IBrush>(BorderBrushProperty, this); set => PropertyAccessor.SetPropertyValue<IBrush>(BorderBrushProperty, this, value); }
+        public Thickness BorderThickness { get => PropertyAccessor.GetPropertyValue<Thickness>(BorderThicknessProperty, this); set => PropertyAccessor.SetPropertyValue<Thickness>(BorderThicknessProperty, this, value); }
 
     }
 }

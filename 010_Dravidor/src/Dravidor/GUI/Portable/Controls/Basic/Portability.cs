@@ -81,7 +81,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 				}
 				catch (Exception ex)
 				{
-					this.ProcessInEventHandler(ex);
+					AppHost.ReportException(this, ex);
 				}
 			};
 		}
@@ -156,7 +156,7 @@ public class ContextMenuBehavior
 			};
 		}
 
-		if (CommandLineOptions.Platform2 == Native.NativePlatform.OSX)
+		if (CommandLineOptions.Platform2 == Dravidor.Core.Settings.HostPlatform.MacOS)
 		{
 			owner.AddHandler(Control.PointerReleasedEvent, (s, e) =>
 			{

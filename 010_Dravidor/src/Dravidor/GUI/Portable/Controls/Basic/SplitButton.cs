@@ -19,7 +19,7 @@ using Shape = Avalonia.Controls.Shapes.Shape;
 
 namespace Dravidor.GUI.Portable.Controls.Basic
 {
-    public class SplitButton : ContentControl
+    public partial class SplitButton : ContentControl
     {
         public SplitButton()
         {
@@ -84,7 +84,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             set => SetValue(ButtonPartOpacityProperty, value);
         }
 
-        public SplitButtonAction PrimaryClickAction { get; set; } = SplitButtonAction.HandleManually;
+        public SplitButtonAction PrimaryClickAction { get; set; } = SplitButtonAction.None;
         public SplitButtonAction DropDownClickAction { get; set; } = SplitButtonAction.ShowPopup;
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)
@@ -256,16 +256,6 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         void Splitter_Loaded(object? sender, RoutedEventArgs e)
         {
             _Splitter = sender as Shape;
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
 
         object? _LastKnownPopup;

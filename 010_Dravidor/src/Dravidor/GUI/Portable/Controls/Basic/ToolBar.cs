@@ -14,13 +14,13 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     public class ToolBar : Panel
     {
         public static readonly StyledProperty<Thickness> PaddingProperty =
-            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(Padding), affectsMeasure: true, affectsArrange: true);
+            PropertyRegistrar<Thickness>.RegisterAffectingProperty<ToolBar>(nameof(Padding), default, HighlightFlags.Strikethrough | HighlightFlags.Shadow);
 
         public static readonly StyledProperty<Thickness> ItemPaddingProperty =
-            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(ItemPadding), affectsMeasure: true, affectsArrange: true);
+            PropertyRegistrar<Thickness>.RegisterAffectingProperty<ToolBar>(nameof(ItemPadding), default, HighlightFlags.Strikethrough | HighlightFlags.Shadow);
 
         public static readonly StyledProperty<Thickness> ItemMarginProperty =
-            AvaloniaProperty.Register<ToolBar, Thickness>(nameof(ItemMargin), affectsMeasure: true, affectsArrange: true);
+            PropertyRegistrar<Thickness>.RegisterAffectingProperty<ToolBar>(nameof(ItemMargin), default, HighlightFlags.Strikethrough | HighlightFlags.Shadow);
 
         public static readonly AttachedProperty<double> AutoStretchWeightProperty =
             AvaloniaProperty.RegisterAttached<ToolBar, Visual, double>("AutoStretchWeight", 0);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Data.Converters;
 using System.Globalization;
+using Dravidor.Core.Tools;
 
 namespace Dravidor.GUI.Portable.Controls.Status
 {

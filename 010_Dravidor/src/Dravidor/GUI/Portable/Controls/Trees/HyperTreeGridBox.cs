@@ -13,9 +13,9 @@ using Avalonia.Media;
 using Avalonia.Metadata;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.GeometryPrimitives;
 using Dravidor.ObjectSystem.Keyboard;
 
+using Dravidor.Core.Tools;
 namespace Dravidor.GUI.Portable.Controls.Trees
 {
 	/// <summary>

@@ -186,6 +186,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 				}
 			}
 
+			/// <summary>The tree node presenter among the cells of a grid row.</summary>
+			protected static TreeNodeContentControl ExtractTreeNodeContentControl(HyperGridBoxItem it)
+				=> (it.Content as Panel)?.Children.OfType<TreeNodeContentControl>().FirstOrDefault();
+
 			protected virtual TreeNodeContentControl ExtractInnerPresenter(HyperGridBoxItem it)
 			{
 				return it.Content as TreeNodeContentControl;

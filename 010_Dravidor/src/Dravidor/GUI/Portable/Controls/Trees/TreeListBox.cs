@@ -12,6 +12,7 @@ using Dravidor.GUI.Portable.Controls.Trees;
 using System;
 using System.Linq;
 
+using Dravidor.Core.Tools;
 namespace Dravidor.GUI.Portable.Controls.Trees
 {
     public class TreeListBox : ListBox
