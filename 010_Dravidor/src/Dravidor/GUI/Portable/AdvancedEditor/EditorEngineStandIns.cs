@@ -11,10 +11,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
     /// <summary>One line of the text shown by the editor.</summary>
     public class TextLine
     {
-        public TextLine(int index, string text)
+        readonly object[] _annotations;
+
+        public TextLine(int index, string text, params object[] annotations)
         {
             Index = index;
             Text = text ?? "";
+            _annotations = annotations ?? Array.Empty<object>();
         }
 
         public int Index { get; }
@@ -22,6 +25,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public TextLineStatusKind Status { get; set; }
 
         public TextLineStatusKind GetLineStatus() => Status;
+
+        /// <summary>The annotations attached to the line (data tags, diff marks...).</summary>
+        public IEnumerable<object> Annotations(bool includeInherited) => _annotations;
     }
 
     /// <summary>A position inside the structure of a line (a nested run of text).</summary>

@@ -12,8 +12,8 @@ namespace Dravidor.GUI.Portable.Menus
     }
 
     /// <summary>The entries of a context menu.</summary>
-    public class MenuModel
+    public interface MenuModel
     {
-        public MenuEntry[] Items { get; set; }
+        MenuEntry[] Items { get; }
     }
 }

@@ -146,4 +146,43 @@ namespace Dravidor.GUI.Portable.Controls.RuleBased
             base.DataTemplates.AddRange(_templates);
         }
     }
+
+    /// <summary>
+    /// Shows a glyph: an image given directly, or the icon that the host's icon catalog has for
+    /// the value (an enum value whose type carries IconEnumAttribute).
+    /// </summary>
+    public class RuleBasedGlyphPresenter : Image
+    {
+        public static readonly StyledProperty<object> ValueProperty = AvaloniaProperty.Register<RuleBasedGlyphPresenter, object>(nameof(Value));
+
+        protected override Type StyleKeyOverride => typeof(Image);
+
+        public object Value { get => GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
+
+        void Update()
+        {
+            if (Value is IImage image)
+                Source = image;
+            else
+            {
+                var rule = Value == null ? null : AppHost.FindHost(this, true)?.Icons.LookupRule(Value);
+                Source = rule?.Image;
+                if (rule != null && rule.ForcedImageSize > 0)
+                    Width = Height = rule.ForcedImageSize;
+            }
+        }
+
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            if (change.Property == ValueProperty)
+                Update();
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            Update();
+        }
+    }
 }
