@@ -28,6 +28,7 @@ namespace OpenOCDPackage
 		public int BoostedScriptFrequency;
 		public bool ConnectUnderReset;
 		public bool CommandLineReset;
+		public int SelectedCore;
 		/// <summary>
 		/// Script variables (see EditableOpenOCDScriptModel) set to 1 before the target script runs.
 		/// </summary>

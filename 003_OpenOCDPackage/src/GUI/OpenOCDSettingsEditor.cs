@@ -184,9 +184,36 @@ namespace OpenOCDPackage.GUI
 				OnSelectionChanged();
 			});
 			OnPropertyChanged(nameof(EditableTargetScript));
+			foreach (var name in new[] { nameof(ShowInterfaceSelector), nameof(ShowExplicitFrequency), nameof(ShowPrimaryFrequency), nameof(ShowSecondaryFrequency), nameof(AvailableCores), nameof(ShowCoreSelector), nameof(SelectedCoreIndex) })
+				OnPropertyChanged(name);
 		}
 
 		public EditableOpenOCDScriptModel EditableTargetScript => _EditableTargetScript;
+
+		/// <summary>
+		/// A board script that brings its own interface needs none chosen.
+		/// </summary>
+		public bool ShowInterfaceSelector => !_EditableTargetScript.IncludesInterface;
+
+		/// <summary>
+		/// A script that sets the adapter speed itself shows its normal (and, with a second speed
+		/// for reset-init, boosted) frequency to override; else an explicit one can be set.
+		/// </summary>
+		public bool ShowExplicitFrequency => _EditableTargetScript.AdapterSpeedCount == 0;
+		public bool ShowPrimaryFrequency => _EditableTargetScript.AdapterSpeedCount > 0;
+		public bool ShowSecondaryFrequency => _EditableTargetScript.AdapterSpeedCount > 1;
+
+		public string[] AvailableCores => _EditableTargetScript.Cores.ToArray();
+		public bool ShowCoreSelector => _EditableTargetScript.Cores.Count > 1;
+
+		/// <summary>
+		/// Of several cores, the one GDB debugs.
+		/// </summary>
+		public int SelectedCoreIndex
+		{
+			get => Math.Min(Settings.SelectedCore, Math.Max(0, _EditableTargetScript.Cores.Count - 1));
+			set => SetSetting(ref Settings.SelectedCore, Math.Max(0, value), nameof(SelectedCoreIndex), true);
+		}
 
 		/// <summary>
 		/// The device script named after the start of the MCU's ID, with a trailing 'x' standing
@@ -265,13 +292,14 @@ namespace OpenOCDPackage.GUI
 		}
 
 		/// <summary>
-		/// The interface script, its transport and speed, the checked script variables, the target
-		/// script, then the frequencies that override the script's and connect-under-reset.
+		/// The interface script (unless the board script brings one), its transport and speed, the
+		/// checked script variables, the target script, then the frequencies that override the
+		/// script's, connect-under-reset and the debugged core.
 		/// </summary>
 		void RebuildCommandLine()
 		{
 			var args = new List<string>();
-			if (Settings.InterfaceScript != null)
+			if (Settings.InterfaceScript != null && ShowInterfaceSelector)
 				args.Add($"-f {Settings.InterfaceScript}");
 			args.Add($"-c \"transport select {Settings.Transport.ToString().ToLowerInvariant()}\"");
 			if (Settings.ExplicitFrequencyEnabled)
@@ -286,6 +314,8 @@ namespace OpenOCDPackage.GUI
 				args.Add($"-c \"[target current] configure -event reset-init {{{_Controller.AdapterSpeedCommand} {Settings.BoostedScriptFrequency}}}\"");
 			if (Settings.ConnectUnderReset)
 				args.Add("-c \"reset_config srst_only srst_nogate connect_assert_srst\"");
+			if (ShowCoreSelector)
+				args.Add($"-c \"targets {AvailableCores[SelectedCoreIndex]}\"");
 			CommandLine = string.Join(" ", args);
 		}
 

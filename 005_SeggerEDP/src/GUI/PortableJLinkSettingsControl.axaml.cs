@@ -8,8 +8,6 @@ using BSPEngine;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Controls.ComboBoxes;
-using Dravidor.GUI.Portable.Controls.Dialogs;
-using Dravidor.GUI.Portable.Controls.Tables;
 using Dravidor.GUI.Portable.Controls.Text;
 
 namespace SeggerEDP.GUI
