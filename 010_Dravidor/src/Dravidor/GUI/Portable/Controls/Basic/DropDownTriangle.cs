@@ -8,5 +8,6 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     /// </summary>
     public class DropDownTriangle : Button
     {
+        protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Button);
     }
 }

@@ -8,5 +8,6 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     /// </summary>
     public class ExpandButton : ToggleButton
     {
+        protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Primitives.ToggleButton);
     }
 }

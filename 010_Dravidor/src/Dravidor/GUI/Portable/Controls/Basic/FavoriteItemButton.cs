@@ -16,6 +16,8 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     [PseudoClasses(":itempointerover")]
     public class FavoriteItemButton : ToggleButton
     {
+    protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Primitives.ToggleButton);
+
         public static readonly StyledProperty<IImage> IconProperty = AvaloniaProperty.Register<FavoriteItemButton, IImage>(nameof(Icon));
         public static readonly StyledProperty<double> InactiveOpacityProperty = AvaloniaProperty.Register<FavoriteItemButton, double>(nameof(InactiveOpacity), .4);
 

@@ -8,5 +8,6 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     /// </summary>
     public class HoverButton : Button
     {
+        protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Button);
     }
 }

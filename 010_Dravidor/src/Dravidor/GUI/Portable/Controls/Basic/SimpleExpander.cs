@@ -7,5 +7,6 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     /// </summary>
     public class SimpleExpander : ToggleButton
     {
+        protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Primitives.ToggleButton);
     }
 }

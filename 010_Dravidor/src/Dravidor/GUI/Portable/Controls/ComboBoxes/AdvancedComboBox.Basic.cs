@@ -18,6 +18,8 @@ namespace Dravidor.GUI.Portable.Controls.ComboBoxes;
 /// </summary>
 public class AdvancedComboBox : ComboBox
 {
+    protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.ComboBox);
+
     private class ComboBoxItemTemplate : Avalonia.Controls.Templates.IDataTemplate
     {
         public Control Build(object item)

@@ -11,6 +11,8 @@ namespace Dravidor.GUI.Portable.Controls.ComboBoxes;
 /// </summary>
 public class ComboBoxItemButton : Button
 {
+    protected override System.Type StyleKeyOverride => typeof(Avalonia.Controls.Button);
+
 	protected override void OnClick()
 	{
 		// Does nothing beyond a normal click outside an AdvancedComboBox item.
