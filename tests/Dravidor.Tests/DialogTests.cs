@@ -42,14 +42,14 @@ namespace Dravidor.Tests
 
         /// <summary>Clicks, once the dialog is up, the button of the active window whose caption is <paramref name="caption"/>.</summary>
         internal static void ClickWhenShown(AppHost host, string caption)
+            => Dispatcher.UIThread.Post(() => ClickButton(host.GetActiveWindow(), caption), DispatcherPriority.Background);
+
+        /// <summary>Clicks the button of <paramref name="window"/> whose caption (access keys aside) is <paramref name="caption"/>.</summary>
+        internal static void ClickButton(Window window, string caption)
         {
-            Dispatcher.UIThread.Post(() =>
-            {
-                var window = host.GetActiveWindow();
-                var button = window.GetVisualDescendants().OfType<Button>()
-                    .First(b => b.GetVisualDescendants().OfType<AccessText>().Any(t => t.Text?.Replace("_", "") == caption));
-                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            }, DispatcherPriority.Background);
+            var button = window.GetVisualDescendants().OfType<Button>()
+                .First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.Replace("_", "").Trim() == caption));
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
 
         [AvaloniaFact]
