@@ -12,6 +12,11 @@ namespace OpenOCDPackage
 	{
 		public Type[] SettingsObjectTypes => new[] { typeof(OpenOCDSettings) };
 
+		/// <summary>
+		/// The settings panel of the debug method, for the IDE's debug settings page.
+		/// </summary>
+		public ICustomDebugMethodConfigurator CreateConfigurator(LoadedBSP.LoadedDebugMethod method, IBSPConfiguratorHost host) => new GUI.PortableOpenOCDSettingsControl(method, host, this);
+
 		public string AdapterSpeedCommand => "adapter speed";
 
 		public ScriptType? ClassifyScript(string scriptPath)
