@@ -5,7 +5,7 @@ using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Controls
 {
-	public class HSMatrixPresenter : PortableSimpleControl
+	public class HSMatrixPresenter : FrameworkElement
 	{
 		protected override void OnRender(DrawingContext dc)
 		{

@@ -6,7 +6,7 @@ using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Controls
 {
-	public class HSVCoordinatePresenter : PortableSimpleControl
+	public class HSVCoordinatePresenter : FrameworkElement
 	{
 		public static readonly DependencyPropertyHandle<Point> XYProperty =
 			DependencyPropertyBuilder<Point>.Register<HSVCoordinatePresenter>(nameof(XY), default(Point), PropertyFlags.BindsTwoWay | PropertyFlags.AffectsRender);

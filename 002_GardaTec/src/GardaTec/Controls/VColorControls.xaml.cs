@@ -6,7 +6,7 @@ using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Controls
 {
-	public class VCoordinatePresenter : PortableSimpleControl
+	public class VCoordinatePresenter : FrameworkElement
 	{
 		public static readonly DependencyPropertyHandle<double> VProperty =
 			DependencyPropertyBuilder<double>.Register<VCoordinatePresenter>(nameof(Value), 0.0, PropertyFlags.BindsTwoWay | PropertyFlags.AffectsRender);

@@ -5,7 +5,7 @@ using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Controls
 {
-	public class VMatrixPresenter : PortableSimpleControl
+	public class VMatrixPresenter : FrameworkElement
 	{
 		public static readonly DependencyPropertyHandle<Point> XYProperty =
 			DependencyPropertyBuilder<Point>.Register<VMatrixPresenter>(nameof(XY), default(Point), PropertyFlags.AffectsRender);
