@@ -3,7 +3,8 @@ using Dravidor.Core.Tools;
 using ObroVex.Engine;
 using System;
 using System.IO;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using System.Reflection;
 using Dravidor.WPF;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -98,6 +99,13 @@ namespace ObroVex.GUI.DialogWindows
 			}
 		}
 
+		public struct AgreementSummary
+		{
+			public string Title, URL, ResourceName;
+			public Assembly ResourceAssembly;
+		}
+
+		readonly ErrorReporter2 _Service;
 		public AgreementDialog.ModelImpl Model { get; }
 		private AgreementDialog(ErrorReporter2 svc, AgreementDialog.ModelImpl vm)
 		{
