@@ -227,14 +227,14 @@ public class EndpointSelector : NotifyPropertyChangedImpl, IEndpointSelectorView
 		_viewOptions = new EndpointSettings()
 		{
 			OriginalDataStreamSettings = null,
-			OriginalTimestampFormat = "HH:mm:ss",
+			TimingLabelFormat = "HH:mm:ss",
 			ShowOriginalDataStream = true,
 			Colors = newDefaults.Colors,
 			LineEnding = newDefaults.LineEnding,
 			BackspaceSequence = newDefaults.BackspaceSequence,
-			HexSettings = newDefaults.HexSettings,
-			DisplayMode = newDefaults.DisplayMode,
-			TreatLFAsCRLF = newDefaults.TreatLFAsCRLF,
+			HexTerminalSettings = newDefaults.HexSettings,
+			InitialMode = newDefaults.DisplayMode,
+			ConvertLineFeedsToCRLF = newDefaults.TreatLFAsCRLF,
 		};
 
 		_controller = controller;
@@ -318,6 +318,7 @@ public class EndpointSelector : NotifyPropertyChangedImpl, IEndpointSelectorView
 
 	public void Refresh()
 	{
+		UpdateEndpoints();
 	}
 
 	private void UpdateEndpoints()
@@ -480,6 +481,8 @@ public class EndpointSelector : NotifyPropertyChangedImpl, IEndpointSelectorView
 		}
 
 		public string FriendlyName => EndpointUtilities.GetFriendlyName(_portName);
+
+		public string GetInstanceID() => EndpointUtilities.GetSerialPortInstancePath(_portName);
 
 		public override bool Matches(ConnectionEndpoint endpoint)
 		{
