@@ -4,3 +4,5 @@ global using DebugSessionGlobalConditions = DravidorDevTools.Debugging.DebugSess
 global using ErrorReporter2 = AppHost;
 global using UiDispatcher = Dravidor.GUI.Portable.Abstractions.ActionScheduler;
 global using DispatchPriority = DispatcherPriorityValue;
+global using DialogCloseArgs = CloseArgs;
+global using StatusReport = Dravidor.Core.Tools.StatusReport;

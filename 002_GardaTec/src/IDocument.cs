@@ -1,0 +1,11 @@
+/// <summary>
+/// The content of a document window that is not a text file: it has a title, may hold unsaved
+/// changes and saves them.
+/// </summary>
+public interface IDocument
+{
+	string Title { get; }
+	bool IsUnsaved { get; }
+	event ChangeEventHandler<IDocument> IsUnsavedChanged;
+	void Save();
+}
