@@ -792,6 +792,8 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
 
             #region event navigation
+            public enum TraceNavigationType { First, Previous, Next, Last }
+
             internal void StepEvent(ErrorReporter2 control, TraceNavigationType type)
             {
                 var session = _TracingGUI.Viewer;

@@ -1,0 +1,66 @@
+using System;
+
+namespace DravidorDevTools.Debugging
+{
+	/// <summary>
+	/// How the debugged program is resumed. Reset restarts it from the beginning.
+	/// </summary>
+	public enum ResumeMode2
+	{
+		Continue,
+		StepInto,
+		StepOver,
+		StepOut,
+		StepIntoInstruction,
+		StepOverInstruction,
+		Reset,
+	}
+
+	public enum StopKind
+	{
+		Break,
+		Terminate,
+	}
+
+	public enum LocalsRecordModeEnum
+	{
+		TopLevelFrameOnly,
+		StoppingThreadOnly,
+		AllThreads,
+	}
+
+	public enum StackFrameRecordModeEnum
+	{
+		OnlyMainThread,
+		AllThreads,
+	}
+
+	public enum InternalExpandRequestReason
+	{
+		InitialState,
+		ExpandedByUser,
+	}
+
+	[Flags]
+	public enum ResolutionFlags
+	{
+		None = 0,
+		Immediate = 1,
+	}
+
+	[Flags]
+	public enum WatchEvaluationFlags
+	{
+		None = 0,
+		AllowWithoutSession = 1,
+		RequireFrame = 2,
+	}
+
+	[Flags]
+	public enum RefreshFlags
+	{
+		None = 0,
+		State = 1,
+		Bindings = 2,
+	}
+}

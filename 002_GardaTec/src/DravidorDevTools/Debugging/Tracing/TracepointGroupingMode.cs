@@ -1,0 +1,9 @@
+namespace DravidorDevTools.Debugging.Tracing
+{
+	public enum TracepointGroupingMode
+	{
+		CreationOrder,
+		ByTime,
+		FileFunctionLine,
+	}
+}

@@ -1,0 +1,131 @@
+using System;
+
+/// <summary>
+/// What the debugger loads or does when the target stops or steps. The values are combined, so
+/// each one is a separate bit.
+/// </summary>
+[Flags]
+public enum StepFlags
+{
+	None = 0,
+	Debug = 0x1,
+	Threads = 0x2,
+	ThreadFrames = 0x4,
+	ThreadRegisters = 0x8,
+	ThreadResolution = 0x10,
+	StackFrames = 0x20,
+	FrameDetails = 0x40,
+	Frames = 0x80,
+	Location = 0x100,
+	FrameNames = 0x200,
+	FunctionArguments = 0x400,
+	InlineFrames = 0x800,
+	FullUnwind = 0x1000,
+	KeepDeepFrames = 0x2000,
+	HighlightInactiveFrames = 0x4000,
+	ReloadAll = 0x8000,
+	ReloadCurrentThread = 0x10000,
+	ContinueOverHardwareBreakpoints = 0x20000,
+}
+
+/// <summary>
+/// The parts of a stack frame that are loaded on demand.
+/// </summary>
+[Flags]
+public enum FrameFlags
+{
+	None = 0,
+	Frame = 0x1,
+	StackOffset = 0x2,
+	Details = 0x4,
+	FrameStorage = 0x8,
+	LiveRanges = 0x10,
+	LoadCPURegisters = 0x20,
+}
+
+/// <summary>
+/// The state of a node in an expression tree. Error is 2, the value that readers of recorded
+/// sessions use for an expression that cannot be evaluated.
+/// </summary>
+[Flags]
+public enum NodeFlag
+{
+	None = 0,
+	Available = 0x1,
+	Error = 0x2,
+	AddressOnly = 0x4,
+	ReadAddress = 0x8,
+	InitializedInMemory = 0x10,
+	Evaluating = 0x20,
+	Awaiting = 0x40,
+	Outdated = 0x80,
+	Removed = 0x100,
+	ToplevelMarker = 0x200,
+}
+
+/// <summary>
+/// The commands that the fallback documents (missing source, disassembly, exception without
+/// context) offer while the debugger is stopped.
+/// </summary>
+public enum SessionCommand
+{
+	Continue,
+	ContinueDebugging,
+	Stop,
+	StopDebugging,
+	GoToCaller,
+	ViewCallerFrame,
+	ShowDisassembly,
+	ViewDisassembly,
+	ViewSessionLog,
+	ViewFullDebugSessionSummary,
+}
+
+/// <summary>
+/// Requests that debugger views forward to the main window: showing a tool window or changing
+/// what one of them shows.
+/// </summary>
+public enum DebuggerGuiCommand
+{
+	ShowCallStack,
+	ShowThreads,
+	ShowLocals,
+	ShowAutoWatch,
+	ShowExpressionSettings,
+	Threads,
+	LocalsFilter,
+	AutosFilter,
+	ExpressionSettings,
+}
+
+public enum UnmappedSourceCommand
+{
+	LocateFile,
+	LocateManually,
+	ConfigureMappings,
+	ConfigurePathMappings,
+	ShowDisassembly,
+}
+
+public enum SegmentKind
+{
+	Range,
+	Ascending,
+	Descending,
+}
+
+/// <summary>
+/// Who selected trace events: the views of the recorded events tell their own selections from
+/// those made elsewhere by it.
+/// </summary>
+public enum TraceSession
+{
+	Default,
+	Initial,
+	External,
+	SelectedEvents,
+	FilteredEvents,
+	CurrentScope,
+	StepEvent,
+	TymelineHist,
+}
