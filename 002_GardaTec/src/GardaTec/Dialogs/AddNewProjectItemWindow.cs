@@ -9,7 +9,6 @@ using DravidorDevTools;
 using Dravidor;
 using System.IO;
 using Dravidor.Core.Tools;
-using DravidorDevTools.Utils;
 using Dravidor.GUI.Portable.Dialogs;
 
 namespace GardaTec.Dialogs

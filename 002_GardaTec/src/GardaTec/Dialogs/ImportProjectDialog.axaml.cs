@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
-using GardaTec.Core;
 using DravidorDevTools.Documents;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.Core.Tools;

@@ -6,7 +6,6 @@ using Dravidor;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
-using DravidorPortableGUI;
 using System;
 using System.Linq;
 

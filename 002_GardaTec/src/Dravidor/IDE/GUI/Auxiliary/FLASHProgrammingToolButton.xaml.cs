@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using DravidorDevTools;
-using DravidorDevTools.InternalUtils;
-using DravidorWpfGUI;
 
 namespace Dravidor.IDE.GUI.Auxiliary
 {

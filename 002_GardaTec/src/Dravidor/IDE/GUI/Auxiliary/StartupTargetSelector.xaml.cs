@@ -2,8 +2,6 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.IDE.Framework.Debugging;
 using DravidorDevTools;
-using DravidorDevTools.InternalUtils;
-using DravidorWpfGUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,13 +3,9 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.IDE.GUI.Dialogs;
 using System;
 using Avalonia.Controls;
-using Dravidor.GUI.Controls.MenuModel;
 using Dravidor.ObjectSystem;
-using Dravidor.IDE.DravidorTreeViewCommands;
-using Dravidor.IDE.Customization;
 
 namespace Dravidor.IDE.GUI.DialogWindows
 {

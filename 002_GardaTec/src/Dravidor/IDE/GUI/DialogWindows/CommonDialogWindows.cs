@@ -1,5 +1,4 @@
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.WPF;
 using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
 using System;

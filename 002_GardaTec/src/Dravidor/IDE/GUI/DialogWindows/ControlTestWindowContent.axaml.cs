@@ -2,10 +2,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Controls.HierarchicalUI;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.IDE.GUI.Controls;
-using Dravidor.IDE.GUI.Dialogs;
 
 namespace Dravidor.IDE.GUI.DialogWindows
 {

@@ -19,7 +19,6 @@ using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Controls.Specialized;
 using Dravidor.GUI.Portable.Controls.Trees;
 using System.Linq;
-using Dravidor.Core.InputHandling;
 
 namespace Dravidor.IDE.GUI.DialogWindows
 {

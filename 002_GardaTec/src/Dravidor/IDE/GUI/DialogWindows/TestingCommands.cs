@@ -3,7 +3,6 @@ using System;
 using System.Text;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.IDE.GUI.ToolWindows;
-using Dravidor.GUI.Portable.Docking;
 using Dravidor.ObjectSystem.Keyboard;
 
 namespace Dravidor.IDE.GUI.DialogWindows

@@ -1,8 +1,5 @@
 using Avalonia.Markup.Xaml;
-using Dravidor.GUI.Controls.MenuModel;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.IDE.GUI.Dialogs;
-using Dravidor.IDE.GUI.LayoutCustomization;
 using Dravidor.ObjectSystem;
 using System;
 

@@ -1,11 +1,7 @@
 using System.Linq;
 using System.Windows;
 using Dravidor.IDE.Framework;
-using Dravidor.IDE.GUI.MainWindow;
-using Dravidor.IDE.GUI.PackageManager;
-using Dravidor.IDE.GUI.Properties;
 using Dravidor.ObjectSystem;
-using Dravidor.ObjectSystem.AttributeModel;
 using GardaTec.Dialogs;
 
 namespace Dravidor.IDE.GUI.Tools

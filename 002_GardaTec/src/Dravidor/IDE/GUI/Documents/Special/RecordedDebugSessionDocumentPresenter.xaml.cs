@@ -9,7 +9,6 @@ using System.Windows.Markup;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools.Documents;
-using DravidorDevTools.FileFormats.TraceFiles;
 
 namespace Dravidor.IDE.GUI.Documents.Special
 {

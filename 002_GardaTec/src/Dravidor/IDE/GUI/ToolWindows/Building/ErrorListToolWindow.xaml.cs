@@ -5,7 +5,6 @@ using System.Windows.Shapes;
 using DravidorDevTools.Building;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.IDE.Features;
 using Dravidor.IDE.Interfaces.GUI;
 using GardaTec.Build;
 
