@@ -4,18 +4,12 @@ using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
 using DravidorDevTools;
 using DravidorDevTools.Documents;
-using DravidorDevTools.Utils;
-using DravidorDevTools.WorkspaceComponents;
-using DravidorDevTools.WorkspaceComponents.JSON;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Input;
-using static Dravidor.Core.Compatibility.ICollectionEx;
+using Avalonia.Controls;
+using Avalonia.Input;
 
 namespace GardaTec.Dialogs
 {
@@ -32,14 +26,21 @@ namespace GardaTec.Dialogs
         }
 
         public ModelImpl Model { get; }
+        readonly ErrorReporter2 _Service;
 
         public record struct WizardSelectionResult(IDocumentLookup Wizard, DocumentOpenRequest Request);
 
         /// <summary>
         /// The model that's used to show the project import wizard.
         /// </summary>
-        public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel2
+        public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<WizardSelectionResult>, IDialogModel2
         {
+            readonly IDocumentLookup[] _Wizards;
+            string _ImportDirectory, _ProjectName;
+            WizardWrapper[] _MatchingWizards;
+            WizardWrapper _SelectedWizard;
+            ErrorReporter2 _Service;
+
             public ModelImpl(IDocumentLookup[] wizards)
             {
                 _Wizards = wizards;
@@ -153,7 +154,7 @@ namespace GardaTec.Dialogs
             /// </summary>
             public WizardSelectionResult CompleteOrThrow(DialogCloseArgs a)
             {
-                if (a.SelectedButton is ImportButton)
+                if (a.Info is ImportButton)
                 {
                     //User clicked the Import button. Validate the fields and create a DocumentOpenRequest object.
                     var w = _SelectedWizard ?? throw new Exception("Please select a project type.");
@@ -170,7 +171,7 @@ namespace GardaTec.Dialogs
 
                     // Declining the overwrite prompt throws OperationCanceledException rather than
                     // returning a result.
-                    if (w.Summary.description != null && File.Exists(importedFilePath) && !_Service.UIService.ShowMessage($"The '{Path.GetFileName(importedFilePath)}' file already exists in {_ImportDirectory}. Do you want to overwrite it?",  CommonMessageBoxImageType.Question))
+                    if (w.Summary.description != null && File.Exists(importedFilePath) && !_Service.Messages.Show($"The '{Path.GetFileName(importedFilePath)}' file already exists in {_ImportDirectory}. Do you want to overwrite it?",  CommonMessageBoxImageType.Question))
                         throw new OperationCanceledException();
 
                     var req = new DocumentOpenRequest(new DocumentPath(_ImportDirectory), _ProjectName, true)
@@ -183,7 +184,7 @@ namespace GardaTec.Dialogs
                     return default;
             }
 
-            class ImportButton : DialogButton
+            class ImportButton : IDialogButton
             {
                 public string Text => "Import";
 
@@ -201,7 +202,7 @@ namespace GardaTec.Dialogs
             }
         }
 
-        private void AdvancedListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void AdvancedListBox_MouseDoubleClick(object sender, TappedEventArgs e)
         {
             if (Model.SelectedWizard != null)
                 Model.TriggerImport();

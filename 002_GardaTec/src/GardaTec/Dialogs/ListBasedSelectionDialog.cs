@@ -3,9 +3,8 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 
 namespace GardaTec.Dialogs
 {
@@ -22,9 +21,14 @@ namespace GardaTec.Dialogs
         }
 
         public ModelImpl Model { get; }
+        readonly ErrorReporter2 _Service;
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<IIconTextItem>, IDialogModel2
         {
+			IIconTextItem[] _Items;
+			IIconTextItem _SelectedItem;
+			readonly string _Title;
+
 			public string LabelText { get; }
 
             public IIconTextItem[] Items
@@ -94,10 +98,10 @@ namespace GardaTec.Dialogs
                 title,
                 labelText
                 );
-            return (T)safeDispatcher.ShowContentWindow<IIconTextItem>(winController);
+            return (T)safeDispatcher.ShowModel<IIconTextItem>(winController);
         }
 
-        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void ListBox_MouseDoubleClick(object sender, TappedEventArgs e)
         {
             Model.SignalDoubleClick();
         }

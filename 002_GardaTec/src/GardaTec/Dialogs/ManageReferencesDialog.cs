@@ -4,9 +4,8 @@ using Dravidor.GUI.Portable.Dialogs;
 using DravidorDevTools;
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 
 namespace GardaTec.Dialogs
 {
@@ -24,10 +23,14 @@ namespace GardaTec.Dialogs
         }
 
         public ModelImpl Model { get; }
+        readonly ErrorReporter2 _Service;
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<bool>
         {
             IProjectReferenceItem[] _References;
+            IProjectReferenceItem[] _FilteredReferences;
+            string _Filter;
+            readonly Action<IProjectReferenceItem[]> _Validator;
 
             public IProjectReferenceItem[] FilteredReferences
             {
@@ -94,7 +97,7 @@ namespace GardaTec.Dialogs
             var winController = new ModelImpl(
                 references, validator);
             
-            return safeDispatcher.ShowContentWindow<bool>(winController);
+            return safeDispatcher.ShowModel<bool>(winController);
         }
 
         /// <summary>

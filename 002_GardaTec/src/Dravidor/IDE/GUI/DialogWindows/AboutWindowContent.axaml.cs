@@ -13,9 +13,9 @@ namespace Dravidor.IDE.GUI.DialogWindows
 {
     public partial class AboutWindowContent : UserControl
     {
-        readonly RallaNorEntryPointService _Service;
+        readonly AppHost _Service;
 
-        private AboutWindowContent(RallaNorEntryPointService service, ModelImpl model)
+        private AboutWindowContent(AppHost service, ModelImpl model)
         {
             // Set before InitializeComponent because Model has no change notification, and the
             // Grid binds to it when it loads.
@@ -41,7 +41,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             catch(Exception ex)
             {
                 // If no GUI service is found, the error is dropped without being shown.
-                RallaNorEntryPointService.TryGetProductGUIService(this, false)?.ShowError(ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -53,42 +53,42 @@ namespace Dravidor.IDE.GUI.DialogWindows
             }
             catch(Exception ex)
             {
-                RallaNorEntryPointService.TryGetProductGUIService(this, false)?.ShowError(ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
         #region Nested type: ModelImpl
 
-        public class ModelImpl : NotifyPropertyChangedImpl, ICompletionRequest<bool>
+        public class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<bool>
         {
-            public ModelImpl(IDE_QtCreatorAIWorkbenchBundle ide)
+            public ModelImpl(MainController ide)
             {
-                ProductName = ide.CreatedBy.ProductName;
-                var version = ide.CreatedBy.Version();
+                ProductName = ide.core.ProductName;
+                var version = ide.Owner.GetIDEVersion();
                 VersionText =  $"version {version.Major}.{version.Minor} (build {version.Revision})";
-                CopyrightLine = ide.CreatedBy.CopyrightLine();
-                var model = ide.CreatedBy.EntryPoint.Model;
+                CopyrightLine = ide.Owner.GetCopyrightFooter();
+                var model = ide.core.HostControllerIntegration.DocumentSetManager;
                 if (model != null)
                 {
-                    Summary = model.GetAboutWindowSummary(new IDEAPIImpl_QtCreatorAIWorkbenchBundle(ide));
+                    Summary = model.GetAboutWindowSummary(new ServiceHost(ide.core));
                     // Each change builds a new summary, and the setter raises the notification
                     // that refreshes the bindings.
                     model.SummaryChanged += (_,_) =>
                                             {
-                                                Summary = model.GetAboutWindowSummary(new IDEAPIImpl_QtCreatorAIWorkbenchBundle(ide));
+                                                Summary = model.GetAboutWindowSummary(new ServiceHost(ide.core));
                                             };
                     // The buttons are taken once from the first summary. Later summary changes
                     // refresh the bound text but not these buttons. With no model, this field
                     // stays null, which the loop below must tolerate.
-                    _Buttons = Summary.ExtraButtons;
+                    _Buttons = Summary.Entries;
                 }
             }
 
             public string ProductName { get; }
             public string VersionText { get; }
             
-            AboutWindowSummary _Summary;
-            public AboutWindowSummary Summary
+            AboutInfo _Summary;
+            public AboutInfo Summary
             {
                 get => _Summary;
                 private set
@@ -98,11 +98,11 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 }
             }
 
-            private class ButtonWrapper : IBottomButtonModel
+            private class ButtonWrapper : IDialogButton
             {
-                public readonly AboutWindowButton InnerButton;
+                public readonly IClickableItem InnerButton;
 
-                public ButtonWrapper(AboutWindowButton innerButton)
+                public ButtonWrapper(IClickableItem innerButton)
                 {
                     InnerButton = innerButton;
                 }
@@ -112,7 +112,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 public bool IsCancel => false;
             }
 
-            private class CloseButtonModel : IBottomButtonModel
+            private class CloseButtonModel : IDialogButton
             {
                 public string Text => "Close";
                 public bool IsDefault => true;
@@ -121,9 +121,9 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
             public string CopyrightLine { get; }
 
-            public bool CompleteOrThrow(CompletionRequestEventArgs args)
+            public bool CompleteOrThrow(CloseArgs args)
             {
-                if (args.CompletionReason is ButtonWrapper button)
+                if (args.Info is ButtonWrapper button)
                 {
                     button.InnerButton.HandleClick();
                     // An extra button runs its own handler and then throws, so the request never
@@ -134,10 +134,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     return true;
             }
 
-            readonly AboutWindowButton[] _Buttons;
-            public UserControl ConfigureWindowAndCreateControl(RallaNorEntryPointService workbench, ModalContentWindow window, BottomButtonBar bottomButtonBar)
+            readonly IClickableItem[] _Buttons;
+            public UserControl ConfigureWindowAndCreateControl(AppHost workbench, ModalContentWindow window, BottomButtonBar bottomButtonBar)
             {
-                var bottomButtonModels = new List<IBottomButtonModel>();
+                var bottomButtonModels = new List<IDialogButton>();
                 foreach (var b in (_Buttons).EnsureNotNull())
                 {
                     var buttonModel = new ButtonWrapper(b);
@@ -155,12 +155,12 @@ namespace Dravidor.IDE.GUI.DialogWindows
             {
                 // Summary is null when the bundle had no model. Any exception here is reported by
                 // the click handler.
-                RallaNorEntryPointService.ShellExecute(Summary.ProductURL);
+                AppHost.OpenPath(Summary.ProductURL);
             }
 
             public void OpenEditionsURL()
             {
-                RallaNorEntryPointService.ShellExecute(Summary.CompareEditionsURL);
+                AppHost.OpenPath(Summary.ProductName);
             }
         }
         #endregion

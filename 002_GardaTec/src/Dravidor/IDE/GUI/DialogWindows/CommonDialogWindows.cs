@@ -90,15 +90,15 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				case MenuCommands.ThemeEditor:
 					// A null theme means the selector was cancelled, so no editor document is
 					// opened.
-					var theme = _Root.Owner.ShowDialog<ThemeManager.ITheme>(new ThemeSelectorWindowContent.ModelImpl(_Root));
+					var theme = _Root.Owner.ShowModel<ThemeManager.ITheme>(new ThemeSelectorWindowContent.ModelImpl(_Root));
 					if (theme != null)
 						_Root.CreateVirtualDocument(new VirtualDocumentRequest.Global("com.dravidor.codevroom.theme_editor", theme.Name));
 					break;
 				case MenuCommands.KeyBindings:
-					_Root.Owner.ShowDialog<bool>(new KeyboardBindingEditorWindowContent.ModelImpl(_Root));
+					_Root.Owner.ShowModel<bool>(new KeyboardBindingEditorWindowContent.ModelImpl(_Root));
 					break;
 				case MenuCommands.HelpAbout:
-					_Root.Owner.ShowDialog<bool>(new AboutWindowContent.ModelImpl(_Root));
+					_Root.Owner.ShowModel<bool>(new AboutWindowContent.ModelImpl(_Root));
 					break;
 				default:
 					// Dialog types not listed here throw, so a new menu entry needs its own case.

@@ -1,7 +1,5 @@
 using Dravidor.GUI.Portable.Dialogs;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
+using Avalonia.Controls;
 using DravidorDevTools.Editor.Interfaces;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.Core.Tools;
@@ -53,6 +51,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         public partial class ControllerImpl : IDialogModel<bool?>
         {
+            readonly Profile _profile;
+
             public string Title => _profile.Title;
             public string Prompt => _profile.Prompt;
             public string ButtonNames => _profile.ButtonNames;
@@ -72,7 +72,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             /// </summary>
             public bool? CompleteOrThrow(DialogCloseArgs args)
             {
-                switch (args.CustomButtonIndex)
+                switch (args.Code)
                 {
                     case 0:
                         return true;
@@ -96,7 +96,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         public static bool? Run(ErrorReporter2 serviceProvider, Profile profile, NamedItem[] unsavedDescriptions)
         {
-            return serviceProvider.ShowModalDynamicWindow(new ControllerImpl(profile, unsavedDescriptions));
+            return serviceProvider.ShowModel(new ControllerImpl(profile, unsavedDescriptions));
         }
     }
 }

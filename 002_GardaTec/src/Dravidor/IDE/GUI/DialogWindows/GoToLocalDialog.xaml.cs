@@ -1,13 +1,11 @@
 using Dravidor.GUI.Portable.Dialogs;
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 using DravidorDevTools.Editor.Coordinates;
 using Dravidor.Core.Tools;
 using Dravidor.Core.Text;
-using Dravidor.GUI.Portable.Dialogs.Controls;
 using DravidorDevTools.Tools;
 using DravidorDevTools.Parsing.SemanticOutline;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -19,7 +17,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 	/// </summary>
 	public partial class GoToLocalDialog : UserControl
 	{
-        void ListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        void ListBox_MouseDoubleClick(object sender, TappedEventArgs e)
         {
             try
             {
@@ -27,7 +25,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowModalErrorBox(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -52,7 +50,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowModalErrorBox(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 

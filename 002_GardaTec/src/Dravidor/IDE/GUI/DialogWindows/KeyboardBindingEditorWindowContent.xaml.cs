@@ -2,10 +2,9 @@ using Dravidor.GUI.Portable.Dialogs;
 using System;
 using System.ComponentModel;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using DravidorBundle.Editor.Workbench.Shell;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Dravidor.Core;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -22,7 +21,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			Model = model;
             _Service = service;
             InitializeComponent();
-            this.PreviewKeyDown += KeyboardBindingEditorWindowContent_PreviewKeyDown;
+            AddHandler(KeyDownEvent, KeyboardBindingEditorWindowContent_PreviewKeyDown, RoutingStrategies.Tunnel);
         }
 
         void KeyboardBindingEditorWindowContent_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -32,6 +31,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
         }
 
         public ModelImpl Model { get; }
+        readonly ErrorReporter2 _Service;
 
         private void PrimaryBinding_GotFocus(object sender, RoutedEventArgs e)
         {
@@ -65,6 +65,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<bool>
         {
+            readonly MainController _Root;
+            readonly SettingsTree _BindingTree;
+            SimpleBindingNode _SelectedNode;
+
             public ObservableTree<SimpleBindingNode> Tree { get; }
             public BindingEditingModel PrimaryBinding { get; }
             public BindingEditingModel SecondaryBinding { get; }
@@ -137,6 +141,9 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
             public partial class SimpleBindingNode : TreeNodeBase<SimpleBindingNode> 
             {
+                public readonly IVirtualPathElement InnerNode;
+                ICommandArgs _PrimaryShortcut, _SecondaryShortcut;
+
                 public SimpleBindingNode(IVirtualPathElement node): base(node.NameOnly)
                 {
                     InnerNode = node;
@@ -208,6 +215,9 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
             public partial class BindingEditingModel : NotifyPropertyChangedImpl
             {
+                bool _IsEditing;
+                ICommandArgs _Shortcut;
+
                 /// <summary>
                 /// While editing, a placeholder shows until a key combination is captured.
                 /// </summary>

@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Shapes;
-using System.Windows.Threading;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.Core.Tools;
@@ -32,6 +29,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		}
 
 		public ModelImpl Model { get; }
+		readonly ErrorReporter2 _Service;
 
 		private void ListBox_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
@@ -57,12 +55,16 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			}
 			catch(Exception ex)
 			{
-				ErrorReporter2.AddDialogError(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<string[]>
 		{
+			readonly LineWrapper[] _Lines;
+			string _Filter;
+			LineWrapper[] _FilteredLines;
+
 			public ModelImpl(string[] lines)
 			{
 				_Lines = lines.Select(l => new LineWrapper(l)).ToArray();
@@ -120,6 +122,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 			public partial class LineWrapper : NotifyPropertyChangedImpl
 			{
+				bool _IsChecked;
 				public string Line { get; }
 				public bool IsChecked { get => _IsChecked; set { _IsChecked = value; OnPropertyChanged(nameof(IsChecked)); } }
 				public LineWrapper(string line)

@@ -1,4 +1,4 @@
-using System.Windows.Controls;
+using Avalonia.Controls;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
@@ -15,16 +15,19 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		}
 
 		public ModelImpl Model { get; }
+		readonly ErrorReporter2 _Service;
 
 		public static string Run(ErrorReporter2 service, string name)
 		{
 			// The initial name is pre-filled in the edit box; the result is whatever the user left
 			// there.
-			return service.ShowResponsiveDialog<string>(new ModelImpl(name));
+			return service.ShowModel<string>(new ModelImpl(name));
 		}
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<string>
 		{
+			string _Name;
+
 			public ModelImpl(string name)
 			{
 				_Name = name;

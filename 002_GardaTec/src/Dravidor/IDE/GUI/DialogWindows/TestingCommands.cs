@@ -56,7 +56,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			switch(testDialogType)
 			{
 				case TestCommands.ControlTest:
-					_Root.Owner.ShowDialog<bool>(new ControlTestWindowContent.ModelImpl(_Root));
+					_Root.Owner.ShowModel<bool>(new ControlTestWindowContent.ModelImpl(_Root));
 					break;
 				default:
 					// Only the control test dialog is handled; any other value throws rather than

@@ -1,6 +1,6 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Dravidor.Core.Settings;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable;
@@ -20,6 +20,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		}
 
 		public ModelImpl Model { get; }
+		readonly ErrorReporter2 _Service;
 
 		private void EditSelectedTheme_Click(object sender, RoutedEventArgs e)
 		{
@@ -29,7 +30,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportErrorAndLogDetails(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -46,6 +47,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			public PortableFontSpecifier HeaderFont { get => _HeaderFont; set { _HeaderFont = value; OnPropertyChanged(nameof(HeaderFont)); } }
 			public event EventHandler<DialogCloseArgs> RequestClose;
 			public PortableFontSpecifier CodeFont { get => _CodeFont; set { _CodeFont = value; OnPropertyChanged(nameof(CodeFont)); } }
+
+			readonly MainController _IDE;
+			PortableFontSpecifier _GUIFont, _HeaderFont, _CodeFont;
+			ThemeManager.ITheme _ThemeToEdit;
 
 			public ModelImpl(MainController service)
 			{
@@ -71,7 +76,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				// The chosen theme and fonts are applied however the dialog closes, including when
 				// it closes to edit a theme.
 				ApplyPreselection();
-				if (e.ToolBarButtonPressed is EditThemeModel)
+				if (e.Info is EditThemeModel)
 					return _ThemeToEdit;
 				else
 					return null;
@@ -95,7 +100,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				RequestClose?.Invoke(this, new DialogCloseArgs(CommonBarButton.Custom1, new EditThemeModel(), 0));
 			}
 
-			class EditThemeModel : DialogButton
+			class EditThemeModel : IDialogButton
 			{
 				public string Text => null;
 				public bool IsDefault => false;

@@ -1,6 +1,5 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -32,6 +31,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
             /// </summary>
             public string ItemType => _IsNewDir ? "directory" : "file";
 
+            readonly bool _IsNewDir;
+
             public ViewModel(string directory, bool isDir)
             {
                 Directory = directory;
@@ -44,7 +45,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             /// </summary>
             public SettingEntry CompleteOrThrow(DialogCloseArgs button)
             {
-                if (button.ClickedButton == CommonBarButton.OK)
+                if (button.Button == CommonBarButton.OK)
                     return new SettingEntry
                     {
                         Value = DataExtensions.NullIfEmpty(this.Name) ?? throw new Exception("Please enter a valid file name"),

@@ -1,5 +1,5 @@
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -22,6 +22,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<bool>
         {
+            public readonly MainController Root;
+
             public ModelImpl(MainController _IDE)
             {
                 Root = _IDE;
@@ -53,7 +55,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
         {
 
         }
-        private void SmartTextBox_TextChanged(object sender, TextChangedArgs e)
+        private void SmartTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
 
         }

@@ -285,7 +285,7 @@ namespace Dravidor.IDE.GUI.Tools
             var pctx = new EmptyContext();
             // Only adapters whose wrapped object is an IDocumentLookup are offered for import.
             var model = new ImportProjectDialog.ModelImpl(_IDE.core.SystematicProperties.GetAllAdapters<EmptyContext, IStatusPresenter>(false).Select(e => e.GetWrappedObject(pctx)).OfType<IDocumentLookup>().ToArray());
-            var wizard = _IDE.Owner.RunUIThreadFunction(model);
+            var wizard = _IDE.Owner.ShowModel(model);
             (wizard.Wizard ?? throw new OperationCanceledException()).Apply(_IDE.hostCommandTarget, wizard.Request);
 
             _IDE.core.TryFlush();
@@ -429,7 +429,7 @@ namespace Dravidor.IDE.GUI.Tools
             void DoAddNewItem(CommandContext2 target, bool directory)
             {
                 var sink = GetWrappedObject(target);
-                var fileName = _Commands._IDE.Owner.RunUIThreadFunction(new AddNewFileWindowContent.ViewModel(sink.DirectoryLabel, directory));
+                var fileName = _Commands._IDE.Owner.ShowModel(new AddNewFileWindowContent.ViewModel(sink.DirectoryLabel, directory));
                 if (fileName.Value != null)
                 {
                     if (directory)

@@ -114,7 +114,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             public void GoToLocally(CommandContext2 ctx)
             {
                 var model = new GoToLocalDialog.ModelImpl(_Presenter.Pane.GetModel(), (_Presenter.DocumentModel as IContextHost)?.Context3);
-                SourceCoordinates sc = _Presenter._Factory.workbench.Owner.ShowDialog<SourceCoordinates>(model);
+                SourceCoordinates sc = _Presenter._Factory.workbench.Owner.ShowModel<SourceCoordinates>(model);
                 // An invalid result means the dialog was cancelled.
                 if (sc.Valid)
                     _Presenter.Pane.GetCaret().MoveTo(sc, ScrollToFlags.HighlightScrolledAreaMost);

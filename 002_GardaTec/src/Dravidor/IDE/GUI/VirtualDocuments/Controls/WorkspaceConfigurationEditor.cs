@@ -16,15 +16,10 @@ using DravidorDevTools.SymbolIndexes;
 using System.Windows.Controls.Primitives;
 using DravidorDevTools.Tools;
 using Microsoft.Win32;
-using DravidorDevTools.Tools.DeviceLcs;
-using DravidorDevTools.Tools.OpenOcd;
-using DravidorDevTools.Tools.Swd;
 using System.Windows.Threading;
 using System.Xml.Schema;
-using DravidorDevTools.Tools.SegGer;
 using System.Windows.Media.TextFormatting;
 using Dravidor.IDE.GUI;
-using DravidorDevTools.Tools.EFM32;
 using Dravidor.IDE.GUI.ToolWindows;
 namespace Dravidor.IDE.GUI.VirtualDocuments.Controls
 {

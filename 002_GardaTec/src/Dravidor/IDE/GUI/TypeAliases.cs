@@ -1,0 +1,5 @@
+// Types that the GUI files name under another name: the name on the left is the files' other name
+// for the type on the right.
+global using IVirtualPathElement = Dravidor.Core.VirtualPathElement;
+global using IDialogModel2 = ICloseRequestSource;
+global using DialogButton = IDialogButton;
