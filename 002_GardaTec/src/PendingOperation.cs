@@ -223,13 +223,13 @@ internal abstract class PendingOperation
 
 			// Treats missing children, or an IsLoaded that is true or unknown, as ready; only a
 			// definite false waits for the change event.
-			bool done = children == null || children.IsLoaded() != false;
+			bool done = children == null || children.HasLoaded != false;
             if (done)
             {
                 Start();
                 return;
             }
-			_Children.Subscribe(new EventHandler<ChildrenChangedArgs>(CompletionHandler));
+			_Children.ChildrenUpdated += new EventHandler<ChildrenChangedArgs>(CompletionHandler);
         }
 
         private void Start()
@@ -239,7 +239,7 @@ internal abstract class PendingOperation
                 return;
             _Started = true;
 			// With no children the list stays empty and UpdateStatus completes immediately.
-			foreach (var v in _Parent.GetPropertyValue()?.Children?.GetChildren() ?? Array.Empty<DebugValue>())
+			foreach (var v in _Parent.GetPropertyValue()?.Children?.Items ?? Array.Empty<DebugValue>())
             {
                 var seed = _Parent.WithChildValue(v);
                 _Results.Add(seed);
@@ -252,7 +252,7 @@ internal abstract class PendingOperation
         private void CompletionHandler(object _, ChildrenChangedArgs event_)
         {
             // Starts once loading is reported done or the event says nothing more is pending.
-            if (_Children.IsLoaded().GetValueOrDefault() || !event_.MayHavePending)
+            if (_Children.HasLoaded.GetValueOrDefault() || !event_.MayHavePending)
                 Start();
         }
 

@@ -225,7 +225,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
             Payload.Changed += OnPayloadChanged;
         }
 
-        void OnPayloadChanged(object sender, DebugValueChangedEventArgs e)
+        void OnPayloadChanged(object sender, NodeChangedEventArgs e)
         {
             if (Payload.Value != null)
             {

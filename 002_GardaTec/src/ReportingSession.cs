@@ -14,6 +14,9 @@ internal class ReportingSession : IDebugEngine, IDisposable
 
 	public int? ProcessId => null;
 
+	/// <summary>A report has no running target, so no thread is ever current.</summary>
+	public int? GetCurrentThreadId() => null;
+
 	public event TypedEventHandler<IDebugEngine, SessionEvent> StateChanged;
 
 	public ReportingSession(MainWorkspace workspace, string name)
@@ -84,7 +87,7 @@ internal class ReportingSession : IDebugEngine, IDisposable
 			_Name = name;
 		}
 
-		public IDebugEngine StartDebugSession(lqd1 settings, DebugSessionStartMode mode)
+		public IDebugEngine StartDebugSession(DebugLaunchRequest settings, DebugSessionStartMode mode)
 		{
 			return new ReportingSession(_Workspace, _Name);
 		}
