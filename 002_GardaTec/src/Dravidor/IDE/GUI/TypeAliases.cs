@@ -3,3 +3,5 @@
 global using IVirtualPathElement = Dravidor.Core.VirtualPathElement;
 global using IDialogModel2 = ICloseRequestSource;
 global using DialogButton = IDialogButton;
+global using DynamicFileListManager = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
+global using ProjectsRecentWorkspaceList = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
