@@ -82,7 +82,7 @@ public abstract class BuildOperation : DocumentHostBase, BuildJob
 			return owner.log.CreateBuildScope(scope);
 		}
 
-		public PendingMessage CreatePendingMessage(ILogSink sink)
+		public ITextBlockPendingMessage CreatePendingMessage(ILogSink sink)
 		{
 			return owner.log.CreatePendingMessage(sink, this);
 		}

@@ -227,7 +227,7 @@ internal class TerminalIntegration : IEditorHost
 	void InferErrorRegexes(IProjectContext context, IBuildMessageSetup regexService)
 	{
 		ProjectWorkspace.ActiveProjectInfo activeProject = _Controller.core.Workspace.GetActiveProject(true);
-		var dialog = new LineFilterDialog.ModelImpl(DataExtensions.ArraySelect<BuildLog.Line, string>(context.Connect().Lines, line => line.GetText()));
+		var dialog = new LineFilterDialog.ModelImpl(DataExtensions.ArraySelect<CachedLineList.BuildLine, string>(context.Connect().Lines, line => line.GetText()));
 		string[] selectedLines = _Controller.Owner.ShowDialog<string[]>(dialog);
 		// A cancelled dialog or an empty selection leaves the project's regexes unchanged.
 		if (!DataExtensions.IsNullOrEmpty(selectedLines))

@@ -1394,11 +1394,11 @@ namespace GardaTec.Terminal
                         _Messages = new List<Message>();
                     }
 
-                    public void StoreLogLine(XBuildParsedLine line)
+                    public void StoreLogLine(LogLine line)
                     {
                     }
 
-                    public ILogSink CreateBuildScope(XBuildScopeParameters firstLineContent) => null;
+                    public ILogSink CreateBuildScope(BuildScopeInfo firstLineContent) => null;
 
                     public ITextBlockPendingMessage CreatePendingMessage(ILogSink currentScope)
                     {
