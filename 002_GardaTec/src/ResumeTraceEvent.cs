@@ -4,6 +4,7 @@ using DravidorDevTools.Debugging;
 using DravidorDevTools.FileFormats.TraceFiles;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework.Debugging;
+using khl2 = DravidorDevTools.FileFormats.TraceFiles.TraceEventFlags;
 
 /// <summary>
 /// A timeline entry for a step or resume action, labelled from the current frame or from tracked

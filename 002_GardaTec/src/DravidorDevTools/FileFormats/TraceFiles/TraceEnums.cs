@@ -1,5 +1,12 @@
 namespace DravidorDevTools.FileFormats.TraceFiles
 {
+	[System.Flags]
+	public enum TraceEventFlags
+	{
+		None = 0,
+		Annotated = 1,
+	}
+
 	/// <summary>
 	/// The icon of an event in a trace. Events store it as a number, so the values are fixed:
 	/// 5 marks any other resume, 6 a plain event and 9 a recorded one.
