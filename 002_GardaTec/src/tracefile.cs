@@ -215,7 +215,7 @@ internal class TraceFileSession : IDisposable
 			{
 				return absolute.doj1;
 			}
-			AddressExpression.psg sourceLine = expression as AddressExpression.psg;
+			AddressExpression.AtSourceLine sourceLine = expression as AddressExpression.AtSourceLine;
 			if (sourceLine != null && snapshot != null)
 			{
 				int fileIndex = GetFileIndex(sourceLine.drf2);
@@ -226,20 +226,20 @@ internal class TraceFileSession : IDisposable
 					return lineAddress;
 				}
 			}
-			AddressExpression.o4g blockExpression = expression as AddressExpression.o4g;
+			AddressExpression.AtAddress blockExpression = expression as AddressExpression.AtAddress;
 			if (blockExpression != null && snapshot != null)
 			{
 				if (blockExpression.fgb2 is DisassemblyBlock block)
 				{
-					int blockFileIndex = GetFileIndex(block.af3().File);
-					if (blockFileIndex >= 0 && snapshot.TryGetAddress(blockFileIndex + 1, block.af3().ZeroBasedLine, out var blockAddress))
+					int blockFileIndex = GetFileIndex(block.Location.File);
+					if (blockFileIndex >= 0 && snapshot.TryGetAddress(blockFileIndex + 1, block.Location.ZeroBasedLine, out var blockAddress))
 					{
 						return blockAddress;
 					}
 				}
 				else
 				{
-					ulong? address = blockExpression.fgb2?.h7();
+					ulong? address = blockExpression.fgb2?.Address;
 					if (address.HasValue)
 					{
 						ulong valueOrDefault = address.GetValueOrDefault();
@@ -338,7 +338,7 @@ internal class TraceFileSession : IDisposable
 
 		public ulong? ResolveAddress(DebuggerSourceLocation location)
 		{
-			return EvaluateAddress(new AddressExpression.psg(location.File, location.ZeroBasedLine));
+			return EvaluateAddress(new AddressExpression.AtSourceLine(location.File, location.ZeroBasedLine));
 		}
 	}
 

@@ -1,0 +1,80 @@
+using System;
+using DravidorDevTools.Documents;
+
+/// <summary>
+/// A place in the target's memory as the user or a window names it: a number, a text the
+/// debugger evaluates, a source line, or a resolved address. The debugger turns it into an address.
+/// </summary>
+public abstract partial class AddressExpression
+{
+	/// <summary>A fixed address.</summary>
+	public sealed class AbsoluteAddress : AddressExpression
+	{
+		public readonly ulong doj1;
+
+		public AbsoluteAddress(ulong address) => doj1 = address;
+
+		public override string ToString() => "0x" + doj1.ToString("x");
+	}
+
+	/// <summary>An expression the debugger evaluates to an address.</summary>
+	public sealed class AddressText : AddressExpression
+	{
+		public readonly string Text;
+
+		public AddressText(string text) => Text = text;
+
+		public override string ToString() => Text;
+	}
+
+	/// <summary>The code of a line of a source file.</summary>
+	public sealed class AtSourceLine : AddressExpression
+	{
+		public readonly DocumentPath drf2;
+		/// <summary>The zero-based line.</summary>
+		public readonly int i792;
+
+		public AtSourceLine(DocumentPath file, int zeroBasedLine)
+		{
+			drf2 = file;
+			i792 = zeroBasedLine;
+		}
+
+		public override string ToString() => drf2.FileName + ":" + (i792 + 1);
+	}
+
+	/// <summary>An address that was resolved before (a frame, a block of disassembly).</summary>
+	public sealed class AtAddress : AddressExpression
+	{
+		public readonly AddressInfo fgb2;
+
+		public AtAddress(AddressInfo address) => fgb2 = address;
+
+		public override string ToString() => fgb2?.Address is ulong a ? "0x" + a.ToString("x") : "(unresolved)";
+	}
+}
+
+/// <summary>Something located at an address of the target, if the address is known.</summary>
+public interface AddressInfo
+{
+	ulong? Address { get; }
+}
+
+/// <summary>Something that belongs to a line of source code (a frame, a block of disassembly).</summary>
+public interface DisassemblyBlock
+{
+	DravidorDevTools.Debugging.DebuggerSourceLocation Location { get; }
+}
+
+/// <summary>A debugger location whose file was not found where the debugger said; the user may give its path.</summary>
+public interface DebugLocationBase
+{
+	void UpdatePath(DocumentPath newPath);
+}
+
+/// <summary>A line of a document as the editor's layout knows it, for the debugger's margins and highlights.</summary>
+public interface IDebugLine
+{
+	/// <summary>The zero-based line of the document this layout line shows.</summary>
+	int GetLineNumber();
+}
