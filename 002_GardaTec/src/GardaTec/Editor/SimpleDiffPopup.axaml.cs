@@ -12,7 +12,7 @@ namespace GardaTec.Editor
 		/// Model is assigned before InitializeComponent because the XAML binds to it via
 		/// FindAncestor and the property raises no change notification.
 		/// </summary>
-		public SimpleDiffPopup(DiffLine[] lines, IBrushProvider brushes)
+		public SimpleDiffPopup(DiffLine[] lines, BrushSet brushes)
 		{
 			Model = new ModelImpl(lines, brushes);
 			InitializeComponent();
@@ -21,12 +21,12 @@ namespace GardaTec.Editor
 
 		public class ModelImpl : NotifyPropertyChangedImpl
 		{
-			public ModelImpl(DiffLine[] lines, IBrushProvider brushes)
+			public ModelImpl(DiffLine[] lines, BrushSet brushes)
 			{
 				Lines = lines;
 				Brushes = brushes;
 			}
-			public IBrushProvider Brushes { get; }
+			public BrushSet Brushes { get; }
 
 			public DiffLine[] Lines { get; }
 		}

@@ -11,15 +11,15 @@ namespace GardaTec.Suggestions
     public partial class SuggestionDescriptionPopup : UserControl
     {
         private Popup _Popup;
-        public SuggestionDescriptionModel Model { get; }
+        public LocationItemViewModel Model { get; }
 
-        public SuggestionDescriptionPopup(GUIHost gui, Suggestion suggestion, Popup popup = null)
+        public SuggestionDescriptionPopup(AppHost gui, SuggestionContext suggestion, Popup popup = null)
         {
             // Model has no setter or change notification, so it is assigned before
             // InitializeComponent, where the Border binds to it.
-            Model = new SuggestionDescriptionModel(suggestion);
+            Model = new LocationItemViewModel(suggestion);
             this.InitializeComponent();
-            gui.Theme.ApplyTo(this);
+            gui.Themes.OnControlAttached(this);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
@@ -27,11 +27,11 @@ namespace GardaTec.Suggestions
             // A failed jump is shown to the user instead of escaping the click handler.
             try
             {
-                Model.GoToLocation();
+                Model.Navigate();
             }
             catch (Exception exc)
             {
-                GUIHost.ReportError(this, exc);
+                AppHost.ReportException(this, exc);
             }
         }
     }
