@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Lifetime;
 using System.Windows.Controls;
 using Dravidor.GUI;
 
@@ -11,6 +10,7 @@ namespace ObroVex.GUI
 	partial class AIEditingSessionBar
 	{
 		public SingleFileEditor Model { get; }
+		readonly ErrorReporter3 _Service;
 
 		public AIEditingSessionBar(SingleFileEditor model)
 		{

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Lifetime;
 using System.Windows.Controls;
 using Dravidor.GUI;
 
@@ -11,6 +10,7 @@ namespace ObroVex.GUI
 	public partial class AIEditingSessionBarHeader
 	{
 		public SingleFileEditor Model { get; }
+		readonly ErrorReporter3 _Service;
 
 		public AIEditingSessionBarHeader(SingleFileEditor model)
 		{

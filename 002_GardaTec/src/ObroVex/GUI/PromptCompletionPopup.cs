@@ -36,6 +36,12 @@ namespace ObroVex.GUI
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, ICompletionModel, IDisposable
 		{
+			readonly PromptCompletionPopup _Popup;
+			readonly SourceCoordinates _StartingCoordinates;
+			readonly EditorDocument5 _Document;
+			readonly AIEditingEngine _Engine;
+			bool _Dismissed;
+
 			public ModelImpl(SourceCoordinates startingCoordinates, EditorDocument5 document, AIEditingEngine engine, DocumentPath docPath, string rawText)
 			{
 				_Popup = new PromptCompletionPopup(this);

@@ -28,6 +28,13 @@ namespace ObroVex.GUI.CodeAnnotations
 
         public partial class ModelImpl: NotifyPropertyChangedImpl, IEditButtonModel, System.IDisposable
         {
+            readonly AIEditButton _Control;
+            readonly AIEditingEngine _Engine;
+            readonly DocumentPath _DocumentPath;
+            EditCommand[] _AvailableEditCommands;
+            EditCommand _DefaultEditCommand;
+            bool _IsDropDownOpen, _HasErrors;
+
             /// <summary>
             /// The commands offered in the drop-down; UpdateStatus sets them from session state and
             /// error presence.

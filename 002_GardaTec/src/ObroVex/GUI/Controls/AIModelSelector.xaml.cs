@@ -10,6 +10,9 @@ namespace ObroVex.GUI.Controls
     /// </summary>
     public partial class AIModelSelector : UserControl
     {
+        public static readonly DependencyPropertyBuilder<ShortlistedModelWrapper[]> ModelsProperty;
+        public static readonly DependencyPropertyBuilder<ShortlistedModelWrapper> SelectedModelProperty;
+
         static AIModelSelector()
         {
             // Models is one-way by default, while SelectedModel binds two-way so a pick in this

@@ -6,13 +6,13 @@ using Dravidor.WPF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
 using ObroVex.SemanticOutline;
 using ObroVex.Engine;
-using System.Windows;
+using Avalonia.Interactivity;
 using ObroVex.Ex;
 using ObroVex.Tools;
 
@@ -29,6 +29,13 @@ namespace ObroVex.GUI.DialogWindows
 			private readonly List<ModelWrapper> _AllModels = new List<ModelWrapper>();
 			private readonly ModelComparer _ModelComparer = new ModelComparer();
 			public string ProductName { get; }
+			public AIEditingEngine Engine { get; }
+			readonly PreferenceStore<SemanticOutlinePreferences> _Preferences;
+			bool _ShowEvaluationModels;
+			ModelWrapper[] _FilteredModels;
+			string _Filter;
+			ModelWrapper _SelectedModel;
+
 			public ViewModel(AIEditingEngine engine)
 			{
 				Engine = engine;
@@ -57,7 +64,7 @@ namespace ObroVex.GUI.DialogWindows
 			void ReloadModels()
 			{
 				_AllModels.Clear();
-				foreach(var m in Engine.Annotations.Models)
+				foreach(var m in Engine.Annotations.LanguageModels)
 					_AllModels.Add(new ModelWrapper(this, m));
 
 				OnPropertyChanged(nameof(HasNoModels));
@@ -137,7 +144,7 @@ namespace ObroVex.GUI.DialogWindows
 				{
 					// Deletion happens in the engine at once, not on OK, so cancelling the dialog
 					// does not restore deleted models.
-					Engine.Annotations.DeleteModel(m.Key);
+					Engine.Annotations.RemoveLanguageModel(m.Key);
 					_AllModels.Remove(m);
 				}
 
@@ -194,10 +201,10 @@ namespace ObroVex.GUI.DialogWindows
 			{
 				// The evaluation driver needs a local driver to be registered; without one the
 				// fetch fails before a client is created.
-				if (Engine.Annotations.ClientDrivers.OfType<LocalDriverInfo>().FirstOrDefault() == null)
+				if (Engine.Annotations.Drivers.OfType<LocalDriverInfo>().FirstOrDefault() == null)
 					throw new Exception("Failed to load the model driver");
 
-				using (var cli = Engine.Annotations.CreateClient(new ChatCompletionClientSetup { DriverID = "com.dravidor.model-evaluation" }, null))
+				using (var cli = Engine.Annotations.CreateService(new ChatCompletionClientSetup { DriverID = "com.dravidor.model-evaluation" }, null))
 				{
 					var models = cli.CreateSessionFor(Engine.FileProvider.SubstituteMultiple(context));
 					// The result is applied on the UI thread because ApplyModels raises property
@@ -217,9 +224,9 @@ namespace ObroVex.GUI.DialogWindows
             {
                 bool changed;
                 if (ShowEvaluationModels && models != null)
-                    changed = Engine.Annotations.UpdateEvaluationModels(models);
+                    changed = Engine.Annotations.SyncEvaluationModels(models);
                 else
-                    changed = Engine.Annotations.UpdateEvaluationModels(Array.Empty<IModelProviderInfo>());
+                    changed = Engine.Annotations.SyncEvaluationModels(Array.Empty<IModelProviderInfo>());
 
                 if (changed)
                     ReloadModels();
@@ -234,6 +241,10 @@ namespace ObroVex.GUI.DialogWindows
 				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel.Engine, _hModel.GetValue(), () => OnPropertyChanged(nameof(Name)), null));
 
 				public ModelKindIcon Icon { get; }
+
+				readonly ViewModel _ViewModel;
+				readonly ItemHolder<LanguageModelSetup> _hModel;
+				ModelConfigViewModel _Configurator;
 
 				public ModelWrapper(ViewModel viewModel, ItemHolder<LanguageModelSetup> model)
 				{
@@ -324,6 +335,10 @@ namespace ObroVex.GUI.DialogWindows
 
 			private partial class ModelComparer : IComparer<ModelWrapper>
 			{
+				int _ColumnIndex;
+				string _ModelSortKey;
+				bool _SortDescending;
+
 				public ModelComparer()
 				{
 					_ColumnIndex = -1;
@@ -404,6 +419,7 @@ namespace ObroVex.GUI.DialogWindows
         }
 
 		public ViewModel Model { get; }
+		readonly ErrorReporter2 _Service;
 		private AIModelListDialog(ErrorReporter2 svc, ViewModel vm)
 		{
 			Model = vm;
@@ -441,11 +457,11 @@ namespace ObroVex.GUI.DialogWindows
 			}
 		}
 
-		void GridTreeView_HeaderClicked(object sender, HeaderClickedEventArgs args)
+		void GridTreeView_HeaderClicked(object sender, ColumnEventArgs args)
 		{
 			try
 			{
-				Model.SortModels(args.ColumnIndex, args.SortKey);
+				Model.SortModels(args.ColumnIndex, args.BindingPath);
 			}
 			catch (Exception e)
 			{
@@ -453,7 +469,7 @@ namespace ObroVex.GUI.DialogWindows
 			}
 		}
 
-		private void ResetStatistics_Click(object sender, System.Windows.RoutedEventArgs args)
+		private void ResetStatistics_Click(object sender, RoutedEventArgs args)
 		{
 			try
 			{

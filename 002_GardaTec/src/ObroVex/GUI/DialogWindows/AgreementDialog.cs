@@ -56,6 +56,8 @@ namespace ObroVex.GUI.DialogWindows
 
 			public BackgroundTask LoadingTask { get; }
 
+			string _NoticeText;
+
 			public string AgreementText { get => _NoticeText;
 				set
 				{

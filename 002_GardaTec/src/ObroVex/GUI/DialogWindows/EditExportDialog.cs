@@ -3,8 +3,7 @@ using ObroVex.GUI.SessionManager;
 using ObroVex.Settings;
 using System;
 using System.IO;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using Dravidor.WPF;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -13,6 +12,7 @@ namespace ObroVex.GUI.DialogWindows
 {
 	public partial class EditExportDialog : UserControl
 	{
+		readonly ErrorReporter2 _Service;
 		public EditExportDialog.ModelImpl Model { get; }
 		private EditExportDialog(ErrorReporter2 svc, EditExportDialog.ModelImpl vm)
 		{
@@ -23,6 +23,9 @@ namespace ObroVex.GUI.DialogWindows
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<bool>
 		{
+			readonly AiEditSession _SessionModel;
+			string _Directory, _Title, _Icon, _Details;
+
 			public ModelImpl(AiEditSession sessionModel)
 			{
 				_SessionModel = sessionModel;

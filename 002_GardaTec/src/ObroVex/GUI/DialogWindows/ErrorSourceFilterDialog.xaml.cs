@@ -2,8 +2,7 @@ using DravidorDevTools.Parsing.SemanticOutline;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using DravidorDevTools.Documents;
 using Dravidor.Core.Tools;
 
@@ -12,8 +11,10 @@ namespace ObroVex.GUI.DialogWindows
 	/// <summary>
 	/// Interaction logic for ErrorSourceFilterDialog.xaml
 	/// </summary>
-	public partial class ErrorSourceFilterDialog : System.Windows.Controls.UserControl
+	public partial class ErrorSourceFilterDialog : UserControl
 	{
+		readonly ErrorReporter2 _Service;
+
 		private ErrorSourceFilterDialog(ErrorReporter2 host, ModelImpl model)
 		{
 			this.Model = model;
@@ -31,29 +32,40 @@ namespace ObroVex.GUI.DialogWindows
 			return model.GetFinalCollection();
 		}
 
-		void GridListBox_ToggleItemsChecked(object sender, ToggleItemsCheckedEventArgs<object> e)
+		void GridListBox_ToggleItemsChecked(object sender, CheckedItems<object> e)
 		{
 			// A null tri-state value from the bulk toggle counts as unchecked.
-			e.v2t2<ModelImpl.FileItem>(x => x.IsChecked, (x, v) => x.IsChecked = v ?? false);
+			e.ApplyCheckToAll<ModelImpl.FileItem>(x => x.IsChecked, (x, v) => x.IsChecked = v ?? false);
 		}
 
-		private void GridListBox_HeaderClicked(object sender, HeaderClickedEventArgs e)
+		private void GridListBox_HeaderClicked(object sender, ColumnEventArgs e)
 		{
-			Model.Files.SortBy(e.rnd);
+			Model.Files.SortBy(e.BindingPath);
 		}
 
-		void GridListBox_ToggleMessagesChecked(object sender, ToggleItemsCheckedEventArgs<object> e)
+		void GridListBox_ToggleMessagesChecked(object sender, CheckedItems<object> e)
 		{
-			e.v2t2<ModelImpl.MessageItem>(x => x.IsChecked, (x, v) => x.IsChecked = v ?? false);
+			e.ApplyCheckToAll<ModelImpl.MessageItem>(x => x.IsChecked, (x, v) => x.IsChecked = v ?? false);
 		}
 
-		private void GridListBox_MessagesHeaderClicked(object sender, HeaderClickedEventArgs e)
+		private void GridListBox_MessagesHeaderClicked(object sender, ColumnEventArgs e)
 		{
-			Model.Messages.SortBy(e.rnd);
+			Model.Messages.SortBy(e.BindingPath);
 		}
 
 		public partial class ModelImpl : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDialogModel<bool>
 		{
+			public enum ErrorSelectionMode
+			{
+				All,
+				ByFile,
+				ByMessage
+			}
+
+			readonly ActionableErrorSet _OriginalCollection;
+			ErrorSelectionMode _SelectionMode;
+			bool _ShowWarnings;
+
 			public FileCollection Files { get; }
 			public MessageCollection Messages { get; }
 			/// <summary>
@@ -72,16 +84,16 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			public bool CompleteOrThrow(DialogCloseArgs args)
 			{
-				// Only Yes confirms. Any other button or close counts as cancel.
+				// Only OK confirms. Any other button or close counts as cancel.
 				switch (args.zeu2)
 				{
-					case Dravidor.GUI.Portable.Controls.Basic.CommonBarButton.Yes:
+					case Dravidor.GUI.Portable.Controls.Basic.CommonBarButton.OK:
 						return true;
 					default:
 						return false;
 				}
 			}
-			public System.Windows.Controls.UserControl ConfigureWindowAndCreateControl(ErrorReporter2 host, Dravidor.GUI.Portable.Dialogs.ModalContentWindow window, Dravidor.GUI.Portable.Controls.Basic.BottomButtonBar buttonBar)
+			public UserControl ConfigureWindowAndCreateControl(ErrorReporter2 host, Dravidor.GUI.Portable.Dialogs.ModalContentWindow window, Dravidor.GUI.Portable.Controls.Basic.BottomButtonBar buttonBar)
 			{
 				return new ErrorSourceFilterDialog(host, this);
 			}
@@ -93,6 +105,8 @@ namespace ObroVex.GUI.DialogWindows
 				public string Location => FileNameHelper.a3o(FullPath.FullPath);
 				public int ErrorCount { get; }
 				public int WarningCount { get; }
+				bool _IsChecked;
+				readonly ModelImpl _ModelImpl;
 				public FileItem(ModelImpl impl, IGrouping<DocumentPath, ActionableReference> group)
 				{
 					_ModelImpl = impl;
@@ -124,6 +138,10 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			public partial class FileCollection : Dravidor.Core.Tools.NotifyPropertyChangedImpl
 			{
+				public readonly FileItem[] AllFiles;
+				FileItem[] _FilteredFiles;
+				string _Filter, _SortKey;
+
 				public FileItem[] FilteredFiles
 				{
 					get => _FilteredFiles;
@@ -198,6 +216,11 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			public partial class MessageCollection : Dravidor.Core.Tools.NotifyPropertyChangedImpl
 			{
+				public readonly MessageItem[] AllMessages;
+				readonly ModelImpl _Owner;
+				MessageItem[] _FilteredMessages;
+				string _Filter, _SortKey;
+
 				public MessageItem[] FilteredMessages
 				{
 					get => _FilteredMessages;

@@ -1,6 +1,6 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -12,6 +12,8 @@ namespace ObroVex.GUI.DialogWindows
     /// </summary>
     public partial class FeatureDialog : UserControl
     {
+        readonly ErrorReporter2 _Service;
+
         private FeatureDialog(ErrorReporter2 service, ModelImpl model)
         {
             this.Model = model;
@@ -69,6 +71,10 @@ namespace ObroVex.GUI.DialogWindows
                     + " in the future. You can go back to using other features, purchase an early access license that will work with the stable release, or continue in trial mode.";
                 _Engine = engine;
             }
+
+            readonly LicenseEngine _Engine;
+            ErrorReporter2 _GUIService;
+            ModalContentWindow _Window;
 
             public string Feature { get; }
 

@@ -1,7 +1,8 @@
 using Dravidor.Core.Tools;
 using System.Linq;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Dravidor.GUI.Portable.Dialogs;
 using ObroVex.Session;
 using System;
@@ -14,6 +15,8 @@ namespace ObroVex.GUI.DialogWindows
     /// </summary>
     internal partial class PromptLookupDialog : UserControl
     {
+        readonly ErrorReporter2 _Service;
+
         PromptLookupDialog(ErrorReporter2 service, ModelImpl model)
         {
             this.Model = model;
@@ -33,22 +36,29 @@ namespace ObroVex.GUI.DialogWindows
             return service.ShowModal(model);
         }
 
-        private void GridListBox_HeaderClicked(object sender, HeaderClickedEventArgs e)
+        private void GridListBox_HeaderClicked(object sender, ColumnEventArgs e)
         {
-            Model.SortBy(e.HeaderKey);
+            Model.SortBy(e.BindingPath);
         }
 
-        private void GridListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void GridListBox_MouseDoubleClick(object sender, TappedEventArgs e)
         {
             // A double-click on a column header is a sort click, not a choice, so it must not
             // commit the dialog.
-            if (ColorMath.FindVisualDescendant<GridViewColumnHeader>(e.OriginalSource as System.Windows.DependencyObject) != null)
+            if ((e.Source as Avalonia.Visual)?.FindAncestorOfType<Avalonia.Controls.Primitives.DataGridColumnHeader>(true) != null)
                 return;
             Model.RequestCommit();
         }
 
         public partial class ModelImpl : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDialogModel<string>, IDialogModel2
         {
+            readonly IRunningTask _LoadingTask;
+            SessionNode[] _AllSessionNodes, _FilteredSessionNodes;
+            SessionNode _SelectedSession;
+            StatusReport _LoadingStatus;
+            string _Filter, _SortKey;
+            bool _InvertSortOrder;
+
             public ModelImpl(ErrorReporter2 service, AISessionHistoryStore historyManager, PromptLookupOptions options)
             {
                 var captured = historyManager;
@@ -81,6 +91,9 @@ namespace ObroVex.GUI.DialogWindows
 
             public partial class SessionNode
             {
+                readonly ModelImpl _ModelImpl;
+                readonly AISessionHistoryStore.SessionListEntry _Summary;
+
                 public string PromptStart { get; private set; }
                 public string AgoText => TimeFormatter.GetAgoText(_Summary.Timestamp);
                 public int StepCount => _Summary.StepCount;

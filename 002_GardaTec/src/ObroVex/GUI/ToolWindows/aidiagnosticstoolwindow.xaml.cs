@@ -24,6 +24,15 @@ namespace ObroVex.GUI.ToolWindows
 #pragma warning disable WPF0041 //Set mutable dependency properties using SetCurrentValue https://github.com/DotNetAnalyzers/WpfAnalyzers/issues/107
 	public partial class AIDiagnosticsToolWindow : UserControl
 	{
+		public const string DefaultTitle = "AI Diagnostics";
+		readonly ErrorReporter3 _Service;
+
+		public enum FilterFlags
+		{
+			Chat = 1,
+			Message = 2,
+		}
+
 		/// <summary>
 		/// Tool window listing the engine's logged chats, newest first, with the selected chat's
 		/// messages shown in a synchronized document.
@@ -64,6 +73,15 @@ namespace ObroVex.GUI.ToolWindows
 
 		public partial class ViewModel : ToolWindowModelBase, IToolWindow2, IFocusAware
 		{
+			readonly AIEditingEngine _Engine;
+			readonly MessageSynchronizer _Synchronizer;
+			ChatController.ChatModel[] _FilteredChats;
+			ChatController.ChatModel _SelectedChat;
+			ChatController.ChatModel.MessageModel[] _FilteredMessages;
+			ChatController.ChatModel.MessageModel _SelectedMessage;
+			string _TextFilter, _MessageFilter;
+			bool _IsVisible;
+
 			public DocumentCore PresentableDocument { get => _Synchronizer.Document; }
 			public ChatController.ChatModel[] FilteredChats
 			{

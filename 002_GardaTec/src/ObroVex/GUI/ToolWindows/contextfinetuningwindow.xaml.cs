@@ -13,6 +13,7 @@ namespace ObroVex.GUI.ToolWindows
 {
 	public partial class ContextFineTuningWindow : UserControl
 	{
+		public const string DefaultTitle = "AI Context";
 		public ModelImpl Model { get; }
 		/// <summary>
 		/// Panel for the active session's context scopes and guidelines; it follows the engine's
@@ -108,9 +109,9 @@ namespace ObroVex.GUI.ToolWindows
 		/// Checkbox toggling applies only to items that are IPromptNode, reading and writing their
 		/// check state.
 		/// </summary>
-		private void TreeListBox_ToggleItemsChecked(object param, ToggleItemsCheckedEventArgs<ICheckableNode> e)
+		private void TreeListBox_ToggleItemsChecked(object param, CheckedItems<ICheckableNode> e)
 		{
-			e.TryToggleSelectionItems<IPromptNode>(a => a.GetCheckState(), (a, state) => a.SetCheckState(state));
+			e.ApplyCheckToAll<IPromptNode>(a => a.GetCheckState(), (a, state) => a.SetCheckState(state));
 		}
 
 		private void EditGuidelines_Click(object sender, RoutedEventArgs e)
@@ -151,6 +152,9 @@ namespace ObroVex.GUI.ToolWindows
 
 		public partial class ModelImpl : ToolWindowModelBase, IToolWindow2, IFocusAware
 		{
+			readonly AIEditingEngine _Engine;
+			AiEditSession _Model;
+
 			public ModelImpl(AIEditingEngine engine, object ctl) : base(engine.SystematicNode.CreateChild("ContextFineTuningWindow", null))
 			{
 				_Engine = engine;

@@ -37,6 +37,9 @@ namespace ObroVex.GUI.ToolWindows
 
 		public partial class ModelImpl : ToolWindowModelBase, IToolWindow2, IFocusAware
 		{
+			readonly RegexTestingToolWindow _Control;
+			RegexTestingModel _InnerModel;
+
 			/// <summary>
 			/// Model and view are created together; the view keeps this model as its Model.
 			/// </summary>

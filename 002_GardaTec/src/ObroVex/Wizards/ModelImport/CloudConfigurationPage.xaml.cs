@@ -5,17 +5,16 @@ using ObroVex.Engine;
 using ObroVex.Interfaces;
 using ObroVex.Wizards.ModelImport;
 using DravidorDevTools;
-using DravidorWpfGUI;
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 
 namespace ObroVex.Wizards.ModelImport
 {
     /// <summary>
     /// Interaction logic for CloudConfigurationPage.xaml
     /// </summary>
-    public partial class CloudConfigurationPage : System.Windows.Controls.UserControl
+    public partial class CloudConfigurationPage : UserControl
     {
         public CloudConfigurationPage(ModelImpl model)
         {
@@ -25,14 +24,21 @@ namespace ObroVex.Wizards.ModelImport
 
         public ModelImpl Model { get; }
 
-        public partial class ModelImpl : IWizardPage
+        public partial class ModelImpl : MenuEntry2
         {
+            readonly AIEditingEngine _Engine;
+            IChatServiceDriver _Driver;
+            ChatCompletionServiceDriverFlags _DriverFlags;
+            ChatCompletionClientSetup _Setup;
+            string _ServiceName, _EndpointURL, _APIKey, _ReferenceName, _APIKeyURL;
+            bool _IsNameReadOnly, _ShowEndpoint, _ShowAPIKey, _UseStreamingMode;
+
             public ModelImpl(AIEditingEngine engine) : base("Cloud Service Configuration")
             {
                 _Engine = engine;
             }
 
-            protected override UIElement CreateControl()
+            protected override Control CreateControl()
             {
                 return new CloudConfigurationPage(this);
             }
@@ -44,18 +50,18 @@ namespace ObroVex.Wizards.ModelImport
                     return $"{_Driver?.ServiceName} requires an API key";
                 return base.CheckInputsAndReturnErrorIfAny();
             }
-            public override void PreparePage(WizardNavigationContext frame)
+            public override void PreparePage(DragState frame)
             {
                 base.PreparePage(frame);
             }
             
-            public override void CommitPage(WizardCommitContext action)
+            public override void CommitPage(ToggleState2 action)
             {
                 base.CommitPage(action);
             }
             public string ServiceName { get => _ServiceName; private set { _ServiceName = value; OnPropertyChanged(nameof(ServiceName)); } }
             public string EndpointURL { get => _EndpointURL; set { _EndpointURL = value; OnPropertyChanged(nameof(EndpointURL)); } }
-            public string APIKey { get => _APIKey; set { _APIKey = value; OnPropertyChanged(nameof(APIKey)); OnChanged(); } }
+            public string APIKey { get => _APIKey; set { _APIKey = value; OnPropertyChanged(nameof(APIKey)); RevalidateAsync(); } }
             public string ReferenceName { get => _ReferenceName; set { _ReferenceName = value; OnPropertyChanged(nameof(ReferenceName)); } }
             public bool IsNameReadOnly { get => _IsNameReadOnly; set { _IsNameReadOnly = value; OnPropertyChanged(nameof(IsNameReadOnly)); } }
             public bool ShowEndpoint { get => _ShowEndpoint; set { _ShowEndpoint = value; OnPropertyChanged(nameof(ShowEndpoint)); } }
@@ -81,7 +87,7 @@ namespace ObroVex.Wizards.ModelImport
                     setup.Name = infoOrDriver.ServiceName;
                     // Starts at 1 and pre-increments, so numbering skips "#1" and begins at "#2".
                     int baseIndex = 1;
-                    while (_Engine.Annotations.FindByName(setup.Name) != null)
+                    while (_Engine.Annotations.FindChatClient(setup.Name) != null)
                         setup.Name = infoOrDriver.ServiceName + " #" + (++baseIndex).ToString();
                 }
                 else

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
+using Avalonia.Controls;
 using ObroVex.Engine;
 using Dravidor.Core.Tools;
 using ObroVex.GUI.DialogWindows;
@@ -12,12 +12,19 @@ namespace ObroVex.Wizards.ModelImport
 {
 	public partial class ModelSelectionPage
 	{
-		public partial class ModelImpl : IWizardPage
+		public partial class ModelImpl : MenuEntry2
 		{
 			/// <summary>
 			/// Page of the import wizard that lists the models one client setup offers and records
 			/// which ones the user ticks.
 			/// </summary>
+			readonly AIEditingEngine _Engine;
+			ModelWrapper[] _Models, _FilteredModels;
+			ModelWrapper _SelectedModel;
+			string _Filter;
+			ChatCompletionClientSetup _ClientSetup;
+			ModelKindIcon _Icon;
+
 			public ModelImpl(AIEditingEngine engine) : base("Model Selection")
 			{
 				_Engine = engine;
@@ -49,7 +56,7 @@ namespace ObroVex.Wizards.ModelImport
 				FilteredModels = _Models?.Where(a => a.MatchesFilter(_Filter)).OrderBy(a => a.ToString().ToLower()).ToArray();
 			}
 
-			protected override UIElement CreateControl() => new ModelSelectionPage(this);
+			protected override Control CreateControl() => new ModelSelectionPage(this);
 			public override string CheckInputsAndReturnErrorIfAny()
 			{
 				// Models configured before the wizard show as checked but never enter
@@ -60,11 +67,11 @@ namespace ObroVex.Wizards.ModelImport
 				return base.CheckInputsAndReturnErrorIfAny();
 			}
 
-			public override void CommitPage(WizardCommitContext commit)
+			public override void CommitPage(ToggleState2 commit)
 			{
 				// Models are written only when the wizard closes; any other commit context leaves
 				// the engine's model list untouched.
-				if (commit == WizardCommitContext.CloseWizard)
+				if (commit == ToggleState2.FORWARD)
 				{
 					foreach (var mdl in _ImportedModels)
 					{
@@ -72,7 +79,7 @@ namespace ObroVex.Wizards.ModelImport
 						// The icon picked on the location page is stored as an int hint on each
 						// saved model.
 						setup.ModelKindHint = (int)_Icon;
-						_Engine.Annotations.AddOrReplaceModel(setup, true);
+						_Engine.Annotations.SaveLanguageModelSetup(setup, true);
 					}
 				}
 				base.CommitPage(commit);
@@ -94,7 +101,7 @@ namespace ObroVex.Wizards.ModelImport
 					// Known models are matched to this client by its name, so with an unnamed
 					// client none count as already configured.
 					if (_ClientSetup?.Name != null)
-						foreach (var setup in _Engine.Annotations.KnownModels)
+						foreach (var setup in _Engine.Annotations.LanguageModels)
 						{
 							var s = setup.GetSetup();
 							if (s?.Key.ClientInstance != _ClientSetup.Name)
@@ -103,7 +110,7 @@ namespace ObroVex.Wizards.ModelImport
 							// an earlier one.
 							setupsByID[s.Key.ModelID] = s;
 						}
-					using (var lmt = _Engine.Annotations.GetModels(forSetup))
+					using (var lmt = _Engine.Annotations.CreateService(forSetup))
 					{
 						var kinds = lmt.CreateSessionFor(_Engine.FileProvider.CreateContext(monitor));
 						_Models = kinds.Tools.ArraySelect(e => new ModelWrapper(this, e, setupsByID.GetOrDefault(e.ProviderName)));
@@ -116,7 +123,7 @@ namespace ObroVex.Wizards.ModelImport
 
 			private void HandleModelsFetched()
 			{
-				_Engine.Annotations.UpdateAvailableModels(_ClientSetup);
+				_Engine.Annotations.SaveChatClientSetup(_ClientSetup);
 				ApplyFilter();
 			}
 
@@ -137,6 +144,11 @@ namespace ObroVex.Wizards.ModelImport
 				/// Created lazily on first access, seeded with the existing setup or a default
 				/// keyed by the provider name.
 				/// </summary>
+				readonly ModelImpl _ViewModel;
+				readonly LanguageModelSetup _InitialSetup;
+				readonly IModelProviderInfo _ChatModel;
+				ModelConfigViewModel _Configurator;
+
 				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel._Engine, _InitialSetup ?? CreateDefaultSetup(), null, _ChatModel));
 				public bool IsAlreadyConfigured => _InitialSetup != null;
 				public bool CanUncheck => _InitialSetup == null;

@@ -1,21 +1,21 @@
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 
 namespace ObroVex.Wizards.ModelImport
 {
 	/// <summary>
 	/// Interaction logic for ModelSelectionPage.xaml
 	/// </summary>
-	public partial class ModelSelectionPage : System.Windows.Controls.UserControl
+	public partial class ModelSelectionPage : UserControl
 	{
 		public ModelImpl Model {get;}
 		public ModelSelectionPage(ModelImpl model)
 		{
 			Model = model;
 			InitializeComponent();
-			lstModels.PreviewKeyDown += LstModels_PreviewKeyDown;
+			lstModels.AddHandler(KeyDownEvent, LstModels_PreviewKeyDown, RoutingStrategies.Tunnel);
 		}
 
 		private void LstModels_PreviewKeyDown(object sender, KeyEventArgs e)

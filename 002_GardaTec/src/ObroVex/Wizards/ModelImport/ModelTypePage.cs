@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
+using Avalonia.Controls;
 using ObroVex.Engine;
 using ObroVex.GUI.DialogWindows;
 using Dravidor.Core.Tools;
@@ -13,9 +13,16 @@ namespace ObroVex.Wizards.ModelImport
 {
 	public partial class ModelTypePage
 	{
-		public partial class ModelImpl : IWizardPage
+		public partial class ModelImpl : MenuEntry2
 		{
 			readonly List<CloudServiceWrapper> _CloudServices = new List<CloudServiceWrapper>();
+			private const string OllamaDriverID = "com.ollama";
+			readonly AIEditingEngine _Engine;
+			readonly ChatCompletionClientSetup[] _Setups;
+			string _LlamaHost, _CloudServiceFilter;
+			bool _UseLocalLlama, _UseRemoteLlama, _UseCloud;
+			CloudServiceWrapper[] _FilteredCloudServices;
+			CloudServiceWrapper _SelectedCloudService;
 
 			/// <summary>
 			/// Collects existing client setups and builds one cloud entry per existing setup of
@@ -24,7 +31,7 @@ namespace ObroVex.Wizards.ModelImport
 			public ModelImpl(AIEditingEngine engine) : base("Model Location")
 			{
 				_Engine = engine;
-				_Setups = _Engine.Annotations.GetClientSetups().Select(ac => ac.GetSetup()).ToArray();
+				_Setups = _Engine.Annotations.GetChatClientSetups().Select(ac => ac.GetSetup()).ToArray();
 
 				// Pre-fills the remote host from the first Ollama setup not on localhost.
 				foreach (var setup in _Setups)
@@ -37,7 +44,7 @@ namespace ObroVex.Wizards.ModelImport
 				var setupsByDriver = _Setups.GroupBy(a => a.DriverID).ToDictionary(a => a.Key, a => a.ToArray());
 				// Ollama and local drivers are excluded because the local and remote options
 				// already cover them.
-				foreach (var driver in _Engine.Annotations.CloudServiceDrivers.Where(a => a.DisplayName != OllamaDriverID && !(a is LocalDriverInfo)))
+				foreach (var driver in _Engine.Annotations.Drivers.Where(a => a.DisplayName != OllamaDriverID && !(a is LocalDriverInfo)))
 				{
 					var setups = setupsByDriver.GetOrDefault(driver.DisplayName);
 					if (setups != null)
@@ -51,7 +58,7 @@ namespace ObroVex.Wizards.ModelImport
 				ApplyServiceFilter();
 			}
 
-			protected override UIElement CreateControl() => new ModelTypePage(this);
+			protected override Control CreateControl() => new ModelTypePage(this);
 			public bool UseLocalLlama
 			{
 				get => _UseLocalLlama;
@@ -207,13 +214,17 @@ namespace ObroVex.Wizards.ModelImport
 				return base.CheckInputsAndReturnErrorIfAny();
 			}
 
-			public override void CommitPage(WizardCommitContext commit)
+			public override void CommitPage(ToggleState2 commit)
 			{
 				base.CommitPage(commit);
 			}
 
 			public partial class CloudServiceWrapper : Dravidor.Core.Tools.NotifyPropertyChangedImpl
 			{
+				readonly AIEditingEngine _Engine;
+				public readonly IChatServiceDriver Driver;
+				readonly ChatCompletionClientSetup _ExistingSetup;
+
 				public bool IsAlreadyConfigured => _ExistingSetup != null;
 				public CloudServiceWrapper(AIEditingEngine engine, IChatServiceDriver driver, ChatCompletionClientSetup existingSetup)
 				{

@@ -1,10 +1,9 @@
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using Dravidor.GUI;
 
 namespace ObroVex.Wizards.ModelImport
 {
-	public partial class ModelTypePage : System.Windows.Controls.UserControl
+	public partial class ModelTypePage : UserControl
 	{
 		/// <summary>
 		/// Page where the user picks whether models run locally, on a network Ollama server, or
