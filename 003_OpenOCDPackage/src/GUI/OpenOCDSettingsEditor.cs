@@ -382,7 +382,12 @@ namespace OpenOCDPackage.GUI
 			}
 		}
 
+		/// <summary>
+		/// Kernel debugging attaches to a running system: it neither programs nor resets the device.
+		/// </summary>
 		public bool ShowNonKernelSettings => !_KernelDebugging;
+		public bool ShowResetSettings => !_KernelDebugging;
+		public bool ShowCommandLineReset => !_KernelDebugging;
 
 		public ExternallyProgrammableProjectDebugContext ExternallyProgrammableProjectDebugContext => _Host?.DebugContext as ExternallyProgrammableProjectDebugContext;
 		public bool ShowExternalFLASHMode => ExternallyProgrammableProjectDebugContext != null;

@@ -13,9 +13,9 @@ namespace OpenOCDPackage.GUI.Model
 	/// </summary>
 	public class ScriptFileInfo
 	{
-		public string Path;
-		public ScriptType? Type;
-		public string JTAGHelpURL;
+		public string Path { get; set; }
+		public ScriptType? Type { get; set; }
+		public string JTAGHelpURL { get; set; }
 
 		static readonly Regex rgURL = new Regex(@"https?://\S+");
 
