@@ -17,7 +17,7 @@ public class DiffStatusMargin : PortableSimpleControlWithChildren, IEditorLineIt
 	private readonly AdvancedEditorPresenter m_Editor;
 	private readonly IBrushProvider<TextLineStatusKind> m_BrushStorage;
 	private readonly VisibilityTracker m_CommandSource;
-	private IBrushLookup m_DiffLineStatusManager;
+	private IBrushProvider<DiffLineStatus> m_DiffLineStatusManager;
 
 	public Control Control => this;
 	public PortableDirection Edge => PortableDirection.Left;
@@ -50,10 +50,10 @@ public class DiffStatusMargin : PortableSimpleControlWithChildren, IEditorLineIt
 	IBrushProvider<DiffLineStatus> GetDiffLineStatusManager()
 	{
 		if (m_DiffLineStatusManager != null)
-			return m_DiffLineStatusManager as IBrushProvider<DiffLineStatus>;
+			return m_DiffLineStatusManager;
 
-		m_DiffLineStatusManager = m_CommandSource.Host?.UserInteraction.GetEnumForType(typeof(DiffLineStatus)).Brushes;
-		return m_DiffLineStatusManager as IBrushProvider<DiffLineStatus>;
+		m_DiffLineStatusManager = m_CommandSource.Host?.Themes.GetBrushProvider<DiffLineStatus>(ThemeManager.QueryOptions.None);
+		return m_DiffLineStatusManager;
 	}
 	public ILayoutPass BeginLayoutPass(IEditorViewState info) => new DiffStatusLayoutPass(this);
 	/// <summary>

@@ -88,11 +88,18 @@ public interface ILineSegment
     Rect InlineRectangleRelativeToTextArea { get; }
 }
 
-public interface ILayoutPresenter
+/// <summary>
+/// What the editor measures for one line and puts on one of its layers.
+/// </summary>
+public interface ILayoutElement
 {
     PresenterKind LayoutKind { get; }
     ElementLayer Destination { get; }
     Size Measure(Size availableSize);
+}
+
+public interface ILayoutPresenter : ILayoutElement
+{
     void ArrangeOnLayer(IEditorLineContext context, LayoutSlot slot);
 }
 

@@ -26,7 +26,7 @@ public class GeometryElement : LayoutElementBase, IScrollMetrics
 		this.lineHeight = lineHeight;
 		this.lineBrush = lineBrush;
 		this.paddingLeft = paddingLeft;
-		this.shape = viewer.Resources.CreateShape(node, new LineSpan2
+		this.shape = viewer.Resources.GetGeometry(node, new LineSpan2
 		{
 			Length = lineHeight
 		});

@@ -9,7 +9,7 @@ public static class HighlightExtensions
 		if (target == null || prov == null)
 			return null;
 			
-		var theme = prov.GetColorTheme<T>(ThemeManager.QueryOptions.Required);
+		var theme = prov.GetBrushProvider<T>(ThemeManager.QueryOptions.Required);
 		return new ScrollMarkerSource<T>(target, new BrushStyleResolver<T>(theme));
 	}
 	public static IScrollMarkerSource CreateProvider<T>(IHighlightDocument<T> theState, IAttributeResolver<T> resolver)
@@ -53,18 +53,18 @@ public static class HighlightExtensions
 			cachedSourceLength = -1;
 		}
 
-		public int DocumentGeneration => ((HighlightDocument<T1>)backingState).Generation;
+		public int Generation => backingState.Generation;
 		readonly IEqualityComparer<T1> comparer = EqualityComparer<T1>.Default;
-		public OverlayBlock[] GetMarkers(int targetLength, int sourceLength, ScrollBarTheme theme)
+		public OverlayBlock[] GetActualOverlayBlocks(int targetLength, int sourceLength, ScrollBarTheme theme)
 		{
-			if (cachedHighlights != null && cachedTargetLength == targetLength && cachedSourceLength == sourceLength && cachedGeneration == ((HighlightDocument<T1>)backingState).Generation)
+			if (cachedHighlights != null && cachedTargetLength == targetLength && cachedSourceLength == sourceLength && cachedGeneration == backingState.Generation)
 				return cachedHighlights;
 
 			cachedTargetLength = targetLength;
 			cachedSourceLength = sourceLength;
 			// The cache key is generation plus both lengths; a change to any of them rebuilds the
 			// markers, otherwise the same array instance is returned.
-			cachedGeneration = ((HighlightDocument<T1>)backingState).Generation;
+			cachedGeneration = backingState.Generation;
 			// Lengths are stored before mapping because ToTrackPosition reads the cached lengths.
 			cachedHighlights = MapHighlightBlocks(theme);
 			return cachedHighlights;
@@ -81,7 +81,7 @@ public static class HighlightExtensions
 
 		OverlayBlock[] MapHighlightBlocks(ScrollBarTheme theme)
 		{
-			IEnumerable<HighlightBlock<T1>> sourceBlocks = ((HighlightDocument<T1>)backingState).GetHighlightBlocks();
+			IEnumerable<HighlightBlock<T1>> sourceBlocks = backingState.GetHighlightBlocks();
 			var result = new List<OverlayBlock>();
 			OverlayBlock curBlockGroup = default;
 			T1 prevType = default;

@@ -18,6 +18,11 @@ public partial class HighlightRectElement : LayoutElementBase, ILayoutPresenter
 		this.Area = rect;
 	}
 
+	/// <summary>
+	/// The element reaches from the top left of its slot to the far corner of Area.
+	/// </summary>
+	public override Size Measure(Size clientSize) => new Size(this.Area.Right, this.Area.Bottom);
+
 	public override void Render(DrawingContext context)
 	{
 		context.DrawRectangle(this.brush, null, this.Area);

@@ -24,6 +24,15 @@ namespace Dravidor.GUI.Portable.Abstractions
                 PostAction(action, DispatcherPriorityValue.Normal);
         }
 
+        /// <summary>Runs at once on the UI thread; from another thread, queues at the given priority.</summary>
+        public void Schedule(Action action, DispatcherPriorityValue priority)
+        {
+            if (IsOnUiThread)
+                action();
+            else
+                PostAction(action, priority);
+        }
+
         public void Async(Action action, DispatcherPriorityValue priority) => PostAction(action, priority);
     }
 }

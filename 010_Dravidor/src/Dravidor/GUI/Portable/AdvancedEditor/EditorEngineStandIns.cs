@@ -11,23 +11,39 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
     /// <summary>One line of the text shown by the editor.</summary>
     public class TextLine
     {
-        readonly object[] _annotations;
+        readonly List<object> _annotations;
 
         public TextLine(int index, string text, params object[] annotations)
         {
             Index = index;
             Text = text ?? "";
-            _annotations = annotations ?? Array.Empty<object>();
+            _annotations = new List<object>(annotations ?? Array.Empty<object>());
         }
 
-        public int Index { get; }
-        public string Text { get; }
+        /// <summary>The zero-based number of the line in its document.</summary>
+        public int Index { get; internal set; }
+
+        public string Text { get; internal set; }
+
         public TextLineStatusKind Status { get; set; }
 
         public TextLineStatusKind GetLineStatus() => Status;
 
-        /// <summary>The annotations attached to the line (data tags, diff marks...).</summary>
-        public IEnumerable<object> Annotations(bool includeInherited) => _annotations;
+        /// <summary>The one-based line number, as the line number bar shows it.</summary>
+        public string GetLineNumberText() => (Index + 1).ToString();
+
+        /// <summary>
+        /// The annotations attached to the line (data tags, diff marks...). Lines here have no
+        /// parent whose annotations they could inherit, so both values of
+        /// <paramref name="includeInherited"/> give the line's own.
+        /// </summary>
+        public IEnumerable<object> GetAnnotations(bool includeInherited) => _annotations;
+
+        internal void AddAnnotation(object annotation) => _annotations.Add(annotation);
+
+        internal bool RemoveAnnotation(object annotation) => _annotations.Remove(annotation);
+
+        public override string ToString() => Text;
     }
 
     /// <summary>A position inside the structure of a line (a nested run of text).</summary>

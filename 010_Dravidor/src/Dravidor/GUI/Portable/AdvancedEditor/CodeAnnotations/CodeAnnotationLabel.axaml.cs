@@ -366,7 +366,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
 
 				public ILayoutPresenter CreateLineRelatedElement(IEditorLineContext ctx, ILayoutPresenter previous)
 				{
-					var tags = ctx.Line.Annotations(false) ?.OfType<DataTag>().ToArray();
+					var tags = ctx.Line.GetAnnotations(false) ?.OfType<DataTag>().ToArray();
 					if (tags.IsNullOrEmpty())
 						return null;
 

@@ -150,7 +150,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
                 // each batch is appended after the existing log. The trailing newline makes the
                 // next batch start on a fresh line, which keeps the _LineKinds indexes matching
                 // the line indexes.
-                LogDocument.GetBuffer().ApplyEdits(null, new TextEdit[] { new TextEdit(SourceRange.MakeEmpty(new SourceCoordinates(int.MaxValue, int.MaxValue)), text + "\n", EditFlags.None) });
+                LogDocument.GetBuffer().ApplyEdits(null, new TextEdit[] { new TextEdit(SourceRange.MakeEmpty(new SourceCoordinates(int.MaxValue, int.MaxValue)), text + "\n", ReplaceMode.None) });
             }
 
             private class SimpleTokenColors : ITokenColorProvider

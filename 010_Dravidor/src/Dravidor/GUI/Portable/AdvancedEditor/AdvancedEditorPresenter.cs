@@ -1,0 +1,600 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
+using Dravidor.ObjectSystem.Keyboard;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
+
+// Stand-in: the advanced editor of the IDE (its line layout engine with wrapping, folding,
+// structured positions, selections and undo) is not part of this library. This is a plain editor
+// that lets the code run: it shows an EditorDocument line by line in the colours of the
+// document's tokenizer, scrolls by lines, keeps a caret, takes simple typing when the document is
+// not read-only, and runs the editor bars and element sources that are added to it through the
+// same layout passes (ILayoutPassSource) as the real editor, placing their elements on its layers.
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IRebuildable
+    {
+        [Flags]
+        public enum AdvancedEditorPresenterFlags
+        {
+            None = 0,
+            /// <summary>The background and text colours are those of a regular text box, not of the editor theme.</summary>
+            ReuseRegularTextBoxColors = 4,
+            /// <summary>The document is shown through a wrapper of visual lines (as terminals do); here every document is shown by lines.</summary>
+            UseVisualLineDocumentWrapper = 8,
+            UseFastVisualDocument = 16,
+            /// <summary>No scroll bars and no bottom tray: the editor is as high as its text (a command line).</summary>
+            NoScrollBars = 32,
+            DefaultForTerminal = UseVisualLineDocumentWrapper | UseFastVisualDocument,
+            TerminalOptions = DefaultForTerminal,
+        }
+
+        public static readonly StyledProperty<EditorDocument?> DocumentProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, EditorDocument?>(nameof(Document));
+
+        public static readonly StyledProperty<ITokenColorProvider?> TokenColorsProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, ITokenColorProvider?>(nameof(TokenColors));
+
+        public static readonly StyledProperty<bool> MinimizeWidthProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, bool>(nameof(MinimizeWidth));
+
+        public static readonly StyledProperty<bool> IsReadOnlyProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, bool>(nameof(IsReadOnly));
+
+        public static readonly StyledProperty<IBrush?> BackgroundProperty =
+            TemplatedControl.BackgroundProperty.AddOwner<AdvancedEditorPresenter>();
+
+        public static readonly StyledProperty<IBrush?> ForegroundProperty =
+            TemplatedControl.ForegroundProperty.AddOwner<AdvancedEditorPresenter>();
+
+        const double ScrollBarThickness = 14;
+        const int WheelLines = 3;
+
+        private readonly AdvancedEditorPresenterFlags _Flags;
+        private readonly EditorTextArea _TextArea;
+        private readonly AdvancedScrollBar? _VerticalBar;
+        private readonly HorizontalScrollBarTray? _Tray;
+        private readonly List<IEditorAdornment> _Bars = new List<IEditorAdornment>();
+        private readonly List<ILayoutPassSource> _CustomSources = new List<ILayoutPassSource>();
+        private readonly IDisposable _ThemeSubscription;
+        private LineNumberMargin? _LineNumbers;
+        private GlyphTextMeasurer? _GlyphFactory;
+        private AdvancedEditorTheme _Theme = new AdvancedEditorTheme();
+        private EditorDocument? _SubscribedDocument;
+        private PortableKeyModifiers _Modifiers;
+        private Popup? _ArgumentHintPopup;
+        private int _FirstLine;
+        private double _HorizontalOffset;
+
+        public AdvancedEditorPresenter(EditorDocument? document, AdvancedEditorPresenterFlags flags)
+        {
+            _Flags = flags;
+            Focusable = true;
+            ClipToBounds = true;
+            _TextArea = new EditorTextArea(this);
+            Children.Add(_TextArea);
+
+            if ((flags & AdvancedEditorPresenterFlags.NoScrollBars) == 0)
+            {
+                _VerticalBar = new AdvancedScrollBar { Orientation = Avalonia.Layout.Orientation.Vertical, Width = ScrollBarThickness };
+                _VerticalBar.AdvancedScrollBarScrolled += (s, e) => ScrollToLine((int)Math.Round(e.NewValue));
+                Children.Add(_VerticalBar);
+
+                _Tray = new HorizontalScrollBarTray(new HorizontalScrollBarTray.ModelImpl(this));
+                ((IScrollBarAdornment)_Tray).ScrollBar.Height = ScrollBarThickness;
+                ((IScrollBarAdornment)_Tray).ScrollBar.AdvancedScrollBarScrolled += (s, e) => { _HorizontalOffset = e.NewValue; InvalidateEditorLayout(); };
+                Children.Add(_Tray);
+            }
+
+            ShowLineNumberBar = true;
+            _ThemeSubscription = KeyEventHooks.Subscribe<AdvancedEditorTheme>(this, theme => PortableTheme = theme);
+            ApplyDefaultColors();
+            if (document != null)
+                Document = document;
+        }
+
+        public EditorDocument? Document
+        {
+            get => GetValue(DocumentProperty);
+            set => SetValue(DocumentProperty, value);
+        }
+
+        /// <summary>The colours of the token types of the document's tokenizer.</summary>
+        public ITokenColorProvider? TokenColors
+        {
+            get => GetValue(TokenColorsProperty);
+            set => SetValue(TokenColorsProperty, value);
+        }
+
+        /// <summary>When set, the editor asks for no width of its own and takes what its parent gives it.</summary>
+        public bool MinimizeWidth
+        {
+            get => GetValue(MinimizeWidthProperty);
+            set => SetValue(MinimizeWidthProperty, value);
+        }
+
+        /// <summary>The user can't type into the editor when this is set or the document is read-only.</summary>
+        public bool IsReadOnly
+        {
+            get => GetValue(IsReadOnlyProperty);
+            set => SetValue(IsReadOnlyProperty, value);
+        }
+
+        public IBrush? Background
+        {
+            get => GetValue(BackgroundProperty);
+            set => SetValue(BackgroundProperty, value);
+        }
+
+        public IBrush? Foreground
+        {
+            get => GetValue(ForegroundProperty);
+            set => SetValue(ForegroundProperty, value);
+        }
+
+        public bool IsEditable => !IsReadOnly && Document != null && !Document.IsReadOnly;
+
+        public AdvancedEditorTheme PortableTheme
+        {
+            get => _Theme;
+            set
+            {
+                _Theme = value ?? new AdvancedEditorTheme();
+                ApplyDefaultColors();
+                InvalidateEverything();
+            }
+        }
+
+        /// <summary>Builds glyph runs in the editor's font; made again when the font changes.</summary>
+        public GlyphTextMeasurer GlyphFactory => _GlyphFactory ??= new GlyphTextMeasurer(this);
+
+        public bool ShowLineNumberBar
+        {
+            get => _LineNumbers != null;
+            set
+            {
+                if (value == ShowLineNumberBar)
+                    return;
+                if (value)
+                    AddEditorBar(_LineNumbers = new LineNumberMargin(this), true);
+                else
+                {
+                    RemoveEditorBar(_LineNumbers);
+                    _LineNumbers = null;
+                }
+            }
+        }
+
+        public IScrollMarkerSource? LeftScrollBarOverlay
+        {
+            get => _VerticalBar?.LeftOverlay;
+            set { if (_VerticalBar != null) _VerticalBar.LeftOverlay = value; }
+        }
+
+        public IScrollMarkerSource? MidScrollBarOverlay
+        {
+            get => _VerticalBar?.MidOverlay;
+            set { if (_VerticalBar != null) _VerticalBar.MidOverlay = value; }
+        }
+
+        public IScrollMarkerSource? RightScrollBarOverlay
+        {
+            get => _VerticalBar?.RightOverlay;
+            set { if (_VerticalBar != null) _VerticalBar.RightOverlay = value; }
+        }
+
+        /// <summary>The index of the line shown at the top.</summary>
+        public int FirstVisibleLine => _FirstLine;
+
+        /// <summary>How many lines fit in the text area, counting the last one that is only partly shown.</summary>
+        public int VisibleLineCount => Math.Max(1, (int)Math.Ceiling(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight)));
+
+        /// <summary>
+        /// Adds a bar (line numbers, breakpoints, a status strip...) on the edge it names; a bar
+        /// that is an IEditorLineItem gets its elements for each visible line. With
+        /// <paramref name="insertFirst"/>, the bar goes before the other bars of its edge.
+        /// </summary>
+        public void AddEditorBar(IEditorAdornment bar, bool insertFirst = false)
+        {
+            if (bar == null || _Bars.Contains(bar))
+                return;
+            if (insertFirst)
+                _Bars.Insert(0, bar);
+            else
+                _Bars.Add(bar);
+            Children.Add(bar.Control);
+            InvalidateEditorLayout();
+        }
+
+        public void RemoveEditorBar(IEditorAdornment? bar)
+        {
+            if (bar == null || !_Bars.Remove(bar))
+                return;
+            DropElementsOf(bar);
+            Children.Remove(bar.Control);
+            InvalidateEditorLayout();
+        }
+
+        /// <summary>A source of line elements for the text area (highlights, inline controls, annotation labels).</summary>
+        public void AddCustomElementSource(ILayoutPassSource source)
+        {
+            if (source == null || _CustomSources.Contains(source))
+                return;
+            _CustomSources.Add(source);
+            InvalidateEditorLayout();
+        }
+
+        public void RemoveCustomElementSource(ILayoutPassSource source)
+        {
+            if (!_CustomSources.Remove(source))
+                return;
+            DropElementsOf(source);
+            InvalidateEditorLayout();
+        }
+
+        /// <summary>Lays every line out again, with no element or text layout kept from before.</summary>
+        public void InvalidateEverything()
+        {
+            _GlyphFactory = null;
+            _TextArea.ClearCaches();
+            InvalidateMeasure();
+            InvalidateEditorLayout();
+        }
+
+        public void InvalidateEditorLayout()
+        {
+            InvalidateArrange();
+            _TextArea.InvalidateText();
+        }
+
+        public void FocusOnTextArea() => Focus();
+
+        /// <summary>The modifier keys held while the user last pressed a key or a mouse button in the editor.</summary>
+        public PortableKeyModifiers GetPortableKeyModifiers() => _Modifiers;
+
+        /// <summary>Gives a control that the editor shows (a label, a popup) the editor's font.</summary>
+        public void CopyParentFontTo(Control control)
+        {
+            if (control == null)
+                return;
+            control.SetValue(Avalonia.Controls.Documents.TextElement.FontFamilyProperty, FontFamily);
+            control.SetValue(Avalonia.Controls.Documents.TextElement.FontSizeProperty, FontSize);
+            control.SetValue(Avalonia.Controls.Documents.TextElement.FontStyleProperty, FontStyle);
+            control.SetValue(Avalonia.Controls.Documents.TextElement.FontWeightProperty, FontWeight);
+        }
+
+        /// <summary>
+        /// Asks for the line ending (CRLF, LF) or the indentation (tabs, spaces) of the document to
+        /// be converted. Unknown, a read-only editor or no document leave the text as it is.
+        /// </summary>
+        public void RequestLineClassChange(LineClassKind kind)
+        {
+            var doc = Document;
+            // The tray reporting the document's own style back is no request.
+            if (doc == null || !IsEditable || _UpdatingTray)
+                return;
+            int tabSize = doc.Options.Editing.Indentation.TabSize;
+            switch (kind)
+            {
+                case LineClassKind.CRLF:
+                    doc.SetLineEnding("\r\n");
+                    break;
+                case LineClassKind.LF:
+                    doc.SetLineEnding("\n");
+                    break;
+                case LineClassKind.Tab:
+                    doc.ConvertIndentation(true, tabSize);
+                    break;
+                case LineClassKind.SpcIndent:
+                    doc.ConvertIndentation(false, tabSize);
+                    break;
+            }
+        }
+
+        /// <summary>Shows the argument hint of a call under the caret; the hint closes on Escape or a click elsewhere.</summary>
+        public void ShowArgumentHint(ArgumentHintSession session)
+        {
+            CloseArgumentHint();
+            if (session == null)
+                return;
+            var caret = Document?.GetController().CaretPosition ?? default;
+            var at = _TextArea.GetCaretRect(caret);
+            _ArgumentHintPopup = new Popup
+            {
+                PlacementTarget = _TextArea,
+                Placement = PlacementMode.AnchorAndGravity,
+                PlacementRect = at,
+                PlacementAnchor = Avalonia.Controls.Primitives.PopupPositioning.PopupAnchor.BottomLeft,
+                PlacementGravity = Avalonia.Controls.Primitives.PopupPositioning.PopupGravity.BottomRight,
+                IsLightDismissEnabled = true,
+                Child = new Border
+                {
+                    Background = Background,
+                    BorderBrush = Foreground,
+                    BorderThickness = new Thickness(1),
+                    Padding = new Thickness(3),
+                    Child = new ArgumentHintPopupPresenter(session),
+                },
+            };
+            ((ISetLogicalParent)_ArgumentHintPopup).SetParent(this);
+            VisualChildren.Add(_ArgumentHintPopup);
+            _ArgumentHintPopup.IsOpen = true;
+        }
+
+        public ArgumentHintSession? CurrentArgumentHint => (((_ArgumentHintPopup?.Child as Border)?.Child) as ArgumentHintPopupPresenter)?.Session;
+
+        private void CloseArgumentHint()
+        {
+            if (_ArgumentHintPopup == null)
+                return;
+            _ArgumentHintPopup.IsOpen = false;
+            VisualChildren.Remove(_ArgumentHintPopup);
+            ((ISetLogicalParent)_ArgumentHintPopup).SetParent(null);
+            _ArgumentHintPopup = null;
+        }
+
+        /// <summary>Scrolls so that the given line is at the top, as far as the text reaches.</summary>
+        public void ScrollToLine(int line)
+        {
+            int max = MaxFirstLine;
+            line = Math.Max(0, Math.Min(line, max));
+            if (line == _FirstLine)
+                return;
+            _FirstLine = line;
+            InvalidateEditorLayout();
+        }
+
+        private int MaxFirstLine => Math.Max(0, (Document?.LineCount ?? 1) - Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight))));
+
+        private void RevealLine(int line, LineRevealMode mode)
+        {
+            int fullyVisible = Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight)));
+            switch (mode)
+            {
+                case LineRevealMode.Top:
+                    ScrollToLine(line);
+                    break;
+                case LineRevealMode.Center:
+                    ScrollToLine(line - fullyVisible / 2);
+                    break;
+                case LineRevealMode.Bottom:
+                    ScrollToLine(line - fullyVisible + 1);
+                    break;
+                case LineRevealMode.Nearest:
+                    if (line < _FirstLine)
+                        ScrollToLine(line);
+                    else if (line >= _FirstLine + fullyVisible)
+                        ScrollToLine(line - fullyVisible + 1);
+                    break;
+            }
+        }
+
+        private void ApplyDefaultColors()
+        {
+            IBrush? background = _Theme.Background, foreground = _Theme.Foreground;
+            if ((_Flags & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) != 0)
+            {
+                if (this.TryFindResource("TextControlBackground", ActualThemeVariant, out var bg) && bg is IBrush b)
+                    background = b;
+                if (this.TryFindResource("TextControlForeground", ActualThemeVariant, out var fg) && fg is IBrush f)
+                    foreground = f;
+            }
+            // Style priority: a value set on the editor itself still wins.
+            SetValue(BackgroundProperty, background, BindingPriority.Style);
+            SetValue(ForegroundProperty, foreground, BindingPriority.Style);
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            ApplyDefaultColors();
+        }
+
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            if (change.Property == DocumentProperty)
+                OnDocumentChanged();
+            else if (change.Property == FontFamilyProperty || change.Property == FontSizeProperty || change.Property == FontStyleProperty || change.Property == FontWeightProperty)
+                InvalidateEverything();
+            else if (change.Property == TokenColorsProperty || change.Property == ForegroundProperty)
+            {
+                _TextArea.ClearCaches();
+                InvalidateEditorLayout();
+            }
+            else if (change.Property == BackgroundProperty)
+            {
+                InvalidateVisual();
+                foreach (var bar in _Bars)
+                    bar.Control.InvalidateVisual();
+                _TextArea.InvalidateText();
+            }
+            else if (change.Property == MinimizeWidthProperty)
+                InvalidateMeasure();
+            else if (change.Property == IsReadOnlyProperty)
+                UpdateTray();
+            else if (change.Property == ThemeVariantScope.ActualThemeVariantProperty)
+                ApplyDefaultColors();
+        }
+
+        private void OnDocumentChanged()
+        {
+            if (_SubscribedDocument != null)
+            {
+                _SubscribedDocument.Changed -= Document_Changed;
+                _SubscribedDocument.PresentationChanged -= Document_PresentationChanged;
+                _SubscribedDocument.GetController().CaretMoved -= Controller_CaretMoved;
+            }
+            _SubscribedDocument = Document;
+            if (_SubscribedDocument != null)
+            {
+                _SubscribedDocument.Changed += Document_Changed;
+                _SubscribedDocument.PresentationChanged += Document_PresentationChanged;
+                _SubscribedDocument.GetController().CaretMoved += Controller_CaretMoved;
+            }
+            _FirstLine = 0;
+            _HorizontalOffset = 0;
+            _TextArea.ClearCaches();
+            CloseArgumentHint();
+            UpdateTray();
+            InvalidateMeasure();
+            InvalidateEditorLayout();
+        }
+
+        private void Document_Changed(object? sender, TextDocumentChangedEventArgs e)
+        {
+            if (_FirstLine > MaxFirstLine)
+                _FirstLine = MaxFirstLine;
+            UpdateTray();
+            InvalidateMeasure();
+            InvalidateEditorLayout();
+        }
+
+        private void Document_PresentationChanged(object? sender, EventArgs e)
+        {
+            _TextArea.ClearCaches();
+            UpdateTray();
+            InvalidateEditorLayout();
+        }
+
+        private void Controller_CaretMoved(object? sender, CaretMovedEventArgs e)
+        {
+            RevealLine(e.Position.Line, e.Reveal);
+            UpdateTray();
+            _TextArea.InvalidateText();
+        }
+
+        /// <summary>The bottom tray shows the caret position, and for a document the user may change, its line ending and indentation.</summary>
+        private void UpdateTray()
+        {
+            if (_Tray == null)
+                return;
+            var doc = Document;
+            var caret = doc?.GetController().CaretPosition ?? default;
+            _Tray.Model.CurrentCoordinates = doc == null ? null : $"Ln {caret.Line + 1}, Col {caret.CharOffset + 1}";
+            if (doc != null && IsEditable)
+            {
+                var model = _Tray.Model;
+                var ending = model.LineEndings.FirstOrDefault(o => o.Type == (doc.LineEnding == "\r\n" ? LineClassKind.CRLF : LineClassKind.LF));
+                var tabs = doc.DetectIndentationWithTabs();
+                var indent = tabs == null ? null : model.IndentStyles.FirstOrDefault(o => o.Type == (tabs == true ? LineClassKind.Tab : LineClassKind.SpcIndent));
+                _UpdatingTray = true;
+                try
+                {
+                    model.SelectedLineEnding = ending;
+                    model.SelectedIndentStyle = indent;
+                }
+                finally
+                {
+                    _UpdatingTray = false;
+                }
+            }
+            else
+            {
+                _UpdatingTray = true;
+                try
+                {
+                    _Tray.Model.SelectedLineEnding = null;
+                    _Tray.Model.SelectedIndentStyle = null;
+                }
+                finally
+                {
+                    _UpdatingTray = false;
+                }
+            }
+        }
+
+        private bool _UpdatingTray;
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            _Modifiers = ToPortable(e.KeyModifiers);
+            base.OnKeyDown(e);
+            if (e.Handled)
+                return;
+            if (e.Key == Key.Escape && _ArgumentHintPopup != null)
+            {
+                CloseArgumentHint();
+                e.Handled = true;
+                return;
+            }
+            e.Handled = _TextArea.HandleKey(e.Key, e.KeyModifiers);
+        }
+
+        protected override void OnKeyUp(KeyEventArgs e)
+        {
+            _Modifiers = ToPortable(e.KeyModifiers);
+            base.OnKeyUp(e);
+        }
+
+        protected override void OnTextInput(TextInputEventArgs e)
+        {
+            base.OnTextInput(e);
+            if (!e.Handled && !string.IsNullOrEmpty(e.Text))
+                e.Handled = _TextArea.TypeText(e.Text);
+        }
+
+        protected override void OnPointerPressed(PointerPressedEventArgs e)
+        {
+            _Modifiers = ToPortable(e.KeyModifiers);
+            base.OnPointerPressed(e);
+        }
+
+        protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+        {
+            base.OnPointerWheelChanged(e);
+            if (e.Handled || e.Delta.Y == 0)
+                return;
+            ScrollToLine(_FirstLine - Math.Sign(e.Delta.Y) * WheelLines);
+            e.Handled = true;
+        }
+
+        internal static PortableKeyModifiers ToPortable(KeyModifiers modifiers)
+        {
+            var result = PortableKeyModifiers.None;
+            if ((modifiers & KeyModifiers.Alt) != 0)
+                result |= PortableKeyModifiers.Alt;
+            if ((modifiers & KeyModifiers.Control) != 0)
+                result |= PortableKeyModifiers.Control;
+            if ((modifiers & KeyModifiers.Shift) != 0)
+                result |= PortableKeyModifiers.Shift;
+            if ((modifiers & KeyModifiers.Meta) != 0)
+                result |= PortableKeyModifiers.Meta;
+            return result;
+        }
+
+        internal double HorizontalScrollOffset => _HorizontalOffset;
+
+        protected override void OnGotFocus(GotFocusEventArgs e)
+        {
+            base.OnGotFocus(e);
+            _TextArea.InvalidateText();
+        }
+
+        protected override void OnLostFocus(Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            base.OnLostFocus(e);
+            _TextArea.InvalidateText();
+        }
+
+        protected override void OnRender(DrawingContext context)
+        {
+            context.DrawRectangle(Background, null, new Rect(Bounds.Size));
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            CloseArgumentHint();
+            base.OnDetachedFromVisualTree(e);
+        }
+    }
+}

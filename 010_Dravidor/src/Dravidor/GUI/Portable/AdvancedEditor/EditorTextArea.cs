@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.TextFormatting;
+using Avalonia.Utilities;
+using Dravidor.GUI.Portable.Abstractions;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
+
+// Stand-in (see AdvancedEditorPresenter.cs): the text area of the plain editor, with its layers.
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    /// <summary>
+    /// The part of the editor that shows the text. Its layers, from the bottom: highlights below
+    /// the selection, the selection, the text itself, static overlays, then the interactive
+    /// controls that line elements embed.
+    /// </summary>
+    internal sealed class EditorTextArea : PortableSimpleControlWithChildren
+    {
+        private readonly AdvancedEditorPresenter _Editor;
+        private readonly TextLayer _Text;
+        private readonly Dictionary<TextLine, (int generation, TextLayout layout)> _Layouts = new Dictionary<TextLine, (int, TextLayout)>();
+        private readonly Dictionary<Color, IBrush> _Brushes = new Dictionary<Color, IBrush>();
+        private List<(TextLine line, double top)> _Visible = new List<(TextLine, double)>();
+
+        public readonly PresenterVisualHost BelowSelectionLayer = new PresenterVisualHost();
+        public readonly PresenterVisualHost SelectionLayer = new PresenterVisualHost();
+        public readonly PresenterVisualHost StaticOverlayLayer = new PresenterVisualHost();
+        public readonly EmbeddedControlHost InteractiveLayer = new EmbeddedControlHost();
+
+        public EditorTextArea(AdvancedEditorPresenter editor)
+        {
+            _Editor = editor;
+            _Text = new TextLayer(this);
+            ClipToBounds = true;
+            Cursor = new Cursor(StandardCursorType.Ibeam);
+            Children.Add(BelowSelectionLayer);
+            Children.Add(SelectionLayer);
+            Children.Add(_Text);
+            Children.Add(StaticOverlayLayer);
+            Children.Add(InteractiveLayer);
+        }
+
+        internal IEnumerable<ILayerHost> Layers
+        {
+            get
+            {
+                yield return BelowSelectionLayer;
+                yield return SelectionLayer;
+                yield return StaticOverlayLayer;
+                yield return InteractiveLayer;
+            }
+        }
+
+        /// <summary>The visible lines with the top of their text, as the last layout placed them.</summary>
+        public IReadOnlyList<(TextLine line, double top)> VisibleLines => _Visible;
+
+        public void SetVisibleLines(List<(TextLine line, double top)> lines)
+        {
+            _Visible = lines;
+            _Text.InvalidateVisual();
+        }
+
+        public void ClearCaches()
+        {
+            _Layouts.Clear();
+            _Brushes.Clear();
+            _Text.InvalidateVisual();
+        }
+
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            _Text.Measure(availableSize);
+            InteractiveLayer.Measure(availableSize);
+            return default;
+        }
+
+        protected override Size ArrangeOverride(Size finalSize)
+        {
+            _Text.Arrange(new Rect(finalSize));
+            InteractiveLayer.Arrange(new Rect(finalSize));
+            return finalSize;
+        }
+
+        /// <summary>The text of a line laid out in the editor's font, coloured by the document's tokens.</summary>
+        public TextLayout GetLayout(TextLine line)
+        {
+            var doc = _Editor.Document;
+            int generation = doc?.Generation ?? 0;
+            if (_Layouts.TryGetValue(line, out var cached) && cached.generation == generation)
+                return cached.layout;
+
+            var typeface = new Typeface(_Editor.FontFamily, _Editor.FontStyle, _Editor.FontWeight, _Editor.FontStretch);
+            var overrides = new List<ValueSpan<TextRunProperties>>();
+            int end = 0;
+            var colors = _Editor.TokenColors;
+            if (doc != null && colors != null)
+            {
+                foreach (var token in doc.GetTokens(line).OrderBy(t => t.Start))
+                {
+                    // Overlapping spans keep the first; spans reaching past the text are cut.
+                    int start = Math.Max(token.Start, end);
+                    int stop = Math.Min(token.End, line.Text.Length);
+                    if (stop <= start)
+                        continue;
+                    var color = colors.GetTokenColor(token.Type?.Group);
+                    if (color == null)
+                        continue;
+                    overrides.Add(new ValueSpan<TextRunProperties>(start, stop - start,
+                        new GenericTextRunProperties(typeface, _Editor.FontSize, foregroundBrush: BrushFor(color.Value))));
+                    end = stop;
+                }
+            }
+
+            var layout = new TextLayout(line.Text, typeface, _Editor.FontSize, _Editor.Foreground,
+                Avalonia.Media.TextAlignment.Left, TextWrapping.NoWrap, TextTrimming.None, null, FlowDirection.LeftToRight,
+                double.PositiveInfinity, double.PositiveInfinity, Math.Max(1, _Editor.GlyphFactory.LineHeight), 0, 0,
+                overrides.Count == 0 ? null : overrides);
+            if (_Layouts.Count > 4096)
+                _Layouts.Clear();
+            _Layouts[line] = (generation, layout);
+            return layout;
+        }
+
+        private IBrush BrushFor(Color color)
+        {
+            if (!_Brushes.TryGetValue(color, out var brush))
+                _Brushes[color] = brush = new SolidColorBrush(color);
+            return brush;
+        }
+
+        /// <summary>The pixel offset of a character in a laid-out line; past the end gives the end of the text.</summary>
+        internal static double XOf(TextLayout layout, int length, int offset)
+        {
+            if (offset <= 0)
+                return 0;
+            if (offset >= length)
+                return layout.WidthIncludingTrailingWhitespace;
+            return layout.HitTestTextPosition(offset).X;
+        }
+
+        /// <summary>Where the caret is drawn for a position, in the text area's coordinates (empty when the line is not visible).</summary>
+        public Rect GetCaretRect(SourceCoordinates position)
+        {
+            foreach (var (line, top) in _Visible)
+            {
+                if (line.Index != position.Line)
+                    continue;
+                double x = XOf(GetLayout(line), line.Text.Length, position.CharOffset) - HorizontalOffset;
+                return new Rect(x, top, 1, Math.Max(1, _Editor.GlyphFactory.LineHeight));
+            }
+            return default;
+        }
+
+        private double HorizontalOffset => _Editor.HorizontalScrollOffset;
+
+        /// <summary>Draws the text again (the caret moved, the focus changed).</summary>
+        public void InvalidateText() => _Text.InvalidateVisual();
+
+        /// <summary>The text position under a point of the text area; null when no line is there.</summary>
+        public SourceCoordinates? HitTest(Point point)
+        {
+            int lineHeight = Math.Max(1, _Editor.GlyphFactory.LineHeight);
+            (TextLine line, double top)? hit = null;
+            foreach (var entry in _Visible)
+            {
+                if (point.Y >= entry.top - 0.5 && point.Y < entry.top + lineHeight)
+                    hit = entry;
+            }
+            if (hit == null && _Visible.Count > 0 && point.Y >= _Visible[_Visible.Count - 1].top)
+                hit = _Visible[_Visible.Count - 1];
+            if (hit == null)
+                return null;
+            var layout = GetLayout(hit.Value.line);
+            var result = layout.HitTestPoint(new Point(point.X + HorizontalOffset, lineHeight / 2.0));
+            int offset = Math.Max(0, Math.Min(result.TextPosition, hit.Value.line.Text.Length));
+            return new SourceCoordinates(hit.Value.line.Index, offset);
+        }
+
+        protected override void OnPointerPressed(PointerPressedEventArgs e)
+        {
+            base.OnPointerPressed(e);
+            var doc = _Editor.Document;
+            _Editor.Focus();
+            if (doc == null || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+                return;
+            var position = HitTest(e.GetPosition(this));
+            if (position != null)
+                doc.GetController().SetCaretPosition(position.Value, LineRevealMode.Nearest);
+            e.Handled = true;
+        }
+
+        /// <summary>Types text at the caret; false when the editor is read-only.</summary>
+        public bool TypeText(string text)
+        {
+            var doc = _Editor.Document;
+            if (doc == null || !_Editor.IsEditable)
+                return false;
+            var controller = doc.GetController();
+            var at = controller.CaretPosition;
+            doc.ApplyEdits(_Editor, new[] { new TextEdit(SourceRange.MakeEmpty(at), text) });
+            var lines = TextDocument.SplitLines(text);
+            var after = lines.Length == 1
+                ? new SourceCoordinates(at.Line, at.CharOffset + text.Length)
+                : new SourceCoordinates(at.Line + lines.Length - 1, lines[lines.Length - 1].Length);
+            controller.SetCaretPosition(after, LineRevealMode.Nearest);
+            return true;
+        }
+
+        /// <summary>Caret movement (in any editor) and the editing keys (in an editable one).</summary>
+        public bool HandleKey(Key key, KeyModifiers modifiers)
+        {
+            var doc = _Editor.Document;
+            if (doc == null)
+                return false;
+            var controller = doc.GetController();
+            var caret = controller.CaretPosition;
+            string lineText = doc.GetLine(caret.Line).Text;
+            int page = Math.Max(1, _Editor.VisibleLineCount - 1);
+            switch (key)
+            {
+                case Key.Left:
+                    Move(caret.CharOffset > 0 ? caret.WithCharOffset(caret.CharOffset - 1)
+                        : caret.Line > 0 ? new SourceCoordinates(caret.Line - 1, int.MaxValue) : caret);
+                    return true;
+                case Key.Right:
+                    Move(caret.CharOffset < lineText.Length ? caret.WithCharOffset(caret.CharOffset + 1)
+                        : caret.Line < doc.LineCount - 1 ? new SourceCoordinates(caret.Line + 1, 0) : caret);
+                    return true;
+                case Key.Up:
+                    Move(new SourceCoordinates(Math.Max(0, caret.Line - 1), caret.CharOffset));
+                    return true;
+                case Key.Down:
+                    Move(new SourceCoordinates(caret.Line + 1, caret.CharOffset));
+                    return true;
+                case Key.PageUp:
+                    Move(new SourceCoordinates(Math.Max(0, caret.Line - page), caret.CharOffset));
+                    return true;
+                case Key.PageDown:
+                    Move(new SourceCoordinates(caret.Line + page, caret.CharOffset));
+                    return true;
+                case Key.Home:
+                    Move((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(0, 0) : caret.WithCharOffset(0));
+                    return true;
+                case Key.End:
+                    Move((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(int.MaxValue, int.MaxValue) : caret.WithCharOffset(int.MaxValue));
+                    return true;
+            }
+
+            if (!_Editor.IsEditable)
+                return false;
+            switch (key)
+            {
+                case Key.Enter:
+                    return TypeText("\n");
+                case Key.Tab:
+                    var indentation = doc.Options.Editing.Indentation;
+                    return TypeText(indentation.UseTabs ? "\t" : new string(' ', Math.Max(1, indentation.IndentSize)));
+                case Key.Back:
+                    if (caret.CharOffset == 0 && caret.Line == 0)
+                        return true;
+                    var from = caret.CharOffset > 0 ? caret.WithCharOffset(caret.CharOffset - 1) : doc.Clamp(new SourceCoordinates(caret.Line - 1, int.MaxValue));
+                    doc.ApplyEdits(_Editor, new[] { new TextEdit(new SourceRange(from, caret), "") });
+                    controller.SetCaretPosition(from, LineRevealMode.Nearest);
+                    return true;
+                case Key.Delete:
+                    var to = caret.CharOffset < lineText.Length ? caret.WithCharOffset(caret.CharOffset + 1) : new SourceCoordinates(caret.Line + 1, 0);
+                    if (caret.Line < doc.LineCount - 1 || caret.CharOffset < lineText.Length)
+                        doc.ApplyEdits(_Editor, new[] { new TextEdit(new SourceRange(caret, to), "") });
+                    return true;
+            }
+            return false;
+
+            void Move(SourceCoordinates target) => controller.SetCaretPosition(target, LineRevealMode.Nearest);
+        }
+
+        /// <summary>Draws the text of the visible lines and, while the editor has the focus and can be edited, the caret.</summary>
+        private sealed class TextLayer : Control
+        {
+            private readonly EditorTextArea _Area;
+
+            public TextLayer(EditorTextArea area)
+            {
+                _Area = area;
+                IsHitTestVisible = false;
+            }
+
+            public override void Render(DrawingContext context)
+            {
+                double offset = _Area.HorizontalOffset;
+                foreach (var (line, top) in _Area._Visible)
+                    _Area.GetLayout(line).Draw(context, new Point(-offset, top));
+
+                var editor = _Area._Editor;
+                var doc = editor.Document;
+                if (doc != null && editor.IsFocused && editor.IsEditable)
+                {
+                    var rect = _Area.GetCaretRect(doc.GetController().CaretPosition);
+                    if (rect.Height > 0)
+                        context.FillRectangle(editor.Foreground ?? Brushes.Black, rect);
+                }
+            }
+        }
+    }
+}
