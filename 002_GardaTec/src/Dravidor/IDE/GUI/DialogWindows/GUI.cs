@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Media;
 using Dravidor.Core.Settings;
+using Dravidor.GUI.Portable.Theming;
 using Dravidor.Core.Text;
 using Dravidor.ObjectSystem;
 using DravidorDevTools.Debugging;
@@ -23,6 +24,28 @@ namespace Dravidor.IDE.GUI.DialogWindows
 	public interface IColorSettingNode : ISettingNode<Color>, INotifyValueChanged, IBoundSettingNode
 	{
 		Brush Brush { get; }
+	}
+
+	/// <summary>
+	/// The setting kinds of the theme editor; its view picks the editor of a row by them.
+	/// </summary>
+	public interface IFontSettingNode : ISettingNode<PortableFontSpecifier>, INotifyValueChanged, IBoundSettingNode
+	{
+	}
+
+	public interface IIntSettingNode : ISettingNode<int>, INotifyValueChanged, IBoundSettingNode
+	{
+	}
+
+	public interface IBoolSettingNode : ISettingNode<bool>, INotifyValueChanged, IBoundSettingNode
+	{
+	}
+
+	/// <summary>
+	/// A folder of the theme editor's tree; it holds settings and has no value.
+	/// </summary>
+	public interface ISettingGroupNode
+	{
 	}
 
 	public interface IGoToLocalItemWrapper

@@ -284,7 +284,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					UndoText = b.IsLink ? b.LinkTargetText : ((TreeControl<ThemeNodeBase>)Tree).GetSelectedValue().TextValue;
 				}
 			}
-			public partial class ThemeNodeBase : NodeBase2<ThemeNodeBase>, ILinkInfo
+			public partial class ThemeNodeBase : TreeNodeBase<ThemeNodeBase>, ILinkInfo
 			{
 				public string SettingName { get; }
 				public virtual double LinkOpacity => 0;

@@ -121,7 +121,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 		}
 
-		public abstract class BreakpointNodeBase : NodeBase2<BreakpointNodeBase>, IBreakpointNodeBase
+		public abstract class BreakpointNodeBase : TreeNodeBase<BreakpointNodeBase>, IBreakpointNodeBase
 		{
 			public virtual string ConditionText { get; }
 			public virtual void InvalidateState(BreakpointInvalidationReason reason)
