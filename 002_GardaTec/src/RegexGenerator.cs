@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using JSONObject = DravidorDevTools.FileFormats.JSONObject;
+using JsonParser = DravidorDevTools.FileFormats.JsonParser;
 
 /// <summary>
 /// Drives a chat model through two steps over the sample lines: first per-line field values, then a
@@ -149,7 +150,7 @@ class RegexGenerator : IDisposable
         // in error reports and "Line n" labels, counts only the kept lines.
         originalLines = lines.Where((string line) => line.IsNonTrivial()).ToArray();
         engine = editingEngine;
-        chatClient = editingEngine.Annotations.CreateClient(setup);
+        chatClient = editingEngine.Annotations.CreateService(setup);
         modelSetup = setup;
         instructions = extraInstructions;
     }
@@ -294,7 +295,7 @@ class RegexGenerator : IDisposable
                 snapshot.PendingError += $" (retry #{attempt + 1})";
             IExchangeReader reader = chatClient.SendMessages(snapshot, messages.ToArray(), null);
             ErrorCollector errors = new ErrorCollector();
-            using (IExchangeReceiver receiver = engine.DebugRequestHandler.CreateReceiver("Analyze log", snapshot, messages.ToArray(), context, null, null))
+            using (IExchangeReceiver receiver = engine.DebugRequestHandler.StartSession("Analyze log", snapshot, messages.ToArray(), context, null, null))
             {
                 ChatExchange exchange = reader.Read(receiver);
                 // Code fences are tried last-first, so the final json block in a reply takes
@@ -390,7 +391,7 @@ class RegexGenerator : IDisposable
                 snapshot.PendingError += $" (retry #{attempt + 1})";
             IExchangeReader reader = chatClient.SendMessages(snapshot, list.ToArray(), null);
             ErrorCollector errors = new ErrorCollector();
-            using (IExchangeReceiver receiver = engine.DebugRequestHandler.CreateReceiver("Build regex", snapshot, list.ToArray(), context, null, null))
+            using (IExchangeReceiver receiver = engine.DebugRequestHandler.StartSession("Build regex", snapshot, list.ToArray(), context, null, null))
             {
                 ChatExchange exchange = reader.Read(receiver);
                 foreach (ResponseBlock.CodeFenceBlock block in ResponseBlockParser.ParseBlocks(exchange.Messages.OfType<TextChatMessage>().First().Text.Split('\n'), null).OfType<ResponseBlock.CodeFenceBlock>().Reverse())
@@ -531,7 +532,7 @@ class RegexGenerator : IDisposable
                 snapshot.PendingError += $" (retry #{attempt + 1})";
             IExchangeReader reader = chatClient.SendMessages(snapshot, messages.ToArray(), null);
             ErrorCollector errors = new ErrorCollector();
-            using (IExchangeReceiver receiver = engine.DebugRequestHandler.CreateReceiver("Build regex", snapshot, messages.ToArray(), context, null, null))
+            using (IExchangeReceiver receiver = engine.DebugRequestHandler.StartSession("Build regex", snapshot, messages.ToArray(), context, null, null))
             {
                 ChatExchange exchange = reader.Read(receiver);
                 foreach (ResponseBlock.CodeFenceBlock block in ResponseBlockParser.ParseBlocks(exchange.Messages.OfType<TextChatMessage>().First().Text.Split('\n'), null).OfType<ResponseBlock.CodeFenceBlock>().Reverse())

@@ -1,4 +1,3 @@
-using Dravidor.Core.Gui.PropertyGrid;
 using Dravidor.Core.Settings;
 using Dravidor.Core.Trees;
 using Dravidor.Core.Trees.Presentable;

@@ -1,9 +1,7 @@
 using System.Xml.Serialization;
 using Dravidor.Core;
 using DravidorDevTools.Documents;
-using ObroVex.StandardToolBundles;
 using Dravidor.Core.Tools;
-using Dravidor.Core.AsyncWork;
 
 namespace ObroVex.Augmentations
 {

@@ -9,5 +9,6 @@ namespace ObroVex.Engine
 		IsPrompt,
 		IsToolCall,
 		IsToolList,
+		Cancelled,
 	}
 }

@@ -6,7 +6,6 @@ using ObroVex.Engine;
 using ObroVex.Interfaces;
 
 using DravidorDevTools.FileFormats;
-using DravidorDevTools.FileSystems;
 
 public struct ModelSetupSnapshot
 {

@@ -5,7 +5,6 @@ using ObroVex.Interfaces;
 using ObroVex.Templates;
 using DravidorDevTools;
 using DravidorDevTools.Documents;
-using DravidorDevTools.Editing;
 using DravidorDevTools.Editor.Interfaces;
 using DravidorDevTools.Parsing;
 using DravidorDevTools.Parsing.SemanticOutline;

@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Xml.Serialization;
 using Dravidor.Core.Tools;
-using ObroVex.Augmentations.AIGuidelineSheet;
-using ObroVex.Augmentations.AITechniqueSheet;
+using static ObroVex.Augmentations.AIGuidelineSheet;
+using static ObroVex.Augmentations.AITechniqueSheet;
 using ObroVex.Session;
 using DravidorDevTools.Parsing.SemanticOutline;
 

@@ -24,11 +24,11 @@ namespace ObroVex.GUI.Controls
         public AIModelSelector()
         {
             // Created before InitializeComponent so XAML bindings to Filter find it in place.
-            Filter = new ModelFilter();
+            Filter = new TextFilterModel();
             this.InitializeComponent();
         }
 
-        public ModelFilter Filter { get; }
+        public TextFilterModel Filter { get; }
 
         public ShortlistedModelWrapper[] Models
         {

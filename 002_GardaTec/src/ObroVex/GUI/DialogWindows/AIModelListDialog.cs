@@ -1,8 +1,6 @@
-using Dravidor.Complt;
 using ObroVex.GUI;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Trees;
-using Dravidor.WPF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,11 +8,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
-using ObroVex.SemanticOutline;
 using ObroVex.Engine;
 using Avalonia.Interactivity;
-using ObroVex.Ex;
-using ObroVex.Tools;
 
 namespace ObroVex.GUI.DialogWindows
 {
@@ -40,7 +35,7 @@ namespace ObroVex.GUI.DialogWindows
 			{
 				Engine = engine;
 
-				EvaluationModelUpdateTask = new BackgroundTask(engine.IdeHost.Owner.GetMainWindow());
+				EvaluationModelUpdateTask = new BackgroundTask(engine.Services);
                 // Preferences are loaded before ReloadModels so the evaluation-model flag is known
                 // when the list is first built.
                 _Preferences = ((PreferenceProvider)engine.IdeHost.Cache.GetSettings()).LoadSessionSettings<SemanticOutlinePreferences>();

@@ -1,11 +1,9 @@
-using Dravidor.Complt;
 using Dravidor.Core.Tools;
 using ObroVex.Engine;
 using System;
 using System.IO;
 using Avalonia.Controls;
 using System.Reflection;
-using Dravidor.WPF;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
 
@@ -20,7 +18,7 @@ namespace ObroVex.GUI.DialogWindows
 			{
 				Title = summary.Title;
 				var ide = context;
-				LoadingTask = new BackgroundTask(ide.Owner.GetMainWindow());
+				LoadingTask = new BackgroundTask(ide.Cache.vp1());
 				// The agreement text is loaded off the UI thread; AgreementText stays null until
 				// the load finishes.
 				LoadingTask.StartAndWaitAsync(taskContext =>

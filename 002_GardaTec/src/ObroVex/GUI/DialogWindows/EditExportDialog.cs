@@ -1,10 +1,8 @@
 using Dravidor.Core.Tools;
-using ObroVex.GUI.SessionManager;
 using ObroVex.Settings;
 using System;
 using System.IO;
 using Avalonia.Controls;
-using Dravidor.WPF;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
 

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using ObroVex.LanguageModels.Configuration;
 
 namespace ObroVex.GUI.DialogWindows
 {
@@ -10,9 +9,9 @@ namespace ObroVex.GUI.DialogWindows
         /// The XAML binds its root DataContext to this property, so a null value hides the whole
         /// panel.
         /// </summary>
-        public static readonly StyledProperty<LanguageModelConfigurationInstance?> ConfiguratorProperty =
-            AvaloniaProperty.Register<LanguageModelConfigurationPresenter, LanguageModelConfigurationInstance?>(nameof(Configurator));
-        public LanguageModelConfigurationInstance? Configurator
+        public static readonly StyledProperty<ModelConfigViewModel?> ConfiguratorProperty =
+            AvaloniaProperty.Register<LanguageModelConfigurationPresenter, ModelConfigViewModel?>(nameof(Configurator));
+        public ModelConfigViewModel? Configurator
         {
             get => GetValue(ConfiguratorProperty);
             set => SetValue(ConfiguratorProperty, value);

@@ -7,6 +7,7 @@ using Dravidor.GUI.Portable.Dialogs;
 using ObroVex.Session;
 using System;
 using Dravidor.GUI.Portable.Controls.Basic;
+using Dravidor.Core.Tasks;
 
 namespace ObroVex.GUI.DialogWindows
 {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DravidorDevTools.RegularExpressions;
 using Dravidor.GUI.Portable.Abstractions;
-using ObroVex.GUI.AI;
 
 namespace ObroVex.GUI.RegexEditor
 {

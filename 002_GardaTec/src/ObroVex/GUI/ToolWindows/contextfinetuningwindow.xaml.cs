@@ -1,6 +1,5 @@
 using Dravidor.Core.Trees.Presentable;
 using Dravidor.Core.Tools;
-using ObroVex.FilteringScopes;
 using ObroVex.GUI.Models;
 using ObroVex.GUI.RegexEditor;
 using DravidorDevTools.Parsing.SemanticOutline;

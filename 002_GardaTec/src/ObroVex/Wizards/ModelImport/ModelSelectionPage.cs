@@ -28,7 +28,7 @@ namespace ObroVex.Wizards.ModelImport
 			public ModelImpl(AIEditingEngine engine) : base("Model Selection")
 			{
 				_Engine = engine;
-				LoadingTaskSlot = new BackgroundTask(engine.IdeHost.LifecycleManager.CreateCancellationSource());
+				LoadingTaskSlot = new BackgroundTask(engine.Services);
 			}
 			public ModelWrapper[] FilteredModels
 			{
