@@ -1,0 +1,114 @@
+// The editor's document, its text and the text's change events stand under several names in the
+// files; each name here is the same class as the one it points at.
+global using EditorDocument2 = EditorDocument5;
+global using EditorDocument4 = EditorDocument5;
+global using DocumentCore = EditorDocument5;
+global using DocumentModel = TextBuffer;
+global using DocumentEditor = TextBuffer;
+global using DocumentChangeEventArgs = TextChangeEventArgs;
+global using TextEditEventArgs = TextChangeEventArgs;
+global using ModelChangedEventArgs = TextChangeEventArgs;
+global using TextModelChangedEventArgs = TextChangeEventArgs;
+global using ckd1 = TextChangeEventArgs;
+
+using System.Collections.Generic;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+
+namespace DravidorDevTools.Editor
+{
+	/// <summary>A state of a text that the later edits can be undone back to.</summary>
+	public interface IUndoStateReference
+	{
+		void RevertToState();
+	}
+}
+
+/// <summary>Who makes an edit of a text: the change events name it as their source.</summary>
+public interface ChangeSource
+{
+}
+
+/// <summary>When a handler of the edits of a text is called: the later ones after the normal ones.</summary>
+public enum HandlerPriority
+{
+	Normal,
+	Late,
+}
+
+public enum ChangeHandlerPriority
+{
+	Normal,
+	Late,
+}
+
+public enum EventDeliveryPriority
+{
+	Normal,
+	Background,
+}
+
+public enum EventPriority
+{
+	High,
+	Normal,
+	Low,
+}
+
+/// <summary>A priority given in milliseconds of delay: the greater, the later.</summary>
+public enum gqj2
+{
+	Immediate = 0,
+}
+
+/// <summary>Which characters count as part of a word when its extent is looked for.</summary>
+public enum WordExtentsOptions
+{
+	None,
+	IncludeDots,
+}
+
+/// <summary>
+/// The language backend of an editor document: its tokenizer, the word extents it finds, what it
+/// does on a click with modifier keys and how it indents a new line.
+/// </summary>
+public interface DocumentBackendBase
+{
+	ILexer Tokenizer { get; }
+	LexerLineInput CreateTokenizationRequestTemplate();
+	SourceRange GetWordExtents(SourceCoordinates position, WordExtentsOptions options);
+	void HandleClickWithModifiers(ClickModifiersArgs args);
+
+	/// <summary>A backend that does not indent leaves the new line as the editor made it.</summary>
+	IndentationResult<IndentationEdit> HandleSmartIndentation(SourceCoordinates position, string insertedText, EditingParameters parameters) => default(IndentationResult<IndentationEdit>);
+}
+
+/// <summary>What a document tells the editor that hosts it: its backend and its editing settings.</summary>
+public interface IEditorBackendHost
+{
+	void SetBackend(DocumentBackendBase backend);
+	EditingParameters GetEditingParameters();
+}
+
+/// <summary>The view of a document that shows its folded regions.</summary>
+public interface IOutliningView
+{
+	void RaiseStructureServiceChanged(bool hasCollapsedRegions);
+}
+
+/// <summary>Finds the position of the text under a point of the view.</summary>
+public interface ITextViewHitTest
+{
+	SourceCoordinates HitTest(object point);
+}
+
+/// <summary>Converts a marker on the laid-out text to a position of the text.</summary>
+public interface ITextView
+{
+	SourceCoordinates VisualToSource(ReviewMarker position);
+}
+
+/// <summary>Marks the objects whose changes change the layout of the view.</summary>
+public interface ILayoutChangeSource
+{
+}

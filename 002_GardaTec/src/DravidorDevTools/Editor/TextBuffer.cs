@@ -1,0 +1,551 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
+
+/// <summary>
+/// The text of a document as the editor holds it: its lines with their line endings, the edits
+/// applied to it with their authors, the undo history and the change events. The files also name
+/// it DocumentModel and DocumentEditor.
+/// </summary>
+public class TextBuffer
+{
+	readonly List<string> _Lines = new List<string>();
+	// True where a line ends in "\r\n"; the last line has no line ending.
+	readonly List<bool> _CrLf = new List<bool>();
+	readonly ChangeNotifier _Notifier;
+	readonly List<EventHandler<TextDocumentEventArgs>> _DocumentHandlers = new List<EventHandler<TextDocumentEventArgs>>();
+	readonly List<UndoRecord> _Undo = new List<UndoRecord>();
+	EditScope _Scope;
+	int _Version;
+
+	public TextBuffer(string text)
+	{
+		_Notifier = new ChangeNotifier(this);
+		SetLines(text ?? "");
+	}
+
+	/// <summary>Set while the document may not be edited by the user; edits made by code still apply.</summary>
+	public bool IsReadOnly { get; private set; }
+
+	/// <summary>Grows by one with every applied edit.</summary>
+	public int Version => _Version;
+
+	void SetLines(string text)
+	{
+		_Lines.Clear();
+		_CrLf.Clear();
+		foreach (var line in text.Split('\n'))
+		{
+			bool crlf = line.EndsWith("\r");
+			_Lines.Add(crlf ? line.Substring(0, line.Length - 1) : line);
+			_CrLf.Add(crlf);
+		}
+		// The last line has no line ending of its own; a trailing "\r" there belongs to its text.
+		if (_CrLf[_CrLf.Count - 1])
+		{
+			_Lines[_Lines.Count - 1] += "\r";
+			_CrLf[_CrLf.Count - 1] = false;
+		}
+	}
+
+	public int GetLineCount() => _Lines.Count;
+	public int LineCount() => _Lines.Count;
+	public int y1() => _Lines.Count;
+
+	/// <summary>A line past the end gives an invalid line with no text.</summary>
+	public LineInfo2 GetLine(int line)
+	{
+		if (line < 0 || line >= _Lines.Count)
+			return new LineInfo2(line, null, null, -1);
+		int offset = 0;
+		for (int i = 0; i < line; i++)
+			offset += _Lines[i].Length + (_CrLf[i] ? 2 : 1);
+		return new LineInfo2(line, _Lines[line], GetLineEnding(line), offset);
+	}
+
+	public LineInfo2 zn5(int line) => GetLine(line);
+	public LineInfo2 GetLineAt(int line) => GetLine(line);
+
+	string GetLineEnding(int line) => line == _Lines.Count - 1 ? "" : (_CrLf[line] ? "\r\n" : "\n");
+
+	public string GetText()
+	{
+		var sb = new StringBuilder();
+		for (int i = 0; i < _Lines.Count; i++)
+			sb.Append(_Lines[i]).Append(GetLineEnding(i));
+		return sb.ToString();
+	}
+
+	public string GetCurrentText() => GetText();
+	public string ap72() => GetText();
+
+	/// <summary>The lines of the text, with their line endings when <paramref name="includeLineEndings"/> is set.</summary>
+	public string[] GetContents(bool includeLineEndings)
+	{
+		var result = new string[_Lines.Count];
+		for (int i = 0; i < result.Length; i++)
+			result[i] = includeLineEndings ? _Lines[i] + GetLineEnding(i) : _Lines[i];
+		return result;
+	}
+
+	public string[] GetLines(bool includeLineEndings) => GetContents(includeLineEndings);
+	public IEnumerable<string> uu3(bool includeLineEndings) => GetContents(includeLineEndings);
+
+	public TextBuffer GetDocument() => this;
+	public TextBuffer GetModel() => this;
+
+	public void SetReadOnlyMode(bool readOnly) => IsReadOnly = readOnly;
+
+	/// <summary>
+	/// The position clamped into the text: a line past the end is the end of the text, an offset
+	/// past the end of its line (int.MaxValue, say) is the end of that line.
+	/// </summary>
+	public SourceCoordinates Clamp(SourceCoordinates position)
+	{
+		if (position.Line < 0)
+			return new SourceCoordinates(0, 0);
+		if (position.Line >= _Lines.Count)
+			return new SourceCoordinates(_Lines.Count - 1, _Lines[_Lines.Count - 1].Length);
+		return new SourceCoordinates(position.Line, Math.Max(0, Math.Min(position.CharOffset, _Lines[position.Line].Length)));
+	}
+
+	/// <summary>The text in the range; an invalid range is the whole text.</summary>
+	public string GetText(SourceRange range)
+	{
+		if (!range.IsValid)
+			return GetText();
+		var start = Clamp(range.InclusiveStart);
+		var end = Clamp(range.ExclusiveEnd);
+		if (end < start)
+			(start, end) = (end, start);
+		if (start.Line == end.Line)
+			return _Lines[start.Line].Substring(start.CharOffset, end.CharOffset - start.CharOffset);
+		var sb = new StringBuilder();
+		sb.Append(_Lines[start.Line].Substring(start.CharOffset)).Append(GetLineEnding(start.Line));
+		for (int i = start.Line + 1; i < end.Line; i++)
+			sb.Append(_Lines[i]).Append(GetLineEnding(i));
+		sb.Append(_Lines[end.Line].Substring(0, end.CharOffset));
+		return sb.ToString();
+	}
+
+	public int GetOffset(SourceCoordinates position)
+	{
+		position = Clamp(position);
+		return GetLine(position.Line).StartOffset + position.CharOffset;
+	}
+
+	public SourceCoordinates GetCoordinates(int offset)
+	{
+		int line = 0;
+		while (line < _Lines.Count - 1)
+		{
+			int length = _Lines[line].Length + (_CrLf[line] ? 2 : 1);
+			if (offset < length)
+				break;
+			offset -= length;
+			line++;
+		}
+		return new SourceCoordinates(line, Math.Max(0, Math.Min(offset, _Lines[line].Length)));
+	}
+
+	/// <summary>
+	/// Applies the edits as one step: their ranges are all given in the text as it was before
+	/// them, and must not overlap. They are applied from the last in the text to the first, so
+	/// each range still holds when its turn comes, and each raises its change events. Returns
+	/// where the new text of the last edit in the text ends.
+	/// </summary>
+	public SourceCoordinates zw3(ChangeSource author, TextEdit[] edits)
+	{
+		if (edits == null || edits.Length == 0)
+			return SourceCoordinates.Invalid;
+
+		var ordered = edits.Select(e => (edit: e, start: GetOffset(StartOf(e.Range)), end: GetOffset(EndOf(e.Range)))).OrderByDescending(e => e.start).ToArray();
+		bool undoable = edits.All(e => e.Mode != ReplaceMode.NotUndoable);
+		var record = new UndoRecord { Author = author };
+		var scope = _Scope ?? new EditScope(this, author, false);
+		foreach (var e in ordered)
+		{
+			var change = ApplyOne(e.edit);
+			record.Inverse.Add(new TextEdit(new SourceRange(change.OldRange.Bounds.InclusiveStart, change.NewEnd), change.OldText, ReplaceMode.Normal));
+			RaiseChange(new TextChangeEventArgs(change, author, scope, undoable));
+		}
+		if (undoable)
+			_Undo.Add(record);
+
+		// The last edit in the text moved by what the edits before it added or removed.
+		var last = ordered[0];
+		int delta = ordered.Skip(1).Sum(e => e.edit.NewText.Length - (e.end - e.start));
+		return GetCoordinates(last.start + delta + last.edit.NewText.Length);
+	}
+
+	public SourceCoordinates zw3(ChangeSource author, TextEdit edit) => zw3(author, new[] { edit });
+
+	public void ApplyEdits(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+	public void ApplyTextChanges(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+	public void ApplyChangesInExecutionContext(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+	public void ApplyTransformations(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+
+	public void ReplaceAll(string text) => zw3(null, TextEdit.ReplaceAll(text, ReplaceMode.ReplaceAll));
+
+	static SourceCoordinates StartOf(SourceRange range) => range.IsValid ? range.OrderAscending().InclusiveStart : new SourceCoordinates(0, 0);
+	static SourceCoordinates EndOf(SourceRange range) => range.IsValid ? range.OrderAscending().ExclusiveEnd : new SourceCoordinates(int.MaxValue, int.MaxValue);
+
+	TextChange ApplyOne(TextEdit edit)
+	{
+		var start = Clamp(StartOf(edit.Range));
+		var end = Clamp(EndOf(edit.Range));
+		string oldText = GetText(new SourceRange(start, end));
+		string prefix = _Lines[start.Line].Substring(0, start.CharOffset);
+		string suffix = _Lines[end.Line].Substring(end.CharOffset);
+		bool lastCrLf = _CrLf[end.Line];
+
+		var inserted = new TextBuffer(prefix + edit.NewText + suffix);
+		_Lines.RemoveRange(start.Line, end.Line - start.Line + 1);
+		_CrLf.RemoveRange(start.Line, end.Line - start.Line + 1);
+		_Lines.InsertRange(start.Line, inserted._Lines);
+		_CrLf.InsertRange(start.Line, inserted._CrLf);
+		_CrLf[start.Line + inserted._Lines.Count - 1] = lastCrLf;
+		_Version++;
+
+		int newEndLine = start.Line + inserted._Lines.Count - 1;
+		int newEndOffset = inserted._Lines[inserted._Lines.Count - 1].Length - suffix.Length;
+		return new TextChange(edit, new CoordinateChange(new SourceRange(start, end), new SourceCoordinates(newEndLine, newEndOffset)), oldText);
+	}
+
+	void RaiseChange(TextChangeEventArgs args)
+	{
+		_Notifier.Raise(args);
+		RaiseDocumentEvent(args);
+	}
+
+	/// <summary>Tells the document event handlers of an event: an edit, caret activity, a backend notification.</summary>
+	public void RaiseDocumentEvent(TextDocumentEventArgs args)
+	{
+		foreach (var handler in _DocumentHandlers.ToArray())
+			handler(this, args);
+	}
+
+	public void AddDocumentEventHandler(EventHandler<TextDocumentEventArgs> handler) => _DocumentHandlers.Add(handler);
+	public void AddTextDocumentHandler(EventHandler<TextDocumentEventArgs> handler) => _DocumentHandlers.Add(handler);
+	public void RemoveTextDocumentHandler(EventHandler<TextDocumentEventArgs> handler) => _DocumentHandlers.Remove(handler);
+	public void AddChangeHandler(EventHandler<TextDocumentEventArgs> handler) => _DocumentHandlers.Add(handler);
+	public void RemoveChangeHandler(EventHandler<TextDocumentEventArgs> handler) => _DocumentHandlers.Remove(handler);
+
+	public void AddChangeHandler(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler, ChangeHandlerPriority priority) => _Notifier.Subscribe(handler, priority);
+
+	public void Subscribe<TArgs>(TypedEventHandler<TextBuffer, TArgs> handler, Enum priority) where TArgs : class => _Notifier.Subscribe(handler, priority);
+
+	/// <summary>The subscriptions to the edits of this text.</summary>
+	public ChangeNotifier GetChangeEvents() => _Notifier;
+	public ChangeNotifier GetChangeNotifier() => _Notifier;
+	public ChangeNotifier gc6() => _Notifier;
+
+	/// <summary>
+	/// Groups the edits made until the returned scope is disposed under one owner, which the
+	/// change events name as their initiator.
+	/// </summary>
+	public IDisposable BeginTransaction(object owner, object description, bool isUndoBoundary) => new EditScope(this, owner, true);
+	public IDisposable ApplyChanges(object owner, object description, bool isUndoBoundary) => BeginTransaction(owner, description, isUndoBoundary);
+	public IDisposable au5(object owner = null) => BeginTransaction(owner, null, false);
+
+	/// <summary>A reference to the text as it is now, that undoes the later edits when reverted to.</summary>
+	public IUndoStateReference CreateUndoStateReference() => new UndoState(this, _Undo.Count);
+
+	void RevertTo(int depth)
+	{
+		using (new EditScope(this, this, true))
+		{
+			while (_Undo.Count > depth)
+			{
+				var record = _Undo[_Undo.Count - 1];
+				_Undo.RemoveAt(_Undo.Count - 1);
+				// The edits of a step are undone in the reverse order of their application.
+				for (int i = record.Inverse.Count - 1; i >= 0; i--)
+					RaiseChange(new TextChangeEventArgs(ApplyOne(record.Inverse[i]), record.Author, _Scope, false));
+			}
+		}
+	}
+
+	class UndoRecord
+	{
+		public ChangeSource Author;
+		public readonly List<TextEdit> Inverse = new List<TextEdit>();
+	}
+
+	class UndoState : IUndoStateReference
+	{
+		readonly TextBuffer _Buffer;
+		readonly int _Depth;
+
+		public UndoState(TextBuffer buffer, int depth)
+		{
+			_Buffer = buffer;
+			_Depth = depth;
+		}
+
+		public void RevertToState() => _Buffer.RevertTo(_Depth);
+	}
+
+	/// <summary>The owner that the edits made while it lasts are made by.</summary>
+	public class EditScope : IDisposable
+	{
+		readonly TextBuffer _Buffer;
+		readonly EditScope _Outer;
+		readonly bool _Attached;
+
+		internal EditScope(TextBuffer buffer, object owner, bool attach)
+		{
+			_Buffer = buffer;
+			Owner = owner;
+			if (attach)
+			{
+				_Outer = buffer._Scope;
+				buffer._Scope = this;
+				_Attached = true;
+			}
+		}
+
+		public object Owner { get; }
+
+		public void Dispose()
+		{
+			if (_Attached && _Buffer._Scope == this)
+				_Buffer._Scope = _Outer;
+		}
+	}
+
+	/// <summary>
+	/// The handlers of the edits of a text, called in the ascending order of their priority value
+	/// (a later priority has a greater value), and in the order they subscribed within one value.
+	/// </summary>
+	public class ChangeNotifier
+	{
+		readonly TextBuffer _Buffer;
+		readonly List<(Delegate handler, long priority, Action<TextBuffer, TextChangeEventArgs> call)> _Handlers = new List<(Delegate, long, Action<TextBuffer, TextChangeEventArgs>)>();
+
+		internal ChangeNotifier(TextBuffer buffer) => _Buffer = buffer;
+
+		/// <summary>A handler typed for another kind of event arguments gets null for them.</summary>
+		public void Subscribe<TArgs>(TypedEventHandler<TextBuffer, TArgs> handler, Enum priority) where TArgs : class
+		{
+			long value = priority == null ? 0 : Convert.ToInt64(priority);
+			int index = _Handlers.FindLastIndex(h => h.priority <= value) + 1;
+			_Handlers.Insert(index, (handler, value, (sender, args) => handler(sender, args as TArgs)));
+		}
+
+		public void Unsubscribe<TArgs>(TypedEventHandler<TextBuffer, TArgs> handler) where TArgs : class
+		{
+			int index = _Handlers.FindIndex(h => Equals(h.handler, handler));
+			if (index >= 0)
+				_Handlers.RemoveAt(index);
+		}
+
+		public void jft1(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler, gqj2 priority) => Subscribe(handler, priority);
+		public void rla2(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler) => Unsubscribe(handler);
+
+		internal void Raise(TextChangeEventArgs args)
+		{
+			foreach (var h in _Handlers.ToArray())
+				h.call(_Buffer, args);
+		}
+	}
+}
+
+/// <summary>One line of a text: its number, its text without and with its line ending, and where it starts in the text.</summary>
+public readonly struct LineInfo2
+{
+	public readonly int Line;
+	public readonly string Text;
+	public readonly string LineEnding;
+	public readonly int StartOffset;
+
+	public LineInfo2(int line, string text, string lineEnding, int startOffset)
+	{
+		Line = line;
+		Text = text;
+		LineEnding = lineEnding;
+		StartOffset = startOffset;
+	}
+
+	public bool IsValid() => Text != null;
+
+	/// <summary>The text with its line ending.</summary>
+	public string Content => Text == null ? null : Text + LineEnding;
+
+	public string cuo => Text;
+
+	/// <summary>True when the line ends in "\r\n".</summary>
+	public bool pp03 => LineEnding == "\r\n";
+
+	public int uyo2() => StartOffset;
+
+	public int GetLength() => Text?.Length ?? 0;
+
+	/// <summary>The offset of the end of the line's text, before its line ending.</summary>
+	public int GetEndOffset() => GetLength();
+
+	public int GetIdentifier() => Line;
+}
+
+/// <summary>How an edit moved the coordinates of a text: what range it replaced and where its new text ends.</summary>
+public class CoordinateChange
+{
+	public CoordinateChange(SourceRange bounds, SourceCoordinates newEnd)
+	{
+		Bounds = bounds;
+		NewEnd = newEnd;
+	}
+
+	/// <summary>The replaced range, in the coordinates from before the edit.</summary>
+	public SourceRange Bounds { get; }
+	public SourceCoordinates NewEnd { get; }
+
+	/// <summary>
+	/// Where a position from before the edit stands after it: before the edit it stays, inside the
+	/// replaced range it moves to the end of the new text, after it it moves with the text.
+	/// </summary>
+	public SourceCoordinates Map(SourceCoordinates position)
+	{
+		if (!position.Valid || position < Bounds.ExclusiveEnd && position <= Bounds.InclusiveStart)
+			return position;
+		if (position < Bounds.ExclusiveEnd)
+			return NewEnd;
+		if (position.Line == Bounds.ExclusiveEnd.Line)
+			return new SourceCoordinates(NewEnd.Line, NewEnd.CharOffset + position.CharOffset - Bounds.ExclusiveEnd.CharOffset);
+		return new SourceCoordinates(position.Line + NewEnd.Line - Bounds.ExclusiveEnd.Line, position.CharOffset);
+	}
+}
+
+/// <summary>An edit as it was applied to a text: the edit, the coordinates it moved and the text it replaced.</summary>
+public class TextChange
+{
+	public TextChange(TextEdit edit, CoordinateChange coordinates, string oldText)
+	{
+		Edit = edit;
+		OldRange = coordinates;
+		OldText = oldText;
+	}
+
+	public TextEdit Edit { get; }
+	public CoordinateChange OldRange { get; }
+	public string OldText { get; }
+	public SourceCoordinates NewEnd => OldRange.NewEnd;
+
+	public SourceCoordinates GetNewEnd() => NewEnd;
+	public SourceCoordinates GetEndPosition() => NewEnd;
+	public CoordinateChange ToCoordinateChange() => OldRange;
+	public TextChangeInfo ToChangeInfo() => new TextChangeInfo(OldRange.Bounds, Edit.NewText, NewEnd);
+}
+
+/// <summary>A change of a text as its adapters report it: the old range, the text put there and where it ends.</summary>
+public readonly struct TextChangeInfo
+{
+	public readonly SourceRange OldRange;
+	public readonly string NewText;
+	public readonly SourceCoordinates NewEnd;
+
+	public TextChangeInfo(SourceRange oldRange, string newText, SourceCoordinates newEnd)
+	{
+		OldRange = oldRange;
+		NewText = newText;
+		NewEnd = newEnd;
+	}
+}
+
+/// <summary>An event of a document: an edit, caret activity or a notification for the language backend.</summary>
+public class TextDocumentEventArgs : EventArgs
+{
+	public TextDocumentEventArgs(TextBuffer.EditScope initiator) => Initiator = initiator;
+
+	/// <summary>The scope the event happened in; its Owner is who made it.</summary>
+	public TextBuffer.EditScope Initiator { get; }
+}
+
+/// <summary>Marks the document events that the undo history records.</summary>
+public interface IUndoableEvent
+{
+}
+
+/// <summary>An edit of a text. The files also name it DocumentChangeEventArgs, TextEditEventArgs, ModelChangedEventArgs and TextModelChangedEventArgs.</summary>
+public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange
+{
+	readonly bool _Undoable;
+
+	public TextChangeEventArgs(TextChange change, ChangeSource author, TextBuffer.EditScope initiator, bool undoable) : base(initiator)
+	{
+		Change = change;
+		Source = author;
+		_Undoable = undoable;
+	}
+
+	public TextChange Change { get; }
+	public TextChange Edit => Change;
+
+	/// <summary>Who made the edit.</summary>
+	public ChangeSource Source { get; }
+	public object Origin => Source;
+	public object yd41 => Source;
+
+	public bool IsUndoable => _Undoable;
+}
+
+/// <summary>The edit an event tells of, and who made it.</summary>
+public interface ITextChange
+{
+	TextChange Change { get; }
+	object Origin { get; }
+}
+
+/// <summary>The caret moved or the user typed: the typing timer of the document restarts.</summary>
+public class CaretActivityEventArgs : TextDocumentEventArgs
+{
+	public CaretActivityEventArgs(TextBuffer.EditScope initiator) : base(initiator)
+	{
+	}
+}
+
+/// <summary>A notification that the editor passes on to the language backend of the document.</summary>
+public class BackendNotificationEventArgs : TextDocumentEventArgs
+{
+	public BackendNotificationEventArgs(object notification) : base(null) => Notification = notification;
+
+	public object Notification { get; }
+}
+
+/// <summary>The author of an edit made by typing: the character typed, if one was.</summary>
+public class TypingOrigin : ChangeSource
+{
+	readonly char? _Typed;
+
+	public TypingOrigin(char? typed) => _Typed = typed;
+
+	public char? GetTypedChar() => _Typed;
+}
+
+/// <summary>Who restores a state of a document, and whether it is the state last saved.</summary>
+public interface IRestorable
+{
+	bool IsRestoringSavedState { get; }
+}
+
+/// <summary>Reads text out of a document's text.</summary>
+public static class TextExtractor
+{
+	public static string GetText(TextBuffer text, SourceRange range) => text?.GetText(range);
+	public static string qn7(TextBuffer text, SourceRange range) => GetText(text, range);
+}
+
+/// <summary>Converts between offsets in a text and line and column coordinates.</summary>
+public class PositionMapper
+{
+	readonly TextBuffer _Text;
+
+	public PositionMapper(TextBuffer text) => _Text = text;
+
+	public SourceCoordinates m3y(int offset) => _Text.GetCoordinates(offset);
+	public int vk7(SourceCoordinates coordinates) => _Text.GetOffset(coordinates);
+}
