@@ -16,6 +16,7 @@ namespace GardaTec.Dialogs
     public partial class AddNewProjectItemWindow : Window
     {
         public ControllerImpl Controller { get; }
+        bool _OKPressed;
         public AddNewProjectItemWindow(ControllerImpl controller)
         {
             Controller = controller;
@@ -58,8 +59,7 @@ namespace GardaTec.Dialogs
                 controller.SelectedItem = si;
             }
             var wnd = new AddNewProjectItemWindow(controller);
-            service.ShowModal(wnd, wnd.mainGrid);
-            service.AllDialogFrameworksAreInitialized(wnd);
+            wnd.ShowDialog();
 
             // _OKPressed is set only by the OK button or a list double-click, so closing with
             // Cancel or the title bar ends up here.
@@ -84,6 +84,38 @@ namespace GardaTec.Dialogs
             Close();
         }
 
+        public enum ItemType
+        {
+            GenericFile,
+            CPlusPlusFile,
+            Executable,
+            StaticLibrary,
+            SharedLibrary,
+            ArduinoFile,
+            ImportedFolder,
+            UnitTest,
+            Qt,
+            Custom,
+        }
+
+        public struct RunResult
+        {
+            public Item Item;
+            public string Location;
+            public string FinalName;
+        }
+
+        public interface INewProjectWindowItemCallbacks
+        {
+            string GetUniqueItemName(string folder, string desiredName);
+            string BrowseForFolder(string location);
+        }
+
+        public interface INewProjectWindowItemCallbacks2 : INewProjectWindowItemCallbacks
+        {
+            Item GetInitialSelection(Item[] items);
+        }
+
         public class Item
         {
             public Item() { }
@@ -101,6 +133,8 @@ namespace GardaTec.Dialogs
         public partial class ControllerImpl : INotifyPropertyChanged
         {
             public Item[] Items { get; set; }
+
+            public INewProjectWindowItemCallbacks Callbacks;
 
             public string ItemName { get; set; }
 
@@ -212,7 +246,7 @@ namespace GardaTec.Dialogs
     }
 }
 
-public class ProjectItemCallbacks
+public class ProjectItemCallbacks : AddNewProjectItemWindow.INewProjectWindowItemCallbacks
 {
     readonly ErrorReporter2 _Service;
 

@@ -25,6 +25,23 @@ namespace Dravidor.IDE.GUI.Tools
         WorkspaceCommands _WorkspaceCommands;
 
         /// <summary>
+        /// Project item callbacks that preselect the item type chosen last time in the new item
+        /// dialog.
+        /// </summary>
+        class LocalProjectItemWindowCallbacks : ProjectItemCallbacks, AddNewProjectItemWindow.INewProjectWindowItemCallbacks2
+        {
+            PreferenceStore<CommonIDEPreferences> _Preferences;
+            public LocalProjectItemWindowCallbacks(ErrorReporter2 host, PreferenceStore<CommonIDEPreferences> preferences) : base(host) { _Preferences = preferences; }
+
+            public AddNewProjectItemWindow.Item GetInitialSelection(AddNewProjectItemWindow.Item[] items)
+            {
+                // Matches by exact name; yields null when the stored name is unset or no longer
+                // among the offered items, leaving no initial selection.
+                return items.FirstOrDefault(e => e.Name == _Preferences.Value.LastUsedNewProjectType);
+            }
+        }
+
+        /// <summary>
         /// The project dialog throws OperationCanceledException on cancel, so nothing is opened or
         /// saved then. The workspace is saved at once so the added project is written to the
         /// workspace file.

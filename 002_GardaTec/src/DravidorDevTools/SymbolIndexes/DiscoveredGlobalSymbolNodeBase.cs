@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using Dravidor.Core.Tools;
+
+namespace DravidorDevTools.SymbolIndexes
+{
+	/// <summary>
+	/// A symbol of the global symbol tree: named by its indexable name, keyed by the full name so
+	/// that a later search can find the same node again.
+	/// </summary>
+	public abstract class DiscoveredGlobalSymbolNodeBase : TreeNodeBase<DiscoveredGlobalSymbolNodeBase>
+	{
+		readonly IndexableName _Name;
+
+		protected DiscoveredGlobalSymbolNodeBase(IndexableName name)
+			: base(name.GetShortName())
+		{
+			_Name = name;
+			bgk = name.zwe(KeyFormat.FullName);
+		}
+
+		/// <summary>
+		/// The full name of the symbol, which identifies the node across searches.
+		/// </summary>
+		public readonly string bgk;
+
+		/// <summary>
+		/// Set for nodes made up only to hold the children of a name, with no symbol of their own.
+		/// </summary>
+		public bool UntypedSpeculativeNameTarget { get; protected set; }
+
+		/// <summary>
+		/// The indexable name (a copy: callers shorten it to walk up to the parent names).
+		/// </summary>
+		public IndexableName ylp() => _Name;
+
+		public override bool HasChildren => GetChildren().Count > 0;
+	}
+
+	/// <summary>
+	/// Told when the user expands or collapses a symbol; Initial is set for the first expansion,
+	/// when the children still have to be searched for.
+	/// </summary>
+	public interface INodeExpansionObserver
+	{
+		void itn1(ISymbolNodePresenter node, bool expanded, bool initial);
+	}
+
+	/// <summary>
+	/// A symbol found in the index. Its children are searched for when the user first expands it,
+	/// through the observer attached by the symbol window.
+	/// </summary>
+	public class ISymbolNodePresenter : DiscoveredGlobalSymbolNodeBase
+	{
+		INodeExpansionObserver _Observer;
+		bool _ChildrenRequested;
+
+		public ISymbolNodePresenter(ReferenceNode node, string query)
+			: base(node.j72())
+		{
+			jxq2 = node;
+			Query = query;
+		}
+
+		/// <summary>
+		/// The index node, from which the index lists the children.
+		/// </summary>
+		public readonly ReferenceNode jxq2;
+
+		/// <summary>
+		/// The text searched for when the node was found, or null when browsing.
+		/// </summary>
+		public string Query { get; }
+
+		public override bool HasChildren => true;
+
+		public void zcj2(INodeExpansionObserver observer) => _Observer = observer;
+
+		public override void SetIsExpandedFromGUIThread(bool expanded, ExpandSource source)
+		{
+			bool wasExpanded = IsExpanded;
+			base.SetIsExpandedFromGUIThread(expanded, source);
+			if (wasExpanded == expanded)
+				return;
+			bool initial = expanded && !_ChildrenRequested && GetChildren().Count == 0;
+			if (initial)
+				_ChildrenRequested = true;
+			_Observer?.itn1(this, expanded, initial);
+		}
+	}
+
+	/// <summary>
+	/// What a symbol search asks the index for: symbols matching a text, the children of one node,
+	/// or the top level with the nodes the user expanded before.
+	/// </summary>
+	public class LookupRequest
+	{
+		IndexableName _Target;
+
+		public LookupRequest(string query)
+		{
+			s7j1 = query;
+		}
+
+		public LookupRequest(HashSet<string> expandedNodes)
+		{
+			u2o = expandedNodes;
+		}
+
+		public LookupRequest(ISymbolNodePresenter parent)
+		{
+			sso1 = parent;
+		}
+
+		/// <summary>The text to search for; null or empty lists symbols instead.</summary>
+		public readonly string s7j1;
+
+		/// <summary>The node whose children are listed, or null for the top level.</summary>
+		public readonly ISymbolNodePresenter sso1;
+
+		/// <summary>Full names of the nodes to expand in the results.</summary>
+		public readonly HashSet<string> u2o;
+
+		/// <summary>The most results to return.</summary>
+		public int x491 = int.MaxValue;
+
+		/// <summary>The name of the symbol to select in the results.</summary>
+		public IndexableName fou2() => _Target;
+
+		public void ufs1(IndexableName target) => _Target = target;
+
+		/// <summary>
+		/// Whether the search may already run on an index that is still being built: only a text
+		/// search, which the user waits for.
+		/// </summary>
+		public bool vru1() => !string.IsNullOrEmpty(s7j1);
+	}
+}
