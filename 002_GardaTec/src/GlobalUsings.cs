@@ -6,3 +6,5 @@ global using UiDispatcher = Dravidor.GUI.Portable.Abstractions.ActionScheduler;
 global using DispatchPriority = DispatcherPriorityValue;
 global using DialogCloseArgs = CloseArgs;
 global using StatusReport = Dravidor.Core.Tools.StatusReport;
+global using ICommandArgs = Dravidor.ObjectSystem.ICommandArgs;
+global using EditorLineContext = IEditorLineContext;

@@ -71,6 +71,40 @@ public static class Pluralizer
 	public static string Join(string separator, IEnumerable<string> parts) => string.Join(separator, parts.Where(p => !string.IsNullOrEmpty(p)));
 
 	/// <summary>
+	/// The arguments of a command line: words separated by spaces, where double quotes group a
+	/// word that holds spaces (the quotes are not part of it).
+	/// </summary>
+	public static string[] dxw2(string commandLine)
+	{
+		var result = new List<string>();
+		var current = new System.Text.StringBuilder();
+		bool quoted = false, any = false;
+		foreach (char c in commandLine ?? "")
+		{
+			if (c == '"')
+			{
+				quoted = !quoted;
+				any = true;
+			}
+			else if (char.IsWhiteSpace(c) && !quoted)
+			{
+				if (any)
+					result.Add(current.ToString());
+				current.Clear();
+				any = false;
+			}
+			else
+			{
+				current.Append(c);
+				any = true;
+			}
+		}
+		if (any)
+			result.Add(current.ToString());
+		return result.ToArray();
+	}
+
+	/// <summary>
 	/// The text after the last separator, or valueIfNotFound when the text has none.
 	/// </summary>
 	public static string SubstringAfterLast(string text, char separator, string valueIfNotFound)

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using DravidorDevTools.Commands;
+
+/// <summary>A command to run: its command line, its working directory and its environment.</summary>
+public class Executable
+{
+	public Executable(string commandLine, string workingDirectory, ModifiedEnvirionment environment)
+	{
+		CommandLine = commandLine;
+		WorkingDirectory = workingDirectory;
+		Environment = environment;
+	}
+
+	public string CommandLine { get; }
+	public string WorkingDirectory { get; }
+	public ModifiedEnvirionment Environment { get; }
+
+	/// <summary>
+	/// Writes a script that sets the environment, enters the working directory and runs the
+	/// command: a batch file on Windows, a shell script elsewhere.
+	/// </summary>
+	public void WriteScript(TextWriter writer, bool windows)
+	{
+		if (!windows)
+			writer.WriteLine("#!/bin/sh");
+		// Values name other variables the Windows way (%PATH%); a shell script names them ${PATH}.
+		foreach (var v in Environment?.Records ?? Enumerable.Empty<ModifiedEnvirionment.Record>())
+			writer.WriteLine(windows ? $"set {v.VariableName}={v.Value}" : $"export {v.VariableName}=\"{Regex.Replace(v.Value ?? "", "%([A-Za-z_][A-Za-z0-9_]*)%", m => "${" + m.Groups[1].Value + "}")}\"");
+		if (!string.IsNullOrEmpty(WorkingDirectory))
+			writer.WriteLine(windows ? $"cd /d \"{WorkingDirectory}\"" : $"cd '{WorkingDirectory.Replace("'", "'\\''")}'");
+		writer.WriteLine(CommandLine);
+	}
+
+	public override string ToString() => CommandLine;
+}
