@@ -15,6 +15,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.Controls.Templates;
 using GardaTec.Navigation;
 using Dravidor.GUI.Portable.Controls;
 using Dravidor.GUI.Portable.Controls.RuleBased;
@@ -104,6 +105,24 @@ namespace GardaTec.Terminal
 		{
 			return new Bitmap(AssetLoader.Open(new Uri(uri)));
 		}
+
+		private static IResourceDictionary CreateMergedResources() => new CommonResources();
+
+		/// <summary>The icons of the project-level artifacts (built-in directories, commands and environments).</summary>
+		private static EnumRuleCollection CreateProjectArtifactIconRules()
+		{
+			return new EnumRuleCollection
+			{
+				new PresentationRule { Value = "Build", Image = LoadIcon("avares://DravidorPortableGUI/Icons/16x16/Actions/build-diagonal.png") },
+				new PresentationRule { Value = "Windows", Image = LoadIcon("avares://DravidorPortableGUI/Icons/16x16/Tools/win10.png") },
+				new PresentationRule { Value = "Linux", Image = LoadIcon("avares://DravidorPortableGUI/Icons/16x16/Tools/linux.png") },
+			};
+		}
+
+		private static IDataTemplate CreateDirectoryNodeTemplate() => new FuncDataTemplate<object>((_, _) => BuildFavoriteItemWithSuffixTemplate());
+		private static IDataTemplate CreateCommandNodeTemplate() => new FuncDataTemplate<object>((_, _) => BuildFavoriteItemWithToolTipTemplate());
+		private static ITemplate<Panel> CreateDirectoryItemsPanel() => new FuncTemplate<Panel>(() => (Panel)BuildItemsPanel());
+		private static IDataTemplate CreateDirectoryItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildSuggestionTemplate());
 
 		private static Control BuildSuggestionTemplate()
 		{

@@ -50,7 +50,7 @@ namespace GardaTec.Terminal
 			// construction still updates EnableCommandEditor.
 			Model.TerminalBackend.PropertyChanged += TerminalBackend_PropertyChanged;
 
-			InitializeComponent(true);
+			InitializeComponent();
 		
 			// The key handlers are attached in code rather than markup; each one decides for
 			// itself whether to mark the event handled.

@@ -35,6 +35,11 @@ public partial class SmartTerminalToolWindow : UserControl
 {
     private const string IconRoot = "avares://DravidorPortableGUI/Icons/";
 
+    internal TerminalPresenter txtTerminal;
+    internal CommandLineEditor txtCommandLine;
+    internal TextBox txtContentsFilter, txtSearch;
+    internal ListBox lstDirectoryItems;
+
     /// <summary>
     /// Named controls are registered in a local name scope that is attached and completed only at
     /// the end. Element-name bindings created earlier resolve against it after completion.
@@ -164,6 +169,7 @@ public partial class SmartTerminalToolWindow : UserControl
         };
         searchBox.Bind(TextBox.TextProperty, new Binding("TerminalBackend.SearchString") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         nameScope.Register("txtSearch", searchBox);
+        txtSearch = searchBox;
         searchBox.KeyDown += txtSearch_KeyDown;
         searchGrid.Children.Add(searchBox);
         var searchIcon = CreateIcon(IconRoot + "16x16/Actions/search.png");
@@ -189,6 +195,7 @@ public partial class SmartTerminalToolWindow : UserControl
         Grid.SetRow(terminal, 0);
         terminal.Bind(AdvancedEditorPresenter.IsAutoFocusReceiverProperty, new Binding("TerminalBackend.IsRunningCommand"));
         nameScope.Register("txtTerminal", terminal);
+        txtTerminal = terminal;
         terminal.RedirectFocus += txtTerminal_RedirectFocus;
         terminal.Bind(TerminalPresenter.AnalyzerProperty, new Binding("CommandAnalyzer"));
         var terminalMenu = new ContextMenu();
@@ -223,6 +230,7 @@ public partial class SmartTerminalToolWindow : UserControl
         commandLine.RunCommand += CommandLineEditor_RunCommand;
         commandLine.Name = "txtCommandLine";
         nameScope.Register("txtCommandLine", commandLine);
+        txtCommandLine = commandLine;
 
         var editCommandLineLink = new HyperlinkButton { Opacity = 0.6, Content = CreateIcon(IconRoot + "16x16/Actions/edit.png") };
         editCommandLineLink.Click += EditCommandLine_Click;
@@ -260,6 +268,7 @@ public partial class SmartTerminalToolWindow : UserControl
         contentsGrid.Children.Add(directoryItems);
         directoryItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         nameScope.Register("lstDirectoryItems", directoryItems);
+        lstDirectoryItems = directoryItems;
         directoryItems.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedItem"));
         directoryItems.SelectionChanged += ListBox_SelectionChanged;
         directoryItems.DoubleTapped += DirectoryContentsListBox_MouseDoubleClick;
@@ -280,6 +289,7 @@ public partial class SmartTerminalToolWindow : UserControl
             contentsFilter.Margin = basicMargin;
         Grid.SetRow(contentsFilter, 1);
         nameScope.Register("txtContentsFilter", contentsFilter);
+        txtContentsFilter = contentsFilter;
         contentsFilter.Bind(Visual.IsVisibleProperty, new Binding("ShowFilter"));
 
         var contentsFilterIcon = CreateFilterIcon();

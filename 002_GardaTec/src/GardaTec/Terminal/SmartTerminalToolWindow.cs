@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.Core.Tools;
 using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
@@ -29,11 +29,25 @@ namespace GardaTec.Terminal
         #region DropdownModel
         public abstract partial class DropdownModelBase<T> : NotifyPropertyChangedImpl where T : IFavoritableMatcher<T>
         {
+            private string _Title;
+            private Node[] _FilteredNodes;
+            private string _Filter;
+            private Node[] _Nodes = new Node[0];
+            private Node _SelectedNode;
+            private bool _IsBrowsing;
+            private TerminalHistory.HistoryNavigator<T> _InnerModel;
+            private T[] _BuiltInArtifacts;
+
+            protected abstract string FormatNode(T node);
+
             public string Title { get => _Title; set { _Title = value; OnPropertyChanged(nameof(Title)); } }
             public Node[] FilteredNodes { get => _FilteredNodes; private set { _FilteredNodes = value; OnPropertyChanged(nameof(FilteredNodes)); } }
 
             public partial class Node : NotifyPropertyChangedImpl
             {
+                private readonly DropdownModelBase<T> _Model;
+                public readonly T InnerNode;
+
                 public Node(DropdownModelBase<T> model, T innerNode) => (_Model, InnerNode) = (model, innerNode);
 
                 /// <summary>
@@ -232,6 +246,20 @@ namespace GardaTec.Terminal
         #region DirectoryContentsModel
         public partial class DirectoryContentsModel : NotifyPropertyChangedImpl, IDisposable
         {
+            private SmartTerminalSuggestion[] _Items;
+            private SmartTerminalSuggestion _SelectedItem;
+            private SmartTerminalSuggestion[] _FetchedItems;
+            private DocumentPath _CurrentDirectory;
+            private DocumentPath _PreviousDirectory;
+            private readonly IEditorHost _Target;
+            private readonly GUIService _GuiService;
+            private readonly PreferenceStore<GlobalSmartTerminalPreferences> _Preferences;
+            private IRunningTask _UpdateTask;
+            private bool _IsTemporarilyHidden;
+            private bool _ShowFilter;
+            private string _Filter;
+            private string _ErrorText;
+
             public SmartTerminalSuggestion[] Items { get => _Items; private set { _Items = value; OnPropertyChanged(nameof(Items)); } }
             public SmartTerminalSuggestion SelectedItem { get => _SelectedItem; set { _SelectedItem = value; OnPropertyChanged(nameof(SelectedItem)); } }
 
@@ -536,6 +564,25 @@ namespace GardaTec.Terminal
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IToolWindow2, IFocusAware, IDisposable, IResettableTarget, IKeyPreviewHandler
         {
+            private readonly SmartTerminalToolWindow _Control;
+            private TerminalHistory _History;
+            private EnvironmentWrapper[] _EnvironmentSets;
+            private EnvironmentWrapper _SelectedEnvironmentSet;
+            private bool _ShowNavigationPopup;
+            private ISmartTerminalHost[] _Projects;
+            private ISmartTerminalHost _SelectedProject;
+            private string _LastMatchedSelection;
+            private const string SavedEnvName = "Saved env";
+            private readonly EnvironmentWrapper _DefaultEnv;
+            private EnvironmentWrapper _CustomEnv;
+            private DocumentPath _CurrentDirectory;
+            private readonly IEditorHost _Target;
+            private readonly ErrorReporter2 _GUIService;
+            private bool _IsVisible;
+            private CommandCompletionSession _CompletionSession;
+            private bool _ProjectListUpdatePending;
+            private readonly TextBuffer _InnerDocument;
+            private bool _EnableCommandEditor;
 
             public DirectoryHistoryModel DirectoryDropDown { get; } = new DirectoryHistoryModel();
             public CommandHistoryModel CommandDropDown { get; } = new CommandHistoryModel();
@@ -1254,7 +1301,7 @@ namespace GardaTec.Terminal
 
                 if(e.Code == PortableKeyCode.Escape)
                 {
-                    var evt = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromDependencyObject(_Control), 0, Key.Escape) { RoutedEvent = UIElement.KeyDownEvent };
+                    var evt = new KeyEventArgs { Key = Key.Escape, RoutedEvent = InputElement.KeyDownEvent };
 
                     if(_Control.txtCommandLine.IsKeyboardFocusWithin)
                     {
@@ -1307,6 +1354,8 @@ namespace GardaTec.Terminal
 
             public partial class EnvironmentWrapper
             {
+                public readonly NamedEnvironment Environment;
+
                 public EnvironmentWrapper(NamedEnvironment environment, bool shouldExport)
                 {
                     Environment = environment;
@@ -1321,6 +1370,8 @@ namespace GardaTec.Terminal
             [CommandGroup("Terminal.Navigation")]
             private partial class TerminalNavigationCommandTarget : ISystematicCommandTargetWithNewCommands, ISystematicCommandTarget
             {
+                private readonly ModelImpl _Model;
+
                 public TerminalNavigationCommandTarget(ModelImpl model) => _Model = model;
 
                 [VisibleCommand("Go To Parent Directory", HideFromMenu = true)]
@@ -1336,6 +1387,8 @@ namespace GardaTec.Terminal
             [CommandGroup("Terminal.Other")]
             private partial class OtherTerminalCommandsTarget : ISystematicCommandTargetWithNewCommands, ISystematicCommandTarget, ISearchCommandTarget
             {
+                private readonly ModelImpl _Model;
+
                 public OtherTerminalCommandsTarget(ModelImpl model) => _Model = model;
 
                 [VisibleCommand("Clear Output", HideFromMenu = true)]
@@ -1357,14 +1410,21 @@ namespace GardaTec.Terminal
 
             private partial class CommandAnalyzerImpl : ICommandAttachmentProvider
             {
+                private readonly ModelImpl _Model;
+
                 public CommandAnalyzerImpl(ModelImpl model) => _Model = model;
 
                 public IChatCommandHandler CreateCommandAttachment(IProjectContext summary) => new Attachment(_Model, summary);
 
                 private partial class SimpleSink : ILogService
                 {
+                    private readonly List<Message> _Messages;
+
                     internal partial class Message : ITextBlockPendingMessage
                     {
+                        private BuildMessageRecord _Message;
+                        private CachedLineList.BuildLine _TerminalLine;
+
                         public void Cancel()
                         {
                         }
@@ -1430,6 +1490,11 @@ namespace GardaTec.Terminal
 
                 private partial class ErrorCountingJob : XBuildScanningJobBase
                 {
+                    private readonly ModelImpl _Model;
+                    private readonly CachedLineList _Lines;
+                    private readonly SimpleSink _Sink;
+                    private readonly IServices _Parser;
+
                     public ErrorCountingJob(ModelImpl model, CachedLineList lines, SimpleSink sink, IServices parser) =>
                         (_Model, _Lines, _Sink, _Parser) = (model, lines, sink, parser);
 
@@ -1469,6 +1534,9 @@ namespace GardaTec.Terminal
 
                     private partial class MessageLink : HyperlinkGroupBuilder.ShowableLink
                     {
+                        private readonly ModelImpl _Model;
+                        private readonly SourceLocation _RelatedLocation;
+
                         public MessageLink(ModelImpl model, SourceLocation location) => (_Model, _RelatedLocation) = (model, location);
 
                         public bool IsValid => true;
@@ -1482,6 +1550,9 @@ namespace GardaTec.Terminal
 
                 private partial class ErrorSummary : IPostCompletionCommandSummaryAnalysis
                 {
+                    public readonly int ErrorCount;
+                    public readonly int WarningCount;
+
                     public string Summary { get; }
 
                     public ParsedMessageWithLocation[] Messages { get; }
@@ -1522,6 +1593,9 @@ namespace GardaTec.Terminal
 
                 private partial class Attachment : IChatCommandHandler, IQuickActionsHost, ICommandOutputTextBlockGenerator, ISelectableItems
                 {
+                    private readonly ModelImpl _Model;
+                    private readonly IProjectContext _Summary;
+
                     public Attachment(ModelImpl analyzer, IProjectContext summary) => (_Model, _Summary) = (analyzer, summary);
 
                     void OpenCommandOutputFile()
