@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
+using Dravidor.Core.BinaryFiles;
 
 /// <summary>
 /// The state of a stopped program as it is recorded into a trace and handed to the AI assistant:
@@ -23,8 +24,8 @@ public static class DebugInfo
 	{
 		var info = new DebugMethodInfo();
 		var threads = new List<SequencePointGroup>();
-		DebugThread current = process?.GetCurrentThread();
-		foreach (var thread in process?.GetThreadList()?.GetAll() ?? Array.Empty<DebugThread>())
+		DebugThread current = process?.Frames;
+		foreach (var thread in process?.Threads?.GetAll() ?? Array.Empty<DebugThread>())
 		{
 			if (thread == null)
 				continue;
@@ -47,8 +48,8 @@ public static class DebugInfo
 
 	static SequencePointGroup CreateThread(DebugThread thread, Func<DocumentPath, int> getPathIndex)
 	{
-		var group = new SequencePointGroup { ThreadId = thread.RegisterSet.GetThreadId(), Name = thread.RegisterSet.GetName() };
-		group.Frames = thread.Frames?.Select(f => CreateFrame(f.Frame, getPathIndex)).ToArray() ?? Array.Empty<FrameRecord>();
+		var group = new SequencePointGroup { ThreadId = thread.Registers.GetThreadId() ?? -1, Name = thread.Registers.GetName() };
+		group.Frames = thread.StackFrames?.Select(f => CreateFrame(f.Source, getPathIndex)).ToArray() ?? Array.Empty<FrameRecord>();
 		return group;
 	}
 

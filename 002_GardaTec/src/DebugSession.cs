@@ -525,6 +525,11 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 				return context.GetOrCreateNode(child, this, default(FrameLocator));
 			}
 
+			public DebugValue GetValue() => expression;
+			public DebugValue GetPropertyValue() => expression;
+			public TypeInfo GetTypeInfo() => pathKey;
+			public ExpressionValue2 WithChildValue(DebugValue child) => GetChild(child);
+
 			internal ExpressionPath BuildPath()
 			{
 				var members = new List<string>();
