@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Controls
 {

@@ -1,24 +1,25 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 
 namespace GardaTec.Controls
 {
 	/// <summary>
 	/// Interaction logic for LowLevelEndpointListPresenter.xaml
 	/// </summary>
-	public partial class LowLevelEndpointListPresenter : System.Windows.Controls.UserControl
+	public partial class LowLevelEndpointListPresenter : UserControl
 	{
 		public LowLevelEndpointListPresenter()
 		{
 			this.InitializeComponent();
 		}
 
-		public static readonly DependencyPropertyBuilder<ConnectionEndpoint[]> EndpointsProperty = DependencyPropertyBuilder<ConnectionEndpoint[]>.Register<LowLevelEndpointListPresenter>(nameof(Endpoints), default(ConnectionEndpoint[]), PropertyFlags.None);
+		public static readonly StyledProperty<ConnectionEndpoint[]> EndpointsProperty = AvaloniaProperty.Register<LowLevelEndpointListPresenter, ConnectionEndpoint[]>(nameof(Endpoints));
 		public ConnectionEndpoint[] Endpoints
 		{
-			get { return EndpointsProperty.GetValue(this); }
-			set { EndpointsProperty.SetValue(this, value); }
+			get { return GetValue(EndpointsProperty); }
+			set { SetValue(EndpointsProperty, value); }
 		}
 
 		/// <summary>

@@ -1,12 +1,13 @@
 using System;
-using System.Windows;
+using Avalonia;
+using Avalonia.Controls;
 
 namespace GardaTec.Controls
 {
 	/// <summary>
 	/// Interaction logic for LowLevelEndpointSelector.xaml
 	/// </summary>
-	public partial class LowLevelEndpointSelector : System.Windows.Controls.UserControl
+	public partial class LowLevelEndpointSelector : UserControl
 	{
 		public LowLevelEndpointSelector()
 		{
@@ -31,17 +32,17 @@ namespace GardaTec.Controls
 			}
 		}
 
-		public static readonly DependencyPropertyBuilder<EndpointCollection> CollectionProperty = DependencyPropertyBuilder<EndpointCollection>.Register<LowLevelEndpointSelector>(nameof(Collection), default(EndpointCollection), PropertyFlags.None);
+		public static readonly StyledProperty<EndpointCollection> CollectionProperty = AvaloniaProperty.Register<LowLevelEndpointSelector, EndpointCollection>(nameof(Collection));
 		public EndpointCollection Collection
 		{
-			get { return CollectionProperty.GetValue(this); }
-			set { CollectionProperty.SetValue(this, value); }
+			get { return GetValue(CollectionProperty); }
+			set { SetValue(CollectionProperty, value); }
 		}
 
-		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+		protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs e)
 		{
 			base.OnPropertyChanged(e);
-			if (((PropertyChangeFilter)CollectionProperty).Matches(e.Property))
+			if (e.Property == CollectionProperty)
 			{
 				// Mirrors the dependency property into the model so bindings to Model.Collection
 				// see every new value, including null.
@@ -58,11 +59,11 @@ namespace GardaTec.Controls
 				// With no collection set, a selection is ignored; restart errors are reported as
 				// non-fatal.
 				if (Model.Collection != null)
-					Model.Collection.RestartWithEndpoint(obj);
+					Model.Collection.SelectedEndpoint = obj;
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportNonFatalError(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 	}

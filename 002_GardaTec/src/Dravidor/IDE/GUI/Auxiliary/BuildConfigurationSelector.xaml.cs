@@ -2,9 +2,8 @@ using System;
 using System.Reflection.Emit;
 using System.Runtime;
 using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 
 namespace Dravidor.IDE.GUI.Auxiliary
 {

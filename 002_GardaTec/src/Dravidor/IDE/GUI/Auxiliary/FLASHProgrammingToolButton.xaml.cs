@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using DravidorDevTools;
@@ -11,6 +11,8 @@ namespace Dravidor.IDE.GUI.Auxiliary
 	public partial class FLASHProgrammingToolButton : UserControl, IAssociatedNodeView
 	{
 		public FLASHProgrammingToolButtonModel Model { get; }
+		readonly MainWorkspace _IDE;
+		readonly ErrorReporter2 _GuiService;
 		public FLASHProgrammingToolButton(MainWorkspace ide, IMenuElement associatedNode, ErrorReporter2 GuiService)
 		{
 			Model = new FLASHProgrammingToolButtonModel();
@@ -48,6 +50,8 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
 		public partial class FLASHProgrammingToolButtonModel : NotifyPropertyChangedImpl
 		{
+			bool _ShowButton;
+
 			public bool ShowButton { get => _ShowButton; set { _ShowButton = value; OnPropertyChanged(nameof(ShowButton)); } }
 
 			public void UpdateState(MainWorkspace ide)

@@ -1,6 +1,4 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
+using Avalonia.Controls;
 
 namespace Dravidor.IDE.GUI.Auxiliary
 {
@@ -32,6 +30,10 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
         public partial class ModelImpl : Dravidor.Core.Tools.NotifyPropertyChangedImpl
         {
+            readonly MainController _IDE;
+            EndpointCollection _Endpoints;
+            bool _IsDropDownOpen;
+
             public EndpointCollection Endpoints => _Endpoints;
             public ModelImpl(MainController ide)
             {
@@ -65,7 +67,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
                     // would find no collection to start refreshing.
                     if (value)
                         LoadEndpoints();
-                    _Endpoints?.PerformAutoRefresh(value);
+                    _Endpoints?.EndpointSelectorOpen = value;
                 }
             }
 
@@ -74,7 +76,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
                 IsDropDownOpen = false;
                 // Endpoints without a serial port name, or a null endpoint, leave the terminal
                 // unchanged.
-                var serialPort = endpoint?.GetSerialPortName();
+                var serialPort = endpoint?.Name;
                 if (serialPort != null)
                     _IDE.toolWindows.SetTerminalSerialPort(serialPort);
             }

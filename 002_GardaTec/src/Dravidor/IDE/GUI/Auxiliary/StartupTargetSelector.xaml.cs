@@ -5,8 +5,9 @@ using DravidorDevTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Dravidor.GUI.Portable.Dialogs.Common;
 
 namespace Dravidor.IDE.GUI.Auxiliary
 {
@@ -49,10 +50,13 @@ namespace Dravidor.IDE.GUI.Auxiliary
 		}
 
 		public ModelImpl Model { get; }
+		readonly MainWorkspace _IDE;
+		readonly ErrorReporter2 _GuiService;
+		readonly IDisposable _VisibilitySubscription;
 
 		public IMenuElement AssociatedNode { get; }
 
-		private void SplitButton_Click(object sender, EditButtonClickArgs e)
+		private void SplitButton_Click(object sender, SplitButtonActionEventArgs e)
 		{
 			try
 			{
@@ -81,13 +85,13 @@ namespace Dravidor.IDE.GUI.Auxiliary
 			}
 		}
 
-		private void SplitButton_DropDownOpening(object sender, DropDownOpeningEventArgs e)
+		private void SplitButton_DropDownOpening(object sender, ValueEventArgs e)
 		{
 			try
 			{
-				if (e.OriginalSource is ContextMenu menu)
+				if (e.Value is ContextMenu menu)
 				{
-					var service = ErrorReporter2.CreateChild(this, false);
+					var service = AppHost.FindHost(this);
 					// The menu is rebuilt from scratch on every opening so it reflects current
 					// projects and recordings.
 					menu.Items.Clear();
@@ -133,7 +137,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
 					var recordings = _IDE.debugger.SessionRecorder.GetSavedSessions();
 					if (recordings != null && recordings.Length > 0)
 					{
-						menu.Items.Add(service.typeSafeMenuFactory.CreateSeparator());
+						menu.Items.Add(service.Menus.CreateSeparator());
 						var replayMenuItem = new MenuItem();
 						replayMenuItem.Header = "Replay Recorded Debug Session";
 						menu.Items.Add(replayMenuItem);
@@ -142,23 +146,23 @@ namespace Dravidor.IDE.GUI.Auxiliary
 						{
 							// Each lambda captures its own loop variable, so every item replays
 							// its own recording.
-							var recordingMenuItem = service.typeSafeMenuFactory.CreateButton(recording.Name, () => { _IDE.debugger.ReplayRecordedSession(recording.Path); });
+							var recordingMenuItem = service.Menus.CreateItem(recording.Name, () => { _IDE.debugger.ReplayRecordedSession(recording.Path); });
 							replayMenuItem.Items.Add(recordingMenuItem);
 						}
-						replayMenuItem.Items.Add(service.typeSafeMenuFactory.CreateSeparator());
-						replayMenuItem.Items.Add(service.typeSafeMenuFactory.CreateButton("Configure Recording Session Limit", () =>
+						replayMenuItem.Items.Add(service.Menus.CreateSeparator());
+						replayMenuItem.Items.Add(service.Menus.CreateItem("Configure Recording Session Limit", () =>
 						{
 							var v = _IDE.debugger.SessionRecorder.CleanupThreshold.ToString();
 							// Input that does not parse as an integer, including a cancelled
 							// dialog, leaves the limit unchanged.
-							if (int.TryParse(service.inputDialog.RequestInput("Recording Session Limit", "Enter the maximum number of recorded sessions to keep:", v, null, null), out var limit))
+							if (int.TryParse(service.ShowModel(new StringInputDialog.ModelImpl("Recording Session Limit", "Enter the maximum number of recorded sessions to keep:", null, v)), out var limit))
 								_IDE.debugger.SessionRecorder.CleanupThreshold = limit;
 						}));
 					}
 
 					// The toggle flips the stored setting rather than reading the menu item's
 					// check state.
-					menu.Items.Add(service.typeSafeMenuFactory.CreateToggle("Record New Debugging Sessions", _IDE.workspace.RecordDebugSessions, () => { _IDE.workspace.RecordDebugSessions = !_IDE.workspace.RecordDebugSessions; }));
+					menu.Items.Add(service.Menus.CreateCheckItem("Record New Debugging Sessions", _IDE.workspace.RecordDebugSessions, () => { _IDE.workspace.RecordDebugSessions = !_IDE.workspace.RecordDebugSessions; }));
 				}
 			}
 			catch (Exception ex)
@@ -178,6 +182,17 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
 		private partial class SelectableProjectMenuItem : MenuItem
 		{
+			readonly StartupTargetSelector _Selector;
+			readonly IProjectSession _Prj;
+
+			public SelectableProjectMenuItem(StartupTargetSelector selector, IProjectSession prj, ErrorReporter2 service)
+			{
+				_Selector = selector;
+				_Prj = prj;
+				Header = prj.Output?.xg;
+				Click += HandleClick;
+			}
+
 			void HandleClick(object sender, RoutedEventArgs e)
 			{
 				_Selector.LaunchDebuggingAdvanced(_Prj, null);
@@ -186,6 +201,19 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
 		private partial class SelectableTargetMenuItem : MenuItem
 		{
+			readonly StartupTargetSelector _Selector;
+			readonly LaunchTarget _Target;
+			readonly IProjectSession _Project;
+
+			public SelectableTargetMenuItem(StartupTargetSelector selector, LaunchTarget target, IProjectSession project, ErrorReporter2 service)
+			{
+				_Selector = selector;
+				_Target = target;
+				_Project = project;
+				Header = target.GetShortTargetTitle();
+				Click += HandleClick;
+			}
+
 			void HandleClick(object sender, RoutedEventArgs e)
 			{
 				_Selector.LaunchDebuggingAdvanced(_Project, _Target);
@@ -194,6 +222,8 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl
 		{
+			string _StartupTargetName;
+
 			public string StartupTargetName { get => _StartupTargetName; set { if (_StartupTargetName == value) return; _StartupTargetName = value; OnPropertyChanged(nameof(StartupTargetName)); } }
 		}
 	}
