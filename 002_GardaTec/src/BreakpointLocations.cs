@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework.Debugging;
 using DravidorDevTools.Debugging;
-using DravidorDevTools.Debugging.BasicBreakpointConfiguration;
+using static DravidorDevTools.Debugging.BasicBreakpointConfiguration;
 using DravidorDevTools.Documents;
 
 /// <summary>

@@ -275,24 +275,16 @@ public static class DebugInfo
 	}
 
 	/// <summary>
-	/// A local variable recorded by a breakpoint's recording job, with the thread and frame it was
-	/// read in.
+	/// A local variable recorded by a breakpoint's recording job, kept with the watches of the
+	/// same stop.
 	/// </summary>
-	public class RecordedExpression
+	public class RecordedExpression : Page
 	{
-		readonly DebugValue _Expression;
-
-		public RecordedExpression(DebugValue expression, int threadIndex, int frameIndex)
+		public RecordedExpression(DebugValue expression, int threadIndex, int frameIndex) : base(expression, threadIndex, frameIndex)
 		{
-			_Expression = expression;
-			ThreadIndex = threadIndex;
-			FrameIndex = frameIndex;
 		}
 
-		public int ThreadIndex { get; }
-		public int FrameIndex { get; }
-
-		public DebugValue GetExpression() => _Expression;
+		public DebugValue GetExpression() => GetValue();
 	}
 }
 

@@ -56,11 +56,16 @@ namespace DravidorDevTools.Debugging
 		RequireFrame = 2,
 	}
 
+	/// <summary>
+	/// What a breakpoint's listeners must refresh: its state, or the locations it is bound to
+	/// (LocationChanged is the name the breakpoint views use for Bindings).
+	/// </summary>
 	[Flags]
 	public enum RefreshFlags
 	{
 		None = 0,
 		State = 1,
 		Bindings = 2,
+		LocationChanged = Bindings,
 	}
 }

@@ -1,6 +1,6 @@
 using Dravidor.Core.Tools;
 using DravidorDevTools.Debugging;
-using DravidorDevTools.Debugging.BasicBreakpointConfiguration;
+using static DravidorDevTools.Debugging.BasicBreakpointConfiguration;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
