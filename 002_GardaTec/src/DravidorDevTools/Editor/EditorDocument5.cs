@@ -8,11 +8,14 @@ using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
 
 /// <summary>
-/// A text as an editor shows it: the text (a TextBuffer), the caret and selection, the scroll
-/// position of its view, the anchors and tags placed on it, and the backend that tokenizes it.
-/// The files also name it EditorDocument2, EditorDocument4 and DocumentCore.
+/// A text as an editor shows it: the text (a TextBuffer, which several documents may show), the
+/// caret and selection, the scroll position of its view, the anchors and tags placed on it, and
+/// the backend that tokenizes it. It is the EditorDocument that the editor presenter shows: it
+/// keeps that document's lines equal to its TextBuffer, and passes what is typed into the
+/// presenter on to the TextBuffer. The files also name it EditorDocument2, EditorDocument4 and
+/// DocumentCore.
 /// </summary>
-public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
+public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 {
 	readonly TextBuffer _Text;
 	readonly View _View;
@@ -23,27 +26,41 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 	readonly LineStatusTags _LineStatus;
 	DocumentBackendBase _Backend;
 	EditSession _EditSession;
-	bool _ColorizationValid;
+	bool _ColorizationValid, _Mirroring, _Forwarding;
 
 	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, DocumentChange changeTracker)
-		: base((owner as IFocusAware)?.SystematicNode?.CreateChild("Editor", null))
+		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
 	{
-		Owner = owner;
+		SystematicNode = (owner as IFocusAware)?.SystematicNode?.CreateChild("Editor", null);
 		_Text = text ?? new TextBuffer(null);
-		IsReadOnly = readOnly;
+		SetReadOnly(readOnly);
 		_Parameters = parameters;
 		ChangeTracker = changeTracker;
 		_View = new View(this);
 		_LineStatus = new LineStatusTags(_Text.GetLineCount());
+		Mirror(TextEdit.ReplaceAll(_Text.GetText(), ReplaceMode.ReplaceAll));
 		_Text.GetChangeNotifier().Subscribe<TextChangeEventArgs>(OnTextChanged, HandlerPriority.Normal);
+		Changed += OnShownTextChanged;
 	}
 
-	public object Owner { get; }
-	public bool IsReadOnly { get; private set; }
+	public SystematicScope SystematicNode { get; }
 	public DocumentChange ChangeTracker { get; }
 
 	/// <summary>Raised when the view should be laid out and drawn again: its margins, its folding or its colours changed.</summary>
 	public event EventHandler Invalidated;
+
+	void Mirror(TextEdit edit)
+	{
+		_Mirroring = true;
+		try
+		{
+			base.ApplyEdits(this, new[] { edit });
+		}
+		finally
+		{
+			_Mirroring = false;
+		}
+	}
 
 	void OnTextChanged(TextBuffer sender, TextChangeEventArgs e)
 	{
@@ -53,6 +70,49 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 		_LineStatus.OnChange(change);
 		_View.OnChange(change);
 		_ColorizationValid = false;
+		if (!_Forwarding)
+			Mirror(new TextEdit(change.Bounds, e.Change.Edit.NewText));
+	}
+
+	/// <summary>
+	/// Text typed into the presenter changed the lines it shows: the lines that differ from the
+	/// TextBuffer, from the first changed one on, go to the TextBuffer as one edit made by typing.
+	/// </summary>
+	void OnShownTextChanged(object sender, TextDocumentChangedEventArgs e)
+	{
+		if (_Mirroring)
+			return;
+		int first = Math.Max(0, Math.Min(e.FirstChangedLine, Math.Min(LineCount, _Text.GetLineCount()) - 1));
+		int shownEnd = LineCount, textEnd = _Text.GetLineCount();
+		while (shownEnd > first + 1 && textEnd > first + 1 && base.GetLine(shownEnd - 1).Text == _Text.GetLine(textEnd - 1).Text)
+		{
+			shownEnd--;
+			textEnd--;
+		}
+		var shown = Enumerable.Range(first, shownEnd - first).Select(i => base.GetLine(i).Text).ToArray();
+		string newText = string.Join(_Text.LineEnding, shown);
+		var range = new SourceRange(new SourceCoordinates(first, 0), new SourceCoordinates(textEnd - 1, int.MaxValue));
+		string oldText = _Text.GetText(range);
+		if (oldText == newText)
+			return;
+		char? typed = newText.Length == oldText.Length + 1 ? TypedChar(oldText, newText) : null;
+		_Forwarding = true;
+		try
+		{
+			_Text.zw3(new TypingOrigin(typed), new[] { new TextEdit(range, newText) });
+		}
+		finally
+		{
+			_Forwarding = false;
+		}
+	}
+
+	static char? TypedChar(string oldText, string newText)
+	{
+		int i = 0;
+		while (i < oldText.Length && oldText[i] == newText[i])
+			i++;
+		return oldText.Substring(i) == newText.Substring(i + 1) ? newText[i] : (char?)null;
 	}
 
 	// The text, under the names the files use for it.
@@ -122,6 +182,7 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 	public void SetBackend(DocumentBackendBase backend)
 	{
 		_Backend = backend;
+		SetBackend(backend == null ? null : new BackendAdapter(this, backend));
 		InvalidateDocumentColorization();
 	}
 
@@ -131,11 +192,11 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 	/// <summary>Adds a handler of the text's lines (tags, hooks) besides the backend.</summary>
 	public void RegisterBackend(object handler) => _Backends.Add(handler);
 
-	public DocumentBackendBase Backend => _Backend;
+	public new DocumentBackendBase Backend => _Backend;
 
 	public EditingParameters GetEditingParameters() => (_Parameters as PreferenceHolder<EditingParameters>)?.Value ?? EditingParameters.Default;
 
-	public void nt13(bool readOnly) => IsReadOnly = readOnly;
+	public void nt13(bool readOnly) => SetReadOnly(readOnly);
 
 	/// <summary>The tokens of one line, as the backend's tokenizer gives them with the state carried from the lines before it.</summary>
 	public LexToken[] GetLineTokens(int line)
@@ -271,11 +332,44 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 		}
 	}
 
-	public override void Dispose()
+	public new void Dispose()
 	{
 		_Text.GetChangeNotifier().Unsubscribe<TextChangeEventArgs>(OnTextChanged);
 		DisposeHelper.DisposeAll(_Anchors.ToArray());
 		base.Dispose();
+	}
+
+	/// <summary>Gives the presenter the tokens of the 002 backend (its lexer) as the tokenizer of the document.</summary>
+	class BackendAdapter : IEditorBackend, ITokenizer
+	{
+		readonly EditorDocument5 _Document;
+		readonly DocumentBackendBase _Backend;
+
+		public BackendAdapter(EditorDocument5 document, DocumentBackendBase backend)
+		{
+			_Document = document;
+			_Backend = backend;
+		}
+
+		public ITokenizer Tokenizer => _Backend.Tokenizer == null ? null : this;
+
+		public TokenizationRequest CreateTokenizationRequestTemplate() => new TokenizationRequest();
+
+		public IEnumerable<TokenSpan> TokenizeLine(TokenizationRequest request, ref TokenizationState stateStorage)
+		{
+			var tokens = _Document.GetLineTokens(request.BlockIndex);
+			string text = request.TextLine;
+			return tokens.Select(t => new TokenSpan(new TokenType(t.Source), t.Start, t.End - t.Start, text)).ToArray();
+		}
+
+		public SourceRange GetWordExtents(SourceCoordinates coords, WordSearchFlags flags) => _Backend.GetWordExtents(coords, WordExtentsOptions.None);
+
+		/// <summary>A new line gets the indentation the backend gives it, inserted where the line starts.</summary>
+		public SmartIndentResult<Replacement> HandleSmartIndentation(SourceCoordinates insertionPoint, string insertedText, EditingParameters editingParameters)
+		{
+			var result = _Backend.HandleSmartIndentation(insertionPoint, insertedText, editingParameters);
+			return result.Indent == null ? default(SmartIndentResult<Replacement>) : new SmartIndentResult<Replacement>(new Replacement(SourceRange.MakeEmpty(insertionPoint), result.Indent));
+		}
 	}
 
 	/// <summary>A selection: the position it was started from (Anchor) and the one it was extended to (Active).</summary>
@@ -310,14 +404,28 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 	public class View : IOutliningView, ITextViewHitTest, ITextView
 	{
 		readonly EditorDocument5 _Document;
-		SourceCoordinates _Caret = new SourceCoordinates(0, 0);
 		SourceCoordinates _Anchor = SourceCoordinates.Invalid;
+		CaretMoveReason _PendingReason = CaretMoveReason.User;
 		int _FirstVisibleLine;
 		readonly List<EventHandler<SelectionChangedArgs2>> _SelectionHandlers = new List<EventHandler<SelectionChangedArgs2>>();
 
-		internal View(EditorDocument5 document) => _Document = document;
+		internal View(EditorDocument5 document)
+		{
+			_Document = document;
+			// Moves the presenter makes (clicks, arrow keys) come here as well as the ones made
+			// through this view.
+			_Document.GetController().CaretMoved += (s, e) =>
+			{
+				var reason = _PendingReason;
+				_PendingReason = CaretMoveReason.User;
+				CaretMoved?.Invoke(this, new EditorCaretMovedArgs(e.Position, reason));
+				_Document._Text.RaiseDocumentEvent(new CaretActivityEventArgs(null));
+			};
+		}
 
-		public event EventHandler<CaretMovedEventArgs> CaretMoved;
+		SourceCoordinates _Caret => _Document.GetController().CaretPosition;
+
+		public event EventHandler<EditorCaretMovedArgs> CaretMoved;
 		public event EventHandler ScrollRequested;
 		public event EventHandler<bool> StructureServiceChanged;
 
@@ -330,10 +438,6 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 			get => _FirstVisibleLine;
 			set => _FirstVisibleLine = Math.Max(0, Math.Min(value, _Document._Text.GetLineCount() - 1));
 		}
-
-		/// <summary>Where the view was last asked to scroll to, and how.</summary>
-		public SourceCoordinates ScrollTarget { get; private set; } = SourceCoordinates.Invalid;
-		public ScrollToFlags ScrollFlags { get; private set; }
 
 		public SourceCoordinates Position => _Caret;
 		internal SourceCoordinates Anchor => _Anchor;
@@ -358,42 +462,26 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 
 		public void MoveTo(SourceCoordinates position, ScrollToFlags flags)
 		{
-			MoveCaret(position, (flags & ScrollToFlags.NoHistoryRecord) != 0 ? CaretMoveReason.Programmatic : CaretMoveReason.Navigation);
-			ScrollTo(_Caret, flags);
+			var reason = (flags & ScrollToFlags.NoHistoryRecord) != 0 ? CaretMoveReason.Programmatic : CaretMoveReason.Navigation;
+			MoveCaret(position, reason, (flags & ScrollToFlags.Center) != 0 ? LineRevealMode.Center : LineRevealMode.Nearest);
 		}
 
 		public void NavigateTo(SourceCoordinates position, CaretNavigationMode mode)
-		{
-			MoveCaret(position, CaretMoveReason.Navigation);
-			ScrollTo(_Caret, mode == CaretNavigationMode.Center ? ScrollToFlags.Center : ScrollToFlags.EnsureLineIsVisible);
-		}
+			=> MoveCaret(position, CaretMoveReason.Navigation, mode == CaretNavigationMode.Center ? LineRevealMode.Center : LineRevealMode.Nearest);
 
 		/// <summary>Moves the caret there and scrolls the view as <paramref name="mode"/> says.</summary>
 		public void u63(SourceCoordinates position, jnb mode)
-		{
-			MoveCaret(position, mode == jnb.ScrollViewAndNotifyOfExternal ? CaretMoveReason.External : CaretMoveReason.Programmatic);
-			if (mode == jnb.MoveToTop)
-				FirstVisibleLine = _Caret.Line;
-			ScrollTo(_Caret, mode == jnb.MoveToTop ? default(ScrollToFlags) : ScrollToFlags.EnsureLineIsVisible);
-		}
+			=> MoveCaret(position, mode == jnb.ScrollViewAndNotifyOfExternal ? CaretMoveReason.External : CaretMoveReason.Programmatic, mode == jnb.MoveToTop ? LineRevealMode.Top : LineRevealMode.Nearest);
 
-		void MoveCaret(SourceCoordinates position, CaretMoveReason reason)
+		void MoveCaret(SourceCoordinates position, CaretMoveReason reason, LineRevealMode reveal = LineRevealMode.None)
 		{
 			if (!position.Valid)
 				return;
 			position = _Document._Text.Clamp(position);
-			if (position == _Caret)
+			if (position == _Caret && reveal == LineRevealMode.None)
 				return;
-			_Caret = position;
-			CaretMoved?.Invoke(this, new CaretMovedEventArgs(position, reason));
-			_Document._Text.RaiseDocumentEvent(new CaretActivityEventArgs(null));
-		}
-
-		void ScrollTo(SourceCoordinates position, ScrollToFlags flags)
-		{
-			ScrollTarget = position;
-			ScrollFlags = flags;
-			ScrollRequested?.Invoke(this, EventArgs.Empty);
+			_PendingReason = reason;
+			_Document.GetController().SetCaretPosition(position, reveal);
 		}
 
 		/// <summary>The selection; an invalid range when nothing is selected.</summary>
@@ -421,17 +509,18 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 		public void g01(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Add(handler);
 		public void fh6(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Remove(handler);
 
-		public void AddCaretMovedHandler(EventHandler<CaretMovedEventArgs> handler) => CaretMoved += handler;
+		public void AddCaretMovedHandler(EventHandler<EditorCaretMovedArgs> handler) => CaretMoved += handler;
 
 		public View GetScroller() => this;
 		public View ev3() => this;
 
 		public int GetFirstVisibleLine() => FirstVisibleLine;
 
+		/// <summary>Asks the presenter to scroll the line to the top of the view.</summary>
 		public void ScrollToLine(int line)
 		{
 			FirstVisibleLine = line;
-			ScrollTo(new SourceCoordinates(FirstVisibleLine, 0), default(ScrollToFlags));
+			ScrollRequested?.Invoke(this, EventArgs.Empty);
 		}
 
 		public void iv5(int line) => ScrollToLine(line);
@@ -445,7 +534,11 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 		/// <summary>Keeps the caret and the selection on the text they were on when it is edited.</summary>
 		internal void OnChange(CoordinateChange change)
 		{
-			_Caret = _Document._Text.Clamp(change.Map(_Caret));
+			if (_Caret.Valid)
+			{
+				_PendingReason = CaretMoveReason.Programmatic;
+				_Document.GetController().SetCaretPosition(_Document._Text.Clamp(change.Map(_Caret)), LineRevealMode.None);
+			}
 			if (_Anchor.Valid)
 				_Anchor = _Document._Text.Clamp(change.Map(_Anchor));
 		}
@@ -481,14 +574,15 @@ public class EditorDocument5 : DocumentHostBase, IEditorBackendHost
 /// <summary>Why the caret moved.</summary>
 public enum CaretMoveReason
 {
+	User,
 	Programmatic,
 	Navigation,
 	External,
 }
 
-public class CaretMovedEventArgs : EventArgs
+public class EditorCaretMovedArgs : EventArgs
 {
-	public CaretMovedEventArgs(SourceCoordinates position, CaretMoveReason reason)
+	public EditorCaretMovedArgs(SourceCoordinates position, CaretMoveReason reason)
 	{
 		Position = position;
 		Reason = reason;

@@ -112,3 +112,18 @@ public interface ITextView
 public interface ILayoutChangeSource
 {
 }
+
+/// <summary>Classes of the characters of source text.</summary>
+public static class CharClassifier
+{
+	/// <summary>Letters, digits and '_' make up identifiers.</summary>
+	public static bool IsIdentifierChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+
+	/// <summary>True when the text at <paramref name="offset"/> starts a new word: at the start of the line or after a character that is no part of an identifier.</summary>
+	public static bool IsAfterSeparator(string line, int offset)
+	{
+		if (line == null || offset <= 0)
+			return true;
+		return !IsIdentifierChar(line[System.Math.Min(offset, line.Length) - 1]);
+	}
+}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Editor;
+using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>
@@ -11,74 +12,40 @@ using DravidorDevTools.Editor.Coordinates;
 /// applied to it with their authors, the undo history and the change events. The files also name
 /// it DocumentModel and DocumentEditor.
 /// </summary>
-public class TextBuffer
+public class TextBuffer : TextDocument
 {
-	readonly List<string> _Lines = new List<string>();
-	// True where a line ends in "\r\n"; the last line has no line ending.
-	readonly List<bool> _CrLf = new List<bool>();
 	readonly ChangeNotifier _Notifier;
 	readonly List<EventHandler<TextDocumentEventArgs>> _DocumentHandlers = new List<EventHandler<TextDocumentEventArgs>>();
 	readonly List<UndoRecord> _Undo = new List<UndoRecord>();
 	EditScope _Scope;
-	int _Version;
 
-	public TextBuffer(string text)
+	public TextBuffer(string text) : base(null)
 	{
 		_Notifier = new ChangeNotifier(this);
-		SetLines(text ?? "");
+		if (!string.IsNullOrEmpty(text))
+			base.ApplyEdits(null, new[] { TextEdit.ReplaceAll(text, ReplaceMode.ReplaceAll) });
 	}
 
 	/// <summary>Set while the document may not be edited by the user; edits made by code still apply.</summary>
 	public bool IsReadOnly { get; private set; }
 
-	/// <summary>Grows by one with every applied edit.</summary>
-	public int Version => _Version;
-
-	void SetLines(string text)
-	{
-		_Lines.Clear();
-		_CrLf.Clear();
-		foreach (var line in text.Split('\n'))
-		{
-			bool crlf = line.EndsWith("\r");
-			_Lines.Add(crlf ? line.Substring(0, line.Length - 1) : line);
-			_CrLf.Add(crlf);
-		}
-		// The last line has no line ending of its own; a trailing "\r" there belongs to its text.
-		if (_CrLf[_CrLf.Count - 1])
-		{
-			_Lines[_Lines.Count - 1] += "\r";
-			_CrLf[_CrLf.Count - 1] = false;
-		}
-	}
-
-	public int GetLineCount() => _Lines.Count;
-	public int LineCount() => _Lines.Count;
-	public int y1() => _Lines.Count;
+	public int GetLineCount() => base.LineCount;
+	public new int LineCount() => base.LineCount;
+	public int y1() => base.LineCount;
 
 	/// <summary>A line past the end gives an invalid line with no text.</summary>
-	public LineInfo2 GetLine(int line)
+	public new LineInfo2 GetLine(int line)
 	{
-		if (line < 0 || line >= _Lines.Count)
+		if (line < 0 || line >= base.LineCount)
 			return new LineInfo2(line, null, null, -1);
 		int offset = 0;
 		for (int i = 0; i < line; i++)
-			offset += _Lines[i].Length + (_CrLf[i] ? 2 : 1);
-		return new LineInfo2(line, _Lines[line], GetLineEnding(line), offset);
+			offset += Lines[i].Text.Length + LineEnding.Length;
+		return new LineInfo2(line, Lines[line].Text, line == base.LineCount - 1 ? "" : LineEnding, offset);
 	}
 
 	public LineInfo2 zn5(int line) => GetLine(line);
 	public LineInfo2 GetLineAt(int line) => GetLine(line);
-
-	string GetLineEnding(int line) => line == _Lines.Count - 1 ? "" : (_CrLf[line] ? "\r\n" : "\n");
-
-	public string GetText()
-	{
-		var sb = new StringBuilder();
-		for (int i = 0; i < _Lines.Count; i++)
-			sb.Append(_Lines[i]).Append(GetLineEnding(i));
-		return sb.ToString();
-	}
 
 	public string GetCurrentText() => GetText();
 	public string ap72() => GetText();
@@ -86,9 +53,9 @@ public class TextBuffer
 	/// <summary>The lines of the text, with their line endings when <paramref name="includeLineEndings"/> is set.</summary>
 	public string[] GetContents(bool includeLineEndings)
 	{
-		var result = new string[_Lines.Count];
+		var result = new string[base.LineCount];
 		for (int i = 0; i < result.Length; i++)
-			result[i] = includeLineEndings ? _Lines[i] + GetLineEnding(i) : _Lines[i];
+			result[i] = includeLineEndings && i < result.Length - 1 ? Lines[i].Text + LineEnding : Lines[i].Text;
 		return result;
 	}
 
@@ -100,35 +67,21 @@ public class TextBuffer
 
 	public void SetReadOnlyMode(bool readOnly) => IsReadOnly = readOnly;
 
-	/// <summary>
-	/// The position clamped into the text: a line past the end is the end of the text, an offset
-	/// past the end of its line (int.MaxValue, say) is the end of that line.
-	/// </summary>
-	public SourceCoordinates Clamp(SourceCoordinates position)
-	{
-		if (position.Line < 0)
-			return new SourceCoordinates(0, 0);
-		if (position.Line >= _Lines.Count)
-			return new SourceCoordinates(_Lines.Count - 1, _Lines[_Lines.Count - 1].Length);
-		return new SourceCoordinates(position.Line, Math.Max(0, Math.Min(position.CharOffset, _Lines[position.Line].Length)));
-	}
-
 	/// <summary>The text in the range; an invalid range is the whole text.</summary>
 	public string GetText(SourceRange range)
 	{
 		if (!range.IsValid)
 			return GetText();
+		range = range.OrderAscending();
 		var start = Clamp(range.InclusiveStart);
 		var end = Clamp(range.ExclusiveEnd);
-		if (end < start)
-			(start, end) = (end, start);
 		if (start.Line == end.Line)
-			return _Lines[start.Line].Substring(start.CharOffset, end.CharOffset - start.CharOffset);
+			return Lines[start.Line].Text.Substring(start.CharOffset, end.CharOffset - start.CharOffset);
 		var sb = new StringBuilder();
-		sb.Append(_Lines[start.Line].Substring(start.CharOffset)).Append(GetLineEnding(start.Line));
+		sb.Append(Lines[start.Line].Text.Substring(start.CharOffset)).Append(LineEnding);
 		for (int i = start.Line + 1; i < end.Line; i++)
-			sb.Append(_Lines[i]).Append(GetLineEnding(i));
-		sb.Append(_Lines[end.Line].Substring(0, end.CharOffset));
+			sb.Append(Lines[i].Text).Append(LineEnding);
+		sb.Append(Lines[end.Line].Text.Substring(0, end.CharOffset));
 		return sb.ToString();
 	}
 
@@ -141,15 +94,15 @@ public class TextBuffer
 	public SourceCoordinates GetCoordinates(int offset)
 	{
 		int line = 0;
-		while (line < _Lines.Count - 1)
+		while (line < base.LineCount - 1)
 		{
-			int length = _Lines[line].Length + (_CrLf[line] ? 2 : 1);
+			int length = Lines[line].Text.Length + LineEnding.Length;
 			if (offset < length)
 				break;
 			offset -= length;
 			line++;
 		}
-		return new SourceCoordinates(line, Math.Max(0, Math.Min(offset, _Lines[line].Length)));
+		return new SourceCoordinates(line, Math.Max(0, Math.Min(offset, Lines[line].Text.Length)));
 	}
 
 	/// <summary>
@@ -184,7 +137,7 @@ public class TextBuffer
 
 	public SourceCoordinates zw3(ChangeSource author, TextEdit edit) => zw3(author, new[] { edit });
 
-	public void ApplyEdits(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+	public new void ApplyEdits(object author, IEnumerable<TextEdit> edits) => zw3(author as ChangeSource, edits?.ToArray());
 	public void ApplyTextChanges(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
 	public void ApplyChangesInExecutionContext(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
 	public void ApplyTransformations(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
@@ -199,21 +152,12 @@ public class TextBuffer
 		var start = Clamp(StartOf(edit.Range));
 		var end = Clamp(EndOf(edit.Range));
 		string oldText = GetText(new SourceRange(start, end));
-		string prefix = _Lines[start.Line].Substring(0, start.CharOffset);
-		string suffix = _Lines[end.Line].Substring(end.CharOffset);
-		bool lastCrLf = _CrLf[end.Line];
-
-		var inserted = new TextBuffer(prefix + edit.NewText + suffix);
-		_Lines.RemoveRange(start.Line, end.Line - start.Line + 1);
-		_CrLf.RemoveRange(start.Line, end.Line - start.Line + 1);
-		_Lines.InsertRange(start.Line, inserted._Lines);
-		_CrLf.InsertRange(start.Line, inserted._CrLf);
-		_CrLf[start.Line + inserted._Lines.Count - 1] = lastCrLf;
-		_Version++;
-
-		int newEndLine = start.Line + inserted._Lines.Count - 1;
-		int newEndOffset = inserted._Lines[inserted._Lines.Count - 1].Length - suffix.Length;
-		return new TextChange(edit, new CoordinateChange(new SourceRange(start, end), new SourceCoordinates(newEndLine, newEndOffset)), oldText);
+		string suffix = Lines[end.Line].Text.Substring(end.CharOffset);
+		int linesAfter = base.LineCount - end.Line;
+		base.ApplyEdits(null, new[] { new TextEdit(new SourceRange(start, end), edit.NewText, edit.Mode) });
+		int newEndLine = base.LineCount - linesAfter;
+		var newEnd = new SourceCoordinates(newEndLine, Lines[newEndLine].Text.Length - suffix.Length);
+		return new TextChange(edit, new CoordinateChange(new SourceRange(start, end), newEnd), oldText);
 	}
 
 	void RaiseChange(TextChangeEventArgs args)
