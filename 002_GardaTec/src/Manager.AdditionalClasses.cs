@@ -220,7 +220,7 @@ public partial class DebugSessionManager
 		{
 			var paths = new DocumentPathTable();
 			var info = DebugInfo.Create(target, paths.GetPathIndex, null);
-			registry.Register(info, paths);
+			registry.RebaseLocations(info, paths);
 			return info;
 		}
 
@@ -324,7 +324,7 @@ public partial class DebugSessionManager
 				return index;
 			}
 
-			public DocumentPath GetPath(int index)
+			public DocumentPath ResolvePath(int index)
 			{
 				return _Paths.TryGet(index - 1);
 			}

@@ -1,0 +1,20 @@
+using DravidorDevTools.Parsing.SemanticOutline;
+
+namespace ObroVex.GUI.Models
+{
+	/// <summary>
+	/// A scope in the list of scopes an AI request sees besides its primary one. The kinds of
+	/// scope are nested classes, declared with the views that make them.
+	/// </summary>
+	public abstract partial class AuxiliaryScopeItem
+	{
+		public abstract string Name { get; }
+
+		/// <summary>The user may take the scope out of the request.</summary>
+		public virtual bool CanBeRemoved => true;
+
+		public abstract PersistentScope GetScope();
+
+		public override string ToString() => Name;
+	}
+}
