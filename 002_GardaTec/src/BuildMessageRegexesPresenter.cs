@@ -53,7 +53,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 		// as it is.
 		if (rule != null)
 		{
-			node.ui3(NodeState.Selected);
+			node.SetNodeState(NodeState.Selected);
 			((INamedNode<RegexTestingModel.RegexTreeNode>)rule).it3(Pluralizer.dxw2(executable.zww1).FirstOrDefault());
 			model.SendToAI(args);
 		}

@@ -403,14 +403,14 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
             return set;
         }
 
-        protected override bool? GetIsEnabled() => _isEnabled;
+        protected override bool? ComputeChecked() => _isEnabled;
 
-        protected override void SetIsEnabled(bool? value, bool refreshChildren)
+        public override void SetIsChecked(bool? value, bool refreshChildren)
         {
             if (value != null)
                 _isEnabled = value.Value;
             model.MarkDirty();
-            base.SetIsEnabled(value, refreshChildren);
+            base.SetIsChecked(value, refreshChildren);
         }
     }
 
@@ -579,14 +579,14 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
             return ToRule();
         }
 
-        protected override bool? GetIsEnabled() => _isEnabled;
+        protected override bool? ComputeChecked() => _isEnabled;
 
-        protected override void SetIsEnabled(bool? value, bool refreshChildren)
+        public override void SetIsChecked(bool? value, bool refreshChildren)
         {
             if (value != null)
                 _isEnabled = value.Value;
             model.MarkDirty();
-            base.SetIsEnabled(value, refreshChildren);
+            base.SetIsChecked(value, refreshChildren);
         }
 
         public bool CanStepBack => _BackwardHistory.Count > 0;
