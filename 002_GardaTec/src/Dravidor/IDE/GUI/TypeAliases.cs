@@ -5,3 +5,4 @@ global using IDialogModel2 = ICloseRequestSource;
 global using DialogButton = IDialogButton;
 global using DynamicFileListManager = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
 global using ProjectsRecentWorkspaceList = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
+global using BreakpointInvalidationReason = DravidorDevTools.Debugging.RefreshFlags;

@@ -25,6 +25,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		}
 
 		public ThemeEditorModel Controller { get; }
+		bool _StealingColor;
 
 		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
 		private static extern uint GetPixel(IntPtr hdc, int nXPos, int nYPos);
@@ -125,6 +126,77 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		public partial class ThemeEditorModel : ToolWindowModelBase, IDocument, IFocusAware, IDisposable
 		{
 			public ObservableTree<ThemeNodeBase> Tree { get; }
+
+			readonly MainController _GUI;
+			readonly ErrorReporter2 _GuiService;
+			readonly SettingsTree _ThemeTree;
+			readonly LinkResolver _LinkResolver;
+			ILinkBuildingNode _LinkBuildingNode;
+			bool _UndoToLink;
+			string _UndoText;
+			SolidColorBrush _PreviewFill;
+
+			public ThemeEditorModel(MainController gui, SettingsTree themeTree, ThemeManager.ITheme theme)
+			{
+				_GUI = gui;
+				_GuiService = gui.Owner;
+				_ThemeTree = themeTree;
+				_LinkResolver = new LinkResolver(themeTree);
+				SystematicNode = gui.core.SystematicNode.CreateChildNode("Theme." + theme.Name, null);
+				Title = theme.Name + " Theme";
+				Tree = new ObservableTree<ThemeNodeBase>(true);
+				// Sorted case-insensitively. Settings that MakeNode cannot type are skipped.
+				foreach (var c in themeTree.GetRoot().DirectChildren.OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
+				{
+					var node = MakeNode(c);
+					if (node != null)
+						Tree.Nodes.Add(node);
+				}
+				Tree.SelectionChanged += SelectionChanged;
+				EmbeddedPresenter = new ThemeEditorWindowContent(this);
+			}
+
+			public SystematicScope SystematicNode { get; }
+
+			/// <summary>
+			/// A setting that is being linked to another one; the next setting selected completes
+			/// the link.
+			/// </summary>
+			public interface ILinkBuildingNode
+			{
+				bool EndBuildingLink(ThemeNodeBase target);
+			}
+
+			/// <summary>
+			/// Resolves a link statement (the path of another setting of the theme, as
+			/// "GUI Elements/Control/Fill") to the literal value it ends at, following links that
+			/// point to further links.
+			/// </summary>
+			class LinkResolver
+			{
+				readonly SettingsTree _Tree;
+
+				public LinkResolver(SettingsTree tree)
+				{
+					_Tree = tree;
+				}
+
+				public string ResolveLinkAssignment(string path)
+				{
+					var seen = new System.Collections.Generic.HashSet<string>();
+					while (path != null && seen.Add(path))
+					{
+						var entry = _Tree.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(path, out _);
+						if (entry == null)
+							return null;
+						if (!entry.IsLinkStatement())
+							return entry.GetLinkStatement();
+						path = entry.GetLinkStatement();
+					}
+					// A link that leads back to itself has no value.
+					return null;
+				}
+			}
 
 			ThemeNodeBase MakeNode(IVirtualPathElement e)
 			{
@@ -286,6 +358,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			}
 			public partial class ThemeNodeBase : TreeNodeBase<ThemeNodeBase>, ILinkInfo
 			{
+				protected readonly ThemeEditorModel _Controller;
+				string _TextValue;
+				protected bool _IsLink;
+
 				public string SettingName { get; }
 				public virtual double LinkOpacity => 0;
 				public virtual bool IsBuildingLink { get; protected set; }
@@ -321,8 +397,13 @@ namespace Dravidor.IDE.GUI.DialogWindows
 						GetChildren().Add(controller.MakeNode(c));
 				}
 			}
-			public abstract partial class SettingNodeBase<T1> : ThemeNodeBase, ISettingNode<T1>, INotifyValueChanged, IBoundSettingNode where T1 : struct
+			public abstract partial class SettingNodeBase<T1> : ThemeNodeBase, ISettingNode<T1>, INotifyValueChanged, IBoundSettingNode, ILinkBuildingNode where T1 : struct
 			{
+				readonly SettingsTree.SettingEntry _Setting;
+				readonly T1 _InitialValue;
+				T1? _NewValue;
+				string _LinkTargetText;
+
 				protected SettingNodeBase(SettingsTree.SettingEntry setting, ThemeEditorModel controller, T1 initialValue) : base(setting.GetName(), controller)
 				{
 					_Setting = setting;

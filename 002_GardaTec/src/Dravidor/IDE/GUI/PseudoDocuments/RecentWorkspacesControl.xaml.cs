@@ -115,6 +115,9 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
                 public IExpandableParent ParentExpandableNode { get; }
 
+                public abstract void Go();
+                public abstract void RemoveSelf();
+
                 /// <summary>
                 /// An unset time shows as blank, anything under 24 hours old as "today", and older
                 /// times go through TimeFormatter.

@@ -49,7 +49,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
         public ViewModel Model { get; }
 
-        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void ListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
             {

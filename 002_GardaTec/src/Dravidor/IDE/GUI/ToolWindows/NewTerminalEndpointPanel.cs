@@ -128,11 +128,11 @@ class DebuggerSourceLocationAdapter : DebugLocationBase, DisassemblyBlock, Addre
 	/// The record's line is stored 0-based while DebuggerSourceLocation takes it 1-based; record
 	/// line 9 shows as line 10.
 	/// </summary>
-	public DebuggerSourceLocation SourceLocation => new DebuggerSourceLocation(_record.FilePath, _record.Record.Line + 1);
+	public DebuggerSourceLocation Location => new DebuggerSourceLocation(_record.FilePath, _record.Record.Line + 1);
 	public ulong? Address => null;
 	public string DisplayName => _record.Description;
 
-	public void NavigateTo(DocumentPath path)
+	public void UpdatePath(DocumentPath path)
 	{
 		// Open takes the 0-based line unchanged; -1 is passed for the column.
 		_controller.Open(path, _record.Record.Line, -1, null, false);

@@ -123,6 +123,14 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 		public abstract class BreakpointNodeBase : TreeNodeBase<BreakpointNodeBase>, IBreakpointNodeBase
 		{
+			public virtual bool IsEnabled { get; set; }
+			public abstract string LocationText { get; }
+			public abstract ObservableBreakpointState ObservableState { get; }
+			public abstract string HitCountText { get; }
+			/// <summary>
+			/// Only a breakpoint row can be the one the debugger stopped at; binding rows never are.
+			/// </summary>
+			public virtual bool IsCurrent => false;
 			public virtual string ConditionText { get; }
 			public virtual void InvalidateState(BreakpointInvalidationReason reason)
 			{
