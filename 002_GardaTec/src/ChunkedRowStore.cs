@@ -95,8 +95,8 @@ public class ChunkedRowStore : ChunkedStreamBase
 		if (IWordFormat.iab(format, _format))
 			return;
 		_format = format;
-		_bytesPackedTogether = format.tgw() > 0 ? format.tgw() : 1;
-		// Cursors carrying an older version are not reused by CreateCursor, and DistanceFrom
+		_bytesPackedTogether = format.GetRowSize() > 0 ? format.GetRowSize() : 1;
+		// Cursors carrying an older version are not reused by CreateCursor, and DistanceTo
 		// returns null when comparing across versions.
 		_version++;
 		UpdateRowsInPacks();
@@ -128,30 +128,30 @@ public class ChunkedRowStore : ChunkedStreamBase
 
 	public IMemoryPosition CreateCursor(MemoryLocator query)
 	{
-		SetBytesPackedTogether(query.utr2);
+		SetBytesPackedTogether(query.WordFormat);
 
 		if (_packs.Count == 0)
 			return null;
 
-		var pt = query.szy as ChunkCursor;
+		var pt = query.Position as ChunkCursor;
 		// A cursor from the same version is rebuilt at its row, clamped to the chunk's current row
 		// count, because the chunk may have grown since the cursor was made.
 		if (pt != null && pt.Version == _version)
 		{
 			var rn = pt.RowInChunk;
 			rn = Math.Max(0, Math.Min(rn, pt.Chunk.Summary.RowCount - 1));
-			return pt.Chunk.CursorAt(rn, query.utr2, _version);
+			return pt.Chunk.CursorAt(rn, query.WordFormat, _version);
 		}
 
-		if (query.azj.HasValue)
+		if (query.Fraction.HasValue)
 		{
 			var totalRows = BinarySize;
 			// Progress is a fraction of all rows. For example 0.5 of 200 rows gives row 100.
-			long pos = (long)(query.azj.Value * totalRows);
-			return FindRowByPack(pos, query.utr2);
+			long pos = (long)(query.Fraction.Value * totalRows);
+			return FindRowByPack(pos, query.WordFormat);
 		}
 
-		return _packs[0].CursorAt(0, query.utr2, _version);
+		return _packs[0].CursorAt(0, query.WordFormat, _version);
 	}
 
 	public double GetRowCount(IWordFormat format)
@@ -419,9 +419,9 @@ public class ChunkedRowStore : ChunkedStreamBase
 		/// <summary>
 		/// This is the absolute byte address, shown as 8 hex digits.
 		/// </summary>
-		public string HexAddress => (Chunk.StartByte + ByteOffset).ToString("X8");
+		public string AddressText => (Chunk.StartByte + ByteOffset).ToString("X8");
 
-		public IWordFormat Request => _format;
+		public IWordFormat WordFormat => _format;
 
 		public double Progress
 		{
@@ -432,17 +432,17 @@ public class ChunkedRowStore : ChunkedStreamBase
 			}
 		}
 
-		public ByteBlock[] GetBlocks()
+		public ByteBlock[] GetCells()
 		{
-			// Rows that fit in the chunk from this offset, rounded up, capped at the requested row
-			// count. With 10 bytes left and qok = 4 that is 3 rows, before the cap.
-			int count = Math.Min((Chunk.ByteCount - ByteOffset + Request.qok - 1) / Request.qok, Request.a0v);
+			// Words that fit in the chunk from this offset, rounded up, capped at the words of a
+			// row. With 10 bytes left and a word size of 4 that is 3 words, before the cap.
+			int count = Math.Min((Chunk.ByteCount - ByteOffset + WordFormat.WordSize - 1) / WordFormat.WordSize, WordFormat.WordsPerRow);
 			ByteBlock[] array = new ByteBlock[count];
 			for (int i = 0; i < count; i++)
 			{
 				ChunkSource source;
-				byte[] bytes = Chunk.ReadBytes(ByteOffset + i * Request.qok, Request.qok, out source);
-				array[i] = new ByteBlock(bytes, 0, Request.qok, source);
+				byte[] bytes = Chunk.ReadBytes(ByteOffset + i * WordFormat.WordSize, WordFormat.WordSize, out source);
+				array[i] = new ByteBlock(bytes, 0, WordFormat.WordSize, source);
 			}
 			return array;
 		}
@@ -479,7 +479,7 @@ public class ChunkedRowStore : ChunkedStreamBase
 					chunk = this._store._packs[chunk.Index + 1];
 					row = 0L;
 				}
-				return chunk.CursorAt(row + remaining, this.Request, this.Version);
+				return chunk.CursorAt(row + remaining, this.WordFormat, this.Version);
 			}
 			long back = -(long)delta;
 			for (;;)
@@ -500,10 +500,10 @@ public class ChunkedRowStore : ChunkedStreamBase
 				chunk = this._store._packs[chunk.Index - 1];
 				row = chunk.Summary.RowCount - 1L;
 			}
-			return chunk.CursorAt(row - back, this.Request, this.Version);
+			return chunk.CursorAt(row - back, this.WordFormat, this.Version);
 		}
 
-		public int? DistanceFrom(IMemoryPosition other)
+		public int? DistanceTo(IMemoryPosition other)
 		{
 			ChunkCursor cursor = other as ChunkCursor;
 			if (cursor != null && cursor._store == this._store && cursor.Version == this.Version)

@@ -493,11 +493,11 @@ public class TracepointSchemaFactory : dqn2
 	{
 		// An empty chunk and a leading 0 byte both mean no schema. 1 is read from the chunk, 2
 		// gives an empty schema, and any other value throws.
-		if (chunk.pyu1() < 1)
+		if (chunk.GetLength() < 1)
 		{
 			return null;
 		}
-		byte b = chunk.hhm();
+		byte b = chunk.ReadByte();
 		if (b == 0)
 		{
 			return null;
