@@ -1,7 +1,7 @@
 using Dravidor.GUI.Portable.AdvancedEditor;
 using System;
-using System.Windows;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Media;
 using DravidorDevTools.Terminal.LowLevel;
 using static Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorAdapter;
 
@@ -116,7 +116,7 @@ namespace GardaTec.Terminal
 
         TimingBar _TimingBar;
 
-        protected override DeviceBrushProvider<DeviceTerminalColor> CreateDeviceBrushes()
+        protected override qtg<DeviceTerminalColor> CreateDeviceBrushes()
         {
             // Before ApplyColors has run the cache is null and the base brushes are used.
             return _DeviceBrushCache ?? base.CreateDeviceBrushes();
@@ -140,7 +140,7 @@ namespace GardaTec.Terminal
             InvalidateAfterColorsChanged();
         }
 
-        class DeviceTerminalBrushCache : DeviceBrushProvider<DeviceTerminalColor>
+        class DeviceTerminalBrushCache : qtg<DeviceTerminalColor>
         {
             readonly SolidColorBrush _Background, _Disconnected, _Text, _Echo, _Inactive;
 

@@ -3,18 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using Dravidor.GUI.Portable;
 using Dravidor.ObjectSystem;
-using System.Windows.Input;
+using Avalonia.Input;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.Core.Tasks;
-using System.Windows;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Media;
 using Dravidor.Core.Tools;
-using System.Windows.Shapes;
-using System.Windows.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls;
 using Dravidor.ObjectSystem.Keyboard;
 using DravidorDevTools.Terminal;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
 using Dravidor.Core;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
@@ -26,26 +26,27 @@ namespace GardaTec.Terminal
 {
     public partial class TerminalPresenter : AdvancedEditorPresenter
     {
-        readonly TerminalColors _Palette;
+        readonly TerminalColors _Palette = new TerminalColors();
+        readonly GUIServiceLocator _GUIServiceLocator;
         protected readonly PresenterAdapter _Adapter;
         public byte[] BackspaceSequence;
 
-        public static readonly DependencyPropertyHandle<ICommandAttachmentProvider> AnalyzerProperty =
-            DependencyPropertyBuilder<ICommandAttachmentProvider>.ufz<TerminalPresenter>(nameof(Analyzer), null, PropertyFlags.None);
+        public static readonly StyledProperty<ICommandAttachmentProvider> AnalyzerProperty =
+            AvaloniaProperty.Register<TerminalPresenter, ICommandAttachmentProvider>(nameof(Analyzer), null);
 
-        public static readonly DependencyPropertyHandle<bool> EmulateDirectionKeysWithMouseWheelProperty =
-            DependencyPropertyBuilder<bool>.ufz<TerminalPresenter>(nameof(EmulateDirectionKeysWithMouseWheel), true, PropertyFlags.None);
+        public static readonly StyledProperty<bool> EmulateDirectionKeysWithMouseWheelProperty =
+            AvaloniaProperty.Register<TerminalPresenter, bool>(nameof(EmulateDirectionKeysWithMouseWheel), true);
 
-        public static readonly DependencyPropertyHandle<ITerminalHost> BackendProperty =
-            DependencyPropertyBuilder<ITerminalHost>.ufz<TerminalPresenter>(nameof(Backend), null, PropertyFlags.None);
+        public static readonly StyledProperty<ITerminalHost> BackendProperty =
+            AvaloniaProperty.Register<TerminalPresenter, ITerminalHost>(nameof(Backend), null);
         
-        public static readonly DependencyPropertyHandle<int> TerminalHistorySizeProperty =
-            DependencyPropertyBuilder<int>.ufz<TerminalPresenter>(nameof(TerminalHistorySize), 0, PropertyFlags.None);
+        public static readonly StyledProperty<int> TerminalHistorySizeProperty =
+            AvaloniaProperty.Register<TerminalPresenter, int>(nameof(TerminalHistorySize), 0);
 
 
         public bool InterceptKeyShortcuts { get; set; } = true;
-        public ICommandAttachmentProvider Analyzer { get => AnalyzerProperty.q1t2(this); set => AnalyzerProperty.pop1(this, value); }
-        public bool EmulateDirectionKeysWithMouseWheel { get => EmulateDirectionKeysWithMouseWheelProperty.q1t2(this); set => EmulateDirectionKeysWithMouseWheelProperty.pop1(this, value); }
+        public ICommandAttachmentProvider Analyzer { get => GetValue(AnalyzerProperty); set => SetValue(AnalyzerProperty, value); }
+        public bool EmulateDirectionKeysWithMouseWheel { get => GetValue(EmulateDirectionKeysWithMouseWheelProperty); set => SetValue(EmulateDirectionKeysWithMouseWheelProperty, value); }
         public byte[] NewLineSequence { get; set; }
 
         public TerminalPresenter() : base(null, AdvancedEditorPresenterFlags.TerminalOptions)
@@ -61,6 +62,7 @@ namespace GardaTec.Terminal
             PreviewPortableKeyboardEvent += TerminalPresenter_PreviewPortableKeyboardEvent;
             PreviewTerminalMouseEvent += TerminalPresenter_PreviewTerminalMouseEvent;
             EnableTerminalScrollingLimits = true;
+            _GUIServiceLocator = new GUIServiceLocator(this);
             KeyboardHelper.fjr1(this, TerminalPresenter_PreviewKeyDown);
             _Adapter = new PresenterAdapter(this);
         }
@@ -265,7 +267,7 @@ namespace GardaTec.Terminal
             HideCaret = _Adapter.HideCursor || !IsAutoFocusReceiver;
         }
 
-        public ITerminalHost Backend { get => BackendProperty.q1t2(this); set => BackendProperty.pop1(this, value); }
+        public ITerminalHost Backend { get => GetValue(BackendProperty); set => SetValue(BackendProperty, value); }
 
         public TerminalDimensions TerminalSize => _Adapter.Controller.ibr();
 
@@ -274,16 +276,16 @@ namespace GardaTec.Terminal
         protected bool AlwaysNeedsLineAttributes { get; set; }
 
 
-        public int TerminalHistorySize { get => TerminalHistorySizeProperty.q1t2(this); set => TerminalHistorySizeProperty.pop1(this, value); }
+        public int TerminalHistorySize { get => GetValue(TerminalHistorySizeProperty); set => SetValue(TerminalHistorySizeProperty, value); }
 
-        protected override void OnPropertyChanged(wsv2 e)
+        protected override void OnPropertyChanged(PortablePropertyChangedArgs e)
         {
             base.OnPropertyChanged(e);
-            if (e.yyp2(BackendProperty))
-                _Adapter.UpdateBackend(e.olr2() as ITerminalHost);
-            else if (e.yyp2(IsAutoFocusReceiverProperty))
+            if (e.IsPropertyMatch(BackendProperty))
+                _Adapter.UpdateBackend(e.NewValue as ITerminalHost);
+            else if (e.IsPropertyMatch(IsAutoFocusReceiverProperty))
                 ApplyHideCaret();
-            else if (e.yyp2(TerminalHistorySizeProperty) && e.olr2() is int maxLines)
+            else if (e.IsPropertyMatch(TerminalHistorySizeProperty) && e.NewValue is int maxLines)
                 _Adapter.Controller.l8h(maxLines == 0 ? int.MaxValue : maxLines);
         }
 
@@ -299,10 +301,10 @@ namespace GardaTec.Terminal
         private Point _LastKnownRightMouseDownPos;
 
 
-        cqc2? _HighlightedRange;
+        LineRange? _HighlightedRange;
         SearchState _SearchState;
 
-        public void HighlightLineRange(cqc2 range)
+        public void HighlightLineRange(LineRange range)
         {
             _HighlightedRange = range;
             _Adapter.GoToLine(range.uqr);
@@ -810,6 +812,12 @@ namespace GardaTec.Terminal
 
             private DocumentWrapper _Document;
 
+            public PresenterAdapter(TerminalPresenter presenter)
+            {
+                _Presenter = presenter;
+                Controller = new gyi2(this, this);
+            }
+
             private class DocumentWrapper : mov2, ChangeSource
             {
                 public readonly elz2 ColorStorage;
@@ -1152,10 +1160,10 @@ namespace GardaTec.Terminal
                                     _ParsingTask?.Cancel();
                                     var job = tag.pgk2?.CreateMessageExtractionJob();
                                     if (job != null)
-                                        _ParsingTask = reg.w66().RunBackgroundTaskWithInvokedCompleter<zta1>(job.RunFromBackgroundThread,
+                                        _ParsingTask = reg.w66().RunBackgroundTaskWithInvokedCompleter<IPostCompletionCommandSummaryAnalysis>(job.RunFromBackgroundThread,
                                             (c, parseResult, exc) =>
                                             {
-                                                foreach (var h in parseResult?.Hyperlinks ?? new j2r[0])
+                                                foreach (var h in parseResult?.Hyperlinks ?? new TextHyperlink[0])
                                                 {
                                                     var limit = h.hod + h.iqj1;
                                                     // The hyperlink end is clamped to the current line
@@ -1411,7 +1419,7 @@ namespace GardaTec.Terminal
             }
         }
 
-        public class EchoedText : msc2.zuw2.CommandResult
+        public class EchoedText : CommandResult
         {
         }
 

@@ -5,7 +5,7 @@ using System.Text;
 using Dravidor.Core.Filters;
 using Dravidor.Core.Tools;
 using System.Threading;
-using System.Windows.Threading;
+using Avalonia.Threading;
 using DravidorDevTools.Terminal.LowLevel;
 
 namespace GardaTec.Terminal.LowLevel
@@ -54,7 +54,7 @@ namespace GardaTec.Terminal.LowLevel
             _ReconnectAndUpdateTimer.Interval = TimeSpan.FromMilliseconds(100);
             _ReconnectAndUpdateTimer.Tick += _ReconnectTimer_Tick;
 
-            var padding = new System.Windows.Thickness(5);
+            var padding = new Avalonia.Thickness(5);
 
             _ANSITerminalControl = new AdvancedTerminalPresenter() { Backend = _Backend = new TerminalBackend(this), EmulateDirectionKeysWithMouseWheel = false, Padding = padding };
             _HexTerminalControl = new HexPresenterImpl(_HexBackend) { Padding = padding };
@@ -88,7 +88,7 @@ namespace GardaTec.Terminal.LowLevel
                 }
         }
 
-        public System.Windows.FrameworkElement TerminalControl
+        public Avalonia.Controls.Control TerminalControl
         {
             get
             {
@@ -430,7 +430,7 @@ namespace GardaTec.Terminal.LowLevel
             }
         }
 
-        public void ApplyFont(System.Windows.Media.Typeface typeface, double pixelSize)
+        public void ApplyFont(Avalonia.Media.Typeface typeface, double pixelSize)
         {
             foreach (var control in new Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter[] { _ANSITerminalControl, _HexTerminalControl })
             {
@@ -530,7 +530,7 @@ namespace GardaTec.Terminal.LowLevel
             }
 
             readonly TokenColorProvider _TokenColors;
-            public System.Windows.Media.SolidColorBrush SelectionHighlightBrush { set { _ThemeOverrides.SelectionHighlightBrush = value;  } }
+            public Avalonia.Media.IBrush SelectionHighlightBrush { set { _ThemeOverrides.SelectionHighlightBrush = value;  } }
 
             public void ApplyColors(DeviceTerminalSettings.TerminalColors colors)
             {
@@ -544,8 +544,8 @@ namespace GardaTec.Terminal.LowLevel
             {
                 HexPresenterImpl _Presenter;
 
-                System.Windows.Media.Color _InactiveColor;
-                System.Windows.Media.Color _EchoColor;
+                Avalonia.Media.Color _InactiveColor;
+                Avalonia.Media.Color _EchoColor;
 
                 public TokenColorProvider(HexPresenterImpl presenter)
                 {
@@ -554,7 +554,7 @@ namespace GardaTec.Terminal.LowLevel
 
 				public int Generation => 0;
 
-				public System.Windows.Media.Color? GetTokenColor(object token)
+				public Avalonia.Media.Color? GetTokenColor(object token)
 				{
 					if (token is DeviceTerminalColor colortoken)
 					{
@@ -690,7 +690,7 @@ namespace GardaTec.Terminal.LowLevel
             }
         }
 
-        public void CopyAll(System.Windows.Controls.UserControl window)
+        public void CopyAll(Avalonia.Controls.UserControl window)
         {
             if (HexMode)
                 ClipboardService.SetText(window, _HexBackend.GetFormattedText());
@@ -698,7 +698,7 @@ namespace GardaTec.Terminal.LowLevel
 				ClipboardService.SetText(window, _ANSITerminalControl.Text);
         }
 
-        public void Paste(System.Windows.Controls.UserControl window)
+        public void Paste(Avalonia.Controls.UserControl window)
         {
             try
             {

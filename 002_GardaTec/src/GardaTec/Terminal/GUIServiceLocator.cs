@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using Avalonia.Controls;
+using Avalonia.Media;
+using DravidorDevTools.Terminal.LowLevel;
+
+namespace GardaTec.Terminal
+{
+	/// <summary>Brushes for the values of an enum (terminal colours, highlight kinds...).</summary>
+	public interface qtg<T>
+	{
+		IBrush GetBrush(T value);
+	}
+
+	/// <summary>
+	/// Finds the services of the application that hosts a control (its AppHost): the UI dispatcher
+	/// and the theme's brushes. Before the control is placed in a window of a host there are none.
+	/// </summary>
+	public class GUIServiceLocator
+	{
+		readonly Control _Control;
+
+		public GUIServiceLocator(Control control)
+		{
+			_Control = control;
+		}
+
+		public class Services
+		{
+			readonly AppHost _Host;
+
+			public Services(AppHost host)
+			{
+				_Host = host;
+				ThemingEngine = new VisualThemingEngine(host);
+			}
+
+			public VisualThemingEngine ThemingEngine { get; }
+			public VisualThemingEngine f77 => ThemingEngine;
+
+			/// <summary>The UI dispatcher of the host.</summary>
+			public UiDispatcher w66() => _Host.Scheduler;
+		}
+
+		public Services TryGetServices()
+		{
+			var host = AppHost.FindHost(_Control, false);
+			return host == null ? null : new Services(host);
+		}
+
+		public Services lxc() => TryGetServices();
+	}
+
+	/// <summary>
+	/// Stand-in for the theme engine's enum brush tables: the colours the terminal paints its
+	/// special lines and device states with. They are fixed defaults here (the device colours are
+	/// those of DeviceTerminalSettings); the theme editor does not change them.
+	/// </summary>
+	public class VisualThemingEngine
+	{
+		static readonly Dictionary<Type, Func<object, IBrush>> Tables = new Dictionary<Type, Func<object, IBrush>>
+		{
+			[typeof(SpecialTerminalColor)] = v =>
+			{
+				switch ((SpecialTerminalColor)v)
+				{
+					case SpecialTerminalColor.SuccessfulCommand: return new SolidColorBrush(Color.FromRgb(0x4C, 0xAF, 0x50));
+					case SpecialTerminalColor.FailedCommand: return new SolidColorBrush(Color.FromRgb(0xE5, 0x39, 0x35));
+					case SpecialTerminalColor.HighlightedMessage: return new SolidColorBrush(Color.FromArgb(0x60, 0xFF, 0xC1, 0x07));
+					case SpecialTerminalColor.SearchMatch: return new SolidColorBrush(Color.FromArgb(0x80, 0xFF, 0x98, 0x00));
+					default: return null;
+				}
+			},
+			[typeof(DeviceTerminalColor)] = v =>
+			{
+				var colors = new DeviceTerminalSettings.TerminalColors();
+				switch ((DeviceTerminalColor)v)
+				{
+					case DeviceTerminalColor.Background: return ToBrush(colors.Background);
+					case DeviceTerminalColor.Disconnected: return ToBrush(colors.Disconnected);
+					case DeviceTerminalColor.Text: return ToBrush(colors.Text);
+					case DeviceTerminalColor.Echo: return ToBrush(colors.Echo);
+					case DeviceTerminalColor.GrayedOutText: return ToBrush(colors.Inactive);
+					default: return null;
+				}
+			},
+		};
+
+		static IBrush ToBrush(DeviceTerminalSettings.ColorWrapper c) => new SolidColorBrush(Color.FromArgb((byte)c.Alpha, (byte)c.Red, (byte)c.Green, (byte)c.Blue));
+
+		readonly AppHost _Host;
+
+		public VisualThemingEngine(AppHost host)
+		{
+			_Host = host;
+		}
+
+		public VisualThemingEngine dz81 => this;
+
+		class EnumBrushes<T> : qtg<T>
+		{
+			readonly Func<object, IBrush> _Table;
+			readonly Dictionary<T, IBrush> _Cache = new Dictionary<T, IBrush>();
+
+			public EnumBrushes(Func<object, IBrush> table) => _Table = table;
+
+			public IBrush GetBrush(T value)
+			{
+				if (!_Cache.TryGetValue(value, out var brush))
+					_Cache[value] = brush = _Table(value);
+				return brush;
+			}
+		}
+
+		/// <summary>The brushes of an enum's values; null for an enum the theme has no colours for.</summary>
+		public qtg<T> cg4<T>() where T : struct, Enum
+		{
+			return Tables.TryGetValue(typeof(T), out var table) ? new EnumBrushes<T>(table) : null;
+		}
+	}
+}

@@ -1,0 +1,900 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Dravidor.ObjectSystem.Keyboard;
+using DravidorDevTools.Editor.Coordinates;
+
+namespace GardaTec.Terminal
+{
+	/// <summary>The attributes a terminal keeps per character cell and per line.</summary>
+	public static class msc2
+	{
+		/// <summary>
+		/// The attributes of one cell: foreground (i9j2) and background (cle2) colour indices (0 is
+		/// the default colour, 1-8 the ANSI colours), bold/bright (vwv1), reverse video (k6m1), the
+		/// tag of an echoed command result (ffq2) and the link the cell belongs to (auh1).
+		/// </summary>
+		public struct zuw2
+		{
+			public byte i9j2;
+			public byte cle2;
+			public bool vwv1;
+			public bool k6m1;
+			public CommandResult ffq2;
+			public LinkInfo auh1;
+
+			/// <summary>True when both cells look the same and belong to the same link and tag.</summary>
+			public bool fkh1(zuw2 other) => i9j2 == other.i9j2 && cle2 == other.cle2 && vwv1 == other.vwv1 && k6m1 == other.k6m1 && ffq2 == other.ffq2 && auh1.pqb1 == other.auh1.pqb1;
+		}
+
+		/// <summary>The link a cell is part of (pqb1), if any.</summary>
+		public struct LinkInfo
+		{
+			public HyperlinkGroupBuilder.ShowableLink pqb1;
+		}
+
+		/// <summary>
+		/// The attributes of one line: its cells (ago), when it was written (Timestamp), the tag of
+		/// a command-exit line (vey2) and whether it is grayed out (l9r2).
+		/// </summary>
+		public class k661
+		{
+			public zuw2[] ago;
+			public DateTime Timestamp;
+			public object vey2;
+			public bool l9r2;
+		}
+	}
+
+	/// <summary>The line attributes of a terminal document, by line index.</summary>
+	public class elz2
+	{
+		readonly List<msc2.k661> _Lines = new List<msc2.k661>();
+
+		public int Count => _Lines.Count;
+
+		/// <summary>The attributes of a line; a line never written gives an empty record.</summary>
+		public msc2.k661 fi6(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] ?? new msc2.k661() : new msc2.k661();
+
+		msc2.k661 Ensure(int line)
+		{
+			while (_Lines.Count <= line)
+				_Lines.Add(new msc2.k661 { Timestamp = DateTime.Now });
+			return _Lines[line];
+		}
+
+		/// <summary>Marks cells [start, limit) of a line as the given link.</summary>
+		public void zr6(int line, int start, int limit, HyperlinkGroupBuilder.ShowableLink link)
+		{
+			if (line < 0 || start >= limit)
+				return;
+			var attrs = Ensure(line);
+			Resize(attrs, limit);
+			for (int i = Math.Max(0, start); i < limit; i++)
+				attrs.ago[i].auh1.pqb1 = link;
+		}
+
+		static void Resize(msc2.k661 attrs, int length)
+		{
+			if (attrs.ago == null)
+				attrs.ago = new msc2.zuw2[length];
+			else if (attrs.ago.Length < length)
+				Array.Resize(ref attrs.ago, length);
+		}
+
+		/// <summary>Gives cells [start, start + count) of a line the attributes.</summary>
+		public void SetCells(int line, int start, int count, msc2.zuw2 value)
+		{
+			var attrs = Ensure(line);
+			Resize(attrs, start + count);
+			for (int i = start; i < start + count; i++)
+				attrs.ago[i] = value;
+		}
+
+		/// <summary>Cuts the cells of a line from the given column on.</summary>
+		public void Truncate(int line, int column)
+		{
+			if (line >= _Lines.Count || _Lines[line].ago == null || _Lines[line].ago.Length <= column)
+				return;
+			Array.Resize(ref _Lines[line].ago, Math.Max(0, column));
+		}
+
+		public void SetTag(int line, object tag) => Ensure(line).vey2 = tag;
+
+		public void RemoveLines(int start, int count)
+		{
+			if (start >= _Lines.Count)
+				return;
+			_Lines.RemoveRange(start, Math.Min(count, _Lines.Count - start));
+		}
+
+		public void Clear() => _Lines.Clear();
+	}
+
+	/// <summary>What the terminal changed in its view since the last update.</summary>
+	[Flags]
+	public enum tqa1
+	{
+		None = 0,
+		ContentChanged = 1,
+		CursorMoved = 2,
+	}
+
+	/// <summary>The document a terminal writes its screen into.</summary>
+	public interface mov2
+	{
+		int LineCount { get; }
+		string AllText { get; }
+		void AppendLine(string text);
+		string GetLine(int line);
+		void InsertText(SourceCoordinates position, string text);
+		void RemoveLines(int startLine, int count);
+		/// <summary>A length of 0 or less replaces to the end of the line.</summary>
+		void ReplaceLineSubstring(SourceCoordinates start, int length, string text);
+		void ResetContent();
+		/// <summary>Makes this the document the view shows.</summary>
+		void Activate();
+	}
+
+	/// <summary>The view a terminal draws into.</summary>
+	public interface e9t1
+	{
+		int VisibleLines { get; }
+		int VisibleColumns { get; }
+		int LineOffset { get; set; }
+		bool HScrollVisible { set; }
+		bool HideCursor { get; set; }
+		bool NeedsLineAttributes { get; }
+		void Beep();
+		IDisposable BeginTrackingMouse();
+		void ClearSelection(bool keepAnchor);
+		mov2 CreateEmptyDocument(elz2 attributes);
+		void MoveCaret(SourceCoordinates position);
+		void OnLineLengthIncreased(int length);
+		void RequestForcibleCursorUpdating();
+		void Update(tqa1 what);
+	}
+
+	/// <summary>Where a terminal sends the bytes of keys and mouse reports.</summary>
+	public interface mk21
+	{
+		bool SendTerminalInput(byte[] data, InputSource source);
+	}
+
+	/// <summary>A mouse event in the terminal area; a handler that consumes it marks it handled.</summary>
+	public class m652 : EventArgs
+	{
+		public bool Handled { get; private set; }
+		public int Column, Row;
+
+		public void cnx2(bool handled) => Handled = handled;
+
+		/// <summary>A turn of the mouse wheel: positive away from the user.</summary>
+		public class rwo : m652
+		{
+			readonly int _Delta;
+
+			public rwo(int delta, int column = 0, int row = 0)
+			{
+				_Delta = delta;
+				Column = column;
+				Row = row;
+			}
+
+			public int a321() => _Delta;
+		}
+	}
+
+	/// <summary>
+	/// A VT100/xterm terminal emulator: it interprets program output (text with control characters
+	/// and escape sequences) into lines of a document and their colours, keeps the cursor, and turns
+	/// keys into the bytes a program expects. The screen is the last VisibleLines lines of the
+	/// document; everything above it is history.
+	/// </summary>
+	public class gyi2
+	{
+		/// <summary>The cursor: column nwk1 on document line Line.</summary>
+		public struct Cursor
+		{
+			public int nwk1;
+			public int Line;
+		}
+
+		readonly e9t1 _View;
+		readonly mk21 _Input;
+		readonly elz2 _Attributes = new elz2();
+		readonly mov2 _Document;
+		readonly StringBuilder _Sequence = new StringBuilder();
+		int _Row, _Column, _SavedRow, _SavedColumn;
+		int _MaxLines = int.MaxValue;
+		TerminalDimensions _Size;
+		ParserState _State;
+		bool _ApplicationCursorKeys, _MouseTracking;
+
+		enum ParserState
+		{
+			Text,
+			Escape,
+			Csi,
+			Osc,
+			OscEscape,
+			Charset,
+		}
+
+		public gyi2(e9t1 view, mk21 input)
+		{
+			_View = view;
+			_Input = input;
+			_Document = view.CreateEmptyDocument(_Attributes);
+			_Document.Activate();
+		}
+
+		/// <summary>The attributes new text is written with.</summary>
+		public msc2.zuw2 szz2 { get; set; }
+
+		public elz2 Attributes => _Attributes;
+		public mov2 Document => _Document;
+
+		/// <summary>The size the view has room for.</summary>
+		public TerminalDimensions ibr() => new TerminalDimensions(Math.Max(1, _View.VisibleColumns), Math.Max(1, _View.VisibleLines));
+
+		/// <summary>Takes the size the program was told about.</summary>
+		public void edc2(TerminalDimensions size) => _Size = size;
+
+		int Rows => _Size.Rows > 0 ? _Size.Rows : Math.Max(1, _View.VisibleLines);
+
+		/// <summary>The first document line of the screen.</summary>
+		int ScreenTop => Math.Max(0, _Document.LineCount - Rows);
+
+		/// <summary>Keeps at most this many lines; older ones are dropped.</summary>
+		public void l8h(int maxLines)
+		{
+			_MaxLines = Math.Max(1, maxLines);
+			TrimHistory();
+		}
+
+		public Cursor t301() => new Cursor { nwk1 = _Column, Line = _Row };
+
+		/// <summary>The cursor's column.</summary>
+		public int qxv() => _Column;
+
+		/// <summary>Moves the cursor to a column of its line.</summary>
+		public void we71(int column)
+		{
+			_Column = Math.Max(0, column);
+			UpdateView(tqa1.CursorMoved);
+		}
+
+		/// <summary>Moves the cursor; moving below the last line adds lines when allowed.</summary>
+		public void zoq2(int columns, int lines, bool addLines)
+		{
+			_Column = Math.Max(0, _Column + columns);
+			int row = Math.Max(0, _Row + lines);
+			if (addLines)
+				EnsureLine(row);
+			else
+				row = Math.Min(row, _Document.LineCount - 1);
+			_Row = Math.Max(0, row);
+			UpdateView(tqa1.CursorMoved);
+		}
+
+		/// <summary>Ends the line: the cursor goes to the start of the next one.</summary>
+		public void m9e1()
+		{
+			_Column = 0;
+			LineFeed();
+			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+		}
+
+		/// <summary>Writes program output, interpreting control characters and escape sequences.</summary>
+		public void flm2(string text)
+		{
+			if (string.IsNullOrEmpty(text))
+				return;
+			var run = new StringBuilder();
+			foreach (char ch in text)
+			{
+				if (_State != ParserState.Text)
+				{
+					ProcessSequenceChar(ch);
+					continue;
+				}
+				if (ch >= ' ' && ch != '\x7f')
+				{
+					run.Append(ch);
+					continue;
+				}
+				Flush(run);
+				ProcessControl(ch);
+			}
+			Flush(run);
+			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+		}
+
+		/// <summary>
+		/// Writes text as it is; with raw set, line breaks in it only move the cursor and nothing
+		/// else is interpreted.
+		/// </summary>
+		public void ta03(string text, bool raw)
+		{
+			if (!raw)
+			{
+				flm2(text);
+				return;
+			}
+			var run = new StringBuilder();
+			foreach (char ch in text ?? "")
+			{
+				if (ch == '\n' || ch == '\r')
+				{
+					Flush(run);
+					if (ch == '\n')
+						LineFeed();
+					else
+						_Column = 0;
+				}
+				else
+					run.Append(ch);
+			}
+			Flush(run);
+			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+		}
+
+		/// <summary>
+		/// Marks the start of a command: its line is written on a fresh line and the line after it
+		/// is where its output begins. Returns the line the command was written on.
+		/// </summary>
+		public int sj03(string commandLine)
+		{
+			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
+				m9e1();
+			int line = _Row;
+			if (!string.IsNullOrEmpty(commandLine))
+				ta03(commandLine, true);
+			m9e1();
+			return line;
+		}
+
+		/// <summary>Writes a line with a tag (the exit note of a command) and returns the line.</summary>
+		public int v9x1(string text, object tag)
+		{
+			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
+				m9e1();
+			int line = _Row;
+			ta03(text, true);
+			_Attributes.SetTag(line, tag);
+			m9e1();
+			return line;
+		}
+
+		/// <summary>Replaces the text of a line written by v9x1, keeping its tag.</summary>
+		public void jag2(int line, object tag, string text)
+		{
+			if (line < 0 || line >= _Document.LineCount)
+				return;
+			_Document.ReplaceLineSubstring(new SourceCoordinates(line, 0), 0, text);
+			_Attributes.SetTag(line, tag);
+			UpdateView(tqa1.ContentChanged);
+		}
+
+		/// <summary>Forgets everything: text, history, colours and the cursor.</summary>
+		public void tzy()
+		{
+			_Document.ResetContent();
+			_Attributes.Clear();
+			_Row = _Column = 0;
+			szz2 = default(msc2.zuw2);
+			_State = ParserState.Text;
+			_ApplicationCursorKeys = _MouseTracking = false;
+			_View.HideCursor = false;
+			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+		}
+
+		/// <summary>Clears the screen: the visible lines scroll into history and the cursor goes home.</summary>
+		public void zb4()
+		{
+			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
+				m9e1();
+			for (int i = 1; i < Rows; i++)
+				_Document.AppendLine("");
+			_Row = ScreenTop;
+			_Column = 0;
+			TrimHistory();
+			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+		}
+
+		/// <summary>
+		/// Sends the bytes of a key that has no text (arrows, Home, function keys...). Returns false
+		/// for keys this terminal does not translate.
+		/// </summary>
+		public bool xk72(PortableKeyCode key, bool applicationMode, PortableKeyModifiers modifiers)
+		{
+			string seq = TranslateKey(key, applicationMode || _ApplicationCursorKeys);
+			if (seq == null)
+				return false;
+			return _Input.SendTerminalInput(Encoding.ASCII.GetBytes(seq), InputSource.Normal);
+		}
+
+		static string TranslateKey(PortableKeyCode key, bool application)
+		{
+			string cursor = application ? "\x1bO" : "\x1b[";
+			switch (key)
+			{
+				case PortableKeyCode.Up: return cursor + "A";
+				case PortableKeyCode.Down: return cursor + "B";
+				case PortableKeyCode.Right: return cursor + "C";
+				case PortableKeyCode.Left: return cursor + "D";
+				case PortableKeyCode.Home: return cursor + "H";
+				case PortableKeyCode.End: return cursor + "F";
+				case PortableKeyCode.Insert: return "\x1b[2~";
+				case PortableKeyCode.Delete: return "\x1b[3~";
+				case PortableKeyCode.PageUp: return "\x1b[5~";
+				case PortableKeyCode.PageDown: return "\x1b[6~";
+				case PortableKeyCode.F1: return "\x1bOP";
+				case PortableKeyCode.F2: return "\x1bOQ";
+				case PortableKeyCode.F3: return "\x1bOR";
+				case PortableKeyCode.F4: return "\x1bOS";
+				case PortableKeyCode.F5: return "\x1b[15~";
+				case PortableKeyCode.F6: return "\x1b[17~";
+				case PortableKeyCode.F7: return "\x1b[18~";
+				case PortableKeyCode.F8: return "\x1b[19~";
+				case PortableKeyCode.F9: return "\x1b[20~";
+				case PortableKeyCode.F10: return "\x1b[21~";
+				case PortableKeyCode.F11: return "\x1b[23~";
+				case PortableKeyCode.F12: return "\x1b[24~";
+				default: return null;
+			}
+		}
+
+		/// <summary>Reports mouse wheel turns to a program that asked for mouse events (xterm X10 encoding).</summary>
+		public void c51(m652 e)
+		{
+			if (!_MouseTracking || !(e is m652.rwo wheel) || wheel.a321() == 0)
+				return;
+			int button = wheel.a321() > 0 ? 64 : 65;
+			var bytes = new byte[] { 0x1b, (byte)'[', (byte)'M', (byte)(32 + button), (byte)(33 + Math.Min(e.Column, 222)), (byte)(33 + Math.Min(e.Row, 222)) };
+			if (_Input.SendTerminalInput(bytes, InputSource.Direct))
+				e.cnx2(true);
+		}
+
+		void ProcessControl(char ch)
+		{
+			switch (ch)
+			{
+				case '\x1b':
+					_State = ParserState.Escape;
+					_Sequence.Clear();
+					break;
+				case '\r':
+					_Column = 0;
+					break;
+				case '\n':
+				case '\v':
+				case '\f':
+					LineFeed();
+					break;
+				case '\b':
+					if (_Column > 0)
+						_Column--;
+					break;
+				case '\t':
+					_Column = (_Column / 8 + 1) * 8;
+					break;
+				case '\a':
+					_View.Beep();
+					break;
+			}
+		}
+
+		void ProcessSequenceChar(char ch)
+		{
+			switch (_State)
+			{
+				case ParserState.Escape:
+					if (ch == '[')
+						_State = ParserState.Csi;
+					else if (ch == ']')
+						_State = ParserState.Osc;
+					else if (ch == '(' || ch == ')')
+						_State = ParserState.Charset;
+					else
+					{
+						_State = ParserState.Text;
+						ProcessEscape(ch);
+					}
+					break;
+				case ParserState.Charset:
+					_State = ParserState.Text;
+					break;
+				case ParserState.Osc:
+					// Window titles and the like end with BEL or ESC \; nothing of them is shown.
+					if (ch == '\a')
+						_State = ParserState.Text;
+					else if (ch == '\x1b')
+						_State = ParserState.OscEscape;
+					break;
+				case ParserState.OscEscape:
+					_State = ch == '\\' ? ParserState.Text : ParserState.Osc;
+					break;
+				case ParserState.Csi:
+					if (ch >= '@' && ch <= '~')
+					{
+						_State = ParserState.Text;
+						ProcessCsi(_Sequence.ToString(), ch);
+						_Sequence.Clear();
+					}
+					else
+						_Sequence.Append(ch);
+					break;
+			}
+		}
+
+		void ProcessEscape(char ch)
+		{
+			switch (ch)
+			{
+				case '7':
+					_SavedRow = _Row - ScreenTop;
+					_SavedColumn = _Column;
+					break;
+				case '8':
+					MoveTo(_SavedRow, _SavedColumn);
+					break;
+				case 'D':
+					LineFeed();
+					break;
+				case 'E':
+					_Column = 0;
+					LineFeed();
+					break;
+				case 'M':
+					if (_Row > ScreenTop)
+						_Row--;
+					break;
+				case 'c':
+					tzy();
+					break;
+			}
+		}
+
+		static int[] ParseParameters(string text, out bool isPrivate)
+		{
+			isPrivate = text.StartsWith("?");
+			if (isPrivate)
+				text = text.Substring(1);
+			if (text.Length == 0)
+				return Array.Empty<int>();
+			var parts = text.Split(';');
+			var result = new int[parts.Length];
+			for (int i = 0; i < parts.Length; i++)
+				int.TryParse(parts[i], out result[i]);
+			return result;
+		}
+
+		static int Param(int[] p, int index, int defaultValue) => index < p.Length && p[index] > 0 ? p[index] : defaultValue;
+
+		void ProcessCsi(string parameters, char command)
+		{
+			var p = ParseParameters(parameters, out bool isPrivate);
+			if (isPrivate)
+			{
+				bool set = command == 'h';
+				if (command != 'h' && command != 'l')
+					return;
+				foreach (var mode in p)
+				{
+					if (mode == 1)
+						_ApplicationCursorKeys = set;
+					else if (mode == 25)
+						_View.HideCursor = !set;
+					else if (mode == 1000 || mode == 1002 || mode == 1003)
+						_MouseTracking = set;
+				}
+				return;
+			}
+
+			int screenRow = _Row - ScreenTop;
+			switch (command)
+			{
+				case 'A':
+					MoveTo(screenRow - Param(p, 0, 1), _Column);
+					break;
+				case 'B':
+					MoveTo(screenRow + Param(p, 0, 1), _Column);
+					break;
+				case 'C':
+					_Column += Param(p, 0, 1);
+					break;
+				case 'D':
+					_Column = Math.Max(0, _Column - Param(p, 0, 1));
+					break;
+				case 'E':
+					MoveTo(screenRow + Param(p, 0, 1), 0);
+					break;
+				case 'F':
+					MoveTo(screenRow - Param(p, 0, 1), 0);
+					break;
+				case 'G':
+				case '`':
+					_Column = Param(p, 0, 1) - 1;
+					break;
+				case 'd':
+					MoveTo(Param(p, 0, 1) - 1, _Column);
+					break;
+				case 'H':
+				case 'f':
+					MoveTo(Param(p, 0, 1) - 1, Param(p, 1, 1) - 1);
+					break;
+				case 'J':
+					EraseDisplay(p.Length > 0 ? p[0] : 0);
+					break;
+				case 'K':
+					EraseLine(p.Length > 0 ? p[0] : 0);
+					break;
+				case 'X':
+					OverwriteCells(_Row, _Column, new string(' ', Param(p, 0, 1)), default(msc2.zuw2));
+					break;
+				case 'P':
+					DeleteCharacters(Param(p, 0, 1));
+					break;
+				case '@':
+					InsertCharacters(Param(p, 0, 1));
+					break;
+				case 'm':
+					ApplySgr(p);
+					break;
+				case 's':
+					_SavedRow = screenRow;
+					_SavedColumn = _Column;
+					break;
+				case 'u':
+					MoveTo(_SavedRow, _SavedColumn);
+					break;
+			}
+		}
+
+		/// <summary>Moves to a screen row and column, adding lines up to that row when needed.</summary>
+		void MoveTo(int screenRow, int column)
+		{
+			screenRow = Math.Max(0, Math.Min(screenRow, Rows - 1));
+			int top = ScreenTop;
+			EnsureLine(top + screenRow);
+			_Row = top + screenRow;
+			_Column = Math.Max(0, column);
+		}
+
+		void EnsureLine(int row)
+		{
+			if (_Document.LineCount == 0)
+				_Document.AppendLine("");
+			while (_Document.LineCount <= row)
+				_Document.AppendLine("");
+		}
+
+		void LineFeed()
+		{
+			_Row++;
+			EnsureLine(_Row);
+			TrimHistory();
+		}
+
+		void TrimHistory()
+		{
+			int extra = _Document.LineCount - _MaxLines;
+			if (extra <= 0)
+				return;
+			_Document.RemoveLines(0, extra);
+			_Attributes.RemoveLines(0, extra);
+			_Row = Math.Max(0, _Row - extra);
+		}
+
+		void Flush(StringBuilder run)
+		{
+			if (run.Length == 0)
+				return;
+			OverwriteCells(_Row, _Column, run.ToString(), szz2);
+			_Column += run.Length;
+			run.Clear();
+		}
+
+		/// <summary>Writes text over the cells of a line from a column on, padding the line with spaces up to it.</summary>
+		void OverwriteCells(int row, int column, string text, msc2.zuw2 attributes)
+		{
+			EnsureLine(row);
+			string line = _Document.GetLine(row) ?? "";
+			if (column > line.Length)
+			{
+				_Document.InsertText(new SourceCoordinates(row, line.Length), new string(' ', column - line.Length));
+				line = line.PadRight(column);
+			}
+			int overlap = Math.Min(text.Length, line.Length - column);
+			if (overlap > 0)
+				_Document.ReplaceLineSubstring(new SourceCoordinates(row, column), overlap, text);
+			else
+				_Document.InsertText(new SourceCoordinates(row, column), text);
+			_Attributes.SetCells(row, column, text.Length, attributes);
+			if (column + text.Length > line.Length)
+				_View.OnLineLengthIncreased(column + text.Length);
+		}
+
+		void EraseLine(int mode)
+		{
+			EnsureLine(_Row);
+			string line = _Document.GetLine(_Row) ?? "";
+			if (mode == 0)
+			{
+				if (_Column < line.Length)
+					_Document.ReplaceLineSubstring(new SourceCoordinates(_Row, _Column), 0, "");
+				_Attributes.Truncate(_Row, _Column);
+			}
+			else if (mode == 1)
+				OverwriteCells(_Row, 0, new string(' ', Math.Min(_Column + 1, Math.Max(line.Length, _Column + 1))), default(msc2.zuw2));
+			else
+			{
+				_Document.ReplaceLineSubstring(new SourceCoordinates(_Row, 0), 0, "");
+				_Attributes.Truncate(_Row, 0);
+			}
+		}
+
+		void EraseDisplay(int mode)
+		{
+			int top = ScreenTop;
+			if (mode == 0)
+			{
+				EraseLine(0);
+				int below = _Row + 1;
+				if (below < _Document.LineCount)
+				{
+					_Document.RemoveLines(below, _Document.LineCount - below);
+					_Attributes.RemoveLines(below, int.MaxValue);
+				}
+			}
+			else if (mode == 1)
+			{
+				for (int r = top; r < _Row; r++)
+				{
+					_Document.ReplaceLineSubstring(new SourceCoordinates(r, 0), 0, "");
+					_Attributes.Truncate(r, 0);
+				}
+				EraseLine(1);
+			}
+			else
+			{
+				int screenRow = _Row - top;
+				zb4();
+				MoveTo(screenRow, _Column);
+			}
+		}
+
+		void DeleteCharacters(int count)
+		{
+			string line = _Document.GetLine(_Row) ?? "";
+			if (_Column >= line.Length)
+				return;
+			count = Math.Min(count, line.Length - _Column);
+			_Document.ReplaceLineSubstring(new SourceCoordinates(_Row, _Column), count, "");
+		}
+
+		void InsertCharacters(int count)
+		{
+			string line = _Document.GetLine(_Row) ?? "";
+			if (_Column > line.Length)
+				return;
+			_Document.InsertText(new SourceCoordinates(_Row, _Column), new string(' ', count));
+		}
+
+		void ApplySgr(int[] p)
+		{
+			var a = szz2;
+			if (p.Length == 0)
+				p = new[] { 0 };
+			for (int i = 0; i < p.Length; i++)
+			{
+				int code = p[i];
+				if (code == 0)
+					a = new msc2.zuw2 { ffq2 = a.ffq2 };
+				else if (code == 1)
+					a.vwv1 = true;
+				else if (code == 22)
+					a.vwv1 = false;
+				else if (code == 7)
+					a.k6m1 = true;
+				else if (code == 27)
+					a.k6m1 = false;
+				else if (code >= 30 && code <= 37)
+					a.i9j2 = (byte)(code - 30 + 1);
+				else if (code == 39)
+					a.i9j2 = 0;
+				else if (code >= 40 && code <= 47)
+					a.cle2 = (byte)(code - 40 + 1);
+				else if (code == 49)
+					a.cle2 = 0;
+				else if (code >= 90 && code <= 97)
+				{
+					a.i9j2 = (byte)(code - 90 + 1);
+					a.vwv1 = true;
+				}
+				else if (code >= 100 && code <= 107)
+					a.cle2 = (byte)(code - 100 + 1);
+				else if ((code == 38 || code == 48) && i + 1 < p.Length)
+				{
+					// 256-colour and RGB colours are reduced to the nearest of the eight ANSI ones.
+					int index = p[i + 1] == 5 && i + 2 < p.Length ? p[i + 2] % 8 : 7;
+					i += p[i + 1] == 5 ? 2 : 4;
+					if (code == 38)
+						a.i9j2 = (byte)(index + 1);
+					else
+						a.cle2 = (byte)(index + 1);
+				}
+			}
+			szz2 = a;
+		}
+
+		void UpdateView(tqa1 what)
+		{
+			_View.MoveCaret(new SourceCoordinates(_Row, _Column));
+			_View.Update(what);
+		}
+	}
+}
+
+namespace GardaTec.Terminal
+{
+	/// <summary>
+	/// The tag of a command's exit note line: which command ran, how it ended, and the summary
+	/// (e.g. "2 errors") linked at the end of the note once its output was scanned.
+	/// </summary>
+	public class lw92 : IProjectContext
+	{
+		readonly gyi2 _Controller;
+		readonly Executable _Program;
+		readonly TerminalEventArgs.ExitEventArgs _Exit;
+		readonly int _FirstLine;
+
+		public lw92(gyi2 controller, Executable program, TerminalEventArgs.ExitEventArgs exit, string message, int firstLine)
+		{
+			_Controller = controller;
+			_Program = program;
+			_Exit = exit;
+			_FirstLine = firstLine;
+			Message = message;
+			lm62 = ElementStatusFactory.p5j(oh31 == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
+		}
+
+		public string Message { get; }
+
+		/// <summary>The exit code; -1 when it is unknown.</summary>
+		public int oh31 => _Exit?.ExitCode ?? -1;
+
+		/// <summary>The colour of the note: success or failure.</summary>
+		public ChunkSource lm62 { get; }
+
+		/// <summary>The attachment with the note's actions.</summary>
+		public IChatCommandHandler pgk2 { get; set; }
+
+		/// <summary>The terminal line the note is written on.</summary>
+		public int vpe { get; set; }
+
+		/// <summary>What the scan of the output found.</summary>
+		public IPostCompletionCommandSummaryAnalysis yu4 { get; set; }
+
+		/// <summary>Where the linked summary starts in the note, and its length (0: no link).</summary>
+		public int tr62 { get; set; }
+		public int v832 { get; set; }
+
+		public Executable Project => _Program;
+
+		/// <summary>The command's output: the lines after the command line up to the note.</summary>
+		public CachedLineList Connect()
+		{
+			var doc = _Controller.Document;
+			int end = vpe > _FirstLine ? vpe : doc.LineCount;
+			var lines = new List<CachedLineList.BuildLine>();
+			for (int i = _FirstLine + 1; i < end && i < doc.LineCount; i++)
+				lines.Add(new CachedLineList.BuildLine(i, doc.GetLine(i)));
+			return new CachedLineList(lines);
+		}
+
+		public IPostCompletionCommandSummaryAnalysis Session => yu4;
+	}
+}
