@@ -542,7 +542,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
         for (int i = 0; i < changes.Length; i++)
         {
             var changeRange = start.GetRange(changes[i]);
-            var comparison = changeRange.CompareTo(selectedRange);
+            var comparison = RangeComparisons.Compare(changeRange, selectedRange);
             if (RangeComparisons.IsOverlapping(comparison))
                 result.Add(i);
             else if (comparison == RangeComparison.After)
@@ -983,7 +983,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             IsActive = false;
             // Deactivate only flags the session as inactive and refreshes the backend. Nothing is
             // disposed here.
-            _Owner._Document.RefreshBackend(BackendRefreshReason.None);
+            _Owner._Document.RefreshBackend(BackendRefreshFlags.None);
         }
 
         public void Finish(ChangeScope scope)
@@ -1016,7 +1016,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             _Owner.NavigateTo(false, new SourceCoordinates(0, 0));
         }
 
-        public void ExportDiff(string path)
+        public void Export(string path)
         {
             var tokenizer = _Owner._Document.LanguageTokenizer;
             if (tokenizer == null)
