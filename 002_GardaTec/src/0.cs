@@ -301,7 +301,7 @@ public interface IProjectHandle : IDocumentContainer, IDocumentProvider, IDispos
 /// <summary>
 /// Disabled is zero, so a default value reads as Disabled.
 /// </summary>
-public enum ToggleState2
+public enum TriggerState
 {
 	Disabled = 0,
 	Enabled = 1,
@@ -733,7 +733,7 @@ public static class CommandNames
 	public const string DebugStopCommandName = "debugStop";
 }
 
-public interface IEditableItem
+public interface IEditorMessage
 {
 	MessageTracker.IMessageBinding Owner { set; }
 	string Text { get; }

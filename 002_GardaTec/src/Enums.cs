@@ -92,7 +92,7 @@ public enum LayoutMode
 }
 
 [SerializableEnum]
-public enum ToggleState
+public enum ToggleSetting
 {
     Disabled = 0,
     Enabled = 1,
@@ -113,7 +113,7 @@ public enum ThreadState
 }
 
 [Flags]
-internal enum ItemState
+internal enum FileItemState
 {
     None = 0,
     Active = 1,

@@ -7,6 +7,21 @@ using Dravidor.Core.Tools;
 /// </summary>
 public abstract class ToolWindowModelBase : NotifyPropertyChangedImpl, IDisposable
 {
+	protected ToolWindowModelBase()
+	{
+	}
+
+	/// <param name="scope">The node of the command system the window's commands are registered under.</param>
+	protected ToolWindowModelBase(SystematicScope scope)
+	{
+		Scope = scope;
+	}
+
+	/// <summary>The node of the command system the window's commands are registered under, or null.</summary>
+	public SystematicScope Scope { get; }
+
+	protected void Notify(string propertyName) => OnPropertyChanged(propertyName);
+
 	/// <summary>The base holds nothing to release; models that subscribe to events override this.</summary>
 	public virtual void Dispose()
 	{

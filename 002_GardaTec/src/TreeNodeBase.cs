@@ -20,7 +20,11 @@ public abstract class INamedNode<T> : NotifyPropertyChangedImpl, TreeNode, IExpa
 		_Name = name;
 	}
 
-	public virtual string Name => _Name;
+	public virtual string Name
+	{
+		get => _Name;
+		set => it3(value);
+	}
 
 	/// <summary>Renames the node.</summary>
 	public void it3(string name)

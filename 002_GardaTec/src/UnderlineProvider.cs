@@ -4,7 +4,7 @@ using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
 using Dravidor.IDE.Framework.Languages.EditorExtensions;
 
-public class UnderlineProvider : TrackedRangeStore<IEditableItem>
+public class UnderlineProvider : TrackedRangeStore<IEditorMessage>
 {
     private readonly HighlightProvider _highlightBlocks;
 
@@ -18,7 +18,7 @@ public class UnderlineProvider : TrackedRangeStore<IEditableItem>
         _highlightBlocks = new HighlightProvider(this);
     }
 
-    protected override AnnotatedSpan<IEditableItem> CreateEntry(IEditableItem record, SourceRange range, string highlightContent)
+    protected override AnnotatedSpan<IEditorMessage> CreateEntry(IEditorMessage record, SourceRange range, string highlightContent)
     {
         return new UnderlineSpan(this, record, range, host);
     }
@@ -68,11 +68,11 @@ public class UnderlineProvider : TrackedRangeStore<IEditableItem>
         return ret;
     }
 
-    public bool RefreshUnderlines(IEnumerable<IEditableItem> records)
+    public bool RefreshUnderlines(IEnumerable<IEditorMessage> records)
     {
         // The generation is bumped only when UpdateRanges reports success, so a failed update
         // leaves the highlight consumers' cached generation unchanged.
-        if (!UpdateRanges(records?.Select(m => new TrackedRangeStore<IEditableItem>.ValueRange(m, PixelPositionToOffsets(m.Range, m.Index))), false))
+        if (!UpdateRanges(records?.Select(m => new TrackedRangeStore<IEditorMessage>.ValueRange(m, PixelPositionToOffsets(m.Range, m.Index))), false))
             return false;
         _highlightBlocks?.IncrementGeneration();
         return true;
@@ -111,7 +111,7 @@ public class UnderlineProvider : TrackedRangeStore<IEditableItem>
         }
     }
 
-    public class UnderlineSpan : AnnotatedSpan<IEditableItem>, IChangeNotificationConsumer, IHighlightMarker, MessageTracker.IMessageBinding
+    public class UnderlineSpan : AnnotatedSpan<IEditorMessage>, IChangeNotificationConsumer, IHighlightMarker, MessageTracker.IMessageBinding
     {
         readonly UnderlineProvider _dataSource;
         public bool HasEdits => EndAnchor?.GetOffset() > StartAnchor?.GetOffset();
@@ -137,13 +137,13 @@ public class UnderlineProvider : TrackedRangeStore<IEditableItem>
             return new NamedSource(Value.Text);
         }
 
-        public UnderlineSpan(UnderlineProvider dataSource, IEditableItem record, SourceRange range, EditorDocument2 editorBuffer) : base(editorBuffer, range, record, null)
+        public UnderlineSpan(UnderlineProvider dataSource, IEditorMessage record, SourceRange range, EditorDocument2 editorBuffer) : base(editorBuffer, range, record, null)
         {
             Value = record;
             _dataSource = dataSource;
         }
 
-        public override IEditableItem Value
+        public override IEditorMessage Value
         {
             get => base.Value;
             // Each item points back to the span that holds it: a replaced item has its Owner

@@ -14,7 +14,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 	/// View model for one project tree node, wrapping an ITreeNode and raising property changes for
 	/// WPF bindings.
 	/// </summary>
-	public class OuterFileTreeNode : NodeBase2<OuterFileTreeNode>
+	public class OuterFileTreeNode : TreeNodeBase<OuterFileTreeNode>
 	{
 		public readonly ProjectFileTreeModel Tree;
 		public readonly ITreeNode Model;
@@ -122,7 +122,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 			}
 		}
 
-		internal OuterFileTreeNode(ProjectFileTreeModel tree, OuterFileTreeNode parent, ITreeNode model, ItemState state) : base((string)null)
+		internal OuterFileTreeNode(ProjectFileTreeModel tree, OuterFileTreeNode parent, ITreeNode model, FileItemState state) : base((string)null)
 		{
 			Parent = parent;
 			Tree = tree;
@@ -130,7 +130,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 			// A project node supplies its own project; other nodes inherit the parent's.
 			Project = (model as ProjectTreeNode)?.Project ?? parent?.Project;
 			_Icons = Model.Kind;
-			SetLoadPending(state.HasFlag(ItemState.Pending));
+			SetLoadPending(state.HasFlag(FileItemState.Pending));
 		}
 
 		public override string ToString()
