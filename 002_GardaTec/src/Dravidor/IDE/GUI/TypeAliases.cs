@@ -6,3 +6,4 @@ global using DialogButton = IDialogButton;
 global using DynamicFileListManager = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
 global using ProjectsRecentWorkspaceList = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
 global using BreakpointInvalidationReason = DravidorDevTools.Debugging.RefreshFlags;
+global using TokenColorPalette = ITokenColors;

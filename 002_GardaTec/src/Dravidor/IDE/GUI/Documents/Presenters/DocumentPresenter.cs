@@ -38,7 +38,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// Control returns a failure stub instead.
         /// </summary>
         Exception _PresenterStartupException;
-        readonly TokenColorRegistry _TokenColors;
+        readonly ColorRegistry _TokenColors;
         readonly EditorDocument5 _Pane;
         readonly IProjectDocument _Document;
         readonly IDocumentView _View;

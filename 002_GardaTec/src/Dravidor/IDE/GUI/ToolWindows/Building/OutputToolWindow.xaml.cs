@@ -14,6 +14,7 @@ using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Commands;
 using DravidorDevTools.Parsing;
+using DravidorDevTools.Editor.Coordinates;
 using Dravidor.IDE.GUI;
 using Dravidor.IDE.Interfaces.GUI;
 using GardaTec;
