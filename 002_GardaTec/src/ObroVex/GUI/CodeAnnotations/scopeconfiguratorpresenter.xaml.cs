@@ -35,7 +35,7 @@ namespace ObroVex.GUI.CodeAnnotations
                 // Only a deterministic configurator has a depth; any other options object, or
                 // null, makes this button do nothing.
                 if (Configurator is IDeterministicScopeConfigurator c)
-                    c.Depth = c.Depth + 1;
+                    c.DeterministicScopeDepth = c.DeterministicScopeDepth + 1;
             }
             catch (Exception ex)
             {
@@ -48,8 +48,8 @@ namespace ObroVex.GUI.CodeAnnotations
             try
             {
                 // Depth stops at zero here, so a click at zero leaves it unchanged.
-                if (Configurator is IDeterministicScopeConfigurator c && c.Depth > 0)
-                    c.Depth = c.Depth - 1;
+                if (Configurator is IDeterministicScopeConfigurator c && c.DeterministicScopeDepth > 0)
+                    c.DeterministicScopeDepth = c.DeterministicScopeDepth - 1;
             }
             catch (Exception ex)
             {

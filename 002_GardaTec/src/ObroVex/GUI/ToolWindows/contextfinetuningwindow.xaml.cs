@@ -110,7 +110,7 @@ namespace ObroVex.GUI.ToolWindows
 		/// </summary>
 		private void TreeListBox_ToggleItemsChecked(object param, CheckedItems<ICheckableNode> e)
 		{
-			e.ApplyCheckToAll<IPromptNode>(a => a.GetCheckState(), (a, state) => a.SetCheckState(state));
+			e.ApplyCheckToAll<IPromptNode>(a => a.GetIsChecked(), (a, state) => a.SetIsChecked(state, true));
 		}
 
 		private void EditGuidelines_Click(object sender, RoutedEventArgs e)

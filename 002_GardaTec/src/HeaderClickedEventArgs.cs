@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// A click on the header of a column of a list, which sorts the list by that column.
+/// </summary>
+public class HeaderClickedEventArgs : EventArgs
+{
+	public HeaderClickedEventArgs(int columnIndex, string sortKey)
+	{
+		ColumnIndex = columnIndex;
+		SortKey = sortKey;
+	}
+
+	public int ColumnIndex { get; }
+	/// <summary>The key the column sorts by (the property its cells show).</summary>
+	public string SortKey { get; }
+}
