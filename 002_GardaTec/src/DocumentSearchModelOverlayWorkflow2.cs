@@ -99,13 +99,13 @@ partial class DocumentSearchModel
         /// </summary>
         public void AddFile(DocumentSearchModel model, MatchRecord res, FindQuery query)
         {
-            var doc = model.provider.ResolveDocument(res.rx8, false) as IUndoableDocument;
-            var wpd = (doc != null ? ((IDockableProjectDocument)doc).Pane : null) ?? throw new Exception("Failed to open " + res.rx8);
+            var doc = model.provider.ResolveDocument(res.Path, false) as IUndoableDocument;
+            var wpd = (doc != null ? ((IDockableProjectDocument)doc).Pane : null) ?? throw new Exception("Failed to open " + res.Path);
             FileCount++;
-            OccurrenceCount += res.vcg2.Length;
+            OccurrenceCount += res.Ranges.Length;
 
             wpd.qoi1(OnDocumentClosed);
-            files.Add(new FileReplaceState { view = doc, document = wpd, edits = query.CreateReplacements(res.ibi, wpd.nd6(), model.replaceText), beforeState = doc.GetUndoStateReference() });
+            files.Add(new FileReplaceState { view = doc, document = wpd, edits = query.CreateReplacements(res.Ranges, wpd.nd6(), model.replaceText), beforeState = doc.GetUndoStateReference() });
         }
 
         public void ApplyAll()

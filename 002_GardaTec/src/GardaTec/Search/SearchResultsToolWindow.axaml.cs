@@ -7,8 +7,6 @@ using DravidorDevTools.Documents;
 using DravidorDevTools.Tools;
 using System;
 using Dravidor.Core.Text;
-using GardaTec.SourceEditor;
-using Dravidor.Core.Extensions;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Trees;
 
@@ -36,7 +34,7 @@ namespace GardaTec.Search
 			}
 			catch (Exception ex)
 			{
-				Ex.ReportException(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -48,7 +46,7 @@ namespace GardaTec.Search
 			}
 			catch (Exception ex)
 			{
-				Ex.ReportException(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -60,7 +58,7 @@ namespace GardaTec.Search
 			}
 			catch (Exception ex)
 			{
-				Ex.ReportException(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -72,18 +70,18 @@ namespace GardaTec.Search
 			}
 			catch (Exception ex)
 			{
-				Ex.ReportException(this, ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
-		public partial class ModelImpl : NotifyPropertyChangedImpl, IPortableToolWindow, IDisposable
+		public partial class ModelImpl : NotifyPropertyChangedImpl, IToolWindow2, IDisposable
 		{
 			private string _MoreResultsText;
 			private SearchResultsToolWindow _Control;
 			public string Name { get; private set; } = "Search results";
 
-			public TreeHelper<SearchRelatedNodeBase> Tree { get; } = new TreeHelper<SearchRelatedNodeBase>(true);
-			public ModelImpl(IPortableDevIDE ide, SystematicNode systematicNode)
+			public ObservableTree<SearchRelatedNodeBase> Tree { get; } = new ObservableTree<SearchRelatedNodeBase>(true);
+			public ModelImpl(IWorkspaceContext ide, DocumentHost systematicNode)
 			{
 				SystematicNode = systematicNode;
 				_Control = new SearchResultsToolWindow(this);
@@ -106,49 +104,49 @@ namespace GardaTec.Search
 			public object Icon => PortableToolWindowType.SearchResults;
 			public object Control => _Control;
 			private SearchRelatedNodeBase _SelectedNode;
-			public SystematicNode SystematicNode { get; }
-			private IncrementalMultiFileSearchOperation _AttachedMultiSearch;
+			public SystematicScope SystematicNode { get; }
+			private IMultiFileSearch _AttachedMultiSearch;
 			private UpdateTimer _UpdateTimer;
 
-			public void AttachSearchOperation(FileLookupOperation operation)
+			public void AttachSearchOperation(ISearchOperation operation)
 			{
-				Name = operation.GetQuotedFilter();
+				Name = operation.Title;
 				TitleChanged?.Invoke(this, EventArgs.Empty);
 				// The previous search's state is reset and its Completed handler detached, so a
 				// stale operation cannot add to this tree.
 				_LastKnownMultiFileItemCount = 0;
-				Disposer.Dispose(ref _UpdateTimer);
+				DisposeHelper.Dispose(ref _UpdateTimer);
 				SearchStatus = null;
 				MoreResultsText = null;
 				CanStop = false;
 				if (_AttachedMultiSearch != null)
 				{
-					_AttachedMultiSearch.Completed -= S2_Completed;
+					_AttachedMultiSearch.SearchCompleted -= S2_Completed;
 					_AttachedMultiSearch = null;
 				}
 
-				if (operation is TextSearchOperation textSearch)
+				if (operation is ISingleFileSearch textSearch)
 				{
-					var quotes = textSearch.Quotes;
-					var doc = textSearch.OriginalFilter;
-					using (Tree.SuspendUpdates(false))
+					var quotes = textSearch.GetChanges();
+					var doc = textSearch.DocumentPath;
+					using (Tree.DeferUpdates(false))
 					{
-						Tree.Root.Clear();
+						Tree.Nodes.Clear();
 						foreach (var q in quotes)
-							Tree.Root.Add(new SearchResultNode(this, doc, q));
+							Tree.Nodes.Add(new SearchResultNode(this, doc, q));
 					}
 
 					return;
 				}
 
-				if (operation is IncrementalMultiFileSearchOperation mfs)
+				if (operation is IMultiFileSearch mfs)
 				{
-					Tree.Root.Clear();
+					Tree.Nodes.Clear();
 					_AttachedMultiSearch = mfs;
-					mfs.Completed += S2_Completed;
+					mfs.SearchCompleted += S2_Completed;
 					// A search that has already finished needs one full pass. A running one is
 					// polled every 500 ms, and Completed forces a final manual pass.
-					if (!mfs.IsActive)
+					if (!mfs.HasMoreThreads)
 						UpdateMultiFileOperation(true);
 					else
 						_UpdateTimer = new UpdateTimer(_Control, 500, () => UpdateMultiFileOperation(false));
@@ -161,12 +159,12 @@ namespace GardaTec.Search
 			}
 
 			private int _LastKnownMultiFileItemCount;
-			private LongRunningOperationStatus _SearchStatus;
+			private StatusReport _SearchStatus;
 			private bool _AutoRefreshSuspended;
-			private readonly IPortableDevIDE _IDE;
+			private readonly IWorkspaceContext _IDE;
 			private bool _CanStop;
 
-			public LongRunningOperationStatus SearchStatus
+			public StatusReport SearchStatus
 			{
 				get => _SearchStatus;
 				private set
@@ -202,7 +200,7 @@ namespace GardaTec.Search
 				{
 					var start = DateTime.Now;
 					// A null FoundFiles is treated as no files.
-					var files = op.FoundFiles ?? Array.Empty<MatchingFile>();
+					var files = op.Matches ?? Array.Empty<MatchRecord>();
 					// Only entries past _LastKnownMultiFileItemCount are added, so FoundFiles has
 					// to grow by appending. For example, with a count of 10 and 25 files, indices
 					// 10 to 24 are added and the count becomes 25. When suspended, the text reads
@@ -211,14 +209,14 @@ namespace GardaTec.Search
 					{
 						if (manual || !_AutoRefreshSuspended)
 						{
-							using (Tree.SuspendUpdates(false))
+							using (Tree.DeferUpdates(false))
 							{
 								for (int i = _LastKnownMultiFileItemCount; i < files.Length; i++)
 								{
 									var item = files[i];
 									// A file whose node throws is skipped, and the count still
 									// advances past it, so it is not retried.
-									try { Tree.Root.Add(new FileNode(this, item)); }
+									try { Tree.Nodes.Add(new FileNode(this, item)); }
 									catch { }
 								}
 							}
@@ -235,9 +233,9 @@ namespace GardaTec.Search
 					if ((DateTime.Now - start).TotalMilliseconds > 200)
 						_AutoRefreshSuspended = true;
 
-					SearchStatus = op.GetStatus();
+					SearchStatus = op.Status;
 					// Hides the stop button once the operation is no longer active.
-					CanStop = op.IsActive;
+					CanStop = op.HasMoreThreads;
 				}
 			}
 
@@ -245,7 +243,7 @@ namespace GardaTec.Search
 			{
 			}
 
-			public void OnFocusStateChanged(ActivationReason state)
+			public void OnFocusStateChanged(FocusState state)
 			{
 			}
 
@@ -254,9 +252,9 @@ namespace GardaTec.Search
 				SelectedNode?.GoTo(_IDE);
 			}
 
-			internal void StopActiveOperation() => _AttachedMultiSearch?.RequestStop();
+			internal void StopActiveOperation() => _AttachedMultiSearch?.Cancel();
 
-			public abstract class SearchRelatedNodeBase : VisibleNode<SearchRelatedNodeBase>
+			public abstract class SearchRelatedNodeBase : TreeNodeBase<SearchRelatedNodeBase>
 			{
 				public SearchRelatedNodeBase(string text) : base(text)
 				{
@@ -264,7 +262,7 @@ namespace GardaTec.Search
 
 				public virtual string LineNumberText => null;
 
-				public abstract void GoTo(IPortableDevIDE ide);
+				public abstract void GoTo(IWorkspaceContext ide);
 
 				public bool IsDocument { get; protected set; }
 			}
@@ -272,50 +270,50 @@ namespace GardaTec.Search
 			public class SearchResultNode : SearchRelatedNodeBase
 			{
 				protected readonly ModelImpl _Model;
-				private readonly FileQuote _Quote;
+				private readonly SearchMatch _Quote;
 				private readonly DocumentPath _Path;
 				private ColoredTextBlockCollection _NormalBlocks;
 
 				public override string LineNumberText => $"{_Quote.Line + 1}";
 
-				public SearchResultNode(ModelImpl model, DocumentPath path, FileQuote quote) : base($"{path.FileName}:{quote.Line + 1}")
+				public SearchResultNode(ModelImpl model, DocumentPath path, SearchMatch quote) : base($"{path.FileName}:{quote.Line + 1}")
 				{
 					_Model = model;
 					_Quote = quote;
 					_Path = path;
-					_NormalBlocks = _Quote.BuildHighlightBlocks(TextHighlightKind.Normal);
+					_NormalBlocks = _Quote.ToColoredText(TextHighlightKind.Normal);
 				}
 
 				public override ColoredTextBlockCollection HighlightBlocks => _NormalBlocks;
 
-				public override TextFilterResult ApplyTextFilter(string filter)
+				public override FilterResult ApplyTextFilter(string filter)
 				{
 					// A null quote makes the comparison false, so the node falls back to Baseline.
 					if (_Quote.Quote?.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
-						return TextFilterResult.Make(TextFilterResultKind.Normal);
+						return FilterResult.FromKind(FilterMatchKind.Match);
 
-					return TextFilterResult.Make(TextFilterResultKind.Baseline);
+					return FilterResult.FromKind(FilterMatchKind.NoMatch);
 				}
 
-				public override void GoTo(IPortableDevIDE ide)
+				public override void GoTo(IWorkspaceContext ide)
 				{
-					ide.GoToFile(_Path, _Quote.Line, _Quote.Column, null);
+					ide.Open(_Path, _Quote.Line, _Quote.Column, null, false);
 				}
 			}
 
 			public partial class FileNode : SearchRelatedNodeBase
 			{
-				private readonly MatchingFile _Rec;
+				private readonly MatchRecord _Rec;
 
 				/// <summary>
 				/// Uses the document's full path when the base class supplies no highlight blocks.
 				/// </summary>
 				public override ColoredTextBlockCollection HighlightBlocks
-					=> base.HighlightBlocks ?? ColoredTextBlockCollection.MakeSimple(_Rec.Document.FullPath);
+					=> base.HighlightBlocks ?? ColoredTextBlockCollection.MakeSimple(_Rec.Path.FullPath);
 
-				public override void GoTo(IPortableDevIDE ide)
+				public override void GoTo(IWorkspaceContext ide)
 				{
-					ide.GoToFile(_Rec.Document, -1, -1, null);
+					ide.Open(_Rec.Path, -1, -1, null, false);
 				}
 			}
 		}
