@@ -608,6 +608,11 @@ public class PromptViewModel : ToolWindowModelBase
 		{
 			return null;
 		}
+
+		UiDispatcher TaskContext.Dispatcher => TaskDispatcher;
+		void TaskContext.xf(StatusReport report) => ReportStatus(report);
+		IDisposable CancellationRegistration.wh(Action onCancel, bool flag) => BeginWork(onCancel, flag);
+		bool CancelFlag.dv() => IsCancelled;
 	}
 
 	public class PromptAlternativeOption : SplitButtonOption, IExpandedPromptAlternative

@@ -37,6 +37,9 @@ namespace ObroVex.GUI.VirtualDocuments
 		public abstract class SavedSessionNodeBase : TreeNodeBase<SavedSessionNodeBase>
 		{
 			public SavedSessionNodeBase(string name) : base(name) { }
+
+			public abstract AIArtifactType ArtifactType { get; }
+			public abstract string Size { get; }
 		}
 
 		public class SavedStepNode : SavedSessionNodeBase
