@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
+using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.IDE.Framework.Languages.EditorExtensions;
 
 public class UnderlineProvider : TrackedRangeStore<IEditorMessage>

@@ -22,9 +22,9 @@ namespace Dravidor.Core.Tools
 	/// The model of a tree view: its root nodes, the selected nodes, the filters that decide which
 	/// nodes are shown, and batches of changes that the view sees as one. The tree controls lay it
 	/// out as a TreeModel; the layout is redone when the roots change, when a filter changes and
-	/// when a batch ends.
+	/// when a batch ends, through RunThrottled, which a derived tree may throttle.
 	/// </summary>
-	public class ObservableTree<T> : TreeModel where T : class
+	public class TreeControl<T> : TreeModel where T : class
 	{
 		readonly bool _MultiSelect;
 		readonly List<FilterableRoot<T>> _Filters = new List<FilterableRoot<T>>();
@@ -33,13 +33,18 @@ namespace Dravidor.Core.Tools
 		bool _RebuildPending;
 		T _LastSelected;
 
+		public TreeControl()
+			: this(false)
+		{
+		}
+
 		/// <param name="multiSelect">The view may select several nodes at once.</param>
-		public ObservableTree(bool multiSelect)
+		public TreeControl(bool multiSelect)
 			: this(new ChildCollection<T>(), multiSelect)
 		{
 		}
 
-		ObservableTree(ChildCollection<T> roots, bool multiSelect)
+		TreeControl(ChildCollection<T> roots, bool multiSelect)
 			: base(new LiveRoots(roots))
 		{
 			_MultiSelect = multiSelect;
@@ -178,10 +183,19 @@ namespace Dravidor.Core.Tools
 				return;
 			}
 			_RebuildPending = false;
+			RunThrottled();
+		}
+
+		/// <summary>Lays the tree out again now; a derived tree may hold this back while changes come quickly.</summary>
+		protected virtual void RunThrottled()
+		{
 			foreach (var member in Walk(Nodes).OfType<ObservableTreeMember>())
 				member.Tree = this;
 			Rebuild();
 		}
+
+		/// <summary>The first node, depth first, that has no children: the first message of a tree of grouped messages.</summary>
+		public T GetFirstMessage() => Walk(Nodes).OfType<T>().FirstOrDefault(n => !(n is TreeNode tn && tn.HasChildren));
 
 		static IEnumerable<object> Walk(IEnumerable<T> nodes)
 		{
@@ -196,10 +210,10 @@ namespace Dravidor.Core.Tools
 
 		sealed class DeferScope : IDisposable
 		{
-			ObservableTree<T> _Tree;
+			TreeControl<T> _Tree;
 			readonly bool _SkipRefresh;
 
-			public DeferScope(ObservableTree<T> tree, bool skipRefresh)
+			public DeferScope(TreeControl<T> tree, bool skipRefresh)
 			{
 				_Tree = tree;
 				_SkipRefresh = skipRefresh;
@@ -226,6 +240,15 @@ namespace Dravidor.Core.Tools
 			public IEnumerator<TreeNode> GetEnumerator() => _Roots.OfType<TreeNode>().GetEnumerator();
 
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+		}
+	}
+
+	/// <summary>The tree model that the tool windows make with `new ObservableTree&lt;T&gt;(multiSelect)`.</summary>
+	public class ObservableTree<T> : TreeControl<T> where T : class
+	{
+		public ObservableTree(bool multiSelect)
+			: base(multiSelect)
+		{
 		}
 	}
 }
