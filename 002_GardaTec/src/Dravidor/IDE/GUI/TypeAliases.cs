@@ -7,3 +7,4 @@ global using DynamicFileListManager = Dravidor.IDE.Framework.Auxiliary.RecentWor
 global using ProjectsRecentWorkspaceList = Dravidor.IDE.Framework.Auxiliary.RecentWorkspaceList;
 global using BreakpointInvalidationReason = DravidorDevTools.Debugging.RefreshFlags;
 global using TokenColorPalette = ITokenColors;
+global using ICloseRequestable = IWindowCloseNotifier;

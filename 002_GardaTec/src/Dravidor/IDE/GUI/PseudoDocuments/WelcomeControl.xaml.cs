@@ -30,6 +30,13 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
         public partial class ViewModel : NotifyPropertyChangedImpl
         {
+            public enum ViewMode
+            {
+                NoWorkspace,
+                EmptyWorkspace,
+                HasProjects
+            }
+
             public ThemeManager Themes => _IDE.themeManager;
             public ILayoutSelector KeyboardLayouts => _IDE.core.KeyboardLayoutManager;
 

@@ -234,7 +234,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 }
             }
 
-            public bool TryHandleKey(KeyInfo shortcut)
+            public bool TryHandleKey(KeyRoutingInfo.KeyInfo shortcut)
             {
                 var menuProvider = Tree.SelectedNode?.Model?.MenuProvider;
                 if (menuProvider == null)

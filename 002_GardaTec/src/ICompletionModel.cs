@@ -1,0 +1,43 @@
+using System;
+using DravidorDevTools.Editor.Coordinates;
+
+/// <summary>
+/// The model of a completion popup shown over an editor: the editor passes it the caret moves,
+/// typed characters and navigation keys while the popup is open, and closes the popup when it asks
+/// to.
+/// </summary>
+public interface ICompletionModel : IDisposable
+{
+	/// <summary>The popup's view.</summary>
+	object Control { get; }
+
+	event Action CloseRequested;
+
+	void OnCaretMoved(SourceCoordinates caret);
+
+	InterceptResult OnCharacterIntercepted(char ch);
+
+	/// <summary>True when the popup used the key (moving the selection, committing).</summary>
+	bool OnCompletionKeyIntercepted(CompletionKey key);
+
+	void CommitSelection();
+
+	void RefilterCollection();
+}
+
+/// <summary>
+/// Asks an editor to show a completion popup at a position of its text.
+/// </summary>
+public class CompletionPopupRequest
+{
+	public CompletionPopupRequest(ICompletionModel model, SourceCoordinates anchor)
+	{
+		Model = model;
+		Anchor = anchor;
+	}
+
+	public ICompletionModel Model { get; }
+
+	/// <summary>Where the completed text starts; the popup opens below it.</summary>
+	public SourceCoordinates Anchor { get; }
+}
