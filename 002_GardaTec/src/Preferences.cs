@@ -116,7 +116,7 @@ public class PreferenceStore<T> : PreferenceHolder<T> where T : class, new()
 /// The preferences of one scope (the user's, a workspace's), kept in a folder with one XML file
 /// per preferences class. Each class gets one store, created on first use.
 /// </summary>
-public class PreferenceProvider
+public class PreferenceProvider : IPreferencesEngine
 {
 	readonly string _Directory;
 	readonly Dictionary<Type, object> _Stores = new Dictionary<Type, object>();

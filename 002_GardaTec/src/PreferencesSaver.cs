@@ -10,7 +10,7 @@ public class PreferencesSaver
 	public PreferencesSaver(IPreferencesEngine engine)
 	{
 		// The engine must be a PreferenceProvider, or the cast throws.
-		store = ((PreferenceProvider)engine).GetStore<AIEditingPreferences>();
+		store = ((PreferenceProvider)engine).GetPreferences<AIEditingPreferences>();
 	}
 
 	public void SaveIfDirty()

@@ -614,9 +614,9 @@ public class RecordingSession2 : ITracepointSink
 
         public int Index => _index;
 
-        public DebugInfo.DebugMethodInfo Value => ReadSchema().vvx();
+        public DebugInfo.DebugMethodInfo Thread => ReadSchema().vvx();
 
-        public EventReader Details => ReadSchema().ot52();
+        public EventReader Scope => ReadSchema().ot52();
 
         public VariableNode(onj1.Tracepoint2 layout, int index, DocumentRegistryBase registry, TraceReaderFactory eventData, DocumentPathResolver pathResolver, UiDispatcher dispatcher)
         {
@@ -628,7 +628,7 @@ public class RecordingSession2 : ITracepointSink
             _index = index;
         }
 
-        public string GetTitle(TypeInfo type)
+        public string FormatTypeName(TypeInfo type)
         {
             return null;
         }

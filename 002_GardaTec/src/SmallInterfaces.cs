@@ -1,0 +1,56 @@
+using DravidorDevTools.Documents;
+
+/// <summary>An entry of an action list (a menu of commands, links of a terminal line); the views show and invoke it.</summary>
+public interface EditAction
+{
+}
+
+/// <summary>A search over the code model whose results a results window shows.</summary>
+public interface ISearchSession
+{
+}
+
+/// <summary>A span of a document that the editor highlights (a search match, a changed region, an underline).</summary>
+public interface IHighlightMarker
+{
+}
+
+/// <summary>A file system that documents are opened from: the disk, or the files inside a trace.</summary>
+public interface FileSystemBase : IFileSystemService
+{
+}
+
+/// <summary>The preferences of a scope, one store for each preferences class.</summary>
+public interface IPreferencesEngine
+{
+	PreferenceStore<T> GetPreferences<T>() where T : class, new();
+}
+
+/// <summary>A factory of documents that are not files, registered for the whole IDE under its ID.</summary>
+public interface DocumentFactoryBase
+{
+	string FactoryID { get; }
+}
+
+/// <summary>The window of a document that is not a file, with the document it shows.</summary>
+public interface ProjectDocument
+{
+	IDocument VirtualDocument { get; }
+}
+
+/// <summary>The state of a thread as a recorded event or the current stop shows it.</summary>
+public interface IThreadView
+{
+	/// <summary>The index of the recorded event; -1 for the current stop.</summary>
+	int Index { get; }
+	DebugInfo.DebugMethodInfo Thread { get; }
+	EventReader Scope { get; }
+	/// <summary>The name of a type as the recorded event shows it, or null to use the type's own.</summary>
+	string FormatTypeName(TypeInfo type);
+}
+
+/// <summary>Creates the sessions of the hosts that builds and debug sessions run on.</summary>
+public interface IBuildOptions
+{
+	IRemoteHostSession CreateSession(RemoteHostSettings settings);
+}
