@@ -96,11 +96,35 @@ public static class DebugInfo
 
 		public SequencePointGroup[] vge2 => Threads;
 		public int s1c1 => SelectedThreadIndex;
+		public int CurrentThreadIndex => SelectedThreadIndex;
 
 		/// <summary>
 		/// True when the snapshot holds at least one thread with frames.
 		/// </summary>
 		public bool l6v2() => Threads?.Any(t => t.Frames?.Length > 0) == true;
+		public bool IsAvailable() => l6v2();
+
+		/// <summary>
+		/// A hash of the threads and frames, equal for two snapshots of the same stacks.
+		/// </summary>
+		public int ComputeContentHash()
+		{
+			var hash = new HashCode();
+			hash.Add(SelectedThreadIndex);
+			foreach (var thread in Threads ?? Array.Empty<SequencePointGroup>())
+			{
+				hash.Add(thread.ThreadId);
+				hash.Add(thread.Name);
+				foreach (var frame in thread.Frames ?? Array.Empty<FrameRecord>())
+				{
+					hash.Add(frame.FileIndex);
+					hash.Add(frame.LineIndex);
+					hash.Add(frame.FunctionName);
+					hash.Add(frame.Arguments);
+				}
+			}
+			return hash.ToHashCode();
+		}
 
 		public void Write(DebugInfoWriter writer, ExpressionEntry[] entries)
 		{

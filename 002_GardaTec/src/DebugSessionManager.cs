@@ -8,6 +8,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using Dravidor.IDE.Framework.Debugging;
+using SourceLocationInfo = ExpressionPath;
 
 #pragma warning disable SA1306
 

@@ -65,20 +65,21 @@ public enum NodeFlag
 
 /// <summary>
 /// The commands that the fallback documents (missing source, disassembly, exception without
-/// context) offer while the debugger is stopped.
+/// context) offer while the debugger is stopped. The second names are the ones some pages use for
+/// the same commands.
 /// </summary>
 public enum SessionCommand
 {
 	Continue,
-	ContinueDebugging,
 	Stop,
-	StopDebugging,
 	GoToCaller,
-	ViewCallerFrame,
 	ShowDisassembly,
-	ViewDisassembly,
 	ViewSessionLog,
-	ViewFullDebugSessionSummary,
+	ContinueDebugging = Continue,
+	StopDebugging = Stop,
+	ViewCallerFrame = GoToCaller,
+	ViewDisassembly = ShowDisassembly,
+	ViewFullDebugSessionSummary = ViewSessionLog,
 }
 
 /// <summary>

@@ -1,0 +1,77 @@
+using System;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// A frame of the call stack as the debugger's views show it. The Get/Set forms and Select are
+/// the views' call forms for the frame's own members.
+/// </summary>
+public interface DebugFrame
+{
+	string DisplayName { get; }
+	DebuggerSourceLocation SourceLocation { get; }
+	/// <summary>What is loaded for the frame.</summary>
+	FrameFlags Flags { get; set; }
+	IFrameDetails Details { get; }
+	event EventHandler RegistersChanged;
+	bool IsSameFrame(DebugFrame other);
+	/// <summary>Makes the frame the current one and shows its location.</summary>
+	void Activate(FrameActivationKind kind = FrameActivationKind.Automatic);
+
+	string GetText() => DisplayName;
+	DebuggerSourceLocation GetLocation() => SourceLocation;
+	bool IsSameScope(DebugFrame other) => IsSameFrame(other);
+	FrameFlags GetDetailFlags() => Flags;
+	void SetDetailFlags(FrameFlags flags) => Flags = flags;
+	FrameFlags GetFlags() => Flags;
+	void SetFlags(FrameFlags flags) => Flags = flags;
+	void Select(FrameActivationKind kind) => Activate(kind);
+
+	event EventHandler CPURegistersLoaded
+	{
+		add => RegistersChanged += value;
+		remove => RegistersChanged -= value;
+	}
+}
+
+/// <summary>
+/// The debug engine's handle of a thread.
+/// </summary>
+public interface IThread
+{
+	bool IsSameAs(IThread other);
+}
+
+/// <summary>
+/// Reads and writes the memory of the debugged program.
+/// </summary>
+public interface IMemoryReader
+{
+	IDeferredResult<IMemoryResult> ReadMemory(AddressExpression address, int size, ReadOptions options);
+	IDeferredResult<int> WriteMemory(AddressExpression address, byte[] data, ReadOptions options);
+}
+
+/// <summary>
+/// Memory read from the debugged program: where it was asked for, where it was found, and the
+/// bytes.
+/// </summary>
+public interface IMemoryResult
+{
+	AddressExpression GetRequest();
+	AddressInfo GetAddress();
+	byte[] GetData();
+
+	byte[] GetRawData() => GetData();
+	byte[] GetBytes() => GetData();
+}
+
+/// <summary>
+/// Resolves addresses of the debugged program, or of a recorded trace.
+/// </summary>
+public interface DebuggerEvaluator
+{
+	IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address, bool includeAll = false);
+	/// <summary>The size of a pointer on the target, in bytes; null when not known.</summary>
+	int? GetPointerSize();
+
+	IDeferredResult<AddressInfo> l81(AddressExpression address, bool includeAll) => ResolveAddress(address, includeAll);
+}

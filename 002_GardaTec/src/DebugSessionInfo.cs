@@ -1,0 +1,41 @@
+using System;
+using Dravidor.Core;
+
+/// <summary>
+/// What is known about a debug session that ended: a summary (why it ended, the error that ended
+/// it) and the logs the debug engine kept. The session summary document shows it.
+/// </summary>
+public class DebugSessionInfo
+{
+	readonly SimpleNamedLog[] _Logs;
+
+	public DebugSessionInfo(string summary, SimpleNamedLog[] logs)
+	{
+		DebugSessionSummaryText = summary;
+		_Logs = logs ?? Array.Empty<SimpleNamedLog>();
+	}
+
+	/// <summary>
+	/// A session that ended with an error, without logs.
+	/// </summary>
+	public DebugSessionInfo(Exception error) : this("The debug session ended with an error:" + Environment.NewLine + error, null)
+	{
+		Error = error;
+	}
+
+	public string DebugSessionSummaryText { get; }
+	public Exception Error { get; }
+
+	public SimpleNamedLog[] GetLogs() => _Logs;
+}
+
+/// <summary>
+/// The status of an evaluation that a recorded session tracks: its text and, once stored, the
+/// number of the event that holds its result.
+/// </summary>
+public interface DebugEventArgs
+{
+	string Text { get; }
+	int GetResult();
+	void SetText(string text);
+}

@@ -1,0 +1,48 @@
+using System;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// The debugger as the memory, disassembly and tracepoint views use it. The Get*, Add* and
+/// Remove* methods are those views' call forms for the session's own members.
+/// </summary>
+public interface DebuggerSession
+{
+	IMemoryReader RegisterProvider { get; }
+	DebuggerUI Navigator { get; }
+	DebuggerService[] Frames { get; }
+	IDebugSessionHandle CurrentTarget { get; }
+	event EventHandler<DisassemblyStateArgs> ExecutionStateChanged;
+
+	IMemoryReader GetReader() => RegisterProvider;
+	DebuggerUI GetDebuggerGUI() => Navigator;
+	DebuggerUI zs5() => Navigator;
+	DebuggerService[] GetServices() => Frames;
+	IDebugSessionHandle GetActiveTarget() => CurrentTarget;
+	void AddStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;
+	void RemoveStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
+}
+
+/// <summary>
+/// Starts, stops and steers a debug session.
+/// </summary>
+public interface IDebugSessionController
+{
+	bool IsActive { get; }
+	void StopSession(Action onStopped = null);
+	void RestartSession();
+	void BreakNow();
+	void ResumeSession(DebugResumeKind kind, bool? atDebugBreak = null);
+}
+
+/// <summary>
+/// A model of a page shown in place of source code while the debugger is stopped; its buttons
+/// run session commands and debugger window commands through it.
+/// </summary>
+public interface ICommandTarget
+{
+	void ExecuteAction(SessionCommand command);
+	void ForwardMessage(DebuggerGuiCommand command);
+
+	void RunSessionCommand(SessionCommand command) => ExecuteAction(command);
+	void RunDebuggerGuiCommand(DebuggerGuiCommand command) => ForwardMessage(command);
+}

@@ -1,0 +1,108 @@
+using Dravidor.Core.BinaryFiles;
+
+namespace DravidorDevTools.Debugging
+{
+	/// <summary>
+	/// How the call stack window loads and shows frames.
+	/// </summary>
+	[PreferencePage("Debugger\\Call Stack")]
+	public class CallStackPreferences
+	{
+		/// <summary>Frames of threads other than the current one are marked in the editor too.</summary>
+		public bool HighlightInactiveFrames = true;
+		/// <summary>The stack is not reloaded at each stop while this is set.</summary>
+		public bool SuspendUpdates;
+	}
+
+	[PreferencePage("Debugger\\Disassembly")]
+	public class DisassemblyViewPreferences
+	{
+		/// <summary>Disassembly opens by itself when the program stops where there is no source.</summary>
+		public bool ShowAutomatically = true;
+		/// <summary>How many bytes around the current instruction are searched for register references.</summary>
+		public int RegisterSearchDistance = 64;
+	}
+
+	/// <summary>
+	/// The debugger settings that belong to one workspace.
+	/// </summary>
+	public class WorkspaceLevelDebugPreferences
+	{
+		[NestedSettings]
+		public RegisterSetPreferences CPURegisters = new RegisterSetPreferences();
+
+		[NestedSettings]
+		public StackFramePreferences StackFrames = new StackFramePreferences();
+
+		public class RegisterSetPreferences
+		{
+			/// <summary>The optional register sets that the registers window shows.</summary>
+			public string[] EnabledOptionalSets;
+		}
+
+		public class StackFramePreferences
+		{
+			/// <summary>How many frames are loaded at a time while the stack is unwound.</summary>
+			public int IncrementalBatchSize = 20;
+			/// <summary>No more frames than this are loaded for one thread.</summary>
+			public int TotalFrameLimit = 1000;
+		}
+	}
+
+	/// <summary>
+	/// How the watch, locals and tooltip views show expressions.
+	/// </summary>
+	[PreferencePage("Debugger\\Expressions")]
+	public class DebuggerExpressionPreferences
+	{
+		/// <summary>Values are shown with their extended form (all digits, every element).</summary>
+		public bool UseExtendedFormat;
+	}
+
+	/// <summary>
+	/// How values are turned into text, in the normal and in the extended form.
+	/// </summary>
+	[PreferencePage("Debugger\\Value Formatting")]
+	public class DebuggerExpressionSettings
+	{
+		public int MaximumArrayElements = 100;
+		public int MaximumStringLength = 256;
+		public int ExtendedMaximumArrayElements = 10000;
+		public int ExtendedMaximumStringLength = 65536;
+		/// <summary>A .NET format string for integers, such as "x8"; null for the default.</summary>
+		public string NumberFormat;
+
+		public PortableValueFormattingOptions GetEffectiveFormattingOptions(bool useExtendedFormat)
+		{
+			if (useExtendedFormat)
+				return new PortableValueFormattingOptions(ExtendedMaximumArrayElements, ExtendedMaximumStringLength, NumberFormat, true);
+			return new PortableValueFormattingOptions(MaximumArrayElements, MaximumStringLength, NumberFormat, false);
+		}
+	}
+
+	[PreferencePage("Debugger\\Graphs")]
+	public class DebuggerGraphPreferences
+	{
+		/// <summary>The IDs of the range functions (min, max, average...) shown for graph selections.</summary>
+		public string[] EnabledRangeFunctions;
+		/// <summary>The width, in seconds, of the window that follows the newest values; 0 shows everything.</summary>
+		public double TrailingWindowSize;
+	}
+
+	[PreferencePage("Debugger\\Live Watch")]
+	public class LiveWatchPreferences
+	{
+		/// <summary>Values recorded before the program reached its entry point are dropped.</summary>
+		public bool ClearValuesBeforeEntryPoint = true;
+	}
+
+	[PreferencePage("Debugger\\Threads")]
+	public class ThreadViewPreferences
+	{
+	}
+
+	[PreferencePage("Debugger\\Tracepoints")]
+	public class TracepointPreferences
+	{
+	}
+}
