@@ -189,7 +189,7 @@ internal class TerminalIntegration : IEditorHost
 		return session;
 	}
 
-	public void VisitDocuments(CommandSet commands, Action<CommandResult> callback)
+	public void VisitDocuments(CommandSet commands, Action<LineRange> callback)
 	{
 		if (commands == null)
 			return;

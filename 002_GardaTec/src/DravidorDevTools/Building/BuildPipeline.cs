@@ -132,3 +132,15 @@ namespace DravidorDevTools.Building
 		void Cancel();
 	}
 }
+
+namespace DravidorDevTools.Building
+{
+	/// <summary>The icon of a source of build messages in the error list.</summary>
+	public enum ErrorSourceIcon
+	{
+		Build,
+		BuildSource,
+		QuickCheck,
+		BuildAndQuickCheck,
+	}
+}
