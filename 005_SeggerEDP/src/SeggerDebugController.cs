@@ -7,7 +7,7 @@ namespace SeggerEDP
 	/// The J-Link debug method, as the IDE loads it: it creates the settings panel, names the
 	/// settings type and hands out the instruction tracer of a running J-Link GDB server.
 	/// </summary>
-	public class SeggerDebugController : ICustomSettingsTypeProvider
+	public partial class SeggerDebugController : ICustomSettingsTypeProvider
 	{
 		public Type[] SettingsObjectTypes => new[] { typeof(SeggerDebugSettings) };
 
