@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations;
+using Dravidor.ObjectSystem.Keyboard;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+using Xunit;
+
+namespace Dravidor.Tests
+{
+    public class EditorTests
+    {
+        static EditorDocument CreateDocument(string text, bool readOnly = false)
+        {
+            var doc = new EditorDocument(null, new DocumentOptions(null), false, null, null);
+            doc.InsertText(new SourceCoordinates(0, 0), text);
+            doc.SetReadOnly(readOnly);
+            return doc;
+        }
+
+        static (Window window, AdvancedEditorPresenter editor) Show(EditorDocument doc, int height = 200)
+        {
+            var editor = new AdvancedEditorPresenter(doc, AdvancedEditorPresenter.AdvancedEditorPresenterFlags.None);
+            var window = new Window { Width = 400, Height = height, Content = editor };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            return (window, editor);
+        }
+
+        class Link : IClickableCodeAnnotationLink
+        {
+            public IUniversalCodeAnnotationElement[] Elements { get; set; } = Array.Empty<IUniversalCodeAnnotationElement>();
+            public List<PortableKeyModifiers> Clicks { get; } = new List<PortableKeyModifiers>();
+            public void HandleClick(PortableKeyModifiers modifiers) => Clicks.Add(modifiers);
+        }
+
+        class TextElement : ITextBasedCodeAnnotationElement
+        {
+            public TextElement(string text) => Text = text;
+            public string Text { get; }
+        }
+
+        class NoControls : IControlFactory
+        {
+            public Control CreateControl(ControlQuery query) => null;
+        }
+
+        [AvaloniaFact]
+        public void LineNumberBarNumbersTheVisibleLines()
+        {
+            var (_, editor) = Show(CreateDocument("alpha\nbeta\ngamma"));
+            var numbers = editor.GetVisualDescendants().OfType<GlyphRunElement>().Select(e => e.Text).ToArray();
+            Assert.Equal(new[] { "1", "2", "3" }, numbers);
+        }
+
+        [AvaloniaFact]
+        public void TypingGoesInAtTheCaretUnlessTheDocumentIsReadOnly()
+        {
+            var doc = CreateDocument("ac");
+            var (window, editor) = Show(doc);
+            editor.Focus();
+            doc.GetController().SetCaretPosition(new SourceCoordinates(0, 1), LineRevealMode.None);
+            window.KeyTextInput("b");
+            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Assert.Equal("ab\nc", doc.GetText());
+            Assert.Equal(new SourceCoordinates(1, 0), doc.GetController().CaretPosition);
+
+            window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+            Assert.Equal("abc", doc.GetText());
+
+            doc.SetReadOnly(true);
+            window.KeyTextInput("x");
+            Assert.Equal("abc", doc.GetText());
+        }
+
+        [AvaloniaFact]
+        public void MovingTheCaretToTheEndWithBottomRevealScrollsTheLastLineIntoView()
+        {
+            var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 200).Select(i => "line " + i)));
+            var (_, editor) = Show(doc);
+            Assert.Equal(0, editor.FirstVisibleLine);
+
+            doc.GetController().SetCaretPosition(new SourceCoordinates(int.MaxValue, 0), LineRevealMode.Bottom);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(new SourceCoordinates(199, 0), doc.GetController().CaretPosition);
+            Assert.True(editor.FirstVisibleLine > 150);
+            var numbers = editor.GetVisualDescendants().OfType<GlyphRunElement>().Select(e => e.Text).ToArray();
+            Assert.Contains("200", numbers);
+            Assert.DoesNotContain("1", numbers);
+        }
+
+        [AvaloniaFact]
+        public void CodeAnnotationLabelAboveALineRunsTheClickedLink()
+        {
+            var doc = CreateDocument("int a;\nint b;\nint c;");
+            var link = new Link { Elements = new IUniversalCodeAnnotationElement[] { new TextElement("3 references") } };
+            doc.AttachAnnotation(1, new DataTag(link));
+            var (_, editor) = Show(doc);
+            editor.AddCustomElementSource(new CodeAnnotationLabel.ElementSource(new NoControls()));
+            Dispatcher.UIThread.RunJobs();
+
+            var label = editor.GetVisualDescendants().OfType<CodeAnnotationLabel>().Single();
+            var lineHeight = editor.GlyphFactory.LineHeight;
+            // The label takes a band of its own between line 1 and line 2.
+            Assert.Equal(lineHeight, label.Bounds.Top, 0);
+
+            var button = label.GetVisualDescendants().OfType<Button>()
+                .Single(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "3 references"));
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Single(link.Clicks);
+
+            // With the tag gone, the next layout drops the label.
+            doc.DetachAnnotation(1, doc.GetLine(1).GetAnnotations(false).Single());
+            Dispatcher.UIThread.RunJobs();
+            Assert.Empty(editor.GetVisualDescendants().OfType<CodeAnnotationLabel>());
+        }
+
+        [AvaloniaFact]
+        public void TokensOfTheBackendColourTheirSpans()
+        {
+            var doc = CreateDocument("key = value");
+            doc.SetBackend(new KeywordBackend("key"));
+            var tokens = doc.GetTokens(doc.GetLine(0));
+            Assert.Equal(new[] { (0, 3) }, tokens.Select(t => (t.Start, t.Length)).ToArray());
+            Assert.Equal("keyword", tokens[0].Type.Group);
+        }
+
+        class KeywordBackend : IEditorBackend, ITokenizer
+        {
+            readonly string _Keyword;
+            readonly TokenType _Type = TokenTypeMapper.MakeGroup("keyword");
+            public KeywordBackend(string keyword) => _Keyword = keyword;
+            public ITokenizer Tokenizer => this;
+            public TokenizationRequest CreateTokenizationRequestTemplate() => null;
+            public SourceRange GetWordExtents(SourceCoordinates coords, WordSearchFlags flags) => SourceRange.Invalid;
+            public SmartIndentResult<Replacement> HandleSmartIndentation(SourceCoordinates insertionPoint, string insertedText, EditingParameters editingParameters) => default;
+            public IEnumerable<TokenSpan> TokenizeLine(TokenizationRequest request, ref TokenizationState stateStorage)
+            {
+                int i = request.TextLine.IndexOf(_Keyword, StringComparison.Ordinal);
+                return i < 0 ? null : new[] { new TokenSpan(_Type, i, _Keyword.Length, request.TextLine) };
+            }
+        }
+    }
+
+    public class TextDocumentTests
+    {
+        [Fact]
+        public void EditsAtIntMaxValueAppendAndEachEditSeesTheTextOfTheOnesBefore()
+        {
+            var doc = new TextDocument(null);
+            var end = SourceRange.MakeEmpty(new SourceCoordinates(int.MaxValue, int.MaxValue));
+            doc.ApplyEdits(null, new[] { new TextEdit(end, "one\n"), new TextEdit(end, "two\n") });
+            Assert.Equal("one\ntwo\n", doc.GetText());
+            Assert.Equal(3, doc.LineCount);
+        }
+
+        [Fact]
+        public void AReplacementOverSeveralLinesKeepsTheLinesOutsideIt()
+        {
+            var doc = new TextDocument(null);
+            doc.InsertText(default, "a\nb\nc\nd");
+            var first = doc.GetLine(0);
+            var last = doc.GetLine(3);
+            doc.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(1, 0), new SourceCoordinates(2, 1)), "X\nY\nZ") });
+            Assert.Equal("a\nX\nY\nZ\nd", doc.GetText());
+            Assert.Same(first, doc.GetLine(0));
+            Assert.Same(last, doc.GetLine(4));
+            Assert.Equal(4, last.Index);
+        }
+
+        [Fact]
+        public void TextWithCrLfDecidesTheLineEndingAndIndentationConvertsBothWays()
+        {
+            var doc = new TextDocument(null);
+            doc.InsertText(default, "if\r\n        x\r\n    y");
+            Assert.Equal("\r\n", doc.LineEnding);
+            Assert.Equal("if\r\n        x\r\n    y", doc.GetText());
+
+            doc.ConvertIndentation(true, 4);
+            Assert.Equal(new[] { "if", "\t\tx", "\ty" }, doc.Lines.Select(l => l.Text).ToArray());
+            Assert.True(doc.DetectIndentationWithTabs());
+
+            doc.ConvertIndentation(false, 2);
+            Assert.Equal(new[] { "if", "    x", "  y" }, doc.Lines.Select(l => l.Text).ToArray());
+            Assert.Throws<ArgumentException>(() => doc.SetLineEnding("\r"));
+        }
+    }
+}
