@@ -517,7 +517,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            _Modifiers = ToPortable(e.KeyModifiers);
+            _Modifiers = KeyConverter.ToPortableModifiers(e.KeyModifiers);
             base.OnKeyDown(e);
             if (e.Handled)
                 return;
@@ -532,7 +532,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         protected override void OnKeyUp(KeyEventArgs e)
         {
-            _Modifiers = ToPortable(e.KeyModifiers);
+            _Modifiers = KeyConverter.ToPortableModifiers(e.KeyModifiers);
             base.OnKeyUp(e);
         }
 
@@ -545,7 +545,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)
         {
-            _Modifiers = ToPortable(e.KeyModifiers);
+            _Modifiers = KeyConverter.ToPortableModifiers(e.KeyModifiers);
             base.OnPointerPressed(e);
         }
 
@@ -556,20 +556,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 return;
             ScrollToLine(_FirstLine - Math.Sign(e.Delta.Y) * WheelLines);
             e.Handled = true;
-        }
-
-        internal static PortableKeyModifiers ToPortable(KeyModifiers modifiers)
-        {
-            var result = PortableKeyModifiers.None;
-            if ((modifiers & KeyModifiers.Alt) != 0)
-                result |= PortableKeyModifiers.Alt;
-            if ((modifiers & KeyModifiers.Control) != 0)
-                result |= PortableKeyModifiers.Control;
-            if ((modifiers & KeyModifiers.Shift) != 0)
-                result |= PortableKeyModifiers.Shift;
-            if ((modifiers & KeyModifiers.Meta) != 0)
-                result |= PortableKeyModifiers.Meta;
-            return result;
         }
 
         internal double HorizontalScrollOffset => _HorizontalOffset;

@@ -113,7 +113,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 				e.Handled = true;
 			}
 			else if (e.ClickCount == 1 && IsSingleClickEditable)
-				new AvaloniaDispatcher().BeginInvoke(BeginDelayedEdit, DispatcherPriorityValue.Background);
+				new AvaloniaDispatcher().Async(BeginDelayedEdit, DispatcherPriorityValue.Background);
 		}
 
 		void BeginDelayedEdit()
@@ -143,7 +143,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			if (LabelForeground is Enum brushName)
 			{
 				var host = AppHost.FindHost(this, false);
-				var brush = host?.Themes?.TryGetBrush(brushName);
+				var brush = host?.Themes?.GetBrush2(brushName);
 				if(brush != null)
 				{
 					Controller.LabelForeground = brush;
