@@ -8,3 +8,5 @@ global using ProjectsRecentWorkspaceList = Dravidor.IDE.Framework.Auxiliary.Rece
 global using BreakpointInvalidationReason = DravidorDevTools.Debugging.RefreshFlags;
 global using TokenColorPalette = ITokenColors;
 global using ICloseRequestable = IWindowCloseNotifier;
+global using ScrollBarOverlay = IScrollMarkerSource;
+global using LineStatusMarginBar = DiffStatusMargin;

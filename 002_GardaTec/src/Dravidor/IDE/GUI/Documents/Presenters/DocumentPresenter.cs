@@ -422,7 +422,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// Any previous bar attachment is disposed before a new one is made, so at most one
         /// provider's bars are attached. A null provider just removes them.
         /// </summary>
-        private void OnContextChanged(IContextHost host, IBarProvider provider)
+        private void OnContextChanged(IContextHost host, ContextOwner provider)
         {
             DisposeHelper.Dispose(ref _BarAttachment);
             if (provider != null)
@@ -447,7 +447,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 _Editor.ShowArgumentHint(editArgs.Result);
         }
 
-        public IDocumentLayout ProjectReference => _Host.Layout;
+        public IEditorLayout ProjectReference => _Host.Layout;
 
         private void CopyFullPath()
         {
@@ -726,7 +726,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public EditorDocument5 Navigation => _Pane;
 
-            public IEditorSurface Theme => _Presenter._Editor;
+            public ekn Theme => _Presenter._Editor;
 
             public IActivatable Toolbar => _Presenter;
 
@@ -836,7 +836,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         public class DocumentPresenterFactory : IPresenterFactory<IDockableDocumentHost>
         {
             public readonly MainController workbench;
-            public readonly UnderlineStyleSet<CommonUnderlineType> underlineStyles;
+            public readonly MruBrushDispenser<CommonUnderlineType> underlineStyles;
 
             public DocumentPresenterFactory(MainController controller)
             {
