@@ -10,3 +10,6 @@ global using TokenColorPalette = ITokenColors;
 global using ICloseRequestable = IWindowCloseNotifier;
 global using ScrollBarOverlay = IScrollMarkerSource;
 global using LineStatusMarginBar = DiffStatusMargin;
+global using HyperGridSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
+global using ICodeAnnotationContent = IClickHandler;
+global using SymbolLookupRequest = TestCase;

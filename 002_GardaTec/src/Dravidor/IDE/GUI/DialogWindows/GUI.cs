@@ -139,6 +139,21 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 	/// <summary>
 	/// Display-ready texts for one breakpoint row; only IsEnabled is writable from the view.
 	/// </summary>
+	/// <summary>
+	/// A row of the breakpoints window that stands for a breakpoint.
+	/// </summary>
+	public interface IPortableBreakpoint
+	{
+		void GoToLocation();
+	}
+
+	/// <summary>
+	/// A row of the breakpoints window that stands for one place a breakpoint was bound to.
+	/// </summary>
+	public interface IPortableBreakpointLocation
+	{
+	}
+
 	public interface IBreakpointNodeBase
 	{
 		bool IsEnabled { get; set; }

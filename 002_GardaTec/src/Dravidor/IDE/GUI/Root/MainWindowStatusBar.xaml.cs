@@ -44,15 +44,15 @@ namespace Dravidor.IDE.GUI.Root
             }
         }
 
-        public StatusBarController Controller
+        public StatusBarModel Controller
         {
-            get { return (StatusBarController)GetValue(ControllerProperty); }
+            get { return (StatusBarModel)GetValue(ControllerProperty); }
             set { SetValue(ControllerProperty, value); }
         }
 
 
         public static readonly DependencyProperty ControllerProperty =
-            DependencyProperty.Register("Controller", typeof(StatusBarController), typeof(MainWindowStatusBar));
+            DependencyProperty.Register("Controller", typeof(StatusBarModel), typeof(MainWindowStatusBar));
 
         protected override Size MeasureOverride(Size constraint)
         {
@@ -70,7 +70,7 @@ namespace Dravidor.IDE.GUI.Root
                 // The theme subscription follows the controller: any old one is disposed, and a
                 // new one is made only for a non-null controller.
                 DisposeHelper.Dispose(ref _ThemeHandle);
-                if (e.NewValue is StatusBarController)
+                if (e.NewValue is StatusBarModel)
                     _ThemeHandle = this.MonitorTheme<StatusBarTheme>(theme =>
                     {
                         _Theme = theme;

@@ -6,6 +6,7 @@ using Dravidor.Core.Tools;
 using Dravidor.IDE.Interfaces.GUI;
 using Dravidor.ObjectSystem;
 using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Parsing.SemanticOutline;
 
 namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 {
