@@ -26,6 +26,7 @@ public class PromptViewModel : ToolWindowModelBase
 	readonly DocumentPath _PromptPath;
 	PollingTimer _RecompletionTimer;
 	ICompletionPopupHost _CompletionHost;
+	PromptCompletionPopup.ModelImpl _CompletionPopup;
 	DateTime _LastTextChange;
 	int _CurrentCompletionIteration;
 	ReferenceResolveJob _CurrentlyProcessedRequest;
@@ -57,7 +58,7 @@ public class PromptViewModel : ToolWindowModelBase
 		prompt.AttachBackend(new PromptEditorHooks(this));
 		_Prompt = prompt;
 
-		PromptDocument.GetDocumentModel().GetChangeNotifier().Subscribe(new TypedEventHandler<DocumentModel, DocumentChangedEventArgs>(OnPromptChanged), EventDeliveryPriority.Background);
+		PromptDocument.GetDocumentModel().GetChangeNotifier().Subscribe(new TypedEventHandler<DocumentModel, DocumentChangeEventArgs>(OnPromptChanged), EventDeliveryPriority.Background);
 		_EditSession = PromptDocument.CreateEditSession();
 		PromptDocument.RegisterBackend(new PromptTagLineHandler(this));
 
@@ -103,7 +104,7 @@ public class PromptViewModel : ToolWindowModelBase
 		_CurrentlyProcessedRequest = new ReferenceResolveJob(this, _CurrentCompletionIteration);
 	}
 
-	private void OnPromptChanged(DocumentModel sender, DocumentChangedEventArgs e)
+	private void OnPromptChanged(DocumentModel sender, DocumentChangeEventArgs e)
 	{
 		// Every change bumps the iteration, which is how a finished job knows it is out of date.
 		_CurrentCompletionIteration++;
@@ -215,7 +216,7 @@ public class PromptViewModel : ToolWindowModelBase
 		set
 		{
 			_PromptAccumulator.ReplaceAll(value);
-			RaisePropertyChanged("Prompt");
+			OnPropertyChanged("Prompt");
 		}
 	}
 
@@ -255,11 +256,11 @@ public class PromptViewModel : ToolWindowModelBase
 		else
 			ExpandedPromptAlternatives = null;
 		Prompt = prompt;
-		RaisePropertyChanged(nameof(IsPlanningMode));
+		OnPropertyChanged(nameof(IsPlanningMode));
 	}
 
-	public SplitButtonOptionList ExpandedPromptAlternatives { get => _ExpandedPromptAlternatives; set { _ExpandedPromptAlternatives = value; RaisePropertyChanged(nameof(ExpandedPromptAlternatives)); } }
-	public ActionableErrorSet[] AllErrorSets { get => _AllErrorSets; set { _AllErrorSets = value; RaisePropertyChanged(nameof(AllErrorSets)); } }
+	public SplitButtonOptionList ExpandedPromptAlternatives { get => _ExpandedPromptAlternatives; set { _ExpandedPromptAlternatives = value; OnPropertyChanged(nameof(ExpandedPromptAlternatives)); } }
+	public ActionableErrorSet[] AllErrorSets { get => _AllErrorSets; set { _AllErrorSets = value; OnPropertyChanged(nameof(AllErrorSets)); } }
 	public ActionableErrorSet SelectedErrorSet { get => _SelectedErrorSet; set => SelectErrorSet(value, true); }
 
 	public void SelectErrorSet(ActionableErrorSet value, bool updateSessionSaveState)
@@ -269,8 +270,8 @@ public class PromptViewModel : ToolWindowModelBase
 		// A new selection resets the known error count until SetIncludedErrorCount is called
 		// again.
 		_ErrorSetsToIncludeInContext = -1;
-		RaisePropertyChanged(nameof(SelectedErrorSet));
-		RaisePropertyChanged(nameof(IncludedErrorSummary));
+		OnPropertyChanged(nameof(SelectedErrorSet));
+		OnPropertyChanged(nameof(IncludedErrorSummary));
 		// Only a real change made by the user is saved; the stable display path is stored as the
 		// preferred error source for later sessions.
 		if (updateSessionSaveState && changed)
@@ -283,7 +284,7 @@ public class PromptViewModel : ToolWindowModelBase
 		}
 	}
 
-	public bool ReusedErrorFixingPrompt { get => _ReusedErrorFixingPrompt; private set { _ReusedErrorFixingPrompt = value; RaisePropertyChanged(nameof(ReusedErrorFixingPrompt)); } }
+	public bool ReusedErrorFixingPrompt { get => _ReusedErrorFixingPrompt; private set { _ReusedErrorFixingPrompt = value; OnPropertyChanged(nameof(ReusedErrorFixingPrompt)); } }
 
 	public string IncludedErrorSummary
 	{
@@ -340,7 +341,7 @@ public class PromptViewModel : ToolWindowModelBase
 	internal void SetIncludedErrorCount(int errorsToInclude)
 	{
 		_ErrorSetsToIncludeInContext = errorsToInclude;
-		RaisePropertyChanged(nameof(IncludedErrorSummary));
+		OnPropertyChanged(nameof(IncludedErrorSummary));
 	}
 
 	public void ClearPrompt()
@@ -369,7 +370,7 @@ public class PromptViewModel : ToolWindowModelBase
 		}
 	}
 
-	public StatusReport ModalReplyStatus { get => _ModalReplyStatus; private set { _ModalReplyStatus = value; RaisePropertyChanged(nameof(ModalReplyStatus)); } }
+	public StatusReport ModalReplyStatus { get => _ModalReplyStatus; private set { _ModalReplyStatus = value; OnPropertyChanged(nameof(ModalReplyStatus)); } }
 
 	internal void SetModalResponseStatus(SavedAISession.PostprocessingResults.IDEControlSummary.ModalResponseToUser r)
 	{

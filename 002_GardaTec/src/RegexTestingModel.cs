@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using DravidorDevTools.Editor.Coordinates;
 
 public partial class RegexTestingModel : NotifyPropertyChangedImpl
 {
@@ -132,7 +133,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         e.New?.Node.ApplyMatch(e.New?.Match);
     }
 
-    private void OnBufferChanged(DocumentModel sender, DocumentChangedEventArgs e)
+    private void OnBufferChanged(DocumentModel sender, DocumentChangeEventArgs e)
     {
         // Only edits not made by this model count as user edits; changes applied through
         // UserAuthor are skipped.
@@ -303,6 +304,8 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
     {
     }
 
+    RegexTestingToolWindow.ModelImpl _ToolWindow;
+
     public void BindToolWindow()
     {
         _ToolWindow = (RegexTestingToolWindow.ModelImpl)_Engine.IdeHost.GetToolWindow<AIToolWindowType>(AIToolWindowType.RegexTesting, FeatureFlags.Enabled);
@@ -332,6 +335,15 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         string[] _TestLines;
 
         public abstract RegularExpressionSheet.Item ToSheetItem();
+
+        /// <summary>
+        /// Brings the group mappings of every rule at or below this node up to date.
+        /// </summary>
+        internal virtual void UpdateMappingsRecursively()
+        {
+            foreach (var child in GetChildren())
+                child.UpdateMappingsRecursively();
+        }
 
         public RegexTreeNode Parent { get => _Parent;
             internal set => _Parent = value;
@@ -521,6 +533,12 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
                 _ErrorMessage = value;
                 OnPropertyChanged(nameof(ErrorMessage));
             }
+        }
+
+        internal override void UpdateMappingsRecursively()
+        {
+            UpdateMappings();
+            base.UpdateMappingsRecursively();
         }
 
         private void UpdateMappings()
@@ -779,7 +797,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         public ShortlistedModelWrapper[] Models { get => _Models; set { _Models = value; OnPropertyChanged(nameof(Models)); } }
 
         IRunningTask _task;
-        public bool IsTaskRunning => _task?.IsRunning ?? false;
+        public bool IsTaskRunning => _task != null && !_task.IsCompleted;
 
         string _AIInstructions;
         public string AIInstructions
@@ -817,6 +835,36 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         internal void CancelTask()
         {
             _task?.Cancel();
+        }
+
+        /// <summary>
+        /// Asks the selected model for a regular expression for the selected rule: a new one built
+        /// from the test lines, or the rule's expression changed as the instructions say. The
+        /// result becomes a new step of the rule's history.
+        /// </summary>
+        public void StartGeneration()
+        {
+            var node = SelectedNode ?? throw new Exception("Please select a regular expression first");
+            var setup = SelectedModel?.setup ?? throw new Exception("Please select an AI model");
+            var lines = _parent._Buffer.GetContents(false).Where(l => !string.IsNullOrEmpty(l)).ToArray();
+            var instructions = AIInstructions;
+            var rule = node.ToRule();
+            _task?.Cancel();
+            _task = _parent._Engine.Services.RunBackgroundTaskWithInvokedCompleter<RegexGenerator.CompiledPattern>(context =>
+            {
+                using (var generator = new RegexGenerator(node.schema, lines, _parent._Engine, setup, instructions))
+                {
+                    if (string.IsNullOrEmpty(rule.RegularExpression))
+                        return generator.BuildRegex(context, generator.AnalyzeLines(context));
+                    return generator.UpdateRegex(context, rule);
+                }
+            }, (context, result, error) =>
+            {
+                if (error == null)
+                    node.ApplyStep(result);
+                RefreshTaskStatus();
+            });
+            RefreshTaskStatus();
         }
 
         public void StepSelectedNode(bool backward)

@@ -73,6 +73,7 @@ namespace DravidorDevTools.RegularExpressions
 		[XmlAttribute]
 		public string ID;
 		public string Title;
+		public string Description;
 		public Field[] Fields;
 
 		public class Field

@@ -49,7 +49,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.StartAIEdit();
+				Model.AIEditModel.StartGeneration();
 			}
 			catch (Exception ex)
 			{
@@ -68,7 +68,7 @@ namespace ObroVex.GUI.RegexEditor
 				// here.
 				if (nk.HasModifier(PortableKeyModifiers.Control) && nk.Key == PortableKeyCode.Enter)
 				{
-					Model.AIEditModel.StartAIEdit();
+					Model.AIEditModel.StartGeneration();
 				}
 			}
 			catch (Exception ex)
@@ -82,7 +82,7 @@ namespace ObroVex.GUI.RegexEditor
 			try
 			{
 				// true steps back in the AI edit history, false forward.
-				Model.AIEditModel.GoBackOrForward(true);
+				Model.AIEditModel.StepSelectedNode(true);
 			}
 			catch (Exception ex)
 			{
@@ -94,7 +94,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.GoBackOrForward(false);
+				Model.AIEditModel.StepSelectedNode(false);
 			}
 			catch (Exception ex)
 			{
@@ -118,7 +118,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.StopGenerating();
+				Model.AIEditModel.CancelTask();
 			}
 			catch (Exception ex)
 			{

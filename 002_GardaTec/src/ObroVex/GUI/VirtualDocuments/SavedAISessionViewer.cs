@@ -27,7 +27,7 @@ namespace ObroVex.GUI.VirtualDocuments
 
 		private void HyperTreeGridBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			edtLog.FocusOnTextArea();
+			edtLog.Focus();
 		}
 
 		// ==========================================
@@ -132,7 +132,7 @@ namespace ObroVex.GUI.VirtualDocuments
 											snippetName = string.IsNullOrEmpty(lang) ? "Code Snippet" : lang;
 										}
 
-										var artType = type == AIRelatedLineType.UserInput ? AIArtifactType.UserCode : AIArtifactType.AICode;
+										var artType = type == AIRelatedLineType.UserInput ? AIArtifactType.OutgoingSnippet : AIArtifactType.IncomingSnippet;
 										_currentCodeNode = new ArtifactNode(this, snippetName, currentLineIndex, artType);
 										GetChildren().Add(_currentCodeNode);
 										_insideCode = true;
@@ -334,6 +334,8 @@ namespace ObroVex.GUI.VirtualDocuments
 			public override AIArtifactType ArtifactType => Type;
 			public override string Size => _Size;
 
+			string _Size;
+
 			public ArtifactNode(SavedStepNode step, string name, int startingLineIndex, AIArtifactType type) : base(name)
 			{
 				// Empty until SetCalculatedSize runs; tool-call nodes never get a size.
@@ -356,6 +358,8 @@ namespace ObroVex.GUI.VirtualDocuments
 
 		internal partial class SessionBackend : DocumentBackendBase, ILexer, IDocumentBackend
 		{
+			readonly ChunkSource _UserToken, _ModelToken, _ToolToken, _ReasoningToken, _ErrorToken;
+
 			public List<AIRelatedLine> CurrentLines { get; set; }
 			public ILexer Tokenizer => this;
 
@@ -399,6 +403,8 @@ namespace ObroVex.GUI.VirtualDocuments
 			{
 				public SessionTokenTypeWrapper(AIRelatedLineType type) { Type = type; }
 
+				public readonly AIRelatedLineType Type;
+
 				public TokenFlags Flags => TokenFlags.None;
 
 				public object RawValueForColorMapping => Type;
@@ -428,6 +434,10 @@ namespace ObroVex.GUI.VirtualDocuments
 			public ITokenColors TokenColors { get; }
 			public ObservableTree<SavedSessionNodeBase> Tree { get; }
 			public EditorDocument5 SessionDocument { get; }
+
+			readonly TextBuffer _RawDocument;
+			readonly SessionBackend _Backend;
+			SavedStepNode _ShownStep;
 
 			public SessionModel(string title, SavedAISession session, ITokenColors colors)
 			{
@@ -481,6 +491,8 @@ namespace ObroVex.GUI.VirtualDocuments
 				}
 			}
 		}
+
+		static readonly Regex _SnippetNameRegex;
 
 		static SavedAISessionViewer()
 		{
