@@ -198,7 +198,7 @@ public class ModelServerConnection : IDisposable
 
     public ChatResult SendChat(string modelName, ChatMessageBase[] inputMessages, TaskContext progress, Action<ChatChunk> chunkReporter)
     {
-        using (progress?.RegisterCancellationCallback(Close, false))
+        using (progress?.wh(Close, false))
         {
             var msb = new MemoryStream();
             var bw = new BinaryWriter(msb);
