@@ -19,7 +19,7 @@ internal class EvaluationModelServiceDriver : IChatServiceDriver, LocalDriverInf
     public string ApiKeyUrl => null;
 
     public ChatCompletionServiceDriverFlags Flags => ChatCompletionServiceDriverFlags.None;
-    public IChatCompletionClient CreateClient(ChatClientContext a_Context, ChatCompletionServiceParameters a_Params) => new EvaluationModelClient(this, a_Context, a_Params, AcquireConnection());
+    public IChatCompletionClient CreateClient(ChatClientContext a_Context, ChatCompletionServiceParameters a_Params) => new GenericLLMClient(this, a_Context, a_Params, AcquireConnection());
 
     LinkedList<ModelServerConnection> m_ActiveSessions = new LinkedList<ModelServerConnection>();
 
