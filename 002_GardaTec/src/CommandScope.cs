@@ -27,7 +27,7 @@ internal class CommandScope : NodeOptions
         this.name = name;
     }
 
-    public zfc1 Context => manager;
+    public IInteractionRoot Context => manager;
 
     public System.Collections.Generic.IEnumerable<global::CommandBinding> EnumerateTargets(bool includeSubBindings)
     {
@@ -41,7 +41,7 @@ internal class CommandScope : NodeOptions
 
     public lgj1 Register(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
     {
-        var bindings = manager.Host.lsd2(node, target);
+        var bindings = manager.Host.CollectTargets(node, target);
         var t = new TargetRegistration(this, node, target, flags, bindings);
         registrations.Add(t);
         // Resetting to -1 forces the next lookup to rebuild the key map, because -1 never equals a
@@ -77,14 +77,14 @@ internal class CommandScope : NodeOptions
                 // The Alternative modifier marks a secondary invocation. Such keys exist only for
                 // commands whose options set a0d.
                 var IsSecondary = ((key.f8t2 & PortableKeyModifiers.Alternative) != 0);
-                var inst = t.registration.Command.vf4().ze2(new CommandContextInfo(t.registration.Command, t.fallbackTarget));
+                var inst = t.registration.Command.GetRunner().CreateContext(new CommandContextInfo(t.registration.Command, t.fallbackTarget));
                 try
                 {
                     t.command.Invoke(t.target, inst, IsSecondary);
                 }
                 catch (Exception ex)
                 {
-                    manager.Host.kbb(ex);
+                    manager.Host.ReportError(ex);
                 }
 
                 return true;
@@ -96,7 +96,7 @@ internal class CommandScope : NodeOptions
 
     private bool IsCommandEnabled(CommandBinding binding)
     {
-        EnumFlagTracker.ICondition condition = binding.command.options.d6j1;
+        EnumFlagTracker.ICondition condition = binding.command.options.ConditionMask;
         return condition == null || condition.IsSatisfied;
     }
 
@@ -106,16 +106,16 @@ internal class CommandScope : NodeOptions
     /// </summary>
     private void UpdateKeyMap()
     {
-        if (cachedVersion != manager.Host.hu01)
+        if (cachedVersion != manager.Host.Version)
         {
-            cachedVersion = manager.Host.hu01;
+            cachedVersion = manager.Host.Version;
             bindingsByKey.Clear();
             keysByObject.Clear();
             foreach (var t in registrations)
             {
                 foreach (var node in t.Nodes)
                 {
-                    foreach (var command in node.entry.x4d1)
+                    foreach (var command in node.entry.Commands)
                     {
                         var k = command.Status;
                         // Commands without a usable primary key get no binding, even when a
@@ -126,7 +126,7 @@ internal class CommandScope : NodeOptions
 
                     foreach (var subBinding in node.GetSubBindings())
                     {
-                        foreach (var command in subBinding.entry.x4d1)
+                        foreach (var command in subBinding.entry.Commands)
                         {
                             var k = command.Status;
                             if (k.Primary.zns2())
@@ -151,9 +151,9 @@ internal class CommandScope : NodeOptions
         bindingsByKey.GetOrInsertNew(key).Add(binding);
         // These commands are also reachable through the same key with the Alternative modifier
         // added.
-        if (binding.command.options.a0d)
+        if (binding.command.options.TakesShift)
             bindingsByKey.GetOrInsertNew(key.e952(PortableKeyModifiers.Alternative)).Add(binding);
-        var objectFromCommandContext = binding.command.options.nmq1;
+        var objectFromCommandContext = binding.command.options.LookupTag;
         if (objectFromCommandContext != null)
             keysByObject[objectFromCommandContext] = key;
     }

@@ -27,11 +27,76 @@ public static class ErrorReporter
 	/// <summary>
 	/// Logs an exception that the source recovered from, with what it was doing.
 	/// </summary>
-	public static void ReportException(object source, Exception exception, string message)
+	public static void ReportException(object source, Exception exception, string message = null)
 	{
 		var node = NodeOf(source);
-		ShellOf(node)?.LogError(node, message, exception, ErrorCategory.General);
+		ShellOf(node)?.LogError(node, message ?? exception?.Message, exception, ErrorCategory.General);
+	}
+
+	/// <summary>Shows an exception of a user action to the user, through the shell of the source.</summary>
+	public static void ShowError(object source, Exception exception)
+	{
+		ShellOf(NodeOf(source))?.ReportException(exception);
 	}
 
 	public static SystematicScope CreateChild(SystematicScope parent, string name) => parent.AddChild(name);
+
+	/// <summary>
+	/// Registers the commands of a target in the command scope of the node (the nearest one up
+	/// the tree), so that their key bindings reach them. Disposing the result takes them out;
+	/// null when the node is in no command scope.
+	/// </summary>
+	public static lgj1 RegisterCommandTarget(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
+	{
+		for (var n = node; n != null; n = n.GetParent())
+			if (n is CommandNode cn && cn.Owner is CommandScope scope)
+				return scope.Register(node, target, flags);
+		return null;
+	}
+
+	/// <summary>The context that the commands of the source's node are invoked with when code (not a key or a menu) runs them.</summary>
+	public static CommandContext2 CreateContext(object source)
+	{
+		var node = NodeOf(source);
+		return node?.GetRunner()?.CreateContext(new CommandContextInfo(node, null));
+	}
+
+	/// <summary>A logger whose messages are the source's status reports, tagged with a value of T.</summary>
+	public static ChangeListener<T> CreateLogger<T>(object source, T kind) where T : Enum => new SourceLogger<T>(source);
+
+	/// <summary>Times an operation until the result is disposed, and logs how long it took when timing is enabled.</summary>
+	public static IDisposable vp02(object source, ToggleSetting timing, string operation) => new OperationTimer(source, timing, operation);
+
+	sealed class SourceLogger<T> : ChangeListener<T> where T : Enum
+	{
+		readonly object _Source;
+
+		public SourceLogger(object source) => _Source = source;
+
+		public void Log(T kind, string message) => ReportStatus(_Source, kind, message, LogFlags.None);
+	}
+
+	sealed class OperationTimer : IDisposable
+	{
+		readonly object _Source;
+		readonly ToggleSetting _Timing;
+		readonly string _Operation;
+		readonly System.Diagnostics.Stopwatch _Watch = System.Diagnostics.Stopwatch.StartNew();
+
+		public OperationTimer(object source, ToggleSetting timing, string operation)
+		{
+			_Source = source;
+			_Timing = timing;
+			_Operation = operation;
+		}
+
+		public void Dispose()
+		{
+			if (_Timing == ToggleSetting.Enabled && _Watch.IsRunning)
+			{
+				_Watch.Stop();
+				ReportStatus(_Source, _Timing, $"{_Operation}: {_Watch.ElapsedMilliseconds} msec", LogFlags.None);
+			}
+		}
+	}
 }

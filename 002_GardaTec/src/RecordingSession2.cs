@@ -312,7 +312,7 @@ public class RecordingSession2 : ITracepointSink
         }
         // Exceptions while recording are swallowed so one bad tracepoint does not stop the batch
         // from returning.
-        _recordingTask?.yx7(delegate
+        _recordingTask?.Enqueue(delegate
         {
             try
             {

@@ -54,3 +54,14 @@ public interface IBuildOptions
 {
 	IRemoteHostSession CreateSession(RemoteHostSettings settings);
 }
+
+/// <summary>A source of geometry for a graph series: the renderer factories a series view draws with.</summary>
+public interface IGeometrySource
+{
+}
+
+/// <summary>An overlay shown over an editor (a search panel, a list of watched expressions) that can ask its host to close it.</summary>
+public interface IClosableOverlay
+{
+	event ChangeEventHandler<IClosableOverlay> RequestingClose;
+}

@@ -177,3 +177,17 @@ namespace Dravidor.ObjectSystem
 		public static T GetObject(CommandContext2 context) => (context as ITargetContext)?.Target as T ?? (context as IObjectContextBase)?.Object as T;
 	}
 }
+
+/// <summary>A command target registered in a command scope; disposing it takes the target out.</summary>
+public interface lgj1 : IDisposable
+{
+	bool HasFlag2(Dravidor.ObjectSystem.CommandFlags flag);
+}
+
+/// <summary>The handling of a command scope's keys by one object at a time; disposing it ends it.</summary>
+public interface svs1 : IDisposable
+{
+	/// <summary>Runs the command bound to the key; false when no enabled command has it.</summary>
+	bool TryExecute(Dravidor.ObjectSystem.ICommandArgs key);
+	string Description { get; }
+}

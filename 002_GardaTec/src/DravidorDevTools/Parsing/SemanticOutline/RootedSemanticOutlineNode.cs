@@ -251,14 +251,4 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 
 		public override string ToString() => Path.FileName + "(" + (Location.Line + 1) + "): " + Text;
 	}
-
-	/// <summary>A set of errors from one source (a build, a parser, a console) that can be attached to an AI request.</summary>
-	public interface ActionableErrorSet
-	{
-		bool HasErrors();
-		ActionableReference[] GetReferences();
-		string GetDescription();
-		/// <summary>A path that names the set the same way across sessions, to choose it again.</summary>
-		string GetStableDisplayPath();
-	}
 }
