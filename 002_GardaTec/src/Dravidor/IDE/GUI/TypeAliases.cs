@@ -13,3 +13,4 @@ global using LineStatusMarginBar = DiffStatusMargin;
 global using HyperGridSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 global using ICodeAnnotationContent = IClickHandler;
 global using SymbolLookupRequest = TestCase;
+global using EditButtonClickArgs = SplitButtonActionEventArgs;

@@ -1,7 +1,6 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.IDE.GUI.Documents;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Abstractions;
@@ -39,7 +38,7 @@ namespace Dravidor.IDE.GUI.Documents
 			}
 			catch (Exception ex)
 			{
-				this.ReportError(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -208,7 +207,7 @@ namespace Dravidor.IDE.GUI.Documents
 				get { return PortableDirection.Left; }
 			}
 
-			public System.Windows.FrameworkElement Control
+			public Control Control
 			{
 				get { return Bar; }
 			}

@@ -788,7 +788,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public IDisposable AttachToElement(object element, bool placeFirst)
             {
-                if (element is FrameworkElement frameworkElement)
+                if (element is Avalonia.Controls.Control frameworkElement)
                 {
                     var bar = new HostedElementBar(frameworkElement);
                     // The placeFirst argument is always overridden, so hosted bars are always
@@ -814,14 +814,14 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             private class HostedElementBar : IEditorBar
             {
-                readonly FrameworkElement _Control;
+                readonly Avalonia.Controls.Control _Control;
 
-                public HostedElementBar(FrameworkElement control)
+                public HostedElementBar(Avalonia.Controls.Control control)
                 {
                     _Control = control;
                 }
 
-                public FrameworkElement Control => _Control;
+                public Avalonia.Controls.Control Control => _Control;
 
                 public PortableDirection Edge => default(PortableDirection);
 
