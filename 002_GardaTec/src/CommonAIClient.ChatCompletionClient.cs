@@ -210,7 +210,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 						// A path ending in "[]" sends the value as a one-element array under the
 						// trimmed path. For example, "stop[]" with "x" gives "stop": ["x"].
 						if (entry.JSONPath?.EndsWith("[]") == true) //OpenAI 'stop' is an array
-							object1.TrySetByPath(entry.JSONPath.TrimEnd('[', ']'), new List(new SingleItemCollection<JSONObject>(new JSONObject.String { Value = val })));
+							object1.TrySetByPath(entry.JSONPath.TrimEnd('[', ']'), new List(new SingleItemCollection2<JSONObject>(new JSONObject.String { Value = val })));
 						else
 							object1.TrySetByPath(entry.JSONPath, val);
 					}
@@ -292,7 +292,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 							sb.Append(s.Value);
 							source.Write(s.Value, 0);
 
-							if (TimeHelper.v6n2(lastProgressReported, 500))
+							if (TimeHelper.WasTimeoutExceeded(lastProgressReported, 500))
 							{
 								source.Owner?.xf(new StatusReport(string.Format("{0} ({1} chunks received)...", initialStatus, chunkCount), -1));
 								// The timer is reset only after a report is sent.
@@ -545,7 +545,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 
 			// Cost is added rather than assigned, so cost reported in several chunks sums. It may
 			// arrive as a Float or an Int.
-			if (dictionary.TryLookupByPath("cost") is Float f1 && f1.Value is { } d)
+			if (dictionary.TryLookupByPath("cost") is JSONObject.Double f1 && f1.Value is { } d)
 				runSummary.TotalCost += d;
 			else if (dictionary.TryLookupByPath("cost") is Int i1 && i1.Value is { } l1)
 				runSummary.TotalCost += l1;
