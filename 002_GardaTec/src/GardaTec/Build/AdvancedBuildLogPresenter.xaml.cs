@@ -5,11 +5,11 @@ using System.Threading;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using GardaTec.Build;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Input;
+using Avalonia.Media;
 using GardaTec.QML;
 using Dravidor.GUI.Portable.Abstractions;
 using DravidorDevTools.Parsing.BuildLog;
@@ -22,8 +22,7 @@ using GardaTec.GUI.Editor;
 using DravidorDevTools.Editor.Tagging.Scrollbar;
 using DravidorDevTools.Editor.Interfaces;
 using DravidorDevTools.Editor;
-using System.Windows.Threading;
-using System.Windows.Media.TextFormatting;
+using Avalonia.Threading;
 
 namespace GardaTec.Build
 {
@@ -32,29 +31,36 @@ namespace GardaTec.Build
     /// </summary>
     public partial class AdvancedBuildLogPresenter : UserControl
     {
+        public static readonly StyledProperty<bool> ShowTimingBarProperty;
+        public static readonly StyledProperty<BuildLogDocument> DocumentProperty;
+        public static readonly StyledProperty<TokenColorPalette> TokenColorsProperty;
+        readonly ErrorReporter3 _GUIServiceLocator;
+        readonly IDisposable _ThemeHandle;
+        TimingBar _TimingBar;
+
         static AdvancedBuildLogPresenter()
         {
-            ShowTimingBarProperty = DependencyPropertyBuilder<bool>.Register<AdvancedBuildLogPresenter>("ShowTimingBar", false, PropertyFlags.None);
-            DocumentProperty = DependencyPropertyBuilder<BuildLogDocument>.Register<AdvancedBuildLogPresenter>("Document", null, PropertyFlags.None);
-            TokenColorsProperty = DependencyPropertyBuilder<TokenColorPalette>.Register<AdvancedBuildLogPresenter>("TokenColors", null, PropertyFlags.None);
+            ShowTimingBarProperty = AvaloniaProperty.Register<AdvancedBuildLogPresenter, bool>("ShowTimingBar", false);
+            DocumentProperty = AvaloniaProperty.Register<AdvancedBuildLogPresenter, BuildLogDocument>("Document", null);
+            TokenColorsProperty = AvaloniaProperty.Register<AdvancedBuildLogPresenter, TokenColorPalette>("TokenColors", null);
         }
 
         public bool ShowTimingBar
         {
-            get => ShowTimingBarProperty.GetValue(this);
-            set => ShowTimingBarProperty.SetValue(this, value);
+            get => GetValue(ShowTimingBarProperty);
+            set => SetValue(ShowTimingBarProperty, value);
         }
 
         public BuildLogDocument Document
         {
-            get => DocumentProperty.GetValue(this);
-            set => DocumentProperty.SetValue(this, value);
+            get => GetValue(DocumentProperty);
+            set => SetValue(DocumentProperty, value);
         }
 
         public TokenColorPalette TokenColors
         {
-            get => TokenColorsProperty.GetValue(this);
-            set => TokenColorsProperty.SetValue(this, value);
+            get => GetValue(TokenColorsProperty);
+            set => SetValue(TokenColorsProperty, value);
         }
 
         public ModelImpl Model { get; }
@@ -82,17 +88,17 @@ namespace GardaTec.Build
             });
 
             _ThemeHandle = KeyboardHelper.MonitorThemeResource<BuildLogViewerTheme>(this, b => Model.ApplyTheme(b));
-            this.ContextMenuOpening += (_, __) => Model.UpdateMenuVisibility();
+            this.ContextMenu.Opening += (_, __) => Model.UpdateMenuVisibility();
         }
 
         public event EventHandler<KeyRoutingInfo> PreviewPortableKeyboardEvent { add { this.txtEditor.PreviewPortableKeyboardEvent += value; } remove { this.txtEditor.PreviewPortableKeyboardEvent -= value; } }
 
         public event EventHandler<ToolEventArgs> ProcessUserRequest;
 
-        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-            if (((PropertyChangeFilter)DocumentProperty).Matches(e.Property))
+            if (e.Property == DocumentProperty)
             {
                 // Each search by the document's searcher repaints the editor so hit highlights
                 // update.
@@ -128,7 +134,7 @@ namespace GardaTec.Build
                 if (e.NewValue is SolidColorBrush)
                     Model.ResetColors();
             }
-            else if (((PropertyChangeFilter)ShowTimingBarProperty).Matches(e.Property))
+            else if (e.Property == ShowTimingBarProperty)
             {
                 bool newValue;
                 // A new value that is not a bool, such as null, is ignored and leaves the bar as
@@ -210,17 +216,17 @@ namespace GardaTec.Build
                 ErrorReporter2.ReportError(this, ex);
             }
         }
-        public void ApplyTheme(Brush background, Brush foreground, Typeface font, double size)
+        public void ApplyTheme(IBrush background, IBrush foreground, Typeface? font, double size)
         {
             this.txtEditor.Foreground = foreground;
             this.txtEditor.Background = background;
             this.Model.EditorBackground = background;
             if (font != null)
             {
-                txtEditor.FontFamily = font.FontFamily;
-                txtEditor.FontStyle = font.Style;
-                txtEditor.FontWeight = font.Weight;
-                txtEditor.FontStretch = font.Stretch;
+                txtEditor.FontFamily = font.Value.FontFamily;
+                txtEditor.FontStyle = font.Value.Style;
+                txtEditor.FontWeight = font.Value.Weight;
+                txtEditor.FontStretch = font.Value.Stretch;
                 txtEditor.FontSize = this.FontSize;
             }
         }
@@ -258,6 +264,14 @@ namespace GardaTec.Build
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, ILineDecorator, IDocumentVisibilityListener
         {
+            readonly AdvancedBuildLogPresenter _Control;
+            BuildLogDocument _Document;
+            bool _IsVisible;
+            IBrush[] _ErrorBackgrounds, _WarningBackgrounds;
+            IBrush _ActiveErrorBackground, _ActiveWarningBackground;
+            BuildLogViewerTheme _LastKnownTheme;
+            IBrush _EditorBackground;
+
             public ModelImpl(AdvancedBuildLogPresenter window)
             {
                 _Control = window;
@@ -310,7 +324,7 @@ namespace GardaTec.Build
                 }
             }
 
-            public Brush Foreground => _Control.Foreground;
+            public IBrush Foreground => _Control.Foreground;
 
             public void GoToLocation(SourceLocation target) => _Control.ProcessUserRequest?.Invoke(_Control, new ToolEventArgs.ItemEventArgs(target));
 
@@ -348,7 +362,7 @@ namespace GardaTec.Build
                     _Document.SetNotificationReceiver(isVisible ? this : null);
             }
 
-            public Brush EditorBackground
+            public IBrush EditorBackground
             {
                 get { return _EditorBackground; }
                 set
@@ -371,16 +385,16 @@ namespace GardaTec.Build
                 if(_LastKnownTheme!=null)
                 {
                     _ActiveErrorBackground = _LastKnownTheme.ActiveErrorBackground;
-                    _ErrorBackgrounds = new Brush[] { _LastKnownTheme.EvenErrorBackground, _LastKnownTheme.OddErrorBackground };
+                    _ErrorBackgrounds = new IBrush[] { _LastKnownTheme.EvenErrorBackground, _LastKnownTheme.OddErrorBackground };
                     _ActiveWarningBackground = _LastKnownTheme.ActiveWarningBackground;
-                    _WarningBackgrounds = new Brush[] { _LastKnownTheme.EvenWarningBackground, _LastKnownTheme.OddWarningBackground };
+                    _WarningBackgrounds = new IBrush[] { _LastKnownTheme.EvenWarningBackground, _LastKnownTheme.OddWarningBackground };
                     return;
                 }
                 _ActiveErrorBackground = MakeThemedBrush(background, 0, 0.6, 0.6);
-                _ErrorBackgrounds = new Brush[2] { MakeThemedBrush(background, 0, 0.2, 0.2), MakeThemedBrush(background, 0, 0.3, 0.3) };
+                _ErrorBackgrounds = new IBrush[2] { MakeThemedBrush(background, 0, 0.2, 0.2), MakeThemedBrush(background, 0, 0.3, 0.3) };
 
                 _ActiveWarningBackground = MakeThemedBrush(background, 38.0 / 250.0, 0.6, 0.6);
-                _WarningBackgrounds = new Brush[2] { MakeThemedBrush(background, 38.0 / 250.0, 0.2, 0.2), MakeThemedBrush(background, 38.0 / 250.0, 0.3, 0.3) };
+                _WarningBackgrounds = new IBrush[2] { MakeThemedBrush(background, 38.0 / 250.0, 0.2, 0.2), MakeThemedBrush(background, 38.0 / 250.0, 0.3, 0.3) };
             }
 
             /// <summary>
@@ -396,7 +410,7 @@ namespace GardaTec.Build
                     return new SolidColorBrush(ColorMath.FromHSV(hue, sat2, ColorMath.GetBrightness(background)));
             }
 
-            public Brush GetBackgroundBrush(LogLineInfo logData)
+            public IBrush GetBackgroundBrush(LogLineInfo logData)
             {
                 // Brushes are built lazily on first use and again after ResetColors. This only
                 // works when the editor background is a SolidColorBrush; with any other brush no
@@ -455,6 +469,8 @@ namespace GardaTec.Build
         }
         partial class SearchResultHighlighter : ICustomElementSource
         {
+            readonly AdvancedBuildLogPresenter _Presenter;
+
             public SearchResultHighlighter(AdvancedBuildLogPresenter presenter)
             {
                 _Presenter = presenter;
@@ -467,6 +483,10 @@ namespace GardaTec.Build
 
             partial class LayoutPass : ILayoutPass, IDisposable
             {
+                readonly ITextSearcher _Searcher;
+                readonly VisualThemingEngine _ThemingEngine;
+                readonly ILayoutContext _Ctx;
+
                 public LayoutPass(SearchResultHighlighter parent, AdvancedBuildLogPresenter presenter, ILayoutContext info)
                 {
                     _Searcher = presenter.Document?.TryGetSearcher();
@@ -487,7 +507,7 @@ namespace GardaTec.Build
                     int index = knownLine.GetLineIndex();
                     if (_Searcher.TryGetLineHighlights(index, out var tmpHighlights))
                     {
-                        Brush selectionBrush = null;
+                        IBrush selectionBrush = null;
 
                         foreach (var highlight in tmpHighlights.EnsureNotNull())
                         {
@@ -534,6 +554,8 @@ namespace GardaTec.Build
 
         partial class BackgroundHighlighter : ICustomElementSource
         {
+            readonly AdvancedBuildLogPresenter _Window;
+
             public BackgroundHighlighter(AdvancedBuildLogPresenter presenter)
             {
                 _Window = presenter;
@@ -546,6 +568,12 @@ namespace GardaTec.Build
 
             partial class LayoutPass : ILayoutPass, IDisposable
             {
+                readonly BackgroundHighlighter _Highlighter;
+                readonly AdvancedBuildLogPresenter _Presenter;
+                readonly BuildLogDocument _Document;
+                readonly ILayoutContext _Ctx;
+                readonly bool _Colorize;
+
                 public LayoutPass(BackgroundHighlighter highlighter, AdvancedBuildLogPresenter presenter, ILayoutContext info)
                 {
                     _Highlighter = highlighter;
@@ -595,8 +623,27 @@ namespace GardaTec.Build
 
         public record struct TimingBlock(double Top, double Bottom, TimingBlockType Type, string Text);
 
+        public interface IDocumentWithTimingBlocks
+        {
+            TimingBlock[] ComputeTimingBlocks(RenderedLine[] renderedLines);
+        }
+
+        public enum TimingBlockType
+        {
+            Fast,
+            Medium,
+            Slow,
+        }
+
         partial class TimingBar : PortableSimpleControl, IEditorBar, IBarLayout
         {
+            const string MaxWidthLabel = "99.9 s";
+            readonly AdvancedBuildLogPresenter _Presenter;
+            readonly IBrush _FastBrush, _MediumBrush, _SlowBrush;
+            TimingBlock[] _TimingBlocks;
+            double _LineHeight;
+            int _DesiredWidth;
+
             public TimingBar(AdvancedBuildLogPresenter presenter)
             {
                 _Presenter = presenter;
@@ -606,7 +653,7 @@ namespace GardaTec.Build
                 _SlowBrush = Brushes.DarkRed;
             }
 
-            public FrameworkElement Control => this;
+            public Control Control => this;
 
             public PortableDirection Edge => PortableDirection.Left;
 
@@ -655,7 +702,7 @@ namespace GardaTec.Build
                     // The 3-pixel bar ends 2 pixels from the right edge: at width 51 it spans x =
                     // 46 to 49.
                     var right = width - 2 - 3;
-                    Brush bgBrush;
+                    IBrush bgBrush;
                     switch (block.Type)
                     {
                         case TimingBlockType.Fast:

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
 using Dravidor;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
@@ -26,19 +28,22 @@ namespace GardaTec.Build
 
 		public BuildMessageViewModel Collection
 		{
-			get => CollectionProperty.GetValue(this);
-			set => CollectionProperty.SetValue(this, value);
+			get => GetValue(CollectionProperty);
+			set => SetValue(CollectionProperty, value);
 		}
-		public FontFamily CodeFont { get => CodeFontProperty.GetValue(this); set => CodeFontProperty.SetValue(this, value); }
-		public bool ShowEntityColumn { get => ShowEntityColumnProperty.GetValue(this); set => ShowEntityColumnProperty.SetValue(this, value); }
+		public FontFamily CodeFont { get => GetValue(CodeFontProperty); set => SetValue(CodeFontProperty, value); }
+		public bool ShowEntityColumn { get => GetValue(ShowEntityColumnProperty); set => SetValue(ShowEntityColumnProperty, value); }
 
-		static DependencyPropertyEx<BuildMessageViewModel> CollectionProperty = DependencyPropertyBuilder<BuildMessageViewModel>.Create<BuildMessageListControl>("Collection", null, PropertyFlags.None);
-		static DependencyPropertyEx<FontFamily> CodeFontProperty = DependencyPropertyBuilder<FontFamily>.Create<BuildMessageListControl>("CodeFont", null, PropertyFlags.None);
-		static DependencyPropertyEx<bool> ShowEntityColumnProperty = DependencyPropertyBuilder<bool>.Create<BuildMessageListControl>("ShowEntityColumn", true, PropertyFlags.None);
+		public static readonly StyledProperty<BuildMessageViewModel> CollectionProperty = AvaloniaProperty.Register<BuildMessageListControl, BuildMessageViewModel>("Collection", null);
+		public static readonly StyledProperty<FontFamily> CodeFontProperty = AvaloniaProperty.Register<BuildMessageListControl, FontFamily>("CodeFont", null);
+		public static readonly StyledProperty<bool> ShowEntityColumnProperty = AvaloniaProperty.Register<BuildMessageListControl, bool>("ShowEntityColumn", true);
 		public event EventHandler<MessageEventArgs> MessageOpened, GoToBuildLogRequested;
 
 		public partial class MessageEventArgs : EventArgs
 		{
+			public readonly SourceLocation LocationRecord;
+			public readonly BuildMessage3 RelatedMessage;
+
 			public DocumentPath Path => LocationRecord.FilePath;
 			public SourceCoordinates Location => LocationRecord.Coordinates;
 			public MessageEventArgs(DocumentPath path, SourceCoordinates location)
@@ -57,11 +62,11 @@ namespace GardaTec.Build
 			}
 		}
 
-		private void ListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		private void ListView_MouseDoubleClick(object sender, TappedEventArgs e)
 		{
 			// OriginalSource is the element actually hit, so double-clicks on headers or empty
 			// space, whose DataContext is not a message, are ignored.
-			if ((e.OriginalSource as FrameworkElement)?.DataContext is IPresentableBuildMessage m)
+			if ((e.Source as Control)?.DataContext is IPresentableBuildMessage m)
 				MessageOpened?.Invoke(this, new MessageEventArgs(m));
 		}
 
@@ -150,7 +155,7 @@ namespace GardaTec.Build
 		{
 			// The sender's DataContext may be a message, a bare location or a stack frame;
 			// locations that fail IsValid open nothing.
-			var source = (sender as FrameworkElement)?.DataContext;
+			var source = (sender as Control)?.DataContext;
 			if (source is IPresentableBuildMessage m)
 				MessageOpened?.Invoke(this, new MessageEventArgs(m));
 			else if (source is SourceLocation m1 && m1.IsValid())
@@ -173,7 +178,7 @@ namespace GardaTec.Build
 		/// </summary>
 		private void DoShowPopup(object sender, bool showInclusionStack)
 		{
-			if (sender is FrameworkElement fe)
+			if (sender is Control fe)
 				if (fe.DataContext is IPresentableBuildMessage m)
 				{
 					if (showInclusionStack)
@@ -181,8 +186,8 @@ namespace GardaTec.Build
 					else
 						detailPopup.DataContext = m.DisambiguationStack;
 					// StaysOpen false closes the popup on the next click outside it.
-					detailPopup.StaysOpen = false;
-					detailPopup.Placement = System.Windows.Controls.Primitives.PlacementMode.Left;
+					detailPopup.IsLightDismissEnabled = true;
+					detailPopup.Placement = PlacementMode.Left;
 					detailPopup.VerticalOffset = KeyboardHelper.GetItemHeight(fe);
 					detailPopup.HorizontalOffset = KeyboardHelper.GetListOffset(fe);
 					detailPopup.PlacementTarget = fe;
