@@ -41,6 +41,12 @@ public interface IThread
 	bool IsSameAs(IThread other);
 }
 
+[Flags]
+public enum ReadOptions
+{
+	None = 0,
+}
+
 /// <summary>
 /// Reads and writes the memory of the debugged program.
 /// </summary>

@@ -34,6 +34,16 @@ namespace DravidorDevTools.Debugging
 		public int Position => _Position;
 		public int Remaining => _End - _Position;
 
+		/// <summary>
+		/// The bytes not read yet.
+		/// </summary>
+		public byte[] ToArray()
+		{
+			var result = new byte[Remaining];
+			Array.Copy(_Data, _Position, result, 0, result.Length);
+			return result;
+		}
+
 		byte ReadByte()
 		{
 			if (_Position >= _End)

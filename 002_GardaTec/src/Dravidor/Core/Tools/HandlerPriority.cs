@@ -19,10 +19,4 @@ namespace Dravidor.Core.Tools
 		Normal,
 		Activity,
 	}
-
-	[System.Flags]
-	public enum ReadOptions
-	{
-		None = 0,
-	}
 }

@@ -1,0 +1,438 @@
+// Stand-in for the trace file engine: RecordedTraceEvents keeps the tracepoint groups, the
+// recorded events and the stored source documents of a recorded debug session in memory, so that
+// the IDE's recording, timeline and replay code runs. Writing and reading the trace file format
+// itself (compressed streams on disk) is the engine's part and is not rebuilt.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Debugging;
+using DravidorDevTools.Documents;
+
+namespace DravidorDevTools.FileFormats.TraceFiles
+{
+	public enum TracepointTypeIcon
+	{
+		Default,
+	}
+
+	public enum CompressionAlgorithm
+	{
+		Default,
+	}
+
+	public enum CompressionLevel
+	{
+		Default,
+	}
+
+	/// <summary>
+	/// How a trace is opened; the default opens it for recording.
+	/// </summary>
+	public readonly struct TraceOpenOptions
+	{
+		public TraceOpenOptions(bool readOnly) => ReadOnly = readOnly;
+
+		public bool ReadOnly { get; }
+	}
+
+	/// <summary>
+	/// Identifies a tracepoint group across sessions: its kind, the scope it belongs to and its
+	/// ID within the scope.
+	/// </summary>
+	public readonly record struct PersistentTracepointLocation(string Kind, string Scope, string ID);
+
+	/// <summary>
+	/// Where a tracepoint sits in the source: the file's full path and the zero-based line.
+	/// </summary>
+	public readonly record struct TracepointPosition(string FilePath, int LineIndex);
+
+	/// <summary>
+	/// An attribute of a tracepoint definition, as text.
+	/// </summary>
+	public interface ITracepointAttribute
+	{
+		string GetAttributeValue();
+	}
+
+	/// <summary>
+	/// The source-level definition a recorded tracepoint belongs to.
+	/// </summary>
+	public interface ITracepointDefinition
+	{
+		/// <summary>Trailing tracepoints are shown after all others.</summary>
+		bool IsTrailing() => false;
+		/// <summary>The nesting level that the timeline filters by, or null.</summary>
+		ITracepointAttribute GetNestingLevel() => null;
+	}
+
+	/// <summary>
+	/// A tracepoint as a trace stores it: the schema that decodes its events and the definition it
+	/// came from.
+	/// </summary>
+	public interface IStoredPhysicalTracepoint
+	{
+		object Schema { get; }
+		ITracepointDefinition LogicalTracepoint { get; }
+	}
+
+	/// <summary>
+	/// Takes recorded events; returns the number of the first event added.
+	/// </summary>
+	public interface ITraceEventSink
+	{
+		int AppendEvents(TraceStream[] data, TraceEventInfo info);
+	}
+
+	/// <summary>
+	/// Writes extra streams into a trace file while it is saved.
+	/// </summary>
+	public interface ITraceFileAppender<TKind>
+	{
+		Stream CreateStream(string extension, TKind kind, CompressionAlgorithm algorithm, int blockSize, CompressionLevel level, object header, object options);
+	}
+
+	/// <summary>
+	/// Decodes the data of the events of one kind of tracepoint.
+	/// </summary>
+	public abstract class TraceSchema
+	{
+		public abstract SchemaReadResult ob3(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData);
+	}
+
+	/// <summary>
+	/// A decoded debug-stop event: the threads and frames (vvx) and the reader of its recorded
+	/// values (ot52).
+	/// </summary>
+	public class SchemaReadResult
+	{
+		readonly DebugInfo.DebugMethodInfo _Info;
+		readonly EventReader _Details;
+
+		public SchemaReadResult(DebugInfo.DebugMethodInfo info, EventReader details)
+		{
+			_Info = info;
+			_Details = details;
+		}
+
+		public DebugInfo.DebugMethodInfo vvx() => _Info;
+		public EventReader ot52() => _Details;
+	}
+
+	/// <summary>
+	/// A source document stored with a trace, so a replay shows the source as it was: its path,
+	/// its contents (null when only the path is known) and their hash.
+	/// </summary>
+	public class wt92
+	{
+		public wt92(int id, DocumentPath path, byte[] contents)
+		{
+			ID = id;
+			axk2 = path;
+			cil2 = contents;
+			zdp = contents == null ? null : new ContentHash(contents);
+		}
+
+		public int ID { get; }
+		public DocumentPath axk2 { get; }
+		public byte[] cil2 { get; }
+		public ContentHash zdp { get; }
+
+		public class ContentHash
+		{
+			readonly byte[] _Hash;
+
+			public ContentHash(byte[] contents) => _Hash = SHA256.HashData(contents);
+
+			public byte[] qe() => (byte[])_Hash.Clone();
+		}
+	}
+
+	/// <summary>
+	/// Chooses the events an iteration goes through.
+	/// </summary>
+	public abstract class TracedEventsFilter
+	{
+		public abstract bool Matches(ITraceEvent e);
+
+		public class AllEvents : TracedEventsFilter
+		{
+			public override bool Matches(ITraceEvent e) => true;
+		}
+	}
+
+	/// <summary>
+	/// A trace whose events can be iterated.
+	/// </summary>
+	public interface EmbeddedTraceSession
+	{
+		string TraceFilePath { get; }
+		TraceEventIterator IterateEvents(TracedEventsFilter filter, ITraceEvent start, ITraceEvent end);
+	}
+
+	/// <summary>
+	/// Reads events one by one.
+	/// </summary>
+	public interface IEventReader
+	{
+		/// <summary>Moves to the next event in the direction given (Normal reads forward) and returns it; null at the end.</summary>
+		ITraceEvent ReadNextEvent(ReadMode mode);
+		/// <summary>The event the reader is at, or null.</summary>
+		ITraceEvent jn2();
+		/// <summary>Moves one event in the direction given.</summary>
+		void lw4(ReadMode mode) => ReadNextEvent(mode);
+	}
+
+	/// <summary>
+	/// Goes through the events of a trace that match a filter, between an optional first and last
+	/// event. Events appended to the trace later are read too.
+	/// </summary>
+	public class TraceEventIterator : IEventReader
+	{
+		readonly RecordedTraceEvents _Trace;
+		readonly TracedEventsFilter _Filter;
+		readonly int _First;
+		readonly int _Last;
+		int _Position;
+
+		public TraceEventIterator(RecordedTraceEvents trace, TracedEventsFilter filter, ITraceEvent start, ITraceEvent end)
+		{
+			_Trace = trace;
+			_Filter = filter ?? new TracedEventsFilter.AllEvents();
+			_First = start?.SerialNumber ?? 0;
+			_Last = end?.SerialNumber ?? int.MaxValue;
+			_Position = _First - 1;
+		}
+
+		public int GetTotalEventCount() => _Trace.GetEventCount();
+
+		public ITraceEvent jn2() => _Position >= _First ? _Trace.GetEvent(_Position) : null;
+
+		public ITraceEvent ReadNextEvent(ReadMode mode)
+		{
+			int step = mode == ReadMode.Backward ? -1 : 1;
+			for (int i = _Position + step; i >= _First && i <= _Last && i < _Trace.GetEventCount(); i += step)
+			{
+				var e = _Trace.GetEvent(i);
+				if (_Filter.Matches(e))
+				{
+					_Position = i;
+					return e;
+				}
+			}
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// The events of a trace by number.
+	/// </summary>
+	public static class TraceModel
+	{
+		public static ITraceEvent GetEvent(RecordedTraceEvents trace, int index) => trace?.GetEvent(index);
+	}
+
+	/// <summary>
+	/// The recorded events of a debug session: tracepoint groups with their tracepoints, the events
+	/// they recorded, and the source documents the events refer to.
+	/// </summary>
+	public class RecordedTraceEvents : EmbeddedTraceSession, IDisposable
+	{
+		readonly string _Path;
+		readonly ISourceDocumentProvider _SourceProvider;
+		readonly List<RecordedEvent> _Events = new List<RecordedEvent>();
+		readonly List<wt92> _Documents = new List<wt92>();
+		readonly Dictionary<PersistentTracepointLocation, TracepointGroup> _Groups = new Dictionary<PersistentTracepointLocation, TracepointGroup>();
+		RecordedEventAnnotationCollection _Annotations;
+
+		public RecordedTraceEvents(string tracePath, ISourceDocumentProvider sourceProvider, TraceOpenOptions options, int flags, object reserved1, object reserved2, object reserved3, object reserved4)
+		{
+			_Path = tracePath;
+			_SourceProvider = sourceProvider;
+		}
+
+		public string TraceFilePath => _Path;
+		public string FriendlyName => _Path == null ? null : System.IO.Path.GetFileNameWithoutExtension(_Path);
+		public RecordedEventAnnotationCollection Annotations => _Annotations;
+
+		public event Action<ITraceFileAppender<TraceStreamKind>> TraceBeingSaved;
+
+		public int GetEventCount()
+		{
+			lock (_Events)
+				return _Events.Count;
+		}
+
+		public ITraceEvent GetEvent(int index)
+		{
+			lock (_Events)
+				return index >= 0 && index < _Events.Count ? _Events[index] : null;
+		}
+
+		public TracepointGroup CreateTracepointGroup(PersistentTracepointLocation location, string title, TracepointTypeIcon icon, ITracepointDefinition definition)
+		{
+			lock (_Groups)
+			{
+				if (!_Groups.TryGetValue(location, out var group))
+					_Groups[location] = group = new TracepointGroup(this, location, title, icon, definition);
+				return group;
+			}
+		}
+
+		/// <summary>
+		/// The stored document for the path, added with the given text (or the text the source
+		/// provider finds) on first use.
+		/// </summary>
+		public wt92 FindStoredDocument(DocumentPath path, string text)
+		{
+			if (!path.IsValid)
+				return null;
+			lock (_Documents)
+			{
+				var existing = _Documents.FirstOrDefault(d => d.axk2 == path);
+				if (existing != null)
+					return existing;
+				byte[] contents = text != null ? Encoding.UTF8.GetBytes(text) : null;
+				var entry = new wt92(_Documents.Count, path, contents);
+				_Documents.Add(entry);
+				return entry;
+			}
+		}
+
+		public wt92 GetDocument(int id)
+		{
+			lock (_Documents)
+				return id >= 0 && id < _Documents.Count ? _Documents[id] : null;
+		}
+
+		/// <summary>
+		/// Starts a new batch of events, after which annotations are applied again.
+		/// </summary>
+		public void BeginAddingEvents()
+		{
+			_Annotations = null;
+		}
+
+		public void ApplyAnnotations(object source, RecordedEventAnnotationCollection annotations)
+		{
+			_Annotations = annotations;
+		}
+
+		public TraceEventIterator IterateEvents(TracedEventsFilter filter, ITraceEvent start, ITraceEvent end) => new TraceEventIterator(this, filter, start, end);
+
+		internal int Append(StoredTracepoint tracepoint, TraceStream[] data, TraceEventInfo info)
+		{
+			lock (_Events)
+			{
+				int first = _Events.Count;
+				foreach (var stream in data ?? Array.Empty<TraceStream>())
+					_Events.Add(new RecordedEvent(_Events.Count, tracepoint, stream, info));
+				return first;
+			}
+		}
+
+		public void Dispose()
+		{
+			lock (_Events)
+				_Events.Clear();
+		}
+
+		/// <summary>
+		/// A group of tracepoints, shown as one entry in the tracepoint list.
+		/// </summary>
+		public class TracepointGroup
+		{
+			readonly RecordedTraceEvents _Owner;
+
+			internal TracepointGroup(RecordedTraceEvents owner, PersistentTracepointLocation location, string title, TracepointTypeIcon icon, ITracepointDefinition definition)
+			{
+				_Owner = owner;
+				Location = location;
+				Title = title;
+				Icon = icon;
+				Definition = definition;
+			}
+
+			public PersistentTracepointLocation Location { get; }
+			public string Title { get; }
+			public TracepointTypeIcon Icon { get; }
+			public ITracepointDefinition Definition { get; }
+
+			public StoredTracepoint CreateTracepoint(TracepointPosition position, string name, object schema, object options)
+			{
+				return new StoredTracepoint(_Owner, this, position, name, schema);
+			}
+		}
+
+		private class RecordedEvent : ITraceEvent
+		{
+			readonly byte[] _Data;
+			readonly TraceEventInfo _Info;
+
+			public RecordedEvent(int serialNumber, StoredTracepoint tracepoint, TraceStream data, TraceEventInfo info)
+			{
+				SerialNumber = serialNumber;
+				Tracepoint = tracepoint;
+				_Data = data.ToArray();
+				_Info = info;
+				ProcessingTimestamp = DateTime.Now.TimeOfDay;
+			}
+
+			public int SerialNumber { get; }
+			public ulong TargetTimestamp => _Info.Timestamp;
+			public TimeSpan ProcessingTimestamp { get; }
+			public IStoredPhysicalTracepoint Tracepoint { get; }
+			public byte[] Data => _Data;
+			public bool IsFavorite { get; set; }
+			public bool IsInjected => false;
+			public string UserFriendlyName => _Info.Text;
+			public EventPresenterState PresenterState { get; } = new EventPresenterState();
+		}
+	}
+
+	/// <summary>
+	/// One tracepoint of a trace; the events it records are appended to the trace.
+	/// </summary>
+	public class StoredTracepoint : ITraceEventSink, IStoredPhysicalTracepoint
+	{
+		readonly RecordedTraceEvents _Trace;
+
+		internal StoredTracepoint(RecordedTraceEvents trace, RecordedTraceEvents.TracepointGroup group, TracepointPosition position, string name, object schema)
+		{
+			_Trace = trace;
+			Group = group;
+			Position = position;
+			Name = name;
+			Schema = schema;
+		}
+
+		public RecordedTraceEvents.TracepointGroup Group { get; }
+		public TracepointPosition Position { get; }
+		public string Name { get; }
+		public object Schema { get; }
+		public ITracepointDefinition LogicalTracepoint => Group.Definition;
+
+		public int AppendEvents(TraceStream[] data, TraceEventInfo info) => _Trace.Append(this, data, info);
+	}
+
+	/// <summary>
+	/// How the timeline shows an event; it links each shown event to the one shown before it.
+	/// </summary>
+	public class EventPresenterState
+	{
+		public ITraceEvent PreviousEvent { get; private set; }
+
+		public void NotifySequenceForwardLink(ITraceEvent previous) => PreviousEvent = previous;
+	}
+
+	/// <summary>
+	/// A timeline entry that counts loop iterations.
+	/// </summary>
+	public interface IGUIAwareTraceEvent
+	{
+		int GetIterationNumber();
+	}
+}
