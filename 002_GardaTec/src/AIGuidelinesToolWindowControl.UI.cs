@@ -25,21 +25,21 @@ internal partial class GuidelineTree : SnippetTreeViewModel
 	{
 		if (supportSnippetNavigation)
 			_DefaultSnippetStateDictionary = new Dictionary<Guid, bool>();
-		var globalGroup = engine.ModelStorage.AIGuidelineSheets.GetSheet().RootGroup;
+		var globalGroup = engine.ModelStorage.Guidelines.GetSheet().RootGroup;
 
 		var leafFactory = new GuidelineLeafFactory(this, filter);
-		leafFactory.Populate(Tree.Items, globalGroup, null, EditableSnippetScope.Global);
+		leafFactory.Populate(Tree.Nodes, globalGroup, null, EditableSnippetScope.Global);
 
 		// The workspace sheet may not exist, so a null root group just skips the workspace
 		// entries.
-		var workspaceGroup = engine.UserDataFolder.AIGuidelineSheets?.GetSheet()?.RootGroup;
+		var workspaceGroup = engine.UserDataFolder.Guidelines?.GetSheet()?.RootGroup;
 		if (workspaceGroup != null)
-			leafFactory.Populate(Tree.Items, workspaceGroup, null, EditableSnippetScope.Workspace);
+			leafFactory.Populate(Tree.Nodes, workspaceGroup.Value, null, EditableSnippetScope.Workspace);
 
 		// Checked states are computed only after sorting, once every node and override source is
 		// in place.
-		SortChildren(Tree.Items, true);
-		foreach (SnippetTreeNode item in Tree.Items)
+		SortChildren(Tree.Nodes, true);
+		foreach (SnippetTreeNode item in Tree.Nodes)
 			item.SetKnownIsCheckedStates();
 	}
 
@@ -52,8 +52,8 @@ internal partial class GuidelineTree : SnippetTreeViewModel
 		if (sheets == null)
 			return;
 
-		var builder = new SnippetSheetBuilder<AIGuidelineBody>(null, scope);
-		foreach (SnippetTreeNode node in Tree.Items)
+		var builder = new SnippetSheetBuilder<AIGuidelineBody>(default, scope);
+		foreach (SnippetTreeNode node in Tree.Nodes)
 			(node as SnippetNodeBase<AIGuidelineBody>)?.WriteBack(builder);
 
 		sheets.GetSheet().RootGroup = builder.Build();
@@ -100,7 +100,7 @@ internal partial class GuidelineTree : SnippetTreeViewModel
 		}
 
 		// Re-evaluates checkboxes so the new overrides show at once.
-		foreach (SnippetTreeNode c in Tree.Items)
+		foreach (SnippetTreeNode c in Tree.Nodes)
 			c.SetKnownIsCheckedStates();
 	}
 
@@ -118,12 +118,12 @@ internal partial class GuidelineTree : SnippetTreeViewModel
 		var g = toggle.Descriptor as EditableGuidelineNode;
 		if(g != null)
 		{
-			foreach (SnippetNodeBase<AIGuidelineBody> item in Tree.Items.OfType<SnippetNodeBase<AIGuidelineBody>>())
+			foreach (SnippetNodeBase<AIGuidelineBody> item in Tree.Nodes.OfType<SnippetNodeBase<AIGuidelineBody>>())
 			{
 				var r = item.FindNode(g);
 				if (r != null)
 				{
-					Tree.SelectTreeItemAndEnsureVisible(r);
+					Tree.Select(r);
 					return;
 				}
 			}
@@ -167,6 +167,24 @@ internal partial class GuidelineTree : SnippetTreeViewModel
 		private AISnippetSheet<AIGuidelineBody>.LeafItem _Item;
 		private EditableSnippetScope _CurrentScope;
 		private LanguageOption _SelectedLanguageFilter;
+
+		/// <summary>
+		/// The node edits a copy of the sheet's item: its name, text, language filter and scope are
+		/// taken over here and written back by WriteBack when the sheet is saved.
+		/// </summary>
+		public EditableGuidelineNode(GuidelineTree parent, AISnippetSheet<AIGuidelineBody>.LeafItem item, SnippetTreeNode parentNode, EditableSnippetScope scope)
+			: base(item.Name, parent, parentNode)
+		{
+			_Parent = parent;
+			_Item = item;
+			_CurrentScope = scope;
+			_Name = item.Name;
+			_PrimaryText = item.Body.PrimaryText;
+			_Details = item.Body.Details;
+			// A language that is not among the known ones keeps its own option, so saving does
+			// not widen the guideline to all languages.
+			_SelectedLanguageFilter = parent.LanguageFilters2?.FirstOrDefault(l => l.Value == item.LanguageFilter) ?? new LanguageOption(item.LanguageFilter, item.LanguageFilter);
+		}
 
 		public Guid LeafGuid => _Item.Guid;
 		public bool IsEnabled => _Item.IsEnabled;

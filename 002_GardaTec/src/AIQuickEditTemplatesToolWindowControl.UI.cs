@@ -25,18 +25,18 @@ internal partial class QuickEditTemplateTree : SnippetTreeViewModel
 
 		// The global sheet is read first, then the optional workspace sheet, so both scopes share
 		// one tree.
-		var globalGroup = engine.ModelStorage.AIQuickEditTemplates.GetSheet().RootGroup;
+		var globalGroup = engine.ModelStorage.EditTemplates.GetSheet().RootGroup;
 
 		var leafFactory = new QuickEditTemplateFactory(this);
-		leafFactory.Populate(Tree.Items, globalGroup, null, EditableSnippetScope.Global);
+		leafFactory.Populate(Tree.Nodes, globalGroup, null, EditableSnippetScope.Global);
 
-		var workspaceGroup = engine.UserDataFolder.AIQuickEditTemplates?.GetSheet()?.RootGroup;
+		var workspaceGroup = engine.UserDataFolder.EditTemplates?.GetSheet()?.RootGroup;
 		if (workspaceGroup != null)
-			leafFactory.Populate(Tree.Items, workspaceGroup, null, EditableSnippetScope.Workspace);
+			leafFactory.Populate(Tree.Nodes, workspaceGroup.Value, null, EditableSnippetScope.Workspace);
 
 		// Checked states are set only after all nodes exist and are sorted.
-		SortChildren(Tree.Items, true);
-		foreach (SnippetTreeNode item in Tree.Items)
+		SortChildren(Tree.Nodes, true);
+		foreach (SnippetTreeNode item in Tree.Nodes)
 			item.SetKnownIsCheckedStates();
 	}
 
@@ -49,8 +49,8 @@ internal partial class QuickEditTemplateTree : SnippetTreeViewModel
 		if (sheets == null)
 			return;
 
-		var builder = new SnippetSheetBuilder<AIQuickEditTemplateBody>(null, scope);
-		foreach (SnippetTreeNode node in Tree.Items)
+		var builder = new SnippetSheetBuilder<AIQuickEditTemplateBody>(default, scope);
+		foreach (SnippetTreeNode node in Tree.Nodes)
 			(node as SnippetNodeBase<AIQuickEditTemplateBody>)?.WriteBack(builder);
 
 		sheets.GetSheet().RootGroup = builder.Build();
@@ -94,6 +94,26 @@ internal partial class QuickEditTemplateTree : SnippetTreeViewModel
 		private LanguageOption _SelectedLanguageFilter;
 		private string _Name;
 		private string _InitialPrompt;
+
+		/// <summary>
+		/// The node edits a copy of the sheet's item: name, prompt, the entity types it applies to,
+		/// language filter and scope are taken over here and written back by WriteBack.
+		/// </summary>
+		public EditableTemplateNode(QuickEditTemplateTree parent, AISnippetSheet<AIQuickEditTemplateBody>.LeafItem item, SnippetTreeNode parentNode, EditableSnippetScope scope)
+			: base(item.Name, parent, parentNode)
+		{
+			_Parent = parent;
+			_Item = item;
+			_CurrentScope = scope;
+			_Name = item.Name;
+			_InitialPrompt = (item.Body.Instructions as AIQuickEditInstructions.Simple)?.Instructions;
+			_EntityTypeFilter = new EntityTypeFilter(parent.Templates ?? new EntityTypeInfo[0]) { EntityTypeSelection = item.Body.TypeFilter };
+			// Checking or unchecking an entity type is an edit of the template.
+			_EntityTypeFilter.PropertyChanged += (s, e) => MarkDirty();
+			// A language that is not among the known ones keeps its own option, so saving does
+			// not widen the template to all languages.
+			_SelectedLanguageFilter = parent.LanguageFilters2?.FirstOrDefault(l => l.Value == item.LanguageFilter) ?? new LanguageOption(item.LanguageFilter, item.LanguageFilter);
+		}
 
 		public Guid LeafGuid => _Item.Guid;
 		public bool IsEnabled => _Item.IsEnabled;

@@ -7,13 +7,14 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 	private IBuildMessageRegexHost host;
 	private RegexTestingModel model;
 	private readonly AIEditingEngine engine;
+	private readonly ObroVex.GUI.RegexEditor.BuildMessageRegexesPage sec1;
 
 	/// <summary>
 	/// Needs a regex host for hostID; the model is given regexHost's current sheet and this
 	/// presenter.
 	/// </summary>
 	public BuildMessageRegexesPresenter(AIEditingEngine engine, string hostID)
-		: base(ErrorReporter.t2q2(engine.SystematicNode, "BuildMessageRegexes"))
+		: base(ErrorReporter.CreateChild(engine.SystematicNode, "BuildMessageRegexes"))
 	{
 		IBuildMessageRegexHost regexHost = engine.WorkspaceServices.GetBuildMessageRegexesHost(hostID);
 		host = regexHost;
@@ -54,7 +55,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 		if (rule != null)
 		{
 			node.SetNodeState(NodeState.Selected);
-			((INamedNode<RegexTestingModel.RegexTreeNode>)rule).it3(Pluralizer.dxw2(executable.zww1).FirstOrDefault());
+			((INamedNode<RegexTestingModel.RegexTreeNode>)rule).it3(Pluralizer.dxw2(executable.CommandLine).FirstOrDefault());
 			model.SendToAI(args);
 		}
 	}

@@ -608,11 +608,18 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             return;
 
         var confirm = preferences.Value.ConfirmAllOnSave;
-        if (messageBoxes != null && messageBoxes.AskWithRemembering(ref confirm, "Do you want to confirm all suggested edits when saving files?"))
-            preferences.MarkUnsaved().ConfirmAllOnSave = confirm;
+        // A remembered answer is used without asking; a newly remembered one is stored.
+        bool yes = confirm == ConfirmYes;
+        if (messageBoxes != null)
+        {
+            var remembered = confirm;
+            yes = messageBoxes.AskYesNo(ref confirm, "Do you want to confirm all suggested edits when saving files?");
+            if (confirm != remembered)
+                preferences.MarkUnsaved().ConfirmAllOnSave = confirm;
+        }
 
         // Only an explicit Yes finishes the review. Any other answer leaves it open.
-        if (confirm == ConfirmYes)
+        if (yes)
             Finish(ChangeSetConstants.AllChanges);
     }
 
@@ -1056,7 +1063,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             if (trackerAnswer.HasValue)
                 return trackerAnswer.Value;
 
-            var answer = messageBoxes.AskYesNo("Do you want to undo all the suggested edits and finish reviewing them?");
+            var answer = messageBoxes.Ask("Do you want to undo all the suggested edits and finish reviewing them?");
             if (answer == false)
                 return false;
 

@@ -141,7 +141,7 @@ public class ChatController {
         // ToolChatMessage messages that arrive one after another are collapsed into this single
         // entry. Each one is shown as "CallID => text", and the entries are separated by "---"
         // lines.
-        Title             = ((long)aMessages.Length).Choice("Tool Call Result");
+        Title             = Pluralizer.Pluralize(aMessages.Length, "Tool Call Result", Pluralizer.CountFormat.Default);
         _FixedText        = string.Join("\n---\n", aMessages.ArraySelect(r => r.CallID + " => " + r.Text));
         var tokenCount    = 0;
         foreach (var a in aMessages)
@@ -153,7 +153,7 @@ public class ChatController {
       public MessageModel(ChatToolSettings aSchema) {
         Origin       = ChatMessageOrigin.Tool;
         MessageState = ObservableChatMessageState.IsToolList;
-        Title        = ((long)(aSchema?.Tools?.Length ?? 0)).Choice("tool schema");
+        Title        = Pluralizer.Pluralize(aSchema?.Tools?.Length ?? 0, "tool schema", Pluralizer.CountFormat.Default);
         var dict     = new JSONObject.Dictionary();
         aSchema.ApplyTo(dict);
         _FixedText   = dict.Format();

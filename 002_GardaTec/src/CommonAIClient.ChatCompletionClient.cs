@@ -47,7 +47,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 		using (var stream = source.Open(headers))
 			using (var str = new StreamReader(stream))
 		{
-			var root = JsonParser.x8k2(str.ReadToEnd());
+			var root = JsonParser.Parse(str.ReadToEnd());
 
 			// A missing or non-list model list is an error. Entries without a string ID are
 			// skipped.
@@ -280,10 +280,10 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 						if (line == profile.ReplyParameters.StreamingModeEOF)
 							break;
 
-						var reply = JsonParser.x8k2(line) as Dictionary;
+						var reply = JsonParser.Parse(line) as Dictionary;
 						// The error text is only kept here. It is reported only if the reply ends
 						// up with no content.
-						if (reply?.TryLookupValueRecursively("error.message") is JSONObject.String se)
+						if (reply?.TryLookupByPath("error.message") is JSONObject.String se)
 							remoteError = se.Value;
 						var msg = (string.IsNullOrEmpty(selectors.Message) ? reply : reply?.TryLookupByPath(selectors.Message)) as Dictionary;
 						if (LookupField(reply, msg, selectors.MessageContent) is JSONObject.String s)
@@ -344,7 +344,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 				replyContents = sb.ToString();
 			else
 			{
-				var reply = JsonParser.x8k2(sb.ToString());
+				var reply = JsonParser.Parse(sb.ToString());
 				// In non-streaming mode the whole body is buffered and parsed once. An empty
 				// Message selector means the reply root is the message.
 				JSONObject msg = string.IsNullOrEmpty(selectors.Message) ? reply : reply?.TryLookupByPath(selectors.Message) as Dictionary;
@@ -364,7 +364,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 				{
 					var value = msg.TryLookupByPath(fieldName);
 					if (value != null)
-						summaryFields[fieldName] = (JSONObject.Dictionary.JSONObjectHelper)value;
+						summaryFields[fieldName] = value;
 				}
 
 				// Empty content is accepted only when the reply carries tool_calls.
@@ -428,7 +428,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 
 				if (r.TryLookupValue(f) is { } dst && TryMergeFields(dst, src, false))
 					continue;
-				r[f] = (JSONObject.Dictionary.JSONObjectHelper)src.ShallowClone();
+				r[f] = src.ShallowClone();
 			}
 		}
 
@@ -455,9 +455,9 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 				{
 					var target = dsd.TryLookupValue(v.Key);
 					if (target == null)
-						dsd[v.Key] = (JSONObject.Dictionary.JSONObjectHelper)v.Value;
+						dsd[v.Key] = v.Value;
 					else if (!TryMergeFields(target, v.Value, v.Key == "text" || v.Key == "arguments"))
-						dsd[v.Key] = (JSONObject.Dictionary.JSONObjectHelper)v.Value;
+						dsd[v.Key] = v.Value;
 				}
 
 				return true;

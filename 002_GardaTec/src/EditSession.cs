@@ -106,6 +106,9 @@ public class EditSession : IDisposable
 	/// <summary>Places a marker (such as the deleted text) at a position of a document.</summary>
 	public void AddMarker(EditorDocument5 document, SourceCoordinates position, object marker)
 	{
+		// A line is tokenized again after each change; the marker it hands again is kept once.
+		if (_Markers.Any(m => m.Position == position && Equals(m.Marker, marker)))
+			return;
 		_Markers.Add((position, marker));
 		Invalidate(ViewUpdateFlags.Relayout);
 	}

@@ -177,7 +177,7 @@ public class PromptViewModel : ToolWindowModelBase
 		}
 		catch (Exception ex)
 		{
-			ErrorReporter.LogError(PromptDocument, ex, "failed to process @-completion");
+			ErrorReporter.ReportException(PromptDocument, ex, "failed to process @-completion");
 		}
 	}
 
@@ -588,7 +588,7 @@ public class PromptViewModel : ToolWindowModelBase
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.LogError(_Model._Session.host, ex, "failed to parse the prompt");
+				ErrorReporter.ReportException(_Model._Session.host, ex, "failed to parse the prompt");
 			}
 			finally
 			{

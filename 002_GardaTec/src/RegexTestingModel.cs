@@ -68,17 +68,17 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         _Title = title;
         AIEditModel = new AIEditViewModel(this);
         if (prefill.Items != null)
-            AddModelsTo(prefill.Items, Tree.Items);
+            AddModelsTo(prefill.Items, Tree.Nodes);
 
         _Buffer = new TextBuffer(null);
         _TestLines = new EditorDocument5(host, _Buffer, false, null, null);
         _Buffer.GetDocument().AddChangeHandler(OnBufferChanged, ChangeHandlerPriority.Late);
-        ParsedMessageTree.AddSelectionChangedHandler(ParsedMessageSelectionChanged);
-        Tree.AddSelectionChangedHandler(SelectedEntityChanged);
+        ParsedMessageTree.SelectionChanged += ParsedMessageSelectionChanged;
+        Tree.SelectionChanged += SelectedEntityChanged;
 
         // Runs after the buffer exists, because building mappings can mark the model dirty and
         // trigger a parse of the buffer.
-        foreach (var v in Tree.Items)
+        foreach (var v in Tree.Nodes)
             v.UpdateMappingsRecursively();
     }
 
@@ -198,11 +198,11 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
                 }
             }
 
-            using(ParsedMessageTree.DisableNotifications(false))
+            using(ParsedMessageTree.DeferUpdates(false))
             {
-                ParsedMessageTree.Items.Clear();
+                ParsedMessageTree.Nodes.Clear();
                 foreach (var v in items)
-                    ParsedMessageTree.Items.Add(v);
+                    ParsedMessageTree.Nodes.Add(v);
             }
 
             // The count covers only non-empty lines, e.g. "3/5" when five of seven buffer lines
@@ -211,7 +211,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         }
         catch (Exception ex)
         {
-            ParsedMessageTree.Items.Clear();
+            ParsedMessageTree.Nodes.Clear();
             TestSummary = ex.Message;
         }
     }
@@ -254,7 +254,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         while (parent != null && !(parent is GroupNode))
             parent = parent.Parent;
 
-        using (Tree.DisableNotifications(false))
+        using (Tree.DeferUpdates(false))
         {
             RegexTreeNode newItem;
             if (kind == NodeKind.Group)
@@ -272,9 +272,9 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
             // complete slots.
             newItem.UpdateMappingsRecursively();
             MarkDirty();
-            (((ChildCollectionAccess<RegexTreeNode, TextHighlightKind>)parent)?.GetChildren() ?? Tree.Items).Add(newItem);
+            (((ChildCollectionAccess<RegexTreeNode, TextHighlightKind>)parent)?.GetChildren() ?? Tree.Nodes).Add(newItem);
             newItem.SetNodeState(NodeState.Default);
-            Tree.SelectItem(newItem);
+            Tree.Select(newItem);
             return newItem;
         }
     }
@@ -294,7 +294,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         var parent = GetEffectiveParent(Tree.GetSelectedItem());
         if (parent != null)
             parent.TestLines2 = _Buffer.GetContents(false);
-        var rv = new RegularExpressionSheet { Schemas = _Schemas.Values.ToArray(), Items = ToSheetItems(Tree.Items) };
+        var rv = new RegularExpressionSheet { Schemas = _Schemas.Values.ToArray(), Items = ToSheetItems(Tree.Nodes) };
         if (resetDirtyFlag)
             IsUnsaved = false;
         return rv;
@@ -364,7 +364,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
             if (Parent != null)
                 ((ChildCollectionAccess<RegexTreeNode, TextHighlightKind>)Parent).GetChildren().Remove(this);
             else
-                model.Tree.Items.Remove(this);
+                model.Tree.Nodes.Remove(this);
             model.MarkDirty();
             Parent = null;
         }
@@ -778,7 +778,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
                 if(value)
                 {
                     var lastKey = SelectedModel?.setup.Key;
-                    Models = ShortlistedModelWrapper.SortByLastUse(_parent._Engine.Annotations.ModelShortlist);
+                    Models = ShortlistedModelWrapper.SortByLastUse(_parent._Engine.Annotations.LanguageModels);
                     // Opening the controls cancels any running generation, then restores the last
                     // used model if it is still shortlisted.
                     _task?.Cancel();

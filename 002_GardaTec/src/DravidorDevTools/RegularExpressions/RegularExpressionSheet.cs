@@ -39,10 +39,32 @@ namespace DravidorDevTools.RegularExpressions
 			public string RegularExpression;
 			public bool IsEnabled = true;
 			/// <summary>
+			/// Quick pre-checks before the regex is tried: TriggerChar is a set of characters of which a
+			/// line must contain at least one, Triggers a substring the line must contain; null or empty
+			/// means no pre-check.
+			/// </summary>
+			public string TriggerChar, Triggers;
+			/// <summary>
+			/// Which regex group fills which field of the schema.
+			/// </summary>
 			public FieldMapping[] Mappings;
 			public string[] TestLines;
 
 			public Regex CreateRegex() => new Regex(RegularExpression ?? "");
+
+			/// <summary>
+			/// False when the line lacks what TriggerChar/Triggers demand, so the regex cannot match it.
+			/// </summary>
+			public bool MayMatch(string line)
+			{
+				if (line == null)
+					return false;
+				if (!string.IsNullOrEmpty(TriggerChar) && line.IndexOfAny(TriggerChar.ToCharArray()) < 0)
+					return false;
+				if (!string.IsNullOrEmpty(Triggers) && line.IndexOf(Triggers, StringComparison.Ordinal) < 0)
+					return false;
+				return true;
+			}
 
 			public Rule ShallowClone() => (Rule)MemberwiseClone();
 		}

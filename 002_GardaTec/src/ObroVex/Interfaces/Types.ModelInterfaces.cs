@@ -104,10 +104,10 @@ public class ChatToolSettings
 		}
 		switch (ToolChoice)
 		{
-			case ToolChoice2.None: dict["tool_choice"] = "none"; break;
-			case ToolChoice2.Required: dict["tool_choice"] = "required"; break;
+			case ToolChoice2.None: dict["tool_choice"] = new JSONObject.String { Value = "none" }; break;
+			case ToolChoice2.Required: dict["tool_choice"] = new JSONObject.String { Value = "required" }; break;
 			// Auto and any value outside the enum both map to "auto".
-			default: dict["tool_choice"] = "auto"; break;
+			default: dict["tool_choice"] = new JSONObject.String { Value = "auto" }; break;
 		}
 	}
 

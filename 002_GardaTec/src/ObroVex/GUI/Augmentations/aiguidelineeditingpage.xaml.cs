@@ -31,7 +31,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
 
@@ -43,7 +43,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
     }

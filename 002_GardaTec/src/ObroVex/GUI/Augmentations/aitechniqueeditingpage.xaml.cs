@@ -30,7 +30,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
 
@@ -42,7 +42,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
     }

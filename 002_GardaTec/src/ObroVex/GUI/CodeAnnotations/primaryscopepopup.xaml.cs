@@ -31,7 +31,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
     }

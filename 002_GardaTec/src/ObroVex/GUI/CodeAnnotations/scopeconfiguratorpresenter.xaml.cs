@@ -39,7 +39,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
 
@@ -53,7 +53,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                this.SetGlobalErrorAndLog(ex);
+                ErrorReporter.ShowError(this, ex);
             }
         }
     }

@@ -41,7 +41,7 @@ namespace ObroVex.GUI.DialogWindows
                 _Preferences = ((PreferenceProvider)engine.IdeHost.Cache.GetSettings()).LoadSessionSettings<SemanticOutlinePreferences>();
                 _ShowEvaluationModels = _Preferences.Value.ShowEvaluationModels;
 
-                ProductName = engine.IdeHost.Owner.ProductName;
+                ProductName = engine.IdeHost.Owner.AppName;
 				ReloadModels();
 
 				// Evaluation models are only fetched when the saved preference already enables
@@ -108,7 +108,7 @@ namespace ObroVex.GUI.DialogWindows
 			/// </summary>
 			public bool CompleteOrThrow(DialogCloseArgs args)
 			{
-				if (args.StandardButton == CommonBarButton.OK)
+				if (args.Button == CommonBarButton.OK)
 					foreach (var m in _AllModels)
 						m.SaveIfDirty();
 				return true;
@@ -132,7 +132,7 @@ namespace ObroVex.GUI.DialogWindows
 				if (selectedModels.Length > 1)
 					first += string.Format(" and {0} other models", selectedModels.Length - 1);
 
-				if (!svc.MessageBoxes.ShowConfirmation("Do you want to remove the configuration and history for " + first + "?", CommonMessageBoxImageType.Question))
+				if (!svc.Messages.Show("Do you want to remove the configuration and history for " + first + "?", CommonMessageBoxImageType.Question))
 					return;
 
 				foreach (var m in selectedModels)
@@ -166,7 +166,7 @@ namespace ObroVex.GUI.DialogWindows
 
 					// A declined or closed agreement leaves the value unchanged, but the change
 					// notice still fires so a bound checkbox snaps back to false.
-					if (value && !Engine.IdeHost.Owner.RunViewModelEx(new AgreementDialog.ModelImpl(Engine.IdeHost, Engine.WorkspaceServices.EvaluationModelAgreement)))
+					if (value && !Engine.IdeHost.Owner.ShowModel(new AgreementDialog.ModelImpl(Engine.IdeHost, Engine.WorkspaceServices.EvaluationModelAgreement)))
 					{
 						OnPropertyChanged(nameof(ShowEvaluationModels));
 						return;
@@ -424,7 +424,7 @@ namespace ObroVex.GUI.DialogWindows
 
 		public static bool Run(AIEditingEngine engine)
 		{
-			if (!engine.IdeHost.Owner.RunViewModelEx(new ViewModel(engine)))
+			if (!engine.IdeHost.Owner.ShowModel(new ViewModel(engine)))
 				return false;
 
 			// The active session is aborted only when the dialog returns true, so it does not keep
@@ -441,14 +441,14 @@ namespace ObroVex.GUI.DialogWindows
 					if (sender is GridTreeView tree)
 					{
 						var selectedModels = tree.SelectedItems.OfType<ViewModel.ModelWrapper>().ToArray();
-						Model.DeleteSelectedModels(ErrorReporter2.FromElement(this, false), selectedModels);
+						Model.DeleteSelectedModels(ErrorReporter2.FindHost(this, false), selectedModels);
 						// Marked handled so the tree does not process Delete itself as well.
 						args.Handled = true;
 					}
 			}
 			catch (Exception e)
 			{
-				ErrorReporter2.ShowError(this, e);
+				ErrorReporter2.ReportException(this, e);
 			}
 		}
 
@@ -460,7 +460,7 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			catch (Exception e)
 			{
-				_Service.ShowError(e);
+				_Service.ReportException(e);
 			}
 		}
 
@@ -472,7 +472,7 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			catch (Exception e)
 			{
-				ErrorReporter2.ShowError(this, e);
+				ErrorReporter2.ReportException(this, e);
 			}
 		}
 
@@ -480,11 +480,11 @@ namespace ObroVex.GUI.DialogWindows
 		{
 			try
 			{
-				Model.AddNewModel(ErrorReporter2.FromElement(this, false));
+				Model.AddNewModel(ErrorReporter2.FindHost(this, false));
 			}
 			catch (Exception e)
 			{
-				ErrorReporter2.ShowError(this, e);
+				ErrorReporter2.ReportException(this, e);
 			}
 		}
 
@@ -496,7 +496,7 @@ namespace ObroVex.GUI.DialogWindows
 			}
 			catch (Exception e)
 			{
-				ErrorReporter2.ShowError(this, e);
+				ErrorReporter2.ReportException(this, e);
 			}
 		}
 	}

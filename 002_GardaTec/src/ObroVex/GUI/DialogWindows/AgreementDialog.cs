@@ -68,7 +68,7 @@ namespace ObroVex.GUI.DialogWindows
 			{
 				// Accept is refused until the text has loaded, so nobody accepts an agreement they
 				// could not see; any other button returns false.
-				if (args.CustomButton is AcceptButton)
+				if (args.Info is AcceptButton)
 				{
 					if (string.IsNullOrEmpty(AgreementText))
 						throw new Exception("Please wait for the agreement to load.");

@@ -66,7 +66,7 @@ namespace ObroVex.GUI.DialogWindows
 
 			public bool CompleteOrThrow(DialogCloseArgs args)
 			{
-				if (args.StandardButton != CommonBarButton.OK)
+				if (args.Button != CommonBarButton.OK)
 					return false;
 
 				// The folder is created before Title and Details are checked, so a rejected
@@ -101,7 +101,7 @@ namespace ObroVex.GUI.DialogWindows
 
 				}
 
-				_SessionModel.host.IdeHost.Owner.MessageBoxes.Show(new MessageBoxRequest("Changes exported to " + Directory, MessageBoxButtons.OK, CommonMessageBoxImageType.Information, null), null);
+				_SessionModel.host.IdeHost.Owner.Messages.ShowMessage("Changes exported to " + Directory, CommonMessageBoxImageType.Info);
 				// The folder is remembered only after a successful export; MarkUnsaved flags it
 				// for a later save.
 				_SessionModel.host.ProjectInfoProvider.EditingPreferences.Value.EditExportDirectory = Directory;

@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia.Controls;
 using DravidorDevTools.Documents;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.Dialogs;
 
 namespace ObroVex.GUI.DialogWindows
 {
@@ -27,7 +28,7 @@ namespace ObroVex.GUI.DialogWindows
 			var model = new ModelImpl(collection, primaryFile);
 			// A null result means the dialog was not confirmed. Callers must tell this apart from
 			// an empty filtered set.
-			if (!host.ulp1<bool>(model))
+			if (!host.ShowModel<bool>(model))
 				return null;
 			return model.GetFinalCollection();
 		}
@@ -85,7 +86,7 @@ namespace ObroVex.GUI.DialogWindows
 			public bool CompleteOrThrow(DialogCloseArgs args)
 			{
 				// Only OK confirms. Any other button or close counts as cancel.
-				switch (args.zeu2)
+				switch (args.Button)
 				{
 					case Dravidor.GUI.Portable.Controls.Basic.CommonBarButton.OK:
 						return true;
@@ -198,7 +199,7 @@ namespace ObroVex.GUI.DialogWindows
 					ModelImpl modelImpl = owner;
 					// Entries whose path is not valid get no file item. They can never be picked
 					// in ByFile mode, so they never reach that result.
-					AllFiles = collection.nm5().GroupBy(e => e.Path).Where(e => e.Key.IsValid).ArraySelect(
+					AllFiles = collection.GetReferences().GroupBy(e => e.Path).Where(e => e.Key.IsValid).ArraySelect(
 						i =>
 						{
 							var file = new FileItem(modelImpl, i);
@@ -274,7 +275,7 @@ namespace ObroVex.GUI.DialogWindows
 					_Owner = owner;
 					// Messages are grouped by exact text with the default string comparer, so
 					// texts that differ only in case become separate items.
-					AllMessages = collection.nm5().GroupBy(e => e.Text).ArraySelect(i => new MessageItem(i));
+					AllMessages = collection.GetReferences().GroupBy(e => e.Text).ArraySelect(i => new MessageItem(i));
 					_SortKey = nameof(MessageItem.ErrorCount);
 					ApplyFilter();
 				}
@@ -292,15 +293,15 @@ namespace ObroVex.GUI.DialogWindows
 						// This reads AllFiles, not FilteredFiles, so checked files hidden by the
 						// search text still count.
 						var checkedPaths = new HashSet<DravidorDevTools.Documents.DocumentPath>(Files.AllFiles.Where(f => f.IsChecked).Select(f => f.FullPath));
-						var filtered = _OriginalCollection.nm5().ArrayWhere(e => checkedPaths.Contains(e.Path));
-						return new FilteredErrorReport(_OriginalCollection.e21() + " (filtered)", filtered);
+						var filtered = _OriginalCollection.GetReferences().ArrayWhere(e => checkedPaths.Contains(e.Path));
+						return new FilteredErrorReport(_OriginalCollection.GetDescription() + " (filtered)", filtered);
 					case ErrorSelectionMode.ByMessage:
 						// Checked warnings stay checked while hidden. The warning test is repeated
 						// here so that, with ShowWarnings off, they are left out of the result
 						// even though IsChecked is still true.
 						var checkedMessages = new HashSet<string>(Messages.AllMessages.Where(m => m.IsChecked && (ShowWarnings || m.Type != ActionableReferenceKind.Warning)).Select(m => m.Message));
-						var filtered2 = _OriginalCollection.nm5().ArrayWhere(e => checkedMessages.Contains(e.Text));
-						return new FilteredErrorReport(_OriginalCollection.e21() + " (filtered)", filtered2);
+						var filtered2 = _OriginalCollection.GetReferences().ArrayWhere(e => checkedMessages.Contains(e.Text));
+						return new FilteredErrorReport(_OriginalCollection.GetDescription() + " (filtered)", filtered2);
 					default:
 						throw new NotSupportedException();
 				}

@@ -31,7 +31,7 @@ namespace ObroVex.GUI.DialogWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                ErrorReporter2.ReportException(this, ex);
             }
         }
 
@@ -43,7 +43,7 @@ namespace ObroVex.GUI.DialogWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                ErrorReporter2.ReportException(this, ex);
             }
         }
 
@@ -55,7 +55,7 @@ namespace ObroVex.GUI.DialogWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                ErrorReporter2.ReportException(this, ex);
             }
         }
 
@@ -111,7 +111,7 @@ namespace ObroVex.GUI.DialogWindows
 
             public void Get()
             {
-                ErrorReporter2.OpenUrl("https://shop.example/buy");
+                ErrorReporter2.OpenPath("https://shop.example/buy");
             }
 
             /// <summary>

@@ -34,7 +34,7 @@ namespace ObroVex.GUI.DialogWindows
         public static string Run(ErrorReporter2 service, AISessionHistoryStore historyManager, PromptLookupOptions options)
         {
             var model = new ModelImpl(service, historyManager, options);
-            return service.ShowModal(model);
+            return service.ShowModel(model);
         }
 
         private void GridListBox_HeaderClicked(object sender, ColumnEventArgs e)
@@ -66,7 +66,7 @@ namespace ObroVex.GUI.DialogWindows
 
                 // The session list loads in the background and the completer runs back on the main
                 // thread; int.MaxValue asks for every stored session.
-                _LoadingTask = service.MainThreadContext.RunBackgroundTaskWithInvokedCompleter(h => captured.ListSessions(int.MaxValue), (h, model, error) =>
+                _LoadingTask = service.Scheduler.RunBackgroundTaskWithInvokedCompleter(h => captured.ListSessions(int.MaxValue), (h, model, error) =>
                 {
                     // On failure the status shows the error, but the filter still runs; a null
                     // result leaves the node list null.
@@ -121,7 +121,7 @@ namespace ObroVex.GUI.DialogWindows
                     this._Summary = summary;
                     // Keeps the first line of the prompt; prompts of 20 or more characters are cut
                     // to 20 and get "...", so a 20-character line still gains the suffix.
-                    this.PromptStart = Pluralizer.GetFirstLine(summary.Prompt, '\n', summary.Prompt) ?? "";
+                    this.PromptStart = Pluralizer.SplitAtFirst(summary.Prompt, '\n', summary.Prompt, null).Key ?? "";
                     if (PromptStart.Length >= 20)
                         PromptStart = PromptStart.Substring(0, 20) + "...";
                 }
@@ -208,7 +208,7 @@ namespace ObroVex.GUI.DialogWindows
             /// </summary>
             public string CompleteOrThrow(DialogCloseArgs button)
             {
-                if (button.ButtonID != CommonBarButton.OK)
+                if (button.Button != CommonBarButton.OK)
                     return null;
                 return SelectedSession?.FullPrompt;
             }

@@ -31,7 +31,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -56,7 +56,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 	}

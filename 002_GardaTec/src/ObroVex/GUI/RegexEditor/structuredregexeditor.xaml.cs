@@ -41,7 +41,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch(Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -73,7 +73,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -98,7 +98,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -110,7 +110,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -135,7 +135,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 	}

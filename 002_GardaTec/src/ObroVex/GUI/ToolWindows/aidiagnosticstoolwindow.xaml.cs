@@ -39,7 +39,7 @@ namespace ObroVex.GUI.ToolWindows
 			Model = new ViewModel(engine, this);
 			this.InitializeComponent();
 			_Service = new ErrorReporter3(this);
-			this.MonitorVisibility(Model.OnIsVisibleChanged);
+			IsVisibleChanged += (s, e) => Model.OnIsVisibleChanged((bool)e.NewValue);
 		}
 
 		public ViewModel Model { get; }
@@ -163,7 +163,10 @@ namespace ObroVex.GUI.ToolWindows
 				}
 			}
 
-			public ViewModel(AIEditingEngine engine, object ctl) : base(engine.SystematicNode.CreateChild("AIDiagnosticsToolWindow", null))
+			/// <summary>The window's node in the command system (the scope given to the base).</summary>
+			public SystematicScope SystematicNode => Scope;
+
+			public ViewModel(AIEditingEngine engine, object ctl) : base(ErrorReporter.CreateChild(engine.SystematicNode, "AIDiagnosticsToolWindow"))
 			{
 				_Engine = engine;
 				Control = ctl;

@@ -29,10 +29,10 @@ namespace ObroVex.GUI.ToolWindows
 		/// </summary>
 		private void ScopeListBox_DragEnter(object sender, DragEventArgs e)
 		{
-			if (DragDropHelper.GetObject<DocumentOutlineProvider>(e) != null || DragDropHelper.GetObject<CachedOutlineProvider>(e) != null)
-				DragDropHelper.SetEffect(e, DragDropEffects.Link);
+			if (e.Data.GetData(typeof(DocumentOutlineProvider)) != null || e.Data.GetData(typeof(CachedOutlineProvider)) != null)
+				e.Effects = DragDropEffects.Link;
 			else
-				DragDropHelper.SetEffect(e, DragDropEffects.None);
+				e.Effects = DragDropEffects.None;
 		}
 
 		/// <summary>
@@ -44,12 +44,12 @@ namespace ObroVex.GUI.ToolWindows
 			try
 			{
 				var brief = new ReferencedNodeQuotingMode.Brief();
-				if (DragDropHelper.GetObject<DocumentOutlineProvider>(e) is IInfoProvider provider)
+				if (e.Data.GetData(typeof(DocumentOutlineProvider)) is IInfoProvider provider)
 					Model.SessionModel.RequestContext.AddDocument(provider.CreateSnapshot(), brief);
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -63,7 +63,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -76,7 +76,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -100,7 +100,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -133,7 +133,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -145,7 +145,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				this.RegisterError(ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
@@ -154,7 +154,10 @@ namespace ObroVex.GUI.ToolWindows
 			readonly AIEditingEngine _Engine;
 			AiEditSession _Model;
 
-			public ModelImpl(AIEditingEngine engine, object ctl) : base(engine.SystematicNode.CreateChild("ContextFineTuningWindow", null))
+			/// <summary>The window's node in the command system (the scope given to the base).</summary>
+			public SystematicScope SystematicNode => Scope;
+
+			public ModelImpl(AIEditingEngine engine, object ctl) : base(ErrorReporter.CreateChild(engine.SystematicNode, "ContextFineTuningWindow"))
 			{
 				_Engine = engine;
 				Control = ctl;

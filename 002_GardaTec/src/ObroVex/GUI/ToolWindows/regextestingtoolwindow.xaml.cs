@@ -43,6 +43,9 @@ namespace ObroVex.GUI.ToolWindows
 			/// <summary>
 			/// Model and view are created together; the view keeps this model as its Model.
 			/// </summary>
+			/// <summary>The window's node in the command system (the scope given to the base).</summary>
+			public SystematicScope SystematicNode => Scope;
+
 			public ModelImpl(AIEditingEngine engine, IWorkspaceContext model) : base(ErrorReporter.CreateChild(engine.SystematicNode, "RegexTestingToolWindow"))
 			{
 				_Control = new RegexTestingToolWindow(this);

@@ -194,7 +194,7 @@ namespace ObroVex.GUI.VirtualDocuments
 										var followingLine = lines.TryGet(i + 1);
 										bool followingIsBackticks = followingLine != null && followingLine.StartsWith("```");
 
-										if (!Pluralizer.IsNullOrWhiteSpace(lineContent) && !followingIsBackticks)
+										if (!string.IsNullOrWhiteSpace(lineContent) && !followingIsBackticks)
 											isChunkLine = true;
 
 										if (isChunkLine)
@@ -455,12 +455,12 @@ namespace ObroVex.GUI.VirtualDocuments
 				_Backend = new SessionBackend();
 				SessionDocument.SetBackend(_Backend);
 
-				Tree.AddSelectionChangedHandler(Tree_SelectionChanged);
+				Tree.SelectionChanged += Tree_SelectionChanged;
 				// Deferring updates adds all step nodes as one batch.
 				using (Tree.DeferUpdates(false))
 				{
 					for(int i=0; i<session.Steps.Length; i++)
-						Tree.RootItems.Add(new SavedStepNode(i, session.Steps[i]));
+						Tree.Nodes.Add(new SavedStepNode(i, session.Steps[i]));
 				}
 			}
 
@@ -486,8 +486,8 @@ namespace ObroVex.GUI.VirtualDocuments
 					var artifact = Tree.GetSelectedItem() as ArtifactNode;
 					if (artifact != null)
 						SessionDocument.GetCurrentSnapshot().SetCurrentCaretPosition(new SourceCoordinates(artifact.StartingLineIndex, 0));
-					else if (_RawDocument.GetNumberOfLines() > 0)
-						SessionDocument.GetCurrentSnapshot().SetCurrentCaretPosition(new SourceCoordinates(_RawDocument.GetNumberOfLines() - 1, 0));
+					else if (_RawDocument.GetLineCount() > 0)
+						SessionDocument.GetCurrentSnapshot().SetCurrentCaretPosition(new SourceCoordinates(_RawDocument.GetLineCount() - 1, 0));
 				}
 			}
 		}

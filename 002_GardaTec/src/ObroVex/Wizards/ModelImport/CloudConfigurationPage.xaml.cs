@@ -133,7 +133,7 @@ namespace ObroVex.Wizards.ModelImport
             {
                 // Opens the driver's key page; failures such as a missing URL are reported, not
                 // thrown.
-                ErrorReporter2.OpenURL(Model.APIKeyURL);
+                ErrorReporter2.OpenPath(Model.APIKeyURL);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using Avalonia.Controls;
+
+/// <summary>
+/// The popup factories of the code annotations of one augmentation host: parts of the program
+/// (e.g. the AI engine's ScopePopupFactory) register with nq3 the views they make for the items
+/// behind an annotation's links, and the editor's annotation labels (CodeAnnotationLabel.ElementSource)
+/// ask the registry for a popup through IControlFactory.
+/// </summary>
+public class ElementSourceRegistry : IControlFactory
+{
+	readonly List<IElementSourceOwner> _Owners = new List<IElementSourceOwner>();
+
+	/// <summary>
+	/// Registers a popup factory; disposing the result removes it again.
+	/// </summary>
+	public IDisposable nq3(IElementSourceOwner owner)
+	{
+		if (owner == null)
+			throw new ArgumentNullException(nameof(owner));
+		_Owners.Add(owner);
+		return new Registration(this, owner);
+	}
+
+	/// <summary>
+	/// Owners are asked in the order they registered; the first popup that the editor can show
+	/// (a control of its own UI toolkit) wins. A query that names no items, or that no owner makes
+	/// a popup of, gives null (no popup opens). Popups made for the other toolkit (the WPF popups
+	/// of ScopePopupFactory) cannot be placed in the editor's popup and are passed over.
+	/// </summary>
+	public Control CreateControl(ControlQuery query)
+	{
+		if (query is not IItemsProvider items)
+			return null;
+		foreach (var owner in _Owners.ToArray())
+		{
+			object popup = owner.CreatePopup(items);
+			if (popup is Control control)
+				return control;
+		}
+		return null;
+	}
+
+	sealed class Registration : IDisposable
+	{
+		ElementSourceRegistry _Registry;
+		readonly IElementSourceOwner _Owner;
+
+		public Registration(ElementSourceRegistry registry, IElementSourceOwner owner)
+		{
+			_Registry = registry;
+			_Owner = owner;
+		}
+
+		public void Dispose()
+		{
+			_Registry?._Owners.Remove(_Owner);
+			_Registry = null;
+		}
+	}
+}
