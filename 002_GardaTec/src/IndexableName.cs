@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+using DravidorDevTools.Tools;
+
+/// <summary>
+/// The name of a symbol as the symbol index keeps it: its components from the outermost scope in
+/// (a::b::c), the kind of symbol it names and, when the language driver gave one, its canonical
+/// ID. e7k2 is the number of components in use: lowering it makes the name its parent's.
+/// </summary>
+public struct IndexableName
+{
+	const string Separator = "::";
+	readonly string[] _Components;
+	readonly IndexableNameSubtype _Subtype;
+	readonly string _CanonicalID;
+	public int e7k2;
+
+	public IndexableName(string[] components, IndexableNameSubtype subtype = IndexableNameSubtype.None, string canonicalID = null)
+	{
+		_Components = components ?? Array.Empty<string>();
+		_Subtype = subtype;
+		_CanonicalID = canonicalID;
+		e7k2 = _Components.Length;
+	}
+
+	public int ComponentCount => e7k2;
+
+	string[] Used => _Components == null ? Array.Empty<string>() : _Components.Take(e7k2).ToArray();
+
+	public bool IsValid() => e7k2 > 0;
+	public bool h3p2() => IsValid();
+
+	/// <summary>This name with one more component inside it.</summary>
+	public IndexableName Append(string component) => new IndexableName(Used.Concat(new[] { component ?? "" }).ToArray(), _Subtype, null);
+
+	public string GetShortName() => e7k2 > 0 ? _Components[e7k2 - 1] : null;
+
+	/// <summary>The name of the scope the symbol is in; invalid for a name of one component.</summary>
+	public IndexableName GetParentName() => e7k2 > 1 ? new IndexableName(_Components.Take(e7k2 - 1).ToArray()) : default(IndexableName);
+
+	public IndexableNameSubtype GetSubtype() => _Subtype;
+
+	/// <summary>The ID the language driver gave the symbol, or its full key when it gave none.</summary>
+	public string GetCanonicalID() => _CanonicalID ?? GetKey(KeyFormat.Full);
+
+	/// <summary>The key the index finds the name by: its components joined with "::".</summary>
+	public string GetKey(KeyFormat format) => string.Join(Separator, Used);
+	public string zwe(KeyFormat format) => GetKey(format);
+
+	/// <summary>The name as shown: qualified (the components joined with <paramref name="separator"/>) or only its last component.</summary>
+	public string GetFullName(string separator, NameFormat format) => format == NameFormat.Qualified ? string.Join(separator, Used) : GetShortName();
+
+	/// <summary>A copy that no later change of the components this name was built from can reach.</summary>
+	public IndexableName Snapshot() => new IndexableName(Used, _Subtype, _CanonicalID);
+
+	/// <summary>
+	/// The name with each run of equal components next to each other kept once (a::a::b is a::b),
+	/// as a query that repeats a scope name asks for the same symbol.
+	/// </summary>
+	public IndexableName ReduceMultipleIdenticalQueries()
+	{
+		var used = Used;
+		var reduced = used.Where((c, i) => i == 0 || c != used[i - 1]).ToArray();
+		return new IndexableName(reduced, _Subtype, _CanonicalID);
+	}
+
+	/// <summary>True when the component at <paramref name="depth"/> is the same in both names.</summary>
+	public bool nm21(IndexableName prefix, int depth) => depth < e7k2 && depth < prefix.e7k2 && _Components[depth] == prefix._Components[depth];
+
+	/// <summary>True when both names have the same components.</summary>
+	public static bool bpn2(IndexableName a, IndexableName b) => a.e7k2 == b.e7k2 && a.Used.SequenceEqual(b.Used);
+
+	/// <summary>The name a key ("a::b::c") stands for.</summary>
+	public static IndexableName xtb2(string key) => string.IsNullOrEmpty(key) ? default(IndexableName) : new IndexableName(key.Split(new[] { Separator }, StringSplitOptions.None));
+
+	public override string ToString() => GetKey(KeyFormat.Full);
+}
+
+/// <summary>How the key of a name is made.</summary>
+public enum KeyFormat
+{
+	Full,
+	FullName = Full,
+}
+
+/// <summary>How a name is shown: with its scopes, or alone.</summary>
+public enum NameFormat
+{
+	Short,
+	Qualified,
+}
+
+/// <summary>Shows the names of a language: its formatter puts the scopes together as the language writes them.</summary>
+public interface INameFormatter
+{
+	string FormatName(IndexableName name, NameFormat format);
+}
+
+/// <summary>The kinds of symbols the index knows; the ones with a SettingDisplay can have quick-edit templates.</summary>
+public enum IndexableNameSubtype
+{
+	None = 0,
+	Namespace = 1,
+	[SettingDisplay("Types", "Classes, structures, unions and enumerations")]
+	Type = 2,
+	[SettingDisplay("Functions", "Functions and methods")]
+	Function = 3,
+	Variable = 4,
+	Macro = 5,
+}
+
+public static class IndexableNameSubtypeExtensions
+{
+	/// <summary>The kind of symbol, as the icons and the AI tools group them.</summary>
+	public static GeneralizedSymbolType GeneralizedSymbolType(this IndexableNameSubtype subtype)
+	{
+		switch (subtype)
+		{
+			case IndexableNameSubtype.Namespace:
+				return DravidorDevTools.Tools.GeneralizedSymbolType.Namespace;
+			case IndexableNameSubtype.Function:
+				return DravidorDevTools.Tools.GeneralizedSymbolType.Function;
+			default:
+				return DravidorDevTools.Tools.GeneralizedSymbolType.Unknown;
+		}
+	}
+}
+
+/// <summary>The icon of each kind of symbol.</summary>
+public static class SymbolIconMap
+{
+	public static object GetIcon(IndexableNameSubtype subtype) => subtype.GeneralizedSymbolType();
+}
