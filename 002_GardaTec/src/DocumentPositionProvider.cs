@@ -21,6 +21,8 @@ public class DocumentPositionProvider : ITextSource, ITextSelection, ITextCaret,
 
 	public int LineCount => host.nd6().y1();
 
+	public DravidorDevTools.Editor.Interfaces.EditingParameters EditingParameters => host.GetEditingParameters();
+
 	public SourceCoordinates GetCoordinates(int offset)
 	{
 		return positionMapper.m3y(offset);

@@ -108,7 +108,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	{
 		// Throws when the driver is not IndexSettings, before any request is built.
 		IndexSettings languageDriver = Context4 as IndexSettings ?? throw new Exception("This document is not connected to a language driver");
-		var goToRequest = new GoToRequestContext(this, kind);
+		var goToRequest = new GoToRequestContext(this, (GoToKind)kind);
 		GoToQueries.IGoToOperation operation = _Backend?.GetRequestHandler()?.QueryGoTo(goToRequest);
 		if (operation == null)
 			return;
@@ -897,7 +897,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	internal string GetFormattedText(string text)
 	{
-		return (_Backend as IFormattingBackend)?.FormatText(Settings, ((ICaretPosition)Settings).GetPosition(), text);
+		return (_Backend as IFormattingBackend)?.FormatText(Settings, ((ICaretPosition)Settings).z4v(), text);
 	}
 
 	public void Close()
@@ -1427,7 +1427,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				if (replacement != null)
 				{
 					WordAtCaret word = GetCurrentSelection();
-					((ICaretPosition)_Document.Settings).ReplaceText(word.Range, replacement);
+					_Document.Settings.ya2(word.Range, replacement);
 				}
 
 				// Returns true even when nothing was inserted, so the key still closes the list.
