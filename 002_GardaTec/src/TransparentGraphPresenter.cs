@@ -68,7 +68,7 @@ public class PageRenderer : RenderedControl
 		{
 			var elementDuration = EstimatedRenderDuration;
 			if (elementDuration > 0)
-				ThrottlingTimer = new PollingTimer(elementDuration / 2, OnNextFrame, true);
+				ThrottlingTimer = new PollingTimer(elementDuration / 2, OnNextFrame, true, null, null);
 		}
 		// While a timer is pending the rebuild is only recorded as skipped; the timer triggers the
 		// redraw later.

@@ -283,7 +283,7 @@ namespace GardaTec.Debugging.ToolWindows
 					if ((DateTime.Now - _LastStatusChangeTime).TotalSeconds < 0.5 && _LastReportedKind == kind)
 					{
 						if (_UpdateTimer == null)
-							_UpdateTimer = new PollingTimer(500, (s, e) => OnPropertyChanged(nameof(Status)), true);
+							_UpdateTimer = new PollingTimer(500, (s, e) => OnPropertyChanged(nameof(Status)), true, null, null);
 						return _ReportedStatus;
 					}
 					_LastReportedKind = kind;

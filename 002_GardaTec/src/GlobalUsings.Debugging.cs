@@ -1,0 +1,3 @@
+// Debugger types that the files name under more than one name: the name on the left is the
+// files' other name for the type on the right.
+global using PollingTimer = StartableDispatcherTimer;
