@@ -97,6 +97,9 @@ public class AdvancedBuildLog : BuildLog2
 		public readonly DateTime Timestamp;
 		public readonly OutputLineType? Type;
 
+		/// <summary>The parsed message this line is part of, once the message is complete.</summary>
+		public BuildMessageRecord MessageRecord { get; internal set; }
+
 		public Line(BuildMessage message, IProjectScope project, ILogSink scope, DateTime timestamp, OutputLineType? type)
 		{
 			Message = message;
@@ -159,6 +162,8 @@ public class AdvancedBuildLog : BuildLog2
 		readonly IProjectScope _Project;
 		readonly ILogSink _Scope;
 
+		public readonly List<Line> Lines = new List<Line>();
+
 		public Pending(AdvancedBuildLog log, ILogSink scope, IProjectScope project)
 		{
 			_Log = log;
@@ -166,11 +171,15 @@ public class AdvancedBuildLog : BuildLog2
 			_Project = project;
 		}
 
-		public void Complete(BuildMessageRecord message, int id) => _Log.AddMessage(new Message(message, _Project, _Scope?.Scope?.TargetName));
-
-		public void Cancel()
+		public void Complete(BuildMessageRecord message, int id)
 		{
+			_Log.Close(this);
+			foreach (var line in Lines)
+				line.MessageRecord = message;
+			_Log.AddMessage(new Message(message, _Project, _Scope?.Scope?.TargetName));
 		}
+
+		public void Cancel() => _Log.Close(this);
 	}
 
 	readonly UiDispatcher _Dispatcher;
@@ -179,6 +188,15 @@ public class AdvancedBuildLog : BuildLog2
 	readonly List<BuildMessage2> _Messages = new List<BuildMessage2>();
 	readonly ProjectFilterModel _ProjectFilters = new ProjectFilterModel();
 	readonly bool _QuickCheck;
+	/// <summary>The message of each project whose lines are still coming in; the lines written meanwhile belong to it.</summary>
+	readonly Dictionary<IProjectScope, Pending> _Open = new Dictionary<IProjectScope, Pending>();
+	static readonly IProjectScope NoProject = new NoScope();
+
+	class NoScope : IProjectScope
+	{
+		public string LogName => null;
+		public string GetDisplayNameForScope() => null;
+	}
 
 	public AdvancedBuildLog(UiDispatcher dispatcher, ObservableBuildStatus status, BuildLogCategory category, string title, bool quickCheck)
 	{
@@ -227,14 +245,32 @@ public class AdvancedBuildLog : BuildLog2
 		lock (_Lock)
 		{
 			index = _Lines.Count;
-			_Lines.Add(new Line(message, project, scope, timestamp ?? DateTime.Now, type));
+			var line = new Line(message, project, scope, timestamp ?? DateTime.Now, type);
+			_Lines.Add(line);
+			if (_Open.TryGetValue(project ?? NoProject, out var pending))
+				pending.Lines.Add(line);
 		}
 		Post(() => LinesAdded?.Invoke(this, index));
 	}
 
 	public ILogSink CreateBuildScope(BuildScopeInfo scope) => new OpenScope(scope);
 
-	public ITextBlockPendingMessage CreatePendingMessage(ILogSink scope, IProjectScope project) => new Pending(this, scope, project);
+	public ITextBlockPendingMessage CreatePendingMessage(ILogSink scope, IProjectScope project)
+	{
+		var pending = new Pending(this, scope, project);
+		lock (_Lock)
+			_Open[project ?? NoProject] = pending;
+		return pending;
+	}
+
+	void Close(Pending pending)
+	{
+		lock (_Lock)
+		{
+			foreach (var kv in _Open.Where(kv => kv.Value == pending).ToArray())
+				_Open.Remove(kv.Key);
+		}
+	}
 
 	void AddMessage(BuildMessage2 message)
 	{
@@ -261,6 +297,7 @@ public class AdvancedBuildLog : BuildLog2
 	{
 		Result = result;
 		Error = error;
+		ObservableStatus?.OnCompleted(result);
 		if (error != null)
 			AppendLine(new BuildMessage(error.Message, BuildMessageSeverity.Error, default(SourceLocation)), null, null, null, null);
 		Post(() => Completed?.Invoke(this, EventArgs.Empty));

@@ -407,7 +407,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
         }
     }
 
-    public abstract class BuildMessageNode : NodeBase2<BuildMessageNode>, IPresentableBuildMessage, INotifyPropertyChanged, ITextFilterable, ICheckableNode, ICopyableNode
+    public abstract class BuildMessageNode : TreeNodeBase<BuildMessageNode>, IPresentableBuildMessage, INotifyPropertyChanged, ITextFilterable, ICheckableNode, ICopyableNode
     {
         readonly BuildMessageViewModel _owner;
 

@@ -43,7 +43,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 	public ProjectFileTreeModel ViewManager => viewManager;
 
-	public ProjectsRecentWorkspaceList.Entry WorkspaceDescriptor { get; private set; }
+	public RecentWorkspaceList.WorkspaceRecord WorkspaceDescriptor { get; private set; }
 
 	public IValueRegistry Layout { get; set; }
 
