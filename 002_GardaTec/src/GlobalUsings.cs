@@ -8,5 +8,4 @@ global using DialogCloseArgs = CloseArgs;
 global using StatusReport = Dravidor.Core.Tools.StatusReport;
 global using ICommandArgs = Dravidor.ObjectSystem.ICommandArgs;
 global using EditorLineContext = IEditorLineContext;
-global using BreakpointInvalidationReason = DravidorDevTools.Debugging.RefreshFlags;
 global using IEditorBar = IEditorAdornment;

@@ -445,11 +445,6 @@ public interface IProjectSession : IDocumentContainer, IDocumentProvider, IDispo
     IPlugin[] Plugins { get; }
 }
 
-internal interface IGridHost : IWindowStateProvider
-{
-    System.Windows.Controls.Grid Host { get; }
-}
-
 public interface ITraceSession
 {
     TraceViewModel Session { get; }

@@ -65,3 +65,10 @@ public interface IClosableOverlay
 {
 	event ChangeEventHandler<IClosableOverlay> RequestingClose;
 }
+
+/// <summary>What a file filter entry does with the files its pattern matches.</summary>
+public enum FilterAction
+{
+	Hide,
+	Show,
+}

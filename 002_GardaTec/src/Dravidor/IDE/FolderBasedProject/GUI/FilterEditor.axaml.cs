@@ -1,9 +1,9 @@
-using Dravidor.Core.FolderBasedProject;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.Core.Filtering;
+using FilterSettings = ProjectModels.FolderBasedProject.FilterSettings;
+using FilterEntry = ProjectFilterModel.FilterEntry;
 using Avalonia.Controls;
 using System;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace Dravidor.IDE.FolderBasedProject.GUI
 
 		public FilterEditorModel Model { get; }
 
-		public class FilterEditorModel : NotifyPropertyChangedImpl, ISelfSerializingModel<FilterSettings>
+		public class FilterEditorModel : NotifyPropertyChangedImpl, IDialogModel<FilterSettings>
 		{
 			private readonly FilterSettings _Filters;
 			private bool _LoadGitignore;
@@ -53,7 +53,7 @@ namespace Dravidor.IDE.FolderBasedProject.GUI
 				set { _FilterEntries = value; OnPropertyChanged(); }
 			}
 
-			public FilterSettings CompleteOrThrow(ModalDialogResult result)
+			public FilterSettings CompleteOrThrow(DialogCloseArgs result)
 			{
 				if (result.Button != CommonBarButton.Apply)
 					return null;
@@ -69,7 +69,7 @@ namespace Dravidor.IDE.FolderBasedProject.GUI
 				return _Filters;
 			}
 
-			public Avalonia.Controls.UserControl ConfigureWindowAndCreateControl(IGUIService service, ModalContentWindow parent, BottomButtonBar bottomButtonBar) => new FilterEditor(this);
+			public Avalonia.Controls.UserControl ConfigureWindowAndCreateControl(ErrorReporter2 service, ModalContentWindow parent, BottomButtonBar bottomButtonBar) => new FilterEditor(this);
 		}
 	}
 }

@@ -30,7 +30,7 @@ namespace Dravidor.IDE.FolderBasedProject.GUI
         {
             try
             {
-                var newFilters = _GUIService.Configure(new FilterEditor.FilterEditorModel(_Project.ProjectPath.FullPath, _Project.FilterSettings));
+                var newFilters = _GUIService.ShowModel(new FilterEditor.FilterEditorModel(_Project.ProjectPath.FullPath, _Project.FilterSettings));
                 // A null result means the dialog was cancelled, so the project settings are kept
                 // as they were.
                 if (newFilters != null)
@@ -38,7 +38,7 @@ namespace Dravidor.IDE.FolderBasedProject.GUI
             }
             catch (Exception ex)
             {
-                _GUIService.ShowError(ex);
+                _GUIService.ReportException(ex);
             }
         }
     }
