@@ -22,7 +22,6 @@ using DravidorDevTools.Parsing.BuildLog;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using ObroVex.GUI.VirtualDocuments;
-using DravidorDevTools.Debugging.Tracing.Annotations;
 using DravidorDevTools.RegularExpressions;
 using Dravidor.IDE.Framework.ProjectSystem;
 using CommonAIClients;

@@ -4,7 +4,6 @@ using Dravidor.IDE.Framework.Languages;
 using System;
 using System.IO;
 using DravidorDevTools.Parsing.SemanticOutline;
-using DravidorDevTools.Parsing.SemanticOutline.Patcher;
 
 namespace MelriLor.Commands
 {
