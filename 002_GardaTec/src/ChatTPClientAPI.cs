@@ -19,7 +19,7 @@ internal class EvaluationModelServiceDriver : IChatServiceDriver, LocalDriverInf
     public string ApiKeyUrl => null;
 
     public ChatCompletionServiceDriverFlags Flags => ChatCompletionServiceDriverFlags.None;
-    public IChatCompletionClient CreateClient(ChatClientContext a_Context, ChatCompletionServiceParameters a_Params) => new EvaluationModelClient(this, a_Context, a_Params, AcquireConnection());
+    public IChatCompletionClient CreateClient(ChatClientContext a_Context, ChatCompletionServiceParameters a_Params) => new GenericLLMClient(this, a_Context, a_Params, AcquireConnection());
 
     LinkedList<ModelServerConnection> m_ActiveSessions = new LinkedList<ModelServerConnection>();
 
@@ -198,7 +198,7 @@ public class ModelServerConnection : IDisposable
 
     public ChatResult SendChat(string modelName, ChatMessageBase[] inputMessages, TaskContext progress, Action<ChatChunk> chunkReporter)
     {
-        using (progress?.RegisterCancellationCallback(Close, false))
+        using (progress?.wh(Close, false))
         {
             var msb = new MemoryStream();
             var bw = new BinaryWriter(msb);
