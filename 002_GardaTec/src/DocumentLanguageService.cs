@@ -662,7 +662,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         {
             var languageDriver = GetDriver();
             ServiceBackend backend = null;
-            if (((host.GetDocument() as IProjectDocument)?.OwningProject as IDocumentContainer)?.Navigation is ProjectWorkspace.ProjectContext context)
+            if (((host.Document as IProjectDocument)?.OwningProject as IDocumentContainer)?.Navigation is ProjectWorkspace.ProjectContext context)
                 backend = context.components.TryGet(index);
             return languageDriver.CreateBackend(host, backend);
         }

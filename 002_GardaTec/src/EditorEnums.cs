@@ -158,3 +158,32 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		FilterableSymbol = 1,
 	}
 }
+
+/// <summary>How the backend of a source document is refreshed.</summary>
+[Flags]
+public enum BackendRefreshFlags
+{
+	None = 0,
+	/// <summary>The backend is disposed.</summary>
+	DropBackend = 1,
+	/// <summary>The language driver makes a new backend.</summary>
+	RecreateBackend = 2,
+	/// <summary>The document is reparsed even while it is not shown.</summary>
+	ForceReparse = 4,
+}
+
+/// <summary>When a source document is reparsed besides while it is edited.</summary>
+[Flags]
+public enum ParseModeFlags
+{
+	None = 0,
+	ReparseOnSave = 1,
+}
+
+/// <summary>What a status message of a service is about.</summary>
+public enum StatusCategory
+{
+	General,
+	Parsing,
+	Indexing,
+}

@@ -47,16 +47,35 @@ public class ParseRequestData
 	public object Snapshot { get; }
 }
 
-/// <summary>The backend of a document's language, created by its language driver for one document.</summary>
+/// <summary>
+/// The backend of a document's language, created by its language driver for one document: its
+/// lexer, its snapshot of the parsed document, the handler of its requests, and what it does as
+/// the document is typed into and edited. The files also name it LanguageBackend and krp.
+/// </summary>
 public interface ILanguageBackend : IDisposable
 {
-	ILanguageRequestHandler GetRequestHandler();
-	ILexer GetTokenizer();
-	DocumentSnapshot GetSnapshot();
-	void OnDocumentEvent(IEditorSelection document, BackendNotificationEventArgs args);
-	void OnTextChanged(IEditorSelection document, object origin, CoordinateChange change);
-	void OnCharTyped(IEditorSelection document, char ch);
-	IndentationResult<BackendIndentationEdit> GetSmartIndentation(IEditorSelection document, SourceCoordinates position, string insertedText, EditingParameters parameters);
+	ILexer Tokenizer { get; }
+	DocumentSnapshot Navigator { get; }
+	/// <summary>The handler of the document's requests; null when the backend answers none.</summary>
+	ILanguageRequestHandler Annotator { get; }
+	/// <summary>How a new line typed at <paramref name="position"/> is indented.</summary>
+	IndentationResult<BackendIndentationEdit> GetCompletions(IEditorSelection document, SourceCoordinates position, string insertedText, EditingParameters parameters);
+	void OnCharTyped(IEditorSelection document, char typedChar);
+	/// <summary>The document's text changed: what was replaced and by whom.</summary>
+	void ApplyChanges(IEditorSelection document, ChangeSource source, CoordinateChange change);
+	/// <summary>A notification of the editor for the backend (the document was saved, reloaded...).</summary>
+	void MarkDirty(IEditorSelection document, BackendNotificationEventArgs reason);
+}
+
+/// <summary>Applies the indentation a backend computed to the document it was computed for.</summary>
+public delegate void BackendIndentationEdit(IEditorSelection document, string indent, EditingParameters parameters);
+
+/// <summary>The document a backend serves, as its backend sees it. The files also name it IBackendClient and l4c1.</summary>
+public interface IBackendHost
+{
+	DocumentInfo2 Document { get; }
+	DocumentPath FilePath { get; }
+	IEditorSelection Settings { get; }
 }
 
 /// <summary>Starts the requests of a document; a backend that cannot answer one gives null.</summary>
@@ -90,10 +109,10 @@ public enum FormatTrigger
 	Typing,
 }
 
-/// <summary>A backend that tells which symbol is at a position.</summary>
+/// <summary>A backend that tells which symbol is defined at a position. The files also name it nfi2.</summary>
 public interface ISymbolBackend
 {
-	WatchRequestSink GetSymbolAt(IEditorSelection document, SourceCoordinates position);
+	WatchRequestSink FindDefinition(IEditorSelection document, SourceCoordinates position);
 }
 
 /// <summary>A backend that finds and makes the coded tracepoints of its language.</summary>

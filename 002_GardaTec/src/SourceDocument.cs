@@ -53,12 +53,12 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public IEditorSelection Settings => _Selection;
 
-	public ILexer LanguageTokenizer => _Backend?.GetTokenizer();
+	public ILexer LanguageTokenizer => _Backend?.Tokenizer;
 
 	private void QuerySymbolInfo(WatchRequestSink symbol, SourceCoordinates position, Action<ISymbolInfo> callback)
 	{
 		var request = new HoverRequestContext(this, symbol, position);
-		IOperation<SymbolQueries.SymbolInfoResult> operation = _Backend?.GetRequestHandler()?.QuerySymbolInfo(request);
+		IOperation<SymbolQueries.SymbolInfoResult> operation = _Backend?.Annotator?.QuerySymbolInfo(request);
 		if (operation == null)
 			return;
 
@@ -72,7 +72,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	internal LexerLineInput BuildTokenizationTemplate()
 	{
-		return new LexerLineInput(null, -1, _Backend?.GetSnapshot(), _LexerOptions, ScanFlags.None, FilePath);
+		return new LexerLineInput(null, -1, _Backend?.Navigator, _LexerOptions, ScanFlags.None, FilePath);
 	}
 
 	private bool IsCompletionActive => _CompletionList?.IsClosed() == false;
@@ -109,7 +109,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		// Throws when the driver is not IndexSettings, before any request is built.
 		IndexSettings languageDriver = Context4 as IndexSettings ?? throw new Exception("This document is not connected to a language driver");
 		var goToRequest = new GoToRequestContext(this, (GoToKind)kind);
-		GoToQueries.IGoToOperation operation = _Backend?.GetRequestHandler()?.QueryGoTo(goToRequest);
+		GoToQueries.IGoToOperation operation = _Backend?.Annotator?.QueryGoTo(goToRequest);
 		if (operation == null)
 			return;
 
@@ -241,7 +241,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		if (e is BackendNotificationEventArgs notification)
 		{
-			_Backend?.OnDocumentEvent(Settings, notification);
+			_Backend?.MarkDirty(Settings, notification);
 			return;
 		}
 
@@ -266,7 +266,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	{
 		CoordinateChange change = ((ITextChange)e).Change.ToCoordinateChange();
 		_CoordinateTracker.ApplyChange(change);
-		_Backend?.OnTextChanged(Settings, ((ITextChange)e).Origin, change);
+		_Backend?.ApplyChanges(Settings, ((ITextChange)e).Origin as ChangeSource, change);
 	}
 
 	/// <summary>
@@ -320,7 +320,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public DocumentPath FilePath => ((IDocumentWindowBase)_Host)?.Document?.FullPath ?? default(DocumentPath);
 
-	public DocumentSnapshot ParseOutput => _Backend?.GetSnapshot();
+	public DocumentSnapshot ParseOutput => _Backend?.Navigator;
 
 	public ILanguageDriver Context4 => _DriverHandle?.GetDriver();
 
@@ -441,7 +441,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		DisposeHelper.Dispose(ref _SignatureHint);
 		var request = new CompletionRequestContext(this, false, false);
-		IOperation<SignatureHelpResult> operation = _Backend?.GetRequestHandler()?.QuerySignatureHelp(request);
+		IOperation<SignatureHelpResult> operation = _Backend?.Annotator?.QuerySignatureHelp(request);
 		if (operation == null)
 			return;
 
@@ -488,7 +488,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		}
 
 		var request = new CompletionRequestContext(this, isExplicit, isAfterSeparator);
-		IOperation<CompletionResult> operation = _Backend?.GetRequestHandler()?.QueryCompletions(request);
+		IOperation<CompletionResult> operation = _Backend?.Annotator?.QueryCompletions(request);
 		if (operation == null)
 			return;
 
@@ -709,7 +709,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				if (Context3.IsOutlineRequested())
 					flags |= DocumentParsing.ParseFlags.Outline;
 
-				IOperation<DocumentParsing.ParseResult> parse = _Backend?.GetRequestHandler()?.QueryParse(new ReparseRequestContext(this, flags, Settings));
+				IOperation<DocumentParsing.ParseResult> parse = _Backend?.Annotator?.QueryParse(new ReparseRequestContext(this, flags, Settings));
 				if (parse == null)
 					return;
 
@@ -782,7 +782,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		_LastWordRange = range;
 		var request = new DocumentRequestContext(this);
-		IOperation<ReferenceHighlightResult> operation = _Backend?.GetRequestHandler()?.QueryReferences(request);
+		IOperation<ReferenceHighlightResult> operation = _Backend?.Annotator?.QueryReferences(request);
 		// Without a reference operation, old highlights and outline references are cleared so they
 		// do not linger.
 		if (operation == null)
@@ -863,7 +863,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public WatchRequestSink MapPosition(SourceCoordinates position)
 	{
-		return (_Backend as ISymbolBackend)?.GetSymbolAt(Settings, position);
+		return (_Backend as ISymbolBackend)?.FindDefinition(Settings, position);
 	}
 
 	public CoordinateMapper GetTimeSource()
@@ -1143,7 +1143,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		public IndentationResult<IndentationEdit> HandleSmartIndentation(SourceCoordinates position, string text, EditingParameters parameters)
 		{
-			IndentationResult<BackendIndentationEdit> indentResult = _Owner._Backend?.GetSmartIndentation(_Owner.Settings, position, text, parameters) ?? default(IndentationResult<BackendIndentationEdit>);
+			IndentationResult<BackendIndentationEdit> indentResult = _Owner._Backend?.GetCompletions(_Owner.Settings, position, text, parameters) ?? default(IndentationResult<BackendIndentationEdit>);
 			if (indentResult.Apply != null)
 				return new IndentationResult<IndentationEdit>(new IndentationEdit((indent, editingParameters) => indentResult.Apply.Invoke(_Owner.Settings, indent, editingParameters)));
 

@@ -10,6 +10,24 @@ global using TextEditEventArgs = TextChangeEventArgs;
 global using ModelChangedEventArgs = TextChangeEventArgs;
 global using TextModelChangedEventArgs = TextChangeEventArgs;
 global using ckd1 = TextChangeEventArgs;
+global using LanguageBackend = ILanguageBackend;
+global using krp = ILanguageBackend;
+global using p8w = ILanguageRequestHandler;
+global using nfi2 = ISymbolBackend;
+global using IBackendClient = IBackendHost;
+global using l4c1 = IBackendHost;
+global using rxp1 = CoordinateChange;
+global using l6k2 = BackendNotificationEventArgs;
+global using zsb = BackendIndentationEdit;
+global using SessionContext = IndexSettings;
+global using ILanguageDriver = IndexSettings;
+global using SessionSegment = TracepointHandle;
+global using ContextOwner = IDocumentOwner;
+global using d492 = ICompletionList;
+global using n401 = ISignatureHint;
+global using ErrorMarker = IDocumentReference;
+global using RelatedItemLocation = IDocumentReference;
+global using ChunkFlags = TokenFlags;
 
 using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;
@@ -106,6 +124,11 @@ public interface ITextViewHitTest
 public interface ITextView
 {
 	SourceCoordinates VisualToSource(ReviewMarker position);
+}
+
+/// <summary>What a click on the text of a document refers to (an error underlined there, say).</summary>
+public interface IDocumentReference
+{
 }
 
 /// <summary>Marks the objects whose changes change the layout of the view.</summary>
