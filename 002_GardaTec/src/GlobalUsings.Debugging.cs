@@ -1,3 +1,6 @@
 // Debugger types that the files name under more than one name: the name on the left is the
 // files' other name for the type on the right.
 global using PollingTimer = StartableDispatcherTimer;
+global using AddressBarBase = LineNumberMarginBase;
+global using LayoutPassCompletedArgs = ILayoutPassResult;
+global using RenderedLine = ILineSegment;

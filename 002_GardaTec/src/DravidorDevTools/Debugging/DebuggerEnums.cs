@@ -61,6 +61,13 @@ namespace DravidorDevTools.Debugging
 	/// (LocationChanged is the name the breakpoint views use for Bindings).
 	/// </summary>
 	[Flags]
+	public enum CallStackNotificationFlags
+	{
+		None = 0,
+		Frames = 1,
+	}
+
+	[Flags]
 	public enum RefreshFlags
 	{
 		None = 0,

@@ -59,7 +59,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
         }
 
-        private void HyperTreeGridBox_LayoutPassCompleted(object sender, LayoutPassCompletedEventArgs e)
+        private void HyperTreeGridBox_LayoutPassCompleted(object sender, HyperListBox.LayoutPassCompletedEventArgs e)
         {
             try
             {
