@@ -1,0 +1,77 @@
+using System;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// The disassembly listing shown for the debugged program: an editor document whose lines are
+/// the instructions around the location being shown. The listing's text comes from the debug
+/// engine of the target; the document keeps the location, the target's snapshot and tells its
+/// views when the location changes.
+/// </summary>
+public class DisassemblyDocument : EditorDocument5, IDisposable
+{
+	AddressExpression _Location;
+
+	public DisassemblyDocument(SystematicScope node, IDebugSessionHandle target, AddressExpression location, object processWaiter, DisassemblyArchitecture architecture)
+		: base(null, new TextBuffer(null), true, null, null)
+	{
+		DocumentNode = node;
+		Target = target;
+		ProcessWaiter = processWaiter;
+		Architecture = architecture;
+		_Location = location;
+	}
+
+	/// <summary>The node that the listing's commands are registered on.</summary>
+	public SystematicScope DocumentNode { get; }
+	public new SystematicScope SystematicNode => DocumentNode;
+	public IDebugSessionHandle Target { get; }
+	public object ProcessWaiter { get; }
+	public DisassemblyArchitecture Architecture { get; private set; }
+	public AddressExpression Location => _Location;
+
+	/// <summary>Raised with the target's state each time the listing is reloaded for a stop.</summary>
+	public event Action<ExecutionState> SnapshotChanged;
+	/// <summary>Raised when the listing moves to another location.</summary>
+	public event EventHandler ViewChanged;
+
+	public void AddSnapshotHandler(Action<ExecutionState> handler) => SnapshotChanged += handler;
+	public void AddViewChangedHandler(EventHandler handler) => ViewChanged += handler;
+
+	/// <summary>
+	/// Moves the listing to the location; activate brings the caret there.
+	/// </summary>
+	public void ShowLocation(AddressExpression location, bool activate)
+	{
+		_Location = location;
+		ViewChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	/// <summary>
+	/// Called with the target's state after a stop; the views read it through the snapshot.
+	/// </summary>
+	public void SetSnapshot(ExecutionState state, DisassemblyArchitecture architecture)
+	{
+		Architecture = architecture ?? Architecture;
+		SnapshotChanged?.Invoke(state);
+	}
+
+	public new void Dispose()
+	{
+		SnapshotChanged = null;
+		ViewChanged = null;
+		base.Dispose();
+	}
+}
+
+/// <summary>
+/// What the disassembly views need to know about the target's instruction set.
+/// </summary>
+public class DisassemblyArchitecture
+{
+	readonly int _AddressSize;
+
+	public DisassemblyArchitecture(int addressSize) => _AddressSize = addressSize;
+
+	/// <summary>The size of an address, in bytes.</summary>
+	public int GetAddressSize() => _AddressSize;
+}
