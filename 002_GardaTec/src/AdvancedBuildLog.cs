@@ -308,6 +308,6 @@ public class AdvancedBuildLog : BuildLog2
 		if (_Dispatcher == null)
 			action();
 		else
-			_Dispatcher.DispatchOrExecute(action, DispatchPriority.Normal);
+			_Dispatcher.Schedule(action);
 	}
 }

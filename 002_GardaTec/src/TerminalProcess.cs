@@ -464,6 +464,6 @@ public class ActionThrottle
 		if (_Dispatcher == null)
 			_Action();
 		else
-			_Dispatcher.BeginInvoke(_Action, DispatchPriority.Normal);
+			_Dispatcher.Async(_Action, DispatchPriority.Normal);
 	}
 }

@@ -77,7 +77,7 @@ namespace GardaTec.Terminal.LowLevel
             }
             // Auto-reconnect needs a live session wrapper; Disconnect disposes it and sets it to
             // null, so a deliberate disconnect is never undone here.
-            if (EditableSettings?.ReconnectOnFailure == true && _ConnectionWrapper != null)
+            if (EditableSettings?.ReconnectAutomatically == true && _ConnectionWrapper != null)
                 if (UnbufferedConnectionState == ConnectionStateEnum.Disconnected || UnbufferedConnectionState == ConnectionStateEnum.Error)
                 {
                     // Waits at least ReconnectionTimeout ms after the last applied state change,
@@ -140,7 +140,7 @@ namespace GardaTec.Terminal.LowLevel
             }
         }
 
-        public DeviceConnection InnerConnection => _ConnectionWrapper?.Connection;
+        public ConnectionFactory2 InnerConnection => _ConnectionWrapper?.Connection;
 
 		public bool WasEverConnectedWithCurrentSettings
 		{
@@ -302,7 +302,7 @@ namespace GardaTec.Terminal.LowLevel
         {
             // With no previous endpoint this is false, so the first endpoint always causes a
             // connection attempt.
-            bool canDerive = _Endpoint?.CanDeriveWithoutReconnection(endpoint) ?? false;
+            bool canDerive = _Endpoint?.Matches(endpoint) ?? false;
             _Endpoint = endpoint;
             // Even an endpoint that can be derived without reconnecting forces a reconnect when
             // not currently connected, so a failed or idle link picks up the new endpoint.
@@ -328,7 +328,7 @@ namespace GardaTec.Terminal.LowLevel
 			{
 				// With preserve on, contents are reset and not kept; otherwise they are grayed
 				// out. The rule follows the code as written.
-				if (EditableSettings?.PreserveContentsOnReconnection == true)
+				if (EditableSettings?.ClearContentsWhenReconnecting == true)
 					ResetContents();
 				else
 					GrayOutContents();
@@ -338,7 +338,7 @@ namespace GardaTec.Terminal.LowLevel
 			// attempt is made; the tick's reconnect check needs a wrapper, so it stays idle.
 			if (_Endpoint == null)
 				return;
-			var connection = _Endpoint?.CreateConnectionFactory()?.CreateConnection();
+			var connection = _Endpoint?.SessionFactory?.Create();
 			if (connection == null)
 				throw new Exception("No connection factory provided");
 
@@ -484,7 +484,7 @@ namespace GardaTec.Terminal.LowLevel
                 // connection; a parse or send exception skips both the echo and the clearing of
                 // the input.
                 _ConnectionWrapper.ProcessUserOutput(data, data.Length);
-                if (EditableSettings?.ShowEcho == true)
+                if (EditableSettings?.EchoTypedCharacters == true)
                     _HexBackend.AppendData(data, data.Length, echo: true);
                 ((UiDispatcher)_Invoker).InvokeAsync(() => this.SendInput = "", DispatchPriority.DoNotInline);
             }
@@ -680,7 +680,7 @@ namespace GardaTec.Terminal.LowLevel
 					// Bytes from a file or the clipboard are echoed only in hex mode; text mode
 					// never echoes them.
 					if (HexMode)
-					    if (EditableSettings?.ShowEcho == true)
+					    if (EditableSettings?.EchoTypedCharacters == true)
 						    _HexBackend.AppendData(bytes, bytes.Length, echo: true);
 				}
 				catch (Exception ex)
@@ -707,7 +707,7 @@ namespace GardaTec.Terminal.LowLevel
                 var bytes =  Encoding.ASCII.GetBytes(text);
                 _ConnectionWrapper.ProcessUserOutput(bytes, bytes.Length);
                 if (HexMode)
-                    if (EditableSettings?.ShowEcho == true)
+                    if (EditableSettings?.EchoTypedCharacters == true)
                         _HexBackend.AppendData(bytes, bytes.Length, echo: true);
             }
             catch (Exception ex)
@@ -716,7 +716,7 @@ namespace GardaTec.Terminal.LowLevel
             }
         }
 
-        public string ConnectionName => _Endpoint?.GetName();
+        public string ConnectionName => _Endpoint?.Name;
 
         public bool Disconnect(string reason = null)
         {
@@ -752,7 +752,7 @@ namespace GardaTec.Terminal.LowLevel
                 _Controller._ConnectionWrapper?.ProcessUserOutput(data, data.Length);
                 // In text mode, terminal keystrokes are echoed as EchoedText unless they come from
                 // replay; in hex mode nothing is echoed here.
-                if (_Controller.EditableSettings?.ShowEcho == true && source != InputSource.Replay && _Controller._HexMode == false)
+                if (_Controller.EditableSettings?.EchoTypedCharacters == true && source != InputSource.Replay && _Controller._HexMode == false)
                 {
                     var str = Encoding.ASCII.GetString(data);
                     HandleTerminalEvent?.Invoke(this, new TerminalEventArgs.ProcessResultEventArgs(str, new TerminalPresenter.EchoedText()));

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Microsoft.Win32;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Dravidor.Core.Search;
 using Dravidor.Core.Tools;
 using GardaTec.General;
@@ -38,7 +38,7 @@ namespace GardaTec.Terminal.LowLevel
             this.Unloaded += RawTerminalToolControl_Unloaded;
 
             Controller.FocusInputField += _Controller_FocusInputField;
-            this.txtHexInput.PreviewTextInput += TextBox_PreviewTextInput;
+            this.txtHexInput.AddHandler(TextInputEvent, TextBox_PreviewTextInput, RoutingStrategies.Tunnel);
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace GardaTec.Terminal.LowLevel
         {
             this.txtHexInput.Focus();
             this.txtHexInput.SelectionStart = txtHexInput.Text.Length;
-            this.txtHexInput.SelectionLength = 0;
+            this.txtHexInput.SelectionEnd = this.txtHexInput.SelectionStart;
         }
 
         private void RawTerminalToolControl_Unloaded(object sender, RoutedEventArgs e)
@@ -85,7 +85,7 @@ namespace GardaTec.Terminal.LowLevel
         /// Only single-character input is filtered; pasted or composed multi-character text reaches
         /// the box unchecked.
         /// </summary>
-        private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void TextBox_PreviewTextInput(object sender, TextInputEventArgs e)
         {
             if (e.Text.Length == 1 && Controller.ShouldIgnoreHexCharacter(e.Text[0]))
                 e.Handled = true;
@@ -121,7 +121,7 @@ namespace GardaTec.Terminal.LowLevel
 
         private void CancelReconnect_Click(object sender, RoutedEventArgs e)
         {
-            Controller.EditableSettings?.SetReconnecting(false);
+            { var eps = Controller.EditableSettings; if (eps != null) eps.ReconnectAutomatically = false; }
         }
 
         private void ResetTarget_Click(object sender, RoutedEventArgs e)
@@ -146,13 +146,18 @@ namespace GardaTec.Terminal.LowLevel
                 cb.DropDownClosed += (_, _) => (cb.DataContext as ISerialTerminalSettingsModel)?.CommitBaudRate();
             else if (sender is EditableComboBox ecb)
                 ecb.DropDownClosed += (_, _) => (ecb.DataContext as ISerialTerminalSettingsModel)?.CommitBaudRate();
-            if (sender is FrameworkElement fwe)
+            if (sender is Control fwe)
                 PortableSimpleControl.MonitorFocus(fwe, r => { if (!r) (fwe.DataContext as ISerialTerminalSettingsModel)?.CommitBaudRate(); });
         }
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IToolWindowContent, IToolWindow2, IFocusAware, IDisposable, IResettableTarget, IKeyPreviewHandler, IInstanceIdentity
         {
             public DeviceTerminalController InnerController { get; }
+            public readonly LowLevelTerminalToolControl ToolControl;
+            readonly IWorkspaceContext _IDE;
+            readonly string _InstancePath;
+            bool _KeepOpenAfterExit;
+            string _ResetSequence;
 
 
             /// <summary>
@@ -208,14 +213,14 @@ namespace GardaTec.Terminal.LowLevel
             {
                 try
                 {
-                    var conn = endpoints.GetSerialConnection();
+                    var conn = endpoints.ViewOptions;
                     _KeepOpenAfterExit = conn.KeepOpenWhenDebuggingIsFinished;
                     InnerController.TimingLabelFormat = conn.TimingLabelFormat ?? "";
                     Endpoints = endpoints;
                     _ResetSequence = conn.ResetSequence;
                     OnPropertyChanged("CanResetTarget");
-                    InnerController.Initialize(endpoints.GetSerialConnection(), endpoints.GetConnectionFlags());
-                    ApplyEndpoint(endpoints != null ? ((EndpointCollection)endpoints).TargetDevice : null);
+                    InnerController.Initialize(endpoints.ViewOptions, endpoints.EditableSettings);
+                    ApplyEndpoint(endpoints != null ? ((EndpointCollection)endpoints).SelectedEndpoint : null);
                 }
                 catch (Exception e)
                 {
@@ -284,16 +289,16 @@ namespace GardaTec.Terminal.LowLevel
                         return;
                     if (_Endpoints != null)
                     {
-                        _Endpoints.ApplyEndpoint -= _Endpoints_ApplyEndpoint;
-                        _Endpoints.ReconnectRequested -= HandleReconnectRequested;
+                        _Endpoints.SelectionValidating -= _Endpoints_ApplyEndpoint;
+                        _Endpoints.EndpointChanged -= HandleReconnectRequested;
                     }
 
                     _Endpoints = value;
 
                     if (_Endpoints != null)
                     {
-                        _Endpoints.ApplyEndpoint += _Endpoints_ApplyEndpoint;
-                        _Endpoints.ReconnectRequested += HandleReconnectRequested;
+                        _Endpoints.SelectionValidating += _Endpoints_ApplyEndpoint;
+                        _Endpoints.EndpointChanged += HandleReconnectRequested;
                     }
                     OnPropertyChanged(nameof(Endpoints));
                 }
@@ -345,7 +350,7 @@ namespace GardaTec.Terminal.LowLevel
 
             public object Control => ToolControl;
 
-            public DocumentHost SystematicNode { get; private set; }
+            public SystematicScope SystematicNode { get; private set; }
         }
     }
 
@@ -359,14 +364,14 @@ namespace GardaTec.Terminal.LowLevel
         public SerialPortSettings.StopBits[] SupportedStopBits => new SerialPortSettings.StopBits[] { SerialPortSettings.StopBits.None, SerialPortSettings.StopBits.One, SerialPortSettings.StopBits.OnePointFive, SerialPortSettings.StopBits.Two };
         public SerialPortSettings.Handshake[] SupportedFlowControls => new SerialPortSettings.Handshake[] { SerialPortSettings.Handshake.None, SerialPortSettings.Handshake.RequestToSend, SerialPortSettings.Handshake.XOnXOff, SerialPortSettings.Handshake.RequestToSendXOnXOff };
 
-        public static readonly DependencyProperty SuggestedBaudRatesProperty = DependencyProperty.Register("SuggestedBaudRates", typeof(IEnumerable<int>), typeof(COMPortSettingsControl));
+        public static readonly StyledProperty<IEnumerable<int>> SuggestedBaudRatesProperty = AvaloniaProperty.Register<COMPortSettingsControl, IEnumerable<int>>("SuggestedBaudRates");
         public IEnumerable<int> SuggestedBaudRates
         {
-            get => (IEnumerable<int>)GetValue(SuggestedBaudRatesProperty);
+            get => GetValue(SuggestedBaudRatesProperty);
             set => SetValue(SuggestedBaudRatesProperty, value);
         }
 
-        public static readonly DependencyProperty MaximumSpeedProperty = DependencyProperty.Register("MaximumSpeed", typeof(string), typeof(COMPortSettingsControl));
+        public static readonly StyledProperty<string> MaximumSpeedProperty = AvaloniaProperty.Register<COMPortSettingsControl, string>("MaximumSpeed");
         public COMPortSettingsControl()
         {
             InitializeComponent();
@@ -374,24 +379,24 @@ namespace GardaTec.Terminal.LowLevel
 
         public string MaximumSpeed
         {
-            get => (string)GetValue(MaximumSpeedProperty);
+            get => GetValue(MaximumSpeedProperty);
             set => SetValue(MaximumSpeedProperty, value);
         }
 
         /// <summary>
         /// Defaults to true, so the baud selector shows unless a host turns it off.
         /// </summary>
-        public static readonly DependencyProperty ShowBaudRateSelectorProperty = DependencyProperty.Register("ShowBaudRateSelector", typeof(bool), typeof(COMPortSettingsControl), new PropertyMetadata(true));
+        public static readonly StyledProperty<bool> ShowBaudRateSelectorProperty = AvaloniaProperty.Register<COMPortSettingsControl, bool>("ShowBaudRateSelector", true);
         public bool ShowBaudRateSelector
         {
-            get => (bool)GetValue(ShowBaudRateSelectorProperty);
+            get => GetValue(ShowBaudRateSelectorProperty);
             set => SetValue(ShowBaudRateSelectorProperty, value);
         }
 
-        public static readonly DependencyProperty SettingsProperty = DependencyProperty.Register("Settings", typeof(SerialPortSettings.AdvancedSerialPortSettings), typeof(COMPortSettingsControl));
+        public static readonly StyledProperty<SerialPortSettings.AdvancedSerialPortSettings> SettingsProperty = AvaloniaProperty.Register<COMPortSettingsControl, SerialPortSettings.AdvancedSerialPortSettings>("Settings");
         public SerialPortSettings.AdvancedSerialPortSettings Settings
         {
-            get => (SerialPortSettings.AdvancedSerialPortSettings)GetValue(SettingsProperty);
+            get => GetValue(SettingsProperty);
             set => SetValue(SettingsProperty, value);
         }
 
