@@ -20,6 +20,10 @@ public interface DebugProcess
 	IMemoryReader Symbols { get; }
 	/// <summary>Raised when the running task or the loaded data changed.</summary>
 	event EventHandler Changed;
+	/// <summary>Tells the process which value the watch windows follow, or null for none.</summary>
+	void Halt(DebugValue value);
+	/// <summary>Tells the process the version of the debugger state, so that results of an older version can be told apart.</summary>
+	void SetOperationId(int id);
 }
 
 /// <summary>The stack of one thread, loaded frame by frame.</summary>

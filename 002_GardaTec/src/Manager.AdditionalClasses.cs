@@ -69,7 +69,7 @@ public partial class DebugSessionManager
 					OnPropertyChanged("LoadingTask");
 				}
 				// Returns null until the load finishes.
-				return _LoadingTask?.GetResultIfReady();
+				return _LoadingTask?.IsCompleted == true ? _LoadingTask.Result : null;
 			}
 		}
 
@@ -206,7 +206,7 @@ public partial class DebugSessionManager
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.LogError(_Manager, ex, "failed to record debug event");
+				ErrorReporter.ReportException(_Manager, ex, "failed to record debug event");
 			}
 			DisposeHelper.Dispose(ref _Recorder);
 		}
@@ -248,7 +248,7 @@ public partial class DebugSessionManager
 
 			public ExpressionOptions ResolveByKey(IStackFrame frame)
 			{
-				DebuggerSourceLocation? location = frame.GetInfo().Block?.GetSourceLocation();
+				DebuggerSourceLocation? location = frame.Source.Block?.Location;
 				if (location.HasValue)
 				{
 					var loc = location.Value;
@@ -357,7 +357,7 @@ public partial class DebugSessionManager
 			var added = flags & ~_FrameFlags[index];
 			_FrameFlags[index] = flags;
 			if (added != 0)
-				SourceThread.ApplyFrameFlags(_FrameFlags);
+				SourceThread.SetFrameFlags(_FrameFlags);
 		}
 
 		private void MakeCurrent()
@@ -390,7 +390,7 @@ public partial class DebugSessionManager
 				return;
 			}
 			_SelectTopWhenLoaded = true;
-			SourceThread.RequestFrames();
+			SourceThread.RequestRefresh();
 		}
 
 		public IResultProvider CurrentSource => _Items?.TryGet(_CurrentIndex)?.ResultProvider;
@@ -399,9 +399,9 @@ public partial class DebugSessionManager
 
 		internal IFrameSelector CurrentLocation => _Items?.TryGet(_CurrentIndex)?.Info.Selector;
 
-		public IThreadRegisters Thread => SourceThread.GetThreadInfo();
+		public IThreadRegisters Thread => SourceThread.Registers;
 
-		public IResolutionResult Memory => SourceThread.GetMemory();
+		public IResolutionResult Memory => SourceThread.Resolution;
 
 		public StackFrameFlags Flags
 		{
@@ -415,20 +415,20 @@ public partial class DebugSessionManager
 				var added = value & ~_Flags;
 				_Flags = value;
 				if (added.HasFlag(StackFrameFlags.IncludeArguments))
-					SourceThread.RequestFrames();
+					SourceThread.RequestRefresh();
 			}
 		}
 
 		public StackFrameList(DebugThread thread, BreakpointLocations locator, DebugSessionManager manager, ThreadStackSession session)
 		{
 			SourceThread = thread;
-			SourceThread.SubscribeInfoChanged(new EventHandler(OnThreadInfoChanged));
+			SourceThread.StatusChanged += new EventHandler(OnThreadInfoChanged);
 			_Locator = locator;
 			_Manager = manager;
 			Session = session;
-			_FrameCount = thread.GetFrameCount();
-			thread.SubscribeFramesChanged(new EventHandler<ChildrenEventArgs<IStackFrame>>(OnFramesChanged));
-			ReplaceFrames(SourceThread.GetFrames() ?? Array.Empty<IStackFrame>(), 0);
+			_FrameCount = thread.Revision;
+			thread.FramesChanged += new EventHandler<ChildrenEventArgs<IStackFrame>>(OnFramesChanged);
+			ReplaceFrames(SourceThread.StackFrames ?? Array.Empty<IStackFrame>(), 0);
 		}
 
 		private void OnThreadInfoChanged(object sender, EventArgs e)
@@ -453,12 +453,12 @@ public partial class DebugSessionManager
 
 			for (int i = 0; frames != null && i < frames.Length; i++)
 			{
-				var info = frames[i].GetInfo();
+				var info = frames[i].Source;
 				LineExecutionMarker marker = null;
 				var block = info.Block;
 				if (block != null)
 				{
-					var location = block.GetSourceLocation();
+					var location = block.Location;
 					int line = _Locator.GetDocument(location.File, true, true)?.ToCurrentLine(location.ZeroBasedLine) ?? -1;
 					var adjusted = new DebuggerSourceLocation(location.File, line + 1);
 					marker = CreateMarker(adjusted, GetLineState(i), ((AddressInfo)block).GetAddress());
@@ -494,7 +494,7 @@ public partial class DebugSessionManager
 
 		private bool IsCurrentThread => Session.CurrentStack == this;
 
-		public StatusReport Registers => SourceThread?.GetStatus();
+		public StatusReport Registers => SourceThread?.Status;
 
 		/// <summary>
 		/// In the current thread the selected top frame is the statement itself (historical,
@@ -534,8 +534,8 @@ public partial class DebugSessionManager
 		{
 			// New delegates over the same method and target compare equal, so these unsubscribe
 			// the handlers added in the constructor.
-			SourceThread.UnsubscribeFramesChanged(new EventHandler<ChildrenEventArgs<IStackFrame>>(OnFramesChanged));
-			SourceThread.UnsubscribeInfoChanged(new EventHandler(OnThreadInfoChanged));
+			SourceThread.FramesChanged -= new EventHandler<ChildrenEventArgs<IStackFrame>>(OnFramesChanged);
+			SourceThread.StatusChanged -= new EventHandler(OnThreadInfoChanged);
 			DisposeHelper.DisposeAll(_Items);
 		}
 
@@ -556,7 +556,7 @@ public partial class DebugSessionManager
 
 		public void CheckFrameCount()
 		{
-			int count = SourceThread.GetFrameCount();
+			int count = SourceThread.Revision;
 			if (count != _FrameCount)
 			{
 				_FrameCount = count;
@@ -600,7 +600,7 @@ public partial class DebugSessionManager
 			{
 				get
 				{
-					int? size = _Frame.GetDetails()?.Extent?.Size;
+					int? size = _Frame.Details?.Extent?.Size;
 					if (size.HasValue)
 						return Pluralizer.FormatSize((long)size.Value, true);
 					return null;
@@ -611,7 +611,7 @@ public partial class DebugSessionManager
 			{
 				get
 				{
-					int? size = _Frame.GetAccumulatedSize();
+					int? size = _Frame.StackOffset;
 					if (size.HasValue)
 						return Pluralizer.FormatSize((long)size.Value, true);
 					return null;
@@ -622,7 +622,7 @@ public partial class DebugSessionManager
 			{
 				get
 				{
-					var extent = _Frame.GetDetails()?.Extent;
+					var extent = _Frame.Details?.Extent;
 					ulong? start = extent?.Start;
 					if (start.HasValue)
 					{
@@ -636,7 +636,7 @@ public partial class DebugSessionManager
 
 			public string LanguageID => Info.Language;
 
-			public DebuggerSourceLocation SourceLocation => Info.Block?.GetSourceLocation() ?? default(DebuggerSourceLocation);
+			public DebuggerSourceLocation SourceLocation => Info.Block?.Location ?? default(DebuggerSourceLocation);
 
 			public FrameInfo GetInfo()
 			{
@@ -669,7 +669,7 @@ public partial class DebugSessionManager
 				}
 			}
 
-			public IFrameDetails Details => _Frame.GetFrameDetails();
+			public IFrameDetails Details => _Frame.Details;
 
 			public IResultProvider ResultProvider => _Frame as IResultProvider;
 
@@ -700,12 +700,12 @@ public partial class DebugSessionManager
 
 			public StackFrameItem(IStackFrame frame, StackFrameList list, int index, LineExecutionMarker marker)
 			{
-				Info = frame.GetInfo();
+				Info = frame.Source;
 				_Frame = frame;
 				ParentList = list;
 				_Index = index;
 				_Marker = marker;
-				_Frame.SubscribeChanged(new EventHandler<FrameChangedArgs>(OnFrameChanged));
+				_Frame.Changed += new EventHandler<FrameChangedArgs>(OnFrameChanged);
 			}
 
 			private void OnFrameChanged(object sender, FrameChangedArgs e)
@@ -722,7 +722,7 @@ public partial class DebugSessionManager
 						// Register changes are recorded only when the stack belongs to the stopped
 						// target.
 						if (manager._StackSession?.OwnsTarget(manager._TargetSession.target) ?? false)
-							manager._TargetSession?.Recorder?.SetBreakpoint(ParentList.SourceThread, _Frame.GetInfo().Level, _Frame.GetFrameDetails());
+							manager._TargetSession?.Recorder?.SetBreakpoint(ParentList.SourceThread, _Frame.Source.Level, _Frame.Details);
 					}
 					RegistersChanged?.Invoke(this, EventArgs.Empty);
 				}
@@ -760,7 +760,7 @@ public partial class DebugSessionManager
 
 			public void Dispose()
 			{
-				_Frame.UnsubscribeChanged(new EventHandler<FrameChangedArgs>(OnFrameChanged));
+				_Frame.Changed -= new EventHandler<FrameChangedArgs>(OnFrameChanged);
 				_Marker?.Dispose();
 			}
 
@@ -858,10 +858,10 @@ public partial class DebugSessionManager
 						int offset = _Item._Index - _Item.ParentList._CurrentIndex;
 						if (offset > 0)
 						{
-							_Summary = Pluralizer.Format(offset, "frame", Pluralizer.CountFormat.Default) + " above current";
+							_Summary = Pluralizer.Pluralize(offset, "frame", Pluralizer.CountFormat.Default) + " above current";
 							return;
 						}
-						_Summary = Pluralizer.Format(-offset, "frame", Pluralizer.CountFormat.Default) + " below current";
+						_Summary = Pluralizer.Pluralize(-offset, "frame", Pluralizer.CountFormat.Default) + " below current";
 						return;
 					}
 
@@ -930,7 +930,7 @@ public partial class DebugSessionManager
 
 		readonly Dictionary<DebugThread, StackFrameList> _StacksByThread = new Dictionary<DebugThread, StackFrameList>();
 
-		public IMemoryReader ThreadState => _Process.GetMemoryReader();
+		public IMemoryReader ThreadState => _Process.Symbols;
 
 		public StackFrameList CurrentStack
 		{
@@ -955,7 +955,7 @@ public partial class DebugSessionManager
 			}
 		}
 
-		public IRunningTask RunningTask => _Process.GetRunningTask();
+		public IRunningTask RunningTask => _Process.RunningTask;
 
 		public int Version
 		{
@@ -980,18 +980,18 @@ public partial class DebugSessionManager
 			ReplaySource = process as IReplaySource;
 			_Manager = manager;
 			_Recorder = recorder;
-			_MainStack = new StackFrameList(process.GetMainThread(), manager.DocumentLocator, manager, this);
-			_StacksByThread[process.GetMainThread()] = _MainStack;
+			_MainStack = new StackFrameList(process.Frames, manager.DocumentLocator, manager, this);
+			_StacksByThread[process.Frames] = _MainStack;
 			CurrentStack = _MainStack;
-			_Process.GetThreadList().SubscribeChanged(new EventHandler(OnThreadsChanged));
-			_Process.SubscribeTaskChanged(new EventHandler(OnTaskChanged));
+			_Process.Threads.SubscribeChanged(new EventHandler(OnThreadsChanged));
+			_Process.Changed += new EventHandler(OnTaskChanged);
 			UpdateThreads();
 			UpdateTaskTracking();
 		}
 
 		private void UpdateTaskTracking()
 		{
-			_Manager._Scheduler.Track(_Process.GetRunningTask(), 1000d);
+			_Manager._Scheduler.Track(_Process.RunningTask, 1000d);
 		}
 
 		private void OnTaskChanged(object sender, EventArgs e)
@@ -1013,7 +1013,7 @@ public partial class DebugSessionManager
 		{
 			_Generation++;
 			var added = new List<IThreadStack>();
-			foreach (var thread in _Process.GetThreadList().GetThreads() ?? Array.Empty<DebugThread>())
+			foreach (var thread in _Process.Threads.GetThreads() ?? Array.Empty<DebugThread>())
 			{
 				if (!_StacksByThread.TryGetValue(thread, out var stack))
 				{
@@ -1029,7 +1029,7 @@ public partial class DebugSessionManager
 			var removed = new List<StackFrameList>();
 			foreach (var pair in _StacksByThread)
 			{
-				if (pair.Value.Generation != _Generation && pair.Key != _Process.GetMainThread())
+				if (pair.Value.Generation != _Generation && pair.Key != _Process.Frames)
 					removed.Add(pair.Value);
 			}
 
@@ -1066,8 +1066,8 @@ public partial class DebugSessionManager
 		/// </summary>
 		public void Dispose()
 		{
-			_Process.UnsubscribeTaskChanged(new EventHandler(OnTaskChanged));
-			_Process.GetThreadList().UnsubscribeChanged(new EventHandler(OnThreadsChanged));
+			_Process.Changed -= new EventHandler(OnTaskChanged);
+			_Process.Threads.UnsubscribeChanged(new EventHandler(OnThreadsChanged));
 			CurrentStack = null;
 			foreach (var stack in _StacksByThread.Values)
 				stack.Dispose();
@@ -1088,7 +1088,7 @@ public partial class DebugSessionManager
 		internal void NotifyStateChanged(bool invalidate, bool sessionChanged = false)
 		{
 			Version++;
-			_Process.SetVersion(Version);
+			_Process.SetOperationId(Version);
 			if (sessionChanged)
 			{
 				_Manager?.NotifyWatchRefresh(new DisassemblyStateArgs.SessionChanged());
@@ -1104,7 +1104,7 @@ public partial class DebugSessionManager
 
 		internal void SetWatchSource(DebugValue value = null)
 		{
-			_Process.SetWatchSource(value);
+			_Process.Halt(value);
 		}
 
 		internal void RefreshStacks()
@@ -1364,7 +1364,7 @@ public partial class DebugSessionManager
 		[VisibleCommand("Go to Source Code", ContextMenuPath = "Editor/Go to Source Code")]
 		public void GoToSource(CommandContext2 ctx)
 		{
-			BreakpointInfo? location = DebugExpressionHelper.Parse(_Document.GetCaret().Offset).GetSourceLocation();
+			BreakpointInfo? location = DebugExpressionHelper.Parse(_Document.GetCaret().Offset).Location;
 			if (location.HasValue)
 			{
 				var info = location.Value;

@@ -74,7 +74,7 @@ public static class Pluralizer
 	/// The arguments of a command line: words separated by spaces, where double quotes group a
 	/// word that holds spaces (the quotes are not part of it).
 	/// </summary>
-	public static string[] dxw2(string commandLine)
+	public static string[] SplitArguments(string commandLine)
 	{
 		var result = new List<string>();
 		var current = new System.Text.StringBuilder();
@@ -167,5 +167,152 @@ public static class Pluralizer
 			sb.Append(c);
 		}
 		return sb.ToString();
+	}
+
+	/// <summary>
+	/// A number shortened with a unit suffix for large values: "950", "12.3K", "4.5M". With
+	/// <paramref name="exact"/>, the whole number with thousands grouped.
+	/// </summary>
+	public static string FormatNumber(double value, bool exact)
+	{
+		if (exact || Math.Abs(value) < 1000)
+			return value.ToString(exact ? "N0" : "0.#", CultureInfo.InvariantCulture);
+		string[] units = { "K", "M", "G", "T" };
+		int unit = -1;
+		while (Math.Abs(value) >= 1000 && unit < units.Length - 1)
+		{
+			value /= 1000;
+			unit++;
+		}
+		return value.ToString(Math.Abs(value) < 10 ? "0.#" : "0", CultureInfo.InvariantCulture) + units[unit];
+	}
+
+	/// <summary>A frequency in the largest unit that keeps it at or above one: "72 MHz"; with <paramref name="withUnit"/> false, the number only.</summary>
+	public static string FormatFrequency(double hertz, bool withUnit)
+	{
+		string[] units = { "Hz", "kHz", "MHz", "GHz" };
+		int unit = 0;
+		while (Math.Abs(hertz) >= 1000 && unit < units.Length - 1)
+		{
+			hertz /= 1000;
+			unit++;
+		}
+		string number = hertz.ToString("0.###", CultureInfo.InvariantCulture);
+		return withUnit ? number + " " + units[unit] : number;
+	}
+
+	/// <summary>The value of a hexadecimal digit, or -1 for any other character.</summary>
+	public static int TryGetHexNybbleValue(char ch)
+	{
+		if (ch >= '0' && ch <= '9')
+			return ch - '0';
+		if (ch >= 'a' && ch <= 'f')
+			return ch - 'a' + 10;
+		if (ch >= 'A' && ch <= 'F')
+			return ch - 'A' + 10;
+		return -1;
+	}
+
+	/// <summary>
+	/// The bytes written as hex digits ("01 ab FF" or "01abff"): spaces separate nothing, and a
+	/// character that is not a hex digit, or an odd number of digits, throws.
+	/// </summary>
+	public static byte[] ParseHexString(string text)
+	{
+		var digits = (text ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray();
+		if (digits.Length % 2 != 0)
+			throw new FormatException("A hex string needs two digits for each byte");
+		var result = new byte[digits.Length / 2];
+		for (int i = 0; i < result.Length; i++)
+		{
+			int hi = TryGetHexNybbleValue(digits[2 * i]), lo = TryGetHexNybbleValue(digits[2 * i + 1]);
+			if (hi < 0 || lo < 0)
+				throw new FormatException("'" + digits[2 * i] + digits[2 * i + 1] + "' is not a hex byte");
+			result[i] = (byte)(hi * 16 + lo);
+		}
+		return result;
+	}
+
+	/// <summary>An unsigned number written in decimal or as hex with 0x; null for anything else.</summary>
+	public static ulong? ParseUInt64(string text)
+	{
+		text = text?.Trim();
+		if (string.IsNullOrEmpty(text))
+			return null;
+		if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+			return ulong.TryParse(text.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var h) ? h : null;
+		return ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var d) ? d : null;
+	}
+
+	/// <summary>The text up to the first separator, or valueIfNotFound when the text has none.</summary>
+	public static string GetFirstLine(string text, char separator, string valueIfNotFound)
+	{
+		int i = text?.IndexOf(separator) ?? -1;
+		return i < 0 ? valueIfNotFound : text.Substring(0, i);
+	}
+
+	public static bool IsNullOrWhiteSpace(string text) => string.IsNullOrWhiteSpace(text);
+
+	/// <summary>The part of the text that lies within it, for a start and length that may reach outside.</summary>
+	public static string SafeSubstring(string text, int start, int length)
+	{
+		if (text == null)
+			return null;
+		start = Math.Max(0, Math.Min(start, text.Length));
+		length = Math.Max(0, Math.Min(length, text.Length - start));
+		return text.Substring(start, length);
+	}
+
+	/// <summary>A word of a command line: where it starts (ub22) and ends (d0e), and its text without quotes (biw2).</summary>
+	public struct CompletionContext
+	{
+		public readonly int ub22;
+		public readonly int d0e;
+		public readonly string biw2;
+
+		public CompletionContext(int start, int end, string text)
+		{
+			ub22 = start;
+			d0e = end;
+			biw2 = text;
+		}
+
+		public override string ToString() => biw2;
+	}
+
+	/// <summary>
+	/// The words of a command line with their places. Double quotes group a word that holds
+	/// spaces; with <paramref name="posix"/>, a backslash takes the next character as it is.
+	/// </summary>
+	public static CompletionContext[] xmg2(string line, bool posix)
+	{
+		var result = new List<CompletionContext>();
+		var text = new StringBuilder();
+		line ??= "";
+		int start = -1;
+		bool quoted = false;
+		for (int i = 0; i < line.Length; i++)
+		{
+			char c = line[i];
+			if (!quoted && char.IsWhiteSpace(c))
+			{
+				if (start >= 0)
+					result.Add(new CompletionContext(start, i, text.ToString()));
+				start = -1;
+				text.Clear();
+				continue;
+			}
+			if (start < 0)
+				start = i;
+			if (c == '"')
+				quoted = !quoted;
+			else if (c == '\\' && posix && i + 1 < line.Length)
+				text.Append(line[++i]);
+			else
+				text.Append(c);
+		}
+		if (start >= 0)
+			result.Add(new CompletionContext(start, line.Length, text.ToString()));
+		return result.ToArray();
 	}
 }
