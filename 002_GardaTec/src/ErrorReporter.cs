@@ -41,6 +41,9 @@ public static class ErrorReporter
 
 	public static SystematicScope CreateChild(SystematicScope parent, string name) => parent.AddChild(name);
 
+	/// <summary>A node for one object under a group of command targets, keyed by name.</summary>
+	public static SystematicScope CreateChild(ICommandGroup group, string key) => group.AddChild(key);
+
 	/// <summary>
 	/// Registers the commands of a target in the command scope of the node (the nearest one up
 	/// the tree), so that their key bindings reach them. Disposing the result takes them out;

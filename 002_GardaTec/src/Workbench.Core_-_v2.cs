@@ -62,32 +62,32 @@ public class ToolWindowManager : DocumentHostBase
 
         // Windows built by the factories below get their scopes from this subnode, so it must
         // exist before any window is opened.
-        _AuxiliaryWindows = SystematicNode.EnsureSubnode("AuxiliaryWindows", null);
+        _AuxiliaryWindows = SystematicNode.AddTarget("AuxiliaryWindows", null);
         RegisterPortableToolWindow(PortableToolWindowType.SearchResults, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), CreateSearchResultsWindow);
         RegisterPortableToolWindow(PortableToolWindowType.SymbolResults, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), CreateSymbolResultsWindow);
 
         TerminalIntegration terminalConnection = new TerminalIntegration(controller);
         RegisterPortableToolWindow(PortableToolWindowType.Terminal, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom),
-            r => new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(terminalConnection, ErrorReporter.CreateScope(_AuxiliaryWindows, null), (ErrorReporter2)_Controller.core.Reporter));
+            r => new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(terminalConnection, ErrorReporter.CreateChild(_AuxiliaryWindows, null), (ErrorReporter2)_Controller.core.Reporter));
         RegisterPortableToolWindow(PortableToolWindowType.SerialPort, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), CreateSerialPortWindow);
 
         RecordManager symbolSource = _Controller.core.Debugger.Sessions.Records;
         RegisterPortableToolWindow(PortableDebugToolWindowType.Watch, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5),
-            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, null));
+            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, null));
         RegisterPortableToolWindow(PortableDebugToolWindowType.Locals, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5),
-            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.LocalsProvider));
+            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.LocalsProvider));
         RegisterPortableToolWindow(PortableDebugToolWindowType.AutoWatch, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5),
-            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.AutoWatchProvider));
+            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.AutoWatchProvider));
         RegisterPortableToolWindow(PortableDebugToolWindowType.Globals, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5),
-            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.GlobalsProvider));
+            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.GlobalsProvider));
         RegisterPortableToolWindow(PortableDebugToolWindowType.RTOSObjects, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5),
-            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.RtosProvider));
+            r => new WatchToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), r.InstancePath, _Controller.core.Debugger.Evaluator, OpenWatchWindow, _Controller.CreateWatchSettings(), symbolSource, _Controller.core.Debugger.RtosProvider));
         RegisterPortableToolWindow(PortableDebugToolWindowType.Graphs, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Right, 0.5), CreateGraphWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.CallStack, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Right, 0.5), CreateCallStackWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.Threads, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5), CreateThreadsWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.Memory, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Right, 0.5), CreateMemoryWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.CPURegisters, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Right, 0.5),
-            r => new CPURegistersToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.CreateWatchSettings(), _Controller.core.Debugger.RegistersProvider, symbolSource));
+            r => new CPURegistersToolWindow.ModelImpl(r.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.CreateWatchSettings(), _Controller.core.Debugger.RegistersProvider, symbolSource));
         RegisterPortableToolWindow(PortableDebugToolWindowType.Timeline, DockableObjectLocation.DockedAtMainWindow(Dock.Left), CreateTimelineWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.Tracepoints, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5), CreateTracepointsWindow);
         RegisterPortableToolWindow(PortableDebugToolWindowType.RecordedStepComments, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom).SubDock(Dock.Left, 0.5), CreateRecordedStepCommentsWindow);
@@ -99,7 +99,7 @@ public class ToolWindowManager : DocumentHostBase
 
     private GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl CreateSerialPortWindow(PortableToolWindowRequest request)
     {
-        return new GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl(ErrorReporter.CreateScope(_AuxiliaryWindows, null), _Controller, _Controller.core.SerialPorts.Monitor, _Controller.GetTerminal(request.InstancePath), request.InstancePath);
+        return new GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl(ErrorReporter.CreateChild(_AuxiliaryWindows, null), _Controller, _Controller.core.SerialPorts.Monitor, _Controller.GetTerminal(request.InstancePath), request.InstancePath);
     }
 
     private void OpenWatchWindow(string instancePath)
@@ -144,7 +144,7 @@ public class ToolWindowManager : DocumentHostBase
         }
         catch (Exception ex)
         {
-            ErrorReporter.ReportError(this, ex, "failed to load " + path);
+            ErrorReporter.ReportException(this, ex, "failed to load " + path);
         }
     }
 
@@ -486,27 +486,27 @@ public class ToolWindowManager : DocumentHostBase
 
     private IToolWindow2 CreateSearchResultsWindow(PortableToolWindowRequest request)
     {
-        return new SearchResultsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null));
+        return new SearchResultsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null));
     }
 
     private IToolWindow2 CreateSymbolResultsWindow(PortableToolWindowRequest request)
     {
-        return new SymbolResultsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.core.SymbolIndex);
+        return new SymbolResultsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.core.SymbolIndex);
     }
 
     private IToolWindow2 CreateGraphWindow(PortableToolWindowRequest request)
     {
-        return new GraphToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), request.InstancePath, _Controller.core.Debugger.Sessions.Records, OpenGraphWindow);
+        return new GraphToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), request.InstancePath, _Controller.core.Debugger.Sessions.Records, OpenGraphWindow);
     }
 
     private IToolWindow2 CreateCallStackWindow(PortableToolWindowRequest request)
     {
-        return new StackToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.core.Debugger.StackProvider, _Controller.core.Workspace);
+        return new StackToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.core.Debugger.StackProvider, _Controller.core.Workspace);
     }
 
     private IToolWindow2 CreateThreadsWindow(PortableToolWindowRequest request)
     {
-        return new ThreadsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null));
+        return new ThreadsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null));
     }
 
     private IToolWindow2 CreateMemoryWindow(PortableToolWindowRequest request)
@@ -516,17 +516,17 @@ public class ToolWindowManager : DocumentHostBase
 
     private IToolWindow2 CreateTimelineWindow(PortableToolWindowRequest request)
     {
-        return new GardaTec.Debugging.Tracing.ToolWindows.DebugTimelineToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.traceTimeline);
+        return new GardaTec.Debugging.Tracing.ToolWindows.DebugTimelineToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.traceTimeline);
     }
 
     private IToolWindow2 CreateTracepointsWindow(PortableToolWindowRequest request)
     {
-        return new GardaTec.Debugging.Tracing.ToolWindows.TracepointListToolControl.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.core.Workspace.StateTracker, _Controller.core.Debugger, _Controller.traceTimeline);
+        return new GardaTec.Debugging.Tracing.ToolWindows.TracepointListToolControl.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.core.Workspace.StateTracker, _Controller.core.Debugger, _Controller.traceTimeline);
     }
 
     private IToolWindow2 CreateRecordedStepCommentsWindow(PortableToolWindowRequest request)
     {
-        return new GardaTec.Debugging.Tracing.ToolWindows.RecordedStepCommentsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.CreateChild(null, null), _Controller.traceTimeline);
+        return new GardaTec.Debugging.Tracing.ToolWindows.RecordedStepCommentsToolWindow.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), _Controller.traceTimeline);
     }
 
     private void OnSymbolResultsPublished(SymbolIndexService sender, SymbolGroup group)
@@ -850,7 +850,7 @@ public class ToolWindowManager : DocumentHostBase
         public readonly IToolWindow2 Model;
 
         public ToolWindowAdapter(ToolWindowDescriptor descriptor, IToolWindow2 model)
-            : base(descriptor, model.SystematicNode.AddSubnode("Adapter", null), model.Control, model.Name, model.Icon as Enum)
+            : base(descriptor, model.SystematicNode.AddChild("Adapter", null), model.Control, model.Name, model.Icon as Enum)
         {
             Model = model;
             model.TitleChanged += OnTitleChanged;
