@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dravidor.Core.Tools;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// A row of a watch, locals, registers or tooltip tree: an expression and the debugged value it
+/// evaluated to. A top-level node without an expression is the placeholder row where the user
+/// types a new one. Children are created from the value's children as they load.
+/// </summary>
+public class DebugExpressionNode : IDisposable
+{
+	readonly ExpressionCollection _Owner;
+	readonly List<Action> _Observers = new List<Action>();
+	DebugValue _Value;
+	ExpressionCollection _Children;
+	object _DisplayFormat;
+	bool _PopupShown;
+
+	public DebugExpressionNode(ExpressionCollection owner, DebugExpressionNode parent, DebugValue value)
+	{
+		_Owner = owner;
+		Parent = parent;
+		SetValue(value);
+	}
+
+	public DebugExpressionNode Parent { get; }
+	public ExpressionCollection Owner => _Owner;
+	public DebugValue Value => _Value;
+	public string Expression { get; private set; }
+	public string PreprocessedExpression { get; private set; }
+	public string Name => Expression ?? _Value?.Name;
+
+	/// <summary>What the floating presenters bind to and release when they close.</summary>
+	public DebugExpressionNode DataModelProxy => this;
+
+	public ExpressionCollection Children => _Children ?? (_Children = new ExpressionCollection(_Owner?.Context, this));
+
+	public NodeFlag Flags => _Value?.Value?.Flags ?? (_Value == null ? NodeFlag.None : NodeFlag.Evaluating);
+
+	public bool HasFlag(NodeFlag flag) => (Flags & flag) != 0;
+	public bool ln41(NodeFlag flag) => HasFlag(flag);
+
+	public bool IsTopLevel() => Parent == null;
+	public bool IsPlaceholder() => IsTopLevel() && _Value == null && Expression == null;
+	/// <summary>A row that only labels its children, with no value of its own.</summary>
+	public bool IsTag() => _Value == null && Expression != null;
+	public bool IsMacro => PreprocessedExpression != null;
+	public bool AllowsDelete => IsTopLevel() && !IsPlaceholder();
+	public bool IsRootAllowingCustomChildren => IsTopLevel() && _Owner?.IsEditable == true;
+
+	public ValueInfo GetEvaluatedValue() => _Value?.Value;
+	public bool IsEvaluated() => GetEvaluatedValue() != null && !HasFlag(NodeFlag.Evaluating | NodeFlag.Awaiting);
+
+	/// <summary>The value itself, for the callers that read its address or format.</summary>
+	public object zbd() => _Value;
+
+	/// <summary>The full expression of the node, from its root; null when it cannot be built.</summary>
+	public string man1() => (_Value as ValueNodeBase)?.FullName ?? Expression;
+
+	/// <summary>Starts looking up where the value's symbol is defined; null when the value has no symbol.</summary>
+	public IDeferredResult<DebuggerSourceLocation> j2k() => (_Value as ValueNodeBase)?.BeginLocatingDefinition();
+
+	/// <summary>The address of the value, or null when it has none.</summary>
+	public NodeAddress mbe1() => (_Value as AddressInfo)?.Address is ulong address ? new NodeAddress(address) : null;
+
+	/// <summary>
+	/// Calls the action with the value's address and size, when both are known.
+	/// </summary>
+	public void iff(Action<ulong, long> action)
+	{
+		var address = mbe1();
+		ulong? size = (_Value as ValueNodeBase)?.Size;
+		if (address != null && size.HasValue)
+			action(address.w4b, (long)size.Value);
+	}
+
+	/// <summary>The display format chosen for the value (IP address, bitmask); null for the default.</summary>
+	public object r7m1() => _DisplayFormat;
+
+	public void g792(object format)
+	{
+		_DisplayFormat = format;
+		NotifyObservers();
+	}
+
+	/// <summary>Chooses one of the numeric formats that the value offers.</summary>
+	public void h951(FormatProvider provider, FormatProvider.Choice format)
+	{
+		provider.Select(format);
+		NotifyObservers();
+	}
+
+	/// <summary>
+	/// Evaluates a new expression in this row.
+	/// </summary>
+	public void Reset(string expression, string preprocessedExpression)
+	{
+		Expression = expression;
+		PreprocessedExpression = preprocessedExpression;
+		SetValue(_Owner?.Evaluate(new WatchExpressionRequest(expression, preprocessedExpression)));
+	}
+
+	/// <summary>
+	/// Asks for the value again, with its children when the node is shown in a popup.
+	/// </summary>
+	public void Refresh()
+	{
+		if (_Value == null)
+			return;
+		_Value.RequestedFields |= FieldFlags.Value | (_PopupShown ? FieldFlags.Children : 0);
+	}
+
+	public void Update() => Refresh();
+
+	/// <summary>
+	/// The presenter's columns changed; the values shown in them are read again.
+	/// </summary>
+	public void OnColumnVisibilityChanged() => Refresh();
+
+	public void SetPopupShown(bool shown)
+	{
+		_PopupShown = shown;
+		if (shown)
+			Refresh();
+	}
+
+	/// <summary>
+	/// Calls the action once the value is evaluated; at once when it already is.
+	/// </summary>
+	public void ObserveUntilEvaluated(Action action)
+	{
+		if (IsEvaluated())
+		{
+			action();
+			return;
+		}
+		lock (_Observers)
+			_Observers.Add(action);
+		Refresh();
+	}
+
+	public void StopObserving(Action action)
+	{
+		lock (_Observers)
+			_Observers.Remove(action);
+	}
+
+	void SetValue(DebugValue value)
+	{
+		if (_Value != null)
+			_Value.Changed -= OnValueChanged;
+		_Value = value;
+		_Children = null;
+		if (_Value != null)
+			_Value.Changed += OnValueChanged;
+	}
+
+	void OnValueChanged(object sender, NodeChangedEventArgs e)
+	{
+		if (IsEvaluated())
+			NotifyObservers();
+	}
+
+	void NotifyObservers()
+	{
+		Action[] observers;
+		lock (_Observers)
+		{
+			observers = _Observers.ToArray();
+			_Observers.Clear();
+		}
+		foreach (var observer in observers)
+			observer();
+	}
+
+	public void Dispose()
+	{
+		SetValue(null);
+		lock (_Observers)
+			_Observers.Clear();
+	}
+
+	public override string ToString() => Name;
+
+	/// <summary>
+	/// An address of a value, as the memory and code commands use it.
+	/// </summary>
+	public class NodeAddress
+	{
+		public NodeAddress(ulong address) => w4b = address;
+
+		public ulong w4b { get; }
+	}
+}
+
+/// <summary>
+/// The numeric formats (decimal, hexadecimal...) that a value offers, and the chosen one.
+/// </summary>
+public class FormatProvider
+{
+	readonly Choice[] _Choices;
+	object _Current;
+
+	public FormatProvider(Choice[] choices, object current)
+	{
+		_Choices = choices ?? Array.Empty<Choice>();
+		_Current = current;
+	}
+
+	public Choice[] su4() => _Choices;
+	/// <summary>The key of the chosen format.</summary>
+	public object q01() => _Current;
+
+	public void Select(Choice choice) => _Current = choice?.ur5();
+
+	public class Choice
+	{
+		readonly string _Name;
+		readonly object _Key;
+
+		public Choice(string name, object key)
+		{
+			_Name = name;
+			_Key = key;
+		}
+
+		public string r51() => _Name;
+		public object ur5() => _Key;
+	}
+}
+
+/// <summary>
+/// Shows a 32-bit value as an IPv4 address.
+/// </summary>
+public class IpAddressFormat
+{
+	public string Format(ulong value) => string.Join(".", Enumerable.Range(0, 4).Select(i => ((value >> (8 * i)) & 0xFF).ToString()));
+}
+
+/// <summary>
+/// Shows a value as the list of the bits that are set.
+/// </summary>
+public class BitmaskFormat
+{
+	public string Format(ulong value)
+	{
+		var bits = Enumerable.Range(0, 64).Where(i => (value & (1UL << i)) != 0).Select(i => "bit" + i).ToArray();
+		return bits.Length == 0 ? "0" : string.Join(" | ", bits);
+	}
+}
