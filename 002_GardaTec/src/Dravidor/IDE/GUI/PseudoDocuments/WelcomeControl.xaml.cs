@@ -25,7 +25,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             InitializeComponent();
             // The recent list and Mode are refreshed only while the page is visible, see
             // OnIsVisibleChanged.
-            PortableSimpleControl.MonitorVisibility(this, Model.OnIsVisibleChanged);
+            this.MonitorVisibility(Model.OnIsVisibleChanged);
         }
 
         public partial class ViewModel : NotifyPropertyChangedImpl

@@ -18,6 +18,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
     /// </summary>
     public partial class DiagnosticsToolWindow : UserControl
     {
+        readonly ErrorReporter3 _GUIService;
+
         public DiagnosticsToolWindow(ToolWindowDescriptor site)
         {
             _GUIService = new ErrorReporter3(this);
@@ -69,8 +71,37 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
         public partial class ModelImpl : ToolWindowPanel
         {
+            readonly ToolWindowDescriptor _Site;
+            readonly DiagnosticsToolWindow _Control;
+            readonly SearchCommandTarget _SearchTarget;
+            readonly List<DiagnosticsLogger.LogEntry> _Items = new List<DiagnosticsLogger.LogEntry>();
+            DateTime _LastEntryTime;
+            RichTDocument _Document;
+            string _SearchString;
+            bool _ShowTimestamps;
+
+            public ModelImpl(ToolWindowDescriptor site, DiagnosticsToolWindow window) : base(site, site.ResolveNode("Diagnostics"), window, "Diagnostics", ToolWindowIcons.Diagnostics)
+            {
+                _Site = site;
+                _Control = window;
+                KeyboardShortcutSink = SystematicNode.SystematicCommands.CreateNativeKeyboardInputSink(this);
+                _SearchTarget = new SearchCommandTarget(this);
+                ErrorReporter.RegisterCommandTarget(SystematicNode, _SearchTarget, CommandFlags.None);
+                Document = new RichTDocument(SystematicNode, null);
+                // Entries are queued as they are logged, from any thread, and shown in batches on
+                // the UI thread while the window is visible.
+                site.Ide.errorReporter.EntryLogged += entry =>
+                {
+                    lock (_Items)
+                        _Items.Add(entry);
+                    site.Ide.Owner.Scheduler.Schedule(DisplayMissingItems, DispatchPriority.Background);
+                };
+            }
+
             private partial class SearchCommandTarget : ISearchCommandTarget
             {
+                readonly ModelImpl _ModelImpl;
+
                 public SearchCommandTarget(ModelImpl model)
                 {
                     _ModelImpl = model;
@@ -161,7 +192,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             /// Clearing swaps in a new document instead of emptying the old one, so bindings pick
             /// it up through the Document change notification.
             /// </summary>
-            public void Clear() => Document = new RichTDocument(SystematicNode, (ChangeListener<DocumentChange>)null);
+            public void Clear() => Document = new RichTDocument(SystematicNode, null);
 
             public bool ShowTimestamps
             {

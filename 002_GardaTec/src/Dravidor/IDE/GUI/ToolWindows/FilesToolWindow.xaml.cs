@@ -107,7 +107,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             if (sender is TextBox box)
             {
                 box.LostKeyboardFocus += TextBox_LostKeyboardFocus;
-                PortableSimpleControl.MonitorVisibility(box, isVisible =>
+                box.MonitorVisibility(isVisible =>
                 {
                     Model.PreselectFileName(box);
                 });

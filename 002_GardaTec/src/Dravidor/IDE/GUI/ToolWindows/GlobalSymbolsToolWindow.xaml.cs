@@ -36,6 +36,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			InitializeComponent();
 		}
 		
+		readonly ErrorReporter3 _GUIService;
+
 		// Model accessor.
 		public ModelImpl Model
 		{

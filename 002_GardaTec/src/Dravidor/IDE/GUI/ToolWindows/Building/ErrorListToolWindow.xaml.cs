@@ -51,7 +51,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				_Preferences = ((PreferenceProvider)site.Ide.Services.SettingsStore).GetObject<BuildMessageViewPreferences>();
 				// The panel listens to the build history only while visible, so a hidden panel
 				// does not rebuild its view model.
-				PortableSimpleControl.MonitorVisibility(owner, (isVisible) =>
+				owner.MonitorVisibility((isVisible) =>
 				{
 					if(isVisible)
 					{
@@ -80,7 +80,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// model is not disposed while in use.
 					DisposeHelper.Dispose(ref _ActiveCollection);
 					_ActiveCollection = value;
-					RaisePropertyChanged(nameof(ActiveCollection));
+					OnPropertyChanged(nameof(ActiveCollection));
 				}
 			}
 
@@ -93,7 +93,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// There is no equality check here, so every assignment raises PropertyChanged,
 					// including null to null.
 					_ActiveBuildStatus = value;
-					RaisePropertyChanged(nameof(ActiveBuildStatus));
+					OnPropertyChanged(nameof(ActiveBuildStatus));
 				}
             }
 			internal void GoToMessage(BuildMessageListControl.MessageEventArgs e)

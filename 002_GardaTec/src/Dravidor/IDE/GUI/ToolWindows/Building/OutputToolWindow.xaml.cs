@@ -41,7 +41,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			// Visibility drives the log subscription: the model only listens for source changes
 			// while the panel is shown.
-			PortableSimpleControl.MonitorVisibility(this,(isVisible) => Model.OnVisibilityUpdated(isVisible));
+			this.MonitorVisibility((isVisible) => Model.OnVisibilityUpdated(isVisible));
 			KeyboardHelper.AddKeyDownHandler(this,new KeyEventHandler((_,e) =>
 			{
 				// A key counts as handled only when it matches a registered command shortcut;
@@ -206,6 +206,14 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 		{
 			public bool IsVisible{get;private set;}
 
+			readonly ToolWindowDescriptor _Site;
+			readonly PreferenceStore<BuildMessageLogPreferences> _Preferences;
+			readonly SearchCommandTarget _SearchTarget;
+			BuildOperation _Job;
+			string _SearchString;
+
+			public KeyboardShortcutSink KeyboardShortcutSink { get; }
+
 			public ModelImpl(ToolWindowDescriptor site, OutputToolWindow control) : base(site, site.ResolveNode("Output"), control, "Output", ToolWindowIcons.Output)
 			{
 				_Control = control;
@@ -251,7 +259,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// the change shows without reselecting the build.
 					_Preferences.MarkUnsaved().ColorizeLog = value;
 					_Job?.TextDocument?.SetColorizationMode(value);
-					NotifyPropertyChanged(nameof(ColorizeLog));
+					OnPropertyChanged(nameof(ColorizeLog));
 				}
 			}
 
@@ -261,7 +269,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				set
 				{
                     _SearchString = value;
-					NotifyPropertyChanged(nameof(SearchString));
+					OnPropertyChanged(nameof(SearchString));
 				}
 			}
 
@@ -290,9 +298,9 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				// A newly selected document may have been built under a different colour setting,
 				// so the current preference is applied again.
 				_Job?.TextDocument?.SetColorizationMode(ColorizeLog);
-				NotifyPropertyChanged(nameof(LogDocument));
-				NotifyPropertyChanged(nameof(BuildSetupPending));
-				NotifyPropertyChanged(nameof(BuildStatus));
+				OnPropertyChanged(nameof(LogDocument));
+				OnPropertyChanged(nameof(BuildSetupPending));
+				OnPropertyChanged(nameof(BuildStatus));
 			}
             public ErrorListToolWindow.ModelImpl OpenErrorsWindow()
 			{
@@ -362,6 +370,8 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			}
             private partial class SearchCommandTarget : ISearchCommandTarget, ISystematicCommandTarget
             {
+                readonly ModelImpl _ModelImpl;
+
                 public SearchCommandTarget(ModelImpl model)
                 {
                     _ModelImpl = model;

@@ -1,0 +1,31 @@
+using System;
+using System.Windows;
+
+/// <summary>
+/// For the WPF views what PortableSimpleControl.MonitorVisibility does for the portable ones: the
+/// callback hears whether the element is shown, once at once and then on every change, until the
+/// returned handle is disposed.
+/// </summary>
+public static class WpfVisibilityExtensions
+{
+	public static IDisposable MonitorVisibility(this UIElement element, Action<bool> onChanged)
+	{
+		DependencyPropertyChangedEventHandler handler = (s, e) => onChanged((bool)e.NewValue);
+		element.IsVisibleChanged += handler;
+		onChanged(element.IsVisible);
+		return new Subscription(() => element.IsVisibleChanged -= handler);
+	}
+
+	sealed class Subscription : IDisposable
+	{
+		Action _Remove;
+
+		public Subscription(Action remove) => _Remove = remove;
+
+		public void Dispose()
+		{
+			_Remove?.Invoke();
+			_Remove = null;
+		}
+	}
+}
