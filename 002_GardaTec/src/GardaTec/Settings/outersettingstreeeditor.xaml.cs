@@ -28,6 +28,15 @@ namespace GardaTec.Settings
 
         public partial class ModelImpl : NotifyPropertyChangedImpl
         {
+            const string SelectPageHint = "Please select a property page first";
+
+            string _Title, _GoToLinkText, _FilterText, _NoItemsHint;
+            HighlightTree _Collection;
+            HighlightTree.SearchTreeNode _NormallySelectedPage;
+            bool _AutoJumpedToAllMatches;
+
+            CombinedPageNode _CombinedPage;
+
             public ModelImpl()
             {
                 _GoToLinkText = "Locate in the Files window...";

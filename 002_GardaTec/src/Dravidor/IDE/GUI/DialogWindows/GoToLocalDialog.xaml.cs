@@ -17,6 +17,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 	/// </summary>
 	public partial class GoToLocalDialog : UserControl
 	{
+		ErrorReporter2 _Service;
+
         void ListBox_MouseDoubleClick(object sender, TappedEventArgs e)
         {
             try
@@ -66,6 +68,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<SourceCoordinates>
         {
+            DocumentModel _Document;
+            SemanticOutline2 _Outline;
+            ModalContentWindow _Window;
+
             public ObservableTree<SymbolWrapper> Tree { get; }
 
            
@@ -175,6 +181,9 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
             public partial class SymbolWrapper : TreeNodeBase<SymbolWrapper>, IGoToLocalItemWrapper
             {
+                SourceCoordinates _LineCoordinates;
+                PresentableSemanticOutlineNode _WrappedNode;
+
                 public object Icon { get; }
 
                 public override string ToString()

@@ -15,6 +15,8 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
     /// </summary>
     public partial class RecentWorkspacesControl : UserControl
     {
+        MainController _IDE;
+
         public ViewModel Model { get; }
 
         public RecentWorkspacesControl(MainController _IDE)
@@ -137,6 +139,8 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
             public partial class WorkspaceNode : NodeBase
             {
+                ViewModel _ViewModel;
+
                 public WorkspaceNode(ViewModel _ViewModel, RecentWorkspaceList.WorkspaceRecord Record) : base(Record.Path, null)
                 {
                     this._ViewModel = _ViewModel;
@@ -169,6 +173,9 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
             public partial class FileNode : NodeBase
             {
+                RecentWorkspaceList.FileRecord _Record;
+                WorkspaceNode _Workspace;
+
                 public FileNode(RecentWorkspaceList.FileRecord Record, ViewModel _ViewModel, WorkspaceNode Workspace) : base(Record.Path.FullPath, Workspace)
                 {
                     _Workspace = Workspace;

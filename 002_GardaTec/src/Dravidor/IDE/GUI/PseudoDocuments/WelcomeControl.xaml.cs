@@ -16,6 +16,8 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
     /// </summary>
     public partial class WelcomeControl : UserControl
     {
+        MainController _IDE;
+
         public ViewModel Model { get; }
 
         public WelcomeControl(MainController _IDE = null)
@@ -92,6 +94,8 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
             public partial class WorkspaceLink : IFileTreeIconProvider
             {
+                RecentWorkspaceList.WorkspaceRecord _Record;
+
                 public FileTreeIcons Icon => FileTreeIcons.Workspace;
 
                 public WorkspaceLink(RecentWorkspaceList.WorkspaceRecord rec)

@@ -48,6 +48,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		
 		private partial class SimpleExceptionModel : IErrorInfo
 		{
+			Exception _Exception;
+
 			public SimpleExceptionModel(Exception Exception, ErrorReporter2 ErrorHandler)
 			{
 				_Exception = Exception;
@@ -77,6 +79,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDockableTab, IErrorInfo
 		{
+			XmlElement _Definition;
+
 			public ModelImpl(string TabText, XmlElement Definition, Exception Exception, ErrorReporter2 GlobalErrorHandler)
 			{
 				// The control is created before the other fields are assigned; it must only keep

@@ -26,6 +26,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
 	        /// The constructor registers for active document changes and then reads the current
 	        /// value at once, so the outline is right before any change happens.
 	        /// </summary>
+	        readonly ISelectionSlot<IActivatable> _ActiveDocumentSlot;
+	        SemanticOutline2 _Outline;
+
 	        public ModelImpl(ToolWindowDescriptor site, object controlObject) : base(site, site.GetNode("Outline"), controlObject, "Outline", ToolWindowIcons.Outline)
 	        {
 		        _ActiveDocumentSlot = site.Ide.UISink.ActiveDocumentSlot;

@@ -49,6 +49,9 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 
         public partial class ModelImpl : ToolWindowPanel
         {
+            readonly ISelectionSlot<IActivatable> _ActiveDocumentSlot;
+            SemanticOutline2 _Outline;
+
             public ObservableTree<OutlineDiagnosticNode> Tree { get; }
 
             public SemanticOutline2 Outline
@@ -122,6 +125,10 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 
             public partial class OutlineDiagnosticNode : TreeNodeBase<OutlineDiagnosticNode>
             {
+                ModelImpl _Model;
+                object _Node;
+                IOutlineTransaction _Snapshot;
+
                 /// <summary>
                 /// Nodes without a name show "???"; children are built eagerly, so the whole
                 /// outline is copied from one snapshot at construction.

@@ -44,6 +44,11 @@ namespace Dravidor.IDE.GUI.VirtualDocuments.Controls
 		
 		public partial class ModelImpl : NotifyPropertyChangedImpl
 		{
+			bool _IsUnsaved;
+			WorkspaceConfigurationEditor.ProjectWrapper _SelectedProject;
+
+			ProjectWorkspace _Workspace;
+
 			public ModelImpl(ProjectWorkspace Workspace)
 			{
 				_Workspace = Workspace;
@@ -116,11 +121,17 @@ namespace Dravidor.IDE.GUI.VirtualDocuments.Controls
 
 		public partial class ProjectWrapper
 		{
+			WorkspaceConfigurationEditor.ModelImpl _Model;
+			IDocumentContainer _Project;
+
 			public ProjectWrapper(IDocumentContainer Project, WorkspaceConfigurationEditor.ModelImpl Model)
 			{
 				_Project = Project;
 				_Model = Model;
 			}
+
+			IConfigurationEditor _ConfigurationEditor;
+			object _Configurator;
 
 			public IConfigurationEditor ConfigurationEditor
 			{
