@@ -1,7 +1,7 @@
 using System;
 
-/// <summary>Marks a property accessor that only hands out a stored value.</summary>
-[AttributeUsage(AttributeTargets.Method)]
+/// <summary>Marks a property accessor that only hands out a stored value, or a plain value type that only carries values.</summary>
+[AttributeUsage(AttributeTargets.Method | AttributeTargets.Struct)]
 public class ExtraTagAttribute : Attribute
 {
 }

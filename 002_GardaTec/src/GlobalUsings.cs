@@ -9,3 +9,13 @@ global using StatusReport = Dravidor.Core.Tools.StatusReport;
 global using ICommandArgs = Dravidor.ObjectSystem.ICommandArgs;
 global using EditorLineContext = IEditorLineContext;
 global using IEditorBar = IEditorAdornment;
+// The smart terminal's interfaces (0.cs IEditorHost, IChatCommandHandler; Interfaces.cs IProjectContext) name
+// E_build's terminal command model (src/TerminalCommandModel.cs) under these names.
+global using DocumentFilter = CommandSet;
+global using OpenDocumentInfo = LineRange;
+global using QuickActionList = IQuickActionsHost;
+global using MessageExtractionJob = XBuildScanningJobBase;
+global using ConnectionResult = CachedLineList;
+global using ProjectSessionInfo = IPostCompletionCommandSummaryAnalysis;
+// A debugged type's source location, as the watch evaluator hands it out (A_debug's ExpressionPath, FrameLocator.cs).
+global using DebugSourceLocation = ExpressionPath;

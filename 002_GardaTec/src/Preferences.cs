@@ -48,8 +48,9 @@ public class PreferenceChangedArgs<T> : EventArgs
 /// One preferences object, read from its XML file when created (the class's defaults when the
 /// file is missing or unreadable) and written back by TrySaveIfDirty. Callers change the object
 /// returned by MarkUnsaved, then call NotifyValueChanged so that the holders' listeners see it.
+/// As a workspace's store (IPageCollectionSource) it raises ChunkEvent's ChunkUpdate on each change.
 /// </summary>
-public class PreferenceStore<T> : PreferenceHolder<T> where T : class, new()
+public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T> where T : class, new()
 {
 	readonly string _Path;
 	bool _Dirty;
@@ -57,6 +58,8 @@ public class PreferenceStore<T> : PreferenceHolder<T> where T : class, new()
 	public T Value { get; }
 
 	public event TypedEventHandler<PreferenceHolder<T>, PreferenceChangedArgs<T>> ValueChanged;
+
+	public event TypedEventHandler<IPageCollectionSource<T>, ChunkEvent<T>> ChunkEvent;
 
 	public PreferenceStore(string path)
 	{
@@ -89,7 +92,11 @@ public class PreferenceStore<T> : PreferenceHolder<T> where T : class, new()
 		return Value;
 	}
 
-	public void NotifyValueChanged() => ValueChanged?.Invoke(this, new PreferenceChangedArgs<T>(Value));
+	public void NotifyValueChanged()
+	{
+		ValueChanged?.Invoke(this, new PreferenceChangedArgs<T>(Value));
+		ChunkEvent?.Invoke(this, new ChunkEvent<T>.ChunkUpdate(Value));
+	}
 
 	/// <summary>
 	/// Writes the object if it changed since the last save. Returns false when there was nothing

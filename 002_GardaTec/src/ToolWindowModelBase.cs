@@ -20,6 +20,9 @@ public abstract class ToolWindowModelBase : NotifyPropertyChangedImpl, IDisposab
 	/// <summary>The node of the command system the window's commands are registered under, or null.</summary>
 	public SystematicScope Scope { get; }
 
+	/// <summary>The same node, under the name IFocusAware gives it (the models that declare IFocusAware).</summary>
+	public SystematicScope SystematicNode => Scope;
+
 	protected void Notify(string propertyName) => OnPropertyChanged(propertyName);
 
 	/// <summary>The base holds nothing to release; models that subscribe to events override this.</summary>
