@@ -122,7 +122,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
             }
     }
 
-    internal void ResumeWithKind(ExpressionParser.ResumeScope resumeScope, ExpressionParser.ResumeExecutionSummary? engineSummary)
+    internal void ResumeWithKind(ExpressionParser.StepUntilMode resumeScope, ExpressionParser.StopCondition? engineSummary)
     {
         _test.VerifyAccess();
         // The summary goes out before the target resumes, so it reflects the stopped state.
@@ -131,7 +131,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
         if (_disposed)
             return;
 
-        if (resumeScope == ExpressionParser.ResumeScope.Kill)
+        if (resumeScope == ExpressionParser.StepUntilMode.Kill)
         {
             // Kill sends a request with no resume kind and the third argument set, the same
             // request that RestartTargetCommand sends.
@@ -140,17 +140,17 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
         }
 
         // Without an engine summary, a stepping scope falls back to a plain continue.
-        if (resumeScope == ExpressionParser.ResumeScope.StepOverOneVSSteppingAndReturnLineInfo && engineSummary.HasValue)
+        if (resumeScope == ExpressionParser.StepUntilMode.StepOverOneVSSteppingAndReturnLineInfo && engineSummary.HasValue)
         {
             var lineInfo = engineSummary.GetValueOrDefault();
             var step = lineInfo.Kind switch
             {
-                ExpressionParser.ResumeExecutionSummary.StepKind.StepInto => Dravidor.IDE.Framework.Debugging.DebugResumeKind.StepInto,
-                ExpressionParser.ResumeExecutionSummary.StepKind.StepOver => Dravidor.IDE.Framework.Debugging.DebugResumeKind.StepOver,
+                ExpressionParser.StopCondition.StepKind.StepInto => Dravidor.IDE.Framework.Debugging.DebugResumeKind.StepInto,
+                ExpressionParser.StopCondition.StepKind.StepOver => Dravidor.IDE.Framework.Debugging.DebugResumeKind.StepOver,
                 _ => Dravidor.IDE.Framework.Debugging.DebugResumeKind.Continue,
             };
             // The second argument is true only when the summary's code type is Asm.
-            _session.Apply(new EventReleaseRequest(step, lineInfo.Code == ExpressionParser.ResumeExecutionSummary.CodeType.Asm, false), null);
+            _session.Apply(new EventReleaseRequest(step, lineInfo.Code == ExpressionParser.StopCondition.CodeType.Asm, false), null);
         }
         else
         {
