@@ -24,6 +24,12 @@ public interface DebugProcess
 	void Halt(DebugValue value);
 	/// <summary>Tells the process the version of the debugger state, so that results of an older version can be told apart.</summary>
 	void SetOperationId(int id);
+
+	// The call forms that the session classes use for the members above.
+	DebugThread GetCurrentThread() => Frames;
+	IThreadList GetThreadList() => Threads;
+	BreakpointBinding GetStopBreakpoint() => Breakpoint;
+	IExpressionFilter GetResolvedLocation() => ExpressionFilter;
 }
 
 /// <summary>The stack of one thread, loaded frame by frame.</summary>

@@ -26,6 +26,15 @@ public class NestedSettingsAttribute : Attribute
 }
 
 /// <summary>
+/// Marks a dictionary field whose values are groups of settings, one per key (e.g. per language),
+/// shown and stored with their owner like nested settings.
+/// </summary>
+[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+public class DictionarySettingsAttribute : Attribute
+{
+}
+
+/// <summary>
 /// Something that holds a preferences object and tells when it changes.
 /// </summary>
 public interface PreferenceHolder<T>

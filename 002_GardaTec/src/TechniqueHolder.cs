@@ -1,4 +1,4 @@
-using ObroVex.Session.PromptBasedReference;
+using static ObroVex.Session.PromptBasedReference;
 
 /// <summary>
 /// Wraps a technique reference in its own object type.

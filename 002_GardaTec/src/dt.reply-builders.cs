@@ -1,11 +1,7 @@
 using System;
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
 using Dravidor.Core.BinaryFiles;
 using Dravidor.Core.Tools;
-using DravidorDevTools.CoreTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Tools.CallableTools;
 
 public abstract partial class ResultWriterBase

@@ -1,15 +1,9 @@
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
-using ObroVex.Constants;
 using System;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
-using ObroVex.Session.SavedAISession.PostprocessingResults;
-using ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
+using static ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
 using ObroVex.Debugger;
 
 [ToolDescription("If you encounter a critical error and cannot proceed further, use this tool to report it, and wait for further instructions.")]

@@ -1,37 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.IntegrationTools;
 using DravidorDevTools.Tools;
 using DravidorDevTools.Documents;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using ObroVex.Augmentations;
 using ObroVex.Debugger;
-using ObroVex.Agent;
-using ObroVex.ExternalTools;
-using ObroVex.Processes;
-using ObroVex.Models;
-using ObroVex.Services;
 using ObroVex.Session;
-using ObroVex.Session.SavedAISession;
-using ObroVex.Session.SavedAISession.PostprocessingResults;
-using ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
-using ObroVex.Session.SavedAISession.ConversationTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.CodeCompletionTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.CodeEditTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.DebuggerTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.DocumentationTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.ExceptionTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.ParentedTraces;
-using ObroVex.Session.SavedAISession.ConversationTraces.Resources;
-using ObroVex.StandardToolBundles;
-using ObroVex.Agent.Serialization;
-using ObroVex.Session.Services;
+using static ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
 
 /// <summary>
 /// The description speaks as the user because the model reads it in the user's voice.

@@ -1,11 +1,6 @@
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
-using ObroVex.Constants;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
 using ObroVex.Debugger;
 

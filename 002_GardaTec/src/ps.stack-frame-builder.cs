@@ -1,13 +1,9 @@
 using System;
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
 using Dravidor.Core.Tools;
 using Dravidor.Core.BinaryFiles;
 using System.Reflection;
 using DravidorDevTools.Documents;
-using DravidorDevTools.CoreTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Tools.CallableTools;
 using System.Linq;
 

@@ -1,12 +1,6 @@
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
-using ObroVex.Constants;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
-using ObroVex.Session.SavedAISession.PostprocessingResults;
-using ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
+using static ObroVex.Session.SavedAISession.PostprocessingResults.IDEControlSummary;
 using ObroVex.Debugger;

@@ -1,9 +1,9 @@
 using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Interfaces;
 using System.Collections.Generic;
-using Dravidor.Core.Serialization.ArrayViewModels;
+using System.ComponentModel;
 using Dravidor.Core.Text;
-using Dravidor.IDE.Framework.EditorImplementation;
+using Dravidor.Core.Settings;
 
 namespace Dravidor.IDE.Framework
 {

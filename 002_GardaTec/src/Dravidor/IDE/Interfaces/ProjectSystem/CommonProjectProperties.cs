@@ -1,7 +1,4 @@
 using DravidorDevTools.RegularExpressions;
-using DravidorDevTools.PropertyGridHelpers;
-using DravidorWpfGUI.InterfaceControls;
-using DravidorWpfGUI.Collections;
 
 namespace Dravidor.IDE.Interfaces.ProjectSystem
 {

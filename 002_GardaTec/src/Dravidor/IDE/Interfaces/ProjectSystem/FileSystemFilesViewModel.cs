@@ -5,9 +5,7 @@ using Dravidor.IDE.Interfaces.ProjectSystem;
 using Dravidor.ObjectSystem;
 using GardaTec;
 using DravidorDevTools.Documents;
-using Dravidor.Core.Helpers;
 using Dravidor.Core.Settings;
-using Dravidor.Core.Gui.PropertyGrid;
 
 #nullable enable
 
@@ -72,7 +70,7 @@ namespace Dravidor.IDE.Interfaces.ProjectSystem
 		/// Visibility of each add entry comes from CanAddtem, looked up by the name given in
 		/// CommandStatusPropertyName, so renaming that method needs this attribute kept in step.
 		/// </summary>
-		[VisibleCommand(CommandStatusPropertyName = nameof(CanAddtem))]
+		[VisibleCommand(null, CommandStatusPropertyName = nameof(CanAddtem))]
 		void AddItem(CommandContext2? context, AddableItemKind mode);
 		CommandAvailability CanAddtem(AddableItemKind kind);
 	}

@@ -1,0 +1,11 @@
+namespace DravidorDevTools.Debugging.Recording
+{
+	/// <summary>
+	/// A graph of debugged expressions over time, as it is saved with the workspace's state
+	/// (WorkspaceStateCache.ExpressionGraphs); Name is the graph's title.
+	/// </summary>
+	public class DebuggerExpressionGraph
+	{
+		public string Name;
+	}
+}
