@@ -5,6 +5,13 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 {
 	private readonly FocusState focusState;
 
+	public EditorDocument3(EditorDocument4 document) : base(document)
+	{
+		// The caret and selection of the editor are passed on as this view's events.
+		document.GetCaret().CaretMoved += (sender, e) => CoordinatesChanged?.Invoke(e.Position);
+		document.wt().g01((sender, e) => SelectionChanged?.Invoke(this, e));
+	}
+
 	public SourceRange SelectionRange
 	{
 	  get

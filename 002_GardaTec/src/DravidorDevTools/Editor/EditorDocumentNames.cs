@@ -28,6 +28,8 @@ global using n401 = ISignatureHint;
 global using ErrorMarker = IDocumentReference;
 global using RelatedItemLocation = IDocumentReference;
 global using ChunkFlags = TokenFlags;
+global using DocumentRenameArgs = DocumentRenamedEventArgs;
+global using yl6 = DocumentStateFlags;
 
 using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;

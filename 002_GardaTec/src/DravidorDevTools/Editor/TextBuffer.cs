@@ -481,6 +481,20 @@ public static class TextExtractor
 {
 	public static string GetText(TextBuffer text, SourceRange range) => text?.GetText(range);
 	public static string qn7(TextBuffer text, SourceRange range) => GetText(text, range);
+
+	/// <summary>
+	/// The range of the word at the caret of an editor: the extent the document's backend gives,
+	/// or else the run of identifier characters around the caret (empty when there is none).
+	/// </summary>
+	public static SourceRange GetWordRange(EditorDocument5 editor, WordExtentsOptions options, bool includeTrailing, object context)
+	{
+		var caret = editor.GetCaretService().GetCaret();
+		var range = editor.Backend?.GetWordExtents(caret, options) ?? SourceRange.Invalid;
+		if (range.IsValid)
+			return range;
+		var unit = editor.GetTextUnitBoundaries(caret, TextLocationFlags.None);
+		return unit.GetLength() > 0 && CharClassifier.IsIdentifierChar(editor.GetModel().GetLine(caret.Line).Text[unit.StartOffset]) ? unit.ToRange() : SourceRange.MakeEmpty(caret);
+	}
 }
 
 /// <summary>Converts between offsets in a text and line and column coordinates.</summary>
