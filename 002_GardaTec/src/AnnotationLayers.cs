@@ -1,5 +1,6 @@
 using System;
-using System.Windows;
+using Avalonia;
+using Avalonia.Controls;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations;
 using Dravidor.IDE.GUI.Debugging;
@@ -89,7 +90,7 @@ class BreakpointLayerProvider : ICustomElementSource
 
 		public double LabelFontSize => _label.FontSize * 0.9;
 
-		public UIElement Control => _label;
+		public Control Control => _label;
 
 		public LayoutKind LayoutKind => LayoutKind.InteractiveControls;
 
@@ -117,7 +118,7 @@ class BreakpointLayerProvider : ICustomElementSource
 		public void PerformFinalAdjustments(EditorLineContext lineMetrics)
 		{
 			double left = lineMetrics.NonWhitespaceTextAreaRelativeToLine.Left;
-			_positioner.WithLeft((int) left).PlaceAt(_label, Destination);
+			_positioner.GetPixelPerfectCodeElementBoxBounds((int) left).ApplyLayout(_label, Destination);
 		}
 
 		public void OnRemovedFromEditor()
@@ -137,7 +138,7 @@ class BreakpointLayerProvider : ICustomElementSource
 
 		public LayoutPassKind Pass => LayoutPassKind.MainText;
 
-		public ILayoutElement? CreateLineRelatedElement(EditorLineContext rl, ILayoutElement? existingElement)
+		public ILayoutPresenter? CreateLineRelatedElement(EditorLineContext rl, ILayoutPresenter? existingElement)
 		{
 			DebugExpressionHelper.DocumentPosition position = DebugExpressionHelper.GetPosition(rl.Line);
 			if (!(position.FindBreakpoint() is BreakpointInfo breakpoint))
@@ -199,7 +200,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 		public readonly AnnotationContent Annotation;
 		double _horizontalOffset;
 		readonly LayoutDestination _destination;
-		readonly UIElement _control;
+		readonly Control _control;
 
 		public TrailingAnnotationElement(AdvancedEditorPresenter parentEditor, LayoutDestination destination, AnnotationContent annotation)
 		{
@@ -216,10 +217,10 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 			set => _horizontalOffset = value;
 		}
 		public LayoutDestination Destination => _destination;
-		public UIElement Control => _control;
+		public Control Control => _control;
 		public void ArrangeOnLayer(EditorLineContext lms, LayerArranger layerArea)
 		{
-			var constraint = layerArea.ConstraintRectangle;
+			var constraint = layerArea.ArrangeRect;
 			double width = constraint.Width - HorizontalOffset;
 			if (width < 0)
 				width = 0;
@@ -231,7 +232,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 			// Centres the note within the inline area, shifted up one pixel; e.g. area 20, note 16
 			// gives an offset of 1 plus the area top.
 			double toCenter = (constraint.Height - free - height) / 2 - 1 + lms.InlineAreaRelativeToLine.Top;
-			new LayerArranger(new Rect(constraint.Left + HorizontalOffset, constraint.Top + toCenter, width, height)).PlaceAt(Control, this.Destination);
+			new LayerArranger(new Rect(constraint.Left + HorizontalOffset, constraint.Top + toCenter, width, height)).ApplyLayout(Control, this.Destination);
 		}
 		public Size Measure(Size constraint)
 		{
@@ -255,7 +256,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 
 		public LayoutPassKind Pass => LayoutPassKind.Decorations;
 
-		public ILayoutElement? CreateLineRelatedElement(EditorLineContext line, ILayoutElement? existingElement)
+		public ILayoutPresenter? CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter? existingElement)
 		{
 			if (!(line.Line is IDebugLine debugLine))
 				return null;

@@ -53,7 +53,7 @@ class CurrentLineLayoutProvider : ICustomElementSource
 
         public LayoutPassKind Pass => LayoutPassKind.Decorations;
 
-        public ILayoutElement? CreateLineRelatedElement(EditorLineContext line, ILayoutElement? existingElement)
+        public ILayoutPresenter? CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter? existingElement)
         {
             if (!(line.Line is IDebugLine debuggerLine) || _layer._theme == null)
                 return null;

@@ -65,7 +65,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 
 		public LayoutPassKind Pass => LayoutPassKind.Inline;
 
-		public ILayoutElement CreateLineRelatedElement(EditorLineContext line, ILayoutElement existing)
+		public ILayoutPresenter CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter existing)
 		{
 			// Collects reference markers from the line's segments; a line with none gets no
 			// element.

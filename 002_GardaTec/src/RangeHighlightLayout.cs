@@ -32,7 +32,7 @@ public class RangeHighlightLayout : ICustomElementSource
 
 		public LayoutPassKind Pass => LayoutPassKind.Inline;
 
-		public ILayoutElement CreateLineRelatedElement(EditorLineContext line, ILayoutElement existing)
+		public ILayoutPresenter CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter existing)
 		{
 			if (!(line.Line is IDebugLine debugLine))
 				return null;
@@ -43,7 +43,7 @@ public class RangeHighlightLayout : ICustomElementSource
 			return CreateHighlight(line, existing, message);
 		}
 
-		ILayoutElement CreateHighlight(EditorLineContext line, ILayoutElement existing, BuildMessage message)
+		ILayoutPresenter CreateHighlight(EditorLineContext line, ILayoutPresenter existing, BuildMessage message)
 		{
 			var startMarker = line.Line.LocateOffset(message.Offset, TextLocationFlags.None);
 			int startX = (int)line.StructuredPositionToPixels((IOutlineDataSource)startMarker.Source, startMarker.Position).X;

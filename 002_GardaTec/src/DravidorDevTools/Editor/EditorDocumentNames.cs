@@ -30,6 +30,14 @@ global using RelatedItemLocation = IDocumentReference;
 global using ChunkFlags = TokenFlags;
 global using DocumentRenameArgs = DocumentRenamedEventArgs;
 global using yl6 = DocumentStateFlags;
+global using ICustomElementSource = ILayoutPassSource;
+global using ILayoutContext = IEditorViewState;
+global using LayoutPassKind = LayoutPassPhase;
+global using LayoutDestination = ElementLayer;
+global using LayerArranger = LayoutSlot;
+global using LayoutKind = PresenterKind;
+global using ILayoutElementArrange = ILayoutPresenter;
+global using ILayoutElementCleanup = IEditorAttachable;
 
 using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;

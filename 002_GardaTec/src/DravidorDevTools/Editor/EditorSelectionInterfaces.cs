@@ -110,3 +110,8 @@ public static class TextHelpers
 	/// <summary>The width of a tab in the text's editing settings.</summary>
 	public static int GetTabWidth(ITextSelection selection) => ((selection as DocumentPositionProvider)?.EditingParameters ?? DravidorDevTools.Editor.Interfaces.EditingParameters.Default).Indentation.TabSize;
 }
+
+/// <summary>What creates the popups that the elements of an editor line show (the scope popups of code annotations).</summary>
+public interface IElementSourceOwner
+{
+}
