@@ -21,6 +21,8 @@ namespace Dravidor.IDE.GUI.Auxiliary
 
         public partial class ModelImpl : NotifyPropertyChangedImpl
         {
+            IUpdatePrompt _Prompt;
+
             public IUpdatePrompt Prompt
             {
                 get => _Prompt;

@@ -106,6 +106,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 		public partial class VirtualDocumentFactory : DocumentFactoryBase, IDocumentFactory
 		{
+			MainController _GUI;
+
 			public VirtualDocumentFactory(MainController gui) { _GUI = gui; }
 			public string FactoryID => ID;
 

@@ -44,6 +44,16 @@ namespace Dravidor.IDE.GUI.Documents
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IEditorBar, IDisposable
 		{
+			readonly PreferenceStore<DisassemblyViewPreferences> _Preferences;
+			StatusReport _LoadStatusOverride;
+			string _RequestedAddress;
+			bool _IsScopeDropDownOpen;
+			DisassemblySource _SelectedSource;
+			SymbolScope _SelectedSymbol;
+			DisassemblExpressionWrapper _SelectedTarget;
+
+			DisassemblyDocument _AttachedDocument;
+
 			public StatusReport LoadStatus
 			{
 				get

@@ -21,6 +21,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
     /// </summary>
     public partial class FilesToolWindow : UserControl
     {
+        List<Control> _DynamicToolbarControls;
+
         public FilesToolWindow(ToolWindowDescriptor site)
         {
             _DynamicToolbarControls = new List<Control>();
@@ -145,6 +147,10 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
         public partial class ViewModel : ToolWindowPanel
         {
+            readonly MainController _IDE;
+            IControlHost2 _ToolbarControls;
+            HashSet<OuterFileTreeNode> _PresentedItems;
+
             public event Action<IControlHost2> ApplyToolbarControls;
 
             public ProjectFileTreeModel Tree => _IDE.UISink.ActiveProjectTree.ProjectTree;
@@ -299,6 +305,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
         public partial class RenameCommandImpl : StructuredEditingTargetBase<IEditablePhysicalItem>, ISystematicCommandTargetWithNewCommands
         {
+            ViewModel _Model;
+
             public RenameCommandImpl(ViewModel model)
             {
                 _Model = model;

@@ -83,6 +83,12 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		
 		public partial class ModelImpl : ToolWindowPanel
 		{
+			SymbolGroup _AttachedNamedSymbolSet;
+			string _FallbackText;
+			IncrementalSymbolNodeSet _IncrementalSet;
+
+			LanguageContext _ActiveLanguageContext;
+
 			
 			// Tree accessor.
 			public ObservableTree<DiscoveredGlobalSymbolNodeBase> Tree
@@ -305,6 +311,15 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			/// </summary>
 			private partial class IncrementalSymbolNodeSet : INodeExpansionObserver
 			{
+				string _TextFilter;
+				IndexableName _BestAutoSelection;
+				int _LastEditGeneration;
+				UiTimer _Timer;
+
+				ModelImpl _Model;
+				HashSet<string> _NodesExpandedByUser;
+				SymbolSearch _Operation;
+
 				public string TextFilter
 				{
 					get => _TextFilter;

@@ -38,6 +38,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		
 		public partial class ModelImpl : ToolWindowPanel
 		{
+			string _NoPropertiesHint;
+
 			void HandleFileTreePropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
 				if (e.PropertyName == "SelectedNode")

@@ -28,6 +28,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 {
     public partial class DocumentPresenter : DockableContent, IUndoableDocument, IDockableProjectDocument, IDockableDocumentView, IActivatable, IFocusAware, IDisposable, DockableDocument, IDockableTab, IFullyLoadableDocument
     {
+        ModularNavigationBar.ModelImpl _NavigationBar;
+
         /// <summary>
         /// Created lazily by StartupEditorPresenter; stays null until the tab is first shown,
         /// focused or fully loaded, or when startup threw.

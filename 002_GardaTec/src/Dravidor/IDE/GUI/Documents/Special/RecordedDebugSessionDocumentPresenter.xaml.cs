@@ -97,6 +97,12 @@ namespace Dravidor.IDE.GUI.Documents.Special
 
 		public partial class ModelImpl : DockableContent, DockableDocument, IDockableTab, IFullyLoadableDocument, IDockableDocumentView, IActivatable, IFocusAware, IDisposable
 		{
+			byte[] _MutableAreaContents;
+
+			RecordedDebugSessionDocumentPresenter _Control;
+			MainWorkspace _IDE;
+			IDocumentView _ViewHandle;
+
 			/// <summary>
 			/// The session file is read once, here. Any failure while reading is swallowed, so the
 			/// tab still opens, with whatever lists were filled before the failure.

@@ -148,6 +148,11 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 		public partial class BreakpointNode : BreakpointNodeBase, IPortableBreakpoint, IBreakpointListener
 		{
+			public BreakpointBinding Breakpoint { get; }
+
+			MainController _IDE;
+			ModelImpl _Model;
+
 			public BreakpointNode(BreakpointBinding breakpoint, MainController ide, ModelImpl model)
 			{
 				Breakpoint = breakpoint;
@@ -227,6 +232,11 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 		public partial class BindingNode : BreakpointNodeBase, IPortableBreakpointLocation
 		{
+			readonly bool _IsEnabled;
+			public DebuggerBreakpointLocation Binding { get; }
+
+			BreakpointBinding _Breakpoint;
+
 			public BindingNode(BreakpointBinding parent, DebuggerBreakpointLocation location)
 			{
 				_Breakpoint = parent;
@@ -247,6 +257,12 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 		public partial class ModelImpl : ToolWindowPanel
 		{
+			readonly ToolWindowDescriptor _Site;
+			bool _IsAddCommandDropdownOpen;
+			AddBreakpointCommand _SelectedAddCommand;
+			BreakpointNode[] _SelectedBreakpoints;
+			BreakpointNodeBase[] _PreesntedNodes;
+
 
 			public enum BulkCommand
 			{
