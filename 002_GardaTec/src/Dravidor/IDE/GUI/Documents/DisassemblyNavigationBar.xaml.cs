@@ -214,7 +214,7 @@ namespace Dravidor.IDE.GUI.Documents
 
 			public Dravidor.GUI.Portable.AdvancedEditor.PortableDirection Edge
 			{
-				get { return PortableDirection.Left; }
+				get { return PortableDirection.Top; }
 			}
 
 			public Control Control
