@@ -288,7 +288,7 @@ public class SourceLocationLoader
         {
             var sb = new FrameTextBuilder();
             using(var block = sb.BeginBlock())
-                block.Append("symbol", l.Location.ToResolvedReference().GetSymbol().PrimaryName ?? "-");
+                block.Append("symbol", l.Location.ToResolvedReference().GetNodeLookup().PrimaryName ?? "-");
             l.Request.CallObject.CompleteWithText(sb.Build());
         }
 
