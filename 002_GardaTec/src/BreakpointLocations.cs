@@ -64,6 +64,13 @@ public class BreakpointLocations : DocumentLineTracker
 	}
 
 	/// <summary>
+	/// A marker that a breakpoint puts on a line or an address of a document.
+	/// </summary>
+	public interface IBreakpointMarker
+	{
+	}
+
+	/// <summary>
 	/// Address-keyed breakpoint store; each address keeps a list, and an address with an empty list
 	/// is removed.
 	/// </summary>

@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using DebugMethodInfo = DebugInfo.DebugMethodInfo;
+using ExpressionNode = DebugInfo.ExpressionNode;
 
 internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 {

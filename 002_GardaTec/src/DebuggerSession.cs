@@ -1,5 +1,6 @@
 using System;
 using DravidorDevTools.Debugging;
+using Dravidor.IDE.Framework.Debugging;
 
 /// <summary>
 /// The debugger as the memory, disassembly and tracepoint views use it. The Get*, Add* and

@@ -60,6 +60,19 @@ namespace DravidorDevTools.Debugging
 	/// What a breakpoint's listeners must refresh: its state, or the locations it is bound to
 	/// (LocationChanged is the name the breakpoint views use for Bindings).
 	/// </summary>
+	/// <summary>
+	/// The columns that the tracepoint list sorts by.
+	/// </summary>
+	public enum CommonColumnSortKey
+	{
+		Name,
+		Location,
+		Address,
+		Number,
+		Expression,
+		EventCount,
+	}
+
 	[Flags]
 	public enum CallStackNotificationFlags
 	{

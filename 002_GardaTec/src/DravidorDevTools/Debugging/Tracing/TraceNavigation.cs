@@ -201,7 +201,10 @@ namespace DravidorDevTools.Debugging.Tracing
 			return true;
 		}
 	}
+}
 
+namespace Dravidor.Core.Tools
+{
 	/// <summary>
 	/// Filters recorded events by the text typed in a view's filter box.
 	/// </summary>
@@ -229,9 +232,13 @@ namespace DravidorDevTools.Debugging.Tracing
 		}
 
 		/// <summary>The filter for the current text; null when the text is empty.</summary>
-		public FilterTypes.TextFilter GetCurrentFilter() => string.IsNullOrWhiteSpace(_Text) ? null : new FilterTypes.TextFilter(_Text);
+		public DravidorDevTools.FileFormats.TraceFiles.FilterTypes.TextFilter GetCurrentFilter() => string.IsNullOrWhiteSpace(_Text) ? null : new DravidorDevTools.FileFormats.TraceFiles.FilterTypes.TextFilter(_Text);
 	}
 
+}
+
+namespace DravidorDevTools.FileFormats.TraceFiles
+{
 	public static class FilterTypes
 	{
 		/// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DravidorDevTools.Debugging.Tracing.Annotations;
 
 namespace DravidorDevTools.Debugging.Tracing.Annotations
 {
@@ -20,25 +21,6 @@ namespace DravidorDevTools.Debugging.Tracing.Annotations
 		public int FrameIndex { get; }
 		/// <summary>The AI's reply for the step, as it wrote it; null when there was none.</summary>
 		public string RawAIReply { get; set; }
-	}
-
-	/// <summary>
-	/// The comment attached to a recorded event: the AI's control steps and ranges of text that
-	/// were added to it later.
-	/// </summary>
-	public class TraceComment
-	{
-		readonly AIControlStepSummary[] _Steps;
-		readonly ControlStepSummaryParser.Range[] _AdditionalRanges;
-
-		public TraceComment(AIControlStepSummary[] steps, ControlStepSummaryParser.Range[] additionalRanges)
-		{
-			_Steps = steps ?? Array.Empty<AIControlStepSummary>();
-			_AdditionalRanges = additionalRanges ?? Array.Empty<ControlStepSummaryParser.Range>();
-		}
-
-		public AIControlStepSummary[] GetControlSteps() => _Steps;
-		public ControlStepSummaryParser.Range[] GetAdditionalDynamicRanges() => _AdditionalRanges;
 	}
 
 	/// <summary>
@@ -124,4 +106,23 @@ namespace DravidorDevTools.Debugging.Tracing.Annotations
 			}
 		}
 	}
+}
+
+/// <summary>
+/// The comment attached to a recorded event: the AI's control steps and ranges of text that
+/// were added to it later.
+/// </summary>
+public class TraceComment
+{
+	readonly AIControlStepSummary[] _Steps;
+	readonly ControlStepSummaryParser.Range[] _AdditionalRanges;
+
+	public TraceComment(AIControlStepSummary[] steps, ControlStepSummaryParser.Range[] additionalRanges)
+	{
+		_Steps = steps ?? Array.Empty<AIControlStepSummary>();
+		_AdditionalRanges = additionalRanges ?? Array.Empty<ControlStepSummaryParser.Range>();
+	}
+
+	public AIControlStepSummary[] GetControlSteps() => _Steps;
+	public ControlStepSummaryParser.Range[] GetAdditionalDynamicRanges() => _AdditionalRanges;
 }
