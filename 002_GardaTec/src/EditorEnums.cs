@@ -148,6 +148,8 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		FollowedByBlankLine = 2,
 		/// <summary>The node has to move before the nodes that use it.</summary>
 		HoistRequired = 4,
+		/// <summary>The node is the body of its parent (a function's block), which the outline shows in bold.</summary>
+		NodeBody = 8,
 	}
 
 	[Flags]

@@ -30,6 +30,7 @@ global using RelatedItemLocation = IDocumentReference;
 global using ChunkFlags = TokenFlags;
 global using DocumentRenameArgs = DocumentRenamedEventArgs;
 global using yl6 = DocumentStateFlags;
+global using DevTreeNodeFlags = DravidorDevTools.Parsing.SemanticOutline.SemanticOutlineFlags;
 global using ICustomElementSource = ILayoutPassSource;
 global using ILayoutContext = IEditorViewState;
 global using LayoutPassKind = LayoutPassPhase;

@@ -43,7 +43,7 @@ namespace GardaTec.SemanticOutline
 			base.OnPropertyChanged(e);
 			// Each new Outline value, including null, goes to the model so it can detach from the
 			// previous outline.
-			if (OutlineProperty.Matches(e.Property))
+			if (e.Property == OutlineProperty)
 				Model.AttachNewOutline(e.NewValue as SemanticOutline2);
 		}
 
@@ -116,7 +116,7 @@ namespace GardaTec.SemanticOutline
 				Tree = new ObservableTree<PresentableSemanticOutlineNode>(true);
 				_ChangedItemsFilter = new ChangedItemsFilter();
 				Tree.AddFilter(_ChangedItemsFilter);
-				Tree.SubscribeSelectionChanged(Tree_SelectionChanged);
+				Tree.SelectionChanged += Tree_SelectionChanged;
 			}
 
 			private void Tree_SelectionChanged(object sender, SelectionChangedArgs<PresentableSemanticOutlineNode, ISelectionContext> e)
@@ -124,7 +124,7 @@ namespace GardaTec.SemanticOutline
 				// The origin check stops an echo: a selection the outline pushed into the tree is
 				// not sent back to it.
 				if (e.Origin != this && _Outline != null)
-					_Outline.SelectNode(e.SelectedItem, this);
+					_Outline.SelectNode(e.New, this);
 			}
 
 			public bool ShowChangedNodesOnly
@@ -171,7 +171,7 @@ namespace GardaTec.SemanticOutline
                     _Outline.SetHost(this);
 					_Outline.SubscribeSelectionChanged(Outline_SelectionChanged);
                 }
-                Tree.AttachCollection(outline?.Nodes);
+                Tree.Nodes.SetRange(outline?.Nodes ?? new PresentableSemanticOutlineNode[0]);
 				// Rebuilds the root items and refreshes HasChanges for the new outline, or empties
 				// the tree when it is null.
 				OnNodesChanged();
@@ -180,24 +180,24 @@ namespace GardaTec.SemanticOutline
 			private void Outline_SelectionChanged(object sender, SelectionChangedArgs<PresentableSemanticOutlineNode, IOutlineSelectionSource> e)
 			{
 				if (e.Origin != this)
-					Tree.SetSelection(e.SelectedItem, this);
+					Tree.Select(e.New, this);
 			}
 
 			public void OnNodesChanged()
 			{
-				using (Tree.SuspendUpdates(false))
+				using (Tree.DeferUpdates(false))
 				{
 					OnPropertyChanged(nameof(HasChanges));
 					// The filter's HasChanges is updated before roots are re-added so nodes are
 					// filtered with the current value.
 					_ChangedItemsFilter.HasChanges = HasChanges;
-					Tree.RootItems.Clear();
+					Tree.Nodes.Clear();
 					if (_Outline != null)
-						Tree.RootItems.AddRange(_Outline.GetRootNodes());
+						Tree.Nodes.AddRange(_Outline.GetRootNodes());
 				}
 			}
 
-			public IDisposable HoldRowUpdating() => Tree.SuspendUpdates(false);
+			public IDisposable HoldRowUpdating() => Tree.DeferUpdates(false);
 
 			partial class ChangedItemsFilter : FilterableRoot<PresentableSemanticOutlineNode>
 			{
