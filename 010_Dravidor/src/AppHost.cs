@@ -49,6 +49,8 @@ using Avalonia.Media.Transformation;
 using System.Data;
 using Dravidor.Core.Tasks;
 using Dravidor.GUI.Portable.SimpleMessageBox;
+using Dravidor.GUI.Portable;
+using Dravidor.GUI.Portable.Theming;
 
 /// <summary>
 /// Hosts application windows on the UI thread. The modal window stack is held per thread, so each

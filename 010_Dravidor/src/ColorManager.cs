@@ -5,6 +5,7 @@ using System.Reflection;
 using Dravidor.Core.Settings;
 using Dravidor.Core.Tools;
 using Avalonia.Media;
+using Dravidor.GUI.Portable.Theming;
 
 /// <summary>
 /// Maps enum token types to colour palettes stored in the settings tree. Generation comes from the

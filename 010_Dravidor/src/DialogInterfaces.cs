@@ -56,9 +56,13 @@ public interface IClickHandler
     void HandleClickOrThrow();
 }
 
-public interface IActivatable
+// In a namespace of its own: 002_GardaTec has a global IActivatable of another shape.
+namespace Dravidor.GUI.Portable.Dialogs
 {
-    bool IsActive { get; }
+    public interface IActivatable
+    {
+        bool IsActive { get; }
+    }
 }
 
 public interface IResizable

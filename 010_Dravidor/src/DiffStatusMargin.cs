@@ -7,6 +7,7 @@ using Dravidor.GUI.Portable.AdvancedEditor;
 using System;
 using System.Linq;
 using Avalonia.Controls;
+using Dravidor.GUI.Portable.Theming;
 
 /// <summary>
 /// Left-edge strip showing either diff markers or per-line status colours, depending on

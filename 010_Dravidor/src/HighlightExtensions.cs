@@ -1,6 +1,7 @@
 using Dravidor.GUI.Portable.AdvancedEditor;
 using System;
 using System.Collections.Generic;
+using Dravidor.GUI.Portable.Theming;
 
 public static class HighlightExtensions
 {

@@ -1,5 +1,6 @@
 using System;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.Portable;
 
 public class PathTransformEventArgs : EventArgs
 {

@@ -1,3 +1,4 @@
+using Dravidor.GUI.Portable.Lists;
 /// <summary>
 /// Bindings only see IsSelected changes if implementers raise PropertyChanged for them.
 /// </summary>

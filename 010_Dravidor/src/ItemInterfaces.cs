@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Dravidor.GUI.Portable.Lists;
 
 public interface ICheckableItem
 {
@@ -6,9 +7,13 @@ public interface ICheckableItem
     bool IsChecked { get; set; }
 }
 
-public interface IEditableItem : INotifyPropertyChanged
+// In a namespace of its own: 002_GardaTec has a global IEditableItem of another shape.
+namespace Dravidor.GUI.Portable.Lists
 {
-    bool IsEditing { get; }
+    public interface IEditableItem : INotifyPropertyChanged
+    {
+        bool IsEditing { get; }
+    }
 }
 
 public interface IEditableText : IEditableItem, INotifyPropertyChanged

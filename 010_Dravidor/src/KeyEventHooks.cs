@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Dravidor.GUI.Portable.Theming;
 
 /// <summary>
 /// Keyboard hooks and layout helpers shared by the portable controls. The "preview" handlers run

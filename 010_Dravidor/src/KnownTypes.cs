@@ -26,12 +26,16 @@ public enum ProgressDisplayMode
 	Visible = 1,
 }
 
-public enum ToggleState2
+// In a namespace of its own: 002_GardaTec has a global ToggleState2 of another shape.
+namespace Dravidor.GUI.Portable.Dialogs
 {
-	Off = 0,
-	On = 1,
-	FORWARD = 2,
-	BACKWARD = 3,
+    public enum ToggleState2
+    {
+    	Off = 0,
+    	On = 1,
+    	FORWARD = 2,
+    	BACKWARD = 3,
+    }
 }
 
 public interface IControlTextAccessor

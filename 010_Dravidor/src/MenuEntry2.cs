@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using System;
 using System.ComponentModel;
+using Dravidor.GUI.Portable.Dialogs;
 
 public class MenuEntry2 : INotifyPropertyChanged
 {

@@ -51,16 +51,20 @@ public enum OpenMode
     Write,
 }
 
-public enum ItemState
+// In a namespace of its own: 002_GardaTec has a global ItemState of another shape.
+namespace Dravidor.GUI.Portable
 {
-    Idle,
-    Pending,
-    Loading,
-    Loaded,
-    Failed,
-    Cancelled,
-    Expired,
-    Stale,
+    public enum ItemState
+    {
+        Idle,
+        Pending,
+        Loading,
+        Loaded,
+        Failed,
+        Cancelled,
+        Expired,
+        Stale,
+    }
 }
 
 public enum SelectionMode
@@ -69,10 +73,14 @@ public enum SelectionMode
     Single,
 }
 
-public enum ToggleState
+// In a namespace of its own: 002_GardaTec has a global ToggleState of another shape.
+namespace Dravidor.GUI.Portable
 {
-    Off,
-    On,
+    public enum ToggleState
+    {
+        Off,
+        On,
+    }
 }
 
 public enum ExpandState

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Dravidor.GUI.Portable.Lists;
 
 namespace Dravidor.GUI.Portable.FilesAndLists;
 

@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Dravidor.Core.Text;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.Theming;
 
 namespace Dravidor.GUI.Portable.Controls.Specialized
 {
