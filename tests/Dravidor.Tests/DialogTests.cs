@@ -70,5 +70,77 @@ namespace Dravidor.Tests
             ClickWhenShown(host, "Yes");
             Assert.True(host.Messages.Ask("Save the changes?", CommonMessageBoxImageType.Question));
         }
+    
+        /// <summary>A dialog that asks for a name and refuses to close on OK while it is empty.</summary>
+        class NameModel : IDialogHost<string>
+        {
+            public string Name { get; set; } = "";
+
+            public UserControl ConfigureWindowAndCreateControl(AppHost host, ModalContentWindow window, BottomButtonBar buttonBar)
+            {
+                buttonBar.CustomButtons = "+OK;-Cancel";
+                return new UserControl { Content = new TextBlock { Text = "Name?" } };
+            }
+
+            public string CompleteOrThrow(CloseArgs args)
+            {
+                if (args.Code == 1)
+                    throw new OperationCanceledException();
+                if (string.IsNullOrEmpty(Name))
+                    throw new InvalidOperationException("The name is empty");
+                return Name;
+            }
+        }
+
+        [AvaloniaFact]
+        public void ADialogThatRefusesToCloseReportsWhyAndStaysOpen()
+        {
+            var host = CreateHost();
+            var model = new NameModel();
+            string reported = null;
+            bool dialogStayedOpen = false;
+            Dispatcher.UIThread.Post(() =>
+            {
+                var dialog = host.GetActiveWindow();
+                Dispatcher.UIThread.Post(() =>
+                {
+                    // The error box is up over the dialog.
+                    var box = host.GetActiveWindow();
+                    reported = string.Join("|", box.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+                    ClickButton(box, "OK");
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        dialogStayedOpen = dialog.IsVisible;
+                        model.Name = "blinky";
+                        ClickButton(dialog, "OK");
+                    }, DispatcherPriority.Background);
+                }, DispatcherPriority.Background);
+                ClickButton(dialog, "OK");
+            }, DispatcherPriority.Background);
+
+            Assert.Equal("blinky", host.ShowModel(model));
+            Assert.Contains("The name is empty", reported);
+            Assert.True(dialogStayedOpen);
+            Assert.False(host.HasWindows);
+        }
+
+        [AvaloniaFact]
+        public void AskYesNoRemembersTheAnswerWhenAskedNotToShowAgain()
+        {
+            var host = CreateHost();
+            var remembered = Dravidor.Core.Settings.YesNoAsk.Ask;
+            Dispatcher.UIThread.Post(() =>
+            {
+                var box = host.GetActiveWindow();
+                box.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
+                ClickButton(box, "No");
+            }, DispatcherPriority.Background);
+
+            Assert.False(host.Messages.AskYesNo(ref remembered, "Rebuild the project?"));
+            Assert.Equal(Dravidor.Core.Settings.YesNoAsk.No, remembered);
+            // Answered from the remembered choice, with no box shown.
+            Assert.False(host.Messages.AskYesNo(ref remembered, "Rebuild the project?"));
+            Assert.False(host.HasWindows);
+        }
     }
 }
