@@ -6,6 +6,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Dravidor.Tests
@@ -34,6 +35,23 @@ namespace Dravidor.Tests
             text.DataContext = SampleMode.Third;
             window.Show();
             Assert.Equal("Third", text.Text);
+        }
+    
+        [AvaloniaFact]
+        public void CompiledMarkupOfAnotherAssemblyIncludesTheSharedResources()
+        {
+            var view = new PluginLayoutView { DataContext = SampleMode.Second };
+            var window = new Window { Content = view };
+            window.Show();
+
+            var flag = view.FindControl<ComboBox>("flag");
+            Assert.Equal(new Thickness(5, 2, 5, 2), flag.Margin);
+            Assert.Equal(true, flag.SelectedItem);
+            var modes = view.FindControl<ListBox>("modes");
+            Assert.Equal(3, modes.ItemCount);
+            modes.UpdateLayout();
+            var shown = modes.GetRealizedContainers().Select(c => ((ListBoxItem)c).GetVisualDescendants().OfType<TextBlock>().First().Text);
+            Assert.Equal(new[] { "First", "Second", "Third" }, shown);
         }
     }
 }

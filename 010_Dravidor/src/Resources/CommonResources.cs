@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 
 namespace Dravidor.GUI.Portable.Controls
 {
@@ -10,11 +9,10 @@ namespace Dravidor.GUI.Portable.Controls
     /// The resources that markup includes from avares://DravidorPortableGUI/Resources/CommonResources.axaml:
     /// the constants (margins, boolean lists...), the converters and the horizontal items panel.
     /// </summary>
-    public partial class CommonResources : ResourceDictionary
+    public class CommonResources : ResourceDictionary
     {
         public CommonResources()
         {
-            AvaloniaXamlLoader.Load(this);
             XamlNamespaceProviders.PopulateCommonResources(null, this);
         }
 
