@@ -148,6 +148,8 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		FollowedByBlankLine = 2,
 		/// <summary>The node has to move before the nodes that use it.</summary>
 		HoistRequired = 4,
+		/// <summary>The node is the body of its parent (a function's block), which the outline shows in bold.</summary>
+		NodeBody = 8,
 	}
 
 	[Flags]
@@ -157,4 +159,33 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// <summary>The node is a symbol that the outline filter can find.</summary>
 		FilterableSymbol = 1,
 	}
+}
+
+/// <summary>How the backend of a source document is refreshed.</summary>
+[Flags]
+public enum BackendRefreshFlags
+{
+	None = 0,
+	/// <summary>The backend is disposed.</summary>
+	DropBackend = 1,
+	/// <summary>The language driver makes a new backend.</summary>
+	RecreateBackend = 2,
+	/// <summary>The document is reparsed even while it is not shown.</summary>
+	ForceReparse = 4,
+}
+
+/// <summary>When a source document is reparsed besides while it is edited.</summary>
+[Flags]
+public enum ParseModeFlags
+{
+	None = 0,
+	ReparseOnSave = 1,
+}
+
+/// <summary>What a status message of a service is about.</summary>
+public enum StatusCategory
+{
+	General,
+	Parsing,
+	Indexing,
 }

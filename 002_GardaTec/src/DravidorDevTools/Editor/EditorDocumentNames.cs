@@ -10,6 +10,35 @@ global using TextEditEventArgs = TextChangeEventArgs;
 global using ModelChangedEventArgs = TextChangeEventArgs;
 global using TextModelChangedEventArgs = TextChangeEventArgs;
 global using ckd1 = TextChangeEventArgs;
+global using LanguageBackend = ILanguageBackend;
+global using krp = ILanguageBackend;
+global using p8w = ILanguageRequestHandler;
+global using nfi2 = ISymbolBackend;
+global using IBackendClient = IBackendHost;
+global using l4c1 = IBackendHost;
+global using rxp1 = CoordinateChange;
+global using l6k2 = BackendNotificationEventArgs;
+global using zsb = BackendIndentationEdit;
+global using SessionContext = IndexSettings;
+global using ILanguageDriver = IndexSettings;
+global using SessionSegment = TracepointHandle;
+global using ContextOwner = IDocumentOwner;
+global using d492 = ICompletionList;
+global using n401 = ISignatureHint;
+global using ErrorMarker = IDocumentReference;
+global using RelatedItemLocation = IDocumentReference;
+global using ChunkFlags = TokenFlags;
+global using DocumentRenameArgs = DocumentRenamedEventArgs;
+global using yl6 = DocumentStateFlags;
+global using DevTreeNodeFlags = DravidorDevTools.Parsing.SemanticOutline.SemanticOutlineFlags;
+global using ICustomElementSource = ILayoutPassSource;
+global using ILayoutContext = IEditorViewState;
+global using LayoutPassKind = LayoutPassPhase;
+global using LayoutDestination = ElementLayer;
+global using LayerArranger = LayoutSlot;
+global using LayoutKind = PresenterKind;
+global using ILayoutElementArrange = ILayoutPresenter;
+global using ILayoutElementCleanup = IEditorAttachable;
 
 using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;
@@ -106,6 +135,11 @@ public interface ITextViewHitTest
 public interface ITextView
 {
 	SourceCoordinates VisualToSource(ReviewMarker position);
+}
+
+/// <summary>What a click on the text of a document refers to (an error underlined there, say).</summary>
+public interface IDocumentReference
+{
 }
 
 /// <summary>Marks the objects whose changes change the layout of the view.</summary>
