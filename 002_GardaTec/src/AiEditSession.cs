@@ -64,7 +64,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		}
 	}
 
-	IAttachment IAttachmentFactory<IAttachmentTarget, IAttachment>.ra3(IAttachmentTarget target)
+	IAttachment IAttachmentFactory<IAttachmentTarget, IAttachment>.CreateAttachment(IAttachmentTarget target)
 	{
 		var tracker = new ContextScopeTracker(this, target, RemoveScopeTracker);
 		// A new tracker for the same target replaces the old one. The removal check above protects
@@ -213,7 +213,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		if (State == default(AISessionState) && !isDisposed)
 		{
 			if (scopeAnalysisSubscription == null)
-				scopeAnalysisSubscription = host.AugmentationRegistry?.m93(this);
+				scopeAnalysisSubscription = host.AugmentationRegistry?.Register(this);
 		}
 		else
 		{

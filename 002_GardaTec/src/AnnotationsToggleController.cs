@@ -31,7 +31,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 	public AnnotationsToggleController(AIEditingEngine engine)
 	{
 		_engine = engine;
-		_subscription = _engine.AugmentationRegistry?.m93(this);
+		_subscription = _engine.AugmentationRegistry?.Register(this);
 		_toggleButton = new AnnotationsToggleButton(this);
 		// A session starting or ending changes IsAnnotationsEnabled without touching the toggle,
 		// so attachments must be refreshed here as well.
@@ -98,7 +98,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 		{
 			Owner = owner;
 			Target = target;
-			_registration = target.y52(Owner._toggleButton);
+			_registration = target.CreateNavigationBar(Owner._toggleButton);
 			// Registering here lets UpdateFilterList reach this attachment; Dispose removes it
 			// again so a detached target is not refreshed.
 			Owner._attachments.Add(this);
@@ -110,7 +110,10 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 			DisposeHelper.Dispose(ref _registration);
 		}
 
-		public void Refresh(bool visible) => Target.y84();
+		public void Refresh(bool visible) => Target.Refresh();
+
+		/// <summary>The outline was rebuilt: the links follow the current toggle state.</summary>
+		public void Invalidate() => Refresh(Owner.IsAnnotationsEnabled);
 
 		internal void ApplyTemplate(RootedSemanticOutlineNode scope, AIQuickEditTemplateBody editSessionTemplate)
 		{
@@ -119,7 +122,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 			session?.ApplyQuickEditTemplate(editSessionTemplate);
 		}
 
-		public ICodeAnnotation CreateMenuItem(RootedSemanticOutlineNode node)
+		public ICodeAnnotation CreateScopeItem(RootedSemanticOutlineNode node)
 		{
 			// Returning null means the symbol gets no link at all.
 			if (!Owner.IsAnnotationsEnabled)
@@ -157,7 +160,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 			private readonly RootedSemanticOutlineNode _node;
 			private readonly TemplateTree _tree;
 
-			public event ValueChangedHandler<ICodeAnnotation, AnnotationContent2> Activated;
+			public event ValueChangedHandler<ICodeAnnotation, AnnotationContent2> DescriptionChanged;
 
 			private readonly AnnotationContent2 _descriptor = new AnnotationContent2.NamedCommand2("Begin editing with AI", default(CommonVectorGlyph));
 
@@ -170,20 +173,22 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 
 			public bool HasSymbols => _tree != null;
 
+			bool ICodeAnnotation.HasHighlight => HasSymbols;
+
 			public bool IsToggle => false;
 
-			public IAnnotationLinkOwner Host { get; set; }
+			public IAnnotationLinkOwner Task { get; set; }
 
-			public AnnotationContent2 Descriptor => _descriptor;
+			public AnnotationContent2 Description => _descriptor;
 
-			public void Invoke(ActivationKind kind, PortableKeyModifiers modifiers)
+			public void HandleClick(ActivationKind kind, PortableKeyModifiers modifiers)
 			{
 				// A primary click with templates available shows the template list instead of
 				// starting a session.
 				if (kind == ActivationKind.Primary && _tree != null)
 				{
 					var actions = _tree.BuildOutline(_node, _attachment.ApplyTemplate);
-					Host?.el1(kind, new ItemsEventArgs(new ActionItemsSource(actions), default(ItemsEventFlags)));
+					Task?.ShowPopup(kind, new ItemsEventArgs(new ActionItemsSource(actions), default(ItemsEventFlags)));
 					return;
 				}
 
@@ -198,7 +203,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 					var workspace = engine.IdeHost;
 					bool canShowPopup = workspace?.Cache?.vd1().wg5() != true;
 					if (canShowPopup)
-						Host?.el1(kind, new ItemsEventArgs(settingsView, default(ItemsEventFlags)));
+						Task?.ShowPopup(kind, new ItemsEventArgs(settingsView, default(ItemsEventFlags)));
 				}
 				var session = engine.BeginEditingSession(context, false);
 				// The settings view is created before the session exists, so the session is
@@ -210,7 +215,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 			{
 			}
 
-			private class ActionItemsSource : ObservableBase, ISelectableItems, IItemsProvider
+			private class ActionItemsSource : NotifyPropertyChangedImpl, ISelectableItems, IItemsProvider
 			{
 				private bool _selected;
 				private readonly IEnumerable<EditAction> _items;

@@ -67,7 +67,7 @@ internal static class CodeAnnotationLinks
 
 		public void HandleClick(PortableKeyModifiers modifiers)
 		{
-			_annotation?.Activate(ActivationKind.Default, modifiers);
+			_annotation?.HandleClick(ActivationKind.Default, modifiers);
 		}
 	}
 
@@ -104,10 +104,10 @@ internal static class CodeAnnotationLinks
 		{
 			// With a valid source each token shows its size or description in parentheses;
 			// otherwise it falls back to the generic labels "outline" and "full".
-			if (source.IsValid())
+			if (source.IsKnown())
 			{
-				_contextWindowToken.Elements = new IUniversalCodeAnnotationElement[] { new GlyphAnnotationElement((CommonVectorGlyph)2), new TextAnnotationElement("(" + source.ForContextWindow() + ")") };
-				_fulltextToken.Elements = new IUniversalCodeAnnotationElement[] { new GlyphAnnotationElement((CommonVectorGlyph)1), new TextAnnotationElement("(" + source.ForFulltext() + ")") };
+				_contextWindowToken.Elements = new IUniversalCodeAnnotationElement[] { new GlyphAnnotationElement((CommonVectorGlyph)2), new TextAnnotationElement("(" + source.FormatBriefSize() + ")") };
+				_fulltextToken.Elements = new IUniversalCodeAnnotationElement[] { new GlyphAnnotationElement((CommonVectorGlyph)1), new TextAnnotationElement("(" + source.FormatFullSize() + ")") };
 			}
 			else
 			{

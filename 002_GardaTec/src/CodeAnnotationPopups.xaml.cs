@@ -9,6 +9,8 @@ public class ScopePopupFactory : IElementSourceOwner
     /// <summary>
     /// Creates the popup UI for the selected model.
     /// </summary>
+    object IElementSourceOwner.CreatePopup(IItemsProvider a_Model) => CreatePopup(a_Model);
+
     public UIElement CreatePopup(IItemsProvider a_Model)
     {
         switch (a_Model)

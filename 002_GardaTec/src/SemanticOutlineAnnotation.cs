@@ -9,9 +9,10 @@ using DravidorDevTools.Tools;
 
 /// <summary>
 /// Wraps one outline node and turns the attachments from its link provider into popup links, one
-/// handler per attachment index, built lazily and kept in step with the provider.
+/// handler per attachment index, kept in step with the provider. It is the data tag of the node's
+/// line: the editor's annotation label (the tag's Model) shows its Links and opens its popups.
 /// </summary>
-class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDiffTag, IAnnotationLinkHost
+class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
 {
 	public interface IOutlineLinkProvider
 	{
@@ -20,24 +21,7 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 	readonly RootedSemanticOutlineNode _file;
 	readonly IOutlineLinkProvider _dataSource;
 
-	IClickableCodeAnnotationLink[] _annotations;
-
 	public RootedSemanticOutlineNode OutlineNode => _file;
-
-	IAnnotationController _parent;
-	public IAnnotationController Host
-	{
-		get => _parent;
-		set
-		{ 
-			if (ReferenceEquals(value, _parent))
-				return;
-			_parent = value;
-			// Handlers switch their owner on or off whenever the host is set or cleared, so an
-			// annotation only has an owner while this object has a host and is not disposed.
-			UpdateParentState();
-		}
-	}
 
 	public override string ToString() => OutlineNode.ToString();
 
@@ -45,10 +29,8 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 	{
 		_dataSource = dataSource;
 		_file = file;
+		Links = CreateLinks();
 	}
-
-	//We create the links lazily not to create too many objects unless requested
-	public IClickableCodeAnnotationLink[] Links => _annotations ?? (_annotations = CreateLinks());
 
 	private IClickableCodeAnnotationLink[] CreateLinks()
 	{
@@ -114,36 +96,21 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 
 	bool _disposed;
 
-	public bool IsAttached => _parent != null && !_disposed;
-
-	void UpdateParentState()
-	{
-		if (_fileAnnotations == null)
-			return;
-		var visible = IsAttached;
-		foreach (var fa in _fileAnnotations)
-			fa?.SetActive(visible);
-	}
+	/// <summary>The handlers own their annotations (and so let them open popups) until this object is disposed.</summary>
+	public bool IsAttached => !_disposed;
 
 	/// <summary>
-	/// With an index in range, that handler is disposed and rebuilt only when its annotation
-	/// reports NeedsRebuild; a negative or out-of-range index just clears the cached links.
+	/// With an index in range, that handler is disposed, so its attachment makes its annotation
+	/// anew; then the links are rebuilt, and setting them tells the label that shows this tag.
 	/// </summary>
 	internal void UpdateLinks(int annotationIndexToRebuild = -1)
 	{
-		_annotations = null;
-
-		// Comparing with a null array length gives false, so no rebuild happens before any handler
+		// Comparing with a null array length gives false, so nothing is disposed before any handler
 		// exists.
 		if (annotationIndexToRebuild >= 0 && annotationIndexToRebuild < _fileAnnotations?.Length)
-		{
-			bool rebuild = _fileAnnotations[annotationIndexToRebuild]?.Annotation?.NeedsRebuild() == true;
 			DisposeHelper.Dispose(ref _fileAnnotations[annotationIndexToRebuild]);
-			if (rebuild)
-				CreateFileAnnotation(annotationIndexToRebuild);
-		}
 
-		_parent?.OnLinksChanged(this);
+		Links = CreateLinks();
 	}
 
 	public ICodeAnnotation GetAnnotation(int index, bool create)
@@ -189,10 +156,10 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 			_parent = parent;
 			Outline = outline;
 			// The annotation may be null; every member below checks for that before using it.
-			Annotation = outline.CreateClientDataForFile(parent.OutlineNode);
+			Annotation = outline.CreateScopeItem(parent.OutlineNode);
 
 			if (Annotation != null)
-				Annotation.AddUpdateHandler(Annotation_Updated);
+				Annotation.DescriptionChanged += Annotation_Updated;
 			// The links are built before the owner is set, so the popup already has links when the
 			// owner first becomes active.
 			CreatePopupLinks();
@@ -206,7 +173,7 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 			SetActive(false);
 
 			if (Annotation != null)
-				Annotation.RemoveUpdateHandler(Annotation_Updated);
+				Annotation.DescriptionChanged -= Annotation_Updated;
 
 			(Annotation as IDisposable)?.Dispose();
 		}
@@ -224,18 +191,18 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 			_allLinks.Clear();
 			_keyboardHighlight = null;
 
-			if (Annotation?.GetContent() is AnnotationContent2.NamedCommand2 command)
+			if (Annotation?.Description is AnnotationContent2.NamedCommand2 command)
 			{
 				// A default glyph gives a null element, so the command shows its description only.
 				_allLinks.Add(new CodeAnnotationLinks.CallbackLink(KeyboardToggleNote, new IUniversalCodeAnnotationElement[] { command.Glyph == default(CommonVectorGlyph) ? null : new GlyphAnnotationElement(command.Glyph), new TextAnnotationElement(command.Description) }));
 			}
-			else if (Annotation?.GetContent() is AnnotationContent2.IContextSource contextSource)
+			else if (Annotation?.Description is AnnotationContent2.IContextSource contextSource)
 			{
-				var desc = new CodeAnnotationLinks.ContextMenuItems(contextSource, Annotation.Activate);
+				var desc = new CodeAnnotationLinks.ContextMenuItems(contextSource, Annotation.HandleClick);
 				_allLinks.AddRange(desc.Items);
 			}
 
-			if (Annotation?.HasInterestingState() ?? false)
+			if (Annotation?.HasHighlight ?? false)
 			{
 				_allLinks.Add(new CodeAnnotationLinks.SeparatorLink());
 				// The context-window link is kept as a field so that a HighlightCode activation
@@ -249,21 +216,21 @@ class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDi
 		public void SetActive(bool visible)
 		{
 			if (Annotation != null)
-				Annotation.SetOwner(visible ? this : null);
+				Annotation.Task = visible ? this : null;
 		}
 
-		public void ShowPopup2(ActivationKind action, ItemsEventArgs previewObject)
+		public void ShowPopup(ActivationKind action, ItemsEventArgs previewObject)
 		{
 			// Other activations open the first link, or a null link when the list is empty.
 			IClickableCodeAnnotationLink link = _allLinks?.FirstOrDefault();
 			if (action == ActivationKind.HighlightCode && _keyboardHighlight != null)
 				link = _keyboardHighlight;
-			_parent.Host?.ShowPopup(link, previewObject);
+			_parent.Model?.ShowPopup(link, previewObject);
 		}
 
 		private void KeyboardToggleNote(PortableKeyModifiers modifiers)
 		{
-			Annotation.Activate(ActivationKind.ToggleNote, modifiers);
+			Annotation.HandleClick(ActivationKind.ToggleNote, modifiers);
 		}
 	}
 }

@@ -114,4 +114,6 @@ public static class TextHelpers
 /// <summary>What creates the popups that the elements of an editor line show (the scope popups of code annotations).</summary>
 public interface IElementSourceOwner
 {
+	/// <summary>The popup control for the model, or null if this owner makes none for it.</summary>
+	object CreatePopup(IItemsProvider model);
 }
