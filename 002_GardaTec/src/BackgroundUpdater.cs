@@ -76,7 +76,7 @@ class BackgroundUpdater : IDisposable
     {
         // Slots and the worker field are touched without locks, so callers must be on the UI
         // thread.
-        engine.Services.AssertIsOnMainThread();
+        if (!engine.Services.IsOnUiThread) throw new InvalidOperationException("BackgroundUpdater.Enqueue must be called on the UI thread");
         if (planner.HasEditedFiles)
             pendingEditedPlanner = planner;
         else
@@ -168,7 +168,7 @@ class BackgroundUpdater : IDisposable
             {
                 // The commit and the finish callback run on the UI thread, which keeps the
                 // updater's fields single-threaded.
-                owner.engine.Services.InvokeAsync(() =>
+                owner.engine.Services.Async(() =>
                 {
                     try
                     {
@@ -200,6 +200,8 @@ class BackgroundUpdater : IDisposable
         {
             owner.LastError = report;
         }
+
+        public void xf(StatusReport report) => ReportError(report);
 
         internal bool TryAbort()
         {

@@ -43,4 +43,53 @@ public static class ConfigSerializer
 		using (var fs = File.OpenRead(path))
 			return Deserialize<T>(fs, extraTypes);
 	}
+
+	/// <summary>Reads an object from a stream, with no extra types.</summary>
+	public static T Read<T>(Stream stream) => Deserialize<T>(stream, null);
+
+	/// <summary>Writes an object to a stream, with no extra types.</summary>
+	public static void Write<T>(T obj, Stream stream) => Serialize(obj, stream, null);
+
+	/// <summary>Reads an object from the XML text itself (e.g. a reply downloaded from a server).</summary>
+	public static T LoadFromString<T>(string xml, Type[] extraTypes = null)
+	{
+		using (var reader = XmlReader.Create(new StringReader(xml ?? "")))
+			return (T)CreateSerializer(typeof(T), extraTypes).Deserialize(reader);
+	}
+
+	/// <summary>
+	/// Reads an object from XML that is given either as the text itself or as the path of a file
+	/// holding it: text that starts with '&lt;' is XML, anything else is a path.
+	/// </summary>
+	public static T Deserialize<T>(string xmlOrPath, Type[] extraTypes)
+	{
+		if (xmlOrPath != null && xmlOrPath.TrimStart().StartsWith("<"))
+			return LoadFromString<T>(xmlOrPath, extraTypes);
+		return Load<T>(xmlOrPath, extraTypes);
+	}
+
+	/// <summary>Reads an object from an element of a larger XML document (a saved layout).</summary>
+	public static T Deserialize<T>(XmlElement element, Type[] extraTypes)
+	{
+		using (var reader = new XmlNodeReader(element))
+			return (T)CreateSerializer(typeof(T), extraTypes).Deserialize(reader);
+	}
+
+	public static T LoadFromFile<T>(string path) => Load<T>(path);
+	public static T LoadFromXmlFile<T>(string path) => Load<T>(path);
+	public static T ReadFromXmlFile<T>(string path) => Load<T>(path);
+	public static T DeserializeFromFile<T>(string path, Type[] extraTypes = null) => Load<T>(path, extraTypes);
+	public static void WriteToXmlFile<T>(T obj, string path) => Save(obj, path, null);
+
+	/// <summary>
+	/// Reads an XML file packaged with the program (a sheet of guidelines or templates); a file
+	/// that is not there gives null. With UseMatchingBinXMLContract the file is read with the
+	/// contract of the type the program was built with (the XmlSerializer of T).
+	/// </summary>
+	public static T LoadPackagedXMLFileOrNull<T>(string path, ObroVex.Augmentations.SheetLoadMode mode) where T : class
+	{
+		if (string.IsNullOrEmpty(path) || !File.Exists(path))
+			return null;
+		return Load<T>(path);
+	}
 }

@@ -802,7 +802,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
             public void ExpandNode(JobRunContext context, bool expand)
             {
-                var node = EmitNode(ItemState.None);
+                var node = EmitNode(FileItemState.None);
                 node.SetExpandedFromCode(expand);
                 // A marked node already has its children, so expanding it only toggles state.
                 // Collapsing never builds.
@@ -822,7 +822,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                 {
                     bool isRelevant = _job.MatchesNameFilter(_path.Label);
                     bool haveRelevantChildren = false;
-                    var state = ItemState.Active | ItemState.Failed;
+                    var state = FileItemState.Active | FileItemState.Failed;
                     bool injectIfEmpty = false;
 
                     // The node at the end of the selected path is always kept. It is marked as
@@ -832,7 +832,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     {
                         injectIfEmpty = !isRelevant;
                         isRelevant = true;
-                        state |= ItemState.Warned;
+                        state |= FileItemState.Warned;
                     }
 
                     HighlightSource highlight = null;
@@ -885,9 +885,9 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     return isRelevant | haveRelevantChildren;
                 }
 
-                var nodeState = ItemState.Active;
+                var nodeState = FileItemState.Active;
                 if (_cursor.AtEnd)
-                    nodeState |= ItemState.Warned;
+                    nodeState |= FileItemState.Warned;
 
                 var emittedNode = EmitNode(nodeState);
                 bool populate = ((INamedNode<OuterFileTreeNode>)emittedNode).GetIsExpanded();
@@ -923,7 +923,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                 {
                     // A failing child listing becomes an error on this node and counts as
                     // relevant, so the node is kept.
-                    EmitNode(ItemState.Active).SetError(ex);
+                    EmitNode(FileItemState.Active).SetError(ex);
                     return true;
                 }
 
@@ -952,16 +952,16 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                 return haveRelevantChildren;
             }
 
-            private OuterFileTreeNode EmitNode(ItemState state)
+            private OuterFileTreeNode EmitNode(FileItemState state)
             {
                 if (_generatedNode == null)
                 {
                     // Ancestors emitted on demand are Muted and shown as loading. Warned is
                     // removed so only the target is refreshed, and an Active child makes each
                     // ancestor Pending (expanded).
-                    var parentState = (state & ~ItemState.Warned) | ItemState.Muted;
-                    if (state.HasFlag(ItemState.Active))
-                        parentState |= ItemState.Pending;
+                    var parentState = (state & ~FileItemState.Warned) | FileItemState.Muted;
+                    if (state.HasFlag(FileItemState.Active))
+                        parentState |= FileItemState.Pending;
 
                     var parentNode = parent?.EmitNode(parentState);
                     // A null parent node ends the chain: a builder with no emitted root cannot
@@ -977,29 +977,29 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                         SolveExplicitNodeState(state, ref isExpanded, savedExpandState.Value);
 
                     if (isExpanded)
-                        state |= ItemState.Pending;
+                        state |= FileItemState.Pending;
 
                     var node = new OuterFileTreeNode(_job.This, parentNode, _path, state);
                     _job._createdNodeCount++;
 
-                    if (state.HasFlag(ItemState.Muted))
+                    if (state.HasFlag(FileItemState.Muted))
                         _job.This._fileTreeUpdateQueue.SetNodeLoading(node, true);
 
                     ((ICollection<OuterFileTreeNode>)parentNode.GetChildren()).Add(node);
                     _generatedNode = node;
                 }
-                else if (state.HasFlag(ItemState.Pending))
+                else if (state.HasFlag(FileItemState.Pending))
                     ((INamedNode<OuterFileTreeNode>)_generatedNode).SetIsExpandedFromGUIThread(true, ExpandSource.Default);
 
-                if (state.HasFlag(ItemState.Warned))
+                if (state.HasFlag(FileItemState.Warned))
                     _job.This._fileTreeUpdateQueue.RefreshNode(_generatedNode);
 
                 return _generatedNode;
             }
 
-            private void SolveExplicitNodeState(ItemState state, ref bool isExpanded, bool explicitExpandState)
+            private void SolveExplicitNodeState(FileItemState state, ref bool isExpanded, bool explicitExpandState)
             {
-                if (state.HasFlag(ItemState.Failed) && !explicitExpandState)
+                if (state.HasFlag(FileItemState.Failed) && !explicitExpandState)
                     return;
 
                 if (explicitExpandState)

@@ -83,7 +83,7 @@ public partial class CommandCompletionSession : IDisposable
       try
       {
         var flags = ExportFlags.None;
-        var searchFlags = ToggleState2.Disabled;
+        var searchFlags = TriggerState.Disabled;
         // Headers and values are requested only for the first token when it has no directory part.
         if (currentToken.ub22 == 0 && completer.directoryPrefix == null)
         {
@@ -107,7 +107,7 @@ public partial class CommandCompletionSession : IDisposable
         if (tokens.FirstOrDefault().biw2 == "cd")
         {
           flags |= ExportFlags.Comments;
-          searchFlags |= ToggleState2.Enabled;
+          searchFlags |= TriggerState.Enabled;
         }
         var results = _Status.GetSymbols(new CommandContext(new DocumentPath(workingDirectory, _WorkingDirectory.TargetID, null), launchEnvironment, ctx, flags));
         // The popup is built back on the dispatcher, because the search ran through mko2.

@@ -53,7 +53,7 @@ public class UpdateManager : NotifyPropertyChangedImpl
 		{
 			if (File.Exists(LocalUpdateFile))
 				if ((DateTime.Now - File.GetLastWriteTime(LocalUpdateFile)).TotalDays <= 5)
-					updateInfo = ConfigSerializer.LoadFromFile<ProductUpdateInfo>(LocalUpdateFile);
+					updateInfo = ConfigSerializer.Load<ProductUpdateInfo>(LocalUpdateFile);
 		}
 		catch { }
 

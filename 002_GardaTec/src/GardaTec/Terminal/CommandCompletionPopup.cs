@@ -21,11 +21,11 @@ namespace GardaTec.Terminal
 			readonly SmartTerminalSuggestion[] _Suggestions;
 			readonly CommandCompleter _Committer;
 			readonly StringComparison _Comparison;
-			readonly ToggleState2 _Triggers;
+			readonly TriggerState _Triggers;
 			SmartTerminalSuggestion[] _FilteredResults;
 			SmartTerminalSuggestion _SelectedItem;
 
-			internal ModelImpl(SmartTerminalSuggestion[] suggestions, CommandCompleter committer, StringComparison comparison, ToggleState2 triggers)
+			internal ModelImpl(SmartTerminalSuggestion[] suggestions, CommandCompleter committer, StringComparison comparison, TriggerState triggers)
 			{
 				// The popup is built before the fields are set, so its constructor must not read
 				// the model's state.
@@ -102,7 +102,7 @@ namespace GardaTec.Terminal
 				{
 					// With the Enabled flag, typing a path separator inserts the selected entry
 					// before closing; without it, the popup closes and nothing is inserted.
-					if ((_Triggers & ToggleState2.Enabled) != 0)
+					if ((_Triggers & TriggerState.Enabled) != 0)
 						CommitSelection();
 					CloseReason = JobState2.Queued;
 					CloseRequested?.Invoke();

@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Dravidor;
-using Dravidor.GUI.Portable.Tools;
-using Dravidor.Properties;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 
 namespace GardaTec.Terminal
 {
@@ -17,11 +15,11 @@ namespace GardaTec.Terminal
 		}
 
 		public EnvironmentManager Environments {
-			get { return EnvironmentsProperty.GetValue(this); }
-			set { EnvironmentsProperty.SetValue(this, value); }
+			get { return GetValue(EnvironmentsProperty); }
+			set { SetValue(EnvironmentsProperty, value); }
 		}
 
-		static DependencyPropertyEx<EnvironmentManager> EnvironmentsProperty = DependencyPropertyBuilder<EnvironmentManager>.Create<EnvironmentSetEditor>(nameof(Environments), null, PropertyFlags.None);
+		public static readonly StyledProperty<EnvironmentManager> EnvironmentsProperty = AvaloniaProperty.Register<EnvironmentSetEditor, EnvironmentManager>(nameof(Environments));
 
 		private void CreateNewPreset_Click(object sender, RoutedEventArgs e)
 		{
@@ -33,7 +31,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -43,11 +41,11 @@ namespace GardaTec.Terminal
 			{
 				// Acts on SelectedEnvironment; with no selection, what happens depends on
 				// EnvironmentManager.
-				Environments.DeleteEnvironment(this.GetGUIServices(false), Environments.SelectedEnvironment);
+				Environments.DeleteEnvironment(AppHost.FindHost(this, true), Environments.SelectedEnvironment);
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -59,7 +57,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -71,7 +69,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -93,7 +91,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 
@@ -109,13 +107,13 @@ namespace GardaTec.Terminal
 						// The selection is copied to an array first, because each deletion can
 						// change SelectedItems while it is being walked.
 						foreach (var env in lb.SelectedItems.OfType<EnvironmentManager.EnvironmentViewModel>().ToArray())
-							Environments.DeleteEnvironment(this.GetGUIServices(false), env);
+							Environments.DeleteEnvironment(AppHost.FindHost(this, true), env);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				this.Report(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 	}

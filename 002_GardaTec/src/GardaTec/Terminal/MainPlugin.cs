@@ -1,14 +1,11 @@
 using System.Linq;
-using DravidorDevTools.Utils;
-using System.Windows;
-using DravidorDevTools.Documents;
-using System.IO;
 using System;
 using System.Collections.Generic;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Controls;
-using Dravidor.Core.Tools;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Terminal
 {
@@ -64,39 +61,47 @@ namespace GardaTec.Terminal
     /// <summary> The current working directory for this terminal </summary>
     public string Directory
     {
-      get => DirectoryProperty.GetValue(this);
-      set => DirectoryProperty.SetValue(this, value);
+      get => GetValue(DirectoryProperty);
+      set => SetValue(DirectoryProperty, value);
     }
     /// <summary> The text shown after the directory </summary>
     public string Suffix
     {
-      get => SuffixProperty.GetValue(this);
-      set => SuffixProperty.SetValue(this, value);
+      get => GetValue(SuffixProperty);
+      set => SetValue(SuffixProperty, value);
     }
     /// <summary> The control whose size will constrain the width of this text widget, leaving
     ///           enough space for the other controls (such as the toolstrips, and the terminal iself) to be visible </summary>
-    public System.Windows.Controls.Control MaxWidthAnchor
+    public Control MaxWidthAnchor
     {
-      get => MaxWidthAnchorProperty.GetValue(this);
-      set => MaxWidthAnchorProperty.SetValue(this, value);
+      get => GetValue(MaxWidthAnchorProperty);
+      set => SetValue(MaxWidthAnchorProperty, value);
     }
     /// <summary> The fraction of the window size that this widget will consider to be 100% </summary>
     public double MaxWidthFraction { get; set; } = 0.5;
     /// <summary> The text color for this widget </summary>
-    public Brush Foreground
+    public IBrush Foreground
     {
-      get => ForegroundProperty.GetValue(this);
-      set => ForegroundProperty.SetValue(this, value);
+      get => GetValue(ForegroundProperty);
+      set => SetValue(ForegroundProperty, value);
     }
 
     /// <summary> dependency property for Directory </summary>
-    public static readonly DependencyPropertyHandle<string> DirectoryProperty = DependencyPropertyBuilder<string>.ufz<CurrentDirectoryLabel>("Directory", null, PropertyFlags.AffectsMeasure | PropertyFlags.AffectsRender);
+    public static readonly StyledProperty<string> DirectoryProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, string>("Directory");
     /// <summary> dependency property for Suffix </summary>
-    public static readonly DependencyPropertyHandle<string> SuffixProperty = DependencyPropertyBuilder<string>.ufz<CurrentDirectoryLabel>("Suffix", null, PropertyFlags.AffectsMeasure | PropertyFlags.AffectsRender);
+    public static readonly StyledProperty<string> SuffixProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, string>("Suffix");
     /// <summary> dependency property for MaxWidthAnchor </summary>
-    public static readonly DependencyPropertyHandle<Control> MaxWidthAnchorProperty = DependencyPropertyBuilder<Control>.ufz<CurrentDirectoryLabel>("MaxWidthAnchor", null, PropertyFlags.AffectsMeasure);
+    public static readonly StyledProperty<Control> MaxWidthAnchorProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, Control>("MaxWidthAnchor");
     /// <summary> dependency property for Foreground </summary>
-    public static readonly DependencyPropertyHandle<Brush> ForegroundProperty = DependencyPropertyBuilder<Brush>.ufz<CurrentDirectoryLabel>("Foreground", null, PropertyFlags.None);
+    public static readonly StyledProperty<IBrush> ForegroundProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, IBrush>("Foreground");
+
+    static CurrentDirectoryLabel()
+    {
+      // Directory and Suffix change the text (its size and its drawing); the anchor changes the
+      // width the text may take.
+      AffectsMeasure<CurrentDirectoryLabel>(DirectoryProperty, SuffixProperty, MaxWidthAnchorProperty, FontFamilyProperty, FontSizeProperty, FontStyleProperty, FontWeightProperty, FontStretchProperty);
+      AffectsRender<CurrentDirectoryLabel>(DirectoryProperty, SuffixProperty, ForegroundProperty);
+    }
     /// <summary> Event for when a hyperlink is activated </summary>
     public event TypedEventHandler<CurrentDirectoryLabel, ChunkClickedEventArgs> ChunkClicked;
 
@@ -128,7 +133,7 @@ namespace GardaTec.Terminal
 
         FormattedText FT = new FormattedText(ActualDirectory.Substring(i, j - i),
                                              System.Globalization.CultureInfo.CurrentCulture,
-                                             System.Windows.FlowDirection.LeftToRight,
+                                             FlowDirection.LeftToRight,
                                              tf,
                                              FontSize,
                                              Foreground);
@@ -149,7 +154,7 @@ namespace GardaTec.Terminal
       {
         FormattedText FT = new FormattedText(Suffix,
                                  System.Globalization.CultureInfo.CurrentCulture,
-                                 System.Windows.FlowDirection.LeftToRight,
+                                 FlowDirection.LeftToRight,
                                  tf, FontSize, Foreground);
 
         int w = (int)Math.Ceiling(FT.Width);
@@ -171,7 +176,7 @@ namespace GardaTec.Terminal
         }
 
       // A missing anchor, or one with zero width, disables truncation.
-      double maxWidth = (MaxWidthAnchor?.ActualWidth ?? 0) * MaxWidthFraction;
+      double maxWidth = (MaxWidthAnchor?.Bounds.Width ?? 0) * MaxWidthFraction;
       if (maxWidth > 0 && x > maxWidth)
         TruncateChunks(maxWidth, ref x);
       return new Size(x, h);
@@ -329,7 +334,7 @@ namespace GardaTec.Terminal
     /// <summary>
     /// if the max-width anchor changes, the size of the text may need to be recalculated
     /// </summary>
-    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs e)
     {
       base.OnPropertyChanged(e);
       if (e.Property == MaxWidthAnchorProperty)
@@ -368,7 +373,7 @@ namespace GardaTec.Terminal
         {
           _MatchingChunk = chunk;
           InvalidateVisual();
-          Cursor = _MatchingChunk != null ? Cursors.Hand : null;
+          Cursor = _MatchingChunk != null ? new Cursor(StandardCursorType.Hand) : null;
         }
       }
     }
@@ -383,11 +388,14 @@ namespace GardaTec.Terminal
       {
         _MatchingChunk = null;
         InvalidateVisual();
-        Cursor = _MatchingChunk != null ? Cursors.Hand : null;
+        Cursor = _MatchingChunk != null ? new Cursor(StandardCursorType.Hand) : null;
       }
     }
   }
 }
+
+/// <summary>A handler whose sender is typed.</summary>
+public delegate void TypedEventHandler<in TSender, in TArgs>(TSender sender, TArgs e);
 
 public class ChunkClickedEventArgs : EventArgs
 {

@@ -381,13 +381,13 @@ namespace GardaTec.Terminal
 			}
 		}
 
-		private void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel arg1, DocumentPath arg2)
+		private void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel arg1, ChunkClickedEventArgs arg2)
 		{
 			try
 			{
 				// Takes the path of the clicked chunk and keeps the TargetID of the current
 				// directory.
-				Model.CurrentDirectory = new DocumentPath(arg2.Path, Model.CurrentDirectory.TargetID);
+				Model.CurrentDirectory = new DocumentPath(arg2.Target, Model.CurrentDirectory.TargetID);
 			}
 			catch(Exception ex)
 			{

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// The cancellation signal of a background job. dv() tells whether the job was cancelled;
+/// wh() registers a callback that runs when it is (at once, when the flag is set and the job
+/// is already cancelled); Cancel() and men2() raise the signal once, running each callback once.
+/// Jobs derive from it (or hold one) to implement CancelFlag and CancellationRegistration.
+/// </summary>
+public class BackgroundTaskBase : CancelFlag, CancellationRegistration
+{
+	readonly object _Lock = new object();
+	List<Action> _Callbacks = new List<Action>();
+	volatile bool _Cancelled;
+
+	public bool IsCancelled => _Cancelled;
+
+	public bool dv() => _Cancelled;
+
+	/// <summary>True when the job was stopped: what a job checks before committing its result.</summary>
+	public bool CheckIfStopped() => _Cancelled;
+
+	public IDisposable wh(Action onCancel, bool flag = false)
+	{
+		if (onCancel == null)
+			throw new ArgumentNullException(nameof(onCancel));
+		lock (_Lock)
+		{
+			if (!_Cancelled)
+			{
+				_Callbacks.Add(onCancel);
+				return new Registration(this, onCancel);
+			}
+		}
+		// Already cancelled: the flag asks for the callback to run now.
+		if (flag)
+			onCancel();
+		return new Registration(null, null);
+	}
+
+	/// <summary>Raises the signal: the job should stop. Only the first call runs the callbacks.</summary>
+	public void Cancel()
+	{
+		List<Action> callbacks;
+		lock (_Lock)
+		{
+			if (_Cancelled)
+				return;
+			_Cancelled = true;
+			callbacks = _Callbacks;
+			_Callbacks = new List<Action>();
+		}
+		List<Exception> errors = null;
+		foreach (var cb in callbacks)
+		{
+			try
+			{
+				cb();
+			}
+			catch (Exception ex)
+			{
+				(errors ??= new List<Exception>()).Add(ex);
+			}
+		}
+		if (errors != null)
+			throw new AggregateException(errors);
+	}
+
+	/// <summary>Raises the signal when the operation the token belongs to is over.</summary>
+	public void men2() => Cancel();
+
+	void Unregister(Action callback)
+	{
+		lock (_Lock)
+			_Callbacks.Remove(callback);
+	}
+
+	sealed class Registration : IDisposable
+	{
+		BackgroundTaskBase _Owner;
+		readonly Action _Callback;
+
+		public Registration(BackgroundTaskBase owner, Action callback)
+		{
+			_Owner = owner;
+			_Callback = callback;
+		}
+
+		public void Dispose()
+		{
+			_Owner?.Unregister(_Callback);
+			_Owner = null;
+		}
+	}
+}

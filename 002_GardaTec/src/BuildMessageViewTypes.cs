@@ -1,0 +1,92 @@
+using DravidorDevTools.Building;
+using DravidorDevTools.Parsing.BuildLog;
+
+/// <summary>
+/// The column the build message list is sorted by. None keeps the order the messages arrived in;
+/// the By* names are the ones the list's column headers use.
+/// </summary>
+public enum MessageSortKey
+{
+	None,
+	Entity,
+	Project,
+	Location,
+	Description,
+
+	Default = None,
+	ByEntity = Entity,
+	ByProject = Project,
+	ByFile = Location,
+	ByDescription = Description,
+}
+
+/// <summary>
+/// The severity of a node of the build message tree. The values are ordered so that a group
+/// takes the highest value of its children (Math.Max): a group with any error is an error group.
+/// </summary>
+public enum BuildMessageNodeType
+{
+	Note,
+	Warning,
+	Error,
+}
+
+/// <summary>One column of a build message when it is copied as text: the header and the value.</summary>
+public readonly struct DisplayField
+{
+	public readonly string Header;
+	public readonly string Value;
+
+	public DisplayField(string header, string value)
+	{
+		Header = header;
+		Value = value;
+	}
+
+	public override string ToString() => $"{Header}: {Value}";
+}
+
+/// <summary>
+/// A build message as the message list shows it: where it points, the message to attach to the
+/// build log, and the stacks shown in its detail popup.
+/// </summary>
+public interface IPresentableBuildMessage
+{
+	SourceLocation Location { get; }
+	BuildMessage3 AttachableMessage { get; }
+	SourceLocation[] InclusionStack { get; }
+	StackFrame[] DisambiguationStack { get; }
+}
+
+/// <summary>A tree node that the tree's text filter box can match against its text.</summary>
+public interface ITextFilterable
+{
+}
+
+/// <summary>The navigation keys that a completion popup takes from the editor while it is open.</summary>
+public enum CompletionKey
+{
+	Up,
+	Down,
+	PageUp,
+	PageDown,
+	Home,
+	End,
+
+	MoveUp = Up,
+	MoveDown = Down,
+}
+
+/// <summary>
+/// What a completion popup did with a character or key it intercepted: whether the key was
+/// handled (the editor does not type it), whether the event is cancelled altogether, and whether
+/// the key is consumed by the commit (a Tab that commits is not inserted).
+/// </summary>
+public struct InterceptResult
+{
+	public bool MarkHandled;
+	public bool ShouldCancelEvent;
+	public bool ConsumeKey;
+
+	public bool Handled => MarkHandled || ShouldCancelEvent || ConsumeKey;
+}
