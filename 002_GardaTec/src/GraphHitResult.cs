@@ -40,7 +40,7 @@ public class HitResult
 /// </summary>
 public interface DataSeries
 {
-	ValueInfo GetValue(int index);
+	ExpressionValue GetValue(int index);
 }
 
 /// <summary>
