@@ -1,3 +1,4 @@
+using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.GUI.Auxiliary;
 using ObroVex;

@@ -1,3 +1,4 @@
+using Dravidor.GUI.Portable.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
