@@ -32,7 +32,7 @@ public class BuildMessageParser
             var path = Path.Combine(dataDirectory, FileName);
             if(File.Exists(path))
             {
-                var sheet = ConfigSerializer.LoadESFromXML<RegularExpressionSheet>(path, Array.Empty<Type>());
+                var sheet = ConfigSerializer.Load<RegularExpressionSheet>(path, Array.Empty<Type>());
                 _Path = path;
                 _Sheet = sheet;
             }
@@ -51,7 +51,7 @@ public class BuildMessageParser
     public void SaveSheet(RegularExpressionSheet value)
     {
         _Sheet = value;
-        ConfigSerializer.SaveESToXML(_Sheet, _Path, Array.Empty<Type>());
+        ConfigSerializer.Save(_Sheet, _Path, Array.Empty<Type>());
     }
 
     /// <summary>

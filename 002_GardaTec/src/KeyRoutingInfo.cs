@@ -26,6 +26,8 @@ public abstract partial class KeyRoutingInfo : EventArgs
 		}
 
 		public PortableKeyCode KeyCode => Code;
+		public PortableKeyCode Key => Code;
+		public PortableKeyModifiers ModifierKeys => Modifiers;
 		public PortableKeyCode fhb1 => Code;
 		public PortableKeyModifiers az13 => Modifiers;
 
@@ -35,6 +37,12 @@ public abstract partial class KeyRoutingInfo : EventArgs
 		/// <summary>The key with its modifiers, as key bindings look it up.</summary>
 		public ICommandArgs ToGesture() => new ICommandArgs(Code, Modifiers);
 		public ICommandArgs z8a2() => ToGesture();
+
+		/// <summary>The key as a plain chord (the key and its modifiers, no handling state).</summary>
+		public KeyInfo ToGeneric() => new KeyInfo(Code, Modifiers);
+
+		/// <summary>The key of an Avalonia key event.</summary>
+		public static KeyInfo FromEvent(Avalonia.Input.KeyEventArgs e) => new KeyInfo(KeyConverter.ToPortableKey(e.Key), KeyConverter.GetPortableModifiers(e));
 
 		public override string ToString() => Modifiers == PortableKeyModifiers.None ? Code.ToString() : Modifiers + "+" + Code;
 	}
@@ -50,5 +58,65 @@ public abstract partial class KeyRoutingInfo : EventArgs
 
 		public string CharacterValue => Characters;
 		public string h5w1 => Characters;
+	}
+}
+
+/// <summary>
+/// An editor presenter that offers each key press and each typed text to the handlers of
+/// PreviewPortableKeyboardEvent before acting on it; a handler that marks the event handled keeps
+/// the editor from acting (terminals and command lines turn Enter, arrows, Tab into commands).
+/// </summary>
+public class KeyRoutingEditorPresenter : Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter
+{
+	public KeyRoutingEditorPresenter(DravidorDevTools.Editor.EditorDocument document, AdvancedEditorPresenterFlags flags)
+		: base(document, flags)
+	{
+	}
+
+	public event EventHandler<KeyRoutingInfo> PreviewPortableKeyboardEvent;
+
+	/// <summary>Offers the event to the handlers; true when one of them handled it.</summary>
+	protected bool RaisePreviewPortableKeyboardEvent(KeyRoutingInfo e)
+	{
+		PreviewPortableKeyboardEvent?.Invoke(this, e);
+		return e.Handled;
+	}
+
+	protected override void OnKeyDown(Avalonia.Input.KeyEventArgs e)
+	{
+		if (!e.Handled && RaisePreviewPortableKeyboardEvent(KeyRoutingInfo.KeyInfo.FromEvent(e)))
+		{
+			e.Handled = true;
+			return;
+		}
+		base.OnKeyDown(e);
+	}
+
+	protected override void OnTextInput(Avalonia.Input.TextInputEventArgs e)
+	{
+		if (!e.Handled && !string.IsNullOrEmpty(e.Text) && RaisePreviewPortableKeyboardEvent(new KeyRoutingInfo.TextInputEventArgs(e.Text)))
+		{
+			e.Handled = true;
+			return;
+		}
+		base.OnTextInput(e);
+	}
+
+	/// <summary>
+	/// Replays a key that was pressed elsewhere (e.g. in the terminal output while the command line
+	/// takes the typing) as if it was pressed here: first to the handlers, then to the editor.
+	/// Returns true when the key was handled.
+	/// </summary>
+	public bool ProcessSynthesizedEvent(KeyRoutingInfo.KeyInfo key)
+	{
+		var args = new Avalonia.Input.KeyEventArgs
+		{
+			RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent,
+			Key = (Avalonia.Input.Key)key.Code,
+			KeyModifiers = (Avalonia.Input.KeyModifiers)(int)(key.Modifiers & (PortableKeyModifiers.Alt | PortableKeyModifiers.Control | PortableKeyModifiers.Shift | PortableKeyModifiers.Meta)),
+			Source = this,
+		};
+		OnKeyDown(args);
+		return args.Handled;
 	}
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dravidor.Core.Collections;
-using Dravidor.Core.Components;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework.Auxiliary;
 using Dravidor.IDE.Framework.Debugging;

@@ -1,5 +1,4 @@
 using Dravidor.Core.Tools;
-using Dravidor.WPF.GUI;
 using System;
 using System.IO;
 using System.Threading;

@@ -13,6 +13,7 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Tools;
 using DravidorDevTools.Building;
+using DravidorDevTools.Parsing.BuildLog;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using DevTools.Diagnostics.EnhancedDiagnostics;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using System;
 using System.Collections.Concurrent;

@@ -3,7 +3,7 @@ using System;
 
 namespace GardaTec.Terminal
 {
-	public class CommandLineEditor : AdvancedEditorPresenter
+	public class CommandLineEditor : KeyRoutingEditorPresenter
 	{
 		public enum CommandLineEditorCommand
 		{
@@ -23,13 +23,12 @@ namespace GardaTec.Terminal
 		public event EventHandler<SpecialCommandEventArgs> RunCommand;
 
 		/// <summary>
-		/// Single-line editor with no document; the flags value is passed through as it stands.
+		/// Single-line editor with no document; the flags value is passed through as it stands
+		/// (NoScrollBars | UseVisualLineDocumentWrapper: a line as high as its text, no scroll bars).
 		/// </summary>
 		public CommandLineEditor() : base((DocumentCore)null, (AdvancedEditorPresenterFlags)40)
 		{
 			ShowLineNumberBar = false;
-			HideHorizontalScrollBar = true;
-			IsSingleLine = true;
 			PreviewPortableKeyboardEvent += CommandLineEditor_PreviewPortableKeyboardEvent;
 		}
 

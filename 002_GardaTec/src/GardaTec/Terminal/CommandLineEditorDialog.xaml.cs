@@ -8,7 +8,6 @@ using Dravidor.GUI.Portable.Dialogs;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Interfaces;
-using DravidorDevTools.HighlightingServices;
 using DravidorDevTools.Tools;
 
 namespace GardaTec.Terminal

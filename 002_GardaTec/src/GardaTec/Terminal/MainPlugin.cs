@@ -32,15 +32,19 @@ namespace GardaTec.Terminal
       /// <summary> The type of text this represents </summary>
       public readonly Type ChunkType;
 
-      public Chunk(FormattedText text, int x, int width, Type type)
+      /// <summary> The characters of this chunk </summary>
+      public readonly string Content;
+
+      public Chunk(FormattedText text, int x, int width, Type type, string content)
       {
         this.Text = text;
+        this.Content = content;
         this.X = x;
         this.Width = width;
         this.ChunkType = type;
       }
 
-      public override string ToString() => Text.Text;
+      public override string ToString() => Content;
 
       /// <summary>
       /// does the text cover this pixel position
@@ -144,7 +148,7 @@ namespace GardaTec.Terminal
         if (!isSeparator)
           target = ActualDirectory.Substring(0, j);
 
-        _Chunks.Add(new Chunk(FT, x, w, t) { Target = target });
+        _Chunks.Add(new Chunk(FT, x, w, t, ActualDirectory.Substring(i, j - i)) { Target = target });
         x += w;
         i = j;
         h = Math.Max(h, FT.Height);
@@ -162,7 +166,7 @@ namespace GardaTec.Terminal
         if (Suffix.EndsWith(" "))
           w += (int)FontSize / 2;
 
-        _Chunks.Add(new Chunk(FT, x, w, Chunk.Type.Suffix));
+        _Chunks.Add(new Chunk(FT, x, w, Chunk.Type.Suffix, Suffix));
         x += w;
         h = Math.Max(h, FT.Height);
       }
@@ -228,7 +232,7 @@ namespace GardaTec.Terminal
       }
 
 
-      var chx = new Chunk(tx, 0, xw, Chunk.Type.Primary);
+      var chx = new Chunk(tx, 0, xw, Chunk.Type.Primary, "...");
       // Chunks i through j-1 become a single "..." chunk, so every X position is recomputed
       // afterwards.
       _Chunks.RemoveRange(i, j - i);

@@ -2,7 +2,6 @@ using Dravidor.GUI.Portable.Controls.Basic;
 using System;
 using System.IO;
 using Avalonia.Collections;
-using GardaTec.Users;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -16,7 +15,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.Controls.Templates;
-using GardaTec.Navigation;
 using Dravidor.GUI.Portable.Controls;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 

@@ -4,22 +4,11 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using SmartTerminal.Model;
-using Dravidor.ExtendedAPI;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using DravidorDevTools.AI;
-using DravidorDevTools.WorkbenchShell;
-using Dravidor.WorkbenchShell;
-using Dravidor.ObjectSystem.Hashtagification;
-using Dravidor.WorkbenchShell.HelpIndexing;
-using Dravidor.WorkbenchShell.Mobile;
 using DravidorDevTools.Documents;
-using Dravidor.ObjectSystem.InversionOfControl;
 using Dravidor.ObjectSystem.Keyboard;
-using Dravidor.WorkbenchShell.Packaging;
-using Dravidor.WorkbenchShell.ProjectManagement;
-using DravidorDevTools.WorkbenchShell.Settings;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System;
@@ -27,15 +16,10 @@ using System.ComponentModel;
 using Dravidor.ObjectSystem;
 using System.IO;
 using System.Linq;
-using DravidorDevTools.Os;
 using Avalonia.Automation;
 using Dravidor;
 using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
-using DravidorDevTools.Documents.Local;
-using DravidorDevTools.WorkbenchShell.ObjectModel;
-using Dravidor.WorkbenchShell.ErrorCorrection;
 using System.Xml.Serialization;
-using CommonDialogs;
 using Avalonia;
 using Dravidor.ObjectSystem.Xml;
 
@@ -118,7 +102,6 @@ namespace GardaTec.Terminal
 			}
 		}
 
-		public ModelImpl Model { get; }
 		TextBox txtDirectoryFilter, txtCommandFilter;
 
 		IDisposable _KeyboardShortcutSink;

@@ -2,7 +2,7 @@ using System;
 
 namespace GardaTec.Terminal;
 
-public partial class TerminalPresenter : Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter
+public partial class TerminalPresenter : KeyRoutingEditorPresenter
 {
     private partial class HyperlinkSource : ICustomElementSource
     {

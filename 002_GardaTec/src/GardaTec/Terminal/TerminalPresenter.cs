@@ -24,7 +24,7 @@ using SourceRange = DravidorDevTools.Editor.Coordinates.SourceRange;
 
 namespace GardaTec.Terminal
 {
-    public partial class TerminalPresenter : AdvancedEditorPresenter
+    public partial class TerminalPresenter : KeyRoutingEditorPresenter
     {
         readonly TerminalColors _Palette = new TerminalColors();
         readonly GUIServiceLocator _GUIServiceLocator;

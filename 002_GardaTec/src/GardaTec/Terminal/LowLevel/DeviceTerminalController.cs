@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Dravidor.Core.Filters;
 using Dravidor.Core.Tools;
 using System.Threading;
 using Avalonia.Threading;
@@ -515,7 +514,7 @@ namespace GardaTec.Terminal.LowLevel
             }
         }
 
-        class HexPresenterImpl : Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter
+        class HexPresenterImpl : KeyRoutingEditorPresenter
         {
             public HexPresenterImpl(HexDocumentImpl backend) : base(null, AdvancedEditorPresenterFlags.UseVisualLineDocumentWrapper | AdvancedEditorPresenterFlags.UseFastVisualDocument | AdvancedEditorPresenterFlags.DefaultForTerminal)
             {

@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using System.Windows;
 using System.Xml.Serialization;
-using Dravidor.Core.Helpers;
 using Dravidor.Core.Settings;
 using DravidorDevTools.GUI;
 
