@@ -58,6 +58,8 @@ public abstract partial class AddressExpression
 public interface AddressInfo
 {
 	ulong? Address { get; }
+
+	ulong? GetAddress() => Address;
 }
 
 /// <summary>Something that belongs to a line of source code (a frame, a block of disassembly).</summary>

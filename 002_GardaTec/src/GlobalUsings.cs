@@ -19,3 +19,6 @@ global using ConnectionResult = CachedLineList;
 global using ProjectSessionInfo = IPostCompletionCommandSummaryAnalysis;
 // A debugged type's source location, as the watch evaluator hands it out (A_debug's ExpressionPath, FrameLocator.cs).
 global using DebugSourceLocation = ExpressionPath;
+// A document opened in an editor window, as the document service and the debugger's source views return it.
+global using OpenedDocument = IOpenedDocument;
+global using DocumentWindow = IOpenedDocument;

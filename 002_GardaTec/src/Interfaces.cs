@@ -364,7 +364,7 @@ public interface IDocumentService
     OpenedDocument OpenDocument3(DocumentPath path, int line = -1, int column = -1, DisassemblyBlock block = null, bool flag = false);
     ProjectDocument CreateVirtualDocument(DravidorDevTools.Abstractions.VirtualDocumentRequest request);
     void ApplyProject(Executable executable);
-    void ShowBuildMessages(DravidorDevTools.Building.PresentableBuildMessagesSource source, BuildMessage3 message);
+    void ShowBuildMessages(PresentableBuildMessagesSource source, BuildMessage3 message);
     void ShowCommand(ISearchSession session, IndexSource source);
     bool IsOpen(string path);
     void CloseDocument(string path);

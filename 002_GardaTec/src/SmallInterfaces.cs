@@ -72,3 +72,48 @@ public enum FilterAction
 	Hide,
 	Show,
 }
+
+/// <summary>A document opened in an editor window by the document service (to a line, or to a disassembly block).</summary>
+public interface IOpenedDocument
+{
+}
+
+/// <summary>The result of parsing a document, as its language backend keeps it for symbol lookups and outlines.</summary>
+public interface DocumentSnapshot
+{
+}
+
+/// <summary>
+/// A file as parsed for its outline: its text, where it came from, the parser, and the outline,
+/// computed on first request.
+/// </summary>
+public interface FileSnapshot
+{
+	ISemanticOutlineParser Parser { get; }
+	ParseSourceInfo SourceInfo { get; }
+	string Text { get; }
+	WrappedSemanticOutline GetOutline(CancelFlag cancel);
+}
+
+/// <summary>
+/// The directories the IDE runs from: where it is installed, where its resources are read from
+/// (the installation itself unless given otherwise), and whether it runs from a temporary copy.
+/// </summary>
+public class BaseDirectories
+{
+	public BaseDirectories(string installDirectory, string resourcesDirectory, bool isTemporary)
+	{
+		InstallDirectory = installDirectory;
+		ResourcesDirectory = resourcesDirectory;
+		IsTemporary = isTemporary;
+	}
+
+	public string InstallDirectory { get; }
+	public string ResourcesDirectory { get; }
+	public bool IsTemporary { get; }
+
+	/// <summary>Where the components (the registry's plug-ins) are read from: the resources directory.</summary>
+	public string ComponentSources => ResourcesDirectory;
+
+	public bool Exists() => System.IO.Directory.Exists(InstallDirectory);
+}

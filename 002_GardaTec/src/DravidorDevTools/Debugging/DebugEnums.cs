@@ -1,22 +1,22 @@
 using System;
 
+/// <summary>What changed in a list of frames, children or values that is loaded in parts.</summary>
+[Flags]
+public enum FrameChangeKind
+{
+	None = 0,
+	/// <summary>Items were added at a given index.</summary>
+	Added = 1,
+	/// <summary>Items were added at the end.</summary>
+	Appended = 2,
+	/// <summary>The list is loaded completely.</summary>
+	Completed = 4,
+	/// <summary>The register values of the frame changed.</summary>
+	Registers = 8,
+}
+
 namespace DravidorDevTools.Debugging
 {
-	/// <summary>What changed in a list of frames, children or values that is loaded in parts.</summary>
-	[Flags]
-	public enum FrameChangeKind
-	{
-		None = 0,
-		/// <summary>Items were added at a given index.</summary>
-		Added = 1,
-		/// <summary>Items were added at the end.</summary>
-		Appended = 2,
-		/// <summary>The list is loaded completely.</summary>
-		Completed = 4,
-		/// <summary>The register values of the frame changed.</summary>
-		Registers = 8,
-	}
-
 	/// <summary>How a debug session starts the program.</summary>
 	public enum DebugSessionStartMode
 	{
