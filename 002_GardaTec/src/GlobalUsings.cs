@@ -22,3 +22,6 @@ global using DebugSourceLocation = ExpressionPath;
 // A document opened in an editor window, as the document service and the debugger's source views return it.
 global using OpenedDocument = IOpenedDocument;
 global using DocumentWindow = IOpenedDocument;
+// The popup factories of code annotations (OutlineAugmenterHost.ElementSources).
+global using AnnotationFactories = ElementSourceRegistry;
+global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;

@@ -46,10 +46,13 @@ public interface PreferenceHolder<T>
 public class PreferenceChangedArgs<T> : EventArgs
 {
 	public readonly T NewValue;
+	/// <summary>The holder's count of changes at this one (0 for holders that do not count them).</summary>
+	public readonly int Generation;
 
-	public PreferenceChangedArgs(T newValue)
+	public PreferenceChangedArgs(T newValue, int generation = 0)
 	{
 		NewValue = newValue;
+		Generation = generation;
 	}
 }
 
