@@ -19,6 +19,15 @@ namespace DravidorDevTools.SymbolIndexes
 		}
 
 		/// <summary>
+		/// A node that stands for no symbol (a note in the list), shown with the given text.
+		/// </summary>
+		protected DiscoveredGlobalSymbolNodeBase(string text)
+			: base(text)
+		{
+			bgk = text ?? "";
+		}
+
+		/// <summary>
 		/// The full name of the symbol, which identifies the node across searches.
 		/// </summary>
 		public readonly string bgk;
@@ -34,6 +43,20 @@ namespace DravidorDevTools.SymbolIndexes
 		public IndexableName ylp() => _Name;
 
 		public override bool HasChildren => GetChildren().Count > 0;
+	}
+
+	/// <summary>
+	/// The last entry of a list of symbols that was cut at the most results a query may return:
+	/// it tells the user that more symbols exist and that a filter finds them.
+	/// </summary>
+	public class PlaceholderNode : DiscoveredGlobalSymbolNodeBase
+	{
+		public PlaceholderNode()
+			: base("More symbols exist; type a filter to find them")
+		{
+		}
+
+		public override bool HasChildren => false;
 	}
 
 	/// <summary>

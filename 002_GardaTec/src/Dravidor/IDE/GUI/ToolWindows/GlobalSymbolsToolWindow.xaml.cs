@@ -20,6 +20,8 @@ using System.Windows.Threading;
 using System.Xml.Schema;
 using System.Windows.Media.TextFormatting;
 using Dravidor.IDE.GUI;
+using Dravidor.IDE.GUI.Documents.Presenters;
+using Dravidor.IDE.Interfaces.GUI;
 namespace Dravidor.IDE.GUI.ToolWindows
 {
 	/// <summary>
@@ -29,14 +31,11 @@ namespace Dravidor.IDE.GUI.ToolWindows
 	{
 		public GlobalSymbolsToolWindow(ToolWindowDescriptor iDE)
 		{
-			// The error reporter and model are created before InitializeComponent so event
-			// handlers and bindings have them.
-			_GUIService = new ErrorReporter3(this);
+			// The model is created before InitializeComponent so event handlers and bindings
+			// have it.
 			Model = new ModelImpl(iDE, this);
 			InitializeComponent();
 		}
-		
-		readonly ErrorReporter3 _GUIService;
 
 		// Model accessor.
 		public ModelImpl Model
@@ -54,7 +53,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				this.ShowErrorMessage(localException);
 			}
 		}
 		private void GridListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -66,7 +65,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				this.ShowErrorMessage(localException);
 			}
 		}
 		private void RemoveFixedSet_Click(object sender, RoutedEventArgs e)
@@ -77,12 +76,61 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				this.ShowErrorMessage(localException);
 			}
 		}
 		
+		/// <summary>
+		/// Expands or collapses the symbol whose expander was clicked; the first expansion of a
+		/// symbol found in the index searches for its children.
+		/// </summary>
+		private void Expander_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				if ((sender as FrameworkElement)?.DataContext is DiscoveredGlobalSymbolNodeBase node && node.HasChildren)
+					node.SetIsExpandedFromGUIThread(!node.IsExpanded, ExpandSource.UserInteraction);
+				e.Handled = true;
+			}
+			catch (Exception localException)
+			{
+				this.ShowErrorMessage(localException);
+			}
+		}
+
 		public partial class ModelImpl : ToolWindowPanel
 		{
+			readonly MainController _IDE;
+			readonly GlobalSymbolsToolWindow _Control;
+			readonly Dictionary<string, LanguageContext> _KnownLanguages;
+			readonly TreeTextFilter<DiscoveredGlobalSymbolNodeBase> _SetFilter = new TreeTextFilter<DiscoveredGlobalSymbolNodeBase>();
+			string _AttachedSetFilter;
+
+			public ModelImpl(ToolWindowDescriptor site, GlobalSymbolsToolWindow control)
+				: base(site, site.ResolveNode("Symbols"), control, "Symbols", ToolWindowIcons.Symbols)
+			{
+				_IDE = site.Ide;
+				_Control = control;
+				Tree = new ObservableTree<DiscoveredGlobalSymbolNodeBase>(false);
+				Tree.AddFilter(_SetFilter);
+				_IncrementalSet = new IncrementalSymbolNodeSet(this);
+				var navigator = _IDE.core.navigator;
+				navigator.ResultsPublished += Navigator_SyntheticSymbolSetPublished;
+				navigator.CacheLocationChanged += Navigator_IndexLocationChanged;
+				navigator.Changed += Navigator_ActiveGlobalOperationChanged;
+				// Only the languages that can index global symbols are offered, keyed by their ID.
+				_KnownLanguages = new Dictionary<string, LanguageContext>();
+				foreach (var info in _IDE.core.LanguageSystem.GetAllDriverInfos().Where(i => i.SupportsOutline))
+					_KnownLanguages[info.Value] = new LanguageContext(info);
+				FallbackText = "Open a workspace to view symbols";
+				// Showing the window refreshes the symbols if documents were edited meanwhile.
+				control.IsVisibleChanged += (s, e) =>
+				{
+					if ((bool)e.NewValue)
+						UpdateIncrementalIndexIfNeeded(true);
+				};
+			}
+
 			SymbolGroup _AttachedNamedSymbolSet;
 			string _FallbackText;
 			IncrementalSymbolNodeSet _IncrementalSet;
@@ -101,7 +149,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				private set
 				{
 					_FallbackText = value;
-					d881(nameof(FallbackText));
+					OnPropertyChanged(nameof(FallbackText));
 				}
 			}
 			
@@ -113,7 +161,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				// Sorted case-insensitively by display name, and a new array is built on every
 				// read.
-				get => _KnownLanguages.Values.OrderBy(a => a.Record.xiu.ToLower()).ToArray();
+				get => _KnownLanguages.Values.OrderBy(a => a.Record.DisplayName.ToLower()).ToArray();
 			}
 			public LanguageContext ActiveLanguageContext
 			{
@@ -131,7 +179,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					return;
 				
 				_ActiveLanguageContext = value;
-				d881(nameof(ActiveLanguageContext));
+				OnPropertyChanged(nameof(ActiveLanguageContext));
 				if (BeginUpdating)
 					_IncrementalSet.BeginUpdating(false);
 			}
@@ -158,7 +206,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					// The first time a language is seen, its context is created and the list is
 					// announced as changed; after that, the context's driver is refreshed.
 					_KnownLanguages[Language.zz()] = Context = new LanguageContext(new LanguageOption(Language.zz(), Language.lq3()));
-					d881(nameof(KnownLanguages));
+					OnPropertyChanged(nameof(KnownLanguages));
 				}
 				Context.DriverIfKnown = Language;
 				SetActiveLanguageContext(Context, false);
@@ -172,15 +220,15 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				// Unsubscribes the same three handlers from the same service, so the service no
 				// longer keeps this panel alive.
-				_IDE.iv1.gle2.ResultsPublished -= Navigator_SyntheticSymbolSetPublished;
-				_IDE.iv1.gle2.CacheLocationChanged -= Navigator_IndexLocationChanged;
-				_IDE.iv1.gle2.Changed -= Navigator_ActiveGlobalOperationChanged;
+				_IDE.core.navigator.ResultsPublished -= Navigator_SyntheticSymbolSetPublished;
+				_IDE.core.navigator.CacheLocationChanged -= Navigator_IndexLocationChanged;
+				_IDE.core.navigator.Changed -= Navigator_ActiveGlobalOperationChanged;
 				base.Dispose();
 			}
 			
 			public string FilterTip
 			{
-				get => $"Filter{((ISystematicNode)SystematicNode).ws5().n1(CommonToolWindowType.Symbols).nvw1()}";
+				get => "Filter " + (TabText ?? "symbols").ToLower();
 			}
 			
 			public override void OnDockAction(DockPosition Action)
@@ -195,7 +243,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					}
 					catch (Exception localException)
 					{
-						ErrorReporter.wvg(this, localException);
+						ErrorReporter.ReportException(this, localException);
 					}
 				}
 			}
@@ -210,25 +258,25 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					if (value == _AttachedNamedSymbolSet)
 						return;
 					_AttachedNamedSymbolSet = value;
-					d881(nameof(AttachedNamedSymbolSet));
-					d881(nameof(RemoveFixedSetText));
+					OnPropertyChanged(nameof(AttachedNamedSymbolSet));
+					OnPropertyChanged(nameof(RemoveFixedSetText));
 					// Clearing the set (null) leaves the tree as it is; RemoveFixedSet then starts
 					// a fresh incremental search.
 					if (value != null)
 					{
 						FallbackText = null;
 						var Converter = new SymbolTreeBuilder(value.Symbols);
-						using(Tree.dc6(false))
+						using(Tree.DeferUpdates(false))
 						{
-							Tree.bqq1.Clear();
-							Tree.bqq1.we6(Converter.Roots);
+							Tree.Nodes.Clear();
+							Tree.Nodes.AddRange(Converter.Roots);
 							// Resets the filter to none on the freshly built tree.
-							Tree.phe().f1u1(null);
+							_SetFilter.Filter = _AttachedSetFilter = null;
 						}
 					}
 					// TextFilter reads from the fixed set or from the incremental set, so its
 					// value changes whenever the attachment changes.
-					d881(nameof(TextFilter));
+					OnPropertyChanged(nameof(TextFilter));
 				}
 			}
 			
@@ -255,27 +303,27 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				// the tree, otherwise the incremental set starts a new search.
 				set
 				{
-					d881(nameof(TextFilter));
+					OnPropertyChanged(nameof(TextFilter));
 					if (_AttachedNamedSymbolSet != null)
-						Tree.phe().f1u1(_AttachedSetFilter = value);
+						_SetFilter.Filter = _AttachedSetFilter = value;
 					else
 						_IncrementalSet.TextFilter = value;
-					d881(nameof(TextFilter));
+					OnPropertyChanged(nameof(TextFilter));
 				}
 			}
 			
 			// IndexingStatus accessor.
 			public StatusReport IndexingStatus
 			{
-				get => _IDE.iv1.gle2.CurrentSymbols?.ij1();
+				get => _IDE.core.navigator.CurrentSymbols?.Status;
 			}
 			public void CancelIndexing()
 			{
-				_IDE.iv1.gle2.CurrentSymbols?.x81(0);
+				_IDE.core.navigator.CurrentSymbols?.RequestCancel();
 			}
 			void UpdateStatus()
 			{
-				d881(nameof(IndexingStatus));
+				OnPropertyChanged(nameof(IndexingStatus));
 			}
 			/// <summary>
 			/// Does nothing when no language driver is known or the selected node has no valid
@@ -286,10 +334,10 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				var e = ActiveLanguageContext?.DriverIfKnown;
 				if (e == null)
 					return;
-				var node = Tree.rz2()?.ylp() ?? default(IndexableName);
+				var node = Tree.GetSelectedItem()?.ylp() ?? default(IndexableName);
 				if (!node.h3p2())
 					return;
-				_IDE.iv1.gle2.BeginSearch(e, new FileNode(node));
+				_IDE.core.navigator.BeginSearch(e, new FileNode(node));
 			}
 			internal void RemoveFixedSet()
 			{
@@ -300,8 +348,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				// Switches only to a language that is already known and differs from the active
 				// one.
-				if (((_IDE.iv1.zfv2.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
-				                                                                                              && ActiveLanguageContext?.Record.zl71 != CurrentLanguage.zz()
+				if (((_IDE.core.activeDocument.GetActive() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
+				                                                                                              && ActiveLanguageContext?.Record.Value != CurrentLanguage.zz()
 				                                                                                              && _KnownLanguages.TryGetValue(CurrentLanguage.zz(), out var Context))
 					SetActiveLanguageContext(Context, true);
 			}
@@ -366,12 +414,12 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						return;
 
 					
-					using(_Model.Tree.dc6(false))
+					using(_Model.Tree.DeferUpdates(false))
 					{
 						DiscoveredGlobalSymbolNodeBase BestNode = null;
 						// A request for one node's children refills only that node; otherwise the
 						// top level is replaced.
-						var TopLevelNodes = Op.Request.sso1?.xe1() ?? _Model.Tree.bqq1;
+						var TopLevelNodes = (IList<DiscoveredGlobalSymbolNodeBase>)Op.Request.sso1?.GetChildren() ?? _Model.Tree.Nodes;
 						TopLevelNodes.Clear();
                         foreach (var Symbol in Args.Symbols.EnsureNotNull())
 						{
@@ -380,16 +428,16 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						}
 
                         if (BestNode != null)
-		                    _Model.Tree.cr3(BestNode);
+		                    _Model.Tree.Select(BestNode);
 
 		                // The "not found" text is shown only after the final batch, so an empty
 		                // early batch does not flash it.
-		                if (_Model.Tree.bqq1.Count == 0 && Args.IsFinal)
-							_Model.FallbackText = $"Could not find any {_Model.ActiveLanguageContext?.Record.xiu} symbols";
+		                if (_Model.Tree.Nodes.Count == 0 && Args.IsFinal)
+							_Model.FallbackText = $"Could not find any {_Model.ActiveLanguageContext?.Record.DisplayName} symbols";
 
 		                // A placeholder at the end marks that the results hit the cap.
 		                if (Op.IsTruncated)
-							_Model.Tree.bqq1.Add(new PlaceholderNode());
+							_Model.Tree.Nodes.Add(new PlaceholderNode());
 	                }
 				}
 				
@@ -397,7 +445,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				{
 					if (Node is ISymbolNodePresenter DynamicNode)
 						DynamicNode.zcj2(this);
-					foreach (var child in Node.xe1())
+					foreach (var child in Node.GetChildren())
 						AttachPresenterAndLocateSelectedNodeRecursively(child, TargetLocation, ref BestNode);
 					
 					// Checked after the children, so with several matches the last node visited
@@ -411,7 +459,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					_Model.FallbackText = null;
                     // Remembers the current selection so the next result set can re-select the
                     // same symbol.
-                    var BestNode = _Model.Tree.rz2();
+                    var BestNode = _Model.Tree.GetSelectedItem();
                     if (BestNode != null)
 		                _BestAutoSelection = BestNode.ylp();
 						
@@ -423,14 +471,14 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					_Timer = UiTimer.he31(_Model._Control, 500, _Model.UpdateStatus, null);
 					// Records the edit generation so BeginUpdating(true) can skip the search when
 					// nothing was edited.
-					_LastEditGeneration = _Model._IDE.iv1.i3x1.doq1();
+					_LastEditGeneration = _Model._IDE.core.globalEditTracker.EditGeneration;
 					
 					IndexSettings Driver;
 					if (_Model._ActiveLanguageContext != null)
 					{
-						Driver = _Model._ActiveLanguageContext.DriverIfKnown ?? _Model._IDE.iv1.uhd.a5b(_Model._ActiveLanguageContext.Record.zl71);
+						Driver = _Model._ActiveLanguageContext.DriverIfKnown ?? _Model._IDE.core.LanguageSystem.GetSourceByLanguageId(_Model._ActiveLanguageContext.Record.Value);
 					}
-					else if  (((_Model._IDE.iv1.zfv2.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage)
+					else if  (((_Model._IDE.core.activeDocument.GetActive() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage)
 					{
 						Driver = CurrentLanguage;
 					}
@@ -440,21 +488,21 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					_Model.UpdateLastUsedLanguageContext(Driver);
 					
 					_Operation?.Cancel();
-					_Operation = new SymbolSearch(_Model._IDE.yg3.w66(), Request, Lookup_Updated);
-                    _Model._IDE.iv1.gle2.ScheduleIndexing(Driver, _Operation);
+					_Operation = new SymbolSearch(_Model._IDE.core.Services.GetDispatcher(), Request, Lookup_Updated);
+                    _Model._IDE.core.navigator.ScheduleIndexing(Driver, _Operation);
                     _Model.UpdateStatus();
 				}
 				
 				int MaxResults
 				{
-					get => _Model._IDE.iv1.gle2.MaxResultsPerQuery;
+					get => _Model._IDE.core.navigator.MaxResultsPerQuery;
 				}
 
 				public void BeginUpdating(bool OnlyIfAnyEditHappened)
 				{
 					// Either forced, or run only when the edit generation has moved on since the
 					// last search.
-					if (!OnlyIfAnyEditHappened || _Model._IDE.iv1.i3x1.doq1() != _LastEditGeneration)
+					if (!OnlyIfAnyEditHappened || _Model._IDE.core.globalEditTracker.EditGeneration != _LastEditGeneration)
 						BeginUpdatingWithRequest(new LookupRequest(_NodesExpandedByUser) { x491 = MaxResults });
 				}
 				
@@ -475,7 +523,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					}
 					catch (Exception localException)
 					{
-						ErrorReporter.wvg(_Model, localException);
+						ErrorReporter.ReportException(_Model, localException);
 					}
 				}
 			}
@@ -487,9 +535,11 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				public IndexSettings DriverIfKnown { get; set; }
 
+				public readonly LanguageOption Record;
+
 				public override string ToString()
 				{
-					return Record.xiu;
+					return Record.DisplayName;
 				}
 				public LanguageContext(LanguageOption Record)
 				{
