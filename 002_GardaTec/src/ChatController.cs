@@ -175,7 +175,7 @@ public class ChatController {
       /// showing "0 tokens".
       /// </summary>
       private static string FormatTokenCount(int? aTokenCount) =>
-          aTokenCount > 0 ? $"{((long)aTokenCount.Value).FormatRoundedValue()} tokens" : null;
+          aTokenCount > 0 ? $"{Pluralizer.FormatNumber(aTokenCount.Value, false)} tokens" : null;
 
       public string Title { get; protected set; }
 
@@ -311,7 +311,7 @@ public class ChatController {
       // only used for the prompt-token subtraction below.
       int intermediateTokens = _SentMessages.Sum(m=>m.TokenCountIfKnown);
       var summary = $"{Messages.Length} msg, " +
-                    ((long)aExchange.Summary.TotalTokens).FormatRoundedValue() +
+                    Pluralizer.FormatNumber(aExchange.Summary.TotalTokens, false) +
                     $" tok, {aExchange.Summary.TotalMilliseconds / 1000.0:f1} sec";
       if (!string.IsNullOrEmpty(aExchange.Summary.FormattedCost))
         summary = summary + ", " + aExchange.Summary.FormattedCost;

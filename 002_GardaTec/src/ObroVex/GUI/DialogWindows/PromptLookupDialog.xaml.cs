@@ -98,7 +98,7 @@ namespace ObroVex.GUI.DialogWindows
                 public string PromptStart { get; private set; }
                 public string AgoText => TimeFormatter.GetAgoText(_Summary.Timestamp);
                 public int StepCount => _Summary.StepCount;
-                public string TotalTokens => Pluralizer.GetJavaScriptStyleSizeString(_Summary.TokenCount, false);
+                public string TotalTokens => Pluralizer.FormatNumber(_Summary.TokenCount, false);
                 public int ErrorCount => _Summary.ErrorCount;
                 public string FullPrompt => _Summary.Prompt;
                 public int TotalTokensValue => _Summary.TokenCount;
@@ -121,7 +121,7 @@ namespace ObroVex.GUI.DialogWindows
                     this._Summary = summary;
                     // Keeps the first line of the prompt; prompts of 20 or more characters are cut
                     // to 20 and get "...", so a 20-character line still gains the suffix.
-                    this.PromptStart = Pluralizer.SplitAtFirst(summary.Prompt, '\n', summary.Prompt, null).Key ?? "";
+                    this.PromptStart = Pluralizer.GetFirstLine(summary.Prompt, '\n', summary.Prompt) ?? "";
                     if (PromptStart.Length >= 20)
                         PromptStart = PromptStart.Substring(0, 20) + "...";
                 }

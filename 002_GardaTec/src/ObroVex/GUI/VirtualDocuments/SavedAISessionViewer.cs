@@ -194,7 +194,7 @@ namespace ObroVex.GUI.VirtualDocuments
 										var followingLine = lines.TryGet(i + 1);
 										bool followingIsBackticks = followingLine != null && followingLine.StartsWith("```");
 
-										if (!string.IsNullOrWhiteSpace(lineContent) && !followingIsBackticks)
+										if (!Pluralizer.IsNullOrWhiteSpace(lineContent) && !followingIsBackticks)
 											isChunkLine = true;
 
 										if (isChunkLine)
