@@ -15,11 +15,18 @@ public struct AISheetCollection
     public SheetHolder<AIQuickEditTemplateSheet> EditTemplates;
 
     /// <summary>
+    /// The directory the sheets are loaded from (for the engine's UserDataFolder, the workspace's
+    /// AI data folder); null in a default collection, e.g. while no workspace is open.
+    /// </summary>
+    public string Workspace;
+
+    /// <summary>
     /// Each sheet loads on its own; a file that cannot be loaded leaves only that holder null, so
     /// callers must check each one.
     /// </summary>
     public AISheetCollection(string workbenchPublicDataDirectory)
     {
+        Workspace = workbenchPublicDataDirectory;
         Guidelines = ConfigSerializer.LoadPackagedXMLFileOrNull<AIGuidelineSheet>(Path.Combine(workbenchPublicDataDirectory, GuidelinesFileName), SheetLoadMode.UseMatchingBinXMLContract);
         Techniques = ConfigSerializer.LoadPackagedXMLFileOrNull<AITechniqueSheet>(Path.Combine(workbenchPublicDataDirectory, TechniquesFileName), SheetLoadMode.UseMatchingBinXMLContract);
         EditTemplates = ConfigSerializer.LoadPackagedXMLFileOrNull<AIQuickEditTemplateSheet>(Path.Combine(workbenchPublicDataDirectory, EditTemplatesFileName), SheetLoadMode.UseMatchingBinXMLContract);

@@ -65,10 +65,17 @@ public abstract class AnchorOwnerBase
 {
 }
 
+/// <summary>
+/// What the language says about a token of the text (ChunkSource.Flags, also named ChunkFlags).
+/// </summary>
 [Flags]
 public enum TokenFlags
 {
 	None = 0,
+	/// <summary>A name (of a variable, function, type...): word selection takes the whole token.</summary>
+	Identifier = 1,
+	/// <summary>Typing this token opens the suggestion list (e.g. '.' or '->').</summary>
+	SuggestionTrigger = 2,
 }
 
 /// <summary>
