@@ -141,7 +141,7 @@ public class ChatController {
         // ToolChatMessage messages that arrive one after another are collapsed into this single
         // entry. Each one is shown as "CallID => text", and the entries are separated by "---"
         // lines.
-        Title             = ((long)aMessages.Length).Choice("Tool Call Result");
+        Title             = Pluralizer.Pluralize(aMessages.Length, "Tool Call Result", Pluralizer.CountFormat.Default);
         _FixedText        = string.Join("\n---\n", aMessages.ArraySelect(r => r.CallID + " => " + r.Text));
         var tokenCount    = 0;
         foreach (var a in aMessages)
@@ -153,7 +153,7 @@ public class ChatController {
       public MessageModel(ChatToolSettings aSchema) {
         Origin       = ChatMessageOrigin.Tool;
         MessageState = ObservableChatMessageState.IsToolList;
-        Title        = ((long)(aSchema?.Tools?.Length ?? 0)).Choice("tool schema");
+        Title        = Pluralizer.Pluralize(aSchema?.Tools?.Length ?? 0, "tool schema", Pluralizer.CountFormat.Default);
         var dict     = new JSONObject.Dictionary();
         aSchema.ApplyTo(dict);
         _FixedText   = dict.Format();
@@ -175,7 +175,7 @@ public class ChatController {
       /// showing "0 tokens".
       /// </summary>
       private static string FormatTokenCount(int? aTokenCount) =>
-          aTokenCount > 0 ? $"{((long)aTokenCount.Value).FormatRoundedValue()} tokens" : null;
+          aTokenCount > 0 ? $"{Pluralizer.FormatNumber(aTokenCount.Value, false)} tokens" : null;
 
       public string Title { get; protected set; }
 
@@ -311,7 +311,7 @@ public class ChatController {
       // only used for the prompt-token subtraction below.
       int intermediateTokens = _SentMessages.Sum(m=>m.TokenCountIfKnown);
       var summary = $"{Messages.Length} msg, " +
-                    ((long)aExchange.Summary.TotalTokens).FormatRoundedValue() +
+                    Pluralizer.FormatNumber(aExchange.Summary.TotalTokens, false) +
                     $" tok, {aExchange.Summary.TotalMilliseconds / 1000.0:f1} sec";
       if (!string.IsNullOrEmpty(aExchange.Summary.FormattedCost))
         summary = summary + ", " + aExchange.Summary.FormattedCost;

@@ -34,7 +34,7 @@ namespace ObroVex.GUI.DialogWindows
         public static string Run(ErrorReporter2 service, AISessionHistoryStore historyManager, PromptLookupOptions options)
         {
             var model = new ModelImpl(service, historyManager, options);
-            return service.ShowModal(model);
+            return service.ShowModel(model);
         }
 
         private void GridListBox_HeaderClicked(object sender, ColumnEventArgs e)
@@ -66,7 +66,7 @@ namespace ObroVex.GUI.DialogWindows
 
                 // The session list loads in the background and the completer runs back on the main
                 // thread; int.MaxValue asks for every stored session.
-                _LoadingTask = service.MainThreadContext.RunBackgroundTaskWithInvokedCompleter(h => captured.ListSessions(int.MaxValue), (h, model, error) =>
+                _LoadingTask = service.Scheduler.RunBackgroundTaskWithInvokedCompleter(h => captured.ListSessions(int.MaxValue), (h, model, error) =>
                 {
                     // On failure the status shows the error, but the filter still runs; a null
                     // result leaves the node list null.
@@ -98,7 +98,7 @@ namespace ObroVex.GUI.DialogWindows
                 public string PromptStart { get; private set; }
                 public string AgoText => TimeFormatter.GetAgoText(_Summary.Timestamp);
                 public int StepCount => _Summary.StepCount;
-                public string TotalTokens => Pluralizer.GetJavaScriptStyleSizeString(_Summary.TokenCount, false);
+                public string TotalTokens => Pluralizer.FormatNumber(_Summary.TokenCount, false);
                 public int ErrorCount => _Summary.ErrorCount;
                 public string FullPrompt => _Summary.Prompt;
                 public int TotalTokensValue => _Summary.TokenCount;
@@ -208,7 +208,7 @@ namespace ObroVex.GUI.DialogWindows
             /// </summary>
             public string CompleteOrThrow(DialogCloseArgs button)
             {
-                if (button.ButtonID != CommonBarButton.OK)
+                if (button.Button != CommonBarButton.OK)
                     return null;
                 return SelectedSession?.FullPrompt;
             }
