@@ -25,3 +25,11 @@ global using DocumentWindow = IOpenedDocument;
 // The popup factories of code annotations (OutlineAugmenterHost.ElementSources).
 global using AnnotationFactories = ElementSourceRegistry;
 global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
+// The IDE's services as the Avalonia views and dialogs name them (010's AppHost, like ErrorReporter2).
+global using GUIService = AppHost;
+// The trace file engine's names (A_debug's stand-in in DravidorDevTools/FileFormats/TraceFiles):
+// onj1 is TraceModel, the trace's viewer is TraceViewingSession, the reader factory that the
+// schemas decode events with is the expression index (IEvaluationOptions).
+global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
+global using b1u = TraceViewingSession;
+global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;

@@ -285,7 +285,7 @@ public class RecordingSession2 : ITracepointSink
         return _sessions;
     }
 
-    void ITracepointSink.pio2(rcu[] receivedTracepoints, oeq2 options)
+    void ITracepointSink.pio2(GigatracepointHit[] receivedTracepoints, IAddressResolver options)
     {
         if (receivedTracepoints.IsNullOrEmpty())
         {
@@ -316,7 +316,7 @@ public class RecordingSession2 : ITracepointSink
         {
             try
             {
-                foreach (rcu tracepoint in receivedTracepoints)
+                foreach (GigatracepointHit tracepoint in receivedTracepoints)
                 {
                     sessionRecorder.HandleGigatracepoint(tracepoint, options);
                 }
@@ -524,9 +524,9 @@ public class RecordingSession2 : ITracepointSink
         return nodes.ToArray();
     }
 
-    private void SaveWatchValues(fua2<mfg> container)
+    private void SaveWatchValues(ITraceFileAppender<TraceStreamKind> container)
     {
-        using (Stream stream = container.qr4("vars", mfg.Variables, wte1.vxb2.Compressed, 0, default(wte1.z0q2), null, null))
+        using (Stream stream = container.CreateStream("vars", TraceStreamKind.Variables, CompressionAlgorithm.Compressed, 0, default(CompressionLevel), null, null))
         {
             _liveWatches?.k47(stream);
         }

@@ -117,3 +117,17 @@ public class BaseDirectories
 
 	public bool Exists() => System.IO.Directory.Exists(InstallDirectory);
 }
+
+/// <summary>What the AI's debugger control resolves when it starts (callers pass the default: nothing beyond the annotations).</summary>
+[System.Flags]
+public enum ResolveOptions
+{
+	None = 0,
+}
+
+/// <summary>Reads the values recorded with an event: the evaluator of a thread's frame, and the source location of a recorded type.</summary>
+public interface EventReader
+{
+	Evaluator ze6(int threadIndex, int frameIndex);
+	dcm2? bv(TypeInfo type);
+}

@@ -157,7 +157,7 @@ internal class TraceFileSession : IDisposable
 
 		public bool SupportsAddressRanges => false;
 
-        public int? EntryCount => snapshot?.AddressSize;
+        public int? GetPointerSize() => snapshot?.AddressSize;
 
 		public TraceFileLocator(ff12 file)
 		{
@@ -326,7 +326,7 @@ internal class TraceFileSession : IDisposable
 			return new ljo<BreakpointInfo[]>(array);
 		}
 
-		public IDeferredResult<AddressInfo> FindAddress(AddressExpression expression, bool exact = false)
+		public IDeferredResult<AddressInfo> ResolveAddress(AddressExpression expression, bool exact = false)
 		{
 			ulong? address = EvaluateAddress(expression);
 			if (address.HasValue)
