@@ -1,12 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Dravidor.DockingFramework.DockLayout;
-
-internal interface IWindowStateProvider
-{
-    Rect? Bounds { get; }
-    SavedWindowState SaveState();
-}
+using static Dravidor.DockingFramework.DockLayout;
 
 internal class ControlWindowInfo: IWindowStateProvider
 {
@@ -34,7 +28,7 @@ internal class ControlWindowInfo: IWindowStateProvider
     public SavedWindowState SaveState()
     {
         // Null when the control sits in no window, so callers get no saved state.
-        var wnd = _Control.FindWindow();
+        var wnd = Window.GetWindow(_Control);
         if (wnd == null)
             return null;
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Dravidor.Core.Tools;
 using Dravidor.DockingFramework;
 using Dravidor.DockingFramework.Internal;
-using Dravidor.DockingFramework.WindowsControls;
 
 abstract class DockElement : NotifyPropertyChangedImpl, IDockable
 {
@@ -139,7 +138,7 @@ abstract class DockElement : NotifyPropertyChangedImpl, IDockable
 abstract class DockHost : DockElement
 {
 	private readonly bool _IsDocument;
-	public IGridHost Settings;
+	public ContainerWindowInfo Settings;
 	string _Title;
 	protected int lockCount;
 	public bool IsDocumentHost => _IsDocument;

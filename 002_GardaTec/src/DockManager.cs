@@ -92,7 +92,7 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
 
     private IToolWindow DockInFreeSpace(DockTabGroup initialGroup, DockableDocument document, VisibilityMode mode)
     {
-        var newTab = initialGroup.AddTab(document, mode);
+        var newTab = initialGroup.AddTab(document as IDockableTab, mode);
         TabRegistry.AddToMru(newTab);
         return newTab;
     }
@@ -101,11 +101,11 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
     {
         // Focusing runs later at idle priority, so exceptions are reported here instead of
         // reaching the caller.
-        host.w66().nek(new Action(() =>
+        host.Scheduler.Async(new Action(() =>
         {
             try
             {
-                AdvancedFocusManager.FocusOnPrimaryTarget(control);
+                control.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
                 // Keyboard.Focus is a fallback for when the primary target did not take focus
                 // inside control.
                 if (!control.IsKeyboardFocusWithin)
@@ -157,7 +157,7 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
     {
         // The arguments are not used; each call only queues a rebuild of the overlays for the
         // current drag session.
-        host.u2a1(new Action(UpdateDropTargets));
+        host.Scheduler.Async(new Action(UpdateDropTargets), DispatchPriority.Normal);
     }
 
     internal void RegisterContainer(DockHost container)
@@ -472,7 +472,8 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
 
     internal void RegisterHostWindow(System.Windows.Window window)
     {
-        host.f77.z412(window);
+        if (OwnerWindow != null && window != OwnerWindow)
+            window.Owner = OwnerWindow;
     }
 
     private void UpdateDropTargets()

@@ -60,7 +60,7 @@ internal class DockOverlayManager : IDisposable
 		if(targetIndicator != null && targetIndicator.TabGroup != null && targetIndicator.TabGroup != element)
 		{
 			// Content is replaced only when the original dock point did not come from a drag.
-			bool replaceContent = (summary.OriginalDockPoint.Context != EventType.Dragging);
+			bool replaceContent = (summary.OriginalDockPoint.Context != DockContext.Document);
 			if (targetIndicator.Side == ZoneSide.Center)
 			{
 				// Only whole tab groups can be merged through the center zone; any other element
@@ -134,7 +134,7 @@ internal class DockOverlayManager : IDisposable
 		foreach (DockHost host in _manager.Containers)
 		{
 			// Auto-hide windows that are minimized get no overlay.
-			if ((host as AuxiliaryWindow2)?.State == ToolWindowPosition.AutoHideMinimized)
+			if ((host as AuxiliaryWindow2)?.State == AuxiliaryWindow2.PanelState.Minimized)
 				continue;
 			var r = host.Settings?.Bounds;
 			if (r.HasValue)

@@ -17,11 +17,19 @@ internal class AuxiliaryWindow2 : DockHost
 		Height = rect.Height;
 	}
 
+	public bool IsToolWindow => IsDocumentHost;
+
+	/// <summary>
+	/// The window that showed this host has closed: its tabs are told (unless a drag holds the
+	/// host) and the manager lets go of it.
+	/// </summary>
+	internal void OnWindowClosed() => RaiseStateChanged();
+
 	public override DockLayout.Element BuildLayout(LayoutNameRegistry registry)
 	{
 		return new DockLayout.AuxiliaryWindow()
 		{
-			State = Settings?.ToStore(),
+			State = Settings?.SaveState(),
 			Contents = MainContents?.BuildLayout(registry),
 			IsToolWindow = IsDocumentHost
 		};

@@ -20,8 +20,8 @@ public struct ToolWindowDescriptor
     /// Looks up an existing node under the tool-window root, passing null as the fallback.
     /// </summary>
     public SystematicScope GetNode(string path)
-        => Ide.toolWindows.SystematicNode.TryGetVersion(path, null);
+        => Ide.toolWindows.SystematicNode.AddChild(path, null);
 
     public SystematicScope ResolveNode(string path)
-            => ErrorReporter.CreateGeneric(Ide.toolWindows.SystematicNode, path);
+            => ErrorReporter.CreateChild(Ide.toolWindows.SystematicNode, path);
 }

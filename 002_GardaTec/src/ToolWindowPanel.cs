@@ -33,7 +33,7 @@ public class ToolWindowPanel : DockableContent
     public override void OnDockAction(DockPosition e)
     {
         base.OnDockAction(e);
-        if (e.State == LoadStage.Close)
+        if (e.State == LoadStage.Linking)
         {
             Closed?.Invoke(this, EventArgs.Empty);
             _HasBeenDocked = false;
@@ -69,7 +69,7 @@ public class ToolWindowPanel : DockableContent
         private set => _HasBeenDocked = value;
     }
 
-    internal SimpleToolWindowState GetSimpleState() => Spot is IToolWindow spot ? spot.Status : SimpleToolWindowState.Closed;
+    internal SimpleToolWindowState GetSimpleState() => Spot is IToolWindow spot ? spot.State : SimpleToolWindowState.Closed;
 
     public override IToolWindow Spot
     {

@@ -178,7 +178,7 @@ namespace Dravidor.DockingFramework
 				string label;
 				string dockingSpaces = "< > ";
 				// Any mode other than RegularSplit is treated as docked.
-				bool docked = split.Mode != DockSplitMode.RegularSplit;
+				bool docked = split.Mode != DockSplitMode.DockNone;
 				
 
 				if(docked)

@@ -7,6 +7,9 @@ namespace Dravidor.DockingFramework
 {
 	public partial class DockWorkArea : UserControl
 	{
+		public static readonly DependencyPropertyBuilder<IDockingHost> ControllerProperty;
+		System.Windows.Window _Window;
+
 		static DockWorkArea()
 		{
 			ControllerProperty = DependencyPropertyBuilder<IDockingHost>.Register<DockWorkArea>("Controller", null, PropertyFlags.None);
@@ -70,7 +73,7 @@ namespace Dravidor.DockingFramework
 			(Controller as DockManager)?.SetOwnerWindow(_Window);
 			var visibleTab = (Controller as DockManager)?.layoutState?.ActiveTab;
 			// Re-activates the remembered tab so it becomes active again in the new window.
-			visibleTab?.Group?.ActivateTab(visibleTab);
+			visibleTab?.Group?.ActivateTab(visibleTab, WindowAction.Restore);
 		}
 
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -80,10 +83,10 @@ namespace Dravidor.DockingFramework
 				// Passes null to ConfirmClose; if it returns false, the window close is cancelled.
 				if (c.ConfirmClose(null))
 				{
-					foreach(var doc in c.GetAllDocuments())
+					foreach(var doc in c.EnumerateTabs())
 					{
 						// Each document is closed in turn once closing is confirmed.
-						doc.TryCloseForDeletion(new DockPosition(LoadStage.Linking));
+						doc.wcb2(new DockPosition(LoadStage.Linking));
 					}
 				}
 				else

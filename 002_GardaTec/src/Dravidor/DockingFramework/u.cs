@@ -28,6 +28,10 @@ namespace Dravidor.DockingFramework.Internal
 	internal enum DockContext
 	{
 		Document = 0,
+		// The main (undocked) context, under the other names the dock code reads it by.
+		None = Document,
+		Normal = Document,
+		Panel = Document,
 		ToolWindow = 1,
 		AutoHideWindow = 2,
 	}

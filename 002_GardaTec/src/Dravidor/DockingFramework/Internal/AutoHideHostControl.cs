@@ -108,6 +108,10 @@ namespace Dravidor.DockingFramework.Internal
             }
         }
 
+        static readonly DependencyPropertyBuilder<AutoHideHost> HostProperty;
+        Window _Window;
+        PopupController _ActiveController;
+
         static AutoHideHostControl()
         {
             HostProperty = DependencyPropertyBuilder<AutoHideHost>.Register<AutoHideHostControl>("Host", null, PropertyFlags.None);
@@ -129,7 +133,7 @@ namespace Dravidor.DockingFramework.Internal
             if (_Window != null)
                 _Window.LocationChanged -= Window_LocationChanged;
 
-            _Window = ErrorReporter2.FindParentWindow(this);
+            _Window = Window.GetWindow(this);
             if (_Window != null)
                 _Window.LocationChanged += Window_LocationChanged;
         }
@@ -159,7 +163,7 @@ namespace Dravidor.DockingFramework.Internal
                 if (e.OldValue is AutoHideHost old)
                 {
                     old.AutoHideChanged -= ShowPopup;
-                    old.Hub = null;
+                    old.Settings = null;
                     old.LeftGroup.ActiveObjectChanged -= TabGroup_FocusOnTabContents;
                     old.RightGroup.ActiveObjectChanged -= TabGroup_FocusOnTabContents;
                     old.TopGroup.ActiveObjectChanged -= TabGroup_FocusOnTabContents;
@@ -168,8 +172,8 @@ namespace Dravidor.DockingFramework.Internal
                 if (e.NewValue is AutoHideHost @new)
                 {
                     @new.AutoHideChanged += ShowPopup;
-                    @new.Hub = new ContainerWindowInfo(this, topLevelGrid);
-                    var window = ErrorReporter2.FindParentWindow(this);
+                    @new.Settings = new ContainerWindowInfo(this, topLevelGrid);
+                    var window = Window.GetWindow(this);
                     // Exchange takes the pending state at most once. With no window yet it stays
                     // on the host.
                     if (window != null)
@@ -184,7 +188,7 @@ namespace Dravidor.DockingFramework.Internal
 
         void TabGroup_FocusOnTabContents(object sender, DockableObjectEventArgs ev)
         {
-            Host?.Controller?.FocusOnTabContentsAsync(ev.DockableObject, tabContentPresenter);
+            Host?.Controller?.FocusTab(ev.DockableObject, tabContentPresenter);
         }
 
         void ShowPopup(object sender, AutoHideChangedEventArgs ev)
@@ -332,7 +336,7 @@ namespace Dravidor.DockingFramework.Internal
             DockTabGroup group = null;
             for (var c = Host.MainContents; c != null; )
             {
-                if (c is DockSplit spt && spt.Mode != Orientation.Horizontal)
+                if (c is DockSplit spt && spt.Mode != DockSplitMode.DockNone)
                 {
                     if (spt.DockSide == orientation)
                     {

@@ -53,8 +53,8 @@ namespace Dravidor.DockingFramework.Internal
             base.OnLocationChanged(e);
             if (IsLoaded)
             {
-                Host.SavedTop = Top;
-                Host.SavedLeft = Left;
+                Host.Top = Top;
+                Host.Left = Left;
             }
         }
 
@@ -89,7 +89,7 @@ namespace Dravidor.DockingFramework.Internal
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            if (!Host.Controller.TryRemoveTabHost(Host))
+            if (!Host.Controller.ConfirmClose(Host))
                 e.Cancel = true;
             base.OnClosing(e);
         }

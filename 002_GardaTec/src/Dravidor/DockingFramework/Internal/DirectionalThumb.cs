@@ -30,7 +30,7 @@ namespace Dravidor.DockingFramework.Internal
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-            if (((PropertyChangeFilter)OrientationProperty).BelongsTo(e.Property) || ((PropertyChangeFilter)ResizeGripSizeProperty).BelongsTo(e.Property))
+            if (((PropertyChangeFilter)OrientationProperty).Matches(e.Property) || ((PropertyChangeFilter)ResizeGripSizeProperty).Matches(e.Property))
                 ApplyOrientation(Orientation);
         }
 

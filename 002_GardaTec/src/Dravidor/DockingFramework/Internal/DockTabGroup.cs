@@ -67,7 +67,7 @@ namespace Dravidor.DockingFramework.Internal
 					return null;
 				foreach (var p in DockPoint.GetAncestors())
 				{
-					if (p is DockSplit split && split.Mode == DockSplitMode.None)
+					if (p is DockSplit split && split.Mode == DockSplitMode.DockNone)
 						return null;
 				}
 				return Controller.Tag;
@@ -97,7 +97,7 @@ namespace Dravidor.DockingFramework.Internal
 				// active tab (Reactivated).
 				t.SelectTab(new DockPosition(scope != VisibilityMode.Visible
 					? LoadStage.Done
-					: (sendEvent ? LoadStage.Activated : LoadStage.Reactivated)));
+					: (sendEvent ? LoadStage.Parsing : LoadStage.Loading)));
 				if (t.Object is DockableDocument && IsDocument)
 					MruList?.MoveToMruFront(t);
 				if (scope == VisibilityMode.Visible && change != WindowAction.Open)
@@ -392,7 +392,7 @@ namespace Dravidor.DockingFramework.Internal
 								step.Orientation = split.SplitOrientation == Orientation.Horizontal ? Dock.Left : Dock.Top;
 								if (split.Mode == DockSplitMode.DockFirst && split.FirstLength.IsAbsolute)
 									step.ProportionOrSize = split.FirstLength.Value;
-								if (split.Mode == DockSplitMode.None)
+								if (split.Mode == DockSplitMode.DockNone)
 									step.ProportionOrSize = split.GetRatio() ?? double.NaN;
 							}
 							else if (i == split.SecondChild)
@@ -400,7 +400,7 @@ namespace Dravidor.DockingFramework.Internal
 								step.Orientation = split.SplitOrientation == Orientation.Horizontal ? Dock.Right : Dock.Bottom;
 								if (split.Mode == DockSplitMode.DockSecond && split.SecondLength.IsAbsolute)
 									step.ProportionOrSize = split.SecondLength.Value;
-								if (split.Mode == DockSplitMode.None)
+								if (split.Mode == DockSplitMode.DockNone)
 									step.ProportionOrSize = 1 - split.GetRatio() ?? double.NaN;
 							}
 							else

@@ -40,7 +40,7 @@ namespace Dravidor.DockingFramework.Internal
 			BottomGroup.ActiveTabChanged += _BottomTabChanged;
 			// Subscribes to the manager-wide tab change so that activating a tab anywhere else
 			// closes the open strip.
-			Controller.layoutState.CurrentTabChanging += OnCurrentTabChanging;
+			Controller.layoutState.ActiveTabChanged += OnCurrentTabChanging;
 			MainContents = new DockTabGroup(Controller);
 		}
 
@@ -201,7 +201,7 @@ namespace Dravidor.DockingFramework.Internal
 				RightDock = RightGroup?.BuildLayout(registry),
 				BottomDock = BottomGroup?.BuildLayout(registry),
 				MainContents = MainContents?.BuildLayout(registry),
-				WindowState = Settings?.ToStore()
+				WindowState = Settings?.SaveState()
 			};
 		}
 

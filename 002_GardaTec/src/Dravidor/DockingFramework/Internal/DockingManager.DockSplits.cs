@@ -117,7 +117,7 @@ namespace Dravidor.DockingFramework.Internal
 				// Detaches the old child before it is replaced so it no longer reports this split
 				// as its parent.
 				if (_firstChild != null)
-					_firstChild.DockPoint = null;
+					_firstChild.DockPoint = default;
 				_firstChild = value;
 				OnPropertyChanged(nameof(FirstChild));
 				// Reassigns dock points to both children so the new child gets its context from
@@ -132,7 +132,7 @@ namespace Dravidor.DockingFramework.Internal
 			set
 			{
 				if (_secondChild != null)
-					_secondChild.DockPoint = null;
+					_secondChild.DockPoint = default;
 				_secondChild = value;
 				OnPropertyChanged(nameof(SecondChild));
 				OnDockPointChanged();
@@ -266,7 +266,7 @@ namespace Dravidor.DockingFramework.Internal
 					// When this split is not collapsed, the first unpinned tab in the manager is
 					// re-announced as active so the UI reflects a current tab; at most one tab is
 					// raised.
-					foreach (var otherTab in Controller.GetAllTabs())
+					foreach (var otherTab in Controller.EnumerateTabs())
 						if (!otherTab.IsPinned)
 						{
 							var grp = otherTab.Group;

@@ -10,6 +10,8 @@ namespace Dravidor.DockingFramework.Internal
 {
     internal partial class DocumentListDropdown
     {
+        static readonly DependencyPropertyBuilder<DockTabGroup> TabGroupProperty;
+
         static DocumentListDropdown()
         {
             TabGroupProperty = DependencyPropertyBuilder<DockTabGroup>.Register<DocumentListDropdown>("TabGroup", null, PropertyFlags.None);

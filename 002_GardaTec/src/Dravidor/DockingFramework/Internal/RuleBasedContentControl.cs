@@ -1,0 +1,36 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Dravidor.DockingFramework.Internal
+{
+	/// <summary>
+	/// WPF form of the portable RuleBasedContentControl that the dock views are built on: a content
+	/// control that shows its content through the first of its DataTemplates whose DataType the
+	/// content is, or through the usual template lookup when none fits.
+	/// </summary>
+	public class RuleBasedContentControl : ContentControl
+	{
+		public Collection<DataTemplate> DataTemplates { get; } = new Collection<DataTemplate>();
+
+		public RuleBasedContentControl()
+		{
+			ContentTemplateSelector = new Selector(this);
+		}
+
+		class Selector : DataTemplateSelector
+		{
+			readonly RuleBasedContentControl _Owner;
+			public Selector(RuleBasedContentControl owner) => _Owner = owner;
+
+			public override DataTemplate SelectTemplate(object item, DependencyObject container)
+			{
+				if (item != null)
+					foreach (var t in _Owner.DataTemplates)
+						if (t.DataType is System.Type type && type.IsInstanceOfType(item))
+							return t;
+				return base.SelectTemplate(item, container);
+			}
+		}
+	}
+}
