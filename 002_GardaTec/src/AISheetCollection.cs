@@ -27,8 +27,8 @@ public struct AISheetCollection
     public AISheetCollection(string workbenchPublicDataDirectory)
     {
         Workspace = workbenchPublicDataDirectory;
-        Guidelines = ConfigSerializer.LoadPackagedXMLFileOrNull<AIGuidelineSheet>(Path.Combine(workbenchPublicDataDirectory, GuidelinesFileName), SheetLoadMode.UseMatchingBinXMLContract);
-        Techniques = ConfigSerializer.LoadPackagedXMLFileOrNull<AITechniqueSheet>(Path.Combine(workbenchPublicDataDirectory, TechniquesFileName), SheetLoadMode.UseMatchingBinXMLContract);
-        EditTemplates = ConfigSerializer.LoadPackagedXMLFileOrNull<AIQuickEditTemplateSheet>(Path.Combine(workbenchPublicDataDirectory, EditTemplatesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+        Guidelines = SheetHolder<AIGuidelineSheet>.LoadOrNull(Path.Combine(workbenchPublicDataDirectory, GuidelinesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+        Techniques = SheetHolder<AITechniqueSheet>.LoadOrNull(Path.Combine(workbenchPublicDataDirectory, TechniquesFileName), SheetLoadMode.UseMatchingBinXMLContract);
+        EditTemplates = SheetHolder<AIQuickEditTemplateSheet>.LoadOrNull(Path.Combine(workbenchPublicDataDirectory, EditTemplatesFileName), SheetLoadMode.UseMatchingBinXMLContract);
     }
 }

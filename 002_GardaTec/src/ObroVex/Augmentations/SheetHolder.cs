@@ -17,6 +17,16 @@ namespace ObroVex.Augmentations
 			_Path = path;
 		}
 
+		/// <summary>
+		/// The sheet of the XML file at <paramref name="path"/>, held with that path so it can be saved
+		/// back; null when the file is missing (ConfigSerializer.LoadPackagedXMLFileOrNull).
+		/// </summary>
+		public static SheetHolder<T> LoadOrNull(string path, SheetLoadMode mode)
+		{
+			var sheet = ConfigSerializer.LoadPackagedXMLFileOrNull<T>(path, mode);
+			return sheet == null ? null : new SheetHolder<T>(sheet, path);
+		}
+
 		public T GetSheet() => _Sheet;
 
 		public T ListRules() => _Sheet;
