@@ -30,7 +30,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportException(this, ex);
+				ErrorReporter.ShowError(this, ex);
 			}
 		}
 
