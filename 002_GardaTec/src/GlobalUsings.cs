@@ -19,3 +19,9 @@ global using ConnectionResult = CachedLineList;
 global using ProjectSessionInfo = IPostCompletionCommandSummaryAnalysis;
 // A debugged type's source location, as the watch evaluator hands it out (A_debug's ExpressionPath, FrameLocator.cs).
 global using DebugSourceLocation = ExpressionPath;
+// A document opened in an editor window, as the document service and the debugger's source views return it.
+global using OpenedDocument = IOpenedDocument;
+global using DocumentWindow = IOpenedDocument;
+// The popup factories of code annotations (OutlineAugmenterHost.ElementSources).
+global using AnnotationFactories = ElementSourceRegistry;
+global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
