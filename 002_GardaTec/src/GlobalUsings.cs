@@ -19,3 +19,17 @@ global using ConnectionResult = CachedLineList;
 global using ProjectSessionInfo = IPostCompletionCommandSummaryAnalysis;
 // A debugged type's source location, as the watch evaluator hands it out (A_debug's ExpressionPath, FrameLocator.cs).
 global using DebugSourceLocation = ExpressionPath;
+// A document opened in an editor window, as the document service and the debugger's source views return it.
+global using OpenedDocument = IOpenedDocument;
+global using DocumentWindow = IOpenedDocument;
+// The popup factories of code annotations (OutlineAugmenterHost.ElementSources).
+global using AnnotationFactories = ElementSourceRegistry;
+global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
+// The IDE's services as the Avalonia views and dialogs name them (010's AppHost, like ErrorReporter2).
+global using GUIService = AppHost;
+// The trace file engine's names (A_debug's stand-in in DravidorDevTools/FileFormats/TraceFiles):
+// onj1 is TraceModel, the trace's viewer is TraceViewingSession, the reader factory that the
+// schemas decode events with is the expression index (IEvaluationOptions).
+global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
+global using b1u = TraceViewingSession;
+global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;
