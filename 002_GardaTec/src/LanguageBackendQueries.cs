@@ -6,6 +6,7 @@ using Dravidor.Core.Tools;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
+using DravidorDevTools.SyntaxParsing;
 
 // The requests that a source document sends to the language backend of its language (the code
 // model of the language driver: parsing, go-to, completion, signature help, references), and the

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
@@ -20,19 +20,19 @@ public class OutlineBarControl
    private FoldingRegion currentRegion;
    private Point lastMousePosition;
    private bool startsInRegion, endsInRegion = false;
-   public FrameworkElement Control => this;
+   public Control Control => this;
    public PortableDirection Edge => PortableDirection.Left;
    public int Order => 0;
 
    public OutlineBarControl(AdvancedEditorPresenter presenter)
    {
-      canvas = new OutlineCanvas();
+      canvas = new Canvas();
       this.presenter = presenter;
       this.Children.Add(canvas);
    }
 
    OutlineRow[] rows = new OutlineRow[0];
-   OutlineCanvas canvas;
+   Canvas canvas;
    protected override Size MeasureOverride(Size constraint)
    {
       // Width is one line height plus padding on both sides; cached for the triangle and line
@@ -87,7 +87,7 @@ public class OutlineBarControl
                   drawingContext.DrawLine(pen, new Point(xmid, currentRegionTop), new Point(xmid, row.Bounds.Top));
             }
 
-            bool collapsed = row.FirstRegion?.IsCollapsed() == true;
+            bool collapsed = row.FirstRegion?.IsCollapsed == true;
             var geometry = CreateTriangleAtPoint(collapsed, xmid, rowMid, Math.Round(outlineBarWidth - padding * 2) / 2, Math.Round(row.Bounds.Height / 6));
             if(currentRegion != null && currentRegion == row.FirstRegion)
                drawingContext.DrawGeometry(null, new Pen(pen.Brush, 2), geometry);
@@ -100,7 +100,7 @@ public class OutlineBarControl
             currentRegionBottom = -1;
 
             foreach(var region in row.startRegions)
-               if(!region.IsCollapsed())
+               if(!region.IsCollapsed)
                   expandedRegions.Add(region);
          }
          else if(row.endRegions != null)
@@ -114,7 +114,7 @@ public class OutlineBarControl
          }
 
          foreach(var region in row.endRegions.EnsureNotNull())
-            if(!region.IsCollapsed())
+            if(!region.IsCollapsed)
                expandedRegions.Remove(region);
       }
       // A region still open after the last row, or one that ends below the visible lines, extends
@@ -213,7 +213,7 @@ public class OutlineBarControl
       {
          if(this.currentRegion != null)
          {
-            this.currentRegion.SetCollapsed(!this.currentRegion.IsCollapsed(), new NullCollapseCallback());
+            this.currentRegion.SetCollapsed(!this.currentRegion.IsCollapsed, new NullCollapseCallback());
             this.InvalidateVisual();
          }
       }

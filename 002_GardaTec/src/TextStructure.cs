@@ -190,7 +190,7 @@ public abstract class TrackedRangeStore<T> : IDisposable
 }
 
 
-public class TextHighlight : SourceSpan, ITextHighlightable, IHighlightSource, IRegionState, IHighlightMarker
+public class TextHighlight : SourceSpan, ITextHighlight2, IHighlightSource, IRegionState, IHighlightMarker
 {
     AdvancedTextHighlightKind _kind;
     public TextHighlight(EditorDocument2 document, SourceRange range, AdvancedTextHighlightKind kind) : base(document, range)
@@ -355,7 +355,7 @@ public class CollapsibleRegionStore : TrackedRangeStore<CodeFoldNode>, ICollapsi
         {
             if (ReferenceEquals(match.OldNode, match.NewNode))
             {
-                var key = match.OldNode?.InnerNode?.InnerNode as SyntaxNodeKey;
+                var key = match.OldNode?.Key;
                 if (key != null)
                     unchangedNodes[key] = match;
             }
