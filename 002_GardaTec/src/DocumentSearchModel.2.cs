@@ -18,7 +18,7 @@ partial class DocumentSearchModel
         context.Navigation.wt().g01(this.OnSelectionChanged);
     }
 
-    private void OnSelectionChanged(object? sender, abj1 e)
+    private void OnSelectionChanged(object? sender, SelectionChangedArgs2 e)
     {
         // Any selection change makes the next find start a new cycle.
         session.SetUpToDate(false);

@@ -12,7 +12,7 @@ using DravidorDevTools.Editor;
 using Dravidor.Core;
 using Dravidor.IDE.Framework.Search;
 
-partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosableOverlay, IFlagsProvider, ISearchSource
+public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosableOverlay, IFlagsProvider, ISearchSource
 {
     /// <summary>
     /// Partial model behind the find/replace overlay; search state lives in the session, highlights
@@ -289,7 +289,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.wt().zb6(), context.Navigation.wt().qs4());
         if (!result.Found)
         {
-            if (SearchScope != TextSearchScope.CurrentDocument)
+            if (SearchScope != TextSearchScope.Document)
                 ContinueInOtherDocuments();
             return;
         }
@@ -305,7 +305,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         }
 
         // Looped means the match first selected in this cycle came up again, so this file is done.
-        if (result.Looped && SearchScope != TextSearchScope.CurrentDocument)
+        if (result.Looped && SearchScope != TextSearchScope.Document)
         {
             ContinueInOtherDocuments();
             return;
@@ -429,7 +429,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
             return;
 
         WorkspaceSearch? wo;
-        if (SearchScope != TextSearchScope.CurrentDocument)
+        if (SearchScope != TextSearchScope.Document)
         {
             wo = CreateWorkspaceSearch();
             if (IsReplacing)
@@ -515,7 +515,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         var rngs = op?.Results;
         if (rngs.IsNullOrEmpty())
         {
-            if (SearchScope != TextSearchScope.CurrentDocument)
+            if (SearchScope != TextSearchScope.Document)
                 ContinueInOtherDocuments();
             return;
         }
@@ -577,7 +577,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
 
     private void FinishReplacing()
     {
-        if (SearchScope != TextSearchScope.CurrentDocument)
+        if (SearchScope != TextSearchScope.Document)
         {
             ContinueInOtherDocuments();
             return;

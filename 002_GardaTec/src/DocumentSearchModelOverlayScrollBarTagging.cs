@@ -7,6 +7,7 @@ using DravidorDevTools.Editor.Interfaces;
 
 using Dravidor.Core;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.AdvancedEditor;
 
 partial class DocumentSearchModel
 {
@@ -14,7 +15,7 @@ partial class DocumentSearchModel
     /// Owns the highlights and edit session of one search result and feeds scrollbar markers;
     /// disposing removes markers and unhooks document changes.
     /// </summary>
-    class SearchHighlightManager : ITagCollection<ScrollBarTagType>, vcd<ScrollBarTagType>, IDisposable
+    class SearchHighlightManager : ITagCollection<ScrollBarTagType>, IDisposable
     {
         DocumentSearchModel model;
         EditSession editSession;//may be NULL if disposed
@@ -68,10 +69,10 @@ partial class DocumentSearchModel
             model.context.UpdateScrollMarks(null);
         }
 
-        public IEnumerable<o4u<ScrollBarTagType>> GetHighlightBlocks()
+        public IEnumerable<HighlightBlock<ScrollBarTagType>> GetHighlightBlocks()
         {
             // One marker per match across the lines it spans; one line gives height 1.
-            return highlights.Select(hl => new o4u<ScrollBarTagType>(ScrollBarTagType.Marker, hl.StartCoordinates.Line, hl.EndCoordinates.Line - hl.StartCoordinates.Line + 1));
+            return highlights.Select(hl => new HighlightBlock<ScrollBarTagType>(ScrollBarTagType.Marker, hl.StartCoordinates.Line, hl.EndCoordinates.Line - hl.StartCoordinates.Line + 1));
         }
 
         internal void IncrementGeneration()

@@ -14,7 +14,7 @@ public class DocumentSearchProvider : DocumentHostBase {
     private readonly MainWorkspace mainWorkspace;
     private DocumentFindTask currentTask;
 
-    public l0b2 Editor => mainWorkspace.StatusBar;
+    public StatusBarModel Editor => mainWorkspace.StatusBar;
 
     public UiDispatcher Dispatcher => mainWorkspace.ProductVersion;
 

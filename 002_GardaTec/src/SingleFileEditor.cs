@@ -171,7 +171,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 
 	void ShowPromptAboutOtherChanges(string message)
 	{
-		sess.Model.HiddenMainDocument.MessageBoxService.ShowMessage(message, new ActionPrompt { Text = "View changes", Action = () => Navigator.EnsureSessionActive(), Severity = MessageSeverity.Warning });
+		sess.Model.HiddenMainDocument.MessageBoxService.ShowMessage(message, new ActionPrompt { Text = "View changes", Action = () => Navigator.EnsureSessionActive(), ngn2 = MessageSeverity.Warning });
 	}
 
 	/// <summary>

@@ -5,6 +5,7 @@ global using EditorDocument4 = EditorDocument5;
 global using DocumentCore = EditorDocument5;
 global using DocumentModel = TextBuffer;
 global using DocumentEditor = TextBuffer;
+global using ekn = Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter;
 global using DocumentChangeEventArgs = TextChangeEventArgs;
 global using TextEditEventArgs = TextChangeEventArgs;
 global using ModelChangedEventArgs = TextChangeEventArgs;
