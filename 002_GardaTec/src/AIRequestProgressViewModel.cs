@@ -1,5 +1,4 @@
 using System;
-using ObroVex.Language;
 using ObroVex.Interfaces;
 using ObroVex.Session;
 using ObroVex.GUI.Models.Augmentations;
@@ -29,7 +28,7 @@ public interface IExchangeReader
 
 internal interface IToolCallSummarizer
 {
-    ToolCallDescription Summarize(AIToolCallSummary summary);
+    DravidorDevTools.Tools.CallableTools.IToolCallStatus Summarize(AIToolCallSummary summary);
 }
 
 public interface IReferenceSink

@@ -6,7 +6,7 @@ using DravidorDevTools.Debugging;
 
 public partial class DetailPopup : ChildPopup
 {
-	public DetailPopup(FrameworkElement parent, ExpressionDetailTypes.DetailRequest request, ExpressionPopup parentPopup, PopupHost2 host, DebugExpressionContext context, int level)
+	public DetailPopup(FrameworkElement parent, DebugExpressionDetail request, ExpressionPopup parentPopup, PopupHost2 host, DebugExpressionContext context, int level)
 		: base(parent, parentPopup, host, context, level)
 	{
 		// Placed flush against the right edge of the parent, aligned to its top.
@@ -18,6 +18,17 @@ public partial class DetailPopup : ChildPopup
 		// Only Escape closes the view; it is handled on the viewer's KeyDown.
 		detailViewer.KeyDown += OnPreviewKeyDown;
 		ShowContent(detailViewer);
+	}
+
+	/// <summary>
+	/// What the expression popups share: they draw their own themed border on a transparent
+	/// frame, open without animation, and show the values as the expression preferences say.
+	/// </summary>
+	internal static void ApplyPopupProperties(Popup popup, PreferenceHolder<DebuggerExpressionPreferences> preferences)
+	{
+		popup.AllowsTransparency = true;
+		popup.PopupAnimation = PopupAnimation.None;
+		popup.DataContext = preferences;
 	}
 
 	void OnPreviewKeyDown(object sender, KeyEventArgs e)

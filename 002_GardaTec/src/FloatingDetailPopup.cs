@@ -7,7 +7,7 @@ using DravidorDevTools.Debugging;
 
 public class FloatingDetailPopup : Popup
 {
-	public FloatingDetailPopup(FrameworkElement parent, ExpressionDetailTypes.DetailRequest request, PopupHost2 host, DebugExpressionContext context)
+	public FloatingDetailPopup(FrameworkElement parent, DebugExpressionDetail request, PopupHost2 host, DebugExpressionContext context)
 	{
 		PlacementTarget = parent;
 		Placement = PlacementMode.Custom;

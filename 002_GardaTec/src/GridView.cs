@@ -663,7 +663,7 @@ public class GridView : IDisposable
 			((GeometryNotifier)Geometry).Invalidated -= OnGeometryInvalidated;
 		}
 
-		internal HitResult HitTest(double x, double y, IValueMapping mapping, out double distance)
+		internal HitResult HitTest(double x, double y, ICoordinateMapping mapping, out double distance)
 		{
 			if (mHitTester == null)
 				mHitTester = new SeriesHitTester(Source);
@@ -671,7 +671,7 @@ public class GridView : IDisposable
 		}
 	}
 
-	public class Band : IDisposable, IValueMapping
+	public class Band : IDisposable, ICoordinateMapping
 	{
 		public readonly BandDefinition Definition;
 		public readonly GridView Owner;

@@ -3,8 +3,8 @@ using DravidorDevTools.Debugging;
 
 public class DetailRequestEventArgs : EventArgs
 {
-	public readonly ExpressionDetailTypes.DetailRequest Request;
-	public DetailRequestEventArgs(ExpressionDetailTypes.DetailRequest request)
+	public readonly DebugExpressionDetail Request;
+	public DetailRequestEventArgs(DebugExpressionDetail request)
 	{
 		Request = request;
 	}

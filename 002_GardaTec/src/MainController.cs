@@ -1601,7 +1601,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         public void OpenDetail(DetailWrapperBase detail)
         {
             StringDetailWrapper stringDetail = detail as StringDetailWrapper;
-            if (stringDetail != null && stringDetail.Owner == DetailOwner.None)
+            if (stringDetail != null && stringDetail.Owner == OutputMode.None)
             {
                 string text = ((IExpressionValueSource<string>)stringDetail.Detail)?.GetSnapshot()?.GetValue();
                 if (text != null)
@@ -1611,7 +1611,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
 
             MemoryDetailWrapper memoryDetail = detail as MemoryDetailWrapper;
-            if (memoryDetail != null && memoryDetail.Owner == DetailOwner.None)
+            if (memoryDetail != null && memoryDetail.Owner == OutputMode.None)
             {
                 // Only a detail with no owner and a resolvable address opens the memory view, with
                 // size 0.
@@ -1623,7 +1623,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
 
             PlottableDetailWrapper plottableDetail = detail as PlottableDetailWrapper;
-            if (plottableDetail != null && plottableDetail.Owner == DetailOwner.None)
+            if (plottableDetail != null && plottableDetail.Owner == OutputMode.None)
             {
                 string fullName = plottableDetail.Detail?.GetExpression()?.FullName;
                 if (fullName != null)

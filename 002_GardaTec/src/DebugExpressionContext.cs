@@ -1,0 +1,40 @@
+using System.Windows.Controls;
+using Dravidor.Core.BinaryFiles;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// What the debugger's expression views (tooltips, watch popups, their menus) share: the debug
+/// session, the value formatting settings and the expression preferences, and the context menu
+/// that the open popup shows.
+/// </summary>
+public class DebugExpressionContext
+{
+	public readonly DebuggerSession ism2;
+	public readonly PreferenceHolder<DebuggerExpressionSettings> ep62;
+	public readonly PreferenceStore<DebuggerExpressionPreferences> wey;
+	ContextMenu _PopupContextMenu;
+
+	public DebugExpressionContext(DebuggerSession session, PreferenceHolder<DebuggerExpressionSettings> expressionSettings, PreferenceStore<DebuggerExpressionPreferences> expressionPreferences)
+	{
+		ism2 = session;
+		ep62 = expressionSettings;
+		wey = expressionPreferences;
+	}
+
+	public DebuggerSession Api => ism2;
+
+	public PreferenceHolder<DebuggerExpressionPreferences> PreferenceItem => wey;
+
+	/// <summary>
+	/// The formatting of the normal or the extended form, as the preferences choose.
+	/// </summary>
+	public PortableValueFormattingOptions GetFormattingOptions() => ep62.Value.GetEffectiveFormattingOptions(wey.Value.UseExtendedFormat);
+
+	/// <summary>
+	/// Remembers the context menu that the expression views fill, so that a popup can tell whether
+	/// it is open.
+	/// </summary>
+	public void t6y2(ContextMenu menu) => _PopupContextMenu = menu;
+
+	public ContextMenu GetPopupContextMenu() => _PopupContextMenu;
+}
