@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
+using Dravidor.Core;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.Controls.Status;
 
 /// <summary>
 /// Runs code when a deferred result completes. Completion is raised on the UI thread, so the
@@ -83,8 +85,10 @@ public static class AsyncExtensions
 		public TOut Result => _Result;
 		public bool IsCompleted => _IsCompleted;
 		public StatusReport StatusMessage => _Status ?? _Source.StatusMessage;
+		public ProgressModel Progress => _Source.Progress;
 
 		public event EventHandler Completed;
+		public event EventHandler Finished;
 
 		internal void Complete(TOut result)
 		{
@@ -93,6 +97,7 @@ public static class AsyncExtensions
 			OnPropertyChanged(nameof(Result));
 			OnPropertyChanged(nameof(IsCompleted));
 			Completed?.Invoke(this, EventArgs.Empty);
+			Finished?.Invoke(this, EventArgs.Empty);
 		}
 
 		public void Cancel() => _Source.Cancel();

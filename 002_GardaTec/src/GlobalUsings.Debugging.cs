@@ -4,3 +4,5 @@ global using PollingTimer = StartableDispatcherTimer;
 global using AddressBarBase = LineNumberMarginBase;
 global using LayoutPassCompletedArgs = ILayoutPassResult;
 global using RenderedLine = ILineSegment;
+global using tww = WatchEvaluationOptions;
+global using dcm2 = ExpressionPath;

@@ -67,6 +67,15 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		bool IsTrailing() => false;
 		/// <summary>The nesting level that the timeline filters by, or null.</summary>
 		ITracepointAttribute GetNestingLevel() => null;
+		/// <summary>The trace the tracepoint's events are in, or null.</summary>
+		TraceModel.Tracepoint2 ep4() => null;
+		/// <summary>Makes sure the definition's data is loaded before its events are read.</summary>
+		void vr2()
+		{
+		}
+		/// <summary>The coded tracepoint in the source that defined this tracepoint, or null.</summary>
+		CodedTracepoint GetCodedTracepoint() => this as CodedTracepoint;
+		CodedTracepoint ToCodedTracepoint() => GetCodedTracepoint();
 	}
 
 	/// <summary>
@@ -232,14 +241,32 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// </summary>
 	public static class TraceModel
 	{
-		public static ITraceEvent GetEvent(RecordedTraceEvents trace, int index) => trace?.GetEvent(index);
+		public static ITraceEvent GetEvent(Tracepoint2 trace, int index) => trace?.GetEvent(index);
+		public static ITraceEvent loc2(Tracepoint2 trace, int index) => GetEvent(trace, index);
+
+		/// <summary>
+		/// The data of a trace: its events by serial number and the source documents they refer
+		/// to. A trace being recorded reads its documents from disk; a trace loaded from a file
+		/// may carry their contents.
+		/// </summary>
+		public abstract class Tracepoint2
+		{
+			/// <summary>The event with the serial number, or null.</summary>
+			public abstract ITraceEvent GetEvent(int index);
+			/// <summary>The number of events.</summary>
+			public abstract int s22();
+			/// <summary>The stored document with the zero-based number, or null.</summary>
+			public abstract wt92 gi(int index);
+			/// <summary>True while the trace is being recorded, so its documents are the files on disk.</summary>
+			public abstract bool v74();
+		}
 	}
 
 	/// <summary>
 	/// The recorded events of a debug session: tracepoint groups with their tracepoints, the events
 	/// they recorded, and the source documents the events refer to.
 	/// </summary>
-	public class RecordedTraceEvents : EmbeddedTraceSession, IDisposable
+	public class RecordedTraceEvents : TraceModel.Tracepoint2, EmbeddedTraceSession, IDisposable
 	{
 		readonly string _Path;
 		readonly ISourceDocumentProvider _SourceProvider;
@@ -266,7 +293,11 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				return _Events.Count;
 		}
 
-		public ITraceEvent GetEvent(int index)
+		public override int s22() => GetEventCount();
+		public override wt92 gi(int index) => GetDocument(index);
+		public override bool v74() => true;
+
+		public override ITraceEvent GetEvent(int index)
 		{
 			lock (_Events)
 				return index >= 0 && index < _Events.Count ? _Events[index] : null;
@@ -343,7 +374,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>
 		/// A group of tracepoints, shown as one entry in the tracepoint list.
 		/// </summary>
-		public class TracepointGroup
+		public class TracepointGroup : ITracepointDefinition
 		{
 			readonly RecordedTraceEvents _Owner;
 
@@ -360,6 +391,13 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			public string Title { get; }
 			public TracepointTypeIcon Icon { get; }
 			public ITracepointDefinition Definition { get; }
+
+			public bool IsTrailing() => Definition?.IsTrailing() ?? false;
+			public ITracepointAttribute GetNestingLevel() => Definition?.GetNestingLevel();
+			public TraceModel.Tracepoint2 ep4() => _Owner;
+			public void vr2() => Definition?.vr2();
+			public CodedTracepoint GetCodedTracepoint() => Definition?.GetCodedTracepoint();
+			public CodedTracepoint ToCodedTracepoint() => GetCodedTracepoint();
 
 			public StoredTracepoint CreateTracepoint(TracepointPosition position, string name, object schema, object options)
 			{
@@ -413,9 +451,26 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public TracepointPosition Position { get; }
 		public string Name { get; }
 		public object Schema { get; }
-		public ITracepointDefinition LogicalTracepoint => Group.Definition;
+		public ITracepointDefinition LogicalTracepoint => Group;
 
-		public int AppendEvents(TraceStream[] data, TraceEventInfo info) => _Trace.Append(this, data, info);
+		/// <summary>
+		/// Appends the events and returns the serial number of the first. A coded tracepoint that
+		/// defined this tracepoint counts the events in its runtime state.
+		/// </summary>
+		public int AppendEvents(TraceStream[] data, TraceEventInfo info)
+		{
+			int first = _Trace.Append(this, data, info);
+			var coded = Group.GetCodedTracepoint();
+			if (coded != null && data != null)
+			{
+				var state = coded.GetAttachedTracepoint();
+				if (state == null)
+					coded.Attach(state = new CodedTracepoint.RuntimeState());
+				for (int i = 0; i < data.Length; i++)
+					state.AddEvent(first + i);
+			}
+			return first;
+		}
 	}
 
 	/// <summary>
