@@ -1,14 +1,11 @@
 using System.Linq;
-using DravidorDevTools.Utils;
-using System.Windows;
-using DravidorDevTools.Documents;
-using System.IO;
 using System;
 using System.Collections.Generic;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Controls;
-using Dravidor.Core.Tools;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Terminal
 {
@@ -35,15 +32,19 @@ namespace GardaTec.Terminal
       /// <summary> The type of text this represents </summary>
       public readonly Type ChunkType;
 
-      public Chunk(FormattedText text, int x, int width, Type type)
+      /// <summary> The characters of this chunk </summary>
+      public readonly string Content;
+
+      public Chunk(FormattedText text, int x, int width, Type type, string content)
       {
         this.Text = text;
+        this.Content = content;
         this.X = x;
         this.Width = width;
         this.ChunkType = type;
       }
 
-      public override string ToString() => Text.Text;
+      public override string ToString() => Content;
 
       /// <summary>
       /// does the text cover this pixel position
@@ -64,39 +65,47 @@ namespace GardaTec.Terminal
     /// <summary> The current working directory for this terminal </summary>
     public string Directory
     {
-      get => DirectoryProperty.GetValue(this);
-      set => DirectoryProperty.SetValue(this, value);
+      get => GetValue(DirectoryProperty);
+      set => SetValue(DirectoryProperty, value);
     }
     /// <summary> The text shown after the directory </summary>
     public string Suffix
     {
-      get => SuffixProperty.GetValue(this);
-      set => SuffixProperty.SetValue(this, value);
+      get => GetValue(SuffixProperty);
+      set => SetValue(SuffixProperty, value);
     }
     /// <summary> The control whose size will constrain the width of this text widget, leaving
     ///           enough space for the other controls (such as the toolstrips, and the terminal iself) to be visible </summary>
-    public System.Windows.Controls.Control MaxWidthAnchor
+    public Control MaxWidthAnchor
     {
-      get => MaxWidthAnchorProperty.GetValue(this);
-      set => MaxWidthAnchorProperty.SetValue(this, value);
+      get => GetValue(MaxWidthAnchorProperty);
+      set => SetValue(MaxWidthAnchorProperty, value);
     }
     /// <summary> The fraction of the window size that this widget will consider to be 100% </summary>
     public double MaxWidthFraction { get; set; } = 0.5;
     /// <summary> The text color for this widget </summary>
-    public Brush Foreground
+    public IBrush Foreground
     {
-      get => ForegroundProperty.GetValue(this);
-      set => ForegroundProperty.SetValue(this, value);
+      get => GetValue(ForegroundProperty);
+      set => SetValue(ForegroundProperty, value);
     }
 
     /// <summary> dependency property for Directory </summary>
-    public static readonly DependencyPropertyHandle<string> DirectoryProperty = DependencyPropertyBuilder<string>.ufz<CurrentDirectoryLabel>("Directory", null, PropertyFlags.AffectsMeasure | PropertyFlags.AffectsRender);
+    public static readonly StyledProperty<string> DirectoryProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, string>("Directory");
     /// <summary> dependency property for Suffix </summary>
-    public static readonly DependencyPropertyHandle<string> SuffixProperty = DependencyPropertyBuilder<string>.ufz<CurrentDirectoryLabel>("Suffix", null, PropertyFlags.AffectsMeasure | PropertyFlags.AffectsRender);
+    public static readonly StyledProperty<string> SuffixProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, string>("Suffix");
     /// <summary> dependency property for MaxWidthAnchor </summary>
-    public static readonly DependencyPropertyHandle<Control> MaxWidthAnchorProperty = DependencyPropertyBuilder<Control>.ufz<CurrentDirectoryLabel>("MaxWidthAnchor", null, PropertyFlags.AffectsMeasure);
+    public static readonly StyledProperty<Control> MaxWidthAnchorProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, Control>("MaxWidthAnchor");
     /// <summary> dependency property for Foreground </summary>
-    public static readonly DependencyPropertyHandle<Brush> ForegroundProperty = DependencyPropertyBuilder<Brush>.ufz<CurrentDirectoryLabel>("Foreground", null, PropertyFlags.None);
+    public static readonly StyledProperty<IBrush> ForegroundProperty = AvaloniaProperty.Register<CurrentDirectoryLabel, IBrush>("Foreground");
+
+    static CurrentDirectoryLabel()
+    {
+      // Directory and Suffix change the text (its size and its drawing); the anchor changes the
+      // width the text may take.
+      AffectsMeasure<CurrentDirectoryLabel>(DirectoryProperty, SuffixProperty, MaxWidthAnchorProperty, FontFamilyProperty, FontSizeProperty, FontStyleProperty, FontWeightProperty, FontStretchProperty);
+      AffectsRender<CurrentDirectoryLabel>(DirectoryProperty, SuffixProperty, ForegroundProperty);
+    }
     /// <summary> Event for when a hyperlink is activated </summary>
     public event TypedEventHandler<CurrentDirectoryLabel, ChunkClickedEventArgs> ChunkClicked;
 
@@ -128,7 +137,7 @@ namespace GardaTec.Terminal
 
         FormattedText FT = new FormattedText(ActualDirectory.Substring(i, j - i),
                                              System.Globalization.CultureInfo.CurrentCulture,
-                                             System.Windows.FlowDirection.LeftToRight,
+                                             FlowDirection.LeftToRight,
                                              tf,
                                              FontSize,
                                              Foreground);
@@ -139,7 +148,7 @@ namespace GardaTec.Terminal
         if (!isSeparator)
           target = ActualDirectory.Substring(0, j);
 
-        _Chunks.Add(new Chunk(FT, x, w, t) { Target = target });
+        _Chunks.Add(new Chunk(FT, x, w, t, ActualDirectory.Substring(i, j - i)) { Target = target });
         x += w;
         i = j;
         h = Math.Max(h, FT.Height);
@@ -149,7 +158,7 @@ namespace GardaTec.Terminal
       {
         FormattedText FT = new FormattedText(Suffix,
                                  System.Globalization.CultureInfo.CurrentCulture,
-                                 System.Windows.FlowDirection.LeftToRight,
+                                 FlowDirection.LeftToRight,
                                  tf, FontSize, Foreground);
 
         int w = (int)Math.Ceiling(FT.Width);
@@ -157,7 +166,7 @@ namespace GardaTec.Terminal
         if (Suffix.EndsWith(" "))
           w += (int)FontSize / 2;
 
-        _Chunks.Add(new Chunk(FT, x, w, Chunk.Type.Suffix));
+        _Chunks.Add(new Chunk(FT, x, w, Chunk.Type.Suffix, Suffix));
         x += w;
         h = Math.Max(h, FT.Height);
       }
@@ -171,7 +180,7 @@ namespace GardaTec.Terminal
         }
 
       // A missing anchor, or one with zero width, disables truncation.
-      double maxWidth = (MaxWidthAnchor?.ActualWidth ?? 0) * MaxWidthFraction;
+      double maxWidth = (MaxWidthAnchor?.Bounds.Width ?? 0) * MaxWidthFraction;
       if (maxWidth > 0 && x > maxWidth)
         TruncateChunks(maxWidth, ref x);
       return new Size(x, h);
@@ -223,7 +232,7 @@ namespace GardaTec.Terminal
       }
 
 
-      var chx = new Chunk(tx, 0, xw, Chunk.Type.Primary);
+      var chx = new Chunk(tx, 0, xw, Chunk.Type.Primary, "...");
       // Chunks i through j-1 become a single "..." chunk, so every X position is recomputed
       // afterwards.
       _Chunks.RemoveRange(i, j - i);
@@ -329,7 +338,7 @@ namespace GardaTec.Terminal
     /// <summary>
     /// if the max-width anchor changes, the size of the text may need to be recalculated
     /// </summary>
-    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs e)
     {
       base.OnPropertyChanged(e);
       if (e.Property == MaxWidthAnchorProperty)
@@ -368,7 +377,7 @@ namespace GardaTec.Terminal
         {
           _MatchingChunk = chunk;
           InvalidateVisual();
-          Cursor = _MatchingChunk != null ? Cursors.Hand : null;
+          Cursor = _MatchingChunk != null ? new Cursor(StandardCursorType.Hand) : null;
         }
       }
     }
@@ -383,11 +392,14 @@ namespace GardaTec.Terminal
       {
         _MatchingChunk = null;
         InvalidateVisual();
-        Cursor = _MatchingChunk != null ? Cursors.Hand : null;
+        Cursor = _MatchingChunk != null ? new Cursor(StandardCursorType.Hand) : null;
       }
     }
   }
 }
+
+/// <summary>A handler whose sender is typed.</summary>
+public delegate void TypedEventHandler<in TSender, in TArgs>(TSender sender, TArgs e);
 
 public class ChunkClickedEventArgs : EventArgs
 {
