@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 /// <summary>
 /// Where a frame keeps its data on the target's stack.
 /// </summary>
@@ -51,4 +52,6 @@ public interface IFrameVariables
 /// </summary>
 public interface IFrameDetails
 {
+	/// <summary>The register groups of the frame.</summary>
+	IEnumerable<RegisterGroupData> RegisterSets { get; }
 }

@@ -422,7 +422,7 @@ namespace GardaTec.Debugging.ToolWindows
 
                     public ChildrenCollection Children => null;
 
-                    public event EventHandler<DebugExpressionChangedEventArgs> Changed;
+                    public event EventHandler<NodeChangedEventArgs> Changed;
 
                     public ExpressionAdapter(RegisterEntryData value, bool isRecentlyChanged, DebuggerSession debugger, ErrorReporter2 dataModel)
                     {
@@ -459,12 +459,12 @@ namespace GardaTec.Debugging.ToolWindows
                     {
                         _Handle = handle;
                         _Value = CreateValue(formattedString, _Handle != null);
-                        Changed?.Invoke(this, new DebugExpressionChangedEventArgs(DebugExpressionChangedKind.ValueOnly, null));
+                        Changed?.Invoke(this, new NodeChangedEventArgs(NodeChangedEventArgs.ChangeKind.Value, null));
                     }
 
                     public string FullName => _Handle?.GetName();
 
-                    public IDeferredResult<T1> BeginLoadingDetail<T1>(DetailLoader<T1> func)
+                    public IDeferredResult<T1> BeginLoadingDetail<T1>(DataLoader<T1> func)
                     {
                         return null;
                     }
