@@ -75,6 +75,36 @@ public class KeyRoutingEditorPresenter : Dravidor.GUI.Portable.AdvancedEditor.Ad
 
 	public event EventHandler<KeyRoutingInfo> PreviewPortableKeyboardEvent;
 
+	/// <summary>
+	/// Whether the editor takes the keyboard focus by itself: when it is shown (attached or made
+	/// visible) it focuses its text area, so typing goes to it without a click (a terminal).
+	/// </summary>
+	public static readonly Avalonia.StyledProperty<bool> IsAutoFocusReceiverProperty =
+		Avalonia.AvaloniaProperty.Register<KeyRoutingEditorPresenter, bool>(nameof(IsAutoFocusReceiver));
+
+	public bool IsAutoFocusReceiver
+	{
+		get => GetValue(IsAutoFocusReceiverProperty);
+		set => SetValue(IsAutoFocusReceiverProperty, value);
+	}
+
+	/// <summary>The modifier keys of the last key event the editor saw.</summary>
+	public PortableKeyModifiers LastKnownKeyModifiers => GetPortableKeyModifiers();
+
+	protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+	{
+		base.OnAttachedToVisualTree(e);
+		if (IsAutoFocusReceiver && IsEffectivelyVisible)
+			Avalonia.Threading.Dispatcher.UIThread.Post(FocusOnTextArea);
+	}
+
+	protected override void OnPropertyChanged(Avalonia.AvaloniaPropertyChangedEventArgs change)
+	{
+		base.OnPropertyChanged(change);
+		if ((change.Property == IsVisibleProperty || change.Property == IsAutoFocusReceiverProperty) && IsAutoFocusReceiver && IsVisible && VisualRoot != null)
+			Avalonia.Threading.Dispatcher.UIThread.Post(FocusOnTextArea);
+	}
+
 	/// <summary>Offers the event to the handlers; true when one of them handled it.</summary>
 	protected bool RaisePreviewPortableKeyboardEvent(KeyRoutingInfo e)
 	{

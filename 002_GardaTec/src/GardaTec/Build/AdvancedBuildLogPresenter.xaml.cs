@@ -5,6 +5,7 @@ using System.Threading;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using GardaTec.Build;
+using GardaTec.Terminal;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -529,9 +530,9 @@ namespace GardaTec.Build
                         // The previous element is reused when its segments are equal and it
                         // accepts the new area, which avoids building a new layer for an unchanged
                         // line.
-                        if (prev is LayerHighlights.HighlightLayer prevHighlight && prevHighlight._HighlightAreas.SequenceEqual(subLines))
+                        if (prev is LayerHighlights.HighlightLayer prevHighlight && prevHighlight.Lines.SequenceEqual(subLines))
                         {
-                            if (prevHighlight.AcceptsArea(area))
+                            if (prevHighlight.RenderedArea(area))
                                 return prev;
                         }
                         return new LayerHighlights.HighlightLayer(context.BelowSelectionHighlightLayer, area, subLines, false, null);
@@ -599,9 +600,9 @@ namespace GardaTec.Build
                     if (subLines.Count > 0)
                     {
                         var area = context.InlineAreaRelativeToLine;
-                        if(prev is LayerHighlights.HighlightLayer prevHighlight && prevHighlight._HighlightAreas.SequenceEqual(subLines))
+                        if(prev is LayerHighlights.HighlightLayer prevHighlight && prevHighlight.Lines.SequenceEqual(subLines))
                         {
-                            if (prevHighlight.AcceptsArea(area))
+                            if (prevHighlight.RenderedArea(area))
                                 return prev;
                         }
                         return new LayerHighlights.HighlightLayer(context.BelowSelectionHighlightLayer, area, subLines, false, null);

@@ -3,7 +3,6 @@ using System;
 using Avalonia;
 using Avalonia.Media;
 using DravidorDevTools.Terminal.LowLevel;
-using static Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorAdapter;
 
 namespace GardaTec.Terminal
 {
@@ -35,9 +34,9 @@ namespace GardaTec.Terminal
 
             protected override string GetLineText(EditorLineContext x)
             {
-                if (x.Line is IDebugLine debugLine)
+                if (x.Line is { } line)
                 {
-                    var attributes = _Terminal._Adapter.GetAttributesForDocumentLine(debugLine.GetDocumentLine());
+                    var attributes = _Terminal._Adapter.GetAttributesForDocumentLine(line.Index);
                     // A default timestamp means the line has no arrival time, so its label stays
                     // blank.
                     if (attributes.Timestamp == default)
@@ -52,7 +51,8 @@ namespace GardaTec.Terminal
                 base.OnRender(dc);
                 // The divider sits inside the ExtraPadding strip added in MeasureOverride, on the
                 // bar's right edge.
-                dc.DrawLineSnapped(new Pen(Foreground, 1), ActualWidth - ExtraPadding - 0.5, 0, ActualHeight);
+                double x = Bounds.Width - ExtraPadding - 0.5;
+                dc.DrawLine(new Pen(_Terminal.Foreground, 1), new Point(x, 0), new Point(x, Bounds.Height));
             }
         }
 
@@ -134,10 +134,10 @@ namespace GardaTec.Terminal
             // color is used instead.
             if (selected.Alpha == 0)
                 selected = DeviceTerminalSettings.DefaultSelectionHighlightColor;
-            _ThemeOverrides.TertiaryCaretColor = selected.ToBrush();
+            PortableTheme.TextHighlight = selected.ToBrush();
             ResetBrushCache();
             UpdateColorsFromConnectionState();
-            InvalidateAfterColorsChanged();
+            InvalidateEverything();
         }
 
         class DeviceTerminalBrushCache : qtg<DeviceTerminalColor>
@@ -153,7 +153,7 @@ namespace GardaTec.Terminal
                 _Inactive = config.Inactive.ToBrush();
             }
             
-            public Brush GetBrush(DeviceTerminalColor name)
+            public IBrush GetBrush(DeviceTerminalColor name)
             {
                 switch (name)
                 {

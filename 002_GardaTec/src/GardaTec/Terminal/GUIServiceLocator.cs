@@ -112,10 +112,30 @@ namespace GardaTec.Terminal
 			}
 		}
 
-		/// <summary>The brushes of an enum's values; null for an enum the theme has no colours for.</summary>
+		/// <summary>
+		/// The brushes of an enum's values: the program's theme when it has a palette for the enum,
+		/// else the built-in terminal colours; null for an enum neither has colours for.
+		/// </summary>
 		public qtg<T> cg4<T>() where T : struct, Enum
 		{
+			var provider = _Host?.Themes?.GetBrushProvider<T>(0);
+			if (provider != null)
+				return new EnumBrushes<T>(v => provider.GetBrush((T)v));
 			return Tables.TryGetValue(typeof(T), out var table) ? new EnumBrushes<T>(table) : null;
 		}
+
+		/// <summary>The palette of an enum of the given kind of highlights (see cg4).</summary>
+		public qtg<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => cg4<T>();
 	}
+}
+
+/// <summary>Which group of highlight colours a palette is taken from.</summary>
+[Flags]
+public enum HighlightKindFlags
+{
+	None = 0,
+	/// <summary>The colours of highlighted text (search results, references, review changes).</summary>
+	TextHighlights = 1,
+	/// <summary>The colours of the marks in the scroll bars.</summary>
+	ScrollBarMarks = 2,
 }

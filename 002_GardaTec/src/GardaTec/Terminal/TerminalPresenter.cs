@@ -15,6 +15,9 @@ using Dravidor.ObjectSystem.Keyboard;
 using DravidorDevTools.Terminal;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Dravidor.GUI.Portable.Abstractions;
+using MouseButtonEventArgs = Dravidor.GUI.Portable.Abstractions.MouseButtonEventArgs;
 using Dravidor.Core;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
@@ -63,7 +66,7 @@ namespace GardaTec.Terminal
             PreviewTerminalMouseEvent += TerminalPresenter_PreviewTerminalMouseEvent;
             EnableTerminalScrollingLimits = true;
             _GUIServiceLocator = new GUIServiceLocator(this);
-            KeyboardHelper.fjr1(this, TerminalPresenter_PreviewKeyDown);
+            AddHandler(KeyDownEvent, TerminalPresenter_PreviewKeyDown, RoutingStrategies.Tunnel);
             _Adapter = new PresenterAdapter(this);
         }
 
@@ -71,7 +74,7 @@ namespace GardaTec.Terminal
         {
             if (InterceptKeyShortcuts)
             {
-                var evt = KeyEventConverter.w1s2(e);
+                var evt = KeyRoutingInfo.KeyInfo.FromEvent(e);
                 if (IsSystemKeyShortcut(evt))
                     return;
 
@@ -112,10 +115,29 @@ namespace GardaTec.Terminal
             return false;
         }
 
-        protected override void OnTextAreaResized(Size a2)
+        protected override void OnSizeChanged(SizeChangedEventArgs e)
         {
-            base.OnTextAreaResized(a2);
+            base.OnSizeChanged(e);
             _Adapter.SendTerminalSize();
+        }
+
+        /// <summary>
+        /// Mouse events of the terminal area, offered before the editor handles them: the wheel
+        /// (m652.rwo) may be turned into Up/Down keys, and the controller sees every event for
+        /// programs that track the mouse.
+        /// </summary>
+        public event EventHandler<m652> PreviewTerminalMouseEvent;
+
+        protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+        {
+            var args = new m652.rwo((int)Math.Round(e.Delta.Y * 120));
+            PreviewTerminalMouseEvent?.Invoke(this, args);
+            if (args.Handled)
+            {
+                e.Handled = true;
+                return;
+            }
+            base.OnPointerWheelChanged(e);
         }
 
         private void TerminalPresenter_PreviewTerminalMouseEvent(object sender, m652 e)
@@ -146,23 +168,31 @@ namespace GardaTec.Terminal
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {
             base.OnMouseDown(e);
-            if (GeometryHelper.vco1(e) == MouseButtonKind.Middle)
+            if (e.GetPointerUpdateKind() == PointerUpdateKind.MiddleButtonPressed)
             {
-                try
-                {
-                    // Middle-click pastes the clipboard as UTF-8 input. Clipboard failures are
-                    // swallowed so that a busy clipboard cannot break the click.
-                    string text = CreateClipboardAccessor().xc1();
-                    if (!string.IsNullOrEmpty(text))
-                        _Adapter.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(text), InputSource.Normal);
-                }
-                catch
-                {
-                }
+                PasteClipboardAsInput();
             }
-            else if (GeometryHelper.vco1(e) == MouseButtonKind.Right)
+            else if (e.GetPointerUpdateKind() == PointerUpdateKind.RightButtonPressed)
             {
                 _LastKnownRightMouseDownPos = e.GetPosition(this);
+            }
+        }
+
+        /// <summary>
+        /// Middle-click pastes the clipboard as UTF-8 input. Clipboard failures are swallowed so
+        /// that a busy clipboard cannot break the click.
+        /// </summary>
+        private async void PasteClipboardAsInput()
+        {
+            try
+            {
+                var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+                string text = clipboard == null ? null : await clipboard.GetTextAsync();
+                if (!string.IsNullOrEmpty(text))
+                    _Adapter.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(text), InputSource.Normal);
+            }
+            catch
+            {
             }
         }
 
@@ -226,7 +256,7 @@ namespace GardaTec.Terminal
 
         private int ColumnToPixel(int j)
         {
-            return (int)(j * GlyphFactory.vgj2());
+            return (int)(j * GlyphFactory.MonospaceWidth);
         }
 
         qtg<SpecialTerminalColor> _SpecialBrushes;
@@ -294,7 +324,7 @@ namespace GardaTec.Terminal
         protected override void OnMouseUp(MouseButtonEventArgs e)
         {
             base.OnMouseUp(e);
-            if (GeometryHelper.vco1(e) == MouseButtonKind.Left && (!IsAutoFocusReceiver))
+            if (e.GetPointerUpdateKind() == PointerUpdateKind.LeftButtonReleased && (!IsAutoFocusReceiver))
                 RedirectFocus?.Invoke(this, EventArgs.Empty);
         }
 
@@ -308,6 +338,61 @@ namespace GardaTec.Terminal
         {
             _HighlightedRange = range;
             _Adapter.GoToLine(range.uqr);
+        }
+
+        Avalonia.Controls.Primitives.Popup _OverlayPopup;
+        IPresentableControl _OverlayContent;
+
+        /// <summary>
+        /// Shows content (the search box) over the top right corner of the terminal until it asks
+        /// to close or other content replaces it.
+        /// </summary>
+        public void ShowContentAsOverlay(uq31 placement, IPresentableControl content)
+        {
+            CloseOverlay();
+            if (content?.PresentableControl is not Control control)
+                return;
+            _OverlayContent = content;
+            content.RequestingClose += OverlayContent_RequestingClose;
+            _OverlayPopup = new Avalonia.Controls.Primitives.Popup
+            {
+                Child = control,
+                PlacementTarget = this,
+                Placement = PlacementMode.AnchorAndGravity,
+                PlacementAnchor = Avalonia.Controls.Primitives.PopupPositioning.PopupAnchor.TopRight,
+                PlacementGravity = Avalonia.Controls.Primitives.PopupPositioning.PopupGravity.BottomLeft,
+                IsLightDismissEnabled = false,
+            };
+            VisualChildren.Add(_OverlayPopup);
+            ((ISetLogicalParent)_OverlayPopup).SetParent(this);
+            _OverlayPopup.IsOpen = true;
+            content.OnIsDisplayedChanged(true);
+        }
+
+        void OverlayContent_RequestingClose(IPresentableControl sender, EventArgs e)
+        {
+            if (sender == _OverlayContent)
+                CloseOverlay();
+        }
+
+        void CloseOverlay()
+        {
+            var content = _OverlayContent;
+            var popup = _OverlayPopup;
+            _OverlayContent = null;
+            _OverlayPopup = null;
+            if (popup != null)
+            {
+                popup.IsOpen = false;
+                popup.Child = null;
+                VisualChildren.Remove(popup);
+                ((ISetLogicalParent)popup).SetParent(null);
+            }
+            if (content != null)
+            {
+                content.RequestingClose -= OverlayContent_RequestingClose;
+                content.OnIsDisplayedChanged(false);
+            }
         }
 
         public enum TextCopyScope
@@ -330,13 +415,11 @@ namespace GardaTec.Terminal
                 {
                     // Any other copy scope, and a Selection copy with no valid selection, copy the
                     // line under the last right-click position.
-                    var pos = PixelCoordinatesToVisualPosition(_LastKnownRightMouseDownPos);
-                    var line = ((oaj)Document.hn4()).ij5(pos).Line;
+                    var line = FirstVisibleLine + (int)(_LastKnownRightMouseDownPos.Y / Math.Max(1, GlyphFactory.LineHeight));
                     text = dc.nd6().zn5(line).cuo;
                 }
 
-                var accessor = new ClipboardService(this);
-                accessor.hq6(text);
+                TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
             }
         }
 
@@ -389,14 +472,14 @@ namespace GardaTec.Terminal
                     _Ctx = ctx;
                 }
 
-                public LayoutPassKind Pass => LayoutPassKind.Content;
+                public LayoutPassKind Pass => LayoutPassKind.Arrange;
 
-                public ILayoutElement CreateLineRelatedElement(EditorLineContext pos, ILayoutElement existing)
+                public ILayoutPresenter CreateLineRelatedElement(EditorLineContext pos, ILayoutPresenter existing)
                 {
-                    if (!(pos.Line is IDebugLine l))
+                    if (pos.Line is not { } l)
                         return null;
 
-                    var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.a84());
+                    var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.Index);
                     // Exit-note lines make only the summary a link, spanning from tr62 for v832
                     // characters. When there is no summary (v832 is 0), the code falls through to
                     // the per-cell URL scan.
@@ -436,14 +519,11 @@ namespace GardaTec.Terminal
                         new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].auh1.pqb1 },null);
                 }
 
-                private ILayoutElement ProvideLinkPresenter(EditorLineContext pos, ILayoutElement existing,
+                private ILayoutPresenter ProvideLinkPresenter(EditorLineContext pos, ILayoutPresenter existing,
                     LinkSegment linkSegment,object rawValueForColorMapping)
                 {
-                    var startPos = pos.Line.gx1(linkSegment.Start, TextLocationFlags.ForVisual);
-                    var px1 = (int)pos.StructuredPositionToPixels(startPos.gmh2, startPos.k9r1).c4k2;
-
-                    var endPos = pos.Line.gx1(linkSegment.Limit, TextLocationFlags.ForVisual);
-                    var px2 = (int)pos.StructuredPositionToPixels(endPos.gmh2, endPos.k9r1).c4k2;
+                    var px1 = (int)pos.StructuredPositionToPixels(null, linkSegment.Start).Offset;
+                    var px2 = (int)pos.StructuredPositionToPixels(null, linkSegment.Limit).Offset;
 
                     var baseRect = pos.InlineAreaRelativeToLine;
                     Rect linkRect = new Rect(px1, baseRect.Top, px2 - px1, baseRect.Height);
@@ -457,7 +537,7 @@ namespace GardaTec.Terminal
                     }
 
                     var newLink = _Presenter.TokenColors.GetTokenColor(rawValueForColorMapping);
-                    Brush linkBrush = null;
+                    IBrush linkBrush = null;
                     if (newLink.HasValue)
                         linkBrush = new SolidColorBrush(newLink.Value);
                     else 
@@ -469,7 +549,7 @@ namespace GardaTec.Terminal
                         linkSegment.Link?.Invoke();
                     });
 
-                    return new pgr2<tb23>(pos.InteractiveControlsLayer, link, LayoutKind.ZoomToWindow);
+                    return new pgr2<tb23>(pos.InteractiveControlsLayer, link, LayoutKind.Overlay);
                 }
 
                 public void Dispose()
@@ -499,7 +579,7 @@ namespace GardaTec.Terminal
                 byte idx = a2.k6m1 ? a2.i9j2 : a2.cle2;
                 // idx - 1u is unsigned arithmetic, so idx 0 wraps to a huge value, misses TryGet,
                 // and uses the default brush. For example, idx 3 maps to _NormalBrushes[2].
-                return _NormalBrushes.TryGet(idx - 1u) ?? GetDefaultBrush(a2.k6m1);
+                return (idx > 0 ? _NormalBrushes.TryGet(idx - 1) : null) ?? GetDefaultBrush(a2.k6m1);
             }
 
             private Brush GetDefaultBrush(bool foreground)
@@ -529,23 +609,23 @@ namespace GardaTec.Terminal
                     _Ctx = ctx;
                 }
 
-                public LayoutPassKind Pass => LayoutPassKind.Content;
+                public LayoutPassKind Pass => LayoutPassKind.Arrange;
 
-                public ILayoutElement CreateLineRelatedElement(EditorLineContext pos, ILayoutElement existing)
+                public ILayoutPresenter CreateLineRelatedElement(EditorLineContext pos, ILayoutPresenter existing)
                 {
-                    if (!(pos.Line is IDebugLine l))
+                    if (pos.Line is not { } l)
                         return null;
                     List<LayerHighlights.HighlightLayer.HighlightSegment> blocks = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
                     // The highlighted-range tint takes precedence over search matches, and search
                     // matches take precedence over the per-cell backgrounds. Only one of the three
                     // is ever drawn for a line.
-                    if (_Presenter._HighlightedRange?.tgw2(l.a84()) == true && _Presenter._GUIServiceLocator.lxc() != null)
+                    if (_Presenter._HighlightedRange?.tgw2(l.Index) == true && _Presenter._GUIServiceLocator.lxc() != null)
                     {
                         var special = _Presenter.ProvideSpecialBrushes();
                         blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(0,
                             (int)pos.EntireAreaRelativeToLine.Width, special?.GetBrush(SpecialTerminalColor.HighlightedMessage)));
                     }
-                    else if (_Presenter._SearchState is var search && search?.TryGetMatchesForLine(l.a84(), out var matches) == true)
+                    else if (_Presenter._SearchState is var search && search?.TryGetMatchesForLine(l.Index, out var matches) == true)
                     {
                         foreach (var match in matches.EnsureNotNull())
                         {
@@ -558,7 +638,7 @@ namespace GardaTec.Terminal
                     }
                     else
                     {
-                        var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.a84());
+                        var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.Index);
                         if (attr.ago == null)
                             return null;
                         msc2.zuw2 prevAttributes = new msc2.zuw2();
@@ -602,7 +682,7 @@ namespace GardaTec.Terminal
                         // The existing layer is reused only when both the blocks and the rectangle
                         // are unchanged. This avoids rebuilding visuals on every layout pass.
                         if (existing is LayerHighlights.HighlightLayer cached &&
-                            cached.j8x1.SequenceEqual(blocks) && cached.t6p(rc))
+                            cached.Lines.SequenceEqual(blocks) && cached.RenderedArea(rc))
                         {
                             return existing;
                         }
@@ -619,7 +699,7 @@ namespace GardaTec.Terminal
             }
         }
 
-        class ForegroundColorMapper : ITokenColors
+        class ForegroundColorMapper : ITokenColorProvider
         {
             private TerminalColors _Palette;
             private readonly TerminalPresenter _Presenter;
@@ -829,7 +909,7 @@ namespace GardaTec.Terminal
                 {
                     ColorStorage = colors;
                     _InnerDocument = new TextBuffer(null);
-                    OuterDocument = new EditorDocument5(null, _InnerDocument, false, null, null);
+                    OuterDocument = new EditorDocument5(null, _InnerDocument, false, null, default);
                     OuterDocument.bh1(new DocumentBackend(colors));
                     OuterDocument.nt13(true);
                     _Adapter = adapter;
@@ -866,7 +946,7 @@ namespace GardaTec.Terminal
                             ctx.g34(0,
                                 _Augmentations, new IRegionTextProvider[]
                                 {
-                                    new xe92(glyph, mo41.None, wr.lm62) { brq = 2 }
+                                    new GlyphMarker(glyph, MarkerAlignment.None, wr.lm62) { Order = 2 }
                                 });
                             if (wr.pgk2?.QuickActions is var qa && qa != null)
                             {
@@ -984,11 +1064,11 @@ namespace GardaTec.Terminal
                 return a3 == 0 ? 0 : (int)(a2 / a3);
             }
 
-            public int VisibleLines => SafeDivide(_Presenter.TextAreaSize.Height, _Presenter.GlyphFactory.q341);
+            public int VisibleLines => SafeDivide(_Presenter.TextAreaSize.Height, _Presenter.GlyphFactory.LineHeight);
 
-            public int VisibleColumns => SafeDivide(_Presenter.TextAreaSize.Width, _Presenter.GlyphFactory.vgj2());
+            public int VisibleColumns => SafeDivide(_Presenter.TextAreaSize.Width, _Presenter.GlyphFactory.MonospaceWidth);
 
-            public int LineOffset { get => (int)_Presenter.ScrollOffset.Y; set => _Presenter.ScrollOffset = new Vector(0, value); }
+            public int LineOffset { get => _Presenter.FirstVisibleLine; set => _Presenter.ScrollToLine(value); }
 
             public bool HScrollVisible { set => _Presenter.HideHorizontalScrollBar = !value; }
 
@@ -1248,7 +1328,7 @@ namespace GardaTec.Terminal
                 return _Document.GetLine(a2);
             }
 
-            public y5c<T1> MakeAdapterForLogicalNumberBasedOverlay<T1>(ITagCollection<T1> r) where T1 : struct, Enum
+            public ITagCollection<T1> MakeAdapterForLogicalNumberBasedOverlay<T1>(ITagCollection<T1> r) where T1 : struct, Enum
             {
                 return _Document.OuterDocument.f4d1(r);
             }
@@ -1263,6 +1343,7 @@ namespace GardaTec.Terminal
         partial class SearchState : IDisposable, ITagCollection<SpecialTerminalColor>, vcd<SpecialTerminalColor>
         {
             private TerminalPresenter _Presenter;
+            private readonly TerminalSearchResultsOverlay.ModelImpl _Overlay;
 
             public readonly SearchRequest Request;
             private int[] _MatchedLinesInOrder;
@@ -1286,17 +1367,17 @@ namespace GardaTec.Terminal
                 _MatchedLineSet = _MatchedLinesInOrder.ToHashSet();
             }
 
-            private void _Overlay_HandleCommand(object a2, SearchCommandArgs args)
+            private void _Overlay_HandleCommand(object a2, TerminalCommandEventArgs args)
             {
-                switch (args.vzl1)
+                switch (args.Operation)
                 {
-                    case SearchCommandArgs.CommandKind.j942:
+                    case TerminalCommandEventArgs.TerminalOperation.MoveToPreviousSearchResult:
                         _Presenter.DoSearch(true);
                         break;
-                    case SearchCommandArgs.CommandKind.agv1:
+                    case TerminalCommandEventArgs.TerminalOperation.MoveToNextSearchResult:
                         _Presenter.DoSearch(false);
                         break;
-                    case SearchCommandArgs.CommandKind.xnv:
+                    case TerminalCommandEventArgs.TerminalOperation.RemoveSearchBox:
                         _Presenter.Backend.SearchString = null;
                         _Presenter.DoSearch(false);
                         break;
@@ -1370,11 +1451,11 @@ namespace GardaTec.Terminal
                 _Overlay.NavigationText = $"{_MatchedLineSet.Count} matches";
             }
 
-            public IEnumerable<o4u<SpecialTerminalColor>> GetHighlightBlocks()
+            public IEnumerable<HighlightBlock<SpecialTerminalColor>> GetHighlightBlocks()
             {
                 if (_MatchedLinesInOrder == null)
                     _MatchedLinesInOrder = _MatchedLineSet.OrderBy(a2 => a2).ToArray();
-                return _MatchedLinesInOrder.Select(a2 => new o4u<SpecialTerminalColor>(SpecialTerminalColor.SearchMatch, a2, 1));
+                return _MatchedLinesInOrder.Select(a2 => new HighlightBlock<SpecialTerminalColor>(SpecialTerminalColor.SearchMatch, a2, 1));
             }
         }
 

@@ -10,11 +10,16 @@ public partial class TerminalSearchResultsOverlay : UserControl
 	{
 		public object PresentableControl => _Control;
 
-		public event TypedEventHandler<IPresentableControl> RequestingClose;
+		public event ChangeEventHandler<IPresentableControl> RequestingClose;
 		private readonly TerminalSearchResultsOverlay _Control;
+
+		/// <summary>True while the search box is shown over the terminal.</summary>
+		public bool IsDisplayed { get; private set; }
 
 		public void OnIsDisplayedChanged(bool shown)
 		{
+			IsDisplayed = shown;
+			OnPropertyChanged(nameof(IsDisplayed));
 		}
 
 		public ModelImpl()
@@ -68,7 +73,7 @@ public partial class TerminalSearchResultsOverlay : UserControl
 		}
 		catch (Exception ex)
 		{
-			this.ReportException(ex);
+			AppHost.ReportException(this, ex);
 		}
 	}
 
@@ -80,7 +85,7 @@ public partial class TerminalSearchResultsOverlay : UserControl
 		}
 		catch (Exception ex)
 		{
-			this.ReportException(ex);
+			AppHost.ReportException(this, ex);
 		}
 	}
 
@@ -94,7 +99,7 @@ public partial class TerminalSearchResultsOverlay : UserControl
 		}
 		catch (Exception ex)
 		{
-			this.ReportException(ex);
+			AppHost.ReportException(this, ex);
 		}
 	}
 }
