@@ -28,6 +28,15 @@ public class DiffStatusMargin : PortableSimpleControlWithChildren, IEditorLineIt
 	private PresenterVisualHost m_Layer = new PresenterVisualHost();
 	public bool DiffEnabled { get; set; }
 
+	/// <summary>While a change review runs, the margin shows its diff markers instead of the line status.</summary>
+	public void SetReviewActive(bool active)
+	{
+		if (DiffEnabled == active)
+			return;
+		DiffEnabled = active;
+		m_Editor.InvalidateEditorLayout();
+	}
+
 	public DiffStatusMargin(AdvancedEditorPresenter editor, IBrushProvider<TextLineStatusKind> brushStorage)
 	{
 		this.m_Editor = editor;

@@ -18,6 +18,14 @@ public enum DispatcherPriorityValue
     Normal,
     UserInterface,
     Synchronous,
+    /// <summary>When nothing else waits.</summary>
+    Idle,
+    /// <summary>After the controls that are loading have been laid out.</summary>
+    Loaded,
+    /// <summary>After the next layout pass.</summary>
+    AfterLayoutPass,
+    /// <summary>Always queued, even from the UI thread, where the action would otherwise run at once.</summary>
+    DoNotInline,
 }
 
 public delegate T GuiAction<T>();

@@ -166,6 +166,14 @@ public class MenuEntry2 : INotifyPropertyChanged
         this.StateChanged?.Invoke();
     }
 
+    /// <summary>Raised when the page asks the wizard to go on to the next page.</summary>
+    public event PageEventHandler NavigationRequested;
+
+    protected void RaiseNavigationRequested()
+    {
+        this.NavigationRequested?.Invoke(this);
+    }
+
     public event Action Reset;
 
     public virtual void ResetPage()

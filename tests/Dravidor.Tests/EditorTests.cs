@@ -56,6 +56,33 @@ namespace Dravidor.Tests
             public Control CreateControl(ControlQuery query) => null;
         }
 
+        class StatusBrushes : IBrushProvider<TextLineStatusKind>
+        {
+            public IBrush GetBrush(TextLineStatusKind key) => Brushes.Orange;
+        }
+
+        [AvaloniaFact]
+        public void StatusMarginShowsTheDiffMarksWhileAReviewIsActive()
+        {
+            var doc = CreateDocument("a\nb");
+            doc.GetLine(0).Status = TextLineStatusKind.Modified;
+            doc.AttachAnnotation(1, new DiffAnnotation(DiffLineStatus.Added, null));
+            var (_, editor) = Show(doc);
+            var margin = new DiffStatusMargin(editor, new StatusBrushes());
+            editor.AddEditorBar(margin);
+            string Marks()
+            {
+                Dispatcher.UIThread.RunJobs();
+                return string.Join(",", ((Avalonia.Visual)margin.Layer).GetVisualChildren().Select(v => v.GetType().Name));
+            }
+
+            Assert.Equal("StatusIconElement", Marks());
+            margin.SetReviewActive(true);
+            Assert.Equal("DiffMarkElement", Marks());
+            margin.SetReviewActive(false);
+            Assert.Equal("StatusIconElement", Marks());
+        }
+
         [AvaloniaFact]
         public void LineNumberBarNumbersTheVisibleLines()
         {

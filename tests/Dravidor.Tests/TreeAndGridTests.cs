@@ -85,6 +85,23 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
+        public void ListReportsThePresentedItemsAndSkipsItemsThatMayNotBeSelected()
+        {
+            var box = new HyperListBox { ItemsSource = new[] { "a", "-", "b" } };
+            object[] presented = null;
+            box.LayoutPassCompleted += (s, e) => presented = e.PresentedItems;
+            box.IsItemSelectable += (s, e) => e.IsSelectable = (string)e.Item != "-";
+            var window = ControlTests.Show(box);
+            Assert.Equal(new object[] { "a", "-", "b" }, presented);
+
+            ControlTests.Click(window, box.PresentedItems.ElementAt(1));
+            Assert.Null(box.SelectedItem);
+            box.SelectedItem = "a";
+            box.MoveSelection(1);
+            Assert.Equal("b", box.SelectedItem);
+        }
+
+        [AvaloniaFact]
         public void GridBoxShowsTheBoundValueOfEachColumn()
         {
             var (tree, src, _) = CreateTree();

@@ -27,6 +27,8 @@ namespace Dravidor.Tests
             }
 
             public override string CheckInputsAndReturnErrorIfAny() => _check?.Invoke();
+
+            public void AskToGoOn() => RaiseNavigationRequested();
         }
 
         [AvaloniaFact]
@@ -57,6 +59,19 @@ namespace Dravidor.Tests
             wizard.MovePage(true);
             Assert.Equal("Device", wizard.Title);
             Assert.False(wizard.TryFinish());
+        }
+
+        [AvaloniaFact]
+        public void WizardGoesOnWhenTheShownPageAsksForIt()
+        {
+            var log = new List<string>();
+            var pages = new[] { new Page("Type", log), new Page("Model", log), new Page("Summary", log) };
+            var wizard = new MenuBuilder(null, pages, DialogTests.CreateHost());
+            pages[2].AskToGoOn();
+            Assert.Same(pages[0], wizard.ActivePage);
+            pages[0].AskToGoOn();
+            Assert.Same(pages[1], wizard.ActivePage);
+            Assert.Contains("commit Type", log);
         }
 
         [AvaloniaFact]

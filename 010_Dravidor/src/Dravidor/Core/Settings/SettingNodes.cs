@@ -30,10 +30,25 @@ namespace Dravidor.Core.Settings
         void OnImportCompleted();
     }
 
-    /// <summary>Marks a class whose fields form a page of settings.</summary>
+    /// <summary>
+    /// Marks a class whose fields form a page of settings: the page's path in the settings tree, how
+    /// many levels of nested groups below it become sub-pages of their own, and the category that
+    /// its settings are shown under on that page.
+    /// </summary>
     [System.AttributeUsage(System.AttributeTargets.Class | System.AttributeTargets.Field | System.AttributeTargets.Property)]
     public class ObservableSettingsPageAttribute : System.Attribute
     {
+        public string PagePath { get; }
+        public int RemainingSubpageLevel { get; }
+        public string CategoryName { get; set; }
+        /// <summary>PagePath is below the enclosing page's path rather than a full path.</summary>
+        public bool PathIsRelative { get; set; }
+
+        public ObservableSettingsPageAttribute(string pagePath, int remainingSubpageLevel)
+        {
+            PagePath = pagePath;
+            RemainingSubpageLevel = remainingSubpageLevel;
+        }
     }
 
     /// <summary>A registry of enum colours whose colours change with the theme; Generation counts the changes.</summary>

@@ -91,7 +91,8 @@ namespace Dravidor.Core.Tools
             return null;
         }
 
-        public static IEnumerable<T> AppendSlow<T>(this IEnumerable<T> items, T item) => items.EnsureNotNull().Append(item);
+        /// <summary>A new array: the items (none for null) followed by <paramref name="item"/>.</summary>
+        public static T[] AppendSlow<T>(this IEnumerable<T> items, T item) => items.EnsureNotNull().Append(item).ToArray();
 
         public static IEnumerable<T> PrependSlow<T>(this IEnumerable<T> items, T item) => items.EnsureNotNull().Prepend(item);
 

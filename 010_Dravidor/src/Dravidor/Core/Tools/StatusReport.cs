@@ -17,6 +17,8 @@ namespace Dravidor.Core.Tools
         /// <summary>From 0 to 1; negative while the amount of work is unknown.</summary>
         public double Progress { get; }
         public Exception Exception { get; }
+        /// <summary>An object attached to the report by its maker, such as the reply that an error came with.</summary>
+        public object ExtraObject { get; }
 
         public StatusReport(string text, double progress)
         {
@@ -30,16 +32,17 @@ namespace Dravidor.Core.Tools
         {
         }
 
-        public StatusReport(StatusReportType type, string text, Func<string> details = null)
+        public StatusReport(StatusReportType type, string text, Func<string> details = null, object extraObject = null)
         {
             Type = type;
             Text = text;
             Progress = -1;
             _details = details;
+            ExtraObject = extraObject;
         }
 
-        public StatusReport(Exception ex)
-            : this(StatusReportType.Error, GetInnermostException(ex)?.Message, () => l5j1(ex, null))
+        public StatusReport(Exception ex, object extraObject = null)
+            : this(StatusReportType.Error, GetInnermostException(ex)?.Message, () => l5j1(ex, null), extraObject)
         {
             Exception = ex;
         }

@@ -14,21 +14,29 @@ namespace Dravidor.Core.Tools
 
         public bool IsActive() => IsApplied;
 
-        public IDisposable ApplyTemporarily()
+        public IDisposable ApplyTemporarily() => Acquire();
+
+        /// <summary>Applies the guard until the token is disposed; the token tells whether this acquisition applied it.</summary>
+        public Token Acquire()
         {
             _count++;
-            return new Token(this);
+            return new Token(this, _count == 1);
         }
-
-        public IDisposable Acquire() => ApplyTemporarily();
 
         public IDisposable UseRaii() => ApplyTemporarily();
 
-        sealed class Token : IDisposable
+        public sealed class Token : IDisposable
         {
             UpdateGuard _guard;
 
-            public Token(UpdateGuard guard) => _guard = guard;
+            /// <summary>True for the acquisition that took the guard from not applied to applied.</summary>
+            public bool IsOutermost { get; }
+
+            internal Token(UpdateGuard guard, bool isOutermost)
+            {
+                _guard = guard;
+                IsOutermost = isOutermost;
+            }
 
             public void Dispose()
             {

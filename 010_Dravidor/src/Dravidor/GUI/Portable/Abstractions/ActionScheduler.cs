@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using Dravidor.Core.Tools;
 
 namespace Dravidor.GUI.Portable.Abstractions
 {
@@ -24,15 +27,184 @@ namespace Dravidor.GUI.Portable.Abstractions
                 PostAction(action, DispatcherPriorityValue.Normal);
         }
 
-        /// <summary>Runs at once on the UI thread; from another thread, queues at the given priority.</summary>
+        /// <summary>
+        /// Runs at once on the UI thread, unless the priority is DoNotInline; from another thread,
+        /// queues at the given priority.
+        /// </summary>
         public void Schedule(Action action, DispatcherPriorityValue priority)
         {
-            if (IsOnUiThread)
+            if (IsOnUiThread && priority != DispatcherPriorityValue.DoNotInline)
                 action();
             else
                 PostAction(action, priority);
         }
 
         public void Async(Action action, DispatcherPriorityValue priority) => PostAction(action, priority);
+
+        /// <summary>Runs the function on the UI thread, waits for it and returns its value.</summary>
+        public T Invoke<T>(Func<T> callback) => (T)Invoke(() => (object)callback());
+
+        /// <summary>Throws unless called on the UI thread.</summary>
+        public void VerifyAccess()
+        {
+            if (!IsOnUiThread)
+                throw new InvalidOperationException("This can only be done on the UI thread.");
+        }
+
+        /// <summary>
+        /// A unit of work that Start runs on a thread of its own. It reports its status (kept in
+        /// StatusMessage) and can be cancelled. What must touch the UI goes to the scheduler: the
+        /// actions given to RunOnMainThread and, when Execute throws, OnFailed run on the UI thread
+        /// once Execute has returned (IsRunning is false by then). A cancelled item hands nothing
+        /// more to the UI thread.
+        /// </summary>
+        public abstract class WorkItem : TaskContext
+        {
+            readonly ActionScheduler _Dispatcher;
+            readonly List<Action> _OnCancel = new List<Action>();
+            readonly List<Action> _MainThreadActions = new List<Action>();
+            volatile bool _Running, _Cancelled;
+            volatile StatusReport _Status;
+
+            protected WorkItem(ActionScheduler dispatcher)
+            {
+                _Dispatcher = dispatcher;
+            }
+
+            public ActionScheduler Dispatcher => _Dispatcher;
+
+            public ActionScheduler GetDispatcher() => _Dispatcher;
+
+            public bool IsRunning => _Running;
+
+            public StatusReport StatusMessage => _Status;
+
+            protected abstract void Execute();
+
+            public void Start()
+            {
+                lock (_MainThreadActions)
+                {
+                    if (_Running)
+                        throw new InvalidOperationException("The work is already running.");
+                    _Running = true;
+                }
+                new Thread(Run) { IsBackground = true, Name = GetType().Name }.Start();
+            }
+
+            void Run()
+            {
+                Exception error = null;
+                try
+                {
+                    Execute();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+
+                Action[] actions;
+                lock (_MainThreadActions)
+                {
+                    actions = _MainThreadActions.ToArray();
+                    _MainThreadActions.Clear();
+                    _Running = false;
+                }
+                if (actions.Length > 0 || error != null)
+                    _Dispatcher.Async(() => Finish(actions, error), DispatcherPriorityValue.Normal);
+            }
+
+            void Finish(Action[] actions, Exception error)
+            {
+                if (_Cancelled)
+                    return;
+                foreach (var action in actions)
+                    action();
+                if (error != null)
+                    OnFailed(error);
+            }
+
+            /// <summary>Runs the action on the UI thread; while Execute runs, once it has returned.</summary>
+            protected void RunOnMainThread(Action action)
+            {
+                lock (_MainThreadActions)
+                {
+                    if (_Running)
+                    {
+                        _MainThreadActions.Add(action);
+                        return;
+                    }
+                }
+                _Dispatcher.Async(() => Finish(new[] { action }, null), DispatcherPriorityValue.Normal);
+            }
+
+            protected void ReportStatus(StatusReport status) => OnStatus(status);
+
+            /// <summary>Called on the thread that reports the status; keeps it as StatusMessage.</summary>
+            protected virtual void OnStatus(StatusReport status)
+            {
+                _Status = status;
+            }
+
+            /// <summary>Called on the UI thread when Execute threw; the error becomes the status.</summary>
+            protected virtual void OnFailed(Exception ex)
+            {
+                OnStatus(new StatusReport(ex));
+            }
+
+            /// <summary>Asks the work to stop: dv() turns true and the cancellation callbacks run.</summary>
+            public void Cancel()
+            {
+                Action[] callbacks;
+                lock (_OnCancel)
+                {
+                    if (_Cancelled)
+                        return;
+                    _Cancelled = true;
+                    callbacks = _OnCancel.ToArray();
+                    _OnCancel.Clear();
+                }
+                foreach (var callback in callbacks)
+                    callback();
+            }
+
+            public bool dv() => _Cancelled;
+
+            public IDisposable wh(Action onCancel, bool flag = false)
+            {
+                lock (_OnCancel)
+                {
+                    if (!_Cancelled)
+                    {
+                        _OnCancel.Add(onCancel);
+                        return new Registration(this, onCancel);
+                    }
+                }
+                if (flag)
+                    onCancel();
+                return new Registration(this, null);
+            }
+
+            public void xf(StatusReport report) => ReportStatus(report);
+
+            sealed class Registration : IDisposable
+            {
+                readonly WorkItem _Owner;
+                readonly Action _Callback;
+
+                public Registration(WorkItem owner, Action callback)
+                {
+                    _Owner = owner;
+                    _Callback = callback;
+                }
+
+                public void Dispose()
+                {
+                    lock (_Owner._OnCancel)
+                        _Owner._OnCancel.Remove(_Callback);
+                }
+            }
+        }
     }
 }

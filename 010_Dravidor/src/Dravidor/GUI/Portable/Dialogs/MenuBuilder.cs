@@ -28,6 +28,7 @@ namespace Dravidor.GUI.Portable.Dialogs
                 Pages[i].Order = i;
                 Pages[i].EnabledChanged += p => Refresh();
                 Pages[i].ValidationChanged += p => Refresh();
+                Pages[i].NavigationRequested += p => { if (p == ActivePage) MovePage(true); };
                 if (Pages[i].Control != null)
                     Pages[i].Control.IsVisible = false;
             }

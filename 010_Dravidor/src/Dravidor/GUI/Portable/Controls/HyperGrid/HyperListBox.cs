@@ -147,7 +147,33 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
         public IEnumerable<HyperGridBoxItem> PresentedItems => _area.Items;
 
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
-        public event EventHandler<ItemsArea.LayoutPassSummary> LayoutPassCompleted;
+        /// <summary>Raised after each layout pass with the items it presented.</summary>
+        public event EventHandler<LayoutPassCompletedEventArgs> LayoutPassCompleted;
+        /// <summary>Raised before the user selects an item; a handler that clears IsSelectable keeps it from being selected.</summary>
+        public event EventHandler<IsItemSelectableEventArgs> IsItemSelectable;
+
+        public class LayoutPassCompletedEventArgs : EventArgs
+        {
+            public LayoutPassCompletedEventArgs(object[] presentedItems) => PresentedItems = presentedItems;
+
+            /// <summary>The items (not their containers) that the pass laid out, top to bottom.</summary>
+            public object[] PresentedItems { get; }
+        }
+
+        public class IsItemSelectableEventArgs : EventArgs
+        {
+            public IsItemSelectableEventArgs(object item) => Item = item;
+
+            public object Item { get; }
+            public bool IsSelectable { get; set; } = true;
+        }
+
+        bool CanSelect(object item)
+        {
+            var args = new IsItemSelectableEventArgs(item);
+            IsItemSelectable?.Invoke(this, args);
+            return args.IsSelectable;
+        }
 
         /// <summary>Creates the control that shows an item's content inside its container.</summary>
         internal virtual IItemContentPresenter CreateItemContentPresenter(IDataTemplate dt, object item)
@@ -212,14 +238,26 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
                 SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(SelectingItemsControl.SelectionChangedEvent, removed, added));
         }
 
-        /// <summary>Moves the selection by <paramref name="delta"/> items, keeping it inside the list.</summary>
+        /// <summary>
+        /// Moves the selection by <paramref name="delta"/> items, keeping it inside the list and
+        /// passing over the items that may not be selected.
+        /// </summary>
         public void MoveSelection(int delta)
         {
             var items = ItemsSource?.Cast<object>().ToList();
             if (items == null || items.Count == 0)
                 return;
-            int index = SelectedItem == null ? (delta > 0 ? -1 : items.Count) : items.IndexOf(SelectedItem);
-            index = Math.Max(0, Math.Min(items.Count - 1, index + delta));
+            int start = SelectedItem == null ? (delta > 0 ? -1 : items.Count) : items.IndexOf(SelectedItem);
+            int index = Math.Max(0, Math.Min(items.Count - 1, start + delta));
+            int step = Math.Sign(delta);
+            while (step != 0 && !CanSelect(items[index]))
+            {
+                index += step;
+                if (index < 0 || index >= items.Count)
+                    return;
+            }
+            if (index == start)
+                return;
             SetSelection(new List<object> { items[index] }, true);
             _area.Items.FirstOrDefault(c => Equals(c.Item, items[index]))?.BringIntoView();
         }
@@ -256,7 +294,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
         protected override void OnPointerPressed(PointerPressedEventArgs e)
         {
             var container = (e.Source as Visual)?.GetSelfAndVisualAncestorsOf<HyperGridBoxItem>();
-            if (container != null)
+            if (container != null && CanSelect(container.Item))
             {
                 bool extend = (e.KeyModifiers & KeyModifiers.Control) != 0;
                 var items = extend ? _selectedItems.ToList() : new List<object>();
@@ -273,7 +311,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
         internal void RaiseItemsArranged(ItemsArea.LayoutPassSummary summary)
         {
             OnItemsArranged(summary, _scroll.Offset.X, null);
-            LayoutPassCompleted?.Invoke(this, summary);
+            LayoutPassCompleted?.Invoke(this, new LayoutPassCompletedEventArgs(summary.PresentedItems.Select(c => c.Item).ToArray()));
         }
 
         /// <summary>Called after the items were placed; <paramref name="xOffset"/> is the horizontal scroll offset.</summary>
