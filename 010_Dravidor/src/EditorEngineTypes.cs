@@ -30,6 +30,18 @@ public enum DispatcherPriorityValue
 
 public delegate T GuiAction<T>();
 
+/// <summary>How an offset is located in a line.</summary>
+[System.Flags]
+public enum TextLocationFlags
+{
+    None = 0,
+    /// <summary>As the line is shown.</summary>
+    ForVisual = 1,
+    /// <summary>At the boundary of two runs of text, in the run that follows it.</summary>
+    StickToNext = 2,
+    Token = 4,
+}
+
 /// <summary>
 /// A request for a control to be shown in a popup or a pane; the host tells whether it may be
 /// closed, and the control asks to be closed through RequestClose.

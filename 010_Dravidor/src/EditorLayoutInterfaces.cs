@@ -40,6 +40,8 @@ public interface IEditorLineContext
     EditorViewMode ViewMode { get; }
     ElementLayer InteractiveControlsLayer { get; }
     ElementLayer BelowSelectionHighlightLayer { get; }
+    /// <summary>Where the debugger's current-line and breakpoint highlights go: under the selection and the text.</summary>
+    ElementLayer DebuggerHighlightsLayer { get; }
     ElementLayer SelectionHighlightLayer { get; }
     ElementLayer StaticOverlayLayer { get; }
     Rect InlineAreaRelativeToLine { get; }
@@ -127,6 +129,8 @@ public interface IEditorViewState
     TextRange SelectionRange { get; }
     int AutoScrollDelta { get; }
     AdvancedEditorTheme Theme { get; }
+    /// <summary>An overlay tied to a line (a popup under it) is shown.</summary>
+    bool HasLineLinkedOverlay { get; }
     ThemeBrushSet ThemeOverrides { get; }
     EditorView View { get; }
     /// <summary>

@@ -8,12 +8,26 @@ public enum PresenterKind
     Block,
     Margin,
     Overlay,
+    InteractiveControls,
+    TracepointsAndTemporaryBreakpoints,
+    InteractiveOverlay,
+    ZoomToWindow,
 }
 
+/// <summary>
+/// The pass of a layout that a source's elements belong to. Measure passes run before the line's
+/// geometry is final; the others run after it, in the order given here.
+/// </summary>
 public enum LayoutPassPhase
 {
     Measure,
     Arrange,
+    BeforeText,
+    MainText,
+    Content,
+    Inline,
+    Decorations,
+    BeforeRendering,
 }
 
 public enum WrapMode

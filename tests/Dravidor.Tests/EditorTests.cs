@@ -83,6 +83,82 @@ namespace Dravidor.Tests
             Assert.Equal("StatusIconElement", Marks());
         }
 
+        class Overlay : IClosableOverlay
+        {
+            public object PresentableControl { get; } = new TextBlock { Text = "x = 1" };
+            public List<bool> Displayed { get; } = new List<bool>();
+            public void OnIsDisplayedChanged(bool isDisplayed) => Displayed.Add(isDisplayed);
+            public event ChangeEventHandler<IClosableOverlay> RequestingClose;
+            public void Close() => RequestingClose?.Invoke(this, EventArgs.Empty);
+        }
+
+        class OverlayWatcher : ILayoutPassSource
+        {
+            public bool LastSeen;
+            public ILayoutPass BeginLayoutPass(IEditorViewState state)
+            {
+                LastSeen = state.HasLineLinkedOverlay;
+                return null;
+            }
+        }
+
+        [AvaloniaFact]
+        public void OverlayTiedToALineIsShownUntilItAsksToClose()
+        {
+            var (_, editor) = Show(CreateDocument("int x = 1;\nreturn x;"));
+            var watcher = new OverlayWatcher();
+            editor.AddCustomElementSource(watcher);
+            var overlay = new Overlay();
+            editor.SetLineAttachedOverlay(overlay, 0);
+            Dispatcher.UIThread.RunJobs();
+            Assert.NotNull(((Control)overlay.PresentableControl).GetVisualRoot());
+            Assert.True(watcher.LastSeen);
+
+            overlay.Close();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(((Control)overlay.PresentableControl).GetVisualRoot());
+            Assert.False(watcher.LastSeen);
+            Assert.Equal(new[] { true, false }, overlay.Displayed);
+        }
+
+        class PassRecorder : ILayoutPassSource, ILayoutPass
+        {
+            readonly List<LayoutPassPhase> _Log;
+
+            public PassRecorder(List<LayoutPassPhase> log, LayoutPassPhase pass)
+            {
+                _Log = log;
+                Pass = pass;
+            }
+
+            public LayoutPassPhase Pass { get; }
+            public ILayoutPass BeginLayoutPass(IEditorViewState state) => this;
+
+            public ILayoutPresenter CreateLineRelatedElement(IEditorLineContext context, ILayoutPresenter template)
+            {
+                _Log.Add(Pass);
+                return null;
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        [AvaloniaFact]
+        public void ElementSourcesOfALineRunInTheOrderOfTheirPasses()
+        {
+            var (_, editor) = Show(CreateDocument("a"));
+            var log = new List<LayoutPassPhase>();
+            foreach (var pass in new[] { LayoutPassPhase.Decorations, LayoutPassPhase.Measure, LayoutPassPhase.BeforeText })
+                editor.AddCustomElementSource(new PassRecorder(log, pass));
+            Dispatcher.UIThread.RunJobs();
+            log.Clear();
+            editor.InvalidateEditorLayout();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(new[] { LayoutPassPhase.Measure, LayoutPassPhase.BeforeText, LayoutPassPhase.Decorations }, log);
+        }
+
         [AvaloniaFact]
         public void LineNumberBarNumbersTheVisibleLines()
         {

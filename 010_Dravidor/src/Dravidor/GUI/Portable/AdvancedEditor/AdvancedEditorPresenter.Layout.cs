@@ -160,9 +160,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// <summary>
         /// Lays out the visible lines: every element source gets a layout pass; the measure-phase
         /// passes give each line its elements first (elements of kind Line and Block take a band
-        /// above the line's text), then the arrange-phase passes, which see the line's final
-        /// geometry. Elements are put on their layers, and what a layer held from an earlier
-        /// layout and did not get again is dropped.
+        /// above the line's text), then the other passes in the order of their phase, which see
+        /// the line's final geometry. Elements are put on their layers, and what a layer held from
+        /// an earlier layout and did not get again is dropped.
         /// </summary>
         private void RunLineLayout()
         {
@@ -214,7 +214,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                     }
                     ctx.SetBand(band);
 
-                    foreach (var (entry, pass) in passes.Where(p => p.pass.Pass == LayoutPassPhase.Arrange))
+                    foreach (var (entry, pass) in passes.Where(p => p.pass.Pass != LayoutPassPhase.Measure).OrderBy(p => p.pass.Pass))
                     {
                         var element = CreateElement(entry, pass, ctx, line);
                         if (element == null)
@@ -362,6 +362,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             public TextRange SelectionRange => default;
             public int AutoScrollDelta => 0;
             public AdvancedEditorTheme Theme => _Editor.PortableTheme;
+            public bool HasLineLinkedOverlay => _Editor.HasLineLinkedOverlay;
             public ThemeBrushSet ThemeOverrides => default;
             public EditorView View { get; }
 
@@ -401,6 +402,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             public EditorViewMode ViewMode => EditorViewMode.Normal;
             public ElementLayer InteractiveControlsLayer => _Editor._TextArea.InteractiveLayer;
             public ElementLayer BelowSelectionHighlightLayer => _Editor._TextArea.BelowSelectionLayer;
+            public ElementLayer DebuggerHighlightsLayer => _Editor._TextArea.DebuggerHighlightsLayer;
             public ElementLayer SelectionHighlightLayer => _Editor._TextArea.SelectionLayer;
             public ElementLayer StaticOverlayLayer => _Editor._TextArea.StaticOverlayLayer;
 

@@ -72,6 +72,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private EditorDocument? _SubscribedDocument;
         private PortableKeyModifiers _Modifiers;
         private Popup? _ArgumentHintPopup;
+        private Popup? _LineOverlayPopup;
+        private IClosableOverlay? _LineOverlay;
         private int _FirstLine;
         private double _HorizontalOffset;
 
@@ -307,39 +309,83 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             if (session == null)
                 return;
             var caret = Document?.GetController().CaretPosition ?? default;
-            var at = _TextArea.GetCaretRect(caret);
-            _ArgumentHintPopup = new Popup
+            _ArgumentHintPopup = OpenPopupBelow(_TextArea.GetCaretRect(caret), new ArgumentHintPopupPresenter(session), true);
+        }
+
+        public ArgumentHintSession? CurrentArgumentHint => (((_ArgumentHintPopup?.Child as Border)?.Child) as ArgumentHintPopupPresenter)?.Session;
+
+        private void CloseArgumentHint() => ClosePopup(ref _ArgumentHintPopup);
+
+        /// <summary>Whether an overlay tied to a line is shown.</summary>
+        public bool HasLineLinkedOverlay => _LineOverlay != null;
+
+        /// <summary>
+        /// Shows the control of <paramref name="overlay"/> under the given line, in place of the
+        /// overlay shown before; null closes it. The overlay is told when it is shown and hidden,
+        /// and is closed when it asks to be. The line elements are laid out again, since sources
+        /// leave out what the overlay would cover.
+        /// </summary>
+        public void SetLineAttachedOverlay(IClosableOverlay? overlay, int line)
+        {
+            var previous = _LineOverlay;
+            if (previous != null)
+            {
+                previous.RequestingClose -= LineOverlay_RequestingClose;
+                ClosePopup(ref _LineOverlayPopup);
+                _LineOverlay = null;
+                previous.OnIsDisplayedChanged(false);
+            }
+            if (overlay != null)
+            {
+                _LineOverlay = overlay;
+                overlay.RequestingClose += LineOverlay_RequestingClose;
+                var lineTop = _TextArea.GetCaretRect(new SourceCoordinates(line, 0));
+                _LineOverlayPopup = OpenPopupBelow(new Rect(0, lineTop.Y, _TextArea.Bounds.Width, lineTop.Height), overlay.PresentableControl as Control, false);
+                overlay.OnIsDisplayedChanged(true);
+            }
+            InvalidateEditorLayout();
+        }
+
+        private void LineOverlay_RequestingClose(IClosableOverlay sender, EventArgs e)
+        {
+            if (sender == _LineOverlay)
+                SetLineAttachedOverlay(null, -1);
+        }
+
+        /// <summary>A popup in the editor's colours, below <paramref name="at"/> (a rectangle of the text area).</summary>
+        private Popup OpenPopupBelow(Rect at, Control? content, bool lightDismiss)
+        {
+            var popup = new Popup
             {
                 PlacementTarget = _TextArea,
                 Placement = PlacementMode.AnchorAndGravity,
                 PlacementRect = at,
                 PlacementAnchor = Avalonia.Controls.Primitives.PopupPositioning.PopupAnchor.BottomLeft,
                 PlacementGravity = Avalonia.Controls.Primitives.PopupPositioning.PopupGravity.BottomRight,
-                IsLightDismissEnabled = true,
+                IsLightDismissEnabled = lightDismiss,
                 Child = new Border
                 {
                     Background = Background,
                     BorderBrush = Foreground,
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(3),
-                    Child = new ArgumentHintPopupPresenter(session),
+                    Child = content,
                 },
             };
-            ((ISetLogicalParent)_ArgumentHintPopup).SetParent(this);
-            VisualChildren.Add(_ArgumentHintPopup);
-            _ArgumentHintPopup.IsOpen = true;
+            ((ISetLogicalParent)popup).SetParent(this);
+            VisualChildren.Add(popup);
+            popup.IsOpen = true;
+            return popup;
         }
 
-        public ArgumentHintSession? CurrentArgumentHint => (((_ArgumentHintPopup?.Child as Border)?.Child) as ArgumentHintPopupPresenter)?.Session;
-
-        private void CloseArgumentHint()
+        private void ClosePopup(ref Popup? popup)
         {
-            if (_ArgumentHintPopup == null)
+            if (popup == null)
                 return;
-            _ArgumentHintPopup.IsOpen = false;
-            VisualChildren.Remove(_ArgumentHintPopup);
-            ((ISetLogicalParent)_ArgumentHintPopup).SetParent(null);
-            _ArgumentHintPopup = null;
+            popup.IsOpen = false;
+            VisualChildren.Remove(popup);
+            ((ISetLogicalParent)popup).SetParent(null);
+            popup = null;
         }
 
         /// <summary>Scrolls so that the given line is at the top, as far as the text reaches.</summary>
@@ -580,6 +626,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             CloseArgumentHint();
+            SetLineAttachedOverlay(null, -1);
             base.OnDetachedFromVisualTree(e);
         }
     }

@@ -43,12 +43,58 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         internal bool RemoveAnnotation(object annotation) => _annotations.Remove(annotation);
 
+        /// <summary>
+        /// The runs of the line that carry a marker (a reference, an underline span...): here, one
+        /// for each annotation attached to the line.
+        /// </summary>
+        public IEnumerable<TextSegment> GetSegments()
+        {
+            foreach (var annotation in _annotations)
+                yield return new TextSegment(annotation);
+        }
+
+        /// <summary>
+        /// Where a character offset falls in the laid-out line, as StructuredPositionToPixels takes
+        /// it. The lines here are one run of text, so the flags (which of two runs an offset at
+        /// their boundary goes to) change nothing; an offset outside the text is invalid.
+        /// </summary>
+        public LineLocation LocateOffset(int charOffset, TextLocationFlags flags)
+            => new LineLocation(null, charOffset >= 0 && charOffset <= Text.Length ? charOffset : -1);
+
         public override string ToString() => Text;
     }
 
     /// <summary>A position inside the structure of a line (a nested run of text).</summary>
     public class StructuredPosition
     {
+    }
+
+    /// <summary>A run of a line's text and the marker placed on it.</summary>
+    public class TextSegment
+    {
+        readonly object _marker;
+
+        public TextSegment(object marker) => _marker = marker;
+
+        public object GetMarker() => _marker;
+    }
+
+    /// <summary>
+    /// A position in a laid-out line: the nested run it is in (null for the line's own text) and
+    /// the offset in that run; -1 when the position is not in the line.
+    /// </summary>
+    public readonly struct LineLocation
+    {
+        public LineLocation(StructuredPosition source, int position)
+        {
+            Source = source;
+            Position = position;
+        }
+
+        public StructuredPosition Source { get; }
+        public int Position { get; }
+
+        public bool IsValid() => Position >= 0;
     }
 
     /// <summary>A selected span: from Start to End as the user made it, not ordered.</summary>

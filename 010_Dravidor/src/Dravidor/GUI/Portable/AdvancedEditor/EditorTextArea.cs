@@ -28,6 +28,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private List<(TextLine line, double top)> _Visible = new List<(TextLine, double)>();
 
         public readonly PresenterVisualHost BelowSelectionLayer = new PresenterVisualHost();
+        /// <summary>The debugger's current-line and breakpoint highlights, above the below-selection layer and under the selection.</summary>
+        public readonly PresenterVisualHost DebuggerHighlightsLayer = new PresenterVisualHost();
         public readonly PresenterVisualHost SelectionLayer = new PresenterVisualHost();
         public readonly PresenterVisualHost StaticOverlayLayer = new PresenterVisualHost();
         public readonly EmbeddedControlHost InteractiveLayer = new EmbeddedControlHost();
@@ -39,6 +41,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             ClipToBounds = true;
             Cursor = new Cursor(StandardCursorType.Ibeam);
             Children.Add(BelowSelectionLayer);
+            Children.Add(DebuggerHighlightsLayer);
             Children.Add(SelectionLayer);
             Children.Add(_Text);
             Children.Add(StaticOverlayLayer);
@@ -50,6 +53,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             get
             {
                 yield return BelowSelectionLayer;
+                yield return DebuggerHighlightsLayer;
                 yield return SelectionLayer;
                 yield return StaticOverlayLayer;
                 yield return InteractiveLayer;
