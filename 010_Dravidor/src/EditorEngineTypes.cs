@@ -18,9 +18,29 @@ public enum DispatcherPriorityValue
     Normal,
     UserInterface,
     Synchronous,
+    /// <summary>When nothing else waits.</summary>
+    Idle,
+    /// <summary>After the controls that are loading have been laid out.</summary>
+    Loaded,
+    /// <summary>After the next layout pass.</summary>
+    AfterLayoutPass,
+    /// <summary>Always queued, even from the UI thread, where the action would otherwise run at once.</summary>
+    DoNotInline,
 }
 
 public delegate T GuiAction<T>();
+
+/// <summary>How an offset is located in a line.</summary>
+[System.Flags]
+public enum TextLocationFlags
+{
+    None = 0,
+    /// <summary>As the line is shown.</summary>
+    ForVisual = 1,
+    /// <summary>At the boundary of two runs of text, in the run that follows it.</summary>
+    StickToNext = 2,
+    Token = 4,
+}
 
 /// <summary>
 /// A request for a control to be shown in a popup or a pane; the host tells whether it may be
