@@ -10,7 +10,7 @@ using GardaTec.Debugging.ToolWindows;
 /// </summary>
 public class DebuggerMemoryViewModel : IDisposable
 {
-    private readonly EditorDocument hexDocument;
+    private readonly HexEditorDocument hexDocument;
 
     private readonly ITimeFormatter dataSource;
 
@@ -22,7 +22,7 @@ public class DebuggerMemoryViewModel : IDisposable
 
     private MemorySelection.HighlightScheme activeHighlight;
 
-    public EditorDocument HexDocument
+    public HexEditorDocument HexDocument
     {
         get
         {
@@ -83,7 +83,7 @@ public class DebuggerMemoryViewModel : IDisposable
         // Without an injected source, one is built over the session. The cast below needs the
         // source to also be a ChunkedStreamBase.
         this.dataSource = dataSource ?? new HexMemoryDataSource(session);
-        hexDocument = new EditorDocument(commands.CreateNode(null, null), (ChunkedStreamBase)DataSource, false, null);
+        hexDocument = new HexEditorDocument(commands.AddChild("HexDocument"), (ChunkedStreamBase)DataSource, false, null);
         debugSession = session;
         this.preferences = preferences;
         this.services = services;

@@ -23,7 +23,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
 
     private bool enabled;
 
-    public event System.EventHandler<StoreChangedEventArgs> ViewChanged;
+    public event System.EventHandler<StoreChangedEventArgs> Changed;
 
     /// <summary>
     /// Highest address the target can hold, from its pointer size (4 when no reader is available).
@@ -135,7 +135,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
     /// <summary>
     /// Row sizes of 1 or less count as 1, so the division never runs with zero or a negative size.
     /// </summary>
-    public double GetPageCount(IWordFormat format)
+    public double GetRowCount(IWordFormat format)
     {
         int rowSize = format.GetRowSize();
         if (rowSize <= 1) rowSize = 1;
@@ -174,7 +174,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
             if (wordSize > 1) throw new System.NotImplementedException("Text-mode editing is only supported for 1-byte words.");
             WriteBytes(address, new byte[] { (byte)text[0] });
         }
-        ViewChanged?.Invoke(this, new StoreChangedEventArgs(false));
+        Changed?.Invoke(this, new StoreChangedEventArgs(false));
     }
 
     private void WriteBytes(ulong address, byte[] bytes)
@@ -194,7 +194,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
     public void Close()
     {
         generation++;
-        ViewChanged?.Invoke(this, new StoreChangedEventArgs(false));
+        Changed?.Invoke(this, new StoreChangedEventArgs(false));
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
 
     private void RaiseViewChanged()
     {
-        ViewChanged?.Invoke(this, new StoreChangedEventArgs(false));
+        Changed?.Invoke(this, new StoreChangedEventArgs(false));
     }
 
     private void OnWriteCompleted(int result)

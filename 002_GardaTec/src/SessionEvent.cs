@@ -122,16 +122,3 @@ public class StatusText
 	public override string ToString() => Text;
 }
 
-/// <summary>
-/// A memory view that the hex editor can change.
-/// </summary>
-public interface IHexEditable
-{
-}
-
-/// <summary>
-/// Data that the hex and row views read in chunks.
-/// </summary>
-public interface ChunkedStreamBase
-{
-}
