@@ -191,7 +191,7 @@ namespace MelriLor
 
 			root.core.Augmentations.RegisterService<AIEditingEngine>(aiEngine);
 			// Clearing the workspace also ends any active AI session.
-			root.core.Workspace.Cleared += (s, a) => aiEngine.EndActiveSession();
+			root.core.workspace.Cleared += (s, a) => aiEngine.EndActiveSession();
 
 			root.SendIpcRequest("scopecmd", x =>
 			{
@@ -398,7 +398,7 @@ namespace MelriLor
 			public AIEngineHost(MainController root)
 			{
 				_Root = root;
-				_Root.core.Workspace.StateChanged += Workspace_WorkspaceEvent;
+				_Root.core.workspace.StateChanged += Workspace_WorkspaceEvent;
 			}
 
 			private void Workspace_WorkspaceEvent(ProjectWorkspace arg1, SelectionEventArgs ev)
@@ -420,7 +420,7 @@ namespace MelriLor
 			{
 				get
 				{
-					var prj = _Root.core.Workspace.GetActiveProject(false);
+					var prj = _Root.core.workspace.GetActiveProject(false);
 					// With no active project, the "(global)" marker is returned.
 					// GetBuildMessageRegexesHost rejects that marker with "Please open a project
 					// first".
@@ -469,14 +469,14 @@ namespace MelriLor
 					var nodes = new List<DocumentEntry2>();
 					foreach (ChangedFileEntry mf in container.ModifiedFiles())
 					{
-						var doc = _Root.core.Workspace.GetProjectForDocument(mf.Path, out int _);
+						var doc = _Root.core.workspace.GetProjectForDocument(mf.Path, out int _);
 						// Files that belong to no project in the workspace are left out of the
 						// filter.
 						if(doc != null)
 							nodes.Add(new DocumentEntry2(mf.Path, doc, mf.Remark));
 					}
 
-					_AttachedNamedFilter = _Root.core.Workspace.ViewManager.Filters.Register(new SourceSelector.ArrayItemSource(nodes.ToArray(), "Show changed files only", FileTreeFilterKind.ChangedDocuments, 10) {IsEnabled = true});
+					_AttachedNamedFilter = _Root.core.workspace.ViewManager.Filters.Register(new SourceSelector.ArrayItemSource(nodes.ToArray(), "Show changed files only", FileTreeFilterKind.ChangedDocuments, 10) {IsEnabled = true});
 				}
 			}
 
@@ -492,7 +492,7 @@ namespace MelriLor
 
 				// The project is matched by exact full-path string comparison. It must also
 				// implement IProjectHandle, or editing is refused.
-				var prj = _Root.core.Workspace.ProjectObjects.FirstOrDefault(b => b.Location.FullPath == virtualPath) ?? throw new Exception("No such project: " + virtualPath);
+				var prj = _Root.core.workspace.ProjectObjects.FirstOrDefault(b => b.Location.FullPath == virtualPath) ?? throw new Exception("No such project: " + virtualPath);
 				return new ProjectWrapper(_Root, prj as IProjectHandle ?? throw new Exception(prj.Output.Name + " does not support editing common properties"));
 			}
 
@@ -509,7 +509,7 @@ namespace MelriLor
 
 			public void ShowTutorials(ThreadState state)
 			{
-				ErrorReporter2.LaunchUrl("https://product.example/tutorials");
+				ErrorReporter2.OpenPath("https://product.example/tutorials");
 			}
 
 			public ActionableErrorSet[] GetActionableErrorSets(ActionableErrorRequest request, DocumentPath path)
@@ -534,7 +534,7 @@ namespace MelriLor
 			{
 				// Returns null when the debugger controller cannot be used, so callers must handle
 				// a missing session.
-				if (!_Root.core.Debugger.Controller.IsAvailable())
+				if (!_Root.core.debugger.Controller.IsAvailable())
 					return null;
 				return new DebuggerControlSession(_Root);
 			}

@@ -257,7 +257,7 @@ public class ProjectItemCallbacks : AddNewProjectItemWindow.INewProjectWindowIte
 
     public string BrowseForFolder(string initialFolder)
     {
-        return _Service.GUIService.OpenFolderDialog("Select Folder", initialFolder);
+        return WpfCommonDialogs.SelectFolder("Select Folder", initialFolder);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ namespace GardaTec.Dialogs
                 if (MatchingWizards?.Length == 1)
                     SelectedWizard = MatchingWizards[0];
                 else
-                    SelectedWizard = MatchingWizards.MaxOrDefaultBy(x => x.Summary.priority);
+                    SelectedWizard = MatchingWizards?.MaxBy(x => x.Summary.priority);
             }
 
             //The name of the project to create when importing.
@@ -132,6 +132,9 @@ namespace GardaTec.Dialogs
                     Wizard = wizard;
                     Summary = summary;
                 }
+
+                public readonly IDocumentLookup Wizard;
+                public readonly MenuEntry Summary;
 
                 public Enum Icon => Wizard.Kind;
                 public string Name => Wizard.Title;

@@ -19,7 +19,7 @@ namespace GardaTec.Dialogs
             Model = model;
             _Service = service;
             InitializeComponent();
-            KeyboardHelper.AddPreviewKeyDownHandler(listBox, ListBox_PreviewKeyDown);
+            listBox.AddHandler(InputElement.KeyDownEvent, ListBox_PreviewKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         }
 
         public ModelImpl Model { get; }

@@ -23,7 +23,7 @@ namespace GardaTec.Settings
 		private void BasicFilterBox_KeyDown(object sender, KeyEventArgs e)
 		{
 			if(e.Key == Key.Return)
-				ErrorReporter2.RunGuarded(this, Model.ShowAllResults);
+				this.SafeInvoke(Model.ShowAllResults);
 		}
 
         public partial class ModelImpl : NotifyPropertyChangedImpl
@@ -36,6 +36,8 @@ namespace GardaTec.Settings
             bool _AutoJumpedToAllMatches;
 
             CombinedPageNode _CombinedPage;
+            readonly TreeTextFilter<HighlightTree.SearchTreeNode> _PageFilter = new TreeTextFilter<HighlightTree.SearchTreeNode>();
+            readonly TreeTextFilter<SettingNode.NodeBase> _SettingFilter = new TreeTextFilter<SettingNode.NodeBase>();
 
             public ModelImpl()
             {
@@ -43,7 +45,9 @@ namespace GardaTec.Settings
                 _NoItemsHint = SelectPageHint;
                 PageTree = new ObservableTree<HighlightTree.SearchTreeNode>(true);
                 SettingTree = new ObservableTree<SettingNode.NodeBase>(true);
-                PageTree.SubscribeSelectionChanged(PageTree_SelectionChanged);
+                PageTree.AddFilter(_PageFilter);
+                SettingTree.AddFilter(_SettingFilter);
+                PageTree.SelectionChanged += PageTree_SelectionChanged;
             }
 
             private void PageTree_SelectionChanged(object sender, SelectionChangedArgs<HighlightTree.SearchTreeNode, ISelectionContext> e)
@@ -55,10 +59,10 @@ namespace GardaTec.Settings
                 // page's highlights.
                 if (e.SelectedItem is CombinedPageNode)
                 {
-                    using (SettingTree.SuspendUpdates(false))
+                    using (SettingTree.DeferUpdates(false))
                     {
-						SettingTree.RootItems.Clear();
-						_Collection?.CollectNodes(SettingTree.RootItems);
+						SettingTree.Nodes.Clear();
+						_Collection?.CollectNodes(SettingTree.Nodes);
 					}
                 }
                 else
@@ -67,18 +71,18 @@ namespace GardaTec.Settings
 					// after the combined page is removed.
 					_NormallySelectedPage = PageTree.GetSelectedItem();
 
-					using (SettingTree.SuspendUpdates(false))
+					using (SettingTree.DeferUpdates(false))
 					{
-						SettingTree.RootItems.Clear();
+						SettingTree.Nodes.Clear();
 						if (e.SelectedItem?.Highlights != null)
-							SettingTree.RootItems.AddRange(e.SelectedItem.Highlights);
+							SettingTree.Nodes.AddRange(e.SelectedItem.Highlights);
 					}
 				}
 
-				SettingTree.SelectItem(null);
+				SettingTree.Select(null);
 				// An empty setting tree shows the select-a-page hint; a non-empty one shows no
 				// hint.
-				if(SettingTree.RootItems.Count == 0)
+				if(SettingTree.Nodes.Count == 0)
 					NoItemsHint = SelectPageHint;
 				else
 					NoItemsHint = null;
@@ -123,24 +127,24 @@ namespace GardaTec.Settings
 						if (_CombinedPage == null)
 						{
 							_CombinedPage = new CombinedPageNode(_Collection);
-							PageTree.RootItems.Insert(0, _CombinedPage);
+							PageTree.Nodes.Insert(0, _CombinedPage);
 						}
 					}
 					else if (_CombinedPage != null)
 					{
-						PageTree.RootItems.Remove(_CombinedPage);
+						PageTree.Nodes.Remove(_CombinedPage);
 						_CombinedPage = null;
 						// The combined page may have been selected, so selection goes back to the
 						// page chosen before filtering.
-						PageTree.SelectItem(_NormallySelectedPage);
+						PageTree.Select(_NormallySelectedPage);
 					}
 
 					// Setting filter is applied before the match count is read, and page filter
 					// before checking the selection's MatchCount.
-					SettingTree.GetTextFilter().SetFilterText(value);
+					_SettingFilter.Filter = value;
 					int? matchedCount = _Collection?.CountMatches(value);
 
-					PageTree.GetTextFilter().SetFilterText(value);
+					_PageFilter.Filter = value;
 					if (_CombinedPage != null)
 					{
 						var sel = PageTree.GetSelectedItem();
@@ -148,7 +152,7 @@ namespace GardaTec.Settings
 						// remembers that it did.
 						if(sel == null || sel.MatchCount == 0)
 						{
-                            PageTree.SelectItem(_CombinedPage);
+                            PageTree.Select(_CombinedPage);
                             _AutoJumpedToAllMatches = true;
                         }
 						else
@@ -156,7 +160,7 @@ namespace GardaTec.Settings
 							{
 								var prevSel = _NormallySelectedPage;
                                 if (prevSel is { MatchCount: > 0 })
-								    PageTree.SelectItem(prevSel);
+								    PageTree.Select(prevSel);
 							}
 					}
 
@@ -191,18 +195,18 @@ namespace GardaTec.Settings
 					OnPropertyChanged();
 					// Updates are suspended so clearing and refilling the page tree is seen as one
 					// change.
-					using(PageTree.SuspendUpdates(false))
+					using(PageTree.DeferUpdates(false))
 					{
-						PageTree.RootItems.Clear();
+						PageTree.Nodes.Clear();
 						if (value != null)
-							PageTree.RootItems.AddRange(value.RootNodes);
+							PageTree.Nodes.AddRange(value.RootNodes);
 					}
 				}
 			}
             internal void ShowAllResults()
             {
 				if (_CombinedPage != null)
-					PageTree.SelectItem(_CombinedPage);
+					PageTree.Select(_CombinedPage);
             }
 
             class CombinedPageNode : HighlightTree.SearchTreeNode

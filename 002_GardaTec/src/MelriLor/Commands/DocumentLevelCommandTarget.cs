@@ -55,7 +55,7 @@ namespace MelriLor.Commands
         {
 			var provider = CreateSelectionItemFromCommandInvocationContext(appular);
 			// A cancelled dialog returns null and the command does nothing.
-			var path = _Engine.IdeHost.Owner.Dialogs.PromptForFileOrFolderPath(new FileDialogOptions(FileDialogType.OpenFile, "Open file", null));
+			var path = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Open file", null));
             if (path == null)
                 return;
 

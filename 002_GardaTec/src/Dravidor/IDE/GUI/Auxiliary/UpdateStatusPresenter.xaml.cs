@@ -122,14 +122,14 @@ namespace Dravidor.IDE.GUI.Auxiliary
                 // this, so the cast is expected to succeed; any exception here goes to
                 // ReportException.
                 var prompt = Prompt as IManualUpdateDownloadedPrompt;
-                var context = ErrorReporter2.CastOrCreateDialogInvocationContext(this, false);
+                var productName = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "IDE";
                 // Stays empty on non-Windows platforms, so the suggested file name there has no
                 // extension.
                 string ext = "";
-                if (FeatureFlags2.CurrentPlatformType == PathMode.Windows)
+                if (OperatingSystem.IsWindows())
                     ext = ".exe";
                 // A null path means the user cancelled the dialog, and then nothing is copied.
-                string path = context.FileDialogService.ShowSaveFileDialog(new FileDialogOptions { FileType = FileDialogType.Executable, Title = $"Save {context.BrandingProductName} update", FileName = context.BrandingProductName + "-" + prompt.Version + ext });
+                string path = WpfCommonDialogs.SelectFile(new FileDialogOptions { DialogType = FileDialogType.Save, Title = $"Save {productName} update", Filter = ext == "" ? null : "Programs|*" + ext }, productName + "-" + prompt.Version + ext);
                 if (path != null)
                     System.IO.File.Copy(prompt.ExecutablePath, path);
             }

@@ -47,7 +47,7 @@ namespace Dravidor.IDE.GUI.Debugging
 				bool? isChecked = checkBox.IsChecked;
 				if (isChecked.GetValueOrDefault())
 				{
-					((UiDispatcher)new UiInvoker()).BeginInvoke(new Action(() => {this.txtCondition.Focus();}), DispatchPriority.Background);
+					Dispatcher.BeginInvoke(new Action(() => {this.txtCondition.Focus();}), System.Windows.Threading.DispatcherPriority.Background);
 				}
 			}
 		}
@@ -64,6 +64,8 @@ namespace Dravidor.IDE.GUI.Debugging
 
 		public partial class AuxiliaryModelImpl : NotifyPropertyChangedImpl
 		{
+			int _recordingDepth;
+
 			public int[] SuggestedDepths { get; }
 
 			public int RecordingDepth

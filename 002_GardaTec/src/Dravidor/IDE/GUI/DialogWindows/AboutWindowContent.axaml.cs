@@ -63,10 +63,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
         {
             public ModelImpl(MainController ide)
             {
-                ProductName = ide.core.ProductName;
-                var version = ide.Owner.GetIDEVersion();
+                ProductName = ide.core.AppName;
+                var version = ide.Owner.Version;
                 VersionText =  $"version {version.Major}.{version.Minor} (build {version.Revision})";
-                CopyrightLine = ide.Owner.GetCopyrightFooter();
+                CopyrightLine = ide.Owner.GetCopyright();
                 var model = ide.core.HostControllerIntegration.DocumentSetManager;
                 if (model != null)
                 {

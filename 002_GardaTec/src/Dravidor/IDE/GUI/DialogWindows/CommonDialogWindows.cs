@@ -57,7 +57,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				else if (name == "Disassembly")
 					return new DisassemblyDocument2(systematicName.CreateSubnode(name, null), _Root);
 				else if (name == "WorkspaceConfigurations")
-					return new WorkspaceConfigurationsDocument(systematicName.CreateSubnode(name, null), _Root.core.Workspace, _Root.Owner);
+					return new WorkspaceConfigurationsDocument(systematicName.CreateSubnode(name, null), _Root.core.workspace, _Root.Owner);
 				else
 					return null;
 			}

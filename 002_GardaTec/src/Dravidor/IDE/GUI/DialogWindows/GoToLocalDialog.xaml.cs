@@ -62,7 +62,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			Model = model;
             _Service = sp;
             InitializeComponent();
-            KeyboardHelper.AddPreviewKeyDownHandler(txtInput, TextBox_PreviewKeyDown);
+            txtInput.AddHandler(InputElement.KeyDownEvent, TextBox_PreviewKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         }
 
@@ -84,13 +84,13 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 Tree = new ObservableTree<SymbolWrapper>(true);
                 _Document = document;
                 _Outline = localOutline;
-                using (Tree.DisableDynamicLayout())
+                using (Tree.DeferUpdates(false))
                 {
                     try
                     {
                         foreach (var item in localOutline?.Nodes ??Array.Empty<PresentableSemanticOutlineNode>())
                         {
-                            Tree.Wrappers.Add(new SymbolWrapper(item));
+                            Tree.Nodes.Add(new SymbolWrapper(item));
                         }
 
                     }
@@ -127,7 +127,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     _InputText = value;
                     OnPropertyChanged(nameof(InputText));
                     SymbolWrapper newLineItem = null;
-                    using (Tree.DisableDynamicLayout())
+                    using (Tree.DeferUpdates(false))
                     {
                         if (int.TryParse(value, out var lineNum))
                         {
@@ -139,11 +139,11 @@ namespace Dravidor.IDE.GUI.DialogWindows
                         // Only one synthetic line item exists at a time: the old one is removed
                         // before the new one is inserted at the top.
                         if (_LineItem != null)
-                            Tree.Wrappers.Remove(_LineItem);
+                            Tree.Nodes.Remove(_LineItem);
 
                         _LineItem = newLineItem;
                         if (_LineItem != null)
-                            Tree.Wrappers.Insert(0, _LineItem);
+                            Tree.Nodes.Insert(0, _LineItem);
 
                         // With a line match, filtering is cleared so the line item stays visible.
                         // Otherwise the first node whose name contains the text, ignoring case, is

@@ -118,7 +118,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 _Root.core.ReloadBindings();
                 _BindingTree = _Root.core.LoadBindingTree();
                 foreach (var c in _BindingTree.Root.DirectChildren)
-                    Tree.Wrappers.Add(new SimpleBindingNode(c));
+                    Tree.Nodes.Add(new SimpleBindingNode(c));
             }
 
             /// <summary>

@@ -15,7 +15,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			Model = model;
 			_Service = service;
 			InitializeComponent();
-			KeyboardHelper.RegisterListBoxTogglingShortcuts(lstItems, ListBox_PreviewKeyDown);
+			lstItems.AddHandler(InputElement.KeyDownEvent, ListBox_PreviewKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 			model.FilterApplied += Model_FilterApplied;
 		}
 

@@ -26,17 +26,17 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			// The layout is exported before rebuilding so the two debug snapshots can be compared;
 			// the workspace layout is kept separately so it can be put back if they differ.
 			var originalLayout = _Root.DockController.ExportLayout();
-			var savedLayout = _Root.core.Workspace.Layout.Current;
+			var savedLayout = _Root.core.workspace.Layout.Current;
 			var sb = new System.Text.StringBuilder();
 			// Preselection must run before the layout is applied as is, otherwise the rebuilt
 			// layout is not built from the same starting state.
 			_Root.toolWindows.PreselectWindowsForNewLayout();
-			_Root.toolWindows.ApplyToolWindowLayoutAsIs(_Root.core.Workspace.CurrentLayout, null, toolInfo, sb);
+			_Root.toolWindows.ApplyToolWindowLayoutAsIs(_Root.core.workspace.CurrentLayout, null, toolInfo, sb);
 
 			var newLayout = _Root.DockController.ExportLayout();
 
 			if (originalLayout.DebugSnapshot == newLayout.DebugSnapshot)
-				_Root.Owner.MessageBoxService.ShowMessageBox("Window layout is identical after rebuilding", CommonMessageBoxImageType.Information);
+				_Root.Owner.Messages.ShowMessage("Window layout is identical after rebuilding", CommonMessageBoxImageType.Info);
 			else
 			{
 				sb.AppendLine("=== Original layout ===");
@@ -46,8 +46,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 				// The mismatch report collected in sb is built here, but only the yes/no answer is
 				// acted on; answering yes restores the saved workspace layout.
-				if (_Root.Owner.MessageBoxService.AskYesNo("Window layout mismatched after rebuilding. Restore original layout?.", CommonMessageBoxImageType.Question))
-					_Root.core.Workspace.Layout.Current = savedLayout;
+				if (_Root.Owner.Messages.Show("Window layout mismatched after rebuilding. Restore original layout?.", CommonMessageBoxImageType.Question))
+					_Root.core.workspace.Layout.Current = savedLayout;
 			}
 		}
 

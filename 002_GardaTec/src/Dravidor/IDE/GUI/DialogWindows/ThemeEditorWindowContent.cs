@@ -76,8 +76,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			{
 				var p = PointToScreen(e.GetPosition(this));
 				var c = GetColorAt((int)p.X, (int)p.Y);
-				if (((TreeControl<ThemeEditorModel.ThemeNodeBase>)Controller.Tree).GetSelectedValue() != null)
-					((TreeControl<ThemeEditorModel.ThemeNodeBase>)Controller.Tree).GetSelectedValue().TextValue = $"#{c.R:x2}{c.G:x2}{c.B:x2}";
+				if (Controller.Tree.GetSelectedItem() != null)
+					Controller.Tree.GetSelectedItem().TextValue = $"#{c.R:x2}{c.G:x2}{c.B:x2}";
 				// Picking mode is cleared and the capture released whether or not a node was
 				// selected.
 				_StealingColor = false;
@@ -96,12 +96,12 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 		private void GoToTarget_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.SafeInvoke(this, () => { Controller.HandleLinkClick((sender as FrameworkElement)?.DataContext as ThemeEditorModel.ThemeNodeBase); });
+			this.SafeInvoke(() => { Controller.HandleLinkClick((sender as FrameworkElement)?.DataContext as ThemeEditorModel.ThemeNodeBase); });
 		}
 
 		private void Undo_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.SafeInvoke(this, () => { Controller.Undo(); });
+			this.SafeInvoke(() => { Controller.Undo(); });
 		}
 
 		public partial class VirtualDocumentFactory : DocumentFactoryBase, IDocumentFactory
@@ -129,6 +129,19 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		{
 			public ObservableTree<ThemeNodeBase> Tree { get; }
 
+			readonly TreeTextFilter<ThemeNodeBase> _Filter = new TreeTextFilter<ThemeNodeBase>();
+
+			/// <summary>Shows only the settings whose name contains this text.</summary>
+			public string FilterText
+			{
+				get => _Filter.Filter;
+				set
+				{
+					_Filter.Filter = value;
+					OnPropertyChanged(nameof(FilterText));
+				}
+			}
+
 			readonly MainController _GUI;
 			readonly ErrorReporter2 _GuiService;
 			readonly SettingsTree _ThemeTree;
@@ -147,6 +160,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				SystematicNode = gui.core.SystematicNode.CreateChildNode("Theme." + theme.Name, null);
 				Title = theme.Name + " Theme";
 				Tree = new ObservableTree<ThemeNodeBase>(true);
+				Tree.AddFilter(_Filter);
 				// Sorted case-insensitively. Settings that MakeNode cannot type are skipped.
 				foreach (var c in themeTree.GetRoot().DirectChildren.OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
 				{
@@ -274,23 +288,30 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 				// The filter is cleared first so that a target hidden by the current filter can
 				// still be found and scrolled to.
-				Tree.GetFilter().SetFilterText(null);
-				var linkTarget = LocateNode(lt);
+				FilterText = null;
+				var linkTarget = LocateNode(lt, true);
 				if (linkTarget == null)
 					return;
-				((TreeControl<ThemeNodeBase>)Tree).ScrollIntoView(linkTarget);
+				// The view scrolls to the selected node.
+				Tree.Select(linkTarget);
 			}
 
-			private ThemeNodeBase LocateNode(string a)
+			/// <summary>
+			/// With <paramref name="expandPath"/>, the nodes above the one found are expanded, so
+			/// that the tree shows it.
+			/// </summary>
+			private ThemeNodeBase LocateNode(string a, bool expandPath = false)
 			{
 				// Empty segments are dropped, so leading, trailing or doubled slashes do not
 				// affect the lookup. Names are matched level by level, exact and case-sensitive.
 				var parts = a.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-				var currentRoot = ((TreeControl<ThemeNodeBase>)Tree).Children;
+				var currentRoot = Tree.Nodes;
 				ThemeNodeBase result = null;
 
 				foreach (var part in parts)
 				{
+					if (expandPath && result != null)
+						result.SetIsExpandedFromGUIThread(true, ExpandSource.Programmatic);
 					result = currentRoot.FirstOrDefault(r => r.SettingName == part);
 					if (result == null)
 						break;
@@ -317,7 +338,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					return;
 				// Node edits are copied into the settings tree before it is saved; otherwise the
 				// saved theme would miss them.
-				ApplyRecursively(((TreeControl<ThemeNodeBase>)Tree).Children);
+				ApplyRecursively(Tree.Nodes);
 				_GUI.themeManager.SaveCustomTheme(_ThemeTree);
 				_GUI.themeManager.ApplyTheme(null);
 				IsUnsaved = false;
@@ -337,7 +358,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			{
 				if (UndoText != null)
 				{
-					((TreeControl<ThemeNodeBase>)Tree).GetSelectedValue()?.Undo(UndoText, _UndoToLink);
+					Tree.GetSelectedItem()?.Undo(UndoText, _UndoToLink);
 					MarkUnsaved();
 				}
 			}
@@ -347,15 +368,15 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				// While a link is being built, selecting another node of the same value type
 				// completes the link; selecting the node itself or a node of a different type
 				// leaves building active.
-				if (_LinkBuildingNode?.EndBuildingLink(((TreeControl<ThemeNodeBase>)Tree).GetSelectedValue()) == true)
+				if (_LinkBuildingNode?.EndBuildingLink(Tree.GetSelectedItem()) == true)
 					_LinkBuildingNode = null;
 
-				if (((TreeControl<ThemeNodeBase>)Tree).GetSelectedValue() is ThemeNodeBase b)
+				if (Tree.GetSelectedItem() is ThemeNodeBase b)
 				{
 					_UndoToLink = b.IsLink;
 					// The snapshot is taken after any link has been completed, so it reflects the
 					// new link.
-					UndoText = b.IsLink ? b.LinkTargetText : ((TreeControl<ThemeNodeBase>)Tree).GetSelectedValue().TextValue;
+					UndoText = b.IsLink ? b.LinkTargetText : Tree.GetSelectedItem().TextValue;
 				}
 			}
 			public partial class ThemeNodeBase : TreeNodeBase<ThemeNodeBase>, ILinkInfo

@@ -20,7 +20,7 @@ public class IdeServices : IDocumentHost3
     /// </summary>
     public void Rename(DocumentPath left, DocumentPath right)
     {
-        var w1 = _IDE.core.Workspace.OpenProject(null, left, true, null);
+        var w1 = _IDE.core.workspace.OpenProject(null, left, true, null);
         if (right.IsValid)
             _IDE.OpenDocument2(right, w1?.Items, OpenOptions.None);
     }

@@ -33,26 +33,29 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
         {
             public ObservableTree<NodeBase> Tree { get; }
 
+            internal readonly MainController _IDE;
+            readonly string _Text;
+            WelcomeControlTheme _Theme;
+
             public ViewModel(MainController _IDE, RecentWorkspacesControl ctl)
             {
                 _Text = "Recent Workspaces";
                 // Rows are built from two node types, workspaces at the top and their files
                 // beneath.
                 var tree = new ObservableTree<NodeBase>(true);
-                tree.AddColumns(new TreeDefaultBehavior());
                 Tree = tree;
                 this._IDE = _IDE;
-                KeyboardHelper.Bind<WelcomeControlTheme>(ctl, v => Theme = v);
+                ctl.MonitorTheme<WelcomeControlTheme>(v => Theme = v);
                 Control = ctl;
 
                 // Notifications are held back while the initial rows are added, so the view sees
                 // one change instead of one per workspace.
-                using (Tree.SkipNotifications(false))
+                using (Tree.DeferUpdates(false))
                 {
                     // Most recently loaded workspaces come first; records with no load time sort
                     // last.
-                    foreach (var w in _IDE.core.Workspace.GetRecentWorkspaces().OrderByDescending(v => v.LastLoadTime))
-                        Tree.Children.Add(new WorkspaceNode(this, w));
+                    foreach (var w in _IDE.core.workspace.GetRecentWorkspaces().OrderByDescending(v => v.LastLoadTime))
+                        Tree.Nodes.Add(new WorkspaceNode(this, w));
                 }
             }
 
@@ -141,6 +144,8 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             {
                 ViewModel _ViewModel;
 
+                public RecentWorkspaceList.WorkspaceRecord Record { get; }
+
                 public WorkspaceNode(ViewModel _ViewModel, RecentWorkspaceList.WorkspaceRecord Record) : base(Record.Path, null)
                 {
                     this._ViewModel = _ViewModel;
@@ -154,10 +159,10 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
                 public override void RemoveSelf()
                 {
-                    _ViewModel.Tree.Children.Remove(this);
+                    _ViewModel.Tree.Nodes.Remove(this);
                     // The row leaves the tree first; the workspace record is then passed on with a
                     // default file record.
-                    _ViewModel._IDE.core.Workspace.AddRecentFile(Record, default(RecentWorkspaceList.FileRecord));
+                    _ViewModel._IDE.core.workspace.AddRecentFile(Record, default(RecentWorkspaceList.FileRecord));
                 }
 
                 public override void Go()
@@ -175,6 +180,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             {
                 RecentWorkspaceList.FileRecord _Record;
                 WorkspaceNode _Workspace;
+                ViewModel _ViewModel;
 
                 public FileNode(RecentWorkspaceList.FileRecord Record, ViewModel _ViewModel, WorkspaceNode Workspace) : base(Record.Path.FullPath, Workspace)
                 {
@@ -200,7 +206,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
                 /// </summary>
                 public override void RemoveSelf()
                 {
-                    _ViewModel._IDE.core.Workspace.AddRecentFile(_Workspace.Record, _Record);
+                    _ViewModel._IDE.core.workspace.AddRecentFile(_Workspace.Record, _Record);
                     _Workspace.GetChildren().Remove(this);
                 }
             }
@@ -215,7 +221,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             }
             catch (Exception ex)
             {
-                _IDE.Owner.Logger.Log(ex);
+                this.ReportError(ex);
             }
         }
 
@@ -227,7 +233,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             }
             catch (Exception ex)
             {
-                _IDE.Owner.Logger.Log(ex);
+                this.ReportError(ex);
             }
         }
     }

@@ -39,6 +39,10 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
                 HasProjects
             }
 
+            readonly MainController _IDE;
+            WelcomeControlTheme _Theme;
+            WorkspaceLink[] _RecentWorkspaces;
+
             public ThemeManager Themes => _IDE.themeManager;
             public ILayoutSelector KeyboardLayouts => _IDE.core.KeyboardLayoutManager;
 
@@ -56,7 +60,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             {
                 get
                 {
-                    var ws = _IDE.core.Workspace;
+                    var ws = _IDE.core.workspace;
                     // Projects take priority; with none, a null workspace name means no workspace
                     // is open.
                     if (ws.HasProjects)
@@ -71,7 +75,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             {
                 this._IDE = _IDE;
 
-                KeyboardHelper.Bind<WelcomeControlTheme>(ctl, v => Theme = v);
+                ctl.MonitorTheme<WelcomeControlTheme>(v => Theme = v);
 
                 UpdateRecentWorkspaces();
             }
@@ -89,7 +93,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             private void UpdateRecentWorkspaces()
             {
                 // Only the five most recently loaded workspaces are linked on the page.
-                RecentWorkspaces = _IDE.core.Workspace.GetRecentWorkspaces().OrderByDescending(a => a.LastLoadTime).Take(5).Select(a => new WorkspaceLink(a)).ToArray();
+                RecentWorkspaces = _IDE.core.workspace.GetRecentWorkspaces().OrderByDescending(a => a.LastLoadTime).Take(5).Select(a => new WorkspaceLink(a)).ToArray();
             }
 
             public partial class WorkspaceLink : IFileTreeIconProvider
@@ -123,13 +127,13 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
                 if (visible)
                 {
                     UpdateRecentWorkspaces();
-                    _IDE.core.Workspace.StateChanged += Workspace_ProjectsChanged;
+                    _IDE.core.workspace.StateChanged += Workspace_ProjectsChanged;
                     // Called directly so Mode is refreshed at once, not only on the next workspace
                     // change.
                     Workspace_ProjectsChanged(null, null);
                 }
                 else
-                    _IDE.core.Workspace.StateChanged -= Workspace_ProjectsChanged;
+                    _IDE.core.workspace.StateChanged -= Workspace_ProjectsChanged;
             }
 
             private void Workspace_ProjectsChanged(ProjectWorkspace obj, SelectionEventArgs args)
@@ -140,12 +144,12 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
 
         private void OpenFolderAsWorkspace_Click(object sender, RoutedEventArgs e)
         {
-            _IDE.ideCommands.OpenFolderAsWorkspace(ErrorReporter.GetHostedMode(_IDE.core));
+            _IDE.ideCommands.OpenFolderAsWorkspace(ErrorReporter.CreateContext(_IDE.core));
         }
 
         private void ShowRecentWorkspaces_Click(object sender, RoutedEventArgs e)
         {
-            _IDE.ideCommands.OpenRecentWorkspace(ErrorReporter.GetHostedMode(_IDE.core));
+            _IDE.ideCommands.OpenRecentWorkspace(ErrorReporter.CreateContext(_IDE.core));
         }
 
         private void OpenRecentWorkspace_Click(object sender, RoutedEventArgs e)
@@ -156,13 +160,13 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             }
             catch (Exception ex)
             {
-                _IDE.Owner.Logger.Log(ex);
+                this.ReportError(ex);
             }
         }
 
         private void AddExistingFolder_Click(object sender, RoutedEventArgs e)
         {
-            _IDE.ideCommands.AddFolderToWorkspace(ErrorReporter.GetHostedMode(_IDE.core));
+            _IDE.ideCommands.AddFolderToWorkspace(ErrorReporter.CreateContext(_IDE.core));
         }
     }
 }

@@ -18,16 +18,13 @@ namespace Dravidor.IDE.GUI.ToolWindows
     /// </summary>
     public partial class DiagnosticsToolWindow : UserControl
     {
-        readonly ErrorReporter3 _GUIService;
-
         public DiagnosticsToolWindow(ToolWindowDescriptor site)
         {
-            _GUIService = new ErrorReporter3(this);
             Model = new ModelImpl(site, this);
             InitializeComponent();
             // Key presses anywhere in the window are first offered to the shortcut sink; Handled
             // is set only when a shortcut matched.
-            KeyboardHelper.AddKeyDownHandler(this, (e, x) => x.Handled = Model.KeyboardShortcutSink.TryHandleShortcut(KeyEventConverter.ToKeyInfo(x).ToShortcut()));
+            PreviewKeyDown += (e, x) => x.Handled = Model.KeyboardShortcutSink.TryHandleShortcut(KeyEventConverter.ToKeyInfo(x).ToShortcut());
         }
 
         public ModelImpl Model { get; }
@@ -39,13 +36,13 @@ namespace Dravidor.IDE.GUI.ToolWindows
             try
             {
                 // A null path means the dialog was cancelled, so nothing is written.
-                var path = _GUIService.GetGUIAbstraction().SaveFileDialog.ShowFileDialog(new FileDialogOptions() { Title = "Save log", DefaultExtension = ".log", Type = FileDialogType.Save });
+                var path = WpfCommonDialogs.SelectFile(new FileDialogOptions() { Title = "Save log", DefaultExtension = ".log", DialogType = FileDialogType.Save });
                 if (path != null)
                     Model.SaveTo(path);
             }
             catch (Exception ex)
             {
-                _GUIService.ShowError(ex);
+                this.ShowErrorMessage(ex);
             }
         }
 
@@ -60,7 +57,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                this.ShowErrorMessage(ex);
             }
         }
 
@@ -228,7 +225,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     return;
 
                 if (!doc.GetDisplayBuffer().MoveCursorToText(searchString, searchBackwards, true))
-                    _Site.Ide.Shell.ToolWindowsProvider.ShowMessageBox($"Could not find any more occurrences of {searchString}", CommonMessageBoxImageType.Information);
+                    _Site.Ide.Shell.ToolWindowsProvider.ShowMessageBox($"Could not find any more occurrences of {searchString}", CommonMessageBoxImageType.Info);
             }
         }
     }

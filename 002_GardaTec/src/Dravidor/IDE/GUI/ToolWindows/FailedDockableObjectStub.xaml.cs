@@ -55,7 +55,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				_Exception = Exception;
 				// Details are formatted once at construction; the handler must not be null,
 				// whereas the exception may be.
-				ErrorDetails = ErrorHandler.eac2.xng2(Exception, false);
+				ErrorDetails = Exception == null ? null : Dravidor.Core.Tools.StatusReport.l5j1(Exception, null);
 			}
 			
 			public string ErrorTitle
@@ -80,6 +80,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDockableTab, IErrorInfo
 		{
 			XmlElement _Definition;
+			Exception _Exception;
 
 			public ModelImpl(string TabText, XmlElement Definition, Exception Exception, ErrorReporter2 GlobalErrorHandler)
 			{
@@ -92,7 +93,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				// With no exception, ErrorDetails stays null, and GlobalErrorHandler may then be
 				// null as well.
 				if (Exception != null)
-					ErrorDetails = GlobalErrorHandler.eac2.xng2(Exception, false);
+					ErrorDetails = Dravidor.Core.Tools.StatusReport.l5j1(Exception, null);
 			}
 			
 			public string ErrorTitle

@@ -58,16 +58,16 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					Nodes = stn.GetNodes();
 				if (Nodes != null)
 				{
-					using(SettingTree.dc6(false))
+					using(SettingTree.DeferUpdates(false))
 					{
-						SettingTree.bqq1.Clear();
+						SettingTree.Nodes.Clear();
 						foreach (var n in Nodes)
-							SettingTree.bqq1.Add(n);
-						HasSettings = SettingTree.bqq1.Count > 0;
+							SettingTree.Nodes.Add(n);
+						HasSettings = SettingTree.Nodes.Count > 0;
 					}
 				}
 				else
-					SettingTree.bqq1.Clear();
+					SettingTree.Nodes.Clear();
 				NoPropertiesHint = HasSettings ? null : "No Quick Properties available";
 			}
 			public override void Dispose()

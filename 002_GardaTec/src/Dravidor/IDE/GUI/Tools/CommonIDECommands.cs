@@ -101,7 +101,7 @@ namespace Dravidor.IDE.GUI.Tools
         private string SelectFolderForOpening()
         {
             const string chooseDirectory = "Open folder as a workspace";
-            return _IDE.Owner.UIServices.ShowFolderOpeningDialog(chooseDirectory, null);
+            return WpfCommonDialogs.SelectFolder(chooseDirectory, null);
         }
 
         [VisibleCommand("_Open/F_older", UseOriginalMethodName = true)]
@@ -114,7 +114,7 @@ namespace Dravidor.IDE.GUI.Tools
         [VisibleCommand("_Open/_File", UseOriginalMethodName = true, ToolbarItemPath = "Open File")]
         public void OpenFile(CommandContext2 target)
         {
-            string fileName = _IDE.Owner.UIServices.ShowFileOpeningDialog(new FileDialogOptions(FileDialogType.None, "Open file", null));
+            string fileName = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Open file", null));
 
             // A null name means the dialog was dismissed, and nothing is opened.
             if (fileName != null)
@@ -147,7 +147,7 @@ namespace Dravidor.IDE.GUI.Tools
         [VisibleCommand("_Open/_Workspace", UseOriginalMethodName = true)]
         public void OpenWorkspace(CommandContext2 target)
         {
-            string fileName = _IDE.Owner.UIServices.ShowFileOpeningDialog(new FileDialogOptions(FileDialogType.None, "Open Workspace", "Dravidor Workspace Files|*.sysworkspace"));
+            string fileName = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Open Workspace", "Dravidor Workspace Files|*.sysworkspace"));
             // A cancelled dialog yields null, which OpenSpecificWorkspace ignores.
             OpenSpecificWorkspace(fileName, false);
         }
@@ -165,7 +165,7 @@ namespace Dravidor.IDE.GUI.Tools
         /// </summary>
         string BrowseForProjectFile()
         {
-            string fileName = _IDE.Owner.UIServices.ShowFileOpeningDialog(new FileDialogOptions(FileDialogType.None, "Open Project", "All files|*.*"));
+            string fileName = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Open Project", "All files|*.*"));
             if (fileName == null)
                 throw new OperationCanceledException();
             return fileName;
@@ -349,7 +349,7 @@ namespace Dravidor.IDE.GUI.Tools
             // MergeTabGroups returns false when there was nothing to merge, and the user is told
             // why nothing changed.
             if (!_IDE.DockController.MergeTabGroups())
-                _IDE.Owner.MessageBoxService.ShowMessageBox("All open documents are already contained in a single tab group. No reset is needed.", CommonMessageBoxImageType.Warning);
+                _IDE.Owner.Messages.ShowMessage("All open documents are already contained in a single tab group. No reset is needed.", CommonMessageBoxImageType.Warning);
 
         }
 
@@ -526,7 +526,7 @@ namespace Dravidor.IDE.GUI.Tools
                     string prompt = flag == DeleteModes.DeleteFromStorage ?
                         "Do you want to physically delete " + name + "?" :
                         "Do you want to remove " + name + " from the project?";
-                    if (!_Commands._IDE.Owner.MessageBoxService.Show(prompt, CommonMessageBoxImageType.Question))
+                    if (!_Commands._IDE.Owner.Messages.Show(prompt, CommonMessageBoxImageType.Question))
                         return;
                 }
 
@@ -608,7 +608,7 @@ namespace Dravidor.IDE.GUI.Tools
             {
                 // The confirmation is evaluated last, so no prompt appears unless the containing
                 // project's navigation is a ProjectContext with Items.
-                if (GetWrappedObject(target).ContainingProject?.Navigation is ProjectWorkspace.ProjectContext pce && pce.Items != null && _Commands._IDE.Owner.MessageBoxService.Show("Do you want to remove " + pce.Items.Output.Label + " from the workspace?", CommonMessageBoxImageType.Question))
+                if (GetWrappedObject(target).ContainingProject?.Navigation is ProjectWorkspace.ProjectContext pce && pce.Items != null && _Commands._IDE.Owner.Messages.Show("Do you want to remove " + pce.Items.Output.Label + " from the workspace?", CommonMessageBoxImageType.Question))
                     _Commands._IDE.core.CurrentWorkspace.CloseProject(pce.ProjectId);
             }
 

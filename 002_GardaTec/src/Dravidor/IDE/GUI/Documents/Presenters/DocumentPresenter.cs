@@ -126,7 +126,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             _TokenColors = factory.workbench.tokenColorRegistry;
             // Starts the view-time interval that OnDockAction reports and then restarts.
             _OpenedTime = DateTime.Now;
-            _StateCache = factory.workbench.core.Workspace.DocumentStates;
+            _StateCache = factory.workbench.core.workspace.DocumentStates;
             DocumentObject.IsUnsavedChanged += _Document_IsUnsavedChanged;
             _View.Attach(this);
             UpdateTabText();
@@ -174,8 +174,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             if (((int)((IDocumentWindowBase)_Host).Document.StateFlags & 2) != 0)
                 _Editor.IsReadOnly = true;
 
-            _Factory.workbench.core.Debugger.DebugLifecycleChanged += OnDebugLifecycleChanged;
-            _Factory.workbench.core.Debugger.DisassemblyStateChanged += OnDisassemblyStateChanged;
+            _Factory.workbench.core.debugger.StateChanged += OnDebugLifecycleChanged;
+            _Factory.workbench.core.debugger.ExecutionStateChanged += OnDisassemblyStateChanged;
 
             var editorHost = new DocumentEditorHost(this, Pane, _Factory.workbench);
             ErrorReporter.RegisterCommandTarget(systematicNode, _SearchCommandTarget = _Factory.workbench.core.Search.CreateCommandTarget(editorHost), CommandFlags.None);
@@ -194,12 +194,12 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             // BindDocument returns null for documents the debugger does not bind. In that case
             // there is no breakpoint margin, current-line or inline-annotation layer, and later
             // uses of _LineBinding are null-guarded.
-            _LineBinding = _Factory.workbench.core.Debugger.BindDocument(((IDocumentWindowBase)_Host).Document, Pane, out DocumentBreakpointLocation breakpointLocation);
+            _LineBinding = _Factory.workbench.core.debugger.BindDocument(((IDocumentWindowBase)_Host).Document, Pane, out DocumentBreakpointLocation breakpointLocation);
             if (_LineBinding != null)
             {
-                var margin = new BreakpointMarginControl(_Factory.workbench.Owner, _Editor, breakpointLocation, _Factory.workbench.core.Debugger.BreakpointManager);
+                var margin = new BreakpointMarginControl(_Factory.workbench.Owner, _Editor, breakpointLocation, _Factory.workbench.core.debugger.Breakpoints);
                 margin.MarginClicked += (control, args) =>
-                    args.Handled = _Factory.workbench.core.Debugger.BreakpointToggler.Toggle(((IDocumentWindowBase)_Host).Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
+                    args.Handled = _Factory.workbench.core.debugger.BreakpointToggler.Toggle(((IDocumentWindowBase)_Host).Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
                 _Editor.AddEditorBar(margin, true);
                 _Editor.AddCustomElementSource(new CurrentLineLayoutProvider(_Editor, breakpointLocation));
                 _Editor.AddCustomElementSource(new InlineAnnotationLayerProvider(_Editor, breakpointLocation));
@@ -293,7 +293,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
         private void OnDisassemblyStateChanged(object sender, DisassemblyStateArgs e)
         {
-            if (e is DisassemblyStateArgs.Cleared)
+            if (e is DisassemblyStateArgs.SessionStopped)
                 _Editor?.SetLineAttachedOverlay((IClosableOverlay)null, -1);
         }
 
@@ -303,12 +303,12 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// </summary>
         public void ShowDebugTooltip(int line, string expression)
         {
-            if (_Factory.workbench.core.Debugger.IsSessionActive)
+            if (_Factory.workbench.core.debugger.IsActive)
             {
                 try
                 {
                     LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                    DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.Debugger.Session.Evaluator);
+                    DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.debugger.Session.Evaluator);
                     _Editor.SetLineAttachedOverlay(new LineAttachedExpressionList.ModelImpl(node.Children, watch), line);
                 }
                 catch (Exception ex)
@@ -327,7 +327,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             // Mouse-triggered tooltips are only shown during a debug session; keyboard-triggered
             // requests always go through.
-            if (!e.IsKeyboardTriggered && !_Factory.workbench.core.Debugger.IsSessionActive)
+            if (!e.IsKeyboardTriggered && !_Factory.workbench.core.debugger.IsActive)
                 return;
 
             var point = e.MouseArgs.GetPosition(_Editor);
@@ -351,7 +351,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             if (Math.Abs(point.X - updateLocationInPixels.X) > _Editor.GlyphFactory.CharacterWidth * 2)
                 return;
 
-            if (_Factory.workbench.core.Debugger.IsSessionActive)
+            if (_Factory.workbench.core.debugger.IsActive)
             {
                 WatchRequestSink watchRequest = model?.MapPosition(clickCoordinates);
                 if (watchRequest != null)
@@ -365,15 +365,15 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                         // If the same expression is already shown for the same debugger stop, and
                         // the popup wants to stay open, it is reused rather than rebuilt.
                         if (expression == _DebuggerTooltip?.ExpressionText &&
-                            _DebuggerTooltip?.Level == _Factory.workbench.core.Debugger.StopCounter &&
+                            _DebuggerTooltip?.Level == _Factory.workbench.core.debugger.StopCounter &&
                             (_DebuggerTooltip?.ShouldRemainOpen() ?? false))
                             return;
 
                         LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                        DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.Debugger.Session.Evaluator);
+                        DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.debugger.Session.Evaluator);
                         double? tokenLocation = _Editor.GetLineBottom(textPosition.Line);
                         if (node != null)
-                            _DebuggerTooltip = new TooltipPopup(node, _Editor, tokenLocation, expression, watch, e, _Factory.workbench.core.Debugger.StopCounter);
+                            _DebuggerTooltip = new TooltipPopup(node, _Editor, tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.StopCounter);
                     }
                     catch (Exception ex)
                     {
@@ -411,7 +411,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// </summary>
         private void UpdateTooltipDelay()
         {
-            if (_Factory.workbench.core.Debugger.IsSessionActive)
+            if (_Factory.workbench.core.debugger.IsActive)
             {
                 _Editor?.SetTooltipDelay(200);
                 return;
@@ -589,8 +589,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             _Editor?.Document?.Dispose();
             DocumentModel?.Context2?.Tracker?.Cancel();
             DocumentObject.Renamed -= DocumentRenamed;
-            _Factory.workbench.core.Debugger.DebugLifecycleChanged -= OnDebugLifecycleChanged;
-            _Factory.workbench.core.Debugger.DisassemblyStateChanged -= OnDisassemblyStateChanged;
+            _Factory.workbench.core.debugger.StateChanged -= OnDebugLifecycleChanged;
+            _Factory.workbench.core.debugger.ExecutionStateChanged -= OnDisassemblyStateChanged;
 
             base.Dispose();
         }

@@ -39,7 +39,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -55,7 +55,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -67,7 +67,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -79,7 +79,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -91,7 +91,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -101,6 +101,9 @@ namespace Dravidor.IDE.GUI.Documents.Special
 
 			RecordedDebugSessionDocumentPresenter _Control;
 			MainWorkspace _IDE;
+			/// <summary>The saved file to open once the replay started by ReplaySession stops.</summary>
+			string _PendingPath;
+			bool _IsTemporaryFile;
 			IDocumentView _ViewHandle;
 
 			/// <summary>
@@ -116,7 +119,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 				DocumentObject = view.DocumentObject;
 				TabText = DocumentObject.FullPath.FileName;
 				// This handler is removed again in Dispose.
-				_IDE.debugger.DebugLifecycleEvent += new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
+				_IDE.debugger.StateChanged += new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
 				Title = DocumentObject.FullPath.NameWithoutExtension;
 				try
 				{	
@@ -198,7 +201,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			public override void Dispose()
 			{
 				base.Dispose();
-				_IDE.debugger.DebugLifecycleEvent -= new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
+				_IDE.debugger.StateChanged -= new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
 				_ViewHandle.Dispose();
 			}
 
@@ -210,7 +213,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			{
 				// Only one debug session may run at a time. The exception reaches the click
 				// handlers, which show it.
-				if(this._IDE.debugger.IsDebugging)
+				if(this._IDE.debugger.IsActive)
 				{
 					throw new Exception("Another debugging session is already active");
 				}
@@ -333,6 +336,8 @@ namespace Dravidor.IDE.GUI.Documents.Special
 
 		public partial class PresenterFactory
 		{
+			public readonly MainController IDE;
+
 			public PresenterFactory(MainController ide)
 			{
 				this.IDE = ide;

@@ -26,17 +26,17 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 		public class ModelImpl : ToolWindowPanel
 		{
 			readonly ToolWindowDescriptor _Site;
-			readonly BuildMessageViewPreferences _Preferences;
+			readonly PreferenceStore<BuildMessageViewPreferences> _Preferences;
 
-            public BuildMessageCollection LogCollection => _Site.Ide.Services.Store.History;
+            public BuildMessageCollection LogCollection => _Site.Ide.core.WorkspaceCommands.MessageSourceList;
 
 			private void LogCollection_SelectedMessageSourceChanged(object sender, EventArgs e)
 			{
 				var message = LogCollection.SelectedMessageSource;
                 if(message !=null)
                 {
-                    ActiveCollection = new BuildMessageViewModel(message.GetBuildMessages(), _Preferences);
-                    ActiveBuildStatus = message.Record?.ToObservableBuildStatus();
+                    ActiveCollection = new BuildMessageViewModel(message.GetBuildLog(), _Preferences);
+                    ActiveBuildStatus = (message.GetBuildLog() as BuildLog2)?.ObservableStatus;
                 }
                 else
                 {
@@ -48,7 +48,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
             public ModelImpl(ToolWindowDescriptor site, ErrorListToolWindow owner) : base(site, site.GetNode("Errors"), owner, "Errors", ToolWindowIcons.Errors)
             {
 				_Site = site;
-				_Preferences = ((PreferenceProvider)site.Ide.Services.SettingsStore).GetObject<BuildMessageViewPreferences>();
+				_Preferences = ((PreferenceProvider)site.Ide.core.PreferencesFile).GetPreferences<BuildMessageViewPreferences>();
 				// The panel listens to the build history only while visible, so a hidden panel
 				// does not rebuild its view model.
 				owner.MonitorVisibility((isVisible) =>
@@ -102,14 +102,14 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				{
 					try
 					{
-                        _Site.Ide.TryToOpenDocument(e.Path, e.Location.Line, e.Location.CharOffset, new DebuggerSourceLocationAdapter(_Site.Ide, e.LocationRecord), false);
+                        _Site.Ide.Open(e.Path, e.Location.Line, e.Location.CharOffset);
 					}
 					catch
 					{
 						// Any failure to open the file lands here. Answering yes shows the raw
 						// build message instead.
-						if (_Site.Ide.MessageSink.MessageBoxProvider.ShowMessage(string.Format("Could not open '{0}'. The file path might have been parsed incorrectly.\nWould you like to view the original message produced by the build system?", e.Path),
-								Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.YesNo))
+						if (_Site.Ide.Owner.Messages.Show(string.Format("Could not open '{0}'. The file path might have been parsed incorrectly.\nWould you like to view the original message produced by the build system?", e.Path),
+								Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Question))
 							GoToBuildLog(e.RelatedMessage);
                     }
 				}
@@ -123,17 +123,17 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				{
 					// When no log source is selected, nothing happens. Navigation errors are
 					// reported to the IDE and never thrown to the caller.
-					LogCollection.SelectedLogSource?.TryToNavigateToMessage(msg);
+					LogCollection.SelectedLogSource?.HandleCommand(msg);
 				}
 				catch (Exception ex)
 				{
-					_Site.Ide.MessageSink.OnError(ex);
+					_Site.Ide.Owner.ReportException(ex);
 				}
 			}
 
 			internal void OpenLogWindow()
 			{
-				_Site.Ide.ToolWindows.TryToShowTool(CommonToolWindowType.Output, VisibilityMode.Visible);
+				_Site.Ide.toolWindows.OpenCommonToolWindow(CommonToolWindowType.Output, VisibilityMode.Visible);
 			}
 
 			public void SelectSpecificMessage(BuildMessage3 msg) => ActiveCollection?.SelectMessageFor(msg);
@@ -158,7 +158,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportError(this, ex);
+				this.ReportError(ex);
 			}
 		}
 	}

@@ -42,12 +42,12 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			// Visibility drives the log subscription: the model only listens for source changes
 			// while the panel is shown.
 			this.MonitorVisibility((isVisible) => Model.OnVisibilityUpdated(isVisible));
-			KeyboardHelper.AddKeyDownHandler(this,new KeyEventHandler((_,e) =>
+			KeyDown += new KeyEventHandler((_,e) =>
 			{
 				// A key counts as handled only when it matches a registered command shortcut;
 				// other keys keep routing to child controls.
 				e.Handled = Model.KeyboardShortcutSink.CheckNativeKeyboardInputMatch(KeyEventConverter.Convert(e).ToCoreKeyboardShortcut());
-			}));
+			});
 		}
 
 		private void OpenStructuredView_Click(object sender, RoutedEventArgs e)
@@ -172,7 +172,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// Alternate mode casts the action to CustomActionWithSingleHost, so any other
 					// action type throws InvalidCastException, which the catch reports.
 					if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Alternate)
-						ColorMath.HandleAction(commandLineRequest.CommandAction, ((CustomActionWithSingleHost)commandLineRequest.CommandAction).RemoteHost, this.GetDialogOwnerWindow(false));
+						ColorMath.HandleAction(commandLineRequest.CommandAction, ((CustomActionWithSingleHost)commandLineRequest.CommandAction).RemoteHost, Model.DialogOwner);
 					else if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Terminal)
 						Model.StartCommandInTerminal(commandLineRequest.CommandAction);
 				}
@@ -207,6 +207,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			public bool IsVisible{get;private set;}
 
 			readonly ToolWindowDescriptor _Site;
+			readonly OutputToolWindow _Control;
 			readonly PreferenceStore<BuildMessageLogPreferences> _Preferences;
 			readonly SearchCommandTarget _SearchTarget;
 			BuildOperation _Job;
@@ -214,11 +215,14 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			public KeyboardShortcutSink KeyboardShortcutSink { get; }
 
+			/// <summary>The host that shows this window's dialogs and message boxes.</summary>
+			public ErrorReporter2 DialogOwner => _Site.Ide.Owner;
+
 			public ModelImpl(ToolWindowDescriptor site, OutputToolWindow control) : base(site, site.ResolveNode("Output"), control, "Output", ToolWindowIcons.Output)
 			{
 				_Control = control;
 				_Site = site;
-				_Preferences = _Site.Ide.Services.Preferences.GetPreferencesSection<BuildMessageLogPreferences>();
+				_Preferences = ((PreferenceProvider)_Site.Ide.core.PreferencesFile).GetPreferences<BuildMessageLogPreferences>();
 				KeyboardShortcutSink = SystematicNode.SystematicCommands.CreateNativeKeyboardInputSink(this);
 				_SearchTarget=new SearchCommandTarget(this);
                 // The search target is registered on the same node as the keyboard sink, so the
@@ -245,7 +249,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				}
 			}
 
-			public TokenColorPalette TokenColors => _Site.Ide.SettingsProvider;
+			public TokenColorPalette TokenColors => (TokenColorPalette)_Site.Ide.tokenColorRegistry;
 
 			public bool ColorizeLog
 			{
@@ -273,7 +277,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				}
 			}
 
-			public BuildMessageCollection LogCollection => _Site.Ide.Services.Workspace.ProgressCollection;
+			public BuildMessageCollection LogCollection => _Site.Ide.core.WorkspaceCommands.MessageSourceList;
 
             public void OnVisibilityUpdated(bool isVisible)
 			{
@@ -294,7 +298,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				// The search is cleared because a match position in the old log means nothing in
 				// the new one.
 				SearchString=null;
-				_Job = LogCollection.SelectedSlot?.Job;
+				_Job = LogCollection.SelectedMessageSource?.GetActiveBuild() as BuildOperation;
 				// A newly selected document may have been built under a different colour setting,
 				// so the current preference is applied again.
 				_Job?.TextDocument?.SetColorizationMode(ColorizeLog);
@@ -304,7 +308,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			}
             public ErrorListToolWindow.ModelImpl OpenErrorsWindow()
 			{
-				return _Site.Ide.ToolWindows.Find(CommonToolWindowType.Errors,VisibilityMode.Visible) as ErrorListToolWindow.ModelImpl;
+				return _Site.Ide.toolWindows.GetToolWindow<CommonToolWindowType, ErrorListToolWindow.ModelImpl>(CommonToolWindowType.Errors, VisibilityMode.Visible);
 			}
 
 			public void CancelBuild()
@@ -323,7 +327,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				// A false result means no further match in the chosen direction, and the user gets
 				// a warning instead of a silent no-op.
 				if(!document.Content.PerformSearch(searchString,backward,true))
-					_Site.Ide.DialogOwner.MessageBoxes.Show("Could not find any more occurrences of " + searchString, CommonMessageBoxImageType.Warning);
+					_Site.Ide.Owner.Messages.ShowMessage("Could not find any more occurrences of " + searchString, CommonMessageBoxImageType.Warning);
 			}
 
 			public void GoToMessage(BuildMessage3 selectedMessage)
@@ -341,7 +345,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			public SmartTerminalToolWindow.ModelImpl OpenTerminal()
 			{
-				return _Site.Ide.ToolWindows.Open(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
+				return _Site.Ide.toolWindows.GetPortableCommonWindow(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
 			}
 
 			public void OpenProjectSettings()
@@ -360,7 +364,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// Only the two Previous directions count as backward, which decides whether
 					// the message says beginning or end.
 					bool backward = direction == NavigationDirection.PreviousError || direction == NavigationDirection.PreviousMessage;
-					_Control.GetDialogOwnerWindow(false).MessageBoxes.Show(new MessageBoxRequest("Reached the " + (backward ? "beginning" : "end") + " of the build log.", MessageBoxButtons.OK, CommonMessageBoxImageType.Warning, null), null);
+					_Site.Ide.Owner.Messages.ShowMessage("Reached the " + (backward ? "beginning" : "end") + " of the build log.", CommonMessageBoxImageType.Warning);
 				}
 			}
 

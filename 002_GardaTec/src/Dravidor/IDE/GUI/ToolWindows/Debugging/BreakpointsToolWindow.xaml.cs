@@ -3,6 +3,7 @@ using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.IDE.Framework.ProjectSystem;
+using Dravidor.IDE.Interfaces.GUI;
 using DravidorDevTools.Debugging;
 using System;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -52,7 +53,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -69,7 +70,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -81,7 +82,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -93,7 +94,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -105,7 +106,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -117,7 +118,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.UnhandledException(this, ex);
+				this.ShowErrorMessage(ex);
 			}
 		}
 
@@ -207,7 +208,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			void RebuildBindingNodes()
 			{
-				using (_Model.Tree.BeginDataUpdate(false))
+				using (_Model.Tree.DeferUpdates(false))
 				{
 					// KnownLocations may be null; a null count is taken as empty, so no binding
 					// nodes are added.
@@ -281,6 +282,28 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			public ObservableTree<BreakpointNodeBase> Tree { get; }
 			public AddBreakpointCommand[] SupportedAddCommands { get; }
+
+			public ModelImpl(ToolWindowDescriptor site, BreakpointsToolWindow control)
+				: base(site, site.ResolveNode("Breakpoints"), control, "Breakpoints", ToolWindowIcons.Breakpoints)
+			{
+				_Site = site;
+				Tree = new ObservableTree<BreakpointNodeBase>(true);
+				SupportedAddCommands = (AddBreakpointCommand[])Enum.GetValues(typeof(AddBreakpointCommand));
+				// Empty until the view reports its first layout pass or selection.
+				_PreesntedNodes = new BreakpointNodeBase[0];
+				_SelectedBreakpoints = new BreakpointNode[0];
+				// Both handlers are removed again in Dispose.
+				site.Ide.core.debugger.Breakpoints.BreakpointsChanged += Breakpoints_ObservableBreakpointsChanged;
+				site.Ide.core.debugger.StateChanged += Debugger_DebugLifecycleEvent;
+				RebuildAllNodes();
+			}
+
+			public override void Dispose()
+			{
+				_Site.Ide.core.debugger.Breakpoints.BreakpointsChanged -= Breakpoints_ObservableBreakpointsChanged;
+				_Site.Ide.core.debugger.StateChanged -= Debugger_DebugLifecycleEvent;
+				base.Dispose();
+			}
 			public AddBreakpointCommand? SelectedAddCommand
 			{
 				get { return _SelectedAddCommand; }
@@ -305,17 +328,17 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 									AddDataBreakpoint();
 									break;
 								case AddBreakpointCommand.ImportBreakpoints:
-									string path = _Site.Ide.Owner.Dialogs.SelectFile(new FileDialogOptions(FileDialogType.SelectFile, "Import Breakpoints", "XML files|*.xml|All files|*.*"));
+									string path = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Import Breakpoints", "XML files|*.xml|All files|*.*"));
 									if (path != null)
 									{
 										var breakpoints = ConfigSerializer.LoadXML<WorkspaceStateCache.PersistentBreakpointRecord[]>(path);
-										_Site.Ide.core.Debugger.Breakpoints.Restore(breakpoints, true);
+										_Site.Ide.core.debugger.Breakpoints.Restore(breakpoints, true);
 									}
 									break;
 								case AddBreakpointCommand.ExportBreakpoints:
 
-									var targetBreakpoints = _Site.Ide.core.Debugger.Breakpoints.GetRecords();
-									string saveAs = _Site.Ide.Owner.Dialogs.SelectFile(new FileDialogOptions(FileDialogType.SelectSaveFile, "Export Breakpoints", "XML files|*.xml") { DefaultExtension = ".xml" });
+									var targetBreakpoints = _Site.Ide.core.debugger.Breakpoints.GetRecords();
+									string saveAs = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Save, "Export Breakpoints", "XML files|*.xml") { DefaultExtension = ".xml" });
 									if (saveAs != null)
 										ConfigSerializer.SaveXML(targetBreakpoints, saveAs);
 
@@ -324,7 +347,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 						}
 						catch (Exception ex)
 						{
-							_Site.Ide.Owner.UnhandledException(ex);
+							_Site.Ide.Owner.ReportException(ex);
 						}
 					}
 				}
@@ -332,17 +355,17 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			private void AddFunctionBreakpoint()
 			{
-				var funcName = _Site.Ide.Owner.Dialogs.InputBox("Add Function Breakpoint", "Please enter the function name", null, null, null);
+				var funcName = WpfCommonDialogs.InputBox("Add Function Breakpoint", "Please enter the function name", null, null, null);
 				// A cancelled or empty entry adds no breakpoint.
 				if (!string.IsNullOrEmpty(funcName))
-					_Site.Ide.core.Debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.BySymbol { SymbolName = funcName });
+					_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.BySymbol { SymbolName = funcName });
 			}
 
 			private void AddDataBreakpoint()
 			{
-				var funcName = _Site.Ide.Owner.Dialogs.InputBox("Add Data Breakpoint", "Please enter the address or expression to watch", null, null, null);
+				var funcName = WpfCommonDialogs.InputBox("Add Data Breakpoint", "Please enter the address or expression to watch", null, null, null);
 				if (!string.IsNullOrEmpty(funcName))
-					_Site.Ide.core.Debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { Expression = funcName });
+					_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { Expression = funcName });
 			}
 
 			public bool IsAddCommandDropdownOpen
@@ -373,10 +396,10 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			void RebuildAllNodes()
 			{
-				using (Tree.BeginDataUpdate(false))
+				using (Tree.DeferUpdates(false))
 				{
 					Tree.Nodes.Clear();
-					foreach (var bpt in _Site.Ide.core.Debugger.Breakpoints.BreakpointArray)
+					foreach (var bpt in _Site.Ide.core.debugger.Breakpoints.BreakpointArray)
 						Tree.Nodes.Add(new BreakpointNode(bpt, _Site.Ide, this));
 				}
 			}
@@ -440,7 +463,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			{
 				if (Tree.SelectedNode is BreakpointNode bnd)
 				{
-					var newExpr = _Site.Ide.Owner.Dialogs.InputBox("Set Breakpoint Condition", "You specify a condition for the breakpoint below", bnd.Breakpoint.EffectiveConfiguration.Condition, "Condition expression:", null);
+					var newExpr = WpfCommonDialogs.InputBox("Set Breakpoint Condition", "You specify a condition for the breakpoint below", bnd.Breakpoint.EffectiveConfiguration.Condition, "Condition expression:", null);
 					// Null means the dialog was cancelled; an empty string is still applied as the
 					// condition.
 					if (newExpr != null)
@@ -452,7 +475,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			{
 				try
 				{
-					var bpts = _Site.Ide.core.Debugger.Breakpoints.BreakpointArray;
+					var bpts = _Site.Ide.core.debugger.Breakpoints.BreakpointArray;
 					switch (data)
 					{
 						case BulkCommand.EnableAll:
@@ -464,7 +487,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 								b.IsEnabled = false;
 							break;
 						case BulkCommand.DeleteAll:
-							if (!_Site.Ide.Owner.MessageBoxes.Confirm("Are you sure you want to delete all breakpoints?", CommonMessageBoxImageType.Warning))
+							if (!_Site.Ide.Owner.Messages.Show("Are you sure you want to delete all breakpoints?", CommonMessageBoxImageType.Warning))
 								throw new OperationCanceledException();
 
 							// Deletion goes over a snapshot copy, because each Delete can remove
@@ -477,7 +500,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				}
 				catch(Exception ex)
 				{
-					_Site.Ide.Owner.UnhandledException(ex);
+					_Site.Ide.Owner.ReportException(ex);
 				}
 			}
 
@@ -506,7 +529,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			public void CreateDataBreakpoint(ulong v1, int v2)
 			{
-				_Site.Ide.core.Debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { KnownAddress = v1, OptionalSize = v2 });
+				_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { KnownAddress = v1, OptionalSize = v2 });
 			}
 		}
 	}

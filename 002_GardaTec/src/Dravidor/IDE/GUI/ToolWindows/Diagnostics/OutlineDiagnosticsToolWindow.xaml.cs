@@ -31,7 +31,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                this.ShowErrorMessage(ex);
             }
         }
         
@@ -43,7 +43,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                this.ShowErrorMessage(ex);
             }
         }
 
@@ -97,12 +97,12 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
                 var snapshot = Outline?.GetSnapshot();
                 // Clearing and refilling inside one modification block lets the tree report a
                 // single change.
-                using (Tree.BeginModification(false))
+                using (Tree.DeferUpdates(false))
                 {
-                    Tree.RootNodes.Clear();
+                    Tree.Nodes.Clear();
                     if (snapshot != null)
                         foreach (var item in (object[])snapshot.GetChildren(snapshot.GetRoot()) ?? Array.Empty<object>())
-                            Tree.RootNodes.Add(new OutlineDiagnosticNode(this, snapshot, item));
+                            Tree.Nodes.Add(new OutlineDiagnosticNode(this, snapshot, item));
                 }
             }
 
