@@ -104,6 +104,9 @@ public class NodeChangedEventArgs : EventArgs
 		Kind = kind;
 		Batch = batch;
 	}
+
+	/// <summary>Whether the value itself was loaded (rather than its type, size or offset).</summary>
+	public bool AffectsValue() => Kind == ChangeKind.Value;
 }
 
 /// <summary>

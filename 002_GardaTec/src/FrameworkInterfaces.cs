@@ -64,3 +64,94 @@ public interface AugmentationRegistry
 public class SynchronizedAttribute : Attribute
 {
 }
+
+/// <summary>The layout of an editor's document (its sessions and views), as the document presenter hands it on.</summary>
+public interface IEditorLayout
+{
+}
+
+/// <summary>The host of the workspace's documents (the document manager).</summary>
+public interface IDocumentHost2
+{
+}
+
+/// <summary>Something that carries the context of a document for the AI assistant (a document session, an outline host, a review).</summary>
+public interface IContextSource
+{
+}
+
+/// <summary>A source of items that a filter can be applied to.</summary>
+public interface IFilterSource
+{
+}
+
+/// <summary>A request for a command that the parser host runs.</summary>
+public interface CommandRequest
+{
+}
+
+/// <summary>Something that provides the project items of a document.</summary>
+public interface IItemProviderBase
+{
+}
+
+/// <summary>An item of a project, as an item provider returns it by index.</summary>
+public interface ProviderItem
+{
+}
+
+/// <summary>A notifiable object that wants to hear when the text it spans changes.</summary>
+public interface IChangeNotificationConsumer
+{
+}
+
+/// <summary>The files an AI session changed, which the workspace's file tree can be filtered to.</summary>
+public class FileFilterSource
+{
+	readonly ChangedFileEntry[] _Files;
+
+	public FileFilterSource(ChangedFileEntry[] files)
+	{
+		_Files = files;
+	}
+
+	public ChangedFileEntry[] ModifiedFiles() => _Files;
+}
+
+/// <summary>Where a step through a recorded trace goes; the default: to the next (or previous) event.</summary>
+public enum vko
+{
+	AnyEvent,
+}
+
+/// <summary>Marks a member that is shown only when its feature is enabled.</summary>
+[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+public class FeatureFlagAttribute : Attribute
+{
+}
+
+/// <summary>Marks a document view class that the view registry picks for the documents its type argument describes.</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public class ViewForAttribute : Attribute
+{
+}
+
+/// <summary>How a session reaches the host it runs on (the local host needs nothing more).</summary>
+public class RemoteHostSettings
+{
+}
+
+/// <summary>Which memory a recording job reads along with the values it records.</summary>
+public abstract class ByteInfo
+{
+	/// <summary>The memory the values point to, followed through Depth levels of pointers.</summary>
+	public class Recursive : ByteInfo
+	{
+		public Recursive(int depth)
+		{
+			Depth = depth;
+		}
+
+		public int Depth { get; }
+	}
+}

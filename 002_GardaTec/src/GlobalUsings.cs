@@ -33,3 +33,12 @@ global using GUIService = AppHost;
 global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
 global using b1u = TraceViewingSession;
 global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;
+// Members of the workspace interfaces (0.cs, Interfaces.cs) that their implementers (MainController,
+// MainWorkspace, DebugSession, LinearRenderer) name by these types.
+global using WorkspaceServices = IApplicationServices;
+global using WorkspaceServiceSet = IMessageBus;
+global using WorkspaceSettings = IStatusBar;
+global using FormattingOptions = DravidorDevTools.Debugging.IEvaluationOptions;
+global using RenderContext = ICoordinateMapping;
+global using WatchEvaluationOptions = tww;
+global using DebugValueChangedEventArgs = NodeChangedEventArgs;

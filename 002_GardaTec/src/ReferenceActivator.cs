@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using ObroVex.Session;
-using ObroVex.GUI.ToolWindows.AdvancedLinearSessionWindow;
+using static ObroVex.GUI.ToolWindows.AdvancedLinearSessionWindow;
 
 /// <summary>
 /// Turns clicks on prompt references into actions, and turns link highlighting off while the prompt

@@ -138,6 +138,7 @@ namespace Dravidor.ObjectSystem
 		public string ab52 { get; set; }
 		public string IdPrefix { get; set; }
 		public string CommandPathPrefix { get; set; }
+		public string CommandPrefix { get; set; }
 		/// <summary>The top-level menu before which the group's menu goes when it is new.</summary>
 		public string InsertBefore { get; set; }
 
@@ -147,7 +148,7 @@ namespace Dravidor.ObjectSystem
 		/// The menu under which the group's commands appear ("_Edit/Review"): the first of its menu
 		/// names that is given, or null for a group without a menu of its own.
 		/// </summary>
-		public string GetContextName() => MenuPath ?? CommandPathPrefix ?? MenuText ?? Name ?? DisplayName ?? LocalizedName ?? ab52 ?? IdPrefix;
+		public string GetContextName() => MenuPath ?? CommandPathPrefix ?? CommandPrefix ?? MenuText ?? Name ?? DisplayName ?? LocalizedName ?? ab52 ?? IdPrefix;
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Parsing.SemanticOutline;
 
 namespace DravidorDevTools.Parsing.SemanticOutline
 {
@@ -215,32 +216,6 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		}
 	}
 
-	/// <summary>Chooses how the references of a scope are quoted.</summary>
-	public interface IReferenceScopeOptions
-	{
-		ReferencedNodeQuotingMode GetQuotingMode();
-	}
-
-	/// <summary>A file, or a node of it, that the user put in the context of an AI request.</summary>
-	public class DocumentContextItem
-	{
-		public DocumentContextItem(DocumentPath path, RootedSemanticOutlineNode node)
-		{
-			RelativePath = path;
-			OutlineNode = node;
-		}
-
-		public DocumentPath RelativePath { get; }
-		/// <summary>The node, or null for the whole file.</summary>
-		public RootedSemanticOutlineNode OutlineNode { get; }
-
-		public ResolvedReference2 GenerateKey() => new ResolvedReference2(RelativePath, OutlineNode?.ToLookup() ?? default);
-
-		public PersistentScope ToPersistentScope(ReferencedNodeQuotingMode mode, int step) => new PersistentScope(RelativePath, step, OutlineNode?.ToLookup() ?? default, mode);
-
-		public override string ToString() => OutlineNode?.ToString() ?? RelativePath.FileName;
-	}
-
 	/// <summary>An error, warning or other message that points at a place of a source file, which the AI model may be asked to fix.</summary>
 	public class ActionableReference
 	{
@@ -251,4 +226,30 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 
 		public override string ToString() => Path.FileName + "(" + (Location.Line + 1) + "): " + Text;
 	}
+}
+
+/// <summary>Chooses how the references of a scope are quoted.</summary>
+public interface IReferenceScopeOptions
+{
+	ReferencedNodeQuotingMode GetQuotingMode();
+}
+
+/// <summary>A file, or a node of it, that the user put in the context of an AI request.</summary>
+public class DocumentContextItem
+{
+	public DocumentContextItem(DocumentPath path, RootedSemanticOutlineNode node)
+	{
+		RelativePath = path;
+		OutlineNode = node;
+	}
+
+	public DocumentPath RelativePath { get; }
+	/// <summary>The node, or null for the whole file.</summary>
+	public RootedSemanticOutlineNode OutlineNode { get; }
+
+	public ResolvedReference2 GenerateKey() => new ResolvedReference2(RelativePath, OutlineNode?.ToLookup() ?? default);
+
+	public PersistentScope ToPersistentScope(ReferencedNodeQuotingMode mode, int step) => new PersistentScope(RelativePath, step, OutlineNode?.ToLookup() ?? default, mode);
+
+	public override string ToString() => OutlineNode?.ToString() ?? RelativePath.FileName;
 }
