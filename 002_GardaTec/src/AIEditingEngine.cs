@@ -273,7 +273,7 @@ public class AIEditingEngine : DocumentHostBase
 
         // For error-fixing contexts the user filters the errors first. Closing the dialog without
         // a result cancels the whole session start.
-        if (context.p36() is ConfigurationState.ErrorFixingContext src && src.ssa2)
+        if (context.Options is ConfigurationState.ErrorFixingContext src && src.ssa2)
         {
             ActionableErrorSet errors = src.wrk1;
             if (errors != null)
@@ -326,6 +326,21 @@ public class AIEditingEngine : DocumentHostBase
         }
         else if (!(IdeHost.Cache.y5() is kut))
             throw new Exception("Internal error LME35994");
+    }
+
+    /// <summary>
+    /// Whether the licence grants every bit of the feature, without asking the user (no purchase
+    /// dialog). Missing licence info counts as no features; an IDE without licensing (kut) has all.
+    /// </summary>
+    public bool IsFeatureAvailable(ExtraFlags feature)
+    {
+        if (IdeHost.Cache.y5() is LicenseEngine license)
+        {
+            LicenseInfo info = license.en71(false);
+            uint available = info == null ? 0 : (uint)info.w742;
+            return (available & (uint)feature) == (uint)feature;
+        }
+        return IdeHost.Cache.y5() is kut;
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 		// In error-fixing contexts the first template with an actionable error layer is chosen,
 		// and the remembered preference is skipped.
-		if (editingContext.p36() is ConfigurationState.ErrorFixingContext)
+		if (editingContext.Options is ConfigurationState.ErrorFixingContext)
 		{
 			SetSelectedTemplate(PromptTemplates.FirstOrDefault(x => ErrorAnnotator.HasActionableErrorLayer(x?.Template)), false);
 			return;
@@ -730,7 +730,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		// The session is marked disposed first, so later StartStep calls throw and the
 		// subscription update does not resubscribe.
 		isDisposed = true;
-		editingContext.flo1(OnContextEvent);
+		editingContext.DocumentsUpdated -= OnContextEvent;
 		host.DocumentRouter.s6i2 -= OnDocumentRouterChanged;
 		PromptModel.Dispose();
 		DisposeHelper.Dispose(ref scopeAnalysisSubscription);
@@ -847,7 +847,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	public bool IsDisposed => isDisposed;
 
-	public ConfigurationState ConfigurationState => editingContext.p36();
+	public ConfigurationState ConfigurationState => editingContext.Options;
 
 	public bool HasPendingEdits
 	{

@@ -120,7 +120,7 @@ internal class AiEditSession2 : RequestViewModel
 
 					var path = file.FullPath;
 					if (!path.IsValid)
-						path = _Context.CreateTemporaryFile("Snippet" + suffix, default(DocumentPath));
+						path = _Context.ResolvePath("Snippet" + suffix, default(DocumentPath));
 
 					if (path.IsValid)
 						_ChangedFiles[file.FullPath] = editor = new SingleFileEditor(this, path, _Context, stepIndex);
@@ -136,7 +136,7 @@ internal class AiEditSession2 : RequestViewModel
 
 				if (!file.SuggestedEdits.IsNullOrEmpty())
 				{
-					var changeset = editor.Editor?.ApplyEdits(new TextEditCollection(file.SuggestedEdits), file.StartingState.OldOutline);
+					var changeset = editor.Editor?.ApplyStructuralEdit(new TextEditCollection(file.SuggestedEdits), file.StartingState.OldOutline);
 					if (changeset != null)
 					{
 						changesets.Add(changeset);
@@ -152,7 +152,7 @@ internal class AiEditSession2 : RequestViewModel
 				editor.SetChangeset(stepIndex, null, null, null, false);
 
 			foreach (var changeset in changesets)
-				changeset.Commit();
+				changeset.GoToStart();
 		}
 
 		ChatPanel.OnStepFinished(stepIndex, step, editedFiles.ToArray());
@@ -463,7 +463,7 @@ internal class AiEditSession2 : RequestViewModel
 		ReplayableStep result = null;
 		if (_PendingChatRequest != null)
 		{
-			ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Standard, _PendingChatRequest, null, null, 0, default(StepWrapper));
+			ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Standard, _PendingChatRequest, null, null, 0, default(StepWrapper));
 			_PendingChatRequest = null;
 			State = AISessionState.Inactive;
 		}
@@ -504,7 +504,7 @@ internal class AiEditSession2 : RequestViewModel
 			step.ClearFileLevelCheckpoints();
 			_AskedForRollback.Add(result);
 			_TmpApplicationSteps.RemoveAt(lastSnippet);
-			ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Standard, step.OriginalRequest, previousResult, previousScopes, step.ToolCallCount, default(StepWrapper));
+			ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Standard, step.OriginalRequest, previousResult, previousScopes, step.ToolCallCount, default(StepWrapper));
 		}
 		else
 		{
@@ -578,9 +578,9 @@ internal class AiEditSession2 : RequestViewModel
 		_PendingChatRequest = null;
 
 		if (nextRequest != null)
-			ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Standard, nextRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, default(StepWrapper));
+			ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Standard, nextRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, default(StepWrapper));
 		else
-			ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Refinement, step.OriginalRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, new StepWrapper(step));
+			ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Refinement, step.OriginalRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, new StepWrapper(step));
 
 		ChatPanel.EnsureSessionActive();
 		UpdateFileStates(Capabilities.Read | Capabilities.Write | Capabilities.Execute | Capabilities.Admin);
@@ -684,7 +684,7 @@ internal class AiEditSession2 : RequestViewModel
 	public void RefreshLastRequest()
 	{
 		var last = _TmpApplicationSteps.LastOrDefault();
-		ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Refinement, last?.OriginalRequest, last?.PostprocessingResult, last?.PulledScopes, last != null ? last.ToolCallCount : 0, default(StepWrapper));
+		ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Refinement, last?.OriginalRequest, last?.PostprocessingResult, last?.PulledScopes, last != null ? last.ToolCallCount : 0, default(StepWrapper));
 	}
 
 	public void RevertAll()
@@ -1253,7 +1253,7 @@ internal class AiEditSession2 : RequestViewModel
 			_Session.RunSummary += step.Summary;
 			_Session.ApplyStep(_Session._TmpApplicationSteps.Count - 1, step);
 
-			_Session.ChatPanel.LoadRequest(AiEditSession.EditRequestKind.Restore, step.OriginalRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, new StepWrapper(step));
+			_Session.ChatPanel.InitializeRequest(AiEditSession.EditRequestKind.Restore, step.OriginalRequest, step.PostprocessingResult, step.PulledScopes, step.ToolCallCount, new StepWrapper(step));
 			_Session._HistoryWriter?.SaveAsIncomplete();
 
 			if (step.PostprocessingResult is PostprocessingResults.StructuredReport)
@@ -1279,7 +1279,7 @@ internal class AiEditSession2 : RequestViewModel
 				if (response != null)
 				{
 					_Session.FinishMultiStepRun();
-					_Session.ChatPanel.PromptModel.ShowModalResponse(response);
+					_Session.ChatPanel.PromptModel.SetModalResponseStatus(response);
 					return;
 				}
 

@@ -41,7 +41,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                 kind |= DocumentKind.Activate;
             OpenDocumentSession(path, kind);
             // Opening is expected to register the session synchronously through
-            // RegisterSourceBackend. If it is still missing afterwards, that is reported as an
+            // CreateDocumentState. If it is still missing afterwards, that is reported as an
             // exception.
             if (!sessionsByPath.TryGetValue(path, out session))
                 throw new Exception(string.Format("The IDE did not open {0}", path));
@@ -185,7 +185,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         }
     }
 
-    public IDocumentStateStore RegisterSourceBackend(IDockableDocumentHost host, EditorDocument2 editor, IDockableDocumentView view, EditorCapabilities capabilities, IEditingParametersSink dataSource)
+    public IDocumentStateStore CreateDocumentState(IDockableDocumentHost host, EditorDocument2 editor, IDockableDocumentView view, EditorCapabilities capabilities, IEditingParametersSink dataSource)
     {
         if (host is IDocumentHost te)
         {

@@ -97,12 +97,12 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             List<SearchHighlight> hls = new List<SearchHighlight>();
             using (ErrorReporter.vp02(provider, ToggleState.Enabled, $"Creating {op.Results?.Length} highlights"))
 
-                using (td.ur(true))
+                using (td.BeginUpdate(true))
                     foreach (var range in op.Results.EnsureNotNull())
                     {
                         var hl = new SearchHighlight(this.context.Navigation, range, AdvancedTextHighlightKind.Emphasized);
                         hls.Add(hl);
-                        td.wq(hl);
+                        td.Attach(hl);
                     }
 
             // The manager takes ownership of the session and highlights and is disposed by

@@ -32,7 +32,7 @@ internal class EditableDocument : StructuredEditingContext, g2g2
     private readonly RootedSemanticOutlineNode targetNode;
     private readonly EditCursor anchor;
     private readonly ConfigurationState options;
-    event EventHandler<smz2> StructuredEditingContext.DocumentsUpdated
+    public event EventHandler<smz2> DocumentsUpdated
     {
         add
         {
@@ -61,6 +61,9 @@ internal class EditableDocument : StructuredEditingContext, g2g2
             f |= PaneSlot.Secondary;
         return new StructuralEdit(languageService.GetOrOpenSession(path, f), owner);
     }
+
+    /// <summary>The language of the document: the guidelines of the session are those written for it.</summary>
+    public string GetSessionID() => languageService.ActiveSession?.DocumentKey;
 
     public DocumentPath ResolvePath(string name = null, DocumentPath basePath = default)
     {
@@ -134,7 +137,26 @@ internal class EditableDocument : StructuredEditingContext, g2g2
 
         public void EnterEditMode()
         {
-            document.RefreshBackend(xv72.hog2);
+            document.RefreshBackend(BackendRefreshFlags.ForceReparse);
+        }
+
+        /// <summary>The document's text was put back (e.g. a step was reverted): it is parsed again.</summary>
+        public void Refresh()
+        {
+            document.RefreshBackend(BackendRefreshFlags.None);
+        }
+
+        /// <summary>No change of the document's review is still waiting for a decision.</summary>
+        public bool IsFullyReviewed()
+        {
+            var review = document.Context2;
+            return review == null || !review.HasSession || review.PendingCount == 0;
+        }
+
+        /// <summary>Closes the document's window (a temporary file of the session).</summary>
+        public void Close()
+        {
+            document.CloseWindow();
         }
 
         public void ExitEditMode()

@@ -46,6 +46,10 @@ public enum hnb2
 	None = 0,
 	rs = 1,
 	kg6 = 2,
+	/// <summary>Only the undo state (always captured).</summary>
+	UndoStateOnly = None,
+	/// <summary>The text and the outline as well.</summary>
+	Full = rs | kg6,
 }
 
 /// <summary>A navigation key that the search overlay handles.</summary>

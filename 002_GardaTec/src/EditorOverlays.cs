@@ -90,3 +90,24 @@ public static class EditorOverlays
 		}
 	}
 }
+
+public static class EditorPopups
+{
+	/// <summary>
+	/// Shows the content in a popup under the line of <paramref name="position"/> (the caret's line
+	/// when null): content that can ask to be closed (IClosableOverlay) becomes the editor's
+	/// line-attached overlay; other content is shown as the editor's overlay at its top edge.
+	/// </summary>
+	public static void ShowContentAsPopup(this AdvancedEditorPresenter editor, IOverlayContent content, DravidorDevTools.Editor.Coordinates.SourceCoordinates? position)
+	{
+		if (editor == null)
+			throw new ArgumentNullException(nameof(editor));
+		if (content is IClosableOverlay closable)
+		{
+			int line = position?.Line ?? editor.Document?.GetController().CaretPosition.Line ?? 0;
+			editor.SetLineAttachedOverlay(closable, line);
+		}
+		else
+			editor.ShowContentAsOverlay(uq31.Default, content);
+	}
+}

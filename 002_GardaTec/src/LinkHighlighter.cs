@@ -69,7 +69,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 		{
 			// Collects reference markers from the line's segments; a line with none gets no
 			// element.
-			var references = (line.Line as TextLine).GetSegments()?.Select(s => s.GetHighlightMarker()).OfType<ReferenceArgs>().ToArray();
+			var references = (line.Line as TextLine).GetSegments()?.Select(s => s.GetMarker()).OfType<ReferenceArgs>().ToArray();
 			if (DataExtensions.IsNullOrEmpty(references))
 				return null;
 
@@ -81,15 +81,15 @@ public abstract class LinkHighlighter : ICustomElementSource
 				var end = line.Line.LocateOffset(reference.GetEnd().GetLocation().CharOffset, TextLocationFlags.None);
 				if (start.IsValid() && end.IsValid())
 				{
-					var startPixels = line.StructuredPositionToPixels((IOutlineDataSource)start.Source, start.Position);
-					var endPixels = line.StructuredPositionToPixels((IOutlineDataSource)end.Source, end.Position);
+					var startPixels = line.StructuredPositionToPixels(start.Source, start.Position);
+					var endPixels = line.StructuredPositionToPixels(end.Source, end.Position);
 					// References that wrap onto another visual line are skipped, since one segment
 					// can only cover a single row.
-					if (startPixels.LineIndex == endPixels.LineIndex)
+					if (startPixels.Count == endPixels.Count)
 					{
 						if (segments == null)
 							segments = new List<LinkSegment2>();
-						segments.Add(new LinkSegment2((int)startPixels.X, (int)endPixels.X, startPixels.GetTop(), startPixels.Height, reference, _Context.TryGetBrushForTokenType(reference.GetTokenType())));
+						segments.Add(new LinkSegment2(startPixels.RoundedOffset, endPixels.RoundedOffset, startPixels.TotalLength, startPixels.Step, reference, _Context.TryGetBrushForTokenType(reference.GetTokenType())));
 					}
 				}
 			}
@@ -133,7 +133,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 
 		public void ArrangeOnLayer(EditorLineContext line, LayerArranger arranger)
 		{
-			arranger.Place(_Canvas, Destination);
+			arranger.ApplyLayout(_Canvas, Destination);
 		}
 
 		public Size Measure(Size availableSize) => availableSize;

@@ -114,7 +114,7 @@ internal class ScopedEditPlanner
         if (!(origin is SymbolLookup2.Placeholder))
             agent.RequestContext.ReconcileAuxiliaryScopes(auxiliaryScopeNodes, precomputedScopes, createdSymbolScopes, automaticallyAdjustedScopes);
         agent.RequestContext.SetPromptMetrics(computationResult, promptText);
-        agent.PromptModel.NotifyOfJustComputedPhase(computationResult.Code);
+        agent.PromptModel.SetIncludedErrorCount(computationResult.Code);
     }
 
     public void NoOperation()

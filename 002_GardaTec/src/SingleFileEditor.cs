@@ -6,6 +6,7 @@ using Dravidor.Core.Tools;
 using Dravidor.Core.Text;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
 using ObroVex.Interfaces;
 using ObroVex.Session;
 using ObroVex.GUI;
@@ -41,9 +42,9 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		_context = context;
 		TemporaryIndex = temporaryIndex;
 		if (temporaryIndex >= 0)
-			Editor = _context.OpenDeferredDocumentAsTextView(Document, this, EditorMode.Create);
+			Editor = _context.BeginStructuralEdit(Document, this, EditorMode.Create);
 		else
-			Editor = _context.OpenDeferredDocumentAsTextView(Document, this, EditorMode.OpenOrCreate);
+			Editor = _context.BeginStructuralEdit(Document, this, EditorMode.OpenOrCreate);
 
 		if (TemporaryIndex >= 0)
 			State = SingleFileChangesState.NewFile;
@@ -67,14 +68,11 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 	}
 	public string EffectiveOtherFilesHint => SessionState == AISessionState.Reviewing ? OtherFilesHint : null;
 
-	public SessionBarViews SessionBars
+	public SessionBarViews GetViews()
 	{
-		get
-		{
-			if (_showBar)
-				return new SessionBarViews(_sessionBarHeader, _sessionBar);
-			else return default(SessionBarViews);
-		}
+		if (_showBar)
+			return new SessionBarViews(_sessionBarHeader, _sessionBar);
+		else return default(SessionBarViews);
 	}
 
 
@@ -87,12 +85,12 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 			{
 				_showBar = value;
 				OnPropertyChanged(nameof(ShowBar));
-				ShowBarChanged?.Invoke(this, EventArgs.Empty);
+				StateChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
 	}
 
-	public event EventHandler ShowBarChanged;
+	public event EventHandler StateChanged;
 	public event EventHandler DiffBlocksChanged;
 
 	public string SuggestedEditSummary
@@ -108,7 +106,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 			if (ActiveChangeset == null)
 				return "No new changes proposed to this file";
 
-			var ch = ActiveChangeset.GetChangeSet()?.GetEdits(true)?.Count() ?? 0;
+			var ch = ActiveChangeset.Diff?.GetEdits()?.Length ?? 0;
 			var mod = sess.ChatPanel.LastRunSummary;
 			if (_isNewFile)
 				return mod.ModelName + " is suggesting to add this file";
@@ -178,7 +176,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 	/// Always returns false, so the editor is never discarded here; when the user agrees, the last
 	/// step is reverted asynchronously on the dispatcher instead.
 	/// </summary>
-	public bool? ConfirmDiscardChanges(MessageBoxService messageBoxService)
+	public bool? ConfirmUndo(MessageBoxService messageBoxService)
 	{
 		var mod = sess.ChatPanel.LastRunSummary.ModelName ?? "the AI";
 		var result = messageBoxService.ConfirmYesNo("Do you want to undo all the changes proposed by " + mod + " and go back to editing the prompt?");
@@ -227,7 +225,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		ActiveChangeset = null;
 		// The listener is removed here so a changeset that has been confirmed or reverted calls
 		// back at most once; a later SetChangeset then has no stale listener to remove.
-		changeset.RemoveListener(new ChangesetListener(RangeChanged));
+		changeset.Finished -= RangeChanged;
 		// Only a ChangeSetConstants scope moves the session on: if another modified file exists it
 		// is opened, unless edit-block validation is requested; with no other file the session is
 		// marked inactive.
@@ -261,13 +259,13 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		// The listener is detached from the previous changeset first, so RangeChanged never fires
 		// for a changeset that is no longer active.
 		if (ActiveChangeset != null)
-			ActiveChangeset.RemoveListener(new ChangesetListener(RangeChanged));
+			ActiveChangeset.Finished -= RangeChanged;
 
 		ActiveChangeset = cs;
 		if (ActiveChangeset != null)
 		{
-			ActiveChangeset.AddListener(new ChangesetListener(RangeChanged));
-			_diffData = new DiffBlockBuilder(ActiveChangeset.GetChangeSet());
+			ActiveChangeset.Finished += RangeChanged;
+			_diffData = new DiffBlockBuilder(ActiveChangeset.Diff);
 			_diffData.SubscribeDiffBlocksChanged(new EventHandler(OnDiffBlocksChanged));
 		}
 		_oldState = old;
@@ -339,7 +337,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 
 	public void ConfirmChanges()
 	{
-		ActiveChangeset?.Confirm();
+		ActiveChangeset?.Finish(ChangeSetConstants.AllChanges);
 	}
 
 	public ChangedFileEntry CreateTreeNode()
@@ -347,10 +345,12 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		return new ChangedFileEntry(Document, this);
 	}
 
-	public ColoredTextBlockCollection GetDiffBlocks()
+	public ColoredTextBlockCollection GetBlocks()
 	{
 		return DiffBlocks;
 	}
+
+	public void AddChangedHandler(EventHandler handler) => DiffBlocksChanged += handler;
 
 	public void ExportChanges(string path)
 	{

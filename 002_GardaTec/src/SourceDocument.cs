@@ -224,7 +224,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public IUndoStateReference GetUndoStateReference()
 	{
-		return _Control.CreateUndoStateReference();
+		return ((EditorDocument5)_Editor).GetModel().CreateUndoStateReference();
 	}
 
 	/// <summary>
@@ -905,6 +905,9 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		CreateTracepoint(null);
 	}
 
+	/// <summary>Closes the window the document is shown in.</summary>
+	internal void CloseWindow() => _Host?.Dispose();
+
 	public event ChangeEventHandler<IDocumentSession> Disposing;
 
 	public event ChangeEventHandler<IDocumentStateStore> HintsChanged;
@@ -913,7 +916,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public IReviewableFile EditFilter
 	{
-		set => _Control.EditFilter = value;
+		set => ((EditorDocument5)_Editor).EditFilter = value;
 	}
 
 	public string DocumentKey { get; private set; }
@@ -1460,12 +1463,12 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		private class CompletionCommitter : CompletionCommitContext
 		{
-			private readonly EditorControl _Control;
+			private readonly EditorDocument5 _Control;
 
 			public CompletionCommitter(CompletionFilterModel filter, SourceDocument document, SourceCoordinates position, string text, int index, bool isExplicit, char commitChar)
 				: base(filter, (ICaretPosition)document.Settings, position, text, index, isExplicit, commitChar)
 			{
-				_Control = document._Control;
+				_Control = (EditorDocument5)document._Editor;
 			}
 
 			public override void OnTextInserted(object sender, SourceRange range, bool isFinal)
@@ -1474,7 +1477,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 			public override void SendChar(char ch)
 			{
-				_Control.SynthesizeCharEvent(ch);
+				_Control.TypeChar(ch);
 			}
 		}
 	}

@@ -28,7 +28,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	EditSession _EditSession;
 	bool _ColorizationValid, _Mirroring, _Forwarding;
 
-	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, DocumentChange changeTracker)
+	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, DocumentChange? changeTracker)
 		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
 	{
 		SystematicNode = (owner as IFocusAware)?.SystematicNode?.CreateChild("Editor", null);
@@ -44,7 +44,8 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	}
 
 	public SystematicScope SystematicNode { get; }
-	public DocumentChange ChangeTracker { get; }
+	/// <summary>The kind of change tracking of the document, or null for none.</summary>
+	public DocumentChange? ChangeTracker { get; }
 
 	/// <summary>Raised when the view should be laid out and drawn again: its margins, its folding or its colours changed.</summary>
 	public event EventHandler Invalidated;
@@ -96,15 +97,40 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		if (oldText == newText)
 			return;
 		char? typed = newText.Length == oldText.Length + 1 ? TypedChar(oldText, newText) : null;
+		var author = new TypingOrigin(typed);
+		var edit = new TextEdit(range, newText);
+		if (EditFilter != null && !EditFilter.CanEditFile(author, edit))
+		{
+			// Refused: the presenter's lines get the text back.
+			Mirror(new TextEdit(new SourceRange(new SourceCoordinates(first, 0), new SourceCoordinates(shownEnd - 1, int.MaxValue)), oldText));
+			return;
+		}
 		_Forwarding = true;
 		try
 		{
-			_Text.zw3(new TypingOrigin(typed), new[] { new TextEdit(range, newText) });
+			_Text.zw3(author, new[] { edit });
 		}
 		finally
 		{
 			_Forwarding = false;
 		}
+	}
+
+	/// <summary>What decides whether the user may edit the text now (the owner of a structural edit of it); null lets every edit through.</summary>
+	public IReviewableFile EditFilter { get; set; }
+
+	/// <summary>Types the character at the caret (over the selection), as if the user had typed it.</summary>
+	public void TypeChar(char ch)
+	{
+		var selection = _View.GetSelection();
+		var range = selection.IsValid ? selection : SourceRange.MakeEmpty(_View.GetCaret());
+		var author = new TypingOrigin(ch);
+		var edit = new TextEdit(range, ch.ToString());
+		if (EditFilter != null && !EditFilter.CanEditFile(author, edit))
+			return;
+		var end = _Text.zw3(author, new[] { edit });
+		_View.SetSelection(SourceRange.Invalid);
+		_View.SetCaret(end);
 	}
 
 	static char? TypedChar(string oldText, string newText)
@@ -189,8 +215,20 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public void bh1(DocumentBackendBase backend) => SetBackend(backend);
 	public void AttachBackend(DocumentBackendBase backend) => SetBackend(backend);
 
-	/// <summary>Adds a handler of the text's lines (tags, hooks) besides the backend.</summary>
+	/// <summary>Adds a handler of the text's lines (tags, hooks) besides the backend; an IDocumentBackend is told of each line tokenized for display.</summary>
 	public void RegisterBackend(object handler) => _Backends.Add(handler);
+
+	void NotifyLineTokenized(int line, LexToken[] tokens)
+	{
+		if (_Backends.Count == 0)
+			return;
+		var args = new LineTokenizedEventArgs(this, line, tokens);
+		foreach (var handler in _Backends.OfType<IDocumentBackend>().ToArray())
+			handler.OnLineTokenized(args);
+	}
+
+	/// <summary>The selection as the change review reads it.</summary>
+	public ReviewSelectionModel GetSelectionModel() => new ReviewSelectionModel(this);
 
 	public new DocumentBackendBase Backend => _Backend;
 
@@ -358,6 +396,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		public IEnumerable<TokenSpan> TokenizeLine(TokenizationRequest request, ref TokenizationState stateStorage)
 		{
 			var tokens = _Document.GetLineTokens(request.BlockIndex);
+			_Document.NotifyLineTokenized(request.BlockIndex, tokens);
 			string text = request.TextLine;
 			return tokens.Select(t => new TokenSpan(new TokenType(t.Source), t.Start, t.End - t.Start, text)).ToArray();
 		}
@@ -650,16 +689,6 @@ public readonly struct TextUnit
 
 	public int GetLength() => EndOffset - StartOffset;
 	public SourceRange ToRange() => SourceRange.MakeSingleLine(Line, StartOffset, EndOffset);
-}
-
-/// <summary>How a position is located in a line.</summary>
-[Flags]
-public enum TextLocationFlags
-{
-	None = 0,
-	ForVisual = 1,
-	StickToNext = 2,
-	Token = 4,
 }
 
 /// <summary>Where the caret is shown after it is moved to a position.</summary>

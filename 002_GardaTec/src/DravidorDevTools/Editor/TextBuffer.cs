@@ -348,6 +348,12 @@ public class CoordinateChange
 	public SourceRange Bounds { get; }
 	public SourceCoordinates NewEnd { get; }
 
+	/// <summary>The end of the new text.</summary>
+	public SourceCoordinates GetEnd() => NewEnd;
+
+	/// <summary>The range of the new text: from the start of the replaced range to the end of the new text.</summary>
+	public SourceRange GetRange() => new SourceRange(Bounds.InclusiveStart, NewEnd);
+
 	/// <summary>
 	/// Where a position from before the edit stands after it: before the edit it stays, inside the
 	/// replaced range it moves to the end of the new text, after it it moves with the text.
@@ -433,6 +439,12 @@ public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange
 	public ChangeSource Source { get; }
 	public object Origin => Source;
 	public object yd41 => Source;
+
+	/// <summary>The text typed at the caret, when the edit was typing (the author is a TypingOrigin); null for other edits.</summary>
+	public TypedTextChange Operation => Source is TypingOrigin typing ? new TypedTextChange(typing.GetTypedChar()?.ToString() ?? Change.Edit.NewText) : null;
+
+	/// <summary>Where the edit took place: the replaced range (old coordinates) and the end of the new text.</summary>
+	public CoordinateChange Extent => Change.OldRange;
 
 	public bool IsUndoable => _Undoable;
 }

@@ -55,6 +55,54 @@ namespace DravidorDevTools.FileFormats
 			return current;
 		}
 
+		/// <summary>
+		/// A new node of the same kind and value; a dictionary or list gets new containers holding
+		/// the same children (the children are not copied).
+		/// </summary>
+		public JSONObject ShallowClone()
+		{
+			switch (this)
+			{
+				case Dictionary dict:
+					var clone = new Dictionary();
+					foreach (var kv in dict.Contents ?? new Dictionary<string, JSONObject>())
+						clone.Contents[kv.Key] = kv.Value;
+					return clone;
+				case List list:
+					return new List(list.Contents ?? new JSONObject[0]);
+				case String s:
+					return new String { Value = s.Value };
+				case Int i:
+					return new Int { Value = i.Value };
+				case Double d:
+					return new Double { Value = d.Value };
+				case Bool b:
+					return new Bool { Value = b.Value };
+				default:
+					return new Null();
+			}
+		}
+
+		/// <summary>
+		/// The JSON node of a value: a JSONObject as it is, a string, an integer (int or long), a
+		/// bool or a double as the node of that kind, null as a JSON null.
+		/// </summary>
+		public static JSONObject FromValue(object value)
+		{
+			switch (value)
+			{
+				case null: return new Null();
+				case JSONObject node: return node;
+				case string s: return new String { Value = s };
+				case int i: return new Int { Value = i };
+				case long l: return new Int { Value = l };
+				case bool b: return new Bool { Value = b };
+				case double d: return new Double { Value = d };
+				case float f: return new Double { Value = f };
+				default: throw new ArgumentException("A " + value.GetType().Name + " has no JSON form", nameof(value));
+			}
+		}
+
 		static void NewLine(StringBuilder sb, bool compact, int indent)
 		{
 			if (!compact)
@@ -183,6 +231,50 @@ namespace DravidorDevTools.FileFormats
 			/// The value of a string member, or null when the member is missing or not a string.
 			/// </summary>
 			public string TryGetString(string key) => (TryLookupValue(key) as String)?.Value;
+
+			/// <summary>The value of an integer member that fits an int, or null.</summary>
+			public int? TryGetInt32(string key) => TryLookupValue(key) is Int i && i.Value >= int.MinValue && i.Value <= int.MaxValue ? (int)i.Value : (int?)null;
+
+			/// <summary>
+			/// Sets the member at a dotted path ("a.b.c"), making the dictionaries on the way (see
+			/// FromValue for the values taken). Returns false, setting nothing, for a null or empty
+			/// path or when a member on the way is not a dictionary.
+			/// </summary>
+			public bool TrySetByPath(string path, object value)
+			{
+				if (string.IsNullOrEmpty(path))
+					return false;
+				var node = FromValue(value);
+				var components = path.Split('.');
+				Dictionary current = this;
+				for (int i = 0; i < components.Length - 1; i++)
+				{
+					var next = current.TryLookupValue(components[i]);
+					if (next == null)
+						current.Contents[components[i]] = next = new Dictionary();
+					current = next as Dictionary;
+					if (current == null)
+						return false;
+				}
+				current.Contents[components[components.Length - 1]] = node;
+				return true;
+			}
+
+			/// <summary>
+			/// Applies an expression "path=value" (e.g. "stream=true"): the value is read as JSON when
+			/// parseValue is set, else taken as a string. A null or empty expression sets nothing.
+			/// </summary>
+			public bool SetByExpressionIfNotEmpty(string expression, bool parseValue)
+			{
+				if (string.IsNullOrEmpty(expression))
+					return false;
+				int eq = expression.IndexOf('=');
+				if (eq <= 0)
+					throw new FormatException("Expected 'path=value': " + expression);
+				string path = expression.Substring(0, eq).Trim();
+				string text = expression.Substring(eq + 1).Trim();
+				return TrySetByPath(path, parseValue ? JsonParser.Parse(text) : new String { Value = text });
+			}
 
 			internal override void Write(StringBuilder sb, bool compact, int indent)
 			{

@@ -31,6 +31,14 @@ namespace DravidorDevTools.FileFormats
 			return result;
 		}
 
+		/// <summary>The JSON string literal of the text, with its quotes ("a\"b" for a"b).</summary>
+		public static string QuoteString(string text)
+		{
+			var sb = new StringBuilder();
+			JSONObject.WriteString(sb, text ?? "");
+			return sb.ToString();
+		}
+
 		FormatException Error(string message) => new FormatException($"Invalid JSON at offset {_Pos}: {message}");
 
 		void SkipWhitespace()

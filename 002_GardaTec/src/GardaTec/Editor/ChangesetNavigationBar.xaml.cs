@@ -43,12 +43,12 @@ namespace GardaTec.Editor
 
 		private void PreviousEdit_Click(object sender, RoutedEventArgs e)
 		{
-			CatchAndReport(() => Model.ChangeSetModel.MoveToNearbyChangeSetItem(true));
+			CatchAndReport(() => Model.ChangeSetModel.NavigateTo(true));
 		}
 
 		private void NextEdit_Click(object sender, RoutedEventArgs e)
 		{
-			CatchAndReport(() => Model.ChangeSetModel.MoveToNearbyChangeSetItem(false));
+			CatchAndReport(() => Model.ChangeSetModel.NavigateTo(false));
 		}
 
 		/// <summary>
@@ -57,17 +57,17 @@ namespace GardaTec.Editor
 		/// </summary>
 		private void ApproveCurrent_Click(object sender, RoutedEventArgs e)
 		{
-			CatchAndReport(() => Model.ChangeSetModel.AcceptOrRejectCurrentBlock(false));
+			CatchAndReport(() => Model.ChangeSetModel.CompleteSelected(false));
 		}
 
 		private void RevertCurrent_Click(object sender, RoutedEventArgs e)
 		{
-			CatchAndReport(() => Model.ChangeSetModel.AcceptOrRejectCurrentBlock(true));
+			CatchAndReport(() => Model.ChangeSetModel.CompleteSelected(true));
 		}
 
 		private void ApproveAll_Click(object sender, RoutedEventArgs e)
 		{
-			CatchAndReport(() => Model.ChangeSetModel.AcceptAllChanges((ChangeScope)ChangeSetConstants.DefaultScope));
+			CatchAndReport(() => Model.ChangeSetModel.Finish(ChangeSetConstants.AllChanges));
 		}
 
 		private void RevertAll_Click(object sender, RoutedEventArgs e)
@@ -77,22 +77,21 @@ namespace GardaTec.Editor
 			CatchAndReport(() =>
 			{
 				if (_GuiService.GetMainIDEGUIController()?.Dialogs.ShowMessageYesNo("Do you want to revert all changes suggested in this edit?", Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Question)??false)
-					Model.ChangeSetModel.RejectAllChanges((ChangeScope)ChangeSetConstants.DefaultScope);
+					Model.ChangeSetModel.FinishAndRevert(ChangeSetConstants.AllChanges);
 			});
 		}
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl
 		{
-			public int NumberOfRemainingEdits => ChangeSetModel.NumberOfChanges;
+			public int NumberOfRemainingEdits => ChangeSetModel.PendingCount;
 
-			public string FileName => ChangeSetModel.FileName;
+			public string FileName => ChangeSetModel.DocumentPath;
 
-			public bool SupportsAdvancedOptions => ChangeSetModel.SupportsAdvancedOptions;
+			public bool SupportsAdvancedOptions => ChangeSetModel.IsSupported;
 
 			public bool AttachedMode { get { return _AttachedMode; } set { _AttachedMode = value; OnPropertyChanged(nameof(AttachedMode)); } }
 
-			public bool SideBySideView { get { return ChangeSetModel.ShowDiffsInSideBySideView; } set { ChangeSetModel.ShowDiffsInSideBySideView = value; OnPropertyChanged(nameof(SideBySideView)); } }
-			public bool CollapseUnchangedItems { get { return ChangeSetModel.CollapseUnchangedItems; } set { ChangeSetModel.CollapseUnchangedItems = value; OnPropertyChanged(nameof(CollapseUnchangedItems)); } }
+			public bool SideBySideView { get { return ChangeSetModel.ShowSplitView; } set { ChangeSetModel.ShowSplitView = value; OnPropertyChanged(nameof(SideBySideView)); } }
 			/// <summary>
 			/// The handler is attached while the control is loaded and detached on unload. The
 			/// equality check keeps repeated Loaded or Unloaded events from adding or removing the
@@ -106,9 +105,9 @@ namespace GardaTec.Editor
 					if (_IsLoaded != value)
 					{
 						if (value)
-							ChangeSetModel.VisualPropertyChanged += ChangeSetModel_VisualPropertyChanged;
+							ChangeSetModel.SplitViewChanged += ChangeSetModel_VisualPropertyChanged;
 						else
-							ChangeSetModel.VisualPropertyChanged -= ChangeSetModel_VisualPropertyChanged;
+							ChangeSetModel.SplitViewChanged -= ChangeSetModel_VisualPropertyChanged;
 						_IsLoaded = value;
 					}
 				}
@@ -133,7 +132,7 @@ namespace GardaTec.Editor
 				object control)
 			{
 				ChangeSetModel = model;
-				ChangeSetModel.ChangesCompleted += ChangeSetModel_ChangesCompleted;
+				ChangeSetModel.ChangesChanged += ChangeSetModel_ChangesCompleted;
 				Control = control;
 			}
 
