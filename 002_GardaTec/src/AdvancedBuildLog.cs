@@ -19,16 +19,57 @@ public interface BuildLogBase
 /// </summary>
 public class ProjectFilterModel
 {
-	public class FilterEntry
+	/// <summary>
+	/// An entry of a folder project's file filter (ProjectModels.FolderBasedProject.FilterSettings):
+	/// a gitignore-style pattern and whether the files it matches are hidden or shown again.
+	/// </summary>
+	public struct FilterEntry
+	{
+		public string Pattern;
+		public FilterAction Action;
+
+		public FilterEntry(string pattern, FilterAction action)
+		{
+			Pattern = pattern;
+			Action = action;
+		}
+
+		/// <summary>
+		/// Reads a line of a .gitignore file: blank lines and comments (#) give no entry; a
+		/// leading '!' makes the pattern show what earlier patterns hid; "\#" and "\!" escape
+		/// a pattern that starts with those characters. Trailing spaces are dropped.
+		/// </summary>
+		public static bool TryParseGitignoreLine(string line, ref FilterEntry entry)
+		{
+			if (line == null)
+				return false;
+			var text = line.TrimEnd(' ', '\t', '\r', '\n');
+			if (text.Length == 0 || text.StartsWith("#"))
+				return false;
+			var action = FilterAction.Hide;
+			if (text.StartsWith("!"))
+			{
+				action = FilterAction.Show;
+				text = text.Substring(1);
+			}
+			else if (text.StartsWith("\\#") || text.StartsWith("\\!"))
+				text = text.Substring(1);
+			if (text.Length == 0)
+				return false;
+			entry = new FilterEntry(text, action);
+			return true;
+		}
+
+		public override string ToString() => (Action == FilterAction.Show ? "!" : "") + Pattern;
+	}
+
+	/// <summary>A project (build log) whose messages the error list can switch off.</summary>
+	public class ProjectEntry
 	{
 		public string Name;
 		public bool IsEnabled = true;
 
-		public FilterEntry()
-		{
-		}
-
-		public FilterEntry(string name, bool isEnabled)
+		public ProjectEntry(string name, bool isEnabled)
 		{
 			Name = name;
 			IsEnabled = isEnabled;
@@ -52,10 +93,10 @@ public class ProjectFilterModel
 		public bool SatisfiesFilter(IProjectScope scope) => scope == null || !_Disabled.Contains(scope.GetDisplayNameForScope() ?? "");
 	}
 
-	readonly List<FilterEntry> _Entries = new List<FilterEntry>();
+	readonly List<ProjectEntry> _Entries = new List<ProjectEntry>();
 	event EventHandler _ItemChanged;
 
-	public FilterEntry[] Entries => _Entries.ToArray();
+	public ProjectEntry[] Entries => _Entries.ToArray();
 
 	public void AddItemChangedHandler(EventHandler handler) => _ItemChanged += handler;
 	public void RemoveItemChangedHandler(EventHandler handler) => _ItemChanged -= handler;
@@ -65,7 +106,7 @@ public class ProjectFilterModel
 	{
 		if (name == null || _Entries.Any(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase)))
 			return;
-		_Entries.Add(new FilterEntry(name, true));
+		_Entries.Add(new ProjectEntry(name, true));
 		_ItemChanged?.Invoke(this, EventArgs.Empty);
 	}
 

@@ -128,12 +128,12 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 	{
 		var newFilters = folderProjectDocument.Content.Configurations[0].Filters;
 
-		List<VirtualFileFilter.FilterEntry> newFilterItems = new List<VirtualFileFilter.FilterEntry>();
+		List<ProjectFilterModel.FilterEntry> newFilterItems = new List<ProjectFilterModel.FilterEntry>();
 		if (newFilters?.Entries != null)
 			newFilterItems.AddRange(newFilters.Entries);
 
 		string externalFilterFile = newFilters?.ExternalFilterFileName;
-		VirtualFileFilter.FilterEntry newEntry = default;
+		ProjectFilterModel.FilterEntry newEntry = default;
 		if (externalFilterFile != null)
 		{
 			try
@@ -148,7 +148,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 				if (_ExternalFilterTarget != null)
 				{
 					foreach (string line in _ExternalFilterTarget.Lines)
-						if (VirtualFileFilter.FilterEntry.TryParseGitignoreLine(line, ref newEntry))
+						if (ProjectFilterModel.FilterEntry.TryParseGitignoreLine(line, ref newEntry))
 							newFilterItems.Add(newEntry);
 					_ExternalFilterTarget?.Select(abstractions.Current);
 					_ExternalFilterTarget.ContentsChanged += XmlProject_LocationChanged;

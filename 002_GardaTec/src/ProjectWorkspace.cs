@@ -1034,7 +1034,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 	/// Per-project binding between a loaded container and the workspace. It holds one project at
 	/// most, with its state subdirectory and model subscription.
 	/// </summary>
-	public class ProjectContext : IEditorCommands, IDisposable, IProjectContext, IItemProvider
+	public class ProjectContext : IEditorCommands, IDisposable, IItemProvider
 	{
 		readonly ProjectWorkspace workspace;
 		readonly ProjectModelHub.ProjectModelSubscriber subscription;

@@ -144,3 +144,19 @@ namespace DravidorDevTools.Building
 		BuildAndQuickCheck,
 	}
 }
+
+namespace DravidorDevTools.Building
+{
+	/// <summary>
+	/// A project that another project depends on, as the project file names it: by its path
+	/// relative to the referencing project's folder, or by its short name (file name without
+	/// extension). The build runner builds the referenced project first.
+	/// </summary>
+	public class SimplifiedProjectReference
+	{
+		public string RelativePath;
+		public string ShortName;
+
+		public override string ToString() => RelativePath ?? ShortName;
+	}
+}
