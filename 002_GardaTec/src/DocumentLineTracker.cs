@@ -358,7 +358,7 @@ public class DocumentLineTracker
 
 		internal class DebugInfoHolder
 		{
-			public Folding.TokenizedDocument Info;
+			public Folding.DocumentData Info;
 		}
 
 		class LineShift

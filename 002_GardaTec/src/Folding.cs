@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DravidorDevTools.Editor.Coordinates;
+
+/// <summary>
+/// A source document tokenized once, so its highlighting and folding can be shown later without
+/// the language's tokenizer (a debug session's recorded sources, exported code): the document's
+/// language (nqq1 its key, d3m1 its name), each line's tokens (j532) and the foldable regions
+/// (pjm2). A token names its kind by a number; the symbol table (wrs2) says which token kind
+/// each number stands for.
+/// </summary>
+public class Folding
+{
+	const int FormatVersion = 1;
+
+	/// <summary>The key of the document's language.</summary>
+	public string nqq1;
+	/// <summary>The name of the document's language.</summary>
+	public string d3m1;
+	/// <summary>The tokens of each line.</summary>
+	public Line[] j532 = Array.Empty<Line>();
+	/// <summary>The foldable regions.</summary>
+	public FoldingDescriptor[] pjm2 = Array.Empty<FoldingDescriptor>();
+
+	public Line[] Lines => j532;
+
+	/// <summary>One line's tokens.</summary>
+	public class Line
+	{
+		public Line(Token[] tokens) => f4j1 = tokens ?? Array.Empty<Token>();
+
+		public readonly Token[] f4j1;
+	}
+
+	/// <summary>A token: its kind's number in the symbol table (0: no kind), its start in the line, its length.</summary>
+	public readonly struct Token
+	{
+		public Token(int symbol, int start, int length)
+		{
+			s4p = symbol;
+			fjz1 = start;
+			ozt2 = length;
+		}
+
+		public readonly int s4p;
+		public readonly int fjz1;
+		public readonly int ozt2;
+	}
+
+	/// <summary>A foldable region: its range, the text shown while it is folded, and whether it is folded.</summary>
+	public sealed class FoldingDescriptor
+	{
+		public FoldingDescriptor(SourceRange range, string label, bool isCollapsed)
+		{
+			Range = range;
+			Label = label;
+			IsCollapsed = isCollapsed;
+		}
+
+		public SourceRange Range { get; }
+		public string Label { get; }
+		public bool IsCollapsed { get; }
+	}
+
+	/// <summary>
+	/// A token kind as the symbol table stores it: the source that defines it (vgc: the name of
+	/// the enum or class of its colour value) and its name there (ntt2).
+	/// </summary>
+	public readonly struct SymbolInfo
+	{
+		public SymbolInfo(string source, string name)
+		{
+			vgc = source;
+			ntt2 = name;
+		}
+
+		public readonly string vgc;
+		public readonly string ntt2;
+
+		public static SymbolInfo Of(ChunkSource token)
+		{
+			var value = token?.RawValueForColorMapping;
+			return new SymbolInfo(value?.GetType().FullName, value?.ToString());
+		}
+	}
+
+	/// <summary>
+	/// The symbol table of a tokenized document: the number of each token kind.
+	/// </summary>
+	public class wrs2
+	{
+		readonly Dictionary<int, SymbolInfo> _Symbols;
+
+		public wrs2(Dictionary<int, SymbolInfo> symbols) => _Symbols = symbols ?? new Dictionary<int, SymbolInfo>();
+
+		public IEnumerable<KeyValuePair<int, SymbolInfo>> ql61() => _Symbols;
+	}
+
+	/// <summary>
+	/// Tokenizes lines and numbers the token kinds it meets (from 1), so the tokens can be stored.
+	/// </summary>
+	public class e0c2
+	{
+		readonly Dictionary<ChunkSource, int> _Ids = new Dictionary<ChunkSource, int>();
+		readonly Dictionary<int, SymbolInfo> _Symbols = new Dictionary<int, SymbolInfo>();
+
+		/// <summary>The number of a token kind; 0 for none.</summary>
+		public int GetId(ChunkSource token)
+		{
+			if (token == null)
+				return 0;
+			if (!_Ids.TryGetValue(token, out int id))
+			{
+				_Ids[token] = id = _Ids.Count + 1;
+				_Symbols[id] = SymbolInfo.Of(token);
+			}
+			return id;
+		}
+
+		public wrs2 GetSymbols() => new wrs2(new Dictionary<int, SymbolInfo>(_Symbols));
+
+		/// <summary>
+		/// Tokenizes the lines in order, carrying the lexer's state from line to line. Without a
+		/// lexer every line has no tokens.
+		/// </summary>
+		public Line[] sht2(ILexer lexer, LexerLineInput template, string[] lines)
+		{
+			lines = lines ?? Array.Empty<string>();
+			var result = new Line[lines.Length];
+			LexerState state = null;
+			for (int i = 0; i < lines.Length; i++)
+			{
+				string text = lines[i] ?? "";
+				IEnumerable<LexToken> tokens = null;
+				if (lexer != null)
+				{
+					var input = template != null ? template.ForLine(text, i) : new LexerLineInput(text, i, null, null, default(ScanFlags), default(DravidorDevTools.Documents.DocumentPath));
+					try
+					{
+						tokens = lexer.TokenizeLine(input, ref state);
+					}
+					catch
+					{
+						tokens = null;
+					}
+				}
+				result[i] = new Line((tokens ?? Enumerable.Empty<LexToken>()).Where(t => t.Length > 0).Select(t => new Token(GetId(t.Chunk), t.Start, t.Length)).ToArray());
+			}
+			return result;
+		}
+	}
+
+	/// <summary>
+	/// A tokenized document with its text and symbol table, as it is stored (GetBytes) and
+	/// handed to the views that replay it. The default value holds nothing.
+	/// </summary>
+	public readonly struct DocumentData
+	{
+		readonly Folding _Layout;
+		readonly string _Text;
+		readonly wrs2 _Symbols;
+
+		public DocumentData(Folding layout, string text, e0c2 cache)
+		{
+			_Layout = layout;
+			_Text = text;
+			_Symbols = cache?.GetSymbols() ?? new wrs2(null);
+		}
+
+		public Folding GetLayout() => _Layout ?? new Folding { j532 = null };
+		public string GetText() => _Text;
+		public wrs2 GetTokens() => _Layout == null ? null : _Symbols;
+
+		/// <summary>The tokens, foldings and symbol table in the stored form (the text is not included).</summary>
+		public byte[] GetBytes()
+		{
+			using (var stream = new MemoryStream())
+			{
+				_Layout?.Write(stream, _Symbols);
+				return stream.ToArray();
+			}
+		}
+	}
+
+	void Write(Stream stream, wrs2 symbols)
+	{
+		using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
+		{
+			writer.Write(FormatVersion);
+			writer.Write(nqq1 ?? "");
+			writer.Write(d3m1 ?? "");
+			var lines = j532 ?? Array.Empty<Line>();
+			writer.Write(lines.Length);
+			foreach (var line in lines)
+			{
+				writer.Write(line.f4j1.Length);
+				foreach (var token in line.f4j1)
+				{
+					writer.Write(token.s4p);
+					writer.Write(token.fjz1);
+					writer.Write(token.ozt2);
+				}
+			}
+			var foldings = pjm2 ?? Array.Empty<FoldingDescriptor>();
+			writer.Write(foldings.Length);
+			foreach (var f in foldings)
+			{
+				writer.Write(f.Range.InclusiveStart.Line);
+				writer.Write(f.Range.InclusiveStart.CharOffset);
+				writer.Write(f.Range.ExclusiveEnd.Line);
+				writer.Write(f.Range.ExclusiveEnd.CharOffset);
+				writer.Write(f.Label ?? "");
+				writer.Write(f.IsCollapsed);
+			}
+			var entries = symbols?.ql61().ToArray() ?? Array.Empty<KeyValuePair<int, SymbolInfo>>();
+			writer.Write(entries.Length);
+			foreach (var entry in entries)
+			{
+				writer.Write(entry.Key);
+				writer.Write(entry.Value.vgc ?? "");
+				writer.Write(entry.Value.ntt2 ?? "");
+			}
+		}
+	}
+
+	/// <summary>Reads a tokenized document stored by DocumentData.GetBytes.</summary>
+	public static Folding ltl2(Stream stream, out wrs2 symbols)
+	{
+		using (var reader = new BinaryReader(stream, Encoding.UTF8, true))
+		{
+			int version = reader.ReadInt32();
+			if (version != FormatVersion)
+				throw new InvalidDataException("Unsupported tokenized document format " + version);
+			var result = new Folding { nqq1 = reader.ReadString(), d3m1 = reader.ReadString() };
+			var lines = new Line[reader.ReadInt32()];
+			for (int i = 0; i < lines.Length; i++)
+			{
+				var tokens = new Token[reader.ReadInt32()];
+				for (int t = 0; t < tokens.Length; t++)
+					tokens[t] = new Token(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
+				lines[i] = new Line(tokens);
+			}
+			result.j532 = lines;
+			var foldings = new FoldingDescriptor[reader.ReadInt32()];
+			for (int i = 0; i < foldings.Length; i++)
+			{
+				var start = new SourceCoordinates(reader.ReadInt32(), reader.ReadInt32());
+				var end = new SourceCoordinates(reader.ReadInt32(), reader.ReadInt32());
+				string label = reader.ReadString();
+				foldings[i] = new FoldingDescriptor(new SourceRange(start, end), label.Length == 0 ? null : label, reader.ReadBoolean());
+			}
+			result.pjm2 = foldings;
+			var table = new Dictionary<int, SymbolInfo>();
+			int count = reader.ReadInt32();
+			for (int i = 0; i < count; i++)
+				table[reader.ReadInt32()] = new SymbolInfo(reader.ReadString(), reader.ReadString());
+			symbols = new wrs2(table);
+			return result;
+		}
+	}
+}
