@@ -39,3 +39,19 @@ public interface DebugEventArgs
 	int GetResult();
 	void SetText(string text);
 }
+
+/// <summary>
+/// What an AI-controlled debug session did, reported when it ends: the steps it took (where the
+/// program stopped) and the tool calls it made.
+/// </summary>
+public class DebugEventData
+{
+	public DebugEventData(DravidorDevTools.Debugging.Tracing.Annotations.AIControlStepSummary[] steps, DravidorDevTools.Debugging.Tracing.Annotations.AIToolCallSummary[] toolCalls)
+	{
+		Steps = steps ?? Array.Empty<DravidorDevTools.Debugging.Tracing.Annotations.AIControlStepSummary>();
+		ToolCalls = toolCalls ?? Array.Empty<DravidorDevTools.Debugging.Tracing.Annotations.AIToolCallSummary>();
+	}
+
+	public DravidorDevTools.Debugging.Tracing.Annotations.AIControlStepSummary[] Steps { get; }
+	public DravidorDevTools.Debugging.Tracing.Annotations.AIToolCallSummary[] ToolCalls { get; }
+}

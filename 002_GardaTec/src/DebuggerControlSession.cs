@@ -1,5 +1,5 @@
 using ObroVex.GUI.ToolWindows;
-using ObroVex.Session.SavedAISession.PostprocessingResults;
+using static ObroVex.Session.SavedAISession.PostprocessingResults;
 using DravidorDevTools.Debugging.Tracing.Annotations;
 using System;
 using System.Threading;

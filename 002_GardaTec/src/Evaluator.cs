@@ -198,3 +198,14 @@ public class RecordedNumberValue : DebugValue
 		public bool IsSameValue(ValueInfo other) => other is NumberInfo n && n.Number.Equals(Number);
 	}
 }
+
+/// <summary>
+/// How a watch expression is evaluated (WatchEvaluationOptions is this name); the default
+/// evaluates it in the current frame of a running session.
+/// </summary>
+public readonly struct tww
+{
+	public tww(WatchEvaluationFlags flags) => Flags = flags;
+
+	public WatchEvaluationFlags Flags { get; }
+}

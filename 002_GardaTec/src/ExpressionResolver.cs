@@ -30,3 +30,18 @@ public static class ExpressionResolver
 		return null;
 	}
 }
+
+/// <summary>
+/// The text box a watch or graph expression is typed in, where completion is offered.
+/// </summary>
+public interface CompletionContext
+{
+}
+
+/// <summary>
+/// A list of completions offered for an expression that is being typed, as a debugger service
+/// (IEvaluator) starts it.
+/// </summary>
+public interface CompletionSession
+{
+}

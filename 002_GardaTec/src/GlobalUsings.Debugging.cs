@@ -4,7 +4,5 @@ global using PollingTimer = StartableDispatcherTimer;
 global using AddressBarBase = LineNumberMarginBase;
 global using LayoutPassCompletedArgs = ILayoutPassResult;
 global using RenderedLine = ILineSegment;
-global using tww = WatchEvaluationOptions;
 global using dcm2 = ExpressionPath;
-global using DebugValueChangedEventArgs = NodeChangedEventArgs;
 global using RegisterSetList = DravidorDevTools.Debugging.RegisterSetServices;

@@ -54,8 +54,8 @@ public interface IBarLayout
 public interface ICallStackSource
 {
 	DebugFrame[] GetFrames();
-	void AddChangedHandler(EventHandler handler);
-	void RemoveChangedHandler(EventHandler handler);
+	void AddChangedHandler(EventHandler<CallStackChangedEventArgs> handler);
+	void RemoveChangedHandler(EventHandler<CallStackChangedEventArgs> handler);
 	CallStackNotificationFlags GetNotificationFlags();
 	/// <summary>Chooses what the changed handlers are told about.</summary>
 	void SetNotificationFlags(CallStackNotificationFlags flags);
