@@ -155,3 +155,9 @@ public abstract class ByteInfo
 		public int Depth { get; }
 	}
 }
+
+/// <summary>The brushes of a set of theme colours, one for each value of an enum (e.g. the underline styles).</summary>
+public interface MruBrushDispenser<T>
+{
+	Avalonia.Media.IBrush GetBrush(T value);
+}

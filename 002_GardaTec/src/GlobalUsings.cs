@@ -40,5 +40,4 @@ global using WorkspaceServiceSet = IMessageBus;
 global using WorkspaceSettings = IStatusBar;
 global using FormattingOptions = DravidorDevTools.Debugging.IEvaluationOptions;
 global using RenderContext = ICoordinateMapping;
-global using WatchEvaluationOptions = tww;
-global using DebugValueChangedEventArgs = NodeChangedEventArgs;
+global using WatchEvaluationOptions = DravidorDevTools.Debugging.WatchEvaluationFlags;

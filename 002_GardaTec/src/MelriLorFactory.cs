@@ -333,16 +333,16 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
             return false;
         }
 
-        public UserControl ConfigureWindowAndCreateControl(ErrorReporter2 windowInstance, ModalContentWindow modalWindow, BottomButtonBar buttonBar)
+        public Avalonia.Controls.UserControl ConfigureWindowAndCreateControl(ErrorReporter2 windowInstance, ModalContentWindow modalWindow, BottomButtonBar buttonBar)
         {
             // Only pages that are UserControls can be shown; they get a fixed 1200 by 800 size,
             // centred on screen.
-            if (_doc.EmbeddedPresenter is UserControl uc)
+            if (_doc.EmbeddedPresenter is Avalonia.Controls.UserControl uc)
             {
                 ModalContentProperties.SetPresenterTitle(uc, _doc.Title);
                 ModalContentProperties.SetPresenterWidth(uc, 1200);
                 ModalContentProperties.SetPresenterHeight(uc, 800);
-                modalWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+                modalWindow.WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen;
                 return uc;
             }
             throw new NotSupportedException();
