@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Serialization;
+
+/// <summary>
+/// Makes components of kind T (a project engine, a language driver, a service) from the model
+/// the host gives them, and tells what they are: their ID, name and the files they can open.
+/// </summary>
+public interface IFactory<TModel, T>
+{
+	ComponentMetadata GetMetadata();
+	T Create(TModel model);
+
+	/// <summary>The language a language driver's documents are taken to be in, or null for the default.</summary>
+	string GetLanguageOverride() => GetMetadata().LanguageOverride;
+}
+
+/// <summary>What a component says about itself (through its ComponentAttributes).</summary>
+public class ComponentMetadata
+{
+	public string ID;
+	public string UserFriendlyName;
+	/// <summary>The name of the command-system node a language driver is registered under.</summary>
+	public string NodeName;
+	public string LanguageOverride;
+	public string[] ReportedCapabilities;
+	public ComponentRegistrySnapshot.ProbingRule[] ProbingRules;
+}
+
+/// <summary>
+/// Describes the class it is put on as a component: each attribute of this kind fills in part of
+/// the component's metadata.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public abstract class ComponentAttribute : Attribute
+{
+	public abstract void Describe(ComponentMetadata metadata);
+}
+
+/// <summary>The ID a project engine is known by ("builtin:folder"), as saved in workspace files.</summary>
+public class ProjectTypeIdAttribute : ComponentAttribute
+{
+	public readonly string ID;
+
+	public ProjectTypeIdAttribute(string id)
+	{
+		ID = id;
+	}
+
+	public override void Describe(ComponentMetadata metadata) => metadata.ID = ID;
+}
+
+/// <summary>
+/// The project model a project engine opens (the model ID a probed folder reports), and how
+/// strongly it claims it against other engines.
+/// </summary>
+public class ProjectTypeAttribute : ComponentAttribute
+{
+	public readonly string ModelID;
+	public readonly int Score;
+
+	public ProjectTypeAttribute(string modelID, int score)
+	{
+		ModelID = modelID;
+		Score = score;
+	}
+
+	public override void Describe(ComponentMetadata metadata)
+	{
+		var rule = new ComponentRegistrySnapshot.ProbingRule.ByReconstructedModel { ModelID = ModelID, Score = Score };
+		metadata.ProbingRules = (metadata.ProbingRules ?? new ComponentRegistrySnapshot.ProbingRule[0]).Append(rule).ToArray();
+	}
+}
+
+/// <summary>
+/// What the component assemblies hold: for each assembly, its components and the classes that
+/// carry the attributes the IDE looks for (the settings pages). It is built by scanning the
+/// assemblies, or read from a prepared registry file.
+/// </summary>
+public class ComponentRegistrySnapshot
+{
+	/// <summary>The attributes whose classes are listed as chunks (the settings pages and their display names).</summary>
+	static readonly string[] ChunkAttributes = { typeof(System.ComponentModel.DisplayNameAttribute).FullName, "FallbackSettingsDisplayAttribute" };
+
+	public ChunkContainingAssembly[] Assemblies;
+
+	public static ComponentRegistrySnapshot Scan(IEnumerable<Assembly> assemblies)
+	{
+		var result = new List<ChunkContainingAssembly>();
+		foreach (var asm in assemblies)
+		{
+			Type[] types;
+			try
+			{
+				types = asm.GetTypes();
+			}
+			catch (ReflectionTypeLoadException ex)
+			{
+				types = ex.Types.Where(t => t != null).ToArray();
+			}
+
+			var chunks = new List<VisibleChunk>();
+			var components = new List<Component>();
+			foreach (var type in types)
+			{
+				foreach (var attr in type.GetCustomAttributesData())
+				{
+					string name = attr.AttributeType.FullName;
+					if (ChunkAttributes.Contains(name))
+						chunks.Add(new VisibleChunk { AttributeName = name, ClassName = type.FullName });
+				}
+
+				if (type.IsAbstract || !type.IsClass)
+					continue;
+				var descriptions = type.GetCustomAttributes<ComponentAttribute>(false).ToArray();
+				if (descriptions.Length == 0)
+					continue;
+				var metadata = new ComponentMetadata();
+				foreach (var d in descriptions)
+					d.Describe(metadata);
+				metadata.ID = metadata.ID ?? type.FullName;
+				components.Add(new Component { ClassName = type.FullName, Metadata = metadata });
+			}
+
+			if (chunks.Count > 0 || components.Count > 0)
+				result.Add(new ChunkContainingAssembly { AssemblyFile = asm.Location, Chunks = chunks.ToArray(), Components = components.ToArray() });
+		}
+		return new ComponentRegistrySnapshot { Assemblies = result.ToArray() };
+	}
+
+	/// <summary>An assembly with components or chunks; AssemblyFile is its path, or its file name within the component directory.</summary>
+	public class ChunkContainingAssembly
+	{
+		public string AssemblyFile;
+		public VisibleChunk[] Chunks;
+		public Component[] Components;
+	}
+
+	/// <summary>A class that carries one of the attributes the IDE looks for.</summary>
+	public class VisibleChunk
+	{
+		public string AttributeName;
+		public string ClassName;
+	}
+
+	public class Component
+	{
+		public string ClassName;
+		public ComponentMetadata Metadata;
+	}
+
+	/// <summary>A kind of file a component opens, and how strongly it claims it (the highest score wins).</summary>
+	[XmlInclude(typeof(ByElementName))]
+	[XmlInclude(typeof(ByExtension))]
+	[XmlInclude(typeof(ByReconstructedModel))]
+	public abstract class ProbingRule
+	{
+		public int Score;
+
+		/// <summary>XML files whose root element is one of ElementNames (';'-separated).</summary>
+		public class ByElementName : ProbingRule
+		{
+			public string ElementNames;
+		}
+
+		/// <summary>Files with one of Extensions (";"-separated, with the dot).</summary>
+		public class ByExtension : ProbingRule
+		{
+			public string Extensions;
+		}
+
+		/// <summary>Folders whose probed project model has the ID.</summary>
+		public class ByReconstructedModel : ProbingRule
+		{
+			public string ModelID;
+		}
+	}
+}
+
+/// <summary>
+/// The registry of the IDE's components: the classes of the component assemblies that describe
+/// themselves with ComponentAttributes. The component assemblies are the IDE's own and those
+/// loaded into the application that refer to it (its plug-ins); an installation may instead
+/// provide a prepared registry file, which is then read. A component of kind T is made from a
+/// TModel through its constructor taking one; the services made from the host's model are also
+/// registered by their kind (Registrations).
+/// </summary>
+public abstract class ServiceContainerBase
+{
+	ComponentRegistrySnapshot _Snapshot;
+	Dictionary<ServiceKey, ServiceRegistration> _Registrations;
+
+	/// <param name="componentDirectory">Where the component assemblies named by a prepared registry are.</param>
+	/// <param name="registryPath">The prepared registry file, read when it exists.</param>
+	protected ServiceContainerBase(string componentDirectory, string registryPath)
+	{
+		BaseDllDirectory = componentDirectory;
+		RegistryPath = registryPath;
+	}
+
+	public string BaseDllDirectory { get; }
+	public string RegistryPath { get; }
+
+	public ComponentRegistrySnapshot Snapshot
+	{
+		get
+		{
+			if (_Snapshot == null)
+			{
+				if (RegistryPath != null && File.Exists(RegistryPath))
+					_Snapshot = ConfigSerializer.Load<ComponentRegistrySnapshot>(RegistryPath);
+				else
+				{
+					var own = typeof(ServiceContainerBase).Assembly;
+					var ownName = own.GetName().Name;
+					var assemblies = AppDomain.CurrentDomain.GetAssemblies()
+						.Where(a => a == own || (!a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == ownName)));
+					_Snapshot = ComponentRegistrySnapshot.Scan(assemblies);
+				}
+			}
+			return _Snapshot;
+		}
+	}
+
+	/// <summary>The services made from the host's model, by kind.</summary>
+	protected Dictionary<ServiceKey, ServiceRegistration> Registrations
+	{
+		get
+		{
+			if (_Registrations == null)
+			{
+				var registrations = new Dictionary<ServiceKey, ServiceRegistration>();
+				foreach (var (type, metadata) in EnumerateComponentTypes())
+					foreach (var kind in type.GetInterfaces())
+						registrations[new ServiceKey(null, kind)] = new ServiceRegistration(type, metadata);
+				_Registrations = registrations;
+			}
+			return _Registrations;
+		}
+	}
+
+	/// <summary>The paths of the component assemblies.</summary>
+	public string[] GetLoadedAssemblies() => (Snapshot.Assemblies ?? new ComponentRegistrySnapshot.ChunkContainingAssembly[0]).Select(a => ResolveAssemblyPath(a.AssemblyFile)).ToArray();
+
+	/// <summary>The component assemblies that hold settings pages (classes with a display name attribute).</summary>
+	public ComponentRegistrySnapshot.ChunkContainingAssembly[] GetChunksContainingSettings() => Snapshot.Assemblies?.Where(a => a.Chunks != null && a.Chunks.Length > 0).ToArray();
+
+	/// <summary>
+	/// The components of kind T that are made from a TModel, in the order of the registry.
+	/// Components are never disabled in this IDE, so includeDisabled does not narrow the list.
+	/// </summary>
+	public IFactory<TModel, T>[] EnumerateComponents<TModel, T>(bool includeDisabled)
+	{
+		var result = new List<IFactory<TModel, T>>();
+		foreach (var (type, metadata) in EnumerateComponentTypes())
+			if (typeof(T).IsAssignableFrom(type) && type.GetConstructor(new[] { typeof(TModel) }) != null)
+				result.Add(new ServiceRegistration(type, metadata).GetFactory<TModel, T>());
+		return result.ToArray();
+	}
+
+	/// <summary>The component of kind T with the ID, or null.</summary>
+	public IFactory<TModel, T> FindComponent<TModel, T>(string id) => EnumerateComponents<TModel, T>(true).FirstOrDefault(f => f.GetMetadata().ID == id);
+
+	IEnumerable<(Type, ComponentMetadata)> EnumerateComponentTypes()
+	{
+		foreach (var asm in Snapshot.Assemblies ?? new ComponentRegistrySnapshot.ChunkContainingAssembly[0])
+		{
+			if (asm.Components == null || asm.Components.Length == 0)
+				continue;
+			var path = ResolveAssemblyPath(asm.AssemblyFile);
+			var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => !a.IsDynamic && string.Equals(a.Location, path, StringComparison.OrdinalIgnoreCase)) ?? Assembly.LoadFrom(path);
+			foreach (var component in asm.Components)
+			{
+				var type = assembly.GetType(component.ClassName);
+				if (type != null)
+					yield return (type, component.Metadata);
+			}
+		}
+	}
+
+	string ResolveAssemblyPath(string file) => Path.IsPathRooted(file) || BaseDllDirectory == null ? file : Path.Combine(BaseDllDirectory, file);
+}
+
+/// <summary>A kind of service, optionally under a name.</summary>
+public readonly record struct ServiceKey(string Name, Type Type);
+
+/// <summary>A component class of the registry, which makes its instances from a model.</summary>
+public class ServiceRegistration
+{
+	readonly Type _Type;
+	readonly ComponentMetadata _Metadata;
+
+	public ServiceRegistration(Type type, ComponentMetadata metadata)
+	{
+		_Type = type;
+		_Metadata = metadata;
+	}
+
+	public IFactory<TModel, T> GetFactory<TModel, T>() => new Factory<TModel, T>(_Type, _Metadata);
+
+	class Factory<TModel, T> : IFactory<TModel, T>
+	{
+		readonly Type _Type;
+		readonly ComponentMetadata _Metadata;
+
+		public Factory(Type type, ComponentMetadata metadata)
+		{
+			_Type = type;
+			_Metadata = metadata;
+		}
+
+		public ComponentMetadata GetMetadata() => _Metadata;
+
+		public T Create(TModel model)
+		{
+			try
+			{
+				return (T)Activator.CreateInstance(_Type, model);
+			}
+			catch (TargetInvocationException ex) when (ex.InnerException != null)
+			{
+				// The component's own exception tells what failed, not the reflection wrapper.
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+				throw;
+			}
+		}
+	}
+}
