@@ -106,7 +106,7 @@ internal class IndexBuilder : ISymbolSet {
         } finally {
             // The finish step runs through the dispatcher even after a failure, so status and
             // IndexingCompleted are raised on the dispatcher's thread.
-            indexService.dispatcher.nek(OnIndexingFinished, default(DispatchPriority));
+            indexService.dispatcher.Async(OnIndexingFinished, default(DispatchPriority));
         }
     }
     private string FormatWarnings() {
@@ -264,7 +264,7 @@ internal class IndexBuilder : ISymbolSet {
                 hasFatalError = true;
             warnings.Add(new IndexWarning(error, path));
         }
-        ErrorReporter.a4n1((IFocusAware)indexService, error, "failed to parse " + path.ToString());
+        ErrorReporter.ReportException((IFocusAware)indexService, error, "failed to parse " + path.ToString());
     }
     private void CollectSourceFiles(ITreeNode node, IndexWriter writer, SymbolIndexService.DocumentLookup lookup) {
         if (CancelRequested)
@@ -336,6 +336,8 @@ internal class IndexBuilder : ISymbolSet {
         }
 
         public bool IsCancelled => owner.CancelRequested;
+
+        public bool dv() => owner.CancelRequested;
     }
 
     private struct ParsedFile {

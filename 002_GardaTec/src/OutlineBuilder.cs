@@ -35,6 +35,8 @@ public class OutlineBuilder : bjw2
 	/// The cursor and scope stack are never reset, so a second Refresh on the same builder attaches
 	/// no further symbols.
 	/// </summary>
+	void bjw2.e61(TaskContext context) => Refresh(context);
+
 	public void Refresh(TaskContext context)
 	{
 		IReconstructedSemanticOutline outline = parser.ComputeSemanticOutline(new ITraceSource(sourceText, -1), context);

@@ -46,13 +46,13 @@ class ProjectModelHub : SearchBase
 				}
 				catch(Exception ex)
 				{
-					ErrorReporter.a4n1(this, ex, "failed to process project model updates");
+					ErrorReporter.ReportException(this, ex, "failed to process project model updates");
 				}
 			}
 			// Nothing is posted to the UI thread when no source changed.
 			if(acts.Count > 0)
 			{
-				_Dispatcher.nek(
+				_Dispatcher.Async(
 					() =>
 					{
 						foreach (var act in acts)
@@ -65,7 +65,7 @@ class ProjectModelHub : SearchBase
 							}
 							catch (Exception ex)
 							{
-								ErrorReporter.a4n1(this, ex, "failed to apply project model updates");
+								ErrorReporter.ReportException(this, ex, "failed to apply project model updates");
 							}
 						}
 					}, default(DispatchPriority));
@@ -150,7 +150,7 @@ class ProjectModelHub : SearchBase
 				}
 				catch(Exception ex)
 				{
-					ErrorReporter.a4n1(_Parent, ex, "failed to update project model");
+					ErrorReporter.ReportException(_Parent, ex, "failed to update project model");
 				}
 			}
 		}
@@ -233,7 +233,7 @@ class ProjectModelHub : SearchBase
 					}
 					catch (Exception ex)
 					{
-						ErrorReporter.a4n1(_Parent._Parent, ex, "failed to load " + w.observer);
+						ErrorReporter.ReportException(_Parent._Parent, ex, "failed to load " + w.observer);
 					}
 				}
 			}

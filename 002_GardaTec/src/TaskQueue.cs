@@ -31,7 +31,7 @@ ITaskList
             _tasks.Add(task);
         // The notification is posted outside the lock so the dispatcher call never runs while the
         // list is held.
-        _hostControl.nek(new Action(OnTasksChanged), DispatchPriority.Normal);
+        _hostControl.Async(new Action(OnTasksChanged), DispatchPriority.Normal);
     }
 
     public bool IsCancelRequested

@@ -111,7 +111,7 @@ public partial class CommandCompletionSession : IDisposable
         }
         var results = _Status.GetSymbols(new CommandContext(new DocumentPath(workingDirectory, _WorkingDirectory.TargetID, null), launchEnvironment, ctx, flags));
         // The popup is built back on the dispatcher, because the search ran through mko2.
-        _Dispatcher.nek(() =>
+        _Dispatcher.Async(() =>
         {
           var model = new CommandCompletionPopup.ModelImpl(results, completer, comparison, searchFlags);
           model.Disposed += (sender, args) =>

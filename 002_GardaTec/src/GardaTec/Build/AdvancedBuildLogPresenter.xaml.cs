@@ -715,10 +715,10 @@ namespace GardaTec.Build
                     // Height is at least 1 so a block with equal top and bottom still shows.
                     ctx.DrawRectangle(bgBrush, null, new Rect(right, t, 3, Math.Max(1, bottom - t)));
 
-                    var run = _Presenter.txtEditor.GlyphFactory.TryGetRun(block.Text, out double[] widths);
+                    var run = _Presenter.txtEditor.GlyphFactory.CreateGlyphRun(block.Text, out double[] widths);
                     // The label is centred vertically in the block: for a block from 20 to 60 with
                     // glyph height 14, the text top is 20 + (40 − 14) / 2 = 33.
-                    double txtTop = t + (bottom - t - _Presenter.txtEditor.GlyphFactory.GlyphHeight) / 2;
+                    double txtTop = t + (bottom - t - _Presenter.txtEditor.GlyphFactory.LineHeight) / 2;
                     // The label is right-aligned 3 pixels left of the bar.
                     double left = right - 3 - widths.Sum();
                     GuideRenderer.DrawRun(ctx, fg, run, new Point(left, txtTop));

@@ -1,0 +1,67 @@
+using System;
+using DravidorDevTools.Documents;
+
+/// <summary>
+/// A set of symbols the symbol windows search: the index being built (IndexBuilder) or the
+/// results of a search session (IndexSource). It reports its progress and can be stopped.
+/// </summary>
+public interface ISymbolSet
+{
+	/// <summary>Progress while building; null when done without warnings.</summary>
+	StatusReport Status { get; }
+
+	void RequestCancel();
+
+	/// <summary>Cancels and waits up to the given time; false when it is still running after it.</summary>
+	bool WaitForCompletion(int milliseconds);
+}
+
+/// <summary>
+/// One use of a language's symbol index by an IndexBuilder: rc3 opens the session the index is
+/// read and updated through, ve5 wakes anything waiting on it when the build is cancelled.
+/// Disposing it releases the index for the next operation.
+/// </summary>
+public interface IndexOperation : IDisposable
+{
+	IndexSession rc3();
+	void ve5();
+}
+
+/// <summary>
+/// Updates an index: ug6 lists the documents the index knows (null: walk the projects), tb tells
+/// whether a document's entry is current, b72 starts the entries of a document (replacing its old
+/// ones) and x66 records the settings the index was built with.
+/// </summary>
+public interface IndexWriter : IDisposable
+{
+	DocumentPath[] ug6();
+	bool tb(DocumentRecord record);
+	FileIndex b72(DocumentRecord document);
+	void x66(DravidorDevTools.Parsing.SemanticOutline.ParserSettings settings);
+}
+
+/// <summary>The entries of one document being written: ef3 adds a symbol, j92 commits them.</summary>
+public interface FileIndex : IDisposable
+{
+	void ef3(IndexableName name, IndexEntryKind kind);
+	void j92();
+}
+
+/// <summary>What an index entry records about a symbol at its place.</summary>
+public enum IndexEntryKind
+{
+	Definition,
+	Declaration,
+	Reference,
+}
+
+/// <summary>Flags of an outline node that tell how editors and the index treat it.</summary>
+[Flags]
+public enum EditorExtensionFlags
+{
+	None = 0,
+	/// <summary>The node stands for a construct whose inside was not parsed (a stub); its children are not indexed.</summary>
+	StubOutline = 1,
+	/// <summary>The node can be folded in the editor.</summary>
+	Collapsible = 2,
+}

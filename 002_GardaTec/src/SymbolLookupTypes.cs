@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Editor.Coordinates;
+
+// A symbol lookup of the AI's context builder is the TestCase a TestSelection carries (C_editor);
+// OutlineBuilder and SymbolLookup name it yp12.
+global using yp12 = TestCase;
+
+/// <summary>
+/// A symbol of a source file whose definitions are looked up (for the AI's context): its name,
+/// the file and line it was seen at, the kind of lookup to make, and the lookups (cases) made for
+/// it. A LocalSymbolSet keeps these groups; OutlineBuilder binds each of them to the outline
+/// scope that contains it and adds a case per matching definition.
+/// </summary>
+public class mtd1
+{
+	readonly List<yp12> _Cases = new List<yp12>();
+
+	public mtd1(string name, DocumentPath document, SourceCoordinates position, dov2 kind)
+	{
+		esk2 = name;
+		doc1 = document;
+		f3m = position;
+		Kind = kind;
+	}
+
+	/// <summary>The symbol's name.</summary>
+	public string esk2 { get; }
+
+	/// <summary>The file the symbol was seen in.</summary>
+	public DocumentPath doc1 { get; }
+
+	/// <summary>Where the symbol was seen (the column may be -1: only the line counts).</summary>
+	public SourceCoordinates f3m { get; }
+
+	public dov2 Kind { get; }
+
+	/// <summary>The kind of lookup that new cases of this symbol make.</summary>
+	public dov2 rpb2() => Kind;
+
+	/// <summary>Adds a lookup case for the symbol and returns it.</summary>
+	public yp12 rd41(yp12 lookup)
+	{
+		_Cases.Add(lookup);
+		return lookup;
+	}
+
+	public IReadOnlyList<yp12> GetCases() => _Cases;
+
+	public override string ToString() => esk2 + " @ " + doc1 + ":" + (f3m.Line + 1);
+}
+
+/// <summary>
+/// Binds looked-up symbols to the definitions a file's outline has for them; e61 runs it on the
+/// lookup's background task.
+/// </summary>
+public interface bjw2
+{
+	void e61(TaskContext context);
+}
