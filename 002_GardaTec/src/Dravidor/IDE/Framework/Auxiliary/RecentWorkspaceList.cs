@@ -104,6 +104,28 @@ namespace Dravidor.IDE.Framework.Auxiliary
 			}
 		}
 
+		/// <summary>
+		/// The path of the workspace that was last loaded with <paramref name="path"/>: a workspace
+		/// that is that file or folder itself, or one that opened that file; null when none did.
+		/// </summary>
+		public string GetRecentWorkspaceForPath(DocumentPath path)
+		{
+			if (path.FullPath == null)
+				return null;
+			WorkspaceRecord[] records;
+			lock (_Records)
+				records = _Records.ToArray();
+			foreach (var r in records.OrderByDescending(r => r.LastLoadTime))
+			{
+				if (string.Equals(r.Path, path.FullPath, StringComparison.OrdinalIgnoreCase))
+					return r.Path;
+				lock (r.Files)
+					if (r.Files.Any(f => string.Equals(f.FullPath, path.FullPath, StringComparison.OrdinalIgnoreCase)))
+						return r.Path;
+			}
+			return null;
+		}
+
 		public WorkspaceRecord[] GetListOfRecentWorkspaces()
 		{
 			lock (_Records)

@@ -2,6 +2,7 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.IDE.Framework.ProjectSystem;
+using Dravidor.IDE.Framework.Auxiliary;
 using Dravidor.IDE.Interfaces.GUI;
 using Dravidor.IDE.Interfaces.ProjectSystem;
 using Dravidor.ObjectSystem;
@@ -29,7 +30,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
             Model = new ViewModel(site, this);
             Model.ApplyToolbarControls += Model_ApplyToolbarControls;
             InitializeComponent();
-            ContextMenuBinder.BindContextMenu(treeListBox, (m)=>Model.RebuildContextMenu(m, treeListBox.SelectedItem as OuterFileTreeNode));
+            // The menu is filled each time it opens, for the node selected at that moment.
+            treeListBox.ContextMenu = new ContextMenu();
+            treeListBox.ContextMenuOpening += (s, e) => Model.RebuildContextMenu(treeListBox.ContextMenu, treeListBox.SelectedItem as OuterFileTreeNode);
         }
 
         void Model_ApplyToolbarControls(IControlHost2 table)
@@ -148,28 +151,57 @@ namespace Dravidor.IDE.GUI.ToolWindows
         public partial class ViewModel : ToolWindowPanel
         {
             readonly MainController _IDE;
+            readonly FilesToolWindow _Control;
+            readonly SourceSelector.ItemSource _OpenFileFilter;
             IControlHost2 _ToolbarControls;
             HashSet<OuterFileTreeNode> _PresentedItems;
 
+            public ViewModel(ToolWindowDescriptor site, FilesToolWindow control)
+                : base(site, site.ResolveNode("Files"), control, "Files", ToolWindowIcons.Files)
+            {
+                _IDE = site.Ide;
+                _Control = control;
+                // A cleared workspace gets a new tree; the filters of the old one do not apply.
+                _IDE.core.workspace.Cleared += (sender, e) => ResetState();
+                _IDE.core.documents.OpenDocumentsChanged += DocumentManager_OpenDocumentsChanged;
+                Tree.PropertyChanged += FileTree_PropertyChanged;
+                ErrorReporter.RegisterCommandTarget(_IDE.core.workspace.SystematicNode, new RenameCommandImpl(this), CommandFlags.None);
+
+                // The list is copied on each read, so a document opened or closed meanwhile does
+                // not change it while the tree walks it.
+                _OpenFileFilter = new SourceSelector.DelegateItemSource(
+                    () => _IDE.core.documents.AllUserVisibleDocuments.Select(d => new DocumentEntry2(d.FullPath, (d as IProjectDocument)?.OwningProject)).ToArray(),
+                    "Show open documents only", FileTreeFilterKind.OpenDocuments, 1000);
+                Tree.FilterConfig.Register(_OpenFileFilter);
+                // The three filter properties are computed from the selected filter and have no
+                // change events of their own.
+                Tree.FilterConfig.SelectionChanged += () =>
+                {
+                    OnPropertyChanged(nameof(ApplyAttachedFilter));
+                    OnPropertyChanged(nameof(AttachedFilterText));
+                    OnPropertyChanged(nameof(AttachedFilterIcon));
+                };
+            }
+
             public event Action<IControlHost2> ApplyToolbarControls;
 
-            public ProjectFileTreeModel Tree => _IDE.UISink.ActiveProjectTree.ProjectTree;
-            public string FilterTip => $"Filter{((ISystematicNode)SystematicNode).GetRootNode().Resolve(CommonToolWindowType.Files).FormatKeyboardShortcutForTooltip()}";
+            public ProjectFileTreeModel Tree => _IDE.core.workspace.ViewManager;
+            public string FilterTip => "Filter files";
             public StatusOverlayIcons ProgressIcon => StatusOverlayIcons.LoadInProgress;
 
             private void FileTree_PropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 // Property changes can arrive off the UI thread; toolbar updates touch WPF
                 // controls, so they are marshalled to the main thread.
-                if (_IDE.Shell.GetDispatcher().IsMainThread())
+                if (_Control.Dispatcher.CheckAccess())
                     DoApplyControls();
                 else
-                    _IDE.Shell.GetDispatcher().Dispatch(DoApplyControls, DispatchPriority.Normal);
+                    _Control.Dispatcher.BeginInvoke(new Action(DoApplyControls));
             }
 
             private void DoApplyControls()
             {
-                var newControls = (_IDE.UISink.ActiveProjectTree.ProjectTree.SelectedNode?.Model as IEditorContainer)?.Controls;
+                var newControls = (_IDE.core.workspace.ViewManager.SelectedNode?.Model as IEditorContainer)?.Controls;
                 // Reference comparison skips rebuilding the toolbar when the selected node still
                 // exposes the same control host.
                 if (newControls != _ToolbarControls)
@@ -181,7 +213,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
             public override void OnDockAction(DockPosition action)
             {
-                _IDE.UISink.ActiveProjectTree.ProjectTree.selectionHolder.DockingAction = DockActionExtensions.ToDockActionKind(action);
+                _IDE.core.workspace.ViewManager.selectionHolder.DockingAction = DockActionExtensions.ToDockActionKind(action);
                 base.OnDockAction(action);
             }
 
@@ -193,8 +225,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
                 // The filter is refreshed only while the open-files filter is the selected,
                 // enabled one, since the open set affects no other filter.
-                if (ApplyAttachedFilter == true && _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.Selected == _OpenFileFilter)
-                    _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.RaiseItemsChanged();
+                if (ApplyAttachedFilter == true && _IDE.core.workspace.ViewManager.FilterConfig.Selected == _OpenFileFilter)
+                    _IDE.core.workspace.ViewManager.FilterConfig.RaiseItemsChanged();
             }
 
             private void ResetState()
@@ -233,9 +265,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
                 // Only document presenters can be synced; any other active object leaves the tree
                 // as it is.
-                if (_IDE.UISink.ActiveDocumentSlot.GetCurrentValue() is DocumentPresenter presenter)
+                if (_IDE.core.activeDocument.Value is DocumentPresenter presenter)
                 {
-                    _IDE.UISink.ActiveProjectTree.ProjectTree.OnDocumentOpened(((DocumentInfo2)presenter.DocumentObject).FullPath, presenter.DocumentObject.OwningProject);
+                    _IDE.core.workspace.ViewManager.OnDocumentOpened(((DocumentInfo2)presenter.DocumentObject).FullPath, presenter.DocumentObject.OwningProject);
                     Spot?.Navigate(VisibilityMode.Visible);
                 }
             }
@@ -261,11 +293,11 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
                 // Selection and focus are deferred until after layout so the freshly shown box
                 // exists and keeps the focus.
-                _IDE.Shell.GetDispatcher().Dispatch(() =>
+                box.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     box.Select(0, idx < 0 ? text.Length : idx);
                     box.Focus();
-                }, DispatchPriority.AfterLayoutPass);
+                }), System.Windows.Threading.DispatcherPriority.Loaded);
             }
 
             public void OnLayoutPassCompleted(object[] presentedItems)
@@ -287,10 +319,10 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
             public bool ApplyAttachedFilter
             {
-                get => _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.Selected?.IsEnabled ?? false;
+                get => _IDE.core.workspace.ViewManager.FilterConfig.Selected?.IsEnabled ?? false;
                 set
                 {
-                    var filter = _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.Selected;
+                    var filter = _IDE.core.workspace.ViewManager.FilterConfig.Selected;
                     // With no selected filter the value is dropped, though the change notification
                     // is still raised.
                     if (filter != null)
@@ -299,8 +331,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 }
             }
 
-            public string AttachedFilterText => _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.Selected?.Name;
-            public object AttachedFilterIcon => _IDE.UISink.ActiveProjectTree.ProjectTree.FilterConfig.Selected?.Tag;
+            public string AttachedFilterText => _IDE.core.workspace.ViewManager.FilterConfig.Selected?.Name;
+            public object AttachedFilterIcon => _IDE.core.workspace.ViewManager.FilterConfig.Selected?.Tag;
         }
 
         public partial class RenameCommandImpl : StructuredEditingTargetBase<IEditablePhysicalItem>, ISystematicCommandTargetWithNewCommands
@@ -315,7 +347,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             [Command("File Tree", "Rename")]
             public void Rename(CommandContext2 shortcut)
             {
-                var node = ExtractArg(shortcut);
+                var node = GetObject(shortcut);
                 if (node.CanRename)
                 {
                     var path = _Model.Tree.SelectedNode?.Model?.Path;

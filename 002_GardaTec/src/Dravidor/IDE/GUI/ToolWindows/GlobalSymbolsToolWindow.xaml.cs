@@ -348,7 +348,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				// Switches only to a language that is already known and differs from the active
 				// one.
-				if (((_IDE.core.activeDocument.GetActive() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
+				if (((_IDE.core.activeDocument.Value as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
 				                                                                                              && ActiveLanguageContext?.Record.Value != CurrentLanguage.zz()
 				                                                                                              && _KnownLanguages.TryGetValue(CurrentLanguage.zz(), out var Context))
 					SetActiveLanguageContext(Context, true);
@@ -478,7 +478,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					{
 						Driver = _Model._ActiveLanguageContext.DriverIfKnown ?? _Model._IDE.core.LanguageSystem.GetSourceByLanguageId(_Model._ActiveLanguageContext.Record.Value);
 					}
-					else if  (((_Model._IDE.core.activeDocument.GetActive() as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage)
+					else if  (((_Model._IDE.core.activeDocument.Value as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage)
 					{
 						Driver = CurrentLanguage;
 					}

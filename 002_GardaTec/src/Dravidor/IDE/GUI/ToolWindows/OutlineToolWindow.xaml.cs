@@ -20,7 +20,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
         public partial class ModelImpl : ToolWindowPanel
         {
-            public string FilterTip => $"Filter{((ISystematicNode)SystematicNode).GetRootNode().Resolve(CommonToolWindowType.Outline).FormatKeyboardShortcutForTooltip()}";
+            public string FilterTip => "Filter outline";
 
 	        /// <summary>
 	        /// The constructor registers for active document changes and then reads the current
@@ -31,9 +31,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
 	        public ModelImpl(ToolWindowDescriptor site, object controlObject) : base(site, site.GetNode("Outline"), controlObject, "Outline", ToolWindowIcons.Outline)
 	        {
-		        _ActiveDocumentSlot = site.Ide.UISink.ActiveDocumentSlot;
-		        _ActiveDocumentSlot.AddValueChangedHandler(ActiveDocument_SelectedObjectChanged);
-		        UpdateOutline(_ActiveDocumentSlot.GetCurrentValue());
+		        _ActiveDocumentSlot = site.Ide.core.activeDocument;
+		        _ActiveDocumentSlot.ValueChanged += ActiveDocument_SelectedObjectChanged;
+		        UpdateOutline(_ActiveDocumentSlot.Value);
 	        }
 
             public SemanticOutline2 Outline
@@ -64,7 +64,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
 	            // The handler is removed before clearing the outline so no late document change
 	            // can set it again while disposing.
-	            _ActiveDocumentSlot.RemoveValueChangedHandler(ActiveDocument_SelectedObjectChanged);
+	            _ActiveDocumentSlot.ValueChanged -= ActiveDocument_SelectedObjectChanged;
                 Outline = null;
                 base.Dispose();
             }

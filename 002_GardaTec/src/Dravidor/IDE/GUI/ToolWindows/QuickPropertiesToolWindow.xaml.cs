@@ -17,6 +17,8 @@ using System.Windows.Threading;
 using System.Xml.Schema;
 using System.Windows.Media.TextFormatting;
 using Dravidor.IDE.GUI;
+using Dravidor.IDE.Interfaces.GUI;
+using System;
 namespace Dravidor.IDE.GUI.ToolWindows
 {
 	/// <summary>
@@ -39,6 +41,28 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		public partial class ModelImpl : ToolWindowPanel
 		{
 			string _NoPropertiesHint;
+			readonly ProjectFileTreeModel _FileTree;
+			IDisposable _Monitor;
+
+			public ModelImpl(ToolWindowDescriptor site, QuickPropertiesToolWindow control)
+				: base(site, site.ResolveNode("QuickProperties"), control, "Quick Properties", ToolWindowIcons.QuickProperties)
+			{
+				SettingTree = new ObservableTree<SettingNode.NodeBase>(true);
+				_FileTree = site.Ide.core.workspace.ViewManager;
+				// The file tree is watched only while the panel is visible. Each time it becomes
+				// visible, the current selection is applied again, because changes made while it
+				// was hidden were not seen.
+				_Monitor = control.MonitorVisibility(isVisible =>
+				{
+					if (isVisible)
+					{
+						_FileTree.PropertyChanged += HandleFileTreePropertyChanged;
+						ApplySelectedNode();
+					}
+					else
+						_FileTree.PropertyChanged -= HandleFileTreePropertyChanged;
+				});
+			}
 
 			void HandleFileTreePropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
@@ -49,7 +73,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			{
 				// The settings come from the parent of the selected editor container; any other
 				// selection yields none.
-				var SelectedNode = (_FileTree.SelectedNode?.uit as IEditorContainer)?.Parent;
+				var SelectedNode = (_FileTree.SelectedNode?.Model as IEditorContainer)?.Parent;
 				var HasSettings = false;
 				SettingNode.NodeBase[] Nodes = null;
 				// Tree updates are grouped into one batch; an empty node list also counts as
@@ -91,7 +115,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				private set
 				{
 					_NoPropertiesHint = value;
-					d881(nameof(NoPropertiesHint));
+					OnPropertyChanged(nameof(NoPropertiesHint));
 				}
 			}
 		}

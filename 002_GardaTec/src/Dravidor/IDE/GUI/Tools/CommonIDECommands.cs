@@ -50,8 +50,8 @@ namespace Dravidor.IDE.GUI.Tools
         {
             var projectFile = BrowseForProjectFile();
             var loc = new DocumentPath(projectFile, null);
-            _IDE.core.CurrentWorkspace.OpenProject(null, loc, true, null);
-            _IDE.core.CurrentWorkspace.SaveWorkspace();
+            _IDE.core.workspace.OpenProject(null, loc, true, null);
+            _IDE.core.workspace.SaveWorkspace();
         }
 
 
@@ -69,7 +69,7 @@ namespace Dravidor.IDE.GUI.Tools
             if (template == null)
                 return;
 
-            _IDE.core.CurrentWorkspace.OpenProject(template, new DocumentPath(directory, null), true, null);
+            _IDE.core.workspace.OpenProject(template, new DocumentPath(directory, null), true, null);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Dravidor.IDE.GUI.Tools
             _IDE.core.SystematicNode.GetScope().GetProperties().FilterAndExtend(_IDE.core.SystematicNode, new ProjectNodeCommands(this));
             // The toolbar commands are bound to the node of the workspace that is current when
             // this constructor runs.
-            ErrorReporter.RegisterCommandTarget(_IDE.core.CurrentWorkspace.SystematicNode, new ProjectGUICommands(_IDE), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(_IDE.core.workspace.SystematicNode, new ProjectGUICommands(_IDE), CommandFlags.None);
         }
 
         [VisibleCommand("E_xit")]
@@ -127,7 +127,7 @@ namespace Dravidor.IDE.GUI.Tools
             // With no active document view, the anchor is an empty DocumentPath. Otherwise its
             // extension is appended to "Noname", so the suggested file has the same type as the
             // active one.
-            var extension = _IDE.core.DocumentFocus?.GetActiveDocument() as IDockableDocumentView;
+            var extension = _IDE.core.activeDocument.Value as IDockableDocumentView;
             var anchor = (extension?.DocumentObject?.FullPath ?? new DocumentPath());
 
             var basePath = _IDE.core.GetBaseDirectoryForProjectBrowserCommands("Noname" + anchor.Extension, anchor);
@@ -182,17 +182,17 @@ namespace Dravidor.IDE.GUI.Tools
 
             _IDE.CreateNewWorkspaceOnly(null);
             if (isFolder)
-                _IDE.core.CurrentWorkspace.OpenWorkspaceFile(path, ignoreMissingProjects);
+                _IDE.core.workspace.OpenWorkspaceFile(path, ignoreMissingProjects);
             else
-                _IDE.core.CurrentWorkspace.OpenWorkspaceFolder(path, ignoreMissingProjects);
+                _IDE.core.workspace.OpenWorkspaceFolder(path, ignoreMissingProjects);
 
             // Revalidates the startup project against the active document, and only when that
             // document is a DocumentPresenter.
-            if (_IDE.core.DocumentFocus.GetActiveDocument() is DocumentPresenter od)
-                _IDE.core.CurrentWorkspace.ViewManager.RevalidateStartupProject(od.DocumentObject.FullPath, od.DocumentObject.OwningProject);
+            if (_IDE.core.activeDocument.Value is DocumentPresenter od)
+                _IDE.core.workspace.ViewManager.RevalidateStartupProject(od.DocumentObject.FullPath, od.DocumentObject.OwningProject);
 
-            if (_IDE.core.CurrentWorkspace.Tutorial != null)
-                _IDE.OpenTutorial(_IDE.core.CurrentWorkspace.Tutorial);
+            if (_IDE.core.workspace.Tutorial != null)
+                _IDE.OpenTutorial(_IDE.core.workspace.Tutorial);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Dravidor.IDE.GUI.Tools
             resultingIn.Apply(_IDE.hostCommandTarget, new DocumentOpenRequest(new DocumentPath(r.Location), r.FinalName, false));
             // Flushes before saving the workspace, the same order used by ImportProject.
             _IDE.core.TryFlush();
-            _IDE.core.CurrentWorkspace.SaveWorkspace();
+            _IDE.core.workspace.SaveWorkspace();
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace Dravidor.IDE.GUI.Tools
             (wizard.Wizard ?? throw new OperationCanceledException()).Apply(_IDE.hostCommandTarget, wizard.Request);
 
             _IDE.core.TryFlush();
-            _IDE.core.CurrentWorkspace.SaveWorkspace();
+            _IDE.core.workspace.SaveWorkspace();
         }
 
         [VisibleCommand("_New/Empty _Workspace", UseOriginalMethodName = true)]
@@ -372,9 +372,9 @@ namespace Dravidor.IDE.GUI.Tools
         /// </summary>
         internal void OpenSpecificProject(string projectFile)
         {
-            var previousWorkspacePath = _IDE.core.RecentWorkspaces.GetRecentWorkspaceForPath(new DocumentPath(projectFile));
+            var previousWorkspacePath = _IDE.core.recentWorkspaces.GetRecentWorkspaceForPath(new DocumentPath(projectFile));
             if (previousWorkspacePath == null)
-                previousWorkspacePath = _IDE.core.RecentWorkspaces.GetRecentWorkspaceForPath(new DocumentPath(Path.GetDirectoryName(projectFile).TrimEnd('/')));
+                previousWorkspacePath = _IDE.core.recentWorkspaces.GetRecentWorkspaceForPath(new DocumentPath(Path.GetDirectoryName(projectFile).TrimEnd('/')));
             if (previousWorkspacePath != null && File.Exists(previousWorkspacePath))
             {
                 OpenSpecificWorkspace(previousWorkspacePath, Directory.Exists(previousWorkspacePath), false);
@@ -392,9 +392,9 @@ namespace Dravidor.IDE.GUI.Tools
 
             _IDE.ResetWorkspace(true);
             var loc = new DocumentPath(projectFile, null);
-            _IDE.core.CurrentWorkspace.OpenProject(null, loc, true, null);
+            _IDE.core.workspace.OpenProject(null, loc, true, null);
             // The fresh workspace takes the sibling name that the step above looks for.
-            _IDE.core.CurrentWorkspace.InitializeWorkspace(expectedWorkspaceFile);
+            _IDE.core.workspace.InitializeWorkspace(expectedWorkspaceFile);
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace Dravidor.IDE.GUI.Tools
             /// </summary>
             void DoAddNewItem(CommandContext2 target, bool directory)
             {
-                var sink = GetWrappedObject(target);
+                var sink = GetObject(target);
                 var fileName = _Commands._IDE.Owner.ShowModel(new AddNewFileWindowContent.ViewModel(sink.DirectoryLabel, directory));
                 if (fileName.Value != null)
                 {
@@ -488,7 +488,7 @@ namespace Dravidor.IDE.GUI.Tools
             [Command("File Tree", "Delete")]
             public void Delete(CommandContext2 target)
             {
-                var targets = _Commands._IDE.core.CurrentWorkspace.ViewManager.CurrentSelections?.Select(bn => (bn.Owner as IEditableItemHost)?.EditableItem).Where(bv => bv != null).ToArray();
+                var targets = _Commands._IDE.core.workspace.ViewManager.CurrentSelections?.Select(bn => (bn.Owner as IEditableItemHost)?.EditableItem).Where(bv => bv != null).ToArray();
                 if (targets == null || targets.Length == 0)
                     return;
 
@@ -510,7 +510,7 @@ namespace Dravidor.IDE.GUI.Tools
                 {
                     bool alsoPhysical = false;
                     if (AdvancedMessageBox.Show(_Commands._IDE.Owner, "Do you want to remove " + name + " from the project?", "Delete", CommonMessageBoxImageType.Question, "Also physically delete from storage", ref alsoPhysical,
-                        MessageBoxResult.Yes, MessageBoxResult.No) != MessageBoxResult.Yes)
+                        ItemState.Expired, ItemState.Stale) != ItemState.Expired)
                         return;
                     // The checkbox turns the removal into a physical delete.
                     flag = alsoPhysical ? DeleteModes.DeleteFromStorage : DeleteModes.RemoveFromProject;
@@ -608,16 +608,16 @@ namespace Dravidor.IDE.GUI.Tools
             {
                 // The confirmation is evaluated last, so no prompt appears unless the containing
                 // project's navigation is a ProjectContext with Items.
-                if (GetWrappedObject(target).ContainingProject?.Navigation is ProjectWorkspace.ProjectContext pce && pce.Items != null && _Commands._IDE.Owner.Messages.Show("Do you want to remove " + pce.Items.Output.Label + " from the workspace?", CommonMessageBoxImageType.Question))
-                    _Commands._IDE.core.CurrentWorkspace.CloseProject(pce.ProjectId);
+                if (GetObject(target).ContainingProject?.Navigation is ProjectWorkspace.ProjectContext pce && pce.Items != null && _Commands._IDE.Owner.Messages.Show("Do you want to remove " + pce.Items.Output.Label + " from the workspace?", CommonMessageBoxImageType.Question))
+                    _Commands._IDE.core.workspace.CloseProject(pce.ProjectId);
             }
 
             [Command("File Tree", "Pull References into Workspace")]
             public void PullProjectReferences(CommandContext2 target)
             {
                 // The referenced projects are opened by their paths into the current workspace.
-                var refs = GetWrappedObject(target).LoadProjectReferences();
-                _Commands._IDE.core.CurrentWorkspace.OpenProjects(refs.ArraySelect(h => h.Path));
+                var refs = GetObject(target).LoadProjectReferences();
+                _Commands._IDE.core.workspace.OpenProjects(refs.ArraySelect(h => h.Path));
             }
         }
     }

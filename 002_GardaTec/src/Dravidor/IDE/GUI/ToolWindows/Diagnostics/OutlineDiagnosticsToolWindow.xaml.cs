@@ -54,6 +54,17 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 
             public ObservableTree<OutlineDiagnosticNode> Tree { get; }
 
+            public ModelImpl(ToolWindowDescriptor site, OutlineDiagnosticsToolWindow control)
+                : base(site, site.ResolveNode("OutlineDiagnostics"), control, "Outline Diagnostics", ToolWindowIcons.Diagnostics)
+            {
+                Tree = new ObservableTree<OutlineDiagnosticNode>(false);
+                _ActiveDocumentSlot = site.Ide.core.activeDocument;
+                _ActiveDocumentSlot.ValueChanged += ActiveDocument_SelectedObjectChanged;
+                // Fills the tree for the document already open, since the event only fires on
+                // later changes.
+                UpdateOutline(_ActiveDocumentSlot.Value);
+            }
+
             public SemanticOutline2 Outline
             {
                 get => _Outline;
@@ -118,7 +129,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 
             public override void Dispose()
             {
-                _ActiveDocumentSlot.RemoveValueChangedHandler(ActiveDocument_SelectedObjectChanged);
+                _ActiveDocumentSlot.ValueChanged -= ActiveDocument_SelectedObjectChanged;
                 Outline = null;
                 base.Dispose();
             }
@@ -140,7 +151,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
                     _Node = node;
 
                     foreach (var child in (object[])snapshot.GetChildren(node) ?? Array.Empty<object>())
-                        GetChildNodes().Add(new OutlineDiagnosticNode(model, snapshot, child));
+                        GetChildren().Add(new OutlineDiagnosticNode(model, snapshot, child));
                 }
 
                 public void GoToLocation()
