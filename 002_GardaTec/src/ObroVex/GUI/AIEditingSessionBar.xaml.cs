@@ -29,7 +29,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				_Service?.ReportError(ex);
+				_Service?.ReportException(ex);
 			}
 		}
 
@@ -44,7 +44,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				_Service?.ReportError(ex);
+				_Service?.ReportException(ex);
 			}
 		}
 		/// <summary>
@@ -58,7 +58,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				_Service?.ReportError(ex);
+				_Service?.ReportException(ex);
 			}
 		}
 	}

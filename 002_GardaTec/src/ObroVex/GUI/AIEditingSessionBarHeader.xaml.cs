@@ -33,7 +33,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				_Service?.ReportError(ex);
+				_Service?.ReportException(ex);
 			}
 		}
 
@@ -48,7 +48,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				_Service?.ReportError(ex);
+				_Service?.ReportException(ex);
 			}
 		}
 	}

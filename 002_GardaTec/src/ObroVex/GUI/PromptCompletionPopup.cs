@@ -30,7 +30,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 

@@ -28,7 +28,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -42,7 +42,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -58,7 +58,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -43,7 +43,7 @@ namespace ObroVex.GUI.Augmentations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
     }

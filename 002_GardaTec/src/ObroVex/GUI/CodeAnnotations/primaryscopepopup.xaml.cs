@@ -31,7 +31,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
     }

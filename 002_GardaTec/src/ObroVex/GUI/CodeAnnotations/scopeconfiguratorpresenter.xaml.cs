@@ -39,7 +39,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -53,7 +53,7 @@ namespace ObroVex.GUI.CodeAnnotations
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
     }

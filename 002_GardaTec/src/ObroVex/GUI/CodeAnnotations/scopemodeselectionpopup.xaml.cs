@@ -41,7 +41,7 @@ namespace ObroVex.GUI.CodeAnnotations
             catch (Exception ex)
             {
                 // Errors go to the shared error display instead of escaping the click handler.
-                ErrorReporter.ShowError(this, ex);
+                this.ShowError(ex);
             }
         }
     }

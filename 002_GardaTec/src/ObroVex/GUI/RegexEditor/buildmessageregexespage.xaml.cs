@@ -31,7 +31,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -56,7 +56,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 	}

@@ -41,7 +41,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch(Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -73,7 +73,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -98,7 +98,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -110,7 +110,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -135,7 +135,7 @@ namespace ObroVex.GUI.RegexEditor
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 	}

@@ -55,14 +55,14 @@ namespace ObroVex.GUI.ToolWindows
 					return;
 				// A null path means the dialog was cancelled or no file dialog service is
 				// available; nothing is written then.
-				var path = _Service.GetServices()?.FileDialogs?.GetPath(new FileDialogOptions(FileDialogType.Save, "Save chat", "Chat files|*.txt") { DefaultExtension = ".txt" });
+				var path = _Service.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Save chat", "Chat files|*.txt") { DefaultExtension = ".txt" });
 				if (path == null)
 					return;
 				chat.Dump(path);
 			}
 			catch (Exception ex)
 			{
-				_Service.RegisterError(ex);
+				_Service.ReportException(ex);
 			}
 		}
 

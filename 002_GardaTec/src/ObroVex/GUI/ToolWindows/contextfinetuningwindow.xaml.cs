@@ -49,7 +49,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -63,7 +63,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -76,7 +76,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -100,7 +100,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -133,7 +133,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
@@ -145,7 +145,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError(this, ex);
+				this.ShowError(ex);
 			}
 		}
 
