@@ -125,7 +125,7 @@ public partial class ExpressionPopup : Popup
 	/// Does nothing when the popup has no element child to anchor the detail view; any failure
 	/// while building the view is swallowed.
 	/// </summary>
-	internal void OpenDetailChild(ExpressionDetailTypes.DetailRequest request)
+	internal void OpenDetailChild(DebugExpressionDetail request)
 	{
 		var parent = Child as FrameworkElement;
 		if (parent == null)

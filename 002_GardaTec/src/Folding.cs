@@ -9,10 +9,10 @@ using DravidorDevTools.Editor.Coordinates;
 /// A source document tokenized once, so its highlighting and folding can be shown later without
 /// the language's tokenizer (a debug session's recorded sources, exported code): the document's
 /// language (nqq1 its key, d3m1 its name), each line's tokens (j532) and the foldable regions
-/// (pjm2). A token names its kind by a number; the symbol table (wrs2) says which token kind
+/// (pjm2; FoldingDescriptor is in FoldingRegions.cs). A token names its kind by a number; the symbol table (wrs2) says which token kind
 /// each number stands for.
 /// </summary>
-public class Folding
+public partial class Folding
 {
 	const int FormatVersion = 1;
 
@@ -48,21 +48,6 @@ public class Folding
 		public readonly int s4p;
 		public readonly int fjz1;
 		public readonly int ozt2;
-	}
-
-	/// <summary>A foldable region: its range, the text shown while it is folded, and whether it is folded.</summary>
-	public sealed class FoldingDescriptor
-	{
-		public FoldingDescriptor(SourceRange range, string label, bool isCollapsed)
-		{
-			Range = range;
-			Label = label;
-			IsCollapsed = isCollapsed;
-		}
-
-		public SourceRange Range { get; }
-		public string Label { get; }
-		public bool IsCollapsed { get; }
 	}
 
 	/// <summary>
@@ -173,6 +158,9 @@ public class Folding
 		public Folding GetLayout() => _Layout ?? new Folding { j532 = null };
 		public string GetText() => _Text;
 		public wrs2 GetTokens() => _Layout == null ? null : _Symbols;
+
+		/// <summary>The same as GetBytes.</summary>
+		public byte[] tqy() => GetBytes();
 
 		/// <summary>The tokens, foldings and symbol table in the stored form (the text is not included).</summary>
 		public byte[] GetBytes()

@@ -36,6 +36,9 @@ public class TraceReadQueue
             _owner = owner;
         }
 
+        /// <summary>Whether the decode should stop (CancelFlag's name for IsCancelled).</summary>
+        public bool dv() => IsCancelled;
+
         /// <summary>
         /// Reset sets the cancelled flag, and it stays set for the life of this queue.
         /// </summary>

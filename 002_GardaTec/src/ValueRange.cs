@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// "no range requested"; a finite min with a NaN max is a width measured back from the end of the
 /// content (see GridView.ResolveRequestedRange).
 /// </summary>
-public struct ValueRange
+public struct ValueRange : IEquatable<ValueRange>
 {
 	private readonly double _Min, _Max;
 
@@ -43,6 +43,13 @@ public struct ValueRange
 		}
 		return new ValueRange(min, max);
 	}
+
+	/// <summary>Ranges are equal when both ends are (NaN ends count as equal, so two empty ranges are equal).</summary>
+	public bool Equals(ValueRange other) => _Min.Equals(other._Min) && _Max.Equals(other._Max);
+	public override bool Equals(object obj) => obj is ValueRange other && Equals(other);
+	public override int GetHashCode() => HashCode.Combine(_Min, _Max);
+	public static bool operator ==(ValueRange a, ValueRange b) => a.Equals(b);
+	public static bool operator !=(ValueRange a, ValueRange b) => !a.Equals(b);
 
 	public override string ToString() => $"{_Min}..{_Max}";
 }
