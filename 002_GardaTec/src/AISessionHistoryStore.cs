@@ -196,7 +196,7 @@ class AISessionHistoryStore
 
 		public void SaveWithResult(bool success)
 		{
-			SaveWithState(success ? SavedAISession.SavedAISessionState.Completed : SavedAISession.SavedAISessionState.Aborted, default(PendingSessionInput));
+			SaveWithState(success ? SavedAISession.SavedAISessionState.Applied : SavedAISession.SavedAISessionState.Cancelled, default(PendingSessionInput));
 		}
 
 		public readonly struct PendingSessionInput

@@ -10,7 +10,29 @@ public static class ErrorReporter
 	/// <summary>
 	/// The node of a source: the source itself when it is a node, else the node it lives in.
 	/// </summary>
-	static ISystematicNode NodeOf(object source) => source as ISystematicNode ?? (source as IFocusAware)?.SystematicNode;
+	/// <summary>
+	/// The node of the source: the source itself, or for a view, the node of its data context or
+	/// of the nearest parent view whose data context has one.
+	/// </summary>
+	static ISystematicNode NodeOf(object source)
+	{
+		for (object o = source; o != null; o = ParentOf(o))
+		{
+			var node = DirectNodeOf(o) ?? DirectNodeOf((o as System.Windows.FrameworkElement)?.DataContext ?? (o as Avalonia.StyledElement)?.DataContext);
+			if (node != null)
+				return node;
+		}
+		return null;
+	}
+
+	static ISystematicNode DirectNodeOf(object o) => o as ISystematicNode ?? (o as IFocusAware)?.SystematicNode;
+
+	static object ParentOf(object view)
+	{
+		if (view is System.Windows.DependencyObject d)
+			return (d as System.Windows.FrameworkElement)?.Parent ?? (d is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(d) : null);
+		return (view as Avalonia.StyledElement)?.Parent;
+	}
 
 	static IHostShell ShellOf(ISystematicNode node) => node?.GetRunner()?.Shell;
 
@@ -34,9 +56,14 @@ public static class ErrorReporter
 	}
 
 	/// <summary>Shows an exception of a user action to the user, through the shell of the source.</summary>
+	/// <remarks>A source outside any command tree shows it through the application's host, so no error of a user action is lost.</remarks>
 	public static void ShowError(object source, Exception exception)
 	{
-		ShellOf(NodeOf(source))?.ReportException(exception);
+		var shell = ShellOf(NodeOf(source));
+		if (shell != null)
+			shell.ReportException(exception);
+		else
+			AppHost.FindHost(source as Avalonia.Controls.Control, true)?.ReportException(exception);
 	}
 
 	public static SystematicScope CreateChild(SystematicScope parent, string name) => parent.AddChild(name);

@@ -20,4 +20,6 @@ public interface IndexSettings
 	ServiceBackend CreateServiceBackend(ProjectWorkspace.ProjectContext project, IModelSourceLookup session);
 	/// <summary>The backend that parses one document; <paramref name="projectBackend"/> is its project's, or null.</summary>
 	LanguageBackend CreateBackend(IBackendHost host, ServiceBackend projectBackend);
+	/// <summary>The parser of the outline of the language's documents; null when the language has none.</summary>
+	ISemanticOutlineParser GetOutlineParser() => null;
 }

@@ -85,8 +85,8 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
 
             // A missing sheet or root group becomes a default group, whose null item and group
             // lists the collector treats as empty.
-            CollectTechniques(techs, _guiApp.ModelStorage.AITechniques?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AITechniqueBody>.Group));
-            CollectTechniques(techs, _guiApp.UserDataFolder.AITechniques?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AITechniqueBody>.Group));
+            CollectTechniques(techs, _guiApp.ModelStorage.Techniques?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AITechniqueBody>.Group));
+            CollectTechniques(techs, _guiApp.UserDataFolder.Techniques?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AITechniqueBody>.Group));
             _techniques = techs;
         }
         return _techniques;
@@ -101,8 +101,8 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         if (_quickEditTemplates == null)
         {
             var tree = new TemplateTree(null);
-            tree.AddTemplates(_guiApp.ModelStorage.QuickEditTemplates?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AIQuickEditTemplateBody>.Group));
-            tree.AddTemplates(_guiApp.UserDataFolder.QuickEditTemplates?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AIQuickEditTemplateBody>.Group));
+            tree.AddTemplates(_guiApp.ModelStorage.EditTemplates?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AIQuickEditTemplateBody>.Group));
+            tree.AddTemplates(_guiApp.UserDataFolder.EditTemplates?.GetSheet()?.RootGroup ?? default(AISnippetSheet<AIQuickEditTemplateBody>.Group));
             tree.PruneEmptyFolders();
             _quickEditTemplates = tree;
         }
@@ -228,8 +228,8 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         {
             // One tree holds both scopes. Each save passes the matching sheet together with its
             // scope.
-            _editor.SaveToSheet(context.ModelStorage.AIGuidance, EditableSnippetScope.Global);
-            _editor.SaveToSheet(context.UserDataFolder.AIGuidance, EditableSnippetScope.Workspace);
+            _editor.SaveToSheet(context.ModelStorage.Guidelines, EditableSnippetScope.Global);
+            _editor.SaveToSheet(context.UserDataFolder.Guidelines, EditableSnippetScope.Workspace);
         }
 
         protected override void OnIsUnsavedChanged()
@@ -267,8 +267,8 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         }
         protected override void WriteSnippets()
         {
-            _editor.SaveSheet(context.ModelStorage.AITechniques, EditableSnippetScope.Global);
-            _editor.SaveSheet(context.UserDataFolder.AITechniques, EditableSnippetScope.Workspace);
+            _editor.SaveSheet(context.ModelStorage.Techniques, EditableSnippetScope.Global);
+            _editor.SaveSheet(context.UserDataFolder.Techniques, EditableSnippetScope.Workspace);
             // Clears the cached tag index so the next lookup reads the sheets just saved.
             _factory._techniques = null;
         }
@@ -287,8 +287,8 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         }
         protected override void WriteSnippets()
         {
-            _editor.SaveToSheet(context.ModelStorage.QuickEditTemplates, EditableSnippetScope.Global);
-            _editor.SaveToSheet(context.UserDataFolder.QuickEditTemplates, EditableSnippetScope.Workspace);
+            _editor.SaveToSheet(context.ModelStorage.EditTemplates, EditableSnippetScope.Global);
+            _editor.SaveToSheet(context.UserDataFolder.EditTemplates, EditableSnippetScope.Workspace);
             // Clears the cached template tree; per-kind filtered trees cached inside it go with
             // it.
             _factory._quickEditTemplates = null;

@@ -44,6 +44,9 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// <summary>The annotation the editor shows beside the node, if any.</summary>
 		public object AttachedAnnotation { get; set; }
 
+		/// <summary>The editor of how much of the node is quoted, when the language's parser attached one to the node; else null.</summary>
+		public ConfiguratorFactoryBase CreateScopeEditor() => AttachedAnnotation as ConfiguratorFactoryBase;
+
 		/// <summary>The names on the path from the top of the file down to this node.</summary>
 		public string[] GetPath()
 		{

@@ -15,6 +15,14 @@ namespace ObroVex.GUI.Models
 
 		public abstract PersistentScope GetScope();
 
+		/// <summary>Opens the scope's file in the IDE (an item that knows a better place overrides this).</summary>
+		public virtual void Go(IWorkspaceContext host)
+		{
+			var scope = GetScope();
+			if (scope.IsValid)
+				host.Open(scope.FilePath);
+		}
+
 		public override string ToString() => Name;
 	}
 }
