@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
@@ -69,14 +70,13 @@ namespace GardaTec.Terminal
 			{
 				// The previous shortcut registration is disposed on every visibility change, so
 				// there is at most one registration, and only while the panel is visible.
-				IoC.DisposeElement(ref _KeyboardShortcutSink);
+				_KeyboardShortcutSink?.Dispose();
+				_KeyboardShortcutSink = null;
 
 				if(b)
 				{
-					// If no parent forwarder exists, the sink stays null and all the
-					// ProcessKeyChord calls below fall through.
-					var ns = ((NotifierNode)Model.SystematicNode)?.NodeContext?.FindFirstParentOfType<IKeyboardShortcutNotificationForwarder>();
-					_KeyboardShortcutSink = ns?.RegisterForKeyboardShortcutNotifications?.Invoke(this);
+					// The window's command scope routes the shortcuts this panel does not consume.
+					_KeyboardShortcutSink = Model.SystematicNode?.SystematicCommands?.CreateNativeKeyboardInputSink(Model);
 				}
 
 				// The model learns about visibility only after the shortcut sink has been updated.
@@ -104,7 +104,7 @@ namespace GardaTec.Terminal
 
 		TextBox txtDirectoryFilter, txtCommandFilter;
 
-		IDisposable _KeyboardShortcutSink;
+		KeyboardShortcutSink _KeyboardShortcutSink;
 
 		/// <summary>
 		/// Reports Alt plus another key as a filter key. Alt pressed alone does not count. Returns
@@ -166,7 +166,7 @@ namespace GardaTec.Terminal
 				{
 					Model.NavigateDirectory(ModelImpl.NavigationCommand.Up);
 				}
-				else if(_KeyboardShortcutSink?.ProcessKeyChord(e.ToCachedEvent().ToGeneric()) == true)
+				else if(_KeyboardShortcutSink?.TryHandleShortcut((e.ToCachedEvent().ToGeneric()).ToGesture()) == true)
 				{
 					e.Handled = true;
 				}
@@ -204,7 +204,7 @@ namespace GardaTec.Terminal
 
 			// Shortcuts are checked after the copy case, so a Ctrl+C that copies output never
 			// reaches the shortcut sink.
-			if(_KeyboardShortcutSink?.ProcessKeyChord(ch) == true)
+			if(_KeyboardShortcutSink?.TryHandleShortcut((ch).ToGesture()) == true)
 			{
 				e.Handled = true;
 				return;
@@ -221,7 +221,7 @@ namespace GardaTec.Terminal
 				}
 				else
 				{
-					if(this.Model.CommandLineDocument.Lines.GetLineText(0).Length > 0 && !this.Model.IsCompletionActive)
+					if(this.Model.CommandLineDocument.Lines[0].Text.Length > 0 && !this.Model.IsCompletionActive)
 					{
 						this.Model.ReplaceCommandLine("");
 						e.Handled = true;
@@ -253,7 +253,7 @@ namespace GardaTec.Terminal
 		private void ContentsFilter_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
 			// In the filter box, shortcuts come before Escape and navigation.
-			if(_KeyboardShortcutSink?.ProcessKeyChord(e.ToCachedEvent().ToGeneric()) == true)
+			if(_KeyboardShortcutSink?.TryHandleShortcut((e.ToCachedEvent().ToGeneric()).ToGesture()) == true)
 			{
 				e.Handled = true;
 				return;
@@ -406,10 +406,10 @@ namespace GardaTec.Terminal
 		{
 			try
 			{
-				var file = DragDropHelper.GetSingleFileInfo<DocumentPathFileInfo>(e);
+				var file = GetSingleDroppedFile(e);
 				if(file != null)
 				{
-					this.Model.InsertRelativePath(file.DocumentPath);
+					this.Model.InsertRelativePath(new DocumentPath(file, null, null));
 				}
 			}
 			catch(Exception ex)
@@ -422,10 +422,17 @@ namespace GardaTec.Terminal
 		{
 			// Only a drop of exactly one file is accepted, shown as a link; anything else shows no
 			// effect.
-			if(DragDropHelper.GetSingleFileInfo<DocumentPathFileInfo>(e) != null)
-				DragDropHelper.SetEffect(e, DragDropEffects.Link);
+			if(GetSingleDroppedFile(e) != null)
+				e.DragEffects = DragDropEffects.Link;
 			else
-				DragDropHelper.SetEffect(e, DragDropEffects.None);
+				e.DragEffects = DragDropEffects.None;
+		}
+
+		/// <summary>The local path of the dropped file when exactly one file is dropped, else null.</summary>
+		static string GetSingleDroppedFile(DragEventArgs e)
+		{
+			var files = e.Data?.GetFiles()?.Take(2).ToArray();
+			return files?.Length == 1 ? files[0].TryGetLocalPath() : null;
 		}
 
 		private void txtTerminal_RedirectFocus(object sender, EventArgs e)
@@ -586,7 +593,7 @@ namespace GardaTec.Terminal
 				// Editing is refused while a command runs.
 				if(!Model.EnableCommandEditor)
 					return;
-				var m = new CommandLineEditorDialog.ModelImpl(Model, Model.CommandLineDocument.Lines.GetLineText(0))
+				var m = new CommandLineEditorDialog.ModelImpl(Model, Model.CommandLineDocument.Lines[0].Text)
 				{ };
 
 				var q = this.ShowMaterialDialog(m);

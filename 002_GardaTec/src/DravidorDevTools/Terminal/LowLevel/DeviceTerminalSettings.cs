@@ -20,6 +20,11 @@ namespace DravidorDevTools.Terminal.LowLevel
 			}
 
 			public static ColorWrapper FromRgb(int red, int green, int blue) => new ColorWrapper(255, red, green, blue);
+
+			/// <summary>The colour for the Avalonia views (the terminal controls).</summary>
+			public Avalonia.Media.Color ToColor() => Avalonia.Media.Color.FromArgb((byte)Alpha, (byte)Red, (byte)Green, (byte)Blue);
+
+			public Avalonia.Media.SolidColorBrush ToBrush() => new Avalonia.Media.SolidColorBrush(ToColor());
 		}
 
 		public class TerminalColors

@@ -35,7 +35,7 @@ namespace GardaTec.Terminal.LowLevel
         private bool _SuspendUpdating;
         List<byte> _QueuedData = new List<byte>();
 
-        readonly UiInvoker _Invoker;
+        readonly UiDispatcher _Invoker;
         readonly DispatcherTimer _ReconnectAndUpdateTimer;
 
         readonly ErrorReporter2 _GuiService;
@@ -46,8 +46,9 @@ namespace GardaTec.Terminal.LowLevel
         public DeviceTerminalController(ErrorReporter2 gui, ConnectionFactory connectionTracker)
         {
             _ConnectionTracker = connectionTracker;
-            gui.Dispatcher.VerifyAccess();
-            _Invoker = new UiInvoker();
+            if (!gui.Scheduler.IsOnUiThread)
+                throw new InvalidOperationException("The device terminal must be created on the UI thread");
+            _Invoker = gui.Scheduler;
 
             _ReconnectAndUpdateTimer = new DispatcherTimer();
             _ReconnectAndUpdateTimer.Interval = TimeSpan.FromMilliseconds(100);
@@ -55,8 +56,8 @@ namespace GardaTec.Terminal.LowLevel
 
             var padding = new Avalonia.Thickness(5);
 
-            _ANSITerminalControl = new AdvancedTerminalPresenter() { Backend = _Backend = new TerminalBackend(this), EmulateDirectionKeysWithMouseWheel = false, Padding = padding };
-            _HexTerminalControl = new HexPresenterImpl(_HexBackend) { Padding = padding };
+            _ANSITerminalControl = new AdvancedTerminalPresenter() { Backend = _Backend = new TerminalBackend(this), EmulateDirectionKeysWithMouseWheel = false, Margin = padding };
+            _HexTerminalControl = new HexPresenterImpl(_HexBackend) { Margin = padding };
             _HexTerminalControl.PreviewPortableKeyboardEvent += _HexTerminalControl_PreviewPortableKeyboardEvent;
 
             _GuiService = gui;
@@ -341,7 +342,7 @@ namespace GardaTec.Terminal.LowLevel
 			if (connection == null)
 				throw new Exception("No connection factory provided");
 
-			_ConnectionWrapper = new ConnectionSession(connection, new UiInvoker(), sessionOptions, _ConnectionTracker);
+			_ConnectionWrapper = new ConnectionSession(connection, _Invoker, sessionOptions, _ConnectionTracker);
 
 			OnPropertyChanged(nameof(ConnectionName));
 			// Handlers are attached only after the wrapper is built and before TryConnectAsync, so
@@ -485,11 +486,11 @@ namespace GardaTec.Terminal.LowLevel
                 _ConnectionWrapper.ProcessUserOutput(data, data.Length);
                 if (EditableSettings?.EchoTypedCharacters == true)
                     _HexBackend.AppendData(data, data.Length, echo: true);
-                ((UiDispatcher)_Invoker).InvokeAsync(() => this.SendInput = "", DispatchPriority.DoNotInline);
+                _GuiService.Scheduler.Async(() => this.SendInput = "", DispatchPriority.Normal);
             }
             catch (Exception ex)
             {
-                _GuiService.HandleError(ex);
+                _GuiService.ReportException(ex);
             }
         }
 
@@ -529,7 +530,7 @@ namespace GardaTec.Terminal.LowLevel
             }
 
             readonly TokenColorProvider _TokenColors;
-            public Avalonia.Media.IBrush SelectionHighlightBrush { set { _ThemeOverrides.SelectionHighlightBrush = value;  } }
+            public Avalonia.Media.IBrush SelectionHighlightBrush { set { PortableTheme.TextHighlight = value; InvalidateEverything(); } }
 
             public void ApplyColors(DeviceTerminalSettings.TerminalColors colors)
             {
@@ -539,7 +540,7 @@ namespace GardaTec.Terminal.LowLevel
                 _TokenColors.ApplyColors(colors);
             }
 
-            public class TokenColorProvider : ITokenColors
+            public class TokenColorProvider : ITokenColorProvider
             {
                 HexPresenterImpl _Presenter;
 
@@ -648,8 +649,8 @@ namespace GardaTec.Terminal.LowLevel
 
         public void SaveOutput()
         {
-            var options = new FileDialogOptions(FileDialogType.SaveFile, "Save Terminal Output", "All files|*.*");
-            var fileName = _GuiService.OpenFileDialog.GetFileName(options);
+            var options = new FileDialogOptions(Dravidor.GUI.Portable.Services.FileDialogType.Save, "Save Terminal Output", "All files|*.*");
+            var fileName = _GuiService.Services.QueryFileName(options);
             if (fileName != null)
             {
                 try
@@ -661,15 +662,15 @@ namespace GardaTec.Terminal.LowLevel
                 }
                 catch (Exception ex)
                 {
-                    _GuiService.HandleError(ex);
+                    _GuiService.ReportException(ex);
                 }
             }
         }
 
         public void SendInputFromFile()
         {
-            var options = new FileDialogOptions(FileDialogType.OpenFile, "Send File Content", "All files|*.*");
-            var fileName = _GuiService.OpenFileDialog.GetFileName(options);
+            var options = new FileDialogOptions(Dravidor.GUI.Portable.Services.FileDialogType.Open, "Send File Content", "All files|*.*");
+            var fileName = _GuiService.Services.QueryFileName(options);
             if (fileName != null)
             {
                 try
@@ -684,24 +685,28 @@ namespace GardaTec.Terminal.LowLevel
 				}
 				catch (Exception ex)
                 {
-                    _GuiService.HandleError(ex);
+                    _GuiService.ReportException(ex);
                 }
             }
         }
 
         public void CopyAll(Avalonia.Controls.UserControl window)
         {
+            var clipboard = Avalonia.Controls.TopLevel.GetTopLevel(window)?.Clipboard;
             if (HexMode)
-                ClipboardService.SetText(window, _HexBackend.GetFormattedText());
+                clipboard?.SetTextAsync(_HexBackend.GetFormattedText());
 			else
-				ClipboardService.SetText(window, _ANSITerminalControl.Text);
+				clipboard?.SetTextAsync(_ANSITerminalControl.Text);
         }
 
         public void Paste(Avalonia.Controls.UserControl window)
         {
             try
             {
-                var text = ClipboardService.GetText(window);
+                var clipboard = Avalonia.Controls.TopLevel.GetTopLevel(window)?.Clipboard;
+                var text = clipboard == null ? null : _GuiService.WaitForTask(clipboard.GetTextAsync());
+                if (string.IsNullOrEmpty(text))
+                    return;
                 // Characters outside ASCII are sent as '?'.
                 var bytes =  Encoding.ASCII.GetBytes(text);
                 _ConnectionWrapper.ProcessUserOutput(bytes, bytes.Length);
@@ -711,7 +716,7 @@ namespace GardaTec.Terminal.LowLevel
             }
             catch (Exception ex)
             {
-                _GuiService.HandleError(ex);
+                _GuiService.ReportException(ex);
             }
         }
 

@@ -1,0 +1,33 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Dravidor.GUI.Portable.Abstractions;
+
+namespace GardaTec.Terminal
+{
+	/// <summary>The small helpers the terminal's Avalonia views use around their event handlers.</summary>
+	static class SmartTerminalViewSupport
+	{
+		/// <summary>Shows an exception of a user action through the program that hosts the control.</summary>
+		public static void ProcessUnhandledException(this Control control, Exception ex) => AppHost.ReportException(control, ex);
+
+		/// <summary>Runs an action on the control; an exception is shown to the user instead of leaving the event handler.</summary>
+		public static void Try<T>(this T control, Action<T> action) where T : Control
+		{
+			try
+			{
+				action(control);
+			}
+			catch (Exception ex)
+			{
+				AppHost.ReportException(control, ex);
+			}
+		}
+
+		/// <summary>Calls back with true when the control becomes effectively visible and false when it stops being so.</summary>
+		public static IDisposable MonitorVisibility(this Control control, Action<bool> onChanged) => PortableSimpleControl.MonitorVisibility(control, onChanged);
+
+		/// <summary>The key of a key event, as the terminal and its shortcuts compare it.</summary>
+		public static KeyRoutingInfo.KeyInfo ToCachedEvent(this KeyEventArgs e) => KeyRoutingInfo.KeyInfo.FromEvent(e);
+	}
+}
