@@ -182,6 +182,12 @@ internal class CommandScope : NodeOptions
         return new ScopeHandle(this, objectFromCommandContext);
     }
 
+    /// <summary>
+    /// The sink a window hands its keyboard shortcuts to, so that they run the commands of this
+    /// scope while the window has the keyboard; disposing it ends that.
+    /// </summary>
+    public KeyboardShortcutSink CreateNativeKeyboardInputSink(object window) => (ScopeHandle)BeginScope(window);
+
     public ICommandArgs GetKeyFor(object contextObject)
     {
         UpdateKeyMap();
@@ -256,7 +262,7 @@ internal class CommandScope : NodeOptions
         }
     }
 
-    class ScopeHandle : svs1, IDisposable
+    class ScopeHandle : svs1, KeyboardShortcutSink, IDisposable
     {
         private CommandScope scope;
         private object owner;
@@ -280,6 +286,10 @@ internal class CommandScope : NodeOptions
         {
             return scope.TryExecute(key);
         }
+
+        public bool TryHandleShortcut(ICommandArgs shortcut) => scope.TryExecute(shortcut);
+
+        public bool CheckNativeKeyboardInputMatch(ICommandArgs shortcut) => scope.TryExecute(shortcut);
 
         public string Description => owner?.ToString() ?? "(unspecified object)";
     }

@@ -18,7 +18,7 @@ public interface IFactory<TModel, T>
 	string GetLanguageOverride() => GetMetadata().LanguageOverride;
 }
 
-/// <summary>What a component says about itself (through its ComponentAttributes).</summary>
+/// <summary>What a component says about itself (through its attributes).</summary>
 public class ComponentMetadata
 {
 	public string ID;
@@ -28,51 +28,6 @@ public class ComponentMetadata
 	public string LanguageOverride;
 	public string[] ReportedCapabilities;
 	public ComponentRegistrySnapshot.ProbingRule[] ProbingRules;
-}
-
-/// <summary>
-/// Describes the class it is put on as a component: each attribute of this kind fills in part of
-/// the component's metadata.
-/// </summary>
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public abstract class ComponentAttribute : Attribute
-{
-	public abstract void Describe(ComponentMetadata metadata);
-}
-
-/// <summary>The ID a project engine is known by ("builtin:folder"), as saved in workspace files.</summary>
-public class ProjectTypeIdAttribute : ComponentAttribute
-{
-	public readonly string ID;
-
-	public ProjectTypeIdAttribute(string id)
-	{
-		ID = id;
-	}
-
-	public override void Describe(ComponentMetadata metadata) => metadata.ID = ID;
-}
-
-/// <summary>
-/// The project model a project engine opens (the model ID a probed folder reports), and how
-/// strongly it claims it against other engines.
-/// </summary>
-public class ProjectTypeAttribute : ComponentAttribute
-{
-	public readonly string ModelID;
-	public readonly int Score;
-
-	public ProjectTypeAttribute(string modelID, int score)
-	{
-		ModelID = modelID;
-		Score = score;
-	}
-
-	public override void Describe(ComponentMetadata metadata)
-	{
-		var rule = new ComponentRegistrySnapshot.ProbingRule.ByReconstructedModel { ModelID = ModelID, Score = Score };
-		metadata.ProbingRules = (metadata.ProbingRules ?? new ComponentRegistrySnapshot.ProbingRule[0]).Append(rule).ToArray();
-	}
 }
 
 /// <summary>
@@ -113,22 +68,34 @@ public class ComponentRegistrySnapshot
 						chunks.Add(new VisibleChunk { AttributeName = name, ClassName = type.FullName });
 				}
 
-				if (type.IsAbstract || !type.IsClass)
-					continue;
-				var descriptions = type.GetCustomAttributes<ComponentAttribute>(false).ToArray();
-				if (descriptions.Length == 0)
-					continue;
-				var metadata = new ComponentMetadata();
-				foreach (var d in descriptions)
-					d.Describe(metadata);
-				metadata.ID = metadata.ID ?? type.FullName;
-				components.Add(new Component { ClassName = type.FullName, Metadata = metadata });
+				var metadata = Describe(type);
+				if (metadata != null)
+					components.Add(new Component { ClassName = type.FullName, Metadata = metadata });
 			}
 
 			if (chunks.Count > 0 || components.Count > 0)
 				result.Add(new ChunkContainingAssembly { AssemblyFile = asm.Location, Chunks = chunks.ToArray(), Components = components.ToArray() });
 		}
 		return new ComponentRegistrySnapshot { Assemblies = result.ToArray() };
+	}
+
+	/// <summary>
+	/// What a class says about itself as a component: a project engine names its ID
+	/// (ProjectTypeId) and the project model it opens, with its score (ProjectType). Null for a
+	/// class that is no component.
+	/// </summary>
+	static ComponentMetadata Describe(Type type)
+	{
+		if (type.IsAbstract || !type.IsClass)
+			return null;
+		var id = type.GetCustomAttribute<ProjectTypeIdAttribute>(false);
+		var projectType = type.GetCustomAttribute<ProjectTypeAttribute>(false);
+		if (id == null && projectType == null)
+			return null;
+		var metadata = new ComponentMetadata { ID = id?.ID ?? type.FullName, UserFriendlyName = projectType?.Name };
+		if (projectType != null)
+			metadata.ProbingRules = new ProbingRule[] { new ProbingRule.ByReconstructedModel { ModelID = projectType.Name, Score = projectType.Score } };
+		return metadata;
 	}
 
 	/// <summary>An assembly with components or chunks; AssemblyFile is its path, or its file name within the component directory.</summary>
@@ -182,7 +149,7 @@ public class ComponentRegistrySnapshot
 
 /// <summary>
 /// The registry of the IDE's components: the classes of the component assemblies that describe
-/// themselves with ComponentAttributes. The component assemblies are the IDE's own and those
+/// themselves as components (ProjectTypeId, ProjectType). The component assemblies are the IDE's own and those
 /// loaded into the application that refer to it (its plug-ins); an installation may instead
 /// provide a prepared registry file, which is then read. A component of kind T is made from a
 /// TModel through its constructor taking one; the services made from the host's model are also

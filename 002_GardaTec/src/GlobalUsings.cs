@@ -40,4 +40,5 @@ global using WorkspaceServiceSet = IMessageBus;
 global using WorkspaceSettings = IStatusBar;
 global using FormattingOptions = DravidorDevTools.Debugging.IEvaluationOptions;
 global using RenderContext = ICoordinateMapping;
-global using WatchEvaluationOptions = DravidorDevTools.Debugging.WatchEvaluationFlags;
+global using WatchEvaluationOptions = tww;
+global using DebugValueChangedEventArgs = NodeChangedEventArgs;

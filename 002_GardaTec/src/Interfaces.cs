@@ -476,7 +476,7 @@ public interface IWorkspace : ProjectOwner
     IDocumentService Documents { get; }
     TypedServiceContainer Repositories { get; }
     ServiceLocator Build { get; }
-    BaseDirectories Debugger { get; }
+    DebugSessionManager Debugger { get; }
     IBuildOptions Container { get; }
     DocumentPath ResolvePath(string path, DocumentPath baseDocument);
     void LoadProject(Executable executable);

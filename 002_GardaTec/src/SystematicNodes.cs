@@ -10,6 +10,15 @@ public interface ISystematicNode
 	ISystematicNode GetParent();
 	CommandSegment GetSegment();
 	CommandRunner GetRunner();
+
+	/// <summary>The command scope the node is in (the nearest one up the tree), which routes its key bindings; null outside any.</summary>
+	internal CommandScope GetScope()
+	{
+		for (ISystematicNode n = this; n != null; n = n.GetParent())
+			if (n is CommandNode cn && cn.Owner is CommandScope scope)
+				return scope;
+		return null;
+	}
 }
 
 /// <summary>

@@ -102,6 +102,25 @@ namespace Dravidor.Core.Tools
 			base.OnPropertyChanged(propertyName);
 		}
 
+		/// <summary>
+		/// The node that the keyboard moves through while the focus stays elsewhere (the text box
+		/// of a lookup dialog); the view shows it as the selection.
+		/// </summary>
+		public T GetHighlighted() => GetSelectedItem();
+
+		public void Highlight(T node) => Select(node);
+
+		/// <summary>Moves the highlight by <paramref name="offset"/> shown nodes (down for positive), stopping at the first and last.</summary>
+		public void HighlightByOffset(int offset)
+		{
+			var shown = LinearNodeCollection.OfType<T>().Where(IsShown).ToList();
+			if (shown.Count == 0)
+				return;
+			int index = shown.IndexOf(GetHighlighted());
+			int next = index < 0 ? (offset > 0 ? 0 : shown.Count - 1) : Math.Clamp(index + offset, 0, shown.Count - 1);
+			Highlight(shown[next]);
+		}
+
 		/// <summary>The selected nodes in the order the view reports them; only the selected node unless the tree is multi-select.</summary>
 		public T[] GetAllSelectedItems()
 		{
