@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Controls;
+using DravidorDevTools.Editor.Interfaces;
 
 /// <summary>
 /// The popup factories of the code annotations of one augmentation host: parts of the program
@@ -24,18 +25,19 @@ public class ElementSourceRegistry : IControlFactory
 	}
 
 	/// <summary>
-	/// Owners are asked in the order they registered; the first popup that the editor can show
-	/// (a control of its own UI toolkit) wins. A query that names no items, or that no owner makes
-	/// a popup of, gives null (no popup opens). Popups made for the other toolkit (the WPF popups
-	/// of ScopePopupFactory) cannot be placed in the editor's popup and are passed over.
+	/// A link's popup request (an ItemsQuery) carries the view model of the popup. Owners are asked
+	/// in the order they registered; the first popup that the editor can show (a control of its own
+	/// UI toolkit) wins. A query that names no items, or that no owner makes a popup of, gives null
+	/// (no popup opens). Popups made for the other toolkit (the WPF popups of ScopePopupFactory)
+	/// cannot be placed in the editor's popup and are passed over.
 	/// </summary>
 	public Control CreateControl(ControlQuery query)
 	{
-		if (query is not IItemsProvider items)
+		if (!(query is ItemsQuery itemsQuery) || itemsQuery.Items == null)
 			return null;
 		foreach (var owner in _Owners.ToArray())
 		{
-			object popup = owner.CreatePopup(items);
+			object popup = owner.CreatePopup(itemsQuery.Items);
 			if (popup is Control control)
 				return control;
 		}

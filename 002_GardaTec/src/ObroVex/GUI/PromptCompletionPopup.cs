@@ -53,7 +53,7 @@ namespace ObroVex.GUI
 				// Blocks until the file snapshot is available; the suggestion list is built from
 				// the document contents at the moment the popup opens.
 				var snapshot = engine.WorkspaceServices.ProvideFileSnapshot(docPath, false, default(DocumentPath));
-				DocumentSnapshot docContents = snapshot.TryGetResultSurelyAvailableAfterEventWait().DocumentContents;
+				DocumentSnapshot docContents = snapshot?.SourceInfo?.ParseOutput;
 
 				Suggestions = new ReferenceSearchViewModel(engine, docPath, rawText, docContents);
 			}
@@ -115,7 +115,7 @@ namespace ObroVex.GUI
 				// overwritten by the full reference.
 				if (IsSingleCompletableToken(_Document.GetCurrentSnapshot().GetCurrentCaretCoordinates(), out var rng))
 				{
-					var fragment = Suggestions?.SelectedItem?.Text;
+					var fragment = Suggestions?.SelectedItem?.Title;
 					if (fragment != null)
 					{
 						// Names containing a space are bracketed so the whole name reads back as
@@ -125,7 +125,7 @@ namespace ObroVex.GUI
 
 						// Listeners hear of the reference before the text edit, so they learn of
 						// it even if they act on the buffer afterwards.
-						PromptBasedReference committed = Suggestions?.SelectedItem?.GetPromptReference();
+						PromptBasedReference committed = Suggestions?.SelectedItem?.ToReference();
 						if (committed != null)
 							ReferenceCommitted?.Invoke(this, new PromptReferenceEventArgs(committed));
 
