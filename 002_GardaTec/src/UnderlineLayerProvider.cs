@@ -41,7 +41,7 @@ public class UnderlineLayerProvider : ICustomElementSource
 
       public LayoutPassKind Pass => LayoutPassKind.BeforeRendering;
 
-      public ILayoutElement CreateLineRelatedElement(EditorLineContext line, ILayoutElement previous)
+      public ILayoutPresenter CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter previous)
       {
          // Distinct stops a span that covers several segments on one line from being drawn more
          // than once.
@@ -52,22 +52,18 @@ public class UnderlineLayerProvider : ICustomElementSource
             var positions = span.ToPositions();
             // An underline is drawn only on the line where its span starts; lines it continues
             // onto get none.
-            if(positions.Start.Line == line.Line)
+            if(positions.Start.Line == line.Line.Index)
             {
-               int startX = line.StructuredPositionToPixels(positions.Start.Element, positions.Start.Offset).RoundToInt();
+               int startX = line.StructuredPositionToPixels(positions.Start.Position as StructuredPosition, positions.Start.Offset).RoundedOffset;
                int endX;
-               if(positions.End.Line != line.Line)
+               if(positions.End.Line != line.Line.Index)
                {
                   // For a multi-line span, the end is taken as the end of the span's first source
-                  // line, found by mapping column int.MaxValue.
-                  var layoutLine = ((EditorTextView)layout.View).MapToPosition(new SourceCoordinates(span.StartCoordinates.Line, int.MaxValue));
-                  // If that end maps onto another wrapped line, this span adds no underline here.
-                  if(layoutLine.Line != line.Line)
-                     continue;
-                  endX = line.StructuredPositionToPixels(layoutLine.Element, layoutLine.Offset).RoundToInt();
+                  // line, column int.MaxValue (the editor does not wrap lines).
+                  endX = line.StructuredPositionToPixels(null, int.MaxValue).RoundedOffset;
                }
                else
-                  endX = line.StructuredPositionToPixels(positions.End.Element, positions.End.Offset).RoundToInt();
+                  endX = line.StructuredPositionToPixels(positions.End.Position as StructuredPosition, positions.End.Offset).RoundedOffset;
                // Zero-width or unmapped (negative start) ranges are dropped.
                if(startX >= 0 && endX > startX)
                   (underlineBars ?? (underlineBars = new List<BackgroundOverlay.OverlayRange>())).Add(new BackgroundOverlay.OverlayRange(startX, endX, parent.brushes.GetBrush(span.UnderlineType)));
