@@ -573,7 +573,7 @@ public class AIEditingEngine : DocumentHostBase
     /// LoadFunctionForLocation is left out at Error severity. LoadEntireFile depends only on the
     /// debugger state, not on the capabilities.
     /// </summary>
-    internal jvi1<IDEControlCallContext> BuildControlRouter(string[] capabilities, MessageSeverity2 severity)
+    internal ToolRouter<IDEControlCallContext> BuildControlRouter(string[] capabilities, MessageSeverity2 severity)
     {
         var router = new udo().ulx1<IDEControlCallContext>();
         foreach (string capability in capabilities ?? new string[0])

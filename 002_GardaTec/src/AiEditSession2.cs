@@ -930,7 +930,7 @@ internal class AiEditSession2 : RequestViewModel
 
 		protected override void Execute()
 		{
-			var model = _Model.Get();
+			var model = _Model.dz1();
 			using (var client = _Session.Model.Annotations.CreateClient(model))
 			{
 				var setup = new ModelSetupSnapshot(model);
@@ -1037,9 +1037,9 @@ internal class AiEditSession2 : RequestViewModel
 				// completes.
 				try
 				{
-					var updatedModel = _Model.Get();
+					var updatedModel = _Model.dz1();
 					updatedModel.Statistics.Update(summary, default(DateTime));
-					_Model.Set(updatedModel);
+					_Model.vq3(updatedModel);
 				}
 				catch
 				{

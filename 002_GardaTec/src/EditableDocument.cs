@@ -5,7 +5,7 @@ using DravidorDevTools.Editor.Interfaces;
 using DravidorDevTools.Parsing;
 using DravidorDevTools.Parsing.SemanticOutline;
 
-internal class EditableDocument : StructuredEditingContext, g2g2
+internal class EditableDocument : StructuredEditingContext
 {
     public EditableDocument(DocumentLanguageService service, RootedSemanticOutlineNode node, ConfigurationState configuration)
     {

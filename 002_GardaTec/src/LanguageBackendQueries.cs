@@ -195,6 +195,9 @@ public interface ISymbolInfo
 public interface IStructuredSymbol : ISymbolInfo
 {
 	bool HasMembers();
+
+	/// <summary>The members by name (e.g. the fields of a structure).</summary>
+	KeyValuePair<string, ISymbolInfo>[] GetMembers();
 }
 
 /// <summary>Where a symbol request is made.</summary>

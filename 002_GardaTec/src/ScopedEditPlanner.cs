@@ -265,7 +265,7 @@ internal class ScopedEditPlanner
             }
 
             var strategy = agent.host.MergingStrategies.Find(RequestTemplate.MergingStrategy?.GetMergingStrategyReference());
-            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.GetItem() : null, Path.Combine(agent.host.DataDirectory, "Chunks"), null);
+            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.dz1() : null, Path.Combine(agent.host.DataDirectory, "Chunks"), null);
             var s = template.ComputeInitialPrompt(promptContext);
             promptText = s;
             var contractedSize = s?.Length ?? 0;
