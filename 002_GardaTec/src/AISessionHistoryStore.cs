@@ -19,14 +19,14 @@ class AISessionHistoryStore
 
 	public AISessionHistoryStore(IWorkspaceContext workspace)
 	{
-		rootDir = Path.Combine(workspace.Cache.da6(), "AISessionHistory");
+		rootDir = Path.Combine(workspace.Cache.AppDataFolder, "AISessionHistory");
 		saveQueue = new RecordingTask((string)null);
 		this.workspace = workspace;
 	}
 
 	public SessionWriter CreateWriter(AiEditSession2 session)
 	{
-		return new SessionWriter(this, session, workspace.Cache.nn1().tj5().dhz2());
+		return new SessionWriter(this, session, workspace.Cache.Workspace.tj5().dhz2());
 	}
 
 	/// <summary>
@@ -35,10 +35,10 @@ class AISessionHistoryStore
 	/// </summary>
 	public string FindPendingPrompt(StructuredEditingContext context)
 	{
-		if (context.p36() is ConfigurationState.ErrorFixingContext)
+		if (context.Options is ConfigurationState.ErrorFixingContext)
 		{
 			var summary = lastSummary;
-			if (summary != null && summary.Workspace == workspace.Cache.nn1().tj5().dhz2())
+			if (summary != null && summary.Workspace == workspace.Cache.Workspace.tj5().dhz2())
 				return summary.Prompt;
 		}
 		return null;
@@ -62,7 +62,7 @@ class AISessionHistoryStore
 				{
 					// A file that fails to load is skipped by the empty catch, so one broken file
 					// does not stop the listing.
-					var ai = ConfigSerializer.oy91<SavedAISession>(file, new Type[0]);
+					var ai = ConfigSerializer.Load<SavedAISession>(file, new Type[0]);
 					if (ai == null)
 						continue;
 					// The token count is taken from the last step's summary, which is 0 when there
@@ -161,7 +161,7 @@ class AISessionHistoryStore
 			// keeps the older prompt.
 			if (r != null && !r.Errors.IsNullOrEmpty())
 				owner.lastSummary = r;
-			owner.saveQueue.yx7(delegate
+			owner.saveQueue.Enqueue(delegate
 			{
 				try
 				{
@@ -181,7 +181,7 @@ class AISessionHistoryStore
 					// The day folder is created on first write. Failures in the queued write are
 					// silently dropped.
 					Directory.CreateDirectory(Path.GetDirectoryName(savePath));
-					ConfigSerializer.toc(ai, savePath, new Type[0]);
+					ConfigSerializer.Save(ai, savePath, new Type[0]);
 				}
 				catch
 				{

@@ -7,6 +7,14 @@ using DravidorDevTools.Documents;
 /// </summary>
 public abstract partial class AddressExpression
 {
+	/// <summary>The address the expression starts at when it is known without asking the debugger; null otherwise.</summary>
+	public virtual ulong? GetStartAddress() => this switch
+	{
+		AbsoluteAddress a => a.doj1,
+		AtAddress at => at.fgb2?.Address,
+		_ => null,
+	};
+
 	/// <summary>A fixed address.</summary>
 	public sealed class AbsoluteAddress : AddressExpression
 	{

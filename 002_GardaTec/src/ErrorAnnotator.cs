@@ -49,15 +49,15 @@ class ErrorAnnotator
         ActionableReferences.Clear();
         foreach (var input in edits)
         {
-            if (input.request == null || input.Outputs == null || input.ExtraLines == null)
+            if (input.Source == null || input.Lines == null || input.ExtraLines == null)
                 continue;
-            var errors = ErrorFilter.TryGetErrorsForFileUsingProjectLabels(input.request.SourceFile);
+            var errors = ErrorFilter.GetReferencesForFile(input.Source.FilePath);
             if (errors == null)
                 continue;
             // Errors are keyed by line, so several errors on one line end up in one marker. For
             // example, two errors on line 40 become " <<<ERRORS: a; b".
             var lineGroups = errors.GroupBy(e => e.Location.Line).ToDictionaryOfArrays();
-            for (var i = 0; i < input.Outputs.Length; i++)
+            for (var i = 0; i < input.Lines.Length; i++)
             {
                 // ExtraLines maps each output index to its source line. Indexes with no mapped
                 // line get no marker.
@@ -67,9 +67,9 @@ class ErrorAnnotator
                 if(lineGroups.TryGetValue(tl.Value, out var err))
                 {
                     if(err.Length == 1)
-                        input.Outputs[i] += " <<<ERROR: " + err[0].Text;
+                        input.Lines[i] += " <<<ERROR: " + err[0].Text;
                     else
-                        input.Outputs[i] += " <<<ERRORS: " + string.Join("; ", err.ArraySelect(e => e.Text));
+                        input.Lines[i] += " <<<ERRORS: " + string.Join("; ", err.ArraySelect(e => e.Text));
                     ActionableReferences.AddRange(err);
                 }
             }
@@ -85,7 +85,7 @@ class ErrorAnnotator
         for (var i = 0; i < results.Count; i++)
         {
             var input = results[i];
-            var newOutputs = input.Outputs.ToList();
+            var newOutputs = input.Lines.ToList();
             bool modified = false;
             
             for (var j = 0; j < newOutputs.Count; j++)
@@ -107,7 +107,7 @@ class ErrorAnnotator
 
             if (modified)
             {
-                input.Outputs = newOutputs.ToArray();
+                input.Lines = newOutputs.ToArray();
                 // Writing back is needed when CodeEdit is a value type, since the copy in input
                 // would otherwise be lost. Lists are only rebuilt when something was stripped.
                 results[i] = input;

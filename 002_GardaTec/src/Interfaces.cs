@@ -245,6 +245,10 @@ public interface IDockingHost
     ThemeHost Theme { get; }
     event EventHandler<ErrorEventArgs> ErrorRaised;
     IDockable MainPresentableContents { get; }
+    /// <summary>Shows a tool window at the location (the slot's default when null).</summary>
+    void ShowWindow(ToolWindowPanel window, DockableObjectLocation location, VisibilityMode mode);
+    /// <summary>Lays out the windows shown since the layout started being restored, all at once.</summary>
+    void CompleteLayout();
 }
 
 public interface IFileOpener : IDisposable

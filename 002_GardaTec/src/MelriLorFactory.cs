@@ -325,7 +325,7 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         /// </summary>
         public bool CompleteOrThrow(DialogCloseArgs args)
         {
-            if(args.ClickedButton == CommonBarButton.OK)
+            if(args.Button == CommonBarButton.OK)
             {
                 _doc.Save();
                 return true;

@@ -70,7 +70,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
 
             if (!isCurrent && !job.RecordAllThreads)
                 continue;
-            var frames = thread.GetFrames() ?? Array.Empty<IStackFrame>();
+            var frames = thread.StackFrames ?? Array.Empty<IStackFrame>();
             for (int frameIndex = 0; frameIndex < frames.Length; frameIndex++)
             {
                 var frame = frames[frameIndex];

@@ -83,10 +83,10 @@ public class RecordingSession2 : ITracepointSink
         _sessionManager = sessionManager;
         _mainWorkspace = mainWorkspace;
         _mainWorkspace.workspace.StateChanged += OnWorkspaceStateChanged;
-        _graphPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebuggerGraphPreferences>();
-        _liveWatchPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<LiveWatchPreferences>();
-        _recordingPrefs = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebugSessionRecordingPreferences>();
-        Watches = new RecordManager(new DebuggerServices((PreferenceHolder<DebuggerExpressionSettings>)_mainWorkspace.SettingsFile.so3<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebuggerExpressionPreferences>(), _graphPreferences));
+        _graphPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerGraphPreferences>();
+        _liveWatchPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<LiveWatchPreferences>();
+        _recordingPrefs = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebugSessionRecordingPreferences>();
+        Watches = new RecordManager(new DebuggerServices((PreferenceHolder<DebuggerExpressionSettings>)_mainWorkspace.SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerExpressionPreferences>(), _graphPreferences));
     }
 
     private void OnWorkspaceStateChanged(ProjectWorkspace sender, SelectionEventArgs args)

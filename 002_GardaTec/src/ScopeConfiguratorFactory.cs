@@ -40,10 +40,10 @@ public class ScopeConfiguratorFactory : ConfiguratorFactoryBase
         {
             // Reads go through the preference holder's value, while writes go through MarkUnsaved
             // so the change is flagged for saving.
-            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.EditingPreferences).Value.CollectDeterministicReferences;
+            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.store).Value.CollectDeterministicReferences;
             set
             {
-                _owner.host.ProjectInfoProvider.EditingPreferences.MarkUnsaved().CollectDeterministicReferences = value;
+                _owner.host.ProjectInfoProvider.store.MarkUnsaved().CollectDeterministicReferences = value;
                 (_owner.host.ActiveSession as AiEditSession2)?.ChatPanel.OnDeterministicReferencesChanged();
                 OnPropertyChanged(nameof(CollectDeterministicReferences));
             }
@@ -53,19 +53,19 @@ public class ScopeConfiguratorFactory : ConfiguratorFactoryBase
         /// </summary>
         public int DeterministicScopeDepth
         {
-            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.EditingPreferences).Value.DeterministicReferenceDiscoveryDepth;
+            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.store).Value.DeterministicReferenceDiscoveryDepth;
             set
             {
-                _owner.host.ProjectInfoProvider.EditingPreferences.MarkUnsaved().DeterministicReferenceDiscoveryDepth = value;
+                _owner.host.ProjectInfoProvider.store.MarkUnsaved().DeterministicReferenceDiscoveryDepth = value;
                 OnPropertyChanged(nameof(DeterministicScopeDepth));
             }
         }
         public bool SkipWellKnownFiles
         {
-            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.EditingPreferences).Value.SkipWellKnownFiles;
+            get => ((PreferenceHolder<AIEditingPreferences>)_owner.host.ProjectInfoProvider.store).Value.SkipWellKnownFiles;
             set
             {
-                _owner.host.ProjectInfoProvider.EditingPreferences.MarkUnsaved().SkipWellKnownFiles = value;
+                _owner.host.ProjectInfoProvider.store.MarkUnsaved().SkipWellKnownFiles = value;
                 OnPropertyChanged(nameof(SkipWellKnownFiles));
             }
         }

@@ -20,7 +20,7 @@ public abstract class DocumentViewBase : DocumentHostBase, IDocumentPresenter, I
 	/// <summary>
 	/// Starts with needsReload set so the first content access loads from the file.
 	/// </summary>
-	public DocumentViewBase(ISourceView site) : base(((IFocusAware)site).SystematicNode.CreateChild("XMLView", null))
+	public DocumentViewBase(ISourceView site) : base(((IFocusAware)site).SystematicNode.AddChild("XMLView", null))
 	{
 		_Document = site;
 		viewpoint = site.CreateViewpoint(this);

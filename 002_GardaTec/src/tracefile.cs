@@ -87,7 +87,7 @@ internal class TraceFileSession : IDisposable
 		mainWorkspace.workspace.ww21.ziy2(null);
 		try
 		{
-			AnnotationCollection collection = mainWorkspace.debugger.ewh.sp9;
+			AnnotationCollection collection = mainWorkspace.debugger.SessionController.Annotations;
 			if (collection != null && collection.kxf2())
 			{
 				try
