@@ -6,3 +6,5 @@ global using LayoutPassCompletedArgs = ILayoutPassResult;
 global using RenderedLine = ILineSegment;
 global using dcm2 = ExpressionPath;
 global using RegisterSetList = DravidorDevTools.Debugging.RegisterSetServices;
+global using WatchCreationMode = DravidorDevTools.Debugging.WatchEvaluationFlags;
+global using DebugValueChangedEventArgs = NodeChangedEventArgs;

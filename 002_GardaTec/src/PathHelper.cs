@@ -18,7 +18,7 @@ using DravidorDevTools.Debugging;
 /// exact binary layout is the target-side tracing library's, which 002 does not have: this
 /// layout is the plain reading of it.
 /// </summary>
-public class PathHelper
+public class PathHelper : DravidorDevTools.FileFormats.TraceFiles.hok2
 {
 	const char Separator = '/';
 	static readonly char[] Separators = { '/', '\\' };
@@ -103,6 +103,19 @@ public class PathHelper
 			}
 		}
 		return new PathHelper(arguments.ToArray(), condition);
+	}
+
+	/// <summary>
+	/// Reads a schema stored with a trace (after its format byte): the condition text, then the
+	/// number of recorded expressions and each expression.
+	/// </summary>
+	public static PathHelper osg1(ref MemoryChunk chunk, DravidorDevTools.FileFormats.TraceFiles.v2h.oic context)
+	{
+		string condition = chunk.ReadString();
+		var arguments = new string[Math.Max(0, chunk.ReadVarInt())];
+		for (int i = 0; i < arguments.Length; i++)
+			arguments[i] = chunk.ReadString();
+		return new PathHelper(arguments, condition.Length == 0 ? null : condition);
 	}
 
 	/// <summary>The top-level comma-separated parts from <paramref name="start"/> to the closing parenthesis.</summary>

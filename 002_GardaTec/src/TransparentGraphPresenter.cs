@@ -22,8 +22,15 @@ public class PageRenderer : RenderedControl
 		// Clip spans the owner's visible range horizontally and the band's constraint range with
 		// one unit of slack above and below.
 		var clip = new Rect(band.Owner.ViewRange.GetStart(), band.ConstraintRange.GetStart() - 1, band.Owner.ViewRange.Length, band.ConstraintRange.Length + 2);
-		using (GeometryHelper.PushClip(dc, clip))
+		dc.PushClip(new RectangleGeometry(clip));
+		try
+		{
 			Data?.Render(dc);
+		}
+		finally
+		{
+			dc.Pop();
+		}
 	}
 
 	/// <summary>
@@ -50,7 +57,7 @@ public class PageRenderer : RenderedControl
 		// The timer keeps running until the estimated wait has elapsed.
 		if (EstimatedRenderDuration > 0)
 			return;//That means a new request came while we were waiting
-		(ThrottlingTimer as DispatcherTimer)?.Stop();
+		ThrottlingTimer?.Stop();
 		ThrottlingTimer = null;//Stop with the timer
 		InvalidateArrange();
 		InvalidateVisual();
@@ -61,7 +68,7 @@ public class PageRenderer : RenderedControl
 		// Turning throttling off discards any pending timer so the redraw happens at once.
 		if (!BaseView.ThrottleGraphRendering && ThrottlingTimer != null)
 		{
-			(ThrottlingTimer as DispatcherTimer)?.Stop();
+			ThrottlingTimer?.Stop();
 			ThrottlingTimer = null;
 		}
 		if (ThrottlingTimer == null)

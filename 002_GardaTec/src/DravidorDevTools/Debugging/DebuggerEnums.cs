@@ -54,6 +54,8 @@ namespace DravidorDevTools.Debugging
 		None = 0,
 		AllowWithoutSession = 1,
 		RequireFrame = 2,
+		/// <summary>The watch is evaluated in the background, for a graph or a live view, and is not shown in a watch window.</summary>
+		Background = 4,
 	}
 
 	/// <summary>

@@ -180,4 +180,13 @@ namespace DravidorDevTools.Debugging
 		public string Executable { get; }
 		public string Arguments { get; }
 	}
+
+	/// <summary>
+	/// The plug-in that contributes a source of watch expressions (an RTOS awareness, a
+	/// peripheral view); null for the IDE's own sources.
+	/// </summary>
+	public interface ExtensionHost
+	{
+		string Name { get; }
+	}
 }

@@ -201,6 +201,29 @@ namespace DravidorDevTools.Debugging.Tracing
 			return true;
 		}
 	}
+
+	/// <summary>
+	/// The events a selection request selects.
+	/// </summary>
+	public class SelectionPayload
+	{
+		public SelectionPayload(DravidorDevTools.FileFormats.TraceFiles.ITraceEvent[] events) => Events = events ?? Array.Empty<DravidorDevTools.FileFormats.TraceFiles.ITraceEvent>();
+
+		public DravidorDevTools.FileFormats.TraceFiles.ITraceEvent[] Events { get; }
+	}
+
+	/// <summary>
+	/// A warning about how a trace was recorded (events lost, a buffer overflowed), shown with the
+	/// events it concerns.
+	/// </summary>
+	public class LowLevelTraceWarning
+	{
+		public LowLevelTraceWarning(string text) => Text = text;
+
+		public string Text { get; }
+
+		public override string ToString() => Text;
+	}
 }
 
 namespace Dravidor.Core.Tools
