@@ -41,4 +41,6 @@ global using WorkspaceSettings = IStatusBar;
 global using FormattingOptions = DravidorDevTools.Debugging.IEvaluationOptions;
 global using RenderContext = ICoordinateMapping;
 global using WatchEvaluationOptions = tww;
-global using DebugValueChangedEventArgs = NodeChangedEventArgs;
+// The services built on a node of the command tree (SymbolIndexService, DocumentLanguageService,
+// ProjectWorkspace, ProjectModelHub) derive the same base under this name: ctor(scope), SystematicNode, virtual Dispose.
+global using SearchBase = DocumentHostBase;

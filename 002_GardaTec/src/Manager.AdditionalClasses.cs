@@ -120,7 +120,7 @@ public partial class DebugSessionManager
 
 		protected override ExpressionOptions CreateSource()
 		{
-			var source = (Manager._ActiveProject.activeDocument.GetValue() as ProjectDocument)?.GetView() as ISnapshotSource;
+			var source = (Manager._ActiveProject.activeDocument.GetValue() as ProjectDocument)?.VirtualDocument as ISnapshotSource;
 			if (source != null)
 			{
 				string[] names = CollectNames(source.Snapshot);

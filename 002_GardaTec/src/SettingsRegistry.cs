@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dravidor.Core.Tools;
 using DravidorDevTools.Tools;
 
 public class SettingsRegistry
