@@ -6,6 +6,8 @@ using DravidorDevTools.Building;
 using DravidorDevTools.Commands;
 using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Parsing.BuildLog;
 
 /// <summary>Text matches in a document.</summary>
@@ -53,6 +55,9 @@ public interface ITextSearcher
 	string SearchString { get; }
 	void SubscribeToSearches(EventHandler handler);
 	bool TryGetLineHighlights(int line, out SearchIndex.SearchMatch[] highlights);
+
+	/// <summary>The lines with matches of the current search, as marks for the scroll bar.</summary>
+	IHighlightDocument<ScrollBarTagType> TryGetResultSource();
 }
 
 /// <summary>Something shown while a document is visible, told when the document changes.</summary>
@@ -76,6 +81,43 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 	BuildMessageRecord _ActiveMessage;
 	string _SearchString;
 	event EventHandler _SearchPerformed;
+	int _Generation;
+
+	/// <summary>Marks of lines of a build log for its scroll bar, recomputed when the log or the search changes.</summary>
+	sealed class LineMarks : IHighlightDocument<ScrollBarTagType>
+	{
+		readonly BuildLogDocument _Owner;
+		readonly Func<int, bool> _IsMarked;
+
+		public LineMarks(BuildLogDocument owner, Func<int, bool> isMarked)
+		{
+			_Owner = owner;
+			_IsMarked = isMarked;
+		}
+
+		public int Generation => _Owner._Generation;
+
+		public IEnumerable<HighlightBlock<ScrollBarTagType>> GetHighlightBlocks()
+		{
+			int count = _Owner._Lines.Count;
+			for (int i = 0; i < count; i++)
+			{
+				if (!_IsMarked(i))
+					continue;
+				// Consecutive marked lines make one block.
+				int start = i;
+				while (i + 1 < count && _IsMarked(i + 1))
+					i++;
+				yield return new HighlightBlock<ScrollBarTagType>(ScrollBarTagType.Marker, start, i - start + 1);
+			}
+		}
+	}
+
+	/// <summary>The lines that belong to build messages (errors, warnings, notes), as marks for the left scroll bar.</summary>
+	public IHighlightDocument<ScrollBarTagType> GetLeftScrollBarTags() => new LineMarks(this, i => _Lines[i].BuildMessage != null);
+
+	IHighlightDocument<ScrollBarTagType> ITextSearcher.TryGetResultSource()
+		=> string.IsNullOrEmpty(_SearchString) ? null : new LineMarks(this, i => (_Lines[i].Message.Text ?? "").IndexOf(_SearchString ?? "", StringComparison.OrdinalIgnoreCase) >= 0);
 
 	public BuildLogDocument(object owner)
 		: this(owner, new TextBuffer(null))
@@ -112,6 +154,7 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 			_Text.zw3(null, new TextEdit(SourceRange.MakeEmpty(new SourceCoordinates(last, _Text.GetLine(last).Text.Length)), "\n" + text, ReplaceMode.NotUndoable));
 		}
 		_Lines.AddRange(added);
+		_Generation++;
 		_Receiver?.Invalidate();
 	}
 
@@ -128,6 +171,7 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 			info.MessageIndex = index;
 			_Lines[i] = info;
 		}
+		_Generation++;
 		_Receiver?.Invalidate();
 	}
 
@@ -196,6 +240,7 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 	public bool PerformSearch(string text, bool backward, bool wrap)
 	{
 		_SearchString = text;
+		_Generation++;
 		_SearchPerformed?.Invoke(this, EventArgs.Empty);
 		if (string.IsNullOrEmpty(text) || _Lines.Count == 0)
 			return false;

@@ -72,7 +72,7 @@ namespace GardaTec.Build
             txtEditor.AddCustomElementSource(new BackgroundHighlighter(this));
             txtEditor.AddCustomElementSource(new RangeHighlightLayout(Model));
             txtEditor.AddCustomElementSource(new SearchResultHighlighter(this));
-            KeyboardHelper.AttachKeyHandler(this.txtEditor, (_, e) =>
+            this.txtEditor.AddHandler(KeyDownEvent, (_, e) =>
             {
                 if (e.Key == Key.Escape)
                 {
@@ -113,15 +113,9 @@ namespace GardaTec.Build
 
                 // The mid overlay is replaced only when the editor supplies search results and a
                 // result source exists; otherwise the current overlay stays.
-                if (((oldCtl as DocumentCore)?.GetTextEditor()) is ISearchResultsProvider overlayMarkSrc)
-                {
-                    var src = oldCtl.TryGetSearcher()?.TryGetResultSource();
-                    if (src != null)
-                    {
-                        var midThemeHost = _GUIServiceLocator.TryGetThemeHost();
-                        txtEditor.MidScrollBarOverlay = midThemeHost == null ? null : OverlayFactory.CreateOverlay<ScrollBarTagType>(midThemeHost.ThemingEngine, overlayMarkSrc.MapOverlayMark<ScrollBarTagType>(src));
-                    }
-                }
+                var src = oldCtl?.TryGetSearcher()?.TryGetResultSource();
+                if (src != null)
+                    txtEditor.MidScrollBarOverlay = themeHost == null ? null : OverlayFactory.CreateOverlay<ScrollBarTagType>(themeHost.ThemingEngine, src);
             }
             else if (e.Property == ForegroundProperty)
             {
@@ -163,11 +157,11 @@ namespace GardaTec.Build
             {
                 // Only documents that are EditorDocument4 can be copied; any others are ignored.
                 if (Document is EditorDocument4 dbg)
-                    ClipboardService.SetText(this, TextExtractor.GetText(dbg.GetLines(), SourceRange.EntireDocument));
+                    TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(TextExtractor.GetText(dbg.GetLines(), SourceRange.EntireDocument));
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -181,7 +175,7 @@ namespace GardaTec.Build
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -195,7 +189,7 @@ namespace GardaTec.Build
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -209,7 +203,7 @@ namespace GardaTec.Build
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
         public void ApplyTheme(IBrush background, IBrush foreground, Typeface? font, double size)
@@ -239,7 +233,7 @@ namespace GardaTec.Build
                     // caret is copied with a trailing newline.
                     var sel = doc.GetSelection().GetExtendedRange();
                     if (sel.IsValid)
-                        ClipboardService.SetText(this, TextExtractor.GetText(doc.GetLines(), sel));
+                        TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(TextExtractor.GetText(doc.GetLines(), sel));
                     else
                     {
                         var selCoords = doc.GetSelection().GetActiveLocation();
@@ -247,14 +241,14 @@ namespace GardaTec.Build
                         {
                             var text = doc.GetLines().GetLineAt(selCoords.Line).Text;
                             if (text != null)
-                                ClipboardService.SetText(this, text + Environment.NewLine);
+                                TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text + Environment.NewLine);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -278,7 +272,7 @@ namespace GardaTec.Build
                 // With no document or selection, -1 is passed to TryGetLogLine. A null result
                 // becomes default(LogLineInfo), whose CommandLine and BuildMessage are null, so
                 // the menu handlers do nothing.
-                int? pos = ((EditorDocument4)_Document)?.GetSelection()?.GetActiveLocation().Line;
+                int? pos = ((EditorDocument4)_Document)?.GetSelection().GetActiveLocation().Line;
                 return _Document?.TryGetLogLine(pos ?? -1) ?? default(LogLineInfo);
             }
 
@@ -491,26 +485,24 @@ namespace GardaTec.Build
                     _Ctx = info;
                 }
 
-                public LayoutPassKind Pass => LayoutPassKind.BeforeText;
+                public LayoutPassKind Pass => LayoutPassKind.Arrange;
 
 
-                public ILayoutElement CreateLineRelatedElement(EditorLineContext context, ILayoutElement prev)
+                public ILayoutPresenter CreateLineRelatedElement(EditorLineContext context, ILayoutPresenter prev)
                 {
-                    if (!(context.Line is IDebugLine knownLine) || _Searcher == null)
+                    if (context.Line is not { } knownLine || _Searcher == null)
                         return null;
                     var subLines = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
 
-                    int index = knownLine.GetLineIndex();
+                    int index = knownLine.Index;
                     if (_Searcher.TryGetLineHighlights(index, out var tmpHighlights))
                     {
                         IBrush selectionBrush = null;
 
                         foreach (var highlight in tmpHighlights.EnsureNotNull())
                         {
-                            var startLocation = context.Line.GetLocation(highlight.Position, TextLocationFlags.None);
-                            var start = (int)context.StructuredPositionToPixels(startLocation.Source, startLocation.Column).X;
-                            var endLocation = context.Line.GetLocation(highlight.Position + highlight.Length, TextLocationFlags.None);
-                            var end = (int)context.StructuredPositionToPixels(startLocation.Source, endLocation.Column).X;
+                            var start = (int)context.StructuredPositionToPixels(null, highlight.Position).Offset;
+                            var end = (int)context.StructuredPositionToPixels(null, highlight.Position + highlight.Length).Offset;
                             // Highlights that map to a negative or empty pixel span are dropped,
                             // so zero-length matches draw nothing.
                             if (start < 0 || end < 0 || end <= start)
@@ -582,15 +574,15 @@ namespace GardaTec.Build
                     _Colorize = _Document.IsColorizationEnabled();
                 }
 
-                public LayoutPassKind Pass => LayoutPassKind.BeforeText;
+                public LayoutPassKind Pass => LayoutPassKind.Arrange;
 
-                public ILayoutElement CreateLineRelatedElement(EditorLineContext context, ILayoutElement prev)
+                public ILayoutPresenter CreateLineRelatedElement(EditorLineContext context, ILayoutPresenter prev)
                 {
-                    if (!(context.Line is IDebugLine knownLine) || !_Colorize)
+                    if (context.Line is not { } knownLine || !_Colorize)
                         return null;
 
                     var subLines = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
-                    var logData = _Presenter.Model.TryGetLineInfo(knownLine.GetLineIndex());
+                    var logData = _Presenter.Model.TryGetLineInfo(knownLine.Index);
                     if(logData.BuildMessage!=null)
                     {
                         var background = _Presenter.Model.GetBackgroundBrush(logData);
@@ -680,13 +672,13 @@ namespace GardaTec.Build
                 // Width is the average character width times the label length, plus line-number
                 // padding on both sides, 3 for the bar, 3 for the gap and 2 for the margin. For
                 // example, 7 px × 5 characters + 2 × 4 + 8 = 51.
-                _DesiredWidth = (int)Math.Ceiling(_Presenter.txtEditor.GlyphFactory.GetAverageCharWidth() * MaxWidthLabel.Length + (_Presenter.txtEditor.PortableTheme.LineNumberBarPadding * 2) + 3 + 3 + 2);
+                _DesiredWidth = (int)Math.Ceiling(_Presenter.txtEditor.GlyphFactory.MonospaceWidth * MaxWidthLabel.Length + (_Presenter.txtEditor.PortableTheme.LineNumberBarPadding * 2) + 3 + 3 + 2);
                 return new Size(_DesiredWidth, constraint.Height);
             }
 
             protected override void OnRender(DrawingContext ctx)
             {
-                var width = KeyboardHelper.GetRenderWidth(this);
+                var width = Bounds.Width;
                 base.OnRender(ctx);
                 var fg = _Presenter.txtEditor.Foreground;
                 if (_TimingBlocks == null)
@@ -726,6 +718,41 @@ namespace GardaTec.Build
             }
 
 
+        }
+    }
+
+    /// <summary>
+    /// The editor of the build log: system text box colours, no line numbers, the key events
+    /// offered to the log's handlers first, and (UseCodeFont) the program's code font.
+    /// </summary>
+    public class BuildLogEditorPresenter : KeyRoutingEditorPresenter
+    {
+        public BuildLogEditorPresenter() : base(null, AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors)
+        {
+            ShowLineNumberBar = false;
+        }
+
+        bool _UseCodeFont;
+        IDisposable _FontFamilyBinding, _FontSizeBinding;
+
+        /// <summary>Shows the log in the code font of the theme (CodeFontFamily, CodeFontSize).</summary>
+        public bool UseCodeFont
+        {
+            get => _UseCodeFont;
+            set
+            {
+                if (_UseCodeFont == value)
+                    return;
+                _UseCodeFont = value;
+                _FontFamilyBinding?.Dispose();
+                _FontSizeBinding?.Dispose();
+                _FontFamilyBinding = _FontSizeBinding = null;
+                if (value)
+                {
+                    _FontFamilyBinding = Bind(FontFamilyProperty, this.GetResourceObservable(Dravidor.GUI.Portable.CommonThemeKeys.Fonts.CodeFontFamilyKey));
+                    _FontSizeBinding = Bind(FontSizeProperty, this.GetResourceObservable(Dravidor.GUI.Portable.CommonThemeKeys.Fonts.CodeFontSizeKey));
+                }
+            }
         }
     }
 }

@@ -1,9 +1,5 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using System.Xml.Serialization;
-using GardaTec;
-using System.Windows.Controls.Primitives;
+using Avalonia.Media;
 using Dravidor.Core.Tools;
 
 namespace GardaTec.Build
@@ -14,8 +10,8 @@ namespace GardaTec.Build
     [ViewerTheme("Build Log")]
     public class BuildLogViewerTheme
     {
-        public Brush EvenErrorBackground, OddErrorBackground, ActiveErrorBackground;
-        public Brush EvenWarningBackground, OddWarningBackground, ActiveWarningBackground;
+        public IBrush EvenErrorBackground, OddErrorBackground, ActiveErrorBackground;
+        public IBrush EvenWarningBackground, OddWarningBackground, ActiveWarningBackground;
     }
     [PreferencePage("Build/Build Messages")]
     public class BuildMessageViewPreferences

@@ -33,8 +33,28 @@ public partial class PostBuildLinkPresenter : UserControl
 			}
 			catch (System.Exception ex)
 			{
-				this.ReportError(ex);
+				AppHost.ReportException(this, ex);
 			}
 		}
 	}
+}
+
+/// <summary>
+/// A link offered after a build (e.g. "Program the device", "Open the map file"): its text, its
+/// icon and what clicking it does.
+/// </summary>
+public class PostBuildLink
+{
+	public PostBuildLink(string text, object icon, Action action)
+	{
+		Text = text;
+		Icon = icon;
+		Action = action;
+	}
+
+	public string Text { get; }
+	public object Icon { get; }
+	public Action Action { get; }
+
+	public override string ToString() => Text;
 }

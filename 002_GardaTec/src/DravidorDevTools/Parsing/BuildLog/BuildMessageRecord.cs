@@ -97,7 +97,7 @@ namespace DravidorDevTools.Parsing.BuildLog
 	/// that lead to it (the files that included that file), and the entities it was reached
 	/// through.
 	/// </summary>
-	public class BuildMessageRecord
+	public class BuildMessageRecord : BuildMessage3
 	{
 		public SourceLocation PrimaryLocation;
 		public SourceLocation[] Locations;
