@@ -887,7 +887,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(core, ex, "failed to open path from clipboard");
+                ErrorReporter.ReportException(core, ex, "failed to open path from clipboard");
             }
         }
 
@@ -1139,7 +1139,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
     private void OnDockError(object sender, ErrorEventArgs e)
     {
-        ErrorReporter.ReportError(core, e.Exception, e.Message);
+        ErrorReporter.ReportException(core, e.Exception, e.Message);
     }
 
     private void OnWorkspaceStateChanged(ProjectWorkspace workspace, SelectionEventArgs e)
@@ -2204,7 +2204,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
 
         public VirtualDocumentPresenter(MainController controller, VirtualDocumentRequest request, bool loadNow = false, string title = null)
-            : base(ErrorReporter.CreateScope(controller.virtualDocumentsGroup, request.ToCanonicalString()))
+            : base(ErrorReporter.CreateChild(controller.virtualDocumentsGroup, request.ToCanonicalString()))
         {
             this.controller = controller;
             this.request = request;

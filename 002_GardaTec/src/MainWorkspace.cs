@@ -74,6 +74,8 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     public DocumentHost SystematicNode => systematicNode;
 
+    SystematicScope IFocusAware.SystematicNode => systematicNode;
+
     public string AppName => appSettings.Id;
 
     public string AppDataFolder => appDataFolder;
@@ -170,7 +172,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         preferencesFile = new PreferencesStore(Path.Combine(AppDataFolder, "Preferences.tree"), false);
         terminalStore = new EndpointRegistry(Path.Combine(AppDataFolder, "LowLevelTerminals.xml"));
         // Needs settingsFile to exist first; later constructor steps read commonSettings.Search.
-        commonSettings = ((PreferenceHolder<CommonIDESettings>)SettingsFile.GetChunk<CommonIDESettings>()).Value;
+        commonSettings = ((PreferenceHolder<CommonIDESettings>)SettingsFile.GetPreferences<CommonIDESettings>()).Value;
 
         selectionManager = new SelectionManager(this.commandHost.registry);
         // The systematic node must exist before any child node is added, which the edit tracker,
@@ -193,9 +195,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         documents = new DocumentManager(systematicNode.AddChild("DocumentManager", null), Projects.Documents, Projects.Loaders, GetDocumentProvider);
 
         workspaceSettings = new ToolbarMenu(selectionManager);
-        contextMenu = new ContextMenuModel(documents, ErrorReporter.WithPriority<PriorityLevel>(this, PriorityLevel.Medium));
+        contextMenu = new ContextMenuModel(documents, ErrorReporter.CreateLogger<PriorityLevel>(this, PriorityLevel.Medium));
 
-        workspace = new ProjectWorkspace(ErrorReporter.CreateScope((DocumentHost)systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
+        workspace = new ProjectWorkspace(ErrorReporter.CreateChild((DocumentHost)systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
 
         debugger = new DebugSessionManager(systematicNode.AddChild("Debugger", null), this);
 
@@ -304,20 +306,20 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                             Documents?.RegisterNamed(type, vta.Name);
                     if (type.IsClass)
                         if (type.GetCustomAttribute<DisplayNameAttribute>() is DisplayNameAttribute dna)
-                            ((GuiServiceProvider)settingsFile).RegisterType(dna.Name, type);
+                            settingsFile.RegisterType(dna.Name, type);
 
                     if (type.IsEnum && type.GetCustomAttribute<IconEnumAttribute>() != null)
                         Documents?.Register(type);
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.LogNonFatalError(this, ex, $"failed to register {type.Name}");
+                    ErrorReporter.ReportException(this, ex, $"failed to register {type.Name}");
                 }
             }
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to process types from {asm.FullName}");
+            ErrorReporter.ReportException(this, ex, $"failed to process types from {asm.FullName}");
         }
     }
 
@@ -365,7 +367,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to load {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to load {((PreferencesStore)settingsFile).FilePath}");
         }
 
         try
@@ -374,7 +376,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to load {preferencesFile.FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to load {preferencesFile.FilePath}");
         }
 
         if (File.Exists(menusFile))
@@ -389,7 +391,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             }
             catch (Exception ex)
             {
-                ErrorReporter.LogNonFatalError(this, ex, $"failed to load {menusFile}");
+                ErrorReporter.ReportException(this, ex, $"failed to load {menusFile}");
             }
         }
     }
@@ -412,7 +414,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to save updated {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to save updated {((PreferencesStore)settingsFile).FilePath}");
         }
 
         try
@@ -421,7 +423,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to save updated {preferencesFile.FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to save updated {preferencesFile.FilePath}");
         }
     }
 
@@ -438,7 +440,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             {
                 if (t.AttributeName != displayNameAttributeName && t.AttributeName != fallbackDisplayAttributeName)
                     continue;
-                if (((GuiServiceProvider)settingsFile).KnowsType(t.ClassName))
+                if (settingsFile.KnowsType(t.ClassName))
                     continue;
                 // The assembly is loaded lazily, only once per entry, and only when one of its
                 // chunks names an unregistered type with a matching attribute.
@@ -447,13 +449,13 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
                 var tt = asm.GetType(t.ClassName);
                 if (tt != null)
-                    ((GuiServiceProvider)settingsFile).RegisterType(null, tt);
+                    settingsFile.RegisterType(null, tt);
             }
         }
         return settingsFile.GetKnownChunks();
     }
 
-    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, (PreferenceHolder<DebuggerExpressionSettings>)SettingsFile.GetChunk<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetChunk<DebuggerExpressionPreferences>());
+    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, (PreferenceHolder<DebuggerExpressionSettings>)SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetPreferences<DebuggerExpressionPreferences>());
     #endregion
 
     #region Documents
@@ -478,7 +480,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         Documents?.ApplyProject(executable);
     }
 
-    public void ExecuteCommand(WorkspaceRequest request)
+    public void ExecuteCommand(WorkspaceImportSnapshot request)
     {
         workspace.CreateWorkspaceFile(request);
     }
@@ -753,7 +755,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                     }
                     catch (Exception ex)
                     {
-                        ErrorReporter.LogNonFatalError(owner, ex, $"failed to load {fn}");
+                        ErrorReporter.ReportException(owner, ex, $"failed to load {fn}");
                     }
                 }
 
@@ -789,7 +791,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.LogNonFatalError(owner, ex, $"failed to load {userKeyBindingsFile}");
+                    ErrorReporter.ReportException(owner, ex, $"failed to load {userKeyBindingsFile}");
                 }
             }
             owner.commandHost.registry.KeyBindings = treeToSerialize;

@@ -68,7 +68,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     }
                     catch (Exception ex)
                     {
-                        ErrorReporter.Exception(parent.core, ex, "failed to load " + file);
+                        ErrorReporter.ReportException(parent.core, ex, "failed to load " + file);
                     }
                 }
 
@@ -197,11 +197,11 @@ public class ThemeManager : NotifyPropertyChangedImpl
                 }
                 var duration = DateTime.Now - start;
                 // The time is logged because enumerating system fonts can be slow.
-                ErrorReporter.Log(_parent.core, PriorityLevel.Low, $"Font check took {duration.TotalMilliseconds:f0} msec", LogFlags.None);
+                ErrorReporter.ReportStatus(_parent.core, PriorityLevel.Low, $"Font check took {duration.TotalMilliseconds:f0} msec", LogFlags.None);
             }
             catch (Exception ex)
             {
-                ErrorReporter.Exception(_parent.core, ex, "font check failed");
+                ErrorReporter.ReportException(_parent.core, ex, "font check failed");
             }
         }
 
