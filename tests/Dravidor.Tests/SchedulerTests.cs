@@ -83,6 +83,26 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
+        public void BackgroundTaskHandsItsResultOrErrorToTheCompleterOnTheUiThread()
+        {
+            var ui = new AvaloniaDispatcher();
+            var log = new List<string>();
+            var task = ui.RunBackgroundTaskWithInvokedCompleter(c => ui.IsOnUiThread ? "on UI thread" : "in background",
+                (c, result, error) => log.Add($"{result}, completed on UI thread: {ui.IsOnUiThread}"));
+            var failing = ui.RunBackgroundTaskWithInvokedCompleter<string>(c => throw new InvalidOperationException("no index"), r => log.Add(r), e => log.Add(e.Message));
+            var end = DateTime.Now.AddSeconds(5);
+            while (log.Count < 2 && DateTime.Now < end)
+            {
+                Thread.Sleep(10);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.Contains("in background, completed on UI thread: True", log);
+            Assert.Contains("no index", log);
+            Assert.True(task.IsCompleted && failing.IsCompleted);
+            Assert.Equal(StatusReportType.Error, failing.StatusMessage.Type);
+        }
+
+        [AvaloniaFact]
         public void ScheduleRunsAtOnceOnTheUiThreadUnlessToldNotToInline()
         {
             var ui = new AvaloniaDispatcher();

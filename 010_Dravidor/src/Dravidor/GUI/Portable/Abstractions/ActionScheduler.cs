@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Dravidor.Core.Tasks;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.Controls.Status;
 
 namespace Dravidor.GUI.Portable.Abstractions
 {
@@ -43,6 +45,84 @@ namespace Dravidor.GUI.Portable.Abstractions
 
         /// <summary>Runs the function on the UI thread, waits for it and returns its value.</summary>
         public T Invoke<T>(Func<T> callback) => (T)Invoke(() => (object)callback());
+
+        /// <summary>
+        /// Runs <paramref name="work"/> on a thread of its own and then, on the UI thread, the
+        /// completer with the task (the work's TaskContext), the result and the exception the work
+        /// threw (null when it returned). A cancelled task calls no completer.
+        /// </summary>
+        public IRunningTask RunBackgroundTaskWithInvokedCompleter<T>(Func<TaskContext, T> work, Action<TaskContext, T, Exception> completer, StatusReport initialStatus = null)
+        {
+            var task = new InvokedTask<T>(this, work, completer, initialStatus);
+            task.Start();
+            return task;
+        }
+
+        /// <summary>As above, with the result going to <paramref name="completed"/> and an exception to <paramref name="failed"/>.</summary>
+        public IRunningTask RunBackgroundTaskWithInvokedCompleter<T>(Func<TaskContext, T> work, Action<T> completed, Action<Exception> failed)
+            => RunBackgroundTaskWithInvokedCompleter<T>(work, (context, result, error) =>
+            {
+                if (error == null)
+                    completed?.Invoke(result);
+                else
+                    failed?.Invoke(error);
+            });
+
+        /// <summary>The work and completer of RunBackgroundTaskWithInvokedCompleter; its status reports drive its Progress.</summary>
+        sealed class InvokedTask<T> : WorkItem, IRunningTask
+        {
+            readonly Func<TaskContext, T> _Work;
+            readonly Action<TaskContext, T, Exception> _Completer;
+            readonly ManualResetEventSlim _Done = new ManualResetEventSlim();
+
+            public InvokedTask(ActionScheduler dispatcher, Func<TaskContext, T> work, Action<TaskContext, T, Exception> completer, StatusReport initialStatus)
+                : base(dispatcher)
+            {
+                _Work = work;
+                _Completer = completer;
+                if (initialStatus != null)
+                    ReportStatus(initialStatus);
+            }
+
+            public ProgressModel Progress { get; } = new ProgressModel(null);
+            public bool IsCompleted => _Done.IsSet;
+            public event EventHandler Finished;
+
+            public bool TryWait(int milliseconds) => _Done.Wait(milliseconds);
+
+            protected override void Execute()
+            {
+                T result;
+                try
+                {
+                    result = _Work(this);
+                }
+                finally
+                {
+                    _Done.Set();
+                }
+                RunOnMainThread(() => Complete(result, null));
+            }
+
+            protected override void OnStatus(StatusReport status)
+            {
+                base.OnStatus(status);
+                Dispatcher.Schedule(() => Progress.SetProgress(status?.Progress ?? -1, status?.Text));
+            }
+
+            protected override void OnFailed(Exception ex)
+            {
+                base.OnFailed(ex);
+                Complete(default, ex);
+            }
+
+            void Complete(T result, Exception error)
+            {
+                _Completer?.Invoke(this, result, error);
+                Progress.Finish(error == null ? null : StatusMessage);
+                Finished?.Invoke(this, EventArgs.Empty);
+            }
+        }
 
         /// <summary>Throws unless called on the UI thread.</summary>
         public void VerifyAccess()

@@ -14,15 +14,16 @@ namespace Dravidor.GUI.Portable.Controls.Trees
     /// </summary>
     public class TreeModel : NotifyPropertyChangedImpl
     {
-        readonly List<TreeNode> _roots;
+        readonly IEnumerable<TreeNode> _roots;
         readonly ObservableCollection<object> _linear = new ObservableCollection<object>();
         readonly Dictionary<TreeNode, TreeHierarchyItemLayout> _layouts = new Dictionary<TreeNode, TreeHierarchyItemLayout>();
         readonly HashSet<INotifyPropertyChanged> _observed = new HashSet<INotifyPropertyChanged>();
         object _selectedNode;
 
+        /// <summary>The roots are read again at each Rebuild, so a live collection may be passed.</summary>
         public TreeModel(IEnumerable<TreeNode> roots)
         {
-            _roots = roots?.ToList() ?? new List<TreeNode>();
+            _roots = roots ?? Enumerable.Empty<TreeNode>();
             Rebuild();
         }
 
@@ -60,7 +61,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             _observed.Clear();
             _layouts.Clear();
             var order = new List<object>();
-            AddLevel(_roots, 0, 0, order, true);
+            AddLevel(_roots.ToList(), 0, 0, order, true);
             _linear.Clear();
             foreach (var n in order)
                 _linear.Add(n);
