@@ -12,7 +12,7 @@ using DravidorDevTools.Editor;
 using Dravidor.Core;
 using Dravidor.IDE.Framework.Search;
 
-partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosableOverlay, IFlagsProvider, ISearchSource
+public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosableOverlay, IFlagsProvider, ISearchSource
 {
     /// <summary>
     /// Partial model behind the find/replace overlay; search state lives in the session, highlights
@@ -97,12 +97,12 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
             List<SearchHighlight> hls = new List<SearchHighlight>();
             using (ErrorReporter.vp02(provider, ToggleState.Enabled, $"Creating {op.Results?.Length} highlights"))
 
-                using (td.ur(true))
+                using (td.BeginUpdate(true))
                     foreach (var range in op.Results.EnsureNotNull())
                     {
                         var hl = new SearchHighlight(this.context.Navigation, range, AdvancedTextHighlightKind.Emphasized);
                         hls.Add(hl);
-                        td.wq(hl);
+                        td.Attach(hl);
                     }
 
             // The manager takes ownership of the session and highlights and is disposed by
@@ -289,7 +289,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.wt().zb6(), context.Navigation.wt().qs4());
         if (!result.Found)
         {
-            if (SearchScope != TextSearchScope.CurrentDocument)
+            if (SearchScope != TextSearchScope.Document)
                 ContinueInOtherDocuments();
             return;
         }
@@ -305,7 +305,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         }
 
         // Looped means the match first selected in this cycle came up again, so this file is done.
-        if (result.Looped && SearchScope != TextSearchScope.CurrentDocument)
+        if (result.Looped && SearchScope != TextSearchScope.Document)
         {
             ContinueInOtherDocuments();
             return;
@@ -429,7 +429,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
             return;
 
         WorkspaceSearch? wo;
-        if (SearchScope != TextSearchScope.CurrentDocument)
+        if (SearchScope != TextSearchScope.Document)
         {
             wo = CreateWorkspaceSearch();
             if (IsReplacing)
@@ -515,7 +515,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
         var rngs = op?.Results;
         if (rngs.IsNullOrEmpty())
         {
-            if (SearchScope != TextSearchScope.CurrentDocument)
+            if (SearchScope != TextSearchScope.Document)
                 ContinueInOtherDocuments();
             return;
         }
@@ -577,7 +577,7 @@ partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent, IClosa
 
     private void FinishReplacing()
     {
-        if (SearchScope != TextSearchScope.CurrentDocument)
+        if (SearchScope != TextSearchScope.Document)
         {
             ContinueInOtherDocuments();
             return;
