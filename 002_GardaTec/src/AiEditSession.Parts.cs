@@ -22,7 +22,7 @@ public partial class AiEditSession
 		scopeAnalysis.ErrorChanged += OnScopeAnalysisStatusChanged;
 		requestContext = new ContextScopeViewModel(engine, this, editCursor, owner);
 		requestContext.PropertyChanged += OnRequestContextPropertyChanged;
-		promptModel = new PromptViewModel(engine.SystematicNode?.CreateChild("AI Prompt", null), this, context.Path, requestContext, engine.IdeHost != null);
+		promptModel = new PromptViewModel(engine.SystematicNode?.AddChild("AI Prompt", null), this, context.Path, requestContext, engine.IdeHost != null);
 		alternativeSteps = new AlternativeStepMenu(this);
 
 		context.DocumentsUpdated += OnContextEvent;

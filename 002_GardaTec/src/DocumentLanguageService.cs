@@ -624,7 +624,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             // the workspace.
             if (driver == null)
             {
-                var registration = new NodeRegistration(owner.hostServices, owner.SystematicNode.CreateChild(NodeName, (NodeOptions)null), owner.nodeStore,
+                var registration = new NodeRegistration(owner.hostServices, owner.SystematicNode.AddChild(NodeName, (NodeOptions)null), owner.nodeStore,
                     factory.GetLanguageOverride() ?? owner.hostServices.Debugger.DefaultLanguage, owner, owner.hostServices.workspace, index);
                 driver = factory.Create(registration) ?? throw new Exception("Failed to create a language driver");
                 var type = driver.GetTokenTypeEnum();

@@ -50,7 +50,7 @@ public class DocumentSearchProvider : DocumentHostBase {
         return currentSearch = new WorkspaceSearch(this, path, scope, query, mainWorkspace.commonSettings.Search);
     }
 
-    internal DocumentInfo[] GetFileParts(DocumentPath path) => mainWorkspace.globalEditTracker.l8s1(path, false);
+    internal DocumentInfo[] GetFileParts(DocumentPath path) => mainWorkspace.globalEditTracker.GetDocuments(path, false);
 
     public IDocumentContainer[] GetSourceFiles() => mainWorkspace.workspace.kou;
 

@@ -30,6 +30,9 @@ public struct IndexableName
 	public bool IsValid() => e7k2 > 0;
 	public bool h3p2() => IsValid();
 
+	/// <summary>The name is of a namespace (not a symbol that can be looked up).</summary>
+	public bool it82() => _Subtype == IndexableNameSubtype.Namespace;
+
 	/// <summary>This name with one more component inside it.</summary>
 	public IndexableName Append(string component) => new IndexableName(Used.Concat(new[] { component ?? "" }).ToArray(), _Subtype, null);
 

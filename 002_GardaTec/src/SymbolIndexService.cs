@@ -32,7 +32,7 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
         this.dispatcher = dispatcher;
         this.searchSettings = searchSettings;
         _languageService = languageService;
-        _cacheManager = new SymbolCacheManager(SystematicNode.CreateGroup("SymbolIndexes", null), fileProvider);
+        _cacheManager = new SymbolCacheManager(SystematicNode.AddTarget("SymbolIndexes", null), fileProvider);
     }
 
     public event EventHandler CacheLocationChanged;
@@ -245,7 +245,7 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
             // One IndexEntry per language, created lazily under a subfolder named after the
             // language.
             if (!_entries.TryGetValue(language, out IndexEntry entry))
-                _entries[language] = entry = new IndexEntry(_group.CreateChild(language, null), resolver, new FileStorage(Path.Combine(_cachePath, language)));
+                _entries[language] = entry = new IndexEntry(_group.AddChild(language, null), resolver, new FileStorage(Path.Combine(_cachePath, language)));
 
             return entry.BeginOperation(context, key);
         }

@@ -550,12 +550,12 @@ internal static class SymbolLookup
 					{
 						try
 						{
-							DocumentInfo info = context.Options.lyi2(path);
+							DocumentInfo info = context.Options.GetDocument(path);
 							WrappedSemanticOutline outline = WrappedSemanticOutline.Wrap(context.ComputeOutline(info.sdf));
 							RootedSemanticOutlineNode node = FindNode(outline.TopLevelNodes, name);
 							if (node != null)
 							{
-								DocumentPath actualPath = context.Options.s29(path);
+								DocumentPath actualPath = context.Options.GetCanonicalPath(path);
 								lookup.zud1(new SourceLocation2(actualPath, node.PrimaryLocation, node.ToLookup()));
 								break;
 							}

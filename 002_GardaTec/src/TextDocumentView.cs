@@ -17,7 +17,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 	public IProjectDocument Document => _Site;
 
-	public TextDocumentView(ISourceView site, ITextSource2 textSource, ISourceContextFactory contextFactory) : base(((IFocusAware)site).SystematicNode.CreateChild(TextViewType, null))
+	public TextDocumentView(ISourceView site, ITextSource2 textSource, ISourceContextFactory contextFactory) : base(((IFocusAware)site).SystematicNode.AddChild(TextViewType, null))
 	{
 		_Site = site;
 		_TextSource = textSource;

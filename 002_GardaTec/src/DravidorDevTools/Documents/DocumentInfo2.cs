@@ -13,4 +13,7 @@ public interface DocumentInfo2
 	event TypedEventHandler<DocumentInfo2, EventArgs> Saved;
 	event TypedEventHandler<DocumentInfo2, DocumentRenamedEventArgs> Renamed;
 	event ChangeEventHandler<IProjectDocument> IsUnsavedChanged;
+
+	/// <summary>The text of the document as its editor has it (with unsaved edits); null when no text view is open.</summary>
+	ITextAdapter GetTextEditor();
 }

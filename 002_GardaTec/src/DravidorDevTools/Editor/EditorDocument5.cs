@@ -31,7 +31,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, DocumentChange? changeTracker)
 		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
 	{
-		SystematicNode = (owner as IFocusAware)?.SystematicNode?.CreateChild("Editor", null);
+		SystematicNode = (owner as IFocusAware)?.SystematicNode?.AddChild("Editor", null);
 		_Text = text ?? new TextBuffer(null);
 		SetReadOnly(readOnly);
 		_Parameters = parameters;
