@@ -656,7 +656,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 
 		public DebuggerSourceLocation Location => default(DebuggerSourceLocation);
 
-		public ulong? Offset => null;
+		public ulong? Address => null;
 
 		public void UpdatePath(DocumentPath newPath)
 		{

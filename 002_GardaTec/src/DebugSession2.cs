@@ -49,6 +49,9 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         SetState(SessionState.Starting);
     }
 
+    /// <summary>The size of a pointer on the target, as the debug engine reports it; null when it does not know.</summary>
+    public int? GetPointerSize() => engine?.GetPointerSize();
+
     private void SetState(SessionState newState)
     {
         state = newState;
@@ -1137,6 +1140,8 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
 
         public int? CurrentThreadId => owner.CurrentThreadId;
 
+        public int? GetPointerSize() => owner.GetPointerSize();
+
         public IDeferredResult<LocationInfo> QueryLocation(AddressExpression address, LocationQueryOptions options)
         {
             return owner.EnqueueOperation<LocationInfo>("Querying location information...", (session, operation) => session.GetEvaluator().QueryLocation(address, options, operation.Status));
@@ -1169,7 +1174,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         }
     }
 
-    private class DebugContext : NotifyPropertyChangedImpl, IResultSink, DebugProcess
+    private class DebugContext : NotifyPropertyChangedImpl, IResultSink, DebugProcess, IRestartCounter
     {
         private readonly UiDispatcher dispatcher;
         public readonly IDebugSession engine;
@@ -1407,7 +1412,16 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                 {
                     IsRunning = false;
                     OnPropertyChanged("IsRunning");
+                    OnPropertyChanged("IsCompleted");
+                    Finished?.Invoke(this, EventArgs.Empty);
                 }
+
+                public bool IsCompleted => !IsRunning;
+
+                /// <summary>The progress of the operation is not measured; only its status text is reported.</summary>
+                public Dravidor.GUI.Portable.Controls.Status.ProgressModel Progress => null;
+
+                public event EventHandler Finished;
 
                 public void Cancel()
                 {
@@ -1512,7 +1526,11 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         }
 
         public event EventHandler Completed;
+        public event EventHandler Finished;
         public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>The progress of the operation is not measured; only its status text is reported.</summary>
+        public Dravidor.GUI.Portable.Controls.Status.ProgressModel Progress => null;
 
         public void Cancel()
         {
@@ -1574,6 +1592,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     }
                     IsCompleted = true;
                     Completed?.Invoke(this, EventArgs.Empty);
+                    Finished?.Invoke(this, EventArgs.Empty);
                 }, default(DispatchPriority));
             }
         }

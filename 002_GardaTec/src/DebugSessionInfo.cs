@@ -55,3 +55,12 @@ public class DebugEventData
 	public DravidorDevTools.Debugging.Tracing.Annotations.AIControlStepSummary[] Steps { get; }
 	public DravidorDevTools.Debugging.Tracing.Annotations.AIToolCallSummary[] ToolCalls { get; }
 }
+
+/// <summary>
+/// A stop of a debug session that knows how many times the session had restarted the target
+/// before it (the generation the timeline groups events by).
+/// </summary>
+public interface IRestartCounter
+{
+	int RestartCount { get; }
+}

@@ -76,6 +76,12 @@ internal partial class ResultNode : ValueNodeBase
 
 	public override WatchExpression RootExpression => expression;
 
+	/// <summary>The name the result was evaluated under (the member or element it is).</summary>
+	public override string Name => result.GetName();
+	/// <summary>The expression that evaluates to the result, or the root watch's expression when the engine gave none.</summary>
+	public override string FullName => result.GetExpression() ?? expression?.FullName;
+	public override ValueInfo Value => result.GetValue();
+
 	public ResultNode(DebugSession2 host, WatchExpression expression, ExpressionValue4 result) : base(host, false)
 	{
 		this.expression = expression;

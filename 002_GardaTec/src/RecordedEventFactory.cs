@@ -22,14 +22,14 @@ internal static class RecordedEventFactory
 	{
 		private readonly DebugThread[] _Threads;
 
-		public DebugThread[] ChildEvents => _Threads;
+		public DebugThread[] Threads => _Threads;
 
 		public ChildCollection(DebugThread[] threads)
 		{
 			_Threads = threads;
 		}
 
-		public event EventHandler Changed;
+		public event EventHandler ThreadsChanged;
 	}
 
 	private class FrameLocation : DisassemblyBlock, AddressInfo
@@ -37,7 +37,7 @@ internal static class RecordedEventFactory
 		private readonly ulong? _Timestamp;
 		private readonly DebuggerSourceLocation _Location;
 
-		public ulong? Timestamp => _Timestamp;
+		public ulong? Address => _Timestamp;
 		public DebuggerSourceLocation Location => _Location;
 
 		public FrameLocation(DebuggerSourceLocation location, ulong? timestamp)
@@ -95,12 +95,12 @@ internal static class RecordedEventFactory
 			_Frame = new FrameInfo(null, index, record.t1e, new FrameLocation(location, address), record.pwf, null, null);
 		}
 
-		public FrameInfo Frame => _Frame;
-		public IFrameVariables Scope => null;
-		public int? ThreadId => null;
-		public IFrameDetails Registers => _Record.rme;
+		public FrameInfo Source => _Frame;
+		public IFrameVariables ResolvedFrame => null;
+		public int? StackOffset => null;
+		public IFrameDetails Details => _Record.rme;
 
-		public event EventHandler<FrameChangedArgs> Updated;
+		public event EventHandler<FrameChangedArgs> Changed;
 
 		/// <summary>
 		/// Values come from the owning thread's evaluator for this frame's index, and are null when
@@ -108,7 +108,7 @@ internal static class RecordedEventFactory
 		/// </summary>
 		public IDeferredResult<DebugValue[]> Query(ExpressionOptions options)
 		{
-			return Owner.GetStackFrame(Frame.p002)?.vc6(options);
+			return Owner.GetStackFrame(Source.p002)?.vc6(options);
 		}
 	}
 
@@ -120,18 +120,18 @@ internal static class RecordedEventFactory
 		private readonly IStackFrame[] _Frames;
 		private readonly IThreadRegisters _Registers;
 
-		public IStackFrame[] Frames => _Frames;
-		public IThreadRegisters RegisterSet => _Registers;
-		public IResolutionResult Memory => null;
-		public int Depth => 0;
+		public IStackFrame[] StackFrames => _Frames;
+		public IThreadRegisters Registers => _Registers;
+		public IResolutionResult Resolution => null;
+		public int Revision => 0;
 
 		/// <summary>
 		/// Frames is never null after construction, so the count always formats as a number.
 		/// </summary>
-		public StatusReport Status => new StatusReport((StatusReportType)2, string.Format("Loaded {0} frames from the recorded session", Frames?.Length), null);
+		public StatusReport Status => new StatusReport((StatusReportType)2, string.Format("Loaded {0} frames from the recorded session", StackFrames?.Length), null);
 
-		public event EventHandler<ChildrenEventArgs<IStackFrame>> FramesUpdated;
-		public event EventHandler Refreshed;
+		public event EventHandler<ChildrenEventArgs<IStackFrame>> FramesChanged;
+		public event EventHandler StatusChanged;
 
 		public ThreadStack(MainWorkspace session, onj1.Tracepoint2 trace, DebugInfo.SequencePointGroup group, RecordedTraceEvent owner, int index, IDebugAddressResolver resolver)
 		{
@@ -160,11 +160,13 @@ internal static class RecordedEventFactory
 			return _Owner.ReadFrame(_Index, frameIndex);
 		}
 
-		public void ApplyChanges(FrameFlags[] flags)
+		/// <summary>A recorded stack loads nothing more, whatever is asked for its frames.</summary>
+		public void SetFrameFlags(FrameFlags[] flags)
 		{
 		}
 
-		public void Reset()
+		/// <summary>A recorded stack does not change, so there is nothing to load again.</summary>
+		public void RequestRefresh()
 		{
 		}
 	}
@@ -230,18 +232,19 @@ internal static class RecordedEventFactory
 			_CurrentFrame = thread;
 		}
 
-		public BreakpointBinding Selection => null;
-		public IExpressionFilter Details => null;
-		public DebugThread CurrentFrame => _CurrentFrame;
-		public IThreadList Children => _Children;
-		public IRunningTask Task => null;
-		public IMemoryReader Scope => null;
+		public BreakpointBinding Breakpoint => null;
+		public IExpressionFilter ExpressionFilter => null;
+		public DebugThread Frames => _CurrentFrame;
+		public IThreadList Threads => _Children;
+		public IRunningTask RunningTask => null;
+		public IMemoryReader Symbols => null;
 		public string Label => _Label;
-		public IControlStatus Location => null;
+		public IControlStatus ModuleInfo => null;
 
 		public event EventHandler Changed;
 
-		public void OnValueChanged(DebugValue value)
+		/// <summary>A recorded event has no live values to follow.</summary>
+		public void Halt(DebugValue value)
 		{
 		}
 
@@ -254,7 +257,7 @@ internal static class RecordedEventFactory
 		{
 			// Only frames built here can be evaluated; other providers get the not-supported
 			// result below.
-			Evaluator evaluator = (provider as StackFrame)?.Owner?.GetStackFrame(provider != null ? provider.lv1().p002 : -1);
+			Evaluator evaluator = (provider as StackFrame)?.Owner?.GetStackFrame(provider != null ? provider.Source.p002 : -1);
 			if (evaluator != null)
 				return evaluator.vq2(request, scoping);
 
@@ -266,7 +269,8 @@ internal static class RecordedEventFactory
 			return _Reader?.bv(type);
 		}
 
-		public void SetDepth(int depth)
+		/// <summary>A recorded event does not change, so the version of the debugger state does not matter to it.</summary>
+		public void SetOperationId(int id)
 		{
 		}
 	}

@@ -121,4 +121,7 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 	public EventPresenterState PresenterState => _PresenterState;
 
 	public int StackDepth => Source.ux();
+
+	/// <summary>How many times the session had restarted the target before this step.</summary>
+	public int GetIterationNumber() => (Source as IRestartCounter)?.RestartCount ?? 0;
 }

@@ -82,7 +82,7 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 			this.dispatcher = dispatcher;
 		}
 
-		public UiDispatcher g6
+		public UiDispatcher Dispatcher
 		{
 			get
 			{
@@ -91,6 +91,8 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 		}
 
 		public bool cj2 { get => signal.dv(); }
+
+		public bool dv() => cj2;
 
 		public void xf(StatusReport report)
 		{

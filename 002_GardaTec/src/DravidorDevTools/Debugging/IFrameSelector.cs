@@ -15,6 +15,8 @@ namespace DravidorDevTools.Debugging
 	public interface ExpansionRule
 	{
 		bool WantsChildren();
+		/// <summary>Whether the watch's value is loaded with it (not only its children).</summary>
+		bool WantsValue();
 		ExpansionRule GetChildRule(string childName);
 	}
 }
