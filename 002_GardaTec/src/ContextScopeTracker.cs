@@ -239,7 +239,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 			return;
 		}
 
-		if (element is AuxiliaryScopeItem.CppOutlineNode co)
+		if (element is AuxiliaryScopeItem.SemanticScope co)
 		{
 			var node = co.Node;
 			if (node != null)
@@ -263,7 +263,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 	{
 		foreach (var scope in _controller.RequestContext.AuxiliaryScopes)
 		{
-			if (scope is AuxiliaryScopeItem.CppOutlineNode co)
+			if (scope is AuxiliaryScopeItem.SemanticScope co)
 			{
 				var node = co.Node;
 				if (node != null && IsEditedDocument(co.DocumentPath))
@@ -276,6 +276,16 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 				}
 			}
 		}
+	}
+
+	/// <summary>
+	/// The document's outline was rebuilt: the scopes of the request are attached to the new
+	/// nodes, and the selected editing scope is marked again.
+	/// </summary>
+	public void Invalidate()
+	{
+		AttachToScopes();
+		RefreshSelection();
 	}
 
 	/// <summary>
@@ -455,12 +465,12 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 		public string DisplayName => Node.Name.PrimaryName;
 
-		public void SetScopeItem(AuxiliaryScopeItem.CppOutlineNode item)
+		public void SetScopeItem(AuxiliaryScopeItem.SemanticScope item)
 		{
 			State = StateFromItem(item);
 		}
 
-		public static ScopeState StateFromItem(AuxiliaryScopeItem.CppOutlineNode item)
+		public static ScopeState StateFromItem(AuxiliaryScopeItem.SemanticScope item)
 		{
 			if (item == null)
 				return ScopeState.Excluded;

@@ -1,6 +1,4 @@
 using System;
-using Dravidor.GUI.Portable.Docking;
-using Dravidor.GUI.Portable.WPF;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.ObjectSystem;
 using System.Windows.Controls;

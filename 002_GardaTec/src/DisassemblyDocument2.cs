@@ -3,7 +3,6 @@ using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
 using DravidorDevTools.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
-using Dravidor.GUI.Portable.Docking;
 using Dravidor.GUI.Portable.Dialogs;
 using GardaTec.Debugging.FallbackDocuments;
 

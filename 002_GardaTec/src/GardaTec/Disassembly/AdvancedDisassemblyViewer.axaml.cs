@@ -4,7 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Dravidor.Core.Disassembly;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Controls;

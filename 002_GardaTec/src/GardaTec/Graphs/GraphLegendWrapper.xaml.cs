@@ -7,9 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Dravidor.Core.Tools;
-using Dravidor.Core.Extensions;
 using Dravidor.GUI.Portable.Controls.Basic;
-using GardaTec.General;
 using Path = System.IO.Path;
 
 namespace GardaTec.Graphs;

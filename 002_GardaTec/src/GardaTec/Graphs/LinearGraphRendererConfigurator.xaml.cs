@@ -5,9 +5,6 @@ using System.Windows.Media;
 using GardaTec.Settings;
 using System.Windows.Automation.Peers;
 using Dravidor.Core.Tools;
-using GardaTec.General;
-using Dravidor.GUI.Portable.Settings.Primitive;
-using GardaTec.General.Helpers;
 
 namespace GardaTec.Graphs;
 

@@ -1,14 +1,9 @@
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
 using System.Linq;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
 using ObroVex.Debugger;
-using ObroVex.StandardToolBundles;
 
 namespace ObroVex.Debugger
 {

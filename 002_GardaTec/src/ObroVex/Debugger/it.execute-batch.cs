@@ -1,11 +1,7 @@
 using Dravidor.Core;
-using Dravidor.Core.AsyncWork;
-using DravidorDevTools.CoreTools;
 using Dravidor.Core.BinaryFiles;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
 using ObroVex.Debugger;
 

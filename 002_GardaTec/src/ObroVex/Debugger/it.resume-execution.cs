@@ -1,10 +1,7 @@
 using Dravidor.Core;
 using Dravidor.Core.Tools;
-using DravidorDevTools.CoreTools;
 using System.Web;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Debugger;
-using DravidorDevTools.Debugger.Toolbox;
 using DravidorDevTools.Documents;
 using ObroVex.Debugger;
 

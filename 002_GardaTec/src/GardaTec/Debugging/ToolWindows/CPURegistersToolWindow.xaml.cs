@@ -8,8 +8,6 @@ using DravidorDevTools.Debugging;
 using Dravidor.Core.BinaryFiles;
 using Dravidor.Core;
 using Dravidor.Core.Tools;
-using Dravidor.ToolIntegration.GenericIDE;
-using Dravidor.GUI.Portable.Controls.Tokenization;
 using Dravidor.Core.Tasks;
 
 namespace GardaTec.Debugging.ToolWindows

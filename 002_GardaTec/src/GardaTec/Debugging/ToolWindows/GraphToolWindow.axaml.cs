@@ -23,7 +23,6 @@ using Avalonia.Markup.Xaml.Templates;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
-using GardaTec.Services;
 using Avalonia.VisualTree;
 
 namespace GardaTec.Debugging.ToolWindows;

@@ -1,16 +1,13 @@
 using Avalonia.Controls;
 using DravidorDevTools;
 using DravidorDevTools.Debugging;
-using DravidorDevTools.Debugging.Models;
 using Dravidor.Core.Tools;
 using Dravidor.GUI;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls;
-using Dravidor.GUI.Portable.Controls.Menus;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.GUI.Portable.Controls.Trees;
-using Dravidor.GUI.Portable.ToolWindowManager;
 using System;
 using System.ComponentModel;
 using System.Linq;

@@ -9,10 +9,8 @@ using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Controls.Menus;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.GUI.Portable.Controls.Trees;
-using Dravidor.GUI.Portable.ToolWindowManager;
 using Avalonia;
 using System;
 

@@ -1,8 +1,4 @@
 using Dravidor.Core.Tools;
-using DravidorDevTools.Debugging.Tracing.Construction;
-using DravidorDevTools.Debugging.Tracing.DataSelection;
-using DravidorDevTools.Helpers;
-using DravidorDevTools.Text.Colors;
 using DravidorDevTools.Tools;
 using System.Collections.Concurrent;
 using System.Windows;
