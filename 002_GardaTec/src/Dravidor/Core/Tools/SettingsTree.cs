@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using Dravidor.Core;
 
 namespace Dravidor.Core.Tools
@@ -24,6 +26,85 @@ namespace Dravidor.Core.Tools
 
 		/// <summary>The folder that holds the entries.</summary>
 		public VirtualFolder s6t() => _Root;
+
+		/// <summary>The folder that holds the entries (the name the settings views use).</summary>
+		public VirtualFolder GetRoot() => _Root;
+
+		/// <summary>The name the tree was saved under (a theme's name), or null.</summary>
+		public string Name { get; private set; }
+
+		/// <summary>The entries in tree order, each with its path.</summary>
+		IEnumerable<KeyValuePair<string, string>> Entries => _Root.AllChildrenRecursively.OfType<SettingEntry>().Select(e => new KeyValuePair<string, string>(y541.pw01(e, '/'), e.td6()));
+
+		/// <summary>
+		/// Reads a tree saved by Save: a SettingsTree element with an Entry element (Path, Value)
+		/// for each entry, in order.
+		/// </summary>
+		public static SettingsTree Load(string path, bool allowRepeatedNames)
+		{
+			using (var stream = File.OpenRead(path))
+				return Load(stream, allowRepeatedNames);
+		}
+
+		public static SettingsTree Load(Stream stream, bool allowRepeatedNames)
+		{
+			var doc = new XmlDocument();
+			doc.Load(stream);
+			var tree = new SettingsTree(allowRepeatedNames);
+			var root = doc.DocumentElement;
+			tree.Name = root.HasAttribute("Name") ? root.GetAttribute("Name") : null;
+			foreach (XmlElement entry in root.GetElementsByTagName("Entry"))
+				tree.ewm1(entry.GetAttribute("Path"), entry.HasAttribute("Value") ? entry.GetAttribute("Value") : null);
+			return tree;
+		}
+
+		/// <summary>Sets the entries of the other tree in this one (replacing those under the same paths, unless names may repeat).</summary>
+		public void Load(SettingsTree other)
+		{
+			foreach (var entry in other.Entries)
+				ewm1(entry.Key, entry.Value);
+		}
+
+		/// <summary>Sets this tree's entries in the other one.</summary>
+		public void MergeInto(SettingsTree other) => other.Load(this);
+
+		/// <summary>A new tree of the base tree's entries, with this tree's entries set over them.</summary>
+		public SettingsTree MergedWith(SettingsTree baseTree)
+		{
+			var result = new SettingsTree(_AllowRepeatedNames) { Name = Name };
+			result.Load(baseTree);
+			result.Load(this);
+			return result;
+		}
+
+		/// <summary>
+		/// Writes the tree: Named and WithHeader also write the name it is saved under (a
+		/// theme's name); Default and Minimal write the entries only (a tree holds no defaults).
+		/// </summary>
+		public void Save(Stream stream, SaveMode mode, string name)
+		{
+			var doc = new XmlDocument();
+			var root = doc.AppendChild(doc.CreateElement("SettingsTree")) as XmlElement;
+			if ((mode == SaveMode.Named || mode == SaveMode.WithHeader) && name != null)
+				root.SetAttribute("Name", name);
+			foreach (var entry in Entries)
+			{
+				var element = (XmlElement)root.AppendChild(doc.CreateElement("Entry"));
+				element.SetAttribute("Path", entry.Key);
+				if (entry.Value != null)
+					element.SetAttribute("Value", entry.Value);
+			}
+			doc.Save(stream);
+		}
+
+		public void Save(string path, SaveMode mode, string name)
+		{
+			var directory = Path.GetDirectoryName(path);
+			if (!string.IsNullOrEmpty(directory))
+				Directory.CreateDirectory(directory);
+			using (var stream = File.Create(path))
+				Save(stream, mode, name);
+		}
 
 		/// <summary>Sets the entry under the path to the value.</summary>
 		public void ewm1(string path, string value)
