@@ -444,6 +444,29 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
         return mainGroup.AddTab(tabObject, mode);
     }
 
+    /// <summary>
+    /// A window that is docked already is only shown; otherwise it is docked at the location, or at
+    /// its own default location when none is given.
+    /// </summary>
+    public void ShowWindow(ToolWindowPanel window, DockableObjectLocation location, VisibilityMode mode)
+    {
+        if (window.Spot != null)
+            window.Spot.TryShow(mode);
+        else
+            CreateWindow(window, location ?? window.Location, mode);
+    }
+
+    /// <summary>
+    /// Ends restoring a layout: the groups that stayed empty are dropped and the listeners are told
+    /// that the layout changed.
+    /// </summary>
+    public void CompleteLayout()
+    {
+        if (RootContents != null)
+            Refresh();
+        RaiseLayoutChanged();
+    }
+
     public IToolWindow AddWindow(DockableDocument document, VisibilityMode mode, DockableObjectLocation location = null)
     {
         var mainGroup = GetMainGroup();

@@ -100,7 +100,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     CommandCollection ProjectOwner.Commands => workspace.Commands;
 
-    public BaseDirectories Debugger => baseDirectories;
+    public DebugSessionManager Debugger => debugger;
+
+    public ProjectWorkspace Workspace => workspace;
 
     public object Context
     {

@@ -55,12 +55,22 @@ public partial class ToolbarMenu
 
 		public string DisplayName => base.NameOnly;
 
+		public int SortingKey { get => SortIndex; set => SortIndex = value; }
+
+		public string MenuKey => NameOnly;
+
+		public string Caption => DisplayName;
+
+		public ICommandArgs Shortcut => Icon;
+
+		public bool IsEnabled => HasActiveChildren;
+
 		public ICommandArgs Icon => default(ICommandArgs);
 
 		public string Hint => null;
 
 		public IEnumerable<IMenuElement> Children => from element in base.DirectChildren.OfType<IMenuElement>()
-			where element.zp()
+			where element.IsVisible
 			select element;
 
 		public bool IsVisible => true;
@@ -180,7 +190,7 @@ public partial class ToolbarMenu
 			{
 				if (list[num] is IMenuElement element)
 				{
-					element.cl3(num);
+					element.SortingKey = num;
 				}
 			}
 		}
@@ -263,6 +273,14 @@ public partial class ToolbarMenu
 		/// registration path.
 		/// </summary>
 		public string DisplayName => base.NameOnly?.Replace("&slash;", "/");
+
+		public int SortingKey { get => SortIndex; set => SortIndex = value; }
+
+		public string MenuKey => NameOnly;
+
+		public string Caption => DisplayName;
+
+		public ICommandArgs Shortcut => Icon;
 
 		public IEnumerable<IMenuElement> Children => null;
 
@@ -390,6 +408,16 @@ public partial class ToolbarMenu
 		}
 
 		public string DisplayName => null;
+
+		public int SortingKey { get => SortIndex; set => SortIndex = value; }
+
+		public string MenuKey => null;
+
+		public string Caption => null;
+
+		public ICommandArgs Shortcut => Icon;
+
+		public bool IsEnabled => false;
 
 		public ICommandArgs Icon => default(ICommandArgs);
 

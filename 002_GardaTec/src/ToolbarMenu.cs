@@ -119,7 +119,7 @@ public partial class ToolbarMenu
 		get
 		{
 			return from element in GetTopLevelItems()
-				where element.zp() && element.br5() != "[Toolbars]" && !(element is ContextMenuFolder)
+				where element.IsVisible && element.MenuKey != "[Toolbars]" && !(element is ContextMenuFolder)
 				select element;
 		}
 	}
@@ -128,7 +128,7 @@ public partial class ToolbarMenu
 	{
 		get
 		{
-			return GetTopLevelItems().FirstOrDefault((IMenuElement element) => element.br5() == "[Toolbars]")?.nk2();
+			return GetTopLevelItems().FirstOrDefault((IMenuElement element) => element.MenuKey == "[Toolbars]")?.Children;
 		}
 	}
 
@@ -184,7 +184,7 @@ public partial class ToolbarMenu
 		// A context menu made of a single folder is flattened to that folder's children.
 		if (array.Length == 1 && array[0] is MenuFolder)
 		{
-			return array[0].nk2().ToArray();
+			return array[0].Children.ToArray();
 		}
 		return array;
 	}
