@@ -2,66 +2,79 @@ using System;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Debugging;
 
-/// <summary>
-/// A detail view of a watched expression (its memory, its bytes, a plot of it), which loads
-/// while it is shown.
-/// </summary>
-public interface DebugExpressionDetail
+namespace DravidorDevTools.Debugging
 {
-	/// <summary>Tells the detail whether it is shown, so it loads and refreshes only then.</summary>
-	void SetActiveState(bool isActive);
-}
-
-/// <summary>
-/// A detail whose content is a value that is loaded once.
-/// </summary>
-public interface IExpressionValueSource<T>
-{
-	IDeferredResult<T> GetResultTask();
-}
-
-/// <summary>
-/// The memory an expression points to: the address it is at.
-/// </summary>
-public interface IMemoryExpressionDetail : DebugExpressionDetail, IExpressionValueSource<AddressInfo>
-{
-}
-
-/// <summary>
-/// The bytes of an expression's value.
-/// </summary>
-public interface IBufferExpressionDetail : DebugExpressionDetail, IExpressionValueSource<BufferResult>
-{
-}
-
-/// <summary>
-/// An expression that can be plotted over time.
-/// </summary>
-public interface IPlottableExpressionDetail : DebugExpressionDetail
-{
-	/// <summary>A graph of the expression; the caller disposes it.</summary>
-	PlottedExpressionGraph CreateGraph();
-}
-
-/// <summary>
-/// A graph of an expression: the chart that holds its bands and the settings the data hints
-/// format its values with. Disposing it disposes the chart's data.
-/// </summary>
-public class PlottedExpressionGraph : IDisposable
-{
-	readonly IDisposable _Owner;
-
-	public PlottedExpressionGraph(ChartHost sourceDocument, DebuggerServices bindingInformation, IDisposable owner)
+	/// <summary>
+	/// A detail view of a watched expression (its memory, its bytes, a plot of it), which loads
+	/// while it is shown.
+	/// </summary>
+	public interface DebugExpressionDetail
 	{
-		SourceDocument = sourceDocument;
-		BindingInformation = bindingInformation;
-		_Owner = owner;
+		/// <summary>Tells the detail whether it is shown, so it loads and refreshes only then.</summary>
+		void SetActiveState(bool isActive);
 	}
 
-	public ChartHost SourceDocument { get; }
-	public DebuggerServices BindingInformation { get; }
+	/// <summary>
+	/// A detail whose content is a value that is loaded once.
+	/// </summary>
+	public interface IExpressionValueSource<T>
+	{
+		IDeferredResult<T> GetResultTask();
+	}
 
-	public void Dispose() => _Owner?.Dispose();
+	/// <summary>
+	/// The memory an expression points to: the address it is at.
+	/// </summary>
+	public interface IMemoryExpressionDetail : DebugExpressionDetail, IExpressionValueSource<AddressInfo>
+	{
+	}
+
+	/// <summary>
+	/// The bytes of an expression's value.
+	/// </summary>
+	public interface IBufferExpressionDetail : DebugExpressionDetail, IExpressionValueSource<BufferResult>
+	{
+	}
+
+	/// <summary>
+	/// An expression that can be plotted over time.
+	/// </summary>
+	public interface IPlottableExpressionDetail : DebugExpressionDetail
+	{
+		/// <summary>A graph of the expression; the caller disposes it.</summary>
+		PlottedExpressionGraph CreateGraph();
+	}
+
+	/// <summary>
+	/// A graph of an expression: the chart that holds its bands and the settings the data hints
+	/// format its values with. Disposing it disposes the chart's data.
+	/// </summary>
+	public class PlottedExpressionGraph : IDisposable
+	{
+		readonly IDisposable _Owner;
+
+		public PlottedExpressionGraph(ChartHost sourceDocument, DebuggerServices bindingInformation, IDisposable owner)
+		{
+			SourceDocument = sourceDocument;
+			BindingInformation = bindingInformation;
+			_Owner = owner;
+		}
+
+		public ChartHost SourceDocument { get; }
+		public DebuggerServices BindingInformation { get; }
+
+		public void Dispose() => _Owner?.Dispose();
+	}
+
+	/// <summary>
+	/// The detail views a value offers.
+	/// </summary>
+	public enum PortableValueDetailType
+	{
+		Memory,
+		Buffer,
+		Plot,
+	}
 }
 
 /// <summary>
@@ -80,16 +93,6 @@ public class BufferResult
 
 	/// <summary>A copy of the bytes (empty when there are none).</summary>
 	public byte[] ToArray() => Buffer == null ? Array.Empty<byte>() : (byte[])Buffer.Clone();
-}
-
-/// <summary>
-/// The detail views a value offers.
-/// </summary>
-public enum PortableValueDetailType
-{
-	Memory,
-	Buffer,
-	Plot,
 }
 
 /// <summary>

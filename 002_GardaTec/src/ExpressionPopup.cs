@@ -82,7 +82,7 @@ public partial class ExpressionPopup : Popup
 		if ((p = content as FloatingDebugExpressionPresenter) != null)
 			ExpressionPresenter = p;
 		var border = new FloatingDebugExpressionBorder() { Content = content };
-		PlacementTarget.LookupVisualParent<Dravidor.Browser.WPF.ExpressionPopupSurface, FrameworkElement>()?.m_ExpressionPresenters.Add(border);
+		Dravidor.Core.Utils.VisualTreeUtils.FindParentOf<Dravidor.Browser.WPF.ExpressionPopupSurface>(PlacementTarget)?.m_ExpressionPresenters.Add(border);
 		Child = border;
 		IsOpen = true;
 		return border;

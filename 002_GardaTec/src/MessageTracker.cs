@@ -256,7 +256,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
 
     public record struct MessageState(SourceRange? Range, bool WasEditedInside, bool EverMatchedToQuickCheck);
 
-    abstract class MessageBase : BuildMessage2, IEditableItem
+    abstract class MessageBase : BuildMessage2, IEditorMessage
     {
         protected bool wasEditedInside;
         IMessageBinding _binding;
@@ -406,7 +406,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
     {
         DocumentPath DocumentPath { get; }
         SourceMessage[] Messages { get; }
-        void SetMessages(IEditableItem[] messages);
+        void SetMessages(IEditorMessage[] messages);
         event EventHandler SourceChanged;
     }
 }

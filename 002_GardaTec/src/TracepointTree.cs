@@ -49,9 +49,9 @@ public class TracepointTree
 			_isSortReversed = false;
 		}
 
-		using (Roots.DoDeferredItemVisibilityUpdatesAndRefreshes(false))
+		using (Roots.DeferUpdates(false))
 		{
-			SortItems(Roots.Children);
+			SortItems(Roots.Nodes);
 		}
 	}
 
@@ -60,7 +60,7 @@ public class TracepointTree
 		_debuggerUI = debuggerUI;
 		_reporter   = reporter;
 		ChangeListener = new WildcardFilteringController();
-		Roots.AddPermanentItems(ChangeListener);
+		Roots.AddFilter(ChangeListener);
 	}
 
 	public void SetSelectedTracepoints(HashSet<CodedTracepoint> disabledTracepoints) => _disabledCodedTracepoints = disabledTracepoints;
@@ -223,7 +223,7 @@ public class TracepointTree
 		{
 			folder = new TracepointFolder(this, null, filePath[0]);
 			_descriptors[filePath[0]] = folder;
-			Roots.Children.Add(folder);
+			Roots.Nodes.Add(folder);
 			ResetLayout();
 		}
 
@@ -241,12 +241,12 @@ public class TracepointTree
 		_descriptors.Clear();
 		_currentGroupingMode = mode;
 
-		using (Roots.DoDeferredItemVisibilityUpdatesAndRefreshes(false))
+		using (Roots.DeferUpdates(false))
 		{
 			_tracepointsWithChangedPositions.Clear();
-			foreach (var v in Roots.Children)
+			foreach (var v in Roots.Nodes)
 				v.Dispose();
-			Roots.Children.Clear();
+			Roots.Nodes.Clear();
 			tracepoints = tracepoints ?? new CodedTracepoint[0];
 			int currTracepointIndex = 0;
 
@@ -258,7 +258,7 @@ public class TracepointTree
 					var groupForFile = new TracepointGroup(this, null, fileGroup.Key);
 					foreach (var tp in fileGroup)
 						groupForFile.GetChildren().Add(new TracepointNode(this, groupForFile, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
-					Roots.Children.Add(groupForFile);
+					Roots.Nodes.Add(groupForFile);
 				}
 			}
 			else if (mode == TracepointGroupingMode.CreationOrder)
@@ -275,16 +275,16 @@ public class TracepointTree
 						folder.GetChildren().Add(new TracepointNode(this, folder, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
 					}
 					else
-						Roots.Children.Add(new TracepointNode(this, null, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
+						Roots.Nodes.Add(new TracepointNode(this, null, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
 				}
 			}
 			else
 			{
 				foreach (var tp in tracepoints)
-					Roots.Children.Add(new TracepointNode(this, null, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
+					Roots.Nodes.Add(new TracepointNode(this, null, tp, currTracepointIndex++, _tracepointsWithChangedPositions));
 			}
 
-			SortItems(Roots.Children);
+			SortItems(Roots.Nodes);
 		}
 	}
 
@@ -432,9 +432,9 @@ public class TracepointTree
 			return;
 		ResetLayout();
 
-		using (Roots.DoDeferredItemVisibilityUpdatesAndRefreshes(false))
+		using (Roots.DeferUpdates(false))
 		{
-			(node.ParentItem?.GetChildren() ?? Roots.Children).Remove(node);
+			(node.ParentItem?.GetChildren() ?? Roots.Nodes).Remove(node);
 			node.Dispose();
 
 			if (newPath.Length != 0)
@@ -446,11 +446,11 @@ public class TracepointTree
 			}
 			else
 			{
-				Roots.Children.Add(new TracepointNode(this, null, node.Tracepoint, node.Index, _tracepointsWithChangedPositions));
+				Roots.Nodes.Add(new TracepointNode(this, null, node.Tracepoint, node.Index, _tracepointsWithChangedPositions));
 			}
 			// Prunes the old parent chain, which may now be empty after the node was removed.
 			DeleteEmptyPathGroups(node.ParentItem);
-			SortItems(Roots.Children);
+			SortItems(Roots.Nodes);
 		}
 	}
 
@@ -467,7 +467,7 @@ public class TracepointTree
 				parent.RemoveChild(f);
 			else
 			{
-				Roots.Children.Remove(f);
+				Roots.Nodes.Remove(f);
 				// Root folders are also dropped from the lookup so a later GetOrCreateFolder
 				// builds a fresh one.
 				_descriptors.Remove(f.EditableName);
@@ -487,13 +487,13 @@ public class TracepointTree
 			parent = selected?.ParentItem as TracepointFolder;
 
 		TracepointFolder newFolder;
-		using (Roots.DoDeferredItemVisibilityUpdatesAndRefreshes(false))
+		using (Roots.DeferUpdates(false))
 		{
 			if (parent != null)
 				newFolder = parent.GetOrCreateChild("NewFolder");
 			else
 				newFolder = GetOrCreateFolder(new[] { "NewFolder" });
-			SortItems(Roots.Children);
+			SortItems(Roots.Nodes);
 		}
 		Roots.StartEditing(newFolder);
 	}
@@ -546,7 +546,7 @@ public class TracepointTree
 	internal void SetAllExpanded(bool v)
 	{
 		// Falls back to all root children when the tree reports no nodes that were ever expanded.
-		SetIsExpandedRecursively(Roots.GetEverExpandedNodes() ?? Roots.Children.ToArray(), v);
+		SetIsExpandedRecursively(Roots.GetEverExpandedNodes() ?? Roots.Nodes.ToArray(), v);
 	}
 
 	public record struct TracepointRename(TracepointNode Tracepoint, string NewName);

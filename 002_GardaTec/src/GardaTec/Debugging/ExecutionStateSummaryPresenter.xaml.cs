@@ -48,16 +48,16 @@ namespace GardaTec.Debugging
 			{
 				// Clearing and refilling happen under one suspension, so the view sees a single
 				// update rather than one per removed or added line.
-				using (Tree.SuspendNotifications(false))
+				using (Tree.DeferUpdates(false))
 				{
-					Tree.Items.Clear();
+					Tree.Nodes.Clear();
 					// A null snapshot leaves the list empty; the early return still exits the
 					// using block, so notifications resume.
 					if (snapshot == null)
 						return;
 
 					foreach (var line in snapshot.GetDetailLines())
-						Tree.Items.Add(new DetailNode(line));
+						Tree.Nodes.Add(new DetailNode(line));
 				}
 			}
 		}

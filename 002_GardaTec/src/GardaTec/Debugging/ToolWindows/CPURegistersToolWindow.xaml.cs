@@ -42,7 +42,7 @@ namespace GardaTec.Debugging.ToolWindows
                             // The export walks groups in tree order, and each group indents its
                             // registers under a "Name:" line.
                             var all = new ExpressionNodeExporter();
-                            foreach (var n in Tree.RootElements)
+                            foreach (var n in Tree.Nodes)
                                 n.Export(all);
                             ClipboardService.CopyToClipboard(_Control, all.GetResult());
                         }));
@@ -160,8 +160,8 @@ namespace GardaTec.Debugging.ToolWindows
                     // Starting or stopping a session drops all nodes, cached nodes, baseline
                     // values and filter toggles. Nothing from the old session is then compared or
                     // reused.
-                    Tree.RootElements.Clear();
-                    _Collection.GetCollectionFromGUIThread().RootElements.Clear();
+                    Tree.Nodes.Clear();
+                    _Collection.GetCollectionFromGUIThread().Nodes.Clear();
                     _ExpressionNodes.Clear();
                     _LastValues.Clear();
                     FavoritesFilter.ShowFavoritesOnly = false;
@@ -227,12 +227,12 @@ namespace GardaTec.Debugging.ToolWindows
             private void Frame_CPURegistersLoaded(object sender, EventArgs e)
             {
                 var registers = _ActiveFrame?.GetCPURegisters();
-                using (Tree.CreateBatchOperationScope(false))
+                using (Tree.DeferUpdates(false))
                 {
                     // The tree is emptied before the null check. With no registers, the window
                     // ends up empty, and the return inside the using still ends the batch scope.
                     // IsStale, the snapshot and _ReloadGeneration are left unchanged on that path.
-                    Tree.RootElements.Clear();
+                    Tree.Nodes.Clear();
                     if (registers == null)
                         return;
 
@@ -247,7 +247,7 @@ namespace GardaTec.Debugging.ToolWindows
                         foreach (var f in r.Registers)
                             currentValues[f.Name] = f.Value;
 
-                        Tree.RootElements.Add(new RegisterGroupNode(r, this, _LastValues, _Collection, _ReloadGeneration, hasSameFrame));
+                        Tree.Nodes.Add(new RegisterGroupNode(r, this, _LastValues, _Collection, _ReloadGeneration, hasSameFrame));
                     }
 
                     // On a new scope, the current values become the baseline. Because the nodes
@@ -299,9 +299,9 @@ namespace GardaTec.Debugging.ToolWindows
             public void UpdateExpansionRecursively(bool newValue)
             {
                 // Runs as a single batch, so expanding every group refreshes the view once.
-                using (Tree.CreateBatchOperationScope(false))
+                using (Tree.DeferUpdates(false))
                 {
-                    foreach (var rr in Tree.RootElements)
+                    foreach (var rr in Tree.Nodes)
                         ((INamedNode<RegisterNodeBase>)rr).SetIsExpandedFromGUIThread(newValue, ExpandSource.Programmatic);
                 }
             }
@@ -568,7 +568,7 @@ namespace GardaTec.Debugging.ToolWindows
                     SyntheticExpression = new DebugExpressionNode(collection, null, _Adapter);
                     // Each new node adds its expression to the shared collection, so values can be
                     // refreshed through it.
-                    collection.GetCollectionFromGUIThread().RootElements.Add(SyntheticExpression);
+                    collection.GetCollectionFromGUIThread().Nodes.Add(SyntheticExpression);
                 }
 
                 public void AttachNewValue(RegisterEntryData registerValue, bool isRecentlyChanged, int generation, bool isSameFrame)

@@ -690,7 +690,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     _WorkspacePreferences.ValueChanged -= OnWorkspacePreferencesEvent;
                 // Root nodes are disposed after every external subscription is removed, so no
                 // handler touches a disposed node.
-                foreach (var n in Tree.RootNodes)
+                foreach (var n in Tree.Nodes)
                     n.Dispose();
                 base.Dispose();
             }
@@ -750,7 +750,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
             internal void SelectTracepoint(CodedTracepoint tp)
             {
-                var node = LocateTracepointNodeRecursively(Tree.RootNodes, tp);
+                var node = LocateTracepointNodeRecursively(Tree.Nodes, tp);
                 if (node != null)
                 {
                     // Every ancestor is expanded before selecting, so the selected node can be
