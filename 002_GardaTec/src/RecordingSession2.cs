@@ -655,7 +655,7 @@ public class RecordingSession2 : ITracepointSink
                         if (schema != null)
                         {
                             _result = schema.ob3(tracepoint, ref stream, _eventData);
-                            _registry.k76(_result.vvx(), _pathResolver);
+                            _registry.RebaseLocations(_result.vvx(), _pathResolver);
                         }
                     }
                 }
