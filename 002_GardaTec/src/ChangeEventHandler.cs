@@ -1,8 +1,5 @@
 using System;
 
-/// <summary>Raised by <paramref name="sender"/> when a state of it changed.</summary>
-public delegate void ChangeEventHandler<TSender>(TSender sender, EventArgs e);
-
 /// <summary>Raised by <paramref name="sender"/> with the new value of what changed.</summary>
 public delegate void ValueChangedHandler<TSender, TValue>(TSender sender, TValue value);
 

@@ -1,5 +1,6 @@
 using System;
 using Dravidor.Core.Tools;
+using DravidorDevTools.Parsing.SemanticOutline;
 
 /// <summary>The points of a graph series, prepared for one scale (data units per view unit).</summary>
 public interface IGeometry
@@ -92,11 +93,6 @@ public interface CommandRequest
 
 /// <summary>Something that provides the project items of a document.</summary>
 public interface IItemProviderBase
-{
-}
-
-/// <summary>An item of a project, as an item provider returns it by index.</summary>
-public interface ProviderItem
 {
 }
 

@@ -44,3 +44,7 @@ global using WatchEvaluationOptions = tww;
 // The services built on a node of the command tree (SymbolIndexService, DocumentLanguageService,
 // ProjectWorkspace, ProjectModelHub) derive the same base under this name: ctor(scope), SystematicNode, virtual Dispose.
 global using SearchBase = DocumentHostBase;
+// The project's per-service item (ProjectWorkspace.ProjectContext keeps them) and the workspace's
+// command source, under the names the workspace interfaces (0.cs, ProjectOwner) give them.
+global using ProviderItem = IProjectItem;
+global using CommandCollection = IWorkspaceCommandSource;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Dravidor.Core.Tools;
 
 /// <summary>
@@ -62,12 +63,12 @@ public class PreferenceChangedArgs<T> : EventArgs
 /// returned by MarkUnsaved, then call NotifyValueChanged so that the holders' listeners see it.
 /// As a workspace's store (IPageCollectionSource) it raises ChunkEvent's ChunkUpdate on each change.
 /// </summary>
-public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T> where T : class, new()
+public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T>, IPreferenceFile where T : class, new()
 {
 	readonly string _Path;
 	bool _Dirty;
 
-	public T Value { get; }
+	public T Value { get; private set; }
 
 	public event TypedEventHandler<PreferenceHolder<T>, PreferenceChangedArgs<T>> ValueChanged;
 
@@ -111,6 +112,20 @@ public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T> 
 	}
 
 	/// <summary>
+	/// Reads the file again: a readable file replaces the object (and drops unsaved changes), and
+	/// the listeners are told; a missing or unreadable file leaves the object as it is.
+	/// </summary>
+	public void Reload()
+	{
+		var value = TryLoad(_Path);
+		if (value == null)
+			return;
+		Value = value;
+		_Dirty = false;
+		NotifyValueChanged();
+	}
+
+	/// <summary>
 	/// Writes the object if it changed since the last save. Returns false when there was nothing
 	/// to write or the file could not be written; a failed write stays due for the next call.
 	/// </summary>
@@ -131,6 +146,13 @@ public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T> 
 	}
 }
 
+/// <summary>The file of one preferences object, as its provider saves and reloads them all.</summary>
+public interface IPreferenceFile
+{
+	bool TrySaveIfDirty();
+	void Reload();
+}
+
 /// <summary>
 /// The preferences of one scope (the user's, a workspace's), kept in a folder with one XML file
 /// per preferences class. Each class gets one store, created on first use.
@@ -149,5 +171,28 @@ public class PreferenceProvider : IPreferencesEngine
 	{
 		lock (_Stores)
 			return (PreferenceStore<T>)_Stores.GetOrInsert(typeof(T), t => new PreferenceStore<T>(Path.Combine(_Directory, t.FullName + ".xml")));
+	}
+
+	/// <summary>Writes every store whose object changed since it was last saved.</summary>
+	public void SaveAll()
+	{
+		foreach (var store in Stores)
+			store.TrySaveIfDirty();
+	}
+
+	/// <summary>Reads the file of every store created so far again, and tells the stores' listeners.</summary>
+	public void Reload()
+	{
+		foreach (var store in Stores)
+			store.Reload();
+	}
+
+	IPreferenceFile[] Stores
+	{
+		get
+		{
+			lock (_Stores)
+				return _Stores.Values.OfType<IPreferenceFile>().ToArray();
+		}
 	}
 }

@@ -60,12 +60,6 @@ public interface IGeometrySource
 {
 }
 
-/// <summary>An overlay shown over an editor (a search panel, a list of watched expressions) that can ask its host to close it.</summary>
-public interface IClosableOverlay
-{
-	event ChangeEventHandler<IClosableOverlay> RequestingClose;
-}
-
 /// <summary>What a file filter entry does with the files its pattern matches.</summary>
 public enum FilterAction
 {

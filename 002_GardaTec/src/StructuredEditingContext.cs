@@ -1,3 +1,4 @@
+using System;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Interfaces;
 
@@ -20,4 +21,8 @@ public interface StructuredEditingContext
 	/// <summary>The path of a file named <paramref name="name"/> relative to <paramref name="basePath"/>; a new temporary file when no name is given.</summary>
 	DocumentPath ResolvePath(string name = null, DocumentPath basePath = default);
 	EditingParameters GetEditingParameters(DocumentPath path);
+	/// <summary>Raised by the language service when settings or documents of the context change.</summary>
+	event EventHandler<SettingsChangedEventArgs> DocumentsUpdated;
+	/// <summary>The language of the document (the AI session's guidelines are filtered by it).</summary>
+	string GetSessionID();
 }
