@@ -55,6 +55,42 @@ public class DisassemblyDocument : EditorDocument5, IDisposable
 		SnapshotChanged?.Invoke(state);
 	}
 
+	readonly System.Collections.Generic.Dictionary<int, ulong> _LineAddresses = new System.Collections.Generic.Dictionary<int, ulong>();
+
+	/// <summary>
+	/// Replaces the listing: one line per instruction (or source line shown between them), with
+	/// the address of the instruction when the line has one.
+	/// </summary>
+	public void SetListing(System.Collections.Generic.IEnumerable<(ulong? address, string text)> lines)
+	{
+		var text = new System.Text.StringBuilder();
+		_LineAddresses.Clear();
+		int index = 0;
+		foreach (var line in lines ?? System.Linq.Enumerable.Empty<(ulong?, string)>())
+		{
+			if (index > 0)
+				text.Append('\n');
+			text.Append(line.text);
+			if (line.address.HasValue)
+				_LineAddresses[index] = line.address.Value;
+			index++;
+		}
+		GetBufferInterface().ReplaceAll(text.ToString());
+	}
+
+	/// <summary>The address of the instruction on the line (zero-based), or null.</summary>
+	public ulong? GetLineAddress(int line) => _LineAddresses.TryGetValue(line, out var address) ? address : (ulong?)null;
+
+	/// <summary>The address of the line's instruction as the address bar shows it ("0x08000100"), or null for lines without one.</summary>
+	public string GetLineAddressText(int line)
+	{
+		var address = GetLineAddress(line);
+		if (address == null)
+			return null;
+		int digits = (Architecture?.GetAddressSize() ?? 4) * 2;
+		return "0x" + address.Value.ToString("X" + digits);
+	}
+
 	public new void Dispose()
 	{
 		SnapshotChanged = null;

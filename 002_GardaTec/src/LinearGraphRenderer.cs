@@ -42,7 +42,7 @@ public class DurationEventArgs : EventArgs
 	}
 }
 
-class GraphPresenter : PortableSimpleControl
+class GraphPresenter : FrameworkElement
 {
 	GraphPresenterTheme _Theme = new GraphPresenterTheme();
 	GridView _Data;
@@ -360,7 +360,7 @@ class GraphPresenter : PortableSimpleControl
 		if (data == null || data.Bands.Length < 1 || _Theme == null)
 			return;
 
-		AxisLayout calc = new AxisLayout(Layout, _Theme, KeyboardHelper.GetActualWidth(this), KeyboardHelper.GetActualHeight(this), data.Zoom);
+		AxisLayout calc = new AxisLayout(Layout, _Theme, ActualWidth, ActualHeight, data.Zoom);
 		Pen gridLinesPen = new Pen(_Theme?.GridLines, 1);
 		Pen textPen = new Pen(_Theme?.Foreground, 1);
 		Pen textBorders = new Pen(_Theme.Foreground, 1);

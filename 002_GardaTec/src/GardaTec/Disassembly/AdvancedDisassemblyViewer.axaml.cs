@@ -66,9 +66,9 @@ namespace GardaTec.Disassembly
 				}
 			}
 
-			protected override string GetLineText(DisassemblyLine line)
+			protected override string GetLineText(IEditorLineContext line)
 			{
-				return line.Line?.GetLineAddressText();
+				return line.Line == null ? null : _Viewer._Document?.GetLineAddressText(line.Line.Index);
 			}
 			protected override Size MeasureOverride(Size availableSize)
 			{

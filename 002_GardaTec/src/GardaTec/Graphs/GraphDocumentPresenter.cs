@@ -42,8 +42,8 @@ namespace GardaTec.Graphs
 		/// <summary>Raised on pointer moves over the graph, for the tips shown at the pointer.</summary>
 		public event EventHandler<GraphPointEventArgs> UpdateOverlayModels;
 
-		/// <summary>Raised when the legend button of the graph is clicked.</summary>
-		public event RoutedEventHandler LegendButtonClicked;
+		/// <summary>Raised when a button of the graph's legend is clicked (which one: the kind of item it adds).</summary>
+		public event EventHandler<SelectionEventArgs2> LegendButtonClicked;
 
 		/// <summary>Raised after the renderers were arranged.</summary>
 		public event EventHandler ArrangePassCompleted;
@@ -83,7 +83,29 @@ namespace GardaTec.Graphs
 				}
 		}
 
-		public void RaiseLegendButtonClicked() => LegendButtonClicked?.Invoke(this, new RoutedEventArgs());
+		public static readonly DependencyProperty LegendPositionProperty = DependencyProperty.Register(nameof(LegendPosition), typeof(Point), typeof(GraphDocumentPresenter), new FrameworkPropertyMetadata(new Point(-10, 10), FrameworkPropertyMetadataOptions.AffectsArrange));
+
+		/// <summary>
+		/// Where the legend is in the graph area: a positive X (Y) is the distance from the left
+		/// (top) edge, a negative one from the right (bottom) edge.
+		/// </summary>
+		public Point LegendPosition
+		{
+			get => (Point)GetValue(LegendPositionProperty);
+			set => SetValue(LegendPositionProperty, value);
+		}
+
+		/// <summary>The space around the plotted area that the axes' labels take.</summary>
+		public Thickness ComputedGraphAreaPadding { get; private set; }
+
+		/// <summary>Sets the space the axes take, as the axis layout measured it.</summary>
+		public void SetGraphAreaPadding(Thickness padding)
+		{
+			ComputedGraphAreaPadding = padding;
+			InvalidateArrange();
+		}
+
+		public void OnLegendButtonClicked(ItemKind kind) => LegendButtonClicked?.Invoke(this, new SelectionEventArgs2(kind));
 
 		protected override void OnMouseMove(MouseEventArgs e)
 		{

@@ -64,8 +64,8 @@ public partial class GraphLegendWrapper : UserControl
     {
         var padding = _Presenter.ComputedGraphAreaPadding;
         var desiredSize = this.DesiredSize;
-        var pw = KeyboardHelper.GetActualWidth(_Presenter);
-        var ph = KeyboardHelper.GetActualHeight(_Presenter);
+        var pw = _Presenter.ActualWidth;
+        var ph = _Presenter.ActualHeight;
 
         var rect = new Rect(padding.Left, padding.Top, Math.Max(0, pw - padding.Left - padding.Right), Math.Max(0, ph - padding.Top - padding.Bottom));
         var pos = _Presenter.LegendPosition;
