@@ -11,14 +11,14 @@ public partial class MenuBuilder : MenuBuilderBase
     protected override object CreateItem(IMenuElement item, bool v)
     {
         // Separators get an empty Style so they do not take the menu's default separator look.
-        if (item.GetText() == null)
+        if (item.Caption == null)
             return new Separator { DataContext = item, Style = new Style() };
         var t = new ActionMenuItem(item, _Shell)
         {
-            Header = item.GetText(),
-            InputGestureText = item.GetShortcut().Format(),
+            Header = item.Caption,
+            InputGestureText = item.Shortcut.Format(),
             Icon = CreateIconElement(item.GetIconName()),
-            IsEnabled = item.IsEnabled()
+            IsEnabled = item.IsEnabled
         };
         return t;
     }
@@ -46,6 +46,16 @@ public partial class MenuBuilder : MenuBuilderBase
         private IMenuElement _Wrapped;
         private readonly ErrorReporter2 _Shell;
 
+        public ActionMenuItem(IMenuElement wrapped, ErrorReporter2 shell)
+        {
+            _Wrapped = wrapped;
+            _Shell = shell;
+            DataContext = wrapped;
+            Click += OnClick;
+            Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
+        }
+
         /// <summary>
         /// Unlike toolbar buttons, menu command errors are shown to the user.
         /// </summary>
@@ -53,28 +63,28 @@ public partial class MenuBuilder : MenuBuilderBase
         {
             try
             {
-                _Wrapped.OnClick();
+                _Wrapped.Execute();
             }
             catch (System.Exception ex)
             {
-                _Shell.ShowException(ex);
+                _Shell.ReportException(ex);
             }
         }
 
         void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            _Wrapped.UnsubscribeFromRefresh(UpdateState);
+            _Wrapped.StateChanged -= UpdateState;
         }
 
         void OnLoaded(object sender, RoutedEventArgs e)
         {
-            _Wrapped.SubscribeForRefresh(UpdateState);
+            _Wrapped.StateChanged += UpdateState;
             UpdateState();
         }
 
         void UpdateState()
         {
-            IsEnabled = _Wrapped.IsEnabled();
+            IsEnabled = _Wrapped.IsEnabled;
         }
 
         public override string ToString() => Header?.ToString() ?? base.ToString();

@@ -8,7 +8,7 @@ using Dravidor.Core.Tools;
 public abstract class MenuBuilderBase
 {
     protected readonly ToolbarMenu source;
-    private readonly IconStore _Icons;
+    protected readonly IconStore _Icons;
     protected abstract void SyncItems();
     protected abstract object CreateItem(IMenuElement item, bool v);
 
@@ -36,7 +36,7 @@ public abstract class MenuBuilderBase
                 var curr = GetItemNode(oldItems[i]) as IMenuElement;
                 // A null node, such as a custom control without a model, stops the removal, so
                 // such an item stays and is compared as-is.
-                if (curr == null || curr.GetOrderIndex() >= ni.GetOrderIndex())
+                if (curr == null || curr.SortingKey >= ni.SortingKey)
                     break;
                 oldItems.RemoveAt(i);
             }
@@ -53,7 +53,7 @@ public abstract class MenuBuilderBase
                 else
                     oldItems.Add(newItem);
             }
-            var subItems = ni.GetSubItems();
+            var subItems = ni.Children;
             if (subItems != null)
                 SyncChildren(subItems, GetChildItems(oldItems[i]), bum);
             i++;
@@ -70,7 +70,7 @@ public abstract class MenuBuilderBase
     /// Looked-up results are cached, including null results; the bitmaps are frozen so they can be
     /// shared across threads.
     /// </summary>
-    public System.Windows.Media.ImageSource GetIcon(string name) => string.IsNullOrEmpty(name) ? null : _Images.GetOrInsert(name, n => _Icons?.GetOrLoadBitmap(n).Frozen);
+    public System.Windows.Media.ImageSource GetIcon(string name) => string.IsNullOrEmpty(name) ? null : _Images.GetOrInsert(name, n => _Icons?.GetOrLoadBitmap(n)?.Frozen);
 
     protected object CreateIconElement(string name)
     {

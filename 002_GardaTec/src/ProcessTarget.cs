@@ -25,14 +25,14 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 	public ProcessTarget(DebugProcess source, IControlStatus context = null)
 	{
 		// An explicit context overrides the one taken from the source.
-		this.m_Context = context ?? source.Context;
-		this.m_Owner = source.Owner;
-		this.m_Memory = source.Memory;
+		this.m_Context = context ?? source.ModuleInfo;
+		this.m_Owner = source.Breakpoint;
+		this.m_Memory = source.ExpressionFilter;
 		this.m_RunningTask = source.RunningTask;
 		this.m_Symbols = source.Symbols;
-		DebugThread process = source.Process;
+		DebugThread process = source.Frames;
 		// Only the first thread is recorded; a null process or thread list gives an empty set.
-		IStackFrame[] threads = process?.Threads?
+		IStackFrame[] threads = process?.StackFrames?
 			.Take(1)
 			.Select(thread => new ThreadSnapshot(thread))
 			.Cast<IStackFrame>()
@@ -43,14 +43,14 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 		this.m_Process = new RecordedThreadSet(threads);
 		// Built after m_Process is set because Process reads that field.
-		this.m_ProcessList = new ProcessCollection(this.Process);
+		this.m_ProcessList = new ProcessCollection(this.Frames);
 	}
 
 	public int ExitCode => 0;
 
 	public ulong? ProcessId => null;
 
-	public IControlStatus Context
+	public IControlStatus ModuleInfo
 	{
 		get
 		{
@@ -58,7 +58,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 	}
 
-	public BreakpointBinding Owner
+	public BreakpointBinding Breakpoint
 	{
 		get
 		{
@@ -66,7 +66,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 	}
 
-	public IExpressionFilter Memory
+	public IExpressionFilter ExpressionFilter
 	{
 		get
 		{
@@ -74,7 +74,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 	}
 
-	public DebugThread Process
+	public DebugThread Frames
 	{
 		get
 		{
@@ -82,7 +82,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 	}
 
-	public IThreadList ProcessList
+	public IThreadList Threads
 	{
 		get
 		{
@@ -106,13 +106,15 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 		}
 	}
 
-	public event EventHandler Refreshed;
+	public event EventHandler Changed;
 
-	public void Attach(DebugValue value)
+	/// <summary>A snapshot follows no value: nothing is loaded for the watch windows.</summary>
+	public void Halt(DebugValue value)
 	{
 	}
 
-	public void SetPriority(int priority)
+	/// <summary>A snapshot does not change with the debugger state, so its version is not kept.</summary>
+	public void SetOperationId(int id)
 	{
 	}
 
@@ -126,11 +128,11 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 
 		public ThreadSnapshot(IStackFrame frame)
 		{
-			FrameInfo info = frame.EnvironmentBlock;
+			FrameInfo info = frame.Source;
 			this.m_EnvironmentBlock = new FrameInfo(null, info.Address, info.Function, info.File, info.Line, info.Module, info.Flags);
 		}
 
-		public FrameInfo EnvironmentBlock
+		public FrameInfo Source
 		{
 			get
 			{
@@ -138,11 +140,11 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			}
 		}
 
-		public IFrameVariables Frames => null;
+		public IFrameVariables ResolvedFrame => null;
 
-		public int? ThreadExitCode => null;
+		public int? StackOffset => null;
 
-		public IFrameDetails Registers => null;
+		public IFrameDetails Details => null;
 
 		public event EventHandler<FrameChangedArgs> Changed;
 	}
@@ -163,7 +165,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			this.m_Annotations = annotations;
 		}
 
-		public IStackFrame[] Threads
+		public IStackFrame[] StackFrames
 		{
 			get
 			{
@@ -171,7 +173,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			}
 		}
 
-		public IThreadRegisters Annotations
+		public IThreadRegisters Registers
 		{
 			get
 			{
@@ -179,24 +181,26 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			}
 		}
 
-		public IResolutionResult Modules => null;
+		public IResolutionResult Resolution => null;
 
 		/// <summary>
-		/// Reports 0 even when Threads holds one snapshot.
+		/// A recorded stack is never reloaded, so its revision stays 0.
 		/// </summary>
-		public int ThreadCount => 0;
+		public int Revision => 0;
 
 		public StatusReport Status => null;
 
-		public event EventHandler<ChildrenEventArgs<IStackFrame>> ThreadsChanged;
+		public event EventHandler<ChildrenEventArgs<IStackFrame>> FramesChanged;
 
-		public event EventHandler Updated;
+		public event EventHandler StatusChanged;
 
-		public void Refresh()
+		/// <summary>A recorded stack has nothing to load again.</summary>
+		public void RequestRefresh()
 		{
 		}
 
-		public void ApplyFilters(FrameFlags[] filters)
+		/// <summary>Recorded frames carry only what was recorded; there is nothing more to load.</summary>
+		public void SetFrameFlags(FrameFlags[] filters)
 		{
 		}
 	}
@@ -211,7 +215,7 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			this.m_Processes = new DebugThread[] { process };
 		}
 
-		public DebugThread[] Processes
+		public DebugThread[] Threads
 		{
 			get
 			{
@@ -219,6 +223,13 @@ public class ProcessTarget : DebugProcess, IDebugProcessControl
 			}
 		}
 
-		public event EventHandler ProcessesChanged;
+		public event EventHandler ThreadsChanged;
 	}
+}
+
+/// <summary>The state of a debugged process as a process list shows it: its exit code and its ID (null when unknown).</summary>
+public interface IDebugProcessControl
+{
+	int ExitCode { get; }
+	ulong? ProcessId { get; }
 }

@@ -149,7 +149,7 @@ public class ProjectBuildRunner : BuildOperation
         bool success = true;
         // The completion event is signalled through the task context, covering both normal
         // completion and cancellation.
-        ctx.Register(() => completedEvent.Set(), false);
+        ctx.wh(() => completedEvent.Set(), false);
         try
         {
             foreach (var p in _Projects)
@@ -175,7 +175,7 @@ public class ProjectBuildRunner : BuildOperation
         {
             // Disposal, log completion and notifications run on the UI thread after every outcome,
             // including exceptions and the early return.
-            context.ExecuteOnUIThread(() =>
+            context.Schedule(() =>
             {
                 // Each builder is disposed independently so one failing Dispose does not stop the
                 // rest.

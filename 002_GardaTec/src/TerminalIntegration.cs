@@ -253,7 +253,7 @@ internal class TerminalIntegration : IEditorHost
 
 	public DocumentPath ResolveRelativePath(DocumentPath basePath, string title, ErrorReporter2 reporter)
 	{
-		string selectedPath = reporter.Dialogs.ShowFileDialog(new FileDialogOptions { Type = FileDialogType.Open, Title = title, InitialDirectory = basePath.FullPath });
+		string selectedPath = reporter.Services.QueryFileName(new FileDialogOptions(Dravidor.GUI.Portable.Services.FileDialogType.Open, title, null) { InitialDirectory = basePath.FullPath });
 		return new DocumentPath(selectedPath, basePath.TargetID, null);
 	}
 
@@ -349,7 +349,7 @@ internal class TerminalIntegration : IEditorHost
 					}
 					catch (Exception ex)
 					{
-						ErrorReporter.ReportError((IFocusAware)_Owner._Controller.core, ex, "failed to save terminal preferences");
+						ErrorReporter.ReportException((IFocusAware)_Owner._Controller.core, ex, "failed to save terminal preferences");
 					}
 				}
 			}

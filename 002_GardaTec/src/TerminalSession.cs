@@ -13,7 +13,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
     ActionThrottle _OutputThrottle;
 
     readonly UiDispatcher _WindowJobQueue;
-    readonly PollTimer _DispatcherTimer;
+    readonly ITimerControl _DispatcherTimer;
 
     TerminalDimensions _TerminalSize;
     CommandRunner _RunningCommand;
@@ -28,7 +28,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
         _WindowJobQueue = windowJobQueue;
         // Runs only after the process has exited, polling until the reader drains or the 500 ms
         // grace period passes so the exit event can be raised.
-        _DispatcherTimer = windowJobQueue.GetMultiJobTimer(50, TransientOutputTimerTick, false);
+        _DispatcherTimer = windowJobQueue.CreateTimer(50, TransientOutputTimerTick, false);
     }
 
     private void TransientOutputTimerTick(object sender, EventArgs e)
@@ -200,7 +200,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
                         IsRunning = false;
                         // The exit handling is marshalled to the UI dispatcher because it touches
                         // session state and raises property changes.
-                        _Session._WindowJobQueue.BeginInvoke(() => OnProcessExited(code), DispatchPriority.Normal);
+                        _Session._WindowJobQueue.Async(() => OnProcessExited(code), DispatchPriority.Normal);
                         break;
                     }
                 }
@@ -254,7 +254,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
             {
                 // Runs whether the stream ended normally or threw, so the exit can be reported
                 // without waiting out the grace period.
-                _Session._WindowJobQueue.BeginInvoke(OnReaderFinished, DispatchPriority.Normal);
+                _Session._WindowJobQueue.Async(OnReaderFinished, DispatchPriority.Normal);
             }
         }
 

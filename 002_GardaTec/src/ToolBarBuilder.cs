@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
 using Dravidor.Core.Tools;
 using ToolBar = Dravidor.GUI.Portable.Controls.Basic.ToolBar;
 
@@ -22,7 +21,7 @@ public class ToolBarBuilder : MenuBuilderBase
     {
         if (item is ICommandResult result)
             return result.AssociatedNode;
-        return base.GetItemNode(item);
+        return (item as Avalonia.Controls.Control)?.DataContext;
     }
 
     /// <summary>
@@ -36,8 +35,8 @@ public class ToolBarBuilder : MenuBuilderBase
         {
             foreach (IMenuElement group in source.Toolbar)
             {
-                if (_ToolBars.TryGetValue(group.GetText(), out var toolBar))
-                    SyncChildren(group.GetSubItems().EnsureNotNull(), toolBar.Children, false);
+                if (_ToolBars.TryGetValue(group.Caption, out var toolBar))
+                    SyncChildren(group.Children.EnsureNotNull(), toolBar.Children, false);
             }
         }
         catch (Exception ex)
@@ -50,12 +49,17 @@ public class ToolBarBuilder : MenuBuilderBase
     {
         // An item with null text becomes a separator; its DataContext lets SyncChildren match it
         // again.
-        if (item.GetText() == null)
-            return new System.Windows.Controls.Separator { DataContext = item };
+        if (item.Caption == null)
+            return new Avalonia.Controls.Separator { DataContext = item };
         if (item is ICommandItem commandItem && commandItem.HasCustomControl())
             return commandItem.CreateCustomControl();
         return new ToolBarItemButton(this, item).button;
     }
+
+    protected override System.Collections.IList GetChildItems(object q) => (q as Avalonia.Controls.Panel)?.Children;
+
+    /// <summary>The Avalonia image of an icon, or null.</summary>
+    Avalonia.Media.IImage GetToolbarIcon(string name) => string.IsNullOrEmpty(name) ? null : _Icons?.GetOrLoadBitmap(name)?.Image;
 
     /// <summary>
     /// A null toolbar unregisters the name, and each call resyncs every toolbar.
@@ -74,22 +78,22 @@ public class ToolBarBuilder : MenuBuilderBase
     private class ToolBarItemButton
     {
         private IMenuElement _Item;
-        public readonly System.Windows.Controls.Button button = new System.Windows.Controls.Button();
+        public readonly Avalonia.Controls.Button button = new Avalonia.Controls.Button();
 
         public ToolBarItemButton(ToolBarBuilder owner, IMenuElement item)
         {
             _Item = item;
             button.DataContext = item;
-            button.Loaded += OnLoaded;
-            button.Unloaded += OnUnloaded;
+            button.AttachedToVisualTree += OnLoaded;
+            button.DetachedFromVisualTree += OnUnloaded;
             button.Click += OnClick;
-            button.ToolTip = item.GetText();
+            Avalonia.Controls.ToolTip.SetTip(button, item.Caption);
             // An icon name of the form "icon|text" shows the icon beside a label; if the icon is
             // missing, only the text is shown.
             KeyValuePair<string, string> iconAndText = Pluralizer.SplitPair(item.GetIconName(), '|', null, null);
             if (iconAndText.Key != null)
             {
-                System.Windows.Media.ImageSource icon = owner.GetIcon(iconAndText.Key);
+                var icon = owner.GetToolbarIcon(iconAndText.Key);
                 if (icon == null)
                 {
                     button.Content = iconAndText.Value;
@@ -98,42 +102,43 @@ public class ToolBarBuilder : MenuBuilderBase
                 button.Content = new Dravidor.GUI.Portable.Controls.Basic.IconLabel { Image = icon, Text = iconAndText.Value };
                 return;
             }
-            button.Content = owner.CreateIconElement(item.GetIconName()) ?? item.GetText();
+            var image = owner.GetToolbarIcon(item.GetIconName());
+            button.Content = image != null ? new Avalonia.Controls.Image { Source = image, Width = 16, Height = 16 } : (object)item.Caption;
         }
 
         /// <summary>
-        /// Errors from the command are swallowed so a toolbar click never ends up in the WPF
+        /// Errors from the command are swallowed so a toolbar click never ends up in the
         /// dispatcher.
         /// </summary>
-        void OnClick(object sender, RoutedEventArgs e)
+        void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             try
             {
-                _Item.OnClick();
+                _Item.Execute();
             }
             catch (Exception)
             {
             }
         }
 
-        void OnUnloaded(object sender, RoutedEventArgs e)
+        void OnUnloaded(object sender, Avalonia.VisualTreeAttachmentEventArgs e)
         {
-            _Item.UnsubscribeFromRefresh(UpdateState);
+            _Item.StateChanged -= UpdateState;
         }
 
         /// <summary>
-        /// Subscribes only while loaded, so unloaded buttons do not keep the item's refresh event
+        /// Subscribes only while shown, so removed buttons do not keep the item's state event
         /// alive.
         /// </summary>
-        void OnLoaded(object sender, RoutedEventArgs e)
+        void OnLoaded(object sender, Avalonia.VisualTreeAttachmentEventArgs e)
         {
-            _Item.SubscribeForRefresh(UpdateState);
+            _Item.StateChanged += UpdateState;
             UpdateState();
         }
 
         void UpdateState()
         {
-            button.IsEnabled = _Item.IsEnabled();
+            button.IsEnabled = _Item.IsEnabled;
         }
     }
 }

@@ -76,7 +76,7 @@ namespace GardaTec.Terminal
 				if(b)
 				{
 					// The window's command scope routes the shortcuts this panel does not consume.
-					_KeyboardShortcutSink = Model.SystematicNode?.SystematicCommands?.CreateNativeKeyboardInputSink(Model);
+					_KeyboardShortcutSink = ((ISystematicNode)Model.SystematicNode)?.GetScope()?.CreateNativeKeyboardInputSink(Model);
 				}
 
 				// The model learns about visibility only after the shortcut sink has been updated.
