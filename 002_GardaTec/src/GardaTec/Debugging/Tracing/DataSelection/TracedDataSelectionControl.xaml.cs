@@ -1,8 +1,4 @@
 using Dravidor.Core.Tools;
-using DravidorDevTools.Debugging.Tracing.Construction;
-using DravidorDevTools.Debugging.Tracing.DataSelection;
-using DravidorDevTools.Helpers;
-using DravidorDevTools.Text.Colors;
 using DravidorDevTools.Tools;
 using System.Collections.Concurrent;
 using System.Windows;
@@ -32,7 +28,7 @@ namespace GardaTec.Debugging.Tracing.DataSelection
 				TraceableModel = tm;
 				// The lease itself becomes a root node together with its children, so the tree
 				// shows the lease entry and everything under it.
-				Tree.RootNodes.ReplaceContents(((ChildCollectionAccess<TraceLease, TextHighlightKind>)l).EnumerateSelfAndChildren());
+				Tree.Nodes.ReplaceContents(((ChildCollectionAccess<TraceLease, TextHighlightKind>)l).EnumerateSelfAndChildren());
 			}
 		}
 	}
