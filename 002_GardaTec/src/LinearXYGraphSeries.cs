@@ -182,10 +182,14 @@ public class LinearRenderer : IRendererFactory, GeometryNotifier, IGeometrySourc
 			_Pen = new Pen(_Brush, thickness);
 			if (BrushChanged != null)
 				BrushChanged(this, EventArgs.Empty);
+			Invalidated?.Invoke(this, EventArgs.Empty);
 		}
 	}
 
 	public event EventHandler BrushChanged;
+
+	/// <summary>Raised when the renderer draws differently (its brush changed), so the graphs it draws must be drawn again.</summary>
+	public event EventHandler Invalidated;
 
 	Pen _Pen;
 
