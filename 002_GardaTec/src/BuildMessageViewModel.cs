@@ -19,7 +19,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
     public BuildMessageViewModel(BuildLogBase messages, PreferenceStore<BuildMessageViewPreferences> preferencesSetting)
     {
         _messages = messages;
-        _preferencesSetting = preferencesSetting ?? new SettingsHolder<BuildMessageViewPreferences>(null);
+        _preferencesSetting = preferencesSetting ?? new PreferenceStore<BuildMessageViewPreferences>(null);
         _errorViewMode = EnumParser<BuildMessageViewKind>.Parse(_preferencesSetting.Value.ErrorViewMode) ?? BuildMessageViewKind.Smart;
         _severityFilter.ErrorFilter.IsEnabled = _preferencesSetting.Value.ShowErrors;
         _severityFilter.WarningFilter.IsEnabled = _preferencesSetting.Value.ShowWarnings;

@@ -90,3 +90,41 @@ public struct InterceptResult
 
 	public bool Handled => MarkHandled || ShouldCancelEvent || ConsumeKey;
 }
+
+/// <summary>
+/// Counts the messages of a group by type and describes them briefly, e.g. "2 errors, 1 warning"
+/// (notes too when asked for). A default value counts nothing and describes as "".
+/// </summary>
+public struct NameTracker
+{
+	int _Errors, _Warnings, _Notes;
+
+	public void AddReferenceToPathType(DravidorDevTools.Parsing.BuildLog.ParsedBuildMessageType type)
+	{
+		switch (type)
+		{
+			case DravidorDevTools.Parsing.BuildLog.ParsedBuildMessageType.Error:
+				_Errors++;
+				break;
+			case DravidorDevTools.Parsing.BuildLog.ParsedBuildMessageType.Warning:
+				_Warnings++;
+				break;
+			default:
+				_Notes++;
+				break;
+		}
+	}
+
+	/// <summary>The non-zero counts, most severe first; notes only with <paramref name="includeNotes"/>.</summary>
+	public string DescribeSmallestSet(bool includeNotes)
+	{
+		var parts = new System.Collections.Generic.List<string>();
+		if (_Errors > 0)
+			parts.Add(_Errors + (_Errors == 1 ? " error" : " errors"));
+		if (_Warnings > 0)
+			parts.Add(_Warnings + (_Warnings == 1 ? " warning" : " warnings"));
+		if (includeNotes && _Notes > 0)
+			parts.Add(_Notes + (_Notes == 1 ? " note" : " notes"));
+		return string.Join(", ", parts);
+	}
+}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Parsing;
+using DravidorDevTools.Editor.Interfaces;
 
 internal static class TokenizationBuilder
 {

@@ -562,7 +562,7 @@ namespace GardaTec.Terminal
         }
         #endregion
 
-        public partial class ModelImpl : NotifyPropertyChangedImpl, IToolWindow2, IFocusAware, IDisposable, IResettableTarget, IKeyPreviewHandler
+        public partial class ModelImpl : NotifyPropertyChangedImpl, IToolWindow2, IFocusAware, IDisposable, IKeyPreviewHandler
         {
             private readonly SmartTerminalToolWindow _Control;
             private TerminalHistory _History;

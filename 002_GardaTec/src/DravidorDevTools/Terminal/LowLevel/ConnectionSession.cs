@@ -192,3 +192,13 @@ namespace DravidorDevTools.Terminal.LowLevel
 		}
 	}
 }
+
+/// <summary>
+/// A tool window that can reset the device it is connected to (the serial terminal sends the
+/// reset sequence of its endpoint); the window's Reset command is enabled by CanResetTarget.
+/// </summary>
+public interface IResettableTarget
+{
+	bool CanResetTarget { get; }
+	void ResetTarget();
+}

@@ -129,7 +129,7 @@ namespace GardaTec.Terminal.LowLevel
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportExceptionToGUI(this, ex);
+                AppHost.ReportException(this, ex);
             }
         }
 
@@ -197,7 +197,7 @@ namespace GardaTec.Terminal.LowLevel
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter2.ReportExceptionToGUI(ToolControl, ex);
+                    AppHost.ReportException(ToolControl, ex);
                 }
             }
 
@@ -221,7 +221,7 @@ namespace GardaTec.Terminal.LowLevel
                 }
                 catch (Exception e)
                 {
-                    ErrorReporter2.ReportExceptionToGUI(ToolControl, e);
+                    AppHost.ReportException(ToolControl, e);
                 }
             }
 
