@@ -475,7 +475,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     {
         // Each workspace refresh starts a 100 ms repeating timer that drives adaptive reparsing of
         // the active document.
-        refreshTimer = hostServices.ProductVersion.StartTimer(100d, new EventHandler(OnRefreshTimeout), true);
+        refreshTimer?.Stop();
+        refreshTimer = hostServices.ProductVersion.CreateTimer(100d, new EventHandler(OnRefreshTimeout), true);
+        refreshTimer.Start();
     }
 
     struct ExtensionRank

@@ -143,7 +143,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         DisposeHelper.Dispose(ref replaceStartAnchor);
         // Empty text is stored as null so later checks treat "" and null alike.
         this.searchText = text.NullIfEmpty();
-        d881(nameof(SearchText));
+        Notify(nameof(SearchText));
         if (runSearch)
         {
             // A typed search is no longer inherited from another overlay.
@@ -162,7 +162,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             provider.preferences.MarkUnsaved().CaseSensitive = value;
-            d881(nameof(CaseSensitive));
+            Notify(nameof(CaseSensitive));
             RunSearch(true);
         }
     }
@@ -173,7 +173,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             provider.preferences.MarkUnsaved().WordBoundary = value;
-            d881(nameof(WordBoundary));
+            Notify(nameof(WordBoundary));
             RunSearch(true);
         }
     }
@@ -184,7 +184,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             provider.preferences.MarkUnsaved().UseRegex = value;
-            d881(nameof(UseRegex));
+            Notify(nameof(UseRegex));
             RunSearch(true);
         }
     }
@@ -195,7 +195,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             replaceText = value;
-            d881(nameof(ReplaceText));
+            Notify(nameof(ReplaceText));
         }
     }
 
@@ -205,7 +205,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             isReplacing = value;
-            d881(nameof(IsReplacing));
+            Notify(nameof(IsReplacing));
         }
     }
 
@@ -215,7 +215,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             provider.preferences.MarkUnsaved().Scope = value;
-            d881(nameof(SearchScope));
+            Notify(nameof(SearchScope));
         }
     }
 
@@ -242,7 +242,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         private set
         {
             replaceAllStatusIcon = value;
-            d881(nameof(ReplaceAllStatusIcon));
+            Notify(nameof(ReplaceAllStatusIcon));
         }
     }
 
@@ -252,7 +252,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         set
         {
             longFindStatusIcon = value;
-            d881(nameof(LongFindStatusIcon));
+            Notify(nameof(LongFindStatusIcon));
         }
     }
 
@@ -263,7 +263,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         {
             // The preference holds an int, so fractional widths are dropped.
             provider.preferences.MarkUnsaved().OverlayWidth = (int)value;
-            d881(nameof(Width));
+            Notify(nameof(Width));
         }
     }
 

@@ -39,6 +39,11 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		}
 	}
 
+	/// <summary>The settings a language's parser is run with, kept for each matched extension.</summary>
+	public class ParserSettings
+	{
+	}
+
 	/// <summary>An outline parser of a language driver, which also names its symbols and has settings of its own.</summary>
 	public abstract class OutlineLanguageParser : ISemanticOutlineParser
 	{
@@ -182,7 +187,3 @@ public interface ISemanticOutlineParser
 	IReconstructedSemanticOutline ComputeSemanticOutline(ITraceSource input, CancelFlag cancel);
 }
 
-/// <summary>The settings a language's parser is run with, kept for each matched extension.</summary>
-public class ParserSettings
-{
-}

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>A result of a search of the symbol index, as a search session lists it.</summary>
+public interface ISearchResult
+{
+}
+
+/// <summary>The root of the IDE's interaction: the selection manager, whose slots say what the user works with.</summary>
+public interface IInteractionRoot
+{
+}
+
+/// <summary>What gives the highlighting of a language's text (the language service).</summary>
+public interface ISourceResolver
+{
+	/// <summary>The highlighting of text in the language <paramref name="languageId"/> for the target; null for an unknown language.</summary>
+	IHighlightProvider GetHighlightProvider(string languageId, IHighlightTarget target);
+}
+
+/// <summary>Values kept by key for the session (e.g. the language each registered document node stands for).</summary>
+public class NodeStore
+{
+	readonly Dictionary<string, string> _Values = new Dictionary<string, string>();
+
+	/// <summary>Keeps the value under the key, replacing the one kept before.</summary>
+	public void Register(string value, string key)
+	{
+		lock (_Values)
+			_Values[key ?? ""] = value;
+	}
+
+	/// <summary>The value kept under the key, or null.</summary>
+	public string TryGet(string key)
+	{
+		lock (_Values)
+			return _Values.TryGetValue(key ?? "", out var value) ? value : null;
+	}
+}
+
+/// <summary>Text that is highlighted by a language's highlighter (a code snippet in a view outside the editor).</summary>
+public interface IHighlightTarget
+{
+}
+
+/// <summary>The highlighter of a text in one language.</summary>
+public interface IHighlightProvider
+{
+}
+
+/// <summary>A language driver that can highlight text outside the editor.</summary>
+public interface IHighlightingLanguage
+{
+	IHighlightProvider CreateHighlightProvider(IHighlightTarget target);
+}
