@@ -57,7 +57,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     public readonly ColorRegistry tokenColorRegistry;
     public readonly ColorRegistry elementColorRegistry;
     public readonly DocumentChangeChecker busyScope;
-    public readonly HighlightColorSet<AdvancedTextHighlightKind> advancedHighlightKind;
+    public readonly EnumBrushes<AdvancedTextHighlightKind> advancedHighlightKind;
     public readonly DiagnosticsLogger errorReporter;
     public readonly TraceTimelineController traceTimeline;
     private readonly IDockingHost dockController;
@@ -176,16 +176,16 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         imageResolver = new ImageResolver(this);
         errorReporter = bootstrapper.components;
         owner = bootstrapper.dockManager;
-        Owner.Icons.RegisterResolver(imageResolver);
+        Owner.Icons.AttachResolver(imageResolver);
         Owner.GetDispatcher().AttachLogger((ChartTheme)errorReporter);
         dockController = DockManagerFactory.Create(Owner, bootstrapper.registry, true);
         core = new MainWorkspace(bootstrapper.baseDirectory, bootstrapper.host, errorReporter, Owner, bootstrapper.ideName, bootstrapper.binder);
         virtualDocumentsGroup = core.SystematicNode.CreateCommandGroup("VirtualDocuments", null);
         debuggerPopupsGroup = core.SystematicNode.CreateCommandGroup("DebuggerPopups", null);
         errorReporter.ErrorLogged += Owner.MessageBoxes.ShowException;
-        Owner.Themes.RegisterThemeObject<TabControlTheme>("Docking\\Tab Control", DockController.Theme.TabControl);
-        Owner.Themes.RegisterThemeObject<TabHeaderTheme>("Docking\\Tab Header", DockController.Theme.TabControl.TabHeaderTheme);
-        Owner.Themes.RegisterThemeObject<HeaderPaddings>("Docking\\Padding", DockController.Theme.TabControl.TabHeaderTheme.Padding);
+        Owner.Themes.ProvideChunk<TabControlTheme>("Docking\\Tab Control", DockController.Theme.TabControl);
+        Owner.Themes.ProvideChunk<TabHeaderTheme>("Docking\\Tab Header", DockController.Theme.TabControl.TabHeaderTheme);
+        Owner.Themes.ProvideChunk<HeaderPaddings>("Docking\\Padding", DockController.Theme.TabControl.TabHeaderTheme.Padding);
         elementColorRegistry = new ColorRegistry(Owner.Themes, "Element Colors", true);
         elementColorRegistry.RegisterEnum<TextLineStatusKind>("Editor\\Side Bars\\Line Status", ColorRegistrationMode.Editable);
         elementColorRegistry.RegisterEnum<DiffLineStatus>("Editor\\Side Bars\\Diff Status", ColorRegistrationMode.Editable);
@@ -193,14 +193,14 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         elementColorRegistry.RegisterEnum<DiffTextKind>("GUI Elements/Diff", ColorRegistrationMode.Editable);
         elementColorRegistry.RegisterEnum<ScrollBarTagType>("Editor\\Side Bars\\Scroll Bar", ColorRegistrationMode.Editable);
         elementColorRegistry.RegisterEnum<DebugExpressionColor>("Debugger\\Expressions", ColorRegistrationMode.Editable);
-        Owner.Themes.ElementColors.RegisterEnum<SpecialTerminalColor>("Terminal", ColorRegistrationMode.Editable);
-        Owner.Themes.ElementColors.RegisterEnum<HexElementStatus>("Editor\\Hex", ColorRegistrationMode.Editable);
+        elementColorRegistry.RegisterEnum<SpecialTerminalColor>("Terminal", ColorRegistrationMode.Editable);
+        elementColorRegistry.RegisterEnum<HexElementStatus>("Editor\\Hex", ColorRegistrationMode.Editable);
         tokenColorRegistry = new ColorRegistry(Owner.Themes, "Token Colors", false);
         tokenColorRegistry.RegisterEnum<GenericTokenizer.TokenType>("Generic", ColorRegistrationMode.Editable);
         tokenColorRegistry.RegisterEnum<StatusTokenType>("Status", ColorRegistrationMode.Editable);
-        Owner.Themes.RegisterHighlightKinds<TextHighlightKind>("Highlight Colors\\Basic", true);
-        advancedHighlightKind = Owner.Themes.RegisterHighlightKinds<AdvancedTextHighlightKind>("Highlight Colors\\Advanced", true);
-        Owner.Themes.RegisterHighlightKinds<CodeReferenceHighlightKind>("Highlight Colors\\References", true);
+        Owner.Themes.CreateEnumSetting<TextHighlightKind>("Highlight Colors\\Basic", true);
+        advancedHighlightKind = Owner.Themes.CreateEnumSetting<AdvancedTextHighlightKind>("Highlight Colors\\Advanced", true);
+        Owner.Themes.CreateEnumSetting<CodeReferenceHighlightKind>("Highlight Colors\\References", true);
         Owner.Glyphs.RegisterGlyphs(typeof(CommonVectorGlyph), "Common", 0);
         Owner.Glyphs.RegisterGlyphs(typeof(Priority), "Debugger\\State", 0);
         core.SetSettingsSink(new ShellServices(this));
@@ -1254,7 +1254,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
     }
 
-    private class ImageResolver : IImageResolver
+    private class ImageResolver : IImageResolver, global::ImageResolver
     {
         private MainController controller;
         private readonly Dictionary<string, string> imagePaths = new Dictionary<string, string>();
@@ -1272,6 +1272,20 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         public Dictionary<string, string> ImagePaths
         {
             get { return imagePaths; }
+        }
+
+        Dictionary<string, string> global::ImageResolver.Entries => imagePaths;
+
+        /// <summary>
+        /// The icon that the portable views show for the name: the image file that it resolves to,
+        /// or none.
+        /// </summary>
+        ImageIcon global::ImageResolver.Resolve(string name)
+        {
+            string source = ResolveImageSource(name).Source;
+            if (source == null || !File.Exists(source))
+                return default(ImageIcon);
+            return new ImageIcon(new Avalonia.Media.Imaging.Bitmap(source), null, name);
         }
 
         public ImageReference ResolveImageSource(string name)
@@ -2140,7 +2154,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return new DocumentPath(selectedPath, (string)null, (bool?)null);
         }
 
-        public object Execute(ITracedDataSource source, ITracedDataSelectionHost selectionHost)
+        public object Execute(ITraceableModel source, TraceLease selectionHost)
         {
             return new TracedDataSelectionControl(source, selectionHost);
         }
@@ -2483,7 +2497,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             this.view = view;
         }
 
-        public IDocumentSegment GetSegment(int index)
+        public SessionSegment GetSegment(int index)
         {
             return ((view as DocumentPresenter)?.ProjectReference as IDocumentSession)?.GetSegment(index);
         }
