@@ -1,6 +1,5 @@
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using Dravidor;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
@@ -22,17 +21,19 @@ namespace GardaTec.Terminal
 		}
 
 		public ModelImpl Model { get; }
+		readonly ErrorReporter2 _Service;
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IDialogModel<string>
 		{
 			public EditorDocument5 CommandLineDocument { get; }
+			readonly TextBuffer _InnerDocument;
 
 			public ModelImpl(IFocusAware solution, string arg)
 			{
 				// The command line is split into arguments and shown one per line for editing.
 				var cmdline = Pluralizer.SplitArguments(arg);
 				_InnerDocument = new TextBuffer(string.Join("\n", cmdline.ToArray()));
-				CommandLineDocument = new EditorDocument5(solution, _InnerDocument, false, null, null);
+				CommandLineDocument = new EditorDocument5(solution, _InnerDocument, false, null, default);
 			}
 
 			/// <summary>
@@ -45,7 +46,7 @@ namespace GardaTec.Terminal
 				{
 					// The rejoin adds no quoting, so an argument holding a space comes back as two
 					// arguments.
-					var lines = CommandLineDocument.GetEditedDocument().GetAllLines(false);
+					var lines = CommandLineDocument.Lines.Select(l => l.Text).Where(l => l.Length > 0);
 					return string.Join(" ", lines);
 				}
 				return null;

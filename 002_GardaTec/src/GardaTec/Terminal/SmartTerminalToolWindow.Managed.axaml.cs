@@ -596,7 +596,7 @@ namespace GardaTec.Terminal
 				var m = new CommandLineEditorDialog.ModelImpl(Model, Model.CommandLineDocument.Lines[0].Text)
 				{ };
 
-				var q = this.ShowMaterialDialog(m);
+				var q = AppHost.FindHost(this, true)?.ShowModel(m);
 				// A null result leaves the command line unchanged.
 				if(q != null)
 					Model.ReplaceCommandLine(q);

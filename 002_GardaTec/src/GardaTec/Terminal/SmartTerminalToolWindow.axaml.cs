@@ -187,7 +187,7 @@ public partial class SmartTerminalToolWindow : UserControl
         terminalGrid.Children.Add(terminal);
         terminal.Bind(TerminalPresenter.BackendProperty, new Binding("TerminalBackend"));
         Grid.SetRow(terminal, 0);
-        terminal.Bind(AdvancedEditorPresenter.IsAutoFocusReceiverProperty, new Binding("TerminalBackend.IsRunningCommand"));
+        terminal.Bind(KeyRoutingEditorPresenter.IsAutoFocusReceiverProperty, new Binding("TerminalBackend.IsRunningCommand"));
         nameScope.Register("txtTerminal", terminal);
         txtTerminal = terminal;
         terminal.RedirectFocus += txtTerminal_RedirectFocus;
@@ -215,7 +215,7 @@ public partial class SmartTerminalToolWindow : UserControl
         commandLineGrid.Children.Add(commandLine);
         commandLine.Bind(AdvancedEditorPresenter.DocumentProperty, new Binding("CommandLineDocument"));
         Grid.SetColumn(commandLine, 1);
-        commandLine.Bind(AdvancedEditorPresenter.IsAutoFocusReceiverProperty, new Binding("TerminalBackend.IsRunningCommand")
+        commandLine.Bind(KeyRoutingEditorPresenter.IsAutoFocusReceiverProperty, new Binding("TerminalBackend.IsRunningCommand")
         {
             Converter = FindStaticResource("TrueWhenFalse") as IValueConverter,
         });
@@ -384,7 +384,7 @@ public partial class SmartTerminalToolWindow : UserControl
     {
         var button = new SplitButton
         {
-            PrimaryClickAction = SplitButtonAction.OpenDropDown,
+            PrimaryClickAction = SplitButtonAction.ShowPopup,
             Margin = new Thickness(2, 0, 2, 0),
         };
         button.Bind(DataContextProperty, new Binding(dataContextPath));
@@ -405,7 +405,7 @@ public partial class SmartTerminalToolWindow : UserControl
         filterBox.Bind(TextBox.TextProperty, new Binding("Filter") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         // Focus goes to the filter as soon as the drop-down content loads, so typing filters right
         // away.
-        AdvancedFocusManager.SetAutoFocusMode(filterBox, AutoFocusMode.OnLoad);
+        AdvancedFocusManager.SetAutoFocusMode(filterBox, AutoFocusMode.FocusOnLoad);
         filterBox.Loaded += filterLoaded;
         grid.Children.Add(filterBox);
 
