@@ -404,7 +404,7 @@ namespace GardaTec.Terminal
 
                 ErrorText = null;
 
-                _UpdateTask = _GuiService.GetUiDispatcher().InvokeBackground(c =>
+                _UpdateTask = _GuiService.Scheduler.InvokeBackground(c =>
                 {
                     try
                     {
@@ -428,7 +428,7 @@ namespace GardaTec.Terminal
                         _FetchedItems = array;
                         // The fetched array is stored first. Filtering and selection are then
                         // applied on the UI thread, where the bound Items property changes.
-                        _GuiService.GetUiDispatcher().InvokeUI(() => ApplyFilter(newSel), DispatchPriority.Normal);
+                        _GuiService.Scheduler.Schedule(() => ApplyFilter(newSel), DispatchPriority.Normal);
                     }
                     catch(Exception ex)
                     {
@@ -628,7 +628,7 @@ namespace GardaTec.Terminal
                 guiService.SmartTerminalManager.EnsureLoaded();
                 _Target.SelectionChanged += _Target_SmartTerminalEvent;
                 SystematicNode = aiSettings;
-                TerminalBackend = new TerminalSession(guiService.GetUiDispatcher());
+                TerminalBackend = new TerminalSession(guiService.Scheduler);
                 DirectoryContents = new DirectoryContentsModel(target, guiService);
                 CommandAnalyzer = new CommandAnalyzerImpl(this);
 
@@ -643,7 +643,7 @@ namespace GardaTec.Terminal
                 _InnerDocument.InsertText(null, new TextEdit[] { TextEdit.ReplaceAll("", ReplaceMode.NotUndoable) });
                 _InnerDocument.GetEditNotifier().Subscribe(OnDocumentEdited, EditHandlerPriority.Completion);
 
-                this.CommandLineDocument = new EditorDocument5(this, _InnerDocument, false, null, null);
+                this.CommandLineDocument = new EditorDocument5(this, _InnerDocument, false, null, default);
 
                 // The control is created after CommandLineDocument, because the window binds to
                 // the model's document.
@@ -840,7 +840,7 @@ namespace GardaTec.Terminal
             public event EventHandler TitleChanged;
             public event EventHandler RequestActivation;
             public event EventHandler RequestClose;
-            public DocumentHost SystematicNode { get; }
+            public SystematicScope SystematicNode { get; }
 
             public DocumentPath CurrentDirectory
             {
@@ -967,7 +967,7 @@ namespace GardaTec.Terminal
                     if(_Control.TryFindGraphicalHostOrHostlessContext(false) == null)
                         throw new Exception("Missing GUI service");
 
-                    _GUIService.GetUiDispatcher().RunBackgroundTaskWithInvokedCompleter<IStreamPair>(c => _Target.CreateEditor(request), (p, r, ex) =>
+                    _GUIService.Scheduler.RunBackgroundTaskWithInvokedCompleter<IStreamPair>(c => _Target.CreateEditor(request), (p, r, ex) =>
                     {
                         if(ex != null)
                         {
@@ -1130,7 +1130,7 @@ namespace GardaTec.Terminal
                 var tar = _Target.GetDocumentState(CurrentDirectory);
                 if(tar != null)
                 {
-                    _CompletionSession = new CommandCompletionSession(_Control.txtCommandLine, tar, CommandLineDocument, _GUIService.GetUiDispatcher(), _CurrentDirectory, SelectedEnvironmentSet?.Environment, implicitActivation, _Target.TerminalPreferences?.Value?.HideWindowsExecutableExtensions ?? true);
+                    _CompletionSession = new CommandCompletionSession(_Control.txtCommandLine, tar, CommandLineDocument, _GUIService.Scheduler, _CurrentDirectory, SelectedEnvironmentSet?.Environment, implicitActivation, _Target.TerminalPreferences?.Value?.HideWindowsExecutableExtensions ?? true);
                     _CompletionSession.PopupClosed += nn => 
                     {
                         // Closing in the Queued state always reopens the popup. Closing in the
@@ -1213,7 +1213,7 @@ namespace GardaTec.Terminal
 
             public bool ProcessNavigationKey(KeyEventArgs e, bool old)
             {
-                var key = e.ToPortableKeyEvent();
+                var key = KeyRoutingInfo.KeyInfo.FromEvent(e);
 
                 if(DirectoryContents.ProcessDirectionKey(key, old))
                 {
@@ -1299,7 +1299,7 @@ namespace GardaTec.Terminal
                     if(_Control.txtTerminal.ProcessKeyPress(e))
                         return true;
 
-                if(e.Code == PortableKeyCode.Escape)
+                if(e.djo1 == PortableKeyCode.Escape)
                 {
                     var evt = new KeyEventArgs { Key = Key.Escape, RoutedEvent = InputElement.KeyDownEvent };
 
