@@ -7,9 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Dravidor.Core.Tools;
-using Dravidor.Core.Extensions;
 using Dravidor.GUI.Portable.Controls.Basic;
-using GardaTec.General;
 using Path = System.IO.Path;
 
 namespace GardaTec.Graphs;
@@ -66,8 +64,8 @@ public partial class GraphLegendWrapper : UserControl
     {
         var padding = _Presenter.ComputedGraphAreaPadding;
         var desiredSize = this.DesiredSize;
-        var pw = KeyboardHelper.GetActualWidth(_Presenter);
-        var ph = KeyboardHelper.GetActualHeight(_Presenter);
+        var pw = _Presenter.ActualWidth;
+        var ph = _Presenter.ActualHeight;
 
         var rect = new Rect(padding.Left, padding.Top, Math.Max(0, pw - padding.Left - padding.Right), Math.Max(0, ph - padding.Top - padding.Bottom));
         var pos = _Presenter.LegendPosition;

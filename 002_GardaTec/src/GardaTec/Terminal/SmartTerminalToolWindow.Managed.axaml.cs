@@ -76,7 +76,7 @@ namespace GardaTec.Terminal
 				if(b)
 				{
 					// The window's command scope routes the shortcuts this panel does not consume.
-					_KeyboardShortcutSink = Model.SystematicNode?.SystematicCommands?.CreateNativeKeyboardInputSink(Model);
+					_KeyboardShortcutSink = ((ISystematicNode)Model.SystematicNode)?.GetScope()?.CreateNativeKeyboardInputSink(Model);
 				}
 
 				// The model learns about visibility only after the shortcut sink has been updated.
@@ -596,7 +596,7 @@ namespace GardaTec.Terminal
 				var m = new CommandLineEditorDialog.ModelImpl(Model, Model.CommandLineDocument.Lines[0].Text)
 				{ };
 
-				var q = this.ShowMaterialDialog(m);
+				var q = AppHost.FindHost(this, true)?.ShowModel(m);
 				// A null result leaves the command line unchanged.
 				if(q != null)
 					Model.ReplaceCommandLine(q);

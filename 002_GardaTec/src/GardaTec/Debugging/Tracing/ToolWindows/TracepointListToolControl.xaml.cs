@@ -6,18 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Dravidor.ObjectSystem.Keyboard;
 using Dravidor.Core.Tools;
-using Dravidor.Execution;
 using Dravidor.GUI;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Controls.HyperGrid.HyperListBox;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.WPF;
-using Dravidor.WPF.BasicPropertyEditor;
-using GardaTec.Abstractions.Workspace;
 using GardaTec.Debugging.Tracing.Tools;
-using DravidorDevTools.Abstraction.VisualSync;
-using DravidorDevTools.Build;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Debugging.Tracing;
 using DravidorDevTools.FileFormats.TraceFiles;
@@ -696,7 +690,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     _WorkspacePreferences.ValueChanged -= OnWorkspacePreferencesEvent;
                 // Root nodes are disposed after every external subscription is removed, so no
                 // handler touches a disposed node.
-                foreach (var n in Tree.RootNodes)
+                foreach (var n in Tree.Nodes)
                     n.Dispose();
                 base.Dispose();
             }
@@ -756,7 +750,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
             internal void SelectTracepoint(CodedTracepoint tp)
             {
-                var node = LocateTracepointNodeRecursively(Tree.RootNodes, tp);
+                var node = LocateTracepointNodeRecursively(Tree.Nodes, tp);
                 if (node != null)
                 {
                     // Every ancestor is expanded before selecting, so the selected node can be
