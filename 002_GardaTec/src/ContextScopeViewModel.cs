@@ -103,7 +103,7 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
         int numSet = AuxiliaryScopes.Count(x => x != null);
 
         if (numSet > 0)
-            scopeAnn += " (+" + Pluralizer.Format(numSet, "additional item", Pluralizer.CountFormat.Default) + ")";
+            scopeAnn += " (+" + Pluralizer.Pluralize(numSet, "additional item", Pluralizer.CountFormat.Default) + ")";
 
         string promptDetails = PromptMetrics.TotalSizeText;
         if (!string.IsNullOrEmpty(promptDetails))
@@ -206,7 +206,7 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
         else if (scope is AuxiliaryScopeItem.SemanticScope aux && aux.OutlineItem != null)
         {
             foreach (var tracker in session.ScopeEditors)
-                if (tracker.documentView.GetDocument() == aux.Document)
+                if (tracker.documentView.DocumentPath == aux.Document)
                     tracker.OnScopeItemChanged(scope, state);
         }
 
@@ -331,7 +331,7 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
                 fullRefresh || m_editingScopes == null,
                 editedFiles,
                 lookup);
-            session.scopeAnalysis.Start(planner);
+            session.scopeAnalysis.Enqueue(planner);
         }
         catch (Exception ex)
         {
@@ -350,9 +350,9 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
         // For 3 symbols and 1 guideline the summary is "+" followed by both pluralized counts
         // joined with "; ". With neither, it is an empty string.
         if (symbolCount > 0)
-            parts.Add(Pluralizer.Format(symbolCount, "symbol", Pluralizer.CountFormat.Default));
+            parts.Add(Pluralizer.Pluralize(symbolCount, "symbol", Pluralizer.CountFormat.Default));
         if (guidelineCount > 0)
-            parts.Add(Pluralizer.Format(guidelineCount, "guideline", Pluralizer.CountFormat.Default));
+            parts.Add(Pluralizer.Pluralize(guidelineCount, "guideline", Pluralizer.CountFormat.Default));
 
         if (parts.Count > 0)
         {
@@ -619,10 +619,10 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
 
     public FullQuotingModeParameters PrimaryScopeParameters
     {
-        get => ((PreferenceHolder<AIEditingPreferences>)_engine.ProjectInfoProvider.Preferences).Value.PrimaryScopeParameters;
+        get => _engine.ProjectInfoProvider.store.Value.PrimaryScopeParameters;
         // Writing marks the project preferences as unsaved; reading goes through the
         // PreferenceHolder cast.
-        set => _engine.ProjectInfoProvider.Preferences.MarkUnsaved().PrimaryScopeParameters = value;
+        set => _engine.ProjectInfoProvider.store.MarkUnsaved().PrimaryScopeParameters = value;
     }
 
     private PersistentScope ToPersistentScope(PromptBasedReference reference) => reference.ToPersistentScope(session.CurrentStepIndex);
@@ -763,6 +763,18 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
         }
 
         public IReferenceScopeOptions ScopeEditor => _scopeEditor ?? (_scopeEditor = CreateScopeEditor());
+
+        /// <summary>
+        /// The factory's editor of the quoting mode (none without a factory); its changes mark the
+        /// mode changed and ask for a new analysis.
+        /// </summary>
+        private IReferenceScopeOptions CreateScopeEditor()
+        {
+            var editor = _factory?.CreateConfigurator(_quotingMode, false);
+            if (editor is INotifyPropertyChanged notifier)
+                notifier.PropertyChanged += OnScopeEditorPropertyChanged;
+            return editor;
+        }
 
         private void OnScopeEditorPropertyChanged(object sender, PropertyChangedEventArgs e)
         {

@@ -1,3 +1,4 @@
+using DravidorDevTools.Abstractions;
 using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>

@@ -413,8 +413,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 dialogTitle = "Save workspace";
                 // OmitZero drops a zero count, and WhereNotNullArray removes the dropped part. For
                 // example, 3 files and 0 projects give a summary such as "3 files".
-                string files = Pluralizer.Format(core.documents.AllDocuments.Length, "file", Pluralizer.CountFormat.OmitZero);
-                string projects = Pluralizer.Format(core.workspace.ProjectObjects.Length, "project", Pluralizer.CountFormat.OmitZero);
+                string files = Pluralizer.Pluralize(core.documents.AllDocuments.Length, "file", Pluralizer.CountFormat.OmitZero);
+                string projects = Pluralizer.Pluralize(core.workspace.ProjectObjects.Length, "project", Pluralizer.CountFormat.OmitZero);
                 string summary = string.Join(", ", DataExtensions.WhereNotNullArray<string>(new string[] { files, projects }));
                 question = "Would you like to save the current editor state (" + summary + ") as a reusable workspace?";
             }

@@ -11,6 +11,7 @@ using GardaTec.Settings;
 public abstract class SettingsPagePresenter : DocumentHostBase, IDocument, IFocusAware, IDisposable
 {
     readonly IPageCollectionSource<SelectedPreferencesPageCollection> _FocusSelectionKeeper;
+    protected readonly OuterSettingsTreeEditor SettingsPresenter;
     protected string EntryKey;
 
     protected SettingsPagePresenter(SystematicScope tabController, IPageCollectionSource<SelectedPreferencesPageCollection> localizerHost) : base(tabController)
@@ -18,7 +19,7 @@ public abstract class SettingsPagePresenter : DocumentHostBase, IDocument, IFocu
         SettingsPresenter = new OuterSettingsTreeEditor();
         _FocusSelectionKeeper = localizerHost;
         if (_FocusSelectionKeeper != null && EntryKey != null)
-            _FocusSelectionKeeper.PropertyChanged += _FocusSelectionKeeper_PropertyChanged;
+            _FocusSelectionKeeper.ChunkEvent += _FocusSelectionKeeper_PropertyChanged;
     }
 
     void _FocusSelectionKeeper_PropertyChanged(IPageCollectionSource<SelectedPreferencesPageCollection> sender, ChunkEvent<SelectedPreferencesPageCollection> e)
@@ -33,8 +34,8 @@ public abstract class SettingsPagePresenter : DocumentHostBase, IDocument, IFocu
     void SaveLocalizerSettings()
     {
         // Path is null when no page is selected, and is stored as such.
-        var path = SettingsPresenter.Model.PageTree.SelectedItem?.GetPath();
-        var dict = _FocusSelectionKeeper?.Collection?.Dictionary;
+        var path = SettingsPresenter.Model.PageTree.GetSelectedItem()?.GetPath();
+        var dict = _FocusSelectionKeeper?.Value?.Dictionary;
         if (dict != null && EntryKey != null)
             dict[EntryKey] = new SelectedPreferencesPageCollection.Entry { Key = EntryKey, PagePath = path };
     }
@@ -48,7 +49,7 @@ public abstract class SettingsPagePresenter : DocumentHostBase, IDocument, IFocu
         SaveLocalizerSettings();
 
         if (_FocusSelectionKeeper != null)
-            _FocusSelectionKeeper.PropertyChanged -= _FocusSelectionKeeper_PropertyChanged;
+            _FocusSelectionKeeper.ChunkEvent -= _FocusSelectionKeeper_PropertyChanged;
 
         base.Dispose();
     }
@@ -84,14 +85,14 @@ public abstract class SettingsPagePresenter : DocumentHostBase, IDocument, IFocu
         SettingsPresenter.Model.Collection = collection;
         if (EntryKey != null)
         {
-            var node = SettingsPresenter.Model.Collection.FindNode(_FocusSelectionKeeper?.Collection?.Dictionary?.GetOrDefault(EntryKey).PagePath);
+            var node = SettingsPresenter.Model.Collection.FindNode(_FocusSelectionKeeper?.Value?.Dictionary?.GetOrDefault(EntryKey).PagePath);
             if (node != null)
-                SettingsPresenter.Model.PageTree.SelectedItem = node;
+                SettingsPresenter.Model.PageTree.Select(node);
             else
-                SettingsPresenter.Model.PageTree.SelectedItem = SettingsPresenter.Model.PageTree.TopLevelItems.FirstOrDefault(c => c.Highlights != null);
+                SettingsPresenter.Model.PageTree.Select(SettingsPresenter.Model.PageTree.Nodes.FirstOrDefault(c => c.Highlights != null));
         }
         else
-            SettingsPresenter.Model.PageTree.SelectedItem = SettingsPresenter.Model.PageTree.TopLevelItems.FirstOrDefault(c => c.Highlights != null);
+            SettingsPresenter.Model.PageTree.Select(SettingsPresenter.Model.PageTree.Nodes.FirstOrDefault(c => c.Highlights != null));
         // Every later change to the collection re-raises IsUnsavedChanged.
         SettingsPresenter.Model.Collection.Changed += () => IsUnsavedChanged?.Invoke(this, EventArgs.Empty);
         // Raised once here so the tab reflects the state of the newly set collection.

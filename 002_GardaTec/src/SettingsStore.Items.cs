@@ -16,6 +16,7 @@ public class SettingsStore<TKey, T> where T : class
 	readonly bool _Recursive;
 	Func<TKey, string> _FileNameForKey = key => key?.ToString();
 	List<ItemHolder<T>> _Items;
+	readonly Dictionary<ItemHolder<T>, string> _Paths = new Dictionary<ItemHolder<T>, string>();
 
 	/// <param name="comparer">How keys are compared; null for the default comparer.</param>
 	/// <param name="recursive">Files in subfolders of the directory belong to the store too.</param>
@@ -45,7 +46,7 @@ public class SettingsStore<TKey, T> where T : class
 					{
 						try
 						{
-							_Items.Add(new ItemHolder<T>(fn, ConfigSerializer.Load<T>(fn)));
+							_Items.Add(CreateHolder(fn, ConfigSerializer.Load<T>(fn)));
 						}
 						catch (InvalidOperationException)
 						{
@@ -55,6 +56,23 @@ public class SettingsStore<TKey, T> where T : class
 			}
 			return _Items;
 		}
+	}
+
+	/// <summary>
+	/// The holder of an object kept in the file: its key is the file's name, and a new value
+	/// given to it is written to the file.
+	/// </summary>
+	ItemHolder<T> CreateHolder(string path, T value)
+	{
+		var holder = new ItemHolder<T>(Path.GetFileNameWithoutExtension(path), value, v => Save(path, v));
+		_Paths[holder] = path;
+		return holder;
+	}
+
+	static void Save(string path, T value)
+	{
+		Directory.CreateDirectory(Path.GetDirectoryName(path));
+		ConfigSerializer.Save(value, path, null);
 	}
 
 	public IEnumerable<ItemHolder<T>> m6o2() => Items.ToArray();
@@ -75,10 +93,10 @@ public class SettingsStore<TKey, T> where T : class
 		var items = Items;
 		string baseName = string.Concat((_FileNameForKey(_KeySelector(item)) ?? "item").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 		string path = Path.Combine(_Directory, baseName + _Extension);
-		for (int i = 2; File.Exists(path) || items.Any(h => h.FilePath == path); i++)
+		for (int i = 2; File.Exists(path) || _Paths.ContainsValue(path); i++)
 			path = Path.Combine(_Directory, baseName + i + _Extension);
-		var holder = new ItemHolder<T>(path, item);
-		holder.Save();
+		Save(path, item);
+		var holder = CreateHolder(path, item);
 		items.Add(holder);
 		return holder;
 	}
@@ -91,44 +109,9 @@ public class SettingsStore<TKey, T> where T : class
 		foreach (var holder in Items.Where(h => _Comparer.Equals(_KeySelector(h.dz1()), key)).ToArray())
 		{
 			Items.Remove(holder);
-			if (File.Exists(holder.FilePath))
-				File.Delete(holder.FilePath);
+			if (_Paths.Remove(holder, out var path) && File.Exists(path))
+				File.Delete(path);
 		}
 	}
 }
 
-/// <summary>
-/// One object of a SettingsStore and the file it is kept in; setting a new value writes the file.
-/// </summary>
-public class ItemHolder<T> where T : class
-{
-	T _Value;
-
-	public ItemHolder(string filePath, T value)
-	{
-		FilePath = filePath;
-		_Value = value;
-	}
-
-	public string FilePath { get; }
-
-	public T dz1() => _Value;
-	public T Get() => _Value;
-	public T GetValue() => _Value;
-	public T DeRef() => _Value;
-	public T l25() => _Value;
-
-	public void vq3(T value)
-	{
-		_Value = value;
-		Save();
-	}
-
-	public void Set(T value) => vq3(value);
-
-	internal void Save()
-	{
-		Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-		ConfigSerializer.Save(_Value, FilePath, null);
-	}
-}

@@ -18,14 +18,14 @@ partial class TechniqueTreeViewModel : SnippetTreeViewModel
 		var builder = new TechniqueNodeBuilder(this);
 		// Global techniques are loaded first, so on a name clash with a workspace entry in the
 		// same group the global node wins and the workspace one is not shown.
-		builder.Populate(Tree.Roots, rootGroup, null, EditableSnippetScope.Global);
+		builder.Populate(Tree.Nodes, rootGroup, null, EditableSnippetScope.Global);
 		var templateRoot = ctx.UserDataFolder.Techniques?.ListRules()?.RootGroup;
 		if (templateRoot is not null)
-			builder.Populate(Tree.Roots, templateRoot.Value, null, EditableSnippetScope.Workspace);
+			builder.Populate(Tree.Nodes, templateRoot.Value, null, EditableSnippetScope.Workspace);
 		// Roots are sorted recursively once after both sheets are merged, because Populate appends
 		// in sheet order.
-		SortChildren(Tree.Roots, true);
-		foreach (var x in Tree.Roots)
+		SortChildren(Tree.Nodes, true);
+		foreach (var x in Tree.Nodes)
 			x.NotifyIfContextMenuContentMightHaveChanged();
 	}
 
@@ -39,7 +39,7 @@ partial class TechniqueTreeViewModel : SnippetTreeViewModel
 			return;
 		// The root builder starts from a default group; Build fills in its children.
 		var rootBuilder = new SnippetSheetBuilder<AITechniqueBody>(default, scope);
-		foreach (var i in Tree.Roots)
+		foreach (var i in Tree.Nodes)
 			if (i is SnippetNodeBase<AITechniqueBody> editableNode)
 				editableNode.WriteBack(rootBuilder);
 		sheets.ListRules().RootGroup = rootBuilder.Build();
@@ -82,7 +82,7 @@ partial class TechniqueTreeViewModel : SnippetTreeViewModel
 
 		if (highlightPosition.Technique != null)
 		{
-			foreach (var node in Tree.Roots.OfType<SnippetNodeBase<AITechniqueBody>>())
+			foreach (var node in Tree.Nodes.OfType<SnippetNodeBase<AITechniqueBody>>())
 			{
 				var item = searchTreeItemByTechniqueTag(node, highlightPosition);
 				if (item != null)
@@ -134,6 +134,24 @@ partial class TechniqueTreeViewModel : SnippetTreeViewModel
 		private string _TechniqueText;
 		private string _TagName;
 
+		/// <summary>
+		/// The node edits a copy of the sheet's technique: its name, text, tag, language filter and
+		/// scope are taken over here and written back by WriteBack when the sheet is saved.
+		/// </summary>
+		public TechniqueNode(TechniqueTreeViewModel ctx, AISnippetSheet<AITechniqueBody>.LeafItem item, SnippetTreeNode parent, EditableSnippetScope scope)
+			: base(item.Name, ctx, parent)
+		{
+			this.ctx = ctx;
+			_item = item;
+			_currentScope = scope;
+			_Name = item.Name;
+			_TechniqueText = item.Body.Text;
+			_TagName = item.Body.TagName;
+			// A language that is not among the known ones keeps its own option, so saving does not
+			// widen the technique to all languages.
+			_selectedLanguageFilter = ctx.LanguageFilters2?.FirstOrDefault(l => l.Value == item.LanguageFilter) ?? new LanguageOption(item.LanguageFilter, item.LanguageFilter);
+		}
+
 		public Guid NodeGuid => _item.Guid;
 
 		public bool IsEnabled => _item.IsEnabled;
@@ -169,7 +187,7 @@ partial class TechniqueTreeViewModel : SnippetTreeViewModel
 			_item.Body.Text = _TechniqueText;
 			_item.Body.TagName = _TagName;
 			// Throws when no language filter is selected, as the selected option is dereferenced.
-			_item.LanguageFilter = _selectedLanguageFilter.TagName;
+			_item.LanguageFilter = _selectedLanguageFilter.Value;
 			// An indeterminate check state is saved as disabled.
 			_item.IsEnabled = base.GetIsChecked().GetValueOrDefault();
 			itemBuilder.leafItems.Add(_item);

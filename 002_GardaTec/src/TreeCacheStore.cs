@@ -112,7 +112,7 @@ internal class TreeCacheStore
 				if (_Mode == Toggle.Off)
 				{
 					isOutdated = false;
-					return null;
+					return default(MemoryChunk);
 				}
 				return _Store.Resolve(path, nodeId, out isOutdated);
 			}
@@ -330,7 +330,7 @@ internal class TreeCacheStore
 			long offset = _Offsets[nodeId];
 			// Zero marks a node with no stored data.
 			if (offset == 0)
-				return null;
+				return default(MemoryChunk);
 			if (offset < 0 || offset > _Data.Length)
 				throw new Exception("Invalid location for node #" + nodeId);
 

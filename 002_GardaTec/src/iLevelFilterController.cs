@@ -89,7 +89,7 @@ public class ScopeController : NotifyPropertyChangedImpl
         // when the counts are equal.
         if(incomplete)
             totalEventsCount++;
-        string eventCount = Pluralizer.NumberWithUnits(collectionEventsCount, "event", Pluralizer.CountFormat.Default);
+        string eventCount = Pluralizer.Pluralize(collectionEventsCount, "event", Pluralizer.CountFormat.Default);
         // Any scope other than the first shows "Last N events" rather than a ratio.
         if(_SelectedScope?.startSerial > 0)
             FilterSummary = "Last " + eventCount;
