@@ -16,7 +16,9 @@ public interface ILogService
 public interface IProjectScope
 {
 	string LogName { get; }
-	string GetDisplayNameForScope();
+
+	/// <summary>The name the error list shows for the project (its log's name unless it says otherwise).</summary>
+	string GetDisplayNameForScope() => LogName;
 }
 
 /// <summary>

@@ -26,7 +26,7 @@ internal static class TokenizationBuilder
             return Folding.ltl2(s, out symbols);
     }
 
-    internal static SymbolLookup CreateSymbolTable(Folding.wrs2 symbols, cpm source)
+    internal static SymbolLookup CreateSymbolTable(Folding.wrs2 symbols, CompileSettings source)
     {
         Dictionary<int, ChunkSource> table = new Dictionary<int, ChunkSource>();
         // Only symbols whose source matches the given source are resolved. If source is null, the

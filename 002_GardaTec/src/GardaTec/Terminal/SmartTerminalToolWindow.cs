@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Dravidor.Core.Tools;
+using Dravidor.Core.Tasks;
 using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
 using GardaTec.Search;
@@ -641,7 +642,7 @@ namespace GardaTec.Terminal
                 // The buffer is emptied before the edit handler is subscribed. This setup edit
                 // therefore never triggers completion.
                 _InnerDocument.InsertText(null, new TextEdit[] { TextEdit.ReplaceAll("", ReplaceMode.NotUndoable) });
-                _InnerDocument.GetEditNotifier().Subscribe(OnDocumentEdited, EditHandlerPriority.Completion);
+                _InnerDocument.GetChangeNotifier().Subscribe<TextChangeEventArgs>(OnDocumentEdited, HandlerPriority.Late);
 
                 this.CommandLineDocument = new EditorDocument5(this, _InnerDocument, false, null, default);
 
@@ -702,9 +703,9 @@ namespace GardaTec.Terminal
             /// Only user edits start completion. Programmatic replacements such as history browsing
             /// never do.
             /// </summary>
-            void OnDocumentEdited(DocumentModel sender, EditedEventArgs args)
+            void OnDocumentEdited(TextBuffer sender, TextChangeEventArgs args)
             {
-                if(((IEditDescription)args).ChangeSource is UserEditSource && EnableAggressiveCompletion)
+                if(args.Source is TypingOrigin && EnableAggressiveCompletion)
                 {
                     // Completion does not reopen while a search is already running or an edit
                     // chain is still in progress.
