@@ -494,7 +494,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		public DocumentPath FolderPath => _Path;
 
 		public ProjectFolder(FolderProject project, DocumentPath path, StringList withRespectToProject, bool RootFolder)
-			: base(ErrorReporter.CreateChildNode(project.itemsNode, path.FullPath))
+			: base(ErrorReporter.CreateChild(project.itemsNode, path.FullPath))
 		{
 			_Project = project;
 			_Path = path;
@@ -578,7 +578,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		public DocumentPath FilePath => _Path;
 
 		public ProjectFile(FolderProject project, DocumentPath path, StringList withRespectToProject)
-			: base(ErrorReporter.CreateChildNode(project.itemsNode, path.FullPath))
+			: base(ErrorReporter.CreateChild(project.itemsNode, path.FullPath))
 		{
 			_Project = project;
 			_Path = path;

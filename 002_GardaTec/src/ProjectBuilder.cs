@@ -100,7 +100,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		BuildStarted?.Invoke(this, new BuildStartedArgs.Started(type));
 
 		var buildLog = new AdvancedBuildLog(mainWorkspace.Services.GetDispatcher(), new ObservableBuildStatus(ProjectBuildOperationType, true, mainWorkspace.appSettings.BuildTimingEnabled), BuildLogCategory, null, false);
-		var runner = new ProjectBuildRunner(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.CreateChildNode(null, null), mainWorkspace.Services.GetDispatcher(), type, buildLog, completed);
+		var runner = new ProjectBuildRunner(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), type, buildLog, completed);
 
 		foreach (var project in projects)
 		{
@@ -198,7 +198,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		IDisposable subscription = null;
 
 		var buildLog = new AdvancedBuildLog(mainWorkspace.Services.GetDispatcher(), new ObservableBuildStatus(BuildSourceOperationType, true, mainWorkspace.appSettings.BuildTimingEnabled), BuildLogCategory, null, false);
-		var operation = new SimpleBuildOperation(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.CreateChildNode(null, null), mainWorkspace.Services.GetDispatcher(), name, buildLog);
+		var operation = new SimpleBuildOperation(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), name, buildLog);
 
 		buildSources.Add(operation);
 		ActiveBuildChanged?.Invoke(this, new BuildChangedArgs.BuildSourceChangedArgs(operation, true));
@@ -225,7 +225,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		// later through the dispatcher at Normal priority.
 		if (sender == activeBuild)
 		{
-			mainWorkspace.Services.GetDispatcher().BeginInvoke(() =>
+			mainWorkspace.Services.GetDispatcher().Async(() =>
 			{
 				BuildStatusChanged?.Invoke(sender, e);
 				RefreshMessageSource(sender);
@@ -288,7 +288,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 
 	public void RemoveQuickCheckSourceEntry()
 	{
-		var source = MessageSourceList.GetSources().FirstOrDefault(s => s.Id == BuildAndQuickCheckId);
+		var source = MessageSourceList.GetSources().FirstOrDefault(s => s.ID == BuildAndQuickCheckId);
 		if (source != null)
 			MessageSourceList.RemoveSource(source);
 	}
@@ -369,6 +369,19 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		{
 			this.owner = owner;
 		}
+
+		/// <summary>The group the source is listed under in the error list's source selector (null: its own).</summary>
+		public string GroupName { get; private set; }
+
+		public void SetGroupName(string groupName) => GroupName = groupName;
+
+		/// <summary>
+		/// The source whose messages this one stands for when it is chosen: the build and quick
+		/// check sources link to the combined one, so choosing either shows all messages.
+		/// </summary>
+		public PresentableBuildMessagesSource LinkedSource { get; private set; }
+
+		public void SetLinkedSource(PresentableBuildMessagesSource source) => LinkedSource = source;
 
 		public override void HandleCommand(BuildMessage3 message)
 		{

@@ -329,12 +329,12 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
             // Tree consumers are notified on the UI dispatcher, because this runs on the filter
             // job's worker thread.
-            _dispatcher?.Enqueue(() => TreeRebuilt?.Invoke(curTreeNodes), DispatchPriority.Normal);
+            _dispatcher?.Async(() => TreeRebuilt?.Invoke(curTreeNodes), DispatchPriority.Normal);
         }
 
         public void RefreshNode(OuterFileTreeNode node)
         {
-            _dispatcher?.Enqueue(() => NodeRefreshed?.Invoke(node), DispatchPriority.Normal);
+            _dispatcher?.Async(() => NodeRefreshed?.Invoke(node), DispatchPriority.Normal);
         }
 
         public void TryRebuild(bool force = false)
@@ -665,7 +665,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                         _isRechecking = true;
                         // The recheck pass runs inside one update batch, so the tree does not
                         // visibly empty and refill a second time.
-                        using (This._fileTreeUpdateQueue.BeginBatch(false))
+                        using (This._fileTreeUpdateQueue.DeferUpdates(false))
                         {
                             _needsRecheck = false;
                             ((ICollection<OuterFileTreeNode>)node.GetChildren()).Clear();

@@ -82,8 +82,18 @@ class ProjectModelHub : SearchBase
 		return ret;
 	}
 
+	bool _Disposed;
+
+	/// <summary>New sources cannot be made once the hub is disposed (its workspace closed).</summary>
+	void zy32()
+	{
+		if (_Disposed)
+			throw new ObjectDisposedException(nameof(ProjectModelHub));
+	}
+
 	public override void Dispose()
 	{
+		_Disposed = true;
 		_Concurrent.Dispose();
 		base.Dispose();
 	}

@@ -61,7 +61,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		projectModelHub = new ProjectModelHub(((DocumentHost)scope).GetSystematicNode("ProjectModelEngine", null), mainWorkspace.ProductVersion);
 		WorkspaceLocator = new FileOpenHandler(this.mainWorkspace);
 		viewManager = new ProjectFileTreeModel(this, mainWorkspace?.Services?.GetSelectionHolder());
-		projectsNode = SystematicNode.CreateChildNode("Projects", null);
+		projectsNode = SystematicNode.AddTarget("Projects", null);
 		this.recentWorkspaces = recentWorkspaces;
 		this.documentManager = documentManager;
 		this.sourceContextFactory = sourceContextFactory;

@@ -463,7 +463,7 @@ internal class TerminalIntegration : IEditorHost
 			readonly object _Presenter;
 
 			public EnvironmentSetsDocument(TerminalDocumentFactory factory, TerminalIntegration owner)
-				: base(ErrorReporter.CreateChildNode(factory.SystematicNode, null))
+				: base(ErrorReporter.CreateChild(factory.SystematicNode, null))
 			{
 				_Factory = factory;
 				_Owner = owner;
