@@ -1003,6 +1003,16 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
 
         public event ChangesetListener Finished;
 
+        /// <summary>
+        /// Undoes the suggested edits and ends the review, as the owner's FinishAndRevert does; a
+        /// review that has already ended has nothing left to revert.
+        /// </summary>
+        public void Revert(ChangeScope scope)
+        {
+            if (ReferenceEquals(_Owner._Session, this))
+                _Owner.FinishAndRevert(scope);
+        }
+
         public void Dispose()
         {
             _Disposed = true;
