@@ -14,6 +14,19 @@ public interface BreakpointBinding
 	DebuggerSourceLocation SourceLocation { get; }
 	/// <summary>Removes the breakpoint from the list and from the debugged program.</summary>
 	void Delete();
+	/// <summary>The user's settings of the breakpoint (enabled, condition, recording).</summary>
+	BasicBreakpointConfiguration EffectiveConfiguration { get; }
+	void SetCondition(BasicBreakpointConfiguration.BreakpointCondition condition);
+	/// <summary>The places the debugger bound the breakpoint to (null before it bound it).</summary>
+	DebuggerBreakpointLocation[] KnownLocations { get; }
+	/// <summary>How a breakpoint that is not on a source line is listed (a symbol, an address, a watched expression); null for a source breakpoint.</summary>
+	string CustomLocation { get; }
+	/// <summary>How often the program stopped at the breakpoint, as text; null when it never did.</summary>
+	string HitCountDescription { get; }
+	/// <summary>Whether the breakpoint is bound in the program being debugged now.</summary>
+	bool IsInCurrentProcess { get; }
+
+	DebuggerSourceLocation Location => SourceLocation;
 
 	void SetEnabled(bool enabled) => IsEnabled = enabled;
 	void Release() => Delete();

@@ -525,6 +525,33 @@ public class BreakpointManager3 : DocumentHostBase
 
 		public BoundLocation[] BoundLocations => (State as BreakpointState.BoundState)?.Locations;
 
+		int myHitCount;
+
+		public BasicBreakpointConfiguration EffectiveConfiguration => myConfiguration;
+
+		public void SetCondition(BasicBreakpointConfiguration.BreakpointCondition condition) => Condition = condition;
+
+		/// <summary>The bound locations as the breakpoints window lists them: the address and the source line (or the address) of each.</summary>
+		public DebuggerBreakpointLocation[] KnownLocations => BoundLocations?.Select(b =>
+		{
+			var location = b.Location?.GetLocation() as DisassemblyBlock;
+			string text = location?.Location is DebuggerSourceLocation source && source.IsValid ? source.File.FileName + ":" + source.OneBasedLine : (b.Address.HasValue ? string.Format("0x{0:x8}", b.Address.Value) : b.Error);
+			return new DebuggerBreakpointLocation(b.Address, new DebuggerBreakpointLocation.BindingStatus(text, b.IsEnabled));
+		}).ToArray();
+
+		public string CustomLocation => mySourceBinding == null ? Description : null;
+
+		public string HitCountDescription => myHitCount == 0 ? null : (myHitCount == 1 ? "1 hit" : myHitCount + " hits");
+
+		public bool IsInCurrentProcess => IsResolved;
+
+		/// <summary>The program stopped at the breakpoint.</summary>
+		internal void NotifyHit()
+		{
+			myHitCount++;
+			myListener?.InvalidateState(RefreshFlags.State);
+		}
+
 		public string Description
 		{
 			get
@@ -532,7 +559,7 @@ public class BreakpointManager3 : DocumentHostBase
 				if (myRequest is PortableBreakpointRequest.BySymbol bySymbol)
 					return bySymbol.SymbolName;
 				if (myRequest is PortableBreakpointRequest.Data data)
-					return data.Label;
+					return data.GetDisplayName();
 				if (myRequest is PortableBreakpointRequest.ByAssemblyLocation byAddress)
 				{
 					if (byAddress.SymbolName != null)

@@ -29,7 +29,8 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     readonly ErrorReporter2 _errorReporter;
     readonly AdvancedEditorPresenter _editor;
     readonly IDocumentResolver3 _resolver;
-    readonly DebuggerUI _debuggerUI;
+    /// <summary>What the margin opens the tracepoint list through, when it is a window factory (the debugger's UI).</summary>
+    readonly object _debuggerUI;
 
     int _width, _glyphSize;
     const int Padding = 1;
@@ -45,7 +46,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     LineMarginEntry? _selectedContext = null;  //Context where the user pressed the mouse button
     Point _mousePressDownPoint;
 
-    public BreakpointMarginControl(ErrorReporter2 errorReporter, AdvancedEditorPresenter editor, IDocumentResolver3 resolver, DebuggerUI debuggerUI)
+    public BreakpointMarginControl(ErrorReporter2 errorReporter, AdvancedEditorPresenter editor, IDocumentResolver3 resolver, object debuggerUI)
     {
         _errorReporter = errorReporter;
         _editor = editor;

@@ -294,6 +294,8 @@ public interface IBreakpointList
 {
 	CodedTracepoint FindTracepoint(int line);
 	IEnumerable<CodedTracepoint> GetTracepoints();
+	/// <summary>Tells the list the document's current text (null: unknown), so tracepoints on lines that no longer exist are dropped.</summary>
+	void UpdateSourceText(string text);
 }
 
 /// <summary>
@@ -338,6 +340,24 @@ public class DocumentBreakpoints : IBreakpointList
 	{
 		lock (_Tracepoints)
 			return _Tracepoints.Values.ToArray();
+	}
+
+	public void UpdateSourceText(string text)
+	{
+		if (text == null)
+			return;
+		int lineCount = 1;
+		foreach (char c in text)
+			if (c == '\n')
+				lineCount++;
+		bool changed = false;
+		lock (_Tracepoints)
+		{
+			foreach (var line in _Tracepoints.Keys.Where(l => l >= lineCount).ToArray())
+				changed |= _Tracepoints.Remove(line);
+		}
+		if (changed)
+			Changed?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>Takes the outline of the document, so the tracepoints know which symbol they are in.</summary>

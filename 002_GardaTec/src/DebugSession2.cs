@@ -1222,6 +1222,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             if (engine.GetStopReason() is StopReason.ExtendedFrame extendedFrame)
             {
                 Breakpoint = extendedFrame.GetBreakpoint()?.GetOwner() as BreakpointManager3.Breakpoint2;
+                (Breakpoint as BreakpointManager3.Breakpoint2)?.NotifyHit();
                 ExpressionFilter = extendedFrame.GetExpressionFilter();
             }
             frames = new StackFrameList(owner, dispatcher, engine.GetCurrentThread(), new FrameInfo[] { engine.GetCurrentFrame() });

@@ -44,6 +44,10 @@ public interface ICommandTarget
 	void ExecuteAction(SessionCommand command);
 	void ForwardMessage(DebuggerGuiCommand command);
 
+	/// <summary>Whether the page may be replaced by the source location page when the program stops (or resumes).</summary>
+	bool CanExecute(bool isDefault, bool isTerminating);
+
 	void RunSessionCommand(SessionCommand command) => ExecuteAction(command);
 	void RunDebuggerGuiCommand(DebuggerGuiCommand command) => ForwardMessage(command);
+	bool ShouldLocationPresenterBeReplaced(bool isCurrent, bool isActive) => CanExecute(isCurrent, isActive);
 }

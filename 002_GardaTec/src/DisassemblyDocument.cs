@@ -7,7 +7,7 @@ using DravidorDevTools.Debugging;
 /// engine of the target; the document keeps the location, the target's snapshot and tells its
 /// views when the location changes.
 /// </summary>
-public class DisassemblyDocument : EditorDocument5, IDisposable
+public class DisassemblyDocument : EditorDocument5, IDisposable, System.ComponentModel.INotifyPropertyChanged
 {
 	AddressExpression _Location;
 
@@ -55,6 +55,35 @@ public class DisassemblyDocument : EditorDocument5, IDisposable
 		SnapshotChanged?.Invoke(state);
 	}
 
+	StatusReport _ActiveTaskStatus;
+
+	public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+	/// <summary>Raised when the instruction at the caret changed.</summary>
+	public event EventHandler SelectedInstructionChanged;
+
+	/// <summary>The state of the loading of the listing (null when it is loaded).</summary>
+	public StatusReport ActiveTaskStatus
+	{
+		get => _ActiveTaskStatus;
+		set
+		{
+			_ActiveTaskStatus = value;
+			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(ActiveTaskStatus)));
+		}
+	}
+
+	/// <summary>The instruction at the caret (its function and scope), or null.</summary>
+	public DebugExpressionHelper.DocumentPosition? SelectedInstruction { get; private set; }
+
+	public void SetSelectedInstruction(DebugExpressionHelper.DocumentPosition? position)
+	{
+		SelectedInstruction = position;
+		SelectedInstructionChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	/// <summary>Moves the listing to an address the user typed; activate brings the caret there.</summary>
+	public void PromptAddressChange(AddressExpression location, bool activate) => ShowLocation(location, activate);
+
 	readonly System.Collections.Generic.Dictionary<int, ulong> _LineAddresses = new System.Collections.Generic.Dictionary<int, ulong>();
 
 	/// <summary>
@@ -95,6 +124,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable
 	{
 		SnapshotChanged = null;
 		ViewChanged = null;
+		SelectedInstructionChanged = null;
 		base.Dispose();
 	}
 }

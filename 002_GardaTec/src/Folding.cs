@@ -26,6 +26,10 @@ public partial class Folding
 	public FoldingDescriptor[] pjm2 = Array.Empty<FoldingDescriptor>();
 
 	public Line[] Lines => j532;
+	/// <summary>The key of the document's language (the driver that tokenized it).</summary>
+	public string LanguageId => nqq1;
+	/// <summary>The name of the document's language settings.</summary>
+	public string SettingsKey => d3m1;
 
 	/// <summary>One line's tokens.</summary>
 	public class Line

@@ -68,6 +68,12 @@ public class MouseSource : PointerDragEventArgs
 
 	/// <summary>Whether pointer events over the popup also reach the control under it.</summary>
 	public bool ForwardMouseEvents { get; set; }
+
+	/// <summary>Shows the content as the tooltip (at the pointer, unless a placement is set).</summary>
+	public void ShowTooltip(object content) => Content = content;
+
+	/// <summary>The element the pointer is over, or null (a request from the keyboard).</summary>
+	public object GetElementUnderMouse() => PointerData?.Source;
 }
 
 /// <summary>

@@ -54,4 +54,22 @@ public interface IFrameDetails
 {
 	/// <summary>The register groups of the frame.</summary>
 	IEnumerable<RegisterGroupData> RegisterSets { get; }
+	/// <summary>The stack memory the frame takes, or null when the engine did not report it.</summary>
+	StackExtent Extent { get; }
+}
+
+/// <summary>
+/// The stack memory of a frame: from Start up to End; Size is their distance in bytes.
+/// </summary>
+public class StackExtent
+{
+	public StackExtent(ulong? start, ulong? end)
+	{
+		Start = start;
+		End = end;
+	}
+
+	public ulong? Start { get; }
+	public ulong? End { get; }
+	public int? Size => Start.HasValue && End.HasValue ? (int)(End.Value > Start.Value ? End.Value - Start.Value : Start.Value - End.Value) : (int?)null;
 }

@@ -124,12 +124,14 @@ public class ExpressionNodeExporter
 /// </summary>
 public class FrameRegisterValues : IFrameDetails
 {
-	public FrameRegisterValues(RegisterGroupData[] groups)
+	public FrameRegisterValues(RegisterGroupData[] groups, StackExtent extent = null)
 	{
 		Groups = groups ?? Array.Empty<RegisterGroupData>();
+		Extent = extent;
 	}
 
 	public RegisterGroupData[] Groups { get; }
+	public StackExtent Extent { get; }
 	public IEnumerable<RegisterGroupData> RegisterSets => Groups;
 
 	/// <summary>The register with the name, in any group, or null.</summary>

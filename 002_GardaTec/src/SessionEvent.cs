@@ -39,9 +39,17 @@ public abstract class SessionEvent : EventArgs
 /// </summary>
 public class FrameChangedArgs : EventArgs
 {
-	public FrameChangedArgs(FrameFlags changes) => Changes = changes;
+	public FrameChangedArgs(FrameFlags loaded)
+	{
+		Loaded = loaded;
+		// The frame's details are its registers, so loading them changes the registers.
+		Changes = (loaded & FrameFlags.Details) != 0 ? FrameChangeKind.Registers : FrameChangeKind.None;
+	}
 
-	public FrameFlags Changes { get; }
+	/// <summary>What of the frame was loaded.</summary>
+	public FrameFlags Loaded { get; }
+	/// <summary>What the views of the frame must show again.</summary>
+	public FrameChangeKind Changes { get; }
 }
 
 /// <summary>

@@ -26,9 +26,28 @@ namespace DravidorDevTools.Debugging
 			public ulong Offset;
 		}
 
+		/// <summary>
+		/// A data breakpoint (watchpoint): the expression whose memory is watched, or the address
+		/// and size of the memory when they are known; Label is how the breakpoint is listed.
+		/// </summary>
 		public class Data : PortableBreakpointRequest
 		{
 			public string Label;
+			public string Expression;
+			public ulong? KnownAddress;
+			public int? OptionalSize;
+
+			/// <summary>The label, else the expression, else the address and size.</summary>
+			public string GetDisplayName()
+			{
+				if (!string.IsNullOrEmpty(Label))
+					return Label;
+				if (!string.IsNullOrEmpty(Expression))
+					return Expression;
+				if (KnownAddress.HasValue)
+					return OptionalSize.HasValue ? string.Format("0x{0:x8} ({1} bytes)", KnownAddress.Value, OptionalSize.Value) : string.Format("0x{0:x8}", KnownAddress.Value);
+				return null;
+			}
 		}
 	}
 
@@ -46,7 +65,11 @@ namespace DravidorDevTools.Debugging
 		/// The expression that must be true for the breakpoint to stop; with BreakOnChange, the
 		/// breakpoint stops when the expression's value changes instead.
 		/// </summary>
-		public readonly record struct BreakpointCondition(string Condition, bool BreakOnChange);
+		public readonly record struct BreakpointCondition(string Condition, bool BreakOnChange)
+		{
+			/// <summary>The condition's expression, as the breakpoint views show it.</summary>
+			public static implicit operator string(BreakpointCondition condition) => condition.Condition;
+		}
 
 		/// <summary>
 		/// What a breakpoint records when it is hit, instead of or before stopping: stack frames,

@@ -12,6 +12,8 @@ namespace DravidorDevTools.Debugging
 		public bool HighlightInactiveFrames = true;
 		/// <summary>The stack is not reloaded at each stop while this is set.</summary>
 		public bool SuspendUpdates;
+		/// <summary>Function names are shown without their template arguments (Foo&lt;int&gt;::Bar becomes Foo::Bar).</summary>
+		public bool TrimTemplateSpecializations;
 	}
 
 	[PreferencePage("Debugger\\Disassembly")]
