@@ -28,6 +28,9 @@ public class DependencyPropertyHandle<T>
 
     public static implicit operator DependencyProperty(DependencyPropertyHandle<T> handle) => handle?.Property;
 
+    /// <summary>A filter that picks the changes of this property out of OnPropertyChanged.</summary>
+    public static explicit operator PropertyChangeFilter(DependencyPropertyHandle<T> handle) => new PropertyChangeFilter(handle?.Property);
+
     public static bool operator ==(DependencyProperty property, DependencyPropertyHandle<T> handle) => property == handle?.Property;
 
     public static bool operator !=(DependencyProperty property, DependencyPropertyHandle<T> handle) => !(property == handle);

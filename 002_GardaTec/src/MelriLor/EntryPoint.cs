@@ -74,8 +74,8 @@ namespace MelriLor
 				var init = new IdeBootstrapper(customization, window.GetType().Assembly, baseDirs, jobFile);
 				dispatcher = init.dockManager;
 				dispatcher.SetIcon("pack://application:,,,/" + typeof(EntryPoint).Assembly.GetName().Name + ";component/Icons/finishflag74.png");
-				dispatcher.Resources.AddDictionary(typeof(StickyStylesAnchor).Assembly, "Styles/StickyStyles.xaml");
-				dispatcher.Resources.AddDictionary(typeof(SmartSuggestionListPopup).Assembly, "Styles/GardaTecStyles.xaml");
+				dispatcher.Resources.AddDictionary(typeof(EntryPoint).Assembly, "Styles/StickyStyles.xaml");
+				dispatcher.Resources.AddDictionary(typeof(EntryPoint).Assembly, "Styles/GardaTecStyles.xaml");
 
 				// The IDE is built on a worker thread so the splash keeps pumping progress
 				// updates. The await resumes on the dispatcher, so everything after it runs on the
@@ -128,8 +128,7 @@ namespace MelriLor
 			{
 				if (dispatcher != null)
 				{
-					dispatcher.ReportLoadingFailure(window);
-					dispatcher.ReportLoadingError(ex);
+					dispatcher.ReportException(ex);
 				}
 				// The splash is closed on every failure path, whether or not the error could be
 				// reported.
@@ -154,7 +153,7 @@ namespace MelriLor
 
 				// If the user declines, the handler returns with Value and IsCanceled unchanged,
 				// so the acceptance is not recorded.
-				if (!obj.Owner.ShowModalDialog<bool>(new AgreementDialog.ModelImpl(obj, summary)))
+				if (!obj.Owner.ShowModel<bool>(new AgreementDialog.ModelImpl(obj, summary)))
 					return;
 			}
 
@@ -170,7 +169,7 @@ namespace MelriLor
 
 			root.core.LicensingEngine = new LicenseEngine(root.core.WorkbenchDiagnostics, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, root.core.EULA);
 
-			var aiEngine = new AIEditingEngine(root.core.SystematicNode.CreateAnnotationTag("AIEngine", (NodeOptions)null), root, root.core.StartupOptions, root.core.IDENode.Diagnostics, new AIEngineHost(root), ViewFlags.None);
+			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", (NodeOptions)null), root, root.core.StartupOptions, root.core.IDENode.Diagnostics, new AIEngineHost(root), ViewFlags.None);
 			root.core.Augmentations.RegisterService<IBuildMessageSetup>(new SetupService(root, aiEngine));
 			root.RegisterVirtualFactory(aiEngine.DocumentRouter);
 
@@ -198,7 +197,7 @@ namespace MelriLor
 				root.busyScope.ReportReadOnlyActivity();
 				// The remote request is run on the main window's dispatcher, and its string result
 				// is returned to the caller.
-				return root.Owner.GetDispatcher().CrossDispatch<string>(() => aiEngine.HandleRemoteRequest(x));
+				return root.Owner.Scheduler.Invoke<string>(() => aiEngine.HandleRemoteRequest(x));
 			}, true);
 
 			root.SendIpcRequest("isAISessionActive", aiEngine.IsEditingActive, false);
@@ -283,7 +282,7 @@ namespace MelriLor
 				// AppendLine ends each entry with "\r\n", so every piece keeps a trailing '\r'.
 				// The last piece is always an empty string.
 				foreach (var s in _LoadLog.ToString().Split('\n'))
-					con.LogInfo(s, LogSeverity.message);
+					con.LogInfo(s, LogSeverity.Info);
 			}
 		}
 
@@ -413,7 +412,7 @@ namespace MelriLor
 			}
 
 			public AugmentationRegistry AugmentationRegistry => _Root.augmentationManager;
-			public AnnotationFactories AnnotationFactories => _Root.augmentationManager.AnnotationFactories;
+			public AnnotationFactories AnnotationFactories => _Root.augmentationManager.ElementSources;
 			public ITokenColors TokenColors => _Root.tokenColorRegistry;
 
 			public string CurrentMessageRegexesHostPath
@@ -446,7 +445,7 @@ namespace MelriLor
 
 			public LanguageOption[] GetKnownProgrammingLanguages()
 			{
-				return _Root.core.AggregatedColorizationEngine.GetKnownProgrammingLanguages();
+				return _Root.core.LanguageSystem.GetAllDriverInfos();
 			}
 
 			public IStateProvider CreatePromptSuggestionDiscovery(FileInfoEntry document)
@@ -482,7 +481,7 @@ namespace MelriLor
 
 			public FileSnapshot ProvideFileSnapshot(DocumentPath path, bool expectedExists, DocumentPath baseDir)
 			{
-				return _Root.core.AggregatedColorizationEngine.CreateDependentFileSnapshot(path, expectedExists, baseDir, out IndexSettings _, null);
+				return _Root.core.LanguageSystem.OpenOutline(path, expectedExists, baseDir, out IndexSettings _, null);
 			}
 
 			public IBuildMessageRegexHost GetBuildMessageRegexesHost(string virtualPath)
@@ -504,7 +503,7 @@ namespace MelriLor
 
 			public StructuredEditingContext CreateStructuredEditingContext(RootedSemanticOutlineNode node, ConfigurationState state = null)
 			{
-				return _Root.core.AggregatedColorizationEngine.CreateStructuredEditingContext(node, state);
+				return _Root.core.LanguageSystem.CreateOutlineView(node, state);
 			}
 
 			public void ShowTutorials(ThreadState state)
@@ -625,7 +624,7 @@ namespace MelriLor
 			{
 				// Tutorial sessions start with an editing context that has no outline node and no
 				// configuration state.
-				_AiEngine.LoadTutorialSession(summary, _Ide.core.AggregatedColorizationEngine.CreateStructuredEditingContext(null, null));
+				_AiEngine.LoadTutorialSession(summary, _Ide.core.LanguageSystem.CreateOutlineView(null, null));
 			}
 		}
 	}

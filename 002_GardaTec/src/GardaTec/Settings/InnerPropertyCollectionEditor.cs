@@ -109,10 +109,17 @@ namespace GardaTec.Settings
             if (sender is ContentControl cc)
             {
                 var editingContext = cc.DataContext as IStringEditingContext;
-                // The editor comes from the enclosing StringListEditor's data context; when that
-                // context does not offer a custom editor, the default content is left as it is.
-                if (ColorMath.FindParent<StringListEditor>(cc).DataContext is IPresentableListSettingWithCustomEditor editor)
-                    cc.Content = editor.CreateItemEditor(editingContext);
+                // The editor comes from the enclosing list editor's data context (the nearest
+                // element up the tree whose data context offers one); without one, the default
+                // content is left as it is.
+                for (DependencyObject p = cc; p != null; p = System.Windows.Media.VisualTreeHelper.GetParent(p))
+                {
+                    if ((p as FrameworkElement)?.DataContext is IPresentableListSettingWithCustomEditor editor)
+                    {
+                        cc.Content = editor.CreateItemEditor(editingContext);
+                        break;
+                    }
+                }
             }
         }
 

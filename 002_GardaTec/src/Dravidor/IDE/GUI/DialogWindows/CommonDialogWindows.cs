@@ -39,7 +39,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		{
 			MainController _Root;
 
-			public VirtualDocumentFactory(MainController root) : base(root.core.SystematicNode.CreateSubnode("VirtualDocumentFactory", null))
+			public VirtualDocumentFactory(MainController root) : base(root.core.SystematicNode.AddChild("VirtualDocumentFactory", null))
 			{
 				_Root = root;
 			}
@@ -49,15 +49,15 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			public IDocument OpenDocument(DocumentHost systematicName, string name)
 			{
 				if(name == "GlobalSettings")
-					return new GlobalSettingsDocument(systematicName.CreateSubnode(name, null), _Root);
+					return new GlobalSettingsDocument(systematicName.AddChild(name, null), _Root);
 				else if (name == "FallbackLocation")
-					return new MissingLocationDocument(systematicName.CreateSubnode(name, null), _Root);
+					return new MissingLocationDocument(systematicName.AddChild(name, null), _Root);
 				else if (name == "DebugSessionSummary")
-					return new DebugSessionSummaryDocument(systematicName.CreateSubnode(name, null), _Root);
+					return new DebugSessionSummaryDocument(systematicName.AddChild(name, null), _Root);
 				else if (name == "Disassembly")
-					return new DisassemblyDocument2(systematicName.CreateSubnode(name, null), _Root);
+					return new DisassemblyDocument2(systematicName.AddChild(name, null), _Root);
 				else if (name == "WorkspaceConfigurations")
-					return new WorkspaceConfigurationsDocument(systematicName.CreateSubnode(name, null), _Root.core.workspace, _Root.Owner);
+					return new WorkspaceConfigurationsDocument(systematicName.AddChild(name, null), _Root.core.workspace, _Root.Owner);
 				else
 					return null;
 			}
@@ -87,12 +87,12 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		{
 			switch(dialogType)
 			{
-				case MenuCommands.ThemeEditor:
+				case MenuCommands.ConfigureAppearance:
 					// A null theme means the selector was cancelled, so no editor document is
 					// opened.
 					var theme = _Root.Owner.ShowModel<ThemeManager.ITheme>(new ThemeSelectorWindowContent.ModelImpl(_Root));
 					if (theme != null)
-						_Root.CreateVirtualDocument(new VirtualDocumentRequest.Global("com.dravidor.codevroom.theme_editor", theme.Name));
+						_Root.CreateVirtualDocument(new VirtualDocumentRequest.Global(ThemeEditorWindowContent.VirtualDocumentFactory.ThemeEditorFactoryID, theme.Name));
 					break;
 				case MenuCommands.KeyBindings:
 					_Root.Owner.ShowModel<bool>(new KeyboardBindingEditorWindowContent.ModelImpl(_Root));

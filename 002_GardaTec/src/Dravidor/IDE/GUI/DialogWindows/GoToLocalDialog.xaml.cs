@@ -71,6 +71,10 @@ namespace Dravidor.IDE.GUI.DialogWindows
             DocumentModel _Document;
             SemanticOutline2 _Outline;
             ModalContentWindow _Window;
+            string _InputText;
+            /// <summary>The item for the line number typed in, at the top of the list; null when none was typed.</summary>
+            SymbolWrapper _LineItem;
+            readonly TreeTextFilter<SymbolWrapper> _Filter = new TreeTextFilter<SymbolWrapper>();
 
             public ObservableTree<SymbolWrapper> Tree { get; }
 
@@ -82,6 +86,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
             public ModelImpl(DocumentModel document, SemanticOutline2 localOutline)
             {
                 Tree = new ObservableTree<SymbolWrapper>(true);
+                Tree.AddFilter(_Filter);
                 _Document = document;
                 _Outline = localOutline;
                 using (Tree.DeferUpdates(false))
@@ -132,8 +137,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
                         if (int.TryParse(value, out var lineNum))
                         {
                             var line = _Document.GetLine(lineNum - 1);
-                            if (line.sourceText != null)
-                                newLineItem = new SymbolWrapper(lineNum, line.sourceText);
+                            if (line.Text != null)
+                                newLineItem = new SymbolWrapper(lineNum, line.Text);
                         }
 
                         // Only one synthetic line item exists at a time: the old one is removed
@@ -151,11 +156,11 @@ namespace Dravidor.IDE.GUI.DialogWindows
                         if (_LineItem != null)
                         {
                             Tree.Highlight(_LineItem);
-                            Tree.HighlightedFilter.SoftFilterActionOverride = null;
+                            _Filter.Filter = null;
                         }
                         else
                         {
-                            Tree.HighlightedFilter.SoftFilterActionOverride = value;
+                            _Filter.Filter = value;
                             Tree.Highlight(Tree.Nodes.FirstOrDefault(a => a.MatchesFilterDirectly(value)));
                         }
                     }
@@ -206,7 +211,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 public SymbolWrapper(int line, string text) : base(string.Format("[{0}] {1}", line, text.Trim()))
                 {
                     Icon = GeneralizedSymbolType.WarningTask;
-                    _LineCoordinates = new SourceCoordinates(line - 1, text.TrimLeft().Length);
+                    _LineCoordinates = new SourceCoordinates(line - 1, text.TrimStart().Length);
                 }
 
                 public SymbolWrapper(PresentableSemanticOutlineNode node) : base(node.Name)

@@ -117,7 +117,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 // current settings.
                 _Root.core.ReloadBindings();
                 _BindingTree = _Root.core.LoadBindingTree();
-                foreach (var c in _BindingTree.Root.DirectChildren)
+                foreach (var c in _BindingTree.s6t().DirectChildren.OfType<VirtualPathElement>())
                     Tree.Nodes.Add(new SimpleBindingNode(c));
             }
 
@@ -148,15 +148,15 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 {
                     InnerNode = node;
                     if (node is VirtualFolder f)
-                        foreach (var c in f.DirectChildren)
-                            Children.Add(new SimpleBindingNode(c));
+                        foreach (var c in f.DirectChildren.OfType<VirtualPathElement>())
+                            GetChildren().Add(new SimpleBindingNode(c));
 
                     // Initial shortcuts come from the entry's default value in the form
                     // "primary|secondary". A missing part gives TryGet(n) with no item, and a null
                     // default counts as "".
                     if (InnerNode is SettingsTree.SettingEntry n)
                     {
-                        var items = (n.DefaultValue ?? "").Split('|');
+                        var items = (n.td6() ?? "").Split('|');
                         _PrimaryShortcut = ICommandArgs.FromString(items.TryGet(0));
                         _SecondaryShortcut = ICommandArgs.FromString(items.TryGet(1));
                     }

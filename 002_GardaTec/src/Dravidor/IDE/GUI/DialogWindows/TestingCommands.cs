@@ -21,7 +21,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		public void ValidateWindowLayout(CommandContext2 context)
 		{
 			var toolInfo = new ToolWindowLocationList();
-			_Root.toolWindows.ExportLocations(toolInfo);
+			_Root.toolWindows.MergeLocationsInto(toolInfo);
 
 			// The layout is exported before rebuilding so the two debug snapshots can be compared;
 			// the workspace layout is kept separately so it can be put back if they differ.
@@ -31,7 +31,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			// Preselection must run before the layout is applied as is, otherwise the rebuilt
 			// layout is not built from the same starting state.
 			_Root.toolWindows.PreselectWindowsForNewLayout();
-			_Root.toolWindows.ApplyToolWindowLayoutAsIs(_Root.core.workspace.CurrentLayout, null, toolInfo, sb);
+			_Root.toolWindows.ApplyLocations(_Root.core.workspace.CurrentLayout, null, toolInfo, sb);
 
 			var newLayout = _Root.DockController.ExportLayout();
 
@@ -55,7 +55,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		{
 			switch(testDialogType)
 			{
-				case TestCommands.ControlTest:
+				case TestCommands.TestControls:
 					_Root.Owner.ShowModel<bool>(new ControlTestWindowContent.ModelImpl(_Root));
 					break;
 				default:

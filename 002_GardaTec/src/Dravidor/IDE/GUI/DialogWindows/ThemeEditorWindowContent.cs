@@ -108,8 +108,11 @@ namespace Dravidor.IDE.GUI.DialogWindows
 		{
 			MainController _GUI;
 
+			/// <summary>The factory of the virtual documents that edit a theme; the document's path is the theme's name.</summary>
+			public const string ThemeEditorFactoryID = "com.dravidor.codevroom.theme_editor";
+
 			public VirtualDocumentFactory(MainController gui) { _GUI = gui; }
-			public string FactoryID => ID;
+			public string FactoryID => ThemeEditorFactoryID;
 
 			public IDocument OpenDocument(DocumentHost context, string path)
 			{
@@ -157,12 +160,12 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				_GuiService = gui.Owner;
 				_ThemeTree = themeTree;
 				_LinkResolver = new LinkResolver(themeTree);
-				SystematicNode = gui.core.SystematicNode.CreateChildNode("Theme." + theme.Name, null);
+				SystematicNode = gui.core.SystematicNode.AddChild("Theme." + theme.Name, null);
 				Title = theme.Name + " Theme";
 				Tree = new ObservableTree<ThemeNodeBase>(true);
 				Tree.AddFilter(_Filter);
 				// Sorted case-insensitively. Settings that MakeNode cannot type are skipped.
-				foreach (var c in themeTree.GetRoot().DirectChildren.OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
+				foreach (var c in themeTree.s6t().DirectChildren.OfType<VirtualPathElement>().OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
 				{
 					var node = MakeNode(c);
 					if (node != null)
@@ -202,7 +205,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					var seen = new System.Collections.Generic.HashSet<string>();
 					while (path != null && seen.Add(path))
 					{
-						var entry = _Tree.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(path, out _);
+						var entry = _Tree.s6t().LookupOutermostElementForPath<SettingsTree.SettingEntry>(path, out _);
 						if (entry == null)
 							return null;
 						if (!entry.IsLinkStatement())
@@ -416,7 +419,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			{
 				public ThemeFolderNode(VirtualFolder f, ThemeEditorModel controller) : base(f.NameOnly, controller)
 				{
-					foreach (var c in f.DirectChildren.OrderBy(i => i.NameOnly, StringComparer.OrdinalIgnoreCase))
+					foreach (var c in f.DirectChildren.OfType<VirtualPathElement>().OrderBy(i => i.NameOnly, StringComparer.OrdinalIgnoreCase))
 						GetChildren().Add(controller.MakeNode(c));
 				}
 			}
@@ -427,7 +430,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				T1? _NewValue;
 				string _LinkTargetText;
 
-				protected SettingNodeBase(SettingsTree.SettingEntry setting, ThemeEditorModel controller, T1 initialValue) : base(setting.GetName(), controller)
+				protected SettingNodeBase(SettingsTree.SettingEntry setting, ThemeEditorModel controller, T1 initialValue) : base(setting.NameOnly, controller)
 				{
 					_Setting = setting;
 					_InitialValue = initialValue;
@@ -486,7 +489,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					// Links are only allowed between settings of the same value type.
 					if (target is SettingNodeBase<T1> s)
 					{
-						_LinkTargetText = VirtualPathHelper.GetFullPath(s._Setting, '/');
+						_LinkTargetText = y541.pw01(s._Setting, '/');
 						// The linked node takes over the target's current value, so the preview
 						// matches before saving.
 						Value = s.Value;
@@ -540,7 +543,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					{
 						// An edited value that cannot be written back as text throws, naming the
 						// setting.
-						_Setting.SetLinkStatement(((GuiServiceProvider)_Controller._GuiService.Services).GetSettingEditService().NodeValueToString(this) ?? throw new Exception("Invalid value for " + _Setting.GetName()));
+						_Setting.SetLinkStatement(((GuiServiceProvider)_Controller._GuiService.Services).GetSettingEditService().NodeValueToString(this) ?? throw new Exception("Invalid value for " + _Setting.NameOnly));
 						_Setting.SetIsLinkStatement(false);
 					}
 				}

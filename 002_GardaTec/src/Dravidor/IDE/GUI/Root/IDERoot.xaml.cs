@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.IDE.AIWorkbench;
 using Dravidor.IDE.GUI.PseudoDocuments;
 using Dravidor.ObjectSystem;
 

@@ -1,6 +1,4 @@
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.IDE.AIWorkbench;
-using Dravidor.IDE.AIWorkbench.StatusBar;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -96,7 +94,7 @@ namespace Dravidor.IDE.GUI.Root
             }
             catch (Exception ex)
             {
-                _Service?.Notify(ex);
+                _Service?.ReportException(ex);
             }
         }
     }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.IDE.AIWorkbench.Integration;
 using Dravidor.IDE.GUI.Root;
 using Dravidor.ObjectSystem;
 
@@ -23,7 +22,7 @@ namespace Dravidor.IDE.GUI.Search
             {
                 DisposeHelper.Dispose(ref _KeyboardShortcutSink);
                 if (visible)
-                    _KeyboardShortcutSink = ((ISystematicNode)Model.SystematicNode)?.GetCommandRegistry()?.CreateSink(this);
+                    _KeyboardShortcutSink = ((ISystematicNode)Model.SystematicNode)?.GetScope()?.CreateNativeKeyboardInputSink(this);
 
             });
 
@@ -48,7 +47,7 @@ namespace Dravidor.IDE.GUI.Search
         {
             // The key counts as handled only when a sink exists and dispatched a matching
             // shortcut.
-            e.Handled = _KeyboardShortcutSink?.TryDispatch(e.GetKeyboardShortcut()) ?? false;
+            e.Handled = _KeyboardShortcutSink?.TryHandleShortcut(KeyEventConverter.ToKeyInfo(e).ToShortcut()) ?? false;
         }
 
         public DocumentSearchModel Model { get; }
@@ -154,7 +153,7 @@ namespace Dravidor.IDE.GUI.Search
         private void txt_GotFocus(object sender, RoutedEventArgs e)
         {
             if (sender is TextBox txt)
-                ((UiDispatcher)new UiInvoker()).BeginInvoke((Action)(() => txt.SelectAll()), DispatchPriority.Loaded);
+                txt.Dispatcher.BeginInvoke((Action)(() => txt.SelectAll()), System.Windows.Threading.DispatcherPriority.Loaded);
         }
 
         private void ClearReplace_Click(object sender, RoutedEventArgs e)

@@ -81,7 +81,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
                 _Site = site;
                 _Control = window;
-                KeyboardShortcutSink = SystematicNode.SystematicCommands.CreateNativeKeyboardInputSink(this);
+                KeyboardShortcutSink = ((ISystematicNode)SystematicNode).GetScope().CreateNativeKeyboardInputSink(this);
                 _SearchTarget = new SearchCommandTarget(this);
                 ErrorReporter.RegisterCommandTarget(SystematicNode, _SearchTarget, CommandFlags.None);
                 Document = new RichTDocument(SystematicNode, null);

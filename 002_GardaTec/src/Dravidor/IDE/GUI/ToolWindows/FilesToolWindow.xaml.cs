@@ -280,8 +280,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 
                 // The command target is disposed after each key, whether or not the shortcut was
                 // handled.
-                using (var sink = ((ISystematicNode)menuProvider.SystematicNode)?.GetRootNode()?.GetCommandTarget(this))
-                    return sink?.TryHandleShortcut(shortcut.ToShortcut()) ?? false;
+                using (var sink = ((ISystematicNode)menuProvider.SystematicNode)?.GetScope()?.BeginScope(this))
+                    return sink?.TryExecute(shortcut.ToShortcut()) ?? false;
             }
 
             public void PreselectFileName(TextBox box)

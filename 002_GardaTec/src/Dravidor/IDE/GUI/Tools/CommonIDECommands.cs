@@ -65,7 +65,7 @@ namespace Dravidor.IDE.GUI.Tools
             if (directory == null)
                 return;
 
-            var template = _IDE.core.SystematicProperties.GetFirstInstanceOfType<ProjectBuildContext, IDocumentContainer>("builtin:folder");
+            var template = _IDE.core.Build.FindComponent<ProjectBuildContext, IDocumentContainer>("builtin:folder");
             if (template == null)
                 return;
 
@@ -80,10 +80,10 @@ namespace Dravidor.IDE.GUI.Tools
         {
             _IDE = ide;
             _WorkspaceCommands = new WorkspaceCommands(this);
-            _IDE.core.SystematicNode.GetScope().GetProperties().FilterAndExtend(_IDE.core.SystematicNode, new WorkspaceCommands(this));
-            _IDE.core.SystematicNode.GetScope().GetProperties().FilterAndExtend(_IDE.core.SystematicNode, new NewFileSinkCommands(this));
-            _IDE.core.SystematicNode.GetScope().GetProperties().FilterAndExtend(_IDE.core.SystematicNode, new EditablePhysicalItemCommands(this));
-            _IDE.core.SystematicNode.GetScope().GetProperties().FilterAndExtend(_IDE.core.SystematicNode, new ProjectNodeCommands(this));
+            ErrorReporter.RegisterCommandTarget(_IDE.core.SystematicNode, new WorkspaceCommands(this), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(_IDE.core.SystematicNode, new NewFileSinkCommands(this), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(_IDE.core.SystematicNode, new EditablePhysicalItemCommands(this), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(_IDE.core.SystematicNode, new ProjectNodeCommands(this), CommandFlags.None);
             // The toolbar commands are bound to the node of the workspace that is current when
             // this constructor runs.
             ErrorReporter.RegisterCommandTarget(_IDE.core.workspace.SystematicNode, new ProjectGUICommands(_IDE), CommandFlags.None);
@@ -262,9 +262,9 @@ namespace Dravidor.IDE.GUI.Tools
 
             var pctx = new EmptyContext();
             var projects = new List<AddNewProjectItemWindow.Item>();
-            foreach (var p in _IDE.core.SystematicProperties.GetAllAdapters<EmptyContext, IStatusPresenter>(false))
+            foreach (var p in _IDE.core.Build.EnumerateComponents<EmptyContext, IStatusPresenter>(false))
             {
-                var pt = p.GetWrappedObject(pctx);
+                var pt = p.Create(pctx);
                 projects.Add(new AddNewProjectItemWindow.Item { Name = pt.Title, FileNameBase = pt.Subtitle, Tag = pt, Type = AddNewProjectItemWindow.ItemType.Custom, CustomIconSource = _IDE.Owner.IconLoader.GetIconForEnum(pt.Kind).WPFImageSource });
             }
 
@@ -301,7 +301,7 @@ namespace Dravidor.IDE.GUI.Tools
             _IDE.ResetWorkspace(true);
             var pctx = new EmptyContext();
             // Only adapters whose wrapped object is an IDocumentLookup are offered for import.
-            var model = new ImportProjectDialog.ModelImpl(_IDE.core.SystematicProperties.GetAllAdapters<EmptyContext, IStatusPresenter>(false).Select(e => e.GetWrappedObject(pctx)).OfType<IDocumentLookup>().ToArray());
+            var model = new ImportProjectDialog.ModelImpl(_IDE.core.Build.EnumerateComponents<EmptyContext, IStatusPresenter>(false).Select(e => e.Create(pctx)).OfType<IDocumentLookup>().ToArray());
             var wizard = _IDE.Owner.ShowModel(model);
             (wizard.Wizard ?? throw new OperationCanceledException()).Apply(_IDE.hostCommandTarget, wizard.Request);
 

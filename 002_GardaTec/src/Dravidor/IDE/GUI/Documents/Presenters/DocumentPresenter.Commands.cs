@@ -39,7 +39,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 bool cancel = false;
                 // The review context can cancel the save through the ref flag; with no context,
                 // saving goes ahead.
-                _Presenter.DocumentModel?.Context2?.ConfirmSaveSettings(new SaveConfirmationPrompt(_Presenter._Factory.workbench.Owner), ref cancel);
+                _Presenter.DocumentModel?.Context2?.ConfirmSaveSettings(new MessageBoxService(_Presenter._Factory.workbench.Owner), ref cancel);
                 if (cancel)
                     return;
 

@@ -109,7 +109,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// never shown costs little.
         /// </summary>
         public DocumentPresenter(DocumentPresenterFactory factory, IDocumentView view, IDockableDocumentHost host, EditorDocument5 pane, IEditingParametersSink editingParameters)
-            : base(((DocumentHostBase)pane).SystematicNode.CreateChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
+            : base(((DocumentHostBase)pane).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
         {
             _EditingParameters = editingParameters;
             _Document = ((IDocumentWindowBase)host).Document;

@@ -20,7 +20,6 @@ using Dravidor.IDE.Interfaces.GUI;
 using GardaTec;
 using GardaTec.Terminal;
 using Dravidor.ObjectSystem;
-using Dravidor.Parsing;
 using GardaTec.Build;
 using Dravidor.GUI.Portable.Dialogs;
 
@@ -223,7 +222,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				_Control = control;
 				_Site = site;
 				_Preferences = ((PreferenceProvider)_Site.Ide.core.PreferencesFile).GetPreferences<BuildMessageLogPreferences>();
-				KeyboardShortcutSink = SystematicNode.SystematicCommands.CreateNativeKeyboardInputSink(this);
+				KeyboardShortcutSink = ((ISystematicNode)SystematicNode).GetScope().CreateNativeKeyboardInputSink(this);
 				_SearchTarget=new SearchCommandTarget(this);
                 // The search target is registered on the same node as the keyboard sink, so the
                 // Find command reaches this window.

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
+
+/// <summary>
+/// Outlines the text that a change review marked (the TextHighlight spans of inserted, replaced
+/// and deleted text) above the text, with the foreground colour of each highlight's kind, so the
+/// changed runs stay visible over the selection and the other backgrounds; LayerHighlights fills
+/// the same runs below the text. Kinds without a foreground colour get no outline.
+/// </summary>
+public class ReviewDecorationProvider : ILayoutPassSource
+{
+	readonly AdvancedEditorPresenter _Editor;
+	readonly EnumBrushes<AdvancedTextHighlightKind> _Colors;
+
+	public ReviewDecorationProvider(AdvancedEditorPresenter editor, EnumBrushes<AdvancedTextHighlightKind> colors)
+	{
+		_Editor = editor;
+		_Colors = colors;
+	}
+
+	public ILayoutPass BeginLayoutPass(IEditorViewState state) => new LayoutPass(this);
+
+	class LayoutPass : ILayoutPass
+	{
+		readonly (SourceRange Range, IPen Pen)[] _Ranges;
+
+		public LayoutPass(ReviewDecorationProvider owner)
+		{
+			var document = owner._Editor.Document as EditorDocument5;
+			_Ranges = (document?.GetAnchorOwners() ?? Enumerable.Empty<object>())
+				.OfType<TextHighlight>()
+				.Distinct()
+				.Select(h => (Range: h.Range, Brush: owner._Colors?.GetBrushPair(h.Kind).Foreground))
+				.Where(r => r.Range.IsValid && r.Brush != null)
+				.Select(r => (r.Range, (IPen)new Pen(r.Brush, 1)))
+				.ToArray();
+		}
+
+		public LayoutPassPhase Pass => LayoutPassPhase.Arrange;
+
+		public ILayoutPresenter CreateLineRelatedElement(IEditorLineContext context, ILayoutPresenter template)
+		{
+			var line = context.Line;
+			if (line == null || _Ranges.Length == 0)
+				return null;
+
+			int index = line.Index;
+			var segments = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
+			IPen pen = null;
+			foreach (var (range, rangePen) in _Ranges)
+			{
+				if (range.InclusiveStart.Line > index || range.ExclusiveEnd.Line < index)
+					continue;
+				// As in LayerHighlights: a range from an earlier line starts at the line start, one
+				// that goes on to a later line runs to the end of the text.
+				int startColumn = range.InclusiveStart.Line == index ? range.InclusiveStart.CharOffset : 0;
+				int endColumn = range.ExclusiveEnd.Line == index ? range.ExclusiveEnd.CharOffset : int.MaxValue;
+				int left = (int)context.StructuredPositionToPixels(null, startColumn).Offset;
+				int right = (int)context.StructuredPositionToPixels(null, endColumn).Offset;
+				if (right <= left)
+					continue;
+				segments.Add(new LayerHighlights.HighlightLayer.HighlightSegment(left, right, null));
+				// One line's runs share one outline pen: the first range's kind decides it.
+				pen ??= rangePen;
+			}
+
+			if (segments.Count == 0)
+				return null;
+			var area = context.InlineAreaRelativeToLine;
+			if (template is LayerHighlights.HighlightLayer existing && existing.Lines.SequenceEqual(segments) && existing.RenderedArea(area))
+				return existing;
+			return new LayerHighlights.HighlightLayer(context.StaticOverlayLayer, area, segments, true, pen);
+		}
+
+		public void Dispose()
+		{
+		}
+	}
+}
