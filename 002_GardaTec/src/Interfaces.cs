@@ -245,6 +245,10 @@ public interface IDockingHost
     ThemeHost Theme { get; }
     event EventHandler<ErrorEventArgs> ErrorRaised;
     IDockable MainPresentableContents { get; }
+    /// <summary>Shows a tool window at the location (the slot's default when null).</summary>
+    void ShowWindow(ToolWindowPanel window, DockableObjectLocation location, VisibilityMode mode);
+    /// <summary>Lays out the windows shown since the layout started being restored, all at once.</summary>
+    void CompleteLayout();
 }
 
 public interface IFileOpener : IDisposable
@@ -365,6 +369,8 @@ public interface IDocumentService
     ProjectDocument CreateVirtualDocument(DravidorDevTools.Abstractions.VirtualDocumentRequest request);
     void ApplyProject(Executable executable);
     void ShowBuildMessages(PresentableBuildMessagesSource source, BuildMessage3 message);
+    /// <summary>Asks the user a yes/no question; true for yes.</summary>
+    bool md4(string question);
     void ShowCommand(ISearchSession session, IndexSource source);
     bool IsOpen(string path);
     void CloseDocument(string path);

@@ -74,6 +74,8 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     public DocumentHost SystematicNode => systematicNode;
 
+    SystematicScope IFocusAware.SystematicNode => systematicNode;
+
     public string AppName => appSettings.Id;
 
     public string AppDataFolder => appDataFolder;
@@ -98,7 +100,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     CommandCollection ProjectOwner.Commands => workspace.Commands;
 
-    public BaseDirectories Debugger => baseDirectories;
+    public DebugSessionManager Debugger => debugger;
+
+    public ProjectWorkspace Workspace => workspace;
 
     public object Context
     {
@@ -170,7 +174,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         preferencesFile = new PreferencesStore(Path.Combine(AppDataFolder, "Preferences.tree"), false);
         terminalStore = new EndpointRegistry(Path.Combine(AppDataFolder, "LowLevelTerminals.xml"));
         // Needs settingsFile to exist first; later constructor steps read commonSettings.Search.
-        commonSettings = ((PreferenceHolder<CommonIDESettings>)SettingsFile.GetChunk<CommonIDESettings>()).Value;
+        commonSettings = ((PreferenceHolder<CommonIDESettings>)SettingsFile.GetPreferences<CommonIDESettings>()).Value;
 
         selectionManager = new SelectionManager(this.commandHost.registry);
         // The systematic node must exist before any child node is added, which the edit tracker,
@@ -193,9 +197,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         documents = new DocumentManager(systematicNode.AddChild("DocumentManager", null), Projects.Documents, Projects.Loaders, GetDocumentProvider);
 
         workspaceSettings = new ToolbarMenu(selectionManager);
-        contextMenu = new ContextMenuModel(documents, ErrorReporter.WithPriority<PriorityLevel>(this, PriorityLevel.Medium));
+        contextMenu = new ContextMenuModel(documents, ErrorReporter.CreateLogger<PriorityLevel>(this, PriorityLevel.Medium));
 
-        workspace = new ProjectWorkspace(ErrorReporter.CreateScope((DocumentHost)systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
+        workspace = new ProjectWorkspace(ErrorReporter.CreateChild((DocumentHost)systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
 
         debugger = new DebugSessionManager(systematicNode.AddChild("Debugger", null), this);
 
@@ -304,20 +308,20 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                             Documents?.RegisterNamed(type, vta.Name);
                     if (type.IsClass)
                         if (type.GetCustomAttribute<DisplayNameAttribute>() is DisplayNameAttribute dna)
-                            ((GuiServiceProvider)settingsFile).RegisterType(dna.Name, type);
+                            settingsFile.RegisterType(dna.Name, type);
 
                     if (type.IsEnum && type.GetCustomAttribute<IconEnumAttribute>() != null)
                         Documents?.Register(type);
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.LogNonFatalError(this, ex, $"failed to register {type.Name}");
+                    ErrorReporter.ReportException(this, ex, $"failed to register {type.Name}");
                 }
             }
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to process types from {asm.FullName}");
+            ErrorReporter.ReportException(this, ex, $"failed to process types from {asm.FullName}");
         }
     }
 
@@ -365,7 +369,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to load {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to load {((PreferencesStore)settingsFile).FilePath}");
         }
 
         try
@@ -374,7 +378,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to load {preferencesFile.FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to load {preferencesFile.FilePath}");
         }
 
         if (File.Exists(menusFile))
@@ -389,7 +393,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             }
             catch (Exception ex)
             {
-                ErrorReporter.LogNonFatalError(this, ex, $"failed to load {menusFile}");
+                ErrorReporter.ReportException(this, ex, $"failed to load {menusFile}");
             }
         }
     }
@@ -412,7 +416,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to save updated {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to save updated {((PreferencesStore)settingsFile).FilePath}");
         }
 
         try
@@ -421,7 +425,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         }
         catch (Exception ex)
         {
-            ErrorReporter.LogNonFatalError(this, ex, $"failed to save updated {preferencesFile.FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to save updated {preferencesFile.FilePath}");
         }
     }
 
@@ -438,7 +442,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             {
                 if (t.AttributeName != displayNameAttributeName && t.AttributeName != fallbackDisplayAttributeName)
                     continue;
-                if (((GuiServiceProvider)settingsFile).KnowsType(t.ClassName))
+                if (settingsFile.KnowsType(t.ClassName))
                     continue;
                 // The assembly is loaded lazily, only once per entry, and only when one of its
                 // chunks names an unregistered type with a matching attribute.
@@ -447,13 +451,13 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
                 var tt = asm.GetType(t.ClassName);
                 if (tt != null)
-                    ((GuiServiceProvider)settingsFile).RegisterType(null, tt);
+                    settingsFile.RegisterType(null, tt);
             }
         }
         return settingsFile.GetKnownChunks();
     }
 
-    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, (PreferenceHolder<DebuggerExpressionSettings>)SettingsFile.GetChunk<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetChunk<DebuggerExpressionPreferences>());
+    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, (PreferenceHolder<DebuggerExpressionSettings>)SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetPreferences<DebuggerExpressionPreferences>());
     #endregion
 
     #region Documents
@@ -478,7 +482,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         Documents?.ApplyProject(executable);
     }
 
-    public void ExecuteCommand(WorkspaceRequest request)
+    public void ExecuteCommand(WorkspaceImportSnapshot request)
     {
         workspace.CreateWorkspaceFile(request);
     }
@@ -753,7 +757,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                     }
                     catch (Exception ex)
                     {
-                        ErrorReporter.LogNonFatalError(owner, ex, $"failed to load {fn}");
+                        ErrorReporter.ReportException(owner, ex, $"failed to load {fn}");
                     }
                 }
 
@@ -789,7 +793,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.LogNonFatalError(owner, ex, $"failed to load {userKeyBindingsFile}");
+                    ErrorReporter.ReportException(owner, ex, $"failed to load {userKeyBindingsFile}");
                 }
             }
             owner.commandHost.registry.KeyBindings = treeToSerialize;

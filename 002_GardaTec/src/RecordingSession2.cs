@@ -83,10 +83,10 @@ public class RecordingSession2 : ITracepointSink
         _sessionManager = sessionManager;
         _mainWorkspace = mainWorkspace;
         _mainWorkspace.workspace.StateChanged += OnWorkspaceStateChanged;
-        _graphPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebuggerGraphPreferences>();
-        _liveWatchPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<LiveWatchPreferences>();
-        _recordingPrefs = ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebugSessionRecordingPreferences>();
-        Watches = new RecordManager(new DebuggerServices((PreferenceHolder<DebuggerExpressionSettings>)_mainWorkspace.SettingsFile.so3<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).so3<DebuggerExpressionPreferences>(), _graphPreferences));
+        _graphPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerGraphPreferences>();
+        _liveWatchPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<LiveWatchPreferences>();
+        _recordingPrefs = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebugSessionRecordingPreferences>();
+        Watches = new RecordManager(new DebuggerServices((PreferenceHolder<DebuggerExpressionSettings>)_mainWorkspace.SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerExpressionPreferences>(), _graphPreferences));
     }
 
     private void OnWorkspaceStateChanged(ProjectWorkspace sender, SelectionEventArgs args)
@@ -655,7 +655,7 @@ public class RecordingSession2 : ITracepointSink
                         if (schema != null)
                         {
                             _result = schema.ob3(tracepoint, ref stream, _eventData);
-                            _registry.k76(_result.vvx(), _pathResolver);
+                            _registry.RebaseLocations(_result.vvx(), _pathResolver);
                         }
                     }
                 }

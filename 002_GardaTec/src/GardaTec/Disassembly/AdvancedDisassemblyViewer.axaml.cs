@@ -4,7 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Dravidor.Core.Disassembly;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Controls;
@@ -67,9 +66,9 @@ namespace GardaTec.Disassembly
 				}
 			}
 
-			protected override string GetLineText(DisassemblyLine line)
+			protected override string GetLineText(IEditorLineContext line)
 			{
-				return line.Line?.GetLineAddressText();
+				return line.Line == null ? null : _Viewer._Document?.GetLineAddressText(line.Line.Index);
 			}
 			protected override Size MeasureOverride(Size availableSize)
 			{
