@@ -188,6 +188,43 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
+        public void LogViewFollowsAppendedTextOnlyWhileItShowsTheEnd()
+        {
+            var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 50).Select(i => "line " + i)));
+            var (_, editor) = Show(doc);
+            editor.ScrollToEndProportion = 1;
+            doc.InsertText(new SourceCoordinates(int.MaxValue, int.MaxValue), "\nline 51");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(0, editor.FirstVisibleLine);
+
+            editor.ScrollToLine(int.MaxValue);
+            doc.InsertText(new SourceCoordinates(int.MaxValue, int.MaxValue), "\nline 52");
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(editor.FirstVisibleLine < 49 && editor.FirstVisibleLine + editor.VisibleLineCount >= 52);
+        }
+
+        [AvaloniaFact]
+        public void TerminalStopsScrollingAtTheLastLineAndShowsScrollBarsOnlyWhenNeeded()
+        {
+            var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 50).Select(i => "line " + i)));
+            var (_, editor) = Show(doc);
+            editor.ScrollToLine(int.MaxValue);
+            Assert.Equal(49, editor.FirstVisibleLine);
+
+            editor.EnableTerminalScrollingLimits = true;
+            editor.AutoHideVScrollBar = editor.AutoHideHScrollBar = true;
+            editor.ScrollToLine(int.MaxValue);
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(editor.FirstVisibleLine < 49 && editor.FirstVisibleLine + editor.VisibleLineCount >= 50);
+            var bars = editor.GetVisualChildren().OfType<Control>().Where(c => c is AdvancedScrollBar || c is IScrollBarAdornment);
+            Assert.Equal(new[] { true, false }, bars.Select(b => b.IsVisible));
+
+            doc.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(1, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), "") });
+            Dispatcher.UIThread.RunJobs();
+            Assert.DoesNotContain(true, bars.Select(b => b.IsVisible));
+        }
+
+        [AvaloniaFact]
         public void MovingTheCaretToTheEndWithBottomRevealScrollsTheLastLineIntoView()
         {
             var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 200).Select(i => "line " + i)));

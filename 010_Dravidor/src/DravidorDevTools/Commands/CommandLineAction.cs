@@ -11,6 +11,8 @@ namespace DravidorDevTools.Commands
         public string Command { get; set; }
         public string Arguments { get; set; }
         public string WorkingDirectory { get; set; }
+        /// <summary>Left out when the project runs its list of build or clean commands.</summary>
+        public bool SkipWhenRunningCommandList { get; set; }
     }
 
     /// <summary>The machine that commands run on when it is not this one.</summary>

@@ -60,7 +60,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 bar.Control.Measure(new Size(width, textHeight));
                 fixedWidth += bar.Control.DesiredSize.Width;
             }
-            if (_VerticalBar != null)
+            if (_VerticalBar != null && _VerticalBar.IsVisible)
             {
                 _VerticalBar.Measure(new Size(ScrollBarThickness, textHeight));
                 fixedWidth += ScrollBarThickness;
@@ -106,7 +106,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 bottom -= h;
             }
             double height = Math.Max(0, bottom - top);
-            if (_VerticalBar != null)
+            if (_VerticalBar != null && _VerticalBar.IsVisible)
             {
                 _VerticalBar.Arrange(new Rect(right - ScrollBarThickness, top, ScrollBarThickness, height));
                 right -= ScrollBarThickness;
@@ -140,6 +140,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 _VerticalBar.ViewportSize = Math.Max(1, Math.Floor(_TextArea.Bounds.Height / lineHeight));
                 _VerticalBar.MaxValue = MaxFirstLine;
                 _VerticalBar.Value = _FirstLine;
+                // Hiding or showing the bar changes the width of the text, so the editor is measured again.
+                bool show = !AutoHideVScrollBar || (Document?.LineCount ?? 1) > FullyVisibleLineCount;
+                if (_VerticalBar.IsVisible != show)
+                {
+                    _VerticalBar.IsVisible = show;
+                    InvalidateMeasure();
+                }
             }
             if (_Tray != null)
             {
@@ -152,8 +159,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 bar.MaxValue = max;
                 bar.Value = _HorizontalOffset;
                 // The tray shows when the text is wider than the view, or when the user may edit
-                // (for the caret position, the line ending and the indentation).
-                ((IScrollBarAdornment)_Tray).ShouldShow = max > 0 || IsEditable;
+                // (for the caret position, the line ending and the indentation); with auto-hiding,
+                // only in the first case; never when hidden.
+                ((IScrollBarAdornment)_Tray).ShouldShow = !HideHorizontalScrollBar && (max > 0 || (IsEditable && !AutoHideHScrollBar));
             }
         }
 

@@ -76,6 +76,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private IClosableOverlay? _LineOverlay;
         private int _FirstLine;
         private double _HorizontalOffset;
+        private int _LineCountSeen = 1;
+        private bool _HideCaret, _HideHorizontalScrollBar, _AutoHideHScrollBar, _AutoHideVScrollBar, _EnableTerminalScrollingLimits;
 
         public AdvancedEditorPresenter(EditorDocument? document, AdvancedEditorPresenterFlags flags)
         {
@@ -144,6 +146,61 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         }
 
         public bool IsEditable => !IsReadOnly && Document != null && !Document.IsReadOnly;
+
+        /// <summary>The size of the text area, without the bars and scroll bars around it.</summary>
+        public Size TextAreaSize => _TextArea.Bounds.Size;
+
+        /// <summary>The mouse cursor over the text area (a text cursor unless set otherwise).</summary>
+        public Cursor? TextAreaCursor
+        {
+            get => _TextArea.Cursor;
+            set => _TextArea.Cursor = value;
+        }
+
+        /// <summary>No caret is drawn while this is set.</summary>
+        public bool HideCaret
+        {
+            get => _HideCaret;
+            set { _HideCaret = value; _TextArea.InvalidateText(); }
+        }
+
+        /// <summary>The horizontal scroll bar (with the bottom tray) is not shown.</summary>
+        public bool HideHorizontalScrollBar
+        {
+            get => _HideHorizontalScrollBar;
+            set { _HideHorizontalScrollBar = value; InvalidateMeasure(); }
+        }
+
+        /// <summary>The horizontal scroll bar shows only while the text is wider than the view.</summary>
+        public bool AutoHideHScrollBar
+        {
+            get => _AutoHideHScrollBar;
+            set { _AutoHideHScrollBar = value; InvalidateMeasure(); }
+        }
+
+        /// <summary>The vertical scroll bar shows only while the text has more lines than the view.</summary>
+        public bool AutoHideVScrollBar
+        {
+            get => _AutoHideVScrollBar;
+            set { _AutoHideVScrollBar = value; InvalidateMeasure(); }
+        }
+
+        /// <summary>
+        /// Scrolling stops when the last line is at the bottom of the view, as in a terminal;
+        /// otherwise the text can be scrolled until its last line is at the top.
+        /// </summary>
+        public bool EnableTerminalScrollingLimits
+        {
+            get => _EnableTerminalScrollingLimits;
+            set { _EnableTerminalScrollingLimits = value; InvalidateEditorLayout(); }
+        }
+
+        /// <summary>
+        /// When the text changes while the bottom of the view is at or past this fraction of the
+        /// lines (1: the view shows the last line), the view moves to show the end of the text, so
+        /// that it follows text appended there. The default, infinity, never does.
+        /// </summary>
+        public double ScrollToEndProportion { get; set; } = double.PositiveInfinity;
 
         public AdvancedEditorTheme PortableTheme
         {
@@ -399,11 +456,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             InvalidateEditorLayout();
         }
 
-        private int MaxFirstLine => Math.Max(0, (Document?.LineCount ?? 1) - Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight))));
+        private int FullyVisibleLineCount => Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight)));
+
+        private int MaxFirstLine => Math.Max(0, (Document?.LineCount ?? 1) - (EnableTerminalScrollingLimits ? FullyVisibleLineCount : 1));
 
         private void RevealLine(int line, LineRevealMode mode)
         {
-            int fullyVisible = Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight)));
+            int fullyVisible = FullyVisibleLineCount;
             switch (mode)
             {
                 case LineRevealMode.Top:
@@ -489,6 +548,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
             _FirstLine = 0;
             _HorizontalOffset = 0;
+            _LineCountSeen = Document?.LineCount ?? 1;
             _TextArea.ClearCaches();
             CloseArgumentHint();
             UpdateTray();
@@ -498,6 +558,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private void Document_Changed(object? sender, TextDocumentChangedEventArgs e)
         {
+            int lineCount = Document?.LineCount ?? 1;
+            if (_FirstLine + FullyVisibleLineCount >= ScrollToEndProportion * _LineCountSeen)
+                _FirstLine = Math.Max(0, lineCount - FullyVisibleLineCount);
+            _LineCountSeen = lineCount;
             if (_FirstLine > MaxFirstLine)
                 _FirstLine = MaxFirstLine;
             UpdateTray();

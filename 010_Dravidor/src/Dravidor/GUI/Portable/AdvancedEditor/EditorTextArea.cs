@@ -282,7 +282,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             void Move(SourceCoordinates target) => controller.SetCaretPosition(target, LineRevealMode.Nearest);
         }
 
-        /// <summary>Draws the text of the visible lines and, while the editor has the focus and can be edited, the caret.</summary>
+        /// <summary>Draws the text of the visible lines and, while the editor has the focus and can be edited, the caret (unless hidden).</summary>
         private sealed class TextLayer : Control
         {
             private readonly EditorTextArea _Area;
@@ -301,7 +301,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
                 var editor = _Area._Editor;
                 var doc = editor.Document;
-                if (doc != null && editor.IsFocused && editor.IsEditable)
+                if (doc != null && editor.IsFocused && editor.IsEditable && !editor.HideCaret)
                 {
                     var rect = _Area.GetCaretRect(doc.GetController().CaretPosition);
                     if (rect.Height > 0)
