@@ -69,6 +69,11 @@ public class AppHost : AppBase
 	string title;
 	public string Title { get => title; set => title = value; }
 	public bool IsVerbose;
+	/// <summary>The IDE shows its generic command log.</summary>
+	public bool GenericCommandLogIsVisible { get; set; }
+	/// <summary>Set while the IDE loads its documents at start.</summary>
+	public bool IsLoadingDocuments { get; private set; }
+	public void SetLoadingDocuments(bool loading) => IsLoadingDocuments = loading;
 	public readonly IconEnumRegistry Resources = new();
 	public readonly PlatformSettings Globals = new PlatformSettings();
     public readonly AppHost.MenuFactory Menus;

@@ -21,4 +21,8 @@ public class FileDialogOptions
     public string Title { get; set; }
     public string Filter { get; set; }
     public string DefaultExtension { get; set; }
+    /// <summary>The folder the dialog starts in.</summary>
+    public string InitialDirectory { get; set; }
+    /// <summary>The file name the dialog proposes.</summary>
+    public string FileName { get; set; }
 }

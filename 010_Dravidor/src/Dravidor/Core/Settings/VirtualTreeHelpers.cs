@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Xml;
 
 namespace Dravidor.Core.Settings
 {
@@ -211,6 +212,31 @@ namespace Dravidor.Core.Settings
             Instance.BindToFolder(tree, _settingsRoot, tree.GetRoot(), new VirtualFileTree.TreeChangeHandler(tree), _context);
             _themeVersion++;
             ThemeApplied?.Invoke();
+        }
+
+        /// <summary>
+        /// Reads settings given as XML into the registered containers: below <paramref name="node"/>,
+        /// an element with child elements is a folder and one without is a value (its text), each
+        /// named by its "name" attribute, or by its tag when it has none.
+        /// </summary>
+        public void LoadFromNode(XmlElement node)
+        {
+            var tree = new VirtualFileTree(true);
+            AddXmlValues(tree, node, new List<string>());
+            ApplyTree(tree);
+        }
+
+        static void AddXmlValues(VirtualFileTree tree, XmlElement folder, List<string> path)
+        {
+            foreach (var element in folder.ChildNodes.OfType<XmlElement>())
+            {
+                path.Add(element.HasAttribute("name") ? element.GetAttribute("name") : element.Name);
+                if (element.ChildNodes.OfType<XmlElement>().Any())
+                    AddXmlValues(tree, element, path);
+                else
+                    tree.SetValue(path.ToArray(), element.InnerText);
+                path.RemoveAt(path.Count - 1);
+            }
         }
 
         /// <summary>A settings file holding the values of all registered containers.</summary>

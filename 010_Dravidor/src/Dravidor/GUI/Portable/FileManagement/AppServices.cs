@@ -30,6 +30,7 @@ namespace Dravidor.GUI.Portable.FileManagement
         public string QueryFileName(FileDialogOptions options)
         {
             var storage = _host.StorageProvider;
+            var startFolder = string.IsNullOrEmpty(options.InitialDirectory) ? null : _host.WaitForTask(storage.TryGetFolderFromPathAsync(options.InitialDirectory));
             if (options.DialogType == FileDialogType.Save)
             {
                 var file = _host.WaitForTask(storage.SaveFilePickerAsync(new FilePickerSaveOptions
@@ -37,6 +38,8 @@ namespace Dravidor.GUI.Portable.FileManagement
                     Title = options.Title,
                     FileTypeChoices = ParseFilter(options.Filter),
                     DefaultExtension = options.DefaultExtension,
+                    SuggestedStartLocation = startFolder,
+                    SuggestedFileName = options.FileName,
                 }));
                 return file?.TryGetLocalPath();
             }
@@ -45,6 +48,8 @@ namespace Dravidor.GUI.Portable.FileManagement
                 Title = options.Title,
                 FileTypeFilter = ParseFilter(options.Filter),
                 AllowMultiple = false,
+                SuggestedStartLocation = startFolder,
+                SuggestedFileName = options.FileName,
             }));
             return files?.FirstOrDefault()?.TryGetLocalPath();
         }

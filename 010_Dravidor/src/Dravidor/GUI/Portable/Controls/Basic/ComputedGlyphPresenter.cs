@@ -61,6 +61,15 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                 case ComputedGlyphType.Close:
                     geometry = ShapeGeometries.CreateChamferedCrossGeometry(0, 0, unit, unit, 0.25);
                     break;
+                case ComputedGlyphType.Hamburger:
+                    // Three bars a fifth of the glyph high, at its top, middle and bottom.
+                    geometry = new PathGeometry();
+                    for (int i = 0; i < 3; i++)
+                    {
+                        double top = unit * 2 * i / 5, bottom = top + unit / 5;
+                        geometry.Figures.Add(GeometryHelper.CreatePathFigure(true, new Point(0, top), new Point(unit, top), new Point(unit, bottom), new Point(0, bottom)));
+                    }
+                    break;
             }
 
             // A glyph value with no case leaves the geometry null, so only the background shows.

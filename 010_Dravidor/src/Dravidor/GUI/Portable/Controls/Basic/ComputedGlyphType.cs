@@ -13,5 +13,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         RightTriangle,
         Plus,
         Close,
+        /// <summary>Three horizontal bars (a menu or a collapsed panel).</summary>
+        Hamburger,
     }
 }
