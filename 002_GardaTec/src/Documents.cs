@@ -282,7 +282,7 @@ public class SourceLocationLoader
                 logOperationHandle.Report($"{completedRequests}/{lineCount} found", StatusReportType.Warning);
         }
 
-        var lookupObjects = symbolRequests.SelectMany(r => r.GetLocationObjects()).Concat(locationRequests.Select(r => r.Location)).ToList();
+        var lookupObjects = symbolRequests.SelectMany(r => r.GetLocations()).Concat(locationRequests.Select(r => r.Location)).ToList();
 
         foreach(var l in locationRequests)
         {
@@ -541,7 +541,7 @@ public class ResponseBlockParser
             if(region.Language == "json")
                 try
                 {
-                    var parsed = JsonParser.ParseStrict(string.Join("\n", region.Lines));
+                    var parsed = JsonParser.Parse(string.Join("\n", region.Lines));
                     return parser(parsed);
                 }
                 catch(Exception ex)
@@ -555,7 +555,7 @@ public class ResponseBlockParser
         if(regions.Length == 1 && regions[0] is ResponseBlock.TextBlock2 srt)
             try
             {
-                var parsed = JsonParser.ParseStrict(string.Join("\n", srt.Lines));
+                var parsed = JsonParser.Parse(string.Join("\n", srt.Lines));
                 return parser(parsed);
             }
             catch(Exception ex)
@@ -585,8 +585,8 @@ public abstract class ResponseBlock
             return new CodeEdit()
             {
                 FileName = Name,
-                ext = Language,
-                FullText = Lines,
+                Extension = Language,
+                Lines = Lines,
                 EagerMetadata = FilePath,
                 PatchMap = Metadata
             };

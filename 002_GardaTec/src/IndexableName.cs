@@ -74,6 +74,8 @@ public struct IndexableName
 	public static bool bpn2(IndexableName a, IndexableName b) => a.e7k2 == b.e7k2 && a.Used.SequenceEqual(b.Used);
 
 	/// <summary>The name a key ("a::b::c") stands for.</summary>
+	public static IndexableName xtb2(DriverSpecificSymbolID id) => xtb2(id.ToCanonicalID());
+
 	public static IndexableName xtb2(string key) => string.IsNullOrEmpty(key) ? default(IndexableName) : new IndexableName(key.Split(new[] { Separator }, StringSplitOptions.None));
 
 	public override string ToString() => GetKey(KeyFormat.Full);

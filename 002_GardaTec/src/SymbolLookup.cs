@@ -84,8 +84,8 @@ internal static class SymbolLookup
 
 		// Locations from sections, cases and tags are merged; the same vmi1/pcm2 filter is applied
 		// again inside ApplyResolvedSnippets, so callers may pass unfiltered arrays.
-		SourceLocation2[] locations = selection.Sections.EnsureNotNull().SelectMany(s => s.zzd1())
-			.Concat(selection.Cases.EnsureNotNull().SelectMany(c => c.flt1()))
+		SourceLocation2[] locations = selection.Sections.EnsureNotNull().SelectMany(s => s.GetLocations())
+			.Concat(selection.Cases.EnsureNotNull().SelectMany(c => c.GetResults()))
 			.Concat(selection.Tags ?? Array.Empty<SourceLocation2>())
 			.Where(l => l.vmi1() && !l.pcm2())
 			.ToArray();
