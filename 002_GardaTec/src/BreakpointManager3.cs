@@ -720,12 +720,12 @@ public class BreakpointManager3 : DocumentHostBase
 
 				// Bindings are grouped by source file, then by line; locations with no source file
 				// are skipped here but still appear as address markers below.
-				foreach (var group in locations.GroupBy(b => (b.GetLocation() as DisassemblyBlock)?.GetSourceLocation().File ?? default(DocumentPath)))
+				foreach (var group in locations.GroupBy(b => (b.GetLocation() as DisassemblyBlock)?.Location.File ?? default(DocumentPath)))
 				{
 					if (!group.Key.IsValid)
 						continue;
 					bool isCurrent = group.Key == currentPath && currentPath.IsValid;
-					foreach (var byLine in group.GroupBy(b => b.GetLocation() is DisassemblyBlock block ? block.GetSourceLocation().ZeroBasedLine : -1))
+					foreach (var byLine in group.GroupBy(b => b.GetLocation() is DisassemblyBlock block ? block.Location.ZeroBasedLine : -1))
 					{
 						// The line the breakpoint itself sits on is drawn by the main marker, so
 						// it gets no extra marker; the main marker then shows as not

@@ -54,6 +54,21 @@ public interface IMemoryReader
 {
 	IDeferredResult<IMemoryResult> ReadMemory(AddressExpression address, int size, ReadOptions options);
 	IDeferredResult<int> WriteMemory(AddressExpression address, byte[] data, ReadOptions options);
+	/// <summary>Finds out what code is at the address (its symbol, source line and memory region).</summary>
+	IDeferredResult<DravidorDevTools.Debugging.DisassemblyResult> BeginDisassembly(AddressExpression address, DisassemblyContents contents);
+}
+
+/// <summary>
+/// What a disassembly request reads.
+/// </summary>
+[Flags]
+public enum DisassemblyContents
+{
+	/// <summary>Where the code is: its symbol, source line and memory region.</summary>
+	Summary = 1,
+	/// <summary>The instructions.</summary>
+	Instructions = 2,
+	All = Summary | Instructions,
 }
 
 /// <summary>

@@ -13,7 +13,7 @@ using Dravidor.Core.BinaryFiles;
 /// </summary>
 public static class DebugInfo
 {
-	const int FormatVersion = 1;
+	const int FormatVersion = 2;
 
 	/// <summary>
 	/// Builds a snapshot of every thread of the process. Each frame's file is stored as the index
@@ -35,6 +35,8 @@ public static class DebugInfo
 			threads.Add(CreateThread(thread, getPathIndex));
 		}
 		info.Threads = threads.ToArray();
+		// The stop's description (a breakpoint, a signal) is what the process reports about why it stopped.
+		info.StopReason = process?.ModuleInfo?.Summary;
 		return info;
 	}
 
@@ -56,7 +58,7 @@ public static class DebugInfo
 	static FrameRecord CreateFrame(FrameInfo frame, Func<DocumentPath, int> getPathIndex)
 	{
 		var record = new FrameRecord { FunctionName = frame.FunctionName, Arguments = frame.Arguments, FileIndex = -1, LineIndex = -1 };
-		DebuggerSourceLocation? location = frame.Block?.GetSourceLocation();
+		DebuggerSourceLocation? location = frame.Block?.Location;
 		if (location.HasValue && location.Value.IsValid)
 		{
 			record.FileIndex = getPathIndex(location.Value.File);
@@ -93,6 +95,11 @@ public static class DebugInfo
 		public int SelectedThreadIndex = -1;
 		public TimeSpan TotalDuration;
 		public ExpressionEntry[] Expressions;
+		/// <summary>Why the program stopped, as the debugger described it (null when it did not).</summary>
+		public string StopReason;
+
+		/// <summary>The index of the thread that stopped the program.</summary>
+		public int StoppedThreadIndex => SelectedThreadIndex;
 
 		public SequencePointGroup[] vge2 => Threads;
 		public int s1c1 => SelectedThreadIndex;
@@ -131,6 +138,7 @@ public static class DebugInfo
 			writer.Write(FormatVersion);
 			writer.Write(SelectedThreadIndex);
 			writer.WriteVariableSizeLong(TotalDuration.Ticks);
+			writer.WriteByteLengthPrefixString(StopReason);
 			writer.Write(Threads?.Length ?? 0);
 			foreach (var thread in Threads ?? Array.Empty<SequencePointGroup>())
 			{
@@ -175,6 +183,7 @@ public static class DebugInfo
 				throw new FormatException("Unsupported debug state format");
 			info.SelectedThreadIndex = stream.ReadInt32();
 			info.TotalDuration = TimeSpan.FromTicks(stream.ReadVariableSizeLong());
+			info.StopReason = stream.ReadByteLengthPrefixString(null);
 			info.Threads = new SequencePointGroup[stream.ReadInt32()];
 			for (int i = 0; i < info.Threads.Length; i++)
 			{
@@ -328,5 +337,6 @@ public struct ExpressionEntry
 		FrameIndex = frameIndex;
 	}
 
+	/// <summary>The expression's node, with its children.</summary>
 	public DebugInfo.ExpressionNode GetRoot() => Node;
 }

@@ -117,3 +117,48 @@ public abstract partial class DisassemblyStateArgs
 	{
 	}
 }
+
+/// <summary>
+/// The results that a stopped debug session publishes to its listeners (the memory views, the
+/// disassembly views, the recording index) as they arrive.
+/// </summary>
+public abstract partial class IResultPayload
+{
+	/// <summary>Disassembled lines around an address.</summary>
+	public class DisassemblyPayload : IResultPayload
+	{
+		public DisassemblyPayload(DisassemblyLine line) => Line = line;
+
+		public DisassemblyLine Line { get; }
+	}
+
+	/// <summary>The instructions found for source line ranges.</summary>
+	public class LineNumbersPayload : IResultPayload
+	{
+		public LineNumbersPayload(DravidorDevTools.Debugging.SourceRange2[] ranges, DravidorDevTools.Debugging.BreakpointInfo[] lines)
+		{
+			Ranges = ranges;
+			Lines = lines;
+		}
+
+		public DravidorDevTools.Debugging.SourceRange2[] Ranges { get; }
+		public DravidorDevTools.Debugging.BreakpointInfo[] Lines { get; }
+	}
+
+	/// <summary>Memory that was read (or written, IsWrite): where it is, its bytes, and how many bytes were asked for (or written).</summary>
+	public class MemoryPayload : IResultPayload
+	{
+		public MemoryPayload(AddressInfo address, byte[] data, int size, bool isWrite)
+		{
+			Address = address;
+			Data = data;
+			Size = size;
+			IsWrite = isWrite;
+		}
+
+		public AddressInfo Address { get; }
+		public byte[] Data { get; }
+		public int Size { get; }
+		public bool IsWrite { get; }
+	}
+}

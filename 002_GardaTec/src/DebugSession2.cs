@@ -1152,6 +1152,47 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             return owner.ResolveAddress(address, includeAll);
         }
 
+        /// <summary>
+        /// Asks the engine where the code at the address is: its symbol and source line (the
+        /// engine's location query), summarized for the disassembly page.
+        /// </summary>
+        public IDeferredResult<DisassemblyResult> BeginDisassembly(AddressExpression address, DisassemblyContents contents)
+        {
+            return owner.EnqueueOperation<DisassemblyResult>("Looking up the code location...", (session, operation) =>
+            {
+                LocationInfo location = session.GetEvaluator().QueryLocation(address, LocationQueryOptions.All, operation.Status);
+                return new CodeLocationSummary(location, address);
+            });
+        }
+
+        /// <summary>The code location the engine reported, as the disassembly page shows it.</summary>
+        private class CodeLocationSummary : DisassemblyResult
+        {
+            private readonly LocationInfo location;
+            private readonly AddressExpression requested;
+
+            public CodeLocationSummary(LocationInfo location, AddressExpression requested)
+            {
+                this.location = location;
+                this.requested = requested;
+            }
+
+            /// <summary>For example "main in main.c:12", "main", "main.c:12", or the requested address.</summary>
+            public string GetSummary()
+            {
+                string symbol = location?.Symbol;
+                string source = location != null && location.Source.IsValid ? location.Source.ToString() : null;
+                if (symbol != null && source != null)
+                    return symbol + " in " + source;
+                return symbol ?? source ?? requested?.ToString();
+            }
+
+            public ulong? GetAddress() => location?.Address?.Address;
+
+            /// <summary>The engine's location query does not name memory regions.</summary>
+            public string GetMemoryRegion() => null;
+        }
+
         public IDeferredResult<IMemoryResult> ReadMemory(AddressExpression address, int size, ReadOptions options)
         {
             return owner.EnqueueOperation<IMemoryResult>("Reading memory...",

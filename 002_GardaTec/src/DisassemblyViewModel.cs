@@ -33,13 +33,13 @@ public class DisassemblyViewModel : DebugViewModelBase, MissingSourceModel
 		_callStack.SetNotificationFlags(_callStack.GetNotificationFlags() | CallStackNotificationFlags.Frames);
 		UpdateCallerFrame();
 
-		_disassembly = _memoryReader?.BeginDisassembly(new AddressExpression.Absolute((AddressInfo)target), DisassemblyContents.All);
+		_disassembly = _memoryReader?.BeginDisassembly(new AddressExpression.AtAddress((AddressInfo)target), DisassemblyContents.All);
 		if (_disassembly != null)
 		{
-			_disassembly.AddCompletedHandler(OnDisassemblyCompleted);
+			_disassembly.Completed += OnDisassemblyCompleted;
 			// Reads the current value at once; the completed handler updates again when the result
 			// arrives.
-			UpdateDisassembly(_disassembly.GetValue());
+			UpdateDisassembly(_disassembly.IsCompleted ? _disassembly.Result : null);
 		}
 	}
 
@@ -62,20 +62,23 @@ public class DisassemblyViewModel : DebugViewModelBase, MissingSourceModel
 		DebugFrame caller = null;
 		for (int i = _frameIndex + 1; i < frames.Length; i++)
 		{
-			if (frames[i].GetSourceLocation() != null)
+			if (frames[i].SourceLocation.IsValid)
 			{
 				caller = frames[i];
 				break;
 			}
 		}
 
-		CallerName = caller?.GetFunctionName();
+		CallerName = caller?.DisplayName;
 		_callerFrame = caller;
 		OnPropertyChanged("CallerName");
 	}
 
 	private void UpdateDisassembly(DisassemblyResult result)
 	{
+		// Nothing is known until the result arrives.
+		if (result == null)
+			return;
 		_summaryText = result.GetSummary();
 		// Falls back to the target's address when the result has none; for example 0x1F40 shows as
 		// "0x00001F40".
@@ -95,7 +98,7 @@ public class DisassemblyViewModel : DebugViewModelBase, MissingSourceModel
 	{
 		if (command == SessionCommand.GoToCaller)
 		{
-			_callerFrame?.Activate(FrameActivationMode.Default);
+			_callerFrame?.Activate(FrameActivationKind.Automatic);
 			return;
 		}
 		base.ExecuteAction(command);
@@ -137,6 +140,6 @@ public class DisassemblyViewModel : DebugViewModelBase, MissingSourceModel
 
 	private void OnDisassemblyCompleted(object sender, EventArgs e)
 	{
-		UpdateDisassembly(_disassembly.GetValue());
+		UpdateDisassembly(_disassembly.IsCompleted ? _disassembly.Result : null);
 	}
 }

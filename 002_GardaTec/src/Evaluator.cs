@@ -20,6 +20,9 @@ public interface Evaluator
 	/// <summary>The values the options ask for, as they are now.</summary>
 	EvaluatedValues Evaluate(ExpressionOptions options);
 
+	/// <summary>The expressions that were recorded with the place (a recorded frame's watches), with their values.</summary>
+	ExpressionEntry[] GetExpressions();
+
 	/// <summary>The values the options ask for, once they are read.</summary>
 	IDeferredResult<DebugValue[]> vc6(ExpressionOptions options) => new CompletedResult<DebugValue[]>(Evaluate(options)?.GetValues() ?? Array.Empty<DebugValue>());
 

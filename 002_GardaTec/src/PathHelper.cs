@@ -204,6 +204,9 @@ public class PathHelper : DravidorDevTools.FileFormats.TraceFiles.hok2
 
 		public Exception Error { get; }
 
+		/// <summary>The decoded values as recorded expressions (of no particular thread or frame).</summary>
+		public ExpressionEntry[] GetExpressions() => _Values.Select(v => new ExpressionEntry(new DebugInfo.ExpressionNode { Root = v, Name = v.Name, Value = v.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions)) }, -1, -1)).ToArray();
+
 		/// <summary>All values, or those named by the options.</summary>
 		public EvaluatedValues Evaluate(ExpressionOptions options)
 		{
