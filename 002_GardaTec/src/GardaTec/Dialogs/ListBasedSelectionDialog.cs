@@ -66,7 +66,7 @@ namespace GardaTec.Dialogs
             /// </summary>
             public IIconTextItem CompleteOrThrow(DialogCloseArgs a)
             {
-                if (a.Button == CommonBarButton.Primary)
+                if (a.Button == CommonBarButton.OK)
                     return SelectedItem;
                 return null;
             }
@@ -84,7 +84,7 @@ namespace GardaTec.Dialogs
             internal void SignalDoubleClick()
             {
                 if (SelectedItem != null)
-                    RequestClose?.Invoke(this, new DialogCloseArgs(CommonBarButton.Primary, null, -1));
+                    RequestClose?.Invoke(this, new DialogCloseArgs(CommonBarButton.OK, null, -1));
             }
         }
 

@@ -77,7 +77,7 @@ namespace GardaTec.Dialogs
 
             public bool CompleteOrThrow(DialogCloseArgs a)
             {
-                if (a.Button == CommonBarButton.Primary)
+                if (a.Button == CommonBarButton.OK)
                 {
                     // The validator gets every reference, not just the filtered ones. An exception
                     // from it stops the dialog from returning true.

@@ -75,7 +75,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 			public string[] CompleteOrThrow(DialogCloseArgs args)
 			{
-				if (args.Button != CommonBarButton.Yes)
+				if (args.Button != CommonBarButton.OK)
 					return null;
 
 				// Returns null on any button but Yes; otherwise the checked lines in original

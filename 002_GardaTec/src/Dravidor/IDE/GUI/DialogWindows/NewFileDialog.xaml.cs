@@ -38,7 +38,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			public string CompleteOrThrow(DialogCloseArgs args)
 			{
 				// Any button but Yes yields null, so callers must treat null as cancelled.
-				if (args.Button != CommonBarButton.Yes)
+				if (args.Button != CommonBarButton.OK)
 					return null;
 
 				return Name;

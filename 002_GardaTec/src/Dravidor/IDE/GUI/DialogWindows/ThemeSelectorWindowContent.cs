@@ -97,7 +97,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				// The theme is captured before the close request, because CompleteOrThrow reads it
 				// while the dialog is closing.
 				_ThemeToEdit = ThemeSelector.PreselectedTheme;
-				RequestClose?.Invoke(this, new DialogCloseArgs(CommonBarButton.Custom1, new EditThemeModel(), 0));
+				RequestClose?.Invoke(this, new DialogCloseArgs(CommonBarButton.None, new EditThemeModel(), 0));
 			}
 
 			class EditThemeModel : IDialogButton

@@ -159,7 +159,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             // This line-status overlay is the default left overlay; DiffOverlayController swaps it
             // for a diff overlay while a review session is active and restores it afterwards.
-            ScrollBarOverlay lineStatusOverlay = OverlayFactory.CreateScrollBarOverlay<TextLineStatusKind>(_Factory.workbench.Owner.RenderingService, Pane.GetLineStatusTags());
+            ScrollBarOverlay lineStatusOverlay = OverlayFactory.CreateScrollBarOverlay<TextLineStatusKind>(_Factory.workbench.Owner, Pane.GetLineStatusTags());
             _Editor = new AdvancedEditorPresenter((DocumentCore)Pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3)
             {
                 HighlightEditedLine = true,
@@ -217,7 +217,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 UnderlineProvider underlines = documentState.Layout;
                 if (underlines != null)
                 {
-                    _Editor.RightScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<CommonUnderlineType>(_Factory.workbench.Owner.RenderingService, Pane.CreateTagSource<CommonUnderlineType>(underlines.Highlights));
+                    _Editor.RightScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<CommonUnderlineType>(_Factory.workbench.Owner, Pane.CreateTagSource<CommonUnderlineType>(underlines.Highlights));
                     _Editor.AddCustomElementSource(new UnderlineLayerProvider(underlines, _Factory.underlineStyles));
                 }
 
@@ -396,7 +396,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             var panel = e.GetElementUnderMouse() as FrameworkElement;
             if (panel != null)
-                _Factory.workbench.Owner.RenderingService.RefreshElement(panel);
+                panel.InvalidateVisual();
         }
 
         private void OnDebugLifecycleChanged(object sender, DebugLifecycleEventArgs e)
@@ -554,7 +554,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 var presenter = StartupEditorPresenter();
                 if (presenter != null)
-                    _AugmentationLifetime = _Factory.workbench.augmentationManager.Attach(this, presenter);
+                    _AugmentationLifetime = _Factory.workbench.augmentationManager.AttachDocument(this, presenter);
             }
 
             // Records the time viewed since the last activation, then restarts the interval.
@@ -746,7 +746,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public void UpdateScrollMarks(ITagCollection<ScrollBarTagType> tags)
             {
-                _Presenter._Editor.MidScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<ScrollBarTagType>(_Controller.Owner.RenderingService, Navigation.CreateTagSource<ScrollBarTagType>(tags));
+                _Presenter._Editor.MidScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<ScrollBarTagType>(_Controller.Owner, Navigation.CreateTagSource<ScrollBarTagType>(tags));
             }
         }
 
