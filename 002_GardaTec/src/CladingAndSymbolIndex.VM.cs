@@ -427,6 +427,17 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		public event EventHandler ResultsChanged;
 
 		/// <summary>
+		/// The searches of the view run one at a time in the background; the references they find
+		/// are shown at most every 200 ms (the first batch at once).
+		/// </summary>
+		public SearchProvider(ReferenceSearchViewModel owner)
+		{
+			_owner = owner;
+			_scheduler = new JobScheduler(owner._session.Services);
+			_throttle = new ActionThrottle(owner._session.Services, 200, 0, ProcessPendingReferences);
+		}
+
+		/// <summary>
 		/// Runs on each throttle tick. New items are appended to the current results and the whole
 		/// set is re-sorted, pinned or exported items first, then by natural title order.
 		/// </summary>
@@ -503,7 +514,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 			_clearOnNextBatch = true;
 			Status = new StatusReport("Loading...", -1);
 			_currentJob = new SearchJob(this, text);
-			_scheduler.Enqueue(_currentJob, JobScheduler.JobPriority.Normal);
+			_scheduler.AddJob(_currentJob, JobScheduler.JobPriority.Normal);
 		}
 
 		public void Cancel()
