@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
+using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>
 /// Underlines reference markers in editor lines and passes clicks to OnLinkActivated. Returning
@@ -36,9 +37,9 @@ public abstract class LinkHighlighter : ICustomElementSource
 		public readonly int Y;
 		public readonly int Height;
 		public readonly ReferenceArgs Token;
-		public readonly Brush Brush;
+		public readonly IBrush Brush;
 
-		public LinkSegment2(int startX, int endX, int y, int height, ReferenceArgs token, Brush brush)
+		public LinkSegment2(int startX, int endX, int y, int height, ReferenceArgs token, IBrush brush)
 		{
 			// Widths are never negative; a reversed range collapses to zero width at startX.
 			if (endX < startX)
@@ -77,8 +78,8 @@ public abstract class LinkHighlighter : ICustomElementSource
 			foreach (var reference in DataExtensions.EnsureNotNull(references))
 			{
 				// StickToNext for the start keeps it on the token that begins at the offset.
-				var start = line.Line.LocateOffset(reference.GetStart().GetLocation().CharOffset, TextLocationFlags.StickToNext);
-				var end = line.Line.LocateOffset(reference.GetEnd().GetLocation().CharOffset, TextLocationFlags.None);
+				var start = line.Line.LocateOffset(reference.Start.m36().CharOffset, TextLocationFlags.StickToNext);
+				var end = line.Line.LocateOffset(reference.End.m36().CharOffset, TextLocationFlags.None);
 				if (start.IsValid() && end.IsValid())
 				{
 					var startPixels = line.StructuredPositionToPixels(start.Source, start.Position);
@@ -89,7 +90,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 					{
 						if (segments == null)
 							segments = new List<LinkSegment2>();
-						segments.Add(new LinkSegment2(startPixels.RoundedOffset, endPixels.RoundedOffset, startPixels.TotalLength, startPixels.Step, reference, _Context.TryGetBrushForTokenType(reference.GetTokenType())));
+						segments.Add(new LinkSegment2(startPixels.RoundedOffset, endPixels.RoundedOffset, startPixels.TotalLength, startPixels.Step, reference, _Context.TryGetBrushForTokenType(new TokenType(reference.Tag))));
 					}
 				}
 			}
@@ -108,7 +109,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 		}
 	}
 
-	public class LinkLayerElement : ILayoutElement, ILayoutElementArrange
+	public class LinkLayerElement : IEditorAttachable
 	{
 		readonly LinkHighlighter _Owner;
 		List<LinkSegment2> _Segments;
@@ -129,7 +130,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 
 		public LayoutDestination Destination => _Destination;
 
-		public UIElement Control => _Canvas;
+		public Control Control => _Canvas;
 
 		public void ArrangeOnLayer(EditorLineContext line, LayerArranger arranger)
 		{
@@ -167,32 +168,33 @@ public abstract class LinkHighlighter : ICustomElementSource
 			}
 		}
 
-		class LinkControl : UserControl
+		class LinkControl : Control
 		{
 			readonly LinkLayerElement _LinkPresenter;
 			public readonly LinkSegment2 Segment;
 
 			public LinkControl(LinkLayerElement linkPresenter, LinkSegment2 segment)
 			{
-				Cursor = Cursors.Hand;
+				Cursor = new Cursor(StandardCursorType.Hand);
 				_LinkPresenter = linkPresenter;
 				Segment = segment;
 			}
 
-			protected override void OnRender(DrawingContext dc)
+			public override void Render(DrawingContext dc)
 			{
-				base.OnRender(dc);
+				base.Render(dc);
+				double width = Bounds.Width, height = Bounds.Height;
 				// The transparent fill makes the whole rectangle hit-testable, not only the
 				// underline.
-				dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, ActualHeight));
+				dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, width, height));
 				// Underline drawn half a pixel below the bottom edge so the 1-pixel line lands on
 				// whole pixels.
-				dc.DrawLine(new Pen(Segment.Brush, 1), new Point(0, ActualHeight + 0.5), new Point(ActualWidth, ActualHeight + 0.5));
+				dc.DrawLine(new Pen(Segment.Brush, 1), new Point(0, height + 0.5), new Point(width, height + 0.5));
 			}
 
-			protected override void OnMouseUp(MouseButtonEventArgs e)
+			protected override void OnPointerReleased(PointerReleasedEventArgs e)
 			{
-				base.OnMouseUp(e);
+				base.OnPointerReleased(e);
 				// Handler exceptions are reported rather than allowed to escape the mouse event.
 				try
 				{
@@ -200,7 +202,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 				}
 				catch (Exception ex)
 				{
-					ErrorReporter2.Report(this, ex);
+					AppHost.ReportException(this, ex);
 				}
 			}
 		}
@@ -218,19 +220,19 @@ public class CallbackLinkLayout : LinkHighlighter
 
 	protected override void OnLinkActivated(ReferenceArgs reference)
 	{
-		// Only navigable links reach the callback; other reference kinds are ignored.
-		if (reference is NavigationLinks.NavigableLink link)
+		// Only links into a trace reach the callback; other reference kinds are ignored.
+		if (reference is TraceLink link)
 			_Callback?.Invoke(new LinkActivatedEventArgs(link.GetTarget()));
 	}
 }
 
 public class LinkActivatedEventArgs : EventArgs
 {
-	readonly NavigationLinks.LinkTarget _Info;
+	readonly TraceLink.Target _Info;
 
-	public NavigationLinks.LinkTarget Info => _Info;
+	public TraceLink.Target Info => _Info;
 
-	public LinkActivatedEventArgs(NavigationLinks.LinkTarget info)
+	public LinkActivatedEventArgs(TraceLink.Target info)
 	{
 		_Info = info;
 	}

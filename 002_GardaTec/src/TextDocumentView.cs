@@ -13,7 +13,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 		get { return _Text; }
 	}
 
-	public ISourceContext Layout { get { return _SourceContext; } }
+	public IEditorLayout Layout { get { return _SourceContext as IEditorLayout; } }
 
 	public IProjectDocument Document => _Site;
 
@@ -24,7 +24,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 		_Viewpoint = site.CreateViewpoint(this);
 		_Viewpoint.ChangedExternally += _Viewpoint_ChangedExternally;
 		// The encoding detected at load is kept so saves write it back in the same encoding.
-		_Text = new TextBuffer(textSource.LoadFileContents(StreamExtensions.ReadAllBytes(_Viewpoint), out _DetectedEncoding));
+		_Text = new TextBuffer(textSource.Decode(StreamExtensions.ReadAllBytes(_Viewpoint), out _DetectedEncoding));
 		_Aiff = contextFactory?.CreateAiffBuffer(((DocumentInfo2)site).FullPath, Metadata);
 		Metadata.AddChangeHandler(Text_Changed);
 		((IProjectDocument)site).IsUnsavedChanged += Site_UnsavedChanged;
@@ -73,7 +73,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 	private void ReloadBasedOnExternalChanges()
 	{
-		var newContent = _TextSource.LoadFileContents(StreamExtensions.ReadAllBytes(_Viewpoint), out _DetectedEncoding);
+		var newContent = _TextSource.Decode(StreamExtensions.ReadAllBytes(_Viewpoint), out _DetectedEncoding);
 		var edit = new EditTransactionToken();
 		// All reload edits run in one change scope tagged with the token, so Text_Changed ignores
 		// them.
