@@ -176,7 +176,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
                         // Maps each schema field name to its column, so values come out in schema
                         // order whatever order the mappings were saved in. If names repeat, the
                         // later field wins.
-                        var mappings = Enumerable.Range(0, schema.Fields.Length).ToOverridingDictionary(a => schema.Fields[a].Name, a => a);
+                        var mappings = Enumerable.Range(0, schema.Fields.Length).ToOverridingDictionary(a => schema.Fields[a].Name, a => a, null);
                         var effectiveFields = new string[schema.Fields.Length];
                         foreach (var map in referencedRule.Mappings.EnsureNotNull())
                         {

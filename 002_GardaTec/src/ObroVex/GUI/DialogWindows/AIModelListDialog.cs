@@ -315,7 +315,7 @@ namespace ObroVex.GUI.DialogWindows
 					// alone.
 					var setup = Configurator?.ClonedSetup;
 					if (setup != null)
-						_hModel.SetValue(setup);
+						_hModel.Set(setup);
 				}
 
 				public bool MatchesFilter(string filter)
