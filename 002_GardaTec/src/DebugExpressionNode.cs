@@ -58,6 +58,7 @@ public class DebugExpressionNode : IDisposable
 
 	/// <summary>The full expression of the node, from its root; null when it cannot be built.</summary>
 	public string man1() => (_Value as ValueNodeBase)?.FullName ?? Expression;
+	public string FullName => man1();
 
 	/// <summary>Starts looking up where the value's symbol is defined; null when the value has no symbol.</summary>
 	public IDeferredResult<DebuggerSourceLocation> j2k() => (_Value as ValueNodeBase)?.BeginLocatingDefinition();

@@ -876,6 +876,8 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	}
 
 	public IAnnotationLoader SystemProfile => SessionController.Annotations;
+	/// <summary>The annotations of the recorded session's events (comments, evaluated memory ranges).</summary>
+	public IAnnotationLoader Annotations => SystemProfile;
 
 	/// <summary>
 	/// The override evaluator takes precedence over the recorder; a missing result gives the

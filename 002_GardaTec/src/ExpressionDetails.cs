@@ -20,6 +20,24 @@ namespace DravidorDevTools.Debugging
 	public interface IExpressionValueSource<T>
 	{
 		IDeferredResult<T> GetResultTask();
+
+		/// <summary>The value as it is now: loaded, or not yet.</summary>
+		ExpressionValueSnapshot<T> GetSnapshot() => new ExpressionValueSnapshot<T>(GetResultTask());
+	}
+
+	/// <summary>
+	/// A value that is being loaded, as it is at one moment.
+	/// </summary>
+	public class ExpressionValueSnapshot<T>
+	{
+		readonly IDeferredResult<T> _Task;
+
+		public ExpressionValueSnapshot(IDeferredResult<T> task) => _Task = task;
+
+		public bool IsLoaded => _Task != null && _Task.IsCompleted;
+
+		/// <summary>The value once it is loaded; the default value before.</summary>
+		public T GetValue() => IsLoaded ? _Task.Result : default(T);
 	}
 
 	/// <summary>
@@ -43,6 +61,8 @@ namespace DravidorDevTools.Debugging
 	{
 		/// <summary>A graph of the expression; the caller disposes it.</summary>
 		PlottedExpressionGraph CreateGraph();
+		/// <summary>The watch expression the detail plots.</summary>
+		DebugExpressionNode GetExpression();
 	}
 
 	/// <summary>

@@ -21,7 +21,12 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 	public enum CompressionAlgorithm
 	{
+		/// <summary>The trace file's usual compression of the stream.</summary>
 		Default,
+		/// <summary>Stored uncompressed.</summary>
+		None,
+		/// <summary>Always compressed, also where the default would store the stream as it is.</summary>
+		Compressed,
 	}
 
 	public enum CompressionLevel

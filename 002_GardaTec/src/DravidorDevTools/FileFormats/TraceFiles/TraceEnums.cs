@@ -46,5 +46,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 		DebugEvents,
 		ExpressionIndex,
+		/// <summary>The values of the live watches recorded during the session.</summary>
+		Variables,
 	}
 }
