@@ -352,7 +352,7 @@ public class PromptViewModel : ToolWindowModelBase
 
 	public void ReusePromptFromLookup(AIEditingEngine engine)
 	{
-		string generatedPrompt = PromptLookupDialog.Run(engine.IdeHost.PromptingContext, engine.SessionHistory, engine.IdeHost.Workspace.GetActiveProject().GetPromptContext());
+		string generatedPrompt = PromptLookupDialog.Run(engine.IdeHost.Owner, engine.SessionHistory, engine.IdeHost.Cache.Workspace.CreateWorkspaceReference());
 		if (generatedPrompt != null)
 		{
 			Prompt = generatedPrompt;
@@ -594,7 +594,7 @@ public class PromptViewModel : ToolWindowModelBase
 			{
 				// Reported back on the UI dispatcher even after a failure, so
 				// _CurrentlyProcessedRequest is cleared and later edits can start a new job.
-				_Model._Session.host.Services.BeginInvoke(new Action(() =>
+				_Model._Session.host.Services.Async(new Action(() =>
 				{
 					_Model.OnCompletionProcessed(this, links.ToArray());
 				}), default(DispatchPriority));

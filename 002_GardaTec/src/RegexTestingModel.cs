@@ -308,7 +308,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
 
     public void BindToolWindow()
     {
-        _ToolWindow = (RegexTestingToolWindow.ModelImpl)_Engine.IdeHost.GetToolWindow<AIToolWindowType>(AIToolWindowType.RegexTesting, FeatureFlags.Enabled);
+        _ToolWindow = (RegexTestingToolWindow.ModelImpl)_Engine.IdeHost.GetOrCreate(AIToolWindowType.RegexTesting, FeatureFlags.Enabled);
         _ToolWindow.InnerModel = this;
     }
 

@@ -111,7 +111,7 @@ namespace ObroVex.GUI.CodeAnnotations
                 }
                 catch (System.Exception ex)
                 {
-                    _Engine.IdeHost.MessageService.ShowError(ex);
+                    _Engine.IdeHost.Owner.ReportException(ex);
                 }
             }
 
@@ -182,7 +182,7 @@ namespace ObroVex.GUI.CodeAnnotations
             public void UpdateErrorPresenceFromBackgroundThread(bool hasErrors)
             {
                 _HasErrors = hasErrors;
-                _Engine.Services.RunOnMainThread(UpdateStatus, DispatchPriority.Normal);
+                _Engine.Services.Schedule(UpdateStatus, DispatchPriority.Normal);
             }
 
             /// <summary>
@@ -205,7 +205,7 @@ namespace ObroVex.GUI.CodeAnnotations
                 }
                 catch (Exception ex)
                 {
-                    _Engine.IdeHost.MessageService.ShowError(ex);
+                    _Engine.IdeHost.Owner.ReportException(ex);
 
                 }
             }

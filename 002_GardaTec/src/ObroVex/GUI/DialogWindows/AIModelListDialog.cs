@@ -204,7 +204,7 @@ namespace ObroVex.GUI.DialogWindows
 					var models = cli.CreateSessionFor(Engine.FileProvider.SubstituteMultiple(context));
 					// The result is applied on the UI thread because ApplyModels raises property
 					// changes and rebuilds the bound list.
-					context.GetDispatcher().DispatchToUIThread(() =>
+					context.Dispatcher.Schedule(() =>
 					{
 						ApplyModels(models.Tools);
 					}, DispatchPriority.Normal);
@@ -233,7 +233,7 @@ namespace ObroVex.GUI.DialogWindows
 				/// Created on first use; from then on Summary reads the configurator's setup, so
 				/// unsaved edits show in the row.
 				/// </summary>
-				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel.Engine, _hModel.GetValue(), () => OnPropertyChanged(nameof(Name)), null));
+				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel.Engine, _hModel.dz1(), () => OnPropertyChanged(nameof(Name)), null));
 
 				public ModelKindIcon Icon { get; }
 
@@ -245,10 +245,10 @@ namespace ObroVex.GUI.DialogWindows
 				{
 					_ViewModel = viewModel;
 					_hModel = model;
-					Icon = (ModelKindIcon)model.GetValue().ModelKindHint;
+					Icon = (ModelKindIcon)model.dz1().ModelKindHint;
 				}
 
-				private LanguageModelSetup Summary => _Configurator?.Setup ?? _hModel.GetValue();
+				private LanguageModelSetup Summary => _Configurator?.Setup ?? _hModel.dz1();
 
 				public bool IsHidden
 				{
@@ -315,7 +315,7 @@ namespace ObroVex.GUI.DialogWindows
 					// alone.
 					var setup = Configurator?.ClonedSetup;
 					if (setup != null)
-						_hModel.Set(setup);
+						_hModel.vq3(setup);
 				}
 
 				public bool MatchesFilter(string filter)

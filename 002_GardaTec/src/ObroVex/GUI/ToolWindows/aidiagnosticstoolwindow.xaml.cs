@@ -207,7 +207,7 @@ namespace ObroVex.GUI.ToolWindows
 			/// </summary>
 			void ChatLogger_ChatsUpdated(object sender, EventArgs e)
 			{
-				_Engine.Services.BeginInvoke(() =>
+				_Engine.Services.Async(() =>
 				{
 					// Clearing the filter already reapplies chat filtering; the reselection then
 					// picks the newest chat, discarding the user's selection.

@@ -104,7 +104,7 @@ namespace ObroVex.Wizards.ModelImport
 					if (_ClientSetup?.Name != null)
 						foreach (var setup in _Engine.Annotations.LanguageModels)
 						{
-							var s = setup.Get();
+							var s = setup.dz1();
 							if (s?.Key.ClientInstance != _ClientSetup.Name)
 								continue;
 							// Keyed by model ID, so a later known model with the same ID replaces
@@ -117,7 +117,7 @@ namespace ObroVex.Wizards.ModelImport
 						_Models = kinds.Tools.ArraySelect(e => new ModelWrapper(this, e, setupsByID.GetOrDefault(e.ProviderName)));
 						// Filtering and raising property changes must happen on the dispatcher
 						// thread, not on the background worker.
-						monitor.GetDispatcher().StartInCurrentThread(HandleModelsFetched, DispatchPriority.Normal);
+						monitor.Dispatcher.Schedule(HandleModelsFetched, DispatchPriority.Normal);
 					}
 				}, new StatusReport("Querying model list...", -1));
 			}
