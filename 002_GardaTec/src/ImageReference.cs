@@ -51,3 +51,11 @@ public interface IChangePolicy
 {
 	bool IsAllowed { get; }
 }
+
+/// <summary>
+/// An object that adjusts the commands of its context menu before the menu is shown.
+/// </summary>
+public interface IContextMenuCustomizer
+{
+	void CustomizeContextMenu(ref IMenuElement[] items);
+}

@@ -172,17 +172,17 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     public MainController(IdeBootstrapper bootstrapper)
     {
         host = bootstrapper.host;
-        hostVersion = bootstrapper.dockManager.GetVersion();
+        hostVersion = bootstrapper.dockManager.Version;
         imageResolver = new ImageResolver(this);
         errorReporter = bootstrapper.components;
         owner = bootstrapper.dockManager;
         Owner.Icons.AttachResolver(imageResolver);
-        Owner.GetDispatcher().AttachLogger((ChartTheme)errorReporter);
+        Owner.Scheduler.AttachLogger((ChartTheme)errorReporter);
         dockController = DockManagerFactory.Create(Owner, bootstrapper.registry, true);
         core = new MainWorkspace(bootstrapper.baseDirectory, bootstrapper.host, errorReporter, Owner, bootstrapper.ideName, bootstrapper.binder);
         virtualDocumentsGroup = core.SystematicNode.CreateCommandGroup("VirtualDocuments", null);
         debuggerPopupsGroup = core.SystematicNode.CreateCommandGroup("DebuggerPopups", null);
-        errorReporter.ErrorLogged += Owner.MessageBoxes.ShowException;
+        errorReporter.ErrorLogged += Owner.Messages.ReportException;
         Owner.Themes.ProvideChunk<TabControlTheme>("Docking\\Tab Control", DockController.Theme.TabControl);
         Owner.Themes.ProvideChunk<TabHeaderTheme>("Docking\\Tab Header", DockController.Theme.TabControl.TabHeaderTheme);
         Owner.Themes.ProvideChunk<HeaderPaddings>("Docking\\Padding", DockController.Theme.TabControl.TabHeaderTheme.Padding);
@@ -291,7 +291,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     {
         // A null verb means no confirmation is asked. Otherwise the user must agree before the
         // shutdown is attempted.
-        if (e.verb == null || Owner.MessageBoxes.Confirm(e.verb, CommonMessageBoxImageType.Question))
+        if (e.verb == null || Owner.Messages.Show(e.verb, CommonMessageBoxImageType.Question))
         {
             try
             {
@@ -423,7 +423,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // true skips the yes/no question and goes straight to the file dialog.
             if (saveWorkspace.GetValueOrDefault() && string.IsNullOrEmpty(core.workspace.WorkspaceName))
             {
-                if (question == null || Owner.MessageBoxes.Confirm(question, CommonMessageBoxImageType.Question))
+                if (question == null || Owner.Messages.Show(question, CommonMessageBoxImageType.Question))
                 {
                     SaveFileDialog dialog = new SaveFileDialog { Title = dialogTitle, Filter = "Dravidor Workspace Files|*.sysworkspace", DefaultExt = ".sysworkspace" };
                     // A cancelled file dialog yields null, and no workspace is initialized.
@@ -469,7 +469,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
         catch (Exception ex)
         {
-            Owner.MessageBoxes.ShowException(ex);
+            Owner.Messages.ReportException(ex);
         }
     }
 
@@ -526,7 +526,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
         try
         {
-            ((GuiServiceProvider)Owner.Fonts).ApplySettings(themeManager.LoadSettingsDocument(true));
+            ((GuiServiceProvider)Owner.Themes).ApplySettings(themeManager.LoadSettingsDocument(true));
         }
         catch (Exception ex)
         {
@@ -645,7 +645,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         menu.Items.Clear();
         if (target != null)
         {
-            IMenuElement[] items = core.workspaceSettings.GetContextMenuItems(target);
+            IMenuElement[] items = core.workspaceSettings.GetCommandsFor(target);
             (target as IContextMenuCustomizer)?.CustomizeContextMenu(ref items);
             contextMenuController.PopulateContextMenu(menu, items);
         }
@@ -783,7 +783,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             string fileName = ((DocumentInfo2)document).FullPath.FileName;
             string extension = NameSanitizer.GetExtension(fileName);
-            string selectedPath = Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Save, "Save " + fileName + " as", extension + " files|*" + extension + "|All Files|*"));
+            string selectedPath = Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Save " + fileName + " as", extension + " files|*" + extension + "|All Files|*"));
             if (selectedPath == null)
             {
                 return;
@@ -961,9 +961,9 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             foreach (SettingsTree.SettingEntry entry in SettingsTree.Load(iconsFile, false).GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
             {
-                if (!(entry.GetValue() == "UNDEFINED") && !entry.GetValue().Contains("{") && imageResolver.ResolveImageSource(entry.GetValue()).Source == null)
+                if (!(entry.td6() == "UNDEFINED") && !entry.td6().Contains("{") && imageResolver.ResolveImageSource(entry.td6()).Source == null)
                 {
-                    throw new Exception("Invalid icon reference: " + entry.GetValue());
+                    throw new Exception("Invalid icon reference: " + entry.td6());
                 }
             }
         }
@@ -1691,7 +1691,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             try
             {
-                if (controller.Owner.MessageBoxes.Confirm("The target stopped while you were viewing a recorded event. Would you like to navigate to the actual stop?", CommonMessageBoxImageType.Question))
+                if (controller.Owner.Messages.Show("The target stopped while you were viewing a recorded event. Would you like to navigate to the actual stop?", CommonMessageBoxImageType.Question))
                 {
                     controller.traceTimeline.Session.SelectedEvent = null;
                 }
@@ -2058,7 +2058,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public void Register(Type type)
         {
-            controller.Owner.Icons.RegisterTypes(new Type[] { type });
+            controller.Owner.Icons.RegisterEnumTypes(new Type[] { type });
         }
 
         public IOpenedDocument OpenDocument3(DocumentPath path, int line = -1, int column = -1, DisassemblyBlock block = null, bool noActivate = false)
@@ -2110,7 +2110,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             SmartTerminalToolWindow.ModelImpl terminal = controller.toolWindows.GetPortableCommonWindow(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
             if (terminal != null)
             {
-                controller.Owner.GetDispatcher().BeginInvoke(new Action(() => terminal.StartCommand(executable)), DispatchPriority.Background);
+                controller.Owner.Scheduler.BeginInvoke(new Action(() => terminal.StartCommand(executable)), DispatchPriority.Background);
             }
         }
 
@@ -2119,7 +2119,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             OutputToolWindow.ModelImpl output = controller.toolWindows.OpenCommonToolWindow(CommonToolWindowType.Output, VisibilityMode.Visible) as OutputToolWindow.ModelImpl;
             if (output != null)
             {
-                controller.Owner.GetDispatcher().BeginInvoke(new Action(() => output.GoToMessage(message)), DispatchPriority.Background);
+                controller.Owner.Scheduler.BeginInvoke(new Action(() => output.GoToMessage(message)), DispatchPriority.Background);
             }
         }
 
@@ -2137,24 +2137,26 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return controller.CreateVirtualDocument(request);
         }
 
+        public bool md4(string question) => IsOpen(question);
+
         public bool IsOpen(string question)
         {
-            return controller.Owner.MessageBoxes.Confirm(question, CommonMessageBoxImageType.Question);
+            return controller.Owner.Messages.Show(question, CommonMessageBoxImageType.Question);
         }
 
         public void CloseDocument(string message)
         {
-            controller.Owner.MessageBoxes.ShowMessage(message, CommonMessageBoxImageType.Information);
+            controller.Owner.Messages.ShowMessage(message, CommonMessageBoxImageType.Info);
         }
 
         public DocumentPath ResolvePath(string title, string filter, string initialDirectory = null, string fileName = null)
         {
-            string selectedPath = controller.Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Open, title, filter) { InitialDirectory = initialDirectory, FileName = fileName });
+            string selectedPath = controller.Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Open, title, filter) { InitialDirectory = initialDirectory, FileName = fileName });
             // A cancelled dialog still yields a DocumentPath, built from a null file name.
             return new DocumentPath(selectedPath, (string)null, (bool?)null);
         }
 
-        public object Execute(ITraceableModel source, TraceLease selectionHost)
+        public object Execute(GardaTec.Debugging.ITraceableModel source, GardaTec.Debugging.TraceLease selectionHost)
         {
             return new TracedDataSelectionControl(source, selectionHost);
         }

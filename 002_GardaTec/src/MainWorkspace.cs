@@ -104,6 +104,12 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     public ProjectWorkspace Workspace => workspace;
 
+    /// <summary>
+    /// The user's own themes, and the themes that come with the IDE.
+    /// </summary>
+    public string PersonalThemesPath => Path.Combine(AppDataFolder, "Themes");
+    public string SharedThemesPath => Path.Combine(workspaceFolder, "Themes");
+
     public object Context
     {
         get => context;

@@ -1,4 +1,5 @@
 using ObroVex.Engine;
+using Dravidor.GUI.Portable.Dialogs;
 using ModelTypePage = ObroVex.Wizards.ModelImport.ModelTypePage;
 using CloudConfigurationPage = ObroVex.Wizards.ModelImport.CloudConfigurationPage;
 using ModelSelectionPage = ObroVex.Wizards.ModelImport.ModelSelectionPage;
@@ -18,19 +19,18 @@ public class ModelImportWizardHost
 		var result = new ImportResult();
 		// The setup passes through the pages in order. The type page creates it, and the cloud
 		// page takes it and replaces it with its updated copy.
-		modelTypePage.AtEnter(p => result.Setup = modelTypePage.ComputeSetup());
-		cloudConfigPage.AtLeave(_ => cloudConfigPage.Configure(result.Setup, modelTypePage.CloudDriver));
-		cloudConfigPage.AtEnter(_ => result.Setup = cloudConfigPage.GetUpdatedSetup());
-		modelSelectionPage.AtLeave(p => modelSelectionPage.Configure(result.Setup, modelTypePage.ModelTypeHintIcon));
+		modelTypePage.Entering += p => result.Setup = modelTypePage.ComputeSetup();
+		cloudConfigPage.Committing += _ => cloudConfigPage.Configure(result.Setup, modelTypePage.CloudDriver);
+		cloudConfigPage.Entering += _ => result.Setup = cloudConfigPage.GetUpdatedSetup();
+		modelSelectionPage.Committing += p => modelSelectionPage.Configure(result.Setup, modelTypePage.ModelTypeHintIcon);
 
-		var wizard = app.CreateWizard("Import a Language Model", modelTypePage, cloudConfigPage, modelSelectionPage);
+		var wizard = new WizardWindow(app.CreateMenuBuilder(null, modelTypePage, cloudConfigPage, modelSelectionPage)) { Title = "Import a Language Model" };
 		// Cloud-only settings are refreshed on every page change, so going back and toggling the
 		// cloud choice takes effect.
-		wizard.PageChanged += delegate { cloudConfigPage.UpdateLocalConfigSettingsVisibility(modelTypePage.UseCloud); };
-		wizard.Finished += delegate { result.Accepted = true; };
-		wizard.Show();
+		wizard.Controller.PropertyChanged += delegate { cloudConfigPage.UpdateLocalConfigSettingsVisibility(modelTypePage.UseCloud); };
 		// Blocks until the wizard closes, so the result is final when it is read.
-		wizard.WaitUntilClosed();
+		app.ShowWindowModal(wizard);
+		result.Accepted = wizard.DialogResult;
 		return result.Accepted;
 	}
 

@@ -110,6 +110,8 @@ public interface GuiServiceProvider
 	void RegisterType(string name, Type type);
 	bool KnowsType(string className);
 	void BindTo(string name, Dravidor.Core.Settings.BoundSettingContainerBase container);
+	/// <summary>The path of the node under which the service keeps the font options.</summary>
+	string GetOptionRootNode();
 	ISettingEditService GetSettingEditService();
 	PreferenceStore<T> GetPreferences<T>() where T : class, new();
 }

@@ -34,7 +34,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
             // FileTheme carries colours to save; any other ITheme changes the layout alone.
             NotifyHostThemeChanged();
             if (value is FileTheme theme)
-                _parent.core.ColorTheme = theme.CreateThemeData(_lastKnownFonts);
+                _parent.core.LayoutSelectionFile = theme.CreateThemeData(_lastKnownFonts);
         }
     }
     public ITheme PreselectedTheme
@@ -75,7 +75,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
         SavedThemeSettings prefs;
         // If the stored settings cannot be read, a default SavedThemeSettings is used. Its null Name
         // then leads to the "Dark" fallback below.
-        try { prefs = _parent.core.ColorTheme; } catch { prefs = default; }
+        try { prefs = _parent.core.LayoutSelectionFile; } catch { prefs = default; }
 
         FileTheme theme;
         // Order of choice: the stored theme name, then "Dark", then any loaded theme. With no
@@ -118,7 +118,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
             _lastKnownFonts = fonts.Value.ExceptDefaults(LoadFonts(false));
 
         SelectedTheme = PreselectedTheme;
-        ((GuiServiceProvider)_parent.Owner.ServiceProvider).ApplySettings(LoadSettingsDocument(true));
+        ((GuiServiceProvider)_parent.Owner.Themes).ApplySettings(LoadSettingsDocument(true));
     }
 
     internal void NotifyHostThemeChanged()
@@ -144,9 +144,9 @@ public class ThemeManager : NotifyPropertyChangedImpl
         var opts = LoadSettingsDocument(false);
         var fonts = new FontSet()
         {
-            Control = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Control"), out _)?.GetLiteralValue()).GetValueOrDefault(),
-            Header = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Header"), out _)?.GetLiteralValue()).GetValueOrDefault(),
-            Code = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Code"), out _)?.GetLiteralValue()).GetValueOrDefault()
+            Control = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Control"), out _)?.td6()).GetValueOrDefault(),
+            Header = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Header"), out _)?.td6()).GetValueOrDefault(),
+            Code = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Code"), out _)?.td6()).GetValueOrDefault()
         };
 
         // Values from _lastKnownFonts win wherever they are valid. Otherwise the resource-file
@@ -157,17 +157,17 @@ public class ThemeManager : NotifyPropertyChangedImpl
         return fonts;
     }
 
-    private string GetFontOption(string type) => $@"{_parent.Owner.ServiceProvider.GetOptionRootNode()}\Fonts\{type}";
-    private string GetFallbackForFontOption(string type) => $@"{_parent.Owner.ServiceProvider.GetOptionRootNode()}\Fallback Fonts\{type}";
+    private string GetFontOption(string type) => $@"{((GuiServiceProvider)_parent.Owner.Themes).GetOptionRootNode()}\Fonts\{type}";
+    private string GetFallbackForFontOption(string type) => $@"{((GuiServiceProvider)_parent.Owner.Themes).GetOptionRootNode()}\Fallback Fonts\{type}";
 
     internal SettingsTree LoadSettingsDocument(bool useLastKnown)
     {
         var opts = SettingsTree.Load(_resourceInfoPath, false);
         if (useLastKnown)
         {
-            opts.AssignStringValueForPath(GetFontOption("Control"), _lastKnownFonts.Control.AsStringIfDefined);
-            opts.AssignStringValueForPath(GetFontOption("Header"), _lastKnownFonts.Header.AsStringIfDefined);
-            opts.AssignStringValueForPath(GetFontOption("Code"), _lastKnownFonts.Code.AsStringIfDefined);
+            opts.ewm1(GetFontOption("Control"), _lastKnownFonts.Control.AsStringIfDefined);
+            opts.ewm1(GetFontOption("Header"), _lastKnownFonts.Header.AsStringIfDefined);
+            opts.ewm1(GetFontOption("Code"), _lastKnownFonts.Code.AsStringIfDefined);
         }
 
         if (FeatureFlags2.IsEnabled())
@@ -184,7 +184,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     if (branch == null)
                         continue;
 
-                    var literalValue = PortableFontSpecifier.TryParse(branch.GetLiteralValue());
+                    var literalValue = PortableFontSpecifier.TryParse(branch.td6());
                     if (!literalValue.HasValue)
                         continue;
 
@@ -193,7 +193,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     var substitute = opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFallbackForFontOption(option), out _);
                     // If the fallback path has no entry, this throws. The catch below then logs
                     // the failure and leaves the remaining options unchecked.
-                    opts.AssignStringValueForPath(GetFontOption(option), substitute.GetLiteralValue());
+                    opts.ewm1(GetFontOption(option), substitute.td6());
                 }
                 var duration = DateTime.Now - start;
                 // The time is logged because enumerating system fonts can be slow.
@@ -272,16 +272,16 @@ public class ThemeManager : NotifyPropertyChangedImpl
             return new SavedThemeSettings()
             {
                 Name = Name,
-                Foreground = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Text", out i)?.GetLiteralValue(),
-                Background = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Fill", out i)?.GetLiteralValue(),
-                Splash = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/BoldPanel/Fill", out i)?.GetLiteralValue(),
+                Foreground = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Text", out i)?.td6(),
+                Background = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Fill", out i)?.td6(),
+                Splash = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/BoldPanel/Fill", out i)?.td6(),
                 GuiFont = fonts.Control.AsStringIfDefined,
                 HeaderFont = fonts.Header.AsStringIfDefined,
                 CodeFont = fonts.Code.AsStringIfDefined
             };
         }
 
-        public void ApplyToDocument(SettingsTree target) => Document.SaveAs(target);
+        public void ApplyToDocument(SettingsTree target) => Document.MergeInto(target);
     }
 
     public interface ITheme

@@ -127,11 +127,11 @@ public partial class ToolbarMenu
 				{
 					if (string.IsNullOrEmpty(commandItem.Hint))
 					{
-						builder.ouj(text, SettingsTree.f7u1());
+						builder.ouj(text, new SettingsTree.SettingEntry(null));
 					}
 					else
 					{
-						builder.ouj(text, SettingsTree.nx32(commandItem.Hint, missingTemplateIsError: false));
+						builder.ouj(text, new SettingsTree.SettingEntry(commandItem.Hint));
 					}
 				}
 				else if (directChild is MenuFolder folder)
@@ -142,7 +142,7 @@ public partial class ToolbarMenu
 				{
 					// Separators are saved under the name "---"; any name made only of dashes is
 					// read back as a separator.
-					builder.ouj("---", SettingsTree.f7u1());
+					builder.ouj("---", new SettingsTree.SettingEntry(null));
 				}
 			}
 		}
@@ -186,6 +186,7 @@ public partial class ToolbarMenu
 				}
 			}
 			list.AddRange(dictionary.Values);
+			ReplaceChildren(list);
 			for (int num = 0; num < list.Count; num++)
 			{
 				if (list[num] is IMenuElement element)
@@ -254,11 +255,11 @@ public partial class ToolbarMenu
 				{
 					return false;
 				}
-				if (command.options.d6j1 is EnumFlagTracker.ICondition { IsSatisfied: false })
+				if (command.options.ConditionMask is EnumFlagTracker.ICondition { IsSatisfied: false })
 				{
 					return false;
 				}
-				if (command.options.yer2 && command.GetStatus(binding.target) is CommandAvailability availability && availability == CommandAvailability.Disabled)
+				if (command.options.HasStatus && command.GetStatus(binding.target) is CommandAvailability availability && availability == CommandAvailability.Disabled)
 				{
 					return false;
 				}
@@ -266,7 +267,7 @@ public partial class ToolbarMenu
 			}
 		}
 
-		public ICommandArgs Icon => command.Status.nq8;
+		public ICommandArgs Icon => command.Status.Primary;
 
 		/// <summary>
 		/// "&amp;slash;" lets a display name contain "/", which would otherwise split the
@@ -300,7 +301,7 @@ public partial class ToolbarMenu
 		{
 			get
 			{
-				if (!command.options.yer2)
+				if (!command.options.HasStatus)
 				{
 					return true;
 				}
@@ -320,6 +321,14 @@ public partial class ToolbarMenu
 
 		public bool IsChecked => command.IsDefault;
 
+		/// <summary>
+		/// A command whose method gives a command result (the entry's default command) shows the
+		/// control that the result is, in place of a button.
+		/// </summary>
+		public bool HasCustomControl() => command.IsDefault;
+
+		public object CreateCustomControl() => BuildResult();
+
 		internal bool TryBind(BindingContext context)
 		{
 			// Context-menu lookups use the focus-specific table; an empty context table leaves
@@ -329,13 +338,13 @@ public partial class ToolbarMenu
 			{
 				return false;
 			}
-			if (command.options.d6j1 is EnumFlagTracker.ICondition { IsSatisfied: false })
+			if (command.options.ConditionMask is EnumFlagTracker.ICondition { IsSatisfied: false })
 			{
 				return false;
 			}
 			// The item re-subscribes only when the status target changes, so it never holds two
 			// subscriptions at once.
-			if (command.options.yer2 && binding.target is ISystematicCommandTargetWithStatus targetWithStatus && targetWithStatus != statusTarget)
+			if (command.options.HasStatus && binding.target is ISystematicCommandTargetWithStatus targetWithStatus && targetWithStatus != statusTarget)
 			{
 				if (statusTarget != null)
 				{
@@ -353,7 +362,7 @@ public partial class ToolbarMenu
 		private void OnCommandStatusChanged(ISystematicCommandTargetWithStatus sender, string commandName, object status)
 		{
 			// A null command name means the status of every command may have changed.
-			if (commandName == null || commandName == command.options.rdc1?.Name)
+			if (commandName == null || commandName == command.options.StatusProperty?.Name)
 			{
 				this.StateChanged?.Invoke();
 			}
@@ -367,8 +376,8 @@ public partial class ToolbarMenu
 			}
 			try
 			{
-				CommandContext2 commandContext = binding.context.vf4().ze2(new CommandContextInfo(binding.context, binding.subTarget).mro(this));
-				return command.Invoke(binding.target, commandContext) as ICommandResult;
+				CommandContext2 commandContext = binding.context.GetRunner().CreateContext(new CommandContextInfo(binding.context, binding.subTarget).mro(this));
+				return command.Invoke(binding.target, commandContext, false) as ICommandResult;
 			}
 			catch (Exception)
 			{
@@ -463,10 +472,10 @@ public partial class ToolbarMenu
 		public BindingContext(ToolbarMenu menu, IFocusAware focusTarget)
 		{
 			// With no focus target, or a node that is not a CommandScope, Bindings stays empty.
-			CommandScope scope = ((focusTarget != null) ? focusTarget.SystematicNode?.ws5() : null) as CommandScope;
+			CommandScope scope = ((focusTarget != null) ? focusTarget.SystematicNode?.GetScope() : null) as CommandScope;
 			if (scope != null)
 			{
-				Bindings = menu.BuildBindingTable(scope.EnumerateTargets(includeExtendedLib: true));
+				Bindings = menu.BuildBindingTable(scope.EnumerateTargets(includeSubBindings: true));
 			}
 		}
 	}

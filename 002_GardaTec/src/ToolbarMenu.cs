@@ -46,12 +46,12 @@ public partial class ToolbarMenu
 		rootFolder.RegisterElementRecursively<ContextMenuFolder>(ContextMenuFolderName, contextMenuFolder = new ContextMenuFolder());
 		// Entries registered before this constructor ran are replayed here; later ones arrive
 		// through the subscription below.
-		foreach (CommandEntry entry in selectionManager.Host.h7c2)
+		foreach (CommandEntry entry in selectionManager.Host.Entries)
 		{
 			RegisterCommands(entry);
 		}
-		selectionManager.Host.wop1 += RegisterCommands;
-		selectionManager.Host.gz7.Changed += OnFlagsChanged;
+		selectionManager.Host.EntryAdded += RegisterCommands;
+		selectionManager.Host.enumFlags.Changed += OnFlagsChanged;
 		selectionManager.SelectionChanged += OnSelectionChanged;
 		RefreshBindings();
 	}
@@ -65,11 +65,11 @@ public partial class ToolbarMenu
 	{
 		foreach (CommandItem item in entry.Commands)
 		{
-			if (!string.IsNullOrEmpty(item.MenuItemName) && !item.options.b7t)
+			if (!string.IsNullOrEmpty(item.MenuItemName) && !item.options.HideFromMenu)
 			{
 				// A leading slash makes the path absolute; otherwise the path is placed under the
 				// entry's context name, e.g. "Edit" plus "Copy" gives "Edit/Copy".
-				string text = ((!item.MenuItemName.StartsWith("/")) ? "/".qa62(new string[2]
+				string text = ((!item.MenuItemName.StartsWith("/")) ? string.Join("/", new string[2]
 				{
 					entry.ContextName,
 					item.MenuItemName
@@ -77,19 +77,19 @@ public partial class ToolbarMenu
 				rootFolder.RegisterElementRecursively(text.Split('/', '\\'), new MenuCommandItem(this, entry.Id, item), Dravidor.Core.VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
 				needsResync = true;
 			}
-			if (!string.IsNullOrEmpty(item.options.z4z1))
+			if (!string.IsNullOrEmpty(item.options.ToolbarItemPath))
 			{
 				rootFolder.RegisterElementRecursively(new string[3]
 				{
 					ToolbarsFolderName,
 					"Main",
-					item.options.z4z1
+					item.options.ToolbarItemPath
 				}, new MenuCommandItem(this, entry.Id, item), Dravidor.Core.VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
 				needsResync = true;
 			}
-			if (!string.IsNullOrEmpty(item.options.yga1))
+			if (!string.IsNullOrEmpty(item.options.ContextMenuPath))
 			{
-				string[] array = item.options.yga1.Split('/', '\\').PrependSlow("[Context Menu]").ToArray();
+				string[] array = item.options.ContextMenuPath.Split('/', '\\').PrependSlow("[Context Menu]").ToArray();
 				MenuCommandItem contextItem = new MenuCommandItem(this, entry.Id, item, true);
 				// Context menu items may share a path, so duplicates are added side by side
 				// instead of replacing each other.
@@ -136,7 +136,7 @@ public partial class ToolbarMenu
 	{
 		// The table is indexed by entry Id, so each Id must be below the size read from the host.
 		// If several bindings share an Id, the last one enumerated wins.
-		CommandBinding[] array = new CommandBinding[selectionManager.Host.rwu2];
+		CommandBinding[] array = new CommandBinding[selectionManager.Host.EntryCount];
 		foreach (CommandBinding item in source)
 		{
 			array[item.entry.Id] = item;
@@ -149,7 +149,7 @@ public partial class ToolbarMenu
 		// Rebuilt from every active node whenever the selection or flags change, then active state
 		// is recomputed and listeners are told to redraw.
 		bindings = BuildBindingTable(from node in selectionManager.ActiveNodes
-			from binding in node.EnumerateTargets(includeExtendedLib: true)
+			from binding in node.EnumerateTargets(includeSubBindings: true)
 			select binding);
 		rootFolder.RefreshActiveState();
 		this.Changed?.Invoke(this, EventArgs.Empty);

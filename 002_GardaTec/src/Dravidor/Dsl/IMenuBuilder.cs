@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Dravidor.Core;
 
 namespace Dravidor.Dsl
@@ -25,6 +27,23 @@ namespace Dravidor.Dsl
 		/// Adds an entry under the name; several entries may share a name (the separators do).
 		/// </summary>
 		public void ouj(string name, object entry) => RegisterElementRecursively(new[] { name }, entry, ElementReplacementPolicy.AddMultipleElementsToTheSameLevel);
+
+		/// <summary>
+		/// The children of the folder, in their order.
+		/// </summary>
+		public List<VirtualPathElement> dm01() => DirectChildren.OfType<VirtualPathElement>().ToList();
+
+		/// <summary>
+		/// Puts the elements in the folder in place of its children, in the given order (an element
+		/// without a name stands under "---", as the separators do).
+		/// </summary>
+		public void ReplaceChildren(IEnumerable<VirtualPathElement> elements)
+		{
+			foreach (var child in NamedChildren.ToArray())
+				RemoveChild(child.Key, child.Value);
+			foreach (var element in elements)
+				DoAddChild(element.NameOnly ?? "---", element);
+		}
 
 		/// <summary>
 		/// The subfolder under the name, created when missing.
