@@ -6,7 +6,6 @@ using Dravidor.ObjectSystem;
 using Dravidor.Core.Text;
 using Dravidor.Core.Tools;
 using Dravidor.Core.Settings;
-using DravidorDevTools.Trees.GenericPresenter;
 using Dravidor.Core.Trees.Presentable;
 
 public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener

@@ -1,7 +1,5 @@
 using System;
-using Dravidor.GUI.Portable.Docking;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.WPF;
 using Dravidor.ObjectSystem;
 using GardaTec.Debugging.FallbackDocuments;
 using DravidorDevTools;

@@ -1,7 +1,4 @@
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Dialogs.Standard;
-using Dravidor.GUI.Portable.Docking;
-using Dravidor.GUI.Portable.WPF;
 using Dravidor.IDE.GUI.VirtualDocuments.Controls;
 using Dravidor.ObjectSystem;
 using System;
