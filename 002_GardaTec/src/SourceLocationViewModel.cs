@@ -4,6 +4,7 @@ using System.Linq;
 using Dravidor.Core.Tasks;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Documents;
+using GardaTec.Debugging.FallbackDocuments;
 
 public partial class SourceLocationViewModel : DebugViewModelBase, UnmappedSourceModel
 {
@@ -69,7 +70,7 @@ public partial class SourceLocationViewModel : DebugViewModelBase, UnmappedSourc
 		}
 	}
 
-	public void ExecuteCommand(UnmappedSourceCommand command)
+	public void RunCommand(UnmappedSourceCommand command)
 	{
 		if (command == UnmappedSourceCommand.LocateFile)
 		{
@@ -93,7 +94,7 @@ public partial class SourceLocationViewModel : DebugViewModelBase, UnmappedSourc
 	/// With no location the call does nothing, even for a null match; with a location a null match
 	/// throws.
 	/// </summary>
-	public void SelectMatch(SourceMatch match)
+	public void ViewSuggestionInSourceCodeActivityLog(SourceMatch match)
 	{
 		var location = _location;
 		if (location == null)

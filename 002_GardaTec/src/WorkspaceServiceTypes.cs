@@ -53,3 +53,31 @@ public interface IHighlightingLanguage
 {
 	IHighlightProvider CreateHighlightProvider(IHighlightTarget target);
 }
+
+/// <summary>
+/// The token kinds a language driver colours its text with, named by their source (ft6: the enum
+/// or class of the kinds): the saved syntax of a document names its token kinds so, and hc2 gives
+/// the kind of a name back (null for a name the driver no longer has).
+/// </summary>
+public abstract class CompileSettings
+{
+	public abstract string ft6();
+
+	public abstract ChunkSource hc2(string name);
+}
+
+/// <summary>A document that explains why the debugger's location cannot be shown (the file is missing, has no mapping...).</summary>
+public interface ISourceCodeExplanationProvider
+{
+	/// <summary>Shows the explanation of the model (a missing source, an exception without context, an unmapped path).</summary>
+	void SetReason(ICommandTarget model);
+}
+
+namespace DravidorDevTools.Editor.Interfaces
+{
+	/// <summary>What a preference action carries: a described source of the action.</summary>
+	public interface rbg
+	{
+		string Description { get; }
+	}
+}

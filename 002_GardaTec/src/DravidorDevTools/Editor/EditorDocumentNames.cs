@@ -6,6 +6,7 @@ global using DocumentCore = EditorDocument5;
 global using DocumentModel = TextBuffer;
 global using DocumentEditor = TextBuffer;
 global using CheckpointContents = hnb2;
+global using ServiceBackend = IProjectItem;
 global using ISettingsGroup = Dravidor.Core.Settings.IPresentableNode;
 global using ParseOutput = System.Text.Encoding;
 global using PollTimer = ITimerControl;
