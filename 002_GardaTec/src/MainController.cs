@@ -1820,7 +1820,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     public class TraceTimelineController : ITraceSession
     {
         private MainController controller;
-        private PollTimer pollTimer;
+        private ITimerControl pollTimer;
         private readonly TraceViewModel viewModel;
         private RunState state;
         private bool enabled;
@@ -1845,10 +1845,10 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public void Attach(LinkActivatedEventArgs args)
         {
-            TraceLink.Target target = args.Info;
+            NavigationLinks.LinkTarget target = args.Info;
             IAnnotationLoader annotations = controller.core.debugger.Annotations;
 
-            TraceLink.Target.EventTarget eventTarget = target as TraceLink.Target.EventTarget;
+            NavigationLinks.LinkTarget.EventTarget eventTarget = target as NavigationLinks.LinkTarget.EventTarget;
             if (eventTarget != null)
             {
                 // The link's event number is reduced by one before it is passed to SelectEvent, so
@@ -1856,7 +1856,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 controller.core.debugger.RecordingSession.SelectEvent(eventTarget.EventNumber - 1);
             }
 
-            TraceLink.Target.MemoryRangeTarget rangeTarget = target as TraceLink.Target.MemoryRangeTarget;
+            NavigationLinks.LinkTarget.MemoryRangeTarget rangeTarget = target as NavigationLinks.LinkTarget.MemoryRangeTarget;
             if (rangeTarget != null)
             {
                 RecordedEventAnnotationCollection.EvaluatedMemoryRangeRecord startRecord = annotations.GetMemoryRange(rangeTarget.Start.GetRecordId());
@@ -1881,7 +1881,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // Frame index 0 is the default when the target is not a type. A missing index falls
             // back to the first frame of the active thread.
             FrameLookupResult lookup = new FrameLookupResult { Frame = new FrameLocator(0, 0) };
-            TraceLink.Target.TypeTarget typeTarget = target as TraceLink.Target.TypeTarget;
+            NavigationLinks.LinkTarget.TypeTarget typeTarget = target as NavigationLinks.LinkTarget.TypeTarget;
             if (typeTarget != null)
             {
                 TypeInfo type = new TypeInfo(typeTarget.TypeName);
@@ -1974,11 +1974,11 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             // Polling runs only while enabled and attached to a live session, every 200 ms. In
             // every other state an existing timer is stopped.
-            if (enabled && Session.Session is ILiveTraceSession)
+            if (enabled && Session.Session is ILiveTraceViewingSession)
             {
                 if (pollTimer == null)
                 {
-                    pollTimer = controller.core.ProductVersion.CreatePollTimer(200d, OnPollTimer, false);
+                    pollTimer = controller.core.ProductVersion.CreateTimer(200d, OnPollTimer);
                 }
                 pollTimer.Start();
                 return;
@@ -1988,7 +1988,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         private void RefreshLiveEvents()
         {
-            if (Session.Session is ILiveTraceSession)
+            if (Session.Session is ILiveTraceViewingSession)
             {
                 Session.RefreshEvents();
             }
