@@ -57,7 +57,7 @@ namespace GardaTec.Settings
                 _AutoJumpedToAllMatches = false;
                 // The combined page lists every setting node from the collection rather than one
                 // page's highlights.
-                if (e.SelectedItem is CombinedPageNode)
+                if (e.New is CombinedPageNode)
                 {
                     using (SettingTree.DeferUpdates(false))
                     {
@@ -74,8 +74,8 @@ namespace GardaTec.Settings
 					using (SettingTree.DeferUpdates(false))
 					{
 						SettingTree.Nodes.Clear();
-						if (e.SelectedItem?.Highlights != null)
-							SettingTree.Nodes.AddRange(e.SelectedItem.Highlights);
+						if (e.New?.Highlights != null)
+							SettingTree.Nodes.AddRange(e.New.Highlights);
 					}
 				}
 

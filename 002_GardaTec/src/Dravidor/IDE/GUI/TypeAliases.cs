@@ -14,3 +14,4 @@ global using HyperGridSelectionChangedEventArgs = System.Windows.Controls.Select
 global using ICodeAnnotationContent = IClickHandler;
 global using SymbolLookupRequest = TestCase;
 global using EditButtonClickArgs = SplitButtonActionEventArgs;
+global using StatusReportType = Dravidor.Core.StatusReportType;

@@ -50,7 +50,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			{
 				_SimpleFontSelector = simpleFontSelector;
 				// The list of installed families is read once, when the model is created.
-				FontFamilies = SkiaSharp.SKFontManager.Default.FontFamilies.Select(a => new Avalonia.Media.FontFamily(a)).ToArray();
+				FontFamilies = Avalonia.Media.FontManager.Current.SystemFonts.ToArray();
 				ApplyFont();
 			}
 
@@ -59,7 +59,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				var font = _SimpleFontSelector.Font;
 				// The backing fields are written rather than the properties so that loading the
 				// font does not call ExportFont and write Font back.
-				_FontSize = font.Size;
+				_FontSize = (int)Math.Round(font.Size);
 				// Families are matched by their exact name string. If the bound font names no
 				// installed family, the selection stays null and the list shows nothing selected.
 				_FontFamily = FontFamilies?.FirstOrDefault(a => a.ToString() == font.FontFamily);

@@ -67,7 +67,7 @@ namespace Dravidor.IDE.GUI.Documents
 				_DocumentState = documentState;
 				_Outline = outline ?? throw new ArgumentNullException(nameof(outline));
 
-				EventHandler<SelectionChangedArgs<PresentableSemanticOutlineNode, IOutlineSelectionSource>> handler = (s, e) => OnOutlineSelectionChanged(e.SelectedItem);
+				EventHandler<SelectionChangedArgs<PresentableSemanticOutlineNode, IOutlineSelectionSource>> handler = (s, e) => OnOutlineSelectionChanged(e.New);
 				_Outline.SubscribeSelectionChanged(handler);
 				_Unsubscribe = () => outline.UnsubscribeSelectionChanged(handler);
 

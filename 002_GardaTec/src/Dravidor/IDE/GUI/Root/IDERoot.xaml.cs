@@ -239,7 +239,7 @@ namespace Dravidor.IDE.GUI.Root
         {
             // Only file drops are accepted, as copies.
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
-                e.SetAllowedEffects(DragDropEffects.Copy);
+                e.Effects = DragDropEffects.Copy;
         }
 
         private void Grid_Drop(object sender, DragEventArgs e)

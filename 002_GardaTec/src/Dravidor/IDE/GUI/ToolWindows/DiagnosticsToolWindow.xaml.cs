@@ -183,7 +183,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     OnPropertyChanged("Document");
                 }
             }
-            public TokenColorPalette TokenColors => _Site.Ide.TokenColors;
+            public TokenColorPalette TokenColors => (TokenColorPalette)_Site.Ide.tokenColorRegistry;
 
             /// <summary>
             /// Clearing swaps in a new document instead of emptying the old one, so bindings pick
@@ -225,7 +225,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     return;
 
                 if (!doc.GetDisplayBuffer().MoveCursorToText(searchString, searchBackwards, true))
-                    _Site.Ide.Shell.ToolWindowsProvider.ShowMessageBox($"Could not find any more occurrences of {searchString}", CommonMessageBoxImageType.Info);
+                    _Site.Ide.Owner.Messages.ShowMessage($"Could not find any more occurrences of {searchString}", CommonMessageBoxImageType.Info);
             }
         }
     }

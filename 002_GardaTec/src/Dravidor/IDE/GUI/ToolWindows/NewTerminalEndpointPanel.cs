@@ -128,14 +128,14 @@ class DebuggerSourceLocationAdapter : DebugLocationBase, DisassemblyBlock, Addre
 	/// The record's line is stored 0-based while DebuggerSourceLocation takes it 1-based; record
 	/// line 9 shows as line 10.
 	/// </summary>
-	public DebuggerSourceLocation Location => new DebuggerSourceLocation(_record.FilePath, _record.Record.Line + 1);
+	public DebuggerSourceLocation Location => new DebuggerSourceLocation(_record.File, _record.Position.Line + 1);
 	public ulong? Address => null;
 	public string DisplayName => _record.Description;
 
 	public void UpdatePath(DocumentPath path)
 	{
 		// Open takes the 0-based line unchanged; -1 is passed for the column.
-		_controller.Open(path, _record.Record.Line, -1, null, false);
+		_controller.Open(path, _record.Position.Line, -1, null, false);
 	}
 }
 
@@ -219,8 +219,8 @@ public class EndpointSelector : NotifyPropertyChangedImpl, IEndpointSelectorView
 		// Polls every 500 ms, but the timer starts disabled and runs only while the selector is
 		// open.
 		_endpointUpdateTimer = new PollingTimer(500, RefreshEndpoints, false, null, null);
-		_setting = ((PreferenceProvider)controller.core.SettingsService).CreateNewPreferences<LowLevelTerminalPreferences>();
-		_endpointSource = controller.core.EndpointRegistry;
+		_setting = ((PreferenceProvider)controller.core.PreferencesFile).GetPreferences<LowLevelTerminalPreferences>();
+		_endpointSource = controller.core.terminalStore;
 
 		var newDefaults = new DeviceTerminalSettings();
 

@@ -510,7 +510,7 @@ namespace Dravidor.IDE.GUI.Tools
                 {
                     bool alsoPhysical = false;
                     if (AdvancedMessageBox.Show(_Commands._IDE.Owner, "Do you want to remove " + name + " from the project?", "Delete", CommonMessageBoxImageType.Question, "Also physically delete from storage", ref alsoPhysical,
-                        ItemState.Expired, ItemState.Stale) != ItemState.Expired)
+                        Dravidor.GUI.Portable.ItemState.Expired, Dravidor.GUI.Portable.ItemState.Stale) != Dravidor.GUI.Portable.ItemState.Expired)
                         return;
                     // The checkbox turns the removal into a physical delete.
                     flag = alsoPhysical ? DeleteModes.DeleteFromStorage : DeleteModes.RemoveFromProject;

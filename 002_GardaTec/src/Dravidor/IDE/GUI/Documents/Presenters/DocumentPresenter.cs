@@ -109,7 +109,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// never shown costs little.
         /// </summary>
         public DocumentPresenter(DocumentPresenterFactory factory, IDocumentView view, IDockableDocumentHost host, EditorDocument5 pane, IEditingParametersSink editingParameters)
-            : base(((DocumentHostBase)pane).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
+            : base(((IFocusAware)host).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
         {
             _EditingParameters = editingParameters;
             _Document = ((IDocumentWindowBase)host).Document;
@@ -139,7 +139,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// </summary>
         void PrepareCommandTargets()
         {
-            var systematicNode = (ISystematicNode)((DocumentHostBase)Pane).SystematicNode;
+            // The command targets go on the node of the document window that shows the pane.
+            var systematicNode = (ISystematicNode)((IFocusAware)_Host).SystematicNode;
             ErrorReporter.RegisterCommandTarget(systematicNode, new DocumentPresenterCommandTarget(this), CommandFlags.None);
             ErrorReporter.RegisterCommandTarget(systematicNode, new GoToCommandTarget(this), CommandFlags.None);
 
@@ -165,8 +166,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 HighlightEditedLine = true,
                 LeftScrollBarOverlay = lineStatusOverlay,
                 EnableTooltipManager = true,
-                ContextMenu = new ContextMenu(),
-                TokenColors = (ITokenColors)_TokenColors,
+                ContextMenu = new Avalonia.Controls.ContextMenu(),
+                TokenColors = (ITokenColorProvider)_TokenColors,
                 ScrollToEndProportion = 1
             };
 
@@ -182,9 +183,9 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             ErrorReporter.RegisterCommandTarget(systematicNode, _EscapeBroker, CommandFlags.None);
             _EscapeBroker.RegisterDismissableAttachment(new SelectionClearAttachment(Pane));
-            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageServices.DiffEscapeHandler);
+            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageSystem.DiffEscapeHandler);
 
-            IDocumentStateStore documentState = _Factory.workbench.core.LanguageServices.CreateDocumentState(_Host, Pane, this, _Editor, _EditingParameters);
+            IDocumentStateStore documentState = _Factory.workbench.core.LanguageSystem.CreateDocumentState(_Host, Pane, this, _Editor, _EditingParameters);
             ContextMenuBinder.BindContextMenu(_Editor, menu => _Factory.workbench.PopulateContextMenu2(menu, _Editor.Document));
 
             var statusBar = new LineStatusMarginBar(_Editor, _Factory.workbench.elementColorRegistry.GetColors<TextLineStatusKind>());
@@ -741,7 +742,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public void ShowSearchResult(ISearchOperation operation)
             {
-                _Controller.toolWindows.Show<PortableToolWindowType, SearchResultsToolWindow.ModelImpl>(PortableToolWindowType.SearchResults, VisibilityMode.Visible, null).AttachSearchOperation(operation);
+                _Controller.toolWindows.GetToolWindow<PortableToolWindowType, SearchResultsToolWindow.ModelImpl>(PortableToolWindowType.SearchResults, VisibilityMode.Visible, null).AttachSearchOperation(operation);
             }
 
             public void UpdateScrollMarks(ITagCollection<ScrollBarTagType> tags)
@@ -850,7 +851,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 // Editing parameters are resolved per file path, and the same object is given to
                 // both the pane and the presenter.
-                IEditingParametersSink editingParameters = workbench.core.LanguageServices.EditingParameters.GetForFile(view.Document.Document.FullPath);
+                IEditingParametersSink editingParameters = workbench.core.LanguageSystem.EditingParameters.GetForFile(view.Document.Document.FullPath);
                 var pane = new EditorDocument5((IFocusAware)host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.Resolve<DocumentChange>((IFocusAware)workbench.core, default(DocumentChange)));
                 return new DocumentPresenter(this, view, host, pane, editingParameters);
             }

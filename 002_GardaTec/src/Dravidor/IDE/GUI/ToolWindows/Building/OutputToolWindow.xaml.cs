@@ -339,7 +339,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			}
 			public void GoToLocation(SourceLocation reference)
 			{
-				_Site.Ide.GoToLocation(reference.FilePath, reference.Message.Line, reference.Message.CharOffset, new DebuggerSourceLocationAdapter(_Site.Ide,reference), false);
+				_Site.Ide.Open(reference.File, reference.Position.Line, reference.Position.CharOffset);
 			}
 
 			public SmartTerminalToolWindow.ModelImpl OpenTerminal()
