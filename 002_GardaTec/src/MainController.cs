@@ -180,8 +180,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Owner.Scheduler.AttachLogger((ChartTheme)errorReporter);
         dockController = DockManagerFactory.Create(Owner, bootstrapper.registry, true);
         core = new MainWorkspace(bootstrapper.baseDirectory, bootstrapper.host, errorReporter, Owner, bootstrapper.ideName, bootstrapper.binder);
-        virtualDocumentsGroup = core.SystematicNode.CreateCommandGroup("VirtualDocuments", null);
-        debuggerPopupsGroup = core.SystematicNode.CreateCommandGroup("DebuggerPopups", null);
+        virtualDocumentsGroup = core.SystematicNode.AddTarget("VirtualDocuments", null);
+        debuggerPopupsGroup = core.SystematicNode.AddTarget("DebuggerPopups", null);
         errorReporter.ErrorLogged += Owner.Messages.ReportException;
         Owner.Themes.ProvideChunk<TabControlTheme>("Docking\\Tab Control", DockController.Theme.TabControl);
         Owner.Themes.ProvideChunk<TabHeaderTheme>("Docking\\Tab Header", DockController.Theme.TabControl.TabHeaderTheme);
@@ -207,13 +207,13 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Title = baseTitle = bootstrapper.host.Id;
         menuBuilder = new MenuBuilder(core.workspaceSettings, imageResolver, Owner);
         toolBarBuilder = new ToolBarBuilder(core.workspaceSettings, imageResolver, errorReporter);
-        dialogWindows = new CommonDialogWindows(this, core.SystematicNode.CreateChildNode("CommonDialogs", null));
-        toolWindows = new ToolWindowManager(this, core.SystematicNode.CreateChildNode("ToolWindows", null));
+        dialogWindows = new CommonDialogWindows(this, core.SystematicNode.AddChild("CommonDialogs", null));
+        toolWindows = new ToolWindowManager(this, core.SystematicNode.AddChild("ToolWindows", null));
         if (core.commandLine.HasSwitch("/showtestcommands"))
         {
             // The trimmed name is "TestingDialogs". These commands exist only with the
             // /showtestcommands switch.
-            testingCommands = new TestingCommands(this, core.SystematicNode.CreateChildNode("_TestingDialogs".TrimStart('_'), null));
+            testingCommands = new TestingCommands(this, core.SystematicNode.AddChild("_TestingDialogs".TrimStart('_'), null));
         }
         busyScope = new DocumentChangeChecker(this);
         DockController.Closing += OnDockClosing;
@@ -225,7 +225,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         core.workspace.Layout = layoutStore = new DockLayoutStore(this);
         ErrorReporter.RegisterCommandTarget(core.SystematicNode, ideCommands = new CommonIDECommands(this), CommandFlags.None);
         DockController.ErrorRaised += OnDockError;
-        augmentationManager = new OutlineAugmenterHost(core.SystematicNode.CreateChildNode("DocumentAugmentationManager", null), this);
+        augmentationManager = new OutlineAugmenterHost(core.SystematicNode.AddChild("DocumentAugmentationManager", null), this);
         traceTimeline = new TraceTimelineController(this);
         core.Projects.PresenterRegistry.RegisterFactory<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
         core.Projects.PresenterRegistry.RegisterViewFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
@@ -1845,10 +1845,10 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public void Attach(LinkActivatedEventArgs args)
         {
-            NavigationLinks.LinkTarget target = args.Info;
+            TraceLink.Target target = args.Info;
             IAnnotationLoader annotations = controller.core.debugger.Annotations;
 
-            NavigationLinks.LinkTarget.EventTarget eventTarget = target as NavigationLinks.LinkTarget.EventTarget;
+            TraceLink.Target.EventTarget eventTarget = target as TraceLink.Target.EventTarget;
             if (eventTarget != null)
             {
                 // The link's event number is reduced by one before it is passed to SelectEvent, so
@@ -1856,7 +1856,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 controller.core.debugger.RecordingSession.SelectEvent(eventTarget.EventNumber - 1);
             }
 
-            NavigationLinks.LinkTarget.MemoryRangeTarget rangeTarget = target as NavigationLinks.LinkTarget.MemoryRangeTarget;
+            TraceLink.Target.MemoryRangeTarget rangeTarget = target as TraceLink.Target.MemoryRangeTarget;
             if (rangeTarget != null)
             {
                 RecordedEventAnnotationCollection.EvaluatedMemoryRangeRecord startRecord = annotations.GetMemoryRange(rangeTarget.Start.GetRecordId());
@@ -1881,7 +1881,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // Frame index 0 is the default when the target is not a type. A missing index falls
             // back to the first frame of the active thread.
             FrameLookupResult lookup = new FrameLookupResult { Frame = new FrameLocator(0, 0) };
-            NavigationLinks.LinkTarget.TypeTarget typeTarget = target as NavigationLinks.LinkTarget.TypeTarget;
+            TraceLink.Target.TypeTarget typeTarget = target as TraceLink.Target.TypeTarget;
             if (typeTarget != null)
             {
                 TypeInfo type = new TypeInfo(typeTarget.TypeName);
