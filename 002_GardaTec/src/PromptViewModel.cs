@@ -278,7 +278,7 @@ public class PromptViewModel : ToolWindowModelBase
 		{
 			string bestPath = value?.GetStableDisplayPath();
 			if (bestPath != null)
-				_Session.host.ProjectInfoProvider.SessionPreferences.MarkUnsaved().PreferredErrorSource = bestPath;
+				_Session.host.ProjectInfoProvider.store.MarkUnsaved().PreferredErrorSource = bestPath;
 
 			_Session.RequestContext.UpdateSaveState(false, null, null);
 		}
@@ -315,7 +315,7 @@ public class PromptViewModel : ToolWindowModelBase
 		if (ErrorAnnotator.HasActionableErrorLayer(selection))
 		{
 			var allErrorFiles1 = _Session.host.WorkspaceServices.GetActionableErrorSets(default(ActionableErrorRequest), context.GetActiveDocument().GetParentFile());
-			var preferredKey = _Session.host.ProjectInfoProvider.SessionPreferences.Value.PreferredErrorSource;
+			var preferredKey = _Session.host.ProjectInfoProvider.store.Value.PreferredErrorSource;
 			ActionableErrorSet preferred = null;
 			// An error set chosen by the error-fixing configuration wins and is added to the list
 			// if missing; otherwise the saved preferred source is used, else the first set, else
@@ -543,7 +543,7 @@ public class PromptViewModel : ToolWindowModelBase
 		{
 			public readonly PromptBasedReference.SymbolReference Symbol;
 
-			public SymbolResolveItem(PromptBasedReference.SymbolReference reference) : base(PromptLookupKind.ExactCaseCanMatchFirstAlternative, reference.LanguageID, reference.CanonicalID, null)
+			public SymbolResolveItem(PromptBasedReference.SymbolReference reference) : base(PromptLookupKind.ExactCaseCanMatchFirstAlternative, reference.LanguageID, reference.CanonicalID.ID, null)
 			{
 				this.Symbol = reference;
 			}
@@ -558,9 +558,9 @@ public class PromptViewModel : ToolWindowModelBase
 					{
 						Symbol.File = new PromptBasedReference.FileReference()
 						{
-							FullPath = result.GetPath().GetFullPath()
+							FullPath = result.GetPath()
 						};
-						Symbol.PersistentReference = result.GetPath().GetSourceDocumentPersistentReference();
+						Symbol.PersistentReference = result.ToResolvedReference().GetNodeLookup();
 					}
 				}
 			}

@@ -102,7 +102,7 @@ namespace ObroVex.GUI.CodeAnnotations
                             DoBeginEditingWithAI(scope);
                             break;
                         case EditCommand.AddEntireFile:
-                            ceditor?.ChatPanel?.RequestContext.AddDocument(new DocumentContextItem(_DocumentPath, null), new DravidorDevTools.Parsing.SemanticOutline.ReferencedNodeQuotingMode.Brief());
+                            ceditor?.ChatPanel?.RequestContext.AddScopeFromReference(new DocumentContextItem(_DocumentPath, null), new DravidorDevTools.Parsing.SemanticOutline.ReferencedNodeQuotingMode.Brief());
                             break;
                         case EditCommand.AddErrorsFromFile:
                             ceditor?.ChatPanel?.RequestContext.AddVisibleErrors(false, null, new SymbolLookup2.PathList(new[] { _DocumentPath }));

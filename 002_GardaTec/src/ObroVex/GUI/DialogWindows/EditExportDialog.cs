@@ -27,7 +27,7 @@ namespace ObroVex.GUI.DialogWindows
 			public ModelImpl(AiEditSession sessionModel)
 			{
 				_SessionModel = sessionModel;
-				Directory = _SessionModel.host.ProjectInfoProvider.EditingPreferences.Value.EditExportDirectory;
+				Directory = _SessionModel.host.ProjectInfoProvider.store.Value.EditExportDirectory;
                 Details =  sessionModel.GetModelSummary(out _Title);
 			}
 
@@ -104,8 +104,8 @@ namespace ObroVex.GUI.DialogWindows
 				_SessionModel.host.IdeHost.Owner.Messages.ShowMessage("Changes exported to " + Directory, CommonMessageBoxImageType.Info);
 				// The folder is remembered only after a successful export; MarkUnsaved flags it
 				// for a later save.
-				_SessionModel.host.ProjectInfoProvider.EditingPreferences.Value.EditExportDirectory = Directory;
-                _SessionModel.host.ProjectInfoProvider.EditingPreferences.MarkUnsaved();
+				_SessionModel.host.ProjectInfoProvider.store.Value.EditExportDirectory = Directory;
+                _SessionModel.host.ProjectInfoProvider.store.MarkUnsaved();
                 return true;
 			}
 

@@ -45,7 +45,7 @@ namespace ObroVex.GUI.ToolWindows
 			{
 				var brief = new ReferencedNodeQuotingMode.Brief();
 				if (e.Data.GetData(typeof(DocumentOutlineProvider)) is IInfoProvider provider)
-					Model.SessionModel.RequestContext.AddDocument(provider.CreateSnapshot(), brief);
+					Model.SessionModel.RequestContext.AddScopeFromReference(provider.CreateSnapshot(), brief);
 			}
 			catch (Exception ex)
 			{
@@ -59,7 +59,7 @@ namespace ObroVex.GUI.ToolWindows
 			{
 				// Both Delete and Backspace remove the selected scopes.
 				if (e.Key == Key.Delete || e.Key == Key.Back)
-					Model.SessionModel.RequestContext.RemoveSelectedScopes();
+					Model.SessionModel.RequestContext.RemoveSelectedScope();
 			}
 			catch (Exception ex)
 			{
@@ -226,7 +226,7 @@ namespace ObroVex.GUI.ToolWindows
 			/// </summary>
 			public void GoToMainEntity()
 			{
-				if (SessionModel.RequestContext.SelectedEditingScope?.TargetEntity is DocumentContextItem scope)
+				if (SessionModel.RequestContext.SelectedEditingScope?.sourceReference is DocumentContextItem scope)
 				{
 					if (scope.OutlineNode is RootedSemanticOutlineNode node)
 					{
@@ -253,7 +253,7 @@ namespace ObroVex.GUI.ToolWindows
 			}
 			public void SaveGlobalGuidelines()
 			{
-				_Engine.DocumentRouter.SaveGuidelines();
+				_Engine.DocumentRouter.Save2();
 			}
 		}
 	}
