@@ -2156,7 +2156,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return new DocumentPath(selectedPath, (string)null, (bool?)null);
         }
 
-        public object Execute(GardaTec.Debugging.ITraceableModel source, GardaTec.Debugging.TraceLease selectionHost)
+        public object Execute(ITraceableModel source, TraceLease selectionHost)
         {
             return new TracedDataSelectionControl(source, selectionHost);
         }
