@@ -180,8 +180,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Owner.Scheduler.AttachLogger((ChartTheme)errorReporter);
         dockController = DockManagerFactory.Create(Owner, bootstrapper.registry, true);
         core = new MainWorkspace(bootstrapper.baseDirectory, bootstrapper.host, errorReporter, Owner, bootstrapper.ideName, bootstrapper.binder);
-        virtualDocumentsGroup = core.SystematicNode.CreateCommandGroup("VirtualDocuments", null);
-        debuggerPopupsGroup = core.SystematicNode.CreateCommandGroup("DebuggerPopups", null);
+        virtualDocumentsGroup = core.SystematicNode.AddTarget("VirtualDocuments", null);
+        debuggerPopupsGroup = core.SystematicNode.AddTarget("DebuggerPopups", null);
         errorReporter.ErrorLogged += Owner.Messages.ReportException;
         Owner.Themes.ProvideChunk<TabControlTheme>("Docking\\Tab Control", DockController.Theme.TabControl);
         Owner.Themes.ProvideChunk<TabHeaderTheme>("Docking\\Tab Header", DockController.Theme.TabControl.TabHeaderTheme);
@@ -207,13 +207,13 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Title = baseTitle = bootstrapper.host.Id;
         menuBuilder = new MenuBuilder(core.workspaceSettings, imageResolver, Owner);
         toolBarBuilder = new ToolBarBuilder(core.workspaceSettings, imageResolver, errorReporter);
-        dialogWindows = new CommonDialogWindows(this, core.SystematicNode.CreateChildNode("CommonDialogs", null));
-        toolWindows = new ToolWindowManager(this, core.SystematicNode.CreateChildNode("ToolWindows", null));
+        dialogWindows = new CommonDialogWindows(this, core.SystematicNode.AddChild("CommonDialogs", null));
+        toolWindows = new ToolWindowManager(this, core.SystematicNode.AddChild("ToolWindows", null));
         if (core.commandLine.HasSwitch("/showtestcommands"))
         {
             // The trimmed name is "TestingDialogs". These commands exist only with the
             // /showtestcommands switch.
-            testingCommands = new TestingCommands(this, core.SystematicNode.CreateChildNode("_TestingDialogs".TrimStart('_'), null));
+            testingCommands = new TestingCommands(this, core.SystematicNode.AddChild("_TestingDialogs".TrimStart('_'), null));
         }
         busyScope = new DocumentChangeChecker(this);
         DockController.Closing += OnDockClosing;
@@ -225,7 +225,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         core.workspace.Layout = layoutStore = new DockLayoutStore(this);
         ErrorReporter.RegisterCommandTarget(core.SystematicNode, ideCommands = new CommonIDECommands(this), CommandFlags.None);
         DockController.ErrorRaised += OnDockError;
-        augmentationManager = new OutlineAugmenterHost(core.SystematicNode.CreateChildNode("DocumentAugmentationManager", null), this);
+        augmentationManager = new OutlineAugmenterHost(core.SystematicNode.AddChild("DocumentAugmentationManager", null), this);
         traceTimeline = new TraceTimelineController(this);
         core.Projects.PresenterRegistry.RegisterFactory<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
         core.Projects.PresenterRegistry.RegisterViewFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
@@ -1820,7 +1820,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     public class TraceTimelineController : ITraceSession
     {
         private MainController controller;
-        private PollTimer pollTimer;
+        private ITimerControl pollTimer;
         private readonly TraceViewModel viewModel;
         private RunState state;
         private bool enabled;
@@ -1974,11 +1974,11 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             // Polling runs only while enabled and attached to a live session, every 200 ms. In
             // every other state an existing timer is stopped.
-            if (enabled && Session.Session is ILiveTraceSession)
+            if (enabled && Session.Session is ILiveTraceViewingSession)
             {
                 if (pollTimer == null)
                 {
-                    pollTimer = controller.core.ProductVersion.CreatePollTimer(200d, OnPollTimer, false);
+                    pollTimer = controller.core.ProductVersion.CreateTimer(200d, OnPollTimer);
                 }
                 pollTimer.Start();
                 return;
@@ -1988,7 +1988,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         private void RefreshLiveEvents()
         {
-            if (Session.Session is ILiveTraceSession)
+            if (Session.Session is ILiveTraceViewingSession)
             {
                 Session.RefreshEvents();
             }
@@ -2156,7 +2156,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return new DocumentPath(selectedPath, (string)null, (bool?)null);
         }
 
-        public object Execute(GardaTec.Debugging.ITraceableModel source, GardaTec.Debugging.TraceLease selectionHost)
+        public object Execute(ITraceableModel source, TraceLease selectionHost)
         {
             return new TracedDataSelectionControl(source, selectionHost);
         }
