@@ -2,7 +2,6 @@
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Parsing.SemanticOutline;
-using Dravidor.Core.Components;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework;
 using Dravidor.IDE.Framework.DocumentSystem;
@@ -296,7 +295,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
     internal UiDispatcher TaskRunner => hostServices.ProductVersion;
 
-    internal void StartReparse(TrackedOperation<ReparseState.Result> job)
+    internal void StartReparse(TrackedOperation<DocumentParsing.ParseResult> job)
     {
         reparseQueue.Enqueue(() =>
         {
@@ -354,7 +353,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             sessionsByPath.Remove(doc.FilePath);
     }
 
-    internal void MoveSession(SourceDocument doc, DocumentMoveInfo a3)
+    internal void MoveSession(SourceDocument doc, DocumentRenamedEventArgs a3)
     {
         // Moves the entry only when the old path still maps to this document, so a stale move
         // notice cannot steal another session's slot.
@@ -487,7 +486,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         public ExtensionRank(LanguageDriverEntry entry, int score) { Entry = entry; Score = score; }
     }
 
-    public class ExtensionMatcher : LanguageSettings
+    public class ExtensionMatcher
     {
         public readonly OutlineLanguageParser Language;
         readonly ParserSettings settings;

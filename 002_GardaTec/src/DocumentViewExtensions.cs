@@ -1,9 +1,6 @@
 using MelriLor;
-using Dravidor.IDE.ExtensionModel;
 using Dravidor.IDE.GUI.Documents;
-using Dravidor.IDE.GUI.Editor;
 using Dravidor.ObjectSystem;
-using Dravidor.Resources;
 using Dravidor;
 using System;
 using System.Xml.Serialization;

@@ -114,9 +114,9 @@ public class SemanticOutlineSet : IDisposable
         // Inline files keep any outline parser; other files keep only an OutlineParser, and
         // otherwise fall into the null group used for the fallback.
         if(f.IsInline)
-            return f.Language.GetOutlineParser();
+            return f.Snapshot?.Parser;
 
-        return f.Language.GetOutlineParser() as OutlineParser;
+        return f.Snapshot?.Parser as OutlineParser;
     }
 
     public void Dispose()
@@ -168,7 +168,7 @@ public class SemanticOutlineSet : IDisposable
             // Edits with no context or whose file is not among the inputs get int.MaxValue and
             // land last. OrderBy is stable, so edits for the same file keep the order the outlines
             // produced them in.
-            res.Edits = res.Edits.OrderBy(c => orders.TryGetValue(c.Context?.OriginalFile ?? default, out var order) ? order : int.MaxValue).ToArray();
+            res.Edits = res.Edits.OrderBy(c => orders.TryGetValue(c.Source?.FilePath ?? default, out var order) ? order : int.MaxValue).ToArray();
         }
 
         return res;
@@ -312,7 +312,7 @@ public class SourceLocationLoader
         {
             foreach(var edit in edits ?? new CodeEdit[0])
             {
-                var path = edit.Context?.OriginalFile;
+                var path = edit.Source?.FilePath;
                 if(path.HasValue && path.Value.IsValid)
                     files[path.Value] = new ShownLineSet(edit);
             }

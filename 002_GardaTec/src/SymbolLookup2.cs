@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
-using DravidorDevTools.FileFormats.JSONObject;
+using DravidorDevTools.FileFormats;
+using List = DravidorDevTools.FileFormats.JSONObject.List;
 using DravidorDevTools.Parsing.SemanticOutline;
 
 public class SymbolLookup2

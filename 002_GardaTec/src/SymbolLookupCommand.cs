@@ -6,7 +6,6 @@ using Dravidor.Core.Tools;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Tools;
 using DravidorDevTools.Tools.CallableTools;
-using DravidorDevTools.Parsing.SemanticOutline.BundleUsage;
 
 /// <summary>
 /// A symbol lookup the model asked for. It formats results as structured text for the model and
