@@ -5,9 +5,13 @@ using DravidorDevTools.Debugging;
 /// A frame of the call stack as the debugger's views show it. The Get/Set forms and Select are
 /// the views' call forms for the frame's own members.
 /// </summary>
-public interface DebugFrame
+public interface DebugFrame : System.ComponentModel.INotifyPropertyChanged
 {
 	string DisplayName { get; }
+	/// <summary>How the frame's line is marked (the current statement, a caller, another thread's frame).</summary>
+	ObservableLineExecutionState SelectionState { get; }
+	/// <summary>What the frame is, as the debug engine reported it (its function, arguments, language).</summary>
+	FrameInfo GetInfo();
 	DebuggerSourceLocation SourceLocation { get; }
 	/// <summary>What is loaded for the frame.</summary>
 	FrameFlags Flags { get; set; }
@@ -18,6 +22,10 @@ public interface DebugFrame
 	void Activate(FrameActivationKind kind = FrameActivationKind.Automatic);
 
 	string GetText() => DisplayName;
+	string GetDecoratedName() => DisplayName;
+	/// <summary>The frame's function name, which the threads window's filter matches; null when the engine gave none.</summary>
+	string GetTextForFunctionMatching() => GetInfo().FunctionName;
+	ObservableLineExecutionState GetSelectionState() => SelectionState;
 	DebuggerSourceLocation GetLocation() => SourceLocation;
 	bool IsSameScope(DebugFrame other) => IsSameFrame(other);
 	FrameFlags GetDetailFlags() => Flags;

@@ -13,6 +13,11 @@ public interface DebuggerSession
 	DebuggerService[] Frames { get; }
 	IDebugSessionHandle CurrentTarget { get; }
 	event EventHandler<DisassemblyStateArgs> ExecutionStateChanged;
+	/// <summary>The threads of the current stop, or null.</summary>
+	JointStopInfoModel GetStopModel();
+	/// <summary>What the debugger loads for the threads at each stop.</summary>
+	StepFlags GetThreadsRequestedFields();
+	void SetThreadsRequestedFields(StepFlags flags);
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;
@@ -21,6 +26,12 @@ public interface DebuggerSession
 	IDebugSessionHandle GetActiveTarget() => CurrentTarget;
 	void AddStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;
 	void RemoveStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
+	/// <summary>The debugger's state for the current stop (the session itself).</summary>
+	DebuggerSession GetDebugContext() => this;
+	void AddDebugContextEventHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;
+	void RemoveDebugContextEventHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
+	/// <summary>The views of the stop (the call stack window among them).</summary>
+	DebuggerUI GetStackTrace() => Navigator;
 }
 
 /// <summary>

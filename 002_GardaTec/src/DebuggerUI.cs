@@ -21,6 +21,8 @@ public interface DebuggerUI
 	IDisposable BringToForeground();
 
 	void ShowToolWindow(DebuggerGuiCommand command) => ExecuteCommand(command);
+	/// <summary>Shows the view the command names (the call stack) for the current thread.</summary>
+	void ActivateThread(DebuggerGuiCommand command) => ExecuteCommand(command);
 	void RunCommand(DebuggerGuiCommand command) => ExecuteCommand(command);
 	IOpenedDocument GetDocumentEditor(DebuggerSourceLocation location, DisassemblyBlock block, bool noActivate) => GoToSource(location, block, noActivate);
 	IOpenedDocument r53(DebuggerSourceLocation location, DisassemblyBlock block, bool noActivate) => GoToSource(location, block, noActivate);

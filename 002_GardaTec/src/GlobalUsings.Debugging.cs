@@ -20,3 +20,4 @@ global using OperationIdentifier = SystematicScope;
 global using QuickWatchContext = LiveWatchExpression;
 global using LiveExecutionScheduler = RecordManager;
 global using PortableGUIToolkit = AppHost;
+global using FrameActivationFlags = DravidorDevTools.Debugging.FrameActivationKind;

@@ -101,6 +101,14 @@ namespace DravidorDevTools.Debugging
 	[PreferencePage("Debugger\\Threads")]
 	public class ThreadViewPreferences
 	{
+		/// <summary>The optional columns of the threads window that are shown.</summary>
+		public ColumnSet Columns = new ColumnSet();
+
+		public class ColumnSet
+		{
+			/// <summary>Where each thread is (its innermost frame); loading it costs a request per thread.</summary>
+			public bool Location = true;
+		}
 	}
 
 	[PreferencePage("Debugger\\Tracepoints")]

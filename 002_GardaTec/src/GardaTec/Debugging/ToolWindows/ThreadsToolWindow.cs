@@ -82,8 +82,8 @@ namespace GardaTec.Debugging.ToolWindows
 			private void _StackPreferences_ValueChanged(PreferenceHolder<CallStackPreferences> source,
 			PreferenceChangedArgs<CallStackPreferences> args)
 			{
-				NotifyPropertyChanged(nameof(HighlightOtherThreads));
-				NotifyPropertyChanged(nameof(IsPaused));
+				OnPropertyChanged(nameof(HighlightOtherThreads));
+				OnPropertyChanged(nameof(IsPaused));
 				UpdateDebuggerRequests();
 			}
 
@@ -122,7 +122,7 @@ namespace GardaTec.Debugging.ToolWindows
 						return;
 					_StackPreferences.MarkUnsaved().HighlightInactiveFrames = value;
 					_StackPreferences.NotifyValueChanged();
-					NotifyPropertyChanged(nameof(HighlightOtherThreads));
+					OnPropertyChanged(nameof(HighlightOtherThreads));
 					UpdateDebuggerRequests();
 				}
 			}
@@ -136,7 +136,7 @@ namespace GardaTec.Debugging.ToolWindows
 						return;
 					_StackPreferences.MarkUnsaved().SuspendUpdates = value;
 					_StackPreferences.NotifyValueChanged();
-					NotifyPropertyChanged(nameof(IsPaused));
+					OnPropertyChanged(nameof(IsPaused));
 					UpdateDebuggerRequests();
 				}
 			}
@@ -148,25 +148,25 @@ namespace GardaTec.Debugging.ToolWindows
 				if (e is DisassemblyStateArgs.SessionStopped)
 				{
 					UpdateThreads(_Host.Debugger.GetDebugContext().GetStopModel());
-					Tree.GetTransactedRootChildren().ResetChildrenFilterOnly(null);
+					Tree.Refresh();
 				}
 
 				// A selection change only moves the active-thread and active-frame markers, so
 				// each node reapplies its state instead of being rebuilt.
 				if (e is DisassemblyStateArgs.SelectionChanged)
 				{
-					foreach(var node in Tree.RootChildren.OfType<ThreadNode>())
+					foreach(var node in Tree.Nodes.OfType<ThreadNode>())
 						node.ApplyState();
 				}
 			}
 
 			private void ResetTreeNodes()
 			{
-				using (Tree.UnsafeAccessRoot(false))
+				using (Tree.DeferUpdates(false))
 				{
 					foreach (var node in _ThreadNodes.Values)
 						node.Dispose();
-					Tree.RootChildren.Clear();
+					Tree.Nodes.Clear();
 					_ThreadNodes.Clear();
 				}
 			}
@@ -196,7 +196,7 @@ namespace GardaTec.Debugging.ToolWindows
 				private set
 				{
 					_IsStale = value;
-					NotifyPropertyChanged(nameof(IsStale));
+					OnPropertyChanged(nameof(IsStale));
 				}
 			}
 
@@ -209,7 +209,7 @@ namespace GardaTec.Debugging.ToolWindows
 				if (threads == null) 
 					return;
 
-				using (Tree.UnsafeAccessRoot(false))
+				using (Tree.DeferUpdates(false))
 				{
 					// Old nodes are disposed before new ones are created, so each DebuggedThread
 					// has at most one info-loaded handler from this window.
@@ -218,7 +218,7 @@ namespace GardaTec.Debugging.ToolWindows
 					{
 						var node = new ThreadNode(_StopModel, thread, this);
 						_ThreadNodes[thread] = node;
-						Tree.RootChildren.Add(node);
+						Tree.Nodes.Add(node);
 					}
 				}
 			}
@@ -229,7 +229,7 @@ namespace GardaTec.Debugging.ToolWindows
 				// unchanged.
 				if (e is RefreshableCollectionEvent<DebuggedThread>.Fresh freshEvent)
 				{
-					using (Tree.UnsafeAccessRoot(false))
+					using (Tree.DeferUpdates(false))
 					{
 						// Either list may be null, so each is checked on its own.
 						if(freshEvent.NewValues != null)
@@ -237,7 +237,7 @@ namespace GardaTec.Debugging.ToolWindows
 							{
 								var node = new ThreadNode(_StopModel, newThread, this);
 								_ThreadNodes[newThread] = node;
-								Tree.RootChildren.Add(node);
+								Tree.Nodes.Add(node);
 							}
 
 						if(freshEvent.DeletedValues != null)
@@ -247,7 +247,7 @@ namespace GardaTec.Debugging.ToolWindows
 								// thread this window never added is ignored.
 								if (_ThreadNodes.TryGetValue(oldThread, out var node))
 								{
-									Tree.RootChildren.Remove(node);
+									Tree.Nodes.Remove(node);
 									node.Dispose();
 									_ThreadNodes.Remove(oldThread);
 								}
@@ -270,9 +270,9 @@ namespace GardaTec.Debugging.ToolWindows
 
 			internal void ActivateSelection()
 			{
-				if (Tree.GetSelectedNode() is ThreadNode node)
+				if (Tree.GetSelectedItem() is ThreadNode node)
 					node.Thread.SwitchToThread();
-				else if (Tree.GetSelectedNode() is ThreadFrameNode frameNode)
+				else if (Tree.GetSelectedItem() is ThreadFrameNode frameNode)
 					frameNode.Frame.Frame.Activate(FrameActivationFlags.Default);
 			}
 
@@ -297,15 +297,15 @@ namespace GardaTec.Debugging.ToolWindows
 
 			internal void UpdateThreadsRequestedFields()
 			{
-				foreach (var thread in Tree.RootChildren.OfType<ThreadNode>())
+				foreach (var thread in Tree.Nodes.OfType<ThreadNode>())
 					thread.UpdateRequestedFields();
 			}
 
 			internal void SetExpandedStateForAll(bool expand)
 			{
-				using (Tree.UnsafeAccessRoot(false))
+				using (Tree.DeferUpdates(false))
 				{
-					foreach (var t in Tree.RootChildren.OfType<ThreadNode>())
+					foreach (var t in Tree.Nodes.OfType<ThreadNode>())
 						t.SetIsExpandedFromGUIThread(expand, ExpandSource.ByUser);
 				}
 			}

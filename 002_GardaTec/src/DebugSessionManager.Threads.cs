@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DravidorDevTools.Debugging;
+
+/// <summary>
+/// The threads of the current stop as the threads window sees them: adapters over the session's
+/// thread stacks.
+/// </summary>
+public partial class DebugSessionManager
+{
+	ThreadsModel _ThreadsModel;
+
+	/// <summary>The threads of the current stop, or null while the program runs or no session is active.</summary>
+	public JointStopInfoModel GetStopModel()
+	{
+		var session = _StackSession;
+		if (session == null)
+			return null;
+		if (_ThreadsModel == null || _ThreadsModel.Session != session)
+			_ThreadsModel = new ThreadsModel(session);
+		return _ThreadsModel;
+	}
+
+	/// <summary>What the debugger loads for the threads at each stop (frames, locations).</summary>
+	public StepFlags GetThreadsRequestedFields() => StepFlags;
+	public void SetThreadsRequestedFields(StepFlags flags) => StepFlags = flags;
+
+	private sealed class ThreadsModel : JointStopInfoModel
+	{
+		readonly Dictionary<IThreadStack, ThreadAdapter> _Threads = new Dictionary<IThreadStack, ThreadAdapter>();
+		event EventHandler<RefreshableCollectionEvent<DebuggedThread>> ThreadsChanged;
+
+		public ThreadsModel(ThreadStackSession session)
+		{
+			Session = session;
+			session.StacksChanged += OnStacksChanged;
+		}
+
+		public ThreadStackSession Session { get; }
+
+		ThreadAdapter GetAdapter(IThreadStack stack)
+		{
+			if (!(stack is StackFrameList list))
+				return null;
+			if (!_Threads.TryGetValue(stack, out var adapter))
+				_Threads[stack] = adapter = new ThreadAdapter(list);
+			return adapter;
+		}
+
+		public DebuggedThread[] GetThreads() => Session.Stacks?.Select(GetAdapter).Where(t => t != null).ToArray();
+
+		public DebuggedThread GetSelectedThread() => Session.CurrentStack == null ? null : GetAdapter(Session.CurrentStack);
+
+		public void AddThreadsChangedHandler(EventHandler<RefreshableCollectionEvent<DebuggedThread>> handler) => ThreadsChanged += handler;
+		public void RemoveThreadsChangedHandler(EventHandler<RefreshableCollectionEvent<DebuggedThread>> handler) => ThreadsChanged -= handler;
+
+		void OnStacksChanged(object sender, CollectionDeltaArgs<IThreadStack> e)
+		{
+			if (!(e is CollectionDeltaArgs<IThreadStack>.Delta delta))
+				return;
+			var added = delta.Added?.Select(GetAdapter).Where(t => t != null).ToArray<DebuggedThread>();
+			var removed = delta.Removed?.Select(s => _Threads.TryGetValue(s, out var t) ? t : null).Where(t => t != null).ToArray<DebuggedThread>();
+			foreach (var stack in delta.Removed ?? Array.Empty<IThreadStack>())
+				_Threads.Remove(stack);
+			ThreadsChanged?.Invoke(this, new RefreshableCollectionEvent<DebuggedThread>.Fresh(added, removed));
+		}
+	}
+
+	/// <summary>
+	/// A thread's stack as the threads window lists it. The stack list loads its frames as the
+	/// debugger's requested fields say; the window's requested fields are kept here and its
+	/// handlers are told when the frames change.
+	/// </summary>
+	private sealed class ThreadAdapter : DebuggedThread
+	{
+		readonly StackFrameList _Stack;
+		ThreadInfoFields _Requested = ThreadInfoFields.NameAndID | ThreadInfoFields.Location;
+		event EventHandler<ThreadInfoChangeEventArgs> InfoLoaded;
+
+		public ThreadAdapter(StackFrameList stack)
+		{
+			_Stack = stack;
+		}
+
+		public ThreadBasicInfo GetInfo() => new ThreadBasicInfo(_Stack.Thread.GetThreadId(), _Stack.Thread.GetName());
+
+		public ThreadCachedInfo GetCachedInfo()
+		{
+			var top = _Stack.Items?.FirstOrDefault();
+			return top == null ? null : new ThreadCachedInfo(top.DisplayName);
+		}
+
+		public DebugFrame[] GetFrames() => _Stack.Items;
+
+		public ThreadInfoFields GetRequestedFields() => _Requested;
+
+		public void SetRequestedFields(ThreadInfoFields fields)
+		{
+			var added = fields & ~_Requested;
+			_Requested = fields;
+			if ((added & ThreadInfoFields.Frames) != 0)
+				_Stack.SelectTopFrame();
+			if (added != 0)
+				InfoLoaded?.Invoke(this, new ThreadInfoChangeEventArgs(added));
+		}
+
+		/// <summary>Makes this thread the one the debugger shows, at its innermost frame.</summary>
+		public void SwitchToThread()
+		{
+			_Stack.Session.CurrentStack = _Stack;
+			_Stack.SelectTopFrame();
+		}
+
+		public void AddInfoLoadedHandler(EventHandler<ThreadInfoChangeEventArgs> handler)
+		{
+			if (InfoLoaded == null)
+				_Stack.CurrentFrameChanged += OnFramesChanged;
+			InfoLoaded += handler;
+		}
+
+		public void RemoveInfoLoadedHandler(EventHandler<ThreadInfoChangeEventArgs> handler)
+		{
+			InfoLoaded -= handler;
+			if (InfoLoaded == null)
+				_Stack.CurrentFrameChanged -= OnFramesChanged;
+		}
+
+		void OnFramesChanged(object sender, EventArgs e) => InfoLoaded?.Invoke(this, new ThreadInfoChangeEventArgs(ThreadInfoFields.Frames | ThreadInfoFields.Location));
+	}
+}
