@@ -284,7 +284,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
     private void ShowDebugSessionSummary(DebugSessionInfo info)
     {
-        (CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "DebugSessionSummary"))?.GetDocumentObject() as DebugSessionSummaryDocument)?.ShowSummary(info);
+        (CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "DebugSessionSummary"))?.VirtualDocument as DebugSessionSummaryDocument)?.ShowSummary(info);
     }
 
     private void OnUpdateNotified(object sender, UpdateEventArgs e)
@@ -1589,7 +1589,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public void ShowDisassembly(AddressExpression address, bool activate)
         {
-            DisassemblyDocument2 document = controller.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "Disassembly"))?.GetDocumentObject() as DisassemblyDocument2;
+            DisassemblyDocument2 document = controller.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "Disassembly"))?.VirtualDocument as DisassemblyDocument2;
             document?.ShowSource(address);
             if (document != null && activate)
             {

@@ -235,7 +235,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     private void UpdateDebugConditions()
     {
         DebugSessionState state = debugger.SessionState;
-        commandHost.registry.Conditions.Set(state);
+        commandHost.registry.enumFlags.SetFlag(state);
         CommandVisibilityFlags visibility = CommandVisibilityFlags.None;
         if (state != DebugSessionState.None)
         {
@@ -250,7 +250,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                     visibility = CommandVisibilityFlags.WhileStopped;
             }
         }
-        commandHost.registry.Conditions.Set(visibility);
+        commandHost.registry.enumFlags.SetFlag(visibility);
     }
 
     private void UpdateCommandConditions()
@@ -266,7 +266,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             mask = CommandConditionMask.HasProjects;
         else
             mask = CommandConditionMask.None;
-        commandHost.registry.Conditions.Set(mask);
+        commandHost.registry.enumFlags.SetFlag(mask);
         // Debug conditions are refreshed after the mask so both condition sets reflect the same
         // state.
         UpdateDebugConditions();
@@ -307,11 +307,11 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                 try
                 {
                     if (typeof(Dravidor.ObjectSystem.ISystematicCommandTarget).IsAssignableFrom(type))
-                        commandHost.registry.RegisterCommandType(type);
+                        commandHost.registry.Register(type);
 
                     if (type.IsClass)
                         if (type.GetCustomAttribute<ViewerThemeAttribute>() is ViewerThemeAttribute vta)
-                            Documents?.RegisterNamed(type, vta.Name);
+                            Documents?.RegisterNamed(type, vta.Path);
                     if (type.IsClass)
                         if (type.GetCustomAttribute<DisplayNameAttribute>() is DisplayNameAttribute dna)
                             settingsFile.RegisterType(dna.Name, type);
@@ -350,14 +350,14 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         using (var stream = writer.OpenStream(menusFile))
             state.SaveToStream(stream, SaveMode.Default, null);
         // Layouts are exported only when Synchronize returns true.
-        if (commandHost.registry.Synchronize())
+        if (commandHost.registry.AddMissingNodes())
             layouts.ExportLayouts(writer);
     }
 
     public SettingsTree CreateSettingsTree()
     {
-        commandHost.registry.Synchronize();
-        return commandHost.registry.KeyBindings.ToFolder();
+        commandHost.registry.AddMissingNodes();
+        return commandHost.registry.CommandTree.ToFolder();
     }
 
     public void LoadSettings(ILoadLogger logger)
@@ -525,7 +525,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     public void SetFallbackOutput(ICommandTarget target)
     {
         ProjectDocument doc = Documents?.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "FallbackLocation"));
-        IDocument content = doc?.GetDocument();
+        IDocument content = doc?.VirtualDocument;
         (content as IFallbackOutputHost)?.SetOutput(target);
     }
 
@@ -731,10 +731,10 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             if (baseLayout != null)
                 tree = tree.MergedWith(baseLayout);
             tree.SaveToFile(userKeyBindingsFile, SaveMode.Default, null);
-            CommandMap map = owner.commandHost.registry.KeyBindings;
+            CommandMap map = owner.commandHost.registry.CommandTree;
             Directory.CreateDirectory(Path.GetDirectoryName(userKeyBindingsFile));
             map.Load(tree);
-            owner.commandHost.registry.KeyBindings = map;
+            owner.commandHost.registry.CommandTree = map;
         }
 
         internal void LoadLayouts()
@@ -754,9 +754,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                             baseLayout = file;
                         else
                         {
-                            var name = (file.GetRoot().TryGetElement(".name") as SettingsTree.SettingEntry)?.AsString() ?? Path.GetFileNameWithoutExtension(fn);
+                            var name = (file.GetRoot().TryGetElement(".name") as SettingsTree.SettingEntry)?.td6() ?? Path.GetFileNameWithoutExtension(fn);
                             // A missing or non-numeric ".order" gives 0.
-                            int.TryParse((file.GetRoot().TryGetElement(".order") as SettingsTree.SettingEntry)?.AsString(), out var order);
+                            int.TryParse((file.GetRoot().TryGetElement(".order") as SettingsTree.SettingEntry)?.td6(), out var order);
                             var lay = new LayoutEntry(name, file, order);
                             layouts[name] = lay;
                         }
@@ -802,7 +802,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                     ErrorReporter.ReportException(owner, ex, $"failed to load {userKeyBindingsFile}");
                 }
             }
-            owner.commandHost.registry.KeyBindings = treeToSerialize;
+            owner.commandHost.registry.CommandTree = treeToSerialize;
         }
 
         internal void ExportLayouts(LayoutWriter io)
@@ -810,7 +810,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             Directory.CreateDirectory(Path.GetDirectoryName(pcBaseFile));
             // Removes the selected layout's bindings from a clone of the active map, so only the
             // bindings outside that layout are exported as the base.
-            var combined = owner.commandHost.registry.KeyBindings.Clone();
+            var combined = owner.commandHost.registry.CommandTree.Clone();
             if (selectedLayout != null)
                 combined.Remove(selectedLayout.LayoutSettings);
 
