@@ -1039,7 +1039,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             if (tokenizer == null)
                 throw new Exception("Missing tokenizer");
 
-            var foldings = _Owner._Document.Folding.GetDescriptors();
+            var foldings = _Owner._Document.Folding.GetFoldings();
             var exporter = new SyntaxBinaryExporter(tokenizer);
             // Two files are written: the diff against the current buffer at the given path, and
             // the pre-edit snapshot with the extension changed to ".orig".

@@ -314,7 +314,7 @@ public class PromptViewModel : ToolWindowModelBase
 	{
 		if (ErrorAnnotator.HasActionableErrorLayer(selection))
 		{
-			var allErrorFiles1 = _Session.host.WorkspaceServices.GetActionableErrorSets(default(ActionableErrorRequest), context.GetActiveDocument().GetParentFile());
+			var allErrorFiles1 = _Session.host.WorkspaceServices.GetActionableErrorSets(default(ActionableErrorRequest), context.Path);
 			var preferredKey = _Session.host.ProjectInfoProvider.store.Value.PreferredErrorSource;
 			ActionableErrorSet preferred = null;
 			// An error set chosen by the error-fixing configuration wins and is added to the list
@@ -362,7 +362,7 @@ public class PromptViewModel : ToolWindowModelBase
 
 	internal void ReuseErrorFixingPrompt(AIEditingEngine engine, StructuredEditingContext context)
 	{
-		string generatedPrompt = engine.SessionHistory.CreateReusedPrompt(context);
+		string generatedPrompt = engine.SessionHistory.FindPendingPrompt(context);
 		if (generatedPrompt != null)
 		{
 			Prompt = generatedPrompt;

@@ -147,7 +147,7 @@ namespace ObroVex.Templates
 
 					// A snippet with no scope counts as writable, so it matches the Writable
 					// filter and fails the other one.
-					return (snippet.Scope?.IsWritable ?? true) == (Filter == AuxiliarySnippetFilter.Writable);
+					return (snippet.Source?.IsWritable ?? true) == (Filter == AuxiliarySnippetFilter.Writable);
 				}
 			}
 

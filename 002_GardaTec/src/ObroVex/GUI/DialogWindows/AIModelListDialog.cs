@@ -38,7 +38,7 @@ namespace ObroVex.GUI.DialogWindows
 				EvaluationModelUpdateTask = new BackgroundTask(engine.Services);
                 // Preferences are loaded before ReloadModels so the evaluation-model flag is known
                 // when the list is first built.
-                _Preferences = ((PreferenceProvider)engine.IdeHost.Cache.GetSettings()).LoadSessionSettings<SemanticOutlinePreferences>();
+                _Preferences = engine.IdeHost.Cache.SettingsFile.GetPreferences<SemanticOutlinePreferences>();
                 _ShowEvaluationModels = _Preferences.Value.ShowEvaluationModels;
 
                 ProductName = engine.IdeHost.Owner.AppName;
@@ -201,7 +201,7 @@ namespace ObroVex.GUI.DialogWindows
 
 				using (var cli = Engine.Annotations.CreateService(new ChatCompletionClientSetup { DriverID = "com.dravidor.model-evaluation" }, null))
 				{
-					var models = cli.CreateSessionFor(Engine.FileProvider.SubstituteMultiple(context));
+					var models = cli.CreateSessionFor(Engine.FileProvider.CreateContextProvider(context));
 					// The result is applied on the UI thread because ApplyModels raises property
 					// changes and rebuilds the bound list.
 					context.Dispatcher.Schedule(() =>

@@ -18,7 +18,7 @@ namespace ObroVex.GUI.DialogWindows
 			{
 				Title = summary.Title;
 				var ide = context;
-				LoadingTask = new BackgroundTask(ide.Cache.vp1());
+				LoadingTask = new BackgroundTask(ide.Cache.ProductVersion);
 				// The agreement text is loaded off the UI thread; AgreementText stays null until
 				// the load finishes.
 				LoadingTask.StartAndWaitAsync(taskContext =>

@@ -113,7 +113,7 @@ namespace ObroVex.Wizards.ModelImport
 						}
 					using (var lmt = _Engine.Annotations.CreateService(forSetup))
 					{
-						var kinds = lmt.CreateSessionFor(_Engine.FileProvider.CreateContext(monitor));
+						var kinds = lmt.CreateSessionFor(_Engine.FileProvider.CreateContextProvider(monitor));
 						_Models = kinds.Tools.ArraySelect(e => new ModelWrapper(this, e, setupsByID.GetOrDefault(e.ProviderName)));
 						// Filtering and raising property changes must happen on the dispatcher
 						// thread, not on the background worker.
