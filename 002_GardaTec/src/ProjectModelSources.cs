@@ -141,23 +141,13 @@ public class OutputTarget
 }
 
 /// <summary>
-/// Probes a folder that is opened as a workspace for a build description whose project model a
-/// project engine can reconstruct (CMake, make, a compilation database, PlatformIO). The first
-/// description found, in that order, names the model; a folder with none gives null and is
-/// opened as a plain folder.
+/// Probes a folder that is opened as a workspace through the probing rules of the registered
+/// project engines: a file at the top of the folder that an engine claims by its extension names
+/// the project model that engine reconstructs (its ByReconstructedModel rule); the highest score
+/// wins. A folder that no engine claims gives null and is opened as a plain folder.
 /// </summary>
 public class FileOpenHandler
 {
-	static readonly (string File, string ModelId)[] KnownDescriptions =
-	{
-		("CMakeLists.txt", "cmake"),
-		("platformio.ini", "platformio"),
-		("compile_commands.json", "compile_commands"),
-		("Makefile", "make"),
-		("makefile", "make"),
-		("GNUmakefile", "make"),
-	};
-
 	readonly MainWorkspace _Workspace;
 
 	public FileOpenHandler(MainWorkspace workspace)
@@ -171,12 +161,25 @@ public class FileOpenHandler
 	{
 		if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
 			return null;
-		foreach (var (file, modelId) in KnownDescriptions)
+		OutputTarget best = null;
+		int bestScore = 0;
+		foreach (var engine in _Workspace.Build.EnumerateComponents<ProjectBuildContext, IDocumentContainer>(true))
 		{
-			var path = Path.Combine(folder, file);
-			if (File.Exists(path))
-				return new OutputTarget(modelId, path);
+			var rules = engine.GetMetadata().ProbingRules ?? Array.Empty<ComponentRegistrySnapshot.ProbingRule>();
+			var model = rules.OfType<ComponentRegistrySnapshot.ProbingRule.ByReconstructedModel>().FirstOrDefault();
+			if (model == null)
+				continue;
+			foreach (var rule in rules.OfType<ComponentRegistrySnapshot.ProbingRule.ByExtension>())
+			{
+				var extensions = rule.Extensions?.Split(';') ?? Array.Empty<string>();
+				var file = Directory.EnumerateFiles(folder).FirstOrDefault(f => extensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase));
+				if (file != null && rule.Score > bestScore)
+				{
+					best = new OutputTarget(model.ModelID, file);
+					bestScore = rule.Score;
+				}
+			}
 		}
-		return null;
+		return best;
 	}
 }

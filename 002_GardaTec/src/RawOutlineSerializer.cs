@@ -12,12 +12,12 @@ internal static class TokenizationBuilder
     /// Tokenizes every line now, so the highlighting can be replayed later without the language
     /// tokenizer. Documents without folding store an empty folding list.
     /// </summary>
-    public static Folding.vlw1 BuildTokenizedDocument(SourceDocument document)
+    public static Folding.DocumentData BuildTokenizedDocument(SourceDocument document)
     {
         Folding.e0c2 cache = new Folding.e0c2();
         var tokenizer = document.LanguageTokenizer;
         string[] lines = document.GetDocumentLines();
-        return new Folding.vlw1(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.qds1() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
+        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.qds1() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
     }
 
     public static Folding LoadFromBytes(byte[] data, out Folding.wrs2 symbols)

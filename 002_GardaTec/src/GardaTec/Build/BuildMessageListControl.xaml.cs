@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Media;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using Dravidor;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Tools;
 using DravidorDevTools.Building;
-using DravidorDevTools.Parsing.BuildLog;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
@@ -29,15 +25,15 @@ namespace GardaTec.Build
 
 		public BuildMessageViewModel Collection
 		{
-			get => GetValue(CollectionProperty);
-			set => SetValue(CollectionProperty, value);
+			get => CollectionProperty.GetValue(this);
+			set => CollectionProperty.SetValue(this, value);
 		}
-		public FontFamily CodeFont { get => GetValue(CodeFontProperty); set => SetValue(CodeFontProperty, value); }
-		public bool ShowEntityColumn { get => GetValue(ShowEntityColumnProperty); set => SetValue(ShowEntityColumnProperty, value); }
+		public FontFamily CodeFont { get => CodeFontProperty.GetValue(this); set => CodeFontProperty.SetValue(this, value); }
+		public bool ShowEntityColumn { get => ShowEntityColumnProperty.GetValue(this); set => ShowEntityColumnProperty.SetValue(this, value); }
 
-		public static readonly StyledProperty<BuildMessageViewModel> CollectionProperty = AvaloniaProperty.Register<BuildMessageListControl, BuildMessageViewModel>("Collection", null);
-		public static readonly StyledProperty<FontFamily> CodeFontProperty = AvaloniaProperty.Register<BuildMessageListControl, FontFamily>("CodeFont", null);
-		public static readonly StyledProperty<bool> ShowEntityColumnProperty = AvaloniaProperty.Register<BuildMessageListControl, bool>("ShowEntityColumn", true);
+		static DependencyPropertyEx<BuildMessageViewModel> CollectionProperty = DependencyPropertyBuilder<BuildMessageViewModel>.Create<BuildMessageListControl>("Collection", null, PropertyFlags.None);
+		static DependencyPropertyEx<FontFamily> CodeFontProperty = DependencyPropertyBuilder<FontFamily>.Create<BuildMessageListControl>("CodeFont", null, PropertyFlags.None);
+		static DependencyPropertyEx<bool> ShowEntityColumnProperty = DependencyPropertyBuilder<bool>.Create<BuildMessageListControl>("ShowEntityColumn", true, PropertyFlags.None);
 		public event EventHandler<MessageEventArgs> MessageOpened, GoToBuildLogRequested;
 
 		public partial class MessageEventArgs : EventArgs
@@ -63,11 +59,11 @@ namespace GardaTec.Build
 			}
 		}
 
-		private void ListView_MouseDoubleClick(object sender, TappedEventArgs e)
+		private void ListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			// OriginalSource is the element actually hit, so double-clicks on headers or empty
 			// space, whose DataContext is not a message, are ignored.
-			if ((e.Source as Control)?.DataContext is IPresentableBuildMessage m)
+			if ((e.OriginalSource as FrameworkElement)?.DataContext is IPresentableBuildMessage m)
 				MessageOpened?.Invoke(this, new MessageEventArgs(m));
 		}
 
@@ -156,7 +152,7 @@ namespace GardaTec.Build
 		{
 			// The sender's DataContext may be a message, a bare location or a stack frame;
 			// locations that fail IsValid open nothing.
-			var source = (sender as Control)?.DataContext;
+			var source = (sender as FrameworkElement)?.DataContext;
 			if (source is IPresentableBuildMessage m)
 				MessageOpened?.Invoke(this, new MessageEventArgs(m));
 			else if (source is SourceLocation m1 && m1.IsValid())
@@ -179,7 +175,7 @@ namespace GardaTec.Build
 		/// </summary>
 		private void DoShowPopup(object sender, bool showInclusionStack)
 		{
-			if (sender is Control fe)
+			if (sender is FrameworkElement fe)
 				if (fe.DataContext is IPresentableBuildMessage m)
 				{
 					if (showInclusionStack)
@@ -187,8 +183,8 @@ namespace GardaTec.Build
 					else
 						detailPopup.DataContext = m.DisambiguationStack;
 					// StaysOpen false closes the popup on the next click outside it.
-					detailPopup.IsLightDismissEnabled = true;
-					detailPopup.Placement = PlacementMode.Left;
+					detailPopup.StaysOpen = false;
+					detailPopup.Placement = System.Windows.Controls.Primitives.PlacementMode.Left;
 					detailPopup.VerticalOffset = KeyboardHelper.GetItemHeight(fe);
 					detailPopup.HorizontalOffset = KeyboardHelper.GetListOffset(fe);
 					detailPopup.PlacementTarget = fe;

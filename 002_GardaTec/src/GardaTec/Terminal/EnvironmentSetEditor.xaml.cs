@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Dravidor;
 
 namespace GardaTec.Terminal
 {
@@ -15,11 +15,11 @@ namespace GardaTec.Terminal
 		}
 
 		public EnvironmentManager Environments {
-			get { return GetValue(EnvironmentsProperty); }
-			set { SetValue(EnvironmentsProperty, value); }
+			get { return EnvironmentsProperty.GetValue(this); }
+			set { EnvironmentsProperty.SetValue(this, value); }
 		}
 
-		public static readonly StyledProperty<EnvironmentManager> EnvironmentsProperty = AvaloniaProperty.Register<EnvironmentSetEditor, EnvironmentManager>(nameof(Environments));
+		static DependencyPropertyEx<EnvironmentManager> EnvironmentsProperty = DependencyPropertyBuilder<EnvironmentManager>.Create<EnvironmentSetEditor>(nameof(Environments), null, PropertyFlags.None);
 
 		private void CreateNewPreset_Click(object sender, RoutedEventArgs e)
 		{
@@ -31,7 +31,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 
@@ -41,11 +41,11 @@ namespace GardaTec.Terminal
 			{
 				// Acts on SelectedEnvironment; with no selection, what happens depends on
 				// EnvironmentManager.
-				Environments.DeleteEnvironment(AppHost.FindHost(this, true), Environments.SelectedEnvironment);
+				Environments.DeleteEnvironment(new ErrorReporter3(this).GetReporter(), Environments.SelectedEnvironment);
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 
@@ -57,7 +57,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 
@@ -69,7 +69,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 
@@ -91,7 +91,7 @@ namespace GardaTec.Terminal
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 
@@ -107,13 +107,13 @@ namespace GardaTec.Terminal
 						// The selection is copied to an array first, because each deletion can
 						// change SelectedItems while it is being walked.
 						foreach (var env in lb.SelectedItems.OfType<EnvironmentManager.EnvironmentViewModel>().ToArray())
-							Environments.DeleteEnvironment(AppHost.FindHost(this, true), env);
+							Environments.DeleteEnvironment(new ErrorReporter3(this).GetReporter(), env);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				AppHost.ReportException(this, ex);
+				this.ReportError(ex);
 			}
 		}
 	}
