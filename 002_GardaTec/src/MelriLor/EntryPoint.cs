@@ -180,7 +180,7 @@ namespace MelriLor
 			RegisterModelDrivers(aiEngine.Annotations, aiEngine.StorageFolder);
 
 			var host = new DocumentLevelCommandTarget(aiEngine);
-			((ISystematicNode)root.core.SystematicNode).GetCommandHost().GetCommandTargetList().AddLowFrequency((ISystematicNode)root.core.SystematicNode, host);
+			ErrorReporter.RegisterCommandTarget((ISystematicNode)root.core.SystematicNode, host, CommandFlags.None);
 			root.core.Augmentations.RegisterService<DocumentLevelCommandTarget>(host);
 
 			root.toolWindows.RegisterToolWindow(AIToolWindowType.Diagnostics, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new AIDiagnosticsToolWindow(aiEngine).Model);
@@ -223,7 +223,7 @@ namespace MelriLor
 				{
 					// If the shared properties cannot be read, profiles are still loaded, just
 					// without the shared merge.
-					sharedProperties = ConfigSerializer.DeserializeFromFile<SharedAIServicePropertyCollection>(sharedPropertiesPath);
+					sharedProperties = ConfigSerializer.Load<SharedAIServicePropertyCollection>(sharedPropertiesPath);
 				}
 				catch
 				{}
@@ -234,14 +234,14 @@ namespace MelriLor
 				{
 					// Each profile is loaded in its own try block, so one unreadable file only
 					// drops that profile.
-					var profile = ConfigSerializer.DeserializeFromFile<AIServiceClientProfile>(fn);
+					var profile = ConfigSerializer.Load<AIServiceClientProfile>(fn);
 					if(profile.Inherit != null)
 					{
 						// The base profile is looked up beside the inheriting file, as
 						// "<Inherit>.aiservice". Only one level is resolved: the base's own
 						// Inherit is not followed. A base file also appears in the folder scan, so
 						// it is registered as a profile in its own right.
-						var baseProfile = ConfigSerializer.DeserializeFromFile<AIServiceClientProfile>(Path.Combine(Path.GetDirectoryName(fn), profile.Inherit + ".aiservice"));
+						var baseProfile = ConfigSerializer.Load<AIServiceClientProfile>(Path.Combine(Path.GetDirectoryName(fn), profile.Inherit + ".aiservice"));
 						profile.ImportBaseProfile(baseProfile);
 					}
 
@@ -472,7 +472,7 @@ namespace MelriLor
 						// Files that belong to no project in the workspace are left out of the
 						// filter.
 						if(doc != null)
-							nodes.Add(new DocumentEntry2(mf.Path, doc, mf.Remark));
+							nodes.Add(new DocumentEntry2(mf.Path, doc, mf.Editor));
 					}
 
 					_AttachedNamedFilter = _Root.core.workspace.ViewManager.Filters.Register(new SourceSelector.ArrayItemSource(nodes.ToArray(), "Show changed files only", FileTreeFilterKind.ChangedDocuments, 10) {IsEnabled = true});

@@ -34,14 +34,14 @@ namespace MelriLor.Commands
 		[VisibleCommand("Edit with AI", ContextMenuPath = "Editor/Begin editing with AI")]
 		public void BeginAIEditingSession(CommandContext2 appular)
         {
-			var provider = CreateSelectionItemFromCommandInvocationContext(appular);
+			var provider = GetObject(appular);
 			BeginAIEditingSession(provider);
         }
 
 		[VisibleCommand("/_AI/Add Current Document to Context Window")]
 		public void AddCurrentDocumentToContext(CommandContext2 appular)
         {
-			var provider = CreateSelectionItemFromCommandInvocationContext(appular);
+			var provider = GetObject(appular);
 			var path = provider.CurrentDocument;
             // With no active session the document is silently not added; nothing is queued for a
             // later session.
@@ -53,7 +53,7 @@ namespace MelriLor.Commands
 		[VisibleCommand("_Apply Edits From File", CommandStatusPropertyName = nameof(TestEditCommandStatus))]
 		public void ApplyEditsFromFile(CommandContext2 appular)
         {
-			var provider = CreateSelectionItemFromCommandInvocationContext(appular);
+			var provider = GetObject(appular);
 			// A cancelled dialog returns null and the command does nothing.
 			var path = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Open file", null));
             if (path == null)
@@ -70,7 +70,7 @@ namespace MelriLor.Commands
             {
                 // If the file deserializes as an edit array, that replaces the fallback; any parse
                 // failure is swallowed and the raw-text replacement is applied instead.
-                edits = ConfigSerializer.DeserializeFromFile<CoarseTextEdit[]>(path, Array.Empty<Type>());
+                edits = ConfigSerializer.Load<CoarseTextEdit[]>(path, Array.Empty<Type>());
             }
             catch { }
 

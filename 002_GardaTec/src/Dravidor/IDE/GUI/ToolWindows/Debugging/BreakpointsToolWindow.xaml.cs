@@ -114,7 +114,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 		{
 			try
 			{
-				Model.GoToDisassembly(Model.Tree.SelectedNode);
+				Model.GoToDisassembly(Model.Tree.GetSelectedItem());
 			}
 			catch (Exception ex)
 			{
@@ -201,7 +201,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 					RebuildBindingNodes();
 				else
 				{
-					foreach (BreakpointNodeBase node in Nodes)
+					foreach (BreakpointNodeBase node in GetChildren())
 						node.InvalidateState(reason);
 				}
 			}
@@ -213,13 +213,13 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 					// KnownLocations may be null; a null count is taken as empty, so no binding
 					// nodes are added.
 					var locs = Breakpoint.KnownLocations ?? new DebuggerBreakpointLocation[0];
-					Nodes.Clear();
+					GetChildren().Clear();
 					// Child binding nodes are only added when there are two or more known
 					// locations; a breakpoint with zero or one location shows as a single row with
 					// no children.
 					if (locs.Length > 1)
 						foreach (var loc in Breakpoint.KnownLocations)
-							Nodes.Add(new BindingNode(Breakpoint, loc));
+							GetChildren().Add(new BindingNode(Breakpoint, loc));
 				}
 			}
 
@@ -260,7 +260,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 		{
 			readonly ToolWindowDescriptor _Site;
 			bool _IsAddCommandDropdownOpen;
-			AddBreakpointCommand _SelectedAddCommand;
+			AddBreakpointCommand? _SelectedAddCommand;
 			BreakpointNode[] _SelectedBreakpoints;
 			BreakpointNodeBase[] _PreesntedNodes;
 
@@ -331,7 +331,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 									string path = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Open, "Import Breakpoints", "XML files|*.xml|All files|*.*"));
 									if (path != null)
 									{
-										var breakpoints = ConfigSerializer.LoadXML<WorkspaceStateCache.PersistentBreakpointRecord[]>(path);
+										var breakpoints = ConfigSerializer.Load<WorkspaceStateCache.PersistentBreakpointRecord[]>(path);
 										_Site.Ide.core.debugger.Breakpoints.Restore(breakpoints, true);
 									}
 									break;
@@ -340,7 +340,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 									var targetBreakpoints = _Site.Ide.core.debugger.Breakpoints.GetRecords();
 									string saveAs = WpfCommonDialogs.SelectFile(new FileDialogOptions(FileDialogType.Save, "Export Breakpoints", "XML files|*.xml") { DefaultExtension = ".xml" });
 									if (saveAs != null)
-										ConfigSerializer.SaveXML(targetBreakpoints, saveAs);
+										ConfigSerializer.Save(targetBreakpoints, saveAs, null);
 
 									break;
 							}
