@@ -176,7 +176,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
                         // Maps each schema field name to its column, so values come out in schema
                         // order whatever order the mappings were saved in. If names repeat, the
                         // later field wins.
-                        var mappings = Enumerable.Range(0, schema.Fields.Length).ToOverridingDictionary(a => schema.Fields[a].Name, a => a);
+                        var mappings = Enumerable.Range(0, schema.Fields.Length).ToOverridingDictionary(a => schema.Fields[a].Name, a => a, null);
                         var effectiveFields = new string[schema.Fields.Length];
                         foreach (var map in referencedRule.Mappings.EnsureNotNull())
                         {
@@ -308,7 +308,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
 
     public void BindToolWindow()
     {
-        _ToolWindow = (RegexTestingToolWindow.ModelImpl)_Engine.IdeHost.GetToolWindow<AIToolWindowType>(AIToolWindowType.RegexTesting, FeatureFlags.Enabled);
+        _ToolWindow = (RegexTestingToolWindow.ModelImpl)_Engine.IdeHost.GetOrCreate(AIToolWindowType.RegexTesting, FeatureFlags.Enabled);
         _ToolWindow.InnerModel = this;
     }
 

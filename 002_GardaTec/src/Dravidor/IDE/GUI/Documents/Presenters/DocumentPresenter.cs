@@ -109,7 +109,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// never shown costs little.
         /// </summary>
         public DocumentPresenter(DocumentPresenterFactory factory, IDocumentView view, IDockableDocumentHost host, EditorDocument5 pane, IEditingParametersSink editingParameters)
-            : base(((DocumentHostBase)pane).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
+            : base(((IFocusAware)host).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
         {
             _EditingParameters = editingParameters;
             _Document = ((IDocumentWindowBase)host).Document;
@@ -139,7 +139,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// </summary>
         void PrepareCommandTargets()
         {
-            var systematicNode = (ISystematicNode)((DocumentHostBase)Pane).SystematicNode;
+            // The command targets go on the node of the document window that shows the pane.
+            var systematicNode = (ISystematicNode)((IFocusAware)_Host).SystematicNode;
             ErrorReporter.RegisterCommandTarget(systematicNode, new DocumentPresenterCommandTarget(this), CommandFlags.None);
             ErrorReporter.RegisterCommandTarget(systematicNode, new GoToCommandTarget(this), CommandFlags.None);
 
@@ -159,14 +160,14 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             // This line-status overlay is the default left overlay; DiffOverlayController swaps it
             // for a diff overlay while a review session is active and restores it afterwards.
-            ScrollBarOverlay lineStatusOverlay = OverlayFactory.CreateScrollBarOverlay<TextLineStatusKind>(_Factory.workbench.Owner.RenderingService, Pane.GetLineStatusTags());
+            ScrollBarOverlay lineStatusOverlay = OverlayFactory.CreateScrollBarOverlay<TextLineStatusKind>(_Factory.workbench.Owner, Pane.GetLineStatusTags());
             _Editor = new AdvancedEditorPresenter((DocumentCore)Pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3)
             {
                 HighlightEditedLine = true,
                 LeftScrollBarOverlay = lineStatusOverlay,
                 EnableTooltipManager = true,
-                ContextMenu = new ContextMenu(),
-                TokenColors = (ITokenColors)_TokenColors,
+                ContextMenu = new Avalonia.Controls.ContextMenu(),
+                TokenColors = (ITokenColorProvider)_TokenColors,
                 ScrollToEndProportion = 1
             };
 
@@ -182,9 +183,9 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             ErrorReporter.RegisterCommandTarget(systematicNode, _EscapeBroker, CommandFlags.None);
             _EscapeBroker.RegisterDismissableAttachment(new SelectionClearAttachment(Pane));
-            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageServices.DiffEscapeHandler);
+            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageSystem.DiffEscapeHandler);
 
-            IDocumentStateStore documentState = _Factory.workbench.core.LanguageServices.CreateDocumentState(_Host, Pane, this, _Editor, _EditingParameters);
+            IDocumentStateStore documentState = _Factory.workbench.core.LanguageSystem.CreateDocumentState(_Host, Pane, this, _Editor, _EditingParameters);
             ContextMenuBinder.BindContextMenu(_Editor, menu => _Factory.workbench.PopulateContextMenu2(menu, _Editor.Document));
 
             var statusBar = new LineStatusMarginBar(_Editor, _Factory.workbench.elementColorRegistry.GetColors<TextLineStatusKind>());
@@ -217,7 +218,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 UnderlineProvider underlines = documentState.Layout;
                 if (underlines != null)
                 {
-                    _Editor.RightScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<CommonUnderlineType>(_Factory.workbench.Owner.RenderingService, Pane.CreateTagSource<CommonUnderlineType>(underlines.Highlights));
+                    _Editor.RightScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<CommonUnderlineType>(_Factory.workbench.Owner, Pane.CreateTagSource<CommonUnderlineType>(underlines.Highlights));
                     _Editor.AddCustomElementSource(new UnderlineLayerProvider(underlines, _Factory.underlineStyles));
                 }
 
@@ -396,7 +397,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             var panel = e.GetElementUnderMouse() as FrameworkElement;
             if (panel != null)
-                _Factory.workbench.Owner.RenderingService.RefreshElement(panel);
+                panel.InvalidateVisual();
         }
 
         private void OnDebugLifecycleChanged(object sender, DebugLifecycleEventArgs e)
@@ -554,7 +555,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 var presenter = StartupEditorPresenter();
                 if (presenter != null)
-                    _AugmentationLifetime = _Factory.workbench.augmentationManager.Attach(this, presenter);
+                    _AugmentationLifetime = _Factory.workbench.augmentationManager.AttachDocument(this, presenter);
             }
 
             // Records the time viewed since the last activation, then restarts the interval.
@@ -741,12 +742,12 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public void ShowSearchResult(ISearchOperation operation)
             {
-                _Controller.toolWindows.Show<PortableToolWindowType, SearchResultsToolWindow.ModelImpl>(PortableToolWindowType.SearchResults, VisibilityMode.Visible, null).AttachSearchOperation(operation);
+                _Controller.toolWindows.GetToolWindow<PortableToolWindowType, SearchResultsToolWindow.ModelImpl>(PortableToolWindowType.SearchResults, VisibilityMode.Visible, null).AttachSearchOperation(operation);
             }
 
             public void UpdateScrollMarks(ITagCollection<ScrollBarTagType> tags)
             {
-                _Presenter._Editor.MidScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<ScrollBarTagType>(_Controller.Owner.RenderingService, Navigation.CreateTagSource<ScrollBarTagType>(tags));
+                _Presenter._Editor.MidScrollBarOverlay = OverlayFactory.CreateScrollBarOverlay<ScrollBarTagType>(_Controller.Owner, Navigation.CreateTagSource<ScrollBarTagType>(tags));
             }
         }
 
@@ -850,7 +851,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 // Editing parameters are resolved per file path, and the same object is given to
                 // both the pane and the presenter.
-                IEditingParametersSink editingParameters = workbench.core.LanguageServices.EditingParameters.GetForFile(view.Document.Document.FullPath);
+                IEditingParametersSink editingParameters = workbench.core.LanguageSystem.EditingParameters.GetForFile(view.Document.Document.FullPath);
                 var pane = new EditorDocument5((IFocusAware)host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.Resolve<DocumentChange>((IFocusAware)workbench.core, default(DocumentChange)));
                 return new DocumentPresenter(this, view, host, pane, editingParameters);
             }
