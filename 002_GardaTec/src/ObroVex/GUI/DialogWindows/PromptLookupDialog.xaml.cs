@@ -46,7 +46,7 @@ namespace ObroVex.GUI.DialogWindows
         {
             // A double-click on a column header is a sort click, not a choice, so it must not
             // commit the dialog.
-            if ((e.Source as Avalonia.Visual)?.FindAncestorOfType<Avalonia.Controls.Primitives.DataGridColumnHeader>(true) != null)
+            if ((e.Source as Avalonia.Visual)?.FindAncestorOfType<Avalonia.Controls.DataGridColumnHeader>(true) != null)
                 return;
             Model.RequestCommit();
         }
