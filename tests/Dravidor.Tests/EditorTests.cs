@@ -188,40 +188,121 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
-        public void LogViewFollowsAppendedTextOnlyWhileItShowsTheEnd()
+        public void ScrollingPastTheEndGoesAsFarAsTheProportionAllowsUnlessLimitedAsInATerminal()
         {
             var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 50).Select(i => "line " + i)));
             var (_, editor) = Show(doc);
-            editor.ScrollToEndProportion = 1;
-            doc.InsertText(new SourceCoordinates(int.MaxValue, int.MaxValue), "\nline 51");
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal(0, editor.FirstVisibleLine);
-
             editor.ScrollToLine(int.MaxValue);
-            doc.InsertText(new SourceCoordinates(int.MaxValue, int.MaxValue), "\nline 52");
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(editor.FirstVisibleLine < 49 && editor.FirstVisibleLine + editor.VisibleLineCount >= 52);
-        }
+            int lastAtBottom = editor.FirstVisibleLine;
+            Assert.True(lastAtBottom < 49 && lastAtBottom + editor.VisibleLineCount >= 50);
 
-        [AvaloniaFact]
-        public void TerminalStopsScrollingAtTheLastLineAndShowsScrollBarsOnlyWhenNeeded()
-        {
-            var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 50).Select(i => "line " + i)));
-            var (_, editor) = Show(doc);
+            editor.ScrollToEndProportion = 1;
             editor.ScrollToLine(int.MaxValue);
             Assert.Equal(49, editor.FirstVisibleLine);
 
             editor.EnableTerminalScrollingLimits = true;
-            editor.AutoHideVScrollBar = editor.AutoHideHScrollBar = true;
             editor.ScrollToLine(int.MaxValue);
             Dispatcher.UIThread.RunJobs();
-            Assert.True(editor.FirstVisibleLine < 49 && editor.FirstVisibleLine + editor.VisibleLineCount >= 50);
+            Assert.Equal(lastAtBottom, editor.FirstVisibleLine);
+        }
+
+        [AvaloniaFact]
+        public void AutoHiddenScrollBarsShowOnlyWhileTheTextOverflows()
+        {
+            var doc = CreateDocument(string.Join("\n", Enumerable.Range(1, 50).Select(i => "line " + i)));
+            var (_, editor) = Show(doc);
+            editor.AutoHideVScrollBar = editor.AutoHideHScrollBar = true;
+            Dispatcher.UIThread.RunJobs();
             var bars = editor.GetVisualChildren().OfType<Control>().Where(c => c is AdvancedScrollBar || c is IScrollBarAdornment);
             Assert.Equal(new[] { true, false }, bars.Select(b => b.IsVisible));
 
             doc.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(1, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), "") });
             Dispatcher.UIThread.RunJobs();
             Assert.DoesNotContain(true, bars.Select(b => b.IsVisible));
+        }
+
+        class Completion : ICompletionModel
+        {
+            public List<string> Log { get; } = new List<string>();
+            public object Control { get; } = new TextBlock { Text = "printf" };
+            public event Action CloseRequested;
+            public void OnCaretMoved(SourceCoordinates caret) => Log.Add("caret " + caret.CharOffset);
+            public InterceptResult OnCharacterIntercepted(char ch)
+            {
+                Log.Add("char " + ch);
+                return new InterceptResult { MarkHandled = ch == '\t' };
+            }
+            public bool OnCompletionKeyIntercepted(CompletionKey key)
+            {
+                Log.Add("key " + key);
+                return true;
+            }
+            public void CommitSelection() => CloseRequested?.Invoke();
+            public void RefilterCollection() { }
+            public void Dispose() => Log.Add("disposed");
+        }
+
+        [AvaloniaFact]
+        public void CompletionPopupTakesTheKeysUntilItAsksToClose()
+        {
+            var doc = CreateDocument("pr");
+            var (window, editor) = Show(doc);
+            editor.Focus();
+            doc.GetController().SetCaretPosition(new SourceCoordinates(0, 2), LineRevealMode.None);
+            var model = new Completion();
+            editor.ShowCompletionPopup(new CompletionPopupRequest(model, new SourceCoordinates(0, 0)));
+            Assert.NotNull(((Control)model.Control).GetVisualRoot());
+
+            window.KeyTextInput("i");
+            window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+            window.KeyPressQwerty(PhysicalKey.Tab, RawInputModifiers.None);
+            Assert.Equal("pri", doc.GetText());
+            model.CommitSelection();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(((Control)model.Control).GetVisualRoot());
+            Assert.Equal(new[] { "char i", "caret 3", "key Down", "char \t", "disposed" }, model.Log);
+        }
+
+        [AvaloniaFact]
+        public void TextPositionsAndEditorPixelsMapOntoEachOther()
+        {
+            var doc = CreateDocument("alpha\nbeta");
+            var (_, editor) = Show(doc);
+            var point = editor.TranslateCoordinatesToPosition(new SourceCoordinates(1, 2)).Value;
+            var marker = editor.PixelCoordinatesToVisualPosition(point + new Avalonia.Point(1, 2));
+            Assert.Equal((1, 2), (marker.Line, marker.Offset));
+            Assert.True(editor.GetLineBottom(1) > point.Y);
+            Assert.False(editor.PixelCoordinatesToVisualPosition(new Avalonia.Point(5, -3)).IsValid());
+        }
+
+        [AvaloniaFact]
+        public void RestingThePointerOverTheTextAsksForATooltip()
+        {
+            var (window, editor) = Show(CreateDocument("counter++;"));
+            editor.EnableTooltipManager = true;
+            editor.SetTooltipDelay(50);
+            var asked = new List<int>();
+            editor.ProvideTooltipContent += (s, e) =>
+            {
+                asked.Add(editor.PixelCoordinatesToVisualPosition(e.MouseArgs.GetPosition(editor)).Line);
+                e.ShowTooltip("int counter");
+            };
+            var at = editor.TranslateCoordinatesToPosition(new SourceCoordinates(0, 3)).Value + new Avalonia.Point(0, 4);
+            window.MouseMove(at);
+            // The hover delay runs on dispatcher timers, which only the dispatcher's loop drives.
+            Dispatcher.UIThread.MainLoop(new System.Threading.CancellationTokenSource(500).Token);
+            Assert.Equal(new[] { 0 }, asked);
+        }
+
+        [AvaloniaFact]
+        public void UndoStateBringsTheTextBack()
+        {
+            var doc = CreateDocument("int x;");
+            var (_, editor) = Show(doc);
+            var state = editor.CreateUndoStateReference();
+            doc.InsertText(new SourceCoordinates(0, 0), "static ");
+            state.RevertToState();
+            Assert.Equal("int x;", doc.GetText());
         }
 
         [AvaloniaFact]

@@ -74,9 +74,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private Popup? _ArgumentHintPopup;
         private Popup? _LineOverlayPopup;
         private IClosableOverlay? _LineOverlay;
+        private Popup? _CompletionPopup;
+        private ICompletionModel? _Completion;
+        private HoverPopup? _TooltipManager;
+        private int? _TooltipDelay;
+        private bool _HighlightEditedLine;
         private int _FirstLine;
         private double _HorizontalOffset;
-        private int _LineCountSeen = 1;
         private bool _HideCaret, _HideHorizontalScrollBar, _AutoHideHScrollBar, _AutoHideVScrollBar, _EnableTerminalScrollingLimits;
 
         public AdvancedEditorPresenter(EditorDocument? document, AdvancedEditorPresenterFlags flags)
@@ -186,8 +190,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         }
 
         /// <summary>
-        /// Scrolling stops when the last line is at the bottom of the view, as in a terminal;
-        /// otherwise the text can be scrolled until its last line is at the top.
+        /// Scrolling stops when the last line is at the bottom of the view, as in a terminal,
+        /// whatever ScrollToEndProportion allows.
         /// </summary>
         public bool EnableTerminalScrollingLimits
         {
@@ -196,11 +200,72 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         }
 
         /// <summary>
-        /// When the text changes while the bottom of the view is at or past this fraction of the
-        /// lines (1: the view shows the last line), the view moves to show the end of the text, so
-        /// that it follows text appended there. The default, infinity, never does.
+        /// How far past its last line the text may be scrolled, in views: 0 (the default) stops
+        /// with the last line at the bottom, 1 lets it reach the top.
         /// </summary>
-        public double ScrollToEndProportion { get; set; } = double.PositiveInfinity;
+        public double ScrollToEndProportion
+        {
+            get => _ScrollToEndProportion;
+            set { _ScrollToEndProportion = value; InvalidateEditorLayout(); }
+        }
+
+        private double _ScrollToEndProportion;
+
+        /// <summary>While the document can be edited and the editor has the focus, the caret's line is highlighted.</summary>
+        public bool HighlightEditedLine
+        {
+            get => _HighlightEditedLine;
+            set { _HighlightEditedLine = value; _TextArea.InvalidateText(); }
+        }
+
+        /// <summary>
+        /// When set, resting the pointer over the text raises ProvideTooltipContent, and what its
+        /// handlers give is shown as a tooltip; resting it over a bar that places its own content
+        /// (IPositionedAdornment) asks that bar for the line under the pointer.
+        /// </summary>
+        public bool EnableTooltipManager
+        {
+            get => _TooltipManager != null;
+            set
+            {
+                if (value == EnableTooltipManager)
+                    return;
+                if (value)
+                {
+                    _TooltipManager = new HoverPopup(this, 30, _TooltipDelay);
+                    _TooltipManager.Opening += TooltipManager_Opening;
+                }
+                else
+                {
+                    _TooltipManager!.Opening -= TooltipManager_Opening;
+                    _TooltipManager.Dispose();
+                    _TooltipManager = null;
+                }
+            }
+        }
+
+        public event EventHandler<MouseSource>? ProvideTooltipContent;
+
+        /// <summary>How long the pointer must rest before a tooltip shows; null for the default.</summary>
+        public void SetTooltipDelay(int? milliseconds)
+        {
+            _TooltipDelay = milliseconds;
+            _TooltipManager?.ChangeIntervals(milliseconds);
+        }
+
+        private void TooltipManager_Opening(object? sender, MouseSource e)
+        {
+            var pointer = e.MouseArgs.GetPosition(this);
+            var bar = _Bars.OfType<IPositionedAdornment>().FirstOrDefault(b => b.Control.IsVisible && b.Control.Bounds.Contains(pointer));
+            if (bar != null)
+            {
+                var line = _TextArea.HitTest(new Point(0, pointer.Y - _TextArea.Bounds.Y));
+                if (line != null && Document != null)
+                    bar.PlaceAt(e, Document.GetLine(line.Value.Line));
+            }
+            else if (_TextArea.Bounds.Contains(pointer))
+                ProvideTooltipContent?.Invoke(this, e);
+        }
 
         public AdvancedEditorTheme PortableTheme
         {
@@ -373,6 +438,85 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private void CloseArgumentHint() => ClosePopup(ref _ArgumentHintPopup);
 
+        /// <summary>The text position under a point of the editor; invalid when no line is there.</summary>
+        public ReviewMarker PixelCoordinatesToVisualPosition(Point point)
+        {
+            var position = _TextArea.HitTest(point - _TextArea.Bounds.Position);
+            if (position == null || Document == null)
+                return new ReviewMarker(null, null, -1);
+            return new ReviewMarker(Document.GetLine(position.Value.Line), null, position.Value.CharOffset);
+        }
+
+        /// <summary>Where a text position is drawn, in the editor's coordinates; null when its line is not shown.</summary>
+        public Point? TranslateCoordinatesToPosition(SourceCoordinates position)
+        {
+            var rect = _TextArea.GetCaretRect(Document?.Clamp(position) ?? position);
+            return rect.Height > 0 ? rect.Position + _TextArea.Bounds.Position : null;
+        }
+
+        /// <summary>The bottom of a shown line, in the editor's coordinates; null when the line is not shown.</summary>
+        public double? GetLineBottom(int line)
+        {
+            var rect = _TextArea.GetCaretRect(new SourceCoordinates(line, 0));
+            return rect.Height > 0 ? rect.Bottom + _TextArea.Bounds.Y : null;
+        }
+
+        /// <summary>A marker of the document's text as it is now, that the text can be brought back to.</summary>
+        public IUndoStateReference? CreateUndoStateReference() => Document?.CreateUndoStateReference();
+
+        /// <summary>
+        /// Shows the model's control below the anchor. While it is open, the caret moves, the
+        /// typed characters (Tab and Enter too) and the navigation keys go to the model first;
+        /// Escape, a click elsewhere or the model's CloseRequested close it, and the model is then
+        /// disposed. A new popup replaces the one shown.
+        /// </summary>
+        public void ShowCompletionPopup(CompletionPopupRequest request)
+        {
+            CloseCompletionPopup();
+            if (request?.Model == null)
+                return;
+            _Completion = request.Model;
+            _Completion.CloseRequested += CloseCompletionPopup;
+            _CompletionPopup = OpenPopupBelow(_TextArea.GetCaretRect(request.Anchor), _Completion.Control as Control, true);
+            _CompletionPopup.Closed += (s, e) => CloseCompletionPopup();
+        }
+
+        private void CloseCompletionPopup()
+        {
+            var model = _Completion;
+            if (model == null)
+                return;
+            _Completion = null;
+            model.CloseRequested -= CloseCompletionPopup;
+            ClosePopup(ref _CompletionPopup);
+            model.Dispose();
+        }
+
+        private static readonly Dictionary<Key, CompletionKey> CompletionKeys = new Dictionary<Key, CompletionKey>
+        {
+            [Key.Up] = CompletionKey.Up,
+            [Key.Down] = CompletionKey.Down,
+            [Key.PageUp] = CompletionKey.PageUp,
+            [Key.PageDown] = CompletionKey.PageDown,
+            [Key.Home] = CompletionKey.Home,
+            [Key.End] = CompletionKey.End,
+        };
+
+        /// <summary>Hands a key to the open completion popup; true when the popup took it.</summary>
+        private bool RouteKeyToCompletion(Key key)
+        {
+            if (_Completion == null)
+                return false;
+            if (key == Key.Escape)
+            {
+                CloseCompletionPopup();
+                return true;
+            }
+            if (key == Key.Tab || key == Key.Enter)
+                return _Completion.OnCharacterIntercepted(key == Key.Tab ? '\t' : '\n').Handled;
+            return CompletionKeys.TryGetValue(key, out var completionKey) && _Completion.OnCompletionKeyIntercepted(completionKey);
+        }
+
         /// <summary>Whether an overlay tied to a line is shown.</summary>
         public bool HasLineLinkedOverlay => _LineOverlay != null;
 
@@ -458,7 +602,15 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private int FullyVisibleLineCount => Math.Max(1, (int)Math.Floor(_TextArea.Bounds.Height / Math.Max(1, GlyphFactory.LineHeight)));
 
-        private int MaxFirstLine => Math.Max(0, (Document?.LineCount ?? 1) - (EnableTerminalScrollingLimits ? FullyVisibleLineCount : 1));
+        private int MaxFirstLine
+        {
+            get
+            {
+                int lineCount = Document?.LineCount ?? 1, visible = FullyVisibleLineCount;
+                int pastEnd = EnableTerminalScrollingLimits ? 0 : (int)Math.Floor(Math.Max(0, ScrollToEndProportion) * visible);
+                return Math.Max(0, Math.Min(lineCount - 1, lineCount - visible + pastEnd));
+            }
+        }
 
         private void RevealLine(int line, LineRevealMode mode)
         {
@@ -548,7 +700,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
             _FirstLine = 0;
             _HorizontalOffset = 0;
-            _LineCountSeen = Document?.LineCount ?? 1;
             _TextArea.ClearCaches();
             CloseArgumentHint();
             UpdateTray();
@@ -558,10 +709,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private void Document_Changed(object? sender, TextDocumentChangedEventArgs e)
         {
-            int lineCount = Document?.LineCount ?? 1;
-            if (_FirstLine + FullyVisibleLineCount >= ScrollToEndProportion * _LineCountSeen)
-                _FirstLine = Math.Max(0, lineCount - FullyVisibleLineCount);
-            _LineCountSeen = lineCount;
             if (_FirstLine > MaxFirstLine)
                 _FirstLine = MaxFirstLine;
             UpdateTray();
@@ -581,6 +728,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             RevealLine(e.Position.Line, e.Reveal);
             UpdateTray();
             _TextArea.InvalidateText();
+            _Completion?.OnCaretMoved(e.Position);
         }
 
         /// <summary>The bottom tray shows the caret position, and for a document the user may change, its line ending and indentation.</summary>
@@ -631,6 +779,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             base.OnKeyDown(e);
             if (e.Handled)
                 return;
+            if (RouteKeyToCompletion(e.Key))
+            {
+                e.Handled = true;
+                return;
+            }
             if (e.Key == Key.Escape && _ArgumentHintPopup != null)
             {
                 CloseArgumentHint();
@@ -649,7 +802,12 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         protected override void OnTextInput(TextInputEventArgs e)
         {
             base.OnTextInput(e);
-            if (!e.Handled && !string.IsNullOrEmpty(e.Text))
+            if (e.Handled || string.IsNullOrEmpty(e.Text))
+                return;
+            // The open completion popup sees each character first; one that it handles is not typed.
+            if (_Completion != null && e.Text.Length == 1 && _Completion.OnCharacterIntercepted(e.Text[0]).Handled)
+                e.Handled = true;
+            else
                 e.Handled = _TextArea.TypeText(e.Text);
         }
 
@@ -690,6 +848,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             CloseArgumentHint();
+            CloseCompletionPopup();
             SetLineAttachedOverlay(null, -1);
             base.OnDetachedFromVisualTree(e);
         }

@@ -282,7 +282,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             void Move(SourceCoordinates target) => controller.SetCaretPosition(target, LineRevealMode.Nearest);
         }
 
-        /// <summary>Draws the text of the visible lines and, while the editor has the focus and can be edited, the caret (unless hidden).</summary>
+        /// <summary>
+        /// Draws the text of the visible lines and, while the editor has the focus and can be
+        /// edited, the caret (unless hidden) and, when asked for, a frame around the caret's line.
+        /// </summary>
         private sealed class TextLayer : Control
         {
             private readonly EditorTextArea _Area;
@@ -301,10 +304,12 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
                 var editor = _Area._Editor;
                 var doc = editor.Document;
-                if (doc != null && editor.IsFocused && editor.IsEditable && !editor.HideCaret)
+                if (doc != null && editor.IsFocused && editor.IsEditable)
                 {
                     var rect = _Area.GetCaretRect(doc.GetController().CaretPosition);
-                    if (rect.Height > 0)
+                    if (rect.Height > 0 && editor.HighlightEditedLine)
+                        context.DrawRectangle(null, new Pen(editor.PortableTheme.EditedLineBorder), new Rect(0.5, rect.Y + 0.5, Math.Max(0, Bounds.Width - 1), rect.Height - 1));
+                    if (rect.Height > 0 && !editor.HideCaret)
                         context.FillRectangle(editor.Foreground ?? Brushes.Black, rect);
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Coordinates;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor
@@ -94,6 +95,27 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             => ApplyEdits(null, new[] { new TextEdit(SourceRange.MakeEmpty(position), text) });
 
         public string GetText() => string.Join(LineEnding, _Lines.Select(l => l.Text));
+
+        /// <summary>A marker of the text as it is now: RevertToState puts that text back, as one edit.</summary>
+        public virtual IUndoStateReference CreateUndoStateReference() => new UndoState(this, GetText());
+
+        private sealed class UndoState : IUndoStateReference
+        {
+            private readonly TextDocument _Document;
+            private readonly string _Text;
+
+            public UndoState(TextDocument document, string text)
+            {
+                _Document = document;
+                _Text = text;
+            }
+
+            public void RevertToState()
+            {
+                if (_Document.GetText() != _Text)
+                    _Document.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), _Text) });
+            }
+        }
 
         public string GetTextCopy() => GetText();
 

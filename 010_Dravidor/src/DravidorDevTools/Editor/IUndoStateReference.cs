@@ -1,0 +1,8 @@
+namespace DravidorDevTools.Editor
+{
+	/// <summary>A state of a text that the later edits can be undone back to.</summary>
+	public interface IUndoStateReference
+	{
+		void RevertToState();
+	}
+}
