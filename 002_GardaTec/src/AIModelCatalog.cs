@@ -24,7 +24,7 @@ public class AIModelCatalog
 		string catalogDirectory = Path.Combine(baseDirectory, "ModelCatalog");
 		_clientSetups = new SettingsStore<string, ChatCompletionClientSetup>(catalogDirectory, ".llmprovider", setup => setup.Name, null, false);
 		var languageModels = new SettingsStore<LanguageModelKey, LanguageModelSetup>(catalogDirectory, ".llmref", setup => setup.Key, null, false);
-		languageModels.ahu2(key => Pluralizer.rmy2(key.ModelID, ':', key.ModelID));
+		languageModels.ahu2(key => Pluralizer.GetFirstLine(key.ModelID, ':', key.ModelID));
 		_languageModels = languageModels;
 		_context = context;
 	}

@@ -146,7 +146,7 @@ public class CommandGroupNode : CommandNode, ICommandGroup
 {
 	public CommandGroupNode(CommandHost a2, CommandNode a3, CommandSegment a4, NodeOptions a5) : base(a2, a3, a4, a5) { }
 
-	public SystematicScope AddChild(string a2, NodeOptions a3 = null)
+	public DocumentHost AddChild(string a2, NodeOptions a3 = null)
 	{
 		// An empty or null key gives a child without a segment, which ends the path built by
 		// GetPath.

@@ -219,7 +219,7 @@ public partial class DebugSessionManager
 		internal DebugInfo.DebugMethodInfo BuildSheet(DocumentRegistryBase registry)
 		{
 			var paths = new DocumentPathTable();
-			var info = DebugInfo.Create(target, paths.GetPathIndex, null);
+			var info = DebugInfo.CreateMethodInfo(target, paths.GetPathIndex, null);
 			registry.RebaseLocations(info, paths);
 			return info;
 		}
@@ -713,7 +713,7 @@ public partial class DebugSessionManager
 				OnPropertyChanged("SizeText");
 				OnPropertyChanged("AccumulatedSizeText");
 				OnPropertyChanged("RangeText");
-				if ((e.Changes & FrameChangeKind.Registers) != 0)
+				if ((e.Changes & FrameFlags.LoadCPURegisters) != 0)
 				{
 					OnPropertyChanged("CPURegisters");
 					var manager = ParentList._Manager;

@@ -148,7 +148,7 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
 
         using (doc)
         {
-            _guiApp.IdeHost.UIThreadDispatcher.EnqueueWithModalDialogEmulation<bool>(new SaveConfirmation(doc));
+            _guiApp.IdeHost.Owner.ShowModel<bool>(new SaveConfirmation(doc));
         }
     }
 

@@ -32,11 +32,11 @@ internal abstract class PendingOperation
 	{
 		// Cancelling the task context sets the signal so the wait wakes; the link is undone when
 		// the using block ends.
-		using (context?.LinkTaskObjectToken(new Action(Set), false))
+		using (context?.wh(new Action(Set), false))
 			completedSignal.WaitOne();
 
 		// Distinguishes a cancelled wake-up from a real completion.
-		if (context?.IsCancelled() == true)
+		if (context?.dv() == true)
             throw new OperationCanceledException();
 	}
 

@@ -78,7 +78,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
                 if (job.ShouldRecordLocals(isCurrent, frameIndex))
                 {
                     var request = new ExpressionOptions.Locals { pendingRecorder = pendingDataToCollect };
-                    new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.GetContext().evaluationContext, request));
+                    new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.Source.Selector, request));
                 }
 
                 // Extra expressions, suggested watches and the expression sheet are evaluated only
@@ -88,7 +88,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
                     if (job.AdditionalExpressions?.Length > 0)
                     {
                         var r = new ExpressionOptions.Expressions(job.AdditionalExpressions) { pendingRecorder = pendingDataToCollect };
-                        new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.GetContext().evaluationContext, r));
+                        new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.Source.Selector, r));
                     }
 
                     if (job.RecordSuggestedWatches)
@@ -97,7 +97,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
                         if (scope != null)
                         {
                             scope.pendingRecorder = pendingDataToCollect;
-                            new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.GetContext().evaluationContext, scope));
+                            new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.Source.Selector, scope));
                         }
                     }
 
@@ -107,7 +107,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
                         if (sheet != null)
                         {
                             sheet.pendingRecorder = pendingDataToCollect;
-                            new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.GetContext().evaluationContext, sheet));
+                            new FrameLocalsRecording(this, thread, i, frame, frameIndex, recorder.QueryResults(frame.Source.Selector, sheet));
                         }
                     }
                 }

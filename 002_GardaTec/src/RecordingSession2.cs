@@ -111,7 +111,7 @@ public class RecordingSession2 : ITracepointSink
         _mainWorkspace.ProductVersion.RunBackgroundTaskWithInvokedCompleter<SessionFile[]>(context => GetSortedDebugSessionsInDirectory(sessionDir), results =>
         {
             _sessions = results;
-            _mainWorkspace.workspace.ViewManager.z1d(_mainWorkspace, results);
+            _mainWorkspace.workspace.ViewManager.ApplyChanges(_mainWorkspace, results);
         }, (Action<Exception>)null);
     }
 
@@ -295,7 +295,7 @@ public class RecordingSession2 : ITracepointSink
         // however many events arrive unrecorded.
         if (_sessionRecorder == null && Interlocked.Increment(ref _sessionRecordingCount) == 1)
         {
-            _mainWorkspace.ProductVersion.pv12(delegate
+            _mainWorkspace.ProductVersion.Schedule(delegate
             {
                 if (ActiveSession == null && (_mainWorkspace.Documents?.md4("The target produced a tracepoint event, but the debug session is not being recorded.\r\nWould you like to start recording it now?") ?? false))
                 {
@@ -641,7 +641,7 @@ public class RecordingSession2 : ITracepointSink
         {
             if (!_loaded)
             {
-                _dispatcher.qod1();
+                _dispatcher.VerifyAccess();
                 try
                 {
                     _loaded = true;

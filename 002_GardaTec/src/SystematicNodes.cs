@@ -37,7 +37,7 @@ public interface SystematicScope : ISystematicNode
 /// </summary>
 public interface ICommandGroup : ISystematicNode
 {
-	SystematicScope AddChild(string key, NodeOptions options = null);
+	DocumentHost AddChild(string key, NodeOptions options = null);
 }
 
 /// <summary>

@@ -102,7 +102,7 @@ internal struct AxisLayout
                 if (ret.Count > 1000)
                 {
 					if (ctl != null)
-						ctl.Theme?.LogMessage($"Too many grid lines (size={gridHeight}, spacing={axisLength}, cnt = {labelCnt}, range={hi - lo}, logic={spacing})", LogSeverity.Error);
+						ctl.Theme?.LogInfo($"Too many grid lines (size={gridHeight}, spacing={axisLength}, cnt = {labelCnt}, range={hi - lo}, logic={spacing})", LogSeverity.Error);
 					return null;
                 }
             }
@@ -115,7 +115,7 @@ internal struct AxisLayout
         catch (Exception ex)
         {
             if (ctl != null)
-	            ctl.Theme?.LogException(ex, "failed to interpret value scaling anchors", ErrorCategory.General);
+	            ctl.Theme?.LogError(ex, "failed to interpret value scaling anchors", ErrorCategory.General);
 	        return null;
         }
     }
@@ -189,7 +189,7 @@ public class HoverGuideControl : RenderedControl
 			return;
 
 		var areaSpecs = new AxisLayout(Metrics, _currentTheme, KeyboardHelper.GetActualHeight(this), KeyboardHelper.GetActualWidth(this), _currentPresenter.Zoom);
-        var hoverMarkers = _currentPresenter.Hover.Target;
+        var hoverMarkers = _currentPresenter.Hover.Hover;
 		if (hoverMarkers != null)
 		{
 			var pen = new Pen(_currentTheme.HoverGuideLine, 1);
@@ -210,7 +210,7 @@ public class HoverGuideControl : RenderedControl
 			{
 				var textWidth = glyphRunWidths.Sum();
 				var textHeight = areaSpecs.FontSize;
-				vertLabelRect = GeometryHelper.Extend(new Rect(vertPt.X - textWidth / 2, areaSpecs.LabelPosition, textWidth, textHeight), ClickableArea, ClickableArea);
+				vertLabelRect = Rect.Inflate(new Rect(vertPt.X - textWidth / 2, areaSpecs.LabelPosition, textWidth, textHeight), ClickableArea, ClickableArea);
 			}
 
 
@@ -224,7 +224,7 @@ public class HoverGuideControl : RenderedControl
 				var horzTextHeight = areaSpecs.FontSize;
 				var x3 = areaSpecs.Origin - horzTextWidth;
 				var y3 = horzPt.Y - horzTextHeight / 2;
-				horzLabelRect = GeometryHelper.Extend(new Rect(x3, y3, horzTextWidth, horzTextHeight), ClickableArea, ClickableArea);
+				horzLabelRect = Rect.Inflate(new Rect(x3, y3, horzTextWidth, horzTextHeight), ClickableArea, ClickableArea);
 			}
 
 			// Without a tag the vertical line runs to EndEdge; with one it stops at the tag's top
@@ -252,7 +252,7 @@ public class HoverGuideControl : RenderedControl
         }
 
 
-		var selHoverMarkers = _currentPresenter.Hover.SelectedPoint;
+		var selHoverMarkers = _currentPresenter.Hover.Snap;
 		if (selHoverMarkers != null)
 		{
             var size = _currentTheme.SelectedGraphPointSize;

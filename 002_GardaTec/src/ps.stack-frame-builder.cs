@@ -59,15 +59,15 @@ public abstract partial class ResultWriterBase
 			// twice.
 			if ((frames.Threads?.Length ?? 0) > 1)
 			{
-				sb.SetValue("stoppedThreadIndex", frames.StoppedThreadIndex);
+				sb.SetValue("stoppedThreadIndex", frames.SelectedThreadIndex);
 				// An out-of-range stopped index still writes the index value but no frames.
-				if (frames.StoppedThreadIndex >= 0 && frames.StoppedThreadIndex < frames.Threads.Length)
-					WriteFrames(sb, frames.StoppedThreadIndex, frames.Threads[frames.StoppedThreadIndex], r, documents, formattingOptions);
+				if (frames.SelectedThreadIndex >= 0 && frames.SelectedThreadIndex < frames.Threads.Length)
+					WriteFrames(sb, frames.SelectedThreadIndex, frames.Threads[frames.SelectedThreadIndex], r, documents, formattingOptions);
 				using (var threads = sb.BeginArray("threads", false))
 				{
 					for (int i = 0; i < frames.Threads.Length; i++)
 					{
-						var isStoppedThread = i == frames.StoppedThreadIndex;
+						var isStoppedThread = i == frames.SelectedThreadIndex;
 						// Passing isStoppedThread as noframes leaves out frames for the stopped
 						// thread only. The other threads get full frames.
 						WriteThread(threads, i, frames.Threads[i], r, documents, formattingOptions, isStoppedThread, isStoppedThread);

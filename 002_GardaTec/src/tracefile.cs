@@ -61,7 +61,7 @@ internal class TraceFileSession : IDisposable
 		viewingSession = new b1u(traceFile, mainWorkspace.ProductVersion);
 		sourceSet = new TraceFileSession.ProcessSourceSet(traceFile);
 		host.workspace.ww21.ziy2(sourceSet);
-		documentProviderRegistration = mainWorkspace.Projects.uzs.ne41("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
+		documentProviderRegistration = mainWorkspace.Projects.Loaders.RegisterLoader("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
         // The annotation stream is optional. If it is missing, empty or unreadable, Annotations
         // stays null.
         using (Stream stream = traceFile.ort())
