@@ -95,9 +95,9 @@ public class IntegrationTestRunner
             ConfigSerializer.WriteToXmlFile(new TestRunReport() { TestResults = results.ToArray() }, this._outputFile);
 
         if (failedTests == 0)
-            context.core.MessageBoxService.ShowInformationMessage($"All {sucessfulTests} tests passed", null);
+            context.Owner.Messages.ShowMessage($"All {sucessfulTests} tests passed", CommonMessageBoxImageType.Info);
         else
-            context.Owner.MessageBoxService.ShowMessage($"{failedTests} tests failed, {sucessfulTests} tests passed", CommonMessageBoxImageType.Error);
+            context.Owner.Messages.ShowMessage($"{failedTests} tests failed, {sucessfulTests} tests passed", CommonMessageBoxImageType.Error);
 
     }
 

@@ -49,8 +49,8 @@ public class IdeBootstrapper
         controller.LoadTreeFiles(logger);
         if (logger != null)
             logger.LogLoadingStage("Loading brushes", -1);
-        ((GuiServiceProvider)controller.Owner.Brushes).BindTo("GUI Elements", (Dravidor.Core.Settings.BoundSettingContainerBase)GuiElementsTheme.DefaultInstance);
-        controller.Owner.GlobalsContainer.LoadFromNode(GuiElementsTheme.DefaultInstance.CreateElement());
+        controller.Owner.Themes.RegisterSettingsFolder("GUI Elements", GuiElementsTheme.DefaultInstance);
+        controller.Owner.Globals.LoadFromNode(GuiElementsTheme.DefaultInstance.CreateElement());
         if (logger != null)
             logger.LogLoadingStage("Creating presenter", 8);
         return controller;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.IO.Pipes;
 using System.Diagnostics;
 
 public static class PipeFactory
@@ -36,8 +37,10 @@ public static class PipeFactory
 
 		public Stream OpenRead()
 		{
-			// Waits up to 1000 for the pipe; the unit is set by NativePipe.Open.
-			return new HandleStream((PipeHandle)NativePipe.Open(_FileName, FileAccess.ReadWrite, 1000));
+			// Waits up to 1000 ms for the pipe.
+			var pipe = new NamedPipeClientStream(".", Path.GetFileName(_FileName), PipeDirection.InOut);
+			pipe.Connect(1000);
+			return pipe;
 		}
 
 		public override string ToString()

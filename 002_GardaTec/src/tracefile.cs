@@ -255,7 +255,7 @@ internal class TraceFileSession : IDisposable
 			ulong? address = EvaluateAddress(range.az9);
 			if (!address.HasValue || snapshot == null)
 			{
-				return new ljo<DisassemblyLine>(null);
+				return new CompletedResult<DisassemblyLine>(null);
 			}
 			ulong key = address.Value;
 			// An address with no exact entry falls back to the position of the nearest higher
@@ -302,14 +302,14 @@ internal class TraceFileSession : IDisposable
 			{
 				list.Reverse();
 			}
-			return new ljo<DisassemblyLine>(new DisassemblyLine(list.ToArray()));
+			return new CompletedResult<DisassemblyLine>(new DisassemblyLine(list.ToArray()));
 		}
 
 		public IDeferredResult<BreakpointInfo[]> ResolveLocations(SourceRange2[] ranges, LineNumberOptions options)
 		{
 			if (ranges == null || snapshot == null)
 			{
-				return new ljo<BreakpointInfo[]>(null);
+				return new CompletedResult<BreakpointInfo[]>(null);
 			}
 			BreakpointInfo[] array = new BreakpointInfo[ranges.Length];
 			for (int i = 0; i < ranges.Length; i++)
@@ -323,7 +323,7 @@ internal class TraceFileSession : IDisposable
 					array[i] = info;
 				}
 			}
-			return new ljo<BreakpointInfo[]>(array);
+			return new CompletedResult<BreakpointInfo[]>(array);
 		}
 
 		public IDeferredResult<AddressInfo> ResolveAddress(AddressExpression expression, bool exact = false)
@@ -331,9 +331,9 @@ internal class TraceFileSession : IDisposable
 			ulong? address = EvaluateAddress(expression);
 			if (address.HasValue)
 			{
-				return new ljo<AddressInfo>(new wcy((ulong?)address.Value));
+				return new CompletedResult<AddressInfo>(new wcy((ulong?)address.Value));
 			}
-			return new ljo<AddressInfo>(null);
+			return new CompletedResult<AddressInfo>(null);
 		}
 
 		public ulong? ResolveAddress(DebuggerSourceLocation location)

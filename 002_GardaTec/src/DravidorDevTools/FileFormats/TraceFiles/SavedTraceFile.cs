@@ -116,6 +116,17 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		void SetEnabled(bool enabled);
 	}
 
+	/// <summary>
+	/// The workspace's slot for the sources of the process being debugged or replayed (ProjectWorkspace.ww21):
+	/// a replayed trace puts its sources there while it is open (ziy2(set)) and takes them out when it closes (ziy2(null)).
+	/// </summary>
+	public class ProcessSourceSlot
+	{
+		public k8z1 Current { get; private set; }
+
+		public void ziy2(k8z1 sources) => Current = sources;
+	}
+
 	/// <summary>A source of the debugged process (e.g. one of its images).</summary>
 	public interface lcx2
 	{

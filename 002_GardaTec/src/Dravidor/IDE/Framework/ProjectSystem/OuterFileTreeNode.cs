@@ -86,7 +86,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 					_Icons = Model.Kind;
 
 				// The second icon, when present, is shown only while the node is expanded.
-				if (_Icons.Value.Second != null && IsExpandedInView())
+				if (_Icons.Value.Second != null && GetIsExpanded())
 					return _Icons.Value.Second;
 				return _Icons.Value.First;
 			}
@@ -130,7 +130,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 			// A project node supplies its own project; other nodes inherit the parent's.
 			Project = (model as ProjectTreeNode)?.Project ?? parent?.Project;
 			_Icons = Model.Kind;
-			SetLoadPending(state.HasFlag(FileItemState.Pending));
+			SetIsExpandedFromGUIThread(state.HasFlag(FileItemState.Pending), ExpandSource.Default);
 		}
 
 		public override string ToString()

@@ -1,0 +1,55 @@
+using System;
+
+/// <summary>
+/// Layout, drawing and theme helpers for the IDE's views, WPF or Avalonia (the WPF counterpart of
+/// 010's KeyEventHooks, which serves Avalonia controls alone).
+/// </summary>
+public static class KeyboardHelper
+{
+	public static double GetActualHeight(System.Windows.FrameworkElement element) => element.ActualHeight;
+
+	public static double GetActualWidth(System.Windows.FrameworkElement element) => element.ActualWidth;
+
+	/// <summary>The height of a list item, to place a popup one item below it.</summary>
+	public static double GetItemHeight(Avalonia.Controls.Control item) => item.Bounds.Height;
+
+	/// <summary>
+	/// The horizontal offset that moves a popup placed left of a list item to the left edge of the
+	/// list (the item's indentation within the list, negated); 0 outside a list.
+	/// </summary>
+	public static double GetListOffset(Avalonia.Controls.Control item)
+	{
+		var list = Avalonia.VisualTree.VisualExtensions.FindAncestorOfType<Avalonia.Controls.ItemsControl>(item);
+		var position = list == null ? null : Avalonia.VisualExtensions.TranslatePoint(item, default, list);
+		return -(position?.X ?? 0);
+	}
+
+	/// <summary>Draws what follows at the given opacity until the result is disposed.</summary>
+	public static IDisposable OpacityScope(System.Windows.Media.DrawingContext context, double opacity)
+	{
+		context.PushOpacity(opacity);
+		return new DisposableHelper(context.Pop);
+	}
+
+	public static IDisposable OpacityScope(Avalonia.Media.DrawingContext context, double opacity) => context.PushOpacity(opacity);
+
+	/// <summary>
+	/// Hands the view the theme object of type <typeparamref name="T"/> (the settings chunk of the
+	/// application's theme manager that the type names), now and again each time a theme is
+	/// applied; disposing the result stops the updates. An Avalonia control gets it from the host of
+	/// its window once it has one; a WPF view from the application's host.
+	/// </summary>
+	public static IDisposable SubscribeLightTheme<T>(object view, Action<T> onTheme) where T : class, new()
+	{
+		if (view is Avalonia.Controls.Control control)
+			return KeyEventHooks.Subscribe(control, onTheme);
+
+		var themes = AppHost.FindHost(null, true)?.Themes;
+		if (themes == null)
+			return new DisposableHelper(null);
+		void OnChanged() => onTheme(themes.GetThemeChunk<T>());
+		themes.ThemeApplied += OnChanged;
+		OnChanged();
+		return new DisposableHelper(() => themes.ThemeApplied -= OnChanged);
+	}
+}
