@@ -114,9 +114,9 @@ public class SemanticOutlineSet : IDisposable
         // Inline files keep any outline parser; other files keep only an OutlineParser, and
         // otherwise fall into the null group used for the fallback.
         if(f.IsInline)
-            return f.Language.GetOutlineParser();
+            return f.Snapshot?.Parser;
 
-        return f.Language.GetOutlineParser() as OutlineParser;
+        return f.Snapshot?.Parser as OutlineParser;
     }
 
     public void Dispose()
@@ -168,7 +168,7 @@ public class SemanticOutlineSet : IDisposable
             // Edits with no context or whose file is not among the inputs get int.MaxValue and
             // land last. OrderBy is stable, so edits for the same file keep the order the outlines
             // produced them in.
-            res.Edits = res.Edits.OrderBy(c => orders.TryGetValue(c.Context?.OriginalFile ?? default, out var order) ? order : int.MaxValue).ToArray();
+            res.Edits = res.Edits.OrderBy(c => orders.TryGetValue(c.Source?.FilePath ?? default, out var order) ? order : int.MaxValue).ToArray();
         }
 
         return res;
@@ -282,7 +282,7 @@ public class SourceLocationLoader
                 logOperationHandle.Report($"{completedRequests}/{lineCount} found", StatusReportType.Warning);
         }
 
-        var lookupObjects = symbolRequests.SelectMany(r => r.GetLocationObjects()).Concat(locationRequests.Select(r => r.Location)).ToList();
+        var lookupObjects = symbolRequests.SelectMany(r => r.GetLocations()).Concat(locationRequests.Select(r => r.Location)).ToList();
 
         foreach(var l in locationRequests)
         {
@@ -312,7 +312,7 @@ public class SourceLocationLoader
         {
             foreach(var edit in edits ?? new CodeEdit[0])
             {
-                var path = edit.Context?.OriginalFile;
+                var path = edit.Source?.FilePath;
                 if(path.HasValue && path.Value.IsValid)
                     files[path.Value] = new ShownLineSet(edit);
             }
@@ -541,7 +541,7 @@ public class ResponseBlockParser
             if(region.Language == "json")
                 try
                 {
-                    var parsed = JsonParser.ParseStrict(string.Join("\n", region.Lines));
+                    var parsed = JsonParser.Parse(string.Join("\n", region.Lines));
                     return parser(parsed);
                 }
                 catch(Exception ex)
@@ -555,7 +555,7 @@ public class ResponseBlockParser
         if(regions.Length == 1 && regions[0] is ResponseBlock.TextBlock2 srt)
             try
             {
-                var parsed = JsonParser.ParseStrict(string.Join("\n", srt.Lines));
+                var parsed = JsonParser.Parse(string.Join("\n", srt.Lines));
                 return parser(parsed);
             }
             catch(Exception ex)
@@ -585,8 +585,8 @@ public abstract class ResponseBlock
             return new CodeEdit()
             {
                 FileName = Name,
-                ext = Language,
-                FullText = Lines,
+                Extension = Language,
+                Lines = Lines,
                 EagerMetadata = FilePath,
                 PatchMap = Metadata
             };

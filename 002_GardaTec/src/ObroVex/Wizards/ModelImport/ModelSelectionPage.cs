@@ -104,7 +104,7 @@ namespace ObroVex.Wizards.ModelImport
 					if (_ClientSetup?.Name != null)
 						foreach (var setup in _Engine.Annotations.LanguageModels)
 						{
-							var s = setup.GetSetup();
+							var s = setup.dz1();
 							if (s?.Key.ClientInstance != _ClientSetup.Name)
 								continue;
 							// Keyed by model ID, so a later known model with the same ID replaces
@@ -113,11 +113,11 @@ namespace ObroVex.Wizards.ModelImport
 						}
 					using (var lmt = _Engine.Annotations.CreateService(forSetup))
 					{
-						var kinds = lmt.CreateSessionFor(_Engine.FileProvider.CreateContext(monitor));
+						var kinds = lmt.CreateSessionFor(_Engine.FileProvider.CreateContextProvider(monitor));
 						_Models = kinds.Tools.ArraySelect(e => new ModelWrapper(this, e, setupsByID.GetOrDefault(e.ProviderName)));
 						// Filtering and raising property changes must happen on the dispatcher
 						// thread, not on the background worker.
-						monitor.GetDispatcher().StartInCurrentThread(HandleModelsFetched, DispatchPriority.Normal);
+						monitor.Dispatcher.Schedule(HandleModelsFetched, DispatchPriority.Normal);
 					}
 				}, new StatusReport("Querying model list...", -1));
 			}
