@@ -1,6 +1,5 @@
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
+using Avalonia.Controls;
 using GardaTec.Editor;
 using Dravidor.GUI.Portable.AdvancedEditor;
 
@@ -10,27 +9,28 @@ using Dravidor.GUI.Portable.AdvancedEditor;
 /// </summary>
 public class EditorHeaderGrid : Grid, IEditorBar
 {
-   private FrameworkElement AttachedNavigationBar, ChangesetNavigationBar, AttachedStageMarker;
+   private Control AttachedNavigationBar, ChangesetNavigationBar, AttachedStageMarker;
    private readonly ChangeReviewModel _viewModel;
    public EditorHeaderGrid(ChangeReviewModel viewModel)
    {
-      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
-      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star) });
+      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = Avalonia.Controls.GridLength.Auto });
+      this.ColumnDefinitions.Add(new ColumnDefinition() { Width = Avalonia.Controls.GridLength.Auto });
       this._viewModel = viewModel;
    }
 
    /// <summary>
-   /// Swaps a child element and updates the field; a non-FrameworkElement value is treated as null.
+   /// Swaps a child element and updates the field; a value that is not a control (of the editor's
+   /// UI toolkit, Avalonia) is treated as null.
    /// Returns false when nothing changed.
    /// </summary>
-   private bool ReplaceElement(ref FrameworkElement oldElement, object newElement)
+   private bool ReplaceElement(ref Control oldElement, object newElement)
    {
       if(oldElement == newElement)
          return false;
       if(oldElement != null)
          this.Children.Remove(oldElement);
-      oldElement = newElement as FrameworkElement;
+      oldElement = newElement as Control;
       if(oldElement != null)
          this.Children.Add(oldElement);
       return true;
@@ -54,11 +54,11 @@ public class EditorHeaderGrid : Grid, IEditorBar
       }
    }
 
-   public FrameworkElement Control => this;
+   public Control Control => this;
    public PortableDirection Edge => PortableDirection.Top;
    public int Order => 0;
 
-   private void SetColumnIfPresent(FrameworkElement element, int column)
+   private void SetColumnIfPresent(Control element, int column)
    {
       if(element != null)
          SetColumn(element, column);

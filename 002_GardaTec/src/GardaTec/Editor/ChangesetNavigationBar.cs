@@ -1,10 +1,8 @@
 using System;
-using DravidorDevTools.ApplicationLogic.Editor;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Dialogs;
-using DravidorPortableGUI.Common.GUIServices;
 using Avalonia.Data;
 using DravidorDevTools.Editor;
 namespace GardaTec.Editor
@@ -24,12 +22,12 @@ namespace GardaTec.Editor
 			}
 			private bool _AttachedMode;
 
-			public readonly ChangeSetModel ChangeSetModel;
+			public readonly IChangeReviewModel ChangeSetModel;
 
-			public ModelImpl(ChangeSetModel model, object control)
+			public ModelImpl(IChangeReviewModel model, object control)
 			{
 				ChangeSetModel = model;
-				ChangeSetModel.ChangesCompleted += ChangeSetModel_ChangesCompleted;
+				ChangeSetModel.ChangesChanged += ChangeSetModel_ChangesCompleted;
 				Control = control;
 			}
 
@@ -38,25 +36,16 @@ namespace GardaTec.Editor
 				OnPropertyChanged(nameof(NumberOfRemainingEdits));
 			}
 
-			public int NumberOfRemainingEdits => ChangeSetModel.NumberOfRemainingEdits;
-			public string FileName => ChangeSetModel.FileName;
-			public bool SupportsAdvancedOptions => ChangeSetModel.SupportsAdvancedOptions;
+			public int NumberOfRemainingEdits => ChangeSetModel.PendingCount;
+			public string FileName => ChangeSetModel.DocumentPath;
+			public bool SupportsAdvancedOptions => ChangeSetModel.IsSupported;
 			public bool SideBySideView
 			{
-				get => ChangeSetModel.SideBySideView;
+				get => ChangeSetModel.ShowSplitView;
 				set
 				{
-					ChangeSetModel.SideBySideView = value;
+					ChangeSetModel.ShowSplitView = value;
 					OnPropertyChanged(nameof(SideBySideView));
-				}
-			}
-			public bool CollapseUnchangedItems
-			{
-				get => ChangeSetModel.CollapseUnchangedItems;
-				set
-				{
-					ChangeSetModel.CollapseUnchangedItems = value;
-					OnPropertyChanged(nameof(CollapseUnchangedItems));
 				}
 			}
 
@@ -72,7 +61,7 @@ namespace GardaTec.Editor
 					if (_IsLoaded != value)
 					{
 						if (value)
-							ChangeSetModel.VisualPropertyChanged += ChangeSetModel_VisualPropertyChanged;
+							ChangeSetModel.SplitViewChanged += ChangeSetModel_VisualPropertyChanged;
 						else
 							ChangeSetModel.VisualPropertyChanged -= ChangeSetModel_VisualPropertyChanged;
 						_IsLoaded = value;
@@ -89,15 +78,13 @@ namespace GardaTec.Editor
 		}
 
 		public ModelImpl Model { get; }
-		GUIService _GuiService;
 
-		public ChangesetNavigationBar(ChangeSetModel model, bool attachedMode = false)
+		public ChangesetNavigationBar(IChangeReviewModel model, bool attachedMode = false)
 		{
 			// Model is set before InitializeComponent because it has no change notification and
 			// the XAML binds to it through the ancestor lookup.
 			Model = new ModelImpl(model, this) { AttachedMode = attachedMode };
 			InitializeComponent();
-			_GuiService = new GUIService(this);
 			Loaded += (e, i) => Model.IsLoaded = true;
 			Unloaded += (m, p) => Model.IsLoaded = false;
 		}
@@ -108,26 +95,26 @@ namespace GardaTec.Editor
 		{
 			try { action(); }
 			catch (Exception e)
-			{ _GuiService?.ReportException(e); }
+			{ AppHost.ReportException(this, e); }
 		}
 
 		/// <summary>
 		/// MovetoNextItem(true) steps backwards and false steps forwards.
 		/// </summary>
-		private void PreviousEdit_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.MovetoNextItem(true));
-		private void NextEdit_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.MovetoNextItem(false));
+		private void PreviousEdit_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.NavigateTo(true));
+		private void NextEdit_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.NavigateTo(false));
 		/// <summary>
 		/// ApproveOrRevertCurrentItem(false) approves; true reverts.
 		/// </summary>
-		private void ApproveCurrent_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.ApproveOrRevertCurrentItem(false));
-		private void RevertCurrent_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.ApproveOrRevertCurrentItem(true));
-		private void ApproveAll_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.Finish());
+		private void ApproveCurrent_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.CompleteSelected(false));
+		private void RevertCurrent_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.CompleteSelected(true));
+		private void ApproveAll_Click(object sender, RoutedEventArgs e) => CatchAndReport(() => Model.ChangeSetModel.Finish(ChangeSetConstants.AllChanges));
 		private void RevertAll_Click(object sender, RoutedEventArgs e) => CatchAndReport(() =>
 		{
 			// Reverts only on explicit confirmation; when no services are available, this counts
 			// as a refusal.
-			if (_GuiService.GetServices()?.MessageBoxService.PromptForConfirmation("Do you want to revert all changes suggested in this edit?", CommonMessageBoxImageType.Question) ?? false)
-				Model.ChangeSetModel.Revert();
+			if (AppHost.FindHost(this)?.Messages.Ask("Do you want to revert all changes suggested in this edit?", CommonMessageBoxImageType.Question) == true)
+				Model.ChangeSetModel.FinishAndRevert(ChangeSetConstants.AllChanges);
 		});
 	}
 }
