@@ -84,7 +84,7 @@ public class AIEditingEngine : DocumentHostBase
         private set => _UserDataFolder = value;
     }
 
-    public UiDispatcher Services => IdeHost.Cache.vp1();
+    public UiDispatcher Services => IdeHost.Cache.ProductVersion;
 
     public void ShowModelProviderDialog()
     {
@@ -128,11 +128,12 @@ public class AIEditingEngine : DocumentHostBase
         StorageFolder = storageFolder;
         IdeHost = ideHost;
         workspaceServices.WorkspaceChanged += OnWorkspaceChanged;
-        ideHost.Cache.vd1().fl4(new EventHandler<DebugLifecycleEventArgs>(OnDebugLifecycleEvent));
+        if (ideHost.Cache.DebugSession is DebugSessionManager debugger)
+            debugger.StateChanged += OnDebugLifecycleEvent;
         DocumentRouter = new AiDocumentFactory(this);
         CommandLineOptions = commandLineOptions;
         DebugRequestHandler = new ChatController(this);
-        EditingSettings = ideHost.Cache.hl3().so3<AIEditingSettings>();
+        EditingSettings = ideHost.Cache.SettingsFile.GetPreferences<AIEditingSettings>();
         ProjectInfoProvider = new PreferencesSaver(ideHost.Cache.bd5());
         PromptTemplatesFolder = Path.Combine(StorageFolder, "PromptTemplates");
         AdvancedPromptTemplates = new SettingsStore<string, AdvancedPromptTemplate>(PromptTemplatesFolder, ".prompt", t => t.Name, null, true);
@@ -187,7 +188,7 @@ public class AIEditingEngine : DocumentHostBase
 
         if (e is DebugLifecycleEventArgs.DebugStoppedEvent)
         {
-            string target = IdeHost.Cache.vd1()?.es()?.OfType<SessionTargetBase>().FirstOrDefault()?.i35();
+            string target = IdeHost.Cache.DebugSession?.GetServices()?.OfType<SessionTargetBase>().FirstOrDefault()?.ReportText;
             if (!string.IsNullOrEmpty(target))
                 OpenAdvancedLinearSessionWindow();
         }
@@ -542,7 +543,7 @@ public class AIEditingEngine : DocumentHostBase
 
             var contents = new FileContents(File.ReadAllBytes(newSession.PrimaryScope.FilePath));
             var offsets = new List<FileContents.TextPair<int, int>>(1) { new FileContents.TextPair<int, int>(newSession.PrimaryScope.Offset, 0) };
-            SourceCoordinates position = contents.tfm2<int>(offsets, default(MatchMode), null)[0].uiv1.th9;
+            SourceCoordinates position = contents.ConvertOffsetRangesToCoordinates<int>(offsets, default(MatchMode), null)[0].Item1.Span;
             IdeHost.Open(new DocumentPath(newSession.PrimaryScope.FilePath, null, null), position.Line, position.CharOffset, null, false);
             BeginEditingSession(null, false);
         }
@@ -612,7 +613,7 @@ public class AIEditingEngine : DocumentHostBase
             }
         }
 
-        if (IdeHost.Cache.vd1() is kvi2 debugger && debugger.na1())
+        if (IdeHost.Cache.DebugSession is IDebugSessionController debugger && debugger.IsActive)
             router.np6<SymbolLookupTools.LoadEntireFile>(x => new SymbolLookupTools.LoadEntireFile(x));
 
         return router.j94();

@@ -89,8 +89,8 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		// and normal editing, depending on the IDE state.
 		if (templateName == null)
 		{
-			var preferences = host.ProjectInfoProvider.dtl2.Value;
-			if (host.IdeHost.iv1.vd1().wg5())
+			var preferences = host.ProjectInfoProvider.store.Value;
+			if ((host.IdeHost.Cache.DebugSession as IDebugSessionController)?.IsActive == true)
 				templateName = preferences.DebugAssistanceTemplate;
 			else
 				templateName = preferences.NormalEditingTemplate;
@@ -148,8 +148,8 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			// session does not start with an error-fixing template.
 			if (!ErrorAnnotator.HasActionableErrorLayer(template?.Template))
 			{
-				var preferences = host.ProjectInfoProvider.dtl2.MarkUnsaved();
-				if (host.IdeHost.iv1.vd1().wg5())
+				var preferences = host.ProjectInfoProvider.store.MarkUnsaved();
+				if ((host.IdeHost.Cache.DebugSession as IDebugSessionController)?.IsActive == true)
 					preferences.DebugAssistanceTemplate = templateName;
 				else
 					preferences.NormalEditingTemplate = templateName;
@@ -311,10 +311,10 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	public bool CollectDeterministicReferences
 	{
-		get => host.ProjectInfoProvider.dtl2.Value.CollectDeterministicReferences;
+		get => host.ProjectInfoProvider.store.Value.CollectDeterministicReferences;
 		set
 		{
-			host.ProjectInfoProvider.dtl2.MarkUnsaved().CollectDeterministicReferences = value;
+			host.ProjectInfoProvider.store.MarkUnsaved().CollectDeterministicReferences = value;
 			OnPropertyChanged(nameof(CollectDeterministicReferences));
 			RequestContext.RequestAnalysis(false, null, null);
 		}
@@ -322,20 +322,20 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	public bool OneShotMode
 	{
-		get => host.ProjectInfoProvider.dtl2.Value.OneShotMode;
+		get => host.ProjectInfoProvider.store.Value.OneShotMode;
 		set
 		{
-			host.ProjectInfoProvider.dtl2.MarkUnsaved().OneShotMode = value;
+			host.ProjectInfoProvider.store.MarkUnsaved().OneShotMode = value;
 			OnPropertyChanged(nameof(OneShotMode));
 		}
 	}
 
 	public bool CloseWhenAcceptedChanges
 	{
-		get => host.ProjectInfoProvider.dtl2.Value.CloseWhenAcceptedChanges;
+		get => host.ProjectInfoProvider.store.Value.CloseWhenAcceptedChanges;
 		set
 		{
-			host.ProjectInfoProvider.dtl2.MarkUnsaved().CloseWhenAcceptedChanges = value;
+			host.ProjectInfoProvider.store.MarkUnsaved().CloseWhenAcceptedChanges = value;
 			OnPropertyChanged(nameof(CloseWhenAcceptedChanges));
 		}
 	}
@@ -344,16 +344,16 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 	{
 		get
 		{
-			if (host.IdeHost.iv1.vd1().wg5())
-				return host.ProjectInfoProvider.dtl2.Value.QuoteFullFilesForDebugging;
-			return host.ProjectInfoProvider.dtl2.Value.QuoteFullFilesForEditing;
+			if ((host.IdeHost.Cache.DebugSession as IDebugSessionController)?.IsActive == true)
+				return host.ProjectInfoProvider.store.Value.QuoteFullFilesForDebugging;
+			return host.ProjectInfoProvider.store.Value.QuoteFullFilesForEditing;
 		}
 		set
 		{
-			if (host.IdeHost.iv1.vd1().wg5())
-				host.ProjectInfoProvider.dtl2.MarkUnsaved().QuoteFullFilesForDebugging = value;
+			if ((host.IdeHost.Cache.DebugSession as IDebugSessionController)?.IsActive == true)
+				host.ProjectInfoProvider.store.MarkUnsaved().QuoteFullFilesForDebugging = value;
 			else
-				host.ProjectInfoProvider.dtl2.MarkUnsaved().QuoteFullFilesForEditing = value;
+				host.ProjectInfoProvider.store.MarkUnsaved().QuoteFullFilesForEditing = value;
 			OnPropertyChanged(nameof(AlwaysQuoteFullFiles));
 		}
 	}

@@ -877,6 +877,8 @@ internal class AiEditSession2 : RequestViewModel
 		readonly int _DebuggerStateGeneration;
 		readonly ScopedAIEditingRequest _Request;
 		readonly bool _IsImpactAnalysisFollowup;
+		/// <summary>The scopes the impact analysis of the last postprocessed reply found, or null.</summary>
+		PulledScopeSummary _ImpactScopes;
 		readonly ToolRouter<IDEControlCallContext> _ToolRouter;
 		readonly AISessionTimelineType _Timeline;
 		readonly MessageSeverity2 _Severity;
@@ -1045,6 +1047,10 @@ internal class AiEditSession2 : RequestViewModel
 				{
 				}
 
+				// Symbols found by the impact analysis of the edits are pulled like the ones the
+				// model asked for.
+				pulledScopes = pulledScopes ?? _ImpactScopes;
+
 				// The next step starts automatically if symbols were pulled or the model asked for
 				// an edit.
 				bool autoStartNext = pulledScopes != null;
@@ -1207,9 +1213,11 @@ internal class AiEditSession2 : RequestViewModel
 					new TextNormalizer(group.ToArray(), _Session._Context).Apply(_StepIndex, edits.ToArray(), changes);
 			}
 
+			// The scopes found for the changed symbols are pulled into the next step (an
+			// impact-analysis follow-up, which does not analyze again).
 			if (impact != null && impact.Symbols.Count > 0)
 			{
-				new SymbolReferenceResolver(_Session, impact.Symbols, _Snippets).Resolve(lines, this, _StepIndex);
+				_ImpactScopes = new SymbolReferenceResolver(_Session, impact.Symbols, _Snippets).Resolve(this, _StepIndex);
 				DebugLog.Write("Impact analysis");
 			}
 
@@ -1305,7 +1313,7 @@ internal class AiEditSession2 : RequestViewModel
 		protected override void OnStatus(StatusReport status)
 		{
 			base.OnStatus(status);
-			GetDispatcher().BeginInvoke(RefreshStatus, DispatchPriority.Normal);
+			GetDispatcher().Async(RefreshStatus, DispatchPriority.Normal);
 		}
 
 		/// <summary>

@@ -62,7 +62,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 			_controller = controller;
 			// The initial toggle state comes from the saved project settings, so the choice
 			// survives restarts.
-			_isChecked = _controller._engine.ProjectInfoProvider.dtl2.Value.ShowNewEditAnnotations;
+			_isChecked = _controller._engine.ProjectInfoProvider.store.Value.ShowNewEditAnnotations;
 		}
 
 		public object Icon => AIToolWindowType.AdvancedLinearSession;
@@ -83,7 +83,7 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 				_controller.UpdateFilterList();
 				// The settings are marked unsaved before the new value is stored, so the change
 				// gets persisted.
-				_controller._engine.ProjectInfoProvider.dtl2.MarkUnsaved().ShowNewEditAnnotations = value;
+				_controller._engine.ProjectInfoProvider.store.MarkUnsaved().ShowNewEditAnnotations = value;
 			}
 		}
 	}
@@ -129,11 +129,11 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 				return null;
 			var flags = node.Flags;
 			// Only nodes that carry the FilterableSymbol flag get a link.
-			const SemanticOutlineNodeFlags required = SemanticOutlineNodeFlags.FilterableSymbol;
+			const SemanticOutlineFlags required = SemanticOutlineFlags.FilterableSymbol;
 			if ((flags & required) != required)
 				return null;
 
-			var tree = Owner._engine.DocumentRouter.xpg2();
+			var tree = Owner._engine.DocumentRouter.BuildTemplateTree();
 			bool hasData = false;
 			// The template tree is passed on only when the symbol kind has a non-empty indexed
 			// folder; otherwise the link starts a plain session.
@@ -195,13 +195,13 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 				var engine = _attachment.Owner._engine;
 				var context = engine.WorkspaceServices.CreateStructuredEditingContext(_node, null);
 				var settingsView = new ContextSettingsViewModel(engine, null, null);
-				bool showScopePopup = engine.ProjectInfoProvider.dtl2.Value.ShowScopePopupWhenStartingSession;
+				bool showScopePopup = engine.ProjectInfoProvider.store.Value.ShowScopePopupWhenStartingSession;
 				// Ctrl inverts the saved preference: with the preference off, Ctrl shows the scope
 				// popup; with it on, Ctrl suppresses it.
 				if (modifiers.HasFlag(PortableKeyModifiers.CtrlModifier) != showScopePopup)
 				{
 					var workspace = engine.IdeHost;
-					bool canShowPopup = workspace?.Cache?.vd1().wg5() != true;
+					bool canShowPopup = (workspace?.Cache?.DebugSession as IDebugSessionController)?.IsActive != true;
 					if (canShowPopup)
 						Task?.ShowPopup(kind, new ItemsEventArgs(settingsView, default(ItemsEventFlags)));
 				}

@@ -45,7 +45,7 @@ internal class ScopeItemViewModel : NotifyPropertyChangedImpl, IModeSelector, II
 {
 	bool _isSelected;
 	ModeOption currentMode;
-	readonly AuxiliaryScopeItem.CppOutlineNode _item;
+	readonly AuxiliaryScopeItem.SemanticScope _item;
 	readonly AiEditSession _session;
 
 	public bool IsSelected
@@ -61,7 +61,7 @@ internal class ScopeItemViewModel : NotifyPropertyChangedImpl, IModeSelector, II
 	/// </summary>
 	ModeOption[] modes = new ModeOption[] { new ModeOption(new ReferencedNodeQuotingMode.Full()), new ModeOption(new ReferencedNodeQuotingMode.Brief()) };
 
-	public ScopeItemViewModel(AuxiliaryScopeItem.CppOutlineNode item)
+	public ScopeItemViewModel(AuxiliaryScopeItem.SemanticScope item)
 	{
 		_item = item ?? throw new Exception("Missing scope item");
 		var quoting = item.QuotingMode;
@@ -98,7 +98,7 @@ internal class ScopeItemViewModel : NotifyPropertyChangedImpl, IModeSelector, II
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.LogException(_session.host, ex);
+				ErrorReporter.ReportException(_session.host, ex);
 			}
 		}
 	}
@@ -126,11 +126,42 @@ public class ContextSettingsViewModel : NotifyPropertyChangedImpl, IAnalysisPane
 	public ContextSettingsViewModel(AIEditingEngine engine, AiEditSession session, string caption)
 	{
 		_engine = engine;
-		_session = session;
 		_caption = caption;
+		Session = session;
 	}
 
-	public AiEditSession Session => _session;
+	/// <summary>
+	/// The session whose scope analysis the view shows; it may be attached after the view was made
+	/// (the view is shown before the session starts). The view follows the session's status and its
+	/// request's configurator and size.
+	/// </summary>
+	public AiEditSession Session
+	{
+		get => _session;
+		set
+		{
+			if (_session == value)
+				return;
+			if (_session != null)
+			{
+				_session.PropertyChanged -= HandleContextChanged;
+				if (_session.RequestContext != null)
+					_session.RequestContext.PropertyChanged -= HandleRequestContextChanged;
+			}
+			_session = value;
+			if (_session != null)
+			{
+				_session.PropertyChanged += HandleContextChanged;
+				if (_session.RequestContext != null)
+					_session.RequestContext.PropertyChanged += HandleRequestContextChanged;
+			}
+			OnPropertyChanged(nameof(Session));
+			OnPropertyChanged(nameof(ScopeAnalysisStatus));
+			OnPropertyChanged(nameof(TotalSizeText));
+			OnPropertyChanged(nameof(Configurator));
+			Changed?.Invoke(this, EventArgs.Empty);
+		}
+	}
 
 	void HandleContextChanged(object sender, PropertyChangedEventArgs e)
 	{
@@ -140,10 +171,10 @@ public class ContextSettingsViewModel : NotifyPropertyChangedImpl, IAnalysisPane
 
 	public bool ShowPopupAutomatically
 	{
-		get => _engine.ProjectInfoProvider.Preferences.Value.ShowScopePopupWhenStartingSession;
+		get => _engine.ProjectInfoProvider.store.Value.ShowScopePopupWhenStartingSession;
 		set
 		{
-			_engine.ProjectInfoProvider.Preferences.MarkUnsaved().ShowScopePopupWhenStartingSession = value;
+			_engine.ProjectInfoProvider.store.MarkUnsaved().ShowScopePopupWhenStartingSession = value;
 			OnPropertyChanged("ShowPopupAutomatically");
 		}
 	}

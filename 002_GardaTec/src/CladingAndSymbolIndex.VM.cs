@@ -29,7 +29,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		_session = session;
 		_snapshot = snapshot;
 		_doc = doc;
-		_projectAncestorPath = session.IdeHost.Workspace.GetSolution().GetLayout().BaseDirectory;
+		_projectAncestorPath = session.IdeHost.Cache.Workspace.GetSolution().GetLayout().BaseDirectory;
 
 		_asyncSearch = new SearchProvider(this);
 		_asyncSearch.ResultsChanged += SearchUpdated;
@@ -373,7 +373,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 			Tag = Title,
 			Icon = (int)_symbol.Scope.GetSubtype(),
 			Token = _symbol.Scope.GetShortName(),
-			CanonicalID = _symbol.Scope.GetCanonicalID(),
+			CanonicalID = new CanonicalSymbolID(_symbol.Scope.GetCanonicalID()),
 			LanguageID = _symbol.Label
 		};
 	}
@@ -401,7 +401,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		{
 			var result = new PromptBasedReference.SymbolReference { Tag = Title, Icon = 0 };
 			DriverSpecificSymbolID symbolId = _entry.SymbolId;
-			result.CanonicalID = symbolId.ToCanonicalID();
+			result.CanonicalID = new CanonicalSymbolID(symbolId.ToCanonicalID());
 			result.Token = _entry.SymbolId.PrimaryName;
 			result.LanguageID = _entry.DisplayName;
 			result.File = new PromptBasedReference.FileReference { FullPath = _entry.SourceDocument };
@@ -550,7 +550,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 				// even if no further discovery event arrives.
 				_provider._throttle.Trigger(true);
 
-				if (((CancelFlag)context).IsCancelled())
+				if (((CancelFlag)context).dv())
 					return;
 
 				// A result value is treated as a sign that the result set was cut off, and

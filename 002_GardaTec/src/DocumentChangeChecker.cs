@@ -22,7 +22,7 @@ public class DocumentChangeChecker
     public DocumentChangeChecker(MainController MelriLor)
     {
         _MelriLor = MelriLor;
-        _MelriLor.DockController.DockStateChanged += new System.EventHandler<LayoutChangedEventArgs2>(DockStateChanged);
+        _MelriLor.DockController.LayoutChanged += new System.EventHandler<LayoutChangedEventArgs2>(DockStateChanged);
     }
 
     /// <summary>
@@ -101,7 +101,11 @@ public class DocumentChangeChecker
 
         // The prompt and completion must run on the UI thread, so they go through the owner's
         // Invoke.
-        _MelriLor.Owner.Invoke(() => FinishCheck(pendingChecks));
+        _MelriLor.Owner.Scheduler.Invoke(() =>
+        {
+            FinishCheck(pendingChecks);
+            return true;
+        });
     }
 
     void FinishCheck(HashSet<IBackgroundCheck> dirtyDocuments)
@@ -152,7 +156,7 @@ public class DocumentChangeChecker
 
     void QueueVisibleDocuments()
     {
-        var docs = _MelriLor.core.Documents.AllDocuments;
+        var docs = _MelriLor.core.documents.AllDocuments;
         lock (_WaitingDocuments)
         {
             _WaitingDocuments.AddRange(docs.Select(d => d.PrepareForUpToDateCheckIfNotAlready()).WhereNotNull());
@@ -182,7 +186,7 @@ public class DocumentChangeChecker
     public void WaitForUiSync()
     {
         ManualResetEvent ev = new ManualResetEvent(false);
-        _MelriLor.core.Dispatcher.Schedule(delegate
+        _MelriLor.core.ProductVersion.Schedule(delegate
         {
             if (_WaitingThreads == null)
                 _WaitingThreads = new List<ManualResetEvent>();

@@ -125,7 +125,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         // Exceptions are reported rather than rethrown, so one failing tick does not stop the
         // timer.
         try { ActiveSession?.TickAdaptiveReparse(); }
-        catch (Exception ex) { ErrorReporter.Report(this, ex, "failed to reparse active document"); }
+        catch (Exception ex) { ErrorReporter.ReportException(this, ex, "failed to reparse active document"); }
     }
 
     private void OnProjectStateChanged(ProjectWorkspace sender, SelectionEventArgs e)
@@ -179,7 +179,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         }
         catch (Exception ex)
         {
-            ErrorReporter.Report(this, ex, "failed to load pre-parse metadata for " + ((DocumentInfo2)file).FullPath.ToString());
+            ErrorReporter.ReportException(this, ex, "failed to load pre-parse metadata for " + ((DocumentInfo2)file).FullPath.ToString());
             return default(DriverInstantiation);
         }
     }
@@ -208,7 +208,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             }
             catch (Exception ex)
             {
-                ErrorReporter.Report(this, ex, "failed to register a source backend");
+                ErrorReporter.ReportException(this, ex, "failed to register a source backend");
             }
 
             // Registering a second document for the same path replaces the earlier entry.
@@ -276,7 +276,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             catch (Exception ex)
             {
                 error = ex;
-                ErrorReporter.Report(this, ex, "failed to parse " + job.Host?.FilePath);
+                ErrorReporter.ReportException(this, ex, "failed to parse " + job.Host?.FilePath);
             }
 
             // Completion is posted back to the UI dispatcher, so pendingParse is only touched
@@ -321,7 +321,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                     catch (Exception ex)
                     {
                         error = ex;
-                        ErrorReporter.Report(this, ex, "failed to reparse " + job.Host?.FilePath);
+                        ErrorReporter.ReportException(this, ex, "failed to reparse " + job.Host?.FilePath);
                     }
 
                     hostServices.ProductVersion.Post(() =>
@@ -333,7 +333,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             }
             catch (Exception ex)
             {
-                ErrorReporter.Report(this, ex, "failed to reparse " + job.Host?.FilePath + " (outer)");
+                ErrorReporter.ReportException(this, ex, "failed to reparse " + job.Host?.FilePath + " (outer)");
             }
         });
     }
@@ -650,7 +650,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             }
             catch (Exception ex)
             {
-                ErrorReporter.Report(owner, ex, "failed to create a language service backend for " + context.Path.ToString());
+                ErrorReporter.ReportException(owner, ex, "failed to create a language service backend for " + context.Path.ToString());
             }
         }
 

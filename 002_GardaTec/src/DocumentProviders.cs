@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using DravidorDevTools.Documents;
@@ -16,7 +17,7 @@ public class FileSystemDocumentProvider : DocumentHostBase
 
 	public FileSystemDocumentProvider(SystematicScope scope) : base(scope)
 	{
-		Documents = new ViewDocumentProvider(SystematicNode.CreateChildScope("Document", null));
+		Documents = new ViewDocumentProvider(SystematicNode.AddChild("Document", null));
 		Loaders = new LoaderRegistry();
 	}
 
@@ -98,9 +99,11 @@ public class LoaderRegistry : IDisposable
 
 	public void Dispose()
 	{
-		DisposeHelper.DisposeAll<FileSystemBase>(_loaders.Values);
+		// Loaders that hold resources (an open trace) are disposable; the disk loader is not.
+		DisposeHelper.DisposeAll(_loaders.Values.OfType<IDisposable>().ToArray());
 		_loaders.Clear();
-		DisposeHelper.Dispose(ref _defaultLoader);
+		(_defaultLoader as IDisposable)?.Dispose();
+		_defaultLoader = null;
 	}
 
 	/// <summary>
@@ -212,7 +215,7 @@ public class ViewDocumentProvider : DocumentHostBase
 
 	public ViewDocumentProvider(SystematicScope scope) : base(scope)
 	{
-		CustomDocumentNode = SystematicNode.CreateCommandGroup("CustomDocuments", null);
+		CustomDocumentNode = SystematicNode.AddTarget("CustomDocuments", null);
 	}
 
 	public void AddFactory(IViewFactory factory)

@@ -98,7 +98,7 @@ public class DocumentRegistry : DocumentRegistryBase
 
 	internal void ResetFromScopes(IEnumerable<PersistentScope> scopes)
 	{
-		dispatcher.DoFirstTrackingFilePass();
+		dispatcher.VerifyAccess();
 		foreach (var scope in scopes ?? new PersistentScope[0])
 			IndexTracking(scope.FilePath);
 	}

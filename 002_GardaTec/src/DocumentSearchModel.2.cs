@@ -8,7 +8,7 @@ partial class DocumentSearchModel
     /// selection handler.
     /// </summary>
     public DocumentSearchModel(DocumentSearchProvider core, DocumentSearchProvider.IDocumentSearchContext doc)
-        : base(ErrorReporter.t2q2(((IFocusAware)doc.Navigation).SystematicNode, "DocumentSearchModel"))
+        : base(ErrorReporter.CreateChild(((IFocusAware)doc.Navigation).SystematicNode, "DocumentSearchModel"))
     {
         provider = core;
         context = doc;

@@ -57,20 +57,20 @@ partial class DocumentSearchModel
             var hasEdits = files.Any(y => y.afterState?.HasEditsSince ?? true);
             if (filesClosed)
             {
-                if (prompt.wj6($"This will {UndoDescription}.\nHowever, as some of the other affected files have been closed, only the current file will be reverted. Proceed?") == true)
+                if (prompt.Ask($"This will {UndoDescription}.\nHowever, as some of the other affected files have been closed, only the current file will be reverted. Proceed?") == true)
                     return true;
                 return false;
             }
 
             if (!hasEdits)
             {
-                prompt.gy2().nek(RevertAll);
+                prompt.Scheduler.Async(RevertAll, DispatchPriority.Normal);
                 return false;
             }
 
-            if (prompt.wj6($"This will {UndoDescription}.\nALL SUBSEQUENT EDITS TO THESE FILES WILL BE ROLLED BACK!\nProceed?") == true)
+            if (prompt.Ask($"This will {UndoDescription}.\nALL SUBSEQUENT EDITS TO THESE FILES WILL BE ROLLED BACK!\nProceed?") == true)
             {
-                prompt.gy2().nek(RevertAll);
+                prompt.Scheduler.Async(RevertAll, DispatchPriority.Normal);
             }
             return false;
         }
@@ -104,7 +104,7 @@ partial class DocumentSearchModel
             FileCount++;
             OccurrenceCount += res.Ranges.Length;
 
-            wpd.qoi1(OnDocumentClosed);
+            wpd.Closed += OnDocumentClosed;
             files.Add(new FileReplaceState { view = doc, document = wpd, edits = query.CreateReplacements(res.Ranges, wpd.nd6(), model.replaceText), beforeState = doc.GetUndoStateReference() });
         }
 

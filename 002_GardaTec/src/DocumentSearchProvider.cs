@@ -22,7 +22,7 @@ public class DocumentSearchProvider : DocumentHostBase {
 
     public DocumentSearchProvider(SystematicScope scope, MainWorkspace workspace)
         : base(scope) {
-        preferences = ((PreferenceProvider)workspace.PreferencesFile).so3<SearchPreferences>();
+        preferences = ((PreferenceProvider)workspace.PreferencesFile).GetPreferences<SearchPreferences>();
         mainWorkspace = workspace;
     }
 

@@ -5,7 +5,7 @@ using DravidorDevTools.Documents;
 /// Identifies a document at a given write time, so entries taken from an older copy can be told
 /// apart.
 /// </summary>
-public class DocumentStamp : IconStyle
+public class DocumentStamp
 {
 	public DocumentPath Path { get; }
 	public DateTime LastWriteTime { get; }

@@ -61,7 +61,7 @@ public static class DocumentViewExtensions
 		private readonly IProjectDocument _Document2;
 
 		public DocumentPresenter(IDocumentView view, PlaceholderView<DocumentPresenter<T1>> document, Func<T1, DocumentPath, object> documentFactory, ViewDocumentProvider helper) : base(
-			helper.CustomDocumentNode.CreateNode(document.Document.FullPath.FullPath), Dravidor.DockingFramework.DockableObjectLocation.DocumentInMainWindow())
+			helper.CustomDocumentNode.AddChild(document.Document.FullPath.FullPath), Dravidor.DockingFramework.DockableObjectLocation.DocumentInMainWindow())
 		{
 			_View = view;
 			_DocumentFactory = documentFactory;

@@ -75,15 +75,15 @@ public class SemanticOutlineSet : IDisposable
         var filesUsingDefaultMergeStrategy = new List<OutlineSourceFile>();
         var discoveryOptions = new ReferenceDiscoveryOptions
         {
-            CaptureReferenceDepth = engine.ProjectInfoProvider.Preferences.Value.DeterministicReferenceDiscoveryDepth
+            CaptureReferenceDepth = engine.ProjectInfoProvider.store.Value.DeterministicReferenceDiscoveryDepth
         };
 
         // With deterministic reference collection turned off, the depth is forced to 0 whatever
         // depth the preferences hold.
-        if(!engine.ProjectInfoProvider.Preferences.Value.CollectDeterministicReferences)
+        if(!engine.ProjectInfoProvider.store.Value.CollectDeterministicReferences)
             discoveryOptions.CaptureReferenceDepth = 0;
 
-        var resolver = new ReferenceResolver(engine.WorkspaceServices.GetCodeTrimmingSettings(engine.ProjectInfoProvider.Preferences), discoveryOptions);
+        var resolver = new ReferenceResolver(engine.WorkspaceServices.GetCodeTrimmingSettings(engine.ProjectInfoProvider.store), discoveryOptions);
 
         // Files are grouped by the parser they resolve to. Files whose parser is not an
         // OutlineParser, or whose TryParseFiles returns null, are collected for a single

@@ -123,6 +123,14 @@ namespace DravidorDevTools.Editor.Coordinates
 		None = 0,
 	}
 
+	/// <summary>A token type that knows its token kind (what the exporters write for a token).</summary>
+	public abstract class TokenBase
+	{
+		public abstract TokenKind Kind { get; }
+
+		public TokenKind GetKind() => Kind;
+	}
+
 	/// <summary>The kinds of tokens of C-like code.</summary>
 	public enum TokenKind
 	{
@@ -154,14 +162,8 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		HoistRequired = 4,
 		/// <summary>The node is the body of its parent (a function's block), which the outline shows in bold.</summary>
 		NodeBody = 8,
-	}
-
-	[Flags]
-	public enum SemanticOutlineNodeFlags
-	{
-		None = 0,
 		/// <summary>The node is a symbol that the outline filter can find.</summary>
-		FilterableSymbol = 1,
+		FilterableSymbol = 16,
 	}
 }
 

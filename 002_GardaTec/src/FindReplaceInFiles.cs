@@ -326,7 +326,7 @@ public class WorkspaceSearch : IMultiFileSearch, ISearchOperation
 						}
 
 						if (handler != null && matchToReport != null)
-							_Provider.Dispatcher.BeginInvoke(() => handler(this, new StepEventArgs { DocumentPath = matchToReport.Path }), DispatchPriority.Normal);
+							_Provider.Dispatcher.Async(() => handler(this, new StepEventArgs { DocumentPath = matchToReport.Path }), DispatchPriority.Normal);
 					}
 				}
 				catch (Exception ex)
@@ -344,7 +344,7 @@ public class WorkspaceSearch : IMultiFileSearch, ISearchOperation
 			// Only the last worker to finish posts OnSearchCompleted, whether it ended normally or
 			// by an exception.
 			if (Interlocked.Increment(ref _FinishedThreads) == _ThreadCount)
-				_Provider.Dispatcher.BeginInvoke(OnSearchCompleted, DispatchPriority.Normal);
+				_Provider.Dispatcher.Async(OnSearchCompleted, DispatchPriority.Normal);
 		}
 	}
 

@@ -14,8 +14,8 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	public GlobalSettingsDocument(SystematicScope systematicName, MainController root) : base(systematicName, null)
 	{
 		_Root = root;
-		_PageTreePresenter.Model.Title = "Global Settings";
-		_PageTreePresenter.Model.GoToLinkText = null;
+		SettingsPresenter.Model.Title = "Global Settings";
+		SettingsPresenter.Model.GoToLinkText = null;
 		SetCollection(new SettingsPageTreeBuilder().Build(root.core.GetAllSettings()));
 	}
 
@@ -33,7 +33,7 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	/// </summary>
 	public void Register(string[] path)
 	{
-		var tree = _PageTreePresenter.Model.PageTree;
+		var tree = SettingsPresenter.Model.PageTree;
 		if(tree != null)
 		{
 			var currentPage = tree.ChildNodes;

@@ -165,7 +165,7 @@ public class HighlightTree
         /// After that the table is null, so GetOrAddChild must not be called once TakeChildren has
         /// run.
         /// </summary>
-        private LookupTable<string, SearchTreeNode> _PendingChildren = new LookupTable<string, SearchTreeNode>(null);
+        private Dictionary<string, SearchTreeNode> _PendingChildren = new Dictionary<string, SearchTreeNode>();
 
         public SearchTreeNode(HighlightTree tree, SearchTreeNode parent, string name) : base(name)
         {

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>

@@ -12,7 +12,7 @@ public class MissingLocationDocument : DocumentHostBase, ISourceCodeExplanationP
 
 	public MissingLocationDocument(SystematicScope systematicName, MainController root) : base(systematicName)
 	{
-		_Model = root.core.CurrentDebugSession;
+		_Model = root.core.debugger;
 		_Model.ExecutionStateChanged += _CurrentExecutionPoint_Changed;
 		_Model.StateChanged += _DebugSessionModel_Changed;
 	}

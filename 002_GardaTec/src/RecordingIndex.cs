@@ -111,7 +111,7 @@ class RecordingIndex : IDebugAddressResolver
         public int LineNumber;
         public uint InstructionLength;
 
-        public void Write(VariableLengthWriter a1)
+        public void Write(DebugInfoWriter a1)
         {
             a1.WriteVariableSizeLong(FileNameIndex);
             a1.WriteVariableSizeLong(FunctionNameIndex);
@@ -266,7 +266,7 @@ class RecordingIndex : IDebugAddressResolver
 
         public static void WriteSnapshot(Stream file, Dictionary<ulong, InstructionEntry> recs, Dictionary<string, int> x1, Dictionary<string, int> x2, Dictionary<string, int> x3)
         {
-            using (var writer = new VariableLengthWriter(file, false))
+            using (var writer = new DebugInfoWriter(file, false))
             {
                 writer.Write(DisassemblyRecorderV4);
                 // Written as the flags word; ReadSnapshot returns null unless it contains
@@ -335,7 +335,7 @@ class RecordingIndex : IDebugAddressResolver
         /// Stored positions are zero-based and run from 0 to Count-1, so each name lands in its own
         /// slot.
         /// </summary>
-        static void WriteStringList(VariableLengthWriter writer, Dictionary<string, int> dict)
+        static void WriteStringList(DebugInfoWriter writer, Dictionary<string, int> dict)
         {
             var arr = new string[dict.Count];
             foreach (var pair in dict) arr[pair.Value] = pair.Key;

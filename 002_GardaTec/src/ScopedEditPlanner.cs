@@ -14,7 +14,7 @@ internal class ScopedEditPlanner
 {
     readonly AiEditSession agent;
     readonly PersistentScope PrimaryScopeOverride;
-    readonly AuxiliaryScopeItem.ScopeEntry[] The_other_scopes;
+    readonly AuxiliaryScopeItem.SemanticScope[] The_other_scopes;
     readonly EditCursor cursor;
     readonly int stepIndex;
     readonly CodeMergingStrategy mergingStrategy;
@@ -47,7 +47,7 @@ internal class ScopedEditPlanner
         }
     }
 
-    public ScopedEditPlanner(AiEditSession session, PersistentScope primaryScope, AuxiliaryScopeItem.ScopeEntry[] auxiliaryScopes, EditCursor cursor, bool resolveAllReferencedScopes, SavedAISession.EditedFile[] editedFiles, SymbolLookup2 origin)
+    public ScopedEditPlanner(AiEditSession session, PersistentScope primaryScope, AuxiliaryScopeItem.SemanticScope[] auxiliaryScopes, EditCursor cursor, bool resolveAllReferencedScopes, SavedAISession.EditedFile[] editedFiles, SymbolLookup2 origin)
     {
         agent = session;
         PrimaryScopeOverride = primaryScope;
@@ -64,7 +64,7 @@ internal class ScopedEditPlanner
         errorFilter = ErrorSetFilter.Create(session.PromptModel.SelectedErrorSet);
         // Pending edits are read once at construction.
         hasPendingEdits = agent.HasPendingEdits;
-        var scopeSummary = new ScopedAIEditingRequest.RequestScopeSummary { PrimaryScope = PrimaryScopeOverride, SecondaryScopes = The_other_scopes.ArraySelect(x => x.ToScope()) };
+        var scopeSummary = new ScopedAIEditingRequest.RequestScopeSummary { PrimaryScope = PrimaryScopeOverride, SecondaryScopes = The_other_scopes.ArraySelect(x => x.GetScope()) };
         // All scopes are captured before the primary scope may be replaced by a whole-file scope
         // for the cursor file, so only the scopes given to the constructor are treated as
         // requiring full resolution.
@@ -292,14 +292,14 @@ internal class ScopedEditPlanner
     {
         // Whole-file auxiliary scopes have no node to look up, so only node scopes are resolved.
         // Nodes missing from the outline are left out.
-        foreach (var file in The_other_scopes.Where(x => !x.IsWholeFile).GroupBy(x => x.FilePath))
+        foreach (var file in The_other_scopes.Where(x => !x.GetScope().IsEntireFile).GroupBy(x => x.Document))
         {
             var outline = outlines.FindOutline(file.Key);
             if (outline != null)
             {
                 foreach (var item in file)
                 {
-                    var node = outline.LookupNode(item.Node);
+                    var node = outline.LookupNode(item.GetScope().Node);
                     if (node != null)
                         auxiliaryScopeNodes[item.Key] = node;
                 }

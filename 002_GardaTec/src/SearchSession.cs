@@ -100,7 +100,7 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
         }
 
         // Completion is raised on the UI dispatcher; without a dispatcher IsLoading stays true.
-        _dispatcher?.BeginInvoke(OnLoadingFinished, DispatchPriority.Normal);
+        _dispatcher?.Async(OnLoadingFinished, DispatchPriority.Normal);
     }
 
     public bool IsCancelled { get; private set; }
@@ -158,7 +158,8 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
         Completed?.Invoke(this, EventArgs.Empty);
     }
 
-    private class GroupNode : TreeNodeBase4
+    /// <summary>The group the results of one name fall under.</summary>
+    private class GroupNode
     {
         private readonly SearchSession _session;
         private readonly IndexableName _name;
@@ -176,7 +177,7 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
             get { return _icon; }
         }
 
-        public string GetName(NameContext context)
+        public string GetName()
         {
             if (_session.NameFormatter != null)
                 return _session.NameFormatter.FormatName(_name, NameFormat.Qualified);
@@ -200,7 +201,7 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
             get { return _location; }
         }
 
-        public IconStyle Style
+        public DocumentStamp Style
         {
             get { return Items.Stamp; }
         }
@@ -210,7 +211,7 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
             get { return Items.Coordinates; }
         }
 
-        public TreeNodeBase4 Group
+        public GroupNode Group
         {
             get { return _group; }
         }
@@ -254,11 +255,11 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
                 {
                     if (name.GetShortName()?.Length > 0)
                     {
-                        SearchMatch match = SearchMatch.Find(_lines, node.PrimaryLocation.ToRange(name.GetShortName().Length), int.MaxValue);
+                        SearchMatch match = SearchMatch.Find(_lines, new SourceRange(node.PrimaryLocation, node.PrimaryLocation.WithCharOffset(node.PrimaryLocation.CharOffset + name.GetShortName().Length)), int.MaxValue);
                         // If the name range cannot be located in the text, an empty range at the
                         // node's location is used instead.
                         if (match.Segments == null)
-                            match = SearchMatch.Find(_lines, node.PrimaryLocation.ToEmptyRange(), int.MaxValue);
+                            match = SearchMatch.Find(_lines, SourceRange.MakeEmpty(node.PrimaryLocation), int.MaxValue);
                         results.Add(new CodeLocationInfo(this, node.Icon, name.Snapshot(), node.PrimaryLocation, match));
                     }
                 }

@@ -111,7 +111,7 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 			if (_isNewFile)
 				return mod.ModelName + " is suggesting to add this file";
 			else
-				return mod.ModelName + " is suggesting " + Pluralizer.FormatCount(ch, "edit", Pluralizer.CountFormat.Compact);
+				return mod.ModelName + " is suggesting " + Pluralizer.Pluralize(ch, "edit", Pluralizer.CountFormat.Compact);
 		}
 	}
 
@@ -156,12 +156,12 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 
 	public bool ConfirmPendingSessionEdits()
 	{
-		if (SessionState == AISessionState.Idle || _closing)
+		if (SessionState == AISessionState.Inactive || _closing)
 			return true;
 
 		var unconfirmed = sess.ModifiedFiles;
 
-		var msg = "Found " + Pluralizer.FormatCount(unconfirmed.Length, " file", Pluralizer.CountFormat.Default) + " with unconfirmed AI edits. Would you like to confirm them and proceed with a new session?";
+		var msg = "Found " + Pluralizer.Pluralize(unconfirmed.Length, "file", Pluralizer.CountFormat.Default) + " with unconfirmed AI edits. Would you like to confirm them and proceed with a new session?";
 
 		sess.ConfirmAcceptOrRevert(msg);
 		return true;
@@ -169,7 +169,8 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 
 	void ShowPromptAboutOtherChanges(string message)
 	{
-		sess.Model.HiddenMainDocument.MessageBoxService.ShowMessage(message, new ActionPrompt { Text = "View changes", Action = () => Navigator.EnsureSessionActive(), ngn2 = MessageSeverity.Warning });
+		// The workspace's status bar shows the message, with a link that views the session's changes.
+		(sess.Model.IdeHost.Settings as StatusBarModel)?.ShowMessage(message, () => Navigator.EnsureSessionActive());
 	}
 
 	/// <summary>
@@ -179,11 +180,11 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 	public bool? ConfirmUndo(MessageBoxService messageBoxService)
 	{
 		var mod = sess.ChatPanel.LastRunSummary.ModelName ?? "the AI";
-		var result = messageBoxService.ConfirmYesNo("Do you want to undo all the changes proposed by " + mod + " and go back to editing the prompt?");
+		var result = messageBoxService.Ask("Do you want to undo all the changes proposed by " + mod + " and go back to editing the prompt?");
 		if (result == false)
 			return false;
 
-		sess.Model.Dispatcher.SafeInvokeAsync(() => sess.RevertLastStep(), DispatchPriority.Normal);
+		sess.Model.Services.Async(() => sess.RevertLastStep(), DispatchPriority.Normal);
 		return false;
 	}
 
@@ -208,11 +209,11 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 			if (otherFiles == 0)
 				OtherFilesHint = null;
 			else
-				OtherFilesHint = "+" + Pluralizer.FormatCount(otherFiles, "other file", Pluralizer.CountFormat.Default);
+				OtherFilesHint = "+" + Pluralizer.Pluralize(otherFiles, "other file", Pluralizer.CountFormat.Default);
 		}
 
 		if (args.HasFlag(Capabilities.Execute))
-			ShowBar = (sess.State != AISessionState.Idle) || sess.HasRolledBackSteps;
+			ShowBar = (sess.State != AISessionState.Inactive) || sess.HasRolledBackSteps;
 	}
 
 	IEnumerable<SingleFileEditor> OtherEditors => sess.ModifiedFiles.Where(a => a != this);

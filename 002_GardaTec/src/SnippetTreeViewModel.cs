@@ -218,6 +218,11 @@ public abstract partial class SnippetTreeViewModel : NotifyPropertyChangedImpl
 		}
 	}
 
+	/// <summary>Marks the group nodes of the tree (of any sheet type), which sort before the entries.</summary>
+	protected interface IGroupNode
+	{
+	}
+
 	protected class SnippetGroupNode<T> : SnippetNodeBase<T>, IGroupNode
 	{
 		private AISnippetSheet<T>.Group _group;

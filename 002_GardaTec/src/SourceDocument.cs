@@ -1351,7 +1351,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			}
 		}
 
-		public void SetMessages(IEditableItem[] items)
+		public void SetMessages(IEditorMessage[] items)
 		{
 			if (_Owner.Layout.RefreshUnderlines(items))
 				_Owner._Editor.InvalidateMargins();

@@ -428,7 +428,7 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.Report(_owner, ex, "failed to process results");
+                    ErrorReporter.ReportException(_owner, ex, "failed to process results");
                 }
             }
 

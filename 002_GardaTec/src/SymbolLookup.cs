@@ -52,7 +52,7 @@ internal static class SymbolLookup
 						// On cancellation the navigator call is marshalled through
 						// ProductVersion.nek at normal priority, and the wait loop is left without
 						// the task having signalled completion.
-						workspace.ProductVersion.nek(() => workspace.navigator.nb?.x81(0), DispatchPriority.Normal);
+						workspace.ProductVersion.Async(() => workspace.navigator.nb?.x81(0), DispatchPriority.Normal);
 						break;
 					}
 				}
@@ -70,7 +70,7 @@ internal static class SymbolLookup
 					{
 						// Disposal is posted through ProductVersion.nek even if ue1 throws, so the
 						// searcher is always released.
-						workspace.ProductVersion.nek(new Action(((IDisposable)searcher).Dispose), DispatchPriority.Normal);
+						workspace.ProductVersion.Async(new Action(((IDisposable)searcher).Dispose), DispatchPriority.Normal);
 					}
 				}
 			}
@@ -100,7 +100,7 @@ internal static class SymbolLookup
 
 		// Registration and completion callbacks run on the dispatcher, and this thread blocks on
 		// doneEvent until every pending result reports zr2.
-		dispatcher.pv12(() =>
+		dispatcher.Invoke(() =>
 		{
 			foreach (yp12 lookup in lookups)
 			{
@@ -121,6 +121,7 @@ internal static class SymbolLookup
 			// never return.
 			if (pendingLookups.Count == 0 || pendingLookups.Values.All(r => r.zr2()))
 				doneEvent.Set();
+			return true;
 		});
 
 		// The cancellation hook also sets doneEvent, so a cancelled task stops waiting; the check
@@ -150,7 +151,7 @@ internal static class SymbolLookup
 
 		// Builders are collected on the dispatcher thread but run here; a failing builder is
 		// reported and the rest still run.
-		foreach (bjw2 builder in workspace.ProductVersion.pv12<bjw2[]>(() => CollectSymbols(workspace, sourceFiles, documentGroups, groupsByOwner)))
+		foreach (bjw2 builder in workspace.ProductVersion.Invoke<bjw2[]>(() => CollectSymbols(workspace, sourceFiles, documentGroups, groupsByOwner)))
 		{
 			if (context.dv())
 				throw new OperationCanceledException();
@@ -161,7 +162,7 @@ internal static class SymbolLookup
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.a4n1(workspace, ex, "failed to process symbol lookup");
+				ErrorReporter.ReportException(workspace, ex, "failed to process symbol lookup");
 			}
 		}
 	}
@@ -213,8 +214,7 @@ internal static class SymbolLookup
 			var filesByPath = new Dictionary<DocumentPath, f2n2>();
 			foreach (CodeEdit edit in sourceFiles ?? Array.Empty<CodeEdit>())
 			{
-				nmm target = edit.ler;
-				DocumentPath path = target != null ? target.ppj : default(DocumentPath);
+				DocumentPath path = edit?.FilePath ?? default(DocumentPath);
 				if (path.IsValid)
 				{
 					FileSnapshot snapshot;
@@ -257,7 +257,7 @@ internal static class SymbolLookup
 	{
 		if (name == null)
 			return default(LookupResult);
-		return workspace.ProductVersion.pv12<LookupResult>(() => Lookup(workspace, name, sources));
+		return workspace.ProductVersion.Invoke<LookupResult>(() => Lookup(workspace, name, sources));
 	}
 
 	private static LookupResult Lookup(MainWorkspace workspace, string name, yp12[] sources)
@@ -292,10 +292,11 @@ internal static class SymbolLookup
 		if (groups.IsNullOrEmpty())
 			return;
 
-		workspace.ProductVersion.pv12(() =>
+		workspace.ProductVersion.Invoke(() =>
 		{
 			foreach (SourceLocationGroup group in groups)
 				group.LoadSnapshot(workspace);
+			return true;
 		});
 
 		foreach (SourceLocationGroup group in groups)
@@ -562,7 +563,7 @@ internal static class SymbolLookup
 						}
 						catch (Exception ex)
 						{
-							ErrorReporter.a4n1(workspace, ex, "failed to lookup " + name.ToString());
+							ErrorReporter.ReportException(workspace, ex, "failed to lookup " + name.ToString());
 						}
 					}
 				}

@@ -56,6 +56,16 @@ public class TestCase
 		rmr = name;
 	}
 
+	/// <summary>A lookup of a symbol by its ID with the search to make (definition, references, overrides...).</summary>
+	public TestCase(SymbolSearchType searchType, string languageID, string canonicalID, string name)
+		: this(searchType == SymbolSearchType.ChildTypes || searchType == SymbolSearchType.VariableType ? dov2.Type : dov2.Symbol, languageID, canonicalID, name)
+	{
+		SearchType = searchType;
+	}
+
+	/// <summary>The search the lookup makes; null for the lookups that give only a kind (they find the definition).</summary>
+	public SymbolSearchType? SearchType { get; }
+
 	/// <summary>A symbol named in a prompt, by its ID; the kind tells how a name of several symbols is matched.</summary>
 	public TestCase(PromptLookupKind kind, string languageID, string canonicalID, string name)
 		: this(dov2.Symbol, languageID, canonicalID, name)
@@ -160,4 +170,74 @@ public abstract class LocalSymbolSet
 
 	/// <summary>The locations the symbol resolved to, through the selected cases of its groups.</summary>
 	public SourceLocation2[] GetLocations() => GetGroups().SelectMany(g => g.GetCases()).Where(c => c.IsSelected()).SelectMany(c => c.GetResults()).Distinct().ToArray();
+}
+
+/// <summary>
+/// An outline parser (a language's code model) that binds the looked-up symbols of several files in
+/// one go rather than file by file: the lookups are grouped by the parser of each file's snapshot and
+/// yw makes one builder for a group.
+/// </summary>
+public interface dww2
+{
+	/// <summary>The builder of the lookups of <paramref name="groups"/>; the files of the lookup (with the AI snippets taken from them) in <paramref name="files"/>. Null when there is nothing to build.</summary>
+	bjw2 yw(o1g2 files, ts02[] groups);
+}
+
+/// <summary>The looked-up symbols of one file, with the file's snapshot (null, with no path, for the symbol sets of files that could not be opened).</summary>
+public record ts02(DocumentPath Path, LocalSymbolSet[] Sets, FileSnapshot Snapshot);
+
+/// <summary>A file of a batched lookup: its snapshot and the AI snippet taken from it (null when the model has not seen it).</summary>
+public readonly record struct f2n2(FileSnapshot Snapshot, CodeEdit Edit);
+
+/// <summary>The files of a batched lookup, by path.</summary>
+public class o1g2
+{
+	readonly IReadOnlyDictionary<DocumentPath, f2n2> _Files;
+
+	public o1g2(IReadOnlyDictionary<DocumentPath, f2n2> files)
+	{
+		_Files = files ?? new Dictionary<DocumentPath, f2n2>();
+	}
+
+	public IEnumerable<DocumentPath> Paths => _Files.Keys;
+
+	public bool TryGetFile(DocumentPath path, out f2n2 file) => _Files.TryGetValue(path, out file);
+}
+
+/// <summary>
+/// The index settings of a language whose index is not kept by the navigator (a temporary one, made
+/// for files outside the projects); it searches the lookups itself through the searcher tu5 gives.
+/// </summary>
+public interface l2v
+{
+	/// <summary>A searcher for the lookups; null when the index cannot search now (the lookups then wait for the navigator's index).</summary>
+	vas1 tu5();
+}
+
+/// <summary>Searches symbol lookups (adds the locations found to each case); disposed on the UI thread when done.</summary>
+public interface vas1 : IDisposable
+{
+	void ue1(yp12[] cases, TaskContext context);
+}
+
+/// <summary>Describes the symbol sets of a lookup for the user: the symbols' names (up to a few) and how many files they are in.</summary>
+public static class SectionDescriber
+{
+	const int MaxNamesShown = 5;
+
+	/// <summary>E.g. "foo, bar (2 files)"; null when there are no symbol sets.</summary>
+	public static string Describe(LocalSymbolSet[] sections)
+	{
+		if (sections == null || sections.Length == 0)
+			return null;
+
+		string[] names = sections.Select(s => s.fqs2).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
+		int files = sections.Select(s => s.dof1).Distinct().Count();
+		string text = string.Join(", ", names.Take(MaxNamesShown));
+		if (names.Length > MaxNamesShown)
+			text += $" and {names.Length - MaxNamesShown} more";
+		if (text.Length == 0)
+			text = sections.Length == 1 ? "1 symbol" : $"{sections.Length} symbols";
+		return files == 1 ? $"{text} ({sections[0].dof1.FileName})" : $"{text} ({files} files)";
+	}
 }

@@ -51,7 +51,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
             foreach (var child in results)
                 ExpandMatchingNodes(context.operation, child, Request.u2o, Request.fou2(), 0, true);
         }
-        dispatcher.nek(delegate {
+        dispatcher.Async(delegate {
             resultsCallback?.Invoke(new SymbolSearchResultEventArgs(this, results, context.IsFinal));
         }, default(DispatchPriority));
     }

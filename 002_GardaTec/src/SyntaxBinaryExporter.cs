@@ -286,7 +286,7 @@ internal class SyntaxBinaryExporter
     private class PlainToken : TokenBase, ChunkSource
     {
         public static readonly PlainToken Instance = new PlainToken();
-        public TokenKind Kind => TokenKind.Whitespace;
+        public override TokenKind Kind => TokenKind.Whitespace;
         public TokenFlags Flags => default(TokenFlags);
         public object RawValueForColorMapping => null;
         public object PresenterCache { get; set; }

@@ -84,7 +84,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 				// A line diff keeps unchanged lines in place instead of replacing the whole
 				// buffer.
 				var patch = ChangeSet.Diff(_Text.GetText(), newContent, DiffOptions.ByLine);
-				_Text.ApplyTransformations(edit, patch);
+				_Text.ApplyTransformations(edit, patch.GetEdits());
 				// The result is checked against the new file text; a mismatch falls through to a
 				// full replace.
 				if (_Text.GetText() != newContent)
@@ -92,7 +92,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.Report(this, ex, "failed to apply diff to externally modified document");
+				ErrorReporter.ReportException(this, ex, "failed to apply diff to externally modified document");
 				// Fallback: replace the whole buffer with the file contents.
 				_Text.ApplyTransformations(edit, new TextEdit[] { TextEdit.Create(newContent, ReplaceMode.Replace) });
 			}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
 
-public class TextHighlightSet : HighlightProviderBase
+public class TextHighlightSet
 {
     readonly EditorDocument2 myDocument;
     List<TextHighlight> myHighlightRegions = new List<TextHighlight>();

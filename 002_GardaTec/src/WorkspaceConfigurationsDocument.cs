@@ -8,6 +8,7 @@ internal partial class WorkspaceConfigurationsDocument : DocumentHostBase, IDocu
 	readonly ProjectWorkspace _Model;
 	readonly ErrorReporter2 _GUI;
 	System.Windows.Controls.ContentControl _EmbeddedPresenter = new System.Windows.Controls.ContentControl();
+	WorkspaceConfigurationEditor _Presenter;
 
 	public WorkspaceConfigurationsDocument(SystematicScope systematicName, ProjectWorkspace model, ErrorReporter2 gui) : base(systematicName)
 	{
@@ -25,12 +26,13 @@ internal partial class WorkspaceConfigurationsDocument : DocumentHostBase, IDocu
 		if (!IsUnsaved)
 			return;
 
-		var resp = _GUI.MessageBoxService.ShowMessageBox(new MessageBoxRequest("You have unsaved changes in Workspace Configurations. Do you want to save them?", MessageBoxButtons.YesNoCancel, CommonMessageBoxImageType.Warning, null), null);
+		// Yes, No or Cancel: true, false or null.
+		bool? resp = _GUI.Messages.Ask("You have unsaved changes in Workspace Configurations. Do you want to save them?", CommonMessageBoxImageType.Warning);
 
 		// Cancel throws so the caller can abort the operation that triggered the prompt.
-		if (resp == MessageBoxResult.Cancel)
+		if (resp == null)
 			throw new OperationCanceledException();
-		else if (resp == MessageBoxResult.Yes)
+		else if (resp == true)
 			Save();
 	}
 

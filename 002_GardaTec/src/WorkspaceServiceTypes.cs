@@ -81,3 +81,13 @@ namespace DravidorDevTools.Editor.Interfaces
 		string Description { get; }
 	}
 }
+
+/// <summary>
+/// A debug target whose session produced a report (a trace file's annotations); the AI engine opens
+/// its linear session window for the report when such a session stops.
+/// </summary>
+public interface SessionTargetBase
+{
+	/// <summary>The report's text; null while there is none.</summary>
+	string ReportText { get; }
+}

@@ -50,6 +50,9 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	/// <summary>Raised when the view should be laid out and drawn again: its margins, its folding or its colours changed.</summary>
 	public event EventHandler Invalidated;
 
+	/// <summary>Raised once when the document is closed (disposed): edits kept for it can no longer be applied or undone.</summary>
+	public event EventHandler Closed;
+
 	void Mirror(TextEdit edit)
 	{
 		_Mirroring = true;
@@ -375,6 +378,9 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		_Text.GetChangeNotifier().Unsubscribe<TextChangeEventArgs>(OnTextChanged);
 		DisposeHelper.DisposeAll(_Anchors.ToArray());
 		base.Dispose();
+		var closed = Closed;
+		Closed = null;
+		closed?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>Gives the presenter the tokens of the 002 backend (its lexer) as the tokenizer of the document.</summary>

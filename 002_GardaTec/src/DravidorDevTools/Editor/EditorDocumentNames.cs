@@ -55,14 +55,6 @@ using System.Collections.Generic;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
 
-namespace DravidorDevTools.Editor
-{
-	/// <summary>A state of a text that the later edits can be undone back to.</summary>
-	public interface IUndoStateReference
-	{
-		void RevertToState();
-	}
-}
 
 /// <summary>Who makes an edit of a text: the change events name it as their source.</summary>
 public interface ChangeSource
