@@ -70,7 +70,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
         _severityFilter.ResetCounts();
         // Updates are batched so that a view bound to the tree sees one change after the rebuild
         // and sort rather than one per node.
-        using (MessageTree.PushUpdates(false))
+        using (MessageTree.DeferUpdates(false))
         {
             RebuildTree(_messages.AllMessages);
             // A ByFile view with prioritized errors is sorted even with no column, because file
@@ -97,7 +97,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
             noErrors = new List<BuildMessageNode>();
         }
 
-        using (MessageTree.PushUpdates(false))
+        using (MessageTree.DeferUpdates(false))
         {
             foreach (var parsedNodeInfo in messages)
             {
@@ -343,7 +343,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
 
     internal void SetAllExpanded(bool expanded)
     {
-        using (MessageTree.PushUpdates(false))
+        using (MessageTree.DeferUpdates(false))
         {
             // The flattened nodes are copied to an array first, since expanding a node could
             // change the collection during the loop.
@@ -487,6 +487,12 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
     public partial class MessageLeafNode : BuildMessageNode
     {
         DuplicatesNode _duplicates;
+
+        public MessageLeafNode(BuildMessageViewModel owner, BuildMessage2 source, int order) : base(owner, order, source.Record.ToString())
+        {
+            Source = source;
+            TranslationUnitInfo = source.TranslationUnitHint;
+        }
 
         public BuildMessage2 Source { get; }
         public BuildMessageRecord Record => Source.Record;

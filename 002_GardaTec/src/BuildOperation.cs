@@ -10,6 +10,7 @@ public abstract class BuildOperation : DocumentHostBase, BuildJob
 	public abstract string Title { get; }
 
 	public BuildLogDocument ProgressTracker => progressTracker;
+	public BuildLogDocument TextDocument => progressTracker;
 
 	public BuildLog2 BuildLogSource => log;
 
@@ -23,6 +24,9 @@ public abstract class BuildOperation : DocumentHostBase, BuildJob
 
 	public virtual bool IsBuildable => false;
 
+	/// <summary>The build has nothing to run: no project of it defines build commands (IsBuildable).</summary>
+	public bool BuildSetupPending => IsBuildable;
+
 	public ObservableBuildStatus Status => log.ObservableStatus;
 
 	public event EventHandler StateChanged;
@@ -34,6 +38,9 @@ public abstract class BuildOperation : DocumentHostBase, BuildJob
 	{
 		StateChanged?.Invoke(this, EventArgs.Empty);
 	}
+
+	/// <summary>Stops the build (SetRunning), waiting for it to end when asked.</summary>
+	public void Cancel(bool wait) => SetRunning(wait);
 
 	public ILogService OpenFile(string logName)
 	{

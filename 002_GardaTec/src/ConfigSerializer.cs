@@ -68,13 +68,32 @@ public static class ConfigSerializer
 		return Load<T>(xmlOrPath, extraTypes);
 	}
 
-	/// <summary>Reads an object from an element of a larger XML document (a saved layout).</summary>
+	/// <summary>
+	/// Reads an object from an element of a larger XML document (a saved layout); the element may
+	/// carry another name than the type's, as SerializeToElement writes it.
+	/// </summary>
 	public static T Deserialize<T>(XmlElement element, Type[] extraTypes)
 	{
 		using (var reader = new XmlNodeReader(element))
-			return (T)CreateSerializer(typeof(T), extraTypes).Deserialize(reader);
+			return (T)new XmlSerializer(typeof(T), null, extraTypes ?? Array.Empty<Type>(), new XmlRootAttribute(element.Name), null).Deserialize(reader);
 	}
 
+	/// <summary>
+	/// Writes an object as one XML element with the given name (a tab of a saved layout), which
+	/// Deserialize(XmlElement) reads back. Without withNamespaces, no xsi/xsd declarations are written.
+	/// </summary>
+	public static XmlElement SerializeToElement(object obj, string elementName, bool withNamespaces)
+	{
+		var doc = new XmlDocument();
+		using (var writer = doc.CreateNavigator().AppendChild())
+			new XmlSerializer(obj.GetType(), null, Array.Empty<Type>(), new XmlRootAttribute(elementName), null).Serialize(writer, obj, withNamespaces ? null : new XmlSerializerNamespaces(new[] { System.Xml.XmlQualifiedName.Empty }));
+		return doc.DocumentElement;
+	}
+
+	public static XmlElement Wrap(object obj, string elementName, bool withNamespaces) => SerializeToElement(obj, elementName, withNamespaces);
+
+	public static T oy91<T>(string xml, Type[] extraTypes) => LoadFromString<T>(xml, extraTypes);
+	public static void SaveToFile(object obj, string path, Type[] extraTypes) => Save(obj, path, extraTypes);
 	public static T LoadFromFile<T>(string path) => Load<T>(path);
 	public static T LoadFromXmlFile<T>(string path) => Load<T>(path);
 	public static T ReadFromXmlFile<T>(string path) => Load<T>(path);

@@ -67,7 +67,7 @@ public class EnvironmentManager : NotifyPropertyChangedImpl
 	public void DeleteEnvironment(ErrorReporter2 reporter, EnvironmentViewModel selectedEnvironment)
 	{
 		// Nothing happens unless the user confirms; a null selection skips the prompt.
-		if (selectedEnvironment != null && reporter.AnalyticsTracker.AskUserYesNo($"Do you want to delete the '{selectedEnvironment.Name}' environment?", CommonMessageBoxImageType.Question))
+		if (selectedEnvironment != null && reporter.Messages.Show($"Do you want to delete the '{selectedEnvironment.Name}' environment?", CommonMessageBoxImageType.Question))
 		{
 			if (Environments.Contains(selectedEnvironment))
 			{

@@ -87,7 +87,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 			// The root item has no parent and cache index 0. Its filter is null, so GetChildren
 			// creates the root filter from the current filterFile each time it runs.
 			_RootItem = new ProjectFolderItem(this, null, parameters.Location, RenderFlags.None, 0, SearchFlags.Wrap, null);
-			itemsNode = SystematicNode.AddItem("_Items", null);
+			itemsNode = SystematicNode.AddTarget("_Items", null);
 		}
 		catch
 		{
@@ -174,6 +174,8 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 	}
 
 	public ITreeNode Output => _RootItem;
+
+	internal IWorkspace Workspace => workspace;
 
 	internal ProjectModels.FolderBasedProject.Configuration GetFirstConfiguration() => folderProjectDocument.Content.Configurations.FirstOrDefault();
 

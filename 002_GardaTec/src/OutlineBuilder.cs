@@ -20,15 +20,15 @@ public class OutlineBuilder : bjw2
 	public static bjw2 Create(FileSnapshot workingFile, LocalSymbolSet[] allNodes)
 	{
 		// Without an outline parser there is nothing to build against, so no builder is returned.
-		if (workingFile?.cy6() == null)
+		if (workingFile?.Parser == null)
 			return null;
 
 		List<mtd1> exportedNodes = new List<mtd1>();
 		// A null symbol array is treated as empty, giving a builder that attaches nothing. The
 		// column is -1 because matching uses only the line.
 		foreach (var node in allNodes ?? Array.Empty<LocalSymbolSet>())
-			exportedNodes.Add(node.nvx1(new mtd1(node.fqs2, workingFile.zy3().k7a1, new SourceCoordinates(node.r642, -1), node.klu2)));
-		return new OutlineBuilder(workingFile.cy6(), exportedNodes.ToArray(), workingFile.b2());
+			exportedNodes.Add(node.nvx1(new mtd1(node.fqs2, workingFile.SourceInfo.k7a1, new SourceCoordinates(node.r642, -1), node.klu2)));
+		return new OutlineBuilder(workingFile.Parser, exportedNodes.ToArray(), workingFile.Text);
 	}
 
 	/// <summary>

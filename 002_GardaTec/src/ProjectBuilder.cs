@@ -49,7 +49,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		ErrorReporter.RegisterCommandTarget(((DocumentHostBase)projectWorkspace).SystematicNode, new ProjectCommands(this), CommandFlags.None);
 		this.mainWorkspace = mainWorkspace;
 		this.projectWorkspace = projectWorkspace;
-		RegexFilterFactory = new BuildMessageParser(mainWorkspace.workspaceFolder, ErrorReporter.GetSetting<DefaultKind>(projectWorkspace, DefaultKind.Default));
+		RegexFilterFactory = new BuildMessageParser(mainWorkspace.workspaceFolder, ErrorReporter.CreateLogger<DefaultKind>(projectWorkspace, DefaultKind.Default));
 
 		var buildSource = new BuildCommand(this, "Build", "build", BuildIcon, MessageTracker.FilterMode.Hidden);
 		var quickCheckSource = new BuildCommand(this, "Quick Check", "qcheck", QuickCheckIcon, MessageTracker.FilterMode.Disabled);
@@ -83,6 +83,10 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 	{
 		RunBuild(WorkspaceCommands2.BuildWorkspace, null, completed, null);
 	}
+
+	public void RunForProject(WorkspaceCommands2 type, IProjectSelector project, BuildCallback callback, Action<bool> completed = null) => BuildProjects(type, project, callback, completed);
+	public void BuildAll(Action<bool> completed) => RunBuild(completed);
+	public void SaveAllDocuments() => SaveUnsavedDocuments();
 
 	private void RunBuild(WorkspaceCommands2 type, IProjectSelector[] projectsToBuild, Action<bool> completed = null, BuildCallback callback = null)
 	{

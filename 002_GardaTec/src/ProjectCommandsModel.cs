@@ -18,6 +18,20 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
     IWorkspace workspace;
     readonly DocumentPath projectPath;
 
+    public ProjectCommandsModel(IWorkspace workspace, string projectName, DocumentPath projectPath, FolderProjectModel.Configuration cfg)
+    {
+        this.workspace = workspace;
+        this.projectName = projectName;
+        this.projectPath = projectPath;
+        buildActions = new CommandActionList(cfg?.BuildCommands);
+        cleanActions = new CommandActionList(cfg?.CleanCommands);
+        foreach (var list in AllLists)
+        {
+            list.ListChanged += OnListChanged;
+            list.PropertyChanged += OnListPropertyChanged;
+        }
+    }
+
     /// <summary>
     /// A list that raises ListChanged becomes the active one, so SelectedAction follows the list
     /// last added to.

@@ -29,6 +29,63 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
     public event EventHandler<DocumentMovedEventArgs> DocumentPathsChanged;
 
+    /// <summary>A file or folder was renamed or moved through the tree (DocumentPathsChanged).</summary>
+    public event EventHandler<DocumentRenamedEventArgs> DocumentRenamed
+    {
+        add => DocumentPathsChanged += value;
+        remove => DocumentPathsChanged -= value;
+    }
+
+    /// <summary>
+    /// The tree of the workspace: its section node is the root, filled by filter jobs that run on
+    /// the scheduler's worker and hand their result to the view through the throttled updater.
+    /// </summary>
+    public ProjectFileTreeModel(ProjectWorkspace solution, ValueChangeNotifier selectionHolder)
+    {
+        Solution = solution;
+        this.selectionHolder = selectionHolder;
+        _dispatcher = solution.Dispatcher;
+        _log = ErrorReporter.CreateLogger(solution, ModeFlags.None);
+        _scheduler = new JobScheduler(_dispatcher);
+        _cacheStore = new TreeCacheStore();
+        FilterConfig = new SourceSelector();
+        // A change of the filter's items (another filter selected, or its items refreshed)
+        // filters the tree again.
+        FilterConfig.ItemsChanged += (s, e) => BeginFilteringFiles();
+        _section = new WorkspaceNode2(this);
+        _fileTreeUpdateQueue = new ThrottledTreeUpdater(_dispatcher, _log);
+        _fileTreeUpdateQueue.TreeRebuilt += SetLinearNodeCollection;
+        _fileTreeUpdateQueue.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(ProgressText))
+                _dispatcher?.Async(() => ProgressText = _fileTreeUpdateQueue.StatusMessage, DispatchPriority.Normal);
+        };
+        _rootNode = new OuterFileTreeNode(this, null, _section, FileItemState.None);
+        _fileTreeUpdateQueue.Nodes.Add(_rootNode);
+    }
+
+    public SourceSelector Filters => FilterConfig;
+
+    public ITreeNode[] CurrentSelections => SelectedItems;
+
+    internal void z1d(MainWorkspace workspace, RecordingSession2.SessionFile[] files) => ApplyChanges(workspace, files);
+
+    /// <summary>The dock layout changed (the tree may be shown in another place): its nodes are shown again.</summary>
+    public void OnLayoutChanged() => RefreshTree();
+
+    /// <summary>
+    /// Checks the startup project once a workspace is open: when none is set, the project of the
+    /// active document (the one it was opened from, else the one that claims its path) becomes it.
+    /// </summary>
+    public void RevalidateStartupProject(DocumentPath path, IDocumentContainer owningProject)
+    {
+        if (Solution.ProjectList.Any(p => p.IsStartup))
+            return;
+        var project = owningProject ?? Solution.GetProjectForDocument(path, out _);
+        if (project?.Navigation is ProjectWorkspace.ProjectContext)
+            Solution.ActivateProjectContext(project);
+    }
+
     public ICheckableNode GetSelectedNode()
     {
         return SelectedNode;
@@ -242,6 +299,13 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             }
         }
         public event Action<FocusState> Changed;
+
+        /// <summary>Where the files window was docked to, as a focus state (Current).</summary>
+        public FocusState DockingAction
+        {
+            get => Current;
+            set => Current = value;
+        }
     }
 
     #region Filtering
@@ -362,6 +426,9 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
         {
             SetBusy(false);
         }
+
+        /// <summary>The nodes as the last layout of the tree lists them.</summary>
+        IEnumerable<ICheckableNode> GetCurrentTree() => LinearNodeCollection.OfType<ICheckableNode>().ToArray();
     }
 
     abstract class FilterRequest
@@ -537,7 +604,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             {
                 // The scan stops once the first mismatch is found, because one refilter is enough
                 // for the whole tree.
-                if (((CancelFlag)context).IsCancelled() || _needsRefilter)
+                if (((CancelFlag)context).dv() || _needsRefilter)
                     return;
                 CheckNode(context, child);
             }
@@ -659,7 +726,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     // ran from incomplete cached data, so the subtree is cleared and rebuilt once
                     // with cache creation enabled. The whole cache is invalidated only if that
                     // second pass finished uncancelled.
-                    if (_needsRecheck && _cacheSession != null && !((CancelFlag)context).IsCancelled())
+                    if (_needsRecheck && _cacheSession != null && !((CancelFlag)context).dv())
                     {
                         _cacheSession.EnableCreate();
                         _isRechecking = true;
@@ -670,7 +737,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                             _needsRecheck = false;
                             ((ICollection<OuterFileTreeNode>)node.GetChildren()).Clear();
                             job.Build(context);
-                            if (!((CancelFlag)context).IsCancelled())
+                            if (!((CancelFlag)context).dv())
                                 _cacheSession.InvalidateAll();
                         }
                     }
@@ -812,7 +879,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
             public bool Build(JobRunContext context)
             {
-                if (((CancelFlag)context).IsCancelled())
+                if (((CancelFlag)context).dv())
                     return false;
 
                 bool filtering = !string.IsNullOrEmpty(_job.NameFilter) || _job._haveFilter;
@@ -929,7 +996,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
                 foreach (var child in children)
                 {
-                    if (((CancelFlag)context).IsCancelled())
+                    if (((CancelFlag)context).dv())
                         return false;
                     context.CheckPoint();
 

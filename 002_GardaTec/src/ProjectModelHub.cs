@@ -23,7 +23,7 @@ class ProjectModelHub : SearchBase
 
 	void PeekModelChanged()
 	{
-		_Concurrent.yx7(PeekModelChangedInThread);
+		_Concurrent.Enqueue(PeekModelChangedInThread);
 	}
 	void PeekModelChangedInThread()
 	{

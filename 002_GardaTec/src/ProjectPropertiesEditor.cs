@@ -14,8 +14,16 @@ public class ProjectPropertiesEditor : DocumentHostBase, IDocument, IFocusAware,
     readonly ProjectCommandsModel commandsModel;
     readonly object presenter;
 
+    public ProjectPropertiesEditor(FolderProject project) : base(ErrorReporter.CreateChild(project.SystematicNode, "Properties"))
+    {
+        this.project = project;
+        commandsModel = new ProjectCommandsModel(project.Workspace, project.Output.Label, project.ProjectPath, project.GetFirstConfiguration());
+        commandsModel.PropertyChanged += OnModelPropertyChanged;
+        presenter = new Dravidor.IDE.FolderBasedProject.GUI.BuildCommandEditor(commandsModel);
+    }
+
     public bool IsUnsaved => commandsModel.IsUnsaved;
-    public string Title => project.Output.ProjectName + " Properties";
+    public string Title => project.Output.Label + " Properties";
 
     /// <summary>
     /// Only the first configuration receives the edited steps; the order matters, since the
@@ -37,12 +45,12 @@ public class ProjectPropertiesEditor : DocumentHostBase, IDocument, IFocusAware,
     public object EmbeddedPresenter => presenter;
 
     /// <summary>
-    /// Appends the executable as a new step to the build list for LockMode.Build and to the clean
+    /// Appends the executable as a new step to the build list for LockMode.None and to the clean
     /// list for any other mode.
     /// </summary>
     public void SetMode(Executable executable, LockMode mode)
     {
-        (mode == LockMode.Build ? commandsModel.BuildActions : commandsModel.CleanActions).AddNewAction(executable.ToCommandLineAction());
+        (mode == LockMode.None ? commandsModel.BuildActions : commandsModel.CleanActions).AddNewAction(executable.ToCommandLineAction());
     }
 
     void OnModelPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -29,7 +29,7 @@ class ProjectTreeNode : ForwardingTreeNode
 			{
 				var dest = inner.Owner?.SystematicNode;
 				if (dest != null)
-					_CommandsNode = new ProjectCommandsNode(dest.sg5("WorkspaceCommandsNode", null), Project);
+					_CommandsNode = new ProjectCommandsNode(dest.AddChild("WorkspaceCommandsNode", null), Project);
 			}
 			return inner.Owner;
 		}

@@ -1,3 +1,4 @@
+global using DocumentMovedEventArgs = DocumentRenamedEventArgs;
 using System;
 using System.Collections.Generic;
 using DravidorDevTools.Documents;
@@ -12,17 +13,4 @@ public interface ITreeDataSource<T>
 public interface ISelectedNodeSource
 {
 	ICheckableNode GetSelectedNode();
-}
-
-/// <summary>A file or folder of a project was renamed or moved: where it was and where it is now.</summary>
-public class DocumentMovedEventArgs : EventArgs
-{
-	public DocumentMovedEventArgs(DocumentPath oldPath, DocumentPath newPath)
-	{
-		OldPath = oldPath;
-		NewPath = newPath;
-	}
-
-	public DocumentPath OldPath { get; }
-	public DocumentPath NewPath { get; }
 }

@@ -546,7 +546,20 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 	internal ProjectContext[] ProjectList => projects.Values.ToArray();
 
+	internal UiDispatcher Dispatcher => mainWorkspace.ProductVersion;
+
 	public IDocumentContainer[] ProjectObjects => projects.Values.ArraySelect(p => p.Items);
+	public IDocumentContainer[] Projects => ProjectObjects;
+	public IDocumentContainer[] kou => ProjectObjects;
+
+	/// <summary>The breakpoints of the debugger, which the workspace state saves and restores.</summary>
+	public BreakpointManager3 BreakpointManager => mainWorkspace.debugger.Breakpoints;
+
+	/// <summary>The tracepoint source of the workspace (a recorded trace opened for viewing sets it).</summary>
+	public WorkspaceStateTracker ww21 => stateTracker;
+
+	/// <summary>Where the workspace is: its identity (dhz2) is the path it is shown and recorded by.</summary>
+	internal WorkspaceLocation tj5() => location;
 
 	public bool HasProjects => projects.Count > 0;
 
@@ -584,7 +597,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		// Layouts are not saved while a debug session runs, so the window arrangement during
 		// debugging does not overwrite the saved layout.
-		if (!mainWorkspace.debugger.IsDebugging)
+		if (!mainWorkspace.debugger.IsActive)
 		{
 			Layout?.Handler?.Handle(location.GetLayoutPath(false));
 			layoutState.SaveLayout(location);
@@ -599,6 +612,8 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 	}
 
 	[Synchronized]
+	public IPageCollectionSource<T1> GetSettingsSource<T1>() where T1 : class, new() => GetPreferenceStore<T1>();
+
 	public IPageCollectionSource<T1> GetPreferenceStore<T1>() where T1 : class, new()
 	{
 		return preferenceStore.GetStore<T1>();
@@ -647,7 +662,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 			StateChanged?.Invoke(this, new SelectionEventArgs.ValueChangedEventArgs(location.StateDirectory, preferenceStore));
 
 			stateCache.Preferences = preferenceStore.SaveNode("Preferences", true);
-			stateCache.Breakpoints = mainWorkspace.debugger.BreakpointManager.SaveManagerState();
+			stateCache.Breakpoints = mainWorkspace.debugger.Breakpoints.SaveManagerState();
 			stateCache.ExpressionSheets = mainWorkspace.debugger.ExpressionModificationManager.SaveManagerState();
 			stateCache.ExpressionGraphs = mainWorkspace.debugger.ExpressionManager.GraphManager.SaveManagerState();
 			stateCache.RecordDebugSessions = RecordDebugSessions;
@@ -681,7 +696,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		DocumentStates.RestoreStates(stateCache.DocumentStates);
 		ViewManager.OnWorkspaceLoaded(location.StateDirectory, stateCache);
-		mainWorkspace.debugger.BreakpointManager.LoadManagerState(stateCache.Breakpoints, true);
+		mainWorkspace.debugger.Breakpoints.LoadManagerState(stateCache.Breakpoints, true);
 		mainWorkspace.debugger.ExpressionModificationManager.LoadManagerState(stateCache.ExpressionSheets);
 		mainWorkspace.debugger.ExpressionManager.GraphManager.LoadManagerState(stateCache.ExpressionGraphs);
 
@@ -800,7 +815,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 	void HandleBuildCompletion(DebugStartKind kind, IProjectSession prj)
 	{
-		mainWorkspace.debugger.HandleDebugStart(kind, prj);
+		mainWorkspace.debugger.StartDebugging2(kind, prj);
 	}
 
 	internal void ClearDocumentCache()
@@ -901,7 +916,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		}
 	}
 
-	struct WorkspaceLocation
+	internal struct WorkspaceLocation
 	{
 		public string RootPath;
 		public string Name;
@@ -952,6 +967,8 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 				return null;
 			}
 		}
+
+		public string dhz2() => DisplayPath;
 
 		public string DisplayPath
 		{
@@ -1067,6 +1084,9 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		}
 
 		public DocumentPath Path => ProjectId.Path;
+
+		/// <summary>The project's item container, which items of the project are opened in.</summary>
+		public IDocumentContainer ParentItem => Items;
 
 		public string CodeDatabasePath => System.IO.Path.Combine(StateDirectory, "CodeDB");
 

@@ -90,7 +90,7 @@ public class ToolBarBuilder : MenuBuilderBase
             Avalonia.Controls.ToolTip.SetTip(button, item.Caption);
             // An icon name of the form "icon|text" shows the icon beside a label; if the icon is
             // missing, only the text is shown.
-            KeyValuePair<string, string> iconAndText = Pluralizer.SplitPair(item.GetIconName(), '|', null, null);
+            KeyValuePair<string, string> iconAndText = Pluralizer.SplitAtFirst(item.GetIconName(), '|', null, null);
             if (iconAndText.Key != null)
             {
                 var icon = owner.GetToolbarIcon(iconAndText.Key);

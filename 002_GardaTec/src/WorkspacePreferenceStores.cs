@@ -133,6 +133,8 @@ public class WorkspaceStateTracker
 
 	public ITracepointSource GetTracepointSource() => _Source;
 
+	public void ziy2(ITracepointSource source) => SetTracepointSource(source);
+
 	public void SetTracepointSource(ITracepointSource source)
 	{
 		if (ReferenceEquals(source, _Source))

@@ -10,6 +10,7 @@ using Dravidor;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools.Building;
+using DravidorDevTools.Parsing.BuildLog;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Editor.Interfaces;
@@ -41,8 +42,8 @@ namespace GardaTec.Build
 			public readonly SourceLocation LocationRecord;
 			public readonly BuildMessage3 RelatedMessage;
 
-			public DocumentPath Path => LocationRecord.FilePath;
-			public SourceCoordinates Location => LocationRecord.Coordinates;
+			public DocumentPath Path => LocationRecord.File;
+			public SourceCoordinates Location => LocationRecord.Position;
 			public MessageEventArgs(DocumentPath path, SourceCoordinates location)
 			{
 				LocationRecord = new SourceLocation(path, null, location.Line, location.CharOffset);
@@ -202,6 +203,13 @@ namespace GardaTec.Build
 		private void ExpandAll_Click(object sender, RoutedEventArgs e)
 		{
 			this.RunUILocked(() => Collection?.SetAllExpanded(true));
+		}
+
+		/// <summary>Runs the action with the dispatcher held, so the view is laid out once afterwards.</summary>
+		void RunUILocked(Action action)
+		{
+			using (Dispatcher.DisableProcessing())
+				action();
 		}
 	}
 }

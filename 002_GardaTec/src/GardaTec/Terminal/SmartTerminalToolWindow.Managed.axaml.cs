@@ -193,7 +193,7 @@ namespace GardaTec.Terminal
 			{
 				if(ch.Key == PortableKeyCode.C || ch.Key == PortableKeyCode.Insert)
 				{
-					if(!this.Model.CommandLineDocument.ClearSelection().TextSelection.IsValid && this.txtTerminal.Document?.GetSelection().HasSelection == true)
+					if(!this.Model.CommandLineDocument.ClearSelection().TextSelection.IsValid && (this.txtTerminal.Document as EditorDocument5)?.GetSelection().HasSelection == true)
 					{
 						this.txtTerminal.CopyToClipboard(TerminalPresenter.TextCopyScope.Selection);
 						e.Handled = true;
@@ -497,7 +497,7 @@ namespace GardaTec.Terminal
 		{
 			try
 			{
-				Model.CommandHistory.Clear();
+				Model.CommandHistory.Reload();
 				// Browsing is turned off together with the clear so the drop-down stops pointing
 				// into the emptied history.
 				Model.CommandDropDown.IsBrowsing = false;
@@ -623,7 +623,7 @@ namespace GardaTec.Terminal
 		{
 			try
 			{
-				Model.DirectoryHistory.Clear();
+				Model.DirectoryHistory.Reload();
 				// Turned off alongside the history it browses.
 				Model.DirectoryDropDown.IsBrowsing = false;
 			}

@@ -382,7 +382,7 @@ namespace GardaTec.Terminal
 
                 // At most one fetch runs at a time. A request made while one runs returns here
                 // without starting another.
-                if(_UpdateTask?.IsRunning == true)
+                if(_UpdateTask?.IsCompleted == false)
                     return;
 
                 _UpdateTask?.Cancel();
@@ -635,13 +635,13 @@ namespace GardaTec.Terminal
 
                 // Terminal commands are registered at the bottom-most priority, so other targets
                 // on the node take precedence.
-                aiSettings.TryGetCommandTarget()?.AddCommandTargetForNode(aiSettings, new TerminalNavigationCommandTarget(this), CommandFlags.BottomMost);
+                ErrorReporter.RegisterCommandTarget(aiSettings, new TerminalNavigationCommandTarget(this), CommandFlags.BottomMost);
 
-                aiSettings.TryGetCommandTarget()?.AddCommandTargetForNode(aiSettings, new OtherTerminalCommandsTarget(this), CommandFlags.BottomMost);
+                ErrorReporter.RegisterCommandTarget(aiSettings, new OtherTerminalCommandsTarget(this), CommandFlags.BottomMost);
 
                 // The buffer is emptied before the edit handler is subscribed. This setup edit
                 // therefore never triggers completion.
-                _InnerDocument.InsertText(null, new TextEdit[] { TextEdit.ReplaceAll("", ReplaceMode.NotUndoable) });
+                _InnerDocument.ApplyEdits(null, new TextEdit[] { TextEdit.ReplaceAll("", ReplaceMode.NotUndoable) });
                 _InnerDocument.GetChangeNotifier().Subscribe<TextChangeEventArgs>(OnDocumentEdited, HandlerPriority.Late);
 
                 this.CommandLineDocument = new EditorDocument5(this, _InnerDocument, false, null, default);
@@ -1029,7 +1029,7 @@ namespace GardaTec.Terminal
 
             private string GetHomeDirectory()
             {
-                return Environment.GetEnvironmentVariable(FeatureFlags2.CurrentPathMode == PathMode.Windows ? "USERPROFILE" : "HOME");
+                return Environment.GetEnvironmentVariable(FeatureFlags2.HostPathMode == PathMode.Windows ? "USERPROFILE" : "HOME");
             }
 
             /// <summary>
@@ -1040,7 +1040,7 @@ namespace GardaTec.Terminal
             public bool IsSetEnvCommand(string cmd, out ModifiedEnvirionment.Record entry)
             {
                 entry = null;
-                if(FeatureFlags2.CurrentPathMode == PathMode.Windows)
+                if(FeatureFlags2.HostPathMode == PathMode.Windows)
                 {
                     if(!cmd.StartsWith("set ", StringComparison.OrdinalIgnoreCase))
                         return false;
@@ -1110,7 +1110,7 @@ namespace GardaTec.Terminal
             public void ReplaceCommandLine(string cmd)
             {
                 // Not undoable, so history browsing and clearing leave nothing on the undo stack.
-                _InnerDocument.InsertText(null, new TextEdit[] { TextEdit.ReplaceAll(cmd, ReplaceMode.NotUndoable) });
+                _InnerDocument.ApplyEdits(null, new TextEdit[] { TextEdit.ReplaceAll(cmd, ReplaceMode.NotUndoable) });
             }
 
             public void EditEnvironmentSets()
@@ -1168,7 +1168,7 @@ namespace GardaTec.Terminal
                     return;
                 try
                 {
-                    var lines = _InnerDocument.GetLineBlockCopy(false).FirstOrDefault();
+                    var lines = _InnerDocument.GetLines(false).FirstOrDefault();
                     var position = CommandLineDocument.GetSelection().GetStart();
                     if(lines == null || position.Line != 0)
                         return;
@@ -1182,7 +1182,7 @@ namespace GardaTec.Terminal
                     if(position.CharOffset > 0 && !char.IsWhiteSpace(lines[position.CharOffset - 1]))
                         text = " " + text;
 
-                    _InnerDocument.InsertText(null, new TextEdit[] { new TextEdit(SourceRange.MakeEmpty(position), text, ReplaceMode.NotUndoable) });
+                    _InnerDocument.ApplyEdits(null, new TextEdit[] { new TextEdit(SourceRange.MakeEmpty(position), text, ReplaceMode.NotUndoable) });
                 }
                 catch
                 {
@@ -1544,7 +1544,7 @@ namespace GardaTec.Terminal
 
                         public void Invoke()
                         {
-                            _Model._Target.NavigateTo(_RelatedLocation.AbsolutePath, _RelatedLocation.ExtendedCoordinates);
+                            _Model._Target.NavigateTo(_RelatedLocation.File, _RelatedLocation.Position);
                         }
                     }
                 }
@@ -1581,10 +1581,10 @@ namespace GardaTec.Terminal
 
                         var list = new List<string>();
                         if (ErrorCount > 0)
-                            list.Add(Pluralizer.FormatWithSuffix(ErrorCount, "error", Pluralizer.CountFormat.Default));
+                            list.Add(Pluralizer.Pluralize(ErrorCount, "error", Pluralizer.CountFormat.Default));
 
                         if (WarningCount > 0)
-                            list.Add(Pluralizer.FormatWithSuffix(WarningCount, "warning", Pluralizer.CountFormat.Default));
+                            list.Add(Pluralizer.Pluralize(WarningCount, "warning", Pluralizer.CountFormat.Default));
 
                         // The summary joins the two parts with "and", as in "2 errors and 1
                         // warning". It is empty when both counts are 0.

@@ -105,7 +105,7 @@ namespace GardaTec.Terminal
         {
             // On Unix path mode, any Win-modified key is left to the system. Elsewhere only Alt+F4
             // is, so the terminal does not swallow window-close.
-            if (FeatureFlags2.nbh2 == PathMode.Unix)
+            if (FeatureFlags2.HostPathMode == PathMode.Unix)
             {
                 if (evt.a392(PortableKeyModifiers.Win))
                     return true;
@@ -1184,7 +1184,7 @@ namespace GardaTec.Terminal
             private void _Backend_TerminalEvent(object sender, TerminalEventArgs evt)
             {
                 // This call runs on every terminal event before the event kind is checked.
-                _Presenter._GUIServiceLocator.lxc()?.w66()?.qod1();
+                _Presenter._GUIServiceLocator.lxc()?.w66()?.VerifyAccess();
                 if (evt is TerminalEventArgs.OutputEventArgs wt)
                 {
                     Controller.flm2(wt.Text);

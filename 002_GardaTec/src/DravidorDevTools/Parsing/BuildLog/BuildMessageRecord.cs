@@ -111,6 +111,9 @@ namespace DravidorDevTools.Parsing.BuildLog
 		public SourceLocation[] InclusionStack => Locations;
 		public ParsedBuildMessageType MessageType => Type;
 		public string Description => Text;
+		public ParsedBuildMessageType Kind => Type;
+		public SourceLocation SourceLocation => PrimaryLocation;
+		public string Message => Text;
 
 		/// <summary>
 		/// "file:line:column: type: text [ID]", with the parts that are not known left out.
