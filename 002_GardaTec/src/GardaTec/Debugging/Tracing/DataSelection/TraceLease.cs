@@ -1,5 +1,6 @@
 using Dravidor.Core.Tools;
 
+
 /// <summary>
 /// What a tracepoint can record: the values in scope where it is (ITracedDataSource is this name).
 /// </summary>
