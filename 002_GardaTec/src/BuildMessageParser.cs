@@ -466,7 +466,7 @@ public class BuildMessageParser
 
                 result = new BuildMessage(line, GetSeverity(), _Location);
                 var parsedLocation = _Location.ParsedLocation;
-                if(parsedLocation.IsValid)
+                if(!string.IsNullOrEmpty(parsedLocation))
                 {
                     var group = _FirstMatch.Groups[schema.FilePathGroup];
                     result.IndexOfLocationInSource = group.Index;

@@ -20,7 +20,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
     {
         _messages = messages;
         _preferencesSetting = preferencesSetting ?? new PreferenceStore<BuildMessageViewPreferences>(null);
-        _errorViewMode = EnumParser<BuildMessageViewKind>.Parse(_preferencesSetting.Value.ErrorViewMode) ?? BuildMessageViewKind.Smart;
+        _errorViewMode = EnumParser<BuildMessageViewKind>.TryParse(_preferencesSetting.Value.ErrorViewMode) ?? BuildMessageViewKind.Smart;
         _severityFilter.ErrorFilter.IsEnabled = _preferencesSetting.Value.ShowErrors;
         _severityFilter.WarningFilter.IsEnabled = _preferencesSetting.Value.ShowWarnings;
         _severityFilter.NoteFilter.IsEnabled = _preferencesSetting.Value.ShowNotes;

@@ -46,7 +46,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 	public IProjectOwner Preferences => null;
 
 	public FolderProject(ProjectBuildContext parameters)
-		: base(parameters.Toolchain.GetNodeChecked(parameters.Location.FullPath, null))
+		: base(parameters.Toolchain.AddChild(parameters.Location.FullPath, null))
 	{
 		workspace = parameters.Manifest;
 		_ProjecTargetInfo = parameters.Manifest.Projects.TargetMap.GetTargetInfo(parameters.Location.TargetID);
@@ -55,7 +55,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		ProjectPath = parameters.Location;
 		buildOperations = new BuildActionProvider(this);
 
-		if (parameters.Manifest.Services is ErrorReporter2 services)
+		if (parameters.Manifest.Services?.Host is ErrorReporter2 services)
 			ToolbarButtons = new ToolbarButtons(this, services);
 
 		// The settings side file sits inside the project folder and is named after it with the
@@ -392,8 +392,8 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 					// entry a flag byte and a name, followed by a packed cache index only when the
 					// entry is selectable. Changing one side without the other makes every stored
 					// chunk unreadable.
-					MemoryChunk chunk = tree?.Root?.ReadChunk(Path, _CacheIndex, out cacheOutdated);
-					if (chunk != null)
+					MemoryChunk chunk = tree?.Root?.Resolve(Path, _CacheIndex, out cacheOutdated) ?? default;
+					if (chunk.Data != null)
 					{
 						entries = new ChildEntry[chunk.ReadVarInt()];
 						for (int i = 0; i < entries.Length; i++)
@@ -422,7 +422,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 				if (entries != null)
 					knownIndices = entries.Where(e => e.Item.IsSelectable).ToOverridingDictionary(e => e.Item.Name, e => e.Index, null);
 
-				using (IItemsProvider2 items = folder._ProjecTargetInfo.Result.EnumerateDirectory(Path))
+				using (IItemsProvider2 items = folder._ProjecTargetInfo.Result.GetFolder(Path))
 				{
 					// OrderBy on the negated flag puts selectable entries (false) before the
 					// others (true).

@@ -157,7 +157,7 @@ internal class IndexBuilder : ISymbolSet {
                 try {
                     CollectSourceFiles(roots[index].Output, writer, lookup);
                 } catch (Exception ex) {
-                    ReportError(ex, roots[index].s65);
+                    ReportError(ex, roots[index].Location);
                 }
             }
         }

@@ -16,7 +16,7 @@ public partial class MenuBuilder : MenuBuilderBase
         var t = new ActionMenuItem(item, _Shell)
         {
             Header = item.Caption,
-            InputGestureText = item.Shortcut.Format(),
+            InputGestureText = item.Shortcut.ToString(),
             Icon = CreateIconElement(item.GetIconName()),
             IsEnabled = item.IsEnabled
         };

@@ -27,7 +27,7 @@ public class OutlineBuilder : bjw2
 		// A null symbol array is treated as empty, giving a builder that attaches nothing. The
 		// column is -1 because matching uses only the line.
 		foreach (var node in allNodes ?? Array.Empty<LocalSymbolSet>())
-			exportedNodes.Add(node.nvx1(new mtd1(node.fqs2, workingFile.SourceInfo.k7a1, new SourceCoordinates(node.r642, -1), node.klu2)));
+			exportedNodes.Add(node.nvx1(new mtd1(node.fqs2, workingFile.SourceInfo.Path, new SourceCoordinates(node.r642, -1), node.klu2)));
 		return new OutlineBuilder(workingFile.Parser, exportedNodes.ToArray(), workingFile.Text);
 	}
 

@@ -71,7 +71,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		if (!path.IsValid)
 			project = projectWorkspace.GetActiveProject(true);
 
-		return mainWorkspace.Documents.OpenDocument(new VirtualDocumentRequest.ProjectBased(project.ProjectId.Path, VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties));
+		return mainWorkspace.Documents.CreateVirtualDocument(new VirtualDocumentRequest.ProjectBased(project.ProjectId.Path, VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties));
 	}
 
 	public void BuildProjects(WorkspaceCommands2 type, IProjectSelector project, BuildCallback callback, Action<bool> completed = null)
@@ -112,7 +112,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 			// Projects with no selected configuration are skipped without notice. The runner still
 			// starts even if no project was added.
 			if (projectConfiguration != null)
-				runner.AddProject(project, projectConfiguration, new BuildRequest(project.Output?.Path, ToVirtualBuildType(type), runner.completedEvent, callback));
+				runner.AddProject(project, projectConfiguration, new BuildRequest(project.Output?.Path.FullPath, ToVirtualBuildType(type), runner.completedEvent, callback));
 		}
 
 		// The runner must become the active build before Start. OnBuildFinished ignores any sender
@@ -321,7 +321,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 
 	public void Refresh()
 	{
-		mainWorkspace.Documents?.OpenDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "WorkspaceConfigurations"));
+		mainWorkspace.Documents?.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "WorkspaceConfigurations"));
 	}
 
 	public bool IsBuildInProgress => activeBuild?.Status?.IsInProgress ?? false;
@@ -389,7 +389,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 
 		public override void HandleCommand(BuildMessage3 message)
 		{
-			owner.mainWorkspace.Documents?.NavigateToMessage(this, message);
+			owner.mainWorkspace.Documents?.ShowBuildMessages(this, message);
 		}
 	}
 

@@ -86,7 +86,7 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
         {
             // The working directory is resolved against the project path before the request is
             // handed to the workspace.
-            act.WorkingDirectory = NameSanitizer.NormalizeRelativePath(projectPath.FullPath, act.WorkingDirectory, PathSemanticsFlags.DefaultForPathArguments);
+            act.WorkingDirectory = NameSanitizer.JoinPaths(projectPath.FullPath, act.WorkingDirectory, PathSemanticsFlags.DefaultForPathArguments);
             workspace.LoadProject(act.ToPortableProcessRequest());
         }
     }

@@ -139,7 +139,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
         {
             if (_textFilter == value)
                 return;
-            _log?.Add(ModeFlags.Read, "Text filter='" + value + "'");
+            _log?.Log(ModeFlags.Read, "Text filter='" + value + "'");
             _textFilter = value;
             OnPropertyChanged(nameof(TextFilter));
             BeginFilteringFiles();
@@ -389,7 +389,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             }
 
             var curTreeNodes = GetCurrentTree();
-            _log?.Add(ModeFlags.Read, $"Rebuilt file tree: {elapsed.TotalMilliseconds:f0} msec, {curTreeNodes.Count()} nodes. Throttling to {_minModificationsBetweenDispatches} updates every {_modificationThresholdToDispatchTreeUpdate} msec");
+            _log?.Log(ModeFlags.Read, $"Rebuilt file tree: {elapsed.TotalMilliseconds:f0} msec, {curTreeNodes.Count()} nodes. Throttling to {_minModificationsBetweenDispatches} updates every {_modificationThresholdToDispatchTreeUpdate} msec");
 
             // Tree consumers are notified on the UI dispatcher, because this runs on the filter
             // job's worker thread.
@@ -646,7 +646,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             // IDs come from the workspace-wide revision counter, incremented atomically because
             // jobs can be created on different threads.
             FilterJobID = Interlocked.Increment(ref self.Solution.revision);
-            This._log?.Add(ModeFlags.Read, $"Creating filtering job #{FilterJobID}");
+            This._log?.Log(ModeFlags.Read, $"Creating filtering job #{FilterJobID}");
             NameFilter = nameFilter;
             _pathElements = self.FilterConfig.Items?.ArraySelect(x => new FilterPathElement(x));
 
@@ -743,7 +743,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     }
                 }
 
-                This._log?.Add(ModeFlags.Read, $"Filter job #{FilterJobID}: processed {_nodeCount} nodes in {(DateTime.Now - _startTime).TotalMilliseconds:f0} msec. Total cache size: {_cacheSession?.TotalSize}");
+                This._log?.Log(ModeFlags.Read, $"Filter job #{FilterJobID}: processed {_nodeCount} nodes in {(DateTime.Now - _startTime).TotalMilliseconds:f0} msec. Total cache size: {_cacheSession?.TotalSize}");
             }
             finally
             {

@@ -11,7 +11,7 @@ class ProjectTreeNode : ForwardingTreeNode
 {
 	public readonly ProjectWorkspace.ProjectContext Project;
 
-	public ProjectTreeNode(ProjectWorkspace.ProjectContext pc) : base(pc.Items.io)
+	public ProjectTreeNode(ProjectWorkspace.ProjectContext pc) : base(pc.Items.Output)
 	{
 		Project = pc;
 		// Links the context back to this node so it can reach its tree view.

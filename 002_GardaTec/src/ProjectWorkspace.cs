@@ -58,7 +58,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		: base(scope)
 	{
 		this.mainWorkspace = mainWorkspace;
-		projectModelHub = new ProjectModelHub(((DocumentHost)scope).GetSystematicNode("ProjectModelEngine", null), mainWorkspace.ProductVersion);
+		projectModelHub = new ProjectModelHub(((DocumentHost)scope).AddChild("ProjectModelEngine", null), mainWorkspace.ProductVersion);
 		WorkspaceLocator = new FileOpenHandler(this.mainWorkspace);
 		viewManager = new ProjectFileTreeModel(this, mainWorkspace?.Services?.GetSelectionHolder());
 		projectsNode = SystematicNode.AddTarget("Projects", null);
@@ -421,7 +421,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 					TargetID = kv.Key.Path.TargetID,
 					RelativePath = kv.Value.GetRelativePath(),
 					Type = kv.Value.ProjectId.Type,
-					CacheSubdirectory = NameSanitizer.GetLastComponent(kv.Value.StateDirectory)
+					CacheSubdirectory = FileNameHelper.GetLastComponent(kv.Value.StateDirectory)
 				});
 			}
 
@@ -1194,7 +1194,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		public string GetRelativePath()
 		{
-			return NameSanitizer.MakeRelativePath(workspace.location.RootPath, Items.Location.FullPath, NameSanitizer.PathRelation.Relative, (PathSemanticsFlags)6);
+			return NameSanitizer.GetRelativePath(workspace.location.RootPath, Items.Location.FullPath, NameSanitizer.PathRelation.Relative, (PathSemanticsFlags)6);
 		}
 
 		public WorkspaceSnapshot.StartupProjectSummary GetStartupSummary()

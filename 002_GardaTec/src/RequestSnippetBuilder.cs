@@ -42,22 +42,22 @@ public class PromptBuilder
 			if (visibility == MessageSeverity2.Info && snippet.LocalRange != null)
 			{
 				var block = new FrameTextBuilder();
-				using (var attr = block.BeginAttributes())
+				using (var attr = block.BeginObject())
 				{
-					attr.Add("fileName", snippet.FileName);
+					attr.SetValue("fileName", snippet.FileName);
 				}
 				Result.Add("#FILE_EXCERPT: " + block.GetText());
 			}
 			else
 			{
 				var block = new FrameTextBuilder();
-				using (var attr = block.BeginAttributes())
+				using (var attr = block.BeginObject())
 				{
-					attr.Add("name", snippet.FileName);
+					attr.SetValue("name", snippet.FileName);
 					if (snippet.LocalRange == null)
-						attr.Add("showing", "allLines");
+						attr.SetValue("showing", "allLines");
 					else
-						attr.Add("showing", "relevantLines");
+						attr.SetValue("showing", "relevantLines");
 				}
 
 				Result.Add("#FILE: " + block.GetText());

@@ -1,3 +1,4 @@
+global using ki32 = CompletionPopupRequest;
 using System;
 using System.Collections.Generic;
 using System.Linq;

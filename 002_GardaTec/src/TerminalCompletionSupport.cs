@@ -18,6 +18,8 @@ public partial class CommandCompletionSession : IDisposable
   private readonly bool _AlwaysShowPopup;
   private readonly bool _IncludeMetadata;
   private IRunningTask _InProgressSearchTask;
+  /// <summary>The popup model shown for the current search, if any.</summary>
+  private CommandCompletionPopup.ModelImpl lh92;
 
   public CommandCompletionSession(CommandLineEditor editor, IDocumentStatus status, EditorDocument4 document, UiDispatcher dispatcher, DocumentPath workingDirectory, NamedEnvironment environment, bool alwaysShowPopup, bool includeMetadata)
   {

@@ -44,7 +44,7 @@ internal class TerminalIntegration : IEditorHost
 		if (folder.TargetID != null)
 			throw new NotSupportedException("Navigating to remote targets is not supported yet");
 
-		var model = _Controller.toolWindows.ShowToolWindow(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
+		var model = _Controller.toolWindows.GetPortableCommonWindow(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
 		if (model != null)
 			model.GoToFolder(folder);
 	}
@@ -62,9 +62,9 @@ internal class TerminalIntegration : IEditorHost
 		_Controller = controller;
 		_Controller.RegisterVirtualFactory(_DocumentFactory = new TerminalDocumentFactory(this));
 		_Controller.core.Workspace.StateChanged += OnWorkspaceStateChanged;
-		_Preferences = ((PreferenceProvider)_Controller.core.Preferences).GetPreferences<GlobalSmartTerminalPreferences>();
-		((ISystematicNode)_Controller.core.SystematicNode).GetSystem().GetCommandRegistry().RegisterTarget((ISystematicNode)_Controller.core.SystematicNode, new FileNavigationCommandsImpl(this));
-		((ISystematicNode)_Controller.core.SystematicNode).GetSystem().GetCommandRegistry().RegisterTarget((ISystematicNode)_Controller.core.SystematicNode, new FolderNavigationCommandsImpl(this));
+		_Preferences = ((PreferenceProvider)_Controller.core.PreferencesFile).GetPreferences<GlobalSmartTerminalPreferences>();
+		ErrorReporter.RegisterCommandTarget((ISystematicNode)_Controller.core.SystematicNode, new FileNavigationCommandsImpl(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget((ISystematicNode)_Controller.core.SystematicNode, new FolderNavigationCommandsImpl(this), CommandFlags.None);
 	}
 
 	/// <summary>
@@ -101,7 +101,7 @@ internal class TerminalIntegration : IEditorHost
 	{
 		get
 		{
-			return (_Controller.core.DockManager.GetActiveView() as IDockableDocumentView)?.DocumentObject.FullPath ?? default(DocumentPath);
+			return (_Controller.core.activeDocument.Value as IDockableDocumentView)?.DocumentObject.FullPath ?? default(DocumentPath);
 		}
 	}
 
@@ -128,7 +128,7 @@ internal class TerminalIntegration : IEditorHost
 
 		// The script extension follows the host path mode: Windows runs it through cmd, so it must
 		// be .bat; elsewhere it goes to a shell, so .sh.
-		TemporaryFile scriptFile = _Controller.core.TempFiles.CreateTempFile("termcmd", FeatureFlags2.HostPathMode == PathMode.Windows ? ".bat" : ".sh");
+		TemporaryFile scriptFile = _Controller.core.tempFiles.CreateTempFile("termcmd", FeatureFlags2.HostPathMode == PathMode.Windows ? ".bat" : ".sh");
 		// The writer is disposed before the process starts so the script is fully flushed and
 		// closed when the shell reads it.
 		using (var writer = new StreamWriter(scriptFile.Path))
@@ -184,7 +184,7 @@ internal class TerminalIntegration : IEditorHost
 		if (session == null)
 		{
 			session = new IServices(log, (System.Threading.EventWaitHandle)null);
-			_Controller.core.BackgroundServices.RegisterSession(session);
+			_Controller.core.WorkspaceCommands.CollectRegexSheets(session);
 		}
 		return session;
 	}
@@ -199,11 +199,11 @@ internal class TerminalIntegration : IEditorHost
 		DisposeHelper.Dispose<IDisposable>(ref _CommandSetSubscription);
 		var runner = new CommandSetRunner(commands, result =>
 		{
-			_Controller.toolWindows.ShowToolWindow(TerminalMenuCommand.Terminal);
+			_Controller.toolWindows.GetPortableCommonWindow(TerminalMenuCommand.Terminal);
 			callback(result);
 		});
-		_CommandSetSubscription = _Controller.core.BackgroundServices.Messages.AddSource(runner.CreateSource(), true);
-		_Controller.toolWindows.SetVisibility(CommonToolWindowType.Errors, VisibilityMode.Visible);
+		_CommandSetSubscription = _Controller.core.WorkspaceCommands.MessageSourceList.AddSource(runner.CreateSource(), true);
+		_Controller.toolWindows.OpenCommonToolWindow(CommonToolWindowType.Errors, VisibilityMode.Visible);
 	}
 
 	public bool IsOpen(DocumentPath path)
@@ -228,7 +228,7 @@ internal class TerminalIntegration : IEditorHost
 	{
 		ProjectWorkspace.ActiveProjectInfo activeProject = _Controller.core.Workspace.GetActiveProject(true);
 		var dialog = new LineFilterDialog.ModelImpl(DataExtensions.ArraySelect<CachedLineList.BuildLine, string>(context.Connect().Lines, line => line.GetText()));
-		string[] selectedLines = _Controller.Owner.ShowDialog<string[]>(dialog);
+		string[] selectedLines = _Controller.Owner.ShowModel<string[]>(dialog);
 		// A cancelled dialog or an empty selection leaves the project's regexes unchanged.
 		if (!DataExtensions.IsNullOrEmpty(selectedLines))
 			regexService.SetupBuildMessageRegexesForProject(activeProject, context.Project, selectedLines);
@@ -238,7 +238,7 @@ internal class TerminalIntegration : IEditorHost
 	{
 		// Throws when the active project has no build handler that can switch modes, so the menu
 		// action fails visibly rather than doing nothing.
-		return _Controller.core.BackgroundServices.GetProjectHandler(default(ProjectWorkspace.ActiveProjectInfo))?.GetBuildHandler() as IModeSwitcher ?? throw new Exception("The active project does not support importing build commands");
+		return _Controller.core.WorkspaceCommands.OpenProjectDocument(_Controller.core.workspace.GetActiveProject(true))?.VirtualDocument as IModeSwitcher ?? throw new Exception("The active project does not support importing build commands");
 	}
 
 	public DocumentPath GetCanonicalPath(DocumentPath path)
@@ -437,7 +437,7 @@ internal class TerminalIntegration : IEditorHost
 		}
 
 		public TerminalDocumentFactory(TerminalIntegration owner)
-			: base(owner._Controller.core.SystematicNode.CreateChild("SmartTerminal", null))
+			: base(owner._Controller.core.SystematicNode.AddChild("SmartTerminal", null))
 		{
 			_Owner = owner;
 		}

@@ -83,7 +83,7 @@ namespace GardaTec.Build
                 }
             });
 
-            _ThemeHandle = KeyboardHelper.MonitorThemeResource<BuildLogViewerTheme>(this, b => Model.ApplyTheme(b));
+            _ThemeHandle = KeyboardHelper.SubscribeLightTheme<BuildLogViewerTheme>(this, b => Model.ApplyTheme(b));
             this.ContextMenu.Opening += (_, __) => Model.UpdateMenuVisibility();
         }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.Core.Tools;
 using System.Text.RegularExpressions;
 using DravidorDevTools.Editor.Coordinates;
@@ -156,7 +154,7 @@ namespace GardaTec.Terminal
 
 				// Only the text before trimPos is used as the filter, so characters after the
 				// caret inside the token do not narrow the list.
-				var searchText = targetSpan.Value.View.Substring(0, trimPos);
+				var searchText = targetSpan.Value.biw2.Substring(0, trimPos);
 				if (_Committer.directoryPrefix != null && searchText.StartsWith(_Committer.directoryPrefix))
 					searchText = searchText.Substring(_Committer.directoryPrefix.Length);
 
@@ -267,7 +265,7 @@ namespace GardaTec.Terminal
 			}
 		}
 
-		void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		void ListBox_MouseDoubleClick(object sender, TappedEventArgs e)
 		{
 			try
 			{
