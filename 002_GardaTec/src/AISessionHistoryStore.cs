@@ -26,7 +26,7 @@ class AISessionHistoryStore
 
 	public SessionWriter CreateWriter(AiEditSession2 session)
 	{
-		return new SessionWriter(this, session, workspace.Cache.Workspace.tj5().dhz2());
+		return new SessionWriter(this, session, workspace.Cache.Workspace.WorkspacePath);
 	}
 
 	/// <summary>
@@ -38,7 +38,7 @@ class AISessionHistoryStore
 		if (context.Options is ConfigurationState.ErrorFixingContext)
 		{
 			var summary = lastSummary;
-			if (summary != null && summary.Workspace == workspace.Cache.Workspace.tj5().dhz2())
+			if (summary != null && summary.Workspace == workspace.Cache.Workspace.WorkspacePath)
 				return summary.Prompt;
 		}
 		return null;

@@ -245,6 +245,9 @@ public enum DisplayMode
 {
     Inline = 0,
     Popup = 1,
+    /// <summary>The plain (inline) mode under the names the breakpoint code uses.</summary>
+    Default = Inline,
+    Normal = Inline,
 }
 
 public enum ToggleOption

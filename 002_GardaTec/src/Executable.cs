@@ -35,5 +35,24 @@ public class Executable
 		writer.WriteLine(CommandLine);
 	}
 
+	/// <summary>The file name of the program the command runs ("blinky.elf"), or null without a command.</summary>
+	public string TryFormat()
+	{
+		string program = Pluralizer.SplitArguments(CommandLine ?? "").FirstOrDefault();
+		return string.IsNullOrEmpty(program) ? null : Path.GetFileName(program);
+	}
+
+	/// <summary>The command as a step of a project's command list: the program, its arguments and the working directory.</summary>
+	public CommandLineAction ToCommandLineAction()
+	{
+		string[] args = Pluralizer.SplitArguments(CommandLine ?? "");
+		return new CommandLineAction
+		{
+			Command = args.FirstOrDefault(),
+			Arguments = string.Join(" ", args.Skip(1).Select(a => a.Contains(' ') ? "\"" + a + "\"" : a)),
+			WorkingDirectory = WorkingDirectory,
+		};
+	}
+
 	public override string ToString() => CommandLine;
 }

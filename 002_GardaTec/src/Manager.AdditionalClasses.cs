@@ -713,7 +713,7 @@ public partial class DebugSessionManager
 				OnPropertyChanged("SizeText");
 				OnPropertyChanged("AccumulatedSizeText");
 				OnPropertyChanged("RangeText");
-				if ((e.Changes & FrameFlags.LoadCPURegisters) != 0)
+				if ((e.Changes & FrameChangeKind.Registers) != 0)
 				{
 					OnPropertyChanged("CPURegisters");
 					var manager = ParentList._Manager;

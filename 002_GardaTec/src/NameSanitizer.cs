@@ -150,4 +150,63 @@ public static class NameSanitizer
 		var relative = MakeRelative(directory, path, PathRelation.Relative, flags & ~PathSemanticsFlags.PreferSubordinatesWithDot, false);
 		return relative != null && relative != ".";
 	}
+
+	/// <summary>The extension of the last component, with its dot (".c"), or "" when it has none.</summary>
+	public static string GetExtension(string path) => Dravidor.Core.Tools.FileNameHelper.GetExtension(path);
+
+	public static string t7j1(string path) => GetExtension(path);
+
+	/// <summary>The path without the extension of its last component: "src/a.c" gives "src/a".</summary>
+	public static string phb(string path) => path.Substring(0, path.Length - GetExtension(path).Length);
+
+	/// <summary>The last component: "a/b/c.txt" gives "c.txt", "a/b/" gives "b".</summary>
+	public static string GetLastComponent(string path) => Dravidor.Core.Tools.FileNameHelper.GetLastComponent(path);
+
+	/// <summary>The file name without its extension ("src/main.c" gives "main"); "" for no name.</summary>
+	public static string GetBaseName(string path) => Dravidor.Core.Tools.FileNameHelper.GetFileNameWithoutExtension(path) ?? "";
+
+	/// <summary>The name of a workspace or project to show in a title: the last component of its path without the extension; null for no path.</summary>
+	public static string GetDisplayName(string path) => string.IsNullOrEmpty(path) ? null : GetBaseName(path.TrimEnd(Separators));
+
+	/// <summary>
+	/// The name that a file placed in the folder takes after the folder: its last component
+	/// ("C:\plinky" gives "blinky", to which the caller appends its extension).
+	/// </summary>
+	public static string GetNoncollidingPathWithSameExtension(string folderPath) => GetLastComponent(folderPath);
+
+	/// <summary>True for a path of the file system (an absolute, valid path), as opposed to a virtual document's name.</summary>
+	public static bool IsSupportedFile(string path) => IsValidPath(path) && IsAbsolutePath(path);
+
+	/// <summary>True for a file system path that names a file existing on this machine.</summary>
+	public static bool IsKnownPath(string path) => IsSupportedFile(path) && File.Exists(path);
+
+	/// <summary>
+	/// A path given relative to a base directory (or absolute) in its full form, with the flags'
+	/// separators and dots resolved; an empty path gives the base directory itself.
+	/// </summary>
+	public static string NormalizeRelativePath(string baseDirectory, string path, PathSemanticsFlags flags)
+		=> JoinPaths(baseDirectory, string.IsNullOrEmpty(path) ? "." : path, flags | PathSemanticsFlags.CollapseDots);
+
+	/// <summary>
+	/// A name that any file system takes as one file name, made from a path: characters that no
+	/// file name holds (separators and ':' among them) become '_'; null when nothing is left.
+	/// </summary>
+	public static string MakeSafeFileName(string path)
+	{
+		if (string.IsNullOrWhiteSpace(path))
+			return null;
+		var invalid = Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).ToHashSet();
+		string name = new string(path.Trim().TrimEnd(Separators).Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim('_', '.', ' ');
+		return name.Length == 0 ? null : name;
+	}
+
+	/// <summary>
+	/// A CMake target name made into an identifier (for the variables named after the target):
+	/// every character other than a letter, digit or '_' becomes '_', and a leading digit gets a '_' before it.
+	/// </summary>
+	public static string CMakeNameToIdentifier(string name)
+	{
+		string id = new string((name ?? "").Select(c => char.IsAsciiLetterOrDigit(c) || c == '_' ? c : '_').ToArray());
+		return id.Length > 0 && char.IsDigit(id[0]) ? "_" + id : id;
+	}
 }

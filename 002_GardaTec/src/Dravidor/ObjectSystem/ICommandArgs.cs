@@ -63,6 +63,9 @@ namespace Dravidor.ObjectSystem
 			return text + djo1;
 		}
 
+		/// <summary>The gesture as text, or null when it binds no key.</summary>
+		public string ToNullableString() => zns2() ? ToString() : null;
+
 		public bool Equals(ICommandArgs other) => djo1 == other.djo1 && f8t2 == other.f8t2;
 		public override bool Equals(object obj) => obj is ICommandArgs other && Equals(other);
 		public override int GetHashCode() => ((int)djo1 * 397) ^ (int)f8t2;

@@ -11,6 +11,8 @@ public enum FrameChangeKind
 	Appended = 2,
 	/// <summary>The list is loaded completely.</summary>
 	Completed = 4,
+	/// <summary>The register values of the frame changed.</summary>
+	Registers = 8,
 }
 
 namespace DravidorDevTools.Debugging

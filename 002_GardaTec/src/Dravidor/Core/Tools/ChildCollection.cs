@@ -63,6 +63,30 @@ namespace Dravidor.Core.Tools
 			return null;
 		}
 
+		/// <summary>
+		/// The items and every node below them, depth first (each node before its children); the
+		/// children are those the tree shows below a node.
+		/// </summary>
+		public IEnumerable<T> Flatten()
+		{
+			foreach (var item in this.ToArray())
+			{
+				yield return item;
+				foreach (var below in FlattenChildren(item as ObservableTreeMember))
+					yield return below;
+			}
+		}
+
+		static IEnumerable<T> FlattenChildren(ObservableTreeMember node)
+		{
+			foreach (var child in node?.Children?.OfType<T>().ToArray() ?? Array.Empty<T>())
+			{
+				yield return child;
+				foreach (var below in FlattenChildren(child as ObservableTreeMember))
+					yield return below;
+			}
+		}
+
 		void RunQuietly(Action action)
 		{
 			_Quiet = true;

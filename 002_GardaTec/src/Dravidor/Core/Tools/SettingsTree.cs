@@ -34,11 +34,11 @@ namespace Dravidor.Core.Tools
 		public string Name { get; private set; }
 
 		/// <summary>The entries in tree order, each with its path.</summary>
-		IEnumerable<KeyValuePair<string, string>> Entries => _Root.AllChildrenRecursively.OfType<SettingEntry>().Select(e => new KeyValuePair<string, string>(y541.pw01(e, '/'), e.td6()));
+		IEnumerable<KeyValuePair<string, SettingEntry>> Entries => _Root.AllChildrenRecursively.OfType<SettingEntry>().Select(e => new KeyValuePair<string, SettingEntry>(y541.pw01(e, '/'), e));
 
 		/// <summary>
-		/// Reads a tree saved by Save: a SettingsTree element with an Entry element (Path, Value)
-		/// for each entry, in order.
+		/// Reads a tree saved by Save: a SettingsTree element with an Entry element (Path, Value,
+		/// and Link="true" for a link statement) for each entry, in order.
 		/// </summary>
 		public static SettingsTree Load(string path, bool allowRepeatedNames)
 		{
@@ -54,7 +54,7 @@ namespace Dravidor.Core.Tools
 			var root = doc.DocumentElement;
 			tree.Name = root.HasAttribute("Name") ? root.GetAttribute("Name") : null;
 			foreach (XmlElement entry in root.GetElementsByTagName("Entry"))
-				tree.ewm1(entry.GetAttribute("Path"), entry.HasAttribute("Value") ? entry.GetAttribute("Value") : null);
+				tree.Set(entry.GetAttribute("Path"), new SettingEntry(entry.HasAttribute("Value") ? entry.GetAttribute("Value") : null, entry.GetAttribute("Link") == "true"));
 			return tree;
 		}
 
@@ -62,7 +62,7 @@ namespace Dravidor.Core.Tools
 		public void Load(SettingsTree other)
 		{
 			foreach (var entry in other.Entries)
-				ewm1(entry.Key, entry.Value);
+				Set(entry.Key, new SettingEntry(entry.Value.td6(), entry.Value.IsLinkStatement()));
 		}
 
 		/// <summary>Sets this tree's entries in the other one.</summary>
@@ -91,8 +91,10 @@ namespace Dravidor.Core.Tools
 			{
 				var element = (XmlElement)root.AppendChild(doc.CreateElement("Entry"));
 				element.SetAttribute("Path", entry.Key);
-				if (entry.Value != null)
-					element.SetAttribute("Value", entry.Value);
+				if (entry.Value.td6() != null)
+					element.SetAttribute("Value", entry.Value.td6());
+				if (entry.Value.IsLinkStatement())
+					element.SetAttribute("Link", "true");
 			}
 			doc.Save(stream);
 		}
@@ -107,20 +109,45 @@ namespace Dravidor.Core.Tools
 		}
 
 		/// <summary>Sets the entry under the path to the value.</summary>
-		public void ewm1(string path, string value)
-			=> _Root.RegisterElementRecursively(path, new SettingEntry(value), _AllowRepeatedNames ? VirtualFolder.ElementReplacementPolicy.AddMultipleElementsToTheSameLevel : VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
+		public void ewm1(string path, string value) => Set(path, new SettingEntry(value));
 
+		void Set(string path, SettingEntry entry)
+			=> _Root.RegisterElementRecursively(path, entry, _AllowRepeatedNames ? VirtualFolder.ElementReplacementPolicy.AddMultipleElementsToTheSameLevel : VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
+
+		/// <summary>
+		/// An entry: its value, or, for a link statement, the path of the entry whose value it
+		/// takes (a theme's "GUI Elements/Control/Fill").
+		/// </summary>
 		public class SettingEntry : VirtualPathElement
 		{
-			readonly string _Value;
+			string _Value;
+			bool _IsLink;
 
-			public SettingEntry(string value) : base(null)
+			public SettingEntry(string value, bool isLink = false) : base(null)
 			{
 				_Value = value;
+				_IsLink = isLink;
 			}
 
 			/// <summary>The entry's value.</summary>
 			public string td6() => _Value;
+
+			/// <summary>The value of a key-binding entry: its shortcuts, "primary | secondary".</summary>
+			public string Bindings
+			{
+				get => _Value;
+				set => _Value = value;
+			}
+
+			/// <summary>True when the value is the path of another entry.</summary>
+			public bool IsLinkStatement() => _IsLink;
+
+			public void SetIsLinkStatement(bool isLink) => _IsLink = isLink;
+
+			/// <summary>The text of the entry: the linked path for a link statement, else the value itself.</summary>
+			public string GetLinkStatement() => _Value;
+
+			public void SetLinkStatement(string text) => _Value = text;
 		}
 	}
 
