@@ -9,7 +9,7 @@ using DravidorDevTools.Debugging;
 /// evaluated to. A top-level node without an expression is the placeholder row where the user
 /// types a new one. Children are created from the value's children as they load.
 /// </summary>
-public class DebugExpressionNode : IDisposable
+public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPropertyChanged
 {
 	readonly ExpressionCollection _Owner;
 	readonly List<Action> _Observers = new List<Action>();
@@ -115,6 +115,92 @@ public class DebugExpressionNode : IDisposable
 
 	public void Update() => Refresh();
 
+	/// <summary>Whether the user marked the row as a favorite (the favorites filter shows only these).</summary>
+	public bool IsFavorite { get; set; }
+
+	/// <summary>Whether the row shows its children; expanding it asks for them.</summary>
+	public bool IsExpanded
+	{
+		get => _IsExpanded;
+		set
+		{
+			if (_IsExpanded == value)
+				return;
+			_IsExpanded = value;
+			SetPopupShown(value);
+			OnPropertyChanged(nameof(IsExpanded));
+		}
+	}
+	bool _IsExpanded;
+
+	public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+	void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
+
+	/// <summary>The name shown in the first column; setting it evaluates the typed expression in the row.</summary>
+	public string EditableName
+	{
+		get => Name;
+		set
+		{
+			if (value == Name || !IsTopLevel() || _Owner?.IsEditable != true)
+				return;
+			if (string.IsNullOrWhiteSpace(value))
+			{
+				if (AllowsDelete)
+					_Owner.DeleteNodes(new[] { this });
+				return;
+			}
+			SetExpession(value.Trim(), null);
+			_Owner.EnsurePlaceholder();
+		}
+	}
+
+	/// <summary>The value as text, formatted with the owner's options; empty while not evaluated.</summary>
+	public string ValueText => GetEvaluatedValue()?.Format(Owner?.Context?.GetFormattingOptions() ?? default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions)) ?? (_Value != null && HasFlag(NodeFlag.Evaluating) ? "..." : "");
+	public string TypeText => _Value?.Type;
+	/// <summary>Only the typed rows of an editable collection (and its empty last row) take a new expression.</summary>
+	public bool IsNameReadOnly => !(IsTopLevel() && _Owner?.IsEditable == true);
+	public string AddressText => mbe1() is NodeAddress a ? "0x" + a.w4b.ToString("x8") : null;
+	public string SizeText => (_Value as ValueNodeBase)?.Size?.ToString();
+	/// <summary>Whether the row can have children (the value reported some, or has not loaded them yet).</summary>
+	public bool HasChildren => _Value?.Children != null && (_Value.Children.HasLoaded != true || (_Value.Children.Items?.Length ?? 0) > 0);
+
+	/// <summary>Evaluates the expression typed into the row.</summary>
+	public void SetExpession(string expression, string preprocessedExpression) => Reset(expression, preprocessedExpression);
+
+	/// <summary>Expands (loading the children) or collapses the row and every row below it that is loaded.</summary>
+	public void ExpandOrCollapseRecursively(bool expand)
+	{
+		IsExpanded = expand;
+		if (_Children == null && !expand)
+			return;
+		foreach (var child in Children.RootElements.ToArray())
+			child.ExpandOrCollapseRecursively(expand);
+	}
+
+	/// <summary>Expands the row where a row below it (loaded so far) has the text in its name; true when one has.</summary>
+	internal bool ExpandMatches(string text)
+	{
+		bool found = false;
+		if (_Children != null)
+			foreach (var child in _Children.RootElements.ToArray())
+				found |= child.ExpandMatches(text) || (child.Name?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+		if (found)
+			IsExpanded = true;
+		return found;
+	}
+
+	/// <summary>Writes "name = value" for the row, and for its loaded children indented below it.</summary>
+	public void AppendToStringBuilder(System.Text.StringBuilder builder, int indent)
+	{
+		builder.Append(' ', indent * 4).Append(Name).Append(" = ").AppendLine(GetEvaluatedValue()?.Format(Owner?.Context?.GetFormattingOptions() ?? default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions)));
+		if (_Children == null)
+			return;
+		foreach (var child in _Children.RootElements)
+			child.AppendToStringBuilder(builder, indent + 1);
+	}
+
 	/// <summary>
 	/// The presenter's columns changed; the values shown in them are read again.
 	/// </summary>
@@ -156,10 +242,22 @@ public class DebugExpressionNode : IDisposable
 		_Children = null;
 		if (_Value != null)
 			_Value.Changed += OnValueChanged;
+		OnPropertyChanged(null);
 	}
 
 	void OnValueChanged(object sender, NodeChangedEventArgs e)
 	{
+		// Children that arrived since the child rows were made are picked up by making them again.
+		if (_Children != null && (_Value?.Children?.Items?.Length ?? 0) != _Children.RootElements.Count)
+		{
+			_Children = null;
+			OnPropertyChanged(nameof(Children));
+		}
+		OnPropertyChanged(nameof(ValueText));
+		OnPropertyChanged(nameof(TypeText));
+		OnPropertyChanged(nameof(AddressText));
+		OnPropertyChanged(nameof(SizeText));
+		OnPropertyChanged(nameof(HasChildren));
 		if (IsEvaluated())
 			NotifyObservers();
 	}

@@ -13,6 +13,10 @@ public interface DebuggerSession
 	DebuggerService[] Frames { get; }
 	IDebugSessionHandle CurrentTarget { get; }
 	event EventHandler<DisassemblyStateArgs> ExecutionStateChanged;
+	/// <summary>Raised when a session starts, stops or changes its target.</summary>
+	event EventHandler<DebugLifecycleEventArgs> StateChanged;
+	/// <summary>The background work of the debugger (loading values, running to a location).</summary>
+	BackgroundTasks Scheduler { get; }
 	/// <summary>The threads of the current stop, or null.</summary>
 	JointStopInfoModel GetStopModel();
 	/// <summary>What the debugger loads for the threads at each stop.</summary>
@@ -26,6 +30,15 @@ public interface DebuggerSession
 	IDebugSessionHandle GetActiveTarget() => CurrentTarget;
 	void AddStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;
 	void RemoveStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
+	event EventHandler<DebugLifecycleEventArgs> DebugLifecycleEvent
+	{
+		add => StateChanged += value;
+		remove => StateChanged -= value;
+	}
+	BackgroundTasks ContinueJob => Scheduler;
+	DebuggerService[] DebugEngines => Frames;
+	DebuggerUI GUIContext => Navigator;
+
 	/// <summary>The debugger's state for the current stop (the session itself).</summary>
 	DebuggerSession GetDebugContext() => this;
 	void AddDebugContextEventHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;

@@ -21,10 +21,208 @@ public class ExpressionCollection
 		_Parent = parent;
 		_Evaluate = evaluate ?? parent?.Owner?._Evaluate;
 		Tree = new ObservableTree<DebugExpressionNode>(true);
+		FavoritesFilter = new FavoritesFilterOption();
+		BasicFilter = new TextFilterOption();
+		if (parent == null)
+		{
+			Tree.AddFilter(FavoritesFilter);
+			Tree.AddFilter(BasicFilter);
+		}
 		if (parent?.Value?.Children?.Items is DebugValue[] children)
 		{
 			foreach (var child in children)
 				RootElements.Add(new DebugExpressionNode(this, parent, child));
+		}
+	}
+
+	/// <summary>The rows of a watch window: evaluated by the debugger in the current frame.</summary>
+	public static ExpressionCollection ForWatchWindow(DebugExpressionContext context, DebuggerSession debugger)
+	{
+		var collection = new ExpressionCollection(context, null, CreateEvaluator(debugger, null));
+		collection.EnsurePlaceholder();
+		return collection;
+	}
+
+	ColumnFlags _OptionalColumnMask;
+	PresetManager.Preset _SelectedPreset;
+	ExpressionValue3 _LiveMemory;
+	bool _UseLiveMemory;
+
+	/// <summary>Shows only the favorite rows while it is checked.</summary>
+	public FavoritesFilterOption FavoritesFilter { get; }
+	/// <summary>Shows only the rows whose name contains the text.</summary>
+	public TextFilterOption BasicFilter { get; }
+
+	/// <summary>The optional columns that are shown; the rows read the values for them again when it changes.</summary>
+	public ColumnFlags OptionalColumnMask
+	{
+		get => _OptionalColumnMask;
+		set
+		{
+			if (_OptionalColumnMask == value)
+				return;
+			_OptionalColumnMask = value;
+			foreach (var node in _PresentedNodes)
+				node.OnColumnVisibilityChanged();
+		}
+	}
+
+	/// <summary>The preset whose expressions are the rows; setting it replaces the rows.</summary>
+	public PresetManager.Preset SelectedPreset
+	{
+		get => _SelectedPreset;
+		set
+		{
+			_SelectedPreset = value;
+			ClearRows();
+			foreach (var expression in value?.Expressions?.Where(e => e.IsPresent) ?? Enumerable.Empty<PresetExpression>())
+			{
+				var node = new DebugExpressionNode(this, null, null);
+				node.Reset(expression.Name, expression.PreprocessedValue);
+				RootElements.Add(node);
+			}
+			EnsurePlaceholder();
+		}
+	}
+
+	/// <summary>Writes the rows' expressions (not the empty row at the end) into the preset.</summary>
+	public void ExportToSheet(PresetManager.Preset sheet)
+	{
+		if (sheet == null || !IsEditable)
+			return;
+		sheet.Expressions.Clear();
+		foreach (var node in RootElements.Where(n => !n.IsPlaceholder() && n.Expression != null))
+			sheet.Expressions.Add(new PresetExpression(node.Expression, node.PreprocessedExpression));
+	}
+
+	/// <summary>
+	/// Evaluates the rows with the live engine (values read while the program runs) instead of
+	/// the debugger, or back; the rows are evaluated again.
+	/// </summary>
+	public void SetLiveMemory(ExpressionValue3 liveMemory, bool useLiveMemory)
+	{
+		if (_LiveMemory == liveMemory && _UseLiveMemory == useLiveMemory)
+			return;
+		_LiveMemory = liveMemory;
+		_UseLiveMemory = useLiveMemory;
+		foreach (var node in RootElements.Where(n => n.Expression != null).ToArray())
+			node.Reset(node.Expression, node.PreprocessedExpression);
+	}
+
+	/// <summary>The values of a fixed source (locals, globals) changed: they become the rows.</summary>
+	public void OnWatchExpressionsChanged(DebugValue[] values)
+	{
+		ClearRows();
+		foreach (var value in values ?? Array.Empty<DebugValue>())
+			RootElements.Add(new DebugExpressionNode(this, null, value));
+	}
+
+	/// <summary>The expression preferences changed; the rows are read again with them.</summary>
+	public void OnPreferencesChanged() => ResyncExpressionSettingsFromGUIThread();
+
+	/// <summary>The rows the window shows now (null: the window is hidden, none are kept up to date).</summary>
+	public void OnNodesPresentedChanged(DebugExpressionNode[] nodes) => OnNodesPresented(nodes);
+
+	/// <summary>Removes the rows (never the empty row at the end).</summary>
+	public void DeleteNodes(DebugExpressionNode[] nodes)
+	{
+		foreach (var node in nodes ?? Array.Empty<DebugExpressionNode>())
+		{
+			if (node.IsPlaceholder() || !RootElements.Contains(node))
+				continue;
+			RootElements.Remove(node);
+			node.Dispose();
+		}
+		EnsurePlaceholder();
+	}
+
+	/// <summary>Expands the rows whose children (loaded so far) match the text filter, so the matches show.</summary>
+	public void ExpandDeepMatches()
+	{
+		string text = BasicFilter.Text;
+		if (string.IsNullOrEmpty(text))
+			return;
+		foreach (var node in RootElements)
+			node.ExpandMatches(text);
+	}
+
+	/// <summary>An editable collection ends with an empty row that new expressions are typed into.</summary>
+	public void EnsurePlaceholder()
+	{
+		if (!IsEditable)
+			return;
+		if (RootElements.Count == 0 || !RootElements[RootElements.Count - 1].IsPlaceholder())
+			RootElements.Add(new DebugExpressionNode(this, null, null));
+	}
+
+	void ClearRows()
+	{
+		foreach (var node in RootElements.ToArray())
+			node.Dispose();
+		RootElements.Clear();
+	}
+
+	public void Dispose()
+	{
+		ClearRows();
+		_PresentedNodes = Array.Empty<DebugExpressionNode>();
+	}
+
+	/// <summary>The filter that shows only favorite rows while Checked.</summary>
+	public class FavoritesFilterOption : FilterableRoot<DebugExpressionNode>
+	{
+		bool _Checked;
+
+		public event EventHandler FilterChanged;
+
+		public bool Checked
+		{
+			get => _Checked;
+			set
+			{
+				if (_Checked == value)
+					return;
+				_Checked = value;
+				FilterChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+
+		public bool ShowAllNodes => !_Checked;
+
+		public FilterResult ApplyFilterToNode(DebugExpressionNode node)
+		{
+			if (!_Checked || node == null || !node.IsTopLevel())
+				return FilterResult.FromKind(FilterMatchKind.Default);
+			return FilterResult.FromKind(node.IsFavorite ? FilterMatchKind.Match : FilterMatchKind.Hide);
+		}
+	}
+
+	/// <summary>The filter that shows only rows whose name contains Text (case-insensitive).</summary>
+	public class TextFilterOption : FilterableRoot<DebugExpressionNode>
+	{
+		string _Text;
+
+		public event EventHandler FilterChanged;
+
+		public string Text
+		{
+			get => _Text;
+			set
+			{
+				if (_Text == value)
+					return;
+				_Text = value;
+				FilterChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+
+		public bool ShowAllNodes => string.IsNullOrEmpty(_Text);
+
+		public FilterResult ApplyFilterToNode(DebugExpressionNode node)
+		{
+			if (string.IsNullOrEmpty(_Text) || node == null)
+				return FilterResult.FromKind(FilterMatchKind.Default);
+			return FilterResult.FromKind(node.Name?.IndexOf(_Text, StringComparison.OrdinalIgnoreCase) >= 0 ? FilterMatchKind.Match : FilterMatchKind.NoMatch);
 		}
 	}
 
@@ -36,8 +234,13 @@ public class ExpressionCollection
 
 	public ExpressionCollection GetCollectionFromGUIThread() => this;
 
-	/// <summary>Evaluates an expression for a row of this collection; null when there is no evaluator.</summary>
-	public DebugValue Evaluate(WatchExpressionRequest request) => _Evaluate?.Invoke(request);
+	/// <summary>Evaluates an expression for a row of this collection (with the live engine in live mode); null when there is no evaluator.</summary>
+	public DebugValue Evaluate(WatchExpressionRequest request)
+	{
+		if (_UseLiveMemory && _LiveMemory != null)
+			return _LiveMemory.CreateValue(request, EvaluationMode.Default);
+		return (_Evaluate ?? _Parent?.Owner?._Evaluate)?.Invoke(request);
+	}
 
 	/// <summary>
 	/// The expression settings (formats, extended form) changed; the presented rows are read again.
@@ -96,8 +299,8 @@ public class ExpressionCollection
 	{
 		Func<WatchExpressionRequest, DebugValue> evaluate = evaluator switch
 		{
+			DebugSessionManager debugger => request => debugger.EvaluateWatch(request, WatchEvaluationFlags.RequireFrame),
 			IWatchEvaluator watchEvaluator => request => watchEvaluator.Evaluate(request, default(WatchEvaluationOptions), null),
-			DebugSessionManager manager => request => manager.EvaluateWatch(request, WatchEvaluationFlags.RequireFrame),
 			_ => null,
 		};
 		if (evaluate == null || onError == null)

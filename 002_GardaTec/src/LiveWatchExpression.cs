@@ -10,6 +10,9 @@ public class LiveWatchExpression : DebugExpressionContext
 	public readonly ICommandGroup Evaluator;
 	public readonly PreferenceStore<LiveWatchPreferences> Preferences;
 
+	/// <summary>The live watch preferences (update interval...), as the watch windows name them.</summary>
+	public PreferenceStore<LiveWatchPreferences> LiveWatchPreference => Preferences;
+
 	public LiveWatchExpression(
 		DebuggerSession session,
 		PreferenceHolder<DebuggerExpressionSettings> expressionSettings,

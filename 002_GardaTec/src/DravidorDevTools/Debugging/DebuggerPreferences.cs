@@ -59,6 +59,8 @@ namespace DravidorDevTools.Debugging
 	{
 		/// <summary>Values are shown with their extended form (all digits, every element).</summary>
 		public bool UseExtendedFormat;
+		/// <summary>Typing in a watch expression box offers completions of the names in scope.</summary>
+		public bool AutoCompleteWatchExpressions = true;
 	}
 
 	/// <summary>
@@ -96,6 +98,8 @@ namespace DravidorDevTools.Debugging
 	{
 		/// <summary>Values recorded before the program reached its entry point are dropped.</summary>
 		public bool ClearValuesBeforeEntryPoint = true;
+		/// <summary>How often, in milliseconds, live values are read from the running target.</summary>
+		public int UpdateInterval = 200;
 	}
 
 	[PreferencePage("Debugger\\Threads")]

@@ -98,12 +98,26 @@ namespace DravidorDevTools.Debugging
 	/// The values a watch window shows: the locals, the auto-watches, the globals. The owner
 	/// evaluates them while a visibility listener is attached and raises ValuesChanged.
 	/// </summary>
-	public interface IExpressionSource
+	public interface IExpressionSource : System.ComponentModel.INotifyPropertyChanged
 	{
 		string Title { get; }
 		DebugValue[] Values { get; }
 		IVisibilityListener VisibilityListener { get; set; }
+		/// <summary>The plug-in that provides the expressions, or null for the IDE's own.</summary>
+		ExtensionHost Parent { get; }
 		event EventHandler ValuesChanged;
+
+		/// <summary>The window title of a watch window that shows the source.</summary>
+		string Name => Title;
+		ExtensionHost Extension => Parent;
+		void SetVisibilityListener(IVisibilityListener listener) => VisibilityListener = listener;
+		/// <summary>The values as they are now (null while none are loaded); the same array until they change.</summary>
+		DebugValue[] GetLazyExpressions() => Values;
+		event EventHandler ChangeTrackingStateModified
+		{
+			add => ValuesChanged += value;
+			remove => ValuesChanged -= value;
+		}
 	}
 
 	/// <summary>
@@ -185,8 +199,55 @@ namespace DravidorDevTools.Debugging
 	/// The plug-in that contributes a source of watch expressions (an RTOS awareness, a
 	/// peripheral view); null for the IDE's own sources.
 	/// </summary>
-	public interface ExtensionHost
+	public interface ExtensionHost : System.ComponentModel.INotifyPropertyChanged
 	{
 		string Name { get; }
+		/// <summary>What the plug-in reports about its work (shown above its watch windows), or null.</summary>
+		StatusReport GlobalStatus { get; }
+		/// <summary>The commands the plug-in offers in its watch windows.</summary>
+		OverlayCommand[] GlobalCommands { get; }
+	}
+
+	/// <summary>
+	/// A command of a plug-in, shown as a button above its watch windows.
+	/// </summary>
+	public class OverlayCommand
+	{
+		readonly Action _Run;
+
+		public OverlayCommand(string name, Action run)
+		{
+			Name = name;
+			_Run = run;
+		}
+
+		public string Name { get; }
+
+		public void SubmitCommand() => _Run?.Invoke();
+
+		public override string ToString() => Name;
+	}
+
+	/// <summary>
+	/// The plug-in that shows live (while the program runs) values in the watch windows, in an
+	/// extra column.
+	/// </summary>
+	public class LiveOverlayExtension : Dravidor.Core.Tools.NotifyPropertyChangedImpl, ExtensionHost
+	{
+		StatusReport _Status;
+
+		public string Name => "Live Watch";
+
+		public StatusReport GlobalStatus
+		{
+			get => _Status;
+			set
+			{
+				_Status = value;
+				OnPropertyChanged(nameof(GlobalStatus));
+			}
+		}
+
+		public OverlayCommand[] GlobalCommands { get; set; } = Array.Empty<OverlayCommand>();
 	}
 }

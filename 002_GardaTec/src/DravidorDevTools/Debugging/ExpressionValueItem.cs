@@ -15,6 +15,8 @@ namespace DravidorDevTools.Debugging
 	{
 		DebugValue CreateValue(WatchExpressionRequest request, EvaluationMode mode);
 		DebugValue Evaluate(WatchExpressionRequest request, ValueEvaluationFlags flags);
+		/// <summary>Whether the watch windows offer a column with this evaluator's values (for a live evaluator).</summary>
+		bool IncludeInWatchWindows { get; }
 	}
 
 	/// <summary>
@@ -23,6 +25,8 @@ namespace DravidorDevTools.Debugging
 	public interface ExpressionValueItem
 	{
 		ExpressionValue3 GetProvider();
+		/// <summary>The evaluator that reads memory while the program runs (a probe's live watch), or null.</summary>
+		ExpressionValue3 GetLiveMemorySource();
 
 		ExpressionValue3 GetValueProvider() => GetProvider();
 		ExpressionValue3 GetValue() => GetProvider();

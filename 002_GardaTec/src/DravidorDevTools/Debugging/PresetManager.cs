@@ -30,17 +30,33 @@ namespace DravidorDevTools.Debugging
 				return _Presets.FirstOrDefault(p => string.Equals(p.GetName(), name, StringComparison.OrdinalIgnoreCase));
 		}
 
-		public Preset GetOrCreatePreset(string name)
+		public Preset GetOrCreatePreset(string name) => GetOrCreatePreset(name, null);
+
+		/// <summary>The preset with the name; a new one (for the engine given, null for the debugger's) when there is none.</summary>
+		public Preset GetOrCreatePreset(string name, string engineID)
 		{
 			var preset = FindPreset(name);
 			if (preset != null)
 				return preset;
-			preset = new Preset(this, name);
+			preset = new Preset(this, name) { EngineID = engineID };
 			lock (_Presets)
 				_Presets.Add(preset);
 			PresetListChanged?.Invoke(this, EventArgs.Empty);
 			return preset;
 		}
+
+		/// <summary>A new preset named "Preset 1", "Preset 2"... (the first free name).</summary>
+		public Preset CreateNewPreset(string engineID)
+		{
+			string name;
+			int index = 1;
+			do
+				name = "Preset " + index++;
+			while (FindPreset(name) != null);
+			return GetOrCreatePreset(name, engineID);
+		}
+
+		public Preset[] Presets => GetPresets();
 
 		public void DeletePreset(Preset preset)
 		{
@@ -101,12 +117,37 @@ namespace DravidorDevTools.Debugging
 
 			public List<PresetExpression> Expressions { get; } = new List<PresetExpression>();
 
+			/// <summary>The engine whose values the preset shows ("LiveMemory" for the live watch), or null for the debugger's.</summary>
+			public string EngineID { get; set; }
+
+			/// <summary>The optional columns the preset is shown with.</summary>
+			public ColumnDescriptor ObsoleteWatchSheetDescriptor { get; } = new ColumnDescriptor();
+
+			public string Name => _Name;
+
 			public string GetName() => _Name;
 
 			public void SetName(string name)
 			{
 				_Name = name;
 				_Owner.PresetListChanged?.Invoke(_Owner, EventArgs.Empty);
+			}
+
+			public void Rename(string name) => SetName(name);
+
+			/// <summary>Deletes the preset.</summary>
+			public void Dispose()
+			{
+				_Editor = null;
+				_Owner.DeletePreset(this);
+			}
+
+			/// <summary>Which optional columns of a watch window show the preset's values.</summary>
+			public class ColumnDescriptor
+			{
+				public bool Address;
+				public bool Size;
+				public bool Type;
 			}
 
 			/// <summary>The window that edits the preset now, or null.</summary>

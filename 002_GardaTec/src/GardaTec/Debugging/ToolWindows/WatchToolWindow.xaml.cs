@@ -1,24 +1,15 @@
 using Dravidor.Core.Tools;
-using Dravidor.GUI.Portable.Commands;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Events;
 using Dravidor.GUI.Portable.SmartTextEditors;
-using Dravidor.GUI.Portable.Wpf;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using System.Text;
 using GardaTec.Debugging.Watch;
 using System.Windows.Controls;
 using System.Windows.Input;
-using GardaTec.Debugging.WindowServices;
 using DravidorDevTools.Debugging;
-using DravidorWpfGUI.SmartEditors;
 using System.Linq;
 using System.Windows;
-using Dravidor.GUI.Portable.Controls.HyperGrid.HyperCell;
-using Dravidor.GUI.Portable.Controls.HyperGrid.HyperGridCells;
 using System;
-using Dravidor.GUI.Portable.Layouts;
-using Dravidor.GUI.Portable.Themes.Configurable;
 
 namespace GardaTec.Debugging.ToolWindows
 {
@@ -30,6 +21,42 @@ namespace GardaTec.Debugging.ToolWindows
             InitializeComponent();
             ContextMenuBinder.BindContextMenu(treeBox, menu => Model.RebuildContextMenu(menu));
             Resources["ExpressionCompletionProvider"] = new ExpressionCompletionProvider(model);
+
+            // The tree's filters (favorites, text) decide which root rows the view shows.
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(Model.Tree.Nodes);
+            view.Filter = o => o is DebugExpressionNode n && (n.IsPlaceholder() || Model.Tree.IsShown(n));
+            Model.Tree.FiltersChanged += (s, e) => Dispatcher.BeginInvoke(new Action(view.Refresh));
+            treeBox.LayoutUpdated += (s, e) => ReportPresentedNodes();
+            if (Model.IsFixedSource)
+                presetBar.Visibility = Visibility.Collapsed;
+        }
+
+        DebugExpressionNode[] _LastPresented = Array.Empty<DebugExpressionNode>();
+
+        /// <summary>
+        /// Tells the model which rows are on screen (those with a container, below expanded rows),
+        /// so that only they are kept evaluated; reported again only when they change.
+        /// </summary>
+        void ReportPresentedNodes()
+        {
+            var nodes = new System.Collections.Generic.List<DebugExpressionNode>();
+            CollectRealized(treeBox, nodes);
+            if (nodes.SequenceEqual(_LastPresented))
+                return;
+            _LastPresented = nodes.ToArray();
+            Model.OnNodesPresented(_LastPresented);
+        }
+
+        static void CollectRealized(ItemsControl parent, System.Collections.Generic.List<DebugExpressionNode> nodes)
+        {
+            foreach (var item in parent.Items)
+            {
+                if (!(parent.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem container) || !(item is DebugExpressionNode node))
+                    continue;
+                nodes.Add(node);
+                if (container.IsExpanded)
+                    CollectRealized(container, nodes);
+            }
         }
 
         private class ExpressionCompletionProvider : ICompletionProvider
@@ -286,7 +313,14 @@ namespace GardaTec.Debugging.ToolWindows
                 OnPropertyChanged(nameof(AutoCompleteExpressions));
             }
 
-            private void DoLoadPreset(object sender, EventArgs e) => DoLoadPreset();
+            private void DoLoadPreset(object sender, EventArgs e)
+            {
+                OnPropertyChanged(nameof(Presets));
+                DoLoadPreset();
+            }
+
+            /// <summary>The presets the selector offers.</summary>
+            public PresetManager.Preset[] Presets => PresetManager.Presets;
 
             /// <summary>
             /// While the window is hidden, reloads are postponed and flagged; ApplyVisibility or
@@ -470,7 +504,7 @@ namespace GardaTec.Debugging.ToolWindows
             public void DeleteSheet(PresetManager.Preset sheet)
             {
                 var msg = $"Do you want to delete the '{sheet.Name}' preset containing {sheet.Expressions?.Count} items?";
-                if (!_GUIService.CommonMessageBox.Show(msg, CommonMessageBoxImageType.WarningOKCancel))
+                if (!_GUIService.CommonMessageBox.Show(msg, CommonMessageBoxImageType.Warning))
                     return;
                 var h = sheet.GetOpenedInstance();
                 // A window showing the deleted preset is asked to close before the preset is
@@ -498,7 +532,7 @@ namespace GardaTec.Debugging.ToolWindows
 
             public void RebuildContextMenu(ContextMenu menu)
             {
-                _ContextMenu.BuildContextMenu(menu, Tree.FirstLeftClickedItem, _GUIService, null);
+                _ContextMenu.BuildContextMenu(menu, Tree.GetSelectedItem(), _GUIService, null);
                 // Scanned backwards so that the first separator found is the last one in the stock
                 // menu. Both submenus go in just before it, after the other stock items, and the
                 // loop then stops.
@@ -507,28 +541,28 @@ namespace GardaTec.Debugging.ToolWindows
                     if (menu.Items[i] is Separator)
                     {
                         var expandMenu = new MenuItem { Header = "Expand/Collapse" };
-                        var node = Tree.FirstLeftClickedItem;
+                        var node = Tree.GetSelectedItem();
                         if (node != null)
                         {
                             // Recursive expand or collapse runs inside a batch so the tree is not
                             // refreshed after every single node.
-                            expandMenu.Items.Add(MakeSimpleItem($"Expand '{node.Name}' recursively", () => { using (Tree.BatchModifications(false)) node.ExpandOrCollapseRecursively(true); }));
-                            expandMenu.Items.Add(MakeSimpleItem($"Collapse '{node.Name}' recursively", () => { using (Tree.BatchModifications(false)) node.ExpandOrCollapseRecursively(false); }));
+                            expandMenu.Items.Add(MakeSimpleItem($"Expand '{node.Name}' recursively", () => { using (Tree.DeferUpdates(false)) node.ExpandOrCollapseRecursively(true); }));
+                            expandMenu.Items.Add(MakeSimpleItem($"Collapse '{node.Name}' recursively", () => { using (Tree.DeferUpdates(false)) node.ExpandOrCollapseRecursively(false); }));
                         }
 
-                        expandMenu.Items.Add(MakeSimpleItem("Collapse all recursively", () => { using (Tree.BatchModifications(false)) foreach (var n in Tree.Nodes) n.ExpandOrCollapseRecursively(false); }));
+                        expandMenu.Items.Add(MakeSimpleItem("Collapse all recursively", () => { using (Tree.DeferUpdates(false)) foreach (var n in Tree.Nodes) n.ExpandOrCollapseRecursively(false); }));
                         // i++ moves past the submenu just inserted, so the copy submenu lands
                         // right after it.
                         menu.Items.Insert(i++, expandMenu);
 
                         var copyMenu = new MenuItem { Header = "Copy/Export" };
-                        var node2 = Tree.FirstLeftClickedItem;
+                        var node2 = Tree.GetSelectedItem();
                         if (node2 != null)
                         {
-                            copyMenu.Items.Add(MakeSimpleItem("Copy Value", () => ClipboardService.SetClipboard(menu.PlacementTarget, node2.Value)));
-                            copyMenu.Items.Add(MakeSimpleItem("Copy Values Recursively", () => { var sb = new StringBuilder(); node2.AppendToStringBuilder(sb, 0); ClipboardService.SetClipboard(menu.PlacementTarget, sb.ToString()); }));
+                            copyMenu.Items.Add(MakeSimpleItem("Copy Value", () => System.Windows.Clipboard.SetText(node2.ValueText ?? "")));
+                            copyMenu.Items.Add(MakeSimpleItem("Copy Values Recursively", () => { var sb = new StringBuilder(); node2.AppendToStringBuilder(sb, 0); System.Windows.Clipboard.SetText(sb.ToString()); }));
                         }
-                        copyMenu.Items.Add(MakeSimpleItem("Copy All Values Recursively", () => { var sb = new StringBuilder(); foreach (var n in Tree.Nodes) n.AppendToStringBuilder(sb, 0); ClipboardService.SetClipboard(menu.PlacementTarget, sb.ToString()); }));
+                        copyMenu.Items.Add(MakeSimpleItem("Copy All Values Recursively", () => { var sb = new StringBuilder(); foreach (var n in Tree.Nodes) n.AppendToStringBuilder(sb, 0); System.Windows.Clipboard.SetText(sb.ToString()); }));
                         menu.Items.Insert(i++, copyMenu);
                         break; //Insert after the stock menu.
                     }
@@ -541,11 +575,12 @@ namespace GardaTec.Debugging.ToolWindows
                 // into the current preset and not into one about to be replaced.
                 if (_ReloadPending)
                     DoLoadPreset(true);
-                // New expressions go into the root node that accepts custom children. Without such
-                // a root (for example a fixed read-only source) an exception is thrown.
-                var node = Tree.Nodes.FirstOrDefault(x => x.IsRootAllowingCustomChildren) ?? throw new Exception("Watch collection is not editable");
+                // New expressions go into the placeholder row at the end of an editable collection
+                // (a new one follows it). A fixed read-only source has none, and an exception is thrown.
+                _Collection.EnsurePlaceholder();
+                var node = Tree.Nodes.LastOrDefault(x => x.IsPlaceholder() && x.IsRootAllowingCustomChildren) ?? throw new Exception("Watch collection is not editable");
                 node.SetExpession(item.Expression, item.PreprocessedExpressionIfDifferent);
-                Tree.Add(node);
+                _Collection.EnsurePlaceholder();
             }
 
             public CompletionSession TryStartCompletionSession(CompletionContext view, string text, ref int caretIndex, char autoCompleteChar)
@@ -640,21 +675,16 @@ namespace GardaTec.Debugging.ToolWindows
 
         public ModelImpl Model { get; }
 
-        private void EditableLabel_DeleteRequested(object sender, EditableLabel.DeleteRequestedEventArgs e)
+        private void TreeBox_KeyDown(object sender, KeyEventArgs e)
         {
+            if (e.Key != Key.Delete || e.OriginalSource is TextBox)
+                return;
             try
             {
-                // Only selected nodes that can be deleted are used, and the editable root is
-                // always excluded. With no such selection, the node whose label raised the event
-                // is deleted instead, if it qualifies.
-                var nodes = Model.Tree.SelectedItems?.ArrayWhere(x => x.AllowsDelete && !x.IsRootAllowingCustomChildren);
-                if (nodes == null || nodes.Length == 0)
-                {
-                    nodes = null;
-                    if (sender is FrameworkElement el && el.DataContext is DebugExpressionNode en && en.AllowsDelete && !en.IsRootAllowingCustomChildren)
-                        nodes = new[] { en };
-                }
-                if (nodes != null)
+                // Only selected nodes that can be deleted are used, and the placeholder row is
+                // always excluded.
+                var nodes = Model.Tree.GetAllSelectedItems()?.ArrayWhere(x => x.AllowsDelete);
+                if (nodes != null && nodes.Length > 0)
                 {
                     Model.DeleteNodes(nodes);
                     e.Handled = true;
@@ -663,11 +693,26 @@ namespace GardaTec.Debugging.ToolWindows
             catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
-        private void HyperTreeGridBox_LayoutPassCompleted(object sender, HyperListBox.LayoutPassCompletedEventArgs e)
+        private void TreeBox_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            // Called after each layout pass with the rows actually on screen; the model uses this
-            // to limit evaluation to visible nodes.
-            Model.OnNodesPresented(e.PresentedItems.OfType<DebugExpressionNode>().ToArray());
+            Model.Tree.Select(e.NewValue as DebugExpressionNode);
+        }
+
+        /// <summary>Enter in a name box evaluates the typed expression; Escape puts back the old one.</summary>
+        private void NameBox_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (!(sender is TextBox box))
+                return;
+            if (e.Key == Key.Enter)
+            {
+                box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                e.Handled = true;
+            }
+            else if (e.Key == Key.Escape)
+            {
+                box.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
+                e.Handled = true;
+            }
         }
 
         private void CreateNewPreset_Click(object sender, RoutedEventArgs e)
@@ -686,7 +731,7 @@ namespace GardaTec.Debugging.ToolWindows
         {
             try
             {
-                var sheet = (sender as FrameworkElement)?.DataContext as PresetManager.Preset;
+                var sheet = (sender as FrameworkElement)?.DataContext as PresetManager.Preset ?? Model.SelectedPreset;
                 if (sheet != null)
                     Model.DeleteSheet(sheet);
             }
@@ -697,7 +742,7 @@ namespace GardaTec.Debugging.ToolWindows
         {
             try
             {
-                var sheet = (sender as FrameworkElement)?.DataContext as PresetManager.Preset;
+                var sheet = (sender as FrameworkElement)?.DataContext as PresetManager.Preset ?? Model.SelectedPreset;
                 if (sheet != null)
                     Model.OpenSheetExternally(sheet);
             }
@@ -713,9 +758,8 @@ namespace GardaTec.Debugging.ToolWindows
         {
             try
             {
-                if (sender is Button b)
-                    if (b.DataContext is DebugExpressionNode node)
-                        node.Update();
+                if ((sender as FrameworkElement)?.DataContext is DebugExpressionNode node)
+                    node.Update();
             }
             catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
@@ -728,12 +772,15 @@ namespace GardaTec.Debugging.ToolWindows
 
         private void HyperTreeGridBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            try { Model.GoToDefinition(Model.Tree.FirstLeftClickedItem); }
+            try { Model.GoToDefinition(Model.Tree.GetSelectedItem()); }
             catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
-        private void BasicFilterBox_EnterPressed(object sender, EventArgs e)
+        /// <summary>Enter in the filter box expands the rows whose loaded children match it.</summary>
+        private void FilterBox_KeyDown(object sender, KeyEventArgs e)
         {
+            if (e.Key != Key.Enter)
+                return;
             try { Model.ExpandDeepMatches(); }
             catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }

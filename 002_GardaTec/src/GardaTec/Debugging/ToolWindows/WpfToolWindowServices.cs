@@ -31,6 +31,9 @@ namespace GardaTec.Debugging.ToolWindows
 				}
 			}
 
+			/// <summary>The same as DisplayError.</summary>
+			public static void ShowException(FrameworkElement owner, Exception exception) => AppHost.DisplayError(owner, exception);
+
 			/// <summary>Shows the error in a message box over the window the element is in.</summary>
 			public static void DisplayError(FrameworkElement owner, Exception exception)
 			{
@@ -42,6 +45,66 @@ namespace GardaTec.Debugging.ToolWindows
 				else
 					MessageBox.Show(exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
+		}
+
+		extension(AppHost host)
+		{
+			/// <summary>Asks the user for a text (WPF dialogs of the debugger windows).</summary>
+			public WpfInputBox InputBox => WpfInputBox.Instance;
+			/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
+			public WpfMessageBox CommonMessageBox => WpfMessageBox.Instance;
+		}
+	}
+
+	/// <summary>Asks the user for a text in a WPF dialog.</summary>
+	public sealed class WpfInputBox
+	{
+		public static readonly WpfInputBox Instance = new WpfInputBox();
+
+		/// <summary>The text entered, or null when the dialog was cancelled.</summary>
+		public string ShowInputDialog(string title, string prompt, string defaultValue) => WpfCommonDialogs.InputBox(title, prompt, defaultValue, null, null);
+	}
+
+	/// <summary>Asks the user to confirm in a WPF message box.</summary>
+	public sealed class WpfMessageBox
+	{
+		public static readonly WpfMessageBox Instance = new WpfMessageBox();
+
+		/// <summary>True when the user confirmed (OK or Yes).</summary>
+		public bool Show(string message, Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType type)
+		{
+			var image = type switch
+			{
+				Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Error => MessageBoxImage.Error,
+				Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Warning => MessageBoxImage.Warning,
+				Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Question => MessageBoxImage.Question,
+				Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.None => MessageBoxImage.None,
+				_ => MessageBoxImage.Information,
+			};
+			var result = MessageBox.Show(message, "CodeVROOM", MessageBoxButton.OKCancel, image);
+			return result == MessageBoxResult.OK || result == MessageBoxResult.Yes;
+		}
+	}
+
+	/// <summary>
+	/// Gives an element a context menu that is built again each time it opens.
+	/// </summary>
+	public static class ContextMenuBinder
+	{
+		public static void BindContextMenu(FrameworkElement element, Action<System.Windows.Controls.ContextMenu> build)
+		{
+			if (element == null)
+				return;
+			var menu = new System.Windows.Controls.ContextMenu();
+			element.ContextMenu = menu;
+			element.ContextMenuOpening += (s, e) =>
+			{
+				menu.Items.Clear();
+				build?.Invoke(menu);
+				// An empty menu is not shown.
+				if (menu.Items.Count == 0)
+					e.Handled = true;
+			};
 		}
 	}
 }
