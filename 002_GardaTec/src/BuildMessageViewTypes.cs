@@ -63,34 +63,6 @@ public interface ITextFilterable
 {
 }
 
-/// <summary>The navigation keys that a completion popup takes from the editor while it is open.</summary>
-public enum CompletionKey
-{
-	Up,
-	Down,
-	PageUp,
-	PageDown,
-	Home,
-	End,
-
-	MoveUp = Up,
-	MoveDown = Down,
-}
-
-/// <summary>
-/// What a completion popup did with a character or key it intercepted: whether the key was
-/// handled (the editor does not type it), whether the event is cancelled altogether, and whether
-/// the key is consumed by the commit (a Tab that commits is not inserted).
-/// </summary>
-public struct InterceptResult
-{
-	public bool MarkHandled;
-	public bool ShouldCancelEvent;
-	public bool ConsumeKey;
-
-	public bool Handled => MarkHandled || ShouldCancelEvent || ConsumeKey;
-}
-
 /// <summary>
 /// Counts the messages of a group by type and describes them briefly, e.g. "2 errors, 1 warning"
 /// (notes too when asked for). A default value counts nothing and describes as "".
