@@ -175,7 +175,7 @@ public class CommandSetRunner
 	class Log : BuildLogBase
 	{
 		public Log(BuildMessage2[] messages) => AllMessages = messages;
-		public event Dravidor.Core.Tools.TypedEventHandler<BuildLogBase, MessageChangeEventArgs> MessagesChanged;
+		public event TypedEventHandler<BuildLogBase, MessageChangeEventArgs> MessagesChanged;
 		public BuildMessage2[] AllMessages { get; }
 		public ProjectFilterModel ProjectFilters => null;
 	}
