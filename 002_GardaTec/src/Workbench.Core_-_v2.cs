@@ -260,7 +260,7 @@ public class ToolWindowManager : DocumentHostBase
             if (log != null)
             {
                 log.AppendLine(string.Format("*** Restored element with path: {0} ***", targetLocation));
-                log.AppendLine(_Controller.DockController.GetState()?.DebugSnapshot);
+                log.AppendLine(_Controller.DockController.GetLayout()?.DebugSnapshot);
             }
         }
         return result.Window;
@@ -477,6 +477,65 @@ public class ToolWindowManager : DocumentHostBase
             item.Value.Dispose();
         }
         base.Dispose();
+    }
+
+    /// <summary>
+    /// Puts the tool windows back where the default layout of the current perspective has them:
+    /// the saved locations are forgotten and the default windows are opened.
+    /// </summary>
+    public void ResetWindowLayout()
+    {
+        ClearSavedLocations();
+        ApplyLayoutFromSettings();
+    }
+
+    /// <summary>
+    /// Moves the main window onto the screen when it lies outside every screen (for example after
+    /// a monitor was removed), and shrinks it to the work area when it is larger.
+    /// </summary>
+    public void EnsureWindowOnScreen()
+    {
+        System.Windows.Window window = _Controller.DockController.OwnerWindow;
+        if (window == null)
+            return;
+        System.Windows.Rect screen = new System.Windows.Rect(System.Windows.SystemParameters.VirtualScreenLeft, System.Windows.SystemParameters.VirtualScreenTop, System.Windows.SystemParameters.VirtualScreenWidth, System.Windows.SystemParameters.VirtualScreenHeight);
+        System.Windows.Rect workArea = System.Windows.SystemParameters.WorkArea;
+        if (window.Width > workArea.Width)
+            window.Width = workArea.Width;
+        if (window.Height > workArea.Height)
+            window.Height = workArea.Height;
+        if (!screen.IntersectsWith(new System.Windows.Rect(window.Left, window.Top, window.Width, window.Height)))
+        {
+            window.Left = workArea.Left;
+            window.Top = workArea.Top;
+        }
+    }
+
+    /// <summary>
+    /// Brings the slots up to date with the windows the dock still shows, so that a layout built
+    /// next starts from the windows that are open now.
+    /// </summary>
+    public void PreselectWindowsForNewLayout()
+    {
+        CommitAllSlots();
+    }
+
+    /// <summary>
+    /// At start, with no workspace open, opens the workspace used last (the most recent one in the
+    /// list of recent workspaces that still exists).
+    /// </summary>
+    public void AutoOpenLastProject()
+    {
+        ProjectWorkspace workspace = _Controller.core.Workspace;
+        if (workspace.WorkspacePath != null)
+            return;
+        var last = workspace.GetRecentWorkspaces()?.OrderByDescending(w => w.LastLoadTime).FirstOrDefault(w => File.Exists(w.Path) || Directory.Exists(w.Path));
+        if (last == null)
+            return;
+        if (File.Exists(last.Path))
+            workspace.OpenWorkspaceFile(last.Path, false);
+        else
+            workspace.OpenWorkspaceFolder(last.Path, false);
     }
 
     public void OpenSerialPort(string portName)
