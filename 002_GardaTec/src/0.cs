@@ -40,6 +40,8 @@ public interface IWorkspaceServices
 	/// ends.
 	/// </summary>
 	IAISessionController BeginControllingIDE();
+	/// <summary>The terms the user accepts before evaluation models are listed.</summary>
+	ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary EvaluationModelAgreement { get; }
 }
 
 public interface IDebugAddressResolver
@@ -523,6 +525,8 @@ public interface IDocumentStateStore
 	/// Restore takes the state by ref, so the implementation can update the caller's copy.
 	/// </summary>
 	void Restore(ref Dravidor.IDE.Framework.ProjectSystem.PersistentDocumentState state);
+	/// <summary>Raised when the document has news for its views: a new outline, an edit's result.</summary>
+	event ChangeEventHandler<IDocumentStateStore> HintsChanged;
 }
 
 public interface IDockableProjectDocument : IDockableDocumentView, IActivatable, IFocusAware, IDisposable

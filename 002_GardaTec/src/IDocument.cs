@@ -8,4 +8,8 @@ public interface IDocument
 	bool IsUnsaved { get; }
 	event ChangeEventHandler<IDocument> IsUnsavedChanged;
 	void Save();
+	/// <summary>The view that shows the document in its tab.</summary>
+	object EmbeddedPresenter { get; }
+	/// <summary>Tells the document that its tab was shown, focused, hidden or closed.</summary>
+	void OnFocusStateChanged(FocusState state);
 }

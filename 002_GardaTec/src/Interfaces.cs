@@ -271,6 +271,8 @@ public interface IStreamPair : IDisposable
 public interface IItemSource : IFilterSource
 {
     TraceFilterController Items { get; }
+    /// <summary>The events the list shows once its filter is applied.</summary>
+    System.Collections.Generic.IEnumerable<DravidorDevTools.FileFormats.TraceFiles.ITraceEvent> FinalEvents { get; }
 }
 
 public interface IResolverHost
