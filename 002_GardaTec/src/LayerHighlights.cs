@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Media;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
 
 /// <summary>
 /// Paints the text highlights attached to the editor's document (the TextHighlight spans a

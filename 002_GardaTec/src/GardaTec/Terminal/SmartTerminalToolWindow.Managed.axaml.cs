@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
-using DravidorDevTools.AI;
 using DravidorDevTools.Documents;
 using Dravidor.ObjectSystem.Keyboard;
 using Avalonia.Layout;
@@ -22,7 +21,6 @@ using Dravidor;
 using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Xml.Serialization;
 using Avalonia;
-using Dravidor.ObjectSystem.Xml;
 
 namespace GardaTec.Terminal
 {

@@ -1340,7 +1340,7 @@ namespace GardaTec.Terminal
             }
         }
 
-        partial class SearchState : IDisposable, ITagCollection<SpecialTerminalColor>, vcd<SpecialTerminalColor>
+        partial class SearchState : IDisposable, ITagCollection<SpecialTerminalColor>
         {
             private TerminalPresenter _Presenter;
             private readonly TerminalSearchResultsOverlay.ModelImpl _Overlay;

@@ -519,7 +519,7 @@ namespace GardaTec.Terminal.LowLevel
         {
             public HexPresenterImpl(HexDocumentImpl backend) : base(null, AdvancedEditorPresenterFlags.UseVisualLineDocumentWrapper | AdvancedEditorPresenterFlags.UseFastVisualDocument | AdvancedEditorPresenterFlags.DefaultForTerminal)
             {
-                var visualDocument = new EditorDocument(null, backend, true, null);
+                var visualDocument = new HexEditorDocument(null, backend, true, null);
                 visualDocument.IsTabStopAtCursor = true;
                 visualDocument.ShouldTrackHorizontalScrollBar = false;
 				Document = visualDocument;
