@@ -33,8 +33,8 @@ public class ProjectPropertiesEditor : DocumentHostBase, IDocument, IFocusAware,
     {
         var cfg = project.GetFirstConfiguration();
         commandsModel.ApplyToConfiguration(cfg);
-        project.folderProjectDocument.ApplyChanges();
-        project.folderProjectDocument.Storage.Save(default(DocumentPath));
+        project.folderProjectDocument.ReportDocumentChange();
+        project.folderProjectDocument.Document.Save(default(DocumentPath));
     }
 
     public void OnFocusStateChanged(FocusState state)
