@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.IDE.GUI.Debugging;
@@ -14,6 +15,7 @@ using GardaTec.Debugging.Tracing;
 using DravidorDevTools.Debugging;
 
 /// <summary>
+/// (An Avalonia control: the source editor it sits in, 010's AdvancedEditorPresenter, is one.)
 /// Left-edge editor margin that draws breakpoint, tracepoint and execution glyphs for each rendered
 /// debug line, shows a hover popup for the line under the mouse and raises MarginClicked on left
 /// clicks.
@@ -35,8 +37,9 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     int _width, _glyphSize;
     const int Padding = 1;
     DebuggerElementsTheme? _theme;
+    IBrush? _background, _breakpointBrush, _tracepointBrush;
 
-    Pen? _breakpointCircle, _tracepointCircle, _arrowBorder;
+    IPen? _breakpointCircle, _tracepointCircle, _arrowBorder;
 
     /// <summary>
     /// Hover tracks the line number, so the faint preview circle and the popup follow the pointer
@@ -74,7 +77,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     /// </summary>
     private void OnHoverPopupClosed(object? sender, EventArgs e)
     {
-        if (!IsMouseOver)
+        if (!IsPointerOver)
         {
             _hoveredContext = null;
             InvalidateVisual();
@@ -93,11 +96,11 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
             IDebugItem item = _resolver.Resolve(ctx.Line, ctx.Summary);
             if (item != null)
             {
-                if (_editor.Parent is System.Windows.Controls.Control)
+                if (_editor.Parent is Control)
                     _editor.CopyParentFontTo(this);
 
                 if (item is IBreakpointRecord breakpoint)
-                    e.Content = new DebugBreakpointPopupContent(breakpoint);
+                    e.Content = new BreakpointPopupPanel(breakpoint);
                 else if (item is TracepointContent tracepoint && _debuggerUI is IWindowFactory windowFactory)
                     e.Content = new TracepointPopupModelPresenter(tracepoint, windowFactory);
                 else
@@ -105,7 +108,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
 
                 // Anchors the popup at the margin's right edge, level with the top of the hovered
                 // line.
-                e.Placement = new PopupContent.AtPoint(ActualWidth, ctx.Top);
+                e.Placement = new PopupContent.AtPoint(Bounds.Width, ctx.Top);
                 e.ForwardMouseEvents = true;
             }
         }
@@ -143,7 +146,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
             InvalidateVisual();
     }
 
-    public FrameworkElement Control => this;
+    public Control Control => this;
     public PortableDirection Edge => PortableDirection.Left;
     public int Order => 0;
 
@@ -171,7 +174,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     /// </summary>
     protected override Size MeasureOverride(Size availableSize)
     {
-        _width = _editor.GlyphFactory.IconDimension;
+        _width = _editor.GlyphFactory.LineHeight;
         _glyphSize = _width - Padding * 2;
 
         return new Size(_width, availableSize.Height);
@@ -207,7 +210,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
         base.OnMouseLeave(e);
         // While the popup is open the hover stays, so its content and placement keep referring to
         // the same line.
-        if (_hoveredContext != null &&  !_hoverPopup.IsOpen)
+        if (_hoveredContext != null &&  !_hoverPopup.IsPopupOpen)
         {
             _hoveredContext = null;
             InvalidateVisual();
@@ -225,7 +228,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
 
         // Only left presses that a MarginClicked handler marks Handled arm the click-to-popup
         // logic in OnMouseUp.
-        if (newContext != null && GeometryHelper.GetMouseButton(e) == MouseButtonKind.Left)
+        if (newContext != null && e.GetPointerUpdateKind() == Avalonia.Input.PointerUpdateKind.LeftButtonPressed)
         {
             MarginClickEventArgs args = new MarginClickEventArgs(newContext.Value.Line);
             MarginClicked?.Invoke(this, args);
@@ -245,7 +248,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
 
         if(_selectedContext is LineMarginEntry context)
         {
-            if (GeometryHelper.GetMouseButton(e) == MouseButtonKind.Left)
+            if (e.GetPointerUpdateKind() == Avalonia.Input.PointerUpdateKind.LeftButtonReleased)
             {
                 Point mouseReleaseDownPoint = e.GetPosition(this);
                 double cathetus1 = mouseReleaseDownPoint.X - _mousePressDownPoint.X;
@@ -259,7 +262,9 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
                     // Re-reads the summary so the popup shown right after the click reflects the
                     // state the click handler just changed.
                     _hoveredContext = new LineMarginEntry(context.Line, context.Top, context.Bottom, _resolver.Find(context.Line));
-                    _hoverPopup.RefreshNow();
+                    // 010's hover popup has no "show now" yet (requested in needs010.md); the
+                    // popup appears on the next hover.
+                    InvalidateVisual();
                 }
             }
         }
@@ -273,24 +278,24 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     {
         base.OnRender(drawingContext);
 
-        drawingContext.DrawRectangle(_theme?.SideBarBackground, null, new Rect(0, 0, ActualWidth, ActualHeight));
+        drawingContext.DrawRectangle(_background ?? Brushes.Transparent, null, new Rect(0, 0, Bounds.Width, Bounds.Height));
         // Without a breakpoint brush nothing but the background is drawn.
-        if (_theme?.BreakpointCircle == null) return;
+        if (_theme == null || _breakpointBrush == null) return;
         foreach (var context in _contexts)
         {
             BreakpointStateSummary result = context.Summary;
             if(result.Breakpoint != ObservableBreakpointState.None)
-                LineStateGlyph.DrawBreakpoint(drawingContext, result.Breakpoint, new Point(Padding, context.Top), _glyphSize, _breakpointCircle, _theme.BreakpointCircle);
+                LineStateGlyph.DrawBreakpoint(drawingContext, result.Breakpoint, new Point(Padding, context.Top), _glyphSize, _breakpointCircle, _breakpointBrush);
 
             // A breakpoint glyph hides any tracepoint on the same line; the hover preview appears
             // only on lines with neither.
             if (result.Breakpoint == ObservableBreakpointState.None && (result.Tracepoint != ObservableTracepointState.None && result.Tracepoint != ObservableTracepointState.INeitherKnowNorCareIfTheTracepointHasbeenCompiled))
-                LineStateGlyph.DrawTracepoint(drawingContext, result.Tracepoint, new Point(Padding, context.Top), _glyphSize, _tracepointCircle, _theme.TracepointGlyph); 
+                LineStateGlyph.DrawTracepoint(drawingContext, result.Tracepoint, new Point(Padding, context.Top), _glyphSize, _tracepointCircle, _tracepointBrush);
             else if (result.Breakpoint == ObservableBreakpointState.None && _hoveredContext?.Line?.GetLineNumber() == context.Line?.GetLineNumber())
             {
-                using (KeyboardHelper.OpacityScope(drawingContext, 0.25))
+                using (drawingContext.PushOpacity(0.25))
                 {
-                    drawingContext.DrawEllipse(_theme.BreakpointCircle, null, new Point(Padding + (_glyphSize / 2.0), context.Top + (_glyphSize / 2.0)), _glyphSize / 2.0, _glyphSize / 2.0);
+                    drawingContext.DrawEllipse(_breakpointBrush, null, new Point(Padding + (_glyphSize / 2.0), context.Top + (_glyphSize / 2.0)), _glyphSize / 2.0, _glyphSize / 2.0);
                 }
             }
             // Drawn last so the execution mark sits on top of any breakpoint or tracepoint glyph.
@@ -302,11 +307,14 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
     private void OnThemeChanged(DebuggerElementsTheme theme)
     {
         _theme = theme;
-        // Pens are rebuilt per theme change rather than per render; a missing brush leaves its pen
-        // null.
-        _breakpointCircle = theme?.BreakpointCircle is Brush b ? new Pen(b, 2) : null;
-        _tracepointCircle = theme?.TracepointGlyph is Brush t ? new Pen(t, 2) : null;
-        _arrowBorder = theme?.ArrowBorder is Brush a ? new Pen(a, 1) : null;
+        // The theme's WPF brushes are turned into Avalonia ones, and the pens built, per theme
+        // change rather than per render; a missing brush leaves its pen null.
+        _background = LineStateGlyph.ToBrush(theme?.SideBarBackground);
+        _breakpointBrush = LineStateGlyph.ToBrush(theme?.BreakpointCircle);
+        _tracepointBrush = LineStateGlyph.ToBrush(theme?.TracepointGlyph);
+        _breakpointCircle = _breakpointBrush is IBrush b ? new Pen(b, 2) : null;
+        _tracepointCircle = _tracepointBrush is IBrush t ? new Pen(t, 2) : null;
+        _arrowBorder = LineStateGlyph.ToBrush(theme?.ArrowBorder) is IBrush a ? new Pen(a, 1) : null;
         InvalidateVisual();
     }
 
@@ -389,6 +397,48 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
             bottom = Bottom;
             summary = Summary;
         }
+    }
+
+    /// <summary>
+    /// What the hover popup shows over a line with a breakpoint: the line, and its condition, which
+    /// can be edited and applied, and whether it records instead of stopping.
+    /// </summary>
+    sealed class BreakpointPopupPanel : UserControl, ICloseRequestable
+    {
+        public BreakpointPopupPanel(IBreakpointRecord breakpoint)
+        {
+            var panel = new StackPanel { Margin = new Thickness(6), Spacing = 4 };
+            panel.Children.Add(new TextBlock { Text = "Breakpoint: " + breakpoint.PrimaryLine, FontWeight = FontWeight.Bold });
+
+            var condition = new TextBox { Text = breakpoint.Condition ?? "", MinWidth = 160, Watermark = "condition" };
+            var hasCondition = new CheckBox { Content = "Stop only when", IsChecked = breakpoint.HasCondition };
+            var recording = new CheckBox { Content = "Record data instead of stopping", IsChecked = breakpoint.IsRecording };
+            var apply = new Button { Content = "Apply", HorizontalAlignment = HorizontalAlignment.Left };
+            apply.Click += (s, e) =>
+            {
+                try
+                {
+                    breakpoint.Condition = condition.Text;
+                    breakpoint.HasCondition = hasCondition.IsChecked == true && !string.IsNullOrWhiteSpace(condition.Text);
+                    breakpoint.IsRecording = recording.IsChecked == true;
+                    breakpoint.Apply();
+                    CloseRequested?.Invoke(this, EventArgs.Empty);
+                }
+                catch (Exception ex)
+                {
+                    AppHost.ReportException(this, ex);
+                }
+            };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+            row.Children.Add(hasCondition);
+            row.Children.Add(condition);
+            panel.Children.Add(row);
+            panel.Children.Add(recording);
+            panel.Children.Add(apply);
+            Content = panel;
+        }
+
+        public event EventHandler? CloseRequested;
     }
 
     /// <summary>

@@ -33,6 +33,8 @@ public interface DebugFrame : System.ComponentModel.INotifyPropertyChanged
 	FrameFlags GetFlags() => Flags;
 	void SetFlags(FrameFlags flags) => Flags = flags;
 	void Select(FrameActivationKind kind) => Activate(kind);
+	/// <summary>The frame's registers (loaded once FrameFlags.LoadCPURegisters is set); null until then.</summary>
+	IFrameDetails GetCPURegisters() => Details;
 
 	event EventHandler CPURegistersLoaded
 	{

@@ -26,6 +26,21 @@ public partial class DebugSessionManager
 	public StepFlags GetThreadsRequestedFields() => StepFlags;
 	public void SetThreadsRequestedFields(StepFlags flags) => StepFlags = flags;
 
+	/// <summary>The selected frame of the selected thread's stack; null while the program runs or before its frames load.</summary>
+	public DebugFrame GetActiveFrame()
+	{
+		if (!(_StackSession?.CurrentStack is StackFrameList stack))
+			return null;
+		var items = stack.Items;
+		int index = stack.CurrentIndex;
+		return index >= 0 && index < items.Length ? items[index] : null;
+	}
+
+	public RegisterSetServices GetCurrentRegisterSets() => Services;
+
+	/// <summary>Writes the register through the session; null (nothing done) without a handle or a session.</summary>
+	public IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value) => register is RegisterRef r ? CanEvaluateExpression(r, value) : null;
+
 	private sealed class ThreadsModel : JointStopInfoModel
 	{
 		readonly Dictionary<IThreadStack, ThreadAdapter> _Threads = new Dictionary<IThreadStack, ThreadAdapter>();

@@ -22,6 +22,12 @@ public interface DebuggerSession
 	/// <summary>What the debugger loads for the threads at each stop.</summary>
 	StepFlags GetThreadsRequestedFields();
 	void SetThreadsRequestedFields(StepFlags flags);
+	/// <summary>The selected frame of the selected thread of the current stop; null while the program runs.</summary>
+	DebugFrame GetActiveFrame();
+	/// <summary>The register sets of the current target (which optional sets are shown).</summary>
+	RegisterSetServices GetCurrentRegisterSets();
+	/// <summary>Writes a register of the current frame; the result tells whether the engine accepted the value.</summary>
+	IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value);
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;

@@ -229,6 +229,7 @@ public class ExpressionCollection
 	public DebugExpressionContext Context { get; }
 	public ObservableTree<DebugExpressionNode> Tree { get; }
 	public ChildCollection<DebugExpressionNode> RootElements => Tree.Nodes;
+	public ChildCollection<DebugExpressionNode> Nodes => Tree.Nodes;
 	/// <summary>Top-level rows can be added and edited only where the collection has an evaluator.</summary>
 	public bool IsEditable => _Evaluate != null && _Parent == null;
 

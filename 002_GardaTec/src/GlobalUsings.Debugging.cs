@@ -21,3 +21,4 @@ global using QuickWatchContext = LiveWatchExpression;
 global using LiveExecutionScheduler = RecordManager;
 global using PortableGUIToolkit = AppHost;
 global using FrameActivationFlags = DravidorDevTools.Debugging.FrameActivationKind;
+global using TraceEventIcon = DravidorDevTools.FileFormats.TraceFiles.TraceEventIcon;

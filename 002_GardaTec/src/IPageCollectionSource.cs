@@ -63,3 +63,17 @@ public abstract class ChunkEvent<T> : EventArgs
 		public T NewPreferences => NewValue;
 	}
 }
+
+/// <summary>
+/// Workspace settings kept only in memory, with their defaults (a new T): what a view uses while
+/// no workspace is open to store them in. Changes are not saved anywhere.
+/// </summary>
+public class DefaultWorkspaceSettings<T> : IPageCollectionSource<T> where T : class, new()
+{
+	public T Value { get; } = new T();
+
+	public event TypedEventHandler<IPageCollectionSource<T>, ChunkEvent<T>> ChunkEvent;
+
+	/// <summary>Tells the handlers that the value was changed in place.</summary>
+	public void NotifyChanged() => ChunkEvent?.Invoke(this, new ChunkEvent<T>.ChunkUpdate(Value));
+}

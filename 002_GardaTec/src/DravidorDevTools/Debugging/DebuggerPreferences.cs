@@ -40,6 +40,8 @@ namespace DravidorDevTools.Debugging
 		{
 			/// <summary>The optional register sets that the registers window shows.</summary>
 			public string[] EnabledOptionalSets;
+			/// <summary>The registers and register groups marked as favorites, by name.</summary>
+			public string[] FavoriteRegisters;
 		}
 
 		public class StackFramePreferences

@@ -178,6 +178,8 @@ namespace DravidorDevTools.Debugging
 
 		public object FrameHandle { get; }
 		public string Name { get; }
+
+		public string GetName() => Name;
 	}
 
 	/// <summary>

@@ -21,6 +21,18 @@ namespace GardaTec.Debugging.ToolWindows
 
             // The menu is rebuilt each time it opens, so it reflects the selection at that moment.
             ContextMenuBinder.BindContextMenu(treeBox, e => Model.RebuildContextMenu(e));
+
+            // The filters (favorites, changed, nearby) decide which groups and registers show: a
+            // group shows while it or one of its registers passes them.
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(Model.Tree.Nodes);
+            view.Filter = o => o is ModelImpl.RegisterNodeBase n && (Model.Tree.IsShown(n) || n.VisibleChildren.Length > 0);
+            Model.Tree.FiltersChanged += (s, e) => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (var n in Model.Tree.Nodes)
+                    n.OnFiltersChanged();
+                view.Refresh();
+            }));
+            treeBox.LayoutUpdated += (s, e) => ReportPresentedNodes();
         }
 
         public ModelImpl Model { get; }
@@ -30,22 +42,24 @@ namespace GardaTec.Debugging.ToolWindows
             public void RebuildContextMenu(ContextMenu menu)
             {
                 // With no register selected, for example on a group, a null expression is passed.
-                _ContextMenu.BuildVariableContextMenu(menu, (Tree.GetSelectedItem() as RegisterNode)?.SyntheticExpression, _GUIService, null);
+                _ContextMenu.BuildContextMenu(menu, (Tree.GetSelectedItem() as RegisterNode)?.SyntheticExpression, _GUIService, null);
 
                 // Searches from the end, so "Copy All" is inserted just before the last separator.
                 // If the menu has no separator, the item is never added.
                 for (int i = menu.Items.Count - 1; i >= 0; i--)
                     if (menu.Items[i] is Separator)
                     {
-                        menu.Items.Insert(i++, _GUIService.Commands.PrepareMenuItem("Copy All", () =>
+                        var copyAll = new MenuItem { Header = "Copy All" };
+                        copyAll.Click += (s, e) =>
                         {
                             // The export walks groups in tree order, and each group indents its
                             // registers under a "Name:" line.
                             var all = new ExpressionNodeExporter();
                             foreach (var n in Tree.Nodes)
                                 n.Export(all);
-                            ClipboardService.CopyToClipboard(_Control, all.GetResult());
-                        }));
+                            System.Windows.Clipboard.SetText(all.GetResult() ?? "");
+                        };
+                        menu.Items.Insert(i++, copyAll);
                         // Only one "Copy All" item is added. The i++ has no effect because the
                         // loop ends here.
                         break;
@@ -104,7 +118,7 @@ namespace GardaTec.Debugging.ToolWindows
                     return;
                 else if (isVisible)
                 {
-                    _Debugger.DebugContextEvent += _Debugger_DebugContextEvent;
+                    _Debugger.ExecutionStateChanged += _Debugger_DebugContextEvent;
                     _Debugger.DebugLifecycleEvent += _Debugger_DebugLifecycleEvent;
                     Preferences.ValueChanged += _Preferences_ValueChanged;
                     if (_AutoWatch != null)
@@ -115,14 +129,14 @@ namespace GardaTec.Debugging.ToolWindows
                     // collection once on show.
                     _Preferences_ValueChanged(Preferences, null);
                     UpdateNearbyExpressions();
-                    SetActiveFrame(_Debugger.GetCurrentContext()?.GetActiveThread()?.GetActiveFrame());
+                    SetActiveFrame(_Debugger.GetActiveFrame());
                 }
                 else
                 {
                     // Favourites are saved before unsubscribing, while the workspace chunk is
                     // still reachable.
                     ExportPreferences();
-                    _Debugger.DebugContextEvent -= _Debugger_DebugContextEvent;
+                    _Debugger.ExecutionStateChanged -= _Debugger_DebugContextEvent;
                     _Debugger.DebugLifecycleEvent -= _Debugger_DebugLifecycleEvent;
                     Preferences.ValueChanged -= _Preferences_ValueChanged;
                     if (_AutoWatch != null)
@@ -184,12 +198,15 @@ namespace GardaTec.Debugging.ToolWindows
 
             private void _Debugger_DebugContextEvent(object sender, DisassemblyStateArgs e)
             {
-                // Without a context, the tree keeps its last contents and is only marked stale. It
-                // is cleared again on the next successful load.
-                if (_Debugger.GetCurrentContext() == null)
+                // Without a current frame (the program runs, or the session ended), the tree keeps
+                // its last contents and is only marked stale. It is cleared again on the next
+                // successful load. Any other change of the stop (a new stop, another frame or
+                // thread selected) loads the registers of the now current frame.
+                var frame = _Debugger.GetActiveFrame();
+                if (frame == null || e is DisassemblyStateArgs.SessionStopped)
                     IsStale = true;
-                if (e is DisassemblyStateArgs.ContextActivated)
-                    SetActiveFrame(_Debugger.GetCurrentContext()?.GetActiveThread()?.GetActiveFrame());
+                else
+                    SetActiveFrame(frame);
             }
 
             private void SetActiveFrame(DebugFrame frame)
@@ -281,7 +298,7 @@ namespace GardaTec.Debugging.ToolWindows
                 ExecutionSnapshot2 newValue = null;
                 // The first handler that implements IRegisterAnalyzer and returns a snapshot wins.
                 // If none does, the snapshot becomes null.
-                foreach (var h in _Debugger.GetHandlers() ?? new DebuggerService[0])
+                foreach (var h in _Debugger.DebugEngines ?? new DebuggerService[0])
                 {
                     if (h is IRegisterAnalyzer analyzer)
                     {
@@ -433,9 +450,24 @@ namespace GardaTec.Debugging.ToolWindows
                         _GUIService = dataModel;
                     }
 
+                    /// <summary>The value of a register shown as a decimal or 0x-prefixed hexadecimal integer; null for any other text.</summary>
+                    static ulong? ParseInteger(string text)
+                    {
+                        text = text?.Trim();
+                        if (string.IsNullOrEmpty(text))
+                            return null;
+                        if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                            return ulong.TryParse(text.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out var hex) ? hex : (ulong?)null;
+                        if (ulong.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var dec))
+                            return dec;
+                        if (long.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var signed))
+                            return unchecked((ulong)signed);
+                        return null;
+                    }
+
                     ValueInfo CreateValue(string formattedString, bool isEditable)
                     {
-                        var integral = Pluralizer.MaybeParseInteger(formattedString);
+                        var integral = ParseInteger(formattedString);
                         // A "0x" prefix sets the width from the hex digit count, 4 bits per digit.
                         // For example, "0x00FF" gives (6 - 2) * 4 = 16 bits. This applies only
                         // when the string also parses as an integer.
@@ -453,7 +485,7 @@ namespace GardaTec.Debugging.ToolWindows
                             return new FixedRegisterValue(formattedString, isEditable);
                     }
 
-                    public void UpdateValue(string formattedString, RegisterRef handle)
+                    public void UpdateValue(string formattedString, RegisterRef? handle)
                     {
                         _Handle = handle;
                         _Value = CreateValue(formattedString, _Handle != null);
@@ -622,7 +654,7 @@ namespace GardaTec.Debugging.ToolWindows
                     {
                         var value = Value;
                         if (value != null && value.IndexOf(filterText, StringComparison.OrdinalIgnoreCase) >= 0)
-                            return FilterResult.Create(FilterMatchKind.Match);
+                            return FilterResult.FromKind(FilterMatchKind.Match);
                     }
                     return res;
                 }
@@ -648,9 +680,9 @@ namespace GardaTec.Debugging.ToolWindows
                 public FilterResult ApplyFilterToNode(RegisterNodeBase item)
                 {
                     if (!_ShowFavoritesOnly || item.IsFavorite)
-                        return FilterResult.Create(FilterMatchKind.Match);
+                        return FilterResult.FromKind(FilterMatchKind.Match);
                     else
-                        return FilterResult.Create(FilterMatchKind.NoMatch);
+                        return FilterResult.FromKind(FilterMatchKind.NoMatch);
                 }
             }
 
@@ -674,12 +706,12 @@ namespace GardaTec.Debugging.ToolWindows
                 public FilterResult ApplyFilterToNode(RegisterNodeBase item)
                 {
                     if (!_ShowChangedOnly)
-                        return FilterResult.Create(FilterMatchKind.Match);
+                        return FilterResult.FromKind(FilterMatchKind.Match);
                     // Group nodes never match here, only registers marked as recently changed.
                     if (item is RegisterNode node && node.IsRecentlyChanged)
-                        return FilterResult.Create(FilterMatchKind.Match);
+                        return FilterResult.FromKind(FilterMatchKind.Match);
 
-                    return FilterResult.Create(FilterMatchKind.NoMatch);
+                    return FilterResult.FromKind(FilterMatchKind.NoMatch);
                 }
             }
 
@@ -708,13 +740,13 @@ namespace GardaTec.Debugging.ToolWindows
                 public FilterResult ApplyFilterToNode(RegisterNodeBase item)
                 {
                     if (!_ShowNearbyOnly)
-                        return FilterResult.Create(FilterMatchKind.Match);
+                        return FilterResult.FromKind(FilterMatchKind.Match);
                     // Matches by register name against the expressions collected near the cursor.
                     // Group nodes never match.
                     if (item is RegisterNode node && _Outer._NearbyExpressions.Contains(node.Name))
-                        return FilterResult.Create(FilterMatchKind.Match);
+                        return FilterResult.FromKind(FilterMatchKind.Match);
 
-                    return FilterResult.Create(FilterMatchKind.NoMatch);
+                    return FilterResult.FromKind(FilterMatchKind.NoMatch);
                 }
 
                 /// <summary>
@@ -754,16 +786,61 @@ namespace GardaTec.Debugging.ToolWindows
             }
         }
 
-        private void HyperTreeGridBox_LayoutPassCompleted(object sender, HyperListBox.LayoutPassCompletedEventArgs e)
+        ModelImpl.RegisterNodeBase[] _LastPresented = Array.Empty<ModelImpl.RegisterNodeBase>();
+
+        /// <summary>
+        /// Tells the model which register rows are on screen (those with a container, below
+        /// expanded groups), so only their values are kept up to date; reported again only when
+        /// they change.
+        /// </summary>
+        void ReportPresentedNodes()
         {
+            var nodes = new List<ModelImpl.RegisterNodeBase>();
+            CollectRealized(treeBox, nodes);
+            if (nodes.SequenceEqual(_LastPresented))
+                return;
+            _LastPresented = nodes.ToArray();
             try
             {
-                // If the grid reports no items, null is passed on.
-                Model.OnLayoutPassCompleted(e.PresentedItems?.OfType<ModelImpl.RegisterNode>().ToArray());
+                Model.OnLayoutPassCompleted(_LastPresented.OfType<ModelImpl.RegisterNode>().ToArray());
             }
             catch
             {
                 // ignored
+            }
+        }
+
+        static void CollectRealized(ItemsControl parent, List<ModelImpl.RegisterNodeBase> nodes)
+        {
+            foreach (var item in parent.Items)
+            {
+                if (!(parent.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem container) || !(item is ModelImpl.RegisterNodeBase node))
+                    continue;
+                nodes.Add(node);
+                if (container.IsExpanded)
+                    CollectRealized(container, nodes);
+            }
+        }
+
+        private void TreeBox_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            Model.Tree.Select(e.NewValue as ModelImpl.RegisterNodeBase);
+        }
+
+        /// <summary>Enter in a value box writes the register; Escape puts back the shown value.</summary>
+        private void ValueBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (!(sender is TextBox box))
+                return;
+            if (e.Key == System.Windows.Input.Key.Enter)
+            {
+                box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                e.Handled = true;
+            }
+            else if (e.Key == System.Windows.Input.Key.Escape)
+            {
+                box.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
+                e.Handled = true;
             }
         }
 

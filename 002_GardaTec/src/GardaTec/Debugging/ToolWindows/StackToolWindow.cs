@@ -404,7 +404,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 					Tracker = new FrameTracker<SourceFrameViewModel>(ApplyItemVisibility);
 					_Preferences = preferences;
-					IPageCollectionSource<WorkspaceLevelDebugPreferences> wp = (host.Cache.GetSettingsProvider() as WorkspaceSettingsProvider)?.GetSettings<WorkspaceLevelDebugPreferences>();
+					IPageCollectionSource<WorkspaceLevelDebugPreferences> wp = host.Cache.Workspace?.GetSettingsSource<WorkspaceLevelDebugPreferences>();
 					if (wp == null)
 						wp = new DefaultWorkspaceSettings<WorkspaceLevelDebugPreferences>();
 					_WorkspacePreferences = wp;
