@@ -69,6 +69,19 @@ namespace DravidorDevTools.Commands
 	public static class CommandLineActionExtensions
 	{
 		/// <summary>
+		/// The action as the command the workspace runs: the command (quoted when it holds a space)
+		/// with its arguments, in the action's working directory, with its environment.
+		/// </summary>
+		public static Executable ToPortableProcessRequest(this CommandLineAction action)
+		{
+			var command = action.Command ?? "";
+			if (command.Contains(' ') && !command.StartsWith("\""))
+				command = "\"" + command + "\"";
+			var commandLine = string.IsNullOrEmpty(action.Arguments) ? command : command + " " + action.Arguments;
+			return new Executable(commandLine, action.WorkingDirectory, action.Environment);
+		}
+
+		/// <summary>
 		/// The action as it runs for a project: its working directory taken relative to the
 		/// project folder (the folder itself when the action names none).
 		/// </summary>
@@ -81,7 +94,9 @@ namespace DravidorDevTools.Commands
 				dir = projectDirectory;
 			else if (!Path.IsPathRooted(dir) && projectDirectory != null)
 				dir = Path.Combine(projectDirectory, dir);
-			return new CommandLineAction { Command = action.Command, Arguments = action.Arguments, WorkingDirectory = dir };
+			var copy = action.Clone();
+			copy.WorkingDirectory = dir;
+			return copy;
 		}
 	}
 }
