@@ -33,7 +33,7 @@ class ReferenceActivator : LinkHighlighter
             var tech = reference as PromptBasedReference.TechniqueReference;
             if (tech != null)
             {
-                _model.SessionModel.Host.ActivateTechnique(new TechniqueHolder(tech));
+                _model.SessionModel.host.ShowTechniques(new TechniqueHolder(tech));
                 return;
             }
 
@@ -44,7 +44,7 @@ class ReferenceActivator : LinkHighlighter
                 if (file.FullPath.IsValid)
                 {
                     // The -1 arguments are passed as given for the open position.
-                    _model.SessionModel.Host.Editor.OpenFile(file.FullPath, -1, -1, null, false);
+                    _model.SessionModel.host.IdeHost.Open(file.FullPath, -1, -1, null, false);
                     return;
                 }
             }
@@ -52,7 +52,7 @@ class ReferenceActivator : LinkHighlighter
             {
                 var symbol = reference as PromptBasedReference.SymbolReference;
                 if (symbol != null)
-                    _model.SessionModel.RequestContext.BackUp(symbol.ToPersistentScope(-1).ComputeKey());
+                    _model.SessionModel.RequestContext.TrySelectScope(symbol.ToPersistentScope(-1).ComputeKey());
             }
         }
     }

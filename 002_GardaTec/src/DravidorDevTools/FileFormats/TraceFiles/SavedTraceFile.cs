@@ -106,25 +106,26 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 	}
 
-	/// <summary>The sources of the debugged process, as the workspace's source views browse them.</summary>
-	public interface k8z1
+	/// <summary>
+	/// The sources of the debugged process, as the workspace's source views browse them: the
+	/// workspace's tracepoint source (WorkspaceStateTracker.ziy2) while a trace is open, its
+	/// indexing task being the reading of the sources' metadata.
+	/// </summary>
+	public interface k8z1 : ITracepointSource
 	{
 		lcx2[] Sources { get; }
 		BackgroundTasks Metadata { get; }
 		event Action Invalidated;
 		x1i2 GetDocumentSource(DocumentPath path);
 		void SetEnabled(bool enabled);
-	}
 
-	/// <summary>
-	/// The workspace's slot for the sources of the process being debugged or replayed (ProjectWorkspace.ww21):
-	/// a replayed trace puts its sources there while it is open (ziy2(set)) and takes them out when it closes (ziy2(null)).
-	/// </summary>
-	public class ProcessSourceSlot
-	{
-		public k8z1 Current { get; private set; }
+		BackgroundTasks ITracepointSource.GetIndexingTask() => Metadata;
 
-		public void ziy2(k8z1 sources) => Current = sources;
+		event Action ITracepointSource.BackgroundIndexingCompleted
+		{
+			add => Invalidated += value;
+			remove => Invalidated -= value;
+		}
 	}
 
 	/// <summary>A source of the debugged process (e.g. one of its images).</summary>
