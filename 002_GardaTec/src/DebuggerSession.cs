@@ -13,11 +13,21 @@ public interface DebuggerSession
 	DebuggerService[] Frames { get; }
 	IDebugSessionHandle CurrentTarget { get; }
 	event EventHandler<DisassemblyStateArgs> ExecutionStateChanged;
+	/// <summary>Raised when a session starts, stops or changes its target.</summary>
+	event EventHandler<DebugLifecycleEventArgs> StateChanged;
+	/// <summary>The background work of the debugger (loading values, running to a location).</summary>
+	BackgroundTasks Scheduler { get; }
 	/// <summary>The threads of the current stop, or null.</summary>
 	JointStopInfoModel GetStopModel();
 	/// <summary>What the debugger loads for the threads at each stop.</summary>
 	StepFlags GetThreadsRequestedFields();
 	void SetThreadsRequestedFields(StepFlags flags);
+	/// <summary>The selected frame of the selected thread of the current stop; null while the program runs.</summary>
+	DebugFrame GetActiveFrame();
+	/// <summary>The register sets of the current target (which optional sets are shown).</summary>
+	RegisterSetServices GetCurrentRegisterSets();
+	/// <summary>Writes a register of the current frame; the result tells whether the engine accepted the value.</summary>
+	IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value);
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;
@@ -26,6 +36,15 @@ public interface DebuggerSession
 	IDebugSessionHandle GetActiveTarget() => CurrentTarget;
 	void AddStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;
 	void RemoveStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
+	event EventHandler<DebugLifecycleEventArgs> DebugLifecycleEvent
+	{
+		add => StateChanged += value;
+		remove => StateChanged -= value;
+	}
+	BackgroundTasks ContinueJob => Scheduler;
+	DebuggerService[] DebugEngines => Frames;
+	DebuggerUI GUIContext => Navigator;
+
 	/// <summary>The debugger's state for the current stop (the session itself).</summary>
 	DebuggerSession GetDebugContext() => this;
 	void AddDebugContextEventHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;

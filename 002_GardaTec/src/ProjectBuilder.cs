@@ -49,7 +49,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		ErrorReporter.RegisterCommandTarget(((DocumentHostBase)projectWorkspace).SystematicNode, new ProjectCommands(this), CommandFlags.None);
 		this.mainWorkspace = mainWorkspace;
 		this.projectWorkspace = projectWorkspace;
-		RegexFilterFactory = new BuildMessageParser(mainWorkspace.workspaceFolder, ErrorReporter.GetSetting<DefaultKind>(projectWorkspace, DefaultKind.Default));
+		RegexFilterFactory = new BuildMessageParser(mainWorkspace.workspaceFolder, ErrorReporter.CreateLogger<DefaultKind>(projectWorkspace, DefaultKind.Default));
 
 		var buildSource = new BuildCommand(this, "Build", "build", BuildIcon, MessageTracker.FilterMode.Hidden);
 		var quickCheckSource = new BuildCommand(this, "Quick Check", "qcheck", QuickCheckIcon, MessageTracker.FilterMode.Disabled);
@@ -71,7 +71,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		if (!path.IsValid)
 			project = projectWorkspace.GetActiveProject(true);
 
-		return mainWorkspace.Documents.OpenDocument(new VirtualDocumentRequest.ProjectBased(project.ProjectId.Path, VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties));
+		return mainWorkspace.Documents.CreateVirtualDocument(new VirtualDocumentRequest.ProjectBased(project.ProjectId.Path, VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties));
 	}
 
 	public void BuildProjects(WorkspaceCommands2 type, IProjectSelector project, BuildCallback callback, Action<bool> completed = null)
@@ -83,6 +83,10 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 	{
 		RunBuild(WorkspaceCommands2.BuildWorkspace, null, completed, null);
 	}
+
+	public void RunForProject(WorkspaceCommands2 type, IProjectSelector project, BuildCallback callback, Action<bool> completed = null) => BuildProjects(type, project, callback, completed);
+	public void BuildAll(Action<bool> completed) => RunBuild(completed);
+	public void SaveAllDocuments() => SaveUnsavedDocuments();
 
 	private void RunBuild(WorkspaceCommands2 type, IProjectSelector[] projectsToBuild, Action<bool> completed = null, BuildCallback callback = null)
 	{
@@ -108,7 +112,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 			// Projects with no selected configuration are skipped without notice. The runner still
 			// starts even if no project was added.
 			if (projectConfiguration != null)
-				runner.AddProject(project, projectConfiguration, new BuildRequest(project.Output?.Path, ToVirtualBuildType(type), runner.completedEvent, callback));
+				runner.AddProject(project, projectConfiguration, new BuildRequest(project.Output?.Path.FullPath, ToVirtualBuildType(type), runner.completedEvent, callback));
 		}
 
 		// The runner must become the active build before Start. OnBuildFinished ignores any sender
@@ -317,7 +321,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 
 	public void Refresh()
 	{
-		mainWorkspace.Documents?.OpenDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "WorkspaceConfigurations"));
+		mainWorkspace.Documents?.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "WorkspaceConfigurations"));
 	}
 
 	public bool IsBuildInProgress => activeBuild?.Status?.IsInProgress ?? false;
@@ -385,7 +389,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 
 		public override void HandleCommand(BuildMessage3 message)
 		{
-			owner.mainWorkspace.Documents?.NavigateToMessage(this, message);
+			owner.mainWorkspace.Documents?.ShowBuildMessages(this, message);
 		}
 	}
 
