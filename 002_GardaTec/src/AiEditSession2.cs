@@ -1009,8 +1009,8 @@ internal class AiEditSession2 : RequestViewModel
 						{
 							using (var obj = array.BeginObject())
 							{
-								obj.WriteProperty("id", rejected.EditID);
-								obj.WriteProperty("reason", rejected.Reason);
+								obj.SetValue("id", rejected.EditID);
+								obj.SetValue("reason", rejected.Reason);
 							}
 						}
 					}

@@ -51,8 +51,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     internal IDockableDocumentView OpenDocumentSession(DocumentPath path, DocumentKind kind)
     {
         var args = new DocumentChangedEventArgs2(path, kind, null);
-        hostServices.Documents?.RequestOpen(args);
-        return args.Presenter;
+        return hostServices.Documents?.CreateDocument(args) ?? args.Presenter;
     }
 
     readonly List<LanguageDriverEntry> driverEntries = new List<LanguageDriverEntry>();
@@ -68,12 +67,12 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         projectWorkspace = workspace;
         hostServices = host;
         RefreshListener = new RefreshListener2(this);
-        settingsProvider = host.SettingsFile.Bind<LanguageSystemSettings>();
+        settingsProvider = host.SettingsFile.GetPreferences<LanguageSystemSettings>();
         nodeStore = store;
         hostServices.Refreshed += new EventHandler(OnWorkspaceRefreshed);
         projectWorkspace.StateChanged += OnProjectStateChanged;
         ParseEnvironment();
-        semanticOutlineHost = new LanguageSettingsTracker(host.Projects.Current, this);
+        semanticOutlineHost = new LanguageSettingsTracker(host.Projects.Loaders, this);
     }
 
     public ExtensionMatcher CreateExtensionMatcher(IndexSettings driver)
@@ -85,7 +84,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
     private void ParseEnvironment()
     {
-        foreach (var handler in hostServices.Build.GetFactories<NodeRegistration, IndexSettings>(true))
+        foreach (var handler in hostServices.Build.EnumerateComponents<NodeRegistration, IndexSettings>(true))
         {
             // The entry's index is its position in driverEntries. The same index later selects
             // this driver's slot in each project's components, so entries must only ever be
@@ -93,9 +92,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             int id = driverEntries.Count;
             var newHandler = new LanguageDriverEntry(this, handler, id);
             driverEntries.Add(newHandler);
-            driversById[handler.GetDescriptor().ID] = newHandler;
+            driversById[handler.GetMetadata().ID] = newHandler;
 
-            foreach (var rule in handler.GetDescriptor().ProbingRules.EnsureNotNull())
+            foreach (var rule in handler.GetMetadata().ProbingRules.EnsureNotNull())
                 if (rule is ComponentRegistrySnapshot.ProbingRule.ByExtension p && p.Extensions.IsNonTrivial())
                 {
                     // Extensions are split on ';' as given, with no trimming. The dictionary
@@ -259,7 +258,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             {
                 if (job.IsCancelled)
                 {
-                    hostServices.ProductVersion.Post(() =>
+                    hostServices.ProductVersion.Async(() =>
                     {
                         // Clear pendingParse only if it still refers to this job. A newer
                         // StartParse may have replaced it while this job was queued, and clearing
@@ -282,7 +281,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             // Completion is posted back to the UI dispatcher, so pendingParse is only touched
             // there. Fail is called with a null error after a successful run and with the caught
             // exception otherwise.
-            hostServices.ProductVersion.Post(() =>
+            hostServices.ProductVersion.Async(() =>
             {
                 if (ReferenceEquals(pendingParse, job))
                     pendingParse = null;
@@ -305,7 +304,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                 // the dispatcher instead of being run.
                 if (job.Host.Visibility == FocusState.None)
                 {
-                    hostServices.ProductVersion.Post(() =>
+                    hostServices.ProductVersion.Async(() =>
                     {
                         using (job)
                             job.Release();
@@ -324,7 +323,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                         ErrorReporter.ReportException(this, ex, "failed to reparse " + job.Host?.FilePath);
                     }
 
-                    hostServices.ProductVersion.Post(() =>
+                    hostServices.ProductVersion.Async(() =>
                     {
                         using (job)
                             job.Fail(error);
@@ -366,9 +365,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
     private string ReadFileContentsFromDiskForAnalysis(DocumentPath filePath)
     {
-        using (var tdo = AsyncResults.Wrap<IDocumentView>(documentManager.OpenDocument(null, filePath, null, OpenOptions.None, null)))
+        using (var tdo = documentManager.OpenDocument(null, filePath, null, OpenOptions.None, null))
         {
-            var editor = tdo.GetResult().Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {filePath} as a text file");
+            var editor = tdo.Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {filePath} as a text file");
 
             string fileText = TextExtractor.GetText((DocumentModel)editor.Metadata, SourceRange.EntireDocument);
 
@@ -420,9 +419,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         var doc = GetOrOpenSession(path, PaneSlot.None);
         var outline = doc?.Context3?.GetOutline(doc.EditVersion);
 
-        using (var tdo = AsyncResults.Wrap<IDocumentView>(documentManager.OpenDocument(null, path, null, OpenOptions.None, null)))
+        using (var tdo = documentManager.OpenDocument(null, path, null, OpenOptions.None, null))
         {
-            var editor = tdo.GetResult().Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {path} as a text file");
+            var editor = tdo.Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {path} as a text file");
 
             string text = TextExtractor.GetText((DocumentModel)editor.Metadata, SourceRange.EntireDocument);
             var proc = new ParseSourceInfo(path, doc?.ParseOutput, new DocumentPath());
@@ -469,6 +468,16 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     public IndexSettings GetSourceByLanguageId(string id) => id == null ? null : driversById.GetOrDefault(id)?.GetDriver();
 
     internal event EventHandler<SettingsChangedEventArgs> SettingsChanged;
+
+    /// <summary>
+    /// Makes sure the timer that drives the adaptive reparsing of the active document runs: a
+    /// document can be parsed before the workspace was first refreshed.
+    /// </summary>
+    internal void EnsureInitialized()
+    {
+        if (refreshTimer == null)
+            OnWorkspaceRefreshed(this, EventArgs.Empty);
+    }
 
     private void OnWorkspaceRefreshed(object sender, EventArgs e)
     {
@@ -604,14 +613,14 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             owner = s; this.factory = factory; index = id;
         }
 
-        string NodeName => factory.GetDescriptor().NodeName ?? throw new Exception(factory.GetDescriptor().ID + " did not specify the node name");
-        public string DisplayName => factory.GetDescriptor().UserFriendlyName ?? factory.GetDescriptor().ID;
-        public string LanguageId => factory.GetDescriptor().ID;
+        string NodeName => factory.GetMetadata().NodeName ?? throw new Exception(factory.GetMetadata().ID + " did not specify the node name");
+        public string DisplayName => factory.GetMetadata().UserFriendlyName ?? factory.GetMetadata().ID;
+        public string LanguageId => factory.GetMetadata().ID;
         public bool ProvidesGlobalSymbols
         {
             get
             {
-                var caps = factory.GetDescriptor().ReportedCapabilities;
+                var caps = factory.GetMetadata().ReportedCapabilities;
                 if (caps == null)
                     return false;
                 return caps.Contains("ProvidesGlobalSymbolTree");
@@ -631,7 +640,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                 var type = driver.GetTokenTypeEnum();
                 // The built-in token type enum is skipped. Any other enum is registered through a
                 // closed generic instance, because the type is only known at run time.
-                if (type != null && type != typeof(TokenMetadata.TokenType) && owner.SettingsStore != null)
+                if (type != null && type != typeof(TokenKind) && owner.SettingsStore != null)
                     ((ISettingsRegistrar)typeof(EnumSettingRegistrar<>).MakeGenericType(new Type[] { type }).GetConstructor(Array.Empty<Type>()).Invoke(Array.Empty<object>())).ApplySetting(owner.SettingsStore, driver.GetSettingsPrefix());
                 foreach (var context in owner.projectWorkspace.ProjectList)
                     UpdateBackend(context);
@@ -670,7 +679,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
         public void Dispose()
         {
-            DisposeHelper.Dispose(ref driver);
+            // Drivers that hold resources (a code model's process) are disposable.
+            (driver as IDisposable)?.Dispose();
+            driver = null;
         }
 
         public void UpdateServiceBackend(ProjectWorkspace.ProjectContext context)

@@ -66,7 +66,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
     private void RemoveHighlights()
     {
-        using (ErrorReporter.vp02(provider, ToggleState.Enabled, "Removing old highlights"))
+        using (ErrorReporter.vp02(provider, ToggleSetting.Enabled, "Removing old highlights"))
             DisposeHelper.Dispose(ref highlightManager);
     }
 
@@ -95,7 +95,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
                 return;
 
             List<SearchHighlight> hls = new List<SearchHighlight>();
-            using (ErrorReporter.vp02(provider, ToggleState.Enabled, $"Creating {op.Results?.Length} highlights"))
+            using (ErrorReporter.vp02(provider, ToggleSetting.Enabled, $"Creating {op.Results?.Length} highlights"))
 
                 using (td.BeginUpdate(true))
                     foreach (var range in op.Results.EnsureNotNull())
@@ -113,16 +113,16 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             {
                 // Only searches flagged to show messages jump to a match at once.
                 FindOrReplaceNext();
-                provider.Editor.pi1($"{op.Results?.Length} matches in {this.context.Workspace.Document.FullPath.FileName}");
+                provider.Editor.ShowMessage($"{op.Results?.Length} matches in {this.context.Workspace.Document.FullPath.FileName}", null);
             }
             else if (!string.IsNullOrEmpty(this.searchText) && keepOpen)
-                provider.Editor.pi1($"Found {op.Results.Length} results for '{this.searchText}'");
+                provider.Editor.ShowMessage($"Found {op.Results.Length} results for '{this.searchText}'", null);
         }
         else
         {
             var ex = op.Error;
             if (ex != null && keepOpen)
-                provider.Editor.pi1($"Search failed: {ex.Message}", new ActionPrompt { qvr1 = StatusReportType.Error });
+                provider.Editor.ShowMessage($"Search failed: {ex.Message}", null);
         }
     }
 
@@ -219,22 +219,29 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
     }
 
-    public string CaseSensitiveTooltip => "Case-sensitive search" + SystematicNode.ws5().n1(SearchTooltipKind.CaseSensitive2).nvw1();
+    /// <summary>" (Ctrl+F)": the key bound to the overlay's command that the kind tags, for its tooltip; empty when none is bound.</summary>
+    string ShortcutSuffix(SearchTooltipKind kind)
+    {
+        var text = ((ISystematicNode)SystematicNode)?.GetScope()?.GetKeyFor(kind).ToNullableString();
+        return text == null ? "" : " (" + text + ")";
+    }
 
-    public string WordBoundaryTooltip => "Match word boundary only" + SystematicNode.ws5().n1(SearchTooltipKind.WordBoundary2).nvw1();
+    public string CaseSensitiveTooltip => "Case-sensitive search" + ShortcutSuffix(SearchTooltipKind.CaseSensitive2);
 
-    public string UseRegexTooltip => "Use regular expressions" + SystematicNode.ws5().n1(SearchTooltipKind.UseRegex2).nvw1();
+    public string WordBoundaryTooltip => "Match word boundary only" + ShortcutSuffix(SearchTooltipKind.WordBoundary2);
 
-    public string FindAllTooltip => "Find All" + SystematicNode.ws5().n1(SearchTooltipKind.FindAll).nvw1();
+    public string UseRegexTooltip => "Use regular expressions" + ShortcutSuffix(SearchTooltipKind.UseRegex2);
+
+    public string FindAllTooltip => "Find All" + ShortcutSuffix(SearchTooltipKind.FindAll);
 
     /// <summary>
     /// Uses the FindAll key because Replace All runs through the same command.
     /// </summary>
-    public string ReplaceAllTooltip => "Replace All" + SystematicNode.ws5().n1(SearchTooltipKind.FindAll).nvw1();
+    public string ReplaceAllTooltip => "Replace All" + ShortcutSuffix(SearchTooltipKind.FindAll);
 
     public string ReplaceTooltip => "Replace Next";
 
-    public string ToggleSearchReplaceTooltip => "Toggle search/replace" + SystematicNode.ws5().n1(SearchTooltipKind.ToggleSearchReplace2).nvw1();
+    public string ToggleSearchReplaceTooltip => "Toggle search/replace" + ShortcutSuffix(SearchTooltipKind.ToggleSearchReplace2);
 
     public StatusReportType ReplaceAllStatusIcon
     {
@@ -300,7 +307,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             if (op?.keepOpen == true)
             {
                 var str = backward.GetValueOrDefault() ? "Wrapping over the beginning of document!" : "Wrapping over the end of document!";
-                provider.Editor.pi1(str, new ActionPrompt { ngn2 = MessageSeverity.CurrentOnly, qvr1 = StatusReportType.InfoWarning });
+                provider.Editor.ShowMessage(str, null);
             }
         }
 
@@ -453,7 +460,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         var pre = op.Query.CreateReplacements(op.Results, context.Navigation.nd6(), ReplaceText); op.IsApplied = true;
         ((DocumentEditor)context.Navigation.nd6()).zw3(new SearchEditContext(), pre);
 
-        provider.Editor.pi1($"Replaced {pre.Length} occurrences of '{this.searchText}'", new ActionPrompt { qvr1 = StatusReportType.InfoWarning });
+        provider.Editor.ShowMessage($"Replaced {pre.Length} occurrences of '{this.searchText}'", null);
         RaiseRequestingClose();
     }
 
@@ -475,7 +482,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
                 ReplaceAllStatusIcon = StatusReportType.Success;
                 if (wo.Matches.IsNullOrEmpty())
                 {
-                    provider.Editor.pi1($"Could not find any occurrences of '{searchText}'", new ActionPrompt { qvr1 = StatusReportType.InfoWarning });
+                    provider.Editor.ShowMessage($"Could not find any occurrences of '{searchText}'", null);
                 }
                 else
                 {
@@ -490,7 +497,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
                     // undone together.
                     operation.ApplyAll();
 
-                    provider.Editor.pi1(operation.Summary, new ActionPrompt { qvr1 = StatusReportType.InfoWarning });
+                    provider.Editor.ShowMessage(operation.Summary, null);
                 }
 
                 // Cleared only on the success path; an exception leaves the old reference.
@@ -499,7 +506,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
         catch (Exception ex)
         {
-            ErrorReporter.wvg(provider, ex);
+            ErrorReporter.ShowError(provider, ex);
             ReplaceAllStatusIcon = StatusReportType.Error;
         }
     }
@@ -583,7 +590,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             return;
         }
 
-        provider.Editor.pi1("Finished replacing all occurrences in the current file", new ActionPrompt { qvr1 = StatusReportType.InfoWarning, ngn2 = MessageSeverity.CurrentOnly });
+        provider.Editor.ShowMessage("Finished replacing all occurrences in the current file", null);
     }
 
     public void FindOrReplaceNext()
@@ -630,18 +637,18 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             }
             catch (Exception ex)
             {
-                ErrorReporter.wvg(provider, ex);
+                ErrorReporter.ShowError(provider, ex);
             }
 
         if (e.IsLast)
         {
             if (!e.DocumentPath.IsValid)
-                provider.Editor.pi1("Cound not find any matches in any documents.", new ActionPrompt { qvr1 = StatusReportType.InfoWarning, ngn2 = MessageSeverity.CurrentOnly });
+                provider.Editor.ShowMessage("Cound not find any matches in any documents.", null);
             else
                 if (IsReplacing)
-                provider.Editor.pi1("Finished replacing all matches in all documents.", new ActionPrompt { qvr1 = StatusReportType.InfoWarning, ngn2 = MessageSeverity.CurrentOnly });
+                provider.Editor.ShowMessage("Finished replacing all matches in all documents.", null);
             else
-                provider.Editor.pi1("Finished reviewing all matches in all documents. Looping back.", new ActionPrompt { qvr1 = StatusReportType.InfoWarning, ngn2 = MessageSeverity.CurrentOnly });
+                provider.Editor.ShowMessage("Finished reviewing all matches in all documents. Looping back.", null);
         }
     }
 

@@ -287,9 +287,9 @@ public class SourceLocationLoader
         foreach(var l in locationRequests)
         {
             var sb = new FrameTextBuilder();
-            using(var block = sb.BeginBlock())
-                block.Append("symbol", l.Location.ToResolvedReference().GetNodeLookup().PrimaryName ?? "-");
-            l.Request.CallObject.CompleteWithText(sb.Build());
+            using(var block = sb.BeginObject())
+                block.SetValue("symbol", l.Location.ToResolvedReference().GetNodeLookup().PrimaryName ?? "-");
+            l.Request.CallObject.CompleteWithText(sb.GetText());
         }
 
         foreach(var r in symbolRequests)

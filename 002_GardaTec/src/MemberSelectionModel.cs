@@ -61,3 +61,35 @@ public class MemberSelectionModel : NotifyPropertyChangedImpl
 		public override string ToString() => Name;
 	}
 }
+
+/// <summary>
+/// The popup of a MemberSelectionModel: a check box per member (checked: watched), in a scrolling
+/// list, and a button that closes the popup (the selection is taken when the popup closes).
+/// </summary>
+public class MemberSelectionView : Avalonia.Controls.UserControl
+{
+	const double MaxListHeight = 300;
+
+	public MemberSelectionView(MemberSelectionModel model, System.Action close)
+	{
+		DataContext = model;
+		var list = new Avalonia.Controls.StackPanel { Margin = new Avalonia.Thickness(4) };
+		foreach (var member in model.Members)
+		{
+			var box = new Avalonia.Controls.CheckBox { Content = member.Name, IsChecked = member.IsSelected };
+			box.IsCheckedChanged += (s, e) => member.IsSelected = box.IsChecked == true;
+			list.Children.Add(box);
+		}
+		if (model.Members.Length == 0)
+			list.Children.Add(new Avalonia.Controls.TextBlock { Text = "(no members)", Opacity = 0.6 });
+
+		var done = new Avalonia.Controls.Button { Content = "Done", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Margin = new Avalonia.Thickness(4) };
+		done.Click += (s, e) => close?.Invoke();
+
+		var root = new Avalonia.Controls.DockPanel();
+		Avalonia.Controls.DockPanel.SetDock(done, Avalonia.Controls.Dock.Bottom);
+		root.Children.Add(done);
+		root.Children.Add(new Avalonia.Controls.ScrollViewer { Content = list, MaxHeight = MaxListHeight });
+		Content = root;
+	}
+}

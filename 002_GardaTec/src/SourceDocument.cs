@@ -134,8 +134,9 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		if (result is GoToQueries.FindReferencesResult)
 		{
-			var node = new FolderNode(goToRequest.EditContext.Word, goToRequest.Target);
-			_Service.hostServices.ResultsView.ShowNode(languageDriver, node);
+			// The references are searched in the symbol index and listed by the symbol navigator.
+			var node = new FileNode(IndexableName.xtb2(goToRequest.EditContext.Word));
+			_Service.hostServices.navigator.BeginSearch(languageDriver, node);
 			return;
 		}
 
@@ -612,7 +613,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	{
 		DocumentModel model = ((EditorDocument4)_Editor).GetModel();
 		SourceCoordinates newCaret = SourceCoordinates.Invalid;
-		string defaultText = _Service.hostServices.Debugger.Session.GetTracepointTextProvider()?.Invoke();
+		string defaultText = _Service.hostServices.Debugger.GetTracepointTextProvider()?.Invoke();
 		ITracepointBackend backend = _Backend as ITracepointBackend;
 		TextEdit[] edits = backend?.CreateTracepointEdits(Settings, position ?? ((EditorDocument4)_Editor).GetCaretService().GetCaret(), defaultText, ref newCaret);
 		if (edits == null)
@@ -661,7 +662,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			if (_NeedsReparse)
 				BeginReparse();
 
-			_Service.hostServices.MessageView.Tracker.Source = _HighlightSink;
+			_Service.hostServices.WorkspaceCommands.CommandRunner.Source = _HighlightSink;
 			return;
 		}
 
@@ -670,8 +671,8 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		if (_Service.ActiveSession == this)
 			_Service.ActiveSession = null;
 
-		if (_Service.hostServices.MessageView.Tracker.Source == _HighlightSink)
-			_Service.hostServices.MessageView.Tracker.Source = null;
+		if (_Service.hostServices.WorkspaceCommands.CommandRunner.Source == _HighlightSink)
+			_Service.hostServices.WorkspaceCommands.CommandRunner.Source = null;
 	}
 
 	/// <summary>
@@ -813,7 +814,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		// A canceled parse marks the document dirty again and restarts at once only while the
 		// document is visible; hidden documents wait for Bind or the adaptive tick.
-		if (operation.State == DockEdge.Right || args.IsCanceled)
+		if (operation.State == DockEdge.Right || operation.IsCancelled)
 		{
 			ErrorReporter.ReportStatus((IFocusAware)_Service, StatusCategory.Parsing, string.Format("Parsing of {0} got canceled.", FilePath), LogFlags.None);
 			_NeedsReparse = true;
@@ -1008,7 +1009,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 					return;
 
 				WatchRequestSink symbol = _Owner.MapPosition(position);
-				string symbolName = symbol?.GetName(false);
+				string symbolName = symbol?.GetExpression(false);
 				if (symbolName == null)
 					return;
 
@@ -1025,7 +1026,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				{
 					// Known names decide between removing an existing watch and resolving the
 					// symbol to add one.
-					HashSet<string> knownNames = tracepoint.GetWatchedNames() ?? new HashSet<string>();
+					HashSet<string> knownNames = new HashSet<string>(tracepoint.GetWatchedNames() ?? Array.Empty<string>());
 					if (knownNames.Contains(symbolName))
 						ToggleWatch(symbolName, buffer, tracepoint, null);
 					else
@@ -1079,7 +1080,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ReportError((IFocusAware)_Owner._Service.hostServices, ex);
+				ErrorReporter.ShowError((IFocusAware)_Owner._Service.hostServices, ex);
 			}
 		}
 
@@ -1168,7 +1169,8 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				_KnownNames = knownNames;
 				_SelectionModel = new MemberSelectionModel(symbol, knownNames);
 				_Callback = callback;
-				_Control = documents != null ? documents.Execute(symbol, _SelectionModel) : null;
+				// Closing through the view's button hides the popup, which reports the selection.
+				_Control = new MemberSelectionView(_SelectionModel, () => RequestingClose?.Invoke(this, EventArgs.Empty));
 			}
 
 			public object PresentableControl => _Control;
@@ -1242,7 +1244,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			ProjectDocument document = _Source._Service.hostServices.Documents.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "GlobalSettings"));
 			string language = _Source.LanguageName;
 			if (language != null)
-				((document != null ? document.GetContent() : null) as IPathListener)?.Register(new string[] { "Editor", language });
+				((document != null ? document.VirtualDocument : null) as IPathListener)?.Register(new string[] { "Editor", language });
 		}
 
 		[VisibleCommand("/_Debug/Toggle Coded Tracepoint")]
@@ -1310,12 +1312,14 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		/// </summary>
 		public GoToQueries.GoToResult Run(TaskContext context)
 		{
-			var query = new OutlineQuery(OutlineQueryKind.Definition, _Request.EditContext.Text, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), _Request.EditContext.Word);
-			var builder = new OutlineBuilder(_Parser, new OutlineQuery[] { query }, _Request.EditContext.Snapshot);
+			// The word at the caret is looked up as a symbol of the outline around the caret (the
+			// definitions the scopes enclosing it have under that name).
+			var query = new mtd1(_Request.EditContext.Word, _Request.EditContext.Path, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), dov2.Symbol);
+			var builder = new OutlineBuilder(_Parser, new mtd1[] { query }, _Request.EditContext.Text);
 			try
 			{
 				builder.Refresh(context);
-				SourceLocation2 location = query.GetResults().FirstOrDefault();
+				SourceLocation2 location = query.GetCases().SelectMany(c => c.GetResults()).FirstOrDefault();
 				if (location != null)
 					return new GoToQueries.GoToLocation(location.Path, location.Position);
 			}

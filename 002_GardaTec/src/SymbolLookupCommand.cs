@@ -52,29 +52,29 @@ public class SymbolLookupCommand : LocalSymbolSet
     public string FormatReport(DocumentRegistry documents)
     {
         FrameTextBuilder yb = new FrameTextBuilder();
-        using (var root = yb.Root())
+        using (var root = yb.BeginObject())
         {
             // When the lookup gives no description, the first non-empty description from its
             // results is used instead.
-            var res = DescriptionOrFoundLocation();
+            var res = Description;
             if(res == null)
-                res = GetSearchResults().EnsureNotNull().Select(d => d.DescriptionOrFoundLocation()).FirstOrDefault(s => !string.IsNullOrEmpty(s));
-            if (!GetResolvedLocations().Any())
+                res = GetGroups().Select(d => d.Description).FirstOrDefault(s => !string.IsNullOrEmpty(s));
+            if (!GetLocations().Any())
             {
-                var suggestedAlternative = GetSearchResults().ArrayWhere(u => u.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation));
+                var suggestedAlternative = GetGroups().ArrayWhere(u => u.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation));
                 if (suggestedAlternative.Length != 0)
                 {
-                    root.AddChild("warning", res ?? "symbol not found at specified location");
+                    root.SetValue("warning", res ?? "symbol not found at specified location");
                     // Setting res to null makes the report fall through to the results array
                     // below, even though a warning was already added.
                     res = null;
-                    using (var subList = root.EnterArray("alternativeLocations", false))
+                    using (var subList = root.BeginArray("alternativeLocations", false))
                         foreach (var usage in suggestedAlternative)
                         {
-                            using (var item = subList.AddArrayItem())
+                            using (var item = subList.BeginObject())
                             {
-                                item.AddChild("file", documents.GetDisplayName(usage.Document));
-                                item.AddChild("line", (long)(usage.Position.Line + 1));
+                                item.SetValue("file", documents.GetDisplayName(usage.doc1));
+                                item.SetValue("line", (long)(usage.f3m.Line + 1));
                             }
                         }
                 }
@@ -85,30 +85,30 @@ public class SymbolLookupCommand : LocalSymbolSet
                 res = null;
 
             if (res != null)
-                root.AddChild("error", res);
-            else using (var resList = root.EnterArray("results", false))
+                root.SetValue("error", res);
+            else using (var resList = root.BeginArray("results", false))
             {
-                foreach (var item in GetSearchResults() ?? new SearchResult[0])
+                foreach (var item in GetGroups())
                 {
-                    foreach (var sym in item.GetSymbols() ?? new SymbolQuery[0])
+                    foreach (var sym in item.GetCases())
                     {
-                        using (var resItem = resList.AddArrayItem())
+                        using (var resItem = resList.BeginObject())
                         {
-                            if (sym.Symbol != null)
-                                resItem.AddChild("symbol", sym.Symbol);
+                            if (sym.rmr != null)
+                                resItem.SetValue("symbol", sym.rmr);
                             // Tells the model its requested file and line were off, giving both
                             // positions one-based.
                             if (item.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation))
-                                resItem.AddChild("warning", $"reference location corrected from {documents.GetDisplayName(Document)}:{Line + 1} to {documents.GetDisplayName(item.Document)}:{item.Position.Line + 1}");
+                                resItem.SetValue("warning", $"reference location corrected from {documents.GetDisplayName(dof1)}:{r642 + 1} to {documents.GetDisplayName(item.doc1)}:{item.f3m.Line + 1}");
 
-                            using (var locations = resItem.EnterArray("locations", false))
+                            using (var locations = resItem.BeginArray("locations", false))
                             {
-                                foreach (var location in sym.GetLocations() ?? new SourceLocation2[0])
+                                foreach (var location in sym.GetResults())
                                 {
-                                    using (var locItem = locations.AddArrayItem())
+                                    using (var locItem = locations.BeginObject())
                                     {
-                                        locItem.AddChild("file", documents.GetDisplayName(location.Document));
-                                        locItem.AddChild("line", (long)(location.Position.Line + 1));
+                                        locItem.SetValue("file", documents.GetDisplayName(location.Path));
+                                        locItem.SetValue("line", (long)(location.Position.Line + 1));
 
                                     }
                                 }
@@ -119,7 +119,7 @@ public class SymbolLookupCommand : LocalSymbolSet
             }
         }
         
-        return yb.ToText();
+        return yb.GetText();
     }
 
     /// <summary>
@@ -128,33 +128,34 @@ public class SymbolLookupCommand : LocalSymbolSet
     /// </summary>
     public void ReportStatus()
     {
-        var locs = GetResolvedLocations().ToList();
+        var locs = GetLocations().ToList();
         if(locs.Count == 1)
         {
             var loc = locs[0];
             string res = null;
 
-            foreach (var base1 in GetSearchResults() ?? new SearchResult[0])
+            foreach (var base1 in GetGroups())
             {
-                foreach (var fragment in base1.GetSymbols() ?? new SymbolQuery[0])
-                    if (fragment.GetLocations().Contains(loc))
+                foreach (var fragment in base1.GetCases())
+                    if (fragment.GetResults().Contains(loc))
                     {
-                        res = fragment.Symbol;
+                        res = fragment.rmr;
                         break;
                     }
                 if (res != null)
                     break;
             }
 
-            if (res == null && loc.IsDeclaration())
+            // Without a symbol name, the outline node the location was resolved to names it.
+            if (res == null && loc.pcm2())
             {
-                var symid = loc.GetReference();
+                var symid = loc.ToResolvedReference().GetNodeLookup();
                 res = symid.ToString();
             }
 
             if (string.IsNullOrEmpty(res))
             {
-                res = $"{loc.Document.FileName}:{loc.Position.Line + 1}";
+                res = $"{loc.Path.FileName}:{loc.Position.Line + 1}";
             }
             Status.Report(res, StatusReportType.Success);
         }
@@ -162,9 +163,9 @@ public class SymbolLookupCommand : LocalSymbolSet
             Status.Report($"{locs.Count} results", StatusReportType.Success);
         else
         {
-            var str = DescriptionOrFoundLocation();
+            var str = Description;
             if(str == null)
-                str = GetSearchResults().Select(r => r.DescriptionOrFoundLocation()).FirstOrDefault(s => !string.IsNullOrEmpty(s));
+                str = GetGroups().Select(r => r.Description).FirstOrDefault(s => !string.IsNullOrEmpty(s));
             Status.Report(string.IsNullOrEmpty(str) ? "could not find any results" : str, StatusReportType.Warning);
         }
     }

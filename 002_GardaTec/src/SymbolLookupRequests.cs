@@ -168,6 +168,9 @@ public abstract class LocalSymbolSet
 			return _Groups.ToArray();
 	}
 
+	/// <summary>What the code model said about the lookup (e.g. why the symbol was not found); null when it said nothing.</summary>
+	public string Description { get; set; }
+
 	/// <summary>The locations the symbol resolved to, through the selected cases of its groups.</summary>
 	public SourceLocation2[] GetLocations() => GetGroups().SelectMany(g => g.GetCases()).Where(c => c.IsSelected()).SelectMany(c => c.GetResults()).Distinct().ToArray();
 }
@@ -239,5 +242,17 @@ public static class SectionDescriber
 		if (text.Length == 0)
 			text = sections.Length == 1 ? "1 symbol" : $"{sections.Length} symbols";
 		return files == 1 ? $"{text} ({sections[0].dof1.FileName})" : $"{text} ({files} files)";
+	}
+}
+
+/// <summary>How a symbol's usage was found.</summary>
+public static class UsageTrackingID
+{
+	[Flags]
+	public enum Flags
+	{
+		None = 0,
+		/// <summary>The symbol was not at the place it was asked for and was found nearby instead.</summary>
+		IncorrectLocation = 1,
 	}
 }
