@@ -380,7 +380,8 @@ public interface IDocumentService
     /// extra1 and extra2 are optional and default to null.
     /// </summary>
     DocumentPath ResolvePath(string path, string baseDirectory, string extra1 = null, string extra2 = null);
-    object Execute(CommandRequest request, CommandContext context);
+    /// <summary>The control that lets the user pick which of the source's data a tracepoint records.</summary>
+    object Execute(ITraceableModel source, TraceLease selectionHost);
     IParserSink Pipeline { get; }
 }
 

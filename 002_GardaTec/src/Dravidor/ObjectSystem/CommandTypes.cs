@@ -66,6 +66,8 @@ namespace Dravidor.ObjectSystem
 
 	public interface ISystematicCommandTargetWithStatus : ISystematicCommandTarget
 	{
+		/// <summary>Raised when the status (enabled, checked, text) of one of the target's commands changes.</summary>
+		event StatusChangedHandler<ISystematicCommandTargetWithStatus> CommandStatusChanged;
 	}
 
 	/// <summary>
