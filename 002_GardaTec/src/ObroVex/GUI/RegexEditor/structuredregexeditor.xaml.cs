@@ -63,10 +63,10 @@ namespace ObroVex.GUI.RegexEditor
 			{
 				// The key is converted to the portable form so the Ctrl+Enter check is independent
 				// of WPF key types.
-				var nk = KeyEventConverter.ToCrossPlatformNativeKey(e);
+				var nk = KeyEventConverter.ToKeyInfo(e);
 				// Ctrl+Enter starts the same AI edit as the start button; plain Enter does nothing
 				// here.
-				if (nk.HasModifier(PortableKeyModifiers.Control) && nk.Key == PortableKeyCode.Enter)
+				if (nk.a392(PortableKeyModifiers.Control) && nk.Key == PortableKeyCode.Enter)
 				{
 					Model.AIEditModel.StartGeneration();
 				}
