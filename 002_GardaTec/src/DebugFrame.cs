@@ -33,6 +33,23 @@ public interface DebugFrame : System.ComponentModel.INotifyPropertyChanged
 	FrameFlags GetFlags() => Flags;
 	void SetFlags(FrameFlags flags) => Flags = flags;
 	void Select(FrameActivationKind kind) => Activate(kind);
+	/// <summary>Runs one of the call stack window's commands on the frame.</summary>
+	void ExecuteCommand(FrameCommand command)
+	{
+		switch (command)
+		{
+			case FrameCommand.GoToSource:
+				Activate(FrameActivationKind.Source);
+				break;
+			case FrameCommand.GoToDisassembly:
+				Activate(FrameActivationKind.Disassembly);
+				break;
+			default:
+				Activate(FrameActivationKind.Automatic);
+				break;
+		}
+	}
+
 	/// <summary>The frame's registers (loaded once FrameFlags.LoadCPURegisters is set); null until then.</summary>
 	IFrameDetails GetCPURegisters() => Details;
 
@@ -41,6 +58,17 @@ public interface DebugFrame : System.ComponentModel.INotifyPropertyChanged
 		add => RegistersChanged += value;
 		remove => RegistersChanged -= value;
 	}
+}
+
+/// <summary>
+/// What the call stack window does with a frame: make it the current one (the watch, locals and
+/// registers follow it, and its location is shown), or show its source or its disassembly.
+/// </summary>
+public enum FrameCommand
+{
+	SetCurrentFrame,
+	GoToSource,
+	GoToDisassembly,
 }
 
 /// <summary>

@@ -38,6 +38,68 @@ public partial class DebugSessionManager
 
 	public RegisterSetServices GetCurrentRegisterSets() => Services;
 
+	StackThread _CurrentThread;
+
+	/// <summary>The selected thread's stack as the call stack window shows it; null while no session is stopped.</summary>
+	public DebugThread2 GetCurrentThread()
+	{
+		if (!(_StackSession?.CurrentStack is StackFrameList stack))
+			return null;
+		if (_CurrentThread == null || _CurrentThread.Stack != stack)
+			_CurrentThread = new StackThread(stack);
+		return _CurrentThread;
+	}
+
+	/// <summary>
+	/// A thread's stack for the call stack window: its frames once loaded, and a notification
+	/// (with the CallStack ready state) when they or the selected frame change.
+	/// </summary>
+	private sealed class StackThread : DebugThread2
+	{
+		event EventHandler<ThreadInfoEventArgs> InfoLoaded;
+
+		public StackThread(StackFrameList stack) => Stack = stack;
+
+		public StackFrameList Stack { get; }
+
+		public DebugFrame[] GetFrames()
+		{
+			var items = Stack.Items;
+			return items.Length == 0 ? null : items;
+		}
+
+		/// <summary>Loading while no frame arrived; Success (with the frame count) once they did.</summary>
+		public StatusReport GetStatus()
+		{
+			var items = Stack.Items;
+			return items.Length == 0 ? null : new StatusReport(StatusReportType.Success, items.Length == 1 ? "1 frame" : items.Length + " frames");
+		}
+
+		public void AddInfoLoadedHandler(EventHandler<ThreadInfoEventArgs> handler)
+		{
+			if (InfoLoaded == null)
+			{
+				Stack.CurrentFrameChanged += OnChanged;
+				Stack.RefreshRequested += OnRefresh;
+			}
+			InfoLoaded += handler;
+		}
+
+		public void RemoveInfoLoadedHandler(EventHandler<ThreadInfoEventArgs> handler)
+		{
+			InfoLoaded -= handler;
+			if (InfoLoaded == null)
+			{
+				Stack.CurrentFrameChanged -= OnChanged;
+				Stack.RefreshRequested -= OnRefresh;
+			}
+		}
+
+		void OnRefresh(object sender, StackRefreshEventArgs e) => OnChanged(sender, e);
+
+		void OnChanged(object sender, EventArgs e) => InfoLoaded?.Invoke(this, new ThreadInfoEventArgs(DravidorDebugThreadReadyStates.CallStack));
+	}
+
 	/// <summary>Writes the register through the session; null (nothing done) without a handle or a session.</summary>
 	public IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value) => register is RegisterRef r ? CanEvaluateExpression(r, value) : null;
 

@@ -24,6 +24,8 @@ public interface DebuggerSession
 	void SetThreadsRequestedFields(StepFlags flags);
 	/// <summary>The selected frame of the selected thread of the current stop; null while the program runs.</summary>
 	DebugFrame GetActiveFrame();
+	/// <summary>The current thread of the current stop, as the call stack window shows it; null while no session is stopped.</summary>
+	DebugThread2 GetCurrentThread();
 	/// <summary>The register sets of the current target (which optional sets are shown).</summary>
 	RegisterSetServices GetCurrentRegisterSets();
 	/// <summary>Writes a register of the current frame; the result tells whether the engine accepted the value.</summary>

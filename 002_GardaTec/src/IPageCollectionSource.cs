@@ -13,6 +13,7 @@ public interface IPageCollectionSource<T>
 	event TypedEventHandler<IPageCollectionSource<T>, ChunkEvent<T>> ChunkEvent;
 
 	T GetValue() => Value;
+	T GetCurrent() => Value;
 	T Load() => Value;
 	T GetHybridCopy() => Value;
 	T FindEffectiveChunk() => Value;

@@ -14,6 +14,22 @@ namespace DravidorDevTools.Debugging
 		public bool SuspendUpdates;
 		/// <summary>Function names are shown without their template arguments (Foo&lt;int&gt;::Bar becomes Foo::Bar).</summary>
 		public bool TrimTemplateSpecializations;
+		/// <summary>The frames' function arguments are loaded and shown.</summary>
+		public bool ShowFunctionArguments;
+		/// <summary>The optional columns of the call stack window.</summary>
+		public ColumnSet Columns = new ColumnSet();
+
+		public class ColumnSet
+		{
+			/// <summary>The stack memory each frame takes.</summary>
+			public bool Size;
+			/// <summary>The build target (project) the frame's source belongs to.</summary>
+			public bool Target = true;
+			/// <summary>The addresses of each frame's stack memory.</summary>
+			public bool MemoryRange;
+			/// <summary>The stack memory taken by the frame and the frames it was called from.</summary>
+			public bool AccumulatedSize;
+		}
 	}
 
 	[PreferencePage("Debugger\\Disassembly")]

@@ -17,19 +17,20 @@ using System.Windows.Markup;
 
 namespace GardaTec.Debugging.ToolWindows
 {
-	public partial class StackToolWindow : UserControl, IComponentConnector
+	public partial class StackToolWindow : UserControl
 	{
 		public StackToolWindow(ModelImpl model)
 		{
 			Model = model;
 			InitializeComponent();
+			frameList.LayoutUpdated += (s, e) => ReportPresentedFrames();
 		}
 
 		public ModelImpl Model { get; }
 
-		void HyperGridBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		void HyperGridBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () =>
+			AppHost.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 			});
@@ -37,17 +38,17 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void GoToSource_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToSource));
+			AppHost.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToSource));
 		}
 
 		void GoToDisassembly_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToDisassembly));
+			AppHost.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToDisassembly));
 		}
 
 		void ViewLocals_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () =>
+			AppHost.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 				Model.GUI.RunCommand(DebuggerGuiCommand.LocalsFilter);
@@ -56,20 +57,36 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void ViewAutos_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () =>
+			AppHost.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 				Model.GUI.RunCommand(DebuggerGuiCommand.AutosFilter);
 			});
 		}
 
-		void HyperGridBox_LayoutPassCompleted(object sender, HyperListBox.LayoutPassCompletedEventArgs e)
+		void FrameList_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			// Forward the actually-visible window of frames to the tracker.
-			// PresentedItems is the subset of the stack that's currently laid out.
+			Model.SelectedFrame = (sender as ListView)?.SelectedItem as SourceFrameViewModel;
+		}
+
+		SourceFrameViewModel[] _LastPresented = Array.Empty<SourceFrameViewModel>();
+
+		/// <summary>
+		/// Forwards the frames that have a row on screen to the tracker, which loads their details
+		/// (sizes, ranges) only while they are shown; reported again only when they change.
+		/// </summary>
+		void ReportPresentedFrames()
+		{
+			var presented = new List<SourceFrameViewModel>();
+			foreach (var item in frameList.Items)
+				if (frameList.ItemContainerGenerator.ContainerFromItem(item) is ListViewItem c && c.IsVisible && item is SourceFrameViewModel f)
+					presented.Add(f);
+			if (presented.SequenceEqual(_LastPresented))
+				return;
+			_LastPresented = presented.ToArray();
 			try
 			{
-				Model.OnFramesPresented(((object[])e.PresentedItems).EnsureNotNull().OfType<SourceFrameViewModel>().ToArray());
+				Model.OnFramesPresented(_LastPresented);
 			}
 			catch
 			{
@@ -78,26 +95,10 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void ViewThreads_Click(object sender, RoutedEventArgs e)
 		{
-			ErrorReporter2.RunGuarded(this, () => Model.GUI.RunCommand(DebuggerGuiCommand.Threads));
-		}
-
-		private bool _contentLoaded;
-
-		/// <summary>InitializeComponent</summary>
-		[DebuggerNonUserCode()]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (_contentLoaded)
-			{
-				return;
-			}
-			_contentLoaded = true;
-			Uri resourceLocater = new Uri("/RallaNor;component/debugging/toolwindows/stacktoolwindow.xaml", UriKind.Relative);
-			Application.LoadComponent(this, resourceLocater);
+			AppHost.RunGuarded(this, () => Model.GUI.RunCommand(DebuggerGuiCommand.Threads));
 		}
 	}
-	public partial class StackToolWindow : IComponentConnector
+	public partial class StackToolWindow
 	{
 		public partial class ModelImpl : ToolWindowModelBase, IToolWindow2, IFocusAware, IDisposable
 		{
@@ -163,22 +164,25 @@ namespace GardaTec.Debugging.ToolWindows
 
 			public PreferencesModel Preferences { get; }
 
-			public ModelImpl(IWorkspaceContext host, DocumentHost documentHost, DebuggerUI gui, SourceTargetResolver locator) : base(ErrorReporter.CreateToolWindowId(documentHost, "StackToolWindow"))
+			public ModelImpl(IWorkspaceContext host, SystematicScope scope, DebuggerUI gui, SourceTargetResolver locator) : base(scope)
 			{
 				_Host = host;
 				GUI = gui;
 				_Locator = locator;
-				_Control = new StackToolWindow(this);
-				_Preferences = _Host.Cache.GetPreferenceProvider().GetStore<CallStackPreferences>();
+				_Preferences = ((PreferenceProvider)_Host.Cache.PreferencesFile).GetPreferences<CallStackPreferences>();
 				Preferences = new PreferencesModel(_Preferences, this, _Host);
-				PortableSimpleControl.MonitorVisibility(_Control, visible =>
+				_Control = new StackToolWindow(this);
+				_Control.IsVisibleChanged += (s, e) =>
 				{
+					bool visible = (bool)e.NewValue;
+					if (visible == _IsVisible)
+						return;
 					_IsVisible = visible;
 					Preferences.Tracker.SetActive(visible);
 					if (visible)
 					{
-						_Host.Cache.GetDebugger().AddLifecycleHandler(Debugger_DebugLifecycleEvent);
-						_Host.Cache.GetDebugger().AddContextHandler(Debugger_DebugContextEvent);
+						Debugger.DebugLifecycleEvent += Debugger_DebugLifecycleEvent;
+						Debugger.ExecutionStateChanged += Debugger_DebugContextEvent;
 						_Preferences.ValueChanged += _Preferences_ValueChanged;
 						UpdateFrames();
 						_Preferences_ValueChanged(_Preferences, null);
@@ -186,14 +190,16 @@ namespace GardaTec.Debugging.ToolWindows
 					else
 					{
 						_Preferences.ValueChanged -= _Preferences_ValueChanged;
-						_Host.Cache.GetDebugger().RemoveLifecycleHandler(Debugger_DebugLifecycleEvent);
-						_Host.Cache.GetDebugger().RemoveContextHandler(Debugger_DebugContextEvent);
+						Debugger.DebugLifecycleEvent -= Debugger_DebugLifecycleEvent;
+						Debugger.ExecutionStateChanged -= Debugger_DebugContextEvent;
 						_UpdateTimer?.Stop();
 						_UpdateTimer = null;
 					}
 					UpdateDebuggerRequests();
-				});
+				};
 			}
+
+			DebuggerSession Debugger => _Host.Cache.DebugSession;
 
 			private void _Preferences_ValueChanged(PreferenceHolder<CallStackPreferences> sender, PreferenceChangedArgs<CallStackPreferences> e)
 			{
@@ -214,8 +220,9 @@ namespace GardaTec.Debugging.ToolWindows
 
 			void Debugger_DebugContextEvent(object sender, DisassemblyStateArgs e)
 			{
-				if ((e as DisassemblyStateArgs.FrameChangeContext)?.IsCurrent == true)
-					UpdateFrames();
+				// A new stop, another thread made current, or the end of the session: the window
+				// follows the current thread.
+				UpdateFrames();
 
 				if (e is DisassemblyStateArgs.SessionStopped)
 					FrameFilter = null;
@@ -223,7 +230,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 			void UpdateFrames()
 			{
-				CurrentThread = _Host.Cache.GetDebugger().GetCurrentTarget()?.GetCurrentThread();
+				CurrentThread = Debugger.GetCurrentThread();
 			}
 
 			void RebuildWrappers()
@@ -267,7 +274,7 @@ namespace GardaTec.Debugging.ToolWindows
 					var kind = StackStatusKind.Normal;
 					if (isStale)
 						kind = StackStatusKind.Stale;
-					else if (thisStatus?.GetStatusType() == StatusReportType.InProgress)
+					else if (thisStatus?.Type == StatusReportType.InProgress)
 						kind = StackStatusKind.Progress;
 
 					// Anti-flicker: hold off when the underlying stale /
@@ -313,7 +320,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 			internal void UpdateDebuggerRequests()
 			{
-				var flags = _Host.Cache.GetDebugger().GetStepFlags();
+				var flags = Debugger.GetThreadsRequestedFields();
 				if (_IsVisible && !IsPaused)
 					flags |= StepFlags.FrameNames;
 				else
@@ -331,7 +338,7 @@ namespace GardaTec.Debugging.ToolWindows
 				else
 					flags &= ~StepFlags.FunctionArguments;
 
-				_Host.Cache.GetDebugger().SetStepFlags(flags);
+				Debugger.SetThreadsRequestedFields(flags);
 			}
 
 			public bool HighlightCallStacks

@@ -31,6 +31,19 @@ namespace GardaTec.Debugging.ToolWindows
 				}
 			}
 
+			/// <summary>Runs the action; an exception it throws is shown to the user instead of escaping.</summary>
+			public static void RunGuarded(FrameworkElement owner, Action action)
+			{
+				try
+				{
+					action();
+				}
+				catch (Exception ex)
+				{
+					AppHost.DisplayError(owner, ex);
+				}
+			}
+
 			/// <summary>The same as DisplayError.</summary>
 			public static void ShowException(FrameworkElement owner, Exception exception) => AppHost.DisplayError(owner, exception);
 
