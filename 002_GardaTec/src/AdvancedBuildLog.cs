@@ -165,8 +165,8 @@ public class AdvancedBuildLog : BuildLog2
 		{
 			var elapsed = DateTime.Now - start;
 			return string.Format("{0} {1}: {2}, {3} ({4:f1} s)", buildType, succeeded ? "succeeded" : "failed",
-				Pluralizer.FormatWithSuffix(Errors, "error", Pluralizer.CountFormat.Default),
-				Pluralizer.FormatWithSuffix(Warnings, "warning", Pluralizer.CountFormat.Default),
+				Pluralizer.Pluralize(Errors, "error", Pluralizer.CountFormat.Default),
+				Pluralizer.Pluralize(Warnings, "warning", Pluralizer.CountFormat.Default),
 				elapsed.TotalSeconds);
 		}
 	}

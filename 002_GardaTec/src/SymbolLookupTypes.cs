@@ -1,10 +1,9 @@
-using System.Collections.Generic;
-using DravidorDevTools.Documents;
-using DravidorDevTools.Editor.Coordinates;
-
 // A symbol lookup of the AI's context builder is the TestCase a TestSelection carries (C_editor);
 // OutlineBuilder and SymbolLookup name it yp12.
 global using yp12 = TestCase;
+using System.Collections.Generic;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>
 /// A symbol of a source file whose definitions are looked up (for the AI's context): its name,

@@ -89,7 +89,7 @@ public static class PtyFactory
 	{
 		const int O_RDWR = 2;
 
-		[StructLayout(LayoutKind.Sequential)]
+		[StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
 		struct WinSize
 		{
 			public ushort Rows, Columns, XPixels, YPixels;
