@@ -13,6 +13,11 @@ namespace DravidorDevTools.Commands
         public string WorkingDirectory { get; set; }
         /// <summary>Left out when the project runs its list of build or clean commands.</summary>
         public bool SkipWhenRunningCommandList { get; set; }
+        /// <summary>The changes to the environment the command runs with, or null.</summary>
+        public ModifiedEnvirionment Environment { get; set; }
+
+        /// <summary>A copy that can be edited while this one stays as it is (the environment is shared).</summary>
+        public CommandLineAction Clone() => (CommandLineAction)MemberwiseClone();
     }
 
     /// <summary>The machine that commands run on when it is not this one.</summary>
