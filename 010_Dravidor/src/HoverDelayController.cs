@@ -7,6 +7,24 @@ using Avalonia.Interactivity;
 public partial class HoverDelayController
 {
 	/// <summary>
+	/// Closes the popup shown, if any, and asks for the content again at once (without waiting
+	/// for the delay or a move), at the last position of the pointer over the host.
+	/// </summary>
+	public void RefreshNow()
+	{
+		if (_popup != null)
+		{
+			_popup.IsOpen = false;
+			_popup = null;
+		}
+		if (_latestArgs == null)
+			return;
+		var args = new PointerDragEventArgs(_latestArgs, host.IsKeyboardFocusWithin);
+		HoverRequested?.Invoke(this, args);
+		ShowPopup(args.Payload, args.Target, args.IsDragStarted);
+	}
+
+	/// <summary>
 	/// Opens the hover popup with the content the HoverRequested handlers gave: a control, or any
 	/// other object shown as text. It opens at the target position (relative to the host), else at
 	/// the pointer, and closes once the pointer moves further away than the proximity tolerance.

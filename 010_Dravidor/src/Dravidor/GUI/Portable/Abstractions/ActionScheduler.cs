@@ -68,6 +68,22 @@ namespace Dravidor.GUI.Portable.Abstractions
                     failed?.Invoke(error);
             });
 
+        /// <summary>
+        /// Runs <paramref name="work"/> on a thread of its own, with the returned task as its
+        /// TaskContext; nothing runs on the UI thread afterwards, except that an exception of the
+        /// work is reported by the application host.
+        /// </summary>
+        public IRunningTask InvokeBackground(Action<TaskContext> work, StatusReport initialStatus = null)
+            => RunBackgroundTaskWithInvokedCompleter<object>(context =>
+            {
+                work(context);
+                return null;
+            }, (context, result, error) =>
+            {
+                if (error != null)
+                    AppHost.ReportUnhandled(error);
+            }, initialStatus);
+
         /// <summary>The work and completer of RunBackgroundTaskWithInvokedCompleter; its status reports drive its Progress.</summary>
         sealed class InvokedTask<T> : WorkItem, IRunningTask
         {
