@@ -317,9 +317,12 @@ namespace Dravidor.Tests
             var doc = CreateDocument("int x;");
             var (_, editor) = Show(doc);
             var state = editor.CreateUndoStateReference();
+            Assert.False(state.HasEditsSince);
             doc.InsertText(new SourceCoordinates(0, 0), "static ");
+            Assert.True(state.HasEditsSince);
             state.RevertToState();
             Assert.Equal("int x;", doc.GetText());
+            Assert.False(state.HasEditsSince);
         }
 
         [AvaloniaFact]

@@ -4,5 +4,7 @@ namespace DravidorDevTools.Editor
 	public interface IUndoStateReference
 	{
 		void RevertToState();
+		/// <summary>The text was changed after the state was taken.</summary>
+		bool HasEditsSince { get; }
 	}
 }

@@ -1,8 +1,16 @@
 namespace DravidorDevTools.Editor.Interfaces
 {
-    /// <summary>How the text is indented: the width of a tab and of one indentation step.</summary>
+    /// <summary>
+    /// How the text is indented: the width of a tab and of one indentation step. Settable, with a
+    /// parameterless constructor (4 columns, spaces), so that it can be stored as settings.
+    /// </summary>
     public class SimpleIndentationSettings
     {
+        public SimpleIndentationSettings()
+            : this(4, false)
+        {
+        }
+
         public SimpleIndentationSettings(int tabSize, bool useTabs)
         {
             TabSize = tabSize;
@@ -10,9 +18,9 @@ namespace DravidorDevTools.Editor.Interfaces
             UseTabs = useTabs;
         }
 
-        public int TabSize { get; }
-        public int IndentSize { get; }
-        public bool UseTabs { get; }
+        public int TabSize { get; set; }
+        public int IndentSize { get; set; }
+        public bool UseTabs { get; set; }
     }
 
     /// <summary>
@@ -21,14 +29,20 @@ namespace DravidorDevTools.Editor.Interfaces
     /// </summary>
     public class EditingParameters
     {
-        public static readonly EditingParameters Default = new EditingParameters(4, false);
+        /// <summary>New settings with the defaults (4 columns, spaces) each time, so that editing them changes no one else's.</summary>
+        public static EditingParameters Default => new EditingParameters();
+
+        public EditingParameters()
+            : this(4, false)
+        {
+        }
 
         public EditingParameters(int tabSize, bool useTabs)
         {
             Indentation = new SimpleIndentationSettings(tabSize, useTabs);
         }
 
-        public SimpleIndentationSettings Indentation { get; }
+        public SimpleIndentationSettings Indentation { get; set; }
 
         /// <summary>
         /// The character offset in <paramref name="line"/> that is shown at display column

@@ -110,6 +110,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 _Text = text;
             }
 
+            /// <summary>The text differs from the one kept (edits that were undone by hand do not count).</summary>
+            public bool HasEditsSince => _Document.GetText() != _Text;
+
             public void RevertToState()
             {
                 if (_Document.GetText() != _Text)
