@@ -62,6 +62,8 @@ public interface IDebugEngine
 	event TypedEventHandler<IDebugEngine, SessionEvent> StateChanged;
 	/// <summary>The ID of the thread that is current in the engine, or null when there is none.</summary>
 	int? GetCurrentThreadId();
+	/// <summary>The size of a pointer of the target, in bytes; null while it is not known.</summary>
+	int? GetPointerSize();
 	DebuggerService CreateTarget();
 	void RaiseStarted(bool resumed);
 	void RaiseStopped(StopKind kind);

@@ -331,7 +331,7 @@ public partial class DebugSessionManager
 		}
 	}
 
-	private class StackFrameList : NotifyPropertyChangedImpl, IDisposable, IThreadStack
+	private class StackFrameList : NotifyPropertyChangedImpl, IDisposable, IThreadStack, ICallStackSource
 	{
 		public readonly DebugThread SourceThread;
 		private readonly BreakpointLocations _Locator;
@@ -484,7 +484,18 @@ public partial class DebugSessionManager
 
 			RefreshStates();
 			RefreshRequested?.Invoke(this, new StackRefreshEventArgs(StackRefreshKind.Frames));
+			if ((_NotificationFlags & CallStackNotificationFlags.Frames) != 0)
+				CallStackChanged?.Invoke(this, new CallStackChangedEventArgs(CallStackNotificationFlags.Frames));
 		}
+
+		CallStackNotificationFlags _NotificationFlags = CallStackNotificationFlags.Frames;
+		event EventHandler<CallStackChangedEventArgs> CallStackChanged;
+
+		public DebugFrame[] GetFrames() => Items;
+		public void AddChangedHandler(EventHandler<CallStackChangedEventArgs> handler) => CallStackChanged += handler;
+		public void RemoveChangedHandler(EventHandler<CallStackChangedEventArgs> handler) => CallStackChanged -= handler;
+		public CallStackNotificationFlags GetNotificationFlags() => _NotificationFlags;
+		public void SetNotificationFlags(CallStackNotificationFlags flags) => _NotificationFlags = flags;
 
 		public void RefreshStates()
 		{

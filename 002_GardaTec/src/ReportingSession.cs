@@ -17,6 +17,9 @@ internal class ReportingSession : IDebugEngine, IDisposable
 	/// <summary>A report has no running target, so no thread is ever current.</summary>
 	public int? GetCurrentThreadId() => null;
 
+	/// <summary>Nor is there a target whose pointer size could be known.</summary>
+	public int? GetPointerSize() => null;
+
 	public event TypedEventHandler<IDebugEngine, SessionEvent> StateChanged;
 
 	public ReportingSession(MainWorkspace workspace, string name)
