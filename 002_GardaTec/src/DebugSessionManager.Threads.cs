@@ -38,6 +38,8 @@ public partial class DebugSessionManager
 
 	public RegisterSetServices GetCurrentRegisterSets() => Services;
 
+	public IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address) => _Session?.ResolveAddress(address, false);
+
 	StackThread _CurrentThread;
 
 	/// <summary>The selected thread's stack as the call stack window shows it; null while no session is stopped.</summary>

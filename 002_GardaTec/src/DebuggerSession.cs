@@ -30,6 +30,8 @@ public interface DebuggerSession
 	RegisterSetServices GetCurrentRegisterSets();
 	/// <summary>Writes a register of the current frame; the result tells whether the engine accepted the value.</summary>
 	IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value);
+	/// <summary>Finds the address an expression (a number, a symbol, an expression) stands for; null without a session.</summary>
+	IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address);
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;

@@ -18,6 +18,7 @@ namespace GardaTec.Debugging.ToolWindows
 			// Model is assigned before InitializeComponent so the XAML binding to
 			// Model.AddressText finds it on first load.
 			this.InitializeComponent();
+			editor.Document = model.Controller?.HexDocument;
 		}
 
 		public ModelImpl Model {get;}
@@ -27,7 +28,7 @@ namespace GardaTec.Debugging.ToolWindows
 			try
 			{
 				if (e.Key == Key.Return)
-					this.Model.GoToAddress(ErrorReporter2.TryGetFromElement(this, false));
+					this.Model.GoToAddress(Model._GUIService);
 			}
 			catch (Exception exception)
 			{
@@ -56,15 +57,16 @@ namespace GardaTec.Debugging.ToolWindows
 		{
 			public DebuggerMemoryViewModel Controller {get;}
 
-			public ModelImpl(IWorkspaceContext extension, ICommandGroup commands, LiveWatchExpression watchExpression) : base(commands.CreateToolWindowHost("MemoryToolWindow", null))
+			public ModelImpl(IWorkspaceContext extension, ICommandGroup commands, LiveWatchExpression watchExpression) : base(commands.AddChild("MemoryToolWindow", null))
 			{
-				_Control = new MemoryToolWindow(this);
-				_Debugger = extension.Cache.TryGetDebugger();
-				var prefs = ((PreferenceProvider)extension.Cache.GetParentShell()).GetPreferences<DebuggerMemoryPreferences>();
-				
+				_GUIService = extension.Owner;
+				_Debugger = extension.Cache.DebugSession;
+				var prefs = ((PreferenceProvider)extension.Cache.PreferencesFile).GetPreferences<DebuggerMemoryPreferences>();
+
 				this.Controller = new DebuggerMemoryViewModel(watchExpression.Evaluator, _Debugger, prefs, extension.Preferences, null);
 				this._InnerDocument = Controller.DataSource;
-				PortableSimpleControl.MonitorVisibility(_Control, SetDocumentVisible);
+				_Control = new MemoryToolWindow(this);
+				_Control.IsVisibleChanged += (s, e) => SetDocumentVisible((bool)e.NewValue);
 			}
 			
 			public string AddressText
@@ -83,9 +85,10 @@ namespace GardaTec.Debugging.ToolWindows
 			public event EventHandler RequestClose;
 			public void OnFocusStateChanged(FocusState state) {}
 			
+			/// <summary>Drops the memory read so far; the rows shown are read again.</summary>
 			public void ReloadContents()
 			{
-				_InnerDocument.Reload();
+				_InnerDocument.Close();
 			}
 
 			internal void GoToAddress(ErrorReporter2 service)
@@ -104,16 +107,21 @@ namespace GardaTec.Debugging.ToolWindows
 					// Text that is not a plain number is handed to the debugger's evaluator, which
 					// runs asynchronously; the navigation happens later in the completion
 					// callback.
-					var task = _Debugger.CreateEvaluator().EvaluateAsync(new AddressExpression.AddressText(addr), false);
-					task.SetCompletionCallback(e =>
+					var task = _Debugger.ResolveAddress(new AddressExpression.AddressText(addr));
+					if (task == null)
+					{
+						service.ReportException(new Exception($"Failed to resolve {addr}: no debug session is active"));
+						return;
+					}
+					task.AddHandler(e =>
 					{
 						// A null result, or a result that does not resolve to an address, is
 						// reported through the service as a failure for the text that was typed.
-						var resolved = e?.GetResolvedExpressionAsIntPtr();
+						var resolved = e?.Address;
 						if (resolved != null)
 							GoToResolvedAddress(resolved.Value);
 						else
-							service.ReportRunningTaskError(task, $"Failed to resolve {addr}");
+							service.ReportTaskFailure(task, $"Failed to resolve {addr}");
 					});
 				}
 			}
@@ -140,11 +148,12 @@ namespace GardaTec.Debugging.ToolWindows
 
 			private void SetDocumentVisible(bool b)
 			{
-				_InnerDocument.IsVisible = b;
+				// A hidden window does not follow the debugger's stops.
+				_InnerDocument.Enabled = b;
 				// Becoming visible reloads the data, so the view never shows contents that went
 				// stale while it was hidden.
 				if (b)
-					_InnerDocument.Reload();
+					_InnerDocument.Close();
 			}
 		}
 	}

@@ -9,7 +9,6 @@ using Dravidor.Core.Tools;
 using Dravidor.GUI;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Controls.HyperGrid.HyperListBox;
 using Dravidor.GUI.Portable.Dialogs;
 using GardaTec.Debugging.Tracing.Tools;
 using DravidorDevTools.Debugging;
@@ -29,7 +28,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
         public ModelImpl Model { get; }
 
-        private void HyperTreeGridBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void HyperTreeGridBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
             {
