@@ -55,7 +55,7 @@ public class ProjectBuildRunner : BuildOperation
 			FixReferences();
 
 		IsRunning = true;
-		_Task = context.Queue(Run, null);
+		_Task = context.InvokeBackground(Run, null);
 	}
 
 	/// <summary>

@@ -80,7 +80,7 @@ public partial class CommandCompletionSession : IDisposable
     // Set before dispatching. It is cleared when the popup model is disposed, or when the search
     // throws.
     IsSearching = true;
-    _InProgressSearchTask = _Dispatcher.mko2(ctx =>
+    _InProgressSearchTask = _Dispatcher.InvokeBackground(ctx =>
     {
       try
       {
