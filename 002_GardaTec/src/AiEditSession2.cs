@@ -1164,7 +1164,7 @@ internal class AiEditSession2 : RequestViewModel
 			if (_Postprocessing is AdvancedPromptTemplate.PostprocessingRequest.ForcedRaw)
 				return new PostprocessingResults.RawReply();
 
-			var edits = ResponseBlockParser.ParseBlocks(lines, _Snippets.Select(x => x.FilePath))
+			var edits = ResponseBlockParser.ParseBlocks(lines, _Snippets.Select(x => x.ToString()))
 				.ToArray()
 				.OfType<ResponseBlock.CodeFenceBlock>()
 				.Select(x => x.ToCodeEdit())

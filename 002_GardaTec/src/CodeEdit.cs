@@ -40,4 +40,6 @@ public class CodeEditSource
 	public int LastModifiedStep;
 	/// <summary>Why the snippet could not be taken from the file, or null.</summary>
 	public Exception Error;
+	/// <summary>The language of the file, when it merges the AI's replies itself (see ICodeEditLanguage); null for the generic merging.</summary>
+	public ICodeEditLanguage Language;
 }
