@@ -35,6 +35,38 @@ public class RecordManager
 	/// <summary>Raised when the sheets were replaced (loaded with a workspace).</summary>
 	public event EventHandler SheetsLoaded;
 
+	/// <summary>Raised when a sheet was added, removed or renamed, or the sheets were replaced.</summary>
+	public event EventHandler PresetsChanged;
+
+	internal void OnPresetsChanged() => PresetsChanged?.Invoke(this, EventArgs.Empty);
+
+	public void AddChangeNotificationHandler(EventHandler handler) => SheetsLoaded += handler;
+	public void RemoveChangeNotificationHandler(EventHandler handler) => SheetsLoaded -= handler;
+
+	/// <summary>The trailing windows the graph's zoom menu offers, in seconds (0: all data).</summary>
+	public static int[] ZoomPeriodOptionsSeconds => PresetTimeScopes;
+
+	/// <summary>The graph sheets, as a selector lists them.</summary>
+	public GraphPreset[] Items => sse();
+	public GraphPreset[] GetItems() => sse();
+
+	/// <summary>The graph sheet with the name; a new empty one when there is none.</summary>
+	public GraphPreset GetOrCreateItem(string name)
+	{
+		lock (_Presets)
+		{
+			var existing = _Presets.FirstOrDefault(p => p.Name == name);
+			if (existing != null)
+				return existing;
+		}
+		return CreateNew(name);
+	}
+
+	/// <summary>A new empty graph sheet with the name.</summary>
+	public GraphPreset CreateNew(string name) => (GraphPreset)CreateNewSheet(name);
+
+	public void Remove(GraphPreset preset) => DeleteSheet(preset);
+
 	public Preset[] GetPresets()
 	{
 		lock (_Presets)
@@ -61,6 +93,7 @@ public class RecordManager
 		var preset = new GraphPreset(this, name);
 		lock (_Presets)
 			_Presets.Add(preset);
+		OnPresetsChanged();
 		return preset;
 	}
 
@@ -71,6 +104,7 @@ public class RecordManager
 		lock (_Presets)
 			_Presets.Remove(preset as GraphPreset);
 		preset.DisposeItems();
+		OnPresetsChanged();
 	}
 
 	/// <summary>Replaces the sheets with saved ones (name and expressions of each).</summary>
@@ -94,6 +128,7 @@ public class RecordManager
 		foreach (var preset in old)
 			preset.DisposeItems();
 		SheetsLoaded?.Invoke(this, EventArgs.Empty);
+		OnPresetsChanged();
 	}
 
 	/// <summary>
@@ -137,7 +172,33 @@ public class RecordManager
 			if (string.IsNullOrEmpty(name))
 				throw new ArgumentException("A graph preset needs a name");
 			Name = name;
+			_Owner.OnPresetsChanged();
 		}
+
+		public string GetName() => Name;
+		public void Rename(string name) => SetName(name);
+
+		/// <summary>The expressions of the sheet (the rows of the graph's legend).</summary>
+		public WatchItem[] GetNodes() => u2z1();
+		public bool ContainsItems()
+		{
+			lock (_Items)
+				return _Items.Count > 0;
+		}
+
+		/// <summary>Adds an expression to plot (an empty one: a row where the user types it).</summary>
+		public void AddRequest(WatchExpressionRequest request, string preferredColor) => AddItem(request, preferredColor);
+
+		/// <summary>The graph window that shows the sheet (null: none); the values take their formatting from it.</summary>
+		public void SetObserver(ISheetObserver observer)
+		{
+			_Observer = observer;
+			foreach (var item in u2z1())
+				item.GetResultDataHolder()?.SetFilter(observer);
+		}
+
+		ISheetObserver _Observer;
+		internal ISheetObserver Observer => _Observer;
 
 		/// <summary>Adds an expression to plot, drawn in the color given (or one the graph picks).</summary>
 		public void AddItem(WatchExpressionRequest request, string preferredColor)
@@ -146,8 +207,11 @@ public class RecordManager
 			lock (_Items)
 				_Items.Add(item);
 			item.Connect(_Owner._Watches);
-			ItemsChanged?.Invoke(this, EventArgs.Empty);
+			OnItemsChanged();
 		}
+
+		/// <summary>The rows changed (added, removed, moved, hidden, or their live watch came or went).</summary>
+		internal virtual void OnItemsChanged() => ItemsChanged?.Invoke(this, EventArgs.Empty);
 
 		public RecorderImplBase[] GetRecorders()
 		{
@@ -172,13 +236,13 @@ public class RecordManager
 			lock (_Items)
 				removed = _Items.Remove(item);
 			if (removed)
-				ItemsChanged?.Invoke(this, EventArgs.Empty);
+				OnItemsChanged();
 		}
 
 		internal void MoveToNextBand(WatchItem item, bool forward)
 		{
 			item.Band = Math.Max(0, item.Band + (forward ? 1 : -1));
-			ItemsChanged?.Invoke(this, EventArgs.Empty);
+			OnItemsChanged();
 		}
 
 		internal void DisposeItems()
@@ -190,11 +254,56 @@ public class RecordManager
 		public override string ToString() => Name;
 	}
 
-	/// <summary>A graph sheet.</summary>
-	public class GraphPreset : Preset
+	/// <summary>
+	/// A graph sheet, and the graph document it is: one band per band number its rows use (in
+	/// order), each with the series of its shown rows that have a live watch recording values.
+	/// </summary>
+	public class GraphPreset : Preset, ChartHost
 	{
 		internal GraphPreset(RecordManager owner, string name) : base(owner, name)
 		{
+		}
+
+		/// <summary>The graph document of the sheet (the sheet itself).</summary>
+		public ChartHost Document => this;
+
+		public ChartBackend Backend { get; } = new DefaultBackend();
+
+		public event EventHandler BandsChanged;
+
+		internal override void OnItemsChanged()
+		{
+			base.OnItemsChanged();
+			BandsChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		public BandDefinition[] GetBands()
+		{
+			return GetNodes()
+				.Where(i => !i.IsHidden && i.GetSeries() != null)
+				.GroupBy(i => i.Band)
+				.OrderBy(g => g.Key)
+				.Select(g => (BandDefinition)new ItemBand(g.Select(i => i.GetSeries()).ToArray()))
+				.ToArray();
+		}
+
+		sealed class ItemBand : BandDefinition
+		{
+			readonly SeriesDefinition[] _Series;
+
+			public ItemBand(SeriesDefinition[] series) => _Series = series;
+
+			public event EventHandler SeriesChanged { add { } remove { } }
+
+			public SeriesDefinition[] GetSeries() => _Series;
+		}
+
+		/// <summary>The numbers of the axes and tips in the view's own format; the time when the graph was last looked at.</summary>
+		sealed class DefaultBackend : ChartBackend
+		{
+			public string FormatNumber(FormatRequest request) => null;
+
+			public DateTime GetCurrentTimestamp() => DateTime.Now;
 		}
 	}
 
@@ -251,6 +360,59 @@ public class RecordManager
 		public override RecorderSource GetSource() => _Source;
 		public override DataMonitor GetResultDataHolder() => _Monitor;
 
+		public RecorderSource GetRequest() => _Source;
+		public ValueWrapper GetWatchInfo() => _Monitor;
+		public void Remove() => RemoveSelf();
+		public void MoveToBand(bool forward) => MoveToNextBand(forward);
+
+		/// <summary>The row's text in the legend: its expression, or a prompt for an empty row.</summary>
+		public string DisplayName => string.IsNullOrEmpty(_Source.Expression.Expression) ? "(new expression)" : _Source.Expression.Expression;
+
+		SeriesDefinition _Series;
+
+		/// <summary>The series the graph draws for the row; null while no live watch records its values.</summary>
+		internal SeriesDefinition GetSeries()
+		{
+			var monitor = _Monitor;
+			if (monitor?.Details == null)
+				return null;
+			if (!(_Series is MonitorSeries existing) || existing.Monitor != monitor)
+				_Series = new MonitorSeries(monitor, PreferredColor);
+			return _Series;
+		}
+
+		/// <summary>A live watch's values, drawn as a line (in the watch's own renderer, else in the row's color).</summary>
+		sealed class MonitorSeries : SeriesDefinition
+		{
+			readonly IGeometrySource _Geometry;
+
+			public MonitorSeries(DataMonitor monitor, string preferredColor)
+			{
+				Monitor = monitor;
+				_Geometry = monitor.Frame as IGeometrySource ?? new LinearRenderer(ParseColor(preferredColor));
+			}
+
+			public DataMonitor Monitor { get; }
+
+			public ISeriesData GetData() => Monitor.Details;
+
+			public IGeometrySource GetGeometrySource() => _Geometry;
+
+			static System.Windows.Media.Brush ParseColor(string color)
+			{
+				if (string.IsNullOrEmpty(color))
+					return null;
+				try
+				{
+					return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+				}
+				catch (FormatException)
+				{
+					return null;
+				}
+			}
+		}
+
 		/// <summary>The live watch, or null.</summary>
 		public DataMonitor o001() => _Monitor;
 
@@ -263,6 +425,8 @@ public class RecordManager
 			_Monitor = null;
 			if (watches != null && !czk2())
 				_Monitor = watches.CreateWatch(_Source.Expression, _Owner.Name + "/" + _Source.Expression.Expression, null, null);
+			_Monitor?.SetFilter(_Owner.Observer);
+			_Owner.OnItemsChanged();
 		}
 
 		public override void RemoveSelf()

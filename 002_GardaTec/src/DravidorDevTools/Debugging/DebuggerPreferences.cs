@@ -94,6 +94,9 @@ namespace DravidorDevTools.Debugging
 		/// <summary>A .NET format string for integers, such as "x8"; null for the default.</summary>
 		public string NumberFormat;
 
+		/// <summary>The name of the extended format, as the menus that switch to it show it.</summary>
+		public string ExtendedValueFormatName => "Show all digits and elements (extended format)";
+
 		public PortableValueFormattingOptions GetEffectiveFormattingOptions(bool useExtendedFormat)
 		{
 			if (useExtendedFormat)
@@ -109,6 +112,10 @@ namespace DravidorDevTools.Debugging
 		public string[] EnabledRangeFunctions;
 		/// <summary>The width, in seconds, of the window that follows the newest values; 0 shows everything.</summary>
 		public double TrailingWindowSize;
+		/// <summary>How often, in milliseconds, the graph window draws the newest values.</summary>
+		public int GraphUpdateInterval = 200;
+		/// <summary>The introduction hints of the graph window that were dismissed (bit 0: the top bar).</summary>
+		public int IntroHintMask;
 	}
 
 	[PreferencePage("Debugger\\Live Watch")]
@@ -118,6 +125,8 @@ namespace DravidorDevTools.Debugging
 		public bool ClearValuesBeforeEntryPoint = true;
 		/// <summary>How often, in milliseconds, live values are read from the running target.</summary>
 		public int UpdateInterval = 200;
+		/// <summary>Live values are not read while the program is stopped at a breakpoint.</summary>
+		public bool SuspendDuringBreakpoints;
 	}
 
 	[PreferencePage("Debugger\\Threads")]

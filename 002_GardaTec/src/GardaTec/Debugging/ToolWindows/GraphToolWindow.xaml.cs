@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Dravidor;
 using Dravidor.Core.Tools;
-using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools.Debugging;
 
 namespace GardaTec.Debugging.ToolWindows
@@ -39,7 +38,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
             }
         }
 
@@ -51,7 +50,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
             }
         }
 
@@ -67,7 +66,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
             }
         }
 
@@ -83,7 +82,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
             }
         }
 
@@ -95,7 +94,7 @@ namespace GardaTec.Debugging.ToolWindows
         {
             if (e.Key == Key.Delete)
             {
-                var listBox = sender as HyperListBox;
+                var listBox = sender as ListBox;
                 if (listBox != null)
                 {
                     var node = listBox.SelectedItem as RecordManager.WatchItem;
@@ -106,24 +105,9 @@ namespace GardaTec.Debugging.ToolWindows
                         }
                         catch (Exception ex)
                         {
-                            ErrorReporter2.ShowError(this, ex);
+                            AppHost.DisplayError(this, ex);
                         }
                 }
-            }
-        }
-
-        void GraphDocumentPresenter_LegendButtonClicked(object sender, SelectionEventArgs2 e)
-        {
-            try
-            {
-                // Only the AddNew legend button is handled. A default request adds an item that
-                // has no expression yet.
-                if (e.Selected == SelectionEventArgs2.ButtonType.AddNew)
-                    Model.AddItem(default(WatchExpressionRequest), null);
-            }
-            catch (Exception ex)
-            {
-                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -135,7 +119,18 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
+            }
+        }
+
+        /// <summary>The zoom button opens its menu of trailing windows.</summary>
+        void ZoomButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button button && button.ContextMenu != null)
+            {
+                Model.RecentTimeScopes.InitializeZoomMenu(button.ContextMenu);
+                button.ContextMenu.PlacementTarget = button;
+                button.ContextMenu.IsOpen = true;
             }
         }
 
@@ -170,38 +165,67 @@ namespace GardaTec.Debugging.ToolWindows
         {
             try
             {
-                Model.ExportGraphs(ErrorReporter2.GetGUIContext(this, false));
+                Model.ExportGraphs(null);
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ShowError(this, ex);
+                AppHost.DisplayError(this, ex);
             }
         }
 
-        private void graphPresenter_ArrangePassCompleted(object sender, DurationEventArgs e)
-        {
 
+        /// <summary>
+        /// The legend row's menu is built each time it opens, for the row it belongs to: move the
+        /// row to the previous or next band, hide or show it, remove it.
+        /// </summary>
+        void LegendItemMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is ContextMenu menu))
+                return;
+            menu.Items.Clear();
+            if (!(menu.DataContext is RecordManager.WatchItem node))
+                return;
+            menu.Items.Add(MakeItem("Move to the previous band", () => node.MoveToBand(false)));
+            menu.Items.Add(MakeItem("Move to the next band", () => node.MoveToBand(true)));
+            menu.Items.Add(MakeItem(node.IsHidden ? "Show" : "Hide", () => Model.SetHidden(node, !node.IsHidden)));
+            menu.Items.Add(new Separator());
+            menu.Items.Add(MakeItem("Remove", () => node.Remove()));
         }
 
-        void LegendItemMenu_Loaded(object sender, RoutedEventArgs e)
+        MenuItem MakeItem(string header, Action action)
         {
+            var item = new MenuItem { Header = header };
+            item.Click += (s, e) =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    AppHost.DisplayError(this, ex);
+                }
+            };
+            return item;
+        }
+
+        /// <summary>Enter in a legend row's expression box plots the typed expression in that row.</summary>
+        void LegendExpression_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || !(sender is TextBox box) || !(box.DataContext is RecordManager.WatchItem node))
+                return;
             try
             {
-                // The "Move to" submenu is cleared and rebuilt each time it opens, so items never
-                // accumulate across openings. With no WatchItem context it stays empty.
-                moveItem.Items.Clear();
-                var node = moveItem.DataContext as RecordManager.WatchItem;
-                if (node != null)
-                {
-                    var context = ErrorReporter2.GetGUIContext(this, false);
-                    moveItem.Items.Add(context.Services.CreateMenuItem("Previous band", () => node.MoveToBand(false)));
-                    moveItem.Items.Add(context.Services.CreateMenuItem("Next band", () => node.MoveToBand(true)));
-                }
+                Model.SetExpression(node, box.Text);
+                e.Handled = true;
             }
-            catch
+            catch (Exception ex)
             {
+                AppHost.DisplayError(this, ex);
             }
         }
+
+        void ExportMenu_Click(object sender, RoutedEventArgs e) => ExportData_Click(sender, e);
 
         void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
@@ -217,7 +241,7 @@ namespace GardaTec.Debugging.ToolWindows
         /// <summary>
         /// Closing the bar also stores a preference, so the hint stays hidden later.
         /// </summary>
-        void CloseBar_Click(object sender, EventArgs e)
+        void CloseBar_Click(object sender, RoutedEventArgs e)
             => Model.HideTopBar();
     }
 }

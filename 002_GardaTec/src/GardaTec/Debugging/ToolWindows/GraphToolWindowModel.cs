@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using GardaTec.Debugger;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Dialogs;
@@ -70,7 +69,7 @@ namespace GardaTec.Debugging.ToolWindows
                     DoLoadPreset(false);
                     IsStarting = true;
                 }
-                if (e is DebugLifecycleEventArgs.DebugStoppedEvent)
+                if (e is DebugLifecycleEventArgs.DebugStopped)
                 {
                     IsStarting = false;
                     //Remove all nodes that were created without a valid expression
@@ -105,7 +104,12 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 if (_IsVisible)
                     _SelectedPreset?.SetObserver(null);
+                if (_SelectedPreset != null)
+                    _SelectedPreset.ItemsChanged -= OnPresetItemsChanged;
                 _SelectedPreset = value;
+                if (_SelectedPreset != null)
+                    _SelectedPreset.ItemsChanged += OnPresetItemsChanged;
+                OnPropertyChanged(nameof(LegendItems));
                 if (value != null)
                     _SelectedPresetName = value.GetName();
                 if (_IsVisible)
@@ -115,11 +119,14 @@ namespace GardaTec.Debugging.ToolWindows
                 UpdateInstanceID();
                 var doc = value?.Document;
                 // Each selection wraps the preset's document in a new GridView; without a document
-                // the view becomes null and the graph collapses.
+                // the view becomes null and the graph collapses. The previous view stops following
+                // its sheet.
+                var old = _Document;
                 if (doc != null)
                     Document = new GridView(doc, null);
                 else
                     Document = null;
+                old?.Dispose();
             }
 
             public bool IsZoomedOut => Document == null || Document.RequestedRange.IsEmpty();
@@ -232,7 +239,8 @@ namespace GardaTec.Debugging.ToolWindows
             public override void Dispose()
             {
                 RecordManager.RemoveChangeNotificationHandler(OnSheetsLoaded);
-                _Debugger.RemoveDebugLifecycleEventHandler(_Debugger_DebugLifecycleEvent);
+                _Debugger.DebugLifecycleEvent -= _Debugger_DebugLifecycleEvent;
+                RecordManager.PresetsChanged -= OnPresetsChanged;
                 RecentTimeScopes.Dispose();
                 _SelectedPreset?.SetObserver(null);
                 _Preferences.ValueChanged -= _Preferences_ValueChanged;
@@ -337,7 +345,7 @@ namespace GardaTec.Debugging.ToolWindows
                 {
                     // A null result means the dialog was cancelled. The cached name, the title and
                     // the instance ID are then updated to match the new name.
-                    var newName = _GUIService.DialogService.ShowEditableComboBoxDialog("Rename preset", "Enter the new preset name:", sheet.GetName(), null, null);
+                    var newName = _GUIService.InputBox.ShowInputDialog("Rename preset", "Enter the new preset name:", sheet.GetName());
                     if (newName != null)
                     {
                         sheet.Rename(newName);
@@ -361,7 +369,7 @@ namespace GardaTec.Debugging.ToolWindows
             /// </summary>
             public void DeleteSheet(RecordManager.GraphPreset sheet)
             {
-                if (!_GUIService.MessageBoxService.ShowConfirmationBox($"Do you want to delete the '{sheet.GetName()}' graph preset?", CommonMessageBoxImageType.Question))
+                if (!_GUIService.CommonMessageBox.Show($"Do you want to delete the '{sheet.GetName()}' graph preset?", CommonMessageBoxImageType.Question))
                     return;
 
                 RecordManager.Remove(sheet);
@@ -438,11 +446,11 @@ namespace GardaTec.Debugging.ToolWindows
                         var doc = _Document;
                         if (doc == null)
                             return null;
-                        if (double.IsNaN(doc.RequestedRange.GetLower()))
+                        if (double.IsNaN(doc.RequestedRange.GetMin()))
                             return "all data";
-                        if (double.IsNaN(doc.RequestedRange.GetUpper()))
+                        if (double.IsNaN(doc.RequestedRange.GetMax()))
                         {
-                            var duration = TimeScopes.Default.GetDurationTime(doc.RequestedRange.GetLower());
+                            var duration = TimeConverter.Seconds.TryConvert(doc.RequestedRange.GetMin()) ?? TimeSpan.Zero;
                             return $"{duration.TotalSeconds:f0} seconds";
                         }
                         return null;
@@ -461,7 +469,7 @@ namespace GardaTec.Debugging.ToolWindows
                     if (size <= 0)
                         _Document.RequestedRange = new ValueRange(double.NaN, double.NaN);
                     else
-                        _Document.RequestedRange = new ValueRange(TimeScopes.Default.GetDurationValue(TimeSpan.FromSeconds(size)), double.NaN);
+                        _Document.RequestedRange = new ValueRange(TimeConverter.Seconds.FromTimeSpan(TimeSpan.FromSeconds(size)), double.NaN);
 
                     OnPropertyChanged(nameof(ScopeHint));
                 }
@@ -480,11 +488,11 @@ namespace GardaTec.Debugging.ToolWindows
                     var document = _Document;
                     if (document != null)
                     {
-                        if (double.IsNaN(document.RequestedRange.GetLower()))
+                        if (double.IsNaN(document.RequestedRange.GetMin()))
                             currentZoom = 0;
-                        else if (double.IsNaN(document.RequestedRange.GetUpper()))
+                        else if (double.IsNaN(document.RequestedRange.GetMax()))
                         {
-                            currentZoom = (int)Math.Round(TimeScopes.Default.GetDurationTime(document.RequestedRange.GetLower()).TotalSeconds);
+                            currentZoom = (int)Math.Round((TimeConverter.Seconds.TryConvert(document.RequestedRange.GetMin()) ?? TimeSpan.Zero).TotalSeconds);
                         }
                     }
 
@@ -494,7 +502,7 @@ namespace GardaTec.Debugging.ToolWindows
                         _ScopeItems.Add(item);
                         menu.Items.Add(item.UIItem);
                     }
-                    menu.Items.Add(_GUIService.Services.AddMenuSeparator());
+                    menu.Items.Add(new Separator());
                     var fullRangeItem = new ScopeItem("Show all data", 0, this, currentZoom == 0);
                     _ScopeItems.Add(fullRangeItem);
                     menu.Items.Add(fullRangeItem.UIItem);
@@ -506,7 +514,7 @@ namespace GardaTec.Debugging.ToolWindows
                 /// </summary>
                 void OnScopeSelected(ScopeItem item)
                 {
-                    _Preferences.Value.TrailingWindowSize = item.Scope;
+                    _Preferences.MarkUnsaved().TrailingWindowSize = item.Scope;
                     _Preferences.NotifyValueChanged();
                 }
 
@@ -517,7 +525,7 @@ namespace GardaTec.Debugging.ToolWindows
                         Header = header;
                         Scope = scope;
                         _Manager = manager;
-                        UIItem = _Manager._GUIService.Services.CreateCheckableMenuItem(Header, isChecked, OnClicked);
+                        UIItem = CreateCheckableMenuItem(Header, isChecked, OnClicked);
                     }
 
                     private void OnClicked() { _Manager.OnScopeSelected(this); }
@@ -540,6 +548,20 @@ namespace GardaTec.Debugging.ToolWindows
                 }
             }
 
+            static MenuItem CreateMenuItem(string header, Action action)
+            {
+                var item = new MenuItem { Header = header };
+                item.Click += (s, e) => action();
+                return item;
+            }
+
+            static MenuItem CreateCheckableMenuItem(string header, bool isChecked, Action action)
+            {
+                var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = isChecked };
+                item.Click += (s, e) => action();
+                return item;
+            }
+
             public PortableValueFormattingOptions GetEffectiveValueFormattingOptions()
             {
                 return ExpressionSettings.Value.GetEffectiveFormattingOptions(ExpressionPreferences.Value.UseExtendedFormat);
@@ -548,17 +570,16 @@ namespace GardaTec.Debugging.ToolWindows
             public void RebuildContextMenu(ContextMenu menu)
             {
                 menu.Items.Clear();
-                menu.Items.Add(_GUIService.Services.CreateCheckableMenuItem(ExpressionSettings.Value.ExtendedValueFormatName, ExpressionPreferences.Value.UseExtendedFormat, () =>
+                menu.Items.Add(CreateCheckableMenuItem(ExpressionSettings.Value.ExtendedValueFormatName, ExpressionPreferences.Value.UseExtendedFormat, () =>
                 {
-                    ExpressionPreferences.Value.UseExtendedFormat = !ExpressionPreferences.Value.UseExtendedFormat;
-                    ExpressionPreferences.MarkUnsaved();
+                    ExpressionPreferences.MarkUnsaved().UseExtendedFormat = !ExpressionPreferences.Value.UseExtendedFormat;
                     ExpressionPreferences.NotifyValueChanged();
                 }));
 
                 var doc = Document;
                 if (doc != null)
                 {
-                    menu.Items.Add(_GUIService.Services.CreateCheckableMenuItem("Suspend graph updates", doc.Settings.SuspendGraphUpdates, () =>
+                    menu.Items.Add(CreateCheckableMenuItem("Suspend graph updates", doc.Settings.SuspendGraphUpdates, () =>
                     {
                         doc.Settings.SuspendGraphUpdates = !doc.Settings.SuspendGraphUpdates;
                     }));
@@ -569,7 +590,7 @@ namespace GardaTec.Debugging.ToolWindows
                     {
                         if (doc.Pointer.Anchor is GridView.PointerController.HoverTarget endNode)
                         {
-                            menu.Items.Add(_GUIService.Services.CreateMenuItem("Zoom to selection", () =>
+                            menu.Items.Add(CreateMenuItem("Zoom to selection", () =>
                             {
                                 _Document.RequestedRange = new ValueRange(startNode.ValueX, endNode.ValueX);
                             }));
@@ -577,7 +598,7 @@ namespace GardaTec.Debugging.ToolWindows
                     }
                     if (!doc.RequestedRange.IsEmpty())
                     {
-                        menu.Items.Add(_GUIService.Services.CreateMenuItem("Zoom out", () =>
+                        menu.Items.Add(CreateMenuItem("Zoom out", () =>
                         {
                             _Document.RequestedRange = new ValueRange(double.NaN, double.NaN);
                         }));
@@ -585,22 +606,55 @@ namespace GardaTec.Debugging.ToolWindows
                 }
             }
 
+            /// <summary>
+            /// Saves the values of the shown rows to a CSV file the user picks: one column per row,
+            /// one line per recorded time. Hidden rows, and rows that recorded nothing, are left
+            /// out; nothing is saved when none remains.
+            /// </summary>
             public void ExportGraphs(ErrorReporter2 context)
             {
-                // Hidden items are left out of the export. Nothing is exported when the preset is
-                // missing or when no visible items remain.
-                var valuesToExport = _SelectedPreset?.GetNodes()?.Where(m => !m.IsHidden()).ArraySelect(x => ((ValueWrapper)x.GetWatchInfo())?.CreateExportableView() as DataSeries);
-                if (!valuesToExport.IsNullOrEmpty())
+                var items = _SelectedPreset?.GetNodes()?.Where(m => !m.IsHidden && m.GetResultDataHolder()?.Details != null).ToArray();
+                if (items == null || items.Length == 0)
+                    return;
+                var dialog = new Microsoft.Win32.SaveFileDialog
                 {
-                    FileDialogOptions properties = new FileDialogOptions(FileDialogType.SaveFile, $"Save data for {valuesToExport.Length} variable(s) to CSV...", "Comma-separated value files (*.csv)|*.csv");
-                    var filePath = context.DialogService.ShowOpenOrSaveFileDialog(properties);
-                    if (filePath != null)
-                    {
-                        // Document is dereferenced here without a null check, so exporting needs a
-                        // loaded document.
-                        var exporter = new CsvExporter(valuesToExport, GetEffectiveValueFormattingOptions(), Document.Backend.GetCurrentTimestamp());
-                        exporter.ExportToFile(filePath, null, null);
-                    }
+                    Title = $"Save data for {items.Length} variable(s) to CSV...",
+                    Filter = "Comma-separated value files (*.csv)|*.csv",
+                    DefaultExt = ".csv",
+                };
+                if (dialog.ShowDialog(Window.GetWindow(_Control)) != true)
+                    return;
+                var exporter = new CsvExporter(items.Select(i => i.DisplayName).ToArray(), items.Select(i => i.GetResultDataHolder().Details).ToArray(), GetEffectiveValueFormattingOptions());
+                exporter.ExportToFile(dialog.FileName);
+            }
+
+            /// <summary>Hides or shows a legend row's line in the graph.</summary>
+            public void SetHidden(RecordManager.WatchItem node, bool hidden)
+            {
+                node.IsHidden = hidden;
+                _SelectedPreset?.OnItemsChanged();
+            }
+
+            /// <summary>
+            /// Plots another expression in a legend row: the row is replaced by one for the new
+            /// expression, in the same band; an empty text removes the row.
+            /// </summary>
+            public void SetExpression(RecordManager.WatchItem node, string expression)
+            {
+                var preset = _SelectedPreset ?? throw new Exception("Please select a graph first");
+                expression = expression?.Trim();
+                if (expression == node.GetRequest().Expression.Expression)
+                    return;
+                int band = node.Band;
+                node.Remove();
+                if (string.IsNullOrEmpty(expression))
+                    return;
+                preset.AddRequest(new WatchExpressionRequest(expression), node.PreferredColor);
+                var added = preset.GetNodes().LastOrDefault();
+                if (added != null && band != 0)
+                {
+                    added.Band = band;
+                    preset.OnItemsChanged();
                 }
             }
 
