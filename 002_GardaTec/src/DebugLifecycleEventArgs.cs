@@ -21,3 +21,42 @@ public abstract partial class DisassemblyStateArgs : EventArgs
 public abstract partial class IResultPayload
 {
 }
+
+public abstract partial class IResultPayload
+{
+	/// <summary>The places of the data that a recording collects: each data point's address, and the file and function it belongs to.</summary>
+	public class DataCollection : IResultPayload
+	{
+		public DataPointSet collectedDataPoints;
+
+		public class DataPointSet
+		{
+			public DataPoint[] pointTypes;
+		}
+
+		public class DataPoint : AddressInfo
+		{
+			public ulong? Address { get; set; }
+			public ulong? GetAddress() => Address;
+			public string FileName;
+			public string FunctionName;
+		}
+	}
+
+	/// <summary>The instructions that a recording ran: their addresses and, pairwise, what each instruction is.</summary>
+	public class InstructionRecording : IResultPayload
+	{
+		public AddressInfo[] instructionAddresses;
+		public RecordedInstruction[] instructions;
+
+		/// <summary>An instruction's text, address and length, the source line it was compiled from, and the folder the compiler named that file relative to.</summary>
+		public struct RecordedInstruction
+		{
+			public string text;
+			public ulong address;
+			public uint length;
+			public DravidorDevTools.Debugging.DebuggerSourceLocation location;
+			public string directoryHint;
+		}
+	}
+}

@@ -133,7 +133,7 @@ public interface ILineDecorator
     /// </summary>
     LogLineInfo TryGetLineInfo(int line);
     ITokenColors TokenColors { get; }
-    System.Windows.Media.Brush Foreground { get; }
+    Avalonia.Media.IBrush Foreground { get; }
     void GoToLocation(SourceLocation location);
 }
 
@@ -159,6 +159,8 @@ public interface IToolWindow
     bool IsVisible();
     SimpleToolWindowState State { get; }
     DockableObjectLocation GetLocation(bool update);
+    /// <summary>Closes the tab, as its close button does.</summary>
+    void Close();
 }
 
 public interface IValueRegistry

@@ -22,5 +22,8 @@ public class SourceLocation
 
 	public bool IsValid() => File.IsValid;
 
+	/// <summary>True when the message gave a line (the location indexes into the file).</summary>
+	public bool HasIndex() => Position.Line >= 0;
+
 	public override string ToString() => Description;
 }

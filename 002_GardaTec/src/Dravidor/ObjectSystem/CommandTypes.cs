@@ -132,6 +132,16 @@ namespace Dravidor.ObjectSystem
 			_MenuElement = null;
 		}
 
+		CommandContextInfo(CommandContextInfo other, IMenuElement element)
+		{
+			Node = other.Node;
+			Target = other.Target;
+			_MenuElement = element;
+		}
+
+		/// <summary>The same context for a command run from a menu item: the item that ran it.</summary>
+		public CommandContextInfo mro(IMenuElement element) => new CommandContextInfo(this, element);
+
 		public IMenuElement GetMenuElement() => _MenuElement;
 	}
 

@@ -187,6 +187,17 @@ namespace Dravidor.Core.Tools
 		}
 
 		/// <summary>The nodes that were expanded at some time, or null if none was.</summary>
+		/// <summary>True while the tree's contents are being (re)built; the views show the tree as loading.</summary>
+		public bool IsBusy { get; private set; }
+
+		public void SetBusy(bool busy)
+		{
+			if (IsBusy == busy)
+				return;
+			IsBusy = busy;
+			OnPropertyChanged(nameof(IsBusy));
+		}
+
 		public T[] GetEverExpandedNodes()
 		{
 			var result = Walk(Nodes).OfType<INamedNode<T>>().Where(n => n.WasEverExpanded).OfType<T>().ToArray();
