@@ -29,7 +29,8 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		_session = session;
 		_snapshot = snapshot;
 		_doc = doc;
-		_projectAncestorPath = session.IdeHost.Cache.Workspace.GetSolution().GetLayout().BaseDirectory;
+		// The folder of the workspace: files below it are described relative to it.
+		_projectAncestorPath = session.IdeHost.Cache.Workspace.tj5().RootPath;
 
 		_asyncSearch = new SearchProvider(this);
 		_asyncSearch.ResultsChanged += SearchUpdated;

@@ -22,6 +22,20 @@ public class FileSystemDocumentProvider : DocumentHostBase
 	}
 
 	/// <summary>
+	/// Reads a file from the disk (decoded as the editor would) for a search of the files; a file
+	/// larger than <paramref name="sizeLimit"/> bytes gives a document without text, which the search
+	/// skips.
+	/// </summary>
+	public DocumentInfo LoadFile(DocumentPath path, long sizeLimit)
+	{
+		var info = new FileInfo(path.FullPath);
+		var record = new DocumentRecord(path, DocumentFlags.None, info.LastWriteTimeUtc);
+		if (info.Length > sizeLimit)
+			return new DocumentInfo(record, null);
+		return new DocumentInfo(record, Parser.Decode(File.ReadAllBytes(path.FullPath), out _));
+	}
+
+	/// <summary>
 	/// Child provider and loaders are disposed before the base host.
 	/// </summary>
 	public override void Dispose()

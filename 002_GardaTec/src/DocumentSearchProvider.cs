@@ -57,7 +57,7 @@ public class DocumentSearchProvider : DocumentHostBase {
     /// <summary>
     /// Loads the file subject to the workspace's searchable file size limit.
     /// </summary>
-    public DocumentInfo GetFile(DocumentPath path) => mainWorkspace.Projects.dua(path, mainWorkspace.commonSettings.SearchableFileSizeLimit);
+    public DocumentInfo GetFile(DocumentPath path) => mainWorkspace.Projects.LoadFile(path, mainWorkspace.commonSettings.SearchableFileSizeLimit);
 
     /// <summary>
     /// The presenter is filled in by whoever handles the document request. It can be null if no one
@@ -65,8 +65,7 @@ public class DocumentSearchProvider : DocumentHostBase {
     /// </summary>
     public IDockableDocumentView ResolveDocument(DocumentPath path, bool activate) {
         DocumentChangedEventArgs2 args = new DocumentChangedEventArgs2(path, activate ? DocumentKind.Activated : DocumentKind.Default, null);
-        mainWorkspace.Documents?.ct6(args);
-        return args.Presenter;
+        return mainWorkspace.Documents?.CreateDocument(args) ?? args.Presenter;
     }
 
     public class DocumentCommandTarget : ISearchCommandTarget, ISystematicCommandTarget {

@@ -1,12 +1,11 @@
 using System;
-using Dravidor.GUI.Portable.Dialogs.Common;
 
 public static class EditSessionLauncher
 {
 	public const string BuyNowLink = "https://product.example/buy";
 	public static void HandleRegisterLink(ErrorReporter2 context, LicenseEngine settings)
 	{
-		string key = context.ShowModel(new StringInputDialog.ModelImpl("Enter Registration Key", "Please enter the registration key below", "Registration key:", null, k => { if (!IsValidKey(k)) throw new Exception("Invalid registration key"); }));
+		string key = context.ShowModel(new Dravidor.GUI.Portable.Dialogs.Common.StringInputDialog.ModelImpl("Enter Registration Key", "Please enter the registration key below", "Registration key:", null, k => { if (!IsValidKey(k)) throw new Exception("Invalid registration key"); }));
 		if (key == null)
 			throw new OperationCanceledException();
 

@@ -16,7 +16,7 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 		_Root = root;
 		SettingsPresenter.Model.Title = "Global Settings";
 		SettingsPresenter.Model.GoToLinkText = null;
-		SetCollection(new SettingsPageTreeBuilder().Build(root.core.GetAllSettings()));
+		SetCollection(new SettingsPageTreeBuilder().Build(root.core.LoadChunkSettings()));
 	}
 
 	public override string Title => "Global Settings";
@@ -24,7 +24,7 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	{
 		base.Save();
 		// Settings are collected only after the base save has committed the edited values.
-		_Root.core.CollectSettings();
+		_Root.core.SaveSettings();
 	}
 
 	/// <summary>
@@ -36,17 +36,17 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 		var tree = SettingsPresenter.Model.PageTree;
 		if(tree != null)
 		{
-			var currentPage = tree.ChildNodes;
+			var currentPage = tree.Nodes;
 			HighlightTree.SearchTreeNode foundPage = null;
 
 			foreach(var element in path)
 			{
 				foundPage = currentPage?.FirstOrDefault(p => p.Name == element);
-				currentPage = foundPage?.GetChildNodes();
+				currentPage = foundPage?.GetChildren();
 			}
 
 			if(foundPage != null)
-				tree.EnsureNodeVisible(foundPage);
+				tree.Select(foundPage);
 		}
 	}
 

@@ -252,7 +252,7 @@ class RecordingIndex : IDebugAddressResolver
             {
                 text = (ti > 0 && ti < instrText.Length) ? instrText[ti] : null,
                 address = rec.Address,
-                length = rec.InstructionLength
+                length = (int)rec.InstructionLength
             };
             return true;
         }

@@ -26,6 +26,13 @@ public interface ISettingsChunkRoot : IPresentableNode, IPageAttributedNode
 {
 }
 
+/// <summary>A setting bound to a member of a settings class, whose attributes (e.g. SettingDisplay: title, default) it can give.</summary>
+public interface IAttributedSettingNode : IBoundSettingNode
+{
+	/// <summary>The attribute of type T on the member the setting is bound to, or null.</summary>
+	T TryGetAttribute<T>() where T : Attribute;
+}
+
 /// <summary>A setting whose value is a member of an enum type (null: the default).</summary>
 public interface IEnumSetting : IBoundSettingNode
 {

@@ -63,18 +63,18 @@ public abstract partial class SnippetTreeViewModel : NotifyPropertyChangedImpl
 	{
 		// A new node goes into the nearest enclosing group of the selection: a selected entry
 		// resolves to its group, and no selection or no group above puts it at the roots.
-		var sel = Tree.GetSelectedNode();
+		var sel = Tree.GetSelectedItem();
 		while (sel != null && !(sel is IGroupNode))
 			sel = sel.GetParent();
 		// Child change notifications are held back while the node is created, added, sorted and
 		// selected, so the tree sees one settled change.
-		using (Tree.SuppressChildrenNotificationsMarkingParentAsDirty(false))
+		using (Tree.DeferUpdates(false))
 		{
 			SnippetTreeNode item = CreateNode(ItemType, sel);
 			item.NotifyIfContextMenuContentMightHaveChanged();
 			RaiseChanged();
 
-			var list = sel?.GetChildren() ?? Tree.Roots;
+			var list = sel?.GetChildren() ?? Tree.Nodes;
 			list.Add(item);
 			SortChildren(list, false);
 			item.OnDocumentChanged(NodeState.Default);
@@ -123,7 +123,7 @@ public abstract partial class SnippetTreeViewModel : NotifyPropertyChangedImpl
 			if (GetParent() != null)
 				GetParent().GetChildren().Remove(this);
 			else
-				_owner.Tree.Roots.Remove(this);
+				_owner.Tree.Nodes.Remove(this);
 			_owner.RaiseChanged();
 			base.SetParent(null);
 		}
@@ -150,7 +150,7 @@ public abstract partial class SnippetTreeViewModel : NotifyPropertyChangedImpl
 				}
 				firstItemUp = n;
 			}
-			var list = parentGroup?.GetChildren() ?? _owner.Tree.Roots;
+			var list = parentGroup?.GetChildren() ?? _owner.Tree.Nodes;
 
 			int index = -1;
 			if (firstItemUp != null)
@@ -159,7 +159,7 @@ public abstract partial class SnippetTreeViewModel : NotifyPropertyChangedImpl
 			// the position only matters until then.
 			if (index < 0)
 				index = int.MaxValue;
-			using (_owner.Tree.SuppressChildrenNotificationsMarkingParentAsDirty(false))
+			using (_owner.Tree.DeferUpdates(false))
 			{
 
 				// Removal comes before insertion because Remove2 clears the parent; SetParent then

@@ -51,10 +51,20 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
         }
     }
 
+    bool _disposed;
+
     public override void Dispose()
     {
+        _disposed = true;
         base.Dispose();
         DisposeHelper.Dispose(ref _cacheManager);
+    }
+
+    /// <summary>Refuses work once the service was disposed (the workspace closed).</summary>
+    internal void EnsureNotDisposed()
+    {
+        if (_disposed)
+            throw new ObjectDisposedException(nameof(SymbolIndexService));
     }
 
     internal int ParallelThreadCount
