@@ -197,6 +197,12 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// <summary>How much this mode quotes, to choose the larger of two modes.</summary>
 		protected virtual int Rank => 0;
 
+		/// <summary>
+		/// True when the nodes that the quoted node refers to are not to be discovered and added
+		/// for it: only a node quoted whole (Full) brings in the nodes its code uses.
+		/// </summary>
+		public bool SuppressAutoReferences => !(this is Full);
+
 		/// <summary>The node is quoted whole.</summary>
 		public sealed class Full : ReferencedNodeQuotingMode
 		{
