@@ -132,11 +132,6 @@ public class ViewForAttribute : Attribute
 {
 }
 
-/// <summary>How a session reaches the host it runs on (the local host needs nothing more).</summary>
-public class RemoteHostSettings
-{
-}
-
 /// <summary>Which memory a recording job reads along with the values it records.</summary>
 public abstract class ByteInfo
 {

@@ -48,3 +48,5 @@ global using SearchBase = DocumentHostBase;
 // command source, under the names the workspace interfaces (0.cs, ProjectOwner) give them.
 global using ProviderItem = IProjectItem;
 global using CommandCollection = IWorkspaceCommandSource;
+// How a session reaches the host it runs on: 010's settings of a remote host (HostName, IsValid).
+global using RemoteHostSettings = DravidorDevTools.Commands.RemoteHostSettings;
