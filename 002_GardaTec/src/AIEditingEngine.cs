@@ -417,7 +417,7 @@ public class AIEditingEngine : DocumentHostBase
         // MaxOrDefaultBy needs a non-empty dictionary to give a useful key, and hasOtherScopes
         // being false means every scope was a deterministic reference.
         if (projectValue.Count > 0 && !hasOtherScopes)
-            return projectValue.MaxOrDefaultBy(x => x.Value).Key;
+            return projectValue.OrderByDescending(x => x.Value).FirstOrDefault().Key;
 
         return default;
     }

@@ -55,7 +55,7 @@ internal class AiEditSession2 : RequestViewModel
 	{
 		_Context = context;
 
-		if (Model.IdeHost?.Integration?.GetDebugger()?.IsActive() ?? false)
+		if ((Model.IdeHost?.Cache?.DebugSession as IDebugSessionController)?.IsActive ?? false)
 			sessionKind = SavedAISessionKind.Debugging;
 
 		_Documents = new DocumentRegistry(engine.Services);
@@ -81,7 +81,8 @@ internal class AiEditSession2 : RequestViewModel
 
 	void FinishMultiStepRun()
 	{
-		Model.Services.ClearStatus();
+		// The run's progress message leaves the status bar.
+		(Model.IdeHost.Settings as StatusBarModel)?.ShowMessage(null, null);
 		_DebuggingSession?.Finish();
 		ChatPanel.MultiStepProgress = null;
 	}
@@ -114,9 +115,10 @@ internal class AiEditSession2 : RequestViewModel
 					string suffix = _ChangedFiles.Values
 						.Select(x => x.Document)
 						.GroupBy(x => NameSanitizer.GetBaseName(x.FullPath))
-						.Select(g => new Pair<string, int>(g.Key, g.Count()))
-						.Where(x => x.First != "")
-						.MaxOrDefaultBy(x => x.Second).First;
+						.Where(g => g.Key != "")
+						.OrderByDescending(g => g.Count())
+						.Select(g => g.Key)
+						.FirstOrDefault();
 
 					var path = file.FullPath;
 					if (!path.IsValid)
@@ -170,13 +172,13 @@ internal class AiEditSession2 : RequestViewModel
 
 		// If the primary file has no pending changes, the first edited file that does is opened so
 		// that the user sees the change.
-		if (!_ChangedFiles.TryGetValue(_Context.GetFilePath(), out primary) || primary.State == SingleFileEditor.SingleFileChangesState.Unchanged)
+		if (!_ChangedFiles.TryGetValue(_Context.Path, out primary) || primary.State == SingleFileEditor.SingleFileChangesState.Unchanged)
 		{
 			foreach (var editor in editedFiles)
 			{
 				if (_ChangedFiles.TryGetValue(editor.Document, out primary) && primary.State != SingleFileEditor.SingleFileChangesState.Unchanged)
 				{
-					Model.IdeHost.OpenDocument(editor.Document, -1, -1, null, false);
+					Model.IdeHost.Open(editor.Document, -1, -1, null, false);
 					break;
 				}
 			}
@@ -204,7 +206,7 @@ internal class AiEditSession2 : RequestViewModel
 			var context = _Context;
 			if (context == null)
 				return default(DocumentPath);
-			return context.GetDocument().GetPath();
+			return context.Path;
 		}
 	}
 
@@ -293,9 +295,9 @@ internal class AiEditSession2 : RequestViewModel
 		var targets = Model.BuildMergeTargets(scopes, request.MergingStrategy, new SingleItemCollection2<DocumentPath>(request.PrimaryFile), lastEditSteps, _Documents);
 		CodeEdit[] snippets;
 		using (var outline = new SemanticOutlineSet(Model, targets, null, ex => { }, request.MergingStrategy))
-			snippets = outline.MergeEdits(request.MergingStrategy, scopes.ToArray()).Snippets;
+			snippets = outline.MergeEdits(request.MergingStrategy, scopes.ToArray()).Edits;
 
-		var errorAnnotator = new ErrorAnnotator(Model, template, ErrorSetFilter.FromErrorSet(ChatPanel.PromptModel.SelectedErrorSet));
+		var errorAnnotator = new ErrorAnnotator(Model, template, ErrorSetFilter.Create(ChatPanel.PromptModel.SelectedErrorSet));
 		errorAnnotator.AttachErrors(snippets);
 		_AskedForRollback.Clear();
 
@@ -374,7 +376,7 @@ internal class AiEditSession2 : RequestViewModel
 			var mr = Model.MergingStrategyTemplates.Find(request.MergingStrategy?.GetMergingStrategyReference());
 			var pulledScopes = _TmpApplicationSteps.Select(x => x.PostprocessingResult).OfType<PostprocessingResults.PulledContext>().ToArray();
 			var extraInstructions = pulledScopes.LastOrDefault()?.ExpandedInstructionsText;
-			var rp = new EditPromptContext(request, contexts, mr != null ? mr.Get() : null, Path.Combine(Model.PromptTemplatesFolder, "Chunks"), extraInstructions)
+			var rp = new EditPromptContext(request, contexts, mr != null ? mr.dz1() : null, Path.Combine(Model.PromptTemplatesFolder, "Chunks"), extraInstructions)
 			{
 				Placement = severity
 			};
@@ -533,7 +535,7 @@ internal class AiEditSession2 : RequestViewModel
 			else
 				message += "has ";
 
-			if (!Model.IdeHost.GUI.Dialogs.AskYesNo(message + "been manually edited after applying the AI changes. These changes will be lost if you revert the last AI edit. Proceed?", QuestionIcon))
+			if (Model.IdeHost.Owner.Messages.Ask(message + "been manually edited after applying the AI changes. These changes will be lost if you revert the last AI edit. Proceed?", QuestionIcon) != true)
 				throw new OperationCanceledException();
 		}
 
@@ -612,7 +614,7 @@ internal class AiEditSession2 : RequestViewModel
 
 	public void OpenFile(DocumentPath p)
 	{
-		Model.IdeHost.OpenDocument(p, -1, -1, null, false);
+		Model.IdeHost.Open(p, -1, -1, null, false);
 	}
 
 	public void NotifyStatusChanged()
@@ -631,7 +633,7 @@ internal class AiEditSession2 : RequestViewModel
 		if (_TmpApplicationSteps.Count == 0)
 			return false;
 
-		var fullPath = context.GetFilePath();
+		var fullPath = context.Path;
 		if (!fullPath.IsValid)
 			return false;
 
@@ -641,7 +643,7 @@ internal class AiEditSession2 : RequestViewModel
 		if (!editor.CanDiscard(context))
 			return false;
 
-		if (!Model.IdeHost.GUI.Dialogs.AskYesNo("Would you like to continue the previous AI session?", QuestionIcon))
+		if (Model.IdeHost.Owner.Messages.Ask("Would you like to continue the previous AI session?", QuestionIcon) != true)
 			return false;
 
 		return true;
@@ -1328,6 +1330,17 @@ internal class AiEditSession2 : RequestViewModel
 			_Session.FinishMultiStepRun();
 			if (ShouldRollBack())
 				_Session.RevertLastStep();
+		}
+
+		/// <summary>
+		/// A step the session started by itself (a continuation of the previous step) that failed
+		/// leaves the previous step's edits for the user to keep or revert.
+		/// </summary>
+		bool ShouldRollBack()
+		{
+			if (!_IsAutoStarted || _Session._TmpApplicationSteps.Count == 0)
+				return false;
+			return _Session.Model.IdeHost.Owner.Messages.Ask("The AI step that continued the previous one failed. Revert the changes of the previous step?", CommonMessageBoxImageType.Question) == true;
 		}
 
 		PersistentScope ToDiscoveredScope(ResolvedReference2 reference)

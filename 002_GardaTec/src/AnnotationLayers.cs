@@ -73,6 +73,35 @@ class BreakpointLayerProvider : ICustomElementSource
 		return new BreakpointLayoutPass(this, overallResults);
 	}
 
+	/// <summary>The text of a line action, shown in the button of a code annotation label; a click runs the action.</summary>
+	class LineActionContent : TextBlock, IClickHandler
+	{
+		readonly LineAction _Action;
+
+		public LineActionContent(LineAction action)
+		{
+			_Action = action;
+			Text = action?.DisplayText;
+		}
+
+		public void HandleClickOrThrow() => _Action?.Activate();
+	}
+
+	/// <summary>A trailing note whose content reacts to clicks.</summary>
+	class ClickableTrailingAnnotation : TrailingCodeAnnotation, IClickableAnnotation
+	{
+		readonly AnnotationContent _Content;
+
+		public ClickableTrailingAnnotation(AnnotationContent content)
+		{
+			_Content = content;
+			Icon = content.Icon;
+			Summary = content.Summary;
+		}
+
+		public void OnClick() => ((IClickableAnnotation)_Content).OnClick();
+	}
+
 	public class DisassemblyAnnotationElement : ILayoutElement, ILayoutElementArrange, ILayoutElementCleanup
 	{
 		SimpleCodeAnnotationLabel _label;
@@ -83,7 +112,7 @@ class BreakpointLayerProvider : ICustomElementSource
 
 		public DisassemblyAnnotationElement(LayoutDestination destination, LineAction action)
 		{
-			_label = new SimpleCodeAnnotationLabel(new DisassemblyCodeAnnotationLabel(action));
+			_label = new SimpleCodeAnnotationLabel(new LineActionContent(action));
 			_destination = destination;
 			_action = action;
 		}
@@ -149,7 +178,7 @@ class BreakpointLayerProvider : ICustomElementSource
 			// A path with a zero address opens the Breakpoints window; otherwise a valid location
 			// at offset zero jumps to that source line. Lines matching neither get no label.
 			if(path != null && breakpoint.Address == 0)
-				action = new LineAction.TextLineAction(path,  () => _layer._controller.toolWindows.Show(DebugToolWindowType.Breakpoints, VisibilityMode.Visible));
+				action = new LineAction.TextLineAction(path,  () => _layer._controller.toolWindows.GetDebugModel(DebugToolWindowType.Breakpoints, VisibilityMode.Visible));
 			else if(breakpoint.Location.IsValid && breakpoint.Offset == 0)
 				action = new LineAction.LocationLineAction(breakpoint.Location, () => _layer._controller.Open(breakpoint.Location.File, breakpoint.Location.ZeroBasedLine, -1, null, false));
 
@@ -205,7 +234,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 		public TrailingAnnotationElement(AdvancedEditorPresenter parentEditor, LayoutDestination destination, AnnotationContent annotation)
 		{
 			_destination = destination;
-			var control = new SimpleCodeAnnotationLabel(new TrailingCodeAnnotationContent(annotation));
+			var control = new SimpleCodeAnnotationLabel(new TrailingCodeAnnotationContent(annotation is IClickableAnnotation ? new ClickableTrailingAnnotation(annotation) : new TrailingCodeAnnotation { Icon = annotation.Icon, Summary = annotation.Summary }));
 			parentEditor.CopyParentFontTo(control);
 			_control = control;
 			Annotation = annotation;

@@ -37,7 +37,7 @@ public class OutlineBarControl
    {
       // Width is one line height plus padding on both sides; cached for the triangle and line
       // positions in OnRender.
-      return new Size(outlineBarWidth = presenter.GlyphFactory.GetLineHeight() + presenter.PortableTheme.OutlineBarPadding * 2, constraint.Height);
+      return new Size(outlineBarWidth = presenter.GlyphFactory.LineHeight + presenter.PortableTheme.OutlineBarPadding * 2, constraint.Height);
    }
 
    /// <summary>
@@ -47,10 +47,10 @@ public class OutlineBarControl
    {
       if(rotate)
       {
-         return UI.TriangleFigureGeometry(false, new Point(x - width, y - height), new Point(x + width, y), new Point(x - width, y + height));
+         return GeometryHelper.CreatePathGeometry(true, new Point(x - width, y - height), new Point(x + width, y), new Point(x - width, y + height));
       }
       else
-         return UI.TriangleFigureGeometry(false, new Point(x - height, y - width), new Point(x, y + width), new Point(x + height, y - width));
+         return GeometryHelper.CreatePathGeometry(true, new Point(x - height, y - width), new Point(x, y + width), new Point(x + height, y - width));
    }
 
    protected override void OnRender(DrawingContext drawingContext)
@@ -120,11 +120,21 @@ public class OutlineBarControl
       // A region still open after the last row, or one that ends below the visible lines, extends
       // the line to the scroll viewer's height.
       if(expandedRegions.Count > 0 || endsInRegion)
-         currentRegionBottom = GeometryHelper.GetScrollViewerOrNull(this).Height;
+         currentRegionBottom = this.Bounds.Height;
 
       if(currentRegionTop >= 0 && currentRegionBottom > currentRegionTop)
          drawingContext.DrawLine(pen, new Point(xmid, currentRegionTop), new Point(xmid, currentRegionBottom));
    }
+   static bool SameRows(OutlineRow[] a, OutlineRow[] b)
+   {
+      if(a.Length != b.Length)
+         return false;
+      for(int i = 0; i < a.Length; i++)
+         if(!OutlineRow.SameLayout(a[i], b[i]))
+            return false;
+      return true;
+   }
+
    public void OnLayoutPassCompleted(LayoutPassCompletedArgs layoutPass)
    {
       // Only rows with start or end markers are kept, sorted top to bottom because OnRender draws
@@ -168,7 +178,7 @@ public class OutlineBarControl
 
       // Redraw only when row positions, marker presence or the edge flags change; region identity
       // is not compared.
-      bool invalidate = !CollectionOps.SequenceEqual(rows, this.rows, OutlineRow.SameLayout) || startsInRegion != this.startsInRegion || endsInRegion != this.endsInRegion;
+      bool invalidate = !SameRows(rows, this.rows) || startsInRegion != this.startsInRegion || endsInRegion != this.endsInRegion;
       this.rows = rows;
       this.startsInRegion = startsInRegion;
       this.endsInRegion = endsInRegion;
@@ -209,7 +219,7 @@ public class OutlineBarControl
    protected override void OnMouseDown(MouseButtonEventArgs e)
    {
       base.OnMouseDown(e);
-      if(GeometryHelper.LeftMouseButton(e) == MouseButtonKind.Left)
+      if(e.GetPointerUpdateKind() == Avalonia.Input.PointerUpdateKind.LeftButtonPressed)
       {
          if(this.currentRegion != null)
          {
@@ -252,12 +262,14 @@ public class OutlineBarControl
       {
          Bounds = line.InlineRectangleRelativeToTextArea;
          startRegions = endRegions = null;
-         foreach(var segment in ((line.Line as TextLine)?.GetSegments()).EnsureNotNull())
-            if(segment.GetMarker() is FoldingRegion region)
+         var textLine = line.Line as TextLine;
+         foreach(var segment in (textLine?.GetSegments()).EnsureNotNull())
+            if(segment.GetMarker() is FoldingRegion region && region is SourceSpan span)
             {
-               if(segment.GetMarkerKind() == MarkerKind.Start)
+               // A region is marked on its first and on its last line.
+               if(span.StartCoordinates.Line == textLine.Index)
                   (startRegions ?? (startRegions = new List<FoldingRegion>())).Add(region);
-               else if(segment.GetMarkerKind() == MarkerKind.End)
+               else if(span.EndCoordinates.Line == textLine.Index)
                   (endRegions ?? (endRegions = new List<FoldingRegion>())).Add(region);
             }
       }

@@ -80,7 +80,7 @@ internal class ScopedEditPlanner
             for (int i = 0; i < locationSet.Locations.Length; i++)
             {
                 allFiles.Add(locationSet.Locations[i].Path);
-                var snapshot = session.host.Workspace.ProvideFileSnapshot(locationSet.Locations[i].Path, false, default(DocumentPath));
+                var snapshot = session.host.WorkspaceServices.ProvideFileSnapshot(locationSet.Locations[i].Path, false, default(DocumentPath));
                 // The snapshot is stored with each location so that its offsets can later be
                 // turned into coordinates against the same contents.
                 locationSet.Locations[i].ResolvedFileContents = new FileContents(snapshot.ToArray());
@@ -88,20 +88,20 @@ internal class ScopedEditPlanner
         }
         else if (origin is SymbolLookup2.PathList pathList)
             seedFiles = pathList.Paths;
-        else if (errorFilter?.HasFiles ?? false)
+        else if (errorFilter?.AffectedFiles?.Any() ?? false)
             seedFiles = errorFilter.AffectedFiles.ToArray();
         else if (origin is SymbolLookup2.ScopeList scopeList)
         {
             // Imported scopes are grouped by file. ToOverridingDictionary keeps one array per
             // path.
-            importedScopes = scopeList.Scopes.GroupBy(x => x.FilePath).ToOverridingDictionary(x => x.Key, x => x.ToArray());
+            importedScopes = scopeList.Scopes.GroupBy(x => x.FilePath).ToOverridingDictionary(x => x.Key, x => x.ToArray(), null);
             seedFiles = importedScopes.Keys.ToArray();
         }
 
         foreach (var file in seedFiles ?? new DocumentPath[0])
             allFiles.Add(file);
 
-        outlineSources = session.host.LoadOutlineSources(scopeSummary.AllScopes, mergingStrategy, allFiles, null, null);
+        outlineSources = session.host.BuildMergeTargets(scopeSummary.AllScopes, mergingStrategy, allFiles, null, null);
     }
 
     public void CommitRequest()
@@ -142,7 +142,7 @@ internal class ScopedEditPlanner
                         scopeNodes.Add(scopeInfo);
                         // The override node is cleared once it is found on the cursor's chain, so
                         // the block below does not add it a second time.
-                        if (scopeInfo.Node.MatchesLookup(scopeNode))
+                        if (scopeInfo.OutlineNode.MatchesLookup(scopeNode))
                             scopeNode = default;
                     }
                 }
@@ -173,7 +173,7 @@ internal class ScopedEditPlanner
     void ResolveRequestScopesFromFilesContainingActionableErrors(SemanticOutlineSet outlines, DocumentPath filePath)
     {
         WrappedSemanticOutline wrappedOutline = null;
-        var pendingScopes = errorFilter?.GetReferencesInFile(filePath);
+        var pendingScopes = errorFilter?.GetReferencesForFile(filePath);
         if (pendingScopes != null)
         {
             // The outline is looked up at most once and is shared by the error pass and the
@@ -232,7 +232,7 @@ internal class ScopedEditPlanner
                     // existing scope and its origin.
                     if (!automaticallyAdjustedScopes.ContainsKey(key))
                     {
-                        var effectiveScope = key.CreateRef(stepIndex, new ReferencedNodeQuotingMode.Full(), new PersistentScopeOrigin.OffsetBasedRequest());
+                        var effectiveScope = key.ToPersistentScope(stepIndex, new ReferencedNodeQuotingMode.Full(), new PersistentScopeOrigin.OffsetBasedRequest());
                         automaticallyAdjustedScopes[key] = new ContextScopeViewModel.ScopeNodePair(effectiveScope, innermostNode);
                     }
                 }
@@ -253,7 +253,7 @@ internal class ScopedEditPlanner
                 var lookupCommands = new List<SymbolLookupCommand>();
                 LocalSymbolSet[] symbolSets = lookupCommands.ToArray();
                 var selection = new TestSelection(mergedEdits.Edits, symbolSets);
-                agent.host.Workspace.ResolveSymbolsFromWorkerThread(context, selection);
+                agent.host.WorkspaceServices.ResolveSymbolsFromWorkerThread(context, selection);
                 lookupCommands.SelectMany(x => ((LocalSymbolSet)x).GetLocations()).ToArray();
             }
 
@@ -264,8 +264,8 @@ internal class ScopedEditPlanner
                 referenceCount = annotator.References.Length;
             }
 
-            var strategy = agent.host.MergingStrategies.Find(RequestTemplate.MergingStrategy?.GetMergingStrategyReference());
-            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.dz1() : null, Path.Combine(agent.host.DataDirectory, "Chunks"), null);
+            var strategy = agent.host.MergingStrategyTemplates.Find(RequestTemplate.MergingStrategy?.GetMergingStrategyReference());
+            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.dz1() : null, Path.Combine(agent.host.StorageFolder, "Chunks"), null);
             var s = template.ComputeInitialPrompt(promptContext);
             promptText = s;
             var contractedSize = s?.Length ?? 0;
@@ -279,7 +279,7 @@ internal class ScopedEditPlanner
             else
                 description = $"Full prompt: {contractedSize / 1024.0:f1} KB";
             if (mergedEdits.TrimmedCount > 0)
-                description += $" ({Pluralizer.Format(mergedEdits.TrimmedCount, "item", Pluralizer.CountFormat.Default)} trimmed)";
+                description += $" ({Pluralizer.Pluralize(mergedEdits.TrimmedCount, "item", Pluralizer.CountFormat.Default)} trimmed)";
             return new ErrorDetails(description, AiEditSession2.CollectFormatErrors(mergedEdits.Edits, failedScopes), referenceCount);
         }
         catch (Exception ex)
@@ -341,7 +341,7 @@ internal class ScopedEditPlanner
                 {
                     // Preexisting scopes are quoted in Brief mode and tagged with the step index
                     // captured at construction.
-                    var precomputedScope = new ContextScopeViewModel.ScopeNodePair(scopeInfo.ConvertToReference(new ReferencedNodeQuotingMode.Brief(), stepIndex), scopeInfo.Node);
+                    var precomputedScope = new ContextScopeViewModel.ScopeNodePair(scopeInfo.ToPersistentScope(new ReferencedNodeQuotingMode.Brief(), stepIndex), scopeInfo.OutlineNode);
                     precomputedScopes[scopeInfo.GenerateKey()] = precomputedScope;
                 }
             }
@@ -387,10 +387,14 @@ internal class ScopedEditPlanner
         }
         // Cancellation is checked before the synchronous UI dispatch, so a cancelled run never
         // changes the selection.
-        if (((CancelFlag)context).IsSet())
+        if (((CancelFlag)context).dv())
             throw new OperationCanceledException();
         if (primaryScopes != null)
-            agent.host.Dispatcher.Invoke(() => agent.RequestContext.SelectEditingScope(primaryScopes, editingScope), DispatchPriority.Normal);
+            agent.host.Services.Invoke(() =>
+            {
+                agent.RequestContext.SelectEditingScope(primaryScopes, editingScope);
+                return true;
+            });
     }
 
     void InterpretChanges(RootedOutlineNodeCollection nodes, Dictionary<int, TaggedLineKind> lineKinds, DocumentPath filePath)
@@ -434,7 +438,7 @@ internal class ScopedEditPlanner
                 // Required scopes are built lazily on the first qualifying node. Duplicate keys
                 // are overridden by the later scope.
                 if (requiredScopes == null)
-                    requiredScopes = scopesForFullResolution.EnsureNotNull().ToOverridingDictionary(s => s.ComputeKey(), s => s.Mode);
+                    requiredScopes = scopesForFullResolution.EnsureNotNull().ToOverridingDictionary(s => s.ComputeKey(), s => s.Mode, null);
                 var key = new ResolvedReference2(filePath, lookup);
                 // A node already covered by a required scope gets no AI-created entry, so it is
                 // not listed twice.
@@ -481,7 +485,7 @@ internal class ScopedEditPlanner
         var key = new ResolvedReference2(filePath, node.ToLookup());
         if (!automaticallyAdjustedScopes.ContainsKey(key))
         {
-            var scope = key.CreateRef(stepIndex, mode, source);
+            var scope = key.ToPersistentScope(stepIndex, mode, source);
             automaticallyAdjustedScopes[key] = new ContextScopeViewModel.ScopeNodePair(scope, node);
         }
     }

@@ -42,9 +42,9 @@ internal static class SymbolLookup
 				{
 					if (context != null)
 					{
-						StatusReport status = workspace.navigator.nb?.ij1();
+						StatusReport status = workspace.navigator.CurrentSymbols?.Status;
 						if (status != null)
-							context.xf(new StatusReport("Indexing sources for AI lookups: " + status.a9g2(), status.zdw()));
+							context.xf(new StatusReport("Indexing sources for AI lookups: " + status.Text, status.Progress));
 					}
 
 					if (context != null && context.dv())
@@ -52,7 +52,7 @@ internal static class SymbolLookup
 						// On cancellation the navigator call is marshalled through
 						// ProductVersion.nek at normal priority, and the wait loop is left without
 						// the task having signalled completion.
-						workspace.ProductVersion.Async(() => workspace.navigator.nb?.x81(0), DispatchPriority.Normal);
+						workspace.ProductVersion.Async(() => workspace.navigator.CurrentSymbols?.WaitForCompletion(0), DispatchPriority.Normal);
 						break;
 					}
 				}
@@ -108,18 +108,18 @@ internal static class SymbolLookup
 				if (result != null)
 				{
 					pendingLookups[lookup] = result;
-					result.wr((sender, args) =>
+					result.Completed += (sender, args) =>
 					{
-						if (pendingLookups.Values.All(r => r.zr2()))
+						if (pendingLookups.Values.All(r => r.IsCompleted))
 							doneEvent.Set();
-					});
+					};
 				}
 			}
 
 			// If nothing was registered, or every result completed during registration, no
 			// callback will fire later, so the event must be set here or the wait below would
 			// never return.
-			if (pendingLookups.Count == 0 || pendingLookups.Values.All(r => r.zr2()))
+			if (pendingLookups.Count == 0 || pendingLookups.Values.All(r => r.IsCompleted))
 				doneEvent.Set();
 			return true;
 		});
@@ -134,9 +134,10 @@ internal static class SymbolLookup
 
 		foreach (KeyValuePair<yp12, IDeferredResult<AddressInfo>> pair in pendingLookups)
 		{
-			DisassemblyBlock block = pair.Value.zn1() as DisassemblyBlock;
+			DisassemblyBlock block = pair.Value.Result as DisassemblyBlock;
 			if (block != null)
-				pair.Key.zud1(new SourceLocation2(block.af3().File, new SourceCoordinates(block.af3().ZeroBasedLine, int.MaxValue), pair.Key.rmr));
+				// The outline node at the location is resolved later, with the other locations of the lookup.
+				pair.Key.zud1(new SourceLocation2(block.Location.File, new SourceCoordinates(block.Location.ZeroBasedLine, int.MaxValue), null));
 		}
 	}
 
@@ -190,7 +191,7 @@ internal static class SymbolLookup
 
 				// Snapshots whose cy6 is a dww2 are batched per owner; all others get a standalone
 				// OutlineBuilder.
-				dww2 owner = snapshot.cy6() as dww2;
+				dww2 owner = snapshot.Parser as dww2;
 				if (owner != null)
 					groupsByOwner.GetOrInsertNew(owner).Add(new ts02(group.Key, group.ToArray(), snapshot));
 				else
@@ -277,7 +278,7 @@ internal static class SymbolLookup
 		}
 
 		var task = new DocumentLookupTask(workspace, sources);
-		workspace.navigator.svz(settings, task);
+		workspace.navigator.ScheduleIndexing(settings, task);
 		return new LookupResult { waiter = task };
 	}
 
@@ -364,7 +365,7 @@ internal static class SymbolLookup
 		{
 			mainWorkspace = workspace;
 			this.entry = entry;
-			MaxResults = mainWorkspace.navigator.hnx;
+			MaxResults = mainWorkspace.navigator.MaxResultsPerQuery;
 			containers = workspace.workspace.kou;
 			foreach (DocumentInfo2 doc in mainWorkspace.documents.AllUserVisibleDocuments)
 				openDocuments.Add(doc.FullPath);
@@ -376,7 +377,7 @@ internal static class SymbolLookup
 				IDocumentSession session = (mainWorkspace.activeDocument.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession;
 				indexSettings = session?.Context4 as IndexSettings;
 				if (indexSettings != null)
-					workspace.navigator.svz(indexSettings, listener = new SymbolSearchListener(this, entry));
+					workspace.navigator.ScheduleIndexing(indexSettings, listener = new SymbolSearchListener(this, entry));
 			}
 		}
 
@@ -619,7 +620,7 @@ internal static class SymbolLookup
 		internal void AttachSymbols(CancelFlag cancel)
 		{
 			// snapshot is set by LoadSnapshot, which must run first.
-			WrappedSemanticOutline outline = snapshot.mc6(cancel);
+			WrappedSemanticOutline outline = snapshot.GetOutline(cancel);
 			foreach (SourceLocation2 location in locations)
 			{
 				RootedSemanticOutlineNode node = outline.LocateInnermostCoveringNode(location.osy1);
@@ -629,7 +630,7 @@ internal static class SymbolLookup
 					location.wqe1(reference);
 				}
 				else
-					DebugLog.ksr1("Maybe, attach errors like 'nearest node is xxx'");
+					DebugLog.Write("Maybe, attach errors like 'nearest node is xxx'");
 			}
 		}
 	}

@@ -73,14 +73,14 @@ public class SymbolSearch : IMessageSink, IDisposable {
         if (presenter != null && presenter.jxq2 != null) {
             // Non-short-circuit OR, so both tests count. A node that is already expanded is not
             // filled a second time.
-            if (((expandedNames?.Contains(node.bgk) ?? false) | matchesPrefix) && !namedNode.lt3()) {
+            if (((expandedNames?.Contains(node.bgk) ?? false) | matchesPrefix) && !namedNode.GetIsExpanded()) {
                 namedNode.SetIsExpandedFromGUIThread(true, default(ExpandSource));
                 foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.ou6(presenter.jxq2, int.MaxValue)))
-                    ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.xe1()).Add(new ISymbolNodePresenter(child, null));
-                children.xe1().zj4((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
+                    ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.GetChildren()).Add(new ISymbolNodePresenter(child, null));
+                children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
             }
         }
-        foreach (DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DiscoveredGlobalSymbolNodeBase>)children.xe1())
+        foreach (DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DiscoveredGlobalSymbolNodeBase>)children.GetChildren())
             ExpandMatchingNodes(session, child, expandedNames, prefix, depth + 1, matchesPrefix);
     }
 
@@ -132,8 +132,8 @@ public class SymbolTreeBuilder {
 
     private void SortChildren(DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase node) {
         ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = (ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)node;
-        children.xe1().zj4((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
-        foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase>)children.xe1())
+        children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
+        foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase>)children.GetChildren())
             SortChildren(child);
     }
     private void AddToTree(Dictionary<string, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase> nodesByKey, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase node) {
@@ -154,6 +154,6 @@ public class SymbolTreeBuilder {
             // made before the child is added.
             AddToTree(nodesByKey, parent);
         }
-        ((ICollection<DiscoveredGlobalSymbolNodeBase>)((ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)parent).xe1()).Add(node);
+        ((ICollection<DiscoveredGlobalSymbolNodeBase>)((ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)parent).GetChildren()).Add(node);
     }
 }

@@ -63,7 +63,7 @@ namespace GardaTec.Editor
 						if (value)
 							ChangeSetModel.SplitViewChanged += ChangeSetModel_VisualPropertyChanged;
 						else
-							ChangeSetModel.VisualPropertyChanged -= ChangeSetModel_VisualPropertyChanged;
+							ChangeSetModel.SplitViewChanged -= ChangeSetModel_VisualPropertyChanged;
 						_IsLoaded = value;
 					}
 				}
