@@ -45,8 +45,9 @@ public sealed class NamedPipeServer : IDisposable
 
 /// <summary>
 /// Serves a named pipe on a thread of its own: each client that connects is handed to the handler
-/// on a thread of its own, and its connection is closed when the handler returns. Disposing stops
-/// the loop.
+/// on a thread of its own; the handler owns the connection from then on (replies it posts may
+/// still write to it after it returns). A client that drops the connection ends only its own
+/// thread. Disposing stops the loop.
 /// </summary>
 public sealed class PipeServerLoop : IDisposable
 {
@@ -69,8 +70,13 @@ public sealed class PipeServerLoop : IDisposable
 				return;
 			new Thread(() =>
 			{
-				using (connection)
+				try
+				{
 					_Handler(connection);
+				}
+				catch (IOException)
+				{
+				}
 			}) { IsBackground = true, Name = "Pipe connection" }.Start();
 		}
 	}
