@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -244,7 +244,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         core.WorkspaceCommands.ActiveBuildChanged += OnActiveBuildChanged;
         core.WorkspaceCommands.BuildStatusChanged += OnBuildStatusChanged;
         core.WorkspaceCommands.BuildStarted += OnBuildStarted;
-        core.debugger.LifecycleChanged += OnDebugLifecycleChanged;
+        core.debugger.StateChanged += OnDebugLifecycleChanged;
         ideServices = new IdeServices(this);
         core.Repositories.Register<IWorkspaceContext>(this);
     }
@@ -680,7 +680,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     {
         if (block != null)
         {
-            DebuggerSourceLocation location = block.GetSourceLocation();
+            DebuggerSourceLocation location = block.Location;
             // When the block has a valid source location but the file is not part of any project,
             // a fallback source view is shown instead. Null is returned because no document was
             // opened.
@@ -1196,7 +1196,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         if (core.commonSettings.Build.ShowErrorsWindowWhenBuildFailed && operation.Status.State == ObservableBuildStatus.AdvancedBuildStatus.Failed)
         {
             BuildLog2 log = operation.BuildLogSource;
-            bool hasErrors = log != null && (((BuildLogBase)log).AllMessages?.Any(m => m.Record.Kind == ParsedBuildMessageType.Error) ?? false);
+            bool hasErrors = log != null && (((BuildLogBase)log).AllMessages?.Any(m => m.Record.Type == ParsedBuildMessageType.Error) ?? false);
             if (hasErrors)
             {
                 toolWindows.OpenCommonToolWindow(CommonToolWindowType.Errors, VisibilityMode.Visible);
@@ -1254,10 +1254,11 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
     }
 
-    private class ImageResolver : IImageResolver, global::ImageResolver
+    private class ImageResolver : IImageResolver, global::ImageResolver, IconStore
     {
         private MainController controller;
         private readonly Dictionary<string, string> imagePaths = new Dictionary<string, string>();
+        private readonly Dictionary<string, IconBitmap> loadedIcons = new Dictionary<string, IconBitmap>();
 
         public ImageResolver(MainController controller)
         {
@@ -1286,6 +1287,29 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             if (source == null || !File.Exists(source))
                 return default(ImageIcon);
             return new ImageIcon(new Avalonia.Media.Imaging.Bitmap(source), null, name);
+        }
+
+        /// <summary>
+        /// The menu icon of the name, loaded once: the WPF image for a file or pack URI, and the
+        /// Avalonia image as well for a file; null when the name resolves to no image.
+        /// </summary>
+        public IconBitmap GetOrLoadBitmap(string name)
+        {
+            if (name == null)
+                return null;
+            lock (loadedIcons)
+            {
+                if (loadedIcons.TryGetValue(name, out IconBitmap icon))
+                    return icon;
+                string source = ResolveImageSource(name).Source;
+                if (source != null)
+                {
+                    bool isFile = !source.StartsWith("pack://") && File.Exists(source);
+                    if (isFile || source.StartsWith("pack://"))
+                        icon = new IconBitmap(new System.Windows.Media.Imaging.BitmapImage(new Uri(isFile ? Path.GetFullPath(source) : source)), isFile ? new Avalonia.Media.Imaging.Bitmap(source) : null);
+                }
+                return loadedIcons[name] = icon;
+            }
         }
 
         public ImageReference ResolveImageSource(string name)
@@ -1510,7 +1534,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 // The target folder is created first, so saving into a new workspace folder does
                 // not fail.
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                ConfigSerializer.Serialize(Layout, path, Array.Empty<Type>());
+                ConfigSerializer.Save(Layout, path, Array.Empty<Type>());
             }
         }
     }
@@ -1645,7 +1669,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                     try
                     {
                         WatchExpressionRequest request = new WatchExpressionRequest(fullName);
-                        controller.core.debugger.Ui.PlotExpression(request, null);
+                        controller.core.debugger.Navigator.PlotExpression(request, null);
                     }
                     catch (Exception ex)
                     {
@@ -1874,7 +1898,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                         // address is missing or lies before the start, the size stays 0.
                         size = (long)(endAddress.Value - startAddress.Value) + startRecord.ElementSize;
                     }
-                    controller.core.debugger.Ui.ShowMemory(startAddress.Value, size, null);
+                    controller.core.debugger.Navigator.ShowMemory(startAddress.Value, size, null);
                 }
             }
 
@@ -1965,7 +1989,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             viewModel = new TraceViewModel(controller.core.debugger.TraceSource);
             Session.SelectedEventChanged += OnSelectedEventChanged;
             this.controller.core.debugger.RecordingSession.SessionChanged += OnSessionChanged;
-            this.controller.core.debugger.LifecycleChanged += OnDebugLifecycleChanged;
+            this.controller.core.debugger.StateChanged += OnDebugLifecycleChanged;
             Session.Reset += OnReset;
             UpdateState();
         }
@@ -2092,7 +2116,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 {
                     // The host window is activated at background priority, after the open has
                     // finished laying out the control.
-                    controller.core.ProductVersion.BeginInvoke(new Action(() =>
+                    controller.core.ProductVersion.Async(new Action(() =>
                     {
                         PortableSimpleControl control = presenter.Control as PortableSimpleControl;
                         if (control != null)
@@ -2110,7 +2134,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             SmartTerminalToolWindow.ModelImpl terminal = controller.toolWindows.GetPortableCommonWindow(TerminalMenuCommand.Terminal) as SmartTerminalToolWindow.ModelImpl;
             if (terminal != null)
             {
-                controller.Owner.Scheduler.BeginInvoke(new Action(() => terminal.StartCommand(executable)), DispatchPriority.Background);
+                controller.Owner.Scheduler.Async(new Action(() => terminal.StartCommand(executable)), DispatchPriority.Background);
             }
         }
 
@@ -2119,7 +2143,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             OutputToolWindow.ModelImpl output = controller.toolWindows.OpenCommonToolWindow(CommonToolWindowType.Output, VisibilityMode.Visible) as OutputToolWindow.ModelImpl;
             if (output != null)
             {
-                controller.Owner.Scheduler.BeginInvoke(new Action(() => output.GoToMessage(message)), DispatchPriority.Background);
+                controller.Owner.Scheduler.Async(new Action(() => output.GoToMessage(message)), DispatchPriority.Background);
             }
         }
 

@@ -144,6 +144,19 @@ public class TemporaryDirectory : IDisposable
 	}
 
 	/// <summary>
+	/// A new file in this folder (the system's temporary folder while no location is set), named
+	/// prefix + a unique part + extension; it is deleted when the returned file is disposed.
+	/// </summary>
+	public TemporaryFile CreateTempFile(string prefix, string extension)
+	{
+		string directory = _Location ?? Path.GetTempPath();
+		Directory.CreateDirectory(directory);
+		string path = Path.Combine(directory, prefix + Guid.NewGuid().ToString("N").Substring(0, 8) + extension);
+		File.WriteAllBytes(path, Array.Empty<byte>());
+		return new TemporaryFile(path);
+	}
+
+	/// <summary>
 	/// Deletes the folders named prefix + process id (e.g. "tmp.1234") in the directory whose
 	/// process is no longer running; those of running instances stay.
 	/// </summary>

@@ -85,13 +85,13 @@ namespace MelriLor
 
 				(paramsDict.GetOrDefault("InitializationHook") as Action<object>)?.Invoke(root);
 
-				if (root.core.StartupOptions.HasSwitch("/DebugRescan"))
+				if (root.core.commandLine.HasSwitch("/DebugRescan"))
 				{
 					CommonThemeKeys.Fonts.ProvideDefaultFonts();
 					root.SaveWorkspaceState(false);
 				}
 
-				root.PresentEULA += Ide_PresentEULA;
+				root.EulaCheckRequested += Ide_PresentEULA;
 
 				root.ApplyThemeAndFonts();
 
@@ -167,10 +167,10 @@ namespace MelriLor
 		{
 			logger?.LogLoadingStage("Loading AI engine", 5);
 
-			root.core.LicensingEngine = new LicenseEngine(root.core.WorkbenchDiagnostics, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, root.core.EULA);
+			root.core.LicensingEngine = new LicenseEngine(root.errorReporter, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, ((PreferenceProvider)root.core.PreferencesFile).GetPreferences<CommonIDEPreferences>());
 
-			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", (NodeOptions)null), root, root.core.StartupOptions, root.core.IDENode.Diagnostics, new AIEngineHost(root), ViewFlags.None);
-			root.core.Augmentations.RegisterService<IBuildMessageSetup>(new SetupService(root, aiEngine));
+			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", (NodeOptions)null), root, root.core.commandLine, Path.Combine(root.core.AppDataFolder, "AI"), new AIEngineHost(root), ViewFlags.None);
+			root.core.Services.RegisterService<IBuildMessageSetup>(new SetupService(root, aiEngine));
 			root.RegisterVirtualFactory(aiEngine.DocumentRouter);
 
 			root.tokenColorRegistry.RegisterScalarToken<PromptTagType>("AI Prompt", TokenSearchGroupKind.AIContent);
@@ -181,14 +181,14 @@ namespace MelriLor
 
 			var host = new DocumentLevelCommandTarget(aiEngine);
 			ErrorReporter.RegisterCommandTarget((ISystematicNode)root.core.SystematicNode, host, CommandFlags.None);
-			root.core.Augmentations.RegisterService<DocumentLevelCommandTarget>(host);
+			root.core.Services.RegisterService<DocumentLevelCommandTarget>(host);
 
-			root.toolWindows.RegisterToolWindow(AIToolWindowType.Diagnostics, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new AIDiagnosticsToolWindow(aiEngine).Model);
-			root.toolWindows.RegisterToolWindow(AIToolWindowType.AdvancedLinearSession, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new AdvancedLinearSessionWindow(aiEngine).Model);
-			root.toolWindows.RegisterToolWindow(AIToolWindowType.ContextFineTuning, DockableObjectLocation.DockedAtMainWindow(Dock.Left), request => new ContextFineTuningWindow(aiEngine).Model);
-			root.toolWindows.RegisterToolWindow(AIToolWindowType.RegexTesting, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new RegexTestingToolWindow.ModelImpl(aiEngine, request.Ide));
+			root.toolWindows.RegisterToolWindow(AIToolWindowType.Diagnostics, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new ToolWindowManager.ToolWindowAdapter(request, new AIDiagnosticsToolWindow(aiEngine).Model));
+			root.toolWindows.RegisterToolWindow(AIToolWindowType.AdvancedLinearSession, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new ToolWindowManager.ToolWindowAdapter(request, new AdvancedLinearSessionWindow(aiEngine).Model));
+			root.toolWindows.RegisterToolWindow(AIToolWindowType.ContextFineTuning, DockableObjectLocation.DockedAtMainWindow(Dock.Left), request => new ToolWindowManager.ToolWindowAdapter(request, new ContextFineTuningWindow(aiEngine).Model));
+			root.toolWindows.RegisterToolWindow(AIToolWindowType.RegexTesting, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new ToolWindowManager.ToolWindowAdapter(request, new RegexTestingToolWindow.ModelImpl(aiEngine, request.Ide)));
 
-			root.core.Augmentations.RegisterService<AIEditingEngine>(aiEngine);
+			root.core.Services.RegisterService<AIEditingEngine>(aiEngine);
 			// Clearing the workspace also ends any active AI session.
 			root.core.workspace.Cleared += (s, a) => aiEngine.EndActiveSession();
 
@@ -204,7 +204,7 @@ namespace MelriLor
 
 			root.RegisterTutorialProvider(new TutorialHandler(aiEngine, root));
 
-			DocumentViewExtensions.RegisterDocumentView<SavedAISession>(root.core.FileTracking.Engine, ".ais",
+			DocumentViewExtensions.RegisterDocumentView<SavedAISession>(root.core.Projects.Documents, ".ais",
 				(co, path) => new SavedAISessionViewer(co, path.NameWithoutExtension, root.tokenColorRegistry));
 
 			logger?.LogLoadingStage("Loaded AI engine", 6);
@@ -516,7 +516,7 @@ namespace MelriLor
 				var result = new List<ActionableErrorSet>();
 				if (!request.ExcludeBuildErrors)
 				{
-					var messages = ((BuildLogBase)_Root.core.BuildSystem.LogWindow.CurrentLog)?.AllMessages;
+					var messages = ((BuildLogBase)_Root.core.WorkspaceCommands.CommandRunner)?.AllMessages;
 					if (messages != null)
 					{
 						// Only errors are reported; warnings and other message types are ignored.
@@ -543,9 +543,9 @@ namespace MelriLor
 				return new ActionableReference
 				{
 					Kind = ActionableReferenceKind.Error,
-					Location = msg.Record.SourceLocation.Position,
-					Path = msg.Record.SourceLocation.File,
-					Text = msg.Record.Message
+					Location = msg.Record.Location.Position,
+					Path = msg.Record.Location.File,
+					Text = msg.Record.Description
 				};
 			}
 
@@ -569,7 +569,7 @@ namespace MelriLor
 						// The project's own sheet is returned, or a new one if there is none. In
 						// either case its Schemas are replaced with the global ones.
 						var tmp = _Prj.GetProjectProperties()?.BuildMessageRegexes ?? new RegularExpressionSheet();
-						var defaults = _Root.core.BuildSystem.GlobalBuildMessageRegexEngine.GetCurrentRegexes();
+						var defaults = _Root.core.WorkspaceCommands.RegexFilterFactory.GetSheet();
 						tmp.Schemas = defaults.Schemas;
 						return tmp;
 					}
@@ -602,8 +602,8 @@ namespace MelriLor
 				public string UserFriendlyName => "Global";
 				public RegularExpressionSheet BuildMessageRegexes
 				{
-					get => _Root.core.BuildSystem.GlobalBuildMessageRegexEngine.GetCurrentRegexes();
-					set => _Root.core.BuildSystem.GlobalBuildMessageRegexEngine.SetCurrentRegexes(value);
+					get => _Root.core.WorkspaceCommands.RegexFilterFactory.GetSheet();
+					set => _Root.core.WorkspaceCommands.RegexFilterFactory.SaveSheet(value);
 				}
 			}
 		}
