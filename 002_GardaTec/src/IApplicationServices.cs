@@ -28,6 +28,9 @@ public class IApplicationServices : IVersionInfo
 
 	public Version GetVersion() => _Host.Version;
 
+	/// <summary>The licensing engine of the application (the IDE's start sets it; null until then).</summary>
+	public object LicensingEngine { get; set; }
+
 	/// <summary>
 	/// Makes the service the one found for T, replacing an earlier one.
 	/// </summary>

@@ -33,6 +33,9 @@ public abstract class SimpleWaitContext
 	public string Text { get; protected set; }
 	public abstract bool IsDone { get; }
 	protected abstract void DoStart();
+
+	/// <summary>Begins the awaited work (the wait dialog calls it before it polls IsDone).</summary>
+	public void Start() => DoStart();
 }
 
 /// <summary>

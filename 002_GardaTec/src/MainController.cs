@@ -2558,7 +2558,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     {
         private IOperationHost operationHost;
 
-        public ProjectUnsavedEntry(IOperationHost operationHost) : base(operationHost.Output?.Name)
+        public ProjectUnsavedEntry(IOperationHost operationHost) : base(operationHost.Output?.Label)
         {
             this.operationHost = operationHost;
         }

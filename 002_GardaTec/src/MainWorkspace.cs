@@ -13,6 +13,7 @@ using DravidorDevTools.Abstractions;
 using DravidorDevTools.Commands;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
+using DravidorDevTools.Editor.Coordinates;
 
 /// <summary>
 /// Contains the workspace instance and session settings
@@ -48,16 +49,21 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     private readonly SettingsStore settingsFile;
     private readonly PreferencesStore preferencesFile;
     public readonly EndpointRegistry terminalStore;
+    /// <summary>The device connections of the low-level terminals that are open.</summary>
+    public readonly DravidorDevTools.Terminal.LowLevel.ConnectionFactory deviceConnections = new DravidorDevTools.Terminal.LowLevel.ConnectionFactory();
     public readonly CommonIDESettings commonSettings;
     public readonly CommandLineOptions commandLine;
     public readonly MessageBus messageBus;
     private readonly BaseDirectories baseDirectories;
     private object context;
+    private bool settingsLoaded;
     public readonly DocumentSearchProvider searchManager;
     private readonly CrashReporter crashReporter;
     private readonly ContextMenuModel contextMenu;
 
     public readonly NodeStore undoManager = new NodeStore();
+    /// <summary>The places visited in the documents, for back and forward navigation.</summary>
+    public readonly IDocumentHistory History = new DocumentHistory();
     private readonly TypedServiceContainer repositories = new TypedServiceContainer();
     public readonly TemporaryDirectory tempFiles = new TemporaryDirectory();
     private readonly IBuildOptions container = new RemoteHostProvider();
@@ -348,7 +354,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     {
         SettingsTree state = workspaceSettings.CaptureState();
         using (var stream = writer.OpenStream(menusFile))
-            state.SaveToStream(stream, SaveMode.Default, null);
+            state.Save(stream, SaveMode.Default, null);
         // Layouts are exported only when Synchronize returns true.
         if (commandHost.registry.AddMissingNodes())
             layouts.ExportLayouts(writer);
@@ -364,6 +370,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     {
         if (logger != null)
             logger.LogLoadingStage("Loading settings", -1);
+        settingsLoaded = true;
 
         layouts.LoadLayouts();
         layouts.MergeLayoutSettings();
@@ -403,6 +410,16 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             }
         }
     }
+
+    /// <summary>Loads the settings unless they were loaded already.</summary>
+    public void EnsureLoaded()
+    {
+        if (!settingsLoaded)
+            LoadSettings(null);
+    }
+
+    /// <summary>Merges the key bindings again from the layout files and the user's own bindings.</summary>
+    public void ReloadBindings() => layouts.MergeLayoutSettings();
 
     public void RaiseRefreshed()
     {
@@ -481,6 +498,16 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         for (int i = 1; names.Contains(unique);)
             unique = $"{split.Key}{i++}.{split.Value}".TrimEnd('.');
         return new DocumentPath(unique, origPath.TargetID);
+    }
+
+    /// <summary>
+    /// Where the project browser's commands put a new file of that name: beside the anchor
+    /// document, else beside the workspace file; an invalid path when there is neither.
+    /// </summary>
+    public DocumentPath GetBaseDirectoryForProjectBrowserCommands(string fileName, DocumentPath anchor)
+    {
+        DocumentPath directory = anchor.IsValid ? anchor.Parent() : (workspace.WorkspacePath != null ? new DocumentPath(workspace.WorkspacePath).Parent() : default(DocumentPath));
+        return directory.IsValid ? directory.CombineWithComponent(fileName) : default(DocumentPath);
     }
 
     public void LoadProject(Executable executable)
@@ -730,7 +757,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         {
             if (baseLayout != null)
                 tree = tree.MergedWith(baseLayout);
-            tree.SaveToFile(userKeyBindingsFile, SaveMode.Default, null);
+            tree.Save(userKeyBindingsFile, SaveMode.Default, null);
             CommandMap map = owner.commandHost.registry.CommandTree;
             Directory.CreateDirectory(Path.GetDirectoryName(userKeyBindingsFile));
             map.Load(tree);
@@ -815,14 +842,14 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                 combined.Remove(selectedLayout.LayoutSettings);
 
             using (var stream = io.OpenStream(pcBaseFile))
-                combined.ToFolder().SaveToStream(stream, SaveMode.Minimal, null);
+                combined.ToFolder().Save(stream, SaveMode.Minimal, null);
             using (var stream = io.OpenStream(macBaseFile))
             {
                 var tree = combined.ToFolder();
                 // Merges the existing mac base file into the exported tree, which requires that
                 // file to already exist when this runs.
                 SettingsTree.Load(macBaseFile, false).MergeInto(tree);
-                tree.SaveToStream(stream, SaveMode.Minimal, null);
+                tree.Save(stream, SaveMode.Minimal, null);
             }
         }
 

@@ -167,7 +167,7 @@ namespace MelriLor
 		{
 			logger?.LogLoadingStage("Loading AI engine", 5);
 
-			root.core.LicensingEngine = new LicenseEngine(root.errorReporter, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, ((PreferenceProvider)root.core.PreferencesFile).GetPreferences<CommonIDEPreferences>());
+			root.core.Services.LicensingEngine = new LicenseEngine(root.errorReporter, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, ((PreferenceProvider)root.core.PreferencesFile).GetPreferences<Dravidor.IDE.Framework.CommonIDEPreferences>());
 
 			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", (NodeOptions)null), root, root.core.commandLine, Path.Combine(root.core.AppDataFolder, "AI"), new AIEngineHost(root), ViewFlags.None);
 			root.core.Services.RegisterService<IBuildMessageSetup>(new SetupService(root, aiEngine));
@@ -180,7 +180,7 @@ namespace MelriLor
 			RegisterModelDrivers(aiEngine.Annotations, aiEngine.StorageFolder);
 
 			var host = new DocumentLevelCommandTarget(aiEngine);
-			ErrorReporter.RegisterCommandTarget((ISystematicNode)root.core.SystematicNode, host, CommandFlags.None);
+			ErrorReporter.RegisterCommandTarget((ISystematicNode)root.core.SystematicNode, host, Dravidor.ObjectSystem.CommandFlags.None);
 			root.core.Services.RegisterService<DocumentLevelCommandTarget>(host);
 
 			root.toolWindows.RegisterToolWindow(AIToolWindowType.Diagnostics, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new ToolWindowManager.ToolWindowAdapter(request, new AIDiagnosticsToolWindow(aiEngine).Model));
@@ -306,7 +306,7 @@ namespace MelriLor
 
 				// The licensing engine may be absent or of another type. In that case le and
 				// details are null and the community text is shown without an expiry line.
-				var le = ctx.Services.LicensingEngine as LicenseEngine;
+				var le = ctx.Services.Services.LicensingEngine as LicenseEngine;
 				var details = le?.GetLicensedProductInfo(true);
 				if (!string.IsNullOrEmpty(details?.LicenseeOrganization))
 				{
@@ -358,7 +358,7 @@ namespace MelriLor
 
 				public void HandleClick()
 				{
-					EditSessionLauncher.DisplayModal((ErrorReporter2)_Ctx.Services.MainWindow, _LicensingEngine);
+					EditSessionLauncher.DisplayModal((ErrorReporter2)_Ctx.Services.Services.Host, _LicensingEngine);
 					// The summary-changed event is raised after the modal dialog closes, so the
 					// About box reloads and shows a newly entered key.
 					_Instance.RaiseSummaryChangedEvent();
@@ -382,7 +382,7 @@ namespace MelriLor
 				// Each project gets its own virtual document, keyed by "BuildMessageRegexes:" plus
 				// the project's full path. If that document is not an IOverrideApplier, no
 				// overrides are applied.
-				var cfg = _Root.CreateVirtualDocument(new VirtualDocumentRequest.Global(_Engine.DocumentRouter.FactoryID, "BuildMessageRegexes:" + primaryProject.ProjectId.Path.FullPath)).GetUnderlyingDocument() as IOverrideApplier;
+				var cfg = _Root.CreateVirtualDocument(new VirtualDocumentRequest.Global(_Engine.DocumentRouter.FactoryID, "BuildMessageRegexes:" + primaryProject.ProjectId.Path.FullPath)).VirtualDocument as IOverrideApplier;
 				cfg?.ApplyOverrides(sink, allowedSchemas);
 			}
 		}
@@ -492,7 +492,7 @@ namespace MelriLor
 				// The project is matched by exact full-path string comparison. It must also
 				// implement IProjectHandle, or editing is refused.
 				var prj = _Root.core.workspace.ProjectObjects.FirstOrDefault(b => b.Location.FullPath == virtualPath) ?? throw new Exception("No such project: " + virtualPath);
-				return new ProjectWrapper(_Root, prj as IProjectHandle ?? throw new Exception(prj.Output.Name + " does not support editing common properties"));
+				return new ProjectWrapper(_Root, prj as IProjectHandle ?? throw new Exception(prj.Output.Label + " does not support editing common properties"));
 			}
 
 			public CodeTrimmingSettings GetCodeTrimmingSettings(PreferenceStore<AIEditingPreferences> preferences)
@@ -560,7 +560,7 @@ namespace MelriLor
 					_Prj = prj;
 				}
 
-				public string UserFriendlyName => _Prj.Output.Name;
+				public string UserFriendlyName => _Prj.Output.Label;
 
 				public RegularExpressionSheet BuildMessageRegexes
 				{
@@ -577,7 +577,7 @@ namespace MelriLor
 					{
 						var props = _Prj.GetProjectProperties();
 						if (props == null)
-							throw new Exception("Cannot update properties for " + _Prj.Output.Name);
+							throw new Exception("Cannot update properties for " + _Prj.Output.Label);
 						// Schemas are cleared before storing, so the project keeps only its own
 						// expressions. The getter supplies the schemas again from the global
 						// engine.

@@ -67,7 +67,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 var version = ide.Owner.Version;
                 VersionText =  $"version {version.Major}.{version.Minor} (build {version.Revision})";
                 CopyrightLine = ide.Owner.GetCopyright();
-                var model = ide.core.HostControllerIntegration.DocumentSetManager;
+                var model = ide.core.appSettings.Template;
                 if (model != null)
                 {
                     Summary = model.GetAboutWindowSummary(new ServiceHost(ide.core));

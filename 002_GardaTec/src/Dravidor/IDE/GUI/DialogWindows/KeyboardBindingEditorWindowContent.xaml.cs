@@ -116,7 +116,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 // Bindings are reloaded before the tree is built, so the dialog starts from
                 // current settings.
                 _Root.core.ReloadBindings();
-                _BindingTree = _Root.core.LoadBindingTree();
+                _BindingTree = _Root.core.CreateSettingsTree();
                 foreach (var c in _BindingTree.s6t().DirectChildren.OfType<VirtualPathElement>())
                     Tree.Nodes.Add(new SimpleBindingNode(c));
             }
@@ -130,7 +130,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 if (args.Button != CommonBarButton.OK)
                     return false;
                 CommitEditedNode();
-                _Root.core.DeferredTree.Store(_BindingTree);
+                _Root.core.Layouts.ApplyLayout(_BindingTree);
                 return true;
             }
 

@@ -25,7 +25,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 			// The layout is exported before rebuilding so the two debug snapshots can be compared;
 			// the workspace layout is kept separately so it can be put back if they differ.
-			var originalLayout = _Root.DockController.ExportLayout();
+			var originalLayout = _Root.DockController.GetLayout();
 			var savedLayout = _Root.core.workspace.Layout.Current;
 			var sb = new System.Text.StringBuilder();
 			// Preselection must run before the layout is applied as is, otherwise the rebuilt
@@ -33,7 +33,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			_Root.toolWindows.PreselectWindowsForNewLayout();
 			_Root.toolWindows.ApplyLocations(_Root.core.workspace.CurrentLayout, null, toolInfo, sb);
 
-			var newLayout = _Root.DockController.ExportLayout();
+			var newLayout = _Root.DockController.GetLayout();
 
 			if (originalLayout.DebugSnapshot == newLayout.DebugSnapshot)
 				_Root.Owner.Messages.ShowMessage("Window layout is identical after rebuilding", CommonMessageBoxImageType.Info);

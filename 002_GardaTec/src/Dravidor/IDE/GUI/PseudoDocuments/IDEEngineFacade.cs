@@ -12,7 +12,7 @@ public class IdeServices : IDocumentHost3
     }
 
     public ErrorReporter2 Settings => _IDE.Owner;
-    public IPreferencesEngine Cache => _IDE.core.DocumentNavigation;
+    public IPreferencesEngine Cache => _IDE.core.PreferencesFile;
 
     /// <summary>
     /// The old path is opened as a project; the new one is opened only if valid, and w1 may be

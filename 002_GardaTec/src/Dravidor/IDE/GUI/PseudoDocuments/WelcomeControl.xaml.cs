@@ -44,7 +44,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             WorkspaceLink[] _RecentWorkspaces;
 
             public ThemeManager Themes => _IDE.themeManager;
-            public ILayoutSelector KeyboardLayouts => _IDE.core.KeyboardLayoutManager;
+            public ILayoutSelector KeyboardLayouts => _IDE.core.Layouts;
 
             public WelcomeControlTheme Theme
             {

@@ -97,7 +97,7 @@ namespace Dravidor.IDE.GUI.Root
 
             // Order matters: the host control is set before the content is placed, and the
             // frameless flag is known before the resize controller reads it.
-            Backend.DockController._HostControl = new WelcomeControl(Backend);
+            Backend.DockController.Tag = new WelcomeControl(Backend);
 
             wnd.Content = this;
             IsFramelessWindow = TopWindowBar.MakeWindowFrameless(wnd);
@@ -255,7 +255,7 @@ namespace Dravidor.IDE.GUI.Root
                 {
                     // Failures while opening dropped files go to the core handler rather than
                     // escaping the drop event.
-                    Backend?.core.HandleUnexpectedException(ex);
+                    Backend?.Owner.ReportException(ex);
                 }
             }
         }

@@ -205,7 +205,7 @@ namespace Dravidor.IDE.GUI.Tools
         public void SaveAll(CommandContext2 target)
         {
             List<Exception> exceptions = new List<Exception>();
-            foreach (var d in _IDE.core.DocumentRegistry.AllDocuments)
+            foreach (var d in _IDE.core.documents.AllDocuments)
                 if (d.IsUnsaved)
                 {
                     try
@@ -268,7 +268,7 @@ namespace Dravidor.IDE.GUI.Tools
                 projects.Add(new AddNewProjectItemWindow.Item { Name = pt.Title, FileNameBase = pt.Subtitle, Tag = pt, Type = AddNewProjectItemWindow.ItemType.Custom, CustomIconSource = _IDE.Owner.IconLoader.GetIconForEnum(pt.Kind).WPFImageSource });
             }
 
-            var prefs = _IDE.core.SettingsManager.GetWritableSettings<CommonIDEPreferences>();
+            var prefs = _IDE.core.PreferencesFile.GetPreferences<CommonIDEPreferences>();
 
             // Default location is the saved preference, or else "projects" under the user profile,
             // e.g. %USERPROFILE%\projects.
@@ -287,7 +287,7 @@ namespace Dravidor.IDE.GUI.Tools
             var resultingIn = r.Item.Tag as IStatusPresenter ?? throw new Exception("Missing project wizard");
             resultingIn.Apply(_IDE.hostCommandTarget, new DocumentOpenRequest(new DocumentPath(r.Location), r.FinalName, false));
             // Flushes before saving the workspace, the same order used by ImportProject.
-            _IDE.core.TryFlush();
+            _IDE.core.SaveSettings();
             _IDE.core.workspace.SaveWorkspace();
         }
 
@@ -305,7 +305,7 @@ namespace Dravidor.IDE.GUI.Tools
             var wizard = _IDE.Owner.ShowModel(model);
             (wizard.Wizard ?? throw new OperationCanceledException()).Apply(_IDE.hostCommandTarget, wizard.Request);
 
-            _IDE.core.TryFlush();
+            _IDE.core.SaveSettings();
             _IDE.core.workspace.SaveWorkspace();
         }
 
@@ -327,14 +327,14 @@ namespace Dravidor.IDE.GUI.Tools
         {
             // Brings an already docked Recent Workspaces tab forward instead of adding a second
             // one.
-            RecentWorkspacesControl.ViewModel docWindow = _IDE.DockController.GetAllActiveDockedObjects().OfType<RecentWorkspacesControl.ViewModel>().FirstOrDefault();
+            RecentWorkspacesControl.ViewModel docWindow = _IDE.DockController.GetContents().OfType<RecentWorkspacesControl.ViewModel>().FirstOrDefault();
             if (docWindow != null)
             {
                 docWindow.Spot?.TryShow(VisibilityMode.Visible);
                 return;
             }
 
-            _IDE.DockController.AddAsDocument(new RecentWorkspacesControl(_IDE).Model, VisibilityMode.Visible, null);
+            _IDE.DockController.AddWindow(new RecentWorkspacesControl(_IDE).Model, VisibilityMode.Visible, null);
         }
 
         [VisibleCommand("/_Window/_Close All Documents")]
@@ -348,7 +348,7 @@ namespace Dravidor.IDE.GUI.Tools
         {
             // MergeTabGroups returns false when there was nothing to merge, and the user is told
             // why nothing changed.
-            if (!_IDE.DockController.MergeTabGroups())
+            if (!_IDE.DockController.HasLayout())
                 _IDE.Owner.Messages.ShowMessage("All open documents are already contained in a single tab group. No reset is needed.", CommonMessageBoxImageType.Warning);
 
         }
@@ -362,7 +362,7 @@ namespace Dravidor.IDE.GUI.Tools
             //This has to be called after EnsureWindowOnScreen() in order to ensure that the locations in the main window resources used while adding
             //(such as RightDockPanel) are valid.
 
-            _IDE.DockController.ResetFloatingWindows(x => (x as DockableContent)?.Location);
+            _IDE.DockController.SetLocationProvider(x => (x as DockableContent)?.Location);
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace Dravidor.IDE.GUI.Tools
                 {
                     var path = target2.FullPath;
                     //We disable the active view before deleting to avoid messing with the selected items if the user deletes the active file.
-                    foreach (var d in _Commands._IDE.DockController.GetAllActiveDockedObjects().OfType<DockableDocument>().ToArray())
+                    foreach (var d in _Commands._IDE.DockController.GetContents().OfType<DockableDocument>().ToArray())
                         if (d is IDockableDocumentView od && od.DocumentObject?.FullPath == path)
                             d.Spot?.IsVisible();
 
@@ -563,14 +563,14 @@ namespace Dravidor.IDE.GUI.Tools
             public ICommandResult SelectBuildConfiguration(CommandContext2 target)
             {
                 if (target is IObjectContextBase bt)
-                    return new BuildConfigurationSelector(_IDE.core.PerUserSettings, bt.GetCPSF());
+                    return new BuildConfigurationSelector(_IDE.core.WorkspaceCommands, bt.Object);
                 return null;
             }
             [VisibleCommand("Select Startup Target", HideFromMenu = true, ToolbarItemPath = "Select Startup Target", UseOriginalMethodName = true, GlobalConditionMask = CommandConditionMask.DebugSessionIdle)]
             public ICommandResult SelectStartupTarget(CommandContext2 target)
             {
                 if (target is IObjectContextBase bt)
-                    return new StartupTargetSelector(_IDE.core, bt.GetCPSF(), _IDE.Owner);
+                    return new StartupTargetSelector(_IDE.core, bt.Object, _IDE.Owner);
                 return null;
             }
 
@@ -578,7 +578,7 @@ namespace Dravidor.IDE.GUI.Tools
             public ICommandResult ProgramFLASHMemory(CommandContext2 target)
             {
                 if (target is IObjectContextBase bt)
-                    return new FLASHProgrammingToolButton(_IDE.core, bt.GetCPSF(), _IDE.Owner);
+                    return new FLASHProgrammingToolButton(_IDE.core, bt.Object, _IDE.Owner);
                 return null;
             }
 
@@ -586,7 +586,7 @@ namespace Dravidor.IDE.GUI.Tools
             public ICommandResult OpenSerialPort(CommandContext2 target)
             {
                 if (target is IObjectContextBase bt)
-                    return new SerialPortShortcutControl(_IDE, bt.GetCPSF());
+                    return new SerialPortShortcutControl(_IDE, bt.Object);
                 return null;
             }
         }

@@ -179,7 +179,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             _Factory.workbench.core.debugger.ExecutionStateChanged += OnDisassemblyStateChanged;
 
             var editorHost = new DocumentEditorHost(this, Pane, _Factory.workbench);
-            ErrorReporter.RegisterCommandTarget(systematicNode, _SearchCommandTarget = _Factory.workbench.core.Search.CreateCommandTarget(editorHost), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(systematicNode, _SearchCommandTarget = _Factory.workbench.core.searchManager.CreateCommandTarget(editorHost), CommandFlags.None);
 
             ErrorReporter.RegisterCommandTarget(systematicNode, _EscapeBroker, CommandFlags.None);
             _EscapeBroker.RegisterDismissableAttachment(new SelectionClearAttachment(Pane));
@@ -309,7 +309,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 try
                 {
                     LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                    DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.debugger.Session.Evaluator);
+                    DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageSystem, (Action<Exception>)null, _Factory.workbench.core.debugger);
                     _Editor.SetLineAttachedOverlay(new LineAttachedExpressionList.ModelImpl(node.Children, watch), line);
                 }
                 catch (Exception ex)
@@ -349,7 +349,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             // Rejects hovers more than two character widths horizontally from the resolved text
             // position, for example in the blank area past a line's end.
-            if (Math.Abs(point.X - updateLocationInPixels.X) > _Editor.GlyphFactory.CharacterWidth * 2)
+            if (Math.Abs(point.X - updateLocationInPixels.X) > _Editor.GlyphFactory.MonospaceWidth * 2)
                 return;
 
             if (_Factory.workbench.core.debugger.IsActive)
@@ -366,15 +366,15 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                         // If the same expression is already shown for the same debugger stop, and
                         // the popup wants to stay open, it is reused rather than rebuilt.
                         if (expression == _DebuggerTooltip?.ExpressionText &&
-                            _DebuggerTooltip?.Level == _Factory.workbench.core.debugger.StopCounter &&
+                            _DebuggerTooltip?.Level == _Factory.workbench.core.debugger.EvaluationEpoch &&
                             (_DebuggerTooltip?.ShouldRemainOpen() ?? false))
                             return;
 
                         LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                        DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageManager, (Action<Exception>)null, _Factory.workbench.core.debugger.Session.Evaluator);
+                        DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageSystem, (Action<Exception>)null, _Factory.workbench.core.debugger);
                         double? tokenLocation = _Editor.GetLineBottom(textPosition.Line);
                         if (node != null)
-                            _DebuggerTooltip = new TooltipPopup(node, _Editor, tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.StopCounter);
+                            _DebuggerTooltip = new TooltipPopup(node, _Editor, tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.EvaluationEpoch);
                     }
                     catch (Exception ex)
                     {
@@ -563,7 +563,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 _HistoryTracker?.Deactivate();
                 _Factory.workbench.busyScope.RecordViewTime(DocumentObject, DateTime.Now - _OpenedTime);
-                _Factory.workbench.core.ActivationTracker.NotifyActivated((IActivatable)this, (IChangeInfo)null);
+                _Factory.workbench.core.activeDocument.Set((IActivatable)this, (IChangeInfo)null);
                 _OpenedTime = DateTime.Now;
                 return;
             }

@@ -513,7 +513,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				{
 					if (((BindingNode)data).Binding.Address is ulong address)
 					{
-						_Site.Ide.core.LiveMonitoringManager.DisassemblyBlobGenerator.OpenDisassemblyView(new AddressExpression.AbsoluteAddress(address), true);
+						_Site.Ide.core.debugger.Navigator.ShowDisassembly(new AddressExpression.AbsoluteAddress(address), true);
 						return;
 					}
 				}
@@ -523,7 +523,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				if (data is BreakpointNode && ((BreakpointNode)data).Breakpoint.KnownLocations?.FirstOrDefault() is DebuggerBreakpointLocation bpl)
 				{
 					if(bpl.Address is ulong address)
-						_Site.Ide.core.LiveMonitoringManager.DisassemblyBlobGenerator.OpenDisassemblyView(new AddressExpression.AbsoluteAddress(address), true);
+						_Site.Ide.core.debugger.Navigator.ShowDisassembly(new AddressExpression.AbsoluteAddress(address), true);
 				}
 			}
 
