@@ -375,10 +375,10 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
 
     internal void HandleKeyDown(KeyEventArgs args)
     {
-        var key = KeyEventConverter.w1s2(args);
+        var key = KeyEventConverter.ToKeyInfo(args);
         // Listeners see every key, including ones that end up not handled.
         KeyPressed?.Invoke(key);
-        if (key.bl31())
+        if (key.Handled)
             args.Handled = true;
     }
 

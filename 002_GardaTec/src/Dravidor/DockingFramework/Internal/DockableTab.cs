@@ -83,7 +83,11 @@ namespace Dravidor.DockingFramework.Internal
 			return true;
 		}
 
-		public bool IsVisible() => Group != null && Group.ActiveTab == this;
+		/// <summary>
+		/// Closes the tab (its callers close documents and tool windows with it); false when it is
+		/// not docked or its object refused to close.
+		/// </summary>
+		public bool IsVisible() => Group?.CloseTab(this) ?? false;
 
 		public SimpleToolWindowState State
 		{

@@ -26,7 +26,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
         void KeyboardBindingEditorWindowContent_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            var sc = KeyEventConverter.Convert(e).AsShortcut();
+            var sc = KeyRoutingInfo.KeyInfo.FromEvent(e).ToShortcut();
             e.Handled = Model.PreviewShortcut(sc);
         }
 

@@ -242,7 +242,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 {
                     // An editor container that validates handles the open itself, so the generic
                     // open below is skipped.
-                    if(node.Model.Capabilities.HasFlag(SearchFlags.Highlight))
+                    if(node.Model.Flags.HasFlag(SearchFlags.Highlight))
                     {
                         if((node.Model as IEditorContainer)?.Validate() ?? false)
                         {
@@ -252,14 +252,14 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     
                     // Nodes without this capability flag are never opened, even after a failed
                     // validation.
-                    if(node.Model.Capabilities.HasFlag(SearchFlags.Regex))
+                    if(node.Model.Flags.HasFlag(SearchFlags.Regex))
                     {
-                        _IDE.OpenProjectItem(node.Model.Path, node.Project?.ParentItem, OpenOptions.None);
+                        _IDE.OpenDocument2(node.Model.Path, node.Project?.ParentItem, OpenOptions.None);
                     }
                 }
             }
 
-            public void RebuildContextMenu(ContextMenu menu, OuterFileTreeNode selectedNode) => _IDE.BuildContextMenu(menu, selectedNode?.Model?.MenuProvider);
+            public void RebuildContextMenu(ContextMenu menu, OuterFileTreeNode selectedNode) => _IDE.PopulateContextMenu2(menu, selectedNode?.Model?.Owner);
 
             public void SynchronizeSelection()
             {
@@ -268,20 +268,20 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 if (_IDE.core.activeDocument.Value is DocumentPresenter presenter)
                 {
                     _IDE.core.workspace.ViewManager.OnDocumentOpened(((DocumentInfo2)presenter.DocumentObject).FullPath, presenter.DocumentObject.OwningProject);
-                    Spot?.Navigate(VisibilityMode.Visible);
+                    Spot?.TryShow(VisibilityMode.Visible);
                 }
             }
 
             public bool TryHandleKey(KeyRoutingInfo.KeyInfo shortcut)
             {
-                var menuProvider = Tree.SelectedNode?.Model?.MenuProvider;
+                var menuProvider = Tree.SelectedNode?.Model?.Owner;
                 if (menuProvider == null)
                     return false;
 
                 // The command target is disposed after each key, whether or not the shortcut was
                 // handled.
                 using (var sink = ((ISystematicNode)menuProvider.SystematicNode)?.GetScope()?.BeginScope(this))
-                    return sink?.TryExecute(shortcut.ToShortcut()) ?? false;
+                    return sink?.TryExecute(shortcut.ToGesture()) ?? false;
             }
 
             public void PreselectFileName(TextBox box)

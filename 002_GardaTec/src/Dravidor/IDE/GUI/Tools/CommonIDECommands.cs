@@ -180,7 +180,7 @@ namespace Dravidor.IDE.GUI.Tools
             if (path == null)
                 return;
 
-            _IDE.CreateNewWorkspaceOnly(null);
+            _IDE.ConfirmSaveChanges(null);
             if (isFolder)
                 _IDE.core.workspace.OpenWorkspaceFile(path, ignoreMissingProjects);
             else
@@ -222,7 +222,7 @@ namespace Dravidor.IDE.GUI.Tools
             {
                 try
                 {
-                    s.SaveAllFiles();
+                    s.Save();
                 }
                 catch (Exception ex)
                 {
@@ -313,7 +313,7 @@ namespace Dravidor.IDE.GUI.Tools
         public void CreateNewWorkspace(CommandContext2 target)
         {
             _IDE.ResetWorkspace(true);
-            _IDE.CreateNewWorkspaceOnly(true);
+            _IDE.ConfirmSaveChanges(true);
         }
 
         [VisibleCommand("Close _Workspace")]

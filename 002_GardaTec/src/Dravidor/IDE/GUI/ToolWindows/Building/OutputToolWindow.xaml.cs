@@ -45,7 +45,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			{
 				// A key counts as handled only when it matches a registered command shortcut;
 				// other keys keep routing to child controls.
-				e.Handled = Model.KeyboardShortcutSink.CheckNativeKeyboardInputMatch(KeyEventConverter.Convert(e).ToCoreKeyboardShortcut());
+				e.Handled = Model.KeyboardShortcutSink.CheckNativeKeyboardInputMatch(KeyEventConverter.ToKeyInfo(e).ToShortcut());
 			});
 		}
 
@@ -349,7 +349,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			public void OpenProjectSettings()
 			{
-				_Site.Ide.Services.Workspace.OpenSettingsDialog(default(ProjectWorkspace.ActiveProjectInfo));
+				_Site.Ide.core.WorkspaceCommands.OpenProjectDocument(default(ProjectWorkspace.ActiveProjectInfo));
 			}
 
 			internal void NavigateMessage(NavigationDirection direction)
@@ -369,7 +369,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			internal void StartCommandInTerminal(CommandLineAction action)
 			{
-				_Site.Ide.Services.RunPortableProcess(action.ToPortableProcessRequest(null));
+				_Site.Ide.core.LoadProject(action.ToPortableProcessRequest(null));
 			}
             private partial class SearchCommandTarget : ISearchCommandTarget, ISystematicCommandTarget
             {
