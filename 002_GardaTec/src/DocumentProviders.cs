@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using DravidorDevTools.Documents;
@@ -16,8 +17,22 @@ public class FileSystemDocumentProvider : DocumentHostBase
 
 	public FileSystemDocumentProvider(SystematicScope scope) : base(scope)
 	{
-		Documents = new ViewDocumentProvider(SystematicNode.CreateChildScope("Document", null));
+		Documents = new ViewDocumentProvider(SystematicNode.AddChild("Document", null));
 		Loaders = new LoaderRegistry();
+	}
+
+	/// <summary>
+	/// Reads a file from the disk (decoded as the editor would) for a search of the files; a file
+	/// larger than <paramref name="sizeLimit"/> bytes gives a document without text, which the search
+	/// skips.
+	/// </summary>
+	public DocumentInfo LoadFile(DocumentPath path, long sizeLimit)
+	{
+		var info = new FileInfo(path.FullPath);
+		var record = new DocumentRecord(path, DocumentFlags.None, info.LastWriteTimeUtc);
+		if (info.Length > sizeLimit)
+			return new DocumentInfo(record, null);
+		return new DocumentInfo(record, Parser.Decode(File.ReadAllBytes(path.FullPath), out _));
 	}
 
 	/// <summary>
@@ -98,9 +113,11 @@ public class LoaderRegistry : IDisposable
 
 	public void Dispose()
 	{
-		DisposeHelper.DisposeAll<FileSystemBase>(_loaders.Values);
+		// Loaders that hold resources (an open trace) are disposable; the disk loader is not.
+		DisposeHelper.DisposeAll(_loaders.Values.OfType<IDisposable>().ToArray());
 		_loaders.Clear();
-		DisposeHelper.Dispose(ref _defaultLoader);
+		(_defaultLoader as IDisposable)?.Dispose();
+		_defaultLoader = null;
 	}
 
 	/// <summary>
@@ -212,7 +229,7 @@ public class ViewDocumentProvider : DocumentHostBase
 
 	public ViewDocumentProvider(SystematicScope scope) : base(scope)
 	{
-		CustomDocumentNode = SystematicNode.CreateCommandGroup("CustomDocuments", null);
+		CustomDocumentNode = SystematicNode.AddTarget("CustomDocuments", null);
 	}
 
 	public void AddFactory(IViewFactory factory)

@@ -14,9 +14,9 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	public GlobalSettingsDocument(SystematicScope systematicName, MainController root) : base(systematicName, null)
 	{
 		_Root = root;
-		_PageTreePresenter.Model.Title = "Global Settings";
-		_PageTreePresenter.Model.GoToLinkText = null;
-		SetCollection(new SettingsPageTreeBuilder().Build(root.core.GetAllSettings()));
+		SettingsPresenter.Model.Title = "Global Settings";
+		SettingsPresenter.Model.GoToLinkText = null;
+		SetCollection(new SettingsPageTreeBuilder().Build(root.core.LoadChunkSettings()));
 	}
 
 	public override string Title => "Global Settings";
@@ -24,7 +24,7 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	{
 		base.Save();
 		// Settings are collected only after the base save has committed the edited values.
-		_Root.core.CollectSettings();
+		_Root.core.SaveSettings();
 	}
 
 	/// <summary>
@@ -33,20 +33,20 @@ public class GlobalSettingsDocument : SettingsPagePresenter, IPathListener
 	/// </summary>
 	public void Register(string[] path)
 	{
-		var tree = _PageTreePresenter.Model.PageTree;
+		var tree = SettingsPresenter.Model.PageTree;
 		if(tree != null)
 		{
-			var currentPage = tree.ChildNodes;
+			var currentPage = tree.Nodes;
 			HighlightTree.SearchTreeNode foundPage = null;
 
 			foreach(var element in path)
 			{
 				foundPage = currentPage?.FirstOrDefault(p => p.Name == element);
-				currentPage = foundPage?.GetChildNodes();
+				currentPage = foundPage?.GetChildren();
 			}
 
 			if(foundPage != null)
-				tree.EnsureNodeVisible(foundPage);
+				tree.Select(foundPage);
 		}
 	}
 

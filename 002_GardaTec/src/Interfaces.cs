@@ -133,7 +133,7 @@ public interface ILineDecorator
     /// </summary>
     LogLineInfo TryGetLineInfo(int line);
     ITokenColors TokenColors { get; }
-    System.Windows.Media.Brush Foreground { get; }
+    Avalonia.Media.IBrush Foreground { get; }
     void GoToLocation(SourceLocation location);
 }
 
@@ -159,6 +159,8 @@ public interface IToolWindow
     bool IsVisible();
     SimpleToolWindowState State { get; }
     DockableObjectLocation GetLocation(bool update);
+    /// <summary>Closes the tab, as its close button does.</summary>
+    void Close();
 }
 
 public interface IValueRegistry
@@ -271,6 +273,8 @@ public interface IStreamPair : IDisposable
 public interface IItemSource : IFilterSource
 {
     TraceFilterController Items { get; }
+    /// <summary>The events the list shows once its filter is applied.</summary>
+    System.Collections.Generic.IEnumerable<DravidorDevTools.FileFormats.TraceFiles.ITraceEvent> FinalEvents { get; }
 }
 
 public interface IResolverHost
@@ -378,7 +382,8 @@ public interface IDocumentService
     /// extra1 and extra2 are optional and default to null.
     /// </summary>
     DocumentPath ResolvePath(string path, string baseDirectory, string extra1 = null, string extra2 = null);
-    object Execute(CommandRequest request, CommandContext context);
+    /// <summary>The control that lets the user pick which of the source's data a tracepoint records.</summary>
+    object Execute(ITraceableModel source, TraceLease selectionHost);
     IParserSink Pipeline { get; }
 }
 

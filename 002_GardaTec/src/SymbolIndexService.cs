@@ -51,10 +51,20 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
         }
     }
 
+    bool _disposed;
+
     public override void Dispose()
     {
+        _disposed = true;
         base.Dispose();
         DisposeHelper.Dispose(ref _cacheManager);
+    }
+
+    /// <summary>Refuses work once the service was disposed (the workspace closed).</summary>
+    internal void EnsureNotDisposed()
+    {
+        if (_disposed)
+            throw new ObjectDisposedException(nameof(SymbolIndexService));
     }
 
     internal int ParallelThreadCount
@@ -428,7 +438,7 @@ public class SymbolIndexService : SearchBase, IPresenterItem, IIndexService
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.Report(_owner, ex, "failed to process results");
+                    ErrorReporter.ReportException(_owner, ex, "failed to process results");
                 }
             }
 

@@ -66,6 +66,8 @@ namespace Dravidor.ObjectSystem
 
 	public interface ISystematicCommandTargetWithStatus : ISystematicCommandTarget
 	{
+		/// <summary>Raised when the status (enabled, checked, text) of one of the target's commands changes.</summary>
+		event StatusChangedHandler<ISystematicCommandTargetWithStatus> CommandStatusChanged;
 	}
 
 	/// <summary>
@@ -129,6 +131,16 @@ namespace Dravidor.ObjectSystem
 			Target = target;
 			_MenuElement = null;
 		}
+
+		CommandContextInfo(CommandContextInfo other, IMenuElement element)
+		{
+			Node = other.Node;
+			Target = other.Target;
+			_MenuElement = element;
+		}
+
+		/// <summary>The same context for a command run from a menu item: the item that ran it.</summary>
+		public CommandContextInfo mro(IMenuElement element) => new CommandContextInfo(this, element);
 
 		public IMenuElement GetMenuElement() => _MenuElement;
 	}

@@ -14,6 +14,22 @@ namespace DravidorDevTools.Debugging
 		public bool SuspendUpdates;
 		/// <summary>Function names are shown without their template arguments (Foo&lt;int&gt;::Bar becomes Foo::Bar).</summary>
 		public bool TrimTemplateSpecializations;
+		/// <summary>The frames' function arguments are loaded and shown.</summary>
+		public bool ShowFunctionArguments;
+		/// <summary>The optional columns of the call stack window.</summary>
+		public ColumnSet Columns = new ColumnSet();
+
+		public class ColumnSet
+		{
+			/// <summary>The stack memory each frame takes.</summary>
+			public bool Size;
+			/// <summary>The build target (project) the frame's source belongs to.</summary>
+			public bool Target = true;
+			/// <summary>The addresses of each frame's stack memory.</summary>
+			public bool MemoryRange;
+			/// <summary>The stack memory taken by the frame and the frames it was called from.</summary>
+			public bool AccumulatedSize;
+		}
 	}
 
 	[PreferencePage("Debugger\\Disassembly")]
@@ -40,6 +56,8 @@ namespace DravidorDevTools.Debugging
 		{
 			/// <summary>The optional register sets that the registers window shows.</summary>
 			public string[] EnabledOptionalSets;
+			/// <summary>The registers and register groups marked as favorites, by name.</summary>
+			public string[] FavoriteRegisters;
 		}
 
 		public class StackFramePreferences
@@ -76,6 +94,9 @@ namespace DravidorDevTools.Debugging
 		/// <summary>A .NET format string for integers, such as "x8"; null for the default.</summary>
 		public string NumberFormat;
 
+		/// <summary>The name of the extended format, as the menus that switch to it show it.</summary>
+		public string ExtendedValueFormatName => "Show all digits and elements (extended format)";
+
 		public PortableValueFormattingOptions GetEffectiveFormattingOptions(bool useExtendedFormat)
 		{
 			if (useExtendedFormat)
@@ -91,6 +112,10 @@ namespace DravidorDevTools.Debugging
 		public string[] EnabledRangeFunctions;
 		/// <summary>The width, in seconds, of the window that follows the newest values; 0 shows everything.</summary>
 		public double TrailingWindowSize;
+		/// <summary>How often, in milliseconds, the graph window draws the newest values.</summary>
+		public int GraphUpdateInterval = 200;
+		/// <summary>The introduction hints of the graph window that were dismissed (bit 0: the top bar).</summary>
+		public int IntroHintMask;
 	}
 
 	[PreferencePage("Debugger\\Live Watch")]
@@ -100,6 +125,8 @@ namespace DravidorDevTools.Debugging
 		public bool ClearValuesBeforeEntryPoint = true;
 		/// <summary>How often, in milliseconds, live values are read from the running target.</summary>
 		public int UpdateInterval = 200;
+		/// <summary>Live values are not read while the program is stopped at a breakpoint.</summary>
+		public bool SuspendDuringBreakpoints;
 	}
 
 	[PreferencePage("Debugger\\Threads")]
