@@ -42,7 +42,7 @@ public class Executable
 		return string.IsNullOrEmpty(program) ? null : Path.GetFileName(program);
 	}
 
-	/// <summary>The command as a step of a project's command list: the program, its arguments and the working directory.</summary>
+	/// <summary>The command as a step of a project's command list: the program, its arguments, the working directory and the environment.</summary>
 	public CommandLineAction ToCommandLineAction()
 	{
 		string[] args = Pluralizer.SplitArguments(CommandLine ?? "");
@@ -51,6 +51,7 @@ public class Executable
 			Command = args.FirstOrDefault(),
 			Arguments = string.Join(" ", args.Skip(1).Select(a => a.Contains(' ') ? "\"" + a + "\"" : a)),
 			WorkingDirectory = WorkingDirectory,
+			Environment = Environment,
 		};
 	}
 
