@@ -27,6 +27,8 @@ public interface BreakpointBinding
 	bool IsInCurrentProcess { get; }
 
 	DebuggerSourceLocation Location => SourceLocation;
+	/// <summary>What the breakpoint records when hit instead of stopping; null when it only stops.</summary>
+	BasicBreakpointConfiguration.RecordingJob GetRecordingJob() => EffectiveConfiguration.Recording;
 
 	void SetEnabled(bool enabled) => IsEnabled = enabled;
 	void Release() => Delete();

@@ -21,7 +21,7 @@ public class BreakpointManager3 : DocumentHostBase
 	private List<Breakpoint2> myBreakpoints = new List<Breakpoint2>();
 
 	public BreakpointManager3(DebugSessionManager session, BreakpointLocations locations)
-		: base(session.SystematicNode.Create("BreakpointManager", default(NodeOptions)))
+		: base(session.SystematicNode.AddChild("BreakpointManager"))
 	{
 		mySession = session;
 		myLocations = locations;
@@ -213,6 +213,43 @@ public class BreakpointManager3 : DocumentHostBase
 	public string[] ModuleNames => mySession.expressionCache.GetPresets().ArraySelect(p => p.GetName());
 
 	public PersistentBreakpointRecord[] GetRecords() => myBreakpoints.ArraySelect(b => b.ToRecord());
+
+	readonly Dictionary<DocumentPath, List<DocumentBreakpoints>> myDocumentTracepoints = new Dictionary<DocumentPath, List<DocumentBreakpoints>>();
+
+	/// <summary>
+	/// The coded tracepoints of a document open in an editor; they are kept (for SetCodedTracepoints)
+	/// until the editor closes.
+	/// </summary>
+	public DocumentBreakpoints CreateDocumentBreakpoints(DocumentPath path, DocumentModel model)
+	{
+		var result = new DocumentBreakpoints(path);
+		lock (myDocumentTracepoints)
+			DataExtensions.GetOrInsertNew(myDocumentTracepoints, path).Add(result);
+		result.Disposed += (s, e) =>
+		{
+			lock (myDocumentTracepoints)
+				if (myDocumentTracepoints.TryGetValue(path, out var list) && list.Remove(result) && list.Count == 0)
+					myDocumentTracepoints.Remove(path);
+		};
+		if (myCodedTracepoints.TryGetValue(path, out var known))
+			result.SetTracepoints(known);
+		return result;
+	}
+
+	readonly Dictionary<DocumentPath, CodedTracepoint[]> myCodedTracepoints = new Dictionary<DocumentPath, CodedTracepoint[]>();
+
+	/// <summary>Replaces the coded tracepoints of a file (as a scan of its source found them); its open editors show them.</summary>
+	public void SetCodedTracepoints(DocumentPath path, CodedTracepoint[] tracepoints)
+	{
+		DocumentBreakpoints[] open;
+		lock (myDocumentTracepoints)
+		{
+			myCodedTracepoints[path] = tracepoints ?? Array.Empty<CodedTracepoint>();
+			open = myDocumentTracepoints.TryGetValue(path, out var list) ? list.ToArray() : Array.Empty<DocumentBreakpoints>();
+		}
+		foreach (var document in open)
+			document.SetTracepoints(tracepoints);
+	}
 
 	public void Restore(PersistentBreakpointRecord[] records, bool executableChanged = true)
 	{
@@ -662,7 +699,7 @@ public class BreakpointManager3 : DocumentHostBase
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.Report(myOwner, ex, "failed to update breakpoint");
+				ErrorReporter.ReportException(myOwner, ex, "failed to update breakpoint");
 				return () =>
 				{
 					State = new BreakpointState.ErrorState(ex.Message);

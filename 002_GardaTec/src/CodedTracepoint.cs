@@ -302,7 +302,7 @@ public interface IBreakpointList
 /// The coded tracepoints of one document, by zero-based line, and the outline of the document
 /// that gives each tracepoint the symbol (function) it is in.
 /// </summary>
-public class DocumentBreakpoints : IBreakpointList
+public class DocumentBreakpoints : IBreakpointList, IDisposable
 {
 	readonly Dictionary<int, CodedTracepoint> _Tracepoints = new Dictionary<int, CodedTracepoint>();
 	SemanticOutline2 _Outline;
@@ -327,6 +327,15 @@ public class DocumentBreakpoints : IBreakpointList
 		}
 		UpdateSymbolNames();
 		Changed?.Invoke(this, EventArgs.Empty);
+	}
+
+	/// <summary>Raised once the document's editor closed; the owner stops tracking it.</summary>
+	public event EventHandler Disposed;
+
+	public void Dispose()
+	{
+		Disposed?.Invoke(this, EventArgs.Empty);
+		Changed = null;
 	}
 
 	/// <summary>The tracepoint on a zero-based line, or null.</summary>

@@ -1,3 +1,4 @@
+using GardaTec.Debugging.ToolWindows;
 using System;
 using System.Linq;
 using System.Windows.Controls;
@@ -30,24 +31,23 @@ public class DebugExpressionMenuBuilder
 		// True only when at least one current item yields a non-null km2(); a null es() result
 		// counts as false. This gates the Live Watch entry and is passed to twc1 for the graph
 		// expression.
-		var isCDebugger = _context.ism2.es()?.OfType<ExpressionValueItem>().Select(it => it.km2()).Any(it => it != null) ??
+		var isCDebugger = _context.ism2?.DebugEngines?.OfType<ExpressionValueItem>().Select(it => it.GetLiveMemorySource()).Any(it => it != null) ??
 						  false;
 
 		m.Items.Clear();
 
 		// The toggle flips the stored preference, then marks it unsaved and raises a change
 		// notification so views holding the preference redraw and the value gets persisted.
-		m.Items.Add(kb.quo1.jty1(_context.ep62.Value.ExtendedValueFormatName, ((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat, () =>
+		m.Items.Add(CheckItem(_context.ep62.Value.ExtendedValueFormatName, _context.wey.Value.UseExtendedFormat, () =>
 		{
-			((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat = !((PreferenceHolder<DebuggerExpressionPreferences>)_context.wey).Value.UseExtendedFormat;
-			_context.wey.MarkUnsaved();
+			_context.wey.MarkUnsaved().UseExtendedFormat = !_context.wey.Value.UseExtendedFormat;
 			_context.wey.NotifyValueChanged();
 		}));
 
 		// Written as "== true" so a null node skips the entry instead of throwing.
 		if (node?.ln41(NodeFlag.ReadAddress) == true)
 		{
-			var miDefinition = kb.quo1.bdw2($"Go to definition of '{((INamedNode<DebugExpressionNode>)node).Name}'...",
+			var miDefinition = Item($"Go to definition of '{node.Name}'...",
 				() => GoToDefinition(_context.ism2, node, kb));
 			m.Items.Add(miDefinition);
 		}
@@ -61,38 +61,38 @@ public class DebugExpressionMenuBuilder
 
 			// A null result means the expression cannot be graphed, so no Graph entry is added;
 			// otherwise the string is passed through as the custom graph expression.
-			var evalAddress = TimeScopes.twc1(node.zbd(), isCDebugger);
+			var evalAddress = GetGraphEngine(node, isCDebugger);
 			if (evalAddress != null)
 				AddWatchCommands(m, node, kb, WatchTarget.Graph, evalAddress);
-			m.Items.Add(kb.quo1.xa32());
+			m.Items.Add(new Separator());
 
 			var addr = node.mbe1();
 			if (addr != null)
 			{
-				m.Items.Add(kb.quo1.bdw2(
+				m.Items.Add(Item(
 					string.Format("Go to '0x{0:x8}' in Memory Window", addr.w4b),
-					() => _context.ism2.zs5().f31(addr.w4b, 0L, ((INamedNode<DebugExpressionNode>)node).Name)));
+					() => _context.ism2.Navigator.ShowMemory(addr.w4b, 0L, node.Name)));
 
-				if (_context.ism2.su1() != null)
+				if (_context.ism2?.CurrentTarget != null)
 				{
-					m.Items.Add(kb.quo1.bdw2(
+					m.Items.Add(Item(
 						string.Format("Go to code at '0x{0:x8}'", addr.w4b),
-						() => AsyncExtensions.ap11<AddressInfo>(((DebuggerEvaluator)_context.ism2.su1()).l81(new AddressExpression.AbsoluteAddress(addr.w4b), true), OnCodeLocated)));
+						() => _context.ism2.ResolveAddress(new AddressExpression.AbsoluteAddress(addr.w4b))?.AddHandler(OnCodeLocated)));
 
 					// Runs when the lookup finishes; anything that is not a DisassemblyBlock with
 					// a valid location ends in a warning rather than navigation.
 					void OnCodeLocated(AddressInfo info)
 					{
 						DisassemblyBlock block = info as DisassemblyBlock;
-						if (block != null && block.af3().IsValid)
+						if (block != null && block.Location.IsValid)
 						{
 							// The note is attached before navigating so it is already at the
 							// target location when the view opens.
-							_context.ism2.mn5(block.af3(), new SummaryNote("'" + ((INamedNode<DebugExpressionNode>)node).Name + "' points here"));
-							_context.ism2.zs5().r53(block.af3(), block, false);
+							_context.ism2.SetSourceLocation(block.Location, new SummaryNote("'" + node.Name + "' points here"));
+							_context.ism2.Navigator.GoToSource(block.Location, block, false);
 							return;
 						}
-						kb.eac2.es13(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
+						kb.CommonMessageBox.Show(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
 					}
 				}
 			}
@@ -101,16 +101,16 @@ public class DebugExpressionMenuBuilder
 			// iff().
 			if (!node.ln41(NodeFlag.AddressOnly))
 			{
-				m.Items.Add(kb.quo1.bdw2($"View '{((INamedNode<DebugExpressionNode>)node).Name}' in Memory Window",
+				m.Items.Add(Item($"View '{node.Name}' in Memory Window",
 					() => node.iff((address, size) =>
 					{
-						_context.ism2.zs5().f31(address, size, ((INamedNode<DebugExpressionNode>)node).Name);
+						_context.ism2.Navigator.ShowMemory(address, size, node.Name);
 					})));
 
-				m.Items.Add(kb.quo1.bdw2($"Hardware breakpoint when '{((INamedNode<DebugExpressionNode>)node).Name}' changes", () => node.iff((address, size) =>
+				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.iff((address, size) =>
 					{
 						// The size is narrowed to int for the breakpoint call.
-						_context.ism2.zs5().a96(address, (int)size);
+						_context.ism2.Navigator.CreateDataBreakpoint(address, (int)size);
 					})));
 			}
 
@@ -118,16 +118,16 @@ public class DebugExpressionMenuBuilder
 			// the default format.
 			if (node.mbe1() != null)
 			{
-				var addrBasedFormats = new MenuItem() { Header = $"View '{((INamedNode<DebugExpressionNode>)node).Name}' As" };
-				addrBasedFormats.Items.Add(kb.quo1.jty1("Default", node.r7m1() == null, () =>
+				var addrBasedFormats = new MenuItem() { Header = $"View '{node.Name}' As" };
+				addrBasedFormats.Items.Add(CheckItem("Default", node.r7m1() == null, () =>
 				{
 					node.g792(null);
 				}));
-				addrBasedFormats.Items.Add(kb.quo1.jty1("IP Address", node.r7m1() is IpAddressFormat, () =>
+				addrBasedFormats.Items.Add(CheckItem("IP Address", node.r7m1() is IpAddressFormat, () =>
 				{
 					node.g792(new IpAddressFormat());
 				}));
-				addrBasedFormats.Items.Add(kb.quo1.jty1("Bitmask", node.r7m1() is BitmaskFormat, () =>
+				addrBasedFormats.Items.Add(CheckItem("Bitmask", node.r7m1() is BitmaskFormat, () =>
 				{
 					node.g792(new BitmaskFormat());
 				}));
@@ -143,12 +143,12 @@ public class DebugExpressionMenuBuilder
 				// left out.
 				if (formats != null && formats.Length > 1)
 				{
-					MenuItem miFormats = new MenuItem() { Header = $"Format for {((INamedNode<DebugExpressionNode>)node).Name}:" };
+					MenuItem miFormats = new MenuItem() { Header = $"Format for {node.Name}:" };
 					foreach (var format in formats)
 					{
 						// The entry is checked when the provider's current value equals this
 						// format's key.
-						var mi = kb.quo1.jty1(format.r51(), numericRadix.q01() == format.ur5(), () =>
+						var mi = CheckItem(format.r51(), numericRadix.q01() == format.ur5(), () =>
 						{
 							node.h951(numericRadix, format);
 							_context.wey.MarkUnsaved();
@@ -163,18 +163,44 @@ public class DebugExpressionMenuBuilder
 		}
 		if (columnSettings != null)
 		{
-			m.Items.Add(kb.quo1.xa32());
-			m.Items.Add(kb.quo1.jty1("Show type column", columnSettings.d6s1(), () =>
+			m.Items.Add(new Separator());
+			m.Items.Add(CheckItem("Show type column", columnSettings.d6s1(), () =>
 			{
 				columnSettings.qmn1(!columnSettings.d6s1());
 			}));
 		}
-		m.Items.Add(kb.quo1.xa32());
-		var mi2 = kb.quo1.bdw2("Debug Expression Settings...", () =>
+		m.Items.Add(new Separator());
+		var mi2 = Item("Debug Expression Settings...", () =>
 		{
-			_context.ism2?.zs5().bb6(DebuggerGuiCommand.ExpressionSettings);
+			_context.ism2?.Navigator?.ExecuteCommand(DebuggerGuiCommand.ExpressionSettings);
 		});
 		m.Items.Add(mi2);
+	}
+
+	static MenuItem Item(string header, Action action)
+	{
+		var item = new MenuItem { Header = header };
+		item.Click += (s, e) => action();
+		return item;
+	}
+
+	static MenuItem CheckItem(string header, bool isChecked, Action action)
+	{
+		var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = isChecked };
+		item.Click += (s, e) => action();
+		return item;
+	}
+
+	/// <summary>
+	/// The engine that plots the node in the graph window, or null when it cannot be plotted (its
+	/// value is not a number): the live memory reader when the debugger has one, else the
+	/// debugger's own sampling.
+	/// </summary>
+	static string GetGraphEngine(DebugExpressionNode node, bool hasLiveMemory)
+	{
+		if (!(node.GetEvaluatedValue() is ScalarValue))
+			return null;
+		return hasLiveMemory ? "LiveMemory" : "";
 	}
 
 	public static void GoToDefinition(DebuggerSession session, DebugExpressionNode node, ErrorReporter2 kb)
@@ -184,26 +210,26 @@ public class DebugExpressionMenuBuilder
 		var loc = node.j2k();
 		if (loc == null)
 		{
-			kb?.eac2.es13(((INamedNode<DebugExpressionNode>)node).Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+			kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			return;
 		}
-		AsyncExtensions.ap11<DebuggerSourceLocation>(loc, resolvedLoc =>
+		loc.AddHandler(resolvedLoc =>
 		{
 			try
 			{
 				// A failure stored on the task status takes priority over the resolved value, so
 				// the value is not trusted when an error was recorded.
-				var ex = ((IRunningTask)loc).StatusMessage?.sh9;
+				var ex = ((IRunningTask)loc).StatusMessage?.Exception;
 				if (ex != null)
-					kb.a7(ex);
+					kb.ReportException(ex);
 				else if (resolvedLoc.IsValid)
-					session.zs5().r53(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
+					session.Navigator.GoToSource(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
 				else
-					kb?.eac2.es13(((INamedNode<DebugExpressionNode>)node).Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+					kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			}
 			catch (Exception ex)
 			{
-				kb.a7(ex);
+				kb.ReportException(ex);
 			}
 		});
 	}
@@ -227,7 +253,7 @@ public class DebugExpressionMenuBuilder
 				break;
 		}
 
-		MenuItem miAdd = kb.quo1.bdw2(text, () => AddWatch(node, watchList, customExpression, kb));
+		MenuItem miAdd = Item(text, () => AddWatch(node, watchList, customExpression, kb));
 		contextMenu.Items.Add(miAdd);
 	}
 
@@ -244,17 +270,17 @@ public class DebugExpressionMenuBuilder
 			{
 				var request = new WatchExpressionRequest(fullName);
 				if (watchList == WatchTarget.Graph)
-					_context.ism2.zs5().kz5(request, customExpression);
+					_context.ism2.Navigator.PlotExpression(request, customExpression);
 				else
-					_context.ism2.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
+					_context.ism2.Navigator.AddToWatch(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
 			}
 			catch (Exception ex)
 			{
-				kb.a7(ex);
+				kb.ReportException(ex);
 			}
 		}
 		else
-			kb?.eac2.es13("Could not compute the full expression for " + ((INamedNode<DebugExpressionNode>)node).Name, CommonMessageBoxImageType.Warning);
+			kb?.CommonMessageBox.Show("Could not compute the full expression for " + node.Name, CommonMessageBoxImageType.Warning);
 	}
 
 	/// <summary>

@@ -38,6 +38,9 @@ public partial class DebugSessionManager
 
 	public RegisterSetServices GetCurrentRegisterSets() => Services;
 
+	/// <summary>Whether source files get their tokenized debug info (for the recorded sessions' snapshots of them).</summary>
+	public bool CollectDebugInfo => _ActiveProject?.workspace?.RecordDebugSessions == true;
+
 	public IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address) => _Session?.ResolveAddress(address, false);
 
 	StackThread _CurrentThread;

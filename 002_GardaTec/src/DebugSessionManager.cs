@@ -92,14 +92,14 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		_Services = new RegisterSetServices();
 		Services.SubscribeChanged(new EventHandler(OnRegisterSetsChanged));
 		_AutoWatches = new AutoWatchCollection(this);
-		DisassemblyViewOptions = ((PreferenceProvider)a3.PreferencesFile).GetStore<DisassemblyViewPreferences>();
+		DisassemblyViewOptions = ((PreferenceProvider)a3.PreferencesFile).GetPreferences<DisassemblyViewPreferences>();
 		_Scheduler = new BackgroundTaskTracker(a3.ProductVersion);
 		ErrorReporter.RegisterCommandTarget(base.SystematicNode, new DebugCommands(this), CommandFlags.None);
 		DocumentLocator = new BreakpointLocations(a3);
 		Breakpoints = new BreakpointManager3(this, DocumentLocator);
 		SessionController = new RecordingSession2(this, a3);
 		SessionController.RecordingStarted += new EventHandler(OnRecordingStarted);
-		_CallStackPreferences = ((PreferenceProvider)a3.PreferencesFile).GetStore<CallStackPreferences>();
+		_CallStackPreferences = ((PreferenceProvider)a3.PreferencesFile).GetPreferences<CallStackPreferences>();
 		_CallStackPreferences.ValueChanged += OnCallStackPreferencesChanged;
 		// Applies the current preference immediately; later changes arrive through
 		// OnCallStackPreferencesChanged.
@@ -123,7 +123,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// True when the active document's view is an ISnapshotSource; ResumeSession uses this as the
 	/// default for its optional flag.
 	/// </summary>
-	public bool IsAtDebugBreak => (_ActiveProject.activeDocument.GetValue() as ProjectDocument)?.GetView() is ISnapshotSource;
+	public bool IsAtDebugBreak => (_ActiveProject.activeDocument.GetValue() as ProjectDocument)?.VirtualDocument is ISnapshotSource;
 
 	public bool RefreshPending
 	{
@@ -419,7 +419,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		}
 		catch (Exception ex)
 		{
-			ErrorReporter.Report(_ActiveProject, ex);
+			ErrorReporter.ReportException(_ActiveProject, ex);
 		}
 
 		// A live scope token from BeginScope makes the next session open disassembly on its first
@@ -489,7 +489,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// </summary>
 	public DebugValue EvaluateWatch(WatchExpressionRequest expr, WatchEvaluationFlags a3)
 	{
-		var res = _StackSession?.Evaluator?.Evaluate(expr, a3, _StackSession?.CurrentStack?.CurrentSource);
+		var res = _StackSession?.Evaluator?.Evaluate(expr, new tww(a3), _StackSession?.CurrentStack?.CurrentSource);
 		if (res != null)
 			return res;
 
@@ -668,7 +668,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 				autoResume = true;
 			}
 
-			var engine = a2.StartDebugSession(default(LaunchOptions), mode);
+			var engine = a2.StartDebugSession(default(DebugLaunchRequest), mode);
 			_Session = new DebugSession2(this, _ActiveProject, engine, _StepFlags, Breakpoints, mode, conditions, autoResume);
 			_Session.StateChanged += OnSessionStateChanged;
 			_Session.Begin();
@@ -752,7 +752,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		ErrorReporter.RegisterCommandTarget(a2.SystematicNode, Breakpoints.CreateCommands(a, a2), CommandFlags.None);
 		ErrorReporter.RegisterCommandTarget(a2.SystematicNode, new DocumentTargets(this, a, a2), CommandFlags.None);
 
-		var binding = DocumentLocator.CreateBinding(a, a2.GetTextBuffer(), a2.SystematicNode.GetContext());
+		var binding = DocumentLocator.CreateBinding(a, a2.GetTextBuffer(), a as NodeOptions);
 		a4 = (DocumentBreakpointLocation)binding.Tracked;
 		return binding;
 	}
@@ -777,7 +777,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		if (a3 == null)
 		{
 			var info = _ActiveProject.workspace.GetCurrentProject(true);
-			a3 = info.Project as IProjectSession ?? throw new Exception(info.Project.Output.Name + " is not debuggable");
+			a3 = info.Project as IProjectSession ?? throw new Exception(info.Project.Output.Label + " is not debuggable");
 		}
 
 		var selector = a3 as IProjectSelector;
@@ -820,7 +820,8 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 
 	public string ResolveDocumentPath(string documentPath)
 	{
-		return _ActiveProject.LanguageSystem.Resolver?.ResolvePath(documentPath);
+		var resolved = _ActiveProject.LanguageSystem?.ResolvePath(documentPath, default(DocumentPath));
+		return resolved?.IsValid == true ? resolved.Value.FullPath : null;
 	}
 
 	/// <summary>
@@ -841,7 +842,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// </summary>
 	public void RefreshAutoWatches(ISnapshotSource a)
 	{
-		if (a == (_ActiveProject.activeDocument.GetValue() as ProjectDocument)?.GetView())
+		if (ReferenceEquals(a, (_ActiveProject.activeDocument.GetValue() as ProjectDocument)?.VirtualDocument))
 			_AutoWatches.UpdateNames(a.Snapshot);
 	}
 
@@ -907,12 +908,10 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	}
 
 	/// <summary>
-	/// Ensures the product feature is available before building the view; without a target session
-	/// the method info is the default value.
+	/// Without a target session the method info is the default value.
 	/// </summary>
 	public ExecutionSnapshot CreateDisassemblyView(DocumentRegistryBase a, int a2)
 	{
-		_ActiveProject.ProductVersion.EnsureFeatureAvailable();
 		var info = _TargetSession?.BuildSheet(a) ?? default(DebugInfo.DebugMethodInfo);
 		return new ExecutionSnapshot(SessionController.CreateEventNodes(a, a2), info);
 	}

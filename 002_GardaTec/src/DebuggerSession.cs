@@ -32,6 +32,8 @@ public interface DebuggerSession
 	IDeferredResult<bool> TrySetMemoryRangeValue(RegisterRef? register, string value);
 	/// <summary>Finds the address an expression (a number, a symbol, an expression) stands for; null without a session.</summary>
 	IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address);
+	/// <summary>Marks a source location with a note (what points there), as the editor shows it.</summary>
+	void SetSourceLocation(DebuggerSourceLocation location, AnnotationContent note);
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;

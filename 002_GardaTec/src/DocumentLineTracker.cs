@@ -341,12 +341,12 @@ public class DocumentLineTracker
 		/// </summary>
 		internal void LoadDebugInfo()
 		{
-			if (this._shifts == null || this.DebugInfo != null || !this._tracker._workspace.debugger.Options.CollectDebugInfo)
+			if (this._shifts == null || this.DebugInfo != null || !this._tracker._workspace.debugger.CollectDebugInfo)
 				return;
 			this.DebugInfo = new DebugInfoHolder();
 			try
 			{
-				SourceDocument document = this._tracker._workspace.LanguageSystem.OpenDocument(this.Path, PaneSlot.None);
+				SourceDocument document = this._tracker._workspace.LanguageSystem.GetOrOpenSession(this.Path, PaneSlot.None);
 				if (document == null)
 					return;
 				this.DebugInfo.Info = TokenizationBuilder.BuildTokenizedDocument(document);
@@ -449,9 +449,18 @@ public class DocumentLineTracker
 			this._breakpoints = tracker._workspace.workspace.BreakpointManager.CreateDocumentBreakpoints(((DocumentInfo2) this._document).FullPath, model);
 		}
 
+		/// <summary>Takes away the line markers (breakpoints bound to the line) of a zero-based line.</summary>
+		public void RemoveAt(int line)
+		{
+			foreach (var breakpoint in this.Tracked?.GetBreakpoints(line)?.ToArray() ?? Array.Empty<ILineBreakpoint>())
+				this.Tracked.RemoveBreakpoint(breakpoint);
+		}
+
 		void OnTextDocumentEvent(object sender, TextDocumentEventArgs e)
 		{
-			if (e is DocumentReloadedEventArgs)
+			// The text buffer tells of no reload as such: the debug info is built at the first
+			// event of the document that is not an edit (LoadDebugInfo runs once per load).
+			if (!(e is TextChangeEventArgs))
 				this.Tracked.LoadDebugInfo();
 		}
 
@@ -469,7 +478,8 @@ public class DocumentLineTracker
 			// When non-blank text precedes the edit start on its line, that line stays where it
 			// is, so shifting begins on the next line. This keeps a breakpoint on a line split at
 			// its end in place.
-			if (DataExtensions.IsNonTrivial(Pluralizer.Slice(sender.GetLine(startLine).Text, 0, edit.Edit.OldRange.Bounds.InclusiveStart.CharOffset)))
+			var lineText = sender.GetLine(startLine).Text ?? "";
+			if (!string.IsNullOrWhiteSpace(lineText.Substring(0, Math.Min(lineText.Length, Math.Max(0, edit.Edit.OldRange.Bounds.InclusiveStart.CharOffset)))))
 				startLine++;
 			this.Tracked.ShiftLines(startLine, delta);
 		}
@@ -530,13 +540,8 @@ public class DocumentLineTracker
 
 		internal void ToggleTracepointOnLine2(int line)
 		{
-			NodeOptions options = this._options;
-			if ((object) options == null)
-				return;
-			IEnumerable<ITracepointHost> hosts = options.GetServices<ITracepointHost>();
-			if (hosts == null)
-				return;
-			hosts.FirstOrDefault()?.ToggleTracepointOnLine(line);
+			// The options are the editor document when it hosts tracepoints itself.
+			(this._options as ITracepointHost)?.ToggleTracepointOnLine(line);
 		}
 	}
 

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+
+/// <summary>
+/// The developers' log of the debugger's inner workings: stages of an operation, traces, and the
+/// places where a behaviour is known to be incomplete. Written to the .NET debug output (seen in
+/// a debugger or a trace listener); nothing is shown to the user.
+/// </summary>
+public static class DebugLog
+{
+	/// <summary>Marks the start of a stage of the operation being done (for example "Lookup existing").</summary>
+	public static void PushNestedStage(string stage) => Debug.WriteLine("[stage] " + stage);
+
+	public static void Write(string message) => Debug.WriteLine(message);
+
+	/// <summary>A remark about the current code path.</summary>
+	public static void Note(string message) => Debug.WriteLine("[note] " + message);
+
+	public static void Trace(string message) => Debug.WriteLine("[trace] " + message);
+
+	/// <summary>Notes a case that the code does not handle completely yet.</summary>
+	public static void ReportIncomplete(string message) => Debug.WriteLine("[incomplete] " + message);
+
+	/// <summary>The same as ReportIncomplete.</summary>
+	public static void ksr1(string message) => ReportIncomplete(message);
+}
+
+/// <summary>Comparisons of collections.</summary>
+public static class CollectionOps
+{
+	/// <summary>
+	/// Whether two sequences hold equal items in the same order; a null sequence counts as an empty
+	/// one. A null comparer uses the items' own equality.
+	/// </summary>
+	public static bool SequenceEqual<T>(IEnumerable<T> first, IEnumerable<T> second, IEqualityComparer<T> comparer)
+	{
+		return (first ?? Enumerable.Empty<T>()).SequenceEqual(second ?? Enumerable.Empty<T>(), comparer ?? EqualityComparer<T>.Default);
+	}
+}
