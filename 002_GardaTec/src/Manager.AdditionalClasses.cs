@@ -1367,7 +1367,7 @@ public partial class DebugSessionManager
 
 		public void SetNextStatement(CommandContext2 ctx)
 		{
-			var address = DebugExpressionHelper.Parse(_Document.GetCaret().Offset).FindInstruction()?.Address;
+			var address = DebugExpressionHelper.GetPosition(_Document.GetView().CurrentLine).GetRange();
 			if (address != null)
 				_Manager._Session?.RequestFrameMemory(new AddressExpression.AtAddress(address));
 		}
@@ -1375,7 +1375,7 @@ public partial class DebugSessionManager
 		[VisibleCommand("Go to Source Code", ContextMenuPath = "Editor/Go to Source Code")]
 		public void GoToSource(CommandContext2 ctx)
 		{
-			BreakpointInfo? location = DebugExpressionHelper.Parse(_Document.GetCaret().Offset).Location;
+			BreakpointInfo? location = DebugExpressionHelper.GetPosition(_Document.GetView().CurrentLine).FindBreakpoint();
 			if (location.HasValue)
 			{
 				var info = location.Value;
