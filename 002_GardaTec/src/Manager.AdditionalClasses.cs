@@ -1130,7 +1130,7 @@ public partial class DebugSessionManager
 		}
 	}
 
-	public class SourceBreakpointLocation : BreakpointLocations.ILineMarker, DocumentLineTracker.ILineBreakpoint, IDisposable
+	public class SourceBreakpointLocation : BreakpointLocations.IBreakpointMarker, DocumentLineTracker.ILineBreakpoint, IDisposable
 	{
 		private readonly DocumentBreakpointLocation _Document;
 		private int _Line;
@@ -1169,7 +1169,7 @@ public partial class DebugSessionManager
 		}
 	}
 
-	public class LineExecutionMarker : BreakpointLocations.ILineMarker, DocumentLineTracker.ILineBreakpoint, IDisposable
+	public class LineExecutionMarker : BreakpointLocations.IBreakpointMarker, DocumentLineTracker.ILineBreakpoint, IDisposable
 	{
 		private ObservableLineExecutionState _State;
 		public readonly DocumentBreakpointLocation sourceNode;
