@@ -102,7 +102,7 @@ public class AIEditingEngine : DocumentHostBase
         }
 
         ProjectDocument doc = OpenDocument("AI Guidelines");
-        (DocumentRouter.GetSnippetNode(doc?.ck5()) as GuidelineTree)?.SelectLeaf(selectPage);
+        (DocumentRouter.GetSnippetNode(doc?.VirtualDocument) as GuidelineTree)?.SelectLeaf(selectPage);
     }
 
     public void ShowTechniques(TechniqueHolder selectPage = null)
@@ -114,7 +114,7 @@ public class AIEditingEngine : DocumentHostBase
         }
 
         ProjectDocument doc = OpenDocument("AI Techniques");
-        (DocumentRouter.GetSnippetNode(doc?.ck5()) as TechniqueTreeViewModel)?.SelectByTag(selectPage);
+        (DocumentRouter.GetSnippetNode(doc?.VirtualDocument) as TechniqueTreeViewModel)?.SelectByTag(selectPage);
     }
 
     private ProjectDocument OpenDocument(string id)
@@ -134,14 +134,14 @@ public class AIEditingEngine : DocumentHostBase
         CommandLineOptions = commandLineOptions;
         DebugRequestHandler = new ChatController(this);
         EditingSettings = ideHost.Cache.SettingsFile.GetPreferences<AIEditingSettings>();
-        ProjectInfoProvider = new PreferencesSaver(ideHost.Cache.bd5());
+        ProjectInfoProvider = new PreferencesSaver(ideHost.Cache.PreferencesFile);
         PromptTemplatesFolder = Path.Combine(StorageFolder, "PromptTemplates");
         AdvancedPromptTemplates = new SettingsStore<string, AdvancedPromptTemplate>(PromptTemplatesFolder, ".prompt", t => t.Name, null, true);
         // Merge strategies share the prompt templates folder and are told apart by the ".merge"
         // extension.
         MergingStrategyTemplates = new SettingsStore<string, EditMergingStrategy>(Path.Combine(StorageFolder, "PromptTemplates"), ".merge", s => s.Name, null, false);
         FileProvider = new EngineFileProvider(this);
-        Annotations = new AIModelCatalog(FileProvider, ideHost.Cache.da6());
+        Annotations = new AIModelCatalog(FileProvider, ideHost.Cache.AppDataFolder);
         SessionHistory = new AISessionHistoryStore(ideHost);
 
         var node = SystematicNode;
@@ -149,14 +149,14 @@ public class AIEditingEngine : DocumentHostBase
             ErrorReporter.RegisterCommandTarget(node, new CommandTarget(this), default(CommandFlags));
 
         // Test commands are registered only when the /showtestcommands switch is given.
-        if (commandLineOptions?.hcs2("/showtestcommands") == true)
+        if (commandLineOptions?.HasSwitch("/showtestcommands") == true)
         {
             var testNode = SystematicNode;
             if (testNode != null)
                 ErrorReporter.RegisterCommandTarget(testNode, new TestCommandTarget(this), default(CommandFlags));
         }
 
-        if (IdeHost.Cache.y5() is LicenseEngine license)
+        if (IdeHost.Cache.Services?.LicensingEngine is LicenseEngine license)
         {
             _EvaluationDriver = new EvaluationModelServiceDriver(license);
             Annotations.RegisterDriver(_EvaluationDriver);
@@ -169,7 +169,7 @@ public class AIEditingEngine : DocumentHostBase
 
         _Flags = flags;
         workspaceServices.AnnotationFactories?.nq3(new ScopePopupFactory());
-        ModelStorage = new AISheetCollection(ideHost.Cache.da6());
+        ModelStorage = new AISheetCollection(ideHost.Cache.AppDataFolder);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     private void OnWorkspaceChanged(object sender, EventArgs e)
     {
-        string root = IdeHost.Cache.nn1().tj5().t113;
+        string root = IdeHost.Cache.Workspace.tj5().StateDirectory;
 
         if (root == null)
             UserDataFolder = default;
@@ -262,7 +262,7 @@ public class AIEditingEngine : DocumentHostBase
             else
             {
                 var count = existing.ModifiedFiles.Length;
-                string message = $"The previous editing session has {Pluralizer.w9z(count, " file", default(Pluralizer.CountFormat))} with unconfirmed AI edits. Would you like to confirm them?";
+                string message = $"The previous editing session has {Pluralizer.Pluralize(count, "file", default(Pluralizer.CountFormat))} with unconfirmed AI edits. Would you like to confirm them?";
                 existing.ConfirmAcceptOrRevert(message);
             }
         }
@@ -274,11 +274,11 @@ public class AIEditingEngine : DocumentHostBase
 
         // For error-fixing contexts the user filters the errors first. Closing the dialog without
         // a result cancels the whole session start.
-        if (context.Options is ConfigurationState.ErrorFixingContext src && src.ssa2)
+        if (context.Options is ConfigurationState.ErrorFixingContext src && src.AskToFilterErrors)
         {
-            ActionableErrorSet errors = src.wrk1;
+            ActionableErrorSet errors = src.ErrorSet;
             if (errors != null)
-                src.wrk1 = ErrorSourceFilterDialog.Run(IdeHost.Owner, errors, context.eb().o9h2()) ?? throw new OperationCanceledException();
+                src.ErrorSet = ErrorSourceFilterDialog.Run(IdeHost.Owner, errors, context.Path) ?? throw new OperationCanceledException();
         }
 
         var session = new AiEditSession2(this, context);
@@ -310,14 +310,14 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public void RequireFeature(ExtraFlags feature, string featureName)
     {
-        if (IdeHost.Cache.y5() is LicenseEngine license)
+        if (IdeHost.Cache.Services?.LicensingEngine is LicenseEngine license)
         {
             LicenseInfo info = license.en71(false);
             uint available = info == null ? 0 : (uint)info.w742;
             if ((available & (uint)feature) != (uint)feature)
             {
-                var wnd = new FeatureDialog.ModelImpl(featureName, IdeHost.Owner.ze9, license);
-                IdeHost.Owner.ulp1<bool>(wnd);
+                var wnd = new FeatureDialog.ModelImpl(featureName, IdeHost.Owner.AppName, license);
+                IdeHost.Owner.ShowModel<bool>(wnd);
                 info = license.en71(false);
                 available = info == null ? 0 : (uint)info.w742;
             }
@@ -325,7 +325,7 @@ public class AIEditingEngine : DocumentHostBase
             if ((available & (uint)feature) != (uint)feature)
                 throw new OperationCanceledException();
         }
-        else if (!(IdeHost.Cache.y5() is kut))
+        else if (!(IdeHost.Cache.Services?.LicensingEngine is kut))
             throw new Exception("Internal error LME35994");
     }
 
@@ -335,13 +335,13 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public bool IsFeatureAvailable(ExtraFlags feature)
     {
-        if (IdeHost.Cache.y5() is LicenseEngine license)
+        if (IdeHost.Cache.Services?.LicensingEngine is LicenseEngine license)
         {
             LicenseInfo info = license.en71(false);
             uint available = info == null ? 0 : (uint)info.w742;
             return (available & (uint)feature) == (uint)feature;
         }
-        return IdeHost.Cache.y5() is kut;
+        return IdeHost.Cache.Services?.LicensingEngine is kut;
     }
 
     /// <summary>
@@ -375,7 +375,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public void LoadTutorialSession(TutorialSummary tutorial, StructuredEditingContext ctx)
     {
-        var folder = IdeHost.Cache.nn1().tj5().t113;
+        var folder = IdeHost.Cache.Workspace.tj5().StateDirectory;
 
         var detailsPath = Path.Combine(folder, tutorial.DetailsFile);
         if (!File.Exists(detailsPath))
@@ -557,7 +557,7 @@ public class AIEditingEngine : DocumentHostBase
                     .GroupBy(s => s.FilePath)
                     .ArraySelect(g => new SymbolLookup2.LocationSet.SymbolLocation(new DocumentPath(g.Key, null, null), g.ArraySelect(s => s.Offset), null))
             };
-            session.ChatPanel.RequestContext.kku2(locations);
+            session.ChatPanel.RequestContext.RequestAnalysis(locations);
         }
         return "OK";
     }
@@ -740,7 +740,7 @@ public class AIEditingEngine : DocumentHostBase
         public void ReplayBatchDebugRequest(CommandContext2 context)
         {
             var options = new FileDialogOptions(default(FileDialogType), "Select Batch Debug Request", "JSON Files|*.json");
-            string path = _Engine.IdeHost.Owner.rc9.od62(options);
+            string path = _Engine.IdeHost.Owner.Services.QueryFileName(options);
             if (path == null)
                 return;
 
@@ -754,12 +754,12 @@ public class AIEditingEngine : DocumentHostBase
         public void ReplaySavedSymbolRequest(CommandContext2 context)
         {
             var options = new FileDialogOptions(default(FileDialogType), "Select Saved Symbol Request", "JSON Files|*.json");
-            string path = _Engine.IdeHost.Owner.rc9.od62(options);
+            string path = _Engine.IdeHost.Owner.Services.QueryFileName(options);
             if (path == null)
                 return;
 
-            var list = JsonParser.x8k2(File.ReadAllText(path)) as DravidorDevTools.FileFormats.JSONObject.List ?? throw new Exception("Failed to parse JSON list");
-            (_Engine.ActiveSession as AiEditSession2)?.ChatPanel.RequestContext.kku2(false, null, new SymbolLookup2.ValueList { Items = list });
+            var list = DravidorDevTools.FileFormats.JsonParser.Parse(File.ReadAllText(path)) as DravidorDevTools.FileFormats.JSONObject.List ?? throw new Exception("Failed to parse JSON list");
+            (_Engine.ActiveSession as AiEditSession2)?.ChatPanel.RequestContext.RequestAnalysis(false, null, new SymbolLookup2.ValueList { Items = list });
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ObroVex.GUI.Models;
+using DravidorDevTools.Parsing.SemanticOutline;
 
 // The construction of the chat panel of an AI editing session, and the commands of its session bars.
 public partial class AiEditSession
@@ -26,7 +27,7 @@ public partial class AiEditSession
 		alternativeSteps = new AlternativeStepMenu(this);
 
 		context.DocumentsUpdated += OnContextEvent;
-		engine.DocumentRouter.s6i2 += OnDocumentRouterChanged;
+		engine.DocumentRouter.UnsavedStateChanged += OnDocumentRouterChanged;
 
 		ReloadModelsAndTemplates();
 		InitializeRequest();

@@ -57,7 +57,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 	private void OnDocumentRouterChanged(object sender, EventArgs e)
 	{
 		OnPropertyChanged(nameof(HasUnsavedGuidelines));
-		if (!host.DocumentRouter.xx21)
+		if (!host.DocumentRouter.HasUnsavedChanges)
 		{
 			RequestContext.InitializeGuidelines();
 			RequestContext.RequestAnalysis(false, null, null);
@@ -96,7 +96,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 				templateName = preferences.NormalEditingTemplate;
 		}
 
-		ShortlistedModels = ShortlistedModelWrapper.SortByLastUse(host.Annotations.krw);
+		ShortlistedModels = ShortlistedModelWrapper.SortByLastUse(host.Annotations.LanguageModels);
 		SelectedModel = ShortlistedModels.FirstOrDefault(x => selectedModelKey.HasValue && x.setup.Key == selectedModelKey.Value) ?? ShortlistedModels.FirstOrDefault();
 
 		var templates = host.AdvancedPromptTemplates.m6o2()
@@ -378,6 +378,39 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		}
 	}
 
+	/// <summary>
+	/// The request of the next step, from what the session's panel holds now: the prompt and its
+	/// references, the chosen template and model, the scopes (the editing scope first), the
+	/// guidelines and the merging strategy. <paramref name="force"/> marks a step the session
+	/// starts by itself (a continuation) rather than one the user started. A Continue or Planning
+	/// step keeps no refinement hint of the user's.
+	/// </summary>
+	internal ScopedAIEditingRequest PrepareRequest(StepAction action, bool force)
+	{
+		string prompt = PromptModel.Prompt;
+		var scopes = new ScopedAIEditingRequest.RequestScopeSummary
+		{
+			PrimaryScope = RequestContext.SelectedEditingScope?.GetScopeForEditing() ?? default,
+			SecondaryScopes = RequestContext.AuxiliaryScopes.Select(s => s.GetScope()).ToArray(),
+		};
+		var anchor = session.Anchor;
+		return new ScopedAIEditingRequest
+		{
+			TemplateID = SelectedTemplate?.TemplateName,
+			OriginalUserPrompt = prompt,
+			LanguageModel = SelectedModel?.setup.Key ?? default,
+			PrimaryFile = session.SourceDocument,
+			CaretPosition = anchor != null && anchor.GetFilePath() == session.SourceDocument ? anchor.GetPointcutLocation() : SourceCoordinates.Invalid,
+			ParsedPrompt = new ScopedAIEditingRequest.PromptWithTechniques { Text = prompt },
+			RefinementHint = action == StepAction.Continue || action == StepAction.Planning ? null : RefinementHint,
+			IsAutoStarted = force,
+			Scopes = scopes,
+			Guidelines = RequestContext.GetGuidelines(),
+			References = PromptModel.PromptReferences,
+			MergingStrategy = GetMergingStrategy(),
+		};
+	}
+
 	public CodeMergingStrategy GetMergingStrategy()
 	{
 		var strategy = SelectedTemplate?.Template?.MergingStrategy;
@@ -397,7 +430,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		// The model dialog is offered only when nothing is selected and the shortlist is empty.
 		// Declining it goes on with a null model.
 		if (SelectedModel == null && ShortlistedModels.IsNullOrEmpty() &&
-		    host.IdeHost.yg3.eac2.clk("No AI models are configured yet. Would you like to configure one?", CommonMessageBoxImageType.Question))
+		    host.IdeHost.Owner.Messages.Ask("No AI models are configured yet. Would you like to configure one?", CommonMessageBoxImageType.Question) == true)
 		{
 			host.ShowModelProviderDialog();
 			ReloadModelsAndTemplates();
@@ -442,9 +475,9 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 				action = StepAction.Planning;
 		}
 
-		session.StartEditing(vao2(action.GetValueOrDefault(), force));
+		session.StartEditing(PrepareRequest(action.GetValueOrDefault(), force));
 		HasPendingEdits = true;
-		host.ProjectInfoProvider.r7e();
+		host.ProjectInfoProvider.SaveIfDirty();
 	}
 
 	public void EnsureSessionActive()
@@ -461,7 +494,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	internal void ShowDiagnostics()
 	{
-		host.IdeHost.sve1(AIToolWindowType.Diagnostics, FeatureFlags.Enabled);
+		host.IdeHost.GetOrCreate(AIToolWindowType.Diagnostics, FeatureFlags.Enabled);
 	}
 
 	public void RewindSteps()
@@ -565,7 +598,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			if (request != null)
 			{
 				if (request.CaretPosition.Valid && kind == EditRequestKind.Standard)
-					session.Model.IdeHost.cl(request.Scopes.PrimaryScope.FilePath, request.CaretPosition.Line, request.CaretPosition.CharOffset, null, false);
+					session.Model.IdeHost.Open(request.Scopes.PrimaryScope.FilePath, request.CaretPosition.Line, request.CaretPosition.CharOffset, null, false);
 
 				if (request.Scopes.PrimaryScope.Mode is ReferencedNodeQuotingMode.Full fullMode)
 					RequestContext.PrimaryScopeParameters = fullMode.Parameters;
@@ -690,7 +723,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			// response tokens over 4,500 ms gives 900 * 1000 / 4500 = 200 tokens/sec. The guard
 			// above keeps TotalMilliseconds nonzero.
 			s += " in " + summary.FormattedSeconds + " seconds (" +
-			     Pluralizer.i8b2((long)(summary.ResponseTokens * 1000 / summary.TotalMilliseconds), false) + " tokens/sec)";
+			     Pluralizer.FormatNumber((long)(summary.ResponseTokens * 1000 / summary.TotalMilliseconds), false) + " tokens/sec)";
 		}
 
 		if (step?.PostprocessingResult is SavedAISession.PostprocessingResults.RegularEdit edit)
@@ -698,7 +731,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			var skipped = edit.RejectedEdits?.Length;
 			if (skipped > 0)
 				s += $". Failed to apply {skipped} edit(s)";
-			s += ". Context window usage: " + Pluralizer.i8b2((long)summary.TotalTokens, false) + " tokens.";
+			s += ". Context window usage: " + Pluralizer.FormatNumber((long)summary.TotalTokens, false) + " tokens.";
 		}
 
 		SummaryLine = s;
@@ -731,7 +764,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		// subscription update does not resubscribe.
 		isDisposed = true;
 		editingContext.DocumentsUpdated -= OnContextEvent;
-		host.DocumentRouter.s6i2 -= OnDocumentRouterChanged;
+		host.DocumentRouter.UnsavedStateChanged -= OnDocumentRouterChanged;
 		PromptModel.Dispose();
 		DisposeHelper.Dispose(ref scopeAnalysisSubscription);
 		Disposed?.Invoke(this, EventArgs.Empty);
@@ -739,7 +772,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		scopeAnalysis.Dispose();
 	}
 
-	public bool HasUnsavedGuidelines => session.Model.DocumentRouter.xx21;
+	public bool HasUnsavedGuidelines => session.Model.DocumentRouter.HasUnsavedChanges;
 
 	public void SetGuidelines(string text)
 	{
@@ -784,7 +817,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	internal void ShowContextFineTuning()
 	{
-		host.IdeHost.sve1(AIToolWindowType.ContextFineTuning, FeatureFlags.Enabled);
+		host.IdeHost.GetOrCreate(AIToolWindowType.ContextFineTuning, FeatureFlags.Enabled);
 	}
 
 	public void ApplyQuickEditTemplate(AIQuickEditTemplateBody body)
@@ -821,8 +854,8 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		modelName = LastRunSummary.ModelName;
 		return "Model: " + LastRunSummary.ModelName +
 		       "\nTime taken: " + LastRunSummary.FormattedSeconds +
-		       " seconds\nPrompt spent: " + Pluralizer.i8b2((long)LastRunSummary.PromptTokens, false) +
-		       "\nResponse tokens: " + Pluralizer.i8b2((long)LastRunSummary.ResponseTokens, false);
+		       " seconds\nPrompt spent: " + Pluralizer.FormatNumber((long)LastRunSummary.PromptTokens, false) +
+		       "\nResponse tokens: " + Pluralizer.FormatNumber((long)LastRunSummary.ResponseTokens, false);
 	}
 
 	internal void LoadSession(SavedAISession savedSession)

@@ -199,6 +199,9 @@ internal class AiEditSession2 : RequestViewModel
 
 	public ChatMessageBase[] ChatMessages => _TmpApplicationSteps.SelectMany(x => x.AddedMessages).ToArray();
 
+	/// <summary>Where the session's edit started (the caret of the editor it was started from), or null.</summary>
+	public EditCursor Anchor => _Context?.Anchor;
+
 	public DocumentPath SourceDocument
 	{
 		get
@@ -243,7 +246,7 @@ internal class AiEditSession2 : RequestViewModel
 		if ((BackgroundTask?.IsRunning ?? false) || State == AISessionState.Running)
 			throw new Exception("The editing session is already active");
 
-		var model = Model.Annotations.FindModel(request.LanguageModel);
+		var model = Model.Annotations.FindLanguageModel(request.LanguageModel);
 		if (model == null)
 			throw new Exception("Unknown model: " + request.LanguageModel.ToString());
 
@@ -935,7 +938,7 @@ internal class AiEditSession2 : RequestViewModel
 		protected override void Execute()
 		{
 			var model = _Model.dz1();
-			using (var client = _Session.Model.Annotations.CreateClient(model))
+			using (var client = _Session.Model.Annotations.CreateService(model))
 			{
 				var setup = new ModelSetupSnapshot(model);
 				ReportStatus(new StatusReport(setup.Description + " is starting...", -1d));
@@ -1059,7 +1062,7 @@ internal class AiEditSession2 : RequestViewModel
 				if (result is PostprocessingResults.EditRequest)
 					autoStartNext = true;
 
-				var resultStep = new LinearAIEditingStep(_Request, _EditedFiles.Values, summary, addedMessages.ToArray(), CollectFormatErrors(_Snippets, null)?.ToText(),
+				var resultStep = new LinearAIEditingStep(_Request, _EditedFiles.Values, summary, addedMessages.ToArray(), CollectFormatErrors(_Snippets, null)?.Text,
 					result, pulledScopes, toolCalls?.Length ?? 0, _IsAutoStarted, autoStartNext, _Timeline)
 				{
 					AttachedErrors = _ErrorAnnotator?.References,

@@ -83,7 +83,7 @@ internal class ScopedEditPlanner
                 var snapshot = session.host.WorkspaceServices.ProvideFileSnapshot(locationSet.Locations[i].Path, false, default(DocumentPath));
                 // The snapshot is stored with each location so that its offsets can later be
                 // turned into coordinates against the same contents.
-                locationSet.Locations[i].ResolvedFileContents = new FileContents(snapshot.ToArray());
+                locationSet.Locations[i].ResolvedFileContents = new FileContents(System.Text.Encoding.UTF8.GetBytes(snapshot?.Text ?? ""));
             }
         }
         else if (origin is SymbolLookup2.PathList pathList)
@@ -142,7 +142,7 @@ internal class ScopedEditPlanner
                         scopeNodes.Add(scopeInfo);
                         // The override node is cleared once it is found on the cursor's chain, so
                         // the block below does not add it a second time.
-                        if (scopeInfo.OutlineNode.MatchesLookup(scopeNode))
+                        if (scopeInfo.OutlineNode.ToLookup().Equals(scopeNode))
                             scopeNode = default;
                     }
                 }

@@ -1,3 +1,5 @@
+using DravidorDevTools.Documents;
+
 namespace DravidorDevTools.Debugging
 {
 	/// <summary>
@@ -8,7 +10,7 @@ namespace DravidorDevTools.Debugging
 	public interface IDebuggerFileMapping
 	{
 		/// <summary>The entry of the file; null when the file is not in the table.</summary>
-		MappedSourceFile LookupSourceFile(string file, string directoryHint);
+		MappedSourceFile LookupSourceFile(DocumentPath file, string directoryHint);
 	}
 
 	/// <summary>A source file in a session's line information.</summary>
