@@ -15,7 +15,7 @@ public class ExpandedNodePopup : ChildPopup
 		Placement = PlacementMode.Bottom;
 		// Offset places the child below the arrow button, level with its right edge and 4 pixels
 		// lower.
-		PopupPositioner.SetPosition(this, button.GetActualWidthValue(), button.GetActualHeightValue() + 4);
+		PopupPositioner.SetPosition(this, button.ActualWidth, button.ActualHeight + 4);
 		FloatingDebugExpressionPresenter presenter = new FloatingDebugExpressionPresenter(this, parentExpression.DataModelProxy);
 		// Bound to the node's DirectChildren, so the list follows changes to the children.
 		presenter.SetBinding(FloatingDebugExpressionPresenter.NodesProperty, new Binding("DirectChildren") { Source = parentExpression });

@@ -20,7 +20,7 @@ public class FloatingDetailPopup : Popup
 		var border = new FloatingDebugExpressionBorder() { Content = detailViewer };
 		DetailPopup.ApplyPopupProperties(this, context.PreferenceItem);
 
-		parent.LookupVisualParent<Dravidor.Browser.WPF.ExpressionPopupSurface, FrameworkElement>()?.m_ExpressionPresenters.Add(border);
+		Dravidor.Core.Utils.VisualTreeUtils.FindParentOf<Dravidor.Browser.WPF.ExpressionPopupSurface>(parent)?.m_ExpressionPresenters.Add(border);
 
 		host.AttachPopup(this);
 

@@ -234,7 +234,7 @@ public class GridView : IDisposable
 	{
 		// Old bands are disposed first so they unhook from their definitions and series sources
 		// before being replaced.
-		DisposeHelper.DisposeAndClear(ref mBands);
+		DisposeHelper.DisposeAll(ref mBands);
 		mBands = mHost.GetBands().ArraySelect(definition => new Band(this, definition));
 		mRangeCache = null;
 		Notify(new GraphEventArgs.ProgressEventArgs());
@@ -272,7 +272,7 @@ public class GridView : IDisposable
 	public void Dispose()
 	{
 		mHost.BandsChanged -= OnGraphCollectionChanged;
-		DisposeHelper.DisposeAndClear(ref mBands);
+		DisposeHelper.DisposeAll(ref mBands);
 	}
 
 	public string FormatValue(double value, int digits, Band band, double scale = -1)
@@ -872,7 +872,7 @@ public class GridView : IDisposable
 		public void Dispose()
 		{
 			Definition.SeriesChanged -= OnSeriesListChanged;
-			DisposeHelper.DisposeAndClear(ref mSeries);
+			DisposeHelper.DisposeAll(ref mSeries);
 		}
 
 		/// <summary>

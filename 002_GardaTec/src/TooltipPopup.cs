@@ -144,8 +144,8 @@ public class TooltipPopup : ExpressionPopup
 				var pt = e.GetPosition(popup);
 				// Distance outside the box on each axis is zero when inside. For example, X = -10
 				// gives 10, and X = width + 30 gives 30.
-				double x = Math.Max(Math.Max(-pt.X, pt.X - popup.GetActualWidthValue()), 0);
-				double y = Math.Max(Math.Max(-pt.Y, pt.Y - popup.GetActualHeightValue()), 0);
+				double x = Math.Max(Math.Max(-pt.X, pt.X - popup.ActualWidth), 0);
+				double y = Math.Max(Math.Max(-pt.Y, pt.Y - popup.ActualHeight), 0);
 				// here's how far the mouse is from the popup
 				var diff = Math.Max(x, y);
 

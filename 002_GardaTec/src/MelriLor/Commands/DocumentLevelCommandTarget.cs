@@ -47,7 +47,7 @@ namespace MelriLor.Commands
             // later session.
             var session = _Engine.ActiveSessionContext;
             if (session != null)
-                session.RequestContext.RequestToAppendToContextWindow(new DocumentContextItem(path, null), new ReferencedNodeQuotingMode.Full());
+                session.RequestContext.AddScopeFromReference(new DocumentContextItem(path, null), new ReferencedNodeQuotingMode.Full());
         }
 
 		[VisibleCommand("_Apply Edits From File", CommandStatusPropertyName = nameof(TestEditCommandStatus))]
@@ -61,10 +61,10 @@ namespace MelriLor.Commands
 
             var ctx = provider.CreateStructuredEditingContext();
 
-            var root = ctx.CreateSemanticOutline(ctx.GetPrimaryDocument(), null, EditorMode.Default);
+            var root = ctx.BeginStructuralEdit(ctx.Path, null, EditorMode.Default);
 
             // Fallback: treat the file as plain text that replaces the whole primary document.
-            var edits = new[] { CoarseTextEdit.ReplaceEntireFile(ctx.GetPrimaryDocument(), File.ReadAllLines(path)) };
+            var edits = new[] { CoarseTextEdit.ReplaceEntireFile(ctx.Path, File.ReadAllLines(path)) };
 
             try
             {
@@ -74,7 +74,7 @@ namespace MelriLor.Commands
             }
             catch { }
 
-            root.Patch(new TextEditCollection(edits), null);
+            root.ApplyStructuralEdit(new TextEditCollection(edits), null);
         }
     }
 }

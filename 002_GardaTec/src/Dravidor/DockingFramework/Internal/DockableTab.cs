@@ -89,6 +89,8 @@ namespace Dravidor.DockingFramework.Internal
 		/// </summary>
 		public bool IsVisible() => Group?.CloseTab(this) ?? false;
 
+		public void Close() => IsVisible();
+
 		public SimpleToolWindowState State
 		{
 			get

@@ -23,6 +23,9 @@ namespace ObroVex.GUI.Models
 
 			public RootedSemanticOutlineNode OutlineItem { get; private set; }
 
+			/// <summary>The AI session whose request the scope belongs to.</summary>
+			public AiEditSession Session => _Owner.session;
+
 			public ResolvedReference2 Key => _Scope.ComputeKey();
 			public PersistentScopeOrigin Origin => _Scope.Origin;
 			public bool IsDeterministicReference => _Scope.Origin is PersistentScopeOrigin.DeterministicReference;

@@ -50,7 +50,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             public void Close(CommandContext2 context)
             {
                 // Spot may be null when the tab is not docked anywhere; closing is then a no-op.
-                _Presenter.Spot?.IsVisible();
+                _Presenter.Spot?.Close();
             }
         }
 
