@@ -13,6 +13,7 @@ public class IApplicationServices : IVersionInfo
 
 	readonly AppHost _Host;
 	readonly Dictionary<Type, object> _Services = new Dictionary<Type, object>();
+	readonly ProjectFileTreeModel.ValueChangeNotifier _SelectionHolder = new ProjectFileTreeModel.ValueChangeNotifier();
 
 	IApplicationServices(AppHost host)
 	{
@@ -27,6 +28,9 @@ public class IApplicationServices : IVersionInfo
 	public UiDispatcher w66() => _Host.Scheduler;
 
 	public Version GetVersion() => _Host.Version;
+
+	/// <summary>Where the files window is docked, which the file trees of every workspace follow.</summary>
+	public ProjectFileTreeModel.ValueChangeNotifier GetSelectionHolder() => _SelectionHolder;
 
 	/// <summary>The licensing engine of the application (the IDE's start sets it; null until then).</summary>
 	public object LicensingEngine { get; set; }

@@ -2021,7 +2021,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         private void OnReset(object sender, EventArgs e)
         {
             UpdatePolling();
-            Session.Scope.Clear();
+            Session.Scope.Reset();
             if (enabled)
             {
                 Session.EnsureEventsLoaded();

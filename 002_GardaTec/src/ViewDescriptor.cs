@@ -6,6 +6,8 @@ public struct ViewDescriptor
     public string Layout;
     public string Tag;
     public string Status;
+    /// <summary>The build logs time each project's build.</summary>
+    public bool BuildTimingEnabled;
 
     public IAboutProvider Template { get; set; }
 
@@ -16,6 +18,7 @@ public struct ViewDescriptor
     {
         Tag = null;
         Status = null;
+        BuildTimingEnabled = false;
         Template = null;
         Id = id;
         Path = path;

@@ -16,16 +16,19 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		readonly Func<RootedSemanticOutlineNode, object> _IconSelector;
 		DiffTextKind _DiffState;
 
-		public PresentableSemanticOutlineNode(RootedSemanticOutlineNode innerNode, PresentableSemanticOutlineNode parent, Func<RootedSemanticOutlineNode, object> iconSelector)
+		public PresentableSemanticOutlineNode(RootedSemanticOutlineNode innerNode, PresentableSemanticOutlineNode parent, Func<RootedSemanticOutlineNode, object> iconSelector, SemanticOutline2 outline = null)
 			: base(innerNode?.Name.UserFriendlyName)
 		{
 			InnerNode = innerNode;
 			Parent = parent;
+			Outline = outline ?? parent?.Outline;
 			_IconSelector = iconSelector;
 			Icon = innerNode == null ? null : iconSelector?.Invoke(innerNode);
 		}
 
 		public RootedSemanticOutlineNode InnerNode { get; }
+		/// <summary>The outline of the document the node belongs to (its editor and its review).</summary>
+		public SemanticOutline2 Outline { get; }
 		public PresentableSemanticOutlineNode Parent { get; }
 		public object Icon { get; }
 
@@ -64,5 +67,11 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// Where the node's symbol starts in the document.
 		/// </summary>
 		public SourceCoordinates ComputeLocation() => InnerNode?.PrimaryLocation ?? SourceCoordinates.Invalid;
+
+		/// <summary>Moves the document's caret to the node's symbol.</summary>
+		public void GoToLocation() => Outline?.Navigate(ComputeLocation());
+
+		/// <summary>Accepts (or, with revert, undoes) the reviewed changes inside the node.</summary>
+		public void CompleteChanges(bool revert) => Outline?.CompleteChanges(this, revert);
 	}
 }

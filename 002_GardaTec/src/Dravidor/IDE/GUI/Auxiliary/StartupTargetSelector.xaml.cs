@@ -189,7 +189,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
 			{
 				_Selector = selector;
 				_Prj = prj;
-				Header = prj.Output?.xg;
+				Header = prj.Output?.Label;
 				Click += HandleClick;
 			}
 

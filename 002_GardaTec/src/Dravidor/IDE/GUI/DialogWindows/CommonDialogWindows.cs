@@ -69,7 +69,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			// CreateVirtualDocument may return null, so the content is null-checked before
 			// navigating to a settings page.
 			var document = _Root.CreateVirtualDocument(new VirtualDocumentRequest.Global("internal:CommonGUI", "GlobalSettings"));
-			var content = document?.GetContent() as GlobalSettingsDocument;
+			var content = document?.VirtualDocument as GlobalSettingsDocument;
 			// Only the debug-expression shortcut jumps to a page; every other shortcut just opens
 			// the settings at the top.
 			if (content != null && globalSettingsShortcut == GlobalSettingsShortcut.DebugExpressionSetings)

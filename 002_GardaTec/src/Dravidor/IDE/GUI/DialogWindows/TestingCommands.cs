@@ -26,7 +26,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 			// The layout is exported before rebuilding so the two debug snapshots can be compared;
 			// the workspace layout is kept separately so it can be put back if they differ.
 			var originalLayout = _Root.DockController.GetLayout();
-			var savedLayout = _Root.core.workspace.Layout.Current;
+			var savedLayout = _Root.core.workspace.Layout.Handler;
 			var sb = new System.Text.StringBuilder();
 			// Preselection must run before the layout is applied as is, otherwise the rebuilt
 			// layout is not built from the same starting state.
@@ -47,7 +47,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				// The mismatch report collected in sb is built here, but only the yes/no answer is
 				// acted on; answering yes restores the saved workspace layout.
 				if (_Root.Owner.Messages.Show("Window layout mismatched after rebuilding. Restore original layout?.", CommonMessageBoxImageType.Question))
-					_Root.core.workspace.Layout.Current = savedLayout;
+					_Root.core.workspace.Layout.Handler = savedLayout;
 			}
 		}
 

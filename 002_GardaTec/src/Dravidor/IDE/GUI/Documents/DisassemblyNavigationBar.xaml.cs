@@ -45,6 +45,7 @@ namespace Dravidor.IDE.GUI.Documents
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IEditorBar, IDisposable
 		{
 			readonly PreferenceStore<DisassemblyViewPreferences> _Preferences;
+			public readonly DisassemblyNavigationBar Bar;
 			StatusReport _LoadStatusOverride;
 			string _RequestedAddress;
 			bool _IsScopeDropDownOpen;
@@ -88,7 +89,7 @@ namespace Dravidor.IDE.GUI.Documents
 
 			public ModelImpl(IPreferencesEngine preferences)
 			{
-				_Preferences = preferences.GetPreferencesSection<DisassemblyViewPreferences>();
+				_Preferences = preferences.GetPreferences<DisassemblyViewPreferences>();
 				_Preferences.ValueChanged+=HandlePreferenceChanged;
 
 				// The bar is created in the constructor and keeps this model, so the two are made

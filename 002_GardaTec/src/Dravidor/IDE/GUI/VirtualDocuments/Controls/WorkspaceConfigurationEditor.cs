@@ -184,7 +184,7 @@ namespace Dravidor.IDE.GUI.VirtualDocuments.Controls
 			{
 				// Used both as the display name and in the fallback text, so a project without
 				// output data still shows "(unknown)".
-				return _Project?.Output?.xg ?? "(unknown)";
+				return _Project?.Output?.Label ?? "(unknown)";
 			}
 		}
 	}
