@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Dravidor.Core.Components;
 using Dravidor.Core.Settings;
 using Dravidor.Core.Text;
 using Dravidor.Core.Tools;

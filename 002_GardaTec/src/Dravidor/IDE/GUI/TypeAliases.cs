@@ -15,3 +15,4 @@ global using ICodeAnnotationContent = IClickHandler;
 global using SymbolLookupRequest = TestCase;
 global using EditButtonClickArgs = SplitButtonActionEventArgs;
 global using StatusReportType = Dravidor.Core.StatusReportType;
+global using Workspace = WorkspaceStateTracker;

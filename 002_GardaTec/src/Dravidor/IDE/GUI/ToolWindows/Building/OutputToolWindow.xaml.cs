@@ -369,7 +369,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			internal void StartCommandInTerminal(CommandLineAction action)
 			{
-				_Site.Ide.core.LoadProject(action.ToPortableProcessRequest(null));
+				_Site.Ide.core.LoadProject(action.ToPortableProcessRequest());
 			}
             private partial class SearchCommandTarget : ISearchCommandTarget, ISystematicCommandTarget
             {
