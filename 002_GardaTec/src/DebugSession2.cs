@@ -41,7 +41,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         this.startMode = startMode;
         this.startConditions = startConditions;
         this.resumeAfterStart = resumeAfterStart;
-        engine.SubscribeEvents(OnEngineEvent);
+        engine.StateChanged += OnEngineEvent;
         workerThread = new Thread(WorkerThreadBody);
         preferences = mainWorkspace.workspace.GetSettingsSource<WorkspaceLevelDebugPreferences>();
         foreach (BreakpointManager3.Breakpoint2 breakpoint in breakpointManager.Breakpoints)
@@ -97,7 +97,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         // Set before the wake event is disposed; Invalidate still catches the race where it calls
         // Set on a disposed event.
         disposed = true;
-        engine.UnsubscribeEvents(OnEngineEvent);
+        engine.StateChanged -= OnEngineEvent;
         ((IDisposable)engine).Dispose();
         wakeEvent.Dispose();
     }
@@ -109,7 +109,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         // Not locked: the worker reads it once per pass and only compares it with the last applied
         // value.
         invalidationCounter++;
-        pendingBinding = host.CurrentBinding;
+        pendingBinding = host.ActiveBinding;
         try
         {
             wakeEvent.Set();
@@ -132,7 +132,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
 
     private void PostEvent(SessionEventArgs args)
     {
-        dispatcher.Post(() =>
+        dispatcher.Async(() =>
         {
             if (args is SessionEventArgs.SessionPayloadArgs payloadArgs)
             {
@@ -150,7 +150,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     SetState(SessionState.Running);
             }
             StateChanged?.Invoke(this, args);
-        });
+        }, DispatcherPriorityValue.Normal);
     }
 
     private void WorkerThreadBody()
@@ -280,7 +280,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     {
                         // A stop request wins over a halt in the same pass because of the continue
                         // below.
-                        dispatcher.BeginInvoke(() => SetState(SessionState.Ending), default(DispatchPriority));
+                        dispatcher.Async(() => SetState(SessionState.Ending), DispatcherPriorityValue.Normal);
                         engine.RaiseStopped(changes.StopKind.Value);
                         continue;
                     }
@@ -290,7 +290,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     if (changes.HaltRequestCount > handledHaltRequests)
                     {
                         handledHaltRequests = changes.HaltRequestCount;
-                        dispatcher.BeginInvoke(() => SetState(SessionState.WaitingForStop), default(DispatchPriority));
+                        dispatcher.Async(() => SetState(SessionState.WaitingForStop), DispatcherPriorityValue.Normal);
                         engine.Suspend();
                         continue;
                     }
@@ -402,7 +402,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     appliedFlags = updateFlags;
                     appliedInvalidation = invalidation;
                     if (binding != null)
-                        dispatcher.BeginInvoke(() => binding.Assign(flags), default(DispatchPriority));
+                        dispatcher.Async(() => binding.Assign(flags), DispatcherPriorityValue.Normal);
                 }
             }
         }
@@ -437,7 +437,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             }
             // Raised directly instead of through PostEvent so the state is not changed by the
             // end-of-session event.
-            dispatcher.BeginInvoke(() => StateChanged?.Invoke(this, new SessionEventArgs.SessionPayloadArgs(new DebugLifecycleEventArgs.DebugStopped(sessionInfo))), default(DispatchPriority));
+            dispatcher.Async(() => StateChanged?.Invoke(this, new SessionEventArgs.SessionPayloadArgs(new DebugLifecycleEventArgs.DebugStopped(sessionInfo))), DispatcherPriorityValue.Normal);
         }
     }
 
@@ -697,7 +697,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             // Nothing is posted to the UI thread when no update was queued.
             if (actions.Count == 0)
                 return;
-            dispatcher.Post(RunActions);
+            dispatcher.Async(RunActions, DispatcherPriorityValue.Normal);
         }
 
         private void RunActions()
@@ -791,7 +791,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                 try
                 {
                     Resolution = context.engine.ResolveThread(Thread, operation.Status);
-                    owner.dispatcher.BeginInvoke(RaiseStatusChanged, default(DispatchPriority));
+                    owner.dispatcher.Async(RaiseStatusChanged, DispatcherPriorityValue.Normal);
                 }
                 catch (Exception ex)
                 {
@@ -834,7 +834,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
 
                     // The timer pushes partial results to the UI while enumeration continues; it
                     // captures the variable, so it publishes the newest array.
-                    ITimer timer = owner.dispatcher.CreateTimer(1000, 2, () => ApplyFrames(loaded, version));
+                    DateTime lastPublished = DateTime.Now;
                     List<StackFrameItem> result = new List<StackFrameItem>();
                     using (IFrameEnumerator enumerator = context.engine.EnumerateFrames(operation.Status, Thread, new FrameRequest(fullUnwind ? UnwindMode.Full : default(UnwindMode), inlineFrames)))
                     {
@@ -865,7 +865,13 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                             result.AddRange(CreateItems(batch));
                             loaded = result.ToArray();
                             Status = new StatusReport(string.Format("Loading stack frames ({0} done)...", loaded.Length), -1d);
-                            timer.Trigger(false);
+                            // At most one partial result a second goes to the UI.
+                            if ((DateTime.Now - lastPublished).TotalMilliseconds >= 1000)
+                            {
+                                lastPublished = DateTime.Now;
+                                var partial = loaded;
+                                owner.dispatcher.Async(() => ApplyFrames(partial, version), DispatcherPriorityValue.Normal);
+                            }
                         }
                     }
                     Status = null;
@@ -877,7 +883,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                 }
                 finally
                 {
-                    dispatcher.BeginInvoke(() => ReportLoadResult(loaded, error, frameLimit), default(DispatchPriority));
+                    dispatcher.Async(() => ReportLoadResult(loaded, error, frameLimit), DispatcherPriorityValue.Normal);
                 }
             }
             return loaded;
@@ -945,7 +951,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             else if (DataExtensions.IsNullOrEmpty(frames))
                 Status = new StatusReport((Dravidor.Core.StatusReportType)2, "Could not load any stack frames", null);
             else
-                Status = new StatusReport((Dravidor.Core.StatusReportType)2, "Loaded " + Pluralizer.Format(loaded?.Length ?? 0, "stack frame", default(Pluralizer.CountFormat)), null);
+                Status = new StatusReport((Dravidor.Core.StatusReportType)2, (loaded?.Length ?? 0) == 1 ? "Loaded 1 stack frame" : $"Loaded {loaded?.Length ?? 0} stack frames", null);
 
             FramesChanged?.Invoke(this, new ChildrenEventArgs<IStackFrame>(null, loaded.Length, FrameChangeKind.Completed));
         }
@@ -1049,7 +1055,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     loadedFlags |= FrameFlags.Details;
                 }
 
-                dispatcher.BeginInvoke(() => Changed?.Invoke(this, new FrameChangedArgs(changes)), default(DispatchPriority));
+                dispatcher.Async(() => Changed?.Invoke(this, new FrameChangedArgs(changes)), DispatcherPriorityValue.Normal);
                 return ResolvedFrame;
             }
 
@@ -1108,7 +1114,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     }
 
                     threadLists = lists.ToArray();
-                    dispatcher.BeginInvoke(PublishThreads, default(DispatchPriority));
+                    dispatcher.Async(PublishThreads, DispatcherPriorityValue.Normal);
                 }
                 catch (Exception ex)
                 {
@@ -1310,7 +1316,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                 operationId = id;
                 // If the running operation's watch is already stale for the new id, it is
                 // cancelled at once.
-                if (currentOperation?.Filter?.Watch?.IsStale(id) ?? false)
+                if (currentOperation?.Filter?.RootExpression?.IsStale(id) ?? false)
                     currentOperation.Complete(null);
             }
         }
@@ -1320,7 +1326,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             lock (syncRoot)
             {
                 bool cancelled = IsHalted;
-                if (expression != null && (expression.Watch?.IsStale(operationId) ?? false))
+                if (expression != null && (expression.RootExpression?.IsStale(operationId) ?? false))
                     cancelled = true;
 
                 // The shared event doubles as the cancel signal for the wait parameters of the
@@ -1331,7 +1337,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     operationEvent.Reset();
 
                 currentOperation = new ContextOperation(statusText, this, operationEvent, cancelled, expression);
-                dispatcher.BeginInvoke(RaiseChanged, default(DispatchPriority));
+                dispatcher.Async(RaiseChanged, DispatcherPriorityValue.Normal);
                 return currentOperation;
             }
         }
@@ -1388,7 +1394,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     owner.currentOperation = null;
                 }
                 operationStatus.MarkStopped();
-                owner.dispatcher.BeginInvoke(() => owner.Changed?.Invoke(this, EventArgs.Empty), default(DispatchPriority));
+                owner.dispatcher.Async(() => owner.Changed?.Invoke(this, EventArgs.Empty), DispatcherPriorityValue.Normal);
             }
 
             public void HandleError(Exception ex)
@@ -1620,7 +1626,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             finally
             {
                 runningOperation = null;
-                dispatcher?.BeginInvoke(() =>
+                dispatcher?.Async(() =>
                 {
                     // The result and completion are raised on the UI thread even when the body
                     // failed, with the default value as the result.
@@ -1635,7 +1641,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     IsCompleted = true;
                     Completed?.Invoke(this, EventArgs.Empty);
                     Finished?.Invoke(this, EventArgs.Empty);
-                }, default(DispatchPriority));
+                }, DispatcherPriorityValue.Normal);
             }
         }
     }

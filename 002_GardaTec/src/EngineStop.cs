@@ -87,3 +87,14 @@ public enum ValueFormattingMode
 	/// <summary>Numbers in decimal.</summary>
 	Decimal,
 }
+
+/// <summary>
+/// The control status of a stop at the start of a session, at a breakpoint the engine placed
+/// itself before the user's breakpoints were resolved (the entry point of a "step into program"
+/// start): the start conditions are checked there.
+/// </summary>
+public class UnresolvedBreakpoint : IControlStatus
+{
+	public Enum Icon => null;
+	public string Summary => "Stopped at the start of the program";
+}

@@ -21,6 +21,8 @@ namespace GardaTec.Debugging.FallbackDocuments
 			Dravidor.Core.SimpleNamedLog _SelectedLog;
 
 			public DebugSessionInfo InnerModel { get; }
+			/// <summary>The text the page shows: the selected log, or the summary.</summary>
+			public string Text { get; private set; }
 			public EditorDocument5 Document { get; }
 			public Dravidor.Core.SimpleNamedLog SelectedLog
 			{
@@ -67,7 +69,9 @@ namespace GardaTec.Debugging.FallbackDocuments
 						text = InnerModel.DebugSessionSummaryText.ToString();
 				}
 				// The whole buffer is replaced on every call rather than edited in place.
-				_InnerDocument.SetText(null, new[] { TextEdit.FromPlainText(text, ReplaceMode.PreformatedText) });
+				_InnerDocument.ReplaceAll(text);
+				Text = text;
+				OnPropertyChanged(nameof(Text));
 			}
 			public object CreateControl() => new DebugSessionSummaryPresenter(this);
 

@@ -1,3 +1,4 @@
+using GardaTec.Debugging.ToolWindows;
 namespace GardaTec.Debugging.FallbackDocuments
 {
 	/// <summary>
@@ -20,12 +21,12 @@ namespace GardaTec.Debugging.FallbackDocuments
 		/// </summary>
 		void RunFallbackCommand(SessionCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
+			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { AppHost.DisplayError(this, ex); }
 		}
 
 		void RunDebuggerGUICommand(DebuggerGuiCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
+			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { AppHost.DisplayError(this, ex); }
 		}
 
 

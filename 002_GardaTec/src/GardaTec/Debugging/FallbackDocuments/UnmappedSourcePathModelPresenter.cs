@@ -1,3 +1,4 @@
+using GardaTec.Debugging.ToolWindows;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -20,7 +21,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 		public UnmappedSourceModel Model { get; }
 		void RunUnmappedCommand(UnmappedSourceCommand cmd)
 		{
-			try { Model.RunCommand(cmd); } catch (Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
+			try { Model.RunCommand(cmd); } catch (Exception ex) { AppHost.DisplayError(this, ex); }
 		}
 		void LocateManually_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.LocateManually); }
 		void ConfigureMappings_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.ConfigureMappings); }
@@ -38,7 +39,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 				}
 				catch (Exception ex)
 				{
-					ErrorReporter2.ReportNonFatalError(this, ex);
+					AppHost.DisplayError(this, ex);
 				}
 			}
 		}
