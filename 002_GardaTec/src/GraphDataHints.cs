@@ -35,6 +35,20 @@ public class GraphDataHints
 
 	public PortableValueFormattingOptions GetFormattingOptions() => ExpressionSettings.Value.GetEffectiveFormattingOptions(ExpressionPreferences.Value.UseExtendedFormat);
 
+	/// <summary>
+	/// The decimal digits that tell apart the values between two grid lines of an axis: none for a
+	/// spacing of 1 or more, one for 0.1 and so on (at most 10).
+	/// </summary>
+	static int PrecisionOf(ValueRange range, int lineCount)
+	{
+		if (range.IsEmpty() || lineCount <= 0)
+			return 0;
+		double spacing = range.Length / lineCount;
+		if (!(spacing > 0) || double.IsInfinity(spacing))
+			return 0;
+		return Math.Max(0, Math.Min(10, (int)Math.Ceiling(-Math.Log10(spacing)) + 1));
+	}
+
 	public void UpdateDataHints(GraphPointEventArgs e)
 	{
 		var graph = e.Graph;
@@ -48,8 +62,8 @@ public class GraphDataHints
 		// to pause.
 		if (!e.Graph.Settings.SuspendGraphUpdates)
 		{
-			e.Graph.Hover.HighlightedPoint = null;
-			e.Graph.Hover.HighlightedRangeEnd = null;
+			e.Graph.Hover.Hover = null;
+			e.Graph.Hover.Snap = null;
 			e.HitItem = TipContentBase.ApplyTipContent(e.HitItem, new TipContentBase.TextTipContent("Double-click now to pause graph and enable data hints"));
 			return;
 		}
@@ -64,12 +78,12 @@ public class GraphDataHints
 				isAtSnapPoint = true;
 
 		if (isAtSnapPoint)
-			e.Graph.Hover.HighlightedPoint = snapPoint;
+			e.Graph.Hover.Hover = snapPoint;
 		else
-			e.Graph.Hover.HighlightedPoint = hoverPoint;
+			e.Graph.Hover.Hover = hoverPoint;
 		// The range end always follows the snap target, even when the hover point is the one
 		// highlighted.
-		e.Graph.Hover.HighlightedRangeEnd = snapPoint;
+		e.Graph.Hover.Snap = snapPoint;
 
 		var settings = GetFormattingOptions();
 		string text = "Could not find any data points";
@@ -82,7 +96,7 @@ public class GraphDataHints
 			startPoint.Series?.Source is DataSeries series &&
 			Math.Abs(startPoint.Position.X - endPoint.Position.X) > 1)
 		{
-			double timeValue = e.Graph.Backend?.GetTimeConverter()?.TryConvert(Math.Abs(endPoint.Result.Point.GetX() - startPoint.Result.Point.GetX()))?.TotalMilliseconds ?? double.NaN;
+			double timeValue = (e.Graph.Backend as ITimeAxisBackend)?.GetTimeConverter()?.TryConvert(Math.Abs(endPoint.Result.Point.GetX() - startPoint.Result.Point.GetX()))?.TotalMilliseconds ?? double.NaN;
 
 			text = (series as PointDescriber)?.GetDescription();
 			string timeText = null;
@@ -107,7 +121,7 @@ public class GraphDataHints
 			// Falls back to the raw Y difference at band precision when either value is missing or
 			// the subtraction gives null.
 			if (yText == null)
-				yText = e.Graph.FormatValue(endPoint.Result.Point.GetY() - startPoint.Result.Point.GetY(), snapPoint.Band.Constraints.YPrecision, snapPoint.Band, -1);
+				yText = e.Graph.FormatValue(endPoint.Result.Point.GetY() - startPoint.Result.Point.GetY(), PrecisionOf(snapPoint.Band.Constraints.Range, snapPoint.Band.Constraints.LineCount), snapPoint.Band, -1);
 
 			text += "\nΔY=" + yText;
 
@@ -132,11 +146,11 @@ public class GraphDataHints
 			if (!string.IsNullOrEmpty(text))
 				text += "\n";
 
-			string timeText = e.Graph.FormatValue(hit.Point.GetX(), e.Graph.Layout.XPrecision, null, -1);
+			string timeText = e.Graph.FormatValue(hit.Point.GetX(), PrecisionOf(e.Graph.Layout.Range, e.Graph.Layout.LineCount), null, -1);
 			string yText = (seriesView.Source as DataSeries)?.GetValue(hit.Index)?.Format(settings)
-							?? e.Graph.FormatValue(hit.Point.GetY(), snapPoint.Band.Constraints.YPrecision, snapPoint.Band, -1);
+							?? e.Graph.FormatValue(hit.Point.GetY(), PrecisionOf(snapPoint.Band.Constraints.Range, snapPoint.Band.Constraints.LineCount), snapPoint.Band, -1);
 
-			if (e.Graph.Backend?.HasTimeAxis() != true)
+			if (!(e.Graph.Backend is ITimeAxisBackend))
 			{
 				text += "X = " + timeText + "\n";
 				text += "Y = " + yText;
@@ -275,4 +289,19 @@ public class GraphDataHints
 			private record struct CachedRangeData(DataSeries Graph, int StartIndex, int EndIndex, string Result);
 		}
 	}
+}
+
+/// <summary>
+/// The backend of a graph whose X axis is time: it converts X distances to time spans (the tips
+/// show time differences and rates).
+/// </summary>
+public interface ITimeAxisBackend
+{
+	DravidorDevTools.Debugging.TimeConverter GetTimeConverter();
+}
+
+/// <summary>A plotted series that has a name to show in the graph's tips (the watched expression).</summary>
+public interface PointDescriber
+{
+	string GetDescription();
 }

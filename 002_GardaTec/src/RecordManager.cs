@@ -299,9 +299,12 @@ public class RecordManager
 		}
 
 		/// <summary>The numbers of the axes and tips in the view's own format; the time when the graph was last looked at.</summary>
-		sealed class DefaultBackend : ChartBackend
+		sealed class DefaultBackend : ChartBackend, ITimeAxisBackend
 		{
 			public string FormatNumber(FormatRequest request) => null;
+
+			/// <summary>The live watches' X axis counts seconds.</summary>
+			public TimeConverter GetTimeConverter() => TimeConverter.Seconds;
 
 			public DateTime GetCurrentTimestamp() => DateTime.Now;
 		}

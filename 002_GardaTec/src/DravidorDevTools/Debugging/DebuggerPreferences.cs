@@ -109,7 +109,8 @@ namespace DravidorDevTools.Debugging
 	public class DebuggerGraphPreferences
 	{
 		/// <summary>The IDs of the range functions (min, max, average...) shown for graph selections.</summary>
-		public string[] EnabledRangeFunctions;
+		/// <summary>"*" (or nothing) for all; otherwise the IDs separated by ';'.</summary>
+		public string EnabledRangeFunctions;
 		/// <summary>The width, in seconds, of the window that follows the newest values; 0 shows everything.</summary>
 		public double TrailingWindowSize;
 		/// <summary>How often, in milliseconds, the graph window draws the newest values.</summary>

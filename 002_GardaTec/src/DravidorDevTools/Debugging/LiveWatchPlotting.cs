@@ -153,7 +153,7 @@ namespace DravidorDevTools.Debugging
 			return double.NaN;
 		}
 
-		sealed class NumericTimeScope : TimeScope, ISeriesData
+		sealed class NumericTimeScope : TimeScope, ISeriesData, DataSeries, PointDescriber
 		{
 			readonly DebugValue _Source;
 			readonly UiDispatcher _Dispatcher;
@@ -257,6 +257,16 @@ namespace DravidorDevTools.Debugging
 				lock (_Points)
 					return _Points[index];
 			}
+
+			/// <summary>The recorded value at a point, as a number value.</summary>
+			public ExpressionValue GetValue(int index)
+			{
+				lock (_Points)
+					return index >= 0 && index < _Points.Count ? ExpressionValue.Wrap(_Points[index].GetY()) : null;
+			}
+
+			/// <summary>The watched expression (the key the watch was created with).</summary>
+			public string GetDescription() => _Source?.Name ?? _Key;
 
 			public DataSeries CreateExportableView()
 			{
