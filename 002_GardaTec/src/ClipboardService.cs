@@ -11,6 +11,12 @@ public class ClipboardService
 		_Clipboard = clipboard;
 	}
 
+	/// <summary>The clipboard of the view's window (the system clipboard for a WPF view or an Avalonia control not in a window yet).</summary>
+	public ClipboardService(object view)
+		: this(view is Avalonia.Controls.Control control ? Avalonia.Controls.TopLevel.GetTopLevel(control)?.Clipboard : null)
+	{
+	}
+
 	/// <summary>The clipboard of the view's window; null for an Avalonia control that is not in a window yet.</summary>
 	public static ClipboardService TryCreate(object view)
 	{
@@ -23,6 +29,14 @@ public class ClipboardService
 	}
 
 	public static void SetText(object view, string text) => TryCreate(view)?.SetText(text);
+
+	/// <summary>The text on the clipboard, or null when it holds none.</summary>
+	public string GetText()
+	{
+		if (_Clipboard != null)
+			return AppHost.BlockOnTask(_Clipboard.GetTextAsync());
+		return System.Windows.Clipboard.ContainsText() ? System.Windows.Clipboard.GetText() : null;
+	}
 
 	public void SetText(string text)
 	{
