@@ -10,7 +10,6 @@ using Dravidor.GUI;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Dialogs;
-using GardaTec.Debugging.Tracing.Tools;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Debugging.Tracing;
 using DravidorDevTools.FileFormats.TraceFiles;
