@@ -202,7 +202,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     private void OnWorkspaceChanged(object sender, EventArgs e)
     {
-        string root = IdeHost.Cache.Workspace.tj5().StateDirectory;
+        string root = IdeHost.Cache.Workspace.tj5().RootPath;
 
         if (root == null)
             UserDataFolder = default;
@@ -375,7 +375,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public void LoadTutorialSession(TutorialSummary tutorial, StructuredEditingContext ctx)
     {
-        var folder = IdeHost.Cache.Workspace.tj5().StateDirectory;
+        var folder = IdeHost.Cache.Workspace.tj5().RootPath;
 
         var detailsPath = Path.Combine(folder, tutorial.DetailsFile);
         if (!File.Exists(detailsPath))

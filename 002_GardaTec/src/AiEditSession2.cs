@@ -713,7 +713,11 @@ internal class AiEditSession2 : RequestViewModel
 			new AdvancedMessageBox.ButtonDescription() { Name = "Review changes", Result = ConfirmResult.ReviewChanges, IsCancel = true },
 		};
 
-		switch ((ConfirmResult)Model.IdeHost.GUI.Dialogs.ShowCustomButtons(text, Model.IdeHost.Integration.GetMainWindow(), QuestionIcon, buttons))
+		var host = Model.IdeHost.Owner;
+		var box = new AdvancedMessageBox(host, text, host.Title ?? host.AppName, QuestionIcon, null, buttons);
+		host.ShowWindowModal(box);
+		// Closing the box without a button reviews the changes, like the cancel button.
+		switch (box.PressedButtonResult is ConfirmResult chosen ? chosen : ConfirmResult.ReviewChanges)
 		{
 			case ConfirmResult.AcceptAll:
 				Reset();
@@ -771,8 +775,10 @@ internal class AiEditSession2 : RequestViewModel
 
 	public void ExportTutorial()
 	{
-		var recorder = Model.IdeHost.Integration as ITutorialRecorder ?? throw new Exception("Tutorial exporting not supported");
-		var fileName = Model.IdeHost.GUI.Files.ChooseOutputPath(new FileDialogOptions() { DialogType = FileDialogType.ChooseNewOutputDirectory });
+		// The tutorial is a new workspace folder: the files the session touched (as they are now),
+		// the saved session, and a workspace file that names the session as its tutorial.
+		var workspace = Model.IdeHost.Cache.Workspace;
+		var fileName = Model.IdeHost.Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Export the session as a tutorial (a new folder)", null));
 		if (fileName != null)
 		{
 			if (Directory.Exists(fileName))
@@ -800,7 +806,7 @@ internal class AiEditSession2 : RequestViewModel
 				}
 			}
 
-			var projectDir = Model.IdeHost.Integration.GetActiveProject().GetLocation().BaseDirectory;
+			var projectDir = workspace.tj5().RootPath;
 
 			foreach (var kv in contentSources)
 			{
@@ -820,10 +826,10 @@ internal class AiEditSession2 : RequestViewModel
 
 			Directory.CreateDirectory(fileName);
 			ConfigSerializer.SaveToFile(sess, Path.Combine(fileName, sessionFile), new Type[0]);
-			recorder.RecordTutorial(new TutorialRecord()
+			workspace.CreateWorkspaceFile(new WorkspaceImportSnapshot()
 			{
-				RootDirectory = fileName,
-				Summary = new TutorialSummary() { ProviderID = "dravidor.ai", DetailsFile = sessionFile }
+				WorkspaceDir = fileName,
+				Tutorial = new TutorialSummary() { ProviderID = "dravidor.ai", DetailsFile = sessionFile }
 			});
 		}
 	}

@@ -88,7 +88,7 @@ class CurrentLineLayoutProvider : ICustomElementSource
             var nonWhitespaceArea = line.NonWhitespaceTextAreaRelativeToLine;  //Gets line measurement XY coordinates
             // The highlight spans only the non-whitespace text, not leading indentation or the
             // rest of the line.
-            var highlights = new List<LayerHighlights.HighlightLayer.HighlightSegment>() { new LayerHighlights.HighlightLayer.HighlightSegment((int)nonWhitespaceArea.Left, (int)nonWhitespaceArea.Right, highlight) };
+            var highlights = new List<LayerHighlights.HighlightLayer.HighlightSegment>() { new LayerHighlights.HighlightLayer.HighlightSegment((int)nonWhitespaceArea.Left, (int)nonWhitespaceArea.Right, ThemeBrushes.ToAvalonia(highlight)) };
 
             var entire = line.InlineAreaRelativeToLine;
             // Keeps the existing layer when both segments and area are unchanged, so steady lines
@@ -97,7 +97,7 @@ class CurrentLineLayoutProvider : ICustomElementSource
                 if (elh.Lines.SequenceEqual(highlights) && elh.RenderedArea(entire))
                         return existingElement;
 
-            return new LayerHighlights.HighlightLayer(line.DebuggerHighlightsLayer, entire, highlights, false, _layer._framePen);
+            return new LayerHighlights.HighlightLayer(line.DebuggerHighlightsLayer, entire, highlights, false, ThemeBrushes.ToAvalonia(_layer._framePen));
 
         }
 
@@ -105,5 +105,29 @@ class CurrentLineLayoutProvider : ICustomElementSource
         {
 
         }
+    }
+}
+
+/// <summary>
+/// The debugger's theme holds WPF brushes while the editor that draws the highlights is Avalonia:
+/// a solid brush (or a pen of one) becomes the Avalonia brush of the same colour and opacity; other
+/// kinds of brushes draw nothing.
+/// </summary>
+static class ThemeBrushes
+{
+    public static Avalonia.Media.IBrush ToAvalonia(System.Windows.Media.Brush brush)
+    {
+        if (brush is System.Windows.Media.SolidColorBrush solid)
+        {
+            var c = solid.Color;
+            return new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromArgb(c.A, c.R, c.G, c.B), solid.Opacity);
+        }
+        return null;
+    }
+
+    public static Avalonia.Media.IPen ToAvalonia(System.Windows.Media.Pen pen)
+    {
+        var brush = pen == null ? null : ToAvalonia(pen.Brush);
+        return brush == null ? null : new Avalonia.Media.Pen(brush, pen.Thickness);
     }
 }
