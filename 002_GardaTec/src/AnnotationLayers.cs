@@ -88,7 +88,7 @@ class BreakpointLayerProvider : ICustomElementSource
 	}
 
 	/// <summary>A trailing note whose content reacts to clicks.</summary>
-	class ClickableTrailingAnnotation : TrailingCodeAnnotation, IClickableAnnotation
+	internal class ClickableTrailingAnnotation : TrailingCodeAnnotation, IClickableAnnotation
 	{
 		readonly AnnotationContent _Content;
 
@@ -234,7 +234,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 		public TrailingAnnotationElement(AdvancedEditorPresenter parentEditor, LayoutDestination destination, AnnotationContent annotation)
 		{
 			_destination = destination;
-			var control = new SimpleCodeAnnotationLabel(new TrailingCodeAnnotationContent(annotation is IClickableAnnotation ? new ClickableTrailingAnnotation(annotation) : new TrailingCodeAnnotation { Icon = annotation.Icon, Summary = annotation.Summary }));
+			var control = new SimpleCodeAnnotationLabel(new TrailingCodeAnnotationContent(annotation is IClickableAnnotation ? new BreakpointLayerProvider.ClickableTrailingAnnotation(annotation) : new TrailingCodeAnnotation { Icon = annotation.Icon, Summary = annotation.Summary }));
 			parentEditor.CopyParentFontTo(control);
 			_control = control;
 			Annotation = annotation;
