@@ -16,3 +16,4 @@ global using SymbolLookupRequest = TestCase;
 global using EditButtonClickArgs = SplitButtonActionEventArgs;
 global using StatusReportType = Dravidor.Core.StatusReportType;
 global using Workspace = WorkspaceStateTracker;
+global using ISuggestionOutline = ICompletionList;

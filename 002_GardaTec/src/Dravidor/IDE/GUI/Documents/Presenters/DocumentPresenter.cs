@@ -442,7 +442,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 ISuggestionOutline outline = outlineArgs.Outline;
                 var popup = new SmartSuggestionListPopup(outline, _Factory.workbench.Owner, 200);
-                _Editor.ShowCompletionPopup(new CompletionPopupRequest((ICompletionModel)popup.Controller, outline.Anchor.GetCoordinates()));
+                _Editor.ShowCompletionPopup(new CompletionPopupRequest((ICompletionModel)popup.Controller, popup.Controller.Anchor));
                 return;
             }
 
