@@ -30,6 +30,8 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
 
     readonly AIEditingEngine _Engine;
 
+    readonly Action OnConfigurationChanged;
+
     ConfigurationEntryWrapper[] _ConfigurationEntries;
 
     // Async refresh completion.
@@ -46,7 +48,7 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
         OnConfigurationChanged = a_OnConfigurationChanged;
         _ClientInfo = a_Model;
         _Engine = a_Engine;
-        _LastUpdateTask = new BackgroundTask(a_Engine.IdeHost.TaskScheduler.CreateQueue());
+        _LastUpdateTask = new BackgroundTask(a_Engine.IdeHost.Cache.ProductVersion);
     }
 
     /// <summary>
@@ -87,9 +89,9 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
     {
         if (_ClientInfo != null)
         { Fetch(a_Progress, _ClientInfo); return; }
-        var provider = _Engine.Annotations.GetClientSetup(Setup.Key.ClientInstance)
+        var provider = _Engine.Annotations.FindChatClient(Setup.Key.ClientInstance)
                        ?? throw new Exception($"Unknown provider: {Setup.Key.ClientInstance}");
-        using (var cli = _Engine.Annotations.CreateClient(provider, null))
+        using (var cli = _Engine.Annotations.CreateService(provider, null))
         {
             var allModels = cli.CreateSessionFor(_Engine.FileProvider.GetModelFilter(a_Progress));
             var info = allModels.Tools.FirstOrDefault(IsMatchedModel)
@@ -119,7 +121,7 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
 
         _ConfigurationEntries = config.ToArray();
         OnPropertyChanged(nameof(ConfigurationEntries));
-        a_Progress.SetStatus(null);
+        a_Progress.xf(null);
     }
 
     /// <summary>

@@ -69,6 +69,8 @@ public class EndpointRegistry
 	readonly string _FileName;
 	readonly Dictionary<string, EndpointHandle> _Handles = new Dictionary<string, EndpointHandle>(StringComparer.OrdinalIgnoreCase);
 	public readonly SessionList Sessions = new SessionList();
+	/// <summary>The device connections of the low-level terminals that are open.</summary>
+	public readonly DravidorDevTools.Terminal.LowLevel.ConnectionFactory Monitor = new DravidorDevTools.Terminal.LowLevel.ConnectionFactory();
 
 	public EndpointRegistry(string fileName)
 	{

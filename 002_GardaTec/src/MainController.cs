@@ -318,7 +318,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     private void OnKeyPressed(KeyRoutingInfo.KeyInfo key)
     {
         // A missing scope or binding table counts as unhandled.
-        bool? handled = ((ISystematicNode)core.SystematicNode)?.GetScope()?.GetKeyBindings()?.TryExecute(key.ToGesture());
+        bool? handled = ((ISystematicNode)core.SystematicNode)?.GetScope()?.TryExecute(key.ToGesture());
         ((KeyRoutingInfo)key).SetHandled(handled.GetValueOrDefault());
     }
 

@@ -48,8 +48,6 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     private readonly SettingsStore settingsFile;
     private readonly PreferencesStore preferencesFile;
     public readonly EndpointRegistry terminalStore;
-    /// <summary>The device connections of the low-level terminals that are open.</summary>
-    public readonly DravidorDevTools.Terminal.LowLevel.ConnectionFactory deviceConnections = new DravidorDevTools.Terminal.LowLevel.ConnectionFactory();
     public readonly CommonIDESettings commonSettings;
     public readonly CommandLineOptions commandLine;
     public readonly MessageBus messageBus;
@@ -106,6 +104,24 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     CommandCollection ProjectOwner.Commands => workspace.Commands;
 
     public DebugSessionManager Debugger => debugger;
+
+    /// <summary>The debug session the debugger views follow (the debugger, which also waits on the debugged process).</summary>
+    public DebugSessionManager CurrentDebugSession => debugger;
+    public DebugSessionManager CurrentProcessWaiter => debugger;
+
+    /// <summary>The UI dispatcher (the host's scheduler).</summary>
+    public UiDispatcher Dispatcher => ProductVersion;
+
+    /// <summary>The application host, which reports errors and shows the dialogs of the tool windows.</summary>
+    public AppHost Reporter => services.Host;
+
+    public SymbolIndexService SymbolIndex => navigator;
+
+    /// <summary>The serial ports: their stored settings and the connections open on them.</summary>
+    public EndpointRegistry SerialPorts => terminalStore;
+
+    /// <summary>The folder of the user's settings files.</summary>
+    public string SettingsDirectory => AppDataFolder;
 
     public ProjectWorkspace Workspace => workspace;
 

@@ -169,6 +169,7 @@ public static class MenuMerger
             public string MenuKey => null;
             public ICommandArgs Shortcut => default;
             public string Caption => null;
+            public string IconName => null;
             public System.Collections.Generic.IEnumerable<IMenuElement> Children => null;
             public event Action StateChanged;
 

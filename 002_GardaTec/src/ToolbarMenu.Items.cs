@@ -69,6 +69,9 @@ public partial class ToolbarMenu
 
 		public string Hint => null;
 
+		/// <summary>The icon the menus and toolbars show for the item ("icon|text" shows a label too): the value saved with it in the menu layout.</summary>
+		public string IconName => Hint;
+
 		public IEnumerable<IMenuElement> Children => from element in base.DirectChildren.OfType<IMenuElement>()
 			where element.IsVisible
 			select element;
@@ -297,6 +300,9 @@ public partial class ToolbarMenu
 			}
 		}
 
+		/// <summary>The icon the menus and toolbars show for the item ("icon|text" shows a label too): the value saved with it in the menu layout.</summary>
+		public string IconName => Hint;
+
 		public bool IsVisible
 		{
 			get
@@ -431,6 +437,9 @@ public partial class ToolbarMenu
 		public ICommandArgs Icon => default(ICommandArgs);
 
 		public string Hint => null;
+
+		/// <summary>The icon the menus and toolbars show for the item ("icon|text" shows a label too): the value saved with it in the menu layout.</summary>
+		public string IconName => Hint;
 
 		public IEnumerable<IMenuElement> Children => null;
 

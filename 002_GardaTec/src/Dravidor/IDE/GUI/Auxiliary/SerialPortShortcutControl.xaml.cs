@@ -78,7 +78,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
                 // unchanged.
                 var serialPort = endpoint?.Name;
                 if (serialPort != null)
-                    _IDE.toolWindows.SetTerminalSerialPort(serialPort);
+                    _IDE.toolWindows.OpenSerialPort(serialPort);
             }
         }
     }

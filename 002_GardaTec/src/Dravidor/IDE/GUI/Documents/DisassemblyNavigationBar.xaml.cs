@@ -275,8 +275,8 @@ namespace Dravidor.IDE.GUI.Documents
 					SelectedSymbol = null;
 					return;
 				}
-				if (!string.IsNullOrEmpty(location.SourceLocation?.FunctionName))
-					SelectedSymbol = new SymbolScope($"{location.SourceLocation?.FunctionName} + 0x{location.SourceLocation?.Address:X}", DravidorDevTools.Tools.GeneralizedSymbolType.Function);
+				if (!string.IsNullOrEmpty(location.SourceLocation?.SymbolName))
+					SelectedSymbol = new SymbolScope($"{location.SourceLocation?.SymbolName} + 0x{location.SourceLocation?.SymbolOffset:X}", DravidorDevTools.Tools.GeneralizedSymbolType.Function);
 				else if (scope.MinimumAddress != null)
 					SelectedSymbol = new SymbolScope($"0x{scope.MinimumAddress:X8}", null);
 				else

@@ -247,7 +247,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                     OnContextChanged(contextHost, contextHost.Owner);
                 }
 
-                documentState.Notification += OnStateStoreNotification;
+                documentState.HintsChanged += OnStateStoreNotification;
             }
 
             // Assigned only after every overlay is wired, so readers of DocumentModel see a fully

@@ -9,6 +9,7 @@ using System.Windows.Markup;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools.Documents;
+using DravidorDevTools.FileFormats.TraceFiles;
 
 namespace Dravidor.IDE.GUI.Documents.Special
 {
@@ -116,7 +117,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 				_IDE = ide;
 				_Control = new RecordedDebugSessionDocumentPresenter(this);
 				viewHandle.Attach(this);
-				DocumentObject = view.DocumentObject;
+				DocumentObject = view.Document;
 				TabText = DocumentObject.FullPath.FileName;
 				// This handler is removed again in Dispose.
 				_IDE.debugger.StateChanged += new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
@@ -192,7 +193,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			{
 				base.OnDockAction(action);
 				// Closing the tab disposes the model, which detaches it from the debugger.
-				if (action.State == LoadStage.Close)
+				if (action.State == LoadStage.Linking)
 				{
 					this.Dispose();
 				}
@@ -358,7 +359,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 
 			public IDocumentView CreateView(ISourceView source, bool activate)
 			{
-				return new PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>(source).BindPresenter(activate);
+				return new PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>(source).CreateWindow(activate);
 			}
 
 			/// <summary>

@@ -171,8 +171,8 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 					// Alternate mode casts the action to CustomActionWithSingleHost, so any other
 					// action type throws InvalidCastException, which the catch reports.
 					if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Alternate)
-						ColorMath.HandleAction(commandLineRequest.CommandAction, ((CustomActionWithSingleHost)commandLineRequest.CommandAction).RemoteHost, Model.DialogOwner);
-					else if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Terminal)
+						CustomActionRunner.RunCommands(commandLineRequest.CommandAction, ((CustomActionWithSingleHost)commandLineRequest.CommandAction).RemoteHost, Model.DialogOwner);
+					else if (commandLineRequest.Mode == ToolEventArgs.CommandMode.Default)
 						Model.StartCommandInTerminal(commandLineRequest.CommandAction);
 				}
 			}
