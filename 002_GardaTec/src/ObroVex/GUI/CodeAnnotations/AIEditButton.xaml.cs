@@ -97,7 +97,7 @@ namespace ObroVex.GUI.CodeAnnotations
                         case EditCommand.StartErrorFixing:
                             var scope = new ConfigurationState.ErrorFixingContext
                             {
-                                ErrorSet = _Engine.WorkspaceServices.GetActionableErrorSets(new ActionableErrorRequest() { IncludeParseErrors = true }, ceditor?.SourceDocument ?? default).FirstOrDefault()
+                                SelectedErrorSet = _Engine.WorkspaceServices.GetActionableErrorSets(new ActionableErrorRequest() { IncludeParseErrors = true }, ceditor?.SourceDocument ?? default).FirstOrDefault()
                             };
                             DoBeginEditingWithAI(scope);
                             break;
