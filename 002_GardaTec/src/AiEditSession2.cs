@@ -199,6 +199,9 @@ internal class AiEditSession2 : RequestViewModel
 
 	public ChatMessageBase[] ChatMessages => _TmpApplicationSteps.SelectMany(x => x.AddedMessages).ToArray();
 
+	/// <summary>Where the session's edit started (the caret of the editor it was started from), or null.</summary>
+	public EditCursor Anchor => _Context?.Anchor;
+
 	public DocumentPath SourceDocument
 	{
 		get
@@ -243,7 +246,7 @@ internal class AiEditSession2 : RequestViewModel
 		if ((BackgroundTask?.IsRunning ?? false) || State == AISessionState.Running)
 			throw new Exception("The editing session is already active");
 
-		var model = Model.Annotations.FindModel(request.LanguageModel);
+		var model = Model.Annotations.FindLanguageModel(request.LanguageModel);
 		if (model == null)
 			throw new Exception("Unknown model: " + request.LanguageModel.ToString());
 
@@ -710,7 +713,11 @@ internal class AiEditSession2 : RequestViewModel
 			new AdvancedMessageBox.ButtonDescription() { Name = "Review changes", Result = ConfirmResult.ReviewChanges, IsCancel = true },
 		};
 
-		switch ((ConfirmResult)Model.IdeHost.GUI.Dialogs.ShowCustomButtons(text, Model.IdeHost.Integration.GetMainWindow(), QuestionIcon, buttons))
+		var host = Model.IdeHost.Owner;
+		var box = new AdvancedMessageBox(host, text, host.Title ?? host.AppName, QuestionIcon, null, buttons);
+		host.ShowWindowModal(box);
+		// Closing the box without a button reviews the changes, like the cancel button.
+		switch (box.PressedButtonResult is ConfirmResult chosen ? chosen : ConfirmResult.ReviewChanges)
 		{
 			case ConfirmResult.AcceptAll:
 				Reset();
@@ -768,8 +775,10 @@ internal class AiEditSession2 : RequestViewModel
 
 	public void ExportTutorial()
 	{
-		var recorder = Model.IdeHost.Integration as ITutorialRecorder ?? throw new Exception("Tutorial exporting not supported");
-		var fileName = Model.IdeHost.GUI.Files.ChooseOutputPath(new FileDialogOptions() { DialogType = FileDialogType.ChooseNewOutputDirectory });
+		// The tutorial is a new workspace folder: the files the session touched (as they are now),
+		// the saved session, and a workspace file that names the session as its tutorial.
+		var workspace = Model.IdeHost.Cache.Workspace;
+		var fileName = Model.IdeHost.Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Export the session as a tutorial (a new folder)", null));
 		if (fileName != null)
 		{
 			if (Directory.Exists(fileName))
@@ -797,7 +806,7 @@ internal class AiEditSession2 : RequestViewModel
 				}
 			}
 
-			var projectDir = Model.IdeHost.Integration.GetActiveProject().GetLocation().BaseDirectory;
+			var projectDir = workspace.tj5().RootPath;
 
 			foreach (var kv in contentSources)
 			{
@@ -817,10 +826,10 @@ internal class AiEditSession2 : RequestViewModel
 
 			Directory.CreateDirectory(fileName);
 			ConfigSerializer.SaveToFile(sess, Path.Combine(fileName, sessionFile), new Type[0]);
-			recorder.RecordTutorial(new TutorialRecord()
+			workspace.CreateWorkspaceFile(new WorkspaceImportSnapshot()
 			{
-				RootDirectory = fileName,
-				Summary = new TutorialSummary() { ProviderID = "dravidor.ai", DetailsFile = sessionFile }
+				WorkspaceDir = fileName,
+				Tutorial = new TutorialSummary() { ProviderID = "dravidor.ai", DetailsFile = sessionFile }
 			});
 		}
 	}
@@ -935,7 +944,7 @@ internal class AiEditSession2 : RequestViewModel
 		protected override void Execute()
 		{
 			var model = _Model.dz1();
-			using (var client = _Session.Model.Annotations.CreateClient(model))
+			using (var client = _Session.Model.Annotations.CreateService(model))
 			{
 				var setup = new ModelSetupSnapshot(model);
 				ReportStatus(new StatusReport(setup.Description + " is starting...", -1d));
@@ -1059,7 +1068,7 @@ internal class AiEditSession2 : RequestViewModel
 				if (result is PostprocessingResults.EditRequest)
 					autoStartNext = true;
 
-				var resultStep = new LinearAIEditingStep(_Request, _EditedFiles.Values, summary, addedMessages.ToArray(), CollectFormatErrors(_Snippets, null)?.ToText(),
+				var resultStep = new LinearAIEditingStep(_Request, _EditedFiles.Values, summary, addedMessages.ToArray(), CollectFormatErrors(_Snippets, null)?.Text,
 					result, pulledScopes, toolCalls?.Length ?? 0, _IsAutoStarted, autoStartNext, _Timeline)
 				{
 					AttachedErrors = _ErrorAnnotator?.References,
