@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Dravidor.Core.Tools;
+using DravidorDevTools.Documents;
 using Dravidor.IDE.GUI.DialogWindows;
 
 /// <summary>
@@ -172,6 +173,34 @@ public class DocumentChangeChecker
     {
         System.Threading.Interlocked.Increment(ref _NestedLevel);
         return new DisposeHelper(EndOverrideThrottledUpdates);
+    }
+
+    readonly Dictionary<DocumentPath, TimeSpan> _ViewTimes = new Dictionary<DocumentPath, TimeSpan>();
+
+    /// <summary>
+    /// Something is about to read the documents without the user looking at them (a remote request):
+    /// the visible documents are checked against their files first, unless checks are suspended.
+    /// </summary>
+    public void ReportReadOnlyActivity()
+    {
+        if (_NestedLevel > 0)
+            return;
+        QueueVisibleDocuments();
+    }
+
+    /// <summary>Adds the time a document was shown in its tab (from opening to closing) to its total for the session.</summary>
+    public void RecordViewTime(IProjectDocument doc, TimeSpan shown)
+    {
+        var path = ((DocumentInfo2)doc).FullPath;
+        lock (_ViewTimes)
+            _ViewTimes[path] = (_ViewTimes.TryGetValue(path, out var total) ? total : TimeSpan.Zero) + shown;
+    }
+
+    /// <summary>How long the document was shown in this session.</summary>
+    public TimeSpan GetViewTime(DocumentPath path)
+    {
+        lock (_ViewTimes)
+            return _ViewTimes.TryGetValue(path, out var total) ? total : TimeSpan.Zero;
     }
 
     public void NotifyDocumentSaved(IProjectDocument doc)

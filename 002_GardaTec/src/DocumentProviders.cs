@@ -21,18 +21,13 @@ public class FileSystemDocumentProvider : DocumentHostBase
 		Loaders = new LoaderRegistry();
 	}
 
-	/// <summary>
-	/// Reads a file from the disk (decoded as the editor would) for a search of the files; a file
-	/// larger than <paramref name="sizeLimit"/> bytes gives a document without text, which the search
-	/// skips.
-	/// </summary>
-	public DocumentInfo LoadFile(DocumentPath path, long sizeLimit)
+	/// <summary>Whether the file exists on the file system of its target (the disk, or the files inside a trace).</summary>
+	public bool ContainsFile(DocumentPath path)
 	{
-		var info = new FileInfo(path.FullPath);
-		var record = new DocumentRecord(path, DocumentFlags.None, info.LastWriteTimeUtc);
-		if (info.Length > sizeLimit)
-			return new DocumentInfo(record, null);
-		return new DocumentInfo(record, Parser.Decode(File.ReadAllBytes(path.FullPath), out _));
+		if (!path.IsValid)
+			return false;
+		using (var loader = Loaders.GetLoader(path.TargetID))
+			return loader?.Result?.Exists2(path.FullPath) ?? false;
 	}
 
 	/// <summary>

@@ -57,7 +57,7 @@ public class DocumentSearchProvider : DocumentHostBase {
     /// <summary>
     /// Loads the file subject to the workspace's searchable file size limit.
     /// </summary>
-    public DocumentInfo GetFile(DocumentPath path) => mainWorkspace.Projects.LoadFile(path, mainWorkspace.commonSettings.SearchableFileSizeLimit);
+    public DocumentInfo GetFile(DocumentPath path) => mainWorkspace.Projects.ReadDocument(path, mainWorkspace.commonSettings.SearchableFileSizeLimit);
 
     /// <summary>
     /// The presenter is filled in by whoever handles the document request. It can be null if no one

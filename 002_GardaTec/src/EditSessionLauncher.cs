@@ -3,7 +3,8 @@ using System;
 public static class EditSessionLauncher
 {
 	public const string BuyNowLink = "https://product.example/buy";
-	public static void HandleRegisterLink(ErrorReporter2 context, LicenseEngine settings)
+	/// <summary>Asks for a registration key (of the form the product issues) and registers it with the licensing engine; cancelling throws OperationCanceledException.</summary>
+	public static void DisplayModal(ErrorReporter2 context, LicenseEngine settings)
 	{
 		string key = context.ShowModel(new Dravidor.GUI.Portable.Dialogs.Common.StringInputDialog.ModelImpl("Enter Registration Key", "Please enter the registration key below", "Registration key:", null, k => { if (!IsValidKey(k)) throw new Exception("Invalid registration key"); }));
 		if (key == null)

@@ -19,7 +19,50 @@ public class FileContents
 		_Bytes = bytes ?? Array.Empty<byte>();
 	}
 
+	/// <summary>The contents of a text (kept as its UTF-8 bytes, so offsets in bytes work as for a file).</summary>
+	public FileContents(string text)
+		: this(Encoding.UTF8.GetBytes(text ?? ""))
+	{
+		_Text = text ?? "";
+	}
+
+	string _Text;
+
 	public int Length => _Bytes.Length;
+
+	/// <summary>A line of the text: its characters (without the line break) and where it starts in the text, in characters.</summary>
+	public readonly struct LineSegment2
+	{
+		public readonly string FirstTokenCode;
+		public readonly int ExtraIndexesSum;
+
+		public LineSegment2(string text, int start)
+		{
+			FirstTokenCode = text;
+			ExtraIndexesSum = start;
+		}
+
+		public override string ToString() => FirstTokenCode;
+	}
+
+	/// <summary>The lines of the text, first to last ("\r\n" and "\n" both end a line).</summary>
+	public IEnumerable<LineSegment2> Lines()
+	{
+		string text = _Text ??= Encoding.UTF8.GetString(_Bytes).TrimStart('\uFEFF');
+		int start = 0;
+		while (true)
+		{
+			int end = text.IndexOf('\n', start);
+			if (end < 0)
+			{
+				yield return new LineSegment2(text.Substring(start), start);
+				yield break;
+			}
+			int lineEnd = end > start && text[end - 1] == '\r' ? end - 1 : end;
+			yield return new LineSegment2(text.Substring(start, lineEnd - start), start);
+			start = end + 1;
+		}
+	}
 
 	/// <summary>A position with a length: a byte offset and byte count, or the coordinates and character count it was turned into.</summary>
 	public readonly struct TextPair<TPosition, TLength>

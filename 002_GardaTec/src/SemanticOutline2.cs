@@ -187,6 +187,33 @@ public class SemanticOutline2 : IDisposable
 
 	public bool HasChanges() => AllNodes(_Nodes).Any(n => n.DiffState != DiffTextKind.Unchanged);
 
+	/// <summary>Moves the editor's caret to a position of the last parse (mapped to the text as it is now).</summary>
+	public void Navigate(SourceCoordinates parsedPosition)
+	{
+		if (_Editor == null || !parsedPosition.Valid)
+			return;
+		var position = MapCoordinates(parsedPosition, CoordinateMapper.CoordinateMode.Nearest);
+		if (position.Valid)
+			_Editor.tgo1(position);
+	}
+
+	/// <summary>
+	/// Accepts (or, with <paramref name="revert"/>, undoes) the reviewed changes inside a node: the
+	/// node's text is selected in the editor and the review completes the changes in the selection.
+	/// Nothing happens while no review is shown.
+	/// </summary>
+	public void CompleteChanges(PresentableSemanticOutlineNode node, bool revert)
+	{
+		var review = GetPendingChange();
+		var range = node?.InnerNode?.EntireRange;
+		if (review == null || _Editor == null || range == null)
+			return;
+		var start = MapCoordinates(range.Value.InclusiveStart, CoordinateMapper.CoordinateMode.Nearest);
+		var end = MapCoordinates(range.Value.ExclusiveEnd, CoordinateMapper.CoordinateMode.Nearest);
+		_Editor.SelectionRange = new SourceRange(start, end);
+		review.CompleteSelected(revert);
+	}
+
 	/// <summary>The review in progress, when the outline shows one with changes.</summary>
 	public ChangeReviewModel GetPendingChange() => _ChangedNodes != null && HasChanges() ? _ReviewModel : null;
 

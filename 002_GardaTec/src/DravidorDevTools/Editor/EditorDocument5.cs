@@ -200,6 +200,19 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	internal void RemoveAnchor(LineSegment3 anchor) => _Anchors.Remove(anchor);
 
+	/// <summary>The owners of the anchors placed in the document (highlights, markers...), as given when each was made.</summary>
+	public IEnumerable<object> GetAnchorOwners() => _Anchors.ToArray().Select(a => a.Owner).Where(o => o != null);
+
+	/// <summary>Clears the selection (the caret stays where it is) and returns the document.</summary>
+	public EditorDocument5 ClearSelection()
+	{
+		_View.SetSelection(SourceRange.Invalid);
+		return this;
+	}
+
+	/// <summary>The selected range of the text; invalid when nothing is selected.</summary>
+	public SourceRange TextSelection => _View.GetSelection();
+
 	/// <summary>Where <paramref name="position"/> stands in its line, with the line's indentation.</summary>
 	public TextLocation a21(SourceCoordinates position, TextLocationFlags flags)
 	{

@@ -192,6 +192,9 @@ public class TextBuffer : TextDocument
 	/// Groups the edits made until the returned scope is disposed under one owner, which the
 	/// change events name as their initiator.
 	/// </summary>
+	/// <summary>True while a group of edits (a transaction) is open on the text.</summary>
+	public bool HasOngoingEditChain() => _Scope != null;
+
 	public IDisposable BeginTransaction(object owner, object description, bool isUndoBoundary) => new EditScope(this, owner, true);
 	public IDisposable ApplyChanges(object owner, object description, bool isUndoBoundary) => BeginTransaction(owner, description, isUndoBoundary);
 	public IDisposable au5(object owner = null) => BeginTransaction(owner, null, false);
