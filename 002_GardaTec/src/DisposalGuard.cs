@@ -56,9 +56,10 @@ public static class TextHelper
 }
 
 /// <summary>
-/// Opens the virtual documents (views that are no files) of a kind of request.
+/// Opens the virtual documents (views that are no files) of a kind of request: the document
+/// object that the shell's virtual document window shows.
 /// </summary>
 public interface IVirtualDocumentProvider<TRequest>
 {
-	ProjectDocument OpenVirtualDocument(TRequest request);
+	IDocument OpenVirtualDocument(TRequest request);
 }

@@ -2260,7 +2260,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // first read. Presenters restored from a layout are built that way.
             if (loadNow)
             {
-                AttachDocument(controller.CreateVirtualDocumentObject(SystematicNode, request));
+                AttachDocument(controller.CreateVirtualDocumentObject((DocumentHost)SystematicNode, request));
                 return;
             }
             UpdateTabText();
@@ -2316,7 +2316,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 // closed presenter from recreating it.
                 if (document == null && !disposed)
                 {
-                    IDocument created = controller.CreateVirtualDocumentObject(SystematicNode, request);
+                    IDocument created = controller.CreateVirtualDocumentObject((DocumentHost)SystematicNode, request);
                     if (created != null)
                     {
                         AttachDocument(created);
@@ -2448,7 +2448,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
             // The closing handler is detached before the document is disposed, so a late close
             // request cannot reach this presenter.
-            DisposeHelper.Dispose(ref document);
+            (document as IDisposable)?.Dispose();
+            document = null;
         }
 
         public void Start()
