@@ -46,6 +46,13 @@ namespace Dravidor.GUI.Portable.Abstractions
         /// <summary>Runs the function on the UI thread, waits for it and returns its value.</summary>
         public T Invoke<T>(Func<T> callback) => (T)Invoke(() => (object)callback());
 
+        /// <summary>Runs the action on the UI thread and waits for it (at once when already there).</summary>
+        public void Invoke(Action action) => Invoke(() =>
+        {
+            action();
+            return null;
+        });
+
         /// <summary>
         /// Runs <paramref name="work"/> on a thread of its own and then, on the UI thread, the
         /// completer with the task (the work's TaskContext), the result and the exception the work
