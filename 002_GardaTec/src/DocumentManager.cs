@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dravidor.Core.Tools;
+using Dravidor.ObjectSystem;
 using DravidorDevTools.Documents;
 
 /// <summary>

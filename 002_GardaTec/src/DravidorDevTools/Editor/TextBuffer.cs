@@ -235,6 +235,8 @@ public class TextBuffer : TextDocument
 		}
 
 		public void RevertToState() => _Buffer.RevertTo(_Depth);
+
+		public bool HasEditsSince => _Buffer._Undo.Count != _Depth;
 	}
 
 	/// <summary>The owner that the edits made while it lasts are made by.</summary>
