@@ -276,9 +276,9 @@ public class AIEditingEngine : DocumentHostBase
         // a result cancels the whole session start.
         if (context.Options is ConfigurationState.ErrorFixingContext src && src.AskToFilterErrors)
         {
-            ActionableErrorSet errors = src.ErrorSet;
+            ActionableErrorSet errors = src.SelectedErrorSet;
             if (errors != null)
-                src.ErrorSet = ErrorSourceFilterDialog.Run(IdeHost.Owner, errors, context.Path) ?? throw new OperationCanceledException();
+                src.SelectedErrorSet = ErrorSourceFilterDialog.Run(IdeHost.Owner, errors, context.Path) ?? throw new OperationCanceledException();
         }
 
         var session = new AiEditSession2(this, context);

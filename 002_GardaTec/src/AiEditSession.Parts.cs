@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Dravidor.Core.Tools;
 using ObroVex.GUI.Models;
 using DravidorDevTools.Parsing.SemanticOutline;
 

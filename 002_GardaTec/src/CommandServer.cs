@@ -56,7 +56,7 @@ public class CommandServer : IDisposable
 						continue;
 					}
 
-					_Host.Status.Scheduler.GetMainThread().Post(() =>
+					_Host.Status.ProductVersion.Async(() =>
 					{
 						// The hold keeps Dispose from closing the stream while a reply is still
 						// being written; the stream is closed when the hold is released.
@@ -65,7 +65,7 @@ public class CommandServer : IDisposable
 							string reply = HandleCommand(line);
 							writer.WriteLine("+" + reply);
 						}
-					});
+					}, DispatchPriority.Normal);
 				}
 				catch (Exception ex)
 				{

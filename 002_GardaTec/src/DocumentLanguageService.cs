@@ -116,7 +116,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     }
 
     public IPreferencesEngine Workspace { get => hostServices.PreferencesFile; }
-    public SettingsRegistry SettingsStore { get; set; }
+    public ColorRegistry TokenColors { get; set; }
     public LanguageSystemSettings.PerLanguageSettings DefaultLanguageSettings { get => settingsProvider.Value.LanguageSpecific.GetOrInsertNew("Other"); }
 
     private void OnRefreshTimeout(object sender, EventArgs e)
@@ -640,8 +640,8 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
                 var type = driver.GetTokenTypeEnum();
                 // The built-in token type enum is skipped. Any other enum is registered through a
                 // closed generic instance, because the type is only known at run time.
-                if (type != null && type != typeof(TokenKind) && owner.SettingsStore != null)
-                    ((ISettingsRegistrar)typeof(EnumSettingRegistrar<>).MakeGenericType(new Type[] { type }).GetConstructor(Array.Empty<Type>()).Invoke(Array.Empty<object>())).ApplySetting(owner.SettingsStore, driver.GetSettingsPrefix());
+                if (type != null && type != typeof(TokenKind) && owner.TokenColors != null)
+                    ((ISettingsRegistrar)typeof(EnumSettingRegistrar<>).MakeGenericType(new Type[] { type }).GetConstructor(Array.Empty<Type>()).Invoke(Array.Empty<object>())).ApplySetting(owner.TokenColors, driver.GetSettingsPrefix());
                 foreach (var context in owner.projectWorkspace.ProjectList)
                     UpdateBackend(context);
             }
@@ -698,9 +698,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             return other == driver;
         }
 
-        class EnumSettingRegistrar<T1> : ISettingsRegistrar where T1 : Enum
+        class EnumSettingRegistrar<T1> : ISettingsRegistrar where T1 : struct, Enum
         {
-            public void ApplySetting(SettingsRegistry store, string prefix)
+            public void ApplySetting(ColorRegistry store, string prefix)
             {
                 // An explicit SettingsPrefixAttribute on the enum wins over the driver's own
                 // prefix.
@@ -716,7 +716,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
         interface ISettingsRegistrar
         {
-            void ApplySetting(SettingsRegistry store, string prefix);
+            void ApplySetting(ColorRegistry store, string prefix);
         }
     }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Dravidor.Core.Tools;
 using Dravidor.ObjectSystem;
 using DravidorDevTools.Documents;
+using Dravidor.IDE.Interfaces.DocumentSystem;
 
 /// <summary>
 /// The documents the IDE has open: one document object per file, shared by the views made of it
@@ -13,12 +14,13 @@ using DravidorDevTools.Documents;
 /// when the file changed on disk; the document goes away when its last view does. Saving writes
 /// the content of the document's view back through the file's loader.
 /// </summary>
-public class DocumentManager : DocumentHostBase
+public class DocumentManager : DocumentHostBase, IDocumentManager
 {
 	readonly ViewDocumentProvider _Views;
 	readonly LoaderRegistry _Loaders;
 	readonly Func<DocumentPath, IDocumentProvider> _ProviderOf;
 	readonly Dictionary<DocumentPath, SourceFile> _Documents = new Dictionary<DocumentPath, SourceFile>();
+	readonly List<FileChangeMonitor> _Monitors = new List<FileChangeMonitor>();
 
 	public DocumentManager(SystematicScope node, ViewDocumentProvider views, LoaderRegistry loaders, Func<DocumentPath, IDocumentProvider> providerOf) : base(node)
 	{
@@ -119,6 +121,54 @@ public class DocumentManager : DocumentHostBase
 	{
 		foreach (var document in AllDocuments.OfType<SourceFile>())
 			document.ResetChangeMonitor();
+	}
+
+	/// <summary>Collects the documents whose views read their file again after it changed on disk, until it is disposed.</summary>
+	public ISnapshotQueue CreateFileChangeMonitor()
+	{
+		var monitor = new FileChangeMonitor(this);
+		lock (_Monitors)
+			_Monitors.Add(monitor);
+		return monitor;
+	}
+
+	void OnReloaded(SourceFile document)
+	{
+		FileChangeMonitor[] monitors;
+		lock (_Monitors)
+			monitors = _Monitors.ToArray();
+		foreach (var monitor in monitors)
+			monitor.Add(new DocumentEntry { Location = document.FullPath, Content = document.FirstView });
+	}
+
+	sealed class FileChangeMonitor : ISnapshotQueue
+	{
+		readonly DocumentManager _Manager;
+		readonly List<DocumentEntry> _Pending = new List<DocumentEntry>();
+
+		public FileChangeMonitor(DocumentManager manager) => _Manager = manager;
+
+		public void Add(DocumentEntry entry)
+		{
+			lock (_Pending)
+				_Pending.Add(entry);
+		}
+
+		public DocumentEntry[] DetachPendingSnapshots()
+		{
+			lock (_Pending)
+			{
+				var result = _Pending.ToArray();
+				_Pending.Clear();
+				return result;
+			}
+		}
+
+		public void Dispose()
+		{
+			lock (_Manager._Monitors)
+				_Manager._Monitors.Remove(this);
+		}
 	}
 
 	/// <summary>A file was renamed (or moved) in the workspace: its open document follows it.</summary>
@@ -329,6 +379,7 @@ public class DocumentManager : DocumentHostBase
 			foreach (var viewpoint in viewpoints)
 				viewpoint.RaiseChangedExternally();
 			SetUnsaved(false);
+			_Manager.OnReloaded(this);
 		}
 
 		void OnViewpointDisposed(Viewpoint viewpoint)

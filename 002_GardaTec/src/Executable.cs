@@ -4,11 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DravidorDevTools.Commands;
+using DravidorDevTools.Documents;
 
 /// <summary>A command to run: its command line, its working directory and its environment.</summary>
 public class Executable
 {
-	public Executable(string commandLine, string workingDirectory, ModifiedEnvirionment environment)
+	public Executable(string commandLine, DocumentPath workingDirectory, ModifiedEnvirionment environment)
 	{
 		CommandLine = commandLine;
 		WorkingDirectory = workingDirectory;
@@ -16,7 +17,8 @@ public class Executable
 	}
 
 	public string CommandLine { get; }
-	public string WorkingDirectory { get; }
+	/// <summary>Where the command runs; not valid when it runs where it is started.</summary>
+	public DocumentPath WorkingDirectory { get; }
 	public ModifiedEnvirionment Environment { get; }
 
 	/// <summary>
@@ -30,8 +32,8 @@ public class Executable
 		// Values name other variables the Windows way (%PATH%); a shell script names them ${PATH}.
 		foreach (var v in Environment?.Records ?? Enumerable.Empty<ModifiedEnvirionment.Record>())
 			writer.WriteLine(windows ? $"set {v.VariableName}={v.Value}" : $"export {v.VariableName}=\"{Regex.Replace(v.Value ?? "", "%([A-Za-z_][A-Za-z0-9_]*)%", m => "${" + m.Groups[1].Value + "}")}\"");
-		if (!string.IsNullOrEmpty(WorkingDirectory))
-			writer.WriteLine(windows ? $"cd /d \"{WorkingDirectory}\"" : $"cd '{WorkingDirectory.Replace("'", "'\\''")}'");
+		if (!string.IsNullOrEmpty(WorkingDirectory.FullPath))
+			writer.WriteLine(windows ? $"cd /d \"{WorkingDirectory.FullPath}\"" : $"cd '{WorkingDirectory.FullPath.Replace("'", "'\\''")}'");
 		writer.WriteLine(CommandLine);
 	}
 
@@ -50,7 +52,7 @@ public class Executable
 		{
 			Command = args.FirstOrDefault(),
 			Arguments = string.Join(" ", args.Skip(1).Select(a => a.Contains(' ') ? "\"" + a + "\"" : a)),
-			WorkingDirectory = WorkingDirectory,
+			WorkingDirectory = WorkingDirectory.FullPath,
 			Environment = Environment,
 		};
 	}

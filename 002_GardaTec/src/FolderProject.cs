@@ -49,7 +49,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		: base(parameters.Toolchain.AddChild(parameters.Location.FullPath, null))
 	{
 		workspace = parameters.Manifest;
-		_ProjecTargetInfo = parameters.Manifest.Projects.TargetMap.GetTargetInfo(parameters.Location.TargetID);
+		_ProjecTargetInfo = parameters.Manifest.Projects.Loaders.GetLoader(parameters.Location.TargetID);
 		_Abstractions = parameters.Manifest.Container;
 		_Navigation = parameters.Sources;
 		ProjectPath = parameters.Location;
@@ -437,7 +437,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 					// Only new subfolders get a fresh slot. With no tree root the index is -1, and
 					// a negative index skips the cache read for that child.
 					if (entries[i].Item.IsSelectable && knownIndices?.TryGetValue(entries[i].Item.Name, out entries[i].Index) != true)
-						entries[i].Index = tree?.Root?.AllocateIndex() ?? -1;
+						entries[i].Index = tree?.Root?.Count() ?? -1;
 				}
 
 				rebuilt = true;

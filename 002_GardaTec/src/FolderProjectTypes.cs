@@ -78,7 +78,7 @@ namespace DravidorDevTools.Commands
 			if (command.Contains(' ') && !command.StartsWith("\""))
 				command = "\"" + command + "\"";
 			var commandLine = string.IsNullOrEmpty(action.Arguments) ? command : command + " " + action.Arguments;
-			return new Executable(commandLine, action.WorkingDirectory, action.Environment);
+			return new Executable(commandLine, new DravidorDevTools.Documents.DocumentPath(action.WorkingDirectory), action.Environment);
 		}
 
 		/// <summary>

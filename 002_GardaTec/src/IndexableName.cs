@@ -99,6 +99,8 @@ public enum NameFormat
 public interface INameFormatter
 {
 	string FormatName(IndexableName name, NameFormat format);
+	/// <summary>The language whose names these are: the key of its symbol index.</summary>
+	string ij2();
 }
 
 /// <summary>The kinds of symbols the index knows; the ones with a SettingDisplay can have quick-edit templates.</summary>

@@ -494,6 +494,8 @@ public interface IWorkspace : ProjectOwner
     IndexSettings FindDocument(string name);
     IFileOpener OpenFileSystem(string path);
     event TypedEventHandler<IWorkspace, NotificationArgsBase> ProjectChanged;
+    /// <summary>The documents the IDE has open (the workspace's document host).</summary>
+    Dravidor.IDE.Interfaces.DocumentSystem.IDocumentManager GetDocumentManager() => DocumentHost as Dravidor.IDE.Interfaces.DocumentSystem.IDocumentManager;
 }
 
 public interface IViewLocator

@@ -11,17 +11,31 @@ public static class KeyboardHelper
 	public static double GetActualWidth(System.Windows.FrameworkElement element) => element.ActualWidth;
 
 	/// <summary>The height of a list item, to place a popup one item below it.</summary>
-	public static double GetItemHeight(Avalonia.Controls.Control item) => item.Bounds.Height;
+	public static double GetItemHeight(System.Windows.FrameworkElement item) => item.ActualHeight;
 
 	/// <summary>
 	/// The horizontal offset that moves a popup placed left of a list item to the left edge of the
 	/// list (the item's indentation within the list, negated); 0 outside a list.
 	/// </summary>
-	public static double GetListOffset(Avalonia.Controls.Control item)
+	public static double GetListOffset(System.Windows.FrameworkElement item)
 	{
-		var list = Avalonia.VisualTree.VisualExtensions.FindAncestorOfType<Avalonia.Controls.ItemsControl>(item);
-		var position = list == null ? null : Avalonia.VisualExtensions.TranslatePoint(item, default, list);
-		return -(position?.X ?? 0);
+		System.Windows.DependencyObject parent = item;
+		while (parent != null && !(parent is System.Windows.Controls.ItemsControl))
+			parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
+		if (!(parent is System.Windows.UIElement list))
+			return 0;
+		return -item.TranslatePoint(new System.Windows.Point(0, 0), list).X;
+	}
+
+	/// <summary>
+	/// Calls <paramref name="onChanged"/> with true when the keyboard focus enters the WPF element
+	/// (or one inside it) and with false when it leaves, until the result is disposed.
+	/// </summary>
+	public static IDisposable MonitorFocus(this System.Windows.UIElement element, Action<bool> onChanged)
+	{
+		System.Windows.DependencyPropertyChangedEventHandler handler = (s, e) => onChanged((bool)e.NewValue);
+		element.IsKeyboardFocusWithinChanged += handler;
+		return new DisposableHelper(() => element.IsKeyboardFocusWithinChanged -= handler);
 	}
 
 	/// <summary>Draws what follows at the given opacity until the result is disposed.</summary>

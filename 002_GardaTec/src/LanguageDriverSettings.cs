@@ -23,3 +23,13 @@ public enum SettingRegistrationKind
 	/// <summary>A prefix the enum gives itself (SettingsPrefixAttribute), which takes precedence over a component's.</summary>
 	Explicit,
 }
+
+public static class TokenColorRegistration
+{
+	/// <summary>
+	/// Adds the colours of a language driver's token types (one per value of T) to the token
+	/// colours, under the prefix; the kind tells where the prefix came from.
+	/// </summary>
+	public static void Register<T>(this ColorRegistry registry, string prefix, SettingRegistrationKind kind) where T : struct, Enum
+		=> registry.RegisterEnum<T>(prefix, ColorRegistrationMode.Editable);
+}

@@ -131,7 +131,7 @@ public partial class DebugSessionManager
 				return new ExpressionOptions.NamedExpressions(names);
 			}
 			_Names = null;
-			return Manager._ActiveProject.LanguageSystem.GetExpressionsAt(Manager._LastSourcePath, Manager._LastSourceCoordinates);
+			return Manager._ActiveProject.LanguageSystem.GetNodeAt(Manager._LastSourcePath, Manager._LastSourceCoordinates);
 		}
 
 		public WatchExpressionRequest[] Requests => (CreateSource() as ExpressionOptions.NamedExpressions)?.Requests;
@@ -253,7 +253,7 @@ public partial class DebugSessionManager
 				{
 					var loc = location.Value;
 					if (loc.IsValid)
-						return _Manager._ActiveProject.LanguageSystem.GetExpressionsAt(loc.File, new SourceCoordinates(loc.ZeroBasedLine, 0));
+						return _Manager._ActiveProject.LanguageSystem.GetNodeAt(loc.File, new SourceCoordinates(loc.ZeroBasedLine, 0));
 				}
 				return null;
 			}
@@ -821,7 +821,7 @@ public partial class DebugSessionManager
 						// aborting navigation.
 						try
 						{
-							if (workspace.Projects.IsKnownFile(document.Path))
+							if (workspace.Projects.ContainsFile(document.Path))
 							{
 								ParentList._Manager.SetLastSourceLocation(document.Path, marker.Line);
 								opened = workspace.Documents?.OpenDocument3(document.Path, marker.Line, -1, null, a3 && ParentList.Session.ReplaySource != null);
@@ -1333,10 +1333,10 @@ public partial class DebugSessionManager
 			SourceCoordinates position = _Document.GetSelection().GetStart();
 			if (!position.Valid)
 				return;
-			var sink = _Manager._ActiveProject.LanguageSystem.Resolver?.GetExpressionAt(position);
+			var sink = _Manager._ActiveProject.LanguageSystem.GetOrOpenSession(((DocumentInfo2)_DocumentObject).FullPath, PaneSlot.None)?.MapPosition(position);
 			if (sink == null)
 				return;
-			var request = new WatchExpressionRequest(sink.GetText(true));
+			var request = new WatchExpressionRequest(sink.GetExpression(true));
 			if (type == WatchType.Graph)
 			{
 				_Manager._ActiveProject.debugger.Navigator.AddToGraph(request, null);

@@ -17,7 +17,7 @@ public partial class MenuBuilder : MenuBuilderBase
         {
             Header = item.Caption,
             InputGestureText = item.Shortcut.ToString(),
-            Icon = CreateIconElement(item.GetIconName()),
+            Icon = CreateIconElement(item.IconName),
             IsEnabled = item.IsEnabled
         };
         return t;

@@ -1222,7 +1222,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		public void Paste()
 		{
-			workspace.mainWorkspace.navigator.Refresh();
+			workspace.mainWorkspace.navigator.ResetCaches();
 		}
 
 		public void ExecuteRoutine(WorkspaceCommands2 commands)

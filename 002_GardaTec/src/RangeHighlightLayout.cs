@@ -1,6 +1,10 @@
 using System;
-using System.Windows;
-using System.Windows.Media;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using DravidorDevTools.Parsing.BuildLog;
 using DravidorDevTools.Tokenizer;
 
 /// <summary>
@@ -34,21 +38,21 @@ public class RangeHighlightLayout : ICustomElementSource
 
 		public ILayoutPresenter CreateLineRelatedElement(EditorLineContext line, ILayoutPresenter existing)
 		{
-			if (!(line.Line is IDebugLine debugLine))
+			if (line.Line == null)
 				return null;
-			var message = _Decorator.TryGetLineInfo(debugLine.GetLineNumber()).Message;
+			var message = _Decorator.TryGetLineInfo(line.Line.Index).Message;
 			// Lines without a message, or with a zero-length range, get no highlight.
-			if (message.Length <= 0)
+			if (message.LengthOfLocationInSource <= 0)
 				return null;
 			return CreateHighlight(line, existing, message);
 		}
 
 		ILayoutPresenter CreateHighlight(EditorLineContext line, ILayoutPresenter existing, BuildMessage message)
 		{
-			var startMarker = line.Line.LocateOffset(message.Offset, TextLocationFlags.None);
-			int startX = (int)line.StructuredPositionToPixels((IOutlineDataSource)startMarker.Source, startMarker.Position).X;
-			var endMarker = line.Line.LocateOffset(message.Offset + message.Length, TextLocationFlags.None);
-			int endX = (int)line.StructuredPositionToPixels((IOutlineDataSource)endMarker.Source, endMarker.Position).X;
+			var startMarker = line.Line.LocateOffset(message.IndexOfLocationInSource, TextLocationFlags.None);
+			int startX = line.StructuredPositionToPixels(startMarker.Source, startMarker.Position).RoundedOffset;
+			var endMarker = line.Line.LocateOffset(message.IndexOfLocationInSource + message.LengthOfLocationInSource, TextLocationFlags.None);
+			int endX = line.StructuredPositionToPixels(endMarker.Source, endMarker.Position).RoundedOffset;
 			var inlineArea = line.InlineAreaRelativeToLine;
 			// Height follows the inline area, so the highlight covers the text row only.
 			var bounds = new Rect(startX, inlineArea.Top, endX - startX, inlineArea.Height);
@@ -57,21 +61,21 @@ public class RangeHighlightLayout : ICustomElementSource
 			{
 				// An existing highlight with the same bounds is reused; a change in severity
 				// colour alone does not replace it.
-				if (element.Control is RangeHighlightControl control && control.Bounds == bounds)
+				if (element.Control is RangeHighlightControl control && control.Area == bounds)
 					return existing;
 			}
 
-			Color? color = null;
+			System.Windows.Media.Color? color = null;
 			if (message.Severity == BuildMessageSeverity.Warning)
 				color = _Decorator.TokenColors?.GetTokenColor(StatusTokenType.Warning);
 			else if (message.Severity == BuildMessageSeverity.Error)
 				color = _Decorator.TokenColors?.GetTokenColor(StatusTokenType.Error);
 
-			Brush brush;
+			IBrush brush;
 			// Warnings and errors take the token colour when one is available; otherwise the
 			// decorator foreground is used.
 			if (color.HasValue)
-				brush = new SolidColorBrush(color.Value);
+				brush = new SolidColorBrush(Color.FromArgb(color.Value.A, color.Value.R, color.Value.G, color.Value.B));
 			else
 				brush = _Decorator.Foreground;
 
@@ -81,6 +85,49 @@ public class RangeHighlightLayout : ICustomElementSource
 
 		public void Dispose()
 		{
+		}
+	}
+
+	/// <summary>
+	/// Covers the line and draws a frame around the message's range in it; a click inside the
+	/// range runs the handler (goes to the message's location).
+	/// </summary>
+	class RangeHighlightControl : Control
+	{
+		readonly IBrush _Brush;
+		readonly EventHandler<PointerReleasedEventArgs> _Clicked;
+
+		public RangeHighlightControl(Rect area, IBrush brush, EventHandler<PointerReleasedEventArgs> clicked)
+		{
+			Area = area;
+			_Brush = brush;
+			_Clicked = clicked;
+		}
+
+		/// <summary>The range, relative to the line.</summary>
+		public Rect Area { get; }
+
+		public override void Render(DrawingContext context)
+		{
+			base.Render(context);
+			// The transparent fill makes the range hit-testable, not only its frame.
+			context.DrawRectangle(Brushes.Transparent, _Brush == null ? null : new Pen(_Brush, 1), Area.Deflate(0.5));
+		}
+
+		protected override void OnPointerMoved(PointerEventArgs e)
+		{
+			base.OnPointerMoved(e);
+			Cursor = Area.Contains(e.GetPosition(this)) ? new Cursor(StandardCursorType.Hand) : null;
+		}
+
+		protected override void OnPointerReleased(PointerReleasedEventArgs e)
+		{
+			base.OnPointerReleased(e);
+			if (e.InitialPressMouseButton == MouseButton.Left && Area.Contains(e.GetPosition(this)))
+			{
+				e.Handled = true;
+				_Clicked?.Invoke(this, e);
+			}
 		}
 	}
 }

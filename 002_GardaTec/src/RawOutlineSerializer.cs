@@ -17,7 +17,7 @@ internal static class TokenizationBuilder
         Folding.e0c2 cache = new Folding.e0c2();
         var tokenizer = document.LanguageTokenizer;
         string[] lines = document.GetDocumentLines();
-        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.qds1() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
+        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.GetFoldings() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
     }
 
     public static Folding LoadFromBytes(byte[] data, out Folding.wrs2 symbols)

@@ -104,6 +104,40 @@ internal class ScopedEditPlanner
         outlineSources = session.host.BuildMergeTargets(scopeSummary.AllScopes, mergingStrategy, allFiles, null, null);
     }
 
+    /// <summary>
+    /// Runs on the updater's worker thread: parses the files of the request, finds the scopes the
+    /// next step quotes (the auxiliary ones, those of the edited files, of the looked-up locations
+    /// and of the files with errors, the primary one at the cursor, and the nodes they refer to)
+    /// and computes the prompt. CommitRequest hands the result to the session on the UI thread.
+    /// </summary>
+    public void Run(TaskContext context)
+    {
+        var filePath = cursor.GetFilePath();
+        var primaryKey = PrimaryScopeOverride.ComputeKey();
+        using (var outlines = new SemanticOutlineSet(agent.host, outlineSources, context, failedScopes.Add, mergingStrategy))
+        {
+            LoadAuxiliaryScopeNodes(outlines);
+            RegisterScopesOfEditedFiles(outlines);
+            if (origin is SymbolLookup2.LocationSet locationSet && locationSet.Locations != null)
+                foreach (var location in locationSet.Locations)
+                    RegisterOutlineScopesForDiffLinesInKnownFiles(outlines, location);
+            foreach (var file in seedFiles ?? new DocumentPath[0])
+                ResolveRequestScopesFromFilesContainingActionableErrors(outlines, file);
+            ResolvePrimaryScopes(filePath, primaryKey, outlines, context);
+
+            var relevantScopes = scopesForFullResolution.Where(s => s.IsValid).ToList();
+            if (editingScope != null)
+                relevantScopes.Add(editingScope.ToPersistentScope(new ReferencedNodeQuotingMode.Full(), stepIndex));
+            relevantScopes.AddRange((automaticallyAdjustedScopes?.Values).EnsureNotNull().Select(p => p.Scope));
+            relevantScopes.AddRange(createdSymbolScopes.Values.Select(p => p.Scope));
+            RegisterPreexistingScope(filePath, editingScope?.GenerateKey() ?? primaryKey, outlines, relevantScopes);
+            relevantScopes.AddRange(precomputedScopes.Values.Select(p => p.Scope));
+            if (((CancelFlag)context).dv())
+                throw new OperationCanceledException();
+            computationResult = ComputePrompt(context, outlines, relevantScopes);
+        }
+    }
+
     public void CommitRequest()
     {
         // The editing scope is dropped from the precomputed scopes because it is already shown as

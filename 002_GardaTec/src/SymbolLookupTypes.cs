@@ -46,6 +46,14 @@ public class mtd1
 
 	public IReadOnlyList<yp12> GetCases() => _Cases;
 
+	/// <summary>Set by whoever resolves the lookup: IncorrectLocation when the symbol was found elsewhere than at doc1/f3m as asked.</summary>
+	public UsageTrackingID.Flags Flags { get; set; }
+
+	public UsageTrackingID.Flags GetFlags() => Flags;
+
+	/// <summary>What the code model says about the lookup (e.g. why nothing was found); null when it says nothing.</summary>
+	public string Description { get; set; }
+
 	public override string ToString() => esk2 + " @ " + doc1 + ":" + (f3m.Line + 1);
 }
 

@@ -111,6 +111,8 @@ public interface IMenuElement
 	string MenuKey { get; }
 	ICommandArgs Shortcut { get; }
 	string Caption { get; }
+	/// <summary>The icon shown for the element ("icon|text" shows the icon with a label); null for none.</summary>
+	string IconName => null;
 	System.Collections.Generic.IEnumerable<IMenuElement> Children { get; }
 	void Execute();
 	event Action StateChanged;

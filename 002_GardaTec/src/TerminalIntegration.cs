@@ -114,7 +114,7 @@ internal class TerminalIntegration : IEditorHost
 	{
 		var startInfo = new PtyStartInfo
 		{
-			WorkingDirectory = target.Command.WorkingDirectory,
+			WorkingDirectory = target.Command.WorkingDirectory.FullPath,
 			Rows = target.Environment.Rows,
 			Columns = target.Environment.Columns,
 		};
@@ -180,7 +180,7 @@ internal class TerminalIntegration : IEditorHost
 	{
 		// Falls back to a standalone session registered with background services when the active
 		// project offers no selectable configuration.
-		IServices session = (_Controller.core.Workspace.GetActiveProject(false).Project as IProjectSelector)?.Selected?.CreateSession(log, null);
+		IServices session = (_Controller.core.Workspace.GetActiveProject(false).Project as IProjectSelector)?.Selected?.RunWithWaitHandle(log, null);
 		if (session == null)
 		{
 			session = new IServices(log, (System.Threading.EventWaitHandle)null);

@@ -90,7 +90,7 @@ public class ToolBarBuilder : MenuBuilderBase
             Avalonia.Controls.ToolTip.SetTip(button, item.Caption);
             // An icon name of the form "icon|text" shows the icon beside a label; if the icon is
             // missing, only the text is shown.
-            KeyValuePair<string, string> iconAndText = Pluralizer.SplitAtFirst(item.GetIconName(), '|', null, null);
+            KeyValuePair<string, string> iconAndText = Pluralizer.SplitAtFirst(item.IconName, '|', null, null);
             if (iconAndText.Key != null)
             {
                 var icon = owner.GetToolbarIcon(iconAndText.Key);
@@ -102,7 +102,7 @@ public class ToolBarBuilder : MenuBuilderBase
                 button.Content = new Dravidor.GUI.Portable.Controls.Basic.IconLabel { Image = icon, Text = iconAndText.Value };
                 return;
             }
-            var image = owner.GetToolbarIcon(item.GetIconName());
+            var image = owner.GetToolbarIcon(item.IconName);
             button.Content = image != null ? new Avalonia.Controls.Image { Source = image, Width = 16, Height = 16 } : (object)item.Caption;
         }
 

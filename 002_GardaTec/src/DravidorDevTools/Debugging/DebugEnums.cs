@@ -17,6 +17,12 @@ public enum FrameChangeKind
 
 namespace DravidorDevTools.Debugging
 {
+	/// <summary>The icons of the items that load previews of debugged code (the status of a lookup of source locations).</summary>
+	public enum DebugExpressionPreviewIcon
+	{
+		Script,
+	}
+
 	/// <summary>How a debug session starts the program.</summary>
 	public enum DebugSessionStartMode
 	{

@@ -27,6 +27,9 @@ namespace DravidorDevTools.Documents
 
 		public bool ShouldIgnoreCase => !(IsCaseSensitive ?? !OperatingSystem.IsWindows());
 
+		/// <summary>How NameSanitizer compares this path with others: without case where the path says so.</summary>
+		public PathSemanticsFlags SemanticsFlags => ShouldIgnoreCase ? PathSemanticsFlags.CaseInsensitive : PathSemanticsFlags.None;
+
 		static bool IsSeparator(char c) => c == '/' || c == '\\';
 
 		/// <summary>

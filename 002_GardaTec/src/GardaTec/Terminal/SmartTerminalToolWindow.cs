@@ -1243,7 +1243,7 @@ namespace GardaTec.Terminal
                 if(_ProjectListUpdatePending || _History == null)
                     UpdateProjectList();
 
-                SetCurrentDirectory(cmd.GetWorkingDirectory(), true);
+                SetCurrentDirectory(cmd.WorkingDirectory, true);
 
                 ReplaceCommandLine(cmd.CommandLine);
                 // Environments are matched by their multi-line text. With no match, a single

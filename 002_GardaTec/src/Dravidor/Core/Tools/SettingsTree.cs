@@ -175,7 +175,7 @@ namespace Dravidor.Core.Tools
 			public IEnumerable<object> AllChildrenRecursively => folder.DirectChildren.SelectMany(c => c is VirtualFolder sub ? new[] { c }.Concat(sub.AllChildrenRecursively) : new[] { c });
 
 			/// <summary>The element under the name, or null.</summary>
-			public object TryGetElement(string name) => folder.FindChild(name);
+			public VirtualPathElement TryGetElement(string name) => folder.FindChild(name) as VirtualPathElement;
 
 			/// <summary>The subfolder under the name, created when missing.</summary>
 			public VirtualFolder ProvideSubfolder(string name)

@@ -41,6 +41,8 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		public SourceRange EntireRange { get; }
 		public object Icon { get; }
 		public RootedOutlineNodeCollection ChildNodes { get; set; }
+		/// <summary>The kind of symbol the node is (type, function...), as its parser named it; null when it named none.</summary>
+		public IndexableNameSubtype? FilterableKind { get; set; }
 		/// <summary>The annotation the editor shows beside the node, if any.</summary>
 		public object AttachedAnnotation { get; set; }
 

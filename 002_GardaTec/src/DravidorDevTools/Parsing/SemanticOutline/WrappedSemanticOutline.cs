@@ -126,6 +126,9 @@ public class WrappedSemanticOutline
 		{
 			var rooted = new RootedSemanticOutlineNode(parent, node.Name, (SemanticOutlineFlags)(int)node.Flags, node.PrimaryLocation, node.EntireRange, node.Icon);
 			rooted.ChildNodes = Convert(node.ChildNodes, rooted);
+			var name = default(IndexableName);
+			if (node.ComputeIndexableName(ref name) && name.GetSubtype() != IndexableNameSubtype.None)
+				rooted.FilterableKind = name.GetSubtype();
 			result.Add(rooted);
 		}
 		return new RootedOutlineNodeCollection(result);

@@ -165,7 +165,7 @@ namespace GardaTec.Terminal.LowLevel
             {
                 _IDE = ide;
                 _InstancePath = instancePath;
-                _IDE.Cache.GetEventsGuarantee().DebugLifecycleEvent += _IDE_DebugLifecycleEvent;
+                _IDE.Cache.DebugSession.StateChanged += _IDE_DebugLifecycleEvent;
                 SystematicNode = systematicNode;
                 InnerController = new DeviceTerminalController(ide.Owner, display);
                 this.ToolControl = new LowLevelTerminalToolControl(this);
@@ -258,7 +258,7 @@ namespace GardaTec.Terminal.LowLevel
             /// </summary>
             public void Dispose()
             {
-                _IDE.Cache.GetEventsGuarantee().DebugLifecycleEvent -= _IDE_DebugLifecycleEvent;
+                _IDE.Cache.DebugSession.StateChanged -= _IDE_DebugLifecycleEvent;
                 InnerController.Disconnect(null);
             }
 

@@ -14,7 +14,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 	/// View model for one project tree node, wrapping an ITreeNode and raising property changes for
 	/// WPF bindings.
 	/// </summary>
-	public class OuterFileTreeNode : TreeNodeBase<OuterFileTreeNode>
+	public class OuterFileTreeNode : TreeNodeBase<OuterFileTreeNode>, ICheckableNode
 	{
 		public readonly ProjectFileTreeModel Tree;
 		public readonly ITreeNode Model;

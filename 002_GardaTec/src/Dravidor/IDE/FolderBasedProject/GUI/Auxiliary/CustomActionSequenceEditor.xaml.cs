@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Dravidor.Logic.CustomActionBuilder;
 
 namespace Dravidor.IDE.FolderBasedProject.GUI.Auxiliary
 {
