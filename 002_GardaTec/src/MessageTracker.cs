@@ -85,7 +85,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
 
     void OnInprogressChanged(object sender, EventArgs e)
     {
-        _uiContext.DispatchOrExecute(HandleInProgressChange, DispatchPriority.Normal);
+        _uiContext.Schedule(HandleInProgressChange);
     }
 
     bool IsInProgress
@@ -111,7 +111,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
                 var newIndex = ConvertToLogRecords(blce.GetMessages(), null);
                 // newIndex is the count before appending, so with 5 old and 3 new messages the
                 // slice from 5 holds just the 3 new ones.
-                MessagesChanged?.Invoke(this, new MessageChangeEventArgs.MessagesAddedArgs(newIndex, _allIndexedSummaries.Slice(newIndex)));
+                MessagesChanged?.Invoke(this, new MessageChangeEventArgs.MessagesAddedArgs(newIndex, _allIndexedSummaries.Skip(newIndex)));
             }
         }
         else
@@ -153,7 +153,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
     {
         // The existing-message cache and the message list are only touched on the UI thread;
         // progress changes are dispatched there too.
-        _uiContext.AssertIsCurrent();
+        _uiContext.VerifyAccess();
 
         var src = _primaryBuildErrorInfoSource?.Messages ?? Array.Empty<SourceMessage>();
         _cachedProblemSummariesFromPrimarySource = src.ArraySelect(ps => new ExistingMessage(ps));
@@ -193,7 +193,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
             {
                 var path = source.DocumentPath;
                 // Only messages whose path equals the source's document path are given to it.
-                source.SetMessages(_allIndexedSummaries.ArrayWhere(m => m.Record.Location.Path == path));
+                source.SetMessages(_allIndexedSummaries.ArrayWhere(m => m.Record.Location.File == path));
             }
         }
 
@@ -270,7 +270,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
         public MessageBase(BuildMessageRecord record, SourceRange? range = default, bool wasEditedInside = false)
         {
             Record = record;
-            _range = range ?? SourceRange.MakeEmpty(record.Location.Start);
+            _range = range ?? SourceRange.MakeEmpty(record.Location.Position);
             this.wasEditedInside = wasEditedInside;
         }
 
@@ -344,7 +344,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
             get
             {
                 // Secondary messages get index 8, all others 0.
-                if ((Record.Flags & BuildMessageFlags.Secondary) != 0)
+                if ((Record.Flags & ParsedBuildMessageFlag.Secondary) != 0)
                     return 8;
                 return 0;
             }
@@ -356,7 +356,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
             SourceRange? range = null;
             // A range is saved only when it has moved off the logged start; otherwise null lets
             // the message rebuild an empty range at its start.
-            if (_message.Record.Location.Start != Range.InclusiveStart)
+            if (_message.Record.Location.Position != Range.InclusiveStart)
                 range = Range;
             state[key] = new MessageState(range, WasEdited, QuickCheckMatched);
         }
@@ -384,7 +384,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
         }
 
         public MessageKey(BuildMessageRecord record)
-            : this(record.Location.Path, record.Location.Start.Line, record.Type)
+            : this(record.Location.File, record.Location.Position.Line, record.Type)
         {
         }
     }

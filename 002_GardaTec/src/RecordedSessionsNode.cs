@@ -27,7 +27,7 @@ class RecordedSessionsNode : DocumentHostBase, ITreeNode
 
 	void RefreshSessions()
 	{
-		_Workspace.debugger.ewh.RefreshSavedSessions();
+		_Workspace.debugger.SessionController.RefreshSavedSessions();
 	}
 
 	/// <summary>
@@ -39,7 +39,7 @@ class RecordedSessionsNode : DocumentHostBase, ITreeNode
 		if (_FileNodes.TryGetValue(path, out existing))
 			return existing;
 
-		var ret = new RecordedSessionNode.RecordedFileNode(ErrorReporter.t2q2(SystematicNode, path), new RecordedSessionNode.CommandTarget(new DocumentPath(path, null, null), this));
+		var ret = new RecordedSessionNode.RecordedFileNode(ErrorReporter.CreateChild(SystematicNode, path), new RecordedSessionNode.CommandTarget(new DocumentPath(path, null, null), this));
 		_FileNodes[path] = ret;
 		return ret;
 	}
@@ -48,7 +48,7 @@ class RecordedSessionsNode : DocumentHostBase, ITreeNode
 	{
 		// Renaming or deleting a session file is refused while the debugger is active; the
 		// exception message is what the user sees.
-		if (_Workspace.debugger.f66)
+		if (_Workspace.debugger.IsActive)
 			throw new Exception("Please stop the debugging session first");
 	}
 
@@ -126,7 +126,7 @@ class RecordedSessionsNode : DocumentHostBase, ITreeNode
 			get
 			{
 				// The icon shows whether the session is protected.
-				return new ObjectPair(_Session.IsProtected ? FileTreeIcons.DebugSessionGood : FileTreeIcons.DebugSessionBad, null);
+				return new ObjectPair(_Session.IsProtected ? FileTreeIcons.RecordedSession : FileTreeIcons.TemporaryRecordedSession, null);
 			}
 		}
 

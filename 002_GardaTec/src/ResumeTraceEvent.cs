@@ -48,13 +48,13 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 				break;
 		}
 
-		int depth = Source?.ux() ?? 0;
-		BasicBreakpointConfiguration.RecordingJob job = Source.ix4()?.wb();
+		int depth = Source?.Frames?.StackFrames?.Length ?? 0;
+		BasicBreakpointConfiguration.RecordingJob job = Source.GetStopBreakpoint()?.GetRecordingJob();
 		bool isRecording = job != null && job.IsEnabled;
 
 		// Tracked breakpoint info takes priority over the frame-based name, but still gets this
 		// event's timestamp, depth and recording icon.
-		TraceEventInfo? trackedInfo = (Source?.t93() as BreakpointTracker)?.i42();
+		TraceEventInfo? trackedInfo = (Source?.GetStopBreakpoint() as BreakpointTracker)?.i42();
 		if (trackedInfo.HasValue)
 		{
 			TraceEventInfo info = trackedInfo.Value;
@@ -68,13 +68,13 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		if (isRecording)
 			icon = (TraceEventIcon)9;
 
-		FrameInfo frame = Source?.zt1()?.ot3().FirstOrDefault().lv1() ?? default(FrameInfo);
-		string name = frame.thy1;
+		FrameInfo frame = Source?.Frames?.StackFrames.FirstOrDefault().Source ?? default(FrameInfo);
+		string name = frame.FunctionName;
 		// Without a method name, the first frame's file and line are used instead, for example
 		// "Program.cs:42".
 		if (DataExtensions.IsNullOrEmpty(name))
 		{
-			DebuggerSourceLocation? location = frame.jys2?.af3();
+			DebuggerSourceLocation? location = frame.Block?.Location;
 			if (location.HasValue && location.Value.IsValid)
 				name = string.Format("{0}:{1}", location.Value.File.FileName, location.Value.OneBasedLine);
 		}
@@ -120,7 +120,7 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 
 	public EventPresenterState PresenterState => _PresenterState;
 
-	public int StackDepth => Source.ux();
+	public int StackDepth => Source.Frames?.StackFrames?.Length ?? 0;
 
 	/// <summary>How many times the session had restarted the target before this step.</summary>
 	public int GetIterationNumber() => (Source as IRestartCounter)?.RestartCount ?? 0;

@@ -69,7 +69,7 @@ public class TraceViewModel : NotifyPropertyChangedImpl, IScopeProvider
     /// </summary>
     public IEnumerable<ITraceEvent> EventList => AttachedEventList?.FinalEvents ?? TraceEvents?.Events;
     public IFilterController FilterController => AttachedEventList?.Items ?? TraceEvents?.FilterController;
-    public string AttachedEventListText => session?.Navigator?.AttachedEventList?.GetText();
+    public string AttachedEventListText => AttachedEventList?.GetText();
 
     public CachingTraceEventReader TraceEvents
     {
@@ -124,8 +124,8 @@ public class TraceViewModel : NotifyPropertyChangedImpl, IScopeProvider
             default:
                 if(evt != null)
                 {
-                    var host = (ITracingGUIHostSession)session;
-                    host?.GetGUIHost()?.DisplayView(new DisplayViewRequest(ProgressState.Idle));
+                    var host = (EmbeddedTraceSessionViewer)session;
+                    host?.GuiHost?.DisplayView(new DisplayViewRequest(ProgressState.Idle));
                 }
                 break;
         }
@@ -206,8 +206,8 @@ public class TraceViewModel : NotifyPropertyChangedImpl, IScopeProvider
     public void NavigateToEventSource(ITraceEvent[] events)
     {
         var target = (events?.FirstOrDefault()?.Tracepoint?.SourceLocation).GetValueOrDefault();
-        if(target.IsPopulated())
-            ((ITracingGUIHostSession)session)?.GetGUIHost()?.GoToLocation(target, GoToLocationFlags.MoveCaret);
+        if(target.IsValid)
+            ((EmbeddedTraceSessionViewer)session)?.GuiHost?.GoToLocation(target, GoToLocationFlags.MoveCaret);
     }
 
     ITraceEvent _LastEvent;

@@ -98,7 +98,7 @@ public class TracepointTree
 
 		if (SessionState == RunState.Running)
 		{
-			if (_reporter?.GUI?.AskYesNo("Changes to coded tracepoints will not affect this debug session.\nThey will be applied when the project is built next time. Proceed?", CommonMessageBoxImageType.Question) == false)
+			if (_reporter?.Messages?.Show("Changes to coded tracepoints will not affect this debug session.\nThey will be applied when the project is built next time. Proceed?", CommonMessageBoxImageType.Question) == false)
 				return;
 		}
 
@@ -141,7 +141,7 @@ public class TracepointTree
 
 		if (mode == TracepointOperation.Delete)
 		{
-			if (_reporter?.GUI?.AskYesNo("Do you want to delete " + Pluralizer.Pluralize(nodes.Length, "tracepoint", default(Pluralizer.CountFormat)) + "?", CommonMessageBoxImageType.Question) == false)
+			if (_reporter?.Messages?.Show("Do you want to delete " + Pluralizer.Pluralize(nodes.Length, "tracepoint", default(Pluralizer.CountFormat)) + "?", CommonMessageBoxImageType.Question) == false)
 				return;
 		}
 
@@ -149,7 +149,7 @@ public class TracepointTree
 		// it, while ApplyRenames asks on every call.
 		if (SessionState == RunState.Running && _confirmEditTracepoints == false)
 		{
-			if (_reporter?.GUI?.AskYesNo("Changes to coded tracepoints will not affect this debug session.\nThey will be applied when the project is built next time. Proceed?", CommonMessageBoxImageType.Question) == false)
+			if (_reporter?.Messages?.Show("Changes to coded tracepoints will not affect this debug session.\nThey will be applied when the project is built next time. Proceed?", CommonMessageBoxImageType.Question) == false)
 				return;
 			_confirmEditTracepoints = true;
 		}
@@ -341,7 +341,7 @@ public class TracepointTree
 			}
 			return 0;
 		};
-		children.SortMutableCollection(comparison);
+		children.Sort(comparison);
 
 		foreach (var v in children)
 			if (v.HasChildren)
@@ -385,7 +385,7 @@ public class TracepointTree
 			if (tps.Length > 1)
 				name += $" and {tps.Length - 1} other {(tps.Length == 2 ? "item" : "items")}";
 			var target = to.IsNullOrEmpty() ? "top level" : "[" + string.Join(" -> ", to.ToArray()) + "]";
-			var mbr = _reporter.GUI.ShowMessageBox(new MessageBoxRequest("Do you want to move [" + name + "] to " + target + "?", MessageBoxButtons.YesNo, CommonMessageBoxImageType.Question, null), cb);
+			var mbr = _reporter.ShowMessageBox(new MessageBoxRequest("Do you want to move [" + name + "] to " + target + "?", MessageBoxButtons.YesNo, CommonMessageBoxImageType.Question, null), cb);
 			if (mbr != MessageBoxResult.Yes)
 				return;
 			// Ticking the box turns off move confirmations for this tree from then on.
@@ -573,5 +573,7 @@ public class TracepointTree
 		Absolute = 2,
 		Negative = 3,
 		Rename = 4,
+		Enable = Absolute,
+		Disable = Negative,
 	}
 }

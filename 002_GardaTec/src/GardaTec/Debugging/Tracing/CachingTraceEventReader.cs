@@ -138,7 +138,7 @@ namespace GardaTec.Debugging.Tracing
 			ITraceEvent prev = null;
 
 			var scope = _ScopeController?.SelectedScope;
-			int level = _ScopeController?.SelectedLevel?.Level ?? 0;
+			int level = _ScopeController?.SelectedLevel?.Number ?? 0;
 
 			ScopeController.Scope scopeEntry = null;
 

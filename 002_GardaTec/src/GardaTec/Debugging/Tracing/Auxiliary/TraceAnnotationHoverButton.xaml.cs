@@ -32,7 +32,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 			if (ReferenceEquals(AnnotationProperty, e.Property))
 				Controller.Annotation = Annotation;
 			else if (ReferenceEquals(PreferencesEngineProperty, e.Property))
-				Controller.Preferences = ((PreferenceProvider)PreferencesEngine)?.GetValueProvider<GlobalTimelinePreferences>();
+				Controller.Preferences = ((PreferenceProvider)PreferencesEngine)?.GetPreferences<GlobalTimelinePreferences>();
 			else if (ReferenceEquals(TokenColorsProperty, e.Property))
 				Controller.TokenColors = TokenColors;
 		}

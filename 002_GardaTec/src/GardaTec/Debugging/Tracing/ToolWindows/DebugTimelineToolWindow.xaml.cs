@@ -38,7 +38,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 			}
 			catch(Exception ex)
 			{
-				ErrorReporter2.ReportError(this, ex);
+				new ErrorReporter3(this).ReportException(ex);
 			}
 		}
 
@@ -54,7 +54,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportError(this, ex);
+				new ErrorReporter3(this).ReportException(ex);
 			}
 		}
 
@@ -62,11 +62,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 		{
 			try
 			{
-				Model.DetectFrequency(ErrorReporter2.Create(this, false));
+				Model.DetectFrequency(new ErrorReporter3(this).GetReporter());
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportError(this, ex);
+				new ErrorReporter3(this).ReportException(ex);
 			}
 		}
 
@@ -78,7 +78,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter2.ReportError(this, ex);
+				new ErrorReporter3(this).ReportException(ex);
 			}
 		}
 
@@ -107,7 +107,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 		{
 			public TraceViewModel TraceEventsController
 			{
-				get => _View.TraceEventsController;
+				get => _View.Session;
 			}
 
 			public ITraceEvent SelectedEvent
@@ -163,7 +163,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
 			public ScopeController ScopeController
 			{
-				get => _View.TraceEventsController.Scope;
+				get => _View.Session.Scope;
 			}
 
 			public IPreferencesEngine PreferencesEngine
@@ -176,7 +176,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				}
 			}
 
-			public ITokenColors TokenColors => _Host.TokenColorRegistry;
+			public ITokenColors TokenColors => _Host.Preferences;
 
 			public IAnnotationLoader AnnotationLoader
 			{
@@ -188,7 +188,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				}
 			}
 
-			void UpdateAnnotationLoader() => AnnotationLoader = _Debugger?.GetAnnotationLoader();
+			void UpdateAnnotationLoader() => AnnotationLoader = (_Debugger as DebugSessionManager)?.Annotations;
 
 			void _WorkspacePreferences_ChunkEvent(IPageCollectionSource<WorkspaceLevelTimelinePreferences> chunk, ChunkEvent<WorkspaceLevelTimelinePreferences> ch)
 			{
@@ -230,7 +230,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					this.SelectedEvent = this.TraceEventsController.SelectedEvent;
 			}
 
-			private void ApplyVisibility(bool isVisible) => _View.IsVisibleForTimeline = isVisible;
+			private void ApplyVisibility(bool isVisible) => _View.Enabled = isVisible;
 
 			public string FilterText
 			{
@@ -283,8 +283,8 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					TraceEventsController.SelectedEvent = te;
 					// The comments window opens only when the current or oldest historical session
 					// holds a comment for this event's serial number.
-					if (_Host.DebugService.GetCurrentSessionOrOldestHistorical()?.GetAnnotationLoader()?.HasComment(te.SerialNumber) == true)
-						(_Debugger.GetDebugControl() as IWindowFactory)?.CreateWindow(GardaTec.Debugging.ToolWindows.PortableDebugToolWindowType.RecordedStepComments);
+					if ((_Debugger as DebugSessionManager)?.Annotations?.HasComment(te.SerialNumber) == true)
+						(_Debugger.GetDebuggerGUI() as IWindowFactory)?.CreateWindow(GardaTec.Debugging.ToolWindows.PortableDebugToolWindowType.RecordedStepComments);
 				}
 			}
 
@@ -381,14 +381,14 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					}
 					else
 						suggestedValue = $"{fr} Hz";
-					if (msgBox.MessageBoxes.AskForOperationApproval($"The target frequency appears to be {suggestedValue} based on a {bestSpan.ProcessingDeltaSeconds:F0}-second stretch of events. Would you like to use that value?", CommonMessageBoxImageType.Question))
+					if (msgBox.Messages.Show($"The target frequency appears to be {suggestedValue} based on a {bestSpan.ProcessingDeltaSeconds:F0}-second stretch of events. Would you like to use that value?", CommonMessageBoxImageType.Question))
 					{
 						// Assigning the text also parses it into TargetTimestampFrequency.
 						TargetTimestampFrequencyText = suggestedValue;
 					}
 				}
 				else
-					msgBox.MessageBoxes.ShowError("Could not find enough events to calibrate the target frequency. Please try specifying it manually.", CommonMessageBoxImageType.Error);
+					msgBox.Messages.ShowMessage("Could not find enough events to calibrate the target frequency. Please try specifying it manually.", CommonMessageBoxImageType.Error);
 			}
 
 			internal void GoToTracepoints()
@@ -399,12 +399,12 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				if (state == null)
 					throw new Exception("The selected event does not have a coded tracepoint associated with it");
 
-				((_Debugger.GetDebugControl() as IWindowFactory)?.CreateWindow(GardaTec.Debugging.ToolWindows.PortableDebugToolWindowType.Tracepoints) as TracepointListToolControl.ModelImpl).SelectTracepoint(state);
+				((_Debugger.GetDebuggerGUI() as IWindowFactory)?.CreateWindow(GardaTec.Debugging.ToolWindows.PortableDebugToolWindowType.Tracepoints) as TracepointListToolControl.ModelImpl).SelectTracepoint(state);
 			}
 
 			internal void HandleReferenceClick(LinkActivatedEventArgs reference)
 			{
-				_Host.iFileNavigator?.NavigateToAnnotationReference(reference);
+				_Host.Tree?.Attach(reference);
 			}
 		}
 	}

@@ -61,7 +61,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             long ticks;
             switch (format)
             {
-                case TracepointTimestampFormat.ProcessingTime:
+                case TracepointTimestampFormat.ProcessingTimestamps:
                     ts = e.ProcessingTimestamp - ((delta == null) ? new TimeSpan(0) : delta.ProcessingTimestamp);
                     return ReformatDelta(ts.TotalSeconds.PreciseTimeSpanToString());
                 // Unknown formats fall through to the target-time path and always show raw ticks,

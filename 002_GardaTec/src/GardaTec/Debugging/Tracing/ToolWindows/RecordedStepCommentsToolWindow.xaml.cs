@@ -51,8 +51,8 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 			{
 				if (!_IsVisible)
 					return;
-				var e = _View.TraceEventsController.SelectedEvent;
-				var annotations = _Host.DebugService.GetCurrentSessionOrOldestHistorical()?.GetAnnotationLoader();
+				var e = _View.Session.SelectedEvent;
+				var annotations = (_Host.Cache.DebugSession as DebugSessionManager)?.Annotations;
 				if (e != null && annotations != null)
 					Comment = annotations.GetComment(e.SerialNumber);
 				else
@@ -65,7 +65,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				private set { _Comment = value; RaisePropertyChanged(nameof(Comment)); }
 			}
 
-			public ITokenColors TokenColors => _Host.TokenColorRegistry;
+			public ITokenColors TokenColors => _Host.Preferences;
 
 			public string Name => "Saved Comments";
 
@@ -95,7 +95,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
 			internal void HandleReferenceClick(LinkActivatedEventArgs reference)
 			{
-				_Host.iFileNavigator?.NavigateToAnnotationReference(reference);
+				_Host.Tree?.Attach(reference);
 			}
 		}
 	}

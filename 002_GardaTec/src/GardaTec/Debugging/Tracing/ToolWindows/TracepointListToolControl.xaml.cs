@@ -35,7 +35,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -47,7 +47,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -110,7 +110,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -122,7 +122,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -134,7 +134,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -146,7 +146,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -175,7 +175,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                var mode = TranslateSortMode(e.SortKey);
+                var mode = Enum.TryParse(e.SortKey, out CommonColumnSortKey key) ? TranslateSortMode(key) : null;
                 // Columns with no matching sort mode leave the current sort order unchanged.
                 if (mode.HasValue)
                     Model.Collection.SetSortMode(mode.Value);
@@ -189,11 +189,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Previous);
+                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Previous);
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -201,11 +201,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Next);
+                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Next);
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -213,11 +213,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.First);
+                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.First);
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -225,11 +225,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Last);
+                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Last);
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -266,7 +266,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter2.ReportError(this, ex);
+                    new ErrorReporter3(this).ReportException(ex);
                 }
             }
         }
@@ -279,7 +279,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -291,7 +291,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -303,7 +303,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                ErrorReporter2.ReportError(this, ex);
+                new ErrorReporter3(this).ReportException(ex);
             }
         }
 
@@ -343,10 +343,10 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         // A null controller gives a null scope, which UpdateMatchState receives as
                         // is.
                         var scope = _Model.ScopeController?.SelectedScope;
-                        return FilterResult.ForNode(
+                        return FilterResult.FromKind(
                             tracepointNode.UpdateMatchState(scope) ? FilterMatchKind.ShowAlways : FilterMatchKind.Hide);
                     }
-                    return FilterResult.ForNode(FilterMatchKind.Hide);
+                    return FilterResult.FromKind(FilterMatchKind.Hide);
                 }
 
                 /// <summary>
@@ -375,7 +375,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
 
             public ModelImpl(IWorkspaceContext guiService, DocumentHost vsSite, Workspace currentWorkspace, DebuggerSession debugger, ITraceSession tracingGUI)
-                : base((vsSite).CreateHostedToolModule("TracepointListToolControl"))
+                : base((vsSite).AddChild("TracepointListToolControl"))
             {
                 _Tracepoints = currentWorkspace;
                 _DebuggerGUI = debugger.GetDebuggerGUI();
@@ -383,17 +383,17 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 _TracingGUI = tracingGUI;
                 _TracingGUI.Updated += _TracingGUI_SessionChanged;
                 _TracingGUI.StateChanged += _TracingGUI_GUIStateChanged;
-                _Preferences = ((PreferenceProvider)guiService.Cache.GetToolGUIState()).TryGetPreferences<TracepointPreferences>();
+                _Preferences = guiService.Cache.SettingsFile.GetPreferences<TracepointPreferences>();
 
                 _Preferences.ValueChanged += OnPreferencesChanged;
                 _Control = new TracepointListToolControl(this);
-                _Workspace = guiService.Cache.GetCurrentWorkspace();
+                _Workspace = guiService.Cache.Workspace;
                 _GUIService = guiService.Owner;
                 _EventsOnlyFilter = new ShowWithEventsOnlyFilter(this);
                 Collection = new TracepointTree(_DebuggerGUI, _GUIService);
                 // The filter must be attached before the first OnTracepointSourceChanged call
                 // below, so the initial load is already filtered.
-                Collection.Roots.AddItemFilter(_EventsOnlyFilter);
+                Collection.Roots.AddFilter(_EventsOnlyFilter);
                 // The empty callback means nothing happens when the set of presented nodes
                 // changes; changed nodes are collected and later drained by
                 // GetAndClearChangedNodes.
@@ -401,13 +401,13 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // Polls every 500 ms on the UI timer; event counts and the events-only filter are
                 // refreshed from OnTimerTick, not pushed per event.
                 _UpdateTimer = new UiTimer(_Control, 500, OnTimerTick);
-                PortableSimpleControl.MonitorVisibility(_Control, OnVisibilityChanged);
+                _Control.MonitorVisibility(OnVisibilityChanged);
                 _Tracepoints.TracepointSourceChanged += OnTracepointSourceChanged;
                 // Runs once by hand so the current source is hooked up and loaded; the event alone
                 // would only cover later changes.
                 OnTracepointSourceChanged();
                 _Tracepoints.GetSuggestedTracepointPipeName += new Func<string>(this.GetSuggestedTracepointPipeName);
-                _WorkspacePreferences = (_Workspace as WorkspaceImpl)?.TryGetWorkspacePreferenceGroup<WorkspaceLevelTracingPreferences>();
+                _WorkspacePreferences = _Workspace?.GetPreferenceStore<WorkspaceLevelTracingPreferences>();
                 if (_WorkspacePreferences != null)
                 {
                     _WorkspacePreferences.ValueChanged += OnWorkspacePreferencesEvent;
@@ -447,7 +447,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 UpdateGUIState();
             }
 
-            public ScopeController ScopeController => _TracingGUI.Session.ScopeController;
+            public ScopeController ScopeController => _TracingGUI.Session.Scope;
 
             private void _TracingGUI_SessionChanged(object sender, EventArgs e)
             {
@@ -699,7 +699,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // which the IsValid check then skips.
                 var location = (Tree.GetLastSelectedItem() as TracepointNode)?.Tracepoint.GetPreferredSourceLocation() ?? new DebuggerSourceLocation();
                 if (location.IsValid)
-                    _DebuggerGUI.OpenSourceOrDisassemblyView(location, null, false);
+                    _DebuggerGUI.GoToSource(location, null, false);
             }
 
             internal void RequestRescan()
@@ -755,7 +755,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     // reached in the tree.
                     for (var p = node.ParentItem; p != null; p = p.ParentItem)
                         p.SetIsExpandedFromGUIThread(true, ExpandSource.Programmatic);
-                    Tree.SetSelectedNode(node);
+                    Tree.Select(node);
                 }
             }
 
@@ -770,7 +770,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         return wrapped;
                     if (node.HasChildren)
                     {
-                        var found = LocateTracepointNodeRecursively(node.GetChildNodes(), tp);
+                        var found = LocateTracepointNodeRecursively(node.GetChildren(), tp);
                         if (found != null)
                             return found;
                     }
@@ -816,7 +816,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 if (candidate != null)
                     session.Navigator.SetSelectedEvents(TraceSession.StepEvent, false, candidate);
                 else
-                    control.MessageHost.MessageBoxAsync("Could not find any more events related to selected tracepoints", CommonMessageBoxImageType.Information);
+                    control.Messages.ShowMessage("Could not find any more events related to selected tracepoints", CommonMessageBoxImageType.Info);
             }
             #endregion
 
