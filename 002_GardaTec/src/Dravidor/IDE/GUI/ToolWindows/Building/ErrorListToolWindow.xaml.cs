@@ -22,6 +22,13 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			// it when the markup loads.
 			Model = new ModelImpl(site, this);
 			InitializeComponent();
+			// The message list shows the active build's messages (its Collection is no WPF
+			// dependency property to bind).
+			Model.PropertyChanged += (sender, e) =>
+			{
+				if (e.PropertyName == nameof(ModelImpl.ActiveCollection))
+					messageList.Collection = Model.ActiveCollection;
+			};
 		}
 		public class ModelImpl : ToolWindowPanel
 		{
