@@ -227,9 +227,9 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         DockController.ErrorRaised += OnDockError;
         augmentationManager = new OutlineAugmenterHost(core.SystematicNode.AddChild("DocumentAugmentationManager", null), this);
         traceTimeline = new TraceTimelineController(this);
-        core.Projects.PresenterRegistry.RegisterFactory<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
-        core.Projects.PresenterRegistry.RegisterViewFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
-        core.Projects.PresenterRegistry.RegisterFactory<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>(new RecordedDebugSessionDocumentPresenter.PresenterFactory(this));
+        core.Projects.Documents.RegisterPresenter<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
+        core.Projects.Documents.AddFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
+        core.Projects.Documents.RegisterPresenter<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>(new RecordedDebugSessionDocumentPresenter.PresenterFactory(this));
         core.Projects.Loaders.LoaderChanged += OnLoaderChanged;
         core.workspace.StateChanged += OnWorkspaceStateChanged;
         core.LanguageSystem.TokenColors = tokenColorRegistry;
@@ -627,7 +627,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 }
                 return new DocumentOpenResult(existing, false);
             }
-            IDockableDocumentView created = core.Projects.PresenterRegistry.CreatePresenter(guard.GetValue());
+            IDockableDocumentView created = core.Projects.Documents.CreatePresenter(guard.GetValue());
             if (created == null)
             {
                 throw new Exception("Failed to create a presenter for " + path.ToString());
@@ -2151,7 +2151,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             if (source != null)
             {
-                controller.core.navigator.SetIndexSource(source);
+                controller.core.navigator.SetActiveSource(source);
             }
             controller.toolWindows.GetToolWindow<PortableToolWindowType, SymbolResultsToolWindow.ModelImpl>(PortableToolWindowType.SymbolResults, VisibilityMode.Default, null).PresentOperation(session, true);
         }

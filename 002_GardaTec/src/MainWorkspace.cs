@@ -218,8 +218,8 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         build = new ServiceLocator(baseDirectories.ComponentSources, Path.Combine(baseDirectories.InstallDirectory, workspaceFolder, "ComponentRegistry.xml"), CreateProjectHost);
 
         projects = new FileSystemDocumentProvider(SystematicNode.AddChild("Factories", null));
-        Projects.Loaders.Register(null, new FileSystemService());
-        Projects.Documents.Add(new TextDocumentView.TextViewFactory(Projects.Parser, globalEditTracker));
+        Projects.Loaders.RegisterLoader(null, new FileSystemService());
+        Projects.Documents.AddFactory(new TextDocumentView.TextViewFactory(Projects.Parser, globalEditTracker));
 
         documents = new DocumentManager(systematicNode.AddChild("DocumentManager", null), Projects.Documents, Projects.Loaders, GetDocumentProvider);
 

@@ -23,7 +23,7 @@ namespace DravidorDevTools.Editor.Coordinates
 		/// <summary>
 		/// Starts following the caret of a document shown in an editor.
 		/// </summary>
-		NavigationHistoryTracker CreateTracker(DocumentPath document, SourceCoordinates position);
+		NavigationHistoryTracker CreateTracker(IProjectDocument document, SourceCoordinates position);
 
 		/// <summary>
 		/// Steps one place back or forward; null when there is no place in that direction.
@@ -45,9 +45,9 @@ namespace DravidorDevTools.Editor.Coordinates
 		int _Current = -1;
 		int _SuspendCount;
 
-		public NavigationHistoryTracker CreateTracker(DocumentPath document, SourceCoordinates position)
+		public NavigationHistoryTracker CreateTracker(IProjectDocument document, SourceCoordinates position)
 		{
-			var tracker = new NavigationHistoryTracker(this, document);
+			var tracker = new NavigationHistoryTracker(this, ((DocumentInfo2)document).FullPath);
 			tracker.Update(position, CaretMoveReason.Navigation);
 			return tracker;
 		}

@@ -335,7 +335,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 		}	
 
-		public partial class PresenterFactory
+		public partial class PresenterFactory : IPresenterFactory<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>
 		{
 			public readonly MainController IDE;
 
