@@ -249,7 +249,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 					if (path != null)
 					{
 						DocumentPath filePath = new DocumentPath(path, "tracefile", null);
-						_IDE.Documents?.OpenDocument(new DocumentChangedEventArgs2(filePath, DocumentKind.TraceFile, null));
+						_IDE.Documents?.CreateDocument(new DocumentChangedEventArgs2(filePath, DocumentKind.TraceFile, null));
 					}
 				}
 			}
