@@ -227,9 +227,9 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         DockController.ErrorRaised += OnDockError;
         augmentationManager = new OutlineAugmenterHost(core.SystematicNode.AddChild("DocumentAugmentationManager", null), this);
         traceTimeline = new TraceTimelineController(this);
-        core.Projects.PresenterRegistry.RegisterFactory<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
-        core.Projects.PresenterRegistry.RegisterViewFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
-        core.Projects.PresenterRegistry.RegisterFactory<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>(new RecordedDebugSessionDocumentPresenter.PresenterFactory(this));
+        core.Projects.Documents.RegisterPresenter<IDockableDocumentHost>(new DocumentPresenter.DocumentPresenterFactory(this));
+        core.Projects.Documents.AddFactory(new RecordedDebugSessionDocumentPresenter.ViewFactory());
+        core.Projects.Documents.RegisterPresenter<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>(new RecordedDebugSessionDocumentPresenter.PresenterFactory(this));
         core.Projects.Loaders.LoaderChanged += OnLoaderChanged;
         core.workspace.StateChanged += OnWorkspaceStateChanged;
         core.LanguageSystem.TokenColors = tokenColorRegistry;
@@ -318,7 +318,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     private void OnKeyPressed(KeyRoutingInfo.KeyInfo key)
     {
         // A missing scope or binding table counts as unhandled.
-        bool? handled = ((ISystematicNode)core.SystematicNode)?.GetScope()?.GetKeyBindings()?.TryExecute(key.ToGesture());
+        bool? handled = ((ISystematicNode)core.SystematicNode)?.GetScope()?.TryExecute(key.ToGesture());
         ((KeyRoutingInfo)key).SetHandled(handled.GetValueOrDefault());
     }
 
@@ -627,7 +627,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 }
                 return new DocumentOpenResult(existing, false);
             }
-            IDockableDocumentView created = core.Projects.PresenterRegistry.CreatePresenter(guard.GetValue());
+            IDockableDocumentView created = core.Projects.Documents.CreatePresenter(guard.GetValue());
             if (created == null)
             {
                 throw new Exception("Failed to create a presenter for " + path.ToString());
@@ -2151,7 +2151,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             if (source != null)
             {
-                controller.core.navigator.SetIndexSource(source);
+                controller.core.navigator.SetActiveSource(source);
             }
             controller.toolWindows.GetToolWindow<PortableToolWindowType, SymbolResultsToolWindow.ModelImpl>(PortableToolWindowType.SymbolResults, VisibilityMode.Default, null).PresentOperation(session, true);
         }
@@ -2260,7 +2260,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // first read. Presenters restored from a layout are built that way.
             if (loadNow)
             {
-                AttachDocument(controller.CreateVirtualDocumentObject(SystematicNode, request));
+                AttachDocument(controller.CreateVirtualDocumentObject((DocumentHost)SystematicNode, request));
                 return;
             }
             UpdateTabText();
@@ -2316,7 +2316,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 // closed presenter from recreating it.
                 if (document == null && !disposed)
                 {
-                    IDocument created = controller.CreateVirtualDocumentObject(SystematicNode, request);
+                    IDocument created = controller.CreateVirtualDocumentObject((DocumentHost)SystematicNode, request);
                     if (created != null)
                     {
                         AttachDocument(created);
@@ -2448,7 +2448,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
             // The closing handler is detached before the document is disposed, so a late close
             // request cannot reach this presenter.
-            DisposeHelper.Dispose(ref document);
+            (document as IDisposable)?.Dispose();
+            document = null;
         }
 
         public void Start()

@@ -9,6 +9,7 @@ using System.Windows.Markup;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools.Documents;
+using DravidorDevTools.FileFormats.TraceFiles;
 
 namespace Dravidor.IDE.GUI.Documents.Special
 {
@@ -116,7 +117,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 				_IDE = ide;
 				_Control = new RecordedDebugSessionDocumentPresenter(this);
 				viewHandle.Attach(this);
-				DocumentObject = view.DocumentObject;
+				DocumentObject = view.Document;
 				TabText = DocumentObject.FullPath.FileName;
 				// This handler is removed again in Dispose.
 				_IDE.debugger.StateChanged += new EventHandler<DebugLifecycleEventArgs>(Debugger_DebugLifecycleEvent);
@@ -192,7 +193,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			{
 				base.OnDockAction(action);
 				// Closing the tab disposes the model, which detaches it from the debugger.
-				if (action.State == LoadStage.Close)
+				if (action.State == LoadStage.Linking)
 				{
 					this.Dispose();
 				}
@@ -248,7 +249,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 					if (path != null)
 					{
 						DocumentPath filePath = new DocumentPath(path, "tracefile", null);
-						_IDE.Documents?.OpenDocument(new DocumentChangedEventArgs2(filePath, DocumentKind.TraceFile, null));
+						_IDE.Documents?.CreateDocument(new DocumentChangedEventArgs2(filePath, DocumentKind.TraceFile, null));
 					}
 				}
 			}
@@ -334,7 +335,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 		}	
 
-		public partial class PresenterFactory
+		public partial class PresenterFactory : IPresenterFactory<PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>>
 		{
 			public readonly MainController IDE;
 
@@ -358,7 +359,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 
 			public IDocumentView CreateView(ISourceView source, bool activate)
 			{
-				return new PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>(source).BindPresenter(activate);
+				return new PlaceholderView<RecordedDebugSessionDocumentPresenter.ModelImpl>(source).CreateWindow(activate);
 			}
 
 			/// <summary>
