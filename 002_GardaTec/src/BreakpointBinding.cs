@@ -25,6 +25,8 @@ public interface BreakpointBinding
 	string HitCountDescription { get; }
 	/// <summary>Whether the breakpoint is bound in the program being debugged now.</summary>
 	bool IsInCurrentProcess { get; }
+	/// <summary>Who created the breakpoint (an AI debug session's binding), told of its hits; null for the user's breakpoints.</summary>
+	IBreakpointSink Scope { get; }
 
 	DebuggerSourceLocation Location => SourceLocation;
 	/// <summary>What the breakpoint records when hit instead of stopping; null when it only stops.</summary>
@@ -34,6 +36,19 @@ public interface BreakpointBinding
 	void Release() => Delete();
 	void Deinit() => Delete();
 	void AddListener(IBreakpointListener listener) => Listener = listener;
+}
+
+/// <summary>
+/// A stop of the target at a breakpoint (DebugProcess.GetLastStopEvent): the breakpoint and the
+/// sink it was created for.
+/// </summary>
+public class BreakpointStopEvent
+{
+	public BreakpointStopEvent(BreakpointBinding breakpoint) => Breakpoint = breakpoint;
+
+	public BreakpointBinding Breakpoint { get; }
+
+	public IBreakpointSink GetSink() => Breakpoint?.Scope;
 }
 
 /// <summary>

@@ -48,7 +48,7 @@ internal class BreakpointManager : IDisposable, IBreakpointSink
 		var doc = registry.FindDocumentByName(task.File);
 		DebugLog.Trace("Wait for it to bind");
 		// A null result means the breakpoint could not be bound at that file and line.
-		var bound = _Debugger.Breakpoints.BindBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(doc, task.Line) }, this);
+		var bound = _Debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(doc, task.Line) }, this);
         if (bound == null)
         {
             task.CompleteWithText("{\"result\": \"failed\"}", ToolCompletionStatus.Failure);

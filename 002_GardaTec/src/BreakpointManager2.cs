@@ -53,10 +53,10 @@ internal class BreakpointManager2
 
             var info = new BreakpointBinding(reqBp);
 
-            DebugThreadManager.ExecuteInLock(() =>
+            DebugThreadManager.Invoke(() =>
             {
                 var req = new PortableBreakpointRequest.BySourceLocation() { Location = new DebuggerSourceLocation(path, reqBp.Line) };
-                global::BreakpointBinding bp = ControlSession.DebuggerState.Breakpoints.SetBreakpoint(req, info);
+                global::BreakpointBinding bp = ControlSession.DebuggerState.Breakpoints.CreateBreakpoint(req, info);
                 // Disabled requests are still bound, so EnableOtherBreakpoint can switch them on
                 // later. Only bindings that produced a handle are kept by key, and a duplicate key
                 // overwrites the earlier entry.
@@ -94,7 +94,7 @@ internal class BreakpointManager2
             if (condition.HasValue && condition.Value.ResultType == ExpressionParser.StopCondition.SuccessType.ExpressionValueChanged && !string.IsNullOrEmpty(condition.Value.ExpressionText))
             {
                 PendingOperation initialEvaluation = null;
-                this.DebugThreadManager.ExecuteInLock<PendingOperation>(() => initialEvaluation = session.EvaluateExpression(new DebugToolCatalog.EvaluateExpression(new QuietToolCall()) { Expression = condition.Value.ExpressionText, ThreadIndex = 0, FrameIndex = 0 }, 0));
+                this.DebugThreadManager.Invoke<PendingOperation>(() => initialEvaluation = session.EvaluateExpression(new DebugToolCatalog.EvaluateExpression(new QuietToolCall()) { Expression = condition.Value.ExpressionText, ThreadIndex = 0, FrameIndex = 0 }, 0));
                 initialEvaluation?.WaitCompletion(Context);
                 var initialResult = initialEvaluation as PendingOperation.ExpressionEvaluation;
                 if (initialResult != null)
@@ -112,7 +112,7 @@ internal class BreakpointManager2
                 // Only the very first resume uses Run; every later round uses Continue instead.
                 // Other modes are passed unchanged on every round.
                 var stepMode = !isFirstStep && Program.MainBehavior == ExpressionParser.StepUntilMode.Run ? ExpressionParser.StepUntilMode.Continue : Program.MainBehavior;
-                this.DebugThreadManager.ExecuteInLock(() => { session.ResumeWithKind(stepMode, Program.FinalCondition); });
+                this.DebugThreadManager.Invoke(() => { session.ResumeWithKind(stepMode, Program.FinalCondition); });
 
                 // The session handle can be replaced across a resume, so everything after this
                 // point must use the returned handle. A null return ends the run with the
@@ -126,7 +126,7 @@ internal class BreakpointManager2
                 session.WaitForStop(StepFlags.ContinueOverHardwareBreakpoints, Context);
 
                 IBreakpointSink currentFrame = null;
-                ExecutionSnapshot snapshot = this.DebugThreadManager.ExecuteInLock(() =>
+                ExecutionSnapshot snapshot = this.DebugThreadManager.Invoke(() =>
                 {
                     currentFrame = (session.Target.GetLastStopEvent() as BreakpointStopEvent)?.GetSink();
                     if (hasExceptionFilters)
@@ -236,7 +236,7 @@ internal class BreakpointManager2
                 }
 
                 PendingOperation t3 = null;
-                this.DebugThreadManager.ExecuteInLock<PendingOperation>(() => t3 = session.EvaluateExpression(new DebugToolCatalog.EvaluateExpression(new QuietToolCall()) { Expression = condition.ExpressionText, ThreadIndex = snapshot.GetDebugInfo().CurrentThreadIndex, FrameIndex = 0 }, 0));
+                this.DebugThreadManager.Invoke<PendingOperation>(() => t3 = session.EvaluateExpression(new DebugToolCatalog.EvaluateExpression(new QuietToolCall()) { Expression = condition.ExpressionText, ThreadIndex = snapshot.GetDebugInfo().CurrentThreadIndex, FrameIndex = 0 }, 0));
                 t3?.WaitCompletion(Context);
                 var t1 = t3 as PendingOperation.ExpressionEvaluation;
                 if (t1 != null)
@@ -294,7 +294,7 @@ internal class BreakpointManager2
     {
         // Handles are released under the dispatcher lock, and the map is cleared afterwards, so
         // the same manager will not release them twice.
-        DebugThreadManager.ExecuteInLock(ResetBoundBreakpoints);
+        DebugThreadManager.Invoke(ResetBoundBreakpoints);
 
         this.BoundBreakpoints.Clear();
     }
@@ -358,7 +358,7 @@ internal class BreakpointManager2
                 // Each action is started under the dispatcher lock, but the wait for its
                 // completion happens outside the lock. Waiting inside the lock could block the
                 // thread that completes it.
-                manager.DebugThreadManager.ExecuteInLock<PendingOperation>(() => result = RunAction(session, action));
+                manager.DebugThreadManager.Invoke<PendingOperation>(() => result = RunAction(session, action));
 
                 if (result != null)
                 {
@@ -396,7 +396,7 @@ internal class BreakpointManager2
                 }
                 else if (recordAction.Scope == ExpressionParser.TaskAction.RecordLocals.RecordScopeKind.AllFrames)
                 {
-                    IStackFrame[] frames = session.GetThread(ThreadIndex)?.GetFrames();
+                    IStackFrame[] frames = session.GetThread(ThreadIndex)?.StackFrames;
                     if (frames == null || frames.Length == 0)
                         return null;
                     var exprs = new List<PendingOperation>();

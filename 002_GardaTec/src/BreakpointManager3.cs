@@ -251,6 +251,16 @@ public class BreakpointManager3 : DocumentHostBase
 			document.SetTracepoints(tracepoints);
 	}
 
+	/// <summary>The coded tracepoints of every file, by the line they are on (a session looks up the tracepoint of a stop there).</summary>
+	public Dictionary<SourceLineKey, CodedTracepoint> GetCodedTracepoints()
+	{
+		var result = new Dictionary<SourceLineKey, CodedTracepoint>();
+		lock (myDocumentTracepoints)
+			foreach (var tracepoint in myCodedTracepoints.Values.SelectMany(t => t))
+				result[new SourceLineKey(CanonicalDocumentPath.Make(tracepoint.GetLocation().File), tracepoint.GetLocation().OneBasedLine)] = tracepoint;
+		return result;
+	}
+
 	public void Restore(PersistentBreakpointRecord[] records, bool executableChanged = true)
 	{
 		// While a session is active, a full restore is refused so live breakpoints are not torn

@@ -90,7 +90,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 		// If the node has a live item, setting its State also updates NodeInfo and the highlight.
 		// If not, only the stored state is changed.
-		var item = documentView.ProvideAdHocHighlighter(node, false) as ContextScopeItem;
+		var item = documentView.ResolveOutlineLink(node, false) as ContextScopeItem;
 		if (item != null)
 			item.State = newState;
 		else
@@ -114,7 +114,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 		else
 			QueuedNodes.Remove(item);
 
-		if (_sizeComputationTask?.IsRunning != true)
+		if (_sizeComputationTask?.IsCompleted != false)
 			StartSizeComputation();
 	}
 
@@ -125,7 +125,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 		// items themselves hold.
 		if (QueuedNodes.Count > 0)
 		{
-			var snapshot = _controller.host.WorkspaceServices.ProvideFileSnapshot(documentView.GetEditedFile(), true, default(DocumentPath));
+			var snapshot = _controller.host.WorkspaceServices.ProvideFileSnapshot(documentView.DocumentPath, true, default(DocumentPath));
 			// With no snapshot the queue is kept, so a later call can try again.
 			if (snapshot == null)
 				return;
@@ -133,7 +133,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 			// The queue is cleared before the task starts. Items queued while it runs go into a
 			// fresh set, which the completer then picks up.
 			var items = QueuedNodes.Where(i => i.IsUnset).ToArray();
-			var documentPath = documentView.GetEditedFile();
+			var documentPath = documentView.DocumentPath;
 			QueuedNodes.Clear();
 			// This list is filled on the worker and read only in the completer, after the worker
 			// has finished.
@@ -185,19 +185,19 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 			_advFile.State = _advFile.BaseState;
 			_advFile = null;
 		}
-		if (IsEditedDocument((editingtarget?.sourceReference?.Path).GetValueOrDefault()))
+		if (IsEditedDocument((editingtarget?.sourceReference?.RelativePath).GetValueOrDefault()))
 		{
 			var outline = _controller.RequestContext.SelectedEditingScope?.sourceReference;
-			if (outline != null && outline.Node != null)
+			if (outline != null && outline.OutlineNode != null)
 			{
-				var l = documentView.ProvideAdHocHighlighter(outline.Node, true) as ContextScopeItem;
+				var l = documentView.ResolveOutlineLink(outline.OutlineNode, true) as ContextScopeItem;
 				if (l != null)
 				{
 					l.State = ScopeState.Selected;
 					_advFile = l;
 				}
 				else
-					NodeInfo[outline.Node.ToLookup()] = ScopeState.Selected;
+					NodeInfo[outline.OutlineNode.ToLookup()] = ScopeState.Selected;
 			}
 		}
 		RefreshViews();
@@ -205,13 +205,13 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 	private bool IsEditedDocument(DocumentPath path)
 	{
-		return path == documentView.GetEditedFile();
+		return path == documentView.DocumentPath;
 	}
 
 	public void RefreshViews()
 	{
 		_advFile?.UpdateDescription();
-		documentView.RefreshAllScopeBoxesAndTooltips();
+		documentView.Refresh();
 	}
 
 	/// <summary>
@@ -241,10 +241,10 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 		if (element is AuxiliaryScopeItem.SemanticScope co)
 		{
-			var node = co.Node;
+			var node = co.OutlineItem;
 			if (node != null)
 			{
-				var item = documentView.ProvideAdHocHighlighter(node, true) as ContextScopeItem;
+				var item = documentView.ResolveOutlineLink(node, true) as ContextScopeItem;
 				if (item != null)
 				{
 					// A scope that is still being worked on or has failed is shown as Excluded.
@@ -265,10 +265,10 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 		{
 			if (scope is AuxiliaryScopeItem.SemanticScope co)
 			{
-				var node = co.Node;
-				if (node != null && IsEditedDocument(co.DocumentPath))
+				var node = co.OutlineItem;
+				if (node != null && IsEditedDocument(co.Document))
 				{
-					var item = documentView.ProvideAdHocHighlighter(node, true) as ContextScopeItem;
+					var item = documentView.ResolveOutlineLink(node, true) as ContextScopeItem;
 					if (item != null)
 						item.SetScopeItem(co);
 					else
@@ -308,15 +308,15 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 		{
 			if (pair.Value == ScopeState.Included || pair.Value == ScopeState.Outline || pair.Value == ScopeState.Selected)
 			{
-				var node = documentView.FindNodeByLookup(pair.Key);
-				documentView.ProvideAdHocHighlighter(node, true);
+				var node = documentView.GetOutlineNode(pair.Key);
+				documentView.ResolveOutlineLink(node, true);
 			}
 		}
 	}
 
 	private void OnSizeComputationFailed(Exception ex)
 	{
-		ErrorReporter.ReportBackgroundError(_controller.host, ex, "failed to compute context size");
+		ErrorReporter.ReportException(_controller.host, ex, "failed to compute context size");
 	}
 
 	/// <summary>
@@ -361,7 +361,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 		private void AddToContext(ReferencedNodeQuotingMode mode)
 		{
-			_owner._controller.RequestContext.AddScopeFromReference(new DocumentContextItem(_owner.documentView.GetEditedFile(), Node), mode);
+			_owner._controller.RequestContext.AddScopeFromReference(new DocumentContextItem(_owner.documentView.DocumentPath, Node), mode);
 		}
 
 		public ContextScopeItem(ContextScopeTracker owner, RootedSemanticOutlineNode node, ScopeState state)
@@ -450,7 +450,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 					// In debugging sessions, outline-only scopes use a different highlight so they
 					// can be told apart from full ones.
 					bool useAlternateHighlight = state == ScopeState.Outline && isDebugging;
-					_highlight = _owner.documentView.AddHighlight(GetBracelessRange(range), useAlternateHighlight ? AlternateScopeHighlight : DefaultScopeHighlight, default(HighlightMode));
+					_highlight = _owner.documentView.CreateHighlight(GetBracelessRange(range), useAlternateHighlight ? AlternateScopeHighlight : DefaultScopeHighlight, default(HighlightMode));
 				}
 			}
 
@@ -567,7 +567,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 					if (showPopup)
 					{
 						showPopup = false;
-						var existing = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.GetEditedFile(), Node.ToLookup()));
+						var existing = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.DocumentPath, Node.ToLookup()));
 						if (existing != null)
 							requestContext.RemoveScope(existing);
 					}
@@ -577,7 +577,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 				if (showPopup)
 				{
-					var scopeItem = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.GetEditedFile(), Node.ToLookup()));
+					var scopeItem = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.DocumentPath, Node.ToLookup()));
 					Task?.ShowPopup(default(ActivationKind), new ItemsEventArgs(new ScopeItemViewModel(scopeItem), default(ItemsEventFlags)));
 					return;
 				}
@@ -597,7 +597,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 				}
 
 				AddToContext(new ReferencedNodeQuotingMode.Full());
-				var added = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.GetEditedFile(), Node.ToLookup()));
+				var added = requestContext.FindScopeItem(new ResolvedReference2(_owner.documentView.DocumentPath, Node.ToLookup()));
 				if (added != null)
 					Task?.ShowPopup(default(ActivationKind), new ItemsEventArgs(new ScopeItemViewModel(added), default(ItemsEventFlags)));
 			}

@@ -122,7 +122,7 @@ internal class DebugCommandRunner
                 }
                 else
                 {
-                    noDebugRequests = !edits.Any(edit => AIEditingEngine.IsDebugRequest(edit.ext));
+                    noDebugRequests = !edits.Any(edit => AIEditingEngine.IsDebugRequest(edit.Extension));
                 }
                 if (noDebugRequests)
                 {
@@ -153,7 +153,7 @@ internal class DebugCommandRunner
                         // resuming, because once the target runs the frame they were issued
                         // against no longer exists.
                         FlushPendingOperations(pendingOperations, session);
-                        _dispatcher.pv12(new Action(() => session.ResumeWithCommand(holder)));
+                        _dispatcher.Invoke(new Action(() => session.ResumeWithCommand(holder)));
                         _context.Thread.xf(new StatusReport("AI is waiting for the next debugger event", -1.0));
                         // The session handler is exchanged after every resume. The old reference
                         // must not be used from here on, and null means no session is left to
@@ -186,7 +186,7 @@ internal class DebugCommandRunner
                         // manager is only touched from the UI thread.
                         using (BeginStatus("Adding a breakpoint in " + addBreakpoint.File + ":" + addBreakpoint.Line.ToString(), TraceEventIcon.BlueFlag, session, callContext.CallObject))
                         {
-                            _dispatcher.pv12<BreakpointManager.BreakpointHandle>(() => _controlSession.breakpointManager.SetBreakpoint(addBreakpoint, _context.Variables));
+                            _dispatcher.Invoke<BreakpointManager.BreakpointHandle>(() => _controlSession.breakpointManager.SetBreakpoint(addBreakpoint, _context.Variables));
                         }
                     }
                     else
@@ -196,7 +196,7 @@ internal class DebugCommandRunner
                         {
                             using (BeginStatus("Removing breakpoint #" + removeBreakpoint.Number.ToString(), TraceEventIcon.BlueFlag, session, callContext.CallObject))
                             {
-                                _dispatcher.pv12(new Action(() => _controlSession.breakpointManager.DeleteBreakpoint(removeBreakpoint)));
+                                _dispatcher.Invoke(new Action(() => _controlSession.breakpointManager.DeleteBreakpoint(removeBreakpoint)));
                             }
                         }
                         else
@@ -212,13 +212,13 @@ internal class DebugCommandRunner
                                     // The frames are read only after the target has stopped.
                                     // Reading while it runs would give a stale or partial stack.
                                     session.WaitForStop(StepFlags.Debug, _context.Thread);
-                                    ExecutionSnapshot snapshot = _dispatcher.pv12<ExecutionSnapshot>(new Func<ExecutionSnapshot>(GetCurrentStatus));
+                                    ExecutionSnapshot snapshot = _dispatcher.Invoke<ExecutionSnapshot>(new Func<ExecutionSnapshot>(GetCurrentStatus));
                                     // The hash of the snapshot, paired with frame index 0, tells
                                     // whether the model has already been sent this same stack. If
                                     // it has, a short reply goes out instead of the frames, and
                                     // the full text is sent again only after the state changes.
                                     int hashCode = snapshot.nxy();
-                                    if (_context.Options?.jsd2(hashCode, index) ?? false)
+                                    if (_context.Options?.ContainsForKey(hashCode, index) ?? false)
                                     {
                                         queryStackFrames.CallObject.CompleteWithText("Call stack is already up to date.", ToolCompletionStatus.Success);
                                     }
@@ -228,7 +228,7 @@ internal class DebugCommandRunner
                                         if (methodInfo.l6v2())
                                         {
                                             FrameTextBuilder builder = new FrameTextBuilder();
-                                            using (FrameTextBuilder.MarkupBlock block = builder.blf2())
+                                            using (FrameTextBuilder.MarkupBlock block = builder.BeginObject())
                                             {
                                                 ResultWriterBase.StopStateWriter writer = new ResultWriterBase.StopStateWriter();
                                                 DebugInfo.SequencePointGroup pointGroup = snapshot.zw42().vge2.TryGet(index);
@@ -242,8 +242,8 @@ internal class DebugCommandRunner
                                             }
                                             // The hash is stored only after the frames were
                                             // written, so a failed load never suppresses a retry.
-                                            _context.Options?.qt81(hashCode, index);
-                                            queryStackFrames.CallObject.CompleteWithText(builder.c902(), ToolCompletionStatus.Success);
+                                            _context.Options?.AddForKey(hashCode, index);
+                                            queryStackFrames.CallObject.CompleteWithText(builder.GetText(), ToolCompletionStatus.Success);
                                         }
                                         else
                                         {
@@ -259,7 +259,7 @@ internal class DebugCommandRunner
                                 {
                                     // Evaluations are queued instead of awaited here, so several
                                     // of them in a row can be flushed under a single status entry.
-                                    PendingOperation.ExpressionEvaluation evaluation = _dispatcher.pv12<PendingOperation.ExpressionEvaluation>(() => session.EvaluateExpression(evaluateExpression, 0));
+                                    PendingOperation.ExpressionEvaluation evaluation = _dispatcher.Invoke<PendingOperation.ExpressionEvaluation>(() => session.EvaluateExpression(evaluateExpression, 0));
                                     if (evaluation != null)
                                     {
                                         pendingOperations.Add(evaluation);
@@ -270,7 +270,7 @@ internal class DebugCommandRunner
                                     DebugToolCatalog.GetExpressionChildren getExpressionChildren = callContext as DebugToolCatalog.GetExpressionChildren;
                                     if (getExpressionChildren != null)
                                     {
-                                        PendingOperation childrenOperation = _dispatcher.pv12<PendingOperation>(() => session.GetExpressionChildren(getExpressionChildren));
+                                        PendingOperation childrenOperation = _dispatcher.Invoke<PendingOperation>(() => session.GetExpressionChildren(getExpressionChildren));
                                         if (childrenOperation != null)
                                         {
                                             pendingOperations.Add(childrenOperation);
@@ -281,7 +281,7 @@ internal class DebugCommandRunner
                                         DebugToolCatalog.ReadRawMemory readRawMemory = callContext as DebugToolCatalog.ReadRawMemory;
                                         if (readRawMemory != null)
                                         {
-                                            PendingOperation memoryOperation = _dispatcher.pv12<PendingOperation>(() => session.ReadMemory(readRawMemory));
+                                            PendingOperation memoryOperation = _dispatcher.Invoke<PendingOperation>(() => session.ReadMemory(readRawMemory));
                                             if (memoryOperation != null)
                                             {
                                                 pendingOperations.Add(memoryOperation);
@@ -332,12 +332,12 @@ internal class DebugCommandRunner
             // "#0". A failure is recorded as "error: ..." rather than being thrown.
             foreach (CodeEdit edit in _context.Arguments ?? Array.Empty<CodeEdit>())
             {
-                if (edit.ext == "debugrequest")
+                if (edit.Extension == "debugrequest")
                 {
                     string text = "#" + batchResults.Count.ToString();
                     try
                     {
-                        string output = ExecuteBatch(swapper, string.Join("\n", edit.qlp2));
+                        string output = ExecuteBatch(swapper, string.Join("\n", edit.Lines));
                         batchResults.Add(new IDEControlSummary.BatchDebugJobResult(text, output));
                     }
                     catch (Exception ex2)
@@ -352,7 +352,7 @@ internal class DebugCommandRunner
             {
                 foreach (LinkedStopSnapshot stop in stops)
                 {
-                    int eventNumber = stop.EventHandle?.ie2() ?? -1;
+                    int eventNumber = stop.EventHandle?.GetResult() ?? -1;
                     if (eventNumber >= 0)
                     {
                         stop.OriginalCall.CompleteWithText(string.Format("{0}={1}", (object)"recordedEventNumber", (object)ResultWriterBase.StopStateWriter.ToOneBasedIndex(eventNumber)), ToolCompletionStatus.Success);
@@ -397,7 +397,7 @@ internal class DebugCommandRunner
     private StatusEntry BeginStatus(string text, Enum icon, IToolCallSummarizer summarizer, DravidorDevTools.Tools.CallableTools.ToolCallBase originalCall)
     {
         StatusEntry entry = new StatusEntry(text, icon, originalCall);
-        _context.Assembly?.v14(entry);
+        _context.Assembly?.Add(entry);
         if (summarizer != null)
         {
             summarizer.Summarize(new AIToolCallSummary(text, null));

@@ -145,11 +145,11 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 					if (annotated)
 						flags |= TraceEventFlags.Annotated;
 					if (decoded.Error != null)
-						logger?.ReportException(decoded.Error, "failed to reformat gigatracepoint at " + location.File + ":" + location.OneBasedLine, ErrorCategory.General);
+						logger?.LogError(decoded.Error, "failed to reformat gigatracepoint at " + location.File + ":" + location.OneBasedLine, ErrorCategory.General);
 				}
 				catch (Exception ex)
 				{
-					logger?.ReportException(ex, "failed to reformat gigatracepoint at " + location.File + ":" + location.OneBasedLine, ErrorCategory.General);
+					logger?.LogError(ex, "failed to reformat gigatracepoint at " + location.File + ":" + location.OneBasedLine, ErrorCategory.General);
 				}
 			}
 
@@ -157,7 +157,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		}
 		catch (Exception ex)
 		{
-			logger?.ReportException(ex, "failed to handle gigatracepoint", ErrorCategory.General);
+			logger?.LogError(ex, "failed to handle gigatracepoint", ErrorCategory.General);
 		}
 	}
 
@@ -253,7 +253,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 				// several candidates the choice is arbitrary.
 				foreach (var path in substitutedPaths)
 				{
-					logger?.LogMessage("Substituted " + document.FullPath + " => " + path.FullPath, LogSeverity.Info);
+					logger?.LogInfo("Substituted " + document.FullPath + " => " + path.FullPath, LogSeverity.Info);
 					document = path;
 					break;
 				}
@@ -261,7 +261,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		}
 		catch (Exception ex)
 		{
-			logger?.ReportException(ex, "failed to substitute gigatracepoint path for " + document + ":" + (lineIndex + 1), ErrorCategory.General);
+			logger?.LogError(ex, "failed to substitute gigatracepoint path for " + document + ":" + (lineIndex + 1), ErrorCategory.General);
 		}
 
 		return mainWorkspace.ProductVersion.Invoke(() =>
@@ -274,14 +274,14 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 				PathHelper handler = null;
 				try
 				{
-					logger?.LogMessage("Parsing gigatracepoint at " + document + ":" + (lineIndex + 1), LogSeverity.Info);
+					logger?.LogInfo("Parsing gigatracepoint at " + document + ":" + (lineIndex + 1), LogSeverity.Info);
 					// A parse failure leaves handler null; the tracepoint is still created, and
 					// HandleGigatracepoint then records the raw data without a text.
-					handler = PathHelper.Parse(mainWorkspace.debugger.LineTracker.GetDocument(document, true, true).GetLine(lineIndex), condition, logger);
+					handler = PathHelper.Parse(mainWorkspace.debugger.DocumentLocator.GetDocument(document, true, true).GetLine(lineIndex), condition, logger);
 				}
 				catch (Exception ex)
 				{
-					logger?.ReportException(ex, "failed to parse gigatracepoint at " + document + ":" + (lineIndex + 1), ErrorCategory.General);
+					logger?.LogError(ex, "failed to parse gigatracepoint at " + document + ":" + (lineIndex + 1), ErrorCategory.General);
 				}
 
 				// The group title uses the zero-based lineIndex, while the location key and log
@@ -302,7 +302,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 	internal StatusText GetRecordingStatus()
 	{
 		if (traceEvents.GetEventCount() > 0)
-			return new StatusText(Priority.High, "Recorded " + Pluralizer.Format(traceEvents.GetEventCount(), "debug event", Pluralizer.CountFormat.Default));
+			return new StatusText(Priority.High, "Recorded " + Pluralizer.Pluralize(traceEvents.GetEventCount(), "debug event", Pluralizer.CountFormat.Default));
 		return new StatusText(Priority.High, "Debug session is being recorded");
 	}
 
@@ -548,6 +548,15 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 			{
 				Marked = true;
 			}
+
+			/// <summary>The entry of a node that no watch asked for, in the thread and frame of its root.</summary>
+			internal ExpressionEntry CreateEntry(ExpressionNode node)
+			{
+				EvaluationNode root = this;
+				while (root.parent != null)
+					root = root.parent;
+				return new ExpressionEntry(node, root.locator.ThreadIndex, root.locator.FrameIndex);
+			}
 		}
 	}
 
@@ -574,7 +583,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		public SourceDocumentProvider(MainWorkspace mainWorkspace)
 		{
 			this.mainWorkspace = mainWorkspace;
-			readQueue = new TraceReadQueue(mainWorkspace.ProductVersion, mainWorkspace.Documents?.Cache);
+			readQueue = new TraceReadQueue(mainWorkspace.ProductVersion, mainWorkspace.Documents?.Pipeline);
 		}
 
 		public string MapPath(string path)
@@ -594,7 +603,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 					var result = new ResolvedSource { Path = path };
 					try
 					{
-						var debugInfo = mainWorkspace.debugger.LineTracker.GetDocument(path, false, false)?.DebugInfo;
+						var debugInfo = mainWorkspace.debugger.DocumentLocator.GetDocument(path, false, false)?.DebugInfo;
 						Folding.DocumentData data;
 						// Source preference: debugger line info, then an open source document,
 						// then a file snapshot decoded asynchronously through the read queue.
@@ -602,12 +611,12 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 							data = debugInfo.Info;
 						else
 						{
-							SourceDocument document = mainWorkspace.LanguageSystem.GetSourceDocument(path, PaneSlot.None);
+							SourceDocument document = mainWorkspace.LanguageSystem.GetOrOpenSession(path, PaneSlot.None);
 							if (document != null)
 								data = TokenizationBuilder.BuildTokenizedDocument(document);
 							else
 							{
-								FileSnapshot snapshot = mainWorkspace.LanguageSystem.LoadSnapshot(path, true, default(DocumentPath), out IndexSettings settings, text);
+								FileSnapshot snapshot = mainWorkspace.LanguageSystem.OpenOutline(path, true, default(DocumentPath), out IndexSettings settings);
 								data = default(Folding.DocumentData);
 								if (settings is IDecoder decoder)
 									result.Reader = readQueue.Enqueue(snapshot, decoder);

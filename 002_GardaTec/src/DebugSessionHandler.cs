@@ -104,7 +104,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
         }
         _session.Reset();
         using var handles = new ManualResetEvent(false);
-        using (((CancellationRegistration)context).Register(() => handles.Set(), false))
+        using (((CancellationRegistration)context).wh(() => handles.Set(), false))
             while (true)
             {
                 // The 500 ms timeout lets the loop poll whether the debugger is still active; a
@@ -227,11 +227,11 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
             if (options is ExpressionOptions.ExpressionList list && list.Expressions.IsNullOrEmpty())
                 throw new System.Exception("Missing expression");
 
-            var frames = thread.GetFrames()?.ToArray() ?? System.Array.Empty<IStackFrame>();
+            var frames = thread.StackFrames?.ToArray() ?? System.Array.Empty<IStackFrame>();
             if (frameIndex < 0 || frameIndex >= frames.Length)
                 throw new System.Exception("Invalid frame index:" + frameIndex);
 
-            var frameRef = frames[frameIndex].GetLocation().Locator ?? throw new System.Exception("Frame lookup failed");
+            var frameRef = frames[frameIndex].Source.Selector ?? throw new System.Exception("Frame lookup failed");
             var results = _session?.QueryResults(frameRef, options);
             var kind = options is ExpressionOptions.ExpressionList ? string.Join(", ", (options as ExpressionOptions.ExpressionList).Expressions) : options is ExpressionOptions.Locals ? "Locals" : "Bulk Evaluation";
             return new PendingOperation.ExpressionEvaluation(kind, results, this, thread, call, frameIndex);
@@ -298,7 +298,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
     {
         // The byte count is the element count times the element size, so 16 elements of 4 bytes
         // read 64 bytes.
-        var memory = _session.Session.GetMemoryReader().Read(new AddressExpression.AddressText(request.StartExpression), request.LengthInElements * request.GetElementSizeInBytes(), 0);
+        var memory = _session.Session.Symbols.ReadMemory(new AddressExpression.AddressText(request.StartExpression), request.LengthInElements * request.GetElementSizeInBytes(), ReadOptions.None);
         if (memory == null)
         {
             request.CompleteWithText("failed to read memory", ToolCompletionStatus.Failed);
@@ -352,6 +352,6 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
     }
     internal void ReportStatus(string text)
     {
-        _session.Settings?.SetStatusText(text);
+        _session.Settings?.SetText(text);
     }
 }

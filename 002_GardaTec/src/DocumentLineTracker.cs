@@ -135,6 +135,15 @@ public class DocumentLineTracker
 			return this._linesCache ?? (this._linesCache = this._tracker._workspace.GetDocumentText(this.Path, -1).Split(new char[] { '\n' }));
 		}
 
+		/// <summary>The text of a zero-based line: from the editor's model while the document is open, else from the file; null past the end.</summary>
+		public string GetLine(int line)
+		{
+			if (this._binding != null)
+				return this._binding.GetLineTexts(line).FirstOrDefault();
+			string[] lines = this.GetLines();
+			return line >= 0 && line < lines.Length ? lines[line].TrimEnd('\r') : null;
+		}
+
 		internal DebugInfoHolder DebugInfo
 		{
 			get

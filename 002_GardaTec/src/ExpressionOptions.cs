@@ -59,6 +59,9 @@ public abstract class ExpressionOptions
 		}
 
 		public string[] Expressions { get; }
+
+		/// <summary>Where in the expression text the evaluation is asked for (a completion at a column); null for the whole expression.</summary>
+		public ExpressionCursor Cursor { get; set; }
 	}
 
 	/// <summary>
@@ -115,4 +118,18 @@ public interface ExpressionValue2
 	DebugValue GetPropertyValue();
 	TypeInfo GetTypeInfo();
 	ExpressionValue2 WithChildValue(DebugValue child);
+}
+
+/// <summary>
+/// A position in the text of an expression that an evaluation is asked for.
+/// </summary>
+public abstract class ExpressionCursor
+{
+	/// <summary>The position at a one-based column of the expression's text.</summary>
+	public sealed class AtColumn : ExpressionCursor
+	{
+		public AtColumn(int column) => Column = column;
+
+		public int Column { get; }
+	}
 }

@@ -141,7 +141,7 @@ public class TraceReadQueue
     /// </summary>
     internal ITraceReadResult Enqueue(FileSnapshot snapshot, IDecoder decoder)
     {
-        TraceReadResult result = new TraceReadResult(new ITraceSource(snapshot.b2(), -1, snapshot.zy3()));
+        TraceReadResult result = new TraceReadResult(new ITraceSource(snapshot.Text, -1, snapshot.SourceInfo));
         _queue.Enqueue(new PendingRequest(result, decoder));
         TryStartNextTask();
         return result;

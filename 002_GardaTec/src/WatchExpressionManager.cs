@@ -50,7 +50,7 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 	public DataMonitor CreateWatch(WatchExpressionRequest request, string key, XmlNode xmlData, IGeometrySource[] context)
 	{
 		// The notifier is null when there is no document service or pipeline.
-		GeometryNotifier notifier = this.m_DocumentService?.Pipeline?.CreateNotifier(xmlData, context);
+		GeometryNotifier notifier = this.m_DocumentService?.Pipeline?.ParseNode(xmlData, context);
 		RequestWatchExpression watch = new RequestWatchExpression(this, request, this.m_SessionManager, this.m_Dispatcher, notifier, key);
 		this.m_Monitors.Add(watch);
 		return watch;
@@ -58,7 +58,7 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 
 	public DataMonitor CreateWatchFromValue(DebugValue value, string key)
 	{
-		GeometryNotifier notifier = this.m_DocumentService?.Pipeline?.CreateNotifier(null, null);
+		GeometryNotifier notifier = this.m_DocumentService?.Pipeline?.ParseNode(null, null);
 		ExistingValueWatch watch = new ExistingValueWatch(this, value, this.m_SessionManager, this.m_Dispatcher, notifier, key);
 		this.m_Monitors.Add(watch);
 		return watch;
@@ -338,7 +338,7 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 			if (value == null)
 			{
 				// Reuses an existing watch for the request before creating a background one.
-				value = this.m_SessionManager.SessionController?.FindWatch(this.m_Request)
+				value = this.m_SessionManager.SessionController?.EvaluateWatch(this.m_Request)
 				        ?? this.m_SessionManager.EvaluateWatch(this.m_Request, WatchCreationMode.Background);
 			}
 			Source = value;

@@ -271,7 +271,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// The recorded events of a debug session: tracepoint groups with their tracepoints, the events
 	/// they recorded, and the source documents the events refer to.
 	/// </summary>
-	public class RecordedTraceEvents : TraceModel.Tracepoint2, EmbeddedTraceSession, IDisposable
+	public class RecordedTraceEvents : TraceModel.Tracepoint2, EmbeddedTraceSession, IDebuggerFileMapping, IDisposable
 	{
 		readonly string _Path;
 		readonly ISourceDocumentProvider _SourceProvider;
@@ -322,6 +322,13 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// The stored document for the path, added with the given text (or the text the source
 		/// provider finds) on first use.
 		/// </summary>
+		/// <summary>The trace's document of a file that recorded instructions are in (kept with the trace from the first time it is seen); null for no file.</summary>
+		public MappedSourceFile LookupSourceFile(DocumentPath file, string directoryHint)
+		{
+			var document = FindStoredDocument(file, null);
+			return document != null ? new MappedSourceFile(file.FullPath, document.ID) : null;
+		}
+
 		public wt92 FindStoredDocument(DocumentPath path, string text)
 		{
 			if (!path.IsValid)
