@@ -279,3 +279,9 @@ public class BreakpointLocations : DocumentLineTracker
 		}
 	}
 }
+
+/// <summary>A line of a disassembly listing: the debug line of one instruction, at its address (null for a line without one).</summary>
+public interface AddressDebugLine : IDebugLine
+{
+	ulong? GetAddress();
+}

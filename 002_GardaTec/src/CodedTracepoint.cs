@@ -74,6 +74,9 @@ public class CodedTracepoint : INotifyPropertyChanged, ITracepointDefinition
 	public RuntimeState GetBreakpointState() => _Runtime;
 	public RuntimeState TryGetRuntimeProperties() => _Runtime;
 
+	/// <summary>The tracepoint's popup model, as the breakpoint margin shows it over its line.</summary>
+	public TracepointContent CreateItem() => new TracepointContent(this);
+
 	public CodedTracepoint GetCodedTracepoint() => this;
 	public CodedTracepoint ToCodedTracepoint() => this;
 

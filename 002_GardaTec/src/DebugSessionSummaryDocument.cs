@@ -8,10 +8,11 @@ public partial class DebugSessionSummaryDocument : DocumentHostBase, IPresentabl
 {
 	System.Windows.Controls.ContentControl _EmbeddedPresenter = new System.Windows.Controls.ContentControl();
 	DebugSessionManager _Model;
+	DebugSessionSummaryPresenter.ModelImpl _Presenter;
 
 	public DebugSessionSummaryDocument(SystematicScope systematicName, MainController root) : base(systematicName)
 	{
-		_Model = root.core.CurrentDebugSession;
+		_Model = root.core.debugger;
 		_Model.StateChanged += _DebugSessionModel_Changed;
 	}
 
@@ -62,7 +63,7 @@ public partial class DebugSessionSummaryDocument : DocumentHostBase, IPresentabl
 		// The old presenter is released before the new one is created to avoid leaking its
 		// subnode.
 		DisposeHelper.Dispose(ref _Presenter);
-		_Presenter = new DebugSessionSummaryPresenter.ModelImpl(ErrorReporter.CreateSubnode(SystematicNode, "Presenter"), info);
+		_Presenter = new DebugSessionSummaryPresenter.ModelImpl(ErrorReporter.CreateChild(SystematicNode, "Presenter"), info);
 		_EmbeddedPresenter.Content = _Presenter.CreateControl();
 	}
 }

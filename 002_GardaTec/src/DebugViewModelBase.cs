@@ -42,12 +42,12 @@ public abstract class DebugViewModelBase : NotifyPropertyChangedImpl, ICommandTa
 			return;
 		}
 		if (command == SessionCommand.ShowDisassembly)
-			session.Documents?.DebugView?.NavigateToAddress(new AddressExpression.Absolute((AddressInfo)target), true);
+			session.Documents?.Pipeline?.ShowDisassembly(new AddressExpression.AtAddress((AddressInfo)target), true);
 	}
 
 	public void ForwardMessage(DebuggerGuiCommand command)
 	{
-		session.Documents?.DebugView?.HandleCommand(command);
+		session.Documents?.Pipeline?.ExecuteCommand(command);
 	}
 
 	public virtual bool CanExecute(bool isDefault, bool isTerminating)

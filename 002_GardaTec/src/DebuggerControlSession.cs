@@ -50,7 +50,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
     DebugSessionHandler AcquireHandler()
     {
         // Must run on the dispatcher thread; ControlRequest.Current marshals there before calling.
-        _Controller.core.Dispatcher.VerifyAccess();
+        _Controller.core.ProductVersion.VerifyAccess();
         if (!_ProviderInstalled)
         {
             // The provider is installed lazily on first use and removed by ReleaseProvider.
@@ -66,7 +66,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
     void ReleaseProvider()
     {
-        _Controller.core.Dispatcher.VerifyAccess();
+        _Controller.core.ProductVersion.VerifyAccess();
         if (!_ProviderInstalled)
             return;
         // Clears the engine only if it is still ours, so a provider installed since is kept.
@@ -82,7 +82,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
     public AnnotationCollection Execute(DocumentRegistryBase registry, ResolveOptions options)
     {
-        return _Controller.core.Debugger.SessionController.GetAnnotations(null);
+        return _Controller.core.Debugger.SessionController.CreateAnnotations(null);
     }
 
     public ExecutionSnapshot GetStatus(DocumentRegistryBase registry, int index)
@@ -98,10 +98,10 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 	public void Apply(ExpressionParser parser, DocumentRegistry registry)
 	{
 		// Registers every open document first so breakpoint file names can be resolved.
-		foreach (DocumentInfo2 doc in _Controller.core.Documents.AllDocuments)
+		foreach (DocumentInfo2 doc in _Controller.core.documents.AllDocuments)
 			registry.Register(doc.FullPath);
 
-		_Controller.core.Dispatcher.RunInBackground(ctx =>
+		_Controller.core.ProductVersion.InvokeBackground(ctx =>
 		{
 			try
 			{
@@ -110,14 +110,14 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 					// A null request ends the background work without running anything.
 					if (request == null)
 						return;
-					new BreakpointManager2(parser, _Controller.core.Dispatcher, this, request, ctx, registry).RunUntilStopped();
+					new BreakpointManager2(parser, _Controller.core.ProductVersion, this, request, ctx, registry).RunUntilStopped();
 				}
 			}
 			catch (Exception ex)
 			{
 				// Errors from the background run are reported on the dispatcher thread, not
 				// thrown.
-				_Controller.core.Dispatcher.BeginInvoke(() => _Controller.Owner.ReportException(ex), DispatchPriority.Normal);
+				_Controller.core.ProductVersion.Async(() => _Controller.Owner.ReportException(ex), DispatcherPriorityValue.Normal);
 			}
 		}, null);
 	}
@@ -145,7 +145,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
     internal void NotifyEvent(DebugEventArgs args, DebugEventData data)
     {
-        _Controller.core.Debugger.SessionController.EventSink?.OnEvent(args, data);
+        _Controller.core.Debugger.SessionController.Annotations?.OnEvent(args, data);
     }
 
 	internal ExpressionValue2 CreateValueFrom(TypeInfo type)
@@ -170,7 +170,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
         public void Show()
         {
-            _Controller.toolWindows.ShowToolWindow<AIToolWindowType, object>(AIToolWindowType.AdvancedLinearSession, VisibilityMode.Visible, null);
+            _Controller.toolWindows.GetToolWindow<AIToolWindowType, object>(AIToolWindowType.AdvancedLinearSession, VisibilityMode.Visible, null);
         }
     }
 
@@ -185,7 +185,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
         public ICommandHandler Resolve(ISessionManager manager)
         {
-            return new DebugSessionHandler(_Owner, manager, _Owner._Controller.Owner.GetUIContext());
+            return new DebugSessionHandler(_Owner, manager, _Owner._Controller.core.ProductVersion);
         }
 
         public void Release()
@@ -229,7 +229,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
 
         public DebugSessionHandler Current()
         {
-            return _Owner._Controller.core.Dispatcher.Invoke<DebugSessionHandler>(new Func<DebugSessionHandler>(AcquireOrThrow));
+            return _Owner._Controller.core.ProductVersion.Invoke<DebugSessionHandler>(new Func<DebugSessionHandler>(AcquireOrThrow));
         }
 
         public DebugSessionHandler Replace(TaskContext context, DebugSessionHandler previous)
@@ -239,7 +239,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
             // debugger is no longer active.
             while (_Owner._Handler == null || _Owner._Handler == previous)
             {
-                if (context.IsCancelled())
+                if (context.dv())
                     break;
                 _Owner._HandlerAvailable.WaitOne(100);
                 if (!_Owner.DebuggerState.IsActive)

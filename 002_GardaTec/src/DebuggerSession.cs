@@ -57,6 +57,8 @@ public interface DebuggerSession
 	void RemoveDebugContextEventHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged -= handler;
 	/// <summary>The views of the stop (the call stack window among them).</summary>
 	DebuggerUI GetStackTrace() => Navigator;
+	/// <summary>The debugger's window commands (what a detail popup's buttons run).</summary>
+	DebuggerUI Window() => Navigator;
 }
 
 /// <summary>

@@ -34,6 +34,18 @@ public interface DebuggerUI
 	void a96(ulong address, int size) => CreateDataBreakpoint(address, size);
 	void kz5(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void uu2(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
+
+	/// <summary>
+	/// Runs the button of an expression's detail popup: "add to graph window" plots the detail's
+	/// expression, "show in memory window" opens the memory at the detail's address once it is known.
+	/// </summary>
+	void ExecuteCommandSync(ExpressionDetailWrapper command)
+	{
+		if (command is PlottableDetailWrapper plot && plot.Detail?.GetExpression()?.Expression is string expression)
+			PlotExpression(new WatchExpressionRequest(expression), null);
+		else if (command is MemoryDetailWrapper memory && memory.Detail?.GetSnapshot().GetValue()?.Address is ulong address)
+			ShowMemory(address, 0, null);
+	}
 }
 
 /// <summary>
@@ -42,6 +54,19 @@ public interface DebuggerUI
 /// </summary>
 public interface DebuggerService
 {
+}
+
+/// <summary>
+/// The service of a session run by GDB: its log of the GDB/MI exchange, and the mapping of the
+/// source paths GDB reports to files on this machine.
+/// </summary>
+public interface IGdbSessionService : DebuggerService
+{
+	/// <summary>Shows the session's GDB log.</summary>
+	void ShowSessionLog();
+
+	/// <summary>Lets the user edit how the paths GDB reports map to local files.</summary>
+	void ConfigurePathMappings();
 }
 
 /// <summary>

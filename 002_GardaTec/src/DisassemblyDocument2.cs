@@ -16,6 +16,23 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 	System.IDisposable _ModelBinding;
 	AddressExpression _PendingLocation;
 	ExecutionState _Snapshot;
+	readonly GardaTec.Disassembly.AdvancedDisassemblyViewer _Presenter;
+	readonly Dravidor.IDE.GUI.Documents.DisassemblyNavigationBar.ModelImpl Status;
+
+	public DisassemblyDocument2(SystematicScope systematicName, MainController root) : base(systematicName)
+	{
+		_Root = root;
+		_Presenter = new GardaTec.Disassembly.AdvancedDisassemblyViewer();
+		_Editor = _Presenter.Editor;
+		Status = new Dravidor.IDE.GUI.Documents.DisassemblyNavigationBar.ModelImpl(root.core.PreferencesFile);
+		Status.Bar.RequestEditorFocus += () => _Editor.Focus();
+		_Editor.AddEditorBar(Status);
+		_Editor.EnableTooltipManager = true;
+		_Editor.ProvideTooltipContent += _Listing_MouseMove;
+		_DebugSessionModel = root.core.debugger;
+		_DebugSessionModel.StateChanged += _DebugSessionModel_Changed;
+		_DebugSessionModel.ExecutionStateChanged += TryNavigateToSource;
+	}
 
 	public bool IsUnsaved => false;
 	public string Title => "Disassembly";
@@ -59,7 +76,7 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 			return;
 
 		// Tooltips are only evaluated while a debug session is active.
-		if (!_Root.core.CurrentDebugSession.IsActive)
+		if (!_Root.core.debugger.IsActive)
 			return;
 
 		var expr = DebugExpressionHelper.HoverPositionAsDebugExpression(doc);
@@ -71,16 +88,16 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 				return;
 
 			var watchSettings = _Root.CreateWatchSettings();
-			var lineBottom = editor.GetLineBottom(doc.LineNumber);
-			var extended = ExpressionCollection.ParseExpression(watchSettings, expr, _Root.core.CurrentProcessWaiter, null, _Root.core.CurrentDebugSession.SessionController.SourceResolver);
+			var lineBottom = editor.GetLineBottom(doc.Line);
+			var extended = ExpressionCollection.ParseExpression(watchSettings, expr, _Root.core.debugger, null, _Root.core.debugger);
 			if (extended != null)
-				_Tooltip = new TooltipPopup(extended, editor, lineBottom, expr, watchSettings, e, _Root.core.CurrentDebugSession.EvaluationEpoch);
+				_Tooltip = new TooltipPopup(extended, editor, lineBottom, expr, watchSettings, e, _Root.core.debugger.EvaluationEpoch);
 		}
 		catch (Exception ex)
 		{
 			// Tooltip failures are reported rather than thrown, since this runs on every mouse
 			// move.
-			ErrorReporter.MethodFailed(this, ex, "Failed to create debugger tooltip");
+			ErrorReporter.ReportException(this, ex, "Failed to create debugger tooltip");
 		}
 	}
 
@@ -91,7 +108,7 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 		// document is hidden.
 		Status?.SetWarning((_DebugSessionModel.SessionSource == null) ? "No disassembly while the target is running" : null);
 
-		if (!GeometryHelper.IsVisible(_Presenter))
+		if (!_Presenter.IsEffectivelyVisible)
 			return;
 
 		var de = e as DisassemblyStateArgs.Stopped;
@@ -102,14 +119,14 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 		// Clearing the pending location makes the next ShowSource always navigate, even to the
 		// same address.
 		_PendingLocation = null;
-		var block = _DebugSessionModel.SessionSource?.GetCurrentThread()?.GetCurrentFrame()?.GetDisassembly().Block;
+		var block = _DebugSessionModel.GetActiveFrame()?.GetInfo().Block;
 		if (block != null)
-			ShowSource(new AddressExpression.AddressRecord(block));
+			ShowSource(new AddressExpression.AtAddress((AddressInfo)block));
 	}
 
 	private void ToggleBreakpoint(IDebugLine line, PortableKeyModifiers modifiers)
 	{
-		_Root.core.CurrentDebugSession.Breakpoints.ToggleBreakpoint(DebugExpressionHelper.GetLineAddress(line as KeyboardInputInfo), _Editor.GetPortableKeyModifiers());
+		_Root.core.debugger.Breakpoints.ToggleLocationWithModifiers(DebugExpressionHelper.GetPosition(_Model?.GetLine(line.GetLineNumber())), _Editor.GetPortableKeyModifiers());
 	}
 
 	public bool NeedsCloseConfirmation() => false;
@@ -128,11 +145,11 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 			var target = _DebugSessionModel.CurrentTarget;
 			if (target != null)
 			{
-				_Presenter.Document = _Model = new DisassemblyDocument(SystematicNode.CreateSubnode("Document", null), target, disp, _Root.core.CurrentProcessWaiter, null);
+				_Presenter.Document = _Model = new DisassemblyDocument(SystematicNode.AddChild("Document", null), target, disp, _Root.core.debugger, null);
 				_Model.AddSnapshotHandler(OnSnapshotChanged);
 				_Model.AddViewChangedHandler(CloseTooltip);
 				ErrorReporter.RegisterCommandTarget(_Model.SystematicNode, _DebugSessionModel.CreateDisassemblyTargets(_Model), CommandFlags.None);
-				ErrorReporter.RegisterCommandTarget(_Model.SystematicNode, _DebugSessionModel.Breakpoints.CreateCommandTarget(_Model), CommandFlags.None);
+				ErrorReporter.RegisterCommandTarget(_Model.SystematicNode, _DebugSessionModel.Breakpoints.CreateDisassemblyCommands(_Model), CommandFlags.None);
 				Status?.AttachDocument(_Model);
 			}
 		}

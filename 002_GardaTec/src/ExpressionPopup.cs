@@ -108,7 +108,7 @@ public partial class ExpressionPopup : Popup
 	{
 		if (ActiveChild != null)
 			ActiveChild.IsOpen = false;
-		((INamedNode<DebugExpressionNode>)node).SetIsExpandedFromGUIThread(true, ExpandSource.DocumentGUI);
+		node.IsExpanded = true;
 		ActiveChild = new ExpandedNodePopup(arrowButton, node, this, Host, Context, NestingLevel + 1, openingTimestamp);
 	}
 
@@ -151,5 +151,17 @@ public partial class ExpressionPopup : Popup
 	void OnClosed(object sender, EventArgs eventArgs)
 	{
 		Detach();
+	}
+}
+
+static class PopupMouseExtensions
+{
+	/// <summary>Whether the mouse event happened outside the popup's content (a popup without content has nothing inside).</summary>
+	public static bool IsOutsideOf(this MouseButtonEventArgs e, Popup popup)
+	{
+		if (!(popup.Child is FrameworkElement content))
+			return true;
+		var point = e.GetPosition(content);
+		return point.X < 0 || point.Y < 0 || point.X > content.ActualWidth || point.Y > content.ActualHeight;
 	}
 }

@@ -132,7 +132,7 @@ partial class GeometryPlot : IRenderable
 				// below.
 				Rect rect = new Rect(segment.Left, segment.MinValue, segment.Right - segment.Left + 1, segment.MaxValue - segment.MinValue + 1);
 				if (rect.Height < minHeight)
-					rect = GeometryHelper.Inflate(rect, 0, (minHeight - rect.Height) / 2);
+					rect = Rect.Inflate(rect, 0, (minHeight - rect.Height) / 2);
 
 				_Rectangles.Add(rect);
 				_CurrentFigure.Add(new Point(segment.Right, segment.EndValue));
@@ -204,7 +204,7 @@ public class LinearRenderer : IRendererFactory, GeometryNotifier, IGeometrySourc
 		ColorValue color = default;
 		if (node != null && !string.IsNullOrEmpty(node.InnerText))
 			if (ColorValue.TryParse(node.InnerText, ref color))
-				return new SolidColorBrush(GeometryHelper.ToColor(color));
+				return new SolidColorBrush(color.ToColor());
 		return null;
 	}
 
@@ -230,7 +230,7 @@ public class LinearRenderer : IRendererFactory, GeometryNotifier, IGeometrySourc
 		{
 			XmlDocument doc = new XmlDocument();
 			var node = doc.CreateElement(tag);
-			node.InnerText = GeometryHelper.FromColor(sc).ToText();
+			node.InnerText = ColorValue.FromColor(sc).ToText();
 			return node;
 		}
 

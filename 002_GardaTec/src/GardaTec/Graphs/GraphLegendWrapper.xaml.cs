@@ -17,6 +17,7 @@ namespace GardaTec.Graphs;
 /// </summary>
 public partial class GraphLegendWrapper : UserControl
 {
+    readonly GraphDocumentPresenter _Presenter;
     public FrameworkElement Legend { get; }
     public GraphLegendWrapper(FrameworkElement legend, GraphDocumentPresenter presenter)
     {
@@ -122,11 +123,13 @@ public partial class GraphLegendWrapper : UserControl
 
     public partial class ModelImpl : NotifyPropertyChangedImpl
     {
+        bool _IsCollapsed;
+
         /// <summary>
         /// A collapsed legend shows the hamburger glyph to expand it, and an expanded one shows the
         /// cross.
         /// </summary>
-        public ComputedGlyphType HideGlyph => IsCollapsed ? ComputedGlyphType.Hamburger : ComputedGlyphType.Cross;
+        public ComputedGlyphType HideGlyph => IsCollapsed ? ComputedGlyphType.Hamburger : ComputedGlyphType.Close;
 
         public bool IsCollapsed
         {

@@ -13,6 +13,7 @@ namespace GardaTec.Graphs;
 /// </summary>
 public partial class LinearGraphRendererConfigurator : UserControl
 {
+    readonly System.IDisposable _ThemeHandle;
     public LinearRenderer Renderer { get; }
     public ModelImpl Model { get; }
 
@@ -23,7 +24,7 @@ public partial class LinearGraphRendererConfigurator : UserControl
         this.InitializeComponent();
         // The palette is refreshed whenever the current theme changes, so the suggested colors
         // follow it.
-        _ThemeHandle = KeyboardHelper.RegisterCurrentThemeMonitor<GraphPresenterTheme>(this, theme => Model.ApplyTheme(theme));
+        _ThemeHandle = KeyboardHelper.SubscribeLightTheme<GraphPresenterTheme>(this, theme => Model.ApplyTheme(theme));
     }
 
     public class ModelImpl : NotifyPropertyChangedImpl

@@ -119,5 +119,49 @@ namespace GardaTec.Debugging.ToolWindows
 					e.Handled = true;
 			};
 		}
+
+		/// <summary>
+		/// The same for an Avalonia control (the editors, the line-attached watch list): the menu
+		/// builders fill a WPF menu, whose items are shown as an Avalonia context menu; choosing
+		/// one clicks the WPF item.
+		/// </summary>
+		public static void BindContextMenu(Avalonia.Controls.Control element, Action<System.Windows.Controls.ContextMenu> build)
+		{
+			if (element == null)
+				return;
+			var menu = new Avalonia.Controls.ContextMenu();
+			element.ContextMenu = menu;
+			menu.Opening += (s, e) =>
+			{
+				var source = new System.Windows.Controls.ContextMenu();
+				build?.Invoke(source);
+				menu.ItemsSource = ConvertItems(source.Items);
+				// An empty menu is not shown.
+				if (source.Items.Count == 0)
+					e.Cancel = true;
+			};
+		}
+
+		static object[] ConvertItems(System.Windows.Controls.ItemCollection items)
+		{
+			var result = new System.Collections.Generic.List<object>();
+			foreach (var item in items)
+			{
+				if (item is System.Windows.Controls.Separator)
+					result.Add(new Avalonia.Controls.Separator());
+				else if (item is System.Windows.Controls.MenuItem wpfItem)
+				{
+					var converted = new Avalonia.Controls.MenuItem { Header = wpfItem.Header, IsEnabled = wpfItem.IsEnabled, ItemsSource = wpfItem.Items.Count > 0 ? ConvertItems(wpfItem.Items) : null };
+					if (wpfItem.IsCheckable)
+					{
+						converted.ToggleType = Avalonia.Controls.MenuItemToggleType.CheckBox;
+						converted.IsChecked = wpfItem.IsChecked;
+					}
+					converted.Click += (s, e) => wpfItem.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent, wpfItem));
+					result.Add(converted);
+				}
+			}
+			return result.ToArray();
+		}
 	}
 }

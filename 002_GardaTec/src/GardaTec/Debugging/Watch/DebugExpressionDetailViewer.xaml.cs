@@ -12,6 +12,7 @@ namespace GardaTec.Debugging.Watch
 	/// </summary>
 	public partial class DebugExpressionDetailViewer : UserControl
 	{
+		readonly DebuggerUI _Gui;
 		public DebugExpressionDetail Detail { get; }
 		public DebugExpressionDetailViewer(DebugExpressionDetail detail,DebugExpressionContext context)
 		{
@@ -29,6 +30,10 @@ namespace GardaTec.Debugging.Watch
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl
 		{
+			readonly DebugExpressionDetail _Detail;
+			readonly DebugExpressionContext _Context;
+			DebuggerMemoryViewModel _MemoryController;
+
 			public DebuggerMemoryViewModel MemoryController { get { return _MemoryController; } private set { _MemoryController = value; OnPropertyChanged(nameof(MemoryController)); } }
 			public ModelImpl(DebugExpressionDetail detail,DebugExpressionContext context)
 			{
@@ -56,7 +61,7 @@ namespace GardaTec.Debugging.Watch
 				if (result.Buffer != null)
 				{
 					if(_Context is LiveWatchExpression impl)
-					MemoryController = new DebuggerMemoryViewModel(impl.Evaluator, _Context.Api, ((PreferenceProvider)impl.WatchHost.Environment.GetPreferenceProvider()).Get<DebuggerMemoryPreferences>(), impl.WatchHost.Log,
+					MemoryController = new DebuggerMemoryViewModel(impl.Evaluator, _Context.Api, ((PreferenceProvider)impl.WatchHost.Cache.PreferencesFile).GetPreferences<DebuggerMemoryPreferences>(), impl.WatchHost.Preferences,
 						new ByteArrayMemoryView(result));
 				}
 			}
@@ -67,7 +72,7 @@ namespace GardaTec.Debugging.Watch
 				{
 					if(_Context is LiveWatchExpression impl)
 					{
-						MemoryController = new DebuggerMemoryViewModel(impl.Evaluator, _Context.Api, ((PreferenceProvider)impl.WatchHost.Environment.GetPreferenceProvider()).Get<DebuggerMemoryPreferences>(), impl.WatchHost.Log, null);
+						MemoryController = new DebuggerMemoryViewModel(impl.Evaluator, _Context.Api, ((PreferenceProvider)impl.WatchHost.Cache.PreferencesFile).GetPreferences<DebuggerMemoryPreferences>(), impl.WatchHost.Preferences, null);
 						MemoryController.HexDocument.ShowMemoryFrom(new AddressDataSource(result.Address.Value));
 					}
 				}

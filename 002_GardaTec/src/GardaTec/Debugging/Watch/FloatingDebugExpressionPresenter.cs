@@ -13,7 +13,7 @@ namespace GardaTec.Debugging.Watch
 		{
 			// Theme handle is kept for the control's lifetime; the handler re-applies colours
 			// whenever the theme changes.
-			_ThemeHandle = this.BindWeakTheme<DebuggerTooltipTheme>(Handler);
+			_ThemeHandle = KeyboardHelper.SubscribeLightTheme<DebuggerTooltipTheme>(this, Handler);
 		}
 
 		protected override Size MeasureOverride(Size constraint)

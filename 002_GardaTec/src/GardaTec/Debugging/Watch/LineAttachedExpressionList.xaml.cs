@@ -3,11 +3,12 @@ using Dravidor.GUI.Portable.Controls.HyperGrid;
 using DravidorDevTools;
 using DravidorDevTools.Debugging;
 using System.Linq;
-using System.Windows.Controls;
+using GardaTec.Debugging.ToolWindows;
 
 namespace GardaTec.Debugging.Watch
 {
-	public partial class LineAttachedExpressionList
+	/// <summary>(An Avalonia control: it is shown below a line of the source editor, 010's AdvancedEditorPresenter.)</summary>
+	public partial class LineAttachedExpressionList : Avalonia.Controls.UserControl
 	{
 		public ModelImpl Model { get; }
 
@@ -20,7 +21,7 @@ namespace GardaTec.Debugging.Watch
 			var menuController = new DebugExpressionMenuBuilder(debugToolWindowModels);
 			// The menu is built when it opens, for the item selected at that moment. A selection
 			// that isn't a DebugExpressionNode is passed as null.
-			ContextMenuBinder.BindContextMenu(gridBox, e => menuController.BuildContextMenu(e, gridBox.SelectedItem as DebugExpressionNode, ErrorReporter2.GetOpeningContext(this, false), null));
+			ContextMenuBinder.BindContextMenu(gridBox, e => menuController.BuildContextMenu(e, gridBox.SelectedItem as DebugExpressionNode, ErrorReporter2.FindHost(this, true), null));
 		}
 
 		/// <summary>
@@ -31,6 +32,9 @@ namespace GardaTec.Debugging.Watch
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl, IClosableOverlay
 		{
+			readonly LineAttachedExpressionList _Control;
+			readonly ExpressionCollection _Collection;
+
 			public ObservableTree<DebugExpressionNode> Tree => _Collection.Tree;
 
 			public ModelImpl(ExpressionCollection collection, DebugExpressionContext debugToolWindowModels)

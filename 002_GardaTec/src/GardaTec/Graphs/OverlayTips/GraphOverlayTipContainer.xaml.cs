@@ -9,6 +9,9 @@ namespace GardaTec.Graphs.OverlayTips
 	/// </summary>
 	public partial class GraphOverlayTipContainer : UserControl, IControlHost, IDisposable
 	{
+		GraphPresenterTheme _Theme;
+		readonly IDisposable _ThemeHandle;
+
 		/// <summary>
 		/// The theme starts from a default instance so that the theme is never null, even before
 		/// the first theme change arrives.
@@ -20,7 +23,7 @@ namespace GardaTec.Graphs.OverlayTips
 
 			// Each later theme change replaces the stored theme and reapplies its tip background,
 			// border and opacity.
-			_ThemeHandle = KeyboardHelper.AttachOnFEThemeChanged<GraphPresenterTheme>(this, a =>
+			_ThemeHandle = KeyboardHelper.SubscribeLightTheme<GraphPresenterTheme>(this, a =>
 			{
 				_Theme = a;
 				ApplyTheme();

@@ -56,6 +56,8 @@ namespace GardaTec.Debugging.Watch.Details
 
 		public partial class ModelImpl : NotifyPropertyChangedImpl
 		{
+			DravidorDevTools.Debugging.PlottedExpressionGraph _DisposableDocument;
+
 			public GridView Document { get; private set; }
 			public GraphDataHints OverlayHelper { get; private set; }
 

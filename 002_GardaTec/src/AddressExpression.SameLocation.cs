@@ -1,0 +1,18 @@
+/// <summary>The comparison of two places the disassembly view is asked to show.</summary>
+public abstract partial class AddressExpression
+{
+	/// <summary>Whether the other expression names the same place: the same known address, expression text or source line.</summary>
+	public bool IsSameLocation(AddressExpression other)
+	{
+		if (other == null)
+			return false;
+		if (GetStartAddress() is ulong address)
+			return address == other.GetStartAddress();
+		return (this, other) switch
+		{
+			(AddressText a, AddressText b) => a.Text == b.Text,
+			(AtSourceLine a, AtSourceLine b) => a.drf2 == b.drf2 && a.i792 == b.i792,
+			_ => false,
+		};
+	}
+}
