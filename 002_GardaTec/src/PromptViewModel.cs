@@ -280,7 +280,7 @@ public class PromptViewModel : ToolWindowModelBase
 			if (bestPath != null)
 				_Session.host.ProjectInfoProvider.store.MarkUnsaved().PreferredErrorSource = bestPath;
 
-			_Session.RequestContext.UpdateSaveState(false, null, null);
+			_Session.RequestContext.RequestAnalysis(false, null, null);
 		}
 	}
 

@@ -105,7 +105,7 @@ namespace ObroVex.GUI.CodeAnnotations
                             ceditor?.ChatPanel?.RequestContext.AddScopeFromReference(new DocumentContextItem(_DocumentPath, null), new DravidorDevTools.Parsing.SemanticOutline.ReferencedNodeQuotingMode.Brief());
                             break;
                         case EditCommand.AddErrorsFromFile:
-                            ceditor?.ChatPanel?.RequestContext.AddVisibleErrors(false, null, new SymbolLookup2.PathList(new[] { _DocumentPath }));
+                            ceditor?.ChatPanel?.RequestContext.RequestAnalysis(false, null, new SymbolLookup2.PathList(new[] { _DocumentPath }));
                             break;
                     }
                 }
