@@ -119,7 +119,7 @@ namespace ObroVex.GUI.DialogWindows
             /// </summary>
             public void Enter()
             {
-                EditSessionLauncher.ShowLicenseDialog(_GUIService, _Engine);
+                EditSessionLauncher.DisplayModal(_GUIService, _Engine);
                 _Window.Close();
             }
         }
