@@ -25,7 +25,13 @@ public interface DebugProcess
 	/// <summary>Tells the process the version of the debugger state, so that results of an older version can be told apart.</summary>
 	void SetOperationId(int id);
 
+	/// <summary>The target's timestamp of the stop, when the process reports one (a recorded event does); else null.</summary>
+	ulong? TargetTimestamp => null;
+
 	// The call forms that the session classes use for the members above.
+	ulong? s12() => TargetTimestamp;
+	/// <summary>Why the process last stopped: a stop at its breakpoint, or null.</summary>
+	BreakpointStopEvent GetLastStopEvent() => Breakpoint == null ? null : new BreakpointStopEvent(Breakpoint);
 	DebugThread GetCurrentThread() => Frames;
 	IThreadList GetThreadList() => Threads;
 	BreakpointBinding GetStopBreakpoint() => Breakpoint;

@@ -91,19 +91,61 @@ public static class ErrorReporter
 		return node?.GetRunner()?.CreateContext(new CommandContextInfo(node, null));
 	}
 
-	/// <summary>A logger whose messages are the source's status reports, tagged with a value of T.</summary>
-	public static ChangeListener<T> CreateLogger<T>(object source, T kind) where T : Enum => new SourceLogger<T>(source);
+	/// <summary>
+	/// A logger whose messages are the source's status reports, tagged with a value of T (kind for
+	/// its plain messages); it serves both as a ChangeListener and as a ChartTheme.
+	/// </summary>
+	public static SourceLogger<T> CreateLogger<T>(object source, T kind) where T : Enum => new SourceLogger<T>(source, kind);
 
 	/// <summary>Times an operation until the result is disposed, and logs how long it took when timing is enabled.</summary>
 	public static IDisposable vp02(object source, ToggleSetting timing, string operation) => new OperationTimer(source, timing, operation);
 
-	sealed class SourceLogger<T> : ChangeListener<T> where T : Enum
+	public sealed class SourceLogger<T> : ChangeListener<T>, ChartTheme where T : Enum
 	{
 		readonly object _Source;
+		readonly T _Kind;
 
-		public SourceLogger(object source) => _Source = source;
+		public SourceLogger(object source, T kind)
+		{
+			_Source = source;
+			_Kind = kind;
+		}
 
 		public void Log(T kind, string message) => ReportStatus(_Source, kind, message, LogFlags.None);
+
+		public bool IsEnabled => true;
+
+		public void LogError(Exception exception, string message, ErrorCategory category = default) => ReportException(_Source, exception, message);
+
+		public void LogInfo(string message, LogSeverity severity = default)
+			=> ReportStatus(_Source, _Kind, message, severity == LogSeverity.Error ? LogFlags.Error : severity == LogSeverity.Warning ? LogFlags.Warning : LogFlags.None);
+
+		/// <summary>Logs how long the named operation took once the result is disposed (and that it ran late, past a timeout given in milliseconds).</summary>
+		public IOperationTimer StartTimer(string name, int timeout = -1, TimerOptions options = default) => new LoggedTimer(this, name, timeout);
+
+		sealed class LoggedTimer : IOperationTimer
+		{
+			readonly SourceLogger<T> _Logger;
+			readonly string _Name;
+			readonly int _Timeout;
+			readonly System.Diagnostics.Stopwatch _Watch = System.Diagnostics.Stopwatch.StartNew();
+
+			public LoggedTimer(SourceLogger<T> logger, string name, int timeout)
+			{
+				_Logger = logger;
+				_Name = name;
+				_Timeout = timeout;
+			}
+
+			public void Dispose()
+			{
+				if (!_Watch.IsRunning)
+					return;
+				_Watch.Stop();
+				bool late = _Timeout >= 0 && _Watch.ElapsedMilliseconds > _Timeout;
+				_Logger.LogInfo($"{_Name}: {_Watch.ElapsedMilliseconds} msec", late ? LogSeverity.Warning : LogSeverity.Info);
+			}
+		}
 	}
 
 	sealed class OperationTimer : IDisposable

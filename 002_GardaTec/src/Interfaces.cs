@@ -275,6 +275,8 @@ public interface IItemSource : IFilterSource
     TraceFilterController Items { get; }
     /// <summary>The events the list shows once its filter is applied.</summary>
     System.Collections.Generic.IEnumerable<DravidorDevTools.FileFormats.TraceFiles.ITraceEvent> FinalEvents { get; }
+    /// <summary>The text the list's events are filtered by.</summary>
+    string GetText() => Items?.Text;
 }
 
 public interface IResolverHost

@@ -93,6 +93,8 @@ public interface ILanguageRequestHandler
 /// <summary>Who owns what a document shows besides its text: its backend, when it formats code.</summary>
 public interface IDocumentOwner
 {
+	/// <summary>Shows the owner's bars over the document's editor through the host; disposing the result removes them.</summary>
+	IBarSubscription Subscribe(IEditorBarHost host);
 }
 
 /// <summary>A backend that formats code and gives the text of the hover tooltips.</summary>

@@ -77,11 +77,11 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
     /// Checks the startup project once a workspace is open: when none is set, the project of the
     /// active document (the one it was opened from, else the one that claims its path) becomes it.
     /// </summary>
-    public void RevalidateStartupProject(DocumentPath path, IDocumentContainer owningProject)
+    public void RevalidateStartupProject(DocumentPath path, IDocumentProvider owningProject)
     {
         if (Solution.ProjectList.Any(p => p.IsStartup))
             return;
-        var project = owningProject ?? Solution.GetProjectForDocument(path, out _);
+        var project = owningProject as IDocumentContainer ?? Solution.GetProjectForDocument(path, out _);
         if (project?.Navigation is ProjectWorkspace.ProjectContext)
             Solution.ActivateProjectContext(project);
     }

@@ -332,7 +332,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		recentWorkspaces.Save();
 		ViewManager.ResetTree();
 		DocumentStates.ResetStates();
-		mainWorkspace.debugger.ResetSession();
+		mainWorkspace.debugger.ResetDebugView();
 		// The layout state is reset to default. ApplyLayoutChange must not run before OpenLocation
 		// has rebuilt it from the new location.
 		layoutState = default(LayoutState);
@@ -662,8 +662,8 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 			StateChanged?.Invoke(this, new SelectionEventArgs.ValueChangedEventArgs(location.StateDirectory, preferenceStore));
 
 			stateCache.Preferences = preferenceStore.SaveNode("Preferences", true);
-			stateCache.Breakpoints = mainWorkspace.debugger.Breakpoints.SaveManagerState();
-			stateCache.ExpressionSheets = mainWorkspace.debugger.ExpressionModificationManager.SaveManagerState();
+			stateCache.Breakpoints = mainWorkspace.debugger.Breakpoints.GetRecords();
+			stateCache.ExpressionSheets = mainWorkspace.debugger.expressionCache.SaveSheets();
 			stateCache.ExpressionGraphs = mainWorkspace.debugger.ExpressionManager.GraphManager.SaveManagerState();
 			stateCache.RecordDebugSessions = RecordDebugSessions;
 			if (location.StateDirectory != null)
@@ -696,8 +696,8 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		DocumentStates.RestoreStates(stateCache.DocumentStates);
 		ViewManager.OnWorkspaceLoaded(location.StateDirectory, stateCache);
-		mainWorkspace.debugger.Breakpoints.LoadManagerState(stateCache.Breakpoints, true);
-		mainWorkspace.debugger.ExpressionModificationManager.LoadManagerState(stateCache.ExpressionSheets);
+		mainWorkspace.debugger.Breakpoints.Restore(stateCache.Breakpoints, true);
+		mainWorkspace.debugger.expressionCache.LoadSheets(stateCache.ExpressionSheets);
 		mainWorkspace.debugger.ExpressionManager.GraphManager.LoadManagerState(stateCache.ExpressionGraphs);
 
 		preferenceStore.Restore(stateCache.Preferences);

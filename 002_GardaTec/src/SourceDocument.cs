@@ -1486,14 +1486,13 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		}
 	}
 
-	private class SignatureHintModel : NotifyPropertyChangedImpl, IDisposable, ISignatureHint, INotifyPropertyChanged
+	private class SignatureHintModel : Dravidor.GUI.Portable.AdvancedEditor.ArgumentHintSession, IDisposable, ISignatureHint, INotifyPropertyChanged
 	{
 		public readonly SignatureHelpResult signatureResult;
 		private int _SelectedIndex;
-		private ColoredTextBlockCollection[] _CurrentHint;
 		private bool _Dismissed;
 
-		public SignatureHintModel(SignatureHelpResult result)
+		public SignatureHintModel(SignatureHelpResult result) : base(null)
 		{
 			signatureResult = result;
 			UpdateHint();
@@ -1566,16 +1565,6 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			}
 
 			CurrentHint = lines.ToArray();
-		}
-
-		public ColoredTextBlockCollection[] CurrentHint
-		{
-			get => _CurrentHint;
-			private set
-			{
-				_CurrentHint = value;
-				OnPropertyChanged("CurrentHint");
-			}
 		}
 
 		public SourceCoordinates HintPosition => signatureResult.GetAnchor().Position;

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using Dravidor.Core.Tools;
-using ToolBar = Dravidor.GUI.Portable.Controls.Basic.ToolBar;
+using ToolBar = System.Windows.Controls.ToolBar;
 
 /// <summary>
 /// Keeps named toolbar controls in step with the command model's toolbar groups, matched by group
@@ -21,7 +22,7 @@ public class ToolBarBuilder : MenuBuilderBase
     {
         if (item is ICommandResult result)
             return result.AssociatedNode;
-        return (item as Avalonia.Controls.Control)?.DataContext;
+        return base.GetItemNode(item);
     }
 
     /// <summary>
@@ -36,7 +37,7 @@ public class ToolBarBuilder : MenuBuilderBase
             foreach (IMenuElement group in source.Toolbar)
             {
                 if (_ToolBars.TryGetValue(group.Caption, out var toolBar))
-                    SyncChildren(group.Children.EnsureNotNull(), toolBar.Children, false);
+                    SyncChildren(group.Children.EnsureNotNull(), toolBar.Items, false);
             }
         }
         catch (Exception ex)
@@ -50,16 +51,11 @@ public class ToolBarBuilder : MenuBuilderBase
         // An item with null text becomes a separator; its DataContext lets SyncChildren match it
         // again.
         if (item.Caption == null)
-            return new Avalonia.Controls.Separator { DataContext = item };
+            return new System.Windows.Controls.Separator { DataContext = item };
         if (item is ICommandItem commandItem && commandItem.HasCustomControl())
             return commandItem.CreateCustomControl();
         return new ToolBarItemButton(this, item).button;
     }
-
-    protected override System.Collections.IList GetChildItems(object q) => (q as Avalonia.Controls.Panel)?.Children;
-
-    /// <summary>The Avalonia image of an icon, or null.</summary>
-    Avalonia.Media.IImage GetToolbarIcon(string name) => string.IsNullOrEmpty(name) ? null : _Icons?.GetOrLoadBitmap(name)?.Image;
 
     /// <summary>
     /// A null toolbar unregisters the name, and each call resyncs every toolbar.
@@ -78,39 +74,38 @@ public class ToolBarBuilder : MenuBuilderBase
     private class ToolBarItemButton
     {
         private IMenuElement _Item;
-        public readonly Avalonia.Controls.Button button = new Avalonia.Controls.Button();
+        public readonly System.Windows.Controls.Button button = new System.Windows.Controls.Button();
 
         public ToolBarItemButton(ToolBarBuilder owner, IMenuElement item)
         {
             _Item = item;
             button.DataContext = item;
-            button.AttachedToVisualTree += OnLoaded;
-            button.DetachedFromVisualTree += OnUnloaded;
+            button.Loaded += OnLoaded;
+            button.Unloaded += OnUnloaded;
             button.Click += OnClick;
-            Avalonia.Controls.ToolTip.SetTip(button, item.Caption);
+            button.ToolTip = item.Caption;
             // An icon name of the form "icon|text" shows the icon beside a label; if the icon is
             // missing, only the text is shown.
             KeyValuePair<string, string> iconAndText = Pluralizer.SplitAtFirst(item.IconName, '|', null, null);
             if (iconAndText.Key != null)
             {
-                var icon = owner.GetToolbarIcon(iconAndText.Key);
+                System.Windows.Media.ImageSource icon = owner.GetIcon(iconAndText.Key);
                 if (icon == null)
                 {
                     button.Content = iconAndText.Value;
                     return;
                 }
-                button.Content = new Dravidor.GUI.Portable.Controls.Basic.IconLabel { Image = icon, Text = iconAndText.Value };
+                button.Content = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Children = { new System.Windows.Controls.Image { Source = icon, Width = 16, Height = 16 }, new System.Windows.Controls.TextBlock { Text = iconAndText.Value } } };
                 return;
             }
-            var image = owner.GetToolbarIcon(item.IconName);
-            button.Content = image != null ? new Avalonia.Controls.Image { Source = image, Width = 16, Height = 16 } : (object)item.Caption;
+            button.Content = owner.CreateIconElement(item.IconName) ?? item.Caption;
         }
 
         /// <summary>
-        /// Errors from the command are swallowed so a toolbar click never ends up in the
+        /// Errors from the command are swallowed so a toolbar click never ends up in the WPF
         /// dispatcher.
         /// </summary>
-        void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        void OnClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -121,16 +116,16 @@ public class ToolBarBuilder : MenuBuilderBase
             }
         }
 
-        void OnUnloaded(object sender, Avalonia.VisualTreeAttachmentEventArgs e)
+        void OnUnloaded(object sender, RoutedEventArgs e)
         {
             _Item.StateChanged -= UpdateState;
         }
 
         /// <summary>
-        /// Subscribes only while shown, so removed buttons do not keep the item's state event
+        /// Subscribes only while loaded, so unloaded buttons do not keep the item's refresh event
         /// alive.
         /// </summary>
-        void OnLoaded(object sender, Avalonia.VisualTreeAttachmentEventArgs e)
+        void OnLoaded(object sender, RoutedEventArgs e)
         {
             _Item.StateChanged += UpdateState;
             UpdateState();

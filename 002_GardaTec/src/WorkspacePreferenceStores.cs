@@ -158,4 +158,8 @@ public interface ITracepointSource
 {
 	event Action BackgroundIndexingCompleted;
 	DravidorDevTools.Debugging.BackgroundTasks GetIndexingTask();
+	/// <summary>The coded tracepoints found in the source's files so far.</summary>
+	System.Collections.Generic.IEnumerable<CodedTracepoint> BuildTracepointCache();
+	/// <summary>Forgets what was found in the files read from disk, so they are indexed again (at once with rescan).</summary>
+	void DiscardResultsForDiskContent(bool rescan);
 }

@@ -67,6 +67,20 @@ public class AnnotationCollection : IAnnotationLoader
 		_Modified = true;
 	}
 
+	/// <summary>
+	/// An AI-controlled stretch of the session ended at a recorded event (args.GetResult() is its
+	/// number): the steps it took become that event's comment. A stop that was not recorded
+	/// (number -1) gets none.
+	/// </summary>
+	public void OnEvent(DebugEventArgs args, DebugEventData data)
+	{
+		int eventNumber = args?.GetResult() ?? -1;
+		if (eventNumber < 0 || data == null || data.Steps.Length == 0)
+			return;
+		_Set.Comments[eventNumber] = new TraceComment(data.Steps, null);
+		_Modified = true;
+	}
+
 	/// <summary>Whether the annotations changed since they were loaded.</summary>
 	public bool kxf2() => _Modified;
 

@@ -66,6 +66,12 @@ public interface IEditorOwner : IReviewableFile
 
 	/// <summary>Asked before the user undoes the edits: true to undo, false to keep them, null if the question was not answered.</summary>
 	bool? ConfirmUndo(MessageBoxService messageBoxes);
+
+	/// <summary>Asked before the document's tab closes: the session's pending edits are confirmed first; true lets the tab close.</summary>
+	bool ConfirmPendingSessionEdits();
+
+	/// <summary>The document's editor goes away: the session is reset, unless the session itself is closing the editor.</summary>
+	void RequestClose();
 }
 
 /// <summary>What colours the name of a file in a file tree (e.g. "+3 -1" for a file an AI session changed), and tells when that changes.</summary>

@@ -28,7 +28,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	EditSession _EditSession;
 	bool _ColorizationValid, _Mirroring, _Forwarding;
 
-	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, DocumentChange? changeTracker)
+	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, ChangeListener<DocumentChange> changeTracker)
 		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
 	{
 		SystematicNode = (owner as IFocusAware)?.SystematicNode?.AddChild("Editor", null);
@@ -45,7 +45,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	public SystematicScope SystematicNode { get; }
 	/// <summary>The kind of change tracking of the document, or null for none.</summary>
-	public DocumentChange? ChangeTracker { get; }
+	public ChangeListener<DocumentChange> ChangeTracker { get; }
 
 	/// <summary>Raised when the view should be laid out and drawn again: its margins, its folding or its colours changed.</summary>
 	public event EventHandler Invalidated;

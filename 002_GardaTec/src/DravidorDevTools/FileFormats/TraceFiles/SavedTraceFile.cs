@@ -121,6 +121,14 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		BackgroundTasks ITracepointSource.GetIndexingTask() => Metadata;
 
+		/// <summary>The tracepoints of the stored sources: the stand-in reads no stored sources (see the top of this file), so none.</summary>
+		System.Collections.Generic.IEnumerable<CodedTracepoint> ITracepointSource.BuildTracepointCache() => Array.Empty<CodedTracepoint>();
+
+		/// <summary>The sources come from the trace, not from the disk: nothing is discarded.</summary>
+		void ITracepointSource.DiscardResultsForDiskContent(bool rescan)
+		{
+		}
+
 		event Action ITracepointSource.BackgroundIndexingCompleted
 		{
 			add => Invalidated += value;
