@@ -473,8 +473,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     /// Makes sure the timer that drives the adaptive reparsing of the active document runs: a
     /// document can be parsed before the workspace was first refreshed.
     /// </summary>
-    internal void EnsureInitialized()
+    protected internal override void EnsureInitialized()
     {
+        base.EnsureInitialized();
         if (refreshTimer == null)
             OnWorkspaceRefreshed(this, EventArgs.Empty);
     }

@@ -93,9 +93,22 @@ public abstract class DocumentHostBase : IFocusAware, IDisposable
 		node?.Attach(this);
 	}
 
+	bool _Disposed;
+
 	public virtual void Dispose()
 	{
+		_Disposed = true;
 		SystematicNode?.Detach(this);
+	}
+
+	/// <summary>
+	/// Makes sure the host can serve a request: it was not disposed (a request that comes in
+	/// after the host went away fails here); hosts with parts that start lazily start them too.
+	/// </summary>
+	protected internal virtual void EnsureInitialized()
+	{
+		if (_Disposed)
+			throw new ObjectDisposedException(GetType().Name);
 	}
 }
 
