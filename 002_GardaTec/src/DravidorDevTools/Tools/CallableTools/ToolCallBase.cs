@@ -56,7 +56,7 @@ namespace DravidorDevTools.Tools.CallableTools
 	/// The arguments of a tool call, read into the public fields of the derived class by name.
 	/// The class names the tool; ToolGroup and ToolDescription describe it to the model.
 	/// </summary>
-	public abstract class ReflectedToolCallArgs<TContext>
+	public abstract class ReflectedToolCallArgs<TContext> : ObroVex.Debugger.IDebugCallContext<TContext>
 	{
 		protected ReflectedToolCallArgs(ToolCallBase callObject)
 		{
