@@ -518,6 +518,35 @@ public class AppHost : AppBase
 	}
 
 	/// <summary>
+	/// Runs the action on the UI thread (at once when already there, else posted) and reports an
+	/// exception it throws through the host of <paramref name="source"/> when it is a control in
+	/// a host's window, else through the application's host.
+	/// </summary>
+	public static void ExecuteSyncOrAsync(object source, Action action)
+	{
+		void Run()
+		{
+			try
+			{
+				action();
+			}
+			catch (Exception ex)
+			{
+				var host = source is Avalonia.Controls.Control control ? FindHost(control) : null;
+				if (host != null)
+					host.ReportException(ex);
+				else
+					ReportUnhandled(ex);
+			}
+		}
+
+		if (Dispatcher.UIThread.CheckAccess())
+			Run();
+		else
+			Dispatcher.UIThread.Post(Run);
+	}
+
+	/// <summary>
 	/// Each action is read when the item is clicked, not when the menu is built, so a later change
 	/// to the model is picked up.
 	/// </summary>
