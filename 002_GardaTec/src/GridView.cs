@@ -436,6 +436,9 @@ public class GridView : IDisposable
 			Lines = lines;
 			LineCount = lineCount;
 		}
+
+		/// <summary>The decimal digits that the values on this axis are shown with.</summary>
+		public int ValueDisplayPrecision => PrecisionOf(Range, LineCount);
 	}
 
 	public struct GridSnapshot
@@ -450,6 +453,23 @@ public class GridView : IDisposable
 			Lines = lines;
 			LineCount = lineCount;
 		}
+
+		/// <summary>The decimal digits that the values of the band are shown with.</summary>
+		public int IdealPrecision => PrecisionOf(Range, LineCount);
+	}
+
+	/// <summary>
+	/// The decimal digits that tell apart the values between two grid lines over the range: none
+	/// for a spacing of 1 or more, one for 0.1 and so on (at most 10); none without lines.
+	/// </summary>
+	static int PrecisionOf(ValueRange range, int lineCount)
+	{
+		if (range.IsEmpty() || lineCount <= 0)
+			return 0;
+		double spacing = range.Length / lineCount;
+		if (!(spacing > 0) || double.IsInfinity(spacing))
+			return 0;
+		return Math.Max(0, Math.Min(10, (int)Math.Ceiling(-Math.Log10(spacing)) + 1));
 	}
 
 	public class AxisLabel

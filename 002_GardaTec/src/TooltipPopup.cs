@@ -54,7 +54,7 @@ public class TooltipPopup : ExpressionPopup
 		Host.PreviewPortableKeyboardEvent += OnPreviewPortableKeyboardEvent;
 
 		StaysOpen = true;
-		var mp = m_MouseSource.LastMouseEvent.GetPosition(PlacementTarget);
+		var mp = m_MouseSource.LastMouseEvent.GetPosition((host as EditorPopupHost)?.Control);
 		PopupPositioner.SetPosition(this, mp.X, (verticalPosition > 0 ? verticalPosition.Value : mp.Y) + 2);
 		if (IsReady())
 		{

@@ -62,7 +62,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
 			{
 				// The plain button part starts debugging whatever is currently active, with no
 				// target override.
-				_IDE.debugger.TryStartDebugging(DebugStartKind.Regular, null);
+				_IDE.debugger.StartDebugging2(DebugStartKind.Regular, null);
 			}
 			catch (Exception ex)
 			{
@@ -77,7 +77,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
 				// active project context; a null target comes from the project item itself.
 				_IDE.workspace.ActivateProjectContext(project);
 				project.Remove(target);
-				_IDE.debugger.TryStartDebugging(DebugStartKind.Regular, null);
+				_IDE.debugger.StartDebugging2(DebugStartKind.Regular, null);
 			}
 			catch (Exception ex)
 			{
@@ -134,7 +134,7 @@ namespace Dravidor.IDE.GUI.Auxiliary
 					}
 
 					// Recorded debugging sessions
-					var recordings = _IDE.debugger.SessionRecorder.GetSavedSessions();
+					var recordings = _IDE.debugger.SessionController.GetSavedSessions();
 					if (recordings != null && recordings.Length > 0)
 					{
 						menu.Items.Add(service.Menus.CreateSeparator());
@@ -146,17 +146,17 @@ namespace Dravidor.IDE.GUI.Auxiliary
 						{
 							// Each lambda captures its own loop variable, so every item replays
 							// its own recording.
-							var recordingMenuItem = service.Menus.CreateItem(recording.Name, () => { _IDE.debugger.ReplayRecordedSession(recording.Path); });
+							var recordingMenuItem = service.Menus.CreateItem(recording.Name, () => { _IDE.debugger.StartDebuggingPath(recording.Path); });
 							replayMenuItem.Items.Add(recordingMenuItem);
 						}
 						replayMenuItem.Items.Add(service.Menus.CreateSeparator());
 						replayMenuItem.Items.Add(service.Menus.CreateItem("Configure Recording Session Limit", () =>
 						{
-							var v = _IDE.debugger.SessionRecorder.CleanupThreshold.ToString();
+							var v = _IDE.debugger.SessionController.CleanupThreshold.ToString();
 							// Input that does not parse as an integer, including a cancelled
 							// dialog, leaves the limit unchanged.
 							if (int.TryParse(service.ShowModel(new StringInputDialog.ModelImpl("Recording Session Limit", "Enter the maximum number of recorded sessions to keep:", null, v)), out var limit))
-								_IDE.debugger.SessionRecorder.CleanupThreshold = limit;
+								_IDE.debugger.SessionController.CleanupThreshold = limit;
 						}));
 					}
 

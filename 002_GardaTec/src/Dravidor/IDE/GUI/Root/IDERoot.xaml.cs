@@ -124,7 +124,7 @@ namespace Dravidor.IDE.GUI.Root
                 if (e.OldValue is MainController oldImpl && oldImpl.contextMenuController.Menu == _MainMenu)
                 {
                     oldImpl.contextMenuController.Menu = null;
-                    oldImpl.pageController.AttachToolBar("Main", null);
+                    oldImpl.pageController.RegisterToolBar("Main", null);
                 }
                 if (e.NewValue is MainController impl)
                     AttachControls(impl);
@@ -216,7 +216,7 @@ namespace Dravidor.IDE.GUI.Root
 
         private void AttachControls(MainController impl)
         {
-            impl.pageController.AttachToolBar("Main", mainToolbar);
+            impl.pageController.RegisterToolBar("Main", mainToolbar);
             impl.contextMenuController.Menu = _MainMenu;
         }
 

@@ -44,7 +44,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                     return;
 
                 _Presenter._Factory.workbench.SaveDocument(_Presenter.DocumentObject);
-                _Presenter._Factory.workbench.busyScope.RecordSave(_Presenter.DocumentObject);
+                _Presenter._Factory.workbench.busyScope.NotifyDocumentSaved(_Presenter.DocumentObject);
             }
 
             public void Close(CommandContext2 context)

@@ -23,6 +23,7 @@ using Dravidor.ObjectSystem;
 using Dravidor.IDE.GUI.EditorExtensions;
 using Dravidor.IDE.GUI.DialogWindows;
 using GardaTec.Suggestions;
+using GardaTec.Debugging.ToolWindows;
 
 namespace Dravidor.IDE.GUI.Documents.Presenters
 {
@@ -57,6 +58,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         IDisposable _AugmentationLifetime;
         NavigationHistoryTracker _HistoryTracker;
         TooltipPopup _DebuggerTooltip;
+        EditorPopupHost _PopupHost;
 
         public EditorDocument5 Pane => _Pane;
 
@@ -78,7 +80,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             var model = DocumentModel;
             // Only an explicit false from the tracker blocks; a missing model, context or tracker
             // lets the close go on.
-            if (model != null && model.Context2?.Tracker?.CanClose() == false)
+            if (model != null && model.Context2?.Tracker?.ConfirmPendingSessionEdits() == false)
                 return false;
 
             if (DocumentObject.IsUnsaved)
@@ -183,24 +185,24 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             ErrorReporter.RegisterCommandTarget(systematicNode, _EscapeBroker, CommandFlags.None);
             _EscapeBroker.RegisterDismissableAttachment(new SelectionClearAttachment(Pane));
-            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageSystem.DiffEscapeHandler);
+            _EscapeBroker.RegisterDismissableAttachment(_Factory.workbench.core.LanguageSystem.RefreshListener);
 
             IDocumentStateStore documentState = _Factory.workbench.core.LanguageSystem.CreateDocumentState(_Host, Pane, this, _Editor, _EditingParameters);
-            ContextMenuBinder.BindContextMenu(_Editor, menu => _Factory.workbench.PopulateContextMenu2(menu, _Editor.Document));
+            ContextMenuBinder.BindContextMenu(_Editor, menu => _Factory.workbench.PopulateContextMenu2(menu, (IFocusAware)_Editor.Document));
 
             var statusBar = new LineStatusMarginBar(_Editor, _Factory.workbench.elementColorRegistry.GetColors<TextLineStatusKind>());
             _Editor.AddEditorBar(statusBar, false);
             _Editor.AddEditorBar(new OutlineBarControl(_Editor), false);
 
-            // BindDocument returns null for documents the debugger does not bind. In that case
-            // there is no breakpoint margin, current-line or inline-annotation layer, and later
-            // uses of _LineBinding are null-guarded.
-            _LineBinding = _Factory.workbench.core.debugger.BindDocument(((IDocumentWindowBase)_Host).Document, Pane, out DocumentBreakpointLocation breakpointLocation);
+            // CreateDocumentCommands registers the document's breakpoint commands and binds it to the
+            // debugger; the breakpoint margin, current-line and inline-annotation layers follow the
+            // binding, and later uses of _LineBinding are null-guarded.
+            _LineBinding = _Factory.workbench.core.debugger.CreateDocumentCommands(((IDocumentWindowBase)_Host).Document, Pane, out DocumentBreakpointLocation breakpointLocation);
             if (_LineBinding != null)
             {
                 var margin = new BreakpointMarginControl(_Factory.workbench.Owner, _Editor, breakpointLocation, _Factory.workbench.core.debugger.Breakpoints);
                 margin.MarginClicked += (control, args) =>
-                    args.Handled = _Factory.workbench.core.debugger.BreakpointToggler.Toggle(((IDocumentWindowBase)_Host).Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
+                    args.Handled = _Factory.workbench.core.debugger.Breakpoints.ToggleAtWithModifiers(((IDocumentWindowBase)_Host).Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
                 _Editor.AddEditorBar(margin, true);
                 _Editor.AddCustomElementSource(new CurrentLineLayoutProvider(_Editor, breakpointLocation));
                 _Editor.AddCustomElementSource(new InlineAnnotationLayerProvider(_Editor, breakpointLocation));
@@ -374,7 +376,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                         DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageSystem, (Action<Exception>)null, _Factory.workbench.core.debugger);
                         double? tokenLocation = _Editor.GetLineBottom(textPosition.Line);
                         if (node != null)
-                            _DebuggerTooltip = new TooltipPopup(node, _Editor, tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.EvaluationEpoch);
+                            _DebuggerTooltip = new TooltipPopup(node, _PopupHost ??= new EditorPopupHost(_Editor), tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.EvaluationEpoch);
                     }
                     catch (Exception ex)
                     {
@@ -588,7 +590,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             _StateRegistration?.Dispose();
             _View.Dispose();
             _Editor?.Document?.Dispose();
-            DocumentModel?.Context2?.Tracker?.Cancel();
+            DocumentModel?.Context2?.Tracker?.RequestClose();
             DocumentObject.Renamed -= DocumentRenamed;
             _Factory.workbench.core.debugger.StateChanged -= OnDebugLifecycleChanged;
             _Factory.workbench.core.debugger.ExecutionStateChanged -= OnDisassemblyStateChanged;
@@ -851,8 +853,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 // Editing parameters are resolved per file path, and the same object is given to
                 // both the pane and the presenter.
-                IEditingParametersSink editingParameters = workbench.core.LanguageSystem.EditingParameters.GetForFile(view.Document.Document.FullPath);
-                var pane = new EditorDocument5((IFocusAware)host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.Resolve<DocumentChange>((IFocusAware)workbench.core, default(DocumentChange)));
+                IEditingParametersSink editingParameters = workbench.core.LanguageSystem.semanticOutlineHost.GetTracker(view.Document.Document.FullPath);
+                var pane = new EditorDocument5((IFocusAware)host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.CreateLogger<DocumentChange>(workbench.core, default(DocumentChange)));
                 return new DocumentPresenter(this, view, host, pane, editingParameters);
             }
         }

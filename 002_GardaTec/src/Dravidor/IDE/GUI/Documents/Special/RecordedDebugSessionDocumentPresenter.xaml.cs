@@ -127,7 +127,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 					using (RecordedSessionReader traceFile = new RecordedSessionReader(DocumentObject.FullPath.FullPath, null, new TracepointSchemaFactory()))
 					{
 						List<RecordedEventWrapper> list = new List<RecordedEventWrapper>();
-						for (int i = 0; i < traceFile.GetRecordedEventCount(); i++)
+						for (int i = 0; i < traceFile.GetEventCount(); i++)
 						{	
 							list.Add(new RecordedEventWrapper(i, traceFile.DescribeRecordedEvent(i)));
 						}
@@ -138,7 +138,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 						IsTemporaryFile = ((_MutableAreaContents != null) ? (_MutableAreaContents.FirstOrDefault<byte>() & 1) : 0) == 0;
 						RecordedEvents = list.ToArray();
 						List<SavedFileWrapper> list2 = new List<SavedFileWrapper>();
-						for (int j = 0; j < traceFile.GetStoredFileCount(); j++)
+						for (int j = 0; j < traceFile.hi2(); j++)
 						{	
 							SavedFileRecord traceFileSummary = traceFile.GetStoredFileSummary(j);
 							// Null summaries are skipped, so stored indexes can have gaps; Index,
@@ -228,13 +228,13 @@ namespace Dravidor.IDE.GUI.Documents.Special
 					this._PendingPath = savedFileWrapper.Record.SourcePath.FullPath;
 				}
 
-				this._IDE.debugger.ReplayDebugSession(this.DocumentObject.FullPath.FullPath);
+				this._IDE.debugger.StartDebuggingPath(this.DocumentObject.FullPath.FullPath);
 				RecordedEventWrapper recordedEventWrapper2 = o as RecordedEventWrapper;
 				if (recordedEventWrapper2 != null)
 				{
 					// The chosen event is replayed only after the session has been started from
 					// the file.
-					this._IDE.debugger.TraceFileProvider.ReplayRecordedEvent(recordedEventWrapper2.Index);
+					this._IDE.debugger.SessionController.SelectEvent(recordedEventWrapper2.Index);
 				}
 			}
 
@@ -264,7 +264,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 				this.IsTemporaryFile = false;
 				this._MutableAreaContents[0] |= 1;
 				RecordedFileWriter.UpdateMutableFileData(DocumentObject.FullPath.FullPath, this._MutableAreaContents);
-				this._IDE.debugger.TraceFileProvider.InvalidateFileCache();
+				this._IDE.debugger.SessionController.RefreshSavedSessions();
 			}
 
 			public bool IsTemporaryFile
