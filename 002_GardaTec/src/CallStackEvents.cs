@@ -47,6 +47,9 @@ public interface DebugThread2
 	StatusReport GetStatus();
 	void AddInfoLoadedHandler(EventHandler<ThreadInfoEventArgs> handler);
 	void RemoveInfoLoadedHandler(EventHandler<ThreadInfoEventArgs> handler);
+
+	/// <summary>The frames as they are now.</summary>
+	ThreadSnapshot GetSnapshot() => new ThreadSnapshot(GetFrames());
 }
 
 /// <summary>

@@ -23,7 +23,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 	private readonly Dictionary<SourceLineKey, CodedTracepoint> codedTracepoints;
 	private readonly DebugExpressionContext expressionContext;
 	private readonly RecordedTraceEvents traceEvents;
-	private readonly TraceViewingSession viewingSession;
+	private readonly LiveViewingSession viewingSession;
 	private readonly ChartTheme logger;
 	private SourceDocumentProvider sourceProvider;
 	private readonly StoredTracepoint debugEventTracepoint;
@@ -46,7 +46,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		codedTracepoints = host.workspace.Tracepoints.GetCodedTracepoints();
 		expressionContext = host.CreateExpressionSettings();
 		traceEvents = new RecordedTraceEvents(tracePath, sourceProvider = new SourceDocumentProvider(host), default(TraceOpenOptions), 0, null, null, null, null);
-		viewingSession = new TraceViewingSession(traceEvents, host.ProductVersion);
+		viewingSession = new LiveViewingSession(traceEvents, host.ProductVersion);
 		logger = ErrorReporter.CreateLogger<OutputKind>(host, OutputKind.None);
 		recordingIndex = new RecordingIndex(traceEvents);
 
@@ -311,7 +311,23 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		return TraceModel.GetEvent(traceEvents, index);
 	}
 
-	private partial class WatchEvaluationContext : IDebuggerSession, IDisposable
+	/// <summary>The view of the events of a session being recorded: more are added while it is shown.</summary>
+	private sealed class LiveViewingSession : TraceViewingSession, ILiveTraceViewingSession
+	{
+		readonly RecordedTraceEvents _Events;
+
+		public LiveViewingSession(RecordedTraceEvents events, UiDispatcher dispatcher) : base(events, dispatcher) => _Events = events;
+
+		public bool IsLastEvent(ITraceEvent traceEvent) => traceEvent != null && traceEvent.SerialNumber == _Events.GetEventCount() - 1;
+	}
+
+	/// <summary>Finds the frame of a stop where a value of a type was evaluated.</summary>
+	internal interface ITypeFrameLookup
+	{
+		FrameLookupResult FindFrameForType(TypeInfo type);
+	}
+
+	private partial class WatchEvaluationContext : IDebuggerSession, ITypeFrameLookup, IDisposable
 	{
 		private readonly DebugSession session;
 		private readonly ResumeTraceEvent traceEvent;
@@ -351,6 +367,15 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		}
 
 		public DebugEventArgs Target => status;
+
+		/// <summary>The frame of the first value of the type that was evaluated at this stop, described as "name = value"; null when none was.</summary>
+		public FrameLookupResult FindFrameForType(TypeInfo type)
+		{
+			var node = nodesByValue.Values.FirstOrDefault(n => n.Expression.Type == type.TypeName);
+			if (node == null)
+				return null;
+			return new FrameLookupResult { Frame = node.RootLocator, Description = node.Expression.Name + " = " + node.Expression.Value?.Format(session.expressionContext.GetFormattingOptions()) };
+		}
 
 		public ExpressionValue2 EvaluateWatch(DebugValue value, FrameLocator locator)
 		{
@@ -549,14 +574,20 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 				Marked = true;
 			}
 
-			/// <summary>The entry of a node that no watch asked for, in the thread and frame of its root.</summary>
-			internal ExpressionEntry CreateEntry(ExpressionNode node)
+			/// <summary>The thread and frame the node's root was evaluated in.</summary>
+			internal FrameLocator RootLocator
 			{
-				EvaluationNode root = this;
-				while (root.parent != null)
-					root = root.parent;
-				return new ExpressionEntry(node, root.locator.ThreadIndex, root.locator.FrameIndex);
+				get
+				{
+					EvaluationNode root = this;
+					while (root.parent != null)
+						root = root.parent;
+					return root.locator;
+				}
 			}
+
+			/// <summary>The entry of a node that no watch asked for, in the thread and frame of its root.</summary>
+			internal ExpressionEntry CreateEntry(ExpressionNode node) => new ExpressionEntry(node, RootLocator.ThreadIndex, RootLocator.FrameIndex);
 		}
 	}
 
@@ -671,4 +702,11 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 		{
 		}
 	}
+}
+
+/// <summary>A view of the events of a trace that is still being recorded (the views poll it for new events).</summary>
+public interface ILiveTraceViewingSession : ISimplifiedTraceViewingSession
+{
+	/// <summary>Whether the event is the last one recorded so far.</summary>
+	bool IsLastEvent(ITraceEvent traceEvent);
 }

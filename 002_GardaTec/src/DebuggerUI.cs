@@ -35,17 +35,9 @@ public interface DebuggerUI
 	void kz5(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void uu2(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
 
-	/// <summary>
-	/// Runs the button of an expression's detail popup: "add to graph window" plots the detail's
-	/// expression, "show in memory window" opens the memory at the detail's address once it is known.
-	/// </summary>
-	void ExecuteCommandSync(ExpressionDetailWrapper command)
-	{
-		if (command is PlottableDetailWrapper plot && plot.Detail?.GetExpression()?.Expression is string expression)
-			PlotExpression(new WatchExpressionRequest(expression), null);
-		else if (command is MemoryDetailWrapper memory && memory.Detail?.GetSnapshot().GetValue()?.Address is ulong address)
-			ShowMemory(address, 0, null);
-	}
+	/// <summary>Runs the button of an expression's detail popup (show the string, open the memory, add to the graph window).</summary>
+	void OpenDetail(DetailWrapperBase detail);
+	void ExecuteCommandSync(ExpressionDetailWrapper command) => OpenDetail(command);
 }
 
 /// <summary>

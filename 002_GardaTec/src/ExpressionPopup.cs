@@ -15,6 +15,21 @@ public partial class ExpressionPopup : Popup
 	protected ChildPopup ActiveChild;
 
 	/// <summary>
+	/// A popup placed at the target, on the host's window; it follows the expression preferences
+	/// while it is open and closes its child when it closes.
+	/// </summary>
+	protected ExpressionPopup(UIElement placementTarget, PopupHost2 host, DebugExpressionContext context, int nestingLevel)
+	{
+		PlacementTarget = placementTarget;
+		Host = host;
+		Context = context;
+		NestingLevel = nestingLevel;
+		Opened += OnOpened;
+		Closed += OnClosed;
+		PreviewMouseDown += OnPreviewMouseDown;
+	}
+
+	/// <summary>
 	/// Clicks inside this popup are ignored; a click outside closes only the open child, never this
 	/// popup itself.
 	/// </summary>

@@ -107,8 +107,16 @@ public class RecordManager
 		OnPresetsChanged();
 	}
 
+	/// <summary>The sheets as the workspace saves them: the name and the expressions of each.</summary>
+	public DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph[] SaveManagerState()
+		=> sse().Select(p => new DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph { Name = p.Name, Expressions = p.u2z1().Select(i => new DebuggerExpressionSheet.ExpressionNode { Name = i.GetSource().Expression.Expression }).ToList() }).ToArray();
+
+	/// <summary>Replaces the sheets with the ones the workspace saved.</summary>
+	public void LoadManagerState(IEnumerable<DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph> graphs)
+		=> LoadSheets(graphs?.Select(g => (g.Name, (g.Expressions ?? new List<DebuggerExpressionSheet.ExpressionNode>()).Select(e => new WatchExpressionRequest(e.Name)).ToArray())));
+
 	/// <summary>Replaces the sheets with saved ones (name and expressions of each).</summary>
-	public void LoadSheets(IEnumerable<(string name, WatchExpressionRequest[] expressions)> sheets)
+	void LoadSheets(IEnumerable<(string name, WatchExpressionRequest[] expressions)> sheets)
 	{
 		GraphPreset[] old;
 		lock (_Presets)
