@@ -275,6 +275,8 @@ public interface IItemSource : IFilterSource
     TraceFilterController Items { get; }
     /// <summary>The events the list shows once its filter is applied.</summary>
     System.Collections.Generic.IEnumerable<DravidorDevTools.FileFormats.TraceFiles.ITraceEvent> FinalEvents { get; }
+    /// <summary>The text the list's events are filtered by.</summary>
+    string GetText() => Items?.Text;
 }
 
 public interface IResolverHost
@@ -494,6 +496,8 @@ public interface IWorkspace : ProjectOwner
     IndexSettings FindDocument(string name);
     IFileOpener OpenFileSystem(string path);
     event TypedEventHandler<IWorkspace, NotificationArgsBase> ProjectChanged;
+    /// <summary>The documents the IDE has open (the workspace's document host).</summary>
+    Dravidor.IDE.Interfaces.DocumentSystem.IDocumentManager GetDocumentManager() => DocumentHost as Dravidor.IDE.Interfaces.DocumentSystem.IDocumentManager;
 }
 
 public interface IViewLocator

@@ -93,9 +93,22 @@ public abstract class DocumentHostBase : IFocusAware, IDisposable
 		node?.Attach(this);
 	}
 
+	bool _Disposed;
+
 	public virtual void Dispose()
 	{
+		_Disposed = true;
 		SystematicNode?.Detach(this);
+	}
+
+	/// <summary>
+	/// Makes sure the host can serve a request: it was not disposed (a request that comes in
+	/// after the host went away fails here); hosts with parts that start lazily start them too.
+	/// </summary>
+	protected internal virtual void EnsureInitialized()
+	{
+		if (_Disposed)
+			throw new ObjectDisposedException(GetType().Name);
 	}
 }
 
@@ -111,6 +124,8 @@ public interface IMenuElement
 	string MenuKey { get; }
 	ICommandArgs Shortcut { get; }
 	string Caption { get; }
+	/// <summary>The icon shown for the element ("icon|text" shows the icon with a label); null for none.</summary>
+	string IconName => null;
 	System.Collections.Generic.IEnumerable<IMenuElement> Children { get; }
 	void Execute();
 	event Action StateChanged;
