@@ -132,3 +132,9 @@ public interface ICondition
 
 	bool IsSatisfied() => Apply();
 }
+
+/// <summary>A breakpoint that names the timeline entry of a stop at it itself (instead of the stopped frame).</summary>
+public interface BreakpointTracker
+{
+	Dravidor.Core.Tools.TraceEventInfo? i42();
+}

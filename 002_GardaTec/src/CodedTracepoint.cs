@@ -133,6 +133,13 @@ public class CodedTracepoint : INotifyPropertyChanged, ITracepointDefinition
 	public class RuntimeState
 	{
 		readonly List<int> _Serials = new List<int>();
+		readonly RecordedTraceEvents _Trace;
+
+		/// <summary>The recording state of a tracepoint whose events go into the trace.</summary>
+		public RuntimeState(RecordedTraceEvents trace) => _Trace = trace;
+
+		/// <summary>The trace the tracepoint's events are in.</summary>
+		public RecordedTraceEvents GetTraceEventBackend() => _Trace;
 
 		public bool HideEvents { get; set; }
 

@@ -297,7 +297,7 @@ internal class DebugCommandRunner
                                                     // The batch script is taken from the raw function
                                                     // arguments of the call. If it is missing, the value
                                                     // is null and ExecuteBatch receives null.
-                                                    string value = ((executeBatchRequest.CallObject as IDebugCallObject)?.qi61?.TryLookupValueRecursively("function.arguments") as DravidorDevTools.FileFormats.JSONObject.String)?.Value;
+                                                    string value = ((executeBatchRequest.CallObject as IDebugCallObject)?.qi61?.TryLookupByPath("function.arguments") as DravidorDevTools.FileFormats.JSONObject.String)?.Value;
                                                     string result = ExecuteBatch(swapper, value);
                                                     executeBatchRequest.CallObject.CompleteWithText(result, ToolCompletionStatus.Success);
                                                     batchCount++;

@@ -38,4 +38,14 @@ public static class CollectionOps
 	{
 		return (first ?? Enumerable.Empty<T>()).SequenceEqual(second ?? Enumerable.Empty<T>(), comparer ?? EqualityComparer<T>.Default);
 	}
+
+	/// <summary>The item, then each parent of it until there is none.</summary>
+	public static IEnumerable<T> SelfAndParents<T>(T start, Func<T, T> parent) where T : class
+	{
+		for (var item = start; item != null; item = parent(item))
+			yield return item;
+	}
+
+	/// <summary>The first item that is a T, or null.</summary>
+	public static T FirstOfType<T>(System.Collections.IEnumerable source) where T : class => source?.OfType<T>().FirstOrDefault();
 }

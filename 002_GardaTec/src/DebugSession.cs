@@ -43,7 +43,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 	public DebugSession(string tracePath, MainWorkspace host)
 	{
 		mainWorkspace = host;
-		codedTracepoints = host.workspace.Tracepoints.GetCodedTracepoints();
+		codedTracepoints = host.workspace.BreakpointManager.GetCodedTracepoints();
 		expressionContext = host.CreateExpressionSettings();
 		traceEvents = new RecordedTraceEvents(tracePath, sourceProvider = new SourceDocumentProvider(host), default(TraceOpenOptions), 0, null, null, null, null);
 		viewingSession = new LiveViewingSession(traceEvents, host.ProductVersion);

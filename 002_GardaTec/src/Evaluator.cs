@@ -159,6 +159,13 @@ public interface IAnnotatedValue
 	string GetAnnotation();
 }
 
+/// <summary>A value that is one number (a register, an integer or floating-point variable), which conditions test and graphs plot.</summary>
+public interface ScalarValue : ValueInfo
+{
+	/// <summary>The number; hexString is its text in hexadecimal when the engine gave it so, else null.</summary>
+	ExpressionValue GetScalarValue(out string hexString);
+}
+
 /// <summary>
 /// A number read from recorded data, under the name of the expression it is the value of.
 /// </summary>
@@ -190,9 +197,15 @@ public class RecordedNumberValue : DebugValue
 	{
 	}
 
-	class NumberInfo : ValueInfo
+	class NumberInfo : ScalarValue
 	{
 		public NumberInfo(ExpressionValue number) => Number = number;
+
+		public ExpressionValue GetScalarValue(out string hexString)
+		{
+			hexString = null;
+			return Number;
+		}
 
 		public ExpressionValue Number { get; }
 		public NodeFlag Flags => default(NodeFlag);

@@ -50,7 +50,7 @@ public static class TimeFormatter
 	}
 
 	/// <summary>
-	/// A number as typed, with an optional k/M/G suffix (1000s) and digit group separators
+	/// A number as typed, with an optional k/M/G suffix (1000s), an optional Hz unit and digit group separators
 	/// ("16M" = 16000000, "1,000" = 1000). Text that is not a number gives 0.
 	/// </summary>
 	public static long ParseLongValue(string text)
@@ -58,6 +58,9 @@ public static class TimeFormatter
 		if (string.IsNullOrWhiteSpace(text))
 			return 0;
 		text = text.Trim().Replace(",", "").Replace("_", "").Replace(" ", "");
+		// A frequency ("24 MHz", "500 Hz") is read without its unit.
+		if (text.EndsWith("Hz", StringComparison.OrdinalIgnoreCase) && text.Length > 2)
+			text = text.Substring(0, text.Length - 2);
 		long multiplier = 1;
 		char last = char.ToUpperInvariant(text[text.Length - 1]);
 		if (last == 'K' || last == 'M' || last == 'G')

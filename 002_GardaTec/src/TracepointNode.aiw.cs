@@ -19,6 +19,16 @@ public class TracepointNode : TreeNodeBase2, ITracepointLeafNode, ITracepointNod
 	bool? _lastAreAttachedEventsAvailableResult;
 	bool _disconnected;
 
+	/// <summary>The node of a tracepoint, the index-th of the tree; it is one of allTracepoints while it lives and follows the tracepoint's changes.</summary>
+	internal TracepointNode(TracepointTree model, TreeNodeBase2 parent, CodedTracepoint tracepoint, int index, List<TracepointNode> allTracepoints) : base(model, parent)
+	{
+		Tracepoint = tracepoint;
+		Index = index;
+		_allTracepoints = allTracepoints;
+		_allTracepoints.Add(this);
+		Tracepoint.PropertyChanged += AttachedTracepoint_PropertyChanged;
+	}
+
 	public override string Name => Tracepoint.GetUniqueName();
 
 	public override string EditableName

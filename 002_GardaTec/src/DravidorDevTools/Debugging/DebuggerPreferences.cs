@@ -146,5 +146,11 @@ namespace DravidorDevTools.Debugging
 	[PreferencePage("Debugger\\Tracepoints")]
 	public class TracepointPreferences
 	{
+		/// <summary>The optional columns of the tracepoint list.</summary>
+		public bool ShowLocationColumn = true, ShowSymbolColumn = true, ShowLevelColumn = true;
+		/// <summary>A new tracepoint is put into the folder selected in the list.</summary>
+		public bool CreateNewTracepointsInSelectedFolder;
+		/// <summary>How the list groups the tracepoints.</summary>
+		public DravidorDevTools.Debugging.Tracing.TracepointGroupingMode GroupingMode;
 	}
 }

@@ -53,6 +53,11 @@ namespace DravidorDevTools.Debugging
 			return IsSigned ? ToSigned() : Bits;
 		}
 
+		/// <summary>The bits of an integer value (a condition is true when they are not zero); null for a floating-point value.</summary>
+		public ulong? GetUnsignedInt64() => IsFloat ? (ulong?)null : Bits;
+
+		public double GetDouble() => ToDouble();
+
 		long ToSigned()
 		{
 			if (SizeInBits <= 0 || SizeInBits >= 64)

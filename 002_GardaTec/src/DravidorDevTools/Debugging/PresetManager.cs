@@ -68,7 +68,7 @@ namespace DravidorDevTools.Debugging
 		}
 
 		/// <summary>The presets as the workspace saves them.</summary>
-		public DebuggerExpressionSheet[] SaveManagerState()
+		public DebuggerExpressionSheet[] SaveSheets()
 		{
 			foreach (var preset in GetPresets())
 				preset.GetEditor()?.ExportToSheet(preset);
@@ -76,7 +76,7 @@ namespace DravidorDevTools.Debugging
 		}
 
 		/// <summary>Replaces the presets with the sheets the workspace saved.</summary>
-		public void LoadManagerState(IEnumerable<DebuggerExpressionSheet> sheets)
+		public void LoadSheets(IEnumerable<DebuggerExpressionSheet> sheets)
 		{
 			lock (_Presets)
 			{

@@ -41,6 +41,20 @@ namespace DravidorDevTools.Debugging.Tracing
 	/// </summary>
 	public interface ITracingGUIHost
 	{
+		/// <summary>Brings the trace's view forward.</summary>
+		void DisplayView(DisplayViewRequest request);
+
+		/// <summary>Shows the source line (an event's tracepoint).</summary>
+		void GoToLocation(DebuggerSourceLocation location, GoToLocationFlags flags);
+	}
+
+	/// <summary>How a trace's GUI host shows a source line.</summary>
+	[System.Flags]
+	public enum GoToLocationFlags
+	{
+		None = 0,
+		/// <summary>The editor's caret moves to the line.</summary>
+		MoveCaret = 1,
 	}
 
 	/// <summary>
@@ -138,7 +152,7 @@ namespace DravidorDevTools.Debugging.Tracing
 		/// Selects the events; source tells which view selected them, listIsEmpty that the view
 		/// had no events to choose from.
 		/// </summary>
-		void SetSelectedEvents(TraceSession source, bool listIsEmpty, ITraceEvent[] events);
+		void SetSelectedEvents(TraceSession source, bool listIsEmpty, params ITraceEvent[] events);
 
 		/// <summary>
 		/// Moves the selection to the next or previous event; false when there is none.
@@ -171,7 +185,7 @@ namespace DravidorDevTools.Debugging.Tracing
 		public event EventHandler<SelectedEventsChangedEventArgs> SelectedEventsChanged;
 		public event EventHandler AttachedEventListChanged;
 
-		public void SetSelectedEvents(TraceSession source, bool listIsEmpty, ITraceEvent[] events)
+		public void SetSelectedEvents(TraceSession source, bool listIsEmpty, params ITraceEvent[] events)
 		{
 			_Selected = events ?? Array.Empty<ITraceEvent>();
 			var args = new SelectedEventsChangedEventArgs(source, _Selected);
@@ -231,7 +245,7 @@ namespace Dravidor.Core.Tools
 	/// <summary>
 	/// Filters recorded events by the text typed in a view's filter box.
 	/// </summary>
-	public class TraceFilterController
+	public class TraceFilterController : Dravidor.GUI.Portable.Filters.IFilterController
 	{
 		readonly Action _FilterChanged;
 		string _Text;
@@ -251,8 +265,25 @@ namespace Dravidor.Core.Tools
 					return;
 				_Text = value;
 				_FilterChanged?.Invoke();
+				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Text)));
+				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(TextFilter)));
 			}
 		}
+
+		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+		/// <summary>The text of the filter box (the event filter's text).</summary>
+		public string TextFilter
+		{
+			get => Text;
+			set => Text = value;
+		}
+
+		/// <summary>Enter applies the filter again (the events read since are filtered too).</summary>
+		public void OnEnterPressed() => _FilterChanged?.Invoke();
+
+		/// <summary>The event filter keeps no suggestions of earlier texts.</summary>
+		public Dravidor.GUI.Portable.Filters.IFilterSuggestionManager Suggestions => null;
 
 		/// <summary>The filter for the current text; null when the text is empty.</summary>
 		public DravidorDevTools.FileFormats.TraceFiles.FilterTypes.TextFilter GetCurrentFilter() => string.IsNullOrWhiteSpace(_Text) ? null : new DravidorDevTools.FileFormats.TraceFiles.FilterTypes.TextFilter(_Text);

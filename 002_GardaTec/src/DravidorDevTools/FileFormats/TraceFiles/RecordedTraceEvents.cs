@@ -91,6 +91,8 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 		object Schema { get; }
 		ITracepointDefinition LogicalTracepoint { get; }
+		/// <summary>Where the tracepoint is in the source; null when it is at no line (the debug events).</summary>
+		DebuggerSourceLocation? SourceLocation { get; }
 	}
 
 	/// <summary>
@@ -242,6 +244,45 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	}
 
 	/// <summary>
+	/// Steps from an event of a trace to the next event of a set of tracepoints, not past a last
+	/// event (when one is given).
+	/// </summary>
+	public class TracepointEventCursor
+	{
+		readonly RecordedTraceEvents _Trace;
+		readonly DravidorDevTools.Debugging.Tracing.TracepointEventSet _Set;
+		readonly ITraceEvent _From, _To;
+
+		public TracepointEventCursor(RecordedTraceEvents trace, DravidorDevTools.Debugging.Tracing.TracepointEventSet set, ITraceEvent from, ITraceEvent to)
+		{
+			_Trace = trace;
+			_Set = set;
+			_From = from;
+			_To = to;
+		}
+
+		/// <summary>
+		/// The first event of the set after the starting event in the direction (from the start of
+		/// the trace, or its end going backward, without one); null when there is none.
+		/// </summary>
+		public ITraceEvent FindNextMatchingEvent(ReadMode direction)
+		{
+			int step = direction == ReadMode.Backward ? -1 : 1;
+			int count = _Trace.GetEventCount();
+			int start = _From?.SerialNumber ?? (step > 0 ? -1 : count);
+			for (int i = start + step; i >= 0 && i < count; i += step)
+			{
+				if (_To != null && (step > 0 ? i > _To.SerialNumber : i < _To.SerialNumber))
+					break;
+				var e = _Trace.GetEvent(i);
+				if (_Set.Contains(e))
+					return e;
+			}
+			return null;
+		}
+	}
+
+	/// <summary>
 	/// The events of a trace by number.
 	/// </summary>
 	public static class TraceModel
@@ -322,6 +363,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// The stored document for the path, added with the given text (or the text the source
 		/// provider finds) on first use.
 		/// </summary>
+		/// <summary>Steps through the trace from an event to the events of a set of tracepoints.</summary>
+		public TracepointEventCursor StepToEvent(DravidorDevTools.Debugging.Tracing.TracepointEventSet set, ITraceEvent from, ITraceEvent to) => new TracepointEventCursor(this, set, from, to);
+
 		/// <summary>The trace's document of a file that recorded instructions are in (kept with the trace from the first time it is seen); null for no file.</summary>
 		public MappedSourceFile LookupSourceFile(DocumentPath file, string directoryHint)
 		{
@@ -461,6 +505,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		public RecordedTraceEvents.TracepointGroup Group { get; }
 		public TracepointPosition Position { get; }
+		public DebuggerSourceLocation? SourceLocation => Position.FilePath != null ? new DebuggerSourceLocation(new DocumentPath(Position.FilePath), Position.LineIndex + 1) : (DebuggerSourceLocation?)null;
 		public string Name { get; }
 		public object Schema { get; }
 		public ITracepointDefinition LogicalTracepoint => Group;
@@ -477,7 +522,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			{
 				var state = coded.GetAttachedTracepoint();
 				if (state == null)
-					coded.Attach(state = new CodedTracepoint.RuntimeState());
+					coded.Attach(state = new CodedTracepoint.RuntimeState(_Trace));
 				for (int i = 0; i < data.Length; i++)
 					state.AddEvent(first + i);
 			}
