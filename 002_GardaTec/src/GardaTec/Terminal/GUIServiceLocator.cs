@@ -126,6 +126,57 @@ namespace GardaTec.Terminal
 
 		/// <summary>The palette of an enum of the given kind of highlights (see cg4).</summary>
 		public qtg<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => cg4<T>();
+
+		/// <summary>The built-in terminal colours of T as a theme palette (foreground brushes); null for an enum without built-in colours.</summary>
+		internal static global::EnumBrushes<T> CreateDefaultPalette<T>() where T : struct, Enum
+		{
+			if (!Tables.TryGetValue(typeof(T), out var table))
+				return null;
+			var palette = new global::EnumBrushes<T>();
+			foreach (T value in Enum.GetValues<T>())
+				palette.Entries[Convert.ToInt32(value)] = new BrushSet.BrushPair(table(value), null);
+			return palette;
+		}
+	}
+
+	/// <summary>
+	/// What the smart terminal loads once per host before its first window: the terminal's colour
+	/// sets (its special lines, the device terminal's states) become palettes of the host's theme,
+	/// for those the theme has none of yet, so that everything asking the theme finds them.
+	/// </summary>
+	public class SmartTerminalManager
+	{
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<AppHost, SmartTerminalManager> Managers = new System.Runtime.CompilerServices.ConditionalWeakTable<AppHost, SmartTerminalManager>();
+		readonly AppHost _Host;
+		bool _Loaded;
+
+		SmartTerminalManager(AppHost host) => _Host = host;
+
+		public static SmartTerminalManager For(AppHost host) => Managers.GetValue(host, h => new SmartTerminalManager(h));
+
+		public void EnsureLoaded()
+		{
+			if (_Loaded)
+				return;
+			_Loaded = true;
+			RegisterDefaultPalette<SpecialTerminalColor>();
+			RegisterDefaultPalette<DeviceTerminalColor>();
+		}
+
+		void RegisterDefaultPalette<T>() where T : struct, Enum
+		{
+			if (_Host.Themes != null && _Host.Themes.GetBrushSet<T>() == null)
+				_Host.Themes.RegisterLazyEnumColors(() => VisualThemingEngine.CreateDefaultPalette<T>());
+		}
+	}
+
+	public static class AppHostTerminalExtensions
+	{
+		extension(AppHost host)
+		{
+			/// <summary>The host's smart terminal state (SmartTerminalToolWindow loads it before its first window).</summary>
+			public SmartTerminalManager SmartTerminalManager => SmartTerminalManager.For(host);
+		}
 	}
 }
 
