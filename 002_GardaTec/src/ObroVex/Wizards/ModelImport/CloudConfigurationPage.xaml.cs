@@ -110,6 +110,12 @@ namespace ObroVex.Wizards.ModelImport
                 APIKeyURL = infoOrDriver.ApiKeyUrl;
             }
 
+            /// <summary>
+            /// The page holds the settings of a cloud service only: with a model run locally or on
+            /// an Ollama host it is skipped (a disabled page is passed over by the wizard).
+            /// </summary>
+            public void UpdateLocalConfigSettingsVisibility(bool useCloud) => PageEnabled = useCloud;
+
             public ChatCompletionClientSetup GetUpdatedSetup()
             {
                 // Empty text becomes null, and a URL equal to the driver default is also stored as
