@@ -91,7 +91,7 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 			var lineBottom = editor.GetLineBottom(doc.Line);
 			var extended = ExpressionCollection.ParseExpression(watchSettings, expr, _Root.core.debugger, null, _Root.core.debugger);
 			if (extended != null)
-				_Tooltip = new TooltipPopup(extended, editor, lineBottom, expr, watchSettings, e, _Root.core.debugger.EvaluationEpoch);
+				_Tooltip = new TooltipPopup(extended, new EditorPopupHost(editor), lineBottom, expr, watchSettings, e, _Root.core.debugger.EvaluationEpoch);
 		}
 		catch (Exception ex)
 		{

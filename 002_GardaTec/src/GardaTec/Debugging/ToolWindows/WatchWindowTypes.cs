@@ -95,3 +95,54 @@ public class PopupHost : PopupHost2
 			e.Handled = true;
 	}
 }
+
+/// <summary>
+/// Where the debugger's tooltips open over a source or disassembly editor (010's Avalonia
+/// editor): no WPF element holds the editor, so a popup is placed at the screen point where the
+/// editor shows the pointer (or the bottom of the hovered line), and the keys typed in the editor
+/// are passed on to it.
+/// </summary>
+public class EditorPopupHost : PopupHost2
+{
+	readonly Avalonia.Controls.Control _Editor;
+
+	public EditorPopupHost(Avalonia.Controls.Control editor)
+	{
+		_Editor = editor;
+		_Editor.AddHandler(Avalonia.Input.InputElement.KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+	}
+
+	public event EventHandler<KeyRoutingInfo> PreviewPortableKeyboardEvent;
+
+	/// <summary>The popups have no WPF element to be placed against (see SetPosition).</summary>
+	public UIElement GetPlacementTarget() => null;
+
+	public void AttachPopup(Popup popup)
+	{
+		if (popup != null)
+			popup.Placement = PlacementMode.AbsolutePoint;
+	}
+
+	/// <summary>
+	/// Places the popup at the pointer of the mouse event, below the given line bottom when there
+	/// is one (editor coordinates), converted to the screen points a WPF popup is placed at.
+	/// </summary>
+	public void SetPosition(Popup popup, MouseSource source, double? verticalPosition)
+	{
+		var point = source.LastMouseEvent.GetPosition(_Editor);
+		var screen = Avalonia.VisualExtensions.PointToScreen(_Editor, new Avalonia.Point(point.X, verticalPosition > 0 ? verticalPosition.Value : point.Y));
+		double scaling = Avalonia.Controls.TopLevel.GetTopLevel(_Editor)?.RenderScaling ?? 1;
+		popup.Placement = PlacementMode.AbsolutePoint;
+		PopupPositioner.SetPosition(popup, screen.X / scaling, screen.Y / scaling + 2);
+	}
+
+	void OnKeyDown(object sender, Avalonia.Input.KeyEventArgs e)
+	{
+		if (PreviewPortableKeyboardEvent == null)
+			return;
+		var args = KeyRoutingInfo.KeyInfo.FromEvent(e);
+		PreviewPortableKeyboardEvent(this, args);
+		if (args.Handled)
+			e.Handled = true;
+	}
+}
