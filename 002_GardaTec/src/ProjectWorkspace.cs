@@ -664,7 +664,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 			stateCache.Preferences = preferenceStore.SaveNode("Preferences", true);
 			stateCache.Breakpoints = mainWorkspace.debugger.Breakpoints.GetRecords();
 			stateCache.ExpressionSheets = mainWorkspace.debugger.expressionCache.SaveSheets();
-			stateCache.ExpressionGraphs = mainWorkspace.debugger.ExpressionManager.GraphManager.SaveManagerState();
+			stateCache.ExpressionGraphs = mainWorkspace.debugger.SessionController.Watches.SaveManagerState();
 			stateCache.RecordDebugSessions = RecordDebugSessions;
 			if (location.StateDirectory != null)
 			{
@@ -698,7 +698,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		ViewManager.OnWorkspaceLoaded(location.StateDirectory, stateCache);
 		mainWorkspace.debugger.Breakpoints.Restore(stateCache.Breakpoints, true);
 		mainWorkspace.debugger.expressionCache.LoadSheets(stateCache.ExpressionSheets);
-		mainWorkspace.debugger.ExpressionManager.GraphManager.LoadManagerState(stateCache.ExpressionGraphs);
+		mainWorkspace.debugger.SessionController.Watches.LoadManagerState(stateCache.ExpressionGraphs);
 
 		preferenceStore.Restore(stateCache.Preferences);
 	}

@@ -68,6 +68,13 @@ namespace GardaTec.Build
 				MessageOpened?.Invoke(this, new MessageEventArgs(m));
 		}
 
+		/// <summary>A click on a column header of the list sorts by that column (the header's caption names it).</summary>
+		private void lvMessages_ColumnHeaderClick(object sender, RoutedEventArgs e)
+		{
+			if (e.OriginalSource is GridViewColumnHeader header && header.Column != null)
+				lvMessages_HeaderClicked(sender, new HeaderClickedEventArgs(((System.Windows.Controls.GridView)lvMessages.View).Columns.IndexOf(header.Column), null, header.Column.Header as string));
+		}
+
 		private void lvMessages_HeaderClicked(object sender, HeaderClickedEventArgs e)
 		{
 			// Clicking "File" or "Line" both sort by file. Any other column, or an unnamed header,
