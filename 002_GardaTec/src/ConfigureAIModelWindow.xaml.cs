@@ -93,7 +93,7 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
                        ?? throw new Exception($"Unknown provider: {Setup.Key.ClientInstance}");
         using (var cli = _Engine.Annotations.CreateService(provider, null))
         {
-            var allModels = cli.CreateSessionFor(_Engine.FileProvider.GetModelFilter(a_Progress));
+            var allModels = cli.CreateSessionFor(_Engine.FileProvider.CreateContextProvider(a_Progress));
             var info = allModels.Tools.FirstOrDefault(IsMatchedModel)
                        ?? throw new Exception($"Unknown model ID:{ Setup.Key.ModelID}");
             UsageLine = allModels.Label;
@@ -149,7 +149,7 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
     /// <summary>
     /// Returns the value of a model configuration override, or null if it is not set.
     /// </summary>
-    public string GetConfigurationValue(string key) => Setup.Configuration?.FirstOrDefault(i => i.Key == key)?.Value;
+    public string GetConfigurationValue(string key) => Setup.Configuration?.FirstOrDefault(i => i.Key == key).Value;
 
     void TriggerConfigurationChanged()
     {

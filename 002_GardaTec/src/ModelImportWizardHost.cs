@@ -19,10 +19,10 @@ public class ModelImportWizardHost
 		var result = new ImportResult();
 		// The setup passes through the pages in order. The type page creates it, and the cloud
 		// page takes it and replaces it with its updated copy.
-		modelTypePage.Entering += p => result.Setup = modelTypePage.ComputeSetup();
-		cloudConfigPage.Committing += _ => cloudConfigPage.Configure(result.Setup, modelTypePage.CloudDriver);
-		cloudConfigPage.Entering += _ => result.Setup = cloudConfigPage.GetUpdatedSetup();
-		modelSelectionPage.Committing += p => modelSelectionPage.Configure(result.Setup, modelTypePage.ModelTypeHintIcon);
+		modelTypePage.Committing += p => result.Setup = modelTypePage.ComputeSetup();
+		cloudConfigPage.Entering += _ => cloudConfigPage.Configure(result.Setup, modelTypePage.CloudDriver);
+		cloudConfigPage.Committing += _ => result.Setup = cloudConfigPage.GetUpdatedSetup();
+		modelSelectionPage.Entering += p => modelSelectionPage.Configure(result.Setup, modelTypePage.ModelTypeHintIcon);
 
 		var wizard = new WizardWindow(app.CreateMenuBuilder(null, modelTypePage, cloudConfigPage, modelSelectionPage)) { Title = "Import a Language Model" };
 		// Cloud-only settings are refreshed on every page change, so going back and toggling the

@@ -54,8 +54,8 @@ public class TooltipPopup : ExpressionPopup
 		Host.PreviewPortableKeyboardEvent += OnPreviewPortableKeyboardEvent;
 
 		StaysOpen = true;
-		var mp = m_MouseSource.LastMouseEvent.GetPosition((host as EditorPopupHost)?.Control);
-		PopupPositioner.SetPosition(this, mp.X, (verticalPosition > 0 ? verticalPosition.Value : mp.Y) + 2);
+		// The mouse event is the Avalonia editor's: its host places the popup on the screen.
+		((EditorPopupHost)host).SetPosition(this, m_MouseSource, verticalPosition);
 		if (IsReady())
 		{
 			ShowPresenter();
