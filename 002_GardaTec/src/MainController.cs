@@ -1859,7 +1859,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public ISimplifiedTraceViewingSession Viewer
         {
-            get { return controller.core.debugger.RecordingSession.ActiveSession; }
+            get { return controller.core.debugger.SessionController.ActiveSession; }
         }
 
         public void Start()
@@ -1877,7 +1877,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             {
                 // The link's event number is reduced by one before it is passed to SelectEvent, so
                 // event number 1 selects index 0.
-                controller.core.debugger.RecordingSession.SelectEvent(eventTarget.EventNumber - 1);
+                controller.core.debugger.SessionController.SelectEvent(eventTarget.EventNumber - 1);
             }
 
             TraceLink.Target.MemoryRangeTarget rangeTarget = target as TraceLink.Target.MemoryRangeTarget;
@@ -1954,7 +1954,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 State = RunState.Idle;
                 return;
             }
-            if (controller.core.debugger.RecordingSession.HasLoadedTrace)
+            if (controller.core.debugger.SessionController.HasLoadedTrace)
             {
                 State = RunState.Stopped;
                 return;
@@ -1986,9 +1986,9 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         public TraceTimelineController(MainController controller)
         {
             this.controller = controller;
-            viewModel = new TraceViewModel(controller.core.debugger.TraceSource);
+            viewModel = new TraceViewModel(controller.core.debugger.CurrentLocation);
             Session.SelectedEventChanged += OnSelectedEventChanged;
-            this.controller.core.debugger.RecordingSession.SessionChanged += OnSessionChanged;
+            this.controller.core.debugger.SessionController.SessionChanged += OnSessionChanged;
             this.controller.core.debugger.StateChanged += OnDebugLifecycleChanged;
             Session.Reset += OnReset;
             UpdateState();
@@ -2034,7 +2034,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // avoids echoing them.
             if (e.Session != TraceSession.External)
             {
-                controller.core.debugger.RecordingSession.SetCurrentEvent(e.Event);
+                controller.core.debugger.SessionController.SetCurrentEvent(e.Event);
             }
         }
 
