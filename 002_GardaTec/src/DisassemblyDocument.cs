@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Dravidor.Core.Tools;
 using DravidorDevTools.Debugging;
 
 /// <summary>
@@ -44,6 +46,43 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 	{
 		_Location = location;
 		ViewChanged?.Invoke(this, EventArgs.Empty);
+		if (Target is DebugSession2 session)
+			LoadListing(session, location);
+	}
+
+	/// <summary>How many instructions around the location the listing shows.</summary>
+	const int ListingLength = 100;
+
+	/// <summary>
+	/// Reads the instructions around the location from the session, then their source lines, and
+	/// shows them; the instruction at the location becomes the selected one. A location shown
+	/// meanwhile replaces this one.
+	/// </summary>
+	void LoadListing(DebugSession2 session, AddressExpression location)
+	{
+		ActiveTaskStatus = new StatusReport(StatusReportType.Information, "Reading disassembly...", null);
+		session.ReadDisassembly(new DisassemblyRange(location, bzt2.Current, ListingLength)).AddHandler(lines =>
+		{
+			if (_Location != location)
+				return;
+			session.LoadLineNumbers(lines?.Ranges ?? Array.Empty<SourceRange2>(), LineNumberOptions.None).AddHandler(instructions =>
+			{
+				if (_Location != location)
+					return;
+				SetListing(instructions);
+				ulong? address = location.GetStartAddress() ?? instructions?.FirstOrDefault().address;
+				SetSelectedInstruction(GetLineNumberOfAddress(address) is int line ? DebugExpressionHelper.GetPosition(GetLine(line)) : (DebugExpressionHelper.DocumentPosition?)null);
+				ActiveTaskStatus = null;
+			});
+		});
+	}
+
+	int? GetLineNumberOfAddress(ulong? address)
+	{
+		foreach (var pair in _LineAddresses)
+			if (pair.Value == address)
+				return pair.Key;
+		return null;
 	}
 
 	/// <summary>
@@ -87,24 +126,23 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 	readonly System.Collections.Generic.Dictionary<int, ulong> _LineAddresses = new System.Collections.Generic.Dictionary<int, ulong>();
 
 	/// <summary>
-	/// Replaces the listing: one line per instruction (or source line shown between them), with
-	/// the address of the instruction when the line has one.
+	/// Replaces the listing: one line per instruction. Each line carries its instruction (address,
+	/// text, length, source line) as an annotation, which the margins, commands and hover of the
+	/// disassembly view read (DebugExpressionHelper.GetPosition).
 	/// </summary>
-	public void SetListing(System.Collections.Generic.IEnumerable<(ulong? address, string text)> lines)
+	public void SetListing(BreakpointInfo[] instructions)
 	{
-		var text = new System.Text.StringBuilder();
+		instructions = instructions ?? Array.Empty<BreakpointInfo>();
 		_LineAddresses.Clear();
-		int index = 0;
-		foreach (var line in lines ?? System.Linq.Enumerable.Empty<(ulong?, string)>())
+		GetBufferInterface().ReplaceAll(string.Join("\n", instructions.Select(i => i.text)));
+		var scope = new DebugExpressionHelper.AddressScope { MinimumAddress = instructions.Length > 0 ? instructions[0].address : (ulong?)null };
+		for (int line = 0; line < instructions.Length; line++)
 		{
-			if (index > 0)
-				text.Append('\n');
-			text.Append(line.text);
-			if (line.address.HasValue)
-				_LineAddresses[index] = line.address.Value;
-			index++;
+			var instruction = instructions[line];
+			_LineAddresses[line] = instruction.address;
+			var source = new DebugExpressionHelper.InstructionSource { SourceLocation = instruction.rqp2, OffsetWithinLine = instruction.offset };
+			AttachAnnotation(line, new DebugExpressionHelper.DocumentPosition(instruction.address, instruction.text, instruction.length, source, scope));
 		}
-		GetBufferInterface().ReplaceAll(text.ToString());
 	}
 
 	/// <summary>The address of the instruction on the line (zero-based), or null.</summary>
