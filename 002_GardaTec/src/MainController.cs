@@ -1617,7 +1617,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             document?.ShowSource(address);
             if (document != null && activate)
             {
-                controller.core.debugger.OnDisassemblyShown();
+                controller.core.debugger.MarkRefreshPending();
             }
         }
 

@@ -533,7 +533,7 @@ namespace MelriLor
 			{
 				// Returns null when the debugger controller cannot be used, so callers must handle
 				// a missing session.
-				if (!_Root.core.debugger.Controller.IsAvailable())
+				if (!_Root.core.debugger.IsActive)
 					return null;
 				return new DebuggerControlSession(_Root);
 			}
