@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable;
@@ -109,6 +111,24 @@ namespace Dravidor.Tests
             box.SelectedItem = "a";
             box.MoveSelection(1);
             Assert.Equal("b", box.SelectedItem);
+        }
+
+        [AvaloniaFact]
+        public void GridColumnsShareTheWidthByStarsAndRowsFollowTheHeader()
+        {
+            var (tree, _, _) = CreateTree();
+            var grid = new HyperTreeGridBox { Tree = tree };
+            grid.Columns.Add(new HyperTreeGridColumn { Header = "N", Width = GridLength.Auto, DisplayMemberBinding = new Binding("Name") });
+            grid.Columns.Add(new HyperGridColumn { Header = "Size", Width = new GridLength(2, GridUnitType.Star), DisplayMemberBinding = new Binding("Size") });
+            grid.Columns.Add(new HyperGridColumn { Header = "Kind", Width = GridLength.Star });
+            ControlTests.Show(grid);
+            Dispatcher.UIThread.RunJobs();
+            var widths = grid.ColumnWidths;
+            Assert.InRange(widths[1], 2 * widths[2] - 2, 2 * widths[2] + 2);
+            var firstCell = grid.PresentedItems.First().GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "src");
+            Assert.True(widths[0] >= firstCell.DesiredSize.Width);
+            var row = grid.PresentedItems.First().GetVisualDescendants().OfType<Grid>().First(g => g.ColumnDefinitions.Count == 3);
+            Assert.Equal(widths, row.ColumnDefinitions.Select(c => c.ActualWidth).ToArray());
         }
 
         [AvaloniaFact]

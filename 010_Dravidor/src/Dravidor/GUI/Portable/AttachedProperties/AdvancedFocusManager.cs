@@ -121,6 +121,9 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 					if (_Element is TextBox tb)
 						tb.SelectAll();
 				}
+				// Focused once, the element is left alone from now on.
+				if (_Mode == AutoFocusMode.OnFirstLoad)
+					Dispose();
 			}
 
 			private void DoFocusDelayed()

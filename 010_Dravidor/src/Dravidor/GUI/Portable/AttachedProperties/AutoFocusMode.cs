@@ -25,5 +25,10 @@ namespace Dravidor.GUI.Portable.AttachedProperties
         /// and shown later (a filter box in a popup, say).
         /// </summary>
         WhenVisible,
+
+        /// <summary>
+        /// Focuses the element the first time it is loaded and shown, and never again.
+        /// </summary>
+        OnFirstLoad,
     }
 }
