@@ -343,6 +343,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public override wt92 gi(int index) => GetDocument(index);
 		public override bool v74() => true;
 
+		/// <summary>What the event with the index shows in a list of the trace's events (empty past the last one).</summary>
+		public TraceEventInfo DescribeRecordedEvent(int index) => GetEvent(index) is RecordedEvent e ? e.Info : default;
+
 		public override ITraceEvent GetEvent(int index)
 		{
 			lock (_Events)
@@ -480,6 +483,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			public TimeSpan ProcessingTimestamp { get; }
 			public IStoredPhysicalTracepoint Tracepoint { get; }
 			public byte[] Data => _Data;
+			public TraceEventInfo Info => _Info;
 			public bool IsFavorite { get; set; }
 			public bool IsInjected => false;
 			public string UserFriendlyName => _Info.Text;

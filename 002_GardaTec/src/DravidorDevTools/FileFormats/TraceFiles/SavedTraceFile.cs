@@ -58,6 +58,15 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The stored source document with the index, or null past the last one.</summary>
 		public wt92 gi(int index) => GetDocument(index);
 
+		/// <summary>The source file stored under the index, or null.</summary>
+		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is wt92 document ? new SavedFileRecord(document.axk2) : null;
+
+		/// <summary>The user header of the file (see t5p1), or null.</summary>
+		public byte[] GetMutableAreaContents() => Dravidor.IDE.Framework.Debugging.Recording.t5p1.hrm1(TraceFilePath);
+
+		/// <summary>The names of the graphs stored with the session (none in the stand-in).</summary>
+		public string[] GetStoredGraphNames() => Array.Empty<string>();
+
 		public class Header
 		{
 			/// <summary>The annotation sets of the sessions that annotated the trace; the last one is shown.</summary>
@@ -157,8 +166,21 @@ namespace Dravidor.IDE.Framework.Debugging.Recording
 {
 	public static class t5p1
 	{
-		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup); the stand-in writes none, so there is none to read.</summary>
-		public static byte[] hrm1(string path) => null;
+		static readonly System.Collections.Generic.Dictionary<string, byte[]> _Headers = new System.Collections.Generic.Dictionary<string, byte[]>();
+
+		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup), or null; the stand-in keeps headers in memory.</summary>
+		public static byte[] hrm1(string path)
+		{
+			lock (_Headers)
+				return _Headers.TryGetValue(path, out var header) ? (byte[])header.Clone() : null;
+		}
+
+		/// <summary>Replaces the user header of a saved session file.</summary>
+		public static void UpdateMutableFileData(string path, byte[] header)
+		{
+			lock (_Headers)
+				_Headers[path] = (byte[])header.Clone();
+		}
 	}
 }
 
