@@ -6,12 +6,15 @@ using Avalonia.Media;
 namespace Dravidor.GUI.Portable.Controls.Basic
 {
     /// <summary>
-    /// A 16-pixel icon followed by a text; the icon slot is dropped while there is no image.
+    /// An icon (ImageSize pixels square, 16 by default, with ImageMargin around it) followed by a
+    /// text; the icon slot is dropped while there is no image.
     /// </summary>
     public class IconLabel : UserControl
     {
         public static readonly StyledProperty<IImage> ImageProperty = AvaloniaProperty.Register<IconLabel, IImage>(nameof(Image));
         public static readonly StyledProperty<string> TextProperty = AvaloniaProperty.Register<IconLabel, string>(nameof(Text));
+        public static readonly StyledProperty<double> ImageSizeProperty = AvaloniaProperty.Register<IconLabel, double>(nameof(ImageSize), 16);
+        public static readonly StyledProperty<Thickness> ImageMarginProperty = AvaloniaProperty.Register<IconLabel, Thickness>(nameof(ImageMargin), new Thickness(0, 0, 4, 0));
 
         readonly Image _image = new Image { Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0), IsVisible = false };
         readonly TextBlock _text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
@@ -24,6 +27,8 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 
         public IImage Image { get => GetValue(ImageProperty); set => SetValue(ImageProperty, value); }
         public string Text { get => GetValue(TextProperty); set => SetValue(TextProperty, value); }
+        public double ImageSize { get => GetValue(ImageSizeProperty); set => SetValue(ImageSizeProperty, value); }
+        public Thickness ImageMargin { get => GetValue(ImageMarginProperty); set => SetValue(ImageMarginProperty, value); }
 
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
@@ -35,6 +40,10 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             }
             else if (change.Property == TextProperty)
                 _text.Text = Text;
+            else if (change.Property == ImageSizeProperty)
+                _image.Width = _image.Height = ImageSize;
+            else if (change.Property == ImageMarginProperty)
+                _image.Margin = ImageMargin;
         }
     }
 }
