@@ -53,6 +53,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 fixedHeight += bar.Control.DesiredSize.Height;
             }
 
+            var padding = Padding;
+            fixedHeight += padding.Top + padding.Bottom;
             double textHeight = double.IsInfinity(availableSize.Height) ? contentHeight : Math.Max(0, availableSize.Height - fixedHeight);
             double fixedWidth = 0;
             foreach (var bar in BarsOn(PortableDirection.Left).Concat(BarsOn(PortableDirection.Right)))
@@ -65,6 +67,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 _VerticalBar.Measure(new Size(ScrollBarThickness, textHeight));
                 fixedWidth += ScrollBarThickness;
             }
+            fixedWidth += padding.Left + padding.Right;
             _TextArea.Measure(new Size(Math.Max(0, width - fixedWidth), textHeight));
 
             double desiredWidth = fixedWidth;
@@ -123,7 +126,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 bar.Control.Arrange(new Rect(left, top, w, height));
                 left += w;
             }
-            _TextArea.Arrange(new Rect(left, top, Math.Max(0, right - left), height));
+            var padding = Padding;
+            _TextArea.Arrange(new Rect(left + padding.Left, top + padding.Top, Math.Max(0, right - left - padding.Left - padding.Right), Math.Max(0, height - padding.Top - padding.Bottom)));
 
             if (_FirstLine > MaxFirstLine)
                 _FirstLine = MaxFirstLine;

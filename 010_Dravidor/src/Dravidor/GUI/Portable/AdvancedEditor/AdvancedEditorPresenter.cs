@@ -56,6 +56,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public static readonly StyledProperty<IBrush?> ForegroundProperty =
             TemplatedControl.ForegroundProperty.AddOwner<AdvancedEditorPresenter>();
 
+        public static readonly StyledProperty<Thickness> PaddingProperty =
+            Decorator.PaddingProperty.AddOwner<AdvancedEditorPresenter>();
+
         const double ScrollBarThickness = 14;
         const int WheelLines = 3;
 
@@ -147,6 +150,34 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         {
             get => GetValue(ForegroundProperty);
             set => SetValue(ForegroundProperty, value);
+        }
+
+        /// <summary>The space between the text and the bars and scroll bars around it, in the editor's background.</summary>
+        public Thickness Padding
+        {
+            get => GetValue(PaddingProperty);
+            set => SetValue(PaddingProperty, value);
+        }
+
+        private IDisposable? _CodeFontFamilyBinding, _CodeFontSizeBinding;
+
+        /// <summary>Shows the text in the code font of the theme (CodeFontFamily, CodeFontSize) instead of the inherited one.</summary>
+        public bool UseCodeFont
+        {
+            get => _CodeFontFamilyBinding != null;
+            set
+            {
+                if (value == UseCodeFont)
+                    return;
+                _CodeFontFamilyBinding?.Dispose();
+                _CodeFontSizeBinding?.Dispose();
+                _CodeFontFamilyBinding = _CodeFontSizeBinding = null;
+                if (value)
+                {
+                    _CodeFontFamilyBinding = Bind(FontFamilyProperty, this.GetResourceObservable(CommonThemeKeys.Fonts.CodeFontFamilyKey));
+                    _CodeFontSizeBinding = Bind(FontSizeProperty, this.GetResourceObservable(CommonThemeKeys.Fonts.CodeFontSizeKey));
+                }
+            }
         }
 
         public bool IsEditable => !IsReadOnly && Document != null && !Document.IsReadOnly;
@@ -675,7 +706,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                     bar.Control.InvalidateVisual();
                 _TextArea.InvalidateText();
             }
-            else if (change.Property == MinimizeWidthProperty)
+            else if (change.Property == MinimizeWidthProperty || change.Property == PaddingProperty)
                 InvalidateMeasure();
             else if (change.Property == IsReadOnlyProperty)
                 UpdateTray();
