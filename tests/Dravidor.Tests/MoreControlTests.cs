@@ -4,15 +4,19 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.Portable.Lists;
 using Dravidor.GUI.Portable.SmartTextEditors;
 using Xunit;
 using SplitButton = Dravidor.GUI.Portable.Controls.Basic.SplitButton;
@@ -192,6 +196,41 @@ namespace Dravidor.Tests
             Dispatcher.UIThread.RunJobs();
             Assert.False(label.Controller.IsEditing);
             Assert.Equal("main.c", label.Text);
+        }
+
+        class FilterList { public string[] Entries { get; set; } }
+
+        [AvaloniaFact]
+        public void StringListEditorAddsMovesAndRemovesItemsOfTheBoundArray()
+        {
+            var model = new FilterList { Entries = new[] { "*.o", "build" } };
+            var templates = new ResourceInclude(new Uri("avares://Dravidor.Tests/")) { Source = new Uri("avares://DravidorPortableGUI/Lists/ListEditors.axaml") }.Loaded;
+            templates.TryGetResource("StringListEditor", null, out var template);
+            var editor = new StringListEditor { CanReorder = true, EditorTemplate = (IDataTemplate)template, DataContext = model };
+            editor.Bind(StringListEditor.ArrayProperty, new Binding(nameof(FilterList.Entries)));
+            var window = ControlTests.Show(editor);
+            var buttons = editor.GetVisualDescendants().OfType<Button>().ToList(); // add, remove, edit, up, down
+
+            // A new item is edited in the template's text box and joins the array on Enter.
+            ControlTests.Click(window, buttons[0]);
+            window.KeyTextInput("*.tmp");
+            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(new[] { "*.o", "build", "*.tmp" }, model.Entries);
+
+            // Escape drops a new item again.
+            ControlTests.Click(window, buttons[0]);
+            window.KeyTextInput("x");
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(3, model.Entries.Length);
+
+            var list = editor.GetVisualDescendants().OfType<ListBox>().Single();
+            list.SelectedIndex = 1;
+            ControlTests.Click(window, buttons[3]);
+            Assert.Equal(new[] { "build", "*.o", "*.tmp" }, model.Entries);
+            ControlTests.Click(window, buttons[1]);
+            Assert.Equal(new[] { "*.o", "*.tmp" }, model.Entries);
         }
     }
 }

@@ -4,7 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 namespace Dravidor.GUI.Portable.Lists
 {
-	partial class ListEditorTemplates : Avalonia.Controls.ResourceDictionary
+	public partial class ListEditorTemplates : Avalonia.Controls.ResourceDictionary
 	{
 		public ListEditorTemplates() => InitializeComponent();
 		/// <summary>
