@@ -415,6 +415,7 @@ namespace ObroVex.GUI.DialogWindows
 
 		public ViewModel Model { get; }
 		readonly ErrorReporter2 _Service;
+		public AIModelListDialog() : this(null, null) { }
 		private AIModelListDialog(ErrorReporter2 svc, ViewModel vm)
 		{
 			Model = vm;

@@ -18,6 +18,7 @@ namespace ObroVex.GUI.DialogWindows
     {
         readonly ErrorReporter2 _Service;
 
+        public PromptLookupDialog() : this(null, null) { }
         PromptLookupDialog(ErrorReporter2 service, ModelImpl model)
         {
             this.Model = model;

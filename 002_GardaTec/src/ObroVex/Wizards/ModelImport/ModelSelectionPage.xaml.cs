@@ -11,6 +11,7 @@ namespace ObroVex.Wizards.ModelImport
 	public partial class ModelSelectionPage : UserControl
 	{
 		public ModelImpl Model {get;}
+		public ModelSelectionPage() : this(null) { }
 		public ModelSelectionPage(ModelImpl model)
 		{
 			Model = model;

@@ -9,6 +9,7 @@ namespace ObroVex.Wizards.ModelImport
 		/// Page where the user picks whether models run locally, on a network Ollama server, or
 		/// with a cloud provider.
 		/// </summary>
+		public ModelTypePage() : this(null) { }
 		ModelTypePage(ModelImpl model)
 		{
 			Model = model;
