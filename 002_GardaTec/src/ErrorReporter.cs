@@ -8,9 +8,6 @@ using Dravidor.ObjectSystem;
 public static class ErrorReporter
 {
 	/// <summary>
-	/// The node of a source: the source itself when it is a node, else the node it lives in.
-	/// </summary>
-	/// <summary>
 	/// The node of the source: the source itself, or for a view, the node of its data context or
 	/// of the nearest parent view whose data context has one.
 	/// </summary>
@@ -18,7 +15,7 @@ public static class ErrorReporter
 	{
 		for (object o = source; o != null; o = ParentOf(o))
 		{
-			var node = DirectNodeOf(o) ?? DirectNodeOf((o as System.Windows.FrameworkElement)?.DataContext ?? (o as Avalonia.StyledElement)?.DataContext);
+			var node = DirectNodeOf(o) ?? DirectNodeOf(DataContextOf(o));
 			if (node != null)
 				return node;
 		}
@@ -26,6 +23,9 @@ public static class ErrorReporter
 	}
 
 	static ISystematicNode DirectNodeOf(object o) => o as ISystematicNode ?? (o as IFocusAware)?.SystematicNode;
+
+	// The WPF types are named only in these two methods, so a source that is a node itself never loads WPF.
+	static object DataContextOf(object view) => (view as System.Windows.FrameworkElement)?.DataContext ?? (view as Avalonia.StyledElement)?.DataContext;
 
 	static object ParentOf(object view)
 	{
