@@ -8,6 +8,7 @@ using Dravidor.Core.Text;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework;
 using Dravidor.IDE.Framework.DocumentSystem;
+using Dravidor.ObjectSystem;
 using DravidorDevTools.Abstractions;
 using DravidorDevTools.Commands;
 using DravidorDevTools.Debugging;

@@ -10,34 +10,6 @@ public interface ISystematicChild
 }
 
 /// <summary>
-/// The state of the workspace that decides which commands are enabled. The workspace sets one of
-/// None, HasProjects, Building and Debugging (debugging before building before having projects);
-/// a command's mask names the states it is enabled in, and it is enabled while any of its bits is
-/// set. The focus conditions (AnyView, DocumentOrOtherToolWindowIsInFocus) are bits of their own.
-/// </summary>
-[Flags]
-public enum CommandConditionMask
-{
-	None = 0,
-	HasProjects = 1,
-	Building = 2,
-	Debugging = 4,
-	AnyView = 8,
-	DocumentOrOtherToolWindowIsInFocus = 16,
-
-	ProjectLoaded = HasProjects | Building | Debugging,
-	OpenSolution = ProjectLoaded,
-	DebuggingAllowed = HasProjects,
-	DebugSessionIdle = HasProjects,
-	DebugSessionNotStarted = HasProjects | Building,
-	DebugSessionActive = Debugging,
-	DebuggerActive = Debugging,
-	DebuggerAttached = Debugging,
-	TracingSupported = Debugging,
-	Any = HasProjects | Building | Debugging | AnyView | DocumentOrOtherToolWindowIsInFocus,
-}
-
-/// <summary>
 /// How a settings tree is written: everything (Default), only what differs from the defaults
 /// (Minimal), with the names of the entries, or with a header.
 /// </summary>

@@ -25,7 +25,7 @@ namespace Dravidor.ObjectSystem
 		DebugSessionActive = Debugging,
 		DebuggerActive = Debugging,
 		DebuggerAttached = Debugging,
-		DebugSessionIdle = Debugging,
+		DebugSessionIdle = HasProjects,
 		Any = ProjectLoaded | DocumentOrOtherToolWindowIsInFocus | AnyView | TracingSupported,
 	}
 
