@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
+using Dravidor.Core.Tools;
 
 /// <summary>
 /// Creates the AI snippet editing documents by path name and caches the derived technique index and

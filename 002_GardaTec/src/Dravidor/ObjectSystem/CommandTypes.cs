@@ -92,13 +92,6 @@ namespace Dravidor.ObjectSystem
 		void Flush();
 	}
 
-	/// <summary>
-	/// Returned by the default command of a target.
-	/// </summary>
-	public interface ICommandResult
-	{
-	}
-
 	public interface ICommandRegistry
 	{
 		void Register(Type type);

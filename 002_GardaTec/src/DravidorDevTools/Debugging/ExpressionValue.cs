@@ -132,12 +132,4 @@ namespace DravidorDevTools.Debugging
 			}
 		}
 	}
-
-	/// <summary>
-	/// A register value that is a number.
-	/// </summary>
-	public interface ScalarValue
-	{
-		ExpressionValue GetScalarValue(out string hexString);
-	}
 }

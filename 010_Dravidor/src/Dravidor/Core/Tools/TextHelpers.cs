@@ -40,8 +40,8 @@ namespace Dravidor.Core.Tools
     /// <summary>Parses enum names, ignoring case.</summary>
     public static class EnumParser<T> where T : struct, Enum
     {
-        /// <summary>The value named by <paramref name="text"/>, or null when it names none.</summary>
-        public static T? TryParse(string text) => Enum.TryParse<T>(text, true, out var value) ? value : null;
+        /// <summary>The member of T that <paramref name="text"/> names (surrounding spaces ignored), or null when it names none.</summary>
+        public static T? TryParse(string text) => Enum.TryParse<T>(text?.Trim(), true, out var value) && Enum.IsDefined(value) ? value : null;
 
         public static T? Parse(string text) => TryParse(text);
     }
