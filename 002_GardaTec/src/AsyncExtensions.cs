@@ -75,7 +75,6 @@ public static class AsyncExtensions
 		readonly IDeferredResult<TIn> _Source;
 		TOut _Result;
 		bool _IsCompleted;
-		StatusReport _Status;
 
 		public TransformedResult(IDeferredResult<TIn> source)
 		{
@@ -84,7 +83,7 @@ public static class AsyncExtensions
 
 		public TOut Result => _Result;
 		public bool IsCompleted => _IsCompleted;
-		public StatusReport StatusMessage => _Status ?? _Source.StatusMessage;
+		public StatusReport StatusMessage => _Source.StatusMessage;
 		public ProgressModel Progress => _Source.Progress;
 
 		public event EventHandler Completed;
