@@ -10,14 +10,14 @@ global using ICommandArgs = Dravidor.ObjectSystem.ICommandArgs;
 global using EditorLineContext = IEditorLineContext;
 global using IEditorBar = IEditorAdornment;
 // The smart terminal's interfaces (0.cs IEditorHost, IChatCommandHandler; Interfaces.cs IProjectContext) name
-// E_build's terminal command model (src/TerminalCommandModel.cs) under these names.
+// The terminal command model (src/TerminalCommandModel.cs) under these names.
 global using DocumentFilter = CommandSet;
 global using OpenDocumentInfo = LineRange;
 global using QuickActionList = IQuickActionsHost;
 global using MessageExtractionJob = XBuildScanningJobBase;
 global using ConnectionResult = CachedLineList;
 global using ProjectSessionInfo = IPostCompletionCommandSummaryAnalysis;
-// A debugged type's source location, as the watch evaluator hands it out (A_debug's ExpressionPath, FrameLocator.cs).
+// A debugged type's source location, as the watch evaluator hands it out (ExpressionPath, FrameLocator.cs).
 global using DebugSourceLocation = ExpressionPath;
 // A document opened in an editor window, as the document service and the debugger's source views return it.
 global using OpenedDocument = IOpenedDocument;
@@ -27,7 +27,7 @@ global using AnnotationFactories = ElementSourceRegistry;
 global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
 // The IDE's services as the Avalonia views and dialogs name them (010's AppHost, like ErrorReporter2).
 global using GUIService = AppHost;
-// The trace file engine's names (A_debug's stand-in in DravidorDevTools/FileFormats/TraceFiles):
+// The trace file engine's names (the stand-in in DravidorDevTools/FileFormats/TraceFiles):
 // onj1 is TraceModel, the trace's viewer is TraceViewingSession, the reader factory that the
 // schemas decode events with is the expression index (IEvaluationOptions).
 global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;

@@ -1,4 +1,4 @@
-// A symbol lookup of the AI's context builder is the TestCase a TestSelection carries (C_editor);
+// A symbol lookup of the AI's context builder is the TestCase a TestSelection carries;
 // OutlineBuilder and SymbolLookup name it yp12.
 global using yp12 = TestCase;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stand-in for the trace file engine's reader of saved debug sessions (.dbgsession files) and for
 // the streams it stores beside the events (the expression index, the address index, the live
-// watch values). Like RecordedTraceEvents (A_debug's stand-in for the engine's recorder), it does
+// watch values). Like RecordedTraceEvents (the stand-in for the engine's recorder), it does
 // not read or write the trace file format: a saved session opens as an empty read-only trace with
 // no stored streams, whose annotation sets live in memory; the recording of live watch values
 // keeps none. The IDE's replay, annotation and live-watch code runs over it unchanged.
