@@ -262,9 +262,7 @@ class BreakpointMarginControl : PortableSimpleControl, IEditorBar, IBarLayout
                     // Re-reads the summary so the popup shown right after the click reflects the
                     // state the click handler just changed.
                     _hoveredContext = new LineMarginEntry(context.Line, context.Top, context.Bottom, _resolver.Find(context.Line));
-                    // 010's hover popup has no "show now" yet (requested in needs010.md); the
-                    // popup appears on the next hover.
-                    InvalidateVisual();
+                    _hoverPopup.RefreshNow();
                 }
             }
         }
