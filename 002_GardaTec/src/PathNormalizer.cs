@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
@@ -9,8 +8,6 @@ using System.IO;
 /// </summary>
 public static class PathNormalizer
 {
-	static readonly char[] Separators = { '/', '\\' };
-
 	public static string Normalize(string path) => Path.GetFullPath(path).Replace('\\', '/');
 
 	/// <summary>
@@ -19,19 +16,5 @@ public static class PathNormalizer
 	/// drives have nothing in common, so the result leaves every level of the base.
 	/// </summary>
 	public static string RelativeFromAbsoluteWindows(string baseDirectory, string fullPath, bool caseSensitive)
-	{
-		var comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-		string[] baseParts = (baseDirectory ?? "").Split(Separators, StringSplitOptions.RemoveEmptyEntries);
-		string[] parts = (fullPath ?? "").Split(Separators, StringSplitOptions.RemoveEmptyEntries);
-		int common = 0;
-		while (common < baseParts.Length && common < parts.Length && string.Equals(baseParts[common], parts[common], comparison))
-			common++;
-
-		var result = new List<string>();
-		for (int i = common; i < baseParts.Length; i++)
-			result.Add("..");
-		for (int i = common; i < parts.Length; i++)
-			result.Add(parts[i]);
-		return string.Join("\\", result);
-	}
+		=> Dravidor.Core.Tools.FileNameHelper.RelativeFromAbsoluteUnix(baseDirectory, fullPath, caseSensitive).Replace('/', '\\');
 }
