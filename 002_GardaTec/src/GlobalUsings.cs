@@ -2,6 +2,7 @@
 // name for the type on the right.
 global using DebugSessionGlobalConditions = DravidorDevTools.Debugging.DebugSessionState;
 global using ErrorReporter2 = AppHost;
+global using DisposeHelper = DisposableHelper;
 global using UiDispatcher = Dravidor.GUI.Portable.Abstractions.ActionScheduler;
 global using DispatchPriority = DispatcherPriorityValue;
 global using DialogCloseArgs = CloseArgs;

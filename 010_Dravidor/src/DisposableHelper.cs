@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 
 /// <summary>
 /// An IDisposable that runs an action once, and helpers that dispose an object held in a field
-/// and clear or replace it.
+/// and clear or replace it, or every object of a sequence.
 /// </summary>
 public sealed class DisposableHelper : IDisposable
 {
@@ -31,5 +32,22 @@ public sealed class DisposableHelper : IDisposable
         obj = newValue;
         if (!ReferenceEquals(old, newValue))
             old?.Dispose();
+    }
+
+    /// <summary>Disposes every object of the sequence; null entries are skipped.</summary>
+    public static void DisposeAll<T>(IEnumerable<T> objects) where T : IDisposable
+    {
+        if (objects == null)
+            return;
+        foreach (var obj in objects)
+            obj?.Dispose();
+    }
+
+    /// <summary>Disposes every object of the array in the field and clears the field.</summary>
+    public static void DisposeAll<T>(ref T[] field) where T : IDisposable
+    {
+        var objects = field;
+        field = null;
+        DisposeAll(objects);
     }
 }
