@@ -29,13 +29,13 @@ public class BackgroundTaskBase : CancelFlag, CancellationRegistration
 			if (!_Cancelled)
 			{
 				_Callbacks.Add(onCancel);
-				return new Registration(this, onCancel);
+				return new DisposeHelper(() => Unregister(onCancel));
 			}
 		}
 		// Already cancelled: the flag asks for the callback to run now.
 		if (flag)
 			onCancel();
-		return new Registration(null, null);
+		return new DisposeHelper(null);
 	}
 
 	/// <summary>Raises the signal: the job should stop. Only the first call runs the callbacks.</summary>
@@ -73,23 +73,5 @@ public class BackgroundTaskBase : CancelFlag, CancellationRegistration
 	{
 		lock (_Lock)
 			_Callbacks.Remove(callback);
-	}
-
-	sealed class Registration : IDisposable
-	{
-		BackgroundTaskBase _Owner;
-		readonly Action _Callback;
-
-		public Registration(BackgroundTaskBase owner, Action callback)
-		{
-			_Owner = owner;
-			_Callback = callback;
-		}
-
-		public void Dispose()
-		{
-			_Owner?.Unregister(_Callback);
-			_Owner = null;
-		}
 	}
 }

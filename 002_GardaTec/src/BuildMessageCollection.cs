@@ -52,7 +52,7 @@ public class BuildMessageCollection : NotifyPropertyChangedImpl
 			_Sources.Add(source);
 		if (select)
 			SelectedMessageSource = source;
-		return new Subscription(this, source);
+		return new DisposeHelper(() => RemoveSource(source));
 	}
 
 	public void RemoveSource(PresentableBuildMessagesSource source)
@@ -68,23 +68,5 @@ public class BuildMessageCollection : NotifyPropertyChangedImpl
 			return;
 		if (_SelectedMessageSource == source)
 			SelectedMessageSource = first;
-	}
-
-	sealed class Subscription : IDisposable
-	{
-		BuildMessageCollection _Owner;
-		readonly PresentableBuildMessagesSource _Source;
-
-		public Subscription(BuildMessageCollection owner, PresentableBuildMessagesSource source)
-		{
-			_Owner = owner;
-			_Source = source;
-		}
-
-		public void Dispose()
-		{
-			_Owner?.RemoveSource(_Source);
-			_Owner = null;
-		}
 	}
 }

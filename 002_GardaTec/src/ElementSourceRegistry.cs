@@ -21,7 +21,7 @@ public class ElementSourceRegistry : IControlFactory
 		if (owner == null)
 			throw new ArgumentNullException(nameof(owner));
 		_Owners.Add(owner);
-		return new Registration(this, owner);
+		return new DisposeHelper(() => _Owners.Remove(owner));
 	}
 
 	/// <summary>
@@ -42,23 +42,5 @@ public class ElementSourceRegistry : IControlFactory
 				return control;
 		}
 		return null;
-	}
-
-	sealed class Registration : IDisposable
-	{
-		ElementSourceRegistry _Registry;
-		readonly IElementSourceOwner _Owner;
-
-		public Registration(ElementSourceRegistry registry, IElementSourceOwner owner)
-		{
-			_Registry = registry;
-			_Owner = owner;
-		}
-
-		public void Dispose()
-		{
-			_Registry?._Owners.Remove(_Owner);
-			_Registry = null;
-		}
 	}
 }

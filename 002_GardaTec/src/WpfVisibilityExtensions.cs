@@ -13,19 +13,6 @@ public static class WpfVisibilityExtensions
 		DependencyPropertyChangedEventHandler handler = (s, e) => onChanged((bool)e.NewValue);
 		element.IsVisibleChanged += handler;
 		onChanged(element.IsVisible);
-		return new Subscription(() => element.IsVisibleChanged -= handler);
-	}
-
-	sealed class Subscription : IDisposable
-	{
-		Action _Remove;
-
-		public Subscription(Action remove) => _Remove = remove;
-
-		public void Dispose()
-		{
-			_Remove?.Invoke();
-			_Remove = null;
-		}
+		return new DisposeHelper(() => element.IsVisibleChanged -= handler);
 	}
 }

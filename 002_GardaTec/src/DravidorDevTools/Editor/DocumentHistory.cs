@@ -105,22 +105,9 @@ namespace DravidorDevTools.Editor.Coordinates
 			/// </summary>
 			public IDisposable TakeHistoryReference()
 			{
-				_Owner._SuspendCount++;
-				return new Reference(_Owner);
-			}
-
-			sealed class Reference : IDisposable
-			{
-				DocumentHistory _Owner;
-
-				public Reference(DocumentHistory owner) => _Owner = owner;
-
-				public void Dispose()
-				{
-					if (_Owner != null)
-						_Owner._SuspendCount--;
-					_Owner = null;
-				}
+				var owner = _Owner;
+				owner._SuspendCount++;
+				return new DisposeHelper(() => owner._SuspendCount--);
 			}
 		}
 	}

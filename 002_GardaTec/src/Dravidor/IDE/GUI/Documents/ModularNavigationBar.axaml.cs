@@ -189,25 +189,7 @@ namespace Dravidor.IDE.GUI.Documents
 				if (attachment == null)
 					return null;
 				Attachments.Add(attachment);
-				return new AttachmentHandle(this, attachment);
-			}
-
-			sealed class AttachmentHandle : IDisposable
-			{
-				ModelImpl _Owner;
-				readonly INavigationBarAttachment _Attachment;
-
-				public AttachmentHandle(ModelImpl owner, INavigationBarAttachment attachment)
-				{
-					_Owner = owner;
-					_Attachment = attachment;
-				}
-
-				public void Dispose()
-				{
-					_Owner?.Attachments.Remove(_Attachment);
-					_Owner = null;
-				}
+				return new DisposeHelper(() => Attachments.Remove(attachment));
 			}
 
 			public void Dispose()

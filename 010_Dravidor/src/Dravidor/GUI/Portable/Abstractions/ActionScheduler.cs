@@ -281,33 +281,15 @@ namespace Dravidor.GUI.Portable.Abstractions
                     if (!_Cancelled)
                     {
                         _OnCancel.Add(onCancel);
-                        return new Registration(this, onCancel);
+                        return new DisposableHelper(() => { lock (_OnCancel) _OnCancel.Remove(onCancel); });
                     }
                 }
                 if (flag)
                     onCancel();
-                return new Registration(this, null);
+                return new DisposableHelper(null);
             }
 
             public void xf(StatusReport report) => ReportStatus(report);
-
-            sealed class Registration : IDisposable
-            {
-                readonly WorkItem _Owner;
-                readonly Action _Callback;
-
-                public Registration(WorkItem owner, Action callback)
-                {
-                    _Owner = owner;
-                    _Callback = callback;
-                }
-
-                public void Dispose()
-                {
-                    lock (_Owner._OnCancel)
-                        _Owner._OnCancel.Remove(_Callback);
-                }
-            }
         }
     }
 }
