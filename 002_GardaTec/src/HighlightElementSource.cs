@@ -52,21 +52,12 @@ public class HighlightElementSource : ILayoutPassSource
 			if (line == null || _Ranges.Length == 0)
 				return null;
 
-			int index = line.Index;
 			var area = context.InlineAreaRelativeToLine;
 			List<SpanRect> spans = null;
 			foreach (var (range, brush) in _Ranges)
 			{
-				if (range.InclusiveStart.Line > index || range.ExclusiveEnd.Line < index)
+				if (!LayerHighlights.HighlightLayer.TryGetLineSpan(context, range, out double left, out double right) || right <= left)
 					continue;
-				// A range that starts on an earlier line is painted from the line start; one that
-				// ends on a later line runs to the end of the text (int.MaxValue is past the end).
-				int startColumn = range.InclusiveStart.Line == index ? range.InclusiveStart.CharOffset : 0;
-				int endColumn = range.ExclusiveEnd.Line == index ? range.ExclusiveEnd.CharOffset : int.MaxValue;
-				double left = context.StructuredPositionToPixels(null, startColumn).Offset;
-				double right = context.StructuredPositionToPixels(null, endColumn).Offset;
-				if (right <= left)
-					continue;	// e.g. a range that ends at column 0 of this line
 				spans ??= new List<SpanRect>();
 				spans.Add(new SpanRect(new Rect(left, area.Top, right - left, area.Height), brush));
 			}

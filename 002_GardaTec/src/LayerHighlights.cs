@@ -55,21 +55,12 @@ public class LayerHighlights : ILayoutPassSource
 			if (line == null || _Ranges.Length == 0)
 				return null;
 
-			int index = line.Index;
 			List<HighlightLayer.HighlightSegment> segments = null;
 			foreach (var (range, brush) in _Ranges)
 			{
-				if (range.InclusiveStart.Line > index || range.ExclusiveEnd.Line < index)
+				if (!HighlightLayer.TryGetLineSpan(context, range, out double left, out double right) || (int)right <= (int)left)
 					continue;
-				// A range that starts on an earlier line is painted from the line start; one that
-				// ends on a later line runs to the end of the text.
-				int startColumn = range.InclusiveStart.Line == index ? range.InclusiveStart.CharOffset : 0;
-				int endColumn = range.ExclusiveEnd.Line == index ? range.ExclusiveEnd.CharOffset : int.MaxValue;
-				int left = (int)context.StructuredPositionToPixels(null, startColumn).Offset;
-				int right = (int)context.StructuredPositionToPixels(null, endColumn).Offset;
-				if (right <= left)
-					continue;
-				(segments ??= new List<HighlightLayer.HighlightSegment>()).Add(new HighlightLayer.HighlightSegment(left, right, brush));
+				(segments ??= new List<HighlightLayer.HighlightSegment>()).Add(new HighlightLayer.HighlightSegment((int)left, (int)right, brush));
 			}
 
 			if (segments == null)
@@ -131,6 +122,25 @@ public class LayerHighlights : ILayoutPassSource
 			_Segments = segments?.ToArray() ?? Array.Empty<HighlightSegment>();
 			_RoundedCorners = roundedCorners;
 			_Frame = frame;
+		}
+
+		/// <summary>
+		/// The pixels (from the line start) between which the range lies on the context's line, false
+		/// when the range is not on that line. A range that starts on an earlier line is painted from
+		/// the line start; one that ends on a later line runs to the end of the text. A range that
+		/// ends at column 0 of the line gives right == left.
+		/// </summary>
+		public static bool TryGetLineSpan(IEditorLineContext context, SourceRange range, out double left, out double right)
+		{
+			int index = context.Line.Index;
+			left = right = 0;
+			if (range.InclusiveStart.Line > index || range.ExclusiveEnd.Line < index)
+				return false;
+			int startColumn = range.InclusiveStart.Line == index ? range.InclusiveStart.CharOffset : 0;
+			int endColumn = range.ExclusiveEnd.Line == index ? range.ExclusiveEnd.CharOffset : int.MaxValue;
+			left = context.StructuredPositionToPixels(null, startColumn).Offset;
+			right = context.StructuredPositionToPixels(null, endColumn).Offset;
+			return true;
 		}
 
 		public IReadOnlyList<HighlightSegment> Lines => _Segments;

@@ -49,22 +49,13 @@ public class ReviewDecorationProvider : ILayoutPassSource
 			if (line == null || _Ranges.Length == 0)
 				return null;
 
-			int index = line.Index;
 			var segments = new List<LayerHighlights.HighlightLayer.HighlightSegment>();
 			IPen pen = null;
 			foreach (var (range, rangePen) in _Ranges)
 			{
-				if (range.InclusiveStart.Line > index || range.ExclusiveEnd.Line < index)
+				if (!LayerHighlights.HighlightLayer.TryGetLineSpan(context, range, out double left, out double right) || (int)right <= (int)left)
 					continue;
-				// As in LayerHighlights: a range from an earlier line starts at the line start, one
-				// that goes on to a later line runs to the end of the text.
-				int startColumn = range.InclusiveStart.Line == index ? range.InclusiveStart.CharOffset : 0;
-				int endColumn = range.ExclusiveEnd.Line == index ? range.ExclusiveEnd.CharOffset : int.MaxValue;
-				int left = (int)context.StructuredPositionToPixels(null, startColumn).Offset;
-				int right = (int)context.StructuredPositionToPixels(null, endColumn).Offset;
-				if (right <= left)
-					continue;
-				segments.Add(new LayerHighlights.HighlightLayer.HighlightSegment(left, right, null));
+				segments.Add(new LayerHighlights.HighlightLayer.HighlightSegment((int)left, (int)right, null));
 				// One line's runs share one outline pen: the first range's kind decides it.
 				pen ??= rangePen;
 			}
