@@ -91,11 +91,30 @@ public class ComponentRegistrySnapshot
 		var id = type.GetCustomAttribute<ProjectTypeIdAttribute>(false);
 		var projectType = type.GetCustomAttribute<ProjectTypeAttribute>(false);
 		if (id == null && projectType == null)
-			return null;
+			return DescribeLanguageDriver(type);
 		var metadata = new ComponentMetadata { ID = id?.ID ?? type.FullName, UserFriendlyName = projectType?.Name };
 		if (projectType != null)
 			metadata.ProbingRules = new ProbingRule[] { new ProbingRule.ByReconstructedModel { ModelID = projectType.Name, Score = projectType.Score } };
 		return metadata;
+	}
+
+	/// <summary>
+	/// What a language driver says about itself: its language (ContentTypeID) and the file
+	/// extensions it claims, with their scores (FileExtension). Null for a class that is no driver.
+	/// </summary>
+	static ComponentMetadata DescribeLanguageDriver(Type type)
+	{
+		var contentType = type.GetCustomAttribute<ContentTypeIDAttribute>(false);
+		if (contentType == null)
+			return null;
+		return new ComponentMetadata
+		{
+			ID = contentType.ID,
+			NodeName = contentType.NodeName,
+			UserFriendlyName = contentType.UserFriendlyName,
+			ReportedCapabilities = contentType.ProvidesGlobalSymbols ? new[] { "ProvidesGlobalSymbolTree" } : null,
+			ProbingRules = type.GetCustomAttributes<FileExtensionAttribute>(false).Select(e => new ProbingRule.ByExtension { Extensions = e.Extension, Score = e.Score }).ToArray(),
+		};
 	}
 
 	/// <summary>An assembly with components or chunks; AssemblyFile is its path, or its file name within the component directory.</summary>
@@ -149,8 +168,9 @@ public class ComponentRegistrySnapshot
 
 /// <summary>
 /// The registry of the IDE's components: the classes of the component assemblies that describe
-/// themselves as components (ProjectTypeId, ProjectType). The component assemblies are the IDE's own and those
-/// loaded into the application that refer to it (its plug-ins); an installation may instead
+/// themselves as components (ProjectTypeId, ProjectType; ContentTypeID, FileExtension for a language driver).
+/// The component assemblies are the IDE's own and those loaded into the application or lying in the
+/// component directory that refer to it (its plug-ins); an installation may instead
 /// provide a prepared registry file, which is then read. A component of kind T is made from a
 /// TModel through its constructor taking one; the services made from the host's model are also
 /// registered by their kind (Registrations).
@@ -185,10 +205,41 @@ public abstract class ServiceContainerBase
 					var ownName = own.GetName().Name;
 					var assemblies = AppDomain.CurrentDomain.GetAssemblies()
 						.Where(a => a == own || (!a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == ownName)));
-					_Snapshot = ComponentRegistrySnapshot.Scan(assemblies);
+					_Snapshot = ComponentRegistrySnapshot.Scan(assemblies.Concat(LoadPlugins(ownName)).Distinct());
 				}
 			}
 			return _Snapshot;
+		}
+	}
+
+	/// <summary>
+	/// The plug-ins in the component directory: its assemblies that refer to the IDE's own, loaded
+	/// (their references are read first, so that other assemblies there are not loaded).
+	/// </summary>
+	IEnumerable<Assembly> LoadPlugins(string ownName)
+	{
+		if (BaseDllDirectory == null || !Directory.Exists(BaseDllDirectory))
+			yield break;
+		foreach (var file in Directory.GetFiles(BaseDllDirectory, "*.dll"))
+		{
+			bool isPlugin;
+			try
+			{
+				using (var stream = File.OpenRead(file))
+				using (var pe = new System.Reflection.PortableExecutable.PEReader(stream))
+				{
+					if (!pe.HasMetadata)
+						continue;
+					var reader = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+					isPlugin = reader.AssemblyReferences.Any(h => reader.GetString(reader.GetAssemblyReference(h).Name) == ownName);
+				}
+			}
+			catch (BadImageFormatException)
+			{
+				continue;
+			}
+			if (isPlugin)
+				yield return Assembly.LoadFrom(file);
 		}
 	}
 
@@ -249,6 +300,41 @@ public abstract class ServiceContainerBase
 	}
 
 	string ResolveAssemblyPath(string file) => Path.IsPathRooted(file) || BaseDllDirectory == null ? file : Path.Combine(BaseDllDirectory, file);
+}
+
+/// <summary>
+/// The language a language driver serves: its ID, the name of its command-system node, the name
+/// the user sees, and whether it provides the global symbol tree (its files are indexed).
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class ContentTypeIDAttribute : Attribute
+{
+	public ContentTypeIDAttribute(string id, string nodeName, string userFriendlyName, bool providesGlobalSymbols)
+	{
+		ID = id;
+		NodeName = nodeName;
+		UserFriendlyName = userFriendlyName;
+		ProvidesGlobalSymbols = providesGlobalSymbols;
+	}
+
+	public string ID { get; }
+	public string NodeName { get; }
+	public string UserFriendlyName { get; }
+	public bool ProvidesGlobalSymbols { get; }
+}
+
+/// <summary>A file extension (with the dot) a language driver opens, and how strongly it claims it (the highest score wins).</summary>
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public sealed class FileExtensionAttribute : Attribute
+{
+	public FileExtensionAttribute(string extension, int score)
+	{
+		Extension = extension;
+		Score = score;
+	}
+
+	public string Extension { get; }
+	public int Score { get; }
 }
 
 /// <summary>A kind of service, optionally under a name.</summary>

@@ -20,9 +20,10 @@ public interface IOperation<T>
 	T ws(TaskContext context) => Run(context);
 }
 
-/// <summary>Marks the request contexts that a source document hands to its backend.</summary>
+/// <summary>The request contexts that a source document hands to its backend: what the document was when the request was made.</summary>
 public interface IParseRequestContext
 {
+	ParseRequestData EditContext { get; }
 }
 
 /// <summary>What a document was when a request was made: its path, text, caret, edit version, the token and word at the caret.</summary>

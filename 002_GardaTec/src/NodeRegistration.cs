@@ -22,6 +22,18 @@ public class NodeRegistration
 		Order = order;
 	}
 
+	/// <summary>The language system's services for the editors of the driver (the same as Descriptor).</summary>
+	public ISourceResolver EditorResources => Descriptor;
+
+	/// <summary>
+	/// Makes an assembly that the driver's objects need present for them: the drivers run in
+	/// the IDE's own process, so it is loaded there.
+	/// </summary>
+	public void RegisterAssemblyForRemoting(string assemblyName)
+	{
+		System.Reflection.Assembly.Load(new System.Reflection.AssemblyName(assemblyName));
+	}
+
 	/// <summary>
 	/// Saves the value under the key fixed at construction.
 	/// </summary>

@@ -156,6 +156,9 @@ public static class CharClassifier
 	/// <summary>Letters, digits and '_' make up identifiers.</summary>
 	public static bool IsIdentifierChar(char c) => char.IsLetterOrDigit(c) || c == '_';
 
+	/// <summary>Letters and '_' start identifiers.</summary>
+	public static bool IsIdentifierStartChar(char c) => char.IsLetter(c) || c == '_';
+
 	/// <summary>True when the text at <paramref name="offset"/> starts a new word: at the start of the line or after a character that is no part of an identifier.</summary>
 	public static bool IsAfterSeparator(string line, int offset)
 	{

@@ -63,13 +63,13 @@ public interface IReconstructedSemanticOutline
 	DravidorDevTools.Parsing.SemanticOutline.ISemanticOutlineNode[] TopLevelNodes { get; }
 }
 
-/// <summary>The text a parser is given: the text, the line it starts at in its file (-1 for all of it) and what the file is.</summary>
+/// <summary>The text a parser is given: the text, the version of the document it was taken from (-1 when none) and what the file is.</summary>
 public class ITraceSource
 {
-	public ITraceSource(string text, int startLine, ParseSourceInfo sourceInfo = null)
+	public ITraceSource(string text, int snapshotVersion, ParseSourceInfo sourceInfo = null)
 	{
 		Text = text;
-		StartLine = startLine;
+		SnapshotVersion = snapshotVersion;
 		SourceInfo = sourceInfo;
 	}
 
@@ -77,12 +77,15 @@ public class ITraceSource
 	public ITraceSource(string text, object parserContext)
 	{
 		Text = text;
-		StartLine = -1;
+		SnapshotVersion = -1;
 		ParserContext = parserContext;
 	}
 
 	public string Text { get; }
-	public int StartLine { get; }
+	public string FormattedSourceText => Text;
+	public int SnapshotVersion { get; }
+	public string GetSourceText() => Text;
+	public int GetSnapshotVersion() => SnapshotVersion;
 	public ParseSourceInfo SourceInfo { get; }
 	public object ParserContext { get; }
 }
