@@ -1,16 +1,62 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Parsing.SemanticOutline;
+using DravidorDevTools.SymbolIndexes;
 using Xunit;
 
-/// <summary>The C# driver as the IDE joins it: found by the component registry, parsing through the language system.</summary>
+/// <summary>
+/// The C# driver as the IDE joins it: the component registry finds it beside the IDE, and the
+/// language system parses C# files with it, for their outlines and for the symbol index.
+/// </summary>
 public class CSharpOutlineTests : IDisposable
 {
 	class NotCancelled : CancelFlag
 	{
 		public bool dv() => false;
+	}
+
+	/// <summary>A project of the files in a folder: the folder engine's project is WPF-bound and does not run here.</summary>
+	class FolderOfFiles : IDocumentContainer, IFactory<ProjectBuildContext, IDocumentContainer>
+	{
+		class Node : ITreeNode
+		{
+			readonly ITreeNode[] _Children;
+
+			public Node(DocumentPath path, SearchFlags flags, ITreeNode[] children)
+			{
+				Path = path;
+				Flags = flags;
+				_Children = children;
+			}
+
+			public string Label => Path.FileName;
+			public SearchFlags Flags { get; }
+			public DocumentPath Path { get; }
+			public ObjectPair Kind => default(ObjectPair);
+			public IFocusAware Owner => null;
+			public ITreeNode[] GetChildren(IProjectTree tree) => _Children;
+		}
+
+		public ComponentMetadata GetMetadata() => new ComponentMetadata { ID = "test:folder" };
+
+		public IDocumentContainer Create(ProjectBuildContext model)
+		{
+			var files = Directory.GetFiles(model.Location.FullPath).Select(f => (ITreeNode)new Node(new DocumentPath(f), SearchFlags.IncludeHidden, null));
+			return new FolderOfFiles { Location = model.Location, Output = new Node(model.Location, SearchFlags.Line, files.ToArray()) };
+		}
+
+		public DocumentPath Location { get; private set; }
+		public ITreeNode Output { get; private set; }
+		public IEditorCommands Navigation => null;
+		public IProjectOwner Preferences => null;
+		public IEditorHost2 Toolbar => null;
+		public int GetDocumentIndex(DocumentPath path) => -1;
+		public StringList GetDocumentStatus(DocumentPath path) => default(StringList);
+		public void RegisterSource(ItemSourceBase source) => throw new NotSupportedException();
+		public void Dispose() => Output = null;
 	}
 
 	readonly string _Dir = Path.Combine(Path.GetTempPath(), "cv-csharp-" + Guid.NewGuid().ToString("N"));
@@ -20,48 +66,94 @@ public class CSharpOutlineTests : IDisposable
 	{
 		Directory.CreateDirectory(_Dir);
 		var logger = new DiagnosticsLogger();
-		// The resources (component) directory is where the driver's assembly lies, as beside the IDE.
+		// The component directory is where the driver's assembly lies, as beside the IDE.
 		_Workspace = new MainWorkspace(new BaseDirectories(_Dir, AppContext.BaseDirectory, false), new ViewDescriptor("CodeVROOM", "CodeVROOM", "CodeVROOM"), logger, new AppHost("CodeVROOM", typeof(CSharpOutlineTests).Assembly, null), "", new CommandHost(logger));
 	}
 
 	public void Dispose() => Directory.Delete(_Dir, true);
 
-	WrappedSemanticOutline OpenOutline(string text, out IndexSettings driver)
+	string WriteFile(params string[] lines)
 	{
 		var file = Path.Combine(_Dir, "Program.cs");
-		File.WriteAllText(file, text);
-		var snapshot = _Workspace.LanguageSystem.OpenOutline(new DocumentPath(file), false, default(DocumentPath), out driver);
-		return snapshot.GetOutline(new NotCancelled());
+		File.WriteAllText(file, string.Join("\n", lines));
+		return file;
 	}
 
-	static string Describe(RootedSemanticOutlineNode node) => $"{node.Name} {node.EntireRange.InclusiveStart.Line}:{node.EntireRange.InclusiveStart.CharOffset}-{node.EntireRange.ExclusiveEnd.Line}:{node.EntireRange.ExclusiveEnd.CharOffset}";
+	WrappedSemanticOutline OpenOutline(string file, out IndexSettings driver)
+		=> _Workspace.LanguageSystem.OpenOutline(new DocumentPath(file), false, default(DocumentPath), out driver).GetOutline(new NotCancelled());
+
+	static string[] Describe(RootedOutlineNodeCollection nodes) => nodes.AllNodes.Select(n => $"{n.Name} {n.EntireRange.InclusiveStart.Line}:{n.EntireRange.InclusiveStart.CharOffset}-{n.EntireRange.ExclusiveEnd.Line}:{n.EntireRange.ExclusiveEnd.CharOffset}").ToArray();
+
+	static IEnumerable<DiscoveredGlobalSymbolNodeBase> AllNodes(IEnumerable<DiscoveredGlobalSymbolNodeBase> nodes) => nodes.SelectMany(n => new[] { n }.Concat(AllNodes(n.GetChildren())));
+
+	static readonly string[] Program =
+	{
+		"using System;",
+		"Console.WriteLine(new Demo.Greeter().Greet());",
+		"return;",
+		"namespace Demo",
+		"{",
+		"    class Greeter",
+		"    {",
+		"        public string Greet() => \"hello\";",
+		"        void Log(string text) { }",
+		"    }",
+		"    class Counter { int Next() { return 1; } }",
+		"}",
+	};
 
 	[Fact]
-	public void OutlinesACSharpFileAndIndexesItsMethods()
+	public void OutlinesACSharpFile()
 	{
 		var language = Assert.Single(_Workspace.LanguageSystem.GetAllDriverInfos(), l => l.Value == "csharp");
 		Assert.Equal("C#", language.DisplayName);
 		Assert.True(language.SupportsOutline);
 
-		var outline = OpenOutline(string.Join("\n",
-			"using System;",
-			"Console.WriteLine(new Greeter().Greet());",
-			"return;",
-			"namespace Demo",
-			"{",
-			"    class Greeter",
-			"    {",
-			"        public string Greet() => \"hello\";",
-			"        void Log(string text) { }",
-			"    }",
-			"    class Counter { int Next() { return 1; } }",
-			"}"), out var driver);
+		var outline = OpenOutline(WriteFile(Program), out var driver);
 
 		Assert.Equal("csharp", driver.zz());
-		Assert.Equal(new[] { "Top-level statements 1:0-2:7", "Demo 3:0-11:1" }, outline.TopLevelNodes.AllNodes.Select(Describe));
-		Assert.Equal(new[] { "Console.WriteLine(new Greeter().Greet()); 1:0-1:41", "return; 2:0-2:7" }, outline.TopLevelNodes.AllNodes[0].ChildNodes.AllNodes.Select(Describe));
+		Assert.Equal(new[] { "Top-level statements 1:0-2:7", "Demo 3:0-11:1" }, Describe(outline.TopLevelNodes));
+		Assert.Equal(new[] { "Console.WriteLine(new Demo.Greeter().Greet()); 1:0-1:46", "return; 2:0-2:7" }, Describe(outline.TopLevelNodes.AllNodes[0].ChildNodes));
 		var demo = outline.TopLevelNodes.AllNodes[1];
-		Assert.Equal(new[] { "Greeter 5:4-9:5", "Counter 10:4-10:46" }, demo.ChildNodes.AllNodes.Select(Describe));
-		Assert.Equal(new[] { "Greet 7:8-7:41", "Log 8:8-8:33" }, demo.ChildNodes.AllNodes[0].ChildNodes.AllNodes.Select(Describe));
+		Assert.Equal(new[] { "Greeter 5:4-9:5", "Counter 10:4-10:46" }, Describe(demo.ChildNodes));
+		Assert.Equal(new[] { "Greet 7:8-7:41", "Log 8:8-8:33" }, Describe(demo.ChildNodes.AllNodes[0].ChildNodes));
+	}
+
+	[Fact]
+	public void FindsAMethodThroughTheSymbolIndex()
+	{
+		var file = WriteFile(Program);
+		_Workspace.workspace.OpenProject(new FolderOfFiles(), new DocumentPath(_Dir));
+		SymbolSearch.SymbolSearchResultEventArgs result = null;
+		_Workspace.navigator.ScheduleIndexing(_Workspace.LanguageSystem.GetSourceByLanguageId("csharp"), new SymbolSearch(_Workspace.ProductVersion, new LookupRequest("Log"), r => result = r));
+		for (int i = 0; i < 200 && result?.IsFinal != true; i++)
+		{
+			Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+			System.Threading.Thread.Sleep(50);
+		}
+
+		Assert.True(result?.IsFinal);
+		var match = Assert.Single(AllNodes(result.Symbols).OfType<ISymbolNodePresenter>());
+		Assert.Equal("Demo::Greeter::Log", match.ylp().GetKey(KeyFormat.Full));
+		Assert.Equal(new[] { new DocumentPath(file) }, match.jxq2.GetFiles());
+	}
+
+	[Fact]
+	public void OutlinesWhatRoslynRecoversFromASyntaxError()
+	{
+		var outline = OpenOutline(WriteFile(
+			"class Broken",
+			"{",
+			"    void Good() { }",
+			"    int ;",
+			"    void Unfinished(int x",
+			"    int Count;",
+			"}",
+			"class Next { }"), out _);
+
+		// Roslyn recovers the declarations around the errors: the field without a name is left
+		// out, and the unclosed parameter list runs on over the next line, so Count is lost in it.
+		Assert.Equal(new[] { "Broken 0:0-6:1", "Next 7:0-7:14" }, Describe(outline.TopLevelNodes));
+		Assert.Equal(new[] { "Good 2:4-2:19", "Unfinished 4:4-5:14" }, Describe(outline.TopLevelNodes.AllNodes[0].ChildNodes));
 	}
 }
