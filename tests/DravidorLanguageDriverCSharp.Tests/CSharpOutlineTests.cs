@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DravidorDevTools.Documents;
+using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.Parsing.SemanticOutline;
 using DravidorDevTools.SymbolIndexes;
 using Xunit;
@@ -57,6 +58,13 @@ public class CSharpOutlineTests : IDisposable
 		public StringList GetDocumentStatus(DocumentPath path) => default(StringList);
 		public void RegisterSource(ItemSourceBase source) => throw new NotSupportedException();
 		public void Dispose() => Output = null;
+	}
+
+	/// <summary>A parse request of an open document, as its editor makes it.</summary>
+	class ParseRequest : DocumentParsing.IParseRequest
+	{
+		public DocumentParsing.ParseFlags ReparseFlags => DocumentParsing.ParseFlags.Outline;
+		public ParseRequestData EditContext { get; set; }
 	}
 
 	readonly string _Dir = Path.Combine(Path.GetTempPath(), "cv-csharp-" + Guid.NewGuid().ToString("N"));
@@ -155,5 +163,26 @@ public class CSharpOutlineTests : IDisposable
 		// out, and the unclosed parameter list runs on over the next line, so Count is lost in it.
 		Assert.Equal(new[] { "Broken 0:0-6:1", "Next 7:0-7:14" }, Describe(outline.TopLevelNodes));
 		Assert.Equal(new[] { "Good 2:4-2:19", "Unfinished 4:4-5:14" }, Describe(outline.TopLevelNodes.AllNodes[0].ChildNodes));
+	}
+
+	[Fact]
+	public void AnswersAnOpenDocumentsParseWithItsOutlineAndColoursItsLines()
+	{
+		var backend = _Workspace.LanguageSystem.GetSourceByLanguageId("csharp").CreateBackend(null, null);
+		var request = new ParseRequest { EditContext = new ParseRequestData(new DocumentPath(Path.Combine(_Dir, "Open.cs")), "class Open { void Edited() { } }", default(SourceCoordinates), 7, default(LexToken), null, null) };
+
+		var outline = backend.Annotator.QueryParse(request).Run(null).GetOutline();
+
+		var type = Assert.Single(outline.TopLevelNodes);
+		Assert.Equal("Open", type.Name.PrimaryName);
+		Assert.Equal("Edited", Assert.Single(type.ChildNodes).Name.PrimaryName);
+		Assert.Null(backend.Annotator.QueryGoTo(null));
+
+		LexerState state = null;
+		string Colour(string line) => string.Join(" ", backend.Tokenizer.TokenizeLine(new LexerLineInput(line, 0, null, null, default(ScanFlags), default(DocumentPath)), ref state)
+			.Select(t => t.Chunk.RawValueForColorMapping + ":" + t.GetText(null)));
+		Assert.Equal("Comment:/* open", Colour("/* open"));
+		Assert.Equal("Comment: closed */ Keyword:int Identifier:x Operator:= Number:0x1F Operator:; Comment:// done", Colour(" closed */ int x = 0x1F; // done"));
+		Assert.Equal("Keyword:var Identifier:s Operator:= String:@\"a\\\" Operator:+ String:\"b\\\"c\"", Colour("var s = @\"a\\\" + \"b\\\"c\""));
 	}
 }
