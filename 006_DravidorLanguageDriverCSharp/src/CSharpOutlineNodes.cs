@@ -100,66 +100,41 @@ namespace Dravidor.LanguageDriver.CSharp
 		public static ReconstructedCSharpOutlineNode TryCreate(CSharpOutline outline, ReconstructedCSharpOutlineNode parent, SyntaxNode syntax, List<HighlightSpan> highlightingSpans)
 		{
 			SyntaxToken identifier;
-			string name;
-			IndexableNameSubtype subtype;
+			string name = null;
+			var subtype = IndexableNameSubtype.Function;
 			bool hasBody = false;
 			IEnumerable<SyntaxNode> members = null;
 			switch (syntax)
 			{
 				case BaseNamespaceDeclarationSyntax ns:
-					identifier = ns.Name.GetFirstToken();
-					name = ns.Name.ToString();
-					subtype = IndexableNameSubtype.Namespace;
-					members = ns.Members;
+					(identifier, name, subtype, members) = (ns.Name.GetFirstToken(), ns.Name.ToString(), IndexableNameSubtype.Namespace, ns.Members);
 					break;
 				case TypeDeclarationSyntax type:
-					identifier = type.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Type;
-					members = type.Members;
+					(identifier, subtype, members) = (type.Identifier, IndexableNameSubtype.Type, type.Members);
 					break;
 				case EnumDeclarationSyntax enumType:
-					identifier = enumType.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Type;
+					(identifier, subtype) = (enumType.Identifier, IndexableNameSubtype.Type);
 					break;
 				case DelegateDeclarationSyntax d:
-					identifier = d.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Type;
+					(identifier, subtype) = (d.Identifier, IndexableNameSubtype.Type);
 					break;
 				case MethodDeclarationSyntax m:
-					identifier = m.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Function;
-					hasBody = m.Body != null || m.ExpressionBody != null;
+					(identifier, hasBody) = (m.Identifier, m.Body != null || m.ExpressionBody != null);
 					break;
 				case ConstructorDeclarationSyntax c:
-					identifier = c.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Function;
-					hasBody = c.Body != null || c.ExpressionBody != null;
+					(identifier, hasBody) = (c.Identifier, c.Body != null || c.ExpressionBody != null);
 					break;
 				case LocalFunctionStatementSyntax f:
-					identifier = f.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Function;
-					hasBody = f.Body != null || f.ExpressionBody != null;
+					(identifier, hasBody) = (f.Identifier, f.Body != null || f.ExpressionBody != null);
 					break;
 				case PropertyDeclarationSyntax p:
-					identifier = p.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Variable;
+					(identifier, subtype) = (p.Identifier, IndexableNameSubtype.Variable);
 					break;
 				case EventDeclarationSyntax e:
-					identifier = e.Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Variable;
+					(identifier, subtype) = (e.Identifier, IndexableNameSubtype.Variable);
 					break;
 				case BaseFieldDeclarationSyntax field when field.Declaration.Variables.Count > 0:
-					identifier = field.Declaration.Variables[0].Identifier;
-					name = identifier.ValueText;
-					subtype = IndexableNameSubtype.Variable;
+					(identifier, subtype) = (field.Declaration.Variables[0].Identifier, IndexableNameSubtype.Variable);
 					break;
 				case StatementSyntax statement when parent == null:
 					var text = outline.GetSpanText(statement.Span);
@@ -170,6 +145,7 @@ namespace Dravidor.LanguageDriver.CSharp
 				default:
 					return null;
 			}
+			name = name ?? identifier.ValueText;
 			if (identifier.IsMissing || string.IsNullOrEmpty(name))
 				return null;
 
