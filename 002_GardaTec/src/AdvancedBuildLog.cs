@@ -181,7 +181,7 @@ public class AdvancedBuildLog : BuildLog2
 		}
 	}
 
-	class Message : BuildMessage2
+	class Message : BuildMessage2, BuildMessage3
 	{
 		public Message(BuildMessageRecord record, IProjectScope scope, string targetName)
 		{
@@ -192,7 +192,8 @@ public class AdvancedBuildLog : BuildLog2
 
 		public BuildMessageRecord Record { get; }
 		public IProjectScope ProjectScope { get; }
-		public BuildMessage3 AttachableMessage => null;
+		/// <summary>The message itself is what the log's document finds its lines by (BuildLogDocument.GoToMessage).</summary>
+		public BuildMessage3 AttachableMessage => this;
 		public string TargetName { get; }
 		public string TranslationUnitHint => Record.Location.File.IsValid ? Record.Location.File.FullPath : null;
 	}

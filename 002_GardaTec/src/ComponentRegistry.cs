@@ -81,8 +81,9 @@ public class ComponentRegistrySnapshot
 
 	/// <summary>
 	/// What a class says about itself as a component: a project engine names its ID
-	/// (ProjectTypeId) and the project model it opens, with its score (ProjectType). Null for a
-	/// class that is no component.
+	/// (ProjectTypeId) and the project model it opens, with its score (ProjectType); a project
+	/// file holding that model (its root element) is opened by the engine too. Null for a class
+	/// that is no component.
 	/// </summary>
 	static ComponentMetadata Describe(Type type)
 	{
@@ -94,7 +95,7 @@ public class ComponentRegistrySnapshot
 			return null;
 		var metadata = new ComponentMetadata { ID = id?.ID ?? type.FullName, UserFriendlyName = projectType?.Name };
 		if (projectType != null)
-			metadata.ProbingRules = new ProbingRule[] { new ProbingRule.ByReconstructedModel { ModelID = projectType.Name, Score = projectType.Score } };
+			metadata.ProbingRules = new ProbingRule[] { new ProbingRule.ByReconstructedModel { ModelID = projectType.Name, Score = projectType.Score }, new ProbingRule.ByElementName { ElementNames = projectType.Name, Score = projectType.Score } };
 		return metadata;
 	}
 

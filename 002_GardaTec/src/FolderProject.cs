@@ -487,6 +487,9 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		}
 	}
 
+	/// <summary>The Properties of the project's items are the project's own properties page.</summary>
+	void ShowProperties() => workspace.Documents.CreateVirtualDocument(new VirtualDocumentRequest.ProjectBased(ProjectPath, VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties));
+
 	private class ProjectFolder : DocumentHostBase
 	{
 		private readonly FolderProject _Project;
@@ -507,7 +510,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 				ErrorReporter.RegisterCommandTarget(SystematicNode, new RootCommandTarget(this), CommandFlags.None);
 		}
 
-		private class CommandTarget : INewFileSink, ISystematicCommandTarget, IReloadableFolder, INavigablePhysicalFolder
+		private class CommandTarget : INewFileSink, ISystematicCommandTarget, IReloadableFolder, INavigablePhysicalFolder, IProjectItemWithAddCommands, IProjectItemWithProperties
 		{
 			private ProjectFolder _Object;
 
@@ -554,6 +557,23 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 			{
 				DoReload(null);
 			}
+
+			public void ShowProperties(CommandContext2 context) => _Object._Project.ShowProperties();
+
+			/// <summary>
+			/// New files and folders are the INewFileSink commands, and a folder has no item
+			/// templates; the add command of its own is an existing file, copied into the folder.
+			/// </summary>
+			public CommandAvailability CanAddtem(AddableItemKind kind) => kind == AddableItemKind.ExistingItem ? CommandAvailability.Enabled : CommandAvailability.Disabled;
+
+			public void AddItem(CommandContext2 context, AddableItemKind mode)
+			{
+				if (mode != AddableItemKind.ExistingItem)
+					return;
+				string file = WpfCommonDialogs.SelectFile(new FileDialogOptions(Dravidor.GUI.Portable.Services.FileDialogType.Open, "Add Existing Item", null));
+				if (file != null)
+					CreateFileWithContents(Path.GetFileName(file), File.ReadAllBytes(file));
+			}
 		}
 
 		private class RootCommandTarget : IRootProjectItem, ISystematicCommandTarget
@@ -588,7 +608,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 			ErrorReporter.RegisterCommandTarget(SystematicNode, new CommandTarget(this), CommandFlags.None);
 		}
 
-		private class CommandTarget : IEditablePhysicalItem, ISystematicCommandTarget, INavigablePhysicalFile
+		private class CommandTarget : IEditablePhysicalItem, ISystematicCommandTarget, INavigablePhysicalFile, IProjectItemWithProperties
 		{
 			private ProjectFile _File;
 
@@ -614,6 +634,8 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 			}
 
 			public DeleteModes SupportedDeleteModes => DeleteModes.Recycle;
+
+			public void ShowProperties(CommandContext2 context) => _File._Project.ShowProperties();
 
 			public DocumentPath Rename(string newName)
 			{

@@ -29,9 +29,13 @@ namespace Dravidor.ObjectSystem
 		public bool UseOriginalMethodName { get; set; }
 		/// <summary>
 		/// A flags value of any enum: the command is enabled while any of its bits is set in the
-		/// conditions of that enum type. Null leaves the command always enabled.
+		/// conditions of that enum type. Null, or a value with no bits (None), leaves the command
+		/// always enabled: such a value reads back as null.
 		/// </summary>
-		public object GlobalConditionMask { get; set; }
+		public object GlobalConditionMask { get => _GlobalConditionMask; set => _GlobalConditionMask = ConditionOrNull(value); }
+		object _GlobalConditionMask;
+
+		internal static object ConditionOrNull(object mask) => mask is Enum e && Convert.ToInt64(e) == 0 ? null : mask;
 		/// <summary>The name of a property or method of the target that gives the command's status.</summary>
 		public string CommandStatusPropertyName { get; set; }
 		/// <summary>An object by which the command's key binding can be looked up.</summary>
@@ -114,7 +118,8 @@ namespace Dravidor.ObjectSystem
 		/// As VisibleCommandAttribute.GlobalConditionMask, for every command of the type; it takes
 		/// precedence over the commands' own.
 		/// </summary>
-		public object GlobalConditionMask { get; set; }
+		public object GlobalConditionMask { get => _GlobalConditionMask; set => _GlobalConditionMask = VisibleCommandAttribute.ConditionOrNull(value); }
+		object _GlobalConditionMask;
 	}
 
 	/// <summary>

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Dravidor.ObjectSystem;
+using DravidorDevTools.Documents;
+using DravidorDevTools.Parsing.BuildLog;
+using GardaTec.Dialogs;
+using Xunit;
+
+public class ProjectCommandTests : IDisposable
+{
+	readonly string _Dir = Directory.CreateTempSubdirectory("projects").FullName;
+
+	public void Dispose() => Directory.Delete(_Dir, true);
+
+	/// <summary>The IDE's own services as New Project gives them to a project type: the path that it opens as a project.</summary>
+	class Host : IDocumentHost3
+	{
+		public readonly List<DocumentPath> Opened = new List<DocumentPath>();
+		public AppHost Settings => null;
+		public IPreferencesEngine Cache => null;
+		public void Rename(DocumentPath path, DocumentPath newPath = default) => Opened.Add(path);
+		public T GetService<T>() => default;
+	}
+
+	/// <summary>The workspace opens a project file with the engine whose probing rule claims its root element.</summary>
+	static void AssertOpensAsFolderProject(ServiceLocator registry, DocumentPath projectFile)
+	{
+		var root = XDocument.Load(projectFile.FullPath).Root.Name.LocalName;
+		var engine = registry.EnumerateComponents<ProjectBuildContext, IDocumentContainer>(true)
+			.Single(e => e.GetMetadata().ProbingRules.OfType<ComponentRegistrySnapshot.ProbingRule.ByElementName>().Any(r => r.ElementNames == root));
+		Assert.Equal("builtin:folder", engine.GetMetadata().ID);
+	}
+
+	[Fact]
+	public void NewProjectCreatesAFolderProject()
+	{
+		var registry = new ServiceLocator(null, null, null);
+		var types = registry.EnumerateComponents<EmptyContext, IStatusPresenter>(false).Select(f => f.Create(new EmptyContext())).ToArray();
+		var folderProject = Assert.Single(types);
+		Assert.Equal("Folder Project", folderProject.Title);
+
+		var host = new Host();
+		folderProject.Apply(host, new DocumentOpenRequest(new DocumentPath(_Dir), "Project1", false));
+
+		var opened = Assert.Single(host.Opened);
+		Assert.Equal(Path.Combine(_Dir, "Project1", "Project1.sysproj"), opened.FullPath);
+		AssertOpensAsFolderProject(registry, opened);
+	}
+
+	[Fact]
+	public void ImportOffersAnyFolderUnderItsNameAndKeepsItsSettings()
+	{
+		var registry = new ServiceLocator(null, null, null);
+		var wizards = registry.EnumerateComponents<EmptyContext, IStatusPresenter>(false).Select(f => f.Create(new EmptyContext())).OfType<IDocumentLookup>().ToArray();
+		var folder = Directory.CreateDirectory(Path.Combine(_Dir, "blinky")).FullName;
+		var settings = Path.Combine(folder, "blinky.sysproj");
+		File.WriteAllText(settings, "<FolderBasedProject><Configurations><Configuration><Name>Debug</Name></Configuration></Configurations></FolderBasedProject>");
+
+		var model = new ImportProjectDialog.ModelImpl(wizards);
+		model.ImportDirectory = Path.Combine(_Dir, "missing");
+		Assert.Null(model.MatchingWizards);
+		model.ImportDirectory = folder;
+		Assert.Equal("Folder Project", model.SelectedWizard.Name);
+		Assert.Equal("blinky", model.ProjectName);
+
+		CloseArgs import = null;
+		model.RequestClose += (s, e) => import = e;
+		model.TriggerImport();
+		var result = model.CompleteOrThrow(import);
+		var host = new Host();
+		result.Wizard.Apply(host, result.Request);
+
+		Assert.Equal(settings, Assert.Single(host.Opened).FullPath);
+		Assert.Contains("<Name>Debug</Name>", File.ReadAllText(settings));
+		AssertOpensAsFolderProject(registry, host.Opened[0]);
+	}
+
+	[Fact]
+	public void TheFileTreeProjectCommandsAreEnabledInEveryState()
+	{
+		// The commands a project's node in the file tree registers (ProjectTreeNode.ProjectCommandsNode).
+		var target = typeof(ProjectTreeNode).GetNestedType("ProjectCommandsNode", BindingFlags.NonPublic).GetNestedType("CommandTarget");
+		var host = new CommandHost(new DiagnosticsLogger());
+		var entry = Assert.Single(host.registry.CollectTargets(new ObjectNode(host, null, null, null), (ISystematicCommandTarget)Activator.CreateInstance(target, new object[] { null }))).entry;
+		var commands = entry.Commands.Where(c => new[] { "Build", "Rebuild", "Clean", "Debug/Debug Project" }.Contains(c.MenuItemName)).ToArray();
+		Assert.Equal(4, commands.Length);
+		Assert.All(commands, c => Assert.Null(c.options.ConditionMask));
+	}
+
+	[Fact]
+	public void GoToBuildLogFindsTheLinesOfAMessage()
+	{
+		var log = new AdvancedBuildLog(null, null, BuildLogCategory.Build, "Build", false);
+		var document = new BuildProgressDocument(null, null, log);
+		log.AppendLine(new BuildMessage("gcc -c main.c", BuildMessageSeverity.Message, default), null, null, null, null);
+		var pending = log.CreatePendingMessage(null, null);
+		log.AppendLine(new BuildMessage("main.c:3:5: error: 'x' undeclared", BuildMessageSeverity.Error, default), null, null, null, null);
+		var record = new BuildMessageRecord { Text = "'x' undeclared", Type = ParsedBuildMessageType.Error };
+		pending.Complete(record, 0);
+
+		document.GoToMessage(Assert.Single(log.AllMessages).AttachableMessage);
+
+		Assert.Same(record, document.GetActiveMessage());
+		Assert.Equal(1, document.GetView().Position.Line);
+	}
+}
