@@ -109,7 +109,7 @@ public class EndpointRegistry
 	/// <summary>
 	/// The stored settings of one port; listeners hear of every change.
 	/// </summary>
-	public class EndpointHandle : ConnectionSettings2
+	public class EndpointHandle : ConnectionSettings2, DravidorDevTools.Terminal.LowLevel.ISerialTerminalSettingsModel
 	{
 		readonly EndpointRegistry _Registry;
 		internal EndpointHandle(EndpointRegistry registry, ConnectionSettings2 saved)
@@ -133,6 +133,29 @@ public class EndpointRegistry
 			var copy = Snapshot();
 			copy.Sessions = _Registry.Sessions;
 			return copy;
+		}
+
+		string _UncommittedBaudRate;
+
+		/// <summary>The baud rate as it is typed in the terminal's bar; CommitBaudRate makes it the port's.</summary>
+		public string UncommittedBaudRate
+		{
+			get => _UncommittedBaudRate ?? BaudRate.ToString();
+			set
+			{
+				_UncommittedBaudRate = value;
+				OnPropertyChanged(nameof(UncommittedBaudRate));
+			}
+		}
+
+		public int[] SuggestedBaudRates => new[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600 };
+
+		/// <summary>A typed rate that is no positive number is dropped; the bar then shows the rate in force.</summary>
+		public void CommitBaudRate()
+		{
+			if (int.TryParse(_UncommittedBaudRate, out int rate) && rate > 0)
+				BaudRate = rate;
+			UncommittedBaudRate = null;
 		}
 	}
 

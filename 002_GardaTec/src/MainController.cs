@@ -1082,7 +1082,11 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
     public void RunTerminalCommand(string command, string documentName)
     {
-        DocumentPath path = new DocumentPath(documentName, "internal:TerminalCommands", false);
+        // The documents are kept in memory by their own loader, registered with the first one.
+        using (var loader = core.Projects.Loaders.GetLoader(TerminalCommandDocuments.LoaderID))
+            if (loader == null)
+                core.Projects.Loaders.RegisterLoader(TerminalCommandDocuments.LoaderID, new TerminalCommandDocuments());
+        DocumentPath path = new DocumentPath(documentName, TerminalCommandDocuments.LoaderID, false);
         IDockableProjectDocument document = OpenDocument2(path, null, OpenOptions.Activate | OpenOptions.Silent | OpenOptions.Focus | OpenOptions.Hidden) as IDockableProjectDocument;
         if (document != null)
         {
@@ -1104,7 +1108,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
     public IDisposable DisconnectTerminals(string portName)
     {
-        LowLevelTerminalToolControl.ModelImpl[] terminals = toolWindows.GetInstancesOfType<TerminalMenuCommand, LowLevelTerminalToolControl.ModelImpl>(TerminalMenuCommand.SerialPort);
+        LowLevelTerminalToolControl.ModelImpl[] terminals = toolWindows.GetInstancesOfType<PortableToolWindowType, LowLevelTerminalToolControl.ModelImpl>(PortableToolWindowType.SerialPort);
         List<LowLevelTerminalToolControl.ModelImpl> disconnected = null;
         // A null result from the tool window manager is treated as no terminals.
         if (terminals == null)
