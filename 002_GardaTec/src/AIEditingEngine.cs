@@ -586,6 +586,7 @@ public class AIEditingEngine : DocumentHostBase
                 router.np6<DebugToolCatalog.QueryThreads>(x => new DebugToolCatalog.QueryThreads(x));
                 router.np6<ResumeCommand>(x => new ResumeCommand(x));
                 router.np6<RestartTargetCommand>(x => new RestartTargetCommand(x));
+                router.np6<AskUserActionTool>(x => new AskUserActionTool(x));
             }
             if (capability == "debugger:context")
             {

@@ -371,6 +371,8 @@ internal class DebugCommandRunner
             {
                 modalResponseToUser = criticalErrorTool.ToUserReport();
             }
+            // Else an action the model asked the user to take is shown (the first one).
+            modalResponseToUser = modalResponseToUser ?? contexts.OfType<AskUserActionTool>().FirstOrDefault()?.ToUserPrompt();
             if (modalResponseToUser == null)
             {
                 // If the target was resumed but no stop was recorded and no batch ran, the final
