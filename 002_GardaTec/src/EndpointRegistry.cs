@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Xml.Serialization;
 using Dravidor.Core.Tools;
+using Serial = DravidorDevTools.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
 
 /// <summary>
 /// Line settings of one serial port. The registry keeps one per port and saves them when they
@@ -122,6 +123,11 @@ public class EndpointRegistry
 			StopBits = saved.StopBits;
 			Handshake = saved.Handshake;
 			SettingsChanged += (s, e) => _Registry.Save();
+			PropertyChanged += (s, e) =>
+			{
+				if (e.PropertyName == nameof(IsEditing))
+					EditLineSettings(IsEditing);
+			};
 		}
 
 		public void Subscribe(EventHandler handler) => SettingsChanged += handler;
@@ -149,6 +155,29 @@ public class EndpointRegistry
 		}
 
 		public int[] SuggestedBaudRates => new[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600 };
+
+		Serial.AdvancedSerialPortSettings _MutableSettings;
+
+		/// <summary>
+		/// The line settings as the terminal's settings drop-down edits them: a copy taken when it
+		/// opens (IsEditing), made the port's when it closes.
+		/// </summary>
+		public Serial.AdvancedSerialPortSettings MutableSettings => _MutableSettings;
+
+		void EditLineSettings(bool opened)
+		{
+			var edited = _MutableSettings;
+			_MutableSettings = opened ? new Serial.AdvancedSerialPortSettings { BaudRate = BaudRate, DataBits = DataBits, Parity = (Serial.Parity)Parity, StopBits = (Serial.StopBits)StopBits, FlowControl = (Serial.Handshake)Handshake } : null;
+			if (!opened && edited != null)
+			{
+				BaudRate = edited.BaudRate;
+				DataBits = edited.DataBits;
+				Parity = (Parity)edited.Parity;
+				StopBits = (StopBits)edited.StopBits;
+				Handshake = (Handshake)edited.FlowControl;
+			}
+			OnPropertyChanged(nameof(MutableSettings));
+		}
 
 		/// <summary>A typed rate that is no positive number is dropped; the bar then shows the rate in force.</summary>
 		public void CommitBaudRate()

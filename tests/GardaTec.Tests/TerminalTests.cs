@@ -26,4 +26,32 @@ public class TerminalTests
 		using (var view = documents.OpenDocument(null, path, null, OpenOptions.ReadOnly, new LinesDocumentView.LinesViewFactory()))
 			Assert.Equal(new[] { "print counter", "info frame" }, ((LinesDocumentView)view.Document).Lines);
 	}
+
+	[Fact]
+	public void APortsSettingsEditedInTheTerminalBarAreCommittedAndSaved()
+	{
+		var file = System.IO.Path.GetTempFileName();
+		try
+		{
+			var port = new EndpointRegistry(file).GetAccessorForSerialPort("ttyUSB0");
+			port.UncommittedBaudRate = "57600";
+			Assert.Equal(115200, port.BaudRate);
+			port.CommitBaudRate();
+			port.UncommittedBaudRate = "fast";
+			port.CommitBaudRate();
+			Assert.Equal("57600", port.UncommittedBaudRate);
+
+			port.IsEditing = true;
+			port.MutableSettings.DataBits = 7;
+			port.IsEditing = false;
+
+			var saved = new EndpointRegistry(file).GetAccessorForSerialPort("ttyUSB0");
+			Assert.Equal(57600, saved.BaudRate);
+			Assert.Equal(7, saved.DataBits);
+		}
+		finally
+		{
+			System.IO.File.Delete(file);
+		}
+	}
 }
