@@ -564,7 +564,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 			/// New files and folders are the INewFileSink commands, and a folder has no item
 			/// templates; the add command of its own is an existing file, copied into the folder.
 			/// </summary>
-			public CommandAvailability CanAddtem(AddableItemKind kind) => kind == AddableItemKind.ExistingItem ? CommandAvailability.Enabled : CommandAvailability.Disabled;
+			public CommandAvailability CanAddtem(AddableItemKind kind) => kind == AddableItemKind.ExistingItem ? CommandAvailability.Normal : CommandAvailability.Disabled;
 
 			public void AddItem(CommandContext2 context, AddableItemKind mode)
 			{

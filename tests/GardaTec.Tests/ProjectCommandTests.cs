@@ -92,6 +92,21 @@ public class ProjectCommandTests : IDisposable
 	}
 
 	[Fact]
+	public void AFolderOffersPropertiesAndAddingAnExistingItem()
+	{
+		// The command target that a folder of a folder project registers (FolderProject.ProjectFolder).
+		var type = typeof(FolderProject).GetNestedType("ProjectFolder", BindingFlags.NonPublic).GetNestedType("CommandTarget", BindingFlags.NonPublic);
+		var target = (ISystematicCommandTarget)Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.Instance, null, new object[] { null }, null);
+		var host = new CommandHost(new DiagnosticsLogger());
+		var commands = host.registry.CollectTargets(new ObjectNode(host, null, null, null), target).SelectMany(b => b.entry.Commands).ToArray();
+
+		Assert.Contains(commands, c => c.options.ContextMenuPath == "File Tree/Properties");
+		// The menus show a command whose status is Normal.
+		var shown = commands.Where(c => c.options.ContextMenuPath?.StartsWith("File Tree/Add/") == true && CommandAvailability.Normal.Equals(c.GetStatus(target)));
+		Assert.Equal(new[] { "File Tree/Add/Existing Item" }, shown.Select(c => c.options.ContextMenuPath));
+	}
+
+	[Fact]
 	public void GoToBuildLogFindsTheLinesOfAMessage()
 	{
 		var log = new AdvancedBuildLog(null, null, BuildLogCategory.Build, "Build", false);
