@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Xml.Serialization;
 using Dravidor.Core.Tools;
+using Serial = DravidorDevTools.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
 
 /// <summary>
 /// Line settings of one serial port. The registry keeps one per port and saves them when they
@@ -109,7 +110,7 @@ public class EndpointRegistry
 	/// <summary>
 	/// The stored settings of one port; listeners hear of every change.
 	/// </summary>
-	public class EndpointHandle : ConnectionSettings2
+	public class EndpointHandle : ConnectionSettings2, DravidorDevTools.Terminal.LowLevel.ISerialTerminalSettingsModel
 	{
 		readonly EndpointRegistry _Registry;
 		internal EndpointHandle(EndpointRegistry registry, ConnectionSettings2 saved)
@@ -122,6 +123,11 @@ public class EndpointRegistry
 			StopBits = saved.StopBits;
 			Handshake = saved.Handshake;
 			SettingsChanged += (s, e) => _Registry.Save();
+			PropertyChanged += (s, e) =>
+			{
+				if (e.PropertyName == nameof(IsEditing))
+					EditLineSettings(IsEditing);
+			};
 		}
 
 		public void Subscribe(EventHandler handler) => SettingsChanged += handler;
@@ -133,6 +139,52 @@ public class EndpointRegistry
 			var copy = Snapshot();
 			copy.Sessions = _Registry.Sessions;
 			return copy;
+		}
+
+		string _UncommittedBaudRate;
+
+		/// <summary>The baud rate as it is typed in the terminal's bar; CommitBaudRate makes it the port's.</summary>
+		public string UncommittedBaudRate
+		{
+			get => _UncommittedBaudRate ?? BaudRate.ToString();
+			set
+			{
+				_UncommittedBaudRate = value;
+				OnPropertyChanged(nameof(UncommittedBaudRate));
+			}
+		}
+
+		public int[] SuggestedBaudRates => new[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600 };
+
+		Serial.AdvancedSerialPortSettings _MutableSettings;
+
+		/// <summary>
+		/// The line settings as the terminal's settings drop-down edits them: a copy taken when it
+		/// opens (IsEditing), made the port's when it closes.
+		/// </summary>
+		public Serial.AdvancedSerialPortSettings MutableSettings => _MutableSettings;
+
+		void EditLineSettings(bool opened)
+		{
+			var edited = _MutableSettings;
+			_MutableSettings = opened ? new Serial.AdvancedSerialPortSettings { BaudRate = BaudRate, DataBits = DataBits, Parity = (Serial.Parity)Parity, StopBits = (Serial.StopBits)StopBits, FlowControl = (Serial.Handshake)Handshake } : null;
+			if (!opened && edited != null)
+			{
+				BaudRate = edited.BaudRate;
+				DataBits = edited.DataBits;
+				Parity = (Parity)edited.Parity;
+				StopBits = (StopBits)edited.StopBits;
+				Handshake = (Handshake)edited.FlowControl;
+			}
+			OnPropertyChanged(nameof(MutableSettings));
+		}
+
+		/// <summary>A typed rate that is no positive number is dropped; the bar then shows the rate in force.</summary>
+		public void CommitBaudRate()
+		{
+			if (int.TryParse(_UncommittedBaudRate, out int rate) && rate > 0)
+				BaudRate = rate;
+			UncommittedBaudRate = null;
 		}
 	}
 
