@@ -587,6 +587,7 @@ public class AIEditingEngine : DocumentHostBase
                 router.np6<ResumeCommand>(x => new ResumeCommand(x));
                 router.np6<RestartTargetCommand>(x => new RestartTargetCommand(x));
                 router.np6<AskUserActionTool>(x => new AskUserActionTool(x));
+                router.np6<ReportCriticalErrorTool>(x => new ReportCriticalErrorTool(x));
             }
             if (capability == "debugger:context")
             {

@@ -42,12 +42,13 @@ namespace Dravidor.ObjectSystem
 	}
 
 	/// <summary>
-	/// The status that a command's status property reports.
+	/// The status that a command's status property reports. Enabled is the same status as Normal:
+	/// the menus show only a Normal command.
 	/// </summary>
 	public enum CommandAvailability
 	{
 		Normal = 0,
-		Enabled = 1,
+		Enabled = Normal,
 		Disabled = 2,
 	}
 
