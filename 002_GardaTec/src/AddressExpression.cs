@@ -82,9 +82,3 @@ public interface DebugLocationBase
 	void UpdatePath(DocumentPath newPath);
 }
 
-/// <summary>A line of a document as the editor's layout knows it, for the debugger's margins and highlights.</summary>
-public interface IDebugLine
-{
-	/// <summary>The zero-based line of the document this layout line shows.</summary>
-	int GetLineNumber();
-}

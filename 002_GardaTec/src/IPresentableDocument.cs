@@ -42,13 +42,6 @@ public class RenderedControl : System.Windows.FrameworkElement
 }
 
 /// <summary>
-/// A bar beside an editor's text (breakpoint margin, outline bar, timing bar).
-/// </summary>
-public interface IBarLayout
-{
-}
-
-/// <summary>
 /// The call stack of the current thread, for views that follow it.
 /// </summary>
 public interface ICallStackSource

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Dravidor.GUI.Portable.AdvancedEditor;
+using LayoutDocument = Dravidor.GUI.Portable.AdvancedEditor.TextDocument;
 
 public interface IEditorAdornment
 {

@@ -88,6 +88,9 @@ public partial class SelectionHighlighter : ILayoutPassSource
 				base.LayoutKind = PresenterKind.Margin;
 			}
 
+			/// <summary>The element reaches from the top left of its slot to the far corner of Area.</summary>
+			public override Size Measure(Size clientSize) => new Size(this.Area.Right, this.Area.Bottom);
+
 			public override void Render(DrawingContext context)
 			{
 				LineSpan[] array = this.Spans;

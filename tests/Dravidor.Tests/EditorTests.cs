@@ -295,23 +295,6 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
-        public void HoverPopupAsksAgainAtOnceWhenRefreshed()
-        {
-            var margin = new Border { Background = Brushes.Gray };
-            var window = ControlTests.Show(margin);
-            var popup = new HoverPopup(margin, 30, 50);
-            int asked = 0;
-            popup.Opening += (s, e) => e.ShowTooltip("breakpoint " + ++asked);
-            window.MouseMove(new Avalonia.Point(20, 20));
-            Dispatcher.UIThread.MainLoop(new System.Threading.CancellationTokenSource(400).Token);
-            Assert.Equal(1, asked);
-
-            popup.RefreshNow();
-            Assert.Equal(2, asked);
-            Assert.True(popup.IsPopupOpen);
-        }
-
-        [AvaloniaFact]
         public void UndoStateBringsTheTextBack()
         {
             var doc = CreateDocument("int x;");

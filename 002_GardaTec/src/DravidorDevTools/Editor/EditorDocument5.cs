@@ -72,10 +72,11 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		foreach (var anchor in _Anchors.ToArray())
 			anchor.OnChange(change);
 		_LineStatus.OnChange(change);
-		_View.OnChange(change);
+		var moveView = _View.OnChange(change);
 		_ColorizationValid = false;
 		if (!_Forwarding)
 			Mirror(new TextEdit(change.Bounds, e.Change.Edit.NewText));
+		moveView();
 	}
 
 	/// <summary>
@@ -462,7 +463,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public class View : IOutliningView, ITextViewHitTest, ITextView
 	{
 		readonly EditorDocument5 _Document;
-		SourceCoordinates _Anchor = SourceCoordinates.Invalid;
 		CaretMoveReason _PendingReason = CaretMoveReason.User;
 		int _FirstVisibleLine;
 		readonly List<EventHandler<SelectionChangedArgs2>> _SelectionHandlers = new List<EventHandler<SelectionChangedArgs2>>();
@@ -478,6 +478,12 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 				_PendingReason = CaretMoveReason.User;
 				CaretMoved?.Invoke(this, new EditorCaretMovedArgs(e.Position, reason));
 				_Document._Text.RaiseDocumentEvent(new CaretActivityEventArgs(null));
+			};
+			// The selection is the document controller's, which the presenter sets too.
+			_Document.GetController().SelectionChanged += (s, old) =>
+			{
+				foreach (var handler in _SelectionHandlers.ToArray())
+					handler(this, new SelectionChangedArgs2(old, GetSelection()));
 			};
 		}
 
@@ -498,7 +504,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		}
 
 		public SourceCoordinates Position => _Caret;
-		internal SourceCoordinates Anchor => _Anchor;
+		internal SourceCoordinates Anchor => _Document.GetController().SelectionAnchor;
 
 		public SourceCoordinates GetCaret() => _Caret;
 		public SourceCoordinates GetPosition() => _Caret;
@@ -543,23 +549,15 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		}
 
 		/// <summary>The selection; an invalid range when nothing is selected.</summary>
-		public SourceRange GetSelection() => _Anchor.Valid && _Anchor != _Caret ? new SourceRange(_Anchor, _Caret).OrderAscending() : SourceRange.Invalid;
+		public SourceRange GetSelection() => _Document.GetController().Selection;
 		public SourceRange qs4() => GetSelection();
 
 		/// <summary>Selects the range, with the caret at its end; an invalid range clears the selection.</summary>
 		public void SetSelection(SourceRange range)
 		{
-			var old = GetSelection();
 			if (range.IsValid)
-			{
-				_Anchor = _Document._Text.Clamp(range.InclusiveStart);
-				MoveCaret(range.ExclusiveEnd, CaretMoveReason.Programmatic);
-			}
-			else
-				_Anchor = SourceCoordinates.Invalid;
-			if (old != GetSelection())
-				foreach (var handler in _SelectionHandlers.ToArray())
-					handler(this, new SelectionChangedArgs2(old, GetSelection()));
+				_PendingReason = CaretMoveReason.Programmatic;
+			_Document.GetController().SetSelection(range.InclusiveStart, range.ExclusiveEnd, LineRevealMode.None);
 		}
 
 		public void yi4(SourceRange range) => SetSelection(range);
@@ -589,16 +587,19 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 		public void RaiseStructureServiceChanged(bool hasCollapsedRegions) => StructureServiceChanged?.Invoke(this, hasCollapsedRegions);
 
-		/// <summary>Keeps the caret and the selection on the text they were on when it is edited.</summary>
-		internal void OnChange(CoordinateChange change)
+		/// <summary>
+		/// Keeps the caret and the selection on the text they were on when it is edited: maps them
+		/// through the change, and returns what puts them there once the shown lines have it too.
+		/// </summary>
+		internal Action OnChange(CoordinateChange change)
 		{
-			if (_Caret.Valid)
+			var anchor = Anchor.Valid ? _Document._Text.Clamp(change.Map(Anchor)) : SourceCoordinates.Invalid;
+			var caret = _Document._Text.Clamp(change.Map(_Caret));
+			return () =>
 			{
 				_PendingReason = CaretMoveReason.Programmatic;
-				_Document.GetController().SetCaretPosition(_Document._Text.Clamp(change.Map(_Caret)), LineRevealMode.None);
-			}
-			if (_Anchor.Valid)
-				_Anchor = _Document._Text.Clamp(change.Map(_Anchor));
+				_Document.GetController().SetSelection(anchor, caret, LineRevealMode.None);
+			};
 		}
 	}
 

@@ -11,7 +11,7 @@ namespace DravidorDevTools.Editor
     /// </summary>
     public interface IEditorBackend
     {
-        ITokenizer? Tokenizer { get; }
+        ITokenizer Tokenizer { get; }
 
         /// <summary>
         /// A request that the document fills in for each line it tokenizes, or null for a plain
@@ -31,7 +31,7 @@ namespace DravidorDevTools.Editor
         /// <paramref name="stateStorage"/> is where the tokenizer keeps its state; EditorDocument
         /// tokenizes each line on its own, starting from an empty state.
         /// </summary>
-        IEnumerable<TokenSpan>? TokenizeLine(TokenizationRequest request, ref TokenizationState stateStorage);
+        IEnumerable<TokenSpan> TokenizeLine(TokenizationRequest request, ref TokenizationState stateStorage);
     }
 
     /// <summary>One line given to a tokenizer: its text and its index in the document.</summary>
@@ -44,7 +44,7 @@ namespace DravidorDevTools.Editor
     /// <summary>The state of a tokenizer while it works through a line, such as an open comment.</summary>
     public struct TokenizationState
     {
-        public object? State;
+        public object State;
     }
 
     /// <summary>A run of <paramref name="length"/> characters from <paramref name="start"/> of one token type.</summary>

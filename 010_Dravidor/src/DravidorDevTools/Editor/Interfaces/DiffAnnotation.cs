@@ -7,9 +7,9 @@ namespace DravidorDevTools.Editor.Interfaces
     public class DiffAnnotation
     {
         private readonly DiffLineStatus _Status;
-        private readonly string? _Description;
+        private readonly string _Description;
 
-        public DiffAnnotation(DiffLineStatus status, string? description)
+        public DiffAnnotation(DiffLineStatus status, string description)
         {
             _Status = status;
             _Description = description;
@@ -17,6 +17,6 @@ namespace DravidorDevTools.Editor.Interfaces
 
         public DiffLineStatus GetStatus() => _Status;
 
-        public string? GetDescription() => _Description;
+        public string GetDescription() => _Description;
     }
 }

@@ -5,8 +5,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
 
-// Stand-in (see AdvancedEditorPresenter.cs): the layout of the visible lines and of the elements
+// The layout of the editor's visible lines (see AdvancedEditorPresenter.cs) and of the elements
 // that editor bars and element sources give for them.
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
@@ -15,16 +16,16 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// <summary>An element source: a bar's layout (drawn on the bar) or a custom source (drawn on the text area).</summary>
         private sealed class SourceEntry
         {
-            public object Key = null!;
-            public ILayoutPassSource Source = null!;
-            public Control Host = null!;
-            public ElementLayer? DefaultLayer;
+            public object Key;
+            public ILayoutPassSource Source;
+            public Control Host;
+            public ElementLayer DefaultLayer;
             public bool IsTextArea;
         }
 
         private readonly Dictionary<(object, TextLine), ILayoutPresenter> _PreviousElements = new Dictionary<(object, TextLine), ILayoutPresenter>();
         private readonly Dictionary<ILayoutPresenter, InlineElement> _Placed = new Dictionary<ILayoutPresenter, InlineElement>();
-        private ViewState? _ViewStateCache;
+        private ViewState _ViewStateCache;
         private int _LayoutGeneration;
         private double _MaxLineWidth;
 
@@ -174,7 +175,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// passes give each line its elements first (elements of kind Line and Block take a band
         /// above the line's text), then the other passes in the order of their phase, which see
         /// the line's final geometry. Elements are put on their layers, and what a layer held from
-        /// an earlier layout and did not get again is dropped.
+        /// an earlier layout and did not get again is dropped. Then the bars that listen are told
+        /// which lines were laid out, and where.
         /// </summary>
         private void RunLineLayout()
         {
@@ -201,6 +203,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
 
             var visible = new List<(TextLine line, double top)>();
+            var rendered = new List<ILineSegment>();
             var newPrevious = new Dictionary<(object, TextLine), ILayoutPresenter>();
             try
             {
@@ -255,6 +258,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                         (element as ILayoutAdjuster)?.PerformFinalAdjustments(ctx);
 
                     visible.Add((line, y + band));
+                    rendered.Add(new LineSegment(line, ctx.InlineAreaRelativeToLine.Translate(new Vector(-_HorizontalOffset, y))));
                     y += ctx.EntireAreaRelativeToLine.Height;
                 }
             }
@@ -271,9 +275,37 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             foreach (var host in AllLayers())
                 host.SetGeneration(generation);
             _TextArea.SetVisibleLines(visible);
+
+            var result = new LayoutPassResult(doc, rendered.ToArray());
+            foreach (var listener in _Bars.OfType<ILayoutPassListener>().ToArray())
+                listener.OnLayoutPassCompleted(result);
         }
 
-        private ILayoutPresenter? CreateElement(SourceEntry entry, ILayoutPass pass, LineContext ctx, TextLine line)
+        private sealed class LayoutPassResult : ILayoutPassResult
+        {
+            public LayoutPassResult(TextDocument document, ILineSegment[] renderedLines)
+            {
+                Document = document;
+                RenderedLines = renderedLines;
+            }
+
+            public TextDocument Document { get; }
+            public ILineSegment[] RenderedLines { get; }
+        }
+
+        private sealed class LineSegment : ILineSegment
+        {
+            public LineSegment(TextLine line, Rect inlineRectangle)
+            {
+                Line = line;
+                InlineRectangleRelativeToTextArea = inlineRectangle;
+            }
+
+            public TextLine Line { get; }
+            public Rect InlineRectangleRelativeToTextArea { get; }
+        }
+
+        private ILayoutPresenter CreateElement(SourceEntry entry, ILayoutPass pass, LineContext ctx, TextLine line)
         {
             _PreviousElements.TryGetValue((entry.Key, line), out var previous);
             return pass.CreateLineRelatedElement(ctx, previous);
@@ -314,10 +346,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private sealed class InlineElement : IInlineLayoutElement
         {
             private readonly AdvancedEditorPresenter _Editor;
-            private readonly ElementLayer? _Layer;
+            private readonly ElementLayer _Layer;
             private bool _Attached;
 
-            public InlineElement(AdvancedEditorPresenter editor, ILayoutPresenter presenter, ElementLayer? layer)
+            public InlineElement(AdvancedEditorPresenter editor, ILayoutPresenter presenter, ElementLayer layer)
             {
                 _Editor = editor;
                 Presenter = presenter;
@@ -332,7 +364,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             public int InlineWidth { get; set; }
 
             public PresenterKind LayoutKind => Presenter.LayoutKind;
-            public ElementLayer Destination => _Layer!;
+            public ElementLayer Destination => _Layer;
             public Size Measure(Size availableSize) => Presenter.Measure(availableSize);
 
             /// <summary>Hands the element to its layer the first time; a layer that refuses it leaves it broken.</summary>
@@ -370,19 +402,34 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 View = new EditorView(EditorViewMode.Normal);
             }
 
-            /// <summary>This editor has no selection, so the range is always empty.</summary>
-            public TextRange SelectionRange => default;
-            public int AutoScrollDelta => 0;
+            /// <summary>The document's selection, on the document's lines; empty when nothing is selected.</summary>
+            public TextRange SelectionRange
+            {
+                get
+                {
+                    var doc = _Editor.Document;
+                    var selection = doc?.GetController().Selection ?? SourceRange.Invalid;
+                    if (!selection.IsValid)
+                        return default;
+                    return new TextRange
+                    {
+                        Start = new LinePosition(doc.GetLine(selection.InclusiveStart.Line), selection.InclusiveStart.CharOffset),
+                        End = new LinePosition(doc.GetLine(selection.ExclusiveEnd.Line), selection.ExclusiveEnd.CharOffset),
+                    };
+                }
+            }
+
+            public int AutoScrollDelta => _Editor._TextArea.AutoScrollDelta;
             public AdvancedEditorTheme Theme => _Editor.PortableTheme;
             public bool HasLineLinkedOverlay => _Editor.HasLineLinkedOverlay;
-            public ThemeBrushSet ThemeOverrides => default;
+            public ThemeBrushSet ThemeOverrides => new ThemeBrushSet { Brush = _Editor._SelectionBrushOverride };
             public EditorView View { get; }
 
             public IBrush TryGetBrushForTokenType(TokenType tokenType)
             {
                 var color = tokenType == null ? null : _Editor.TokenColors?.GetTokenColor(tokenType.Group);
                 if (color == null)
-                    return null!;
+                    return null;
                 if (!_Brushes.TryGetValue(color.Value, out var brush))
                     _Brushes[color.Value] = brush = new SolidColorBrush(color.Value);
                 return brush;

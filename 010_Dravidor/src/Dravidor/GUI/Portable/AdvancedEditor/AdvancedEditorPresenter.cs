@@ -13,12 +13,12 @@ using Dravidor.ObjectSystem.Keyboard;
 using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Coordinates;
 
-// Stand-in: the advanced editor of the IDE (its line layout engine with wrapping, folding,
-// structured positions, selections and undo) is not part of this library. This is a plain editor
-// that lets the code run: it shows an EditorDocument line by line in the colours of the
-// document's tokenizer, scrolls by lines, keeps a caret, takes simple typing when the document is
-// not read-only, and runs the editor bars and element sources that are added to it through the
-// same layout passes (ILayoutPassSource) as the real editor, placing their elements on its layers.
+// The advanced editor: it shows an EditorDocument line by line in the colours of the document's
+// tokenizer, scrolls by lines, shows and sets the document's caret and selection (with the mouse
+// and with Shift and the caret keys), copies, cuts and pastes the selection, takes typing when the
+// document is not read-only, and runs the editor bars and element sources that are added to it
+// through layout passes (ILayoutPassSource), placing their elements on its layers and telling the
+// bars that listen (ILayoutPassListener) which lines the pass laid out. Lines are not wrapped.
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
     public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IRebuildable
@@ -38,11 +38,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             TerminalOptions = DefaultForTerminal,
         }
 
-        public static readonly StyledProperty<EditorDocument?> DocumentProperty =
-            AvaloniaProperty.Register<AdvancedEditorPresenter, EditorDocument?>(nameof(Document));
+        public static readonly StyledProperty<EditorDocument> DocumentProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, EditorDocument>(nameof(Document));
 
-        public static readonly StyledProperty<ITokenColorProvider?> TokenColorsProperty =
-            AvaloniaProperty.Register<AdvancedEditorPresenter, ITokenColorProvider?>(nameof(TokenColors));
+        public static readonly StyledProperty<ITokenColorProvider> TokenColorsProperty =
+            AvaloniaProperty.Register<AdvancedEditorPresenter, ITokenColorProvider>(nameof(TokenColors));
 
         public static readonly StyledProperty<bool> MinimizeWidthProperty =
             AvaloniaProperty.Register<AdvancedEditorPresenter, bool>(nameof(MinimizeWidth));
@@ -50,10 +50,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public static readonly StyledProperty<bool> IsReadOnlyProperty =
             AvaloniaProperty.Register<AdvancedEditorPresenter, bool>(nameof(IsReadOnly));
 
-        public static readonly StyledProperty<IBrush?> BackgroundProperty =
+        public static readonly StyledProperty<IBrush> BackgroundProperty =
             TemplatedControl.BackgroundProperty.AddOwner<AdvancedEditorPresenter>();
 
-        public static readonly StyledProperty<IBrush?> ForegroundProperty =
+        public static readonly StyledProperty<IBrush> ForegroundProperty =
             TemplatedControl.ForegroundProperty.AddOwner<AdvancedEditorPresenter>();
 
         public static readonly StyledProperty<Thickness> PaddingProperty =
@@ -64,29 +64,30 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private readonly AdvancedEditorPresenterFlags _Flags;
         private readonly EditorTextArea _TextArea;
-        private readonly AdvancedScrollBar? _VerticalBar;
-        private readonly HorizontalScrollBarTray? _Tray;
+        private readonly AdvancedScrollBar _VerticalBar;
+        private readonly HorizontalScrollBarTray _Tray;
         private readonly List<IEditorAdornment> _Bars = new List<IEditorAdornment>();
         private readonly List<ILayoutPassSource> _CustomSources = new List<ILayoutPassSource>();
         private readonly IDisposable _ThemeSubscription;
-        private LineNumberMargin? _LineNumbers;
-        private GlyphTextMeasurer? _GlyphFactory;
+        private LineNumberMargin _LineNumbers;
+        private GlyphTextMeasurer _GlyphFactory;
         private AdvancedEditorTheme _Theme = new AdvancedEditorTheme();
-        private EditorDocument? _SubscribedDocument;
+        private EditorDocument _SubscribedDocument;
         private PortableKeyModifiers _Modifiers;
-        private Popup? _ArgumentHintPopup;
-        private Popup? _LineOverlayPopup;
-        private IClosableOverlay? _LineOverlay;
-        private Popup? _CompletionPopup;
-        private ICompletionModel? _Completion;
-        private HoverPopup? _TooltipManager;
+        private Popup _ArgumentHintPopup;
+        private Popup _LineOverlayPopup;
+        private IClosableOverlay _LineOverlay;
+        private Popup _CompletionPopup;
+        private ICompletionModel _Completion;
+        private HoverPopup _TooltipManager;
         private int? _TooltipDelay;
+        private IBrush _SelectionBrushOverride;
         private bool _HighlightEditedLine;
         private int _FirstLine;
         private double _HorizontalOffset;
         private bool _HideCaret, _HideHorizontalScrollBar, _AutoHideHScrollBar, _AutoHideVScrollBar, _EnableTerminalScrollingLimits;
 
-        public AdvancedEditorPresenter(EditorDocument? document, AdvancedEditorPresenterFlags flags)
+        public AdvancedEditorPresenter(EditorDocument document, AdvancedEditorPresenterFlags flags)
         {
             _Flags = flags;
             Focusable = true;
@@ -107,20 +108,21 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
 
             ShowLineNumberBar = true;
+            AddCustomElementSource(new SelectionHighlighter());
             _ThemeSubscription = KeyEventHooks.Subscribe<AdvancedEditorTheme>(this, theme => PortableTheme = theme);
             ApplyDefaultColors();
             if (document != null)
                 Document = document;
         }
 
-        public EditorDocument? Document
+        public EditorDocument Document
         {
             get => GetValue(DocumentProperty);
             set => SetValue(DocumentProperty, value);
         }
 
         /// <summary>The colours of the token types of the document's tokenizer.</summary>
-        public ITokenColorProvider? TokenColors
+        public ITokenColorProvider TokenColors
         {
             get => GetValue(TokenColorsProperty);
             set => SetValue(TokenColorsProperty, value);
@@ -140,13 +142,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             set => SetValue(IsReadOnlyProperty, value);
         }
 
-        public IBrush? Background
+        public IBrush Background
         {
             get => GetValue(BackgroundProperty);
             set => SetValue(BackgroundProperty, value);
         }
 
-        public IBrush? Foreground
+        public IBrush Foreground
         {
             get => GetValue(ForegroundProperty);
             set => SetValue(ForegroundProperty, value);
@@ -159,7 +161,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             set => SetValue(PaddingProperty, value);
         }
 
-        private IDisposable? _CodeFontFamilyBinding, _CodeFontSizeBinding;
+        private IDisposable _CodeFontFamilyBinding, _CodeFontSizeBinding;
 
         /// <summary>Shows the text in the code font of the theme (CodeFontFamily, CodeFontSize) instead of the inherited one.</summary>
         public bool UseCodeFont
@@ -186,7 +188,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public Size TextAreaSize => _TextArea.Bounds.Size;
 
         /// <summary>The mouse cursor over the text area (a text cursor unless set otherwise).</summary>
-        public Cursor? TextAreaCursor
+        public Cursor TextAreaCursor
         {
             get => _TextArea.Cursor;
             set => _TextArea.Cursor = value;
@@ -268,14 +270,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 }
                 else
                 {
-                    _TooltipManager!.Opening -= TooltipManager_Opening;
+                    _TooltipManager.Opening -= TooltipManager_Opening;
                     _TooltipManager.Dispose();
                     _TooltipManager = null;
                 }
             }
         }
 
-        public event EventHandler<MouseSource>? ProvideTooltipContent;
+        public event EventHandler<MouseSource> ProvideTooltipContent;
 
         /// <summary>How long the pointer must rest before a tooltip shows; null for the default.</summary>
         public void SetTooltipDelay(int? milliseconds)
@@ -284,7 +286,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             _TooltipManager?.ChangeIntervals(milliseconds);
         }
 
-        private void TooltipManager_Opening(object? sender, MouseSource e)
+        private void TooltipManager_Opening(object sender, MouseSource e)
         {
             var pointer = e.MouseArgs.GetPosition(this);
             var bar = _Bars.OfType<IPositionedAdornment>().FirstOrDefault(b => b.Control.IsVisible && b.Control.Bounds.Contains(pointer));
@@ -329,19 +331,19 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
         }
 
-        public IScrollMarkerSource? LeftScrollBarOverlay
+        public IScrollMarkerSource LeftScrollBarOverlay
         {
             get => _VerticalBar?.LeftOverlay;
             set { if (_VerticalBar != null) _VerticalBar.LeftOverlay = value; }
         }
 
-        public IScrollMarkerSource? MidScrollBarOverlay
+        public IScrollMarkerSource MidScrollBarOverlay
         {
             get => _VerticalBar?.MidOverlay;
             set { if (_VerticalBar != null) _VerticalBar.MidOverlay = value; }
         }
 
-        public IScrollMarkerSource? RightScrollBarOverlay
+        public IScrollMarkerSource RightScrollBarOverlay
         {
             get => _VerticalBar?.RightOverlay;
             set { if (_VerticalBar != null) _VerticalBar.RightOverlay = value; }
@@ -370,7 +372,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             InvalidateEditorLayout();
         }
 
-        public void RemoveEditorBar(IEditorAdornment? bar)
+        public void RemoveEditorBar(IEditorAdornment bar)
         {
             if (bar == null || !_Bars.Remove(bar))
                 return;
@@ -465,8 +467,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             _ArgumentHintPopup = OpenPopupBelow(_TextArea.GetCaretRect(caret), new ArgumentHintPopupPresenter(session), true);
         }
 
-        public ArgumentHintSession? CurrentArgumentHint => (((_ArgumentHintPopup?.Child as Border)?.Child) as ArgumentHintPopupPresenter)?.Session;
-
         private void CloseArgumentHint() => ClosePopup(ref _ArgumentHintPopup);
 
         /// <summary>The text position under a point of the editor; invalid when no line is there.</summary>
@@ -493,7 +493,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         }
 
         /// <summary>A marker of the document's text as it is now, that the text can be brought back to.</summary>
-        public IUndoStateReference? CreateUndoStateReference() => Document?.CreateUndoStateReference();
+        public IUndoStateReference CreateUndoStateReference() => Document?.CreateUndoStateReference();
 
         /// <summary>
         /// Shows the model's control below the anchor. While it is open, the caret moves, the
@@ -557,7 +557,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// and is closed when it asks to be. The line elements are laid out again, since sources
         /// leave out what the overlay would cover.
         /// </summary>
-        public void SetLineAttachedOverlay(IClosableOverlay? overlay, int line)
+        public void SetLineAttachedOverlay(IClosableOverlay overlay, int line)
         {
             var previous = _LineOverlay;
             if (previous != null)
@@ -585,7 +585,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         }
 
         /// <summary>A popup in the editor's colours, below <paramref name="at"/> (a rectangle of the text area).</summary>
-        private Popup OpenPopupBelow(Rect at, Control? content, bool lightDismiss)
+        private Popup OpenPopupBelow(Rect at, Control content, bool lightDismiss)
         {
             var popup = new Popup
             {
@@ -610,7 +610,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             return popup;
         }
 
-        private void ClosePopup(ref Popup? popup)
+        private void ClosePopup(ref Popup popup)
         {
             if (popup == null)
                 return;
@@ -668,13 +668,15 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         private void ApplyDefaultColors()
         {
-            IBrush? background = _Theme.Background, foreground = _Theme.Foreground;
+            IBrush background = _Theme.Background, foreground = _Theme.Foreground;
             if ((_Flags & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) != 0)
             {
                 if (this.TryFindResource("TextControlBackground", ActualThemeVariant, out var bg) && bg is IBrush b)
                     background = b;
                 if (this.TryFindResource("TextControlForeground", ActualThemeVariant, out var fg) && fg is IBrush f)
                     foreground = f;
+                // The text box's selection colour overrides the theme's (IEditorViewState.ThemeOverrides).
+                _SelectionBrushOverride = this.TryFindResource("TextControlSelectionHighlightColor", ActualThemeVariant, out var sel) ? sel as IBrush : null;
             }
             // Style priority: a value set on the editor itself still wins.
             SetValue(BackgroundProperty, background, BindingPriority.Style);
@@ -721,6 +723,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 _SubscribedDocument.Changed -= Document_Changed;
                 _SubscribedDocument.PresentationChanged -= Document_PresentationChanged;
                 _SubscribedDocument.GetController().CaretMoved -= Controller_CaretMoved;
+                _SubscribedDocument.GetController().SelectionChanged -= Controller_SelectionChanged;
             }
             _SubscribedDocument = Document;
             if (_SubscribedDocument != null)
@@ -728,6 +731,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 _SubscribedDocument.Changed += Document_Changed;
                 _SubscribedDocument.PresentationChanged += Document_PresentationChanged;
                 _SubscribedDocument.GetController().CaretMoved += Controller_CaretMoved;
+                _SubscribedDocument.GetController().SelectionChanged += Controller_SelectionChanged;
             }
             _FirstLine = 0;
             _HorizontalOffset = 0;
@@ -738,7 +742,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             InvalidateEditorLayout();
         }
 
-        private void Document_Changed(object? sender, TextDocumentChangedEventArgs e)
+        private void Document_Changed(object sender, TextDocumentChangedEventArgs e)
         {
             if (_FirstLine > MaxFirstLine)
                 _FirstLine = MaxFirstLine;
@@ -747,20 +751,22 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             InvalidateEditorLayout();
         }
 
-        private void Document_PresentationChanged(object? sender, EventArgs e)
+        private void Document_PresentationChanged(object sender, EventArgs e)
         {
             _TextArea.ClearCaches();
             UpdateTray();
             InvalidateEditorLayout();
         }
 
-        private void Controller_CaretMoved(object? sender, CaretMovedEventArgs e)
+        private void Controller_CaretMoved(object sender, CaretMovedEventArgs e)
         {
             RevealLine(e.Position.Line, e.Reveal);
             UpdateTray();
             _TextArea.InvalidateText();
             _Completion?.OnCaretMoved(e.Position);
         }
+
+        private void Controller_SelectionChanged(object sender, SourceRange e) => InvalidateEditorLayout();
 
         /// <summary>The bottom tray shows the caret position, and for a document the user may change, its line ending and indentation.</summary>
         private void UpdateTray()
@@ -821,7 +827,15 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 e.Handled = true;
                 return;
             }
-            e.Handled = _TextArea.HandleKey(e.Key, e.KeyModifiers);
+            var keymap = Application.Current?.PlatformSettings?.HotkeyConfiguration;
+            if (keymap != null && keymap.Copy.Any(g => g.Matches(e)))
+                e.Handled = _TextArea.CopySelection(false);
+            else if (keymap != null && keymap.Cut.Any(g => g.Matches(e)))
+                e.Handled = _TextArea.CopySelection(true);
+            else if (keymap != null && keymap.Paste.Any(g => g.Matches(e)))
+                e.Handled = _TextArea.TypeText(ControlClipboard.TryGetText(this));
+            else
+                e.Handled = _TextArea.HandleKey(e.Key, e.KeyModifiers);
         }
 
         protected override void OnKeyUp(KeyEventArgs e)

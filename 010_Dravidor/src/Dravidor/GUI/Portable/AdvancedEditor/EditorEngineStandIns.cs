@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using Avalonia.Media;
 using DravidorDevTools.Editor.Interfaces;
 
-// Stand-in: the names the editor's adornments and layers are written against. The layout engine
-// behind the advanced editor (line layout, wrapping, structured positions) is not part of this
-// library; these types carry what the library's own code reads from them.
+// The names the editor's adornments and layers are written against: the lines, positions and
+// views of the editor's layout (AdvancedEditorPresenter), which shows every line unwrapped, as one
+// run of text. These types carry what the library's own code reads from them.
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
     /// <summary>One line of the text shown by the editor.</summary>
-    public class TextLine
+    public class TextLine : IDebugLine
     {
         readonly List<object> _annotations;
 
@@ -31,6 +31,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         /// <summary>The one-based line number, as the line number bar shows it.</summary>
         public string GetLineNumberText() => (Index + 1).ToString();
+
+        public int GetLineNumber() => Index;
 
         /// <summary>
         /// The annotations attached to the line (data tags, diff marks...). Lines here have no
@@ -97,19 +99,48 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public bool IsValid() => Position >= 0;
     }
 
+    /// <summary>A position in the laid-out text: its line, the nested run in it (null for the line's own text) and the offset there.</summary>
+    public struct LinePosition
+    {
+        public TextLine Line;
+        public StructuredPosition Node;
+        public int Offset;
+
+        public LinePosition(TextLine line, int offset)
+        {
+            Line = line;
+            Node = null;
+            Offset = offset;
+        }
+    }
+
     /// <summary>A selected span: from Start to End as the user made it, not ordered.</summary>
     public struct TextRange
     {
-        public TextPosition Start;
-        public TextPosition End;
+        public LinePosition Start;
+        public LinePosition End;
+
+        public bool IsNonEmpty() => Start.Line != null && End.Line != null && (Start.Line != End.Line || Start.Node != End.Node || Start.Offset != End.Offset);
+
+        /// <summary>The same span with Start first, in the order the view shows the lines.</summary>
+        public TextRange Normalize(EditorView view)
+        {
+            int order = LineComparer.Compare(view, Start.Line, End.Line);
+            return order > 0 || (order == 0 && Start.Offset > End.Offset) ? new TextRange { Start = End, End = Start } : this;
+        }
     }
 
-    /// <summary>The laid-out text of a document.</summary>
-    public class LayoutDocument
+    /// <summary>The order of lines in a view.</summary>
+    public static class LineComparer
     {
-        public LayoutDocument(IReadOnlyList<TextLine> lines) => Lines = lines;
+        /// <summary>Below zero when <paramref name="a"/> is shown before <paramref name="b"/>; the view shows the lines of its document in their order.</summary>
+        public static int Compare(EditorView view, TextLine a, TextLine b) => a.Index.CompareTo(b.Index);
+    }
 
-        public IReadOnlyList<TextLine> Lines { get; }
+    /// <summary>Maps a range of the text onto the two views of a split view.</summary>
+    public abstract class DocumentRangeMapper
+    {
+        public abstract bool TryMapRange(TextRange range, out TextRange primary, out TextRange secondary);
     }
 
     /// <summary>What an editor view shows: the text, only its metrics, or nothing of it.</summary>
@@ -127,6 +158,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         public EditorView(EditorViewMode mode) => Mode = mode;
 
         public EditorViewMode Mode { get; }
+
+        /// <summary>None: the editor shows a document in one view, never split into two.</summary>
+        public DocumentRangeMapper GetRangeMapper() => null;
     }
 
     /// <summary>The name of the settings folder that a theme class of the editor is stored under.</summary>
@@ -137,4 +171,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         {
         }
     }
+}
+
+/// <summary>A line of a document as the editor's layout knows it, for the debugger's margins and highlights.</summary>
+public interface IDebugLine
+{
+    /// <summary>The zero-based line of the document this layout line shows.</summary>
+    int GetLineNumber();
 }

@@ -6,12 +6,13 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
+using Avalonia.Threading;
 using Avalonia.Utilities;
 using Dravidor.GUI.Portable.Abstractions;
 using DravidorDevTools.Editor;
 using DravidorDevTools.Editor.Coordinates;
 
-// Stand-in (see AdvancedEditorPresenter.cs): the text area of the plain editor, with its layers.
+// The text area of the editor (see AdvancedEditorPresenter.cs), with its layers.
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
     /// <summary>
@@ -26,6 +27,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private readonly Dictionary<TextLine, (int generation, TextLayout layout)> _Layouts = new Dictionary<TextLine, (int, TextLayout)>();
         private readonly Dictionary<Color, IBrush> _Brushes = new Dictionary<Color, IBrush>();
         private List<(TextLine line, double top)> _Visible = new List<(TextLine, double)>();
+        private bool _Dragging;
+        private Point _DragPoint;
+        private DispatcherTimer _AutoScrollTimer;
 
         public readonly PresenterVisualHost BelowSelectionLayer = new PresenterVisualHost();
         /// <summary>The debugger's current-line and breakpoint highlights, above the below-selection layer and under the selection.</summary>
@@ -89,6 +93,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             InteractiveLayer.Arrange(new Rect(finalSize));
             return finalSize;
         }
+
+        /// <summary>Fills the area with transparency, so that the pointer finds it between the lines' elements.</summary>
+        protected override void OnRender(DrawingContext context) => context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
 
         /// <summary>The text of a line laid out in the editor's font, coloured by the document's tokens.</summary>
         public TextLayout GetLayout(TextLine line)
@@ -185,6 +192,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             return new SourceCoordinates(hit.Value.line.Index, offset);
         }
 
+        /// <summary>
+        /// A press puts the caret there (Shift: extends the selection to there) and starts a drag
+        /// that selects; a double click selects the word there.
+        /// </summary>
         protected override void OnPointerPressed(PointerPressedEventArgs e)
         {
             base.OnPointerPressed(e);
@@ -194,28 +205,146 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 return;
             var position = HitTest(e.GetPosition(this));
             if (position != null)
-                doc.GetController().SetCaretPosition(position.Value, LineRevealMode.Nearest);
+            {
+                if (e.ClickCount == 2)
+                    SelectWord(doc, position.Value);
+                else
+                {
+                    MoveCaret(position.Value, (e.KeyModifiers & KeyModifiers.Shift) != 0);
+                    _Dragging = true;
+                    e.Pointer.Capture(this);
+                }
+            }
             e.Handled = true;
         }
 
-        /// <summary>Types text at the caret; false when the editor is read-only.</summary>
+        protected override void OnPointerMoved(PointerEventArgs e)
+        {
+            base.OnPointerMoved(e);
+            if (!_Dragging)
+                return;
+            _DragPoint = e.GetPosition(this);
+            // Above or below the text, the view scrolls on a timer, the faster the farther out.
+            int lineHeight = Math.Max(1, _Editor.GlyphFactory.LineHeight);
+            AutoScrollDelta = _DragPoint.Y < 0 ? -1 + (int)(_DragPoint.Y / lineHeight)
+                : _DragPoint.Y > Bounds.Height ? 1 + (int)((_DragPoint.Y - Bounds.Height) / lineHeight) : 0;
+            if (AutoScrollDelta != 0 && _AutoScrollTimer == null)
+            {
+                _AutoScrollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Math.Max(10, _Editor.PortableTheme.AutoScrollInterval)) };
+                _AutoScrollTimer.Tick += AutoScrollTimer_Tick;
+                _AutoScrollTimer.Start();
+            }
+            else if (AutoScrollDelta == 0)
+                StopAutoScroll();
+            DragTo(_DragPoint);
+        }
+
+        private void AutoScrollTimer_Tick(object sender, EventArgs e)
+        {
+            _Editor.ScrollToLine(_Editor.FirstVisibleLine + AutoScrollDelta);
+            _Editor.UpdateLayout();
+            DragTo(_DragPoint);
+        }
+
+        /// <summary>Extends the selection to the text under the point, or to the first or last visible line when the point is above or below them.</summary>
+        private void DragTo(Point point)
+        {
+            if (_Visible.Count == 0 || _Editor.Document == null)
+                return;
+            var position = HitTest(new Point(point.X, Math.Max(point.Y, _Visible[0].top)));
+            if (position != null)
+                MoveCaret(position.Value, true);
+        }
+
+        protected override void OnPointerReleased(PointerReleasedEventArgs e)
+        {
+            base.OnPointerReleased(e);
+            if (_Dragging)
+                e.Pointer.Capture(null);
+            EndDrag();
+        }
+
+        protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+        {
+            base.OnPointerCaptureLost(e);
+            EndDrag();
+        }
+
+        private void EndDrag()
+        {
+            _Dragging = false;
+            StopAutoScroll();
+        }
+
+        private void StopAutoScroll()
+        {
+            AutoScrollDelta = 0;
+            _AutoScrollTimer?.Stop();
+            _AutoScrollTimer = null;
+        }
+
+        /// <summary>Lines the view scrolls by on each tick while a drag is above (negative) or below the text; 0 when not scrolling.</summary>
+        public int AutoScrollDelta { get; private set; }
+
+        /// <summary>Selects the word at a position: the extent the document's backend gives, else the run of letters, digits and underscores there.</summary>
+        private void SelectWord(EditorDocument doc, SourceCoordinates at)
+        {
+            var range = doc.Backend?.GetWordExtents(at, WordSearchFlags.ForSelection) ?? SourceRange.Invalid;
+            if (!range.IsValid)
+            {
+                string text = doc.GetLine(at.Line).Text;
+                int start = at.CharOffset, end = at.CharOffset;
+                while (start > 0 && IsWordChar(text[start - 1]))
+                    start--;
+                while (end < text.Length && IsWordChar(text[end]))
+                    end++;
+                range = SourceRange.MakeSingleLine(at.Line, start, end);
+            }
+            doc.GetController().SetSelection(range.InclusiveStart, range.ExclusiveEnd, LineRevealMode.Nearest);
+
+            static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+        }
+
+        /// <summary>Moves the caret; <paramref name="extend"/> selects from where the selection started (or from the caret) to there, else the selection is cleared.</summary>
+        private void MoveCaret(SourceCoordinates target, bool extend)
+        {
+            var controller = _Editor.Document.GetController();
+            var anchor = !extend ? SourceCoordinates.Invalid : controller.SelectionAnchor.Valid ? controller.SelectionAnchor : controller.CaretPosition;
+            controller.SetSelection(anchor, target, LineRevealMode.Nearest);
+        }
+
+        /// <summary>Types text at the caret, in place of the selection; false when the editor is read-only or there is no text.</summary>
         public bool TypeText(string text)
         {
             var doc = _Editor.Document;
-            if (doc == null || !_Editor.IsEditable)
+            if (doc == null || !_Editor.IsEditable || text == null)
                 return false;
             var controller = doc.GetController();
-            var at = controller.CaretPosition;
-            doc.ApplyEdits(_Editor, new[] { new TextEdit(SourceRange.MakeEmpty(at), text) });
+            var selection = controller.Selection;
+            var at = selection.IsValid ? selection.InclusiveStart : controller.CaretPosition;
+            doc.ApplyEdits(_Editor, new[] { new TextEdit(selection.IsValid ? selection : SourceRange.MakeEmpty(at), text) });
             var lines = TextDocument.SplitLines(text);
             var after = lines.Length == 1
                 ? new SourceCoordinates(at.Line, at.CharOffset + text.Length)
                 : new SourceCoordinates(at.Line + lines.Length - 1, lines[lines.Length - 1].Length);
-            controller.SetCaretPosition(after, LineRevealMode.Nearest);
+            controller.SetSelection(SourceCoordinates.Invalid, after, LineRevealMode.Nearest);
             return true;
         }
 
-        /// <summary>Caret movement (in any editor) and the editing keys (in an editable one).</summary>
+        /// <summary>Puts the selected text on the clipboard, and with <paramref name="cut"/> removes it from an editable document; false when nothing is selected.</summary>
+        public bool CopySelection(bool cut)
+        {
+            var doc = _Editor.Document;
+            var selection = doc?.GetController().Selection ?? SourceRange.Invalid;
+            if (!selection.IsValid)
+                return false;
+            ControlClipboard.TrySetText(this, doc.GetText(selection));
+            if (cut)
+                TypeText("");
+            return true;
+        }
+
+        /// <summary>Caret movement (in any editor; with Shift it extends the selection) and the editing keys (in an editable one).</summary>
         public bool HandleKey(Key key, KeyModifiers modifiers)
         {
             var doc = _Editor.Document;
@@ -225,33 +354,34 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             var caret = controller.CaretPosition;
             string lineText = doc.GetLine(caret.Line).Text;
             int page = Math.Max(1, _Editor.VisibleLineCount - 1);
+            bool extend = (modifiers & KeyModifiers.Shift) != 0;
             switch (key)
             {
                 case Key.Left:
-                    Move(caret.CharOffset > 0 ? caret.WithCharOffset(caret.CharOffset - 1)
-                        : caret.Line > 0 ? new SourceCoordinates(caret.Line - 1, int.MaxValue) : caret);
+                    MoveCaret(caret.CharOffset > 0 ? caret.WithCharOffset(caret.CharOffset - 1)
+                        : caret.Line > 0 ? new SourceCoordinates(caret.Line - 1, int.MaxValue) : caret, extend);
                     return true;
                 case Key.Right:
-                    Move(caret.CharOffset < lineText.Length ? caret.WithCharOffset(caret.CharOffset + 1)
-                        : caret.Line < doc.LineCount - 1 ? new SourceCoordinates(caret.Line + 1, 0) : caret);
+                    MoveCaret(caret.CharOffset < lineText.Length ? caret.WithCharOffset(caret.CharOffset + 1)
+                        : caret.Line < doc.LineCount - 1 ? new SourceCoordinates(caret.Line + 1, 0) : caret, extend);
                     return true;
                 case Key.Up:
-                    Move(new SourceCoordinates(Math.Max(0, caret.Line - 1), caret.CharOffset));
+                    MoveCaret(new SourceCoordinates(Math.Max(0, caret.Line - 1), caret.CharOffset), extend);
                     return true;
                 case Key.Down:
-                    Move(new SourceCoordinates(caret.Line + 1, caret.CharOffset));
+                    MoveCaret(new SourceCoordinates(caret.Line + 1, caret.CharOffset), extend);
                     return true;
                 case Key.PageUp:
-                    Move(new SourceCoordinates(Math.Max(0, caret.Line - page), caret.CharOffset));
+                    MoveCaret(new SourceCoordinates(Math.Max(0, caret.Line - page), caret.CharOffset), extend);
                     return true;
                 case Key.PageDown:
-                    Move(new SourceCoordinates(caret.Line + page, caret.CharOffset));
+                    MoveCaret(new SourceCoordinates(caret.Line + page, caret.CharOffset), extend);
                     return true;
                 case Key.Home:
-                    Move((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(0, 0) : caret.WithCharOffset(0));
+                    MoveCaret((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(0, 0) : caret.WithCharOffset(0), extend);
                     return true;
                 case Key.End:
-                    Move((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(int.MaxValue, int.MaxValue) : caret.WithCharOffset(int.MaxValue));
+                    MoveCaret((modifiers & KeyModifiers.Control) != 0 ? new SourceCoordinates(int.MaxValue, int.MaxValue) : caret.WithCharOffset(int.MaxValue), extend);
                     return true;
             }
 
@@ -264,6 +394,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 case Key.Tab:
                     var indentation = doc.Options.Editing.Indentation;
                     return TypeText(indentation.UseTabs ? "\t" : new string(' ', Math.Max(1, indentation.IndentSize)));
+                case Key.Back when controller.Selection.IsValid:
+                case Key.Delete when controller.Selection.IsValid:
+                    return TypeText("");
                 case Key.Back:
                     if (caret.CharOffset == 0 && caret.Line == 0)
                         return true;
@@ -278,8 +411,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                     return true;
             }
             return false;
-
-            void Move(SourceCoordinates target) => controller.SetCaretPosition(target, LineRevealMode.Nearest);
         }
 
         /// <summary>

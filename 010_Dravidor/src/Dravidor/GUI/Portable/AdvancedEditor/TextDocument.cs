@@ -14,13 +14,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
     {
         private readonly List<TextLine> _Lines = new List<TextLine> { new TextLine(0, "") };
 
-        public TextDocument(object? owner)
+        public TextDocument(object owner)
         {
             Owner = owner;
         }
 
         /// <summary>The object the document belongs to, if any.</summary>
-        public object? Owner { get; }
+        public object Owner { get; }
 
         public IReadOnlyList<TextLine> Lines => _Lines;
 
@@ -32,7 +32,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// <summary>The line break that GetText puts between lines: "\n" or "\r\n".</summary>
         public string LineEnding { get; private set; } = "\n";
 
-        public event EventHandler<TextDocumentChangedEventArgs>? Changed;
+        public event EventHandler<TextDocumentChangedEventArgs> Changed;
 
         public TextLine GetLine(int index) => _Lines[Math.Max(0, Math.Min(index, _Lines.Count - 1))];
 
@@ -51,7 +51,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         /// Applies the edits one after the other, each to the text the ones before it left. A
         /// range is first clamped to the text, so a range at int.MaxValue appends at the end.
         /// </summary>
-        public void ApplyEdits(object? source, IEnumerable<TextEdit> edits)
+        public void ApplyEdits(object source, IEnumerable<TextEdit> edits)
         {
             int firstChanged = int.MaxValue;
             bool changed = false;
@@ -95,6 +95,21 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             => ApplyEdits(null, new[] { new TextEdit(SourceRange.MakeEmpty(position), text) });
 
         public string GetText() => string.Join(LineEnding, _Lines.Select(l => l.Text));
+
+        /// <summary>The text of a range (clamped to the text), its lines joined with the document's line ending.</summary>
+        public string GetText(SourceRange range)
+        {
+            range = range.OrderAscending();
+            var start = Clamp(range.InclusiveStart);
+            var end = Clamp(range.ExclusiveEnd);
+            if (start.Line == end.Line)
+                return _Lines[start.Line].Text.Substring(start.CharOffset, end.CharOffset - start.CharOffset);
+            var lines = new List<string> { _Lines[start.Line].Text.Substring(start.CharOffset) };
+            for (int i = start.Line + 1; i < end.Line; i++)
+                lines.Add(_Lines[i].Text);
+            lines.Add(_Lines[end.Line].Text.Substring(0, end.CharOffset));
+            return string.Join(LineEnding, lines);
+        }
 
         /// <summary>A marker of the text as it is now: RevertToState puts that text back, as one edit.</summary>
         public virtual IUndoStateReference CreateUndoStateReference() => new UndoState(this, GetText());
@@ -207,14 +222,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
     public class TextDocumentChangedEventArgs : EventArgs
     {
-        public TextDocumentChangedEventArgs(object? source, int firstChangedLine)
+        public TextDocumentChangedEventArgs(object source, int firstChangedLine)
         {
             Source = source;
             FirstChangedLine = firstChangedLine;
         }
 
         /// <summary>What ApplyEdits was given as the source of the edits.</summary>
-        public object? Source { get; }
+        public object Source { get; }
 
         public int FirstChangedLine { get; }
     }
