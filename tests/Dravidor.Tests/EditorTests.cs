@@ -344,11 +344,6 @@ namespace Dravidor.Tests
                 .Single(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "3 references"));
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Single(link.Clicks);
-
-            // With the tag gone, the next layout drops the label.
-            doc.DetachAnnotation(1, doc.GetLine(1).GetAnnotations(false).Single());
-            Dispatcher.UIThread.RunJobs();
-            Assert.Empty(editor.GetVisualDescendants().OfType<CodeAnnotationLabel>());
         }
 
         [AvaloniaFact]

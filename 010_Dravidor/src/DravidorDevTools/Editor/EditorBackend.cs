@@ -84,11 +84,9 @@ namespace DravidorDevTools.Editor
         public SmartIndentResult(T edit)
         {
             Edit = edit;
-            HasEdit = true;
         }
 
         public T Edit { get; }
-        public bool HasEdit { get; }
     }
 
     /// <summary>A text to put in place of a range.</summary>

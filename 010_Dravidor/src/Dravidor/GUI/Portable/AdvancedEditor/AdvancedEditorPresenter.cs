@@ -68,7 +68,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         private readonly HorizontalScrollBarTray _Tray;
         private readonly List<IEditorAdornment> _Bars = new List<IEditorAdornment>();
         private readonly List<ILayoutPassSource> _CustomSources = new List<ILayoutPassSource>();
-        private readonly IDisposable _ThemeSubscription;
         private LineNumberMargin _LineNumbers;
         private GlyphTextMeasurer _GlyphFactory;
         private AdvancedEditorTheme _Theme = new AdvancedEditorTheme();
@@ -109,7 +108,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
             ShowLineNumberBar = true;
             AddCustomElementSource(new SelectionHighlighter());
-            _ThemeSubscription = KeyEventHooks.Subscribe<AdvancedEditorTheme>(this, theme => PortableTheme = theme);
+            KeyEventHooks.Subscribe<AdvancedEditorTheme>(this, theme => PortableTheme = theme);
             ApplyDefaultColors();
             if (document != null)
                 Document = document;

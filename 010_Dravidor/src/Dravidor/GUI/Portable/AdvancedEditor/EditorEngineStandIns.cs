@@ -43,8 +43,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         internal void AddAnnotation(object annotation) => _annotations.Add(annotation);
 
-        internal bool RemoveAnnotation(object annotation) => _annotations.Remove(annotation);
-
         /// <summary>
         /// The runs of the line that carry a marker (a reference, an underline span...): here, one
         /// for each annotation attached to the line.

@@ -64,9 +64,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
         }
 
-        /// <summary>The visible lines with the top of their text, as the last layout placed them.</summary>
-        public IReadOnlyList<(TextLine line, double top)> VisibleLines => _Visible;
-
         public void SetVisibleLines(List<(TextLine line, double top)> lines)
         {
             _Visible = lines;

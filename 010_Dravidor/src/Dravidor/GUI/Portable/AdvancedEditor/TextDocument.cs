@@ -153,14 +153,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             Changed?.Invoke(this, new TextDocumentChangedEventArgs(null, line));
         }
 
-        public void DetachAnnotation(int line, object annotation)
-        {
-            if (!GetLine(line).RemoveAnnotation(annotation))
-                return;
-            Generation++;
-            Changed?.Invoke(this, new TextDocumentChangedEventArgs(null, line));
-        }
-
         /// <summary>
         /// Sets the line break that the text is saved with. The lines themselves don't change, so
         /// only the listeners are told.
