@@ -28,12 +28,11 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	EditSession _EditSession;
 	bool _ColorizationValid, _Mirroring, _Forwarding;
 
-	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, ChangeListener<DocumentChange> changeTracker)
-		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
+	public EditorDocument5(object owner, TextBuffer text, bool ownsBackend, EditingParameterHolder<EditingParameters> parameters, ChangeListener<DocumentChange> changeTracker)
+		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), ownsBackend, null, null)
 	{
 		SystematicNode = (owner as IFocusAware)?.SystematicNode?.AddChild("Editor", null);
 		_Text = text ?? new TextBuffer(null);
-		SetReadOnly(readOnly);
 		_Parameters = parameters;
 		ChangeTracker = changeTracker;
 		_View = new View(this);

@@ -13,7 +13,8 @@ namespace ObroVex.GUI.ToolWindows
 		public MessageSynchronizer(object owner, UiDispatcher dispatcher, bool editable)
 		{
 			_Dispatcher = dispatcher;
-			Document = new EditorDocument5(owner, new TextBuffer(""), !editable, null, null);
+			Document = new EditorDocument5(owner, new TextBuffer(""), false, null, null);
+			Document.SetReadOnly(!editable);
 		}
 
 		public EditorDocument5 Document { get; }
