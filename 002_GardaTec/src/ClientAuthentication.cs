@@ -8,7 +8,6 @@ using System.Text;
 /// </summary>
 internal class ClientInformation
 {
-	/// <param name="log">Told of problems found while identifying the client; may be null.</param>
 	public ClientInformation(Action<string> log)
 	{
 	}

@@ -17,7 +17,6 @@ public class StatusBarModel : NotifyPropertyChangedImpl, IStatusBar
 	Action _LinkAction;
 	string _Text;
 
-	/// <param name="owner">The workspace whose status is shown.</param>
 	public StatusBarModel(object owner)
 	{
 	}

@@ -1,3 +1,4 @@
+#pragma warning disable 1591
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -673,3 +674,4 @@ public partial class XamlNamespaceProviders
     internal class SettingsGroupBoxResourcesUri : XmlNamespaceProvider { }
     internal class EmptyXmlNamespaceProvider : XmlNamespaceProvider { }
 }
+#pragma warning restore 1591

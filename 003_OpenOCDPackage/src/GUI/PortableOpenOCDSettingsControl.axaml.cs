@@ -50,6 +50,10 @@ namespace OpenOCDPackage.GUI
         /// </summary>
         static readonly Uri LayoutBaseUri = new Uri("avares://OpenOCDPackage/GUI/PortableOpenOCDSettingsControl.axaml");
 
+        /// <summary>
+        /// Relative paths resolve against LayoutBaseUri, so "Icons/..." is looked up beside the
+        /// layout file; an absolute avares URI loads from the assembly it names instead.
+        /// </summary>
         static Bitmap LoadBitmap(string path)
         {
             return new Bitmap(AssetLoader.Open(new Uri(path, UriKind.RelativeOrAbsolute), LayoutBaseUri));

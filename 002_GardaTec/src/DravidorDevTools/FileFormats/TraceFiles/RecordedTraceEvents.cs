@@ -316,6 +316,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 		readonly string _Path;
 		readonly ISourceDocumentProvider _SourceProvider;
+		readonly TraceOpenOptions _Options;
 		readonly List<RecordedEvent> _Events = new List<RecordedEvent>();
 		readonly List<wt92> _Documents = new List<wt92>();
 		readonly Dictionary<PersistentTracepointLocation, TracepointGroup> _Groups = new Dictionary<PersistentTracepointLocation, TracepointGroup>();
@@ -325,6 +326,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		{
 			_Path = tracePath;
 			_SourceProvider = sourceProvider;
+			_Options = options;
 		}
 
 		public string TraceFilePath => _Path;
@@ -341,7 +343,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		public override int s22() => GetEventCount();
 		public override wt92 gi(int index) => GetDocument(index);
-		public override bool v74() => true;
+		public override bool v74() => !_Options.ReadOnly;
 
 		/// <summary>What the event with the index shows in a list of the trace's events (empty past the last one).</summary>
 		public TraceEventInfo DescribeRecordedEvent(int index) => GetEvent(index) is RecordedEvent e ? e.Info : default;
@@ -362,10 +364,6 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			}
 		}
 
-		/// <summary>
-		/// The stored document for the path, added with the given text (or the text the source
-		/// provider finds) on first use.
-		/// </summary>
 		/// <summary>Steps through the trace from an event to the events of a set of tracepoints.</summary>
 		public TracepointEventCursor StepToEvent(DravidorDevTools.Debugging.Tracing.TracepointEventSet set, ITraceEvent from, ITraceEvent to) => new TracepointEventCursor(this, set, from, to);
 
@@ -376,6 +374,10 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			return document != null ? new MappedSourceFile(file.FullPath, document.ID) : null;
 		}
 
+		/// <summary>
+		/// The stored document for the path, added with the given text (or the text the source
+		/// provider finds) on first use.
+		/// </summary>
 		public wt92 FindStoredDocument(DocumentPath path, string text)
 		{
 			if (!path.IsValid)
@@ -385,7 +387,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				var existing = _Documents.FirstOrDefault(d => d.axk2 == path);
 				if (existing != null)
 					return existing;
-				byte[] contents = text != null ? Encoding.UTF8.GetBytes(text) : null;
+				byte[] contents = text != null ? Encoding.UTF8.GetBytes(text) : _SourceProvider?.ResolveDocument(path, null, true)?.Contents;
 				var entry = new wt92(_Documents.Count, path, contents);
 				_Documents.Add(entry);
 				return entry;
