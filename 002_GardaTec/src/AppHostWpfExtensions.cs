@@ -26,106 +26,94 @@ public static class AppHostWpfExtensions
 
 	static WpfHostServices GetServices(AppHost host) => _Services.GetValue(host, h => new WpfHostServices(h));
 
-	extension(AppHost host)
+	/// <summary>The vector glyphs of the enums registered with it, as the glyph settings file holds them.</summary>
+	public static WpfGlyphCatalog Glyphs(this AppHost host) => GetServices(host).Glyphs;
+
+	/// <summary>The icons of enum values as WPF images.</summary>
+	public static WpfIconLoader IconLoader(this AppHost host) => GetServices(host).IconLoader;
+
+	/// <summary>The host's WPF dialogs.</summary>
+	public static WpfDialogService Dialogs(this AppHost host) => GetServices(host).Dialogs;
+
+	/// <summary>
+	/// Sets the icon of the host's WPF windows (an image URI, e.g. a pack URI): the open windows
+	/// of the WPF application that have none get it now, the main window when it is attached.
+	/// </summary>
+	public static void SetIcon(this AppHost host, string uri)
 	{
-		/// <summary>The vector glyphs of the enums registered with it, as the glyph settings file holds them.</summary>
-		public WpfGlyphCatalog Glyphs => GetServices(host).Glyphs;
-
-		/// <summary>The icons of enum values as WPF images.</summary>
-		public WpfIconLoader IconLoader => GetServices(host).IconLoader;
-
-		/// <summary>The host's WPF dialogs.</summary>
-		public WpfDialogService Dialogs => GetServices(host).Dialogs;
-
-		/// <summary>
-		/// Sets the icon of the host's WPF windows (an image URI, e.g. a pack URI): the open windows
-		/// of the WPF application that have none get it now, the main window when it is attached.
-		/// </summary>
-		public void SetIcon(string uri)
-		{
-			var services = GetServices(host);
-			services.Icon = BitmapFrame.Create(new Uri(uri, UriKind.Absolute));
-			if (Application.Current != null)
-				foreach (Window window in Application.Current.Windows)
-					if (window.Icon == null)
-						window.Icon = services.Icon;
-		}
-
-		/// <summary>
-		/// Makes the window the host's main WPF window: the owner of the host's WPF dialogs. It
-		/// takes the host's icon when it has none, and the host's title when it has no title.
-		/// </summary>
-		public void AttachToWindow(Window window)
-		{
-			var services = GetServices(host);
-			services.MainWindow = window;
-			if (window.Icon == null && services.Icon != null)
-				window.Icon = services.Icon;
-			if (string.IsNullOrEmpty(window.Title))
-				window.Title = host.Title ?? host.AppName;
-		}
+		var services = GetServices(host);
+		services.Icon = BitmapFrame.Create(new Uri(uri, UriKind.Absolute));
+		if (Application.Current != null)
+			foreach (Window window in Application.Current.Windows)
+				if (window.Icon == null)
+					window.Icon = services.Icon;
 	}
 
-	extension(IconEnumRegistry resources)
+	/// <summary>
+	/// Makes the window the host's main WPF window: the owner of the host's WPF dialogs. It
+	/// takes the host's icon when it has none, and the host's title when it has no title.
+	/// </summary>
+	public static void AttachToWindow(this AppHost host, Window window)
 	{
-		/// <summary>
-		/// Merges the WPF resource dictionary that the assembly holds at the path (e.g.
-		/// "Styles/GardaTecStyles.xaml") into the resources of the WPF application.
-		/// </summary>
-		public void AddDictionary(Assembly assembly, string path)
-		{
-			var dictionary = new ResourceDictionary { Source = new Uri("pack://application:,,,/" + assembly.GetName().Name + ";component/" + path.TrimStart('/'), UriKind.Absolute) };
-			if (Application.Current == null)
-				throw new InvalidOperationException("No WPF application to add " + path + " to");
-			Application.Current.Resources.MergedDictionaries.Add(dictionary);
-		}
+		var services = GetServices(host);
+		services.MainWindow = window;
+		if (window.Icon == null && services.Icon != null)
+			window.Icon = services.Icon;
+		if (string.IsNullOrEmpty(window.Title))
+			window.Title = host.Title ?? host.AppName;
 	}
 
-	extension(EnumIconCatalog icons)
+	/// <summary>
+	/// Merges the WPF resource dictionary that the assembly holds at the path (e.g.
+	/// "Styles/GardaTecStyles.xaml") into the resources of the WPF application.
+	/// </summary>
+	public static void AddDictionary(this IconEnumRegistry resources, Assembly assembly, string path)
 	{
-		/// <summary>
-		/// Applies the icon settings file (each entry: the path of an enum value's icon setting and
-		/// the icon it names) to the catalog's icon sets.
-		/// </summary>
-		public void LoadSettings(SettingsTree settings)
-		{
-			var values = new Dictionary<string, string>();
-			var tree = new VirtualFileTree(false);
-			foreach (var entry in settings.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
-			{
-				string path = y541.pw01(entry, '/');
-				values[path] = entry.td6();
-				tree.SetValue(path.Split('/'), entry.td6());
-			}
-			icons.MergeTree(tree);
-			_LoadedIconSettings.AddOrUpdate(icons, values);
-		}
-
-		/// <summary>The icon settings of every registered icon set, as the settings file holds them.</summary>
-		public SettingsTree ExportSettings()
-		{
-			var result = new SettingsTree(false);
-			foreach (var entry in icons.BuildVirtualTree().EnumerateEntries())
-				result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
-			return result;
-		}
-
-		/// <summary>True when the icon settings differ from the file last loaded (an icon set registered since, or a changed icon).</summary>
-		public bool IsModified()
-		{
-			_LoadedIconSettings.TryGetValue(icons, out var loaded);
-			var current = icons.BuildVirtualTree().EnumerateEntries().ToDictionary(e => string.Join("/", e.Key), e => e.Value.Value);
-			return loaded == null ? current.Count > 0 : current.Any(e => !loaded.TryGetValue(e.Key, out var value) || value != e.Value);
-		}
+		var dictionary = new ResourceDictionary { Source = new Uri("pack://application:,,,/" + assembly.GetName().Name + ";component/" + path.TrimStart('/'), UriKind.Absolute) };
+		if (Application.Current == null)
+			throw new InvalidOperationException("No WPF application to add " + path + " to");
+		Application.Current.Resources.MergedDictionaries.Add(dictionary);
 	}
 
-	extension(ActionScheduler scheduler)
+	/// <summary>
+	/// Applies the icon settings file (each entry: the path of an enum value's icon setting and
+	/// the icon it names) to the catalog's icon sets.
+	/// </summary>
+	public static void LoadSettings(this EnumIconCatalog icons, SettingsTree settings)
 	{
-		/// <summary>Logs the exceptions that escape the actions the scheduler runs on the UI thread.</summary>
-		public void AttachLogger(ChartTheme logger)
+		var values = new Dictionary<string, string>();
+		var tree = new VirtualFileTree(false);
+		foreach (var entry in settings.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
 		{
-			Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (sender, e) => logger.LogError(e.Exception, "Unhandled exception on the UI thread");
+			string path = y541.pw01(entry, '/');
+			values[path] = entry.td6();
+			tree.SetValue(path.Split('/'), entry.td6());
 		}
+		icons.MergeTree(tree);
+		_LoadedIconSettings.AddOrUpdate(icons, values);
+	}
+
+	/// <summary>The icon settings of every registered icon set, as the settings file holds them.</summary>
+	public static SettingsTree ExportSettings(this EnumIconCatalog icons)
+	{
+		var result = new SettingsTree(false);
+		foreach (var entry in icons.BuildVirtualTree().EnumerateEntries())
+			result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
+		return result;
+	}
+
+	/// <summary>True when the icon settings differ from the file last loaded (an icon set registered since, or a changed icon).</summary>
+	public static bool IsModified(this EnumIconCatalog icons)
+	{
+		_LoadedIconSettings.TryGetValue(icons, out var loaded);
+		var current = icons.BuildVirtualTree().EnumerateEntries().ToDictionary(e => string.Join("/", e.Key), e => e.Value.Value);
+		return loaded == null ? current.Count > 0 : current.Any(e => !loaded.TryGetValue(e.Key, out var value) || value != e.Value);
+	}
+
+	/// <summary>Logs the exceptions that escape the actions the scheduler runs on the UI thread.</summary>
+	public static void AttachLogger(this ActionScheduler scheduler, ChartTheme logger)
+	{
+		Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (sender, e) => logger.LogError(e.Exception, "Unhandled exception on the UI thread");
 	}
 }
 

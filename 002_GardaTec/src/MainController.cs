@@ -201,8 +201,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Owner.Themes.CreateEnumSetting<TextHighlightKind>("Highlight Colors\\Basic", true);
         advancedHighlightKind = Owner.Themes.CreateEnumSetting<AdvancedTextHighlightKind>("Highlight Colors\\Advanced", true);
         Owner.Themes.CreateEnumSetting<CodeReferenceHighlightKind>("Highlight Colors\\References", true);
-        Owner.Glyphs.RegisterGlyphs(typeof(CommonVectorGlyph), "Common", 0);
-        Owner.Glyphs.RegisterGlyphs(typeof(Priority), "Debugger\\State", 0);
+        Owner.Glyphs().RegisterGlyphs(typeof(CommonVectorGlyph), "Common", 0);
+        Owner.Glyphs().RegisterGlyphs(typeof(Priority), "Debugger\\State", 0);
         core.SetSettingsSink(new ShellServices(this));
         Title = baseTitle = bootstrapper.host.Id;
         menuBuilder = new MenuBuilder(core.workspaceSettings, imageResolver, Owner);
@@ -493,7 +493,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             try
             {
                 SettingsTree glyphs = SettingsTree.Load(glyphsFile, false);
-                Owner.Glyphs.LoadSettings(glyphs);
+                Owner.Glyphs().LoadSettings(glyphs);
             }
             catch
             {
@@ -968,13 +968,13 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
         }
 
-        if (Owner.Glyphs.IsModified())
+        if (Owner.Glyphs().IsModified())
         {
             try
             {
                 using (Stream stream = writer.OpenStream(glyphsFile))
                 {
-                    Owner.Glyphs.ExportSettings().Save(stream, SaveMode.Default, null);
+                    Owner.Glyphs().ExportSettings().Save(stream, SaveMode.Default, null);
                 }
             }
             catch (Exception ex)
@@ -1781,7 +1781,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // resets the tracker.
             if (tracker.Position > 0)
             {
-                controller.Owner.Dialogs.RunWaitContext(new ParsingWaitContext(tracker));
+                controller.Owner.Dialogs().RunWaitContext(new ParsingWaitContext(tracker));
             }
         }
 

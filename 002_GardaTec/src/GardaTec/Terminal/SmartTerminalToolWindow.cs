@@ -626,7 +626,7 @@ namespace GardaTec.Terminal
                 _EnableCommandEditor = true;
                 _Target = target;
                 _GUIService = guiService;
-                guiService.SmartTerminalManager.EnsureLoaded();
+                SmartTerminalManager.For(guiService).EnsureLoaded();
                 _Target.SelectionChanged += _Target_SmartTerminalEvent;
                 SystematicNode = aiSettings;
                 TerminalBackend = new TerminalSession(guiService.Scheduler);

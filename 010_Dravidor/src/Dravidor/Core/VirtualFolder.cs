@@ -34,6 +34,22 @@ namespace Dravidor.Core
 
         public object FindChild(string name) => _children.FirstOrDefault(c => string.Equals(c.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
 
+        /// <summary>Every element below the folder, each folder before its contents.</summary>
+        public IEnumerable<object> AllChildrenRecursively => DirectChildren.SelectMany(c => c is VirtualFolder sub ? new[] { c }.Concat(sub.AllChildrenRecursively) : new[] { c });
+
+        /// <summary>The element under the name, or null.</summary>
+        public VirtualPathElement TryGetElement(string name) => FindChild(name) as VirtualPathElement;
+
+        /// <summary>The subfolder under the name, created when missing.</summary>
+        public VirtualFolder ProvideSubfolder(string name)
+        {
+            if (FindChild(name) is VirtualFolder sub)
+                return sub;
+            sub = new VirtualFolder(name);
+            RegisterElementRecursively(new[] { name }, sub, ElementReplacementPolicy.ReplaceExistingRecursively);
+            return sub;
+        }
+
         protected void DoAddChild(string name, object child)
         {
             _children.Add(new KeyValuePair<string, object>(name, child));

@@ -166,26 +166,4 @@ namespace Dravidor.Core.Tools
 			return string.Join(separator, names);
 		}
 	}
-
-	public static class VirtualFolderExtensions
-	{
-		extension(VirtualFolder folder)
-		{
-			/// <summary>Every element below the folder, each folder before its contents.</summary>
-			public IEnumerable<object> AllChildrenRecursively => folder.DirectChildren.SelectMany(c => c is VirtualFolder sub ? new[] { c }.Concat(sub.AllChildrenRecursively) : new[] { c });
-
-			/// <summary>The element under the name, or null.</summary>
-			public VirtualPathElement TryGetElement(string name) => folder.FindChild(name) as VirtualPathElement;
-
-			/// <summary>The subfolder under the name, created when missing.</summary>
-			public VirtualFolder ProvideSubfolder(string name)
-			{
-				if (folder.FindChild(name) is VirtualFolder sub)
-					return sub;
-				sub = new VirtualFolder(name);
-				folder.RegisterElementRecursively(new[] { name }, sub, VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
-				return sub;
-			}
-		}
-	}
 }

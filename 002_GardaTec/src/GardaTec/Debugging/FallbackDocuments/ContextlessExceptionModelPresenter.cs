@@ -20,7 +20,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 		{
 			// Command failures are reported as non-fatal so a button click never brings down the
 			// panel.
-			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { AppHost.DisplayError(this, ex); }
+			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
 		}
 
 		void ViewSession_Click(object sender, System.Windows.RoutedEventArgs e) { RunCommand(SessionCommand.ViewFullDebugSessionSummary); }

@@ -21,12 +21,12 @@ namespace GardaTec.Debugging.FallbackDocuments
 		/// </summary>
 		void RunFallbackCommand(SessionCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { AppHost.DisplayError(this, ex); }
+			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
 		}
 
 		void RunDebuggerGUICommand(DebuggerGuiCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { AppHost.DisplayError(this, ex); }
+			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
 		}
 
 

@@ -21,7 +21,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 		public UnmappedSourceModel Model { get; }
 		void RunUnmappedCommand(UnmappedSourceCommand cmd)
 		{
-			try { Model.RunCommand(cmd); } catch (Exception ex) { AppHost.DisplayError(this, ex); }
+			try { Model.RunCommand(cmd); } catch (Exception ex) { this.ShowError(ex); }
 		}
 		void LocateManually_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.LocateManually); }
 		void ConfigureMappings_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.ConfigureMappings); }
@@ -39,7 +39,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 				}
 				catch (Exception ex)
 				{
-					AppHost.DisplayError(this, ex);
+					this.ShowError(ex);
 				}
 			}
 		}

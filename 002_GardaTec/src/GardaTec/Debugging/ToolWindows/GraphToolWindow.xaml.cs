@@ -38,7 +38,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -50,7 +50,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -66,7 +66,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -82,7 +82,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -105,7 +105,7 @@ namespace GardaTec.Debugging.ToolWindows
                         }
                         catch (Exception ex)
                         {
-                            AppHost.DisplayError(this, ex);
+                            this.ShowError(ex);
                         }
                 }
             }
@@ -119,7 +119,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -169,7 +169,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 
@@ -203,7 +203,7 @@ namespace GardaTec.Debugging.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    AppHost.DisplayError(this, ex);
+                    this.ShowError(ex);
                 }
             };
             return item;
@@ -221,7 +221,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                AppHost.DisplayError(this, ex);
+                this.ShowError(ex);
             }
         }
 

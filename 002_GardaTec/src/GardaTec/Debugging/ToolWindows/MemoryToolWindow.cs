@@ -32,7 +32,7 @@ namespace GardaTec.Debugging.ToolWindows
 			}
 			catch (Exception exception)
 			{
-				ErrorReporter2.DisplayError(this, exception);
+				this.ShowError(exception);
 			}
 		}
 
@@ -44,7 +44,7 @@ namespace GardaTec.Debugging.ToolWindows
 			}
 			catch (Exception exception)
 			{
-				ErrorReporter2.DisplayError(this, exception);
+				this.ShowError(exception);
 			}
 		}
 

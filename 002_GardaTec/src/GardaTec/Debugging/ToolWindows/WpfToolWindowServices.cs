@@ -10,63 +10,30 @@ namespace GardaTec.Debugging.ToolWindows
 	/// </summary>
 	public static class WpfToolWindowServices
 	{
-		extension(AppHost)
+		/// <summary>Runs the action with the wait cursor shown; an exception it throws is shown to the user.</summary>
+		public static void RunWaitCursorTask(this FrameworkElement owner, Action action)
 		{
-			/// <summary>Runs the action with the wait cursor shown; an exception it throws is shown to the user.</summary>
-			public static void RunWaitCursorTask(FrameworkElement owner, Action action)
+			var previous = Mouse.OverrideCursor;
+			Mouse.OverrideCursor = Cursors.Wait;
+			try
 			{
-				var previous = Mouse.OverrideCursor;
-				Mouse.OverrideCursor = Cursors.Wait;
-				try
-				{
-					action();
-				}
-				catch (Exception ex)
-				{
-					AppHost.DisplayError(owner, ex);
-				}
-				finally
-				{
-					Mouse.OverrideCursor = previous;
-				}
+				action();
 			}
-
-			/// <summary>Runs the action; an exception it throws is shown to the user instead of escaping.</summary>
-			public static void RunGuarded(FrameworkElement owner, Action action)
+			catch (Exception ex)
 			{
-				try
-				{
-					action();
-				}
-				catch (Exception ex)
-				{
-					AppHost.DisplayError(owner, ex);
-				}
+				owner.ShowError(ex);
 			}
-
-			/// <summary>The same as DisplayError.</summary>
-			public static void ShowException(FrameworkElement owner, Exception exception) => AppHost.DisplayError(owner, exception);
-
-			/// <summary>Shows the error in a message box over the window the element is in.</summary>
-			public static void DisplayError(FrameworkElement owner, Exception exception)
+			finally
 			{
-				if (exception == null)
-					return;
-				var window = owner == null ? null : Window.GetWindow(owner);
-				if (window != null)
-					MessageBox.Show(window, exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-				else
-					MessageBox.Show(exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+				Mouse.OverrideCursor = previous;
 			}
 		}
 
-		extension(AppHost host)
-		{
-			/// <summary>Asks the user for a text (WPF dialogs of the debugger windows).</summary>
-			public WpfInputBox InputBox => WpfInputBox.Instance;
-			/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
-			public WpfMessageBox CommonMessageBox => WpfMessageBox.Instance;
-		}
+		/// <summary>Asks the user for a text (WPF dialogs of the debugger windows).</summary>
+		public static WpfInputBox InputBox(this AppHost host) => WpfInputBox.Instance;
+
+		/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
+		public static WpfMessageBox CommonMessageBox(this AppHost host) => WpfMessageBox.Instance;
 	}
 
 	/// <summary>Asks the user for a text in a WPF dialog.</summary>
