@@ -30,6 +30,12 @@ public class SelectionEventArgs2 : EventArgs
 	{
 		this.Selected = selected;
 	}
+
+	/// <summary>The legend's buttons by what they report: its add button (GraphLegendWrapper) reports ItemKind.None.</summary>
+	public static class ButtonType
+	{
+		public const ItemKind AddNew = ItemKind.None;
+	}
 }
 
 public class DurationEventArgs : EventArgs

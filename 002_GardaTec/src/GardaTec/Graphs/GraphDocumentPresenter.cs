@@ -45,8 +45,8 @@ namespace GardaTec.Graphs
 		/// <summary>Raised when a button of the graph's legend is clicked (which one: the kind of item it adds).</summary>
 		public event EventHandler<SelectionEventArgs2> LegendButtonClicked;
 
-		/// <summary>Raised after the renderers were arranged.</summary>
-		public event EventHandler ArrangePassCompleted;
+		/// <summary>Raised after the renderers were arranged, with how long that took.</summary>
+		public event EventHandler<DurationEventArgs> ArrangePassCompleted;
 
 		void OnDocumentChanged(GridView oldDocument, GridView newDocument)
 		{
@@ -119,8 +119,9 @@ namespace GardaTec.Graphs
 
 		protected override Size ArrangeOverride(Size arrangeSize)
 		{
+			var started = DateTime.UtcNow;
 			var result = base.ArrangeOverride(arrangeSize);
-			ArrangePassCompleted?.Invoke(this, EventArgs.Empty);
+			ArrangePassCompleted?.Invoke(this, new DurationEventArgs(DateTime.UtcNow - started));
 			return result;
 		}
 	}

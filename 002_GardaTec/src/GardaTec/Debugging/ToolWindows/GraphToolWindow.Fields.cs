@@ -75,9 +75,6 @@ namespace GardaTec.Debugging.ToolWindows
 				DoLoadPreset();
 			}
 
-			/// <summary>The sheets the selector offers.</summary>
-			public RecordManager.GraphPreset[] Presets => RecordManager.GetItems();
-
 			/// <summary>The rows of the legend: the expressions of the shown sheet.</summary>
 			public RecordManager.WatchItem[] LegendItems => _SelectedPreset?.GetNodes() ?? Array.Empty<RecordManager.WatchItem>();
 
@@ -85,7 +82,6 @@ namespace GardaTec.Debugging.ToolWindows
 
 			void OnPresetsChanged(object sender, EventArgs e)
 			{
-				OnPropertyChanged(nameof(Presets));
 				TitleChanged?.Invoke(this, EventArgs.Empty);
 			}
 

@@ -111,6 +111,21 @@ namespace GardaTec.Debugging.ToolWindows
             }
         }
 
+        void GraphDocumentPresenter_LegendButtonClicked(object sender, SelectionEventArgs2 e)
+        {
+            try
+            {
+                // Only the AddNew legend button is handled. A default request adds an item that
+                // has no expression yet.
+                if (e.Selected == SelectionEventArgs2.ButtonType.AddNew)
+                    Model.AddItem(default(WatchExpressionRequest), null);
+            }
+            catch (Exception ex)
+            {
+                this.ShowError(ex);
+            }
+        }
+
         void AddNewVar_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -123,20 +138,9 @@ namespace GardaTec.Debugging.ToolWindows
             }
         }
 
-        /// <summary>The zoom button opens its menu of trailing windows.</summary>
-        void ZoomButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (sender is Button button && button.ContextMenu != null)
-            {
-                Model.RecentTimeScopes.InitializeZoomMenu(button.ContextMenu);
-                button.ContextMenu.PlacementTarget = button;
-                button.ContextMenu.IsOpen = true;
-            }
-        }
-
         void ZoomMenu_Loaded(object sender, RoutedEventArgs e)
         {
-            var menu = sender as ContextMenu;
+            var menu = sender as ItemsControl;
             if (menu != null)
                 Model.RecentTimeScopes.InitializeZoomMenu(menu);
         }
@@ -173,59 +177,43 @@ namespace GardaTec.Debugging.ToolWindows
             }
         }
 
-
-        /// <summary>
-        /// The legend row's menu is built each time it opens, for the row it belongs to: move the
-        /// row to the previous or next band, hide or show it, remove it.
-        /// </summary>
-        void LegendItemMenu_Opened(object sender, RoutedEventArgs e)
+        private void graphPresenter_ArrangePassCompleted(object sender, DurationEventArgs e)
         {
-            if (!(sender is ContextMenu menu))
-                return;
-            menu.Items.Clear();
-            if (!(menu.DataContext is RecordManager.WatchItem node))
-                return;
-            menu.Items.Add(MakeItem("Move to the previous band", () => node.MoveToBand(false)));
-            menu.Items.Add(MakeItem("Move to the next band", () => node.MoveToBand(true)));
-            menu.Items.Add(MakeItem(node.IsHidden ? "Show" : "Hide", () => Model.SetHidden(node, !node.IsHidden)));
-            menu.Items.Add(new Separator());
-            menu.Items.Add(MakeItem("Remove", () => node.Remove()));
+
         }
 
-        MenuItem MakeItem(string header, Action action)
+        void LegendItemMenu_Loaded(object sender, RoutedEventArgs e)
         {
-            var item = new MenuItem { Header = header };
-            item.Click += (s, e) =>
-            {
-                try
-                {
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    this.ShowError(ex);
-                }
-            };
-            return item;
-        }
-
-        /// <summary>Enter in a legend row's expression box plots the typed expression in that row.</summary>
-        void LegendExpression_KeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key != Key.Enter || !(sender is TextBox box) || !(box.DataContext is RecordManager.WatchItem node))
-                return;
             try
             {
-                Model.SetExpression(node, box.Text);
-                e.Handled = true;
+                // The "Move to" submenu is cleared and rebuilt each time it opens, so items never
+                // accumulate across openings. With no WatchItem context it stays empty.
+                var moveItem = (MenuItem)((ContextMenu)sender).Items[0];
+                moveItem.Items.Clear();
+                var node = moveItem.DataContext as RecordManager.WatchItem;
+                if (node != null)
+                {
+                    moveItem.Items.Add(ModelImpl.CreateMenuItem("Previous band", () => node.MoveToBand(false)));
+                    moveItem.Items.Add(ModelImpl.CreateMenuItem("Next band", () => node.MoveToBand(true)));
+                }
             }
-            catch (Exception ex)
+            catch
             {
-                this.ShowError(ex);
             }
         }
 
-        void ExportMenu_Click(object sender, RoutedEventArgs e) => ExportData_Click(sender, e);
+        /// <summary>The menu buttons (chart options, tools, preset, sampling, range functions) open their menu on a click.</summary>
+        void ContextMenuButton_Click(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            button.ContextMenu.PlacementTarget = button;
+            button.ContextMenu.IsOpen = true;
+        }
+
+        /// <summary>A period chosen in the sampling menu becomes the live watch's (or the graph's) update period.</summary>
+        void LiveWatchPeriod_Click(object sender, RoutedEventArgs e) => Model.LiveWatchUpdatePeriodText = (string)((MenuItem)sender).Header;
+
+        void GraphPeriod_Click(object sender, RoutedEventArgs e) => Model.GraphUpdatePeriodText = (string)((MenuItem)sender).Header;
 
         void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
@@ -241,7 +229,7 @@ namespace GardaTec.Debugging.ToolWindows
         /// <summary>
         /// Closing the bar also stores a preference, so the hint stays hidden later.
         /// </summary>
-        void CloseBar_Click(object sender, RoutedEventArgs e)
+        void CloseBar_Click(object sender, EventArgs e)
             => Model.HideTopBar();
     }
 }

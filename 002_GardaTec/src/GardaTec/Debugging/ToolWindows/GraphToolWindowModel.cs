@@ -479,7 +479,7 @@ namespace GardaTec.Debugging.ToolWindows
                 /// seconds, so an item is checked only when it matches an option exactly. Zero is
                 /// reserved for "Show all data", so it is left out of the trailing options.
                 /// </summary>
-                public void InitializeZoomMenu(ContextMenu menu)
+                public void InitializeZoomMenu(ItemsControl menu)
                 {
                     menu.Items.Clear();
                     _ScopeItems = new System.Collections.Generic.List<ScopeItem>();
@@ -548,7 +548,7 @@ namespace GardaTec.Debugging.ToolWindows
                 }
             }
 
-            static MenuItem CreateMenuItem(string header, Action action)
+            internal static MenuItem CreateMenuItem(string header, Action action)
             {
                 var item = new MenuItem { Header = header };
                 item.Click += (s, e) => action();
@@ -626,36 +626,6 @@ namespace GardaTec.Debugging.ToolWindows
                     return;
                 var exporter = new CsvExporter(items.Select(i => i.DisplayName).ToArray(), items.Select(i => i.GetResultDataHolder().Details).ToArray(), GetEffectiveValueFormattingOptions());
                 exporter.ExportToFile(dialog.FileName);
-            }
-
-            /// <summary>Hides or shows a legend row's line in the graph.</summary>
-            public void SetHidden(RecordManager.WatchItem node, bool hidden)
-            {
-                node.IsHidden = hidden;
-                _SelectedPreset?.OnItemsChanged();
-            }
-
-            /// <summary>
-            /// Plots another expression in a legend row: the row is replaced by one for the new
-            /// expression, in the same band; an empty text removes the row.
-            /// </summary>
-            public void SetExpression(RecordManager.WatchItem node, string expression)
-            {
-                var preset = _SelectedPreset ?? throw new Exception("Please select a graph first");
-                expression = expression?.Trim();
-                if (expression == node.GetRequest().Expression.Expression)
-                    return;
-                int band = node.Band;
-                node.Remove();
-                if (string.IsNullOrEmpty(expression))
-                    return;
-                preset.AddRequest(new WatchExpressionRequest(expression), node.PreferredColor);
-                var added = preset.GetNodes().LastOrDefault();
-                if (added != null && band != 0)
-                {
-                    added.Band = band;
-                    preset.OnItemsChanged();
-                }
             }
 
             internal void HideTopBar()
