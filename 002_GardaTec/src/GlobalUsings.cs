@@ -25,6 +25,9 @@ global using OpenedDocument = IOpenedDocument;
 global using DocumentWindow = IOpenedDocument;
 // The popup factories of code annotations (OutlineAugmenterHost.ElementSources).
 global using AnnotationFactories = ElementSourceRegistry;
+// An outline node's annotation is a data tag of its line (SemanticOutlineAnnotation); the label showing it is its host.
+global using IOutlineLinkedCodeAnnotation = DravidorDevTools.Editor.Interfaces.DataTag;
+global using IAnnotationController = DravidorDevTools.Editor.Interfaces.IAnnotationTagModel;
 global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
 // The IDE's services as the Avalonia views and dialogs name them (010's AppHost, like ErrorReporter2).
 global using GUIService = AppHost;

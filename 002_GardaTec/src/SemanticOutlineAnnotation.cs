@@ -9,10 +9,9 @@ using DravidorDevTools.Tools;
 
 /// <summary>
 /// Wraps one outline node and turns the attachments from its link provider into popup links, one
-/// handler per attachment index, kept in step with the provider. It is the data tag of the node's
-/// line: the editor's annotation label (the tag's Model) shows its Links and opens its popups.
+/// handler per attachment index, built lazily and kept in step with the provider.
 /// </summary>
-class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
+class SemanticOutlineAnnotation : IOutlineLinkedCodeAnnotation, IDisposable, IDiffTag, IAnnotationLinkHost
 {
 	public interface IOutlineLinkProvider
 	{
@@ -21,7 +20,24 @@ class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
 	readonly RootedSemanticOutlineNode _file;
 	readonly IOutlineLinkProvider _dataSource;
 
+	IClickableCodeAnnotationLink[] _annotations;
+
 	public RootedSemanticOutlineNode OutlineNode => _file;
+
+	IAnnotationController _parent;
+	public IAnnotationController Host
+	{
+		get => _parent;
+		set
+		{ 
+			if (ReferenceEquals(value, _parent))
+				return;
+			_parent = value;
+			// Handlers switch their owner on or off whenever the host is set or cleared, so an
+			// annotation only has an owner while this object has a host and is not disposed.
+			UpdateParentState();
+		}
+	}
 
 	public override string ToString() => OutlineNode.ToString();
 
@@ -29,8 +45,13 @@ class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
 	{
 		_dataSource = dataSource;
 		_file = file;
-		Links = CreateLinks();
 	}
+
+	//We create the links lazily not to create too many objects unless requested
+	public override IClickableCodeAnnotationLink[] Links => _annotations ?? (_annotations = CreateLinks());
+
+	/// <summary>The label that shows this tag is its host.</summary>
+	public override IAnnotationController Model { get => Host; set => Host = value; }
 
 	private IClickableCodeAnnotationLink[] CreateLinks()
 	{
@@ -96,21 +117,36 @@ class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
 
 	bool _disposed;
 
-	/// <summary>The handlers own their annotations (and so let them open popups) until this object is disposed.</summary>
-	public bool IsAttached => !_disposed;
+	public bool IsAttached => _parent != null && !_disposed;
+
+	void UpdateParentState()
+	{
+		if (_fileAnnotations == null)
+			return;
+		var visible = IsAttached;
+		foreach (var fa in _fileAnnotations)
+			fa?.SetActive(visible);
+	}
 
 	/// <summary>
-	/// With an index in range, that handler is disposed, so its attachment makes its annotation
-	/// anew; then the links are rebuilt, and setting them tells the label that shows this tag.
+	/// With an index in range, that handler is disposed and rebuilt only when its annotation
+	/// reports NeedsRebuild; a negative or out-of-range index just clears the cached links.
 	/// </summary>
 	internal void UpdateLinks(int annotationIndexToRebuild = -1)
 	{
-		// Comparing with a null array length gives false, so nothing is disposed before any handler
+		_annotations = null;
+
+		// Comparing with a null array length gives false, so no rebuild happens before any handler
 		// exists.
 		if (annotationIndexToRebuild >= 0 && annotationIndexToRebuild < _fileAnnotations?.Length)
+		{
+			bool rebuild = _fileAnnotations[annotationIndexToRebuild]?.Annotation?.NeedsRebuild() == true;
 			DisposeHelper.Dispose(ref _fileAnnotations[annotationIndexToRebuild]);
+			if (rebuild)
+				CreateFileAnnotation(annotationIndexToRebuild);
+		}
 
-		Links = CreateLinks();
+		_parent?.OnLinksChanged(this);
 	}
 
 	public ICodeAnnotation GetAnnotation(int index, bool create)
@@ -225,7 +261,7 @@ class SemanticOutlineAnnotation : DataTag, IDisposable, IDiffTag
 			IClickableCodeAnnotationLink link = _allLinks?.FirstOrDefault();
 			if (action == ActivationKind.HighlightCode && _keyboardHighlight != null)
 				link = _keyboardHighlight;
-			_parent.Model?.ShowPopup(link, previewObject);
+			_parent.Host?.ShowPopup(link, previewObject);
 		}
 
 		private void KeyboardToggleNote(PortableKeyModifiers modifiers)

@@ -26,6 +26,12 @@ namespace DravidorDevTools.Editor.Interfaces
 		bool HasHighlight { get; }
 
 		void HandleClick(ActivationKind kind, PortableKeyModifiers modifiers);
+
+		/// <summary>
+		/// The annotation shows something of its own while no label shows its links (a highlight),
+		/// so it is made again at once when its attachment changes, not when its links are next read.
+		/// </summary>
+		bool NeedsRebuild() => HasHighlight;
 	}
 
 	/// <summary>The content of an annotation's link row.</summary>
@@ -78,6 +84,12 @@ namespace DravidorDevTools.Editor.Interfaces
 	{
 		/// <summary>Shows the items of the request in a popup under the annotation's link (the link of the given activation kind).</summary>
 		void ShowPopup(ActivationKind kind, ItemsEventArgs request);
+	}
+
+	/// <summary>What holds the annotations of an outline node, one per attachment index (SemanticOutlineAnnotation).</summary>
+	public interface IAnnotationLinkHost
+	{
+		ICodeAnnotation GetAnnotation(int index, bool create);
 	}
 
 	/// <summary>A link of an annotation row (a text and glyph button) that acts on a click.</summary>

@@ -19,9 +19,9 @@ namespace DravidorDevTools.Editor.Interfaces
 
         public DataTag(params IClickableCodeAnnotationLink[] links) => _links = links;
 
-        public IAnnotationTagModel Model { get; set; }
+        public virtual IAnnotationTagModel Model { get; set; }
 
-        public IClickableCodeAnnotationLink[] Links
+        public virtual IClickableCodeAnnotationLink[] Links
         {
             get => _links;
             set
