@@ -15,6 +15,4 @@ public class ChangedFileEntry
 	public DocumentPath Path { get; }
 
 	public SingleFileEditor Editor { get; }
-
-	public string Remark => Editor?.SuggestedEditSummary;
 }

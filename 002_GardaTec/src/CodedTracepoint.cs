@@ -80,14 +80,6 @@ public class CodedTracepoint : INotifyPropertyChanged, ITracepointDefinition
 	public CodedTracepoint GetCodedTracepoint() => this;
 	public CodedTracepoint ToCodedTracepoint() => this;
 
-	public void SetCombinedID(string combinedID)
-	{
-		if (_CombinedID == combinedID)
-			return;
-		_CombinedID = combinedID;
-		OnPropertyChanged("Summary");
-	}
-
 	public void SetCondition(string condition)
 	{
 		if (_Condition == condition)
@@ -95,8 +87,6 @@ public class CodedTracepoint : INotifyPropertyChanged, ITracepointDefinition
 		_Condition = condition;
 		OnPropertyChanged("Condition");
 	}
-
-	public void SetExpression(string expression) => _Expression = expression;
 
 	public void SetLocation(DebuggerSourceLocation location, ulong address)
 	{

@@ -98,9 +98,6 @@ public static class DebugInfo
 		/// <summary>Why the program stopped, as the debugger described it (null when it did not).</summary>
 		public string StopReason;
 
-		/// <summary>The index of the thread that stopped the program.</summary>
-		public int StoppedThreadIndex => SelectedThreadIndex;
-
 		public SequencePointGroup[] vge2 => Threads;
 		public int s1c1 => SelectedThreadIndex;
 		public int CurrentThreadIndex => SelectedThreadIndex;

@@ -22,10 +22,6 @@ public class DependencyPropertyHandle<T>
 
     public void Set(DependencyObject target, T value) => SetValue(target, value);
 
-    public T q1t2(DependencyObject target) => GetValue(target);
-
-    public void pop1(DependencyObject target, T value) => SetValue(target, value);
-
     public static implicit operator DependencyProperty(DependencyPropertyHandle<T> handle) => handle?.Property;
 
     /// <summary>A filter that picks the changes of this property out of OnPropertyChanged.</summary>

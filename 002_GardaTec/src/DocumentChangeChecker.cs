@@ -196,13 +196,6 @@ public class DocumentChangeChecker
             _ViewTimes[path] = (_ViewTimes.TryGetValue(path, out var total) ? total : TimeSpan.Zero) + shown;
     }
 
-    /// <summary>How long the document was shown in this session.</summary>
-    public TimeSpan GetViewTime(DocumentPath path)
-    {
-        lock (_ViewTimes)
-            return _ViewTimes.TryGetValue(path, out var total) ? total : TimeSpan.Zero;
-    }
-
     public void NotifyDocumentSaved(IProjectDocument doc)
     {
         _MelriLor.core.Workspace.WorkspaceDescriptor?.ReportDocumentState(((DocumentInfo2)doc).FullPath, VisualDocumentState.Kind.BackgroundModification);

@@ -49,9 +49,6 @@ public static class EditorOverlays
 		content.OnIsDisplayedChanged(true);
 	}
 
-	/// <summary>The overlay an editor shows, or null.</summary>
-	public static IOverlayContent GetShownOverlay(this AdvancedEditorPresenter editor) => editor != null && _Shown.TryGetValue(editor, out var shown) ? shown.Content : null;
-
 	sealed class OverlayBar : IEditorAdornment
 	{
 		readonly AdvancedEditorPresenter _Editor;

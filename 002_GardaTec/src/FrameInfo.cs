@@ -55,6 +55,4 @@ public readonly struct FrameInfo
 	public int Level => Index;
 	public int p002 => Index;
 	public string Function => FunctionName;
-	public string thy1 => FunctionName;
-	public DisassemblyBlock jys2 => Block;
 }

@@ -336,7 +336,6 @@ public class HexEditorDocument : DravidorDevTools.Editor.EditorDocument
 	public int RowsShown { get; set; } = DefaultRowsShown;
 	public bool IsTabStopAtCursor { get; set; }
 	public bool ShouldTrackHorizontalScrollBar { get; set; } = true;
-	public bool ShowCharacters => _ShowCharacters;
 	public int WordSize => _WordSize;
 	public IWordFormat Format => new WordFormat(_WordSize, Math.Max(1, _BytesPerRow / _WordSize));
 

@@ -55,7 +55,6 @@ public interface ICallStackSource
 {
 	DebugFrame[] GetFrames();
 	void AddChangedHandler(EventHandler<CallStackChangedEventArgs> handler);
-	void RemoveChangedHandler(EventHandler<CallStackChangedEventArgs> handler);
 	CallStackNotificationFlags GetNotificationFlags();
 	/// <summary>Chooses what the changed handlers are told about.</summary>
 	void SetNotificationFlags(CallStackNotificationFlags flags);

@@ -38,15 +38,6 @@ public static class KeyboardHelper
 		return new DisposableHelper(() => element.IsKeyboardFocusWithinChanged -= handler);
 	}
 
-	/// <summary>Draws what follows at the given opacity until the result is disposed.</summary>
-	public static IDisposable OpacityScope(System.Windows.Media.DrawingContext context, double opacity)
-	{
-		context.PushOpacity(opacity);
-		return new DisposableHelper(context.Pop);
-	}
-
-	public static IDisposable OpacityScope(Avalonia.Media.DrawingContext context, double opacity) => context.PushOpacity(opacity);
-
 	/// <summary>
 	/// Hands the view the theme object of type <typeparamref name="T"/> (the settings chunk of the
 	/// application's theme manager that the type names), now and again each time a theme is

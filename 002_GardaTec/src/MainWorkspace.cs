@@ -106,10 +106,6 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
     public DebugSessionManager Debugger => debugger;
 
-    /// <summary>The debug session the debugger views follow (the debugger, which also waits on the debugged process).</summary>
-    public DebugSessionManager CurrentDebugSession => debugger;
-    public DebugSessionManager CurrentProcessWaiter => debugger;
-
     /// <summary>The UI dispatcher (the host's scheduler).</summary>
     public UiDispatcher Dispatcher => ProductVersion;
 

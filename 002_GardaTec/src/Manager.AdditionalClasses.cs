@@ -493,7 +493,6 @@ public partial class DebugSessionManager
 
 		public DebugFrame[] GetFrames() => Items;
 		public void AddChangedHandler(EventHandler<CallStackChangedEventArgs> handler) => CallStackChanged += handler;
-		public void RemoveChangedHandler(EventHandler<CallStackChangedEventArgs> handler) => CallStackChanged -= handler;
 		public CallStackNotificationFlags GetNotificationFlags() => _NotificationFlags;
 		public void SetNotificationFlags(CallStackNotificationFlags flags) => _NotificationFlags = flags;
 

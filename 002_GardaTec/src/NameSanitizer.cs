@@ -181,13 +181,6 @@ public static class NameSanitizer
 	public static bool IsKnownPath(string path) => IsSupportedFile(path) && File.Exists(path);
 
 	/// <summary>
-	/// A path given relative to a base directory (or absolute) in its full form, with the flags'
-	/// separators and dots resolved; an empty path gives the base directory itself.
-	/// </summary>
-	public static string NormalizeRelativePath(string baseDirectory, string path, PathSemanticsFlags flags)
-		=> JoinPaths(baseDirectory, string.IsNullOrEmpty(path) ? "." : path, flags | PathSemanticsFlags.CollapseDots);
-
-	/// <summary>
 	/// A name that any file system takes as one file name, made from a path: characters that no
 	/// file name holds (separators and ':' among them) become '_'; null when nothing is left.
 	/// </summary>

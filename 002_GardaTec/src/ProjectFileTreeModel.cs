@@ -68,8 +68,6 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
     public ITreeNode[] CurrentSelections => SelectedItems;
 
-    internal void z1d(MainWorkspace workspace, RecordingSession2.SessionFile[] files) => ApplyChanges(workspace, files);
-
     /// <summary>The dock layout changed (the tree may be shown in another place): its nodes are shown again.</summary>
     public void OnLayoutChanged() => RefreshTree();
 

@@ -236,7 +236,6 @@ public class RecordManager
 
 		/// <summary>The window that shows the sheet now (null: none); only a shown sheet's watches plot.</summary>
 		public void SetPlotter(IRecordPlotter plotter) => _Plotter = plotter;
-		public IRecordPlotter GetPlotter() => _Plotter;
 
 		internal void Remove(WatchItem item)
 		{
@@ -314,7 +313,6 @@ public class RecordManager
 			/// <summary>The live watches' X axis counts seconds.</summary>
 			public TimeConverter GetTimeConverter() => TimeConverter.Seconds;
 
-			public DateTime GetCurrentTimestamp() => DateTime.Now;
 		}
 	}
 
@@ -372,7 +370,6 @@ public class RecordManager
 		public override DataMonitor GetResultDataHolder() => _Monitor;
 
 		public RecorderSource GetRequest() => _Source;
-		public ValueWrapper GetWatchInfo() => _Monitor;
 		public void Remove() => RemoveSelf();
 		public void MoveToBand(bool forward) => MoveToNextBand(forward);
 

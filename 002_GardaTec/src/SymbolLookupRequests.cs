@@ -203,8 +203,6 @@ public class o1g2
 	}
 
 	public IEnumerable<DocumentPath> Paths => _Files.Keys;
-
-	public bool TryGetFile(DocumentPath path, out f2n2 file) => _Files.TryGetValue(path, out file);
 }
 
 /// <summary>

@@ -142,15 +142,6 @@ public class WorkspaceStateTracker
 		_Source = source;
 		TracepointSourceChanged?.Invoke();
 	}
-
-	/// <summary>The pipe name a tracepoint window suggests, or null when no window is open.</summary>
-	public string SuggestTracepointPipeName()
-	{
-		string name = null;
-		foreach (Func<string> handler in GetSuggestedTracepointPipeName?.GetInvocationList() ?? Array.Empty<Delegate>())
-			name = handler() ?? name;
-		return name;
-	}
 }
 
 /// <summary>The tracepoints of a trace, indexed in the background.</summary>

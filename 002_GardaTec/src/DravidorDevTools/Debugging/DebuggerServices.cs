@@ -77,12 +77,6 @@ namespace DravidorDevTools.Debugging
 			_Changed?.Invoke(this, EventArgs.Empty);
 		}
 
-		public void SetOptionalSetEnabled(string name, bool enabled)
-		{
-			if (enabled ? _EnabledOptionalSets.Add(name) : _EnabledOptionalSets.Remove(name))
-				_Changed?.Invoke(this, EventArgs.Empty);
-		}
-
 		public bool IsEnabled(RegisterSetInfo set) => !set.IsOptional || _EnabledOptionalSets.Contains(set.Name);
 
 		public string[] GetEnabledOptionalSets() => _EnabledOptionalSets.OrderBy(s => s).ToArray();

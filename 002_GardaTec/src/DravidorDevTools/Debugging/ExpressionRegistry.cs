@@ -9,7 +9,6 @@ namespace DravidorDevTools.Debugging
 	/// </summary>
 	public interface IEvaluationOptions
 	{
-		int ExpressionCount { get; }
 	}
 
 	/// <summary>
@@ -22,8 +21,6 @@ namespace DravidorDevTools.Debugging
 		readonly List<(string Name, int Parent, int Type)> _Expressions = new List<(string, int, int)>();
 		readonly List<string> _TypeNames = new List<string>();
 		readonly Dictionary<string, int> _TypeIndices = new Dictionary<string, int>();
-
-		public int ExpressionCount => _Expressions.Count;
 
 		/// <summary>
 		/// Adds the value under its parent (-1 for a root) and returns its index.

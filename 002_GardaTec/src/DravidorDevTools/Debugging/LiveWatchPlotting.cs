@@ -20,8 +20,6 @@ namespace DravidorDevTools.Debugging
 		StatusReport Status { get; }
 		/// <summary>Tells the values which graph sheet shows them (for its formatting settings); null when none.</summary>
 		void SetFilter(ISheetObserver observer);
-		/// <summary>The values as a data series that can be exported, or null.</summary>
-		DataSeries CreateExportableView() => null;
 	}
 
 	/// <summary>
@@ -268,29 +266,12 @@ namespace DravidorDevTools.Debugging
 			/// <summary>The watched expression (the key the watch was created with).</summary>
 			public string GetDescription() => _Source?.Name ?? _Key;
 
-			public DataSeries CreateExportableView()
-			{
-				GraphPoint[] points;
-				lock (_Points)
-					points = _Points.ToArray();
-				return new ExportedSeries(points);
-			}
-
 			public override void Dispose()
 			{
 				if (_Disposed)
 					return;
 				_Disposed = true;
 				_Source.Changed -= OnSourceChanged;
-			}
-
-			sealed class ExportedSeries : DataSeries
-			{
-				readonly GraphPoint[] _Points;
-
-				public ExportedSeries(GraphPoint[] points) => _Points = points;
-
-				public ExpressionValue GetValue(int index) => index >= 0 && index < _Points.Length ? ExpressionValue.Wrap(_Points[index].GetY()) : null;
 			}
 		}
 	}

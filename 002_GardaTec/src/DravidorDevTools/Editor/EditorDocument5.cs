@@ -26,7 +26,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	readonly LineStatusTags _LineStatus;
 	DocumentBackendBase _Backend;
 	EditSession _EditSession;
-	bool _ColorizationValid, _Mirroring, _Forwarding;
+	bool _Mirroring, _Forwarding;
 
 	public EditorDocument5(object owner, TextBuffer text, bool readOnly, EditingParameterHolder<EditingParameters> parameters, ChangeListener<DocumentChange> changeTracker)
 		: base(owner, new DocumentOptions((parameters as PreferenceHolder<EditingParameters>)?.Value), false, null, null)
@@ -73,7 +73,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 			anchor.OnChange(change);
 		_LineStatus.OnChange(change);
 		_View.OnChange(change);
-		_ColorizationValid = false;
 		if (!_Forwarding)
 			Mirror(new TextEdit(change.Bounds, e.Change.Edit.NewText));
 	}
@@ -342,22 +341,14 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		Invalidate();
 	}
 
-	public IEnumerable<object> TagProviders => _TagProviders;
-
 	/// <summary>The edit session of the document, which places the tags and markers of a review or a search on it.</summary>
 	public EditSession CreateEditSession() => new EditSession(this);
 	public EditSession zo5() => _EditSession ?? (_EditSession = CreateEditSession());
 
 	public void InvalidateDocumentColorization()
 	{
-		_ColorizationValid = false;
 		Invalidate();
 	}
-
-	/// <summary>True while the tokens last drawn still match the text and the backend.</summary>
-	public bool IsColorizationValid => _ColorizationValid;
-
-	public void MarkColorized() => _ColorizationValid = true;
 
 	public void InvalidateMargins() => Invalidate();
 	public void RefreshFolding() => Invalidate();

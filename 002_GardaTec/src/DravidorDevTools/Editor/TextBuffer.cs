@@ -124,7 +124,7 @@ public class TextBuffer : TextDocument
 		{
 			var change = ApplyOne(e.edit);
 			record.Inverse.Add(new TextEdit(new SourceRange(change.OldRange.Bounds.InclusiveStart, change.NewEnd), change.OldText, ReplaceMode.Normal));
-			RaiseChange(new TextChangeEventArgs(change, author, scope, undoable));
+			RaiseChange(new TextChangeEventArgs(change, author, scope));
 		}
 		if (undoable)
 			_Undo.Add(record);
@@ -212,7 +212,7 @@ public class TextBuffer : TextDocument
 				_Undo.RemoveAt(_Undo.Count - 1);
 				// The edits of a step are undone in the reverse order of their application.
 				for (int i = record.Inverse.Count - 1; i >= 0; i--)
-					RaiseChange(new TextChangeEventArgs(ApplyOne(record.Inverse[i]), record.Author, _Scope, false));
+					RaiseChange(new TextChangeEventArgs(ApplyOne(record.Inverse[i]), record.Author, _Scope));
 			}
 		}
 	}
@@ -428,13 +428,10 @@ public interface IUndoableEvent
 /// <summary>An edit of a text. The files also name it DocumentChangeEventArgs, TextEditEventArgs, ModelChangedEventArgs and TextModelChangedEventArgs.</summary>
 public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange
 {
-	readonly bool _Undoable;
-
-	public TextChangeEventArgs(TextChange change, ChangeSource author, TextBuffer.EditScope initiator, bool undoable) : base(initiator)
+	public TextChangeEventArgs(TextChange change, ChangeSource author, TextBuffer.EditScope initiator) : base(initiator)
 	{
 		Change = change;
 		Source = author;
-		_Undoable = undoable;
 	}
 
 	public TextChange Change { get; }
@@ -450,8 +447,6 @@ public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange
 
 	/// <summary>Where the edit took place: the replaced range (old coordinates) and the end of the new text.</summary>
 	public CoordinateChange Extent => Change.OldRange;
-
-	public bool IsUndoable => _Undoable;
 }
 
 /// <summary>The edit an event tells of, and who made it.</summary>

@@ -52,20 +52,6 @@ namespace DravidorDevTools.RegularExpressions
 
 			public Regex CreateRegex() => new Regex(RegularExpression ?? "");
 
-			/// <summary>
-			/// False when the line lacks what TriggerChar/Triggers demand, so the regex cannot match it.
-			/// </summary>
-			public bool MayMatch(string line)
-			{
-				if (line == null)
-					return false;
-				if (!string.IsNullOrEmpty(TriggerChar) && line.IndexOfAny(TriggerChar.ToCharArray()) < 0)
-					return false;
-				if (!string.IsNullOrEmpty(Triggers) && line.IndexOf(Triggers, StringComparison.Ordinal) < 0)
-					return false;
-				return true;
-			}
-
 			public Rule ShallowClone() => (Rule)MemberwiseClone();
 		}
 

@@ -141,7 +141,6 @@ namespace GardaTec.Terminal
 	{
 		int VisibleLines { get; }
 		int VisibleColumns { get; }
-		int LineOffset { get; set; }
 		bool HScrollVisible { set; }
 		bool HideCursor { get; set; }
 		bool NeedsLineAttributes { get; }

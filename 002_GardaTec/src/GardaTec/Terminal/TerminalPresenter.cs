@@ -1068,8 +1068,6 @@ namespace GardaTec.Terminal
 
             public int VisibleColumns => SafeDivide(_Presenter.TextAreaSize.Width, _Presenter.GlyphFactory.MonospaceWidth);
 
-            public int LineOffset { get => _Presenter.FirstVisibleLine; set => _Presenter.ScrollToLine(value); }
-
             public bool HScrollVisible { set => _Presenter.HideHorizontalScrollBar = !value; }
 
             private bool _HideCursor;

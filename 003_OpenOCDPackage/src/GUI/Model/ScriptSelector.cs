@@ -135,8 +135,6 @@ namespace OpenOCDPackage.GUI.Model
 			OnPropertyChanged(nameof(SelectedItem));
 		}
 
-		public ScriptEntry FindScript(string relativePath) => _AllEntries.FirstOrDefault(e => e.Entry.Path == relativePath);
-
 		public IEnumerable<ScriptEntry> OwnEntries => _AllEntries.Where(e => e.Icon == "Interface" || e.Icon == "Device");
 
 		/// <summary>

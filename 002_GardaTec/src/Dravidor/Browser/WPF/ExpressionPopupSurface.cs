@@ -11,14 +11,5 @@ namespace Dravidor.Browser.WPF
 	public class ExpressionPopupSurface : Decorator
 	{
 		public readonly List<FrameworkElement> m_ExpressionPresenters = new List<FrameworkElement>();
-
-		/// <summary>Closes every popup opened from this surface.</summary>
-		public void CloseAllPopups()
-		{
-			foreach (var presenter in m_ExpressionPresenters.ToArray())
-				if (presenter.Parent is System.Windows.Controls.Primitives.Popup popup)
-					popup.IsOpen = false;
-			m_ExpressionPresenters.Clear();
-		}
 	}
 }

@@ -28,7 +28,6 @@ namespace Dravidor.Core.Tools
 	{
 		readonly bool _MultiSelect;
 		readonly List<FilterableRoot<T>> _Filters = new List<FilterableRoot<T>>();
-		readonly List<object> _Columns = new List<object>();
 		int _DeferDepth;
 		bool _RebuildPending;
 		T _LastSelected;
@@ -62,11 +61,6 @@ namespace Dravidor.Core.Tools
 
 		/// <summary>The node being renamed in place, set by StartEditing; the view ends the edit by clearing it.</summary>
 		public T EditedNode { get; set; }
-
-		/// <summary>The column behaviours that the view applies to the tree's columns.</summary>
-		public IReadOnlyList<object> Columns => _Columns;
-
-		public void AddColumns(params object[] behaviors) => _Columns.AddRange(behaviors);
 
 		public new T GetSelectedItem() => SelectedNode as T;
 

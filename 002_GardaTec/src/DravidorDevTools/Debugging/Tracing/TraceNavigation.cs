@@ -133,7 +133,6 @@ namespace DravidorDevTools.Debugging.Tracing
 		/// <summary>The view that made the selection.</summary>
 		public TraceSession GetTargetList() => _TargetList;
 		public ITraceEvent GetSelectedEvent() => _Events.FirstOrDefault();
-		public ITraceEvent[] GetSelectedEvents() => _Events;
 	}
 
 	/// <summary>

@@ -152,13 +152,10 @@ namespace DravidorDevTools.Parsing.BuildLog
 	/// <summary>State that a matcher may keep between lines; the scanner passes the same one in.</summary>
 	public struct MatchValidationCache
 	{
-		public Dictionary<string, DocumentPath> ResolvedPaths;
 	}
 
 	public struct LineParseState
 	{
-		/// <summary>Lines of the current message seen so far.</summary>
-		public int LinesSeen;
 	}
 
 	/// <summary>

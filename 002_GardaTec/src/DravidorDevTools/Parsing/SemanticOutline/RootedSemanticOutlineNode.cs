@@ -61,9 +61,6 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// <summary>A reference that finds this node again in a later outline of the same file.</summary>
 		public VisitableNodeReference ToLookup() => new VisitableNodeReference(GetPath());
 
-		/// <summary>True when the reference names this node (by its path from the outline's root).</summary>
-		public bool MatchesLookup(VisitableNodeReference reference) => reference.Path.Length > 0 && GetPath().SequenceEqual(reference.Path);
-
 		/// <summary>An ID for the node that stays while the file is edited elsewhere; good enough for tasks that may miss.</summary>
 		public string GetPersistentIDForNonCriticalTasks() => string.Join("::", GetPath());
 

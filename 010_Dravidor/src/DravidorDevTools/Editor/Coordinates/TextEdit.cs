@@ -21,7 +21,6 @@ namespace DravidorDevTools.Editor.Coordinates
         public static TextEdit ReplaceWholeText(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit Create(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit FromText(string text, ReplaceMode mode) => ReplaceAll(text, mode);
-        public static TextEdit FromPlainText(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit FromString(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit dqa(string text, ReplaceMode mode) => ReplaceAll(text, mode);
 

@@ -40,8 +40,6 @@ namespace Dravidor.IDE.GUI.Documents
 		public class ModelImpl : NotifyPropertyChangedImpl, IEditorBar, IDisposable
 		{
 			public readonly ModularNavigationBar Bar;
-			readonly object _Presenter;
-			readonly object _DocumentState;
 			SemanticOutline2 _Outline;
 			Action _Unsubscribe;
 			bool _Updating;
@@ -58,13 +56,11 @@ namespace Dravidor.IDE.GUI.Documents
 			public ObservableCollection<INavigationBarAttachment> Attachments { get; } = new ObservableCollection<INavigationBarAttachment>();
 
 			/// <summary>
-			/// presenter and documentState are the document the bar belongs to; they are kept so
-			/// attachments can be matched to their document, the bar itself reads only the outline.
+			/// presenter and documentState are the document the bar belongs to; the bar reads only
+			/// the outline.
 			/// </summary>
 			public ModelImpl(object presenter, object documentState, SemanticOutline2 outline)
 			{
-				_Presenter = presenter;
-				_DocumentState = documentState;
 				_Outline = outline ?? throw new ArgumentNullException(nameof(outline));
 
 				EventHandler<SelectionChangedArgs<PresentableSemanticOutlineNode, IOutlineSelectionSource>> handler = (s, e) => OnOutlineSelectionChanged(e.New);
@@ -74,9 +70,6 @@ namespace Dravidor.IDE.GUI.Documents
 				Bar = new ModularNavigationBar(this);
 				RefreshRootNodes();
 			}
-
-			public object Presenter => _Presenter;
-			public object DocumentState => _DocumentState;
 
 			/// <summary>
 			/// Re-reads the top-level nodes; the outline rebuilds them after each parse, so this

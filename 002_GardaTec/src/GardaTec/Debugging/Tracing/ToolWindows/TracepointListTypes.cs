@@ -31,13 +31,6 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 		public TimestampLabelAttribute(string label) => Label = label;
 
 		public string Label { get; }
-
-		/// <summary>The label of the format, or its name when it has none.</summary>
-		public static string GetLabel(TracepointTimestampFormat format)
-		{
-			var field = typeof(TracepointTimestampFormat).GetField(format.ToString());
-			return field?.GetCustomAttribute<TimestampLabelAttribute>()?.Label ?? format.ToString();
-		}
 	}
 }
 
@@ -88,10 +81,6 @@ public class WildcardFilteringController : FilterableRoot<TreeNodeBase2>
 		if (node.FullPath != null && _SavedStates.TryGetValue(node.FullPath, out bool expanded))
 			node.SetIsExpandedFromGUIThread(expanded, ExpandSource.Programmatic);
 	}
-
-	public void UnregisterStateCollector(TreeNodeBase2 node) => _Collectors.Remove(node);
-
-	public IReadOnlyList<TreeNodeBase2> Collectors => _Collectors;
 
 	/// <summary>The expansion of the groups, by path.</summary>
 	public Dravidor.Core.Trees.Presentable.ExpandableNodeState[] SaveTreeState()

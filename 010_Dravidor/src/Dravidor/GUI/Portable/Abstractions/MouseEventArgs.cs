@@ -60,8 +60,6 @@ namespace Dravidor.GUI.Portable.Abstractions
 
         public Size PreviousSize { get; }
         public Size NewSize { get; }
-        public bool WidthChanged => PreviousSize.Width != NewSize.Width;
-        public bool HeightChanged => PreviousSize.Height != NewSize.Height;
     }
 
     /// <summary>A property change of a portable control.</summary>
