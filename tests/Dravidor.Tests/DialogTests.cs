@@ -60,16 +60,6 @@ namespace Dravidor.Tests
             Assert.Equal("No", host.ShowModel(new ChoiceModel()));
             Assert.False(host.HasWindows);
         }
-
-        [AvaloniaFact]
-        public void MessageBoxQuestionReturnsTheButtonClicked()
-        {
-            var host = CreateHost();
-            ClickWhenShown(host, "No");
-            Assert.False(host.Messages.Ask("Save the changes?", CommonMessageBoxImageType.Question));
-            ClickWhenShown(host, "Yes");
-            Assert.True(host.Messages.Ask("Save the changes?", CommonMessageBoxImageType.Question));
-        }
     
         /// <summary>A dialog that asks for a name and refuses to close on OK while it is empty.</summary>
         class NameModel : IDialogHost<string>

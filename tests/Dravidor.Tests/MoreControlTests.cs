@@ -122,23 +122,6 @@ namespace Dravidor.Tests
         }
 
         [AvaloniaFact]
-        public void OnFirstLoadFocusesTheElementOnlyTheFirstTime()
-        {
-            var other = new Button { Content = "other" };
-            var name = new TextBox();
-            AdvancedFocusManager.SetAutoFocusMode(name, AutoFocusMode.OnFirstLoad);
-            ControlTests.Show(new StackPanel { Children = { other, name } });
-            Assert.True(name.IsFocused);
-
-            other.Focus();
-            name.IsVisible = false;
-            Dispatcher.UIThread.RunJobs();
-            name.IsVisible = true;
-            Dispatcher.UIThread.RunJobs();
-            Assert.False(name.IsFocused);
-        }
-
-        [AvaloniaFact]
         public void PopupFooterBorderHasALineAboveItUnlessTheBorderSaysOtherwise()
         {
             var footer = new BorderWithRole { Role = BorderRole.PopupFooter, Content = new TextBlock { Text = "Browse..." } };

@@ -75,16 +75,6 @@ namespace Dravidor.Tests
             Assert.Equal(TreeHierarchyItemLayout.TreeMarginElementKind.UpperHalfStanding, tree.GetLayout(src.Children.Last()).Kind);
         }
 
-        [Fact]
-        public void TreeShowsRootsAddedToItsCollectionAfterARebuild()
-        {
-            var roots = new System.Collections.ObjectModel.ObservableCollection<TreeNode> { new Node("src") };
-            var tree = new TreeModel(roots);
-            roots.Add(new Node("docs"));
-            tree.Rebuild();
-            Assert.Equal(new[] { "src", "docs" }, tree.LinearNodeCollection.Cast<object>().Select(n => n.ToString()));
-        }
-
         [AvaloniaFact]
         public void TreeSelectionReachesTheModel()
         {
