@@ -5,16 +5,17 @@ namespace DravidorDevTools.Documents
 	/// <summary>
 	/// The path of a document: its full path on the file system that TargetID names (null for the
 	/// local one). A default value has no path and is not valid. Paths on other targets may use '/'
-	/// while local ones use '\', so both count as separators.
+	/// while local ones use '\', so both count as separators. The fields are written and read back
+	/// with the files that keep paths (saved AI sessions, workspace snapshots).
 	/// </summary>
 	public struct DocumentPath : IEquatable<DocumentPath>
 	{
-		public readonly string FullPath;
-		public readonly string TargetID;
+		public string FullPath;
+		public string TargetID;
 		/// <summary>
 		/// Null leaves the case rule to the platform: paths compare without case on Windows only.
 		/// </summary>
-		public readonly bool? IsCaseSensitive;
+		public bool? IsCaseSensitive;
 
 		public DocumentPath(string fullPath, string targetID = null, bool? isCaseSensitive = null)
 		{
