@@ -874,6 +874,9 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                             }
                         }
                     }
+                    // The whole list goes to the UI once the enumeration ends.
+                    var complete = loaded;
+                    owner.dispatcher.Async(() => ApplyFrames(complete, version), DispatcherPriorityValue.Normal);
                     Status = null;
                 }
                 catch (Exception ex)

@@ -17,7 +17,7 @@ using System.Threading;
 
 [ProjectTypeId("builtin:folder")]
 [ProjectType("FolderBasedProject", 1000)]
-public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProvider, IDisposable, IProjectHandle, IProjectSelector
+public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProvider, IDisposable, IProjectHandle, IProjectSelector, IProjectSession
 {
 	readonly IWorkspace workspace;
 	readonly IResultHolder _ProjecTargetInfo;
@@ -288,6 +288,30 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 	}
 
 	public IConfigurationEditor GetAnalysis() => null;
+
+	/// <summary>
+	/// Starts gdb on the program that the first configuration names (a path relative to the project
+	/// folder, set on the properties page), in the project folder. A folder project starts its
+	/// program; it does not attach to one that runs.
+	/// </summary>
+	public IDebugEngine StartDebugSession(DebugLaunchRequest request, DravidorDevTools.Debugging.DebugSessionStartMode mode)
+	{
+		string program = GetFirstConfiguration()?.DebuggedProgram;
+		if (string.IsNullOrEmpty(program))
+			throw new Exception("No program to debug is set on the properties page of " + Output.Label);
+		if (mode == DravidorDevTools.Debugging.DebugSessionStartMode.Attach)
+			throw new NotSupportedException(Output.Label + " starts its program under the debugger and cannot attach to a running one");
+		return new GdbDebugEngine(Path.Combine(ProjectPath.FullPath, program), ProjectPath.FullPath, mode, workspace as MainWorkspace);
+	}
+
+	// A folder project has no source path mappings, startup targets or FLASH programming plug-ins.
+	DocumentPath[] IProjectSession.GetPaths(DebugLocationBase location) => null;
+	LaunchTarget[] IProjectSession.Items => Array.Empty<LaunchTarget>();
+	string IProjectSession.Source => null;
+	void IProjectSession.Remove(LaunchTarget target)
+	{
+	}
+	IPlugin[] IProjectSession.Plugins => Array.Empty<IPlugin>();
 
 	private class ProjectItemBase : IEditorContainer
 	{

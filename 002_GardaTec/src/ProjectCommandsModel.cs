@@ -17,6 +17,7 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
     readonly string projectName;
     IWorkspace workspace;
     readonly DocumentPath projectPath;
+    string debuggedProgram;
 
     public ProjectCommandsModel(IWorkspace workspace, string projectName, DocumentPath projectPath, FolderProjectModel.Configuration cfg)
     {
@@ -25,6 +26,7 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
         this.projectPath = projectPath;
         buildActions = new CommandActionList(cfg?.BuildCommands);
         cleanActions = new CommandActionList(cfg?.CleanCommands);
+        debuggedProgram = cfg?.DebuggedProgram;
         foreach (var list in AllLists)
         {
             list.ListChanged += OnListChanged;
@@ -76,6 +78,7 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
     {
         cfg.BuildCommands = BuildActions.ToCustomActionList(true);
         cfg.CleanCommands = CleanActions.ToCustomActionList(true);
+        cfg.DebuggedProgram = DebuggedProgram;
         IsUnsaved = false;
     }
 
@@ -106,6 +109,18 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
     public EditableActionBase SelectedAction => activeList?.SelectedAction;
 
     CommandActionList[] AllLists => new[] { BuildActions, CleanActions };
+
+    /// <summary>The program that Start Debugging runs, relative to the project folder; editing it marks the page unsaved.</summary>
+    public string DebuggedProgram
+    {
+        get => debuggedProgram;
+        set
+        {
+            debuggedProgram = value;
+            OnPropertyChanged(nameof(DebuggedProgram));
+            IsUnsaved = true;
+        }
+    }
 
     public CommandActionList BuildActions => buildActions;
     public CommandActionList CleanActions => cleanActions;

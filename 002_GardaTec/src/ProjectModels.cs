@@ -25,6 +25,12 @@ public static class ProjectModels
             /// Either list may be null; CommandActionList treats a null list as empty.
             /// </summary>
             public SimpleCustomActionList BuildCommands, CleanCommands;
+
+            /// <summary>
+            /// The program that Start Debugging runs under gdb, relative to the project folder; null
+            /// until it is set.
+            /// </summary>
+            public string DebuggedProgram;
         }
 
         public class FilterSettings

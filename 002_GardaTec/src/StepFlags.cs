@@ -17,11 +17,13 @@ public enum StepFlags
 	FrameDetails = 0x40,
 	Frames = 0x80,
 	Location = 0x100,
-	FrameNames = 0x200,
+	/// <summary>The call stack window's name for the frames of the stop: the same flag as StackFrames.</summary>
+	FrameNames = StackFrames,
 	FunctionArguments = 0x400,
 	InlineFrames = 0x800,
 	FullUnwind = 0x1000,
-	KeepDeepFrames = 0x2000,
+	/// <summary>The call stack window's name for unwinding past main: the same flag as FullUnwind.</summary>
+	KeepDeepFrames = FullUnwind,
 	HighlightInactiveFrames = 0x4000,
 	ReloadAll = 0x8000,
 	ReloadCurrentThread = 0x10000,

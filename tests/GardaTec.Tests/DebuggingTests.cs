@@ -1,0 +1,184 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Dravidor.IDE.Framework.Debugging;
+using DravidorDevTools.Debugging;
+using DravidorDevTools.Documents;
+using Xunit;
+
+/// <summary>
+/// Live debugging through the IDE's own debugger (DebugSessionManager and DebugSession2, as the
+/// workspace creates them) and the GDB/MI engine, on a C program built here with gcc.
+/// </summary>
+public class DebuggingTests : IDisposable
+{
+	const string Source = @"struct point { int x; int y; };
+
+int scale(struct point p)
+{
+	int steps[3] = { p.x, p.y, p.x + p.y };
+	int total = steps[0] * steps[1];
+	total += steps[2];
+	return total;
+}
+
+int main(void)
+{
+	struct point p = { 6, 7 };
+	return scale(p) == 55 ? 0 : 1;
+}
+";
+	const int BreakpointLine = 7;
+
+	readonly string _Folder = Directory.CreateTempSubdirectory("debugging").FullName;
+	MainWorkspace _Ide;
+	ProgramProject _Project;
+	DebugLifecycleEventArgs.DebugStopped _Ended;
+
+	/// <summary>A test that failed midway leaves no gdb behind.</summary>
+	public void Dispose()
+	{
+		_Project?.Engine?.Dispose();
+		Directory.Delete(_Folder, true);
+	}
+
+	[AvaloniaFact]
+	public void StopsAtABreakpointAndShowsTheStackAndValuesThenStepsAndReadsMemory()
+	{
+		string program = Build();
+		StartIde();
+		_Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Folder, "prog.c")), BreakpointLine) }, null);
+		// As the call stack window asks for the frames of the stop while it is shown.
+		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+		_Ide.debugger.StartDebugging2(DebugStartKind.Regular, _Project = new ProgramProject(program, _Ide));
+
+		DebugFrame[] frames = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Length >= 2 ? f : null);
+		Assert.Equal(new[] { "scale", "main" }, frames.Take(2).Select(f => f.DisplayName));
+		Assert.Equal(BreakpointLine, frames[0].SourceLocation.OneBasedLine);
+		Assert.Equal("prog.c", frames[0].SourceLocation.File.FileName);
+
+		DebugValue[] locals = WaitFor(() => _Ide.debugger.LocalsWatch.Values);
+		DebugValue total = locals.Single(v => v.Name == "total");
+		total.RequestedFields = FieldFlags.Value;
+		WaitFor(() => Text(total) == "42" ? total : null);
+		DebugValue steps = locals.Single(v => v.Name == "steps");
+		steps.RequestedFields = FieldFlags.Value | FieldFlags.Children;
+		DebugValue element = WaitFor(() => steps.Children.Items?.Length == 3 ? steps.Children.Items[2] : null);
+		element.RequestedFields = FieldFlags.Value;
+		WaitFor(() => Text(element) == "13" ? element : null);
+		Assert.Equal("[2]", element.Name);
+
+		_Ide.debugger.ResumeSession(DebugResumeKind.StepOver);
+		WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault()?.SourceLocation.OneBasedLine == BreakpointLine + 1 ? "" : null);
+
+		IDeferredResult<IMemoryResult> memory = _Ide.debugger.RegisterProvider.ReadMemory(new AddressExpression.AddressText("&total"), 4, ReadOptions.None);
+		WaitFor(() => memory.IsCompleted ? memory : null);
+		Assert.Equal(55, BitConverter.ToInt32(memory.Result.GetData()));
+
+		_Ide.debugger.StopSession();
+		WaitFor(() => _Ended);
+		Assert.Empty(GdbProcesses());
+		Assert.True(Process.GetProcesses().All(p => p.Id != _Project.Engine.ProcessId), "the program ends with gdb");
+	}
+
+	[AvaloniaFact]
+	public void AProgramThatDoesNotExistEndsTheSessionWithGdbsError()
+	{
+		StartIde();
+		_Ide.debugger.StartDebugging2(DebugStartKind.Regular, _Project = new ProgramProject(Path.Combine(_Folder, "missing"), _Ide));
+
+		WaitFor(() => _Ended);
+		Assert.Contains("missing: No such file or directory", _Ended.SessionInfo.DebugSessionSummaryText);
+		Assert.False(_Ide.debugger.IsActive);
+		Assert.Empty(GdbProcesses());
+	}
+
+	string Build()
+	{
+		File.WriteAllText(Path.Combine(_Folder, "prog.c"), Source);
+		using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = _Folder }))
+			Assert.True(gcc.WaitForExit(60000) && gcc.ExitCode == 0, "gcc builds the program");
+		return Path.Combine(_Folder, "prog");
+	}
+
+	void StartIde()
+	{
+		_Ide = new MainWorkspace(new BaseDirectories(_Folder, _Folder, false), new ViewDescriptor("CodeVROOM", "CodeVROOM", "CodeVROOM"), new DiagnosticsLogger(), new AppHost("CodeVROOM", typeof(DebuggingTests).Assembly, null), "");
+		_Ide.debugger.StateChanged += (sender, e) => _Ended = e as DebugLifecycleEventArgs.DebugStopped ?? _Ended;
+	}
+
+	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
+
+	/// <summary>Runs the IDE's UI thread until the condition gives a value; the debugger's work arrives there from its worker.</summary>
+	static T WaitFor<T>(Func<T> condition) where T : class
+	{
+		var clock = Stopwatch.StartNew();
+		while (clock.Elapsed < TimeSpan.FromSeconds(30))
+		{
+			Dispatcher.UIThread.RunJobs();
+			if (condition() is T result)
+				return result;
+			Thread.Sleep(10);
+		}
+		throw new TimeoutException("The debugger did not get there in time");
+	}
+
+	/// <summary>The gdb processes this test process started that still run.</summary>
+	static int[] GdbProcesses() => Process.GetProcessesByName("gdb").Where(p =>
+	{
+		try
+		{
+			string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
+			return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == Environment.ProcessId.ToString();
+		}
+		catch (IOException)
+		{
+			return false;
+		}
+	}).Select(p => p.Id).ToArray();
+
+	/// <summary>
+	/// The project the tests debug: it starts the engine the way the folder project does, whose own
+	/// constructor needs WPF, for the program it is given.
+	/// </summary>
+	class ProgramProject : IProjectSession
+	{
+		readonly string _Program;
+		readonly MainWorkspace _Ide;
+
+		public ProgramProject(string program, MainWorkspace ide)
+		{
+			_Program = program;
+			_Ide = ide;
+		}
+
+		public GdbDebugEngine Engine { get; private set; }
+
+		public IDebugEngine StartDebugSession(DebugLaunchRequest request, DebugSessionStartMode mode) => Engine = new GdbDebugEngine(_Program, Path.GetDirectoryName(_Program), mode, _Ide);
+
+		public DocumentPath Location => new DocumentPath(Path.GetDirectoryName(_Program));
+		public ITreeNode Output => null;
+		public IEditorCommands Navigation => null;
+		public IProjectOwner Preferences => null;
+		public IEditorHost2 Toolbar => null;
+		public LaunchTarget[] Items => null;
+		public string Source => null;
+		public IPlugin[] Plugins => null;
+		public int GetDocumentIndex(DocumentPath path) => int.MinValue;
+		public StringList GetDocumentStatus(DocumentPath path) => default(StringList);
+		public void RegisterSource(ItemSourceBase source)
+		{
+		}
+		public DocumentPath[] GetPaths(DebugLocationBase location) => null;
+		public void Remove(LaunchTarget target)
+		{
+		}
+		public void Dispose()
+		{
+		}
+	}
+}
