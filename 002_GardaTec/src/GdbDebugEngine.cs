@@ -97,7 +97,10 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 	public void RaiseStopped(StopKind kind)
 	{
 		if (kind == StopKind.Terminate)
+		{
+			_EndSummary = _EndSummary ?? "Debugging was stopped.";
 			Terminate();
+		}
 		else
 			Suspend();
 	}
@@ -390,9 +393,12 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		/// <summary>A breakpoint at a line or function that is not loaded yet is kept pending by gdb (no bindings).</summary>
 		public IBreakpointObject CreateBreakpoint(PortableBreakpointRequest request, BasicBreakpointConfiguration configuration, IBreakpointOwner owner)
 		{
-			MiTuple info;
+			GdbBreakpoint breakpoint;
 			if (request is PortableBreakpointRequest.Data data)
-				info = _Engine.Run("-break-watch " + Quote(data.Expression ?? "*(char(*)[" + (data.OptionalSize ?? 1) + "])" + Hex(data.KnownAddress ?? 0))).Tuple("wpt");
+			{
+				breakpoint = new GdbBreakpoint(owner, _Engine.Run("-break-watch " + Quote(data.Expression ?? "*(char(*)[" + (data.OptionalSize ?? 1) + "])" + Hex(data.KnownAddress ?? 0))).Tuple("wpt"));
+				SetBreakpointConfiguration(breakpoint, configuration);
+			}
 			else
 			{
 				string location = request switch
@@ -404,11 +410,11 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 				};
 				if (location == null)
 					return null;
-				info = _Engine.Run("-break-insert -f " + location).Tuple("bkpt");
+				// The settings go with the breakpoint, so that a running program never stops at it against them.
+				string settings = (configuration.IsDisabled ? " -d" : "") + (string.IsNullOrEmpty(configuration.Condition.Condition) ? "" : " -c " + Quote(configuration.Condition.Condition));
+				breakpoint = new GdbBreakpoint(owner, _Engine.Run("-break-insert -f" + settings + " " + location).Tuple("bkpt")) { Configuration = configuration };
 			}
-			var breakpoint = new GdbBreakpoint(owner, info);
 			_Engine.AddBreakpoint(breakpoint);
-			SetBreakpointConfiguration(breakpoint, configuration);
 			return breakpoint;
 		}
 
@@ -419,7 +425,7 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 			_Engine.RemoveBreakpoint(gdbBreakpoint);
 		}
 
-		/// <summary>Sends what changed since the last configuration: enabled, and the condition (gdb has no stop on change of a value).</summary>
+		/// <summary>Sends what changed since the last configuration: enabled, and the condition.</summary>
 		public void SetBreakpointConfiguration(IBreakpointObject breakpoint, BasicBreakpointConfiguration configuration)
 		{
 			var gdbBreakpoint = (GdbBreakpoint)breakpoint;

@@ -39,7 +39,17 @@ internal class GdbDataAccess : IDebugDataAccess
 	public ExpressionValue4 EvaluateExpression(WaitParameters status, IFrameSelector frame, string expression, ValueFormattingMode mode)
 	{
 		FrameRef at = frame as FrameRef ?? _Engine.CurrentFrame;
-		MiTuple info = _Engine.Run("-var-create " + at.Options + " - * " + GdbDebugEngine.Quote(expression), status);
+		MiTuple info;
+		try
+		{
+			info = _Engine.Run("-var-create " + at.Options + " - * " + GdbDebugEngine.Quote(expression), status);
+		}
+		catch (Exception) when (!status.IsCancelled)
+		{
+			// gdb tells why an expression has no value when it is evaluated ("No symbol ... in current context").
+			_Engine.Run("-data-evaluate-expression " + at.Options + " " + GdbDebugEngine.Quote(expression), status);
+			throw;
+		}
 		var value = new GdbValue(info.Text("name"), expression, info.Text("type"), info.Int("numchild") ?? 0, at, null);
 		_Engine.AddVariable(value.Name);
 		string text = info.Text("value");

@@ -86,6 +86,24 @@ int main(void)
 	}
 
 	[AvaloniaFact]
+	public void StepIntoMainStopsAtMainAndTheProgramsExitEndsTheSession()
+	{
+		string program = Build();
+		StartIde();
+		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+		_Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain, _Project = new ProgramProject(program, _Ide));
+
+		DebugFrame top = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault());
+		Assert.Equal("main", top.DisplayName);
+		Assert.Equal(13, top.SourceLocation.OneBasedLine);
+
+		_Ide.debugger.ResumeSession(DebugResumeKind.Continue);
+		WaitFor(() => _Ended);
+		Assert.Equal("The program exited with code 0.", _Ended.SessionInfo.DebugSessionSummaryText);
+		Assert.Empty(GdbProcesses());
+	}
+
+	[AvaloniaFact]
 	public void AProgramThatDoesNotExistEndsTheSessionWithGdbsError()
 	{
 		StartIde();
