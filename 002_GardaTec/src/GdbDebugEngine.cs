@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Dravidor.Core;
 using Dravidor.Core.Tools;
 using Dravidor.GUI.Portable.Services;
@@ -35,7 +34,7 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 	GdbStop _Stop;
 	bool _StopReported = true;
 	bool _StartStopPending;
-	bool _Running;
+	volatile bool _Running;
 	bool _Detached;
 	int? _PointerSize;
 	string _EndSummary;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DravidorDevTools.Debugging;
-using DravidorDevTools.Documents;
 
 /// <summary>
 /// One stop of a program run under gdb (GdbDebugEngine): the thread and frame gdb reported, and

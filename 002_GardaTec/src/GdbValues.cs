@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
 
@@ -85,7 +87,7 @@ internal class GdbDataAccess : IDebugDataAccess
 		string type = (handle as GdbValue)?.Parent?.Type;
 		if (type == null)
 			return default(DebuggerSourceLocation);
-		string name = System.Text.RegularExpressions.Regex.Replace(type, @"\b(const|volatile|struct|union|class|enum)\b|[\*&]|\[.*\]", "").Trim();
+		string name = Regex.Replace(type, @"\b(const|volatile|struct|union|class|enum)\b|[\*&]|\[.*\]", "").Trim();
 		foreach (MiTuple file in _Engine.Run("-symbol-info-types --name " + GdbDebugEngine.Quote("^" + name + "$"), status).Tuple("symbols")?.List("debug").OfType<MiTuple>() ?? Enumerable.Empty<MiTuple>())
 		{
 			MiTuple symbol = file.List("symbols").OfType<MiTuple>().FirstOrDefault(s => s.Int("line").HasValue);
@@ -237,7 +239,7 @@ internal class GdbEvaluator : Evaluator
 	{
 		public FrameDetails(RegisterGroupData[] registerSets) => RegisterSets = registerSets;
 
-		public System.Collections.Generic.IEnumerable<RegisterGroupData> RegisterSets { get; }
+		public IEnumerable<RegisterGroupData> RegisterSets { get; }
 
 		/// <summary>gdb does not tell how much of the stack a frame takes.</summary>
 		public StackExtent Extent => null;
