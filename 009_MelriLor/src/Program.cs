@@ -37,7 +37,8 @@ public class Program
         if (MelriLor.App.TryHandleDirectCommands())
             return;
 
-        CreateAppBuilder().StartWithClassicDesktopLifetime(args);
+        // The launcher ends with the code its lifetime is shut down with (1 when the IDE cannot load).
+        Environment.ExitCode = CreateAppBuilder().StartWithClassicDesktopLifetime(args);
     }
 
     public static AppBuilder CreateAppBuilder()

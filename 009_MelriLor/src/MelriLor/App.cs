@@ -36,7 +36,7 @@ public class App : Application
 				WindowStartupLocation = WindowStartupLocation.CenterScreen,
 				SystemDecorations = SystemDecorations.None,
 			};
-			splash.Launcher.Run(AppContext.BaseDirectory);
+			splash.Launcher.Run(AppContext.BaseDirectory, desktop);
 		}
 		base.OnFrameworkInitializationCompleted();
 	}

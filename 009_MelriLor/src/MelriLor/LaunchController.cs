@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using MelriLor.Shared;
 
@@ -51,13 +53,40 @@ public class LaunchController
 
 	/// <summary>
 	/// Runs the launcher's stage on a worker thread: loading the installation job of the program
-	/// in baseDir, if it has one.
+	/// in baseDir, if it has one. Then hands the start over to the IDE bundle beside the launcher
+	/// (EntryPoint.BackgroundInit), which reports its stages here and closes the splash through the
+	/// WPF window it is given. Where the IDE cannot be loaded (no WPF runtime, as off Windows), the
+	/// failure goes to the load log and the console, and the launcher ends with exit code 1.
 	/// </summary>
-	public Task Run(string baseDir) => Task.Run(() =>
+	public Task Run(string baseDir, IClassicDesktopStyleApplicationLifetime lifetime = null) => Task.Run(async () =>
 	{
 		LogLoadingStage("Launcher started in " + baseDir + (_IsTemporaryDir ? " (temporary folder)" : ""), -1);
-		var job = InstallJobManager.FindOptionalJob(baseDir);
+		var jobFile = InstallJobManager.FindJobFile(baseDir);
+		var job = jobFile == null ? null : InstallationJob.Load(jobFile);
 		LogLoadingStage(job == null ? "No installation job" : "Installation job loaded", 1);
+		try
+		{
+			// The IDE's shell is WPF: its application and window are made on the UI thread that
+			// Avalonia (the splash, the IDE's dialogs and scheduler) runs on.
+			var window = await Dispatcher.UIThread.InvokeAsync(() => LaunchWindow.Create(lifetime));
+			EntryPoint.BackgroundInit(new Dictionary<string, object>
+			{
+				["Window"] = window,
+				["BaseDir"] = baseDir,
+				["InstallationJobFile"] = jobFile,
+				["LoadLog"] = LoadLog,
+				["ProgressCallback"] = (Action<string, int>)ReportProgress,
+				["ProgressStageCount"] = ProgressStageCount,
+				["IsTemporaryDir"] = _IsTemporaryDir,
+			});
+		}
+		catch (Exception ex)
+		{
+			LogLoadingStage("The IDE cannot be loaded: " + ex.Message, -1);
+			lock (LoadLog)
+				Console.WriteLine(LoadLog.ToString());
+			await Dispatcher.UIThread.InvokeAsync(() => lifetime?.Shutdown(1));
+		}
 	});
 
 	private void LogLoadingStage(string msg, int progress)

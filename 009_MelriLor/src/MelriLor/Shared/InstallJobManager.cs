@@ -16,11 +16,18 @@ public static class InstallJobManager
 	/// </summary>
 	public static InstallationJob FindOptionalJob(string appDirectory)
 	{
+		var file = FindJobFile(appDirectory);
+		return file == null ? null : InstallationJob.Load(file);
+	}
+
+	/// <summary>The path of the job file that FindOptionalJob reads, or null when there is none.</summary>
+	public static string FindJobFile(string appDirectory)
+	{
 		var dir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(appDirectory));
 		foreach (var candidate in new[] { dir, Path.GetDirectoryName(dir) })
 		{
 			if (candidate != null && File.Exists(Path.Combine(candidate, JobFileName)))
-				return InstallationJob.Load(Path.Combine(candidate, JobFileName));
+				return Path.Combine(candidate, JobFileName);
 		}
 		return null;
 	}
