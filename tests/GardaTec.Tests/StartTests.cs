@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace GardaTec.Tests;
+
+public class StartTests : IDisposable
+{
+    readonly string _Dir = Directory.CreateTempSubdirectory("start").FullName;
+    readonly string _Home = Environment.GetEnvironmentVariable("HOME");
+
+    public StartTests()
+    {
+        // The IDE keeps its settings under the user's profile.
+        Environment.SetEnvironmentVariable("HOME", _Dir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _Home);
+        Directory.Delete(_Dir, true);
+    }
+
+    MainWorkspace CreateWorkspace()
+    {
+        var host = new AppHost("CodeVROOM", typeof(StartTests).Assembly, null);
+        return new MainWorkspace(new BaseDirectories(_Dir, _Dir, false), MelriLor.EntryPoint.GetIDECustomization(), new DiagnosticsLogger(), host, null);
+    }
+
+    [Fact]
+    public void TheLastWorkspaceReopensAsAFileOrAsAFolder()
+    {
+        var core = CreateWorkspace();
+        var file = Path.Combine(_Dir, "Board.sysworkspace");
+        ConfigSerializer.Save(new Dravidor.IDE.Interfaces.DataStructures.WorkspaceSnapshot(), file, Array.Empty<Type>());
+        // A folder that holds a workspace file named after it opens as that workspace, shown by the folder.
+        var folder = Directory.CreateDirectory(Path.Combine(_Dir, "Sources")).FullName;
+        ConfigSerializer.Save(new Dravidor.IDE.Interfaces.DataStructures.WorkspaceSnapshot(), Path.Combine(folder, "Sources.sysworkspace"), Array.Empty<Type>());
+
+        core.workspace.OpenWorkspaceFile(file, false);
+        Assert.Equal(file, core.workspace.WorkspacePath);
+        Assert.Equal("Board", core.workspace.WorkspaceName);
+
+        core.workspace.OpenWorkspaceFolder(folder, false);
+        Assert.Equal(folder, core.workspace.WorkspacePath);
+        Assert.Equal("Sources", core.workspace.WorkspaceName);
+    }
+}
