@@ -29,10 +29,15 @@ public interface IDocumentFactory
 	IDocument OpenDocument(DocumentHost host, string name);
 }
 
-/// <summary>Opens the virtual documents described by a request of the given kind.</summary>
-public interface IDocumentFactory<T>
+/// <summary>
+/// Opens the virtual documents described by a request of the given kind: the provider of virtual
+/// documents that the shell opens them through (a folder project's own documents).
+/// </summary>
+public interface IDocumentFactory<T> : IVirtualDocumentProvider<T>
 {
 	IDocument CreateDocument(T request);
+
+	IDocument IVirtualDocumentProvider<T>.OpenVirtualDocument(T request) => CreateDocument(request);
 }
 
 /// <summary>An action of a menu or action list: a title that runs something when chosen.</summary>

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
+using DravidorDevTools.Abstractions;
 using Xunit;
 
 namespace GardaTec.Tests;
@@ -44,5 +46,15 @@ public class StartTests : IDisposable
         core.workspace.OpenWorkspaceFolder(folder, false);
         Assert.Equal(folder, core.workspace.WorkspacePath);
         Assert.Equal("Sources", core.workspace.WorkspaceName);
+    }
+
+    [Fact]
+    public void AFolderProjectOpensItsOwnDocumentsThroughTheProviderTheShellAsksFor()
+    {
+        // The project's constructor builds its WPF toolbar, so the project is taken unconstructed:
+        // its document provider needs nothing else.
+        var project = (FolderProject)RuntimeHelpers.GetUninitializedObject(typeof(FolderProject));
+
+        Assert.IsAssignableFrom<IVirtualDocumentProvider<VirtualDocumentRequest.ProjectBased>>(project.Toolbar);
     }
 }
