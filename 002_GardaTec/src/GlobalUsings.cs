@@ -2,6 +2,8 @@
 // name for the type on the right.
 global using DebugSessionGlobalConditions = DravidorDevTools.Debugging.DebugSessionState;
 global using ErrorReporter2 = AppHost;
+// The theme and settings service that the shell casts the host's themes to (GuiServiceProviderExtensions).
+global using GuiServiceProvider = Dravidor.GUI.Portable.Theming.ThemeManager;
 global using DisposeHelper = DisposableHelper;
 global using UiDispatcher = Dravidor.GUI.Portable.Abstractions.ActionScheduler;
 global using DispatchPriority = DispatcherPriorityValue;

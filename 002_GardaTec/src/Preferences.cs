@@ -80,6 +80,13 @@ public class PreferenceStore<T> : PreferenceHolder<T>, IPageCollectionSource<T>,
 		Value = TryLoad(path) ?? new T();
 	}
 
+	/// <summary>A store of an object that something else keeps (a theme's settings object).</summary>
+	public PreferenceStore(string path, T value)
+	{
+		_Path = path;
+		Value = value;
+	}
+
 	static T TryLoad(string path)
 	{
 		if (!File.Exists(path))

@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using Dravidor.Core;
+using Dravidor.Core.Settings;
+using Dravidor.Core.Tools;
 
 /// <summary>
 /// The preferences of one scope, kept in the folder named after the given file (Preferences.tree
@@ -99,21 +103,87 @@ public class SettingsStore : PreferencesStore
 }
 
 /// <summary>
-/// The theme and settings service of the WPF host (its themes, fonts and brushes): it applies and
-/// exports settings documents and knows the settings classes registered with it.
+/// The theme and settings service (010's ThemeManager, which the shell also names
+/// GuiServiceProvider): it applies and exports theme documents (SettingsTree, a link statement
+/// taking the value of the entry it names) through the settings registered with it, and knows the
+/// settings classes registered with it by name.
 /// </summary>
-public interface GuiServiceProvider
+public static class GuiServiceProviderExtensions
 {
-	void ApplySettings(Dravidor.Core.Tools.SettingsTree document);
-	Dravidor.Core.Tools.SettingsTree ExportSettings();
-	Dravidor.Core.Tools.SettingsTree CloneDefaultSettings();
-	void RegisterType(string name, Type type);
-	bool KnowsType(string className);
-	void BindTo(string name, Dravidor.Core.Settings.BoundSettingContainerBase container);
-	/// <summary>The path of the node under which the service keeps the font options.</summary>
-	string GetOptionRootNode();
-	ISettingEditService GetSettingEditService();
-	PreferenceStore<T> GetPreferences<T>() where T : class, new();
+	const int MaxLinkDepth = 16;
+	static readonly ConditionalWeakTable<GuiServiceProvider, SettingsTree> _Defaults = new ConditionalWeakTable<GuiServiceProvider, SettingsTree>();
+
+	public static void ApplySettings(this GuiServiceProvider themes, SettingsTree document)
+	{
+		// The values before the first document was applied are the defaults that
+		// CloneDefaultSettings gives.
+		_Defaults.GetValue(themes, t => t.ExportSettings());
+		var entries = document.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>().ToArray();
+		var byPath = entries.GroupBy(e => y541.pw01(e, '/')).ToDictionary(g => g.Key, g => g.Last());
+		var tree = new VirtualFileTree(true);
+		foreach (var entry in byPath)
+		{
+			var value = entry.Value;
+			for (int i = 0; value != null && value.IsLinkStatement() && i < MaxLinkDepth; i++)
+				value = byPath.GetValueOrDefault(string.Join("/", value.GetLinkStatement().Split('/', '\\')));
+			if (value != null && !value.IsLinkStatement() && value.td6() != null)
+				tree.SetValue(entry.Key.Split('/'), value.td6());
+		}
+		themes.ApplyTree(tree);
+	}
+
+	public static SettingsTree ExportSettings(this GuiServiceProvider themes)
+	{
+		var result = new SettingsTree(false);
+		foreach (var entry in themes.BuildTree().EnumerateEntries())
+			result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
+		return result;
+	}
+
+	/// <summary>A copy of the settings as they were before any theme document was applied.</summary>
+	public static SettingsTree CloneDefaultSettings(this GuiServiceProvider themes)
+	{
+		var result = new SettingsTree(false);
+		result.Load(_Defaults.GetValue(themes, t => t.ExportSettings()));
+		return result;
+	}
+
+	/// <summary>Registers the settings class under the name, so that theme documents set it.</summary>
+	public static void RegisterType(this GuiServiceProvider themes, string name, Type type)
+	{
+		if (type.IsAbstract || type.GetConstructor(Type.EmptyTypes) == null)
+			return;
+		typeof(GuiServiceProvider).GetMethod(nameof(GuiServiceProvider.ProvideChunk)).MakeGenericMethod(type).Invoke(themes, new object[] { name ?? type.Name, null });
+	}
+
+	/// <summary>The path of the node under which the font options are kept.</summary>
+	public static string GetOptionRootNode(this GuiServiceProvider themes) => "Options";
+
+	public static ISettingEditService GetSettingEditService(this GuiServiceProvider themes) => new SettingEditService(themes.Formatter);
+
+	/// <summary>The theme's settings object of the class (registered under its category name).</summary>
+	public static PreferenceStore<T> GetPreferences<T>(this GuiServiceProvider themes) where T : class, new()
+		=> new PreferenceStore<T>(null, themes.GetThemeChunk<T>());
+
+	class SettingEditService : ISettingEditService
+	{
+		readonly VirtualTreeHelpers.LogicalFormatter _Formatter;
+
+		public SettingEditService(VirtualTreeHelpers.LogicalFormatter formatter)
+		{
+			_Formatter = formatter;
+		}
+
+		public bool TrySetNodeValue(object node, string value)
+		{
+			if (!(node is IBoundSettingNode settingNode))
+				return false;
+			_Formatter.TrySetNodeValue(settingNode, value);
+			return true;
+		}
+
+		public string NodeValueToString(object node) => node is IBoundSettingNode settingNode ? _Formatter.NodeValueToString(settingNode) : null;
+	}
 }
 
 /// <summary>

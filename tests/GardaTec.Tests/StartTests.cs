@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using Dravidor.Core.Tools;
 using DravidorDevTools.Abstractions;
 using Xunit;
 
@@ -56,5 +57,25 @@ public class StartTests : IDisposable
         var project = (FolderProject)RuntimeHelpers.GetUninitializedObject(typeof(FolderProject));
 
         Assert.IsAssignableFrom<IVirtualDocumentProvider<VirtualDocumentRequest.ProjectBased>>(project.Toolbar);
+    }
+
+    [Fact]
+    public void AThemeDocumentAppliesToTheHostsThemesAndExportsFromThem()
+    {
+        var host = new AppHost("CodeVROOM", typeof(StartTests).Assembly, null);
+        var paddings = new Dravidor.DockingFramework.HeaderPaddings();
+        host.Themes.ProvideChunk("Docking\\Padding", paddings);
+        // A link statement takes the value of the entry it names.
+        var theme = SettingsTree.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
+            "<SettingsTree><Entry Path='Docking/Padding/OuterPadding' Value='7'/>" +
+            "<Entry Path='Docking/Padding/HeaderBarHeight' Value='Docking/Padding/OuterPadding' Link='true'/></SettingsTree>")), false);
+
+        host.Themes.ApplySettings(theme);
+
+        Assert.Equal(7, paddings.OuterPadding);
+        Assert.Equal(7, paddings.HeaderBarHeight);
+        var exported = host.Themes.ExportSettings();
+        Assert.Equal("7", exported.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
+        Assert.Equal("2", host.Themes.CloneDefaultSettings().GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
     }
 }

@@ -156,6 +156,9 @@ namespace Dravidor.Core.Settings
 
         protected void AddLogicalFormatter(LogicalFormatter formatter) => _context.Formatter = formatter;
 
+        /// <summary>The formatter the values of the registered settings are read and written with.</summary>
+        public LogicalFormatter Formatter => _context.Formatter;
+
         public void RegisterSettingsFolder(string path, BoundSettingContainerBase container)
             => _settingsRoot.RegisterElementRecursively(path, container, VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
 
