@@ -78,4 +78,18 @@ public class StartTests : IDisposable
         Assert.Equal("7", exported.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
         Assert.Equal("2", host.Themes.CloneDefaultSettings().GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
     }
+
+    [Fact]
+    public void TheShippedAIServiceProfilesReachTheUsersAIFolderAndTheModelCatalog()
+    {
+        var storage = Path.Combine(_Dir, ".codevroom", "AI");
+        var catalog = new AIModelCatalog(null, storage);
+
+        MelriLor.EntryPoint.InstallServiceProfiles(Path.Combine(AppContext.BaseDirectory, "AI"), storage);
+        MelriLor.EntryPoint.RegisterModelDrivers(catalog, storage);
+
+        var driver = Assert.Single(catalog.Drivers);
+        Assert.Equal("Chat completions server", driver.ServiceName);
+        Assert.Equal("http://localhost:8080/v1/", driver.BaseUrl);
+    }
 }

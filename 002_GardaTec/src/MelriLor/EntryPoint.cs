@@ -177,6 +177,7 @@ namespace MelriLor
 			root.tokenColorRegistry.RegisterScalarToken<AIReportTagType>("AI Report", TokenSearchGroupKind.AIContent);
 			root.tokenColorRegistry.RegisterScalarToken<AIRelatedLineType>("AI Log", TokenSearchGroupKind.AIContent);
 
+			InstallServiceProfiles(Path.Combine(Path.GetDirectoryName(typeof(EntryPoint).Assembly.Location), "AI"), aiEngine.StorageFolder);
 			RegisterModelDrivers(aiEngine.Annotations, aiEngine.StorageFolder);
 
 			var host = new DocumentLevelCommandTarget(aiEngine);
@@ -208,6 +209,21 @@ namespace MelriLor
 				(co, path) => new SavedAISessionViewer(co, path.NameWithoutExtension, root.tokenColorRegistry));
 
 			logger?.LogLoadingStage("Loaded AI engine", 6);
+		}
+
+		/// <summary>
+		/// Copies the AI service profiles that the program ships (AI/ServiceProfiles beside the IDE
+		/// bundle) into the user's AI folder, where RegisterModelDrivers reads them beside the user's
+		/// own profiles; a shipped profile replaces the copy an earlier version left there.
+		/// </summary>
+		public static void InstallServiceProfiles(string shippedFolder, string storageFolder)
+		{
+			var source = Path.Combine(shippedFolder, "ServiceProfiles");
+			var target = Path.Combine(storageFolder, "ServiceProfiles");
+			Directory.CreateDirectory(target);
+			if (Directory.Exists(source))
+				foreach (var fn in Directory.GetFiles(source))
+					File.Copy(fn, Path.Combine(target, Path.GetFileName(fn)), true);
 		}
 
 		public static void RegisterModelDrivers(AIModelCatalog reg, string startupMessageRegexes)
