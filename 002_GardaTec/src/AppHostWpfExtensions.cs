@@ -52,8 +52,10 @@ public static class AppHostWpfExtensions
 		}
 
 		/// <summary>
-		/// Makes the window the host's main WPF window: the owner of the host's WPF dialogs. It
-		/// takes the host's icon when it has none, and the host's title when it has no title.
+		/// Makes the window the host's main WPF window: the owner of the host's WPF dialogs, and,
+		/// through an Avalonia window of no size inside it, of its Avalonia dialogs (the host's
+		/// active window). It takes the host's icon when it has none, and the host's title when it
+		/// has no title.
 		/// </summary>
 		public void AttachToWindow(Window window)
 		{
@@ -63,6 +65,9 @@ public static class AppHostWpfExtensions
 				window.Icon = services.Icon;
 			if (string.IsNullOrEmpty(window.Title))
 				window.Title = host.Title ?? host.AppName;
+			var anchor = Dravidor.DockingFramework.Internal.AvaloniaControlHost.CreateChildWindow(new System.Windows.Interop.WindowInteropHelper(window).EnsureHandle(), null);
+			anchor.Width = anchor.Height = 0;
+			host.SetActiveWindow(anchor);
 		}
 	}
 

@@ -20,6 +20,8 @@ public class ToolBarBuilder : MenuBuilderBase
 
     protected override object GetItemNode(object item)
     {
+        if (item is Dravidor.DockingFramework.Internal.AvaloniaControlHost host)
+            item = host.Control;
         if (item is ICommandResult result)
             return result.AssociatedNode;
         return base.GetItemNode(item);
@@ -53,7 +55,11 @@ public class ToolBarBuilder : MenuBuilderBase
         if (item.Caption == null)
             return new System.Windows.Controls.Separator { DataContext = item };
         if (item is ICommandItem commandItem && commandItem.HasCustomControl())
-            return commandItem.CreateCustomControl();
+        {
+            // The selectors are Avalonia controls, which the WPF toolbar shows through the host.
+            var control = commandItem.CreateCustomControl();
+            return control is Avalonia.Controls.Control avaloniaControl ? new Dravidor.DockingFramework.Internal.AvaloniaControlHost { Control = avaloniaControl } : control;
+        }
         return new ToolBarItemButton(this, item).button;
     }
 

@@ -106,6 +106,23 @@ namespace Dravidor.DockingFramework.Internal
             first.Margin = isHorizontal ? new Thickness(0, 0, 5, 0) : new Thickness(0, 0, 0, 5);
         }
 
+        /// <summary>
+        /// The control follows the split it shows: its lengths and orientation now and on each change.
+        /// </summary>
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property != SplitProperty)
+                return;
+            if (e.OldValue is DockSplit old)
+                old.PropertyChanged -= Split_PropertyChanged;
+            if (e.NewValue is DockSplit split)
+            {
+                split.PropertyChanged += Split_PropertyChanged;
+                Split_PropertyChanged(split, new PropertyChangedEventArgs("Orientation"));
+            }
+        }
+
         public static readonly DependencyProperty SplitProperty = DependencyProperty.Register(nameof(Split), typeof(DockSplit), typeof(DockSplitControl), new PropertyMetadata(null));
     }
 }
