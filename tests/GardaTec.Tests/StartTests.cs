@@ -92,4 +92,18 @@ public class StartTests : IDisposable
         Assert.Equal("Chat completions server", driver.ServiceName);
         Assert.Equal("http://localhost:8080/v1/", driver.BaseUrl);
     }
+
+    [Fact]
+    public void TheShippedLayoutGivesTheBaseKeyBindings()
+    {
+        // The program's folder holds the layout folder, as the launcher's folder does.
+        var logger = new DiagnosticsLogger();
+        var commands = new CommandHost(logger);
+        var core = new MainWorkspace(new BaseDirectories(AppContext.BaseDirectory, AppContext.BaseDirectory, false), MelriLor.EntryPoint.GetIDECustomization(), logger, new AppHost("CodeVROOM", typeof(StartTests).Assembly, null), null, commands);
+
+        core.LoadSettings(null);
+
+        Assert.True(commands.registry.CommandTree.TryGetKeys("Debug.StepOver()", out var keys));
+        Assert.Equal("F10", keys.Primary.ToString());
+    }
 }
