@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(GardaTec.Tests.TestApp))]
+// Some tests point the user's profile (HOME) elsewhere, which holds for the whole process.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GardaTec.Tests
 {

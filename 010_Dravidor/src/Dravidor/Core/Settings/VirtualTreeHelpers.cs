@@ -241,5 +241,14 @@ namespace Dravidor.Core.Settings
                 path.RemoveAt(path.Count - 1);
             }
         }
+
+        /// <summary>A settings file holding the values of all registered containers.</summary>
+        public VirtualFileTree BuildTree()
+        {
+            var tree = new VirtualFileTree(false);
+            Instance.CopyToFolder(tree.GetRoot(), _settingsRoot, null, _context);
+            tree.np51();
+            return tree;
+        }
     }
 }
