@@ -37,6 +37,10 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			// Model find it already set.
 			Model=new ModelImpl(site,this);
 			InitializeComponent();
+			var log = new AdvancedBuildLogPresenter { DataContext = Model, TokenColors = Model.TokenColors };
+			log.Bind(AdvancedBuildLogPresenter.DocumentProperty, new Avalonia.Data.Binding(nameof(ModelImpl.LogDocument)));
+			log.ProcessUserRequest += AdvancedBuildLogPresenter_UserRequest;
+			logHost.Control = log;
 
 			// Visibility drives the log subscription: the model only listens for source changes
 			// while the panel is shown.
