@@ -36,6 +36,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 	readonly IValueNotifier abstractions;
 	readonly ITreeNode _RootItem;
 	IControlHost2 _Toolbar;
+	readonly ErrorReporter2 services;
 	readonly BuildActionProvider buildOperations;
 	ProjectDocumentProvider _DocumentProvider;
 
@@ -55,8 +56,8 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		ProjectPath = parameters.Location;
 		buildOperations = new BuildActionProvider(this);
 
-		if (parameters.Manifest.Services?.Host is ErrorReporter2 services)
-			ToolbarButtons = new ToolbarButtons(this, services);
+		// The WPF toolbar is made when the GUI first reads ToolbarButtons.
+		services = parameters.Manifest.Services?.Host as ErrorReporter2;
 
 		// The settings side file sits inside the project folder and is named after it with the
 		// ".sysproj" extension appended.
@@ -181,8 +182,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 
 	public IControlHost2 ToolbarButtons
 	{
-		get => _Toolbar;
-		private set => _Toolbar = value;
+		get => _Toolbar ?? (services == null ? null : _Toolbar = new ToolbarButtons(this, services));
 	}
 
 	internal ProjectModels.FolderBasedProject.FilterSettings FilterSettings

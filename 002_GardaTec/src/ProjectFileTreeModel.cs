@@ -60,7 +60,8 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             if (e.PropertyName == nameof(ProgressText))
                 _dispatcher?.Async(() => ProgressText = _fileTreeUpdateQueue.StatusMessage, DispatchPriority.Normal);
         };
-        _rootNode = new OuterFileTreeNode(this, null, _section, FileItemState.None);
+        // The root is expanded as its model asks by default (SearchFlags.Wrap), like the nodes the filter jobs emit.
+        _rootNode = new OuterFileTreeNode(this, null, _section, FileItemState.Pending);
         _fileTreeUpdateQueue.Nodes.Add(_rootNode);
     }
 

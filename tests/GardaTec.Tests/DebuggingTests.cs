@@ -132,7 +132,7 @@ int main(void)
 	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
 
 	/// <summary>Runs the IDE's UI thread until the condition gives a value; the debugger's work arrives there from its worker.</summary>
-	static T WaitFor<T>(Func<T> condition) where T : class
+	internal static T WaitFor<T>(Func<T> condition) where T : class
 	{
 		var clock = Stopwatch.StartNew();
 		while (clock.Elapsed < TimeSpan.FromSeconds(30))
@@ -142,7 +142,7 @@ int main(void)
 				return result;
 			Thread.Sleep(10);
 		}
-		throw new TimeoutException("The debugger did not get there in time");
+		throw new TimeoutException("The IDE did not get there in time");
 	}
 
 	/// <summary>The gdb processes this test process started that still run.</summary>

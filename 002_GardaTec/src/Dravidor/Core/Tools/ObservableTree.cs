@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Controls.Trees;
 
@@ -21,8 +22,9 @@ namespace Dravidor.Core.Tools
 	/// <summary>
 	/// The model of a tree view: its root nodes, the selected nodes, the filters that decide which
 	/// nodes are shown, and batches of changes that the view sees as one. The tree controls lay it
-	/// out as a TreeModel; the layout is redone when the roots change, when a filter changes and
-	/// when a batch ends, through RunThrottled, which a derived tree may throttle.
+	/// out as a TreeModel; the layout is redone when the roots or the children of a node laid out
+	/// change, when a filter changes and when a batch ends, through RunThrottled, which a derived
+	/// tree may throttle.
 	/// </summary>
 	public class TreeControl<T> : TreeModel where T : class
 	{
@@ -31,6 +33,8 @@ namespace Dravidor.Core.Tools
 		int _DeferDepth;
 		bool _RebuildPending;
 		T _LastSelected;
+		// The child lists of the nodes laid out, watched for nodes added or removed below the roots.
+		readonly ConditionalWeakTable<INotifyCollectionChanged, object> _Watched = new ConditionalWeakTable<INotifyCollectionChanged, object>();
 
 		public TreeControl()
 			: this(false)
@@ -214,7 +218,11 @@ namespace Dravidor.Core.Tools
 		protected virtual void RunThrottled()
 		{
 			foreach (var member in Walk(Nodes).OfType<ObservableTreeMember>())
+			{
 				member.Tree = this;
+				if (member.Children is INotifyCollectionChanged children && _Watched.TryAdd(children, null))
+					children.CollectionChanged += (s, e) => Refresh();
+			}
 			Rebuild();
 		}
 
