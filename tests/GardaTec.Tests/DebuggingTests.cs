@@ -12,7 +12,8 @@ using Xunit;
 
 /// <summary>
 /// Live debugging through the IDE's own debugger (DebugSessionManager and DebugSession2, as the
-/// workspace creates them) and the GDB/MI engine, on a C program built here with gcc.
+/// workspace creates them) and the GDB/MI engine that the folder project starts on the program its
+/// settings name, on a C program built here with gcc.
 /// </summary>
 public class DebuggingTests : IDisposable
 {
@@ -35,14 +36,16 @@ int main(void)
 	const int BreakpointLine = 7;
 
 	readonly string _Folder = Directory.CreateTempSubdirectory("debugging").FullName;
+	readonly IdeCore _Core = new IdeCore();
 	MainWorkspace _Ide;
-	ProgramProject _Project;
 	DebugLifecycleEventArgs.DebugStopped _Ended;
 
-	/// <summary>A test that failed midway leaves no gdb behind.</summary>
+	/// <summary>A test that failed midway leaves no gdb (nor its program) behind.</summary>
 	public void Dispose()
 	{
-		_Project?.Engine?.Dispose();
+		foreach (int gdb in GdbProcesses())
+			Process.GetProcessById(gdb).Kill(true);
+		_Core.Dispose();
 		Directory.Delete(_Folder, true);
 	}
 
@@ -50,11 +53,11 @@ int main(void)
 	public void StopsAtABreakpointAndShowsTheStackAndValuesThenStepsAndReadsMemory()
 	{
 		string program = Build();
-		StartIde();
+		OpenFolder("prog");
 		_Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Folder, "prog.c")), BreakpointLine) }, null);
 		// As the call stack window asks for the frames of the stop while it is shown.
 		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
-		_Ide.debugger.StartDebugging2(DebugStartKind.Regular, _Project = new ProgramProject(program, _Ide));
+		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
 
 		DebugFrame[] frames = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Length >= 2 ? f : null);
 		Assert.Equal(new[] { "scale", "main" }, frames.Take(2).Select(f => f.DisplayName));
@@ -82,16 +85,17 @@ int main(void)
 		_Ide.debugger.StopSession();
 		WaitFor(() => _Ended);
 		Assert.Empty(GdbProcesses());
-		Assert.True(Process.GetProcesses().All(p => p.Id != _Project.Engine.ProcessId), "the program ends with gdb");
+		// The program ends with gdb.
+		Assert.DoesNotContain(Process.GetProcessesByName("prog"), p => new FileInfo("/proc/" + p.Id + "/exe").LinkTarget == program);
 	}
 
 	[AvaloniaFact]
 	public void StepIntoMainStopsAtMainAndTheProgramsExitEndsTheSession()
 	{
-		string program = Build();
-		StartIde();
+		Build();
+		OpenFolder("prog");
 		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
-		_Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain, _Project = new ProgramProject(program, _Ide));
+		_Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
 
 		DebugFrame top = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault());
 		Assert.Equal("main", top.DisplayName);
@@ -106,8 +110,8 @@ int main(void)
 	[AvaloniaFact]
 	public void AProgramThatDoesNotExistEndsTheSessionWithGdbsError()
 	{
-		StartIde();
-		_Ide.debugger.StartDebugging2(DebugStartKind.Regular, _Project = new ProgramProject(Path.Combine(_Folder, "missing"), _Ide));
+		OpenFolder("missing");
+		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
 
 		WaitFor(() => _Ended);
 		Assert.Contains("missing: No such file or directory", _Ended.SessionInfo.DebugSessionSummaryText);
@@ -123,9 +127,15 @@ int main(void)
 		return Path.Combine(_Folder, "prog");
 	}
 
-	void StartIde()
+	/// <summary>Opens the folder as a workspace, its project naming <paramref name="program"/> as the program to debug (as its properties page saves it).</summary>
+	void OpenFolder(string program)
 	{
-		_Ide = new MainWorkspace(new BaseDirectories(_Folder, _Folder, false), new ViewDescriptor("CodeVROOM", "CodeVROOM", "CodeVROOM"), new DiagnosticsLogger(), new AppHost("CodeVROOM", typeof(DebuggingTests).Assembly, null), "");
+		var settings = new ProjectModels.FolderBasedProject();
+		settings.Configurations.Add(new ProjectModels.FolderBasedProject.Configuration { Name = "Debug", DebuggedProgram = program });
+		using (var file = File.Create(Path.Combine(_Folder, Path.GetFileName(_Folder) + ".sysproj")))
+			ConfigSerializer.Write(settings, file);
+		_Ide = _Core.Start();
+		_Ide.workspace.OpenWorkspaceFile(_Folder, false);
 		_Ide.debugger.StateChanged += (sender, e) => _Ended = e as DebugLifecycleEventArgs.DebugStopped ?? _Ended;
 	}
 
@@ -158,45 +168,4 @@ int main(void)
 			return false;
 		}
 	}).Select(p => p.Id).ToArray();
-
-	/// <summary>
-	/// The project the tests debug: it starts the engine the way the folder project does, whose own
-	/// constructor needs WPF, for the program it is given.
-	/// </summary>
-	class ProgramProject : IProjectSession
-	{
-		readonly string _Program;
-		readonly MainWorkspace _Ide;
-
-		public ProgramProject(string program, MainWorkspace ide)
-		{
-			_Program = program;
-			_Ide = ide;
-		}
-
-		public GdbDebugEngine Engine { get; private set; }
-
-		public IDebugEngine StartDebugSession(DebugLaunchRequest request, DebugSessionStartMode mode) => Engine = new GdbDebugEngine(_Program, Path.GetDirectoryName(_Program), mode, _Ide);
-
-		public DocumentPath Location => new DocumentPath(Path.GetDirectoryName(_Program));
-		public ITreeNode Output => null;
-		public IEditorCommands Navigation => null;
-		public IProjectOwner Preferences => null;
-		public IEditorHost2 Toolbar => null;
-		public LaunchTarget[] Items => null;
-		public string Source => null;
-		public IPlugin[] Plugins => null;
-		public int GetDocumentIndex(DocumentPath path) => int.MinValue;
-		public StringList GetDocumentStatus(DocumentPath path) => default(StringList);
-		public void RegisterSource(ItemSourceBase source)
-		{
-		}
-		public DocumentPath[] GetPaths(DebugLocationBase location) => null;
-		public void Remove(LaunchTarget target)
-		{
-		}
-		public void Dispose()
-		{
-		}
-	}
 }
