@@ -15,7 +15,8 @@ public enum StepFlags
 	ThreadResolution = 0x10,
 	StackFrames = 0x20,
 	FrameDetails = 0x40,
-	Frames = 0x80,
+	/// <summary>The threads window's name for the frames of every thread: the same flag as ThreadFrames.</summary>
+	Frames = ThreadFrames,
 	Location = 0x100,
 	/// <summary>The call stack window's name for the frames of the stop: the same flag as StackFrames.</summary>
 	FrameNames = StackFrames,

@@ -35,6 +35,28 @@ int main(void)
 ";
 	const int BreakpointLine = 7;
 
+	const string ThreadsSource = @"#include <pthread.h>
+#include <unistd.h>
+
+static pthread_barrier_t started;
+
+static void *worker(void *arg)
+{
+	pthread_barrier_wait(&started);
+	for (;;)
+		pause();
+}
+
+int main(void)
+{
+	pthread_t thread;
+	pthread_barrier_init(&started, 0, 2);
+	pthread_create(&thread, 0, worker, 0);
+	pthread_barrier_wait(&started);
+	return 0;
+}
+";
+
 	readonly string _Folder = Directory.CreateTempSubdirectory("debugging").FullName;
 	readonly IdeCore _Core = new IdeCore();
 	MainWorkspace _Ide;
@@ -108,6 +130,23 @@ int main(void)
 	}
 
 	[AvaloniaFact]
+	public void TheThreadsWindowGetsEveryThreadWithItsFrames()
+	{
+		Build(ThreadsSource);
+		OpenFolder("prog");
+		_Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Folder, "prog.c")), 19) }, null);
+		// As the threads window asks for the threads' frames while it is shown.
+		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.Frames);
+		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+
+		var threads = WaitFor(() => _Ide.debugger.GetStopModel()?.GetThreads() is DebuggedThread[] t && t.Length == 2 && t.All(x => x.GetFrames()?.Length > 0) ? t : null);
+		Assert.Equal("main", threads[0].GetFrames()[0].DisplayName);
+		Assert.Contains(threads[1].GetFrames(), f => f.DisplayName == "worker");
+		_Ide.debugger.StopSession();
+		WaitFor(() => _Ended);
+	}
+
+	[AvaloniaFact]
 	public void AProgramThatDoesNotExistEndsTheSessionWithGdbsError()
 	{
 		OpenFolder("missing");
@@ -119,10 +158,10 @@ int main(void)
 		Assert.Empty(GdbProcesses());
 	}
 
-	string Build()
+	string Build(string source = Source)
 	{
-		File.WriteAllText(Path.Combine(_Folder, "prog.c"), Source);
-		using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = _Folder }))
+		File.WriteAllText(Path.Combine(_Folder, "prog.c"), source);
+		using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -pthread -o prog prog.c") { WorkingDirectory = _Folder }))
 			Assert.True(gcc.WaitForExit(60000) && gcc.ExitCode == 0, "gcc builds the program");
 		return Path.Combine(_Folder, "prog");
 	}

@@ -131,7 +131,7 @@ namespace DravidorDevTools.Debugging
 			/// </summary>
 			public StepFlags ComputeRequestedContextDetails()
 			{
-				StepFlags flags = StepFlags.StackFrames | StepFlags.Frames;
+				StepFlags flags = StepFlags.StackFrames;
 				if (RecordAllThreads || RecordOtherThreadFrames || RecordAllThreadLocals)
 					flags |= StepFlags.Threads | StepFlags.ThreadFrames;
 				if (RecordCPURegisters)
