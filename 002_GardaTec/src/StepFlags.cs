@@ -10,10 +10,11 @@ public enum StepFlags
 	None = 0,
 	Debug = 0x1,
 	Threads = 0x2,
-	ThreadFrames = 0x4,
+	/// <summary>0x80, so that the AI debug handler's (StepFlags)640 asks for the frames of every thread and of the stop.</summary>
+	ThreadFrames = 0x80,
 	ThreadRegisters = 0x8,
 	ThreadResolution = 0x10,
-	StackFrames = 0x20,
+	StackFrames = 0x200,
 	FrameDetails = 0x40,
 	/// <summary>The threads window's name for the frames of every thread: the same flag as ThreadFrames.</summary>
 	Frames = ThreadFrames,

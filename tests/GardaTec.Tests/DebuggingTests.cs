@@ -174,7 +174,7 @@ int main(void)
 		using (var file = File.Create(Path.Combine(_Folder, Path.GetFileName(_Folder) + ".sysproj")))
 			ConfigSerializer.Write(settings, file);
 		_Ide = _Core.Start();
-		_Ide.workspace.OpenWorkspaceFile(_Folder, false);
+		_Ide.workspace.OpenWorkspaceFolder(_Folder, false);
 		_Ide.debugger.StateChanged += (sender, e) => _Ended = e as DebugLifecycleEventArgs.DebugStopped ?? _Ended;
 	}
 

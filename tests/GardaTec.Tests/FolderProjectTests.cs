@@ -27,7 +27,7 @@ public class FolderProjectTests : IDisposable
 		File.WriteAllText(Path.Combine(_Folder, "main.c"), "int main(void) { return 0; }\n");
 		Directory.CreateDirectory(Path.Combine(_Folder, "src"));
 		var ide = _Core.Start();
-		ide.workspace.OpenWorkspaceFile(_Folder, false);
+		ide.workspace.OpenWorkspaceFolder(_Folder, false);
 
 		Assert.IsType<FolderProject>(Assert.Single(ide.workspace.Projects));
 		// The files window shows the workspace, its project (expanded), then the project's folders and files.
@@ -51,7 +51,7 @@ public class FolderProjectTests : IDisposable
 		using (var file = File.Create(Path.Combine(_Folder, Path.GetFileName(_Folder) + ".sysproj")))
 			ConfigSerializer.Write(settings, file);
 		var ide = _Core.Start();
-		ide.workspace.OpenWorkspaceFile(_Folder, false);
+		ide.workspace.OpenWorkspaceFolder(_Folder, false);
 
 		bool? succeeded = null;
 		ide.WorkspaceCommands.BuildAll(ok => succeeded = ok);

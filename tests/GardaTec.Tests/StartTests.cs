@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Abstractions;
 using Xunit;
@@ -50,12 +49,15 @@ public class StartTests : IDisposable
     }
 
     [Fact]
-    public void AFolderProjectOpensItsOwnDocumentsThroughTheProviderTheShellAsksFor()
+    public void AnOpenedFolderProjectIsTheDocumentProviderTheShellAsksFor()
     {
-        // The project's constructor builds its WPF toolbar, so the project is taken unconstructed:
-        // its document provider needs nothing else.
-        var project = (FolderProject)RuntimeHelpers.GetUninitializedObject(typeof(FolderProject));
+        var core = CreateWorkspace();
+        var folder = Directory.CreateDirectory(Path.Combine(_Dir, "Board")).FullName;
+        core.workspace.OpenWorkspaceFolder(folder, false);
+        var project = Assert.IsType<FolderProject>(Assert.Single(core.workspace.Projects));
 
+        // MainController.CreateVirtualDocumentObject casts it so for Edit Project Properties; the
+        // properties page it then opens is WPF.
         Assert.IsAssignableFrom<IVirtualDocumentProvider<VirtualDocumentRequest.ProjectBased>>(project.Toolbar);
     }
 
