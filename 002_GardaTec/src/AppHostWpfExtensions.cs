@@ -99,13 +99,7 @@ public static class AppHostWpfExtensions
 	}
 
 	/// <summary>The icon settings of every registered icon set, as the settings file holds them.</summary>
-	public static SettingsTree ExportSettings(this EnumIconCatalog icons)
-	{
-		var result = new SettingsTree(false);
-		foreach (var entry in icons.BuildVirtualTree().EnumerateEntries())
-			result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
-		return result;
-	}
+	public static SettingsTree ExportSettings(this EnumIconCatalog icons) => SettingsTree.From(icons.BuildVirtualTree());
 
 	/// <summary>True when the icon settings differ from the file last loaded (an icon set registered since, or a changed icon).</summary>
 	public static bool IsModified(this EnumIconCatalog icons)

@@ -132,13 +132,7 @@ public static class GuiServiceProviderExtensions
 		themes.ApplyTree(tree);
 	}
 
-	public static SettingsTree ExportSettings(this GuiServiceProvider themes)
-	{
-		var result = new SettingsTree(false);
-		foreach (var entry in themes.BuildTree().EnumerateEntries())
-			result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
-		return result;
-	}
+	public static SettingsTree ExportSettings(this GuiServiceProvider themes) => SettingsTree.From(themes.BuildTree());
 
 	/// <summary>A copy of the settings as they were before any theme document was applied.</summary>
 	public static SettingsTree CloneDefaultSettings(this GuiServiceProvider themes)

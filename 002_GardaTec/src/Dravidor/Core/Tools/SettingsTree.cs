@@ -58,6 +58,15 @@ namespace Dravidor.Core.Tools
 			return tree;
 		}
 
+		/// <summary>The values of a settings file as a tree of entries (a virtual tree's paths joined with '/').</summary>
+		public static SettingsTree From(VirtualFileTree values)
+		{
+			var result = new SettingsTree(false);
+			foreach (var entry in values.EnumerateEntries())
+				result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
+			return result;
+		}
+
 		/// <summary>Sets the entries of the other tree in this one (replacing those under the same paths, unless names may repeat).</summary>
 		public void Load(SettingsTree other)
 		{
