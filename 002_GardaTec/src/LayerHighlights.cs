@@ -28,6 +28,18 @@ public class LayerHighlights : ILayoutPassSource
 
 	public ILayoutPass BeginLayoutPass(IEditorViewState state) => new LayoutPass(this);
 
+	/// <summary>The valid ranges of the text highlights on the editor's document, each with the brush of its kind (kinds without one are left out).</summary>
+	internal static (SourceRange Range, IBrush Brush)[] DocumentHighlights(AdvancedEditorPresenter editor, Func<AdvancedTextHighlightKind, IBrush> brushOf)
+	{
+		var document = editor.Document as EditorDocument5;
+		return (document?.GetAnchorOwners() ?? Enumerable.Empty<object>())
+			.OfType<TextHighlight>()
+			.Distinct()
+			.Select(h => (Range: h.Range, Brush: brushOf(h.Kind)))
+			.Where(r => r.Range.IsValid && r.Brush != null)
+			.ToArray();
+	}
+
 	/// <summary>
 	/// A pass reads the highlights once (their anchors follow the edits) and gives each laid-out
 	/// line the parts of them that fall on it.
@@ -38,13 +50,7 @@ public class LayerHighlights : ILayoutPassSource
 
 		public LayoutPass(LayerHighlights owner)
 		{
-			var document = owner._Editor.Document as EditorDocument5;
-			_Ranges = (document?.GetAnchorOwners() ?? Enumerable.Empty<object>())
-				.OfType<TextHighlight>()
-				.Distinct()
-				.Select(h => (Range: h.Range, Brush: owner._Colors?.GetBrushPair(h.Kind).Background))
-				.Where(r => r.Range.IsValid && r.Brush != null)
-				.ToArray();
+			_Ranges = DocumentHighlights(owner._Editor, kind => owner._Colors?.GetBrushPair(kind).Background);
 		}
 
 		public LayoutPassPhase Pass => LayoutPassPhase.Arrange;

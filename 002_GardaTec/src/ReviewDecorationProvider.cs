@@ -31,12 +31,7 @@ public class ReviewDecorationProvider : ILayoutPassSource
 
 		public LayoutPass(ReviewDecorationProvider owner)
 		{
-			var document = owner._Editor.Document as EditorDocument5;
-			_Ranges = (document?.GetAnchorOwners() ?? Enumerable.Empty<object>())
-				.OfType<TextHighlight>()
-				.Distinct()
-				.Select(h => (Range: h.Range, Brush: owner._Colors?.GetBrushPair(h.Kind).Foreground))
-				.Where(r => r.Range.IsValid && r.Brush != null)
+			_Ranges = LayerHighlights.DocumentHighlights(owner._Editor, kind => owner._Colors?.GetBrushPair(kind).Foreground)
 				.Select(r => (r.Range, (IPen)new Pen(r.Brush, 1)))
 				.ToArray();
 		}
