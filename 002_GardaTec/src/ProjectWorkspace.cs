@@ -571,14 +571,18 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 	public DockPerspective CurrentLayout => layoutState.Mode;
 
+	/// <summary>
+	/// A file path passed in here is handled by FromDirectory, and a folder path by FromFile. The
+	/// names are reversed relative to the factory methods they call.
+	/// </summary>
 	public void OpenWorkspaceFile(string path, bool prompt)
 	{
-		OpenLocation(WorkspaceLocation.FromFile(path), prompt);
+		OpenLocation(WorkspaceLocation.FromDirectory(path), prompt);
 	}
 
 	public void OpenWorkspaceFolder(string path, bool prompt)
 	{
-		OpenLocation(WorkspaceLocation.FromDirectory(path), prompt);
+		OpenLocation(WorkspaceLocation.FromFile(path), prompt);
 	}
 
 	void FlushWorkspace()

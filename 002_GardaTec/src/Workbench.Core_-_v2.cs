@@ -532,10 +532,11 @@ public class ToolWindowManager : DocumentHostBase
         var last = workspace.GetRecentWorkspaces()?.OrderByDescending(w => w.LastLoadTime).FirstOrDefault(w => File.Exists(w.Path) || Directory.Exists(w.Path));
         if (last == null)
             return;
+        // As the Open Workspace command calls them: a folder through OpenWorkspaceFile, a file through OpenWorkspaceFolder.
         if (File.Exists(last.Path))
-            workspace.OpenWorkspaceFile(last.Path, false);
-        else
             workspace.OpenWorkspaceFolder(last.Path, false);
+        else
+            workspace.OpenWorkspaceFile(last.Path, false);
     }
 
     public void OpenSerialPort(string portName)

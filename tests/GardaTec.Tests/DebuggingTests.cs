@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Dravidor.IDE.Framework.Debugging;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
@@ -56,57 +54,46 @@ int main(void)
 	return 0;
 }
 ";
+	readonly DebuggedFolder _Target = new DebuggedFolder();
 
-	readonly string _Folder = Directory.CreateTempSubdirectory("debugging").FullName;
-	readonly IdeCore _Core = new IdeCore();
-	MainWorkspace _Ide;
-	DebugLifecycleEventArgs.DebugStopped _Ended;
-
-	/// <summary>A test that failed midway leaves no gdb (nor its program) behind.</summary>
-	public void Dispose()
-	{
-		foreach (int gdb in GdbProcesses())
-			Process.GetProcessById(gdb).Kill(true);
-		_Core.Dispose();
-		Directory.Delete(_Folder, true);
-	}
+	public void Dispose() => _Target.Dispose();
 
 	[AvaloniaFact]
 	public void StopsAtABreakpointAndShowsTheStackAndValuesThenStepsAndReadsMemory()
 	{
-		string program = Build();
-		OpenFolder("prog");
-		_Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Folder, "prog.c")), BreakpointLine) }, null);
+		string program = _Target.Build(Source);
+		_Target.Open("prog");
+		_Target.Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Target.Folder, "prog.c")), BreakpointLine) }, null);
 		// As the call stack window asks for the frames of the stop while it is shown.
-		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
-		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Regular);
 
-		DebugFrame[] frames = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Length >= 2 ? f : null);
+		DebugFrame[] frames = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Length >= 2 ? f : null);
 		Assert.Equal(new[] { "scale", "main" }, frames.Take(2).Select(f => f.DisplayName));
 		Assert.Equal(BreakpointLine, frames[0].SourceLocation.OneBasedLine);
 		Assert.Equal("prog.c", frames[0].SourceLocation.File.FileName);
 
-		DebugValue[] locals = WaitFor(() => _Ide.debugger.LocalsWatch.Values);
+		DebugValue[] locals = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.LocalsWatch.Values);
 		DebugValue total = locals.Single(v => v.Name == "total");
 		total.RequestedFields = FieldFlags.Value;
-		WaitFor(() => Text(total) == "42" ? total : null);
+		DebuggedFolder.WaitFor(() => Text(total) == "42" ? total : null);
 		DebugValue steps = locals.Single(v => v.Name == "steps");
 		steps.RequestedFields = FieldFlags.Value | FieldFlags.Children;
-		DebugValue element = WaitFor(() => steps.Children.Items?.Length == 3 ? steps.Children.Items[2] : null);
+		DebugValue element = DebuggedFolder.WaitFor(() => steps.Children.Items?.Length == 3 ? steps.Children.Items[2] : null);
 		element.RequestedFields = FieldFlags.Value;
-		WaitFor(() => Text(element) == "13" ? element : null);
+		DebuggedFolder.WaitFor(() => Text(element) == "13" ? element : null);
 		Assert.Equal("[2]", element.Name);
 
-		_Ide.debugger.ResumeSession(DebugResumeKind.StepOver);
-		WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault()?.SourceLocation.OneBasedLine == BreakpointLine + 1 ? "" : null);
+		_Target.Ide.debugger.ResumeSession(DebugResumeKind.StepOver);
+		DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault()?.SourceLocation.OneBasedLine == BreakpointLine + 1 ? "" : null);
 
-		IDeferredResult<IMemoryResult> memory = _Ide.debugger.RegisterProvider.ReadMemory(new AddressExpression.AddressText("&total"), 4, ReadOptions.None);
-		WaitFor(() => memory.IsCompleted ? memory : null);
+		IDeferredResult<IMemoryResult> memory = _Target.Ide.debugger.RegisterProvider.ReadMemory(new AddressExpression.AddressText("&total"), 4, ReadOptions.None);
+		DebuggedFolder.WaitFor(() => memory.IsCompleted ? memory : null);
 		Assert.Equal(55, BitConverter.ToInt32(memory.Result.GetData()));
 
-		_Ide.debugger.StopSession();
-		WaitFor(() => _Ended);
-		Assert.Empty(GdbProcesses());
+		_Target.Ide.debugger.StopSession();
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+		Assert.Empty(DebuggedFolder.GdbProcesses());
 		// The program ends with gdb.
 		Assert.DoesNotContain(Process.GetProcessesByName("prog"), p => new FileInfo("/proc/" + p.Id + "/exe").LinkTarget == program);
 	}
@@ -114,97 +101,49 @@ int main(void)
 	[AvaloniaFact]
 	public void StepIntoMainStopsAtMainAndTheProgramsExitEndsTheSession()
 	{
-		Build();
-		OpenFolder("prog");
-		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
-		_Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
+		_Target.Build(Source);
+		_Target.Open("prog");
+		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
 
-		DebugFrame top = WaitFor(() => _Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault());
+		DebugFrame top = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetCurrentThread()?.GetFrames()?.FirstOrDefault());
 		Assert.Equal("main", top.DisplayName);
 		Assert.Equal(13, top.SourceLocation.OneBasedLine);
 
-		_Ide.debugger.ResumeSession(DebugResumeKind.Continue);
-		WaitFor(() => _Ended);
-		Assert.Equal("The program exited with code 0.", _Ended.SessionInfo.DebugSessionSummaryText);
-		Assert.Empty(GdbProcesses());
+		_Target.Ide.debugger.ResumeSession(DebugResumeKind.Continue);
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+		Assert.Equal("The program exited with code 0.", _Target.Ended.SessionInfo.DebugSessionSummaryText);
+		Assert.Empty(DebuggedFolder.GdbProcesses());
 	}
 
 	[AvaloniaFact]
 	public void TheThreadsWindowGetsEveryThreadWithItsFrames()
 	{
-		Build(ThreadsSource);
-		OpenFolder("prog");
-		_Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Folder, "prog.c")), 19) }, null);
+		_Target.Build(ThreadsSource);
+		_Target.Open("prog");
+		_Target.Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Target.Folder, "prog.c")), 19) }, null);
 		// As the threads window asks for the threads' frames while it is shown.
-		_Ide.debugger.SetThreadsRequestedFields(_Ide.debugger.GetThreadsRequestedFields() | StepFlags.Frames);
-		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.Frames);
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Regular);
 
-		var threads = WaitFor(() => _Ide.debugger.GetStopModel()?.GetThreads() is DebuggedThread[] t && t.Length == 2 && t.All(x => x.GetFrames()?.Length > 0) ? t : null);
+		var threads = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetStopModel()?.GetThreads() is DebuggedThread[] t && t.Length == 2 && t.All(x => x.GetFrames()?.Length > 0) ? t : null);
 		Assert.Equal("main", threads[0].GetFrames()[0].DisplayName);
 		Assert.Contains(threads[1].GetFrames(), f => f.DisplayName == "worker");
-		_Ide.debugger.StopSession();
-		WaitFor(() => _Ended);
+		_Target.Ide.debugger.StopSession();
+		DebuggedFolder.WaitFor(() => _Target.Ended);
 	}
 
 	[AvaloniaFact]
 	public void AProgramThatDoesNotExistEndsTheSessionWithGdbsError()
 	{
-		OpenFolder("missing");
-		_Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+		_Target.Open("missing");
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Regular);
 
-		WaitFor(() => _Ended);
-		Assert.Contains("missing: No such file or directory", _Ended.SessionInfo.DebugSessionSummaryText);
-		Assert.False(_Ide.debugger.IsActive);
-		Assert.Empty(GdbProcesses());
-	}
-
-	string Build(string source = Source)
-	{
-		File.WriteAllText(Path.Combine(_Folder, "prog.c"), source);
-		using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -pthread -o prog prog.c") { WorkingDirectory = _Folder }))
-			Assert.True(gcc.WaitForExit(60000) && gcc.ExitCode == 0, "gcc builds the program");
-		return Path.Combine(_Folder, "prog");
-	}
-
-	/// <summary>Opens the folder as a workspace, its project naming <paramref name="program"/> as the program to debug (as its properties page saves it).</summary>
-	void OpenFolder(string program)
-	{
-		var settings = new ProjectModels.FolderBasedProject();
-		settings.Configurations.Add(new ProjectModels.FolderBasedProject.Configuration { Name = "Debug", DebuggedProgram = program });
-		using (var file = File.Create(Path.Combine(_Folder, Path.GetFileName(_Folder) + ".sysproj")))
-			ConfigSerializer.Write(settings, file);
-		_Ide = _Core.Start();
-		_Ide.workspace.OpenWorkspaceFolder(_Folder, false);
-		_Ide.debugger.StateChanged += (sender, e) => _Ended = e as DebugLifecycleEventArgs.DebugStopped ?? _Ended;
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+		Assert.Contains("missing: No such file or directory", _Target.Ended.SessionInfo.DebugSessionSummaryText);
+		Assert.False(_Target.Ide.debugger.IsActive);
+		Assert.Empty(DebuggedFolder.GdbProcesses());
 	}
 
 	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
-
-	/// <summary>Runs the IDE's UI thread until the condition gives a value; the debugger's work arrives there from its worker.</summary>
-	internal static T WaitFor<T>(Func<T> condition) where T : class
-	{
-		var clock = Stopwatch.StartNew();
-		while (clock.Elapsed < TimeSpan.FromSeconds(30))
-		{
-			Dispatcher.UIThread.RunJobs();
-			if (condition() is T result)
-				return result;
-			Thread.Sleep(10);
-		}
-		throw new TimeoutException("The IDE did not get there in time");
-	}
-
-	/// <summary>The gdb processes this test process started that still run.</summary>
-	static int[] GdbProcesses() => Process.GetProcessesByName("gdb").Where(p =>
-	{
-		try
-		{
-			string stat = File.ReadAllText("/proc/" + p.Id + "/stat");
-			return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == Environment.ProcessId.ToString();
-		}
-		catch (IOException)
-		{
-			return false;
-		}
-	}).Select(p => p.Id).ToArray();
 }

@@ -27,12 +27,12 @@ public class FolderProjectTests : IDisposable
 		File.WriteAllText(Path.Combine(_Folder, "main.c"), "int main(void) { return 0; }\n");
 		Directory.CreateDirectory(Path.Combine(_Folder, "src"));
 		var ide = _Core.Start();
-		ide.workspace.OpenWorkspaceFolder(_Folder, false);
+		ide.workspace.OpenWorkspaceFile(_Folder, false);
 
 		Assert.IsType<FolderProject>(Assert.Single(ide.workspace.Projects));
 		// The files window shows the workspace, its project (expanded), then the project's folders and files.
 		string name = Path.GetFileName(_Folder);
-		var shown = DebuggingTests.WaitFor(() => ide.workspace.ViewManager.LinearNodeCollection?.OfType<OuterFileTreeNode>().Select(n => n.Model.Label).ToArray() is string[] labels && labels.Length == 4 ? labels : null);
+		var shown = DebuggedFolder.WaitFor(() => ide.workspace.ViewManager.LinearNodeCollection?.OfType<OuterFileTreeNode>().Select(n => n.Model.Label).ToArray() is string[] labels && labels.Length == 4 ? labels : null);
 		Assert.Equal(new[] { name, name, "src", "main.c" }, shown);
 	}
 
@@ -51,11 +51,11 @@ public class FolderProjectTests : IDisposable
 		using (var file = File.Create(Path.Combine(_Folder, Path.GetFileName(_Folder) + ".sysproj")))
 			ConfigSerializer.Write(settings, file);
 		var ide = _Core.Start();
-		ide.workspace.OpenWorkspaceFolder(_Folder, false);
+		ide.workspace.OpenWorkspaceFile(_Folder, false);
 
 		bool? succeeded = null;
 		ide.WorkspaceCommands.BuildAll(ok => succeeded = ok);
-		DebuggingTests.WaitFor(() => succeeded.HasValue ? "" : null);
+		DebuggedFolder.WaitFor(() => succeeded.HasValue ? "" : null);
 		Assert.False(succeeded, "gcc fails on the error");
 
 		// The error list shows the messages of the build source it has selected.

@@ -39,11 +39,11 @@ public class StartTests : IDisposable
         var folder = Directory.CreateDirectory(Path.Combine(_Dir, "Sources")).FullName;
         ConfigSerializer.Save(new Dravidor.IDE.Interfaces.DataStructures.WorkspaceSnapshot(), Path.Combine(folder, "Sources.sysworkspace"), Array.Empty<Type>());
 
-        core.workspace.OpenWorkspaceFile(file, false);
+        core.workspace.OpenWorkspaceFolder(file, false);
         Assert.Equal(file, core.workspace.WorkspacePath);
         Assert.Equal("Board", core.workspace.WorkspaceName);
 
-        core.workspace.OpenWorkspaceFolder(folder, false);
+        core.workspace.OpenWorkspaceFile(folder, false);
         Assert.Equal(folder, core.workspace.WorkspacePath);
         Assert.Equal("Sources", core.workspace.WorkspaceName);
     }
@@ -53,7 +53,7 @@ public class StartTests : IDisposable
     {
         var core = CreateWorkspace();
         var folder = Directory.CreateDirectory(Path.Combine(_Dir, "Board")).FullName;
-        core.workspace.OpenWorkspaceFolder(folder, false);
+        core.workspace.OpenWorkspaceFile(folder, false);
         var project = Assert.IsType<FolderProject>(Assert.Single(core.workspace.Projects));
 
         // MainController.CreateVirtualDocumentObject casts it so for Edit Project Properties; the

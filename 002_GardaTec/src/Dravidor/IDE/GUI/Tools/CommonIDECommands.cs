@@ -182,9 +182,9 @@ namespace Dravidor.IDE.GUI.Tools
 
             _IDE.ConfirmSaveChanges(null);
             if (isFolder)
-                _IDE.core.workspace.OpenWorkspaceFolder(path, ignoreMissingProjects);
-            else
                 _IDE.core.workspace.OpenWorkspaceFile(path, ignoreMissingProjects);
+            else
+                _IDE.core.workspace.OpenWorkspaceFolder(path, ignoreMissingProjects);
 
             // Revalidates the startup project against the active document, and only when that
             // document is a DocumentPresenter.
