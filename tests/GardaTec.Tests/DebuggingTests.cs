@@ -11,7 +11,7 @@ using Xunit;
 /// <summary>
 /// Live debugging through the IDE's own debugger (DebugSessionManager and DebugSession2, as the
 /// workspace creates them) and the GDB/MI engine that the folder project starts on the program its
-/// settings name, on a C program built here with gcc.
+/// settings name, on a C program built with gcc.
 /// </summary>
 public class DebuggingTests : IDisposable
 {
