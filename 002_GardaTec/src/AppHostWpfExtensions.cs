@@ -26,14 +26,17 @@ public static class AppHostWpfExtensions
 
 	static WpfHostServices GetServices(AppHost host) => _Services.GetValue(host, h => new WpfHostServices(h));
 
-	/// <summary>The vector glyphs of the enums registered with it, as the glyph settings file holds them.</summary>
-	public static WpfGlyphCatalog Glyphs(this AppHost host) => GetServices(host).Glyphs;
+	extension(AppHost host)
+	{
+		/// <summary>The vector glyphs of the enums registered with it, as the glyph settings file holds them.</summary>
+		public WpfGlyphCatalog Glyphs => GetServices(host).Glyphs;
 
-	/// <summary>The icons of enum values as WPF images.</summary>
-	public static WpfIconLoader IconLoader(this AppHost host) => GetServices(host).IconLoader;
+		/// <summary>The icons of enum values as WPF images.</summary>
+		public WpfIconLoader IconLoader => GetServices(host).IconLoader;
 
-	/// <summary>The host's WPF dialogs.</summary>
-	public static WpfDialogService Dialogs(this AppHost host) => GetServices(host).Dialogs;
+		/// <summary>The host's WPF dialogs.</summary>
+		public WpfDialogService Dialogs => GetServices(host).Dialogs;
+	}
 
 	/// <summary>
 	/// Sets the icon of the host's WPF windows (an image URI, e.g. a pack URI): the open windows

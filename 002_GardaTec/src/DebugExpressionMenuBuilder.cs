@@ -92,7 +92,7 @@ public class DebugExpressionMenuBuilder
 							_context.ism2.Navigator.GoToSource(block.Location, block, false);
 							return;
 						}
-						kb.CommonMessageBox().Show(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
+						kb.CommonMessageBox.Show(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
 					}
 				}
 			}
@@ -210,7 +210,7 @@ public class DebugExpressionMenuBuilder
 		var loc = node.j2k();
 		if (loc == null)
 		{
-			kb?.CommonMessageBox().Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+			kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			return;
 		}
 		loc.AddHandler(resolvedLoc =>
@@ -225,7 +225,7 @@ public class DebugExpressionMenuBuilder
 				else if (resolvedLoc.IsValid)
 					session.Navigator.GoToSource(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
 				else
-					kb?.CommonMessageBox().Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
+					kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			}
 			catch (Exception ex)
 			{
@@ -280,7 +280,7 @@ public class DebugExpressionMenuBuilder
 			}
 		}
 		else
-			kb?.CommonMessageBox().Show("Could not compute the full expression for " + node.Name, CommonMessageBoxImageType.Warning);
+			kb?.CommonMessageBox.Show("Could not compute the full expression for " + node.Name, CommonMessageBoxImageType.Warning);
 	}
 
 	/// <summary>

@@ -201,8 +201,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         Owner.Themes.CreateEnumSetting<TextHighlightKind>("Highlight Colors\\Basic", true);
         advancedHighlightKind = Owner.Themes.CreateEnumSetting<AdvancedTextHighlightKind>("Highlight Colors\\Advanced", true);
         Owner.Themes.CreateEnumSetting<CodeReferenceHighlightKind>("Highlight Colors\\References", true);
-        Owner.Glyphs().RegisterGlyphs(typeof(CommonVectorGlyph), "Common", 0);
-        Owner.Glyphs().RegisterGlyphs(typeof(Priority), "Debugger\\State", 0);
+        Owner.Glyphs.RegisterGlyphs(typeof(CommonVectorGlyph), "Common", 0);
+        Owner.Glyphs.RegisterGlyphs(typeof(Priority), "Debugger\\State", 0);
         core.SetSettingsSink(new ShellServices(this));
         Title = baseTitle = bootstrapper.host.Id;
         menuBuilder = new MenuBuilder(core.workspaceSettings, imageResolver, Owner);
@@ -493,7 +493,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             try
             {
                 SettingsTree glyphs = SettingsTree.Load(glyphsFile, false);
-                Owner.Glyphs().LoadSettings(glyphs);
+                Owner.Glyphs.LoadSettings(glyphs);
             }
             catch
             {
@@ -968,13 +968,13 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
         }
 
-        if (Owner.Glyphs().IsModified())
+        if (Owner.Glyphs.IsModified())
         {
             try
             {
                 using (Stream stream = writer.OpenStream(glyphsFile))
                 {
-                    Owner.Glyphs().ExportSettings().Save(stream, SaveMode.Default, null);
+                    Owner.Glyphs.ExportSettings().Save(stream, SaveMode.Default, null);
                 }
             }
             catch (Exception ex)
@@ -1082,11 +1082,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
     public void RunTerminalCommand(string command, string documentName)
     {
-        // The documents are kept in memory by their own loader, registered with the first one.
-        using (var loader = core.Projects.Loaders.GetLoader(TerminalCommandDocuments.LoaderID))
-            if (loader == null)
-                core.Projects.Loaders.RegisterLoader(TerminalCommandDocuments.LoaderID, new TerminalCommandDocuments());
-        DocumentPath path = new DocumentPath(documentName, TerminalCommandDocuments.LoaderID, false);
+        DocumentPath path = new DocumentPath(documentName, "internal:TerminalCommands", false);
         IDockableProjectDocument document = OpenDocument2(path, null, OpenOptions.Activate | OpenOptions.Silent | OpenOptions.Focus | OpenOptions.Hidden) as IDockableProjectDocument;
         if (document != null)
         {
@@ -1785,7 +1781,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             // resets the tracker.
             if (tracker.Position > 0)
             {
-                controller.Owner.Dialogs().RunWaitContext(new ParsingWaitContext(tracker));
+                controller.Owner.Dialogs.RunWaitContext(new ParsingWaitContext(tracker));
             }
         }
 

@@ -169,6 +169,15 @@ namespace GardaTec.Terminal
 				_Host.Themes.RegisterLazyEnumColors(() => VisualThemingEngine.CreateDefaultPalette<T>());
 		}
 	}
+
+	public static class AppHostTerminalExtensions
+	{
+		extension(AppHost host)
+		{
+			/// <summary>The host's smart terminal state (SmartTerminalToolWindow loads it before its first window).</summary>
+			public SmartTerminalManager SmartTerminalManager => SmartTerminalManager.For(host);
+		}
+	}
 }
 
 /// <summary>Which group of highlight colours a palette is taken from.</summary>

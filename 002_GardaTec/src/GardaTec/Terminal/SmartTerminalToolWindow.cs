@@ -626,7 +626,7 @@ namespace GardaTec.Terminal
                 _EnableCommandEditor = true;
                 _Target = target;
                 _GUIService = guiService;
-                SmartTerminalManager.For(guiService).EnsureLoaded();
+                guiService.SmartTerminalManager.EnsureLoaded();
                 _Target.SelectionChanged += _Target_SmartTerminalEvent;
                 SystematicNode = aiSettings;
                 TerminalBackend = new TerminalSession(guiService.Scheduler);

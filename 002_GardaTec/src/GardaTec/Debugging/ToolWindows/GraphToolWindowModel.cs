@@ -345,7 +345,7 @@ namespace GardaTec.Debugging.ToolWindows
                 {
                     // A null result means the dialog was cancelled. The cached name, the title and
                     // the instance ID are then updated to match the new name.
-                    var newName = _GUIService.InputBox().ShowInputDialog("Rename preset", "Enter the new preset name:", sheet.GetName());
+                    var newName = _GUIService.InputBox.ShowInputDialog("Rename preset", "Enter the new preset name:", sheet.GetName());
                     if (newName != null)
                     {
                         sheet.Rename(newName);
@@ -369,7 +369,7 @@ namespace GardaTec.Debugging.ToolWindows
             /// </summary>
             public void DeleteSheet(RecordManager.GraphPreset sheet)
             {
-                if (!_GUIService.CommonMessageBox().Show($"Do you want to delete the '{sheet.GetName()}' graph preset?", CommonMessageBoxImageType.Question))
+                if (!_GUIService.CommonMessageBox.Show($"Do you want to delete the '{sheet.GetName()}' graph preset?", CommonMessageBoxImageType.Question))
                     return;
 
                 RecordManager.Remove(sheet);

@@ -32,7 +32,7 @@ namespace GardaTec.Debugging.ToolWindows
 			}
 			catch (Exception exception)
 			{
-				this.ShowError(exception);
+				ErrorReporter2.DisplayError(this, exception);
 			}
 		}
 
@@ -44,7 +44,7 @@ namespace GardaTec.Debugging.ToolWindows
 			}
 			catch (Exception exception)
 			{
-				this.ShowError(exception);
+				ErrorReporter2.DisplayError(this, exception);
 			}
 		}
 

@@ -29,7 +29,7 @@ namespace GardaTec.Debugging.ToolWindows
 		{
 			// The event is marked handled so the double-click does not also reach the default tree
 			// handling.
-			this.RunWaitCursorTask(() => Model.ActivateSelection());
+			ErrorReporter2.RunWaitCursorTask(this, () => Model.ActivateSelection());
 			e.Handled = true;
 		}
 
@@ -50,7 +50,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		private void ExpandAllStacks_Click(object sender, RoutedEventArgs e)
 		{
-			this.RunWaitCursorTask(() =>
+			ErrorReporter2.RunWaitCursorTask(this, () =>
 			{
 				Model.SetExpandedStateForAll(true);
 			});
@@ -58,7 +58,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		private void CollapseAllStacks_Click(object sender, RoutedEventArgs e)
 		{
-			this.RunWaitCursorTask(() =>
+			ErrorReporter2.RunWaitCursorTask(this, () =>
 			{
 				Model.SetExpandedStateForAll(false);
 			});
@@ -66,7 +66,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		private void GoToStackView_Click(object sender, RoutedEventArgs e)
 		{
-			this.RunWaitCursorTask(() =>
+			ErrorReporter2.RunWaitCursorTask(this, () =>
 			{
 				Model.GoToStackView();
 			});

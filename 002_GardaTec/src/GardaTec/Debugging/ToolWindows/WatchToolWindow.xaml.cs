@@ -462,7 +462,7 @@ namespace GardaTec.Debugging.ToolWindows
                 var prs = SelectedPreset;
                 if (prs != null)
                 {
-                    var name = _GUIService.InputBox().ShowInputDialog("Rename preset", "Enter the new preset name:", prs.Name);
+                    var name = _GUIService.InputBox.ShowInputDialog("Rename preset", "Enter the new preset name:", prs.Name);
                     if (name != null)
                     {
                         prs.Rename(name);
@@ -504,7 +504,7 @@ namespace GardaTec.Debugging.ToolWindows
             public void DeleteSheet(PresetManager.Preset sheet)
             {
                 var msg = $"Do you want to delete the '{sheet.Name}' preset containing {sheet.Expressions?.Count} items?";
-                if (!_GUIService.CommonMessageBox().Show(msg, CommonMessageBoxImageType.Warning))
+                if (!_GUIService.CommonMessageBox.Show(msg, CommonMessageBoxImageType.Warning))
                     return;
                 var h = sheet.GetOpenedInstance();
                 // A window showing the deleted preset is asked to close before the preset is
@@ -690,7 +690,7 @@ namespace GardaTec.Debugging.ToolWindows
                     e.Handled = true;
                 }
             }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void TreeBox_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
@@ -718,13 +718,13 @@ namespace GardaTec.Debugging.ToolWindows
         private void CreateNewPreset_Click(object sender, RoutedEventArgs e)
         {
             try { Model.CreateNewPreset(false); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void RenamePreset_Click(object sender, RoutedEventArgs e)
         {
             try { Model.RenamePreset(); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void DeletePreset_Click(object sender, RoutedEventArgs e)
@@ -735,7 +735,7 @@ namespace GardaTec.Debugging.ToolWindows
                 if (sheet != null)
                     Model.DeleteSheet(sheet);
             }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void OpenPresetExternally_Click(object sender, RoutedEventArgs e)
@@ -746,7 +746,7 @@ namespace GardaTec.Debugging.ToolWindows
                 if (sheet != null)
                     Model.OpenSheetExternally(sheet);
             }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void WatchValueCell_ShowDetailRequested(WatchValueCell sender, DetailRequestEventArgs e)
@@ -761,19 +761,19 @@ namespace GardaTec.Debugging.ToolWindows
                 if ((sender as FrameworkElement)?.DataContext is DebugExpressionNode node)
                     node.Update();
             }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void CreateNewLivePreset_Click(object sender, RoutedEventArgs e)
         {
             try { Model.CreateNewPreset(true); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void HyperTreeGridBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             try { Model.GoToDefinition(Model.Tree.GetSelectedItem()); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         /// <summary>Enter in the filter box expands the rows whose loaded children match it.</summary>
@@ -782,13 +782,13 @@ namespace GardaTec.Debugging.ToolWindows
             if (e.Key != Key.Enter)
                 return;
             try { Model.ExpandDeepMatches(); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
 
         private void GlobalCommand_Click(object sender, RoutedEventArgs e)
         {
             try { ((sender as FrameworkElement)?.DataContext as OverlayCommand)?.SubmitCommand(); }
-            catch (Exception ex) { this.ShowError(ex); }
+            catch (Exception ex) { ErrorReporter2.ShowException(this, ex); }
         }
     }
 }

@@ -10,30 +10,42 @@ namespace GardaTec.Debugging.ToolWindows
 	/// </summary>
 	public static class WpfToolWindowServices
 	{
-		/// <summary>Runs the action with the wait cursor shown; an exception it throws is shown to the user.</summary>
-		public static void RunWaitCursorTask(this FrameworkElement owner, Action action)
+		extension(AppHost)
 		{
-			var previous = Mouse.OverrideCursor;
-			Mouse.OverrideCursor = Cursors.Wait;
-			try
+			/// <summary>Runs the action with the wait cursor shown; an exception it throws is shown to the user.</summary>
+			public static void RunWaitCursorTask(FrameworkElement owner, Action action)
 			{
-				action();
+				var previous = Mouse.OverrideCursor;
+				Mouse.OverrideCursor = Cursors.Wait;
+				try
+				{
+					action();
+				}
+				catch (Exception ex)
+				{
+					owner.ShowError(ex);
+				}
+				finally
+				{
+					Mouse.OverrideCursor = previous;
+				}
 			}
-			catch (Exception ex)
-			{
-				owner.ShowError(ex);
-			}
-			finally
-			{
-				Mouse.OverrideCursor = previous;
-			}
+
+			/// <summary>Shows an exception of a user action of the element to the user.</summary>
+			public static void DisplayError(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+			/// <summary>The same as DisplayError.</summary>
+			public static void ShowException(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
 		}
 
-		/// <summary>Asks the user for a text (WPF dialogs of the debugger windows).</summary>
-		public static WpfInputBox InputBox(this AppHost host) => WpfInputBox.Instance;
+		extension(AppHost host)
+		{
+			/// <summary>Asks the user for a text (WPF dialogs of the debugger windows).</summary>
+			public WpfInputBox InputBox => WpfInputBox.Instance;
 
-		/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
-		public static WpfMessageBox CommonMessageBox(this AppHost host) => WpfMessageBox.Instance;
+			/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
+			public WpfMessageBox CommonMessageBox => WpfMessageBox.Instance;
+		}
 	}
 
 	/// <summary>Asks the user for a text in a WPF dialog.</summary>

@@ -265,7 +265,7 @@ namespace Dravidor.IDE.GUI.Tools
             foreach (var p in _IDE.core.Build.EnumerateComponents<EmptyContext, IStatusPresenter>(false))
             {
                 var pt = p.Create(pctx);
-                projects.Add(new AddNewProjectItemWindow.Item { Name = pt.Title, FileNameBase = pt.Subtitle, Tag = pt, Type = AddNewProjectItemWindow.ItemType.Custom, CustomIconSource = _IDE.Owner.IconLoader().GetIconForEnum(pt.Kind).WPFImageSource });
+                projects.Add(new AddNewProjectItemWindow.Item { Name = pt.Title, FileNameBase = pt.Subtitle, Tag = pt, Type = AddNewProjectItemWindow.ItemType.Custom, CustomIconSource = _IDE.Owner.IconLoader.GetIconForEnum(pt.Kind).WPFImageSource });
             }
 
             var prefs = _IDE.core.PreferencesFile.GetPreferences<CommonIDEPreferences>();
