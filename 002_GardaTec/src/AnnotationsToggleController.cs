@@ -175,6 +175,8 @@ internal class AnnotationsToggleController : IAiSessionHost, IAttachmentFactory<
 
 			bool ICodeAnnotation.HasHighlight => HasSymbols;
 
+			bool ICodeAnnotation.NeedsRebuild() => HasSymbols;
+
 			public bool IsToggle => false;
 
 			public IAnnotationLinkOwner Task { get; set; }

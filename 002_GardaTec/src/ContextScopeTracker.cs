@@ -342,6 +342,8 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 
 		public bool HasHighlight => _highlight != null;
 
+		public bool NeedsRebuild() => HasHighlight;
+
 		public AnnotationContent2 Description
 		{
 			get => _description;

@@ -743,5 +743,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		}
 
 		public IDocument CreateDocument(VirtualDocumentRequest.ProjectBased request) => new ProjectPropertiesEditor(_Project);
+
+		public IDocument OpenVirtualDocument(VirtualDocumentRequest.ProjectBased request) => CreateDocument(request);
 	}
 }

@@ -36,8 +36,6 @@ public interface IDocumentFactory
 public interface IDocumentFactory<T> : IVirtualDocumentProvider<T>
 {
 	IDocument CreateDocument(T request);
-
-	IDocument IVirtualDocumentProvider<T>.OpenVirtualDocument(T request) => CreateDocument(request);
 }
 
 /// <summary>An action of a menu or action list: a title that runs something when chosen.</summary>

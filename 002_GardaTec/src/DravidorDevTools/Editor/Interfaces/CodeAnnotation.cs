@@ -31,7 +31,7 @@ namespace DravidorDevTools.Editor.Interfaces
 		/// The annotation shows something of its own while no label shows its links (a highlight),
 		/// so it is made again at once when its attachment changes, not when its links are next read.
 		/// </summary>
-		bool NeedsRebuild() => HasHighlight;
+		bool NeedsRebuild();
 	}
 
 	/// <summary>The content of an annotation's link row.</summary>
