@@ -17,7 +17,7 @@ using Dravidor.GUI.Portable.Abstractions;
 /// What the WPF shell (the entry point, IDERoot, MainController) asks of the application host:
 /// 010's AppHost hosts Avalonia windows, so the WPF side of the host (its window icon, WPF resource
 /// dictionaries, the main WPF window, the vector glyphs, the WPF icons of enum values, the wait
-/// dialog) is kept here, one set per host.
+/// and file dialogs) is kept here, one set per host, with the error reporting of the WPF views.
 /// </summary>
 public static class AppHostWpfExtensions
 {
@@ -36,6 +36,57 @@ public static class AppHostWpfExtensions
 
 		/// <summary>The host's WPF dialogs.</summary>
 		public WpfDialogService Dialogs => GetServices(host).Dialogs;
+	}
+
+	/// <summary>
+	/// The error reporting of the WPF views under the names they call it by (ErrorReporter2 is the
+	/// host's type): each takes the view and reports what failed through WpfErrorReporting, to the
+	/// shell of the window or document that hosts the view.
+	/// </summary>
+	extension(AppHost)
+	{
+		/// <summary>Shows an exception of a user action of the view to the user.</summary>
+		public static void ShowError(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void DisplayError(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void ShowException(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void ReportException(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void ReportNonFatalError(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void UnhandledException(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void ShowInMessageBoxOrThrow(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>The same as ShowError.</summary>
+		public static void a7(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
+
+		/// <summary>Logs an exception that the view recovered from.</summary>
+		public static void ReportError(FrameworkElement owner, Exception exception) => owner.ReportError(exception);
+
+		/// <summary>Runs a user action of the view and shows the user what it throws.</summary>
+		public static void SafeInvoke(FrameworkElement owner, Action action)
+		{
+			try
+			{
+				action?.Invoke();
+			}
+			catch (Exception ex)
+			{
+				owner.ShowError(ex);
+			}
+		}
+
+		/// <summary>The same as SafeInvoke.</summary>
+		public static void RunGuarded(FrameworkElement owner, Action action) => AppHost.SafeInvoke(owner, action);
 	}
 
 	/// <summary>
@@ -131,7 +182,7 @@ public class WpfHostServices
 	public WpfHostServices(AppHost host)
 	{
 		IconLoader = new WpfIconLoader(host.Icons);
-		Dialogs = new WpfDialogService(this);
+		Dialogs = new WpfDialogService(this, host);
 	}
 }
 
@@ -249,11 +300,19 @@ public class WpfIconLoader
 public class WpfDialogService
 {
 	readonly WpfHostServices _Host;
+	readonly AppHost _AppHost;
 
-	public WpfDialogService(WpfHostServices host)
+	public WpfDialogService(WpfHostServices host, AppHost appHost)
 	{
 		_Host = host;
+		_AppHost = appHost;
 	}
+
+	/// <summary>Asks the user for a file to open or to save, as the options say (the host's file dialog); null when cancelled.</summary>
+	public string ShowFileDialog(FileDialogOptions options) => _AppHost.Services.QueryFileName(options);
+
+	/// <summary>Asks the user for a text; null when cancelled.</summary>
+	public string InputBox(string title, string prompt, string defaultValue, string label, Func<string, string> validate) => WpfCommonDialogs.InputBox(title, prompt, defaultValue, label, validate);
 
 	/// <summary>
 	/// Starts the wait and, unless it is done at once, shows a modal window with its title and text

@@ -39,6 +39,12 @@ public static class KeyboardHelper
 	}
 
 	/// <summary>
+	/// Hands the WPF view the theme object of type <typeparamref name="T"/> now and each time a theme
+	/// replaces it while the view is loaded (WpfThemeObjects.MonitorTheme).
+	/// </summary>
+	public static IDisposable Bind<T>(System.Windows.FrameworkElement view, Action<T> apply) where T : class, new() => view.MonitorTheme(apply);
+
+	/// <summary>
 	/// Hands the view the theme object of type <typeparamref name="T"/> (the settings chunk of the
 	/// application's theme manager that the type names), now and again each time a theme is
 	/// applied; disposing the result stops the updates. An Avalonia control gets it from the host of

@@ -783,7 +783,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             string fileName = ((DocumentInfo2)document).FullPath.FileName;
             string extension = NameSanitizer.GetExtension(fileName);
-            string selectedPath = Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Save " + fileName + " as", extension + " files|*" + extension + "|All Files|*"));
+            string selectedPath = Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Save, "Save " + fileName + " as", extension + " files|*" + extension + "|All Files|*"));
             if (selectedPath == null)
             {
                 return;
@@ -2175,7 +2175,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public DocumentPath ResolvePath(string title, string filter, string initialDirectory = null, string fileName = null)
         {
-            string selectedPath = controller.Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Open, title, filter) { InitialDirectory = initialDirectory, FileName = fileName });
+            string selectedPath = controller.Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Open, title, filter) { InitialDirectory = initialDirectory, FileName = fileName });
             // A cancelled dialog still yields a DocumentPath, built from a null file name.
             return new DocumentPath(selectedPath, (string)null, (bool?)null);
         }

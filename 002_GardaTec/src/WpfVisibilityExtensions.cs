@@ -16,3 +16,15 @@ public static class WpfVisibilityExtensions
 		return new DisposeHelper(() => element.IsVisibleChanged -= handler);
 	}
 }
+
+/// <summary>
+/// PortableSimpleControl.MonitorVisibility (010, Avalonia controls) as the WPF views call it on
+/// themselves: the same as MonitorVisibility above.
+/// </summary>
+public static class PortableSimpleControlWpfExtensions
+{
+	extension(Dravidor.GUI.Portable.Abstractions.PortableSimpleControl)
+	{
+		public static IDisposable MonitorVisibility(UIElement element, Action<bool> onChanged) => element.MonitorVisibility(onChanged);
+	}
+}

@@ -23,7 +23,7 @@ namespace GardaTec.Settings
 		private void BasicFilterBox_KeyDown(object sender, KeyEventArgs e)
 		{
 			if(e.Key == Key.Return)
-				this.SafeInvoke(Model.ShowAllResults);
+				ErrorReporter2.RunGuarded(this, Model.ShowAllResults);
 		}
 
         public partial class ModelImpl : NotifyPropertyChangedImpl

@@ -30,7 +30,7 @@ namespace ObroVex.GUI
 			}
 			catch (Exception ex)
 			{
-				this.ShowError(ex);
+				ErrorReporter2.ReportException(this, ex);
 			}
 		}
 

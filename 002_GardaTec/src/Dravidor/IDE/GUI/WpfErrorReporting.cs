@@ -91,17 +91,4 @@ public static class WpfErrorReporting
 
 	/// <summary>Same as ShowErrorMessage.</summary>
 	public static void ShowError(this DependencyObject control, Exception exception) => control.ShowErrorMessage(exception);
-
-	/// <summary>Runs a user action of the control and shows the user what it throws.</summary>
-	public static void SafeInvoke(this DependencyObject control, Action action)
-	{
-		try
-		{
-			action?.Invoke();
-		}
-		catch (Exception ex)
-		{
-			control.ShowErrorMessage(ex);
-		}
-	}
 }

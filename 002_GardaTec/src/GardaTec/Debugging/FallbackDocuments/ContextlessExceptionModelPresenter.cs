@@ -1,4 +1,3 @@
-using GardaTec.Debugging.ToolWindows;
 namespace GardaTec.Debugging.FallbackDocuments
 {
 	/// <summary>
@@ -20,7 +19,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 		{
 			// Command failures are reported as non-fatal so a button click never brings down the
 			// panel.
-			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
+			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
 		}
 
 		void ViewSession_Click(object sender, System.Windows.RoutedEventArgs e) { RunCommand(SessionCommand.ViewFullDebugSessionSummary); }

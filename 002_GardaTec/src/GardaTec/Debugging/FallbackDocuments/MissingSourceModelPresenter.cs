@@ -1,4 +1,3 @@
-using GardaTec.Debugging.ToolWindows;
 namespace GardaTec.Debugging.FallbackDocuments
 {
 	/// <summary>
@@ -21,12 +20,12 @@ namespace GardaTec.Debugging.FallbackDocuments
 		/// </summary>
 		void RunFallbackCommand(SessionCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
+			try { ((ICommandTarget)Model).RunSessionCommand(cmd); } catch (System.Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
 		}
 
 		void RunDebuggerGUICommand(DebuggerGuiCommand cmd)
 		{
-			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { this.ShowError(ex); }
+			try { ((ICommandTarget)Model).RunDebuggerGuiCommand(cmd); } catch (System.Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
 		}
 
 

@@ -1,4 +1,3 @@
-using GardaTec.Debugging.ToolWindows;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,7 +20,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 		public UnmappedSourceModel Model { get; }
 		void RunUnmappedCommand(UnmappedSourceCommand cmd)
 		{
-			try { Model.RunCommand(cmd); } catch (Exception ex) { this.ShowError(ex); }
+			try { Model.RunCommand(cmd); } catch (Exception ex) { ErrorReporter2.ReportNonFatalError(this, ex); }
 		}
 		void LocateManually_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.LocateManually); }
 		void ConfigureMappings_Click(object sender, RoutedEventArgs e) { RunUnmappedCommand(UnmappedSourceCommand.ConfigureMappings); }
@@ -39,7 +38,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 				}
 				catch (Exception ex)
 				{
-					this.ShowError(ex);
+					ErrorReporter2.ReportNonFatalError(this, ex);
 				}
 			}
 		}

@@ -38,7 +38,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -50,7 +50,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -66,7 +66,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -82,7 +82,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -105,7 +105,7 @@ namespace GardaTec.Debugging.ToolWindows
                         }
                         catch (Exception ex)
                         {
-                            this.ShowError(ex);
+                            ErrorReporter2.ShowError(this, ex);
                         }
                 }
             }
@@ -122,7 +122,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -134,7 +134,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
@@ -173,7 +173,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowError(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 

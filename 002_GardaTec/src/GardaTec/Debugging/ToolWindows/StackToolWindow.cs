@@ -30,7 +30,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void HyperGridBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
-			this.SafeInvoke(() =>
+			ErrorReporter2.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 			});
@@ -38,17 +38,17 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void GoToSource_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToSource));
+			ErrorReporter2.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToSource));
 		}
 
 		void GoToDisassembly_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToDisassembly));
+			ErrorReporter2.RunGuarded(this, () => Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.GoToDisassembly));
 		}
 
 		void ViewLocals_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() =>
+			ErrorReporter2.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 				Model.GUI.RunCommand(DebuggerGuiCommand.LocalsFilter);
@@ -57,7 +57,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void ViewAutos_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() =>
+			ErrorReporter2.RunGuarded(this, () =>
 			{
 				Model.SelectedFrame?.Frame?.ExecuteCommand(FrameCommand.SetCurrentFrame);
 				Model.GUI.RunCommand(DebuggerGuiCommand.AutosFilter);
@@ -95,7 +95,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		void ViewThreads_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() => Model.GUI.RunCommand(DebuggerGuiCommand.Threads));
+			ErrorReporter2.RunGuarded(this, () => Model.GUI.RunCommand(DebuggerGuiCommand.Threads));
 		}
 	}
 	public partial class StackToolWindow

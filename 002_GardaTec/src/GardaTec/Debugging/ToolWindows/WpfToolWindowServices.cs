@@ -30,12 +30,6 @@ namespace GardaTec.Debugging.ToolWindows
 					Mouse.OverrideCursor = previous;
 				}
 			}
-
-			/// <summary>Shows an exception of a user action of the element to the user.</summary>
-			public static void DisplayError(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
-
-			/// <summary>The same as DisplayError.</summary>
-			public static void ShowException(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
 		}
 
 		extension(AppHost host)

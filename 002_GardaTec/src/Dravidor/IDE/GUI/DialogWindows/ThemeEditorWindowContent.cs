@@ -96,12 +96,12 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 		private void GoToTarget_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() => { Controller.HandleLinkClick((sender as FrameworkElement)?.DataContext as ThemeEditorModel.ThemeNodeBase); });
+			ErrorReporter2.SafeInvoke(this, () => { Controller.HandleLinkClick((sender as FrameworkElement)?.DataContext as ThemeEditorModel.ThemeNodeBase); });
 		}
 
 		private void Undo_Click(object sender, RoutedEventArgs e)
 		{
-			this.SafeInvoke(() => { Controller.Undo(); });
+			ErrorReporter2.SafeInvoke(this, () => { Controller.Undo(); });
 		}
 
 		public partial class VirtualDocumentFactory : DocumentFactoryBase, IDocumentFactory

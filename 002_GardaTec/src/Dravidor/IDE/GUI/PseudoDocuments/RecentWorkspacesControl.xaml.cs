@@ -45,7 +45,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
                 var tree = new ObservableTree<NodeBase>(true);
                 Tree = tree;
                 this._IDE = _IDE;
-                ctl.MonitorTheme<WelcomeControlTheme>(v => Theme = v);
+                KeyboardHelper.Bind<WelcomeControlTheme>(ctl, v => Theme = v);
                 Control = ctl;
 
                 // Notifications are held back while the initial rows are added, so the view sees

@@ -27,7 +27,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             InitializeComponent();
             // The recent list and Mode are refreshed only while the page is visible, see
             // OnIsVisibleChanged.
-            this.MonitorVisibility(Model.OnIsVisibleChanged);
+            PortableSimpleControl.MonitorVisibility(this, Model.OnIsVisibleChanged);
         }
 
         public partial class ViewModel : NotifyPropertyChangedImpl
@@ -75,7 +75,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
             {
                 this._IDE = _IDE;
 
-                ctl.MonitorTheme<WelcomeControlTheme>(v => Theme = v);
+                KeyboardHelper.Bind<WelcomeControlTheme>(ctl, v => Theme = v);
 
                 UpdateRecentWorkspaces();
             }

@@ -57,7 +57,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             }
             catch (Exception ex)
             {
-                this.ShowErrorMessage(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 

@@ -112,7 +112,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             if (sender is TextBox box)
             {
                 box.LostKeyboardFocus += TextBox_LostKeyboardFocus;
-                box.MonitorVisibility(isVisible =>
+                PortableSimpleControl.MonitorVisibility(box, isVisible =>
                 {
                     Model.PreselectFileName(box);
                 });

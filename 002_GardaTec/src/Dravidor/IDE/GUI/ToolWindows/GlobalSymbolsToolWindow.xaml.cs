@@ -53,7 +53,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				this.ShowErrorMessage(localException);
+				ErrorReporter2.a7(this, localException);
 			}
 		}
 		private void GridListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -65,7 +65,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				this.ShowErrorMessage(localException);
+				ErrorReporter2.a7(this, localException);
 			}
 		}
 		private void RemoveFixedSet_Click(object sender, RoutedEventArgs e)
@@ -76,7 +76,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				this.ShowErrorMessage(localException);
+				ErrorReporter2.a7(this, localException);
 			}
 		}
 		

@@ -401,7 +401,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // Polls every 500 ms on the UI timer; event counts and the events-only filter are
                 // refreshed from OnTimerTick, not pushed per event.
                 _UpdateTimer = new UiTimer(_Control, 500, OnTimerTick);
-                _Control.MonitorVisibility(OnVisibilityChanged);
+                PortableSimpleControl.MonitorVisibility(_Control, OnVisibilityChanged);
                 _Tracepoints.TracepointSourceChanged += OnTracepointSourceChanged;
                 // Runs once by hand so the current source is hooked up and loaded; the event alone
                 // would only cover later changes.

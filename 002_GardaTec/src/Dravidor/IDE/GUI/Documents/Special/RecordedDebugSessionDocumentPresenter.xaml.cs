@@ -40,7 +40,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
 			}
 		}
 
@@ -56,7 +56,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
 			}
 		}
 
@@ -80,7 +80,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
 			}
 		}
 
@@ -92,7 +92,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.ShowInMessageBoxOrThrow(this, ex);
 			}
 		}
 

@@ -58,7 +58,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				_Preferences = ((PreferenceProvider)site.Ide.core.PreferencesFile).GetPreferences<BuildMessageViewPreferences>();
 				// The panel listens to the build history only while visible, so a hidden panel
 				// does not rebuild its view model.
-				owner.MonitorVisibility((isVisible) =>
+				PortableSimpleControl.MonitorVisibility(owner, (isVisible) =>
 				{
 					if(isVisible)
 					{
@@ -165,7 +165,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 			}
 			catch (Exception ex)
 			{
-				this.ReportError(ex);
+				ErrorReporter2.ReportError(this, ex);
 			}
 		}
 	}

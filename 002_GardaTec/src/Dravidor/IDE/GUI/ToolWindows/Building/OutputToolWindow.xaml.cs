@@ -44,7 +44,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 
 			// Visibility drives the log subscription: the model only listens for source changes
 			// while the panel is shown.
-			this.MonitorVisibility((isVisible) => Model.OnVisibilityUpdated(isVisible));
+			PortableSimpleControl.MonitorVisibility(this,(isVisible) => Model.OnVisibilityUpdated(isVisible));
 			KeyDown += new KeyEventHandler((_,e) =>
 			{
 				// A key counts as handled only when it matches a registered command shortcut;

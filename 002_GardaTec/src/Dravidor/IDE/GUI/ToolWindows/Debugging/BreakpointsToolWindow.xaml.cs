@@ -41,7 +41,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -82,7 +82,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -94,7 +94,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -106,7 +106,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -118,7 +118,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			}
 			catch (Exception ex)
 			{
-				this.ShowErrorMessage(ex);
+				ErrorReporter2.UnhandledException(this, ex);
 			}
 		}
 
@@ -355,7 +355,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			private void AddFunctionBreakpoint()
 			{
-				var funcName = WpfCommonDialogs.InputBox("Add Function Breakpoint", "Please enter the function name", null, null, null);
+				var funcName = _Site.Ide.Owner.Dialogs.InputBox("Add Function Breakpoint", "Please enter the function name", null, null, null);
 				// A cancelled or empty entry adds no breakpoint.
 				if (!string.IsNullOrEmpty(funcName))
 					_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.BySymbol { SymbolName = funcName });
@@ -363,7 +363,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			private void AddDataBreakpoint()
 			{
-				var funcName = WpfCommonDialogs.InputBox("Add Data Breakpoint", "Please enter the address or expression to watch", null, null, null);
+				var funcName = _Site.Ide.Owner.Dialogs.InputBox("Add Data Breakpoint", "Please enter the address or expression to watch", null, null, null);
 				if (!string.IsNullOrEmpty(funcName))
 					_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { Expression = funcName });
 			}
@@ -463,7 +463,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 			{
 				if (Tree.SelectedNode is BreakpointNode bnd)
 				{
-					var newExpr = WpfCommonDialogs.InputBox("Set Breakpoint Condition", "You specify a condition for the breakpoint below", bnd.Breakpoint.EffectiveConfiguration.Condition, "Condition expression:", null);
+					var newExpr = _Site.Ide.Owner.Dialogs.InputBox("Set Breakpoint Condition", "You specify a condition for the breakpoint below", bnd.Breakpoint.EffectiveConfiguration.Condition, "Condition expression:", null);
 					// Null means the dialog was cancelled; an empty string is still applied as the
 					// condition.
 					if (newExpr != null)

@@ -31,7 +31,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
             }
             catch (Exception ex)
             {
-                this.ShowErrorMessage(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
         
@@ -43,7 +43,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
             }
             catch (Exception ex)
             {
-                this.ShowErrorMessage(ex);
+                ErrorReporter2.ShowError(this, ex);
             }
         }
 
