@@ -44,7 +44,8 @@ public enum FrameFlags
 	Details = 0x4,
 	FrameStorage = 0x8,
 	LiveRanges = 0x10,
-	LoadCPURegisters = 0x20,
+	/// <summary>The registers window's name for the frame's details (its registers): the same flag as Details.</summary>
+	LoadCPURegisters = Details,
 }
 
 /// <summary>
