@@ -535,6 +535,9 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		return watch;
 	}
 
+	/// <summary>The values of the expressions, loaded in the selected frame at each stop as the locals are (a debug engine's globals).</summary>
+	internal IExpressionSource CreateWatches(ExpressionOptions options, string title) => new WatchCollection(this, options, title);
+
 	public IDeferredResult<DebugValue[]> LoadWatchValues(ExpressionOptions options)
 	{
 		// A frame that supplies its own results is queried directly; otherwise the session loads

@@ -70,7 +70,9 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		Run("-inferior-tty-set " + Quote(_OutputFile));
 		Run("-file-exec-and-symbols " + Quote(_Program));
 		_PointerSize = (int?)EvaluateNumber("sizeof(void*)", null, default(WaitParameters));
-		return new GdbTarget(this);
+		// The variables at file scope that the program's debug information names (its shared libraries are not loaded yet).
+		MiTuple globals = Run("-symbol-info-variables").Tuple("symbols");
+		return new GdbTarget(this, globals?.List("debug").OfType<MiTuple>().SelectMany(f => f.List("symbols").OfType<MiTuple>()).Select(s => s.Text("name")).Distinct().ToArray());
 	}
 
 	/// <summary>Runs the program: to main when <paramref name="stopAtMain"/> is set, to its first instruction for a start at the entry point.</summary>
@@ -350,12 +352,24 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		return new FrameInfo(handle, handle.Level, function, location, null, null, hasSource ? "cpp" : null, location.Address, hasSource ? location.Location.File.FullPath : null, location.Location.OneBasedLine, frame.Text("from"), FrameFlags.None, handle);
 	}
 
-	/// <summary>The service of the session: gdb's log, and where gdb's source paths are found here.</summary>
-	class GdbTarget : IGdbSessionService
+	/// <summary>The service of the session: gdb's log, where gdb's source paths are found on Linux, and the program's globals.</summary>
+	class GdbTarget : IGdbSessionService, IGlobalsSource
 	{
 		readonly GdbDebugEngine _Engine;
+		readonly string[] _Globals;
+		IExpressionSource _GlobalValues;
 
-		public GdbTarget(GdbDebugEngine engine) => _Engine = engine;
+		public GdbTarget(GdbDebugEngine engine, string[] globals)
+		{
+			_Engine = engine;
+			_Globals = globals;
+		}
+
+		/// <summary>The program's global variables, evaluated in the selected frame of each stop as the watch windows' expressions are.</summary>
+		public IExpressionSource GetGlobals() => _GlobalValues ??= _Engine._Workspace?.debugger.CreateWatches(new ExpressionOptions.ExpressionList(_Globals), "Globals");
+
+		/// <summary>RTOS awareness comes with a debug method's plug-in; gdb on a Linux program has none.</summary>
+		public IExpressionSource GetRtosObjects() => null;
 
 		/// <summary>Shows the log in the session summary document.</summary>
 		public void ShowSessionLog()

@@ -44,4 +44,22 @@ int main(void)
 		_Target.Ide.debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
 	}
+
+	[AvaloniaFact]
+	public void TheGlobalsWindowGetsTheProgramsGlobalsWithTheirValues()
+	{
+		_Target.Build(Source);
+		_Target.Open("prog");
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
+
+		DebugValue[] globals = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GlobalsProvider.Values);
+		Assert.Equal(new[] { "counter", "origin" }, globals.Select(v => v.Name).Order());
+		DebugValue counter = globals.Single(v => v.Name == "counter");
+		counter.RequestedFields = FieldFlags.Value;
+		DebuggedFolder.WaitFor(() => Text(counter) == "42" ? counter : null);
+		_Target.Ide.debugger.StopSession();
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+	}
+
+	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
 }
