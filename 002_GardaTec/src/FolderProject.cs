@@ -291,17 +291,32 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 
 	/// <summary>
 	/// Starts gdb on the program that the first configuration names (a path relative to the project
-	/// folder, set on the properties page), in the project folder. A folder project starts its
-	/// program; it does not attach to one that runs.
+	/// folder, set on the properties page), in the project folder; to attach, gdb attaches to the
+	/// process that runs that program.
 	/// </summary>
 	public IDebugEngine StartDebugSession(DebugLaunchRequest request, DravidorDevTools.Debugging.DebugSessionStartMode mode)
 	{
 		string program = GetFirstConfiguration()?.DebuggedProgram;
 		if (string.IsNullOrEmpty(program))
 			throw new Exception("No program to debug is set on the properties page of " + Output.Label);
+		program = Path.GetFullPath(program, ProjectPath.FullPath);
+		int? process = null;
 		if (mode == DravidorDevTools.Debugging.DebugSessionStartMode.Attach)
-			throw new NotSupportedException(Output.Label + " starts its program under the debugger and cannot attach to a running one");
-		return new GdbDebugEngine(Path.Combine(ProjectPath.FullPath, program), ProjectPath.FullPath, mode, workspace as MainWorkspace);
+			process = System.Diagnostics.Process.GetProcesses().FirstOrDefault(p => Runs(p, program))?.Id ?? throw new Exception(program + " is not running: start it to attach to it");
+		return new GdbDebugEngine(program, ProjectPath.FullPath, mode, workspace as MainWorkspace, process);
+	}
+
+	/// <summary>Whether the process runs the program; a process that has ended or that may not be read runs none.</summary>
+	static bool Runs(System.Diagnostics.Process process, string program)
+	{
+		try
+		{
+			return process.MainModule?.FileName == program;
+		}
+		catch (Exception)
+		{
+			return false;
+		}
 	}
 
 	// A folder project has no source path mappings, startup targets or FLASH programming plug-ins.

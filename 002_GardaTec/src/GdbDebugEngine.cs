@@ -13,8 +13,9 @@ using DravidorDevTools.Documents;
 /// <summary>
 /// The debug engine of a program run under Debian's gdb, driven through its machine interface
 /// (GdbConnection). The debugger's worker (DebugSession2) runs it: CreateTarget starts gdb and
-/// loads the program, RaiseStarted runs it, each stop is handed out by ReadMemory as a GdbStop
-/// (the IDebugSession of that stop), and Terminate ends gdb, which ends the program with it.
+/// loads the program, RaiseStarted runs it (or attaches to it), each stop is handed out by ReadMemory as a GdbStop
+/// (the IDebugSession of that stop), and Terminate ends gdb, which ends the program it started
+/// (a program it attached to runs on).
 /// The engine tells the worker of a stop with SessionPaused, of breakpoints gdb changed with
 /// BreakpointsChanged, and of gdb's end (the program exited, or gdb was asked to exit) with
 /// SessionDetached.
@@ -42,9 +43,11 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 	internal readonly GdbDataAccess DataAccess;
 	internal readonly GdbEvaluator Evaluator;
 
-	public GdbDebugEngine(string program, string workingDirectory, DebugSessionStartMode mode, MainWorkspace workspace)
+	/// <summary>To attach (<paramref name="mode"/> Attach), <paramref name="processId"/> is the process that runs the program.</summary>
+	public GdbDebugEngine(string program, string workingDirectory, DebugSessionStartMode mode, MainWorkspace workspace, int? processId = null)
 	{
 		_Program = program;
+		ProcessId = processId;
 		_WorkingDirectory = workingDirectory;
 		_Mode = mode;
 		_Workspace = workspace;
@@ -75,26 +78,31 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		return new GdbTarget(this, globals?.List("debug").OfType<MiTuple>().SelectMany(f => f.List("symbols").OfType<MiTuple>()).Select(s => s.Text("name")).Distinct().ToArray());
 	}
 
-	/// <summary>Runs the program: to main when <paramref name="stopAtMain"/> is set, to its first instruction for a start at the entry point.</summary>
+	/// <summary>
+	/// Runs the program: to main when <paramref name="stopAtMain"/> is set, to its first instruction
+	/// for a start at the entry point. To attach, gdb stops the process where it is.
+	/// </summary>
 	public void RaiseStarted(bool stopAtMain)
 	{
 		try
 		{
-			if (_Mode == DebugSessionStartMode.StepIntoEntryPoint)
+			if (_Mode == DebugSessionStartMode.Attach)
+				Resume("-target-attach " + ProcessId, true);
+			else if (_Mode == DebugSessionStartMode.StepIntoEntryPoint)
 				Resume("-interpreter-exec console starti", true);
 			else
 				Resume(stopAtMain ? "-exec-run --start" : "-exec-run", stopAtMain);
 		}
 		catch (Exception ex)
 		{
-			_EndSummary = "GDB could not start " + _Program + ": " + ex.Message;
+			_EndSummary = (_Mode == DebugSessionStartMode.Attach ? "GDB could not attach to " : "GDB could not start ") + _Program + ": " + ex.Message;
 			RaiseDetached();
 			throw;
 		}
 		StateChanged?.Invoke(this, new SessionEvent.gt72());
 	}
 
-	/// <summary>Terminate ends gdb and the program; Break interrupts the program when it runs.</summary>
+	/// <summary>Terminate ends gdb and the program it started; Break interrupts the program when it runs.</summary>
 	public void RaiseStopped(StopKind kind)
 	{
 		if (kind == StopKind.Terminate)

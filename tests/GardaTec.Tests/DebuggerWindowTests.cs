@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using Avalonia.Headless.XUnit;
 using Dravidor.IDE.Framework.Debugging;
@@ -36,10 +37,14 @@ int main(void)
 		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
 		_Target.Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
 
-		DebugFrame frame = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetActiveFrame());
-		// As the registers window asks for the registers of the frame it shows (CPURegistersToolWindow.ModelImpl.SetActiveFrame).
-		frame.SetFlags(frame.GetFlags() | FrameFlags.LoadCPURegisters);
-		IFrameDetails registers = DebuggedFolder.WaitFor(() => frame.GetCPURegisters());
+		DebugFrame frame = null;
+		// As the registers window asks for the registers of the active frame, and again when another frame becomes active (CPURegistersToolWindow.ModelImpl.SetActiveFrame).
+		IFrameDetails registers = DebuggedFolder.WaitFor(() =>
+		{
+			if (_Target.Ide.debugger.GetActiveFrame() is DebugFrame active && active != frame)
+				(frame = active).SetFlags(active.GetFlags() | FrameFlags.LoadCPURegisters);
+			return frame?.GetCPURegisters();
+		});
 		Assert.Contains(registers.RegisterSets.SelectMany(s => s.Registers), r => r.Name == "rip" && r.Value == "0x" + frame.GetInfo().Address.Value.ToString("x"));
 		_Target.Ide.debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
@@ -59,6 +64,44 @@ int main(void)
 		DebuggedFolder.WaitFor(() => Text(counter) == "42" ? counter : null);
 		_Target.Ide.debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
+	}
+
+	[AvaloniaFact]
+	public void AttachToRunningCodeAttachesToTheRunningProgramAndLeavesItRunning()
+	{
+		using (Process program = Process.Start(_Target.Build(Source)))
+		{
+			try
+			{
+				_Target.Open("prog");
+				_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+				_Target.Ide.debugger.StartDebugging2(DebugStartKind.Attach);
+
+				DebugFrame[] frames = DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Any(x => x.DisplayName == "main") ? f : null);
+				Assert.Equal(9, frames.First(f => f.DisplayName == "main").SourceLocation.OneBasedLine);
+				_Target.Ide.debugger.StopSession();
+				DebuggedFolder.WaitFor(() => _Target.Ended);
+				Assert.Empty(DebuggedFolder.GdbProcesses());
+				Assert.False(program.HasExited);
+			}
+			finally
+			{
+				program.Kill();
+			}
+		}
+	}
+
+	[AvaloniaFact]
+	public void AttachToRunningCodeEndsWithAnErrorWhenTheProgramDoesNotRun()
+	{
+		string program = _Target.Build(Source);
+		_Target.Open("prog");
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Attach);
+
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+		Assert.Contains(program + " is not running", _Target.Ended.SessionInfo.DebugSessionSummaryText);
+		Assert.False(_Target.Ide.debugger.IsActive);
+		Assert.Empty(DebuggedFolder.GdbProcesses());
 	}
 
 	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
