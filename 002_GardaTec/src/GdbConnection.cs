@@ -182,8 +182,8 @@ internal class GdbConnection : IDisposable
 }
 
 /// <summary>
-/// One line of gdb's machine interface: a result (^), an asynchronous record (* or =) with its
-/// values, or a stream record (~ console, @ target, &amp; log) with its text.
+/// One line of gdb's machine interface: a result (^) or an asynchronous record (* or =) with its
+/// values.
 /// </summary>
 internal class MiRecord
 {
@@ -191,18 +191,16 @@ internal class MiRecord
 	public readonly int? Token;
 	public readonly string Class;
 	public readonly MiTuple Results;
-	public readonly string Text;
 
-	MiRecord(char kind, int? token, string recordClass, MiTuple results, string text)
+	MiRecord(char kind, int? token, string recordClass, MiTuple results)
 	{
 		Kind = kind;
 		Token = token;
 		Class = recordClass;
 		Results = results;
-		Text = text;
 	}
 
-	/// <summary>The record of a line, or null when the line is none (the program's own output).</summary>
+	/// <summary>The record of a line, or null when the line is none (gdb's text in a stream record, the program's own output).</summary>
 	public static MiRecord Parse(string line)
 	{
 		try
@@ -214,8 +212,6 @@ internal class MiRecord
 			if (i >= line.Length)
 				return null;
 			char kind = line[i++];
-			if (kind == '~' || kind == '@' || kind == '&')
-				return new MiRecord(kind, token, null, null, ParseString(line, ref i));
 			if (kind != '^' && kind != '*' && kind != '=' && kind != '+')
 				return null;
 			int start = i;
@@ -228,7 +224,7 @@ internal class MiRecord
 				i++;
 				results.Add(ParseResult(line, ref i));
 			}
-			return new MiRecord(kind, token, recordClass, results, null);
+			return new MiRecord(kind, token, recordClass, results);
 		}
 		catch (IndexOutOfRangeException)
 		{

@@ -505,8 +505,6 @@ internal class GdbThread : IThread
 	public int Id { get; }
 
 	public bool IsSameAs(IThread other) => other is GdbThread thread && thread.Id == Id;
-
-	public override string ToString() => "Thread #" + Id;
 }
 
 /// <summary>A breakpoint of gdb: its number, and the locations gdb bound it to.</summary>
