@@ -13,9 +13,9 @@ using DravidorDevTools.Documents;
 /// <summary>
 /// The debug engine of a program run under Debian's gdb, driven through its machine interface
 /// (GdbConnection). The debugger's worker (DebugSession2) runs it: CreateTarget starts gdb and
-/// loads the program, RaiseStarted runs it (or attaches to it), each stop is handed out by ReadMemory as a GdbStop
-/// (the IDebugSession of that stop), and Terminate ends gdb, which ends the program it started
-/// (a program it attached to runs on).
+/// loads the program, RaiseStarted runs it (or attaches to it), each stop is handed out by
+/// ReadMemory as a GdbStop (the IDebugSession of that stop), and Terminate ends gdb, which ends
+/// the program it started (a program it attached to runs on).
 /// The engine tells the worker of a stop with SessionPaused, of breakpoints gdb changed with
 /// BreakpointsChanged, and of gdb's end (the program exited, or gdb was asked to exit) with
 /// SessionDetached.
@@ -74,8 +74,8 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		Run("-file-exec-and-symbols " + Quote(_Program));
 		_PointerSize = (int?)EvaluateNumber("sizeof(void*)", null, default(WaitParameters));
 		// The variables at file scope that the program's debug information names (its shared libraries are not loaded yet).
-		MiTuple globals = Run("-symbol-info-variables").Tuple("symbols");
-		return new GdbTarget(this, globals?.List("debug").OfType<MiTuple>().SelectMany(f => f.List("symbols").OfType<MiTuple>()).Select(s => s.Text("name")).Distinct().ToArray());
+		MiTuple globals = Run("-symbol-info-variables").Tuple("symbols") ?? new MiTuple();
+		return new GdbTarget(this, globals.List("debug").OfType<MiTuple>().SelectMany(f => f.List("symbols").OfType<MiTuple>()).Select(s => s.Text("name")).Distinct().ToArray());
 	}
 
 	/// <summary>
@@ -360,7 +360,7 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		return new FrameInfo(handle, handle.Level, function, location, null, null, hasSource ? "cpp" : null, location.Address, hasSource ? location.Location.File.FullPath : null, location.Location.OneBasedLine, frame.Text("from"), FrameFlags.None, handle);
 	}
 
-	/// <summary>The service of the session: gdb's log, where gdb's source paths are found on Linux, and the program's globals.</summary>
+	/// <summary>The service of the session: gdb's log, where the files gdb names are found, and the program's globals.</summary>
 	class GdbTarget : IGdbSessionService, IGlobalsSource
 	{
 		readonly GdbDebugEngine _Engine;

@@ -34,7 +34,6 @@ int main(void)
 	{
 		_Target.Build(Source);
 		_Target.Open("prog");
-		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
 		_Target.Ide.debugger.StartDebugging2(DebugStartKind.StepIntoMain);
 
 		DebugFrame frame = null;
