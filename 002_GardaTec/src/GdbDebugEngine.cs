@@ -13,8 +13,9 @@ using DravidorDevTools.Documents;
 /// <summary>
 /// The debug engine of a program run under Debian's gdb, driven through its machine interface
 /// (GdbConnection). The debugger's worker (DebugSession2) runs it: CreateTarget starts gdb and
-/// loads the program, RaiseStarted runs it, each stop is handed out by ReadMemory as a GdbStop
-/// (the IDebugSession of that stop), and Terminate ends gdb, which ends the program with it.
+/// loads the program, RaiseStarted runs it (or attaches to it), each stop is handed out by
+/// ReadMemory as a GdbStop (the IDebugSession of that stop), and Terminate ends gdb, which ends
+/// the program it started (a program it attached to runs on).
 /// The engine tells the worker of a stop with SessionPaused, of breakpoints gdb changed with
 /// BreakpointsChanged, and of gdb's end (the program exited, or gdb was asked to exit) with
 /// SessionDetached.
@@ -42,9 +43,11 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 	internal readonly GdbDataAccess DataAccess;
 	internal readonly GdbEvaluator Evaluator;
 
-	public GdbDebugEngine(string program, string workingDirectory, DebugSessionStartMode mode, MainWorkspace workspace)
+	/// <summary>To attach (<paramref name="mode"/> Attach), <paramref name="processId"/> is the process that runs the program.</summary>
+	public GdbDebugEngine(string program, string workingDirectory, DebugSessionStartMode mode, MainWorkspace workspace, int? processId = null)
 	{
 		_Program = program;
+		ProcessId = processId;
 		_WorkingDirectory = workingDirectory;
 		_Mode = mode;
 		_Workspace = workspace;
@@ -70,29 +73,36 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		Run("-inferior-tty-set " + Quote(_OutputFile));
 		Run("-file-exec-and-symbols " + Quote(_Program));
 		_PointerSize = (int?)EvaluateNumber("sizeof(void*)", null, default(WaitParameters));
-		return new GdbTarget(this);
+		// The variables at file scope that the program's debug information names (its shared libraries are not loaded yet).
+		MiTuple globals = Run("-symbol-info-variables").Tuple("symbols") ?? new MiTuple();
+		return new GdbTarget(this, globals.List("debug").OfType<MiTuple>().SelectMany(f => f.List("symbols").OfType<MiTuple>()).Select(s => s.Text("name")).Distinct().ToArray());
 	}
 
-	/// <summary>Runs the program: to main when <paramref name="stopAtMain"/> is set, to its first instruction for a start at the entry point.</summary>
+	/// <summary>
+	/// Runs the program: to main when <paramref name="stopAtMain"/> is set, to its first instruction
+	/// for a start at the entry point. To attach, gdb stops the process where it is.
+	/// </summary>
 	public void RaiseStarted(bool stopAtMain)
 	{
 		try
 		{
-			if (_Mode == DebugSessionStartMode.StepIntoEntryPoint)
+			if (_Mode == DebugSessionStartMode.Attach)
+				Resume("-target-attach " + ProcessId, true);
+			else if (_Mode == DebugSessionStartMode.StepIntoEntryPoint)
 				Resume("-interpreter-exec console starti", true);
 			else
 				Resume(stopAtMain ? "-exec-run --start" : "-exec-run", stopAtMain);
 		}
 		catch (Exception ex)
 		{
-			_EndSummary = "GDB could not start " + _Program + ": " + ex.Message;
+			_EndSummary = (_Mode == DebugSessionStartMode.Attach ? "GDB could not attach to " : "GDB could not start ") + _Program + ": " + ex.Message;
 			RaiseDetached();
 			throw;
 		}
 		StateChanged?.Invoke(this, new SessionEvent.gt72());
 	}
 
-	/// <summary>Terminate ends gdb and the program; Break interrupts the program when it runs.</summary>
+	/// <summary>Terminate ends gdb and the program it started; Break interrupts the program when it runs.</summary>
 	public void RaiseStopped(StopKind kind)
 	{
 		if (kind == StopKind.Terminate)
@@ -350,12 +360,24 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		return new FrameInfo(handle, handle.Level, function, location, null, null, hasSource ? "cpp" : null, location.Address, hasSource ? location.Location.File.FullPath : null, location.Location.OneBasedLine, frame.Text("from"), FrameFlags.None, handle);
 	}
 
-	/// <summary>The service of the session: gdb's log, and where gdb's source paths are found here.</summary>
-	class GdbTarget : IGdbSessionService
+	/// <summary>The service of the session: gdb's log, where the files gdb names are found, and the program's globals.</summary>
+	class GdbTarget : IGdbSessionService, IGlobalsSource
 	{
 		readonly GdbDebugEngine _Engine;
+		readonly string[] _Globals;
+		IExpressionSource _GlobalValues;
 
-		public GdbTarget(GdbDebugEngine engine) => _Engine = engine;
+		public GdbTarget(GdbDebugEngine engine, string[] globals)
+		{
+			_Engine = engine;
+			_Globals = globals;
+		}
+
+		/// <summary>The program's global variables, evaluated in the selected frame of each stop as the watch windows' expressions are.</summary>
+		public IExpressionSource GetGlobals() => _GlobalValues ??= _Engine._Workspace?.debugger.CreateWatches(new ExpressionOptions.ExpressionList(_Globals), "Globals");
+
+		/// <summary>RTOS awareness comes with a debug method's plug-in; gdb on a Linux program has none.</summary>
+		public IExpressionSource GetRtosObjects() => null;
 
 		/// <summary>Shows the log in the session summary document.</summary>
 		public void ShowSessionLog()
@@ -483,8 +505,6 @@ internal class GdbThread : IThread
 	public int Id { get; }
 
 	public bool IsSameAs(IThread other) => other is GdbThread thread && thread.Id == Id;
-
-	public override string ToString() => "Thread #" + Id;
 }
 
 /// <summary>A breakpoint of gdb: its number, and the locations gdb bound it to.</summary>
