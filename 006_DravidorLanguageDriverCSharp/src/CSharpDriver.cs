@@ -40,6 +40,16 @@ namespace Dravidor.LanguageDriver.CSharp
         public string DriverId => CSharpDriverID;
         public ISourceScanner CreateScanner(ScannerHost host, ScannerSettings settings) => null;
         public IDocumentationEditor CreateSession(IEditSession session, ISourceScanner scanner) => new CSharpEditorSession(this, session, scanner);
+        public string GetDriverId() => DriverId;
+
+        string IndexSettings.zz() => DriverId;
+        string IndexSettings.lq3() => LanguageName;
+        Type IndexSettings.GetTokenTypeEnum() => TokenType;
+        /// <summary>The colours of the token kinds are kept under the language's name.</summary>
+        string IndexSettings.GetSettingsPrefix() => LanguageName;
+        ISemanticOutlineParser IndexSettings.GetOutlineParser() => OutlineParser;
+        IProjectItem IndexSettings.CreateServiceBackend(ProjectWorkspace.ProjectContext project, IModelSourceLookup session) => CreateScanner(project, session);
+        ILanguageBackend IndexSettings.CreateBackend(IBackendHost host, IProjectItem projectBackend) => CreateSession(host, projectBackend);
     }
 
     public class CSharpOutline : ReconstructedSemanticOutlineBase, IReconstructedSemanticOutline
@@ -244,5 +254,14 @@ namespace Dravidor.LanguageDriver.CSharp
         public void OnCommandIssued(IEditorView view, EditorCommand command)
         {
         }
+
+        ILexer ILanguageBackend.Tokenizer => TokenSource;
+        /// <summary>The session keeps no parsed snapshot of its own.</summary>
+        DocumentSnapshot ILanguageBackend.Navigator => null;
+        ILanguageRequestHandler ILanguageBackend.Annotator => new OutlineRequestHandler(Outline);
+        /// <summary>The session does no smart indentation: a new line stays as the editor made it.</summary>
+        IndentationResult<BackendIndentationEdit> ILanguageBackend.GetCompletions(IEditorSelection document, SourceCoordinates position, string insertedText, EditingParameters parameters) => default(IndentationResult<BackendIndentationEdit>);
+        void ILanguageBackend.ApplyChanges(IEditorSelection document, ChangeSource source, CoordinateChange change) => OnTextInserted(document, source, change);
+        void ILanguageBackend.MarkDirty(IEditorSelection document, BackendNotificationEventArgs reason) => OnCommandIssued(document, reason);
     }
 }

@@ -22,17 +22,7 @@ namespace DravidorDevTools.Editor.Interfaces
         ISourceScanner CreateScanner(ScannerHost host, ScannerSettings settings);
         /// <summary>The session of one document; <paramref name="scanner"/> is its project's, or null.</summary>
         IDocumentationEditor CreateSession(IEditSession session, ISourceScanner scanner);
-
-        string GetDriverId() => DriverId;
-
-        string IndexSettings.zz() => DriverId;
-        string IndexSettings.lq3() => LanguageName;
-        Type IndexSettings.GetTokenTypeEnum() => TokenType;
-        /// <summary>The colours of the token kinds are kept under the language's name.</summary>
-        string IndexSettings.GetSettingsPrefix() => LanguageName;
-        ISemanticOutlineParser IndexSettings.GetOutlineParser() => OutlineParser;
-        IProjectItem IndexSettings.CreateServiceBackend(ProjectWorkspace.ProjectContext project, IModelSourceLookup session) => CreateScanner(project, session);
-        ILanguageBackend IndexSettings.CreateBackend(IBackendHost host, IProjectItem projectBackend) => CreateSession(host, projectBackend);
+        string GetDriverId();
     }
 
     /// <summary>
@@ -49,15 +39,6 @@ namespace DravidorDevTools.Editor.Interfaces
         IPendingResult<CodeSuggestionList> ResolveCompletions(IEditorView view, SourceCoordinates position, string prefix, EditingParameters parameters);
         void OnTextInserted(IEditorView view, IUndoableEdit edit, TextInsertionInfo insertion);
         void OnCommandIssued(IEditorView view, EditorCommand command);
-
-        ILexer ILanguageBackend.Tokenizer => TokenSource;
-        /// <summary>The session keeps no parsed snapshot of its own.</summary>
-        DocumentSnapshot ILanguageBackend.Navigator => null;
-        ILanguageRequestHandler ILanguageBackend.Annotator => Outline == null ? null : new OutlineRequestHandler(Outline);
-        /// <summary>The session does no smart indentation: a new line stays as the editor made it.</summary>
-        IndentationResult<BackendIndentationEdit> ILanguageBackend.GetCompletions(IEditorSelection document, SourceCoordinates position, string insertedText, EditingParameters parameters) => default(IndentationResult<BackendIndentationEdit>);
-        void ILanguageBackend.ApplyChanges(IEditorSelection document, ChangeSource source, CoordinateChange change) => OnTextInserted(document, source, change);
-        void ILanguageBackend.MarkDirty(IEditorSelection document, BackendNotificationEventArgs reason) => OnCommandIssued(document, reason);
     }
 
     /// <summary>A result that is computed later (a request of an editor session).</summary>
@@ -106,26 +87,20 @@ namespace DravidorDevTools.Editor.Interfaces
     }
 
     /// <summary>
-    /// The base of a language driver whose text is coloured by a SimpleParser: it holds the
-    /// language system's services for the driver's editors and names the token kinds of saved
-    /// syntax (GetCompileSettings).
+    /// The base of a language driver whose text is coloured by a SimpleParser: it names the token
+    /// kinds of saved syntax (GetCompileSettings). It is made with the language system's services
+    /// and keeps none of them, so it has nothing to let go of when disposed.
     /// </summary>
     public abstract class SimpleLanguageDriver : IDisposable
     {
         protected SimpleLanguageDriver(ISourceResolver resources)
         {
-            Resources = resources;
         }
-
-        /// <summary>The language system's services; null once the driver is disposed.</summary>
-        protected ISourceResolver Resources { get; private set; }
 
         public CompileSettings GetCompileSettings() => SimpleParser.Settings;
 
-        /// <summary>Lets go of the language system: the driver is no longer used.</summary>
-        public virtual void Dispose()
+        public void Dispose()
         {
-            Resources = null;
         }
     }
 }
