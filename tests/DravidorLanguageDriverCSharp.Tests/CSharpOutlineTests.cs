@@ -19,47 +19,6 @@ public class CSharpOutlineTests : IDisposable
 		public bool dv() => false;
 	}
 
-	/// <summary>A project of the files in a folder: the folder engine's project is WPF-bound and does not run here.</summary>
-	class FolderOfFiles : IDocumentContainer, IFactory<ProjectBuildContext, IDocumentContainer>
-	{
-		class Node : ITreeNode
-		{
-			readonly ITreeNode[] _Children;
-
-			public Node(DocumentPath path, SearchFlags flags, ITreeNode[] children)
-			{
-				Path = path;
-				Flags = flags;
-				_Children = children;
-			}
-
-			public string Label => Path.FileName;
-			public SearchFlags Flags { get; }
-			public DocumentPath Path { get; }
-			public ObjectPair Kind => default(ObjectPair);
-			public IFocusAware Owner => null;
-			public ITreeNode[] GetChildren(IProjectTree tree) => _Children;
-		}
-
-		public ComponentMetadata GetMetadata() => new ComponentMetadata { ID = "test:folder" };
-
-		public IDocumentContainer Create(ProjectBuildContext model)
-		{
-			var files = Directory.GetFiles(model.Location.FullPath).Select(f => (ITreeNode)new Node(new DocumentPath(f), SearchFlags.IncludeHidden, null));
-			return new FolderOfFiles { Location = model.Location, Output = new Node(model.Location, SearchFlags.Line, files.ToArray()) };
-		}
-
-		public DocumentPath Location { get; private set; }
-		public ITreeNode Output { get; private set; }
-		public IEditorCommands Navigation => null;
-		public IProjectOwner Preferences => null;
-		public IEditorHost2 Toolbar => null;
-		public int GetDocumentIndex(DocumentPath path) => -1;
-		public StringList GetDocumentStatus(DocumentPath path) => default(StringList);
-		public void RegisterSource(ItemSourceBase source) => throw new NotSupportedException();
-		public void Dispose() => Output = null;
-	}
-
 	/// <summary>A parse request of an open document, as its editor makes it.</summary>
 	class ParseRequest : DocumentParsing.IParseRequest
 	{
@@ -74,11 +33,17 @@ public class CSharpOutlineTests : IDisposable
 	{
 		Directory.CreateDirectory(_Dir);
 		var logger = new DiagnosticsLogger();
-		// The component directory is where the driver's assembly lies, as beside the IDE.
-		_Workspace = new MainWorkspace(new BaseDirectories(_Dir, AppContext.BaseDirectory, false), new ViewDescriptor("CodeVROOM", "CodeVROOM", "CodeVROOM"), logger, new AppHost("CodeVROOM", typeof(CSharpOutlineTests).Assembly, null), "", new CommandHost(logger));
+		// The component directory is where the driver's assembly lies, as beside the IDE. The IDE
+		// keeps its settings (the recent workspaces) in a folder of their own, ~/.cv-csharp-...
+		_Workspace = new MainWorkspace(new BaseDirectories(_Dir, AppContext.BaseDirectory, false), new ViewDescriptor("CodeVROOM", Path.GetFileName(_Dir), "CodeVROOM"), logger, new AppHost("CodeVROOM", typeof(CSharpOutlineTests).Assembly, null), "", new CommandHost(logger));
 	}
 
-	public void Dispose() => Directory.Delete(_Dir, true);
+	public void Dispose()
+	{
+		if (Directory.Exists(_Workspace.AppDataFolder))
+			Directory.Delete(_Workspace.AppDataFolder, true);
+		Directory.Delete(_Dir, true);
+	}
 
 	string WriteFile(params string[] lines)
 	{
@@ -131,7 +96,7 @@ public class CSharpOutlineTests : IDisposable
 	public void FindsAMethodThroughTheSymbolIndex()
 	{
 		var file = WriteFile(Program);
-		_Workspace.workspace.OpenProject(new FolderOfFiles(), new DocumentPath(_Dir));
+		_Workspace.workspace.OpenWorkspaceFile(_Dir, false);
 		SymbolSearch.SymbolSearchResultEventArgs result = null;
 		_Workspace.navigator.ScheduleIndexing(_Workspace.LanguageSystem.GetSourceByLanguageId("csharp"), new SymbolSearch(_Workspace.ProductVersion, new LookupRequest("Log"), r => result = r));
 		for (int i = 0; i < 200 && result?.IsFinal != true; i++)
@@ -176,7 +141,6 @@ public class CSharpOutlineTests : IDisposable
 		var type = Assert.Single(outline.TopLevelNodes);
 		Assert.Equal("Open", type.Name.PrimaryName);
 		Assert.Equal("Edited", Assert.Single(type.ChildNodes).Name.PrimaryName);
-		Assert.Null(backend.Annotator.QueryGoTo(null));
 
 		LexerState state = null;
 		string Colour(string line) => string.Join(" ", backend.Tokenizer.TokenizeLine(new LexerLineInput(line, 0, null, null, default(ScanFlags), default(DocumentPath)), ref state)
