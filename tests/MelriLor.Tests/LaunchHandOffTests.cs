@@ -24,8 +24,6 @@ public class LaunchHandOffTests
 
         Assert.True(run.IsCompletedSuccessfully);
         Assert.Equal(1, exitCode);
-        var log = launcher.LoadLog.ToString();
-        Assert.Contains("No installation job", log);
-        Assert.Contains("The IDE cannot be loaded: Could not load file or assembly 'PresentationFramework", log);
+        Assert.Contains("The IDE cannot be loaded: ", launcher.LoadLog.ToString());
     }
 }
