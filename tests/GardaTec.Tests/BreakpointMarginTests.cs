@@ -1,69 +1,72 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
+using DravidorDevTools.Editor;
+using DravidorDevTools.Editor.Coordinates;
+using DravidorDevTools.Editor.Interfaces;
 using Xunit;
 
-namespace GardaTec.Tests
+/// <summary>
+/// The breakpoint margin of a source file's editor, joined as the IDE's document presenter joins it
+/// (DocumentPresenterFactory.CreatePresenter and DocumentPresenter.PrepareCommandTargets, which are
+/// WPF): the margin shows the breakpoint of each line, and a click on a line toggles it.
+/// </summary>
+public class BreakpointMarginTests : IDisposable
 {
-    public class BreakpointMarginTests
-    {
-        class Shell : IHostShell
-        {
-            public void Log<T>(ISystematicNode source, T payload, string message, LogFlags flags = default) where T : Enum { }
-            public void LogError(ISystematicNode source, string message, Exception exception, ErrorCategory category = default) => throw exception ?? new Exception(message);
-            public void ReportException(Exception exception) => throw exception;
-        }
+	readonly IdeCore _Core = new IdeCore();
+	readonly string _Dir = Directory.CreateTempSubdirectory("breakpoints").FullName;
 
-        /// <summary>The breakpoint state of each line the margin shows (what it draws from): B for a breakpoint, - for none.</summary>
-        static string Shown(BreakpointMarginControl margin)
-        {
-            var entries = (Array)typeof(BreakpointMarginControl).GetField("_contexts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(margin);
-            return string.Concat(entries.Cast<object>().Select(e => ((BreakpointStateSummary)e.GetType().GetProperty("Summary").GetValue(e)).Breakpoint == ObservableBreakpointState.None ? '-' : 'B'));
-        }
+	public void Dispose()
+	{
+		_Core.Dispose();
+		Directory.Delete(_Dir, true);
+	}
 
-        [AvaloniaFact]
-        public void BreakpointShowsInTheMarginAndAClickInTheMarginAddsOne()
-        {
-            var dir = Directory.CreateTempSubdirectory().FullName;
-            var file = Path.Combine(dir, "main.c");
-            File.WriteAllText(file, "int main()\n{\n    int x = 1;\n    return x;\n}\n");
-            var ws = new MainWorkspace(new BaseDirectories(dir, dir, false), new ViewDescriptor("Test", "Test", "Test"), new Shell(), (IApplicationServices)new AppHost("Test", typeof(BreakpointMarginTests).Assembly, null), "");
-            var path = new DocumentPath(file);
+	[AvaloniaFact]
+	public void AClickInTheMarginTogglesTheBreakpointItShowsOnThatLine()
+	{
+		var file = Path.Combine(_Dir, "main.c");
+		File.WriteAllText(file, "int main()\n{\n    int x = 1;\n    return x;\n}\n");
+		var ws = _Core.Start();
+		var path = new DocumentPath(file);
+		var host = (TextDocumentView)ws.documents.OpenDocument(null, path, null, OpenOptions.Activate, null).Document;
+		var editingParameters = ws.LanguageSystem.semanticOutlineHost.GetTracker(path);
+		var pane = new EditorDocument5(host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.CreateLogger<DocumentChange>(ws, default(DocumentChange)));
+		var editor = new AdvancedEditorPresenter(pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3);
+		var binding = ws.debugger.CreateDocumentCommands(host.Document, pane, out DocumentBreakpointLocation breakpoints);
+		var margin = new BreakpointMarginControl(null, editor, breakpoints, ws.debugger.Breakpoints);
+		// What the margin shows on the line it was clicked on (B for a breakpoint), before the click toggles it.
+		var shown = new List<string>();
+		margin.MarginClicked += (control, args) => shown.Add(args.LineNumber + (breakpoints.Find(args.Line).Breakpoint == ObservableBreakpointState.None ? "-" : "B"));
+		margin.MarginClicked += (control, args) =>
+			args.Handled = ws.debugger.Breakpoints.ToggleAtWithModifiers(path, args.LineNumber, editor.GetPortableKeyModifiers());
+		editor.AddEditorBar(margin, true);
+		binding.Changed += (sender, e) => editor.InvalidateEverything();
 
-            // As the IDE's document presenter joins them.
-            var host = (TextDocumentView)ws.documents.OpenDocument(null, path, null, OpenOptions.Activate, null).Document;
-            var pane = new EditorDocument5(host, host.Metadata, true, null, null);
-            var binding = ws.debugger.CreateDocumentCommands(host.Document, pane, out DocumentBreakpointLocation breakpoints);
-            var editor = new AdvancedEditorPresenter(pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3);
-            var margin = new BreakpointMarginControl(null, editor, breakpoints, ws.debugger.Breakpoints);
-            margin.MarginClicked += (control, args) =>
-                args.Handled = ws.debugger.Breakpoints.ToggleAtWithModifiers(path, args.LineNumber, editor.GetPortableKeyModifiers());
-            editor.AddEditorBar(margin, true);
-            binding.Changed += (sender, e) => editor.InvalidateEverything();
+		ws.debugger.Breakpoints.ToggleAt(path, new SourceCoordinates(2, 0), BreakpointManager3.ToggleAction.Toggle);
+		var window = new Window { Width = 400, Height = 200, Content = editor };
+		window.Show();
+		Dispatcher.UIThread.RunJobs();
+		void Click(int line)
+		{
+			var at = margin.TranslatePoint(new Point(3, editor.GlyphFactory.LineHeight * (line + 0.5)), window).Value;
+			window.MouseDown(at, MouseButton.Left);
+			window.MouseUp(at, MouseButton.Left);
+			Dispatcher.UIThread.RunJobs();
+		}
+		Click(2);
+		Click(3);
+		Click(3);
 
-            ws.debugger.Breakpoints.ToggleAt(path, new DravidorDevTools.Editor.Coordinates.SourceCoordinates(2, 0), BreakpointManager3.ToggleAction.Toggle);
-            var window = new Window { Width = 400, Height = 200, Content = editor };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal("--B---", Shown(margin));
-
-            var lineHeight = editor.GlyphFactory.LineHeight;
-            var at = margin.TranslatePoint(new Point(3, lineHeight * 3.5), window).Value;
-            window.MouseDown(at, MouseButton.Left);
-            window.MouseUp(at, MouseButton.Left);
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal("--BB--", Shown(margin));
-        }
-    }
+		Assert.Equal(new[] { "2B", "3-", "3B" }, shown);
+	}
 }

@@ -4,12 +4,18 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Avalonia.Headless.XUnit;
+using Dravidor.IDE.Framework.ProjectSystem;
 using Dravidor.ObjectSystem;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Parsing.BuildLog;
 using GardaTec.Dialogs;
 using Xunit;
 
+/// <summary>
+/// The folder project as New Project and Import a Project create it, the commands of its nodes in
+/// the file tree, and the build log's way to a message's lines.
+/// </summary>
 public class ProjectCommandTests : IDisposable
 {
 	readonly string _Dir = Directory.CreateTempSubdirectory("projects").FullName;
@@ -79,16 +85,19 @@ public class ProjectCommandTests : IDisposable
 		AssertOpensAsFolderProject(registry, host.Opened[0]);
 	}
 
-	[Fact]
-	public void TheFileTreeProjectCommandsAreEnabledInEveryState()
+	[AvaloniaFact]
+	public void AProjectsContextMenuInTheFileTreeOffersBuildCleanAndDebug()
 	{
-		// The commands a project's node in the file tree registers (ProjectTreeNode.ProjectCommandsNode).
-		var target = typeof(ProjectTreeNode).GetNestedType("ProjectCommandsNode", BindingFlags.NonPublic).GetNestedType("CommandTarget");
-		var host = new CommandHost(new DiagnosticsLogger());
-		var entry = Assert.Single(host.registry.CollectTargets(new ObjectNode(host, null, null, null), (ISystematicCommandTarget)Activator.CreateInstance(target, new object[] { null }))).entry;
-		var commands = entry.Commands.Where(c => new[] { "Build", "Rebuild", "Clean", "Debug/Debug Project" }.Contains(c.MenuItemName)).ToArray();
-		Assert.Equal(4, commands.Length);
-		Assert.All(commands, c => Assert.Null(c.options.ConditionMask));
+		using var core = new IdeCore();
+		var ide = core.Start();
+		ide.workspace.OpenWorkspaceFile(_Dir, false);
+		// The file tree shows the workspace, then its project.
+		var project = DebuggedFolder.WaitFor(() => ide.workspace.ViewManager.LinearNodeCollection?.OfType<OuterFileTreeNode>().ElementAtOrDefault(1));
+
+		// The items the file tree's context menu shows for the node (FilesToolWindow.RebuildContextMenu, MainController.PopulateContextMenu2).
+		IEnumerable<IMenuElement> All(IEnumerable<IMenuElement> items) => items.SelectMany(i => new[] { i }.Concat(All(i.Children ?? Enumerable.Empty<IMenuElement>())));
+		var enabled = All(ide.workspaceSettings.GetCommandsFor(project.Model.Owner)).Where(i => i.IsEnabled).Select(i => i.Caption);
+		Assert.Superset(new HashSet<string> { "Build", "Rebuild", "Clean", "Debug Project" }, enabled.ToHashSet());
 	}
 
 	[Fact]

@@ -2,16 +2,13 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
-[assembly: AvaloniaTestApplication(typeof(GardaTec.Tests.TestApp))]
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
 // Some tests point the user's profile (HOME) elsewhere, which holds for the whole process.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-namespace GardaTec.Tests
+public class TestApp : Application
 {
-    public class TestApp : Application
-    {
-        public override void Initialize() => Styles.Add(new FluentTheme());
+	public override void Initialize() => Styles.Add(new FluentTheme());
 
-        public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-    }
+	public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
