@@ -216,6 +216,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
 
         projects = new FileSystemDocumentProvider(SystematicNode.AddChild("Factories", null));
         Projects.Loaders.RegisterLoader(null, new FileSystemService());
+        Projects.Loaders.RegisterLoader(TerminalCommandDocuments.LoaderID, new TerminalCommandDocuments());
         Projects.Documents.AddFactory(new TextDocumentView.TextViewFactory(Projects.Parser, globalEditTracker));
 
         documents = new DocumentManager(systematicNode.AddChild("DocumentManager", null), Projects.Documents, Projects.Loaders, GetDocumentProvider);

@@ -1,18 +1,22 @@
-using Dravidor.ObjectSystem;
 using DravidorDevTools.Documents;
 using Xunit;
 
-public class TerminalTests
+/// <summary>
+/// The terminal's parts that run without the WPF shell: the documents that commands are shown in
+/// before they run (MainController.RunTerminalCommand), and a serial port's settings.
+/// </summary>
+public class TerminalTests : System.IDisposable
 {
+	readonly IdeCore _Core = new IdeCore();
+
+	public void Dispose() => _Core.Dispose();
+
 	[Fact]
 	public void CommandDocumentsOpenFromTheirLoaderAndKeepWhatIsSaved()
 	{
-		var host = new CommandHost(new DiagnosticsLogger());
-		var root = new ObjectNode(host, null, null, null);
-		var projects = new FileSystemDocumentProvider(ErrorReporter.CreateChild(root, "Factories"));
-		projects.Loaders.RegisterLoader(TerminalCommandDocuments.LoaderID, new TerminalCommandDocuments());
-		var documents = new DocumentManager(ErrorReporter.CreateChild(root, "DocumentManager"), projects.Documents, projects.Loaders, null);
-		var path = new DocumentPath("Debugger Snippet", TerminalCommandDocuments.LoaderID, false);
+		var documents = _Core.Start().documents;
+		// As RunTerminalCommand names the document.
+		var path = new DocumentPath("Debugger Snippet", "internal:TerminalCommands", false);
 
 		using (var view = documents.OpenDocument(null, path, null, OpenOptions.Activate | OpenOptions.Hidden, new LinesDocumentView.LinesViewFactory()))
 		{
