@@ -1036,7 +1036,7 @@ internal class AiEditSession2 : RequestViewModel
 
 					// Each message text gets a "\n" appended before the split. Without it, the
 					// last line of one message and the first line of the next would run together.
-					var lines = _Messages.Slice(_FirstNewMessageIndex, int.MaxValue)
+					var lines = Dravidor.Core.Tools.DataExtensions.Slice(_Messages, _FirstNewMessageIndex, int.MaxValue)
 						.OfType<TextChatMessage>()
 						.Where(x => x.Origin == ChatMessageOrigin.AI)
 						.SelectMany(x => (x.Text + "\n").Split('\n'))
@@ -1044,7 +1044,8 @@ internal class AiEditSession2 : RequestViewModel
 					result = PostprocessReply(lines, queue, postprocessor, null, string.Join("\n", lines));
 				}
 
-				var addedMessages = _Messages.Slice(_FirstNewMessageIndex, int.MaxValue);
+				// The extension, which ends at the list's end: List's own Slice would win and throw.
+				var addedMessages = Dravidor.Core.Tools.DataExtensions.Slice(_Messages, _FirstNewMessageIndex, int.MaxValue);
 
 				// A failure while updating the model statistics is swallowed, so the step still
 				// completes.

@@ -24,8 +24,8 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		private set { _editor = value; }
 	}
 
-	readonly AIEditingSessionBar _sessionBar;
-	readonly AIEditingSessionBarHeader _sessionBarHeader;
+	AIEditingSessionBar _sessionBar;
+	AIEditingSessionBarHeader _sessionBarHeader;
 
 	/// <summary>
 	/// Opened with a non-negative temporaryIndex, the editor is a temporary one: its document is
@@ -37,8 +37,6 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 		_showBar = true;
 		Document = path;
 		sess = session;
-		_sessionBar = new AIEditingSessionBar(this);
-		_sessionBarHeader = new AIEditingSessionBarHeader(this);
 		_context = context;
 		TemporaryIndex = temporaryIndex;
 		if (temporaryIndex >= 0)
@@ -71,7 +69,15 @@ public class SingleFileEditor : NotifyPropertyChangedImpl, IEditorOwner, IReview
 	public SessionBarViews GetViews()
 	{
 		if (_showBar)
+		{
+			// The WPF bars are made when the document's view first asks for them.
+			if (_sessionBar == null)
+			{
+				_sessionBar = new AIEditingSessionBar(this);
+				_sessionBarHeader = new AIEditingSessionBarHeader(this);
+			}
 			return new SessionBarViews(_sessionBarHeader, _sessionBar);
+		}
 		else return default(SessionBarViews);
 	}
 

@@ -6,7 +6,7 @@ namespace ObroVex.Augmentations
 	/// A sheet (guidelines, techniques, edit templates) loaded from an XML file, kept together with
 	/// the file it is saved back to.
 	/// </summary>
-	public class SheetHolder<T> where T : class
+	public class SheetHolder<T> where T : class, new()
 	{
 		readonly T _Sheet;
 		readonly string _Path;
@@ -19,12 +19,19 @@ namespace ObroVex.Augmentations
 
 		/// <summary>
 		/// The sheet of the XML file at <paramref name="path"/>, held with that path so it can be saved
-		/// back; null when the file is missing (ConfigSerializer.LoadPackagedXMLFileOrNull).
+		/// back; a missing file gives an empty sheet (written on the first save), a file that cannot be
+		/// read gives null.
 		/// </summary>
 		public static SheetHolder<T> LoadOrNull(string path, SheetLoadMode mode)
 		{
-			var sheet = ConfigSerializer.LoadPackagedXMLFileOrNull<T>(path, mode);
-			return sheet == null ? null : new SheetHolder<T>(sheet, path);
+			try
+			{
+				return new SheetHolder<T>(ConfigSerializer.LoadPackagedXMLFileOrNull<T>(path, mode) ?? new T(), path);
+			}
+			catch (Exception)
+			{
+				return null;
+			}
 		}
 
 		public T GetSheet() => _Sheet;

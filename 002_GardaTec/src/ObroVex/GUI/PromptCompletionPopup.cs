@@ -1,6 +1,6 @@
 using System;
-using System.Windows.Controls;
-using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Dravidor.Core.Tools;
 using ObroVex.Session;
 using DravidorDevTools.Documents;
@@ -22,7 +22,7 @@ namespace ObroVex.GUI
 
 		public ModelImpl Model { get; }
 
-		private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+		private void ListBox_MouseDoubleClick(object sender, TappedEventArgs e)
 		{
 			try
 			{
@@ -170,4 +170,11 @@ namespace ObroVex.GUI
 			}
 		}
 	}
+}
+
+/// <summary>Error reporting of the Avalonia views, as WpfErrorReporting gives it to the WPF ones.</summary>
+public static class AvaloniaErrorReporting
+{
+	/// <summary>Shows an exception of a user action to the user (ErrorReporter.ShowError).</summary>
+	public static void ShowError(this Avalonia.Controls.Control control, Exception exception) => ErrorReporter.ShowError(control, exception);
 }

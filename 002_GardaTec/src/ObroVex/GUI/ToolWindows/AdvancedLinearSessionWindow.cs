@@ -1,36 +1,61 @@
 using System;
-using System.ComponentModel;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Data;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Dravidor.GUI.Portable.AdvancedEditor;
 
 namespace ObroVex.GUI.ToolWindows
 {
 	/// <summary>
-	/// The window of the AI editing session (the engine's active session): what the last step did,
-	/// the session's status, and the commands that drive it — run a step, go back, go forward,
-	/// stop. It follows the engine's active session.
+	/// The window of the AI session (the engine's active session, an editing or a debugging one):
+	/// what the last step did, the session's status, the prompt editor (010's editor over the
+	/// session's PromptDocument, which shows its '@' completion) and the commands that drive the
+	/// session — run a step, go back, go forward, stop. It follows the engine's active session. An
+	/// Avalonia control: the WPF tool window shows it through its host for Avalonia controls.
 	/// </summary>
 	public class AdvancedLinearSessionWindow : UserControl
 	{
 		public const string DefaultTitle = "AI Session";
 
+		readonly ContentControl _PromptHost = new ContentControl { MinHeight = 60, Margin = new Thickness(0, 4, 0, 0) };
+
 		public ModelImpl Model { get; }
+
+		/// <summary>The editor of the shown session's prompt; null while no session is active.</summary>
+		public AdvancedEditorPresenter PromptEditor => _PromptHost.Content as AdvancedEditorPresenter;
 
 		public AdvancedLinearSessionWindow(AIEditingEngine engine)
 		{
 			Model = new ModelImpl(engine, this);
 			DataContext = Model;
 			Content = BuildView();
+			Model.PropertyChanged += (s, e) => ShowPrompt();
+			ShowPrompt();
 		}
 
-		UIElement BuildView()
+		/// <summary>The prompt of the shown session in a new editor, which shows the prompt's '@' completion.</summary>
+		void ShowPrompt()
+		{
+			var prompt = Model.SessionModel?.PromptModel;
+			if (prompt != null && PromptEditor?.Document == prompt.PromptDocument)
+				return;
+			var editor = prompt == null ? null : new AdvancedEditorPresenter(prompt.PromptDocument, AdvancedEditorPresenter.AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors);
+			if (prompt != null)
+				prompt.CompletionHost = new CompletionHost(editor);
+			_PromptHost.Content = editor;
+		}
+
+		Control BuildView()
 		{
 			var panel = new StackPanel { Margin = new Thickness(4) };
-			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.Bold }, TextBlock.TextProperty, "SessionModel.SummaryLine"));
+			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.Bold }, TextBlock.TextProperty, "SessionModel.SummaryLine"));
 			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "SessionModel.UsageLine"));
-			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "SessionModel.StatusMessage"));
+			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "SessionModel.StatusMessage.Text"));
 			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "SessionModel.IncomingEditWarning"));
+			panel.Children.Add(Bound(new TextBlock { TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, "SessionModel.PromptModel.ModalReplyStatus.Text"));
+			panel.Children.Add(_PromptHost);
 
 			var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
 			buttons.Children.Add(Command("Run step", m => m.StartStep()));
@@ -38,18 +63,18 @@ namespace ObroVex.GUI.ToolWindows
 			buttons.Children.Add(Bound(Command("Go forward", m => m.NavigateNext()), IsEnabledProperty, "SessionModel.CanGoForward"));
 			buttons.Children.Add(Command("Stop", m => m.RequestStop()));
 			panel.Children.Add(buttons);
-			return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+			return new ScrollViewer { Content = panel };
 		}
 
-		static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
+		static T Bound<T>(T element, AvaloniaProperty property, string path) where T : Control
 		{
-			element.SetBinding(property, new Binding(path));
+			element.Bind(property, new Binding(path));
 			return element;
 		}
 
 		Button Command(string text, Action<AiEditSession> action)
 		{
-			var button = new Button { Content = text, Margin = new Thickness(0, 0, 4, 0), Padding = new Thickness(6, 1, 6, 1) };
+			var button = new Button { Content = text, Margin = new Thickness(0, 0, 4, 0) };
 			button.Click += (s, e) =>
 			{
 				var session = Model.SessionModel;
@@ -65,6 +90,14 @@ namespace ObroVex.GUI.ToolWindows
 				}
 			};
 			return button;
+		}
+
+		/// <summary>The prompt editor as the host of the prompt's completion popups.</summary>
+		class CompletionHost : ICompletionPopupHost
+		{
+			readonly AdvancedEditorPresenter _Editor;
+			public CompletionHost(AdvancedEditorPresenter editor) => _Editor = editor;
+			public void ShowCompletionPopup(CompletionPopupRequest request) => _Editor.ShowCompletionPopup(request);
 		}
 
 		public class ModelImpl : ToolWindowModelBase, IToolWindow2, IFocusAware
