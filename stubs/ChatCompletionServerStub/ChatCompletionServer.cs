@@ -17,7 +17,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading;
+using System.Threading.Tasks;
 
 namespace ChatCompletionServerStub
 {
@@ -36,33 +36,32 @@ namespace ChatCompletionServerStub
 		public string Endpoint => $"http://127.0.0.1:{Port}/v1/";
 
 		/// <summary>
-		/// Listens on 127.0.0.1:port (0 picks a free port) and serves each connection on its own thread.
+		/// Listens on 127.0.0.1:port (0 picks a free port); each connection is served as a task of its own.
 		/// </summary>
 		public ChatCompletionServer(int port, string[] models)
 		{
 			_Models = models;
 			_Listener = new TcpListener(IPAddress.Loopback, port);
 			_Listener.Start();
-			new Thread(AcceptLoop) { IsBackground = true, Name = "Chat completions stub" }.Start();
+			_ = AcceptAsync();
 		}
 
 		public void Dispose() => _Listener.Stop();
 
-		void AcceptLoop()
+		async Task AcceptAsync()
 		{
 			try
 			{
 				for (; ; )
 				{
-					var client = _Listener.AcceptTcpClient();
-					new Thread(() => Serve(client)) { IsBackground = true }.Start();
+					var client = await _Listener.AcceptTcpClientAsync();
+					_ = Task.Run(() => Serve(client));
 				}
 			}
-			catch (SocketException) { }
-			catch (ObjectDisposedException) { }
+			catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
 		}
 
-		/// <summary>One request per connection; the reply ends when the connection closes.</summary>
+		/// <summary>One request per connection (each reply says Connection: close).</summary>
 		void Serve(TcpClient client)
 		{
 			using (client)
@@ -70,54 +69,35 @@ namespace ChatCompletionServerStub
 				var stream = client.GetStream();
 				try
 				{
-					var head = ReadHead(stream);
-					if (head == null)
+					var reader = new StreamReader(stream, Encoding.UTF8);
+					var head = new List<string>();
+					for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+						head.Add(line);
+					if (head.Count == 0)
 						return;
 					var requestLine = head[0].Split(' ');
 					int length = head.Skip(1).Select(h => h.Split(new[] { ':' }, 2))
 						.Where(h => h.Length == 2 && h[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
 						.Select(h => int.Parse(h[1].Trim())).FirstOrDefault();
-					var body = new byte[length];
-					for (int done = 0; done < length;)
+					var body = new StringBuilder();
+					var buffer = new char[4096];
+					while (Encoding.UTF8.GetByteCount(body.ToString()) < length)
 					{
-						int n = stream.Read(body, done, length - done);
+						int n = reader.Read(buffer, 0, buffer.Length);
 						if (n <= 0)
 							return;
-						done += n;
+						body.Append(buffer, 0, n);
 					}
 
 					string path = requestLine.Length > 1 ? requestLine[1] : "";
 					if (requestLine[0] == "GET" && path.EndsWith("/models"))
 						Send(stream, 200, "application/json", ListModels());
 					else if (requestLine[0] == "POST" && path.EndsWith("/chat/completions"))
-						Chat(stream, Encoding.UTF8.GetString(body));
+						Chat(stream, body.ToString());
 					else
 						SendError(stream, 404, "Unknown path: " + path);
 				}
 				catch (IOException) { }
-			}
-		}
-
-		static List<string> ReadHead(Stream stream)
-		{
-			var lines = new List<string>();
-			var line = new StringBuilder();
-			for (; ; )
-			{
-				int ch = stream.ReadByte();
-				if (ch < 0)
-					return null;
-				if (ch == '\r')
-					continue;
-				if (ch != '\n')
-				{
-					line.Append((char)ch);
-					continue;
-				}
-				if (line.Length == 0)
-					return lines;
-				lines.Add(line.ToString());
-				line.Clear();
 			}
 		}
 
