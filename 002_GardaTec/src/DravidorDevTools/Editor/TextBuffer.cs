@@ -425,8 +425,8 @@ public interface IUndoableEvent
 {
 }
 
-/// <summary>An edit of a text. The files also name it DocumentChangeEventArgs, TextEditEventArgs, ModelChangedEventArgs and TextModelChangedEventArgs.</summary>
-public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange
+/// <summary>An edit of a text; each is an undoable event. The files also name it DocumentChangeEventArgs, TextEditEventArgs, ModelChangedEventArgs and TextModelChangedEventArgs.</summary>
+public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange, IUndoableEvent
 {
 	public TextChangeEventArgs(TextChange change, ChangeSource author, TextBuffer.EditScope initiator) : base(initiator)
 	{
