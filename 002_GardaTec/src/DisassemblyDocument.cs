@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Dravidor.Core.Tools;
+using Dravidor.GUI.Portable.AdvancedEditor;
 using DravidorDevTools.Debugging;
 
 /// <summary>
@@ -55,8 +56,9 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 
 	/// <summary>
 	/// Reads the instructions around the location from the session, then their source lines, and
-	/// shows them; the instruction at the location becomes the selected one. A location shown
-	/// meanwhile replaces this one.
+	/// shows them; the instruction at the location becomes the selected one. Then the target's
+	/// state (the listing, its location as the current instruction and the names of the
+	/// registers) becomes the snapshot. A location shown meanwhile replaces this one.
 	/// </summary>
 	void LoadListing(DebugSession2 session, AddressExpression location)
 	{
@@ -73,6 +75,11 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 				ulong? address = location.GetStartAddress() ?? instructions?.FirstOrDefault().address;
 				SetSelectedInstruction(GetLineNumberOfAddress(address) is int line ? DebugExpressionHelper.GetPosition(GetLine(line)) : (DebugExpressionHelper.DocumentPosition?)null);
 				ActiveTaskStatus = null;
+				session.EnqueueOperation("Reading registers...", (engine, operation) => engine.GetEvaluator().GetFrameDetails(engine.GetCurrentFrame().Handle, null, operation.Status)).AddHandler(details =>
+				{
+					if (_Location == location)
+						SetSnapshot(new DisassemblyExecutionState(instructions, address, details?.RegisterSets.SelectMany(s => s.Registers).Select(r => r.Name)), session.GetPointerSize() is int size ? new DisassemblyArchitecture(size) : null);
+				});
 			});
 		});
 	}
@@ -156,6 +163,19 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 			return null;
 		int digits = (Architecture?.GetAddressSize() ?? 4) * 2;
 		return "0x" + address.Value.ToString("X" + digits);
+	}
+
+	/// <summary>The lines of the listing are instruction lines, which the breakpoint margin finds by their address.</summary>
+	protected override TextLine CreateLine(string text) => new InstructionLine(text);
+
+	/// <summary>A line of the listing, at the address of the instruction annotated on it.</summary>
+	class InstructionLine : TextLine, AddressDebugLine
+	{
+		public InstructionLine(string text) : base(0, text)
+		{
+		}
+
+		public ulong? GetAddress() => DebugExpressionHelper.GetPosition(this).Address;
 	}
 
 	public new void Dispose()

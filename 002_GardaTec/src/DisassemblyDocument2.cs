@@ -27,9 +27,14 @@ public partial class DisassemblyDocument2 : DocumentHostBase, IPresentableDocume
 		Status = new Dravidor.IDE.GUI.Documents.DisassemblyNavigationBar.ModelImpl(root.core.PreferencesFile);
 		Status.Bar.RequestEditorFocus += () => _Editor.Focus();
 		_Editor.AddEditorBar(Status);
+		var margin = new BreakpointMarginControl(root.Owner, _Editor, root.core.debugger.DocumentLocator.Registry, root.core.debugger.Breakpoints);
+		margin.MarginClicked += (control, args) => ToggleBreakpoint(args.Line, _Editor.GetPortableKeyModifiers());
+		_Editor.AddEditorBar(margin, true);
 		_Editor.EnableTooltipManager = true;
 		_Editor.ProvideTooltipContent += _Listing_MouseMove;
 		_DebugSessionModel = root.core.debugger;
+		// Until a listing is read, no instruction is current: Auto-Watch shows no names.
+		_Snapshot = new DisassemblyExecutionState(null, null, null);
 		_DebugSessionModel.StateChanged += _DebugSessionModel_Changed;
 		_DebugSessionModel.ExecutionStateChanged += TryNavigateToSource;
 	}

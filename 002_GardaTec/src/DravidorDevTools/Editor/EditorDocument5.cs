@@ -506,8 +506,8 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		/// <summary>The offset of the caret in the text.</summary>
 		public int Offset => _Document._Text.GetOffset(_Caret);
 
-		/// <summary>The line the caret is on.</summary>
-		public TextLine CurrentLine => new TextLine(_Caret.Line, _Document._Text.GetLine(_Caret.Line).Text ?? "");
+		/// <summary>The line the caret is on, with what is attached to it.</summary>
+		public TextLine CurrentLine => _Document.GetLine(_Caret.Line);
 
 		public void SetCaret(SourceCoordinates position) => MoveCaret(position, CaretMoveReason.Programmatic);
 		public void dr1(SourceCoordinates position) => SetCaret(position);

@@ -12,12 +12,16 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
     /// </summary>
     public class TextDocument
     {
-        private readonly List<TextLine> _Lines = new List<TextLine> { new TextLine(0, "") };
+        private readonly List<TextLine> _Lines = new List<TextLine>();
 
         public TextDocument(object owner)
         {
             Owner = owner;
+            _Lines.Add(CreateLine(""));
         }
+
+        /// <summary>A new line of the text; a document whose lines tell more gives its own kind of line.</summary>
+        protected virtual TextLine CreateLine(string text) => new TextLine(0, text);
 
         /// <summary>The object the document belongs to, if any.</summary>
         public object Owner { get; }
@@ -78,7 +82,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 // new ones come in.
                 _Lines[start.Line].Text = newLines[0];
                 _Lines.RemoveRange(start.Line + 1, end.Line - start.Line);
-                _Lines.InsertRange(start.Line + 1, newLines.Skip(1).Select(t => new TextLine(0, t)));
+                _Lines.InsertRange(start.Line + 1, newLines.Skip(1).Select(CreateLine));
                 firstChanged = Math.Min(firstChanged, start.Line);
                 changed = true;
             }
