@@ -9,8 +9,8 @@ using Xunit;
 
 /// <summary>
 /// The disassembly listing at a stop of the IDE's debugger (the GDB/MI engine on a C program built
-/// with gcc, on x86-64 Linux): the state of the stop that it gives Auto-Watch, and the breakpoints
-/// its lines show in the breakpoint margin.
+/// with gcc, on x86-64 Linux): the state of the stop that it gives Auto-Watch, the breakpoints its
+/// lines show in the breakpoint margin, and Toggle Breakpoint on its instructions.
 /// </summary>
 public class DisassemblyTests : IDisposable
 {
@@ -69,17 +69,35 @@ int main(void)
 	}
 
 	[AvaloniaFact]
-	public void TheBreakpointShowsAtTheLineOfItsInstruction()
+	public void TheBreakpointShowsAtTheLineOfItsInstructionAndToggleBreakpointSetsOneAtTheCaretsInstruction()
 	{
 		var listing = StopAndShowTheListing();
 		var registry = _Target.Ide.debugger.DocumentLocator.Registry;
 		ulong stop = _Target.Ide.debugger.GetActiveFrame().GetInfo().Address.Value;
 
 		// What the breakpoint margin draws for each line of the listing.
-		var shown = listing.Lines.Select(line => registry.Find(line).Breakpoint != ObservableBreakpointState.None).ToArray();
-		int breakpointLine = Array.IndexOf(shown, true);
-		Assert.Equal(1, shown.Count(b => b));
+		Func<bool[]> shown = () => listing.Lines.Select(line => registry.Find(line).Breakpoint != ObservableBreakpointState.None).ToArray();
+		int breakpointLine = Array.IndexOf(shown(), true);
+		Assert.Equal(1, shown().Count(b => b));
 		Assert.Equal(stop, listing.GetLineAddress(breakpointLine));
+
+		// Edit > Toggle Breakpoint on the next instruction, as the listing's commands are registered.
+		listing.GetView().SetCaret(new DravidorDevTools.Editor.Coordinates.SourceCoordinates(breakpointLine + 1, 0));
+		((IBreakpointCommands)_Target.Ide.debugger.Breakpoints.CreateDisassemblyCommands(listing)).ToggleBreakpoint(null);
+		DebuggedFolder.WaitFor(() => shown()[breakpointLine + 1] ? "" : null);
+		Assert.Equal(2, shown().Count(b => b));
+	}
+
+	[AvaloniaFact]
+	public void TheLinesOfAListingShownAtAnotherLocationAreAtTheirNewInstructions()
+	{
+		var listing = StopAndShowTheListing();
+		_State = null;
+		// As an address typed into the listing's address bar.
+		listing.PromptAddressChange(new AddressExpression.AddressText("main"), true);
+		DebuggedFolder.WaitFor(() => _State);
+
+		Assert.All(listing.Lines, line => Assert.Equal(listing.GetLineAddress(line.Index), ((AddressDebugLine)line).GetAddress()));
 	}
 
 	string Text(DebugValue value)
