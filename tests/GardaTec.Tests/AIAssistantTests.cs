@@ -13,7 +13,8 @@ using Xunit;
 /// The AI assistant against the language-model server's stand-in (stubs/ChatCompletionServerStub),
 /// started on loopback and named by the endpoint setting of the shipped chat-completions profile:
 /// Manage AI Models lists the server's models, and an editing session sends the prompt typed in
-/// its prompt editor and takes the reply.
+/// its prompt editor through the shipped prompt template and takes the reply; the start installs
+/// the shipped templates beside the user's own and keeps a template the user already has.
 /// </summary>
 public class AIAssistantTests : IDisposable
 {
@@ -65,8 +66,8 @@ public class AIAssistantTests : IDisposable
 
 	/// <summary>
 	/// An editing session on main.c, opened as a workspace folder, with the server's model added
-	/// through Manage AI Models and a prompt template of the user's; the instruction is typed into
-	/// the prompt editor of the AI Session window.
+	/// through Manage AI Models and the prompt template that the start installs (the shipped
+	/// AI/PromptTemplates); the instruction is typed into the prompt editor of the AI Session window.
 	/// </summary>
 	AiEditSession StartEditingSession(string instruction)
 	{
@@ -76,19 +77,6 @@ public class AIAssistantTests : IDisposable
 		WaitFor(() => import.FilteredModels != null);
 		import.FilteredModels.Single(m => m.ToString() == "stub-coder").IsChecked = true;
 		import.CommitPage(Dravidor.GUI.Portable.Dialogs.ToggleState2.FORWARD);
-		Directory.CreateDirectory(engine.PromptTemplatesFolder);
-		ConfigSerializer.Save(new ObroVex.Templates.AdvancedPromptTemplate
-		{
-			Name = "Edit",
-			InitialTemplate = new ObroVex.Templates.AdvancedPromptTemplate.PromptTemplate
-			{
-				Parts = new ObroVex.Templates.AdvancedPromptTemplate.Part[]
-				{
-					new ObroVex.Templates.AdvancedPromptTemplate.Part.PrimarySnippet { Header = new[] { "The code:" } },
-					new ObroVex.Templates.AdvancedPromptTemplate.Part.UserPrompt { Header = new[] { "The request:" } },
-				}
-			},
-		}, Path.Combine(engine.PromptTemplatesFolder, "Edit.prompt"), new Type[0]);
 
 		var dir = Directory.CreateTempSubdirectory("ai").FullName;
 		var file = Path.Combine(dir, "main.c");
@@ -132,6 +120,19 @@ public class AIAssistantTests : IDisposable
 		Assert.Contains("return 0;", ((ObroVex.Interfaces.TextChatMessage)session.ChatMessages.Last()).Text);
 
 	}
+	[AvaloniaFact]
+	public void TheStartKeepsThePromptTemplateTheUserHas()
+	{
+		var core = _Ide.Start();
+		var own = Path.Combine(core.AppDataFolder, "AI", "PromptTemplates", "Edit.prompt");
+		Directory.CreateDirectory(Path.GetDirectoryName(own));
+		File.WriteAllText(own, "<AdvancedPromptTemplate><Name>Mine</Name></AdvancedPromptTemplate>");
+
+		var engine = AIHost.Start(core);
+		Assert.Equal("<AdvancedPromptTemplate><Name>Mine</Name></AdvancedPromptTemplate>", File.ReadAllText(own));
+		Assert.Equal(new[] { "Debug", "Mine" }, engine.AdvancedPromptTemplates.m6o2().Select(t => t.dz1().Name));
+	}
+
 	[AvaloniaFact]
 	public void AStepWhoseServerIsGoneFailsWithTheReason()
 	{

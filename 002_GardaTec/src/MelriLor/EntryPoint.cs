@@ -212,18 +212,27 @@ namespace MelriLor
 		}
 
 		/// <summary>
-		/// Copies the AI service profiles that the program ships (AI/ServiceProfiles beside the IDE
-		/// bundle) into the user's AI folder, where RegisterModelDrivers reads them beside the user's
-		/// own profiles; a shipped profile replaces the copy an earlier version left there.
+		/// Copies the AI service profiles and prompt templates that the program ships
+		/// (AI/ServiceProfiles and AI/PromptTemplates beside the IDE bundle) into the user's AI
+		/// folder, where RegisterModelDrivers and the engine's template store read them beside the
+		/// user's own. A shipped profile replaces the copy an earlier version left there; a template
+		/// the user already has is kept.
 		/// </summary>
 		public static void InstallServiceProfiles(string shippedFolder, string storageFolder)
 		{
-			var source = Path.Combine(shippedFolder, "ServiceProfiles");
-			var target = Path.Combine(storageFolder, "ServiceProfiles");
-			Directory.CreateDirectory(target);
-			if (Directory.Exists(source))
-				foreach (var fn in Directory.GetFiles(source))
-					File.Copy(fn, Path.Combine(target, Path.GetFileName(fn)), true);
+			foreach (var (folder, replace) in new[] { ("ServiceProfiles", true), ("PromptTemplates", false) })
+			{
+				var source = Path.Combine(shippedFolder, folder);
+				var target = Path.Combine(storageFolder, folder);
+				Directory.CreateDirectory(target);
+				if (Directory.Exists(source))
+					foreach (var fn in Directory.GetFiles(source))
+					{
+						var copy = Path.Combine(target, Path.GetFileName(fn));
+						if (replace || !File.Exists(copy))
+							File.Copy(fn, copy, replace);
+					}
+			}
 		}
 
 		public static void RegisterModelDrivers(AIModelCatalog reg, string startupMessageRegexes)
