@@ -16,7 +16,8 @@ public static class DebugInfo
 	const int FormatVersion = 2;
 
 	/// <summary>
-	/// Builds a snapshot of every thread of the process. Each frame's file is stored as the index
+	/// Builds a snapshot of every thread of the process, or of its current thread while its
+	/// threads were not loaded (no view asked for them). Each frame's file is stored as the index
 	/// that getPathIndex gives for its path; threadIndices, when given, receives the position of
 	/// each thread in the snapshot.
 	/// </summary>
@@ -25,7 +26,10 @@ public static class DebugInfo
 		var info = new DebugMethodInfo();
 		var threads = new List<SequencePointGroup>();
 		DebugThread current = process?.Frames;
-		foreach (var thread in process?.Threads?.GetAll() ?? Array.Empty<DebugThread>())
+		DebugThread[] all = process?.Threads?.GetAll();
+		if ((all == null || all.Length == 0) && current != null)
+			all = new[] { current };
+		foreach (var thread in all ?? Array.Empty<DebugThread>())
 		{
 			if (thread == null)
 				continue;

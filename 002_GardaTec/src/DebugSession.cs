@@ -436,6 +436,16 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 			foreach (var item in items ?? Array.Empty<ItemsWithDuration>())
 				methodInfo.TotalDuration += item.Duration;
 
+			// The values read at this stop (by the breakpoint's recording job, the locals and the
+			// watch) are indexed as well, so that the type map knows them and they are kept.
+			foreach (var item in items.EnsureNotNull().WhereNotNull())
+				foreach (var watch in item.Items ?? Array.Empty<DebugInfo.WatchItem>())
+					if (watch.GetValue() != null)
+						GetOrCreateNode(watch.GetValue(), null, new FrameLocator(watch.GetThreadIndex(), watch.GetFrameIndex())).MarkUsed();
+			foreach (var pending in pendingExpressions)
+				if (pending.Expression != null && threadIndices.TryGetValue(pending.Thread, out int threadIndex))
+					GetOrCreateNode(pending.Expression, null, new FrameLocator(threadIndex, pending.FrameIndex)).MarkUsed();
+
 			TypeMap typeMap = session.expressionRegistry.CreateTypeMap(nodesByValue.Select(kv => new KeyValuePair<DebugValue, TypeInfo>(kv.Key, kv.Value.PathKey)));
 
 			foreach (var item in items.EnsureNotNull().WhereNotNull())
@@ -649,6 +659,8 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 							{
 								FileSnapshot snapshot = mainWorkspace.LanguageSystem.OpenOutline(path, true, default(DocumentPath), out IndexSettings settings);
 								data = default(Folding.DocumentData);
+								// The snapshot's text is the document's contents; its tokens are decoded later.
+								result.Contents = snapshot?.Text == null ? null : Encoding.UTF8.GetBytes(snapshot.Text);
 								if (settings is IDecoder decoder)
 									result.Reader = readQueue.Enqueue(snapshot, decoder);
 							}

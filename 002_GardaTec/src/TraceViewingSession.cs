@@ -22,6 +22,7 @@ public class TraceViewingSession : EmbeddedTraceSessionViewer, IDisposable, ISim
 		this.m_TraceSession = traceSession;
 		// The navigator is created once here and handed out unchanged by Navigator.
 		m_Navigator = new LimitedNavigator(dispatcher, false);
+		((LimitedNavigator)m_Navigator).Events = IterateAllEvents;
 	}
 
 	public ITracingGUIHost GuiHost
@@ -83,5 +84,15 @@ public class TraceViewingSession : EmbeddedTraceSessionViewer, IDisposable, ISim
 	public OperationStatusReport UpdateStatus()
 	{
 		return default(OperationStatusReport);
+	}
+}
+
+/// <summary>
+/// The viewer of a saved debug session being replayed: the timeline opens on its first event.
+/// </summary>
+public class RecordedViewingSession : TraceViewingSession, IRecordedTraceSession
+{
+	public RecordedViewingSession(EmbeddedTraceSession traceSession, UiDispatcher dispatcher) : base(traceSession, dispatcher)
+	{
 	}
 }

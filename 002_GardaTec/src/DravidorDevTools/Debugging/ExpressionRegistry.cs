@@ -75,6 +75,20 @@ namespace DravidorDevTools.Debugging
 				}
 			}
 		}
+
+		/// <summary>Reads what WriteTo wrote.</summary>
+		public static ExpressionRegistry ReadFrom(Stream stream)
+		{
+			var data = new MemoryStream();
+			stream.CopyTo(data);
+			var reader = new TraceStream(data.ToArray());
+			var registry = new ExpressionRegistry();
+			for (int count = reader.ReadInt32(); count > 0; count--)
+				registry.GetTypeIndex(reader.ReadByteLengthPrefixString(null));
+			for (int count = reader.ReadInt32(); count > 0; count--)
+				registry._Expressions.Add((reader.ReadByteLengthPrefixString(null), (int)reader.ReadVariableSizeLong(true), (int)reader.ReadVariableSizeLong(true)));
+			return registry;
+		}
 	}
 
 	/// <summary>

@@ -1,10 +1,10 @@
-// Stand-in for the trace file engine: RecordedTraceEvents keeps the tracepoint groups, the
-// recorded events and the stored source documents of a recorded debug session in memory, so that
-// the IDE's recording, timeline and replay code runs. Writing and reading the trace file format
-// itself (compressed streams on disk) is the engine's part and is not rebuilt.
+// The recorder of a debug session: RecordedTraceEvents keeps the tracepoint groups, the recorded
+// events and the stored source documents in memory while the session runs, and saves them into
+// the session's file when it is disposed (TraceFileFormat describes the file; ff12 reads it).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -114,7 +114,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// <summary>
 	/// Decodes the data of the events of one kind of tracepoint.
 	/// </summary>
-	public abstract class TraceSchema
+	public abstract class TraceSchema : hok2
 	{
 		public abstract SchemaReadResult ob3(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData);
 	}
@@ -142,7 +142,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// A source document stored with a trace, so a replay shows the source as it was: its path,
 	/// its contents (null when only the path is known) and their hash.
 	/// </summary>
-	public class wt92
+	public class wt92 : lcx2
 	{
 		public wt92(int id, DocumentPath path, byte[] contents)
 		{
@@ -227,10 +227,12 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		public ITraceEvent jn2() => _Position >= _First ? _Trace.GetEvent(_Position) : null;
 
+		/// <summary>A backward read before any other starts at the last event.</summary>
 		public ITraceEvent ReadNextEvent(ReadMode mode)
 		{
 			int step = mode == ReadMode.Backward ? -1 : 1;
-			for (int i = _Position + step; i >= _First && i <= _Last && i < _Trace.GetEventCount(); i += step)
+			int start = step < 0 && _Position < _First ? Math.Min(_Last, _Trace.GetEventCount() - 1) : _Position + step;
+			for (int i = start; i >= _First && i <= _Last && i < _Trace.GetEventCount(); i += step)
 			{
 				var e = _Trace.GetEvent(i);
 				if (_Filter.Matches(e))
@@ -319,6 +321,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		readonly TraceOpenOptions _Options;
 		readonly List<RecordedEvent> _Events = new List<RecordedEvent>();
 		readonly List<wt92> _Documents = new List<wt92>();
+		readonly List<StoredTracepoint> _Tracepoints = new List<StoredTracepoint>();
 		readonly Dictionary<PersistentTracepointLocation, TracepointGroup> _Groups = new Dictionary<PersistentTracepointLocation, TracepointGroup>();
 		RecordedEventAnnotationCollection _Annotations;
 
@@ -426,10 +429,91 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			}
 		}
 
+		/// <summary>Saves a trace being recorded into its file, then lets go of the events.</summary>
 		public void Dispose()
 		{
+			if (!_Options.ReadOnly && _Path != null)
+				Save();
 			lock (_Events)
 				_Events.Clear();
+		}
+
+		void Save()
+		{
+			RecordedEvent[] events;
+			lock (_Events)
+				events = _Events.ToArray();
+			using (var archive = new ZipArchive(File.Create(_Path), ZipArchiveMode.Create))
+			{
+				TraceBeingSaved?.Invoke(new Appender(archive));
+				TraceFileFormat.WritePart(archive, TraceFileFormat.UserHeader, w => w.Write((byte)0));
+				StoredTracepoint[] tracepoints;
+				lock (_Groups)
+					tracepoints = _Tracepoints.ToArray();
+				var groups = tracepoints.Select(t => t.Group).Distinct().ToList();
+				TraceFileFormat.WritePart(archive, TraceFileFormat.Tracepoints, w =>
+				{
+					w.Write(groups.Count);
+					foreach (var group in groups)
+					{
+						w.WriteText(group.Location.Kind);
+						w.WriteText(group.Location.Scope);
+						w.WriteText(group.Location.ID);
+						w.WriteText(group.Title);
+						w.Write((int)group.Icon);
+					}
+					w.Write(tracepoints.Length);
+					foreach (var tracepoint in tracepoints)
+					{
+						w.Write(groups.IndexOf(tracepoint.Group));
+						w.WriteText(tracepoint.Position.FilePath);
+						w.Write(tracepoint.Position.LineIndex);
+						w.WriteText(tracepoint.Name);
+						w.WriteBytes(TraceFileFormat.WriteSchema(tracepoint.Schema));
+					}
+				});
+				TraceFileFormat.WritePart(archive, TraceFileFormat.Events, w =>
+				{
+					w.Write(events.Length);
+					foreach (var e in events)
+					{
+						w.Write(Array.IndexOf(tracepoints, e.Tracepoint));
+						w.Write((int)e.Info.Icon);
+						w.WriteText(e.Info.Text);
+						w.Write(e.Info.Timestamp);
+						w.Write((int)e.Info.Flags);
+						w.Write(e.Info.Depth);
+						w.WriteBytes(e.Data);
+					}
+				});
+				wt92[] documents;
+				lock (_Documents)
+					documents = _Documents.ToArray();
+				TraceFileFormat.WritePart(archive, TraceFileFormat.Documents, w =>
+				{
+					w.Write(documents.Length);
+					foreach (var document in documents)
+					{
+						w.WriteText(document.axk2.FullPath);
+						w.WriteBytes(document.cil2);
+					}
+				});
+				if (_Annotations != null)
+					TraceFileFormat.WritePart(archive, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, new[] { _Annotations }));
+			}
+		}
+
+		/// <summary>Writes the streams of the TraceBeingSaved handlers as parts of the file, named by their extension.</summary>
+		class Appender : ITraceFileAppender<TraceStreamKind>
+		{
+			readonly ZipArchive _Archive;
+
+			public Appender(ZipArchive archive) => _Archive = archive;
+
+			public Stream CreateStream(string extension, TraceStreamKind kind, CompressionAlgorithm algorithm, int blockSize, CompressionLevel level, object header, object options)
+			{
+				return _Archive.CreateEntry(extension, algorithm == CompressionAlgorithm.None ? System.IO.Compression.CompressionLevel.NoCompression : System.IO.Compression.CompressionLevel.Optimal).Open();
+			}
 		}
 
 		/// <summary>
@@ -462,7 +546,10 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 			public StoredTracepoint CreateTracepoint(TracepointPosition position, string name, object schema, object options)
 			{
-				return new StoredTracepoint(_Owner, this, position, name, schema);
+				var tracepoint = new StoredTracepoint(_Owner, this, position, name, schema);
+				lock (_Owner._Groups)
+					_Owner._Tracepoints.Add(tracepoint);
+				return tracepoint;
 			}
 		}
 

@@ -1,29 +1,78 @@
-// Stand-in for the trace file engine's reader of saved debug sessions (.dbgsession files) and for
-// the streams it stores beside the events (the expression index, the address index, the live
-// watch values). Like RecordedTraceEvents (the stand-in for the engine's recorder), it does
-// not read or write the trace file format: a saved session opens as an empty read-only trace with
-// no stored streams, whose annotation sets live in memory; the recording of live watch values
-// keeps none. The IDE's replay, annotation and live-watch code runs over it unchanged.
+// The reader of saved debug sessions (.dbgsession files, see TraceFileFormat): their events,
+// tracepoints, stored sources, annotation sets and the streams stored beside the events (the
+// expression index, the address index, the live watch values).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using Dravidor.Core.Tools;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Documents;
 
 namespace DravidorDevTools.FileFormats.TraceFiles
 {
-	/// <summary>A saved debug session opened for replay.</summary>
+	/// <summary>A saved debug session opened for replay: the file is read whole when it is opened.</summary>
 	public class ff12 : RecordedTraceEvents
 	{
 		readonly dqn2 _SchemaFactory;
+		readonly Dictionary<string, byte[]> _Parts;
 
 		/// <param name="schemaFactory">Decides how each tracepoint schema stored in the file is read.</param>
+		/// <exception cref="InvalidDataException">The file is not a recorded session, or it is damaged.</exception>
 		public ff12(string path, ISourceDocumentProvider sourceProvider, dqn2 schemaFactory)
 			: base(path, sourceProvider, new TraceOpenOptions(true), 0, null, null, null, null)
 		{
 			_SchemaFactory = schemaFactory;
+			try
+			{
+				_Parts = TraceFileFormat.ReadParts(path);
+				var tracepoints = new List<StoredTracepoint>();
+				using (var reader = Part(TraceFileFormat.Tracepoints))
+				{
+					var groups = new TracepointGroup[reader.ReadInt32()];
+					for (int i = 0; i < groups.Length; i++)
+						groups[i] = CreateTracepointGroup(new PersistentTracepointLocation(reader.ReadText(), reader.ReadText(), reader.ReadText()), reader.ReadText(), (TracepointTypeIcon)reader.ReadInt32(), null);
+					for (int count = reader.ReadInt32(); count > 0; count--)
+					{
+						var group = groups[reader.ReadInt32()];
+						var position = new TracepointPosition(reader.ReadText(), reader.ReadInt32());
+						string name = reader.ReadText();
+						var chunk = new MemoryChunk(reader.ReadBytes(), 0, -1);
+						tracepoints.Add(group.CreateTracepoint(position, name, _SchemaFactory.ReadSchema(ref chunk, new v2h.oic()), null));
+					}
+				}
+				using (var reader = Part(TraceFileFormat.Events))
+				{
+					for (int count = reader.ReadInt32(); count > 0; count--)
+					{
+						var tracepoint = tracepoints[reader.ReadInt32()];
+						var info = new TraceEventInfo((TraceEventIcon)reader.ReadInt32(), reader.ReadText(), reader.ReadUInt64(), (TraceEventFlags)reader.ReadInt32()) { Depth = reader.ReadInt32() };
+						Append(tracepoint, new[] { new TraceStream(reader.ReadBytes()) }, info);
+					}
+				}
+				using (var reader = Part(TraceFileFormat.Documents))
+				{
+					for (int count = reader.ReadInt32(); count > 0; count--)
+					{
+						var path2 = new DocumentPath(reader.ReadText());
+						byte[] contents = reader.ReadBytes();
+						FindStoredDocument(path2, contents == null ? null : Encoding.UTF8.GetString(contents));
+					}
+				}
+				if (_Parts.ContainsKey(TraceFileFormat.Annotations))
+					using (var reader = Part(TraceFileFormat.Annotations))
+						fmt1.AdvancedEventAnnotationSets = TraceFileFormat.ReadAnnotationSets(reader);
+			}
+			catch (Exception ex) when (!(ex is IOException) || ex is EndOfStreamException)
+			{
+				throw new InvalidDataException(Path.GetFileName(path) + " is damaged or is not a recorded debug session: " + ex.Message, ex);
+			}
 		}
+
+		BinaryReader Part(string name) => new BinaryReader(new MemoryStream(_Parts[name], false), Encoding.UTF8);
+
+		Stream OpenPart(string name) => _Parts.TryGetValue(name, out var data) ? new MemoryStream(data, false) : null;
 
 		/// <summary>The file's header: what is stored with the session besides its events.</summary>
 		public Header fmt1 { get; } = new Header();
@@ -31,20 +80,22 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The header, to be changed before pwg2 writes it back.</summary>
 		public Header obh2() => fmt1;
 
-		/// <summary>Writes the changed header back into the file; the stand-in keeps it in memory only.</summary>
+		/// <summary>Writes the header's annotation sets back into the file.</summary>
 		public void pwg2()
 		{
+			if (fmt1.AdvancedEventAnnotationSets != null)
+				TraceFileFormat.ReplacePart(TraceFilePath, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, fmt1.AdvancedEventAnnotationSets));
 		}
 
-		/// <summary>The expression index stored with the events, or null (the stand-in stores none).</summary>
-		public Stream ort() => null;
-		/// <summary>The address index (addresses of the source lines), or null (the stand-in stores none).</summary>
-		public Stream w7c1() => null;
-		/// <summary>The recorded live watch values, or null (the stand-in stores none).</summary>
-		public Stream pih2() => null;
+		/// <summary>The expression index stored with the events, or null.</summary>
+		public Stream ort() => OpenPart(".expindex");
+		/// <summary>The address index (addresses of the source lines), or null.</summary>
+		public Stream w7c1() => OpenPart(".binary");
+		/// <summary>The recorded live watch values, or null.</summary>
+		public Stream pih2() => OpenPart("vars");
 
-		/// <summary>The sources of the debugged process stored with the session (none in the stand-in).</summary>
-		public StoredSource[] cl4() => Array.Empty<StoredSource>();
+		/// <summary>The source documents stored with their contents, as sources of the debugged process.</summary>
+		public StoredSource[] cl4() => Enumerable.Range(0, hi2()).Select(GetDocument).Where(d => d.cil2 != null).Select(d => new StoredSource(d)).ToArray();
 
 		/// <summary>The number of source documents stored with the session.</summary>
 		public int hi2()
@@ -62,9 +113,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is wt92 document ? new SavedFileRecord(document.axk2) : null;
 
 		/// <summary>The user header of the file (see t5p1), or null.</summary>
-		public byte[] GetMutableAreaContents() => Dravidor.IDE.Framework.Debugging.Recording.t5p1.hrm1(TraceFilePath);
+		public byte[] GetMutableAreaContents() => _Parts.GetValueOrDefault(TraceFileFormat.UserHeader);
 
-		/// <summary>The names of the graphs stored with the session (none in the stand-in).</summary>
+		/// <summary>The names of the graphs stored with the session: the recorder stores none.</summary>
 		public string[] GetStoredGraphNames() => Array.Empty<string>();
 
 		public class Header
@@ -102,11 +153,6 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 	}
 
-	/// <summary>A schema without fields.</summary>
-	public class zl81 : hok2
-	{
-	}
-
 	public static class v2h
 	{
 		/// <summary>What a schema reader knows about the trace it reads from.</summary>
@@ -130,7 +176,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		BackgroundTasks ITracepointSource.GetIndexingTask() => Metadata;
 
-		/// <summary>The tracepoints of the stored sources: the stand-in reads no stored sources (see the top of this file), so none.</summary>
+		/// <summary>The coded tracepoints of the stored sources: none, as no language driver in the tree finds coded tracepoints (ITracepointBackend).</summary>
 		System.Collections.Generic.IEnumerable<CodedTracepoint> ITracepointSource.BuildTracepointCache() => Array.Empty<CodedTracepoint>();
 
 		/// <summary>The sources come from the trace, not from the disk: nothing is discarded.</summary>
@@ -157,8 +203,8 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 	public static class mn51
 	{
-		/// <summary>Reads the expression index stored with a trace; the stand-in has none to read and gives an empty index.</summary>
-		public static TraceReaderFactory lma2(Stream stream) => new ExpressionRegistry();
+		/// <summary>Reads the expression index stored with a trace.</summary>
+		public static TraceReaderFactory lma2(Stream stream) => ExpressionRegistry.ReadFrom(stream);
 	}
 }
 
@@ -166,27 +212,21 @@ namespace Dravidor.IDE.Framework.Debugging.Recording
 {
 	public static class t5p1
 	{
-		static readonly System.Collections.Generic.Dictionary<string, byte[]> _Headers = new System.Collections.Generic.Dictionary<string, byte[]>();
-
-		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup), or null; the stand-in keeps headers in memory.</summary>
-		public static byte[] hrm1(string path)
-		{
-			lock (_Headers)
-				return _Headers.TryGetValue(path, out var header) ? (byte[])header.Clone() : null;
-		}
+		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup), or null.</summary>
+		public static byte[] hrm1(string path) => DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.ReadPart(path, DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.UserHeader);
 
 		/// <summary>Replaces the user header of a saved session file.</summary>
 		public static void UpdateMutableFileData(string path, byte[] header)
 		{
-			lock (_Headers)
-				_Headers[path] = (byte[])header.Clone();
+			DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.ReplacePart(path, DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.UserHeader, w => w.Write(header));
 		}
 	}
 }
 
 /// <summary>
 /// The recording of the live watches' values during a session, saved into the session's trace
-/// (the "vars" stream). The stand-in keeps no values: nothing is replayed from a saved session.
+/// (the "vars" stream). It keeps no values: live watches read a probe's live memory
+/// (ExpressionValueItem.GetLiveMemorySource), which nothing in the tree gives.
 /// </summary>
 public class SessionWriter : IDisposable
 {
