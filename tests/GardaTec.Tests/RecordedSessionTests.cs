@@ -98,22 +98,7 @@ int main(void)
 		// The replay shows the sources stored in the file.
 		File.Delete(Path.Combine(_Target.Folder, "prog.c"));
 		var debugger = _Target.Ide.debugger;
-		// The timeline as MainController's TraceTimelineController joins it (MainController.cs:2036-2056).
-		var timeline = new TraceViewModel(debugger.CurrentLocation);
-		timeline.SelectedEventChanged += (sender, e) =>
-		{
-			if (e.Session != TraceSession.External)
-				debugger.SessionController.SetCurrentEvent(e.Event);
-		};
-		debugger.SessionController.SessionChanged += (sender, session) =>
-		{
-			timeline.AttachSession(session);
-			if (session is IRecordedTraceSession)
-			{
-				timeline.EnsureEventsLoaded();
-				timeline.HandleSelectionRequest(new SelectionRequest(SeverityLevel.Minor, TraceSession.Initial, null));
-			}
-		};
+		var timeline = AttachTimeline();
 		_Target.Ended = null;
 
 		// The .dbgsession document's Replay.
@@ -145,15 +130,27 @@ int main(void)
 	}
 
 	[AvaloniaFact]
-	public void AStopAtAPlainBreakpointKeepsTheValuesTheLocalsShowed()
+	public void AStopAtAPlainBreakpointKeepsTheValuesTheLocalsShowedAndTheTimelineShowsIt()
 	{
 		_Target.Build(Source);
 		_Target.Open("prog");
 		var debugger = _Target.Ide.debugger;
+		var timeline = AttachTimeline();
 		_Target.Ide.workspace.RecordDebugSessions = true;
 		debugger.Breakpoints.ToggleAt(new DocumentPath(Path.Combine(_Target.Folder, "prog.c")), new SourceCoordinates(RecordedLine, 0), BreakpointManager3.ToggleAction.Toggle);
+		// As the call stack window asks for the frames of the stop while it is shown.
+		debugger.SetThreadsRequestedFields(debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
 		debugger.StartDebugging2(DebugStartKind.Regular);
 		Assert.Equal("1", Local("n"));
+		debugger.ResumeSession(DebugResumeKind.Continue);
+		DebuggedFolder.WaitFor(() => Local("n") == "2" ? "" : null);
+
+		// Step Back while stopped shows the first stop as it was recorded.
+		debugger.GoToHistoricalStep(HistoricalStepKind.Backward);
+		DebuggedFolder.WaitFor(() => timeline.SelectedEvent?.SerialNumber == 0 ? "" : null);
+		Assert.Equal("1", Local("n"));
+		Assert.Equal(new[] { "square", "main" }, debugger.GetCurrentThread().GetFrames().Select(f => f.DisplayName));
+		debugger.SessionController.ClearSelection();
 		debugger.Breakpoints.Breakpoints.Single().Delete();
 		debugger.ResumeSession(DebugResumeKind.Continue);
 		DebuggedFolder.WaitFor(() => _Target.Ended);
@@ -181,6 +178,28 @@ int main(void)
 		Assert.Contains("damaged.dbgsession is damaged or is not a recorded debug session", DebuggedFolder.WaitFor(() => _Target.Ended).SessionInfo.DebugSessionSummaryText);
 		Assert.False(debugger.IsActive);
 		Assert.False(debugger.SessionController.HasLoadedTrace);
+	}
+
+	/// <summary>The Debugger Timeline, as MainController's TraceTimelineController joins it to the debugger (MainController.cs:2036-2056).</summary>
+	TraceViewModel AttachTimeline()
+	{
+		var debugger = _Target.Ide.debugger;
+		var timeline = new TraceViewModel(debugger.CurrentLocation);
+		timeline.SelectedEventChanged += (sender, e) =>
+		{
+			if (e.Session != TraceSession.External)
+				debugger.SessionController.SetCurrentEvent(e.Event);
+		};
+		debugger.SessionController.SessionChanged += (sender, session) =>
+		{
+			timeline.AttachSession(session);
+			if (session is IRecordedTraceSession)
+			{
+				timeline.EnsureEventsLoaded();
+				timeline.HandleSelectionRequest(new SelectionRequest(SeverityLevel.Minor, TraceSession.Initial, null));
+			}
+		};
+		return timeline;
 	}
 
 	/// <summary>The value of a local of the selected stop, as the Locals window shows it.</summary>

@@ -17,6 +17,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 		readonly dqn2 _SchemaFactory;
 		readonly Dictionary<string, byte[]> _Parts;
+		bool _HeaderChanged;
 
 		/// <param name="schemaFactory">Decides how each tracepoint schema stored in the file is read.</param>
 		/// <exception cref="InvalidDataException">The file is not a recorded session, or it is damaged.</exception>
@@ -55,9 +56,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				{
 					for (int count = reader.ReadInt32(); count > 0; count--)
 					{
-						var path2 = new DocumentPath(reader.ReadText());
+						var document = new DocumentPath(reader.ReadText());
 						byte[] contents = reader.ReadBytes();
-						FindStoredDocument(path2, contents == null ? null : Encoding.UTF8.GetString(contents));
+						FindStoredDocument(document, contents == null ? null : Encoding.UTF8.GetString(contents));
 					}
 				}
 				if (_Parts.ContainsKey(TraceFileFormat.Annotations))
@@ -78,12 +79,16 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public Header fmt1 { get; } = new Header();
 
 		/// <summary>The header, to be changed before pwg2 writes it back.</summary>
-		public Header obh2() => fmt1;
+		public Header obh2()
+		{
+			_HeaderChanged = true;
+			return fmt1;
+		}
 
-		/// <summary>Writes the header's annotation sets back into the file.</summary>
+		/// <summary>Writes the header's annotation sets back into the file, when they were taken to be changed (obh2).</summary>
 		public void pwg2()
 		{
-			if (fmt1.AdvancedEventAnnotationSets != null)
+			if (_HeaderChanged && fmt1.AdvancedEventAnnotationSets != null)
 				TraceFileFormat.ReplacePart(TraceFilePath, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, fmt1.AdvancedEventAnnotationSets));
 		}
 
