@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Dravidor.IDE.Framework.Debugging;
 using DravidorDevTools.Debugging;
 using DravidorDevTools.Debugging.Tracing;
+using DravidorDevTools.Debugging.Tracing.Annotations;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
 using DravidorDevTools.FileFormats.TraceFiles;
@@ -121,12 +122,17 @@ int main(void)
 		debugger.GoToHistoricalStep(HistoricalStepKind.Last);
 		DebuggedFolder.WaitFor(() => timeline.SelectedEvent.SerialNumber == 2 ? "" : null);
 
-		// Annotations changed while replaying are kept in the file.
-		debugger.SessionController.Annotations.SetReport("square returns n * n");
+		// A comment added while replaying (as the AI assistant comments the stop it ended at) is kept in the file.
+		var step = new AIControlStepSummary("Read result", 0) { RawAIReply = "result is n * n" };
+		debugger.SessionController.Annotations.OnEvent(new RecordedStop(1), new DebugEventData(new[] { step }, null));
 		debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
 		using (var session = new ff12(file, null, new TracepointSchemaFactory()))
-			Assert.Equal("square returns n * n", session.fmt1.AdvancedEventAnnotationSets.Last().PrimaryReport);
+		{
+			var annotations = session.fmt1.AdvancedEventAnnotationSets.Single();
+			Assert.Equal(Report, annotations.PrimaryReport);
+			Assert.Equal("result is n * n", annotations.Comments[1].GetControlSteps().Single().RawAIReply);
+		}
 	}
 
 	[AvaloniaFact]
@@ -200,6 +206,18 @@ int main(void)
 			}
 		};
 		return timeline;
+	}
+
+	/// <summary>A stop that was stored as the recorded event with the number, as the recorder reports it.</summary>
+	sealed class RecordedStop : DebugEventArgs
+	{
+		readonly int _Number;
+
+		public RecordedStop(int number) => _Number = number;
+
+		public string Text => null;
+		public int GetResult() => _Number;
+		public void SetText(string text) { }
 	}
 
 	/// <summary>The value of a local of the selected stop, as the Locals window shows it.</summary>
