@@ -186,7 +186,7 @@ int main(void)
 		Assert.False(debugger.SessionController.HasLoadedTrace);
 	}
 
-	/// <summary>The Debugger Timeline, as MainController's TraceTimelineController joins it to the debugger (MainController.cs:2036-2056).</summary>
+	/// <summary>The Debugger Timeline, as MainController's TraceTimelineController joins it to the debugger (MainController.cs:1990-1998, 2035-2058).</summary>
 	TraceViewModel AttachTimeline()
 	{
 		var debugger = _Target.Ide.debugger;
