@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using ChatCompletionServerStub;
 using DravidorDevTools.Documents;
+using DravidorDevTools.RegularExpressions;
 using ObroVex.GUI.ToolWindows;
 using ObroVex.Wizards.ModelImport;
 using Xunit;
@@ -14,7 +15,8 @@ using Xunit;
 /// started on loopback and named by the endpoint setting of the shipped chat-completions profile:
 /// Manage AI Models lists the server's models, and an editing session sends the prompt typed in
 /// its prompt editor through the shipped prompt template and takes the reply; the start installs
-/// the shipped templates beside the user's own and keeps a template the user already has.
+/// the shipped templates beside the user's own and keeps a template the user already has; the
+/// regex generation of Build Message Regexes asks through the shipped Regex texts.
 /// </summary>
 public class AIAssistantTests : IDisposable
 {
@@ -64,6 +66,17 @@ public class AIAssistantTests : IDisposable
 		Assert.Equal(new[] { "stub-coder", "stub-reviewer" }, selectionPage.FilteredModels.Select(m => m.ToString()));
 	}
 
+	/// <summary>The AI engine as the start makes it, with the server's model added through Manage AI Models.</summary>
+	AIEditingEngine StartWithServerModel(MainWorkspace core)
+	{
+		var engine = AIHost.Start(core);
+		var import = ImportFrom(engine, _Server.Endpoint);
+		WaitFor(() => import.FilteredModels != null);
+		import.FilteredModels.Single(m => m.ToString() == "stub-coder").IsChecked = true;
+		import.CommitPage(Dravidor.GUI.Portable.Dialogs.ToggleState2.FORWARD);
+		return engine;
+	}
+
 	/// <summary>
 	/// An editing session on main.c, opened as a workspace folder, with the server's model added
 	/// through Manage AI Models and the prompt template that the start installs (the shipped
@@ -72,11 +85,7 @@ public class AIAssistantTests : IDisposable
 	AiEditSession StartEditingSession(string instruction)
 	{
 		var core = _Ide.Start();
-		var engine = AIHost.Start(core);
-		var import = ImportFrom(engine, _Server.Endpoint);
-		WaitFor(() => import.FilteredModels != null);
-		import.FilteredModels.Single(m => m.ToString() == "stub-coder").IsChecked = true;
-		import.CommitPage(Dravidor.GUI.Portable.Dialogs.ToggleState2.FORWARD);
+		var engine = StartWithServerModel(core);
 
 		var dir = Directory.CreateTempSubdirectory("ai").FullName;
 		var file = Path.Combine(dir, "main.c");
@@ -131,6 +140,28 @@ public class AIAssistantTests : IDisposable
 		var engine = AIHost.Start(core);
 		Assert.Equal("<AdvancedPromptTemplate><Name>Mine</Name></AdvancedPromptTemplate>", File.ReadAllText(own));
 		Assert.Equal(new[] { "Debug", "Mine" }, engine.AdvancedPromptTemplates.m6o2().Select(t => t.dz1().Name));
+	}
+
+	/// <summary>
+	/// Build Message Regexes: sample lines sent to the AI for the selected rule, which has no
+	/// expression yet (SendToAI, as BuildMessageRegexesPresenter.ApplyOverrides calls it), start the
+	/// regex generator, whose first step asks for the lines' column values through the Regex/Step1
+	/// text that the start installs. The server's echo holds no JSON, so the step asks again until
+	/// it gives up.
+	/// </summary>
+	[AvaloniaFact]
+	public void GeneratingARegexAsksForTheColumnsOfTheSampleLines()
+	{
+		var engine = StartWithServerModel(_Ide.Start());
+		var schema = new RegularExpressionSchema { ID = "Message", Fields = new[] { new RegularExpressionSchema.Field { Name = "File", Description = "the source file" }, new RegularExpressionSchema.Field { Name = "Text", Description = "the message" } } };
+		var model = new RegexTestingModel(engine, new RegularExpressionSheet { Schemas = new[] { schema }, Items = new[] { new RegularExpressionSheet.Rule { Name = "gcc", SchemaID = "Message" } } }, null, "Build Message Regexes");
+		model.Tree.Select(model.Tree.Nodes[0]);
+		model.SendToAI(new[] { "main.c:12: error: x undeclared", "util.c:3: warning: y unused" });
+
+		WaitFor(() => model.AIEditModel.AITaskStatus?.Type == Dravidor.Core.StatusReportType.Error);
+		Assert.Equal("Failed to analyze the original lines after 5 retries", model.AIEditModel.AITaskStatus.Text);
+		Assert.Contains("main.c:12: error: x undeclared\\nutil.c:3: warning: y unused", _Server.Requests[0]);
+		Assert.Contains("File: the source file\\nText: the message", _Server.Requests[0]);
 	}
 
 	[AvaloniaFact]

@@ -213,10 +213,11 @@ namespace MelriLor
 
 		/// <summary>
 		/// Copies the AI service profiles and prompt templates that the program ships
-		/// (AI/ServiceProfiles and AI/PromptTemplates beside the IDE bundle) into the user's AI
-		/// folder, where RegisterModelDrivers and the engine's template store read them beside the
-		/// user's own. A shipped profile replaces the copy an earlier version left there; a template
-		/// the user already has is kept.
+		/// (AI/ServiceProfiles and AI/PromptTemplates beside the IDE bundle, with their subfolders such
+		/// as PromptTemplates/Regex) into the user's AI folder, where RegisterModelDrivers, the engine's
+		/// template store and ReadPromptTemplateText read them beside the user's own. A shipped
+		/// profile replaces the copy an earlier version left there; a template the user already has
+		/// is kept.
 		/// </summary>
 		public static void InstallServiceProfiles(string shippedFolder, string storageFolder)
 		{
@@ -226,9 +227,10 @@ namespace MelriLor
 				var target = Path.Combine(storageFolder, folder);
 				Directory.CreateDirectory(target);
 				if (Directory.Exists(source))
-					foreach (var fn in Directory.GetFiles(source))
+					foreach (var fn in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
 					{
-						var copy = Path.Combine(target, Path.GetFileName(fn));
+						var copy = Path.Combine(target, Path.GetRelativePath(source, fn));
+						Directory.CreateDirectory(Path.GetDirectoryName(copy));
 						if (replace || !File.Exists(copy))
 							File.Copy(fn, copy, replace);
 					}
