@@ -171,10 +171,3 @@ namespace ObroVex.GUI
 		}
 	}
 }
-
-/// <summary>Error reporting of the Avalonia views, as WpfErrorReporting gives it to the WPF ones.</summary>
-public static class AvaloniaErrorReporting
-{
-	/// <summary>Shows an exception of a user action to the user (ErrorReporter.ShowError).</summary>
-	public static void ShowError(this Avalonia.Controls.Control control, Exception exception) => ErrorReporter.ShowError(control, exception);
-}
