@@ -19,11 +19,7 @@ namespace GardaTec.Debugging.ToolWindows
 				Mouse.OverrideCursor = Cursors.Wait;
 				try
 				{
-					action();
-				}
-				catch (Exception ex)
-				{
-					owner.ShowError(ex);
+					AppHost.SafeInvoke(owner, action);
 				}
 				finally
 				{
