@@ -52,14 +52,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			using (var archive = ZipFile.OpenRead(path))
 			{
 				foreach (var entry in archive.Entries)
-				{
-					using (var stream = entry.Open())
-					using (var data = new MemoryStream())
-					{
-						stream.CopyTo(data);
-						parts[entry.FullName] = data.ToArray();
-					}
-				}
+					parts[entry.FullName] = Unpack(entry);
 			}
 			return parts;
 		}
@@ -68,16 +61,16 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public static byte[] ReadPart(string path, string name)
 		{
 			using (var archive = ZipFile.OpenRead(path))
+				return archive.GetEntry(name) is ZipArchiveEntry entry ? Unpack(entry) : null;
+		}
+
+		static byte[] Unpack(ZipArchiveEntry entry)
+		{
+			using (var stream = entry.Open())
+			using (var data = new MemoryStream())
 			{
-				var entry = archive.GetEntry(name);
-				if (entry == null)
-					return null;
-				using (var stream = entry.Open())
-				using (var data = new MemoryStream())
-				{
-					stream.CopyTo(data);
-					return data.ToArray();
-				}
+				stream.CopyTo(data);
+				return data.ToArray();
 			}
 		}
 
