@@ -93,9 +93,11 @@ public class CSharpOutlineTests : IDisposable
 	}
 
 	[Fact]
-	public void FindsAMethodThroughTheSymbolIndex()
+	public void FindsEveryMatchOfAMethodThroughTheSymbolIndexInOrder()
 	{
 		var file = WriteFile(Program);
+		var other = Path.Combine(_Dir, "Clock.cs");
+		File.WriteAllText(other, "namespace Demo { class Clock { void Log(string text) { } } }");
 		_Workspace.workspace.OpenWorkspaceFile(_Dir, false);
 		SymbolSearch.SymbolSearchResultEventArgs result = null;
 		_Workspace.navigator.ScheduleIndexing(_Workspace.LanguageSystem.GetSourceByLanguageId("csharp"), new SymbolSearch(_Workspace.ProductVersion, new LookupRequest("Log"), r => result = r));
@@ -106,9 +108,13 @@ public class CSharpOutlineTests : IDisposable
 		}
 
 		Assert.True(result?.IsFinal);
-		var match = Assert.Single(AllNodes(result.Symbols).OfType<ISymbolNodePresenter>());
-		Assert.Equal("Demo::Greeter::Log", match.ylp().GetKey(KeyFormat.Full));
-		Assert.Equal(new[] { new DocumentPath(file) }, match.jxq2.GetFiles());
+		// Each match stands under its parent, and the children of a parent are in name order.
+		var demo = Assert.Single(result.Symbols);
+		Assert.Equal(new[] { "Clock", "Greeter" }, demo.GetChildren().Select(n => n.Name));
+		var matches = AllNodes(result.Symbols).OfType<ISymbolNodePresenter>().ToArray();
+		Assert.Equal(new[] { "Demo::Clock::Log", "Demo::Greeter::Log" }, matches.Select(m => m.ylp().GetKey(KeyFormat.Full)));
+		Assert.Equal(new[] { new DocumentPath(other) }, matches[0].jxq2.GetFiles());
+		Assert.Equal(new[] { new DocumentPath(file) }, matches[1].jxq2.GetFiles());
 	}
 
 	[Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Dravidor.Core.Tools;
 
@@ -5,9 +6,9 @@ namespace DravidorDevTools.SymbolIndexes
 {
 	/// <summary>
 	/// A symbol of the global symbol tree: named by its indexable name, keyed by the full name so
-	/// that a later search can find the same node again.
+	/// that a later search can find the same node again. Its default order is by name, ignoring case.
 	/// </summary>
-	public abstract class DiscoveredGlobalSymbolNodeBase : TreeNodeBase<DiscoveredGlobalSymbolNodeBase>
+	public abstract class DiscoveredGlobalSymbolNodeBase : TreeNodeBase<DiscoveredGlobalSymbolNodeBase>, IComparable<DiscoveredGlobalSymbolNodeBase>
 	{
 		readonly IndexableName _Name;
 
@@ -43,6 +44,8 @@ namespace DravidorDevTools.SymbolIndexes
 		public IndexableName ylp() => _Name;
 
 		public override bool HasChildren => GetChildren().Count > 0;
+
+		public int CompareTo(DiscoveredGlobalSymbolNodeBase other) => StringComparer.OrdinalIgnoreCase.Compare(Name, other?.Name);
 	}
 
 	/// <summary>
