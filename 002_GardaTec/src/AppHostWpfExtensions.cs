@@ -72,6 +72,12 @@ public static class AppHostWpfExtensions
 		/// <summary>Logs an exception that the view recovered from.</summary>
 		public static void ReportError(FrameworkElement owner, Exception exception) => owner.ReportError(exception);
 
+		/// <summary>
+		/// The host of the view, as ErrorReporter3 finds it: a WPF view is in no Avalonia window, so
+		/// it is the application's host whatever the flag (the callers pass false).
+		/// </summary>
+		public static AppHost ForElement(FrameworkElement owner, bool flag) => new ErrorReporter3(owner).GetReporter();
+
 		/// <summary>Runs a user action of the view and shows the user what it throws.</summary>
 		public static void SafeInvoke(FrameworkElement owner, Action action)
 		{

@@ -35,7 +35,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -47,7 +47,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -110,7 +110,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -122,7 +122,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -134,7 +134,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -146,7 +146,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -189,11 +189,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Previous);
+                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Previous);
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -201,11 +201,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Next);
+                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Next);
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -213,11 +213,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.First);
+                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.First);
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -225,11 +225,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         {
             try
             {
-                Model.StepEvent(new ErrorReporter3(this).GetReporter(), ModelImpl.TraceNavigationType.Last);
+                Model.StepEvent(ErrorReporter2.ForElement(this, false), ModelImpl.TraceNavigationType.Last);
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -266,7 +266,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    new ErrorReporter3(this).ReportException(ex);
+                    ErrorReporter2.ReportError(this, ex);
                 }
             }
         }
@@ -279,7 +279,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -291,7 +291,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
@@ -303,7 +303,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             }
             catch (Exception ex)
             {
-                new ErrorReporter3(this).ReportException(ex);
+                ErrorReporter2.ReportError(this, ex);
             }
         }
 
