@@ -110,7 +110,7 @@ public class DebugExpressionMenuBuilder
 				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.iff((address, size) =>
 					{
 						// The size is narrowed to int for the breakpoint call.
-						_context.ism2.Navigator.CreateDataBreakpoint(address, (int)size);
+						_context.ism2.zs5().a96(address, (int)size);
 					})));
 			}
 
@@ -270,9 +270,9 @@ public class DebugExpressionMenuBuilder
 			{
 				var request = new WatchExpressionRequest(fullName);
 				if (watchList == WatchTarget.Graph)
-					_context.ism2.Navigator.PlotExpression(request, customExpression);
+					_context.ism2.zs5().kz5(request, customExpression);
 				else
-					_context.ism2.Navigator.AddToWatch(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
+					_context.ism2.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
 			}
 			catch (Exception ex)
 			{
