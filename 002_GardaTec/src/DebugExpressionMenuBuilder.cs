@@ -223,7 +223,7 @@ public class DebugExpressionMenuBuilder
 				if (ex != null)
 					kb.ReportException(ex);
 				else if (resolvedLoc.IsValid)
-					session.Navigator.GoToSource(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
+					session.zs5().r53(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
 				else
 					kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			}
