@@ -32,8 +32,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 	        public ModelImpl(ToolWindowDescriptor site, object controlObject) : base(site, site.GetNode("Outline"), controlObject, "Outline", ToolWindowIcons.Outline)
 	        {
 		        _ActiveDocumentSlot = site.Ide.core.activeDocument;
-		        _ActiveDocumentSlot.ValueChanged += ActiveDocument_SelectedObjectChanged;
-		        UpdateOutline(_ActiveDocumentSlot.Value);
+		        _ActiveDocumentSlot.AddValueChangedHandler(ActiveDocument_SelectedObjectChanged);
+		        UpdateOutline(_ActiveDocumentSlot.GetCurrentValue());
 	        }
 
             public SemanticOutline2 Outline
@@ -64,7 +64,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
 	            // The handler is removed before clearing the outline so no late document change
 	            // can set it again while disposing.
-	            _ActiveDocumentSlot.ValueChanged -= ActiveDocument_SelectedObjectChanged;
+	            _ActiveDocumentSlot.RemoveValueChangedHandler(ActiveDocument_SelectedObjectChanged);
                 Outline = null;
                 base.Dispose();
             }

@@ -129,7 +129,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Diagnostics
 
             public override void Dispose()
             {
-                _ActiveDocumentSlot.ValueChanged -= ActiveDocument_SelectedObjectChanged;
+                _ActiveDocumentSlot.RemoveValueChangedHandler(ActiveDocument_SelectedObjectChanged);
                 Outline = null;
                 base.Dispose();
             }
