@@ -504,7 +504,7 @@ namespace GardaTec.Debugging.ToolWindows
             public void DeleteSheet(PresetManager.Preset sheet)
             {
                 var msg = $"Do you want to delete the '{sheet.Name}' preset containing {sheet.Expressions?.Count} items?";
-                if (!_GUIService.CommonMessageBox.Show(msg, CommonMessageBoxImageType.Warning))
+                if (!_GUIService.CommonMessageBox.Show(msg, CommonMessageBoxImageType.WarningOKCancel))
                     return;
                 var h = sheet.GetOpenedInstance();
                 // A window showing the deleted preset is asked to close before the preset is

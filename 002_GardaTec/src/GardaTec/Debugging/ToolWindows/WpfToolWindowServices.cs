@@ -36,6 +36,12 @@ namespace GardaTec.Debugging.ToolWindows
 			/// <summary>Asks the user to confirm (WPF dialogs of the debugger windows).</summary>
 			public WpfMessageBox CommonMessageBox => WpfMessageBox.Instance;
 		}
+
+		extension(Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType)
+		{
+			/// <summary>A warning that the user confirms with OK or cancels (WpfMessageBox shows OK and Cancel).</summary>
+			public static Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType WarningOKCancel => Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Warning;
+		}
 	}
 
 	/// <summary>Asks the user for a text in a WPF dialog.</summary>
