@@ -70,12 +70,9 @@ public static class DebugExpressionHelper
 		}
 	}
 
-	/// <summary>
-	/// The instruction of a line of a disassembly listing (default when the line has none): the
-	/// last one attached, as a new listing keeps the first line object of the one before.
-	/// </summary>
+	/// <summary>The instruction of a line of a disassembly listing (default when the line has none).</summary>
 	public static DocumentPosition GetPosition(TextLine line)
-		=> line?.GetAnnotations(true).OfType<DocumentPosition>().LastOrDefault() ?? default;
+		=> line?.GetAnnotations(true).OfType<DocumentPosition>().FirstOrDefault() ?? default;
 
 	/// <summary>
 	/// The operand under the mouse that the debugger can evaluate: the register, symbol or number

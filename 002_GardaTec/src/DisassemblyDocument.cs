@@ -142,6 +142,8 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 		instructions = instructions ?? Array.Empty<BreakpointInfo>();
 		_LineAddresses.Clear();
 		GetBufferInterface().ReplaceAll(string.Join("\n", instructions.Select(i => i.text)));
+		// The first line object stays across ReplaceAll: its instruction of the listing before goes.
+		((System.Collections.Generic.List<object>)GetLine(0).GetAnnotations(true)).RemoveAll(a => a is DebugExpressionHelper.DocumentPosition);
 		var scope = new DebugExpressionHelper.AddressScope { MinimumAddress = instructions.Length > 0 ? instructions[0].address : (ulong?)null };
 		for (int line = 0; line < instructions.Length; line++)
 		{
