@@ -26,8 +26,8 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 		public const string UserHeader = "userheader", Tracepoints = "tracepoints", Events = "events", Documents = "documents", Annotations = "annotations";
 
-		/// <summary>The schema chunk's first byte: no schema, a gigatracepoint's arguments, a debug-stop event.</summary>
-		const byte NoSchema = 0, ArgumentSchema = 1, DebugEventSchema = 2;
+		/// <summary>The schema chunk's first byte: no schema, a debug-stop event.</summary>
+		const byte NoSchema = 0, DebugEventSchema = 2;
 
 		public static void WritePart(ZipArchive archive, string name, Action<BinaryWriter> write)
 		{
@@ -102,18 +102,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			using (var data = new MemoryStream())
 			{
 				using (var writer = new BinaryWriter(data, Encoding.UTF8, true))
-				{
-					if (schema is PathHelper arguments)
-					{
-						writer.Write(ArgumentSchema);
-						writer.Write(arguments.Condition ?? "");
-						writer.Write7BitEncodedInt(arguments.Arguments.Length);
-						foreach (var argument in arguments.Arguments)
-							writer.Write(argument);
-					}
-					else
-						writer.Write(schema is TraceSchema ? DebugEventSchema : NoSchema);
-				}
+					writer.Write(schema is TraceSchema ? DebugEventSchema : NoSchema);
 				return data.ToArray();
 			}
 		}
