@@ -63,20 +63,13 @@ int main(void)
 	}
 
 	[AvaloniaFact]
-	public void AnEndedSessionIsSavedToItsFileInRecordedDebugSessions()
+	public void TheSavedFileOpensAsItsDocumentWithItsEventsSourceAndAnnotations()
 	{
 		string file = RecordSession();
 
 		Assert.Equal(Path.Combine(_Target.Folder, "RecordedDebugSessions"), Path.GetDirectoryName(file));
 		Assert.Equal(".dbgsession", Path.GetExtension(file));
 		Assert.False(new RecordingSession2.SessionFile(file).IsProtected);
-	}
-
-	[AvaloniaFact]
-	public void TheSavedFileOpensAsItsDocumentWithItsEventsSourceAndAnnotations()
-	{
-		string file = RecordSession();
-
 		// As RecordedDebugSessionDocumentPresenter.ModelImpl reads it (RecordedSessionReader).
 		using (var session = new ff12(file, null, new TracepointSchemaFactory()))
 		{
