@@ -143,7 +143,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 		_LineAddresses.Clear();
 		GetBufferInterface().ReplaceAll(string.Join("\n", instructions.Select(i => i.text)));
 		// The first line object stays across ReplaceAll: its instruction of the listing before goes.
-		((System.Collections.Generic.List<object>)GetLine(0).GetAnnotations(true)).RemoveAll(a => a is DebugExpressionHelper.DocumentPosition);
+		DetachAnnotations(0, a => a is DebugExpressionHelper.DocumentPosition);
 		var scope = new DebugExpressionHelper.AddressScope { MinimumAddress = instructions.Length > 0 ? instructions[0].address : (ulong?)null };
 		for (int line = 0; line < instructions.Length; line++)
 		{

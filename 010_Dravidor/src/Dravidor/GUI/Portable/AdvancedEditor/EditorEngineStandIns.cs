@@ -43,6 +43,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
         internal void AddAnnotation(object annotation) => _annotations.Add(annotation);
 
+        internal void RemoveAnnotations(Predicate<object> match) => _annotations.RemoveAll(match);
+
         /// <summary>
         /// The runs of the line that carry a marker (a reference, an underline span...): here, one
         /// for each annotation attached to the line.

@@ -157,6 +157,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             Changed?.Invoke(this, new TextDocumentChangedEventArgs(null, line));
         }
 
+        /// <summary>Takes the annotations that <paramref name="match"/> picks off a line.</summary>
+        public void DetachAnnotations(int line, Predicate<object> match) => GetLine(line).RemoveAnnotations(match);
+
         /// <summary>
         /// Sets the line break that the text is saved with. The lines themselves don't change, so
         /// only the listeners are told.
