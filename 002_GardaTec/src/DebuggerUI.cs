@@ -30,7 +30,6 @@ public interface DebuggerUI
 	void AddToGraph(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void ShowTarget(DebugProcess process) => OnTargetStopped(process);
 	IDisposable AcquireLock() => BringToForeground();
-	void f31(ulong address, long size, string expression) => ShowMemory(address, size, expression);
 	void a96(ulong address, int size) => CreateDataBreakpoint(address, size);
 	void kz5(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void uu2(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
