@@ -479,7 +479,7 @@ public class AIEditingEngine : DocumentHostBase
                 }
             }
             addedNames.Add(name);
-            bool wholeFile = !build.Any(x => x.IsEntireFile);
+            bool wholeFile = build.Any(x => x.IsEntireFile);
             // A file that is both scoped and listed in additionalFiles is sent whole. It is
             // removed from the set so the loop below does not add it a second time.
             if (additionalFileSet.Contains(build.Key.Document))

@@ -129,6 +129,29 @@ public class AIAssistantTests : IDisposable
 		Assert.Contains("return 0;", ((ObroVex.Interfaces.TextChatMessage)session.ChatMessages.Last()).Text);
 
 	}
+	/// <summary>
+	/// A step's files (AiEditSession2's request, as AIEditingEngine.BuildMergeTargets gives them): a
+	/// file that a scope takes whole, beside the session's own file, is sent whole.
+	/// </summary>
+	[AvaloniaFact]
+	public void AFileAScopeTakesWholeIsSentWhole()
+	{
+		var core = _Ide.Start();
+		var engine = AIHost.Start(core);
+		var dir = Directory.CreateTempSubdirectory("ai").FullName;
+		File.WriteAllText(Path.Combine(dir, "main.c"), "int twice(int x);\n\nint main()\n{\n    return twice(0);\n}\n");
+		File.WriteAllText(Path.Combine(dir, "util.c"), "int twice(int x)\n{\n    return 2 * x;\n}\n");
+		core.workspace.OpenWorkspaceFile(dir, false);
+		var main = new DocumentPath(Path.Combine(dir, "main.c"));
+		var util = new DocumentPath(Path.Combine(dir, "util.c"));
+
+		var scopes = new[] { new DravidorDevTools.Parsing.SemanticOutline.PersistentScope(util, 0, default, null) };
+		var files = engine.BuildMergeTargets(scopes, new DravidorDevTools.Parsing.SemanticOutline.CodeMergingStrategy.Simple(), new[] { main });
+
+		Assert.Equal(new[] { "util.c", "main.c" }, files.Select(f => f.DocumentPath.FileName));
+		Assert.All(files, f => Assert.True(f.IsInline));
+	}
+
 	[AvaloniaFact]
 	public void TheStartKeepsThePromptTemplateTheUserHas()
 	{
