@@ -775,7 +775,7 @@ internal class AiEditSession2 : RequestViewModel
 
 	public void ExportTutorial()
 	{
-		// The tutorial is a new workspace folder: the files the session touched (as they are now),
+		// The tutorial is a new workspace folder: the files the session touched (before its edits),
 		// the saved session, and a workspace file that names the session as its tutorial.
 		var workspace = Model.IdeHost.Cache.Workspace;
 		var fileName = Model.IdeHost.Owner.Services.QueryFileName(new FileDialogOptions(FileDialogType.Save, "Export the session as a tutorial (a new folder)", null));
@@ -785,8 +785,7 @@ internal class AiEditSession2 : RequestViewModel
 				throw new Exception(fileName + " already exists");
 
 			// The text a file had before its first edit is recorded, then untouched scope files
-			// are read from disk. Only the keys are used below, because the copy is taken from the
-			// current file on disk.
+			// are read from disk. The recorded text is written out below as each file's copy.
 			var contentSources = new Dictionary<DocumentPath, string>();
 			foreach (var step in _TmpApplicationSteps)
 			{
@@ -813,7 +812,7 @@ internal class AiEditSession2 : RequestViewModel
 				var rel = NameSanitizer.GetRelativePath(projectDir, kv.Key.FullPath, NameSanitizer.PathRelation.AllowOutOfTree, RelativePathFlags);
 				var dst = Path.Combine(fileName, rel);
 				Directory.CreateDirectory(Path.GetDirectoryName(dst));
-				File.Copy(kv.Key.FullPath, dst);
+				File.WriteAllText(dst, kv.Value);
 			}
 
 			var sess = new SavedAISession()
@@ -1003,9 +1002,13 @@ internal class AiEditSession2 : RequestViewModel
 
 				// The model is re-asked until the merge rejects nothing. Each pass reparses every
 				// AI message since _FirstNewMessageIndex, not only the newest reply, and this loop
-				// has no limit on the number of passes.
+				// stops once a pass no longer reduces the number of rejected edits.
+				int previousRejectedCount = int.MaxValue;
 				while (result is PostprocessingResults.RegularEdit edit && !edit.RejectedEdits.IsNullOrEmpty())
 				{
+					if (edit.RejectedEdits.Length >= previousRejectedCount)
+						break;
+					previousRejectedCount = edit.RejectedEdits.Length;
 					// The previous total is kept so that AssignTokenCounts can report only the
 					// prompt tokens added by this round trip.
 					_PreviousTokenCount = exchange.Summary.TotalTokens;
