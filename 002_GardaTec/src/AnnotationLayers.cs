@@ -257,7 +257,7 @@ class InlineAnnotationLayerProvider : ICustomElementSource
 			// the text itself.
 			double free = Math.Max(0, lms.EntireAreaRelativeToLine.Height - lms.InlineAreaRelativeToLine.Height);
 
-			double height = Math.Round(Math.Max(Control.DesiredSize.Height, constraint.Height - free));
+			double height = Math.Round(Control.DesiredSize.Height);
 			// Centres the note within the inline area, shifted up one pixel; e.g. area 20, note 16
 			// gives an offset of 1 plus the area top.
 			double toCenter = (constraint.Height - free - height) / 2 - 1 + lms.InlineAreaRelativeToLine.Top;
