@@ -21,7 +21,9 @@ internal class BreakpointManager : IDisposable, IBreakpointSink
 	public void Dispose()
 	{
 		DebugLog.Trace("Remove/release breakpoints");
-		// Clears the list without disposing the handles, so bindings are not released here.
+		// Disposes each remaining handle, releasing its binding, then clears the list.
+		foreach (var handle in _BoundBreakpoints)
+			handle?.Dispose();
 		_BoundBreakpoints.Clear();
 	}
 	public class BreakpointHandle : IDisposable
