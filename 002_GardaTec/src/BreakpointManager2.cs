@@ -46,8 +46,8 @@ internal class BreakpointManager2
             var path = SourceMgr.FindDocumentByName(reqBp.FilePath);
             if (!path.IsValid)
             {
-                // An unresolved file aborts binding before the try block. Breakpoints already
-                // bound by this call stay in BoundBreakpoints and are not released by SignOut.
+                // An unresolved file aborts binding. Breakpoints already bound by this call stay
+                // in BoundBreakpoints and are released by SignOut in the caller's finally block.
                 throw new Exception("Breakpoint " + reqBp.Key + " does not refer to a valid file");
             }
 
@@ -75,16 +75,17 @@ internal class BreakpointManager2
 
     internal string RunUntilStopped()
     {
-        BindingPhase();
-
-        DebugSessionHandler session = SnapshotSwapper.Current();
-        if (session == null)
-        {
-            return "Failed to take control of debugger";
-        }
-
+        DebugSessionHandler session = null;
         try
         {
+            BindingPhase();
+
+            session = SnapshotSwapper.Current();
+            if (session == null)
+            {
+                return "Failed to take control of debugger";
+            }
+
             bool hasExceptionFilters = Program.Matchers.Values.Any(m => m is ExpressionParser.LocationMatcher.ExceptionFilter);
             ExpressionParser.StopCondition? condition = Program.FinalCondition;
 
