@@ -11,7 +11,7 @@ using Dravidor.Core.Tools;
 
 /// <summary>
 /// Loads the build-message rule sheet from the data directory and turns its enabled rules into a
-/// composite line parser. If the file is missing or fails to load, the sheet and path stay null and
+/// composite line parser. If the file is missing or fails to load, the sheet stays null and
 /// only auxiliary sheets contribute rules.
 /// </summary>
 public class BuildMessageParser
@@ -30,6 +30,7 @@ public class BuildMessageParser
         try
         {
             var path = Path.Combine(dataDirectory, FileName);
+            _Path = path;
             if(File.Exists(path))
             {
                 var sheet = ConfigSerializer.Load<RegularExpressionSheet>(path, Array.Empty<Type>());
@@ -45,8 +46,8 @@ public class BuildMessageParser
 
     public RegularExpressionSheet GetSheet() => _Sheet;
     /// <summary>
-    /// Writes to the path captured at load time, so this is only meaningful when the constructor
-    /// found and loaded the file; otherwise the path is null.
+    /// Writes to the rule file path in the data directory captured at construction, creating the
+    /// file if it did not exist then.
     /// </summary>
     public void SaveSheet(RegularExpressionSheet value)
     {
