@@ -138,12 +138,13 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
                 if (firstNonError != null)
                 {
                     MessageTree.Nodes.Insert(firstNonError.Value, errors);
-                    // SetRange is given only the batch's non-errors, after the errors were
-                    // inserted above.
-                    MessageTree.Nodes.SetRange(noErrors);
+                    // The batch's non-errors are appended after the errors were inserted above.
+                    foreach (var nonError in noErrors)
+                        MessageTree.Nodes.Add(nonError);
                 }
                 else
-                    MessageTree.Nodes.SetRange(errors.Concat(noErrors));
+                    foreach (var batchNode in errors.Concat(noErrors))
+                        MessageTree.Nodes.Add(batchNode);
             }
         }
     }
@@ -189,9 +190,16 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
                 var collection = existingMessage.IsError ? errors : noErrors;
                 var index = collection.IndexOf(existingMessage);
                 // The leaf may have come from an earlier batch and already be in the tree instead
-                // of these lists, in which case IndexOf returns -1 and no slot is replaced.
+                // of these lists, in which case its slot in the tree is replaced.
                 if (index != -1)
                     collection[index] = existingHolder; //Replace existing message with a holder
+                else
+                {
+                    IList<BuildMessageNode> treeNodes = MessageTree.Nodes;
+                    var treeIndex = treeNodes.IndexOf(existingMessage);
+                    if (treeIndex != -1)
+                        treeNodes[treeIndex] = existingHolder;
+                }
                 existingHolder.AddMessage(node);
             }
             else if ((existingHolder = holder as MessageGroupNode) != null)
@@ -325,7 +333,10 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
     {
         // Selecting the same column again reverses the direction; a new column starts ascending.
         if (column == MessageSortKey.None)
+        {
             _reverseSorting = false;
+            _sortColumn = MessageSortKey.None;
+        }
         else if (column == _sortColumn)
             _reverseSorting = !_reverseSorting;
         else
@@ -734,7 +745,7 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
                 FilterChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-        public bool ShowAllNodes => _filter?.IsTrivialNamespaceFilter() != true;
+        public bool ShowAllNodes => _filter?.IsTrivialNamespaceFilter() ?? true;
 
         public event EventHandler FilterChanged;
 
