@@ -104,10 +104,10 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
     /// </summary>
     public bool ShowSplitView
     {
-        get => preferences.Value.ShowSplitView;
+        get => preferences?.Value.ShowSplitView == true;
         set
         {
-            if (value == preferences.Value.ShowSplitView)
+            if (preferences == null || value == preferences.Value.ShowSplitView)
                 return;
 
             preferences.MarkUnsaved().ShowSplitView = value;
@@ -555,7 +555,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
     public void Finish(ChangeScope scope)
     {
         _Session?.Finish(scope);
-        preferences.TrySaveIfDirty();
+        preferences?.TrySaveIfDirty();
     }
 
     public void FinishAndRevert(ChangeScope scope)
@@ -584,7 +584,8 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
                 _Tracker.StateChanged -= OnTrackerStateChanged;
 
             _Tracker = value;
-            _Document.EditFilter = value;
+            if (_Document != null)
+                _Document.EditFilter = value;
 
             if (_Tracker != null)
                 _Tracker.StateChanged += OnTrackerStateChanged;
