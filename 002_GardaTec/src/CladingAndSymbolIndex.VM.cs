@@ -461,7 +461,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 			if (!references.IsNullOrEmpty())
 			{
 				// StartSearch sets this flag instead of clearing immediately, so the previous
-				// results stay visible until the new job delivers its first batch.
+				// results stay visible until the new job delivers its first batch or completes.
 				if (_clearOnNextBatch)
 				{
 					SearchResults = null;
@@ -488,6 +488,11 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 			// Status from a job that has been replaced by a newer StartSearch is ignored.
 			if (_currentJob == job)
 			{
+				if (_clearOnNextBatch)
+				{
+					SearchResults = null;
+					_clearOnNextBatch = false;
+				}
 				Status = status;
 				ResultsChanged?.Invoke(this, EventArgs.Empty);
 			}
