@@ -29,12 +29,11 @@ public class CommandRegistry : ICommandRegistry
 		set
 		{
 			commandMap = value;
-			if (value != null)
-			{
-				foreach (var o in allCommands)
-					if (value.TryGetKeys(o.StatusKey, out var m))
-						o.Status = m;
-			}
+			foreach (var o in allCommands)
+				if (value != null && value.TryGetKeys(o.StatusKey, out var m))
+					o.Status = m;
+				else
+					o.Status = default(CommandMap.KeyBinding);
 			Version++;
 		}
 	}
