@@ -387,7 +387,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 			runSummary.ResponseBytes = (replyContents ?? "").Length;
 
 			ChatMessageOrigin? origin = ParseMessageRole(role);
-			if (string.IsNullOrEmpty(replyContents) && replyContents == null)
+			if (string.IsNullOrEmpty(replyContents) && !summaryFields.Contents.ContainsKey("tool_calls"))
 			{
 				if (remoteError != null)
 					throw new Exception("Remote error: " + remoteError);
