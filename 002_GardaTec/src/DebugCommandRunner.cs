@@ -130,7 +130,7 @@ internal class DebugCommandRunner
                 }
             }
             _context.Thread.xf(new StatusReport("Controlling debugger...", -1.0));
-            IDebugCallContext<IDEControlCallContext>[] contexts = _context.Contexts;
+            IDebugCallContext<IDEControlCallContext>[] contexts = _context.Contexts ?? Array.Empty<IDebugCallContext<IDEControlCallContext>>();
             bool resumed = false;
             List<PendingOperation> pendingOperations = new List<PendingOperation>();
             List<LinkedStopSnapshot> stops = new List<LinkedStopSnapshot>();
