@@ -433,7 +433,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 			var addedKeys = new HashSet<ExpressionKey>();
 			// Null items are skipped here and by WhereNotNull below, but a null thread in the list
 			// would still be dereferenced nowhere: threads come from the process list.
-			foreach (var item in items ?? Array.Empty<ItemsWithDuration>())
+			foreach (var item in items.EnsureNotNull().WhereNotNull())
 				methodInfo.TotalDuration += item.Duration;
 
 			// The values read at this stop (by the breakpoint's recording job, the locals and the
