@@ -386,7 +386,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     }
 
                     StepFlags flags = updateFlags;
-                    IDocumentBinding binding = pendingBinding;
+                    IDocumentBinding binding = Interlocked.Exchange(ref pendingBinding, null);
                     // A pending document binding overrides the session flags for this refresh.
                     if (binding != null)
                         flags = binding.Source;
