@@ -112,10 +112,13 @@ public class DiagnosticsLogger : IHostShell, ChartTheme
 		private readonly ISystematicNode source;
 		private DiagnosticsLogger owner;
 
+		private readonly T kind;
+
 		public ScopedLogger(ISystematicNode source, DiagnosticsLogger owner, T kind)
 		{
 			this.source = source;
 			this.owner = owner;
+			this.kind = kind;
 		}
 
 		public bool IsEnabled
@@ -125,12 +128,12 @@ public class DiagnosticsLogger : IHostShell, ChartTheme
 
 		public void LogError(Exception exception, string message, ErrorCategory category = default)
 		{
-			owner.LogError(exception, message, category);
+			owner.LogError(source, message, exception, category);
 		}
 
 		public void LogInfo(string message, LogSeverity severity = default)
 		{
-			owner.LogInfo(message, severity);
+			owner.Log<T>(source, kind, message);
 		}
 
 		public IOperationTimer StartTimer(string name, int timeout = -1, TimerOptions options = default)
