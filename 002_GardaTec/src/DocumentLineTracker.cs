@@ -395,17 +395,18 @@ public class DocumentLineTracker
 
 			/// <summary>
 			/// An insertion absorbs a follow-up edit that starts anywhere inside or just after its
-			/// inserted block. A deletion only absorbs one that starts on the same line. Otherwise
-			/// the shift history would no longer map lines correctly.
+			/// inserted block and deletes no line beyond it. A deletion only absorbs a further
+			/// deletion that starts on the same line. Otherwise the shift history would no longer
+			/// map lines correctly.
 			/// </summary>
 			public bool TryMerge(int start, int delta)
 			{
 				if (this.Delta > 0)
 				{
-					if (start < this.Line || start > this.Line + this.Delta)
+					if (start < this.Line || start > this.Line + this.Delta || start - delta > this.Line + this.Delta)
 						return false;
 				}
-				else if (start != this.Line)
+				else if (start != this.Line || delta > 0)
 					return false;
 				this.Delta += delta;
 				return true;

@@ -37,4 +37,26 @@ public class EditingTests : IDisposable
 		Assert.Equal("int main(void)\n{\n;}\n", File.ReadAllText(file));
 		Assert.False(((DocumentInfo2)host.Document).IsUnsaved);
 	}
+
+	/// <summary>
+	/// While debugging, the lines of the file as built are followed through the edits: three lines
+	/// typed at line 10, then the last of them and the two built lines after it deleted. The two
+	/// deleted built lines have no line in the edited text, and the typed lines none in the build.
+	/// </summary>
+	[Fact]
+	public void BuiltLinesDeletedAfterTypedLinesHaveNoLineInTheEditedText()
+	{
+		string file = Path.Combine(_Folder, "main.c");
+		File.WriteAllText(file, "int main(void)\n{\n}\n");
+		var locator = _Core.Start().debugger.DocumentLocator;
+		// As the start of a debug session turns the tracking on.
+		locator.SetEnabledFromState(DisplayMode.Normal);
+		var document = locator.GetDocument(new DocumentPath(file), true, true);
+
+		document.ShiftLines(10, 3);
+		document.ShiftLines(12, -3);
+
+		Assert.Equal((-1, -1, 12), (document.ToCurrentLine(10), document.ToCurrentLine(11), document.ToCurrentLine(12)));
+		Assert.Equal((-1, -1, 12), (document.ToOriginalLine(10), document.ToOriginalLine(11), document.ToOriginalLine(12)));
+	}
 }
