@@ -413,9 +413,9 @@ public class ResponseBlockParser
                 int j;
 
                 // Walks back from the end of the pending text to find a heading for the new code
-                // block, skipping blank lines. The first non-blank line that matches a rule wins,
-                // and that line and everything after it are removed from the surrounding text
-                // block.
+                // block, skipping blank lines. Only the first non-blank line is examined; if it
+                // matches a rule, that line and everything after it are removed from the
+                // surrounding text block.
                 for(j = region.Count - 1; j >= 0; j--)
                 {
                     string t = region[j].Trim();
@@ -452,8 +452,7 @@ public class ResponseBlockParser
                     }
 
                     // Lines that did not match above still reach the known-name and bold-heading
-                    // checks; a non-blank line that matches nothing stops neither, so the search
-                    // keeps walking further back.
+                    // checks; a non-blank line that matches nothing ends the search.
                     string canonical = TextNormalizer.NormalizePath(t);
                     if(names.Contains(canonical))
                     {
@@ -467,6 +466,8 @@ public class ResponseBlockParser
                         filename = t.Trim(' ', '\t', '\r', '*', ':');
                         break;
                     }
+
+                    break;
                 }
 
                 if(region.Count > 0)
