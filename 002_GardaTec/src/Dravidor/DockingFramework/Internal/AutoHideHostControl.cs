@@ -81,7 +81,7 @@ namespace Dravidor.DockingFramework.Internal
             {
                 var newPos = source.PointToScreen(new Point(0, 0));
 
-                var delta = new Vector(newPos.X - _BasePosition.X + dx, newPos.Y - _BasePosition.Y + dy);
+                var delta = new Vector(newPos.X - _BasePosition.X, newPos.Y - _BasePosition.Y);
                 double realDelta = IsHorizontal ? delta.X : delta.Y;
 
                 // Screen coordinates are device pixels while the host size is in WPF units. At
@@ -94,6 +94,8 @@ namespace Dravidor.DockingFramework.Internal
                     if (scaling > 0)
                         realDelta /= scaling;
                 }
+
+                realDelta += IsHorizontal ? dx : dy;
 
                 // Right and bottom panels grow when the grip moves toward the centre, which is the
                 // negative direction, so the sign flips.
