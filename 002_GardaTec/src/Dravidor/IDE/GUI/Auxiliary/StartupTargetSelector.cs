@@ -136,12 +136,12 @@ namespace Dravidor.IDE.GUI.Auxiliary
                             // target.
                             if (prj.ActiveTargets != null && prj.ActiveTargets.Length > 1)
                             {
-                                // Null group keys become "" so ungrouped targets share one group,
-                                // and groups with a single target are dropped. For example, A and
-                                // B keyed "x" and C keyed "y" leave only group "x".
-                                var groupsOfTargets = prj.ActiveTargets.GroupBy(i => i.GetMakefileGroupKey() ?? "").Where(at => at.Count() > 1).ToList();
+                                // Null group keys become "" so ungrouped targets share one group.
+                                // For example, A and B keyed "x" and C keyed "y" give groups "x"
+                                // and "y".
+                                var groupsOfTargets = prj.ActiveTargets.GroupBy(i => i.GetMakefileGroupKey() ?? "").ToList();
                                     
-                                // With zero or one remaining group, targets go straight under the
+                                // With zero or one group, targets go straight under the
                                 // project item. With zero, FirstOrDefault yields null and
                                 // CreateTargetItems adds nothing.
                                 if (groupsOfTargets.Count <= 1)
