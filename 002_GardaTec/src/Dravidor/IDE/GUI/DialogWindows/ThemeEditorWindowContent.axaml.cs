@@ -306,7 +306,11 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     : base(aFolder.NameOnly, aController)
                 {
                     foreach (var c in aFolder.DirectChildren.OrderBy(m => m.NameOnly, StringComparer.OrdinalIgnoreCase))
-                        Children.Add(aController.MakeNode(c));
+                    {
+                        var node = aController.MakeNode(c);
+                        if (node != null)
+                            Children.Add(node);
+                    }
                 }
             }
 
@@ -355,7 +359,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     }
                     // Any assignment clears the link target. Setting true makes this node the
                     // controller's pending link builder, and the next selection that passes
-                    // EndBuildingLink becomes the target.
+                    // EndBuildingLink becomes the target; setting false ends that.
                     set
                     {
                         base.IsLink = value;
@@ -365,6 +369,13 @@ namespace Dravidor.IDE.GUI.DialogWindows
                         {
                             _Controller._LinkBuildingNode = this;
                             IsBuildingLink = true;
+                            OnPropertyChanged(nameof(IsBuildingLink));
+                        }
+                        else
+                        {
+                            if (_Controller._LinkBuildingNode == this)
+                                _Controller._LinkBuildingNode = null;
+                            IsBuildingLink = false;
                             OnPropertyChanged(nameof(IsBuildingLink));
                         }
                     }
