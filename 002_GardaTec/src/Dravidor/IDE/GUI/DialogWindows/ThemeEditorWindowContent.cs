@@ -420,7 +420,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				public ThemeFolderNode(VirtualFolder f, ThemeEditorModel controller) : base(f.NameOnly, controller)
 				{
 					foreach (var c in f.DirectChildren.OfType<VirtualPathElement>().OrderBy(i => i.NameOnly, StringComparer.OrdinalIgnoreCase))
-						GetChildren().Add(controller.MakeNode(c));
+						if (controller.MakeNode(c) is ThemeNodeBase n)
+							GetChildren().Add(n);
 				}
 			}
 			public abstract partial class SettingNodeBase<T1> : ThemeNodeBase, ISettingNode<T1>, INotifyValueChanged, IBoundSettingNode, ILinkBuildingNode where T1 : struct
@@ -474,6 +475,13 @@ namespace Dravidor.IDE.GUI.DialogWindows
 							IsBuildingLink = true;
 							OnPropertyChanged(nameof(IsBuildingLink));
 						}
+						else
+						{
+							if (_Controller._LinkBuildingNode == this)
+								_Controller._LinkBuildingNode = null;
+							IsBuildingLink = false;
+							OnPropertyChanged(nameof(IsBuildingLink));
+						}
 					}
 				}
 
@@ -517,7 +525,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 
 				protected virtual void OnValueChanged(T1 newValue)
 				{
-					OnPropertyChanged("value");
+					OnPropertyChanged(nameof(Value));
 				}
 
 				public override string TextValue
