@@ -422,9 +422,10 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 
 			internal void HandleSelection(HyperGridSelectionChangedEventArgs a2)
 			{
-				// Only the newly added items are kept, and binding rows are filtered out, so
-				// Delete and Space act on breakpoint rows alone.
-				_SelectedBreakpoints = a2.AddedItems.EnsureNotNull().OfType<BreakpointNode>().ToArray();
+				// The kept selection drops removed items and gains added ones, and binding rows are
+				// filtered out, so Delete and Space act on breakpoint rows alone.
+				var removed = a2.RemovedItems.EnsureNotNull().OfType<BreakpointNode>().ToArray();
+				_SelectedBreakpoints = (_SelectedBreakpoints ?? new BreakpointNode[0]).Except(removed).Concat(a2.AddedItems.EnsureNotNull().OfType<BreakpointNode>()).Distinct().ToArray();
 			}
 
 			public void HandleKeyPress(Key data)
