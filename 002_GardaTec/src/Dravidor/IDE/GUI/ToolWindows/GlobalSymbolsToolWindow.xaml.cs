@@ -181,7 +181,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				_ActiveLanguageContext = value;
 				OnPropertyChanged(nameof(ActiveLanguageContext));
 				if (BeginUpdating)
-					_IncrementalSet.BeginUpdating(false);
+					UpdateIncrementalIndexIfNeeded(false);
 			}
 
 			void Navigator_IndexLocationChanged(object sender, EventArgs e)
