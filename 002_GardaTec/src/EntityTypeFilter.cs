@@ -37,6 +37,7 @@ public class EntityTypeFilter : NotifyPropertyChangedImpl
 				// Bulk updates skip per-item summary notices.
 				w.SetChecked(hashSet.Contains(w.Key), false);
 			}
+			NotifySummaryChanged();
 		}
 	}
 
