@@ -56,8 +56,9 @@ public class EnvironmentManager : NotifyPropertyChangedImpl
 	{
 		if (selectedEnvironment != null)
 		{
-			// Only the name is carried over; the new environment starts with no variables.
-			var newEnv = new EnvironmentViewModel(this, new NamedEnvironment() { Name = selectedEnvironment.Name + " - Clone" });
+			// The name and a copy of every variable, as currently edited, are carried over; the
+			// source's own model is left as it is until the save.
+			var newEnv = new EnvironmentViewModel(this, new NamedEnvironment() { Name = selectedEnvironment.Name + " - Clone", Records = selectedEnvironment.CopyRecords() });
 			Environments.Add(newEnv);
 			SelectedEnvironment = newEnv;
 			IsUnsaved = true;
@@ -271,6 +272,13 @@ public class EnvironmentManager : NotifyPropertyChangedImpl
 		public void ClearDirty()
 		{
 			IsDirty = false;
+		}
+
+		internal List<ModifiedEnvirionment.Record> CopyRecords()
+		{
+			// Pending text edits are parsed first, as in ToModel, but the original is not written.
+			UpdateListAfterTextChange();
+			return _variables.Select(v => v.ToRecord()).ToList();
 		}
 
 		public NamedEnvironment ToModel()
