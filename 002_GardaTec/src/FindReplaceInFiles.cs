@@ -395,8 +395,8 @@ public class WorkspaceSearch : IMultiFileSearch, ISearchOperation
 
 	void OnSearchCompleted()
 	{
-		// In single-step mode Matches is never filled in, so the count shown here is 0 even when
-		// files matched.
+		// In single-step mode Matches is never filled in, so the count shown here is taken from
+		// Ranges instead.
 		if (_Canceled)
 			Status = new StatusReport(StatusReportType.Warning, "The search has been canceled. Displaying incomplete results.", null);
 		else
@@ -405,7 +405,7 @@ public class WorkspaceSearch : IMultiFileSearch, ISearchOperation
 			lock (_Errors)
 				errorCount = _Errors.Count;
 			lock (_Matches)
-				matchCount = _Matches.Sum(m => m.Matches?.Length ?? 0);
+				matchCount = _Matches.Sum(m => m.Matches?.Length ?? m.Ranges?.Length ?? 0);
 
 			if (errorCount > 0)
 				Status = new StatusReport(StatusReportType.Warning, string.Format("Found {0} matches. Some files could not be read.", matchCount), null);
