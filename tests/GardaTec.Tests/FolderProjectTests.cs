@@ -1,12 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Dravidor.IDE.Framework.ProjectSystem;
 using Dravidor.IDE.Interfaces.ProjectSystem;
 using DravidorDevTools.Commands;
 using DravidorDevTools.Parsing.BuildLog;
 using DravidorDevTools.RegularExpressions;
+using GardaTec.Build;
 using Xunit;
 
 /// <summary>A folder opened as a workspace, as the IDE's Open Folder does, and built by the IDE's Build.</summary>
@@ -65,5 +68,18 @@ public class FolderProjectTests : IDisposable
 		Assert.Contains("missing", error.Text);
 		Assert.Equal(Path.Combine(_Folder, "main.c"), error.PrimaryLocation.File.FullPath);
 		Assert.Equal(3, error.PrimaryLocation.Position.Line);
+	}
+
+	[AvaloniaFact]
+	public void TheBuildLogIsLaidOutBeforeABuildGivesItALog()
+	{
+		// The Output window shows its build log before the first build, when the log has no document yet.
+		var log = new AdvancedBuildLogPresenter();
+		var window = new Window { Width = 400, Height = 200, Content = log };
+		window.Show();
+		Dispatcher.UIThread.RunJobs();
+
+		Assert.Null(log.Document);
+		Assert.True(log.IsArrangeValid);
 	}
 }

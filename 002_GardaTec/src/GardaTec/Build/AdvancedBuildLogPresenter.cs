@@ -511,7 +511,7 @@ namespace GardaTec.Build
                     _Ctx = ctx;
                     // Colorization is read once per layout pass. When it is off, no line gets a
                     // message background.
-                    _Colorize = _Document.IsColorizationEnabled;
+                    _Colorize = _Document?.IsColorizationEnabled == true;
                 }
 
                 public CustomElementPass Pass => CustomElementPass.Background;

@@ -571,7 +571,7 @@ namespace GardaTec.Build
 
                     // Colorization is read once per layout pass, so a change takes effect on the
                     // next pass.
-                    _Colorize = _Document.IsColorizationEnabled();
+                    _Colorize = _Document?.IsColorizationEnabled() == true;
                 }
 
                 public LayoutPassKind Pass => LayoutPassKind.Arrange;
