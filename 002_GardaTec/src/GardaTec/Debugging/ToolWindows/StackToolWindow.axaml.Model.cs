@@ -136,6 +136,7 @@ public partial class StackToolWindow
                 // With a null host, a standalone EditablePreferencesObject is used until a
                 // workspace host is supplied.
                 ReloadWorkspaceSpecificPreferences(null);
+                UpdateDetailFlags();
             }
 
             /// <summary>
@@ -521,6 +522,9 @@ public partial class StackToolWindow
 
             if (_CurrentThread == null)
                 return new StatusLine(StatusReportType.Error, "No thread selected");
+
+            if (_CurrentThread.CallStack != null)
+                return null;
 
             return new StatusLine(StatusReportType.InProgress, "Loading stack frames...");
         }
