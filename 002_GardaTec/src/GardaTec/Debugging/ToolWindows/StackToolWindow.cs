@@ -423,6 +423,7 @@ namespace GardaTec.Debugging.ToolWindows
 					TotalLimit = new BoundedIntSetting(m => _WorkspacePreferences.GetCurrent().StackFrames.TotalFrameLimit = m.GetValue(),
 						0, 200);
 					SyncFromPreferences();
+					UpdateDetailFlags();
 				}
 
 				void WorkspacePreferences_ChunkEvent(IPageCollectionSource<WorkspaceLevelDebugPreferences> sender, ChunkEvent<WorkspaceLevelDebugPreferences> e)
