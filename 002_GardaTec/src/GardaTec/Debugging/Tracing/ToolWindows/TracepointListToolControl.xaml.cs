@@ -462,7 +462,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     // Checks each tracepoint's match state against the current scope; if any
                     // reports a change, the events-only filter re-runs over the whole tree so rows
                     // can appear or disappear.
-                    if (Collection.AllTracepoints.Any(n => n.MatchUnchanged(scope)))
+                    if (Collection.AllTracepoints.Any(n => !n.MatchUnchanged(scope)))
                         _EventsOnlyFilter.RaiseChangedEvent(); //Need to re-evaluate filtered nodes
                 }
 
@@ -676,6 +676,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             {
                 _Preferences.ValueChanged -= OnPreferencesChanged;
                 _Tracepoints.TracepointSourceChanged -= OnTracepointSourceChanged;
+                _Tracepoints.GetSuggestedTracepointPipeName -= new Func<string>(this.GetSuggestedTracepointPipeName);
                 if (_CurrentSource != null)
                     _CurrentSource.BackgroundIndexingCompleted -= OnTracepointsUpdated;
                 _TracingGUI.Updated -= _TracingGUI_SessionChanged;
