@@ -48,11 +48,18 @@ public partial class CommandLineEditorDialog : UserControl
             if(request.Button==CommonBarButton.OK)
             {
                 var args=CommandLineDocument.CreateSnapshot().SplitLines(false);
-                return string.Join(" ", args);
+                return string.Join(" ", args.Select(QuoteArgument));
             }
             else
                 return null;
         }
         public UserControl ConfigureWindowAndCreateControl(TerminalToolService workbench, ModalContentWindow shownModalWindow, BottomButtonBar bottomButtons) => new CommandLineEditorDialog(workbench, this);
+
+        private static string QuoteArgument(string arg)
+        {
+            if(!arg.Any(char.IsWhiteSpace) && !arg.Contains('"'))
+                return arg;
+            return "\"" + arg.Replace("\"", "\\\"") + "\"";
+        }
     }
 }

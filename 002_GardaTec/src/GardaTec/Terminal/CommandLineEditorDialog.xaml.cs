@@ -37,17 +37,15 @@ namespace GardaTec.Terminal
 			}
 
 			/// <summary>
-			/// OK rejoins the edited lines with single spaces. Any other button returns null,
-			/// meaning cancel.
+			/// OK rejoins the edited lines with single spaces, quoting an argument that holds a space
+			/// or a quote. Any other button returns null, meaning cancel.
 			/// </summary>
 			public string CompleteOrThrow(DialogCloseArgs arg)
 			{
 				if (arg.Button == CommonBarButton.OK)
 				{
-					// The rejoin adds no quoting, so an argument holding a space comes back as two
-					// arguments.
 					var lines = CommandLineDocument.Lines.Select(l => l.Text).Where(l => l.Length > 0);
-					return string.Join(" ", lines);
+					return string.Join(" ", lines.Select(l => l.Any(char.IsWhiteSpace) || l.Contains('"') ? "\"" + l.Replace("\"", "\\\"") + "\"" : l));
 				}
 				return null;
 			}
