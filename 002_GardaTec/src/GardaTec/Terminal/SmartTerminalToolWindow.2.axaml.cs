@@ -486,10 +486,10 @@ namespace GardaTec.Terminal
 				{
 					return;
 				}
-				// A fetch already in flight is left to finish rather than restarted.
+				// A fetch already in flight is cancelled and restarted for the current directory.
 				if (_UpdateTask?.IsRunning == true)
 				{
-					return;
+					_UpdateTask.Cancel();
 				}
 				DocumentPath dir = _CurrentDirectory;
 				if (!dir.IsValid)
@@ -541,6 +541,10 @@ namespace GardaTec.Terminal
 						}
 						catch
 						{
+						}
+						if (!string.Equals(dir.FullPath, _CurrentDirectory.FullPath))
+						{
+							return;
 						}
 						_FetchedItems = newItems;
 						// The listing is built off the GUI thread. Items and the selection are
@@ -823,9 +827,6 @@ namespace GardaTec.Terminal
 			{
 				_Target = target;
 				_GUIService = guiService;
-				// Cancels every task on the root hub before this window registers anything of its
-				// own.
-				guiService.RootTaskHub.CancelAllTasks();
 				_Target.SmartTerminalEvent += _Target_SmartTerminalEvent;
 				SystematicNode = systematicNode;
 				TerminalBackend = new PortableTerminalBackend(guiService.GetApplicationTaskHub());

@@ -380,11 +380,7 @@ namespace GardaTec.Terminal
                 if(_FetchedItems != null)
                     return;
 
-                // At most one fetch runs at a time. A request made while one runs returns here
-                // without starting another.
-                if(_UpdateTask?.IsCompleted == false)
-                    return;
-
+                // A fetch already in flight is cancelled and restarted for the current directory.
                 _UpdateTask?.Cancel();
                 // A new listing resets the filter and hides the filter box.
                 Filter = null;
@@ -426,6 +422,8 @@ namespace GardaTec.Terminal
                         {
                         }
 
+                        if(!string.Equals(dir.FullPath, _CurrentDirectory.FullPath))
+                            return;
                         _FetchedItems = array;
                         // The fetched array is stored first. Filtering and selection are then
                         // applied on the UI thread, where the bound Items property changes.
