@@ -233,9 +233,10 @@ namespace GardaTec.Terminal
 
 			public void Dispose()
 			{
-				_SelectedProject?.Set(TerminalObjectState.Closed);
+				var project = _SelectedProject;
 				_Target.SmartTerminalEvent -= _Target_SmartTerminalEvent;
 				SelectedProject = null;
+				project?.Set(TerminalObjectState.Closed);
 				TerminalBackend.Dispose();
 				DirectoryContents.Dispose();
 			}
@@ -303,11 +304,11 @@ namespace GardaTec.Terminal
 					_CompletionSession = new CompletionSession(_Control.txtCommandLine, fileSource, CommandLineDocument, _GUIService.GetAsyncUI(), _CurrentDirectory, SelectedEnvironmentSet?.Environment, forceShow, hideExtensions ?? true);
 					_CompletionSession.ActivityChanged += m =>
 					{
-						// Cancelling or editing restarts completion with forceShow, which keeps
-						// the popup open while aggressive completion is enabled and the line is
-						// not empty.
+						// Cancelling leaves the popup closed; editing restarts completion with
+						// forceShow, which keeps the popup open while aggressive completion is
+						// enabled and the line is not empty.
 						if (m == CompletionSessionActivity.Cancelled)
-							ShowCompletionPopup(true);
+							return;
 						else if (m == CompletionSessionActivity.Modified)
 						{
 							if (EnableAggressiveCompletion && !_InnerDocument.IsEmpty())

@@ -871,9 +871,10 @@ namespace GardaTec.Terminal
 
             public void Dispose()
             {
-                _SelectedProject?.Attach(ToggleOption.Disabled);
+                var project = _SelectedProject;
                 _Target.SelectionChanged -= _Target_SmartTerminalEvent;
                 SelectedProject = null;
+                project?.Attach(ToggleOption.Disabled);
                 TerminalBackend.Dispose();
                 DirectoryContents.Dispose();
             }
