@@ -1444,6 +1444,8 @@ namespace GardaTec.Terminal
                     _MatchedLineSet.Add(l);
                 else
                     _MatchedLineSet.Remove(l);
+                _MatchedLinesInOrder = null;
+                Generation++;
                 // After a line change only the count is shown, because the current position within
                 // the ordered list may no longer apply.
                 _Overlay.NavigationText = $"{_MatchedLineSet.Count} matches";
