@@ -639,7 +639,7 @@ public class GridView : IDisposable
 				// When the change lies entirely past the end of a fixed requested window, only the
 				// extent is dropped; the built geometry and hit-test cache stay valid because
 				// nothing visible changed.
-				if (!requested.IsEmpty() && requested.GetMax() < changedFrom.Value)
+				if (!requested.IsEmpty() && !double.IsNaN(Band.Owner.RequestedRange.GetMax()) && requested.GetMax() < changedFrom.Value)
 				{
 					mExtent = null;
 					Band.OnSeriesChanged(this, true);
@@ -974,7 +974,7 @@ public class GridView : IDisposable
 		/// </summary>
 		private Band FindBand(double position)
 		{
-			if (mLastBand != null && mLastBand.Contains(position))
+			if (mLastBand != null && mOwner.Bands.EnsureNotNull().Contains(mLastBand) && mLastBand.Contains(position))
 				return mLastBand;
 
 			foreach (var band in mOwner.Bands.EnsureNotNull())
