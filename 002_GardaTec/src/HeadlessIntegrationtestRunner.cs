@@ -29,10 +29,10 @@ public class IntegrationTestRunner
         List<IAsyncSearcher> allTestHarnesses = new List<IAsyncSearcher>();
         foreach (var type in asm.GetTypes())
         {
-            if (typeof(IAsyncSearcher).IsAssignableFrom(type))
+            if (typeof(IAsyncSearcher).IsAssignableFrom(type) && !type.IsAbstract)
             {
-                // Each matching type needs a public parameterless constructor; interfaces or
-                // abstract types that match would make CreateInstance throw and end the whole run.
+                // Each matching type needs a public parameterless constructor; interfaces and
+                // abstract types that match are skipped.
                 allTestHarnesses.Add((IAsyncSearcher)Activator.CreateInstance(type));
             }
         }
