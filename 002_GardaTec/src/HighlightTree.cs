@@ -57,8 +57,8 @@ public class HighlightTree
     }
 
     /// <summary>
-    /// Sums the counts of every node, including nested ones and the unnamed root. If any node
-    /// returns null (empty search, or no highlights) the total is null. Each node's cached count is
+    /// Sums the counts of every node, including nested ones and the unnamed root. Nodes with no
+    /// highlights add nothing; an empty search makes the total null. Each node's cached count is
     /// refreshed even after the total has become null.
     /// </summary>
     public int? CountMatches(string searchText)
@@ -69,7 +69,7 @@ public class HighlightTree
             var count = node.UpdateMatchCount(searchText);
             if (result.HasValue && count.HasValue)
                 result += count;
-            else
+            else if (string.IsNullOrEmpty(searchText))
                 result = null;
         }
         return result;
