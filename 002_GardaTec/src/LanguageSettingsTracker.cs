@@ -28,6 +28,7 @@ public class LanguageSettingsTracker : IDisposable
 
 	public void Dispose()
 	{
+		_LanguageService.settingsProvider.ValueChanged -= OnLanguageSystemSettingsChanged;
 	}
 
 	/// <summary>
