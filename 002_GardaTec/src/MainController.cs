@@ -957,7 +957,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         // Icon references are checked only when a WPF Application exists. Values of "UNDEFINED"
         // and templated values containing '{' are skipped. Any other reference that does not
         // resolve throws and aborts the rest of the save, including the glyphs.
-        if (Application.Current != null)
+        if (Application.Current != null && File.Exists(iconsFile))
         {
             foreach (SettingsTree.SettingEntry entry in SettingsTree.Load(iconsFile, false).GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
             {
@@ -1832,7 +1832,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
             public override bool IsDone
             {
-                get { return tracker.Position > 0; }
+                get { return tracker.Position <= 0; }
             }
 
             protected override void DoStart()
