@@ -141,7 +141,13 @@ public class AiDocumentFactory : DocumentFactoryBase, IDocumentFactory
         SnippetDocumentBase doc = null;
 
         if (feature == AIEditingEngine.PendingFeature.Guidelines)
-            doc = _openGuidelinesPresenter = new GuidelinesDocument(this, GuidelinesDocumentName, new GuidelineTree(_guiApp, null, false));
+        {
+            var guidelines = new GuidelinesDocument(this, GuidelinesDocumentName, new GuidelineTree(_guiApp, null, false));
+            // An already open guidelines page keeps its registration.
+            if (_openGuidelinesPresenter == null)
+                _openGuidelinesPresenter = guidelines;
+            doc = guidelines;
+        }
         else if (feature == AIEditingEngine.PendingFeature.Techniques)
             doc = new TechniquesDocument(this, TechniquesDocumentName, new TechniqueTreeViewModel(_guiApp));
         else
@@ -438,7 +444,7 @@ public class TemplateTree : VirtualFolder
     /// Builds a filtered copy containing only templates that match the kind. Subfolders left empty
     /// are dropped, and leaves are cloned rather than shared.
     /// </summary>
-    public TemplateTree(TemplateTree source, IndexableNameSubtype itemType) : base(null)
+    public TemplateTree(TemplateTree source, IndexableNameSubtype itemType) : base(source.NameOnly)
     {
         foreach (var child in source.DirectChildren)
             if (child is TemplateTree folder)
