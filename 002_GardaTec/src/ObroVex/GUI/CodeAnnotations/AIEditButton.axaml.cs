@@ -121,10 +121,10 @@ namespace ObroVex.GUI.CodeAnnotations
                             break;
                         case EditCommand.StartErrorFixing:
                             var bc = new BackgroundCheckContext.ErrorFixingContext();
-                            // StartErrorFixing is offered only while no session is active, so the
-                            // default file is normally passed here. The first actionable error set
+                            // StartErrorFixing is offered only while no session is active, so this
+                            // button's file is passed here. The first actionable error set
                             // is used, or null if there is none.
-                            bc.Diagnostic = _Engine.DiagnosticDisplayManager.GetActionableErrorSets(new() { IgnoreLineFilter = true }, activeSession?.SessionCodeFile ?? default).FirstOrDefault();
+                            bc.Diagnostic = _Engine.DiagnosticDisplayManager.GetActionableErrorSets(new() { IgnoreLineFilter = true }, _DocumentPath).FirstOrDefault();
                             DoBeginEditingWithAI(bc);
                             break;
                         case EditCommand.AddEntireFile:

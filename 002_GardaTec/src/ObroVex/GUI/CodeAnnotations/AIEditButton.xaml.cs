@@ -97,7 +97,7 @@ namespace ObroVex.GUI.CodeAnnotations
                         case EditCommand.StartErrorFixing:
                             var scope = new ConfigurationState.ErrorFixingContext
                             {
-                                SelectedErrorSet = _Engine.WorkspaceServices.GetActionableErrorSets(new ActionableErrorRequest() { IncludeParseErrors = true }, ceditor?.SourceDocument ?? default).FirstOrDefault()
+                                SelectedErrorSet = _Engine.WorkspaceServices.GetActionableErrorSets(new ActionableErrorRequest() { IncludeParseErrors = true }, _DocumentPath).FirstOrDefault()
                             };
                             DoBeginEditingWithAI(scope);
                             break;
