@@ -72,11 +72,12 @@ namespace ObroVex.GUI.DialogWindows
 
 			private void ReloadModels()
 			{
-				// Every wrapper is replaced, so configurator edits that have not been saved are
-				// not carried into the new wrappers.
+				// Wrappers of models that are still present are kept, so configurator edits that
+				// have not been saved are carried over.
+				var oldModels = _AllModels.ToArray();
 				_AllModels.Clear();
 				foreach (var m in Engine.AIModelSet.Models)
-					_AllModels.Add(new ModelWrapper(this, m));
+					_AllModels.Add(oldModels.FirstOrDefault(w => w.MatchesObject(m)) ?? new ModelWrapper(this, m));
 
 				OnPropertyChanged(nameof(HasNoModels));
 

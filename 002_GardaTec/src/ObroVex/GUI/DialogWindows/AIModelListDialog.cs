@@ -53,14 +53,16 @@ namespace ObroVex.GUI.DialogWindows
             public bool HasNoModels => _AllModels.Count == 0;
 
 			/// <summary>
-			/// Rebuilds every wrapper from the engine, so any configurator edits not yet saved are
-			/// lost; only called after adds and evaluation-model changes.
+			/// Rebuilds the wrappers from the engine; wrappers of models still present are kept, so
+			/// configurator edits not yet saved carry over. Only called after adds and
+			/// evaluation-model changes.
 			/// </summary>
 			void ReloadModels()
 			{
+				var oldModels = _AllModels.ToArray();
 				_AllModels.Clear();
 				foreach(var m in Engine.Annotations.LanguageModels)
-					_AllModels.Add(new ModelWrapper(this, m));
+					_AllModels.Add(oldModels.FirstOrDefault(w => w.MatchesObject(m)) ?? new ModelWrapper(this, m));
 
 				OnPropertyChanged(nameof(HasNoModels));
 				ApplyFilter();
