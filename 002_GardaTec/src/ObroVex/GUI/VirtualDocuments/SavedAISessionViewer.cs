@@ -273,9 +273,10 @@ namespace ObroVex.GUI.VirtualDocuments
 							}
 
 							int startIndex = combinedLines.Count;
-							// The whole tool output, even if multi-line, is one entry, so it takes
-							// one index in CombinedLines.
-							combinedLines.Add(new AIRelatedLine(lineType, outputText));
+							// Multi-line tool output takes one entry per line, so indices match the
+							// lines of the joined document.
+							foreach (var outputLine in (outputText ?? "").Split('\n'))
+								combinedLines.Add(new AIRelatedLine(lineType, outputLine.TrimEnd('\r')));
 							GetChildren().Add(new ArtifactNode(this, toolName, startIndex, artType));
 						}
 					}
