@@ -294,7 +294,7 @@ public class OutlineAugmenterHost : DocumentHostBase, AugmentationRegistry
 
 		public IAttachment[] GetCodeLinks()
 		{
-			return _slots.ArraySelect(s => s.Augmenter);
+			return _slots.ArraySelect(s => s?.Augmenter);
 		}
 
 		/// <summary>
