@@ -169,6 +169,7 @@ public class ProjectBuildRunner : BuildOperation
         }
         catch (Exception ex)
         {
+            success = false;
             log.AppendLine(new BuildMessage(ex.Message, BuildMessageSeverity.Error, default(SourceLocation)), null, null, null, null);
         }
         finally
