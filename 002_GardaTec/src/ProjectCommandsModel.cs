@@ -55,6 +55,8 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
         {
             if (e.PropertyName == nameof(SelectedAction))
             {
+                if (list.SelectedAction != null)
+                    activeList = list;
                 OnPropertyChanged(nameof(SelectedAction));
                 // Keeps at most one selection across both lists; clearing the others raises their
                 // own null selection, which does not recurse further.
@@ -104,7 +106,7 @@ public class ProjectCommandsModel : NotifyPropertyChangedImpl
     }
 
     /// <summary>
-    /// Null until some list has raised ListChanged, even if a list has a selection.
+    /// Null until some list has raised ListChanged or gained a selection.
     /// </summary>
     public EditableActionBase SelectedAction => activeList?.SelectedAction;
 

@@ -116,6 +116,21 @@ public class ProjectCommandTests : IDisposable
 	}
 
 	[Fact]
+	public void ClickingAStepOfTheOtherListSelectsIt()
+	{
+		// The project's Build Commands page: a step added to each list, then the build step clicked.
+		var model = new ProjectCommandsModel(null, "blinky", default, null);
+		var build = model.BuildActions.AddNewAction();
+		var clean = model.CleanActions.AddNewAction();
+		Assert.Same(clean, model.SelectedAction);
+
+		model.BuildActions.SelectedAction = build;
+
+		Assert.Same(build, model.SelectedAction);
+		Assert.Null(model.CleanActions.SelectedAction);
+	}
+
+	[Fact]
 	public void GoToBuildLogFindsTheLinesOfAMessage()
 	{
 		var log = new AdvancedBuildLog(null, null, BuildLogCategory.Build, "Build", false);
