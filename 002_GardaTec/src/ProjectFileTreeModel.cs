@@ -905,7 +905,12 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     if (_job._haveFilter)
                     {
                         if (_matcher?.TryMatchPath(_path.Path, out highlight, true) != true)
-                            isRelevant = false;
+                        {
+                            if (_cursor.AtEnd)
+                                injectIfEmpty = true;
+                            else
+                                isRelevant = false;
+                        }
                     }
 
                     OuterFileTreeNode node = null;
