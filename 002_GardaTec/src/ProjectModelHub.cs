@@ -197,9 +197,9 @@ class ProjectModelHub : SearchBase
 					rev = _Rev;
 					if (rev == _RenderedRev)
 						return;
-					// Takes the snapshot out so a later ResetValue installs a fresh one rather
-					// than one already consumed.
-					snapshot = Interlocked.Exchange(ref _Snapshot, null);
+					// Reads the latest snapshot and keeps it in place, so a refresh forced by a
+					// new observer computes from the same state.
+					snapshot = _Snapshot;
 				}
 
 				// Computed outside the lock so slow providers do not block pushes or new
