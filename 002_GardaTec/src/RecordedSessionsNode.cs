@@ -182,9 +182,9 @@ class RecordedSessionsNode : DocumentHostBase, ITreeNode
 			public void DeleteWithoutConfirmation(DeleteModes mode)
 			{
 				_Parent.ProtectIfDebugging(_Path);
-				// Deletes the file directly, whatever mode was requested, then rescans so the tree
-				// drops the session.
-				System.IO.File.Delete(_Path.FullPath);
+				// Moves the file to the recycle bin (the desktop's trash on Linux), whatever mode was
+				// requested, then rescans so the tree drops the session.
+				RecycleBin.MoveToRecycleBin(_Path.FullPath);
 				_Parent.RefreshSessions();
 			}
 
