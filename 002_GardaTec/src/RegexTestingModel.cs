@@ -221,7 +221,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
         private set
         {
             _IsUnsaved = value;
-            OnPropertyChanged("IsUnaved");
+            OnPropertyChanged(nameof(IsUnsaved));
             UnsavedChanged?.Invoke(this, EventArgs.Empty);
         }
     }
