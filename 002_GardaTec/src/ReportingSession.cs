@@ -117,6 +117,6 @@ internal class ReportingSession : IDebugEngine, IDisposable
 		/// <summary>
 		/// Null until the session has an annotation set.
 		/// </summary>
-		public string ReportText => Reporter.LastAnnotationSet?.PrimaryReport;
+		public string ReportText => Reporter?.LastAnnotationSet?.PrimaryReport;
 	}
 }
