@@ -179,14 +179,14 @@ public class TraceViewModel : NotifyPropertyChangedImpl, IScopeProvider
     {
         OnPropertyChanged(nameof(EventList));
         OnPropertyChanged(nameof(AttachedEventListText));
-        OnPropertyChanged("Filter");
+        OnPropertyChanged(nameof(FilterController));
     }
 
     public void RefreshEvents()
     {
         if(TraceEvents?.UpdateCollection() == true)
         {
-            OnPropertyChanged("EmptyHint");
+            OnPropertyChanged(nameof(EmptyStateMessage));
             // Auto-follow: with no selection, the newest event is selected, but a live session
             // only does so when it confirms this is the last event.
             if(SelectedEvent == null)
