@@ -21,7 +21,14 @@ public static class StreamExtensions
 		using (var stream = source.OpenForReading())
 		{
 			var data = new byte[stream.Length];
-			stream.Read(data, 0, data.Length);
+			int offset = 0;
+			while (offset < data.Length)
+			{
+				int read = stream.Read(data, offset, data.Length - offset);
+				if (read == 0)
+					break;
+				offset += read;
+			}
 			return data;
 		}
 	}
