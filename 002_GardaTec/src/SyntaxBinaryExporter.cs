@@ -324,7 +324,7 @@ internal class SyntaxBinaryExporter
                     int splitAt = offset - position;
                     string head = Tokens[h].Text.Substring(0, splitAt);
                     string tail = Tokens[h].Text.Substring(splitAt);
-                    Tokens[h] = new ExportToken(Tokens[h].TokenType, head) { Style = this.Tokens[h].Style };
+                    Tokens[h] = Tokens[h].WithText(head);
                     this.Tokens.Insert(h + 1, new ExportToken(this.Tokens[h].TokenType, tail) { Style = this.Tokens[h].Style });
                     return h + 1;
                 }
@@ -359,6 +359,11 @@ internal class SyntaxBinaryExporter
             TokenType = token.Type;
             Text = text;
             Style = DetailLevel.None;
+        }
+
+        internal ExportToken WithText(string text)
+        {
+            return new ExportToken(TokenType, text) { Style = Style, startMarkers = startMarkers, endMarkers = endMarkers };
         }
 
         public void AddMarker(Folding.FoldingDescriptor folding, bool isStart)
