@@ -145,7 +145,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
     private class CommandRunner : IDisposable
     {
         readonly TerminalSession _Session;
-        bool _Disposed;
+        volatile bool _Disposed;
         public readonly IStreamPair process;
         readonly Thread _ReadThread;
         readonly WorkQueue _Queue;
@@ -188,7 +188,7 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
         private void WaitForExitThread()
         {
             // Waits in 500 ms slices until an exit code is returned; exceptions are swallowed and
-            // the wait goes on.
+            // the wait goes on until the runner is disposed.
             while (true)
             {
                 try
@@ -206,6 +206,8 @@ public class TerminalSession : NotifyPropertyChangedImpl, ITerminalHost, IDispos
                 }
                 catch
                 {
+                    if (_Disposed)
+                        break;
                 }
             }
         }
