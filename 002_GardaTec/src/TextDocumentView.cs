@@ -48,9 +48,8 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 	private void Site_UnsavedChanged(IProjectDocument site, EventArgs e)
 	{
-		// The buffer's read-only mode follows the document's unsaved flag on every change of that
-		// flag.
-		_Text.SetReadOnlyMode(((DocumentInfo2)Document).IsUnsaved);
+		// The buffer stays editable on every change of the document's unsaved flag.
+		_Text.SetReadOnlyMode(false);
 	}
 
 	public IDockableDocumentView View => _HandleList.FirstOrDefault(h => h.Presenter != null)?.Presenter;
