@@ -493,9 +493,9 @@ public class CollapsibleRegionStore : TrackedRangeStore<CodeFoldNode>, ICollapsi
 
             if (Label != null)
             {
-                // The compare uses the old _isCollapsed value. So an entry is removed when the
-                // region leaves its default state and is stored when it returns to it.
-                if (_isCollapsed == Value.CollapsedByDefault)
+                // The compare uses the new collapsed value. So an entry is removed when the
+                // region returns to its default state and is stored when it leaves it.
+                if (collapsed == Value.CollapsedByDefault)
                     _store._explicitlyCollapsedRegions.Remove(Label);
                 else
                     _store._explicitlyCollapsedRegions[Label] = collapsed;
