@@ -260,9 +260,9 @@ public class ThemeManager : NotifyPropertyChangedImpl
         {
             var lines = File.ReadAllLines(FilePath);
             // A first line starting with '#' gives the display name; for example, "# Dark" becomes
-            // " Dark" after the trims. Otherwise the file name without its extension is used.
+            // "Dark" after the trims. Otherwise the file name without its extension is used.
             if (lines.Length > 0 && lines[0].TrimStart().StartsWith("#"))
-                return lines[0].Trim().TrimStart('#');
+                return lines[0].Trim().TrimStart('#').Trim();
             return Path.GetFileNameWithoutExtension(FilePath);
         }
 
