@@ -21,9 +21,9 @@ internal class TokenWriter : BinaryWriterBase
         writer.Write((byte)flags);
         if ((flags & ByteFlags.Bit4) != 0)
             writer.Write((byte)style);
-        // The length is in UTF-16 chars while the bytes are UTF-8, so for non-ASCII text the byte
-        // count can exceed the written length.
-        WriteCompactUInt((uint)text.Length);
+        // The length is the UTF-8 byte count, so it matches the bytes that follow even for
+        // non-ASCII text.
+        WriteCompactUInt((uint)Encoding.UTF8.GetByteCount(text));
         writer.Write(Encoding.UTF8.GetBytes(text));
     }
 
@@ -35,7 +35,7 @@ internal class TokenWriter : BinaryWriterBase
         {
             if (text == null)
                 text = "";
-            WriteCompactUInt((uint)text.Length);
+            WriteCompactUInt((uint)Encoding.UTF8.GetByteCount(text));
             writer.Write(Encoding.UTF8.GetBytes(text));
         }
     }
