@@ -194,7 +194,7 @@ internal class TreeCacheStore
 			if (mode == Toggle.Off && !_LoadAttempted)
 				return null;
 
-			if (!_LoadAttempted)
+			if (!_LoadAttempted && !_Invalidated)
 			{
 				_LoadAttempted = true;
 				if (_FileExisted)
