@@ -152,7 +152,10 @@ public class UpdateManager : NotifyPropertyChangedImpl
 
 			bool isMacImage = (FeatureFlags2.CurrentPlatform == PathMode.MacOS) && (Path.GetExtension(targetPath) == ".dmg");
 			if (instanceUpdatesRootDir == null && !isMacImage)
-				Prompt = new UpdatePromptBase.DownloadedPrompt(this, tmpPath, updateInfo);
+			{
+				File.Move(tmpPath, targetPath);
+				Prompt = new UpdatePromptBase.DownloadedPrompt(this, targetPath, updateInfo);
+			}
 			else
 			{
 				foreach(var oldtarget in Directory.GetFiles(downloadDir, "*" + Path.GetExtension(targetPath)))
