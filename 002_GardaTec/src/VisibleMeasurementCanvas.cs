@@ -21,8 +21,8 @@ internal struct AxisLayout
     private readonly ControlMetrics TextMeasurementControl;
 
     /// <summary>
-    /// Origin takes captionHeight, so everything on the start side is offset by it; h and w are the
-    /// control height and width.
+    /// Origin takes captionHeight, so everything on the start side is offset by it; h is the control
+    /// width, which AvailableLength runs along, and w its height, which EndEdge runs along.
     /// </summary>
     public AxisLayout(ControlMetrics metrics, GraphPresenterTheme theme, double h, double w, double captionHeight)
     {
@@ -38,7 +38,7 @@ internal struct AxisLayout
         Origin = captionHeight;
         StartEdge = Origin + TotalMargin;
         AvailableLength = h - StartEdge;
-        // The right edge reserves one text line plus spacing and margins, and LabelPosition then
+        // The bottom edge reserves one text line plus spacing and margins, and LabelPosition then
         // places labels inside that reserved band.
         EndEdge = w - FontSize - LabelSpacing - LabelMargin - ExternalMargin;
         LabelPosition = EndEdge + ExternalMargin + LabelSpacing / 2 + LabelMargin;
@@ -188,7 +188,7 @@ public class HoverGuideControl : RenderedControl
 		if (_currentPresenter.GridLines == null)
 			return;
 
-		var areaSpecs = new AxisLayout(Metrics, _currentTheme, KeyboardHelper.GetActualHeight(this), KeyboardHelper.GetActualWidth(this), _currentPresenter.Zoom);
+		var areaSpecs = new AxisLayout(Metrics, _currentTheme, KeyboardHelper.GetActualWidth(this), KeyboardHelper.GetActualHeight(this), _currentPresenter.Zoom);
         var hoverMarkers = _currentPresenter.Hover.Hover;
 		if (hoverMarkers != null)
 		{
@@ -300,7 +300,7 @@ public class SelectionRangeControl : RenderedControl
 			var end = _currentPresenter.Pointer.Anchor;
 			if (end != null)
 			{
-				var specs = new AxisLayout(Metrics, _currentTheme, KeyboardHelper.GetActualHeight(this), KeyboardHelper.GetActualWidth(this), _currentPresenter.Zoom);
+				var specs = new AxisLayout(Metrics, _currentTheme, KeyboardHelper.GetActualWidth(this), KeyboardHelper.GetActualHeight(this), _currentPresenter.Zoom);
 				var y = 0.0;
 				var h = specs.EndEdge;
 
