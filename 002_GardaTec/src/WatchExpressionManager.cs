@@ -333,6 +333,7 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 			// watch.
 			if (!(value is EvaluatedValue evaluated) || evaluated.GetState() != EvaluationState.Valid)
 			{
+				value?.Shutdown();
 				value = null;
 			}
 			if (value == null)
