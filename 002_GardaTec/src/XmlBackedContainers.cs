@@ -167,6 +167,7 @@ public class SerializedDocumentView<T1> : DocumentViewBase, IDocumentPresenter, 
 			// Setting content marks the document changed but does not write it; ApplyState writes
 			// it.
 			_XmlContent = value;
+			needsReload = false;
 			ReportDocumentChange();
 		}
 	}
@@ -264,6 +265,7 @@ public class LinesDocumentView : DocumentViewBase, IDocumentPresenter, IDocument
 		set
 		{
 			_Content = value;
+			needsReload = false;
 			ReportDocumentChange();
 		}
 	}

@@ -32,6 +32,20 @@ public class TerminalTests : System.IDisposable
 	}
 
 	[Fact]
+	public void LinesSetBeforeAnyReadAreTheOnesTheDocumentGivesBack()
+	{
+		var documents = _Core.Start().documents;
+		var path = new DocumentPath("Debugger Snippet", "internal:TerminalCommands", false);
+
+		using (var view = documents.OpenDocument(null, path, null, OpenOptions.Activate | OpenOptions.Hidden, new LinesDocumentView.LinesViewFactory()))
+		{
+			var lines = (LinesDocumentView)view.Document;
+			lines.Lines = new[] { "print counter" };
+			Assert.Equal(new[] { "print counter" }, lines.Lines);
+		}
+	}
+
+	[Fact]
 	public void APortsSettingsEditedInTheTerminalBarAreCommittedAndSaved()
 	{
 		var file = System.IO.Path.GetTempFileName();
