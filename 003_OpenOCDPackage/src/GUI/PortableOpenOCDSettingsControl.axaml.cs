@@ -423,7 +423,7 @@ namespace OpenOCDPackage.GUI
         Control BuildScriptPopupFooter(bool centerBrowseButton, bool withResetButton)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(withResetButton ? "*,Auto,Auto" : "*,Auto") };
-            grid.Bind(DataContextProperty, new Binding("Interface"));
+            grid.Bind(DataContextProperty, new Binding(withResetButton ? "Device" : "Interface"));
 
             var showScripts = new CheckBox
             {
