@@ -659,8 +659,8 @@ public class CMakeProject : q9s, h0t, z462, IDisposable, qin1, cdv2, sau1, af02,
   string extension = h592.wcl(path);
   // Only files whose extension matches the query's are returned.
   return services.o62.lxc2(() => CMakeSettings?.eu(directory))
-   .Where(f => h592.wcl(f) == extension)
-   .ArraySelect(f => ToDocumentPath(new diw(f)));
+   ?.Where(f => h592.wcl(f) == extension)
+   .ArraySelect(f => ToDocumentPath(new diw(f))) ?? new DocumentPath[0];
  }
 
  public phh[] Targets
