@@ -337,7 +337,9 @@ public class DebugSessionController : SessionBase, IDisposable
             if (location != null)
             {
                 pdh2 breakpoint = _owner._session.i42(location);
-                return new BreakpointHandle(_owner, breakpoint, request, context);
+                BreakpointHandle handle = new BreakpointHandle(_owner, breakpoint, request, context);
+                handle.ApplyConfiguration(configuration);
+                return handle;
             }
             // Null means the request kind is not supported here.
             return null;
