@@ -9,13 +9,23 @@ static class LinuxShortcuts
     // A field rather than a constant so that tests can point it at a folder of their own.
     internal static string SymlinkFolder = "/usr/bin";
 
+    // The Desktop Entry spec splits Exec at spaces, so a path holding a reserved character is
+    // quoted, with '"', '`', '$' and '\' escaped inside the quotes and each backslash doubled
+    // again for the string escaping that the spec applies first.
+    static string QuoteExecArgument(string path)
+    {
+        if(path.IndexOfAny(" \t\n\"'\\><~|&;$*?#()`".ToCharArray())<0)
+            return path;
+        return "\""+System.Text.RegularExpressions.Regex.Replace(path,"[\"`$\\\\]","\\$0").Replace("\\","\\\\")+"\"";
+    }
+
     static void CreateLinuxDesktop(InstallableProductSummary product,string executableFullPath,string folder)
     {
         var base_exe=Path.GetFileNameWithoutExtension(executableFullPath);
         var buf=new System.Text.StringBuilder();
         buf.AppendLine("[Desktop Entry]");
         buf.AppendLine($"Name={product.ProductName}");
-        buf.AppendLine($"Exec={executableFullPath}");
+        buf.AppendLine($"Exec={QuoteExecArgument(executableFullPath)}");
         // The launcher icon is expected as a PNG beside the executable, named after its full file
         // name plus ".png".
         buf.AppendLine($"Icon={executableFullPath}.png");
@@ -136,21 +146,21 @@ static class LinuxShortcuts
                 script.WriteLine($"test -f \"{folder}/{product.ProductName}.desktop\" && rm -f \"{folder}/{product.ProductName}.desktop\"");
             script.WriteLine($"test -f \"{SymlinkFolder}/{product.ExeSymlinkName}\" && sudo rm -f \"{SymlinkFolder}/{product.ExeSymlinkName}\"");
             // Resolving the script's own path lets it run from any working directory.
-            script.WriteLine("BASEDIR=$(dirname $(realpath $0))");
-            script.WriteLine("for SUBDIR in $BASEDIR/*; do");
+            script.WriteLine("BASEDIR=\"$(dirname \"$(realpath \"$0\")\")\"");
+            script.WriteLine("for SUBDIR in \"$BASEDIR\"/*; do");
             script.WriteLine("  if [ -f \"$SUBDIR/" + product.MainExeName + "\" ]; then");
-            script.WriteLine("    echo Closing $(basename $SUBDIR)...");
+            script.WriteLine("    echo Closing \"$(basename \"$SUBDIR\")\"...");
             // Each subfolder holding the main executable is closed before deletion, and a failed
             // close stops the script before anything else is removed.
-            script.WriteLine($"    $SUBDIR/{product.MainExeName} --closeall || exit 1");
-            script.WriteLine("    rm -rf $SUBDIR");
+            script.WriteLine($"    \"$SUBDIR/{product.MainExeName}\" --closeall || exit 1");
+            script.WriteLine("    rm -rf \"$SUBDIR\"");
             script.WriteLine("  fi");
             script.WriteLine("done");
-            script.WriteLine("rm -f $BASEDIR/InstallJob.xml");
-            script.WriteLine("rm -f $BASEDIR/version.txt");
-            script.WriteLine("rm -f $BASEDIR/uninstall.sh");
+            script.WriteLine("rm -f \"$BASEDIR/InstallJob.xml\"");
+            script.WriteLine("rm -f \"$BASEDIR/version.txt\"");
+            script.WriteLine("rm -f \"$BASEDIR/uninstall.sh\"");
             // "rm -d" only removes the folder if it is already empty.
-            script.WriteLine("rm -d $BASEDIR");
+            script.WriteLine("rm -d \"$BASEDIR\"");
             string scriptPath=Path.Combine(targetPath,"uninstall.sh");
             File.WriteAllText(scriptPath,script.ToString());
             // Mode 755 lets the script be run directly.

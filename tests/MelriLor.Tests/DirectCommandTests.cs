@@ -61,6 +61,18 @@ public class DirectCommandTests : IDisposable
     }
 
     [Fact]
+    public void RegisterQuotesAnExecutablePathWithASpaceInTheLauncher()
+    {
+        var exe = Path.Combine(_Root, "Code VROOM", "0.7.0.1", "MelriLor");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe));
+        File.WriteAllText(exe, "");
+
+        Assert.Equal(0, App.RunDirectCommand(new[] { CommandLineBuilder.RegisterArg, exe, Path.Combine(_Root, "register.log") }));
+
+        Assert.Contains("Exec=\"" + exe + "\"\n", File.ReadAllText(UserLauncher));
+    }
+
+    [Fact]
     public void RegisterOfAMissingExecutableFailsWithTheReasonInTheLog()
     {
         var log = Path.Combine(_Root, "register.log");
