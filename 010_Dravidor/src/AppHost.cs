@@ -87,7 +87,7 @@ public class AppHost : AppBase
 	/// </summary>
 	public AppHost(string appName, Assembly appEntity, string decryptionSecret)
 	{
-		AppName = appName ?? appEntity.GetName().Name;
+		AppName = appName ?? appEntity?.GetName().Name;
 		scheduler = new AvaloniaDispatcher();
 		entryAssembly = appEntity;
 		// The slot gives each thread its own WindowStack; CurrentStack creates one lazily on first
@@ -102,7 +102,7 @@ public class AppHost : AppBase
 
 	public string GetCopyright()
 	{
-		var ca = entryAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true).FirstOrDefault() as AssemblyCopyrightAttribute;
+		var ca = entryAssembly?.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true).FirstOrDefault() as AssemblyCopyrightAttribute;
 		if (ca != null)
 			return ca.Copyright;
 		return null;
