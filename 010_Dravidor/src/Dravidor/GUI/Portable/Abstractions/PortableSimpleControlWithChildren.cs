@@ -50,9 +50,17 @@ namespace Dravidor.GUI.Portable.Abstractions
 				// it is being enumerated.
 				var toRemove = _Control.VisualChildren.Where(predicate).ToArray();
 				_Control.VisualChildren.RemoveAll(toRemove);
+				if (_Control.UpdateLogicalChildren)
+					_Control.LogicalChildren.RemoveAll(toRemove);
 			}
 
-			public void Clear() => _Control.VisualChildren.Clear();
+			public void Clear()
+			{
+				var removed = _Control.VisualChildren.ToArray();
+				_Control.VisualChildren.Clear();
+				if (_Control.UpdateLogicalChildren)
+					_Control.LogicalChildren.RemoveAll(removed);
+			}
 			public int Count => _Control.VisualChildren.Count;
 			public Visual this[int index] => _Control.VisualChildren[index];
 			public void RemoveAll<T>(HashSet<T> objectsToRemove) where T : Visual
