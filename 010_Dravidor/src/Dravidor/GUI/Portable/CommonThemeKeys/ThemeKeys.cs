@@ -24,11 +24,11 @@ namespace Dravidor.GUI.Portable.CommonThemeKeys
     public static class HoverButton
     {
         /// <summary>
-        /// The hover border and hover fill use different shared brushes, Surface and Text. Pushed
+        /// The hover border and hover fill both use the shared Surface brush. Pushed
         /// and checked states share the Accent and AccentText pair.
         /// </summary>
         public static object HoverBorderBrushKey { get; set; } = ThemeBrushes.Surface;
-        public static object HoverFillBrushKey { get; set; } = ThemeBrushes.Text;
+        public static object HoverFillBrushKey { get; set; } = ThemeBrushes.Surface;
         public static object PushBorderBrushKey { get; set; } = ThemeBrushes.Accent;
         public static object PushFillBrushKey { get; set; } = ThemeBrushes.Accent;
         public static object PushTextBrushKey { get; set; } = ThemeBrushes.AccentText;
