@@ -125,9 +125,9 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         void HandleClick(bool optionalButtonClicked)
         {
             var option = optionalButtonClicked ? DropDownClickAction : PrimaryClickAction;
-            var evt = new SplitButtonActionEventArgs(optionalButtonClicked, option);
+            var evt = new SplitButtonActionEventArgs(!optionalButtonClicked, option);
 
-            if (!evt.IsPrimary)
+            if (evt.IsPrimary)
                 Click?.Invoke(this, evt);
 
             if (evt.Action == SplitButtonAction.ToggleChecked)
