@@ -76,6 +76,24 @@ namespace Dravidor.Tests
             Assert.Equal(270, last.Bounds.X, 0);
         }
 
+        [AvaloniaFact]
+        public void ToolBarSharesTheSpareWidthByWeight()
+        {
+            var narrow = new Border { MinWidth = 20, Height = 20 };
+            var wide = new Border { MinWidth = 20, Height = 20 };
+            ToolBar.SetAutoStretchWeight(narrow, 1);
+            ToolBar.SetAutoStretchWeight(wide, 3);
+            var bar = new ToolBar { Children = { narrow, wide } };
+            var window = new Window { Width = 240, Height = 100, Content = bar };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            // The 200 spare pixels go a quarter and three quarters, so the toolbar is filled exactly.
+            Assert.Equal(20 + 50, narrow.Bounds.Width, 0);
+            Assert.Equal(70, wide.Bounds.X, 0);
+            Assert.Equal(20 + 150, wide.Bounds.Width, 0);
+        }
+
         class RelativePicker : IPathAccessor
         {
             public string ToRelativePath(FileDialogOptions options) => "src/drivers";

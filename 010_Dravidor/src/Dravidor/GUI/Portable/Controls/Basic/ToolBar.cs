@@ -89,10 +89,10 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                 c.Measure(a2);
                 maxHeight = Math.Max(c.DesiredSize.Height, maxHeight);
                 desiredWidth += c.DesiredSize.Width + itemPadding.HorizontalSum() + itemMargin.HorizontalSum();
-                // Every child with a positive weight counts as one, so the stored total is a count
-                // of stretchable children, not the sum of their weights.
+                // Every child with a positive weight adds its weight, so the stored total is the sum
+                // of the weights of stretchable children.
                 if (GetAutoStretchWeight(c) > 0)
-                    totalStretch++;
+                    totalStretch += GetAutoStretchWeight(c);
             }
 
             _TotalAutoStretchWeight = totalStretch;
