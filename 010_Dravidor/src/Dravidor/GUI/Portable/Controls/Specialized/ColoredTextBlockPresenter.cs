@@ -125,10 +125,9 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 				maxHeight = System.Math.Max(maxHeight, System.Math.Ceiling(placed.Text.Height));
 			}
 			// Y is half the difference from the tallest run, so for a run of height 12 in a line
-			// of height 16 it is -2. Shorter runs get negative offsets rather than being centred
-			// inside the line.
+			// of height 16 it is 2. Shorter runs are centred inside the line.
 			foreach (var b in _Blocks)
-				b.Y = System.Math.Round((b.Text.Height-maxHeight)/2);
+				b.Y = System.Math.Round((maxHeight-b.Text.Height)/2);
 			return new Size(cumulativeOffset, maxHeight);
 		}
 
