@@ -163,8 +163,8 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
             {
                 _Target = popup;
                 // The starting size is read once here; every later delta is measured against it.
-                _InitialWidth = popup.Width;
-                _InitialHeight = popup.Height;
+                _InitialWidth = double.IsNaN(popup.Width) ? (popup.Child?.Bounds.Width ?? 0) : popup.Width;
+                _InitialHeight = double.IsNaN(popup.Height) ? (popup.Child?.Bounds.Height ?? 0) : popup.Height;
             }
 
             public void ApplyDelta(Vector delta)
