@@ -89,7 +89,16 @@ namespace Dravidor.GUI.Portable.Controls.Status
             public ProgressModel? Progress
             {
                 get => _Progress;
-                set { _Progress = value; OnPropertyChanged(nameof(Progress)); }
+                set
+                {
+                    if (_ShowDetails && !ReferenceEquals(_Progress, value))
+                    {
+                        _Progress?.SetListener(null);
+                        value?.SetListener(this);
+                    }
+                    _Progress = value;
+                    OnPropertyChanged(nameof(Progress));
+                }
             }
 
             public ITokenColorProvider TokenColors { get; }
