@@ -94,6 +94,26 @@ namespace Dravidor.Tests
             Assert.Equal(20 + 150, wide.Bounds.Width, 0);
         }
 
+        [AvaloniaFact]
+        public void NumberEditorRefusesATypedValueTooLargeForItsType()
+        {
+            var editor = new SimpleNumberEditor { Value = new SimpleNumberEditor.NumberWrapper(16u) };
+            ControlTests.Show(editor);
+            var box = editor.GetVisualDescendants().OfType<TextBox>().Single();
+            Assert.Equal("16", box.Text);
+
+            // 4G does not fit in a uint: the value stays and the error shows instead.
+            box.Text = "4G";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(16u, editor.Value.RawValue);
+            Assert.NotNull(editor.Controller.ErrorText);
+
+            box.Text = "2M";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(2u * 1024 * 1024, editor.Value.RawValue);
+            Assert.Null(editor.Controller.ErrorText);
+        }
+
         class RelativePicker : IPathAccessor
         {
             public string ToRelativePath(FileDialogOptions options) => "src/drivers";

@@ -132,13 +132,13 @@ namespace Dravidor.GUI.Portable.FilesAndLists
                 switch (targetType)
                 {
                     case TargetType.UInt:
-                        RawValue = uint.Parse(text, style) * (uint)mult;
+                        RawValue = checked(uint.Parse(text, style) * (uint)mult);
                         break;
                     case TargetType.Ulong:
-                        RawValue = ulong.Parse(text, style) * (uint)mult;
+                        RawValue = checked(ulong.Parse(text, style) * (uint)mult);
                         break;
                     default:
-                        RawValue = int.Parse(text, style) * mult;
+                        RawValue = checked(int.Parse(text, style) * mult);
                         break;
                 }
             }
@@ -373,7 +373,16 @@ namespace Dravidor.GUI.Portable.FilesAndLists
             {
                 // Starts from the text as currently typed rather than from _LastKnownValue, so
                 // edits not yet formatted are included.
-                long lv = ParseValue().ToLong();
+                long lv;
+                try
+                {
+                    lv = ParseValue().ToLong();
+                }
+                catch (Exception ex)
+                {
+                    ErrorText = ex.Message;
+                    return;
+                }
                 lv += delta;
                 // Limits are applied only here; typed text is not clamped. A bound whose value
                 // cannot be converted to long is ignored.
