@@ -335,7 +335,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 					lb.UpdateLayout();
 					(lb.ItemContainerGenerator.ContainerFromIndex(index) as ListBoxItem)?.Focus();
 				}
-				else if (UiHelpers.FindVisualAncestor<HyperGridBox>(_ParentItem) is HyperListBox hlb)
+				else if (UiHelpers.FindVisualAncestor<HyperListBox>(_ParentItem) is HyperListBox hlb)
 				{
 					hlb.MoveSelection(eea.ListBoxIndexDelta);
 					hlb.FocusProgrammatically();
