@@ -63,7 +63,7 @@ public class EnumIconCatalog : IRuleLookup
     }
 
     public const string UndefinedValue = "UNDEFINED";
-    public bool AnySetHasUndefinedValues => _iconsByEnumType.Values.Any(i => i.HasUndefinedValues);
+    public bool AnySetHasUndefinedValues => _iconsByEnumType.Values.Any(i => i != null && i.HasUndefinedValues);
 
     /// <summary>
     /// Registers the new set in the icon folder under parentDir. The Throw policy means a second
