@@ -29,9 +29,9 @@ public class IconEnumRegistry
         readonly int _IconSize;
 
         /// <summary>
-        /// True when any entry is empty, not when any entry has an icon.
+        /// True when any entry has an icon.
         /// </summary>
-        public bool HasIcons => _Colors.Any(c => c?.IsEmpty ?? false);
+        public bool HasIcons => _Colors.Any(c => c != null && !c.IsEmpty);
 
         CompactArray<IconEntry> _Colors = new CompactArray<IconEntry>(1024, 4, 3);
         /// <summary>
