@@ -224,7 +224,7 @@ public partial class SelectionHighlighter : ILayoutPassSource
 					{
 						double start2 = ((i == start.Count) ? start.Offset : source.StructuredPositionToPixels(null, 0).Offset);
 						double num = ((i == end.Count) ? end.Offset : subLines.ValueAt(i));
-						list.Add(new LineSpan(i, start2, num));
+						list.Add(new LineSpan(i, start2, num - start2));
 					}
 					if (original is SelectionSpanElement spanElement && spanElement.Spans.SequenceEqual(list))
 					{
