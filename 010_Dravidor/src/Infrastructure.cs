@@ -36,6 +36,7 @@ public partial class HoverDelayController : IDisposable
 {
 	readonly Control host;
 	StartableDispatcherTimer _showTimer;
+	IDisposable _visibilityMonitor;
 	StartableDispatcherTimer _enhanceTimer;
 	Popup _popup;
 	PointerEventArgs _latestArgs; // last pointer arguments received
@@ -60,7 +61,7 @@ public partial class HoverDelayController : IDisposable
 		// The show timer polls at a fifth of the hover delay, but never more often than every 50
 		// ms (1000 ms delay polls every 200 ms). It runs only while the host is visible.
 		_showTimer = new StartableDispatcherTimer(InvisibleMovementInterval(_intervalByTime), OnShowTimer, host.IsVisible, null, null);
-		Dravidor.GUI.Portable.Abstractions.PortableSimpleControl.MonitorVisibility(host, bIsVisible => _showTimer.IsEnabled = bIsVisible);
+		_visibilityMonitor = Dravidor.GUI.Portable.Abstractions.PortableSimpleControl.MonitorVisibility(host, bIsVisible => _showTimer.IsEnabled = bIsVisible);
 	}
 
 	void OnPressedForPassInit(object sender, PointerPressedEventArgs e)
@@ -205,6 +206,7 @@ public partial class HoverDelayController : IDisposable
 		host.RemoveHandler(InputElement.PointerMovedEvent, OnHostPointerMoved);
 		host.RemoveHandler(InputElement.PointerPressedEvent, OnPressedForPassInit);
 
+		_visibilityMonitor?.Dispose();
 		_showTimer?.Stop();
 		_enhanceTimer?.Stop();
 		_enhanceTimer = null;

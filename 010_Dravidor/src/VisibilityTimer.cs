@@ -7,6 +7,7 @@ public class VisibilityTimer : IDisposable
 {
 	private DispatcherTimer _timer;
 	private readonly Action _callback;
+	private IDisposable _visibilityMonitor;
 
 	public bool IsRunning
 	{
@@ -23,7 +24,7 @@ public class VisibilityTimer : IDisposable
 		{
 			// Starts enabled only if the control is already visible.
 			_timer = new StartableDispatcherTimer(interval, OnTick, control.IsVisible, priority, null);
-			PortableSimpleControl.MonitorVisibility(control, OnVisibilityChanged);
+			_visibilityMonitor = PortableSimpleControl.MonitorVisibility(control, OnVisibilityChanged);
 		}
 		_callback = callback;
 	}
@@ -51,7 +52,8 @@ public class VisibilityTimer : IDisposable
 
 	public void Dispose()
 	{
-		// Only stops the timer; the visibility callback stays registered and can start it again.
+		// Unregisters the visibility callback, so it cannot start the timer again, then stops it.
+		_visibilityMonitor?.Dispose();
 		IsRunning = false;
 	}
 
