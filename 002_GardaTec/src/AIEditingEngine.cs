@@ -516,7 +516,7 @@ public class AIEditingEngine : DocumentHostBase
         return result.ToArray();
     }
 
-    public AdvancedPromptTemplate GetPromptTemplate(ScopedAIEditingRequest so) => AdvancedPromptTemplates.kvm(so.TemplateID)?.dz1() ?? throw new Exception("Unknown prompt template: " + so.TemplateID);
+    public AdvancedPromptTemplate GetPromptTemplate(ScopedAIEditingRequest so) => AdvancedPromptTemplates.kvm(so.TemplateID)?.GetValue() ?? throw new Exception("Unknown prompt template: " + so.TemplateID);
 
     public IEditButtonModel CreateEditButtonModel(DocumentPath file) => new AIEditButton.ModelImpl(this, file);
 
@@ -618,7 +618,7 @@ public class AIEditingEngine : DocumentHostBase
         if (IdeHost.Cache.DebugSession is IDebugSessionController debugger && debugger.IsActive)
             router.np6<SymbolLookupTools.LoadEntireFile>(x => new SymbolLookupTools.LoadEntireFile(x));
 
-        return router.j94();
+        return router.Build();
     }
 
     public static bool IsDebugRequest(string requestType)
@@ -668,7 +668,7 @@ public class AIEditingEngine : DocumentHostBase
         }
     }
 
-    [CommandGroup("AI", ab52 = "_AI")]
+    [CommandGroup("AI", MenuName = "_AI")]
     public class CommandTarget : ISystematicCommandTargetWithNewCommands, ISystematicCommandTarget
     {
         private AIEditingEngine _Engine;
@@ -728,7 +728,7 @@ public class AIEditingEngine : DocumentHostBase
         public CommandAvailability CanExportEdits => CommandAvailability.Enabled;
     }
 
-    [CommandGroup("AI Tests", ab52 = "_AI")]
+    [CommandGroup("AI Tests", MenuName = "_AI")]
     public class TestCommandTarget : ISystematicCommandTargetWithNewCommands, ISystematicCommandTarget
     {
         private AIEditingEngine _Engine;
@@ -746,7 +746,7 @@ public class AIEditingEngine : DocumentHostBase
             if (path == null)
                 return;
 
-            var request = ExpressionParser.k732(File.ReadAllText(path));
+            var request = ExpressionParser.Parse(File.ReadAllText(path));
             IAISessionController controller = _Engine.WorkspaceServices.BeginControllingIDE();
             var registry = new DocumentRegistry(_Engine.Services);
             controller.Apply(request, registry);

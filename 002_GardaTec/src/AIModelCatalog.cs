@@ -24,7 +24,7 @@ public class AIModelCatalog
 		string catalogDirectory = Path.Combine(baseDirectory, "ModelCatalog");
 		_clientSetups = new SettingsStore<string, ChatCompletionClientSetup>(catalogDirectory, ".llmprovider", setup => setup.Name, null, false);
 		var languageModels = new SettingsStore<LanguageModelKey, LanguageModelSetup>(catalogDirectory, ".llmref", setup => setup.Key, null, false);
-		languageModels.ahu2(key => Pluralizer.GetFirstLine(key.ModelID, ':', key.ModelID));
+		languageModels.SetFileNameForKey(key => Pluralizer.GetFirstLine(key.ModelID, ':', key.ModelID));
 		_languageModels = languageModels;
 		_context = context;
 	}
@@ -106,7 +106,7 @@ public class AIModelCatalog
 	{
 		if (name == EvaluationClientInstance)
 			return new ChatCompletionClientSetup { DriverID = "com.dravidor.model-evaluation" };
-		return _clientSetups.t8b(name)?.dz1();
+		return _clientSetups.t8b(name)?.GetValue();
 	}
 
 	public ItemHolder<LanguageModelSetup> FindLanguageModel(LanguageModelKey key) => _languageModels.t8b(key);
@@ -129,7 +129,7 @@ public class AIModelCatalog
 
 	public void RemoveLanguageModel(LanguageModelKey key)
 	{
-		_languageModels.hot1(key);
+		_languageModels.Delete(key);
 	}
 
 	public bool SyncEvaluationModels(IModelProviderInfo[] providers)
@@ -142,14 +142,14 @@ public class AIModelCatalog
 		// Iterates over a snapshot because entries are removed from the store inside the loop.
 		foreach (var holder in LanguageModels.ToArray())
 		{
-			var setup = holder.dz1();
+			var setup = holder.GetValue();
 			if (setup != null && setup.Key.ClientInstance == EvaluationClientInstance)
 			{
 				// For evaluation entries ModelID holds the provider name; entries whose provider
 				// is gone are deleted.
 				if (!availableProviders.ContainsKey(setup.Key.ModelID))
 				{
-					_languageModels.hot1(setup.Key);
+					_languageModels.Delete(setup.Key);
 					changed = true;
 				}
 				else

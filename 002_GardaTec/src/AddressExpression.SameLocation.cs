@@ -11,7 +11,7 @@ public abstract partial class AddressExpression
 		return (this, other) switch
 		{
 			(AddressText a, AddressText b) => a.Text == b.Text,
-			(AtSourceLine a, AtSourceLine b) => a.drf2 == b.drf2 && a.i792 == b.i792,
+			(AtSourceLine a, AtSourceLine b) => a.File == b.File && a.ZeroBasedLine == b.ZeroBasedLine,
 			_ => false,
 		};
 	}

@@ -10,19 +10,19 @@ public abstract partial class AddressExpression
 	/// <summary>The address the expression starts at when it is known without asking the debugger; null otherwise.</summary>
 	public virtual ulong? GetStartAddress() => this switch
 	{
-		AbsoluteAddress a => a.doj1,
-		AtAddress at => at.fgb2?.Address,
+		AbsoluteAddress a => a.Address,
+		AtAddress at => at.Resolved?.Address,
 		_ => null,
 	};
 
 	/// <summary>A fixed address.</summary>
 	public sealed class AbsoluteAddress : AddressExpression
 	{
-		public readonly ulong doj1;
+		public readonly ulong Address;
 
-		public AbsoluteAddress(ulong address) => doj1 = address;
+		public AbsoluteAddress(ulong address) => Address = address;
 
-		public override string ToString() => "0x" + doj1.ToString("x");
+		public override string ToString() => "0x" + Address.ToString("x");
 	}
 
 	/// <summary>An expression the debugger evaluates to an address.</summary>
@@ -38,27 +38,27 @@ public abstract partial class AddressExpression
 	/// <summary>The code of a line of a source file.</summary>
 	public sealed class AtSourceLine : AddressExpression
 	{
-		public readonly DocumentPath drf2;
+		public readonly DocumentPath File;
 		/// <summary>The zero-based line.</summary>
-		public readonly int i792;
+		public readonly int ZeroBasedLine;
 
 		public AtSourceLine(DocumentPath file, int zeroBasedLine)
 		{
-			drf2 = file;
-			i792 = zeroBasedLine;
+			File = file;
+			ZeroBasedLine = zeroBasedLine;
 		}
 
-		public override string ToString() => drf2.FileName + ":" + (i792 + 1);
+		public override string ToString() => File.FileName + ":" + (ZeroBasedLine + 1);
 	}
 
 	/// <summary>An address that was resolved before (a frame, a block of disassembly).</summary>
 	public sealed class AtAddress : AddressExpression
 	{
-		public readonly AddressInfo fgb2;
+		public readonly AddressInfo Resolved;
 
-		public AtAddress(AddressInfo address) => fgb2 = address;
+		public AtAddress(AddressInfo address) => Resolved = address;
 
-		public override string ToString() => fgb2?.Address is ulong a ? "0x" + a.ToString("x") : "(unresolved)";
+		public override string ToString() => Resolved?.Address is ulong a ? "0x" + a.ToString("x") : "(unresolved)";
 	}
 }
 

@@ -924,21 +924,21 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 	{
 		private ItemHolder<AdvancedPromptTemplate> templateHolder;
 		public readonly AdvancedPromptTemplate.PostprocessingRequest postprocessor;
-		public AdvancedPromptTemplate Template => templateHolder.dz1();
+		public AdvancedPromptTemplate Template => templateHolder.GetValue();
 
 		public PromptTemplateItem(ItemHolder<AdvancedPromptTemplate> templateHolder)
 		{
 			this.templateHolder = templateHolder;
-			postprocessor = templateHolder.dz1().Postprocessor;
+			postprocessor = templateHolder.GetValue().Postprocessor;
 		}
 
-		public string TemplateName => templateHolder.dz1().Name;
-		public string TemplateKey => templateHolder.l25();
-		public int SortOrder => templateHolder.dz1().Order;
+		public string TemplateName => templateHolder.GetValue().Name;
+		public string TemplateKey => templateHolder.Key;
+		public int SortOrder => templateHolder.GetValue().Order;
 
 		public override string ToString()
 		{
-			return templateHolder.dz1().DisplayName ?? templateHolder.dz1().Name;
+			return templateHolder.GetValue().DisplayName ?? templateHolder.GetValue().Name;
 		}
 
 		public bool IsVisibleFor(bool canPromptScope, SavedAISession.SavedAISessionKind sessionKind)
@@ -946,15 +946,15 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			// A template is shown only if it applies to the session kind and is not a hidden
 			// postprocessor. Outside debugging, precise-edit templates need a promptable scope,
 			// and simple-merge templates need the opposite.
-			if ((templateHolder.dz1().AppliesTo & sessionKind) == 0)
+			if ((templateHolder.GetValue().AppliesTo & sessionKind) == 0)
 				return false;
-			if (postprocessor != null && !templateHolder.dz1().AlwaysShowInList)
+			if (postprocessor != null && !templateHolder.GetValue().AlwaysShowInList)
 				return false;
 			if (sessionKind != SavedAISession.SavedAISessionKind.Debugging)
 			{
-				if (templateHolder.dz1().PreciseEditOnly)
+				if (templateHolder.GetValue().PreciseEditOnly)
 					return canPromptScope;
-				if (templateHolder.dz1().MergingStrategy is CodeMergingStrategy.Simple)
+				if (templateHolder.GetValue().MergingStrategy is CodeMergingStrategy.Simple)
 					return !canPromptScope;
 			}
 

@@ -379,7 +379,7 @@ internal class AiEditSession2 : RequestViewModel
 			var mr = Model.MergingStrategyTemplates.Find(request.MergingStrategy?.GetMergingStrategyReference());
 			var pulledScopes = _TmpApplicationSteps.Select(x => x.PostprocessingResult).OfType<PostprocessingResults.PulledContext>().ToArray();
 			var extraInstructions = pulledScopes.LastOrDefault()?.ExpandedInstructionsText;
-			var rp = new EditPromptContext(request, contexts, mr != null ? mr.dz1() : null, Path.Combine(Model.PromptTemplatesFolder, "Chunks"), extraInstructions)
+			var rp = new EditPromptContext(request, contexts, mr != null ? mr.GetValue() : null, Path.Combine(Model.PromptTemplatesFolder, "Chunks"), extraInstructions)
 			{
 				Placement = severity
 			};
@@ -942,7 +942,7 @@ internal class AiEditSession2 : RequestViewModel
 
 		protected override void Execute()
 		{
-			var model = _Model.dz1();
+			var model = _Model.GetValue();
 			using (var client = _Session.Model.Annotations.CreateService(model))
 			{
 				var setup = new ModelSetupSnapshot(model);
@@ -1054,7 +1054,7 @@ internal class AiEditSession2 : RequestViewModel
 				// completes.
 				try
 				{
-					var updatedModel = _Model.dz1();
+					var updatedModel = _Model.GetValue();
 					updatedModel.Statistics.Update(summary, default(DateTime));
 					_Model.vq3(updatedModel);
 				}

@@ -66,9 +66,6 @@ public static class AppHostWpfExtensions
 		/// <summary>The same as ShowError.</summary>
 		public static void ShowInMessageBoxOrThrow(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
 
-		/// <summary>The same as ShowError.</summary>
-		public static void a7(FrameworkElement owner, Exception exception) => owner.ShowError(exception);
-
 		/// <summary>Logs an exception that the view recovered from.</summary>
 		public static void ReportError(FrameworkElement owner, Exception exception) => owner.ReportError(exception);
 
@@ -241,7 +238,7 @@ public class WpfGlyphCatalog
 		var result = new SettingsTree(false);
 		var registered = _RegisteredPaths.OrderBy(p => p.Key).Select(p => p.Value).Distinct().ToList();
 		foreach (var path in registered.Concat(_Values.Keys.Except(registered)))
-			result.ewm1(path, _Values[path]);
+			result.SetValue(path, _Values[path]);
 		return result;
 	}
 }

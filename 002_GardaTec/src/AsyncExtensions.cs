@@ -56,8 +56,6 @@ public static class AsyncExtensions
 		});
 	}
 
-	public static IDeferredResult<T> ap11<T>(this IDeferredResult<T> source, Action<T> callback) => ContinueWithSyncOnSuccess(source, callback);
-
 	/// <summary>
 	/// A deferred result that completes with the converted result of the source.
 	/// </summary>

@@ -136,5 +136,5 @@ public interface ICondition
 /// <summary>A breakpoint that names the timeline entry of a stop at it itself (instead of the stopped frame).</summary>
 public interface BreakpointTracker
 {
-	Dravidor.Core.Tools.TraceEventInfo? i42();
+	Dravidor.Core.Tools.TraceEventInfo? GetStopEventInfo();
 }

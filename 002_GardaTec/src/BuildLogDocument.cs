@@ -27,7 +27,6 @@ public static class SearchIndex
 			Line = line;
 		}
 
-		public int fhn1 => Position;
 		public int y331 => Length;
 
 		public bool Equals(SearchMatch other) => Position == other.Position && Length == other.Length && Line == other.Line;

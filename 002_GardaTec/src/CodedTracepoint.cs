@@ -378,7 +378,7 @@ public class DocumentBreakpoints : IBreakpointList, IDisposable
 
 	void UpdateSymbolNames()
 	{
-		var roots = _Outline?.igr2();
+		var roots = _Outline?.GetTopLevelNodes();
 		if (roots == null || roots.Length == 0)
 			return;
 		foreach (var tp in GetTracepoints())

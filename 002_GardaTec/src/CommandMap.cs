@@ -47,7 +47,7 @@ public class CommandMap
                     // Stored as "primary | secondary". A secondary that fails zns2 is dropped, and
                     // the binding keeps only the primary.
                     var parts = entry.td6().Split('|').Select(x => x.Trim()).ToArray();
-                    var pr = ICommandArgs.l5a(parts[0]);
+                    var pr = ICommandArgs.Parse(parts[0]);
                     var str = new KeyBinding()
                     {
                         Primary = pr
@@ -55,7 +55,7 @@ public class CommandMap
 
                     if (parts.Length > 1)
                     {
-                        var pr2 = ICommandArgs.l5a(parts[1]);
+                        var pr2 = ICommandArgs.Parse(parts[1]);
                         if (pr2.zns2())
                             str.Secondary = pr2;
                     }
@@ -81,9 +81,9 @@ public class CommandMap
             {
                 var path = kvp.Key.Replace('.', '/');
                 if (kvp.Value.Secondary.zns2())
-                items.ewm1(path, $"{kvp.Value.Primary} {KeySeparator} {kvp.Value.Secondary}");
+                items.SetValue(path, $"{kvp.Value.Primary} {KeySeparator} {kvp.Value.Secondary}");
                 else
-                    items.ewm1(path,kvp.Value.Primary.ToString());
+                    items.SetValue(path,kvp.Value.Primary.ToString());
             }
 
             return items;

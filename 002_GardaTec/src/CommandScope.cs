@@ -39,7 +39,7 @@ internal class CommandScope : NodeOptions
         return r;
     }
 
-    public lgj1 Register(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
+    public ITargetRegistration Register(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
     {
         var bindings = manager.Host.CollectTargets(node, target);
         var t = new TargetRegistration(this, node, target, flags, bindings);
@@ -75,8 +75,8 @@ internal class CommandScope : NodeOptions
             if (t.registration != null)
             {
                 // The Alternative modifier marks a secondary invocation. Such keys exist only for
-                // commands whose options set a0d.
-                var IsSecondary = ((key.f8t2 & PortableKeyModifiers.Alternative) != 0);
+                // commands whose options set TakesShift.
+                var IsSecondary = ((key.Modifiers & PortableKeyModifiers.Alternative) != 0);
                 var inst = t.registration.Command.GetRunner().CreateContext(new CommandContextInfo(t.registration.Command, t.fallbackTarget));
                 try
                 {
@@ -152,7 +152,7 @@ internal class CommandScope : NodeOptions
         // These commands are also reachable through the same key with the Alternative modifier
         // added.
         if (binding.command.options.TakesShift)
-            bindingsByKey.GetOrInsertNew(key.e952(PortableKeyModifiers.Alternative)).Add(binding);
+            bindingsByKey.GetOrInsertNew(key.WithModifiers(PortableKeyModifiers.Alternative)).Add(binding);
         var objectFromCommandContext = binding.command.options.LookupTag;
         if (objectFromCommandContext != null)
             keysByObject[objectFromCommandContext] = key;
@@ -222,7 +222,7 @@ internal class CommandScope : NodeOptions
         }
     }
 
-    class TargetRegistration : lgj1, IDisposable
+    class TargetRegistration : ITargetRegistration, IDisposable
     {
         private readonly CommandScope owner;
         public readonly ISystematicNode Command;

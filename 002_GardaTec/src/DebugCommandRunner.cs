@@ -206,8 +206,8 @@ internal class DebugCommandRunner
                             {
                                 using (BeginStatus("Querying stack frames", null, session, callContext.CallObject))
                                 {
-                                    DebugLog.ksr1("Thread?");
-                                    DebugLog.ksr1("Frame limit?");
+                                    DebugLog.ReportIncomplete("Thread?");
+                                    DebugLog.ReportIncomplete("Frame limit?");
                                     int index = 0;
                                     // The frames are read only after the target has stopped.
                                     // Reading while it runs would give a stale or partial stack.
@@ -225,7 +225,7 @@ internal class DebugCommandRunner
                                     else
                                     {
                                         DebugInfo.DebugMethodInfo methodInfo = snapshot.zw42();
-                                        if (methodInfo.l6v2())
+                                        if (methodInfo.HasFrames())
                                         {
                                             FrameTextBuilder builder = new FrameTextBuilder();
                                             using (FrameTextBuilder.MarkupBlock block = builder.BeginObject())
@@ -235,7 +235,7 @@ internal class DebugCommandRunner
                                                 // A frame with no source mapping writes nothing, so
                                                 // the reply can be empty while still being marked as
                                                 // a success.
-                                                if (pointGroup.gzr1 != null)
+                                                if (pointGroup.Frames != null)
                                                 {
                                                     writer.WriteFrames(block, snapshot.zw42().s1c1, pointGroup, _context.Variables, AIEditingEngine.DebugValueFormatting);
                                                 }
@@ -388,7 +388,7 @@ internal class DebugCommandRunner
 
     private string ExecuteBatch(ISnapshotSwapper swapper, string script)
     {
-        BreakpointManager2 batchRunner = new BreakpointManager2(ExpressionParser.k732(script), _dispatcher, _controlSession, swapper, _context.Thread, _context.Variables);
+        BreakpointManager2 batchRunner = new BreakpointManager2(ExpressionParser.Parse(script), _dispatcher, _controlSession, swapper, _context.Thread, _context.Variables);
         return batchRunner.RunUntilStopped();
     }
 

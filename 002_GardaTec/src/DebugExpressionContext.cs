@@ -9,26 +9,26 @@ using DravidorDevTools.Debugging;
 /// </summary>
 public class DebugExpressionContext
 {
-	public readonly DebuggerSession ism2;
-	public readonly PreferenceHolder<DebuggerExpressionSettings> ep62;
+	public readonly DebuggerSession Session;
+	public readonly PreferenceHolder<DebuggerExpressionSettings> ExpressionSettings;
 	public readonly PreferenceStore<DebuggerExpressionPreferences> wey;
 	ContextMenu _PopupContextMenu;
 
 	public DebugExpressionContext(DebuggerSession session, PreferenceHolder<DebuggerExpressionSettings> expressionSettings, PreferenceStore<DebuggerExpressionPreferences> expressionPreferences)
 	{
-		ism2 = session;
-		ep62 = expressionSettings;
+		Session = session;
+		ExpressionSettings = expressionSettings;
 		wey = expressionPreferences;
 	}
 
-	public DebuggerSession Api => ism2;
+	public DebuggerSession Api => Session;
 
 	public PreferenceHolder<DebuggerExpressionPreferences> PreferenceItem => wey;
 
 	/// <summary>
 	/// The formatting of the normal or the extended form, as the preferences choose.
 	/// </summary>
-	public PortableValueFormattingOptions GetFormattingOptions() => ep62.Value.GetEffectiveFormattingOptions(wey.Value.UseExtendedFormat);
+	public PortableValueFormattingOptions GetFormattingOptions() => ExpressionSettings.Value.GetEffectiveFormattingOptions(wey.Value.UseExtendedFormat);
 
 	/// <summary>
 	/// Remembers the context menu that the expression views fill, so that a popup can tell whether

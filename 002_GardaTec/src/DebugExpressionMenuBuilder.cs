@@ -28,27 +28,27 @@ public class DebugExpressionMenuBuilder
 		// reused on every open.
 		_context.t6y2(m);
 
-		// True only when at least one current item yields a non-null km2(); a null es() result
+		// True only when at least one current item yields a non-null GetLiveMemorySource(); a null es() result
 		// counts as false. This gates the Live Watch entry and is passed to twc1 for the graph
 		// expression.
-		var isCDebugger = _context.ism2?.DebugEngines?.OfType<ExpressionValueItem>().Select(it => it.GetLiveMemorySource()).Any(it => it != null) ??
+		var isCDebugger = _context.Session?.DebugEngines?.OfType<ExpressionValueItem>().Select(it => it.GetLiveMemorySource()).Any(it => it != null) ??
 						  false;
 
 		m.Items.Clear();
 
 		// The toggle flips the stored preference, then marks it unsaved and raises a change
 		// notification so views holding the preference redraw and the value gets persisted.
-		m.Items.Add(CheckItem(_context.ep62.Value.ExtendedValueFormatName, _context.wey.Value.UseExtendedFormat, () =>
+		m.Items.Add(CheckItem(_context.ExpressionSettings.Value.ExtendedValueFormatName, _context.wey.Value.UseExtendedFormat, () =>
 		{
 			_context.wey.MarkUnsaved().UseExtendedFormat = !_context.wey.Value.UseExtendedFormat;
 			_context.wey.NotifyValueChanged();
 		}));
 
 		// Written as "== true" so a null node skips the entry instead of throwing.
-		if (node?.ln41(NodeFlag.ReadAddress) == true)
+		if (node?.HasFlag(NodeFlag.ReadAddress) == true)
 		{
 			var miDefinition = Item($"Go to definition of '{node.Name}'...",
-				() => GoToDefinition(_context.ism2, node, kb));
+				() => GoToDefinition(_context.Session, node, kb));
 			m.Items.Add(miDefinition);
 		}
 
@@ -56,7 +56,7 @@ public class DebugExpressionMenuBuilder
 		{
 			AddWatchCommands(m, node, kb, WatchTarget.Watch);
 
-			if (isCDebugger && !node.ln41(NodeFlag.AddressOnly))
+			if (isCDebugger && !node.HasFlag(NodeFlag.AddressOnly))
 				AddWatchCommands(m, node, kb, WatchTarget.LiveWatch);
 
 			// A null result means the expression cannot be graphed, so no Graph entry is added;
@@ -71,13 +71,13 @@ public class DebugExpressionMenuBuilder
 			{
 				m.Items.Add(Item(
 					string.Format("Go to '0x{0:x8}' in Memory Window", addr.w4b),
-					() => _context.ism2.Navigator.ShowMemory(addr.w4b, 0L, node.Name)));
+					() => _context.Session.Navigator.ShowMemory(addr.w4b, 0L, node.Name)));
 
-				if (_context.ism2?.CurrentTarget != null)
+				if (_context.Session?.CurrentTarget != null)
 				{
 					m.Items.Add(Item(
 						string.Format("Go to code at '0x{0:x8}'", addr.w4b),
-						() => _context.ism2.ResolveAddress(new AddressExpression.AbsoluteAddress(addr.w4b))?.AddHandler(OnCodeLocated)));
+						() => _context.Session.ResolveAddress(new AddressExpression.AbsoluteAddress(addr.w4b))?.AddHandler(OnCodeLocated)));
 
 					// Runs when the lookup finishes; anything that is not a DisassemblyBlock with
 					// a valid location ends in a warning rather than navigation.
@@ -88,8 +88,8 @@ public class DebugExpressionMenuBuilder
 						{
 							// The note is attached before navigating so it is already at the
 							// target location when the view opens.
-							_context.ism2.SetSourceLocation(block.Location, new SummaryNote("'" + node.Name + "' points here"));
-							_context.ism2.Navigator.GoToSource(block.Location, block, false);
+							_context.Session.SetSourceLocation(block.Location, new SummaryNote("'" + node.Name + "' points here"));
+							_context.Session.Navigator.GoToSource(block.Location, block, false);
 							return;
 						}
 						kb.CommonMessageBox.Show(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
@@ -99,18 +99,18 @@ public class DebugExpressionMenuBuilder
 
 			// Address-only nodes skip these entries, since both need an address and size from
 			// iff().
-			if (!node.ln41(NodeFlag.AddressOnly))
+			if (!node.HasFlag(NodeFlag.AddressOnly))
 			{
 				m.Items.Add(Item($"View '{node.Name}' in Memory Window",
 					() => node.iff((address, size) =>
 					{
-						_context.ism2.Navigator.ShowMemory(address, size, node.Name);
+						_context.Session.Navigator.ShowMemory(address, size, node.Name);
 					})));
 
 				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.iff((address, size) =>
 					{
 						// The size is narrowed to int for the breakpoint call.
-						_context.ism2.zs5().a96(address, (int)size);
+						_context.Session.zs5().CreateDataBreakpoint(address, (int)size);
 					})));
 			}
 
@@ -121,15 +121,15 @@ public class DebugExpressionMenuBuilder
 				var addrBasedFormats = new MenuItem() { Header = $"View '{node.Name}' As" };
 				addrBasedFormats.Items.Add(CheckItem("Default", node.r7m1() == null, () =>
 				{
-					node.g792(null);
+					node.SetDisplayFormat(null);
 				}));
 				addrBasedFormats.Items.Add(CheckItem("IP Address", node.r7m1() is IpAddressFormat, () =>
 				{
-					node.g792(new IpAddressFormat());
+					node.SetDisplayFormat(new IpAddressFormat());
 				}));
 				addrBasedFormats.Items.Add(CheckItem("Bitmask", node.r7m1() is BitmaskFormat, () =>
 				{
-					node.g792(new BitmaskFormat());
+					node.SetDisplayFormat(new BitmaskFormat());
 				}));
 				m.Items.Add(addrBasedFormats);
 			}
@@ -150,7 +150,7 @@ public class DebugExpressionMenuBuilder
 						// format's key.
 						var mi = CheckItem(format.r51(), numericRadix.q01() == format.ur5(), () =>
 						{
-							node.h951(numericRadix, format);
+							node.SelectNumericFormat(numericRadix, format);
 							_context.wey.MarkUnsaved();
 							_context.wey.NotifyValueChanged();
 						});
@@ -164,15 +164,15 @@ public class DebugExpressionMenuBuilder
 		if (columnSettings != null)
 		{
 			m.Items.Add(new Separator());
-			m.Items.Add(CheckItem("Show type column", columnSettings.d6s1(), () =>
+			m.Items.Add(CheckItem("Show type column", columnSettings.IsVisible(), () =>
 			{
-				columnSettings.qmn1(!columnSettings.d6s1());
+				columnSettings.qmn1(!columnSettings.IsVisible());
 			}));
 		}
 		m.Items.Add(new Separator());
 		var mi2 = Item("Debug Expression Settings...", () =>
 		{
-			_context.ism2?.Navigator?.ExecuteCommand(DebuggerGuiCommand.ExpressionSettings);
+			_context.Session?.Navigator?.ExecuteCommand(DebuggerGuiCommand.ExpressionSettings);
 		});
 		m.Items.Add(mi2);
 	}
@@ -207,7 +207,7 @@ public class DebugExpressionMenuBuilder
 	{
 		// A null location means the node carries no source information at all; this is reported
 		// straight away, without starting the async lookup.
-		var loc = node.j2k();
+		var loc = node.BeginLocatingDefinition();
 		if (loc == null)
 		{
 			kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
@@ -270,9 +270,9 @@ public class DebugExpressionMenuBuilder
 			{
 				var request = new WatchExpressionRequest(fullName);
 				if (watchList == WatchTarget.Graph)
-					_context.ism2.zs5().kz5(request, customExpression);
+					_context.Session.zs5().PlotExpression(request, customExpression);
 				else
-					_context.ism2.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
+					_context.Session.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
 			}
 			catch (Exception ex)
 			{

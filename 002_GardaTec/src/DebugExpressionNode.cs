@@ -40,7 +40,6 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	public NodeFlag Flags => _Value?.Value?.Flags ?? (_Value == null ? NodeFlag.None : NodeFlag.Evaluating);
 
 	public bool HasFlag(NodeFlag flag) => (Flags & flag) != 0;
-	public bool ln41(NodeFlag flag) => HasFlag(flag);
 
 	public bool IsTopLevel() => Parent == null;
 	public bool IsPlaceholder() => IsTopLevel() && _Value == null && Expression == null;
@@ -61,7 +60,7 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	public string FullName => man1();
 
 	/// <summary>Starts looking up where the value's symbol is defined; null when the value has no symbol.</summary>
-	public IDeferredResult<DebuggerSourceLocation> j2k() => (_Value as ValueNodeBase)?.BeginLocatingDefinition();
+	public IDeferredResult<DebuggerSourceLocation> BeginLocatingDefinition() => (_Value as ValueNodeBase)?.BeginLocatingDefinition();
 
 	/// <summary>The address of the value, or null when it has none.</summary>
 	public NodeAddress mbe1() => (_Value as AddressInfo)?.Address is ulong address ? new NodeAddress(address) : null;
@@ -80,14 +79,14 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	/// <summary>The display format chosen for the value (IP address, bitmask); null for the default.</summary>
 	public object r7m1() => _DisplayFormat;
 
-	public void g792(object format)
+	public void SetDisplayFormat(object format)
 	{
 		_DisplayFormat = format;
 		NotifyObservers();
 	}
 
 	/// <summary>Chooses one of the numeric formats that the value offers.</summary>
-	public void h951(FormatProvider provider, FormatProvider.Choice format)
+	public void SelectNumericFormat(FormatProvider provider, FormatProvider.Choice format)
 	{
 		provider.Select(format);
 		NotifyObservers();

@@ -131,6 +131,4 @@ public interface DebuggerEvaluator
 	IDeferredResult<AddressInfo> ResolveAddress(AddressExpression address, bool includeAll = false);
 	/// <summary>The size of a pointer on the target, in bytes; null when not known.</summary>
 	int? GetPointerSize();
-
-	IDeferredResult<AddressInfo> l81(AddressExpression address, bool includeAll) => ResolveAddress(address, includeAll);
 }

@@ -109,8 +109,8 @@ public static class DebugInfo
 		/// <summary>
 		/// True when the snapshot holds at least one thread with frames.
 		/// </summary>
-		public bool l6v2() => Threads?.Any(t => t.Frames?.Length > 0) == true;
-		public bool IsAvailable() => l6v2();
+		public bool HasFrames() => Threads?.Any(t => t.Frames?.Length > 0) == true;
+		public bool IsAvailable() => HasFrames();
 
 		/// <summary>
 		/// A hash of the threads and frames, equal for two snapshots of the same stacks.
@@ -235,9 +235,6 @@ public static class DebugInfo
 		public int ThreadId;
 		public FrameRecord[] Frames;
 
-		public FrameRecord[] gzr1 => Frames;
-		public int gj72 => ThreadId;
-		public string jfk2 => Name;
 	}
 
 	/// <summary>
@@ -259,7 +256,7 @@ public static class DebugInfo
 		/// <summary>
 		/// The file slot as readers of recorded events count it: one-based, 0 for no file.
 		/// </summary>
-		public int cy31 => FileIndex + 1;
+		public int OneBasedFileIndex => FileIndex + 1;
 		public int yuj1 => LineIndex;
 		public string t1e => FunctionName;
 		public string pwf => Arguments;

@@ -22,9 +22,6 @@ public static class DebugLog
 
 	/// <summary>Notes a case that the code does not handle completely yet.</summary>
 	public static void ReportIncomplete(string message) => Debug.WriteLine("[incomplete] " + message);
-
-	/// <summary>The same as ReportIncomplete.</summary>
-	public static void ksr1(string message) => ReportIncomplete(message);
 }
 
 /// <summary>Comparisons of collections.</summary>

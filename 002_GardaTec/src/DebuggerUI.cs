@@ -30,8 +30,6 @@ public interface DebuggerUI
 	void AddToGraph(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void ShowTarget(DebugProcess process) => OnTargetStopped(process);
 	IDisposable AcquireLock() => BringToForeground();
-	void a96(ulong address, int size) => CreateDataBreakpoint(address, size);
-	void kz5(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void uu2(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
 
 	/// <summary>Runs the button of an expression's detail popup (show the string, open the memory, add to the graph window).</summary>

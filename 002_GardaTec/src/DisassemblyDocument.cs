@@ -63,7 +63,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 	void LoadListing(DebugSession2 session, AddressExpression location)
 	{
 		ActiveTaskStatus = new StatusReport(StatusReportType.Information, "Reading disassembly...", null);
-		session.ReadDisassembly(new DisassemblyRange(location, bzt2.Current, ListingLength)).AddHandler(lines =>
+		session.ReadDisassembly(new DisassemblyRange(location, AddressSide.Current, ListingLength)).AddHandler(lines =>
 		{
 			if (_Location != location)
 				return;

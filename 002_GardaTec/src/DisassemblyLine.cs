@@ -21,20 +21,20 @@ public class DisassemblyLine
 namespace DravidorDevTools.Debugging
 {
 	/// <summary>
-	/// A request for lines near an address: where to start (az9), on which side of it (y561) and
-	/// how many lines (i8t1).
+	/// A request for lines near an address: where to start (Start), on which side of it (y561) and
+	/// how many lines (Count).
 	/// </summary>
 	public readonly struct DisassemblyRange
 	{
-		public DisassemblyRange(AddressExpression start, bzt2 side, int count)
+		public DisassemblyRange(AddressExpression start, AddressSide side, int count)
 		{
-			az9 = start;
+			Start = start;
 			y561 = side;
-			i8t1 = count;
+			Count = count;
 		}
 
-		public AddressExpression az9 { get; }
-		public bzt2 y561 { get; }
-		public int i8t1 { get; }
+		public AddressExpression Start { get; }
+		public AddressSide y561 { get; }
+		public int Count { get; }
 	}
 }

@@ -54,6 +54,6 @@ public class DocumentPositionProvider : ITextSource, ITextSelection, ITextCaret,
 
 	public LineInfo GetLineInfo(SourceCoordinates coordinates)
 	{
-		return host.a21(coordinates, default(TextLocationFlags)).i9c();
+		return host.GetTextLocation(coordinates, default(TextLocationFlags)).GetLineInfo();
 	}
 }

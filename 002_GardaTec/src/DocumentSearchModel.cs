@@ -571,13 +571,13 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         var ed = ((DocumentEditor)context.Navigation.nd6()).zw3(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
         // Selects the new text; ed is taken as the end of the replaced span.
         context.Navigation.wt().yi4(new SourceRange(rngs[cl].InclusiveStart, ed));
-        context.Navigation.wt().dr1(rngs[cl].InclusiveStart);
+        context.Navigation.wt().SetCaret(rngs[cl].InclusiveStart);
 
         // Only the first replacement of a pass sets the anchor; while it is valid it keeps the
         // start point for wrap detection.
         if (replaceStartAnchor?.m36().Valid != true)//Preserve index if we are wrapping over
         {
-            replaceStartAnchor = context.Navigation.bc3(rngs[cl].InclusiveStart);
+            replaceStartAnchor = context.Navigation.CreateAnchor(rngs[cl].InclusiveStart);
             wrappedOver = false;
         }
     }
@@ -605,11 +605,11 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
     /// Escape always goes to isActionAllowed. Enter does so only the first time after an inherited
     /// search, which then counts as continued; other keys are not handled here.
     /// </summary>
-    public bool HandleNavigationCommand(js11 cmd)
+    public bool HandleNavigationCommand(SearchNavigationKey cmd)
     {
-        if (cmd != js11.Escape)
+        if (cmd != SearchNavigationKey.Escape)
         {
-            if (searchMode == SearchMode.Inherited && cmd == js11.Enter)
+            if (searchMode == SearchMode.Inherited && cmd == SearchNavigationKey.Enter)
                 searchMode = SearchMode.Continued;
             else return false;
         }

@@ -29,10 +29,10 @@ partial class DocumentSearchModel
             model = owner;
             editSession = session;
             highlights = hls;
-            model.context.Navigation.nd6().gc6().jft1(OnDocumentChanged, (gqj2)4000);
+            model.context.Navigation.nd6().GetChangeNotifier().SubscribeTextChanged(OnDocumentChanged, (DelayPriority)4000);
         }
 
-        private void OnDocumentChanged(DocumentModel? sender, ckd1 e)
+        private void OnDocumentChanged(DocumentModel? sender, TextChangeEventArgs e)
         {
             // Typing by the user, not a search edit, ends the current replace pass and the
             // inherited mode.
@@ -53,7 +53,7 @@ partial class DocumentSearchModel
                 foreach (var hl in highlights)
                 {
                     // Changes inside a highlight start a second search in the same change.
-                    if (hl.StartAnchor?.l92() + hl.EndAnchor?.l92() > 0)
+                    if (hl.StartAnchor?.TakeEditCount() + hl.EndAnchor?.TakeEditCount() > 0)
                     {
                         model.RunSearch(false);
                         break;
@@ -65,7 +65,7 @@ partial class DocumentSearchModel
         public void Dispose()
         {
             DisposeHelper.Dispose(ref editSession);
-            model.context.Navigation.nd6().gc6().rla2(OnDocumentChanged);
+            model.context.Navigation.nd6().GetChangeNotifier().rla2(OnDocumentChanged);
             model.context.UpdateScrollMarks(null);
         }
 

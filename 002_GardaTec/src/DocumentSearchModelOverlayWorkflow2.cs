@@ -112,7 +112,7 @@ partial class DocumentSearchModel
         {
             foreach (var r in files)
             {
-                using (r.document.nd6().au5(this))
+                using (r.document.nd6().BeginEdit(this))
                     ((DocumentEditor)r.document.nd6()).zw3(new SearchEditContext(), r.edits);
                 // After-state is taken right after this file's edit so later edits can be
                 // detected.

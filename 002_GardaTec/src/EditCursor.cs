@@ -33,7 +33,7 @@ public interface EditPatchResult : System.IDisposable
 
 	Changeset ApplyStructuralEdit(DravidorDevTools.Parsing.SemanticOutline.TextEditCollection content, DravidorDevTools.Parsing.SemanticOutline.RootedSemanticOutlineNode[] outline);
 
-	DravidorDevTools.Parsing.SemanticOutline.StructurallyEditableDocumentCheckpoint CreateCheckpoint(hnb2 parts);
+	DravidorDevTools.Parsing.SemanticOutline.StructurallyEditableDocumentCheckpoint CreateCheckpoint(CheckpointParts parts);
 
 	void EnterEditMode();
 

@@ -24,7 +24,7 @@ internal class EditableDocument : StructuredEditingContext
 
     public DocumentPath Path { get { return languageService.ActiveSession?.FilePath ?? default; } }
     public string Title { get { return languageService?.ActiveSession?.DocumentKey; } }
-    public bool IsTemporary { get { return (languageService?.ActiveSession?.Context4 is l2v); } }
+    public bool IsTemporary { get { return (languageService?.ActiveSession?.Context4 is ITemporaryIndexSettings); } }
     public EditCursor Anchor { get { return anchor; } }
     public ConfigurationState Options { get { return options; } }
 
@@ -122,16 +122,16 @@ internal class EditableDocument : StructuredEditingContext
             return document.Context2.BeginSession(content.gzm(document.GetDocumentText(), document.FilePath.FullPath), outline);
         }
 
-        public StructurallyEditableDocumentCheckpoint CreateCheckpoint(hnb2 parts)
+        public StructurallyEditableDocumentCheckpoint CreateCheckpoint(CheckpointParts parts)
         {
             // The text and the outline are captured only when their flags are set in parts;
             // otherwise they stay null in the checkpoint.
             string t = null;
-            if ((parts & hnb2.rs) != 0)
+            if ((parts & CheckpointParts.rs) != 0)
                 t = document.GetDocumentText();
             RootedSemanticOutlineNode[] nodes = null;
-            if ((parts & hnb2.kg6) != 0)
-                nodes = document.Context3?.igr2();
+            if ((parts & CheckpointParts.Outline) != 0)
+                nodes = document.Context3?.GetTopLevelNodes();
             return new StructurallyEditableDocumentCheckpoint(document.GetUndoStateReference(), t, nodes);
         }
 

@@ -9,7 +9,7 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	{
 		// The caret and selection of the editor are passed on as this view's events.
 		document.GetCaret().CaretMoved += (sender, e) => CoordinatesChanged?.Invoke(e.Position);
-		document.wt().g01((sender, e) => SelectionChanged?.Invoke(this, e));
+		document.wt().AddSelectionHandler((sender, e) => SelectionChanged?.Invoke(this, e));
 	}
 
 	public SourceRange SelectionRange
@@ -37,7 +37,7 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	[System.Runtime.CompilerServices.SpecialName]
 	void ICaretPosition.tgo1(SourceCoordinates coordinates)
 	{
-		host.wt().dr1(coordinates);
+		host.wt().SetCaret(coordinates);
 	}
 
 	public event EventHandler<ValueChangedArgs> ErrorReported;
@@ -46,7 +46,7 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 
 	public IDisposable mz5(string name = null)
 	{
-	  return host?.nd6()?.au5();
+	  return host?.nd6()?.BeginEdit();
 	}
 
 	/// <summary>

@@ -39,21 +39,21 @@ public enum TaggedLineKind
 	Deleted,
 }
 
-/// <summary>The parts of a document a checkpoint keeps: rs its text, kg6 its outline.</summary>
+/// <summary>The parts of a document a checkpoint keeps: rs its text, Outline its outline.</summary>
 [Flags]
-public enum hnb2
+public enum CheckpointParts
 {
 	None = 0,
 	rs = 1,
-	kg6 = 2,
+	Outline = 2,
 	/// <summary>Only the undo state (always captured).</summary>
 	UndoStateOnly = None,
 	/// <summary>The text and the outline as well.</summary>
-	Full = rs | kg6,
+	Full = rs | Outline,
 }
 
 /// <summary>A navigation key that the search overlay handles.</summary>
-public enum js11
+public enum SearchNavigationKey
 {
 	Escape,
 	Enter,

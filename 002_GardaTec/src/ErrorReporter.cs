@@ -76,7 +76,7 @@ public static class ErrorReporter
 	/// the tree), so that their key bindings reach them. Disposing the result takes them out;
 	/// null when the node is in no command scope.
 	/// </summary>
-	public static lgj1 RegisterCommandTarget(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
+	public static ITargetRegistration RegisterCommandTarget(ISystematicNode node, ISystematicCommandTarget target, CommandFlags flags)
 	{
 		for (var n = node; n != null; n = n.GetParent())
 			if (n is CommandNode cn && cn.Owner is CommandScope scope)

@@ -329,7 +329,7 @@ public class ExpressionCollection
 
 		public event EventHandler Changed;
 
-		public bool d6s1() => _Visible;
+		public bool IsVisible() => _Visible;
 
 		public void qmn1(bool visible)
 		{

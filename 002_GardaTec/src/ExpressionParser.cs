@@ -30,7 +30,7 @@ public class ExpressionParser
 	/// <summary>
 	/// Parses a request from its JSON text.
 	/// </summary>
-	public static ExpressionParser k732(string json)
+	public static ExpressionParser Parse(string json)
 	{
 		var root = JsonParser.Parse(json) as JSONObject.Dictionary ?? throw new InvalidDataException("A batch debug request must be a JSON object");
 		var result = new ExpressionParser();

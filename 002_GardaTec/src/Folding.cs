@@ -8,7 +8,7 @@ using DravidorDevTools.Editor.Coordinates;
 /// <summary>
 /// A source document tokenized once, so its highlighting and folding can be shown later without
 /// the language's tokenizer (a debug session's recorded sources, exported code): the document's
-/// language (nqq1 its key, d3m1 its name), each line's tokens (j532) and the foldable regions
+/// language (nqq1 its key, LanguageName its name), each line's tokens (TokenizedLines) and the foldable regions
 /// (pjm2; FoldingDescriptor is in FoldingRegions.cs). A token names its kind by a number; the symbol table (wrs2) says which token kind
 /// each number stands for.
 /// </summary>
@@ -19,24 +19,24 @@ public partial class Folding
 	/// <summary>The key of the document's language.</summary>
 	public string nqq1;
 	/// <summary>The name of the document's language.</summary>
-	public string d3m1;
+	public string LanguageName;
 	/// <summary>The tokens of each line.</summary>
-	public Line[] j532 = Array.Empty<Line>();
+	public Line[] TokenizedLines = Array.Empty<Line>();
 	/// <summary>The foldable regions.</summary>
 	public FoldingDescriptor[] pjm2 = Array.Empty<FoldingDescriptor>();
 
-	public Line[] Lines => j532;
+	public Line[] Lines => TokenizedLines;
 	/// <summary>The key of the document's language (the driver that tokenized it).</summary>
 	public string LanguageId => nqq1;
 	/// <summary>The name of the document's language settings.</summary>
-	public string SettingsKey => d3m1;
+	public string SettingsKey => LanguageName;
 
 	/// <summary>One line's tokens.</summary>
 	public class Line
 	{
-		public Line(Token[] tokens) => f4j1 = tokens ?? Array.Empty<Token>();
+		public Line(Token[] tokens) => Tokens = tokens ?? Array.Empty<Token>();
 
-		public readonly Token[] f4j1;
+		public readonly Token[] Tokens;
 	}
 
 	/// <summary>A token: its kind's number in the symbol table (0: no kind), its start in the line, its length.</summary>
@@ -45,12 +45,12 @@ public partial class Folding
 		public Token(int symbol, int start, int length)
 		{
 			s4p = symbol;
-			fjz1 = start;
+			Start = start;
 			ozt2 = length;
 		}
 
 		public readonly int s4p;
-		public readonly int fjz1;
+		public readonly int Start;
 		public readonly int ozt2;
 	}
 
@@ -91,7 +91,7 @@ public partial class Folding
 	/// <summary>
 	/// Tokenizes lines and numbers the token kinds it meets (from 1), so the tokens can be stored.
 	/// </summary>
-	public class e0c2
+	public class TokenKindTable
 	{
 		readonly Dictionary<ChunkSource, int> _Ids = new Dictionary<ChunkSource, int>();
 		readonly Dictionary<int, SymbolInfo> _Symbols = new Dictionary<int, SymbolInfo>();
@@ -152,14 +152,14 @@ public partial class Folding
 		readonly string _Text;
 		readonly wrs2 _Symbols;
 
-		public DocumentData(Folding layout, string text, e0c2 cache)
+		public DocumentData(Folding layout, string text, TokenKindTable cache)
 		{
 			_Layout = layout;
 			_Text = text;
 			_Symbols = cache?.GetSymbols() ?? new wrs2(null);
 		}
 
-		public Folding GetLayout() => _Layout ?? new Folding { j532 = null };
+		public Folding GetLayout() => _Layout ?? new Folding { TokenizedLines = null };
 		public string GetText() => _Text;
 		public wrs2 GetTokens() => _Layout == null ? null : _Symbols;
 
@@ -183,16 +183,16 @@ public partial class Folding
 		{
 			writer.Write(FormatVersion);
 			writer.Write(nqq1 ?? "");
-			writer.Write(d3m1 ?? "");
-			var lines = j532 ?? Array.Empty<Line>();
+			writer.Write(LanguageName ?? "");
+			var lines = TokenizedLines ?? Array.Empty<Line>();
 			writer.Write(lines.Length);
 			foreach (var line in lines)
 			{
-				writer.Write(line.f4j1.Length);
-				foreach (var token in line.f4j1)
+				writer.Write(line.Tokens.Length);
+				foreach (var token in line.Tokens)
 				{
 					writer.Write(token.s4p);
-					writer.Write(token.fjz1);
+					writer.Write(token.Start);
 					writer.Write(token.ozt2);
 				}
 			}
@@ -219,14 +219,14 @@ public partial class Folding
 	}
 
 	/// <summary>Reads a tokenized document stored by DocumentData.GetBytes.</summary>
-	public static Folding ltl2(Stream stream, out wrs2 symbols)
+	public static Folding Read(Stream stream, out wrs2 symbols)
 	{
 		using (var reader = new BinaryReader(stream, Encoding.UTF8, true))
 		{
 			int version = reader.ReadInt32();
 			if (version != FormatVersion)
 				throw new InvalidDataException("Unsupported tokenized document format " + version);
-			var result = new Folding { nqq1 = reader.ReadString(), d3m1 = reader.ReadString() };
+			var result = new Folding { nqq1 = reader.ReadString(), LanguageName = reader.ReadString() };
 			var lines = new Line[reader.ReadInt32()];
 			for (int i = 0; i < lines.Length; i++)
 			{
@@ -235,7 +235,7 @@ public partial class Folding
 					tokens[t] = new Token(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
 				lines[i] = new Line(tokens);
 			}
-			result.j532 = lines;
+			result.TokenizedLines = lines;
 			var foldings = new FoldingDescriptor[reader.ReadInt32()];
 			for (int i = 0; i < foldings.Length; i++)
 			{

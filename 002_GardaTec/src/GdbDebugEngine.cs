@@ -99,7 +99,7 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 			RaiseDetached();
 			throw;
 		}
-		StateChanged?.Invoke(this, new SessionEvent.gt72());
+		StateChanged?.Invoke(this, new SessionEvent.SessionStarted());
 	}
 
 	/// <summary>Terminate ends gdb and the program it started; Break interrupts the program when it runs.</summary>
@@ -329,8 +329,8 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 			return value;
 		if (address is AddressExpression.AtSourceLine line)
 		{
-			foreach (MiTuple entry in Run("-symbol-list-lines " + Quote(line.drf2.FullPath), status).List("lines").OfType<MiTuple>())
-				if (entry.Int("line") == line.i792 + 1 && entry.Address("pc") is ulong pc)
+			foreach (MiTuple entry in Run("-symbol-list-lines " + Quote(line.File.FullPath), status).List("lines").OfType<MiTuple>())
+				if (entry.Int("line") == line.ZeroBasedLine + 1 && entry.Address("pc") is ulong pc)
 					return pc;
 		}
 		throw new Exception("Could not determine the address of " + address);

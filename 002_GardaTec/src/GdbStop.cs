@@ -134,7 +134,7 @@ internal class GdbStop : IDebugSession
 	/// </summary>
 	public DisassemblyLine Disassemble(DisassemblyRange range)
 	{
-		ulong address = _Engine.ResolveAddress(range.az9, default(WaitParameters));
+		ulong address = _Engine.ResolveAddress(range.Start, default(WaitParameters));
 		List<MiTuple> instructions;
 		try
 		{
@@ -142,13 +142,13 @@ internal class GdbStop : IDebugSession
 		}
 		catch (Exception)
 		{
-			instructions = _Engine.Run("-data-disassemble -s " + GdbDebugEngine.Hex(address) + " -e " + GdbDebugEngine.Hex(address + (ulong)range.i8t1 * 16) + " -- 0").List("asm_insns").OfType<MiTuple>().ToList();
+			instructions = _Engine.Run("-data-disassemble -s " + GdbDebugEngine.Hex(address) + " -e " + GdbDebugEngine.Hex(address + (ulong)range.Count * 16) + " -- 0").List("asm_insns").OfType<MiTuple>().ToList();
 		}
 		int at = instructions.FindIndex(i => i.Address("address") >= address);
 		if (at < 0)
 			at = instructions.Count;
-		int first = Math.Max(0, range.y561 == bzt2.Before ? at - range.i8t1 : range.y561 == bzt2.After ? at : at - range.i8t1 / 2);
-		int count = range.y561 == bzt2.Before ? at - first : range.i8t1;
+		int first = Math.Max(0, range.y561 == AddressSide.Before ? at - range.Count : range.y561 == AddressSide.After ? at : at - range.Count / 2);
+		int count = range.y561 == AddressSide.Before ? at - first : range.Count;
 		return new DisassemblyLine(instructions.Skip(first).Take(count).Select(i => new SourceRange2(i.Text("inst"), null, new wcy(i.Address("address")))).ToArray());
 	}
 
@@ -161,7 +161,7 @@ internal class GdbStop : IDebugSession
 	/// <summary>The instructions from the first range's address to the last one's, each with its length and source line.</summary>
 	public BreakpointInfo[] LoadLineNumbers(SourceRange2[] ranges, LineNumberOptions options)
 	{
-		ulong[] addresses = ranges.Select(r => r.lj21()).Where(a => a.HasValue).Select(a => a.Value).ToArray();
+		ulong[] addresses = ranges.Select(r => r.GetAddress()).Where(a => a.HasValue).Select(a => a.Value).ToArray();
 		if (addresses.Length == 0)
 			return Array.Empty<BreakpointInfo>();
 		var result = new List<BreakpointInfo>();

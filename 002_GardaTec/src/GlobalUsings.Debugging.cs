@@ -5,7 +5,6 @@ global using AddressBarBase = LineNumberMarginBase;
 global using LayoutPassCompletedArgs = ILayoutPassResult;
 global using RenderedLine = ILineSegment;
 global using IBarLayout = ILayoutPassListener;
-global using dcm2 = ExpressionPath;
 global using RegisterSetList = DravidorDevTools.Debugging.RegisterSetServices;
 global using WatchCreationMode = DravidorDevTools.Debugging.WatchEvaluationFlags;
 global using DebugValueChangedEventArgs = NodeChangedEventArgs;

@@ -38,7 +38,6 @@ global using GUIService = AppHost;
 // events' (their data describes itself), the reader factory that the schemas decode events with
 // is the expression index (IEvaluationOptions).
 global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
-global using b1u = RecordedViewingSession;
 global using zl81 = DebugEventHandler;
 global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;
 // Members of the workspace interfaces (0.cs, Interfaces.cs) that their implementers (MainController,

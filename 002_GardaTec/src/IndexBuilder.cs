@@ -33,7 +33,7 @@ internal class IndexBuilder : ISymbolSet {
     public void RequestCancel() {
         CancelRequested = true;
         operation?.ve5();
-        parsedFiles.gu12();
+        parsedFiles.Cancel();
     }
     public bool IsStarted { get => isStarted; private set => isStarted = value; }
     /// <summary>
@@ -66,7 +66,7 @@ internal class IndexBuilder : ISymbolSet {
         try {
             SymbolIndexService.DocumentLookup lookup;
             IDocumentContainer[] roots;
-            operation = indexService.ResolveIndex(parserHost.Language.r12().ij2(), out lookup, out roots, indexName);
+            operation = indexService.ResolveIndex(parserHost.Language.r12().GetLanguageKey(), out lookup, out roots, indexName);
             // The indexing work runs on its own thread, so this method returns as soon as the
             // index is resolved.
             indexingThread = new Thread(() => RunIndexing(roots, lookup));
@@ -114,7 +114,7 @@ internal class IndexBuilder : ISymbolSet {
             StringBuilder sb = new StringBuilder();
             foreach (var item in warnings) {
                 sb.AppendLine($"##########################{item.Path}##########################");
-                sb.AppendLine(StatusReport.l5j1(item.Error, null));
+                sb.AppendLine(StatusReport.FormatExceptionChain(item.Error, null));
             }
             return sb.ToString();
         }
@@ -187,17 +187,17 @@ internal class IndexBuilder : ISymbolSet {
             // parsedCount counts files taken from the queue, so files that failed or gave no
             // outline keep the count below num; for example, 10 queued with 2 failures ends at 8
             // of 10.
-            Status = new StatusReport("Parsing " + parsedFile.Document.cd52.FileName + "...", parsedCount, num);
-            using (FileIndex fileIndex = writer.b72(parsedFile.Document)) {
+            Status = new StatusReport("Parsing " + parsedFile.Document.Path.FileName + "...", parsedCount, num);
+            using (FileIndex fileIndex = writer.BeginDocument(parsedFile.Document)) {
                 if (fileIndex != null) {
                     try {
                         AddNodes(fileIndex, parsedFile.Outline.TopLevelNodes);
                     } catch (Exception ex) {
                         // A failure in one file is recorded against its path, and that file's
                         // index is still finished below.
-                        ReportError(ex, parsedFile.Document.cd52);
+                        ReportError(ex, parsedFile.Document.Path);
                     }
-                    fileIndex.j92();
+                    fileIndex.Commit();
                 }
             }
             parsedCount++;
@@ -212,8 +212,8 @@ internal class IndexBuilder : ISymbolSet {
             return;
         IndexableName name = default(IndexableName);
         foreach (ISemanticOutlineNode semanticOutlineNode in nodes) {
-            if (semanticOutlineNode.ComputeIndexableName(ref name) && name.e7k2 > 0)
-                fileIndex.ef3(name, default(IndexEntryKind));
+            if (semanticOutlineNode.ComputeIndexableName(ref name) && name.UsedComponentCount > 0)
+                fileIndex.AddSymbol(name, default(IndexEntryKind));
             if ((semanticOutlineNode.Flags & EditorExtensionFlags.StubOutline) == EditorExtensionFlags.None)
                 AddNodes(fileIndex, semanticOutlineNode.ChildNodes);
         }
@@ -237,7 +237,7 @@ internal class IndexBuilder : ISymbolSet {
                     // A null outline is skipped without a warning.
                     if (reconstructedSemanticOutline != null)
                         parsedFiles.wgh2(new ParsedFile {
-                            Document = documentInfo.i9f1,
+                            Document = documentInfo.Record,
                             Outline = reconstructedSemanticOutline
                         });
                 } catch (Exception ex) {

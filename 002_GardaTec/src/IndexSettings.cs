@@ -10,7 +10,7 @@ public interface IndexSettings
 	/// <summary>The ID of the language.</summary>
 	string zz();
 	/// <summary>The name of the language as the user sees it.</summary>
-	string lq3();
+	string GetLanguageName();
 	/// <summary>The enum of the driver's token types, whose colours the user can set; null for none.</summary>
 	Type GetTokenTypeEnum();
 	/// <summary>The settings folder under which the colours of the token types are stored.</summary>

@@ -5,7 +5,7 @@ using DravidorDevTools.Tools;
 /// <summary>
 /// The name of a symbol as the symbol index keeps it: its components from the outermost scope in
 /// (a::b::c), the kind of symbol it names and, when the language driver gave one, its canonical
-/// ID. e7k2 is the number of components in use: lowering it makes the name its parent's.
+/// ID. UsedComponentCount is the number of components in use: lowering it makes the name its parent's.
 /// </summary>
 public struct IndexableName
 {
@@ -13,33 +13,32 @@ public struct IndexableName
 	readonly string[] _Components;
 	readonly IndexableNameSubtype _Subtype;
 	readonly string _CanonicalID;
-	public int e7k2;
+	public int UsedComponentCount;
 
 	public IndexableName(string[] components, IndexableNameSubtype subtype = IndexableNameSubtype.None, string canonicalID = null)
 	{
 		_Components = components ?? Array.Empty<string>();
 		_Subtype = subtype;
 		_CanonicalID = canonicalID;
-		e7k2 = _Components.Length;
+		UsedComponentCount = _Components.Length;
 	}
 
-	public int ComponentCount => e7k2;
+	public int ComponentCount => UsedComponentCount;
 
-	string[] Used => _Components == null ? Array.Empty<string>() : _Components.Take(e7k2).ToArray();
+	string[] Used => _Components == null ? Array.Empty<string>() : _Components.Take(UsedComponentCount).ToArray();
 
-	public bool IsValid() => e7k2 > 0;
-	public bool h3p2() => IsValid();
+	public bool IsValid() => UsedComponentCount > 0;
 
 	/// <summary>The name is of a namespace (not a symbol that can be looked up).</summary>
-	public bool it82() => _Subtype == IndexableNameSubtype.Namespace;
+	public bool IsNamespace() => _Subtype == IndexableNameSubtype.Namespace;
 
 	/// <summary>This name with one more component inside it.</summary>
 	public IndexableName Append(string component) => new IndexableName(Used.Concat(new[] { component ?? "" }).ToArray(), _Subtype, null);
 
-	public string GetShortName() => e7k2 > 0 ? _Components[e7k2 - 1] : null;
+	public string GetShortName() => UsedComponentCount > 0 ? _Components[UsedComponentCount - 1] : null;
 
 	/// <summary>The name of the scope the symbol is in; invalid for a name of one component.</summary>
-	public IndexableName GetParentName() => e7k2 > 1 ? new IndexableName(_Components.Take(e7k2 - 1).ToArray()) : default(IndexableName);
+	public IndexableName GetParentName() => UsedComponentCount > 1 ? new IndexableName(_Components.Take(UsedComponentCount - 1).ToArray()) : default(IndexableName);
 
 	public IndexableNameSubtype GetSubtype() => _Subtype;
 
@@ -68,10 +67,10 @@ public struct IndexableName
 	}
 
 	/// <summary>True when the component at <paramref name="depth"/> is the same in both names.</summary>
-	public bool nm21(IndexableName prefix, int depth) => depth < e7k2 && depth < prefix.e7k2 && _Components[depth] == prefix._Components[depth];
+	public bool nm21(IndexableName prefix, int depth) => depth < UsedComponentCount && depth < prefix.UsedComponentCount && _Components[depth] == prefix._Components[depth];
 
 	/// <summary>True when both names have the same components.</summary>
-	public static bool bpn2(IndexableName a, IndexableName b) => a.e7k2 == b.e7k2 && a.Used.SequenceEqual(b.Used);
+	public static bool HaveSameComponents(IndexableName a, IndexableName b) => a.UsedComponentCount == b.UsedComponentCount && a.Used.SequenceEqual(b.Used);
 
 	/// <summary>The name a key ("a::b::c") stands for.</summary>
 	public static IndexableName xtb2(DriverSpecificSymbolID id) => xtb2(id.ToCanonicalID());
@@ -100,7 +99,7 @@ public interface INameFormatter
 {
 	string FormatName(IndexableName name, NameFormat format);
 	/// <summary>The language whose names these are: the key of its symbol index.</summary>
-	string ij2();
+	string GetLanguageKey();
 }
 
 /// <summary>The kinds of symbols the index knows; the ones with a SettingDisplay can have quick-edit templates.</summary>

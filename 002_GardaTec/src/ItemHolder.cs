@@ -3,7 +3,7 @@ using System.Text;
 
 /// <summary>
 /// One item of a store of settings files (a SettingsStore: prompt templates, model setups,
-/// AI providers): its key (l25), and its value, read with dz1 and replaced with vq3, which stores
+/// AI providers): its key (Key), and its value, read with GetValue and replaced with vq3, which stores
 /// it through the store (save is told the new value).
 /// </summary>
 public class ItemHolder<T>
@@ -21,10 +21,8 @@ public class ItemHolder<T>
 	/// <summary>The key of the item in its store (the name of its file).</summary>
 	public string Key { get; }
 
-	public string l25() => Key;
-
 	/// <summary>The item.</summary>
-	public T dz1() => _Value;
+	public T GetValue() => _Value;
 
 	/// <summary>Replaces the item and saves it.</summary>
 	public void vq3(T value)

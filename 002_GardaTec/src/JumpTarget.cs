@@ -7,8 +7,8 @@ public class SourceSpan : IRegionState, IHighlightMarker, IDisposable
     {
         // The start and end anchors are created with different kinds so that each can track its
         // own edge as text is inserted or removed. With no document, both anchors are null.
-        startAnchor = document?.bc3(range.InclusiveStart, n721.may2, this);
-        endAnchor = document?.bc3(range.ExclusiveEnd, n721.nsk2, this);
+        startAnchor = document?.CreateAnchor(range.InclusiveStart, n721.may2, this);
+        endAnchor = document?.CreateAnchor(range.ExclusiveEnd, n721.nsk2, this);
     }
 
     public SourceCaret ToPositions()

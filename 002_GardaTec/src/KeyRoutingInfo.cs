@@ -12,7 +12,6 @@ public abstract partial class KeyRoutingInfo : EventArgs
 
 	public void SetEventHandling(bool handled) => Handled = handled;
 	public void SetHandled(bool handled) => Handled = handled;
-	public void hfj1(bool handled) => Handled = handled;
 
 	public class KeyInfo : KeyRoutingInfo
 	{
@@ -28,11 +27,9 @@ public abstract partial class KeyRoutingInfo : EventArgs
 		public PortableKeyCode KeyCode => Code;
 		public PortableKeyCode Key => Code;
 		public PortableKeyModifiers ModifierKeys => Modifiers;
-		public PortableKeyCode fhb1 => Code;
-		public PortableKeyModifiers az13 => Modifiers;
 
 		/// <summary>True when the given modifier is held (with or without others).</summary>
-		public bool a392(PortableKeyModifiers modifier) => (Modifiers & modifier) != 0;
+		public bool HasModifier(PortableKeyModifiers modifier) => (Modifiers & modifier) != 0;
 
 		/// <summary>The key with its modifiers, as key bindings look it up.</summary>
 		public ICommandArgs ToGesture() => new ICommandArgs(Code, Modifiers);
@@ -58,7 +55,6 @@ public abstract partial class KeyRoutingInfo : EventArgs
 		}
 
 		public string CharacterValue => Characters;
-		public string h5w1 => Characters;
 	}
 }
 

@@ -72,7 +72,7 @@ public interface ILanguageBackend : IDisposable
 /// <summary>Applies the indentation a backend computed to the document it was computed for.</summary>
 public delegate void BackendIndentationEdit(IEditorSelection document, string indent, EditingParameters parameters);
 
-/// <summary>The document a backend serves, as its backend sees it. The files also name it IBackendClient and l4c1.</summary>
+/// <summary>The document a backend serves, as its backend sees it. The files also name it IBackendClient and IBackendHost.</summary>
 public interface IBackendHost
 {
 	DocumentInfo2 Document { get; }

@@ -42,14 +42,12 @@ public class LineTokenizedEventArgs : EventArgs
 			session.AddMarker(_Document, new SourceCoordinates(ynu2, offset), marker);
 	}
 
-	public void g34(int offset, EditSession session, IEnumerable<object> markers) => AddMarkers(offset, session, markers);
-
 	/// <summary>
 	/// An anchor at the offset of the line that moves with the text; a Start anchor stays with the
 	/// text after it and an End anchor with the text before it.
 	/// </summary>
 	public LineSegment3 CreateAnchor(int offset, AnchorKind kind, object owner)
-		=> _Document.bc3(new SourceCoordinates(ynu2, offset), kind == AnchorKind.Start ? n721.nsk2 : n721.may2, owner);
+		=> _Document.CreateAnchor(new SourceCoordinates(ynu2, offset), kind == AnchorKind.Start ? n721.nsk2 : n721.may2, owner);
 }
 
 public enum AnchorKind

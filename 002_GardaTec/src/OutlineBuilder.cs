@@ -6,18 +6,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-public class OutlineBuilder : bjw2
+public class OutlineBuilder : ILookupBuilder
 {
 	public OutlineBuilder(ISemanticOutlineParser tree, mtd1[] allNodes, string text)
 	{
 		parser = tree;
 		// ProcessNodes walks outline nodes in document order and advances a single cursor, so the
 		// symbols must be sorted by line first or some would be passed over.
-		sortedNodes = allNodes.OrderBy(n => n.f3m.Line).ToArray();
+		sortedNodes = allNodes.OrderBy(n => n.Position.Line).ToArray();
 		sourceText = text;
 	}
 
-	public static bjw2 Create(FileSnapshot workingFile, LocalSymbolSet[] allNodes)
+	public static ILookupBuilder Create(FileSnapshot workingFile, LocalSymbolSet[] allNodes)
 	{
 		// Without an outline parser there is nothing to build against, so no builder is returned.
 		if (workingFile?.Parser == null)
@@ -27,7 +27,7 @@ public class OutlineBuilder : bjw2
 		// A null symbol array is treated as empty, giving a builder that attaches nothing. The
 		// column is -1 because matching uses only the line.
 		foreach (var node in allNodes ?? Array.Empty<LocalSymbolSet>())
-			exportedNodes.Add(node.nvx1(new mtd1(node.fqs2, workingFile.SourceInfo.Path, new SourceCoordinates(node.r642, -1), node.klu2)));
+			exportedNodes.Add(node.nvx1(new mtd1(node.Token, workingFile.SourceInfo.Path, new SourceCoordinates(node.r642, -1), node.LookupKind)));
 		return new OutlineBuilder(workingFile.Parser, exportedNodes.ToArray(), workingFile.Text);
 	}
 
@@ -35,7 +35,7 @@ public class OutlineBuilder : bjw2
 	/// The cursor and scope stack are never reset, so a second Refresh on the same builder attaches
 	/// no further symbols.
 	/// </summary>
-	void bjw2.e61(TaskContext context) => Refresh(context);
+	void ILookupBuilder.Run(TaskContext context) => Refresh(context);
 
 	public void Refresh(TaskContext context)
 	{
@@ -72,7 +72,7 @@ public class OutlineBuilder : bjw2
 			while (currentIndex < sortedNodes.Length)
 			{
 				var range = node.EntireRange;
-				int targetLine = sortedNodes[currentIndex].f3m.Line;
+				int targetLine = sortedNodes[currentIndex].Position.Line;
 				// A symbol past this node's end belongs to a later node, so the cursor stops and
 				// waits for it.
 				if (targetLine > range.ExclusiveEnd.Line)
@@ -137,18 +137,18 @@ public class OutlineBuilder : bjw2
 		{
 			for (var p = this; p != null; p = p.Parent)
 			{
-				if (p.Name == info.esk2)
+				if (p.Name == info.Name)
 				{
-					info.rd41(new yp12(info.rpb2(), null, default, p.Node.Name.UserFriendlyName)).zud1(new SourceLocation2(info.doc1, p.Node.PrimaryLocation, p.Node.ToLookup()));
+					info.rd41(new yp12(info.rpb2(), null, default, p.Node.Name.UserFriendlyName)).zud1(new SourceLocation2(info.Document, p.Node.PrimaryLocation, p.Node.ToLookup()));
 					break;
 				}
 				else
 				{
-					var cld = p.GetChildrenByName(info.esk2);
+					var cld = p.GetChildrenByName(info.Name);
 					if (cld != null)
 					{
 						foreach (var c in cld)
-							info.rd41(new yp12(info.rpb2(), null, default, c.Name.UserFriendlyName)).zud1(new SourceLocation2(info.doc1, c.PrimaryLocation, c.ToLookup()));
+							info.rd41(new yp12(info.rpb2(), null, default, c.Name.UserFriendlyName)).zud1(new SourceLocation2(info.Document, c.PrimaryLocation, c.ToLookup()));
 						break;
 					}
 				}

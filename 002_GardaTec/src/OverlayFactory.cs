@@ -27,9 +27,6 @@ public static class OverlayFactory
 	public static IScrollMarkerSource CreateOverlay<T>(VisualThemingEngine engine, IHighlightDocument<T> tags) where T : struct, Enum
 		=> CreateScrollBarOverlay<T>(engine, tags);
 
-	public static IScrollMarkerSource dut1<T>(VisualThemingEngine engine, IHighlightDocument<T> tags) where T : struct, Enum
-		=> CreateScrollBarOverlay<T>(engine, tags);
-
 	/// <summary>Marks of a change review, coloured and merged by the diff resolver.</summary>
 	public static IScrollMarkerSource CreateDiffOverlay<T>(IHighlightDocument<T> tags, IAttributeResolver<T> resolver) where T : struct, Enum
 	{
@@ -43,7 +40,7 @@ public static class OverlayFactory
 		switch (theme)
 		{
 			case VisualThemingEngine engine:
-				var table = engine.cg4<T>();
+				var table = engine.GetEnumBrushes<T>();
 				return table == null ? null : table.GetBrush;
 			case AppHost host:
 				return ResolveBrushes<T>(host.Themes);

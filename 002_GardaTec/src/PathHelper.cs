@@ -18,7 +18,7 @@ using DravidorDevTools.Debugging;
 /// exact binary layout is the target-side tracing library's, which 002 does not have: this
 /// layout is the plain reading of it.
 /// </summary>
-public class PathHelper : DravidorDevTools.FileFormats.TraceFiles.hok2
+public class PathHelper : DravidorDevTools.FileFormats.TraceFiles.StoredTracepointSchema
 {
 	const char Separator = '/';
 	static readonly char[] Separators = { '/', '\\' };

@@ -263,21 +263,21 @@ public static class Pluralizer
 		return text.Substring(start, length);
 	}
 
-	/// <summary>A word of a command line: where it starts (ub22) and ends (d0e), and its text without quotes (biw2).</summary>
+	/// <summary>A word of a command line: where it starts (ub22) and ends (End), and its text without quotes (Text).</summary>
 	public struct CompletionContext
 	{
 		public readonly int ub22;
-		public readonly int d0e;
-		public readonly string biw2;
+		public readonly int End;
+		public readonly string Text;
 
 		public CompletionContext(int start, int end, string text)
 		{
 			ub22 = start;
-			d0e = end;
-			biw2 = text;
+			End = end;
+			Text = text;
 		}
 
-		public override string ToString() => biw2;
+		public override string ToString() => Text;
 	}
 
 	/// <summary>

@@ -11,7 +11,7 @@ public abstract class SourceEventArgs : EventArgs
 
     public class OutlineChangedEventArgs : SourceEventArgs
     {
-        public OutlineChangedEventArgs(d492 outline)
+        public OutlineChangedEventArgs(ICompletionList outline)
         {
             Outline = outline;
         }
@@ -19,7 +19,7 @@ public abstract class SourceEventArgs : EventArgs
         /// <summary>
         /// Set once by the constructor; handlers read the outline but cannot replace it.
         /// </summary>
-        public readonly d492 Outline;
+        public readonly ICompletionList Outline;
     }
 
     public class EditResultEventArgs : EventArgs

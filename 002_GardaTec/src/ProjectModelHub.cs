@@ -204,7 +204,7 @@ class ProjectModelHub : SearchBase
 
 				// Computed outside the lock so slow providers do not block pushes or new
 				// observers.
-				T1 value = _Provider.cf6(snapshot);
+				T1 value = _Provider.ComputeValue(snapshot);
 				lock (_ChangeLock)
 				{
 					_RenderedRev = rev;
@@ -239,7 +239,7 @@ class ProjectModelHub : SearchBase
 						// Values pushed while the revision was pending are replayed after the full
 						// value, in push order.
 						foreach (var v in pending)
-							w.observer.ka5(v);
+							w.observer.OnChange(v);
 					}
 					catch (Exception ex)
 					{
@@ -270,7 +270,7 @@ class ProjectModelHub : SearchBase
 				{
 					try
 					{
-						w.observer.ka5(value);
+						w.observer.OnChange(value);
 					}
 					catch
 					{

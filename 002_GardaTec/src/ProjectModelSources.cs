@@ -31,14 +31,14 @@ public class ModelSnapshot
 /// </summary>
 public interface IValueProvider<T1, T2>
 {
-	T1 cf6(ModelSnapshot snapshot);
+	T1 ComputeValue(ModelSnapshot snapshot);
 }
 
-/// <summary>Receives a source's full values (r03) and the changes pushed after each (ka5), on the UI thread.</summary>
+/// <summary>Receives a source's full values (r03) and the changes pushed after each (OnChange), on the UI thread.</summary>
 public interface IValueObserver<T1, T2>
 {
 	void r03(T1 value);
-	void ka5(T2 change);
+	void OnChange(T2 change);
 }
 
 /// <summary>A source its observers subscribe to; disposing the subscription ends it.</summary>

@@ -558,7 +558,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 	/// <summary>The tracepoint source of the workspace (a recorded trace opened for viewing sets it).</summary>
 	public WorkspaceStateTracker ww21 => stateTracker;
 
-	/// <summary>Where the workspace is: its identity (dhz2) is the path it is shown and recorded by.</summary>
+	/// <summary>Where the workspace is: its identity (DisplayPath) is the path it is shown and recorded by.</summary>
 	internal WorkspaceLocation tj5() => location;
 
 	public bool HasProjects => projects.Count > 0;
@@ -967,8 +967,6 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 				return null;
 			}
 		}
-
-		public string dhz2() => DisplayPath;
 
 		public string DisplayPath
 		{

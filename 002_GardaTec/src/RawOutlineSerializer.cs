@@ -14,16 +14,16 @@ internal static class TokenizationBuilder
     /// </summary>
     public static Folding.DocumentData BuildTokenizedDocument(SourceDocument document)
     {
-        Folding.e0c2 cache = new Folding.e0c2();
+        Folding.TokenKindTable cache = new Folding.TokenKindTable();
         var tokenizer = document.LanguageTokenizer;
         string[] lines = document.GetDocumentLines();
-        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, d3m1 = document.LanguageName, j532 = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.GetFoldings() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
+        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, LanguageName = document.LanguageName, TokenizedLines = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.GetFoldings() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
     }
 
     public static Folding LoadFromBytes(byte[] data, out Folding.wrs2 symbols)
     {
         using (MemoryStream s = new MemoryStream(data))
-            return Folding.ltl2(s, out symbols);
+            return Folding.Read(s, out symbols);
     }
 
     internal static SymbolLookup CreateSymbolTable(Folding.wrs2 symbols, CompileSettings source)
@@ -32,11 +32,11 @@ internal static class TokenizationBuilder
         // Only symbols whose source matches the given source are resolved. If source is null, the
         // table is empty.
         foreach (var m in symbols.ql61())
-            if (source != null && m.Value.vgc == source.ft6())
+            if (source != null && m.Value.vgc == source.GetTokenSourceName())
             {
                 try
                 {
-                    var v = source.hc2(m.Value.ntt2);
+                    var v = source.FindTokenKind(m.Value.ntt2);
                     if (v != null)
                         table[m.Key] = v;
                 }
@@ -81,7 +81,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
     Folding tokenizedData;
     TokenizationBuilder.SymbolLookup symbols;
     readonly IndexSettings indexSettings;
-    public krp CreateBackend(l4c1 context)
+    public krp CreateBackend(IBackendHost context)
     {
         return new TokenSession(this, context);
     }
@@ -104,21 +104,21 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
             var lineIndex = line.nls2;
             // Lines outside the cached range, such as lines added after the cache was built, yield
             // no tokens.
-            if (lineIndex < 0 || lineIndex >= owner.tokenizedData.j532.Length)
+            if (lineIndex < 0 || lineIndex >= owner.tokenizedData.TokenizedLines.Length)
                 return Enumerable.Empty<LexToken>();
             // Each cached token gives a start offset and a length, so the end is start plus
             // length; a token at 4 with length 3 spans 4 to 7.
-            return owner.tokenizedData.j532[lineIndex].f4j1.Select(t => new LexToken(owner.symbols.Find(t.s4p), t.fjz1, t.fjz1 + t.ozt2, line.ncp1));
+            return owner.tokenizedData.TokenizedLines[lineIndex].Tokens.Select(t => new LexToken(owner.symbols.Find(t.s4p), t.Start, t.Start + t.ozt2, line.ncp1));
         }
     }
 
     class TokenSession : krp, IDisposable, nfi2
     {
         private HighlightingSource owner;
-        private l4c1 context;
+        private IBackendHost context;
         private LineTokenizer tokenizer;
 
-        public TokenSession(HighlightingSource owner, l4c1 context)
+        public TokenSession(HighlightingSource owner, IBackendHost context)
         {
             this.owner = owner;
             this.context = context;
@@ -147,7 +147,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
         {
         }
 
-        public void MarkDirty(IEditorSelection selection, l6k2 reason)
+        public void MarkDirty(IEditorSelection selection, BackendNotificationEventArgs reason)
         {
         }
 

@@ -425,13 +425,13 @@ public class RecordManager
 		public DataMonitor o001() => _Monitor;
 
 		/// <summary>Whether the item records nothing (an empty expression), so there are no values to clear.</summary>
-		public bool czk2() => string.IsNullOrEmpty(_Source.Expression.Expression);
+		public bool IsEmpty() => string.IsNullOrEmpty(_Source.Expression.Expression);
 
 		internal void Connect(PassiveDataMonitor watches)
 		{
 			_Monitor?.Dispose();
 			_Monitor = null;
-			if (watches != null && !czk2())
+			if (watches != null && !IsEmpty())
 				_Monitor = watches.CreateWatch(_Source.Expression, _Owner.Name + "/" + _Source.Expression.Expression, null, null);
 			_Monitor?.SetFilter(_Owner.Observer);
 			_Owner.OnItemsChanged();

@@ -66,20 +66,20 @@ internal static class RecordedEventFactory
 			// throws, so a bad file entry never stops the frame from being built.
 			DebuggerSourceLocation location = default(DebuggerSourceLocation);
 			// The file index is one-based, with zero meaning no file; index 3 reads file slot 2.
-			if (record.cy31 > 0)
+			if (record.OneBasedFileIndex > 0)
 			{
 				try
 				{
-					wt92 file = trace.gi(record.cy31 - 1);
+					wt92 file = trace.gi(record.OneBasedFileIndex - 1);
 					if (file != null)
 					{
 						DocumentPath path;
 						// Under this condition the document is opened from inside the trace file
 						// rather than from disk, keeping only the original full path.
-						if (file.cil2 != null && !trace.v74())
-							path = new DocumentPath(file.axk2.FullPath, "tracefile", null);
+						if (file.Contents != null && !trace.v74())
+							path = new DocumentPath(file.Path.FullPath, "tracefile", null);
 						else
-							path = file.axk2;
+							path = file.Path;
 
 						// The recorded line is zero-based and the source location is one-based, so
 						// recorded line 9 shows as line 10.
@@ -142,13 +142,13 @@ internal static class RecordedEventFactory
 			// The register set is filled in place from the group's two recorded values before
 			// being stored.
 			IThreadRegisters registers = default(IThreadRegisters);
-			registers.cgy(group.gj72);
-			registers.w3w1(group.jfk2);
+			registers.cgy(group.ThreadId);
+			registers.w3w1(group.Name);
 			_Registers = registers;
 
 			// Each frame keeps its position in the group as its index, which later selects the
 			// matching evaluator.
-			StackFrame[] frames = group.gzr1?.Select((r, i) => new StackFrame(session, trace, r, i, this, resolver)).ToArray();
+			StackFrame[] frames = group.Frames?.Select((r, i) => new StackFrame(session, trace, r, i, this, resolver)).ToArray();
 			if (frames == null)
 				frames = Array.Empty<StackFrame>();
 
@@ -195,7 +195,7 @@ internal static class RecordedEventFactory
 			RawEvent = rawEvent;
 			_ReaderFactory = readerFactory;
 
-			var trace = rawEvent.Tracepoint.LogicalTracepoint.ep4() as onj1.Tracepoint2;
+			var trace = rawEvent.Tracepoint.LogicalTracepoint.GetTrace() as onj1.Tracepoint2;
 			int schemaCount = trace?.s22() ?? 0;
 
 			// The serial number is zero-based, so the first event shows as #1; the total is zero
@@ -264,7 +264,7 @@ internal static class RecordedEventFactory
 			return new s3l1(request.UserFriendlyExpression, "Expression evaluation is not supported for this frame", null, (NodeFlag)2);
 		}
 
-		public dcm2? TryGetValue(TypeInfo type)
+		public ExpressionPath? TryGetValue(TypeInfo type)
 		{
 			return _Reader?.bv(type);
 		}

@@ -120,7 +120,7 @@ public class RecordingSession2 : ITracepointSink
         Watches.y7g2(null);
         DisposeHelper.Dispose(ref _watchExpressions);
         DisposeHelper.Dispose(ref _statusRegistration);
-        _recordingTask?.g1k1(1000);
+        _recordingTask?.CompleteAndWait(1000);
         _recordingTask = null;
         _sessionRecordingCount = 0;
         // Listeners are told the session is gone before the recorder is disposed.
@@ -134,7 +134,7 @@ public class RecordingSession2 : ITracepointSink
             {
                 _sessionRecorder.TraceDataReceived += SaveWatchValues;
             }
-            _sessionRecorder.RefreshWithAnnotations(Annotations?.l4s(true));
+            _sessionRecorder.RefreshWithAnnotations(Annotations?.GetUpdatedSet(true));
             DisposeHelper.Dispose(ref _sessionRecorder);
             // Refreshes after disposal so the just-closed recording appears in the list.
             RefreshSavedSessions();
@@ -400,8 +400,8 @@ public class RecordingSession2 : ITracepointSink
             if (stepKind == HistoricalStepKind.Last)
             {
                 TraceEventIterator events = ActiveSession.IterateAllEvents();
-                ((IEventReader)events)?.lw4(ReadMode.Backward);
-                ITraceEvent traceEvent = (events == null) ? null : ((IEventReader)events).jn2();
+                ((IEventReader)events)?.ReadNextEvent(ReadMode.Backward);
+                ITraceEvent traceEvent = (events == null) ? null : ((IEventReader)events).GetCurrentEvent();
                 if (traceEvent != null)
                 {
                     navigator.SetSelectedEvents(TraceSession.Default, false, new ITraceEvent[] { traceEvent });
@@ -428,11 +428,11 @@ public class RecordingSession2 : ITracepointSink
 
     internal void ClearWatchValues(SessionOptions options)
     {
-        // Only watch items for which czk2() is false are reset, and only when the preference is on
+        // Only watch items for which IsEmpty() is false are reset, and only when the preference is on
         // and there is at least one such item.
         if (((PreferenceHolder<LiveWatchPreferences>)_liveWatchPreferences).Value.ClearValuesBeforeEntryPoint)
         {
-            RecordManager.WatchItem[] items = Watches.sse().SelectMany((RecordManager.GraphPreset preset) => preset.u2z1().Where((RecordManager.WatchItem item) => !item.czk2())).ToArray();
+            RecordManager.WatchItem[] items = Watches.sse().SelectMany((RecordManager.GraphPreset preset) => preset.u2z1().Where((RecordManager.WatchItem item) => !item.IsEmpty())).ToArray();
             if (items.Length != 0)
             {
                 options.tj6(new WatchApplier(items));
@@ -442,7 +442,7 @@ public class RecordingSession2 : ITracepointSink
 
     internal DebugValue EvaluateWatch(WatchExpressionRequest expression)
     {
-        return _liveWatches?.d142(expression);
+        return _liveWatches?.GetRecordedValue(expression);
     }
 
     internal TraceReaderFactory EventData
@@ -528,7 +528,7 @@ public class RecordingSession2 : ITracepointSink
     {
         using (Stream stream = container.CreateStream("vars", TraceStreamKind.Variables, CompressionAlgorithm.Compressed, 0, default(CompressionLevel), null, null))
         {
-            _liveWatches?.k47(stream);
+            _liveWatches?.WriteValues(stream);
         }
     }
 
@@ -545,7 +545,7 @@ public class RecordingSession2 : ITracepointSink
         {
             foreach (RecordManager.WatchItem item in _items)
             {
-                item.o001()?.et6();
+                item.o001()?.Reset();
             }
             return true;
         }
@@ -565,7 +565,7 @@ public class RecordingSession2 : ITracepointSink
             Name = System.IO.Path.GetFileNameWithoutExtension(path);
             try
             {
-                byte[] header = t5p1.hrm1(path);
+                byte[] header = t5p1.ReadMutableFileData(path);
                 if (header != null && header.Length != 0)
                 {
                     // Bit 0 of the first header byte marks the file as protected from cleanup; an
@@ -645,7 +645,7 @@ public class RecordingSession2 : ITracepointSink
                 try
                 {
                     _loaded = true;
-                    ITraceEvent traceEvent = onj1.loc2(_layout, Index);
+                    ITraceEvent traceEvent = onj1.GetEvent(_layout, Index);
                     if (traceEvent != null)
                     {
                         IStoredPhysicalTracepoint tracepoint = traceEvent.Tracepoint;

@@ -46,7 +46,7 @@ public sealed class RecordingTask : IDisposable
 	}
 
 	/// <summary>Stops taking work and waits up to <paramref name="timeoutMs"/> for the queued work to finish.</summary>
-	public bool g1k1(int timeoutMs)
+	public bool CompleteAndWait(int timeoutMs)
 	{
 		_Queue.CompleteAdding();
 		return _Thread.Join(timeoutMs);

@@ -48,7 +48,7 @@ internal class ReportingSession : IDebugEngine, IDisposable
 
 	public void RaiseStarted(bool resumed)
 	{
-		StateChanged?.Invoke(this, new SessionEvent.gt72());
+		StateChanged?.Invoke(this, new SessionEvent.SessionStarted());
 	}
 
 	public void RaiseStopped(StopKind kind)

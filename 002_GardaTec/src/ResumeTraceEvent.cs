@@ -4,7 +4,6 @@ using DravidorDevTools.Debugging;
 using DravidorDevTools.FileFormats.TraceFiles;
 using Dravidor.Core.Tools;
 using Dravidor.IDE.Framework.Debugging;
-using khl2 = DravidorDevTools.FileFormats.TraceFiles.TraceEventFlags;
 
 /// <summary>
 /// A timeline entry for a step or resume action, labelled from the current frame or from tracked
@@ -54,11 +53,11 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 
 		// Tracked breakpoint info takes priority over the frame-based name, but still gets this
 		// event's timestamp, depth and recording icon.
-		TraceEventInfo? trackedInfo = (Source?.GetStopBreakpoint() as BreakpointTracker)?.i42();
+		TraceEventInfo? trackedInfo = (Source?.GetStopBreakpoint() as BreakpointTracker)?.GetStopEventInfo();
 		if (trackedInfo.HasValue)
 		{
 			TraceEventInfo info = trackedInfo.Value;
-			info.aks2 = TargetTimestamp;
+			info.Timestamp = TargetTimestamp;
 			info.s6c2 = depth;
 			info.zuj1 = isRecording ? (TraceEventIcon)9 : info.zuj1;
 			return info;
@@ -83,7 +82,7 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		if (name == null)
 			name = "Debug Stop";
 
-		return new TraceEventInfo(icon, name, TargetTimestamp, default(khl2)) { s6c2 = depth };
+		return new TraceEventInfo(icon, name, TargetTimestamp, default(TraceEventFlags)) { s6c2 = depth };
 	}
 
 	public int SerialNumber => -1;

@@ -299,7 +299,7 @@ internal class ScopedEditPlanner
             }
 
             var strategy = agent.host.MergingStrategyTemplates.Find(RequestTemplate.MergingStrategy?.GetMergingStrategyReference());
-            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.dz1() : null, Path.Combine(agent.host.StorageFolder, "Chunks"), null);
+            var promptContext = new EditPromptContext(RequestTemplate, mergedEdits.Edits, strategy != null ? strategy.GetValue() : null, Path.Combine(agent.host.StorageFolder, "Chunks"), null);
             var s = template.ComputeInitialPrompt(promptContext);
             promptText = s;
             var contractedSize = s?.Length ?? 0;

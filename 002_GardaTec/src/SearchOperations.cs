@@ -204,7 +204,6 @@ public class ParsedFileQueue<T>
 		}
 	}
 
-	public void gu12() => Cancel();
 	public T mbv2(int timeoutMilliseconds) => Take(timeoutMilliseconds);
 	public void wgh2(T item) => Add(item);
 	public void tng2() => CompleteAdding();

@@ -89,8 +89,8 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
             ReferenceItem[] references = context.operation.GetReferences(folder.Scope, int.MaxValue) ?? Array.Empty<ReferenceItem>();
             for (int i = 0; i < references.Length; i++)
             {
-                context.SetStatus(new StatusReport("Loading " + NameFormatter?.FormatName(((ReferenceNode)references[i]).j72(), NameFormat.Qualified) + "...", i, references.Length));
-                SearchDocuments(context, ((ReferenceNode)references[i]).j72(), references[i].GetFiles());
+                context.SetStatus(new StatusReport("Loading " + NameFormatter?.FormatName(((ReferenceNode)references[i]).GetName(), NameFormat.Qualified) + "...", i, references.Length));
+                SearchDocuments(context, ((ReferenceNode)references[i]).GetName(), references[i].GetFiles());
             }
         }
         else if (Source is FileNode file)

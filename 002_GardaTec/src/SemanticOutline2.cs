@@ -49,7 +49,7 @@ public class SemanticOutline2 : IDisposable
 	public IEnumerable<PresentableSemanticOutlineNode> GetRootNodes() => _Nodes;
 
 	/// <summary>The rooted nodes at the top of the last outline.</summary>
-	public RootedSemanticOutlineNode[] igr2() => _Outline?.TopLevelNodes.AllNodes ?? Array.Empty<RootedSemanticOutlineNode>();
+	public RootedSemanticOutlineNode[] GetTopLevelNodes() => _Outline?.TopLevelNodes.AllNodes ?? Array.Empty<RootedSemanticOutlineNode>();
 
 	public PresentableSemanticOutlineNode SelectedNode => _SelectedNode;
 

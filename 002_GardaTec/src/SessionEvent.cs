@@ -10,7 +10,7 @@ public abstract class SessionEvent : EventArgs
 	/// <summary>
 	/// The session started running.
 	/// </summary>
-	public class gt72 : SessionEvent
+	public class SessionStarted : SessionEvent
 	{
 	}
 

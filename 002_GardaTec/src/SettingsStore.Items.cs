@@ -32,7 +32,7 @@ public class SettingsStore<TKey, T> where T : class
 	/// <summary>
 	/// Sets how the file name of a new object is made from its key (the key's text by default).
 	/// </summary>
-	public void ahu2(Func<TKey, string> fileNameForKey) => _FileNameForKey = fileNameForKey;
+	public void SetFileNameForKey(Func<TKey, string> fileNameForKey) => _FileNameForKey = fileNameForKey;
 
 	List<ItemHolder<T>> Items
 	{
@@ -80,7 +80,7 @@ public class SettingsStore<TKey, T> where T : class
 	/// <summary>
 	/// The holder of the object with the key, or null.
 	/// </summary>
-	public ItemHolder<T> t8b(TKey key) => Items.FirstOrDefault(h => _Comparer.Equals(_KeySelector(h.dz1()), key));
+	public ItemHolder<T> t8b(TKey key) => Items.FirstOrDefault(h => _Comparer.Equals(_KeySelector(h.GetValue()), key));
 	public ItemHolder<T> kvm(TKey key) => t8b(key);
 	public ItemHolder<T> Find(TKey key) => t8b(key);
 
@@ -104,9 +104,9 @@ public class SettingsStore<TKey, T> where T : class
 	/// <summary>
 	/// Deletes the objects with the key and their files.
 	/// </summary>
-	public void hot1(TKey key)
+	public void Delete(TKey key)
 	{
-		foreach (var holder in Items.Where(h => _Comparer.Equals(_KeySelector(h.dz1()), key)).ToArray())
+		foreach (var holder in Items.Where(h => _Comparer.Equals(_KeySelector(h.GetValue()), key)).ToArray())
 		{
 			Items.Remove(holder);
 			if (_Paths.Remove(holder, out var path) && File.Exists(path))

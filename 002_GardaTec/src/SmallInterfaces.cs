@@ -123,5 +123,5 @@ public enum ResolveOptions
 public interface EventReader
 {
 	Evaluator ze6(int threadIndex, int frameIndex);
-	dcm2? bv(TypeInfo type);
+	ExpressionPath? bv(TypeInfo type);
 }

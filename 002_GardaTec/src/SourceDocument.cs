@@ -1314,7 +1314,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		{
 			// The word at the caret is looked up as a symbol of the outline around the caret (the
 			// definitions the scopes enclosing it have under that name).
-			var query = new mtd1(_Request.EditContext.Word, _Request.EditContext.Path, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), dov2.Symbol);
+			var query = new mtd1(_Request.EditContext.Word, _Request.EditContext.Path, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), SymbolLookupKind.Symbol);
 			var builder = new OutlineBuilder(_Parser, new mtd1[] { query }, _Request.EditContext.Text);
 			try
 			{

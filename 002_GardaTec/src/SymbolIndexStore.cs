@@ -44,7 +44,7 @@ public abstract class ReferenceItem
 	public abstract DocumentPath[] GetFiles();
 }
 
-/// <summary>A node of the index: a symbol by its full name (j72), whose children are the symbols inside it.</summary>
+/// <summary>A node of the index: a symbol by its full name (GetName), whose children are the symbols inside it.</summary>
 public class ReferenceNode : ReferenceItem
 {
 	readonly IndexableName _Name;
@@ -57,7 +57,7 @@ public class ReferenceNode : ReferenceItem
 	}
 
 	/// <summary>The symbol's full name.</summary>
-	public IndexableName j72() => _Name;
+	public IndexableName GetName() => _Name;
 
 	public override DocumentPath[] GetFiles() => _Files;
 
@@ -203,22 +203,22 @@ public class IndexSession : IDisposable
 	}
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols whose short name contains the query, the shortest names first.</summary>
-	public ReferenceNode[] hi4(string query, int maxResults)
+	public ReferenceNode[] SearchByShortName(string query, int maxResults)
 	{
 		if (string.IsNullOrEmpty(query))
 			return new ReferenceNode[0];
-		return AllSymbols().Where(s => s.j72().GetShortName()?.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
-			.OrderBy(s => s.j72().GetShortName().Length).ThenBy(s => Key(s.j72()), Comparer)
+		return AllSymbols().Where(s => s.GetName().GetShortName()?.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+			.OrderBy(s => s.GetName().GetShortName().Length).ThenBy(s => Key(s.GetName()), Comparer)
 			.Take(Math.Max(0, maxResults)).ToArray();
 	}
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols directly inside <paramref name="parent"/> (the top-level ones for null).</summary>
 	public ReferenceNode[] ou6(ReferenceNode parent, int maxResults)
 	{
-		int depth = parent == null ? 1 : parent.j72().ComponentCount + 1;
-		var parentName = parent?.j72() ?? default(IndexableName);
-		return AllSymbols().Where(s => s.j72().ComponentCount == depth && (parent == null || IsInside(s.j72(), parentName)))
-			.OrderBy(s => s.j72().GetShortName(), Comparer)
+		int depth = parent == null ? 1 : parent.GetName().ComponentCount + 1;
+		var parentName = parent?.GetName() ?? default(IndexableName);
+		return AllSymbols().Where(s => s.GetName().ComponentCount == depth && (parent == null || IsInside(s.GetName(), parentName)))
+			.OrderBy(s => s.GetName().GetShortName(), Comparer)
 			.Take(Math.Max(0, maxResults)).ToArray();
 	}
 
@@ -232,7 +232,7 @@ public class IndexSession : IDisposable
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols with this short name.</summary>
 	public ReferenceItem[] n43(string symbolName, int maxResults)
-		=> AllSymbols().Where(s => Comparer.Equals(s.j72().GetShortName(), symbolName)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
+		=> AllSymbols().Where(s => Comparer.Equals(s.GetName().GetShortName(), symbolName)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
 
 	/// <summary>The files the symbol is in.</summary>
 	public DocumentPath[] si5(IndexableName name)
@@ -243,7 +243,7 @@ public class IndexSession : IDisposable
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols inside <paramref name="scope"/>, at any depth (every symbol for an empty scope).</summary>
 	public ReferenceItem[] GetReferences(IndexableName scope, int maxResults)
-		=> AllSymbols().Where(s => !scope.IsValid() || IsInside(s.j72(), scope)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
+		=> AllSymbols().Where(s => !scope.IsValid() || IsInside(s.GetName(), scope)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
 
 	/// <summary>The files the symbol is in.</summary>
 	public DocumentPath[] GetFileDocuments(IndexableName name) => si5(name);
@@ -258,7 +258,7 @@ public class IndexSession : IDisposable
 
 		public bool tb(DocumentRecord record) => _Entry.IsCurrent(record);
 
-		public FileIndex b72(DocumentRecord document) => document == null ? null : new FileNames(_Entry, document);
+		public FileIndex BeginDocument(DocumentRecord document) => document == null ? null : new FileNames(_Entry, document);
 
 		/// <summary>The settings are part of the operation's key (BeginOperation), so nothing more is recorded.</summary>
 		public void x66(ParserSettings settings)
@@ -282,9 +282,9 @@ public class IndexSession : IDisposable
 			_Document = document;
 		}
 
-		public void ef3(IndexableName name, IndexEntryKind kind) => _Names.Add(new KeyValuePair<IndexableName, IndexEntryKind>(name.Snapshot(), kind));
+		public void AddSymbol(IndexableName name, IndexEntryKind kind) => _Names.Add(new KeyValuePair<IndexableName, IndexEntryKind>(name.Snapshot(), kind));
 
-		public void j92() => _Entry.Replace(_Document, _Names);
+		public void Commit() => _Entry.Replace(_Document, _Names);
 
 		public void Dispose()
 		{

@@ -29,22 +29,22 @@ public interface IndexOperation : IDisposable
 
 /// <summary>
 /// Updates an index: ug6 lists the documents the index knows (null: walk the projects), tb tells
-/// whether a document's entry is current, b72 starts the entries of a document (replacing its old
+/// whether a document's entry is current, BeginDocument starts the entries of a document (replacing its old
 /// ones) and x66 records the settings the index was built with.
 /// </summary>
 public interface IndexWriter : IDisposable
 {
 	DocumentPath[] ug6();
 	bool tb(DocumentRecord record);
-	FileIndex b72(DocumentRecord document);
+	FileIndex BeginDocument(DocumentRecord document);
 	void x66(DravidorDevTools.Parsing.SemanticOutline.ParserSettings settings);
 }
 
-/// <summary>The entries of one document being written: ef3 adds a symbol, j92 commits them.</summary>
+/// <summary>The entries of one document being written: AddSymbol adds a symbol, Commit commits them.</summary>
 public interface FileIndex : IDisposable
 {
-	void ef3(IndexableName name, IndexEntryKind kind);
-	void j92();
+	void AddSymbol(IndexableName name, IndexEntryKind kind);
+	void Commit();
 }
 
 /// <summary>What an index entry records about a symbol at its place.</summary>

@@ -25,9 +25,9 @@ internal static class SymbolLookup
 			throw new OperationCanceledException();
 
 		yp12[] cases = selection.GetMatchingCases();
-		// Cases are grouped by their gr8 key; each group is looked up with one StartLookup call,
+		// Cases are grouped by their LanguageID key; each group is looked up with one StartLookup call,
 		// and a null key yields an empty LookupResult, so that group is skipped.
-		foreach (IGrouping<string, yp12> group in cases.GroupBy(c => c.gr8))
+		foreach (IGrouping<string, yp12> group in cases.GroupBy(c => c.LanguageID))
 		{
 			if (context != null && context.dv())
 				return;
@@ -104,7 +104,7 @@ internal static class SymbolLookup
 		{
 			foreach (yp12 lookup in lookups)
 			{
-				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.l81(new AddressExpression.AddressText(lookup.sfi1 ?? lookup.rmr), true);
+				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.ResolveAddress(new AddressExpression.AddressText(lookup.sfi1 ?? lookup.rmr), true);
 				if (result != null)
 				{
 					pendingLookups[lookup] = result;
@@ -143,8 +143,8 @@ internal static class SymbolLookup
 
 	private static void ProcessSymbolSets(MainWorkspace workspace, TaskContext context, CodeEdit[] sourceFiles, LocalSymbolSet[] symbolSets)
 	{
-		IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups = symbolSets.EnsureNotNull().GroupBy(s => s.dof1).ToArray();
-		var groupsByOwner = new Dictionary<dww2, List<ts02>>();
+		IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups = symbolSets.EnsureNotNull().GroupBy(s => s.Document).ToArray();
+		var groupsByOwner = new Dictionary<IBatchLookupParser, List<ts02>>();
 		// With no symbol sets there is nothing to build, so the dispatcher call is skipped
 		// entirely.
 		if (documentGroups.Length == 0)
@@ -152,14 +152,14 @@ internal static class SymbolLookup
 
 		// Builders are collected on the dispatcher thread but run here; a failing builder is
 		// reported and the rest still run.
-		foreach (bjw2 builder in workspace.ProductVersion.Invoke<bjw2[]>(() => CollectSymbols(workspace, sourceFiles, documentGroups, groupsByOwner)))
+		foreach (ILookupBuilder builder in workspace.ProductVersion.Invoke<ILookupBuilder[]>(() => CollectSymbols(workspace, sourceFiles, documentGroups, groupsByOwner)))
 		{
 			if (context.dv())
 				throw new OperationCanceledException();
 
 			try
 			{
-				builder.e61(context);
+				builder.Run(context);
 			}
 			catch (Exception ex)
 			{
@@ -168,9 +168,9 @@ internal static class SymbolLookup
 		}
 	}
 
-	private static bjw2[] CollectSymbols(MainWorkspace workspace, CodeEdit[] sourceFiles, IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups, Dictionary<dww2, List<ts02>> groupsByOwner)
+	private static ILookupBuilder[] CollectSymbols(MainWorkspace workspace, CodeEdit[] sourceFiles, IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups, Dictionary<IBatchLookupParser, List<ts02>> groupsByOwner)
 	{
-		var builders = new List<bjw2>();
+		var builders = new List<ILookupBuilder>();
 		var rejected = new List<RejectedSnippet>();
 		var snapshots = new Dictionary<DocumentPath, FileSnapshot>();
 		IndexSettings settings;
@@ -189,14 +189,14 @@ internal static class SymbolLookup
 				if (snapshot == null)
 					throw new Exception("Could not get a snapshot for " + group.Key.ToString());
 
-				// Snapshots whose cy6 is a dww2 are batched per owner; all others get a standalone
+				// Snapshots whose Parser is a IBatchLookupParser are batched per owner; all others get a standalone
 				// OutlineBuilder.
-				dww2 owner = snapshot.Parser as dww2;
+				IBatchLookupParser owner = snapshot.Parser as IBatchLookupParser;
 				if (owner != null)
 					groupsByOwner.GetOrInsertNew(owner).Add(new ts02(group.Key, group.ToArray(), snapshot));
 				else
 				{
-					bjw2 builder = OutlineBuilder.Create(snapshot, group.ToArray());
+					ILookupBuilder builder = OutlineBuilder.Create(snapshot, group.ToArray());
 					if (builder != null)
 						builders.Add(builder);
 				}
@@ -212,7 +212,7 @@ internal static class SymbolLookup
 			// Rejected groups are attached to the first owner whose group count equals the
 			// largest, and the list is cleared so they are added only once.
 			int largestGroup = groupsByOwner.Max(p => p.Value.Count);
-			var filesByPath = new Dictionary<DocumentPath, f2n2>();
+			var filesByPath = new Dictionary<DocumentPath, LookupFile>();
 			foreach (CodeEdit edit in sourceFiles ?? Array.Empty<CodeEdit>())
 			{
 				DocumentPath path = edit?.FilePath ?? default(DocumentPath);
@@ -225,17 +225,17 @@ internal static class SymbolLookup
 						snapshots.Remove(path);
 					else
 						snapshot = workspace.LanguageSystem.OpenOutline(path, true, default(DocumentPath), out settings, null);
-					filesByPath[path] = new f2n2(snapshot, edit);
+					filesByPath[path] = new LookupFile(snapshot, edit);
 				}
 			}
 
 			foreach (KeyValuePair<DocumentPath, FileSnapshot> pair in snapshots)
 			{
 				if (!filesByPath.ContainsKey(pair.Key))
-					filesByPath[pair.Key] = new f2n2(pair.Value, default(CodeEdit));
+					filesByPath[pair.Key] = new LookupFile(pair.Value, default(CodeEdit));
 			}
 
-			foreach (KeyValuePair<dww2, List<ts02>> pair in groupsByOwner)
+			foreach (KeyValuePair<IBatchLookupParser, List<ts02>> pair in groupsByOwner)
 			{
 				if (rejected.Count > 0 && pair.Value.Count == largestGroup)
 				{
@@ -245,7 +245,7 @@ internal static class SymbolLookup
 					rejected.Clear();
 				}
 
-				bjw2 builder = pair.Key.yw(new o1g2(filesByPath), pair.Value.ToArray());
+				ILookupBuilder builder = pair.Key.yw(new o1g2(filesByPath), pair.Value.ToArray());
 				if (builder != null)
 					builders.Add(builder);
 			}
@@ -267,7 +267,7 @@ internal static class SymbolLookup
 		if (settings == null)
 			return default(LookupResult);
 
-		l2v provider = settings as l2v;
+		ITemporaryIndexSettings provider = settings as ITemporaryIndexSettings;
 		if (provider != null)
 		{
 			// A provider that supplies its own searcher is used directly; otherwise a
@@ -337,9 +337,9 @@ internal static class SymbolLookup
 
 			context.SetStatus(new StatusReport("Searching symbols...", -1d));
 			Results = context.Index;
-			// hi4 is called with MaxResults as its limit, and OpenSession treats more than
+			// SearchByShortName is called with MaxResults as its limit, and OpenSession treats more than
 			// MaxResults matches as truncated.
-			Matches = context.operation.hi4(entry.Name, search.MaxResults);
+			Matches = context.operation.SearchByShortName(entry.Name, search.MaxResults);
 			resultsReady.Set();
 		}
 
@@ -420,7 +420,7 @@ internal static class SymbolLookup
 
 							foreach (ReferenceNode match in matches)
 							{
-								StateChanged?.Invoke(new SymbolReferences.SymbolReference2(match.j72(), listener.Results, indexSettings?.zz()));
+								StateChanged?.Invoke(new SymbolReferences.SymbolReference2(match.GetName(), listener.Results, indexSettings?.zz()));
 								reportedCount++;
 							}
 							break;
@@ -524,11 +524,11 @@ internal static class SymbolLookup
 
 			foreach (yp12 lookup in lookups)
 			{
-				if (lookup.n8o1() == dov2.Symbol || lookup.n8o1() == dov2.Type)
+				if (lookup.n8o1() == SymbolLookupKind.Symbol || lookup.n8o1() == SymbolLookupKind.Type)
 				{
 					IndexableName name;
-					if (lookup.a212().IsValid)
-						name = IndexableName.xtb2(lookup.a212());
+					if (lookup.GetSymbolID().IsValid)
+						name = IndexableName.xtb2(lookup.GetSymbolID());
 					else
 					{
 						string symbolName = lookup.rmr;
@@ -536,14 +536,14 @@ internal static class SymbolLookup
 							continue;
 
 						ReferenceItem[] candidates = context.operation.n43(symbolName, int.MaxValue);
-						// With several candidates, those whose name passes it82 are dropped; the
+						// With several candidates, those whose name passes IsNamespace are dropped; the
 						// name is used only if exactly one remains.
 						if (candidates != null && candidates.Length > 1)
-							candidates = candidates.ArrayWhere(c => !((ReferenceNode)c).j72().it82());
+							candidates = candidates.ArrayWhere(c => !((ReferenceNode)c).GetName().IsNamespace());
 						if (candidates == null || candidates.Length != 1)
 							continue;
 
-						name = ((ReferenceNode)candidates[0]).j72();
+						name = ((ReferenceNode)candidates[0]).GetName();
 					}
 
 					// Files are tried in order, and the first with a matching outline node wins; a
@@ -583,8 +583,8 @@ internal static class SymbolLookup
 			IndexableName nodeName = default(IndexableName);
 			foreach (RootedSemanticOutlineNode node in nodes.AllNodes)
 			{
-				// Names with a zero e7k2 are never matched.
-				if (node.ComputeIndexableName(ref nodeName) && nodeName.e7k2 > 0 && IndexableName.bpn2(nodeName, name))
+				// Names with a zero UsedComponentCount are never matched.
+				if (node.ComputeIndexableName(ref nodeName) && nodeName.UsedComponentCount > 0 && IndexableName.HaveSameComponents(nodeName, name))
 					return node;
 
 				// Children of nodes with flag bit 4 set are not searched.

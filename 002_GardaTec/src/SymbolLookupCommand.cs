@@ -73,8 +73,8 @@ public class SymbolLookupCommand : LocalSymbolSet
                         {
                             using (var item = subList.BeginObject())
                             {
-                                item.SetValue("file", documents.GetDisplayName(usage.doc1));
-                                item.SetValue("line", (long)(usage.f3m.Line + 1));
+                                item.SetValue("file", documents.GetDisplayName(usage.Document));
+                                item.SetValue("line", (long)(usage.Position.Line + 1));
                             }
                         }
                 }
@@ -99,7 +99,7 @@ public class SymbolLookupCommand : LocalSymbolSet
                             // Tells the model its requested file and line were off, giving both
                             // positions one-based.
                             if (item.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation))
-                                resItem.SetValue("warning", $"reference location corrected from {documents.GetDisplayName(dof1)}:{r642 + 1} to {documents.GetDisplayName(item.doc1)}:{item.f3m.Line + 1}");
+                                resItem.SetValue("warning", $"reference location corrected from {documents.GetDisplayName(Document)}:{r642 + 1} to {documents.GetDisplayName(item.Document)}:{item.Position.Line + 1}");
 
                             using (var locations = resItem.BeginArray("locations", false))
                             {

@@ -5,7 +5,7 @@ using DravidorDevTools.Documents;
 using DravidorDevTools.Parsing.SemanticOutline;
 
 /// <summary>What a symbol lookup looks for: a symbol (its definition) or a type.</summary>
-public enum dov2
+public enum SymbolLookupKind
 {
 	Symbol,
 	Type,
@@ -39,26 +39,26 @@ public readonly struct DriverSpecificSymbolID : IEquatable<DriverSpecificSymbolI
 
 /// <summary>
 /// One lookup of a symbol for the AI's context (the symbol of a prompt reference, or a definition
-/// found for a symbol of a file): its kind, language (gr8, the lookups of one language run
+/// found for a symbol of a file): its kind, language (LanguageID, the lookups of one language run
 /// together), ID and name, and the locations it resolved to (zud1 adds one, GetResults lists them).
 /// </summary>
 public class TestCase
 {
 	readonly List<SourceLocation2> _Results = new List<SourceLocation2>();
-	readonly dov2 _Kind;
+	readonly SymbolLookupKind _Kind;
 	readonly DriverSpecificSymbolID _ID;
 
-	public TestCase(dov2 kind, string languageID, string canonicalID, string name)
+	public TestCase(SymbolLookupKind kind, string languageID, string canonicalID, string name)
 	{
 		_Kind = kind;
-		gr8 = languageID;
+		LanguageID = languageID;
 		_ID = new DriverSpecificSymbolID(canonicalID, name);
 		rmr = name;
 	}
 
 	/// <summary>A lookup of a symbol by its ID with the search to make (definition, references, overrides...).</summary>
 	public TestCase(SymbolSearchType searchType, string languageID, string canonicalID, string name)
-		: this(searchType == SymbolSearchType.ChildTypes || searchType == SymbolSearchType.VariableType ? dov2.Type : dov2.Symbol, languageID, canonicalID, name)
+		: this(searchType == SymbolSearchType.ChildTypes || searchType == SymbolSearchType.VariableType ? SymbolLookupKind.Type : SymbolLookupKind.Symbol, languageID, canonicalID, name)
 	{
 		SearchType = searchType;
 	}
@@ -68,7 +68,7 @@ public class TestCase
 
 	/// <summary>A symbol named in a prompt, by its ID; the kind tells how a name of several symbols is matched.</summary>
 	public TestCase(PromptLookupKind kind, string languageID, string canonicalID, string name)
-		: this(dov2.Symbol, languageID, canonicalID, name)
+		: this(SymbolLookupKind.Symbol, languageID, canonicalID, name)
 	{
 		MatchKind = kind;
 	}
@@ -77,7 +77,7 @@ public class TestCase
 	public PromptLookupKind? MatchKind { get; }
 
 	/// <summary>The language of the symbol (the lookups of one language run as one).</summary>
-	public string gr8 { get; }
+	public string LanguageID { get; }
 
 	/// <summary>The symbol's name as it was written.</summary>
 	public string rmr { get; }
@@ -85,10 +85,10 @@ public class TestCase
 	/// <summary>The symbol's qualified name when its ID is known (what the debugger evaluates), else null.</summary>
 	public string sfi1 => _ID.IsValid ? IndexableName.xtb2(_ID).GetFullName("::", NameFormat.Qualified) : null;
 
-	public dov2 n8o1() => _Kind;
+	public SymbolLookupKind n8o1() => _Kind;
 
 	/// <summary>The symbol's ID (invalid when only its name is known).</summary>
-	public DriverSpecificSymbolID a212() => _ID;
+	public DriverSpecificSymbolID GetSymbolID() => _ID;
 
 	/// <summary>Whether the lookup is made: cases found for a file's symbols can be left out.</summary>
 	public bool Selected { get; set; } = true;
@@ -131,8 +131,8 @@ public abstract class LocalSymbolSet
 	protected LocalSymbolSet(SymbolSearchType searchType, string token, DocumentPath document, int line, string disambiguation)
 	{
 		SearchType = searchType;
-		fqs2 = token;
-		dof1 = document;
+		Token = token;
+		Document = document;
 		r642 = line;
 		Disambiguation = disambiguation;
 	}
@@ -140,10 +140,10 @@ public abstract class LocalSymbolSet
 	public SymbolSearchType SearchType { get; }
 
 	/// <summary>The symbol's token.</summary>
-	public string fqs2 { get; }
+	public string Token { get; }
 
 	/// <summary>The file the symbol is in.</summary>
-	public DocumentPath dof1 { get; }
+	public DocumentPath Document { get; }
 
 	/// <summary>The (zero-based) line of the symbol.</summary>
 	public int r642 { get; }
@@ -152,7 +152,7 @@ public abstract class LocalSymbolSet
 	public string Disambiguation { get; }
 
 	/// <summary>The kind of lookup: a type for the type-related searches, a symbol for the others.</summary>
-	public dov2 klu2 => SearchType == SymbolSearchType.ChildTypes || SearchType == SymbolSearchType.VariableType ? dov2.Type : dov2.Symbol;
+	public SymbolLookupKind LookupKind => SearchType == SymbolSearchType.ChildTypes || SearchType == SymbolSearchType.VariableType ? SymbolLookupKind.Type : SymbolLookupKind.Symbol;
 
 	/// <summary>Keeps the group and returns it.</summary>
 	public mtd1 nvx1(mtd1 group)
@@ -180,26 +180,26 @@ public abstract class LocalSymbolSet
 /// one go rather than file by file: the lookups are grouped by the parser of each file's snapshot and
 /// yw makes one builder for a group.
 /// </summary>
-public interface dww2
+public interface IBatchLookupParser
 {
 	/// <summary>The builder of the lookups of <paramref name="groups"/>; the files of the lookup (with the AI snippets taken from them) in <paramref name="files"/>. Null when there is nothing to build.</summary>
-	bjw2 yw(o1g2 files, ts02[] groups);
+	ILookupBuilder yw(o1g2 files, ts02[] groups);
 }
 
 /// <summary>The looked-up symbols of one file, with the file's snapshot (null, with no path, for the symbol sets of files that could not be opened).</summary>
 public record ts02(DocumentPath Path, LocalSymbolSet[] Sets, FileSnapshot Snapshot);
 
 /// <summary>A file of a batched lookup: its snapshot and the AI snippet taken from it (null when the model has not seen it).</summary>
-public readonly record struct f2n2(FileSnapshot Snapshot, CodeEdit Edit);
+public readonly record struct LookupFile(FileSnapshot Snapshot, CodeEdit Edit);
 
 /// <summary>The files of a batched lookup, by path.</summary>
 public class o1g2
 {
-	readonly IReadOnlyDictionary<DocumentPath, f2n2> _Files;
+	readonly IReadOnlyDictionary<DocumentPath, LookupFile> _Files;
 
-	public o1g2(IReadOnlyDictionary<DocumentPath, f2n2> files)
+	public o1g2(IReadOnlyDictionary<DocumentPath, LookupFile> files)
 	{
-		_Files = files ?? new Dictionary<DocumentPath, f2n2>();
+		_Files = files ?? new Dictionary<DocumentPath, LookupFile>();
 	}
 
 	public IEnumerable<DocumentPath> Paths => _Files.Keys;
@@ -209,7 +209,7 @@ public class o1g2
 /// The index settings of a language whose index is not kept by the navigator (a temporary one, made
 /// for files outside the projects); it searches the lookups itself through the searcher tu5 gives.
 /// </summary>
-public interface l2v
+public interface ITemporaryIndexSettings
 {
 	/// <summary>A searcher for the lookups; null when the index cannot search now (the lookups then wait for the navigator's index).</summary>
 	vas1 tu5();
@@ -232,14 +232,14 @@ public static class SectionDescriber
 		if (sections == null || sections.Length == 0)
 			return null;
 
-		string[] names = sections.Select(s => s.fqs2).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
-		int files = sections.Select(s => s.dof1).Distinct().Count();
+		string[] names = sections.Select(s => s.Token).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
+		int files = sections.Select(s => s.Document).Distinct().Count();
 		string text = string.Join(", ", names.Take(MaxNamesShown));
 		if (names.Length > MaxNamesShown)
 			text += $" and {names.Length - MaxNamesShown} more";
 		if (text.Length == 0)
 			text = sections.Length == 1 ? "1 symbol" : $"{sections.Length} symbols";
-		return files == 1 ? $"{text} ({sections[0].dof1.FileName})" : $"{text} ({files} files)";
+		return files == 1 ? $"{text} ({sections[0].Document.FileName})" : $"{text} ({files} files)";
 	}
 }
 

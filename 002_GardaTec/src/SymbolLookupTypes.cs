@@ -15,27 +15,27 @@ public class mtd1
 {
 	readonly List<yp12> _Cases = new List<yp12>();
 
-	public mtd1(string name, DocumentPath document, SourceCoordinates position, dov2 kind)
+	public mtd1(string name, DocumentPath document, SourceCoordinates position, SymbolLookupKind kind)
 	{
-		esk2 = name;
-		doc1 = document;
-		f3m = position;
+		Name = name;
+		Document = document;
+		Position = position;
 		Kind = kind;
 	}
 
 	/// <summary>The symbol's name.</summary>
-	public string esk2 { get; }
+	public string Name { get; }
 
 	/// <summary>The file the symbol was seen in.</summary>
-	public DocumentPath doc1 { get; }
+	public DocumentPath Document { get; }
 
 	/// <summary>Where the symbol was seen (the column may be -1: only the line counts).</summary>
-	public SourceCoordinates f3m { get; }
+	public SourceCoordinates Position { get; }
 
-	public dov2 Kind { get; }
+	public SymbolLookupKind Kind { get; }
 
 	/// <summary>The kind of lookup that new cases of this symbol make.</summary>
-	public dov2 rpb2() => Kind;
+	public SymbolLookupKind rpb2() => Kind;
 
 	/// <summary>Adds a lookup case for the symbol and returns it.</summary>
 	public yp12 rd41(yp12 lookup)
@@ -46,7 +46,7 @@ public class mtd1
 
 	public IReadOnlyList<yp12> GetCases() => _Cases;
 
-	/// <summary>Set by whoever resolves the lookup: IncorrectLocation when the symbol was found elsewhere than at doc1/f3m as asked.</summary>
+	/// <summary>Set by whoever resolves the lookup: IncorrectLocation when the symbol was found elsewhere than at Document/Position as asked.</summary>
 	public UsageTrackingID.Flags Flags { get; set; }
 
 	public UsageTrackingID.Flags GetFlags() => Flags;
@@ -54,14 +54,14 @@ public class mtd1
 	/// <summary>What the code model says about the lookup (e.g. why nothing was found); null when it says nothing.</summary>
 	public string Description { get; set; }
 
-	public override string ToString() => esk2 + " @ " + doc1 + ":" + (f3m.Line + 1);
+	public override string ToString() => Name + " @ " + Document + ":" + (Position.Line + 1);
 }
 
 /// <summary>
-/// Binds looked-up symbols to the definitions a file's outline has for them; e61 runs it on the
+/// Binds looked-up symbols to the definitions a file's outline has for them; Run runs it on the
 /// lookup's background task.
 /// </summary>
-public interface bjw2
+public interface ILookupBuilder
 {
-	void e61(TaskContext context);
+	void Run(TaskContext context);
 }

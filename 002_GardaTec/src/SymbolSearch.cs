@@ -31,7 +31,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
         DiscoveredGlobalSymbolNodeBase[] results;
         if (query != null && query != "") {
             context.SetStatus(new StatusReport("Searching symbols...", -1));
-            referenceNodes = context.operation.hi4(query, Request.x491);
+            referenceNodes = context.operation.SearchByShortName(query, Request.x491);
             // Reaching the requested limit is taken to mean more hits may exist.
             IsTruncated = referenceNodes.Length >= Request.x491;
             DiscoveredGlobalSymbolNodeBase[] symbols = referenceNodes.Select(node => new ISymbolNodePresenter(node, query)).ToArray();
@@ -39,17 +39,17 @@ public class SymbolSearch : IMessageSink, IDisposable {
             results = treeBuilder.Roots.ToArray();
         } else {
             context.SetStatus(new StatusReport("Loading symbols...", -1));
-            bool hasPrefix = Request.sso1?.jxq2 != null;
+            bool hasPrefix = Request.sso1?.IndexNode != null;
             // With a prefix every match is fetched, since the limit applies only to an unscoped
             // listing. Truncation is still judged against the request limit.
-            referenceNodes = context.operation.ou6(Request.sso1?.jxq2, !hasPrefix ? Request.x491 : int.MaxValue);
+            referenceNodes = context.operation.ou6(Request.sso1?.IndexNode, !hasPrefix ? Request.x491 : int.MaxValue);
             IsTruncated = referenceNodes.Length >= Request.x491;
-            ISymbolNodePresenter[] symbols = referenceNodes.Where(node => node.j72().h3p2()).Select(node => new ISymbolNodePresenter(node, null)).ToArray();
+            ISymbolNodePresenter[] symbols = referenceNodes.Where(node => node.GetName().IsValid()).Select(node => new ISymbolNodePresenter(node, null)).ToArray();
             results = symbols.OrderBy(node => ((INamedNode<DiscoveredGlobalSymbolNodeBase>)node).Name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        if (Request.u2o != null || Request.fou2().h3p2()) {
+        if (Request.u2o != null || Request.GetTarget().IsValid()) {
             foreach (var child in results)
-                ExpandMatchingNodes(context.operation, child, Request.u2o, Request.fou2(), 0, true);
+                ExpandMatchingNodes(context.operation, child, Request.u2o, Request.GetTarget(), 0, true);
         }
         dispatcher.Async(delegate {
             resultsCallback?.Invoke(new SymbolSearchResultEventArgs(this, results, context.IsFinal));
@@ -65,17 +65,17 @@ public class SymbolSearch : IMessageSink, IDisposable {
         bool matchesPrefix = false;
         // Depth runs from zero at the top, so only the first components of the prefix are matched,
         // one level at a time; a prefix of three components is tested at depths 0 and 1.
-        if (parentMatched && depth < prefix.e7k2 - 1)
+        if (parentMatched && depth < prefix.UsedComponentCount - 1)
             matchesPrefix = node.ylp().nm21(prefix, depth);
         ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = (ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)node;
         INamedNode<DiscoveredGlobalSymbolNodeBase> namedNode = (INamedNode<DiscoveredGlobalSymbolNodeBase>)node;
         ISymbolNodePresenter presenter = node as ISymbolNodePresenter;
-        if (presenter != null && presenter.jxq2 != null) {
+        if (presenter != null && presenter.IndexNode != null) {
             // Non-short-circuit OR, so both tests count. A node that is already expanded is not
             // filled a second time.
             if (((expandedNames?.Contains(node.bgk) ?? false) | matchesPrefix) && !namedNode.GetIsExpanded()) {
                 namedNode.SetIsExpandedFromGUIThread(true, default(ExpandSource));
-                foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.ou6(presenter.jxq2, int.MaxValue)))
+                foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.ou6(presenter.IndexNode, int.MaxValue)))
                     ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.GetChildren()).Add(new ISymbolNodePresenter(child, null));
                 children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
             }
@@ -140,7 +140,7 @@ public class SymbolTreeBuilder {
         IndexableName name = node.ylp();
         // A name of one component, or an empty one, becomes a root. Otherwise the name with its
         // last component dropped is the parent's key; for example, a::b::c goes under a::b.
-        if (--name.e7k2 <= 0) {
+        if (--name.UsedComponentCount <= 0) {
             Roots.Add(node);
             return;
         }

@@ -1,4 +1,3 @@
-global using ki32 = CompletionPopupRequest;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,7 +62,6 @@ public class TextHyperlink
 
 	public int xvg => Line;
 	public int hod => Start;
-	public int iqj1 => Length;
 	public HyperlinkGroupBuilder.ShowableLink p7a1 => Link;
 }
 

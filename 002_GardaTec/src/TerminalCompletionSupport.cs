@@ -19,7 +19,7 @@ public partial class CommandCompletionSession : IDisposable
   private readonly bool _IncludeMetadata;
   private IRunningTask _InProgressSearchTask;
   /// <summary>The popup model shown for the current search, if any.</summary>
-  private CommandCompletionPopup.ModelImpl lh92;
+  private CommandCompletionPopup.ModelImpl _PopupModel;
 
   public CommandCompletionSession(CommandLineEditor editor, IDocumentStatus status, EditorDocument4 document, UiDispatcher dispatcher, DocumentPath workingDirectory, NamedEnvironment environment, bool alwaysShowPopup, bool includeMetadata)
   {
@@ -65,8 +65,8 @@ public partial class CommandCompletionSession : IDisposable
     var currentToken = new Pluralizer.CompletionContext(caret.CharOffset, caret.CharOffset, "");
     foreach (var token in tokens)
     {
-      // Takes the first token whose d0e is not less than the caret offset.
-      if (caret.CharOffset <= token.d0e)
+      // Takes the first token whose End is not less than the caret offset.
+      if (caret.CharOffset <= token.End)
       {
         currentToken = token;
         break;
@@ -106,7 +106,7 @@ public partial class CommandCompletionSession : IDisposable
           flags &= ~ExportFlags.Headers;
         }
         // After "cd", comments are requested and the popup's search flags are enabled.
-        if (tokens.FirstOrDefault().biw2 == "cd")
+        if (tokens.FirstOrDefault().Text == "cd")
         {
           flags |= ExportFlags.Comments;
           searchFlags |= TriggerState.Enabled;
@@ -135,8 +135,8 @@ public partial class CommandCompletionSession : IDisposable
             model.Dispose();
             return;
           }
-          lh92 = model;
-          _Editor.ShowCompletionPopup(new ki32(model, caret));
+          _PopupModel = model;
+          _Editor.ShowCompletionPopup(new CompletionPopupRequest(model, caret));
         }, DispatchPriority.Normal);
       }
       catch
@@ -149,7 +149,7 @@ public partial class CommandCompletionSession : IDisposable
 
   public void DismissPopup()
   {
-    lh92?.DismissProgrammatically();
+    _PopupModel?.DismissProgrammatically();
   }
 }
 
@@ -175,13 +175,13 @@ internal class CommandCompleter
     _Document = document;
     this.isPosixPath = isPosixPath;
     if (isPosixPath)
-      pathSeparatorPosition = _Token.biw2.LastIndexOf('/');
+      pathSeparatorPosition = _Token.Text.LastIndexOf('/');
     else
-      pathSeparatorPosition = _Token.biw2.LastIndexOfAny(new[] { '/', '\\' });
+      pathSeparatorPosition = _Token.Text.LastIndexOfAny(new[] { '/', '\\' });
     // For example, the token "src/ui/Ma" gives the prefix "src/ui/". With no separator the prefix
     // stays null.
     if (pathSeparatorPosition >= 0)
-      directoryPrefix = _Token.biw2.Substring(0, pathSeparatorPosition + 1);
+      directoryPrefix = _Token.Text.Substring(0, pathSeparatorPosition + 1);
   }
 
   public void ApplyCompletion(string s)
@@ -196,7 +196,7 @@ internal class CommandCompleter
       s = UnescapeText(directoryPrefix) + s;
     // If the token began with a quote, the result is quoted. Otherwise, spaces are handled by
     // quoting on Windows, or by escaping in POSIX mode, where "My File" becomes "My\ File".
-    if (token.Value.biw2.StartsWith("\""))
+    if (token.Value.Text.StartsWith("\""))
       s = '"' + s + '"';
     else if (s.IndexOf(' ') != -1)
     {
@@ -206,7 +206,7 @@ internal class CommandCompleter
         s = s.Replace(" ", "\\ ");
     }
 
-    ((DocumentEditor)_Document.nd6()).zw3(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.ub22, token.Value.d0e), s, ReplaceMode.Normal) });
+    ((DocumentEditor)_Document.nd6()).zw3(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.ub22, token.Value.End), s, ReplaceMode.Normal) });
   }
 
   /// <summary>
@@ -229,12 +229,12 @@ internal class CommandCompleter
       if (cmdWord.ub22 == _Token.ub22)
       {
         i = cmdWord.ub22;
-        if (fullLine.Substring(cmdWord.d0e) != _FullLine.Substring(_Token.d0e))
+        if (fullLine.Substring(cmdWord.End) != _FullLine.Substring(_Token.End))
           return null;
         if (fullLine.Substring(0, i) != _FullLine.Substring(0, _Token.ub22))
           return null;
         tokenOffset = Cursor.CharOffset - cmdWord.ub22;
-        if (tokenOffset > cmdWord.biw2.Length || tokenOffset < 0)
+        if (tokenOffset > cmdWord.Text.Length || tokenOffset < 0)
           return null;
         return cmdWord;
       }

@@ -165,9 +165,9 @@ public class ThemeManager : NotifyPropertyChangedImpl
         var opts = SettingsTree.Load(_resourceInfoPath, false);
         if (useLastKnown)
         {
-            opts.ewm1(GetFontOption("Control"), _lastKnownFonts.Control.AsStringIfDefined);
-            opts.ewm1(GetFontOption("Header"), _lastKnownFonts.Header.AsStringIfDefined);
-            opts.ewm1(GetFontOption("Code"), _lastKnownFonts.Code.AsStringIfDefined);
+            opts.SetValue(GetFontOption("Control"), _lastKnownFonts.Control.AsStringIfDefined);
+            opts.SetValue(GetFontOption("Header"), _lastKnownFonts.Header.AsStringIfDefined);
+            opts.SetValue(GetFontOption("Code"), _lastKnownFonts.Code.AsStringIfDefined);
         }
 
         if (FeatureFlags2.IsEnabled())
@@ -193,7 +193,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     var substitute = opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFallbackForFontOption(option), out _);
                     // If the fallback path has no entry, this throws. The catch below then logs
                     // the failure and leaves the remaining options unchecked.
-                    opts.ewm1(GetFontOption(option), substitute.td6());
+                    opts.SetValue(GetFontOption(option), substitute.td6());
                 }
                 var duration = DateTime.Now - start;
                 // The time is logged because enumerating system fonts can be slow.

@@ -162,7 +162,7 @@ public partial class ToolbarMenu
 		/// </summary>
 		public void Synchronize(VirtualFolder savedFolder)
 		{
-			List<IVirtualPathElement> list = dm01();
+			List<IVirtualPathElement> list = GetChildList();
 			Dictionary<string, IVirtualPathElement> dictionary = (from element in list
 				where !(element is MenuSeparator)
 				select element).ToOverridingDictionary((IVirtualPathElement element) => element.NameOnly.Replace("_", ""));

@@ -11,7 +11,7 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 	public DockEdge State { get => state; private set => state = value; }
 	private OperationTiming timing;
 	private readonly OperationToken token;
-	public bool IsCancelled => token.cj2;
+	public bool IsCancelled => token.IsCancellationRequested;
 
 
 	public TrackedOperation(SourceDocument host, UiDispatcher dispatcher, IOperation<T1> operation, CoordinateMapper coordinateMapper, Action<OperationCompletedArgs> onCompleted)
@@ -90,9 +90,9 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 			}
 		}
 
-		public bool cj2 { get => signal.dv(); }
+		public bool IsCancellationRequested { get => signal.dv(); }
 
-		public bool dv() => cj2;
+		public bool dv() => IsCancellationRequested;
 
 		public void xf(StatusReport report)
 		{

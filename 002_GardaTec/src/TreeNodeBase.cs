@@ -23,11 +23,11 @@ public abstract class INamedNode<T> : NotifyPropertyChangedImpl, TreeNode, IExpa
 	public virtual string Name
 	{
 		get => _Name;
-		set => it3(value);
+		set => Rename(value);
 	}
 
 	/// <summary>Renames the node.</summary>
-	public void it3(string name)
+	public void Rename(string name)
 	{
 		_Name = name;
 		OnPropertyChanged(nameof(Name));

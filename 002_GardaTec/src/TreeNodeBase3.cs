@@ -34,7 +34,7 @@ public abstract class TreeNodeBase3<TNode, THighlight> : ChildCollectionAccess<T
 
 	public void SetParent(TNode parent) => _Parent = parent;
 
-	protected void SetName(string name) => it3(name);
+	protected void SetName(string name) => Rename(name);
 
 	public bool IsEditing
 	{

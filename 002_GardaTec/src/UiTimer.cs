@@ -19,7 +19,7 @@ public class UiTimer : IDisposable
 	/// <summary>
 	/// Starts a timer like the constructor; the last argument is the action's state, ignored.
 	/// </summary>
-	public static UiTimer he31(DependencyObject owner, int intervalMs, Action action, object state) => new UiTimer(owner, intervalMs, action);
+	public static UiTimer Start(DependencyObject owner, int intervalMs, Action action, object state) => new UiTimer(owner, intervalMs, action);
 
 	public void Dispose()
 	{

@@ -55,15 +55,15 @@ public interface IHighlightingLanguage
 }
 
 /// <summary>
-/// The token kinds a language driver colours its text with, named by their source (ft6: the enum
-/// or class of the kinds): the saved syntax of a document names its token kinds so, and hc2 gives
+/// The token kinds a language driver colours its text with, named by their source (GetTokenSourceName: the enum
+/// or class of the kinds): the saved syntax of a document names its token kinds so, and FindTokenKind gives
 /// the kind of a name back (null for a name the driver no longer has).
 /// </summary>
 public abstract class CompileSettings
 {
-	public abstract string ft6();
+	public abstract string GetTokenSourceName();
 
-	public abstract ChunkSource hc2(string name);
+	public abstract ChunkSource FindTokenKind(string name);
 }
 
 /// <summary>A document that explains why the debugger's location cannot be shown (the file is missing, has no mapping...).</summary>

@@ -12,9 +12,9 @@ using System.Linq;
 
 internal class TraceFileSession : IDisposable
 {
-	private ff12 traceFile;
+	private SavedTraceFile traceFile;
 
-	private b1u viewingSession;
+	private RecordedViewingSession viewingSession;
 
 	private readonly MainWorkspace mainWorkspace;
 
@@ -35,7 +35,7 @@ internal class TraceFileSession : IDisposable
 
 	public IDebugAddressResolver AddressMapper => locator ?? (locator = new TraceFileSession.TraceFileLocator(traceFile));
 
-	public RecordedEventAnnotationCollection LastAnnotationSet => traceFile?.fmt1?.AdvancedEventAnnotationSets?.LastOrDefault();
+	public RecordedEventAnnotationCollection LastAnnotationSet => traceFile?.FileHeader?.AdvancedEventAnnotationSets?.LastOrDefault();
 
 	public ISimplifiedTraceViewingSession ViewingSession => viewingSession;
 
@@ -57,8 +57,8 @@ internal class TraceFileSession : IDisposable
 	{
 		mainWorkspace = host;
 		// The schema factory decides how each tracepoint schema inside the file is read.
-		traceFile = new ff12(path, null, (dqn2)new TracepointSchemaFactory());
-		viewingSession = new b1u(traceFile, mainWorkspace.ProductVersion);
+		traceFile = new SavedTraceFile(path, null, (ITraceSchemaFactory)new TracepointSchemaFactory());
+		viewingSession = new RecordedViewingSession(traceFile, mainWorkspace.ProductVersion);
 		sourceSet = new TraceFileSession.ProcessSourceSet(traceFile);
 		host.workspace.ww21.ziy2(sourceSet);
 		documentProviderRegistration = mainWorkspace.Projects.Loaders.RegisterLoader("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
@@ -70,7 +70,7 @@ internal class TraceFileSession : IDisposable
 			{
 				if (stream != null && stream.Length > 0)
 				{
-					annotations = mn51.lma2(stream);
+					annotations = mn51.ReadExpressionIndex(stream);
 				}
 			}
 			catch
@@ -88,7 +88,7 @@ internal class TraceFileSession : IDisposable
 		try
 		{
 			AnnotationCollection collection = mainWorkspace.debugger.SessionController.Annotations;
-			if (collection != null && collection.kxf2())
+			if (collection != null && collection.IsModified())
 			{
 				try
 				{
@@ -115,7 +115,7 @@ internal class TraceFileSession : IDisposable
 
 	internal ITraceEvent GetEvent(int index)
 	{
-		return onj1.loc2((onj1.Tracepoint2)traceFile, index);
+		return onj1.GetEvent((onj1.Tracepoint2)traceFile, index);
 	}
 
 	internal Stream OpenStream()
@@ -135,13 +135,13 @@ internal class TraceFileSession : IDisposable
 				// Files whose contents are packaged in the trace get a path under the "tracefile"
 				// scheme so they open through TraceDocumentProvider. Otherwise the recorded path
 				// is used as it stands.
-				if (entry.cil2 != null && !trace.v74())
+				if (entry.Contents != null && !trace.v74())
 				{
-					result = new DocumentPath(entry.axk2.FullPath, "tracefile");
+					result = new DocumentPath(entry.Path.FullPath, "tracefile");
 				}
 				else
 				{
-					result = entry.axk2;
+					result = entry.Path;
 				}
 			}
 		}
@@ -159,7 +159,7 @@ internal class TraceFileSession : IDisposable
 
         public int? GetPointerSize() => snapshot?.AddressSize;
 
-		public TraceFileLocator(ff12 file)
+		public TraceFileLocator(SavedTraceFile file)
 		{
 			traceFile = file;
 			try
@@ -198,7 +198,7 @@ internal class TraceFileSession : IDisposable
 					}
 					// Keys use the same "tracefile" scheme as GetDocumentPath, so only paths built
 					// that way are found here. Any other path returns -1.
-					fileIndices[new DocumentPath(entry.axk2.FullPath, "tracefile")] = i;
+					fileIndices[new DocumentPath(entry.Path.FullPath, "tracefile")] = i;
 				}
 			}
 			if (fileIndices.TryGetValue(path, out var value))
@@ -213,15 +213,15 @@ internal class TraceFileSession : IDisposable
 			AddressExpression.AbsoluteAddress absolute = expression as AddressExpression.AbsoluteAddress;
 			if (absolute != null)
 			{
-				return absolute.doj1;
+				return absolute.Address;
 			}
 			AddressExpression.AtSourceLine sourceLine = expression as AddressExpression.AtSourceLine;
 			if (sourceLine != null && snapshot != null)
 			{
-				int fileIndex = GetFileIndex(sourceLine.drf2);
+				int fileIndex = GetFileIndex(sourceLine.File);
 				// The snapshot numbers files from 1 while GetFileIndex counts from 0, hence the
 				// +1. GetDocumentPath undoes this with fileNumber - 1.
-				if (fileIndex >= 0 && snapshot.TryGetAddress(fileIndex + 1, sourceLine.i792, out var lineAddress))
+				if (fileIndex >= 0 && snapshot.TryGetAddress(fileIndex + 1, sourceLine.ZeroBasedLine, out var lineAddress))
 				{
 					return lineAddress;
 				}
@@ -229,7 +229,7 @@ internal class TraceFileSession : IDisposable
 			AddressExpression.AtAddress blockExpression = expression as AddressExpression.AtAddress;
 			if (blockExpression != null && snapshot != null)
 			{
-				if (blockExpression.fgb2 is DisassemblyBlock block)
+				if (blockExpression.Resolved is DisassemblyBlock block)
 				{
 					int blockFileIndex = GetFileIndex(block.Location.File);
 					if (blockFileIndex >= 0 && snapshot.TryGetAddress(blockFileIndex + 1, block.Location.ZeroBasedLine, out var blockAddress))
@@ -239,7 +239,7 @@ internal class TraceFileSession : IDisposable
 				}
 				else
 				{
-					ulong? address = blockExpression.fgb2?.Address;
+					ulong? address = blockExpression.Resolved?.Address;
 					if (address.HasValue)
 					{
 						ulong valueOrDefault = address.GetValueOrDefault();
@@ -252,7 +252,7 @@ internal class TraceFileSession : IDisposable
 
 		public IDeferredResult<DisassemblyLine> GetNearbyLocations(DisassemblyRange range)
 		{
-			ulong? address = EvaluateAddress(range.az9);
+			ulong? address = EvaluateAddress(range.Start);
 			if (!address.HasValue || snapshot == null)
 			{
 				return new CompletedResult<DisassemblyLine>(null);
@@ -275,22 +275,22 @@ internal class TraceFileSession : IDisposable
 			int step = 1;
 			switch (range.y561)
 			{
-			case bzt2.Before:
+			case AddressSide.Before:
 				i = index - 1;
 				step = -1;
 				break;
-			case bzt2.After:
+			case AddressSide.After:
 				i = index + 1;
 				break;
-			case bzt2.Current:
+			case AddressSide.Current:
 			default:
 				i = index;
 				break;
 			}
 			List<SourceRange2> list = new List<SourceRange2>();
-			// Collects at most range.i8t1 entries and stops at either end of the address table, so
+			// Collects at most range.Count entries and stops at either end of the address table, so
 			// near the edges fewer entries than asked may come back.
-			for (; list.Count < range.i8t1 && i >= 0 && i < snapshot.Addresses.Length; i += step)
+			for (; list.Count < range.Count && i >= 0 && i < snapshot.Addresses.Length; i += step)
 			{
 				ulong entryAddress = snapshot.Addresses[i];
 				snapshot.TryGetNames(i, out var first, out var second);
@@ -314,7 +314,7 @@ internal class TraceFileSession : IDisposable
 			BreakpointInfo[] array = new BreakpointInfo[ranges.Length];
 			for (int i = 0; i < ranges.Length; i++)
 			{
-				ulong? address = ranges[i].lj21();
+				ulong? address = ranges[i].GetAddress();
 				// Ranges with no address or no matching instruction leave null in their slot, so
 				// the result always has the same length as the input.
 				if (address.HasValue && snapshot.TryGetInstruction(address.GetValueOrDefault(), out var info, out var fileNumber, out var line))
@@ -342,19 +342,19 @@ internal class TraceFileSession : IDisposable
 		}
 	}
 
-	private class ProcessSourceSet : k8z1
+	private class ProcessSourceSet : IProcessSourceSet
 	{
-		private readonly lcx2[] sources;
+		private readonly IProcessSource[] sources;
 
-		public lcx2[] Sources => sources;
+		public IProcessSource[] Sources => sources;
 
 		public BackgroundTasks Metadata => null;
 
 		public event Action Invalidated;
 
-		public ProcessSourceSet(ff12 file)
+		public ProcessSourceSet(SavedTraceFile file)
 		{
-			sources = file.cl4().Select((source) => source.gx()).WhereNotNullArray();
+			sources = file.GetStoredSources().Select((source) => source.gx()).WhereNotNullArray();
 		}
 
 		public x1i2 GetDocumentSource(DocumentPath path)
@@ -369,19 +369,19 @@ internal class TraceFileSession : IDisposable
 
 	private class TraceDocumentProvider : FileSystemBase, IFileSystemService, IDisposable
 	{
-		private ff12 traceFile;
+		private SavedTraceFile traceFile;
 
 		private readonly Dictionary<string, wt92> files = new Dictionary<string, wt92>();
 
-		public TraceDocumentProvider(ff12 file)
+		public TraceDocumentProvider(SavedTraceFile file)
 		{
 			traceFile = file;
-			for (int i = 0; i < traceFile.hi2(); i++)
+			for (int i = 0; i < traceFile.GetDocumentCount(); i++)
 			{
 				wt92 entry = traceFile.gi(i);
 				if (entry != null)
 				{
-					files[entry.axk2.FullPath] = entry;
+					files[entry.Path.FullPath] = entry;
 				}
 			}
 		}
@@ -443,7 +443,7 @@ internal class TraceFileSession : IDisposable
 			/// <summary>
 			/// A document exists only when its contents were packaged into the trace.
 			/// </summary>
-			public bool Exists => entry.cil2 != null;
+			public bool Exists => entry.Contents != null;
 
 			public bool IsReadOnly => true;
 
@@ -464,11 +464,11 @@ internal class TraceFileSession : IDisposable
 				{
 					throw new NotSupportedException();
 				}
-				if (entry.cil2 == null)
+				if (entry.Contents == null)
 				{
 					throw new System.IO.FileNotFoundException();
 				}
-				return new MemoryStream(entry.cil2, false);
+				return new MemoryStream(entry.Contents, false);
 			}
 
 			public void UseNewPath(string newPath)
@@ -482,14 +482,14 @@ internal class TraceFileSession : IDisposable
 		}
 	}
 }
-public class TracepointSchemaFactory : dqn2
+public class TracepointSchemaFactory : ITraceSchemaFactory
 {
-	public ke22 CreateDecoder(ref MemoryChunk chunk, v2h.oic context)
+	public ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, v2h.oic context)
 	{
 		return null;
 	}
 
-	public hok2 ReadSchema(ref MemoryChunk chunk, v2h.oic context)
+	public StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, v2h.oic context)
 	{
 		// An empty chunk and a leading 0 byte both mean no schema. 1 is read from the chunk, 2
 		// gives an empty schema, and any other value throws.

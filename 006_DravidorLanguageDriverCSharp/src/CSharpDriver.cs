@@ -43,7 +43,7 @@ namespace Dravidor.LanguageDriver.CSharp
         public string GetDriverId() => DriverId;
 
         string IndexSettings.zz() => DriverId;
-        string IndexSettings.lq3() => LanguageName;
+        string IndexSettings.GetLanguageName() => LanguageName;
         Type IndexSettings.GetTokenTypeEnum() => TokenType;
         /// <summary>The colours of the token kinds are kept under the language's name.</summary>
         string IndexSettings.GetSettingsPrefix() => LanguageName;

@@ -79,7 +79,7 @@ public class EnumIconCatalog : IRuleLookup
         {
             var factory = Activator.CreateInstance(customLoader) as IconSourceFactory;
             if (factory != null)
-                sourceInfo = factory.c22();
+                sourceInfo = factory.GetSourceInfo();
         }
         EnumIconSet rv = new EnumIconSet(enumType, forcedIconSize, sourceInfo);
         // The set goes into the cache before registration, so a throw from the folder still leaves
@@ -87,16 +87,16 @@ public class EnumIconCatalog : IRuleLookup
         _iconFolder.RegisterElementRecursively(parentDir, _iconsByEnumType[enumType] = rv, VirtualFolder.ElementReplacementPolicy.Throw);
         if (rootItem != null)
         {
-            var el = rootItem.dcb1().LookupOutermostElementForPath<VirtualFolder>(parentDir, out var remainder);
+            var el = rootItem.GetRoot().LookupOutermostElementForPath<VirtualFolder>(parentDir, out var remainder);
             // The set is attached to the loaded tree only when the whole parentDir matched an
             // existing folder. A partial match, where remainder is shorter than the path, is
             // skipped.
             if(el!=null && remainder == parentDir.Length)
-                VirtualTreeHelpers.e501.jkr(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
+                VirtualTreeHelpers.Instance.jkr(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
         }
         // The tree file from the custom source is loaded after the set is registered, so merging
         // it can reach the new set.
-        if (sourceInfo.lep2())
+        if (sourceInfo.HasSource())
             LoadTreeFile(sourceInfo.wbi);
 
         return rv;
@@ -105,7 +105,7 @@ public class EnumIconCatalog : IRuleLookup
     public VirtualFileTree BuildVirtualTree()
     {
         var rv = new VirtualFileTree(false);
-        VirtualTreeHelpers.e501.lkv(rv.dcb1(), _iconFolder, (VirtualFolder)null, VirtualTreeHelpers.mvs2());
+        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, (VirtualFolder)null, VirtualTreeHelpers.mvs2());
         rv.np51();
         return rv;
     }
@@ -136,7 +136,7 @@ public class EnumIconCatalog : IRuleLookup
             rootItem = new VirtualFileTree(false);
         v.xdr(rootItem);
 
-        VirtualTreeHelpers.e501.ykt1(rootItem, _iconFolder, rootItem.dcb1(), new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
+        VirtualTreeHelpers.Instance.ykt1(rootItem, _iconFolder, rootItem.GetRoot(), new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
     }
 
     public PresentationRule LookupRule(object e)
@@ -274,7 +274,7 @@ public class EnumIconCatalog : IRuleLookup
         }
         public bool HasNoExternalSource()
         {
-            return !sourceInfo.lep2();
+            return !sourceInfo.HasSource();
         }
         class IconEnumValue : SettingValueBase<string>, ISettingValue, IBoundSettingNode
         {
@@ -301,7 +301,7 @@ public class EnumIconCatalog : IRuleLookup
             {
                 // A leading "@" is replaced by the source prefix, but only when an external source
                 // exists.
-                if (icons.sourceInfo.lep2() && key != null && key.StartsWith("@"))
+                if (icons.sourceInfo.HasSource() && key != null && key.StartsWith("@"))
                     key = icons.sourceInfo.ush1 + key.Substring(1);
                 if (resolver == null)
                     return default;

@@ -33,10 +33,6 @@ public static class KeyEventHooks
     public static void SubscribePreviewKeyDown(Interactive element, EventHandler<KeyEventArgs> handler)
         => AddPreviewKeyDownHandler(element, handler);
 
-    /// <summary>A key handler that sees keys before the element's own handling (for grids that consume Space).</summary>
-    public static void ci41(Interactive element, EventHandler<KeyEventArgs> handler)
-        => AddPreviewKeyDownHandler(element, handler);
-
     /// <summary>
     /// Hands the control the theme object of type <typeparamref name="T"/> of its host (the
     /// settings chunk named by the type's EditorCategory) once the host is known, and again each

@@ -29,7 +29,7 @@ public partial class XamlNamespaceProviders
         // The dictionary passed in becomes the root, so every entry below lands in the caller's
         // instance.
         context.RootObject = resources;
-        context.gld2 = resources;
+        context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
         context.m1w2(current);
@@ -66,7 +66,7 @@ public partial class XamlNamespaceProviders
     {
         XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConstantsNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Common/Constants.axaml");
         context.RootObject = resources;
-        context.gld2 = resources;
+        context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
         context.m1w2(current);
@@ -117,7 +117,7 @@ public partial class XamlNamespaceProviders
     {
         XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { ConvertersNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Converters/Converters.axaml");
         context.RootObject = resources;
-        context.gld2 = resources;
+        context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
         context.m1w2(current);
@@ -189,7 +189,7 @@ public partial class XamlNamespaceProviders
     {
         XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { SettingsGroupBoxResourcesUri.Instance }, "avares://DravidorPortableGUI/Controls/Specialized/SettingsGroupBox.axaml");
         context.RootObject = resources;
-        context.gld2 = resources;
+        context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
         context.m1w2(current);
@@ -213,7 +213,7 @@ public partial class XamlNamespaceProviders
     {
         XamlBuildHelpers.XamlContext<ResourceDictionary> context = new XamlBuildHelpers.XamlContext<ResourceDictionary>(serviceProvider, new object[] { EmptyXmlNamespaceProvider.Instance }, "avares://DravidorPortableGUI/Lists/ListEditorTemplates.axaml");
         context.RootObject = resources;
-        context.gld2 = resources;
+        context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
         context.m1w2(current);

@@ -113,8 +113,8 @@ public class CSharpOutlineTests : IDisposable
 		Assert.Equal(new[] { "Clock", "Greeter" }, demo.GetChildren().Select(n => n.Name));
 		var matches = AllNodes(result.Symbols).OfType<ISymbolNodePresenter>().ToArray();
 		Assert.Equal(new[] { "Demo::Clock::Log", "Demo::Greeter::Log" }, matches.Select(m => m.ylp().GetKey(KeyFormat.Full)));
-		Assert.Equal(new[] { new DocumentPath(other) }, matches[0].jxq2.GetFiles());
-		Assert.Equal(new[] { new DocumentPath(file) }, matches[1].jxq2.GetFiles());
+		Assert.Equal(new[] { new DocumentPath(other) }, matches[0].IndexNode.GetFiles());
+		Assert.Equal(new[] { new DocumentPath(file) }, matches[1].IndexNode.GetFiles());
 	}
 
 	[Fact]

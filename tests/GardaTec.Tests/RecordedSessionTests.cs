@@ -71,13 +71,13 @@ int main(void)
 		Assert.Equal(".dbgsession", Path.GetExtension(file));
 		Assert.False(new RecordingSession2.SessionFile(file).IsProtected);
 		// As RecordedDebugSessionDocumentPresenter.ModelImpl reads it (RecordedSessionReader).
-		using (var session = new ff12(file, null, new TracepointSchemaFactory()))
+		using (var session = new SavedTraceFile(file, null, new TracepointSchemaFactory()))
 		{
 			Assert.Equal(3, session.GetEventCount());
-			Assert.Equal(1, session.hi2());
+			Assert.Equal(1, session.GetDocumentCount());
 			Assert.Equal(Path.Combine(_Target.Folder, "prog.c"), session.GetStoredFileSummary(0).SourcePath.FullPath);
-			Assert.Equal(Source, System.Text.Encoding.UTF8.GetString(session.gi(0).cil2));
-			Assert.Equal(Report, session.fmt1.AdvancedEventAnnotationSets.Last().PrimaryReport);
+			Assert.Equal(Source, System.Text.Encoding.UTF8.GetString(session.gi(0).Contents));
+			Assert.Equal(Report, session.FileHeader.AdvancedEventAnnotationSets.Last().PrimaryReport);
 			Assert.Equal(0, session.GetMutableAreaContents()[0] & 1);
 		}
 		// Mark Permanent sets bit 0 of the user header (RecordedFileWriter), which keeps the file from cleanup.
@@ -120,9 +120,9 @@ int main(void)
 		debugger.SessionController.Annotations.OnEvent(new RecordedStop(1), new DebugEventData(new[] { step }, null));
 		debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
-		using (var session = new ff12(file, null, new TracepointSchemaFactory()))
+		using (var session = new SavedTraceFile(file, null, new TracepointSchemaFactory()))
 		{
-			var annotations = session.fmt1.AdvancedEventAnnotationSets.Single();
+			var annotations = session.FileHeader.AdvancedEventAnnotationSets.Single();
 			Assert.Equal(Report, annotations.PrimaryReport);
 			Assert.Equal("result is n * n", annotations.Comments[1].GetControlSteps().Single().RawAIReply);
 		}
@@ -154,7 +154,7 @@ int main(void)
 		debugger.ResumeSession(DebugResumeKind.Continue);
 		DebuggedFolder.WaitFor(() => _Target.Ended);
 
-		using (var session = new ff12(DebuggedFolder.WaitFor(() => debugger.SessionController.GetSavedSessions()?.SingleOrDefault()).Path, null, new TracepointSchemaFactory()))
+		using (var session = new SavedTraceFile(DebuggedFolder.WaitFor(() => debugger.SessionController.GetSavedSessions()?.SingleOrDefault()).Path, null, new TracepointSchemaFactory()))
 		{
 			var stop = session.GetEvent(0);
 			var data = new TraceStream(stop.Data);

@@ -31,7 +31,7 @@ namespace Dravidor.Dsl
 		/// <summary>
 		/// The children of the folder, in their order.
 		/// </summary>
-		public List<VirtualPathElement> dm01() => DirectChildren.OfType<VirtualPathElement>().ToList();
+		public List<VirtualPathElement> GetChildList() => DirectChildren.OfType<VirtualPathElement>().ToList();
 
 		/// <summary>
 		/// Puts the elements in the folder in place of its children, in the given order (an element

@@ -140,7 +140,7 @@ namespace Dravidor.ObjectSystem
 		public string Name { get; set; }
 		public string DisplayName { get; set; }
 		public string LocalizedName { get; set; }
-		public string ab52 { get; set; }
+		public string MenuName { get; set; }
 		public string IdPrefix { get; set; }
 		public string CommandPathPrefix { get; set; }
 		public string CommandPrefix { get; set; }
@@ -153,7 +153,7 @@ namespace Dravidor.ObjectSystem
 		/// The menu under which the group's commands appear ("_Edit/Review"): the first of its menu
 		/// names that is given, or null for a group without a menu of its own.
 		/// </summary>
-		public string GetContextName() => MenuPath ?? CommandPathPrefix ?? CommandPrefix ?? MenuText ?? Name ?? DisplayName ?? LocalizedName ?? ab52 ?? IdPrefix;
+		public string GetContextName() => MenuPath ?? CommandPathPrefix ?? CommandPrefix ?? MenuText ?? Name ?? DisplayName ?? LocalizedName ?? MenuName ?? IdPrefix;
 	}
 
 	/// <summary>

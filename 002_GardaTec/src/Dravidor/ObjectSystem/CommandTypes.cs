@@ -185,7 +185,7 @@ namespace Dravidor.ObjectSystem
 }
 
 /// <summary>A command target registered in a command scope; disposing it takes the target out.</summary>
-public interface lgj1 : IDisposable
+public interface ITargetRegistration : IDisposable
 {
 	bool HasFlag2(Dravidor.ObjectSystem.CommandFlags flag);
 }

@@ -5,30 +5,30 @@ using Dravidor.ObjectSystem.Keyboard;
 namespace Dravidor.ObjectSystem
 {
 	/// <summary>
-	/// A key gesture that a command is bound to: a key (djo1) with its modifiers (f8t2). It is
+	/// A key gesture that a command is bound to: a key (Key) with its modifiers (Modifiers). It is
 	/// written and parsed as "Ctrl+Shift+S"; the default value binds nothing.
 	/// </summary>
 	public struct ICommandArgs : IEquatable<ICommandArgs>
 	{
-		public readonly PortableKeyCode djo1;
-		public readonly PortableKeyModifiers f8t2;
+		public readonly PortableKeyCode Key;
+		public readonly PortableKeyModifiers Modifiers;
 
 		public ICommandArgs(PortableKeyCode key, PortableKeyModifiers modifiers)
 		{
-			djo1 = key;
-			f8t2 = modifiers;
+			Key = key;
+			Modifiers = modifiers;
 		}
 
 		/// <summary>True when the gesture has a key.</summary>
-		public bool zns2() => djo1 != PortableKeyCode.None;
+		public bool zns2() => Key != PortableKeyCode.None;
 
 		/// <summary>The same key with the given modifiers added.</summary>
-		public ICommandArgs e952(PortableKeyModifiers modifiers) => new ICommandArgs(djo1, f8t2 | modifiers);
+		public ICommandArgs WithModifiers(PortableKeyModifiers modifiers) => new ICommandArgs(Key, Modifiers | modifiers);
 
 		/// <summary>
 		/// Parses "Ctrl+Shift+S"; text that names no key gives the default value.
 		/// </summary>
-		public static ICommandArgs l5a(string text)
+		public static ICommandArgs Parse(string text)
 		{
 			if (string.IsNullOrWhiteSpace(text))
 				return default;
@@ -50,24 +50,24 @@ namespace Dravidor.ObjectSystem
 			if (!zns2())
 				return "";
 			string text = "";
-			if ((f8t2 & PortableKeyModifiers.Control) != 0)
+			if ((Modifiers & PortableKeyModifiers.Control) != 0)
 				text += "Ctrl+";
-			if ((f8t2 & PortableKeyModifiers.Alt) != 0)
+			if ((Modifiers & PortableKeyModifiers.Alt) != 0)
 				text += "Alt+";
-			if ((f8t2 & PortableKeyModifiers.Shift) != 0)
+			if ((Modifiers & PortableKeyModifiers.Shift) != 0)
 				text += "Shift+";
-			if ((f8t2 & PortableKeyModifiers.Meta) != 0)
+			if ((Modifiers & PortableKeyModifiers.Meta) != 0)
 				text += "Meta+";
-			if ((f8t2 & PortableKeyModifiers.Alternative) != 0)
+			if ((Modifiers & PortableKeyModifiers.Alternative) != 0)
 				text += "Alternative+";
-			return text + djo1;
+			return text + Key;
 		}
 
 		/// <summary>The gesture as text, or null when it binds no key.</summary>
 		public string ToNullableString() => zns2() ? ToString() : null;
 
-		public bool Equals(ICommandArgs other) => djo1 == other.djo1 && f8t2 == other.f8t2;
+		public bool Equals(ICommandArgs other) => Key == other.Key && Modifiers == other.Modifiers;
 		public override bool Equals(object obj) => obj is ICommandArgs other && Equals(other);
-		public override int GetHashCode() => ((int)djo1 * 397) ^ (int)f8t2;
+		public override int GetHashCode() => ((int)Key * 397) ^ (int)Modifiers;
 	}
 }

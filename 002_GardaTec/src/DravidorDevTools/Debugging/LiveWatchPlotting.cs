@@ -30,8 +30,6 @@ namespace DravidorDevTools.Debugging
 	{
 		GeometryNotifier Frame { get; }
 		void Reset();
-		/// <summary>The same as Reset.</summary>
-		void et6() => Reset();
 	}
 
 	/// <summary>

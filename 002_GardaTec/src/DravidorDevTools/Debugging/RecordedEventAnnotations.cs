@@ -82,7 +82,7 @@ public class AnnotationCollection : IAnnotationLoader
 	}
 
 	/// <summary>Whether the annotations changed since they were loaded.</summary>
-	public bool kxf2() => _Modified;
+	public bool IsModified() => _Modified;
 
 	/// <summary>
 	/// Writes the set into the trace's list of sets: in place of the set it was loaded from when
@@ -101,5 +101,5 @@ public class AnnotationCollection : IAnnotationLoader
 	}
 
 	/// <summary>The current set; without evenIfUnchanged, null when nothing changed since it was loaded.</summary>
-	public RecordedEventAnnotationCollection l4s(bool evenIfUnchanged) => evenIfUnchanged || _Modified ? _Set.Clone() : null;
+	public RecordedEventAnnotationCollection GetUpdatedSet(bool evenIfUnchanged) => evenIfUnchanged || _Modified ? _Set.Clone() : null;
 }

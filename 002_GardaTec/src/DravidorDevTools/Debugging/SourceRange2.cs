@@ -19,7 +19,7 @@ namespace DravidorDevTools.Debugging
 		public string Last { get; }
 
 		/// <summary>The address of the range's first instruction, or null.</summary>
-		public ulong? lj21() => ((object)_Address as AddressInfo)?.Address;
+		public ulong? GetAddress() => ((object)_Address as AddressInfo)?.Address;
 	}
 
 	/// <summary>

@@ -54,7 +54,7 @@ public interface ExecutionState
 namespace DravidorDevTools.Debugging
 {
 	/// <summary>On which side of an address the lines near it are asked for.</summary>
-	public enum bzt2
+	public enum AddressSide
 	{
 		Before,
 		Current,

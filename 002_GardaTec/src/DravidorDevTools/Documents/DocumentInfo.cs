@@ -13,7 +13,6 @@ namespace DravidorDevTools.Documents
 		}
 
 		public DocumentPath Path { get; }
-		public DocumentPath cd52 => Path;
 		public DocumentFlags Flags { get; }
 		public DateTime ModifiedTime { get; }
 
@@ -39,7 +38,6 @@ namespace DravidorDevTools.Documents
 		}
 
 		public DocumentRecord Record { get; }
-		public DocumentRecord i9f1 => Record;
 		public string Text { get; }
 		public string sdf => Text;
 		public string Contents => Text;

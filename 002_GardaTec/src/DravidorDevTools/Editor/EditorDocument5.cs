@@ -158,7 +158,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public View GetView() => _View;
 	public View GetTextView() => _View;
 	public View GetCurrentSnapshot() => _View;
-	public View hn4() => _View;
 	public IOutliningView GetEditor() => _View;
 
 	/// <summary>The selection, from where it was started to where the caret is.</summary>
@@ -190,7 +189,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	/// An anchor at <paramref name="position"/> that moves with the text as it is edited; an
 	/// insertion exactly at the anchor moves it only when it sticks to the text after it.
 	/// </summary>
-	public LineSegment3 bc3(SourceCoordinates position, n721 kind = n721.may2, object owner = null)
+	public LineSegment3 CreateAnchor(SourceCoordinates position, n721 kind = n721.may2, object owner = null)
 	{
 		var anchor = new LineSegment3(this, _Text.Clamp(position), kind, owner);
 		_Anchors.Add(anchor);
@@ -213,7 +212,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public SourceRange TextSelection => _View.GetSelection();
 
 	/// <summary>Where <paramref name="position"/> stands in its line, with the line's indentation.</summary>
-	public TextLocation a21(SourceCoordinates position, TextLocationFlags flags)
+	public TextLocation GetTextLocation(SourceCoordinates position, TextLocationFlags flags)
 	{
 		position = _Text.Clamp(position);
 		return new TextLocation(position, _Text.GetLine(position.Line).Text);
@@ -227,7 +226,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		InvalidateDocumentColorization();
 	}
 
-	public void bh1(DocumentBackendBase backend) => SetBackend(backend);
 	public void AttachBackend(DocumentBackendBase backend) => SetBackend(backend);
 
 	/// <summary>Adds a handler of the text's lines (tags, hooks) besides the backend; an IDocumentBackend is told of each line tokenized for display.</summary>
@@ -325,7 +323,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public ITagCollection<TextLineStatusKind> GetLineStatusTags() => _LineStatus;
 
 	public ITagCollection<T> CreateTagSource<T>(ITagCollection<T> tags) where T : struct, Enum => tags;
-	public ITagCollection<T> f4d1<T>(ITagCollection<T> tags) where T : struct, Enum => tags;
 
 	/// <summary>The tags of the first provider added that gives tags of <typeparamref name="T"/>; none when there is none.</summary>
 	public ITagCollection<T> GetDiffTags<T>() where T : struct, Enum => _TagProviders.OfType<ITagCollection<T>>().FirstOrDefault();
@@ -352,7 +349,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	public void InvalidateMargins() => Invalidate();
 	public void RefreshFolding() => Invalidate();
-	public void bu5() => Invalidate();
 
 	void Invalidate() => Invalidated?.Invoke(this, EventArgs.Empty);
 
@@ -510,7 +506,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		public TextLine CurrentLine => _Document.GetLine(_Caret.Line);
 
 		public void SetCaret(SourceCoordinates position) => MoveCaret(position, CaretMoveReason.Programmatic);
-		public void dr1(SourceCoordinates position) => SetCaret(position);
 		public void SetCaretPosition(SourceCoordinates position) => SetCaret(position);
 		public void SetCurrentCaretPosition(SourceCoordinates position) => SetCaret(position);
 
@@ -552,13 +547,12 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 		public void yi4(SourceRange range) => SetSelection(range);
 
-		public void g01(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Add(handler);
-		public void fh6(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Remove(handler);
+		public void AddSelectionHandler(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Add(handler);
+		public void RemoveSelectionHandler(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Remove(handler);
 
 		public void AddCaretMovedHandler(EventHandler<EditorCaretMovedArgs> handler) => CaretMoved += handler;
 
 		public View GetScroller() => this;
-		public View ev3() => this;
 
 		public int GetFirstVisibleLine() => FirstVisibleLine;
 
@@ -568,8 +562,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 			FirstVisibleLine = line;
 			ScrollRequested?.Invoke(this, EventArgs.Empty);
 		}
-
-		public void iv5(int line) => ScrollToLine(line);
 
 		/// <summary>The position of the text under a point of the presenter's surface; invalid while no presenter shows the view.</summary>
 		public SourceCoordinates HitTest(object point) => HitTester?.Invoke(point) ?? SourceCoordinates.Invalid;
@@ -666,7 +658,7 @@ public readonly struct TextLocation
 		_LineText = lineText ?? "";
 	}
 
-	public LineInfo i9c() => new LineInfo(_LineText);
+	public LineInfo GetLineInfo() => new LineInfo(_LineText);
 }
 
 /// <summary>A line's indentation: how many blank characters it starts with.</summary>
@@ -750,7 +742,7 @@ public class LineSegment3 : IDisposable
 	public int GetOffset() => _Position.Valid ? _Document.GetModel().GetOffset(_Position) : -1;
 
 	/// <summary>How many edits replaced text at the anchor since it was placed, and starts counting anew.</summary>
-	public int l92()
+	public int TakeEditCount()
 	{
 		int hits = _Hits;
 		_Hits = 0;

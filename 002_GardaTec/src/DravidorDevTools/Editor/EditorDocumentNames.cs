@@ -5,7 +5,7 @@ global using EditorDocument4 = EditorDocument5;
 global using DocumentCore = EditorDocument5;
 global using DocumentModel = TextBuffer;
 global using DocumentEditor = TextBuffer;
-global using CheckpointContents = hnb2;
+global using CheckpointContents = CheckpointParts;
 global using ServiceBackend = IProjectItem;
 global using ISettingsGroup = Dravidor.Core.Settings.IPresentableNode;
 global using ParseOutput = System.Text.Encoding;
@@ -20,21 +20,17 @@ global using DocumentChangeEventArgs = TextChangeEventArgs;
 global using TextEditEventArgs = TextChangeEventArgs;
 global using ModelChangedEventArgs = TextChangeEventArgs;
 global using TextModelChangedEventArgs = TextChangeEventArgs;
-global using ckd1 = TextChangeEventArgs;
 global using LanguageBackend = ILanguageBackend;
 global using krp = ILanguageBackend;
 global using p8w = ILanguageRequestHandler;
 global using nfi2 = ISymbolBackend;
 global using IBackendClient = IBackendHost;
-global using l4c1 = IBackendHost;
 global using rxp1 = CoordinateChange;
-global using l6k2 = BackendNotificationEventArgs;
 global using zsb = BackendIndentationEdit;
 global using SessionContext = IndexSettings;
 global using ILanguageDriver = IndexSettings;
 global using SessionSegment = TracepointHandle;
 global using ContextOwner = IDocumentOwner;
-global using d492 = ICompletionList;
 global using n401 = Dravidor.GUI.Portable.AdvancedEditor.ArgumentHintSession;
 global using ErrorMarker = IDocumentReference;
 global using RelatedItemLocation = IDocumentReference;
@@ -88,7 +84,7 @@ public enum EventPriority
 }
 
 /// <summary>A priority given in milliseconds of delay: the greater, the later.</summary>
-public enum gqj2
+public enum DelayPriority
 {
 	Immediate = 0,
 }

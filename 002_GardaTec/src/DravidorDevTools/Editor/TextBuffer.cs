@@ -48,7 +48,6 @@ public class TextBuffer : TextDocument
 	public LineInfo2 GetLineAt(int line) => GetLine(line);
 
 	public string GetCurrentText() => GetText();
-	public string ap72() => GetText();
 
 	/// <summary>The lines of the text, with their line endings when <paramref name="includeLineEndings"/> is set.</summary>
 	public string[] GetContents(bool includeLineEndings)
@@ -186,7 +185,6 @@ public class TextBuffer : TextDocument
 	/// <summary>The subscriptions to the edits of this text.</summary>
 	public ChangeNotifier GetChangeEvents() => _Notifier;
 	public ChangeNotifier GetChangeNotifier() => _Notifier;
-	public ChangeNotifier gc6() => _Notifier;
 
 	/// <summary>
 	/// Groups the edits made until the returned scope is disposed under one owner, which the
@@ -197,7 +195,7 @@ public class TextBuffer : TextDocument
 
 	public IDisposable BeginTransaction(object owner, object description, bool isUndoBoundary) => new EditScope(this, owner, true);
 	public IDisposable ApplyChanges(object owner, object description, bool isUndoBoundary) => BeginTransaction(owner, description, isUndoBoundary);
-	public IDisposable au5(object owner = null) => BeginTransaction(owner, null, false);
+	public IDisposable BeginEdit(object owner = null) => BeginTransaction(owner, null, false);
 
 	/// <summary>A reference to the text as it is now, that undoes the later edits when reverted to.</summary>
 	public IUndoStateReference CreateUndoStateReference() => new UndoState(this, _Undo.Count);
@@ -293,7 +291,7 @@ public class TextBuffer : TextDocument
 				_Handlers.RemoveAt(index);
 		}
 
-		public void jft1(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler, gqj2 priority) => Subscribe(handler, priority);
+		public void SubscribeTextChanged(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler, DelayPriority priority) => Subscribe(handler, priority);
 		public void rla2(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler) => Unsubscribe(handler);
 
 		internal void Raise(TextChangeEventArgs args)

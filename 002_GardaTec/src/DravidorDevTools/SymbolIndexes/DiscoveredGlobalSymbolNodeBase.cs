@@ -68,7 +68,7 @@ namespace DravidorDevTools.SymbolIndexes
 	/// </summary>
 	public interface INodeExpansionObserver
 	{
-		void itn1(ISymbolNodePresenter node, bool expanded, bool initial);
+		void OnExpansionChanged(ISymbolNodePresenter node, bool expanded, bool initial);
 	}
 
 	/// <summary>
@@ -81,16 +81,16 @@ namespace DravidorDevTools.SymbolIndexes
 		bool _ChildrenRequested;
 
 		public ISymbolNodePresenter(ReferenceNode node, string query)
-			: base(node.j72())
+			: base(node.GetName())
 		{
-			jxq2 = node;
+			IndexNode = node;
 			Query = query;
 		}
 
 		/// <summary>
 		/// The index node, from which the index lists the children.
 		/// </summary>
-		public readonly ReferenceNode jxq2;
+		public readonly ReferenceNode IndexNode;
 
 		/// <summary>
 		/// The text searched for when the node was found, or null when browsing.
@@ -110,7 +110,7 @@ namespace DravidorDevTools.SymbolIndexes
 			bool initial = expanded && !_ChildrenRequested && GetChildren().Count == 0;
 			if (initial)
 				_ChildrenRequested = true;
-			_Observer?.itn1(this, expanded, initial);
+			_Observer?.OnExpansionChanged(this, expanded, initial);
 		}
 	}
 
@@ -150,7 +150,7 @@ namespace DravidorDevTools.SymbolIndexes
 		public int x491 = int.MaxValue;
 
 		/// <summary>The name of the symbol to select in the results.</summary>
-		public IndexableName fou2() => _Target;
+		public IndexableName GetTarget() => _Target;
 
 		public void ufs1(IndexableName target) => _Target = target;
 

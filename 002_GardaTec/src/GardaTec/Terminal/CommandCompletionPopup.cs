@@ -154,7 +154,7 @@ namespace GardaTec.Terminal
 
 				// Only the text before trimPos is used as the filter, so characters after the
 				// caret inside the token do not narrow the list.
-				var searchText = targetSpan.Value.biw2.Substring(0, trimPos);
+				var searchText = targetSpan.Value.Text.Substring(0, trimPos);
 				if (_Committer.directoryPrefix != null && searchText.StartsWith(_Committer.directoryPrefix))
 					searchText = searchText.Substring(_Committer.directoryPrefix.Length);
 

@@ -36,7 +36,6 @@ namespace GardaTec.Terminal
 			}
 
 			public VisualThemingEngine ThemingEngine { get; }
-			public VisualThemingEngine f77 => ThemingEngine;
 
 			/// <summary>The UI dispatcher of the host.</summary>
 			public UiDispatcher w66() => _Host.Scheduler;
@@ -95,7 +94,7 @@ namespace GardaTec.Terminal
 			_Host = host;
 		}
 
-		public VisualThemingEngine dz81 => this;
+		public VisualThemingEngine Engine => this;
 
 		class EnumBrushes<T> : qtg<T>
 		{
@@ -116,7 +115,7 @@ namespace GardaTec.Terminal
 		/// The brushes of an enum's values: the program's theme when it has a palette for the enum,
 		/// else the built-in terminal colours; null for an enum neither has colours for.
 		/// </summary>
-		public qtg<T> cg4<T>() where T : struct, Enum
+		public qtg<T> GetEnumBrushes<T>() where T : struct, Enum
 		{
 			var provider = _Host?.Themes?.GetBrushProvider<T>(0);
 			if (provider != null)
@@ -124,8 +123,8 @@ namespace GardaTec.Terminal
 			return Tables.TryGetValue(typeof(T), out var table) ? new EnumBrushes<T>(table) : null;
 		}
 
-		/// <summary>The palette of an enum of the given kind of highlights (see cg4).</summary>
-		public qtg<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => cg4<T>();
+		/// <summary>The palette of an enum of the given kind of highlights (see GetEnumBrushes).</summary>
+		public qtg<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => GetEnumBrushes<T>();
 
 		/// <summary>The built-in terminal colours of T as a theme palette (foreground brushes); null for an enum without built-in colours.</summary>
 		internal static global::EnumBrushes<T> CreateDefaultPalette<T>() where T : struct, Enum

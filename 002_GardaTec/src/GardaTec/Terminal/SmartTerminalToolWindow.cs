@@ -1299,7 +1299,7 @@ namespace GardaTec.Terminal
                     if(_Control.txtTerminal.ProcessKeyPress(e))
                         return true;
 
-                if(e.djo1 == PortableKeyCode.Escape)
+                if(e.Key == PortableKeyCode.Escape)
                 {
                     var evt = new KeyEventArgs { Key = Key.Escape, RoutedEvent = InputElement.KeyDownEvent };
 

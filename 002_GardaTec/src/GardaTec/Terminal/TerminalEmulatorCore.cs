@@ -10,21 +10,21 @@ namespace GardaTec.Terminal
 	public static class msc2
 	{
 		/// <summary>
-		/// The attributes of one cell: foreground (i9j2) and background (cle2) colour indices (0 is
-		/// the default colour, 1-8 the ANSI colours), bold/bright (vwv1), reverse video (k6m1), the
-		/// tag of an echoed command result (ffq2) and the link the cell belongs to (auh1).
+		/// The attributes of one cell: foreground (ForegroundIndex) and background (BackgroundIndex) colour indices (0 is
+		/// the default colour, 1-8 the ANSI colours), bold/bright (vwv1), reverse video (ReverseVideo), the
+		/// tag of an echoed command result (EchoedResult) and the link the cell belongs to (Link).
 		/// </summary>
 		public struct zuw2
 		{
-			public byte i9j2;
-			public byte cle2;
+			public byte ForegroundIndex;
+			public byte BackgroundIndex;
 			public bool vwv1;
-			public bool k6m1;
-			public CommandResult ffq2;
-			public LinkInfo auh1;
+			public bool ReverseVideo;
+			public CommandResult EchoedResult;
+			public LinkInfo Link;
 
 			/// <summary>True when both cells look the same and belong to the same link and tag.</summary>
-			public bool fkh1(zuw2 other) => i9j2 == other.i9j2 && cle2 == other.cle2 && vwv1 == other.vwv1 && k6m1 == other.k6m1 && ffq2 == other.ffq2 && auh1.pqb1 == other.auh1.pqb1;
+			public bool IsSameAs(zuw2 other) => ForegroundIndex == other.ForegroundIndex && BackgroundIndex == other.BackgroundIndex && vwv1 == other.vwv1 && ReverseVideo == other.ReverseVideo && EchoedResult == other.EchoedResult && Link.pqb1 == other.Link.pqb1;
 		}
 
 		/// <summary>The link a cell is part of (pqb1), if any.</summary>
@@ -35,31 +35,31 @@ namespace GardaTec.Terminal
 
 		/// <summary>
 		/// The attributes of one line: its cells (ago), when it was written (Timestamp), the tag of
-		/// a command-exit line (vey2) and whether it is grayed out (l9r2).
+		/// a command-exit line (vey2) and whether it is grayed out (IsGrayedOut).
 		/// </summary>
-		public class k661
+		public class LineAttributes
 		{
 			public zuw2[] ago;
 			public DateTime Timestamp;
 			public object vey2;
-			public bool l9r2;
+			public bool IsGrayedOut;
 		}
 	}
 
 	/// <summary>The line attributes of a terminal document, by line index.</summary>
-	public class elz2
+	public class LineAttributeTable
 	{
-		readonly List<msc2.k661> _Lines = new List<msc2.k661>();
+		readonly List<msc2.LineAttributes> _Lines = new List<msc2.LineAttributes>();
 
 		public int Count => _Lines.Count;
 
 		/// <summary>The attributes of a line; a line never written gives an empty record.</summary>
-		public msc2.k661 fi6(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] ?? new msc2.k661() : new msc2.k661();
+		public msc2.LineAttributes GetLineAttributes(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] ?? new msc2.LineAttributes() : new msc2.LineAttributes();
 
-		msc2.k661 Ensure(int line)
+		msc2.LineAttributes Ensure(int line)
 		{
 			while (_Lines.Count <= line)
-				_Lines.Add(new msc2.k661 { Timestamp = DateTime.Now });
+				_Lines.Add(new msc2.LineAttributes { Timestamp = DateTime.Now });
 			return _Lines[line];
 		}
 
@@ -71,10 +71,10 @@ namespace GardaTec.Terminal
 			var attrs = Ensure(line);
 			Resize(attrs, limit);
 			for (int i = Math.Max(0, start); i < limit; i++)
-				attrs.ago[i].auh1.pqb1 = link;
+				attrs.ago[i].Link.pqb1 = link;
 		}
 
-		static void Resize(msc2.k661 attrs, int length)
+		static void Resize(msc2.LineAttributes attrs, int length)
 		{
 			if (attrs.ago == null)
 				attrs.ago = new msc2.zuw2[length];
@@ -137,7 +137,7 @@ namespace GardaTec.Terminal
 	}
 
 	/// <summary>The view a terminal draws into.</summary>
-	public interface e9t1
+	public interface ITerminalView
 	{
 		int VisibleLines { get; }
 		int VisibleColumns { get; }
@@ -147,7 +147,7 @@ namespace GardaTec.Terminal
 		void Beep();
 		IDisposable BeginTrackingMouse();
 		void ClearSelection(bool keepAnchor);
-		mov2 CreateEmptyDocument(elz2 attributes);
+		mov2 CreateEmptyDocument(LineAttributeTable attributes);
 		void MoveCaret(SourceCoordinates position);
 		void OnLineLengthIncreased(int length);
 		void RequestForcibleCursorUpdating();
@@ -166,7 +166,7 @@ namespace GardaTec.Terminal
 		public bool Handled { get; private set; }
 		public int Column, Row;
 
-		public void cnx2(bool handled) => Handled = handled;
+		public void SetHandled(bool handled) => Handled = handled;
 
 		/// <summary>A turn of the mouse wheel: positive away from the user.</summary>
 		public class rwo : m652
@@ -180,7 +180,7 @@ namespace GardaTec.Terminal
 				Row = row;
 			}
 
-			public int a321() => _Delta;
+			public int GetDelta() => _Delta;
 		}
 	}
 
@@ -190,7 +190,7 @@ namespace GardaTec.Terminal
 	/// keys into the bytes a program expects. The screen is the last VisibleLines lines of the
 	/// document; everything above it is history.
 	/// </summary>
-	public class gyi2
+	public class TerminalController
 	{
 		/// <summary>The cursor: column nwk1 on document line Line.</summary>
 		public struct Cursor
@@ -199,9 +199,9 @@ namespace GardaTec.Terminal
 			public int Line;
 		}
 
-		readonly e9t1 _View;
+		readonly ITerminalView _View;
 		readonly mk21 _Input;
-		readonly elz2 _Attributes = new elz2();
+		readonly LineAttributeTable _Attributes = new LineAttributeTable();
 		readonly mov2 _Document;
 		readonly StringBuilder _Sequence = new StringBuilder();
 		int _Row, _Column, _SavedRow, _SavedColumn;
@@ -220,7 +220,7 @@ namespace GardaTec.Terminal
 			Charset,
 		}
 
-		public gyi2(e9t1 view, mk21 input)
+		public TerminalController(ITerminalView view, mk21 input)
 		{
 			_View = view;
 			_Input = input;
@@ -231,14 +231,14 @@ namespace GardaTec.Terminal
 		/// <summary>The attributes new text is written with.</summary>
 		public msc2.zuw2 szz2 { get; set; }
 
-		public elz2 Attributes => _Attributes;
+		public LineAttributeTable Attributes => _Attributes;
 		public mov2 Document => _Document;
 
 		/// <summary>The size the view has room for.</summary>
 		public TerminalDimensions ibr() => new TerminalDimensions(Math.Max(1, _View.VisibleColumns), Math.Max(1, _View.VisibleLines));
 
 		/// <summary>Takes the size the program was told about.</summary>
-		public void edc2(TerminalDimensions size) => _Size = size;
+		public void SetSize(TerminalDimensions size) => _Size = size;
 
 		int Rows => _Size.Rows > 0 ? _Size.Rows : Math.Max(1, _View.VisibleLines);
 
@@ -246,7 +246,7 @@ namespace GardaTec.Terminal
 		int ScreenTop => Math.Max(0, _Document.LineCount - Rows);
 
 		/// <summary>Keeps at most this many lines; older ones are dropped.</summary>
-		public void l8h(int maxLines)
+		public void SetMaxLines(int maxLines)
 		{
 			_MaxLines = Math.Max(1, maxLines);
 			TrimHistory();
@@ -286,7 +286,7 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>Writes program output, interpreting control characters and escape sequences.</summary>
-		public void flm2(string text)
+		public void WriteOutput(string text)
 		{
 			if (string.IsNullOrEmpty(text))
 				return;
@@ -318,7 +318,7 @@ namespace GardaTec.Terminal
 		{
 			if (!raw)
 			{
-				flm2(text);
+				WriteOutput(text);
 				return;
 			}
 			var run = new StringBuilder();
@@ -367,7 +367,7 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>Replaces the text of a line written by v9x1, keeping its tag.</summary>
-		public void jag2(int line, object tag, string text)
+		public void ReplaceTaggedLine(int line, object tag, string text)
 		{
 			if (line < 0 || line >= _Document.LineCount)
 				return;
@@ -446,14 +446,14 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>Reports mouse wheel turns to a program that asked for mouse events (xterm X10 encoding).</summary>
-		public void c51(m652 e)
+		public void ReportMouseWheel(m652 e)
 		{
-			if (!_MouseTracking || !(e is m652.rwo wheel) || wheel.a321() == 0)
+			if (!_MouseTracking || !(e is m652.rwo wheel) || wheel.GetDelta() == 0)
 				return;
-			int button = wheel.a321() > 0 ? 64 : 65;
+			int button = wheel.GetDelta() > 0 ? 64 : 65;
 			var bytes = new byte[] { 0x1b, (byte)'[', (byte)'M', (byte)(32 + button), (byte)(33 + Math.Min(e.Column, 222)), (byte)(33 + Math.Min(e.Row, 222)) };
 			if (_Input.SendTerminalInput(bytes, InputSource.Direct))
-				e.cnx2(true);
+				e.SetHandled(true);
 		}
 
 		void ProcessControl(char ch)
@@ -791,39 +791,39 @@ namespace GardaTec.Terminal
 			{
 				int code = p[i];
 				if (code == 0)
-					a = new msc2.zuw2 { ffq2 = a.ffq2 };
+					a = new msc2.zuw2 { EchoedResult = a.EchoedResult };
 				else if (code == 1)
 					a.vwv1 = true;
 				else if (code == 22)
 					a.vwv1 = false;
 				else if (code == 7)
-					a.k6m1 = true;
+					a.ReverseVideo = true;
 				else if (code == 27)
-					a.k6m1 = false;
+					a.ReverseVideo = false;
 				else if (code >= 30 && code <= 37)
-					a.i9j2 = (byte)(code - 30 + 1);
+					a.ForegroundIndex = (byte)(code - 30 + 1);
 				else if (code == 39)
-					a.i9j2 = 0;
+					a.ForegroundIndex = 0;
 				else if (code >= 40 && code <= 47)
-					a.cle2 = (byte)(code - 40 + 1);
+					a.BackgroundIndex = (byte)(code - 40 + 1);
 				else if (code == 49)
-					a.cle2 = 0;
+					a.BackgroundIndex = 0;
 				else if (code >= 90 && code <= 97)
 				{
-					a.i9j2 = (byte)(code - 90 + 1);
+					a.ForegroundIndex = (byte)(code - 90 + 1);
 					a.vwv1 = true;
 				}
 				else if (code >= 100 && code <= 107)
-					a.cle2 = (byte)(code - 100 + 1);
+					a.BackgroundIndex = (byte)(code - 100 + 1);
 				else if ((code == 38 || code == 48) && i + 1 < p.Length)
 				{
 					// 256-colour and RGB colours are reduced to the nearest of the eight ANSI ones.
 					int index = p[i + 1] == 5 && i + 2 < p.Length ? p[i + 2] % 8 : 7;
 					i += p[i + 1] == 5 ? 2 : 4;
 					if (code == 38)
-						a.i9j2 = (byte)(index + 1);
+						a.ForegroundIndex = (byte)(index + 1);
 					else
-						a.cle2 = (byte)(index + 1);
+						a.BackgroundIndex = (byte)(index + 1);
 				}
 			}
 			szz2 = a;
@@ -843,21 +843,21 @@ namespace GardaTec.Terminal
 	/// The tag of a command's exit note line: which command ran, how it ended, and the summary
 	/// (e.g. "2 errors") linked at the end of the note once its output was scanned.
 	/// </summary>
-	public class lw92 : IProjectContext
+	public class CommandExitNote : IProjectContext
 	{
-		readonly gyi2 _Controller;
+		readonly TerminalController _Controller;
 		readonly Executable _Program;
 		readonly TerminalEventArgs.ExitEventArgs _Exit;
 		readonly int _FirstLine;
 
-		public lw92(gyi2 controller, Executable program, TerminalEventArgs.ExitEventArgs exit, string message, int firstLine)
+		public CommandExitNote(TerminalController controller, Executable program, TerminalEventArgs.ExitEventArgs exit, string message, int firstLine)
 		{
 			_Controller = controller;
 			_Program = program;
 			_Exit = exit;
 			_FirstLine = firstLine;
 			Message = message;
-			lm62 = ElementStatusFactory.p5j(oh31 == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
+			NoteColor = ElementStatusFactory.p5j(oh31 == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
 		}
 
 		public string Message { get; }
@@ -866,7 +866,7 @@ namespace GardaTec.Terminal
 		public int oh31 => _Exit?.ExitCode ?? -1;
 
 		/// <summary>The colour of the note: success or failure.</summary>
-		public ChunkSource lm62 { get; }
+		public ChunkSource NoteColor { get; }
 
 		/// <summary>The attachment with the note's actions.</summary>
 		public IChatCommandHandler pgk2 { get; set; }

@@ -29,9 +29,9 @@ public interface IRegionTextProvider
 /// The quick actions of a finished terminal command, shown after the end of its exit note in the
 /// colour of the note.
 /// </summary>
-public class bcj2 : IRegionTextProvider, IEquatable<bcj2>
+public class CommandQuickActions : IRegionTextProvider, IEquatable<CommandQuickActions>
 {
-	public bcj2(tcz quickActions, ChunkSource color)
+	public CommandQuickActions(tcz quickActions, ChunkSource color)
 	{
 		QuickActions = quickActions;
 		Color = color;
@@ -41,8 +41,8 @@ public class bcj2 : IRegionTextProvider, IEquatable<bcj2>
 	public ChunkSource Color { get; }
 	public IEnumerable<EditAction> Items => QuickActions?.Items ?? Array.Empty<EditAction>();
 
-	public bool Equals(bcj2 other) => other != null && ReferenceEquals(QuickActions, other.QuickActions);
-	public override bool Equals(object obj) => Equals(obj as bcj2);
+	public bool Equals(CommandQuickActions other) => other != null && ReferenceEquals(QuickActions, other.QuickActions);
+	public override bool Equals(object obj) => Equals(obj as CommandQuickActions);
 	public override int GetHashCode() => QuickActions?.GetHashCode() ?? 0;
 }
 
@@ -69,7 +69,7 @@ namespace GardaTec.Terminal
 	/// <summary>
 	/// A clickable link over a run of terminal text: transparent (the text shows through),
 	/// underlined in the link's brush, with a hand cursor; a left click runs the action.
-	/// jtz1 is the link's rectangle relative to its line.
+	/// LinkArea is the link's rectangle relative to its line.
 	/// </summary>
 	public class tb23 : Control
 	{
@@ -78,13 +78,13 @@ namespace GardaTec.Terminal
 
 		public tb23(Rect area, IBrush brush, Action<tb23, PointerReleasedEventArgs> onClick)
 		{
-			jtz1 = area;
+			LinkArea = area;
 			_Brush = brush;
 			_OnClick = onClick;
 			Cursor = new Cursor(StandardCursorType.Hand);
 		}
 
-		public Rect jtz1 { get; }
+		public Rect LinkArea { get; }
 
 		public override void Render(DrawingContext context)
 		{
@@ -115,7 +115,7 @@ namespace GardaTec.Terminal
 
 	/// <summary>
 	/// A line element that puts a control (e.g. a tb23 link) on a layer of the editor, at the
-	/// control's rectangle relative to the line (jtz1 for a link, else the whole line).
+	/// control's rectangle relative to the line (LinkArea for a link, else the whole line).
 	/// </summary>
 	public class pgr2<T> : IEditorAttachable where T : Control
 	{
@@ -133,7 +133,7 @@ namespace GardaTec.Terminal
 		public PresenterKind LayoutKind { get; }
 		public ElementLayer Destination => _Destination;
 
-		Rect? Area => (Control as tb23)?.jtz1;
+		Rect? Area => (Control as tb23)?.LinkArea;
 
 		public Size Measure(Size availableSize)
 		{

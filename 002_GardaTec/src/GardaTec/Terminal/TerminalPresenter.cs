@@ -95,7 +95,7 @@ namespace GardaTec.Terminal
                     _Adapter?.SendTerminalInput(NewLineSequence, InputSource.Normal);
                     e.Handled = true;
                 }
-                else if (_Adapter?.Controller.xk72(evt.fhb1, false, evt.az13) ==
+                else if (_Adapter?.Controller.xk72(evt.Code, false, evt.Modifiers) ==
                          true)
                     e.Handled = true;
             }
@@ -107,10 +107,10 @@ namespace GardaTec.Terminal
             // is, so the terminal does not swallow window-close.
             if (FeatureFlags2.HostPathMode == PathMode.Unix)
             {
-                if (evt.a392(PortableKeyModifiers.Win))
+                if (evt.HasModifier(PortableKeyModifiers.Win))
                     return true;
             }
-            else if (evt.a392(PortableKeyModifiers.Alt) && evt.fhb1 == PortableKeyCode.F4)
+            else if (evt.HasModifier(PortableKeyModifiers.Alt) && evt.Code == PortableKeyCode.F4)
                 return true; //Ignore Alt+F4
             return false;
         }
@@ -150,19 +150,19 @@ namespace GardaTec.Terminal
                     // becomes Up/Down keys, but only when the controller accepts them.
                     if ((LastKnownKeyModifiers & PortableKeyModifiers.Alt) == 0)
                     {
-                        if (_Adapter.Controller?.xk72(w.a321() > 0
+                        if (_Adapter.Controller?.xk72(w.GetDelta() > 0
                                 ? PortableKeyCode.Up
                                 : PortableKeyCode.Down, false, PortableKeyModifiers.None) ==
                             true)
                         {
-                            e.cnx2(true);
+                            e.SetHandled(true);
                             return;
                         }
                     }
                 }
             }
 
-            _Adapter.Controller?.c51(e);
+            _Adapter.Controller?.ReportMouseWheel(e);
         }
 
         protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -200,8 +200,8 @@ namespace GardaTec.Terminal
         {
             if (a2 is KeyRoutingInfo.TextInputEventArgs kp)
             {
-                _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(kp.h5w1), InputSource.Normal);
-                a2.hfj1(true);
+                _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(kp.Characters), InputSource.Normal);
+                a2.SetHandled(true);
             }
             else if (a2 is KeyRoutingInfo.KeyInfo evt)
             {
@@ -209,38 +209,38 @@ namespace GardaTec.Terminal
                     return; //Let the system handle Win+... and Alt+F4 shortcuts
 
                 if (ProcessKeyPress(evt.z8a2()))
-                    a2.hfj1(true);
+                    a2.SetHandled(true);
             }
         }
 
         public bool ProcessKeyPress(ICommandArgs szk)
         {
             string str = null;
-            if (szk.djo1 == PortableKeyCode.Tab)
+            if (szk.Key == PortableKeyCode.Tab)
                 str = "\t";
-            else if (szk.djo1 == PortableKeyCode.Back)
+            else if (szk.Key == PortableKeyCode.Back)
                 str = "\x7f";
-            else if (szk.djo1 == PortableKeyCode.Return)
+            else if (szk.Key == PortableKeyCode.Return)
                 str = "\r";
             // The match is an exact equality on modifiers, so Ctrl+Alt+letter is not turned into a
             // control code.
-            if (szk.f8t2 == PortableKeyModifiers.Ctrl)
+            if (szk.Modifiers == PortableKeyModifiers.Ctrl)
             {
                 // Ctrl+A..Z become control codes 1..26. For example, Ctrl+C gives 0x03. Ctrl+[ , ]
                 // and \ give ESC, GS and FS, Ctrl+Return gives LF, and Ctrl+Shift+2 gives NUL.
-                if (szk.djo1 >= PortableKeyCode.A && szk.djo1 <= PortableKeyCode.Z)
-                    str = new string((char)(1 + (szk.djo1 - PortableKeyCode.A)), 1);
-                else if (szk.djo1 == PortableKeyCode.OemOpenBrackets)
+                if (szk.Key >= PortableKeyCode.A && szk.Key <= PortableKeyCode.Z)
+                    str = new string((char)(1 + (szk.Key - PortableKeyCode.A)), 1);
+                else if (szk.Key == PortableKeyCode.OemOpenBrackets)
                     str = "\x1b";
-                else if (szk.djo1 == PortableKeyCode.OemCloseBrackets)
+                else if (szk.Key == PortableKeyCode.OemCloseBrackets)
                     str = "\x1d";
-                else if (szk.djo1 == PortableKeyCode.OemPipe)
+                else if (szk.Key == PortableKeyCode.OemPipe)
                     str = "\x1c";
-                else if (szk.djo1 == PortableKeyCode.Return)
+                else if (szk.Key == PortableKeyCode.Return)
                     str = "\n";
             }
 
-            if (szk.f8t2 == (PortableKeyModifiers.Ctrl | PortableKeyModifiers.Shift) && szk.djo1 == PortableKeyCode.D2)
+            if (szk.Modifiers == (PortableKeyModifiers.Ctrl | PortableKeyModifiers.Shift) && szk.Key == PortableKeyCode.D2)
                 str = "\0";
 
             if (str != null)
@@ -248,7 +248,7 @@ namespace GardaTec.Terminal
                 _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(str), InputSource.Normal);
                 return true;
             }
-            else if (_Adapter?.Controller.xk72(szk.djo1, false, szk.f8t2) == true)
+            else if (_Adapter?.Controller.xk72(szk.Key, false, szk.Modifiers) == true)
                 return true;
 
             return false;
@@ -265,7 +265,7 @@ namespace GardaTec.Terminal
         private qtg<SpecialTerminalColor> ProvideSpecialBrushes()
         {
             return _SpecialBrushes ?? (_SpecialBrushes = _GUIServiceLocator.lxc()
-                                                             ?.f77?.dz81?.cg4<
+                                                             ?.ThemingEngine?.Engine?.GetEnumBrushes<
                                                                  SpecialTerminalColor>());
         }
 
@@ -277,7 +277,7 @@ namespace GardaTec.Terminal
         protected virtual qtg<DeviceTerminalColor> CreateDeviceBrushes()
         {
             return _GUIServiceLocator.lxc()
-                ?.f77?.dz81?.cg4<
+                ?.ThemingEngine?.Engine?.GetEnumBrushes<
                     DeviceTerminalColor>();
         }
 
@@ -316,7 +316,7 @@ namespace GardaTec.Terminal
             else if (e.IsPropertyMatch(IsAutoFocusReceiverProperty))
                 ApplyHideCaret();
             else if (e.IsPropertyMatch(TerminalHistorySizeProperty) && e.NewValue is int maxLines)
-                _Adapter.Controller.l8h(maxLines == 0 ? int.MaxValue : maxLines);
+                _Adapter.Controller.SetMaxLines(maxLines == 0 ? int.MaxValue : maxLines);
         }
 
         public event EventHandler RedirectFocus;
@@ -483,11 +483,11 @@ namespace GardaTec.Terminal
                     // Exit-note lines make only the summary a link, spanning from tr62 for v832
                     // characters. When there is no summary (v832 is 0), the code falls through to
                     // the per-cell URL scan.
-                    if (attr.vey2 is lw92 tag && tag.v832 > 0)
+                    if (attr.vey2 is CommandExitNote tag && tag.v832 > 0)
                     {
                         var tmp = new LinkSegment(tag.tr62, tag.tr62 + tag.v832)
                             { Action = tag.pgk2.OnLinkClicked };
-                        var rt = ProvideLinkPresenter(pos, existing, tmp, tag.lm62?.RawValueForColorMapping);
+                        var rt = ProvideLinkPresenter(pos, existing, tmp, tag.NoteColor?.RawValueForColorMapping);
                         return rt;
                     }
 
@@ -499,7 +499,7 @@ namespace GardaTec.Terminal
                     int firstUrlChar = -1;
                     for (int i = 0; i < attr.ago.Length; i++)
                     {
-                        if (attr.ago[i].auh1.pqb1?.IsValid == true)
+                        if (attr.ago[i].Link.pqb1?.IsValid == true)
                         {
                             firstUrlChar = i;
                             break;
@@ -510,13 +510,13 @@ namespace GardaTec.Terminal
                         return null;
                     //Find the limit of the URL
                     int url_limit = firstUrlChar + 1;
-                    while (url_limit < attr.ago.Length && attr.ago[url_limit].auh1.pqb1 ==
-                        attr.ago[firstUrlChar].auh1.pqb1)
+                    while (url_limit < attr.ago.Length && attr.ago[url_limit].Link.pqb1 ==
+                        attr.ago[firstUrlChar].Link.pqb1)
                         url_limit++;
                     //Create a link presenter and locate it from firstUrlChar till url_limit
 
                     return ProvideLinkPresenter(pos, existing,
-                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].auh1.pqb1 },null);
+                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].Link.pqb1 },null);
                 }
 
                 private ILayoutPresenter ProvideLinkPresenter(EditorLineContext pos, ILayoutPresenter existing,
@@ -532,7 +532,7 @@ namespace GardaTec.Terminal
                     {
                         // An existing link element at the same rectangle is kept rather than
                         // recreated.
-                        if (en.jtz1 == linkRect) //If the link has been already presented at this position
+                        if (en.LinkArea == linkRect) //If the link has been already presented at this position
                             return existing;
                     }
 
@@ -576,10 +576,10 @@ namespace GardaTec.Terminal
 
             Brush LocateBackgroundBrush(msc2.zuw2 a2)
             {
-                byte idx = a2.k6m1 ? a2.i9j2 : a2.cle2;
+                byte idx = a2.ReverseVideo ? a2.ForegroundIndex : a2.BackgroundIndex;
                 // idx - 1u is unsigned arithmetic, so idx 0 wraps to a huge value, misses TryGet,
                 // and uses the default brush. For example, idx 3 maps to _NormalBrushes[2].
-                return (idx > 0 ? _NormalBrushes.TryGet(idx - 1) : null) ?? GetDefaultBrush(a2.k6m1);
+                return (idx > 0 ? _NormalBrushes.TryGet(idx - 1) : null) ?? GetDefaultBrush(a2.ReverseVideo);
             }
 
             private Brush GetDefaultBrush(bool foreground)
@@ -629,8 +629,8 @@ namespace GardaTec.Terminal
                     {
                         foreach (var match in matches.EnsureNotNull())
                         {
-                            var px1 = _Presenter.ColumnToPixel(match.fhn1);
-                            var px2 = _Presenter.ColumnToPixel(match.fhn1 + match.y331);
+                            var px1 = _Presenter.ColumnToPixel(match.Position);
+                            var px2 = _Presenter.ColumnToPixel(match.Position + match.y331);
                             var special = _Presenter.ProvideSpecialBrushes();
                             blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
                                 special?.GetBrush(SpecialTerminalColor.SearchMatch)));
@@ -650,7 +650,7 @@ namespace GardaTec.Terminal
                             // A new segment starts whenever a cell's attributes differ from the
                             // previous cell. Each run from segmentStart up to i is one background
                             // block.
-                            if (i != 0 && !a.fkh1(prevAttributes))
+                            if (i != 0 && !a.IsSameAs(prevAttributes))
                             {
                                 // a non-empty segment needs to be created by the previous letter is different from the current one.
                                 var px1 = _Presenter.ColumnToPixel(segmentStart);
@@ -784,13 +784,13 @@ namespace GardaTec.Terminal
             private readonly ChunkSource _GrayedOutToken;
             private readonly ChunkSource _EchoToken;
 
-            private readonly elz2 _Colors;
+            private readonly LineAttributeTable _Colors;
 
             public void HandleClickWithModifiers(ClickModifiersArgs action)
             {
             }
 
-            public DocumentBackend(elz2 colors)
+            public DocumentBackend(LineAttributeTable colors)
             {
                 // There are nine entries per set, indices 0–8. An index past that gives a null
                 // token source from TryGet.
@@ -821,14 +821,14 @@ namespace GardaTec.Terminal
 
             public IEnumerable<LexToken> TokenizeLine(LexerLineInput input, ref LexerState ctx)
             {
-                var attr = _Colors.fi6(input.nls2);
+                var attr = _Colors.GetLineAttributes(input.nls2);
                 // A line that carries a command-exit tag is coloured as one token with the tag's
                 // colour, and no per-character attributes are used.
-                if (attr.vey2 is lw92 url)
+                if (attr.vey2 is CommandExitNote url)
                 {
-                    return new SingleItemList<LexToken>(new LexToken(url.lm62, 0, input.ncp1.Length, input.ncp1));
+                    return new SingleItemList<LexToken>(new LexToken(url.NoteColor, 0, input.ncp1.Length, input.ncp1));
                 }
-                else if (attr.l9r2)
+                else if (attr.IsGrayedOut)
                 {
                     return new SingleItemList<LexToken>(new LexToken(_GrayedOutToken, 0, input.ncp1.Length, input.ncp1));
                 }
@@ -845,7 +845,7 @@ namespace GardaTec.Terminal
                 for (int i = 0; i < length; i++)
                 {
                     var attributes = attr.ago[i];
-                    if (i != 0 && !attributes.fkh1(prevAttributes))
+                    if (i != 0 && !attributes.IsSameAs(prevAttributes))
                     {
                         var style = MakeToken(prevAttributes, segmentStart, i - segmentStart, input.ncp1);
                         rt.Add(style);
@@ -867,16 +867,16 @@ namespace GardaTec.Terminal
 
             private LexToken MakeToken(msc2.zuw2 attributes, int start, int len, string text)
             {
-                // In MakeToken the index choice is the reverse of LocateBackgroundBrush's: k6m1
-                // picks cle2 here but i9j2 there. The two methods must stay mirrored.
-                int idx = attributes.k6m1 ? attributes.cle2 : attributes.i9j2;
+                // In MakeToken the index choice is the reverse of LocateBackgroundBrush's: ReverseVideo
+                // picks BackgroundIndex here but ForegroundIndex there. The two methods must stay mirrored.
+                int idx = attributes.ReverseVideo ? attributes.BackgroundIndex : attributes.ForegroundIndex;
                 ChunkSource pv;
-                if (attributes.ffq2 is TerminalPresenter.EchoedText)
+                if (attributes.EchoedResult is TerminalPresenter.EchoedText)
                 {
                     pv = _EchoToken;
                 }
                 else if (idx == 0 /*Default sets*/)
-                    pv = attributes.k6m1 ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
+                    pv = attributes.ReverseVideo ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
                 else
                     pv = attributes.vwv1 ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
 
@@ -884,33 +884,33 @@ namespace GardaTec.Terminal
             }
         }
 
-        protected class PresenterAdapter : e9t1, mk21
+        protected class PresenterAdapter : ITerminalView, mk21
         {
             private TerminalPresenter _Presenter;
             private ITerminalHost _Backend;
-            public readonly gyi2 Controller;
+            public readonly TerminalController Controller;
 
             private DocumentWrapper _Document;
 
             public PresenterAdapter(TerminalPresenter presenter)
             {
                 _Presenter = presenter;
-                Controller = new gyi2(this, this);
+                Controller = new TerminalController(this, this);
             }
 
             private class DocumentWrapper : mov2, ChangeSource
             {
-                public readonly elz2 ColorStorage;
+                public readonly LineAttributeTable ColorStorage;
                 private readonly TextBuffer _InnerDocument;
                 public readonly EditorDocument5 OuterDocument;
                 private readonly PresenterAdapter _Adapter;
 
-                public DocumentWrapper(PresenterAdapter adapter, elz2 colors)
+                public DocumentWrapper(PresenterAdapter adapter, LineAttributeTable colors)
                 {
                     ColorStorage = colors;
                     _InnerDocument = new TextBuffer(null);
                     OuterDocument = new EditorDocument5(null, _InnerDocument, false, null, default);
-                    OuterDocument.bh1(new DocumentBackend(colors));
+                    OuterDocument.SetBackend(new DocumentBackend(colors));
                     OuterDocument.nt13(true);
                     _Adapter = adapter;
                     OuterDocument.vfa(new DynamicTagProvider(this, OuterDocument.zo5(), colors));
@@ -927,9 +927,9 @@ namespace GardaTec.Terminal
                 {
                     private readonly DocumentWrapper _Doc;
                     private readonly EditSession _Augmentations;
-                    private readonly elz2 _Colors;
+                    private readonly LineAttributeTable _Colors;
 
-                    public DynamicTagProvider(DocumentWrapper doc, EditSession augmentations, elz2 colors)
+                    public DynamicTagProvider(DocumentWrapper doc, EditSession augmentations, LineAttributeTable colors)
                     {
                         _Doc = doc;
                         _Augmentations = augmentations;
@@ -938,26 +938,26 @@ namespace GardaTec.Terminal
 
                     public void OnLineTokenized(LineTokenizedEventArgs ctx)
                     {
-                        if (_Colors.fi6(ctx.ynu2).vey2 is lw92 wr)
+                        if (_Colors.GetLineAttributes(ctx.ynu2).vey2 is CommandExitNote wr)
                         {
                             // Exit code 0 shows the success glyph, and any other code, including
                             // non-zero codes, shows the error glyph.
                             var glyph = wr.oh31 == 0 ? CommonVectorGlyph.Success : CommonVectorGlyph.Error;
-                            ctx.g34(0,
+                            ctx.AddMarkers(0,
                                 _Augmentations, new IRegionTextProvider[]
                                 {
-                                    new GlyphMarker(glyph, MarkerAlignment.None, wr.lm62) { Order = 2 }
+                                    new GlyphMarker(glyph, MarkerAlignment.None, wr.NoteColor) { Order = 2 }
                                 });
                             if (wr.pgk2?.QuickActions is var qa && qa != null)
                             {
                                 // Quick actions are anchored at int.MaxValue, which puts them
                                 // after the end of the line, while the status glyph sits at column
                                 // 0.
-                                ctx.g34(int.MaxValue,
+                                ctx.AddMarkers(int.MaxValue,
                                     _Augmentations,
                                     new IRegionTextProvider[]
                                     {
-                                        new bcj2((tcz)qa, wr.lm62)
+                                        new CommandQuickActions((tcz)qa, wr.NoteColor)
                                     });
                             }
                         }
@@ -974,7 +974,7 @@ namespace GardaTec.Terminal
 
                 public int LineCount => _InnerDocument.y1();
 
-                public string AllText => _InnerDocument.ap72();
+                public string AllText => _InnerDocument.GetText();
 
                 public void AppendLine(string s)
                 {
@@ -1040,8 +1040,8 @@ namespace GardaTec.Terminal
                 public void ResetContent()
                 {
                     _InnerDocument.zw3(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
-                    OuterDocument.hn4().ev3()
-                        .iv5(0); //Otherwise, the virtual scroll bar can be left in a positive position
+                    OuterDocument.GetView().GetScroller()
+                        .ScrollToLine(0); //Otherwise, the virtual scroll bar can be left in a positive position
                 }
             }
 
@@ -1114,7 +1114,7 @@ namespace GardaTec.Terminal
                     .yi4(SourceRange.Invalid);
             }
 
-            public mov2 CreateEmptyDocument(elz2 a2)
+            public mov2 CreateEmptyDocument(LineAttributeTable a2)
             {
                 return new DocumentWrapper(this, a2);
             }
@@ -1139,7 +1139,7 @@ namespace GardaTec.Terminal
             {
                 if ((a2 & tqa1.ContentChanged) != 0)
                 {
-                    _Document.OuterDocument.bu5();
+                    _Document.OuterDocument.InvalidateDocumentColorization();
                 }
             }
 
@@ -1155,7 +1155,7 @@ namespace GardaTec.Terminal
                 // The size is always passed to the controller. The backend is notified only when
                 // the size changes, so repeated resizes of the same size do not resend it.
                 var size = Controller.ibr();
-                Controller.edc2(size);
+                Controller.SetSize(size);
                 if (!size.Equals(_LastReportedTerminalSize))
                 {
                     _LastReportedTerminalSize = size;
@@ -1185,7 +1185,7 @@ namespace GardaTec.Terminal
                 _Presenter._GUIServiceLocator.lxc()?.w66()?.VerifyAccess();
                 if (evt is TerminalEventArgs.OutputEventArgs wt)
                 {
-                    Controller.flm2(wt.Text);
+                    Controller.WriteOutput(wt.Text);
                 }
                 else if (evt is TerminalEventArgs.ProcessResultEventArgs echo)
                 {
@@ -1194,7 +1194,7 @@ namespace GardaTec.Terminal
                     // later output goes back to the plain attributes.
                     var savedAttributes = Controller.szz2;
                     var ctx = savedAttributes;
-                    ctx.ffq2 = echo.Result;
+                    ctx.EchoedResult = echo.Result;
                     Controller.szz2 = ctx;
                     // A bare line break as the echoed name is not printed as text. Instead the
                     // cursor goes back by its current column and down one line, which keeps the
@@ -1228,7 +1228,7 @@ namespace GardaTec.Terminal
                                     else
                                         msg += "unknown exit code";
 
-                                    var tag = new lw92(Controller, sck.Setup.Program, cmd, msg,
+                                    var tag = new CommandExitNote(Controller, sck.Setup.Program, cmd, msg,
                                         sck.DocLine);
                                     tag.pgk2 = an.CreateCommandAttachment(tag);
                                     tag.vpe = Controller.v9x1(msg, tag);
@@ -1243,7 +1243,7 @@ namespace GardaTec.Terminal
                                             {
                                                 foreach (var h in parseResult?.Hyperlinks ?? new TextHyperlink[0])
                                                 {
-                                                    var limit = h.hod + h.iqj1;
+                                                    var limit = h.hod + h.Length;
                                                     // The hyperlink end is clamped to the current line
                                                     // length, because the line may have been shortened
                                                     // or be gone by the time the background job
@@ -1265,7 +1265,7 @@ namespace GardaTec.Terminal
                                                     // produced 3 errors" is 22 chars, so tr62 = 40 + 22
                                                     // - 8 = 54.
                                                     tag.tr62 = msg.Length + suffix.Length - tag.v832;
-                                                    Controller.jag2(tag.vpe, tag, msg + suffix);
+                                                    Controller.ReplaceTaggedLine(tag.vpe, tag, msg + suffix);
                                                 }
                                             }, null);
                                 }
@@ -1295,10 +1295,10 @@ namespace GardaTec.Terminal
                 }
             }
 
-            public msc2.k661 GetAttributesForDocumentLine(int a2)
+            public msc2.LineAttributes GetAttributesForDocumentLine(int a2)
             {
-                var kv = _Document?.ColorStorage?.fi6(a2);
-                return kv ?? new msc2.k661();
+                var kv = _Document?.ColorStorage?.GetLineAttributes(a2);
+                return kv ?? new msc2.LineAttributes();
             }
 
             public void GoToLine(int a2)
@@ -1328,7 +1328,7 @@ namespace GardaTec.Terminal
 
             public ITagCollection<T1> MakeAdapterForLogicalNumberBasedOverlay<T1>(ITagCollection<T1> r) where T1 : struct, Enum
             {
-                return _Document.OuterDocument.f4d1(r);
+                return _Document.OuterDocument.CreateTagSource(r);
             }
 
 
@@ -1358,7 +1358,7 @@ namespace GardaTec.Terminal
                 var reporter = presenter._GUIServiceLocator.lxc();
                 _Presenter.MidScrollBarOverlay = reporter == null
                     ? null
-                    : OverlayFactory.dut1(reporter.f77, _Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay(this));
+                    : OverlayFactory.CreateOverlay(reporter.ThemingEngine, _Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay(this));
                 Request = searchRequest;
                 _MatchedLinesInOrder = _Presenter._Adapter.FindMatchingLines(Request)
                     .ArraySelect(m => m.LineNumber);

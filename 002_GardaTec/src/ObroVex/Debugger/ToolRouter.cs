@@ -96,7 +96,7 @@ namespace ObroVex.Debugger
 		}
 	}
 
-	/// <summary>Collects the tools of a ToolRouter: np6 adds a tool class with the way to make it from a call, j94 gives the router.</summary>
+	/// <summary>Collects the tools of a ToolRouter: np6 adds a tool class with the way to make it from a call, Build gives the router.</summary>
 	public class ToolRouterBuilder<TContext>
 	{
 		readonly ToolRouter<TContext> _Router = new ToolRouter<TContext>();
@@ -108,7 +108,7 @@ namespace ObroVex.Debugger
 			return this;
 		}
 
-		public ToolRouter<TContext> j94() => _Router;
+		public ToolRouter<TContext> Build() => _Router;
 	}
 
 	/// <summary>Makes the builders of tool routers.</summary>

@@ -123,9 +123,9 @@ namespace DravidorDevTools.Parsing
 
         class TokenKinds : CompileSettings
         {
-            public override string ft6() => typeof(CSharpTokenType).FullName;
+            public override string GetTokenSourceName() => typeof(CSharpTokenType).FullName;
 
-            public override ChunkSource hc2(string name) => Enum.TryParse<CSharpTokenType>(name, out var type) ? GetToken(type) : null;
+            public override ChunkSource FindTokenKind(string name) => Enum.TryParse<CSharpTokenType>(name, out var type) ? GetToken(type) : null;
         }
     }
 }

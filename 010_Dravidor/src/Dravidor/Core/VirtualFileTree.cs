@@ -34,8 +34,6 @@ namespace Dravidor.Core
 
         public VirtualFolder GetRoot() => _root;
 
-        public VirtualFolder dcb1() => GetRoot();
-
         public void SetValue(string[] path, string value)
             => _root.RegisterElementRecursively(path, new Entry(path[path.Length - 1], value), VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);
 

@@ -50,7 +50,6 @@ namespace Dravidor.Core.Tools
 
 		public static string ParentFolderFromPath(string path) => GetDirectoryName(path);
 		public static string GoUp(string path) => GetDirectoryName(path);
-		public static string a3o(string path) => GetDirectoryName(path);
 
 		/// <summary>The extension with its dot (".c"), or "" when the name has none.</summary>
 		public static string GetExtension(string path)

@@ -63,7 +63,7 @@ namespace Dravidor.Core.Tools
 		{
 			var result = new SettingsTree(false);
 			foreach (var entry in values.EnumerateEntries())
-				result.ewm1(string.Join("/", entry.Key), entry.Value.Value);
+				result.SetValue(string.Join("/", entry.Key), entry.Value.Value);
 			return result;
 		}
 
@@ -118,7 +118,7 @@ namespace Dravidor.Core.Tools
 		}
 
 		/// <summary>Sets the entry under the path to the value.</summary>
-		public void ewm1(string path, string value) => Set(path, new SettingEntry(value));
+		public void SetValue(string path, string value) => Set(path, new SettingEntry(value));
 
 		void Set(string path, SettingEntry entry)
 			=> _Root.RegisterElementRecursively(path, entry, _AllowRepeatedNames ? VirtualFolder.ElementReplacementPolicy.AddMultipleElementsToTheSameLevel : VirtualFolder.ElementReplacementPolicy.ReplaceExistingRecursively);

@@ -38,12 +38,6 @@ namespace Dravidor.Core.Tools
 
 		public string yfr1 => Text;
 
-		public ulong aks2
-		{
-			get => Timestamp;
-			set => Timestamp = value;
-		}
-
 		public int s6c2
 		{
 			get => Depth;

@@ -1,6 +1,6 @@
 // The recorder of a debug session: RecordedTraceEvents keeps the tracepoint groups, the recorded
 // events and the stored source documents in memory while the session runs, and saves them into
-// the session's file when it is disposed (TraceFileFormat describes the file; ff12 reads it).
+// the session's file when it is disposed (TraceFileFormat describes the file; SavedTraceFile reads it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,7 +73,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The nesting level that the timeline filters by, or null.</summary>
 		ITracepointAttribute GetNestingLevel() => null;
 		/// <summary>The trace the tracepoint's events are in, or null.</summary>
-		TraceModel.Tracepoint2 ep4() => null;
+		TraceModel.Tracepoint2 GetTrace() => null;
 		/// <summary>Makes sure the definition's data is loaded before its events are read.</summary>
 		void vr2()
 		{
@@ -114,7 +114,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// <summary>
 	/// Decodes the data of the events of one kind of tracepoint.
 	/// </summary>
-	public abstract class TraceSchema : hok2
+	public abstract class TraceSchema : StoredTracepointSchema
 	{
 		public abstract SchemaReadResult ob3(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData);
 	}
@@ -142,19 +142,19 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// A source document stored with a trace, so a replay shows the source as it was: its path,
 	/// its contents (null when only the path is known) and their hash.
 	/// </summary>
-	public class wt92 : lcx2
+	public class wt92 : IProcessSource
 	{
 		public wt92(int id, DocumentPath path, byte[] contents)
 		{
 			ID = id;
-			axk2 = path;
-			cil2 = contents;
+			Path = path;
+			Contents = contents;
 			zdp = contents == null ? null : new ContentHash(contents);
 		}
 
 		public int ID { get; }
-		public DocumentPath axk2 { get; }
-		public byte[] cil2 { get; }
+		public DocumentPath Path { get; }
+		public byte[] Contents { get; }
 		public ContentHash zdp { get; }
 
 		public class ContentHash
@@ -197,9 +197,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>Moves to the next event in the direction given (Normal reads forward) and returns it; null at the end.</summary>
 		ITraceEvent ReadNextEvent(ReadMode mode);
 		/// <summary>The event the reader is at, or null.</summary>
-		ITraceEvent jn2();
-		/// <summary>Moves one event in the direction given.</summary>
-		void lw4(ReadMode mode) => ReadNextEvent(mode);
+		ITraceEvent GetCurrentEvent();
 	}
 
 	/// <summary>
@@ -225,7 +223,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		public int GetTotalEventCount() => _Trace.GetEventCount();
 
-		public ITraceEvent jn2() => _Position >= _First ? _Trace.GetEvent(_Position) : null;
+		public ITraceEvent GetCurrentEvent() => _Position >= _First ? _Trace.GetEvent(_Position) : null;
 
 		/// <summary>A backward read before any other starts at the last event.</summary>
 		public ITraceEvent ReadNextEvent(ReadMode mode)
@@ -290,7 +288,6 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	public static class TraceModel
 	{
 		public static ITraceEvent GetEvent(Tracepoint2 trace, int index) => trace?.GetEvent(index);
-		public static ITraceEvent loc2(Tracepoint2 trace, int index) => GetEvent(trace, index);
 
 		/// <summary>
 		/// The data of a trace: its events by serial number and the source documents they refer
@@ -387,7 +384,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				return null;
 			lock (_Documents)
 			{
-				var existing = _Documents.FirstOrDefault(d => d.axk2 == path);
+				var existing = _Documents.FirstOrDefault(d => d.Path == path);
 				if (existing != null)
 					return existing;
 				byte[] contents = text != null ? Encoding.UTF8.GetBytes(text) : _SourceProvider?.ResolveDocument(path, null, true)?.Contents;
@@ -494,8 +491,8 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 					w.Write(documents.Length);
 					foreach (var document in documents)
 					{
-						w.WriteText(document.axk2.FullPath);
-						w.WriteBytes(document.cil2);
+						w.WriteText(document.Path.FullPath);
+						w.WriteBytes(document.Contents);
 					}
 				});
 				if (_Annotations != null)
@@ -539,7 +536,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 			public bool IsTrailing() => Definition?.IsTrailing() ?? false;
 			public ITracepointAttribute GetNestingLevel() => Definition?.GetNestingLevel();
-			public TraceModel.Tracepoint2 ep4() => _Owner;
+			public TraceModel.Tracepoint2 GetTrace() => _Owner;
 			public void vr2() => Definition?.vr2();
 			public CodedTracepoint GetCodedTracepoint() => Definition?.GetCodedTracepoint();
 			public CodedTracepoint ToCodedTracepoint() => GetCodedTracepoint();

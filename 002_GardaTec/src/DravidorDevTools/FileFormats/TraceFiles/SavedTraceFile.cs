@@ -13,15 +13,15 @@ using DravidorDevTools.Documents;
 namespace DravidorDevTools.FileFormats.TraceFiles
 {
 	/// <summary>A saved debug session opened for replay: the file is read whole when it is opened.</summary>
-	public class ff12 : RecordedTraceEvents
+	public class SavedTraceFile : RecordedTraceEvents
 	{
-		readonly dqn2 _SchemaFactory;
+		readonly ITraceSchemaFactory _SchemaFactory;
 		readonly Dictionary<string, byte[]> _Parts;
 		bool _HeaderChanged;
 
 		/// <param name="schemaFactory">Decides how each tracepoint schema stored in the file is read.</param>
 		/// <exception cref="InvalidDataException">The file is not a recorded session, or it is damaged.</exception>
-		public ff12(string path, ISourceDocumentProvider sourceProvider, dqn2 schemaFactory)
+		public SavedTraceFile(string path, ISourceDocumentProvider sourceProvider, ITraceSchemaFactory schemaFactory)
 			: base(path, sourceProvider, new TraceOpenOptions(true), 0, null, null, null, null)
 		{
 			_SchemaFactory = schemaFactory;
@@ -63,7 +63,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				}
 				if (_Parts.ContainsKey(TraceFileFormat.Annotations))
 					using (var reader = Part(TraceFileFormat.Annotations))
-						fmt1.AdvancedEventAnnotationSets = TraceFileFormat.ReadAnnotationSets(reader);
+						FileHeader.AdvancedEventAnnotationSets = TraceFileFormat.ReadAnnotationSets(reader);
 			}
 			catch (Exception ex) when (!(ex is IOException) || ex is EndOfStreamException)
 			{
@@ -76,20 +76,20 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		Stream OpenPart(string name) => _Parts.TryGetValue(name, out var data) ? new MemoryStream(data, false) : null;
 
 		/// <summary>The file's header: what is stored with the session besides its events.</summary>
-		public Header fmt1 { get; } = new Header();
+		public Header FileHeader { get; } = new Header();
 
 		/// <summary>The header, to be changed before pwg2 writes it back.</summary>
 		public Header obh2()
 		{
 			_HeaderChanged = true;
-			return fmt1;
+			return FileHeader;
 		}
 
 		/// <summary>Writes the header's annotation sets back into the file, when they were taken to be changed (obh2).</summary>
 		public void pwg2()
 		{
-			if (_HeaderChanged && fmt1.AdvancedEventAnnotationSets != null)
-				TraceFileFormat.ReplacePart(TraceFilePath, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, fmt1.AdvancedEventAnnotationSets));
+			if (_HeaderChanged && FileHeader.AdvancedEventAnnotationSets != null)
+				TraceFileFormat.ReplacePart(TraceFilePath, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, FileHeader.AdvancedEventAnnotationSets));
 		}
 
 		/// <summary>The expression index stored with the events, or null.</summary>
@@ -100,10 +100,10 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public Stream pih2() => OpenPart("vars");
 
 		/// <summary>The source documents stored with their contents, as sources of the debugged process.</summary>
-		public StoredSource[] cl4() => Enumerable.Range(0, hi2()).Select(GetDocument).Where(d => d.cil2 != null).Select(d => new StoredSource(d)).ToArray();
+		public StoredSource[] GetStoredSources() => Enumerable.Range(0, GetDocumentCount()).Select(GetDocument).Where(d => d.Contents != null).Select(d => new StoredSource(d)).ToArray();
 
 		/// <summary>The number of source documents stored with the session.</summary>
-		public int hi2()
+		public int GetDocumentCount()
 		{
 			int count = 0;
 			while (GetDocument(count) != null)
@@ -115,7 +115,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		public wt92 gi(int index) => GetDocument(index);
 
 		/// <summary>The source file stored under the index, or null.</summary>
-		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is wt92 document ? new SavedFileRecord(document.axk2) : null;
+		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is wt92 document ? new SavedFileRecord(document.Path) : null;
 
 		/// <summary>The user header of the file (see t5p1), or null.</summary>
 		public byte[] GetMutableAreaContents() => _Parts.GetValueOrDefault(TraceFileFormat.UserHeader);
@@ -132,29 +132,29 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>A source of the debugged process, as the session stored it.</summary>
 		public class StoredSource
 		{
-			readonly lcx2 _Source;
+			readonly IProcessSource _Source;
 
-			public StoredSource(lcx2 source) => _Source = source;
+			public StoredSource(IProcessSource source) => _Source = source;
 
 			/// <summary>The source, or null when it cannot be used.</summary>
-			public lcx2 gx() => _Source;
+			public IProcessSource gx() => _Source;
 		}
 	}
 
 	/// <summary>Reads the schemas of the tracepoints stored in a trace, and makes their decoders.</summary>
-	public interface dqn2
+	public interface ITraceSchemaFactory
 	{
-		ke22 CreateDecoder(ref MemoryChunk chunk, v2h.oic context);
-		hok2 ReadSchema(ref MemoryChunk chunk, v2h.oic context);
+		ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, v2h.oic context);
+		StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, v2h.oic context);
 	}
 
 	/// <summary>Decodes the events of a stored tracepoint.</summary>
-	public interface ke22
+	public interface ITracepointDecoder
 	{
 	}
 
 	/// <summary>The schema of a stored tracepoint's events.</summary>
-	public class hok2
+	public class StoredTracepointSchema
 	{
 	}
 
@@ -171,9 +171,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// workspace's tracepoint source (WorkspaceStateTracker.ziy2) while a trace is open, its
 	/// indexing task being the reading of the sources' metadata.
 	/// </summary>
-	public interface k8z1 : ITracepointSource
+	public interface IProcessSourceSet : ITracepointSource
 	{
-		lcx2[] Sources { get; }
+		IProcessSource[] Sources { get; }
 		BackgroundTasks Metadata { get; }
 		event Action Invalidated;
 		x1i2 GetDocumentSource(DocumentPath path);
@@ -197,7 +197,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	}
 
 	/// <summary>A source of the debugged process (e.g. one of its images).</summary>
-	public interface lcx2
+	public interface IProcessSource
 	{
 	}
 
@@ -209,7 +209,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	public static class mn51
 	{
 		/// <summary>Reads the expression index stored with a trace.</summary>
-		public static TraceReaderFactory lma2(Stream stream) => ExpressionRegistry.ReadFrom(stream);
+		public static TraceReaderFactory ReadExpressionIndex(Stream stream) => ExpressionRegistry.ReadFrom(stream);
 	}
 }
 
@@ -218,7 +218,7 @@ namespace Dravidor.IDE.Framework.Debugging.Recording
 	public static class t5p1
 	{
 		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup), or null.</summary>
-		public static byte[] hrm1(string path) => DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.ReadPart(path, DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.UserHeader);
+		public static byte[] ReadMutableFileData(string path) => DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.ReadPart(path, DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.UserHeader);
 
 		/// <summary>Replaces the user header of a saved session file.</summary>
 		public static void UpdateMutableFileData(string path, byte[] header)
@@ -251,10 +251,10 @@ public class SessionWriter : IDisposable
 	public bool IsEnabled => _Enabled;
 
 	/// <summary>The recorded value of the expression, or null.</summary>
-	public DebugValue d142(WatchExpressionRequest expression) => null;
+	public DebugValue GetRecordedValue(WatchExpressionRequest expression) => null;
 
 	/// <summary>Writes the recorded values into the session's trace.</summary>
-	public void k47(Stream stream)
+	public void WriteValues(Stream stream)
 	{
 	}
 

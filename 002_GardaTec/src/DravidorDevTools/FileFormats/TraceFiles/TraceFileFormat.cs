@@ -9,7 +9,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 {
 	/// <summary>
 	/// The file of a recorded debug session (.dbgsession): a zip archive with one entry a part.
-	/// RecordedTraceEvents writes it when the session ends, ff12 reads it. The parts, each written
+	/// RecordedTraceEvents writes it when the session ends, SavedTraceFile reads it. The parts, each written
 	/// with a BinaryWriter (a null string is a false flag, else true and the string):
 	/// <list type="bullet">
 	/// <item>"userheader": the bytes the user may change later (bit 0 of the first: kept from cleanup).</item>

@@ -235,7 +235,7 @@ namespace ObroVex.GUI.DialogWindows
 				/// Created on first use; from then on Summary reads the configurator's setup, so
 				/// unsaved edits show in the row.
 				/// </summary>
-				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel.Engine, _hModel.dz1(), () => OnPropertyChanged(nameof(Name)), null));
+				public ModelConfigViewModel Configurator => _Configurator ?? (_Configurator = new ModelConfigViewModel(_ViewModel.Engine, _hModel.GetValue(), () => OnPropertyChanged(nameof(Name)), null));
 
 				public ModelKindIcon Icon { get; }
 
@@ -247,10 +247,10 @@ namespace ObroVex.GUI.DialogWindows
 				{
 					_ViewModel = viewModel;
 					_hModel = model;
-					Icon = (ModelKindIcon)model.dz1().ModelKindHint;
+					Icon = (ModelKindIcon)model.GetValue().ModelKindHint;
 				}
 
-				private LanguageModelSetup Summary => _Configurator?.Setup ?? _hModel.dz1();
+				private LanguageModelSetup Summary => _Configurator?.Setup ?? _hModel.GetValue();
 
 				public bool IsHidden
 				{

@@ -103,7 +103,7 @@ namespace ObroVex.GUI.DialogWindows
 				public bool IsChecked {get=>_IsChecked;set{_IsChecked=value;OnPropertyChanged(nameof(IsChecked));}}
 				public DocumentPath FullPath { get; }
 				public string FileName => FullPath.FileName;
-				public string Location => FileNameHelper.a3o(FullPath.FullPath);
+				public string Location => FileNameHelper.GetDirectoryName(FullPath.FullPath);
 				public int ErrorCount { get; }
 				public int WarningCount { get; }
 				bool _IsChecked;

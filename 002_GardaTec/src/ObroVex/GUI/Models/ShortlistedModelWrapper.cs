@@ -19,7 +19,7 @@ namespace ObroVex.GUI.Models
             source = modelRef;
             // The setup is dereferenced once here and cached, so later reads see the setup as it
             // was at construction.
-            setup = modelRef.dz1();
+            setup = modelRef.GetValue();
         }
         public override string ToString() => setup.ToString();
 
@@ -28,6 +28,6 @@ namespace ObroVex.GUI.Models
         /// Hidden models are dropped before sorting, so the result holds only visible setups, most
         /// recently used first; an empty input gives an empty array.
         /// </summary>
-        public static ShortlistedModelWrapper[] SortByLastUse(IEnumerable<ItemHolder<LanguageModelSetup>> refs) => refs.Where(x => !x.dz1().IsHidden).Select(x => new ShortlistedModelWrapper(x)).OrderByDescending(x => x.setup.Statistics.LastUseTime).ToArray();
+        public static ShortlistedModelWrapper[] SortByLastUse(IEnumerable<ItemHolder<LanguageModelSetup>> refs) => refs.Where(x => !x.GetValue().IsHidden).Select(x => new ShortlistedModelWrapper(x)).OrderByDescending(x => x.setup.Statistics.LastUseTime).ToArray();
     }
 }

@@ -66,7 +66,7 @@ namespace ObroVex.GUI.RegexEditor
 				var nk = KeyEventConverter.ToKeyInfo(e);
 				// Ctrl+Enter starts the same AI edit as the start button; plain Enter does nothing
 				// here.
-				if (nk.a392(PortableKeyModifiers.Control) && nk.Key == PortableKeyCode.Enter)
+				if (nk.HasModifier(PortableKeyModifiers.Control) && nk.Key == PortableKeyCode.Enter)
 				{
 					Model.AIEditModel.StartGeneration();
 				}

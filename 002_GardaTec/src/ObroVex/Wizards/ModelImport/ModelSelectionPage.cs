@@ -104,7 +104,7 @@ namespace ObroVex.Wizards.ModelImport
 					if (_ClientSetup?.Name != null)
 						foreach (var setup in _Engine.Annotations.LanguageModels)
 						{
-							var s = setup.dz1();
+							var s = setup.GetValue();
 							if (s?.Key.ClientInstance != _ClientSetup.Name)
 								continue;
 							// Keyed by model ID, so a later known model with the same ID replaces

@@ -32,7 +32,7 @@ namespace ObroVex.Wizards.ModelImport
 			public ModelImpl(AIEditingEngine engine) : base("Model Location")
 			{
 				_Engine = engine;
-				_Setups = _Engine.Annotations.GetChatClientSetups().Select(ac => ac.dz1()).ToArray();
+				_Setups = _Engine.Annotations.GetChatClientSetups().Select(ac => ac.GetValue()).ToArray();
 
 				// Pre-fills the remote host from the first Ollama setup not on localhost.
 				foreach (var setup in _Setups)

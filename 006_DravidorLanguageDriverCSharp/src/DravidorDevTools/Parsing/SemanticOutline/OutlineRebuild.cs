@@ -93,7 +93,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 
         public string FormatName(IndexableName name, NameFormat format) => name.GetFullName(_Separator, format);
 
-        public string ij2() => _Language;
+        public string GetLanguageKey() => _Language;
     }
 
     /// <summary>Groups outline nodes that stand next to each other.</summary>

@@ -10,13 +10,13 @@ namespace Dravidor.Core.Settings
         public string ush1;
 
         /// <summary>True when there is such a source.</summary>
-        public bool lep2() => !string.IsNullOrEmpty(wbi);
+        public bool HasSource() => !string.IsNullOrEmpty(wbi);
     }
 
     /// <summary>The loader named by an IconEnumAttribute: it tells where the icons come from.</summary>
     public abstract class IconSourceFactory
     {
-        public abstract IconSourceInfo c22();
+        public abstract IconSourceInfo GetSourceInfo();
     }
 
     /// <summary>A set of icons for the values of an enum.</summary>

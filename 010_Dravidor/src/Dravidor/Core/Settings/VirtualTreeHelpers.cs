@@ -148,7 +148,6 @@ namespace Dravidor.Core.Settings
         }
 
         public static readonly TreeBinder Instance = new TreeBinder();
-        public static TreeBinder e501 => Instance;
 
         /// <summary>A context with the plain formatter, for containers outside a settings root.</summary>
         public static BindingContext GetCurrentContext() => new BindingContext(new LogicalFormatter());

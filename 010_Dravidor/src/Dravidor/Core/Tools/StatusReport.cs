@@ -42,7 +42,7 @@ namespace Dravidor.Core.Tools
         }
 
         public StatusReport(Exception ex, object extraObject = null)
-            : this(StatusReportType.Error, GetInnermostException(ex)?.Message, () => l5j1(ex, null), extraObject)
+            : this(StatusReportType.Error, GetInnermostException(ex)?.Message, () => FormatExceptionChain(ex, null), extraObject)
         {
             Exception = ex;
         }
@@ -96,7 +96,7 @@ namespace Dravidor.Core.Tools
         /// <summary>
         /// The exception chain as text, outermost first, each with its type, message and stack.
         /// </summary>
-        public static string l5j1(Exception ex, string heading)
+        public static string FormatExceptionChain(Exception ex, string heading)
         {
             var sb = new StringBuilder();
             if (!string.IsNullOrEmpty(heading))
@@ -116,6 +116,6 @@ namespace Dravidor.Core.Tools
         /// A crash report: the version and time, then the exception chain.
         /// </summary>
         public static string Format(Exception ex, string version)
-            => l5j1(ex, $"Version: {version}\r\nTime: {DateTime.Now:u}");
+            => FormatExceptionChain(ex, $"Version: {version}\r\nTime: {DateTime.Now:u}");
     }
 }

@@ -157,8 +157,8 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     if (InnerNode is SettingsTree.SettingEntry n)
                     {
                         var items = (n.td6() ?? "").Split('|');
-                        _PrimaryShortcut = ICommandArgs.l5a(items.TryGet(0));
-                        _SecondaryShortcut = ICommandArgs.l5a(items.TryGet(1));
+                        _PrimaryShortcut = ICommandArgs.Parse(items.TryGet(0));
+                        _SecondaryShortcut = ICommandArgs.Parse(items.TryGet(1));
                     }
                 }
 

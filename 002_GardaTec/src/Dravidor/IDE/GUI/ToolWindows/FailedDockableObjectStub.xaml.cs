@@ -55,7 +55,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				_Exception = Exception;
 				// Details are formatted once at construction; the handler must not be null,
 				// whereas the exception may be.
-				ErrorDetails = Exception == null ? null : Dravidor.Core.Tools.StatusReport.l5j1(Exception, null);
+				ErrorDetails = Exception == null ? null : Dravidor.Core.Tools.StatusReport.FormatExceptionChain(Exception, null);
 			}
 			
 			public string ErrorTitle
@@ -93,7 +93,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				// With no exception, ErrorDetails stays null, and GlobalErrorHandler may then be
 				// null as well.
 				if (Exception != null)
-					ErrorDetails = Dravidor.Core.Tools.StatusReport.l5j1(Exception, null);
+					ErrorDetails = Dravidor.Core.Tools.StatusReport.FormatExceptionChain(Exception, null);
 			}
 			
 			public string ErrorTitle

@@ -53,7 +53,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				ErrorReporter2.ShowError(this, localException);
 			}
 		}
 		private void GridListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -65,7 +65,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				ErrorReporter2.ShowError(this, localException);
 			}
 		}
 		private void RemoveFixedSet_Click(object sender, RoutedEventArgs e)
@@ -76,7 +76,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			}
 			catch (Exception localException)
 			{
-				ErrorReporter2.a7(this, localException);
+				ErrorReporter2.ShowError(this, localException);
 			}
 		}
 		
@@ -205,7 +205,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				{
 					// The first time a language is seen, its context is created and the list is
 					// announced as changed; after that, the context's driver is refreshed.
-					_KnownLanguages[Language.zz()] = Context = new LanguageContext(new LanguageOption(Language.zz(), Language.lq3()));
+					_KnownLanguages[Language.zz()] = Context = new LanguageContext(new LanguageOption(Language.zz(), Language.GetLanguageName()));
 					OnPropertyChanged(nameof(KnownLanguages));
 				}
 				Context.DriverIfKnown = Language;
@@ -335,7 +335,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				if (e == null)
 					return;
 				var node = Tree.GetSelectedItem()?.ylp() ?? default(IndexableName);
-				if (!node.h3p2())
+				if (!node.IsValid())
 					return;
 				_IDE.core.navigator.BeginSearch(e, new FileNode(node));
 			}
@@ -424,7 +424,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                         foreach (var Symbol in Args.Symbols.EnsureNotNull())
 						{
 							TopLevelNodes.Add(Symbol);
-							AttachPresenterAndLocateSelectedNodeRecursively(Symbol, Op.Request.fou2(), ref BestNode);
+							AttachPresenterAndLocateSelectedNodeRecursively(Symbol, Op.Request.GetTarget(), ref BestNode);
 						}
 
                         if (BestNode != null)
@@ -450,7 +450,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					
 					// Checked after the children, so with several matches the last node visited
 					// wins.
-					if (IndexableName.bpn2(Node.ylp(), TargetLocation))
+					if (IndexableName.HaveSameComponents(Node.ylp(), TargetLocation))
 						BestNode = Node;
 				}
 
@@ -468,7 +468,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					DisposeHelper.Dispose(ref _Timer);
 					// Refreshes the status every 500 ms while the search runs; any previous timer
 					// is disposed first so only one is active.
-					_Timer = UiTimer.he31(_Model._Control, 500, _Model.UpdateStatus, null);
+					_Timer = UiTimer.Start(_Model._Control, 500, _Model.UpdateStatus, null);
 					// Records the edit generation so BeginUpdating(true) can skip the search when
 					// nothing was edited.
 					_LastEditGeneration = _Model._IDE.core.globalEditTracker.EditGeneration;
@@ -506,7 +506,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						BeginUpdatingWithRequest(new LookupRequest(_NodesExpandedByUser) { x491 = MaxResults });
 				}
 				
-				void INodeExpansionObserver.itn1(ISymbolNodePresenter Node, bool Expanded, bool Initial)
+				void INodeExpansionObserver.OnExpansionChanged(ISymbolNodePresenter Node, bool Expanded, bool Initial)
 				{
 					try
 					{

@@ -31,7 +31,7 @@ namespace Dravidor.GUI.Portable.Controls
             public TTarget RootObject { get; set; }
 
             /// <summary>The intermediate root: the object that entries are added to while building.</summary>
-            public object gld2 { get; set; }
+            public object IntermediateRootObject { get; set; }
 
             /// <summary>Tells when building has finished.</summary>
             public BuildCompletion rcs2 { get; }
@@ -49,7 +49,7 @@ namespace Dravidor.GUI.Portable.Controls
             }
 
             object IRootObjectProvider.RootObject => RootObject;
-            object IRootObjectProvider.IntermediateRootObject => gld2;
+            object IRootObjectProvider.IntermediateRootObject => IntermediateRootObject;
 
             public IReadOnlyList<object> DirectParentsStack => _parents;
 

@@ -73,7 +73,7 @@ namespace Dravidor.GUI.Portable.SimpleMessageBox
         public void ReportException(Exception exception)
         {
             var box = new AdvancedMessageBox(_host, StatusReport.GetInnermostException(exception)?.Message, _host.Title ?? _host.AppName, CommonMessageBoxImageType.Error, null, ItemState.Pending);
-            box.SetDetailProvider("Show details", () => StatusReport.l5j1(exception, null));
+            box.SetDetailProvider("Show details", () => StatusReport.FormatExceptionChain(exception, null));
             _host.ShowWindowModal(box);
         }
 

@@ -138,7 +138,7 @@ namespace Dravidor.IDE.GUI.Documents.Special
 						IsTemporaryFile = ((_MutableAreaContents != null) ? (_MutableAreaContents.FirstOrDefault<byte>() & 1) : 0) == 0;
 						RecordedEvents = list.ToArray();
 						List<SavedFileWrapper> list2 = new List<SavedFileWrapper>();
-						for (int j = 0; j < traceFile.hi2(); j++)
+						for (int j = 0; j < traceFile.GetDocumentCount(); j++)
 						{	
 							SavedFileRecord traceFileSummary = traceFile.GetStoredFileSummary(j);
 							// Null summaries are skipped, so stored indexes can have gaps; Index,

@@ -109,7 +109,7 @@ namespace Dravidor.GUI.Portable.Controls.Advanced
 		public GridListBox()
 		{
 			CanUserResizeColumns = true;
-			KeyEventHooks.ci41(this, (s, e) =>
+			KeyEventHooks.AddPreviewKeyDownHandler(this, (s, e) =>
 			{
 				if (e.Key == Key.Space)
 					ToggleItemsChecked?.Invoke(this, new CheckedItems<object>(SelectedItems.OfType<object>().ToArray()));
