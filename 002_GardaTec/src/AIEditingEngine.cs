@@ -168,7 +168,7 @@ public class AIEditingEngine : DocumentHostBase
             _AnnotationsController = new AnnotationsToggleController(this);
 
         _Flags = flags;
-        workspaceServices.AnnotationFactories?.nq3(new ScopePopupFactory());
+        workspaceServices.AnnotationFactories?.Register(new ScopePopupFactory());
         ModelStorage = new AISheetCollection(ideHost.Cache.AppDataFolder);
     }
 
@@ -202,7 +202,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     private void OnWorkspaceChanged(object sender, EventArgs e)
     {
-        string root = IdeHost.Cache.Workspace.tj5().RootPath;
+        string root = IdeHost.Cache.Workspace.GetLocation().RootPath;
 
         if (root == null)
             UserDataFolder = default;
@@ -300,7 +300,7 @@ public class AIEditingEngine : DocumentHostBase
 
     internal void AbortActiveSession() => ActiveSession?.OnStateChanged();
 
-    public Stream CreateStream(HttpRequest request, CancellationRegistration registration) => IdeHost.Services.mwl1(request, registration);
+    public Stream CreateStream(HttpRequest request, CancellationRegistration registration) => IdeHost.Services.OpenStream(request, registration);
 
     /// <summary>
     /// Every bit of feature must be licensed, not just one of them. Missing license info counts as
@@ -375,7 +375,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public void LoadTutorialSession(TutorialSummary tutorial, StructuredEditingContext ctx)
     {
-        var folder = IdeHost.Cache.Workspace.tj5().RootPath;
+        var folder = IdeHost.Cache.Workspace.GetLocation().RootPath;
 
         var detailsPath = Path.Combine(folder, tutorial.DetailsFile);
         if (!File.Exists(detailsPath))
@@ -470,7 +470,7 @@ public class AIEditingEngine : DocumentHostBase
             {
                 for (int i = 2;; i++)
                 {
-                    string newName = NameSanitizer.phb(name) + string.Format("_{0}", i) + NameSanitizer.t7j1(name);
+                    string newName = NameSanitizer.phb(name) + string.Format("_{0}", i) + NameSanitizer.GetExtension(name);
                     if (!existingNames.Contains(newName) && !addedNames.Contains(newName))
                     {
                         name = newName;
@@ -535,7 +535,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     public string HandleRemoteRequest(string requestText)
     {
-        var request = ConfigSerializer.oy91<RemoteScopeRequest>(requestText, new Type[0]);
+        var request = ConfigSerializer.LoadFromString<RemoteScopeRequest>(requestText, new Type[0]);
         if (request is RemoteScopeRequest.NewSession newSession)
         {
             if (ActiveSession != null)
@@ -576,47 +576,47 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     internal ToolRouter<IDEControlCallContext> BuildControlRouter(string[] capabilities, MessageSeverity2 severity)
     {
-        var router = new udo().ulx1<IDEControlCallContext>();
+        var router = new udo().CreateBuilder<IDEControlCallContext>();
         foreach (string capability in capabilities ?? new string[0])
         {
             if (capability == "debugger:run")
             {
-                router.np6<DebugToolCatalog.AddBreakpoint>(x => new DebugToolCatalog.AddBreakpoint(x));
-                router.np6<DebugToolCatalog.RemoveBreakpoint>(x => new DebugToolCatalog.RemoveBreakpoint(x));
-                router.np6<DebugToolCatalog.QueryThreads>(x => new DebugToolCatalog.QueryThreads(x));
-                router.np6<ResumeCommand>(x => new ResumeCommand(x));
-                router.np6<RestartTargetCommand>(x => new RestartTargetCommand(x));
-                router.np6<AskUserActionTool>(x => new AskUserActionTool(x));
-                router.np6<ReportCriticalErrorTool>(x => new ReportCriticalErrorTool(x));
+                router.AddTool<DebugToolCatalog.AddBreakpoint>(x => new DebugToolCatalog.AddBreakpoint(x));
+                router.AddTool<DebugToolCatalog.RemoveBreakpoint>(x => new DebugToolCatalog.RemoveBreakpoint(x));
+                router.AddTool<DebugToolCatalog.QueryThreads>(x => new DebugToolCatalog.QueryThreads(x));
+                router.AddTool<ResumeCommand>(x => new ResumeCommand(x));
+                router.AddTool<RestartTargetCommand>(x => new RestartTargetCommand(x));
+                router.AddTool<AskUserActionTool>(x => new AskUserActionTool(x));
+                router.AddTool<ReportCriticalErrorTool>(x => new ReportCriticalErrorTool(x));
             }
             if (capability == "debugger:context")
             {
-                router.np6<DebugToolCatalog.QueryStackFrames>(x => new DebugToolCatalog.QueryStackFrames(x));
+                router.AddTool<DebugToolCatalog.QueryStackFrames>(x => new DebugToolCatalog.QueryStackFrames(x));
             }
             if (capability == "debugger:batch")
             {
-                router.np6<ExecuteBatchRequest>(x => new ExecuteBatchRequest(x));
+                router.AddTool<ExecuteBatchRequest>(x => new ExecuteBatchRequest(x));
             }
             if (capability == "debugger:data")
             {
-                router.np6<DebugToolCatalog.EvaluateExpression>(x => new DebugToolCatalog.EvaluateExpression(x));
-                router.np6<DebugToolCatalog.GetExpressionChildren>(x => new DebugToolCatalog.GetExpressionChildren(x));
-                router.np6<DebugToolCatalog.ReadRawMemory>(x => new DebugToolCatalog.ReadRawMemory(x));
+                router.AddTool<DebugToolCatalog.EvaluateExpression>(x => new DebugToolCatalog.EvaluateExpression(x));
+                router.AddTool<DebugToolCatalog.GetExpressionChildren>(x => new DebugToolCatalog.GetExpressionChildren(x));
+                router.AddTool<DebugToolCatalog.ReadRawMemory>(x => new DebugToolCatalog.ReadRawMemory(x));
             }
             else if (capability == "symbols:lookup")
             {
-                router.np6<SymbolLookupTools.LookupSymbolFromCode>(x => new SymbolLookupTools.LookupSymbolFromCode(x));
+                router.AddTool<SymbolLookupTools.LookupSymbolFromCode>(x => new SymbolLookupTools.LookupSymbolFromCode(x));
                 if (severity != MessageSeverity2.Error)
-                    router.np6<SymbolLookupTools.LoadFunctionForLocation>(x => new SymbolLookupTools.LoadFunctionForLocation(x));
+                    router.AddTool<SymbolLookupTools.LoadFunctionForLocation>(x => new SymbolLookupTools.LoadFunctionForLocation(x));
             }
             else if (capability == "edit:start")
             {
-                router.np6<RequestCodeEdit>(x => new RequestCodeEdit(x));
+                router.AddTool<RequestCodeEdit>(x => new RequestCodeEdit(x));
             }
         }
 
         if (IdeHost.Cache.DebugSession is IDebugSessionController debugger && debugger.IsActive)
-            router.np6<SymbolLookupTools.LoadEntireFile>(x => new SymbolLookupTools.LoadEntireFile(x));
+            router.AddTool<SymbolLookupTools.LoadEntireFile>(x => new SymbolLookupTools.LoadEntireFile(x));
 
         return router.Build();
     }

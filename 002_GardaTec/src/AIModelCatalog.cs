@@ -70,46 +70,46 @@ public class AIModelCatalog
 			var driver = _drivers.GetOrDefault(setup.DriverID ?? "") ?? throw new Exception("Unknown driver ID:" + setup.DriverID);
 			setup.Name = driver.ServiceName;
 			int index = 1;
-			while (_clientSetups.t8b(setup.Name) != null)
+			while (_clientSetups.FindByKey(setup.Name) != null)
 				setup.Name = driver.ServiceName + (++index);
 		}
 
 		// Saving under an existing name updates that entry in place rather than adding a second
 		// one.
-		var existing = _clientSetups.t8b(setup.Name);
+		var existing = _clientSetups.FindByKey(setup.Name);
 		if (existing != null)
 		{
-			existing.vq3(setup);
+			existing.SetValue(setup);
 			return existing;
 		}
-		return _clientSetups.tp62(setup);
+		return _clientSetups.AddNew(setup);
 	}
 
-	public IEnumerable<ItemHolder<ChatCompletionClientSetup>> GetChatClientSetups() => _clientSetups.m6o2();
+	public IEnumerable<ItemHolder<ChatCompletionClientSetup>> GetChatClientSetups() => _clientSetups.GetItems();
 
 	public ItemHolder<LanguageModelSetup> SaveLanguageModelSetup(LanguageModelSetup setup, bool overwriteExisting = false)
 	{
 		// Without overwriteExisting the setup is always added, even if the key is already stored.
 		if (overwriteExisting)
 		{
-			var existing = _languageModels.t8b(setup.Key);
+			var existing = _languageModels.FindByKey(setup.Key);
 			if (existing != null)
 			{
-				existing.vq3(setup);
+				existing.SetValue(setup);
 				return existing;
 			}
 		}
-		return _languageModels.tp62(setup);
+		return _languageModels.AddNew(setup);
 	}
 
 	public ChatCompletionClientSetup FindChatClient(string name)
 	{
 		if (name == EvaluationClientInstance)
 			return new ChatCompletionClientSetup { DriverID = "com.dravidor.model-evaluation" };
-		return _clientSetups.t8b(name)?.GetValue();
+		return _clientSetups.FindByKey(name)?.GetValue();
 	}
 
-	public ItemHolder<LanguageModelSetup> FindLanguageModel(LanguageModelKey key) => _languageModels.t8b(key);
+	public ItemHolder<LanguageModelSetup> FindLanguageModel(LanguageModelKey key) => _languageModels.FindByKey(key);
 
 	/// <summary>
 	/// Disposing the returned handle clears the active service only if it was not replaced in the
@@ -125,7 +125,7 @@ public class AIModelCatalog
 		});
 	}
 
-	public IEnumerable<ItemHolder<LanguageModelSetup>> LanguageModels => _languageModels.m6o2();
+	public IEnumerable<ItemHolder<LanguageModelSetup>> LanguageModels => _languageModels.GetItems();
 
 	public void RemoveLanguageModel(LanguageModelKey key)
 	{

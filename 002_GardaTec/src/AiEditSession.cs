@@ -73,9 +73,9 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		return tracker;
 	}
 
-	private void OnContextEvent(object sender, smz2 e)
+	private void OnContextEvent(object sender, SettingsChangedEventArgs e)
 	{
-		if (e is smz2.lto)
+		if (e is SettingsChangedEventArgs.lto)
 			ReloadSession();
 	}
 
@@ -99,7 +99,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		ShortlistedModels = ShortlistedModelWrapper.SortByLastUse(host.Annotations.LanguageModels);
 		SelectedModel = ShortlistedModels.FirstOrDefault(x => selectedModelKey.HasValue && x.setup.Key == selectedModelKey.Value) ?? ShortlistedModels.FirstOrDefault();
 
-		var templates = host.AdvancedPromptTemplates.m6o2()
+		var templates = host.AdvancedPromptTemplates.GetItems()
 			.Select(x => new PromptTemplateItem(x))
 			.OrderBy(x => x.SortOrder);
 

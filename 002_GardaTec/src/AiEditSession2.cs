@@ -805,7 +805,7 @@ internal class AiEditSession2 : RequestViewModel
 				}
 			}
 
-			var projectDir = workspace.tj5().RootPath;
+			var projectDir = workspace.GetLocation().RootPath;
 
 			foreach (var kv in contentSources)
 			{
@@ -1056,7 +1056,7 @@ internal class AiEditSession2 : RequestViewModel
 				{
 					var updatedModel = _Model.GetValue();
 					updatedModel.Statistics.Update(summary, default(DateTime));
-					_Model.vq3(updatedModel);
+					_Model.SetValue(updatedModel);
 				}
 				catch
 				{

@@ -147,9 +147,9 @@ public static class AppHostWpfExtensions
 		var tree = new VirtualFileTree(false);
 		foreach (var entry in settings.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
 		{
-			string path = y541.pw01(entry, '/');
-			values[path] = entry.td6();
-			tree.SetValue(path.Split('/'), entry.td6());
+			string path = SettingsPathHelper.GetPath(entry, '/');
+			values[path] = entry.GetValue();
+			tree.SetValue(path.Split('/'), entry.GetValue());
 		}
 		icons.MergeTree(tree);
 		_LoadedIconSettings.AddOrUpdate(icons, values);
@@ -223,8 +223,8 @@ public class WpfGlyphCatalog
 	{
 		foreach (var entry in settings.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
 		{
-			string path = y541.pw01(entry, '/');
-			_Values[path] = entry.td6();
+			string path = SettingsPathHelper.GetPath(entry, '/');
+			_Values[path] = entry.GetValue();
 			_LoadedPaths.Add(path);
 		}
 	}

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 /// <summary>
 /// The cancellation signal of a background job. dv() tells whether the job was cancelled;
 /// wh() registers a callback that runs when it is (at once, when the flag is set and the job
-/// is already cancelled); Cancel() and men2() raise the signal once, running each callback once.
+/// is already cancelled); Cancel() and Cancel() raise the signal once, running each callback once.
 /// Jobs derive from it (or hold one) to implement CancelFlag and CancellationRegistration.
 /// </summary>
 public class BackgroundTaskBase : CancelFlag, CancellationRegistration
@@ -65,9 +65,6 @@ public class BackgroundTaskBase : CancelFlag, CancellationRegistration
 		if (errors != null)
 			throw new AggregateException(errors);
 	}
-
-	/// <summary>Raises the signal when the operation the token belongs to is over.</summary>
-	public void men2() => Cancel();
 
 	void Unregister(Action callback)
 	{

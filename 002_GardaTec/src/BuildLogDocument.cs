@@ -27,8 +27,6 @@ public static class SearchIndex
 			Line = line;
 		}
 
-		public int y331 => Length;
-
 		public bool Equals(SearchMatch other) => Position == other.Position && Length == other.Length && Line == other.Line;
 		public override bool Equals(object obj) => obj is SearchMatch other && Equals(other);
 		public override int GetHashCode() => (Position * 397) ^ Length ^ (Line << 16);
@@ -150,7 +148,7 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 		else
 		{
 			int last = _Text.GetLineCount() - 1;
-			_Text.zw3(null, new TextEdit(SourceRange.MakeEmpty(new SourceCoordinates(last, _Text.GetLine(last).Text.Length)), "\n" + text, ReplaceMode.NotUndoable));
+			_Text.ApplyEditBatch(null, new TextEdit(SourceRange.MakeEmpty(new SourceCoordinates(last, _Text.GetLine(last).Text.Length)), "\n" + text, ReplaceMode.NotUndoable));
 		}
 		_Lines.AddRange(added);
 		_Generation++;

@@ -7,7 +7,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 	private IBuildMessageRegexHost host;
 	private RegexTestingModel model;
 	private readonly AIEditingEngine engine;
-	private readonly ObroVex.GUI.RegexEditor.BuildMessageRegexesPage sec1;
+	private readonly ObroVex.GUI.RegexEditor.BuildMessageRegexesPage page;
 
 	/// <summary>
 	/// Needs a regex host for hostID; the model is given regexHost's current sheet and this
@@ -20,7 +20,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 		host = regexHost;
 		model = new RegexTestingModel(engine, regexHost.BuildMessageRegexes, this, regexHost.UserFriendlyName);
 		model.UnsavedChanged += OnModelUnsavedChanged;
-		sec1 = new ObroVex.GUI.RegexEditor.BuildMessageRegexesPage(model);
+		page = new ObroVex.GUI.RegexEditor.BuildMessageRegexesPage(model);
 		this.engine = engine;
 	}
 
@@ -28,7 +28,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 
 	public string Title => "Build Message Regexes";
 
-	public object EmbeddedPresenter => sec1;
+	public object EmbeddedPresenter => page;
 
 	public event ChangeEventHandler<IDocument> IsUnsavedChanged;
 

@@ -30,7 +30,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		_snapshot = snapshot;
 		_doc = doc;
 		// The folder of the workspace: files below it are described relative to it.
-		_projectAncestorPath = session.IdeHost.Cache.Workspace.tj5().RootPath;
+		_projectAncestorPath = session.IdeHost.Cache.Workspace.GetLocation().RootPath;
 
 		_asyncSearch = new SearchProvider(this);
 		_asyncSearch.ResultsChanged += SearchUpdated;

@@ -39,14 +39,14 @@ public class CommandMap
 
         public void Load(SettingsTree settings)
         {
-            foreach (var t in settings.s6t().AllChildrenRecursively)
+            foreach (var t in settings.GetRoot().AllChildrenRecursively)
             {
                 var entry = t as SettingsTree.SettingEntry;
                 if (entry != null)
                 {
-                    // Stored as "primary | secondary". A secondary that fails zns2 is dropped, and
+                    // Stored as "primary | secondary". A secondary that fails HasKey is dropped, and
                     // the binding keeps only the primary.
-                    var parts = entry.td6().Split('|').Select(x => x.Trim()).ToArray();
+                    var parts = entry.GetValue().Split('|').Select(x => x.Trim()).ToArray();
                     var pr = ICommandArgs.Parse(parts[0]);
                     var str = new KeyBinding()
                     {
@@ -56,21 +56,21 @@ public class CommandMap
                     if (parts.Length > 1)
                     {
                         var pr2 = ICommandArgs.Parse(parts[1]);
-                        if (pr2.zns2())
+                        if (pr2.HasKey())
                             str.Secondary = pr2;
                     }
 
-                    bindings[y541.pw01(t, '/')] = str;
+                    bindings[SettingsPathHelper.GetPath(t, '/')] = str;
                 }
             }
         }
 
         public void Remove(SettingsTree settings)
         {
-            foreach (var t in settings.s6t().AllChildrenRecursively)
+            foreach (var t in settings.GetRoot().AllChildrenRecursively)
             {
                 if (t is SettingsTree.SettingEntry)
-                    bindings[y541.pw01(t, '/')] = default;
+                    bindings[SettingsPathHelper.GetPath(t, '/')] = default;
             }
         }
 
@@ -80,7 +80,7 @@ public class CommandMap
             foreach (var kvp in bindings)
             {
                 var path = kvp.Key.Replace('.', '/');
-                if (kvp.Value.Secondary.zns2())
+                if (kvp.Value.Secondary.HasKey())
                 items.SetValue(path, $"{kvp.Value.Primary} {KeySeparator} {kvp.Value.Secondary}");
                 else
                     items.SetValue(path,kvp.Value.Primary.ToString());

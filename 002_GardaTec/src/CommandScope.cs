@@ -120,7 +120,7 @@ internal class CommandScope : NodeOptions
                         var k = command.Status;
                         // Commands without a usable primary key get no binding, even when a
                         // secondary key is set.
-                        if (k.Primary.zns2())
+                        if (k.Primary.HasKey())
                             AddBinding(new CommandBinding(t, node.target, command), k);
                     }
 
@@ -129,7 +129,7 @@ internal class CommandScope : NodeOptions
                         foreach (var command in subBinding.entry.Commands)
                         {
                             var k = command.Status;
-                            if (k.Primary.zns2())
+                            if (k.Primary.HasKey())
                                 AddBinding(new CommandBinding(t, subBinding.target, command, subBinding.subTarget), k);
                         }
                     }
@@ -140,9 +140,9 @@ internal class CommandScope : NodeOptions
 
     private void AddBinding(CommandBinding binding, CommandMap.KeyBinding keys)
     {
-        if (keys.Primary.zns2())
+        if (keys.Primary.HasKey())
             AddBinding(binding, keys.Primary);
-        if (keys.Secondary.zns2())
+        if (keys.Secondary.HasKey())
             AddBinding(binding, keys.Secondary);
     }
 
@@ -175,7 +175,7 @@ internal class CommandScope : NodeOptions
     /// Only one handle may be active at a time. A second BeginScope throws until the first handle
     /// is disposed.
     /// </summary>
-    public svs1 BeginScope(object objectFromCommandContext = null)
+    public ICommandScopeHandle BeginScope(object objectFromCommandContext = null)
     {
         if (activeHandle != null)
             throw new Exception("This command scope is already handled by " + activeHandle.Description);
@@ -262,7 +262,7 @@ internal class CommandScope : NodeOptions
         }
     }
 
-    class ScopeHandle : svs1, KeyboardShortcutSink, IDisposable
+    class ScopeHandle : ICommandScopeHandle, KeyboardShortcutSink, IDisposable
     {
         private CommandScope scope;
         private object owner;

@@ -92,7 +92,6 @@ public static class ConfigSerializer
 
 	public static XmlElement Wrap(object obj, string elementName, bool withNamespaces) => SerializeToElement(obj, elementName, withNamespaces);
 
-	public static T oy91<T>(string xml, Type[] extraTypes) => LoadFromString<T>(xml, extraTypes);
 	public static void SaveToFile(object obj, string path, Type[] extraTypes) => Save(obj, path, extraTypes);
 	public static T LoadFromFile<T>(string path) => Load<T>(path);
 	public static T LoadFromXmlFile<T>(string path) => Load<T>(path);

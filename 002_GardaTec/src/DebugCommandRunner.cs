@@ -20,7 +20,7 @@ internal class DebugCommandRunner
     public DebugCommandRunner(MainWorkspace workspace, DebuggerControlSession controlSession, CallContextSnapshot context)
     {
         _workspace = workspace;
-        _dispatcher = workspace.Services.w66();
+        _dispatcher = workspace.Services.GetDispatcher();
         _controlSession = controlSession;
         _context = context;
     }
@@ -224,20 +224,20 @@ internal class DebugCommandRunner
                                     }
                                     else
                                     {
-                                        DebugInfo.DebugMethodInfo methodInfo = snapshot.zw42();
+                                        DebugInfo.DebugMethodInfo methodInfo = snapshot.GetDebugInfo();
                                         if (methodInfo.HasFrames())
                                         {
                                             FrameTextBuilder builder = new FrameTextBuilder();
                                             using (FrameTextBuilder.MarkupBlock block = builder.BeginObject())
                                             {
                                                 ResultWriterBase.StopStateWriter writer = new ResultWriterBase.StopStateWriter();
-                                                DebugInfo.SequencePointGroup pointGroup = snapshot.zw42().vge2.TryGet(index);
+                                                DebugInfo.SequencePointGroup pointGroup = snapshot.GetDebugInfo().Threads.TryGet(index);
                                                 // A frame with no source mapping writes nothing, so
                                                 // the reply can be empty while still being marked as
                                                 // a success.
                                                 if (pointGroup.Frames != null)
                                                 {
-                                                    writer.WriteFrames(block, snapshot.zw42().s1c1, pointGroup, _context.Variables, AIEditingEngine.DebugValueFormatting);
+                                                    writer.WriteFrames(block, snapshot.GetDebugInfo().SelectedThreadIndex, pointGroup, _context.Variables, AIEditingEngine.DebugValueFormatting);
                                                 }
                                             }
                                             // The hash is stored only after the frames were
@@ -297,7 +297,7 @@ internal class DebugCommandRunner
                                                     // The batch script is taken from the raw function
                                                     // arguments of the call. If it is missing, the value
                                                     // is null and ExecuteBatch receives null.
-                                                    string value = ((executeBatchRequest.CallObject as IDebugCallObject)?.qi61?.TryLookupByPath("function.arguments") as DravidorDevTools.FileFormats.JSONObject.String)?.Value;
+                                                    string value = ((executeBatchRequest.CallObject as IDebugCallObject)?.RawCall?.TryLookupByPath("function.arguments") as DravidorDevTools.FileFormats.JSONObject.String)?.Value;
                                                     string result = ExecuteBatch(swapper, value);
                                                     executeBatchRequest.CallObject.CompleteWithText(result, ToolCompletionStatus.Success);
                                                     batchCount++;

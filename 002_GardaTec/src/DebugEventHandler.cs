@@ -10,7 +10,7 @@ using DravidorDevTools.FileFormats.TraceFiles;
 /// </summary>
 public class DebugEventHandler : TraceSchema
 {
-	public override SchemaReadResult ob3(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData)
+	public override SchemaReadResult ReadEvent(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData)
 	{
 		var info = DebugInfo.DebugMethodInfo.Read(ref stream);
 		return new SchemaReadResult(info, new RecordedFrames(info.Expressions ?? Array.Empty<ExpressionEntry>()));
@@ -23,7 +23,7 @@ public class DebugEventHandler : TraceSchema
 
 		public RecordedFrames(ExpressionEntry[] entries) => _Entries = entries;
 
-		public Evaluator ze6(int threadIndex, int frameIndex) => new RecordedFrame(_Entries.Where(e => e.ThreadIndex == threadIndex && e.FrameIndex == frameIndex).ToArray());
+		public Evaluator GetEvaluator(int threadIndex, int frameIndex) => new RecordedFrame(_Entries.Where(e => e.ThreadIndex == threadIndex && e.FrameIndex == frameIndex).ToArray());
 
 		/// <summary>A debug-stop event records no type definitions, so no type's location is found in it.</summary>
 		public ExpressionPath? bv(TypeInfo type) => null;
@@ -40,7 +40,7 @@ public class DebugEventHandler : TraceSchema
 
 		public EvaluatedValues Evaluate(ExpressionOptions options)
 		{
-			var values = _Entries.Select(e => (DebugValue)new s3l1(e.Node.Name, e.Node.Value, null, default(NodeFlag))).ToArray();
+			var values = _Entries.Select(e => (DebugValue)new TextDebugValue(e.Node.Name, e.Node.Value, null, default(NodeFlag))).ToArray();
 			return new PathHelper.DecodedValues(values, null).Evaluate(options);
 		}
 	}

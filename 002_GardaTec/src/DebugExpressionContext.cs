@@ -34,7 +34,7 @@ public class DebugExpressionContext
 	/// Remembers the context menu that the expression views fill, so that a popup can tell whether
 	/// it is open.
 	/// </summary>
-	public void t6y2(ContextMenu menu) => _PopupContextMenu = menu;
+	public void SetPopupContextMenu(ContextMenu menu) => _PopupContextMenu = menu;
 
 	public ContextMenu GetPopupContextMenu() => _PopupContextMenu;
 }

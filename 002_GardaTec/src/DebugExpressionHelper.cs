@@ -65,7 +65,7 @@ public static class DebugExpressionHelper
 				address = Address.Value,
 				length = Length,
 				offset = SourceLocation?.OffsetWithinLine ?? 0,
-				rqp2 = SourceLocation?.SourceLocation ?? default,
+				sourceLocation = SourceLocation?.SourceLocation ?? default,
 			};
 		}
 	}

@@ -26,7 +26,7 @@ public class DebugExpressionMenuBuilder
 	{
 		// Done before the menu is cleared and refilled, so the same ContextMenu instance can be
 		// reused on every open.
-		_context.t6y2(m);
+		_context.SetPopupContextMenu(m);
 
 		// True only when at least one current item yields a non-null GetLiveMemorySource(); a null es() result
 		// counts as false. This gates the Live Watch entry and is passed to twc1 for the graph
@@ -66,18 +66,18 @@ public class DebugExpressionMenuBuilder
 				AddWatchCommands(m, node, kb, WatchTarget.Graph, evalAddress);
 			m.Items.Add(new Separator());
 
-			var addr = node.mbe1();
+			var addr = node.GetAddress();
 			if (addr != null)
 			{
 				m.Items.Add(Item(
-					string.Format("Go to '0x{0:x8}' in Memory Window", addr.w4b),
-					() => _context.Session.Navigator.ShowMemory(addr.w4b, 0L, node.Name)));
+					string.Format("Go to '0x{0:x8}' in Memory Window", addr.Address),
+					() => _context.Session.Navigator.ShowMemory(addr.Address, 0L, node.Name)));
 
 				if (_context.Session?.CurrentTarget != null)
 				{
 					m.Items.Add(Item(
-						string.Format("Go to code at '0x{0:x8}'", addr.w4b),
-						() => _context.Session.ResolveAddress(new AddressExpression.AbsoluteAddress(addr.w4b))?.AddHandler(OnCodeLocated)));
+						string.Format("Go to code at '0x{0:x8}'", addr.Address),
+						() => _context.Session.ResolveAddress(new AddressExpression.AbsoluteAddress(addr.Address))?.AddHandler(OnCodeLocated)));
 
 					// Runs when the lookup finishes; anything that is not a DisassemblyBlock with
 					// a valid location ends in a warning rather than navigation.
@@ -92,7 +92,7 @@ public class DebugExpressionMenuBuilder
 							_context.Session.Navigator.GoToSource(block.Location, block, false);
 							return;
 						}
-						kb.CommonMessageBox.Show(string.Format("Could not find any code at 0x{0:x8}", addr.w4b), CommonMessageBoxImageType.Warning);
+						kb.CommonMessageBox.Show(string.Format("Could not find any code at 0x{0:x8}", addr.Address), CommonMessageBoxImageType.Warning);
 					}
 				}
 			}
@@ -110,24 +110,24 @@ public class DebugExpressionMenuBuilder
 				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.iff((address, size) =>
 					{
 						// The size is narrowed to int for the breakpoint call.
-						_context.Session.zs5().CreateDataBreakpoint(address, (int)size);
+						_context.Session.Navigator.CreateDataBreakpoint(address, (int)size);
 					})));
 			}
 
-			// The "View As" formats only apply when the node has an address; a null r7m1() means
+			// The "View As" formats only apply when the node has an address; a null GetDisplayFormat() means
 			// the default format.
-			if (node.mbe1() != null)
+			if (node.GetAddress() != null)
 			{
 				var addrBasedFormats = new MenuItem() { Header = $"View '{node.Name}' As" };
-				addrBasedFormats.Items.Add(CheckItem("Default", node.r7m1() == null, () =>
+				addrBasedFormats.Items.Add(CheckItem("Default", node.GetDisplayFormat() == null, () =>
 				{
 					node.SetDisplayFormat(null);
 				}));
-				addrBasedFormats.Items.Add(CheckItem("IP Address", node.r7m1() is IpAddressFormat, () =>
+				addrBasedFormats.Items.Add(CheckItem("IP Address", node.GetDisplayFormat() is IpAddressFormat, () =>
 				{
 					node.SetDisplayFormat(new IpAddressFormat());
 				}));
-				addrBasedFormats.Items.Add(CheckItem("Bitmask", node.r7m1() is BitmaskFormat, () =>
+				addrBasedFormats.Items.Add(CheckItem("Bitmask", node.GetDisplayFormat() is BitmaskFormat, () =>
 				{
 					node.SetDisplayFormat(new BitmaskFormat());
 				}));
@@ -138,7 +138,7 @@ public class DebugExpressionMenuBuilder
 			var numericRadix = node.zbd() as FormatProvider;
 			if (numericRadix != null)
 			{
-				var formats = numericRadix.su4();
+				var formats = numericRadix.GetChoices();
 				// Only offered when there is a real choice; with zero or one format the submenu is
 				// left out.
 				if (formats != null && formats.Length > 1)
@@ -148,7 +148,7 @@ public class DebugExpressionMenuBuilder
 					{
 						// The entry is checked when the provider's current value equals this
 						// format's key.
-						var mi = CheckItem(format.r51(), numericRadix.q01() == format.ur5(), () =>
+						var mi = CheckItem(format.GetName(), numericRadix.GetSelectedKey() == format.GetKey(), () =>
 						{
 							node.SelectNumericFormat(numericRadix, format);
 							_context.wey.MarkUnsaved();
@@ -166,7 +166,7 @@ public class DebugExpressionMenuBuilder
 			m.Items.Add(new Separator());
 			m.Items.Add(CheckItem("Show type column", columnSettings.IsVisible(), () =>
 			{
-				columnSettings.qmn1(!columnSettings.IsVisible());
+				columnSettings.SetVisible(!columnSettings.IsVisible());
 			}));
 		}
 		m.Items.Add(new Separator());
@@ -223,7 +223,7 @@ public class DebugExpressionMenuBuilder
 				if (ex != null)
 					kb.ReportException(ex);
 				else if (resolvedLoc.IsValid)
-					session.zs5().r53(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
+					session.Navigator.GoToSource(resolvedLoc, new SourceLocationResult(resolvedLoc, null), false);
 				else
 					kb?.CommonMessageBox.Show(node.Name + " does not contain any location information", CommonMessageBoxImageType.Warning);
 			}
@@ -258,21 +258,21 @@ public class DebugExpressionMenuBuilder
 	}
 
 	/// <summary>
-	/// man1() gives the full expression path; null means none could be built, and the user is
+	/// GetFullName() gives the full expression path; null means none could be built, and the user is
 	/// warned instead.
 	/// </summary>
 	private void AddWatch(DebugExpressionNode node, WatchTarget watchList, string customExpression, ErrorReporter2 kb)
 	{
-		string fullName = node.man1();
+		string fullName = node.GetFullName();
 		if (fullName != null)
 		{
 			try
 			{
 				var request = new WatchExpressionRequest(fullName);
 				if (watchList == WatchTarget.Graph)
-					_context.Session.zs5().PlotExpression(request, customExpression);
+					_context.Session.Navigator.PlotExpression(request, customExpression);
 				else
-					_context.Session.zs5().uu2(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
+					_context.Session.Navigator.AddToWatch(request, watchList == WatchTarget.LiveWatch ? "LiveMemory" : null, null);
 			}
 			catch (Exception ex)
 			{

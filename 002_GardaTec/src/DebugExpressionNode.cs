@@ -56,28 +56,28 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	public object zbd() => _Value;
 
 	/// <summary>The full expression of the node, from its root; null when it cannot be built.</summary>
-	public string man1() => (_Value as ValueNodeBase)?.FullName ?? Expression;
-	public string FullName => man1();
+	public string GetFullName() => (_Value as ValueNodeBase)?.FullName ?? Expression;
+	public string FullName => GetFullName();
 
 	/// <summary>Starts looking up where the value's symbol is defined; null when the value has no symbol.</summary>
 	public IDeferredResult<DebuggerSourceLocation> BeginLocatingDefinition() => (_Value as ValueNodeBase)?.BeginLocatingDefinition();
 
 	/// <summary>The address of the value, or null when it has none.</summary>
-	public NodeAddress mbe1() => (_Value as AddressInfo)?.Address is ulong address ? new NodeAddress(address) : null;
+	public NodeAddress GetAddress() => (_Value as AddressInfo)?.Address is ulong address ? new NodeAddress(address) : null;
 
 	/// <summary>
 	/// Calls the action with the value's address and size, when both are known.
 	/// </summary>
 	public void iff(Action<ulong, long> action)
 	{
-		var address = mbe1();
+		var address = GetAddress();
 		ulong? size = (_Value as ValueNodeBase)?.Size;
 		if (address != null && size.HasValue)
-			action(address.w4b, (long)size.Value);
+			action(address.Address, (long)size.Value);
 	}
 
 	/// <summary>The display format chosen for the value (IP address, bitmask); null for the default.</summary>
-	public object r7m1() => _DisplayFormat;
+	public object GetDisplayFormat() => _DisplayFormat;
 
 	public void SetDisplayFormat(object format)
 	{
@@ -160,7 +160,7 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	public string TypeText => _Value?.Type;
 	/// <summary>Only the typed rows of an editable collection (and its empty last row) take a new expression.</summary>
 	public bool IsNameReadOnly => !(IsTopLevel() && _Owner?.IsEditable == true);
-	public string AddressText => mbe1() is NodeAddress a ? "0x" + a.w4b.ToString("x8") : null;
+	public string AddressText => GetAddress() is NodeAddress a ? "0x" + a.Address.ToString("x8") : null;
 	public string SizeText => (_Value as ValueNodeBase)?.Size?.ToString();
 	/// <summary>Whether the row can have children (the value reported some, or has not loaded them yet).</summary>
 	public bool HasChildren => _Value?.Children != null && (_Value.Children.HasLoaded != true || (_Value.Children.Items?.Length ?? 0) > 0);
@@ -287,9 +287,9 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	/// </summary>
 	public class NodeAddress
 	{
-		public NodeAddress(ulong address) => w4b = address;
+		public NodeAddress(ulong address) => Address = address;
 
-		public ulong w4b { get; }
+		public ulong Address { get; }
 	}
 }
 
@@ -307,11 +307,11 @@ public class FormatProvider
 		_Current = current;
 	}
 
-	public Choice[] su4() => _Choices;
+	public Choice[] GetChoices() => _Choices;
 	/// <summary>The key of the chosen format.</summary>
-	public object q01() => _Current;
+	public object GetSelectedKey() => _Current;
 
-	public void Select(Choice choice) => _Current = choice?.ur5();
+	public void Select(Choice choice) => _Current = choice?.GetKey();
 
 	public class Choice
 	{
@@ -324,8 +324,8 @@ public class FormatProvider
 			_Key = key;
 		}
 
-		public string r51() => _Name;
-		public object ur5() => _Key;
+		public string GetName() => _Name;
+		public object GetKey() => _Key;
 	}
 }
 

@@ -102,8 +102,6 @@ public static class DebugInfo
 		/// <summary>Why the program stopped, as the debugger described it (null when it did not).</summary>
 		public string StopReason;
 
-		public SequencePointGroup[] vge2 => Threads;
-		public int s1c1 => SelectedThreadIndex;
 		public int CurrentThreadIndex => SelectedThreadIndex;
 
 		/// <summary>
@@ -257,8 +255,6 @@ public static class DebugInfo
 		/// The file slot as readers of recorded events count it: one-based, 0 for no file.
 		/// </summary>
 		public int OneBasedFileIndex => FileIndex + 1;
-		public int yuj1 => LineIndex;
-		public string t1e => FunctionName;
 		public string pwf => Arguments;
 		public IFrameDetails rme => Details;
 	}

@@ -29,7 +29,6 @@ public interface DebugProcess
 	ulong? TargetTimestamp => null;
 
 	// The call forms that the session classes use for the members above.
-	ulong? s12() => TargetTimestamp;
 	/// <summary>Why the process last stopped: a stop at its breakpoint, or null.</summary>
 	BreakpointStopEvent GetLastStopEvent() => Breakpoint == null ? null : new BreakpointStopEvent(Breakpoint);
 	DebugThread GetCurrentThread() => Frames;

@@ -37,7 +37,6 @@ public interface DebuggerSession
 
 	IMemoryReader GetReader() => RegisterProvider;
 	DebuggerUI GetDebuggerGUI() => Navigator;
-	DebuggerUI zs5() => Navigator;
 	DebuggerService[] GetServices() => Frames;
 	IDebugSessionHandle GetActiveTarget() => CurrentTarget;
 	void AddStateHandler(EventHandler<DisassemblyStateArgs> handler) => ExecutionStateChanged += handler;

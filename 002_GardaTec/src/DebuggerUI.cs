@@ -25,12 +25,10 @@ public interface DebuggerUI
 	void ActivateThread(DebuggerGuiCommand command) => ExecuteCommand(command);
 	void RunCommand(DebuggerGuiCommand command) => ExecuteCommand(command);
 	IOpenedDocument GetDocumentEditor(DebuggerSourceLocation location, DisassemblyBlock block, bool noActivate) => GoToSource(location, block, noActivate);
-	IOpenedDocument r53(DebuggerSourceLocation location, DisassemblyBlock block, bool noActivate) => GoToSource(location, block, noActivate);
 	void AddWatch(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
 	void AddToGraph(WatchExpressionRequest request, string engineId) => PlotExpression(request, engineId);
 	void ShowTarget(DebugProcess process) => OnTargetStopped(process);
 	IDisposable AcquireLock() => BringToForeground();
-	void uu2(WatchExpressionRequest request, string engineId, WatchRequestSink sink) => AddToWatch(request, engineId, sink);
 
 	/// <summary>Runs the button of an expression's detail popup (show the string, open the memory, add to the graph window).</summary>
 	void OpenDetail(DetailWrapperBase detail);

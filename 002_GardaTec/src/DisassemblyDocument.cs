@@ -149,7 +149,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 		{
 			var instruction = instructions[line];
 			_LineAddresses[line] = instruction.address;
-			var source = new DebugExpressionHelper.InstructionSource { SourceLocation = instruction.rqp2, OffsetWithinLine = instruction.offset };
+			var source = new DebugExpressionHelper.InstructionSource { SourceLocation = instruction.sourceLocation, OffsetWithinLine = instruction.offset };
 			AttachAnnotation(line, new DebugExpressionHelper.DocumentPosition(instruction.address, instruction.text, instruction.length, source, scope));
 		}
 	}

@@ -21,7 +21,7 @@ public class DisassemblyLine
 namespace DravidorDevTools.Debugging
 {
 	/// <summary>
-	/// A request for lines near an address: where to start (Start), on which side of it (y561) and
+	/// A request for lines near an address: where to start (Start), on which side of it (Side) and
 	/// how many lines (Count).
 	/// </summary>
 	public readonly struct DisassemblyRange
@@ -29,12 +29,12 @@ namespace DravidorDevTools.Debugging
 		public DisassemblyRange(AddressExpression start, AddressSide side, int count)
 		{
 			Start = start;
-			y561 = side;
+			Side = side;
 			Count = count;
 		}
 
 		public AddressExpression Start { get; }
-		public AddressSide y561 { get; }
+		public AddressSide Side { get; }
 		public int Count { get; }
 	}
 }

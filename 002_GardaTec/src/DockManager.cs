@@ -200,7 +200,7 @@ class DockManager : Dravidor.Core.Tools.NotifyPropertyChangedImpl, IDockingHost
         if (RootContents != null && destroyTabContents)
         {
             foreach (var t in RootContents.GetTabs())
-                t.wcb2(new DockPosition(LoadStage.Linking));
+                t.NotifyDockAction(new DockPosition(LoadStage.Linking));
         }
         RootContents = null;
         // Snapshot, because notifying windows can change the container list that is cleared right

@@ -11,40 +11,40 @@ public class DocumentPositionProvider : ITextSource, ITextSelection, ITextCaret,
 	{
 		this.host = document;
 		// The mapper is built once from the document's text object at construction time.
-		this.positionMapper = new PositionMapper(document.nd6());
+		this.positionMapper = new PositionMapper(document.GetTextBuffer());
 	}
 
 	public SourceCoordinates GetCaretCoordinates()
 	{
-		return host.wt().zb6();
+		return host.wt().GetCaret();
 	}
 
-	public int LineCount => host.nd6().y1();
+	public int LineCount => host.GetTextBuffer().GetLineCount();
 
 	public DravidorDevTools.Editor.Interfaces.EditingParameters EditingParameters => host.GetEditingParameters();
 
 	public SourceCoordinates GetCoordinates(int offset)
 	{
-		return positionMapper.m3y(offset);
+		return positionMapper.GetCoordinates(offset);
 	}
 
 
 
 	public int GetOffset(SourceCoordinates coordinates)
 	{
-		return positionMapper.vk7(coordinates);
+		return positionMapper.GetOffset(coordinates);
 	}
 
 	public int GetLineOffset(int line)
 	{
-		return host.nd6().zn5(line).uyo2();
+		return host.GetTextBuffer().GetLine(line).StartOffset;
 	}
 
 	public string GetText(SourceRange range, bool throwOnError = true)
 	{
 		try
 		{
-			return TextExtractor.qn7(host.nd6(), range);
+			return TextExtractor.GetText(host.GetTextBuffer(), range);
 		}
 		catch when (!throwOnError)
 		{

@@ -53,7 +53,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
     /// </summary>
     void RunSearch(bool keepCommands, bool alwaysScrollToMatch = false)
     {
-        var src = TextExtractor.qn7(context.Navigation.nd6(), SourceRange.EntireDocument);
+        var src = TextExtractor.GetText(context.Navigation.GetTextBuffer(), SourceRange.EntireDocument);
 
         var op = new DocumentFindTask(CreateQuery(), src, context.Workspace.Document.FullPath, keepCommands, alwaysScrollToMatch);
         // Register the task before hooking Completed so the sender check in OnSearchCompleted sees
@@ -66,7 +66,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
     private void RemoveHighlights()
     {
-        using (ErrorReporter.vp02(provider, ToggleSetting.Enabled, "Removing old highlights"))
+        using (ErrorReporter.TimeOperation(provider, ToggleSetting.Enabled, "Removing old highlights"))
             DisposeHelper.Dispose(ref highlightManager);
     }
 
@@ -88,14 +88,14 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
         if (op.Results != null)
         {
-            var td = context.Navigation.zo5();
+            var td = context.Navigation.GetEditSession();
             // Without an edit session no highlights can be added, and the old ones are already
             // removed.
             if (td == null)
                 return;
 
             List<SearchHighlight> hls = new List<SearchHighlight>();
-            using (ErrorReporter.vp02(provider, ToggleSetting.Enabled, $"Creating {op.Results?.Length} highlights"))
+            using (ErrorReporter.TimeOperation(provider, ToggleSetting.Enabled, $"Creating {op.Results?.Length} highlights"))
 
                 using (td.BeginUpdate(true))
                     foreach (var range in op.Results.EnsureNotNull())
@@ -293,7 +293,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             return;
         }
 
-        var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.wt().zb6(), context.Navigation.wt().qs4());
+        var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.wt().GetCaret(), context.Navigation.wt().GetSelection());
         if (!result.Found)
         {
             if (SearchScope != TextSearchScope.Document)
@@ -318,8 +318,8 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             return;
         }
 
-        context.Navigation.wt().yi4(result.Match);
-        context.Navigation.wt().u63(result.Match.InclusiveStart, jnb.MoveToTop);
+        context.Navigation.wt().SetSelection(result.Match);
+        context.Navigation.wt().MoveCaretTo(result.Match.InclusiveStart, jnb.MoveToTop);
         // Marks the session current so the caret move this causes does not reset the
         // selected-match cycle.
         session.SetUpToDate(true);
@@ -406,17 +406,17 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
         else if (isReplacing is bool repMode)
             IsReplacing = repMode;
-        context.Theme.ShowContentAsOverlay(default(uq31), this);
+        context.Theme.ShowContentAsOverlay(default(OverlayPlacement), this);
 
         if (searchMode == SearchMode.None)
         {
-            var sel = context.Navigation.wt().qs4();
+            var sel = context.Navigation.wt().GetSelection();
             if (sel.IsValid && sel.IsSameLine)
             {
                 try
                 {
                     // Extraction failure is ignored and leaves the previous search text.
-                    this.SearchText = TextExtractor.qn7(context.Navigation.nd6(), sel);
+                    this.SearchText = TextExtractor.GetText(context.Navigation.GetTextBuffer(), sel);
                 }
                 catch
                 {
@@ -457,8 +457,8 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
 
         // Marked applied before the edit so OnDocumentChanged does not search again because of it.
-        var pre = op.Query.CreateReplacements(op.Results, context.Navigation.nd6(), ReplaceText); op.IsApplied = true;
-        ((DocumentEditor)context.Navigation.nd6()).zw3(new SearchEditContext(), pre);
+        var pre = op.Query.CreateReplacements(op.Results, context.Navigation.GetTextBuffer(), ReplaceText); op.IsApplied = true;
+        ((DocumentEditor)context.Navigation.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), pre);
 
         provider.Editor.ShowMessage($"Replaced {pre.Length} occurrences of '{this.searchText}'", null);
         RaiseRequestingClose();
@@ -528,12 +528,12 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
 
         #region Scan for the first range after the caret or start from the top
-        var cr = context.Navigation.wt().zb6();
+        var cr = context.Navigation.wt().GetCaret();
 
         // Starting after the selection end skips the match just replaced and selected, so it is
         // not replaced twice.
-        if (context.Navigation.wt().qs4().IsValid && context.Navigation.wt().qs4().ExclusiveEnd > cr)
-            cr = context.Navigation.wt().qs4().ExclusiveEnd;
+        if (context.Navigation.wt().GetSelection().IsValid && context.Navigation.wt().GetSelection().ExclusiveEnd > cr)
+            cr = context.Navigation.wt().GetSelection().ExclusiveEnd;
 
         int cl = 0;
 
@@ -552,7 +552,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         if (wrappedOver && replaceStartAnchor != null)
             try
             {
-                var r9 = replaceStartAnchor.m36();
+                var r9 = replaceStartAnchor.GetPosition();
                 if (r9.Valid && rngs[cl].InclusiveStart >= r9)
                 {
                     FinishReplacing();
@@ -561,21 +561,21 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             }
             catch { }
 
-        var src = TextExtractor.qn7(context.Navigation.nd6(), rngs[cl]);
+        var src = TextExtractor.GetText(context.Navigation.GetTextBuffer(), rngs[cl]);
         var op3 = op.Query.ReplaceText(src, ReplaceText);
         if (op3 == null)
             throw new Exception("Failed to compute the new text");
 
         var replace = op3;
 
-        var ed = ((DocumentEditor)context.Navigation.nd6()).zw3(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
+        var ed = ((DocumentEditor)context.Navigation.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
         // Selects the new text; ed is taken as the end of the replaced span.
-        context.Navigation.wt().yi4(new SourceRange(rngs[cl].InclusiveStart, ed));
+        context.Navigation.wt().SetSelection(new SourceRange(rngs[cl].InclusiveStart, ed));
         context.Navigation.wt().SetCaret(rngs[cl].InclusiveStart);
 
         // Only the first replacement of a pass sets the anchor; while it is valid it keeps the
         // start point for wrap detection.
-        if (replaceStartAnchor?.m36().Valid != true)//Preserve index if we are wrapping over
+        if (replaceStartAnchor?.GetPosition().Valid != true)//Preserve index if we are wrapping over
         {
             replaceStartAnchor = context.Navigation.CreateAnchor(rngs[cl].InclusiveStart);
             wrappedOver = false;

@@ -29,14 +29,14 @@ partial class DocumentSearchModel
             model = owner;
             editSession = session;
             highlights = hls;
-            model.context.Navigation.nd6().GetChangeNotifier().SubscribeTextChanged(OnDocumentChanged, (DelayPriority)4000);
+            model.context.Navigation.GetTextBuffer().GetChangeNotifier().SubscribeTextChanged(OnDocumentChanged, (DelayPriority)4000);
         }
 
         private void OnDocumentChanged(DocumentModel? sender, TextChangeEventArgs e)
         {
             // Typing by the user, not a search edit, ends the current replace pass and the
             // inherited mode.
-            if (!(e.yd41 is SearchEditContext))
+            if (!(e.Origin is SearchEditContext))
             {
                 //Normal text editing
                 DisposeHelper.Dispose(ref model.replaceStartAnchor);
@@ -65,7 +65,7 @@ partial class DocumentSearchModel
         public void Dispose()
         {
             DisposeHelper.Dispose(ref editSession);
-            model.context.Navigation.nd6().GetChangeNotifier().rla2(OnDocumentChanged);
+            model.context.Navigation.GetTextBuffer().GetChangeNotifier().UnsubscribeTextChanged(OnDocumentChanged);
             model.context.UpdateScrollMarks(null);
         }
 

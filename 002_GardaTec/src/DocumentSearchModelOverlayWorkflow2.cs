@@ -105,15 +105,15 @@ partial class DocumentSearchModel
             OccurrenceCount += res.Ranges.Length;
 
             wpd.Closed += OnDocumentClosed;
-            files.Add(new FileReplaceState { view = doc, document = wpd, edits = query.CreateReplacements(res.Ranges, wpd.nd6(), model.replaceText), beforeState = doc.GetUndoStateReference() });
+            files.Add(new FileReplaceState { view = doc, document = wpd, edits = query.CreateReplacements(res.Ranges, wpd.GetTextBuffer(), model.replaceText), beforeState = doc.GetUndoStateReference() });
         }
 
         public void ApplyAll()
         {
             foreach (var r in files)
             {
-                using (r.document.nd6().BeginEdit(this))
-                    ((DocumentEditor)r.document.nd6()).zw3(new SearchEditContext(), r.edits);
+                using (r.document.GetTextBuffer().BeginEdit(this))
+                    ((DocumentEditor)r.document.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), r.edits);
                 // After-state is taken right after this file's edit so later edits can be
                 // detected.
                 r.afterState = r.view.GetUndoStateReference();

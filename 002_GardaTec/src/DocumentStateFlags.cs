@@ -10,5 +10,5 @@ public enum DocumentStateFlags
 	None = 0,
 	Temporary = 1,
 	ReadOnly = 2,
-	nsn1 = 4,
+	Busy = 4,
 }

@@ -14,7 +14,7 @@ internal class EditableDocument : StructuredEditingContext
         options = configuration;
         // Construction fails when no session is active, because the anchor needs a file path.
         SourceDocument document = languageService.ActiveSession ?? throw new Exception("No source is active");
-        SourceCoordinates pos = document.Settings.z4v();
+        SourceCoordinates pos = document.Settings.GetCaret();
         // The anchor is the target node's location when a node is given, and otherwise the
         // position from the document settings.
         if (targetNode != null)
@@ -32,7 +32,7 @@ internal class EditableDocument : StructuredEditingContext
     private readonly RootedSemanticOutlineNode targetNode;
     private readonly EditCursor anchor;
     private readonly ConfigurationState options;
-    public event EventHandler<smz2> DocumentsUpdated
+    public event EventHandler<SettingsChangedEventArgs> DocumentsUpdated
     {
         add
         {
@@ -57,7 +57,7 @@ internal class EditableDocument : StructuredEditingContext
         PaneSlot f = PaneSlot.Primary;
         // The secondary pane is opened only when the filter includes that mode; the primary pane
         // is always requested.
-        if ((filter & EditorMode.rfh1) != 0)
+        if ((filter & EditorMode.OpenInSecondaryPane) != 0)
             f |= PaneSlot.Secondary;
         return new StructuralEdit(languageService.GetOrOpenSession(path, f), owner);
     }
@@ -97,7 +97,7 @@ internal class EditableDocument : StructuredEditingContext
 
         private SourceDocument document;
         private readonly IEditorOwner owner;
-        public bool IsBusy { get { return document.Document.StateFlags.HasFlag(yl6.nsn1); } }
+        public bool IsBusy { get { return document.Document.StateFlags.HasFlag(DocumentStateFlags.Busy); } }
 
         public void Dispose()
         {
@@ -118,7 +118,7 @@ internal class EditableDocument : StructuredEditingContext
             // The edits are reformatted with the document's indentation only when an indent size
             // is set.
             if (ep.Indentation.IndentSize > 0)
-                content.wmf1(ep);
+                content.NormalizeIndentation(ep);
             return document.Context2.BeginSession(content.gzm(document.GetDocumentText(), document.FilePath.FullPath), outline);
         }
 

@@ -16,11 +16,11 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	{
 	  get
 	  {
-		return this.host.wt().qs4();
+		return this.host.wt().GetSelection();
 	  }
 	  set
 	  {
-		this.host.wt().yi4(value);
+		this.host.wt().SetSelection(value);
 	  }
 	}
 
@@ -29,13 +29,13 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	public FocusState Owner => focusState;
 
 	[System.Runtime.CompilerServices.SpecialName]
-	SourceCoordinates ICaretPosition.z4v()
+	SourceCoordinates ICaretPosition.GetCaret()
 	{
 		return GetCaretCoordinates();
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	void ICaretPosition.tgo1(SourceCoordinates coordinates)
+	void ICaretPosition.SetCaret(SourceCoordinates coordinates)
 	{
 		host.wt().SetCaret(coordinates);
 	}
@@ -44,17 +44,17 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 
 	public event EventHandler<SelectionChangedArgs2> SelectionChanged;
 
-	public IDisposable mz5(string name = null)
+	public IDisposable BeginUndoGroup(string name = null)
 	{
-	  return host?.nd6()?.BeginEdit();
+	  return host?.GetTextBuffer()?.BeginEdit();
 	}
 
 	/// <summary>
 	/// Returns the line ending this line uses, so inserted text matches the line's existing style.
 	/// </summary>
-	public string uv4(int line)
+	public string GetLineEnding(int line)
 	{
-	  if (host.nd6().zn5(line).pp03)
+	  if (host.GetTextBuffer().GetLine(line).EndsWithCrLf)
 	  {
 		return "\r\n";
 	  }
@@ -65,8 +65,8 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	/// The cast assumes the document's text object is a DocumentEditor; any other type throws
 	/// InvalidCastException.
 	/// </summary>
-	public void ya2(SourceRange range, string text)
+	public void ReplaceText(SourceRange range, string text)
 	{
-	  ((DocumentEditor)host.nd6()).zw3(this, new TextEdit(range, text));
+	  ((DocumentEditor)host.GetTextBuffer()).ApplyEditBatch(this, new TextEdit(range, text));
 	}
 }

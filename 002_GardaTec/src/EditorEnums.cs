@@ -10,14 +10,14 @@ public enum DiffTextKind
 	Modified,
 }
 
-/// <summary>How a document is opened for an edit; rfh1 also opens it in the secondary pane.</summary>
+/// <summary>How a document is opened for an edit; OpenInSecondaryPane also opens it in the secondary pane.</summary>
 [Flags]
 public enum EditorMode
 {
 	Default = 0,
 	Create = 1,
 	OpenOrCreate = 2,
-	rfh1 = 4,
+	OpenInSecondaryPane = 4,
 }
 
 /// <summary>What a symbol lookup looks for.</summary>
@@ -60,7 +60,7 @@ public enum SearchNavigationKey
 }
 
 /// <summary>Where an overlay is shown over the editor.</summary>
-public enum uq31
+public enum OverlayPlacement
 {
 	Default,
 }

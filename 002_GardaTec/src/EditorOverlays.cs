@@ -30,7 +30,7 @@ public static class EditorOverlays
 {
 	static readonly ConditionalWeakTable<AdvancedEditorPresenter, OverlayBar> _Shown = new ConditionalWeakTable<AdvancedEditorPresenter, OverlayBar>();
 
-	public static void ShowContentAsOverlay(this AdvancedEditorPresenter editor, uq31 position, IOverlayContent content)
+	public static void ShowContentAsOverlay(this AdvancedEditorPresenter editor, OverlayPlacement position, IOverlayContent content)
 	{
 		if (editor == null)
 			throw new ArgumentNullException(nameof(editor));
@@ -105,6 +105,6 @@ public static class EditorPopups
 			editor.SetLineAttachedOverlay(closable, line);
 		}
 		else
-			editor.ShowContentAsOverlay(uq31.Default, content);
+			editor.ShowContentAsOverlay(OverlayPlacement.Default, content);
 	}
 }

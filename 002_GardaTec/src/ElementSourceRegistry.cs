@@ -5,7 +5,7 @@ using DravidorDevTools.Editor.Interfaces;
 
 /// <summary>
 /// The popup factories of the code annotations of one augmentation host: parts of the program
-/// (e.g. the AI engine's ScopePopupFactory) register with nq3 the views they make for the items
+/// (e.g. the AI engine's ScopePopupFactory) register with Register the views they make for the items
 /// behind an annotation's links, and the editor's annotation labels (CodeAnnotationLabel.ElementSource)
 /// ask the registry for a popup through IControlFactory.
 /// </summary>
@@ -16,7 +16,7 @@ public class ElementSourceRegistry : IControlFactory
 	/// <summary>
 	/// Registers a popup factory; disposing the result removes it again.
 	/// </summary>
-	public IDisposable nq3(IElementSourceOwner owner)
+	public IDisposable Register(IElementSourceOwner owner)
 	{
 		if (owner == null)
 			throw new ArgumentNullException(nameof(owner));

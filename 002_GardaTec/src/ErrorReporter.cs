@@ -98,7 +98,7 @@ public static class ErrorReporter
 	public static SourceLogger<T> CreateLogger<T>(object source, T kind) where T : Enum => new SourceLogger<T>(source, kind);
 
 	/// <summary>Times an operation until the result is disposed, and logs how long it took when timing is enabled.</summary>
-	public static IDisposable vp02(object source, ToggleSetting timing, string operation) => new OperationTimer(source, timing, operation);
+	public static IDisposable TimeOperation(object source, ToggleSetting timing, string operation) => new OperationTimer(source, timing, operation);
 
 	public sealed class SourceLogger<T> : ChangeListener<T>, ChartTheme where T : Enum
 	{

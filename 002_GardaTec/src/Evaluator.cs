@@ -24,13 +24,13 @@ public interface Evaluator
 	ExpressionEntry[] GetExpressions();
 
 	/// <summary>The values the options ask for, once they are read.</summary>
-	IDeferredResult<DebugValue[]> vc6(ExpressionOptions options) => new CompletedResult<DebugValue[]>(Evaluate(options)?.GetValues() ?? Array.Empty<DebugValue>());
+	IDeferredResult<DebugValue[]> BeginEvaluate(ExpressionOptions options) => new CompletedResult<DebugValue[]>(Evaluate(options)?.GetValues() ?? Array.Empty<DebugValue>());
 
 	/// <summary>Evaluates one watch expression.</summary>
-	DebugValue vq2(WatchExpressionRequest request, tww scoping)
+	DebugValue EvaluateWatchExpression(WatchExpressionRequest request, tww scoping)
 	{
 		var values = Evaluate(new ExpressionOptions.Expressions(new[] { request }))?.GetValues();
-		return values?.FirstOrDefault() ?? new s3l1(request.UserFriendlyExpression, "The expression could not be evaluated", null, NodeFlag.Error);
+		return values?.FirstOrDefault() ?? new TextDebugValue(request.UserFriendlyExpression, "The expression could not be evaluated", null, NodeFlag.Error);
 	}
 
 	ExpressionValue4[] LoadExpressions(IFrameSelector scope, ExpressionOptions options, WaitParameters status) => Array.Empty<ExpressionValue4>();
@@ -123,11 +123,11 @@ public enum LocationQueryOptions
 /// A value that is a text only: the result of an expression that could not be evaluated, or a
 /// value a trace recorded as text.
 /// </summary>
-public class s3l1 : DebugValue
+public class TextDebugValue : DebugValue
 {
 	readonly TextDataRenderer _Value;
 
-	public s3l1(string name, string text, string type, NodeFlag flags)
+	public TextDebugValue(string name, string text, string type, NodeFlag flags)
 	{
 		Name = name;
 		Type = type;

@@ -19,7 +19,6 @@ public class ExecutionSnapshot
 	public IThreadView[] GetThreads() => _Events;
 	public DebugInfo.DebugMethodInfo GetCurrentThread() => _Info;
 	public DebugInfo.DebugMethodInfo GetDebugInfo() => _Info;
-	public DebugInfo.DebugMethodInfo zw42() => _Info;
 
 	/// <summary>
 	/// The index of the first event that this snapshot does not hold; the next snapshot is asked

@@ -331,7 +331,7 @@ public class ExpressionCollection
 
 		public bool IsVisible() => _Visible;
 
-		public void qmn1(bool visible)
+		public void SetVisible(bool visible)
 		{
 			if (_Visible == visible)
 				return;

@@ -8,8 +8,8 @@ using DravidorDevTools.Editor.Coordinates;
 /// <summary>
 /// A source document tokenized once, so its highlighting and folding can be shown later without
 /// the language's tokenizer (a debug session's recorded sources, exported code): the document's
-/// language (nqq1 its key, LanguageName its name), each line's tokens (TokenizedLines) and the foldable regions
-/// (pjm2; FoldingDescriptor is in FoldingRegions.cs). A token names its kind by a number; the symbol table (wrs2) says which token kind
+/// language (LanguageKey its key, LanguageName its name), each line's tokens (TokenizedLines) and the foldable regions
+/// (Foldings; FoldingDescriptor is in FoldingRegions.cs). A token names its kind by a number; the symbol table (SymbolTable) says which token kind
 /// each number stands for.
 /// </summary>
 public partial class Folding
@@ -17,17 +17,17 @@ public partial class Folding
 	const int FormatVersion = 1;
 
 	/// <summary>The key of the document's language.</summary>
-	public string nqq1;
+	public string LanguageKey;
 	/// <summary>The name of the document's language.</summary>
 	public string LanguageName;
 	/// <summary>The tokens of each line.</summary>
 	public Line[] TokenizedLines = Array.Empty<Line>();
 	/// <summary>The foldable regions.</summary>
-	public FoldingDescriptor[] pjm2 = Array.Empty<FoldingDescriptor>();
+	public FoldingDescriptor[] Foldings = Array.Empty<FoldingDescriptor>();
 
 	public Line[] Lines => TokenizedLines;
 	/// <summary>The key of the document's language (the driver that tokenized it).</summary>
-	public string LanguageId => nqq1;
+	public string LanguageId => LanguageKey;
 	/// <summary>The name of the document's language settings.</summary>
 	public string SettingsKey => LanguageName;
 
@@ -44,30 +44,30 @@ public partial class Folding
 	{
 		public Token(int symbol, int start, int length)
 		{
-			s4p = symbol;
+			Symbol = symbol;
 			Start = start;
-			ozt2 = length;
+			Length = length;
 		}
 
-		public readonly int s4p;
+		public readonly int Symbol;
 		public readonly int Start;
-		public readonly int ozt2;
+		public readonly int Length;
 	}
 
 	/// <summary>
 	/// A token kind as the symbol table stores it: the source that defines it (vgc: the name of
-	/// the enum or class of its colour value) and its name there (ntt2).
+	/// the enum or class of its colour value) and its name there (Name).
 	/// </summary>
 	public readonly struct SymbolInfo
 	{
 		public SymbolInfo(string source, string name)
 		{
 			vgc = source;
-			ntt2 = name;
+			Name = name;
 		}
 
 		public readonly string vgc;
-		public readonly string ntt2;
+		public readonly string Name;
 
 		public static SymbolInfo Of(ChunkSource token)
 		{
@@ -79,13 +79,13 @@ public partial class Folding
 	/// <summary>
 	/// The symbol table of a tokenized document: the number of each token kind.
 	/// </summary>
-	public class wrs2
+	public class SymbolTable
 	{
 		readonly Dictionary<int, SymbolInfo> _Symbols;
 
-		public wrs2(Dictionary<int, SymbolInfo> symbols) => _Symbols = symbols ?? new Dictionary<int, SymbolInfo>();
+		public SymbolTable(Dictionary<int, SymbolInfo> symbols) => _Symbols = symbols ?? new Dictionary<int, SymbolInfo>();
 
-		public IEnumerable<KeyValuePair<int, SymbolInfo>> ql61() => _Symbols;
+		public IEnumerable<KeyValuePair<int, SymbolInfo>> GetEntries() => _Symbols;
 	}
 
 	/// <summary>
@@ -109,13 +109,13 @@ public partial class Folding
 			return id;
 		}
 
-		public wrs2 GetSymbols() => new wrs2(new Dictionary<int, SymbolInfo>(_Symbols));
+		public SymbolTable GetSymbols() => new SymbolTable(new Dictionary<int, SymbolInfo>(_Symbols));
 
 		/// <summary>
 		/// Tokenizes the lines in order, carrying the lexer's state from line to line. Without a
 		/// lexer every line has no tokens.
 		/// </summary>
-		public Line[] sht2(ILexer lexer, LexerLineInput template, string[] lines)
+		public Line[] Tokenize(ILexer lexer, LexerLineInput template, string[] lines)
 		{
 			lines = lines ?? Array.Empty<string>();
 			var result = new Line[lines.Length];
@@ -150,18 +150,18 @@ public partial class Folding
 	{
 		readonly Folding _Layout;
 		readonly string _Text;
-		readonly wrs2 _Symbols;
+		readonly SymbolTable _Symbols;
 
 		public DocumentData(Folding layout, string text, TokenKindTable cache)
 		{
 			_Layout = layout;
 			_Text = text;
-			_Symbols = cache?.GetSymbols() ?? new wrs2(null);
+			_Symbols = cache?.GetSymbols() ?? new SymbolTable(null);
 		}
 
 		public Folding GetLayout() => _Layout ?? new Folding { TokenizedLines = null };
 		public string GetText() => _Text;
-		public wrs2 GetTokens() => _Layout == null ? null : _Symbols;
+		public SymbolTable GetTokens() => _Layout == null ? null : _Symbols;
 
 		/// <summary>The same as GetBytes.</summary>
 		public byte[] tqy() => GetBytes();
@@ -177,12 +177,12 @@ public partial class Folding
 		}
 	}
 
-	void Write(Stream stream, wrs2 symbols)
+	void Write(Stream stream, SymbolTable symbols)
 	{
 		using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
 		{
 			writer.Write(FormatVersion);
-			writer.Write(nqq1 ?? "");
+			writer.Write(LanguageKey ?? "");
 			writer.Write(LanguageName ?? "");
 			var lines = TokenizedLines ?? Array.Empty<Line>();
 			writer.Write(lines.Length);
@@ -191,12 +191,12 @@ public partial class Folding
 				writer.Write(line.Tokens.Length);
 				foreach (var token in line.Tokens)
 				{
-					writer.Write(token.s4p);
+					writer.Write(token.Symbol);
 					writer.Write(token.Start);
-					writer.Write(token.ozt2);
+					writer.Write(token.Length);
 				}
 			}
-			var foldings = pjm2 ?? Array.Empty<FoldingDescriptor>();
+			var foldings = Foldings ?? Array.Empty<FoldingDescriptor>();
 			writer.Write(foldings.Length);
 			foreach (var f in foldings)
 			{
@@ -207,26 +207,26 @@ public partial class Folding
 				writer.Write(f.Label ?? "");
 				writer.Write(f.IsCollapsed);
 			}
-			var entries = symbols?.ql61().ToArray() ?? Array.Empty<KeyValuePair<int, SymbolInfo>>();
+			var entries = symbols?.GetEntries().ToArray() ?? Array.Empty<KeyValuePair<int, SymbolInfo>>();
 			writer.Write(entries.Length);
 			foreach (var entry in entries)
 			{
 				writer.Write(entry.Key);
 				writer.Write(entry.Value.vgc ?? "");
-				writer.Write(entry.Value.ntt2 ?? "");
+				writer.Write(entry.Value.Name ?? "");
 			}
 		}
 	}
 
 	/// <summary>Reads a tokenized document stored by DocumentData.GetBytes.</summary>
-	public static Folding Read(Stream stream, out wrs2 symbols)
+	public static Folding Read(Stream stream, out SymbolTable symbols)
 	{
 		using (var reader = new BinaryReader(stream, Encoding.UTF8, true))
 		{
 			int version = reader.ReadInt32();
 			if (version != FormatVersion)
 				throw new InvalidDataException("Unsupported tokenized document format " + version);
-			var result = new Folding { nqq1 = reader.ReadString(), LanguageName = reader.ReadString() };
+			var result = new Folding { LanguageKey = reader.ReadString(), LanguageName = reader.ReadString() };
 			var lines = new Line[reader.ReadInt32()];
 			for (int i = 0; i < lines.Length; i++)
 			{
@@ -244,12 +244,12 @@ public partial class Folding
 				string label = reader.ReadString();
 				foldings[i] = new FoldingDescriptor(new SourceRange(start, end), label.Length == 0 ? null : label, reader.ReadBoolean());
 			}
-			result.pjm2 = foldings;
+			result.Foldings = foldings;
 			var table = new Dictionary<int, SymbolInfo>();
 			int count = reader.ReadInt32();
 			for (int i = 0; i < count; i++)
 				table[reader.ReadInt32()] = new SymbolInfo(reader.ReadString(), reader.ReadString());
-			symbols = new wrs2(table);
+			symbols = new SymbolTable(table);
 			return result;
 		}
 	}

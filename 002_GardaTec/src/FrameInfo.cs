@@ -53,6 +53,5 @@ public readonly struct FrameInfo
 
 	public int FrameIndex => Index;
 	public int Level => Index;
-	public int p002 => Index;
 	public string Function => FunctionName;
 }

@@ -147,8 +147,8 @@ internal class GdbStop : IDebugSession
 		int at = instructions.FindIndex(i => i.Address("address") >= address);
 		if (at < 0)
 			at = instructions.Count;
-		int first = Math.Max(0, range.y561 == AddressSide.Before ? at - range.Count : range.y561 == AddressSide.After ? at : at - range.Count / 2);
-		int count = range.y561 == AddressSide.Before ? at - first : range.Count;
+		int first = Math.Max(0, range.Side == AddressSide.Before ? at - range.Count : range.Side == AddressSide.After ? at : at - range.Count / 2);
+		int count = range.Side == AddressSide.Before ? at - first : range.Count;
 		return new DisassemblyLine(instructions.Skip(first).Take(count).Select(i => new SourceRange2(i.Text("inst"), null, new wcy(i.Address("address")))).ToArray());
 	}
 
@@ -180,7 +180,7 @@ internal class GdbStop : IDebugSession
 					address = address,
 					length = (instruction.Text("opcodes") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Length,
 					offset = (int)(address - lineStart),
-					rqp2 = source,
+					sourceLocation = source,
 				});
 			}
 		}

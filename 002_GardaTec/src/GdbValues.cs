@@ -174,7 +174,7 @@ internal class GdbEvaluator : Evaluator
 
 	public GdbEvaluator(GdbDebugEngine engine) => _Engine = engine;
 
-	public EvaluatedValues Evaluate(ExpressionOptions options) => new EvaluatedValues(LoadExpressions(null, options, default(WaitParameters)).Select(v => (DebugValue)new s3l1(v.GetName(), v.GetValue()?.ToString(), v.GetValueType(), v.GetHandle() == null ? NodeFlag.Error : NodeFlag.None)).ToArray());
+	public EvaluatedValues Evaluate(ExpressionOptions options) => new EvaluatedValues(LoadExpressions(null, options, default(WaitParameters)).Select(v => (DebugValue)new TextDebugValue(v.GetName(), v.GetValue()?.ToString(), v.GetValueType(), v.GetHandle() == null ? NodeFlag.Error : NodeFlag.None)).ToArray());
 
 	/// <summary>A live stop has no expressions recorded with it.</summary>
 	public ExpressionEntry[] GetExpressions() => Array.Empty<ExpressionEntry>();

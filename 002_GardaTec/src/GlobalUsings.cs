@@ -33,12 +33,11 @@ global using IAnnotationController = DravidorDevTools.Editor.Interfaces.IAnnotat
 global using DocumentPresenter = Dravidor.IDE.GUI.Documents.Presenters.DocumentPresenter;
 // The IDE's services as the Avalonia views and dialogs name them (010's AppHost, like ErrorReporter2).
 global using GUIService = AppHost;
-// The trace file engine's names (DravidorDevTools/FileFormats/TraceFiles): onj1 is TraceModel,
+// The trace file engine's names (DravidorDevTools/FileFormats/TraceFiles): TraceModel is TraceModel,
 // a saved trace's viewer is RecordedViewingSession, the schema without fields is the debug-stop
 // events' (their data describes itself), the reader factory that the schemas decode events with
 // is the expression index (IEvaluationOptions).
-global using onj1 = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
-global using zl81 = DebugEventHandler;
+global using TraceModel = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
 global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;
 // Members of the workspace interfaces (0.cs, Interfaces.cs) that their implementers (MainController,
 // MainWorkspace, DebugSession, LinearRenderer) name by these types.

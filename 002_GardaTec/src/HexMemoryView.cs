@@ -94,8 +94,6 @@ public static class ElementStatusFactory
 
 	public static ChunkSource Create<T>(T value) where T : Enum => Create((Enum)value);
 
-	public static ChunkSource p5j(Enum value) => Create(value);
-
 	sealed class StatusToken : ChunkSource
 	{
 		public StatusToken(Enum value) => RawValueForColorMapping = value;

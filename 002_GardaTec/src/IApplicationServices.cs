@@ -25,7 +25,6 @@ public class IApplicationServices : IVersionInfo
 	public AppHost Host => _Host;
 
 	public UiDispatcher GetDispatcher() => _Host.Scheduler;
-	public UiDispatcher w66() => _Host.Scheduler;
 
 	public Version GetVersion() => _Host.Version;
 

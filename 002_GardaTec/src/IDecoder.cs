@@ -8,7 +8,7 @@ using DravidorDevTools.Editor.Coordinates;
 public interface IDecoder
 {
 	/// <summary>The tokenized document of the snapshot; stops early when the status says it was cancelled.</summary>
-	Folding.DocumentData w14(ITraceSource source, CancelFlag status);
+	Folding.DocumentData TokenizeSnapshot(ITraceSource source, CancelFlag status);
 	/// <summary>The symbol at the position, or null.</summary>
-	WatchRequestSink u76(IEditorSelection selection, SourceCoordinates position, object options);
+	WatchRequestSink FindSymbolAt(IEditorSelection selection, SourceCoordinates position, object options);
 }

@@ -100,6 +100,4 @@ public interface SessionOptions
 {
 	ICondition[] Items { get; }
 	void Add(ICondition condition);
-
-	void tj6(ICondition condition) => Add(condition);
 }

@@ -16,7 +16,6 @@ public interface ISelectionSlot<T>
 	T GetActive() => Value;
 	T GetActiveView() => Value;
 	T GetCurrentValue() => Value;
-	T tq5() => Value;
 	void Set(T value, IChangeInfo change) => SetValue(value, change);
 	void SetActive(T value, IChangeInfo change) => SetValue(value, change);
 	void Subscribe(EventHandler<ValueChangedEventArgs<T>> handler) => ValueChanged += handler;

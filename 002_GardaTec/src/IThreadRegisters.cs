@@ -31,5 +31,5 @@ public struct IThreadRegisters
 	public void SetDescription(string description) => _Description = description;
 
 	public void cgy(int threadId) => _ThreadId = threadId;
-	public void w3w1(string name) => _Name = name;
+	public void SetName(string name) => _Name = name;
 }

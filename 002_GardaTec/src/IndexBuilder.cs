@@ -24,7 +24,7 @@ internal class IndexBuilder : ISymbolSet {
     private IndexOperation operation;
     private readonly IndexSettings settings;
     private bool hasFatalError;
-    public INameFormatter Index => parserHost.Language.r12();
+    public INameFormatter Index => parserHost.Language.GetNameFormatter();
     protected bool CancelRequested { get => cancelRequested; private set => cancelRequested = value; }
     /// <summary>
     /// Sets the flag the parse loops and the parser's cancel check poll, then wakes anything
@@ -32,7 +32,7 @@ internal class IndexBuilder : ISymbolSet {
     /// </summary>
     public void RequestCancel() {
         CancelRequested = true;
-        operation?.ve5();
+        operation?.NotifyCancelled();
         parsedFiles.Cancel();
     }
     public bool IsStarted { get => isStarted; private set => isStarted = value; }
@@ -66,7 +66,7 @@ internal class IndexBuilder : ISymbolSet {
         try {
             SymbolIndexService.DocumentLookup lookup;
             IDocumentContainer[] roots;
-            operation = indexService.ResolveIndex(parserHost.Language.r12().GetLanguageKey(), out lookup, out roots, indexName);
+            operation = indexService.ResolveIndex(parserHost.Language.GetNameFormatter().GetLanguageKey(), out lookup, out roots, indexName);
             // The indexing work runs on its own thread, so this method returns as soon as the
             // index is resolved.
             indexingThread = new Thread(() => RunIndexing(roots, lookup));
@@ -89,14 +89,14 @@ internal class IndexBuilder : ISymbolSet {
     /// </summary>
     private void RunIndexing(IDocumentContainer[] roots, SymbolIndexService.DocumentLookup lookup) {
         try {
-            using (IndexSession session = operation.rc3()) {
+            using (IndexSession session = operation.OpenSession()) {
                 Status = new StatusReport("Loading index...", -1);
                 IndexingStateChanged?.Invoke(this, new LoadingIndexContext(this, session, lookup, false));
                 Status = new StatusReport("Updating index...", -1);
-                using (IndexWriter writer = session.ti3())
+                using (IndexWriter writer = session.OpenWriter())
                     if (writer != null) {
                         UpdateIndex(writer, roots, lookup);
-                        writer.x66(parserHost.Settings);
+                        writer.RecordSettings(parserHost.Settings);
                     }
                 Status = new StatusReport("Reading index...", -1);
                 IndexingStateChanged?.Invoke(this, new LoadingIndexContext(this, session, lookup, true));
@@ -144,7 +144,7 @@ internal class IndexBuilder : ISymbolSet {
         Status = new StatusReport("Building source file list...", -1);
         // A non-null list from the writer is used in place of walking the roots; only documents
         // the writer does not accept as current are queued.
-        DocumentPath[] documentPathArray = writer.ug6();
+        DocumentPath[] documentPathArray = writer.GetKnownDocuments();
         if (documentPathArray != null) {
             for (int index = 0; index < documentPathArray.Length; ++index) {
                 DocumentPath documentPath = documentPathArray[index];
@@ -181,7 +181,7 @@ internal class IndexBuilder : ISymbolSet {
         while (true) {
             // A result with a null outline means the queue was closed after every worker ended.
             // Workers never queue a null outline, so this is the only way out of the loop.
-            ParsedFile parsedFile = parsedFiles.mbv2(int.MaxValue);
+            ParsedFile parsedFile = parsedFiles.Take(int.MaxValue);
             if (parsedFile.Outline == null)
                 break;
             // parsedCount counts files taken from the queue, so files that failed or gave no
@@ -236,7 +236,7 @@ internal class IndexBuilder : ISymbolSet {
                     IReconstructedSemanticOutline reconstructedSemanticOutline = ComputeOutline(documentInfo.sdf);
                     // A null outline is skipped without a warning.
                     if (reconstructedSemanticOutline != null)
-                        parsedFiles.wgh2(new ParsedFile {
+                        parsedFiles.Add(new ParsedFile {
                             Document = documentInfo.Record,
                             Outline = reconstructedSemanticOutline
                         });
@@ -250,7 +250,7 @@ internal class IndexBuilder : ISymbolSet {
             // Runs even on cancel or failure; the worker that brings the count to zero closes the
             // queue so the indexing loop can end.
             if (Interlocked.Decrement(ref activeParseThreads) == 0)
-                parsedFiles.tng2();
+                parsedFiles.CompleteAdding();
         }
     }
     /// <summary>

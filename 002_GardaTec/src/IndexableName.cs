@@ -67,15 +67,15 @@ public struct IndexableName
 	}
 
 	/// <summary>True when the component at <paramref name="depth"/> is the same in both names.</summary>
-	public bool nm21(IndexableName prefix, int depth) => depth < UsedComponentCount && depth < prefix.UsedComponentCount && _Components[depth] == prefix._Components[depth];
+	public bool ComponentMatches(IndexableName prefix, int depth) => depth < UsedComponentCount && depth < prefix.UsedComponentCount && _Components[depth] == prefix._Components[depth];
 
 	/// <summary>True when both names have the same components.</summary>
 	public static bool HaveSameComponents(IndexableName a, IndexableName b) => a.UsedComponentCount == b.UsedComponentCount && a.Used.SequenceEqual(b.Used);
 
 	/// <summary>The name a key ("a::b::c") stands for.</summary>
-	public static IndexableName xtb2(DriverSpecificSymbolID id) => xtb2(id.ToCanonicalID());
+	public static IndexableName FromKey(DriverSpecificSymbolID id) => FromKey(id.ToCanonicalID());
 
-	public static IndexableName xtb2(string key) => string.IsNullOrEmpty(key) ? default(IndexableName) : new IndexableName(key.Split(new[] { Separator }, StringSplitOptions.None));
+	public static IndexableName FromKey(string key) => string.IsNullOrEmpty(key) ? default(IndexableName) : new IndexableName(key.Split(new[] { Separator }, StringSplitOptions.None));
 
 	public override string ToString() => GetKey(KeyFormat.Full);
 }

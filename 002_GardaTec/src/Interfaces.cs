@@ -376,7 +376,7 @@ public interface IDocumentService
     void ApplyProject(Executable executable);
     void ShowBuildMessages(PresentableBuildMessagesSource source, BuildMessage3 message);
     /// <summary>Asks the user a yes/no question; true for yes.</summary>
-    bool md4(string question);
+    bool AskYesNo(string question);
     void ShowCommand(ISearchSession session, IndexSource source);
     bool IsOpen(string path);
     void CloseDocument(string path);

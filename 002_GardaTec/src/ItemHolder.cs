@@ -3,7 +3,7 @@ using System.Text;
 
 /// <summary>
 /// One item of a store of settings files (a SettingsStore: prompt templates, model setups,
-/// AI providers): its key (Key), and its value, read with GetValue and replaced with vq3, which stores
+/// AI providers): its key (Key), and its value, read with GetValue and replaced with SetValue, which stores
 /// it through the store (save is told the new value).
 /// </summary>
 public class ItemHolder<T>
@@ -25,7 +25,7 @@ public class ItemHolder<T>
 	public T GetValue() => _Value;
 
 	/// <summary>Replaces the item and saves it.</summary>
-	public void vq3(T value)
+	public void SetValue(T value)
 	{
 		_Value = value;
 		_Save?.Invoke(value);

@@ -7,13 +7,13 @@ public class SourceSpan : IRegionState, IHighlightMarker, IDisposable
     {
         // The start and end anchors are created with different kinds so that each can track its
         // own edge as text is inserted or removed. With no document, both anchors are null.
-        startAnchor = document?.CreateAnchor(range.InclusiveStart, n721.may2, this);
-        endAnchor = document?.CreateAnchor(range.ExclusiveEnd, n721.nsk2, this);
+        startAnchor = document?.CreateAnchor(range.InclusiveStart, AnchorStickiness.StickToPrevious, this);
+        endAnchor = document?.CreateAnchor(range.ExclusiveEnd, AnchorStickiness.StickToNext, this);
     }
 
     public SourceCaret ToPositions()
     {
-        return new SourceCaret(StartAnchor?.w01() ?? default(ReviewMarker), EndAnchor?.w01() ?? default(ReviewMarker));
+        return new SourceCaret(StartAnchor?.GetReviewMarker() ?? default(ReviewMarker), EndAnchor?.GetReviewMarker() ?? default(ReviewMarker));
     }
 
     private readonly LineSegment3 startAnchor;
@@ -30,8 +30,8 @@ public class SourceSpan : IRegionState, IHighlightMarker, IDisposable
     /// <summary>
     /// A span without anchors reports invalid coordinates instead of throwing.
     /// </summary>
-    public SourceCoordinates StartCoordinates => StartAnchor?.m36() ?? SourceCoordinates.Invalid;
-    public SourceCoordinates EndCoordinates => EndAnchor?.m36() ?? SourceCoordinates.Invalid;
+    public SourceCoordinates StartCoordinates => StartAnchor?.GetPosition() ?? SourceCoordinates.Invalid;
+    public SourceCoordinates EndCoordinates => EndAnchor?.GetPosition() ?? SourceCoordinates.Invalid;
     public SourceRange Range => new SourceRange(StartCoordinates, EndCoordinates);
 }
 

@@ -33,7 +33,6 @@ public abstract partial class KeyRoutingInfo : EventArgs
 
 		/// <summary>The key with its modifiers, as key bindings look it up.</summary>
 		public ICommandArgs ToGesture() => new ICommandArgs(Code, Modifiers);
-		public ICommandArgs z8a2() => ToGesture();
 		public ICommandArgs ToShortcut() => ToGesture();
 
 		/// <summary>The key as a plain chord (the key and its modifiers, no handling state).</summary>

@@ -113,7 +113,7 @@ public enum FormatTrigger
 	Typing,
 }
 
-/// <summary>A backend that tells which symbol is defined at a position. The files also name it nfi2.</summary>
+/// <summary>A backend that tells which symbol is defined at a position. The files also name it ISymbolBackend.</summary>
 public interface ISymbolBackend
 {
 	WatchRequestSink FindDefinition(IEditorSelection document, SourceCoordinates position);

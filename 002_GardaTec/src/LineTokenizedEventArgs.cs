@@ -23,12 +23,12 @@ public class LineTokenizedEventArgs : EventArgs
 	public LineTokenizedEventArgs(EditorDocument5 document, int line, LexToken[] tokens)
 	{
 		_Document = document;
-		ynu2 = line;
+		Line = line;
 		Tokens = tokens;
 	}
 
 	/// <summary>The index of the line.</summary>
-	public int ynu2 { get; }
+	public int Line { get; }
 
 	public LexToken[] Tokens { get; }
 
@@ -39,7 +39,7 @@ public class LineTokenizedEventArgs : EventArgs
 	public void AddMarkers(int offset, EditSession session, IEnumerable<object> markers)
 	{
 		foreach (var marker in markers)
-			session.AddMarker(_Document, new SourceCoordinates(ynu2, offset), marker);
+			session.AddMarker(_Document, new SourceCoordinates(Line, offset), marker);
 	}
 
 	/// <summary>
@@ -47,7 +47,7 @@ public class LineTokenizedEventArgs : EventArgs
 	/// text after it and an End anchor with the text before it.
 	/// </summary>
 	public LineSegment3 CreateAnchor(int offset, AnchorKind kind, object owner)
-		=> _Document.CreateAnchor(new SourceCoordinates(ynu2, offset), kind == AnchorKind.Start ? n721.nsk2 : n721.may2, owner);
+		=> _Document.CreateAnchor(new SourceCoordinates(Line, offset), kind == AnchorKind.Start ? AnchorStickiness.StickToNext : AnchorStickiness.StickToPrevious, owner);
 }
 
 public enum AnchorKind

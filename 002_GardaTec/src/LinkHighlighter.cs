@@ -79,8 +79,8 @@ public abstract class LinkHighlighter : ICustomElementSource
 			foreach (var reference in DataExtensions.EnsureNotNull(references))
 			{
 				// StickToNext for the start keeps it on the token that begins at the offset.
-				var start = line.Line.LocateOffset(reference.Start.m36().CharOffset, TextLocationFlags.StickToNext);
-				var end = line.Line.LocateOffset(reference.End.m36().CharOffset, TextLocationFlags.None);
+				var start = line.Line.LocateOffset(reference.Start.GetPosition().CharOffset, TextLocationFlags.StickToNext);
+				var end = line.Line.LocateOffset(reference.End.GetPosition().CharOffset, TextLocationFlags.None);
 				if (start.IsValid() && end.IsValid())
 				{
 					var startPixels = line.StructuredPositionToPixels(start.Source, start.Position);

@@ -961,9 +961,9 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             foreach (SettingsTree.SettingEntry entry in SettingsTree.Load(iconsFile, false).GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>())
             {
-                if (!(entry.td6() == "UNDEFINED") && !entry.td6().Contains("{") && imageResolver.ResolveImageSource(entry.td6()).Source == null)
+                if (!(entry.GetValue() == "UNDEFINED") && !entry.GetValue().Contains("{") && imageResolver.ResolveImageSource(entry.GetValue()).Source == null)
                 {
-                    throw new Exception("Invalid icon reference: " + entry.td6());
+                    throw new Exception("Invalid icon reference: " + entry.GetValue());
                 }
             }
         }
@@ -2161,7 +2161,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return controller.CreateVirtualDocument(request);
         }
 
-        public bool md4(string question) => IsOpen(question);
+        public bool AskYesNo(string question) => IsOpen(question);
 
         public bool IsOpen(string question)
         {

@@ -794,9 +794,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
                             baseLayout = file;
                         else
                         {
-                            var name = (file.GetRoot().TryGetElement(".name") as SettingsTree.SettingEntry)?.td6() ?? Path.GetFileNameWithoutExtension(fn);
+                            var name = (file.GetRoot().TryGetElement(".name") as SettingsTree.SettingEntry)?.GetValue() ?? Path.GetFileNameWithoutExtension(fn);
                             // A missing or non-numeric ".order" gives 0.
-                            int.TryParse((file.GetRoot().TryGetElement(".order") as SettingsTree.SettingEntry)?.td6(), out var order);
+                            int.TryParse((file.GetRoot().TryGetElement(".order") as SettingsTree.SettingEntry)?.GetValue(), out var order);
                             var lay = new LayoutEntry(name, file, order);
                             layouts[name] = lay;
                         }

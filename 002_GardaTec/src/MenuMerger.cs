@@ -60,7 +60,7 @@ public static class MenuMerger
                     var inserter = settings?.TryGetElement(id.Replace("_", "")) as SettingsTree.SettingEntry;
                     if (inserter != null)
                     {
-                        var mode = inserter.td6();
+                        var mode = inserter.GetValue();
                         if (mode != null)
                         {
                             // A leading '|' asks for a separator before the inserted item. The

@@ -9,13 +9,13 @@ public interface IMessageBus
 	/// <summary>
 	/// Opens the response of the request; the registration cancels the download in progress.
 	/// </summary>
-	Stream mwl1(HttpRequest request, CancellationRegistration registration);
+	Stream OpenStream(HttpRequest request, CancellationRegistration registration);
 	string DownloadText(string url, CancelFlag cancel);
 }
 
 public class MessageBus : HttpWebTools, IMessageBus
 {
-	public Stream mwl1(HttpRequest request, CancellationRegistration registration)
+	public Stream OpenStream(HttpRequest request, CancellationRegistration registration)
 	{
 		var flag = new CancelledFlag();
 		registration?.wh(flag.Set, true);

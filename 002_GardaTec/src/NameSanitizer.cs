@@ -154,8 +154,6 @@ public static class NameSanitizer
 	/// <summary>The extension of the last component, with its dot (".c"), or "" when it has none.</summary>
 	public static string GetExtension(string path) => Dravidor.Core.Tools.FileNameHelper.GetExtension(path);
 
-	public static string t7j1(string path) => GetExtension(path);
-
 	/// <summary>The path without the extension of its last component: "src/a.c" gives "src/a".</summary>
 	public static string phb(string path) => path.Substring(0, path.Length - GetExtension(path).Length);
 

@@ -8,7 +8,7 @@ using System.Linq;
 
 public class OutlineBuilder : ILookupBuilder
 {
-	public OutlineBuilder(ISemanticOutlineParser tree, mtd1[] allNodes, string text)
+	public OutlineBuilder(ISemanticOutlineParser tree, SymbolLookupGroup[] allNodes, string text)
 	{
 		parser = tree;
 		// ProcessNodes walks outline nodes in document order and advances a single cursor, so the
@@ -23,11 +23,11 @@ public class OutlineBuilder : ILookupBuilder
 		if (workingFile?.Parser == null)
 			return null;
 
-		List<mtd1> exportedNodes = new List<mtd1>();
+		List<SymbolLookupGroup> exportedNodes = new List<SymbolLookupGroup>();
 		// A null symbol array is treated as empty, giving a builder that attaches nothing. The
 		// column is -1 because matching uses only the line.
 		foreach (var node in allNodes ?? Array.Empty<LocalSymbolSet>())
-			exportedNodes.Add(node.nvx1(new mtd1(node.Token, workingFile.SourceInfo.Path, new SourceCoordinates(node.r642, -1), node.LookupKind)));
+			exportedNodes.Add(node.AddGroup(new SymbolLookupGroup(node.Token, workingFile.SourceInfo.Path, new SourceCoordinates(node.Line, -1), node.LookupKind)));
 		return new OutlineBuilder(workingFile.Parser, exportedNodes.ToArray(), workingFile.Text);
 	}
 
@@ -133,13 +133,13 @@ public class OutlineBuilder : ILookupBuilder
 		/// or that has children with that name, wins and the walk stops. When several children
 		/// share the name, a link is added for each of them.
 		/// </summary>
-		public void AttachToken(mtd1 info)
+		public void AttachToken(SymbolLookupGroup info)
 		{
 			for (var p = this; p != null; p = p.Parent)
 			{
 				if (p.Name == info.Name)
 				{
-					info.rd41(new yp12(info.rpb2(), null, default, p.Node.Name.UserFriendlyName)).zud1(new SourceLocation2(info.Document, p.Node.PrimaryLocation, p.Node.ToLookup()));
+					info.AddCase(new TestCase(info.Kind, null, default, p.Node.Name.UserFriendlyName)).AddResult(new SourceLocation2(info.Document, p.Node.PrimaryLocation, p.Node.ToLookup()));
 					break;
 				}
 				else
@@ -148,7 +148,7 @@ public class OutlineBuilder : ILookupBuilder
 					if (cld != null)
 					{
 						foreach (var c in cld)
-							info.rd41(new yp12(info.rpb2(), null, default, c.Name.UserFriendlyName)).zud1(new SourceLocation2(info.Document, c.PrimaryLocation, c.ToLookup()));
+							info.AddCase(new TestCase(info.Kind, null, default, c.Name.UserFriendlyName)).AddResult(new SourceLocation2(info.Document, c.PrimaryLocation, c.ToLookup()));
 						break;
 					}
 				}
@@ -159,7 +159,7 @@ public class OutlineBuilder : ILookupBuilder
 	}
 
 	private readonly ISemanticOutlineParser parser;
-	private readonly mtd1[] sortedNodes;
+	private readonly SymbolLookupGroup[] sortedNodes;
 	private readonly string sourceText;
 	int currentIndex;
 	List<OutlineScope> scopeStack = new List<OutlineScope>();

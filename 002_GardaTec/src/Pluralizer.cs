@@ -263,16 +263,16 @@ public static class Pluralizer
 		return text.Substring(start, length);
 	}
 
-	/// <summary>A word of a command line: where it starts (ub22) and ends (End), and its text without quotes (Text).</summary>
+	/// <summary>A word of a command line: where it starts (Start) and ends (End), and its text without quotes (Text).</summary>
 	public struct CompletionContext
 	{
-		public readonly int ub22;
+		public readonly int Start;
 		public readonly int End;
 		public readonly string Text;
 
 		public CompletionContext(int start, int end, string text)
 		{
-			ub22 = start;
+			Start = start;
 			End = end;
 			Text = text;
 		}
@@ -284,7 +284,7 @@ public static class Pluralizer
 	/// The words of a command line with their places. Double quotes group a word that holds
 	/// spaces; with <paramref name="posix"/>, a backslash takes the next character as it is.
 	/// </summary>
-	public static CompletionContext[] xmg2(string line, bool posix)
+	public static CompletionContext[] SplitWords(string line, bool posix)
 	{
 		var result = new List<CompletionContext>();
 		var text = new StringBuilder();

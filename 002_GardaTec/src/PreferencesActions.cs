@@ -24,12 +24,12 @@ public abstract class SourceEventArgs : EventArgs
 
     public class EditResultEventArgs : EventArgs
     {
-        public EditResultEventArgs(n401 result)
+        public EditResultEventArgs(ArgumentHintSession result)
         {
             Result = result;
         }
 
-        public readonly n401 Result;
+        public readonly ArgumentHintSession Result;
     }
 }
 

@@ -85,7 +85,7 @@ class ProjectModelHub : SearchBase
 	bool _Disposed;
 
 	/// <summary>New sources cannot be made once the hub is disposed (its workspace closed).</summary>
-	void zy32()
+	void ThrowIfDisposed()
 	{
 		if (_Disposed)
 			throw new ObjectDisposedException(nameof(ProjectModelHub));
@@ -125,7 +125,7 @@ class ProjectModelHub : SearchBase
 
 		public IPushSource<T1, T2> CreateSource<T1, T2>(IValueProvider<T1, T2> provider)
 		{
-			_Parent.zy32();
+			_Parent.ThrowIfDisposed();
 			var ret = new ProjectModelSource<T1, T2>(this, provider);
 			lock (_KnownProviders)
 				_KnownProviders.Add(ret);
@@ -235,7 +235,7 @@ class ProjectModelHub : SearchBase
 				{
 					try
 					{
-						w.observer.r03(value);
+						w.observer.OnValue(value);
 						// Values pushed while the revision was pending are replayed after the full
 						// value, in push order.
 						foreach (var v in pending)

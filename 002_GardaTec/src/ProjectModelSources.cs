@@ -34,10 +34,10 @@ public interface IValueProvider<T1, T2>
 	T1 ComputeValue(ModelSnapshot snapshot);
 }
 
-/// <summary>Receives a source's full values (r03) and the changes pushed after each (OnChange), on the UI thread.</summary>
+/// <summary>Receives a source's full values (OnValue) and the changes pushed after each (OnChange), on the UI thread.</summary>
 public interface IValueObserver<T1, T2>
 {
-	void r03(T1 value);
+	void OnValue(T1 value);
 	void OnChange(T2 change);
 }
 

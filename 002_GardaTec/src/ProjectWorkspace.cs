@@ -555,11 +555,8 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 	/// <summary>The breakpoints of the debugger, which the workspace state saves and restores.</summary>
 	public BreakpointManager3 BreakpointManager => mainWorkspace.debugger.Breakpoints;
 
-	/// <summary>The tracepoint source of the workspace (a recorded trace opened for viewing sets it).</summary>
-	public WorkspaceStateTracker ww21 => stateTracker;
-
 	/// <summary>Where the workspace is: its identity (DisplayPath) is the path it is shown and recorded by.</summary>
-	internal WorkspaceLocation tj5() => location;
+	internal WorkspaceLocation GetLocation() => location;
 
 	public bool HasProjects => projects.Count > 0;
 

@@ -17,26 +17,26 @@ internal static class TokenizationBuilder
         Folding.TokenKindTable cache = new Folding.TokenKindTable();
         var tokenizer = document.LanguageTokenizer;
         string[] lines = document.GetDocumentLines();
-        return new Folding.DocumentData(new Folding() { nqq1 = document.DocumentKey, LanguageName = document.LanguageName, TokenizedLines = cache.sht2(tokenizer, document.BuildTokenizationTemplate(), lines), pjm2 = document.Folding?.GetFoldings() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
+        return new Folding.DocumentData(new Folding() { LanguageKey = document.DocumentKey, LanguageName = document.LanguageName, TokenizedLines = cache.Tokenize(tokenizer, document.BuildTokenizationTemplate(), lines), Foldings = document.Folding?.GetFoldings() ?? Array.Empty<Folding.FoldingDescriptor>() }, document.GetDocumentText(), cache);
     }
 
-    public static Folding LoadFromBytes(byte[] data, out Folding.wrs2 symbols)
+    public static Folding LoadFromBytes(byte[] data, out Folding.SymbolTable symbols)
     {
         using (MemoryStream s = new MemoryStream(data))
             return Folding.Read(s, out symbols);
     }
 
-    internal static SymbolLookup CreateSymbolTable(Folding.wrs2 symbols, CompileSettings source)
+    internal static SymbolLookup CreateSymbolTable(Folding.SymbolTable symbols, CompileSettings source)
     {
         Dictionary<int, ChunkSource> table = new Dictionary<int, ChunkSource>();
         // Only symbols whose source matches the given source are resolved. If source is null, the
         // table is empty.
-        foreach (var m in symbols.ql61())
+        foreach (var m in symbols.GetEntries())
             if (source != null && m.Value.vgc == source.GetTokenSourceName())
             {
                 try
                 {
-                    var v = source.FindTokenKind(m.Value.ntt2);
+                    var v = source.FindTokenKind(m.Value.Name);
                     if (v != null)
                         table[m.Key] = v;
                 }
@@ -101,18 +101,18 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
         private readonly HighlightingSource owner;
         public IEnumerable<LexToken> TokenizeLine(LexerLineInput line, ref LexerState state)
         {
-            var lineIndex = line.nls2;
+            var lineIndex = line.LineIndex;
             // Lines outside the cached range, such as lines added after the cache was built, yield
             // no tokens.
             if (lineIndex < 0 || lineIndex >= owner.tokenizedData.TokenizedLines.Length)
                 return Enumerable.Empty<LexToken>();
             // Each cached token gives a start offset and a length, so the end is start plus
             // length; a token at 4 with length 3 spans 4 to 7.
-            return owner.tokenizedData.TokenizedLines[lineIndex].Tokens.Select(t => new LexToken(owner.symbols.Find(t.s4p), t.Start, t.Start + t.ozt2, line.ncp1));
+            return owner.tokenizedData.TokenizedLines[lineIndex].Tokens.Select(t => new LexToken(owner.symbols.Find(t.Symbol), t.Start, t.Start + t.Length, line.Text));
         }
     }
 
-    class TokenSession : krp, IDisposable, nfi2
+    class TokenSession : krp, IDisposable, ISymbolBackend
     {
         private HighlightingSource owner;
         private IBackendHost context;
@@ -127,7 +127,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
 
         public ILexer Tokenizer { get { return tokenizer; } }
         public DocumentSnapshot Navigator { get { return null; } }
-        public p8w Annotator { get { return null; } }
+        public ILanguageRequestHandler Annotator { get { return null; } }
 
 
         public void Dispose()
@@ -143,7 +143,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
         {
         }
 
-        public void ApplyChanges(IEditorSelection selection, ChangeSource source, rxp1 changes)
+        public void ApplyChanges(IEditorSelection selection, ChangeSource source, CoordinateChange changes)
         {
         }
 
@@ -153,7 +153,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
 
         public WatchRequestSink FindDefinition(IEditorSelection selection, SourceCoordinates position)
         {
-            return (owner.indexSettings as IDecoder)?.u76(selection, position, null);
+            return (owner.indexSettings as IDecoder)?.FindSymbolAt(selection, position, null);
         }
     }
 }

@@ -109,7 +109,7 @@ public class RecordManager
 
 	/// <summary>The sheets as the workspace saves them: the name and the expressions of each.</summary>
 	public DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph[] SaveManagerState()
-		=> sse().Select(p => new DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph { Name = p.Name, Expressions = p.u2z1().Select(i => new DebuggerExpressionSheet.ExpressionNode { Name = i.GetSource().Expression.Expression }).ToList() }).ToArray();
+		=> sse().Select(p => new DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph { Name = p.Name, Expressions = p.GetWatchItems().Select(i => new DebuggerExpressionSheet.ExpressionNode { Name = i.GetSource().Expression.Expression }).ToList() }).ToArray();
 
 	/// <summary>Replaces the sheets with the ones the workspace saved.</summary>
 	public void LoadManagerState(IEnumerable<DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph> graphs)
@@ -143,11 +143,11 @@ public class RecordManager
 	/// Connects the sheets to the live watches of a debug session (null disconnects them):
 	/// every expression gets its live watch from the manager.
 	/// </summary>
-	public void y7g2(PassiveDataMonitor watches)
+	public void ConnectWatches(PassiveDataMonitor watches)
 	{
 		_Watches = watches;
 		foreach (var preset in sse())
-			foreach (var item in preset.u2z1())
+			foreach (var item in preset.GetWatchItems())
 				item.Connect(watches);
 	}
 
@@ -187,7 +187,7 @@ public class RecordManager
 		public void Rename(string name) => SetName(name);
 
 		/// <summary>The expressions of the sheet (the rows of the graph's legend).</summary>
-		public WatchItem[] GetNodes() => u2z1();
+		public WatchItem[] GetNodes() => GetWatchItems();
 		public bool ContainsItems()
 		{
 			lock (_Items)
@@ -201,7 +201,7 @@ public class RecordManager
 		public void SetObserver(ISheetObserver observer)
 		{
 			_Observer = observer;
-			foreach (var item in u2z1())
+			foreach (var item in GetWatchItems())
 				item.GetResultDataHolder()?.SetFilter(observer);
 		}
 
@@ -228,7 +228,7 @@ public class RecordManager
 		}
 
 		/// <summary>The expressions of the sheet.</summary>
-		public WatchItem[] u2z1()
+		public WatchItem[] GetWatchItems()
 		{
 			lock (_Items)
 				return _Items.ToArray();
@@ -254,7 +254,7 @@ public class RecordManager
 
 		internal void DisposeItems()
 		{
-			foreach (var item in u2z1())
+			foreach (var item in GetWatchItems())
 				item.Connect(null);
 		}
 
@@ -422,7 +422,7 @@ public class RecordManager
 		}
 
 		/// <summary>The live watch, or null.</summary>
-		public DataMonitor o001() => _Monitor;
+		public DataMonitor GetMonitor() => _Monitor;
 
 		/// <summary>Whether the item records nothing (an empty expression), so there are no values to clear.</summary>
 		public bool IsEmpty() => string.IsNullOrEmpty(_Source.Expression.Expression);

@@ -50,12 +50,12 @@ internal static class RecordedEventFactory
 	private class StackFrame : IStackFrame, IResultProvider
 	{
 		private readonly MainWorkspace _Session;
-		private readonly onj1.Tracepoint2 _Trace;
+		private readonly TraceModel.Tracepoint2 _Trace;
 		private readonly DebugInfo.FrameRecord _Record;
 		public readonly ThreadStack Owner;
 		private readonly FrameInfo _Frame;
 
-		public StackFrame(MainWorkspace session, onj1.Tracepoint2 trace, DebugInfo.FrameRecord record, int index, ThreadStack owner, IDebugAddressResolver resolver)
+		public StackFrame(MainWorkspace session, TraceModel.Tracepoint2 trace, DebugInfo.FrameRecord record, int index, ThreadStack owner, IDebugAddressResolver resolver)
 		{
 			_Session = session;
 			_Trace = trace;
@@ -70,20 +70,20 @@ internal static class RecordedEventFactory
 			{
 				try
 				{
-					wt92 file = trace.gi(record.OneBasedFileIndex - 1);
+					StoredDocument file = trace.gi(record.OneBasedFileIndex - 1);
 					if (file != null)
 					{
 						DocumentPath path;
 						// Under this condition the document is opened from inside the trace file
 						// rather than from disk, keeping only the original full path.
-						if (file.Contents != null && !trace.v74())
+						if (file.Contents != null && !trace.IsRecording())
 							path = new DocumentPath(file.Path.FullPath, "tracefile", null);
 						else
 							path = file.Path;
 
 						// The recorded line is zero-based and the source location is one-based, so
 						// recorded line 9 shows as line 10.
-						location = new DebuggerSourceLocation(path, record.yuj1 + 1);
+						location = new DebuggerSourceLocation(path, record.LineIndex + 1);
 					}
 				}
 				catch
@@ -92,7 +92,7 @@ internal static class RecordedEventFactory
 			}
 
 			ulong? address = resolver?.ResolveAddress(location);
-			_Frame = new FrameInfo(null, index, record.t1e, new FrameLocation(location, address), record.pwf, null, null);
+			_Frame = new FrameInfo(null, index, record.FunctionName, new FrameLocation(location, address), record.pwf, null, null);
 		}
 
 		public FrameInfo Source => _Frame;
@@ -108,13 +108,13 @@ internal static class RecordedEventFactory
 		/// </summary>
 		public IDeferredResult<DebugValue[]> Query(ExpressionOptions options)
 		{
-			return Owner.GetStackFrame(Source.p002)?.vc6(options);
+			return Owner.GetStackFrame(Source.Index)?.BeginEvaluate(options);
 		}
 	}
 
 	private class ThreadStack : DebugThread
 	{
-		private readonly onj1.Tracepoint2 _Trace;
+		private readonly TraceModel.Tracepoint2 _Trace;
 		private readonly RecordedTraceEvent _Owner;
 		private readonly int _Index;
 		private readonly IStackFrame[] _Frames;
@@ -133,7 +133,7 @@ internal static class RecordedEventFactory
 		public event EventHandler<ChildrenEventArgs<IStackFrame>> FramesChanged;
 		public event EventHandler StatusChanged;
 
-		public ThreadStack(MainWorkspace session, onj1.Tracepoint2 trace, DebugInfo.SequencePointGroup group, RecordedTraceEvent owner, int index, IDebugAddressResolver resolver)
+		public ThreadStack(MainWorkspace session, TraceModel.Tracepoint2 trace, DebugInfo.SequencePointGroup group, RecordedTraceEvent owner, int index, IDebugAddressResolver resolver)
 		{
 			_Trace = trace;
 			_Owner = owner;
@@ -143,7 +143,7 @@ internal static class RecordedEventFactory
 			// being stored.
 			IThreadRegisters registers = default(IThreadRegisters);
 			registers.cgy(group.ThreadId);
-			registers.w3w1(group.Name);
+			registers.SetName(group.Name);
 			_Registers = registers;
 
 			// Each frame keeps its position in the group as its index, which later selects the
@@ -195,29 +195,29 @@ internal static class RecordedEventFactory
 			RawEvent = rawEvent;
 			_ReaderFactory = readerFactory;
 
-			var trace = rawEvent.Tracepoint.LogicalTracepoint.GetTrace() as onj1.Tracepoint2;
-			int schemaCount = trace?.s22() ?? 0;
+			var trace = rawEvent.Tracepoint.LogicalTracepoint.GetTrace() as TraceModel.Tracepoint2;
+			int schemaCount = trace?.CountEvents() ?? 0;
 
 			// The serial number is zero-based, so the first event shows as #1; the total is zero
 			// when the tracepoint has no logical trace.
 			_Label = string.Format("Recorded event #{0}/{1}", rawEvent.SerialNumber + 1, schemaCount);
 
 			IStoredPhysicalTracepoint tracepoint = rawEvent.Tracepoint;
-			tracepoint?.LogicalTracepoint?.vr2();
+			tracepoint?.LogicalTracepoint?.EnsureLoaded();
 
 			// A missing payload is read as an empty buffer so the schema reader still gets a valid
 			// stream.
 			var reader = new TraceStream(rawEvent?.Data ?? Array.Empty<byte>(), 0, null);
 			if (tracepoint.Schema is TraceSchema schema)
 			{
-				SchemaReadResult result = schema.ob3(tracepoint, ref reader, readerFactory);
+				SchemaReadResult result = schema.ReadEvent(tracepoint, ref reader, readerFactory);
 				_MethodInfo = result.vvx();
-				_Reader = result.ot52();
+				_Reader = result.GetValueReader();
 			}
 
 			// Thread indices follow the recorded order and are passed to ReadFrame to pick the
 			// evaluator.
-			ThreadStack[] threads = _MethodInfo.vge2?.Select((g, i) => new ThreadStack(session, trace, g, this, i, resolver)).ToArray();
+			ThreadStack[] threads = _MethodInfo.Threads?.Select((g, i) => new ThreadStack(session, trace, g, this, i, resolver)).ToArray();
 			if (threads == null)
 				threads = Array.Empty<ThreadStack>();
 
@@ -225,7 +225,7 @@ internal static class RecordedEventFactory
 
 			// When the recorded current-thread index matches no thread, an empty thread with index
 			// -1 stands in so CurrentFrame is never null.
-			ThreadStack thread = threads.TryGet(_MethodInfo.s1c1);
+			ThreadStack thread = threads.TryGet(_MethodInfo.SelectedThreadIndex);
 			if (thread == null)
 				thread = new ThreadStack(session, trace, default(DebugInfo.SequencePointGroup), this, -1, resolver);
 
@@ -250,18 +250,18 @@ internal static class RecordedEventFactory
 
 		public Evaluator ReadFrame(int threadIndex, int frameIndex)
 		{
-			return _Reader?.ze6(threadIndex, frameIndex);
+			return _Reader?.GetEvaluator(threadIndex, frameIndex);
 		}
 
 		public DebugValue Evaluate(WatchExpressionRequest request, tww scoping, IResultProvider provider)
 		{
 			// Only frames built here can be evaluated; other providers get the not-supported
 			// result below.
-			Evaluator evaluator = (provider as StackFrame)?.Owner?.GetStackFrame(provider != null ? provider.Source.p002 : -1);
+			Evaluator evaluator = (provider as StackFrame)?.Owner?.GetStackFrame(provider != null ? provider.Source.Index : -1);
 			if (evaluator != null)
-				return evaluator.vq2(request, scoping);
+				return evaluator.EvaluateWatchExpression(request, scoping);
 
-			return new s3l1(request.UserFriendlyExpression, "Expression evaluation is not supported for this frame", null, (NodeFlag)2);
+			return new TextDebugValue(request.UserFriendlyExpression, "Expression evaluation is not supported for this frame", null, (NodeFlag)2);
 		}
 
 		public ExpressionPath? TryGetValue(TypeInfo type)

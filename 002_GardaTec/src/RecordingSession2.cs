@@ -99,7 +99,7 @@ public class RecordingSession2 : ITracepointSink
 
     public void RefreshSavedSessions()
     {
-        string debugSessionsRootDir = _mainWorkspace.workspace.CreateWorkspaceReference().t113;
+        string debugSessionsRootDir = _mainWorkspace.workspace.CreateWorkspaceReference().RootPath;
         if (string.IsNullOrEmpty(debugSessionsRootDir))
         {
             _sessions = null;
@@ -117,7 +117,7 @@ public class RecordingSession2 : ITracepointSink
 
     internal void Shutdown()
     {
-        Watches.y7g2(null);
+        Watches.ConnectWatches(null);
         DisposeHelper.Dispose(ref _watchExpressions);
         DisposeHelper.Dispose(ref _statusRegistration);
         _recordingTask?.CompleteAndWait(1000);
@@ -130,7 +130,7 @@ public class RecordingSession2 : ITracepointSink
         {
             // The handler is attached before the recorder is disposed so the watch values are
             // still written into its file.
-            if (_liveWatches?.y8k1() ?? false)
+            if (_liveWatches?.HasRecordedValues() ?? false)
             {
                 _sessionRecorder.TraceDataReceived += SaveWatchValues;
             }
@@ -215,8 +215,8 @@ public class RecordingSession2 : ITracepointSink
         }
         _liveWatches = new SessionWriter(_mainWorkspace.ProductVersion, _graphPreferences, _liveWatchPreferences, _recordedSession?.OpenStream());
         _watchExpressions = new WatchExpressionManager(_sessionManager, _mainWorkspace.ProductVersion, _mainWorkspace.Documents, _liveWatches);
-        Watches.y7g2(_watchExpressions);
-        _statusRegistration = _mainWorkspace.StatusBar.x972(GetRecordingStatus, 1);
+        Watches.ConnectWatches(_watchExpressions);
+        _statusRegistration = _mainWorkspace.StatusBar.AddItem(GetRecordingStatus, 1);
         // Automatic recording is only considered when no recorded trace is being reviewed.
         if (target == null && _mainWorkspace.workspace.RecordDebugSessions)
         {
@@ -237,7 +237,7 @@ public class RecordingSession2 : ITracepointSink
         _recordingTask = new RecordingTask((string)null);
         // Without a workspace directory no recorder is created, but RecordingStarted is still
         // raised.
-        string workspaceDir = _mainWorkspace.workspace.CreateWorkspaceReference().t113;
+        string workspaceDir = _mainWorkspace.workspace.CreateWorkspaceReference().RootPath;
         if (!string.IsNullOrEmpty(workspaceDir))
         {
             string text = Path.Combine(workspaceDir, "RecordedDebugSessions");
@@ -271,7 +271,7 @@ public class RecordingSession2 : ITracepointSink
 
     internal void SetRecordingEnabled(bool enable)
     {
-        _liveWatches?.uz62(enable);
+        _liveWatches?.SetEnabled(enable);
         _watchExpressions?.UpdateAll();
     }
 
@@ -285,7 +285,7 @@ public class RecordingSession2 : ITracepointSink
         return _sessions;
     }
 
-    void ITracepointSink.pio2(GigatracepointHit[] receivedTracepoints, IAddressResolver options)
+    void ITracepointSink.OnTracepointsReceived(GigatracepointHit[] receivedTracepoints, IAddressResolver options)
     {
         if (receivedTracepoints.IsNullOrEmpty())
         {
@@ -297,7 +297,7 @@ public class RecordingSession2 : ITracepointSink
         {
             _mainWorkspace.ProductVersion.Schedule(delegate
             {
-                if (ActiveSession == null && (_mainWorkspace.Documents?.md4("The target produced a tracepoint event, but the debug session is not being recorded.\r\nWould you like to start recording it now?") ?? false))
+                if (ActiveSession == null && (_mainWorkspace.Documents?.AskYesNo("The target produced a tracepoint event, but the debug session is not being recorded.\r\nWould you like to start recording it now?") ?? false))
                 {
                     StopAndStartNewRecording();
                 }
@@ -379,7 +379,7 @@ public class RecordingSession2 : ITracepointSink
 
     public bool PromptForRecording()
     {
-        if (ActiveSession == null && (_mainWorkspace.Documents?.md4("The debug session is not being recorded. Would you like to start recording it now?") ?? false))
+        if (ActiveSession == null && (_mainWorkspace.Documents?.AskYesNo("The debug session is not being recorded. Would you like to start recording it now?") ?? false))
         {
             StopAndStartNewRecording();
         }
@@ -432,10 +432,10 @@ public class RecordingSession2 : ITracepointSink
         // and there is at least one such item.
         if (((PreferenceHolder<LiveWatchPreferences>)_liveWatchPreferences).Value.ClearValuesBeforeEntryPoint)
         {
-            RecordManager.WatchItem[] items = Watches.sse().SelectMany((RecordManager.GraphPreset preset) => preset.u2z1().Where((RecordManager.WatchItem item) => !item.IsEmpty())).ToArray();
+            RecordManager.WatchItem[] items = Watches.sse().SelectMany((RecordManager.GraphPreset preset) => preset.GetWatchItems().Where((RecordManager.WatchItem item) => !item.IsEmpty())).ToArray();
             if (items.Length != 0)
             {
-                options.tj6(new WatchApplier(items));
+                options.Add(new WatchApplier(items));
             }
         }
     }
@@ -463,11 +463,11 @@ public class RecordingSession2 : ITracepointSink
         }
     }
 
-    internal onj1.Tracepoint2 Layout
+    internal TraceModel.Tracepoint2 Layout
     {
         get
         {
-            onj1.Tracepoint2 layout = _recordedSession?.TraceEvents;
+            TraceModel.Tracepoint2 layout = _recordedSession?.TraceEvents;
             if (layout == null)
             {
                 DebugSession sessionRecorder = _sessionRecorder;
@@ -507,13 +507,13 @@ public class RecordingSession2 : ITracepointSink
 
     internal IThreadView[] CreateEventNodes(DocumentRegistryBase registry, int firstIndex)
     {
-        onj1.Tracepoint2 layout = Layout;
+        TraceModel.Tracepoint2 layout = Layout;
         if (layout == null)
         {
             return Array.Empty<IThreadView>();
         }
         DocumentPathResolver pathResolver = new DocumentPathResolver(layout);
-        int count = layout.s22();
+        int count = layout.CountEvents();
         List<IThreadView> nodes = new List<IThreadView>();
         // Nodes are built for indices firstIndex to count - 1, so a firstIndex at or past count
         // gives an empty array.
@@ -545,7 +545,7 @@ public class RecordingSession2 : ITracepointSink
         {
             foreach (RecordManager.WatchItem item in _items)
             {
-                item.o001()?.Reset();
+                item.GetMonitor()?.Reset();
             }
             return true;
         }
@@ -565,7 +565,7 @@ public class RecordingSession2 : ITracepointSink
             Name = System.IO.Path.GetFileNameWithoutExtension(path);
             try
             {
-                byte[] header = t5p1.ReadMutableFileData(path);
+                byte[] header = RecordedFileWriter.ReadMutableFileData(path);
                 if (header != null && header.Length != 0)
                 {
                     // Bit 0 of the first header byte marks the file as protected from cleanup; an
@@ -581,9 +581,9 @@ public class RecordingSession2 : ITracepointSink
 
     private class DocumentPathResolver : IPathResolver
     {
-        private onj1.Tracepoint2 _layout;
+        private TraceModel.Tracepoint2 _layout;
 
-        public DocumentPathResolver(onj1.Tracepoint2 layout)
+        public DocumentPathResolver(TraceModel.Tracepoint2 layout)
         {
             _layout = layout;
         }
@@ -598,7 +598,7 @@ public class RecordingSession2 : ITracepointSink
     {
         private readonly int _index;
 
-        private readonly onj1.Tracepoint2 _layout;
+        private readonly TraceModel.Tracepoint2 _layout;
 
         private readonly DocumentRegistryBase _registry;
 
@@ -616,9 +616,9 @@ public class RecordingSession2 : ITracepointSink
 
         public DebugInfo.DebugMethodInfo Thread => ReadSchema().vvx();
 
-        public EventReader Scope => ReadSchema().ot52();
+        public EventReader Scope => ReadSchema().GetValueReader();
 
-        public VariableNode(onj1.Tracepoint2 layout, int index, DocumentRegistryBase registry, TraceReaderFactory eventData, DocumentPathResolver pathResolver, UiDispatcher dispatcher)
+        public VariableNode(TraceModel.Tracepoint2 layout, int index, DocumentRegistryBase registry, TraceReaderFactory eventData, DocumentPathResolver pathResolver, UiDispatcher dispatcher)
         {
             _layout = layout;
             _registry = registry;
@@ -645,7 +645,7 @@ public class RecordingSession2 : ITracepointSink
                 try
                 {
                     _loaded = true;
-                    ITraceEvent traceEvent = onj1.GetEvent(_layout, Index);
+                    ITraceEvent traceEvent = TraceModel.GetEvent(_layout, Index);
                     if (traceEvent != null)
                     {
                         IStoredPhysicalTracepoint tracepoint = traceEvent.Tracepoint;
@@ -654,7 +654,7 @@ public class RecordingSession2 : ITracepointSink
                         TraceSchema schema = tracepoint.Schema as TraceSchema;
                         if (schema != null)
                         {
-                            _result = schema.ob3(tracepoint, ref stream, _eventData);
+                            _result = schema.ReadEvent(tracepoint, ref stream, _eventData);
                             _registry.RebaseLocations(_result.vvx(), _pathResolver);
                         }
                     }

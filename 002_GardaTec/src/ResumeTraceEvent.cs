@@ -23,8 +23,8 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		Source = source;
 		_ResumeKind = resumeKind;
 		TraceEventInfo info = CreateInfo();
-		Icon = info.zuj1;
-		UserFriendlyName = info.yfr1;
+		Icon = info.Icon;
+		UserFriendlyName = info.Text;
 	}
 
 	public TraceEventInfo CreateInfo()
@@ -58,8 +58,8 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		{
 			TraceEventInfo info = trackedInfo.Value;
 			info.Timestamp = TargetTimestamp;
-			info.s6c2 = depth;
-			info.zuj1 = isRecording ? (TraceEventIcon)9 : info.zuj1;
+			info.Depth = depth;
+			info.Icon = isRecording ? (TraceEventIcon)9 : info.Icon;
 			return info;
 		}
 
@@ -82,7 +82,7 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		if (name == null)
 			name = "Debug Stop";
 
-		return new TraceEventInfo(icon, name, TargetTimestamp, default(TraceEventFlags)) { s6c2 = depth };
+		return new TraceEventInfo(icon, name, TargetTimestamp, default(TraceEventFlags)) { Depth = depth };
 	}
 
 	public int SerialNumber => -1;
@@ -109,7 +109,7 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 	/// <summary>
 	/// Zero when the process reports no timestamp.
 	/// </summary>
-	public ulong TargetTimestamp => Source.s12().GetValueOrDefault();
+	public ulong TargetTimestamp => Source.TargetTimestamp.GetValueOrDefault();
 
 	public TraceEventIcon Icon
 	{

@@ -204,7 +204,4 @@ public class ParsedFileQueue<T>
 		}
 	}
 
-	public T mbv2(int timeoutMilliseconds) => Take(timeoutMilliseconds);
-	public void wgh2(T item) => Add(item);
-	public void tng2() => CompleteAdding();
 }

@@ -194,7 +194,7 @@ public class SemanticOutline2 : IDisposable
 			return;
 		var position = MapCoordinates(parsedPosition, CoordinateMapper.CoordinateMode.Nearest);
 		if (position.Valid)
-			_Editor.tgo1(position);
+			_Editor.SetCaret(position);
 	}
 
 	/// <summary>

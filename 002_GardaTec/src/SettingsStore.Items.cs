@@ -75,20 +75,20 @@ public class SettingsStore<TKey, T> where T : class
 		ConfigSerializer.Save(value, path, null);
 	}
 
-	public IEnumerable<ItemHolder<T>> m6o2() => Items.ToArray();
+	public IEnumerable<ItemHolder<T>> GetItems() => Items.ToArray();
 
 	/// <summary>
 	/// The holder of the object with the key, or null.
 	/// </summary>
-	public ItemHolder<T> t8b(TKey key) => Items.FirstOrDefault(h => _Comparer.Equals(_KeySelector(h.GetValue()), key));
-	public ItemHolder<T> kvm(TKey key) => t8b(key);
-	public ItemHolder<T> Find(TKey key) => t8b(key);
+	public ItemHolder<T> FindByKey(TKey key) => Items.FirstOrDefault(h => _Comparer.Equals(_KeySelector(h.GetValue()), key));
+	public ItemHolder<T> kvm(TKey key) => FindByKey(key);
+	public ItemHolder<T> Find(TKey key) => FindByKey(key);
 
 	/// <summary>
 	/// Stores a new object in a file of its own, named after its key (with a number added when
 	/// the name is taken), and returns its holder.
 	/// </summary>
-	public ItemHolder<T> tp62(T item)
+	public ItemHolder<T> AddNew(T item)
 	{
 		var items = Items;
 		string baseName = string.Concat((_FileNameForKey(_KeySelector(item)) ?? "item").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));

@@ -119,15 +119,15 @@ public static class GuiServiceProviderExtensions
 		// CloneDefaultSettings gives.
 		_Defaults.GetValue(themes, t => t.ExportSettings());
 		var entries = document.GetRoot().AllChildrenRecursively.OfType<SettingsTree.SettingEntry>().ToArray();
-		var byPath = entries.GroupBy(e => y541.pw01(e, '/')).ToDictionary(g => g.Key, g => g.Last());
+		var byPath = entries.GroupBy(e => SettingsPathHelper.GetPath(e, '/')).ToDictionary(g => g.Key, g => g.Last());
 		var tree = new VirtualFileTree(true);
 		foreach (var entry in byPath)
 		{
 			var value = entry.Value;
 			for (int i = 0; value != null && value.IsLinkStatement() && i < MaxLinkDepth; i++)
 				value = byPath.GetValueOrDefault(string.Join("/", value.GetLinkStatement().Split('/', '\\')));
-			if (value != null && !value.IsLinkStatement() && value.td6() != null)
-				tree.SetValue(entry.Key.Split('/'), value.td6());
+			if (value != null && !value.IsLinkStatement() && value.GetValue() != null)
+				tree.SetValue(entry.Key.Split('/'), value.GetValue());
 		}
 		themes.ApplyTree(tree);
 	}

@@ -122,6 +122,6 @@ public enum ResolveOptions
 /// <summary>Reads the values recorded with an event: the evaluator of a thread's frame, and the source location of a recorded type.</summary>
 public interface EventReader
 {
-	Evaluator ze6(int threadIndex, int frameIndex);
+	Evaluator GetEvaluator(int threadIndex, int frameIndex);
 	ExpressionPath? bv(TypeInfo type);
 }

@@ -135,7 +135,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		if (result is GoToQueries.FindReferencesResult)
 		{
 			// The references are searched in the symbol index and listed by the symbol navigator.
-			var node = new FileNode(IndexableName.xtb2(goToRequest.EditContext.Word));
+			var node = new FileNode(IndexableName.FromKey(goToRequest.EditContext.Word));
 			_Service.hostServices.navigator.BeginSearch(languageDriver, node);
 			return;
 		}
@@ -898,7 +898,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	internal string GetFormattedText(string text)
 	{
-		return (_Backend as IFormattingBackend)?.FormatText(Settings, ((ICaretPosition)Settings).z4v(), text);
+		return (_Backend as IFormattingBackend)?.FormatText(Settings, ((ICaretPosition)Settings).GetCaret(), text);
 	}
 
 	public void Close()
@@ -1314,8 +1314,8 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		{
 			// The word at the caret is looked up as a symbol of the outline around the caret (the
 			// definitions the scopes enclosing it have under that name).
-			var query = new mtd1(_Request.EditContext.Word, _Request.EditContext.Path, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), SymbolLookupKind.Symbol);
-			var builder = new OutlineBuilder(_Parser, new mtd1[] { query }, _Request.EditContext.Text);
+			var query = new SymbolLookupGroup(_Request.EditContext.Word, _Request.EditContext.Path, new SourceCoordinates(_Request.EditContext.Caret.Line, _Request.EditContext.Caret.CharOffset), SymbolLookupKind.Symbol);
+			var builder = new OutlineBuilder(_Parser, new SymbolLookupGroup[] { query }, _Request.EditContext.Text);
 			try
 			{
 				builder.Refresh(context);
@@ -1434,7 +1434,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				if (replacement != null)
 				{
 					WordAtCaret word = GetCurrentSelection();
-					_Document.Settings.ya2(word.Range, replacement);
+					_Document.Settings.ReplaceText(word.Range, replacement);
 				}
 
 				// Returns true even when nothing was inserted, so the key still closes the list.

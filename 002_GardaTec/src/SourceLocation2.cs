@@ -4,7 +4,7 @@ using DravidorDevTools.Parsing.SemanticOutline;
 
 /// <summary>
 /// A place in a source file that a lookup found: the file and position, and the outline node
-/// there once it is known (given with the location, or resolved later by wqe1).
+/// there once it is known (given with the location, or resolved later by SetResolved).
 /// </summary>
 public class SourceLocation2
 {
@@ -21,18 +21,17 @@ public class SourceLocation2
 	public DocumentPath Path { get; }
 	public SourceCoordinates Position { get; }
 	public DocumentPath vpa => Path;
-	public SourceCoordinates osy1 => Position;
 
 	public DocumentPath GetPath() => Path;
 
 	/// <summary>True for a location in a file, that can be looked up.</summary>
-	public bool vmi1() => Path.IsValid && Position.Valid;
+	public bool IsValid() => Path.IsValid && Position.Valid;
 
 	/// <summary>True once the outline node at the location is known.</summary>
-	public bool pcm2() => _Resolved.HasValue;
+	public bool IsResolved() => _Resolved.HasValue;
 
 	/// <summary>Records the outline node the location was resolved to.</summary>
-	public void wqe1(ResolvedReference2 reference) => _Resolved = reference;
+	public void SetResolved(ResolvedReference2 reference) => _Resolved = reference;
 
 	/// <summary>True when the file belongs to a project (its path names the target that holds it).</summary>
 	public bool HasProject() => Path.TargetID != null;

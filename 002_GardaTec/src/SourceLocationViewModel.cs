@@ -45,7 +45,7 @@ public partial class SourceLocationViewModel : DebugViewModelBase, UnmappedSourc
 		if (_missingSource is INotifyPropertyChanged summary)
 			summary.PropertyChanged += OnSummaryPropertyChanged;
 
-		string root = session.workspace.tj5().RootPath;
+		string root = session.workspace.GetLocation().RootPath;
 		_loadingTask = session.ProductVersion.RunBackgroundTaskWithInvokedCompleter<SourceMatch[]>(context => FindMatches(context, root), OnMatchesLoaded, new StatusReport("Looking for " + FileNameOnly + "...", -1));
 	}
 

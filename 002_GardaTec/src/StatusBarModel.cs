@@ -66,8 +66,6 @@ public class StatusBarModel : NotifyPropertyChangedImpl, IStatusBar
 		return item;
 	}
 
-	public IFlushable x972(Func<StatusText> textProvider, int order) => AddItem(textProvider, order);
-
 	public void LinkClicked() => _LinkAction?.Invoke();
 
 	/// <summary>

@@ -124,10 +124,10 @@ public class IndexEntry : IDisposable
 
 		public Operation(IndexEntry entry) => _Entry = entry;
 
-		public IndexSession rc3() => new IndexSession(_Entry ?? throw new ObjectDisposedException(nameof(IndexOperation)));
+		public IndexSession OpenSession() => new IndexSession(_Entry ?? throw new ObjectDisposedException(nameof(IndexOperation)));
 
 		/// <summary>A cancelled build: nothing waits inside the stand-in, so there is nothing to wake.</summary>
-		public void ve5()
+		public void NotifyCancelled()
 		{
 		}
 
@@ -167,7 +167,7 @@ public class IndexEntry : IDisposable
 }
 
 /// <summary>
-/// A session of an index operation: the queries of the symbol windows and lookups, and (ti3)
+/// A session of an index operation: the queries of the symbol windows and lookups, and (OpenWriter)
 /// the writer IndexBuilder updates it with. Names compare case-insensitively.
 /// </summary>
 public class IndexSession : IDisposable
@@ -181,7 +181,7 @@ public class IndexSession : IDisposable
 	}
 
 	/// <summary>The writer of the index.</summary>
-	public IndexWriter ti3() => new Writer(_Entry);
+	public IndexWriter OpenWriter() => new Writer(_Entry);
 
 	static readonly StringComparer Comparer = StringComparer.OrdinalIgnoreCase;
 
@@ -213,7 +213,7 @@ public class IndexSession : IDisposable
 	}
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols directly inside <paramref name="parent"/> (the top-level ones for null).</summary>
-	public ReferenceNode[] ou6(ReferenceNode parent, int maxResults)
+	public ReferenceNode[] GetChildren(ReferenceNode parent, int maxResults)
 	{
 		int depth = parent == null ? 1 : parent.GetName().ComponentCount + 1;
 		var parentName = parent?.GetName() ?? default(IndexableName);
@@ -225,17 +225,17 @@ public class IndexSession : IDisposable
 	static bool IsInside(IndexableName name, IndexableName scope)
 	{
 		for (int i = 0; i < scope.ComponentCount; i++)
-			if (!name.nm21(scope, i))
+			if (!name.ComponentMatches(scope, i))
 				return false;
 		return name.ComponentCount > scope.ComponentCount;
 	}
 
 	/// <summary>Up to <paramref name="maxResults"/> symbols with this short name.</summary>
-	public ReferenceItem[] n43(string symbolName, int maxResults)
+	public ReferenceItem[] FindByShortName(string symbolName, int maxResults)
 		=> AllSymbols().Where(s => Comparer.Equals(s.GetName().GetShortName(), symbolName)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
 
 	/// <summary>The files the symbol is in.</summary>
-	public DocumentPath[] si5(IndexableName name)
+	public DocumentPath[] GetSymbolFiles(IndexableName name)
 	{
 		var key = Key(name);
 		return _Entry.Snapshot().Where(f => f.Value.Any(e => Comparer.Equals(Key(e.Key), key))).Select(f => f.Key).ToArray();
@@ -246,7 +246,7 @@ public class IndexSession : IDisposable
 		=> AllSymbols().Where(s => !scope.IsValid() || IsInside(s.GetName(), scope)).Take(Math.Max(0, maxResults)).ToArray<ReferenceItem>();
 
 	/// <summary>The files the symbol is in.</summary>
-	public DocumentPath[] GetFileDocuments(IndexableName name) => si5(name);
+	public DocumentPath[] GetFileDocuments(IndexableName name) => GetSymbolFiles(name);
 
 	sealed class Writer : IndexWriter
 	{
@@ -254,14 +254,14 @@ public class IndexSession : IDisposable
 
 		public Writer(IndexEntry entry) => _Entry = entry;
 
-		public DocumentPath[] ug6() => _Entry.KnownDocuments();
+		public DocumentPath[] GetKnownDocuments() => _Entry.KnownDocuments();
 
 		public bool tb(DocumentRecord record) => _Entry.IsCurrent(record);
 
 		public FileIndex BeginDocument(DocumentRecord document) => document == null ? null : new FileNames(_Entry, document);
 
 		/// <summary>The settings are part of the operation's key (BeginOperation), so nothing more is recorded.</summary>
-		public void x66(ParserSettings settings)
+		public void RecordSettings(ParserSettings settings)
 		{
 		}
 

@@ -17,27 +17,27 @@ public interface ISymbolSet
 }
 
 /// <summary>
-/// One use of a language's symbol index by an IndexBuilder: rc3 opens the session the index is
-/// read and updated through, ve5 wakes anything waiting on it when the build is cancelled.
+/// One use of a language's symbol index by an IndexBuilder: OpenSession opens the session the index is
+/// read and updated through, NotifyCancelled wakes anything waiting on it when the build is cancelled.
 /// Disposing it releases the index for the next operation.
 /// </summary>
 public interface IndexOperation : IDisposable
 {
-	IndexSession rc3();
-	void ve5();
+	IndexSession OpenSession();
+	void NotifyCancelled();
 }
 
 /// <summary>
-/// Updates an index: ug6 lists the documents the index knows (null: walk the projects), tb tells
+/// Updates an index: GetKnownDocuments lists the documents the index knows (null: walk the projects), tb tells
 /// whether a document's entry is current, BeginDocument starts the entries of a document (replacing its old
-/// ones) and x66 records the settings the index was built with.
+/// ones) and RecordSettings records the settings the index was built with.
 /// </summary>
 public interface IndexWriter : IDisposable
 {
-	DocumentPath[] ug6();
+	DocumentPath[] GetKnownDocuments();
 	bool tb(DocumentRecord record);
 	FileIndex BeginDocument(DocumentRecord document);
-	void x66(DravidorDevTools.Parsing.SemanticOutline.ParserSettings settings);
+	void RecordSettings(DravidorDevTools.Parsing.SemanticOutline.ParserSettings settings);
 }
 
 /// <summary>The entries of one document being written: AddSymbol adds a symbol, Commit commits them.</summary>

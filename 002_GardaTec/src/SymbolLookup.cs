@@ -24,10 +24,10 @@ internal static class SymbolLookup
 		if (context.dv())
 			throw new OperationCanceledException();
 
-		yp12[] cases = selection.GetMatchingCases();
+		TestCase[] cases = selection.GetMatchingCases();
 		// Cases are grouped by their LanguageID key; each group is looked up with one StartLookup call,
 		// and a null key yields an empty LookupResult, so that group is skipped.
-		foreach (IGrouping<string, yp12> group in cases.GroupBy(c => c.LanguageID))
+		foreach (IGrouping<string, TestCase> group in cases.GroupBy(c => c.LanguageID))
 		{
 			if (context != null && context.dv())
 				return;
@@ -59,16 +59,16 @@ internal static class SymbolLookup
 			}
 			else
 			{
-				vas1 searcher = result.searcher;
+				ISymbolLookupSearcher searcher = result.searcher;
 				if (searcher != null)
 				{
 					try
 					{
-						searcher.ue1(group.ToArray(), context);
+						searcher.Search(group.ToArray(), context);
 					}
 					finally
 					{
-						// Disposal is posted through ProductVersion.nek even if ue1 throws, so the
+						// Disposal is posted through ProductVersion.nek even if Search throws, so the
 						// searcher is always released.
 						workspace.ProductVersion.Async(new Action(((IDisposable)searcher).Dispose), DispatchPriority.Normal);
 					}
@@ -78,33 +78,33 @@ internal static class SymbolLookup
 
 		// Only cases still unresolved after the index lookups are sent to the debugger, and only
 		// while a debug session is active.
-		yp12[] unresolved = cases.ArrayWhere(c => !c.gnc());
+		TestCase[] unresolved = cases.ArrayWhere(c => !c.gnc());
 		if (unresolved.Length != 0 && workspace.debugger.IsActive)
 			ResolveViaDebugger(workspace.debugger, unresolved, workspace.ProductVersion, context);
 
-		// Locations from sections, cases and tags are merged; the same vmi1/pcm2 filter is applied
+		// Locations from sections, cases and tags are merged; the same IsValid/IsResolved filter is applied
 		// again inside ApplyResolvedSnippets, so callers may pass unfiltered arrays.
 		SourceLocation2[] locations = selection.Sections.EnsureNotNull().SelectMany(s => s.GetLocations())
 			.Concat(selection.Cases.EnsureNotNull().SelectMany(c => c.GetResults()))
 			.Concat(selection.Tags ?? Array.Empty<SourceLocation2>())
-			.Where(l => l.vmi1() && !l.pcm2())
+			.Where(l => l.IsValid() && !l.IsResolved())
 			.ToArray();
 		if (locations.Length != 0)
 			ApplyResolvedSnippets(workspace, context, locations);
 	}
 
-	private static void ResolveViaDebugger(DebugSessionManager debugger, yp12[] lookups, UiDispatcher dispatcher, TaskContext context)
+	private static void ResolveViaDebugger(DebugSessionManager debugger, TestCase[] lookups, UiDispatcher dispatcher, TaskContext context)
 	{
-		var pendingLookups = new Dictionary<yp12, IDeferredResult<AddressInfo>>();
+		var pendingLookups = new Dictionary<TestCase, IDeferredResult<AddressInfo>>();
 		var doneEvent = new ManualResetEvent(false);
 
 		// Registration and completion callbacks run on the dispatcher, and this thread blocks on
 		// doneEvent until every pending result reports zr2.
 		dispatcher.Invoke(() =>
 		{
-			foreach (yp12 lookup in lookups)
+			foreach (TestCase lookup in lookups)
 			{
-				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.ResolveAddress(new AddressExpression.AddressText(lookup.sfi1 ?? lookup.rmr), true);
+				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.ResolveAddress(new AddressExpression.AddressText(lookup.QualifiedName ?? lookup.rmr), true);
 				if (result != null)
 				{
 					pendingLookups[lookup] = result;
@@ -132,19 +132,19 @@ internal static class SymbolLookup
 		if (context.dv())
 			throw new OperationCanceledException();
 
-		foreach (KeyValuePair<yp12, IDeferredResult<AddressInfo>> pair in pendingLookups)
+		foreach (KeyValuePair<TestCase, IDeferredResult<AddressInfo>> pair in pendingLookups)
 		{
 			DisassemblyBlock block = pair.Value.Result as DisassemblyBlock;
 			if (block != null)
 				// The outline node at the location is resolved later, with the other locations of the lookup.
-				pair.Key.zud1(new SourceLocation2(block.Location.File, new SourceCoordinates(block.Location.ZeroBasedLine, int.MaxValue), null));
+				pair.Key.AddResult(new SourceLocation2(block.Location.File, new SourceCoordinates(block.Location.ZeroBasedLine, int.MaxValue), null));
 		}
 	}
 
 	private static void ProcessSymbolSets(MainWorkspace workspace, TaskContext context, CodeEdit[] sourceFiles, LocalSymbolSet[] symbolSets)
 	{
 		IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups = symbolSets.EnsureNotNull().GroupBy(s => s.Document).ToArray();
-		var groupsByOwner = new Dictionary<IBatchLookupParser, List<ts02>>();
+		var groupsByOwner = new Dictionary<IBatchLookupParser, List<FileSymbolSets>>();
 		// With no symbol sets there is nothing to build, so the dispatcher call is skipped
 		// entirely.
 		if (documentGroups.Length == 0)
@@ -168,7 +168,7 @@ internal static class SymbolLookup
 		}
 	}
 
-	private static ILookupBuilder[] CollectSymbols(MainWorkspace workspace, CodeEdit[] sourceFiles, IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups, Dictionary<IBatchLookupParser, List<ts02>> groupsByOwner)
+	private static ILookupBuilder[] CollectSymbols(MainWorkspace workspace, CodeEdit[] sourceFiles, IGrouping<DocumentPath, LocalSymbolSet>[] documentGroups, Dictionary<IBatchLookupParser, List<FileSymbolSets>> groupsByOwner)
 	{
 		var builders = new List<ILookupBuilder>();
 		var rejected = new List<RejectedSnippet>();
@@ -193,7 +193,7 @@ internal static class SymbolLookup
 				// OutlineBuilder.
 				IBatchLookupParser owner = snapshot.Parser as IBatchLookupParser;
 				if (owner != null)
-					groupsByOwner.GetOrInsertNew(owner).Add(new ts02(group.Key, group.ToArray(), snapshot));
+					groupsByOwner.GetOrInsertNew(owner).Add(new FileSymbolSets(group.Key, group.ToArray(), snapshot));
 				else
 				{
 					ILookupBuilder builder = OutlineBuilder.Create(snapshot, group.ToArray());
@@ -235,17 +235,17 @@ internal static class SymbolLookup
 					filesByPath[pair.Key] = new LookupFile(pair.Value, default(CodeEdit));
 			}
 
-			foreach (KeyValuePair<IBatchLookupParser, List<ts02>> pair in groupsByOwner)
+			foreach (KeyValuePair<IBatchLookupParser, List<FileSymbolSets>> pair in groupsByOwner)
 			{
 				if (rejected.Count > 0 && pair.Value.Count == largestGroup)
 				{
 					// Rejected entries carry no path and a null snapshot; the exception is not
 					// passed on.
-					pair.Value.AddRange(rejected.Select(r => new ts02(default(DocumentPath), r.Snippets.ToArray(), (FileSnapshot)null)));
+					pair.Value.AddRange(rejected.Select(r => new FileSymbolSets(default(DocumentPath), r.Snippets.ToArray(), (FileSnapshot)null)));
 					rejected.Clear();
 				}
 
-				ILookupBuilder builder = pair.Key.yw(new o1g2(filesByPath), pair.Value.ToArray());
+				ILookupBuilder builder = pair.Key.yw(new BatchLookupFiles(filesByPath), pair.Value.ToArray());
 				if (builder != null)
 					builders.Add(builder);
 			}
@@ -254,14 +254,14 @@ internal static class SymbolLookup
 		return builders.ToArray();
 	}
 
-	private static LookupResult StartLookup(MainWorkspace workspace, string name, yp12[] sources)
+	private static LookupResult StartLookup(MainWorkspace workspace, string name, TestCase[] sources)
 	{
 		if (name == null)
 			return default(LookupResult);
 		return workspace.ProductVersion.Invoke<LookupResult>(() => Lookup(workspace, name, sources));
 	}
 
-	private static LookupResult Lookup(MainWorkspace workspace, string name, yp12[] sources)
+	private static LookupResult Lookup(MainWorkspace workspace, string name, TestCase[] sources)
 	{
 		IndexSettings settings = workspace.LanguageSystem.GetSourceByLanguageId(name);
 		if (settings == null)
@@ -272,7 +272,7 @@ internal static class SymbolLookup
 		{
 			// A provider that supplies its own searcher is used directly; otherwise a
 			// DocumentLookupTask waits for the index to finish.
-			vas1 searcher = provider.tu5();
+			ISymbolLookupSearcher searcher = provider.CreateSearcher();
 			if (searcher != null)
 				return new LookupResult { searcher = searcher };
 		}
@@ -286,7 +286,7 @@ internal static class SymbolLookup
 	{
 		// Locations are grouped by vpa so each document's outline is opened once, on the
 		// dispatcher, while node matching runs on the calling thread.
-		SourceLocationGroup[] groups = locations.Where(l => l.vmi1() && !l.pcm2())
+		SourceLocationGroup[] groups = locations.Where(l => l.IsValid() && !l.IsResolved())
 			.GroupBy(l => l.vpa)
 			.Select(g => new SourceLocationGroup(g.Key, g.ToArray()))
 			.ToArray();
@@ -374,7 +374,7 @@ internal static class SymbolLookup
 			// document whose session exposes IndexSettings; otherwise listener stays null.
 			if (entry.IsSet(AccessKind.Write) && !string.IsNullOrEmpty(entry.Name))
 			{
-				IDocumentSession session = (mainWorkspace.activeDocument.tq5() as DocumentPresenter)?.DocumentModel as IDocumentSession;
+				IDocumentSession session = (mainWorkspace.activeDocument.Value as DocumentPresenter)?.DocumentModel as IDocumentSession;
 				indexSettings = session?.Context4 as IndexSettings;
 				if (indexSettings != null)
 					workspace.navigator.ScheduleIndexing(indexSettings, listener = new SymbolSearchListener(this, entry));
@@ -502,10 +502,10 @@ internal static class SymbolLookup
 		private const int SkipChildrenFlag = 4;
 
 		private MainWorkspace workspace;
-		private yp12[] lookups;
+		private TestCase[] lookups;
 		public ManualResetEvent completedSignal = new ManualResetEvent(false);
 
-		public DocumentLookupTask(MainWorkspace workspace, yp12[] lookups)
+		public DocumentLookupTask(MainWorkspace workspace, TestCase[] lookups)
 		{
 			this.workspace = workspace;
 			this.lookups = lookups;
@@ -522,20 +522,20 @@ internal static class SymbolLookup
 			if (!context.IsFinal)
 				return;
 
-			foreach (yp12 lookup in lookups)
+			foreach (TestCase lookup in lookups)
 			{
-				if (lookup.n8o1() == SymbolLookupKind.Symbol || lookup.n8o1() == SymbolLookupKind.Type)
+				if (lookup.GetKind() == SymbolLookupKind.Symbol || lookup.GetKind() == SymbolLookupKind.Type)
 				{
 					IndexableName name;
 					if (lookup.GetSymbolID().IsValid)
-						name = IndexableName.xtb2(lookup.GetSymbolID());
+						name = IndexableName.FromKey(lookup.GetSymbolID());
 					else
 					{
 						string symbolName = lookup.rmr;
 						if (symbolName == null)
 							continue;
 
-						ReferenceItem[] candidates = context.operation.n43(symbolName, int.MaxValue);
+						ReferenceItem[] candidates = context.operation.FindByShortName(symbolName, int.MaxValue);
 						// With several candidates, those whose name passes IsNamespace are dropped; the
 						// name is used only if exactly one remains.
 						if (candidates != null && candidates.Length > 1)
@@ -548,7 +548,7 @@ internal static class SymbolLookup
 
 					// Files are tried in order, and the first with a matching outline node wins; a
 					// failing file is reported and the next one is tried.
-					foreach (DocumentPath path in context.operation.si5(name) ?? Array.Empty<DocumentPath>())
+					foreach (DocumentPath path in context.operation.GetSymbolFiles(name) ?? Array.Empty<DocumentPath>())
 					{
 						try
 						{
@@ -558,7 +558,7 @@ internal static class SymbolLookup
 							if (node != null)
 							{
 								DocumentPath actualPath = context.Options.GetCanonicalPath(path);
-								lookup.zud1(new SourceLocation2(actualPath, node.PrimaryLocation, node.ToLookup()));
+								lookup.AddResult(new SourceLocation2(actualPath, node.PrimaryLocation, node.ToLookup()));
 								break;
 							}
 						}
@@ -623,11 +623,11 @@ internal static class SymbolLookup
 			WrappedSemanticOutline outline = snapshot.GetOutline(cancel);
 			foreach (SourceLocation2 location in locations)
 			{
-				RootedSemanticOutlineNode node = outline.LocateInnermostCoveringNode(location.osy1);
+				RootedSemanticOutlineNode node = outline.LocateInnermostCoveringNode(location.Position);
 				if (node != null)
 				{
 					ResolvedReference2 reference = new ResolvedReference2(path, node.ToLookup());
-					location.wqe1(reference);
+					location.SetResolved(reference);
 				}
 				else
 					DebugLog.Write("Maybe, attach errors like 'nearest node is xxx'");
@@ -637,7 +637,7 @@ internal static class SymbolLookup
 
 	private struct LookupResult
 	{
-		public vas1 searcher;
+		public ISymbolLookupSearcher searcher;
 		public DocumentLookupTask waiter;
 	}
 }

@@ -99,7 +99,7 @@ public class SymbolLookupCommand : LocalSymbolSet
                             // Tells the model its requested file and line were off, giving both
                             // positions one-based.
                             if (item.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation))
-                                resItem.SetValue("warning", $"reference location corrected from {documents.GetDisplayName(Document)}:{r642 + 1} to {documents.GetDisplayName(item.Document)}:{item.Position.Line + 1}");
+                                resItem.SetValue("warning", $"reference location corrected from {documents.GetDisplayName(Document)}:{Line + 1} to {documents.GetDisplayName(item.Document)}:{item.Position.Line + 1}");
 
                             using (var locations = resItem.BeginArray("locations", false))
                             {
@@ -147,7 +147,7 @@ public class SymbolLookupCommand : LocalSymbolSet
             }
 
             // Without a symbol name, the outline node the location was resolved to names it.
-            if (res == null && loc.pcm2())
+            if (res == null && loc.IsResolved())
             {
                 var symid = loc.ToResolvedReference().GetNodeLookup();
                 res = symid.ToString();

@@ -40,7 +40,7 @@ public readonly struct DriverSpecificSymbolID : IEquatable<DriverSpecificSymbolI
 /// <summary>
 /// One lookup of a symbol for the AI's context (the symbol of a prompt reference, or a definition
 /// found for a symbol of a file): its kind, language (LanguageID, the lookups of one language run
-/// together), ID and name, and the locations it resolved to (zud1 adds one, GetResults lists them).
+/// together), ID and name, and the locations it resolved to (AddResult adds one, GetResults lists them).
 /// </summary>
 public class TestCase
 {
@@ -83,9 +83,9 @@ public class TestCase
 	public string rmr { get; }
 
 	/// <summary>The symbol's qualified name when its ID is known (what the debugger evaluates), else null.</summary>
-	public string sfi1 => _ID.IsValid ? IndexableName.xtb2(_ID).GetFullName("::", NameFormat.Qualified) : null;
+	public string QualifiedName => _ID.IsValid ? IndexableName.FromKey(_ID).GetFullName("::", NameFormat.Qualified) : null;
 
-	public SymbolLookupKind n8o1() => _Kind;
+	public SymbolLookupKind GetKind() => _Kind;
 
 	/// <summary>The symbol's ID (invalid when only its name is known).</summary>
 	public DriverSpecificSymbolID GetSymbolID() => _ID;
@@ -96,7 +96,7 @@ public class TestCase
 	public bool IsSelected() => Selected;
 
 	/// <summary>Adds a location the symbol resolved to.</summary>
-	public void zud1(SourceLocation2 location)
+	public void AddResult(SourceLocation2 location)
 	{
 		if (location == null)
 			return;
@@ -122,18 +122,18 @@ public class TestCase
 
 /// <summary>
 /// A symbol of a file to look up (the token at a line; its search type), with the groups that
-/// bind it to the outline of its file (nvx1) and, through their cases, the locations it resolved to.
+/// bind it to the outline of its file (AddGroup) and, through their cases, the locations it resolved to.
 /// </summary>
 public abstract class LocalSymbolSet
 {
-	readonly List<mtd1> _Groups = new List<mtd1>();
+	readonly List<SymbolLookupGroup> _Groups = new List<SymbolLookupGroup>();
 
 	protected LocalSymbolSet(SymbolSearchType searchType, string token, DocumentPath document, int line, string disambiguation)
 	{
 		SearchType = searchType;
 		Token = token;
 		Document = document;
-		r642 = line;
+		Line = line;
 		Disambiguation = disambiguation;
 	}
 
@@ -146,7 +146,7 @@ public abstract class LocalSymbolSet
 	public DocumentPath Document { get; }
 
 	/// <summary>The (zero-based) line of the symbol.</summary>
-	public int r642 { get; }
+	public int Line { get; }
 
 	/// <summary>The text of the line up to the end of the token, when the line has the token more than once.</summary>
 	public string Disambiguation { get; }
@@ -155,14 +155,14 @@ public abstract class LocalSymbolSet
 	public SymbolLookupKind LookupKind => SearchType == SymbolSearchType.ChildTypes || SearchType == SymbolSearchType.VariableType ? SymbolLookupKind.Type : SymbolLookupKind.Symbol;
 
 	/// <summary>Keeps the group and returns it.</summary>
-	public mtd1 nvx1(mtd1 group)
+	public SymbolLookupGroup AddGroup(SymbolLookupGroup group)
 	{
 		lock (_Groups)
 			_Groups.Add(group);
 		return group;
 	}
 
-	public mtd1[] GetGroups()
+	public SymbolLookupGroup[] GetGroups()
 	{
 		lock (_Groups)
 			return _Groups.ToArray();
@@ -183,21 +183,21 @@ public abstract class LocalSymbolSet
 public interface IBatchLookupParser
 {
 	/// <summary>The builder of the lookups of <paramref name="groups"/>; the files of the lookup (with the AI snippets taken from them) in <paramref name="files"/>. Null when there is nothing to build.</summary>
-	ILookupBuilder yw(o1g2 files, ts02[] groups);
+	ILookupBuilder yw(BatchLookupFiles files, FileSymbolSets[] groups);
 }
 
 /// <summary>The looked-up symbols of one file, with the file's snapshot (null, with no path, for the symbol sets of files that could not be opened).</summary>
-public record ts02(DocumentPath Path, LocalSymbolSet[] Sets, FileSnapshot Snapshot);
+public record FileSymbolSets(DocumentPath Path, LocalSymbolSet[] Sets, FileSnapshot Snapshot);
 
 /// <summary>A file of a batched lookup: its snapshot and the AI snippet taken from it (null when the model has not seen it).</summary>
 public readonly record struct LookupFile(FileSnapshot Snapshot, CodeEdit Edit);
 
 /// <summary>The files of a batched lookup, by path.</summary>
-public class o1g2
+public class BatchLookupFiles
 {
 	readonly IReadOnlyDictionary<DocumentPath, LookupFile> _Files;
 
-	public o1g2(IReadOnlyDictionary<DocumentPath, LookupFile> files)
+	public BatchLookupFiles(IReadOnlyDictionary<DocumentPath, LookupFile> files)
 	{
 		_Files = files ?? new Dictionary<DocumentPath, LookupFile>();
 	}
@@ -207,18 +207,18 @@ public class o1g2
 
 /// <summary>
 /// The index settings of a language whose index is not kept by the navigator (a temporary one, made
-/// for files outside the projects); it searches the lookups itself through the searcher tu5 gives.
+/// for files outside the projects); it searches the lookups itself through the searcher CreateSearcher gives.
 /// </summary>
 public interface ITemporaryIndexSettings
 {
 	/// <summary>A searcher for the lookups; null when the index cannot search now (the lookups then wait for the navigator's index).</summary>
-	vas1 tu5();
+	ISymbolLookupSearcher CreateSearcher();
 }
 
 /// <summary>Searches symbol lookups (adds the locations found to each case); disposed on the UI thread when done.</summary>
-public interface vas1 : IDisposable
+public interface ISymbolLookupSearcher : IDisposable
 {
-	void ue1(yp12[] cases, TaskContext context);
+	void Search(TestCase[] cases, TaskContext context);
 }
 
 /// <summary>Describes the symbol sets of a lookup for the user: the symbols' names (up to a few) and how many files they are in.</summary>

@@ -1,6 +1,5 @@
 // A symbol lookup of the AI's context builder is the TestCase a TestSelection carries;
-// OutlineBuilder and SymbolLookup name it yp12.
-global using yp12 = TestCase;
+// OutlineBuilder and SymbolLookup name it TestCase.
 using System.Collections.Generic;
 using DravidorDevTools.Documents;
 using DravidorDevTools.Editor.Coordinates;
@@ -11,11 +10,11 @@ using DravidorDevTools.Editor.Coordinates;
 /// it. A LocalSymbolSet keeps these groups; OutlineBuilder binds each of them to the outline
 /// scope that contains it and adds a case per matching definition.
 /// </summary>
-public class mtd1
+public class SymbolLookupGroup
 {
-	readonly List<yp12> _Cases = new List<yp12>();
+	readonly List<TestCase> _Cases = new List<TestCase>();
 
-	public mtd1(string name, DocumentPath document, SourceCoordinates position, SymbolLookupKind kind)
+	public SymbolLookupGroup(string name, DocumentPath document, SourceCoordinates position, SymbolLookupKind kind)
 	{
 		Name = name;
 		Document = document;
@@ -34,17 +33,14 @@ public class mtd1
 
 	public SymbolLookupKind Kind { get; }
 
-	/// <summary>The kind of lookup that new cases of this symbol make.</summary>
-	public SymbolLookupKind rpb2() => Kind;
-
 	/// <summary>Adds a lookup case for the symbol and returns it.</summary>
-	public yp12 rd41(yp12 lookup)
+	public TestCase AddCase(TestCase lookup)
 	{
 		_Cases.Add(lookup);
 		return lookup;
 	}
 
-	public IReadOnlyList<yp12> GetCases() => _Cases;
+	public IReadOnlyList<TestCase> GetCases() => _Cases;
 
 	/// <summary>Set by whoever resolves the lookup: IncorrectLocation when the symbol was found elsewhere than at Document/Position as asked.</summary>
 	public UsageTrackingID.Flags Flags { get; set; }

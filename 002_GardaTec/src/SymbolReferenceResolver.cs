@@ -55,7 +55,7 @@ internal class SymbolReferenceResolver
         {
             foreach (var location in query.GetResults())
             {
-                if (!location.vmi1() || IsShownInSnippets(location))
+                if (!location.IsValid() || IsShownInSnippets(location))
                     continue;
                 var key = location.ToResolvedReference();
                 if (seen.Add(key))

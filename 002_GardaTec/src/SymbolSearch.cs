@@ -24,32 +24,32 @@ public class SymbolSearch : IMessageSink, IDisposable {
     /// handed to the callback through the dispatcher.
     /// </summary>
     public void Handle(IndexContext context) {
-        if (!context.IsFinal && !Request.vru1())
+        if (!context.IsFinal && !Request.HasQuery())
             return;
-        string query = Request.s7j1;
+        string query = Request.Query;
         ReferenceNode[] referenceNodes;
         DiscoveredGlobalSymbolNodeBase[] results;
         if (query != null && query != "") {
             context.SetStatus(new StatusReport("Searching symbols...", -1));
-            referenceNodes = context.operation.SearchByShortName(query, Request.x491);
+            referenceNodes = context.operation.SearchByShortName(query, Request.MaxResults);
             // Reaching the requested limit is taken to mean more hits may exist.
-            IsTruncated = referenceNodes.Length >= Request.x491;
+            IsTruncated = referenceNodes.Length >= Request.MaxResults;
             DiscoveredGlobalSymbolNodeBase[] symbols = referenceNodes.Select(node => new ISymbolNodePresenter(node, query)).ToArray();
             SymbolTreeBuilder treeBuilder = new SymbolTreeBuilder(symbols);
             results = treeBuilder.Roots.ToArray();
         } else {
             context.SetStatus(new StatusReport("Loading symbols...", -1));
-            bool hasPrefix = Request.sso1?.IndexNode != null;
+            bool hasPrefix = Request.Parent?.IndexNode != null;
             // With a prefix every match is fetched, since the limit applies only to an unscoped
             // listing. Truncation is still judged against the request limit.
-            referenceNodes = context.operation.ou6(Request.sso1?.IndexNode, !hasPrefix ? Request.x491 : int.MaxValue);
-            IsTruncated = referenceNodes.Length >= Request.x491;
+            referenceNodes = context.operation.GetChildren(Request.Parent?.IndexNode, !hasPrefix ? Request.MaxResults : int.MaxValue);
+            IsTruncated = referenceNodes.Length >= Request.MaxResults;
             ISymbolNodePresenter[] symbols = referenceNodes.Where(node => node.GetName().IsValid()).Select(node => new ISymbolNodePresenter(node, null)).ToArray();
             results = symbols.OrderBy(node => ((INamedNode<DiscoveredGlobalSymbolNodeBase>)node).Name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        if (Request.u2o != null || Request.GetTarget().IsValid()) {
+        if (Request.ExpandedNodes != null || Request.GetTarget().IsValid()) {
             foreach (var child in results)
-                ExpandMatchingNodes(context.operation, child, Request.u2o, Request.GetTarget(), 0, true);
+                ExpandMatchingNodes(context.operation, child, Request.ExpandedNodes, Request.GetTarget(), 0, true);
         }
         dispatcher.Async(delegate {
             resultsCallback?.Invoke(new SymbolSearchResultEventArgs(this, results, context.IsFinal));
@@ -66,7 +66,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
         // Depth runs from zero at the top, so only the first components of the prefix are matched,
         // one level at a time; a prefix of three components is tested at depths 0 and 1.
         if (parentMatched && depth < prefix.UsedComponentCount - 1)
-            matchesPrefix = node.ylp().nm21(prefix, depth);
+            matchesPrefix = node.ylp().ComponentMatches(prefix, depth);
         ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = (ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)node;
         INamedNode<DiscoveredGlobalSymbolNodeBase> namedNode = (INamedNode<DiscoveredGlobalSymbolNodeBase>)node;
         ISymbolNodePresenter presenter = node as ISymbolNodePresenter;
@@ -75,7 +75,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
             // filled a second time.
             if (((expandedNames?.Contains(node.bgk) ?? false) | matchesPrefix) && !namedNode.GetIsExpanded()) {
                 namedNode.SetIsExpandedFromGUIThread(true, default(ExpandSource));
-                foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.ou6(presenter.IndexNode, int.MaxValue)))
+                foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.GetChildren(presenter.IndexNode, int.MaxValue)))
                     ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.GetChildren()).Add(new ISymbolNodePresenter(child, null));
                 children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
             }

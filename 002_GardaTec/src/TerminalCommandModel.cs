@@ -28,7 +28,6 @@ public struct LineRange
 	public int uqr => Start;
 
 	public bool Contains(int line) => line >= Start && line <= End;
-	public bool tgw2(int line) => Contains(line);
 
 	public override string ToString() => Start == End ? (Start + 1).ToString() : (Start + 1) + "-" + (End + 1);
 }
@@ -62,7 +61,6 @@ public class TextHyperlink
 
 	public int xvg => Line;
 	public int hod => Start;
-	public HyperlinkGroupBuilder.ShowableLink p7a1 => Link;
 }
 
 /// <summary>A build message found in a command's output, with the output lines it was read from.</summary>

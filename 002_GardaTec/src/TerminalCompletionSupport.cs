@@ -54,13 +54,13 @@ public partial class CommandCompletionSession : IDisposable
   {
     if (_InProgressSearchTask != null)
       throw new Exception("The search task is already running");
-    var line = _Document.nd6().uu3(false).FirstOrDefault();
-    var caret = _Document.wt().zb6();
+    var line = _Document.GetTextBuffer().GetContents(false).FirstOrDefault();
+    var caret = _Document.wt().GetCaret();
     // Only the first line is completed. A caret on any other line returns quietly without
     // searching.
     if (line == null || caret.Line != 0)
       return;
-    var tokens = Pluralizer.xmg2(line, _Status.IsDirty);
+    var tokens = Pluralizer.SplitWords(line, _Status.IsDirty);
     // Fallback when no token qualifies: an empty token at the caret.
     var currentToken = new Pluralizer.CompletionContext(caret.CharOffset, caret.CharOffset, "");
     foreach (var token in tokens)
@@ -87,7 +87,7 @@ public partial class CommandCompletionSession : IDisposable
         var flags = ExportFlags.None;
         var searchFlags = TriggerState.Disabled;
         // Headers and values are requested only for the first token when it has no directory part.
-        if (currentToken.ub22 == 0 && completer.directoryPrefix == null)
+        if (currentToken.Start == 0 && completer.directoryPrefix == null)
         {
           flags |= ExportFlags.Headers | ExportFlags.Values;
           if (_IncludeMetadata)
@@ -206,7 +206,7 @@ internal class CommandCompleter
         s = s.Replace(" ", "\\ ");
     }
 
-    ((DocumentEditor)_Document.nd6()).zw3(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.ub22, token.Value.End), s, ReplaceMode.Normal) });
+    ((DocumentEditor)_Document.GetTextBuffer()).ApplyEditBatch(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.Start, token.Value.End), s, ReplaceMode.Normal) });
   }
 
   /// <summary>
@@ -216,24 +216,24 @@ internal class CommandCompleter
   public Pluralizer.CompletionContext? FindMatchingToken(out int tokenOffset)
   {
     tokenOffset = 0;
-    string fullLine = _Document.nd6().uu3(false).FirstOrDefault();
-    var Cursor = _Document.wt().zb6();
+    string fullLine = _Document.GetTextBuffer().GetContents(false).FirstOrDefault();
+    var Cursor = _Document.wt().GetCaret();
 
-    var splitTokens = Pluralizer.xmg2(fullLine, isPosixPath); int i = fullLine.Length;
+    var splitTokens = Pluralizer.SplitWords(fullLine, isPosixPath); int i = fullLine.Length;
 
     foreach (var cmdWord in splitTokens)
     {
-      if (cmdWord.ub22 > _Token.ub22)
+      if (cmdWord.Start > _Token.Start)
         return null;
 
-      if (cmdWord.ub22 == _Token.ub22)
+      if (cmdWord.Start == _Token.Start)
       {
-        i = cmdWord.ub22;
+        i = cmdWord.Start;
         if (fullLine.Substring(cmdWord.End) != _FullLine.Substring(_Token.End))
           return null;
-        if (fullLine.Substring(0, i) != _FullLine.Substring(0, _Token.ub22))
+        if (fullLine.Substring(0, i) != _FullLine.Substring(0, _Token.Start))
           return null;
-        tokenOffset = Cursor.CharOffset - cmdWord.ub22;
+        tokenOffset = Cursor.CharOffset - cmdWord.Start;
         if (tokenOffset > cmdWord.Text.Length || tokenOffset < 0)
           return null;
         return cmdWord;
@@ -242,7 +242,7 @@ internal class CommandCompleter
     }
     // If no token starts there, an empty token at the line end is accepted only when the leading
     // text is unchanged and the caret is at the end of the line.
-    if (fullLine.Substring(0, i) != _FullLine.Substring(0, _Token.ub22))
+    if (fullLine.Substring(0, i) != _FullLine.Substring(0, _Token.Start))
       return null;
     if (Cursor.CharOffset == fullLine.Length)
       return new Pluralizer.CompletionContext(fullLine.Length, fullLine.Length, "");

@@ -15,7 +15,7 @@ public struct TerminalDimensions : IEquatable<TerminalDimensions>
 	public int Width => Columns;
 
 	/// <summary>The number of cells; 0 while either side is unknown.</summary>
-	public int s552 => Columns > 0 && Rows > 0 ? Columns * Rows : 0;
+	public int CellCount => Columns > 0 && Rows > 0 ? Columns * Rows : 0;
 
 	public bool Equals(TerminalDimensions other) => Columns == other.Columns && Rows == other.Rows;
 	public override bool Equals(object obj) => obj is TerminalDimensions other && Equals(other);

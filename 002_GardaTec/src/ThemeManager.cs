@@ -144,9 +144,9 @@ public class ThemeManager : NotifyPropertyChangedImpl
         var opts = LoadSettingsDocument(false);
         var fonts = new FontSet()
         {
-            Control = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Control"), out _)?.td6()).GetValueOrDefault(),
-            Header = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Header"), out _)?.td6()).GetValueOrDefault(),
-            Code = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Code"), out _)?.td6()).GetValueOrDefault()
+            Control = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Control"), out _)?.GetValue()).GetValueOrDefault(),
+            Header = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Header"), out _)?.GetValue()).GetValueOrDefault(),
+            Code = PortableFontSpecifier.TryParse(opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFontOption("Code"), out _)?.GetValue()).GetValueOrDefault()
         };
 
         // Values from _lastKnownFonts win wherever they are valid. Otherwise the resource-file
@@ -184,7 +184,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     if (branch == null)
                         continue;
 
-                    var literalValue = PortableFontSpecifier.TryParse(branch.td6());
+                    var literalValue = PortableFontSpecifier.TryParse(branch.GetValue());
                     if (!literalValue.HasValue)
                         continue;
 
@@ -193,7 +193,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
                     var substitute = opts.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(GetFallbackForFontOption(option), out _);
                     // If the fallback path has no entry, this throws. The catch below then logs
                     // the failure and leaves the remaining options unchecked.
-                    opts.SetValue(GetFontOption(option), substitute.td6());
+                    opts.SetValue(GetFontOption(option), substitute.GetValue());
                 }
                 var duration = DateTime.Now - start;
                 // The time is logged because enumerating system fonts can be slow.
@@ -272,9 +272,9 @@ public class ThemeManager : NotifyPropertyChangedImpl
             return new SavedThemeSettings()
             {
                 Name = Name,
-                Foreground = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Text", out i)?.td6(),
-                Background = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Fill", out i)?.td6(),
-                Splash = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/BoldPanel/Fill", out i)?.td6(),
+                Foreground = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Text", out i)?.GetValue(),
+                Background = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/Control/Fill", out i)?.GetValue(),
+                Splash = Document.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("GUI Elements/BoldPanel/Fill", out i)?.GetValue(),
                 GuiFont = fonts.Control.AsStringIfDefined,
                 HeaderFont = fonts.Header.AsStringIfDefined,
                 CodeFont = fonts.Code.AsStringIfDefined

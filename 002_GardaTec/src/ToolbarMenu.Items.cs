@@ -177,7 +177,7 @@ public partial class ToolbarMenu
 				{
 					list.Add(value);
 					dictionary.Remove(directChild.NameOnly);
-					string text = (directChild as SettingsTree.SettingEntry)?.td6();
+					string text = (directChild as SettingsTree.SettingEntry)?.GetValue();
 					if (text != null && value is MenuCommandItem commandItem)
 					{
 						commandItem.Hint = text;

@@ -107,7 +107,7 @@ public partial class ToolbarMenu
 		// has been loaded.
 		if (needsResync && savedState != null)
 		{
-			rootFolder.Synchronize(savedState.s6t());
+			rootFolder.Synchronize(savedState.GetRoot());
 			rootFolder.RefreshActiveState();
 			needsResync = false;
 		}
@@ -162,9 +162,9 @@ public partial class ToolbarMenu
 		// user's order and hints.
 		if (savedState != null)
 		{
-			rootFolder.Synchronize(savedState.s6t());
+			rootFolder.Synchronize(savedState.GetRoot());
 		}
-		rootFolder.Populate(state, (IMenuBuilder)state.s6t());
+		rootFolder.Populate(state, (IMenuBuilder)state.GetRoot());
 		return state;
 	}
 

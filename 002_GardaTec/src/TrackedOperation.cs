@@ -105,7 +105,7 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 
 		public void Complete()
 		{
-			this.signal.men2();
+			this.signal.Cancel();
 		}
 	}
 

@@ -133,8 +133,6 @@ public class WorkspaceStateTracker
 
 	public ITracepointSource GetTracepointSource() => _Source;
 
-	public void ziy2(ITracepointSource source) => SetTracepointSource(source);
-
 	public void SetTracepointSource(ITracepointSource source)
 	{
 		if (ReferenceEquals(source, _Source))

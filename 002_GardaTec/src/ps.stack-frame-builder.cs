@@ -124,7 +124,7 @@ public abstract partial class ResultWriterBase
 						}
 						// Expressions need a scope. The current-thread adapter has a null Scope,
 						// so its frames never list expressions.
-						var evaluator = r?.Scope?.ze6(threadIndex, i);
+						var evaluator = r?.Scope?.GetEvaluator(threadIndex, i);
 						var frameExpressions = evaluator?.GetExpressions();
 						if (!frameExpressions.IsNullOrEmpty())
 						{

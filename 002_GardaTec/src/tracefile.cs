@@ -25,7 +25,7 @@ internal class TraceFileSession : IDisposable
 	private readonly TraceReaderFactory annotations;
 	private bool isDisposed;
 
-	public onj1.Tracepoint2 TraceEvents => traceFile;
+	public TraceModel.Tracepoint2 TraceEvents => traceFile;
 
 	/// <summary>
 	/// SourceLocations and AddressMapper share one lazily created locator, so the index stream is
@@ -60,7 +60,7 @@ internal class TraceFileSession : IDisposable
 		traceFile = new SavedTraceFile(path, null, (ITraceSchemaFactory)new TracepointSchemaFactory());
 		viewingSession = new RecordedViewingSession(traceFile, mainWorkspace.ProductVersion);
 		sourceSet = new TraceFileSession.ProcessSourceSet(traceFile);
-		host.workspace.ww21.ziy2(sourceSet);
+		host.workspace.StateTracker.SetTracepointSource(sourceSet);
 		documentProviderRegistration = mainWorkspace.Projects.Loaders.RegisterLoader("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
         // The annotation stream is optional. If it is missing, empty or unreadable, Annotations
         // stays null.
@@ -70,7 +70,7 @@ internal class TraceFileSession : IDisposable
 			{
 				if (stream != null && stream.Length > 0)
 				{
-					annotations = mn51.ReadExpressionIndex(stream);
+					annotations = ExpressionIndexReader.ReadExpressionIndex(stream);
 				}
 			}
 			catch
@@ -84,7 +84,7 @@ internal class TraceFileSession : IDisposable
 	{
 		// Detaches the source set registered in the constructor before the trace file it reads
 		// from is disposed.
-		mainWorkspace.workspace.ww21.ziy2(null);
+		mainWorkspace.workspace.StateTracker.SetTracepointSource(null);
 		try
 		{
 			AnnotationCollection collection = mainWorkspace.debugger.SessionController.Annotations;
@@ -93,15 +93,15 @@ internal class TraceFileSession : IDisposable
 				try
 				{
 					// Annotation sets that changed during the session are written back into the
-					// trace before pwg2 runs. A failure here is swallowed so the remaining cleanup
+					// trace before SaveHeader runs. A failure here is swallowed so the remaining cleanup
 					// still happens.
-					collection.rcd2(ref traceFile.obh2().AdvancedEventAnnotationSets, true);
+					collection.WriteTo(ref traceFile.EditHeader().AdvancedEventAnnotationSets, true);
 				}
 				catch
 				{
 				}
 			}
-			traceFile.pwg2();
+			traceFile.SaveHeader();
 		}
 		catch
 		{
@@ -115,27 +115,27 @@ internal class TraceFileSession : IDisposable
 
 	internal ITraceEvent GetEvent(int index)
 	{
-		return onj1.GetEvent((onj1.Tracepoint2)traceFile, index);
+		return TraceModel.GetEvent((TraceModel.Tracepoint2)traceFile, index);
 	}
 
 	internal Stream OpenStream()
 	{
-		return traceFile.pih2();
+		return traceFile.OpenLiveWatchValues();
 	}
 
-	public static DocumentPath GetDocumentPath(onj1.Tracepoint2 trace, int fileNumber)
+	public static DocumentPath GetDocumentPath(TraceModel.Tracepoint2 trace, int fileNumber)
 	{
 		DocumentPath result = default(DocumentPath);
 		// File numbers start at 1, so zero or a negative number yields the default DocumentPath.
 		if (fileNumber > 0)
 		{
-			wt92 entry = trace.gi(fileNumber - 1);
+			StoredDocument entry = trace.gi(fileNumber - 1);
 			if (entry != null)
 			{
 				// Files whose contents are packaged in the trace get a path under the "tracefile"
 				// scheme so they open through TraceDocumentProvider. Otherwise the recorded path
 				// is used as it stands.
-				if (entry.Contents != null && !trace.v74())
+				if (entry.Contents != null && !trace.IsRecording())
 				{
 					result = new DocumentPath(entry.Path.FullPath, "tracefile");
 				}
@@ -150,7 +150,7 @@ internal class TraceFileSession : IDisposable
 
 	private class TraceFileLocator : IDebugSessionHandle, DebuggerEvaluator, IDebugAddressResolver
 	{
-		private readonly onj1.Tracepoint2 traceFile;
+		private readonly TraceModel.Tracepoint2 traceFile;
 		private readonly RecordingIndex.RecordingSnapshot snapshot;
 
 		private Dictionary<DocumentPath, int> fileIndices;
@@ -166,7 +166,7 @@ internal class TraceFileSession : IDisposable
 			{
 				// If the index stream is missing or unreadable, snapshot stays null and every
 				// lookup below returns null or an empty result.
-				using (Stream stream = file.w7c1())
+				using (Stream stream = file.OpenAddressIndex())
 				{
 					if (stream != null)
 					{
@@ -191,7 +191,7 @@ internal class TraceFileSession : IDisposable
 				// map is built once, on first use.
 				for (int i = 0; ; i++)
 				{
-					wt92 entry = traceFile.gi(i);
+					StoredDocument entry = traceFile.gi(i);
 					if (entry == null)
 					{
 						break;
@@ -273,7 +273,7 @@ internal class TraceFileSession : IDisposable
 			}
 			int i;
 			int step = 1;
-			switch (range.y561)
+			switch (range.Side)
 			{
 			case AddressSide.Before:
 				i = index - 1;
@@ -319,7 +319,7 @@ internal class TraceFileSession : IDisposable
 				// the result always has the same length as the input.
 				if (address.HasValue && snapshot.TryGetInstruction(address.GetValueOrDefault(), out var info, out var fileNumber, out var line))
 				{
-					info.rqp2 = new DebuggerSourceLocation(TraceFileSession.GetDocumentPath(traceFile, fileNumber), line);
+					info.sourceLocation = new DebuggerSourceLocation(TraceFileSession.GetDocumentPath(traceFile, fileNumber), line);
 					array[i] = info;
 				}
 			}
@@ -357,7 +357,7 @@ internal class TraceFileSession : IDisposable
 			sources = file.GetStoredSources().Select((source) => source.gx()).WhereNotNullArray();
 		}
 
-		public x1i2 GetDocumentSource(DocumentPath path)
+		public IDocumentTextSource GetDocumentSource(DocumentPath path)
 		{
 			return null;
 		}
@@ -371,14 +371,14 @@ internal class TraceFileSession : IDisposable
 	{
 		private SavedTraceFile traceFile;
 
-		private readonly Dictionary<string, wt92> files = new Dictionary<string, wt92>();
+		private readonly Dictionary<string, StoredDocument> files = new Dictionary<string, StoredDocument>();
 
 		public TraceDocumentProvider(SavedTraceFile file)
 		{
 			traceFile = file;
 			for (int i = 0; i < traceFile.GetDocumentCount(); i++)
 			{
-				wt92 entry = traceFile.gi(i);
+				StoredDocument entry = traceFile.gi(i);
 				if (entry != null)
 				{
 					files[entry.Path.FullPath] = entry;
@@ -408,7 +408,7 @@ internal class TraceFileSession : IDisposable
 
 		public IFileHandle OpenFile(DocumentPath path)
 		{
-			wt92 value;
+			StoredDocument value;
 			// Lookup is by FullPath only. If two entries share a full path, the later one replaces
 			// the earlier one in the constructor.
 			if (files.TryGetValue(path.FullPath, out value))
@@ -431,10 +431,10 @@ internal class TraceFileSession : IDisposable
 		private class TraceDocument : IFileHandle, IDisposable, IHashableFile
 		{
 			private readonly DocumentPath path;
-			private readonly wt92 entry;
+			private readonly StoredDocument entry;
 			public DocumentPath Path => path;
 
-			public TraceDocument(DocumentPath path, wt92 entry)
+			public TraceDocument(DocumentPath path, StoredDocument entry)
 			{
 				this.path = path;
 				this.entry = entry;
@@ -484,12 +484,12 @@ internal class TraceFileSession : IDisposable
 }
 public class TracepointSchemaFactory : ITraceSchemaFactory
 {
-	public ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, v2h.oic context)
+	public ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.oic context)
 	{
 		return null;
 	}
 
-	public StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, v2h.oic context)
+	public StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.oic context)
 	{
 		// An empty chunk and a leading 0 byte both mean no schema. 1 is read from the chunk, 2
 		// gives an empty schema, and any other value throws.
@@ -504,12 +504,12 @@ public class TracepointSchemaFactory : ITraceSchemaFactory
 		}
 		if (b == 1)
 		{
-			return PathHelper.osg1(ref chunk, context);
+			return PathHelper.ReadSchema(ref chunk, context);
 		}
 		if (b != 2)
 		{
 			throw new Exception("Unsupported tracepoint schema format: " + b);
 		}
-		return new zl81();
+		return new DebugEventHandler();
 	}
 }

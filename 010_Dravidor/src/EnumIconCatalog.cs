@@ -92,7 +92,7 @@ public class EnumIconCatalog : IRuleLookup
             // existing folder. A partial match, where remainder is shorter than the path, is
             // skipped.
             if(el!=null && remainder == parentDir.Length)
-                VirtualTreeHelpers.Instance.jkr(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
+                VirtualTreeHelpers.Instance.jkr(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.GetCurrentContext());
         }
         // The tree file from the custom source is loaded after the set is registered, so merging
         // it can reach the new set.
@@ -105,8 +105,8 @@ public class EnumIconCatalog : IRuleLookup
     public VirtualFileTree BuildVirtualTree()
     {
         var rv = new VirtualFileTree(false);
-        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, (VirtualFolder)null, VirtualTreeHelpers.mvs2());
-        rv.np51();
+        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, (VirtualFolder)null, VirtualTreeHelpers.GetCurrentContext());
+        rv.PruneEmptyFolders();
         return rv;
     }
 
@@ -136,7 +136,7 @@ public class EnumIconCatalog : IRuleLookup
             rootItem = new VirtualFileTree(false);
         v.xdr(rootItem);
 
-        VirtualTreeHelpers.Instance.ykt1(rootItem, _iconFolder, rootItem.GetRoot(), new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.mvs2());
+        VirtualTreeHelpers.Instance.BindToFolder(rootItem, _iconFolder, rootItem.GetRoot(), new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.GetCurrentContext());
     }
 
     public PresentationRule LookupRule(object e)
@@ -302,7 +302,7 @@ public class EnumIconCatalog : IRuleLookup
                 // A leading "@" is replaced by the source prefix, but only when an external source
                 // exists.
                 if (icons.sourceInfo.HasSource() && key != null && key.StartsWith("@"))
-                    key = icons.sourceInfo.ush1 + key.Substring(1);
+                    key = icons.sourceInfo.KeyPrefix + key.Substring(1);
                 if (resolver == null)
                     return default;
                 return resolver.Resolve(key);
@@ -322,7 +322,7 @@ public class EnumIconCatalog : IRuleLookup
                         var ctx = resolver;
                         // Unknown variables resolve to the default value of the lookup. The
                         // resolver is read each time the lambda runs.
-                        downloadable = VariableSubstitutor.vtt2(downloadable, VariableSubstitutor.mfx, (name) => ctx?.Entries?.GetOrDefault(name));
+                        downloadable = VariableSubstitutor.Substitute(downloadable, VariableSubstitutor.mfx, (name) => ctx?.Entries?.GetOrDefault(name));
                     }
                     bool ProcessAnimation()
                     {
@@ -363,7 +363,7 @@ public class EnumIconCatalog : IRuleLookup
                     {
                         // "a + b" layers two images. This rule is built anew on every call and is
                         // not cached.
-                        var tuple = StringPairSplitter.ud02(downloadable, " + ", null, null);
+                        var tuple = StringPairSplitter.Split(downloadable, " + ", null, null);
                         if (tuple.Key != null)
                         {
                             var t1 = TryGetKeyImage(resolver, tuple.Key);

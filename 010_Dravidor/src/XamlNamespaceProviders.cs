@@ -32,7 +32,7 @@ public partial class XamlNamespaceProviders
         context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
-        context.m1w2(current);
+        context.PushParent(current);
         var target = current;
         var merged = current;
         // Constants and converters each get their own child dictionary that is built right away,
@@ -43,7 +43,7 @@ public partial class XamlNamespaceProviders
         // only when "HorizontalItemsPanel" is first requested.
         target.AddDeferred("HorizontalItemsPanel", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&CommonResources.CreateItemsPanel, context));
         context.ihp();
-        context.rcs2.Complete();
+        context.Completion.Complete();
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ public partial class XamlNamespaceProviders
         context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
-        context.m1w2(current);
+        context.PushParent(current);
         var target = current;
         // Reserves room for exactly the ten entries added below. If the dictionary already holds 5
         // keys, capacity becomes 15. Keep the number in step when adding or removing keys.
@@ -99,7 +99,7 @@ public partial class XamlNamespaceProviders
         target.AddDeferred("ProgressIcons", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConstantsFactories.CreateProgressAnimation, context));
         target.AddDeferred("DeleteItemButton", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConstantsFactories.CreateComboBoxTemplate, context));
         context.ihp();
-        context.rcs2.Complete();
+        context.Completion.Complete();
     }
 
     public static ResourceDictionary CreateConstantsResources(IServiceProvider serviceProvider)
@@ -120,7 +120,7 @@ public partial class XamlNamespaceProviders
         context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
-        context.m1w2(current);
+        context.PushParent(current);
         var target = current;
         // Reserves room for exactly the 39 entries below. Adding or removing a key without
         // changing 39 only affects how much space is reserved, not correctness.
@@ -171,7 +171,7 @@ public partial class XamlNamespaceProviders
         target.AddDeferred("BoldWhenEquals", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConverterFactories.CreateStringToFontWeight, context));
         target.AddDeferred("BoldWhenTrue", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConverterFactories.CreateBoolToFontWeight, context));
         context.ihp();
-        context.rcs2.Complete();
+        context.Completion.Complete();
     }
 
     public static ResourceDictionary CreateConvertersResources(IServiceProvider serviceProvider)
@@ -192,11 +192,11 @@ public partial class XamlNamespaceProviders
         context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
-        context.m1w2(current);
+        context.PushParent(current);
         // Deferred, so the theme is built only when the first SettingsGroupBox asks for it.
         current.AddDeferred(typeof(SettingsGroupBox), XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&SettingsGroupBoxThemeFactories.CreateSettingsGroupBoxTheme, context));
         context.ihp();
-        context.rcs2.Complete();
+        context.Completion.Complete();
     }
 
     public static ResourceDictionary CreateSettingsGroupBoxTheme(IServiceProvider serviceProvider)
@@ -216,10 +216,10 @@ public partial class XamlNamespaceProviders
         context.IntermediateRootObject = resources;
         var root = resources;
         var current = root;
-        context.m1w2(current);
+        context.PushParent(current);
         current.AddDeferred("StringListEditor", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ListEditorStringResourcesUri.CreateDataTemplate, context));
         context.ihp();
-        context.rcs2.Complete();
+        context.Completion.Complete();
     }
 
     public static ResourceDictionary CreateListEditorTemplates(IServiceProvider serviceProvider)

@@ -162,7 +162,7 @@ public class AIAssistantTests : IDisposable
 
 		var engine = AIHost.Start(core);
 		Assert.Equal("<AdvancedPromptTemplate><Name>Mine</Name></AdvancedPromptTemplate>", File.ReadAllText(own));
-		Assert.Equal(new[] { "Debug", "Mine" }, engine.AdvancedPromptTemplates.m6o2().Select(t => t.GetValue().Name));
+		Assert.Equal(new[] { "Debug", "Mine" }, engine.AdvancedPromptTemplates.GetItems().Select(t => t.GetValue().Name));
 	}
 
 	/// <summary>

@@ -81,7 +81,7 @@ int main(void)
 			Assert.Equal(0, session.GetMutableAreaContents()[0] & 1);
 		}
 		// Mark Permanent sets bit 0 of the user header (RecordedFileWriter), which keeps the file from cleanup.
-		t5p1.UpdateMutableFileData(file, new byte[] { 1 });
+		RecordedFileWriter.UpdateMutableFileData(file, new byte[] { 1 });
 		Assert.True(new RecordingSession2.SessionFile(file).IsProtected);
 	}
 
@@ -158,7 +158,7 @@ int main(void)
 		{
 			var stop = session.GetEvent(0);
 			var data = new TraceStream(stop.Data);
-			var recorded = ((TraceSchema)stop.Tracepoint.Schema).ob3(stop.Tracepoint, ref data, null).vvx();
+			var recorded = ((TraceSchema)stop.Tracepoint.Schema).ReadEvent(stop.Tracepoint, ref data, null).vvx();
 			Assert.Equal("square", recorded.Threads[recorded.SelectedThreadIndex].Frames[0].FunctionName);
 			Assert.Contains(recorded.Expressions, e => e.Node.Name == "n" && e.Node.Value == "1");
 		}

@@ -64,8 +64,8 @@ public class StartTests : IDisposable
 		Assert.Equal(7, paddings.OuterPadding);
 		Assert.Equal(7, paddings.HeaderBarHeight);
 		var exported = host.Themes.ExportSettings();
-		Assert.Equal("7", exported.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
-		Assert.Equal("2", host.Themes.CloneDefaultSettings().GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.td6());
+		Assert.Equal("7", exported.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.GetValue());
+		Assert.Equal("2", host.Themes.CloneDefaultSettings().GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>("Docking/Padding/OuterPadding", out _)?.GetValue());
 	}
 
 	[Fact]

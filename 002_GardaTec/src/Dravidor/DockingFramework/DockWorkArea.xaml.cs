@@ -86,7 +86,7 @@ namespace Dravidor.DockingFramework
 					foreach(var doc in c.EnumerateTabs())
 					{
 						// Each document is closed in turn once closing is confirmed.
-						doc.wcb2(new DockPosition(LoadStage.Linking));
+						doc.NotifyDockAction(new DockPosition(LoadStage.Linking));
 					}
 				}
 				else

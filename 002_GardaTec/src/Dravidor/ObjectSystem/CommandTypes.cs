@@ -191,7 +191,7 @@ public interface ITargetRegistration : IDisposable
 }
 
 /// <summary>The handling of a command scope's keys by one object at a time; disposing it ends it.</summary>
-public interface svs1 : IDisposable
+public interface ICommandScopeHandle : IDisposable
 {
 	/// <summary>Runs the command bound to the key; false when no enabled command has it.</summary>
 	bool TryExecute(Dravidor.ObjectSystem.ICommandArgs key);

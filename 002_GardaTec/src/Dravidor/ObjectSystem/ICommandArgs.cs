@@ -20,7 +20,7 @@ namespace Dravidor.ObjectSystem
 		}
 
 		/// <summary>True when the gesture has a key.</summary>
-		public bool zns2() => Key != PortableKeyCode.None;
+		public bool HasKey() => Key != PortableKeyCode.None;
 
 		/// <summary>The same key with the given modifiers added.</summary>
 		public ICommandArgs WithModifiers(PortableKeyModifiers modifiers) => new ICommandArgs(Key, Modifiers | modifiers);
@@ -47,7 +47,7 @@ namespace Dravidor.ObjectSystem
 
 		public override string ToString()
 		{
-			if (!zns2())
+			if (!HasKey())
 				return "";
 			string text = "";
 			if ((Modifiers & PortableKeyModifiers.Control) != 0)
@@ -64,7 +64,7 @@ namespace Dravidor.ObjectSystem
 		}
 
 		/// <summary>The gesture as text, or null when it binds no key.</summary>
-		public string ToNullableString() => zns2() ? ToString() : null;
+		public string ToNullableString() => HasKey() ? ToString() : null;
 
 		public bool Equals(ICommandArgs other) => Key == other.Key && Modifiers == other.Modifiers;
 		public override bool Equals(object obj) => obj is ICommandArgs other && Equals(other);

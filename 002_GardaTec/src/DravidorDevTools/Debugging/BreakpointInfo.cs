@@ -2,7 +2,7 @@ namespace DravidorDevTools.Debugging
 {
 	/// <summary>
 	/// An instruction as the line-number lookups give it: its text, address and length, the source
-	/// line it was compiled from (rqp2), and how far into its line's code it starts (Offset).
+	/// line it was compiled from (sourceLocation), and how far into its line's code it starts (Offset).
 	/// </summary>
 	public struct BreakpointInfo
 	{
@@ -11,12 +11,12 @@ namespace DravidorDevTools.Debugging
 		public int length;
 		public int offset;
 		/// <summary>The source line of the instruction, once it is resolved.</summary>
-		public DebuggerSourceLocation rqp2;
+		public DebuggerSourceLocation sourceLocation;
 
 		public string Path => text;
 		public ulong Address => address;
 		public int Length => length;
 		public int Offset => offset;
-		public DebuggerSourceLocation Location => rqp2;
+		public DebuggerSourceLocation Location => sourceLocation;
 	}
 }

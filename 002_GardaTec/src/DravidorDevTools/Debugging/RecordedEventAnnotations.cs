@@ -88,7 +88,7 @@ public class AnnotationCollection : IAnnotationLoader
 	/// Writes the set into the trace's list of sets: in place of the set it was loaded from when
 	/// replaceOriginal is set and the list holds it, else added at the end.
 	/// </summary>
-	public void rcd2(ref RecordedEventAnnotationCollection[] sets, bool replaceOriginal)
+	public void WriteTo(ref RecordedEventAnnotationCollection[] sets, bool replaceOriginal)
 	{
 		var list = new List<RecordedEventAnnotationCollection>(sets ?? new RecordedEventAnnotationCollection[0]);
 		int index = replaceOriginal && _Original != null ? list.IndexOf(_Original) : -1;

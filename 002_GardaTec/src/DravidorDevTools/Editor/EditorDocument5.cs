@@ -110,7 +110,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		_Forwarding = true;
 		try
 		{
-			_Text.zw3(author, new[] { edit });
+			_Text.ApplyEditBatch(author, new[] { edit });
 		}
 		finally
 		{
@@ -130,7 +130,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		var edit = new TextEdit(range, ch.ToString());
 		if (EditFilter != null && !EditFilter.CanEditFile(author, edit))
 			return;
-		var end = _Text.zw3(author, new[] { edit });
+		var end = _Text.ApplyEditBatch(author, new[] { edit });
 		_View.SetSelection(SourceRange.Invalid);
 		_View.SetCaret(end);
 	}
@@ -145,7 +145,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	// The text, under the names the files use for it.
 	public TextBuffer GetModel() => _Text;
-	public TextBuffer nd6() => _Text;
 	public TextBuffer GetTextBuffer() => _Text;
 	public TextBuffer GetDocumentModel() => _Text;
 	public TextBuffer GetLines() => _Text;
@@ -189,7 +188,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	/// An anchor at <paramref name="position"/> that moves with the text as it is edited; an
 	/// insertion exactly at the anchor moves it only when it sticks to the text after it.
 	/// </summary>
-	public LineSegment3 CreateAnchor(SourceCoordinates position, n721 kind = n721.may2, object owner = null)
+	public LineSegment3 CreateAnchor(SourceCoordinates position, AnchorStickiness kind = AnchorStickiness.StickToPrevious, object owner = null)
 	{
 		var anchor = new LineSegment3(this, _Text.Clamp(position), kind, owner);
 		_Anchors.Add(anchor);
@@ -246,8 +245,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public new DocumentBackendBase Backend => _Backend;
 
 	public EditingParameters GetEditingParameters() => (_Parameters as PreferenceHolder<EditingParameters>)?.Value ?? EditingParameters.Default;
-
-	public void nt13(bool readOnly) => SetReadOnly(readOnly);
 
 	/// <summary>The tokens of one line, as the backend's tokenizer gives them with the state carried from the lines before it.</summary>
 	public LexToken[] GetLineTokens(int line)
@@ -340,7 +337,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	/// <summary>The edit session of the document, which places the tags and markers of a review or a search on it.</summary>
 	public EditSession CreateEditSession() => new EditSession(this);
-	public EditSession zo5() => _EditSession ?? (_EditSession = CreateEditSession());
+	public EditSession GetEditSession() => _EditSession ?? (_EditSession = CreateEditSession());
 
 	public void InvalidateDocumentColorization()
 	{
@@ -497,7 +494,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		public SourceCoordinates GetCaretPosition() => _Caret;
 		public SourceCoordinates GetCaretCoordinates() => _Caret;
 		public SourceCoordinates GetCurrentCaretCoordinates() => _Caret;
-		public SourceCoordinates zb6() => _Caret;
 
 		/// <summary>The offset of the caret in the text.</summary>
 		public int Offset => _Document._Text.GetOffset(_Caret);
@@ -519,7 +515,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 			=> MoveCaret(position, CaretMoveReason.Navigation, mode == CaretNavigationMode.Center ? LineRevealMode.Center : LineRevealMode.Nearest);
 
 		/// <summary>Moves the caret there and scrolls the view as <paramref name="mode"/> says.</summary>
-		public void u63(SourceCoordinates position, jnb mode)
+		public void MoveCaretTo(SourceCoordinates position, jnb mode)
 			=> MoveCaret(position, mode == jnb.ScrollViewAndNotifyOfExternal ? CaretMoveReason.External : CaretMoveReason.Programmatic, mode == jnb.MoveToTop ? LineRevealMode.Top : LineRevealMode.Nearest);
 
 		void MoveCaret(SourceCoordinates position, CaretMoveReason reason, LineRevealMode reveal = LineRevealMode.None)
@@ -535,7 +531,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 		/// <summary>The selection; an invalid range when nothing is selected.</summary>
 		public SourceRange GetSelection() => _Document.GetController().Selection;
-		public SourceRange qs4() => GetSelection();
 
 		/// <summary>Selects the range, with the caret at its end; an invalid range clears the selection.</summary>
 		public void SetSelection(SourceRange range)
@@ -544,8 +539,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 				_PendingReason = CaretMoveReason.Programmatic;
 			_Document.GetController().SetSelection(range.InclusiveStart, range.ExclusiveEnd, LineRevealMode.None);
 		}
-
-		public void yi4(SourceRange range) => SetSelection(range);
 
 		public void AddSelectionHandler(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Add(handler);
 		public void RemoveSelectionHandler(EventHandler<SelectionChangedArgs2> handler) => _SelectionHandlers.Remove(handler);
@@ -708,11 +701,11 @@ public enum jnb
 	ScrollViewAndNotifyOfExternal,
 }
 
-/// <summary>Which way an anchor goes when text is inserted exactly at it: may2 stays before the insertion, nsk2 moves after it.</summary>
-public enum n721
+/// <summary>Which way an anchor goes when text is inserted exactly at it: StickToPrevious stays before the insertion, StickToNext moves after it.</summary>
+public enum AnchorStickiness
 {
-	may2,
-	nsk2,
+	StickToPrevious,
+	StickToNext,
 }
 
 /// <summary>
@@ -722,11 +715,11 @@ public enum n721
 public class LineSegment3 : IDisposable
 {
 	readonly EditorDocument5 _Document;
-	readonly n721 _Kind;
+	readonly AnchorStickiness _Kind;
 	SourceCoordinates _Position;
 	int _Hits;
 
-	internal LineSegment3(EditorDocument5 document, SourceCoordinates position, n721 kind, object owner)
+	internal LineSegment3(EditorDocument5 document, SourceCoordinates position, AnchorStickiness kind, object owner)
 	{
 		_Document = document;
 		_Position = position;
@@ -737,7 +730,7 @@ public class LineSegment3 : IDisposable
 	public object Owner { get; }
 
 	/// <summary>The position now; invalid once disposed.</summary>
-	public SourceCoordinates m36() => _Position;
+	public SourceCoordinates GetPosition() => _Position;
 
 	public int GetOffset() => _Position.Valid ? _Document.GetModel().GetOffset(_Position) : -1;
 
@@ -749,16 +742,16 @@ public class LineSegment3 : IDisposable
 		return hits;
 	}
 
-	public ReviewMarker w01() => _Document.ToMarker(_Position);
+	public ReviewMarker GetReviewMarker() => _Document.ToMarker(_Position);
 
 	internal void OnChange(CoordinateChange change)
 	{
 		if (!_Position.Valid)
 			return;
 		var bounds = change.Bounds;
-		if (bounds.InclusiveStart <= _Position && _Position <= bounds.ExclusiveEnd && !(bounds.IsEmpty && _Position == bounds.InclusiveStart && _Kind == n721.may2 && change.NewEnd == bounds.InclusiveStart))
+		if (bounds.InclusiveStart <= _Position && _Position <= bounds.ExclusiveEnd && !(bounds.IsEmpty && _Position == bounds.InclusiveStart && _Kind == AnchorStickiness.StickToPrevious && change.NewEnd == bounds.InclusiveStart))
 			_Hits++;
-		if (bounds.IsEmpty && _Position == bounds.InclusiveStart && _Kind == n721.may2)
+		if (bounds.IsEmpty && _Position == bounds.InclusiveStart && _Kind == AnchorStickiness.StickToPrevious)
 			return;
 		_Position = change.Map(_Position);
 	}

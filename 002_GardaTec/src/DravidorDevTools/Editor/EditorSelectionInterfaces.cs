@@ -4,11 +4,11 @@ using DravidorDevTools.Editor.Coordinates;
 // The views that a source document gives of its editor's text and caret (EditorDocument3 and
 // DocumentPositionProvider implement them over an EditorDocument5).
 
-/// <summary>The caret: z4v reads where it is, tgo1 moves it.</summary>
+/// <summary>The caret: GetCaret reads where it is, SetCaret moves it.</summary>
 public interface ICaretPosition
 {
-	SourceCoordinates z4v();
-	void tgo1(SourceCoordinates position);
+	SourceCoordinates GetCaret();
+	void SetCaret(SourceCoordinates position);
 }
 
 /// <summary>The editor of a document as its language backend and commands see it: the caret, the selection and edits.</summary>
@@ -17,11 +17,11 @@ public interface IEditorSelection : ICaretPosition
 	SourceRange SelectionRange { get; set; }
 	event Action<SourceCoordinates> CoordinatesChanged;
 	/// <summary>Groups the edits made until the result is disposed into one undo step.</summary>
-	IDisposable mz5(string name = null);
+	IDisposable BeginUndoGroup(string name = null);
 	/// <summary>The line ending of a line.</summary>
-	string uv4(int line);
+	string GetLineEnding(int line);
 	/// <summary>Replaces the text of a range.</summary>
-	void ya2(SourceRange range, string text);
+	void ReplaceText(SourceRange range, string text);
 }
 
 /// <summary>Where the caret is.</summary>

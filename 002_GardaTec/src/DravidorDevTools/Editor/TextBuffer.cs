@@ -31,7 +31,6 @@ public class TextBuffer : TextDocument
 
 	public int GetLineCount() => base.LineCount;
 	public new int LineCount() => base.LineCount;
-	public int y1() => base.LineCount;
 
 	/// <summary>A line past the end gives an invalid line with no text.</summary>
 	public new LineInfo2 GetLine(int line)
@@ -44,7 +43,6 @@ public class TextBuffer : TextDocument
 		return new LineInfo2(line, Lines[line].Text, line == base.LineCount - 1 ? "" : LineEnding, offset);
 	}
 
-	public LineInfo2 zn5(int line) => GetLine(line);
 	public LineInfo2 GetLineAt(int line) => GetLine(line);
 
 	public string GetCurrentText() => GetText();
@@ -59,7 +57,6 @@ public class TextBuffer : TextDocument
 	}
 
 	public string[] GetLines(bool includeLineEndings) => GetContents(includeLineEndings);
-	public IEnumerable<string> uu3(bool includeLineEndings) => GetContents(includeLineEndings);
 
 	public TextBuffer GetDocument() => this;
 	public TextBuffer GetModel() => this;
@@ -110,7 +107,7 @@ public class TextBuffer : TextDocument
 	/// each range still holds when its turn comes, and each raises its change events. Returns
 	/// where the new text of the last edit in the text ends.
 	/// </summary>
-	public SourceCoordinates zw3(ChangeSource author, TextEdit[] edits)
+	public SourceCoordinates ApplyEditBatch(ChangeSource author, TextEdit[] edits)
 	{
 		if (edits == null || edits.Length == 0)
 			return SourceCoordinates.Invalid;
@@ -134,14 +131,14 @@ public class TextBuffer : TextDocument
 		return GetCoordinates(last.start + delta + last.edit.NewText.Length);
 	}
 
-	public SourceCoordinates zw3(ChangeSource author, TextEdit edit) => zw3(author, new[] { edit });
+	public SourceCoordinates ApplyEditBatch(ChangeSource author, TextEdit edit) => ApplyEditBatch(author, new[] { edit });
 
-	public new void ApplyEdits(object author, IEnumerable<TextEdit> edits) => zw3(author as ChangeSource, edits?.ToArray());
-	public void ApplyTextChanges(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
-	public void ApplyChangesInExecutionContext(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
-	public void ApplyTransformations(ChangeSource author, TextEdit[] edits) => zw3(author, edits);
+	public new void ApplyEdits(object author, IEnumerable<TextEdit> edits) => ApplyEditBatch(author as ChangeSource, edits?.ToArray());
+	public void ApplyTextChanges(ChangeSource author, TextEdit[] edits) => ApplyEditBatch(author, edits);
+	public void ApplyChangesInExecutionContext(ChangeSource author, TextEdit[] edits) => ApplyEditBatch(author, edits);
+	public void ApplyTransformations(ChangeSource author, TextEdit[] edits) => ApplyEditBatch(author, edits);
 
-	public void ReplaceAll(string text) => zw3(null, TextEdit.ReplaceAll(text, ReplaceMode.ReplaceAll));
+	public void ReplaceAll(string text) => ApplyEditBatch(null, TextEdit.ReplaceAll(text, ReplaceMode.ReplaceAll));
 
 	static SourceCoordinates StartOf(SourceRange range) => range.IsValid ? range.OrderAscending().InclusiveStart : new SourceCoordinates(0, 0);
 	static SourceCoordinates EndOf(SourceRange range) => range.IsValid ? range.OrderAscending().ExclusiveEnd : new SourceCoordinates(int.MaxValue, int.MaxValue);
@@ -292,7 +289,7 @@ public class TextBuffer : TextDocument
 		}
 
 		public void SubscribeTextChanged(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler, DelayPriority priority) => Subscribe(handler, priority);
-		public void rla2(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler) => Unsubscribe(handler);
+		public void UnsubscribeTextChanged(TypedEventHandler<TextBuffer, TextChangeEventArgs> handler) => Unsubscribe(handler);
 
 		internal void Raise(TextChangeEventArgs args)
 		{
@@ -326,9 +323,7 @@ public readonly struct LineInfo2
 	public string cuo => Text;
 
 	/// <summary>True when the line ends in "\r\n".</summary>
-	public bool pp03 => LineEnding == "\r\n";
-
-	public int uyo2() => StartOffset;
+	public bool EndsWithCrLf => LineEnding == "\r\n";
 
 	public int GetLength() => Text?.Length ?? 0;
 
@@ -438,7 +433,6 @@ public class TextChangeEventArgs : TextDocumentEventArgs, ITextChange, IUndoable
 	/// <summary>Who made the edit.</summary>
 	public ChangeSource Source { get; }
 	public object Origin => Source;
-	public object yd41 => Source;
 
 	/// <summary>The text typed at the caret, when the edit was typing (the author is a TypingOrigin); null for other edits.</summary>
 	public TypedTextChange Operation => Source is TypingOrigin typing ? new TypedTextChange(typing.GetTypedChar()?.ToString() ?? Change.Edit.NewText) : null;
@@ -490,7 +484,6 @@ public interface IRestorable
 public static class TextExtractor
 {
 	public static string GetText(TextBuffer text, SourceRange range) => text?.GetText(range);
-	public static string qn7(TextBuffer text, SourceRange range) => GetText(text, range);
 
 	/// <summary>
 	/// The range of the word at the caret of an editor: the extent the document's backend gives,
@@ -514,6 +507,6 @@ public class PositionMapper
 
 	public PositionMapper(TextBuffer text) => _Text = text;
 
-	public SourceCoordinates m3y(int offset) => _Text.GetCoordinates(offset);
-	public int vk7(SourceCoordinates coordinates) => _Text.GetOffset(coordinates);
+	public SourceCoordinates GetCoordinates(int offset) => _Text.GetCoordinates(offset);
+	public int GetOffset(SourceCoordinates coordinates) => _Text.GetOffset(coordinates);
 }

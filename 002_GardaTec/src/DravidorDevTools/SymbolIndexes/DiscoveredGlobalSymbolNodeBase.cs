@@ -99,7 +99,7 @@ namespace DravidorDevTools.SymbolIndexes
 
 		public override bool HasChildren => true;
 
-		public void zcj2(INodeExpansionObserver observer) => _Observer = observer;
+		public void SetObserver(INodeExpansionObserver observer) => _Observer = observer;
 
 		public override void SetIsExpandedFromGUIThread(bool expanded, ExpandSource source)
 		{
@@ -124,40 +124,40 @@ namespace DravidorDevTools.SymbolIndexes
 
 		public LookupRequest(string query)
 		{
-			s7j1 = query;
+			Query = query;
 		}
 
 		public LookupRequest(HashSet<string> expandedNodes)
 		{
-			u2o = expandedNodes;
+			ExpandedNodes = expandedNodes;
 		}
 
 		public LookupRequest(ISymbolNodePresenter parent)
 		{
-			sso1 = parent;
+			Parent = parent;
 		}
 
 		/// <summary>The text to search for; null or empty lists symbols instead.</summary>
-		public readonly string s7j1;
+		public readonly string Query;
 
 		/// <summary>The node whose children are listed, or null for the top level.</summary>
-		public readonly ISymbolNodePresenter sso1;
+		public readonly ISymbolNodePresenter Parent;
 
 		/// <summary>Full names of the nodes to expand in the results.</summary>
-		public readonly HashSet<string> u2o;
+		public readonly HashSet<string> ExpandedNodes;
 
 		/// <summary>The most results to return.</summary>
-		public int x491 = int.MaxValue;
+		public int MaxResults = int.MaxValue;
 
 		/// <summary>The name of the symbol to select in the results.</summary>
 		public IndexableName GetTarget() => _Target;
 
-		public void ufs1(IndexableName target) => _Target = target;
+		public void SetTarget(IndexableName target) => _Target = target;
 
 		/// <summary>
 		/// Whether the search may already run on an index that is still being built: only a text
 		/// search, which the user waits for.
 		/// </summary>
-		public bool vru1() => !string.IsNullOrEmpty(s7j1);
+		public bool HasQuery() => !string.IsNullOrEmpty(Query);
 	}
 }

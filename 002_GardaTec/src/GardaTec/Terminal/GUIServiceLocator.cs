@@ -38,7 +38,7 @@ namespace GardaTec.Terminal
 			public VisualThemingEngine ThemingEngine { get; }
 
 			/// <summary>The UI dispatcher of the host.</summary>
-			public UiDispatcher w66() => _Host.Scheduler;
+			public UiDispatcher GetDispatcher() => _Host.Scheduler;
 		}
 
 		public Services TryGetServices()

@@ -7,41 +7,41 @@ using DravidorDevTools.Editor.Coordinates;
 namespace GardaTec.Terminal
 {
 	/// <summary>The attributes a terminal keeps per character cell and per line.</summary>
-	public static class msc2
+	public static class TerminalAttributes
 	{
 		/// <summary>
 		/// The attributes of one cell: foreground (ForegroundIndex) and background (BackgroundIndex) colour indices (0 is
-		/// the default colour, 1-8 the ANSI colours), bold/bright (vwv1), reverse video (ReverseVideo), the
+		/// the default colour, 1-8 the ANSI colours), bold/bright (Bright), reverse video (ReverseVideo), the
 		/// tag of an echoed command result (EchoedResult) and the link the cell belongs to (Link).
 		/// </summary>
-		public struct zuw2
+		public struct CellAttributes
 		{
 			public byte ForegroundIndex;
 			public byte BackgroundIndex;
-			public bool vwv1;
+			public bool Bright;
 			public bool ReverseVideo;
 			public CommandResult EchoedResult;
 			public LinkInfo Link;
 
 			/// <summary>True when both cells look the same and belong to the same link and tag.</summary>
-			public bool IsSameAs(zuw2 other) => ForegroundIndex == other.ForegroundIndex && BackgroundIndex == other.BackgroundIndex && vwv1 == other.vwv1 && ReverseVideo == other.ReverseVideo && EchoedResult == other.EchoedResult && Link.pqb1 == other.Link.pqb1;
+			public bool IsSameAs(CellAttributes other) => ForegroundIndex == other.ForegroundIndex && BackgroundIndex == other.BackgroundIndex && Bright == other.Bright && ReverseVideo == other.ReverseVideo && EchoedResult == other.EchoedResult && Link.Link == other.Link.Link;
 		}
 
-		/// <summary>The link a cell is part of (pqb1), if any.</summary>
+		/// <summary>The link a cell is part of (Link), if any.</summary>
 		public struct LinkInfo
 		{
-			public HyperlinkGroupBuilder.ShowableLink pqb1;
+			public HyperlinkGroupBuilder.ShowableLink Link;
 		}
 
 		/// <summary>
 		/// The attributes of one line: its cells (ago), when it was written (Timestamp), the tag of
-		/// a command-exit line (vey2) and whether it is grayed out (IsGrayedOut).
+		/// a command-exit line (Tag) and whether it is grayed out (IsGrayedOut).
 		/// </summary>
 		public class LineAttributes
 		{
-			public zuw2[] ago;
+			public CellAttributes[] ago;
 			public DateTime Timestamp;
-			public object vey2;
+			public object Tag;
 			public bool IsGrayedOut;
 		}
 	}
@@ -49,41 +49,41 @@ namespace GardaTec.Terminal
 	/// <summary>The line attributes of a terminal document, by line index.</summary>
 	public class LineAttributeTable
 	{
-		readonly List<msc2.LineAttributes> _Lines = new List<msc2.LineAttributes>();
+		readonly List<TerminalAttributes.LineAttributes> _Lines = new List<TerminalAttributes.LineAttributes>();
 
 		public int Count => _Lines.Count;
 
 		/// <summary>The attributes of a line; a line never written gives an empty record.</summary>
-		public msc2.LineAttributes GetLineAttributes(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] ?? new msc2.LineAttributes() : new msc2.LineAttributes();
+		public TerminalAttributes.LineAttributes GetLineAttributes(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] ?? new TerminalAttributes.LineAttributes() : new TerminalAttributes.LineAttributes();
 
-		msc2.LineAttributes Ensure(int line)
+		TerminalAttributes.LineAttributes Ensure(int line)
 		{
 			while (_Lines.Count <= line)
-				_Lines.Add(new msc2.LineAttributes { Timestamp = DateTime.Now });
+				_Lines.Add(new TerminalAttributes.LineAttributes { Timestamp = DateTime.Now });
 			return _Lines[line];
 		}
 
 		/// <summary>Marks cells [start, limit) of a line as the given link.</summary>
-		public void zr6(int line, int start, int limit, HyperlinkGroupBuilder.ShowableLink link)
+		public void SetLink(int line, int start, int limit, HyperlinkGroupBuilder.ShowableLink link)
 		{
 			if (line < 0 || start >= limit)
 				return;
 			var attrs = Ensure(line);
 			Resize(attrs, limit);
 			for (int i = Math.Max(0, start); i < limit; i++)
-				attrs.ago[i].Link.pqb1 = link;
+				attrs.ago[i].Link.Link = link;
 		}
 
-		static void Resize(msc2.LineAttributes attrs, int length)
+		static void Resize(TerminalAttributes.LineAttributes attrs, int length)
 		{
 			if (attrs.ago == null)
-				attrs.ago = new msc2.zuw2[length];
+				attrs.ago = new TerminalAttributes.CellAttributes[length];
 			else if (attrs.ago.Length < length)
 				Array.Resize(ref attrs.ago, length);
 		}
 
 		/// <summary>Gives cells [start, start + count) of a line the attributes.</summary>
-		public void SetCells(int line, int start, int count, msc2.zuw2 value)
+		public void SetCells(int line, int start, int count, TerminalAttributes.CellAttributes value)
 		{
 			var attrs = Ensure(line);
 			Resize(attrs, start + count);
@@ -99,7 +99,7 @@ namespace GardaTec.Terminal
 			Array.Resize(ref _Lines[line].ago, Math.Max(0, column));
 		}
 
-		public void SetTag(int line, object tag) => Ensure(line).vey2 = tag;
+		public void SetTag(int line, object tag) => Ensure(line).Tag = tag;
 
 		public void RemoveLines(int start, int count)
 		{
@@ -113,7 +113,7 @@ namespace GardaTec.Terminal
 
 	/// <summary>What the terminal changed in its view since the last update.</summary>
 	[Flags]
-	public enum tqa1
+	public enum TerminalViewChange
 	{
 		None = 0,
 		ContentChanged = 1,
@@ -121,7 +121,7 @@ namespace GardaTec.Terminal
 	}
 
 	/// <summary>The document a terminal writes its screen into.</summary>
-	public interface mov2
+	public interface ITerminalDocument
 	{
 		int LineCount { get; }
 		string AllText { get; }
@@ -147,21 +147,21 @@ namespace GardaTec.Terminal
 		void Beep();
 		IDisposable BeginTrackingMouse();
 		void ClearSelection(bool keepAnchor);
-		mov2 CreateEmptyDocument(LineAttributeTable attributes);
+		ITerminalDocument CreateEmptyDocument(LineAttributeTable attributes);
 		void MoveCaret(SourceCoordinates position);
 		void OnLineLengthIncreased(int length);
 		void RequestForcibleCursorUpdating();
-		void Update(tqa1 what);
+		void Update(TerminalViewChange what);
 	}
 
 	/// <summary>Where a terminal sends the bytes of keys and mouse reports.</summary>
-	public interface mk21
+	public interface ITerminalInput
 	{
 		bool SendTerminalInput(byte[] data, InputSource source);
 	}
 
 	/// <summary>A mouse event in the terminal area; a handler that consumes it marks it handled.</summary>
-	public class m652 : EventArgs
+	public class TerminalMouseEventArgs : EventArgs
 	{
 		public bool Handled { get; private set; }
 		public int Column, Row;
@@ -169,7 +169,7 @@ namespace GardaTec.Terminal
 		public void SetHandled(bool handled) => Handled = handled;
 
 		/// <summary>A turn of the mouse wheel: positive away from the user.</summary>
-		public class rwo : m652
+		public class rwo : TerminalMouseEventArgs
 		{
 			readonly int _Delta;
 
@@ -192,17 +192,17 @@ namespace GardaTec.Terminal
 	/// </summary>
 	public class TerminalController
 	{
-		/// <summary>The cursor: column nwk1 on document line Line.</summary>
+		/// <summary>The cursor: column Column on document line Line.</summary>
 		public struct Cursor
 		{
-			public int nwk1;
+			public int Column;
 			public int Line;
 		}
 
 		readonly ITerminalView _View;
-		readonly mk21 _Input;
+		readonly ITerminalInput _Input;
 		readonly LineAttributeTable _Attributes = new LineAttributeTable();
-		readonly mov2 _Document;
+		readonly ITerminalDocument _Document;
 		readonly StringBuilder _Sequence = new StringBuilder();
 		int _Row, _Column, _SavedRow, _SavedColumn;
 		int _MaxLines = int.MaxValue;
@@ -220,7 +220,7 @@ namespace GardaTec.Terminal
 			Charset,
 		}
 
-		public TerminalController(ITerminalView view, mk21 input)
+		public TerminalController(ITerminalView view, ITerminalInput input)
 		{
 			_View = view;
 			_Input = input;
@@ -229,10 +229,10 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>The attributes new text is written with.</summary>
-		public msc2.zuw2 szz2 { get; set; }
+		public TerminalAttributes.CellAttributes CurrentAttributes { get; set; }
 
 		public LineAttributeTable Attributes => _Attributes;
-		public mov2 Document => _Document;
+		public ITerminalDocument Document => _Document;
 
 		/// <summary>The size the view has room for.</summary>
 		public TerminalDimensions ibr() => new TerminalDimensions(Math.Max(1, _View.VisibleColumns), Math.Max(1, _View.VisibleLines));
@@ -252,20 +252,20 @@ namespace GardaTec.Terminal
 			TrimHistory();
 		}
 
-		public Cursor t301() => new Cursor { nwk1 = _Column, Line = _Row };
+		public Cursor GetCursor() => new Cursor { Column = _Column, Line = _Row };
 
 		/// <summary>The cursor's column.</summary>
 		public int qxv() => _Column;
 
 		/// <summary>Moves the cursor to a column of its line.</summary>
-		public void we71(int column)
+		public void MoveToColumn(int column)
 		{
 			_Column = Math.Max(0, column);
-			UpdateView(tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>Moves the cursor; moving below the last line adds lines when allowed.</summary>
-		public void zoq2(int columns, int lines, bool addLines)
+		public void MoveCursor(int columns, int lines, bool addLines)
 		{
 			_Column = Math.Max(0, _Column + columns);
 			int row = Math.Max(0, _Row + lines);
@@ -274,15 +274,15 @@ namespace GardaTec.Terminal
 			else
 				row = Math.Min(row, _Document.LineCount - 1);
 			_Row = Math.Max(0, row);
-			UpdateView(tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>Ends the line: the cursor goes to the start of the next one.</summary>
-		public void m9e1()
+		public void NewLine()
 		{
 			_Column = 0;
 			LineFeed();
-			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.ContentChanged | TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>Writes program output, interpreting control characters and escape sequences.</summary>
@@ -307,14 +307,14 @@ namespace GardaTec.Terminal
 				ProcessControl(ch);
 			}
 			Flush(run);
-			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.ContentChanged | TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>
 		/// Writes text as it is; with raw set, line breaks in it only move the cursor and nothing
 		/// else is interpreted.
 		/// </summary>
-		public void ta03(string text, bool raw)
+		public void WriteText(string text, bool raw)
 		{
 			if (!raw)
 			{
@@ -336,44 +336,44 @@ namespace GardaTec.Terminal
 					run.Append(ch);
 			}
 			Flush(run);
-			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.ContentChanged | TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>
 		/// Marks the start of a command: its line is written on a fresh line and the line after it
 		/// is where its output begins. Returns the line the command was written on.
 		/// </summary>
-		public int sj03(string commandLine)
+		public int WriteCommandLine(string commandLine)
 		{
 			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
-				m9e1();
+				NewLine();
 			int line = _Row;
 			if (!string.IsNullOrEmpty(commandLine))
-				ta03(commandLine, true);
-			m9e1();
+				WriteText(commandLine, true);
+			NewLine();
 			return line;
 		}
 
 		/// <summary>Writes a line with a tag (the exit note of a command) and returns the line.</summary>
-		public int v9x1(string text, object tag)
+		public int WriteTaggedLine(string text, object tag)
 		{
 			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
-				m9e1();
+				NewLine();
 			int line = _Row;
-			ta03(text, true);
+			WriteText(text, true);
 			_Attributes.SetTag(line, tag);
-			m9e1();
+			NewLine();
 			return line;
 		}
 
-		/// <summary>Replaces the text of a line written by v9x1, keeping its tag.</summary>
+		/// <summary>Replaces the text of a line written by WriteTaggedLine, keeping its tag.</summary>
 		public void ReplaceTaggedLine(int line, object tag, string text)
 		{
 			if (line < 0 || line >= _Document.LineCount)
 				return;
 			_Document.ReplaceLineSubstring(new SourceCoordinates(line, 0), 0, text);
 			_Attributes.SetTag(line, tag);
-			UpdateView(tqa1.ContentChanged);
+			UpdateView(TerminalViewChange.ContentChanged);
 		}
 
 		/// <summary>Forgets everything: text, history, colours and the cursor.</summary>
@@ -382,31 +382,31 @@ namespace GardaTec.Terminal
 			_Document.ResetContent();
 			_Attributes.Clear();
 			_Row = _Column = 0;
-			szz2 = default(msc2.zuw2);
+			CurrentAttributes = default(TerminalAttributes.CellAttributes);
 			_State = ParserState.Text;
 			_ApplicationCursorKeys = _MouseTracking = false;
 			_View.HideCursor = false;
-			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.ContentChanged | TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>Clears the screen: the visible lines scroll into history and the cursor goes home.</summary>
-		public void zb4()
+		public void ClearScreen()
 		{
 			if (_Column > 0 || _Document.GetLine(_Row)?.Length > 0)
-				m9e1();
+				NewLine();
 			for (int i = 1; i < Rows; i++)
 				_Document.AppendLine("");
 			_Row = ScreenTop;
 			_Column = 0;
 			TrimHistory();
-			UpdateView(tqa1.ContentChanged | tqa1.CursorMoved);
+			UpdateView(TerminalViewChange.ContentChanged | TerminalViewChange.CursorMoved);
 		}
 
 		/// <summary>
 		/// Sends the bytes of a key that has no text (arrows, Home, function keys...). Returns false
 		/// for keys this terminal does not translate.
 		/// </summary>
-		public bool xk72(PortableKeyCode key, bool applicationMode, PortableKeyModifiers modifiers)
+		public bool SendKey(PortableKeyCode key, bool applicationMode, PortableKeyModifiers modifiers)
 		{
 			string seq = TranslateKey(key, applicationMode || _ApplicationCursorKeys);
 			if (seq == null)
@@ -446,9 +446,9 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>Reports mouse wheel turns to a program that asked for mouse events (xterm X10 encoding).</summary>
-		public void ReportMouseWheel(m652 e)
+		public void ReportMouseWheel(TerminalMouseEventArgs e)
 		{
-			if (!_MouseTracking || !(e is m652.rwo wheel) || wheel.GetDelta() == 0)
+			if (!_MouseTracking || !(e is TerminalMouseEventArgs.rwo wheel) || wheel.GetDelta() == 0)
 				return;
 			int button = wheel.GetDelta() > 0 ? 64 : 65;
 			var bytes = new byte[] { 0x1b, (byte)'[', (byte)'M', (byte)(32 + button), (byte)(33 + Math.Min(e.Column, 222)), (byte)(33 + Math.Min(e.Row, 222)) };
@@ -631,7 +631,7 @@ namespace GardaTec.Terminal
 					EraseLine(p.Length > 0 ? p[0] : 0);
 					break;
 				case 'X':
-					OverwriteCells(_Row, _Column, new string(' ', Param(p, 0, 1)), default(msc2.zuw2));
+					OverwriteCells(_Row, _Column, new string(' ', Param(p, 0, 1)), default(TerminalAttributes.CellAttributes));
 					break;
 				case 'P':
 					DeleteCharacters(Param(p, 0, 1));
@@ -691,13 +691,13 @@ namespace GardaTec.Terminal
 		{
 			if (run.Length == 0)
 				return;
-			OverwriteCells(_Row, _Column, run.ToString(), szz2);
+			OverwriteCells(_Row, _Column, run.ToString(), CurrentAttributes);
 			_Column += run.Length;
 			run.Clear();
 		}
 
 		/// <summary>Writes text over the cells of a line from a column on, padding the line with spaces up to it.</summary>
-		void OverwriteCells(int row, int column, string text, msc2.zuw2 attributes)
+		void OverwriteCells(int row, int column, string text, TerminalAttributes.CellAttributes attributes)
 		{
 			EnsureLine(row);
 			string line = _Document.GetLine(row) ?? "";
@@ -727,7 +727,7 @@ namespace GardaTec.Terminal
 				_Attributes.Truncate(_Row, _Column);
 			}
 			else if (mode == 1)
-				OverwriteCells(_Row, 0, new string(' ', Math.Min(_Column + 1, Math.Max(line.Length, _Column + 1))), default(msc2.zuw2));
+				OverwriteCells(_Row, 0, new string(' ', Math.Min(_Column + 1, Math.Max(line.Length, _Column + 1))), default(TerminalAttributes.CellAttributes));
 			else
 			{
 				_Document.ReplaceLineSubstring(new SourceCoordinates(_Row, 0), 0, "");
@@ -760,7 +760,7 @@ namespace GardaTec.Terminal
 			else
 			{
 				int screenRow = _Row - top;
-				zb4();
+				ClearScreen();
 				MoveTo(screenRow, _Column);
 			}
 		}
@@ -784,18 +784,18 @@ namespace GardaTec.Terminal
 
 		void ApplySgr(int[] p)
 		{
-			var a = szz2;
+			var a = CurrentAttributes;
 			if (p.Length == 0)
 				p = new[] { 0 };
 			for (int i = 0; i < p.Length; i++)
 			{
 				int code = p[i];
 				if (code == 0)
-					a = new msc2.zuw2 { EchoedResult = a.EchoedResult };
+					a = new TerminalAttributes.CellAttributes { EchoedResult = a.EchoedResult };
 				else if (code == 1)
-					a.vwv1 = true;
+					a.Bright = true;
 				else if (code == 22)
-					a.vwv1 = false;
+					a.Bright = false;
 				else if (code == 7)
 					a.ReverseVideo = true;
 				else if (code == 27)
@@ -811,7 +811,7 @@ namespace GardaTec.Terminal
 				else if (code >= 90 && code <= 97)
 				{
 					a.ForegroundIndex = (byte)(code - 90 + 1);
-					a.vwv1 = true;
+					a.Bright = true;
 				}
 				else if (code >= 100 && code <= 107)
 					a.BackgroundIndex = (byte)(code - 100 + 1);
@@ -826,10 +826,10 @@ namespace GardaTec.Terminal
 						a.BackgroundIndex = (byte)(index + 1);
 				}
 			}
-			szz2 = a;
+			CurrentAttributes = a;
 		}
 
-		void UpdateView(tqa1 what)
+		void UpdateView(TerminalViewChange what)
 		{
 			_View.MoveCaret(new SourceCoordinates(_Row, _Column));
 			_View.Update(what);
@@ -857,29 +857,29 @@ namespace GardaTec.Terminal
 			_Exit = exit;
 			_FirstLine = firstLine;
 			Message = message;
-			NoteColor = ElementStatusFactory.p5j(oh31 == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
+			NoteColor = ElementStatusFactory.Create(ExitCode == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
 		}
 
 		public string Message { get; }
 
 		/// <summary>The exit code; -1 when it is unknown.</summary>
-		public int oh31 => _Exit?.ExitCode ?? -1;
+		public int ExitCode => _Exit?.ExitCode ?? -1;
 
 		/// <summary>The colour of the note: success or failure.</summary>
 		public ChunkSource NoteColor { get; }
 
 		/// <summary>The attachment with the note's actions.</summary>
-		public IChatCommandHandler pgk2 { get; set; }
+		public IChatCommandHandler CommandAttachment { get; set; }
 
 		/// <summary>The terminal line the note is written on.</summary>
 		public int vpe { get; set; }
 
 		/// <summary>What the scan of the output found.</summary>
-		public IPostCompletionCommandSummaryAnalysis yu4 { get; set; }
+		public IPostCompletionCommandSummaryAnalysis SummaryAnalysis { get; set; }
 
 		/// <summary>Where the linked summary starts in the note, and its length (0: no link).</summary>
-		public int tr62 { get; set; }
-		public int v832 { get; set; }
+		public int SummaryStart { get; set; }
+		public int SummaryLength { get; set; }
 
 		public Executable Project => _Program;
 
@@ -894,6 +894,6 @@ namespace GardaTec.Terminal
 			return new CachedLineList(lines);
 		}
 
-		public IPostCompletionCommandSummaryAnalysis Session => yu4;
+		public IPostCompletionCommandSummaryAnalysis Session => SummaryAnalysis;
 	}
 }

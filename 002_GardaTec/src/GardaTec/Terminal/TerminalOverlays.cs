@@ -71,12 +71,12 @@ namespace GardaTec.Terminal
 	/// underlined in the link's brush, with a hand cursor; a left click runs the action.
 	/// LinkArea is the link's rectangle relative to its line.
 	/// </summary>
-	public class tb23 : Control
+	public class TerminalLinkControl : Control
 	{
 		readonly IBrush _Brush;
-		readonly Action<tb23, PointerReleasedEventArgs> _OnClick;
+		readonly Action<TerminalLinkControl, PointerReleasedEventArgs> _OnClick;
 
-		public tb23(Rect area, IBrush brush, Action<tb23, PointerReleasedEventArgs> onClick)
+		public TerminalLinkControl(Rect area, IBrush brush, Action<TerminalLinkControl, PointerReleasedEventArgs> onClick)
 		{
 			LinkArea = area;
 			_Brush = brush;
@@ -114,14 +114,14 @@ namespace GardaTec.Terminal
 	}
 
 	/// <summary>
-	/// A line element that puts a control (e.g. a tb23 link) on a layer of the editor, at the
+	/// A line element that puts a control (e.g. a TerminalLinkControl link) on a layer of the editor, at the
 	/// control's rectangle relative to the line (LinkArea for a link, else the whole line).
 	/// </summary>
-	public class pgr2<T> : IEditorAttachable where T : Control
+	public class LayerControlElement<T> : IEditorAttachable where T : Control
 	{
 		readonly ElementLayer _Destination;
 
-		public pgr2(ElementLayer destination, T control, PresenterKind kind)
+		public LayerControlElement(ElementLayer destination, T control, PresenterKind kind)
 		{
 			_Destination = destination;
 			Control = control;
@@ -133,7 +133,7 @@ namespace GardaTec.Terminal
 		public PresenterKind LayoutKind { get; }
 		public ElementLayer Destination => _Destination;
 
-		Rect? Area => (Control as tb23)?.LinkArea;
+		Rect? Area => (Control as TerminalLinkControl)?.LinkArea;
 
 		public Size Measure(Size availableSize)
 		{

@@ -95,7 +95,7 @@ namespace GardaTec.Terminal
                     _Adapter?.SendTerminalInput(NewLineSequence, InputSource.Normal);
                     e.Handled = true;
                 }
-                else if (_Adapter?.Controller.xk72(evt.Code, false, evt.Modifiers) ==
+                else if (_Adapter?.Controller.SendKey(evt.Code, false, evt.Modifiers) ==
                          true)
                     e.Handled = true;
             }
@@ -123,14 +123,14 @@ namespace GardaTec.Terminal
 
         /// <summary>
         /// Mouse events of the terminal area, offered before the editor handles them: the wheel
-        /// (m652.rwo) may be turned into Up/Down keys, and the controller sees every event for
+        /// (TerminalMouseEventArgs.rwo) may be turned into Up/Down keys, and the controller sees every event for
         /// programs that track the mouse.
         /// </summary>
-        public event EventHandler<m652> PreviewTerminalMouseEvent;
+        public event EventHandler<TerminalMouseEventArgs> PreviewTerminalMouseEvent;
 
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
         {
-            var args = new m652.rwo((int)Math.Round(e.Delta.Y * 120));
+            var args = new TerminalMouseEventArgs.rwo((int)Math.Round(e.Delta.Y * 120));
             PreviewTerminalMouseEvent?.Invoke(this, args);
             if (args.Handled)
             {
@@ -140,9 +140,9 @@ namespace GardaTec.Terminal
             base.OnPointerWheelChanged(e);
         }
 
-        private void TerminalPresenter_PreviewTerminalMouseEvent(object sender, m652 e)
+        private void TerminalPresenter_PreviewTerminalMouseEvent(object sender, TerminalMouseEventArgs e)
         {
-            if (e is m652.rwo w)
+            if (e is TerminalMouseEventArgs.rwo w)
             {
                 if (IsAutoFocusReceiver && EmulateDirectionKeysWithMouseWheel) //the default scroll bar behavior is bizarre.
                 {
@@ -150,7 +150,7 @@ namespace GardaTec.Terminal
                     // becomes Up/Down keys, but only when the controller accepts them.
                     if ((LastKnownKeyModifiers & PortableKeyModifiers.Alt) == 0)
                     {
-                        if (_Adapter.Controller?.xk72(w.GetDelta() > 0
+                        if (_Adapter.Controller?.SendKey(w.GetDelta() > 0
                                 ? PortableKeyCode.Up
                                 : PortableKeyCode.Down, false, PortableKeyModifiers.None) ==
                             true)
@@ -208,7 +208,7 @@ namespace GardaTec.Terminal
                 if (IsSystemKeyShortcut(evt))
                     return; //Let the system handle Win+... and Alt+F4 shortcuts
 
-                if (ProcessKeyPress(evt.z8a2()))
+                if (ProcessKeyPress(evt.ToGesture()))
                     a2.SetHandled(true);
             }
         }
@@ -248,7 +248,7 @@ namespace GardaTec.Terminal
                 _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(str), InputSource.Normal);
                 return true;
             }
-            else if (_Adapter?.Controller.xk72(szk.Key, false, szk.Modifiers) == true)
+            else if (_Adapter?.Controller.SendKey(szk.Key, false, szk.Modifiers) == true)
                 return true;
 
             return false;
@@ -347,7 +347,7 @@ namespace GardaTec.Terminal
         /// Shows content (the search box) over the top right corner of the terminal until it asks
         /// to close or other content replaces it.
         /// </summary>
-        public void ShowContentAsOverlay(uq31 placement, IPresentableControl content)
+        public void ShowContentAsOverlay(OverlayPlacement placement, IPresentableControl content)
         {
             CloseOverlay();
             if (content?.PresentableControl is not Control control)
@@ -408,15 +408,15 @@ namespace GardaTec.Terminal
             if (Document is EditorDocument4 dc)
             {
                 if (scope == TextCopyScope.EntireDocument)
-                    text = TextExtractor.qn7(dc.nd6(), SourceRange.EntireDocument);
-                else if (scope == TextCopyScope.Selection && dc.wt().qs4() is var selection && !selection.IsEmpty && selection.IsValid)
-                    text = TextExtractor.qn7(dc.nd6(), selection);
+                    text = TextExtractor.GetText(dc.GetTextBuffer(), SourceRange.EntireDocument);
+                else if (scope == TextCopyScope.Selection && dc.wt().GetSelection() is var selection && !selection.IsEmpty && selection.IsValid)
+                    text = TextExtractor.GetText(dc.GetTextBuffer(), selection);
                 else
                 {
                     // Any other copy scope, and a Selection copy with no valid selection, copy the
                     // line under the last right-click position.
                     var line = FirstVisibleLine + (int)(_LastKnownRightMouseDownPos.Y / Math.Max(1, GlyphFactory.LineHeight));
-                    text = dc.nd6().zn5(line).cuo;
+                    text = dc.GetTextBuffer().GetLine(line).cuo;
                 }
 
                 TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
@@ -439,7 +439,7 @@ namespace GardaTec.Terminal
 
                 int line = _SearchState.Step(backwards);
                 if (line >= 0)
-                    doc.wt().u63(new SourceCoordinates(line, 0), jnb.ScrollView);
+                    doc.wt().MoveCaretTo(new SourceCoordinates(line, 0), jnb.ScrollView);
             }
         }
 
@@ -480,13 +480,13 @@ namespace GardaTec.Terminal
                         return null;
 
                     var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.Index);
-                    // Exit-note lines make only the summary a link, spanning from tr62 for v832
-                    // characters. When there is no summary (v832 is 0), the code falls through to
+                    // Exit-note lines make only the summary a link, spanning from SummaryStart for SummaryLength
+                    // characters. When there is no summary (SummaryLength is 0), the code falls through to
                     // the per-cell URL scan.
-                    if (attr.vey2 is CommandExitNote tag && tag.v832 > 0)
+                    if (attr.Tag is CommandExitNote tag && tag.SummaryLength > 0)
                     {
-                        var tmp = new LinkSegment(tag.tr62, tag.tr62 + tag.v832)
-                            { Action = tag.pgk2.OnLinkClicked };
+                        var tmp = new LinkSegment(tag.SummaryStart, tag.SummaryStart + tag.SummaryLength)
+                            { Action = tag.CommandAttachment.OnLinkClicked };
                         var rt = ProvideLinkPresenter(pos, existing, tmp, tag.NoteColor?.RawValueForColorMapping);
                         return rt;
                     }
@@ -499,7 +499,7 @@ namespace GardaTec.Terminal
                     int firstUrlChar = -1;
                     for (int i = 0; i < attr.ago.Length; i++)
                     {
-                        if (attr.ago[i].Link.pqb1?.IsValid == true)
+                        if (attr.ago[i].Link.Link?.IsValid == true)
                         {
                             firstUrlChar = i;
                             break;
@@ -510,13 +510,13 @@ namespace GardaTec.Terminal
                         return null;
                     //Find the limit of the URL
                     int url_limit = firstUrlChar + 1;
-                    while (url_limit < attr.ago.Length && attr.ago[url_limit].Link.pqb1 ==
-                        attr.ago[firstUrlChar].Link.pqb1)
+                    while (url_limit < attr.ago.Length && attr.ago[url_limit].Link.Link ==
+                        attr.ago[firstUrlChar].Link.Link)
                         url_limit++;
                     //Create a link presenter and locate it from firstUrlChar till url_limit
 
                     return ProvideLinkPresenter(pos, existing,
-                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].Link.pqb1 },null);
+                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].Link.Link },null);
                 }
 
                 private ILayoutPresenter ProvideLinkPresenter(EditorLineContext pos, ILayoutPresenter existing,
@@ -528,7 +528,7 @@ namespace GardaTec.Terminal
                     var baseRect = pos.InlineAreaRelativeToLine;
                     Rect linkRect = new Rect(px1, baseRect.Top, px2 - px1, baseRect.Height);
 
-                    if (existing is pgr2<tb23> prv && prv.Control is tb23 en)
+                    if (existing is LayerControlElement<TerminalLinkControl> prv && prv.Control is TerminalLinkControl en)
                     {
                         // An existing link element at the same rectangle is kept rather than
                         // recreated.
@@ -543,13 +543,13 @@ namespace GardaTec.Terminal
                     else 
                         linkBrush = _Presenter.Foreground;
 
-                    var link = new tb23(linkRect, linkBrush, (e, d) =>
+                    var link = new TerminalLinkControl(linkRect, linkBrush, (e, d) =>
                     {
                         linkSegment.Action?.Invoke();
                         linkSegment.Link?.Invoke();
                     });
 
-                    return new pgr2<tb23>(pos.InteractiveControlsLayer, link, LayoutKind.Overlay);
+                    return new LayerControlElement<TerminalLinkControl>(pos.InteractiveControlsLayer, link, LayoutKind.Overlay);
                 }
 
                 public void Dispose()
@@ -574,7 +574,7 @@ namespace GardaTec.Terminal
                     .Select(a2 => new SolidColorBrush(TranslateColor(a2))).ToArray();
             }
 
-            Brush LocateBackgroundBrush(msc2.zuw2 a2)
+            Brush LocateBackgroundBrush(TerminalAttributes.CellAttributes a2)
             {
                 byte idx = a2.ReverseVideo ? a2.ForegroundIndex : a2.BackgroundIndex;
                 // idx - 1u is unsigned arithmetic, so idx 0 wraps to a huge value, misses TryGet,
@@ -619,7 +619,7 @@ namespace GardaTec.Terminal
                     // The highlighted-range tint takes precedence over search matches, and search
                     // matches take precedence over the per-cell backgrounds. Only one of the three
                     // is ever drawn for a line.
-                    if (_Presenter._HighlightedRange?.tgw2(l.Index) == true && _Presenter._GUIServiceLocator.lxc() != null)
+                    if (_Presenter._HighlightedRange?.Contains(l.Index) == true && _Presenter._GUIServiceLocator.lxc() != null)
                     {
                         var special = _Presenter.ProvideSpecialBrushes();
                         blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(0,
@@ -630,7 +630,7 @@ namespace GardaTec.Terminal
                         foreach (var match in matches.EnsureNotNull())
                         {
                             var px1 = _Presenter.ColumnToPixel(match.Position);
-                            var px2 = _Presenter.ColumnToPixel(match.Position + match.y331);
+                            var px2 = _Presenter.ColumnToPixel(match.Position + match.Length);
                             var special = _Presenter.ProvideSpecialBrushes();
                             blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
                                 special?.GetBrush(SpecialTerminalColor.SearchMatch)));
@@ -641,7 +641,7 @@ namespace GardaTec.Terminal
                         var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.Index);
                         if (attr.ago == null)
                             return null;
-                        msc2.zuw2 prevAttributes = new msc2.zuw2();
+                        TerminalAttributes.CellAttributes prevAttributes = new TerminalAttributes.CellAttributes();
                         var segmentStart = 0;
                         var length = attr.ago.Length;
                         for (int i = 0; i < length; i++)
@@ -796,8 +796,8 @@ namespace GardaTec.Terminal
                 // token source from TryGet.
                 _NormalTokens = Enumerable.Range(0, 9).Select(e => new TerminalTokenType(e, false)).ToArray();
                 _BrightTokens = Enumerable.Range(0, 9).Select(e => new TerminalTokenType(e, true)).ToArray();
-                _GrayedOutToken = ElementStatusFactory.p5j(DeviceTerminalColor.GrayedOutText);
-                _EchoToken = ElementStatusFactory.p5j(DeviceTerminalColor.Echo);
+                _GrayedOutToken = ElementStatusFactory.Create(DeviceTerminalColor.GrayedOutText);
+                _EchoToken = ElementStatusFactory.Create(DeviceTerminalColor.Echo);
                 _Colors = colors;
             }
 
@@ -821,16 +821,16 @@ namespace GardaTec.Terminal
 
             public IEnumerable<LexToken> TokenizeLine(LexerLineInput input, ref LexerState ctx)
             {
-                var attr = _Colors.GetLineAttributes(input.nls2);
+                var attr = _Colors.GetLineAttributes(input.LineIndex);
                 // A line that carries a command-exit tag is coloured as one token with the tag's
                 // colour, and no per-character attributes are used.
-                if (attr.vey2 is CommandExitNote url)
+                if (attr.Tag is CommandExitNote url)
                 {
-                    return new SingleItemList<LexToken>(new LexToken(url.NoteColor, 0, input.ncp1.Length, input.ncp1));
+                    return new SingleItemList<LexToken>(new LexToken(url.NoteColor, 0, input.Text.Length, input.Text));
                 }
                 else if (attr.IsGrayedOut)
                 {
-                    return new SingleItemList<LexToken>(new LexToken(_GrayedOutToken, 0, input.ncp1.Length, input.ncp1));
+                    return new SingleItemList<LexToken>(new LexToken(_GrayedOutToken, 0, input.Text.Length, input.Text));
                 }
 
                 if (attr.ago == null)
@@ -838,16 +838,16 @@ namespace GardaTec.Terminal
                 var rt = new List<LexToken>();
                 var segmentStart = 0;
 
-                msc2.zuw2 prevAttributes = new msc2.zuw2();
+                TerminalAttributes.CellAttributes prevAttributes = new TerminalAttributes.CellAttributes();
                 // Attributes are applied only up to the shorter of the attribute array and the
                 // line text, so tokens never extend past the text.
-                int length = Math.Min(attr.ago.Length, input.ncp1.Length);
+                int length = Math.Min(attr.ago.Length, input.Text.Length);
                 for (int i = 0; i < length; i++)
                 {
                     var attributes = attr.ago[i];
                     if (i != 0 && !attributes.IsSameAs(prevAttributes))
                     {
-                        var style = MakeToken(prevAttributes, segmentStart, i - segmentStart, input.ncp1);
+                        var style = MakeToken(prevAttributes, segmentStart, i - segmentStart, input.Text);
                         rt.Add(style);
                         segmentStart = i;
                     }
@@ -858,14 +858,14 @@ namespace GardaTec.Terminal
                 if (length > 0)
                 {
                     var style = MakeToken(prevAttributes, segmentStart, length - segmentStart,
-                        input.ncp1);
+                        input.Text);
                     rt.Add(style);
                 }
 
                 return rt.ToArray();
             }
 
-            private LexToken MakeToken(msc2.zuw2 attributes, int start, int len, string text)
+            private LexToken MakeToken(TerminalAttributes.CellAttributes attributes, int start, int len, string text)
             {
                 // In MakeToken the index choice is the reverse of LocateBackgroundBrush's: ReverseVideo
                 // picks BackgroundIndex here but ForegroundIndex there. The two methods must stay mirrored.
@@ -878,13 +878,13 @@ namespace GardaTec.Terminal
                 else if (idx == 0 /*Default sets*/)
                     pv = attributes.ReverseVideo ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
                 else
-                    pv = attributes.vwv1 ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
+                    pv = attributes.Bright ? _BrightTokens.TryGet(idx) : _NormalTokens.TryGet(idx);
 
                 return new LexToken(pv, start, start + len, text);
             }
         }
 
-        protected class PresenterAdapter : ITerminalView, mk21
+        protected class PresenterAdapter : ITerminalView, ITerminalInput
         {
             private TerminalPresenter _Presenter;
             private ITerminalHost _Backend;
@@ -898,7 +898,7 @@ namespace GardaTec.Terminal
                 Controller = new TerminalController(this, this);
             }
 
-            private class DocumentWrapper : mov2, ChangeSource
+            private class DocumentWrapper : ITerminalDocument, ChangeSource
             {
                 public readonly LineAttributeTable ColorStorage;
                 private readonly TextBuffer _InnerDocument;
@@ -911,9 +911,9 @@ namespace GardaTec.Terminal
                     _InnerDocument = new TextBuffer(null);
                     OuterDocument = new EditorDocument5(null, _InnerDocument, false, null, default);
                     OuterDocument.SetBackend(new DocumentBackend(colors));
-                    OuterDocument.nt13(true);
+                    OuterDocument.SetReadOnly(true);
                     _Adapter = adapter;
-                    OuterDocument.vfa(new DynamicTagProvider(this, OuterDocument.zo5(), colors));
+                    OuterDocument.vfa(new DynamicTagProvider(this, OuterDocument.GetEditSession(), colors));
                 }
 
                 public void Activate()
@@ -938,17 +938,17 @@ namespace GardaTec.Terminal
 
                     public void OnLineTokenized(LineTokenizedEventArgs ctx)
                     {
-                        if (_Colors.GetLineAttributes(ctx.ynu2).vey2 is CommandExitNote wr)
+                        if (_Colors.GetLineAttributes(ctx.Line).Tag is CommandExitNote wr)
                         {
                             // Exit code 0 shows the success glyph, and any other code, including
                             // non-zero codes, shows the error glyph.
-                            var glyph = wr.oh31 == 0 ? CommonVectorGlyph.Success : CommonVectorGlyph.Error;
+                            var glyph = wr.ExitCode == 0 ? CommonVectorGlyph.Success : CommonVectorGlyph.Error;
                             ctx.AddMarkers(0,
                                 _Augmentations, new IRegionTextProvider[]
                                 {
                                     new GlyphMarker(glyph, MarkerAlignment.None, wr.NoteColor) { Order = 2 }
                                 });
-                            if (wr.pgk2?.QuickActions is var qa && qa != null)
+                            if (wr.CommandAttachment?.QuickActions is var qa && qa != null)
                             {
                                 // Quick actions are anchored at int.MaxValue, which puts them
                                 // after the end of the line, while the status glyph sits at column
@@ -967,12 +967,12 @@ namespace GardaTec.Terminal
                         // the visible search.
                         if (_Doc._Adapter._Document == _Doc)
                         {
-                            _Doc._Adapter._Presenter._SearchState?.OnLineChanged(ctx.ynu2, _Doc.GetLine(ctx.ynu2));
+                            _Doc._Adapter._Presenter._SearchState?.OnLineChanged(ctx.Line, _Doc.GetLine(ctx.Line));
                         }
                     }
                 }
 
-                public int LineCount => _InnerDocument.y1();
+                public int LineCount => _InnerDocument.GetLineCount();
 
                 public string AllText => _InnerDocument.GetText();
 
@@ -981,20 +981,20 @@ namespace GardaTec.Terminal
                     // The new text is inserted as "\n" + s at the end of the last line. The buffer
                     // therefore always has at least one line, and this never produces a leading
                     // blank line.
-                    var lastLine = _InnerDocument.y1() - 1;
-                    var lastChar = _InnerDocument.zn5(lastLine).cuo.Length;
-                    _InnerDocument.zw3(this, new[] { new TextEdit(
+                    var lastLine = _InnerDocument.GetLineCount() - 1;
+                    var lastChar = _InnerDocument.GetLine(lastLine).cuo.Length;
+                    _InnerDocument.ApplyEditBatch(this, new[] { new TextEdit(
                         SourceRange.MakeSingleLine(lastLine, lastChar, lastChar), "\n" + s, ReplaceMode.Normal) });
                 }
 
                 public string GetLine(int lineNum)
                 {
-                    return _InnerDocument.zn5(lineNum).cuo;
+                    return _InnerDocument.GetLine(lineNum).cuo;
                 }
 
                 public void InsertText(SourceCoordinates position, string text)
                 {
-                    _InnerDocument.zw3(this, new[] { new TextEdit(SourceRange.MakeSingleLine(position.Line, position.CharOffset, position.CharOffset), text, ReplaceMode.Normal) });
+                    _InnerDocument.ApplyEditBatch(this, new[] { new TextEdit(SourceRange.MakeSingleLine(position.Line, position.CharOffset, position.CharOffset), text, ReplaceMode.Normal) });
                 }
 
                 public void RemoveLines(int startLine, int count)
@@ -1002,28 +1002,28 @@ namespace GardaTec.Terminal
                     if (count <= 0)
                         return;
                     var endLine = startLine + count;
-                    if (endLine > _InnerDocument.y1())
-                        endLine = _InnerDocument.y1();
+                    if (endLine > _InnerDocument.GetLineCount())
+                        endLine = _InnerDocument.GetLineCount();
                     // If the removed range ends before the last line, whole lines are cut from
                     // column 0 to column 0. If it runs to the end, the cut starts at the end of
                     // the line before it, so no trailing empty line is left behind. If it starts
                     // at line 0, the whole text is cleared.
-                    if (endLine < _InnerDocument.y1())
-                        _InnerDocument.zw3(this, new[] { new TextEdit(new SourceRange(
+                    if (endLine < _InnerDocument.GetLineCount())
+                        _InnerDocument.ApplyEditBatch(this, new[] { new TextEdit(new SourceRange(
                             new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0)), "", ReplaceMode.Normal) });
                     else if (startLine > 0)
-                        _InnerDocument.zw3(this, new[] { new TextEdit(
+                        _InnerDocument.ApplyEditBatch(this, new[] { new TextEdit(
                             new SourceRange(new SourceCoordinates(startLine - 1, int.MaxValue),
-                                new SourceCoordinates(_InnerDocument.y1() - 1, int.MaxValue)), "", ReplaceMode.Normal) });
+                                new SourceCoordinates(_InnerDocument.GetLineCount() - 1, int.MaxValue)), "", ReplaceMode.Normal) });
                     else
-                        _InnerDocument.zw3(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                        _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
                 }
 
                 public void ReplaceLineSubstring(SourceCoordinates start, int length, string text)
                 {
                     // Out-of-range lines are ignored silently instead of raising, because edits
                     // can arrive for lines that a reset has already removed.
-                    if (start.Line < 0 || start.Line >= _InnerDocument.y1())
+                    if (start.Line < 0 || start.Line >= _InnerDocument.GetLineCount())
                         return;//The document might be resetting in the meanwhile.
                     var pos = start.CharOffset + length;
                     // A length of zero, a negative length or int.MaxValue means "to end of line".
@@ -1031,7 +1031,7 @@ namespace GardaTec.Terminal
                     // could otherwise overflow.
                     if (length <= 0 || length == int.MaxValue)
                         pos = int.MaxValue; //Remove the whole line
-                    _InnerDocument.zw3(this,
+                    _InnerDocument.ApplyEditBatch(this,
                         new[] { new TextEdit(
                             SourceRange.MakeSingleLine(start.Line, start.CharOffset, pos), text,
                             ReplaceMode.Normal) });
@@ -1039,7 +1039,7 @@ namespace GardaTec.Terminal
 
                 public void ResetContent()
                 {
-                    _InnerDocument.zw3(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                    _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
                     OuterDocument.GetView().GetScroller()
                         .ScrollToLine(0); //Otherwise, the virtual scroll bar can be left in a positive position
                 }
@@ -1111,10 +1111,10 @@ namespace GardaTec.Terminal
                 if (_Document == null)
                     return;
                 _Document.OuterDocument.wt()
-                    .yi4(SourceRange.Invalid);
+                    .SetSelection(SourceRange.Invalid);
             }
 
-            public mov2 CreateEmptyDocument(LineAttributeTable a2)
+            public ITerminalDocument CreateEmptyDocument(LineAttributeTable a2)
             {
                 return new DocumentWrapper(this, a2);
             }
@@ -1124,7 +1124,7 @@ namespace GardaTec.Terminal
                 if (_Document == null)
                     return;
                 _Document.OuterDocument.wt()
-                    .u63(a2, jnb.ScrollViewAndNotifyOfExternal);
+                    .MoveCaretTo(a2, jnb.ScrollViewAndNotifyOfExternal);
             }
 
             public void OnLineLengthIncreased(int a2)
@@ -1135,9 +1135,9 @@ namespace GardaTec.Terminal
             {
             }
 
-            public void Update(tqa1 a2)
+            public void Update(TerminalViewChange a2)
             {
-                if ((a2 & tqa1.ContentChanged) != 0)
+                if ((a2 & TerminalViewChange.ContentChanged) != 0)
                 {
                     _Document.OuterDocument.InvalidateDocumentColorization();
                 }
@@ -1170,8 +1170,8 @@ namespace GardaTec.Terminal
                     _Backend.HandleTerminalEvent -= _Backend_TerminalEvent;
                 _Backend = backend;
                 // The new backend gets the last known size straight away, but only if a size was
-                // ever reported (s552 > 0). Otherwise a zero size would be pushed.
-                if (_Backend != null && _LastReportedTerminalSize.s552 > 0)
+                // ever reported (CellCount > 0). Otherwise a zero size would be pushed.
+                if (_Backend != null && _LastReportedTerminalSize.CellCount > 0)
                     _Backend.TerminalSize = _LastReportedTerminalSize;
                 if (_Backend != null)
                     _Backend.HandleTerminalEvent += _Backend_TerminalEvent;
@@ -1182,7 +1182,7 @@ namespace GardaTec.Terminal
             private void _Backend_TerminalEvent(object sender, TerminalEventArgs evt)
             {
                 // This call runs on every terminal event before the event kind is checked.
-                _Presenter._GUIServiceLocator.lxc()?.w66()?.VerifyAccess();
+                _Presenter._GUIServiceLocator.lxc()?.GetDispatcher()?.VerifyAccess();
                 if (evt is TerminalEventArgs.OutputEventArgs wt)
                 {
                     Controller.WriteOutput(wt.Text);
@@ -1192,26 +1192,26 @@ namespace GardaTec.Terminal
                     // The current write attributes are saved, tagged with the process result, and
                     // restored after the echo. Only the echoed text carries the result marker, and
                     // later output goes back to the plain attributes.
-                    var savedAttributes = Controller.szz2;
+                    var savedAttributes = Controller.CurrentAttributes;
                     var ctx = savedAttributes;
                     ctx.EchoedResult = echo.Result;
-                    Controller.szz2 = ctx;
+                    Controller.CurrentAttributes = ctx;
                     // A bare line break as the echoed name is not printed as text. Instead the
                     // cursor goes back by its current column and down one line, which keeps the
                     // echo from writing a literal CR or LF into the buffer.
                     if (echo.Name == "\r" || echo.Name == "\n" || echo.Name == "\r\n")
-                        Controller.zoq2(-Controller.t301().nwk1, 1, true);
+                        Controller.MoveCursor(-Controller.GetCursor().Column, 1, true);
                     else
-                        Controller.ta03(echo.Name, true);
-                    Controller.szz2 = savedAttributes;
+                        Controller.WriteText(echo.Name, true);
+                    Controller.CurrentAttributes = savedAttributes;
                 }
                 else if (evt is TerminalEventArgs.ExitEventArgs cmd)
                 {
                     // Before the exit message is written, the column is brought back to 0 when it
                     // is not there already, so the note begins on a fresh line position.
                     if (Controller.qxv() != 0)
-                        Controller.we71(0);
-                    Controller.m9e1();
+                        Controller.MoveToColumn(0);
+                    Controller.NewLine();
                     if (cmd.Command is SessionCookie sck)
                     {
                         var an = _Presenter.Analyzer;
@@ -1230,15 +1230,15 @@ namespace GardaTec.Terminal
 
                                     var tag = new CommandExitNote(Controller, sck.Setup.Program, cmd, msg,
                                         sck.DocLine);
-                                    tag.pgk2 = an.CreateCommandAttachment(tag);
-                                    tag.vpe = Controller.v9x1(msg, tag);
+                                    tag.CommandAttachment = an.CreateCommandAttachment(tag);
+                                    tag.vpe = Controller.WriteTaggedLine(msg, tag);
 
                                     // Only one extraction job runs at a time. A new command exit
                                     // cancels the previous job before a new one is started.
                                     _ParsingTask?.Cancel();
-                                    var job = tag.pgk2?.CreateMessageExtractionJob();
+                                    var job = tag.CommandAttachment?.CreateMessageExtractionJob();
                                     if (job != null)
-                                        _ParsingTask = reg.w66().RunBackgroundTaskWithInvokedCompleter<IPostCompletionCommandSummaryAnalysis>(job.RunFromBackgroundThread,
+                                        _ParsingTask = reg.GetDispatcher().RunBackgroundTaskWithInvokedCompleter<IPostCompletionCommandSummaryAnalysis>(job.RunFromBackgroundThread,
                                             (c, parseResult, exc) =>
                                             {
                                                 foreach (var h in parseResult?.Hyperlinks ?? new TextHyperlink[0])
@@ -1249,22 +1249,22 @@ namespace GardaTec.Terminal
                                                     // or be gone by the time the background job
                                                     // completes. A missing line gives 0.
                                                     limit = Math.Min(limit, _Document.GetLine(h.xvg)?.Length ?? 0);
-                                                    _Document.ColorStorage.zr6(h.xvg, h.hod, limit,
-                                                        h.p7a1);
+                                                    _Document.ColorStorage.SetLink(h.xvg, h.hod, limit,
+                                                        h.Link);
                                                 }
 
                                                 var smr = parseResult?.Summary;
                                                 if (smr?.Length > 0)
                                                 {
                                                     var suffix = " and produced " + smr;
-                                                    tag.yu4 = parseResult;
-                                                    tag.v832 = smr.Length;
+                                                    tag.SummaryAnalysis = parseResult;
+                                                    tag.SummaryLength = smr.Length;
                                                     // The link span covers just the summary at the end
                                                     // of the full message. For example, with msg of 40
                                                     // chars and summary "3 errors" (8), the suffix " and
-                                                    // produced 3 errors" is 22 chars, so tr62 = 40 + 22
+                                                    // produced 3 errors" is 22 chars, so SummaryStart = 40 + 22
                                                     // - 8 = 54.
-                                                    tag.tr62 = msg.Length + suffix.Length - tag.v832;
+                                                    tag.SummaryStart = msg.Length + suffix.Length - tag.SummaryLength;
                                                     Controller.ReplaceTaggedLine(tag.vpe, tag, msg + suffix);
                                                 }
                                             }, null);
@@ -1278,7 +1278,7 @@ namespace GardaTec.Terminal
                 }
                 else if (evt is TerminalEventArgs.StartEventArgs cmds)
                 {
-                    var ln = Controller.sj03(cmds.Command.Arguments);
+                    var ln = Controller.WriteCommandLine(cmds.Command.Arguments);
                     _Presenter.FirstLineOfLastCommand = ln;
                     cmds.Info = new SessionCookie(ln, cmds.Command);
                     _Presenter._HighlightedRange = null;
@@ -1291,19 +1291,19 @@ namespace GardaTec.Terminal
                         Controller.tzy();
                     }
                     else
-                        Controller.zb4();
+                        Controller.ClearScreen();
                 }
             }
 
-            public msc2.LineAttributes GetAttributesForDocumentLine(int a2)
+            public TerminalAttributes.LineAttributes GetAttributesForDocumentLine(int a2)
             {
                 var kv = _Document?.ColorStorage?.GetLineAttributes(a2);
-                return kv ?? new msc2.LineAttributes();
+                return kv ?? new TerminalAttributes.LineAttributes();
             }
 
             public void GoToLine(int a2)
             {
-                _Document.OuterDocument.wt().u63(new SourceCoordinates(a2, 0), jnb.ScrollView);
+                _Document.OuterDocument.wt().MoveCaretTo(new SourceCoordinates(a2, 0), jnb.ScrollView);
             }
 
             internal MatchedLine[] FindMatchingLines(SearchRequest request)
@@ -1354,7 +1354,7 @@ namespace GardaTec.Terminal
                 _Presenter = presenter;
                 _Overlay = new TerminalSearchResultsOverlay.ModelImpl();
                 _Overlay.HandleCommand += _Overlay_HandleCommand;
-                _Presenter.ShowContentAsOverlay(uq31.Default, _Overlay);
+                _Presenter.ShowContentAsOverlay(OverlayPlacement.Default, _Overlay);
                 var reporter = presenter._GUIServiceLocator.lxc();
                 _Presenter.MidScrollBarOverlay = reporter == null
                     ? null

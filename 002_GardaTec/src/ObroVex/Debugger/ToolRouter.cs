@@ -96,12 +96,12 @@ namespace ObroVex.Debugger
 		}
 	}
 
-	/// <summary>Collects the tools of a ToolRouter: np6 adds a tool class with the way to make it from a call, Build gives the router.</summary>
+	/// <summary>Collects the tools of a ToolRouter: AddTool adds a tool class with the way to make it from a call, Build gives the router.</summary>
 	public class ToolRouterBuilder<TContext>
 	{
 		readonly ToolRouter<TContext> _Router = new ToolRouter<TContext>();
 
-		public ToolRouterBuilder<TContext> np6<TTool>(Func<ToolCallBase, TTool> create) where TTool : class
+		public ToolRouterBuilder<TContext> AddTool<TTool>(Func<ToolCallBase, TTool> create) where TTool : class
 		{
 			_Router.Add(new ToolRouter<TContext>.Tool(typeof(TTool), call => create(call) as IDebugCallContext<TContext>
 				?? throw new InvalidOperationException(typeof(TTool).Name + " is not a tool call of " + typeof(TContext).Name)));
@@ -114,7 +114,7 @@ namespace ObroVex.Debugger
 	/// <summary>Makes the builders of tool routers.</summary>
 	public class udo
 	{
-		public ToolRouterBuilder<TContext> ulx1<TContext>() => new ToolRouterBuilder<TContext>();
+		public ToolRouterBuilder<TContext> CreateBuilder<TContext>() => new ToolRouterBuilder<TContext>();
 	}
 
 	public static class ToolCallDispatcher

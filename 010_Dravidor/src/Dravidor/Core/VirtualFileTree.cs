@@ -80,7 +80,7 @@ namespace Dravidor.Core
         }
 
         /// <summary>Drops the folders that hold no entry, once a tree has been built.</summary>
-        public void np51() => Prune(_root);
+        public void PruneEmptyFolders() => Prune(_root);
 
         static bool Prune(VirtualFolder folder)
         {

@@ -13,12 +13,12 @@ namespace Dravidor.Core.Tools
 		/// <summary>
 		/// The call object as the model sent it.
 		/// </summary>
-		public readonly JSONObject.Dictionary qi61;
+		public readonly JSONObject.Dictionary RawCall;
 
 		public IDebugCallObject(JSONObject.Dictionary call)
 			: base(call?.TryGetString("id"), (call?.TryLookupValue("function") as JSONObject.Dictionary)?.TryGetString("name"), ParseArguments(call))
 		{
-			qi61 = call;
+			RawCall = call;
 		}
 
 		public string ID => CallID;

@@ -24,9 +24,6 @@ namespace Dravidor.Core.Tools
 			_AllowRepeatedNames = allowRepeatedNames;
 		}
 
-		/// <summary>The folder that holds the entries.</summary>
-		public VirtualFolder s6t() => _Root;
-
 		/// <summary>The folder that holds the entries (the name the settings views use).</summary>
 		public VirtualFolder GetRoot() => _Root;
 
@@ -34,7 +31,7 @@ namespace Dravidor.Core.Tools
 		public string Name { get; private set; }
 
 		/// <summary>The entries in tree order, each with its path.</summary>
-		IEnumerable<KeyValuePair<string, SettingEntry>> Entries => _Root.AllChildrenRecursively.OfType<SettingEntry>().Select(e => new KeyValuePair<string, SettingEntry>(y541.pw01(e, '/'), e));
+		IEnumerable<KeyValuePair<string, SettingEntry>> Entries => _Root.AllChildrenRecursively.OfType<SettingEntry>().Select(e => new KeyValuePair<string, SettingEntry>(SettingsPathHelper.GetPath(e, '/'), e));
 
 		/// <summary>
 		/// Reads a tree saved by Save: a SettingsTree element with an Entry element (Path, Value,
@@ -71,7 +68,7 @@ namespace Dravidor.Core.Tools
 		public void Load(SettingsTree other)
 		{
 			foreach (var entry in other.Entries)
-				Set(entry.Key, new SettingEntry(entry.Value.td6(), entry.Value.IsLinkStatement()));
+				Set(entry.Key, new SettingEntry(entry.Value.GetValue(), entry.Value.IsLinkStatement()));
 		}
 
 		/// <summary>Sets this tree's entries in the other one.</summary>
@@ -100,8 +97,8 @@ namespace Dravidor.Core.Tools
 			{
 				var element = (XmlElement)root.AppendChild(doc.CreateElement("Entry"));
 				element.SetAttribute("Path", entry.Key);
-				if (entry.Value.td6() != null)
-					element.SetAttribute("Value", entry.Value.td6());
+				if (entry.Value.GetValue() != null)
+					element.SetAttribute("Value", entry.Value.GetValue());
 				if (entry.Value.IsLinkStatement())
 					element.SetAttribute("Link", "true");
 			}
@@ -139,7 +136,7 @@ namespace Dravidor.Core.Tools
 			}
 
 			/// <summary>The entry's value.</summary>
-			public string td6() => _Value;
+			public string GetValue() => _Value;
 
 			/// <summary>The value of a key-binding entry: its shortcuts, "primary | secondary".</summary>
 			public string Bindings
@@ -160,13 +157,13 @@ namespace Dravidor.Core.Tools
 		}
 	}
 
-	public static class y541
+	public static class SettingsPathHelper
 	{
 		/// <summary>
 		/// The path of an element from the root of its tree, its names joined by the separator;
 		/// the root itself has no name in it.
 		/// </summary>
-		public static string pw01(object element, char separator)
+		public static string GetPath(object element, char separator)
 		{
 			var names = new List<string>();
 			for (var e = element as VirtualPathElement; e != null && e.Parent != null; e = e.Parent)

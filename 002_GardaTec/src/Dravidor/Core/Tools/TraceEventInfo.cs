@@ -30,18 +30,5 @@ namespace Dravidor.Core.Tools
 			set => Text = value;
 		}
 
-		public TraceEventIcon zuj1
-		{
-			get => Icon;
-			set => Icon = value;
-		}
-
-		public string yfr1 => Text;
-
-		public int s6c2
-		{
-			get => Depth;
-			set => Depth = value;
-		}
 	}
 }

@@ -52,14 +52,14 @@ namespace Dravidor.DockingFramework.Internal
 		{
 			SelectionState = state;
 			OnPropertyChanged(nameof(SelectionState));
-			wcb2(state);
+			NotifyDockAction(state);
 		}
 
 		/// <summary>
 		/// Passes a dock action to the tab's object without changing the tab's state, as when the
 		/// whole layout is dropped.
 		/// </summary>
-		public void wcb2(DockPosition state)
+		public void NotifyDockAction(DockPosition state)
 		{
 			Object?.OnDockAction(state);
 			if (state.State == LoadStage.Linking && Object?.Spot == this)

@@ -18,6 +18,6 @@ global using StatusReportType = Dravidor.Core.StatusReportType;
 global using Workspace = WorkspaceStateTracker;
 global using ISuggestionOutline = ICompletionList;
 // A saved debug session read for its summary is the saved-session reader (SavedTraceFile); the writer of its
-// user header (the "mutable area" that t5p1.ReadMutableFileData reads back) is t5p1.
+// user header (the "mutable area" that RecordedFileWriter.ReadMutableFileData reads back) is RecordedFileWriter.
 global using RecordedSessionReader = DravidorDevTools.FileFormats.TraceFiles.SavedTraceFile;
-global using RecordedFileWriter = Dravidor.IDE.Framework.Debugging.Recording.t5p1;
+global using RecordedFileWriter = Dravidor.IDE.Framework.Debugging.Recording.RecordedFileWriter;

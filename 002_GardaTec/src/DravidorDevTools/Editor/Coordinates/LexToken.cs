@@ -90,8 +90,6 @@ namespace DravidorDevTools.Editor.Coordinates
 			Path = path;
 		}
 
-		public string ncp1 => Text;
-		public int nls2 => LineIndex;
 
 		/// <summary>A request for another line of the same document, with the same options.</summary>
 		public LexerLineInput ForLine(string text, int lineIndex) => new LexerLineInput(text, lineIndex, Snapshot, Options, Flags, Path);

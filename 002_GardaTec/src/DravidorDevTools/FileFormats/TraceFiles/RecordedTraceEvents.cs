@@ -75,7 +75,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The trace the tracepoint's events are in, or null.</summary>
 		TraceModel.Tracepoint2 GetTrace() => null;
 		/// <summary>Makes sure the definition's data is loaded before its events are read.</summary>
-		void vr2()
+		void EnsureLoaded()
 		{
 		}
 		/// <summary>The coded tracepoint in the source that defined this tracepoint, or null.</summary>
@@ -116,12 +116,12 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// </summary>
 	public abstract class TraceSchema : StoredTracepointSchema
 	{
-		public abstract SchemaReadResult ob3(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData);
+		public abstract SchemaReadResult ReadEvent(IStoredPhysicalTracepoint tracepoint, ref TraceStream stream, TraceReaderFactory eventData);
 	}
 
 	/// <summary>
 	/// A decoded debug-stop event: the threads and frames (vvx) and the reader of its recorded
-	/// values (ot52).
+	/// values (GetValueReader).
 	/// </summary>
 	public class SchemaReadResult
 	{
@@ -135,16 +135,16 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 
 		public DebugInfo.DebugMethodInfo vvx() => _Info;
-		public EventReader ot52() => _Details;
+		public EventReader GetValueReader() => _Details;
 	}
 
 	/// <summary>
 	/// A source document stored with a trace, so a replay shows the source as it was: its path,
 	/// its contents (null when only the path is known) and their hash.
 	/// </summary>
-	public class wt92 : IProcessSource
+	public class StoredDocument : IProcessSource
 	{
-		public wt92(int id, DocumentPath path, byte[] contents)
+		public StoredDocument(int id, DocumentPath path, byte[] contents)
 		{
 			ID = id;
 			Path = path;
@@ -299,11 +299,11 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			/// <summary>The event with the serial number, or null.</summary>
 			public abstract ITraceEvent GetEvent(int index);
 			/// <summary>The number of events.</summary>
-			public abstract int s22();
+			public abstract int CountEvents();
 			/// <summary>The stored document with the zero-based number, or null.</summary>
-			public abstract wt92 gi(int index);
+			public abstract StoredDocument gi(int index);
 			/// <summary>True while the trace is being recorded, so its documents are the files on disk.</summary>
-			public abstract bool v74();
+			public abstract bool IsRecording();
 		}
 	}
 
@@ -317,7 +317,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		readonly ISourceDocumentProvider _SourceProvider;
 		readonly TraceOpenOptions _Options;
 		readonly List<RecordedEvent> _Events = new List<RecordedEvent>();
-		readonly List<wt92> _Documents = new List<wt92>();
+		readonly List<StoredDocument> _Documents = new List<StoredDocument>();
 		readonly List<StoredTracepoint> _Tracepoints = new List<StoredTracepoint>();
 		readonly Dictionary<PersistentTracepointLocation, TracepointGroup> _Groups = new Dictionary<PersistentTracepointLocation, TracepointGroup>();
 		RecordedEventAnnotationCollection _Annotations;
@@ -341,9 +341,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				return _Events.Count;
 		}
 
-		public override int s22() => GetEventCount();
-		public override wt92 gi(int index) => GetDocument(index);
-		public override bool v74() => !_Options.ReadOnly;
+		public override int CountEvents() => GetEventCount();
+		public override StoredDocument gi(int index) => GetDocument(index);
+		public override bool IsRecording() => !_Options.ReadOnly;
 
 		/// <summary>What the event with the index shows in a list of the trace's events (empty past the last one).</summary>
 		public TraceEventInfo DescribeRecordedEvent(int index) => GetEvent(index) is RecordedEvent e ? e.Info : default;
@@ -378,7 +378,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// The stored document for the path, added with the given text (or the text the source
 		/// provider finds) on first use.
 		/// </summary>
-		public wt92 FindStoredDocument(DocumentPath path, string text)
+		public StoredDocument FindStoredDocument(DocumentPath path, string text)
 		{
 			if (!path.IsValid)
 				return null;
@@ -388,13 +388,13 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 				if (existing != null)
 					return existing;
 				byte[] contents = text != null ? Encoding.UTF8.GetBytes(text) : _SourceProvider?.ResolveDocument(path, null, true)?.Contents;
-				var entry = new wt92(_Documents.Count, path, contents);
+				var entry = new StoredDocument(_Documents.Count, path, contents);
 				_Documents.Add(entry);
 				return entry;
 			}
 		}
 
-		public wt92 GetDocument(int id)
+		public StoredDocument GetDocument(int id)
 		{
 			lock (_Documents)
 				return id >= 0 && id < _Documents.Count ? _Documents[id] : null;
@@ -483,7 +483,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 						w.WriteBytes(e.Data);
 					}
 				});
-				wt92[] documents;
+				StoredDocument[] documents;
 				lock (_Documents)
 					documents = _Documents.ToArray();
 				TraceFileFormat.WritePart(archive, TraceFileFormat.Documents, w =>
@@ -537,7 +537,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			public bool IsTrailing() => Definition?.IsTrailing() ?? false;
 			public ITracepointAttribute GetNestingLevel() => Definition?.GetNestingLevel();
 			public TraceModel.Tracepoint2 GetTrace() => _Owner;
-			public void vr2() => Definition?.vr2();
+			public void EnsureLoaded() => Definition?.EnsureLoaded();
 			public CodedTracepoint GetCodedTracepoint() => Definition?.GetCodedTracepoint();
 			public CodedTracepoint ToCodedTracepoint() => GetCodedTracepoint();
 

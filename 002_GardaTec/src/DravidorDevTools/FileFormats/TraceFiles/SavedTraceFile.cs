@@ -40,7 +40,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 						var position = new TracepointPosition(reader.ReadText(), reader.ReadInt32());
 						string name = reader.ReadText();
 						var chunk = new MemoryChunk(reader.ReadBytes(), 0, -1);
-						tracepoints.Add(group.CreateTracepoint(position, name, _SchemaFactory.ReadSchema(ref chunk, new v2h.oic()), null));
+						tracepoints.Add(group.CreateTracepoint(position, name, _SchemaFactory.ReadSchema(ref chunk, new TraceSchemaReading.oic()), null));
 					}
 				}
 				using (var reader = Part(TraceFileFormat.Events))
@@ -78,15 +78,15 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The file's header: what is stored with the session besides its events.</summary>
 		public Header FileHeader { get; } = new Header();
 
-		/// <summary>The header, to be changed before pwg2 writes it back.</summary>
-		public Header obh2()
+		/// <summary>The header, to be changed before SaveHeader writes it back.</summary>
+		public Header EditHeader()
 		{
 			_HeaderChanged = true;
 			return FileHeader;
 		}
 
-		/// <summary>Writes the header's annotation sets back into the file, when they were taken to be changed (obh2).</summary>
-		public void pwg2()
+		/// <summary>Writes the header's annotation sets back into the file, when they were taken to be changed (EditHeader).</summary>
+		public void SaveHeader()
 		{
 			if (_HeaderChanged && FileHeader.AdvancedEventAnnotationSets != null)
 				TraceFileFormat.ReplacePart(TraceFilePath, TraceFileFormat.Annotations, w => TraceFileFormat.WriteAnnotationSets(w, FileHeader.AdvancedEventAnnotationSets));
@@ -95,9 +95,9 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		/// <summary>The expression index stored with the events, or null.</summary>
 		public Stream ort() => OpenPart(".expindex");
 		/// <summary>The address index (addresses of the source lines), or null.</summary>
-		public Stream w7c1() => OpenPart(".binary");
+		public Stream OpenAddressIndex() => OpenPart(".binary");
 		/// <summary>The recorded live watch values, or null.</summary>
-		public Stream pih2() => OpenPart("vars");
+		public Stream OpenLiveWatchValues() => OpenPart("vars");
 
 		/// <summary>The source documents stored with their contents, as sources of the debugged process.</summary>
 		public StoredSource[] GetStoredSources() => Enumerable.Range(0, GetDocumentCount()).Select(GetDocument).Where(d => d.Contents != null).Select(d => new StoredSource(d)).ToArray();
@@ -112,12 +112,12 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 
 		/// <summary>The stored source document with the index, or null past the last one.</summary>
-		public wt92 gi(int index) => GetDocument(index);
+		public StoredDocument gi(int index) => GetDocument(index);
 
 		/// <summary>The source file stored under the index, or null.</summary>
-		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is wt92 document ? new SavedFileRecord(document.Path) : null;
+		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is StoredDocument document ? new SavedFileRecord(document.Path) : null;
 
-		/// <summary>The user header of the file (see t5p1), or null.</summary>
+		/// <summary>The user header of the file (see RecordedFileWriter), or null.</summary>
 		public byte[] GetMutableAreaContents() => _Parts.GetValueOrDefault(TraceFileFormat.UserHeader);
 
 		/// <summary>The names of the graphs stored with the session: the recorder stores none.</summary>
@@ -144,8 +144,8 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	/// <summary>Reads the schemas of the tracepoints stored in a trace, and makes their decoders.</summary>
 	public interface ITraceSchemaFactory
 	{
-		ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, v2h.oic context);
-		StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, v2h.oic context);
+		ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.oic context);
+		StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.oic context);
 	}
 
 	/// <summary>Decodes the events of a stored tracepoint.</summary>
@@ -158,7 +158,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	{
 	}
 
-	public static class v2h
+	public static class TraceSchemaReading
 	{
 		/// <summary>What a schema reader knows about the trace it reads from.</summary>
 		public class oic
@@ -168,7 +168,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 	/// <summary>
 	/// The sources of the debugged process, as the workspace's source views browse them: the
-	/// workspace's tracepoint source (WorkspaceStateTracker.ziy2) while a trace is open, its
+	/// workspace's tracepoint source (WorkspaceStateTracker.SetTracepointSource) while a trace is open, its
 	/// indexing task being the reading of the sources' metadata.
 	/// </summary>
 	public interface IProcessSourceSet : ITracepointSource
@@ -176,7 +176,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		IProcessSource[] Sources { get; }
 		BackgroundTasks Metadata { get; }
 		event Action Invalidated;
-		x1i2 GetDocumentSource(DocumentPath path);
+		IDocumentTextSource GetDocumentSource(DocumentPath path);
 		void SetEnabled(bool enabled);
 
 		BackgroundTasks ITracepointSource.GetIndexingTask() => Metadata;
@@ -202,11 +202,11 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	}
 
 	/// <summary>Where the text of a document of the debugged process comes from.</summary>
-	public interface x1i2
+	public interface IDocumentTextSource
 	{
 	}
 
-	public static class mn51
+	public static class ExpressionIndexReader
 	{
 		/// <summary>Reads the expression index stored with a trace.</summary>
 		public static TraceReaderFactory ReadExpressionIndex(Stream stream) => ExpressionRegistry.ReadFrom(stream);
@@ -215,7 +215,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 namespace Dravidor.IDE.Framework.Debugging.Recording
 {
-	public static class t5p1
+	public static class RecordedFileWriter
 	{
 		/// <summary>The user header of a saved session file (bit 0 of its first byte: protected from cleanup), or null.</summary>
 		public static byte[] ReadMutableFileData(string path) => DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.ReadPart(path, DravidorDevTools.FileFormats.TraceFiles.TraceFileFormat.UserHeader);
@@ -243,10 +243,10 @@ public class SessionWriter : IDisposable
 	}
 
 	/// <summary>Whether there are recorded values to save.</summary>
-	public bool y8k1() => false;
+	public bool HasRecordedValues() => false;
 
 	/// <summary>Turns the recording on or off.</summary>
-	public void uz62(bool enable) => _Enabled = enable;
+	public void SetEnabled(bool enable) => _Enabled = enable;
 
 	public bool IsEnabled => _Enabled;
 
@@ -266,5 +266,5 @@ public class SessionWriter : IDisposable
 /// <summary>Takes the tracepoint hits that the debug engine reports.</summary>
 public interface ITracepointSink
 {
-	void pio2(GigatracepointHit[] receivedTracepoints, IAddressResolver options);
+	void OnTracepointsReceived(GigatracepointHit[] receivedTracepoints, IAddressResolver options);
 }

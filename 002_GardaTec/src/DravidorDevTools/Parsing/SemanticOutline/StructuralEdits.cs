@@ -76,7 +76,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 
 	/// <summary>
 	/// The coarse edits of an AI step, as a structural edit applies them to a document: made to fit
-	/// the document's indentation (wmf1), then turned into the change set of the document (gzm).
+	/// the document's indentation (NormalizeIndentation), then turned into the change set of the document (gzm).
 	/// </summary>
 	public class TextEditCollection
 	{
@@ -94,7 +94,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// tabs, each run of TabSize spaces at the start becomes a tab; without, each tab becomes
 		/// TabSize spaces.
 		/// </summary>
-		public void wmf1(EditingParameters parameters)
+		public void NormalizeIndentation(EditingParameters parameters)
 		{
 			var indentation = parameters?.Indentation;
 			if (indentation == null || indentation.TabSize <= 0)

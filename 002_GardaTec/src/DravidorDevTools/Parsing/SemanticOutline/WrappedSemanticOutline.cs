@@ -50,7 +50,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		public abstract IReconstructedSemanticOutline ComputeSemanticOutline(ITraceSource input, CancelFlag cancel);
 
 		/// <summary>How the language writes the names of its symbols.</summary>
-		public abstract INameFormatter r12();
+		public abstract INameFormatter GetNameFormatter();
 
 		public virtual ParserSettings CreateSettings() => new ParserSettings();
 	}

@@ -317,7 +317,7 @@ namespace ObroVex.GUI.DialogWindows
 					// alone.
 					var setup = Configurator?.ClonedSetup;
 					if (setup != null)
-						_hModel.vq3(setup);
+						_hModel.SetValue(setup);
 				}
 
 				public bool MatchesFilter(string filter)

@@ -32,7 +32,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
         public override IReconstructedSemanticOutline ComputeSemanticOutline(ITraceSource input, CancelFlag cancel)
             => CreateOutlineRebuilder(new OutlineRebuild.ParsedSourceProcessingSession(input)).Rebuild(cancel)?.Outline;
 
-        public override INameFormatter r12() => (this as ISemanticOutlineProvider)?.Settings;
+        public override INameFormatter GetNameFormatter() => (this as ISemanticOutlineProvider)?.Settings;
     }
 
     /// <summary>Work that gives its result when it is run (Rebuild).</summary>

@@ -2,12 +2,12 @@ namespace Dravidor.Core.Settings
 {
     /// <summary>
     /// Where the icons of an icon enum come from besides the theme: a tree file with their keys
-    /// (wbi) and the prefix (ush1) that replaces a leading '@' in a key.
+    /// (wbi) and the prefix (KeyPrefix) that replaces a leading '@' in a key.
     /// </summary>
     public struct IconSourceInfo
     {
         public string wbi;
-        public string ush1;
+        public string KeyPrefix;
 
         /// <summary>True when there is such a source.</summary>
         public bool HasSource() => !string.IsNullOrEmpty(wbi);

@@ -142,16 +142,12 @@ namespace Dravidor.Core.Settings
                         PopulateNodeFromModel(tree, container, stored, handler, context);
                 }
             }
-
-            public void ykt1(VirtualFileTree tree, VirtualFolder modelFolder, VirtualFolder fileFolder, VirtualFileTree.TreeChangeHandler handler, BindingContext context)
-                => BindToFolder(tree, modelFolder, fileFolder, handler, context);
         }
 
         public static readonly TreeBinder Instance = new TreeBinder();
 
         /// <summary>A context with the plain formatter, for containers outside a settings root.</summary>
         public static BindingContext GetCurrentContext() => new BindingContext(new LogicalFormatter());
-        public static BindingContext mvs2() => GetCurrentContext();
 
         protected void AddLogicalFormatter(LogicalFormatter formatter) => _context.Formatter = formatter;
 
@@ -246,7 +242,7 @@ namespace Dravidor.Core.Settings
         {
             var tree = new VirtualFileTree(false);
             Instance.CopyToFolder(tree.GetRoot(), _settingsRoot, null, _context);
-            tree.np51();
+            tree.PruneEmptyFolders();
             return tree;
         }
     }

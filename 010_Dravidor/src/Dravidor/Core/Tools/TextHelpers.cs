@@ -8,7 +8,7 @@ namespace Dravidor.Core.Tools
     public static class StringPairSplitter
     {
         /// <summary>The parts before and after the first <paramref name="separator"/>, or the given pair when there is none.</summary>
-        public static KeyValuePair<string, string> ud02(string text, string separator, string keyIfNotFound, string valueIfNotFound)
+        public static KeyValuePair<string, string> Split(string text, string separator, string keyIfNotFound, string valueIfNotFound)
         {
             int idx = text?.IndexOf(separator, StringComparison.Ordinal) ?? -1;
             if (idx < 0)
@@ -16,10 +16,10 @@ namespace Dravidor.Core.Tools
             return new KeyValuePair<string, string>(text.Substring(0, idx), text.Substring(idx + separator.Length));
         }
 
-        /// <summary>As ud02 with a one-character separator, with both parts trimmed.</summary>
+        /// <summary>As Split with a one-character separator, with both parts trimmed.</summary>
         public static KeyValuePair<string, string> TrySplitIntoKeyValue(string text, char separator, string keyIfNotFound, string valueIfNotFound)
         {
-            var kv = ud02(text, separator.ToString(), null, null);
+            var kv = Split(text, separator.ToString(), null, null);
             if (kv.Key == null)
                 return new KeyValuePair<string, string>(keyIfNotFound, valueIfNotFound);
             return new KeyValuePair<string, string>(kv.Key.Trim(), kv.Value.Trim());
@@ -33,7 +33,7 @@ namespace Dravidor.Core.Tools
         public static readonly Regex mfx = new Regex(@"\$\{([^}]+)\}");
 
         /// <summary>Replaces every variable that <paramref name="syntax"/> finds by its value; unknown variables become empty.</summary>
-        public static string vtt2(string text, Regex syntax, Func<string, string> lookup)
+        public static string Substitute(string text, Regex syntax, Func<string, string> lookup)
             => syntax.Replace(text ?? "", m => lookup(m.Groups[1].Value) ?? "");
     }
 

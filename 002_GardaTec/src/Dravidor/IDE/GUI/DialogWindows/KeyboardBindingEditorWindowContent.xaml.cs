@@ -117,7 +117,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 // current settings.
                 _Root.core.ReloadBindings();
                 _BindingTree = _Root.core.CreateSettingsTree();
-                foreach (var c in _BindingTree.s6t().DirectChildren.OfType<VirtualPathElement>())
+                foreach (var c in _BindingTree.GetRoot().DirectChildren.OfType<VirtualPathElement>())
                     Tree.Nodes.Add(new SimpleBindingNode(c));
             }
 
@@ -156,7 +156,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                     // default counts as "".
                     if (InnerNode is SettingsTree.SettingEntry n)
                     {
-                        var items = (n.td6() ?? "").Split('|');
+                        var items = (n.GetValue() ?? "").Split('|');
                         _PrimaryShortcut = ICommandArgs.Parse(items.TryGet(0));
                         _SecondaryShortcut = ICommandArgs.Parse(items.TryGet(1));
                     }

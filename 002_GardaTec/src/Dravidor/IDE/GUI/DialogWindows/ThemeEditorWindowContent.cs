@@ -165,7 +165,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				Tree = new ObservableTree<ThemeNodeBase>(true);
 				Tree.AddFilter(_Filter);
 				// Sorted case-insensitively. Settings that MakeNode cannot type are skipped.
-				foreach (var c in themeTree.s6t().DirectChildren.OfType<VirtualPathElement>().OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
+				foreach (var c in themeTree.GetRoot().DirectChildren.OfType<VirtualPathElement>().OrderBy(p => p.NameOnly, StringComparer.OrdinalIgnoreCase))
 				{
 					var node = MakeNode(c);
 					if (node != null)
@@ -205,7 +205,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					var seen = new System.Collections.Generic.HashSet<string>();
 					while (path != null && seen.Add(path))
 					{
-						var entry = _Tree.s6t().LookupOutermostElementForPath<SettingsTree.SettingEntry>(path, out _);
+						var entry = _Tree.GetRoot().LookupOutermostElementForPath<SettingsTree.SettingEntry>(path, out _);
 						if (entry == null)
 							return null;
 						if (!entry.IsLinkStatement())
@@ -497,7 +497,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					// Links are only allowed between settings of the same value type.
 					if (target is SettingNodeBase<T1> s)
 					{
-						_LinkTargetText = y541.pw01(s._Setting, '/');
+						_LinkTargetText = SettingsPathHelper.GetPath(s._Setting, '/');
 						// The linked node takes over the target's current value, so the preview
 						// matches before saving.
 						Value = s.Value;

@@ -383,7 +383,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						if (string.IsNullOrEmpty(value))
 							BeginUpdating(false);
 						else 
-							BeginUpdatingWithRequest(new LookupRequest(value) { x491 = MaxResults });
+							BeginUpdatingWithRequest(new LookupRequest(value) { MaxResults = MaxResults });
 					}
 				}
 				
@@ -419,7 +419,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						DiscoveredGlobalSymbolNodeBase BestNode = null;
 						// A request for one node's children refills only that node; otherwise the
 						// top level is replaced.
-						var TopLevelNodes = (IList<DiscoveredGlobalSymbolNodeBase>)Op.Request.sso1?.GetChildren() ?? _Model.Tree.Nodes;
+						var TopLevelNodes = (IList<DiscoveredGlobalSymbolNodeBase>)Op.Request.Parent?.GetChildren() ?? _Model.Tree.Nodes;
 						TopLevelNodes.Clear();
                         foreach (var Symbol in Args.Symbols.EnsureNotNull())
 						{
@@ -444,7 +444,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				void AttachPresenterAndLocateSelectedNodeRecursively(DiscoveredGlobalSymbolNodeBase Node, IndexableName TargetLocation, ref DiscoveredGlobalSymbolNodeBase BestNode)
 				{
 					if (Node is ISymbolNodePresenter DynamicNode)
-						DynamicNode.zcj2(this);
+						DynamicNode.SetObserver(this);
 					foreach (var child in Node.GetChildren())
 						AttachPresenterAndLocateSelectedNodeRecursively(child, TargetLocation, ref BestNode);
 					
@@ -463,7 +463,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     if (BestNode != null)
 		                _BestAutoSelection = BestNode.ylp();
 						
-					Request.ufs1(_BestAutoSelection);
+					Request.SetTarget(_BestAutoSelection);
 					
 					DisposeHelper.Dispose(ref _Timer);
 					// Refreshes the status every 500 ms while the search runs; any previous timer
@@ -503,7 +503,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					// Either forced, or run only when the edit generation has moved on since the
 					// last search.
 					if (!OnlyIfAnyEditHappened || _Model._IDE.core.globalEditTracker.EditGeneration != _LastEditGeneration)
-						BeginUpdatingWithRequest(new LookupRequest(_NodesExpandedByUser) { x491 = MaxResults });
+						BeginUpdatingWithRequest(new LookupRequest(_NodesExpandedByUser) { MaxResults = MaxResults });
 				}
 				
 				void INodeExpansionObserver.OnExpansionChanged(ISymbolNodePresenter Node, bool Expanded, bool Initial)

@@ -24,7 +24,7 @@ namespace Dravidor.GUI.Portable.Controls
                 _parentServiceProvider = parentServiceProvider;
                 _staticProviders = staticProviders ?? Array.Empty<object>();
                 BaseUri = baseUri == null ? null : new Uri(baseUri);
-                rcs2 = new BuildCompletion();
+                Completion = new BuildCompletion();
             }
 
             /// <summary>The object being built.</summary>
@@ -34,12 +34,12 @@ namespace Dravidor.GUI.Portable.Controls
             public object IntermediateRootObject { get; set; }
 
             /// <summary>Tells when building has finished.</summary>
-            public BuildCompletion rcs2 { get; }
+            public BuildCompletion Completion { get; }
 
             public Uri BaseUri { get; set; }
 
             /// <summary>Enters an object: it becomes the innermost parent of what is built next.</summary>
-            public void m1w2(object parent) => _parents.Add(parent);
+            public void PushParent(object parent) => _parents.Add(parent);
 
             /// <summary>Leaves the innermost parent.</summary>
             public void ihp()
