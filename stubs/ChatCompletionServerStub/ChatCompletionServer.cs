@@ -1,6 +1,6 @@
 // Stand-in for a language-model server: a small HTTP server on loopback that speaks the
 // chat-completions protocol of the IDE's "Chat completions server" profile
-// (002_GardaTec/AI/ServiceProfiles/OpenAICompatible.aiservice). GET <endpoint>/models lists the
+// (GardaTec/AI/ServiceProfiles/OpenAICompatible.aiservice). GET <endpoint>/models lists the
 // models it was started with; POST <endpoint>/chat/completions answers a chat request, as one JSON
 // reply or, when the request asks for streaming, as "data: " lines ending with "data: [DONE]". It
 // runs no model: each answer is built from the request it answers. A request that offers tools gets
