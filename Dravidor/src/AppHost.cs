@@ -364,7 +364,7 @@ public class AppHost : AppBase
 			return;
 		if (value != null)
 		{
-			var tl = TopLevel.GetTopLevel((Visual)value);
+			var tl = TopLevel.GetTopLevel(value);
 			if (tl != null && tl != mainTopLevel)
 			{
 				KeyEventHooks.AddKeyDownHandler(tl, OnKeyDown);

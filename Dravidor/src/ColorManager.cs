@@ -158,7 +158,7 @@ public class ColorManager : ITokenColorProvider, IThemeUpdateCounter
                 var r = e.Value;
                 // The default Color means "not set" and is returned as null, so it cannot be used
                 // as a real colour.
-                return r == default ? null : (Color?)r;
+                return r == default ? null : r;
             }
             return null;
         }

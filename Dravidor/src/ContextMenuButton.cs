@@ -32,13 +32,13 @@ internal class ContextMenuButton : PortableSimpleControl
 		// The height is saved here because OnRender uses it; the button is square plus the left
 		// padding.
 		this.height = availableSize.Height;
-		return new Size((double)this.padding + availableSize.Height, availableSize.Height);
+		return new Size(padding + availableSize.Height, availableSize.Height);
 	}
 
 	protected override void OnRender(DrawingContext context)
 	{
 		// A transparent fill makes the whole button area react to the pointer, not just the arrow.
-		context.DrawRectangle(Brushes.Transparent, null, new Rect(0.0, 0.0, this.height + (double)this.padding, this.height));
+		context.DrawRectangle(Brushes.Transparent, null, new Rect(0.0, 0.0, this.height + padding, this.height));
 		// The arrow spans x from padding to height and y from 30% to 70% of the height.
 		PathGeometry geometry = ShapeGeometries.CreateArrowGeometry(PortableDirection.Bottom, this.height * 0.3, this.padding, this.height, this.height * 0.7);
 		context.DrawGeometry(this.brush, null, geometry);

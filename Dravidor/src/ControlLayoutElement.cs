@@ -38,8 +38,8 @@ public class ControlLayoutElement<T> : ILayoutPresenter, IEditorAttachable where
 	/// </summary>
 	public Avalonia.Size Measure(Avalonia.Size clientSize)
 	{
-		((Layoutable)this.control).Measure(clientSize);
-		return ((Layoutable)this.control).DesiredSize;
+		control.Measure(clientSize);
+		return control.DesiredSize;
 	}
 
 	public void OnRemovedFromEditor()

@@ -105,7 +105,7 @@ public class EnumIconCatalog : IRuleLookup
     public VirtualFileTree BuildVirtualTree()
     {
         var rv = new VirtualFileTree(false);
-        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, (VirtualFolder)null, VirtualTreeHelpers.GetCurrentContext());
+        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, null, VirtualTreeHelpers.GetCurrentContext());
         rv.PruneEmptyFolders();
         return rv;
     }

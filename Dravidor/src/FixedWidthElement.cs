@@ -41,7 +41,7 @@ internal class FixedWidthElement : IConfigurablePresenter, ILayoutPresenter, IUn
 
 	public Size Measure(Size clientSize)
 	{
-		return new Size(charWidth * (double)Count, clientSize.Height);
+		return new Size(charWidth * Count, clientSize.Height);
 	}
 
 	public double ToPixels(int units)
@@ -49,7 +49,7 @@ internal class FixedWidthElement : IConfigurablePresenter, ILayoutPresenter, IUn
 		if (units > 0)
 		{
 			// Any positive unit count maps to the full width, because the block cannot be split.
-			return charWidth * (double)Count;
+			return charWidth * Count;
 		}
 		return 0.0;
 	}
@@ -57,7 +57,7 @@ internal class FixedWidthElement : IConfigurablePresenter, ILayoutPresenter, IUn
 	public int ToUnits(double x)
 	{
 		// Snaps to whichever edge is nearer: past half the width counts as after the block.
-		if (x > charWidth * (double)Count / 2.0)
+		if (x > charWidth * Count / 2.0)
 		{
 			return 1;
 		}

@@ -32,7 +32,7 @@ public class GeometryElement : LayoutElementBase, IScrollMetrics
 		});
 		// The width is the shape's bounds plus both paddings. paddingLeft is stored but the
 		// geometry is drawn without shifting by it.
-		this.extent = new Size(this.shape.Bounds.Width + (double)paddingLeft + (double)paddingRight, (double)lineHeight);
+		this.extent = new Size(this.shape.Bounds.Width + paddingLeft + paddingRight, lineHeight);
 	}
 
 	public override Avalonia.Size Measure(Avalonia.Size clientSize)

@@ -46,16 +46,16 @@ internal class GlyphRunControl : PortableSimpleControl
 	{
 		// Width is the sum of the glyph advances plus margin and padding on both sides; with both
 		// at 2, that adds 8 pixels to the text width.
-		return new Size(this.advances.Sum() + (double)(2 * (this.margin + this.padding)), this.lineHeight);
+		return new Size(this.advances.Sum() + 2 * (this.margin + this.padding), this.lineHeight);
 	}
 
 	protected override void OnRender(DrawingContext context)
 	{
 		base.OnRender(context);
 		Size size = AvaloniaExtensions.GetSize(this);
-		context.DrawRectangle(this.backgroundBrush, new Pen(this.textBrush), new Rect((double)this.margin, 0.0, size.Width - (double)(this.margin * 2), size.Height));
+		context.DrawRectangle(this.backgroundBrush, new Pen(this.textBrush), new Rect(margin, 0.0, size.Width - this.margin * 2, size.Height));
 		// Shifts the text right past the margin and the padding so it starts inside the border.
-		TranslateTransform translateTransform = new TranslateTransform((double)(this.margin + this.padding), 0.0);
+		TranslateTransform translateTransform = new TranslateTransform(this.margin + this.padding, 0.0);
 		using (context.PushTransform(translateTransform.Value))
 		{
 			context.DrawGlyphRun(this.textBrush, this.glyphRun);

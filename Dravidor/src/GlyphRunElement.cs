@@ -29,7 +29,7 @@ public class GlyphRunElement : LayoutElementBase, IUnitConverter, IScrollMetrics
 		this.Text = text;
 		this.advances = advances;
 		this.glyphRun = run;
-		this.extent = new Size(Enumerable.Sum(this.advances), (double)height);
+		this.extent = new Size(Enumerable.Sum(this.advances), height);
 	}
 
 	public override string ToString()

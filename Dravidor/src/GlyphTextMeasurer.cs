@@ -82,6 +82,6 @@ public class GlyphTextMeasurer
 	/// </summary>
 	private ushort GetGlyph(char c)
 	{
-		return m_GlyphTypeface.GetGlyph((uint)c);
+		return m_GlyphTypeface.GetGlyph(c);
 	}
 }

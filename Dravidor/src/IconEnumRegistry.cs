@@ -146,7 +146,7 @@ public class IconEnumRegistry
     VirtualFileTree _StyleSettings;
 
     /// <summary>Folder that keeps icon settings for all known classes of tokens.</summary>
-    VirtualFolder _ClassesFolder = new VirtualFolder((string)null);
+    VirtualFolder _ClassesFolder = new VirtualFolder(null);
     Dictionary<Type, IconSet> _Classes = new Dictionary<Type, IconSet>();
 
     /// <summary>Whether any of the known token classes reports icon entries.</summary>

@@ -5,7 +5,7 @@ using Avalonia.Media;
 public partial struct LayoutSlot
 {
     /// <summary>The clip of the slot, or null when it has none.</summary>
-    Rect? ActiveRect() => HasClip ? _clipRect : (Rect?)null;
+    Rect? ActiveRect() => HasClip ? _clipRect : null;
 }
 
 public partial struct LayoutSlot

@@ -97,7 +97,7 @@ public partial class SelectionHighlighter : ILayoutPassSource
 				for (int i = 0; i < array.Length; i++)
 				{
 					LineSpan span = array[i];
-					context.DrawRectangle(this.highlighter, null, new Rect(span.StartX, (double)(span.LineIndex * this.lineHeight), span.EndX, this.lineHeight));
+					context.DrawRectangle(this.highlighter, null, new Rect(span.StartX, span.LineIndex * this.lineHeight, span.EndX, this.lineHeight));
 				}
 			}
 
@@ -169,7 +169,7 @@ public partial class SelectionHighlighter : ILayoutPassSource
 				StepRun start;
 				StepRun end;
 				// Reference comparison: the start line has to be the very same line object.
-				if (this.stage == SelectionStage.None && (object)source.Line == this.range.Start.Line)
+				if (this.stage == SelectionStage.None && source.Line == this.range.Start.Line)
 				{
 					this.stage = SelectionStage.Started;
 					start = source.StructuredPositionToPixels(this.range.Start.Node, this.range.Start.Offset);
@@ -184,7 +184,7 @@ public partial class SelectionHighlighter : ILayoutPassSource
 				}
 				// The selection only finishes on its end line when the view is not scrolling
 				// forward; otherwise each line is highlighted out to its end.
-				if ((object)source.Line == this.range.End.Line && this.autoScrollDelta <= 0)
+				if (source.Line == this.range.End.Line && this.autoScrollDelta <= 0)
 				{
 					end = source.StructuredPositionToPixels(this.range.End.Node, this.range.End.Offset);
 					this.stage = SelectionStage.Finished;
@@ -200,7 +200,7 @@ public partial class SelectionHighlighter : ILayoutPassSource
 				if (start.Count == end.Count && end.Offset > start.Offset)
 				{
 					Rect inlineAreaRelativeToLine = source.InlineAreaRelativeToLine;
-					Rect rect = new Rect(start.Offset, inlineAreaRelativeToLine.Top + (double)start.TotalLength, end.Offset - start.Offset, (double)start.Step);
+					Rect rect = new Rect(start.Offset, inlineAreaRelativeToLine.Top + start.TotalLength, end.Offset - start.Offset, start.Step);
 					HighlightRectElement highlight = original as HighlightRectElement;
 					// Returning the existing element when the geometry is the same avoids
 					// rebuilding the visual.

@@ -59,7 +59,7 @@ public class ThemeManager : ThemedSettingsRoot
         var setting = new EnumSettingsContainer<T1>();
         this.AddPlatformSettings(name, setting);
         if (registerAsEnum)
-            _brushEnumeratorsByEnum[typeof(T1)] = (BrushSet)setting.store;
+            _brushEnumeratorsByEnum[typeof(T1)] = setting.store;
         return setting.store;
     }
 

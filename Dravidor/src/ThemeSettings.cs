@@ -242,7 +242,7 @@ public class ThemeSettings : BoundSettingContainerBase, ISettingsWrapper, IPrese
                 {
                     _parent.SetResourceValue(_wrapperFontFamily, new FontFamily(value.FontFamily));
                     // Size is stored as double.
-                    _parent.SetResourceValue(_wrapperSize, (double)value.Size);
+                    _parent.SetResourceValue(_wrapperSize, value.Size);
                 }
             }
         }

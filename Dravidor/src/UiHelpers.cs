@@ -142,7 +142,7 @@ public static class UiHelpers
 		AppHost appHost)
 	{
 		// A remote host or a nonzero Platform2 selects a .sh script; otherwise a .bat batch file.
-		bool scriptFile = DravidorDevTools.Commands.RemoteHostSettings.IsValid(host) || (int)CommandLineOptions.Platform2 != 0;
+		bool scriptFile = DravidorDevTools.Commands.RemoteHostSettings.IsValid(host) || CommandLineOptions.Platform2 != 0;
 		var openFileDlg = scriptFile ?
 			new FileDialogOptions(FileDialogType.Save, "Save Command Line to Script File", "Script files|*.sh") :
 			new FileDialogOptions(FileDialogType.Save, "Save Command Line to Batch File", "Batch files|*.bat");

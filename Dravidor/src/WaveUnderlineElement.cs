@@ -50,7 +50,7 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 	{
 		// The width comes from the last segment's EndX, or 0 when there are no segments; this
 		// assumes the segments are in ascending order.
-		return new Avalonia.Size((double)this.segments.LastOrDefault().EndX, (double)(this.height + this.paddingBottom));
+		return new Avalonia.Size(segments.LastOrDefault().EndX, this.height + this.paddingBottom);
 	}
 
 	public override void Render(DrawingContext context)
@@ -67,7 +67,7 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 			Pen pen = new Pen(vf.Brush);
 			// The wave overshoots past EndX by up to one wavelength, so the clip cuts it off
 			// exactly at the segment end.
-			DrawingContext.PushedState pushedState = context.PushClip(new Rect((double)vf.StartX, 0.0, (double)(vf.EndX - vf.StartX), (double)(this.height + this.paddingBottom)));
+			DrawingContext.PushedState pushedState = context.PushClip(new Rect(vf.StartX, 0.0, vf.EndX - vf.StartX, this.height + this.paddingBottom));
 			try
 			{
 				List<PathSegment> list = new List<PathSegment>();
@@ -75,15 +75,15 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 				double num2 = this.height - this.waveHeight + this.paddingBottom;
 				bool flag = false;
 				// Integer division: an odd waveLength such as 5 gives a 2-pixel control handle.
-				double num3 = (double)(this.waveLength / 2);
+				double num3 = this.waveLength / 2;
 				int num4 = vf.StartX + this.waveLength;
 				while (true)
 				{
 					double num6 = (flag ? num : num2);
 					list.Add(new BezierSegment
 					{
-						Point1 = new Point((double)(num4 - this.waveLength) + num3, flag ? num2 : num),
-						Point2 = new Point((double)num4 - num3, num6),
+						Point1 = new Point(num4 - this.waveLength + num3, flag ? num2 : num),
+						Point2 = new Point(num4 - num3, num6),
 						Point3 = new Point(num4, num6),
 						IsStroked = true
 					});
@@ -104,7 +104,7 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 					{
 						new PathFigure
 						{
-							StartPoint = new Point((double)vf.StartX, num),
+							StartPoint = new Point(vf.StartX, num),
 							Segments = new PathSegments(list),
 							IsClosed = false
 						}

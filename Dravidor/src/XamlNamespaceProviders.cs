@@ -73,9 +73,9 @@ public partial class XamlNamespaceProviders
         var target = current;
         // Reserves room for exactly the ten entries added below. If the dictionary already holds 5
         // keys, capacity becomes 15. Keep the number in step when adding or removing keys.
-        if ((object)(current as ResourceDictionary) != null)
+        if (current != null)
         {
-            ((ResourceDictionary)current).EnsureCapacity(((ResourceDictionary)current).Count + 10);
+            current.EnsureCapacity(current.Count + 10);
         }
 
         // The two boolean lists are built on first lookup. Each dictionary that is populated gets
@@ -124,9 +124,9 @@ public partial class XamlNamespaceProviders
         var target = current;
         // Reserves room for exactly the 39 entries below. Adding or removing a key without
         // changing 39 only affects how much space is reserved, not correctness.
-        if ((object)(current as ResourceDictionary) != null)
+        if (current != null)
         {
-            ((ResourceDictionary)current).EnsureCapacity(((ResourceDictionary)current).Count + 39);
+            current.EnsureCapacity(current.Count + 39);
         }
 
         // A key that is renamed here must also be renamed in every markup reference. Lookup is by

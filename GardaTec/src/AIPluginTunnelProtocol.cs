@@ -22,7 +22,7 @@ public class DocumentOutlineProvider : IInfoProvider
 	/// </summary>
 	public DocumentContextItem CreateSnapshot()
 	{
-		return new DocumentContextItem(Document, (RootedSemanticOutlineNode)null);
+		return new DocumentContextItem(Document, null);
 	}
 }
 

@@ -20,7 +20,7 @@ class AISessionHistoryStore
 	public AISessionHistoryStore(IWorkspaceContext workspace)
 	{
 		rootDir = Path.Combine(workspace.Cache.AppDataFolder, "AISessionHistory");
-		saveQueue = new RecordingTask((string)null);
+		saveQueue = new RecordingTask(null);
 		this.workspace = workspace;
 	}
 

@@ -606,7 +606,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			RequestContext.SetGuidelines(request?.Guidelines);
 		}
 
-		lastResultKind = results != null ? (FilePermissions)results.Classify() : FilePermissions.None;
+		lastResultKind = results != null ? results.Classify() : FilePermissions.None;
 
 		string prompt = request?.OriginalUserPrompt;
 		// For non-standard requests the prompt comes from the previous results. Regular edits, and
@@ -723,7 +723,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			// response tokens over 4,500 ms gives 900 * 1000 / 4500 = 200 tokens/sec. The guard
 			// above keeps TotalMilliseconds nonzero.
 			s += " in " + summary.FormattedSeconds + " seconds (" +
-			     Pluralizer.FormatNumber((long)(summary.ResponseTokens * 1000 / summary.TotalMilliseconds), false) + " tokens/sec)";
+			     Pluralizer.FormatNumber(summary.ResponseTokens * 1000 / summary.TotalMilliseconds, false) + " tokens/sec)";
 		}
 
 		if (step?.PostprocessingResult is SavedAISession.PostprocessingResults.RegularEdit edit)
@@ -731,7 +731,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 			var skipped = edit.RejectedEdits?.Length;
 			if (skipped > 0)
 				s += $". Failed to apply {skipped} edit(s)";
-			s += ". Context window usage: " + Pluralizer.FormatNumber((long)summary.TotalTokens, false) + " tokens.";
+			s += ". Context window usage: " + Pluralizer.FormatNumber(summary.TotalTokens, false) + " tokens.";
 		}
 
 		SummaryLine = s;
@@ -854,8 +854,8 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 		modelName = LastRunSummary.ModelName;
 		return "Model: " + LastRunSummary.ModelName +
 		       "\nTime taken: " + LastRunSummary.FormattedSeconds +
-		       " seconds\nPrompt spent: " + Pluralizer.FormatNumber((long)LastRunSummary.PromptTokens, false) +
-		       "\nResponse tokens: " + Pluralizer.FormatNumber((long)LastRunSummary.ResponseTokens, false);
+		       " seconds\nPrompt spent: " + Pluralizer.FormatNumber(LastRunSummary.PromptTokens, false) +
+		       "\nResponse tokens: " + Pluralizer.FormatNumber(LastRunSummary.ResponseTokens, false);
 	}
 
 	internal void LoadSession(SavedAISession savedSession)

@@ -23,7 +23,7 @@ internal class BinaryWriterBase : IDisposable
     {
         if (value >= byte.MaxValue)
         {
-            writer.Write((byte)byte.MaxValue);
+            writer.Write(byte.MaxValue);
             writer.Write(value);
         }
         else

@@ -1060,7 +1060,7 @@ public class BreakpointManager3 : DocumentHostBase
 			var coordinates = _Document.GetView().GetCaretCoordinates();
 			if (!coordinates.Valid)
 				return;
-			_Manager.ToggleAt(((DocumentInfo2)_DocumentObject).FullPath, coordinates, ToggleAction.Toggle);
+			_Manager.ToggleAt(_DocumentObject.FullPath, coordinates, ToggleAction.Toggle);
 		}
 
 		public void ToggleBreakpointEnabled(CommandContext2 context)
@@ -1068,7 +1068,7 @@ public class BreakpointManager3 : DocumentHostBase
 			var coordinates = _Document.GetView().GetCaretCoordinates();
 			if (!coordinates.Valid)
 				return;
-			_Manager.ToggleAt(((DocumentInfo2)_DocumentObject).FullPath, coordinates, ToggleAction.ToggleEnabled);
+			_Manager.ToggleAt(_DocumentObject.FullPath, coordinates, ToggleAction.ToggleEnabled);
 		}
 	}
 

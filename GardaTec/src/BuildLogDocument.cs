@@ -172,7 +172,7 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 		_Receiver?.Invalidate();
 	}
 
-	public LogLineInfo? TryGetLogLine(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] : (LogLineInfo?)null;
+	public LogLineInfo? TryGetLogLine(int line) => line >= 0 && line < _Lines.Count ? _Lines[line] : null;
 
 	public void SetNotificationReceiver(IDocumentVisibilityListener receiver) => _Receiver = receiver;
 

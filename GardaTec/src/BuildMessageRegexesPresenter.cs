@@ -55,7 +55,7 @@ internal class BuildMessageRegexesPresenter : DocumentHostBase, IDocument, IFocu
 		if (rule != null)
 		{
 			node.SetNodeState(NodeState.Selected);
-			((INamedNode<RegexTestingModel.RegexTreeNode>)rule).Rename(Pluralizer.SplitArguments(executable.CommandLine).FirstOrDefault());
+			rule.Rename(Pluralizer.SplitArguments(executable.CommandLine).FirstOrDefault());
 			model.SendToAI(args);
 		}
 	}

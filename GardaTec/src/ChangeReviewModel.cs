@@ -17,21 +17,21 @@ using DravidorDevTools.Parsing.SemanticOutline;
 /// </summary>
 public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
 {
-    private const AdvancedTextHighlightKind NoHighlight = (AdvancedTextHighlightKind)0;
+    private const AdvancedTextHighlightKind NoHighlight = 0;
     private const AdvancedTextHighlightKind InsertedLineHighlight = (AdvancedTextHighlightKind)2;
     private const AdvancedTextHighlightKind InsertedTextHighlight = (AdvancedTextHighlightKind)3;
     private const AdvancedTextHighlightKind RemovedLineHighlight = (AdvancedTextHighlightKind)4;
     private const AdvancedTextHighlightKind DeletedTextHighlight = (AdvancedTextHighlightKind)5;
     private const AdvancedTextHighlightKind ReplacedTextHighlight = (AdvancedTextHighlightKind)7;
 
-    private const DiffLineStatus UnchangedStatus = (DiffLineStatus)0;
+    private const DiffLineStatus UnchangedStatus = 0;
     private const DiffLineStatus AddedStatus = (DiffLineStatus)1;
     private const DiffLineStatus RemovedStatus = (DiffLineStatus)2;
     private const DiffLineStatus IndentWidenedStatus = (DiffLineStatus)3;
     private const DiffLineStatus IndentNarrowedStatus = (DiffLineStatus)4;
     private const DiffLineStatus ModifiedStatus = (DiffLineStatus)5;
 
-    private const DiffLineOverlayType NoOverlay = (DiffLineOverlayType)0;
+    private const DiffLineOverlayType NoOverlay = 0;
     private const DiffLineOverlayType InsertedOverlay = (DiffLineOverlayType)1;
     private const DiffLineOverlayType RemovedOverlay = (DiffLineOverlayType)2;
     private const DiffLineOverlayType TextInsertedOverlay = (DiffLineOverlayType)3;
@@ -167,8 +167,8 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             // The undo handler is passed to the transaction, so undoing this edit runs
             // ConfirmUndo. When ConfirmUndo returns true and reaches Finish, the review session is
             // ended along with the edit.
-            using (((EditorDocument4)_Editor).GetModel().BeginTransaction(undoHandler, null, false))
-                ((DocumentEditor)((EditorDocument4)_Editor).GetModel()).ApplyEdits(undoHandler, changes.GetEdits());
+            using (_Editor.GetModel().BeginTransaction(undoHandler, null, false))
+                _Editor.GetModel().ApplyEdits(undoHandler, changes.GetEdits());
 
             // The change set is marked applied only after ApplyEdits returns. If ApplyEdits
             // throws, the change set stays unapplied.
@@ -288,7 +288,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             // and the modified text has 103, old line 99 maps to new line 102.
             lineMap.FromEnd(originalLineCount, changes.Modified.GetLineCount()).Emit(mapLine);
 
-            editSession.SetSelectionPolicy(new ReviewSelectionPolicy(this, ((DocumentCore)_Editor).GetSelectionModel()));
+            editSession.SetSelectionPolicy(new ReviewSelectionPolicy(this, _Editor.GetSelectionModel()));
 
             var mapper = _Document?.GetTimeSource();
             if (_Document != null)
@@ -308,7 +308,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
     /// </summary>
     public void NavigateTo(bool previous, SourceCoordinates? position = null)
     {
-        var caret = position ?? ((EditorDocument4)_Editor).GetView().GetCaretPosition();
+        var caret = position ?? _Editor.GetView().GetCaretPosition();
         if (!caret.Valid)
             caret = new SourceCoordinates(0, 0);
 
@@ -383,11 +383,11 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
                     var marker = changes[current].GetReviewAction()?.GetMarker() ?? default(ReviewMarker);
                     if (marker.IsValid())
                     {
-                        ((DocumentCore)_Editor).GoToMarker(marker);
+                        _Editor.GoToMarker(marker);
                         break;
                     }
 
-                    ((EditorDocument4)_Editor).GetView().SetCaretPosition(start);
+                    _Editor.GetView().SetCaretPosition(start);
                     break;
                 }
             }
@@ -428,13 +428,13 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
     {
         var changes = _Session.GetBlocks().ToArray();
         List<int> indexes;
-        var selection = ((DocumentCore)_Editor).GetSelection();
+        var selection = _Editor.GetSelection();
         // With a range selection, every block overlapping it is taken. Otherwise only the first
         // block containing the caret is taken.
         if (selection.IsRange())
             indexes = GetChangesInRange(GetAnchor(selection.Anchor), GetAnchor(selection.Active), changes);
         else
-            indexes = GetChangeAtAnchor(GetAnchor(((DocumentCore)_Editor).GetCaretMarker()), changes);
+            indexes = GetChangeAtAnchor(GetAnchor(_Editor.GetCaretMarker()), changes);
 
         CompleteChanges(reject, changes, indexes);
     }
@@ -480,14 +480,14 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             if (_Session.mapper != null)
             {
                 edits = edits
-                    .Select(edit => new TextEdit(CoordinateTranslation.TranslateRange((ICoordinateTranslator)_Session.mapper, edit.Range, CoordinateMapper2.CoordinateMode.Exact, false, false), edit.NewText, ReplaceMode.Replace))
+                    .Select(edit => new TextEdit(CoordinateTranslation.TranslateRange(_Session.mapper, edit.Range, CoordinateMapper2.CoordinateMode.Exact, false, false), edit.NewText, ReplaceMode.Replace))
                     .Where(edit => edit.Range.IsValid);
             }
 
-            ((DocumentEditor)((EditorDocument4)_Editor).GetModel()).ApplyEdits(null, edits.ToArray());
+            _Editor.GetModel().ApplyEdits(null, edits.ToArray());
         }
 
-        ((EditorDocument4)_Editor).GetView().SetSelection(SourceRange.Invalid);
+        _Editor.GetView().SetSelection(SourceRange.Invalid);
         // This continues with the block after the last handled one. An index past the end wraps to
         // block 0.
         NavigateToIndex(changes, indexes.Last() + 1, false);
@@ -817,7 +817,7 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
         public ReviewMarker GetMarker()
         {
             var firstLine = (_ReplacedTag as ReplacedLineTag)?.Lines?.FirstOrDefault();
-            return new ReviewMarker(firstLine as KeyboardInputInfo, null, 0);
+            return new ReviewMarker(firstLine, null, 0);
         }
 
         public LineChangeItem(EditSession editSession, LineHighlightTag insertedTag, LineHighlightTag replacedTag, EditChange block)
@@ -1044,8 +1044,8 @@ public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
             var exporter = new SyntaxBinaryExporter(tokenizer);
             // Two files are written: the diff against the current buffer at the given path, and
             // the pre-edit snapshot with the extension changed to ".orig".
-            exporter.ExportBytes(((EditorDocument4)lineBuffer).GetModel(), ((EditorDocument4)_Owner._Editor).GetModel(), _Owner._Session.Diff, foldings).SaveToFile(path);
-            exporter.ExportBytes(null, ((EditorDocument4)lineBuffer).GetModel(), null, null).SaveToFile(Path.ChangeExtension(path, ".orig"));
+            exporter.ExportBytes(lineBuffer.GetModel(), _Owner._Editor.GetModel(), _Owner._Session.Diff, foldings).SaveToFile(path);
+            exporter.ExportBytes(null, lineBuffer.GetModel(), null, null).SaveToFile(Path.ChangeExtension(path, ".orig"));
         }
     }
 

@@ -379,7 +379,7 @@ public class ChatController {
           // when nothing matches, so a null ToolCall means an orphan result and it is skipped.
           var call = calls.Find(c=>c.ToolCall.CallID == tm.CallID);
           if (call.ToolCall != null)
-            ((ToolCallBase)call.ToolCall).CompleteWithText(tm.Text, ToolCompletionStatus.Succeeded);
+            call.ToolCall.CompleteWithText(tm.Text, ToolCompletionStatus.Succeeded);
         }
       }
 

@@ -147,7 +147,7 @@ public class ModelServerConnection : IDisposable
         m_Channel = new EncryptedChannel(m_Stream, handshakeReply2, isClient: false, RNG: m_RNG);
 
         //Send session setup frame
-        var userID = new ClientInformation((Action<string>)null).GetIdentifierPixels();
+        var userID = new ClientInformation(null).GetIdentifierPixels();
         var licenseID = a_License.GetLicenseID() ?? new byte[0];
         Array.Resize(ref licenseID, 11);
 
@@ -203,7 +203,7 @@ public class ModelServerConnection : IDisposable
             var msb = new MemoryStream();
             var bw = new BinaryWriter(msb);
             bw.Write((byte)RequestKind.Kind2);
-            bw.Write((int)0);
+            bw.Write(0);
             bw.Write(modelName);
             bw.Write(inputMessages.Length);
             foreach (var _msg in inputMessages)

@@ -137,7 +137,7 @@ public class CommandRegistry : ICommandRegistry
 			// A method with no visible attribute still yields one unnamed command unless it is
 			// marked as retired.
 			if (visibleAttributes.Length == 0 && m.GetCustomAttribute<RetireCommandAttribute>() == null)
-				visibleAttributes = new[] { new VisibleCommandAttribute((string)null) };
+				visibleAttributes = new[] { new VisibleCommandAttribute(null) };
 
 			foreach (var hide in visibleAttributes)
 			{
@@ -154,7 +154,7 @@ public class CommandRegistry : ICommandRegistry
 
 				var attributes = new CommandOptions(attachShiftModifier, hide.HideFromMenu, hide.ToolbarItemPath, hide.EffectiveContextMenuPath, hide.UseOriginalMethodName);
 				// The type's condition mask takes precedence over the attribute's.
-				if (((object)maybeScenerio?.GlobalConditionMask ?? hide?.GlobalConditionMask) is Enum globalCondition)
+				if (((maybeScenerio?.GlobalConditionMask) ?? hide?.GlobalConditionMask) is Enum globalCondition)
 					attributes.ConditionMask = enumFlags.CreateCondition(globalCondition);
 				if (hide.CommandStatusPropertyName != null)
 				{
@@ -207,7 +207,7 @@ public class CommandRegistry : ICommandRegistry
 									kicf.ContextMenuPath = attr.ContextMenuPath;
 								if (attr?.ToolbarItemPath != null)
 									kicf.ToolbarItemPath = attr.ToolbarItemPath;
-								if (((object)attr?.GlobalConditionMask ?? hide?.GlobalConditionMask) is Enum globalConditionx)
+								if (((attr?.GlobalConditionMask) ?? hide?.GlobalConditionMask) is Enum globalConditionx)
 									kicf.ConditionMask = enumFlags.CreateCondition(globalConditionx);
 
 								result.AddCommand(new CommandItem(result, m, attr?.MenuItemName, v.GetValue(null), kicf));   //GetValue() handles both constant literals and readonly variables

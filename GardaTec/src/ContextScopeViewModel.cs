@@ -799,7 +799,7 @@ public partial class ContextScopeViewModel : NotifyPropertyChangedImpl, IReferen
             get
             {
                 if (sourceReference != null)
-                    return (object)sourceReference.OutlineNode?.Icon ?? GeneralizedSymbolType.Unknown;
+                    return (sourceReference.OutlineNode?.Icon) ?? GeneralizedSymbolType.Unknown;
                 // Items without a source reference show a warning icon, and references without an
                 // outline icon show Unknown.
                 return StatusReportType.Warning;

@@ -355,7 +355,7 @@ internal class DebugCommandRunner
                     int eventNumber = stop.EventHandle?.GetResult() ?? -1;
                     if (eventNumber >= 0)
                     {
-                        stop.OriginalCall.CompleteWithText(string.Format("{0}={1}", (object)"recordedEventNumber", (object)ResultWriterBase.StopStateWriter.ToOneBasedIndex(eventNumber)), ToolCompletionStatus.Success);
+                        stop.OriginalCall.CompleteWithText(string.Format("{0}={1}", "recordedEventNumber", ResultWriterBase.StopStateWriter.ToOneBasedIndex(eventNumber)), ToolCompletionStatus.Success);
                     }
                     else
                     {
@@ -479,15 +479,15 @@ internal class DebugCommandRunner
             int evaluationCount = operations.Count - expansionCount;
             if (expansionCount > 0 && evaluationCount > 0)
             {
-                text = string.Format("Updating {0} expressions", (object)operations.Count);
+                text = string.Format("Updating {0} expressions", operations.Count);
             }
             else if (expansionCount > 0)
             {
-                text = string.Format("Expanding {0} expressions", (object)expansionCount);
+                text = string.Format("Expanding {0} expressions", expansionCount);
             }
             else
             {
-                text = string.Format("Evaluating {0} expressions", (object)evaluationCount);
+                text = string.Format("Evaluating {0} expressions", evaluationCount);
             }
         }
         using (BeginStatus(text, null, null, null))

@@ -219,7 +219,7 @@ public class DebugExpressionMenuBuilder
 			{
 				// A failure stored on the task status takes priority over the resolved value, so
 				// the value is not trusted when an error was recorded.
-				var ex = ((IRunningTask)loc).StatusMessage?.Exception;
+				var ex = loc.StatusMessage?.Exception;
 				if (ex != null)
 					kb.ReportException(ex);
 				else if (resolvedLoc.IsValid)

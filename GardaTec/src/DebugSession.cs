@@ -286,7 +286,7 @@ internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 
 				// The group title uses the zero-based lineIndex, while the location key and log
 				// messages use the one-based line.
-				var group = traceEvents.CreateTracepointGroup(location, document.FileName + ":" + lineIndex, GigatracepointTypeIcon, breakpoint as ITracepointDefinition);
+				var group = traceEvents.CreateTracepointGroup(location, document.FileName + ":" + lineIndex, GigatracepointTypeIcon, breakpoint);
 				tracepoint = group.CreateTracepoint(new TracepointPosition(document.FullPath, lineIndex), null, handler, null);
 				return gigatracepoints[location] = tracepoint;
 			}

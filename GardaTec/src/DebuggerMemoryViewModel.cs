@@ -83,7 +83,7 @@ public class DebuggerMemoryViewModel : IDisposable
         // Without an injected source, one is built over the session. The cast below needs the
         // source to also be a ChunkedStreamBase.
         this.dataSource = dataSource ?? new HexMemoryDataSource(session);
-        hexDocument = new HexEditorDocument(commands.AddChild("HexDocument"), (ChunkedStreamBase)DataSource, false, null);
+        hexDocument = new HexEditorDocument(commands.AddChild("HexDocument"), DataSource, false, null);
         debugSession = session;
         this.preferences = preferences;
         this.services = services;
@@ -105,6 +105,6 @@ public class DebuggerMemoryViewModel : IDisposable
         // document. The data source must also implement IDisposable.
         Preferences.ValueChanged -= OnPreferencesChanged;
         HexDocument.Dispose();
-        ((IDisposable)DataSource).Dispose();
+        DataSource.Dispose();
     }
 }

@@ -73,7 +73,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 					return;
 				SetListing(instructions);
 				ulong? address = location.GetStartAddress() ?? instructions?.FirstOrDefault().address;
-				SetSelectedInstruction(GetLineNumberOfAddress(address) is int line ? DebugExpressionHelper.GetPosition(GetLine(line)) : (DebugExpressionHelper.DocumentPosition?)null);
+				SetSelectedInstruction(GetLineNumberOfAddress(address) is int line ? DebugExpressionHelper.GetPosition(GetLine(line)) : null);
 				ActiveTaskStatus = null;
 				session.EnqueueOperation("Reading registers...", (engine, operation) => engine.GetEvaluator().GetFrameDetails(engine.GetCurrentFrame().Handle, null, operation.Status)).AddHandler(details =>
 				{
@@ -144,7 +144,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 		GetBufferInterface().ReplaceAll(string.Join("\n", instructions.Select(i => i.text)));
 		// The first line object stays across ReplaceAll: its instruction of the listing before goes.
 		DetachAnnotations(0, a => a is DebugExpressionHelper.DocumentPosition);
-		var scope = new DebugExpressionHelper.AddressScope { MinimumAddress = instructions.Length > 0 ? instructions[0].address : (ulong?)null };
+		var scope = new DebugExpressionHelper.AddressScope { MinimumAddress = instructions.Length > 0 ? instructions[0].address : null };
 		for (int line = 0; line < instructions.Length; line++)
 		{
 			var instruction = instructions[line];
@@ -155,7 +155,7 @@ public class DisassemblyDocument : EditorDocument5, IDisposable, System.Componen
 	}
 
 	/// <summary>The address of the instruction on the line (zero-based), or null.</summary>
-	public ulong? GetLineAddress(int line) => _LineAddresses.TryGetValue(line, out var address) ? address : (ulong?)null;
+	public ulong? GetLineAddress(int line) => _LineAddresses.TryGetValue(line, out var address) ? address : null;
 
 	/// <summary>The address of the line's instruction as the address bar shows it ("0x08000100"), or null for lines without one.</summary>
 	public string GetLineAddressText(int line)

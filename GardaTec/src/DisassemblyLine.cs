@@ -15,7 +15,7 @@ public class DisassemblyLine
 	public SourceRange2[] Ranges { get; }
 
 	/// <summary>The first line, or null when there is none.</summary>
-	public SourceRange2? Line => Ranges.Length == 0 ? (SourceRange2?)null : Ranges[0];
+	public SourceRange2? Line => Ranges.Length == 0 ? null : Ranges[0];
 }
 
 namespace DravidorDevTools.Debugging

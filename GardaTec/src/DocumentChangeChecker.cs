@@ -32,7 +32,7 @@ public class DocumentChangeChecker
     /// </summary>
     public void RequestCheck(IProjectDocument document, System.TimeSpan delay)
     {
-        _MelriLor.core.Workspace.WorkspaceDescriptor?.ReportDocumentState(((DocumentInfo2)document).FullPath, VisualDocumentState.Kind.DocumentModified);
+        _MelriLor.core.Workspace.WorkspaceDescriptor?.ReportDocumentState(document.FullPath, VisualDocumentState.Kind.DocumentModified);
         if (_NestedLevel > 0)
             return;
         if (delay.TotalSeconds > 1)
@@ -191,14 +191,14 @@ public class DocumentChangeChecker
     /// <summary>Adds the time a document was shown in its tab (from opening to closing) to its total for the session.</summary>
     public void RecordViewTime(IProjectDocument doc, TimeSpan shown)
     {
-        var path = ((DocumentInfo2)doc).FullPath;
+        var path = doc.FullPath;
         lock (_ViewTimes)
             _ViewTimes[path] = (_ViewTimes.TryGetValue(path, out var total) ? total : TimeSpan.Zero) + shown;
     }
 
     public void NotifyDocumentSaved(IProjectDocument doc)
     {
-        _MelriLor.core.Workspace.WorkspaceDescriptor?.ReportDocumentState(((DocumentInfo2)doc).FullPath, VisualDocumentState.Kind.BackgroundModification);
+        _MelriLor.core.Workspace.WorkspaceDescriptor?.ReportDocumentState(doc.FullPath, VisualDocumentState.Kind.BackgroundModification);
     }
 
     /// <summary>

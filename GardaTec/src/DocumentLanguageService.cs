@@ -56,8 +56,8 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
 
     readonly List<LanguageDriverEntry> driverEntries = new List<LanguageDriverEntry>();
     Dictionary<string, LanguageDriverEntry> driversById = new Dictionary<string, LanguageDriverEntry>();
-    RecordingTask reparseQueue = new RecordingTask((string)null);
-    RecordingTask parseQueue = new RecordingTask((string)null);
+    RecordingTask reparseQueue = new RecordingTask(null);
+    RecordingTask parseQueue = new RecordingTask(null);
     Dictionary<DocumentPath, SourceDocument> sessionsByPath = new Dictionary<DocumentPath, SourceDocument>();
     Dictionary<string, ExtensionRank> extensionRanks = new Dictionary<string, ExtensionRank>(StringComparer.InvariantCultureIgnoreCase);
 
@@ -151,7 +151,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         // stored tokenization metadata keyed by their hash.
         if (!((file as IFileBacked)?.UnderlyingFile is IHashableFile usf))
         {
-            var fileType = GetFileHandler(new BufferLookupRequest(doc, ((EditorDocument4)editor).GetModel()));
+            var fileType = GetFileHandler(new BufferLookupRequest(doc, editor.GetModel()));
             if (fileType == null)
                 if (file.OwningProject is IDocumentIndex p)
                 {
@@ -178,7 +178,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         }
         catch (Exception ex)
         {
-            ErrorReporter.ReportException(this, ex, "failed to load pre-parse metadata for " + ((DocumentInfo2)file).FullPath.ToString());
+            ErrorReporter.ReportException(this, ex, "failed to load pre-parse metadata for " + file.FullPath.ToString());
             return default(DriverInstantiation);
         }
     }
@@ -187,7 +187,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
     {
         if (host is IDocumentHost te)
         {
-            var path = ((DocumentInfo2)((IDocumentWindowBase)host).Document).FullPath;
+            var path = host.Document.FullPath;
             var newDoc = new SourceDocument(this, te, editor, view, capabilities);
             te.AttachContext(newDoc);
             // Failures while choosing or creating a backend are reported but do not stop
@@ -195,7 +195,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             // a backend.
             try
             {
-                var languageMetadata = LoadLanguageMetadataFromFile(newDoc, ((IDocumentWindowBase)host).Document, editor);
+                var languageMetadata = LoadLanguageMetadataFromFile(newDoc, host.Document, editor);
                 var settings = settingsProvider.Value.LanguageSpecific.GetOrInsertNew(languageMetadata.SettingsKey);
                 if (languageMetadata.Driver != null)
                 {
@@ -369,9 +369,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         {
             var editor = tdo.Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {filePath} as a text file");
 
-            string fileText = TextExtractor.GetText((DocumentModel)editor.Metadata, SourceRange.EntireDocument);
+            string fileText = TextExtractor.GetText(editor.Metadata, SourceRange.EntireDocument);
 
-            ProcessFileContentsForAnalysis(filePath, fileText, ((DocumentInfo2)((IDocumentWindowBase)editor).Document).IsUnsaved);
+            ProcessFileContentsForAnalysis(filePath, fileText, editor.Document.IsUnsaved);
 
             return fileText;
         }
@@ -389,7 +389,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         {
             var projectDoc = GetOrOpenSession(projectFilePath, PaneSlot.None);
             string projContents = ReadFileContentsFromDiskForAnalysis(path);
-            parser = projectDoc?.Context4 as IndexSettings;
+            parser = projectDoc?.Context4;
 
             if (parser == null && languageID != null)
                 parser = driversById.GetOrDefault(languageID)?.GetDriver();
@@ -423,16 +423,16 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         {
             var editor = tdo.Document as IDockableDocumentHost ?? throw new Exception($"Failed to open {path} as a text file");
 
-            string text = TextExtractor.GetText((DocumentModel)editor.Metadata, SourceRange.EntireDocument);
+            string text = TextExtractor.GetText(editor.Metadata, SourceRange.EntireDocument);
             var proc = new ParseSourceInfo(path, doc?.ParseOutput, new DocumentPath());
-            parser = doc?.Context4 as IndexSettings;
+            parser = doc?.Context4;
             if (parser == null)
             {
                 var handler = GetFileHandler(new TextLookupRequest(path, text));
                 parser = handler?.GetDriver();
             }
             var outlineParser = parser?.GetOutlineParser();
-            ProcessFileContentsForAnalysis(path, text, ((DocumentInfo2)((IDocumentWindowBase)editor).Document).IsUnsaved);
+            ProcessFileContentsForAnalysis(path, text, editor.Document.IsUnsaved);
             return new ParsedDocument(text, outlineParser, proc, outline);
         }
     }
@@ -635,7 +635,7 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             // the workspace.
             if (driver == null)
             {
-                var registration = new NodeRegistration(owner.hostServices, owner.SystematicNode.AddChild(NodeName, (NodeOptions)null), owner.nodeStore,
+                var registration = new NodeRegistration(owner.hostServices, owner.SystematicNode.AddChild(NodeName, null), owner.nodeStore,
                     factory.GetLanguageOverride() ?? owner.hostServices.Debugger.DefaultLanguage, owner, owner.hostServices.workspace, index);
                 driver = factory.Create(registration) ?? throw new Exception("Failed to create a language driver");
                 var type = driver.GetTokenTypeEnum();

@@ -414,7 +414,7 @@ public class DocumentLineTracker
 
 			public override string ToString()
 			{
-				return string.Format("Line {0}: Delta {1}", (object) this.Line, (object) this.Delta);
+				return string.Format("Line {0}: Delta {1}", Line, Delta);
 			}
 		}
 	}
@@ -440,7 +440,7 @@ public class DocumentLineTracker
 
 		public override string ToString()
 		{
-			return ((DocumentInfo2) this._document).FullPath.ToString();
+			return _document.FullPath.ToString();
 		}
 
 		public DocumentBinding(DocumentLineTracker tracker, IProjectDocument document, DocumentModel model, NodeOptions options)
@@ -451,12 +451,12 @@ public class DocumentLineTracker
 			this._options = options;
 			// Gets the document from the unsaved map, creating it if needed, so the binding always
 			// has one to shift.
-			this.Tracked = tracker.GetDocument(((DocumentInfo2) document).FullPath, true, false);
+			this.Tracked = tracker.GetDocument(document.FullPath, true, false);
 			this.Tracked.Binding = this;
 			this._model.GetChangeNotifier().Subscribe(new TypedEventHandler<DocumentModel, DocumentChangeEventArgs>(this.OnDocumentEdited), HandlerPriority.Late);
 			this._model.AddTextDocumentHandler(new EventHandler<TextDocumentEventArgs>(this.OnTextDocumentEvent));
-			((DocumentInfo2) this._document).Renamed += new TypedEventHandler<DocumentInfo2, DocumentRenamedEventArgs>(this.OnRenamed);
-			this._breakpoints = tracker._workspace.workspace.BreakpointManager.CreateDocumentBreakpoints(((DocumentInfo2) this._document).FullPath, model);
+			_document.Renamed += new TypedEventHandler<DocumentInfo2, DocumentRenamedEventArgs>(this.OnRenamed);
+			this._breakpoints = tracker._workspace.workspace.BreakpointManager.CreateDocumentBreakpoints(_document.FullPath, model);
 		}
 
 		/// <summary>Takes away the line markers (breakpoints bound to the line) of a zero-based line.</summary>
@@ -476,7 +476,7 @@ public class DocumentLineTracker
 
 		void OnDocumentEdited(DocumentModel sender, DocumentChangeEventArgs e)
 		{
-			TextEditEventArgs edit = (TextEditEventArgs) e;
+			TextEditEventArgs edit = e;
 			int startLine = edit.Edit.OldRange.Bounds.InclusiveStart.Line;
 			int oldEndLine = edit.Edit.OldRange.Bounds.ExclusiveEnd.Line;
 			// When an edit leaves the line count unchanged, no line moves, even if text on many
@@ -499,7 +499,7 @@ public class DocumentLineTracker
 			TrackedDocument document;
 			// The map is only rekeyed when this binding's document is the one stored under the old
 			// path.
-			if (this._tracker._unsaved.TryGetValue(e.OldPath, out document) && (object) document == (object) this.Tracked)
+			if (this._tracker._unsaved.TryGetValue(e.OldPath, out document) && document == Tracked)
 			{
 				this._tracker._unsaved.Remove(e.OldPath);
 				this._tracker._unsaved[e.NewPath] = document;
@@ -512,13 +512,13 @@ public class DocumentLineTracker
 			this._model.GetChangeNotifier().Unsubscribe(new TypedEventHandler<DocumentModel, DocumentChangeEventArgs>(this.OnDocumentEdited));
 			this._model.RemoveTextDocumentHandler(new EventHandler<TextDocumentEventArgs>(this.OnTextDocumentEvent));
 			((IDisposable) this._breakpoints).Dispose();
-			((DocumentInfo2) this._document).Renamed -= new TypedEventHandler<DocumentInfo2, DocumentRenamedEventArgs>(this.OnRenamed);
+			_document.Renamed -= new TypedEventHandler<DocumentInfo2, DocumentRenamedEventArgs>(this.OnRenamed);
 			this.Tracked.Binding = null;
 			TrackedDocument document;
 			// The document is only dropped if it is still registered under this path, belongs to
 			// this binding, and has no history worth keeping.
-			if (this._tracker._unsaved.TryGetValue(((DocumentInfo2) this._document).FullPath, out document) && (object) document == (object) this.Tracked && this.Tracked.CanRelease)
-				this._tracker._unsaved.Remove(((DocumentInfo2) this._document).FullPath);
+			if (this._tracker._unsaved.TryGetValue(_document.FullPath, out document) && document == Tracked && this.Tracked.CanRelease)
+				this._tracker._unsaved.Remove(_document.FullPath);
 		}
 
 		public void RaiseChanged()

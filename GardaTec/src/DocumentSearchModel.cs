@@ -458,7 +458,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
         // Marked applied before the edit so OnDocumentChanged does not search again because of it.
         var pre = op.Query.CreateReplacements(op.Results, context.Navigation.GetTextBuffer(), ReplaceText); op.IsApplied = true;
-        ((DocumentEditor)context.Navigation.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), pre);
+        context.Navigation.GetTextBuffer().ApplyEditBatch(new SearchEditContext(), pre);
 
         provider.Editor.ShowMessage($"Replaced {pre.Length} occurrences of '{this.searchText}'", null);
         RaiseRequestingClose();
@@ -568,7 +568,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
         var replace = op3;
 
-        var ed = ((DocumentEditor)context.Navigation.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
+        var ed = context.Navigation.GetTextBuffer().ApplyEditBatch(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
         // Selects the new text; ed is taken as the end of the replaced span.
         context.Navigation.wt().SetSelection(new SourceRange(rngs[cl].InclusiveStart, ed));
         context.Navigation.wt().SetCaret(rngs[cl].InclusiveStart);

@@ -100,7 +100,7 @@ partial class DocumentSearchModel
         public void AddFile(DocumentSearchModel model, MatchRecord res, FindQuery query)
         {
             var doc = model.provider.ResolveDocument(res.Path, false) as IUndoableDocument;
-            var wpd = (doc != null ? ((IDockableProjectDocument)doc).Pane : null) ?? throw new Exception("Failed to open " + res.Path);
+            var wpd = (doc != null ? doc.Pane : null) ?? throw new Exception("Failed to open " + res.Path);
             FileCount++;
             OccurrenceCount += res.Ranges.Length;
 
@@ -113,7 +113,7 @@ partial class DocumentSearchModel
             foreach (var r in files)
             {
                 using (r.document.GetTextBuffer().BeginEdit(this))
-                    ((DocumentEditor)r.document.GetTextBuffer()).ApplyEditBatch(new SearchEditContext(), r.edits);
+                    r.document.GetTextBuffer().ApplyEditBatch(new SearchEditContext(), r.edits);
                 // After-state is taken right after this file's edit so later edits can be
                 // detected.
                 r.afterState = r.view.GetUndoStateReference();

@@ -39,7 +39,7 @@ internal struct DraggableElementSummary : IEquatable<DraggableElementSummary>
 	{
 		builder.Append("Element = ");
 		// The cast selects Append(object), which writes nothing for null.
-		builder.Append((object)Element);
+		builder.Append(Element);
 		builder.Append(", OriginalDockPoint = ");
 		builder.Append(OriginalDockPoint.ToString());
 		return true;

@@ -100,8 +100,8 @@ public class EditSession : IDisposable
 		_OldToNew[oldLine] = newLine;
 	}
 
-	public int? GetOldLine(int newLine) => _NewToOld.TryGetValue(newLine, out var l) ? l : (int?)null;
-	public int? GetNewLine(int oldLine) => _OldToNew.TryGetValue(oldLine, out var l) ? l : (int?)null;
+	public int? GetOldLine(int newLine) => _NewToOld.TryGetValue(newLine, out var l) ? l : null;
+	public int? GetNewLine(int oldLine) => _OldToNew.TryGetValue(oldLine, out var l) ? l : null;
 
 	/// <summary>Places a marker (such as the deleted text) at a position of a document.</summary>
 	public void AddMarker(EditorDocument5 document, SourceCoordinates position, object marker)

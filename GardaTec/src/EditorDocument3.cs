@@ -67,6 +67,6 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	/// </summary>
 	public void ReplaceText(SourceRange range, string text)
 	{
-	  ((DocumentEditor)host.GetTextBuffer()).ApplyEditBatch(this, new TextEdit(range, text));
+	  host.GetTextBuffer().ApplyEditBatch(this, new TextEdit(range, text));
 	}
 }

@@ -57,7 +57,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 		buildOperations = new BuildActionProvider(this);
 
 		// The WPF toolbar is made when the GUI first reads ToolbarButtons.
-		services = parameters.Manifest.Services?.Host as ErrorReporter2;
+		services = parameters.Manifest.Services?.Host;
 
 		// The settings side file sits inside the project folder and is named after it with the
 		// ".sysproj" extension appended.

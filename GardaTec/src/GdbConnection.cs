@@ -208,7 +208,7 @@ internal class MiRecord
 			int i = 0;
 			while (i < line.Length && char.IsDigit(line[i]))
 				i++;
-			int? token = i > 0 ? int.Parse(line.Substring(0, i), CultureInfo.InvariantCulture) : (int?)null;
+			int? token = i > 0 ? int.Parse(line.Substring(0, i), CultureInfo.InvariantCulture) : null;
 			if (i >= line.Length)
 				return null;
 			char kind = line[i++];
@@ -318,7 +318,7 @@ internal class MiTuple : List<KeyValuePair<string, object>>
 
 	public List<object> List(string name) => Get(name) as List<object> ?? new List<object>();
 
-	public int? Int(string name) => int.TryParse(Text(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : (int?)null;
+	public int? Int(string name) => int.TryParse(Text(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : null;
 
 	/// <summary>A hexadecimal address such as "0x0000555555555147"; null for "&lt;PENDING&gt;" and the like.</summary>
 	public ulong? Address(string name) => ParseAddress(Text(name));
@@ -330,6 +330,6 @@ internal class MiTuple : List<KeyValuePair<string, object>>
 		int end = 2;
 		while (end < text.Length && Uri.IsHexDigit(text[end]))
 			end++;
-		return ulong.TryParse(text.Substring(2, end - 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ulong value) ? value : (ulong?)null;
+		return ulong.TryParse(text.Substring(2, end - 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ulong value) ? value : null;
 	}
 }

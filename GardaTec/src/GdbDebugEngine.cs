@@ -314,7 +314,7 @@ internal class GdbDebugEngine : IDebugEngine, IDisposable
 		// A typed value reads "(int *) 0x7ffe..." or "{int (void)} 0x1139 <main>".
 		if (value != null && (value.StartsWith("(") || value.StartsWith("{")) && value.IndexOf(value[0] == '(' ? ") " : "} ") is int end && end > 0)
 			value = value.Substring(end + 2);
-		return MiTuple.ParseAddress(value) ?? (ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out ulong number) ? number : (ulong?)null);
+		return MiTuple.ParseAddress(value) ?? (ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out ulong number) ? number : null);
 	}
 
 	/// <summary>

@@ -118,7 +118,7 @@ internal class GdbStop : IDebugSession
 		int id = ((GdbThread)thread).Id;
 		MiTuple info = _Engine.Run("-thread-info " + id, status).List("threads").OfType<MiTuple>().FirstOrDefault();
 		Match lwp = Regex.Match(info?.Text("target-id") ?? "", @"(?:LWP|process) (\d+)");
-		return new IThreadRegisters(id, lwp.Success ? int.Parse(lwp.Groups[1].Value) : (int?)null, info?.Text("name") ?? info?.Text("target-id"));
+		return new IThreadRegisters(id, lwp.Success ? int.Parse(lwp.Groups[1].Value) : null, info?.Text("name") ?? info?.Text("target-id"));
 	}
 
 	public void SetInstructionPointer(IThread thread, AddressExpression address, WaitParameters status)

@@ -587,7 +587,7 @@ public class GridView : IDisposable
 			Source = source;
 			Geometry = geometrySource as IRendererFactory ?? new LinearRenderer(null, 1, 5);
 			Source.Changed += OnSourceChanged;
-			((GeometryNotifier)Geometry).Invalidated += OnGeometryInvalidated;
+			Geometry.Invalidated += OnGeometryInvalidated;
 		}
 
 		public void ClearCache()
@@ -680,7 +680,7 @@ public class GridView : IDisposable
 		public void Dispose()
 		{
 			Source.Changed -= OnSourceChanged;
-			((GeometryNotifier)Geometry).Invalidated -= OnGeometryInvalidated;
+			Geometry.Invalidated -= OnGeometryInvalidated;
 		}
 
 		internal HitResult HitTest(double x, double y, ICoordinateMapping mapping, out double distance)

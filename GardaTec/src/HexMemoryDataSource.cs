@@ -484,7 +484,7 @@ public class HexMemoryDataSource : ITimeFormatter, IHexEditable, ChunkedStreamBa
         {
             get
             {
-                return (double)Offset / (double)owner.MaxAddress;
+                return Offset / (double)owner.MaxAddress;
             }
         }
 

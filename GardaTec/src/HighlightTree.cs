@@ -87,10 +87,10 @@ public class HighlightTree
         var nodes = RootNodes;
         foreach (var segment in path)
         {
-            node = nodes?.FirstOrDefault(r => ((INamedNode<SearchTreeNode>)r).Name == segment);
+            node = nodes?.FirstOrDefault(r => r.Name == segment);
             if (node == null)
                 return null;
-            nodes = ((ChildCollectionAccess<SearchTreeNode, TextHighlightKind>)node).GetChildren().ToArray();
+            nodes = node.GetChildren().ToArray();
         }
 
         return node;
@@ -108,11 +108,11 @@ public class HighlightTree
     /// </summary>
     private static void AddNodeTree(SearchTreeNode node, ChildCollection<SettingNode.NodeBase> target)
     {
-        var category = new SettingNode.CategoryNode(((INamedNode<SearchTreeNode>)node).Name);
+        var category = new SettingNode.CategoryNode(node.Name);
         ((ICollection<SettingNode.NodeBase>)target).Add(category);
 
-        var categoryChildren = ((ChildCollectionAccess<SettingNode.NodeBase, TextHighlightKind>)category).GetChildren();
-        foreach (var child in ((ChildCollectionAccess<SearchTreeNode, TextHighlightKind>)node).GetChildren())
+        var categoryChildren = category.GetChildren();
+        foreach (var child in node.GetChildren())
             AddNodeTree(child, categoryChildren);
 
         var highlights = node.Highlights;
@@ -176,7 +176,7 @@ public class HighlightTree
 
         internal void RegisterChild(SearchTreeNode child)
         {
-            _PendingChildren.Add(((INamedNode<SearchTreeNode>)child).Name, child);
+            _PendingChildren.Add(child.Name, child);
         }
 
         private void SortChildren()
@@ -185,7 +185,7 @@ public class HighlightTree
             // recurses into every level.
             var sorted = _PendingChildren
                 .Select(kv => kv.Value)
-                .OrderBy(n => ((INamedNode<SearchTreeNode>)n).Name, StringComparer.OrdinalIgnoreCase);
+                .OrderBy(n => n.Name, StringComparer.OrdinalIgnoreCase);
 
             foreach (var child in sorted)
             {
@@ -225,7 +225,7 @@ public class HighlightTree
             var names = new List<string>();
             // Stops before the parentless root, so the root's name "-" never appears in a path.
             for (var node = this; node.Parent != null; node = node.Parent)
-                names.Add(((INamedNode<SearchTreeNode>)node).Name);
+                names.Add(node.Name);
             names.Reverse();
             return names.ToArray();
         }
@@ -235,9 +235,9 @@ public class HighlightTree
             int count = 0;
             foreach (var highlight in Highlights ?? new SettingNode.NodeBase[0])
             {
-                foreach (var node in ((ChildCollectionAccess<SettingNode.NodeBase, TextHighlightKind>)highlight).GetAllNodes(true))
+                foreach (var node in highlight.GetAllNodes(true))
                 {
-                    var name = ((INamedNode<SettingNode.NodeBase>)node).Name;
+                    var name = node.Name;
                     // Case-insensitive substring match over every nested node name, counting the
                     // highlight node itself as well.
                     if (name != null && name.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -269,7 +269,7 @@ public class HighlightTree
                 if (!(MatchCount > 0))
                     return base.HighlightBlocks;
 
-                return (base.HighlightBlocks ?? new ColoredTextBlockCollection(typeof(TextHighlightKind), new[] { ((INamedNode<SearchTreeNode>)this).Name }))
+                return (base.HighlightBlocks ?? new ColoredTextBlockCollection(typeof(TextHighlightKind), new[] { this.Name }))
                     .WithExtraBlocks(new[] { new ColoredTextBlock(string.Format(" ({0})", MatchCount), 0, 0) });
             }
         }

@@ -71,5 +71,5 @@ public class StackExtent
 
 	public ulong? Start { get; }
 	public ulong? End { get; }
-	public int? Size => Start.HasValue && End.HasValue ? (int)(End.Value > Start.Value ? End.Value - Start.Value : Start.Value - End.Value) : (int?)null;
+	public int? Size => Start.HasValue && End.HasValue ? (int)(End.Value > Start.Value ? End.Value - Start.Value : Start.Value - End.Value) : null;
 }

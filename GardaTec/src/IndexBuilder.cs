@@ -264,7 +264,7 @@ internal class IndexBuilder : ISymbolSet {
                 hasFatalError = true;
             warnings.Add(new IndexWarning(error, path));
         }
-        ErrorReporter.ReportException((IFocusAware)indexService, error, "failed to parse " + path.ToString());
+        ErrorReporter.ReportException(indexService, error, "failed to parse " + path.ToString());
     }
     private void CollectSourceFiles(ITreeNode node, IndexWriter writer, SymbolIndexService.DocumentLookup lookup) {
         if (CancelRequested)

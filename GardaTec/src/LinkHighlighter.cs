@@ -71,7 +71,7 @@ public abstract class LinkHighlighter : ICustomElementSource
 		{
 			// Collects reference markers from the line's segments; a line with none gets no
 			// element.
-			var references = (line.Line as TextLine).GetSegments()?.Select(s => s.GetMarker()).OfType<ReferenceArgs>().ToArray();
+			var references = line.Line.GetSegments()?.Select(s => s.GetMarker()).OfType<ReferenceArgs>().ToArray();
 			if (DataExtensions.IsNullOrEmpty(references))
 				return null;
 

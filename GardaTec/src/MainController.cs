@@ -177,7 +177,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         errorReporter = bootstrapper.components;
         owner = bootstrapper.dockManager;
         Owner.Icons.AttachResolver(imageResolver);
-        Owner.Scheduler.AttachLogger((ChartTheme)errorReporter);
+        Owner.Scheduler.AttachLogger(errorReporter);
         dockController = DockManagerFactory.Create(Owner, bootstrapper.registry, true);
         core = new MainWorkspace(bootstrapper.baseDirectory, bootstrapper.host, errorReporter, Owner, bootstrapper.ideName, bootstrapper.binder);
         virtualDocumentsGroup = core.SystematicNode.AddTarget("VirtualDocuments", null);
@@ -275,7 +275,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
         foreach (DockableDocument document in DockController.GetContents().OfType<DockableDocument>().ToArray())
         {
-            if ((object)(document as IDockableDocumentView)?.DocumentObject?.OwningProject == (object)e.Item.Items)
+            if (((document as IDockableDocumentView)?.DocumentObject?.OwningProject) == e.Item.Items)
             {
                 document.Spot?.IsVisible();
             }
@@ -319,12 +319,12 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     {
         // A missing scope or binding table counts as unhandled.
         bool? handled = ((ISystematicNode)core.SystematicNode)?.GetScope()?.TryExecute(key.ToGesture());
-        ((KeyRoutingInfo)key).SetHandled(handled.GetValueOrDefault());
+        key.SetHandled(handled.GetValueOrDefault());
     }
 
     public void ConfirmSaveChanges(bool? saveWorkspace = default(bool?))
     {
-        ConfirmSaveChanges((IProjectDocument[])null, saveWorkspace);
+        ConfirmSaveChanges(null, saveWorkspace);
     }
 
     public IEnumerable<UnsavedEntry> GetUnsavedEntries(bool includeFiles)
@@ -335,7 +335,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             foreach (IProjectDocument document in core.documents.AllDocuments)
             {
-                if (((DocumentInfo2)document).IsUnsaved)
+                if (document.IsUnsaved)
                     yield return new UnsavedFileEntry(document);
             }
         }
@@ -526,7 +526,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         }
         try
         {
-            ((GuiServiceProvider)Owner.Themes).ApplySettings(themeManager.LoadSettingsDocument(true));
+            Owner.Themes.ApplySettings(themeManager.LoadSettingsDocument(true));
         }
         catch (Exception ex)
         {
@@ -542,7 +542,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             return;
         }
         SettingsTree document = theme.LoadDocument();
-        ((GuiServiceProvider)Owner.Themes).ApplySettings(document);
+        Owner.Themes.ApplySettings(document);
     }
 
     public void AddWatchExpression(WatchExpressionRequest request, string engineId)
@@ -623,7 +623,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 // An existing view is activated only when ForceNew is not set.
                 if ((options & OpenOptions.ForceNew) == 0)
                 {
-                    ((IActivatable)existing).Start();
+                    existing.Start();
                 }
                 return new DocumentOpenResult(existing, false);
             }
@@ -781,14 +781,14 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         DocumentPath newPath = default(DocumentPath);
         if (document.MustRenameOnSave)
         {
-            string fileName = ((DocumentInfo2)document).FullPath.FileName;
+            string fileName = document.FullPath.FileName;
             string extension = NameSanitizer.GetExtension(fileName);
             string selectedPath = Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Save, "Save " + fileName + " as", extension + " files|*" + extension + "|All Files|*"));
             if (selectedPath == null)
             {
                 return;
             }
-            newPath = new DocumentPath(selectedPath, (string)null, (bool?)null);
+            newPath = new DocumentPath(selectedPath, null, null);
         }
         document.Save(newPath);
     }
@@ -854,7 +854,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                             workspaceOpened = true;
                         }
                     }
-                    OpenDocument2(new DocumentPath(path, (string)null, (bool?)null), null, OpenOptions.None);
+                    OpenDocument2(new DocumentPath(path, null, null), null, OpenOptions.None);
                 }
             }
             catch (Exception ex)
@@ -881,7 +881,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                     {
                         core.StatusBar.ShowMessage("Clipboard contains a path to a valid file (" + clipboardText + "). Opening it...", null);
                         ideCommands.OpenSpecificWorkspace(root, true, false);
-                        OpenDocument2(new DocumentPath(clipboardText, (string)null, (bool?)null), null, OpenOptions.None);
+                        OpenDocument2(new DocumentPath(clipboardText, null, null), null, OpenOptions.None);
                     }
                 }
             }
@@ -928,8 +928,8 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         foreach (ThemeManager.FileTheme theme in themeManager.ThemeList)
         {
             SettingsTree document = theme.Document;
-            ((GuiServiceProvider)Owner.Themes).ApplySettings(document);
-            SettingsTree exported = ((GuiServiceProvider)Owner.Themes).ExportSettings();
+            Owner.Themes.ApplySettings(document);
+            SettingsTree exported = Owner.Themes.ExportSettings();
             using (Stream stream = writer.OpenStream(theme.FilePath))
             {
                 exported.Save(stream, SaveMode.Named, theme.Name);
@@ -1018,7 +1018,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             }
             else
             {
-                if (paths.Length == 1 && core.workspace.IsWorkspaceFile(new DocumentPath(path, (string)null, (bool?)null)))
+                if (paths.Length == 1 && core.workspace.IsWorkspaceFile(new DocumentPath(path, null, null)))
                 {
                     ideCommands.OpenSpecificProject(path);
                     continue;
@@ -1029,7 +1029,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 }
                 else
                 {
-                    OpenDocument2(new DocumentPath(path, (string)null, (bool?)null), null, OpenOptions.None);
+                    OpenDocument2(new DocumentPath(path, null, null), null, OpenOptions.None);
                 }
             }
         }
@@ -1086,7 +1086,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         IDockableProjectDocument document = OpenDocument2(path, null, OpenOptions.Activate | OpenOptions.Silent | OpenOptions.Focus | OpenOptions.Hidden) as IDockableProjectDocument;
         if (document != null)
         {
-            ((DocumentEditor)document.Pane.GetModel()).ApplyEdits(new AlwaysAllowPolicy(), new TextEdit[] { TextEdit.Create(command, ReplaceMode.ReplaceAll) });
+            document.Pane.GetModel().ApplyEdits(new AlwaysAllowPolicy(), new TextEdit[] { TextEdit.Create(command, ReplaceMode.ReplaceAll) });
         }
     }
 
@@ -1196,7 +1196,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         if (core.commonSettings.Build.ShowErrorsWindowWhenBuildFailed && operation.Status.State == ObservableBuildStatus.AdvancedBuildStatus.Failed)
         {
             BuildLog2 log = operation.BuildLogSource;
-            bool hasErrors = log != null && (((BuildLogBase)log).AllMessages?.Any(m => m.Record.Type == ParsedBuildMessageType.Error) ?? false);
+            bool hasErrors = log != null && (log.AllMessages?.Any(m => m.Record.Type == ParsedBuildMessageType.Error) ?? false);
             if (hasErrors)
             {
                 toolWindows.OpenCommonToolWindow(CommonToolWindowType.Errors, VisibilityMode.Visible);
@@ -1552,7 +1552,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
     {
         private readonly IProjectDocument document;
 
-        public UnsavedFileEntry(IProjectDocument document) : base(((DocumentInfo2)document).FullPath.FileName)
+        public UnsavedFileEntry(IProjectDocument document) : base(document.FullPath.FileName)
         {
             this.document = document;
         }
@@ -1754,7 +1754,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 .Select(c => c.Value)
                 .ToHashSet2(null);
 
-            PreferenceStore<GraphPresenterTheme> theme = ((GuiServiceProvider)controller.Owner.Themes).GetPreferences<GraphPresenterTheme>();
+            PreferenceStore<GraphPresenterTheme> theme = controller.Owner.Themes.GetPreferences<GraphPresenterTheme>();
             SolidColorBrush selected = null;
             foreach (Brush candidate in ((PreferenceHolder<GraphPresenterTheme>)theme).Value.DefaultColors.AllColors)
             {
@@ -2077,7 +2077,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public void RegisterNamed(Type type, string name)
         {
-            ((GuiServiceProvider)controller.Owner.Themes).RegisterType(name, type);
+            controller.Owner.Themes.RegisterType(name, type);
         }
 
         public void Register(Type type)
@@ -2177,7 +2177,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
         {
             string selectedPath = controller.Owner.Dialogs.ShowFileDialog(new FileDialogOptions(FileDialogType.Open, title, filter) { InitialDirectory = initialDirectory, FileName = fileName });
             // A cancelled dialog still yields a DocumentPath, built from a null file name.
-            return new DocumentPath(selectedPath, (string)null, (bool?)null);
+            return new DocumentPath(selectedPath, null, null);
         }
 
         public object Execute(ITraceableModel source, TraceLease selectionHost)
@@ -2204,7 +2204,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
 
         public DocumentViewDefinition(IProjectDocument document)
         {
-            Path = ((DocumentInfo2)document).FullPath;
+            Path = document.FullPath;
             IDocumentContainer container = document.OwningProject as IDocumentContainer;
             if (container != null)
             {
@@ -2212,7 +2212,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
                 // project ID.
                 OwningProject = (container.Navigation as ProjectWorkspace.ProjectContext)?.ProjectId ?? default(PersistentProjectID);
             }
-            IsTemporary = (((DocumentInfo2)document).StateFlags & DocumentStateFlags.Temporary) != 0;
+            IsTemporary = (document.StateFlags & DocumentStateFlags.Temporary) != 0;
         }
     }
 
@@ -2251,7 +2251,7 @@ public class MainController : NotifyPropertyChangedImpl, IDisposable, IWorkspace
             this.title = title;
             // Each virtual document needs its own command scope. Sharing the core scope would let
             // its key bindings and command targets mix with the global ones.
-            if ((object)((ISystematicNode)SystematicNode).GetScope() == (object)((ISystematicNode)controller.core.SystematicNode).GetScope())
+            if (SystematicNode.GetScope() == controller.core.SystematicNode.GetScope())
             {
                 throw new Exception("Virtual documents must create separate command scopes");
             }

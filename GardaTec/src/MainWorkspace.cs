@@ -224,7 +224,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         workspaceSettings = new ToolbarMenu(selectionManager);
         contextMenu = new ContextMenuModel(documents, ErrorReporter.CreateLogger<PriorityLevel>(this, PriorityLevel.Medium));
 
-        workspace = new ProjectWorkspace(ErrorReporter.CreateChild((DocumentHost)systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
+        workspace = new ProjectWorkspace(ErrorReporter.CreateChild(systematicNode, "Workspace"), this, recentWorkspaces, documents, globalEditTracker);
 
         debugger = new DebugSessionManager(systematicNode.AddChild("Debugger", null), this);
 
@@ -304,9 +304,9 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         // raised while they are still usable.
         SaveSettings();
         ProjectChanged?.Invoke(this, new NotificationArgsBase.DefaultNotificationArgs());
-        ((DocumentHostBase)workspace).Dispose();
+        workspace.Dispose();
         WorkspaceCommands.Dispose();
-        ((DocumentHostBase)LanguageSystem).Dispose();
+        LanguageSystem.Dispose();
         Projects.Dispose();
         tempFiles.Dispose();
     }
@@ -391,11 +391,11 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         // Load and save failures of either store are logged and never stop startup or shutdown.
         try
         {
-            ((PreferencesStore)settingsFile).Load();
+            settingsFile.Load();
         }
         catch (Exception ex)
         {
-            ErrorReporter.ReportException(this, ex, $"failed to load {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to load {settingsFile.FilePath}");
         }
 
         try
@@ -448,11 +448,11 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
     {
         try
         {
-            ((PreferencesStore)settingsFile).Save();
+            settingsFile.Save();
         }
         catch (Exception ex)
         {
-            ErrorReporter.ReportException(this, ex, $"failed to save updated {((PreferencesStore)settingsFile).FilePath}");
+            ErrorReporter.ReportException(this, ex, $"failed to save updated {settingsFile.FilePath}");
         }
 
         try
@@ -493,7 +493,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
         return settingsFile.GetKnownChunks();
     }
 
-    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, (PreferenceHolder<DebuggerExpressionSettings>)SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetPreferences<DebuggerExpressionPreferences>());
+    public DebugExpressionContext CreateExpressionSettings() => new DebugExpressionContext(debugger, SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)PreferencesFile).GetPreferences<DebuggerExpressionPreferences>());
     #endregion
 
     #region Documents
@@ -503,7 +503,7 @@ public class MainWorkspace : IWorkspace, ProjectOwner, IFocusAware, IDisposable,
             fn = "Unnamed";
         // Documents without a full path contribute an empty string, so an empty name also counts
         // as taken.
-        var names = new HashSet<string>(documents.AllDocuments.Select(d => ((DocumentInfo2)d).FullPath.FullPath ?? ""));
+        var names = new HashSet<string>(documents.AllDocuments.Select(d => d.FullPath.FullPath ?? ""));
         var split = Pluralizer.SplitAtLast(fn, '.', fn, null);
         var unique = fn;
         // Appends a counter before the extension until the name is unused, e.g. "a.txt" taken

@@ -266,7 +266,7 @@ public partial class DebugSessionManager
 				preset.GetEditor()?.ExportToSheet(preset);
 				WatchExpressionRequest[] requests = preset.Expressions?
 					.Where(n => n.IsPresent)
-					.ArraySelect(n => new WatchExpressionRequest(((DebuggerExpressionSheet.ExpressionNode)n).Name, n.PreprocessedValue));
+					.ArraySelect(n => new WatchExpressionRequest(n.Name, n.PreprocessedValue));
 				return new ExpressionOptions.NamedExpressions(requests);
 			}
 
@@ -612,7 +612,7 @@ public partial class DebugSessionManager
 				{
 					int? size = _Frame.Details?.Extent?.Size;
 					if (size.HasValue)
-						return Pluralizer.FormatSize((long)size.Value, true);
+						return Pluralizer.FormatSize(size.Value, true);
 					return null;
 				}
 			}
@@ -623,7 +623,7 @@ public partial class DebugSessionManager
 				{
 					int? size = _Frame.StackOffset;
 					if (size.HasValue)
-						return Pluralizer.FormatSize((long)size.Value, true);
+						return Pluralizer.FormatSize(size.Value, true);
 					return null;
 				}
 			}
@@ -760,7 +760,7 @@ public partial class DebugSessionManager
 							annotation = new LocationSummary(evaluator);
 					}
 					else if (state == ObservableLineExecutionState.ReplayedStatement)
-						annotation = ParentList.Session.ReplaySource?.GetAnnotation() as AnnotationContent ?? annotation;
+						annotation = ParentList.Session.ReplaySource?.GetAnnotation() ?? annotation;
 					else if (state != ObservableLineExecutionState.CurrentStatement && state != ObservableLineExecutionState.SelectedFrame && annotation == null)
 						annotation = new FrameSummary(this);
 					_Marker?.SetState(state, annotation);
@@ -1291,7 +1291,7 @@ public partial class DebugSessionManager
 			SourceCoordinates position = _Document.GetSelection().GetStart();
 			if (!position.Valid)
 				return;
-			var doc = _Manager.DocumentLocator.GetDocument(((DocumentInfo2)_DocumentObject).FullPath, false, true);
+			var doc = _Manager.DocumentLocator.GetDocument(_DocumentObject.FullPath, false, true);
 			if (doc == null)
 				return;
 			var address = new AddressExpression.AtSourceLine(doc.LoadedPath, doc.ToOriginalLine(position.Line));
@@ -1304,9 +1304,9 @@ public partial class DebugSessionManager
 			SourceCoordinates position = _Document.GetSelection().GetStart();
 			if (!position.Valid)
 				return;
-			var doc = _Manager.DocumentLocator.GetDocument(((DocumentInfo2)_DocumentObject).FullPath, false, true);
+			var doc = _Manager.DocumentLocator.GetDocument(_DocumentObject.FullPath, false, true);
 			// Without a tracked document the editor line is used unchanged.
-			_Manager._ActiveProject.Documents?.Pipeline?.ShowDisassembly(new AddressExpression.AtSourceLine(((DocumentInfo2)_DocumentObject).FullPath, doc?.ToOriginalLine(position.Line) ?? position.Line), true);
+			_Manager._ActiveProject.Documents?.Pipeline?.ShowDisassembly(new AddressExpression.AtSourceLine(_DocumentObject.FullPath, doc?.ToOriginalLine(position.Line) ?? position.Line), true);
 		}
 
 		[VisibleCommand(null, ContextMenuPath = "Editor/Add to Watch", GlobalConditionMask = CommandConditionMask.DebugSessionActive)]
@@ -1332,7 +1332,7 @@ public partial class DebugSessionManager
 			SourceCoordinates position = _Document.GetSelection().GetStart();
 			if (!position.Valid)
 				return;
-			var sink = _Manager._ActiveProject.LanguageSystem.GetOrOpenSession(((DocumentInfo2)_DocumentObject).FullPath, PaneSlot.None)?.MapPosition(position);
+			var sink = _Manager._ActiveProject.LanguageSystem.GetOrOpenSession(_DocumentObject.FullPath, PaneSlot.None)?.MapPosition(position);
 			if (sink == null)
 				return;
 			var request = new WatchExpressionRequest(sink.GetExpression(true));

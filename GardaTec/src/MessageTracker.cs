@@ -65,14 +65,14 @@ public partial class MessageTracker : BuildLogBase, IDisposable
                 return;
             if (_buildLogDataSource != null)
             {
-                ((BuildLogBase)_buildLogDataSource).MessagesChanged -= OnMessagesChanged;
+                _buildLogDataSource.MessagesChanged -= OnMessagesChanged;
                 _buildLogDataSource.ObservableStatus.IsInprogressChanged -= OnInprogressChanged;
             }
 
             _buildLogDataSource = value;
             if (_buildLogDataSource != null)
             {
-                ((BuildLogBase)_buildLogDataSource).MessagesChanged += OnMessagesChanged;
+                _buildLogDataSource.MessagesChanged += OnMessagesChanged;
                 _buildLogDataSource.ObservableStatus.IsInprogressChanged += OnInprogressChanged;
             }
 

@@ -180,7 +180,7 @@ public class OutlineAugmenterHost : DocumentHostBase, AugmentationRegistry
 				CreateAnnotation(node.InnerNode);
 
 			if (((int)f & 0x10000) != 0)
-				foreach (var c in ((ChildCollectionAccess<PresentableSemanticOutlineNode, TextHighlightKind>)node).GetChildren())
+				foreach (var c in node.GetChildren())
 					ScanOutline(c);
 		}
 
@@ -321,7 +321,7 @@ public class OutlineAugmenterHost : DocumentHostBase, AugmentationRegistry
 				this.slotIndex = slotIndex;
 			}
 
-			public DocumentPath DocumentPath => ((DocumentInfo2)_owner._presenter.DocumentObject).FullPath;
+			public DocumentPath DocumentPath => _owner._presenter.DocumentObject.FullPath;
 
 			public IDisposable CreateHighlight(SourceRange range, AdvancedTextHighlightKind kind, HighlightMode mode)
 			{

@@ -262,7 +262,7 @@ public class OutlineBarControl
       {
          Bounds = line.InlineRectangleRelativeToTextArea;
          startRegions = endRegions = null;
-         var textLine = line.Line as TextLine;
+         var textLine = line.Line;
          foreach(var segment in (textLine?.GetSegments()).EnsureNotNull())
             if(segment.GetMarker() is FoldingRegion region && region is SourceSpan span)
             {

@@ -21,10 +21,10 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 	public readonly BuildMessageParser RegexFilterFactory;
 	public readonly BuildMessageCollection MessageSourceList;
 
-	private const SimpleBuildOperationType ProjectBuildOperationType = (SimpleBuildOperationType)0;
+	private const SimpleBuildOperationType ProjectBuildOperationType = 0;
 	private const SimpleBuildOperationType BuildSourceOperationType = (SimpleBuildOperationType)3;
 	private const DravidorDevTools.Parsing.BuildLog.BuildLogCategory BuildLogCategory = (DravidorDevTools.Parsing.BuildLog.BuildLogCategory)1;
-	private const ErrorSourceIcon BuildIcon = (ErrorSourceIcon)0;
+	private const ErrorSourceIcon BuildIcon = 0;
 	private const ErrorSourceIcon BuildSourceIcon = (ErrorSourceIcon)1;
 	private const ErrorSourceIcon QuickCheckIcon = (ErrorSourceIcon)2;
 	private const ErrorSourceIcon BuildAndQuickCheckIcon = (ErrorSourceIcon)3;
@@ -46,7 +46,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 	{
 		buildSources = new ObservableCollection<SimpleBuildOperation>();
 		CommandRunner = new MessageTracker(mainWorkspace.ProductVersion);
-		ErrorReporter.RegisterCommandTarget(((DocumentHostBase)projectWorkspace).SystematicNode, new ProjectCommands(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(projectWorkspace.SystematicNode, new ProjectCommands(this), CommandFlags.None);
 		this.mainWorkspace = mainWorkspace;
 		this.projectWorkspace = projectWorkspace;
 		RegexFilterFactory = new BuildMessageParser(mainWorkspace.workspaceFolder, ErrorReporter.CreateLogger<DefaultKind>(projectWorkspace, DefaultKind.Default));
@@ -104,7 +104,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		BuildStarted?.Invoke(this, new BuildStartedArgs.Started(type));
 
 		var buildLog = new AdvancedBuildLog(mainWorkspace.Services.GetDispatcher(), new ObservableBuildStatus(ProjectBuildOperationType, true, mainWorkspace.appSettings.BuildTimingEnabled), BuildLogCategory, null, false);
-		var runner = new ProjectBuildRunner(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), type, buildLog, completed);
+		var runner = new ProjectBuildRunner(mainWorkspace.workspace.SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), type, buildLog, completed);
 
 		foreach (var project in projects)
 		{
@@ -164,7 +164,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		{
 			// Documents that must be renamed on save are left unsaved. The rest are saved with a
 			// default DocumentPath.
-			if (((DocumentInfo2)document).IsUnsaved && !document.MustRenameOnSave)
+			if (document.IsUnsaved && !document.MustRenameOnSave)
 				document.Save(default(DocumentPath));
 		}
 	}
@@ -202,7 +202,7 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 		IDisposable subscription = null;
 
 		var buildLog = new AdvancedBuildLog(mainWorkspace.Services.GetDispatcher(), new ObservableBuildStatus(BuildSourceOperationType, true, mainWorkspace.appSettings.BuildTimingEnabled), BuildLogCategory, null, false);
-		var operation = new SimpleBuildOperation(((DocumentHostBase)mainWorkspace.workspace).SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), name, buildLog);
+		var operation = new SimpleBuildOperation(mainWorkspace.workspace.SystematicNode.AddChild(null, null), mainWorkspace.Services.GetDispatcher(), name, buildLog);
 
 		buildSources.Add(operation);
 		ActiveBuildChanged?.Invoke(this, new BuildChangedArgs.BuildSourceChangedArgs(operation, true));

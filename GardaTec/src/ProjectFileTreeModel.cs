@@ -514,7 +514,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                 {
                     // If a segment is missing, node becomes null, and Run then falls back to the
                     // root with a fresh cursor.
-                    node = node.GetChildren()?.FirstOrDefault(n => ((INamedNode<OuterFileTreeNode>)n).Name == segmentName);
+                    node = node.GetChildren()?.FirstOrDefault(n => n.Name == segmentName);
                     cursor = cursor.Advance(segmentName);
                     // The cursor is advanced before the null check, so it also records the segment
                     // that was not found.
@@ -773,7 +773,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             bool _matched;
             bool _excluded;
 
-            public FilterPathElement(DocumentEntry2 entry) : base((string)null)
+            public FilterPathElement(DocumentEntry2 entry) : base(null)
             {
                 Document = entry.Path;
                 Project = entry.Kind;
@@ -925,7 +925,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
                     // Non-matching nodes are searched for matching descendants. Matching nodes are
                     // descended into only if they are expanded.
-                    if (!isRelevant || node != null && ((INamedNode<OuterFileTreeNode>)node).GetIsExpanded())
+                    if (!isRelevant || node != null && node.GetIsExpanded())
                         haveRelevantChildren = PopulateChildren(context);
 
                     if (_job._haveFilter)
@@ -961,7 +961,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     nodeState |= FileItemState.Warned;
 
                 var emittedNode = EmitNode(nodeState);
-                bool populate = ((INamedNode<OuterFileTreeNode>)emittedNode).GetIsExpanded();
+                bool populate = emittedNode.GetIsExpanded();
                 // Nodes on the way to the selected path are populated even when collapsed, so the
                 // selection target exists.
                 if (_cursor.IsPartial)
@@ -1060,7 +1060,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     _generatedNode = node;
                 }
                 else if (state.HasFlag(FileItemState.Pending))
-                    ((INamedNode<OuterFileTreeNode>)_generatedNode).SetIsExpandedFromGUIThread(true, ExpandSource.Default);
+                    _generatedNode.SetIsExpandedFromGUIThread(true, ExpandSource.Default);
 
                 if (state.HasFlag(FileItemState.Warned))
                     _job.This._fileTreeUpdateQueue.RefreshNode(_generatedNode);
@@ -1094,7 +1094,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                 {
                     if (project != null)
                     {
-                        var root = new VirtualFolder((string)null);
+                        var root = new VirtualFolder(null);
                         _element = root;
                         foreach (var element in job._pathElements ?? Array.Empty<FilterPathElement>())
                         {

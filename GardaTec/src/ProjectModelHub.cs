@@ -13,7 +13,7 @@ using Dravidor.Core.Tools;
 class ProjectModelHub : SearchBase
 {
 	readonly UiDispatcher _Dispatcher;
-	readonly RecordingTask _Concurrent = new RecordingTask((string)null);
+	readonly RecordingTask _Concurrent = new RecordingTask(null);
 	readonly List<ProjectModelSubscriber> _LastPeekedModels = new List<ProjectModelSubscriber>();
 
 	public ProjectModelHub(SystematicScope scope, UiDispatcher dispatcher) : base(scope)

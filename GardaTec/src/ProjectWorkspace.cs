@@ -103,7 +103,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 					path = path.Parent();
 			}
 
-		var lp = OpenProject(type, path, (string)null, probedOptions);
+		var lp = OpenProject(type, path, null, probedOptions);
 		if (refreshConfigurations)
 			RefreshConfigurations();
 		UpdateProjectOptions();
@@ -703,7 +703,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 	public override void Dispose()
 	{
 		ResetWorkspace(default(WorkspaceLocation));
-		((DocumentHostBase)projectModelHub).Dispose();
+		projectModelHub.Dispose();
 		ViewManager.Dispose();
 	}
 

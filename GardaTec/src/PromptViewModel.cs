@@ -41,7 +41,7 @@ public class PromptViewModel : ToolWindowModelBase
 	bool _ReusedErrorFixingPrompt;
 	StatusReport _ModalReplyStatus;
 
-	TextBuffer _PromptAccumulator = new TextBuffer((string)null);
+	TextBuffer _PromptAccumulator = new TextBuffer(null);
 	Dictionary<string, PromptBasedReference> _AllReferencesByTag;
 	int _ErrorSetsToIncludeInContext;
 

@@ -185,7 +185,7 @@ internal static class RecordedEventFactory
 		/// <summary>
 		/// A recorded timestamp of zero means none was captured, so it is reported as null.
 		/// </summary>
-		public ulong? TargetTimestamp => RawEvent.TargetTimestamp != 0 ? RawEvent.TargetTimestamp : (ulong?)null;
+		public ulong? TargetTimestamp => RawEvent.TargetTimestamp != 0 ? RawEvent.TargetTimestamp : null;
 
 		public int Level => 0;
 
@@ -195,7 +195,7 @@ internal static class RecordedEventFactory
 			RawEvent = rawEvent;
 			_ReaderFactory = readerFactory;
 
-			var trace = rawEvent.Tracepoint.LogicalTracepoint.GetTrace() as TraceModel.Tracepoint2;
+			var trace = rawEvent.Tracepoint.LogicalTracepoint.GetTrace();
 			int schemaCount = trace?.CountEvents() ?? 0;
 
 			// The serial number is zero-based, so the first event shows as #1; the total is zero

@@ -96,7 +96,7 @@ class RecordingIndex : IDebugAddressResolver
             }
         }
     }
-    public ulong? ResolveAddress(DebuggerSourceLocation a1) { return _locationToAddress.TryGetValue(a1, out var ret) ? (ulong?)ret : null; }
+    public ulong? ResolveAddress(DebuggerSourceLocation a1) { return _locationToAddress.TryGetValue(a1, out var ret) ? ret : null; }
     /// <summary>
     /// Field order in Write and Read must match exactly, because the serialized entry carries no
     /// field tags.

@@ -163,7 +163,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
         // Mark as globally cancelled immediately to stop any async callbacks
         isCancelled = true;
 
-        recorder.Apply(new EventReleaseRequest(continueAction ? DebugResumeKind.Continue : (DebugResumeKind?)null, null, false), results);
+        recorder.Apply(new EventReleaseRequest(continueAction ? DebugResumeKind.Continue : null, null, false), results);
     }
 
     private abstract class PendingRecording

@@ -86,7 +86,7 @@ public class RecordingSession2 : ITracepointSink
         _graphPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerGraphPreferences>();
         _liveWatchPreferences = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<LiveWatchPreferences>();
         _recordingPrefs = ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebugSessionRecordingPreferences>();
-        Watches = new RecordManager(new DebuggerServices((PreferenceHolder<DebuggerExpressionSettings>)_mainWorkspace.SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerExpressionPreferences>(), _graphPreferences));
+        Watches = new RecordManager(new DebuggerServices(_mainWorkspace.SettingsFile.GetPreferences<DebuggerExpressionSettings>(), ((PreferenceProvider)_mainWorkspace.PreferencesFile).GetPreferences<DebuggerExpressionPreferences>(), _graphPreferences));
     }
 
     private void OnWorkspaceStateChanged(ProjectWorkspace sender, SelectionEventArgs args)
@@ -112,7 +112,7 @@ public class RecordingSession2 : ITracepointSink
         {
             _sessions = results;
             _mainWorkspace.workspace.ViewManager.ApplyChanges(_mainWorkspace, results);
-        }, (Action<Exception>)null);
+        }, null);
     }
 
     internal void Shutdown()
@@ -234,7 +234,7 @@ public class RecordingSession2 : ITracepointSink
         {
             throw new Exception("The debug session is already being recorded");
         }
-        _recordingTask = new RecordingTask((string)null);
+        _recordingTask = new RecordingTask(null);
         // Without a workspace directory no recorder is created, but RecordingStarted is still
         // raised.
         string workspaceDir = _mainWorkspace.workspace.CreateWorkspaceReference().RootPath;

@@ -362,7 +362,7 @@ public partial class RegexTestingModel : NotifyPropertyChangedImpl
             // Detaching from the parent's children or from the root must come before Parent is
             // cleared, because the parent decides which list to use.
             if (Parent != null)
-                ((ChildCollectionAccess<RegexTreeNode, TextHighlightKind>)Parent).GetChildren().Remove(this);
+                Parent.GetChildren().Remove(this);
             else
                 model.Tree.Nodes.Remove(this);
             model.MarkDirty();

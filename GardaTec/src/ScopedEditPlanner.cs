@@ -132,7 +132,7 @@ internal class ScopedEditPlanner
             relevantScopes.AddRange(createdSymbolScopes.Values.Select(p => p.Scope));
             RegisterPreexistingScope(filePath, editingScope?.GenerateKey() ?? primaryKey, outlines, relevantScopes);
             relevantScopes.AddRange(precomputedScopes.Values.Select(p => p.Scope));
-            if (((CancelFlag)context).dv())
+            if (context.dv())
                 throw new OperationCanceledException();
             computationResult = ComputePrompt(context, outlines, relevantScopes);
         }
@@ -288,7 +288,7 @@ internal class ScopedEditPlanner
                 LocalSymbolSet[] symbolSets = lookupCommands.ToArray();
                 var selection = new TestSelection(mergedEdits.Edits, symbolSets);
                 agent.host.WorkspaceServices.ResolveSymbolsFromWorkerThread(context, selection);
-                lookupCommands.SelectMany(x => ((LocalSymbolSet)x).GetLocations()).ToArray();
+                lookupCommands.SelectMany(x => x.GetLocations()).ToArray();
             }
 
             if (errorFilter != null)
@@ -421,7 +421,7 @@ internal class ScopedEditPlanner
         }
         // Cancellation is checked before the synchronous UI dispatch, so a cancelled run never
         // changes the selection.
-        if (((CancelFlag)context).dv())
+        if (context.dv())
             throw new OperationCanceledException();
         if (primaryScopes != null)
             agent.host.Services.Invoke(() =>

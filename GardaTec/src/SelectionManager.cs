@@ -153,7 +153,7 @@ class SelectionManager : IInteractionRoot
 
 		foreach (var r in slots)
 		{
-			var n = (r.Target?.SystematicNode?.GetScope() as CommandScope);
+			var n = r.Target?.SystematicNode?.GetScope();
 			// Two slots pointing at the same scope subscribe it only once.
 			if (n != null && !e.Contains(n))
 			{

@@ -63,13 +63,13 @@ public class SettingsRegistry
             foreach (var name in _Children.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase))
             {
                 var category = new SettingNode.CategoryNode(name);
-                ICollection<SettingNode.NodeBase> categoryChildren = ((ChildCollectionAccess<SettingNode.NodeBase, TextHighlightKind>)category).GetChildren();
+                ICollection<SettingNode.NodeBase> categoryChildren = category.GetChildren();
                 foreach (var node in _Children[name].BuildNodes(false))
                     categoryChildren.Add(node);
                 result.Add(category);
             }
 
-            foreach (var item in _Items.OrderBy(i => ((INamedNode<SettingNode.NodeBase>)i).Name, StringComparer.OrdinalIgnoreCase))
+            foreach (var item in _Items.OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase))
                 result.Add(item);
 
             return result.ToArray();

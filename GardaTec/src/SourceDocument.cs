@@ -107,7 +107,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	private void GoTo(GoToCommandTarget.GoToKindWrapper kind)
 	{
 		// Throws when the driver is not IndexSettings, before any request is built.
-		IndexSettings languageDriver = Context4 as IndexSettings ?? throw new Exception("This document is not connected to a language driver");
+		IndexSettings languageDriver = Context4 ?? throw new Exception("This document is not connected to a language driver");
 		var goToRequest = new GoToRequestContext(this, (GoToKind)kind);
 		GoToQueries.IGoToOperation operation = _Backend?.Annotator?.QueryGoTo(goToRequest);
 		if (operation == null)
@@ -146,7 +146,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			// their document first.
 			if (location.GetPath() == FilePath)
 			{
-				((EditorDocument4)_Editor).GetCaretService().NavigateTo(location.GetPosition(), CaretNavigationMode.Center);
+				_Editor.GetCaretService().NavigateTo(location.GetPosition(), CaretNavigationMode.Center);
 				return;
 			}
 
@@ -171,20 +171,20 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		_Host = host;
 		_TokenizerProvider = new TokenizerProvider(this);
 		_HighlightSink = new HighlightSink(this);
-		((IDocumentWindowBase)_Host).Document.Saved += OnDocumentSaved;
-		((IDocumentWindowBase)_Host).Document.Renamed += OnDocumentRenamed;
-		((EditorDocument4)editor).GetModel().GetChangeEvents().Subscribe(new TypedEventHandler<DocumentModel, TextChangeEventArgs>(OnTextChanged), HandlerPriority.Normal);
-		((EditorDocument4)editor).GetModel().GetChangeEvents().Subscribe(new TypedEventHandler<DocumentModel, TextChangeEventArgs>(OnTextChangeProcessed), HandlerPriority.Late);
-		((EditorDocument4)editor).GetModel().AddDocumentEventHandler(OnDocumentEvent);
+		_Host.Document.Saved += OnDocumentSaved;
+		_Host.Document.Renamed += OnDocumentRenamed;
+		editor.GetModel().GetChangeEvents().Subscribe(new TypedEventHandler<DocumentModel, TextChangeEventArgs>(OnTextChanged), HandlerPriority.Normal);
+		editor.GetModel().GetChangeEvents().Subscribe(new TypedEventHandler<DocumentModel, TextChangeEventArgs>(OnTextChangeProcessed), HandlerPriority.Late);
+		editor.GetModel().AddDocumentEventHandler(OnDocumentEvent);
 		_Selection = new EditorDocument3(editor);
 		_Selection.CoordinatesChanged += OnCaretMoved;
 		_Underlines = new UnderlineProvider(editor);
 		_Folding = new CollapsibleRegionStore(editor);
 		_ChangeReview = new ChangeReviewModel(this, editor, ((PreferenceProvider)service.Workspace).GetPreferences<ChangeReviewPreferences>());
-		_Outline = new SemanticOutline2(_Selection, ((IDocumentWindowBase)_Host).Document, Folding, ((PreferenceProvider)service.Workspace).GetPreferences<SemanticOutlinePreferences>());
+		_Outline = new SemanticOutline2(_Selection, _Host.Document, Folding, ((PreferenceProvider)service.Workspace).GetPreferences<SemanticOutlinePreferences>());
 		Context3.SubscribeChanged(OnOutlineChanged);
-		ErrorReporter.RegisterCommandTarget((ISystematicNode)((IFocusAware)editor).SystematicNode, _CommandTarget = new EditorCommandTargetImpl(this), CommandFlags.None);
-		ErrorReporter.RegisterCommandTarget((ISystematicNode)((IFocusAware)editor).SystematicNode, new GoToCommandTarget(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(((IFocusAware)editor).SystematicNode, _CommandTarget = new EditorCommandTargetImpl(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(((IFocusAware)editor).SystematicNode, new GoToCommandTarget(this), CommandFlags.None);
 	}
 
 	/// <summary>
@@ -209,7 +209,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public void RefreshDisplay()
 	{
-		((IActivatable)_View).Start();
+		_View.Start();
 	}
 
 	private void OnDocumentSaved(DocumentInfo2 document, EventArgs e)
@@ -225,7 +225,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public IUndoStateReference GetUndoStateReference()
 	{
-		return ((EditorDocument5)_Editor).GetModel().CreateUndoStateReference();
+		return _Editor.GetModel().CreateUndoStateReference();
 	}
 
 	/// <summary>
@@ -285,7 +285,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				_Backend?.OnCharTyped(Settings, ch);
 				// The token at the end of the inserted text decides whether the character opens
 				// signature help, completion, or an optional suggestion.
-				LexToken token = ((DocumentCore)_Editor).GetTokenAt(((ITextChange)e).Change.GetEndPosition(), TextLocationFlags.None);
+				LexToken token = _Editor.GetTokenAt(((ITextChange)e).Change.GetEndPosition(), TextLocationFlags.None);
 				// While a completion list is open only signature triggers act; completion triggers
 				// would otherwise open a second list.
 				if (!IsCompletionActive)
@@ -317,7 +317,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		SetHighlightedRanges(null);
 	}
 
-	public DocumentInfo2 Document => ((IDocumentWindowBase)_Host).Document;
+	public DocumentInfo2 Document => _Host.Document;
 
 	public DocumentPath FilePath => ((IDocumentWindowBase)_Host)?.Document?.FullPath ?? default(DocumentPath);
 
@@ -471,8 +471,8 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		if (HintsChanged == null)
 			return;
 
-		SourceCoordinates caret = ((EditorDocument4)_Editor).GetCaretService().GetCaret();
-		bool isAfterSeparator = CharClassifier.IsAfterSeparator(((EditorDocument4)_Editor).GetModel().GetLine(caret.Line).Text, caret.CharOffset);
+		SourceCoordinates caret = _Editor.GetCaretService().GetCaret();
+		bool isAfterSeparator = CharClassifier.IsAfterSeparator(_Editor.GetModel().GetLine(caret.Line).Text, caret.CharOffset);
 		if (!isAfterSeparator && !isExplicit)
 		{
 			// For implicit requests, a typed character on the caret line counts as starting a new
@@ -483,7 +483,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				int offset = typedPosition.Value.CharOffset;
 				// offset - 2 is the character before the typed one, because the typed character's
 				// start offset is one less than the caret's; offset < 2 avoids a negative index.
-				if (offset < 2 || !CharClassifier.IsIdentifierChar(((EditorDocument4)_Editor).GetModel().GetLine(caret.Line).Text[offset - 2]))
+				if (offset < 2 || !CharClassifier.IsIdentifierChar(_Editor.GetModel().GetLine(caret.Line).Text[offset - 2]))
 					isAfterSeparator = true;
 			}
 		}
@@ -500,7 +500,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	{
 		// A missing result yields a default CompletionData whose null Items ends the request
 		// quietly.
-		CompletionData data = args.Result?.CreateCompletionData((ITextSelection)Settings, ((EditorDocument4)_Editor).GetCaretService().GetCaret()) ?? default(CompletionData);
+		CompletionData data = args.Result?.CreateCompletionData((ITextSelection)Settings, _Editor.GetCaretService().GetCaret()) ?? default(CompletionData);
 		if (data.Items == null)
 			return;
 
@@ -514,19 +514,19 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			try
 			{
 				replacement = data.Replacement;
-				TextEdit edit = replacement.CreateEdit(((EditorDocument4)_Editor).GetCaretService().GetCaret());
-				if (TextExtractor.GetText(((EditorDocument4)_Editor).GetModel(), edit.Range) == data.Replacement.OriginalText)
+				TextEdit edit = replacement.CreateEdit(_Editor.GetCaretService().GetCaret());
+				if (TextExtractor.GetText(_Editor.GetModel(), edit.Range) == data.Replacement.OriginalText)
 				{
 					replacement = data.Replacement;
 					// The list start is adjusted before the edit is applied so it lines up with
 					// the replaced token.
 					replacement.AdjustPosition(ref start);
-					((DocumentEditor)((EditorDocument4)_Editor).GetModel()).ApplyEdits(null, new[] { edit });
+					_Editor.GetModel().ApplyEdits(null, new[] { edit });
 				}
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ReportException((IFocusAware)_Service, ex, "failed to apply token replacement");
+				ErrorReporter.ReportException(_Service, ex, "failed to apply token replacement");
 			}
 		}
 
@@ -544,7 +544,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		((ICompletionList)list).AddClosedHandler(OnCompletionListClosed);
 		// When a single match can be committed directly, the list is disposed without being shown
 		// and never becomes the active list.
-		if (list.TryCompleteWithoutList((ICaretPosition)Settings, session.Position, isExplicit, (text, index, range) => session.TryCommitSuggestion(text, index, true, '\t')))
+		if (list.TryCompleteWithoutList(Settings, session.Position, isExplicit, (text, index, range) => session.TryCommitSuggestion(text, index, true, '\t')))
 		{
 			((ICompletionList)list).Dispose();
 			return;
@@ -601,27 +601,27 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	/// </summary>
 	public TracepointHandle GetSegment(int line)
 	{
-		DocumentModel model = ((EditorDocument4)_Editor).GetModel();
+		DocumentModel model = _Editor.GetModel();
 		ITracepoint tracepoint = (_Backend as ITracepointBackend)?.FindTracepoint(EnumerateLinesFrom(model, line), line);
 		if (tracepoint == null)
 			throw new Exception("Not a tracepoint on line " + line.ToString());
 
-		return new TracepointHandle(tracepoint, (DocumentEditor)model);
+		return new TracepointHandle(tracepoint, model);
 	}
 
 	public void CreateTracepoint(SourceCoordinates? position)
 	{
-		DocumentModel model = ((EditorDocument4)_Editor).GetModel();
+		DocumentModel model = _Editor.GetModel();
 		SourceCoordinates newCaret = SourceCoordinates.Invalid;
 		string defaultText = _Service.hostServices.Debugger.GetTracepointTextProvider()?.Invoke();
 		ITracepointBackend backend = _Backend as ITracepointBackend;
-		TextEdit[] edits = backend?.CreateTracepointEdits(Settings, position ?? ((EditorDocument4)_Editor).GetCaretService().GetCaret(), defaultText, ref newCaret);
+		TextEdit[] edits = backend?.CreateTracepointEdits(Settings, position ?? _Editor.GetCaretService().GetCaret(), defaultText, ref newCaret);
 		if (edits == null)
 			throw new Exception("Failed to create a new tracepoint");
 
-		((DocumentEditor)model).ApplyEdits(null, edits);
+		model.ApplyEdits(null, edits);
 		if (newCaret.Valid)
-			((EditorDocument4)_Editor).GetCaretService().SetCaret(newCaret);
+			_Editor.GetCaretService().SetCaret(newCaret);
 	}
 
 	/// <summary>
@@ -632,7 +632,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		TracepointHandle existing = null;
 		try
 		{
-			existing = GetSegment(line ?? ((EditorDocument4)_Editor).GetCaretService().GetCaret().Line);
+			existing = GetSegment(line ?? _Editor.GetCaretService().GetCaret().Line);
 		}
 		catch
 		{
@@ -646,7 +646,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		// With an explicit line the new tracepoint starts at column 0; otherwise the caret
 		// position is used.
-		CreateTracepoint(line.HasValue ? new SourceCoordinates(line.Value, 0) : (SourceCoordinates?)null);
+		CreateTracepoint(line.HasValue ? new SourceCoordinates(line.Value, 0) : null);
 	}
 
 	/// <summary>
@@ -681,19 +681,19 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 	/// </summary>
 	private ParseRequestData CreateEditContext()
 	{
-		SourceCoordinates caret = ((EditorDocument4)_Editor).GetCaretService().GetCaret();
-		LexToken token = ((DocumentCore)_Editor).GetTokenAt(caret, TextLocationFlags.None);
+		SourceCoordinates caret = _Editor.GetCaretService().GetCaret();
+		LexToken token = _Editor.GetTokenAt(caret, TextLocationFlags.None);
 		string word;
 		// Without a lexer chunk at the caret the word falls back to the editor's word range.
 		if (token.Chunk == null)
 		{
-			SourceRange range = TextExtractor.GetWordRange((EditorDocument4)_Editor, WordExtentsOptions.None, false, null);
-			word = TextExtractor.GetText(((EditorDocument4)_Editor).GetModel(), range);
+			SourceRange range = TextExtractor.GetWordRange(_Editor, WordExtentsOptions.None, false, null);
+			word = TextExtractor.GetText(_Editor.GetModel(), range);
 		}
 		else
-			word = TextExtractor.GetText(((EditorDocument4)_Editor).GetModel(), SourceRange.MakeSingleLine(caret.Line, token.Start, token.End));
+			word = TextExtractor.GetText(_Editor.GetModel(), SourceRange.MakeSingleLine(caret.Line, token.Start, token.End));
 
-		return new ParseRequestData(FilePath, TextExtractor.GetText(((EditorDocument4)_Editor).GetModel(), SourceRange.EntireDocument), ((EditorDocument4)_Editor).GetCaretService().GetCaret(), _EditVersion, token, word, ParseOutput);
+		return new ParseRequestData(FilePath, TextExtractor.GetText(_Editor.GetModel(), SourceRange.EntireDocument), _Editor.GetCaretService().GetCaret(), _EditVersion, token, word, ParseOutput);
 	}
 
 	private void BeginReparse()
@@ -722,7 +722,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				_PendingParse = operation = new TrackedOperation<DocumentParsing.ParseResult>(this, _Service.TaskRunner, parse, _CoordinateTracker.CreateMapper(), OnParseCompleted);
 			}
 
-			ErrorReporter.ReportStatus((IFocusAware)_Service, StatusCategory.Parsing, string.Format("Parsing {0}...", FilePath), LogFlags.None);
+			ErrorReporter.ReportStatus(_Service, StatusCategory.Parsing, string.Format("Parsing {0}...", FilePath), LogFlags.None);
 			// Only a freshly created operation in its initial state is started; an already pending
 			// parse is left running and only the status message is repeated.
 			if (_PendingParse?.State == DockEdge.None)
@@ -730,7 +730,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		}
 		catch (Exception ex)
 		{
-			ErrorReporter.ReportException((IFocusAware)_Service, ex, "failed to begin parsing " + FilePath.ToString());
+			ErrorReporter.ReportException(_Service, ex, "failed to begin parsing " + FilePath.ToString());
 		}
 	}
 
@@ -750,7 +750,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			if (!_LastParseTiming.HasCompleted)
 				due = true;
 			else
-				due = _LastParseTiming.TimeSinceEnd > Math.Max((double)settings.MinInterval, _LastParseTiming.ElapsedMilliseconds * settings.ParseTimeMultiplier) && (DateTime.Now - _LastEditTime).TotalMilliseconds > settings.MinDelayAfterTyping;
+				due = _LastParseTiming.TimeSinceEnd > Math.Max(settings.MinInterval, _LastParseTiming.ElapsedMilliseconds * settings.ParseTimeMultiplier) && (DateTime.Now - _LastEditTime).TotalMilliseconds > settings.MinDelayAfterTyping;
 
 			if (due)
 				BeginReparse();
@@ -777,7 +777,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		if (!(Context4 is IndexSettings))
 			return;
 
-		SourceRange range = TextExtractor.GetWordRange((EditorDocument4)_Editor, WordExtentsOptions.None, false, null);
+		SourceRange range = TextExtractor.GetWordRange(_Editor, WordExtentsOptions.None, false, null);
 		if (range == _LastWordRange)
 			return;
 
@@ -816,7 +816,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		// document is visible; hidden documents wait for Bind or the adaptive tick.
 		if (operation.State == DockEdge.Right || operation.IsCancelled)
 		{
-			ErrorReporter.ReportStatus((IFocusAware)_Service, StatusCategory.Parsing, string.Format("Parsing of {0} got canceled.", FilePath), LogFlags.None);
+			ErrorReporter.ReportStatus(_Service, StatusCategory.Parsing, string.Format("Parsing of {0} got canceled.", FilePath), LogFlags.None);
 			_NeedsReparse = true;
 			if (Visibility != FocusState.None)
 				BeginReparse();
@@ -828,7 +828,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		if (result != null)
 		{
 			_LastParseTiming = operation.GetTiming();
-			ErrorReporter.ReportStatus((IFocusAware)_Service, StatusCategory.Parsing, string.Format("Parsed {0} in {1:f0} msec", FilePath, _LastParseTiming.ElapsedMilliseconds), LogFlags.None);
+			ErrorReporter.ReportStatus(_Service, StatusCategory.Parsing, string.Format("Parsed {0} in {1:f0} msec", FilePath, _LastParseTiming.ElapsedMilliseconds), LogFlags.None);
 			// The generation number increases by one per successful parse and lets the outline and
 			// folding stores tell newer results from older ones.
 			int generation = ++_ParseGeneration;
@@ -849,12 +849,12 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public string GetDocumentText()
 	{
-		return TextExtractor.GetText(((EditorDocument4)_Editor).GetModel(), SourceRange.EntireDocument);
+		return TextExtractor.GetText(_Editor.GetModel(), SourceRange.EntireDocument);
 	}
 
 	public string[] GetDocumentLines()
 	{
-		return ((EditorDocument4)_Editor).GetModel().GetLines(false);
+		return _Editor.GetModel().GetLines(false);
 	}
 
 	public ErrorMarker CreateDocument(DocumentChangedEventArgs e)
@@ -879,7 +879,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public void FocusHost()
 	{
-		((IActivatable)_View).Finish();
+		_View.Finish();
 	}
 
 	public IEditorExtension CreateSession()
@@ -898,7 +898,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	internal string GetFormattedText(string text)
 	{
-		return (_Backend as IFormattingBackend)?.FormatText(Settings, ((ICaretPosition)Settings).GetCaret(), text);
+		return (_Backend as IFormattingBackend)?.FormatText(Settings, Settings.GetCaret(), text);
 	}
 
 	public void Close()
@@ -917,7 +917,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 	public IReviewableFile EditFilter
 	{
-		set => ((EditorDocument5)_Editor).EditFilter = value;
+		set => _Editor.EditFilter = value;
 	}
 
 	public string DocumentKey { get; private set; }
@@ -988,7 +988,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 		public SourceRange GetWordExtents(SourceCoordinates position, WordExtentsOptions options)
 		{
-			LexToken token = ((DocumentCore)_Owner._Editor).GetTokenAt(position, TextLocationFlags.None);
+			LexToken token = _Owner._Editor.GetTokenAt(position, TextLocationFlags.None);
 			ChunkSource chunk = token.Chunk;
 			if (chunk != null && (chunk.Flags & ChunkFlags.Identifier) != 0)
 				return SourceRange.MakeSingleLine(position.Line, token.Start, token.End);
@@ -1004,7 +1004,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		{
 			try
 			{
-				SourceCoordinates position = ((ITextViewHitTest)((DocumentCore)_Owner._Editor).GetView()).HitTest(args.Position);
+				SourceCoordinates position = ((ITextViewHitTest)_Owner._Editor.GetView()).HitTest(args.Position);
 				if (!position.Valid)
 					return;
 
@@ -1013,11 +1013,11 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				if (symbolName == null)
 					return;
 
-				SourceCoordinates caret = ((EditorDocument4)_Owner._Editor).GetCaretService().GetCaret();
+				SourceCoordinates caret = _Owner._Editor.GetCaretService().GetCaret();
 				if (!caret.Valid)
 					return;
 
-				DocumentModel buffer = ((EditorDocument4)_Owner._Editor).GetModel();
+				DocumentModel buffer = _Owner._Editor.GetModel();
 				ITracepoint tracepoint = (_Owner._Backend as ITracepointBackend)?.FindTracepoint(EnumerateLinesFrom(buffer, caret.Line), caret.Line);
 				if (tracepoint == null)
 					return;
@@ -1080,7 +1080,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.ShowError((IFocusAware)_Owner._Service.hostServices, ex);
+				ErrorReporter.ShowError(_Owner._Service.hostServices, ex);
 			}
 		}
 
@@ -1111,11 +1111,11 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 			if (edits.Count > 0)
 			{
-				((DocumentEditor)buffer).ApplyEdits(null, edits.ToArray());
+				buffer.ApplyEdits(null, edits.ToArray());
 				if (selection.IsValid)
 				{
-					((EditorDocument4)_Owner._Editor).GetCaretService().SetCaret(selection.ExclusiveEnd);
-					((EditorDocument4)_Owner._Editor).GetCaretService().SetSelection(selection);
+					_Owner._Editor.GetCaretService().SetCaret(selection.ExclusiveEnd);
+					_Owner._Editor.GetCaretService().SetSelection(selection);
 				}
 			}
 		}
@@ -1136,11 +1136,11 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 			if (edits != null)
 			{
-				((DocumentEditor)buffer).ApplyEdits(null, edits);
+				buffer.ApplyEdits(null, edits);
 				if (selection.IsValid)
 				{
-					((EditorDocument4)_Owner._Editor).GetCaretService().SetCaret(selection.ExclusiveEnd);
-					((EditorDocument4)_Owner._Editor).GetCaretService().SetSelection(selection);
+					_Owner._Editor.GetCaretService().SetCaret(selection.ExclusiveEnd);
+					_Owner._Editor.GetCaretService().SetSelection(selection);
 				}
 			}
 		}
@@ -1227,7 +1227,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		{
 			SourceRange? formattedRange = null;
 			EditorDocument2 editor = _Source._Editor;
-			SourceRange range = ((EditorDocument4)editor).GetCaretService().GetSelection();
+			SourceRange range = editor.GetCaretService().GetSelection();
 			if (!range.IsValid)
 				range = TextHelpers.GetDefaultFormatRange((ITextSelection)_Source.Settings);
 			else
@@ -1235,7 +1235,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 
 			TextEdit[] edits = (_Source._Backend as IFormattingBackend)?.Format(_Source.Settings, range, FormatTrigger.Explicit, ref formattedRange)?.ToArray();
 			if (!DataExtensions.IsNullOrEmpty(edits))
-				((DocumentEditor)((EditorDocument4)editor).GetModel()).ApplyEdits(null, edits);
+				editor.GetModel().ApplyEdits(null, edits);
 		}
 
 		[VisibleCommand("Editor Settings...")]
@@ -1327,7 +1327,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			{
 			}
 
-			return ((IOperation<GoToQueries.GoToResult>)_Inner).Run(context);
+			return _Inner.Run(context);
 		}
 	}
 
@@ -1388,7 +1388,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 		{
 			SourceRange range = default;
 			bool isPartial = default;
-			string word = TextHelpers.GetWordAt((ICaretPosition)_Document.Settings, Position, ref range, ref isPartial, null);
+			string word = TextHelpers.GetWordAt(_Document.Settings, Position, ref range, ref isPartial, null);
 			LineInfo line = ((ITextSelection)_Document.Settings).GetLineInfo(range.ExclusiveEnd);
 			return new WordAtCaret(word, range, line.IndentLength <= range.InclusiveStart.CharOffset);
 		}
@@ -1470,9 +1470,9 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			private readonly EditorDocument5 _Control;
 
 			public CompletionCommitter(CompletionFilterModel filter, SourceDocument document, SourceCoordinates position, string text, int index, bool isExplicit, char commitChar)
-				: base(filter, (ICaretPosition)document.Settings, position, text, index, isExplicit, commitChar)
+				: base(filter, document.Settings, position, text, index, isExplicit, commitChar)
 			{
-				_Control = (EditorDocument5)document._Editor;
+				_Control = document._Editor;
 			}
 
 			public override void OnTextInserted(object sender, SourceRange range, bool isFinal)
@@ -1545,7 +1545,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 			}
 
 			blocks.Add(new ColoredTextBlock(")", 0, 0));
-			var lines = new List<ColoredTextBlockCollection> { new ColoredTextBlockCollection((Type)null, typeof(SignatureHintFormat), blocks.ToArray()) };
+			var lines = new List<ColoredTextBlockCollection> { new ColoredTextBlockCollection(null, typeof(SignatureHintFormat), blocks.ToArray()) };
 			if (!string.IsNullOrEmpty(signature.Documentation))
 			{
 				foreach (string line in signature.Documentation.Split(new char[] { '\n' }))
@@ -1558,7 +1558,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				for (int i = 0; i < parameterLines.Length; i++)
 				{
 					if (i == 0)
-						lines.Add(new ColoredTextBlockCollection((Type)null, typeof(SignatureHintFormat), new ColoredTextBlock[] { new ColoredTextBlock(activeParameter.Name + ": ", 0, 1), new ColoredTextBlock(parameterLines[i], 0, 0) }));
+						lines.Add(new ColoredTextBlockCollection(null, typeof(SignatureHintFormat), new ColoredTextBlock[] { new ColoredTextBlock(activeParameter.Name + ": ", 0, 1), new ColoredTextBlock(parameterLines[i], 0, 0) }));
 					else
 						lines.Add(ColoredTextBlockCollection.MakeSimple(parameterLines[i]));
 				}
@@ -1591,7 +1591,7 @@ internal class SourceDocument : IDocumentSession, IBackendClient, IDisposable, I
 				return false;
 
 			SourceCoordinates caret = document._Selection.GetCaretCoordinates();
-			if (!signatureResult.ContainsPosition(caret.Line, caret.CharOffset, TextHelpers.GetTabWidth((ITextSelection)document._Selection)))
+			if (!signatureResult.ContainsPosition(caret.Line, caret.CharOffset, TextHelpers.GetTabWidth(document._Selection)))
 				return false;
 
 			UpdateHint();

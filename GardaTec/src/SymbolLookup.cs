@@ -70,7 +70,7 @@ internal static class SymbolLookup
 					{
 						// Disposal is posted through ProductVersion.nek even if Search throws, so the
 						// searcher is always released.
-						workspace.ProductVersion.Async(new Action(((IDisposable)searcher).Dispose), DispatchPriority.Normal);
+						workspace.ProductVersion.Async(new Action(searcher.Dispose), DispatchPriority.Normal);
 					}
 				}
 			}
@@ -241,7 +241,7 @@ internal static class SymbolLookup
 				{
 					// Rejected entries carry no path and a null snapshot; the exception is not
 					// passed on.
-					pair.Value.AddRange(rejected.Select(r => new FileSymbolSets(default(DocumentPath), r.Snippets.ToArray(), (FileSnapshot)null)));
+					pair.Value.AddRange(rejected.Select(r => new FileSymbolSets(default(DocumentPath), r.Snippets.ToArray(), null)));
 					rejected.Clear();
 				}
 
@@ -375,7 +375,7 @@ internal static class SymbolLookup
 			if (entry.IsSet(AccessKind.Write) && !string.IsNullOrEmpty(entry.Name))
 			{
 				IDocumentSession session = (mainWorkspace.activeDocument.Value as DocumentPresenter)?.DocumentModel as IDocumentSession;
-				indexSettings = session?.Context4 as IndexSettings;
+				indexSettings = session?.Context4;
 				if (indexSettings != null)
 					workspace.navigator.ScheduleIndexing(indexSettings, listener = new SymbolSearchListener(this, entry));
 			}

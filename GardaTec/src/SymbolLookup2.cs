@@ -101,11 +101,11 @@ public class SymbolLookup2
                 builder.Append(", Offsets = ");
                 // Arrays have no ToString override, so this prints the array type name and not the
                 // offsets. The same holds for Coordinates below.
-                builder.Append((object)Offsets);
+                builder.Append(Offsets);
                 builder.Append(", Coordinates = ");
-                builder.Append((object)Coordinates);
+                builder.Append(Coordinates);
                 builder.Append(", ResolvedFileContents = ");
-                builder.Append((object)ResolvedFileContents);
+                builder.Append(ResolvedFileContents);
                 return true;
             }
             

@@ -45,7 +45,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
             referenceNodes = context.operation.GetChildren(Request.Parent?.IndexNode, !hasPrefix ? Request.MaxResults : int.MaxValue);
             IsTruncated = referenceNodes.Length >= Request.MaxResults;
             ISymbolNodePresenter[] symbols = referenceNodes.Where(node => node.GetName().IsValid()).Select(node => new ISymbolNodePresenter(node, null)).ToArray();
-            results = symbols.OrderBy(node => ((INamedNode<DiscoveredGlobalSymbolNodeBase>)node).Name, StringComparer.OrdinalIgnoreCase).ToArray();
+            results = symbols.OrderBy(node => node.Name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
         if (Request.ExpandedNodes != null || Request.GetTarget().IsValid()) {
             foreach (var child in results)
@@ -67,8 +67,8 @@ public class SymbolSearch : IMessageSink, IDisposable {
         // one level at a time; a prefix of three components is tested at depths 0 and 1.
         if (parentMatched && depth < prefix.UsedComponentCount - 1)
             matchesPrefix = node.ylp().ComponentMatches(prefix, depth);
-        ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = (ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)node;
-        INamedNode<DiscoveredGlobalSymbolNodeBase> namedNode = (INamedNode<DiscoveredGlobalSymbolNodeBase>)node;
+        ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = node;
+        INamedNode<DiscoveredGlobalSymbolNodeBase> namedNode = node;
         ISymbolNodePresenter presenter = node as ISymbolNodePresenter;
         if (presenter != null && presenter.IndexNode != null) {
             // Non-short-circuit OR, so both tests count. A node that is already expanded is not
@@ -77,7 +77,7 @@ public class SymbolSearch : IMessageSink, IDisposable {
                 namedNode.SetIsExpandedFromGUIThread(true, default(ExpandSource));
                 foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.GetChildren(presenter.IndexNode, int.MaxValue)))
                     ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.GetChildren()).Add(new ISymbolNodePresenter(child, null));
-                children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
+                children.GetChildren().Sort(null);
             }
         }
         foreach (DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DiscoveredGlobalSymbolNodeBase>)children.GetChildren())
@@ -125,14 +125,14 @@ public class SymbolTreeBuilder {
             dictionary[child.bgk] = child;
         foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase symbol in symbols)
             AddToTree(dictionary, symbol);
-        Roots.Sort((left, right) => StringComparer.OrdinalIgnoreCase.Compare(((INamedNode<DiscoveredGlobalSymbolNodeBase>)left).Name, ((INamedNode<DiscoveredGlobalSymbolNodeBase>)right).Name));
+        Roots.Sort((left, right) => StringComparer.OrdinalIgnoreCase.Compare(left.Name, right.Name));
         foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase root in Roots)
             SortChildren(root);
     }
 
     private void SortChildren(DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase node) {
-        ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = (ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)node;
-        children.GetChildren().Sort((Comparison<DiscoveredGlobalSymbolNodeBase>)null);
+        ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = node;
+        children.GetChildren().Sort(null);
         foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase child in (IEnumerable<DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase>)children.GetChildren())
             SortChildren(child);
     }
@@ -154,6 +154,6 @@ public class SymbolTreeBuilder {
             // made before the child is added.
             AddToTree(nodesByKey, parent);
         }
-        ((ICollection<DiscoveredGlobalSymbolNodeBase>)((ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind>)parent).GetChildren()).Add(node);
+        ((ICollection<DiscoveredGlobalSymbolNodeBase>)parent.GetChildren()).Add(node);
     }
 }

@@ -103,7 +103,7 @@ internal class SyntaxBinaryExporter
         int index = line.FindTokenIndex(position.CharOffset);
         if (index >= line.Tokens.Count)
         {
-            line.Tokens.Add(new ExportToken((ChunkSource)null, ""));
+            line.Tokens.Add(new ExportToken(null, ""));
             return line.Tokens[line.Tokens.Count - 1];
         }
         else

@@ -46,13 +46,13 @@ ITaskList
     {
         _mcpServerTask = task;
         // A cancel requested before any task was attached is applied here.
-        if ((object) _mcpServerTask != null && _cancelRequested)
+        if (_mcpServerTask != null && _cancelRequested)
             _mcpServerTask.Cancel();
     }
 
     internal void Cancel()
     {
-        if ((object) _mcpServerTask != null)
+        if (_mcpServerTask != null)
             _mcpServerTask.Cancel();
         else
             _cancelRequested = true;

@@ -206,7 +206,7 @@ internal class CommandCompleter
         s = s.Replace(" ", "\\ ");
     }
 
-    ((DocumentEditor)_Document.GetTextBuffer()).ApplyEditBatch(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.Start, token.Value.End), s, ReplaceMode.Normal) });
+    _Document.GetTextBuffer().ApplyEditBatch(null, new[] { new TextEdit(SourceRange.MakeSingleLine(0, token.Value.Start, token.Value.End), s, ReplaceMode.Normal) });
   }
 
   /// <summary>

@@ -63,8 +63,8 @@ internal class TerminalIntegration : IEditorHost
 		_Controller.RegisterVirtualFactory(_DocumentFactory = new TerminalDocumentFactory(this));
 		_Controller.core.Workspace.StateChanged += OnWorkspaceStateChanged;
 		_Preferences = ((PreferenceProvider)_Controller.core.PreferencesFile).GetPreferences<GlobalSmartTerminalPreferences>();
-		ErrorReporter.RegisterCommandTarget((ISystematicNode)_Controller.core.SystematicNode, new FileNavigationCommandsImpl(this), CommandFlags.None);
-		ErrorReporter.RegisterCommandTarget((ISystematicNode)_Controller.core.SystematicNode, new FolderNavigationCommandsImpl(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(_Controller.core.SystematicNode, new FileNavigationCommandsImpl(this), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(_Controller.core.SystematicNode, new FolderNavigationCommandsImpl(this), CommandFlags.None);
 	}
 
 	/// <summary>
@@ -183,7 +183,7 @@ internal class TerminalIntegration : IEditorHost
 		IServices session = (_Controller.core.Workspace.GetActiveProject(false).Project as IProjectSelector)?.Selected?.RunWithWaitHandle(log, null);
 		if (session == null)
 		{
-			session = new IServices(log, (System.Threading.EventWaitHandle)null);
+			session = new IServices(log, null);
 			_Controller.core.WorkspaceCommands.CollectRegexSheets(session);
 		}
 		return session;
@@ -349,7 +349,7 @@ internal class TerminalIntegration : IEditorHost
 					}
 					catch (Exception ex)
 					{
-						ErrorReporter.ReportException((IFocusAware)_Owner._Controller.core, ex, "failed to save terminal preferences");
+						ErrorReporter.ReportException(_Owner._Controller.core, ex, "failed to save terminal preferences");
 					}
 				}
 			}

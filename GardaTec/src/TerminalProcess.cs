@@ -130,7 +130,7 @@ public static class PtyFactory
 				throw new IOException("Cannot open " + slaveName);
 			Resize(_StartInfo.Columns, _StartInfo.Rows);
 
-			var handle = new SafeFileHandle((IntPtr)_Master, false);
+			var handle = new SafeFileHandle(_Master, false);
 			_Read = new FileStream(handle, FileAccess.Read, 1);
 			_Write = new FileStream(handle, FileAccess.Write, 1);
 

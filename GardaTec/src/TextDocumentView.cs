@@ -17,7 +17,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 	public IProjectDocument Document => _Site;
 
-	public TextDocumentView(ISourceView site, ITextSource2 textSource, ISourceContextFactory contextFactory) : base(((IFocusAware)site).SystematicNode.AddChild(TextViewType, null))
+	public TextDocumentView(ISourceView site, ITextSource2 textSource, ISourceContextFactory contextFactory) : base(site.SystematicNode.AddChild(TextViewType, null))
 	{
 		_Site = site;
 		_TextSource = textSource;
@@ -25,9 +25,9 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 		_Viewpoint.ChangedExternally += _Viewpoint_ChangedExternally;
 		// The encoding detected at load is kept so saves write it back in the same encoding.
 		_Text = new TextBuffer(textSource.Decode(StreamExtensions.ReadAllBytes(_Viewpoint), out _DetectedEncoding));
-		_Aiff = contextFactory?.CreateAiffBuffer(((DocumentInfo2)site).FullPath, Metadata);
+		_Aiff = contextFactory?.CreateAiffBuffer(site.FullPath, Metadata);
 		Metadata.AddChangeHandler(Text_Changed);
-		((IProjectDocument)site).IsUnsavedChanged += Site_UnsavedChanged;
+		site.IsUnsavedChanged += Site_UnsavedChanged;
 	}
 
 	private void Text_Changed(object sender, TextDocumentEventArgs e)
@@ -207,7 +207,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 		private void Model_Changed(DocumentModel model, ModelChangedEventArgs e)
 		{
-			Changed?.Invoke(((TextModelChangedEventArgs)e).Change.ToChangeInfo());
+			Changed?.Invoke(e.Change.ToChangeInfo());
 		}
 
 		public DocumentInfo2 Document => _Owner.Document;
@@ -232,7 +232,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 
 		public string GetText(SourceRange range)
 		{
-			return TextExtractor.GetText((DocumentModel)_Owner.Metadata, range);
+			return TextExtractor.GetText(_Owner.Metadata, range);
 		}
 	}
 

@@ -237,7 +237,7 @@ public class CollapsibleRegionStore : TrackedRangeStore<CodeFoldNode>, ICollapsi
 
     public CollapsibleRegionStore(EditorDocument2 document) : base(document)
     {
-        Editor = ((DocumentCore)document).GetEditor() as IOutliningView;
+        Editor = document.GetEditor();
     }
 
     protected override AnnotatedSpan<CodeFoldNode> CreateEntry(CodeFoldNode value, SourceRange range, string actualID)
@@ -472,7 +472,7 @@ public class CollapsibleRegionStore : TrackedRangeStore<CodeFoldNode>, ICollapsi
             if (collapsed)
             {
                 var range = Range;
-                var view = ((EditorDocument4)_store.host).GetTextView();
+                var view = _store.host.GetTextView();
                 var caret = view.GetCaretPosition();
                 var selection = view.GetSelection();
                 // Folding over the caret or a selection end would hide it, so the selection is

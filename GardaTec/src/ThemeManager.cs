@@ -118,7 +118,7 @@ public class ThemeManager : NotifyPropertyChangedImpl
             _lastKnownFonts = fonts.Value.ExceptDefaults(LoadFonts(false));
 
         SelectedTheme = PreselectedTheme;
-        ((GuiServiceProvider)_parent.Owner.Themes).ApplySettings(LoadSettingsDocument(true));
+        _parent.Owner.Themes.ApplySettings(LoadSettingsDocument(true));
     }
 
     internal void NotifyHostThemeChanged()
@@ -157,8 +157,8 @@ public class ThemeManager : NotifyPropertyChangedImpl
         return fonts;
     }
 
-    private string GetFontOption(string type) => $@"{((GuiServiceProvider)_parent.Owner.Themes).GetOptionRootNode()}\Fonts\{type}";
-    private string GetFallbackForFontOption(string type) => $@"{((GuiServiceProvider)_parent.Owner.Themes).GetOptionRootNode()}\Fallback Fonts\{type}";
+    private string GetFontOption(string type) => $@"{_parent.Owner.Themes.GetOptionRootNode()}\Fonts\{type}";
+    private string GetFallbackForFontOption(string type) => $@"{_parent.Owner.Themes.GetOptionRootNode()}\Fallback Fonts\{type}";
 
     internal SettingsTree LoadSettingsDocument(bool useLastKnown)
     {

@@ -233,7 +233,7 @@ public partial class ToolbarMenu
 		}
 
 		public MenuCommandItem(ToolbarMenu owner, int slotIndex, CommandItem command, bool isContextMenuItem = false)
-			: base((string)null)
+			: base(null)
 		{
 			this.owner = owner;
 			this.command = command;
@@ -452,7 +452,7 @@ public partial class ToolbarMenu
 		}
 
 		public MenuSeparator()
-			: base((string)null)
+			: base(null)
 		{
 		}
 	}
@@ -481,7 +481,7 @@ public partial class ToolbarMenu
 		public BindingContext(ToolbarMenu menu, IFocusAware focusTarget)
 		{
 			// With no focus target, or a node that is not a CommandScope, Bindings stays empty.
-			CommandScope scope = ((focusTarget != null) ? focusTarget.SystematicNode?.GetScope() : null) as CommandScope;
+			CommandScope scope = (focusTarget != null) ? focusTarget.SystematicNode?.GetScope() : null;
 			if (scope != null)
 			{
 				Bindings = menu.BuildBindingTable(scope.EnumerateTargets(includeSubBindings: true));

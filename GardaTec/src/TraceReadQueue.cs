@@ -132,7 +132,7 @@ public class TraceReadQueue
                 }
                 TryStartNextTask();
             }
-        }, (StatusReport)null);
+        }, null);
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public class TraceViewingSession : EmbeddedTraceSessionViewer, IDisposable, ISim
 	public TraceEventIterator IterateAllEvents()
 	{
 		// Null start and end events ask the session for every event with no bounds.
-		return this.m_TraceSession.IterateEvents(new TracedEventsFilter.AllEvents(), (ITraceEvent)null, (ITraceEvent)null);
+		return this.m_TraceSession.IterateEvents(new TracedEventsFilter.AllEvents(), null, null);
 	}
 
 	public void SetFilter(TraceEventFilter filter)

@@ -162,7 +162,7 @@ public abstract class TreeNodeBase3<TNode, THighlight> : ChildCollectionAccess<T
 	/// </summary>
 	public virtual void MoveTo(IEditableTreeNode node)
 	{
-		if (node is TNode target && node is ChildCollectionAccess<TNode, THighlight> group && node != (object)this)
+		if (node is TNode target && node is ChildCollectionAccess<TNode, THighlight> group && node != this)
 		{
 			Remove2();
 			group.GetChildren().Add(this as TNode);

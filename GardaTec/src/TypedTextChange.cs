@@ -11,5 +11,5 @@ public class TypedTextChange
 	public string TypedText { get; }
 
 	/// <summary>The character typed, when one character was typed.</summary>
-	public char? GetTypedCharacter() => TypedText.Length == 1 ? TypedText[0] : (char?)null;
+	public char? GetTypedCharacter() => TypedText.Length == 1 ? TypedText[0] : null;
 }

@@ -45,7 +45,7 @@ public class UnderlineLayerProvider : ICustomElementSource
       {
          // Distinct stops a span that covers several segments on one line from being drawn more
          // than once.
-         var regions = (line.Line as TextLine)?.GetSegments()?.Select(s => s.GetMarker()).OfType<UnderlineProvider.UnderlineSpan>().Distinct();
+         var regions = line.Line?.GetSegments()?.Select(s => s.GetMarker()).OfType<UnderlineProvider.UnderlineSpan>().Distinct();
          List<BackgroundOverlay.OverlayRange> underlineBars = null;
          foreach(var span in regions.EnsureNotNull())
          {

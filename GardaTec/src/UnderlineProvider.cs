@@ -31,7 +31,7 @@ public class UnderlineProvider : TrackedRangeStore<IEditorMessage>
     {
         if (!sourceCoordinates.Valid)
             return sourceCoordinates;
-        var line = ((EditorDocument4)host).GetBufferInterface().GetLine(sourceCoordinates.Line).Content;
+        var line = host.GetBufferInterface().GetLine(sourceCoordinates.Line).Content;
         if (line == null || sourceCoordinates.CharOffset < 0)
             return sourceCoordinates;
 
@@ -53,7 +53,7 @@ public class UnderlineProvider : TrackedRangeStore<IEditorMessage>
             // whole line without its line ending; an empty or missing line gives length 0.
             if (ret.InclusiveStart.CharOffset < 0)
             {
-                var line2 = ((EditorDocument4)host).GetBufferInterface().GetLine(ret.InclusiveStart.Line);
+                var line2 = host.GetBufferInterface().GetLine(ret.InclusiveStart.Line);
                 var len2 = TextHelper.StripLineEnding(line2.Content)?.Length ?? 0;
                 return SourceRange.MakeSingleLine(ret.InclusiveStart.Line, len2, line2.GetIdentifier());
             }
@@ -61,7 +61,7 @@ public class UnderlineProvider : TrackedRangeStore<IEditorMessage>
             {
                 // A known column with an empty range grows to cover the token there, and always
                 // spans at least one character so the underline stays visible.
-                var defaultRange = ((DocumentCore)host).GetTextUnitBoundaries(ret.InclusiveStart, TextLocationFlags.Token);
+                var defaultRange = host.GetTextUnitBoundaries(ret.InclusiveStart, TextLocationFlags.Token);
                 return SourceRange.MakeSingleLine(ret.InclusiveStart.Line, ret.InclusiveStart.CharOffset, defaultRange.StartOffset + System.Math.Max(1, defaultRange.GetLength()));
             }
         }

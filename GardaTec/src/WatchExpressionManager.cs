@@ -190,7 +190,7 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 		private void OnSourceChanged(object sender, DebugValueChangedEventArgs e)
 		{
 			// Ignores late events from a source that has already been replaced.
-			if (sender == (object)this.m_Source && e.AffectsValue())
+			if (sender == m_Source && e.AffectsValue())
 			{
 				UpdateResult();
 			}

@@ -68,7 +68,7 @@ public class ToolWindowManager : DocumentHostBase
 
         TerminalIntegration terminalConnection = new TerminalIntegration(controller);
         RegisterPortableToolWindow(PortableToolWindowType.Terminal, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom),
-            r => new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(terminalConnection, ErrorReporter.CreateChild(_AuxiliaryWindows, null), (ErrorReporter2)_Controller.core.Reporter));
+            r => new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(terminalConnection, ErrorReporter.CreateChild(_AuxiliaryWindows, null), _Controller.core.Reporter));
         RegisterPortableToolWindow(PortableToolWindowType.SerialPort, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), CreateSerialPortWindow);
 
         RecordManager symbolSource = _Controller.core.Debugger.Sessions.Records;
@@ -966,7 +966,7 @@ public class ToolWindowManager : DocumentHostBase
             Model.RequestClose -= OnRequestClose;
             if (Model is IInstanceIdentity identity)
                 identity.InstanceIDChanged -= OnInstanceIdChanged;
-            ((IDisposable)Model).Dispose();
+            Model.Dispose();
             base.Dispose();
         }
     }

@@ -113,6 +113,6 @@ class WorkspaceNode2 : ITreeNode
 		if (DataExtensions.IsNullOrEmpty(done))
 			_DebugSessions = null;
 		else
-			_DebugSessions = new RecordedSessionsNode(workspace, ((DocumentHostBase)_Model.Solution).SystematicNode?.AddChild("RecordedDebugSessions", null), done);
+			_DebugSessions = new RecordedSessionsNode(workspace, _Model.Solution.SystematicNode?.AddChild("RecordedDebugSessions", null), done);
 	}
 }

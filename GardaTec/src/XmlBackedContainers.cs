@@ -20,7 +20,7 @@ public abstract class DocumentViewBase : DocumentHostBase, IDocumentPresenter, I
 	/// <summary>
 	/// Starts with needsReload set so the first content access loads from the file.
 	/// </summary>
-	public DocumentViewBase(ISourceView site) : base(((IFocusAware)site).SystematicNode.AddChild("XMLView", null))
+	public DocumentViewBase(ISourceView site) : base(site.SystematicNode.AddChild("XMLView", null))
 	{
 		_Document = site;
 		viewpoint = site.CreateViewpoint(this);
@@ -150,7 +150,7 @@ public class SerializedDocumentView<T1> : DocumentViewBase, IDocumentPresenter, 
 							{
 								// Any read or parse failure is rethrown naming the document path;
 								// needsReload stays set so the next access retries.
-								throw new Exception(((DocumentInfo2)Document).FullPath + " is corrupt: " + ex.Message);
+								throw new Exception(Document.FullPath + " is corrupt: " + ex.Message);
 							}
 
 						needsReload = false;
@@ -254,7 +254,7 @@ public class LinesDocumentView : DocumentViewBase, IDocumentPresenter, IDocument
 							}
 							catch (Exception ex)
 							{
-								throw new Exception(((DocumentInfo2)Document).FullPath + " is corrupt: " + ex.Message);
+								throw new Exception(Document.FullPath + " is corrupt: " + ex.Message);
 							}
 
 						needsReload = false;

@@ -141,7 +141,7 @@ public abstract partial class ResultWriterBase
 									hexValue = $"0x{vsb:X2}";
 									break;
 								case  DebugToolCatalog.ReadRawMemory.MemoryElementType.Unsigned8Bit:
-									byte vub = (byte)rawData[offset];
+									byte vub = rawData[offset];
 									elementValue = vub.ToString();
 									hexValue = $"0x{vub:X2}";
 									break;

@@ -85,7 +85,7 @@ public abstract partial class ResultWriterBase
 		/// </summary>
 		public void WriteFrames(FrameTextBuilder.MarkupBlock sb, int threadIndex, DebugInfo.SequencePointGroup frames, DocumentRegistryBase documents, PortableValueFormattingOptions formattingOptions)
 		{
-			WriteFrames(sb, threadIndex, frames, (IThreadView)null, documents, formattingOptions);
+			WriteFrames(sb, threadIndex, frames, null, documents, formattingOptions);
 		}
 
 		void WriteThread(FrameTextBuilder.ArrayWriter arr, int threadIndex, DebugInfo.SequencePointGroup frames, IThreadView r, DocumentRegistryBase documents, PortableValueFormattingOptions formattingOptions, bool noframes, bool isStoppedThread)

@@ -57,7 +57,7 @@ internal class TraceFileSession : IDisposable
 	{
 		mainWorkspace = host;
 		// The schema factory decides how each tracepoint schema inside the file is read.
-		traceFile = new SavedTraceFile(path, null, (ITraceSchemaFactory)new TracepointSchemaFactory());
+		traceFile = new SavedTraceFile(path, null, new TracepointSchemaFactory());
 		viewingSession = new RecordedViewingSession(traceFile, mainWorkspace.ProductVersion);
 		sourceSet = new TraceFileSession.ProcessSourceSet(traceFile);
 		host.workspace.StateTracker.SetTracepointSource(sourceSet);
@@ -115,7 +115,7 @@ internal class TraceFileSession : IDisposable
 
 	internal ITraceEvent GetEvent(int index)
 	{
-		return TraceModel.GetEvent((TraceModel.Tracepoint2)traceFile, index);
+		return TraceModel.GetEvent(traceFile, index);
 	}
 
 	internal Stream OpenStream()
@@ -294,7 +294,7 @@ internal class TraceFileSession : IDisposable
 			{
 				ulong entryAddress = snapshot.Addresses[i];
 				snapshot.TryGetNames(i, out var first, out var second);
-				list.Add(new SourceRange2(first, second, new wcy((ulong?)entryAddress)));
+				list.Add(new SourceRange2(first, second, new wcy(entryAddress)));
 			}
 			// Walking backwards gathers the nearest entries first, so reversing puts the lines
 			// back in ascending address order for display.
@@ -331,7 +331,7 @@ internal class TraceFileSession : IDisposable
 			ulong? address = EvaluateAddress(expression);
 			if (address.HasValue)
 			{
-				return new CompletedResult<AddressInfo>(new wcy((ulong?)address.Value));
+				return new CompletedResult<AddressInfo>(new wcy(address.Value));
 			}
 			return new CompletedResult<AddressInfo>(null);
 		}

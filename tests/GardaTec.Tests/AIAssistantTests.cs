@@ -233,7 +233,7 @@ sealed class AIHost : IWorkspaceContext, IWorkspaceServices
 		return host._Engine;
 	}
 
-	public AppHost Owner => (AppHost)_Core.Services.Host;
+	public AppHost Owner => _Core.Services.Host;
 	public IMessageBus Services => _Core.messageBus;
 	public ProjectOwner Cache => _Core;
 	public IStatusBar Settings => _Core.StatusBar;

@@ -40,7 +40,7 @@ public class BreakpointMarginTests : IDisposable
 		var path = new DocumentPath(file);
 		var host = (TextDocumentView)ws.documents.OpenDocument(null, path, null, OpenOptions.Activate, null).Document;
 		var editingParameters = ws.LanguageSystem.semanticOutlineHost.GetTracker(path);
-		var pane = new EditorDocument5(host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.CreateLogger<DocumentChange>(ws, default(DocumentChange)));
+		var pane = new EditorDocument5(host, host.Metadata, true, editingParameters, ErrorReporter.CreateLogger<DocumentChange>(ws, default(DocumentChange)));
 		var editor = new AdvancedEditorPresenter(pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3);
 		var binding = ws.debugger.CreateDocumentCommands(host.Document, pane, out DocumentBreakpointLocation breakpoints);
 		var margin = new BreakpointMarginControl(null, editor, breakpoints, ws.debugger.Breakpoints);

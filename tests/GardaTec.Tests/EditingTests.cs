@@ -27,15 +27,15 @@ public class EditingTests : IDisposable
 		var host = (TextDocumentView)ide.documents.OpenDocument(null, new DocumentPath(file, null), null, OpenOptions.Activate, null).Document;
 		// As the IDE's document presenter shows the text in its editor.
 		var editor = new EditorDocument5(host, host.Metadata, true, null, null);
-		Assert.False(((DocumentInfo2)host.Document).IsUnsaved);
+		Assert.False(host.Document.IsUnsaved);
 
 		editor.GetView().SetCaret(new DravidorDevTools.Editor.Coordinates.SourceCoordinates(2, 0));
 		editor.TypeChar(';');
 
-		Assert.True(((DocumentInfo2)host.Document).IsUnsaved);
+		Assert.True(host.Document.IsUnsaved);
 		ide.WorkspaceCommands.SaveAllDocuments();
 		Assert.Equal("int main(void)\n{\n;}\n", File.ReadAllText(file));
-		Assert.False(((DocumentInfo2)host.Document).IsUnsaved);
+		Assert.False(host.Document.IsUnsaved);
 	}
 
 	/// <summary>

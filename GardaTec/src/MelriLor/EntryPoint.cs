@@ -61,7 +61,7 @@ namespace MelriLor
 
 			// The async lambda is cast to Func<Task> so it runs on the splash window's dispatcher.
 			// ForegroundInit catches its own exceptions, so the returned task is never observed.
-			window.Dispatcher.BeginInvoke((Func<Task>)(() => ForegroundInit(window, baseDirs, jobFile, timeLogger, customization, paramsDict)));
+			window.Dispatcher.BeginInvoke(() => ForegroundInit(window, baseDirs, jobFile, timeLogger, customization, paramsDict));
 		}
 
 		private static async Task ForegroundInit(Window window, BaseDirectories baseDirs, string jobFile, LoadTimeLogger loadTimeLogger, ViewDescriptor customization, Dictionary<string, object> paramsDict)
@@ -169,7 +169,7 @@ namespace MelriLor
 
 			root.core.Services.LicensingEngine = new LicenseEngine(root.errorReporter, "https://licensing.example/splm/getkey?Product=CodeVROOM", new Guid("00000000-0000-0000-0000-000000000000"), 1, ((PreferenceProvider)root.core.PreferencesFile).GetPreferences<Dravidor.IDE.Framework.CommonIDEPreferences>());
 
-			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", (NodeOptions)null), root, root.core.commandLine, Path.Combine(root.core.AppDataFolder, "AI"), new AIEngineHost(root), ViewFlags.None);
+			var aiEngine = new AIEditingEngine(root.core.SystematicNode.AddChild("AIEngine", null), root, root.core.commandLine, Path.Combine(root.core.AppDataFolder, "AI"), new AIEngineHost(root), ViewFlags.None);
 			root.core.Services.RegisterService<IBuildMessageSetup>(new SetupService(root, aiEngine));
 			root.RegisterVirtualFactory(aiEngine.DocumentRouter);
 
@@ -181,7 +181,7 @@ namespace MelriLor
 			RegisterModelDrivers(aiEngine.Annotations, aiEngine.StorageFolder);
 
 			var host = new DocumentLevelCommandTarget(aiEngine);
-			ErrorReporter.RegisterCommandTarget((ISystematicNode)root.core.SystematicNode, host, Dravidor.ObjectSystem.CommandFlags.None);
+			ErrorReporter.RegisterCommandTarget(root.core.SystematicNode, host, Dravidor.ObjectSystem.CommandFlags.None);
 			root.core.Services.RegisterService<DocumentLevelCommandTarget>(host);
 
 			root.toolWindows.RegisterToolWindow(AIToolWindowType.Diagnostics, DockableObjectLocation.DockedAtMainWindow(Dock.Bottom), request => new ToolWindowManager.ToolWindowAdapter(request, new AIDiagnosticsToolWindow(aiEngine).Model));
@@ -385,7 +385,7 @@ namespace MelriLor
 
 				public void HandleClick()
 				{
-					EditSessionLauncher.DisplayModal((ErrorReporter2)_Ctx.Services.Services.Host, _LicensingEngine);
+					EditSessionLauncher.DisplayModal(_Ctx.Services.Services.Host, _LicensingEngine);
 					// The summary-changed event is raised after the modal dialog closes, so the
 					// About box reloads and shows a newly entered key.
 					_Instance.RaiseSummaryChangedEvent();

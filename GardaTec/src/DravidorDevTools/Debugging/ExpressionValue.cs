@@ -54,7 +54,7 @@ namespace DravidorDevTools.Debugging
 		}
 
 		/// <summary>The bits of an integer value (a condition is true when they are not zero); null for a floating-point value.</summary>
-		public ulong? GetUnsignedInt64() => IsFloat ? (ulong?)null : Bits;
+		public ulong? GetUnsignedInt64() => IsFloat ? null : Bits;
 
 		public double GetDouble() => ToDouble();
 

@@ -33,7 +33,7 @@ public class RecordedEventAnnotationCollection
 		public int ElementSize { get; }
 
 		/// <summary>The address of the element at the offset (in elements), or null when the range has no address.</summary>
-		public ulong? ToAddress(long offset) => Address.HasValue ? Address.Value + (ulong)(offset * ElementSize) : (ulong?)null;
+		public ulong? ToAddress(long offset) => Address.HasValue ? Address.Value + (ulong)(offset * ElementSize) : null;
 	}
 }
 

@@ -47,7 +47,7 @@ namespace DravidorDevTools.Editor.Coordinates
 
 		public NavigationHistoryTracker CreateTracker(IProjectDocument document, SourceCoordinates position)
 		{
-			var tracker = new NavigationHistoryTracker(this, ((DocumentInfo2)document).FullPath);
+			var tracker = new NavigationHistoryTracker(this, document.FullPath);
 			tracker.Update(position, CaretMoveReason.Navigation);
 			return tracker;
 		}

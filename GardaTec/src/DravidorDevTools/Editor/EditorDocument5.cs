@@ -140,7 +140,7 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 		int i = 0;
 		while (i < oldText.Length && oldText[i] == newText[i])
 			i++;
-		return oldText.Substring(i) == newText.Substring(i + 1) ? newText[i] : (char?)null;
+		return oldText.Substring(i) == newText.Substring(i + 1) ? newText[i] : null;
 	}
 
 	// The text, under the names the files use for it.

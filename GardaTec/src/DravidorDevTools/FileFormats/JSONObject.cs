@@ -233,7 +233,7 @@ namespace DravidorDevTools.FileFormats
 			public string TryGetString(string key) => (TryLookupValue(key) as String)?.Value;
 
 			/// <summary>The value of an integer member that fits an int, or null.</summary>
-			public int? TryGetInt32(string key) => TryLookupValue(key) is Int i && i.Value >= int.MinValue && i.Value <= int.MaxValue ? (int)i.Value : (int?)null;
+			public int? TryGetInt32(string key) => TryLookupValue(key) is Int i && i.Value >= int.MinValue && i.Value <= int.MaxValue ? (int)i.Value : null;
 
 			/// <summary>
 			/// Sets the member at a dotted path ("a.b.c"), making the dictionaries on the way (see

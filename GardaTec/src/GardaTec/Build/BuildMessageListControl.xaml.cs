@@ -105,9 +105,9 @@ namespace GardaTec.Build
 		{
 			// Assumes Collection is set and its MessageTree is a TreeControl of BuildMessageNode;
 			// the first message found is the one the build log is opened at.
-			var node = ((TreeControl<BuildMessageViewModel.BuildMessageNode>)Collection.MessageTree).GetFirstMessage();
+			var node = Collection.MessageTree.GetFirstMessage();
 			if (node != null)
-				GoToBuildLogRequested?.Invoke(this, new MessageEventArgs((IPresentableBuildMessage)node));
+				GoToBuildLogRequested?.Invoke(this, new MessageEventArgs(node));
 		}
 
 		private void CopyRequested_Click(object sender, RoutedEventArgs e)

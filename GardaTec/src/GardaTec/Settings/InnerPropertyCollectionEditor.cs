@@ -82,7 +82,7 @@ namespace GardaTec.Settings
                 // Only setting items produce a summary; a null tree, no selection or any other
                 // node type clears it to null.
                 if (_Tree?.SelectedNode is SettingNode.SettingItem setting)
-                    summary = new SettingNodeSummary(((INamedNode<SettingNode.NodeBase>)setting).Name, setting.HelpText);
+                    summary = new SettingNodeSummary(setting.Name, setting.HelpText);
                 _SelectedNodeSummary = summary;
                 // Raised on every update, even when the summary stays null, so bindings always
                 // refresh after a selection change.

@@ -26,7 +26,7 @@ namespace GardaTec.Terminal
 		/// Single-line editor with no document; the flags value is passed through as it stands
 		/// (NoScrollBars | UseVisualLineDocumentWrapper: a line as high as its text, no scroll bars).
 		/// </summary>
-		public CommandLineEditor() : base((DocumentCore)null, (AdvancedEditorPresenterFlags)40)
+		public CommandLineEditor() : base(null, (AdvancedEditorPresenterFlags)40)
 		{
 			ShowLineNumberBar = false;
 			PreviewPortableKeyboardEvent += CommandLineEditor_PreviewPortableKeyboardEvent;

@@ -42,11 +42,11 @@ namespace GardaTec.Terminal
 			this.txtContentsFilter.AddHandler(KeyDownEvent, ContentsFilter_PreviewKeyDown);
 			this.lstDirectoryItems.AddHandler(KeyDownEvent, DirectoryContents_PreviewKeyDown);
 
-			((Control)this.lstDirectoryItems).ContextMenu.Opening += (e, a) =>
+			lstDirectoryItems.ContextMenu.Opening += (e, a) =>
 			{
 				try
 				{
-					var m = ((Control)this.lstDirectoryItems).ContextMenu;
+					var m = lstDirectoryItems.ContextMenu;
 					if(m != null)
 					{
 						foreach(var i in m.Items.OfType<MenuItem>())

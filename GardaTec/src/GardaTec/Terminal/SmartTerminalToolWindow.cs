@@ -960,7 +960,7 @@ namespace GardaTec.Terminal
                     }
 
                     var size = _Control.txtTerminal.TerminalSize;
-                    var request = new CommandTarget2(new Executable(cmdLine, CurrentDirectory, (ModifiedEnvirionment)SelectedEnvironmentSet?.Environment), size);
+                    var request = new CommandTarget2(new Executable(cmdLine, CurrentDirectory, SelectedEnvironmentSet?.Environment), size);
                     // The editor is disabled before the background start, so nothing else can be
                     // typed. It is re-enabled only if starting fails.
                     EnableCommandEditor = false;
@@ -1005,7 +1005,7 @@ namespace GardaTec.Terminal
                         EnvironmentSets = EnvironmentSets.EnsureNotNull().AppendSlow(_CustomEnv).ToArray();
                 }
 
-                var refs = ((ModifiedEnvirionment)set.Environment).Records.Where(e => e.VariableName == entry.VariableName).ToArray();
+                var refs = set.Environment.Records.Where(e => e.VariableName == entry.VariableName).ToArray();
                 // References to the same variable are replaced with its previous value. With
                 // PATH=C:\x stored, "%PATH%;D:\y" becomes "C:\x;D:\y". Any earlier records for the
                 // variable are then replaced by the new one.
@@ -1020,8 +1020,8 @@ namespace GardaTec.Terminal
                     }
                 }
 
-                ((ModifiedEnvirionment)set.Environment).Records.RemoveAll(ac => ac.VariableName == entry.VariableName);
-                ((ModifiedEnvirionment)set.Environment).Records.Add(entry);
+                set.Environment.Records.RemoveAll(ac => ac.VariableName == entry.VariableName);
+                set.Environment.Records.Add(entry);
                 if(SelectedEnvironmentSet != set)
                     SelectedEnvironmentSet = set;
             }

@@ -957,7 +957,7 @@ namespace GardaTec.Terminal
                                     _Augmentations,
                                     new IRegionTextProvider[]
                                     {
-                                        new CommandQuickActions((tcz)qa, wr.NoteColor)
+                                        new CommandQuickActions(qa, wr.NoteColor)
                                     });
                             }
                         }

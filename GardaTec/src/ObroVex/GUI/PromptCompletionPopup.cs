@@ -129,7 +129,7 @@ namespace ObroVex.GUI
 						if (committed != null)
 							ReferenceCommitted?.Invoke(this, new PromptReferenceEventArgs(committed));
 
-						((DocumentEditor)_Document.GetTextBuffer()).ApplyTextChanges(null, new[] { new TextEdit(rng, $"@{fragment} ", ReplaceMode.Neutral) });
+						_Document.GetTextBuffer().ApplyTextChanges(null, new[] { new TextEdit(rng, $"@{fragment} ", ReplaceMode.Neutral) });
 					}
 				}
 				// Closes in every case, including when the caret is no longer on a valid token and

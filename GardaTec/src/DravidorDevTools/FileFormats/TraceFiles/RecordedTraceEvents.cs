@@ -595,7 +595,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 		public RecordedTraceEvents.TracepointGroup Group { get; }
 		public TracepointPosition Position { get; }
-		public DebuggerSourceLocation? SourceLocation => Position.FilePath != null ? new DebuggerSourceLocation(new DocumentPath(Position.FilePath), Position.LineIndex + 1) : (DebuggerSourceLocation?)null;
+		public DebuggerSourceLocation? SourceLocation => Position.FilePath != null ? new DebuggerSourceLocation(new DocumentPath(Position.FilePath), Position.LineIndex + 1) : null;
 		public string Name { get; }
 		public object Schema { get; }
 		public ITracepointDefinition LogicalTracepoint => Group;

@@ -319,7 +319,7 @@ namespace GardaTec.Debugging.ToolWindows
                 using (Tree.DeferUpdates(false))
                 {
                     foreach (var rr in Tree.Nodes)
-                        ((INamedNode<RegisterNodeBase>)rr).SetIsExpandedFromGUIThread(newValue, ExpandSource.Programmatic);
+                        rr.SetIsExpandedFromGUIThread(newValue, ExpandSource.Programmatic);
                 }
             }
 
@@ -457,7 +457,7 @@ namespace GardaTec.Debugging.ToolWindows
                         if (string.IsNullOrEmpty(text))
                             return null;
                         if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                            return ulong.TryParse(text.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out var hex) ? hex : (ulong?)null;
+                            return ulong.TryParse(text.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out var hex) ? hex : null;
                         if (ulong.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var dec))
                             return dec;
                         if (long.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var signed))

@@ -49,9 +49,9 @@ namespace GardaTec.Debugging.Watch
 			internal void UpdateTask()
 			{
 				if (_Detail is IMemoryExpressionDetail mem)
-					AsyncExtensions.ContinueWithSyncOnSuccess(((IExpressionValueSource<AddressInfo>)mem).GetResultTask(), AddressLoaded);
+					AsyncExtensions.ContinueWithSyncOnSuccess(mem.GetResultTask(), AddressLoaded);
 				else if (_Detail is IBufferExpressionDetail buf)
-					AsyncExtensions.ContinueWithSyncOnSuccess(((IExpressionValueSource<BufferResult>)buf).GetResultTask(), BufferLoaded);
+					AsyncExtensions.ContinueWithSyncOnSuccess(buf.GetResultTask(), BufferLoaded);
 			}
 
 			private void BufferLoaded(BufferResult result)

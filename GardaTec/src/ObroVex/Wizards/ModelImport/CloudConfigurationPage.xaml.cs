@@ -75,7 +75,7 @@ namespace ObroVex.Wizards.ModelImport
                 _Driver = infoOrDriver;
                 // A null driver yields no flags, but the following lines still dereference the
                 // driver.
-                _DriverFlags = (ChatCompletionServiceDriverFlags)(infoOrDriver?.Flags ?? 0);
+                _DriverFlags = infoOrDriver?.Flags ?? 0;
                 _Setup = setup;
                 ServiceName = infoOrDriver.ServiceName;
                 UseStreamingMode = setup.Parameters.UseStreamingMode;

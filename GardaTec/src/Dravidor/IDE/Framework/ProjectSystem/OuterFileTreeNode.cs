@@ -122,7 +122,7 @@ namespace Dravidor.IDE.Framework.ProjectSystem
 			}
 		}
 
-		internal OuterFileTreeNode(ProjectFileTreeModel tree, OuterFileTreeNode parent, ITreeNode model, FileItemState state) : base((string)null)
+		internal OuterFileTreeNode(ProjectFileTreeModel tree, OuterFileTreeNode parent, ITreeNode model, FileItemState state) : base(null)
 		{
 			Parent = parent;
 			Tree = tree;

@@ -30,7 +30,7 @@ namespace Dravidor.IDE.GUI.Debugging
 		{
 			get
 			{
-				return (Enum)this.Model.SymbolKind;
+				return Model.SymbolKind;
 			}
 		}
 

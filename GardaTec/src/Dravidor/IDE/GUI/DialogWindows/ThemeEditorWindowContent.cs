@@ -122,7 +122,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 				var theme = _GUI.themeManager.LoadedThemes.FirstOrDefault(t => t.Name == path) ?? throw new Exception("Unknown theme: " + path);
 				// The theme is applied to a cloned copy of the default settings, so edits are held
 				// there until Save or QuickApply.
-				var settings = ((GuiServiceProvider)_GUI.Owner.Themes).CloneDefaultSettings();
+				var settings = _GUI.Owner.Themes.CloneDefaultSettings();
 				theme.ApplyToDocument(settings);
 				return new ThemeEditorModel(_GUI, settings, theme);
 			}
@@ -534,7 +534,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					set
 					{
 						base.TextValue = value;
-						((GuiServiceProvider)_Controller._GuiService.Themes).GetSettingEditService().TrySetNodeValue(this, value);
+						_Controller._GuiService.Themes.GetSettingEditService().TrySetNodeValue(this, value);
 					}
 				}
 
@@ -551,7 +551,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
 					{
 						// An edited value that cannot be written back as text throws, naming the
 						// setting.
-						_Setting.SetLinkStatement(((GuiServiceProvider)_Controller._GuiService.Themes).GetSettingEditService().NodeValueToString(this) ?? throw new Exception("Invalid value for " + _Setting.NameOnly));
+						_Setting.SetLinkStatement(_Controller._GuiService.Themes.GetSettingEditService().NodeValueToString(this) ?? throw new Exception("Invalid value for " + _Setting.NameOnly));
 						_Setting.SetIsLinkStatement(false);
 					}
 				}

@@ -153,7 +153,7 @@ namespace Dravidor.IDE.GUI.Search
         private void txt_GotFocus(object sender, RoutedEventArgs e)
         {
             if (sender is TextBox txt)
-                txt.Dispatcher.BeginInvoke((Action)(() => txt.SelectAll()), System.Windows.Threading.DispatcherPriority.Loaded);
+                txt.Dispatcher.BeginInvoke(() => txt.SelectAll(), System.Windows.Threading.DispatcherPriority.Loaded);
         }
 
         private void ClearReplace_Click(object sender, RoutedEventArgs e)

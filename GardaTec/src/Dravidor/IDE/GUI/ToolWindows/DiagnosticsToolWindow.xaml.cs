@@ -81,7 +81,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
             {
                 _Site = site;
                 _Control = window;
-                KeyboardShortcutSink = ((ISystematicNode)SystematicNode).GetScope().CreateNativeKeyboardInputSink(this);
+                KeyboardShortcutSink = SystematicNode.GetScope().CreateNativeKeyboardInputSink(this);
                 _SearchTarget = new SearchCommandTarget(this);
                 ErrorReporter.RegisterCommandTarget(SystematicNode, _SearchTarget, CommandFlags.None);
                 Document = new RichTDocument(SystematicNode, null);
@@ -183,7 +183,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     OnPropertyChanged("Document");
                 }
             }
-            public TokenColorPalette TokenColors => (TokenColorPalette)_Site.Ide.tokenColorRegistry;
+            public TokenColorPalette TokenColors => _Site.Ide.tokenColorRegistry;
 
             /// <summary>
             /// Clearing swaps in a new document instead of emptying the old one, so bindings pick

@@ -267,7 +267,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 // as it is.
                 if (_IDE.core.activeDocument.Value is DocumentPresenter presenter)
                 {
-                    _IDE.core.workspace.ViewManager.OnDocumentOpened(((DocumentInfo2)presenter.DocumentObject).FullPath, presenter.DocumentObject.OwningProject);
+                    _IDE.core.workspace.ViewManager.OnDocumentOpened(presenter.DocumentObject.FullPath, presenter.DocumentObject.OwningProject);
                     Spot?.TryShow(VisibilityMode.Visible);
                 }
             }

@@ -513,9 +513,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						// Keys of expanded nodes persist across refreshes so the next search can
 						// re-expand them.
 						if (Expanded)
-							_NodesExpandedByUser.Add(((DiscoveredGlobalSymbolNodeBase) Node).bgk);
+							_NodesExpandedByUser.Add(Node.bgk);
 						else
-							_NodesExpandedByUser.Remove(((DiscoveredGlobalSymbolNodeBase) Node).bgk);
+							_NodesExpandedByUser.Remove(Node.bgk);
 						// The first expansion of a node loads its children with a search just for
 						// that node.
 						if (Initial)

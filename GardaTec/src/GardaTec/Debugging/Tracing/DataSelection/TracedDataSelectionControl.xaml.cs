@@ -28,7 +28,7 @@ namespace GardaTec.Debugging.Tracing.DataSelection
 				TraceableModel = tm;
 				// The lease itself becomes a root node together with its children, so the tree
 				// shows the lease entry and everything under it.
-				Tree.Nodes.SetRange(((ChildCollectionAccess<TraceLease, TextHighlightKind>)l).EnumerateSelfAndChildren());
+				Tree.Nodes.SetRange(l.EnumerateSelfAndChildren());
 			}
 		}
 	}

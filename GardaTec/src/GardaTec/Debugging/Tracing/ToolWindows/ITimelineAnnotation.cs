@@ -19,9 +19,9 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
             var delta = values.TryGet(1) as ITraceEvent;
             // Missing or wrongly typed binding values fall back to the enum default, zero ticks
             // per second and absolute mode.
-            TracepointTimestampFormat format = (TracepointTimestampFormat)(values.TryGet(2) as TracepointTimestampFormat?).GetValueOrDefault();
-            long ticksPerSecond = (long)(values.TryGet(3) as long?).GetValueOrDefault();
-            bool useRelative = (bool)(values.TryGet(4) as bool?).GetValueOrDefault();
+            TracepointTimestampFormat format = (values.TryGet(2) as TracepointTimestampFormat?).GetValueOrDefault();
+            long ticksPerSecond = (values.TryGet(3) as long?).GetValueOrDefault();
+            bool useRelative = (values.TryGet(4) as bool?).GetValueOrDefault();
             var currentEvent = values.TryGet(5) as ITraceEvent;
 
             // In relative mode the current event replaces the delta binding as the reference, even

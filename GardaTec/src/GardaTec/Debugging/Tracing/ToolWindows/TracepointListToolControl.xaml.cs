@@ -809,7 +809,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     firstEvent = null;
                 // The backend of the first tracepoint runs the search over the union of all
                 // selected tracepoints, so the step lands on an event of any of them.
-                var nextEvent = tracepoints[0].GetTraceEventBackend().StepToEvent(new TracepointEventSet.Union(tracepoints), firstEvent, (ITraceEvent)null);
+                var nextEvent = tracepoints[0].GetTraceEventBackend().StepToEvent(new TracepointEventSet.Union(tracepoints), firstEvent, null);
 
                 // Previous and Last read backward; Next and First read forward.
                 var condition = type == TraceNavigationType.Previous || type == TraceNavigationType.Last ? ReadMode.Backward : ReadMode.Forward;

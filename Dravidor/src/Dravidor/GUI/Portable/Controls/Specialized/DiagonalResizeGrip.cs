@@ -95,8 +95,8 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
             while (y2 <= limit)
             {
                 context.DrawLine(pen, new Point(y1, y2), new Point(startX, endY));
-                y2 += (double)LineStep;
-                startX += (double)LineStep;
+                y2 += LineStep;
+                startX += LineStep;
             }
 
         }

@@ -51,7 +51,7 @@ namespace Dravidor.GUI.Portable.Controls.Text
 
 		public string FilterLabel
 		{
-			get { return (string)GetValue(FilterLabelProperty); }
+			get { return GetValue(FilterLabelProperty); }
 			set { SetValue(FilterLabelProperty, value); }
 		}
 

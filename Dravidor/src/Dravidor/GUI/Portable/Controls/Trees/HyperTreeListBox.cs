@@ -252,7 +252,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 						// bits fit in a long without the sign bit.
 						for (int i = 0; i < 63; i++)
 						{
-							if (((long)computed.CurrentDepthMask & (1L << i)) != 0)
+							if ((computed.CurrentDepthMask & (1L << i)) != 0)
 								builders.TryGet(i)?.ProcessItem(top, height, previousBottom, TreeMarginElementKind.StraightLine, false);
 						}
 

@@ -49,7 +49,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 // A new ItemsSource can leave the list's selection out of step with
                 // Tree.SelectedNode. In that case the local value is cleared and the binding is
                 // set again, so selection follows the tree once more.
-                if ((object)SelectedItem != (object)Tree?.SelectedNode)
+                if (SelectedItem != Tree?.SelectedNode)
                 {
                     ClearValue((DirectProperty<SelectingItemsControl, object>)SelectedItemProperty);
                     SetBinding(SelectedItemProperty, new Binding("Tree.SelectedNode") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });

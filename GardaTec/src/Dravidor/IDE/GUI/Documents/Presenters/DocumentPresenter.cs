@@ -111,16 +111,16 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         /// never shown costs little.
         /// </summary>
         public DocumentPresenter(DocumentPresenterFactory factory, IDocumentView view, IDockableDocumentHost host, EditorDocument5 pane, IEditingParametersSink editingParameters)
-            : base(((IFocusAware)host).SystematicNode.AddChild("Presenter", (NodeOptions)null), DockableObjectLocation.DocumentInMainWindow())
+            : base(host.SystematicNode.AddChild("Presenter", null), DockableObjectLocation.DocumentInMainWindow())
         {
             _EditingParameters = editingParameters;
-            _Document = ((IDocumentWindowBase)host).Document;
+            _Document = host.Document;
             DocumentObject.Renamed += DocumentRenamed;
             _Pane = pane;
             Icon = FileTreeIcons.TextFile;
             // StatusIcon stays null unless the document is file-backed and its underlying file is
             // an IHashableFile.
-            StatusIcon = ((((IDocumentWindowBase)host).Document as IFileBacked)?.UnderlyingFile as IHashableFile)?.Kind;
+            StatusIcon = ((host.Document as IFileBacked)?.UnderlyingFile as IHashableFile)?.Kind;
 
             _View = view;
             _Host = host;
@@ -142,7 +142,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         void PrepareCommandTargets()
         {
             // The command targets go on the node of the document window that shows the pane.
-            var systematicNode = (ISystematicNode)((IFocusAware)_Host).SystematicNode;
+            var systematicNode = (ISystematicNode)_Host.SystematicNode;
             ErrorReporter.RegisterCommandTarget(systematicNode, new DocumentPresenterCommandTarget(this), CommandFlags.None);
             ErrorReporter.RegisterCommandTarget(systematicNode, new GoToCommandTarget(this), CommandFlags.None);
 
@@ -163,18 +163,18 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             // This line-status overlay is the default left overlay; DiffOverlayController swaps it
             // for a diff overlay while a review session is active and restores it afterwards.
             ScrollBarOverlay lineStatusOverlay = OverlayFactory.CreateScrollBarOverlay<TextLineStatusKind>(_Factory.workbench.Owner, Pane.GetLineStatusTags());
-            _Editor = new AdvancedEditorPresenter((DocumentCore)Pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3)
+            _Editor = new AdvancedEditorPresenter(Pane, (AdvancedEditorPresenter.AdvancedEditorPresenterFlags)3)
             {
                 HighlightEditedLine = true,
                 LeftScrollBarOverlay = lineStatusOverlay,
                 EnableTooltipManager = true,
                 ContextMenu = new Avalonia.Controls.ContextMenu(),
-                TokenColors = (ITokenColorProvider)_TokenColors,
+                TokenColors = _TokenColors,
                 ScrollToEndProportion = 1
             };
 
             // Bit 2 of the document's StateFlags makes the editor read-only.
-            if (((int)((IDocumentWindowBase)_Host).Document.StateFlags & 2) != 0)
+            if (((int)_Host.Document.StateFlags & 2) != 0)
                 _Editor.IsReadOnly = true;
 
             _Factory.workbench.core.debugger.StateChanged += OnDebugLifecycleChanged;
@@ -197,12 +197,12 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             // CreateDocumentCommands registers the document's breakpoint commands and binds it to the
             // debugger; the breakpoint margin, current-line and inline-annotation layers follow the
             // binding, and later uses of _LineBinding are null-guarded.
-            _LineBinding = _Factory.workbench.core.debugger.CreateDocumentCommands(((IDocumentWindowBase)_Host).Document, Pane, out DocumentBreakpointLocation breakpointLocation);
+            _LineBinding = _Factory.workbench.core.debugger.CreateDocumentCommands(_Host.Document, Pane, out DocumentBreakpointLocation breakpointLocation);
             if (_LineBinding != null)
             {
                 var margin = new BreakpointMarginControl(_Factory.workbench.Owner, _Editor, breakpointLocation, _Factory.workbench.core.debugger.Breakpoints);
                 margin.MarginClicked += (control, args) =>
-                    args.Handled = _Factory.workbench.core.debugger.Breakpoints.ToggleAtWithModifiers(((IDocumentWindowBase)_Host).Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
+                    args.Handled = _Factory.workbench.core.debugger.Breakpoints.ToggleAtWithModifiers(_Host.Document.FullPath, args.LineNumber, _Editor.GetPortableKeyModifiers());
                 _Editor.AddEditorBar(margin, true);
                 _Editor.AddCustomElementSource(new CurrentLineLayoutProvider(_Editor, breakpointLocation));
                 _Editor.AddCustomElementSource(new InlineAnnotationLayerProvider(_Editor, breakpointLocation));
@@ -297,7 +297,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         private void OnDisassemblyStateChanged(object sender, DisassemblyStateArgs e)
         {
             if (e is DisassemblyStateArgs.SessionStopped)
-                _Editor?.SetLineAttachedOverlay((IClosableOverlay)null, -1);
+                _Editor?.SetLineAttachedOverlay(null, -1);
         }
 
         /// <summary>
@@ -311,12 +311,12 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 try
                 {
                     LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                    DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageSystem, (Action<Exception>)null, _Factory.workbench.core.debugger);
+                    DebugExpressionNode node = ExpressionCollection.Parse(watch, expression, _Factory.workbench.core.LanguageSystem, null, _Factory.workbench.core.debugger);
                     _Editor.SetLineAttachedOverlay(new LineAttachedExpressionList.ModelImpl(node.Children, watch), line);
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.ReportException((IFocusAware)this, ex, "Failed to create debugger tooltip");
+                    ErrorReporter.ReportException(this, ex, "Failed to create debugger tooltip");
                 }
             }
         }
@@ -373,14 +373,14 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                             return;
 
                         LiveWatchExpression watch = _Factory.workbench.CreateWatchSettings();
-                        DebugExpressionNode node = ExpressionCollection.Parse((DebugExpressionContext)watch, expression, _Factory.workbench.core.LanguageSystem, (Action<Exception>)null, _Factory.workbench.core.debugger);
+                        DebugExpressionNode node = ExpressionCollection.Parse(watch, expression, _Factory.workbench.core.LanguageSystem, null, _Factory.workbench.core.debugger);
                         double? tokenLocation = _Editor.GetLineBottom(textPosition.Line);
                         if (node != null)
                             _DebuggerTooltip = new TooltipPopup(node, _PopupHost ??= new EditorPopupHost(_Editor), tokenLocation, expression, watch, e, _Factory.workbench.core.debugger.EvaluationEpoch);
                     }
                     catch (Exception ex)
                     {
-                        ErrorReporter.ReportException((IFocusAware)this, ex, "Failed to create debugger tooltip");
+                        ErrorReporter.ReportException(this, ex, "Failed to create debugger tooltip");
                     }
 
                     // Returns even when creation failed, so during a session a watchable position
@@ -405,7 +405,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         private void OnDebugLifecycleChanged(object sender, DebugLifecycleEventArgs e)
         {
             UpdateTooltipDelay();
-            _Editor?.SetLineAttachedOverlay((IClosableOverlay)null, -1);
+            _Editor?.SetLineAttachedOverlay(null, -1);
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 ISuggestionOutline outline = outlineArgs.Outline;
                 var popup = new SmartSuggestionListPopup(outline, _Factory.workbench.Owner, 200);
-                _Editor.ShowCompletionPopup(new CompletionPopupRequest((ICompletionModel)popup.Controller, popup.Controller.Anchor));
+                _Editor.ShowCompletionPopup(new CompletionPopupRequest(popup.Controller, popup.Controller.Anchor));
                 return;
             }
 
@@ -565,7 +565,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             {
                 _HistoryTracker?.Deactivate();
                 _Factory.workbench.busyScope.RecordViewTime(DocumentObject, DateTime.Now - _OpenedTime);
-                _Factory.workbench.core.activeDocument.Set((IActivatable)this, (IChangeInfo)null);
+                _Factory.workbench.core.activeDocument.Set(this, null);
                 _OpenedTime = DateTime.Now;
                 return;
             }
@@ -854,7 +854,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 // Editing parameters are resolved per file path, and the same object is given to
                 // both the pane and the presenter.
                 IEditingParametersSink editingParameters = workbench.core.LanguageSystem.semanticOutlineHost.GetTracker(view.Document.Document.FullPath);
-                var pane = new EditorDocument5((IFocusAware)host, host.Metadata, true, (EditingParameterHolder<EditingParameters>)editingParameters, ErrorReporter.CreateLogger<DocumentChange>(workbench.core, default(DocumentChange)));
+                var pane = new EditorDocument5(host, host.Metadata, true, editingParameters, ErrorReporter.CreateLogger<DocumentChange>(workbench.core, default(DocumentChange)));
                 return new DocumentPresenter(this, view, host, pane, editingParameters);
             }
         }

@@ -226,7 +226,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				_Control = control;
 				_Site = site;
 				_Preferences = ((PreferenceProvider)_Site.Ide.core.PreferencesFile).GetPreferences<BuildMessageLogPreferences>();
-				KeyboardShortcutSink = ((ISystematicNode)SystematicNode).GetScope().CreateNativeKeyboardInputSink(this);
+				KeyboardShortcutSink = SystematicNode.GetScope().CreateNativeKeyboardInputSink(this);
 				_SearchTarget=new SearchCommandTarget(this);
                 // The search target is registered on the same node as the keyboard sink, so the
                 // Find command reaches this window.
@@ -252,7 +252,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Building
 				}
 			}
 
-			public TokenColorPalette TokenColors => (TokenColorPalette)_Site.Ide.tokenColorRegistry;
+			public TokenColorPalette TokenColors => _Site.Ide.tokenColorRegistry;
 
 			public bool ColorizeLog
 			{

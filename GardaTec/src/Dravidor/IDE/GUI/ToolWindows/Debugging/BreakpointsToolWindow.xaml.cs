@@ -163,7 +163,7 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				// InvalidateState reaches it.
 				breakpoint.AddListener(this);
 				RebuildBindingNodes();
-				((INamedNode<BreakpointNodeBase>)this).SetIsExpandedFromGUIThread(false, default(ExpandSource));
+				this.SetIsExpandedFromGUIThread(false, default(ExpandSource));
 			}
 
 			public override bool IsEnabled
