@@ -12,7 +12,7 @@ global using StatusReport = Dravidor.Core.Tools.StatusReport;
 global using ICommandArgs = Dravidor.ObjectSystem.ICommandArgs;
 global using EditorLineContext = IEditorLineContext;
 global using IEditorBar = IEditorAdornment;
-// The smart terminal's interfaces (0.cs IEditorHost, IChatCommandHandler; Interfaces.cs IProjectContext) name
+// The smart terminal's interfaces (IdeInterfaces.cs IEditorHost, IChatCommandHandler; Interfaces.cs IProjectContext) name
 // The terminal command model (src/TerminalCommandModel.cs) under these names.
 global using DocumentFilter = CommandSet;
 global using OpenDocumentInfo = LineRange;
@@ -39,7 +39,7 @@ global using GUIService = AppHost;
 // is the expression index (IEvaluationOptions).
 global using TraceModel = DravidorDevTools.FileFormats.TraceFiles.TraceModel;
 global using TraceReaderFactory = DravidorDevTools.Debugging.IEvaluationOptions;
-// Members of the workspace interfaces (0.cs, Interfaces.cs) that their implementers (MainController,
+// Members of the workspace interfaces (IdeInterfaces.cs, Interfaces.cs) that their implementers (MainController,
 // MainWorkspace, DebugSession, LinearRenderer) name by these types.
 global using WorkspaceServices = IApplicationServices;
 global using WorkspaceServiceSet = IMessageBus;
@@ -51,7 +51,7 @@ global using WatchEvaluationOptions = tww;
 // ProjectWorkspace, ProjectModelHub) derive the same base under this name: ctor(scope), SystematicNode, virtual Dispose.
 global using SearchBase = DocumentHostBase;
 // The project's per-service item (ProjectWorkspace.ProjectContext keeps them) and the workspace's
-// command source, under the names the workspace interfaces (0.cs, ProjectOwner) give them.
+// command source, under the names the workspace interfaces (IdeInterfaces.cs, ProjectOwner) give them.
 global using ProviderItem = IProjectItem;
 global using CommandCollection = IWorkspaceCommandSource;
 // How a session reaches the host it runs on: Dravidor's settings of a remote host (HostName, IsValid).
