@@ -3,7 +3,7 @@ using System.ComponentModel;
 using DravidorDevTools.Debugging;
 
 /// <summary>
-/// What the debugger's tool windows are built with (Workbench.Core registers them with these):
+/// What the debugger's tool windows are built with (ToolWindowManager registers them with these):
 /// the watch presets, the fixed expression sources (locals, auto-watches, globals, RTOS
 /// objects), the auto-watches the registers window marks, the debugger's views for the call
 /// stack window, and the graph sheets.

@@ -9,7 +9,7 @@ global using RegisterSetList = DravidorDevTools.Debugging.RegisterSetServices;
 global using WatchCreationMode = DravidorDevTools.Debugging.WatchEvaluationFlags;
 global using DebugValueChangedEventArgs = NodeChangedEventArgs;
 // The portable debugger windows' names for the IDE's services, as the workbench hands them over
-// (Workbench.Core: `new X.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), ...)`):
+// (ToolWindowManager: `new X.ModelImpl(request.Ide, _AuxiliaryWindows.AddChild(null, null), ...)`):
 // the IDE context, the command node of the window, the live watch settings, the graph sheets.
 global using IDebugToolWindowHost = IWorkspaceContext;
 global using IPortableWorkbenchHost = IWorkspaceContext;
