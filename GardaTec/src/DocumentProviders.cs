@@ -90,7 +90,7 @@ public class FileSystemDocumentProvider : DocumentHostBase
 				if (stream.Read(data, 0, data.Length) != data.Length)
 					throw new IOException("Failed to read " + path.ToString());
 
-				var text = Parser.Decode(data, out ParseOutput output);
+				var text = Parser.Decode(data, out System.Text.Encoding output);
 				return new DocumentInfo(new DocumentRecord(path, DocumentFlags.None, lastWriteTime), text);
 			}
 		}

@@ -4,10 +4,10 @@ using System.Text;
 /// <summary>Turns the bytes of a file into text, telling the encoding it found, so a save writes the same encoding back.</summary>
 public interface ITextSource2
 {
-	string Decode(byte[] data, out ParseOutput encoding);
+	string Decode(byte[] data, out Encoding encoding);
 
 	/// <summary>The encoding of new files and of files whose encoding was not detected.</summary>
-	ParseOutput GetDefaultEncoding();
+	Encoding GetDefaultEncoding();
 }
 
 /// <summary>
@@ -20,9 +20,9 @@ public class DefaultParser : ITextSource2
 	static readonly Encoding Utf8NoMark = new UTF8Encoding(false);
 	static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
 
-	public ParseOutput GetDefaultEncoding() => Utf8NoMark;
+	public Encoding GetDefaultEncoding() => Utf8NoMark;
 
-	public string Decode(byte[] data, out ParseOutput encoding)
+	public string Decode(byte[] data, out Encoding encoding)
 	{
 		data = data ?? Array.Empty<byte>();
 		int mark = DetectMark(data, out encoding);

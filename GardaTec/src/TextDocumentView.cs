@@ -263,7 +263,7 @@ public class TextDocumentView : DocumentHostBase, IDockableDocumentHost, IDocume
 	ITextAdapter _Adapter;
 	TextBuffer _Text;
 	IDocumentSession _SourceContext;
-	ParseOutput _DetectedEncoding;
+	System.Text.Encoding _DetectedEncoding;
 	FocusState _FocusState;
 	readonly IExternalChangeWatcher _Viewpoint;
 	readonly ISourceView _Site;

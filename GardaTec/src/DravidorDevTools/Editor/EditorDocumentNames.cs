@@ -8,7 +8,6 @@ global using DocumentEditor = TextBuffer;
 global using CheckpointContents = CheckpointParts;
 global using ServiceBackend = IProjectItem;
 global using ISettingsGroup = Dravidor.Core.Settings.IPresentableNode;
-global using ParseOutput = System.Text.Encoding;
 global using PollTimer = ITimerControl;
 global using EditorControl = Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter;
 global using EditorCapabilities = Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter;
