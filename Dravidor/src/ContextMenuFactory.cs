@@ -31,7 +31,7 @@ public class ContextMenuFactory
 					Items.Add(new EntryMenuItem(f, co));
 			}
 			else
-				Click += Con;
+				Click += OnEntryClick;
 		}
 
 		/// <summary>
@@ -40,7 +40,7 @@ public class ContextMenuFactory
 		/// </summary>
 		protected override Type StyleKeyOverride => typeof(MenuItem);
 
-		private void Con(object? sender, RoutedEventArgs e)
+		private void OnEntryClick(object? sender, RoutedEventArgs e)
 		{
 			// Action errors are shown as a message instead of escaping the UI event handler.
 			try

@@ -92,12 +92,12 @@ public class EnumIconCatalog : IRuleLookup
             // existing folder. A partial match, where remainder is shorter than the path, is
             // skipped.
             if(el!=null && remainder == parentDir.Length)
-                VirtualTreeHelpers.Instance.jkr(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.GetCurrentContext());
+                VirtualTreeHelpers.Instance.PopulateNodeFromModel(rootItem, rv, el, new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.GetCurrentContext());
         }
         // The tree file from the custom source is loaded after the set is registered, so merging
         // it can reach the new set.
         if (sourceInfo.HasSource())
-            LoadTreeFile(sourceInfo.wbi);
+            LoadTreeFile(sourceInfo.TreeFile);
 
         return rv;
     }
@@ -105,7 +105,7 @@ public class EnumIconCatalog : IRuleLookup
     public VirtualFileTree BuildVirtualTree()
     {
         var rv = new VirtualFileTree(false);
-        VirtualTreeHelpers.Instance.lkv(rv.GetRoot(), _iconFolder, null, VirtualTreeHelpers.GetCurrentContext());
+        VirtualTreeHelpers.Instance.CopyToFolder(rv.GetRoot(), _iconFolder, null, VirtualTreeHelpers.GetCurrentContext());
         rv.PruneEmptyFolders();
         return rv;
     }
@@ -125,7 +125,7 @@ public class EnumIconCatalog : IRuleLookup
         if (!File.Exists(fileName))
             return;
 
-        var vs = VirtualFileTree.iih(fileName, false);
+        var vs = VirtualFileTree.LoadFromFile(fileName, false);
         MergeTree(vs);
     }
 
@@ -134,7 +134,7 @@ public class EnumIconCatalog : IRuleLookup
         // The first merge creates the root. Later merges accumulate into the same root.
         if (rootItem == null)
             rootItem = new VirtualFileTree(false);
-        v.xdr(rootItem);
+        v.CopyTo(rootItem);
 
         VirtualTreeHelpers.Instance.BindToFolder(rootItem, _iconFolder, rootItem.GetRoot(), new VirtualFileTree.TreeChangeHandler(rootItem), VirtualTreeHelpers.GetCurrentContext());
     }
@@ -322,7 +322,7 @@ public class EnumIconCatalog : IRuleLookup
                         var ctx = resolver;
                         // Unknown variables resolve to the default value of the lookup. The
                         // resolver is read each time the lambda runs.
-                        downloadable = VariableSubstitutor.Substitute(downloadable, VariableSubstitutor.mfx, (name) => ctx?.Entries?.GetOrDefault(name));
+                        downloadable = VariableSubstitutor.Substitute(downloadable, VariableSubstitutor.VariableSyntax, (name) => ctx?.Entries?.GetOrDefault(name));
                     }
                     bool ProcessAnimation()
                     {

@@ -7,7 +7,7 @@ using Dravidor.Core.Tools;
 /// </summary>
 public interface CancelFlag
 {
-	bool dv();
+	bool WasCancelled();
 }
 
 /// <summary>
@@ -16,15 +16,15 @@ public interface CancelFlag
 /// </summary>
 public interface CancellationRegistration
 {
-	IDisposable wh(Action onCancel, bool flag = false);
+	IDisposable RegisterCancelCallback(Action onCancel, bool flag = false);
 }
 
 /// <summary>
 /// What a background job is given: the cancellation it must honour, a way to report its status
-/// (xf), and the dispatcher of the UI thread that its results go back to.
+/// (ReportProgress), and the dispatcher of the UI thread that its results go back to.
 /// </summary>
 public interface TaskContext : CancelFlag, CancellationRegistration
 {
 	ActionScheduler Dispatcher { get; }
-	void xf(StatusReport report);
+	void ReportProgress(StatusReport report);
 }

@@ -49,7 +49,7 @@ public class ThemedSettingsWrapper : ReflectedSettingChunkWrapper, ISettingsWrap
 
     public void NotifyImportCompleted()
     {
-        (Object as xvj)?.OnImportCompleted();
+        (Object as INotifyImportCompleted)?.OnImportCompleted();
     }
 
     /// <summary>

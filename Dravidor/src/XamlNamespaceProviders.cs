@@ -42,7 +42,7 @@ public partial class XamlNamespaceProviders
         // Deferred entries run their factory on first lookup, not here. A bad factory shows up
         // only when "HorizontalItemsPanel" is first requested.
         target.AddDeferred("HorizontalItemsPanel", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&CommonResources.CreateItemsPanel, context));
-        context.ihp();
+        context.PopParent();
         context.Completion.Complete();
     }
 
@@ -98,7 +98,7 @@ public partial class XamlNamespaceProviders
         target.Add("SubSettingMargin", new Thickness(25d, 2d, 0d, 2d));
         target.AddDeferred("ProgressIcons", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConstantsFactories.CreateProgressAnimation, context));
         target.AddDeferred("DeleteItemButton", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConstantsFactories.CreateComboBoxTemplate, context));
-        context.ihp();
+        context.PopParent();
         context.Completion.Complete();
     }
 
@@ -170,7 +170,7 @@ public partial class XamlNamespaceProviders
         target.AddDeferred("EnumToBrushConverter", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConverterFactories.CreateEnumToBrush, context));
         target.AddDeferred("BoldWhenEquals", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConverterFactories.CreateStringToFontWeight, context));
         target.AddDeferred("BoldWhenTrue", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ConverterFactories.CreateBoolToFontWeight, context));
-        context.ihp();
+        context.PopParent();
         context.Completion.Complete();
     }
 
@@ -195,7 +195,7 @@ public partial class XamlNamespaceProviders
         context.PushParent(current);
         // Deferred, so the theme is built only when the first SettingsGroupBox asks for it.
         current.AddDeferred(typeof(SettingsGroupBox), XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&SettingsGroupBoxThemeFactories.CreateSettingsGroupBoxTheme, context));
-        context.ihp();
+        context.PopParent();
         context.Completion.Complete();
     }
 
@@ -218,7 +218,7 @@ public partial class XamlNamespaceProviders
         var current = root;
         context.PushParent(current);
         current.AddDeferred("StringListEditor", XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((IntPtr)(delegate* <global::System.IServiceProvider, object>)&ListEditorStringResourcesUri.CreateDataTemplate, context));
-        context.ihp();
+        context.PopParent();
         context.Completion.Complete();
     }
 

@@ -42,7 +42,7 @@ namespace Dravidor.LanguageDriver.CSharp
         public IDocumentationEditor CreateSession(IEditSession session, ISourceScanner scanner) => new CSharpEditorSession(this, session, scanner);
         public string GetDriverId() => DriverId;
 
-        string IndexSettings.zz() => DriverId;
+        string IndexSettings.GetLanguageID() => DriverId;
         string IndexSettings.GetLanguageName() => LanguageName;
         Type IndexSettings.GetTokenTypeEnum() => TokenType;
         /// <summary>The colours of the token kinds are kept under the language's name.</summary>
@@ -56,7 +56,7 @@ namespace Dravidor.LanguageDriver.CSharp
     {
         CompilationUnitSyntax _tree;
         SourceCode _source;
-        readonly ISemanticOutlineNode[] _tlns;
+        readonly ISemanticOutlineNode[] _TopLevelNodes;
         readonly ISemanticOutlineParser Service;
         readonly int _sourceVersion;
         internal List<ReconstructedCSharpOutlineNode> Entries = new List<ReconstructedCSharpOutlineNode>();
@@ -93,7 +93,7 @@ namespace Dravidor.LanguageDriver.CSharp
             // Consecutive AutoExpandingOutlineNode entries are folded into one
             // TopLevelOutlineNode; the nodes stay in source order and the group takes this
             // outline's null parent.
-            _tlns = GroupNodes(tlns, null);
+            _TopLevelNodes = GroupNodes(tlns, null);
             // Highlighting spans are pushed only after every node has been created, because each
             // TryCreate call appends to the shared list.
             source.SetHighlightingSpans(highlightingSpans, HighlightingSource.SemanticOutline);
@@ -102,7 +102,7 @@ namespace Dravidor.LanguageDriver.CSharp
         {
             return OutlineNodeGrouping.GroupConsecutive<ISemanticOutlineNode>(nodes, n => n is AutoExpandingOutlineNode, group => new TopLevelOutlineNode(this, Parent, group));
         }
-        public ISemanticOutlineNode[] TopLevelNodes => _tlns;
+        public ISemanticOutlineNode[] TopLevelNodes => _TopLevelNodes;
         public ISemanticOutlineParser Parser => Service;
         public string AILanguageHint => "csharp";
         public int SourceVersion => _sourceVersion;

@@ -470,7 +470,7 @@ public class AIEditingEngine : DocumentHostBase
             {
                 for (int i = 2;; i++)
                 {
-                    string newName = NameSanitizer.phb(name) + string.Format("_{0}", i) + NameSanitizer.GetExtension(name);
+                    string newName = NameSanitizer.GetPathWithoutExtension(name) + string.Format("_{0}", i) + NameSanitizer.GetExtension(name);
                     if (!existingNames.Contains(newName) && !addedNames.Contains(newName))
                     {
                         name = newName;
@@ -516,7 +516,7 @@ public class AIEditingEngine : DocumentHostBase
         return result.ToArray();
     }
 
-    public AdvancedPromptTemplate GetPromptTemplate(ScopedAIEditingRequest so) => AdvancedPromptTemplates.kvm(so.TemplateID)?.GetValue() ?? throw new Exception("Unknown prompt template: " + so.TemplateID);
+    public AdvancedPromptTemplate GetPromptTemplate(ScopedAIEditingRequest so) => AdvancedPromptTemplates.FindByKey(so.TemplateID)?.GetValue() ?? throw new Exception("Unknown prompt template: " + so.TemplateID);
 
     public IEditButtonModel CreateEditButtonModel(DocumentPath file) => new AIEditButton.ModelImpl(this, file);
 
@@ -576,7 +576,7 @@ public class AIEditingEngine : DocumentHostBase
     /// </summary>
     internal ToolRouter<IDEControlCallContext> BuildControlRouter(string[] capabilities, MessageSeverity2 severity)
     {
-        var router = new udo().CreateBuilder<IDEControlCallContext>();
+        var router = new ToolRouterFactory().CreateBuilder<IDEControlCallContext>();
         foreach (string capability in capabilities ?? new string[0])
         {
             if (capability == "debugger:run")

@@ -75,7 +75,7 @@ public partial class AiEditSession : NotifyPropertyChangedImpl, IAiSessionHost, 
 
 	private void OnContextEvent(object sender, SettingsChangedEventArgs e)
 	{
-		if (e is SettingsChangedEventArgs.lto)
+		if (e is SettingsChangedEventArgs.DocumentsReplaced)
 			ReloadSession();
 	}
 

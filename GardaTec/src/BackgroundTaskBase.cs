@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// The cancellation signal of a background job. dv() tells whether the job was cancelled;
-/// wh() registers a callback that runs when it is (at once, when the flag is set and the job
+/// The cancellation signal of a background job. WasCancelled() tells whether the job was cancelled;
+/// RegisterCancelCallback() registers a callback that runs when it is (at once, when the flag is set and the job
 /// is already cancelled); Cancel() and Cancel() raise the signal once, running each callback once.
 /// Jobs derive from it (or hold one) to implement CancelFlag and CancellationRegistration.
 /// </summary>
@@ -15,12 +15,12 @@ public class BackgroundTaskBase : CancelFlag, CancellationRegistration
 
 	public bool IsCancelled => _Cancelled;
 
-	public bool dv() => _Cancelled;
+	public bool WasCancelled() => _Cancelled;
 
 	/// <summary>True when the job was stopped: what a job checks before committing its result.</summary>
 	public bool CheckIfStopped() => _Cancelled;
 
-	public IDisposable wh(Action onCancel, bool flag = false)
+	public IDisposable RegisterCancelCallback(Action onCancel, bool flag = false)
 	{
 		if (onCancel == null)
 			throw new ArgumentNullException(nameof(onCancel));

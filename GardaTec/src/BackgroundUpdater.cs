@@ -201,7 +201,7 @@ class BackgroundUpdater : IDisposable
             owner.LastError = report;
         }
 
-        public void xf(StatusReport report) => ReportError(report);
+        public void ReportProgress(StatusReport report) => ReportError(report);
 
         internal bool TryAbort()
         {

@@ -198,7 +198,7 @@ public class ModelServerConnection : IDisposable
 
     public ChatResult SendChat(string modelName, ChatMessageBase[] inputMessages, TaskContext progress, Action<ChatChunk> chunkReporter)
     {
-        using (progress?.wh(Close, false))
+        using (progress?.RegisterCancelCallback(Close, false))
         {
             var msb = new MemoryStream();
             var bw = new BinaryWriter(msb);

@@ -92,7 +92,7 @@ public class ChunkedRowStore : ChunkedStreamBase
 	{
 		// If the format is unchanged, nothing happens. Otherwise every chunk's row count and
 		// FirstRow is recomputed, and the version bump makes earlier cursors stale.
-		if (IWordFormat.iab(format, _format))
+		if (IWordFormat.HaveSameLayout(format, _format))
 			return;
 		_format = format;
 		_bytesPackedTogether = format.GetRowSize() > 0 ? format.GetRowSize() : 1;

@@ -556,7 +556,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 				// even if no further discovery event arrives.
 				_provider._throttle.Trigger(true);
 
-				if (((CancelFlag)context).dv())
+				if (((CancelFlag)context).WasCancelled())
 					return;
 
 				// A result value is treated as a sign that the result set was cut off, and

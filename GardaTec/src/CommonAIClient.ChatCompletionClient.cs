@@ -265,7 +265,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 
 					// Cancellation is checked once per line read, so a stalled stream is not
 					// interrupted here.
-					if (((CancelFlag)source.Owner)?.dv() == true)
+					if (((CancelFlag)source.Owner)?.WasCancelled() == true)
 						throw new OperationCanceledException();
 
 					if (parameters.UseStreamingMode)
@@ -294,7 +294,7 @@ public class AIServiceChatClient : IChatCompletionClient, IDisposable
 
 							if (TimeHelper.WasTimeoutExceeded(lastProgressReported, 500))
 							{
-								source.Owner?.xf(new StatusReport(string.Format("{0} ({1} chunks received)...", initialStatus, chunkCount), -1));
+								source.Owner?.ReportProgress(new StatusReport(string.Format("{0} ({1} chunks received)...", initialStatus, chunkCount), -1));
 								// The timer is reset only after a report is sent.
 								lastProgressReported = DateTime.Now;
 							}

@@ -121,7 +121,7 @@ public partial class ModelConfigViewModel : NotifyPropertyChangedImpl
 
         _ConfigurationEntries = config.ToArray();
         OnPropertyChanged(nameof(ConfigurationEntries));
-        a_Progress.xf(null);
+        a_Progress.ReportProgress(null);
     }
 
     /// <summary>

@@ -129,7 +129,7 @@ internal class DebugCommandRunner
                     return null;
                 }
             }
-            _context.Thread.xf(new StatusReport("Controlling debugger...", -1.0));
+            _context.Thread.ReportProgress(new StatusReport("Controlling debugger...", -1.0));
             IDebugCallContext<IDEControlCallContext>[] contexts = _context.Contexts ?? Array.Empty<IDebugCallContext<IDEControlCallContext>>();
             bool resumed = false;
             List<PendingOperation> pendingOperations = new List<PendingOperation>();
@@ -154,7 +154,7 @@ internal class DebugCommandRunner
                         // against no longer exists.
                         FlushPendingOperations(pendingOperations, session);
                         _dispatcher.Invoke(new Action(() => session.ResumeWithCommand(holder)));
-                        _context.Thread.xf(new StatusReport("AI is waiting for the next debugger event", -1.0));
+                        _context.Thread.ReportProgress(new StatusReport("AI is waiting for the next debugger event", -1.0));
                         // The session handler is exchanged after every resume. The old reference
                         // must not be used from here on, and null means no session is left to
                         // continue with, so the loop ends.
@@ -217,7 +217,7 @@ internal class DebugCommandRunner
                                     // whether the model has already been sent this same stack. If
                                     // it has, a short reply goes out instead of the frames, and
                                     // the full text is sent again only after the state changes.
-                                    int hashCode = snapshot.nxy();
+                                    int hashCode = snapshot.ComputeContentHash();
                                     if (_context.Options?.ContainsForKey(hashCode, index) ?? false)
                                     {
                                         queryStackFrames.CallObject.CompleteWithText("Call stack is already up to date.", ToolCompletionStatus.Success);

@@ -26,7 +26,7 @@ public class DebugEventHandler : TraceSchema
 		public Evaluator GetEvaluator(int threadIndex, int frameIndex) => new RecordedFrame(_Entries.Where(e => e.ThreadIndex == threadIndex && e.FrameIndex == frameIndex).ToArray());
 
 		/// <summary>A debug-stop event records no type definitions, so no type's location is found in it.</summary>
-		public ExpressionPath? bv(TypeInfo type) => null;
+		public ExpressionPath? GetTypeLocation(TypeInfo type) => null;
 	}
 
 	/// <summary>The recorded expressions of one frame, as text values.</summary>

@@ -11,24 +11,24 @@ public class DebugExpressionContext
 {
 	public readonly DebuggerSession Session;
 	public readonly PreferenceHolder<DebuggerExpressionSettings> ExpressionSettings;
-	public readonly PreferenceStore<DebuggerExpressionPreferences> wey;
+	public readonly PreferenceStore<DebuggerExpressionPreferences> ExpressionPreferences;
 	ContextMenu _PopupContextMenu;
 
 	public DebugExpressionContext(DebuggerSession session, PreferenceHolder<DebuggerExpressionSettings> expressionSettings, PreferenceStore<DebuggerExpressionPreferences> expressionPreferences)
 	{
 		Session = session;
 		ExpressionSettings = expressionSettings;
-		wey = expressionPreferences;
+		ExpressionPreferences = expressionPreferences;
 	}
 
 	public DebuggerSession Api => Session;
 
-	public PreferenceHolder<DebuggerExpressionPreferences> PreferenceItem => wey;
+	public PreferenceHolder<DebuggerExpressionPreferences> PreferenceItem => ExpressionPreferences;
 
 	/// <summary>
 	/// The formatting of the normal or the extended form, as the preferences choose.
 	/// </summary>
-	public PortableValueFormattingOptions GetFormattingOptions() => ExpressionSettings.Value.GetEffectiveFormattingOptions(wey.Value.UseExtendedFormat);
+	public PortableValueFormattingOptions GetFormattingOptions() => ExpressionSettings.Value.GetEffectiveFormattingOptions(ExpressionPreferences.Value.UseExtendedFormat);
 
 	/// <summary>
 	/// Remembers the context menu that the expression views fill, so that a popup can tell whether

@@ -49,7 +49,7 @@ public static class DebugExpressionHelper
 		public AddressScope Scope { get; }
 
 		/// <summary>The instruction's address, or null for a line without an instruction.</summary>
-		public AddressInfo GetRange() => Address.HasValue ? new wcy(Address) : null;
+		public AddressInfo GetRange() => Address.HasValue ? new KnownAddressInfo(Address) : null;
 
 		/// <summary>Where the instruction comes from, or null when that is not known.</summary>
 		public InstructionSource GetBreakpointInfo() => Address.HasValue ? SourceLocation : null;

@@ -28,7 +28,7 @@ public class DebugExpressionMenuBuilder
 		// reused on every open.
 		_context.SetPopupContextMenu(m);
 
-		// True only when at least one current item yields a non-null GetLiveMemorySource(); a null es() result
+		// True only when at least one current item yields a non-null GetLiveMemorySource(); a null GetLiveMemorySource() result
 		// counts as false. This gates the Live Watch entry and is passed to twc1 for the graph
 		// expression.
 		var isCDebugger = _context.Session?.DebugEngines?.OfType<ExpressionValueItem>().Select(it => it.GetLiveMemorySource()).Any(it => it != null) ??
@@ -38,10 +38,10 @@ public class DebugExpressionMenuBuilder
 
 		// The toggle flips the stored preference, then marks it unsaved and raises a change
 		// notification so views holding the preference redraw and the value gets persisted.
-		m.Items.Add(CheckItem(_context.ExpressionSettings.Value.ExtendedValueFormatName, _context.wey.Value.UseExtendedFormat, () =>
+		m.Items.Add(CheckItem(_context.ExpressionSettings.Value.ExtendedValueFormatName, _context.ExpressionPreferences.Value.UseExtendedFormat, () =>
 		{
-			_context.wey.MarkUnsaved().UseExtendedFormat = !_context.wey.Value.UseExtendedFormat;
-			_context.wey.NotifyValueChanged();
+			_context.ExpressionPreferences.MarkUnsaved().UseExtendedFormat = !_context.ExpressionPreferences.Value.UseExtendedFormat;
+			_context.ExpressionPreferences.NotifyValueChanged();
 		}));
 
 		// Written as "== true" so a null node skips the entry instead of throwing.
@@ -98,16 +98,16 @@ public class DebugExpressionMenuBuilder
 			}
 
 			// Address-only nodes skip these entries, since both need an address and size from
-			// iff().
+			// WithAddressAndSize().
 			if (!node.HasFlag(NodeFlag.AddressOnly))
 			{
 				m.Items.Add(Item($"View '{node.Name}' in Memory Window",
-					() => node.iff((address, size) =>
+					() => node.WithAddressAndSize((address, size) =>
 					{
 						_context.Session.Navigator.ShowMemory(address, size, node.Name);
 					})));
 
-				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.iff((address, size) =>
+				m.Items.Add(Item($"Hardware breakpoint when '{node.Name}' changes", () => node.WithAddressAndSize((address, size) =>
 					{
 						// The size is narrowed to int for the breakpoint call.
 						_context.Session.Navigator.CreateDataBreakpoint(address, (int)size);
@@ -135,7 +135,7 @@ public class DebugExpressionMenuBuilder
 			}
 
 
-			var numericRadix = node.zbd() as FormatProvider;
+			var numericRadix = node.Value as FormatProvider;
 			if (numericRadix != null)
 			{
 				var formats = numericRadix.GetChoices();
@@ -151,8 +151,8 @@ public class DebugExpressionMenuBuilder
 						var mi = CheckItem(format.GetName(), numericRadix.GetSelectedKey() == format.GetKey(), () =>
 						{
 							node.SelectNumericFormat(numericRadix, format);
-							_context.wey.MarkUnsaved();
-							_context.wey.NotifyValueChanged();
+							_context.ExpressionPreferences.MarkUnsaved();
+							_context.ExpressionPreferences.NotifyValueChanged();
 						});
 						miFormats.Items.Add(mi);
 					}

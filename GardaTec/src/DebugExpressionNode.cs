@@ -52,9 +52,6 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	public ValueInfo GetEvaluatedValue() => _Value?.Value;
 	public bool IsEvaluated() => GetEvaluatedValue() != null && !HasFlag(NodeFlag.Evaluating | NodeFlag.Awaiting);
 
-	/// <summary>The value itself, for the callers that read its address or format.</summary>
-	public object zbd() => _Value;
-
 	/// <summary>The full expression of the node, from its root; null when it cannot be built.</summary>
 	public string GetFullName() => (_Value as ValueNodeBase)?.FullName ?? Expression;
 	public string FullName => GetFullName();
@@ -68,7 +65,7 @@ public class DebugExpressionNode : IDisposable, System.ComponentModel.INotifyPro
 	/// <summary>
 	/// Calls the action with the value's address and size, when both are known.
 	/// </summary>
-	public void iff(Action<ulong, long> action)
+	public void WithAddressAndSize(Action<ulong, long> action)
 	{
 		var address = GetAddress();
 		ulong? size = (_Value as ValueNodeBase)?.Size;

@@ -255,8 +255,6 @@ public static class DebugInfo
 		/// The file slot as readers of recorded events count it: one-based, 0 for no file.
 		/// </summary>
 		public int OneBasedFileIndex => FileIndex + 1;
-		public string pwf => Arguments;
-		public IFrameDetails rme => Details;
 	}
 
 	/// <summary>

@@ -104,7 +104,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
         }
         _session.Reset();
         using var handles = new ManualResetEvent(false);
-        using (context.wh(() => handles.Set(), false))
+        using (context.RegisterCancelCallback(() => handles.Set(), false))
             while (true)
             {
                 // The 500 ms timeout lets the loop poll whether the debugger is still active; a

@@ -489,7 +489,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// </summary>
 	public DebugValue EvaluateWatch(WatchExpressionRequest expr, WatchEvaluationFlags a3)
 	{
-		var res = _StackSession?.Evaluator?.Evaluate(expr, new tww(a3), _StackSession?.CurrentStack?.CurrentSource);
+		var res = _StackSession?.Evaluator?.Evaluate(expr, new WatchEvaluationOptions(a3), _StackSession?.CurrentStack?.CurrentSource);
 		if (res != null)
 			return res;
 

@@ -239,7 +239,7 @@ internal class DebuggerControlSession : IAISessionController, IDisposable
             // debugger is no longer active.
             while (_Owner._Handler == null || _Owner._Handler == previous)
             {
-                if (context.dv())
+                if (context.WasCancelled())
                     break;
                 _Owner._HandlerAvailable.WaitOne(100);
                 if (!_Owner.DebuggerState.IsActive)

@@ -2,7 +2,7 @@ using System.Windows;
 
 /// <summary>
 /// Registers a WPF dependency property of type T on the owner class and is the typed handle on it
-/// (Register/ufz give this handle, Create the DependencyPropertyEx form of it).
+/// (Register gives this handle, Create the DependencyPropertyEx form of it).
 /// </summary>
 public class DependencyPropertyBuilder<T> : DependencyPropertyHandle<T>
 {
@@ -14,8 +14,6 @@ public class DependencyPropertyBuilder<T> : DependencyPropertyHandle<T>
         => DependencyProperty.Register(name, typeof(T), typeof(TOwner), new FrameworkPropertyMetadata(defaultValue, (FrameworkPropertyMetadataOptions)flags));
 
     public static DependencyPropertyBuilder<T> Register<TOwner>(string name, T defaultValue, PropertyFlags flags) => new DependencyPropertyBuilder<T>(DoRegister<TOwner>(name, defaultValue, flags));
-
-    public static DependencyPropertyBuilder<T> ufz<TOwner>(string name, T defaultValue, PropertyFlags flags) => Register<TOwner>(name, defaultValue, flags);
 
     public static DependencyPropertyEx<T> Create<TOwner>(string name, T defaultValue, PropertyFlags flags) => new DependencyPropertyEx<T>(DoRegister<TOwner>(name, defaultValue, flags));
 

@@ -16,7 +16,7 @@ public class DocumentPositionProvider : ITextSource, ITextSelection, ITextCaret,
 
 	public SourceCoordinates GetCaretCoordinates()
 	{
-		return host.wt().GetCaret();
+		return host.GetView().GetCaret();
 	}
 
 	public int LineCount => host.GetTextBuffer().GetLineCount();

@@ -15,7 +15,7 @@ partial class DocumentSearchModel
 
         presentableControl = context.GetSearchView(this) ?? throw new Exception("Failed to create the search presenter");
         ErrorReporter.RegisterCommandTarget(SystematicNode, new DocumentSearchOverlayCommandTarget(this), default(CommandFlags));
-        context.Navigation.wt().AddSelectionHandler(this.OnSelectionChanged);
+        context.Navigation.GetView().AddSelectionHandler(this.OnSelectionChanged);
     }
 
     private void OnSelectionChanged(object? sender, SelectionChangedArgs2 e)
@@ -27,6 +27,6 @@ partial class DocumentSearchModel
     public override void Dispose()
     {
         base.Dispose();
-        context.Navigation.wt().RemoveSelectionHandler(OnSelectionChanged);
+        context.Navigation.GetView().RemoveSelectionHandler(OnSelectionChanged);
     }
 }

@@ -293,7 +293,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             return;
         }
 
-        var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.wt().GetCaret(), context.Navigation.wt().GetSelection());
+        var result = session.FindMatch(backward.GetValueOrDefault(), context.Navigation.GetView().GetCaret(), context.Navigation.GetView().GetSelection());
         if (!result.Found)
         {
             if (SearchScope != TextSearchScope.Document)
@@ -318,8 +318,8 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
             return;
         }
 
-        context.Navigation.wt().SetSelection(result.Match);
-        context.Navigation.wt().MoveCaretTo(result.Match.InclusiveStart, jnb.MoveToTop);
+        context.Navigation.GetView().SetSelection(result.Match);
+        context.Navigation.GetView().MoveCaretTo(result.Match.InclusiveStart, CaretScrollMode.MoveToTop);
         // Marks the session current so the caret move this causes does not reset the
         // selected-match cycle.
         session.SetUpToDate(true);
@@ -410,7 +410,7 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
         if (searchMode == SearchMode.None)
         {
-            var sel = context.Navigation.wt().GetSelection();
+            var sel = context.Navigation.GetView().GetSelection();
             if (sel.IsValid && sel.IsSameLine)
             {
                 try
@@ -528,12 +528,12 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
         }
 
         #region Scan for the first range after the caret or start from the top
-        var cr = context.Navigation.wt().GetCaret();
+        var cr = context.Navigation.GetView().GetCaret();
 
         // Starting after the selection end skips the match just replaced and selected, so it is
         // not replaced twice.
-        if (context.Navigation.wt().GetSelection().IsValid && context.Navigation.wt().GetSelection().ExclusiveEnd > cr)
-            cr = context.Navigation.wt().GetSelection().ExclusiveEnd;
+        if (context.Navigation.GetView().GetSelection().IsValid && context.Navigation.GetView().GetSelection().ExclusiveEnd > cr)
+            cr = context.Navigation.GetView().GetSelection().ExclusiveEnd;
 
         int cl = 0;
 
@@ -570,8 +570,8 @@ public partial class DocumentSearchModel : ToolWindowModelBase, IOverlayContent,
 
         var ed = context.Navigation.GetTextBuffer().ApplyEditBatch(new SearchEditContext(), new[] { new TextEdit(rngs[cl], replace, default(ReplaceMode)) });
         // Selects the new text; ed is taken as the end of the replaced span.
-        context.Navigation.wt().SetSelection(new SourceRange(rngs[cl].InclusiveStart, ed));
-        context.Navigation.wt().SetCaret(rngs[cl].InclusiveStart);
+        context.Navigation.GetView().SetSelection(new SourceRange(rngs[cl].InclusiveStart, ed));
+        context.Navigation.GetView().SetCaret(rngs[cl].InclusiveStart);
 
         // Only the first replacement of a pass sets the anchor; while it is valid it keeps the
         // start point for wrap detection.

@@ -52,7 +52,7 @@ public class DocumentSearchProvider : DocumentHostBase {
 
     internal DocumentInfo[] GetFileParts(DocumentPath path) => mainWorkspace.globalEditTracker.GetDocuments(path, false);
 
-    public IDocumentContainer[] GetSourceFiles() => mainWorkspace.workspace.kou;
+    public IDocumentContainer[] GetSourceFiles() => mainWorkspace.workspace.ProjectObjects;
 
     /// <summary>
     /// Loads the file subject to the workspace's searchable file size limit.
@@ -99,7 +99,7 @@ public class DocumentSearchProvider : DocumentHostBase {
 
         EditorDocument5 Navigation { get; }
 
-        ekn Theme { get; }
+        AdvancedEditorPresenter Theme { get; }
 
         IActivatable Toolbar { get; }
 

@@ -47,7 +47,7 @@ internal class EditableDocument : StructuredEditingContext
         }
     }
 
-    public void ApplyEdit(rki edit)
+    public void ApplyEdit(IOverlayContent edit)
     {
         languageService.ActiveSession?.ShowPopup(edit);
     }
@@ -119,7 +119,7 @@ internal class EditableDocument : StructuredEditingContext
             // is set.
             if (ep.Indentation.IndentSize > 0)
                 content.NormalizeIndentation(ep);
-            return document.Context2.BeginSession(content.gzm(document.GetDocumentText(), document.FilePath.FullPath), outline);
+            return document.Context2.BeginSession(content.ToChangeSet(document.GetDocumentText(), document.FilePath.FullPath), outline);
         }
 
         public StructurallyEditableDocumentCheckpoint CreateCheckpoint(CheckpointParts parts)
@@ -127,7 +127,7 @@ internal class EditableDocument : StructuredEditingContext
             // The text and the outline are captured only when their flags are set in parts;
             // otherwise they stay null in the checkpoint.
             string t = null;
-            if ((parts & CheckpointParts.rs) != 0)
+            if ((parts & CheckpointParts.Text) != 0)
                 t = document.GetDocumentText();
             RootedSemanticOutlineNode[] nodes = null;
             if ((parts & CheckpointParts.Outline) != 0)

@@ -9,18 +9,18 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	{
 		// The caret and selection of the editor are passed on as this view's events.
 		document.GetCaret().CaretMoved += (sender, e) => CoordinatesChanged?.Invoke(e.Position);
-		document.wt().AddSelectionHandler((sender, e) => SelectionChanged?.Invoke(this, e));
+		document.GetView().AddSelectionHandler((sender, e) => SelectionChanged?.Invoke(this, e));
 	}
 
 	public SourceRange SelectionRange
 	{
 	  get
 	  {
-		return this.host.wt().GetSelection();
+		return this.host.GetView().GetSelection();
 	  }
 	  set
 	  {
-		this.host.wt().SetSelection(value);
+		this.host.GetView().SetSelection(value);
 	  }
 	}
 
@@ -37,7 +37,7 @@ public class EditorDocument3 : DocumentPositionProvider, IEditorSelection, ICare
 	[System.Runtime.CompilerServices.SpecialName]
 	void ICaretPosition.SetCaret(SourceCoordinates coordinates)
 	{
-		host.wt().SetCaret(coordinates);
+		host.GetView().SetCaret(coordinates);
 	}
 
 	public event EventHandler<ValueChangedArgs> ErrorReported;

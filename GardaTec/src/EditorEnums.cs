@@ -39,17 +39,17 @@ public enum TaggedLineKind
 	Deleted,
 }
 
-/// <summary>The parts of a document a checkpoint keeps: rs its text, Outline its outline.</summary>
+/// <summary>The parts of a document a checkpoint keeps: Text its text, Outline its outline.</summary>
 [Flags]
 public enum CheckpointParts
 {
 	None = 0,
-	rs = 1,
+	Text = 1,
 	Outline = 2,
 	/// <summary>Only the undo state (always captured).</summary>
 	UndoStateOnly = None,
 	/// <summary>The text and the outline as well.</summary>
-	Full = rs | Outline,
+	Full = Text | Outline,
 }
 
 /// <summary>A navigation key that the search overlay handles.</summary>

@@ -27,7 +27,7 @@ public interface Evaluator
 	IDeferredResult<DebugValue[]> BeginEvaluate(ExpressionOptions options) => new CompletedResult<DebugValue[]>(Evaluate(options)?.GetValues() ?? Array.Empty<DebugValue>());
 
 	/// <summary>Evaluates one watch expression.</summary>
-	DebugValue EvaluateWatchExpression(WatchExpressionRequest request, tww scoping)
+	DebugValue EvaluateWatchExpression(WatchExpressionRequest request, WatchEvaluationOptions scoping)
 	{
 		var values = Evaluate(new ExpressionOptions.Expressions(new[] { request }))?.GetValues();
 		return values?.FirstOrDefault() ?? new TextDebugValue(request.UserFriendlyExpression, "The expression could not be evaluated", null, NodeFlag.Error);
@@ -219,9 +219,9 @@ public class RecordedNumberValue : DebugValue
 /// How a watch expression is evaluated (WatchEvaluationOptions is this name); the default
 /// evaluates it in the current frame of a running session.
 /// </summary>
-public readonly struct tww
+public readonly struct WatchEvaluationOptions
 {
-	public tww(WatchEvaluationFlags flags) => Flags = flags;
+	public WatchEvaluationOptions(WatchEvaluationFlags flags) => Flags = flags;
 
 	public WatchEvaluationFlags Flags { get; }
 }

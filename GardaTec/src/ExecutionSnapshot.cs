@@ -29,5 +29,5 @@ public class ExecutionSnapshot
 	/// <summary>
 	/// A hash of the current stacks, so an unchanged stack is not sent again.
 	/// </summary>
-	public int nxy() => _Info.ComputeContentHash();
+	public int ComputeContentHash() => _Info.ComputeContentHash();
 }

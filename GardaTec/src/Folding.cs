@@ -55,18 +55,18 @@ public partial class Folding
 	}
 
 	/// <summary>
-	/// A token kind as the symbol table stores it: the source that defines it (vgc: the name of
+	/// A token kind as the symbol table stores it: the source that defines it (Source: the name of
 	/// the enum or class of its colour value) and its name there (Name).
 	/// </summary>
 	public readonly struct SymbolInfo
 	{
 		public SymbolInfo(string source, string name)
 		{
-			vgc = source;
+			Source = source;
 			Name = name;
 		}
 
-		public readonly string vgc;
+		public readonly string Source;
 		public readonly string Name;
 
 		public static SymbolInfo Of(ChunkSource token)
@@ -163,9 +163,6 @@ public partial class Folding
 		public string GetText() => _Text;
 		public SymbolTable GetTokens() => _Layout == null ? null : _Symbols;
 
-		/// <summary>The same as GetBytes.</summary>
-		public byte[] tqy() => GetBytes();
-
 		/// <summary>The tokens, foldings and symbol table in the stored form (the text is not included).</summary>
 		public byte[] GetBytes()
 		{
@@ -212,7 +209,7 @@ public partial class Folding
 			foreach (var entry in entries)
 			{
 				writer.Write(entry.Key);
-				writer.Write(entry.Value.vgc ?? "");
+				writer.Write(entry.Value.Source ?? "");
 				writer.Write(entry.Value.Name ?? "");
 			}
 		}

@@ -115,7 +115,7 @@ public class FileFilterSource
 }
 
 /// <summary>Where a step through a recorded trace goes; the default: to the next (or previous) event.</summary>
-public enum vko
+public enum TraceNavigationTarget
 {
 	AnyEvent,
 }

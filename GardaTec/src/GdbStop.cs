@@ -149,7 +149,7 @@ internal class GdbStop : IDebugSession
 			at = instructions.Count;
 		int first = Math.Max(0, range.Side == AddressSide.Before ? at - range.Count : range.Side == AddressSide.After ? at : at - range.Count / 2);
 		int count = range.Side == AddressSide.Before ? at - first : range.Count;
-		return new DisassemblyLine(instructions.Skip(first).Take(count).Select(i => new SourceRange2(i.Text("inst"), null, new wcy(i.Address("address")))).ToArray());
+		return new DisassemblyLine(instructions.Skip(first).Take(count).Select(i => new SourceRange2(i.Text("inst"), null, new KnownAddressInfo(i.Address("address")))).ToArray());
 	}
 
 	public AddressInfo ResolveAddress(AddressExpression address, bool includeAll)

@@ -44,7 +44,7 @@ internal class GenericLLMClient : IChatCompletionClient, IDisposable
 
 		public ChatExchange Read(IDocumentSource source)
 		{
-			source.Owner.xf(new StatusReport("Connecting to language model server...", -1));
+			source.Owner.ReportProgress(new StatusReport("Connecting to language model server...", -1));
 
 			var sb = new StringBuilder();
 
@@ -61,7 +61,7 @@ internal class GenericLLMClient : IChatCompletionClient, IDisposable
 				total += m.Index;
 				if (TimeHelper.WasTimeoutExceeded(lastTime, 500))
 				{
-					source.Owner?.xf(new StatusReport(string.Format("{0} is running ({1} tokens received)...", _model.Description, total), -1));
+					source.Owner?.ReportProgress(new StatusReport(string.Format("{0} is running ({1} tokens received)...", _model.Description, total), -1));
 					lastTime = DateTime.Now;
 				}
 			});

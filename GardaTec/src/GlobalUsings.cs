@@ -46,7 +46,6 @@ global using WorkspaceServiceSet = IMessageBus;
 global using WorkspaceSettings = IStatusBar;
 global using FormattingOptions = DravidorDevTools.Debugging.IEvaluationOptions;
 global using RenderContext = ICoordinateMapping;
-global using WatchEvaluationOptions = tww;
 // The services built on a node of the command tree (SymbolIndexService, DocumentLanguageService,
 // ProjectWorkspace, ProjectModelHub) derive the same base under this name: ctor(scope), SystematicNode, virtual Dispose.
 global using SearchBase = DocumentHostBase;

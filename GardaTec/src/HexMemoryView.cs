@@ -394,8 +394,8 @@ public class HexEditorDocument : DravidorDevTools.Editor.EditorDocument
 			if (_Source != null)
 			{
 				var format = Format;
-				if (_First == null || _StartSource != null || !IWordFormat.iab(_First.WordFormat, format))
-					_First = _Source.CreateCursor(new MemoryLocator(format, _First != null && IWordFormat.iab(_First.WordFormat, format) ? _First : null, _First == null && _StartSource == null ? 0.0 : null, _StartSource));
+				if (_First == null || _StartSource != null || !IWordFormat.HaveSameLayout(_First.WordFormat, format))
+					_First = _Source.CreateCursor(new MemoryLocator(format, _First != null && IWordFormat.HaveSameLayout(_First.WordFormat, format) ? _First : null, _First == null && _StartSource == null ? 0.0 : null, _StartSource));
 				for (var row = _First; row != null && rows.Count < RowsShown; row = row.Move(1))
 				{
 					rows.Add(row);

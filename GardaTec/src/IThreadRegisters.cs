@@ -30,6 +30,6 @@ public struct IThreadRegisters
 	public void SetStatus(string status) => _Status = status;
 	public void SetDescription(string description) => _Description = description;
 
-	public void cgy(int threadId) => _ThreadId = threadId;
+	public void SetThreadId(int threadId) => _ThreadId = threadId;
 	public void SetName(string name) => _Name = name;
 }

@@ -149,7 +149,7 @@ internal class IndexBuilder : ISymbolSet {
             for (int index = 0; index < documentPathArray.Length; ++index) {
                 DocumentPath documentPath = documentPathArray[index];
                 DocumentRecord record = lookup.GetFileInfo(documentPath);
-                if (!writer.tb(record))
+                if (!writer.IsCurrent(record))
                     pendingDocuments.Enqueue(documentPath);
             }
         } else {
@@ -233,7 +233,7 @@ internal class IndexBuilder : ISymbolSet {
                     throw new OperationCanceledException();
                 try {
                     DocumentInfo documentInfo = lookup.GetDocument(documentPath);
-                    IReconstructedSemanticOutline reconstructedSemanticOutline = ComputeOutline(documentInfo.sdf);
+                    IReconstructedSemanticOutline reconstructedSemanticOutline = ComputeOutline(documentInfo.Text);
                     // A null outline is skipped without a warning.
                     if (reconstructedSemanticOutline != null)
                         parsedFiles.Add(new ParsedFile {
@@ -277,7 +277,7 @@ internal class IndexBuilder : ISymbolSet {
             try {
                 // Only files whose extension the parser handles, and that the writer does not
                 // accept as current, are queued.
-                if (parserHost.MatchesExtension(path) && !writer.tb(lookup.GetFileInfo(path)))
+                if (parserHost.MatchesExtension(path) && !writer.IsCurrent(lookup.GetFileInfo(path)))
                     pendingDocuments.Enqueue(path);
             } catch (Exception ex) {
                 ReportError(ex, path);
@@ -337,7 +337,7 @@ internal class IndexBuilder : ISymbolSet {
 
         public bool IsCancelled => owner.CancelRequested;
 
-        public bool dv() => owner.CancelRequested;
+        public bool WasCancelled() => owner.CancelRequested;
     }
 
     private struct ParsedFile {

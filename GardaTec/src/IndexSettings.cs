@@ -8,7 +8,7 @@ using System;
 public interface IndexSettings
 {
 	/// <summary>The ID of the language.</summary>
-	string zz();
+	string GetLanguageID();
 	/// <summary>The name of the language as the user sees it.</summary>
 	string GetLanguageName();
 	/// <summary>The enum of the driver's token types, whose colours the user can set; null for none.</summary>

@@ -47,7 +47,6 @@ public struct IndexableName
 
 	/// <summary>The key the index finds the name by: its components joined with "::".</summary>
 	public string GetKey(KeyFormat format) => string.Join(Separator, Used);
-	public string zwe(KeyFormat format) => GetKey(format);
 
 	/// <summary>The name as shown: qualified (the components joined with <paramref name="separator"/>) or only its last component.</summary>
 	public string GetFullName(string separator, NameFormat format) => format == NameFormat.Qualified ? string.Join(separator, Used) : GetShortName();

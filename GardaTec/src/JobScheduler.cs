@@ -20,7 +20,7 @@ public class JobRunContext : CancelFlag
 
 	public bool IsCancellationRequested() => _Cancelled;
 
-	public bool dv() => _Cancelled;
+	public bool WasCancelled() => _Cancelled;
 
 	/// <summary>Throws OperationCanceledException when the job was cancelled.</summary>
 	public void CheckPoint()

@@ -17,7 +17,6 @@ public interface IOperation<T>
 {
 	bool IsBlocking { get; }
 	T Run(TaskContext context);
-	T ws(TaskContext context) => Run(context);
 }
 
 /// <summary>The request contexts that a source document hands to its backend: what the document was when the request was made.</summary>
@@ -52,7 +51,7 @@ public class ParseRequestData
 /// <summary>
 /// The backend of a document's language, created by its language driver for one document: its
 /// lexer, its snapshot of the parsed document, the handler of its requests, and what it does as
-/// the document is typed into and edited. The files also name it LanguageBackend and krp.
+/// the document is typed into and edited. The files also name it LanguageBackend.
 /// </summary>
 public interface ILanguageBackend : IDisposable
 {

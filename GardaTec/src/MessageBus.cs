@@ -18,7 +18,7 @@ public class MessageBus : HttpWebTools, IMessageBus
 	public Stream OpenStream(HttpRequest request, CancellationRegistration registration)
 	{
 		var flag = new CancelledFlag();
-		registration?.wh(flag.Set, true);
+		registration?.RegisterCancelCallback(flag.Set, true);
 		return DownloadStream(request, flag);
 	}
 
@@ -28,6 +28,6 @@ public class MessageBus : HttpWebTools, IMessageBus
 	{
 		volatile bool _Cancelled;
 		public void Set() => _Cancelled = true;
-		public bool dv() => _Cancelled;
+		public bool WasCancelled() => _Cancelled;
 	}
 }

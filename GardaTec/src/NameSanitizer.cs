@@ -155,7 +155,7 @@ public static class NameSanitizer
 	public static string GetExtension(string path) => Dravidor.Core.Tools.FileNameHelper.GetExtension(path);
 
 	/// <summary>The path without the extension of its last component: "src/a.c" gives "src/a".</summary>
-	public static string phb(string path) => path.Substring(0, path.Length - GetExtension(path).Length);
+	public static string GetPathWithoutExtension(string path) => path.Substring(0, path.Length - GetExtension(path).Length);
 
 	/// <summary>The last component: "a/b/c.txt" gives "c.txt", "a/b/" gives "b".</summary>
 	public static string GetLastComponent(string path) => Dravidor.Core.Tools.FileNameHelper.GetLastComponent(path);

@@ -1,6 +1,6 @@
 using DravidorDevTools.Editor.Interfaces;
 
-public class NamedSource : INamedReference, DravidorDevTools.Editor.Interfaces.rbg
+public class NamedSource : INamedReference, DravidorDevTools.Editor.Interfaces.IDescribedSource
 {
     /// <summary>
     /// The description is kept as given; null or empty is not rejected.

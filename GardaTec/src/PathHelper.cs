@@ -109,7 +109,7 @@ public class PathHelper : DravidorDevTools.FileFormats.TraceFiles.StoredTracepoi
 	/// Reads a schema stored with a trace (after its format byte): the condition text, then the
 	/// number of recorded expressions and each expression.
 	/// </summary>
-	public static PathHelper ReadSchema(ref MemoryChunk chunk, DravidorDevTools.FileFormats.TraceFiles.TraceSchemaReading.oic context)
+	public static PathHelper ReadSchema(ref MemoryChunk chunk, DravidorDevTools.FileFormats.TraceFiles.TraceSchemaReading.ReaderContext context)
 	{
 		string condition = chunk.ReadString();
 		var arguments = new string[Math.Max(0, chunk.ReadVarInt())];

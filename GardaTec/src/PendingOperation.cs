@@ -32,11 +32,11 @@ internal abstract class PendingOperation
 	{
 		// Cancelling the task context sets the signal so the wait wakes; the link is undone when
 		// the using block ends.
-		using (context?.wh(new Action(Set), false))
+		using (context?.RegisterCancelCallback(new Action(Set), false))
 			completedSignal.WaitOne();
 
 		// Distinguishes a cancelled wake-up from a real completion.
-		if (context?.dv() == true)
+		if (context?.WasCancelled() == true)
             throw new OperationCanceledException();
 	}
 

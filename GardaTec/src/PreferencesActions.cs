@@ -47,6 +47,6 @@ public class DocumentChangedEventArgs : EventArgs
     /// Unlike Document and Location, the payload stays writable after construction, so a handler
     /// may attach or replace it.
     /// </summary>
-    private rbg payload;
-    public rbg Payload { get { return payload; } set { payload = value; } }
+    private IDescribedSource payload;
+    public IDescribedSource Payload { get { return payload; } set { payload = value; } }
 }

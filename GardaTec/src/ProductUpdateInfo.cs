@@ -101,7 +101,7 @@ public class HttpWebTools : IWebTools
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			if (_Cancel?.dv() == true)
+			if (_Cancel?.WasCancelled() == true)
 				throw new OperationCanceledException();
 			int done = _Inner.Read(buffer, offset, count);
 			_Position += done;

@@ -149,7 +149,7 @@ public class ProjectBuildRunner : BuildOperation
         bool success = true;
         // The completion event is signalled through the task context, covering both normal
         // completion and cancellation.
-        ctx.wh(() => completedEvent.Set(), false);
+        ctx.RegisterCancelCallback(() => completedEvent.Set(), false);
         try
         {
             foreach (var p in _Projects)

@@ -603,7 +603,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
             {
                 // The scan stops once the first mismatch is found, because one refilter is enough
                 // for the whole tree.
-                if (((CancelFlag)context).dv() || _needsRefilter)
+                if (((CancelFlag)context).WasCancelled() || _needsRefilter)
                     return;
                 CheckNode(context, child);
             }
@@ -725,7 +725,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                     // ran from incomplete cached data, so the subtree is cleared and rebuilt once
                     // with cache creation enabled. The whole cache is invalidated only if that
                     // second pass finished uncancelled.
-                    if (_needsRecheck && _cacheSession != null && !((CancelFlag)context).dv())
+                    if (_needsRecheck && _cacheSession != null && !((CancelFlag)context).WasCancelled())
                     {
                         _cacheSession.EnableCreate();
                         _isRechecking = true;
@@ -736,7 +736,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
                             _needsRecheck = false;
                             ((ICollection<OuterFileTreeNode>)node.GetChildren()).Clear();
                             job.Build(context);
-                            if (!((CancelFlag)context).dv())
+                            if (!((CancelFlag)context).WasCancelled())
                                 _cacheSession.InvalidateAll();
                         }
                     }
@@ -878,7 +878,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
             public bool Build(JobRunContext context)
             {
-                if (((CancelFlag)context).dv())
+                if (((CancelFlag)context).WasCancelled())
                     return false;
 
                 bool filtering = !string.IsNullOrEmpty(_job.NameFilter) || _job._haveFilter;
@@ -1000,7 +1000,7 @@ public class ProjectFileTreeModel : NotifyPropertyChangedImpl, ITreeDataSource<O
 
                 foreach (var child in children)
                 {
-                    if (((CancelFlag)context).dv())
+                    if (((CancelFlag)context).WasCancelled())
                         return false;
                     context.CheckPoint();
 

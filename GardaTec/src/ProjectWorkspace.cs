@@ -550,7 +550,6 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 	public IDocumentContainer[] ProjectObjects => projects.Values.ArraySelect(p => p.Items);
 	public IDocumentContainer[] Projects => ProjectObjects;
-	public IDocumentContainer[] kou => ProjectObjects;
 
 	/// <summary>The breakpoints of the debugger, which the workspace state saves and restores.</summary>
 	public BreakpointManager3 BreakpointManager => mainWorkspace.debugger.Breakpoints;

@@ -611,9 +611,9 @@ public class PromptViewModel : ToolWindowModelBase
 		}
 
 		UiDispatcher TaskContext.Dispatcher => TaskDispatcher;
-		void TaskContext.xf(StatusReport report) => ReportStatus(report);
-		IDisposable CancellationRegistration.wh(Action onCancel, bool flag) => BeginWork(onCancel, flag);
-		bool CancelFlag.dv() => IsCancelled;
+		void TaskContext.ReportProgress(StatusReport report) => ReportStatus(report);
+		IDisposable CancellationRegistration.RegisterCancelCallback(Action onCancel, bool flag) => BeginWork(onCancel, flag);
+		bool CancelFlag.WasCancelled() => IsCancelled;
 	}
 
 	public class PromptAlternativeOption : SplitButtonOption, IExpandedPromptAlternative

@@ -32,7 +32,7 @@ internal static class TokenizationBuilder
         // Only symbols whose source matches the given source are resolved. If source is null, the
         // table is empty.
         foreach (var m in symbols.GetEntries())
-            if (source != null && m.Value.vgc == source.GetTokenSourceName())
+            if (source != null && m.Value.Source == source.GetTokenSourceName())
             {
                 try
                 {
@@ -81,7 +81,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
     Folding tokenizedData;
     TokenizationBuilder.SymbolLookup symbols;
     readonly IndexSettings indexSettings;
-    public krp CreateBackend(IBackendHost context)
+    public ILanguageBackend CreateBackend(IBackendHost context)
     {
         return new TokenSession(this, context);
     }
@@ -112,7 +112,7 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
         }
     }
 
-    class TokenSession : krp, IDisposable, ISymbolBackend
+    class TokenSession : ILanguageBackend, IDisposable, ISymbolBackend
     {
         private HighlightingSource owner;
         private IBackendHost context;
@@ -134,9 +134,9 @@ internal class HighlightingSource : DocumentLanguageService.ILanguageDriverHandl
         {
         }
 
-        public IndentationResult<zsb> GetCompletions(IEditorSelection selection, SourceCoordinates position, string prefix, EditingParameters parameters)
+        public IndentationResult<BackendIndentationEdit> GetCompletions(IEditorSelection selection, SourceCoordinates position, string prefix, EditingParameters parameters)
         {
-            return default(IndentationResult<zsb>);
+            return default(IndentationResult<BackendIndentationEdit>);
         }
 
         public void OnCharTyped(IEditorSelection selection, char typedChar)

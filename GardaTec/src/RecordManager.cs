@@ -47,8 +47,8 @@ public class RecordManager
 	public static int[] ZoomPeriodOptionsSeconds => PresetTimeScopes;
 
 	/// <summary>The graph sheets, as a selector lists them.</summary>
-	public GraphPreset[] Items => sse();
-	public GraphPreset[] GetItems() => sse();
+	public GraphPreset[] Items => GetSheets();
+	public GraphPreset[] GetItems() => GetSheets();
 
 	/// <summary>The graph sheet with the name; a new empty one when there is none.</summary>
 	public GraphPreset GetOrCreateItem(string name)
@@ -74,7 +74,7 @@ public class RecordManager
 	}
 
 	/// <summary>The graph sheets.</summary>
-	public GraphPreset[] sse()
+	public GraphPreset[] GetSheets()
 	{
 		lock (_Presets)
 			return _Presets.ToArray();
@@ -109,7 +109,7 @@ public class RecordManager
 
 	/// <summary>The sheets as the workspace saves them: the name and the expressions of each.</summary>
 	public DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph[] SaveManagerState()
-		=> sse().Select(p => new DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph { Name = p.Name, Expressions = p.GetWatchItems().Select(i => new DebuggerExpressionSheet.ExpressionNode { Name = i.GetSource().Expression.Expression }).ToList() }).ToArray();
+		=> GetSheets().Select(p => new DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph { Name = p.Name, Expressions = p.GetWatchItems().Select(i => new DebuggerExpressionSheet.ExpressionNode { Name = i.GetSource().Expression.Expression }).ToList() }).ToArray();
 
 	/// <summary>Replaces the sheets with the ones the workspace saved.</summary>
 	public void LoadManagerState(IEnumerable<DravidorDevTools.Debugging.Recording.DebuggerExpressionGraph> graphs)
@@ -146,7 +146,7 @@ public class RecordManager
 	public void ConnectWatches(PassiveDataMonitor watches)
 	{
 		_Watches = watches;
-		foreach (var preset in sse())
+		foreach (var preset in GetSheets())
 			foreach (var item in preset.GetWatchItems())
 				item.Connect(watches);
 	}

@@ -70,7 +70,7 @@ internal static class RecordedEventFactory
 			{
 				try
 				{
-					StoredDocument file = trace.gi(record.OneBasedFileIndex - 1);
+					StoredDocument file = trace.GetStoredDocument(record.OneBasedFileIndex - 1);
 					if (file != null)
 					{
 						DocumentPath path;
@@ -92,13 +92,13 @@ internal static class RecordedEventFactory
 			}
 
 			ulong? address = resolver?.ResolveAddress(location);
-			_Frame = new FrameInfo(null, index, record.FunctionName, new FrameLocation(location, address), record.pwf, null, null);
+			_Frame = new FrameInfo(null, index, record.FunctionName, new FrameLocation(location, address), record.Arguments, null, null);
 		}
 
 		public FrameInfo Source => _Frame;
 		public IFrameVariables ResolvedFrame => null;
 		public int? StackOffset => null;
-		public IFrameDetails Details => _Record.rme;
+		public IFrameDetails Details => _Record.Details;
 
 		public event EventHandler<FrameChangedArgs> Changed;
 
@@ -142,7 +142,7 @@ internal static class RecordedEventFactory
 			// The register set is filled in place from the group's two recorded values before
 			// being stored.
 			IThreadRegisters registers = default(IThreadRegisters);
-			registers.cgy(group.ThreadId);
+			registers.SetThreadId(group.ThreadId);
 			registers.SetName(group.Name);
 			_Registers = registers;
 
@@ -211,7 +211,7 @@ internal static class RecordedEventFactory
 			if (tracepoint.Schema is TraceSchema schema)
 			{
 				SchemaReadResult result = schema.ReadEvent(tracepoint, ref reader, readerFactory);
-				_MethodInfo = result.vvx();
+				_MethodInfo = result.GetMethodInfo();
 				_Reader = result.GetValueReader();
 			}
 
@@ -253,7 +253,7 @@ internal static class RecordedEventFactory
 			return _Reader?.GetEvaluator(threadIndex, frameIndex);
 		}
 
-		public DebugValue Evaluate(WatchExpressionRequest request, tww scoping, IResultProvider provider)
+		public DebugValue Evaluate(WatchExpressionRequest request, WatchEvaluationOptions scoping, IResultProvider provider)
 		{
 			// Only frames built here can be evaluated; other providers get the not-supported
 			// result below.
@@ -266,7 +266,7 @@ internal static class RecordedEventFactory
 
 		public ExpressionPath? TryGetValue(TypeInfo type)
 		{
-			return _Reader?.bv(type);
+			return _Reader?.GetTypeLocation(type);
 		}
 
 		/// <summary>A recorded event does not change, so the version of the debugger state does not matter to it.</summary>

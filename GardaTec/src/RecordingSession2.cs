@@ -410,7 +410,7 @@ public class RecordingSession2 : ITracepointSink
             }
             // Stepping forward past the end clears the selection, while stepping backward past the
             // start keeps it.
-            if (!navigator.Navigate(default(vko), direction) && stepKind == HistoricalStepKind.Forward)
+            if (!navigator.Navigate(default(TraceNavigationTarget), direction) && stepKind == HistoricalStepKind.Forward)
             {
                 ClearSelection();
             }
@@ -432,7 +432,7 @@ public class RecordingSession2 : ITracepointSink
         // and there is at least one such item.
         if (((PreferenceHolder<LiveWatchPreferences>)_liveWatchPreferences).Value.ClearValuesBeforeEntryPoint)
         {
-            RecordManager.WatchItem[] items = Watches.sse().SelectMany((RecordManager.GraphPreset preset) => preset.GetWatchItems().Where((RecordManager.WatchItem item) => !item.IsEmpty())).ToArray();
+            RecordManager.WatchItem[] items = Watches.GetSheets().SelectMany((RecordManager.GraphPreset preset) => preset.GetWatchItems().Where((RecordManager.WatchItem item) => !item.IsEmpty())).ToArray();
             if (items.Length != 0)
             {
                 options.Add(new WatchApplier(items));
@@ -614,7 +614,7 @@ public class RecordingSession2 : ITracepointSink
 
         public int Index => _index;
 
-        public DebugInfo.DebugMethodInfo Thread => ReadSchema().vvx();
+        public DebugInfo.DebugMethodInfo Thread => ReadSchema().GetMethodInfo();
 
         public EventReader Scope => ReadSchema().GetValueReader();
 
@@ -655,7 +655,7 @@ public class RecordingSession2 : ITracepointSink
                         if (schema != null)
                         {
                             _result = schema.ReadEvent(tracepoint, ref stream, _eventData);
-                            _registry.RebaseLocations(_result.vvx(), _pathResolver);
+                            _registry.RebaseLocations(_result.GetMethodInfo(), _pathResolver);
                         }
                     }
                 }

@@ -132,7 +132,7 @@ internal class ScopedEditPlanner
             relevantScopes.AddRange(createdSymbolScopes.Values.Select(p => p.Scope));
             RegisterPreexistingScope(filePath, editingScope?.GenerateKey() ?? primaryKey, outlines, relevantScopes);
             relevantScopes.AddRange(precomputedScopes.Values.Select(p => p.Scope));
-            if (context.dv())
+            if (context.WasCancelled())
                 throw new OperationCanceledException();
             computationResult = ComputePrompt(context, outlines, relevantScopes);
         }
@@ -421,7 +421,7 @@ internal class ScopedEditPlanner
         }
         // Cancellation is checked before the synchronous UI dispatch, so a cancelled run never
         // changes the selection.
-        if (context.dv())
+        if (context.WasCancelled())
             throw new OperationCanceledException();
         if (primaryScopes != null)
             agent.host.Services.Invoke(() =>

@@ -81,7 +81,6 @@ public class SettingsStore<TKey, T> where T : class
 	/// The holder of the object with the key, or null.
 	/// </summary>
 	public ItemHolder<T> FindByKey(TKey key) => Items.FirstOrDefault(h => _Comparer.Equals(_KeySelector(h.GetValue()), key));
-	public ItemHolder<T> kvm(TKey key) => FindByKey(key);
 	public ItemHolder<T> Find(TKey key) => FindByKey(key);
 
 	/// <summary>

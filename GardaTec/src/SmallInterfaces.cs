@@ -123,5 +123,5 @@ public enum ResolveOptions
 public interface EventReader
 {
 	Evaluator GetEvaluator(int threadIndex, int frameIndex);
-	ExpressionPath? bv(TypeInfo type);
+	ExpressionPath? GetTypeLocation(TypeInfo type);
 }

@@ -20,7 +20,6 @@ public class SourceLocation2
 
 	public DocumentPath Path { get; }
 	public SourceCoordinates Position { get; }
-	public DocumentPath vpa => Path;
 
 	public DocumentPath GetPath() => Path;
 

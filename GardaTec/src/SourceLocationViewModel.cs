@@ -63,7 +63,7 @@ public partial class SourceLocationViewModel : DebugViewModelBase, UnmappedSourc
 		var matches = new List<SourceMatch>();
 		foreach (var file in Directory.EnumerateFiles(root, FileNameOnly, options))
 		{
-			if (context.dv())
+			if (context.WasCancelled())
 				break;
 			var parts = file.Split('/', '\\').Where(p => p.Length > 0).Reverse().ToArray();
 			int score = 0;

@@ -15,7 +15,7 @@ public interface StructuredEditingContext
 	/// <summary>Where the edit started.</summary>
 	EditCursor Anchor { get; }
 	ConfigurationState Options { get; }
-	void ApplyEdit(rki edit);
+	void ApplyEdit(IOverlayContent edit);
 	/// <summary>Opens a file of the context as a text view that a structural edit changes.</summary>
 	EditPatchResult BeginStructuralEdit(DocumentPath path, IEditorOwner owner, EditorMode mode);
 	/// <summary>The path of a file named <paramref name="name"/> relative to <paramref name="basePath"/>; a new temporary file when no name is given.</summary>

@@ -256,7 +256,7 @@ public class IndexSession : IDisposable
 
 		public DocumentPath[] GetKnownDocuments() => _Entry.KnownDocuments();
 
-		public bool tb(DocumentRecord record) => _Entry.IsCurrent(record);
+		public bool IsCurrent(DocumentRecord record) => _Entry.IsCurrent(record);
 
 		public FileIndex BeginDocument(DocumentRecord document) => document == null ? null : new FileNames(_Entry, document);
 

@@ -28,14 +28,14 @@ public interface IndexOperation : IDisposable
 }
 
 /// <summary>
-/// Updates an index: GetKnownDocuments lists the documents the index knows (null: walk the projects), tb tells
+/// Updates an index: GetKnownDocuments lists the documents the index knows (null: walk the projects), IsCurrent tells
 /// whether a document's entry is current, BeginDocument starts the entries of a document (replacing its old
 /// ones) and RecordSettings records the settings the index was built with.
 /// </summary>
 public interface IndexWriter : IDisposable
 {
 	DocumentPath[] GetKnownDocuments();
-	bool tb(DocumentRecord record);
+	bool IsCurrent(DocumentRecord record);
 	FileIndex BeginDocument(DocumentRecord document);
 	void RecordSettings(DravidorDevTools.Parsing.SemanticOutline.ParserSettings settings);
 }

@@ -21,7 +21,7 @@ internal static class SymbolLookup
 
 		ProcessSymbolSets(workspace, context, selection.Files, selection.Sections);
 
-		if (context.dv())
+		if (context.WasCancelled())
 			throw new OperationCanceledException();
 
 		TestCase[] cases = selection.GetMatchingCases();
@@ -29,7 +29,7 @@ internal static class SymbolLookup
 		// and a null key yields an empty LookupResult, so that group is skipped.
 		foreach (IGrouping<string, TestCase> group in cases.GroupBy(c => c.LanguageID))
 		{
-			if (context != null && context.dv())
+			if (context != null && context.WasCancelled())
 				return;
 
 			LookupResult result = StartLookup(workspace, group.Key, group.ToArray());
@@ -44,13 +44,13 @@ internal static class SymbolLookup
 					{
 						StatusReport status = workspace.navigator.CurrentSymbols?.Status;
 						if (status != null)
-							context.xf(new StatusReport("Indexing sources for AI lookups: " + status.Text, status.Progress));
+							context.ReportProgress(new StatusReport("Indexing sources for AI lookups: " + status.Text, status.Progress));
 					}
 
-					if (context != null && context.dv())
+					if (context != null && context.WasCancelled())
 					{
 						// On cancellation the navigator call is marshalled through
-						// ProductVersion.nek at normal priority, and the wait loop is left without
+						// ProductVersion.Async at normal priority, and the wait loop is left without
 						// the task having signalled completion.
 						workspace.ProductVersion.Async(() => workspace.navigator.CurrentSymbols?.WaitForCompletion(0), DispatchPriority.Normal);
 						break;
@@ -68,7 +68,7 @@ internal static class SymbolLookup
 					}
 					finally
 					{
-						// Disposal is posted through ProductVersion.nek even if Search throws, so the
+						// Disposal is posted through ProductVersion.Async even if Search throws, so the
 						// searcher is always released.
 						workspace.ProductVersion.Async(new Action(searcher.Dispose), DispatchPriority.Normal);
 					}
@@ -78,7 +78,7 @@ internal static class SymbolLookup
 
 		// Only cases still unresolved after the index lookups are sent to the debugger, and only
 		// while a debug session is active.
-		TestCase[] unresolved = cases.ArrayWhere(c => !c.gnc());
+		TestCase[] unresolved = cases.ArrayWhere(c => !c.HasResults());
 		if (unresolved.Length != 0 && workspace.debugger.IsActive)
 			ResolveViaDebugger(workspace.debugger, unresolved, workspace.ProductVersion, context);
 
@@ -104,7 +104,7 @@ internal static class SymbolLookup
 		{
 			foreach (TestCase lookup in lookups)
 			{
-				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.ResolveAddress(new AddressExpression.AddressText(lookup.QualifiedName ?? lookup.rmr), true);
+				IDeferredResult<AddressInfo> result = ((DebuggerEvaluator)debugger.RegisterProvider)?.ResolveAddress(new AddressExpression.AddressText(lookup.QualifiedName ?? lookup.Name), true);
 				if (result != null)
 				{
 					pendingLookups[lookup] = result;
@@ -126,10 +126,10 @@ internal static class SymbolLookup
 
 		// The cancellation hook also sets doneEvent, so a cancelled task stops waiting; the check
 		// after the wait turns that into an exception.
-		using (context.wh(() => doneEvent.Set(), false))
+		using (context.RegisterCancelCallback(() => doneEvent.Set(), false))
 			doneEvent.WaitOne();
 
-		if (context.dv())
+		if (context.WasCancelled())
 			throw new OperationCanceledException();
 
 		foreach (KeyValuePair<TestCase, IDeferredResult<AddressInfo>> pair in pendingLookups)
@@ -154,7 +154,7 @@ internal static class SymbolLookup
 		// reported and the rest still run.
 		foreach (ILookupBuilder builder in workspace.ProductVersion.Invoke<ILookupBuilder[]>(() => CollectSymbols(workspace, sourceFiles, documentGroups, groupsByOwner)))
 		{
-			if (context.dv())
+			if (context.WasCancelled())
 				throw new OperationCanceledException();
 
 			try
@@ -245,7 +245,7 @@ internal static class SymbolLookup
 					rejected.Clear();
 				}
 
-				ILookupBuilder builder = pair.Key.yw(new BatchLookupFiles(filesByPath), pair.Value.ToArray());
+				ILookupBuilder builder = pair.Key.CreateLookupBuilder(new BatchLookupFiles(filesByPath), pair.Value.ToArray());
 				if (builder != null)
 					builders.Add(builder);
 			}
@@ -284,10 +284,10 @@ internal static class SymbolLookup
 
 	public static void ApplyResolvedSnippets(MainWorkspace workspace, TaskContext context, SourceLocation2[] locations)
 	{
-		// Locations are grouped by vpa so each document's outline is opened once, on the
+		// Locations are grouped by Path so each document's outline is opened once, on the
 		// dispatcher, while node matching runs on the calling thread.
 		SourceLocationGroup[] groups = locations.Where(l => l.IsValid() && !l.IsResolved())
-			.GroupBy(l => l.vpa)
+			.GroupBy(l => l.Path)
 			.Select(g => new SourceLocationGroup(g.Key, g.ToArray()))
 			.ToArray();
 		if (groups.IsNullOrEmpty())
@@ -366,7 +366,7 @@ internal static class SymbolLookup
 			mainWorkspace = workspace;
 			this.entry = entry;
 			MaxResults = mainWorkspace.navigator.MaxResultsPerQuery;
-			containers = workspace.workspace.kou;
+			containers = workspace.workspace.ProjectObjects;
 			foreach (DocumentInfo2 doc in mainWorkspace.documents.AllUserVisibleDocuments)
 				openDocuments.Add(doc.FullPath);
 
@@ -410,7 +410,7 @@ internal static class SymbolLookup
 				{
 					// Loops until the listener signals or the search is cancelled; a null cancel
 					// flag means it waits until results arrive.
-					while (cancel == null || !cancel.dv())
+					while (cancel == null || !cancel.WasCancelled())
 					{
 						if (listener.resultsReady.WaitOne(100))
 						{
@@ -420,7 +420,7 @@ internal static class SymbolLookup
 
 							foreach (ReferenceNode match in matches)
 							{
-								StateChanged?.Invoke(new SymbolReferences.SymbolReference2(match.GetName(), listener.Results, indexSettings?.zz()));
+								StateChanged?.Invoke(new SymbolReferences.SymbolReference2(match.GetName(), listener.Results, indexSettings?.GetLanguageID()));
 								reportedCount++;
 							}
 							break;
@@ -488,7 +488,7 @@ internal static class SymbolLookup
 		{
 			// cancel is dereferenced here, so ScanNode needs a non-null flag, unlike the wait loop
 			// in OpenSession.
-			return cancel.dv() || reportedCount >= MaxResults;
+			return cancel.WasCancelled() || reportedCount >= MaxResults;
 		}
 
 		public void Dispose()
@@ -531,7 +531,7 @@ internal static class SymbolLookup
 						name = IndexableName.FromKey(lookup.GetSymbolID());
 					else
 					{
-						string symbolName = lookup.rmr;
+						string symbolName = lookup.Name;
 						if (symbolName == null)
 							continue;
 
@@ -553,7 +553,7 @@ internal static class SymbolLookup
 						try
 						{
 							DocumentInfo info = context.Options.GetDocument(path);
-							WrappedSemanticOutline outline = WrappedSemanticOutline.Wrap(context.ComputeOutline(info.sdf));
+							WrappedSemanticOutline outline = WrappedSemanticOutline.Wrap(context.ComputeOutline(info.Text));
 							RootedSemanticOutlineNode node = FindNode(outline.TopLevelNodes, name);
 							if (node != null)
 							{

@@ -94,8 +94,8 @@ public class SymbolLookupCommand : LocalSymbolSet
                     {
                         using (var resItem = resList.BeginObject())
                         {
-                            if (sym.rmr != null)
-                                resItem.SetValue("symbol", sym.rmr);
+                            if (sym.Name != null)
+                                resItem.SetValue("symbol", sym.Name);
                             // Tells the model its requested file and line were off, giving both
                             // positions one-based.
                             if (item.GetFlags().HasFlag(UsageTrackingID.Flags.IncorrectLocation))
@@ -139,7 +139,7 @@ public class SymbolLookupCommand : LocalSymbolSet
                 foreach (var fragment in base1.GetCases())
                     if (fragment.GetResults().Contains(loc))
                     {
-                        res = fragment.rmr;
+                        res = fragment.Name;
                         break;
                     }
                 if (res != null)

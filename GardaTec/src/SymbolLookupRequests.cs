@@ -53,7 +53,7 @@ public class TestCase
 		_Kind = kind;
 		LanguageID = languageID;
 		_ID = new DriverSpecificSymbolID(canonicalID, name);
-		rmr = name;
+		Name = name;
 	}
 
 	/// <summary>A lookup of a symbol by its ID with the search to make (definition, references, overrides...).</summary>
@@ -80,7 +80,7 @@ public class TestCase
 	public string LanguageID { get; }
 
 	/// <summary>The symbol's name as it was written.</summary>
-	public string rmr { get; }
+	public string Name { get; }
 
 	/// <summary>The symbol's qualified name when its ID is known (what the debugger evaluates), else null.</summary>
 	public string QualifiedName => _ID.IsValid ? IndexableName.FromKey(_ID).GetFullName("::", NameFormat.Qualified) : null;
@@ -105,7 +105,7 @@ public class TestCase
 	}
 
 	/// <summary>The symbol resolved to at least one location.</summary>
-	public bool gnc()
+	public bool HasResults()
 	{
 		lock (_Results)
 			return _Results.Count > 0;
@@ -117,7 +117,7 @@ public class TestCase
 			return _Results.ToArray();
 	}
 
-	public override string ToString() => rmr ?? _ID.ToString();
+	public override string ToString() => Name ?? _ID.ToString();
 }
 
 /// <summary>
@@ -178,12 +178,12 @@ public abstract class LocalSymbolSet
 /// <summary>
 /// An outline parser (a language's code model) that binds the looked-up symbols of several files in
 /// one go rather than file by file: the lookups are grouped by the parser of each file's snapshot and
-/// yw makes one builder for a group.
+/// CreateLookupBuilder makes one builder for a group.
 /// </summary>
 public interface IBatchLookupParser
 {
 	/// <summary>The builder of the lookups of <paramref name="groups"/>; the files of the lookup (with the AI snippets taken from them) in <paramref name="files"/>. Null when there is nothing to build.</summary>
-	ILookupBuilder yw(BatchLookupFiles files, FileSymbolSets[] groups);
+	ILookupBuilder CreateLookupBuilder(BatchLookupFiles files, FileSymbolSets[] groups);
 }
 
 /// <summary>The looked-up symbols of one file, with the file's snapshot (null, with no path, for the symbol sets of files that could not be opened).</summary>

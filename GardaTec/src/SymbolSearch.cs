@@ -66,14 +66,14 @@ public class SymbolSearch : IMessageSink, IDisposable {
         // Depth runs from zero at the top, so only the first components of the prefix are matched,
         // one level at a time; a prefix of three components is tested at depths 0 and 1.
         if (parentMatched && depth < prefix.UsedComponentCount - 1)
-            matchesPrefix = node.ylp().ComponentMatches(prefix, depth);
+            matchesPrefix = node.GetIndexableName().ComponentMatches(prefix, depth);
         ChildCollectionAccess<DiscoveredGlobalSymbolNodeBase, TextHighlightKind> children = node;
         INamedNode<DiscoveredGlobalSymbolNodeBase> namedNode = node;
         ISymbolNodePresenter presenter = node as ISymbolNodePresenter;
         if (presenter != null && presenter.IndexNode != null) {
             // Non-short-circuit OR, so both tests count. A node that is already expanded is not
             // filled a second time.
-            if (((expandedNames?.Contains(node.bgk) ?? false) | matchesPrefix) && !namedNode.GetIsExpanded()) {
+            if (((expandedNames?.Contains(node.FullName) ?? false) | matchesPrefix) && !namedNode.GetIsExpanded()) {
                 namedNode.SetIsExpandedFromGUIThread(true, default(ExpandSource));
                 foreach (ReferenceNode child in DataExtensions.EnsureNotNull<ReferenceNode>(session.GetChildren(presenter.IndexNode, int.MaxValue)))
                     ((ICollection<DiscoveredGlobalSymbolNodeBase>)children.GetChildren()).Add(new ISymbolNodePresenter(child, null));
@@ -122,7 +122,7 @@ public class SymbolTreeBuilder {
     public SymbolTreeBuilder(DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase[] symbols) {
         Dictionary<string, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase> dictionary = new Dictionary<string, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase>();
         foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase child in symbols)
-            dictionary[child.bgk] = child;
+            dictionary[child.FullName] = child;
         foreach (DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase symbol in symbols)
             AddToTree(dictionary, symbol);
         Roots.Sort((left, right) => StringComparer.OrdinalIgnoreCase.Compare(left.Name, right.Name));
@@ -137,7 +137,7 @@ public class SymbolTreeBuilder {
             SortChildren(child);
     }
     private void AddToTree(Dictionary<string, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase> nodesByKey, DravidorDevTools.SymbolIndexes.DiscoveredGlobalSymbolNodeBase node) {
-        IndexableName name = node.ylp();
+        IndexableName name = node.GetIndexableName();
         // A name of one component, or an empty one, becomes a root. Otherwise the name with its
         // last component dropped is the parent's key; for example, a::b::c goes under a::b.
         if (--name.UsedComponentCount <= 0) {
@@ -145,8 +145,8 @@ public class SymbolTreeBuilder {
             return;
         }
         DiscoveredGlobalSymbolNodeBase parent;
-        if (!nodesByKey.TryGetValue(name.zwe(KeyFormat.FullName), out parent)) {
-            string key = name.zwe(KeyFormat.FullName);
+        if (!nodesByKey.TryGetValue(name.GetKey(KeyFormat.FullName), out parent)) {
+            string key = name.GetKey(KeyFormat.FullName);
             GlobalSymbolNode created = new GlobalSymbolNode(name);
             parent = created;
             nodesByKey[key] = created;

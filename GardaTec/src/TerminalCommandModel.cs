@@ -25,8 +25,6 @@ public struct LineRange
 		End = end;
 	}
 
-	public int uqr => Start;
-
 	public bool Contains(int line) => line >= Start && line <= End;
 
 	public override string ToString() => Start == End ? (Start + 1).ToString() : (Start + 1) + "-" + (End + 1);
@@ -59,8 +57,6 @@ public class TextHyperlink
 		Link = link;
 	}
 
-	public int xvg => Line;
-	public int hod => Start;
 }
 
 /// <summary>A build message found in a command's output, with the output lines it was read from.</summary>
@@ -96,12 +92,12 @@ public interface XBuildScanningJobBase
 }
 
 /// <summary>The actions offered under a command's exit note.</summary>
-public interface tcz
+public interface IQuickActions
 {
 	IEnumerable<EditAction> Items { get; }
 }
 
-public interface IQuickActionsHost : tcz
+public interface IQuickActionsHost : IQuickActions
 {
 }
 

@@ -55,7 +55,7 @@ public partial class CommandCompletionSession : IDisposable
     if (_InProgressSearchTask != null)
       throw new Exception("The search task is already running");
     var line = _Document.GetTextBuffer().GetContents(false).FirstOrDefault();
-    var caret = _Document.wt().GetCaret();
+    var caret = _Document.GetView().GetCaret();
     // Only the first line is completed. A caret on any other line returns quietly without
     // searching.
     if (line == null || caret.Line != 0)
@@ -217,7 +217,7 @@ internal class CommandCompleter
   {
     tokenOffset = 0;
     string fullLine = _Document.GetTextBuffer().GetContents(false).FirstOrDefault();
-    var Cursor = _Document.wt().GetCaret();
+    var Cursor = _Document.GetView().GetCaret();
 
     var splitTokens = Pluralizer.SplitWords(fullLine, isPosixPath); int i = fullLine.Length;
 

@@ -130,11 +130,11 @@ public partial class ToolbarMenu
 				{
 					if (string.IsNullOrEmpty(commandItem.Hint))
 					{
-						builder.ouj(text, new SettingsTree.SettingEntry(null));
+						builder.AddEntry(text, new SettingsTree.SettingEntry(null));
 					}
 					else
 					{
-						builder.ouj(text, new SettingsTree.SettingEntry(commandItem.Hint));
+						builder.AddEntry(text, new SettingsTree.SettingEntry(commandItem.Hint));
 					}
 				}
 				else if (directChild is MenuFolder folder)
@@ -145,7 +145,7 @@ public partial class ToolbarMenu
 				{
 					// Separators are saved under the name "---"; any name made only of dashes is
 					// read back as a separator.
-					builder.ouj("---", new SettingsTree.SettingEntry(null));
+					builder.AddEntry("---", new SettingsTree.SettingEntry(null));
 				}
 			}
 		}
@@ -382,7 +382,7 @@ public partial class ToolbarMenu
 			}
 			try
 			{
-				CommandContext2 commandContext = binding.context.GetRunner().CreateContext(new CommandContextInfo(binding.context, binding.subTarget).mro(this));
+				CommandContext2 commandContext = binding.context.GetRunner().CreateContext(new CommandContextInfo(binding.context, binding.subTarget).WithMenuElement(this));
 				return command.Invoke(binding.target, commandContext, false) as ICommandResult;
 			}
 			catch (Exception)

@@ -37,7 +37,7 @@ public class TraceReadQueue
         }
 
         /// <summary>Whether the decode should stop (CancelFlag's name for IsCancelled).</summary>
-        public bool dv() => IsCancelled;
+        public bool WasCancelled() => IsCancelled;
 
         /// <summary>
         /// Reset sets the cancelled flag, and it stays set for the life of this queue.
@@ -117,7 +117,7 @@ public class TraceReadQueue
         PendingRequest request = _queue.Dequeue();
         // Only one task runs at a time; the completer chains the next request, so the queue drains
         // in FIFO order.
-        _currentTask = _dispatcher.RunBackgroundTaskWithInvokedCompleter<byte[]>(context => request.Decoder.TokenizeSnapshot(request.Result.Source, _status).tqy(), (context, data, exception) =>
+        _currentTask = _dispatcher.RunBackgroundTaskWithInvokedCompleter<byte[]>(context => request.Decoder.TokenizeSnapshot(request.Result.Source, _status).GetBytes(), (context, data, exception) =>
         {
             // A completion from a task that is no longer current is ignored, so it neither clears
             // the slot nor starts another task.

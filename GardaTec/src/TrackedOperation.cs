@@ -33,7 +33,7 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 		try
 		{
 			timing.StartTime = DateTime.Now;
-			this.result = operation.ws(token);
+			this.result = operation.Run(token);
 		}
 		finally
 		{
@@ -90,17 +90,17 @@ internal class TrackedOperation<T1> : IReleasable, IDisposable
 			}
 		}
 
-		public bool IsCancellationRequested { get => signal.dv(); }
+		public bool IsCancellationRequested { get => signal.WasCancelled(); }
 
-		public bool dv() => IsCancellationRequested;
+		public bool WasCancelled() => IsCancellationRequested;
 
-		public void xf(StatusReport report)
+		public void ReportProgress(StatusReport report)
 		{
 		}
 
-		public IDisposable wh(Action callback, bool flag = false)
+		public IDisposable RegisterCancelCallback(Action callback, bool flag = false)
 		{
-			return this.signal.wh(callback, flag);
+			return this.signal.RegisterCancelCallback(callback, flag);
 		}
 
 		public void Complete()

@@ -76,7 +76,7 @@ public interface ISourceCodeExplanationProvider
 namespace DravidorDevTools.Editor.Interfaces
 {
 	/// <summary>What a preference action carries: a described source of the action.</summary>
-	public interface rbg
+	public interface IDescribedSource
 	{
 		string Description { get; }
 	}

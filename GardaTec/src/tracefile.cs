@@ -64,7 +64,7 @@ internal class TraceFileSession : IDisposable
 		documentProviderRegistration = mainWorkspace.Projects.Loaders.RegisterLoader("tracefile", new TraceFileSession.TraceDocumentProvider(traceFile));
         // The annotation stream is optional. If it is missing, empty or unreadable, Annotations
         // stays null.
-        using (Stream stream = traceFile.ort())
+        using (Stream stream = traceFile.OpenExpressionIndex())
 		{
 			try
 			{
@@ -129,7 +129,7 @@ internal class TraceFileSession : IDisposable
 		// File numbers start at 1, so zero or a negative number yields the default DocumentPath.
 		if (fileNumber > 0)
 		{
-			StoredDocument entry = trace.gi(fileNumber - 1);
+			StoredDocument entry = trace.GetStoredDocument(fileNumber - 1);
 			if (entry != null)
 			{
 				// Files whose contents are packaged in the trace get a path under the "tracefile"
@@ -187,11 +187,11 @@ internal class TraceFileSession : IDisposable
 			if (fileIndices == null)
 			{
 				fileIndices = new Dictionary<DocumentPath, int>();
-				// The entry table has no count here, so the loop scans until gi returns null. The
+				// The entry table has no count here, so the loop scans until GetStoredDocument returns null. The
 				// map is built once, on first use.
 				for (int i = 0; ; i++)
 				{
-					StoredDocument entry = traceFile.gi(i);
+					StoredDocument entry = traceFile.GetStoredDocument(i);
 					if (entry == null)
 					{
 						break;
@@ -294,7 +294,7 @@ internal class TraceFileSession : IDisposable
 			{
 				ulong entryAddress = snapshot.Addresses[i];
 				snapshot.TryGetNames(i, out var first, out var second);
-				list.Add(new SourceRange2(first, second, new wcy(entryAddress)));
+				list.Add(new SourceRange2(first, second, new KnownAddressInfo(entryAddress)));
 			}
 			// Walking backwards gathers the nearest entries first, so reversing puts the lines
 			// back in ascending address order for display.
@@ -331,7 +331,7 @@ internal class TraceFileSession : IDisposable
 			ulong? address = EvaluateAddress(expression);
 			if (address.HasValue)
 			{
-				return new CompletedResult<AddressInfo>(new wcy(address.Value));
+				return new CompletedResult<AddressInfo>(new KnownAddressInfo(address.Value));
 			}
 			return new CompletedResult<AddressInfo>(null);
 		}
@@ -354,7 +354,7 @@ internal class TraceFileSession : IDisposable
 
 		public ProcessSourceSet(SavedTraceFile file)
 		{
-			sources = file.GetStoredSources().Select((source) => source.gx()).WhereNotNullArray();
+			sources = file.GetStoredSources().Select((source) => source.GetSource()).WhereNotNullArray();
 		}
 
 		public IDocumentTextSource GetDocumentSource(DocumentPath path)
@@ -378,7 +378,7 @@ internal class TraceFileSession : IDisposable
 			traceFile = file;
 			for (int i = 0; i < traceFile.GetDocumentCount(); i++)
 			{
-				StoredDocument entry = traceFile.gi(i);
+				StoredDocument entry = traceFile.GetStoredDocument(i);
 				if (entry != null)
 				{
 					files[entry.Path.FullPath] = entry;
@@ -453,7 +453,7 @@ internal class TraceFileSession : IDisposable
 
 			public byte[] ComputeHash()
 			{
-				return entry.zdp?.qe();
+				return entry.Hash?.GetBytes();
 			}
 
 			public Stream Open(FileAccessMode mode)
@@ -484,12 +484,12 @@ internal class TraceFileSession : IDisposable
 }
 public class TracepointSchemaFactory : ITraceSchemaFactory
 {
-	public ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.oic context)
+	public ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.ReaderContext context)
 	{
 		return null;
 	}
 
-	public StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.oic context)
+	public StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.ReaderContext context)
 	{
 		// An empty chunk and a leading 0 byte both mean no schema. 1 is read from the chunk, 2
 		// gives an empty schema, and any other value throws.

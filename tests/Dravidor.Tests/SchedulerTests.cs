@@ -48,7 +48,7 @@ namespace Dravidor.Tests
             var ui = new AvaloniaDispatcher();
             var job = new Job(ui, j =>
             {
-                j.xf(new StatusReport("Working...", -1));
+                j.ReportProgress(new StatusReport("Working...", -1));
                 j.Post(() => j.Log.Add($"applied on UI thread: {ui.IsOnUiThread}, running: {j.IsRunning}"));
             });
             job.Start();
@@ -71,14 +71,14 @@ namespace Dravidor.Tests
             {
                 j.Post(() => j.Log.Add("applied"));
                 // Registered with the flag, the callback runs at once if the cancellation came first.
-                j.wh(cancelled.Set, true);
+                j.RegisterCancelCallback(cancelled.Set, true);
                 cancelled.Wait();
                 throw new OperationCanceledException();
             });
             job.Start();
             job.Cancel();
             WaitForEnd(job, 0);
-            Assert.True(job.dv());
+            Assert.True(job.WasCancelled());
             Assert.Empty(job.Log);
         }
 

@@ -16,7 +16,7 @@ public class CSharpOutlineTests : IDisposable
 {
 	class NotCancelled : CancelFlag
 	{
-		public bool dv() => false;
+		public bool WasCancelled() => false;
 	}
 
 	/// <summary>A parse request of an open document, as its editor makes it.</summary>
@@ -84,7 +84,7 @@ public class CSharpOutlineTests : IDisposable
 
 		var outline = OpenOutline(WriteFile(Program), out var driver);
 
-		Assert.Equal("csharp", driver.zz());
+		Assert.Equal("csharp", driver.GetLanguageID());
 		Assert.Equal(new[] { "Top-level statements 1:0-2:7", "Demo 3:0-11:1" }, Describe(outline.TopLevelNodes));
 		Assert.Equal(new[] { "Console.WriteLine(new Demo.Greeter().Greet()); 1:0-1:46", "return; 2:0-2:7" }, Describe(outline.TopLevelNodes.AllNodes[0].ChildNodes));
 		var demo = outline.TopLevelNodes.AllNodes[1];
@@ -112,7 +112,7 @@ public class CSharpOutlineTests : IDisposable
 		var demo = Assert.Single(result.Symbols);
 		Assert.Equal(new[] { "Clock", "Greeter" }, demo.GetChildren().Select(n => n.Name));
 		var matches = AllNodes(result.Symbols).OfType<ISymbolNodePresenter>().ToArray();
-		Assert.Equal(new[] { "Demo::Clock::Log", "Demo::Greeter::Log" }, matches.Select(m => m.ylp().GetKey(KeyFormat.Full)));
+		Assert.Equal(new[] { "Demo::Clock::Log", "Demo::Greeter::Log" }, matches.Select(m => m.GetIndexableName().GetKey(KeyFormat.Full)));
 		Assert.Equal(new[] { new DocumentPath(other) }, matches[0].IndexNode.GetFiles());
 		Assert.Equal(new[] { new DocumentPath(file) }, matches[1].IndexNode.GetFiles());
 	}

@@ -76,7 +76,7 @@ int main(void)
 			Assert.Equal(3, session.GetEventCount());
 			Assert.Equal(1, session.GetDocumentCount());
 			Assert.Equal(Path.Combine(_Target.Folder, "prog.c"), session.GetStoredFileSummary(0).SourcePath.FullPath);
-			Assert.Equal(Source, System.Text.Encoding.UTF8.GetString(session.gi(0).Contents));
+			Assert.Equal(Source, System.Text.Encoding.UTF8.GetString(session.GetStoredDocument(0).Contents));
 			Assert.Equal(Report, session.FileHeader.AdvancedEventAnnotationSets.Last().PrimaryReport);
 			Assert.Equal(0, session.GetMutableAreaContents()[0] & 1);
 		}
@@ -158,7 +158,7 @@ int main(void)
 		{
 			var stop = session.GetEvent(0);
 			var data = new TraceStream(stop.Data);
-			var recorded = ((TraceSchema)stop.Tracepoint.Schema).ReadEvent(stop.Tracepoint, ref data, null).vvx();
+			var recorded = ((TraceSchema)stop.Tracepoint.Schema).ReadEvent(stop.Tracepoint, ref data, null).GetMethodInfo();
 			Assert.Equal("square", recorded.Threads[recorded.SelectedThreadIndex].Frames[0].FunctionName);
 			Assert.Contains(recorded.Expressions, e => e.Node.Name == "n" && e.Node.Value == "1");
 		}

@@ -54,7 +54,7 @@ namespace Dravidor.Core
         }
 
         /// <summary>Reads a settings file.</summary>
-        public static VirtualFileTree iih(string fileName, bool isReadOnly)
+        public static VirtualFileTree LoadFromFile(string fileName, bool isReadOnly)
         {
             var tree = new VirtualFileTree(isReadOnly);
             foreach (var line in File.ReadAllLines(fileName))
@@ -73,7 +73,7 @@ namespace Dravidor.Core
         }
 
         /// <summary>Copies every entry of this tree into <paramref name="target"/>, replacing the values it had.</summary>
-        public void xdr(VirtualFileTree target)
+        public void CopyTo(VirtualFileTree target)
         {
             foreach (var e in EnumerateEntries())
                 target.SetValue(e.Key, e.Value.Value);

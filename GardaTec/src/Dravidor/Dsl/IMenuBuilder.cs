@@ -6,7 +6,7 @@ namespace Dravidor.Dsl
 {
 	/// <summary>
 	/// A folder of a menu tree: its subfolders are folders of its own kind (DoCreateSubfolder), and
-	/// the entries of a saved menu layout are written into it by name (ouj).
+	/// the entries of a saved menu layout are written into it by name (AddEntry).
 	/// </summary>
 	public class IMenuBuilder : VirtualFolder
 	{
@@ -26,7 +26,7 @@ namespace Dravidor.Dsl
 		/// <summary>
 		/// Adds an entry under the name; several entries may share a name (the separators do).
 		/// </summary>
-		public void ouj(string name, object entry) => RegisterElementRecursively(new[] { name }, entry, ElementReplacementPolicy.AddMultipleElementsToTheSameLevel);
+		public void AddEntry(string name, object entry) => RegisterElementRecursively(new[] { name }, entry, ElementReplacementPolicy.AddMultipleElementsToTheSameLevel);
 
 		/// <summary>
 		/// The children of the folder, in their order.

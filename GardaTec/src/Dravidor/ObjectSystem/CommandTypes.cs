@@ -134,7 +134,7 @@ namespace Dravidor.ObjectSystem
 		}
 
 		/// <summary>The same context for a command run from a menu item: the item that ran it.</summary>
-		public CommandContextInfo mro(IMenuElement element) => new CommandContextInfo(this, element);
+		public CommandContextInfo WithMenuElement(IMenuElement element) => new CommandContextInfo(this, element);
 
 		public IMenuElement GetMenuElement() => _MenuElement;
 	}

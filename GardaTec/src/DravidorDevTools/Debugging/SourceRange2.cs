@@ -6,9 +6,9 @@ namespace DravidorDevTools.Debugging
 	/// </summary>
 	public readonly struct SourceRange2
 	{
-		readonly wcy _Address;
+		readonly KnownAddressInfo _Address;
 
-		public SourceRange2(string first, string last, wcy address)
+		public SourceRange2(string first, string last, KnownAddressInfo address)
 		{
 			First = first;
 			Last = last;

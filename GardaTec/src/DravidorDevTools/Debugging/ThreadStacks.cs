@@ -62,9 +62,9 @@ namespace DravidorDevTools.Debugging
 	}
 
 	/// <summary>An address that is already known, as an AddressInfo.</summary>
-	public class wcy : AddressInfo
+	public class KnownAddressInfo : AddressInfo
 	{
-		public wcy(ulong? address)
+		public KnownAddressInfo(ulong? address)
 		{
 			Address = address;
 		}

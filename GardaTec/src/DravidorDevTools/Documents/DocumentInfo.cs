@@ -39,7 +39,6 @@ namespace DravidorDevTools.Documents
 
 		public DocumentRecord Record { get; }
 		public string Text { get; }
-		public string sdf => Text;
 		public string Contents => Text;
 
 		public DocumentPath GetPath() => Record?.Path ?? default(DocumentPath);

@@ -125,7 +125,7 @@ public class DiffBlockBuilder
 
 /// <summary>
 /// Something changed in the language service that documents under edit depend on: General for
-/// a change of settings (the documents are parsed again), lto when the documents themselves were
+/// a change of settings (the documents are parsed again), DocumentsReplaced when the documents themselves were
 /// replaced (an AI session built on them must be reloaded).
 /// </summary>
 public abstract class SettingsChangedEventArgs : EventArgs
@@ -134,7 +134,7 @@ public abstract class SettingsChangedEventArgs : EventArgs
 	{
 	}
 
-	public sealed class lto : SettingsChangedEventArgs
+	public sealed class DocumentsReplaced : SettingsChangedEventArgs
 	{
 	}
 }

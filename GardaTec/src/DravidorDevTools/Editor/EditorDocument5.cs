@@ -152,7 +152,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 
 	// The caret, selection and scroll position of the view.
 	public View GetCaretService() => _View;
-	public View wt() => _View;
 	public View GetCaret() => _View;
 	public View GetView() => _View;
 	public View GetTextView() => _View;
@@ -325,7 +324,6 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 	public ITagCollection<T> GetDiffTags<T>() where T : struct, Enum => _TagProviders.OfType<ITagCollection<T>>().FirstOrDefault();
 
 	public void AddTagProvider(object provider) => _TagProviders.Add(provider);
-	public void vfa(object provider) => _TagProviders.Add(provider);
 
 	/// <summary>Adds the provider if it is not there yet, and redraws the view with its tags.</summary>
 	public void RegisterTagProviderAndDependency(object provider)
@@ -515,8 +513,8 @@ public class EditorDocument5 : EditorDocument, IFocusAware, IEditorBackendHost
 			=> MoveCaret(position, CaretMoveReason.Navigation, mode == CaretNavigationMode.Center ? LineRevealMode.Center : LineRevealMode.Nearest);
 
 		/// <summary>Moves the caret there and scrolls the view as <paramref name="mode"/> says.</summary>
-		public void MoveCaretTo(SourceCoordinates position, jnb mode)
-			=> MoveCaret(position, mode == jnb.ScrollViewAndNotifyOfExternal ? CaretMoveReason.External : CaretMoveReason.Programmatic, mode == jnb.MoveToTop ? LineRevealMode.Top : LineRevealMode.Nearest);
+		public void MoveCaretTo(SourceCoordinates position, CaretScrollMode mode)
+			=> MoveCaret(position, mode == CaretScrollMode.ScrollViewAndNotifyOfExternal ? CaretMoveReason.External : CaretMoveReason.Programmatic, mode == CaretScrollMode.MoveToTop ? LineRevealMode.Top : LineRevealMode.Nearest);
 
 		void MoveCaret(SourceCoordinates position, CaretMoveReason reason, LineRevealMode reveal = LineRevealMode.None)
 		{
@@ -694,7 +692,7 @@ public enum CaretNavigationMode
 }
 
 /// <summary>How the view scrolls when the caret is moved there.</summary>
-public enum jnb
+public enum CaretScrollMode
 {
 	ScrollView,
 	MoveToTop,

@@ -320,8 +320,6 @@ public readonly struct LineInfo2
 	/// <summary>The text with its line ending.</summary>
 	public string Content => Text == null ? null : Text + LineEnding;
 
-	public string cuo => Text;
-
 	/// <summary>True when the line ends in "\r\n".</summary>
 	public bool EndsWithCrLf => LineEnding == "\r\n";
 

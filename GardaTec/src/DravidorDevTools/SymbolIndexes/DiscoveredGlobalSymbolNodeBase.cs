@@ -16,7 +16,7 @@ namespace DravidorDevTools.SymbolIndexes
 			: base(name.GetShortName())
 		{
 			_Name = name;
-			bgk = name.zwe(KeyFormat.FullName);
+			FullName = name.GetKey(KeyFormat.FullName);
 		}
 
 		/// <summary>
@@ -25,13 +25,13 @@ namespace DravidorDevTools.SymbolIndexes
 		protected DiscoveredGlobalSymbolNodeBase(string text)
 			: base(text)
 		{
-			bgk = text ?? "";
+			FullName = text ?? "";
 		}
 
 		/// <summary>
 		/// The full name of the symbol, which identifies the node across searches.
 		/// </summary>
-		public readonly string bgk;
+		public readonly string FullName;
 
 		/// <summary>
 		/// Set for nodes made up only to hold the children of a name, with no symbol of their own.
@@ -41,7 +41,7 @@ namespace DravidorDevTools.SymbolIndexes
 		/// <summary>
 		/// The indexable name (a copy: callers shorten it to walk up to the parent names).
 		/// </summary>
-		public IndexableName ylp() => _Name;
+		public IndexableName GetIndexableName() => _Name;
 
 		public override bool HasChildren => GetChildren().Count > 0;
 

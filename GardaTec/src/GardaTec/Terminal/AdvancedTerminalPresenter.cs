@@ -116,7 +116,7 @@ namespace GardaTec.Terminal
 
         TimingBar _TimingBar;
 
-        protected override qtg<DeviceTerminalColor> CreateDeviceBrushes()
+        protected override IEnumBrushes<DeviceTerminalColor> CreateDeviceBrushes()
         {
             // Before ApplyColors has run the cache is null and the base brushes are used.
             return _DeviceBrushCache ?? base.CreateDeviceBrushes();
@@ -140,7 +140,7 @@ namespace GardaTec.Terminal
             InvalidateEverything();
         }
 
-        class DeviceTerminalBrushCache : qtg<DeviceTerminalColor>
+        class DeviceTerminalBrushCache : IEnumBrushes<DeviceTerminalColor>
         {
             readonly SolidColorBrush _Background, _Disconnected, _Text, _Echo, _Inactive;
 

@@ -7,7 +7,7 @@ using DravidorDevTools.Terminal.LowLevel;
 namespace GardaTec.Terminal
 {
 	/// <summary>Brushes for the values of an enum (terminal colours, highlight kinds...).</summary>
-	public interface qtg<T>
+	public interface IEnumBrushes<T>
 	{
 		IBrush GetBrush(T value);
 	}
@@ -46,8 +46,6 @@ namespace GardaTec.Terminal
 			var host = AppHost.FindHost(_Control, false);
 			return host == null ? null : new Services(host);
 		}
-
-		public Services lxc() => TryGetServices();
 	}
 
 	/// <summary>
@@ -96,7 +94,7 @@ namespace GardaTec.Terminal
 
 		public VisualThemingEngine Engine => this;
 
-		class EnumBrushes<T> : qtg<T>
+		class EnumBrushes<T> : IEnumBrushes<T>
 		{
 			readonly Func<object, IBrush> _Table;
 			readonly Dictionary<T, IBrush> _Cache = new Dictionary<T, IBrush>();
@@ -115,7 +113,7 @@ namespace GardaTec.Terminal
 		/// The brushes of an enum's values: the program's theme when it has a palette for the enum,
 		/// else the built-in terminal colours; null for an enum neither has colours for.
 		/// </summary>
-		public qtg<T> GetEnumBrushes<T>() where T : struct, Enum
+		public IEnumBrushes<T> GetEnumBrushes<T>() where T : struct, Enum
 		{
 			var provider = _Host?.Themes?.GetBrushProvider<T>(0);
 			if (provider != null)
@@ -124,7 +122,7 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>The palette of an enum of the given kind of highlights (see GetEnumBrushes).</summary>
-		public qtg<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => GetEnumBrushes<T>();
+		public IEnumBrushes<T> TryGetPalette<T>(HighlightKindFlags kind) where T : struct, Enum => GetEnumBrushes<T>();
 
 		/// <summary>The built-in terminal colours of T as a theme palette (foreground brushes); null for an enum without built-in colours.</summary>
 		internal static global::EnumBrushes<T> CreateDefaultPalette<T>() where T : struct, Enum

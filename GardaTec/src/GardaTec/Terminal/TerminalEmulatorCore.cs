@@ -34,12 +34,12 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>
-		/// The attributes of one line: its cells (ago), when it was written (Timestamp), the tag of
+		/// The attributes of one line: its cells (Cells), when it was written (Timestamp), the tag of
 		/// a command-exit line (Tag) and whether it is grayed out (IsGrayedOut).
 		/// </summary>
 		public class LineAttributes
 		{
-			public CellAttributes[] ago;
+			public CellAttributes[] Cells;
 			public DateTime Timestamp;
 			public object Tag;
 			public bool IsGrayedOut;
@@ -71,15 +71,15 @@ namespace GardaTec.Terminal
 			var attrs = Ensure(line);
 			Resize(attrs, limit);
 			for (int i = Math.Max(0, start); i < limit; i++)
-				attrs.ago[i].Link.Link = link;
+				attrs.Cells[i].Link.Link = link;
 		}
 
 		static void Resize(TerminalAttributes.LineAttributes attrs, int length)
 		{
-			if (attrs.ago == null)
-				attrs.ago = new TerminalAttributes.CellAttributes[length];
-			else if (attrs.ago.Length < length)
-				Array.Resize(ref attrs.ago, length);
+			if (attrs.Cells == null)
+				attrs.Cells = new TerminalAttributes.CellAttributes[length];
+			else if (attrs.Cells.Length < length)
+				Array.Resize(ref attrs.Cells, length);
 		}
 
 		/// <summary>Gives cells [start, start + count) of a line the attributes.</summary>
@@ -88,15 +88,15 @@ namespace GardaTec.Terminal
 			var attrs = Ensure(line);
 			Resize(attrs, start + count);
 			for (int i = start; i < start + count; i++)
-				attrs.ago[i] = value;
+				attrs.Cells[i] = value;
 		}
 
 		/// <summary>Cuts the cells of a line from the given column on.</summary>
 		public void Truncate(int line, int column)
 		{
-			if (line >= _Lines.Count || _Lines[line].ago == null || _Lines[line].ago.Length <= column)
+			if (line >= _Lines.Count || _Lines[line].Cells == null || _Lines[line].Cells.Length <= column)
 				return;
-			Array.Resize(ref _Lines[line].ago, Math.Max(0, column));
+			Array.Resize(ref _Lines[line].Cells, Math.Max(0, column));
 		}
 
 		public void SetTag(int line, object tag) => Ensure(line).Tag = tag;
@@ -169,11 +169,11 @@ namespace GardaTec.Terminal
 		public void SetHandled(bool handled) => Handled = handled;
 
 		/// <summary>A turn of the mouse wheel: positive away from the user.</summary>
-		public class rwo : TerminalMouseEventArgs
+		public class Wheel : TerminalMouseEventArgs
 		{
 			readonly int _Delta;
 
-			public rwo(int delta, int column = 0, int row = 0)
+			public Wheel(int delta, int column = 0, int row = 0)
 			{
 				_Delta = delta;
 				Column = column;
@@ -235,7 +235,7 @@ namespace GardaTec.Terminal
 		public ITerminalDocument Document => _Document;
 
 		/// <summary>The size the view has room for.</summary>
-		public TerminalDimensions ibr() => new TerminalDimensions(Math.Max(1, _View.VisibleColumns), Math.Max(1, _View.VisibleLines));
+		public TerminalDimensions GetViewSize() => new TerminalDimensions(Math.Max(1, _View.VisibleColumns), Math.Max(1, _View.VisibleLines));
 
 		/// <summary>Takes the size the program was told about.</summary>
 		public void SetSize(TerminalDimensions size) => _Size = size;
@@ -255,7 +255,7 @@ namespace GardaTec.Terminal
 		public Cursor GetCursor() => new Cursor { Column = _Column, Line = _Row };
 
 		/// <summary>The cursor's column.</summary>
-		public int qxv() => _Column;
+		public int GetColumn() => _Column;
 
 		/// <summary>Moves the cursor to a column of its line.</summary>
 		public void MoveToColumn(int column)
@@ -377,7 +377,7 @@ namespace GardaTec.Terminal
 		}
 
 		/// <summary>Forgets everything: text, history, colours and the cursor.</summary>
-		public void tzy()
+		public void Reset()
 		{
 			_Document.ResetContent();
 			_Attributes.Clear();
@@ -448,7 +448,7 @@ namespace GardaTec.Terminal
 		/// <summary>Reports mouse wheel turns to a program that asked for mouse events (xterm X10 encoding).</summary>
 		public void ReportMouseWheel(TerminalMouseEventArgs e)
 		{
-			if (!_MouseTracking || !(e is TerminalMouseEventArgs.rwo wheel) || wheel.GetDelta() == 0)
+			if (!_MouseTracking || !(e is TerminalMouseEventArgs.Wheel wheel) || wheel.GetDelta() == 0)
 				return;
 			int button = wheel.GetDelta() > 0 ? 64 : 65;
 			var bytes = new byte[] { 0x1b, (byte)'[', (byte)'M', (byte)(32 + button), (byte)(33 + Math.Min(e.Column, 222)), (byte)(33 + Math.Min(e.Row, 222)) };
@@ -551,7 +551,7 @@ namespace GardaTec.Terminal
 						_Row--;
 					break;
 				case 'c':
-					tzy();
+					Reset();
 					break;
 			}
 		}
@@ -872,7 +872,7 @@ namespace GardaTec.Terminal
 		public IChatCommandHandler CommandAttachment { get; set; }
 
 		/// <summary>The terminal line the note is written on.</summary>
-		public int vpe { get; set; }
+		public int NoteLine { get; set; }
 
 		/// <summary>What the scan of the output found.</summary>
 		public IPostCompletionCommandSummaryAnalysis SummaryAnalysis { get; set; }
@@ -887,7 +887,7 @@ namespace GardaTec.Terminal
 		public CachedLineList Connect()
 		{
 			var doc = _Controller.Document;
-			int end = vpe > _FirstLine ? vpe : doc.LineCount;
+			int end = NoteLine > _FirstLine ? NoteLine : doc.LineCount;
 			var lines = new List<CachedLineList.BuildLine>();
 			for (int i = _FirstLine + 1; i < end && i < doc.LineCount; i++)
 				lines.Add(new CachedLineList.BuildLine(i, doc.GetLine(i)));

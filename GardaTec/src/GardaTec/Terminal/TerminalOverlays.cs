@@ -31,13 +31,13 @@ public interface IRegionTextProvider
 /// </summary>
 public class CommandQuickActions : IRegionTextProvider, IEquatable<CommandQuickActions>
 {
-	public CommandQuickActions(tcz quickActions, ChunkSource color)
+	public CommandQuickActions(IQuickActions quickActions, ChunkSource color)
 	{
 		QuickActions = quickActions;
 		Color = color;
 	}
 
-	public tcz QuickActions { get; }
+	public IQuickActions QuickActions { get; }
 	public ChunkSource Color { get; }
 	public IEnumerable<EditAction> Items => QuickActions?.Items ?? Array.Empty<EditAction>();
 

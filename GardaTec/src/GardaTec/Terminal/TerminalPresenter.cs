@@ -123,14 +123,14 @@ namespace GardaTec.Terminal
 
         /// <summary>
         /// Mouse events of the terminal area, offered before the editor handles them: the wheel
-        /// (TerminalMouseEventArgs.rwo) may be turned into Up/Down keys, and the controller sees every event for
+        /// (TerminalMouseEventArgs.Wheel) may be turned into Up/Down keys, and the controller sees every event for
         /// programs that track the mouse.
         /// </summary>
         public event EventHandler<TerminalMouseEventArgs> PreviewTerminalMouseEvent;
 
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
         {
-            var args = new TerminalMouseEventArgs.rwo((int)Math.Round(e.Delta.Y * 120));
+            var args = new TerminalMouseEventArgs.Wheel((int)Math.Round(e.Delta.Y * 120));
             PreviewTerminalMouseEvent?.Invoke(this, args);
             if (args.Handled)
             {
@@ -142,7 +142,7 @@ namespace GardaTec.Terminal
 
         private void TerminalPresenter_PreviewTerminalMouseEvent(object sender, TerminalMouseEventArgs e)
         {
-            if (e is TerminalMouseEventArgs.rwo w)
+            if (e is TerminalMouseEventArgs.Wheel w)
             {
                 if (IsAutoFocusReceiver && EmulateDirectionKeysWithMouseWheel) //the default scroll bar behavior is bizarre.
                 {
@@ -259,24 +259,24 @@ namespace GardaTec.Terminal
             return (int)(j * GlyphFactory.MonospaceWidth);
         }
 
-        qtg<SpecialTerminalColor> _SpecialBrushes;
-        private qtg<DeviceTerminalColor> _DeviceBrushes;
+        IEnumBrushes<SpecialTerminalColor> _SpecialBrushes;
+        private IEnumBrushes<DeviceTerminalColor> _DeviceBrushes;
 
-        private qtg<SpecialTerminalColor> ProvideSpecialBrushes()
+        private IEnumBrushes<SpecialTerminalColor> ProvideSpecialBrushes()
         {
-            return _SpecialBrushes ?? (_SpecialBrushes = _GUIServiceLocator.lxc()
+            return _SpecialBrushes ?? (_SpecialBrushes = _GUIServiceLocator.TryGetServices()
                                                              ?.ThemingEngine?.Engine?.GetEnumBrushes<
                                                                  SpecialTerminalColor>());
         }
 
-        protected qtg<DeviceTerminalColor> ProvideDeviceTerminalBrushes()
+        protected IEnumBrushes<DeviceTerminalColor> ProvideDeviceTerminalBrushes()
         {
             return _DeviceBrushes ?? (_DeviceBrushes = CreateDeviceBrushes());
         }
 
-        protected virtual qtg<DeviceTerminalColor> CreateDeviceBrushes()
+        protected virtual IEnumBrushes<DeviceTerminalColor> CreateDeviceBrushes()
         {
-            return _GUIServiceLocator.lxc()
+            return _GUIServiceLocator.TryGetServices()
                 ?.ThemingEngine?.Engine?.GetEnumBrushes<
                     DeviceTerminalColor>();
         }
@@ -299,7 +299,7 @@ namespace GardaTec.Terminal
 
         public ITerminalHost Backend { get => GetValue(BackendProperty); set => SetValue(BackendProperty, value); }
 
-        public TerminalDimensions TerminalSize => _Adapter.Controller.ibr();
+        public TerminalDimensions TerminalSize => _Adapter.Controller.GetViewSize();
 
 
         private int FirstLineOfLastCommand { get; set; }
@@ -337,7 +337,7 @@ namespace GardaTec.Terminal
         public void HighlightLineRange(LineRange range)
         {
             _HighlightedRange = range;
-            _Adapter.GoToLine(range.uqr);
+            _Adapter.GoToLine(range.Start);
         }
 
         Avalonia.Controls.Primitives.Popup _OverlayPopup;
@@ -409,14 +409,14 @@ namespace GardaTec.Terminal
             {
                 if (scope == TextCopyScope.EntireDocument)
                     text = TextExtractor.GetText(dc.GetTextBuffer(), SourceRange.EntireDocument);
-                else if (scope == TextCopyScope.Selection && dc.wt().GetSelection() is var selection && !selection.IsEmpty && selection.IsValid)
+                else if (scope == TextCopyScope.Selection && dc.GetView().GetSelection() is var selection && !selection.IsEmpty && selection.IsValid)
                     text = TextExtractor.GetText(dc.GetTextBuffer(), selection);
                 else
                 {
                     // Any other copy scope, and a Selection copy with no valid selection, copy the
                     // line under the last right-click position.
                     var line = FirstVisibleLine + (int)(_LastKnownRightMouseDownPos.Y / Math.Max(1, GlyphFactory.LineHeight));
-                    text = dc.GetTextBuffer().GetLine(line).cuo;
+                    text = dc.GetTextBuffer().GetLine(line).Text;
                 }
 
                 TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text);
@@ -439,7 +439,7 @@ namespace GardaTec.Terminal
 
                 int line = _SearchState.Step(backwards);
                 if (line >= 0)
-                    doc.wt().MoveCaretTo(new SourceCoordinates(line, 0), jnb.ScrollView);
+                    doc.GetView().MoveCaretTo(new SourceCoordinates(line, 0), CaretScrollMode.ScrollView);
             }
         }
 
@@ -491,15 +491,15 @@ namespace GardaTec.Terminal
                         return rt;
                     }
 
-                    if (attr.ago == null)
+                    if (attr.Cells == null)
                         return null;
 
                     // Only the first URL on a line becomes a link. Its extent is the run of
                     // consecutive cells that share the same link reference.
                     int firstUrlChar = -1;
-                    for (int i = 0; i < attr.ago.Length; i++)
+                    for (int i = 0; i < attr.Cells.Length; i++)
                     {
-                        if (attr.ago[i].Link.Link?.IsValid == true)
+                        if (attr.Cells[i].Link.Link?.IsValid == true)
                         {
                             firstUrlChar = i;
                             break;
@@ -510,13 +510,13 @@ namespace GardaTec.Terminal
                         return null;
                     //Find the limit of the URL
                     int url_limit = firstUrlChar + 1;
-                    while (url_limit < attr.ago.Length && attr.ago[url_limit].Link.Link ==
-                        attr.ago[firstUrlChar].Link.Link)
+                    while (url_limit < attr.Cells.Length && attr.Cells[url_limit].Link.Link ==
+                        attr.Cells[firstUrlChar].Link.Link)
                         url_limit++;
                     //Create a link presenter and locate it from firstUrlChar till url_limit
 
                     return ProvideLinkPresenter(pos, existing,
-                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.ago[firstUrlChar].Link.Link },null);
+                        new LinkSegment(firstUrlChar, url_limit) { Link = attr.Cells[firstUrlChar].Link.Link },null);
                 }
 
                 private ILayoutPresenter ProvideLinkPresenter(EditorLineContext pos, ILayoutPresenter existing,
@@ -619,7 +619,7 @@ namespace GardaTec.Terminal
                     // The highlighted-range tint takes precedence over search matches, and search
                     // matches take precedence over the per-cell backgrounds. Only one of the three
                     // is ever drawn for a line.
-                    if (_Presenter._HighlightedRange?.Contains(l.Index) == true && _Presenter._GUIServiceLocator.lxc() != null)
+                    if (_Presenter._HighlightedRange?.Contains(l.Index) == true && _Presenter._GUIServiceLocator.TryGetServices() != null)
                     {
                         var special = _Presenter.ProvideSpecialBrushes();
                         blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(0,
@@ -639,14 +639,14 @@ namespace GardaTec.Terminal
                     else
                     {
                         var attr = _Presenter._Adapter.GetAttributesForDocumentLine(l.Index);
-                        if (attr.ago == null)
+                        if (attr.Cells == null)
                             return null;
                         TerminalAttributes.CellAttributes prevAttributes = new TerminalAttributes.CellAttributes();
                         var segmentStart = 0;
-                        var length = attr.ago.Length;
+                        var length = attr.Cells.Length;
                         for (int i = 0; i < length; i++)
                         {
-                            var a = attr.ago[i];
+                            var a = attr.Cells[i];
                             // A new segment starts whenever a cell's attributes differ from the
                             // previous cell. Each run from segmentStart up to i is one background
                             // block.
@@ -833,7 +833,7 @@ namespace GardaTec.Terminal
                     return new SingleItemList<LexToken>(new LexToken(_GrayedOutToken, 0, input.Text.Length, input.Text));
                 }
 
-                if (attr.ago == null)
+                if (attr.Cells == null)
                     return null;
                 var rt = new List<LexToken>();
                 var segmentStart = 0;
@@ -841,10 +841,10 @@ namespace GardaTec.Terminal
                 TerminalAttributes.CellAttributes prevAttributes = new TerminalAttributes.CellAttributes();
                 // Attributes are applied only up to the shorter of the attribute array and the
                 // line text, so tokens never extend past the text.
-                int length = Math.Min(attr.ago.Length, input.Text.Length);
+                int length = Math.Min(attr.Cells.Length, input.Text.Length);
                 for (int i = 0; i < length; i++)
                 {
-                    var attributes = attr.ago[i];
+                    var attributes = attr.Cells[i];
                     if (i != 0 && !attributes.IsSameAs(prevAttributes))
                     {
                         var style = MakeToken(prevAttributes, segmentStart, i - segmentStart, input.Text);
@@ -913,7 +913,7 @@ namespace GardaTec.Terminal
                     OuterDocument.SetBackend(new DocumentBackend(colors));
                     OuterDocument.SetReadOnly(true);
                     _Adapter = adapter;
-                    OuterDocument.vfa(new DynamicTagProvider(this, OuterDocument.GetEditSession(), colors));
+                    OuterDocument.AddTagProvider(new DynamicTagProvider(this, OuterDocument.GetEditSession(), colors));
                 }
 
                 public void Activate()
@@ -982,14 +982,14 @@ namespace GardaTec.Terminal
                     // therefore always has at least one line, and this never produces a leading
                     // blank line.
                     var lastLine = _InnerDocument.GetLineCount() - 1;
-                    var lastChar = _InnerDocument.GetLine(lastLine).cuo.Length;
+                    var lastChar = _InnerDocument.GetLine(lastLine).Text.Length;
                     _InnerDocument.ApplyEditBatch(this, new[] { new TextEdit(
                         SourceRange.MakeSingleLine(lastLine, lastChar, lastChar), "\n" + s, ReplaceMode.Normal) });
                 }
 
                 public string GetLine(int lineNum)
                 {
-                    return _InnerDocument.GetLine(lineNum).cuo;
+                    return _InnerDocument.GetLine(lineNum).Text;
                 }
 
                 public void InsertText(SourceCoordinates position, string text)
@@ -1016,7 +1016,7 @@ namespace GardaTec.Terminal
                             new SourceRange(new SourceCoordinates(startLine - 1, int.MaxValue),
                                 new SourceCoordinates(_InnerDocument.GetLineCount() - 1, int.MaxValue)), "", ReplaceMode.Normal) });
                     else
-                        _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                        _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.ReplaceAll("", ReplaceMode.Normal) });
                 }
 
                 public void ReplaceLineSubstring(SourceCoordinates start, int length, string text)
@@ -1039,7 +1039,7 @@ namespace GardaTec.Terminal
 
                 public void ResetContent()
                 {
-                    _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.dqa("", ReplaceMode.Normal) });
+                    _InnerDocument.ApplyEditBatch(this, new[] { TextEdit.ReplaceAll("", ReplaceMode.Normal) });
                     OuterDocument.GetView().GetScroller()
                         .ScrollToLine(0); //Otherwise, the virtual scroll bar can be left in a positive position
                 }
@@ -1110,7 +1110,7 @@ namespace GardaTec.Terminal
             {
                 if (_Document == null)
                     return;
-                _Document.OuterDocument.wt()
+                _Document.OuterDocument.GetView()
                     .SetSelection(SourceRange.Invalid);
             }
 
@@ -1123,8 +1123,8 @@ namespace GardaTec.Terminal
             {
                 if (_Document == null)
                     return;
-                _Document.OuterDocument.wt()
-                    .MoveCaretTo(a2, jnb.ScrollViewAndNotifyOfExternal);
+                _Document.OuterDocument.GetView()
+                    .MoveCaretTo(a2, CaretScrollMode.ScrollViewAndNotifyOfExternal);
             }
 
             public void OnLineLengthIncreased(int a2)
@@ -1154,7 +1154,7 @@ namespace GardaTec.Terminal
             {
                 // The size is always passed to the controller. The backend is notified only when
                 // the size changes, so repeated resizes of the same size do not resend it.
-                var size = Controller.ibr();
+                var size = Controller.GetViewSize();
                 Controller.SetSize(size);
                 if (!size.Equals(_LastReportedTerminalSize))
                 {
@@ -1182,10 +1182,10 @@ namespace GardaTec.Terminal
             private void _Backend_TerminalEvent(object sender, TerminalEventArgs evt)
             {
                 // This call runs on every terminal event before the event kind is checked.
-                _Presenter._GUIServiceLocator.lxc()?.GetDispatcher()?.VerifyAccess();
-                if (evt is TerminalEventArgs.OutputEventArgs wt)
+                _Presenter._GUIServiceLocator.TryGetServices()?.GetDispatcher()?.VerifyAccess();
+                if (evt is TerminalEventArgs.OutputEventArgs output)
                 {
-                    Controller.WriteOutput(wt.Text);
+                    Controller.WriteOutput(output.Text);
                 }
                 else if (evt is TerminalEventArgs.ProcessResultEventArgs echo)
                 {
@@ -1209,7 +1209,7 @@ namespace GardaTec.Terminal
                 {
                     // Before the exit message is written, the column is brought back to 0 when it
                     // is not there already, so the note begins on a fresh line position.
-                    if (Controller.qxv() != 0)
+                    if (Controller.GetColumn() != 0)
                         Controller.MoveToColumn(0);
                     Controller.NewLine();
                     if (cmd.Command is SessionCookie sck)
@@ -1217,7 +1217,7 @@ namespace GardaTec.Terminal
                         var an = _Presenter.Analyzer;
                         if (an != null)
                         {
-                            var reg = _Presenter._GUIServiceLocator.lxc();
+                            var reg = _Presenter._GUIServiceLocator.TryGetServices();
                             if (reg != null)
                             {
                                 try
@@ -1231,7 +1231,7 @@ namespace GardaTec.Terminal
                                     var tag = new CommandExitNote(Controller, sck.Setup.Program, cmd, msg,
                                         sck.DocLine);
                                     tag.CommandAttachment = an.CreateCommandAttachment(tag);
-                                    tag.vpe = Controller.WriteTaggedLine(msg, tag);
+                                    tag.NoteLine = Controller.WriteTaggedLine(msg, tag);
 
                                     // Only one extraction job runs at a time. A new command exit
                                     // cancels the previous job before a new one is started.
@@ -1243,13 +1243,13 @@ namespace GardaTec.Terminal
                                             {
                                                 foreach (var h in parseResult?.Hyperlinks ?? new TextHyperlink[0])
                                                 {
-                                                    var limit = h.hod + h.Length;
+                                                    var limit = h.Start + h.Length;
                                                     // The hyperlink end is clamped to the current line
                                                     // length, because the line may have been shortened
                                                     // or be gone by the time the background job
                                                     // completes. A missing line gives 0.
-                                                    limit = Math.Min(limit, _Document.GetLine(h.xvg)?.Length ?? 0);
-                                                    _Document.ColorStorage.SetLink(h.xvg, h.hod, limit,
+                                                    limit = Math.Min(limit, _Document.GetLine(h.Line)?.Length ?? 0);
+                                                    _Document.ColorStorage.SetLink(h.Line, h.Start, limit,
                                                         h.Link);
                                                 }
 
@@ -1265,7 +1265,7 @@ namespace GardaTec.Terminal
                                                     // produced 3 errors" is 22 chars, so SummaryStart = 40 + 22
                                                     // - 8 = 54.
                                                     tag.SummaryStart = msg.Length + suffix.Length - tag.SummaryLength;
-                                                    Controller.ReplaceTaggedLine(tag.vpe, tag, msg + suffix);
+                                                    Controller.ReplaceTaggedLine(tag.NoteLine, tag, msg + suffix);
                                                 }
                                             }, null);
                                 }
@@ -1288,7 +1288,7 @@ namespace GardaTec.Terminal
                     _Presenter._HighlightedRange = null;
                     if (cls.Reset)
                     {
-                        Controller.tzy();
+                        Controller.Reset();
                     }
                     else
                         Controller.ClearScreen();
@@ -1303,7 +1303,7 @@ namespace GardaTec.Terminal
 
             public void GoToLine(int a2)
             {
-                _Document.OuterDocument.wt().MoveCaretTo(new SourceCoordinates(a2, 0), jnb.ScrollView);
+                _Document.OuterDocument.GetView().MoveCaretTo(new SourceCoordinates(a2, 0), CaretScrollMode.ScrollView);
             }
 
             internal MatchedLine[] FindMatchingLines(SearchRequest request)
@@ -1355,7 +1355,7 @@ namespace GardaTec.Terminal
                 _Overlay = new TerminalSearchResultsOverlay.ModelImpl();
                 _Overlay.HandleCommand += _Overlay_HandleCommand;
                 _Presenter.ShowContentAsOverlay(OverlayPlacement.Default, _Overlay);
-                var reporter = presenter._GUIServiceLocator.lxc();
+                var reporter = presenter._GUIServiceLocator.TryGetServices();
                 _Presenter.MidScrollBarOverlay = reporter == null
                     ? null
                     : OverlayFactory.CreateOverlay(reporter.ThemingEngine, _Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay(this));

@@ -112,7 +112,7 @@ namespace ObroVex.Debugger
 	}
 
 	/// <summary>Makes the builders of tool routers.</summary>
-	public class udo
+	public class ToolRouterFactory
 	{
 		public ToolRouterBuilder<TContext> CreateBuilder<TContext>() => new ToolRouterBuilder<TContext>();
 	}

@@ -135,9 +135,9 @@ namespace ObroVex.Engine
 					c();
 			}
 
-			public bool dv() => _Cancelled;
+			public bool WasCancelled() => _Cancelled;
 
-			public IDisposable wh(Action onCancel, bool flag = false)
+			public IDisposable RegisterCancelCallback(Action onCancel, bool flag = false)
 			{
 				lock (_OnCancel)
 				{
@@ -152,7 +152,7 @@ namespace ObroVex.Engine
 				return new DisposeHelper(() => { });
 			}
 
-			public void xf(StatusReport report) => _Owner.SetStatus(this, report);
+			public void ReportProgress(StatusReport report) => _Owner.SetStatus(this, report);
 		}
 	}
 }

@@ -2,15 +2,15 @@ namespace Dravidor.Core.Settings
 {
     /// <summary>
     /// Where the icons of an icon enum come from besides the theme: a tree file with their keys
-    /// (wbi) and the prefix (KeyPrefix) that replaces a leading '@' in a key.
+    /// (TreeFile) and the prefix (KeyPrefix) that replaces a leading '@' in a key.
     /// </summary>
     public struct IconSourceInfo
     {
-        public string wbi;
+        public string TreeFile;
         public string KeyPrefix;
 
         /// <summary>True when there is such a source.</summary>
-        public bool HasSource() => !string.IsNullOrEmpty(wbi);
+        public bool HasSource() => !string.IsNullOrEmpty(TreeFile);
     }
 
     /// <summary>The loader named by an IconEnumAttribute: it tells where the icons come from.</summary>

@@ -25,7 +25,7 @@ namespace Dravidor.Core.Settings
     }
 
     /// <summary>Lets a wrapped settings object know that values were read into it.</summary>
-    public interface xvj
+    public interface INotifyImportCompleted
     {
         void OnImportCompleted();
     }

@@ -81,9 +81,6 @@ namespace Dravidor.Core.Settings
                 }
             }
 
-            public void lkv(VirtualFolder fileFolder, VirtualFolder modelFolder, VirtualFolder parent, BindingContext context)
-                => CopyToFolder(fileFolder, modelFolder, parent, context);
-
             static VirtualFolder ProvideFolder(VirtualFolder folder, string name)
             {
                 if (folder.FindChild(name) is VirtualFolder existing)
@@ -122,11 +119,8 @@ namespace Dravidor.Core.Settings
                     else if (stored is VirtualFolder sub && node is IPresentableNode group)
                         PopulateNodeFromModel(tree, group, sub, handler, context);
                 }
-                (container as xvj)?.OnImportCompleted();
+                (container as INotifyImportCompleted)?.OnImportCompleted();
             }
-
-            public void jkr(VirtualFileTree tree, IPresentableNode container, VirtualFolder fileFolder, VirtualFileTree.TreeChangeHandler handler, BindingContext context)
-                => PopulateNodeFromModel(tree, container, fileFolder, handler, context);
 
             /// <summary>Reads a settings file into every container registered under <paramref name="modelFolder"/>.</summary>
             public void BindToFolder(VirtualFileTree tree, VirtualFolder modelFolder, VirtualFolder fileFolder, VirtualFileTree.TreeChangeHandler handler, BindingContext context)

@@ -30,7 +30,7 @@ namespace Dravidor.Core.Tools
     public static class VariableSubstitutor
     {
         /// <summary>The ${name} syntax.</summary>
-        public static readonly Regex mfx = new Regex(@"\$\{([^}]+)\}");
+        public static readonly Regex VariableSyntax = new Regex(@"\$\{([^}]+)\}");
 
         /// <summary>Replaces every variable that <paramref name="syntax"/> finds by its value; unknown variables become empty.</summary>
         public static string Substitute(string text, Regex syntax, Func<string, string> lookup)

@@ -22,7 +22,6 @@ namespace DravidorDevTools.Editor.Coordinates
         public static TextEdit Create(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit FromText(string text, ReplaceMode mode) => ReplaceAll(text, mode);
         public static TextEdit FromString(string text, ReplaceMode mode) => ReplaceAll(text, mode);
-        public static TextEdit dqa(string text, ReplaceMode mode) => ReplaceAll(text, mode);
 
         public override string ToString() => $"{Range} => \"{NewText}\"";
     }

@@ -75,7 +75,7 @@ namespace Dravidor.Core.Tools
 		int GetRowSize();
 
 		/// <summary>True when both formats lay memory out the same way (both null counts as the same).</summary>
-		static bool iab(IWordFormat a, IWordFormat b)
+		static bool HaveSameLayout(IWordFormat a, IWordFormat b)
 		{
 			if (a == null || b == null)
 				return a == b;

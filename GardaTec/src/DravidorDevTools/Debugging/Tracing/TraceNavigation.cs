@@ -156,7 +156,7 @@ namespace DravidorDevTools.Debugging.Tracing
 		/// <summary>
 		/// Moves the selection to the next or previous event; false when there is none.
 		/// </summary>
-		bool Navigate(vko target, ReadMode direction);
+		bool Navigate(TraceNavigationTarget target, ReadMode direction);
 	}
 
 	/// <summary>
@@ -191,7 +191,7 @@ namespace DravidorDevTools.Debugging.Tracing
 			_Dispatcher.Schedule(() => SelectedEventsChanged?.Invoke(this, args));
 		}
 
-		public bool Navigate(vko target, ReadMode direction)
+		public bool Navigate(TraceNavigationTarget target, ReadMode direction)
 		{
 			var iterator = Events?.Invoke();
 			if (iterator == null)

@@ -120,7 +120,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	}
 
 	/// <summary>
-	/// A decoded debug-stop event: the threads and frames (vvx) and the reader of its recorded
+	/// A decoded debug-stop event: the threads and frames (GetMethodInfo) and the reader of its recorded
 	/// values (GetValueReader).
 	/// </summary>
 	public class SchemaReadResult
@@ -134,7 +134,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			_Details = details;
 		}
 
-		public DebugInfo.DebugMethodInfo vvx() => _Info;
+		public DebugInfo.DebugMethodInfo GetMethodInfo() => _Info;
 		public EventReader GetValueReader() => _Details;
 	}
 
@@ -149,13 +149,13 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			ID = id;
 			Path = path;
 			Contents = contents;
-			zdp = contents == null ? null : new ContentHash(contents);
+			Hash = contents == null ? null : new ContentHash(contents);
 		}
 
 		public int ID { get; }
 		public DocumentPath Path { get; }
 		public byte[] Contents { get; }
-		public ContentHash zdp { get; }
+		public ContentHash Hash { get; }
 
 		public class ContentHash
 		{
@@ -163,7 +163,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 
 			public ContentHash(byte[] contents) => _Hash = SHA256.HashData(contents);
 
-			public byte[] qe() => (byte[])_Hash.Clone();
+			public byte[] GetBytes() => (byte[])_Hash.Clone();
 		}
 	}
 
@@ -301,7 +301,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			/// <summary>The number of events.</summary>
 			public abstract int CountEvents();
 			/// <summary>The stored document with the zero-based number, or null.</summary>
-			public abstract StoredDocument gi(int index);
+			public abstract StoredDocument GetStoredDocument(int index);
 			/// <summary>True while the trace is being recorded, so its documents are the files on disk.</summary>
 			public abstract bool IsRecording();
 		}
@@ -342,7 +342,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 
 		public override int CountEvents() => GetEventCount();
-		public override StoredDocument gi(int index) => GetDocument(index);
+		public override StoredDocument GetStoredDocument(int index) => GetDocument(index);
 		public override bool IsRecording() => !_Options.ReadOnly;
 
 		/// <summary>What the event with the index shows in a list of the trace's events (empty past the last one).</summary>

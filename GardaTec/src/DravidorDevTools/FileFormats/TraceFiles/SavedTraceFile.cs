@@ -40,7 +40,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 						var position = new TracepointPosition(reader.ReadText(), reader.ReadInt32());
 						string name = reader.ReadText();
 						var chunk = new MemoryChunk(reader.ReadBytes(), 0, -1);
-						tracepoints.Add(group.CreateTracepoint(position, name, _SchemaFactory.ReadSchema(ref chunk, new TraceSchemaReading.oic()), null));
+						tracepoints.Add(group.CreateTracepoint(position, name, _SchemaFactory.ReadSchema(ref chunk, new TraceSchemaReading.ReaderContext()), null));
 					}
 				}
 				using (var reader = Part(TraceFileFormat.Events))
@@ -93,7 +93,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 
 		/// <summary>The expression index stored with the events, or null.</summary>
-		public Stream ort() => OpenPart(".expindex");
+		public Stream OpenExpressionIndex() => OpenPart(".expindex");
 		/// <summary>The address index (addresses of the source lines), or null.</summary>
 		public Stream OpenAddressIndex() => OpenPart(".binary");
 		/// <summary>The recorded live watch values, or null.</summary>
@@ -112,7 +112,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 		}
 
 		/// <summary>The stored source document with the index, or null past the last one.</summary>
-		public StoredDocument gi(int index) => GetDocument(index);
+		public StoredDocument GetStoredDocument(int index) => GetDocument(index);
 
 		/// <summary>The source file stored under the index, or null.</summary>
 		public SavedFileRecord GetStoredFileSummary(int index) => GetDocument(index) is StoredDocument document ? new SavedFileRecord(document.Path) : null;
@@ -137,15 +137,15 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 			public StoredSource(IProcessSource source) => _Source = source;
 
 			/// <summary>The source, or null when it cannot be used.</summary>
-			public IProcessSource gx() => _Source;
+			public IProcessSource GetSource() => _Source;
 		}
 	}
 
 	/// <summary>Reads the schemas of the tracepoints stored in a trace, and makes their decoders.</summary>
 	public interface ITraceSchemaFactory
 	{
-		ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.oic context);
-		StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.oic context);
+		ITracepointDecoder CreateDecoder(ref MemoryChunk chunk, TraceSchemaReading.ReaderContext context);
+		StoredTracepointSchema ReadSchema(ref MemoryChunk chunk, TraceSchemaReading.ReaderContext context);
 	}
 
 	/// <summary>Decodes the events of a stored tracepoint.</summary>
@@ -161,7 +161,7 @@ namespace DravidorDevTools.FileFormats.TraceFiles
 	public static class TraceSchemaReading
 	{
 		/// <summary>What a schema reader knows about the trace it reads from.</summary>
-		public class oic
+		public class ReaderContext
 		{
 		}
 	}

@@ -76,7 +76,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 
 	/// <summary>
 	/// The coarse edits of an AI step, as a structural edit applies them to a document: made to fit
-	/// the document's indentation (NormalizeIndentation), then turned into the change set of the document (gzm).
+	/// the document's indentation (NormalizeIndentation), then turned into the change set of the document (ToChangeSet).
 	/// </summary>
 	public class TextEditCollection
 	{
@@ -127,7 +127,7 @@ namespace DravidorDevTools.Parsing.SemanticOutline
 		/// name no file) make to <paramref name="oldText"/>. The edits' line numbers are those of the
 		/// old text; they are applied from the last to the first.
 		/// </summary>
-		public ChangeSet gzm(string oldText, string path)
+		public ChangeSet ToChangeSet(string oldText, string path)
 		{
 			var lines = CoarseTextEdit.SplitLines(oldText).ToList();
 			string lineEnding = (oldText ?? "").Contains("\r\n") ? "\r\n" : "\n";

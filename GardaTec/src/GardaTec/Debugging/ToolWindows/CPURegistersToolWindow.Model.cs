@@ -44,7 +44,7 @@ namespace GardaTec.Debugging.ToolWindows
 				_GUIService = host.Owner;
 				_AutoWatch = autoWatch;
 				_Records = records;
-				Preferences = popupContext.wey;
+				Preferences = popupContext.ExpressionPreferences;
 				_ContextMenu = new DebugExpressionMenuBuilder(popupContext);
 				// The register values are not evaluated expressions: the collection only holds
 				// the rows' synthetic expressions, so the context menu and details work on them.

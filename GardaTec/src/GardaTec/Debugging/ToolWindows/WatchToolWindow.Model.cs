@@ -36,7 +36,7 @@ namespace GardaTec.Debugging.ToolWindows
 				PresetManager = presetManager;
 				PopupContext = popupContext;
 				_RequestAnotherWindow = requestAnotherWindow;
-				Preferences = popupContext.wey;
+				Preferences = popupContext.ExpressionPreferences;
 				SuggestedLiveWatchPeriods = Array.ConvertAll(RecordManager.SuggestedLiveWatchIntervals, i => i.ToString());
 				_ContextMenu = new DebugExpressionMenuBuilder(popupContext);
 				_Collection = ExpressionCollection.ForWatchWindow(popupContext, _Debugger);

@@ -256,7 +256,7 @@ namespace Dravidor.GUI.Portable.Abstractions
                 OnStatus(new StatusReport(ex));
             }
 
-            /// <summary>Asks the work to stop: dv() turns true and the cancellation callbacks run.</summary>
+            /// <summary>Asks the work to stop: WasCancelled() turns true and the cancellation callbacks run.</summary>
             public void Cancel()
             {
                 Action[] callbacks;
@@ -272,9 +272,9 @@ namespace Dravidor.GUI.Portable.Abstractions
                     callback();
             }
 
-            public bool dv() => _Cancelled;
+            public bool WasCancelled() => _Cancelled;
 
-            public IDisposable wh(Action onCancel, bool flag = false)
+            public IDisposable RegisterCancelCallback(Action onCancel, bool flag = false)
             {
                 lock (_OnCancel)
                 {
@@ -289,7 +289,7 @@ namespace Dravidor.GUI.Portable.Abstractions
                 return new DisposableHelper(null);
             }
 
-            public void xf(StatusReport report) => ReportStatus(report);
+            public void ReportProgress(StatusReport report) => ReportStatus(report);
         }
     }
 }

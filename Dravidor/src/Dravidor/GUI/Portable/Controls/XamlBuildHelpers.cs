@@ -42,7 +42,7 @@ namespace Dravidor.GUI.Portable.Controls
             public void PushParent(object parent) => _parents.Add(parent);
 
             /// <summary>Leaves the innermost parent.</summary>
-            public void ihp()
+            public void PopParent()
             {
                 if (_parents.Count > 0)
                     _parents.RemoveAt(_parents.Count - 1);

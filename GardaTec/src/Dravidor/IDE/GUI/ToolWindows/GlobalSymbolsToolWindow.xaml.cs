@@ -201,11 +201,11 @@ namespace Dravidor.IDE.GUI.ToolWindows
 			
 			void UpdateLastUsedLanguageContext(IndexSettings Language)
 			{
-				if (!_KnownLanguages.TryGetValue(Language.zz(), out var Context))
+				if (!_KnownLanguages.TryGetValue(Language.GetLanguageID(), out var Context))
 				{
 					// The first time a language is seen, its context is created and the list is
 					// announced as changed; after that, the context's driver is refreshed.
-					_KnownLanguages[Language.zz()] = Context = new LanguageContext(new LanguageOption(Language.zz(), Language.GetLanguageName()));
+					_KnownLanguages[Language.GetLanguageID()] = Context = new LanguageContext(new LanguageOption(Language.GetLanguageID(), Language.GetLanguageName()));
 					OnPropertyChanged(nameof(KnownLanguages));
 				}
 				Context.DriverIfKnown = Language;
@@ -334,7 +334,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				var e = ActiveLanguageContext?.DriverIfKnown;
 				if (e == null)
 					return;
-				var node = Tree.GetSelectedItem()?.ylp() ?? default(IndexableName);
+				var node = Tree.GetSelectedItem()?.GetIndexableName() ?? default(IndexableName);
 				if (!node.IsValid())
 					return;
 				_IDE.core.navigator.BeginSearch(e, new FileNode(node));
@@ -349,8 +349,8 @@ namespace Dravidor.IDE.GUI.ToolWindows
 				// Switches only to a language that is already known and differs from the active
 				// one.
 				if (((_IDE.core.activeDocument.Value as DocumentPresenter)?.DocumentModel as IDocumentSession)?.Context4 is IndexSettings CurrentLanguage
-				                                                                                              && ActiveLanguageContext?.Record.Value != CurrentLanguage.zz()
-				                                                                                              && _KnownLanguages.TryGetValue(CurrentLanguage.zz(), out var Context))
+				                                                                                              && ActiveLanguageContext?.Record.Value != CurrentLanguage.GetLanguageID()
+				                                                                                              && _KnownLanguages.TryGetValue(CurrentLanguage.GetLanguageID(), out var Context))
 					SetActiveLanguageContext(Context, true);
 			}
 
@@ -450,7 +450,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
 					
 					// Checked after the children, so with several matches the last node visited
 					// wins.
-					if (IndexableName.HaveSameComponents(Node.ylp(), TargetLocation))
+					if (IndexableName.HaveSameComponents(Node.GetIndexableName(), TargetLocation))
 						BestNode = Node;
 				}
 
@@ -461,7 +461,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     // same symbol.
                     var BestNode = _Model.Tree.GetSelectedItem();
                     if (BestNode != null)
-		                _BestAutoSelection = BestNode.ylp();
+		                _BestAutoSelection = BestNode.GetIndexableName();
 						
 					Request.SetTarget(_BestAutoSelection);
 					
@@ -513,9 +513,9 @@ namespace Dravidor.IDE.GUI.ToolWindows
 						// Keys of expanded nodes persist across refreshes so the next search can
 						// re-expand them.
 						if (Expanded)
-							_NodesExpandedByUser.Add(Node.bgk);
+							_NodesExpandedByUser.Add(Node.FullName);
 						else
-							_NodesExpandedByUser.Remove(Node.bgk);
+							_NodesExpandedByUser.Remove(Node.FullName);
 						// The first expansion of a node loads its children with a search just for
 						// that node.
 						if (Initial)

@@ -731,7 +731,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
 
             public EditorDocument5 Navigation => _Pane;
 
-            public ekn Theme => _Presenter._Editor;
+            public AdvancedEditorPresenter Theme => _Presenter._Editor;
 
             public IActivatable Toolbar => _Presenter;
 
