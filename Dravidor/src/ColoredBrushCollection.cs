@@ -13,10 +13,10 @@ public class BrushSet
 	public BrushPair Default;
 	public readonly Type ValueType;
 
-	public BrushSet(Type a2, int a3)
+	public BrushSet(Type valueType, int entryCount)
 	{
-		ValueType = a2;
-		Entries = new BrushPair[a3];
+		ValueType = valueType;
+		Entries = new BrushPair[entryCount];
 	}
 	/// <summary>
 	/// A foreground and background with a transparency, where 0 means fully opaque; the With
@@ -49,5 +49,5 @@ public class EnumBrushes<T1> : BrushSet where T1 : struct, Enum
 
 	private static int TypeMax() => typeof(T1).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Select(f => Convert.ToInt32(f.GetValue(null))).Max();
 
-	public BrushSet.BrushPair GetBrushPair(T1 a2) => Entries.TryGet(Convert.ToInt32(a2));
+	public BrushSet.BrushPair GetBrushPair(T1 value) => Entries.TryGet(Convert.ToInt32(value));
 }

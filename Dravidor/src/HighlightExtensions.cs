@@ -30,13 +30,13 @@ public static class HighlightExtensions
 			return new(colorMapping.GetBrush(type), false);
 		}
 
-		public T2 CombineValues(T2 val1, T2 val2)
+		public T2 CombineValues(T2 first, T2 second)
 		{
 			// By default, just pick a color with a higher value if provided.
-			if (Convert.ToInt32(val1) > Convert.ToInt32(val2))
-				return val1;
+			if (Convert.ToInt32(first) > Convert.ToInt32(second))
+				return first;
 			else
-				return val2;
+				return second;
 		}
 	}
 	class ScrollMarkerSource<T1> : IScrollMarkerSource where T1 : struct, Enum

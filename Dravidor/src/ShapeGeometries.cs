@@ -41,13 +41,13 @@ public static class ShapeGeometries
 	/// </summary>
 	public static PathGeometry CreateRightPointerGeometry(double x, double y, double h)
 	{
-		double num = h / 2.0;
-		double num2 = y + h / 2.0;
-		double num3 = h * 0.5 / 2.0;
-		double num4 = num2 - num3;
-		double num5 = num2 + num3;
-		double num6 = x + h - num;
-		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x, num4), new Point(num6, num4), new Point(num6, y), new Point(x + h, num2), new Point(num6, y + h), new Point(num6, num5), new Point(x, num5) });
+		double headWidth = h / 2.0;
+		double centerY = y + h / 2.0;
+		double halfShaftThickness = h * 0.5 / 2.0;
+		double shaftTop = centerY - halfShaftThickness;
+		double shaftBottom = centerY + halfShaftThickness;
+		double headBaseX = x + h - headWidth;
+		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x, shaftTop), new Point(headBaseX, shaftTop), new Point(headBaseX, y), new Point(x + h, centerY), new Point(headBaseX, y + h), new Point(headBaseX, shaftBottom), new Point(x, shaftBottom) });
 	}
 
 	/// <summary>
@@ -56,13 +56,13 @@ public static class ShapeGeometries
 	/// </summary>
 	public static PathGeometry CreateLeftPointerGeometry(double x, double y, double h)
 	{
-		double num = h / 2.0;
-		double num2 = y + h / 2.0;
-		double num3 = h * 0.5 / 2.0;
-		double num4 = num2 - num3;
-		double num5 = num2 + num3;
-		double num6 = x + num;
-		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x + h, num4), new Point(num6, num4), new Point(num6, y), new Point(x, num2), new Point(num6, y + h), new Point(num6, num5), new Point(x + h, num5) });
+		double headWidth = h / 2.0;
+		double centerY = y + h / 2.0;
+		double halfShaftThickness = h * 0.5 / 2.0;
+		double shaftTop = centerY - halfShaftThickness;
+		double shaftBottom = centerY + halfShaftThickness;
+		double headBaseX = x + headWidth;
+		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x + h, shaftTop), new Point(headBaseX, shaftTop), new Point(headBaseX, y), new Point(x, centerY), new Point(headBaseX, y + h), new Point(headBaseX, shaftBottom), new Point(x + h, shaftBottom) });
 	}
 
 	/// <summary>
@@ -72,11 +72,11 @@ public static class ShapeGeometries
 	/// </summary>
 	public static PathGeometry CreateCrossGeometry(double x, double y, double w, double h, double lineWidth = 0.25)
 	{
-		double num = w * lineWidth / 2.0;
-		double num2 = h * lineWidth / 2.0;
-		double num3 = x + w / 2.0;
-		double num4 = y + h / 2.0;
-		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(num3 - num, y), new Point(num3 + num, y), new Point(num3 + num, num4 - num2), new Point(x + w, num4 - num2), new Point(x + w, num4 + num2), new Point(num3 + num, num4 + num2), new Point(num3 + num, y + h), new Point(num3 - num, y + h), new Point(num3 - num, num4 + num2), new Point(x, num4 + num2), new Point(x, num4 - num2), new Point(num3 - num, num4 - num2) });
+		double halfVerticalBarWidth = w * lineWidth / 2.0;
+		double halfHorizontalBarHeight = h * lineWidth / 2.0;
+		double centerX = x + w / 2.0;
+		double centerY = y + h / 2.0;
+		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(centerX - halfVerticalBarWidth, y), new Point(centerX + halfVerticalBarWidth, y), new Point(centerX + halfVerticalBarWidth, centerY - halfHorizontalBarHeight), new Point(x + w, centerY - halfHorizontalBarHeight), new Point(x + w, centerY + halfHorizontalBarHeight), new Point(centerX + halfVerticalBarWidth, centerY + halfHorizontalBarHeight), new Point(centerX + halfVerticalBarWidth, y + h), new Point(centerX - halfVerticalBarWidth, y + h), new Point(centerX - halfVerticalBarWidth, centerY + halfHorizontalBarHeight), new Point(x, centerY + halfHorizontalBarHeight), new Point(x, centerY - halfHorizontalBarHeight), new Point(centerX - halfVerticalBarWidth, centerY - halfHorizontalBarHeight) });
 	}
 
 	/// <summary>
@@ -86,9 +86,9 @@ public static class ShapeGeometries
 	public static PathGeometry CreateChamferedCrossGeometry(double x, double y, double w, double h, double lineWidth = 0.25)
 	{
 		double value = w * lineWidth / 2.0;
-		double num = x + w;
-		double num2 = y + h;
-		double num3 = value;
-		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x, y + num3), new Point(x + num3, y), new Point(x + w / 2.0, y + h / 2.0 - num3), new Point(num - num3, y), new Point(num, y + num3), new Point(x + w / 2.0 + num3, y + h / 2.0), new Point(num, num2 - num3), new Point(num - num3, num2), new Point(x + w / 2.0, y + h / 2.0 + num3), new Point(x + num3, num2), new Point(x, num2 - num3), new Point(x + w / 2.0 - num3, y + h / 2.0) });
+		double right = x + w;
+		double bottom = y + h;
+		double cornerOffset = value;
+		return GeometryHelper.CreatePathGeometry(true, new Point[] { new Point(x, y + cornerOffset), new Point(x + cornerOffset, y), new Point(x + w / 2.0, y + h / 2.0 - cornerOffset), new Point(right - cornerOffset, y), new Point(right, y + cornerOffset), new Point(x + w / 2.0 + cornerOffset, y + h / 2.0), new Point(right, bottom - cornerOffset), new Point(right - cornerOffset, bottom), new Point(x + w / 2.0, y + h / 2.0 + cornerOffset), new Point(x + cornerOffset, bottom), new Point(x, bottom - cornerOffset), new Point(x + w / 2.0 - cornerOffset, y + h / 2.0) });
 	}
 }

@@ -71,32 +71,32 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 			try
 			{
 				List<PathSegment> list = new List<PathSegment>();
-				double num = this.height + this.paddingBottom;
-				double num2 = this.height - this.waveHeight + this.paddingBottom;
+				double baselineY = this.height + this.paddingBottom;
+				double crestY = this.height - this.waveHeight + this.paddingBottom;
 				bool flag = false;
 				// Integer division: an odd waveLength such as 5 gives a 2-pixel control handle.
-				double num3 = this.waveLength / 2;
-				int num4 = vf.StartX + this.waveLength;
+				double handleOffset = this.waveLength / 2;
+				int curveEndX = vf.StartX + this.waveLength;
 				while (true)
 				{
-					double num6 = (flag ? num : num2);
+					double curveEndY = (flag ? baselineY : crestY);
 					list.Add(new BezierSegment
 					{
-						Point1 = new Point(num4 - this.waveLength + num3, flag ? num2 : num),
-						Point2 = new Point(num4 - num3, num6),
-						Point3 = new Point(num4, num6),
+						Point1 = new Point(curveEndX - this.waveLength + handleOffset, flag ? crestY : baselineY),
+						Point2 = new Point(curveEndX - handleOffset, curveEndY),
+						Point3 = new Point(curveEndX, curveEndY),
 						IsStroked = true
 					});
 					// The check comes after adding, so the last curve always reaches past EndX and
 					// the clipped wave never stops short.
-					if (num4 > vf.EndX)
+					if (curveEndX > vf.EndX)
 					{
 						break;
 					}
 					// Each half-period switches between the baseline and the crest, which are
 					// waveHeight apart.
 					flag = !flag;
-					num4 += this.waveLength;
+					curveEndX += this.waveLength;
 				}
 				PathGeometry value = new PathGeometry
 				{
@@ -104,7 +104,7 @@ public class WaveUnderlineElement : LayoutElementBase, ILayoutPresenter
 					{
 						new PathFigure
 						{
-							StartPoint = new Point(vf.StartX, num),
+							StartPoint = new Point(vf.StartX, baselineY),
 							Segments = new PathSegments(list),
 							IsClosed = false
 						}

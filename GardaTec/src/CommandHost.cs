@@ -107,7 +107,7 @@ public class CommandNode : ISystematicNode
 
 public class ObjectNode : CommandNode, SystematicScope, DocumentHost
 {
-	public ObjectNode(CommandHost a2, CommandNode a3, CommandSegment a4, NodeOptions a5) : base(a2, a3, a4, a5) { }
+	public ObjectNode(CommandHost host, CommandNode parent, CommandSegment segment, NodeOptions options) : base(host, parent, segment, options) { }
 	private IFocusAware target;
 	public IFocusAware Target
 	{
@@ -144,7 +144,7 @@ public class ObjectNode : CommandNode, SystematicScope, DocumentHost
 
 public class CommandGroupNode : CommandNode, ICommandGroup
 {
-	public CommandGroupNode(CommandHost a2, CommandNode a3, CommandSegment a4, NodeOptions a5) : base(a2, a3, a4, a5) { }
+	public CommandGroupNode(CommandHost host, CommandNode parent, CommandSegment segment, NodeOptions options) : base(host, parent, segment, options) { }
 
 	public DocumentHost AddChild(string a2, NodeOptions a3 = null)
 	{

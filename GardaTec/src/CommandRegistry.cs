@@ -252,16 +252,16 @@ public class CommandRegistry : ICommandRegistry
 	public event Action<CommandEntry> EntryAdded;
 
 	/// <summary>Returns all active command targets</summary>
-	internal List<CommandBinding> CollectTargets(ISystematicNode a2, ISystematicCommandTarget a3)
+	internal List<CommandBinding> CollectTargets(ISystematicNode context, ISystematicCommandTarget target)
 	{
 		var result = new List<CommandBinding>();
-		EnumerateTargets(a2, a3, result);
+		EnumerateTargets(context, target, result);
 		return result;
 	}
 
-	private void EnumerateTargets(ISystematicNode a2, ISystematicCommandTarget a3, List<CommandBinding> a4)
+	private void EnumerateTargets(ISystematicNode context, ISystematicCommandTarget target, List<CommandBinding> bindings)
 	{
-		foreach (var i in a3.GetType().GetInterfaces())
+		foreach (var i in target.GetType().GetInterfaces())
 		{
 			// The marker interfaces themselves produce no entry.
 			if (i == typeof(ISystematicCommandTarget) || i == typeof(ISystematicCommandTargetWithStatus))
@@ -271,7 +271,7 @@ public class CommandRegistry : ICommandRegistry
 			// Targets that declare new commands are parsed by their concrete type, since those
 			// commands live on the class.
 			if (i == typeof(ISystematicCommandTargetWithNewCommands))
-				effectiveInterfaceType = a3.GetType();
+				effectiveInterfaceType = target.GetType();
 			else if (typeof(ISystematicCommandTarget).IsAssignableFrom(i))
 				effectiveInterfaceType = i;
 			else
@@ -279,20 +279,20 @@ public class CommandRegistry : ICommandRegistry
 
 			var maybeTemplate = GetOrCreateEntry(effectiveInterfaceType);
 			if (maybeTemplate != null)
-				a4.Add(new CommandBinding(this, a2, a3, maybeTemplate));
+				bindings.Add(new CommandBinding(this, context, target, maybeTemplate));
 
 			//Recursion for nested command targets
 			foreach (var p in effectiveInterfaceType.GetProperties())
 				if (typeof(ISystematicCommandTarget).IsAssignableFrom(p.PropertyType))
-					if (p.GetValue(a3) is ISystematicCommandTarget child && child != a3)
-						EnumerateTargets(a2, child, a4);
+					if (p.GetValue(target) is ISystematicCommandTarget child && child != target)
+						EnumerateTargets(context, child, bindings);
 		}
 	}
 
 	/// <summary>Attaches each collected binding to the parent of its entry</summary>
-	public void ExecuteTargets(ISystematicNode a2, ISystematicCommandTarget a3)
+	public void ExecuteTargets(ISystematicNode context, ISystematicCommandTarget target)
 	{
-		foreach (var o in CollectTargets(a2, a3))
+		foreach (var o in CollectTargets(context, target))
 			o.entry?.Parent?.AddChild(o);
 	}
 
@@ -369,21 +369,21 @@ public class CommandEntry
 	internal IEnumerable<CommandBinding> Children => children ?? new List<CommandBinding>();
 	public List<CommandItem> Commands = new List<CommandItem>();
 
-	public CommandEntry(int a2, string a3, CommandGroupAttribute a4)
+	public CommandEntry(int id, string name, CommandGroupAttribute groupAttribute)
 	{
-		Id = a2;
-		Name = a3;
-		TypeName = a4.GetTypeName();
-		ContextName = a4.GetContextName();
+		Id = id;
+		Name = name;
+		TypeName = groupAttribute.GetTypeName();
+		ContextName = groupAttribute.GetContextName();
 	}
 
-	public CommandEntry(int a2, string a3, CommandEntry a4, string a5, CommandEntry a6 = null)
+	public CommandEntry(int id, string name, CommandEntry baseEntry, string typeName, CommandEntry parent = null)
 	{
-		Id = a2;
-		Name = a3;
-		TypeName = a5;
-		ContextName = a4.ContextName;
-		Parent = a6;
+		Id = id;
+		Name = name;
+		TypeName = typeName;
+		ContextName = baseEntry.ContextName;
+		Parent = parent;
 	}
 
 	public override string ToString() => Name;

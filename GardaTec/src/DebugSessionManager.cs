@@ -730,14 +730,14 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// <summary>
 	/// In historical mode without a handler, resume is ignored rather than throwing.
 	/// </summary>
-	public void ResumeSession(DebugResumeKind a2, bool? a3 = null)
+	public void ResumeSession(DebugResumeKind kind, bool? atDebugBreak = null)
 	{
 		if (_StackSession?.Evaluator != null && _ActiveHandler == null)
 			return;
 		if (_Session == null)
 			throw new InvalidOperationException("Debugging is not active");
 		_StackSession?.SetWatchSource(null);
-		_Session.Resume(a2, a3 ?? IsAtDebugBreak);
+		_Session.Resume(kind, atDebugBreak ?? IsAtDebugBreak);
 	}
 
 	public void GoToHistoricalStep(HistoricalStepKind a)
@@ -775,15 +775,15 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// Documents are saved and projects checked before launch. Attach skips the build, and a failed
 	/// build asks the user whether to continue, cancelling with OperationCanceledException if not.
 	/// </summary>
-	public void StartDebugging2(DebugStartKind a2, IProjectSession a3 = null)
+	public void StartDebugging2(DebugStartKind kind, IProjectSession project = null)
 	{
-		if (a3 == null)
+		if (project == null)
 		{
 			var info = _ActiveProject.workspace.GetCurrentProject(true);
-			a3 = info.Project as IProjectSession ?? throw new Exception(info.Project.Output.Label + " is not debuggable");
+			project = info.Project as IProjectSession ?? throw new Exception(info.Project.Output.Label + " is not debuggable");
 		}
 
-		var selector = a3 as IProjectSelector;
+		var selector = project as IProjectSelector;
 		_ActiveProject.WorkspaceCommands.SaveAllDocuments();
 		bool? selected = selector?.Select(true);
 		bool upToDate = selected ?? _ActiveProject.workspace.CheckAllProjects(true);
@@ -797,9 +797,9 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 			}
 		}
 
-		if (upToDate || a2 == DebugStartKind.Attach)
+		if (upToDate || kind == DebugStartKind.Attach)
 		{
-			LaunchSession(a3, a2);
+			LaunchSession(project, kind);
 			return;
 		}
 
@@ -810,7 +810,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 				if (_ActiveProject.Documents?.IsOpen("Build failed. Would you like to try debugging anyway?") != true)
 					throw new OperationCanceledException();
 			}
-			LaunchSession(a3, a2);
+			LaunchSession(project, kind);
 		};
 
 		if (selector != null)
@@ -913,10 +913,10 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// <summary>
 	/// Without a target session the method info is the default value.
 	/// </summary>
-	public ExecutionSnapshot CreateDisassemblyView(DocumentRegistryBase a, int a2)
+	public ExecutionSnapshot CreateDisassemblyView(DocumentRegistryBase registry, int firstIndex)
 	{
-		var info = _TargetSession?.BuildSheet(a) ?? default(DebugInfo.DebugMethodInfo);
-		return new ExecutionSnapshot(SessionController.CreateEventNodes(a, a2), info);
+		var info = _TargetSession?.BuildSheet(registry) ?? default(DebugInfo.DebugMethodInfo);
+		return new ExecutionSnapshot(SessionController.CreateEventNodes(registry, firstIndex), info);
 	}
 
 	/// <summary>

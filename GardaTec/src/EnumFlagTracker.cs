@@ -7,10 +7,10 @@ using Dravidor.Core.Tools;
 public class EnumFlagTracker
 {
 	public event EventHandler Changed;
-	public void SetFlag<T1>(T1 a2) where T1 : Enum
+	public void SetFlag<T1>(T1 flag) where T1 : Enum
 	{
 		// Replaces the whole bit set of the enum type, and raises Changed only if the bits differ.
-		flagSets.GetOrInsertNew(typeof(T1)).SetBits(Convert.ToInt32(a2), out var changed);
+		flagSets.GetOrInsertNew(typeof(T1)).SetBits(Convert.ToInt32(flag), out var changed);
 		if (changed)
 			Changed?.Invoke(this, EventArgs.Empty);
 	}
@@ -27,11 +27,11 @@ public class EnumFlagTracker
 	private class FlagSet
 	{
 		public int Bits { get; private set; }
-		public void SetBits(int a2, out bool changed)
+		public void SetBits(int newBits, out bool changed)
 		{
-			changed = Bits != a2;
+			changed = Bits != newBits;
 			if (changed)
-				Bits = a2;
+				Bits = newBits;
 		}
 	}
 
@@ -39,10 +39,10 @@ public class EnumFlagTracker
 	{
 		private readonly FlagSet flags;
 		private readonly int mask;
-		public ConditionFlag(FlagSet a2, int a3)
+		public ConditionFlag(FlagSet flagSet, int flagMask)
 		{
-			flags = a2;
-			mask = a3;
+			flags = flagSet;
+			mask = flagMask;
 		}
 		/// <summary>
 		/// True when any bit of the mask is set, e.g. mask 6 with bits 4 is satisfied; a mask of 0

@@ -41,9 +41,9 @@ class RecordingIndex : IDebugAddressResolver
         return ret;
     }
     public void Save(Stream a1) => RecordingSerializer.WriteSnapshot(a1, recs, instrTypesIndices, instrFunctions, instrTextIndices);
-    public static RecordingSnapshot Load(ref TraceStream a1)
+    public static RecordingSnapshot Load(ref TraceStream stream)
     {
-        return RecordingSerializer.ReadSnapshot(ref a1);
+        return RecordingSerializer.ReadSnapshot(ref stream);
     }
     public void ApplyDebugInfo(IResultPayload a1)
     {
@@ -218,10 +218,10 @@ class RecordingIndex : IDebugAddressResolver
             }
         }
         /// <summary>
-        /// Takes a one-based index; 0 or out of range gives null, e.g. index 1 returns a1[0].
+        /// Takes a one-based index; 0 or out of range gives null, e.g. index 1 returns names[0].
         /// </summary>
-        string GetString(string[] a1, int a2) => (a2 > 0 && a2 <= a1.Length) ? a1[a2 - 1] : null;
-        public bool TryGetIndex(ulong a1, out int a2) => addressToIndex.TryGetValue(a1, out a2);
+        string GetString(string[] names, int oneBasedIndex) => (oneBasedIndex > 0 && oneBasedIndex <= names.Length) ? names[oneBasedIndex - 1] : null;
+        public bool TryGetIndex(ulong address, out int index) => addressToIndex.TryGetValue(address, out index);
         public bool TryGetNames(int ind, out string a2, out string a3)
         {
             if (ind < 0 || ind >= entries.Length)
@@ -256,7 +256,7 @@ class RecordingIndex : IDebugAddressResolver
             };
             return true;
         }
-        public bool TryGetAddress(int a1, int a2, out ulong a3) => _locationToAddress.TryGetValue(new SourceLocationKey(a1, a2), out a3);
+        public bool TryGetAddress(int fileIndex, int lineNumber, out ulong address) => _locationToAddress.TryGetValue(new SourceLocationKey(fileIndex, lineNumber), out address);
         public ulong[] Addresses => _addresses;
     }
 
@@ -298,36 +298,36 @@ class RecordingIndex : IDebugAddressResolver
             }
         }
 
-        public static RecordingSnapshot ReadSnapshot(ref TraceStream a1)
+        public static RecordingSnapshot ReadSnapshot(ref TraceStream stream)
         {
             // Any other version is rejected before anything else is read, since the layout that
             // follows depends on it.
-            int version = a1.ReadInt32();
+            int version = stream.ReadInt32();
             if (version != DisassemblyRecorderV4)
                 throw new InvalidDataException($"Unsupported MemoryAndDisassemblyRecorder format version: {version}");
-            var flags = (ScanOptions)a1.ReadInt32();
+            var flags = (ScanOptions)stream.ReadInt32();
             // Records written without the Full flag contain no entries, so there is nothing to
             // load and the caller gets null.
             if (!flags.HasFlag(ScanOptions.Full))
                 return null;
 
-            var count = a1.ReadInt32();
+            var count = stream.ReadInt32();
             ulong[] addresses = new ulong[count]; InstructionEntry[] recs = new InstructionEntry[count];
 
             ulong last = 0;
             for (int i = 0; i < count; i++)
             {
-                ulong delta = (ulong)a1.ReadVariableSizeLong();
+                ulong delta = (ulong)stream.ReadVariableSizeLong();
                 last += delta;
                 addresses[i] = last;
-                recs[i] = InstructionEntry.Read(ref a1);
+                recs[i] = InstructionEntry.Read(ref stream);
             }
-            var fileNames = ReadStringList(ref a1);
-            var functionNames = ReadStringList(ref a1);
-            int instrTextCount = a1.ReadInt32();
+            var fileNames = ReadStringList(ref stream);
+            var functionNames = ReadStringList(ref stream);
+            int instrTextCount = stream.ReadInt32();
             var instrText = new string[instrTextCount];
             for (int i = 0; i < instrTextCount; i++)
-                instrText[i] = a1.ReadByteLengthPrefixString(null);
+                instrText[i] = stream.ReadByteLengthPrefixString(null);
 
             return new RecordingSnapshot(addresses, recs, fileNames, functionNames, instrText);
         }

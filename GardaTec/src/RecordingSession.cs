@@ -22,9 +22,9 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
     readonly DebugProcess target;
     readonly StepFlags requestedContextDetails;
 
-    public static IOptionHolder CreateDeferredWatch(DebugValue a1, IMessageHandler a2)
+    public static IOptionHolder CreateDeferredWatch(DebugValue value, IMessageHandler handler)
     {
-        return new DeferredWatch(a2, a1);
+        return new DeferredWatch(handler, value);
     }
     public RecordingSession(BasicBreakpointConfiguration.RecordingJob job, IFormattingSettingsProvider formattingSettings, ISessionManager recorder)
     {

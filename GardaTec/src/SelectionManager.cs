@@ -194,27 +194,27 @@ class SelectionManager : IInteractionRoot
 
 		public event EventHandler<ValueChangedEventArgs<T1>> ValueChanged;
 
-		public SelectionSlot(SelectionManager a2, string a3 = null, T1 a4 = default)
+		public SelectionSlot(SelectionManager manager, string slotName = null, T1 initialValue = default)
 		{
-			owner = a2;
-			name = a3;
-			current = a4;
+			owner = manager;
+			name = slotName;
+			current = initialValue;
 		}
-		public void SetValue(T1 a2, IChangeInfo a3)
+		public void SetValue(T1 value, IChangeInfo change)
 		{
 			// Setting an equal value raises nothing and leaves the active scopes as they are.
-			if (!EqualityComparer<T1>.Default.Equals(current, a2))
+			if (!EqualityComparer<T1>.Default.Equals(current, value))
 			{
-				current = a2;
+				current = value;
 				// Listeners of the slot run before the active scopes are rebuilt.
-				OnValueChanged(a2, a3);
+				OnValueChanged(value, change);
 				owner.OnSlotChanged(this);
 			}
 		}
 
-		protected virtual void OnValueChanged(T1 a2, IChangeInfo a3)
+		protected virtual void OnValueChanged(T1 newValue, IChangeInfo changeInfo)
 		{
-			ValueChanged?.Invoke(this, new ValueChangedEventArgs<T1>(a2, a3));
+			ValueChanged?.Invoke(this, new ValueChangedEventArgs<T1>(newValue, changeInfo));
 		}
 
 		public override string ToString() => name ?? $"(unnamed selection slot for {typeof(T1)})";

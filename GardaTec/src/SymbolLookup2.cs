@@ -109,9 +109,9 @@ public class SymbolLookup2
                 return true;
             }
             
-            public static bool IsNotEqual(SymbolLocation a1, SymbolLocation a2)
+            public static bool IsNotEqual(SymbolLocation left, SymbolLocation right)
             {
-                return !IsEqual(a1, a2);
+                return !IsEqual(left, right);
             }
             
             public static bool IsEqual(SymbolLocation a1, SymbolLocation a2)

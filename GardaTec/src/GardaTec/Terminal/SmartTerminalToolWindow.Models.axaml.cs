@@ -188,18 +188,18 @@ namespace GardaTec.Terminal
 						// [c, a, D, B, y, x] and becomes [x, y, B, D, a, c] after the reverse.
 						T[] array = _InnerModel.CopyList();
 						List<T> list = new List<T>();
-						for (int num = array.Length - 1; num >= 0; num--)
+						for (int index = array.Length - 1; index >= 0; index--)
 						{
-							if (!array[num].IsFavorite)
+							if (!array[index].IsFavorite)
 							{
-								list.Add(array[num]);
+								list.Add(array[index]);
 							}
 						}
-						for (int num2 = array.Length - 1; num2 >= 0; num2--)
+						for (int index = array.Length - 1; index >= 0; index--)
 						{
-							if (array[num2].IsFavorite)
+							if (array[index].IsFavorite)
 							{
-								list.Add(array[num2]);
+								list.Add(array[index]);
 							}
 						}
 						list.AddRange(_BuiltInArtifacts?.Reverse() ?? Array.Empty<T>());
@@ -262,21 +262,21 @@ namespace GardaTec.Terminal
 				{
 					return;
 				}
-				int? num = FilteredNodes?.IndexOf((Node q) => q == SelectedNode);
-				int num2 = num ?? (-1);
-				num2 += delta;
-				if (num2 >= FilteredNodes.Length)
+				int? currentIndex = FilteredNodes?.IndexOf((Node q) => q == SelectedNode);
+				int newIndex = currentIndex ?? (-1);
+				newIndex += delta;
+				if (newIndex >= FilteredNodes.Length)
 				{
-					num2 = FilteredNodes.Length - 1;
+					newIndex = FilteredNodes.Length - 1;
 				}
-				if (num2 < 0)
+				if (newIndex < 0)
 				{
-					num2 = 0;
+					newIndex = 0;
 				}
 				// Also bypasses the SelectedNode setter, so arrow keys only move the highlight.
 				// Return commits through HandleKey. The index is clamped to the first and last
 				// node and does not wrap.
-				_SelectedNode = FilteredNodes.TryGet(num2);
+				_SelectedNode = FilteredNodes.TryGet(newIndex);
 				OnPropertyChanged("SelectedNode");
 			}
 		}
@@ -630,30 +630,30 @@ namespace GardaTec.Terminal
 				char c = KeyToChar(key);
 				if (c != 0)
 				{
-					string text = Filter ?? "";
-					int num = hostBox.SelectionStart;
+					string filterText = Filter ?? "";
+					int caretIndex = hostBox.SelectionStart;
 					// The caret is clamped to the filter length, and the character is inserted
 					// there. Example: filter "ab", caret 1, key C gives "acb" with the caret at 2.
-					if (num > text.Length)
+					if (caretIndex > filterText.Length)
 					{
-						num = text.Length;
+						caretIndex = filterText.Length;
 					}
-					if (num < 0)
+					if (caretIndex < 0)
 					{
-						num = 0;
+						caretIndex = 0;
 					}
-					Filter = text.Substring(0, num) + c + text.Substring(num);
-					hostBox.SelectionStart = num + 1;
+					Filter = filterText.Substring(0, caretIndex) + c + filterText.Substring(caretIndex);
+					hostBox.SelectionStart = caretIndex + 1;
 					return true;
 				}
 				// Backspace deletes the character before the caret but still returns false.
 				if (key == PortableKeyCode.Back)
 				{
-					string text2 = Filter ?? "";
+					string filterText = Filter ?? "";
 					int selectionStart = hostBox.SelectionStart;
-					if (selectionStart > 0 && selectionStart <= text2.Length)
+					if (selectionStart > 0 && selectionStart <= filterText.Length)
 					{
-						Filter = text2.Remove(selectionStart - 1, 1);
+						Filter = filterText.Remove(selectionStart - 1, 1);
 						hostBox.SelectionStart = selectionStart - 1;
 					}
 				}
@@ -664,7 +664,7 @@ namespace GardaTec.Terminal
 
 			public bool ProcessDirectionKey(PortableKeyboard.KeyPressedEventArgs e, bool ctrl)
 			{
-				int? num = null;
+				int? newIndex = null;
 				SmartTerminalSuggestion[] array = Items;
 				if (array == null)
 				{
@@ -672,40 +672,40 @@ namespace GardaTec.Terminal
 				}
 				if (e.Key == PortableKeyCode.Down)
 				{
-					num = SelectionIndex + 1;
+					newIndex = SelectionIndex + 1;
 				}
 				else if (e.Key == PortableKeyCode.Up)
 				{
-					num = SelectionIndex - 1;
+					newIndex = SelectionIndex - 1;
 				}
 				else if (e.Key == PortableKeyCode.Home && ctrl)
 				{
-					num = 0;
+					newIndex = 0;
 				}
 				else if (e.Key == PortableKeyCode.End && ctrl)
 				{
 					// int.MaxValue is clamped to the last index below. Home and End move only with
 					// Ctrl held.
-					num = int.MaxValue;
+					newIndex = int.MaxValue;
 				}
 				// Returns false for any other key, so the caller can handle it.
-				if (!num.HasValue)
+				if (!newIndex.HasValue)
 				{
 					return false;
 				}
-				int? num2 = num;
-				int num3 = array.Length;
-				if (num2.GetValueOrDefault() >= num3 && num2.HasValue)
+				int? comparedIndex = newIndex;
+				int limit = array.Length;
+				if (comparedIndex.GetValueOrDefault() >= limit && comparedIndex.HasValue)
 				{
-					num = array.Length - 1;
+					newIndex = array.Length - 1;
 				}
-				num2 = num;
-				num3 = 0;
-				if (num2.GetValueOrDefault() < num3 && num2.HasValue)
+				comparedIndex = newIndex;
+				limit = 0;
+				if (comparedIndex.GetValueOrDefault() < limit && comparedIndex.HasValue)
 				{
-					num = 0;
+					newIndex = 0;
 				}
-				SelectedItem = array.TryGet(num.Value);
+				SelectedItem = array.TryGet(newIndex.Value);
 				return true;
 			}
 		}

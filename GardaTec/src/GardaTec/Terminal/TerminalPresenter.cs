@@ -1127,7 +1127,7 @@ namespace GardaTec.Terminal
                     .MoveCaretTo(a2, CaretScrollMode.ScrollViewAndNotifyOfExternal);
             }
 
-            public void OnLineLengthIncreased(int a2)
+            public void OnLineLengthIncreased(int length)
             {
             }
 
@@ -1295,15 +1295,15 @@ namespace GardaTec.Terminal
                 }
             }
 
-            public TerminalAttributes.LineAttributes GetAttributesForDocumentLine(int a2)
+            public TerminalAttributes.LineAttributes GetAttributesForDocumentLine(int lineIndex)
             {
-                var kv = _Document?.ColorStorage?.GetLineAttributes(a2);
+                var kv = _Document?.ColorStorage?.GetLineAttributes(lineIndex);
                 return kv ?? new TerminalAttributes.LineAttributes();
             }
 
-            public void GoToLine(int a2)
+            public void GoToLine(int line)
             {
-                _Document.OuterDocument.GetView().MoveCaretTo(new SourceCoordinates(a2, 0), CaretScrollMode.ScrollView);
+                _Document.OuterDocument.GetView().MoveCaretTo(new SourceCoordinates(line, 0), CaretScrollMode.ScrollView);
             }
 
             internal MatchedLine[] FindMatchingLines(SearchRequest request)
@@ -1321,9 +1321,9 @@ namespace GardaTec.Terminal
                 return rt.ToArray();
             }
 
-            public string GetLineText(int a2)
+            public string GetLineText(int lineIndex)
             {
-                return _Document.GetLine(a2);
+                return _Document.GetLine(lineIndex);
             }
 
             public ITagCollection<T1> MakeAdapterForLogicalNumberBasedOverlay<T1>(ITagCollection<T1> r) where T1 : struct, Enum

@@ -112,17 +112,17 @@ namespace Dravidor.IDE.GUI.DialogWindows
             private ThemeNodeBase MakeSettingNode(ProjectTree.Setting setting)
             {
                 // Throws when a link does not resolve.
-                var val = DoGetNodeValue(setting) ?? throw new Exception("Failed to get node value");
-                var color = XmlTools.ParseColor(val);
+                var valueText = DoGetNodeValue(setting) ?? throw new Exception("Failed to get node value");
+                var color = XmlTools.ParseColor(valueText);
                 if (color != null)
                     return new ColorSettingNode(setting, this, color.Value);
-                var font = PortableFontSpecifier.TryParse(val);
+                var font = PortableFontSpecifier.TryParse(valueText);
                 if (font != null)
                     return new FontSettingNode(setting, this, font.Value);
-                if (int.TryParse(val, out var val2))
-                    return new IntSettingNode(setting, this, val2);
-                if (bool.TryParse(val, out var val3))
-                    return new BoolSettingNode(setting, this, val3);
+                if (int.TryParse(valueText, out var intValue))
+                    return new IntSettingNode(setting, this, intValue);
+                if (bool.TryParse(valueText, out var boolValue))
+                    return new BoolSettingNode(setting, this, boolValue);
                 return null;
             }
 

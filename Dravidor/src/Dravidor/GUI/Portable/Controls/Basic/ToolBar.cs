@@ -45,11 +45,11 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             set => SetValue(ItemMarginProperty, value);
         }
 
-        protected override void ChildrenChanged(object a2, NotifyCollectionChangedEventArgs a3)
+        protected override void ChildrenChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Only added children get a theme; the null guard covers removals, where NewItems is
             // null.
-            foreach (var item in a3.NewItems.EnsureNotNull())
+            foreach (var item in e.NewItems.EnsureNotNull())
             {
                 // ToggleButton is checked before Button, so toggles get the toggle theme rather
                 // than the plain button one.
@@ -59,7 +59,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                     ((Button)item)[!ThemeProperty] = new DynamicResourceExtension("ToolBarButton");
             }
 
-            base.ChildrenChanged(a2, a3);
+            base.ChildrenChanged(sender, e);
         }
 
         public static double GetAutoStretchWeight(Visual a1)

@@ -114,7 +114,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         public TreeModel Tree { get { return PropertyAccessor.GetPropertyValue<TreeModel>(TreeProperty, this); } set { PropertyAccessor.SetPropertyValue<TreeModel>(TreeProperty, this, value); } }
 
-        BindingExpressionBase SetBinding(AvaloniaProperty a2, IBinding a3) { return Bind(a2, a3); }
+        BindingExpressionBase SetBinding(AvaloniaProperty property, IBinding binding) { return Bind(property, binding); }
 
         void TreeListBox_SelectionChanged(object a2, SelectionChangedEventArgs a3) { }
 
