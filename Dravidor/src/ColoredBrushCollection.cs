@@ -27,15 +27,15 @@ public class BrushSet
 		public readonly IBrush Foreground;
 		public readonly IBrush Background;
 		public double Transparency;
-		public BrushPair(IBrush a2, IBrush a3)
+		public BrushPair(IBrush foreground, IBrush background)
 		{
-			Foreground = a2;
-			Background = a3;
+			Foreground = foreground;
+			Background = background;
 			Transparency = 0;
 		}
 
-		public BrushPair WithForeground(IBrush a2) => new BrushPair(a2, Background) { Transparency = Transparency };
-		public BrushPair WithBackground(IBrush a2) => new BrushPair(Foreground, a2) { Transparency = Transparency };
+		public BrushPair WithForeground(IBrush foreground) => new BrushPair(foreground, Background) { Transparency = Transparency };
+		public BrushPair WithBackground(IBrush background) => new BrushPair(Foreground, background) { Transparency = Transparency };
 	}
 }
 

@@ -9,10 +9,10 @@ public class TextStyles
 	/// </summary>
 	public readonly TextStyle[] Styles;
 
-	public TextStyles(Type a2, params TextStyles.TextStyle[] a3)
+	public TextStyles(Type targetType, params TextStyles.TextStyle[] styles)
 	{
-		TargetType = a2;
-		Styles = a3;
+		TargetType = targetType;
+		Styles = styles;
 	}
 	public struct TextStyle
 	{
@@ -22,10 +22,10 @@ public class TextStyles
 		public FontStyle? FontStyle;
 		public bool IsUnderlined;
 
-		public TextStyle(Typeface a2, double a3)
+		public TextStyle(Typeface typeface, double fontSize)
 		{
-			Typeface = a2;
-			FontSize = a3;
+			Typeface = typeface;
+			FontSize = fontSize;
 		}
 	}
 }

@@ -622,9 +622,9 @@ public partial class XamlNamespaceProviders
             var animation = new Dravidor.GUI.Portable.Controls.RuleBased.AnimatedImageCollection { Interval = 100 };
             for (int i = 0; i < 8; i++)
             {
-                double a0 = i * Math.PI / 4, a1 = a0 + Math.PI * 1.25;
-                var figure = new PathFigure { StartPoint = new Point(8 + 6 * Math.Cos(a0), 8 + 6 * Math.Sin(a0)), IsClosed = false };
-                figure.Segments.Add(new ArcSegment { Point = new Point(8 + 6 * Math.Cos(a1), 8 + 6 * Math.Sin(a1)), Size = new Size(6, 6), IsLargeArc = true, SweepDirection = SweepDirection.Clockwise });
+                double startAngle = i * Math.PI / 4, endAngle = startAngle + Math.PI * 1.25;
+                var figure = new PathFigure { StartPoint = new Point(8 + 6 * Math.Cos(startAngle), 8 + 6 * Math.Sin(startAngle)), IsClosed = false };
+                figure.Segments.Add(new ArcSegment { Point = new Point(8 + 6 * Math.Cos(endAngle), 8 + 6 * Math.Sin(endAngle)), Size = new Size(6, 6), IsLargeArc = true, SweepDirection = SweepDirection.Clockwise });
                 var geometry = new PathGeometry();
                 geometry.Figures.Add(figure);
                 var group = new DrawingGroup();

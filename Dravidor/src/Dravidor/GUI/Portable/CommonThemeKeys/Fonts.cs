@@ -59,11 +59,11 @@ namespace Dravidor.GUI.Portable.CommonThemeKeys
         /// through its setter is left untouched. A value factory that throws leaves that key unset,
         /// and the remaining keys are still written.
         /// </summary>
-        static void SetResource(Application a1, object a2, System.Func<object> a3)
+        static void SetResource(Application application, object key, System.Func<object> valueFactory)
         {
-            if (a2 is FontKey)
+            if (key is FontKey)
             {
-                try { a1.Resources[a2] = a3(); }
+                try { application.Resources[key] = valueFactory(); }
                 catch { }
             }
         }

@@ -322,16 +322,16 @@ public partial class ExpandableListEditor : Avalonia.Controls.UserControl
     /// Null and an empty array are not equal here. Elements are compared by ordinal string
     /// equality, in order.
     /// </summary>
-    static bool ArraysEqual(string[] a1, string[] a2)
+    static bool ArraysEqual(string[] first, string[] second)
     {
-        if (a1 == null && a2 == null)
+        if (first == null && second == null)
             return true;
-        if (a1 == null || a2 == null)
+        if (first == null || second == null)
             return false;
-        if (a1.Length != a2.Length)
+        if (first.Length != second.Length)
             return false;
-        for (int i = 0; i < a2.Length; i++)
-            if (a1[i] != a2[i])
+        for (int i = 0; i < second.Length; i++)
+            if (first[i] != second[i])
                 return false;
         return true;
     }

@@ -27,9 +27,9 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         /// Walks up from this control and takes the nearest ListBoxItem, DataGridRow or
         /// HyperGridBoxItem; with none found the item is null and the pseudo-class stays off.
         /// </summary>
-        protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs a2)
+        protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
         {
-            base.OnAttachedToVisualTree(a2);
+            base.OnAttachedToVisualTree(e);
             TemplatedControl item = null;
             for (Visual v = this; v != null; v = v.GetVisualParent())
             {
@@ -56,21 +56,21 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             SetItem(item);
         }
 
-        void SetItem(TemplatedControl a2)
+        void SetItem(TemplatedControl item)
         {
             // Unsubscribing first stops an old row from keeping this button alive or toggling its
             // state after a reattach.
             if (_Item != null) _Item.PropertyChanged -= _Item_PropertyChanged;
-            _Item = a2;
+            _Item = item;
             if (_Item != null) _Item.PropertyChanged += _Item_PropertyChanged;
             // Syncs right away so a row already under the pointer shows the state without waiting
             // for a change.
             OnItemPointerOverChanged();
         }
 
-        void _Item_PropertyChanged(object a2, AvaloniaPropertyChangedEventArgs a3)
+        void _Item_PropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)
         {
-            if (a3.Property == InputElement.IsPointerOverProperty)
+            if (e.Property == InputElement.IsPointerOverProperty)
                 OnItemPointerOverChanged();
         }
 

@@ -8,9 +8,9 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         /// <summary>
         /// The wrapped control becomes the content as soon as the border is built.
         /// </summary>
-        public PopupBorder(Control a2)
+        public PopupBorder(Control content)
         {
-            Content = a2;
+            Content = content;
         }
     }
 }

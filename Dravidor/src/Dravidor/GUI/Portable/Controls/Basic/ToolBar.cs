@@ -62,21 +62,21 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             base.ChildrenChanged(sender, e);
         }
 
-        public static double GetAutoStretchWeight(Visual a1)
+        public static double GetAutoStretchWeight(Visual element)
         {
-            return a1.GetValue(AutoStretchWeightProperty);
+            return element.GetValue(AutoStretchWeightProperty);
         }
 
-        public static void SetAutoStretchWeight(Visual a1, double a2)
+        public static void SetAutoStretchWeight(Visual element, double value)
         {
-            a1.SetValue(AutoStretchWeightProperty, a2);
+            element.SetValue(AutoStretchWeightProperty, value);
         }
 
         /// <summary>
         /// Each child is measured with the full available size, and the toolbar always asks for the
         /// whole available width.
         /// </summary>
-        protected override Size MeasureOverride(Size a2)
+        protected override Size MeasureOverride(Size availableSize)
         {
             double maxHeight = 0;
             double totalStretch = 0;
@@ -86,7 +86,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             double desiredWidth = padding.HorizontalSum();
             foreach (Control c in Children)
             {
-                c.Measure(a2);
+                c.Measure(availableSize);
                 maxHeight = Math.Max(c.DesiredSize.Height, maxHeight);
                 desiredWidth += c.DesiredSize.Width + itemPadding.HorizontalSum() + itemMargin.HorizontalSum();
                 // Every child with a positive weight adds its weight, so the stored total is the sum
@@ -98,19 +98,19 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             _TotalAutoStretchWeight = totalStretch;
             // Spare width left for stretching; it goes negative when children overflow, and then
             // no stretching is applied.
-            _RemainingAutoStretchBudget = a2.Width - desiredWidth;
+            _RemainingAutoStretchBudget = availableSize.Width - desiredWidth;
 
             // Height is the tallest child, rounded, plus the vertical padding, item padding and
             // item margin.
-            return new Size(a2.Width, Math.Round(maxHeight) + Padding.VerticalSum() + ItemPadding.VerticalSum()
+            return new Size(availableSize.Width, Math.Round(maxHeight) + Padding.VerticalSum() + ItemPadding.VerticalSum()
                                                            + ItemMargin.VerticalSum());
         }
 
-        protected override Size ArrangeOverride(Size a2)
+        protected override Size ArrangeOverride(Size finalSize)
         {
             Thickness padding = Padding, itemPadding = ItemPadding, itemMargin = ItemMargin;
             double currOffsetH = padding.Left;
-            double availInnerHeight = a2.Height - padding.VerticalSum() - itemMargin.VerticalSum();
+            double availInnerHeight = finalSize.Height - padding.VerticalSum() - itemMargin.VerticalSum();
             bool centerLine = false;
             foreach (Control c in Children)
         {
@@ -134,27 +134,27 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                         Math.Round(desiredSize.Height) + itemPadding.VerticalSum());
                 else
                     rect = new Rect(currOffsetH + itemMargin.Left, padding.Top + itemMargin.Top,
-                        Math.Round(desiredSize.Width) + itemPadding.HorizontalSum(), a2.Height - padding.VerticalSum() - itemMargin.VerticalSum());
+                        Math.Round(desiredSize.Width) + itemPadding.HorizontalSum(), finalSize.Height - padding.VerticalSum() - itemMargin.VerticalSum());
                 c.Arrange(rect);
                 // Truncating to int keeps items on whole-pixel offsets, so a width of 20.4 plus 4
                 // of padding advances by 24.
                 currOffsetH += (int)(Math.Round(desiredSize.Width) + itemPadding.HorizontalSum() + itemMargin.HorizontalSum());
             }
 
-            return a2;
+            return finalSize;
         }
     }
 }
 
 internal static class ThicknessExtensions
 {
-    public static double VerticalSum(this Avalonia.Thickness a1)
+    public static double VerticalSum(this Avalonia.Thickness thickness)
     {
-        return a1.Top + a1.Bottom;
+        return thickness.Top + thickness.Bottom;
     }
 
-    public static double HorizontalSum(this Avalonia.Thickness a1)
+    public static double HorizontalSum(this Avalonia.Thickness thickness)
     {
-        return a1.Left + a1.Right;
+        return thickness.Left + thickness.Right;
     }
 }

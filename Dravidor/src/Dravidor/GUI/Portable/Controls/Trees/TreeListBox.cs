@@ -41,10 +41,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             remove { RemoveHandler(PointerReleasedEvent, value); }
         }
 
-        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs a2)
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
-            base.OnPropertyChanged(a2);
-            if (a2.Property == ItemsSourceProperty)
+            base.OnPropertyChanged(change);
+            if (change.Property == ItemsSourceProperty)
             {
                 // A new ItemsSource can leave the list's selection out of step with
                 // Tree.SelectedNode. In that case the local value is cleared and the binding is
@@ -80,19 +80,19 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         public event EventHandler<DragStartingEventArgs> LocateDraggedItem;
 
-        private void DoPreviewKeyDown(object a2, KeyEventArgs a3)
+        private void DoPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Space is handled only when someone listens to ToggleItemsChecked. When the key comes
             // from a TextBox it is left unhandled, so the space can still be typed.
-            if (ToggleItemsChecked != null && SelectedItems != null && a3.Key == Key.Space)
+            if (ToggleItemsChecked != null && SelectedItems != null && e.Key == Key.Space)
             {
-                if (a3.Source is TextBox)
+                if (e.Source is TextBox)
                     return;
                 // The selection is copied into an array before the event is raised. Handlers that
                 // change the selection therefore do not affect the items passed to them.
                 var selections = SelectedItems.OfType<TreeNode>().ToArray();
                 ToggleItemsChecked(this, new CheckedItems<TreeNode>(selections));
-                a3.Handled = true;
+                e.Handled = true;
             }
         }
 
@@ -116,15 +116,15 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         BindingExpressionBase SetBinding(AvaloniaProperty property, IBinding binding) { return Bind(property, binding); }
 
-        void TreeListBox_SelectionChanged(object a2, SelectionChangedEventArgs a3) { }
+        void TreeListBox_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
 
-        void HandlePointerPressed(object a2, PointerPressedEventArgs a3)
+        void HandlePointerPressed(object sender, PointerPressedEventArgs e)
         {
-            if (a3.ClickCount == 2)
+            if (e.ClickCount == 2)
             {
                 // The clicked node is found through the DataContext of the element that was hit.
                 // Nodes without children are ignored.
-                var node = (a3.Source as StyledElement)?.DataContext as TreeNode;
+                var node = (e.Source as StyledElement)?.DataContext as TreeNode;
                 if (node != null && node.HasChildren)
                     ((IExpandable)node).SetIsExpandedFromGUIThread(!((IExpandable)node).IsExpanded, ExpandSource.NoChange);
             }
@@ -137,16 +137,16 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 ContainerFromItem(node)?.Focus();
         }
 
-        protected override void OnKeyDown(KeyEventArgs a2)
+        protected override void OnKeyDown(KeyEventArgs e)
         {
-            base.OnKeyDown(a2);
+            base.OnKeyDown(e);
             var node = SelectedItem as TreeNode;
 
             if (node != null && node.HasChildren)
             {
-                if (a2.Key == Key.Left || a2.Key == Key.Right)
+                if (e.Key == Key.Left || e.Key == Key.Right)
                 {
-                    ((IExpandable)node).SetIsExpandedFromGUIThread(a2.Key == Key.Right, ExpandSource.NoChange);
+                    ((IExpandable)node).SetIsExpandedFromGUIThread(e.Key == Key.Right, ExpandSource.NoChange);
                     // Expanding or collapsing changes the flat item list, so the selected item's
                     // container may be replaced. Focus is restored later, at Input priority, once
                     // the containers have been rebuilt.
@@ -156,13 +156,13 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             }
         }
 
-        private void InvokeWhenContainersUpdated(Action a2)
+        private void InvokeWhenContainersUpdated(Action action)
         {
             void HandledAction()
             {
                 // Any exception from the deferred action is swallowed, so a failed focus attempt
                 // cannot escape the dispatcher.
-                try { a2(); }
+                try { action(); }
                 catch
                 {
                 }
