@@ -11,19 +11,19 @@ public class CommandHost : CommandRunner
 
 	public ICommandRegistry Registry => registry;
 
-	public CommandHost(IHostShell a2)
+	public CommandHost(IHostShell hostShell)
 	{
-		shell = a2;
-		registry = new CommandRegistry(a2);
+		shell = hostShell;
+		registry = new CommandRegistry(hostShell);
 		ownerThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
 	}
-	public CommandContext2 CreateContext(CommandContextInfo a2)
+	public CommandContext2 CreateContext(CommandContextInfo info)
 	{
 		// A menu element takes precedence over a target; with neither, the context is null.
-		if (a2.GetMenuElement() != null)
-			return new ObjectCommandContext(a2.GetMenuElement());
-		else if (a2.Target != null)
-			return new TargetCommandContext(a2);
+		if (info.GetMenuElement() != null)
+			return new ObjectCommandContext(info.GetMenuElement());
+		else if (info.Target != null)
+			return new TargetCommandContext(info);
 		return null;
 	}
 
@@ -32,9 +32,9 @@ public class CommandHost : CommandRunner
 	private class NullSink : ICommandSink
 	{
 		CommandHost host;
-		public NullSink(CommandHost a2)
+		public NullSink(CommandHost commandHost)
 		{
-			host = a2;
+			host = commandHost;
 		}
 		public void Flush()
 		{
@@ -47,10 +47,10 @@ public class CommandHost : CommandRunner
 class TargetCommandContext : ITargetContext, CommandContext2
 {
 	CommandContextInfo info;
-	public TargetCommandContext(CommandContextInfo a2) => info = a2;
+	public TargetCommandContext(CommandContextInfo contextInfo) => info = contextInfo;
 
 	public ISystematicCommandTarget Target => info.Target;
-	public void Execute(ISystematicNode a2, string a3, object[] a4)
+	public void Execute(ISystematicNode node, string commandName, object[] args)
 	{
 	}
 }
@@ -58,9 +58,9 @@ class TargetCommandContext : ITargetContext, CommandContext2
 class ObjectCommandContext : IObjectContextBase, CommandContext2
 {
 	readonly IMenuElement element;
-	public ObjectCommandContext(IMenuElement a2) => element = a2;
+	public ObjectCommandContext(IMenuElement menuElement) => element = menuElement;
 	public IMenuElement Object => element;
-	public void Execute(ISystematicNode a2, string a3, object[] a4)
+	public void Execute(ISystematicNode node, string commandName, object[] args)
 	{
 	}
 }
@@ -78,13 +78,13 @@ public class CommandNode : ISystematicNode
 
 	public NodeOptions Owner => owner;
 
-	public CommandNode(CommandHost a2, CommandNode a3, CommandSegment a4, NodeOptions a5)
+	public CommandNode(CommandHost commandHost, CommandNode parentNode, CommandSegment nodeSegment, NodeOptions options)
 	{
-		host = a2;
+		host = commandHost;
 		// A node without its own options inherits those of its parent.
-		owner = a5 ?? a3?.Owner;
-		parent = a3;
-		segment = a4;
+		owner = options ?? parentNode?.Owner;
+		parent = parentNode;
+		segment = nodeSegment;
 	}
 
 	ISystematicNode ISystematicNode.GetParent() => parent;
@@ -118,25 +118,25 @@ public class ObjectNode : CommandNode, SystematicScope, DocumentHost
 		}
 	}
 
-	public SystematicScope AddChild(string a2, NodeOptions a3 = null)
+	public SystematicScope AddChild(string name, NodeOptions options = null)
 	{
-		return new ObjectNode(host, this, new CommandSegment.Member(a2), a3);
+		return new ObjectNode(host, this, new CommandSegment.Member(name), options);
 	}
 
-	public ICommandGroup AddTarget(string a2, NodeOptions a3 = null)
+	public ICommandGroup AddTarget(string name, NodeOptions options = null)
 	{
-		return new CommandGroupNode(host, this, new CommandSegment.Member(a2), a3);
+		return new CommandGroupNode(host, this, new CommandSegment.Member(name), options);
 	}
 
-	public void Attach(IFocusAware a2)
+	public void Attach(IFocusAware obj)
 	{
 		// Only one object may be attached at a time; Detach clears it whatever argument is given.
 		if (Target != null)
 			throw new InvalidOperationException("The object is already attached");
-		Target = a2;
+		Target = obj;
 	}
 
-	public void Detach(IFocusAware a2)
+	public void Detach(IFocusAware obj)
 	{
 		Target = null;
 	}
@@ -146,10 +146,10 @@ public class CommandGroupNode : CommandNode, ICommandGroup
 {
 	public CommandGroupNode(CommandHost host, CommandNode parent, CommandSegment segment, NodeOptions options) : base(host, parent, segment, options) { }
 
-	public DocumentHost AddChild(string a2, NodeOptions a3 = null)
+	public DocumentHost AddChild(string key, NodeOptions options = null)
 	{
 		// An empty or null key gives a child without a segment, which ends the path built by
 		// GetPath.
-		return new ObjectNode(host, this, string.IsNullOrEmpty(a2) ? null : new CommandSegment.Key(a2), a3);
+		return new ObjectNode(host, this, string.IsNullOrEmpty(key) ? null : new CommandSegment.Key(key), options);
 	}
 }

@@ -15,9 +15,9 @@ public class CommandRegistry : ICommandRegistry
 	private Dictionary<Type, CommandEntry> entries = new Dictionary<Type, CommandEntry>();
 	private List<CommandItem> allCommands = new List<CommandItem>();
 
-	public CommandRegistry(IHostShell a2)
+	public CommandRegistry(IHostShell hostShell)
 	{
-		shell = a2;
+		shell = hostShell;
 	}
 
 	/// <summary>
@@ -60,29 +60,29 @@ public class CommandRegistry : ICommandRegistry
 		return hasChanged;
 	}
 
-	private static Type BaseClassOf(Type a1)
+	private static Type BaseClassOf(Type type)
 	{
 		// Returns the type argument only for classes whose direct base is the generic
 		// StructuredEditingTargetBase; deeper bases are not searched.
-		if (!a1.IsClass || !a1.BaseType.IsGenericType)
+		if (!type.IsClass || !type.BaseType.IsGenericType)
 			return null;
 
-		if (a1.BaseType.GetGenericTypeDefinition() != typeof(StructuredEditingTargetBase<object>).GetGenericTypeDefinition())
+		if (type.BaseType.GetGenericTypeDefinition() != typeof(StructuredEditingTargetBase<object>).GetGenericTypeDefinition())
 			return null;
 
-		return a1.BaseType.GenericTypeArguments[0];
+		return type.BaseType.GenericTypeArguments[0];
 	}
 
-	private CommandEntry GetOrCreateEntry(Type a2)
+	private CommandEntry GetOrCreateEntry(Type type)
 	{
 		// Each type is parsed once; types that yielded null are not cached and are parsed again on
 		// every call.
-		if (entries.TryGetValue(a2, out var cached))
+		if (entries.TryGetValue(type, out var cached))
 			return cached;
 
-		var maybeScenerio = a2.GetCustomAttribute<CommandTargetAttribute>(true);
+		var maybeScenerio = type.GetCustomAttribute<CommandTargetAttribute>(true);
 		// One leading 'I' is stripped, so "ICommandTarget" becomes "CommandTarget".
-		string typeName = a2.Name.TrimStart('I');
+		string typeName = type.Name.TrimStart('I');
 		CommandEntry result;
 
 		if (maybeScenerio is CommandGroupAttribute2 parent)
@@ -99,7 +99,7 @@ public class CommandRegistry : ICommandRegistry
 		}
 		else
 		{
-			Type commandTargetType = BaseClassOf(a2);
+			Type commandTargetType = BaseClassOf(type);
 			if (commandTargetType != null)
 			{
 				var parentNode = GetOrCreateEntry(commandTargetType);
@@ -116,16 +116,16 @@ public class CommandRegistry : ICommandRegistry
 			else
 			{
 				// Types with no usable attribute are only reported, not thrown, and yield null.
-				shell?.Log<ExitReason>(null, ExitReason.None, string.Format("{0} does not have a {1}-derived attribute and will be ignored", a2, "CommandTargetAttributeBase"), LogFlags.None);
+				shell?.Log<ExitReason>(null, ExitReason.None, string.Format("{0} does not have a {1}-derived attribute and will be ignored", type, "CommandTargetAttributeBase"), LogFlags.None);
 				return null;
 			}
 		}
 
 		//Add the result to the cache before creating target methods to prevent circular references
-		entries[a2] = result ?? throw new Exception("Command chunk not parsed");
+		entries[type] = result ?? throw new Exception("Command chunk not parsed");
 
 		//Create command target methods
-		foreach (var m in a2.GetMethods())
+		foreach (var m in type.GetMethods())
 		{
 			var args = m.GetParameters();
 			// Only methods whose first parameter is the command context become commands.
@@ -159,12 +159,12 @@ public class CommandRegistry : ICommandRegistry
 				if (hide.CommandStatusPropertyName != null)
 				{
 					// A property of that name wins over a method with the same name.
-					var p = a2.GetProperty(hide.CommandStatusPropertyName);
+					var p = type.GetProperty(hide.CommandStatusPropertyName);
 					if (p != null)
 						attributes.StatusProperty = p;
 					else
 					{
-						var mx = a2.GetMethod(hide.CommandStatusPropertyName);
+						var mx = type.GetMethod(hide.CommandStatusPropertyName);
 						if (mx != null)
 							attributes.StatusMethod = mx;
 					}
@@ -296,14 +296,14 @@ public class CommandRegistry : ICommandRegistry
 			o.entry?.Parent?.AddChild(o);
 	}
 
-	public void Register(Type a2)
+	public void Register(Type type)
 	{
-		GetOrCreateEntry(a2);
+		GetOrCreateEntry(type);
 	}
 
-	internal void ReportError(Exception a2)
+	internal void ReportError(Exception exception)
 	{
-		shell?.ReportException(a2);
+		shell?.ReportException(exception);
 	}
 }
 
@@ -314,24 +314,24 @@ internal struct CommandBinding
 	public readonly ISystematicCommandTarget target;
 	public readonly CommandEntry entry;
 	public ISystematicCommandTarget subTarget;
-	public CommandBinding(CommandRegistry a2, ISystematicNode a3, ISystematicCommandTarget a4, CommandEntry a5)
+	public CommandBinding(CommandRegistry registry, ISystematicNode contextNode, ISystematicCommandTarget commandTarget, CommandEntry commandEntry)
 	{
-		owner = a2;
+		owner = registry;
 		subTarget = null;
-		context = a3;
-		target = a4;
-		entry = a5;
+		context = contextNode;
+		target = commandTarget;
+		entry = commandEntry;
 	}
 
 	public override string ToString() => $"{target} => {entry}";
-	public void Execute(CommandItem a2)
+	public void Execute(CommandItem command)
 	{
 		try
 		{
 			// Failures in building the context or in the command are reported to the shell instead
 			// of being thrown to the caller.
 			var csrc = context.GetRunner().CreateContext(new CommandContextInfo(context, subTarget));
-			a2.Invoke(target, csrc, false);
+			command.Invoke(target, csrc, false);
 		}
 		catch (Exception e)
 		{
@@ -387,8 +387,8 @@ public class CommandEntry
 	}
 
 	public override string ToString() => Name;
-	public void AddCommand(CommandItem a2) => Commands.Add(a2);
-	internal void AddChild(CommandBinding a2) => (children ?? (children = new List<CommandBinding>())).Add(a2);
+	public void AddCommand(CommandItem command) => Commands.Add(command);
+	internal void AddChild(CommandBinding binding) => (children ?? (children = new List<CommandBinding>())).Add(binding);
 }
 
 /// <summary>
@@ -441,34 +441,34 @@ public class CommandItem
 	public bool IsDefault;
 	public CommandMap.KeyBinding Status { get; set; }
 
-	public CommandItem(CommandEntry a2, MethodInfo a3, string a4, object a5, CommandOptions a6)
+	public CommandItem(CommandEntry ownerEntry, MethodInfo targetMethod, string menuItemName, object fixedArgument, CommandOptions commandOptions)
 	{
-		entry = a2;
-		method = a3;
-		argument = a5;
-		options = a6;
-		MenuItemName = a4;
+		entry = ownerEntry;
+		method = targetMethod;
+		argument = fixedArgument;
+		options = commandOptions;
+		MenuItemName = menuItemName;
 		// For "Edit/Move Up" the last segment "Move Up" becomes "MoveUp" and the display name
 		// "MoveUp()".
-		var cc = ToIdentifier(Pluralizer.SubstringAfterLast(a4, '/', a4));
-		if (!string.IsNullOrEmpty(cc) && !a6.UseOriginalName)
+		var cc = ToIdentifier(Pluralizer.SubstringAfterLast(menuItemName, '/', menuItemName));
+		if (!string.IsNullOrEmpty(cc) && !commandOptions.UseOriginalName)
 			DisplayName = cc + "()";
 		else
-			DisplayName = $"{a3.Name}({a5})";
+			DisplayName = $"{targetMethod.Name}({fixedArgument})";
 	}
 
-	private static string ToIdentifier(string a1)
+	private static string ToIdentifier(string name)
 	{
-		if (a1 == null)
+		if (name == null)
 			return null;
 
-		var sb = new StringBuilder(a1.Length);
-		for (int i = 0; i < a1.Length; i++)
+		var sb = new StringBuilder(name.Length);
+		for (int i = 0; i < name.Length; i++)
 		{
-			char c = a1[i];
+			char c = name[i];
 			// "&slash;" turns into "Or"; the bounds check needs at least one character after it,
 			// so it is kept as text at the very end.
-			if (c == '&' && i < a1.Length - 7 && a1.Substring(i, 7) == "&slash;")
+			if (c == '&' && i < name.Length - 7 && name.Substring(i, 7) == "&slash;")
 			{
 				i += 6;
 				sb.Append("Or");
@@ -485,22 +485,22 @@ public class CommandItem
 	}
 
 	public override string ToString() => FullName;
-	public object Invoke(ISystematicCommandTarget a2, CommandContext2 a3, bool a4)
+	public object Invoke(ISystematicCommandTarget target, CommandContext2 context, bool shiftPressed)
 	{
 		if (options.TakesShift)
-			return method.Invoke(a2, argument == null ? new object[] { a3, a4 } : new object[] { a3, argument, a4 });
+			return method.Invoke(target, argument == null ? new object[] { context, shiftPressed } : new object[] { context, argument, shiftPressed });
 		else
-			return method.Invoke(a2, argument == null ? new object[] { a3 } : new object[] { a3, argument });
+			return method.Invoke(target, argument == null ? new object[] { context } : new object[] { context, argument });
 	}
-	public object GetStatus(ISystematicCommandTarget a2)
+	public object GetStatus(ISystematicCommandTarget target)
 	{
 		if (options.StatusProperty != null)
-			return options.StatusProperty.GetValue(a2);
+			return options.StatusProperty.GetValue(target);
 
 		// A status method is called only for commands with a fixed argument, which it receives as
 		// its only parameter.
 		if (options.StatusMethod != null && argument != null)
-			return options.StatusMethod.Invoke(a2, new object[] { argument });
+			return options.StatusMethod.Invoke(target, new object[] { argument });
 
 		return null;
 	}

@@ -84,22 +84,22 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// Breakpoints and SessionController exist, and HandleCallStackPreferencesChanged runs once so
 	/// StepFlags matches the stored preferences before any session starts.
 	/// </summary>
-	public DebugSessionManager(SystematicScope a, MainWorkspace a3)
-		: base(a)
+	public DebugSessionManager(SystematicScope node, MainWorkspace mainWorkspace)
+		: base(node)
 	{
-		_ActiveProject = a3;
+		_ActiveProject = mainWorkspace;
 		LocalsWatch = new WatchCollection(this, new ExpressionOptions.LocalVariables(), "Locals");
 		_Services = new RegisterSetServices();
 		Services.SubscribeChanged(new EventHandler(OnRegisterSetsChanged));
 		_AutoWatches = new AutoWatchCollection(this);
-		DisassemblyViewOptions = ((PreferenceProvider)a3.PreferencesFile).GetPreferences<DisassemblyViewPreferences>();
-		_Scheduler = new BackgroundTaskTracker(a3.ProductVersion);
+		DisassemblyViewOptions = ((PreferenceProvider)mainWorkspace.PreferencesFile).GetPreferences<DisassemblyViewPreferences>();
+		_Scheduler = new BackgroundTaskTracker(mainWorkspace.ProductVersion);
 		ErrorReporter.RegisterCommandTarget(base.SystematicNode, new DebugCommands(this), CommandFlags.None);
-		DocumentLocator = new BreakpointLocations(a3);
+		DocumentLocator = new BreakpointLocations(mainWorkspace);
 		Breakpoints = new BreakpointManager3(this, DocumentLocator);
-		SessionController = new RecordingSession2(this, a3);
+		SessionController = new RecordingSession2(this, mainWorkspace);
 		SessionController.RecordingStarted += new EventHandler(OnRecordingStarted);
-		_CallStackPreferences = ((PreferenceProvider)a3.PreferencesFile).GetPreferences<CallStackPreferences>();
+		_CallStackPreferences = ((PreferenceProvider)mainWorkspace.PreferencesFile).GetPreferences<CallStackPreferences>();
 		_CallStackPreferences.ValueChanged += OnCallStackPreferencesChanged;
 		// Applies the current preference immediately; later changes arrive through
 		// OnCallStackPreferencesChanged.
@@ -487,14 +487,14 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// with no stack session and AllowWithoutSession), then a session watch. RequireFrame returns
 	/// null when no frame is selected.
 	/// </summary>
-	public DebugValue EvaluateWatch(WatchExpressionRequest expr, WatchEvaluationFlags a3)
+	public DebugValue EvaluateWatch(WatchExpressionRequest expr, WatchEvaluationFlags flags)
 	{
-		var res = _StackSession?.Evaluator?.Evaluate(expr, new WatchEvaluationOptions(a3), _StackSession?.CurrentStack?.CurrentSource);
+		var res = _StackSession?.Evaluator?.Evaluate(expr, new WatchEvaluationOptions(flags), _StackSession?.CurrentStack?.CurrentSource);
 		if (res != null)
 			return res;
 
 		bool tryLocal = false;
-		if (_StackSession == null && (a3 & WatchEvaluationFlags.AllowWithoutSession) != 0)
+		if (_StackSession == null && (flags & WatchEvaluationFlags.AllowWithoutSession) != 0)
 			tryLocal = true;
 
 		if (tryLocal)
@@ -522,7 +522,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		}
 
 		var frame = _StackSession?.CurrentStack?.CurrentLocation;
-		if (frame == null && (a3 & WatchEvaluationFlags.RequireFrame) != 0)
+		if (frame == null && (flags & WatchEvaluationFlags.RequireFrame) != 0)
 			return null;
 
 		// A version of -1 marks a watch created with no stack session.
@@ -589,10 +589,10 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// Watch results are recorded only when the stack session belongs to the stopped target, so
 	/// override or replay processes do not feed the recorder.
 	/// </summary>
-	internal void NotifyWatchResults(DebugValue[] a, WatchExpressionRequest a2 = default(WatchExpressionRequest))
+	internal void NotifyWatchResults(DebugValue[] values, WatchExpressionRequest request = default(WatchExpressionRequest))
 	{
 		if (_TargetSession != null && _StackSession != null && _StackSession.OwnsTarget(_TargetSession.target))
-			_TargetSession.Recorder?.AddWatches(_StackSession.CurrentStack?.SourceThread, _StackSession.CurrentStack?.CurrentIndex ?? -1, a, a2);
+			_TargetSession.Recorder?.AddWatches(_StackSession.CurrentStack?.SourceThread, _StackSession.CurrentStack?.CurrentIndex ?? -1, values, request);
 	}
 
 	public IThreadStackSource SessionSource => _StackSession;
@@ -614,7 +614,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// report Starting during launch, and any failure restores the editing layout and reports a
 	/// DebugStopped with the exception.
 	/// </summary>
-	private void LaunchSession(IDebugLauncher a2, DebugStartKind a3)
+	private void LaunchSession(IDebugLauncher launcher, DebugStartKind kind)
 	{
 		if (_Session != null)
 			throw new InvalidOperationException("A debug session is already running.");
@@ -642,7 +642,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 			SessionController.ClearWatchValues(conditions);
 
 			DebugSessionStartMode mode;
-			switch (a3)
+			switch (kind)
 			{
 				case DebugStartKind.Regular:
 					mode = DebugSessionStartMode.Regular;
@@ -671,7 +671,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 				autoResume = true;
 			}
 
-			var engine = a2.StartDebugSession(default(DebugLaunchRequest), mode);
+			var engine = launcher.StartDebugSession(default(DebugLaunchRequest), mode);
 			_Session = new DebugSession2(this, _ActiveProject, engine, _StepFlags, Breakpoints, mode, conditions, autoResume);
 			_Session.StateChanged += OnSessionStateChanged;
 			_Session.Begin();
@@ -750,13 +750,13 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		return new DisassemblyTargets(this, a);
 	}
 
-	public DocumentLineTracker.DocumentBinding CreateDocumentCommands(IProjectDocument a, EditorDocument5 a2, out DocumentBreakpointLocation a4)
+	public DocumentLineTracker.DocumentBinding CreateDocumentCommands(IProjectDocument document, EditorDocument5 pane, out DocumentBreakpointLocation breakpointLocation)
 	{
-		ErrorReporter.RegisterCommandTarget(a2.SystematicNode, Breakpoints.CreateCommands(a, a2), CommandFlags.None);
-		ErrorReporter.RegisterCommandTarget(a2.SystematicNode, new DocumentTargets(this, a, a2), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(pane.SystematicNode, Breakpoints.CreateCommands(document, pane), CommandFlags.None);
+		ErrorReporter.RegisterCommandTarget(pane.SystematicNode, new DocumentTargets(this, document, pane), CommandFlags.None);
 
-		var binding = DocumentLocator.CreateBinding(a, a2.GetTextBuffer(), a as NodeOptions);
-		a4 = (DocumentBreakpointLocation)binding.Tracked;
+		var binding = DocumentLocator.CreateBinding(document, pane.GetTextBuffer(), document as NodeOptions);
+		breakpointLocation = (DocumentBreakpointLocation)binding.Tracked;
 		return binding;
 	}
 
@@ -831,13 +831,13 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 	/// Invalid locations are ignored; any earlier override marker is removed before the new one is
 	/// added so only one exists at a time.
 	/// </summary>
-	public void SetSourceLocation(DebuggerSourceLocation a, AnnotationContent a2)
+	public void SetSourceLocation(DebuggerSourceLocation location, AnnotationContent note)
 	{
-		if (!a.IsValid)
+		if (!location.IsValid)
 			return;
-		var doc = DocumentLocator.GetDocument(a.File, true, true);
+		var doc = DocumentLocator.GetDocument(location.File, true, true);
 		DisposeHelper.Dispose(ref _OverrideLocation);
-		_OverrideLocation = new SourceBreakpointLocation(doc, a.ZeroBasedLine, a2);
+		_OverrideLocation = new SourceBreakpointLocation(doc, location.ZeroBasedLine, note);
 	}
 
 	/// <summary>
@@ -895,9 +895,9 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		return (_TargetSession?.Recorder?.GetSourceLocation(a)).GetValueOrDefault();
 	}
 
-	public ExpressionValue2 GetValueDetails(DebugValue a, FrameLocator a2)
+	public ExpressionValue2 GetValueDetails(DebugValue value, FrameLocator locator)
 	{
-		return _TargetSession?.Recorder?.EvaluateWatch(a, a2);
+		return _TargetSession?.Recorder?.EvaluateWatch(value, locator);
 	}
 
 	public ExpressionValue2 GetTypeDetails(TypeInfo a)

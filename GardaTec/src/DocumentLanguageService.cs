@@ -352,14 +352,14 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
             sessionsByPath.Remove(doc.FilePath);
     }
 
-    internal void MoveSession(SourceDocument doc, DocumentRenamedEventArgs a3)
+    internal void MoveSession(SourceDocument doc, DocumentRenamedEventArgs e)
     {
         // Moves the entry only when the old path still maps to this document, so a stale move
         // notice cannot steal another session's slot.
-        if (sessionsByPath.TryGetValue(a3.OldPath, out var current) && current == doc)
+        if (sessionsByPath.TryGetValue(e.OldPath, out var current) && current == doc)
         {
-            sessionsByPath.Remove(a3.OldPath);
-            sessionsByPath[a3.NewPath] = current;
+            sessionsByPath.Remove(e.OldPath);
+            sessionsByPath[e.NewPath] = current;
         }
     }
 
@@ -442,9 +442,9 @@ public class DocumentLanguageService : SearchBase, ISourceResolver
         return hostServices.ResolvePath(path, filePath);
     }
 
-    public ExpressionOptions GetNodeAt(DocumentPath a2, SourceCoordinates a3)
+    public ExpressionOptions GetNodeAt(DocumentPath filePath, SourceCoordinates position)
     {
-        return sessionsByPath.GetOrDefault(a2)?.GetHoverContent(a3);
+        return sessionsByPath.GetOrDefault(filePath)?.GetHoverContent(position);
     }
 
     public void RefreshAllDrivers()

@@ -45,14 +45,14 @@ internal struct DraggableElementSummary : IEquatable<DraggableElementSummary>
 		return true;
 	}
 
-	public static bool operator !=(DraggableElementSummary a1, DraggableElementSummary a2)
+	public static bool operator !=(DraggableElementSummary left, DraggableElementSummary right)
 	{
-		return !(a1 == a2);
+		return !(left == right);
 	}
 
-	public static bool operator ==(DraggableElementSummary a1, DraggableElementSummary a2)
+	public static bool operator ==(DraggableElementSummary left, DraggableElementSummary right)
 	{
-		return a1.Equals(a2);
+		return left.Equals(right);
 	}
 
 	/// <summary>

@@ -592,7 +592,7 @@ public class FolderProject : DocumentHostBase, IDocumentContainer, IDocumentProv
 				pm.Insert(relPath, newPath);
 			}
 
-			public void Reload(CommandContext2 a2)
+			public void Reload(CommandContext2 context)
 			{
 				DoReload(null);
 			}

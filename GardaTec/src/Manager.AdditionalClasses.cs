@@ -549,9 +549,9 @@ public partial class DebugSessionManager
 			DisposeHelper.DisposeAll(_Items);
 		}
 
-		public void ApplyOptionalSets(MainWorkspace workspace, bool a3)
+		public void ApplyOptionalSets(MainWorkspace workspace, bool noActivate)
 		{
-			_Items.TryGet(_CurrentIndex)?.Navigate(FrameActivationKind.Automatic, a3);
+			_Items.TryGet(_CurrentIndex)?.Navigate(FrameActivationKind.Automatic, noActivate);
 		}
 
 		private LineExecutionMarker CreateMarker(DebuggerSourceLocation location, ObservableLineExecutionState state, ulong? address)
@@ -779,7 +779,7 @@ public partial class DebugSessionManager
 			/// follows RefreshPending. The first activation in a session can additionally open
 			/// disassembly when ShowDisassemblyOnFirstStop is set.
 			/// </summary>
-			public void Navigate(FrameActivationKind kind, bool a3)
+			public void Navigate(FrameActivationKind kind, bool noActivate)
 			{
 				var workspace = ParentList._Manager._ActiveProject;
 				bool showDisassembly;
@@ -823,7 +823,7 @@ public partial class DebugSessionManager
 							if (workspace.Projects.ContainsFile(document.Path))
 							{
 								ParentList._Manager.SetLastSourceLocation(document.Path, marker.Line);
-								opened = workspace.Documents?.OpenDocument3(document.Path, marker.Line, -1, null, a3 && ParentList.Session.ReplaySource != null);
+								opened = workspace.Documents?.OpenDocument3(document.Path, marker.Line, -1, null, noActivate && ParentList.Session.ReplaySource != null);
 							}
 						}
 						catch
@@ -1107,9 +1107,9 @@ public partial class DebugSessionManager
 			_Manager?.NotifyWatchRefresh(new DisassemblyStateArgs.RefreshRequested(invalidate));
 		}
 
-		public void ApplyOptionalSets(MainWorkspace workspace, bool a3)
+		public void ApplyOptionalSets(MainWorkspace workspace, bool noActivate)
 		{
-			CurrentStack?.ApplyOptionalSets(workspace, a3);
+			CurrentStack?.ApplyOptionalSets(workspace, noActivate);
 		}
 
 		internal void SetWatchSource(DebugValue value = null)

@@ -15,9 +15,9 @@ public class SelectionEventArgs : EventArgs
 	{
 		public readonly ProjectWorkspace.ProjectContext Item;
 
-		public ItemSelectedEventArgs(ProjectWorkspace.ProjectContext a2)
+		public ItemSelectedEventArgs(ProjectWorkspace.ProjectContext item)
 		{
-			Item = a2;
+			Item = item;
 		}
 	}
 
@@ -25,9 +25,9 @@ public class SelectionEventArgs : EventArgs
 	{
 		public readonly ProjectWorkspace.ProjectContext Item;
 
-		public ItemChangedEventArgs(ProjectWorkspace.ProjectContext a2)
+		public ItemChangedEventArgs(ProjectWorkspace.ProjectContext item)
 		{
-			Item = a2;
+			Item = item;
 		}
 	}
 
@@ -35,9 +35,9 @@ public class SelectionEventArgs : EventArgs
 	{
 		public readonly ProjectWorkspace.ProjectContext Item;
 
-		public ItemRemovedEventArgs(ProjectWorkspace.ProjectContext a2)
+		public ItemRemovedEventArgs(ProjectWorkspace.ProjectContext item)
 		{
-			Item = a2;
+			Item = item;
 		}
 	}
 
@@ -46,10 +46,10 @@ public class SelectionEventArgs : EventArgs
 		public readonly string OldName;
 		public readonly string NewName;
 
-		public NameChangedEventArgs(string a2, string a3)
+		public NameChangedEventArgs(string oldName, string newName)
 		{
-			OldName = a2;
-			NewName = a3;
+			OldName = oldName;
+			NewName = newName;
 		}
 	}
 
@@ -58,10 +58,10 @@ public class SelectionEventArgs : EventArgs
 		public readonly string Name;
 		public readonly IEntryInfo Value;
 
-		public ValueChangedEventArgs(string a2, IEntryInfo a3)
+		public ValueChangedEventArgs(string name, IEntryInfo value)
 		{
-			Name = a2;
-			Value = a3;
+			Name = name;
+			Value = value;
 		}
 	}
 
@@ -70,10 +70,10 @@ public class SelectionEventArgs : EventArgs
 		public readonly string OldPath;
 		public readonly string NewPath;
 
-		public PathChangedEventArgs(string a2, string a3)
+		public PathChangedEventArgs(string oldPath, string newPath)
 		{
-			OldPath = a2;
-			NewPath = a3;
+			OldPath = oldPath;
+			NewPath = newPath;
 		}
 	}
 
@@ -82,10 +82,10 @@ public class SelectionEventArgs : EventArgs
 		public readonly string OldText;
 		public readonly string NewText;
 
-		public TextChangedEventArgs2(string a2, string a3)
+		public TextChangedEventArgs2(string oldText, string newText)
 		{
-			OldText = a2;
-			NewText = a3;
+			OldText = oldText;
+			NewText = newText;
 		}
 	}
 
@@ -106,42 +106,42 @@ class SelectionManager : IInteractionRoot
 
 	private readonly CommandScope globalScope;
 	public NodeOptions GlobalNode => globalScope;
-	public NodeOptions CreateNode(string a2) => new CommandScope(this, a2);
+	public NodeOptions CreateNode(string name) => new CommandScope(this, name);
 	private List<ISlot> slots = new List<ISlot>();
 	private HashSet<CommandScope> activeScopes = new HashSet<CommandScope>();
 	public event EventHandler SelectionChanged;
 
-	public SelectionManager(CommandRegistry a2)
+	public SelectionManager(CommandRegistry registry)
 	{
-		Host = a2;
+		Host = registry;
 		globalScope = new CommandScope(this, "Global Commands");
 		globalScope.SetSubscription(this, true);
 		// Run once so the global scope is in the active set before any slot exists.
 		RecalculateNodes();
 	}
 
-	public ISelectionSlot<T1> CreateSlot<T1>(string a2 = null) where T1 : IFocusAware
+	public ISelectionSlot<T1> CreateSlot<T1>(string slotName = null) where T1 : IFocusAware
 	{
 		// A new slot starts with the default value, so it adds no scope until a value is set.
-		var slot = new SelectionSlot<T1>(this, a2, default(T1));
+		var slot = new SelectionSlot<T1>(this, slotName, default(T1));
 		slots.Add(slot);
 		return slot;
 	}
 
-	public bool ContainsCommand(ICommandArgs a2)
+	public bool ContainsCommand(ICommandArgs args)
 	{
 		foreach (var o in ActiveNodes)
 		{
 			// Scopes are tried in hash set order and the first one that handles the arguments
 			// wins; handled scopes are skipped.
-			if (!o.IsHandled && o.TryExecute(a2))
+			if (!o.IsHandled && o.TryExecute(args))
 				return true;
 		}
 
 		return false;
 	}
 
-	void OnSlotChanged(ISlot a2)
+	void OnSlotChanged(ISlot slot)
 	{
 		RecalculateNodes();
 	}
@@ -181,7 +181,7 @@ class SelectionManager : IInteractionRoot
 		SelectionChanged?.Invoke(this, EventArgs.Empty);
 	}
 
-	public void RaiseSelectionChanged(CommandScope a2) => SelectionChanged?.Invoke(this, EventArgs.Empty);
+	public void RaiseSelectionChanged(CommandScope scope) => SelectionChanged?.Invoke(this, EventArgs.Empty);
 
 	public class SelectionSlot<T1> : ISelectionSlot<T1>, ISlot where T1 : IFocusAware
 	{

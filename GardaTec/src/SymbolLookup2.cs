@@ -114,9 +114,9 @@ public class SymbolLookup2
                 return !IsEqual(left, right);
             }
             
-            public static bool IsEqual(SymbolLocation a1, SymbolLocation a2)
+            public static bool IsEqual(SymbolLocation left, SymbolLocation right)
             {
-                return a1.Equals(a2);
+                return left.Equals(right);
             }
             
             [ExtraTag]

@@ -54,43 +54,43 @@ namespace CommonAIClients
 		/// <summary>
 		/// The inherited, base profile initializes these properties in case this instance doesn't declare them.
 		/// </summary>
-		/// <param name="a2"></param>
-		public void ImportBaseProfile(AIServiceClientProfile a2)
+		/// <param name="baseProfile"></param>
+		public void ImportBaseProfile(AIServiceClientProfile baseProfile)
 		{
 			// Null means undeclared. An empty array counts as declared and blocks inheritance.
 			// Inherited arrays are shared with the base profile, not copied.
 			if (HeaderFields == null)
-				HeaderFields = a2.HeaderFields;
+				HeaderFields = baseProfile.HeaderFields;
 			if (ModelConfigurationEntries == null)
-				ModelConfigurationEntries = a2.ModelConfigurationEntries;
+				ModelConfigurationEntries = baseProfile.ModelConfigurationEntries;
 			// A missing Path marks the model-list options as undeclared, so the whole block comes
 			// from the base.
 			if (ModelList.Path == null)
-				ModelList = a2.ModelList;
+				ModelList = baseProfile.ModelList;
 			// Reply settings travel with prompt settings. Both come from the base together, and a
 			// profile with its own prompt path keeps its own reply settings even if unset.
 			if (PromptParameters.Path == null)
 			{
-				PromptParameters = a2.PromptParameters;
-				ReplyParameters = a2.ReplyParameters;
+				PromptParameters = baseProfile.PromptParameters;
+				ReplyParameters = baseProfile.ReplyParameters;
 			}
         }
 
 		/// <summary>
 		/// Given a set of properties shared across all clients, the instance combines them.
 		/// </summary>
-		/// <param name="a2"></param>
-		public void MergeSharedProperties(SharedAIServicePropertyCollection a2)
+		/// <param name="sharedProperties"></param>
+		public void MergeSharedProperties(SharedAIServicePropertyCollection sharedProperties)
 		{
 			// Nothing changes when the collection or its entries are null.
-			if (a2?.ModelConfigurationEntries == null)
+			if (sharedProperties?.ModelConfigurationEntries == null)
 				return;
 			
 			// Building a new array leaves any array shared with a base profile untouched. Own
 			// entries stay first, shared ones follow, and duplicates are kept: 2 own plus 3 shared
 			// give 5.
 			var v = new List<ModelConfigurationEntry>(ModelConfigurationEntries ?? new ModelConfigurationEntry[0]);
-			v.AddRange(a2.ModelConfigurationEntries);
+			v.AddRange(sharedProperties.ModelConfigurationEntries);
 			ModelConfigurationEntries = v.ToArray();
         }
 	}
@@ -122,16 +122,16 @@ namespace CommonAIClients
 		public string ReplyTokens;
 
 		/// <summary>
-		/// Each non-null selector in a2 replaces this one. Null keeps the current value, while an
+		/// Each non-null selector in other replaces this one. Null keeps the current value, while an
 		/// empty string still overrides.
 		/// </summary>
-		public void OverrideSelfWith(ReplySelectors a2)
+		public void OverrideSelfWith(ReplySelectors other)
 		{
-			Message = a2.Message ?? Message;
-			MessageRole = a2.MessageRole ?? MessageRole;
-			MessageContent = a2.MessageContent ?? MessageContent;
-			PromptTokens = a2.PromptTokens ?? PromptTokens;
-			ReplyTokens = a2.ReplyTokens ?? ReplyTokens;
+			Message = other.Message ?? Message;
+			MessageRole = other.MessageRole ?? MessageRole;
+			MessageContent = other.MessageContent ?? MessageContent;
+			PromptTokens = other.PromptTokens ?? PromptTokens;
+			ReplyTokens = other.ReplyTokens ?? ReplyTokens;
         }
 	}
 }

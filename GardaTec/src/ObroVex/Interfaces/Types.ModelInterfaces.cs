@@ -132,20 +132,20 @@ namespace ObroVex.Interfaces
 		/// "a"+"b"+"a" gives "a, b, a". UsageSummary takes the right-hand side only, and the int
 		/// sums can overflow.
 		/// </summary>
-		public static ModelRunSummary operator +(ModelRunSummary a1, ModelRunSummary a2)
+		public static ModelRunSummary operator +(ModelRunSummary left, ModelRunSummary right)
 		{
 			return new ModelRunSummary
 			{
-				ModelName = (a1.ModelName == a2.ModelName) ? a1.ModelName : a1.ModelName + ", " + a2.ModelName,
-				TotalMilliseconds = a1.TotalMilliseconds + a2.TotalMilliseconds,
-				PromptTokens = a1.PromptTokens + a2.PromptTokens,
-				ResponseTokens = a1.ResponseTokens + a2.ResponseTokens,
-				PromptBytes = a1.PromptBytes + a2.PromptBytes,
-				ResponseBytes = a1.ResponseBytes + a2.ResponseBytes,
-				UsageSummary = a2.UsageSummary,
-				TotalCost = a1.TotalCost + a2.TotalCost,
-				TokensReadFromCache = a1.TokensReadFromCache + a2.TokensReadFromCache,
-				TokensWrittenToCache = a1.TokensWrittenToCache + a2.TokensWrittenToCache,
+				ModelName = (left.ModelName == right.ModelName) ? left.ModelName : left.ModelName + ", " + right.ModelName,
+				TotalMilliseconds = left.TotalMilliseconds + right.TotalMilliseconds,
+				PromptTokens = left.PromptTokens + right.PromptTokens,
+				ResponseTokens = left.ResponseTokens + right.ResponseTokens,
+				PromptBytes = left.PromptBytes + right.PromptBytes,
+				ResponseBytes = left.ResponseBytes + right.ResponseBytes,
+				UsageSummary = right.UsageSummary,
+				TotalCost = left.TotalCost + right.TotalCost,
+				TokensReadFromCache = left.TokensReadFromCache + right.TokensReadFromCache,
+				TokensWrittenToCache = left.TokensWrittenToCache + right.TokensWrittenToCache,
 			};
 		}
 
