@@ -277,10 +277,10 @@ public class OutlineBarControl
       /// <summary>
       /// Compares geometry and whether start/end lists exist, not their contents or counts.
       /// </summary>
-      public static bool SameLayout(OutlineRow a1, OutlineRow a2)
+      public static bool SameLayout(OutlineRow first, OutlineRow second)
       {
-         if(a1.Bounds != a2.Bounds) return false;
-         return (a1.startRegions != null) == (a2.startRegions != null) && (a1.endRegions != null) == (a2.endRegions != null);
+         if(first.Bounds != second.Bounds) return false;
+         return (first.startRegions != null) == (second.startRegions != null) && (first.endRegions != null) == (second.endRegions != null);
       }
 
       public bool ContainsY(double y) => y >= Bounds.Top && y < Bounds.Bottom;

@@ -14,42 +14,42 @@ class RecordingIndex : IDebugAddressResolver
     readonly Dictionary<ulong, InstructionEntry> recs = new Dictionary<ulong, InstructionEntry>();
     readonly Dictionary<string, int> instrTextIndices = new Dictionary<string, int>(), instrTypesIndices = new Dictionary<string, int>(), instrFunctions = new Dictionary<string, int>();
     Dictionary<DebuggerSourceLocation, ulong> _locationToAddress = new Dictionary<DebuggerSourceLocation, ulong>();
-    public RecordingIndex(IDebuggerFileMapping a1) { fileMapping = a1; }
+    public RecordingIndex(IDebuggerFileMapping mapping) { fileMapping = mapping; }
     RecordingIndex() { fileMapping = null; }
     /// <summary>
     /// Returns the stored position plus one, so 0 always means null; the first name added gets
     /// position 0 and returns 1, the second returns 2.
     /// </summary>
-    int GetOrAddIndex(Dictionary<string, int> a1, string a2)
+    int GetOrAddIndex(Dictionary<string, int> indices, string name)
     {
-        if (a2 == null) return 0;
-        if (a1.TryGetValue(a2, out var ret)) return ret + 1;
-        var r = a1.Count;
-        a1[a2] = r;
+        if (name == null) return 0;
+        if (indices.TryGetValue(name, out var ret)) return ret + 1;
+        var r = indices.Count;
+        indices[name] = r;
         return r + 1;
     }
     /// <summary>
     /// Unlike GetOrAddIndex, the stored value is already one-based (first text stores 1), so it is
     /// returned unchanged and 0 still means null.
     /// </summary>
-    int GetTextIndex(string a1)
+    int GetTextIndex(string text)
     {
-        if (a1 == null) return 0;
-        if (instrTextIndices.TryGetValue(a1, out var ret))
+        if (text == null) return 0;
+        if (instrTextIndices.TryGetValue(text, out var ret))
             return ret;
-        ret = instrTextIndices.Count + 1; instrTextIndices[a1] = ret;
+        ret = instrTextIndices.Count + 1; instrTextIndices[text] = ret;
         return ret;
     }
-    public void Save(Stream a1) => RecordingSerializer.WriteSnapshot(a1, recs, instrTypesIndices, instrFunctions, instrTextIndices);
+    public void Save(Stream stream) => RecordingSerializer.WriteSnapshot(stream, recs, instrTypesIndices, instrFunctions, instrTextIndices);
     public static RecordingSnapshot Load(ref TraceStream stream)
     {
         return RecordingSerializer.ReadSnapshot(ref stream);
     }
-    public void ApplyDebugInfo(IResultPayload a1)
+    public void ApplyDebugInfo(IResultPayload payload)
     {
-        if (a1 is IResultPayload.DataCollection)      //data collection
+        if (payload is IResultPayload.DataCollection)      //data collection
         {
-            var dataCollection = (IResultPayload.DataCollection)a1;
+            var dataCollection = (IResultPayload.DataCollection)payload;
             if (dataCollection.collectedDataPoints?.pointTypes == null) return;
             foreach (var var in dataCollection.collectedDataPoints.pointTypes)
             {
@@ -64,9 +64,9 @@ class RecordingIndex : IDebugAddressResolver
                 recs[a] = rec;
             }
         }
-        else if (a1 is IResultPayload.InstructionRecording) //instruction recording
+        else if (payload is IResultPayload.InstructionRecording) //instruction recording
         {
-            var exec = (IResultPayload.InstructionRecording)a1;
+            var exec = (IResultPayload.InstructionRecording)payload;
             if (exec.instructionAddresses == null || exec.instructions == null) return;
             // Addresses and instructions are paired by position; any extra items in the longer
             // array are ignored.
@@ -96,7 +96,7 @@ class RecordingIndex : IDebugAddressResolver
             }
         }
     }
-    public ulong? ResolveAddress(DebuggerSourceLocation a1) { return _locationToAddress.TryGetValue(a1, out var ret) ? ret : null; }
+    public ulong? ResolveAddress(DebuggerSourceLocation location) { return _locationToAddress.TryGetValue(location, out var ret) ? ret : null; }
     /// <summary>
     /// Field order in Write and Read must match exactly, because the serialized entry carries no
     /// field tags.
@@ -111,28 +111,28 @@ class RecordingIndex : IDebugAddressResolver
         public int LineNumber;
         public uint InstructionLength;
 
-        public void Write(DebugInfoWriter a1)
+        public void Write(DebugInfoWriter writer)
         {
-            a1.WriteVariableSizeLong(FileNameIndex);
-            a1.WriteVariableSizeLong(FunctionNameIndex);
-            a1.WriteVariableSizeLong(TextIndex);
-            a1.WriteVariableSizeLong((long)Address);
+            writer.WriteVariableSizeLong(FileNameIndex);
+            writer.WriteVariableSizeLong(FunctionNameIndex);
+            writer.WriteVariableSizeLong(TextIndex);
+            writer.WriteVariableSizeLong((long)Address);
             // SourceFileIndex can be -1, so it is written with the extra flag here and must be
             // read back with the same flag.
-            a1.WriteVariableSizeLong(SourceFileIndex, true);
-            a1.WriteVariableSizeLong(LineNumber);
-            a1.WriteVariableSizeLong(InstructionLength);
+            writer.WriteVariableSizeLong(SourceFileIndex, true);
+            writer.WriteVariableSizeLong(LineNumber);
+            writer.WriteVariableSizeLong(InstructionLength);
         }
-        public static InstructionEntry Read(ref TraceStream a1)
+        public static InstructionEntry Read(ref TraceStream stream)
         {
             InstructionEntry ret;
-            ret.FileNameIndex = (int)a1.ReadVariableSizeLong();
-            ret.FunctionNameIndex = (int)a1.ReadVariableSizeLong();
-            ret.TextIndex = (int)a1.ReadVariableSizeLong();
-            ret.Address = (ulong)a1.ReadVariableSizeLong();
-            ret.SourceFileIndex = (int)a1.ReadVariableSizeLong(true);
-            ret.LineNumber = (int)a1.ReadVariableSizeLong();
-            ret.InstructionLength = (uint)a1.ReadVariableSizeLong();
+            ret.FileNameIndex = (int)stream.ReadVariableSizeLong();
+            ret.FunctionNameIndex = (int)stream.ReadVariableSizeLong();
+            ret.TextIndex = (int)stream.ReadVariableSizeLong();
+            ret.Address = (ulong)stream.ReadVariableSizeLong();
+            ret.SourceFileIndex = (int)stream.ReadVariableSizeLong(true);
+            ret.LineNumber = (int)stream.ReadVariableSizeLong();
+            ret.InstructionLength = (uint)stream.ReadVariableSizeLong();
             return ret;
         }
     }
@@ -195,9 +195,9 @@ class RecordingIndex : IDebugAddressResolver
         /// Set to 8 as soon as any loaded address exceeds 32 bits, otherwise it stays 4.
         /// </summary>
         public readonly int AddressSize = 4;
-        public RecordingSnapshot(ulong[] addresses, InstructionEntry[] a2, string[] a3, string[] a4, string[] a5)
+        public RecordingSnapshot(ulong[] addresses, InstructionEntry[] loadedEntries, string[] loadedFileNames, string[] loadedFunctionNames, string[] loadedInstructionText)
         {
-            _addresses = addresses; entries = a2; fileNames = a3; functionNames = a4; instrText = a5;
+            _addresses = addresses; entries = loadedEntries; fileNames = loadedFileNames; functionNames = loadedFunctionNames; instrText = loadedInstructionText;
             addressToIndex = new Dictionary<ulong, int>(addresses.Length);
             _locationToAddress = new Dictionary<SourceLocationKey, ulong>();
             for (var i = 0; i < addresses.Length; i++)
@@ -206,7 +206,7 @@ class RecordingIndex : IDebugAddressResolver
                     AddressSize = 8;
                 addressToIndex[addresses[i]] = i;
 
-                var item = a2[i];
+                var item = loadedEntries[i];
                 // For a location shared by several addresses only the lowest address is kept,
                 // because addresses arrive sorted and the first one found wins.
                 if (item.SourceFileIndex >= 0 && item.LineNumber > 0)
@@ -222,16 +222,16 @@ class RecordingIndex : IDebugAddressResolver
         /// </summary>
         string GetString(string[] names, int oneBasedIndex) => (oneBasedIndex > 0 && oneBasedIndex <= names.Length) ? names[oneBasedIndex - 1] : null;
         public bool TryGetIndex(ulong address, out int index) => addressToIndex.TryGetValue(address, out index);
-        public bool TryGetNames(int ind, out string a2, out string a3)
+        public bool TryGetNames(int ind, out string fileName, out string functionName)
         {
             if (ind < 0 || ind >= entries.Length)
             {
-                a2 = null; a3 = null;
+                fileName = null; functionName = null;
                 return false;
             }
             var rec = entries[ind];
-            a2 = GetString(fileNames, rec.FileNameIndex);
-            a3 = GetString(functionNames, rec.FunctionNameIndex);
+            fileName = GetString(fileNames, rec.FileNameIndex);
+            functionName = GetString(functionNames, rec.FunctionNameIndex);
             return true;
         }
 
@@ -343,12 +343,12 @@ class RecordingIndex : IDebugAddressResolver
             foreach (var s in arr) writer.WriteByteLengthPrefixString(s);
         }
 
-        static string[] ReadStringList(ref TraceStream a1)
+        static string[] ReadStringList(ref TraceStream stream)
         {
-            int n = a1.ReadInt32();
+            int n = stream.ReadInt32();
             var arr = new string[n];
             for (int i = 0; i < n; i++)
-                arr[i] = a1.ReadByteLengthPrefixString(null);
+                arr[i] = stream.ReadByteLengthPrefixString(null);
             return arr;
         }
     }

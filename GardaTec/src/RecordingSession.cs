@@ -139,7 +139,7 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
             new ItemsWithDuration(records, DateTime.Now - StartTime));
     }
 
-    public void Assign(StepFlags a1)
+    public void Assign(StepFlags flags)
     {
         isAssigned = true;
         Start();
@@ -261,9 +261,9 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
             AsyncExtensions.WhenCompleted(Watches, OnWatchesReceived);
         }
 
-        public void Handle(IOptionHolder a1)
+        public void Handle(IOptionHolder holder)
         {
-            pendingWatches.Remove(a1);
+            pendingWatches.Remove(holder);
             if (pendingWatches.Count == 0)
                 ReleasePending();
         }

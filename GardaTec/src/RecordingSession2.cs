@@ -165,9 +165,9 @@ public class RecordingSession2 : ITracepointSink
                 // Deletes from the oldest end until the unprotected count equals the threshold;
                 // for example 8 files with 2 protected and a threshold of 5 gives 6 - 5 = 1
                 // deletion.
-                for (int num = list.Count((SessionFile item) => !item.IsProtected) - autoCleanupThreshold, num2 = list.Count - 1; num2 >= 0 && num > 0; num2--)
+                for (int deletionsLeft = list.Count((SessionFile item) => !item.IsProtected) - autoCleanupThreshold, index = list.Count - 1; index >= 0 && deletionsLeft > 0; index--)
                 {
-                    SessionFile sessionFile = list[num2];
+                    SessionFile sessionFile = list[index];
                     if (!sessionFile.IsProtected)
                     {
                         try
@@ -175,8 +175,8 @@ public class RecordingSession2 : ITracepointSink
                             File.Delete(sessionFile.Path);
                             // A file that fails to delete stays in the list and does not reduce
                             // the count, so an older file may be removed in its place.
-                            list.RemoveAt(num2);
-                            num--;
+                            list.RemoveAt(index);
+                            deletionsLeft--;
                         }
                         catch
                         {
@@ -340,10 +340,10 @@ public class RecordingSession2 : ITracepointSink
         {
             traceEvent = _sessionRecorder?.GetTraceEvent(seqNum);
         }
-        ITraceEvent traceEvent2 = traceEvent;
-        if (traceEvent2 != null)
+        ITraceEvent selectedEvent = traceEvent;
+        if (selectedEvent != null)
         {
-            ActiveSession?.Navigator?.SetSelectedEvents(TraceSession.Default, false, new ITraceEvent[] { traceEvent2 });
+            ActiveSession?.Navigator?.SetSelectedEvents(TraceSession.Default, false, new ITraceEvent[] { selectedEvent });
             return;
         }
         ClearSelection();

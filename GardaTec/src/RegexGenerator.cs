@@ -339,9 +339,9 @@ class RegexGenerator : IDisposable
     {
         string text = engine.ReadPromptTemplateText("Regex/Step2");
         HashSet<string> usedFields = new HashSet<string>();
-        ParsedLine[] array = parsedLines;
-        for (int i = 0; i < array.Length; i++)
-            foreach (ParsedLine.CapturedField item in array[i].Captures)
+        ParsedLine[] scannedLines = parsedLines;
+        for (int i = 0; i < scannedLines.Length; i++)
+            foreach (ParsedLine.CapturedField item in scannedLines[i].Captures)
                 if (!string.IsNullOrEmpty(item.FieldName))
                     usedFields.Add(item.FieldName);
         InsertTextLines(ref text, numbered: false);
@@ -355,8 +355,8 @@ class RegexGenerator : IDisposable
             if (usedFields.Contains(field.Name))
             {
                 stringBuilder.AppendLine(field.Name + " - " + field.Description);
-                ParsedLine[] array2 = parsedLines;
-                foreach (ParsedLine line in array2)
+                ParsedLine[] listedLines = parsedLines;
+                foreach (ParsedLine line in listedLines)
                 {
                     // A line without this field yields a default capture whose Value is null,
                     // which prints as empty.

@@ -205,10 +205,10 @@ namespace GardaTec.Build
 		}
 
 
-		private void ShowEntityPopup_Click(object? sender, RoutedEventArgs a3) =>
+		private void ShowEntityPopup_Click(object? sender, RoutedEventArgs e) =>
 			DoShowPopup(sender, false);
 
-		private void ShowInclusionPopup_Click(object? sender, RoutedEventArgs a3) =>
+		private void ShowInclusionPopup_Click(object? sender, RoutedEventArgs e) =>
 			DoShowPopup(sender, true);
 
 		private void DoShowPopup(object? sender, bool include)

@@ -12,11 +12,11 @@ namespace GardaTec.Graphs
 {
 	public partial class LinearGraphRendererConfigurator : UserControl
 	{
-		public LinearGraphRendererConfigurator(IRenderer a2)
+		public LinearGraphRendererConfigurator(IRenderer renderer)
 		{
 			// Assigned before InitializeComponent because Renderer raises no change notice and the
 			// XAML binding reads Renderer.Brush.
-			Renderer = a2;
+			Renderer = renderer;
 
 			InitializeComponent();
 
@@ -32,10 +32,10 @@ namespace GardaTec.Graphs
 		{
 			public IBrush[] SuggestedColors { get; private set; }
 
-			public void ApplyTheme(GraphPresenterTheme a2)
+			public void ApplyTheme(GraphPresenterTheme theme)
 			{
 				// A null theme or missing default colours leaves no suggestions.
-				SuggestedColors = a2?.DefaultColors?.AllColors;
+				SuggestedColors = theme?.DefaultColors?.AllColors;
 				OnPropertyChanged(nameof(SuggestedColors));
 			}
 		}

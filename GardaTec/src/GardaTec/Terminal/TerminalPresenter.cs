@@ -196,20 +196,20 @@ namespace GardaTec.Terminal
             }
         }
 
-        private void TerminalPresenter_PreviewPortableKeyboardEvent(object sender, KeyRoutingInfo a2)
+        private void TerminalPresenter_PreviewPortableKeyboardEvent(object sender, KeyRoutingInfo e)
         {
-            if (a2 is KeyRoutingInfo.TextInputEventArgs kp)
+            if (e is KeyRoutingInfo.TextInputEventArgs kp)
             {
                 _Adapter?.SendTerminalInput(System.Text.Encoding.UTF8.GetBytes(kp.Characters), InputSource.Normal);
-                a2.SetHandled(true);
+                e.SetHandled(true);
             }
-            else if (a2 is KeyRoutingInfo.KeyInfo evt)
+            else if (e is KeyRoutingInfo.KeyInfo evt)
             {
                 if (IsSystemKeyShortcut(evt))
                     return; //Let the system handle Win+... and Alt+F4 shortcuts
 
                 if (ProcessKeyPress(evt.ToGesture()))
-                    a2.SetHandled(true);
+                    e.SetHandled(true);
             }
         }
 
@@ -287,9 +287,9 @@ namespace GardaTec.Terminal
             _DeviceBrushes = null;
         }
 
-        private static Color TranslateColor(TerminalColor a1)
+        private static Color TranslateColor(TerminalColor color)
         {
-            return Color.FromArgb(a1.Alpha, a1.Red, a1.Green, a1.Blue);
+            return Color.FromArgb(color.Alpha, color.Red, color.Green, color.Blue);
         }
 
         void ApplyHideCaret()
@@ -447,9 +447,9 @@ namespace GardaTec.Terminal
         {
             private TerminalPresenter _Presenter;
 
-            public HyperlinkSource(TerminalPresenter a2)
+            public HyperlinkSource(TerminalPresenter presenter)
             {
-                _Presenter = a2;
+                _Presenter = presenter;
             }
 
             public ILayoutPass BeginLayoutPass(ILayoutContext ctx)
@@ -569,17 +569,17 @@ namespace GardaTec.Terminal
             {
                 _Presenter = presenter;
                 _NormalBrushes = _Presenter._Palette.Normal
-                    .Select(a2 => new SolidColorBrush(TranslateColor(a2))).ToArray();
+                    .Select(color => new SolidColorBrush(TranslateColor(color))).ToArray();
                 _BrightBrushes = _Presenter._Palette.Bright
-                    .Select(a2 => new SolidColorBrush(TranslateColor(a2))).ToArray();
+                    .Select(color => new SolidColorBrush(TranslateColor(color))).ToArray();
             }
 
-            Brush LocateBackgroundBrush(TerminalAttributes.CellAttributes a2)
+            Brush LocateBackgroundBrush(TerminalAttributes.CellAttributes attributes)
             {
-                byte idx = a2.ReverseVideo ? a2.ForegroundIndex : a2.BackgroundIndex;
+                byte idx = attributes.ReverseVideo ? attributes.ForegroundIndex : attributes.BackgroundIndex;
                 // idx - 1u is unsigned arithmetic, so idx 0 wraps to a huge value, misses TryGet,
                 // and uses the default brush. For example, idx 3 maps to _NormalBrushes[2].
-                return (idx > 0 ? _NormalBrushes.TryGet(idx - 1) : null) ?? GetDefaultBrush(a2.ReverseVideo);
+                return (idx > 0 ? _NormalBrushes.TryGet(idx - 1) : null) ?? GetDefaultBrush(attributes.ReverseVideo);
             }
 
             private Brush GetDefaultBrush(bool foreground)
@@ -1057,11 +1057,11 @@ namespace GardaTec.Terminal
                 public CommandLine2 Setup { get; }
             }
 
-            private int SafeDivide(double a2, double a3)
+            private int SafeDivide(double dividend, double divisor)
             {
                 // A zero divisor gives 0 instead of Infinity or NaN before the cast. This happens
                 // before glyph metrics or the area size are known.
-                return a3 == 0 ? 0 : (int)(a2 / a3);
+                return divisor == 0 ? 0 : (int)(dividend / divisor);
             }
 
             public int VisibleLines => SafeDivide(_Presenter.TextAreaSize.Height, _Presenter.GlyphFactory.LineHeight);
@@ -1106,7 +1106,7 @@ namespace GardaTec.Terminal
                 });
             }
 
-            public void ClearSelection(bool a2)
+            public void ClearSelection(bool keepAnchor)
             {
                 if (_Document == null)
                     return;
@@ -1114,17 +1114,17 @@ namespace GardaTec.Terminal
                     .SetSelection(SourceRange.Invalid);
             }
 
-            public ITerminalDocument CreateEmptyDocument(LineAttributeTable a2)
+            public ITerminalDocument CreateEmptyDocument(LineAttributeTable attributes)
             {
-                return new DocumentWrapper(this, a2);
+                return new DocumentWrapper(this, attributes);
             }
 
-            public void MoveCaret(SourceCoordinates a2)
+            public void MoveCaret(SourceCoordinates position)
             {
                 if (_Document == null)
                     return;
                 _Document.OuterDocument.GetView()
-                    .MoveCaretTo(a2, CaretScrollMode.ScrollViewAndNotifyOfExternal);
+                    .MoveCaretTo(position, CaretScrollMode.ScrollViewAndNotifyOfExternal);
             }
 
             public void OnLineLengthIncreased(int length)
@@ -1135,17 +1135,17 @@ namespace GardaTec.Terminal
             {
             }
 
-            public void Update(TerminalViewChange a2)
+            public void Update(TerminalViewChange what)
             {
-                if ((a2 & TerminalViewChange.ContentChanged) != 0)
+                if ((what & TerminalViewChange.ContentChanged) != 0)
                 {
                     _Document.OuterDocument.InvalidateDocumentColorization();
                 }
             }
 
-            public bool SendTerminalInput(byte[] a2, InputSource source)
+            public bool SendTerminalInput(byte[] data, InputSource source)
             {
-                return _Backend?.SendTerminalInput(a2, source) == true;
+                return _Backend?.SendTerminalInput(data, source) == true;
             }
 
             private TerminalDimensions _LastReportedTerminalSize;
@@ -1332,7 +1332,7 @@ namespace GardaTec.Terminal
             }
 
 
-            private void CancelParsingTask(object a2, RoutedEventArgs a3)
+            private void CancelParsingTask(object sender, RoutedEventArgs e)
             {
                 _ParsingTask?.Cancel();
             }
@@ -1365,7 +1365,7 @@ namespace GardaTec.Terminal
                 _MatchedLineSet = _MatchedLinesInOrder.ToHashSet();
             }
 
-            private void _Overlay_HandleCommand(object a2, TerminalCommandEventArgs args)
+            private void _Overlay_HandleCommand(object sender, TerminalCommandEventArgs args)
             {
                 switch (args.Operation)
                 {
@@ -1396,7 +1396,7 @@ namespace GardaTec.Terminal
                 // authoritative as lines change.
                 if (_MatchedLinesInOrder == null)
                 {
-                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(a2 => a2).ToArray();
+                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(line => line).ToArray();
                 }
 
                 if (_MatchedLinesInOrder.IsNullOrEmpty())
@@ -1454,8 +1454,8 @@ namespace GardaTec.Terminal
             public IEnumerable<HighlightBlock<SpecialTerminalColor>> GetHighlightBlocks()
             {
                 if (_MatchedLinesInOrder == null)
-                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(a2 => a2).ToArray();
-                return _MatchedLinesInOrder.Select(a2 => new HighlightBlock<SpecialTerminalColor>(SpecialTerminalColor.SearchMatch, a2, 1));
+                    _MatchedLinesInOrder = _MatchedLineSet.OrderBy(line => line).ToArray();
+                return _MatchedLinesInOrder.Select(line => new HighlightBlock<SpecialTerminalColor>(SpecialTerminalColor.SearchMatch, line, 1));
             }
         }
 

@@ -28,16 +28,16 @@ namespace Dravidor.DockingFramework.Internal
             Content = null;
         }
 
-        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs a2)
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
-            base.OnPropertyChanged(a2);
-            if (((PropertyChangeFilter)TabProperty).Matches(a2.Property))
+            base.OnPropertyChanged(e);
+            if (((PropertyChangeFilter)TabProperty).Matches(e.Property))
             {
                 // Release ownership only if this presenter still holds it; another host may
                 // already have claimed the tab.
-                if (a2.OldValue is DockableTab d && d.OwnerSlot == this)
+                if (e.OldValue is DockableTab d && d.OwnerSlot == this)
                     d.OwnerSlot = null;
-                if (a2.NewValue is DockableTab t)
+                if (e.NewValue is DockableTab t)
                 {
                     // Before claiming the tab, the host that showed it drops its content, so one
                     // control is never hosted by two presenters.
@@ -48,7 +48,7 @@ namespace Dravidor.DockingFramework.Internal
                 if (AutoLoadTabContent)
                     Content = Tab?.Object?.Control;
             }
-            else if(a2.Property == IsKeyboardFocusWithinProperty && a2.NewValue is bool kw && kw)
+            else if(e.Property == IsKeyboardFocusWithinProperty && e.NewValue is bool kw && kw)
             {
                 var tg = Tab?.Group;
                 if (tg != null && tg.ActiveTab != null)
@@ -56,10 +56,10 @@ namespace Dravidor.DockingFramework.Internal
             }
         }
 
-        protected override void OnIsKeyboardFocusWithinChanged(DependencyPropertyChangedEventArgs a2)
+        protected override void OnIsKeyboardFocusWithinChanged(DependencyPropertyChangedEventArgs e)
         {
-            base.OnIsKeyboardFocusWithinChanged(a2);
-            if (a2.NewValue is bool kw && kw)
+            base.OnIsKeyboardFocusWithinChanged(e);
+            if (e.NewValue is bool kw && kw)
             {
                 var tg = Tab?.Group;
                 if (tg != null && tg.ActiveTab != null)
@@ -67,9 +67,9 @@ namespace Dravidor.DockingFramework.Internal
             }
         }
 
-        protected override void OnPreviewMouseDown(System.Windows.Input.MouseButtonEventArgs a2)
+        protected override void OnPreviewMouseDown(System.Windows.Input.MouseButtonEventArgs e)
         {
-            base.OnPreviewMouseDown(a2);
+            base.OnPreviewMouseDown(e);
             // Skip this when focus is already inside, so a click does not take focus from a child
             // control.
             if (!IsKeyboardFocusWithin)

@@ -13,10 +13,10 @@ namespace GardaTec.Graphs.OverlayTips
 		public GraphOverlayTipContainer()
 		{
 			InitializeComponent();
-			_ThemeHandle = this.ThemeChanged(a2 =>
+			_ThemeHandle = this.ThemeChanged(theme =>
 			{
 				// Stored first because ApplyTheme reads the field rather than the argument.
-				_Theme = a2;
+				_Theme = theme;
 				ApplyTheme();
 			});
 		}

@@ -420,12 +420,12 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 					RebuildAllNodes();
 			}
 
-			internal void HandleSelection(HyperGridSelectionChangedEventArgs a2)
+			internal void HandleSelection(HyperGridSelectionChangedEventArgs e)
 			{
 				// The kept selection drops removed items and gains added ones, and binding rows are
 				// filtered out, so Delete and Space act on breakpoint rows alone.
-				var removed = a2.RemovedItems.EnsureNotNull().OfType<BreakpointNode>().ToArray();
-				_SelectedBreakpoints = (_SelectedBreakpoints ?? new BreakpointNode[0]).Except(removed).Concat(a2.AddedItems.EnsureNotNull().OfType<BreakpointNode>()).Distinct().ToArray();
+				var removed = e.RemovedItems.EnsureNotNull().OfType<BreakpointNode>().ToArray();
+				_SelectedBreakpoints = (_SelectedBreakpoints ?? new BreakpointNode[0]).Except(removed).Concat(e.AddedItems.EnsureNotNull().OfType<BreakpointNode>()).Distinct().ToArray();
 			}
 
 			public void HandleKeyPress(Key data)
@@ -455,9 +455,9 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				_SelectedBreakpoints?.FirstOrDefault()?.GoToLocation();
 			}
 
-			internal void SetVisibleNodes(HyperListBox.LayoutPassCompletedEventArgs a2)
+			internal void SetVisibleNodes(HyperListBox.LayoutPassCompletedEventArgs e)
 			{
-				_PreesntedNodes = a2.PresentedItems.EnsureNotNull().OfType<BreakpointNodeBase>().ToArray();
+				_PreesntedNodes = e.PresentedItems.EnsureNotNull().OfType<BreakpointNodeBase>().ToArray();
 			}
 
 			internal void EditSelectedNodeCondition()
