@@ -105,15 +105,15 @@ public static class UiHelpers
 			}
 			else
 			{
-				double temp2;
+				double maxChannel;
 				if (l < 0.5)
-					temp2 = l * (1.0 + s);
+					maxChannel = l * (1.0 + s);
 				else
-					temp2 = l + s - l * s;
-				double temp1 = 2.0 * l - temp2;
-				r = Mod1(temp1, temp2, h + (1.0 / 3.0));
-				g = Mod1(temp1, temp2, h);
-				b = Mod1(temp1, temp2, h - (1.0 / 3.0));
+					maxChannel = l + s - l * s;
+				double minChannel = 2.0 * l - maxChannel;
+				r = Mod1(minChannel, maxChannel, h + (1.0 / 3.0));
+				g = Mod1(minChannel, maxChannel, h);
+				b = Mod1(minChannel, maxChannel, h - (1.0 / 3.0));
 			}
 		}
 		return Color.FromArgb(255, (byte)(255 * r), (byte)(255 * g), (byte)(255 * b));
@@ -122,20 +122,20 @@ public static class UiHelpers
 	/// <summary>
 	/// Wraps the hue offset into 0 to 1, then interpolates the channel along the four HSL segments.
 	/// </summary>
-	private static double Mod1(double temp1, double temp2, double temp3)
+	private static double Mod1(double minChannel, double maxChannel, double hueOffset)
 	{
-		if (temp3 < 0.0)
-			temp3 += 1.0;
-		else if (temp3 > 1.0)
-			temp3 -= 1.0;
-		if (temp3 < (1.0 / 6.0))
-			return (temp1 + (temp2 - temp1) * 6.0 * temp3);
-		else if (temp3 < 0.5)
-			return temp2;
-		else if (temp3 < (2.0 / 3.0))
-			return temp1 + (temp2 - temp1) * ((2.0 / 3.0) - temp3) * 6.0;
+		if (hueOffset < 0.0)
+			hueOffset += 1.0;
+		else if (hueOffset > 1.0)
+			hueOffset -= 1.0;
+		if (hueOffset < (1.0 / 6.0))
+			return (minChannel + (maxChannel - minChannel) * 6.0 * hueOffset);
+		else if (hueOffset < 0.5)
+			return maxChannel;
+		else if (hueOffset < (2.0 / 3.0))
+			return minChannel + (maxChannel - minChannel) * ((2.0 / 3.0) - hueOffset) * 6.0;
 		else
-			return temp1;
+			return minChannel;
 	}
 
 	public static string SaveCommandLineToFile(DravidorDevTools.Commands.CommandLineAction commandlineToDump, DravidorDevTools.Commands.RemoteHostSettings host,

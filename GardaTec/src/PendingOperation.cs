@@ -184,8 +184,8 @@ internal abstract class PendingOperation
             var scalar = etr.GetScalarValue(out string _);
             if (scalar == null)
                 return null;
-			if (scalar.GetUnsignedInt64() is ulong v1)
-				return v1 != 0;
+			if (scalar.GetUnsignedInt64() is ulong unsignedValue)
+				return unsignedValue != 0;
             var d = scalar.GetDouble();
             if (double.IsNaN(d))
                 return null;

@@ -55,13 +55,13 @@ class RecordingIndex : IDebugAddressResolver
             {
                 var addr = var.GetAddress();
                 if (!addr.HasValue) continue;
-                var a = addr.Value;
+                var address = addr.Value;
                 // A missing address leaves rec as default, so data-point and instruction payloads
                 // can arrive in either order and fill in separate fields of the same entry.
-                recs.TryGetValue(a, out var rec);
+                recs.TryGetValue(address, out var rec);
                 rec.FileNameIndex = GetOrAddIndex(instrTypesIndices, var.FileName);
                 rec.FunctionNameIndex = GetOrAddIndex(instrFunctions, var.FunctionName);
-                recs[a] = rec;
+                recs[address] = rec;
             }
         }
         else if (payload is IResultPayload.InstructionRecording) //instruction recording
@@ -75,8 +75,8 @@ class RecordingIndex : IDebugAddressResolver
             {
                 var addr = exec.instructionAddresses[i].GetAddress();
                 if (!addr.HasValue) continue;
-                var a = addr.Value;
-                recs.TryGetValue(a, out var rec);
+                var address = addr.Value;
+                recs.TryGetValue(address, out var rec);
 
                 var instruction = exec.instructions[i];
                 rec.TextIndex = GetTextIndex(instruction.text);
@@ -90,9 +90,9 @@ class RecordingIndex : IDebugAddressResolver
                 // A location seen again at a later address overwrites the earlier one, so the last
                 // address recorded wins.
                 if (instruction.location.IsValid)
-                    _locationToAddress[instruction.location] = a;
+                    _locationToAddress[instruction.location] = address;
 
-                recs[a] = rec;
+                recs[address] = rec;
             }
         }
     }
@@ -264,7 +264,7 @@ class RecordingIndex : IDebugAddressResolver
     {
         const int DisassemblyRecorderV4 = 1;
 
-        public static void WriteSnapshot(Stream file, Dictionary<ulong, InstructionEntry> recs, Dictionary<string, int> x1, Dictionary<string, int> x2, Dictionary<string, int> x3)
+        public static void WriteSnapshot(Stream file, Dictionary<ulong, InstructionEntry> recs, Dictionary<string, int> fileNameIndices, Dictionary<string, int> functionNameIndices, Dictionary<string, int> instructionTextIndices)
         {
             using (var writer = new DebugInfoWriter(file, false))
             {
@@ -278,19 +278,19 @@ class RecordingIndex : IDebugAddressResolver
                 var addresses = recs.Keys.OrderBy(x => x).ToList();
                 writer.Write(addresses.Count);
                 // Size is count + 1 because text indices start at 1; slot 0 stays null.
-                var instructionText = new string[x3.Count + 1];
-                foreach (var pair in x3) instructionText[pair.Value] = pair.Key;
+                var instructionText = new string[instructionTextIndices.Count + 1];
+                foreach (var pair in instructionTextIndices) instructionText[pair.Value] = pair.Key;
 
                 ulong last = 0;
-                foreach (var a in addresses)
+                foreach (var address in addresses)
                 {
-                    var delta = a - last;
-                    last = a;
+                    var delta = address - last;
+                    last = address;
                     writer.WriteVariableSizeLong((long)delta);
-                    recs[a].Write(writer);
+                    recs[address].Write(writer);
                 }
-                WriteStringList(writer, x1);
-                WriteStringList(writer, x2);
+                WriteStringList(writer, fileNameIndices);
+                WriteStringList(writer, functionNameIndices);
 
                 writer.Write(instructionText.Length);
                 foreach (var text in instructionText)

@@ -427,7 +427,7 @@ namespace MelriLor
 				_Root.core.workspace.StateChanged += Workspace_WorkspaceEvent;
 			}
 
-			private void Workspace_WorkspaceEvent(ProjectWorkspace arg1, SelectionEventArgs ev)
+			private void Workspace_WorkspaceEvent(ProjectWorkspace sender, SelectionEventArgs ev)
 			{
 				if (ev is SelectionEventArgs.NameChangedEventArgs)
 				{

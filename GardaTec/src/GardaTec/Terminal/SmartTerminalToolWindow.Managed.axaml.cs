@@ -362,13 +362,13 @@ namespace GardaTec.Terminal
 			}
 		}
 
-		private void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel arg1, ChunkClickedEventArgs arg2)
+		private void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel sender, ChunkClickedEventArgs e)
 		{
 			try
 			{
 				// Takes the path of the clicked chunk and keeps the TargetID of the current
 				// directory.
-				Model.CurrentDirectory = new DocumentPath(arg2.Target, Model.CurrentDirectory.TargetID);
+				Model.CurrentDirectory = new DocumentPath(e.Target, Model.CurrentDirectory.TargetID);
 			}
 			catch(Exception ex)
 			{

@@ -522,11 +522,11 @@ namespace GardaTec.Terminal
                 private ILayoutPresenter ProvideLinkPresenter(EditorLineContext pos, ILayoutPresenter existing,
                     LinkSegment linkSegment,object rawValueForColorMapping)
                 {
-                    var px1 = (int)pos.StructuredPositionToPixels(null, linkSegment.Start).Offset;
-                    var px2 = (int)pos.StructuredPositionToPixels(null, linkSegment.Limit).Offset;
+                    var startX = (int)pos.StructuredPositionToPixels(null, linkSegment.Start).Offset;
+                    var endX = (int)pos.StructuredPositionToPixels(null, linkSegment.Limit).Offset;
 
                     var baseRect = pos.InlineAreaRelativeToLine;
-                    Rect linkRect = new Rect(px1, baseRect.Top, px2 - px1, baseRect.Height);
+                    Rect linkRect = new Rect(startX, baseRect.Top, endX - startX, baseRect.Height);
 
                     if (existing is LayerControlElement<TerminalLinkControl> prv && prv.Control is TerminalLinkControl en)
                     {
@@ -629,10 +629,10 @@ namespace GardaTec.Terminal
                     {
                         foreach (var match in matches.EnsureNotNull())
                         {
-                            var px1 = _Presenter.ColumnToPixel(match.Position);
-                            var px2 = _Presenter.ColumnToPixel(match.Position + match.Length);
+                            var startX = _Presenter.ColumnToPixel(match.Position);
+                            var endX = _Presenter.ColumnToPixel(match.Position + match.Length);
                             var special = _Presenter.ProvideSpecialBrushes();
-                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(startX, endX,
                                 special?.GetBrush(SpecialTerminalColor.SearchMatch)));
                         }
                     }
@@ -646,31 +646,31 @@ namespace GardaTec.Terminal
                         var length = attr.Cells.Length;
                         for (int i = 0; i < length; i++)
                         {
-                            var a = attr.Cells[i];
+                            var cellAttributes = attr.Cells[i];
                             // A new segment starts whenever a cell's attributes differ from the
                             // previous cell. Each run from segmentStart up to i is one background
                             // block.
-                            if (i != 0 && !a.IsSameAs(prevAttributes))
+                            if (i != 0 && !cellAttributes.IsSameAs(prevAttributes))
                             {
                                 // a non-empty segment needs to be created by the previous letter is different from the current one.
-                                var px1 = _Presenter.ColumnToPixel(segmentStart);
-                                var px2 = _Presenter.ColumnToPixel(i);
-                                blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                                var startX = _Presenter.ColumnToPixel(segmentStart);
+                                var endX = _Presenter.ColumnToPixel(i);
+                                blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(startX, endX,
                                     _Highlighter.LocateBackgroundBrush(
                                         prevAttributes)));
                                 segmentStart = i;
                             }
 
-                            prevAttributes = a;
+                            prevAttributes = cellAttributes;
                         }
 
                         // The final run is only closed here, and only when the line has cells. An
                         // empty attribute array produces no blocks.
                         if (length > 0)
                         {
-                            var px1 = _Presenter.ColumnToPixel(segmentStart);
-                            var px2 = _Presenter.ColumnToPixel(length);
-                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(px1, px2,
+                            var startX = _Presenter.ColumnToPixel(segmentStart);
+                            var endX = _Presenter.ColumnToPixel(length);
+                            blocks.Add(new LayerHighlights.HighlightLayer.HighlightSegment(startX, endX,
                                 _Highlighter.LocateBackgroundBrush(
                                     prevAttributes)));
                         }

@@ -25,9 +25,9 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 			OpacityBindingProperty.Changed.AddClassHandler<ListBox>(OnOpacityBindingChanged);
 		}
 
-		private static void OnOpacityBindingChanged(ListBox arg1, AvaloniaPropertyChangedEventArgs arg2)
+		private static void OnOpacityBindingChanged(ListBox listBox, AvaloniaPropertyChangedEventArgs e)
 		{
-			arg1.Loaded += Box_Loaded;
+			listBox.Loaded += Box_Loaded;
 		}
 
 		/// <summary>

@@ -67,10 +67,10 @@ namespace Dravidor.IDE.GUI.Auxiliary
             });
         }
 
-        private void Workspace_WorkspaceEvent(Workspace arg1, WorkspaceEvent arg2)
+        private void Workspace_WorkspaceEvent(Workspace sender, WorkspaceEvent e)
         {
             // Other event kinds leave the label as it is.
-            if (arg2 is WorkspaceEvent.WorkspaceChangeEvent || arg2 is WorkspaceEvent.WorkspaceOptionsChangeEvent)
+            if (e is WorkspaceEvent.WorkspaceChangeEvent || e is WorkspaceEvent.WorkspaceOptionsChangeEvent)
             {
                 UpdateStartupTargetName();
             }

@@ -198,7 +198,7 @@ namespace Dravidor.IDE.GUI.PseudoDocuments
                     _IDE.Workspace.ProjectsChanged -= Workspace_ProjectsChanged;
             }
 
-            private void Workspace_ProjectsChanged(WorkspaceManager arg1, ProjectsChangedEventArgs arg2)
+            private void Workspace_ProjectsChanged(WorkspaceManager sender, ProjectsChangedEventArgs e)
             {
                 OnPropertyChanged(nameof(Mode));
             }

@@ -128,7 +128,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                 });
             }
 
-            private void Navigator_ActiveGlobalOperationChanged(object arg1, EventArgs arg2)
+            private void Navigator_ActiveGlobalOperationChanged(object sender, EventArgs e)
             {
                 UpdateStatus();
             }
@@ -155,7 +155,7 @@ namespace Dravidor.IDE.GUI.ToolWindows
                     _IncrementalSet.BeginUpdating(false);
             }
 
-            private void Navigator_IndexLocationChanged(object arg1, EventArgs arg2)
+            private void Navigator_IndexLocationChanged(object sender, EventArgs e)
             {
                 UpdateIncrementalIndexIfNeeded();
             }

@@ -244,9 +244,9 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				}
 			}
 
-			private void _Debugger_DebugLifecycleEvent(object arg1, DebugLifecycleEventArgs arg2)
+			private void _Debugger_DebugLifecycleEvent(object sender, DebugLifecycleEventArgs e)
 			{
-				switch (arg2)
+				switch (e)
 				{
 					case DebugLifecycleEventArgs.DebugStartedEvent _:
 					case DebugLifecycleEventArgs.DebugStopped _:

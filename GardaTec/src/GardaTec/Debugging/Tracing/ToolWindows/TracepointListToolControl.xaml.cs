@@ -418,31 +418,31 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 UpdateGUIState();
             }
 
-            private void OnWorkspacePreferencesEvent(IPageCollectionSource<WorkspaceLevelTracingPreferences> arg1, ChunkEvent<WorkspaceLevelTracingPreferences> arg2)
+            private void OnWorkspacePreferencesEvent(IPageCollectionSource<WorkspaceLevelTracingPreferences> sender, ChunkEvent<WorkspaceLevelTracingPreferences> e)
             {
-                if (arg2 is ChunkEvent<WorkspaceLevelTracingPreferences>.ChunkUpdate postSave)
+                if (e is ChunkEvent<WorkspaceLevelTracingPreferences>.ChunkUpdate postSave)
                 {
                     // On save, the current tree state is written into the preferences object that
                     // is about to be stored, so expansion and folder layout persist with the
                     // workspace.
                     postSave.NewPreferences.TracepointNodeState = Collection.ChangeListener.SaveTreeState();
                 }
-                else if (arg2 is ChunkEvent<WorkspaceLevelTracingPreferences>.LoadedChunk)
+                else if (e is ChunkEvent<WorkspaceLevelTracingPreferences>.LoadedChunk)
                 {
                     // On load, state is restored first and the rebuild comes after, so the rebuilt
                     // nodes use the newly loaded layout.
-                    Collection.ChangeListener.RestoreTreeState(arg1.GetValue()?.TracepointNodeState);
+                    Collection.ChangeListener.RestoreTreeState(sender.GetValue()?.TracepointNodeState);
                     RebuildNodesOrDefer();
                 }
             }
 
-            private void _TracingGUI_GUIStateChanged(ITraceSession arg1, RunState arg2)
+            private void _TracingGUI_GUIStateChanged(ITraceSession sender, RunState state)
             {
                 // Any session state change turns ConfirmMoves back on.
                 Collection.ConfirmMoves = true;
                 // When tracing goes idle there are no events to match, so the events-only view is
                 // switched off rather than left showing an empty tree.
-                if (arg2 == RunState.Idle)
+                if (state == RunState.Idle)
                     ShowTracepointsWithEventsOnly = false;
                 UpdateGUIState();
             }
@@ -516,7 +516,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 NotifyPropertyChanged(nameof(HasEvents));
             }
 
-            private void OnPreferencesChanged(PreferenceHolder<TracepointPreferences> arg1, PreferenceChangedArgs<TracepointPreferences> arg2)
+            private void OnPreferencesChanged(PreferenceHolder<TracepointPreferences> sender, PreferenceChangedArgs<TracepointPreferences> e)
             {
                 NotifyPropertyChanged(nameof(ShowLocationColumn));
                 NotifyPropertyChanged(nameof(ShowSymbolColumn));

@@ -505,7 +505,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 TabText = _Document.FullPath.FileName;
         }
 
-        void _Document_IsUnsavedChanged(IProjectDocument arg1, EventArgs arg2)
+        void _Document_IsUnsavedChanged(IProjectDocument sender, EventArgs e)
         {
             UpdateTabText();
         }

@@ -528,9 +528,9 @@ namespace Dravidor.IDE.GUI.ToolWindows.Debugging
 				}
 			}
 
-			public void CreateDataBreakpoint(ulong v1, int v2)
+			public void CreateDataBreakpoint(ulong address, int size)
 			{
-				_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { KnownAddress = v1, OptionalSize = v2 });
+				_Site.Ide.core.debugger.Breakpoints.AddRequest(new PortableBreakpointRequest.Data { KnownAddress = address, OptionalSize = size });
 			}
 		}
 	}
