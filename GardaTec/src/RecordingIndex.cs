@@ -12,7 +12,7 @@ class RecordingIndex : IDebugAddressResolver
 {
     readonly IDebuggerFileMapping fileMapping;
     readonly Dictionary<ulong, InstructionEntry> recs = new Dictionary<ulong, InstructionEntry>();
-    readonly Dictionary<string, int> instrTextIndices = new Dictionary<string, int>(), instrTypesIndices = new Dictionary<string, int>(), instrFunctions = new Dictionary<string, int>();
+    readonly Dictionary<string, int> instrTextIndices = new Dictionary<string, int>(), instrFileNameIndices = new Dictionary<string, int>(), instrFunctions = new Dictionary<string, int>();
     Dictionary<DebuggerSourceLocation, ulong> _locationToAddress = new Dictionary<DebuggerSourceLocation, ulong>();
     public RecordingIndex(IDebuggerFileMapping mapping) { fileMapping = mapping; }
     RecordingIndex() { fileMapping = null; }
@@ -40,7 +40,7 @@ class RecordingIndex : IDebugAddressResolver
         ret = instrTextIndices.Count + 1; instrTextIndices[text] = ret;
         return ret;
     }
-    public void Save(Stream stream) => RecordingSerializer.WriteSnapshot(stream, recs, instrTypesIndices, instrFunctions, instrTextIndices);
+    public void Save(Stream stream) => RecordingSerializer.WriteSnapshot(stream, recs, instrFileNameIndices, instrFunctions, instrTextIndices);
     public static RecordingSnapshot Load(ref TraceStream stream)
     {
         return RecordingSerializer.ReadSnapshot(ref stream);
@@ -59,7 +59,7 @@ class RecordingIndex : IDebugAddressResolver
                 // A missing address leaves rec as default, so data-point and instruction payloads
                 // can arrive in either order and fill in separate fields of the same entry.
                 recs.TryGetValue(address, out var rec);
-                rec.FileNameIndex = GetOrAddIndex(instrTypesIndices, var.FileName);
+                rec.FileNameIndex = GetOrAddIndex(instrFileNameIndices, var.FileName);
                 rec.FunctionNameIndex = GetOrAddIndex(instrFunctions, var.FunctionName);
                 recs[address] = rec;
             }
