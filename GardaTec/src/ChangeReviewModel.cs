@@ -17,29 +17,29 @@ using DravidorDevTools.Parsing.SemanticOutline;
 /// </summary>
 public class ChangeReviewModel : ReviewModelBase, IChangeReviewModel
 {
-    private const AdvancedTextHighlightKind NoHighlight = 0;
+    private const AdvancedTextHighlightKind NoHighlight = AdvancedTextHighlightKind.None;
     private const AdvancedTextHighlightKind InsertedLineHighlight = (AdvancedTextHighlightKind)2;
     private const AdvancedTextHighlightKind InsertedTextHighlight = (AdvancedTextHighlightKind)3;
     private const AdvancedTextHighlightKind RemovedLineHighlight = (AdvancedTextHighlightKind)4;
     private const AdvancedTextHighlightKind DeletedTextHighlight = (AdvancedTextHighlightKind)5;
     private const AdvancedTextHighlightKind ReplacedTextHighlight = (AdvancedTextHighlightKind)7;
 
-    private const DiffLineStatus UnchangedStatus = 0;
-    private const DiffLineStatus AddedStatus = (DiffLineStatus)1;
-    private const DiffLineStatus RemovedStatus = (DiffLineStatus)2;
+    private const DiffLineStatus UnchangedStatus = DiffLineStatus.Unchanged;
+    private const DiffLineStatus AddedStatus = DiffLineStatus.Added;
+    private const DiffLineStatus RemovedStatus = DiffLineStatus.Deleted;
     private const DiffLineStatus IndentWidenedStatus = (DiffLineStatus)3;
     private const DiffLineStatus IndentNarrowedStatus = (DiffLineStatus)4;
-    private const DiffLineStatus ModifiedStatus = (DiffLineStatus)5;
+    private const DiffLineStatus ModifiedStatus = DiffLineStatus.Modified;
 
-    private const DiffLineOverlayType NoOverlay = 0;
-    private const DiffLineOverlayType InsertedOverlay = (DiffLineOverlayType)1;
-    private const DiffLineOverlayType RemovedOverlay = (DiffLineOverlayType)2;
-    private const DiffLineOverlayType TextInsertedOverlay = (DiffLineOverlayType)3;
-    private const DiffLineOverlayType TextDeletedOverlay = (DiffLineOverlayType)4;
-    private const DiffLineOverlayType TextReplacedOverlay = (DiffLineOverlayType)5;
-    private const DiffLineOverlayType MixedOverlay = (DiffLineOverlayType)6;
+    private const DiffLineOverlayType NoOverlay = DiffLineOverlayType.None;
+    private const DiffLineOverlayType InsertedOverlay = DiffLineOverlayType.Added;
+    private const DiffLineOverlayType RemovedOverlay = DiffLineOverlayType.Deleted;
+    private const DiffLineOverlayType TextInsertedOverlay = DiffLineOverlayType.TextInserted;
+    private const DiffLineOverlayType TextDeletedOverlay = DiffLineOverlayType.TextDeleted;
+    private const DiffLineOverlayType TextReplacedOverlay = DiffLineOverlayType.Edited;
+    private const DiffLineOverlayType MixedOverlay = DiffLineOverlayType.Mixed;
 
-    private const YesNoAsk ConfirmYes = (YesNoAsk)1;
+    private const YesNoAsk ConfirmYes = YesNoAsk.Yes;
 
     private readonly SourceDocument _Document;
     private readonly EditorDocument2 _Editor;
