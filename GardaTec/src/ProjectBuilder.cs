@@ -21,13 +21,13 @@ public class ProjectBuilder : NotifyPropertyChangedImpl, IDisposable, IBuildConf
 	public readonly BuildMessageParser RegexFilterFactory;
 	public readonly BuildMessageCollection MessageSourceList;
 
-	private const SimpleBuildOperationType ProjectBuildOperationType = 0;
-	private const SimpleBuildOperationType BuildSourceOperationType = (SimpleBuildOperationType)3;
-	private const DravidorDevTools.Parsing.BuildLog.BuildLogCategory BuildLogCategory = (DravidorDevTools.Parsing.BuildLog.BuildLogCategory)1;
-	private const ErrorSourceIcon BuildIcon = 0;
-	private const ErrorSourceIcon BuildSourceIcon = (ErrorSourceIcon)1;
-	private const ErrorSourceIcon QuickCheckIcon = (ErrorSourceIcon)2;
-	private const ErrorSourceIcon BuildAndQuickCheckIcon = (ErrorSourceIcon)3;
+	private const SimpleBuildOperationType ProjectBuildOperationType = SimpleBuildOperationType.Normal;
+	private const SimpleBuildOperationType BuildSourceOperationType = SimpleBuildOperationType.BuildSource;
+	private const DravidorDevTools.Parsing.BuildLog.BuildLogCategory BuildLogCategory = DravidorDevTools.Parsing.BuildLog.BuildLogCategory.Build;
+	private const ErrorSourceIcon BuildIcon = ErrorSourceIcon.Build;
+	private const ErrorSourceIcon BuildSourceIcon = ErrorSourceIcon.BuildSource;
+	private const ErrorSourceIcon QuickCheckIcon = ErrorSourceIcon.QuickCheck;
+	private const ErrorSourceIcon BuildAndQuickCheckIcon = ErrorSourceIcon.BuildAndQuickCheck;
 
 	private const string BuildAndQuickCheckId = "build+qcheck";
 
