@@ -450,7 +450,7 @@ public class BuildMessageParser
                 // A relative file path is resolved against the directory of the project path
                 // captured from the same line, but only when that project path is absolute.
                 if(!NameSanitizer.IsAbsolutePath(filePath) && !string.IsNullOrEmpty(project) && NameSanitizer.IsAbsolutePath(project))
-                    filePath = NameSanitizer.JoinPaths(FileNameHelper.GetDirectoryName(project), filePath, (PathSemanticsFlags)6);
+                    filePath = NameSanitizer.JoinPaths(FileNameHelper.GetDirectoryName(project), filePath, PathSemanticsFlags.DefaultForPathArguments);
 
                 var resolvedPath = validator == null ? default(DocumentPath) : validator.Resolve(filePath);
                 // When the validator is absent or cannot resolve the path, the raw captured path

@@ -311,7 +311,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 			_target = target;
 			string baseDir = vm._projectAncestorPath;
 			string fileDir = target.Document.Parent().FullPath;
-			string relativeDir = NameSanitizer.GetRelativePath(baseDir, fileDir, NameSanitizer.PathRelation.Relative, (PathSemanticsFlags)6);
+			string relativeDir = NameSanitizer.GetRelativePath(baseDir, fileDir, NameSanitizer.PathRelation.Relative, PathSemanticsFlags.DefaultForPathArguments);
 			// "." means the file is in the base directory itself, so no "in ..." detail is shown.
 			if (relativeDir != null && relativeDir != ".")
 				_detailText = "in " + relativeDir;

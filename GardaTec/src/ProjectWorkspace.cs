@@ -1188,7 +1188,7 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 
 		public string GetRelativePath()
 		{
-			return NameSanitizer.GetRelativePath(workspace.location.RootPath, Items.Location.FullPath, NameSanitizer.PathRelation.Relative, (PathSemanticsFlags)6);
+			return NameSanitizer.GetRelativePath(workspace.location.RootPath, Items.Location.FullPath, NameSanitizer.PathRelation.Relative, PathSemanticsFlags.DefaultForPathArguments);
 		}
 
 		public WorkspaceSnapshot.StartupProjectSummary GetStartupSummary()
