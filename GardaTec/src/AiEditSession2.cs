@@ -29,10 +29,10 @@ using static ObroVex.Session.SavedAISession;
 /// </summary>
 internal class AiEditSession2 : RequestViewModel
 {
-	const PathSemanticsFlags RelativePathFlags = (PathSemanticsFlags)6;
-	const CommonMessageBoxImageType QuestionIcon = (CommonMessageBoxImageType)2;
-	const AISessionState EditsPendingState = (AISessionState)2;
-	const AISessionState NoEditsState = (AISessionState)4;
+	const PathSemanticsFlags RelativePathFlags = PathSemanticsFlags.DefaultForPathArguments;
+	const CommonMessageBoxImageType QuestionIcon = CommonMessageBoxImageType.Question;
+	const AISessionState EditsPendingState = AISessionState.Reviewing;
+	const AISessionState NoEditsState = AISessionState.RawChat;
 
 	StructuredEditingContext _Context;
 	public readonly string sessionId;
