@@ -342,7 +342,7 @@ public partial class ReferenceSearchViewModel : Dravidor.Core.Tools.NotifyProper
 		public SymbolItem(SymbolReferences.SymbolReference2 symbol, ReferenceSearchViewModel vm) : base(vm, symbol)
 		{
 			_symbol = symbol;
-			_isFunction = _symbol.Scope.GetSubtype() == (IndexableNameSubtype)3;
+			_isFunction = _symbol.Scope.GetSubtype() == IndexableNameSubtype.Function;
 			IndexableName parentName = _symbol.Scope.GetParentName();
 			if (parentName.IsValid())
 				_detailText = _symbol.Location.FormatName(parentName, NameFormat.Qualified);
