@@ -42,7 +42,7 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 	private const CommonVectorGlyph IncludedGlyph = (CommonVectorGlyph)1;
 	private const CommonVectorGlyph OutlineGlyph = (CommonVectorGlyph)2;
 	private const CommonVectorGlyph SelectedGlyph = (CommonVectorGlyph)3;
-	private const PortableKeyModifiers ShiftModifier = (PortableKeyModifiers)4;
+	private const PortableKeyModifiers ShiftModifier = PortableKeyModifiers.Shift;
 
 	private AiEditSession _controller;
 	private readonly Action<ContextScopeTracker> _onDispose;
