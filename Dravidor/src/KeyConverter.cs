@@ -11,11 +11,11 @@ public static class KeyConverter
 
     /// <summary>
     /// Modifiers are copied flag by flag, so only Alt, Control, Shift and Meta carry over; no
-    /// modifiers gives 0.
+    /// modifiers gives None.
     /// </summary>
     public static PortableKeyModifiers ToPortableModifiers(KeyModifiers modifiers)
     {
-        PortableKeyModifiers r = 0;
+        PortableKeyModifiers r = PortableKeyModifiers.None;
         if ((modifiers & KeyModifiers.Alt) != 0)
             r |= PortableKeyModifiers.Alt;
         if ((modifiers & KeyModifiers.Control) != 0)
