@@ -15,7 +15,7 @@ using ExpressionNode = DebugInfo.ExpressionNode;
 
 internal partial class DebugSession : IDisposable, IFormattingSettingsProvider
 {
-	const TraceEventIcon FlaggedEventIcon = (TraceEventIcon)7;
+	const TraceEventIcon FlaggedEventIcon = TraceEventIcon.BlueFlag;
 	const TraceEventIcon RegularEventIcon = (TraceEventIcon)6;
 	const TracepointTypeIcon GigatracepointTypeIcon = (TracepointTypeIcon)5;
 

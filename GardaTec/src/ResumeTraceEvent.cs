@@ -34,13 +34,13 @@ public class ResumeTraceEvent : NotifyPropertyChangedImpl, ITraceEvent, IGUIAwar
 		switch (_ResumeKind)
 		{
 			case DebugResumeKind.StepInto:
-				icon = (TraceEventIcon)1;
+				icon = TraceEventIcon.LeftArrow;
 				break;
 			case DebugResumeKind.StepOver:
-				icon = (TraceEventIcon)2;
+				icon = TraceEventIcon.RightHollowArrow;
 				break;
 			case DebugResumeKind.StepOut:
-				icon = (TraceEventIcon)3;
+				icon = TraceEventIcon.RightArrow;
 				break;
 			default:
 				icon = (TraceEventIcon)5;
