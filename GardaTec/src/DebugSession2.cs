@@ -157,7 +157,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
     {
         bool started = false;
         DebugContext context = null;
-        StepFlags appliedFlags = 0;
+        StepFlags appliedFlags = StepFlags.None;
         ManualResetEvent operationEvent = new ManualResetEvent(false);
         int handledHaltRequests = 0;
         int handledRestartRequests = 0;
@@ -262,7 +262,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
                     if (!started)
                     {
                         started = true;
-                        engine.RaiseStarted(startMode == (DebugSessionStartMode)3);
+                        engine.RaiseStarted(startMode == DebugSessionStartMode.StepIntoProgram);
                         continue;
                     }
 
@@ -954,7 +954,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
             else if (DataExtensions.IsNullOrEmpty(frames))
                 Status = new StatusReport((Dravidor.Core.StatusReportType)2, "Could not load any stack frames", null);
             else
-                Status = new StatusReport((Dravidor.Core.StatusReportType)2, (loaded?.Length ?? 0) == 1 ? "Loaded 1 stack frame" : $"Loaded {loaded?.Length ?? 0} stack frames", null);
+                Status = new StatusReport(Dravidor.Core.StatusReportType.Success, (loaded?.Length ?? 0) == 1 ? "Loaded 1 stack frame" : $"Loaded {loaded?.Length ?? 0} stack frames", null);
 
             FramesChanged?.Invoke(this, new ChildrenEventArgs<IStackFrame>(null, loaded.Length, FrameChangeKind.Completed));
         }
