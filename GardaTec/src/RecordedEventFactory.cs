@@ -128,7 +128,7 @@ internal static class RecordedEventFactory
 		/// <summary>
 		/// Frames is never null after construction, so the count always formats as a number.
 		/// </summary>
-		public StatusReport Status => new StatusReport((StatusReportType)2, string.Format("Loaded {0} frames from the recorded session", StackFrames?.Length), null);
+		public StatusReport Status => new StatusReport(StatusReportType.Success, string.Format("Loaded {0} frames from the recorded session", StackFrames?.Length), null);
 
 		public event EventHandler<ChildrenEventArgs<IStackFrame>> FramesChanged;
 		public event EventHandler StatusChanged;
@@ -261,7 +261,7 @@ internal static class RecordedEventFactory
 			if (evaluator != null)
 				return evaluator.EvaluateWatchExpression(request, scoping);
 
-			return new TextDebugValue(request.UserFriendlyExpression, "Expression evaluation is not supported for this frame", null, (NodeFlag)2);
+			return new TextDebugValue(request.UserFriendlyExpression, "Expression evaluation is not supported for this frame", null, NodeFlag.Error);
 		}
 
 		public ExpressionPath? TryGetValue(TypeInfo type)
