@@ -38,7 +38,7 @@ internal class DebugSessionHandler : ICommandHandler, IDocumentBinding, IDisposa
         _startedThread = System.DateTime.Now;
         _test.VerifyAccess();
         _dispatcher = new ProcessTarget(session.Session, owner.Status);
-        Source = (StepFlags)640;
+        Source = StepFlags.ThreadFrames | StepFlags.StackFrames;
         _session = session;
         _owner = owner;
         LoadThread();

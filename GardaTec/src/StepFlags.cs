@@ -10,7 +10,7 @@ public enum StepFlags
 	None = 0,
 	Debug = 0x1,
 	Threads = 0x2,
-	/// <summary>0x80, so that the AI debug handler's (StepFlags)640 asks for the frames of every thread and of the stop.</summary>
+	/// <summary>0x80, so that the AI debug handler's ThreadFrames | StackFrames (640) asks for the frames of every thread and of the stop.</summary>
 	ThreadFrames = 0x80,
 	ThreadRegisters = 0x8,
 	ThreadResolution = 0x10,
