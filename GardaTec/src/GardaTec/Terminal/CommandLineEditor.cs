@@ -23,10 +23,9 @@ namespace GardaTec.Terminal
 		public event EventHandler<SpecialCommandEventArgs> RunCommand;
 
 		/// <summary>
-		/// Single-line editor with no document; the flags value is passed through as it stands
-		/// (NoScrollBars | UseVisualLineDocumentWrapper: a line as high as its text, no scroll bars).
+		/// Single-line editor with no document: a line as high as its text, no scroll bars.
 		/// </summary>
-		public CommandLineEditor() : base(null, (AdvancedEditorPresenterFlags)40)
+		public CommandLineEditor() : base(null, AdvancedEditorPresenterFlags.NoScrollBars | AdvancedEditorPresenterFlags.UseVisualLineDocumentWrapper)
 		{
 			ShowLineNumberBar = false;
 			PreviewPortableKeyboardEvent += CommandLineEditor_PreviewPortableKeyboardEvent;
