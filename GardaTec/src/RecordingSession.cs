@@ -205,9 +205,9 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
 
         public bool HasWarnings
         {
-            // Flag bit 0x2 clear is reported as a warning; values with the bit set are skipped by
+            // NodeFlag.Error clear is reported as a warning; values with the flag set are skipped by
             // OnWatchesReceived.
-            get { ValueInfo p = Payload.Value; return p != null && ((int)p.Flags & 0x2) == 0; }
+            get { ValueInfo p = Payload.Value; return p != null && (p.Flags & NodeFlag.Error) == 0; }
         }
 
         public bool HasErrors
@@ -279,8 +279,8 @@ public class RecordingSession : ICommandHandler, IDocumentBinding, IDisposable
             {
                 var info = value.Value;
                 int flags = info == null ? 0 : (int)info.Flags;
-                // Values with flag bit 0x2 set are not recorded at all.
-                if ((flags & 0x2) == 0)
+                // Values with NodeFlag.Error set are not recorded at all.
+                if ((flags & (int)NodeFlag.Error) == 0)
                 {
                     var watch = new WatchRecording(this, this, value);
                     recordings.Add(watch);

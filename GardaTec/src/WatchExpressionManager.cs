@@ -225,9 +225,9 @@ internal class WatchExpressionManager : PassiveDataMonitor, IDisposable
 				ValueInfo currentValue = source.Value;
 				if (currentValue != null)
 				{
-					// Flag bit 2 marks the value as an error; its formatted text becomes the
+					// NodeFlag.Error marks the value as an error; its formatted text becomes the
 					// message.
-					if (((int)currentValue.Flags & 2) != 0)
+					if ((currentValue.Flags & NodeFlag.Error) != 0)
 					{
 						status = new StatusReport(StatusReportType.Error, currentValue.Format(default(PortableValueFormattingOptions)), null);
 					}
