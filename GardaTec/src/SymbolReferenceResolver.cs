@@ -26,7 +26,7 @@ internal class SymbolReferenceResolver
         {
             // Tracking level 2 and up needs reference search; lower levels only need the function
             // definition.
-            var type = (int)tp.GetTrackingLevel() >= 2 ? SymbolSearchType.References : SymbolSearchType.FunctionDefinition;
+            var type = tp.GetTrackingLevel() >= ReferenceTrackingRequest.TrackingLevel.References ? SymbolSearchType.References : SymbolSearchType.FunctionDefinition;
             var key = new SymbolKey(tp.GetLanguageId(), tp.GetSymbolId());
             // This relies on References comparing greater than FunctionDefinition in the enum
             // order.
