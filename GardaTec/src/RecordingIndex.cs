@@ -271,7 +271,7 @@ class RecordingIndex : IDebugAddressResolver
                 writer.Write(DisassemblyRecorderV4);
                 // Written as the flags word; ReadSnapshot returns null unless it contains
                 // ScanOptions.Full.
-                writer.Write(2);
+                writer.Write((int)ScanOptions.Full);
 
                 // Addresses are sorted so that each delta from the previous one is non-negative
                 // and small; for example 0x1000, 0x1004 are stored as 0x1000, 4.
