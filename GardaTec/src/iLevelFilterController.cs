@@ -34,7 +34,7 @@ public class ScopeController : NotifyPropertyChangedImpl
     /// <summary>
     /// One entry per level 1 to 7, matching TraceSeverity.MaxLevel.
     /// </summary>
-    readonly TraceSeverity[] _SuggestedLevels = Enumerable.Range(1, 7).Select(l => new TraceSeverity(l)).ToArray();
+    readonly TraceSeverity[] _SuggestedLevels = Enumerable.Range(1, TraceSeverity.MaxLevel).Select(l => new TraceSeverity(l)).ToArray();
 
     public ScopeController(TraceViewModel owner)
     {
