@@ -224,7 +224,7 @@ internal class SearchSession : ISearchSession, IMessageSink, IDisposable
         public ColoredTextBlockCollection GetHighlightedText()
         {
             SearchMatch match = Items.Range;
-            return match.ToColoredText((TextHighlightKind)1);
+            return match.ToColoredText(TextHighlightKind.Match);
         }
     }
 
