@@ -464,12 +464,12 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         wakeEvent.Set();
     }
 
-    public void RequestHalt()
+    public void RequestRestart()
     {
         lock (pending.SyncRoot)
         {
-            // Halt also counts as a restart request, so the next pass after the halt resets the
-            // resume mode.
+            // A restart also counts as a halt request: the target halts, and the next pass after
+            // the halt resets the resume mode.
             pending.HaltRequests++;
             pending.RestartRequests++;
         }
@@ -563,7 +563,7 @@ internal class DebugSession2 : IDisposable, IDebugSessionHandle, DebuggerEvaluat
         StateChanged?.Invoke(this, new SessionEventArgs.SessionResetArgs());
     }
 
-    public void RequestRestart()
+    public void RequestHalt()
     {
         lock (pending.SyncRoot)
         {

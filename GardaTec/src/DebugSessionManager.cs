@@ -710,7 +710,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		if (_Session == null)
 			throw new InvalidOperationException("Debugging is not active");
 		_StackSession?.SetWatchSource(null);
-		_Session.RequestHalt();
+		_Session.RequestRestart();
 	}
 
 	/// <summary>
@@ -724,7 +724,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 		if (_ActiveHandler?.CanExecute() ?? false)
 			return;
 		_HaltRequests++;
-		_Session.RequestRestart();
+		_Session.RequestHalt();
 	}
 
 	/// <summary>
