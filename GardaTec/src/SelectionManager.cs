@@ -67,13 +67,13 @@ public class SelectionEventArgs : EventArgs
 
 	public class PathChangedEventArgs : SelectionEventArgs
 	{
-		public readonly string OldPath;
-		public readonly string NewPath;
+		public readonly string RootPath;
+		public readonly string StateDirectory;
 
-		public PathChangedEventArgs(string oldPath, string newPath)
+		public PathChangedEventArgs(string rootPath, string stateDirectory)
 		{
-			OldPath = oldPath;
-			NewPath = newPath;
+			RootPath = rootPath;
+			StateDirectory = stateDirectory;
 		}
 	}
 

@@ -277,7 +277,7 @@ internal class TerminalIntegration : IEditorHost
 		{
 			_Terminal = new ProjectLevelSmartTerminalContext(null);
 			_Owner = owner;
-			_Document = new DocumentPath(e.OldPath, null, null);
+			_Document = new DocumentPath(e.RootPath, null, null);
 			_SettingsSource = owner._Controller.core.Workspace.GetPreferenceStore<CommonTerminalSettings>();
 			// The handler is removed in SaveSettings, so a context must be saved before it is
 			// discarded or it keeps receiving settings updates.
@@ -286,8 +286,8 @@ internal class TerminalIntegration : IEditorHost
 
 			try
 			{
-				if (e.NewPath != null)
-					Terminal.LocalPreferences = ConfigSerializer.Load<SmartTerminalPreferences>(Path.Combine(e.NewPath, TerminalHistoryFileName), new Type[] { typeof(SmartTerminalPreferences) });
+				if (e.StateDirectory != null)
+					Terminal.LocalPreferences = ConfigSerializer.Load<SmartTerminalPreferences>(Path.Combine(e.StateDirectory, TerminalHistoryFileName), new Type[] { typeof(SmartTerminalPreferences) });
 				else
 					Terminal.LocalPreferences = new SmartTerminalPreferences();
 			}
