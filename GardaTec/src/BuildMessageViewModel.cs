@@ -139,12 +139,10 @@ public partial class BuildMessageViewModel : Dravidor.Core.Tools.NotifyPropertyC
                 {
                     MessageTree.Nodes.Insert(firstNonError.Value, errors);
                     // The batch's non-errors are appended after the errors were inserted above.
-                    foreach (var nonError in noErrors)
-                        MessageTree.Nodes.Add(nonError);
+                    MessageTree.Nodes.AddRange(noErrors);
                 }
                 else
-                    foreach (var batchNode in errors.Concat(noErrors))
-                        MessageTree.Nodes.Add(batchNode);
+                    MessageTree.Nodes.AddRange(errors.Concat(noErrors));
             }
         }
     }
