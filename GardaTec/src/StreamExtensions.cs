@@ -21,14 +21,7 @@ public static class StreamExtensions
 		using (var stream = source.OpenForReading())
 		{
 			var data = new byte[stream.Length];
-			int offset = 0;
-			while (offset < data.Length)
-			{
-				int read = stream.Read(data, offset, data.Length - offset);
-				if (read == 0)
-					break;
-				offset += read;
-			}
+			stream.ReadAtLeast(data, data.Length, throwOnEndOfStream: false);
 			return data;
 		}
 	}
