@@ -312,6 +312,13 @@ public class AppHost : AppBase
 
 	public static T1 BlockOnTask<T1>(Task<T1> task)
 	{
+		BlockOnTask((Task)task);
+		return task.Result;
+	}
+
+	/// <summary>Runs the UI loop until the task completes, then rethrows its failure.</summary>
+	public static void BlockOnTask(Task task)
+	{
 		var source = new CancellationTokenSource();
 		try
 		{
@@ -322,7 +329,7 @@ public class AppHost : AppBase
 		{
 			source?.Dispose();
 		}
-		return task.Result;
+		task.Wait();
 	}
 
 	/// <summary>

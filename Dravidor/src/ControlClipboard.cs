@@ -63,6 +63,6 @@ public class ControlClipboard : WrapperBase
     {
         // Blocks the calling thread until the asynchronous clipboard call completes.
         get => AppHost.BlockOnTask<string>(TopLevel.GetTopLevel(control).Clipboard.GetTextAsync());
-        set => AppHost.BlockOnTask<bool>(TopLevel.GetTopLevel(control).Clipboard.SetTextAsync(value).ContinueWith(t => { t.GetAwaiter().GetResult(); return true; }));
+        set => AppHost.BlockOnTask(TopLevel.GetTopLevel(control).Clipboard.SetTextAsync(value));
     }
 }
