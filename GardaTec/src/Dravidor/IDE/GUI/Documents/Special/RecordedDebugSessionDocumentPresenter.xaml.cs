@@ -255,15 +255,18 @@ namespace Dravidor.IDE.GUI.Documents.Special
 			}
 
 			/// <summary>
-			/// Sets the permanent bit in memory and writes the mutable area back. It then drops the
-			/// provider's file cache so later reads see the new flag. Setting IsTemporaryFile to
-			/// false disables the button through its binding.
+			/// Sets the permanent bit in memory (a null or empty area gets a first byte for it) and
+			/// writes the mutable area back. It then drops the provider's file cache so later reads
+			/// see the new flag. Once written, setting IsTemporaryFile to false disables the button
+			/// through its binding.
 			/// </summary>
 			internal void MarkFilePermanent()
 			{
-				this.IsTemporaryFile = false;
+				if (this._MutableAreaContents.IsNullOrEmpty())
+					this._MutableAreaContents = new byte[1];
 				this._MutableAreaContents[0] |= 1;
 				RecordedFileWriter.UpdateMutableFileData(DocumentObject.FullPath.FullPath, this._MutableAreaContents);
+				this.IsTemporaryFile = false;
 				this._IDE.debugger.SessionController.RefreshSavedSessions();
 			}
 
