@@ -7,11 +7,11 @@ using DravidorDevTools.Tools.CallableTools;
 public abstract partial class ResultWriterBase
 {
 	/// <summary>
-	/// Returns the key of the underlying builder, which identifies this reply within the session.
+	/// Returns the reply's text (JSON) written so far.
 	/// </summary>
 	public string GetSessionKey()
 	{
-		return Builder.GetKey();
+		return Builder.GetText();
 	}
 	/// <summary>
 	/// Completes the call with everything written so far, so all writes must come before this.

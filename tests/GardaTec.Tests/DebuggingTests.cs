@@ -145,5 +145,27 @@ int main(void)
 		Assert.Empty(DebuggedFolder.GdbProcesses());
 	}
 
+	[AvaloniaFact]
+	public void TheDebuggerStateNoteForTheAICarriesTheStopsState()
+	{
+		_Target.Build(Source);
+		_Target.Open("prog");
+		_Target.Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Target.Folder, "prog.c")), BreakpointLine) }, null);
+		_Target.Ide.debugger.SetThreadsRequestedFields(_Target.Ide.debugger.GetThreadsRequestedFields() | StepFlags.FrameNames);
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+		DebuggedFolder.WaitFor(() => _Target.Ide.debugger.GetCurrentThread()?.GetFrames() is DebugFrame[] f && f.Length >= 2 ? f : null);
+
+		// As the AI edit session builds it (AiEditSession2.BuildModelMessagesFrom), its registry made as
+		// its constructor makes it and the snapshot as DebuggerControlSession.GetStatus gets it.
+		var documents = new DocumentRegistry(_Target.Ide.ProductVersion);
+		string note = documents.BuildDebuggerStateNote(_Target.Ide.Debugger.CreateDisassemblyView(documents, 0));
+		Assert.Contains("{", note);
+		Assert.Contains("scale", note);
+		Assert.DoesNotContain("reply", note);
+
+		_Target.Ide.debugger.StopSession();
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+	}
+
 	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
 }

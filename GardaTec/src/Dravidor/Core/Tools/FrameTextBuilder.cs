@@ -1,23 +1,16 @@
 using System;
 using System.Text;
-using System.Threading;
 
 namespace Dravidor.Core.Tools
 {
 	/// <summary>
 	/// Builds the JSON text of a reply to the AI model: objects with named values and arrays of
-	/// objects, each opened with a Begin call and closed by disposing it. Each builder has its own
-	/// key, so that a reply can be referred to later in the session.
+	/// objects, each opened with a Begin call and closed by disposing it.
 	/// </summary>
 	public class FrameTextBuilder
 	{
-		static int _LastKey;
-
 		readonly StringBuilder _Text = new StringBuilder();
-		readonly string _Key = "reply" + Interlocked.Increment(ref _LastKey);
 		int _Depth;
-
-		public string GetKey() => _Key;
 
 		public string GetText() => _Text.ToString();
 
