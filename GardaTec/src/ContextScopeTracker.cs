@@ -48,6 +48,9 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 	private readonly Action<ContextScopeTracker> _onDispose;
 	public readonly IAttachmentTarget documentView;
 	private ContextScopeItem _advFile;
+	// The primary scope's node when it was marked Selected with no live item, and the state it held before.
+	private RootedSemanticOutlineNode _advNode;
+	private ScopeState _advNodeBaseState;
 	private IRunningTask _sizeComputationTask;
 	private HashSet<ContextScopeItem> QueuedNodes = new HashSet<ContextScopeItem>();
 	private Dictionary<string, AnnotationContent2.IContextSource> ScopeMetrics = new Dictionary<string, AnnotationContent2.IContextSource>();
@@ -172,8 +175,9 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 	}
 
 	/// <summary>
-	/// Removes the Selected mark from the previous primary scope by restoring its saved BaseState,
-	/// then marks the current one if it lies in this document.
+	/// Removes the Selected mark from the previous primary scope by restoring its saved BaseState
+	/// (or, for a scope marked with no live item, the state saved with its node), then marks the
+	/// current one if it lies in this document.
 	/// </summary>
 	public void RefreshSelection()
 	{
@@ -184,6 +188,17 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 		{
 			_advFile.State = _advFile.BaseState;
 			_advFile = null;
+		}
+		if (_advNode != null)
+		{
+			// An item created for the node since then started Selected and gets the saved state too.
+			// A state set since then, such as AttachToScopes gives a scope of the request, is kept.
+			var item = documentView.ResolveOutlineLink(_advNode, false) as ContextScopeItem;
+			if (item?.State == ScopeState.Selected)
+				item.State = _advNodeBaseState;
+			else if (item == null && NodeInfo.GetOrDefault(_advNode.ToLookup()) == ScopeState.Selected)
+				NodeInfo[_advNode.ToLookup()] = _advNodeBaseState;
+			_advNode = null;
 		}
 		if (IsEditedDocument((editingtarget?.sourceReference?.RelativePath).GetValueOrDefault()))
 		{
@@ -197,7 +212,12 @@ internal class ContextScopeTracker : IAttachment, IDisposable
 					_advFile = l;
 				}
 				else
-					NodeInfo[outline.OutlineNode.ToLookup()] = ScopeState.Selected;
+				{
+					_advNode = outline.OutlineNode;
+					if (!NodeInfo.TryGetValue(_advNode.ToLookup(), out _advNodeBaseState))
+						_advNodeBaseState = ScopeState.Excluded;
+					NodeInfo[_advNode.ToLookup()] = ScopeState.Selected;
+				}
 			}
 		}
 		RefreshViews();

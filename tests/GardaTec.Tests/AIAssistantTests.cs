@@ -200,6 +200,39 @@ public class AIAssistantTests : IDisposable
 		Assert.Null(session.MultiStepProgress);
 		Assert.True(session.CanGoBack == false && session.IsFirstStep);
 	}
+
+	/// <summary>
+	/// The session's context marks in an editor (its attachment, as the augmentation registry asks
+	/// for it) where the primary scope had no annotation yet when it was marked: once the primary
+	/// scope moves to the whole file, the annotation then made for the old scope is not marked primary.
+	/// </summary>
+	[AvaloniaFact]
+	public void AScopeNoLongerPrimaryIsNotMarkedPrimaryWhenItsAnnotationIsMade()
+	{
+		var session = StartEditingSession("Return 1 instead");
+		var file = new DocumentPath(Path.Combine(Directory.CreateTempSubdirectory("ai").FullName, "main.c"));
+		var main = new DravidorDevTools.Parsing.SemanticOutline.RootedSemanticOutlineNode(null, new DravidorDevTools.Parsing.SemanticOutline.RootedSemanticOutlineNode.NodeName { PrimaryName = "main" }, default, default, default, null);
+		// The editing scopes as the analysis hands them over (ScopedEditPlanner.ResolvePrimaryScopes): the file, then main.
+		var scopes = new[] { new DocumentContextItem(file, null), new DocumentContextItem(file, main) };
+		session.RequestContext.SelectEditingScope(scopes, scopes[1]);
+		var tracker = (ContextScopeTracker)((DravidorDevTools.Parsing.SemanticOutline.IAttachmentFactory<DravidorDevTools.Parsing.SemanticOutline.IAttachmentTarget, DravidorDevTools.Parsing.SemanticOutline.IAttachment>)session)
+			.CreateAttachment(new EditorWithoutAnnotations(file));
+
+		session.RequestContext.SelectedEditingScope = session.RequestContext.EditingScopes[0];
+		Assert.IsType<DravidorDevTools.Editor.Interfaces.AnnotationContent2.IContextSource>(tracker.CreateScopeItem(main).Description);
+	}
+
+	/// <summary>An editor of the file whose nodes have no annotations yet (as a slot before its attachment is set).</summary>
+	sealed class EditorWithoutAnnotations : DravidorDevTools.Parsing.SemanticOutline.IAttachmentTarget
+	{
+		public EditorWithoutAnnotations(DocumentPath path) => DocumentPath = path;
+		public DocumentPath DocumentPath { get; }
+		public IDisposable CreateHighlight(DravidorDevTools.Editor.Coordinates.SourceRange range, DravidorDevTools.Editor.Interfaces.AdvancedTextHighlightKind kind, Dravidor.Core.Tools.HighlightMode mode) => null;
+		public IDisposable CreateNavigationBar(INavigationBarAttachment attachment) => null;
+		public void Refresh() { }
+		public DravidorDevTools.Editor.Interfaces.ICodeAnnotation ResolveOutlineLink(DravidorDevTools.Parsing.SemanticOutline.RootedSemanticOutlineNode node, bool createIfNecessary) => null;
+		public DravidorDevTools.Parsing.SemanticOutline.RootedSemanticOutlineNode GetOutlineNode(DravidorDevTools.Parsing.SemanticOutline.VisitableNodeReference reference) => null;
+	}
 }
 
 /// <summary>
