@@ -400,7 +400,7 @@ internal class ScopedEditPlanner
                     if (automaticallyAdjustedScopes?.Count > 0)
                     {
                         var firstScopeFromFilesWithChanges = automaticallyAdjustedScopes.First();
-                        primaryScopes = new[] { new DocumentContextItem(filePath, firstScopeFromFilesWithChanges.Value.Node) };
+                        primaryScopes = new[] { new DocumentContextItem(firstScopeFromFilesWithChanges.Key.GetPath(), firstScopeFromFilesWithChanges.Value.Node) };
                         automaticallyAdjustedScopes.Remove(firstScopeFromFilesWithChanges.Key);
                     }
                     else
