@@ -184,6 +184,9 @@ public class OuterSettingsTreeEditor : UserControl
                 OnPropertyChanged(nameof(Collection));
                 using var suspender = PageTree.DeferPropertyUpdates();
                 PageTree.RootItems.Clear();
+                // The combined page went with the cleared nodes; the next filter text inserts a
+                // new one.
+                _CombinedPage = null;
                 if (value != null)
                     PageTree.RootItems.AddRange(value.RootItems);
             }

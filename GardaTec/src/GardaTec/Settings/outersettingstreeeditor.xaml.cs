@@ -198,6 +198,9 @@ namespace GardaTec.Settings
 					using(PageTree.DeferUpdates(false))
 					{
 						PageTree.Nodes.Clear();
+						// The combined page went with the cleared nodes; the next filter text inserts a
+						// new one.
+						_CombinedPage = null;
 						if (value != null)
 							PageTree.Nodes.AddRange(value.RootNodes);
 					}
