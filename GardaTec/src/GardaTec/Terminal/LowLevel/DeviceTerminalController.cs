@@ -326,8 +326,8 @@ namespace GardaTec.Terminal.LowLevel
 			_ConnectionWrapper = null;
 			if (updateContents)
 			{
-				// With preserve on, contents are reset and not kept; otherwise they are grayed
-				// out. The rule follows the code as written.
+				// With clearing on, contents are reset and not kept; otherwise they are grayed
+				// out.
 				if (EditableSettings?.ClearContentsWhenReconnecting == true)
 					ResetContents();
 				else
