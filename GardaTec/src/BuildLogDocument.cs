@@ -51,6 +51,7 @@ public interface ITextSearcher
 {
 	string SearchString { get; }
 	void SubscribeToSearches(EventHandler handler);
+	void UnsubscribeFromSearches(EventHandler handler);
 	bool TryGetLineHighlights(int line, out SearchIndex.SearchMatch[] highlights);
 
 	/// <summary>The lines with matches of the current search, as marks for the scroll bar.</summary>
@@ -262,6 +263,8 @@ public class BuildLogDocument : EditorDocument5, ITextSearcher
 	string ITextSearcher.SearchString => _SearchString;
 
 	void ITextSearcher.SubscribeToSearches(EventHandler handler) => _SearchPerformed += handler;
+
+	void ITextSearcher.UnsubscribeFromSearches(EventHandler handler) => _SearchPerformed -= handler;
 
 	bool ITextSearcher.TryGetLineHighlights(int line, out SearchIndex.SearchMatch[] highlights)
 	{

@@ -82,4 +82,18 @@ public class FolderProjectTests : IDisposable
 		Assert.Null(log.Document);
 		Assert.True(log.IsArrangeValid);
 	}
+
+	[AvaloniaFact]
+	public void ALogThatTheBuildLogNoLongerShowsStopsRepaintingIt()
+	{
+		// The Output window gives its build log each build's new log document.
+		var first = new BuildLogDocument(null);
+		var second = new BuildLogDocument(null);
+		var log = new AdvancedBuildLogPresenter { Document = first };
+		log.Document = second;
+
+		var searched = typeof(BuildLogDocument).GetField("_SearchPerformed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+		Assert.Null(searched.GetValue(first));
+		Assert.Single(((Delegate)searched.GetValue(second)).GetInvocationList());
+	}
 }

@@ -96,15 +96,15 @@ namespace GardaTec.Build
             base.OnPropertyChanged(e);
             if (e.Property == DocumentProperty)
             {
-                // Each search by the document's searcher repaints the editor so hit highlights
-                // update.
+                // Each search by the new document's searcher repaints the editor so hit
+                // highlights update; the old document's searcher no longer does.
                 var newEditor = (e.NewValue as BuildLogDocument)?.TryGetSearcher();
                 if (newEditor != null)
                     newEditor.SubscribeToSearches(NewCtl_SearchPerformed);
                 var oldCtl = (e.NewValue as BuildLogDocument);
-                var oldEditor = oldCtl?.TryGetSearcher();
+                var oldEditor = (e.OldValue as BuildLogDocument)?.TryGetSearcher();
                 if (oldEditor != null)
-                    oldEditor.SubscribeToSearches(NewCtl_SearchPerformed);
+                    oldEditor.UnsubscribeFromSearches(NewCtl_SearchPerformed);
                 Model.UpdateDocument(oldCtl);
                 var themeHost = _GUIServiceLocator.TryGetThemeHost();
                 // Without a theme host the left overlay is cleared rather than left showing tags
