@@ -196,6 +196,8 @@ public abstract class LinkHighlighter : ICustomElementSource
 			protected override void OnPointerReleased(PointerReleasedEventArgs e)
 			{
 				base.OnPointerReleased(e);
+				if (e.InitialPressMouseButton != MouseButton.Left)
+					return;
 				// Handler exceptions are reported rather than allowed to escape the mouse event.
 				try
 				{

@@ -59,4 +59,40 @@ public class EditingTests : IDisposable
 		Assert.Equal((-1, -1, 12), (document.ToCurrentLine(10), document.ToCurrentLine(11), document.ToCurrentLine(12)));
 		Assert.Equal((-1, -1, 12), (document.ToOriginalLine(10), document.ToOriginalLine(11), document.ToOriginalLine(12)));
 	}
+
+	/// <summary>
+	/// A link underlined in an editor line is followed on a left click only: a right click (which
+	/// opens the editor's context menu) or a middle click over it leaves it alone.
+	/// </summary>
+	[Avalonia.Headless.XUnit.AvaloniaFact]
+	public void ALinkIsFollowedOnALeftClickOnly()
+	{
+		var links = new CountingLinks();
+		var segments = new System.Collections.Generic.List<LinkHighlighter.LinkSegment2> { new LinkHighlighter.LinkSegment2(0, 50, 0, 20, new Link(), Avalonia.Media.Brushes.Blue) };
+		var window = new Avalonia.Controls.Window { Width = 100, Height = 40, Content = new LinkHighlighter.LinkLayerElement(links, null, segments).Control };
+		window.Show();
+		Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+		foreach (var button in new[] { Avalonia.Input.MouseButton.Right, Avalonia.Input.MouseButton.Middle, Avalonia.Input.MouseButton.Left })
+		{
+			Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, new Avalonia.Point(10, 10), button);
+			Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, new Avalonia.Point(10, 10), button);
+		}
+
+		Assert.Equal(1, links.Activated);
+	}
+
+	class CountingLinks : LinkHighlighter
+	{
+		public int Activated;
+
+		protected override void OnLinkActivated(ReferenceArgs reference) => Activated++;
+	}
+
+	class Link : ReferenceArgs
+	{
+		public LineSegment3 Start => null;
+		public LineSegment3 End => null;
+		public ChunkSource Tag => null;
+	}
 }
