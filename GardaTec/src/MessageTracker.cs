@@ -225,13 +225,13 @@ public partial class MessageTracker : BuildLogBase, IDisposable
             // start.
             if (features.WasEditedInside && !isActive)
             {
-                features.Range = SourceRange.Invalid;
+                features.Range = null;
             }
             else
             {
                 if (features.EverMatchedToQuickCheck && !isActive)
                 {
-                    features.Range = SourceRange.Invalid;
+                    features.Range = null;
                 }
             }
 

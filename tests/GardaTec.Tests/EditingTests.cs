@@ -82,6 +82,57 @@ public class EditingTests : IDisposable
 		Assert.Equal(1, links.Activated);
 	}
 
+	/// <summary>
+	/// A build error on a line the quick check also reported; once the quick check no longer
+	/// reports it, the build's message is shown again where the build logged it.
+	/// </summary>
+	[Avalonia.Headless.XUnit.AvaloniaFact]
+	public void ABuildMessageTheQuickCheckNoLongerReportsFallsBackToItsLoggedStart()
+	{
+		var file = new DocumentPath(Path.Combine(_Folder, "main.c"));
+		var tracker = _Core.Start().WorkspaceCommands.CommandRunner;
+		var quickCheck = new QuickCheck(file, new SourceMessage(file, DravidorDevTools.Editor.Coordinates.SourceRange.MakeSingleLine(3, 4, 5), BuildMessageKind.Error, "'x' undeclared"));
+		var log = new AdvancedBuildLog(null, new DravidorDevTools.Building.ObservableBuildStatus(DravidorDevTools.Building.SimpleBuildOperationType.Normal, false, false), DravidorDevTools.Parsing.BuildLog.BuildLogCategory.Build, "Build", false);
+		log.CreatePendingMessage(null, null).Complete(new DravidorDevTools.Parsing.BuildLog.BuildMessageRecord { PrimaryLocation = new SourceLocation(file, null, 3, 4), Text = "'x' undeclared", Type = DravidorDevTools.Parsing.BuildLog.ParsedBuildMessageType.Error }, 0);
+		tracker.Source = quickCheck;
+		tracker.Log = log;
+
+		quickCheck.Messages = Array.Empty<SourceMessage>();
+
+		var message = (IEditorMessage)Assert.Single(tracker.AllMessages);
+		Assert.Equal(DravidorDevTools.Editor.Coordinates.SourceRange.MakeEmpty(new DravidorDevTools.Editor.Coordinates.SourceCoordinates(3, 4)), message.Range);
+	}
+
+	/// <summary>The messages of a document's quick check, as SourceDocument gives them to the tracker.</summary>
+	class QuickCheck : MessageTracker.IMessageSource
+	{
+		SourceMessage[] _Messages;
+
+		public QuickCheck(DocumentPath path, params SourceMessage[] messages)
+		{
+			DocumentPath = path;
+			_Messages = messages;
+		}
+
+		public DocumentPath DocumentPath { get; }
+
+		public SourceMessage[] Messages
+		{
+			get => _Messages;
+			set
+			{
+				_Messages = value;
+				SourceChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+
+		public void SetMessages(IEditorMessage[] messages)
+		{
+		}
+
+		public event EventHandler SourceChanged;
+	}
+
 	class CountingLinks : LinkHighlighter
 	{
 		public int Activated;
