@@ -75,7 +75,7 @@ namespace Dravidor.IDE.GUI.DialogWindows
                 // Finishes any pending link first, then snapshots the selected node for Undo. A
                 // link stores its target path, any other node stores its text. The snapshot is
                 // retaken on every firing.
-                Tree.IsExpandedChanged += (q, r) =>
+                Tree.SelectionChanged += (q, r) =>
                 {
                     if (_LinkBuildingNode?.EndBuildingLink(Tree.SelectedNode) == true)
                         _LinkBuildingNode = null;
