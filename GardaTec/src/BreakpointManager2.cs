@@ -368,10 +368,10 @@ internal class BreakpointManager2
                     {
                         if (result is PendingOperation.ExpressionEvaluation evaluation)
                         {
-                            // The run stops when the StopIf expression is false or cannot be read
-                            // as a bool, because GetValueOrDefault turns null into false. It
-                            // continues only when the expression is true.
-                            if (!evaluation.TryGetBoolValue().GetValueOrDefault())
+                            // The run stops when the StopIf expression is true. It continues when
+                            // the expression is false or cannot be read as a bool, because
+                            // GetValueOrDefault turns null into false.
+                            if (evaluation.TryGetBoolValue().GetValueOrDefault())
                             {
                                 manager.FinalResult = "StopIf condition met";
                             }
@@ -379,7 +379,7 @@ internal class BreakpointManager2
                     }
                 }
 
-                // Checked after each action, so StopUnconditionally or a failed StopIf skips the
+                // Checked after each action, so StopUnconditionally or a met StopIf skips the
                 // remaining actions of this task.
                 if (manager.FinalResult != null)
                     return;
