@@ -166,6 +166,20 @@ public class AIAssistantTests : IDisposable
 	}
 
 	/// <summary>
+	/// The prompt history lookup (PromptViewModel's, as PromptLookupDialog.Run makes it): a column
+	/// header clicked while the stored sessions are still loading sorts nothing and leaves the list empty.
+	/// </summary>
+	[AvaloniaFact]
+	public void SortingThePromptHistoryWhileItLoadsLeavesTheListEmpty()
+	{
+		var core = _Ide.Start();
+		var engine = AIHost.Start(core);
+		var lookup = new ObroVex.GUI.DialogWindows.PromptLookupDialog.ModelImpl(core.Services.Host, engine.SessionHistory, null);
+		lookup.SortBy("StepCount");
+		Assert.Null(lookup.FilteredSessionNodes);
+	}
+
+	/// <summary>
 	/// Build Message Regexes: sample lines sent to the AI for the selected rule, which has no
 	/// expression yet (SendToAI, as BuildMessageRegexesPresenter.ApplyOverrides calls it), start the
 	/// regex generator, whose first step asks for the lines' column values through the Regex/Step1

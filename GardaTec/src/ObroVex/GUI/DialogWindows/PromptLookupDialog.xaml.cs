@@ -151,8 +151,8 @@ namespace ObroVex.GUI.DialogWindows
             }
 
             /// <summary>
-            /// Rebuilds the visible list from all nodes: filter first, then sort. This assumes the
-            /// loaded node list is not null.
+            /// Rebuilds the visible list from all nodes: filter first, then sort. The node list
+            /// stays null until loading finishes, and sorting is skipped while it is null.
             /// </summary>
             private void ApplyFilter()
             {
@@ -160,7 +160,7 @@ namespace ObroVex.GUI.DialogWindows
 
                 // Header keys are property names of SessionNode; an unknown key leaves the
                 // filtered order unchanged.
-                if (!string.IsNullOrEmpty(_SortKey))
+                if (filtered != null && !string.IsNullOrEmpty(_SortKey))
                     switch (_SortKey)
                     {
                         case nameof(SessionNode.PromptStart):
