@@ -262,9 +262,12 @@ public class ProjectWorkspace : SearchBase, IDocumentResolver, SourceTargetResol
 		ctx.Dispose();
 
 		// Closing the startup project hands the role to the first remaining project that is a
-		// session. If there is none, startupProject keeps pointing at the disposed context.
+		// session. If there is none, no project is the startup project.
 		if (startupProject == ctx)
+		{
+			startupProject = null;
 			projects.Values.FirstOrDefault(c => c.Items is IProjectSession)?.Redo();
+		}
 		StateChanged?.Invoke(this, new SelectionEventArgs.ItemRemovedEventArgs(ctx));
 		UpdateProjectOptions();
 		return layout;

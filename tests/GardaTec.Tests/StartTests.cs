@@ -49,6 +49,20 @@ public class StartTests : IDisposable
 	}
 
 	[Fact]
+	public void RemovingTheStartupProjectFromTheWorkspaceLeavesNoCurrentProject()
+	{
+		var folder = Directory.CreateDirectory(Path.Combine(_Dir, "Sources")).FullName;
+		var core = CreateWorkspace();
+		core.workspace.OpenWorkspaceFile(folder, false);
+		var project = Assert.Single(core.workspace.ProjectObjects);
+		// As the files window's Set as Startup Project, then Remove from Workspace.
+		core.workspace.ActivateProjectContext(project);
+		core.workspace.CloseProject(((ProjectWorkspace.ProjectContext)project.Navigation).ProjectId);
+
+		Assert.Null(core.workspace.GetCurrentProject(false).Project);
+	}
+
+	[Fact]
 	public void AThemeDocumentAppliesToTheHostsThemesAndExportsFromThem()
 	{
 		var host = new AppHost("CodeVROOM", typeof(StartTests).Assembly, null);
