@@ -275,8 +275,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 
 		if (payloadArgs.Payload is DebugLifecycleEventArgs.DebugStoppedEvent stopEvent)
 		{
-			// Only the field is cleared here; the lock object itself is not disposed.
-			_NavigatorLock = null;
+			DisposeHelper.Dispose(ref _NavigatorLock);
 			ApplyStopEvent(stopEvent);
 			SessionController.Attach(_Session);
 		}
@@ -285,7 +284,7 @@ public partial class DebugSessionManager : DocumentHostBase, IDebugSessionContro
 			// Unsubscribe before teardown so no later events from the finished session reach this
 			// manager.
 			session.StateChanged -= OnSessionStateChanged;
-			_NavigatorLock = null;
+			DisposeHelper.Dispose(ref _NavigatorLock);
 			OnSessionEnded(session, ended);
 			SessionController.Shutdown();
 			return;

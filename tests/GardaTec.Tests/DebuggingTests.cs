@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Dravidor.IDE.Framework.Debugging;
 using DravidorDevTools.Debugging;
@@ -165,6 +166,41 @@ int main(void)
 
 		_Target.Ide.debugger.StopSession();
 		DebuggedFolder.WaitFor(() => _Target.Ended);
+	}
+
+	[AvaloniaFact]
+	public void EndingTheSessionAtAStopReleasesTheMainWindowItKeptInFront()
+	{
+		_Target.Build(Source);
+		_Target.Open("prog");
+		// On Linux there is no WPF main window: this one stands for MainController's document
+		// service, counting how often the debugger keeps it in front without releasing it.
+		var window = DispatchProxy.Create<IDocumentService, MainWindow>();
+		_Target.Ide.SetSettingsSink(window);
+		_Target.Ide.debugger.Breakpoints.CreateBreakpoint(new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Path.Combine(_Target.Folder, "prog.c")), BreakpointLine) }, null);
+		_Target.Ide.debugger.StartDebugging2(DebugStartKind.Regular);
+		DebuggedFolder.WaitFor(() => MainWindow.KeptInFront > 0 ? "" : null);
+
+		_Target.Ide.debugger.StopSession();
+		DebuggedFolder.WaitFor(() => _Target.Ended);
+		Assert.Equal(0, MainWindow.KeptInFront);
+	}
+
+	public class MainWindow : DispatchProxy
+	{
+		public static int KeptInFront;
+
+		protected override object Invoke(MethodInfo method, object[] args)
+		{
+			if (method.Name == "get_Pipeline")
+				return DispatchProxy.Create<IParserSink, MainWindow>();
+			if (method.Name == nameof(DebuggerUI.AcquireLock))
+			{
+				KeptInFront++;
+				return new DisposableHelper(() => KeptInFront--);
+			}
+			return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+		}
 	}
 
 	static string Text(DebugValue value) => value.Value?.Format(default(Dravidor.Core.BinaryFiles.PortableValueFormattingOptions));
