@@ -189,13 +189,10 @@ namespace Dravidor.IDE.GUI.Auxiliary
                         }));
                     }
 
-                    if(_IDE.CurrentWorkspace.DoNotTouchProject2)
+                    menu.Items.Add(service.MenuHelper.CreateCheckableMenuItem("Record New Debugging Sessions", _IDE.CurrentWorkspace.DoNotTouchProject2, () =>
                     {
-                        menu.Items.Add(service.MenuHelper.CreateCheckableMenuItem("Record New Debugging Sessions", _IDE.CurrentWorkspace.DoNotTouchProject2, () =>
-                        {
-                            _IDE.CurrentWorkspace.DoNotTouchProject2 = !_IDE.CurrentWorkspace.DoNotTouchProject2;
-                        }));
-                    }
+                        _IDE.CurrentWorkspace.DoNotTouchProject2 = !_IDE.CurrentWorkspace.DoNotTouchProject2;
+                    }));
                 }
             }
             catch (System.Exception ex)
