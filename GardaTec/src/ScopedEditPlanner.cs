@@ -461,8 +461,8 @@ internal class ScopedEditPlanner
             }
 
             // The node qualifies here only when every scanned line is tagged with the same kind
-            // and that kind is Unchanged.
-            var isMostlyUnchanged = m == TaggedLineKind.Unchanged && !seenUnchanged;
+            // and that kind is Inserted.
+            var isMostlyUnchanged = m == TaggedLineKind.Inserted && !seenUnchanged;
             // A node is also taken as new when it has at least one tagged line and is flagged
             // FollowedByBlankLine.
             var isNewNonEmpty = seenEmptyNonNull && (node.Flags & SemanticOutlineFlags.FollowedByBlankLine) != 0;
