@@ -149,6 +149,8 @@ namespace ObroVex.GUI.ToolWindows
 				var str = e.TryGetData();
 				if (str != null)
 					Model.SessionModel.RequestContext.AddDataScope(str.Value, contextMode);
+				else if (e.TryGetOutlineNode() is { } node)
+					Model.SessionModel.RequestContext.AddScopeFromReference(node, contextMode);
 			}
 			catch (Exception ex)
 			{

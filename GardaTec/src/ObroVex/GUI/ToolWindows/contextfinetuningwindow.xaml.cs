@@ -36,15 +36,15 @@ namespace ObroVex.GUI.ToolWindows
 		}
 
 		/// <summary>
-		/// Only a DocumentOutlineProvider is added; a CachedOutlineProvider is accepted by
-		/// DragEnter but produces no scope here.
+		/// A dropped file (DocumentOutlineProvider) or outline node (CachedOutlineProvider) is
+		/// added as a scope.
 		/// </summary>
 		private void ScopeListBox_Drop(object sender, DragEventArgs e)
 		{
 			try
 			{
 				var brief = new ReferencedNodeQuotingMode.Brief();
-				if (e.Data.GetData(typeof(DocumentOutlineProvider)) is IInfoProvider provider)
+				if ((e.Data.GetData(typeof(DocumentOutlineProvider)) ?? e.Data.GetData(typeof(CachedOutlineProvider))) is IInfoProvider provider)
 					Model.SessionModel.RequestContext.AddScopeFromReference(provider.CreateSnapshot(), brief);
 			}
 			catch (Exception ex)
