@@ -123,6 +123,7 @@ public partial class MessageTracker : BuildLogBase, IDisposable
     public void Dispose()
     {
         Source = null;
+        Log = null;
     }
 
     public event TypedEventHandler<BuildLogBase, MessageChangeEventArgs> MessagesChanged;

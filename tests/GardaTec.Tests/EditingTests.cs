@@ -103,6 +103,20 @@ public class EditingTests : IDisposable
 		Assert.Equal(DravidorDevTools.Editor.Coordinates.SourceRange.MakeEmpty(new DravidorDevTools.Editor.Coordinates.SourceCoordinates(3, 4)), message.Range);
 	}
 
+	/// <summary>A disposed tracker lets go of its build log: a message the log gets afterwards is not taken in.</summary>
+	[Avalonia.Headless.XUnit.AvaloniaFact]
+	public void ADisposedTrackerTakesNoMoreMessagesFromItsBuildLog()
+	{
+		var tracker = _Core.Start().WorkspaceCommands.CommandRunner;
+		var log = new AdvancedBuildLog(null, new DravidorDevTools.Building.ObservableBuildStatus(DravidorDevTools.Building.SimpleBuildOperationType.Normal, false, false), DravidorDevTools.Parsing.BuildLog.BuildLogCategory.Build, "Build", false);
+		tracker.Log = log;
+
+		tracker.Dispose();
+		log.CreatePendingMessage(null, null).Complete(new DravidorDevTools.Parsing.BuildLog.BuildMessageRecord { PrimaryLocation = new SourceLocation(new DocumentPath(Path.Combine(_Folder, "main.c")), null, 3, 4), Text = "'x' undeclared", Type = DravidorDevTools.Parsing.BuildLog.ParsedBuildMessageType.Error }, 0);
+
+		Assert.Empty(tracker.AllMessages);
+	}
+
 	/// <summary>The messages of a document's quick check, as SourceDocument gives them to the tracker.</summary>
 	class QuickCheck : MessageTracker.IMessageSource
 	{
