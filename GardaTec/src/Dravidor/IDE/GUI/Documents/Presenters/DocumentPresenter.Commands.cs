@@ -24,6 +24,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
                 CommandStatusChanged?.Invoke(this, "CanSave", CanSave);
             }
 
+            internal void Detach() => _Presenter.DocumentObject.IsUnsavedChanged -= _Document_IsUnsavedChanged;
+
             public CommandAvailability CanSave
             {
                 get

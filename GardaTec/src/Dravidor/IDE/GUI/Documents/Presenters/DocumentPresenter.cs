@@ -55,6 +55,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         EditorBarAttachment _BarAttachment;
         IDisposable _StateRegistration;
         DocumentSearchProvider.DocumentCommandTarget _SearchCommandTarget;
+        DocumentPresenterCommandTarget _CommandTarget;
         IDisposable _AugmentationLifetime;
         NavigationHistoryTracker _HistoryTracker;
         TooltipPopup _DebuggerTooltip;
@@ -143,7 +144,7 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
         {
             // The command targets go on the node of the document window that shows the pane.
             var systematicNode = (ISystematicNode)_Host.SystematicNode;
-            ErrorReporter.RegisterCommandTarget(systematicNode, new DocumentPresenterCommandTarget(this), CommandFlags.None);
+            ErrorReporter.RegisterCommandTarget(systematicNode, _CommandTarget = new DocumentPresenterCommandTarget(this), CommandFlags.None);
             ErrorReporter.RegisterCommandTarget(systematicNode, new GoToCommandTarget(this), CommandFlags.None);
 
             // The handler is attached before _HistoryTracker exists, hence the null-conditional;
@@ -592,6 +593,8 @@ namespace Dravidor.IDE.GUI.Documents.Presenters
             _Editor?.Document?.Dispose();
             DocumentModel?.Context2?.Tracker?.RequestClose();
             DocumentObject.Renamed -= DocumentRenamed;
+            DocumentObject.IsUnsavedChanged -= _Document_IsUnsavedChanged;
+            _CommandTarget?.Detach();
             _Factory.workbench.core.debugger.StateChanged -= OnDebugLifecycleChanged;
             _Factory.workbench.core.debugger.ExecutionStateChanged -= OnDisassemblyStateChanged;
 
