@@ -1474,10 +1474,10 @@ namespace GardaTec.Terminal
                         List<ParsedMessageWithLocation> parsedMessages = new List<ParsedMessageWithLocation>();
                         foreach (var message in _Messages)
                         {
-                            // Only messages that have a source location and a known line span are
-                            // exported. A message that starts on line 10 and spans 3 lines covers
-                            // lines 10 to 12.
-                            if (message.ParsedMessage.Location != null && message.Line.TotalLength != null)
+                            // Only messages the parser completed, with a source location and a
+                            // known line span, are exported. A message that starts on line 10 and
+                            // spans 3 lines covers lines 10 to 12.
+                            if (message.ParsedMessage?.Location != null && message.Line.TotalLength != null)
                             {
                                 parsedMessages.Add(
                                     new ParsedMessageWithLocation(message.ParsedMessage, 
