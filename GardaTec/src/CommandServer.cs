@@ -58,6 +58,10 @@ public class CommandServer : IDisposable
 
 					_Host.Status.ProductVersion.Async(() =>
 					{
+						// A server disposed while the command waited has closed the stream, so the
+						// command is dropped.
+						if (handle.IsDisposed)
+							return;
 						// The hold keeps Dispose from closing the stream while a reply is still
 						// being written; the stream is closed when the hold is released.
 						using (handle.Hold())

@@ -3,7 +3,8 @@ using Xunit;
 
 /// <summary>
 /// The terminal's parts that run without the WPF shell: the documents that commands are shown in
-/// before they run (MainController.RunTerminalCommand), and a serial port's settings.
+/// before they run (MainController.RunTerminalCommand), a serial port's settings, and the pipe
+/// that other programs send the IDE commands through (CommandServer).
 /// </summary>
 public class TerminalTests : System.IDisposable
 {
@@ -71,5 +72,53 @@ public class TerminalTests : System.IDisposable
 		{
 			System.IO.File.Delete(file);
 		}
+	}
+
+	/// <summary>
+	/// Another program asks the IDE's command pipe for something the main thread answers, and the
+	/// IDE closes (disposing the server) before the main thread gets to it: the waiting command is
+	/// dropped instead of failing on the closed pipe.
+	/// </summary>
+	[Avalonia.Headless.XUnit.AvaloniaFact]
+	public void ACommandStillWaitingWhenTheServerIsDisposedIsDropped()
+	{
+		var name = "CodeVROOM-tests-" + System.Guid.NewGuid().ToString("N");
+		var server = new CommandServer(new Host(_Core.Start()), name);
+		server.RegisterCommand("ping", _ => "pong", true);
+		using (var client = Connect(name))
+		using (var other = Connect(name))
+		{
+			// ping is answered on the pipe's own thread; getpid, on the main thread, has been posted
+			// once the ping after it is answered. The second client's answer shows that the server
+			// has gone on to wait for the next client.
+			Assert.Equal("+pong", Ask(other, "ping\n"));
+			Assert.Equal("+pong", Ask(client, "getpid\nping\n"));
+
+			server.Dispose();
+			Assert.Null(Record.Exception(() => Avalonia.Threading.Dispatcher.UIThread.RunJobs()));
+		}
+	}
+
+	static System.IO.Stream Connect(string name)
+	{
+		var pipe = new System.IO.Pipes.NamedPipeClientStream(".", name + "_" + System.Environment.ProcessId, System.IO.Pipes.PipeDirection.InOut);
+		pipe.Connect(5000);
+		return pipe;
+	}
+
+	static string Ask(System.IO.Stream pipe, string lines)
+	{
+		new System.IO.StreamWriter(pipe) { AutoFlush = true }.Write(lines);
+		return new System.IO.StreamReader(pipe).ReadLine();
+	}
+
+	class Host : IHostService
+	{
+		public Host(MainWorkspace status) => Status = status;
+		public MainWorkspace Status { get; }
+		public System.Version HostVersion => new System.Version(1, 0);
+		public void Start() { }
+		public IDockableDocumentView OpenDocument2(DocumentPath path, IDocumentContainer container, OpenOptions options = OpenOptions.None) => null;
+		public void Stop2() { }
 	}
 }
