@@ -53,7 +53,8 @@ public partial class SmartTerminalToolWindow : UserControl
         rootGrid.RowDefinitions = new RowDefinitions("Auto,*");
         rootGrid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
         var contentsColumn = new ColumnDefinition();
-        contentsColumn.Bind(ColumnDefinition.WidthProperty, new Binding("DirectoryContents.EffectiveColumnSize") { Mode = BindingMode.TwoWay });
+        // A column definition has no DataContext of its own, so its binding reads the model directly.
+        contentsColumn.Bind(ColumnDefinition.WidthProperty, new Binding("DirectoryContents.EffectiveColumnSize") { Source = Model, Mode = BindingMode.TwoWay });
         rootGrid.ColumnDefinitions.Add(contentsColumn);
 
         var toolBar = new ToolBar();
